@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Data;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Spreadsheet;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.PrileNix.Base;
+using BrireTo.SDK.PrileNix.Interface;
+using DocumentFormat.OpenXml.Validation;
+using BrireTo.SDK.MimeMex.Properties;
+
+
+namespace BrireTo.SDK.PrileNix
+{
+    public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
+    {
+        /// <summary>
+        /// Fills three columns only when RecordNum indexes a session log entry; otherwise col is
+        /// left unchanged and those cells stay empty.
+        /// </summary>
+        protected void BuildTimeHistorySessionLog(TimeHistoryRecord thRec, DataRow row, ref int col, ref float dur)
+        {
+            //Add Session Log
+            if (thRec.RecordNum >= 0 && thRec.RecordNum < Record.SessionLog.RunRecords.Count)
+            {
+                RunRecord runRec = Record.SessionLog.RunRecords[thRec.RecordNum];
+                DateTime rTime = LDConstants.Epoch.AddSeconds(thRec.TimeStamp);
+                //For erasing events that were done before time history started (i.e. recorded 0 duration).
+                //Time history start times are recorded at increments of 0.1 sec so the first record have times
+                //less than 0.1 sec... i.e. 0 with some rounding to handle.
+                if (thRec.TimeStamp < 100)
+                {
+                    if (ActionCause.ActionErase == runRec.Type
+                        || ActionCause.ActionResetErase == runRec.Type)
+                    {
+                        // An erase or reset-erase logged at this point replaces the row time with
+                        // the log entry's own date, and becomes the StartTime that later near-zero
+                        // rows are offset from.
+                        rTime = LDConstants.Epoch.AddSeconds(runRec.RecordDate);
+                        StartTime = rTime;
+                        // Resetting dur here restarts the offset accumulation from the erase
+                        // point.
+                        dur = 0;
+                    }
+                }
+
+                row[col++] = SessionLog.GetLogAction(runRec.Type);
+                row[col++] = rTime;
+                row[col++] = rTime;
+            }
+        }
+
+        /// <summary>
+        /// Writes one data row starting at col, advancing col past every cell written; wind
+        /// direction strings are also collected into gustVals and aveWindDirVals for placement
+        /// elsewhere. Any exception stops the row where it is and is swallowed.
+        /// </summary>
+        protected void BuildTimeHistoryDataRecord(TimeHistoryRecord thRec, IList<stTHItemInfo_t> thItems, DataRow row,
+            ref int col, ref float dur, IList<string> gustVals, IList<string> aveWindDirVals)
+        {
+            DateTime timeStamp;
+            // Once a max wind direction reading is invalid, valid stays false for the rest of the
+            // row, forcing later average directions and wind speeds to InvalidVal.
+            bool valid = true;
+
+            try
+            {
+                //Starting Time Stamp Col C
+                try
+                {
+                    timeStamp = LDConstants.Epoch.AddSeconds(thRec.TimeStamp);
+                }
+                catch (Exception)
+                {
+                    timeStamp = LDConstants.Epoch;
+                }
+
+                if (thRec.TimeStamp < 100)
+                {
+                    TimeSpan ap;
+                    try
+                    {
+                        // The cast binds before the multiply, so dur is rounded to whole units
+                        // first and then scaled by 10000 ticks (1 ms each); e.g. dur 2.7 gives
+                        // (long)3.2 = 3, i.e. 3 ms past StartTime.
+                        ap = new TimeSpan((long)(dur + 0.5) * 10000);
+                        timeStamp = StartTime + ap;
+                    }
+                    catch (Exception)
+                    {
+                        timeStamp = LDConstants.Epoch;
+                    }
+
+                    //Issue#2212 - Excel graphs goes out of bounds past 60 secs
+                    if (Math.Abs(thRec.Duration - Record.GetTimeHistorySamplePeriod()) < 0.005f)
+                    {
+                        thRec.Duration = Record.GetTimeHistorySamplePeriod();
+                    }
+                    // dur is only advanced for rows whose timestamp is under 100, so later rows
+                    // keep their own recorded timestamp.
+                    dur += thRec.Duration;
+                }
+
+                // Time Stamp Value
+                row[col++] = string.Empty;
+                row[col++] = timeStamp;
+
+                //Time Stamp Value (without log)
+                row[col++] = timeStamp;
+
+                //Duration Correction Column
+                if (Record.THMngr.DurFracEnable)
+                {
+                    float durFracValue = 0;
+                    int durFracIndex = Record.THMngr.DurFracIndex;
+                    if (durFracIndex >= 0 && durFracIndex < thRec.THFloatVals.Length)
+                    {
+                        durFracValue = thRec.THFloatVals[durFracIndex];
+                        //This is a workaround for the 1/12 band kicking out nonsense values after reboot.
+                        //Alternatively, the thRec.Finish() function could be not called, but this should
+                        //be safe in all cases.
+                        if (Math.Abs(durFracValue) > 10000)
+                        {
+                            durFracValue = 0;
+                        }
+                    }
+                    row[col++] = durFracValue;
+                }
+
+                // ovsCnt indexes THFloatVals (directly or through MetricsOrderMapping), so it must
+                // advance for every non-octave item, including the skipped diff entry.
+                int ovsCnt = 0;
+                int fullCnt = 0;
+                // fullCnt and thirdCntId0 index the octave arrays separately, one row per octave
+                // item, independent of ovsCnt.
+                int thirdCntId0 = 0;
+
+                int maxIndexThItems = Record.THMngr.NumTimeHistoryItems;
+
+                for (var i = 0; i < maxIndexThItems; i += 1)
+                {
+                    //skip lp_stat_diff_dummy
+                    var item = thItems[i];
+                    if (THOptionId.id_TH_THF_lp_stat_diff == item.id)
+                    {
+                        ovsCnt += 1;
+                        continue;
+                    }
+
+                    if (_groupMetrics && _pinMetrics)
+                    {
+                        // When metrics are pinned, col is padded so each item lands at a fixed
+                        // column; the 4 accounts for the leading columns written above. An item
+                        // whose order is already behind col is not moved back.
+                        while (col - 4 < item.order)
+                        {
+                            col += 1;
+                        }
+                    }
+
+                    float thValToPut = 0;
+                    string strValToPut = string.Empty;
+
+                    var vType = item.type;
+                    var vId = item.id;
+                    switch (vType)
+                    {
+                        case THOptionType.options_full_octave:
+                            for (var j = 0; j < (int)LDConstants.FullOctaveBins; j += 1)
+                            {
+                                thValToPut = thRec.THFullOctaveOba[fullCnt, j];
+                                row[col++] = thValToPut;
+                            }
+                            fullCnt += 1;
+                            // Octave items write their whole band set and skip the scalar handling
+                            // below, without touching ovsCnt.
+                            continue;
+                        case THOptionType.options_third:
+                            for (var j = 0; j < (int)LDConstants.ThirdOctaveBins; j += 1)
+                            {
+                                thValToPut = thRec.THThirdOctaveOba[thirdCntId0, j];
+                                row[col++] = thValToPut;
+                            }
+                            thirdCntId0 += 1;
+                            continue;
+                    }
+
+                    if (_groupMetrics)
+                    {
+                        var maxMapIndex = Record.TimeHistOptions.MetricsOrderMapping.Count;
+                        if (ovsCnt < maxMapIndex)
+                        {
+                            // Grouped output reads values through the reordered mapping; when the
+                            // mapping is too short the value stays 0 and is still written.
+                            thValToPut = thRec.THFloatVals[Record.TimeHistOptions.MetricsOrderMapping[ovsCnt]];
+                        }
+                        else
+                        {
+                            LogFileStd.WriteLog(
+                                $"BuildTimeHistoryDataRecord() Tried to access thRec.THFloatVals beyond valid range: {ovsCnt} of {maxMapIndex}",
+                                LogType.Error);
+                        }
+                    }
+                    else
+                    {
+                        thValToPut = thRec.THFloatVals[ovsCnt];
+                    }
+
+                    //add wind dirs into a list to put later on in a fixed column
+                    if (THOptionId.id_TH_THxD_MaxDir == vId)
+                    {
+                        thValToPut = SlmConvert.ConvertWindDirection(thValToPut, Record.WindDirection, ref strValToPut);
+                        if (thValToPut <= LDConstants.InvalidVal)
+                        {
+                            strValToPut = LDConstants.InvalidVal.ToString("F1");
+                            valid = false;
+                        }
+                        gustVals.Add(strValToPut);
+                    }
+                    else if (THOptionId.id_TH_THAM_xD_Dir == vId)
+                    {
+                        if (valid)
+                        {
+                            thValToPut = SlmConvert.ConvertWindDirection(thValToPut, Record.WindDirection, ref strValToPut);
+                        }
+                        else
+                        {
+                            thValToPut = LDConstants.InvalidVal;
+                            strValToPut = LDConstants.InvalidVal.ToString("F1");
+                        }
+                        aveWindDirVals.Add(strValToPut);
+                    }
+                    else if (THOptionId.id_TH_THT_Air == vId || THOptionId.id_TH_THAM_Air == vId)
+                    {
+                        thValToPut =
+                            (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.UT_Temp, Record.WeatherOption,
+                                thValToPut);
+                    }
+                    else if (WeatherEnable.WeatherEnable_On == Record.WeatherOption ||
+                             WeatherEnable.WeatherEnable_Json == Record.WeatherOption)
+                    {
+                        //correct the weather data
+                        switch (vId)
+                        {
+                            case THOptionId.id_TH_THxD_MaxDir:
+                            case THOptionId.id_TH_THRH_Air:
+                            case THOptionId.id_TH_THAM_Air:
+                            case THOptionId.id_TH_THDP_Air:
+                            case THOptionId.id_TH_THDNL_Air:
+                            case THOptionId.id_TH_THT_Air:
+                            case THOptionId.id_TH_THAM_xD_Dir:
+                                //nothing left to fixup
+                                break;
+                            case THOptionId.id_TH_THS_x_D:
+                            case THOptionId.id_TH_THA_x_D:
+                                // Wind speed is only converted when it lies strictly between
+                                // InvalidVal and MaxValidWindSpeed; anything else is written as
+                                // InvalidVal.
+                                if (valid && thValToPut > LDConstants.InvalidVal && thValToPut < LDConstants.MaxValidWindSpeed)
+                                {
+                                    float thTempConvert = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                        UnitType.UT_WindSpeed, Record.WeatherOption, thValToPut);
+                                    thValToPut = thValToPut > LDConstants.InvalidVal
+                                        ? thTempConvert
+                                        : LDConstants.InvalidVal;
+                                }
+                                else
+                                {
+                                    thValToPut = LDConstants.InvalidVal;
+                                }
+                                break;
+                            case THOptionId.id_TH_THT_xD:
+                            case THOptionId.id_TH_THTM_xD:
+                            case THOptionId.id_TH_THT_Air_x_D_Max:
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_Temp, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THV_xD:
+                            case THOptionId.id_TH_THVM_xD:
+                            case THOptionId.id_TH_THD_Air_x_D_Max:
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_Pressure, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THPL_Air_x_D:
+                            case THOptionId.id_TH_THPL_Air_x_D_Min:
+                            case THOptionId.id_TH_THPL_Air_x_D_Max:
+                                // These fields only exist in JSON weather data; for other options
+                                // the item is skipped entirely, with no column or ovsCnt advance.
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_WindNoise, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THLD_Air_x_D_Max:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_DisplacementAltitude, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THVG_xD:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_WindSpeedAlt, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THND_Air_x_D_Max:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_WindNoiseAlt, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THHNL_Air_x_D_Max:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_DisplacementAltitudeAlt, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THNL_Air_x_D_Max:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_Distance, Record.WeatherOption, thValToPut);
+                                break;
+                            case THOptionId.id_TH_THHD_Air_x_D_Max:
+                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
+                                    UnitType.UT_Height, Record.WeatherOption, thValToPut);
+                                break;
+                        }
+                    }
+
+                    //put value in the column
+                    row[col] = thValToPut;
+
+                    //if string repr. of wind dir requiested, then write the string not the computed value
+                    if (THOptionId.id_TH_THxD_MaxDir == vId || THOptionId.id_TH_THAM_xD_Dir == vId)
+                    {
+                        if (WindDirection.WIND_DIR_compass == Record.WindDirection)
+                        {
+                            row[col] = strValToPut;
+                        }
+                    }
+                    //we're done
+                    col += 1;
+                    ovsCnt += 1;
+                }
+
+                if (_groupMetrics && _pinMetrics)
+                {
+                    // Pinned layout reserves columns up to 270 past the leading four, so the
+                    // trailing flag columns stay at a fixed position.
+                    while (col - 4 < 270)
+                    {
+                        col += 1;
+                    }
+                }
+
+                //Valid Record Column
+                row[col++] = ((thRec.Flag & (uint)THFlag.THFlag_Invalid) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
+
+                //if instrument supports 2211 then write obaOverload column
+                if (ShowTimeHistoryObaOverloadColumn)
+                {
+                    row[col++] = ((thRec.Flag & (uint)THFlag.THFlag_obaOverload) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
+                }
+
+                uint bitFlag = (uint)MarkerFlagFields.Marker1Flag;
+                var sb = new StringBuilder();
+                // Marker flags occupy consecutive bits starting at Marker1Flag, one per marker
+                // name.
+                for (var i = 0; i < (int)SlmConstants.NumMarkers; i += 1)
+                {
+                    if ((thRec.Flag & bitFlag) > 0)
+                    {
+                        sb.Append($"{Record.MarkerNames[i]};");
+                    }
+                    bitFlag <<= 1;
+                }
+
+                bitFlag = (uint)THFlag.THFlag_Erase;
+                if ((thRec.Flag & bitFlag) > 0)
+                {
+                    sb.Append($"{Resources.GIDS_backErase};");
+                }
+
+                //Favorite Col
+                if (col < row.ItemArray.Count())
+                {
+                    row[col++] = sb.ToString();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Strips octave entries from the metrics mapping, then, when grouping, rebuilds it sorted
+        /// by the original mapping values; THMapperObject's Order and Map determine the result.
+        /// </summary>
+        private void ReorderMetricsList()
+        {
+            var mappingList = new List<THMapperObject>();
+            var cnt = 0;
+            var obaMetrics = TimeHistoryOptions.THOptions
+                .Where(s => s.type == THOptionType.options_full_octave || s.type == THOptionType.options_third)
+                .Select(s => s.order).ToList();
+            //Extract Overall metrics
+            Record.TimeHistOptions.MetricsOrderMapping.RemoveAll(s => obaMetrics.Contains(s));
+            if (_groupMetrics)
+            {
+                //Populate Mapper List
+                foreach (int map in Record.TimeHistOptions.MetricsOrderMapping)
+                {
+                    mappingList.Add(new THMapperObject(cnt++, map));
+                }
+
+                //Order By Mapping order
+                mappingList = mappingList.OrderBy(o => o.Order).ToList();
+
+                //Update mappings
+                Record.TimeHistOptions.MetricsOrderMapping.Clear();
+                foreach (THMapperObject map in mappingList)
+                {
+                    Record.TimeHistOptions.MetricsOrderMapping.Add(map.Map);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns an under-range format for broadband level columns, or null for any other metric.
+        /// A-weighted thresholds use the record's current weighting index; C, Z and U use fixed
+        /// indexes 0, 1 and 2.
+        /// </summary>
+        private LDConditionalFormat AddTimeHistoryConditionalFormat(THOptionId id, int col, FormatType fmt = FormatType.fmt_none)
+        {
+            var fi = new LDConditionalFormat { ColFirst = col, ColLast = col, fmtId = fmt };
+            switch (id)
+            {
+                case THOptionId.id_TH_THLXeq:
+                case THOptionId.id_TH_THLAeq:
+                case THOptionId.id_TH_THLXmax:
+                case THOptionId.id_TH_THLXmin:
+                case THOptionId.id_TH_THLASmax:
+                case THOptionId.id_TH_THLASmin:
+                case THOptionId.id_TH_THLAFmax:
+                case THOptionId.id_TH_THLAFmin:
+                case THOptionId.id_TH_THLALIeq:
+                case THOptionId.id_TH_THLALeq:
+                case THOptionId.id_TH_THLALmax:
+                case THOptionId.id_TH_THLALmin:
+                case THOptionId.id_TH_THLAIeq:
+                case THOptionId.id_TH_THLAPk:
+                    // Peak metrics take their threshold from the peak table, all others from the
+                    // RMS table.
+                    fi.ValOne = THOptionId.id_TH_THLAPk == id ? BroadbandUnderRangePeak[(int)Record.PeakWeightIndex] : BroadbandUnderRangeRms[(int)Record.RmsWeightIndex];
+                    break;
+                case THOptionId.id_TH_THLCeq:
+                case THOptionId.id_TH_THLCSmax:
+                case THOptionId.id_TH_THLCSmin:
+                case THOptionId.id_TH_THLCFmax:
+                case THOptionId.id_TH_THLCFmin:
+                case THOptionId.id_TH_THLCIeq:
+                case THOptionId.id_TH_THLCPk:
+                case THOptionId.id_TH_THLCLIeq:
+                case THOptionId.id_TH_THLCLeq:
+                case THOptionId.id_TH_THLCLmax:
+                case THOptionId.id_TH_THLCLmin:
+                    fi.ValOne = THOptionId.id_TH_THLCPk == id ? BroadbandUnderRangePeak[0] : BroadbandUnderRangeRms[0];
+                    break;
+                case THOptionId.id_TH_THLZeq:
+                case THOptionId.id_TH_THLZSmax:
+                case THOptionId.id_TH_THLZSmin:
+                case THOptionId.id_TH_THLZFmax:
+                case THOptionId.id_TH_THLZFmin:
+                case THOptionId.id_TH_THLZIeq:
+                case THOptionId.id_TH_THLZPk:
+                case THOptionId.id_TH_THLZLIeq:
+                case THOptionId.id_TH_THLZLeq:
+                case THOptionId.id_TH_THLZLmax:
+                case THOptionId.id_TH_THLZLmin:
+                    fi.ValOne = THOptionId.id_TH_THLZPk == id ? BroadbandUnderRangePeak[1] : BroadbandUnderRangeRms[1];
+                    break;
+                case THOptionId.id_TH_THLUSeq:
+                case THOptionId.id_TH_THLUSmax:
+                case THOptionId.id_TH_THLUSmin:
+                case THOptionId.id_TH_THLUFmax:
+                case THOptionId.id_TH_THLUFmin:
+                case THOptionId.id_TH_THLUIeq:
+                case THOptionId.id_TH_THLUPk:
+                case THOptionId.id_TH_THLUeq:
+                case THOptionId.id_TH_THLULeq:
+                case THOptionId.id_TH_THLULmax:
+                case THOptionId.id_TH_THLULmin:
+                    fi.ValOne = THOptionId.id_TH_THLUPk == id ? BroadbandUnderRangePeak[2] : BroadbandUnderRangeRms[2];
+                    break;
+                default:
+                    fi = null;
+                    break;
+            }
+
+            return fi;
+        }
+
+        /// <summary>
+        /// First throws if no sheet has the given name.
+        /// </summary>
+        protected WorksheetPart GetWorksheetPart(WorkbookPart workbookPart, string sheetName)
+        {
+            string relId = workbookPart.Workbook.Descendants<Sheet>().First(s => sheetName.Equals(s.Name)).Id;
+            return (WorksheetPart)workbookPart.GetPartById(relId);
+        }
+    }
+}

@@ -1,0 +1,2 @@
+namespace BrireTo.SelmeVex.VelmeRa.Legacy {
+}

@@ -1,0 +1,946 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+/// <summary>
+/// Maps time history flags to display text
+/// </summary>
+namespace BrireTo.SelmeVex.VelmeRa.Legacy {
+    public static class TimeHistoryOptions {
+        static readonly stTHOptionInfo_t[] _thOptions =
+        new stTHOptionInfo_t[] {
+            new stTHOptionInfo_t() {
+                id = THOptionId.Leq
+                , flag = THOptionFlag.One
+                , option = (uint)THOptionBitmask.Leq
+                , type = THOptionType.dB
+                , label = "L$*eq"
+                , length = 7
+            },
+            new stTHOptionInfo_t() {
+                id = THOptionId.Lmax
+                , flag = THOptionFlag.One
+                , option = (uint)THOptionBitmask.Lmax
+                , type = THOptionType.dB
+                , label = "L$#max"
+                , length = 7
+            },
+            new stTHOptionInfo_t() {
+                id = THOptionId.Lpeak
+                , flag = THOptionFlag.One
+                , option = (uint)THOptionBitmask.Lpeak
+                , type = THOptionType.dB
+                , label = "L^peak"
+                , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Lmin
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.Lmin
+                 , type = THOptionType.dB
+                 , label = "L$#min"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.SPL
+                , type = THOptionType.dB
+                , label = "L$#"
+                , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.CMinusA
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.CMinusA
+                 , type = THOptionType.dB
+                 , label = "LC*eq-LA*eq"
+                 , length = 12
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.LeqA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.LeqA
+                 , type = THOptionType.dB
+                 , label = "LA*eq"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.PeakA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.PeakA
+                 , type = THOptionType.dB
+                 , label = "LApeak"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLmaxA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.SlowLmaxA
+                 , type = THOptionType.dB
+                 , label = "LASmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLmaxA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.FastLmaxA
+                 , type = THOptionType.dB
+                 , label = "LAFmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLmaxA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.ImpLmaxA
+                 , type = THOptionType.dB
+                 , label = "LAImax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLminA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.SlowLminA
+                 , type = THOptionType.dB
+                 , label = "LASmin",
+                 length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLminA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.FastLminA
+                 , type = THOptionType.dB
+                 , label = "LAFmin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLminA
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.ImpLminA
+                 , type = THOptionType.dB
+                 , label = "LAImin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ASlowSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.ASlowSPL
+                 , type = THOptionType.dB
+                 , label = "LAS"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.AFastSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.AFastSPL
+                 , type = THOptionType.dB
+                 , label = "LAF"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.AImplSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.AImplSPL
+                 , type = THOptionType.dB
+                 , label = "LAI"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.LeqC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.LeqC
+                 , type = THOptionType.dB
+                 , label = "LC*eq"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.PeakC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.PeakC
+                 , type = THOptionType.dB
+                 , label = "LCpeak"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLmaxC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.SlowLmaxC
+                 , type = THOptionType.dB
+                 , label = "LCSmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLmaxC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.FastLmaxC
+                 , type = THOptionType.dB
+                 , label = "LCFmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLmaxC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.ImpLmaxC
+                 , type = THOptionType.dB
+                 , label = "LCImax"
+                 , length = 7
+             },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLminC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.SlowLminC
+                 , type = THOptionType.dB
+                 , label = "LCSmin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLminC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.FastLminC
+                 , type = THOptionType.dB
+                 , label = "LCFmin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLminC
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.ImpLminC
+                 , type = THOptionType.dB
+                 , label = "LCImin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.CSlowSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.CSlowSPL
+                 , type = THOptionType.dB
+                 , label = "LCS"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.CFastSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.CFastSPL
+                 , type = THOptionType.dB
+                 , label = "LCF"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.CImplSPL
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.CImplSPL
+                 , type = THOptionType.dB
+                 , label = "LCI"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.LeqZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.LeqZ
+                 , type = THOptionType.dB
+                 , label = "LZ*eq"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.PeakZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.PeakZ
+                 , type = THOptionType.dB
+                 , label = "LZpeak"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLmaxZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.SlowLmaxZ
+                 , type = THOptionType.dB
+                 , label = "LZSmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLmaxZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.FastLmaxZ
+                 , type = THOptionType.dB
+                 , label = "LZFmax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLmaxZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ImpLmaxZ
+                 , type = THOptionType.dB
+                 , label = "LZImax"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.SlowLminZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.SlowLminZ
+                 , type = THOptionType.dB
+                 , label = "LZSmin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.FastLminZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.FastLminZ
+                 , type = THOptionType.dB
+                 , label = "LZFmin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ImpLminZ
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ImpLminZ
+                 , type = THOptionType.dB
+                 , label = "LZImin"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ZSlowSPL
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ZSlowSPL
+                 , type = THOptionType.dB
+                 , label = "LZS"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ZFastSPL
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ZFastSPL
+                 , type = THOptionType.dB
+                 , label = "LZF"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ZImplSPL
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ZImplSPL
+                 , type = THOptionType.dB
+                 , label = "LZI"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ltm5
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.Ltm5
+                 , type = THOptionType.dB
+                 , label = "LAFtm5"
+                 , length = 7
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.LTWA1
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.LTWA1
+                 , type = THOptionType.dB
+                 , label = "TWA1"
+                 , length = 5
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.LTWA2
+                 , flag = THOptionFlag.One
+                 , option = (uint)THOptionBitmask.LTWA2
+                 , type = THOptionType.dB
+                 , label = "TWA2"
+                 , length = 5
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBALeq11
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Leq11
+                 , type = THOptionType.FullOctave
+                 , label = "1/1 L@*eq"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBAMax11
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Max11
+                 , type = THOptionType.FullOctave
+                 , label = "1/1 L@#max"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBAMin11
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Min11
+                 , type = THOptionType.FullOctave
+                 , label = "1/1 L@#min"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBALeq13
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Leq13
+                 , type = THOptionType.ThirdOctave
+                 , label = "1/3 L@*eq"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBAMax13
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Max13
+                 , type = THOptionType.ThirdOctave
+                 , label = "1/3 L@#max"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBAMin13
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Min13
+                 , type = THOptionType.ThirdOctave
+                 , label = "1/3 L@#min"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBASPL11
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Spl11
+                 , type = THOptionType.FullOctave
+                 , label = "1/1 L@#"
+                 , length = 8
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.OBASPL13
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Spl13
+                 , type = THOptionType.ThirdOctave
+                 , label = "1/3 L@#"
+                 , length = 8
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.AvgWindSpeed
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.AvgWindSpeed
+                 , type = THOptionType.Normal
+                 , label = "Wind Spd."
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.GustDir
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.GustDir
+                 , type = THOptionType.Normal
+                 , label = "Gust Dir."
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.GustSpeed
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.GustSpeed
+                 , type = THOptionType.Normal
+                 , label = "Gust Spd."
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC1Avg
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ADC1Avg
+                 , type = THOptionType.Normal
+                 , label = "ADC1Avg"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC1Max
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC1Max
+                 , type = THOptionType.Normal
+                 , label = "ADC1Max"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC1Min
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC1Min
+                 , type = THOptionType.Normal
+                 , label = "ADC1Min"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC2Avg
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ADC2Avg
+                 , type = THOptionType.Normal
+                 , label = "ADC2Avg"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC2Max
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC2Max
+                 , type = THOptionType.Normal
+                 , label = "ADC2Max"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC2Min
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC2Min
+                 , type = THOptionType.Normal
+                 , label = "ADC2Min"
+                 , length = 10
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.PreampHumidity
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.PreampHumidity
+                 , type = THOptionType.Normal
+                 , label = "PreampHum"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.PreampTemperature
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.PreampTemperature
+                 , type = THOptionType.Normal
+                 , label = "PreampTemp"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ExtPower
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.ExtPower
+                 , type = THOptionType.Normal
+                 , label = "Ext. Power"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Battery
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.Battery
+                 , type = THOptionType.Normal
+                 , label = "Battery"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.IntTemp
+                 , flag = THOptionFlag.Two
+                 , option = (uint)THOptionBitmask.IntTemp
+                 , type = THOptionType.Normal
+                 , label = "Int. Temp"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC3Avg
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC3Avg
+                 , type = THOptionType.Normal
+                 , label = "ADC3Avg"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC3Max
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC3Max
+                 , type = THOptionType.Normal
+                 , label = "ADC3Max"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.ADC3Min
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.ADC3Min
+                 , type = THOptionType.Normal
+                 , label = "ADC3Min"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.AvgWindDir
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.AvgWindDir
+                 , type = THOptionType.Normal
+                 , label = "Avg Wind Dir."
+                 , length = 14
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Weather5
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Weather5
+                 , type = THOptionType.Normal
+                 , label = "Weather5"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Weather6
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Weather6
+                 , type = THOptionType.Normal
+                 , label = "Weather6"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Dur_Frac
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Tms
+                 , type = THOptionType.Normal
+                 , label = "Tms"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Wslowspl
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Wslowspl
+                 , type = THOptionType.dB
+                 , label = "L$S"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Wfastspl
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Wfastspl
+                 , type = THOptionType.dB
+                 , label = "L$F"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Wimplspl
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Wimplspl
+                 , type = THOptionType.dB
+                 , label = "L$I"
+                 , length = 4
+            },
+           new stTHOptionInfo_t() {
+                 id = THOptionId.Wimplminusleq
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Wimplminusleq
+                 , type = THOptionType.dB
+                 , label = "L$Ieq-L$eq"
+                 , length = 11
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln1
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln1
+                 , type = THOptionType.Normal
+                 , label = "Ln1"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln2
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln2
+                 , type = THOptionType.Normal
+                 , label = "Ln2"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln3
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln3
+                 , type = THOptionType.Normal
+                 , label = "Ln3"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln4
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln4
+                 , type = THOptionType.Normal
+                 , label = "Ln4"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln5
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln5
+                 , type = THOptionType.Normal
+                 , label = "Ln5"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.Ln6
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.Ln6
+                 , type = THOptionType.Normal
+                 , label = "Ln6"
+                 , length = 4
+            },
+            new stTHOptionInfo_t() {
+                 id = THOptionId.RunningLeq
+                 , flag = THOptionFlag.Three
+                 , option = (uint)THOptionBitmask.RunningLeq
+                 , type = THOptionType.dB
+                 , label = "RunningLeq"
+                 , length = 11
+            }
+
+        };
+        public static stTHOptionInfo_t[] THOptions { get => _thOptions; }
+
+        public static int GetSelectionIndex(SlmRecord rec, int item) {
+            //
+            /* Given a 1-based item number, get the index into THOptions */
+            //
+            int ret = 0;
+            bool done = false;
+            int num_bits = 8 * sizeof(uint);
+            uint mask = 1;
+            int num_rows = 3 * num_bits;
+            int num_found = 0;
+            THOptionFlag flag;
+            for (int j = 0; j < num_rows && !done; j++) {
+                if (j < num_bits) {
+                    flag = THOptionFlag.One;
+                    if (0 < (rec.THMngr.THFlags1 & mask)) {
+                        num_found++;
+                    }
+                }
+                else if (j < (2 * num_bits)) {
+                    flag = THOptionFlag.Two;
+                    if (0 < (rec.THMngr.THFlags2 & mask)) {
+                        num_found++;
+                    }
+                }
+                else {
+                    flag = THOptionFlag.Three;
+                    if (0 < (rec.THMngr.THFlags3 & mask)) {
+                        num_found++;
+                    }
+                }
+
+                if (num_found == item) {
+                    ret = GetItemIndex(flag, (uint)mask);
+                    done = true;
+                }
+                else {
+                    mask <<= 1;
+                    if (0 == mask)
+                        mask = 1;
+                }
+            }
+            return ret;
+        }
+
+        public static int GetItemIndex(THOptionFlag flag, uint bitmask) {
+            int ret = -1;
+            for (int i = 0; i < THOptions.Length; i++) {
+                if (THOptions[i].flag == flag
+                    && THOptions[i].option == bitmask) {
+                    ret = i;
+                    break;
+                }
+            }
+            return ret;
+        }
+        public static int GetItemIndex(THOptionId id) {
+            int ret = -1;
+            for (int i = 0; i < THOptions.Length; i++) {
+                if (THOptions[i].id == id) {
+                    ret = i;
+                    break;
+                }
+            }
+            return ret;
+        }
+
+        public static THOptionType GetTHOptionType(int ndx) {
+            THOptionType rv = 0;
+            if (ndx >= 0 && ndx < THOptions.Length) {
+                rv = THOptions[ndx].type;
+            }
+            return rv;
+        }
+
+        public static int GetValueIndex(SlmRecord rec, THOptionId id) {
+            int ndx = 0;
+            return GetValueIndex(rec, id, ref ndx);
+        }
+
+        public static int GetValueIndex(SlmRecord rec, THOptionId id, ref int ndx) { 
+            //
+            // return index into data element arrays
+            //
+            int ret = -1;
+            bool done = false;
+            for (int i = 0; i < THOptions.Length && !done; i++) {
+                ndx = GetSelectionIndex(rec, i + 1);
+                if (ndx >= 0) {
+                    
+                    switch (GetTHOptionType(ndx)) {
+                        case THOptionType.FullOctave:
+                        case THOptionType.ThirdOctave:
+                            break;
+                        case THOptionType.dB:
+                        case THOptionType.Normal:
+                        default:
+                            ret++;
+                            if (THOptions[ndx].id == id) {
+                                done = true;
+                            }
+                            break;
+                    }                    
+                }
+            }
+            return ret;
+        }
+        
+        public static int BuildTHSelectionList(SlmRecord rec, IList<THOptionId> ids, bool includeOba) {
+            int nTH = 0;
+            int ndx = 0;
+            ids.Clear();
+            nTH = rec.THMngr.NumTimeHistoryItems();
+            for (int i = 0; i < nTH; i++) {
+                ndx = GetSelectionIndex(rec, i + 1);
+                if (ndx >= 0) {
+                    switch (GetTHOptionType(ndx)) {
+                        case THOptionType.FullOctave:
+                        case THOptionType.ThirdOctave:
+                            if (!includeOba) {
+                                continue;
+                            }
+                            else {
+                                ids.Add(THOptions[ndx].id);
+                            }
+                            break;
+                        case THOptionType.dB:
+                        case THOptionType.Normal:
+                        default:
+                            ids.Add(THOptions[ndx].id);
+                            break;
+                    }
+                }
+            }
+            return ids.Count;
+        }
+        public static IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool includeOba = true) {
+            var ret = new List<stTHItemInfo_t>();
+            int N = rec.THMngr.NumTimeHistoryItems();
+            for (int i = 0; i < N; i++) {
+                int ndx = GetSelectionIndex(rec, i + 1);
+                if (ndx < 0) {
+                    continue;
+                }
+                var type = GetTHOptionType(ndx);
+                if (includeOba ||
+                    (type != THOptionType.FullOctave 
+                    && type != THOptionType.ThirdOctave)) {   
+                    var item = new stTHItemInfo_t() {
+                        ndx = ndx,
+                        id = THOptions[ndx].id,
+                        type = type,
+                        label = GetTHOptionLabel(rec, ndx)
+                    };
+                    ret.Add(item);
+                }
+            }
+            return ret;
+        }
+        public static int IsTHLnStatistic(THOptionId id) {
+            //
+            // return value is the statistic
+            //
+            int ret = -1;
+            if (id >= THOptionId.Ln1 && id <= THOptionId.Ln6) {
+                ret = (int)id - (int)THOptionId.Ln1;
+            }
+            return ret;
+        }
+
+        public static string ConvertString(SlmRecord rec, string strIn) {
+            //
+            /*
+				In this string # is fast, $ is slow, ^ is peak, and * is the current detector (used in level vs time
+				overload records.) and @ is the weighting that's currently being used for the (#) and (*) detectors*/
+
+            string sSlowWgt;
+            switch (rec.FrequencyWeighting) {
+                case RmsWeightId.A:
+                    sSlowWgt = "A";
+                    break;
+                case RmsWeightId.C:
+                    sSlowWgt = "C";
+                    break;
+                case RmsWeightId.Z:
+                    sSlowWgt = "Z";
+                    break;
+                default:
+                    sSlowWgt = "A";
+                    break;
+            }
+
+            string sPeakWgt;
+            switch (rec.PeakWeighting) {
+                case PeakWeightId.A:
+                    sPeakWgt = "A";
+                    break;
+                case PeakWeightId.C:
+                    sPeakWgt = "C";
+                    break;
+                case PeakWeightId.Z:
+                    sPeakWgt = "Z";
+                    break;
+                default:
+                    sPeakWgt = "Z";
+                    break;
+            }
+
+            string sObaWgt;
+            switch (rec.ObaWeightIndex) {
+                case WeightingNdx.A:
+                    sObaWgt = "A";
+                    break;
+                case WeightingNdx.C:
+                    sObaWgt = "C";
+                    break;
+                case WeightingNdx.Z:
+                    sObaWgt = "Z";
+                    break;
+                default:
+                    sObaWgt = "A";
+                    break;
+            }
+
+            string sDetector;
+            switch (rec.Detector) {
+                case DetectorId.Impulse:
+                    sDetector = "I";
+                    break;
+                case DetectorId.Fast:
+                    sDetector = "F";
+                    break;
+                case DetectorId.Slow:
+                    sDetector = "S";
+                    break;
+                default:
+                    sDetector = "F";
+                    break;
+            }
+
+            var ret = new StringBuilder(strIn);
+            if (0 == (int)rec.Integration) {
+
+                ret.Replace("*", "");
+            }
+
+            ret.Replace("#", sDetector);
+            ret.Replace("*", sDetector);
+
+            /* need to determine of RMS weighting */
+            ret.Replace("$", sSlowWgt);
+            ret.Replace("@", sObaWgt);
+            ret.Replace("^", sPeakWgt);
+            return ret.ToString();
+        }
+
+
+        public static string GetTHOptionLabel(SlmRecord rec, int ndx) { 
+            string rv = null;
+            if (ndx >= 0 && ndx < THOptions.Length) {
+                string label = THOptions[ndx].label;
+                rv = ConvertString(rec, label);
+            }
+            return rv;
+        }
+
+        public static int GetTHOptionLabelLength(int ndx) {
+            int rv = 0;
+            if (ndx >= 0 && ndx < THOptions.Length) {
+                rv = THOptions[ndx].length;
+            }
+            return rv;
+        }
+    }
+
+}

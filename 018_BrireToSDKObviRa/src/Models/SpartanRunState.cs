@@ -1,0 +1,16 @@
+namespace BrireTo.SDK.ObviRa.Models
+{
+    public enum SpartanRunState : int
+    {
+        Stop = 0x01,
+        Pause = 0x02,
+        Run = 0x03,
+        /// <summary>
+        /// Locked bit 0x10 is added to a base state, e.g. RunLocked 0x13 = Run 0x03 | Locked.
+        /// </summary>
+        Locked = 0x10,
+        StopLocked = 0x11,
+        PauseLocked = 0x12,
+        RunLocked = 0x13,
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrireTo.SelmeVex.G4.Core
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class G4Structs
+    {
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Windows.Automation.Provider;
+
+namespace BrireTo.SelmeVex.G4.Helpers;
+
+/// <summary>
+/// Grid cell for UI Automation that lets accessibility tools read and edit one spreadsheet cell.
+/// The one object serves as value provider, grid item and raw element.
+/// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
+public class XlsxFileViewCell : IValueProvider, IGridItemProvider, IRawElementProviderSimple
+{
+    private int _row;
+    private int _column;
+    private string _currentValue;
+    private IRawElementProviderSimple _containingGrid;
+
+    public XlsxFileViewCell(int row, int column, string value, IRawElementProviderSimple containingGrid)
+    {
+        _row = row;
+        _column = column;
+        _currentValue = value;
+        _containingGrid = containingGrid;
+    }
+
+    public int RowSpan => 0;
+    public int ColumnSpan => 0;
+    public IRawElementProviderSimple ContainingGrid => _containingGrid;
+    public bool IsReadOnly => false;
+    public ProviderOptions ProviderOptions => default(ProviderOptions);
+    public IRawElementProviderSimple HostRawElementProvider => this;
+
+    int IGridItemProvider.Row => _row;
+    int IGridItemProvider.Column => _column;
+    string IValueProvider.Value => _currentValue;
+
+    public object GetPatternProvider(int patternId)
+    {
+        // This same object is returned for every pattern ID, so it answers both value and
+        // grid-item queries.
+        return this;
+    }
+
+    public object GetPropertyValue(int propertyId)
+    {
+        return new object();
+    }
+
+    public void SetValue(string value)
+    {
+        // Edits only go through when the grid is an XlsxFileViewAutomationPeer. With any other
+        // grid, SetValue does nothing.
+        if (_containingGrid is XlsxFileViewAutomationPeer xlsxAutomationPeerCasted)
+        {
+            try
+            {
+                xlsxAutomationPeerCasted.ViewModel.DrasaVex.GetLock();
+                // The address is the column number followed by the row text. For example, column 3
+                // and row 12 give "312".
+                xlsxAutomationPeerCasted.ViewModel.DrasaVex.SetCellValue(_column + _row.ToString(), value);
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                // The lock is released in finally, so it is freed even when SetCellValue throws.
+                xlsxAutomationPeerCasted.ViewModel.DrasaVex.ReleaseLock();
+            }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+
+namespace BrireTo.SelmeVex.G4.Models
+{
+    /// <summary>
+    /// Average is 12, which sets the Max bit too, so testing for Max also matches Average values.
+    /// </summary>
+    [Flags]
+    public enum LeafType
+    {
+        /// <summary>
+        /// Overall is zero, so combining with it adds nothing: OverallRoot equals Root.
+        /// </summary>
+        Overall = 0,
+        Meas = 1,
+        Root = 2,
+        Max = 4,
+        Average = 12,
+
+        OverallRoot = Overall | Root,
+        MeasRoot = Meas | Root,
+        OverallAvg = Overall | Average,
+        OverallMax = Overall | Max,
+        MeasAvg = Meas | Average,
+        MeasMax = Meas | Max
+    }
+}

@@ -1,0 +1,742 @@
+using CefSharp;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using BrireTo.SelmeVex.G4.Cal4.Utilities;
+using BrireTo.SelmeVex.G4.Controls;
+using BrireTo.SelmeVex.G4.Core;
+using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.G4.Managers;
+using BrireTo.SelmeVex.G4.Services;
+using BrireTo.SelmeVex.G4.Utilities;
+using BrireTo.Reports;
+using BrireTo.Reports.SLMOverallLevel;
+using BrireTo.Reports.Utilities;
+using BrireTo.SDK.LDCimpl;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDConnection.Abstraction;
+using BrireTo.SDK.LDConnection.Native.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.ObviRa;
+using BrireTo.SDK.MimeMex.Properties;
+using BrireTo.SDK.LDViewModelsStd;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Extensions;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
+using Newtonsoft.Json.Linq;
+using System.ComponentModel;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Security;
+using System.Windows;
+using BrireTo.Tools;
+using BrireTo.Tools.WinSpecific.Utilities;
+using NodaTime;
+using BrireTo.SDK.LDUserSetup;
+using System.Diagnostics;
+using G4.Dialogs;
+
+namespace BrireTo.SelmeVex.G4.ViewModels
+{
+    /// <summary>
+    /// ViewModel for the main Meter UI window.  This class is responsible for handling all the logic given events from the MeterControl UI.
+    /// </summary>
+    public partial class MeterViewModel : BaseViewModel,IAsyncInitialization, IHtmlViewLayout
+    {
+
+        public async Task ClickedFormat(FormatRestoreSet formatRestoreSet)
+        {
+            string msg = string.Empty;
+            string nl = Environment.NewLine;
+            string model = Model.ModelName ?? string.Empty;
+
+            // A leading "M" is dropped from the model name before it is shown in messages, e.g.
+            // "M831C" is displayed as "831C".
+            if(model.StartsWith("M"))
+            {
+                model = model.Substring(1);
+            }
+
+            // Formatting is refused while a measurement is running or paused; the user must stop
+            // first.
+            if (meterOperationState == StateButtons.Run || StateButtons.Pause == meterOperationState)
+            {
+                msg = string.Format(Resources.GIDS_MUSTSTOPLXT,model,model);
+                MsgBox.Show(msg, Resources.GIDS_MUSTSTOP, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            // Only non-HVM200 meters doing a plain format skip the reboot, which decides both the
+            // reconnect notice and whether the tab is closed afterwards.
+            bool willReboot = true;
+            if (_isHVM200)
+            {
+                switch (formatRestoreSet)
+                {
+                    case FormatRestoreSet.FormatOnly:
+                        msg = string.Format(Resources.GIDS_FormatWARNING, model);
+                        break;
+                    case FormatRestoreSet.FormatAndRestore:
+                        msg = string.Format(Resources.GIDS_FORMAT_RESTORE_WITH_WIFI, model);
+                        break;
+                    case FormatRestoreSet.FormatExternal:
+                    default:
+                        msg = string.Format(Resources.GIDS_FORMAT_NOT_WIFI_WARN, model);
+                        break;
+                }
+
+            }
+            else if (formatRestoreSet == FormatRestoreSet.FormatAndRestore)
+            {
+                msg = string.Format(Resources.GIDS_FormatRestoreWARNING,model);
+            }
+            else
+            {
+                msg = string.Format(Resources.GIDS_FormatWARNING_Detailed, model);
+                willReboot = false;
+            }
+
+            msg = $"{msg}{nl}{nl}{Resources.GIDS_CONTINUE_Q}{nl}";
+
+            if (willReboot)
+            {
+                msg = msg + nl + Resources.GIDS_waitUntilMeterReconnected + nl;
+            }
+
+            // The default button is No, so pressing Enter by accident does not erase the meter.
+            MessageBoxResult res = MsgBox.Show(msg, "", MessageBoxButton.YesNo, MessageBoxImage.Question,MessageBoxResult.No);
+            if (MessageBoxResult.Yes == res)
+            {
+                BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult;
+                // call meter tab command here
+                if (MeterTabVM is SlmMeterViewModelBase mvmb && mvmb.Model.MeterType.IsFullSlm())
+                {
+                    cmdResult = await mvmb.MeterResetCommand();
+                    if (!(cmdResult?.Success == true))
+                    {
+                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
+                        return;
+                    }
+                    // The close flag is set only after the reset succeeds, so a failed reset
+                    // leaves the tab usable. It is set before the format or restore command
+                    // because the meter may reboot and drop the connection before that command
+                    // returns.
+                    if (willReboot) IsClosing = true;
+                    // Only FormatAndRestore and FormatOnly send a second command here; for other
+                    // choices cmdResult still holds the reset result, so the reset success is what
+                    // gets reported.
+                    switch (formatRestoreSet)
+                    {
+                        case FormatRestoreSet.FormatAndRestore:
+                            cmdResult = await mvmb.MeterRestoreCommand();
+                            break;
+                        case FormatRestoreSet.FormatOnly:
+                            cmdResult = await mvmb.MeterFormatCommand();
+                            break;
+                    }
+
+                }
+                else
+                {
+                    var cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_RESET}";
+                    // Unlike the full SLM path, cmdResult is dereferenced without a null check
+                    // here.
+                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
+                    if(!cmdResult.Success)
+                    {
+                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
+                        return;
+                    }
+
+                    // Same ordering as the full SLM path: the tab is only marked as closing once
+                    // the reset has been accepted and before the command that may reboot the
+                    // meter.
+                    if (willReboot) IsClosing = true;
+                    if (IsHVM200)
+                    {
+                        switch (formatRestoreSet)
+                        {
+                            case FormatRestoreSet.FormatAndRestore:
+                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT_RESTORE}";
+                                break;
+                            case FormatRestoreSet.FormatOnly:
+                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
+                                break;
+                            case FormatRestoreSet.FormatExternal:
+                                cmd = "/sdk?func=sendCommand&id=0x40021";
+                                break;
+                        }
+                    }
+                    else if (Is831C)
+                    {
+                        switch (formatRestoreSet)
+                        {
+                            case FormatRestoreSet.FormatAndRestore:
+                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.FormatRestore}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                                break;
+                            case FormatRestoreSet.RestoreOnly:
+                                cmd = $"/sdk?func={(int)Messages.RESTORE_INTERNAL}&p1={(byte)RestoreInternalType.EXTERNAL}&p2={(byte)RestoreInternalOption.SAVE_CALIBRATION_VALUES}";
+                                break;
+                            case FormatRestoreSet.FormatOnly:
+                            // The default label shares this branch with FormatOnly, so any
+                            // unlisted choice, including RestoreOnly's neighbours, falls back to a
+                            // plain format.
+                            default:
+                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                                break;
+                            case FormatRestoreSet.FormatExternal:
+                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET_NOWIFI}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
+                    }
+
+                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
+                }
+
+                var result = cmdResult.Success;
+
+                // An IoError result is treated as the command having been sent, since the meter
+                // can drop the link while formatting; it is reported as information, not failure,
+                // and is checked before the plain success flag.
+                if((string)cmdResult.Json?[(object)"ResultName"] == "IoError")
+                {
+                    MsgBox.Show(formatRestoreSet == FormatRestoreSet.FormatAndRestore ? Resources.GIDS_FORMAT_RESTORE_SENT_TO_METER : Resources.GIDS_FORMAT_SENT_TO_METER, Resources.GIDS_SENT_COMMAND, MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                else if (!result)
+                {
+                    MsgBox.Show(formatRestoreSet == FormatRestoreSet.FormatAndRestore ? Resources.GIDS_FORMAT_RESTORE_UNSUCCESSFUL : Resources.GIDS_FORMAT_UNSUCCESSFUL);
+                }
+
+                // Closing the tab depends only on willReboot, not on the command result, so the
+                // tab closes even after a reported failure.
+                if(willReboot)//close this tab
+                {
+                    WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Header));
+                }
+        }
+        }
+
+        public async Task ClickedRestoreHVM100(string code, string serial, Action<bool> callback)
+        {
+            // The callback receives false before the request and true after it returns, whatever
+            // the meter answered, so callers can use it as a busy indicator.
+            callback?.Invoke(false);
+            await Model.SendCommandAsync($"/sdk?func=restoreoptions&code={code}&serial={serial}", "Success");
+            callback?.Invoke(true);
+        }
+
+
+        public bool CheckIfAutoStoreEnabled()
+        {
+            var res = false;
+
+            if (Model is IMeterProperties meterProp)
+            {
+                // A missing or null auto store setting counts as 0; only the value 2 is treated as
+                // auto store being on.
+                var setting = (int?)meterProp.SystemPropsJson?.SelectToken("TAG_AUTO_STORE",false) ?? 0;
+                res = 2 == setting;
+            }
+
+            return res;
+        }
+
+
+        /// <summary>
+        /// Auto store being on is reported as unsaved data on its own, without asking the model.
+        /// </summary>
+        public bool CheckForUnsavedData()
+        {
+            bool unsavedData = CheckIfAutoStoreEnabled();
+            if (!unsavedData)
+            {
+                if (Model is IMeterModel model)
+                {
+                    unsavedData = model.IsDataUnsaved;
+                }
+            }
+
+            return unsavedData;
+        }
+        
+
+        private static long IpToInt(string ipOrHostName)
+        {
+            if (!IPAddress.TryParse(ipOrHostName, out var ip))
+            {
+                // A host name is resolved through DNS and the first returned address is used; an
+                // empty result throws instead of returning a default.
+                var hostAddresses = Dns.GetHostAddresses(ipOrHostName);
+                if (hostAddresses.Length != 0)
+                {
+                    ip = hostAddresses[0];
+                }
+                else
+                {
+                    throw new ArgumentException("ipOrHostName does not resolve to a usable endpoint.");
+                }
+            }
+
+            var addressBytes = ip.GetAddressBytes();
+            var hostOrder = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(addressBytes, 0));
+            return (uint)hostOrder; //converting int to uint allows for proper if statement comparison refactoring
+        }
+
+        public string GetErrorFromJson(JObject json)
+        {
+            // The result and message are joined as "Result.  Message" and kept as the last command
+            // error.
+            sLastCommandError = (string)json.SelectToken(@"Result", false);
+            sLastCommandError += @".  " + (string)json.SelectToken(@"Message", false);
+            return sLastCommandError;
+        }
+
+        public async Task<bool> MeterResetCommand()
+        {
+            var res = await Model?.ResetAsync();
+            return res.Success;
+        }
+
+        public async Task MeterRunCommand()
+        {
+            await Model?.RunAsync();
+        }
+
+        public async Task MeterStopCommand()
+        {
+            await Model?.StopAsync();
+        }
+
+        public async Task MeterStoreCommand()
+        {
+            try
+            {
+                await Model.StoreAsync();
+            }
+            catch (Exception ex)
+            {
+                MsgBox.Show(Resources.GIDS_ERROR_STORING_FILE_ON_METER + ex.Message, "Error Storing", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+        
+
+        public async Task<bool> MeterPauseCommand()
+        {
+            var res = await Model?.PauseAsync();
+            return res.Success;
+        }
+
+        public async Task MeterLeftButtonCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.LEFT}";
+            await Model.SendCommandAsync(cmd, "Success");
+            // Each key press waits cmdDelay after sending so consecutive presses reach the meter
+            // in order.
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterUpButtonCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.UP}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterRightButtonCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RIGHT}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterDownButtonCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.DOWN}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterEnterCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.ENTER}";
+            BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult =
+                await Model.SendCommandAsync(cmd, "Success");
+            var result = cmdResult.Success;
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterToolsCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.TOOLS}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterResetButtonCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RESETBUTTON}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterLeftSoftkeyCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYLEFT}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterMiddleSoftkeyCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYMIDDLE}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        public async Task MeterRightSoftkeyCommand()
+        {
+            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYRIGHT}";
+            await Model.SendCommandAsync(cmd, "Success");
+            await Task.Delay(cmdDelay);
+        }
+
+        /// <summary>
+        /// NoEnter Command sends a right key press followed by an enter after 100 ms
+        /// </summary>
+        public async Task<bool> MeterNoEnterCommand()
+        {
+            //send right key then enter key
+            string cmd = $@"/sdk?func=sendKeyCommand&id={(int)KbCommands.RIGHT}";
+            BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult =
+                await Model.SendCommandAsync(cmd, "Success");
+            // Enter is sent only when the right key was accepted; the 100 ms gap lets the meter
+            // act on the first key.
+            if (cmdResult.Success)
+            {
+                await Task.Delay(100);
+                cmd = $@"/sdk?func=sendKeyCommand&id={(int)KbCommands.ENTER}";
+                cmdResult = await Model.SendCommandAsync(cmd, "Success");
+            }
+            // The error text comes from whichever command ran last, the right key or the enter
+            // key.
+            if (!cmdResult.Success)
+            {
+                sLastCommandError = cmdResult.ErrorMsg;
+            }
+
+            return cmdResult.Success;
+        }
+
+        public InstrumentMode GetInstrumentMode()
+        {
+            return MeterInstrumentMode;
+        }
+
+        public void RefreshDataFileList()
+        {
+            // Only HVM meters refresh the file list here. The listing runs on a background task;
+            // the catch covers only starting it, not errors inside the listing itself.
+            if (IsHVM)
+            {
+                RefreshFileListPending = true;
+                EnableDataMgrButtons = false;
+                try
+                {
+                    // Status polling is suspended while the listing runs; UpdateCookies clears the
+                    // flag again.
+                    SuspendStatus = true;
+                    Task.Factory.StartNew(() => GetDataFileListing());
+                }
+                catch(Exception ex)
+                {
+                    _logGeneral?.Error(ex);
+                }
+            }
+        }
+
+        public async Task<JObject> UpdateCookies()
+        {
+            var cookieList = await Cef.GetGlobalCookieManager()
+                .VisitUrlCookiesAsync(BaseUrl, true);
+            foreach (var cookie in cookieList)
+            {
+                // Only the sessionid cookie is copied to the meter connection; when the browser
+                // gives no expiry it is given 900 seconds, i.e. 15 minutes from now.
+                if (cookie.Name == "sessionid")
+                {
+                    Model.Connection.SessionCookie = new BrireTo.SDK.LorvaDex.Core.LDCookie()
+                    {
+                        Name = cookie.Name,
+                        Value = cookie.Value,
+                        Expires = cookie.Expires ?? DateTime.Now.AddSeconds(900),
+                        HttpOnly = cookie.HttpOnly
+                    };
+                    GetSecureSession();
+                }
+            }
+
+            // After the session is taken over, status polling resumes, the web socket is set up,
+            // and the clock offset is read before the file list is refreshed.
+            SuspendStatus = false;
+            SetupWebSocket();
+            await GetPcAndMeterClockDelta();
+            RefreshDataFileList();
+
+            if (Is831C && IsAudCalMode)
+            {
+                WeakReferenceMessenger.Default.Send(new MessagePayload("AudCalAutoSync", this));
+            }
+
+            return new JObject() { ["Result"] = "Success" };
+        }
+
+
+        private void SendKeyAndState(string key, string state, bool results)
+        {
+            // e.g. window.CopyStatus.postStart(key(string), state(stringified json))
+            // e.g. window.CopyStatus.postResults(key(string), results(string))
+            // if not results state should be stringified json
+            string func = results ? "postResults" : "postStart";
+            // For a start message the literal string "state" is passed, not the state argument;
+            // for results the state text is inserted as is, so it must already be valid script.
+            string data = results ? state : "\"state\"";
+            string script = $"window.CopyStatus.{func}(\"{key}\",{data});";
+            HtmlBrowser.ExecuteScriptAsync(script);
+        }
+
+        public JObject CrudUserToAll(JObject data)
+        {
+            var res = new JObject();
+
+            if (MeterTabVM is M831CMeterViewModel vm)
+            {
+                var verbose = MeterTabVM?.ShowDebug ?? false;
+                string cmd = (string)data["cmd"];
+                // The userInfo field holds JSON as a string and is parsed separately from the
+                // request body.
+                JObject newUser = JObject.Parse((string)data["userInfo"]);
+                res = vm.DevPanelVM.CrudUserToSelectedMeters(SendKeyAndState, newUser, cmd);
+            }
+            return res;
+        }
+
+
+        public void UpdateUserInfoHere(JObject info)
+        {
+            UserInfo = info;
+
+            // The selection update is sent on the UI thread because listeners update bound
+            // controls.
+            _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+            {
+                WeakReferenceMessenger.Default.Send(new MessagePayload(@"SetupManagerUpdateMeterSelection"));
+            });
+        }
+
+        public Task<JObject> UpdateUserInfo(JObject info)
+        {
+            UpdateUserInfoHere(info);
+            return MeterTabVM?.UpdateUserInfo(info);
+        }
+
+        public Task<JObject> GetJson(string value)
+        {
+            return MeterTabVM?.GetJson(value);
+        }
+
+
+        public bool AutoDownload()
+        {
+            bool res = MeterTabVM.AutoDownload.IsAutoDownloadOn(MeterTabVM.Container.AutoDownloadDefault);
+            return res;
+        }
+
+        public Task<JObject> ShowMultiColumn(int eventType)
+        {
+            // The meter type and event number are sent together; callers use 1 for multi select, 2
+            // for no account and 3 for settings.
+            var msg = new JObject()
+            {
+                [nameof(MeterType)] = (int) MeterTabVM.Model.MeterType,
+                [nameof(EventType)] = eventType,
+            };
+            WeakReferenceMessenger.Default.Send(new MessagePayload("ShowMultiSelectColumn", msg));
+            return Task.FromResult(new JObject());
+        }
+
+        public Task<JObject> ShowMulti()
+        {
+          return ShowMultiColumn(1);
+        }
+
+        public Task<JObject> ShowMultiNoAcct()
+        {
+            return ShowMultiColumn(2);
+        }
+
+        public Task<JObject> ShowMultiSetting()
+        {
+            return ShowMultiColumn(3);
+        }
+
+        public Task<JObject> LoginAll(JObject info)
+        {
+            return MeterTabVM?.LoginAll(info);
+        }
+
+        public Task<JObject> HideMulti()
+        {
+            var msg1 = new JObject()
+            {
+                [nameof(EventType)] = (int) MulticolumnVisibilityType.TurnOffMultiselect
+            };
+            WeakReferenceMessenger.Default.Send(new MessagePayload("ResetMultiSelectColumn", msg1));
+            return Task.FromResult(new JObject());
+        }
+
+        public async Task<JObject> CloseAndWaitForReconnect()
+        {
+            if (MeterTabVM is M831CMeterViewModel m831)
+            {
+                await Task.Delay(500);
+                await m831?.WaitForSecurityDisconnect();
+            }
+
+            return new JObject() { ["Result"] = @"Should Close and Wait for Reboot" };
+        }
+
+        public Task<JObject> CloseTabQuietlyIfAuthRequired()
+        {
+            UserInfo = null;
+            return MeterTabVM?.CloseTabQuietlyIfAuthRequired();
+        }
+
+
+        #region dev panel access
+        public async Task<JObject> GetJsonMeterProperties()
+        {
+            return await MeterTabVM?.GetJsonMeterProperties();
+        }
+        #endregion
+
+
+        #region login states
+
+        public async Task<JObject> CancelLogin()
+        {
+            var result = await MeterTabVM?.CancelLogin();
+            // Users with a Perm value above 2 get the C# view shown after a cancelled login; Perm
+            // must be present and numeric or the cast throws.
+            if (UserInfo is not null && (int)UserInfo["Perm"] > 2)
+            {
+                CSharpVisible = true;
+            }
+
+            // When login is not required first, the browser returns to the meter page after a
+            // cancelled login.
+            if(!MeterTabVM.LoginFirst)
+            {
+                string target = "/SoundAdvisor/Maximus.html?g4=true&meter&831c";
+                HtmlBrowserAddress = BaseUrl + target;
+            }
+            return result;
+        }
+
+        public Task<JObject> GoLogin()
+        {
+            return MeterTabVM?.GoLogin();
+        }
+
+        
+
+        public Task<JObject> ShowHelpManager()
+        {
+            return MeterTabVM?.ShowHelpManager();
+        }
+        #endregion
+
+
+        public async Task<JObject> LoginComplete(JObject loginCreds)
+        {
+            var res = await MeterTabVM?.LoginComplete(loginCreds);
+
+            UpdateCalHistoryLog(Model);
+
+            return res;
+        }
+
+
+        public async Task GetMeterProperties()
+        {
+            try
+            {
+                // Properties are fetched again when either property set is missing or the model
+                // flags a settings refresh; otherwise the cached values are kept.
+                var redo = (Model.SystemPropsJson is null || Model.MeasPropsJson is null) ||
+                           (int) Model.flagRefreshSettings != 0;
+
+                if (redo)
+                {
+                    await Model?.GetAllProperties();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logGeneral?.Error(ex);
+            }
+        }
+
+       
+        #region data file features(download, delete, markdelete, markundelete, setatten,settuning
+
+        public void SelectAllFiles()
+        {
+            for (int i = 0; i < MeasDataFileList?.Count; i++)
+            {
+                MeasDataFileList[i].IsSelected = true;
+            }
+        }
+
+        public void DeselectAllFiles()
+        {
+            for (int i = 0; i < MeasDataFileList?.Count; i++)
+            {
+                MeasDataFileList[i].IsSelected = false;
+            }
+        }
+        private string CalculateBitRateAndTimeRemaining(long startingTime, long bytesDownloaded, long totalBytesToDownload)
+        {
+            var result = "";
+            var endTime = Stopwatch.GetTimestamp();
+            var elapsedTime = (endTime - startingTime) * (1.0 / Stopwatch.Frequency);
+            // Percent complete is capped at 100 in case more bytes arrive than the expected total;
+            // a zero total gives NaN or infinity.
+            double fractionCompleteRaw = bytesDownloaded / (double)totalBytesToDownload * 100;
+            double fractionComplete = fractionCompleteRaw > 100 ? 100 : fractionCompleteRaw;
+            // This is bytes per second despite the name; the display divides by 1000 for kBps.
+            // Example: 2,000,000 bytes in 4 s gives 500000, shown as 500 kBps, and 6,000,000 bytes
+            // left give 12 s, shown as 00:00:12.
+            int kBytesPerSecond = (int)(bytesDownloaded / elapsedTime);
+            // Before any measurable rate the result stays empty, which also avoids dividing by
+            // zero.
+            if (kBytesPerSecond > 0)
+            {
+                var timeSpan = TimeSpan.FromSeconds((totalBytesToDownload - bytesDownloaded) / (double)kBytesPerSecond);
+                var timeLeft = timeSpan.ToString(@"hh\:mm\:ss");
+                result = $"Overall: {fractionComplete:F0}% complete, Time Remaining: {timeLeft}  [{kBytesPerSecond / 1000} kBps]";
+            }
+            // send result to terminal
+            ConsoleHelper.WriteLine(result);
+            return result;
+        }
+        #endregion
+    }
+}

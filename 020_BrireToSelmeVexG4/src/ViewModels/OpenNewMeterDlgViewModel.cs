@@ -1,0 +1,66 @@
+using GalaSoft.MvvmLight;
+using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.G4.Views;
+using BrireTo.SDK.LorvaDex.Legacy;
+
+namespace BrireTo.SelmeVex.G4.ViewModels
+{
+    /// <summary>
+    /// Holds the device category and last connection types for the new-meter dialog.
+    /// </summary>
+    public class OpenNewMeterDlgViewModel : ObservableObject
+    {
+        private bool _showUpgradeIntEt;
+
+        #region Properties
+
+        public DeviceType DeviceType { get; set; }
+        public bool UpgradeMeter { get; set; }
+        public ConnectionType last831ConnType { get; set; }
+        public ConnectionType lastHvm200ConnType { get; set; }
+
+        public bool ShowUpgradeIntEt
+        {
+            get { return _showUpgradeIntEt; }
+            set { Set(ref _showUpgradeIntEt, value); }
+        }
+
+        #endregion
+
+        #region Constructors
+        public OpenNewMeterDlgViewModel()
+        {
+            last831ConnType = ConnectionType.Usb;
+            lastHvm200ConnType = ConnectionType.Usb;
+            DeviceType = DeviceType.WandHand;
+        }
+
+        #endregion
+
+        #region Internal Methods
+        /// <summary>
+        /// Only the device category is set from the model; newMeterDlg is not read. Every model
+        /// except HvmForNextGenHl and UVStick ends up as Destructive.
+        /// </summary>
+        public void ConfigureConnByMeterType(OpenNewMeterDialog newMeterDlg, MeterType meterType)
+        {
+            switch (meterType)
+            {
+                case MeterType.MG220:
+                case MeterType.ERU:
+                    DeviceType = DeviceType.Destructive;
+                    return;
+
+                case MeterType.HvmForNextGenHl:
+                case MeterType.UVStick:
+                    DeviceType = DeviceType.WandHand;
+                    return;
+
+                default:
+                    DeviceType = DeviceType.Destructive;
+                    return;
+            }
+        }
+        #endregion
+    }
+}

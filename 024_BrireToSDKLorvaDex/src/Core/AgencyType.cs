@@ -1,0 +1,16 @@
+namespace BrireTo.SDK.LorvaDex.Core;
+
+/// <summary>
+/// Fits in a byte. Values 3 to 6 are reserved and 7 is Unknown.
+/// </summary>
+public enum AgencyType : byte
+{
+    None = 0,
+    Ptb = 1,
+    Lne = 2,
+    Future3 = 3,
+    Future4 = 4,
+    Future5 = 5,
+    Future6 = 6,
+    Unknown = 7,
+}

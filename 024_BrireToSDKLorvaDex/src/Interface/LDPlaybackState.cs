@@ -1,0 +1,12 @@
+namespace BrireTo.SDK.LorvaDex.Interface
+{
+	/// <summary>
+	/// Playback states for audio.
+	/// </summary>
+	public enum LDPlaybackState
+	{
+		Stopped,
+		Playing,
+		Paused,
+	}
+}

@@ -1,0 +1,12 @@
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+	/// <summary>
+	/// Backlight brightness levels.
+	/// </summary>
+	public enum BackLight
+	{ 
+		Off,
+		Dim, 
+		Bright
+	}
+}

@@ -1,0 +1,12 @@
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+	/// <summary>
+	/// Battery chemistries.
+	/// </summary>
+	public enum BatteryType
+	{ 
+		Alkaline, 
+		NiMH, 
+		Lithium
+	}
+}

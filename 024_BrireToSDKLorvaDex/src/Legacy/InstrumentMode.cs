@@ -1,0 +1,18 @@
+namespace BrireTo.SDK.LorvaDex.Legacy;
+
+/// <summary>
+/// Gaps leave room for more members.
+/// </summary>
+public enum InstrumentMode
+{
+    Slm = 0,
+    RT60 = Slm + 1,
+    Fft = Slm + 2,
+    AudCal = Slm + 3,
+    Hvm = 100,         // leave a gap for other future SlmStd types
+    Dosi = 200,         // leave a gap for other future SlmStd types
+    /// <summary>
+    /// 10000 is outside every block.
+    /// </summary>
+    Unknown = 10000  // placeholder
+}

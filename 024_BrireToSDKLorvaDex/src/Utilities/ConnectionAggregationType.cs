@@ -1,0 +1,12 @@
+namespace BrireTo.SDK.LorvaDex.Utilities
+{
+    public enum ConnectionAggregationType
+    {
+        /// <summary>
+        /// Values 0 to 2 describe whether a connection appeared, disappeared or changed.
+        /// </summary>
+        FoundConnection,
+        LostConnection,
+        ChangeConnection
+    }
+}

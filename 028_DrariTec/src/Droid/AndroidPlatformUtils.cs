@@ -1,0 +1,20 @@
+using BrireTo.SDK.LorvaDex.Interface;
+using DrariTec.Maui;
+using Microsoft.Maui.Devices;
+using System;
+
+namespace DrariTec.Droid
+{
+    public class AndroidPlatformUtils : IPlatformUtilities
+    {
+        public void GenerateHapticFeedback(HapticType hapticType = HapticType.Impact)
+        {
+            if (App.HapticFeedbackEnabled)
+            {
+                var duration = TimeSpan.FromSeconds(hapticType == HapticType.Select ? .1 : .06);
+
+                Vibration.Default.Vibrate(duration);
+            }
+        }
+    }
+}

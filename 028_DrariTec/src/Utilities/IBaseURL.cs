@@ -1,0 +1,10 @@
+namespace DrariTec.Utilities
+{
+    public interface IBaseURL
+    {
+        /// <summary>
+        /// Returns the base URL as a plain string.
+        /// </summary>
+        string Get();
+    }
+}

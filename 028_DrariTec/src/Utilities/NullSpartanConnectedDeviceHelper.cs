@@ -1,0 +1,9 @@
+using BrireTo.SDK.LorvaDex.Interface;
+
+namespace DrariTec.Utilities
+{
+    public class NullSpartanConnectedDeviceHelper
+        : ISpartanConnectedDeviceHelper
+    {
+    }
+}

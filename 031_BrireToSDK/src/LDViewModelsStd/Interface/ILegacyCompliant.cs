@@ -1,0 +1,19 @@
+using System;
+
+using Newtonsoft.Json.Linq;
+
+using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Compliance;
+using BrireTo.SDK.LDViewModelsStd.DialogMessage;
+
+namespace BrireTo.SDK.LDViewModelsStd.Interface
+{
+    /// <summary>
+    /// Minimal contract for a disposable item that has an editable header and nickname.
+    /// </summary>
+    public interface ILegacyCompliant : IDisposable
+    {
+        String Header { get; set; }
+        String Nickname { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.ObviRa.Interface;
+
+namespace BrireTo.SDK.LDViewModelsStd.Interface;
+
+public interface IMx21MeterViewModel : ISpartanMeterViewModel<IMx21MeterModel>, 
+    IMultiSelectFirmwareUpdate,  IBridgeTarget
+{
+
+    /// <summary>
+    /// True when the firmware and the flash on the meter do not match.
+    /// </summary>
+    bool IsFirmwareFlashMismatch { get;  }
+}
