@@ -155,18 +155,18 @@ public abstract class LDRecordBase<T> : ReactiveObservableBase, ILDRecordWithMet
     #region Constructors
 
     /// <summary>
-    /// The limit and noise-floor arrays are sized by the LDConstants counts so that parsers can
+    /// The limit and noise-floor arrays are sized by the SlmConstants counts so that parsers can
     /// index them without allocating first.
     /// </summary>
     protected LDRecordBase()
     {
-		NFUnderRangeLimitsRms = new float[LDConstants.NumWeights];
-		NFUnderRangeLimitsPeak = new float[LDConstants.NumWeights];
-		NFUnderNoiseFloor = new float[LDConstants.NumWeights];
-		UnderRangeLimitsOctave = new float[LDConstants.FullOctaveBins];
-		UnderRangeLimitsThirdOctave = new float[LDConstants.ThirdOctaveBins];
-		NoiseFloorOctave = new float[LDConstants.FullOctaveBins];
-		NoiseFloorThirdOctave = new float[LDConstants.ThirdOctaveBins];
+		NFUnderRangeLimitsRms = new float[SlmConstants.NumWeights];
+		NFUnderRangeLimitsPeak = new float[SlmConstants.NumWeights];
+		NFUnderNoiseFloor = new float[SlmConstants.NumWeights];
+		UnderRangeLimitsOctave = new float[SlmConstants.FullOctaveBins];
+		UnderRangeLimitsThirdOctave = new float[SlmConstants.ThirdOctaveBins];
+		NoiseFloorOctave = new float[SlmConstants.FullOctaveBins];
+		NoiseFloorThirdOctave = new float[SlmConstants.ThirdOctaveBins];
 	}
 
     #endregion

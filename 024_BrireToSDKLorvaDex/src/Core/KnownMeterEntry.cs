@@ -56,9 +56,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 
         public void UpdateLastSeen()
         {
-            // Stores whole seconds since LDConstants.Epoch, cast through int before widening to
+            // Stores whole seconds since SlmConstants.Epoch, cast through int before widening to
             // long.
-            LastSeen = (int)(DateTime.Now - LDConstants.Epoch).TotalSeconds;
+            LastSeen = (int)(DateTime.Now - SlmConstants.Epoch).TotalSeconds;
         }
 
         public bool IsUnresolved()

@@ -1,5 +1,4 @@
 using System;
-using BrireTo.SDK.LorvaDex.Attributes;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 

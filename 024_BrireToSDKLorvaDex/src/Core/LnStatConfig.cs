@@ -199,7 +199,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
     /// </summary>
     public string GetFormattedLevelWithinRange(float level)
     {
-        if ((Math.Abs(LDConstants.InvalidVal - level) < LDConstants.FloatFudgeFactor) || (level < LDConstants.InvalidVal) || !(level < this.LowerdB))
+        if ((Math.Abs(SlmConstants.InvalidVal - level) < SlmConstants.FloatFudgeFactor) || (level < SlmConstants.InvalidVal) || !(level < this.LowerdB))
         {
             if (level >= this.UpperdB)
                 return $">{this.UpperdB}";
@@ -211,7 +211,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
 
     public (float level, bool lower, bool upper) GetLevelWithinRange(float level)
     {
-        bool lower = ((Math.Abs(LDConstants.InvalidVal - level) < LDConstants.FloatFudgeFactor) || (level < LDConstants.InvalidVal) || !(level < this.LowerdB)) ? false : true;
+        bool lower = ((Math.Abs(SlmConstants.InvalidVal - level) < SlmConstants.FloatFudgeFactor) || (level < SlmConstants.InvalidVal) || !(level < this.LowerdB)) ? false : true;
         bool upper = (level >= this.UpperdB) ? true : false;
         // A level below range is replaced by LowerdB and one at or above range by UpperdB, with
         // flags saying which clamp applied.

@@ -1,4 +1,3 @@
-using BrireTo.SDK.LorvaDex.Attributes;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 

@@ -1,5 +1,4 @@
 using System;
-using BrireTo.SDK.LorvaDex.Attributes;
 using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Core;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using BrireTo.SDK.LorvaDex.Attributes;
 using BrireTo.SDK.LorvaDex.Interface;
 
 // ReSharper disable BuiltInTypeReferenceStyle

@@ -6,15 +6,12 @@ using System.Reactive.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using DynamicData;
-using BrireTo.SDK.LorvaDex.Comm;
-using BrireTo.SDK.LorvaDex.Attributes;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using static BrireTo.SDK.LorvaDex.Converters.SpartanConvert;
 using System.Collections.Immutable;
-using static BrireTo.SDK.LorvaDex.Core.SpartanDataArchive;
 
 
 namespace BrireTo.SDK.LorvaDex.Core

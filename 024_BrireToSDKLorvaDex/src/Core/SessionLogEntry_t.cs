@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Text.Json.Serialization;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Attributes;
-using static BrireTo.SDK.LorvaDex.Core.SpartanDataArchive;
 using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.LorvaDex.Core

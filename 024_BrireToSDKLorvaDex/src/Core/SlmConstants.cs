@@ -640,7 +640,7 @@ public static class SlmConstants
         localize = localize && (invariant.NumberDecimalSeparator != current.NumberDecimalSeparator);
 
         // make sure we've got a valid index
-        if (num >= 0 && num < GalneRo.ThirdOctaveBins)
+        if (num >= 0 && num < SlmConstants.ThirdOctaveBins)
         {
             // The label's "." is replaced with the current separator. For example, "31.5" becomes
             // "31,5" and "1.25k" becomes "1,25k".
@@ -672,7 +672,7 @@ public static class SlmConstants
                 break;
         }
         // make sure we've got a valid index
-        if (num >= 0 && num < GalneRo.ThirdOctaveBins)
+        if (num >= 0 && num < SlmConstants.ThirdOctaveBins)
         {
             freq = source[num];
         }
@@ -779,4 +779,89 @@ public static class SlmConstants
         }
         return val;
     }
+
+    #region Shared constants (read by callers under the names SlmConstants and SlmConstants)
+
+    /// <summary>
+    /// Marker value for a missing reading. Compare it exactly, not as a level.
+    /// </summary>
+    public static float InvalidVal => -99.94f;
+    public static DateTime Epoch { get; } = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    /// <summary>
+    /// Seconds from the Unix epoch to 2000-01-01 00:00:00 UTC.
+    /// </summary>
+    public const uint Y2K_SECS_SINCE_1970 = 946684800;
+    public static int FullOctaveBins => FullOctaveBins_;
+    public static int ThirdOctaveBins => ThirdOctaveBins_;
+    public static int NumWeights => NumWeights_;
+    public static int HoursPerDay => HoursPerDay_;
+    public const int SecondsPerMinute = 60;
+    public const int SecondsPerHour = 3600;
+    public const int SecondsPer8Hours = 8 * SecondsPerHour;
+    public const int SecondsPer40Hours = 40 * SecondsPerHour;
+    public const int SecondsPerDay = 86400;
+    public const int SecondsPerWeek = 7 * SecondsPerDay;
+    public const uint MilliPerSecond = 1000;
+    public const uint MicroPerMilli = 1000;
+    public static int MaxExcelRows => 1048570;
+    /// <summary>
+    /// The square of the 20 µPa reference pressure, in Pa², turning a linear mean square into
+    /// sound exposure.
+    /// </summary>
+    public const float TwentyMicroPaSquared = 4.0e-10f;
+    public const int TwoDecimals = 2;
+    /// <summary>
+    /// Tolerance for comparing two stored float values as equal.
+    /// </summary>
+    public const float FloatFudgeFactor = 0.001f;
+    public const int LettersInAlphabet = 26;
+    public const int CapitalLetterOffset = 'A';
+    public const int BitsPerByte = 8;
+
+    /// <summary>
+    /// The dose Q of each exchange rate, in the index order of SpartanExchangeRate (3, 4, 5, 6 dB).
+    /// </summary>
+    public static readonly float[] ExchangeRateConstant = [10.0f, 13.2877f, 16.60964f, 20.0f];
+
+    /// <summary>
+    /// Room acoustics ratings are compliant when the bands are measured Z-weighted with the slow
+    /// detector.
+    /// </summary>
+    public const SpartanWeighting RaStandardsFreqWeighting = SpartanWeighting.Z;
+    public const DetectorSelect RaStandardsTimeWeighting = DetectorSelect.Slow;
+    public const int MinNc = 15;
+    public const int MaxNc = 70;
+    public const int MinNr = 5;
+    public const int MaxNr = 75;
+    public const int MinRc = 25;
+    public const int MaxRc = 50;
+
+    /// <summary>
+    /// Cumulative SEL (dB re 1 µPa²s) above which an underwater event harms fish.
+    /// </summary>
+    public const float FishSELThreshold = 187f;
+    /// <summary>
+    /// Defaults of the marine mammals event detector: the trigger level in dB and the times kept
+    /// before and after each peak, in milliseconds.
+    /// </summary>
+    public const int MarineMammalsEventTriggerLevel = 150;
+    public const int MarineMammalsPrePeakTime = 100;
+    public const int MarineMammalsPostPeakTime = 400;
+
+    public const string ModelNameLxT = "LxT";
+    public const string ModelNameLxTse = "LxT SE";
+    public const string ModelName831 = "831";
+    public const string ModelName831C = "831C";
+    public const string ModelNameHVM100 = "HVM100";
+    public const string ModelNameHVM200 = "HVM200";
+    public const string ModelName730 = "730";
+    public const string ModelName730IS = "730IS";
+    public const string ModelNameWD730 = "WD-730";
+    public const string ModelName821 = "821";
+    public const string ModelName821se = "821SE";
+    public const string ModelName721 = "721";
+    public const string ModelName721se = "721SE";
+    public const string ModelNamePro616 = "Pro 616";
+
+    #endregion
 }

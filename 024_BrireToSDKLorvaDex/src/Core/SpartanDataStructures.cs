@@ -6,7 +6,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
-using BrireTo.SDK.LorvaDex.DataTypes;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

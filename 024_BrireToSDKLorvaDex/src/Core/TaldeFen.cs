@@ -400,9 +400,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 			// For zero or negative input the outputs keep whatever the caller passed in.
 			if (val > 0)
 			{
-				days = (int)val / LDConstants.SecondsPerDay; val -= (days * LDConstants.SecondsPerDay);
-				hours = (int)val / LDConstants.SecondsPerHour; val -= (hours * LDConstants.SecondsPerHour);
-				mins = (int)val / LDConstants.SecondsPerMinute; val -= (mins * LDConstants.SecondsPerMinute);
+				days = (int)val / SlmConstants.SecondsPerDay; val -= (days * SlmConstants.SecondsPerDay);
+				hours = (int)val / SlmConstants.SecondsPerHour; val -= (hours * SlmConstants.SecondsPerHour);
+				mins = (int)val / SlmConstants.SecondsPerMinute; val -= (mins * SlmConstants.SecondsPerMinute);
 				secs = val;
 			}
 		}
@@ -444,9 +444,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 		public static DateTime GetUnixTimeAsDateTime(double time, uint micro = 0)
 		{
 			// Microseconds add a fractional millisecond to the whole-second offset from
-			// LDConstants.Epoch.
-			double ms = (time * LDConstants.MilliPerSecond) + (micro > 0 ? (float)micro / LDConstants.MicroPerMilli : 0);
-			return LDConstants.Epoch.AddMilliseconds(ms);
+			// SlmConstants.Epoch.
+			double ms = (time * SlmConstants.MilliPerSecond) + (micro > 0 ? (float)micro / SlmConstants.MicroPerMilli : 0);
+			return SlmConstants.Epoch.AddMilliseconds(ms);
 		}
 
 		public static string GetFormattedDateTime(uint timestamp, string format = "yyyy-MM-dd  HH:mm:ss")
@@ -507,7 +507,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static string GetFormattedDuration(double duration, bool showMilli = false, bool showDay = false, bool longDays = false)
 		{
-			return GetFormattedDuration(TimeSpan.FromMilliseconds(duration * LDConstants.MilliPerSecond), showMilli, showDay, longDays);
+			return GetFormattedDuration(TimeSpan.FromMilliseconds(duration * SlmConstants.MilliPerSecond), showMilli, showDay, longDays);
 		}
 
 		public static string GetFormattedDuration(TimeSpan span, bool showMilli = false, bool showDay = false, bool longDays = false)
@@ -557,9 +557,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 			// keeps exact multiples of 26 from producing an extra digit.
 			while (col > 0)
 			{
-				int letterIdx = (col - 1) % LDConstants.LettersInAlphabet;
-				retVal = $"{Convert.ToChar(LDConstants.CapitalLetterOffset + letterIdx)}{retVal}";
-				col = (col - letterIdx) / LDConstants.LettersInAlphabet;
+				int letterIdx = (col - 1) % SlmConstants.LettersInAlphabet;
+				retVal = $"{Convert.ToChar(SlmConstants.CapitalLetterOffset + letterIdx)}{retVal}";
+				col = (col - letterIdx) / SlmConstants.LettersInAlphabet;
 			}
 
 			return retVal;
@@ -579,7 +579,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 			for (int i = 0; i < col.Length; i++)
 			{
-				val *= LDConstants.LettersInAlphabet;
+				val *= SlmConstants.LettersInAlphabet;
 				val += col[i] - 'A' + 1;
 			}
 
@@ -862,20 +862,20 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 			switch (meterType)
 			{
-				case MeterType.M831C: retStr = LDConstants.ModelName831C; break;
-				case MeterType.M831: retStr = LDConstants.ModelName831; break;
-				case MeterType.LxT: retStr = LDConstants.ModelNameLxT; break;
-				case MeterType.LxTse: retStr = LDConstants.ModelNameLxTse; break;
-				case MeterType.HVM200: retStr = LDConstants.ModelNameHVM200; break;
-				case MeterType.HVM100: retStr = LDConstants.ModelNameHVM100; break;
-				case MeterType.M730: retStr = LDConstants.ModelName730; break;
-				case MeterType.M730IS: retStr = LDConstants.ModelName730IS; break;
-				case MeterType.MWD730: retStr = LDConstants.ModelNameWD730; break;
-				case MeterType.M821: retStr = LDConstants.ModelName821; break;
-				case MeterType.M721: retStr = LDConstants.ModelName721; break;
-				case MeterType.M821SE: retStr = LDConstants.ModelName821se; break;
-				case MeterType.Pro616: retStr = LDConstants.ModelNamePro616; break;
-				case MeterType.M721SE: retStr = LDConstants.ModelName721se; break;
+				case MeterType.M831C: retStr = SlmConstants.ModelName831C; break;
+				case MeterType.M831: retStr = SlmConstants.ModelName831; break;
+				case MeterType.LxT: retStr = SlmConstants.ModelNameLxT; break;
+				case MeterType.LxTse: retStr = SlmConstants.ModelNameLxTse; break;
+				case MeterType.HVM200: retStr = SlmConstants.ModelNameHVM200; break;
+				case MeterType.HVM100: retStr = SlmConstants.ModelNameHVM100; break;
+				case MeterType.M730: retStr = SlmConstants.ModelName730; break;
+				case MeterType.M730IS: retStr = SlmConstants.ModelName730IS; break;
+				case MeterType.MWD730: retStr = SlmConstants.ModelNameWD730; break;
+				case MeterType.M821: retStr = SlmConstants.ModelName821; break;
+				case MeterType.M721: retStr = SlmConstants.ModelName721; break;
+				case MeterType.M821SE: retStr = SlmConstants.ModelName821se; break;
+				case MeterType.Pro616: retStr = SlmConstants.ModelNamePro616; break;
+				case MeterType.M721SE: retStr = SlmConstants.ModelName721se; break;
 				case MeterType.Unknown:
 				default: break;
 			}
@@ -892,7 +892,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static int ConvertHoursToSeconds(int hours)
 		{
-			return hours * LDConstants.SecondsPerHour;
+			return hours * SlmConstants.SecondsPerHour;
 		}
 
 		/// <summary>
@@ -902,7 +902,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static uint ConvertSecondsToMilliSeconds(int seconds)
 		{
-			return (uint)(seconds * LDConstants.MilliPerSecond);
+			return (uint)(seconds * SlmConstants.MilliPerSecond);
 		}
 
 		/// <summary>
@@ -912,7 +912,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static uint ConvertMilliToMicroSeconds(uint milli)
 		{
-			return milli * LDConstants.MicroPerMilli;
+			return milli * SlmConstants.MicroPerMilli;
 		}
 
 		/// <summary>
@@ -922,7 +922,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static uint ConvertMicroToMilliSeconds(uint micro)
 		{
-			return micro / LDConstants.MicroPerMilli;
+			return micro / SlmConstants.MicroPerMilli;
 		}
 
 		/// <summary>
@@ -932,7 +932,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// <returns></returns>
 		public static uint ConvertMilliToSeconds(uint milli)
 		{
-			return milli / LDConstants.MilliPerSecond;
+			return milli / SlmConstants.MilliPerSecond;
 		}
 
 		#endregion

@@ -1,5 +1,4 @@
 using System;
-using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SDK.LorvaDex.Core

@@ -104,7 +104,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 			// Example: timestamp 100 with tmsVal 250 gives 100250 ms.
 			TimestampMs = Timestamp * 1000 + tmsVal;
 
-			var date = LDConstants.Epoch.AddSeconds(recTimestamp);
+			var date = SlmConstants.Epoch.AddSeconds(recTimestamp);
 			// The formatted date is always the first special column, so later special indexes
 			// start at 1.
 			var formattedTime = date.ToString("yyyy-MM-dd  HH:mm:ss");

@@ -32,5 +32,9 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// Offset amount for the alignment action.  Only used for the alignment action.
         /// </summary>
         float Offset { get; set; }
+        int PrevBegin { get; set; }
+        int PrevEnd { get; set; }
+        float PrevOffset { get; set; }
+        bool LastBand { get; set; }
     }
 }

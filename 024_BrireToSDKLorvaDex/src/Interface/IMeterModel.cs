@@ -1,7 +1,6 @@
 namespace BrireTo.SDK.LorvaDex.Interface
 {
     using BrireTo.SDK.LorvaDex.Core;
-    using BrireTo.SDK.LorvaDex.Data;
     using BrireTo.SDK.LorvaDex.Legacy;
     using BrireTo.SDK.LorvaDex.Utilities;
     using Newtonsoft.Json.Linq;

@@ -9,15 +9,6 @@ using BrireTo.SDK.LorvaDex.MetaData;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using static BrireTo.SDK.LorvaDex.Core.FileInfoSpartanIndex;
-using static BrireTo.SDK.LorvaDex.Core.DeviceInfoSpartanIndex;
-using static BrireTo.SDK.LorvaDex.Core.SysSettingsSpartanIndex;
-using static BrireTo.SDK.LorvaDex.Core.MeasSettingsSpartanIndex;
-using static BrireTo.SDK.LorvaDex.Core.ObaDataIndex;
-using static BrireTo.SDK.LorvaDex.Core.OverallDataIndex;
-using static BrireTo.SDK.LorvaDex.Core.ExcdDataIndex;
-using static BrireTo.SDK.LorvaDex.Core.LnDataIndex;
-using static BrireTo.SDK.LorvaDex.Core.SoundRecIndex;
 
 namespace BrireTo.SDK.LorvaDex.Interface
 {

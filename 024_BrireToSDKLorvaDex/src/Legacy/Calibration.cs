@@ -225,11 +225,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         }
 
         /// <summary>
-        /// CalibrationDate counts seconds from LDConstants.Epoch.
+        /// CalibrationDate counts seconds from SlmConstants.Epoch.
         /// </summary>
         public DateTime GetCalDateTime()
         {
-            DateTime dt = LDConstants.Epoch.AddSeconds(CalibrationDate);
+            DateTime dt = SlmConstants.Epoch.AddSeconds(CalibrationDate);
             return dt;
         }
 
@@ -244,7 +244,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public string GetCalDateTimeString(string dateFormat)
         {
             string strDate = string.Empty;
-            DateTime dt = LDConstants.Epoch.AddSeconds(CalibrationDate);
+            DateTime dt = SlmConstants.Epoch.AddSeconds(CalibrationDate);
             try
             {
                 strDate = dt.ToString(dateFormat);

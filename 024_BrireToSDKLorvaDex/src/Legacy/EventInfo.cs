@@ -157,10 +157,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             ar.Read(out ucount);
             if (ucount != 0)
             {
-                // Array lengths come from LDConstants, not from the archive, so a file written
+                // Array lengths come from SlmConstants, not from the archive, so a file written
                 // with different bin counts is misread from here on.
-                FullOctaveLeq = new float[LDConstants.FullOctaveBins];
-                for (int i = 0; i < LDConstants.FullOctaveBins; ++i)
+                FullOctaveLeq = new float[SlmConstants.FullOctaveBins];
+                for (int i = 0; i < SlmConstants.FullOctaveBins; ++i)
                 {
                     ar.Read(out newFloat);
                     FullOctaveLeq[i] = newFloat;
@@ -170,8 +170,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             ar.Read(out ucount);
             if (ucount != 0)
             {
-                FullOctaveLMax = new float[LDConstants.FullOctaveBins];
-                for (int i = 0; i < LDConstants.FullOctaveBins; ++i)
+                FullOctaveLMax = new float[SlmConstants.FullOctaveBins];
+                for (int i = 0; i < SlmConstants.FullOctaveBins; ++i)
                 {
                     ar.Read(out newFloat);
                     FullOctaveLMax[i] = newFloat;
@@ -181,8 +181,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             ar.Read(out ucount);
             if (ucount != 0)
             {
-                ThirdOctaveLeq = new float[LDConstants.ThirdOctaveBins];
-                for (int i = 0; i < LDConstants.ThirdOctaveBins; ++i)
+                ThirdOctaveLeq = new float[SlmConstants.ThirdOctaveBins];
+                for (int i = 0; i < SlmConstants.ThirdOctaveBins; ++i)
                 {
                     ar.Read(out newFloat);
                     ThirdOctaveLeq[i] = newFloat;
@@ -192,8 +192,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             ar.Read(out ucount);
             if (ucount != 0)
             {
-                ThirdOctaveLMax = new float[LDConstants.ThirdOctaveBins];
-                for (int i = 0; i < LDConstants.ThirdOctaveBins; ++i)
+                ThirdOctaveLMax = new float[SlmConstants.ThirdOctaveBins];
+                for (int i = 0; i < SlmConstants.ThirdOctaveBins; ++i)
                 {
                     ar.Read(out newFloat);
                     ThirdOctaveLMax[i] = newFloat;

@@ -26,7 +26,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 		/// </summary>
 		public void SetNumVals(int samples, int obaSize)
 		{
-			if (samples > 5000000 || samples < 0 || obaSize > LDConstants.ThirdOctaveBins)
+			if (samples > 5000000 || samples < 0 || obaSize > SlmConstants.ThirdOctaveBins)
 			{
 				NumSamples = 0;
 				ObaSize = obaSize;

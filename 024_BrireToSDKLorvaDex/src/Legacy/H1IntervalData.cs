@@ -47,7 +47,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             sb.EnsureCapacity(100);
             sb.Append("[");
             // Uses the current culture, so a comma decimal separator would produce invalid JSON.
-            sb.Append((TimeStamp - LDConstants.Epoch).TotalSeconds);
+            sb.Append((TimeStamp - SlmConstants.Epoch).TotalSeconds);
             sb.Append(",");
             sb.Append(RmsX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
             sb.Append(",");

@@ -582,7 +582,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// </summary>
         public override long GetTimeHistoryTimestamp(int entryNum)
         {
-            return (long)(LDConstants.Epoch - HVMSampleData[entryNum].TimeStamp).TotalSeconds;
+            return (long)(SlmConstants.Epoch - HVMSampleData[entryNum].TimeStamp).TotalSeconds;
         }
 
         /// <summary>
@@ -595,7 +595,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             get
             {
-                return (uint)(MeasStartTime - LDConstants.Epoch).TotalSeconds;
+                return (uint)(MeasStartTime - SlmConstants.Epoch).TotalSeconds;
             }
         }
 
@@ -812,11 +812,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             StringBuilder sb = new StringBuilder();
 
             sb.Append("\"Header\": {");
-            // StartDateTime is written as fractional seconds since LDConstants.Epoch.
+            // StartDateTime is written as fractional seconds since SlmConstants.Epoch.
             // ModifiedDateTime is whole seconds for the moment of writing, so two exports of the
             // same record differ here.
             sb.AppendFormat("\"UnitName\": \"{0}\", \"Version\": \"{1:f3}\", \"SerialNum\": \"{2}\", \"StartDateTime\": {3}, \"ModifiedDateTime\":{4}, \"G4Version\":\"{5}\"",
-                Model, FwVersion, SerialNumber, (MeasStartTime - LDConstants.Epoch).TotalSeconds, (int)(DateTime.Now - LDConstants.Epoch).TotalSeconds, AppVersion
+                Model, FwVersion, SerialNumber, (MeasStartTime - SlmConstants.Epoch).TotalSeconds, (int)(DateTime.Now - SlmConstants.Epoch).TotalSeconds, AppVersion
                 );
 
             // Optional text fields are written only when non-empty, so readers must treat them as
@@ -927,11 +927,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             // The overall note is written only when its timestamp lies after the epoch. Its key is
             // "O" followed by whole seconds of originalTimeStamp, while the filter uses timeStamp.
-            if ((OverallNote.timeStamp - LDConstants.Epoch).TotalSeconds > 0)
+            if ((OverallNote.timeStamp - SlmConstants.Epoch).TotalSeconds > 0)
             {
                 sb.Append("{");
                 sb.AppendFormat("\"{0}\":\"{1}\"",
-                    "O" + ((int)(OverallNote.originalTimeStamp - LDConstants.Epoch).TotalSeconds).ToString(),
+                    "O" + ((int)(OverallNote.originalTimeStamp - SlmConstants.Epoch).TotalSeconds).ToString(),
                     OverallNote.noteText);
                 sb.Append("}");
                 first = false;
@@ -939,7 +939,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             // The note window starts at the measurement start, not at sample[start], and its end
             // is exclusive. A note stamped exactly at the last sample's time is left out.
-            DateTime startTime = LDConstants.Epoch.AddSeconds(StartTimeSeconds);
+            DateTime startTime = SlmConstants.Epoch.AddSeconds(StartTimeSeconds);
             DateTime endTime = HVMSampleData[end - 1].TimeStamp;
             foreach (MeterAnnotation annotation in MeterNotesList)
             {
@@ -952,7 +952,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         if (!first) sb.Append(",\n");
                         sb.Append("{");
                         sb.AppendFormat("\"{0}\":\"{1}\"",
-                            "I" + ((int)(annotation.originalTimeStamp - LDConstants.Epoch).TotalSeconds).ToString(),
+                            "I" + ((int)(annotation.originalTimeStamp - SlmConstants.Epoch).TotalSeconds).ToString(),
                             annotation.noteText);
                         sb.Append("}");
                         first = false;
@@ -971,9 +971,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             if (summary == null)
             {
                 // FinishTime is the run length added to the start, in seconds since
-                // LDConstants.Epoch. For example, a start 1000 s after the epoch with a 600 s run
+                // SlmConstants.Epoch. For example, a start 1000 s after the epoch with a 600 s run
                 // gives 1600.
-                sb.AppendFormat("\"FinishTime\":{0},\n", RunTimeSeconds + (MeasStartTime - LDConstants.Epoch).TotalSeconds);
+                sb.AppendFormat("\"FinishTime\":{0},\n", RunTimeSeconds + (MeasStartTime - SlmConstants.Epoch).TotalSeconds);
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqX", OvAeqX.FromSpecifiedUnits(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqY", OvAeqY.FromSpecifiedUnits(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqZ", OvAeqZ.FromSpecifiedUnits(SelectedUnits, dBReference, Integration));
@@ -1041,7 +1041,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
             else
             {
-                sb.AppendFormat("\"FinishTime\":{0},\n", RunTimeSeconds + (MeasStartTime - LDConstants.Epoch).TotalSeconds);
+                sb.AppendFormat("\"FinishTime\":{0},\n", RunTimeSeconds + (MeasStartTime - SlmConstants.Epoch).TotalSeconds);
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqX", summary.rms[0].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqY", summary.rms[1].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "AeqZ", summary.rms[2].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));

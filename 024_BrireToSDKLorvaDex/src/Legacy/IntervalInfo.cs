@@ -131,14 +131,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             this.CurrentOverloads = default(Overload_t);
 
             this._fullOctaveSpectra = default(SpectraInfo_t);
-            this._fullOctaveSpectra.overallSpectra = new float[LDConstants.ThirdOctaveBins];
-            this._fullOctaveSpectra.maxSpectra = new float[LDConstants.ThirdOctaveBins];
-            this._fullOctaveSpectra.minSpectra = new float[LDConstants.ThirdOctaveBins];
+            this._fullOctaveSpectra.overallSpectra = new float[SlmConstants.ThirdOctaveBins];
+            this._fullOctaveSpectra.maxSpectra = new float[SlmConstants.ThirdOctaveBins];
+            this._fullOctaveSpectra.minSpectra = new float[SlmConstants.ThirdOctaveBins];
 
             this._thirdOctaveSpectra = default(SpectraInfo_t);
-            this._thirdOctaveSpectra.overallSpectra = new float[LDConstants.ThirdOctaveBins];
-            this._thirdOctaveSpectra.maxSpectra = new float[LDConstants.ThirdOctaveBins];
-            this._thirdOctaveSpectra.minSpectra = new float[LDConstants.ThirdOctaveBins];
+            this._thirdOctaveSpectra.overallSpectra = new float[SlmConstants.ThirdOctaveBins];
+            this._thirdOctaveSpectra.maxSpectra = new float[SlmConstants.ThirdOctaveBins];
+            this._thirdOctaveSpectra.minSpectra = new float[SlmConstants.ThirdOctaveBins];
 
             this.ExceedCnts = new EventCounts_t[SlmConstants.NumEventCounters];
             this.P426A12Data = default(EnvPreampData_t);
@@ -201,7 +201,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             ar.Read(out tmpInt);
             this.NumOba = tmpInt;
-            if (this.NumOba > LDConstants.ThirdOctaveBins)
+            if (this.NumOba > SlmConstants.ThirdOctaveBins)
             {
                 throw new InvalidDataException("Invalid number of octave bands in interval record.");
             }
@@ -372,8 +372,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 this.Rta.Serialize(ar);
             }
 
-            this.SEL = LDConstants.InvalidVal;
-            if ((this.Leq > LDConstants.InvalidVal) && (this.RunTime > 0F))
+            this.SEL = SlmConstants.InvalidVal;
+            if ((this.Leq > SlmConstants.InvalidVal) && (this.RunTime > 0F))
             {
                 this.SEL = this.Leq + SlmConvert.ToDecibels(this.RunTime, true);
             }

@@ -245,7 +245,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public float GetData(FftLevel levelId, int ndx, VsqConvert convert)
         {
-            float data = LDConstants.InvalidVal;
+            float data = SlmConstants.InvalidVal;
             uint arrSize = this.ArraySize;
             float[] arr;
             if ((arrSize > 0) && (arrSize <= SlmConstants.MaxFftLines) && (ndx >= 0) && (ndx < arrSize))
@@ -281,7 +281,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public string GetDataAsString(FftLevel levelId, int ndx, VsqConvert convert)
         {
-            string data = string.Format("{0:F1}", LDConstants.InvalidVal);
+            string data = string.Format("{0:F1}", SlmConstants.InvalidVal);
             float number = this.GetData(levelId, ndx, convert);
 
             switch (convert)
@@ -301,7 +301,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public float GetLeq(VsqConvert convert)
         {
-            float data = LDConstants.InvalidVal;
+            float data = SlmConstants.InvalidVal;
             switch (convert)
             {
                 case VsqConvert.None:
@@ -320,7 +320,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public float GetLpeak(VsqConvert convert)
         {
-            float data = LDConstants.InvalidVal;
+            float data = SlmConstants.InvalidVal;
 
             switch (convert)
             {

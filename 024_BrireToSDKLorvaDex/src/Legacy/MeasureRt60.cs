@@ -40,15 +40,15 @@ public class MeasureRt60 : MeasureBase
         Rt60.stAvg.stSam.data = new Rt60SampleData_t[17];
         for (int i = 0; i < 17; i++)
         {
-            Rt60.stAvg.stSam.data[i].sample = new float[LDConstants.ThirdOctaveBins];
+            Rt60.stAvg.stSam.data[i].sample = new float[SlmConstants.ThirdOctaveBins];
         }
         Rt60.stAvg.decaysPerPosition = new byte[SlmConstants.MaxDecaysPerPosition];
         Rt60.stSpl.stSam.data = new Rt60SampleData_t[17];
         for (int i = 0; i < 17; i++)
         {
-            Rt60.stSpl.stSam.data[i].sample = new float[LDConstants.ThirdOctaveBins];
+            Rt60.stSpl.stSam.data[i].sample = new float[SlmConstants.ThirdOctaveBins];
         }
-        Rt60.stSpl.stLim = new Rt60DataLimits_t[LDConstants.ThirdOctaveBins];
+        Rt60.stSpl.stLim = new Rt60DataLimits_t[SlmConstants.ThirdOctaveBins];
 
         // initialize structs that aren't used in the current version 
         // but need to be initialized in case they are in a future read in
@@ -71,10 +71,10 @@ public class MeasureRt60 : MeasureBase
         {
             case Rt60Bandwidth.ThirdOctave:
             case Rt60Bandwidth.Both:
-                MaxBins = LDConstants.ThirdOctaveBins;
+                MaxBins = SlmConstants.ThirdOctaveBins;
                 break;
             case Rt60Bandwidth.FullOctave:
-                MaxBins = LDConstants.FullOctaveBins;
+                MaxBins = SlmConstants.FullOctaveBins;
                 break;
             case Rt60Bandwidth.Off:
             default:
@@ -91,7 +91,7 @@ public class MeasureRt60 : MeasureBase
     /// <param name="method">Measurement Method</param>
     public float GetData(Rt60RecType id, int bin, Rt60Method method)
     {
-        float returnVal = LDConstants.InvalidVal;
+        float returnVal = SlmConstants.InvalidVal;
         float rawData = 0;
         Rt60Sample_t Sample = Rt60.stSpl.stSam;
 
@@ -163,7 +163,7 @@ public class MeasureRt60 : MeasureBase
                 case Rt60RecType.Leq:
                 case Rt60RecType.Lmax:
                 case Rt60RecType.Lbk:
-                    if (rawData > LDConstants.InvalidVal)
+                    if (rawData > SlmConstants.InvalidVal)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
@@ -175,14 +175,14 @@ public class MeasureRt60 : MeasureBase
                     {
                         rawData *= 1000f;
                     }
-                    if (rawData > LDConstants.InvalidVal && rawData != 0.0f)
+                    if (rawData > SlmConstants.InvalidVal && rawData != 0.0f)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
                     break;
                 case Rt60RecType.BtT20:
                 case Rt60RecType.BtT30:
-                    if (rawData > LDConstants.InvalidVal && rawData != 0.0f)
+                    if (rawData > SlmConstants.InvalidVal && rawData != 0.0f)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
@@ -193,7 +193,7 @@ public class MeasureRt60 : MeasureBase
                     {
                         rawData *= 1000f;
                     }
-                    if (rawData > LDConstants.InvalidVal)
+                    if (rawData > SlmConstants.InvalidVal)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
@@ -206,13 +206,13 @@ public class MeasureRt60 : MeasureBase
                     {
                         rawData *= 100.0f;
                     }
-                    if (rawData > LDConstants.InvalidVal)
+                    if (rawData > SlmConstants.InvalidVal)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
                     break;
                 default:
-                    if (rawData > LDConstants.InvalidVal)
+                    if (rawData > SlmConstants.InvalidVal)
                     {
                         buf = string.Format(tmpFmt, rawData);
                     }
@@ -228,9 +228,9 @@ public class MeasureRt60 : MeasureBase
     /// <param name="method">Method of measurement</param>
     public void SetQualityIndicators(Rt60Method method)
     {
-        float leq = LDConstants.InvalidVal;
-        float lmax = LDConstants.InvalidVal;
-        float lbk = LDConstants.InvalidVal;
+        float leq = SlmConstants.InvalidVal;
+        float lmax = SlmConstants.InvalidVal;
+        float lbk = SlmConstants.InvalidVal;
 
         var filters = SlmConstants.ThirdOctaveFilters;
         var bw = (ObaBandwidth)Bandwidth;
@@ -411,7 +411,7 @@ public class MeasureRt60 : MeasureBase
     /// <param name="ndx">Sample index</param>
     public float GetSampleTime(Rt60SamplePeriod period, int ndx)
     {
-        float retVal = LDConstants.InvalidVal;
+        float retVal = SlmConstants.InvalidVal;
         if (ndx >= 0 && ndx < SampleCount)
         {
             retVal = (float)(ndx * GetSamplePeriod(period));
@@ -426,7 +426,7 @@ public class MeasureRt60 : MeasureBase
     /// <param name="bin">Frequency index</param>
     public float GetSampleData(int ndx, int bin)
     {
-        float retVal = LDConstants.InvalidVal;
+        float retVal = SlmConstants.InvalidVal;
         if (ByTimeAverageInitialized && ndx >= 0 && ndx < SampleCount && bin >= 0 && bin < MaxBins)
         {
             Rt60ByTime.freq[bin].sample[ndx] = retVal = SlmConvert.ToDecibels(Rt60ByTime.freq[bin].sample[ndx]);
@@ -518,7 +518,7 @@ public class MeasureRt60 : MeasureBase
         ar.BaseRead(out qiSet);
         QualityIndicatorsSet = qiSet;
         ar.Read(out size);
-        if (size < 0 || size > LDConstants.ThirdOctaveBins)
+        if (size < 0 || size > SlmConstants.ThirdOctaveBins)
         {
             throw new System.IO.InvalidDataException("Invalid RT60 band count.");
         }
@@ -572,21 +572,21 @@ public class MeasureRt60 : MeasureBase
                 Rt60.stSpl.stSam.position = limits.stSam.position;
 
                 // rows are stored in the legacy row order
-                Array.Copy(limits.stSam.data[1].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Leq].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[2].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Lmax].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[3].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Lbk].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[15].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Edt].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[4].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.BkT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[9].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.BkT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[14].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.SdT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[14].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.SdT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[7].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.CuT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[12].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.CuT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[8].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.T20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(limits.stSam.data[13].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.T30].sample, LDConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[1].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Leq].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[2].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Lmax].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[3].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Lbk].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[15].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.Edt].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[4].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.BkT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[9].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.BkT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[14].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.SdT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[14].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.SdT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[7].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.CuT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[12].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.CuT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[8].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.T20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(limits.stSam.data[13].sample, Rt60.stSpl.stSam.data[(int)Rt60RecType.T30].sample, SlmConstants.ThirdOctaveBins);
 
                 //stSpl.stLim
-                for (int bin = 0; bin < LDConstants.ThirdOctaveBins; bin++)
+                for (int bin = 0; bin < SlmConstants.ThirdOctaveBins; bin++)
                 {
                     Rt60.stSpl.stLim[bin].startPoint = limits.stLim[bin].startPoint;
                     Rt60.stSpl.stLim[bin].twentydBPoint = limits.stLim[bin].twentydBPoint;
@@ -610,18 +610,18 @@ public class MeasureRt60 : MeasureBase
                 Rt60.stAvg.stHdr.positions = average.stHdr.positions;
 
                 // rows are stored in the legacy row order
-                Array.Copy(average.stSam.data[1].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Leq].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[2].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Lmax].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[3].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Lbk].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[15].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Edt].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[4].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.BkT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[9].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.BkT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[14].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.SdT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[14].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.SdT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[7].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.CuT20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[12].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.CuT30].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[8].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.T20].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(average.stSam.data[13].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.T30].sample, LDConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[1].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Leq].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[2].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Lmax].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[3].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Lbk].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[15].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.Edt].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[4].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.BkT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[9].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.BkT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[14].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.SdT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[14].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.SdT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[7].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.CuT20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[12].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.CuT30].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[8].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.T20].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(average.stSam.data[13].sample, Rt60.stAvg.stSam.data[(int)Rt60RecType.T30].sample, SlmConstants.ThirdOctaveBins);
 
                 Array.Copy(average.decaysPerPosition, Rt60.stAvg.decaysPerPosition, SlmConstants.MaxDecaysPerPosition);
                 break;

@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Legacy;
 
-public enum PartitionType { Airborne, Impact }
 
 [Serializable]
 public class Partition : IArchive

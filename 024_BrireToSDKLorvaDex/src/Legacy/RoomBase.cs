@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Legacy;
 
-public enum RoomType { RtaVolume, Rt60, Measure = 5 };
 
 [Serializable]
 public class RoomBase : IArchive

@@ -6,42 +6,6 @@ using Newtonsoft.Json;
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
     /// <summary>
-    /// Nine floats: Leq, peak and pk values for the A, C and Z weightings in turn.
-    /// </summary>
-    [Serializable]
-    public struct DetectorTs_t : ISupportByteArrayConversion
-    {
-        public float aLeq;
-        public float aPeak;
-        public float lApk;
-
-        public float cLeq;
-        public float cPeak;
-        public float lCpk;
-
-        public float zLeq;
-        public float zPeak;
-        public float lZpk;
-    }
-
-    /// <summary>
-    /// The fixed array lengths 11, 9, 12 and 12 make up each band's record size; changing one moves
-    /// every later band in Slm.
-    /// </summary>
-    [Serializable]
-    public struct Detector_t : ISupportByteArrayConversion
-    {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11, ArraySubType = UnmanagedType.R4)]
-        public float[] full;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 9, ArraySubType = UnmanagedType.R4)]
-        public float[] aromatic;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12, ArraySubType = UnmanagedType.R4)]
-        public float[] rhythmic;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12, ArraySubType = UnmanagedType.R4)]
-        public float[] broadband;
-    }
-
-    /// <summary>
     /// Field order is the byte layout: header, then a, c and z, then octave bands 3 to 14, then
     /// third bands 8 to 43.
     /// </summary>

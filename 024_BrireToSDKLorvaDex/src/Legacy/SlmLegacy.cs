@@ -11,14 +11,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public static bool IsValid(float val)
         {
             // A reading is valid only if it is above -1e11 and not within
-            // GalneRo.FloatFudgeFactor of GalneRo.InvalidVal; a NaN input fails the comparison
+            // SlmConstants.FloatFudgeFactor of SlmConstants.InvalidVal; a NaN input fails the comparison
             // and is always invalid.
-            bool bRetVal = (val > -1e+11f && Math.Abs(val - GalneRo.InvalidVal) >= GalneRo.FloatFudgeFactor);
+            bool bRetVal = (val > -1e+11f && Math.Abs(val - SlmConstants.InvalidVal) >= SlmConstants.FloatFudgeFactor);
 
             // Second sentinel check: after the shift, a reading of -9999.9 becomes about zero and
-            // is rejected within the same tolerance as GalneRo.InvalidVal.
+            // is rejected within the same tolerance as SlmConstants.InvalidVal.
             val -= -9999.9f;
-            bRetVal = (bRetVal && Math.Abs(val) >= GalneRo.FloatFudgeFactor);
+            bRetVal = (bRetVal && Math.Abs(val) >= SlmConstants.FloatFudgeFactor);
 
             return bRetVal;
         }

@@ -95,7 +95,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         /// <summary>
         /// Decibel values for Leq, SEL and each detector's time-weighted Leq are produced only when
-        /// RunTime is positive; otherwise they get LDConstants.InvalidVal so no division by zero
+        /// RunTime is positive; otherwise they get SlmConstants.InvalidVal so no division by zero
         /// occurs.
         /// </summary>
         public Task AssignPropertiesFromStruct(ISpartanRecord record, MeasHistSpartan_t measHist)
@@ -117,19 +117,19 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 // The linear detector's level is an accumulated sum over the run, so dividing by
                 // RunTime gives the mean before converting to decibels.
-                Lweq[w] = RunTime > 0 ? (data[w].detector[ft].level / RunTime).ToDecibels() : LDConstants.InvalidVal;
+                Lweq[w] = RunTime > 0 ? (data[w].detector[ft].level / RunTime).ToDecibels() : SlmConstants.InvalidVal;
                 Peak[w] = data[w].peak.max.ToDecibels();
                 PeakTime[w] = data[w].peak.tmax;
                 // SEL adds 10·log10 of the duration to Leq; for example, Leq 70 dB over 100 s
                 // gives 70 + 20 = 90 dB, assuming ToDecibels computes 10·log10.
-                SEL[w] = Lweq[w] > LDConstants.InvalidVal && RunTime > 0 ? Lweq[w] + RunTime.ToDecibels() : LDConstants.InvalidVal;
+                SEL[w] = Lweq[w] > SlmConstants.InvalidVal && RunTime > 0 ? Lweq[w] + RunTime.ToDecibels() : SlmConstants.InvalidVal;
                 for (var d = 0; d < SpartanConstants.NumDetectors; d++)
                 {
                     Min[w, d] = data[w].detector[d].min.ToDecibels();
                     MinTime[w, d] = data[w].detector[d].tmin;
                     Max[w, d] = data[w].detector[d].max.ToDecibels();
                     MaxTime[w, d] = data[w].detector[d].tmax;
-                    Lwteq[w, d] = RunTime > 0 ? (data[w].detector[d].dose / RunTime).ToDecibels() : LDConstants.InvalidVal;
+                    Lwteq[w, d] = RunTime > 0 ? (data[w].detector[d].dose / RunTime).ToDecibels() : SlmConstants.InvalidVal;
                 }
             }
             // LnValues keeps its six-element default unless Ln is enabled and the record carries

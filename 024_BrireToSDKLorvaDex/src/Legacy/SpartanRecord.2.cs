@@ -324,8 +324,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 	/// </summary>
 	public float GetLdn()
 	{
-		float ldnValue = LDConstants.InvalidVal;
-		float ldnSec = LDConstants.InvalidVal;
+		float ldnValue = SlmConstants.InvalidVal;
+		float ldnSec = SlmConstants.InvalidVal;
 		var totalSeconds = 0f;
 		var ldnNumerator = 0f;
 		var nightPenaltyLinear = 0.0f;
@@ -334,16 +334,16 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 		nightPenaltyLinear = (float)Math.Pow(10, (MeasSettings.NightPenalty / 10f));
 		// Night is the rest of the day outside DayTime to NightTime. For example, DayTime 25200
 		// and NightTime 79200 give 86400 - 54000 = 32400 s of night.
-		nightTimeSeconds = LDConstants.SecondsPerDay - (MeasSettings.NightTime - MeasSettings.DayTime);
+		nightTimeSeconds = SlmConstants.SecondsPerDay - (MeasSettings.NightTime - MeasSettings.DayTime);
 
 		if (nightTimeSeconds < 0)
 		{
-			nightTimeSeconds += LDConstants.SecondsPerDay;
+			nightTimeSeconds += SlmConstants.SecondsPerDay;
 		}
 
 		if (DailyNoise.T_Ldn_Day != 0)
 		{
-			totalSeconds = LDConstants.SecondsPerDay - nightTimeSeconds;
+			totalSeconds = SlmConstants.SecondsPerDay - nightTimeSeconds;
 			ldnNumerator = (DailyNoise.Ldn_Day / DailyNoise.T_Ldn_Day) * totalSeconds;
 		}
 
@@ -369,8 +369,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 	/// </summary>
 	public float GetLdnDay()
 	{
-		float ldnValue = LDConstants.InvalidVal;
-		float ldnSec = LDConstants.InvalidVal;
+		float ldnValue = SlmConstants.InvalidVal;
+		float ldnSec = SlmConstants.InvalidVal;
 
 		if (DailyNoise.T_Ldn_Day > 0)
 		{
@@ -383,8 +383,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 	public float GetLdnNight()
 	{
-		float ldnValue = LDConstants.InvalidVal;
-		float ldnSec = LDConstants.InvalidVal;
+		float ldnValue = SlmConstants.InvalidVal;
+		float ldnSec = SlmConstants.InvalidVal;
 
 		if (DailyNoise.T_Ldn_Night > 0)
 		{
@@ -401,8 +401,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 	/// </summary>
 	public float GetLden()
 	{
-		float ldenValue = LDConstants.InvalidVal;
-		float ldenSec = LDConstants.InvalidVal;
+		float ldenValue = SlmConstants.InvalidVal;
+		float ldenSec = SlmConstants.InvalidVal;
 		var exposureTimeSeconds = 0f;
 		var ldenNumerator = 0f;
 		var nightPenaltyLinear = 0.0f;
@@ -412,30 +412,30 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 		nightPenaltyLinear = (float)Math.Pow(10, (MeasSettings.NightPenalty / 10f));
 		eveningPenaltyLinear = (float)Math.Pow(10, (MeasSettings.EveningPenalty / 10f));
-		nightTimeSeconds = (int)(LDConstants.SecondsPerDay - (MeasSettings.NightTime - MeasSettings.DayTime));
+		nightTimeSeconds = (int)(SlmConstants.SecondsPerDay - (MeasSettings.NightTime - MeasSettings.DayTime));
 		// For example, EveningTime 68400 and NightTime 79200 give 10800 s of evening. With the
 		// night above, day is 86400 - 43200 = 43200 s.
 		eveningTimeSeconds = MeasSettings.NightTime - MeasSettings.EveningTime;
 
 		if (nightTimeSeconds < 0)
 		{
-			nightTimeSeconds += LDConstants.SecondsPerDay;
+			nightTimeSeconds += SlmConstants.SecondsPerDay;
 		}
 
 		if (eveningTimeSeconds < 0)
 		{
-			eveningTimeSeconds += LDConstants.SecondsPerDay;
+			eveningTimeSeconds += SlmConstants.SecondsPerDay;
 		}
 		// If evening and night together exceed a day, the evening is dropped and its time goes to
 		// the day period.
-		if ((nightTimeSeconds + eveningTimeSeconds) > LDConstants.SecondsPerDay)
+		if ((nightTimeSeconds + eveningTimeSeconds) > SlmConstants.SecondsPerDay)
 		{
 			eveningTimeSeconds = 0;
 		}
 
 		if (DailyNoise.T_Lden_Day != 0)
 		{
-			exposureTimeSeconds = LDConstants.SecondsPerDay - (nightTimeSeconds + eveningTimeSeconds);
+			exposureTimeSeconds = SlmConstants.SecondsPerDay - (nightTimeSeconds + eveningTimeSeconds);
 			ldenNumerator = (DailyNoise.Lden_Day / DailyNoise.T_Lden_Day) * exposureTimeSeconds;
 		}
 		if (DailyNoise.T_Lden_Eve != 0)
@@ -459,8 +459,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 	public float GetLdenDay()
 	{
-		float ldenValue = LDConstants.InvalidVal;
-		float ldenSec = LDConstants.InvalidVal;
+		float ldenValue = SlmConstants.InvalidVal;
+		float ldenSec = SlmConstants.InvalidVal;
 
 		if (DailyNoise.T_Lden_Day > 0)
 		{
@@ -473,8 +473,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 	public float GetLdenEve()
 	{
-		float ldenValue = LDConstants.InvalidVal;
-		float ldenSec = LDConstants.InvalidVal;
+		float ldenValue = SlmConstants.InvalidVal;
+		float ldenSec = SlmConstants.InvalidVal;
 
 		if (DailyNoise.T_Lden_Eve > 0)
 		{
@@ -486,8 +486,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 	public float GetLdenNight()
 	{
-		float ldenValue = LDConstants.InvalidVal;
-		float ldenSec = LDConstants.InvalidVal;
+		float ldenValue = SlmConstants.InvalidVal;
+		float ldenSec = SlmConstants.InvalidVal;
 
 		if (DailyNoise.T_Lden_Night > 0)
 		{

@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.Utilities.FileSystem;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -199,7 +198,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     // go from first entry to last
                     for (int i = first; i < last; i++)
                     {
-                        // Interval times are seconds since LDConstants.Epoch. Durations are
+                        // Interval times are seconds since SlmConstants.Epoch. Durations are
                         // seconds turned into TimeSpan values.
                         var interval = Intervals[i];
                         var rowJArray = new JArray();
@@ -207,9 +206,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         // add record number
                         rowJArray.Add($"{i + 1}");
                         //add start date
-                        rowJArray.Add($"{LDConstants.Epoch.AddSeconds(interval.StartTime):yyyy-MM-dd}");
+                        rowJArray.Add($"{SlmConstants.Epoch.AddSeconds(interval.StartTime):yyyy-MM-dd}");
                         // add start time
-                        rowJArray.Add($" {LDConstants.Epoch.AddSeconds(interval.StartTime):HHH:mm:ss}");
+                        rowJArray.Add($" {SlmConstants.Epoch.AddSeconds(interval.StartTime):HHH:mm:ss}");
                         // add elapsed time
                         rowJArray.Add($" {TimeSpan.FromSeconds(interval.RunTime + interval.PauseTime):hh\\:mm\\:ss\\.f}");
                         // add run time
@@ -236,14 +235,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                             for (timeWeighting = 2; timeWeighting >= 0; timeWeighting--)
                             {
                                 col.Add($"{interval.Min[frqWeighting, timeWeighting]:F1}");
-                                col.Add($"{LDConstants.Epoch.AddSeconds(interval.MinTime[frqWeighting, timeWeighting]):HH\\:mm\\:ss}");
+                                col.Add($"{SlmConstants.Epoch.AddSeconds(interval.MinTime[frqWeighting, timeWeighting]):HH\\:mm\\:ss}");
                                 col.Add($"{interval.Max[frqWeighting, timeWeighting]:F1}");
-                                col.Add($"{LDConstants.Epoch.AddSeconds(interval.MaxTime[frqWeighting, timeWeighting]):HH\\:mm\\:ss}");
+                                col.Add($"{SlmConstants.Epoch.AddSeconds(interval.MaxTime[frqWeighting, timeWeighting]):HH\\:mm\\:ss}");
                             }
 
                             // add peak
                             col.Add($"{interval.Peak[frqWeighting]:F1}");
-                            col.Add($"{LDConstants.Epoch.AddSeconds(interval.PeakTime[frqWeighting]):HH\\:mm\\:ss}");
+                            col.Add($"{SlmConstants.Epoch.AddSeconds(interval.PeakTime[frqWeighting]):HH\\:mm\\:ss}");
                         }
 
                         if (IsMeasHistLnAvailable())

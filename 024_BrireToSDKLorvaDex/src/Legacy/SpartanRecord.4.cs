@@ -8,7 +8,6 @@ using System.Globalization;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.ConstStrings;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
@@ -134,29 +133,29 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         // Exposure over the actual run time, scaled by runTime. The later variants
                         // keep the same mean but scale it to a fixed 8 h or 40 h duration, or
                         // divide seconds by SecondsPerHour to express the value in Pa²h.
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * runTime : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * runTime : 0;
                         var exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E (Pa2s)"] = exposure;
 
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * LDConstants.SecondsPer8Hours : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * SlmConstants.SecondsPer8Hours : 0;
                         exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E8 (Pa2s)"] = exposure;
 
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * LDConstants.SecondsPer40Hours : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * SlmConstants.SecondsPer40Hours : 0;
                         exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E40 (Pa2s)"] = exposure;
 
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * runTime / LDConstants.SecondsPerHour : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * runTime / SlmConstants.SecondsPerHour : 0;
                         exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E (Pa2h)"] = exposure;
 
                         // The cast to float keeps the hour ratio from being cut off by integer
                         // division when the constants are integers.
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * ((float)LDConstants.SecondsPer8Hours / LDConstants.SecondsPerHour) : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * ((float)SlmConstants.SecondsPer8Hours / SlmConstants.SecondsPerHour) : 0;
                         exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E8 (Pa2h)"] = exposure;
 
-                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * LDConstants.TwentyMicroPaSquared * ((float)LDConstants.SecondsPer40Hours / LDConstants.SecondsPerHour) : 0;
+                        runTimeLeq = runTime > 0 ? avgPawAtLinearLevel * SlmConstants.TwentyMicroPaSquared * ((float)SlmConstants.SecondsPer40Hours / SlmConstants.SecondsPerHour) : 0;
                         exposure = !(runTimeLeq > 0) ? "---" : string.Empty + FormatValue(runTimeLeq, 1, 0);
                         timeHistInfo["E40 (Pa2h)"] = exposure;
 

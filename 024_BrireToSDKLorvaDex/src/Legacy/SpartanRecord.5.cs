@@ -3,7 +3,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
-using BrireTo.SDK.LorvaDex.Utility;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -173,8 +172,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     // CriterionTime and ShiftTime are held in hours; both become seconds here so
                     // they share units with the accumulated dose time, e.g. a shift time of 8
                     // becomes 28800.
-                    float criterionTime = doseCriteria.CriterionTime * LDConstants.SecondsPerHour;
-                    float shiftTime = doseCriteria.ShiftTime * LDConstants.SecondsPerHour;
+                    float criterionTime = doseCriteria.CriterionTime * SlmConstants.SecondsPerHour;
+                    float shiftTime = doseCriteria.ShiftTime * SlmConstants.SecondsPerHour;
                     float doseTime = overallData.twa[dose].time;
 
                     int doseIndex = dose + 1;

@@ -15,55 +15,8 @@ using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.LorvaDex.Legacy;
 
-[Serializable]
-public class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRecord
+public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRecord
 {
-	public MeasSettingsSpartan_t MeasSettings { get; set; }
-
-	public OverallDataSpartan_t OverallData { get; set; }
-
-	public int OverallDataVer { get; set; }
-
-	public PrePostCalSpartan_v2_t PreCal { get; set; }
-
-	public PrePostCalSpartan_v2_t PostCal { get; set; }
-
-	public float LAeq { get; set; }
-
-	public float LApk { get; set; }
-	public uint TApk { get; set; }
-	public float LCeq { get; set; }
-	public float LCpk { get; set; }
-	public uint TCpk { get; set; }
-	public float LZeq { get; set; }
-	public float LZpk { get; set; }
-	public uint TZpk { get; set; }
-
-	public float LAFmax { get; set; }
-
-	public float LCminusA { get; set; }
-
-	public float LAIeq { get; set; }
-
-	/// <summary>Output of the overload values - count and duration</summary>
-	public uint OverloadCount { get; set; }
-
-	public float OverloadDuration { get; set; }
-
-	public uint MotionCount { get; set; }
-
-	public int TimeHistoryPeriod { get; set; }
-
-	public SpartanWeighting ObaFreqWeighting { get; set; }
-
-	public DetectorSelect ObaTimeWeighting { get; set; }
-
-	public TimeHistoryMetricFlags TimeHistoryMetricFlags { get; set; }
-
-	public TimeHistoryMetricFlags_B2 TimeHistoryMetricFlags_B2 { get; set; }
-
-	public float? ThPeriod { get; set; }
-
 	public JObject GetOverallSummaryAsJson(OverallDataSpartan_t overallData, JObject summary, double? runTimeNullable = null)
 	{
 		// Without an explicit run time, overallCount stands in as the run time. It also serves as
@@ -184,17 +137,17 @@ public class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRecord
 		calData["TPre-Calibration"] = preTimeString;
 		// A level of zero or below, or NaN, shows as dashes. The level is gated on its own value,
 		// while sensitivity and deviation are gated on whether a calibration date exists.
-		preTimeString = ((!(PreCal.cal_level > 0f)) ? "---" : (FormatValue(PreCal.cal_level, LDConstants.TwoDecimals, 999) ?? ""));
+		preTimeString = ((!(PreCal.cal_level > 0f)) ? "---" : (FormatValue(PreCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
 		calData["Pre-CalibrationLevel"] = preTimeString;
-		preTimeString = ((PreCal.date <= 0) ? "---" : (FormatValue(PreCal.sensitivity, LDConstants.TwoDecimals, 999) ?? ""));
+		preTimeString = ((PreCal.date <= 0) ? "---" : (FormatValue(PreCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
 		calData["Pre-Sensitivity"] = preTimeString;
 		preTimeString = ((PostCal.date > 0) ? getDateTime(PostCal.date) : "---");
 		calData["TPost-Calibration"] = preTimeString;
-		preTimeString = ((!(PostCal.cal_level > 0f)) ? "---" : (FormatValue(PostCal.cal_level, LDConstants.TwoDecimals, 999) ?? ""));
+		preTimeString = ((!(PostCal.cal_level > 0f)) ? "---" : (FormatValue(PostCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
 		calData["Post-CalibrationLevel"] = preTimeString;
-		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.sensitivity, LDConstants.TwoDecimals, 999) ?? ""));
+		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
 		calData["Post-Sensitivity"] = preTimeString;
-		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.deviation, LDConstants.TwoDecimals, 999) ?? ""));
+		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.deviation, SlmConstants.TwoDecimals, 999) ?? ""));
 		calData["Post-CalibrationDelta"] = preTimeString;
 		return calData;
 	}
@@ -259,7 +212,7 @@ public class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRecord
         rooms["TimeWeight"] = $"{ObaTimeWeighting}";
         // The record counts as compliant only when both the octave band frequency weighting and
         // the time weighting match the rating standard settings.
-        rooms["Compliant"] = LDConstants.RaStandardsFreqWeighting == ObaFreqWeighting && LDConstants.RaStandardsTimeWeighting == ObaTimeWeighting;
+        rooms["Compliant"] = SlmConstants.RaStandardsFreqWeighting == ObaFreqWeighting && SlmConstants.RaStandardsTimeWeighting == ObaTimeWeighting;
         JObject json = new JObject();
         JObject rc = new JObject();
         JObject nr = new JObject();

@@ -100,7 +100,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
     {
         if (float.IsInfinity(level.min))
         {
-            level.min = LDConstants.InvalidVal;
+            level.min = SlmConstants.InvalidVal;
         }
     }
 
@@ -124,10 +124,10 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
     /// </summary>
     public int FindIndexOfTimeHistEntry(long timeMS)
     {
-        var time = timeMS / LDConstants.MilliPerSecond;
+        var time = timeMS / SlmConstants.MilliPerSecond;
         var comparer = new SpartanTimeHistTimeStampComparer();
         var entry = new TimeHistoryEntry_t { Timestamp = (uint)time };
-        entry.Tms = (uint)(timeMS % LDConstants.MilliPerSecond);
+        entry.Tms = (uint)(timeMS % SlmConstants.MilliPerSecond);
         var index = TimeHistory.BinarySearch(entry, comparer);
         if (index < 0)
         {
@@ -482,8 +482,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
         var oaDate = targetDateTime.ToOADate();
         var wholeDays = Math.Truncate(oaDate);
         var partialDaySeconds =
-            Math.Round(((oaDate - wholeDays) * LDConstants.SecondsPerDay / sampleInterval), 0) * sampleInterval;
-        targetDateTime = DateTime.FromOADate(wholeDays + (partialDaySeconds / LDConstants.SecondsPerDay));
+            Math.Round(((oaDate - wholeDays) * SlmConstants.SecondsPerDay / sampleInterval), 0) * sampleInterval;
+        targetDateTime = DateTime.FromOADate(wholeDays + (partialDaySeconds / SlmConstants.SecondsPerDay));
         return targetDateTime;
     }
 

@@ -142,25 +142,25 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             jOverallData["SEL"] = vSEL;
             // Converts the mean squared level back to Pa² using the squared 20 µPa reference, then
             // multiplies by time to give exposure in Pa²s.
-            var E = runtime > 0 ? (freqWeightedLeq * LDConstants.TwentyMicroPaSquared) * runtime : 0;
+            var E = runtime > 0 ? (freqWeightedLeq * SlmConstants.TwentyMicroPaSquared) * runtime : 0;
             var vE = E > 0 ? FormatValue(E, 1, 0) ?? "" : "---";
             jOverallData["E (Pa2s)"] = vE;
             // E8 and E40 project the same mean level onto fixed 8- and 40-hour periods,
             // independent of the measured run time.
-            var E8 = runtime > 0 ? (freqWeightedLeq * LDConstants.TwentyMicroPaSquared) * LDConstants.SecondsPer8Hours : 0;
+            var E8 = runtime > 0 ? (freqWeightedLeq * SlmConstants.TwentyMicroPaSquared) * SlmConstants.SecondsPer8Hours : 0;
             var vE8 = E8 > 0 ? FormatValue(E8, 1, 0) ?? "" : "---";
             jOverallData["E8 (Pa2s)"] = vE8;
-            var E40 = runtime > 0 ? (freqWeightedLeq * LDConstants.TwentyMicroPaSquared) * LDConstants.SecondsPer40Hours : 0;
+            var E40 = runtime > 0 ? (freqWeightedLeq * SlmConstants.TwentyMicroPaSquared) * SlmConstants.SecondsPer40Hours : 0;
             var vE40 = E40 > 0 ? FormatValue(E40, 1, 0) ?? "" : "---";
             jOverallData["E40 (Pa2s)"] = vE40;
             // Dividing by seconds per hour gives the same exposure in Pa²h.
-            var Eh = runtime > 0 ? freqWeightedLeq * LDConstants.TwentyMicroPaSquared * runtime / LDConstants.SecondsPerHour : 0;
+            var Eh = runtime > 0 ? freqWeightedLeq * SlmConstants.TwentyMicroPaSquared * runtime / SlmConstants.SecondsPerHour : 0;
             var vEh = Eh > 0 ? FormatValue(Eh, 1, 0) ?? "" : "---";
             jOverallData["E (Pa2h)"] = vEh;
-            var E8h = runtime > 0 ? (freqWeightedLeq * LDConstants.TwentyMicroPaSquared) * ((float)LDConstants.SecondsPer8Hours / LDConstants.SecondsPerHour) : 0;
+            var E8h = runtime > 0 ? (freqWeightedLeq * SlmConstants.TwentyMicroPaSquared) * ((float)SlmConstants.SecondsPer8Hours / SlmConstants.SecondsPerHour) : 0;
             var vE8h = E8h > 0 ? FormatValue(E8h, 1, 0) ?? "" : "---";
             jOverallData["E8 (Pa2h)"] = vE8h;
-            var E40h = runtime > 0 ? (freqWeightedLeq * LDConstants.TwentyMicroPaSquared) * ((float)LDConstants.SecondsPer40Hours / LDConstants.SecondsPerHour) : 0;
+            var E40h = runtime > 0 ? (freqWeightedLeq * SlmConstants.TwentyMicroPaSquared) * ((float)SlmConstants.SecondsPer40Hours / SlmConstants.SecondsPerHour) : 0;
             var vE40h = E40h > 0 ? FormatValue(E40h, 1, 0) ?? "" : "---";
             jOverallData["E40 (Pa2h)"] = vE40h;
 
@@ -280,8 +280,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             var ndx = exchangeRate.GetIndex();
             // Out-of-range indexes fall back to the first table entry instead of throwing.
-            ndx = ndx >= 0 && ndx < LDConstants.ExchangeRateConstant.Length ? ndx : 0;
-            return LDConstants.ExchangeRateConstant[ndx];
+            ndx = ndx >= 0 && ndx < SlmConstants.ExchangeRateConstant.Length ? ndx : 0;
+            return SlmConstants.ExchangeRateConstant[ndx];
         }
 
         public float getQ(ExchangeRateId_t ExchangeRateId)
@@ -455,10 +455,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 // Criterion time is stored in hours and converted to seconds so that it matches
                 // Twa time in CalculateTwa.
-                var critTime = DoseCriteria[ndx].CriterionTime * LDConstants.SecondsPerHour;
+                var critTime = DoseCriteria[ndx].CriterionTime * SlmConstants.SecondsPerHour;
                 var critLevel = DoseCriteria[ndx].CriterionLevel;
                 var exchangeRateIndex = DoseCriteria[ndx].ExchangeRate.GetIndex();
-                var exchangeRate = LDConstants.ExchangeRateConstant[exchangeRateIndex];
+                var exchangeRate = SlmConstants.ExchangeRateConstant[exchangeRateIndex];
                 if (OverallData.twa != null)
                 {
                     var lavg = Twa[ndx].level.ToDecibels(false);
@@ -582,7 +582,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             SerialNumber = deviceInfo.SerialNumber ?? string.Empty;
             // An empty model string is read as a 730 meter, and the meter type is derived from
             // that resolved model.
-            Model = string.IsNullOrEmpty(deviceInfo.Model) ? LDConstants.ModelName730 : deviceInfo.Model;
+            Model = string.IsNullOrEmpty(deviceInfo.Model) ? SlmConstants.ModelName730 : deviceInfo.Model;
             this.MeterType = TaldeFen.GetMeterTypeFromModel(Model);
             HwVersion = deviceInfo.HWVersion ?? string.Empty;
             FwVersion = deviceInfo.FWVersion ?? string.Empty;

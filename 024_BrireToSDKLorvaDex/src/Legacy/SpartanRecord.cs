@@ -6,7 +6,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Services;
-using BrireTo.SDK.LorvaDex.XMLModels;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Buffers.Binary;
@@ -653,8 +652,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 // example, 16 bits at 48000 Hz is 768000 bit/s; with 8 bits per byte that is 96000
                 // B/s, so 960000 bytes give 10000 ms.
                 long bitsPerSecond = (long)this.AudioBitRate * this.AudioSampleRate;
-                long bytesPerSecond = bitsPerSecond / LDConstants.BitsPerByte;
-                length = dataLength * (long)LDConstants.MilliPerSecond / bytesPerSecond;
+                long bytesPerSecond = bitsPerSecond / SlmConstants.BitsPerByte;
+                length = dataLength * (long)SlmConstants.MilliPerSecond / bytesPerSecond;
             }
             return length;
         }

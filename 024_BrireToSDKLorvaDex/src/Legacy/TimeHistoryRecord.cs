@@ -47,11 +47,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
             if (numFullOctave > 0)
             {
-                THFullOctaveOba = new float[numFullOctave, LDConstants.FullOctaveBins];
+                THFullOctaveOba = new float[numFullOctave, SlmConstants.FullOctaveBins];
             }
             if (numThirdOctave > 0)
             {
-                THThirdOctaveOba = new float[numThirdOctave, LDConstants.ThirdOctaveBins];
+                THThirdOctaveOba = new float[numThirdOctave, SlmConstants.ThirdOctaveBins];
             }
         }
 
@@ -107,7 +107,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             for (int i = 0; i < numOba11; i++)
             {
-                for (int j = 0; j < LDConstants.FullOctaveBins; j++)
+                for (int j = 0; j < SlmConstants.FullOctaveBins; j++)
                 {
                     ar.Read(out flag);
                     THFullOctaveOba[i, j] = flag;
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             for (int i = 0; i < numOba13; i++)
             {
-                for (int j = 0; j < LDConstants.ThirdOctaveBins; j++)
+                for (int j = 0; j < SlmConstants.ThirdOctaveBins; j++)
                 {
                     ar.Read(out flag);
                     THThirdOctaveOba[i, j] = flag;

@@ -1,6 +1,4 @@
 using System;
-using BrireTo.SDK.LorvaDex;
-using BrireTo.SDK.LorvaDex.ArchiveAttributes;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Core;

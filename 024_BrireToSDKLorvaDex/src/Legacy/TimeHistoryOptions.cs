@@ -5,7 +5,7 @@ using System.Text;
 /// <summary>
 /// Maps time history flags to display text
 /// </summary>
-namespace BrireTo.SelmeVex.VelmeRa.Legacy {
+namespace BrireTo.SDK.LorvaDex.Legacy {
     public static class TimeHistoryOptions {
         static readonly stTHOptionInfo_t[] _thOptions =
         new stTHOptionInfo_t[] {

@@ -1,7 +1,8 @@
-using BrireTo.SelmeVex.VelmeRa.Archive;
+using BrireTo.SDK.LorvaDex.Archive;
+using BrireTo.SDK.LorvaDex.Interface;
 using System;
 
-namespace BrireTo.SelmeVex.VelmeRa.Legacy
+namespace BrireTo.SDK.LorvaDex.Legacy
 {
     [Serializable]
     public class RoomRx : RoomBase

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using BrireTo.SelmeVex.VelmeRa.Core;
-using BrireTo.SelmeVex.VelmeRa.Archive;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Archive;
+using BrireTo.SDK.LorvaDex.Interface;
 
-namespace BrireTo.SelmeVex.VelmeRa.Legacy
+namespace BrireTo.SDK.LorvaDex.Legacy
 {
     [Serializable]
     public class SlmRecord : IArchive

@@ -1,0 +1,24 @@
+using System.Runtime.InteropServices;
+
+using BrireTo.SDK.LorvaDex.Interface;
+
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+	#region CalData2_t
+	/// <summary>
+	/// One calibration entry of the extended history: the preamp it was made with, its date and
+	/// scale, and the third-octave spectrum taken with it (bins tells how many values are used).
+	/// Same layout as CalDataExSpartan_t.
+	/// </summary>
+	[Serializable]
+	public struct CalData2_t : ISupportByteArrayConversion
+	{
+		public PreampType preampType;
+		public UInt32 calibrationDate;
+		public float calibrationScale;
+		public Int32 bins;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 36, ArraySubType = UnmanagedType.R4)]
+		public float[] spectralData;
+	}
+	#endregion CalData2_t
+}

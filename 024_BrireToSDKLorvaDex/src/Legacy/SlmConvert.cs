@@ -1,0 +1,80 @@
+using System.Globalization;
+using BrireTo.SDK.LorvaDex.Core;
+
+namespace BrireTo.SDK.LorvaDex.Legacy;
+
+/// <summary>
+/// Level conversions of the sound level meter records: linear squared (mean square) values to and
+/// from decibels, archived time strings to seconds, and SI readings to the preferred units.
+/// </summary>
+public static class SlmConvert
+{
+    /// <summary>
+    /// 10·log10 of a linear squared value. With checkInvalid a value that is not above zero, or is
+    /// already the invalid marker, gives SlmConstants.InvalidVal instead of an infinite level.
+    /// </summary>
+    public static float ToDecibels(this float linearSquared, bool checkInvalid = false)
+    {
+        if (checkInvalid && (!(linearSquared > 0f) || linearSquared == SlmConstants.InvalidVal))
+        {
+            return SlmConstants.InvalidVal;
+        }
+        return (float)(10.0 * Math.Log10(linearSquared));
+    }
+
+    /// <summary>
+    /// The linear squared value of a level in decibels: 10^(dB / 10).
+    /// </summary>
+    public static float ToLinearSquared(this float decibels)
+    {
+        return (float)Math.Pow(10.0, decibels / 10.0);
+    }
+
+    public static float VsqTodB(float vsq) => ToDecibels(vsq);
+
+    public static float dBToVsq(float dB) => ToLinearSquared(dB);
+
+    /// <summary>
+    /// Seconds since 1970 (UTC) of a time the legacy archive stores as text: either the seconds
+    /// themselves or a date and time. Text that reads as neither gives 0.
+    /// </summary>
+    public static uint GetSecondsFromArchiveString(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return 0;
+        }
+        text = text.Trim();
+        if (uint.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds))
+        {
+            return seconds;
+        }
+        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var time)
+            && time >= SlmConstants.Epoch)
+        {
+            return (uint)(time - SlmConstants.Epoch).TotalSeconds;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The meter keeps weather readings in SI units; English display converts them to mi/h, °F,
+    /// inches, hits/in² and feet.
+    /// </summary>
+    public static float ConvertToPreferredUnits(UnitConversion units, UnitType type, float val)
+    {
+        if (units != UnitConversion.English || val == SlmConstants.InvalidVal)
+        {
+            return val;
+        }
+        return type switch
+        {
+            UnitType.Wind => val * 2.2369363f,
+            UnitType.Temp => val * 9f / 5f + 32f,
+            UnitType.RainAccum or UnitType.RainMaxIntensity => val / 25.4f,
+            UnitType.HailAccum or UnitType.HailMaxIntensity => val * 6.4516f,
+            UnitType.Altitude => val * 3.28084f,
+            _ => val,
+        };
+    }
+}
