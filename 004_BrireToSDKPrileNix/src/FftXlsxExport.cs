@@ -1445,7 +1445,7 @@ namespace BrireTo.SDK.PrileNix
             AddSummaryRow(ws, r, c, label, num, unitsViewed, null, fmt);
             // Under 20065, a span that differs from the line count shades the span, lines and
             // resolution rows together, which is r - 2 through r.
-            if ((FftExportSheet.fftTonality == sheet) && (FftTonalityStandard.ISO_20065 == this.Record.FftTonality) && ((int)Record.FftFreqSpan != (int)Record.FftLines))
+            if ((FftExportSheet.fftTonality == sheet) && (FftTonalityStandard.Tone20065 == this.Record.FftTonality) && ((int)Record.FftFreqSpan != (int)Record.FftLines))
                 ws.Range(r - 2, 2, r, 3).Style.Fill.SetBackgroundColor(XLColor.LightApricot);
             r++;
 

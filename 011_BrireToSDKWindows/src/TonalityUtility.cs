@@ -38,7 +38,7 @@ public class TonalityUtility
                 {
                     if (lineCount > 0)
                     {
-                        if (rec.FftTonality == FftTonalityStandard.Standard_1996_2)
+                        if (rec.FftTonality == FftTonalityStandard.Tone1996_2)
                         {
                             this.GetTones1996_2(rec, toneSeekDelta,
                                 range, result, histCount);
@@ -117,7 +117,7 @@ public class TonalityUtility
             var fftHorizontalUnits = rec.UserProperties.FftHorizontalUnits.data;
             uint frequencySpan = (uint)rec.GetFftFrequencySpan();
             IList<ToneInfo> resultToneInfoList;
-            if (rec.FftTonality == FftTonalityStandard.Standard_1996_2)
+            if (rec.FftTonality == FftTonalityStandard.Tone1996_2)
             {
                 var tones = UnmanagedUtils.Tonality.GetTonality1996_2(arrayDb, frequencySpan);
                 resultToneInfoList = this.Tone1996ListToToneInfoList(tones, fftHorizontalUnits, isOverall);
