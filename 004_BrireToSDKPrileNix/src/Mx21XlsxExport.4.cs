@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Device.ConfigurationManagement;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -13,14 +12,8 @@ namespace BrireTo.SDK.PrileNix;
 /// <summary>
 /// Exports MX21 meter records to XLSX workbooks
 /// </summary>
-public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx21XlsxExport
+public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 {
-    private const string CalCheckMeasuredDbHeading = "Measured (dB)";
-    private const string CalCheckReferenceDbHeading = "Reference (dB)";
-    private const string CalCheckDifferenceHeading = "+/-";
-    private const string CalCheckStateHeading = "State";
-    private const string CalCheckUnderRangeText = "Under range";
-
     public override int AddOverallMeasurementSection(IXLWorksheet ws, int r, int c, string heading = "")
     {
         if (!string.IsNullOrEmpty(heading))

@@ -8,7 +8,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.PrileNix.Interface;
-using BrireTo.SDK.MimeMex.Core;
 using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.PrileNix

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ClosedXML.Excel;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Device;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LorvaDex.Interface;

@@ -13,7 +13,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.SpecialData;
 using BrireTo.SDK.PrileNix.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 

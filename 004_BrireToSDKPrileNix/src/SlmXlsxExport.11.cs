@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.PrileNix.Base;
 using BrireTo.SDK.PrileNix.Interface;
-using BrireTo.SDK.PrileNix.Query;
 using BrireTo.SDK.MimeMex.Properties;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml;

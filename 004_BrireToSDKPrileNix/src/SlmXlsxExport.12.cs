@@ -16,12 +16,8 @@ using System.Linq;
 
 namespace BrireTo.SDK.PrileNix
 {
-    public class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
+    public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
     {
-        public IList<string> GustVals { get; set; }
-        public IList<string> AwdVals { get; set; }
-        public DateTime StartTime { get; set; }
-
         /// <summary>
         ///     Write Time History Data Using SAX method
         /// </summary>

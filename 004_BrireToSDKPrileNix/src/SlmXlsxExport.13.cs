@@ -10,7 +10,6 @@ using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;
 using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using static BrireTo.SDK.MimeMex.Properties.Resources;
-using BrireTo.SDK.LorvaDex.Model;
 
 namespace BrireTo.SDK.PrileNix
 {

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.PrileNix
     using static LDConstants;
     using static SlmConstants;
     using static LDCore;
-    using static LDCommonStd.Legacy.SlmLegacy;
+    using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;
 
     public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
     {

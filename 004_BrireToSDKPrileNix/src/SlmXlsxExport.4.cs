@@ -2,7 +2,6 @@ using ClosedXML.Excel;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Abstraction;
 using BrireTo.SDK.PrileNix.Base;
 using BrireTo.SDK.PrileNix.Interface;
 using BrireTo.SDK.MimeMex.Properties;

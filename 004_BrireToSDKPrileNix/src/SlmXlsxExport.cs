@@ -13,9 +13,9 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Base;
 using Interface;
-using LDCommonStd.Core;
-using LDCommonStd.Interface;
-using LDCommonStd.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 
 
 

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using BrireTo.SDK.LorvaDex.MetaData;
 using System.Data;
 using ClosedXML.Excel;
-using BrireTo.SDK.LorvaDex.ExtensionMethods;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Extension;
 
@@ -127,7 +126,7 @@ namespace BrireTo.SDK.PrileNix {
 		/// <inheritdoc/>
 		public override void CreateSummarySheet(XLWorkbook wb) {
 			var ws = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_summary));
-			ws.Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+			ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
 			ws.Column(1).Style.Alignment
 					.SetHorizontal(XLAlignmentHorizontalValues.Left)
 					.Font.SetBold();
@@ -173,7 +172,7 @@ namespace BrireTo.SDK.PrileNix {
 		/// <inheritdoc/>
 		public virtual void CreatePropertiesSheet(XLWorkbook wb) {
 			var ws = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_settings));
-			ws.Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+			ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
 			ws.Column(1).Style
 				.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left)
 				.Font.SetBold();
@@ -220,7 +219,7 @@ namespace BrireTo.SDK.PrileNix {
 			var includeSnd = Record.MeterType.Is730() || Record.MeasSettings.EventSoundRecEnable == PropOnOff_t.ON;
 			int lc = includeSnd ? 6 : 4;
 
-			ws.Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
+			ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
 			ws.RowHeight = 20;
 			ws.Row(2).Height = 15;
 			ws.Cell(1, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
@@ -247,7 +246,7 @@ namespace BrireTo.SDK.PrileNix {
 			var notes = AddPadding(Resources.GIDS_NOTES, 8)!.PadRight(80);
 			int z = lc;
 			AddSummaryRow(ws, r, z, notes, "", "", "", "", "", "", "", "", "", "");
-			ws.Column(z).Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+			ws.Column(z).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
 			MarkRowAsSectionHeader(ws, r, c, lc, false);
 			r++;
 
@@ -316,7 +315,7 @@ namespace BrireTo.SDK.PrileNix {
 				if (Record.ObaEnabled && Record.ObaData.oba != null) {
 
 					var ws = wb.Worksheets.Add(LimitWorksheetNameLength("OBA"));
-					ws.Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
+					ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
 					ws.RowHeight = 20;
 					ws.Row(2).Height = 15;
 					ws.Cell(1, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
@@ -475,7 +474,7 @@ namespace BrireTo.SDK.PrileNix {
 				var c = 1;
 
 				// Right direction for excel
-				ws.Style.NumberFormat.SetFormat(DorvaTro.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+				ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
 
 				// ClosedXML Core IssueColor: https://github.com/ClosedXML/ClosedXML/issues/1696
 				// Workaround: Covert headers to array so we can use .ToArray(),
@@ -506,7 +505,7 @@ namespace BrireTo.SDK.PrileNix {
 				// This is the number of consecutive non-motion rows allowed before a gap is
 				// marked. For example, with a warning period of 5 minutes and a 1 s period, it is
 				// 5 * (60 / 1) = 300 rows, if SecondsPerMinute is 60.
-				int offPeriodThreshold = SpartanG4Options.NoMotionWarningPeriod * (int)(GalneRo.SecondsPerMinute / timeHistPeriod);
+				int offPeriodThreshold = SpartanG4Options.NoMotionWarningPeriod * (int)(LDConstants.SecondsPerMinute / timeHistPeriod);
 
 				foreach (var th in historyEntries) {
 					var isOffPeriodStart = false;
@@ -715,7 +714,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = add + Resources.GIDS_calibratorLevel;
 				var valf = Record.PreCal.cal_level;
-				value = Record.PreCal.cal_level > 0 ? Record.FormatValue(valf, GalneRo.TwoDecimals, 999) : "---";
+				value = Record.PreCal.cal_level > 0 ? Record.FormatValue(valf, LDConstants.TwoDecimals, 999) : "---";
 				var secondCol = "dB";
 				AddSummaryRow(ws, r, c, key, value, secondCol, "", "", "", "", "", "", "", "");
 				ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -724,8 +723,8 @@ namespace BrireTo.SDK.PrileNix {
 				key = add + Resources.GIDS_meterSensitivity;
 				valf = Record.PreCal.sensitivity;
 				var sens_mvpa = valf.SensitivityDbToMv();
-				value = Record.PreCal.date <= 0 ? "---" : Record.FormatValue(valf, GalneRo.TwoDecimals, 999);
-				var value3 = Record.PreCal.date <= 0 ? "---" : Record.FormatValue(sens_mvpa, GalneRo.TwoDecimals, 999);
+				value = Record.PreCal.date <= 0 ? "---" : Record.FormatValue(valf, LDConstants.TwoDecimals, 999);
+				var value3 = Record.PreCal.date <= 0 ? "---" : Record.FormatValue(sens_mvpa, LDConstants.TwoDecimals, 999);
 				secondCol = "dB re 1V/Pa";
 				var thirdCol = "mV/Pa";
 				AddSummaryRow(ws, r, c, key, value, secondCol, value3, thirdCol, "", "", "", "", "", "");
@@ -744,7 +743,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = add + Resources.GIDS_calibratorLevel;
 				valf = Record.PostCal.cal_level;
-				value = Record.PostCal.cal_level > 0 ? Record.FormatValue(valf, GalneRo.TwoDecimals, 999) : "---";
+				value = Record.PostCal.cal_level > 0 ? Record.FormatValue(valf, LDConstants.TwoDecimals, 999) : "---";
 				secondCol = "dB";
 				AddSummaryRow(ws, r, c, key, value, secondCol, "", "", "", "", "", "", "", "");
 				ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -753,8 +752,8 @@ namespace BrireTo.SDK.PrileNix {
 				key = add + Resources.GIDS_meterSensitivity;
 				valf = Record.PostCal.sensitivity;
 				var sens_mv = valf.SensitivityDbToMv();
-				value = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(valf, GalneRo.TwoDecimals, 999);
-				value3 = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(sens_mv, GalneRo.TwoDecimals, 999);
+				value = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(valf, LDConstants.TwoDecimals, 999);
+				value3 = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(sens_mv, LDConstants.TwoDecimals, 999);
 				secondCol = "dB re 1V/Pa";
 				thirdCol = "mV/Pa";
 				AddSummaryRow(ws, r, c, key, value, secondCol, value3, thirdCol, "", "", "", "", "", "");
@@ -764,11 +763,11 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = add + Resources.GIDS_sensitivityDelta;
 				valf = Record.PostCal.deviation;
-				value = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(valf, GalneRo.TwoDecimals, 999);
+				value = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(valf, LDConstants.TwoDecimals, 999);
 				// The delta column is post-cal minus pre-cal sensitivity in mV/Pa. For example,
 				// 31.62 - 31.00 = 0.62. A zero pre-cal value, or a zero difference, shows "---".
 				valf = sens_mvpa != 0d ? sens_mv - sens_mvpa : 0;
-				var valStr = Record.PostCal.date <= 0 || valf == 0 ? "---" : Record.FormatValue(valf, GalneRo.TwoDecimals, 999);
+				var valStr = Record.PostCal.date <= 0 || valf == 0 ? "---" : Record.FormatValue(valf, LDConstants.TwoDecimals, 999);
 				value3 = valStr;
 				AddSummaryRow(ws, r, c, key, value, secondCol, value3, thirdCol, "", "", "", "", "", "");
 				ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -1007,7 +1006,7 @@ namespace BrireTo.SDK.PrileNix {
 						// line's second character.
 						if (!string.IsNullOrEmpty(tok) && !tok.Substring(tok.IndexOf("] ", StringComparison.InvariantCulture)
 																+ 2)
-														.StartsWith(GalneRo.X21_MARKER_CHAR))
+														.StartsWith(LDConstants.X21_MARKER_CHAR))
 							value += tok;
 					}
 				}
@@ -1112,7 +1111,7 @@ namespace BrireTo.SDK.PrileNix {
 							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
 								// Criterion and shift times are in hours and are converted to
 								// seconds. For example, 8 h gives 28800 s.
-								var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
+								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 								var fImTime = Record.Twa[i].time;
 								var nLc = dosemtr.CriterionLevel;
 								var n = Record.GetExchangeRateConstant(dosemtr.ExchangeRate);
@@ -1140,8 +1139,8 @@ namespace BrireTo.SDK.PrileNix {
 
 							var dosemtr = Record.DoseCriteria[i];
 							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
-								var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
-								var nShiftTime = dosemtr.ShiftTime * GalneRo.SecondsPerHour;
+								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
+								var nShiftTime = dosemtr.ShiftTime * LDConstants.SecondsPerHour;
 								_ = Record.Twa[i];
 								var nLc = dosemtr.CriterionLevel;
 								var n = Record.GetExchangeRateConstant(dosemtr.ExchangeRate);
@@ -1194,7 +1193,7 @@ namespace BrireTo.SDK.PrileNix {
 
 							var dosemtr = Record.DoseCriteria[i];
 							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
-								var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
+								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 								var fImTime = Record.Twa[i].time;
 								var n = Record.GetExchangeRateConstant(dosemtr.ExchangeRate);
 								var fLeq = Record.Twa[i].level.ToDecibels();
@@ -1219,8 +1218,8 @@ namespace BrireTo.SDK.PrileNix {
 
 							var dosemtr = Record.DoseCriteria[i];
 							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
-								var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
-								var nShiftTime = dosemtr.ShiftTime * GalneRo.SecondsPerHour;
+								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
+								var nShiftTime = dosemtr.ShiftTime * LDConstants.SecondsPerHour;
 								_ = Record.Twa[i];
 								var n = Record.GetExchangeRateConstant(dosemtr.ExchangeRate);
 								var fLeq = Record.Twa[i].level.ToDecibels();
@@ -1301,7 +1300,7 @@ namespace BrireTo.SDK.PrileNix {
 
 						var dosemtr = Record.DoseCriteria[i];
 						if (dosemtr.Enabled) {
-							var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
+							var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 							var nPct = Record.Twa[i].time;
 
 							var wi = (int)dosemtr.FreqWeighting;
@@ -1329,8 +1328,8 @@ namespace BrireTo.SDK.PrileNix {
 						value = string.Empty;
 						var dosemtr = Record.DoseCriteria[i];
 						if (dosemtr.Enabled) {
-							var nCriterionTime = dosemtr.CriterionTime * GalneRo.SecondsPerHour;
-							var nShiftTime = dosemtr.ShiftTime * GalneRo.SecondsPerHour;
+							var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
+							var nShiftTime = dosemtr.ShiftTime * LDConstants.SecondsPerHour;
 							_ = Record.Twa[i];
 							var wi = (int)dosemtr.FreqWeighting;
 							var leq = Record.OverallData.detectors[wi].linear.level / iTotal;
@@ -1753,7 +1752,7 @@ namespace BrireTo.SDK.PrileNix {
 				thirdCol = $"{Record.ExcdData.excd[4].duration}";
 				AddSummaryRow(ws, r, c, key, secondCol, thirdCol, value, "", "", "", "", "", "", "");
 				r++;
-				ws.Range(r1, 2, r, 2).Style.NumberFormat.Format = DorvaTro.GetExcelFormatString(FormatType.SIGNIFICANT_DIGITS_4);
+				ws.Range(r1, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.SIGNIFICANT_DIGITS_4);
 				ws.Range(r1, 2, r, 3).Style
 					.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
 				ws.Range(r1, 4, r, 4).Style
@@ -1793,7 +1792,7 @@ namespace BrireTo.SDK.PrileNix {
 				// d is the mean-square pressure ratio over the run. Multiplying by (20 µPa)² and
 				// by a time gives exposure in Pa²s.
 				var d = tot > 0 ? Record.OverallData.detectors[xoffset].linear.level / tot : 0;
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * tot : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * tot : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 1, sd);
@@ -1802,14 +1801,14 @@ namespace BrireTo.SDK.PrileNix {
 				key = $"E{wgt},8h (Pa²s)";
 				// The 8 h and 40 h values scale the same mean square to a fixed duration instead
 				// of the measured run.
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * GalneRo.SecondsPer8Hours : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * LDConstants.SecondsPer8Hours : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 5, sd);
 				r++;
 
 				key = $"E{wgt},40h (Pa²s)";
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * GalneRo.SecondsPer40Hours : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * LDConstants.SecondsPer40Hours : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 6, sd);
@@ -1818,20 +1817,20 @@ namespace BrireTo.SDK.PrileNix {
 				key = $"E{wgt} (Pa²h)";
 				// Dividing by seconds per hour gives Pa²h. For example, 7200 s of run time counts
 				// as 2 h.
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * tot / GalneRo.SecondsPerHour : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * tot / LDConstants.SecondsPerHour : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 1, sd);
 				r++;
 
 				key = $"E{wgt},8h (Pa²h)";
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * ((float)GalneRo.SecondsPer8Hours / GalneRo.SecondsPerHour) : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * ((float)LDConstants.SecondsPer8Hours / LDConstants.SecondsPerHour) : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 5, sd);
 				r++;
 				key = $"E{wgt},40h (Pa²h)";
-				dbl = tot > 0 ? ((float)d) * GalneRo.TwentyMicroPaSquared * ((float)GalneRo.SecondsPer40Hours / GalneRo.SecondsPerHour) : 0;
+				dbl = tot > 0 ? ((float)d) * LDConstants.TwentyMicroPaSquared * ((float)LDConstants.SecondsPer40Hours / LDConstants.SecondsPerHour) : 0;
 				value = dbl > 0 ? Record.FormatValue(dbl, 1, 0) : "---";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				CellSubscript(ws.Cell(r, c), 1, 6, sd);
@@ -2680,8 +2679,8 @@ namespace BrireTo.SDK.PrileNix {
 					if (wb.Worksheets.TryGetWorksheet(LimitWorksheetNameLength(localName), out IXLWorksheet? ws) && ws is not null) {
 						var markerDateTimeUtc = ws.Cell(marker.Row, col).GetValue<string>();
 						// The cell text is parsed with the current culture and measured from
-						// GalneRo.Epoch to give milliseconds.
-						TimeSpan t = (DateTime.FromOADate(DateTime.Parse(markerDateTimeUtc).ToOADate()) - GalneRo.Epoch);
+						// LDConstants.Epoch to give milliseconds.
+						TimeSpan t = (DateTime.FromOADate(DateTime.Parse(markerDateTimeUtc).ToOADate()) - LDConstants.Epoch);
 						unixMs = (ulong)t.TotalMilliseconds;
 					}
 				} else {
@@ -2791,7 +2790,7 @@ namespace BrireTo.SDK.PrileNix {
 					tempCulture = CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLower();
 
 					// Need a standard no matter the language
-					DorvaTro.SetDefaultCulture(new CultureInfo("en"));
+					LDCore.SetDefaultCulture(new CultureInfo("en"));
 				}
 
 				using (SpreadsheetDocument myWorkbook = SpreadsheetDocument.Open(filename, true)) {
@@ -2805,7 +2804,7 @@ namespace BrireTo.SDK.PrileNix {
 
 					var idx = 0;
 
-					StartTime = GalneRo.Epoch.AddSeconds(Record.StartTimeSeconds);
+					StartTime = LDConstants.Epoch.AddSeconds(Record.StartTimeSeconds);
 
 					for (var lv = 0; lv < numSplitSheets; lv++) {
 						var rows = (remainingRows >= REQ_ROWS) ? REQ_ROWS : remainingRows;
@@ -2919,7 +2918,7 @@ namespace BrireTo.SDK.PrileNix {
 			}
 			finally {
 				if (localized) {
-					DorvaTro.SetDefaultCulture(new CultureInfo(tempCulture));
+					LDCore.SetDefaultCulture(new CultureInfo(tempCulture));
 				}
 			}
 		}

@@ -133,6 +133,6 @@ namespace BrireTo.SDK.PrileNix.Interface
         /// </summary>
         int GetNeededSheetCount(int totalRecords, int rowsPerSheet);
 
-        (int totalSheets, int rowsPerSheet) GetBalancedRowsPerSheet(int totalRecords, int columnCount);
+        (int RowsPerSheet, int TotalSheets) GetBalancedRowsPerSheet(int totalRecords, int columnCount);
     }
 }
