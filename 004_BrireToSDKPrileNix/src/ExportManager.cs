@@ -69,7 +69,7 @@ public class ExportManager : IExportManager
             case InstrumentMode.Slm:
                 xlsxExport = new SlmXlsxExport(_tabName, _dataStoreProvider, _marineMammalsProtection, _cache, record);
                 break;
-            case InstrumentMode.Rt60:
+            case InstrumentMode.RT60:
                 // The RT60 and FFT exporters take no tab name, so _tabName only affects SLM, HVM
                 // and Spartan workbooks.
                 xlsxExport = new Rt60XlsxExport(_dataStoreProvider, _marineMammalsProtection, _cache, record);

@@ -425,7 +425,7 @@ namespace BrireTo.SDK.PrileNix
             val = Record.PreampName;
             AddSummaryRow(ws, ri++, ci, label, val);
 
-            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.fftOverall);
+            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Summary);
 
             ri++;
 
@@ -617,7 +617,7 @@ namespace BrireTo.SDK.PrileNix
             AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
-            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.fftOverallHistory);
+            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Other);
 
             ri++;
 
@@ -631,7 +631,7 @@ namespace BrireTo.SDK.PrileNix
 
             // dB for transducer data and A-weighted for microphone data. The same choice is made
             // in the spectra table builder, so both blocks report the same weighting.
-            var convUnits = (Record.XducerEnable) ? VsqConvert.dB : VsqConvert.AWeighted;
+            var convUnits = (Record.XducerEnable) ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
 
             #region Overall results
 
@@ -901,7 +901,7 @@ namespace BrireTo.SDK.PrileNix
             AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
-            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.fftOverallHistory);
+            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Other);
 
             label = Resources.GIDS_fftRecordCount;
             num = Record.FftHistory.Count;
@@ -1043,7 +1043,7 @@ namespace BrireTo.SDK.PrileNix
             AddSectionHeadingRow(ws, ri += 1, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
-            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.fftTonality);
+            AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Tonality);
 
             label = Resources.GIDS_fftRecordCount;
             num = Record.FftHistory.Count;
@@ -1445,21 +1445,21 @@ namespace BrireTo.SDK.PrileNix
             AddSummaryRow(ws, r, c, label, num, unitsViewed, null, fmt);
             // Under 20065, a span that differs from the line count shades the span, lines and
             // resolution rows together, which is r - 2 through r.
-            if ((FftExportSheet.fftTonality == sheet) && (FftTonalityStandard.Tone20065 == this.Record.FftTonality) && ((int)Record.FftFreqSpan != (int)Record.FftLines))
+            if ((FftExportSheet.Tonality == sheet) && (FftTonalityStandard.Tone20065 == this.Record.FftTonality) && ((int)Record.FftFreqSpan != (int)Record.FftLines))
                 ws.Range(r - 2, 2, r, 3).Style.Fill.SetBackgroundColor(XLColor.LightApricot);
             r++;
 
             label = Resources.GIDS_fftWindow;
             val = Record.FftOverall.GetWindowAsString();
             AddSummaryRow(ws, r, c, label, val);
-            if ((FftExportSheet.fftTonality == sheet) && (FftWindow.FFT_WINDOW_NONE != this.Record.FftWindow))
+            if ((FftExportSheet.Tonality == sheet) && (FftWindow.Hanning != this.Record.FftWindow))
                 ws.Range(r, 2, r, 3).Style.Fill.SetBackgroundColor(XLColor.LightApricot);
             r++;
 
             label = Resources.GIDS_fftFrequencyWeighting;
             val = Record.FrequencyWeighting.ToString() + " " + Resources.GIDS_weighting;
             AddSummaryRow(ws, r, c, label, val);
-            if ((FftExportSheet.fftTonality == sheet) && (RmsWeightId.A_Weighting != this.Record.FrequencyWeighting))
+            if ((FftExportSheet.Tonality == sheet) && (RmsWeightId.A != this.Record.FrequencyWeighting))
                 ws.Range(r, 2, r, 3).Style.Fill.SetBackgroundColor(XLColor.LightApricot);
             r++;
 
@@ -1549,11 +1549,11 @@ namespace BrireTo.SDK.PrileNix
             // The range labels map differently for the noise probe than for other meter types.
             if (Record.MeterType == MeterType.noiseprobe)
             {
-                val = Record.ObaRange == ObaRange.ObaLow ? Resources.GIDS_high : Resources.GIDS_normal;
+                val = Record.ObaRange == ObaRange.Low ? Resources.GIDS_high : Resources.GIDS_normal;
             }
             else
             {
-                val = Record.ObaRange == ObaRange.ObaLow ? Resources.GIDS_normal : Resources.GIDS_BAT_LOW;
+                val = Record.ObaRange == ObaRange.Low ? Resources.GIDS_normal : Resources.GIDS_BAT_LOW;
             }
             AddSummaryRow(ws, r, c, label, val);
             r++;
@@ -1566,13 +1566,13 @@ namespace BrireTo.SDK.PrileNix
             AddSummaryRow(ws, r, c, label, num, units, null, fmt);
             r++;
 
-            if (sheet != FftExportSheet.fftOverall)
+            if (sheet != FftExportSheet.Summary)
             {
                 r++;
                 label = Resources.GIDS_fftOverload;
                 num = convAudio ? ConvFunc(Record.NFOverload) : SlmConvert.ToDecibels(Record.NFOverload, true);
                 // The displayed overload is lowered by 33 dB unless the low range is active.
-                num -= Record.ObaRange == ObaRange.ObaLow ? 0f : 33f;
+                num -= Record.ObaRange == ObaRange.Low ? 0f : 33f;
                 units = FftCore.GetDisplayUnitsString(Record, -1, 0);
                 AddSummaryRow(ws, r, c, label, num, units);
                 r++;
@@ -1631,7 +1631,7 @@ namespace BrireTo.SDK.PrileNix
             }
 
             double resolution = Record.GetFftResolution();
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.dB : VsqConvert.AWeighted;
+            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
             int formatScalar = (Record.UserProperties.FftHorizontalUnits.data == 1) ? 60 : 1;
             // Starting at float.MinValue guarantees the first bin is taken. An empty spectrum
             // leaves both peaks at index 0 and frequency 0.
@@ -1793,7 +1793,7 @@ namespace BrireTo.SDK.PrileNix
             row[col++] = TimeSpan.FromSeconds(fft.OverloadDuration);
             row[col++] = fft.FftCount;
 
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.dB : VsqConvert.AWeighted;
+            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
             float value = (FftLevel.Avg == level) ? fft.GetLeq(convert) : fft.GetLpeak(convert);
             value = Record.SysProperties.XducerEnable.data > 0 ? ConvFunc(value) : value;
             row[col++] = value;

@@ -60,17 +60,17 @@ namespace BrireTo.SDK.PrileNix
             {
                 // Octave-band sheets exist only for HVM2 records that have full or third octave
                 // data.
-                bool includeOba = ((Record.DeviceType == HvmType.HVM2) && (Record.FullOba || Record.ThirdOba));
+                bool includeOba = ((Record.DeviceType == HvmType.HVM200) && (Record.FullOba || Record.ThirdOba));
                 CreateSummarySheet(wb);
                 _dtTH = CreateTimeHistorySheet(wb);
                 if (includeOba)
                 {
                     // All four octave-band tabs share one column layout, so _dtOBA ends up holding
                     // the last table built, and the SAX pass reuses it for every tab.
-                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.OBA);
-                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.OBA_X);
-                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.OBA_Y);
-                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.OBA_Z);
+                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.Oba);
+                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.ObaX);
+                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.ObaY);
+                    _dtOBA = CreateTimeHistorySheet(wb, ExportTab.ObaZ);
                 }
 
                 wb.Save();
@@ -167,7 +167,7 @@ namespace BrireTo.SDK.PrileNix
             col1 = "HVM " + Resources.GIDS_generalInformation;
             AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + LDConstants.SpreadsheetDefaultLastColumn, false);
             ++row;
-            if (Record.DeviceType == HvmType.HVM1)
+            if (Record.DeviceType == HvmType.HVM100)
             {
                 col1 = "HVM " + Resources.GIDS_fileRegisters;
                 col2 = Record.FileRegNum;
@@ -298,7 +298,7 @@ namespace BrireTo.SDK.PrileNix
             col2 = Record.IntervalTime.GetHvmAverageTime(true);
             AddSummaryRow(ws, row, firstCol, col1, col2);
             ++row;
-            if (Record.DeviceType == HvmType.HVM1)
+            if (Record.DeviceType == HvmType.HVM100)
             {
                 if ((Record.Mode == OperatingMode.Regular) || (Record.Mode == OperatingMode.OBA))
                 {
@@ -312,7 +312,7 @@ namespace BrireTo.SDK.PrileNix
                 AddSummaryRow(ws, row, firstCol, col1, col2);
                 ++row;
             }
-            else if (Record.DeviceType == HvmType.HVM2)
+            else if (Record.DeviceType == HvmType.HVM200)
             {
                 if ((Record.Mode == OperatingMode.Regular) || (Record.Mode == OperatingMode.OBA))
                 {
@@ -326,7 +326,7 @@ namespace BrireTo.SDK.PrileNix
                     ++row;
                 }
             }
-            if(Record.DeviceType == HvmType.HVM1)
+            if(Record.DeviceType == HvmType.HVM100)
             {
                 col1 = Resources.GIDS_storeTime + "(hh:mm:ss)";
                 // Duration is cast to int seconds, so fractions are dropped. A duration of a day
@@ -435,7 +435,7 @@ namespace BrireTo.SDK.PrileNix
                 ws.Range(row, 2, row, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                 ++row;
             }
-            if (Record.DeviceType == HvmType.HVM1)
+            if (Record.DeviceType == HvmType.HVM100)
             {
                 col1 = Resources.GIDS_sumFactor;
                 col2 = Record.Sum_X.ToString("0.00");
@@ -600,11 +600,11 @@ namespace BrireTo.SDK.PrileNix
                 // _beginDataRow is the first numeric row that the overload scan at the end of this
                 // method checks.
                 _beginDataRow = row;
-                if (Record.Integration == IntMethod.Disp) //dRMS
+                if (Record.Integration == IntMethod.Double) //dRMS
                 {
                     col1 = "dRMS";
                 }
-                else if (Record.Integration == IntMethod.Velocity) //vRMS
+                else if (Record.Integration == IntMethod.Single) //vRMS
                 {
                     col1 = "vRMS";
                 }
@@ -623,11 +623,11 @@ namespace BrireTo.SDK.PrileNix
                 Record.OvAeqRow = row;
                 ++row;
 
-                if (Record.Integration == IntMethod.Disp) //dRMS
+                if (Record.Integration == IntMethod.Double) //dRMS
                 {
                     col1 = "dMAX";
                 }
-                else if (Record.Integration == IntMethod.Velocity) //vRMS
+                else if (Record.Integration == IntMethod.Single) //vRMS
                 {
                     col1 = "vMAX";
                 }
@@ -646,11 +646,11 @@ namespace BrireTo.SDK.PrileNix
                 Record.OvAmaxRow = row;
                 ++row;
 
-                if (Record.Integration == IntMethod.Disp) //dRMS
+                if (Record.Integration == IntMethod.Double) //dRMS
                 {
                     col1 = "dPEAK";
                 }
-                else if (Record.Integration == IntMethod.Velocity) //vRMS
+                else if (Record.Integration == IntMethod.Single) //vRMS
                 {
                     col1 = "vPEAK";
                 }
@@ -696,11 +696,11 @@ namespace BrireTo.SDK.PrileNix
                         "");
                 }
                 ++row;
-                if (Record.Integration == IntMethod.Disp) //dRMS
+                if (Record.Integration == IntMethod.Double) //dRMS
                 {
                     col1 = "dMIN";
                 }
-                else if (Record.Integration == IntMethod.Velocity) //vRMS
+                else if (Record.Integration == IntMethod.Single) //vRMS
                 {
                     col1 = "vMIN";
                 }
@@ -786,7 +786,7 @@ namespace BrireTo.SDK.PrileNix
                     ++row;
                     // The action-time row is written only when both the model string and the
                     // device type say the device is not HVM1.
-                    if (!Record.Model.Contains("HVM1") && Record.DeviceType != HvmType.HVM1)
+                    if (!Record.Model.Contains("HVM1") && Record.DeviceType != HvmType.HVM100)
                     {
                         col1 = "A(8) " + Resources.GIDS_action;
                         AddSummaryRow(ws, row, firstCol, col1,
@@ -844,7 +844,7 @@ namespace BrireTo.SDK.PrileNix
                     ws.Row(row).Style.NumberFormat.SetFormat("0.0000");
                     Record.A8Row = row;
                     ++row;
-                    if (!Record.Model.Contains("HVM1") && Record.DeviceType != HvmType.HVM1)
+                    if (!Record.Model.Contains("HVM1") && Record.DeviceType != HvmType.HVM100)
                     {
 
                         col1 = "A(8) " + Resources.GIDS_action;
@@ -945,13 +945,13 @@ namespace BrireTo.SDK.PrileNix
             string ret;
             switch (gain)
             {
-                case AxisGain.DB20:
+                case AxisGain.G20:
                     ret = "20";
                     break;
-                case AxisGain.DB40:
+                case AxisGain.G40:
                     ret = "40";
                     break;
-                case AxisGain.DB60:
+                case AxisGain.G60:
                     ret = "60";
                     break;
                 default:
@@ -965,7 +965,7 @@ namespace BrireTo.SDK.PrileNix
         /// and frozen panes for a tab. The data rows are added later by WriteWorksheetViaSax, and
         /// the returned DataTable is its row template. OverloadRows is cleared on every call.
         /// </summary>
-        public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TH)
+        public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory)
         {
             DataTable dt = null;
             if (OverloadRows == null)
@@ -981,19 +981,19 @@ namespace BrireTo.SDK.PrileNix
             int count = Record.NumberOfTimeSlots;
             switch (tab)
             {
-                case ExportTab.OBA:
+                case ExportTab.Oba:
                     dt = BuildObaDataTable(out hdrs);
                     tabName = HvmConstants.TabNames[1];
                     break;
-                case ExportTab.OBA_X:
+                case ExportTab.ObaX:
                     dt = BuildObaDataTable(out hdrs);
                     tabName = HvmConstants.TabNames[2];
                     break;
-                case ExportTab.OBA_Y:
+                case ExportTab.ObaY:
                     dt = BuildObaDataTable(out hdrs);
                     tabName = HvmConstants.TabNames[3];
                     break;
-                case ExportTab.OBA_Z:
+                case ExportTab.ObaZ:
                     dt = BuildObaDataTable(out hdrs);
                     tabName = HvmConstants.TabNames[4];
                     break;
@@ -1102,17 +1102,17 @@ namespace BrireTo.SDK.PrileNix
                 // mode.
                 string condFormat = "=ISNUMBER(SEARCH(\"{0}\",{1}))";
                 string cond2Pf = "=OR(ISNUMBER(SEARCH(\"X\",{0})),ISNUMBER(SEARCH(\"Y\",{0})),ISNUMBER(SEARCH(\"Z\",{0})))";
-                string underColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? "O2" : "K2");
-                string u2 = string.Format(cond2Pf, (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? "O2" : "K2");
-                string overColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? "P2" : "L2");
+                string underColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
+                string u2 = string.Format(cond2Pf, (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
+                string overColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "P2" : "L2");
                 string condition = string.Format(underColCond, "X");
-                string udr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
-                string udr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
-                string udr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
-                string udr_rms_sum = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"L{2}:L{current + 1}" : $"I{2}:I{current + 1}";
-                string otr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
-                string otr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
-                string otr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM2) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
+                string udr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
+                string udr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
+                string udr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
+                string udr_rms_sum = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"L{2}:L{current + 1}" : $"I{2}:I{current + 1}";
+                string otr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
+                string otr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
+                string otr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
                 // Underrange shows the RMS cell dark red, and overload shows it light grey. The
                 // sum column is flagged on any underranged axis.
                 ws.Range(udr_rms_x).AddConditionalFormat().WhenIsTrue(condition).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.Float0Percent, false));
@@ -1181,7 +1181,7 @@ namespace BrireTo.SDK.PrileNix
             str = "x " + Resources.GIDS_peak;
             AddColumn(dt, str, typeof(float));
 
-            bool HasVDV = (Record.Mode == OperatingMode.OBA) && (Record.DeviceType == HvmType.HVM2) && (Record.Integration == IntMethod.Combined_Metrics);
+            bool HasVDV = (Record.Mode == OperatingMode.OBA) && (Record.DeviceType == HvmType.HVM200) && (Record.Integration == IntMethod.Combined_Metrics);
             if (HasVDV)
             {
                 // vdv_x
@@ -1232,13 +1232,13 @@ namespace BrireTo.SDK.PrileNix
             str = Resources.GIDS_overload;
             AddColumn(dt, str, typeof(string));
 
-            if (Record.DeviceType == HvmType.HVM2)
+            if (Record.DeviceType == HvmType.HVM200)
             {
                 str = Resources.GIDS_underrange;
                 AddColumn(dt, str, typeof(string));
             }
 
-            if (Record.DeviceType == HvmType.HVM2)
+            if (Record.DeviceType == HvmType.HVM200)
             {
                 str = Resources.GIDS_annotation;
                 AddColumn(dt, str, typeof(string));
@@ -1265,7 +1265,7 @@ namespace BrireTo.SDK.PrileNix
             row[col++] = recTime; // time
             // HVM2 samples are cast to H2IntervalData for the VDV values and the overload and
             // underrange flags.
-            if (Record.DeviceType == HvmType.HVM2 || Record.Model.Contains("HVM2"))
+            if (Record.DeviceType == HvmType.HVM200 || Record.Model.Contains("HVM2"))
             {
                 bool hasVDV = (Record.Mode == OperatingMode.OBA) && (Record.Integration == IntMethod.Combined_Metrics);
 
@@ -1315,7 +1315,7 @@ namespace BrireTo.SDK.PrileNix
                 row[col++] = Record.HVMSampleData[index].RmsX;
                 // When peaks weren't stored, InvalidVal is written so the sheet's conditional
                 // format greys the cell out.
-                if (Record.StorePeak == StorePeakEn.StorePeakOn)
+                if (Record.StorePeak == StorePeakEn.Peak)
                 {
                     row[col++] = Record.HVMSampleData[index].PeakX;
                 }
@@ -1324,7 +1324,7 @@ namespace BrireTo.SDK.PrileNix
                     row[col++] = LDConstants.InvalidVal;
                 }
                 row[col++] = Record.HVMSampleData[index].RmsY;
-                if (Record.StorePeak == StorePeakEn.StorePeakOn)
+                if (Record.StorePeak == StorePeakEn.Peak)
                 {
                     row[col++] = Record.HVMSampleData[index].PeakY;
                 }
@@ -1333,7 +1333,7 @@ namespace BrireTo.SDK.PrileNix
                     row[col++] = LDConstants.InvalidVal;
                 }
                 row[col++] = Record.HVMSampleData[index].RmsZ;
-                if (Record.StorePeak == StorePeakEn.StorePeakOn)
+                if (Record.StorePeak == StorePeakEn.Peak)
                 {
                     row[col++] = Record.HVMSampleData[index].PeakZ;
                 }
@@ -1342,7 +1342,7 @@ namespace BrireTo.SDK.PrileNix
                     row[col++] = LDConstants.InvalidVal;
                 }
                 row[col++] = Record.HVMSampleData[index].RmsSum;
-                if (Record.StorePeak == StorePeakEn.StorePeakOn)
+                if (Record.StorePeak == StorePeakEn.Peak)
                 {
                     row[col++] = Record.HVMSampleData[index].PeakSum;
                 }
@@ -1485,19 +1485,19 @@ namespace BrireTo.SDK.PrileNix
                 {
                     switch (tab)
                     {
-                        case ExportTab.OBA:
+                        case ExportTab.Oba:
                             row[col + allColOffset] = Obj.RmsX;
                             row[col + allColOffset + 13 + 1] = Obj.PeakX;
                             break;
-                        case ExportTab.OBA_X:
+                        case ExportTab.ObaX:
                             row[col + allColOffset] = Obj.RmsY;
                             row[col + allColOffset + 13 + 1] = Obj.PeakY;
                             break;
-                        case ExportTab.OBA_Y:
+                        case ExportTab.ObaY:
                             row[col + allColOffset] = Obj.RmsZ;
                             row[col + allColOffset + 13 + 1] = Obj.PeakZ;
                             break;
-                        case ExportTab.OBA_Z:
+                        case ExportTab.ObaZ:
                             row[col + allColOffset] = Obj.RmsSum;
                             row[col + allColOffset + 13 + 1] = Obj.PeakSum;
                             break;
@@ -1518,19 +1518,19 @@ namespace BrireTo.SDK.PrileNix
                 {
                     switch (tab)
                     {
-                        case ExportTab.OBA:
+                        case ExportTab.Oba:
                             row[col + allColOffset] = Obj.RmsX;
                             row[col + allColOffset + 39 + 1] = Obj.PeakX;
                             break;
-                        case ExportTab.OBA_X:
+                        case ExportTab.ObaX:
                             row[col + allColOffset] = Obj.RmsY;
                             row[col + allColOffset + 39 + 1] = Obj.PeakY;
                             break;
-                        case ExportTab.OBA_Y:
+                        case ExportTab.ObaY:
                             row[col + allColOffset] = Obj.RmsZ;
                             row[col + allColOffset + 39 + 1] = Obj.PeakZ;
                             break;
-                        case ExportTab.OBA_Z:
+                        case ExportTab.ObaZ:
                             row[col + allColOffset] = Obj.RmsSum;
                             row[col + allColOffset + 39 + 1] = Obj.PeakSum;
                             break;
@@ -1573,7 +1573,7 @@ namespace BrireTo.SDK.PrileNix
                     WriteWorksheetViaSax(_dtTH, origLang, ssd, HvmConstants.TabNames[0]);
                     Console.WriteLine("TimeHistend: " + DateTime.Now.ToLongTimeString());
 
-                    if (Record.DeviceType == HvmType.HVM2 && _dtOBA != null)
+                    if (Record.DeviceType == HvmType.HVM200 && _dtOBA != null)
                     {
                         WriteWorksheetViaSax(_dtOBA, origLang, ssd, HvmConstants.TabNames[1]);
                         WriteWorksheetViaSax(_dtOBA, origLang, ssd, HvmConstants.TabNames[2]);
@@ -1728,19 +1728,19 @@ namespace BrireTo.SDK.PrileNix
                                     }
                                     else if (tabName.Contains(HvmConstants.TabNames[1]))
                                     {
-                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.OBA);
+                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.Oba);
                                     }
                                     else if (tabName.Contains(HvmConstants.TabNames[2]))
                                     {
-                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.OBA_X);
+                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.ObaX);
                                     }
                                     else if (tabName.Contains(HvmConstants.TabNames[3]))
                                     {
-                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.OBA_Y);
+                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.ObaY);
                                     }
                                     else if (tabName.Contains(HvmConstants.TabNames[4]))
                                     {
-                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.OBA_Z);
+                                        BuildObaDataRecord(row, currentDataRow, ref col, ExportTab.ObaZ);
                                     }
                                     dt.Rows.Add(row);
                                     // currentDataRow is not reset between sheets, so each sheet
@@ -1916,10 +1916,10 @@ namespace BrireTo.SDK.PrileNix
                 case ExposureRef.DEFAULT:
                     temp = "2.8 m/s²";
                     break;
-                case ExposureRef.REF_4MPS:
+                case ExposureRef.R4_0:
                     temp = "4.0 m/s²";
                     break;
-                case ExposureRef.REF_5MPS:
+                case ExposureRef.R5_0:
                     temp = "5.0 m/s²";
                     break;
                 default:

@@ -318,10 +318,10 @@ namespace BrireTo.SDK.PrileNix
 			// 1/1 and 1/3 OBA
 			if (Record.IsMeasHistObaAvailable())
 			{
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.Octave : ObaBandwidth.ThirdOctave;
+				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
 				// Headings are taken from the first interval's spectra, so at least one interval
 				// must exist when OBA data is available.
-				SpectraInfo_t spectra = ObaBandwidth.Octave == band ? Record.Intervals[0].FullOctaveSpectra : Record.Intervals[0].ThirdOctaveSpectra;
+				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? Record.Intervals[0].FullOctaveSpectra : Record.Intervals[0].ThirdOctaveSpectra;
 				AddObaHeadings(dt, band, spectra);
 			}
 
@@ -450,9 +450,9 @@ namespace BrireTo.SDK.PrileNix
 			if (Record.IsMeasHistObaAvailable())
 			{
 				// Configure based on the band selected
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.Octave : ObaBandwidth.ThirdOctave;
-				SpectraInfo_t spectra = ObaBandwidth.Octave == band ? interval.FullOctaveSpectra : interval.ThirdOctaveSpectra;
-				int num = ObaBandwidth.Octave == band ? SpartanConstants.Num821OctaveBins : SpartanConstants.Num821ThirdBins;
+				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? interval.FullOctaveSpectra : interval.ThirdOctaveSpectra;
+				int num = ObaBandwidth.FullOctave == band ? SpartanConstants.Num821OctaveBins : SpartanConstants.Num821ThirdBins;
 
 				// Overall, max and min blocks follow the order of the eq, max and min headings
 				// built in AddObaHeadings.
@@ -485,7 +485,7 @@ namespace BrireTo.SDK.PrileNix
 			int weight = (int)Record.MeasSettings.OBAFreqWeight;
 			int det = (int)Record.MeasSettings.OBATimeWeight;
 			// {0} and {1} are placeholders that MakeLWeightDetectorString fills in.
-			string bandText = ObaBandwidth.Octave == band ? "1/1 L{0}{1}" : "1/3 L{0}{1}";
+			string bandText = ObaBandwidth.FullOctave == band ? "1/1 L{0}{1}" : "1/3 L{0}{1}";
 			string baseHeading, fullHeading;
 
 			string[] obaHeading = {
@@ -495,7 +495,7 @@ namespace BrireTo.SDK.PrileNix
 			};
 
 			// A spectrum with zero bandwidth produces no OBA headings.
-			if (ObaBandwidth.Octave == band && 0 < spectra.bandWidth)
+			if (ObaBandwidth.FullOctave == band && 0 < spectra.bandWidth)
 			{
 				for (int j = 0; j < obaHeading.Length; j++)
 				{

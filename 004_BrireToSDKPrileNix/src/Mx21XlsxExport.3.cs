@@ -15,7 +15,7 @@ namespace BrireTo.SDK.PrileNix;
 
 public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 {
-	public override DataTable? CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.Combo)
+	public override DataTable? CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory)
 	{
 		DataTable? sqlTable = null;
 		BroadbandUnderRangeFormat.Clear();

@@ -290,7 +290,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
         for (var bandIndex = 0; bandIndex < LDConstants.ThirdOctaveBins; bandIndex++)
         {
-            header[headerColumn++] = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OneThirdOctave, bandIndex);
+            header[headerColumn++] = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, bandIndex);
         }
         data.Add(header);
         return data;
@@ -307,7 +307,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
         for (var bandIndex = 0; bandIndex < LDConstants.ThirdOctaveBins; bandIndex++)
         {
-            table.Columns.Add(SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OneThirdOctave, bandIndex), typeof(float));
+            table.Columns.Add(SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, bandIndex), typeof(float));
         }
         var rowIndex = 0;
         // Rows are capped at the snapshot count even if the data array is longer.
@@ -384,7 +384,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         // An exact Stable value returns immediately. Otherwise the known flags are joined with ",
         // ". Flags with no known bits fall back to the stable text.
         var state = (CalCheckState) flags;
-        if (state == CalCheckState.Stable)
+        if (state == CalCheckState.Complete)
         {
             return Resources.GIDS_stable;
         }

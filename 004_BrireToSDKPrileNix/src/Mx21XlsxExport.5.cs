@@ -169,11 +169,11 @@ namespace BrireTo.SDK.PrileNix
 			AddSummaryRow(ws, r, c, heading, strO);
 			r++;
 			heading = Resources.GIDS_decimalCharacter;
-			strO = Record.SysSettings.DecimalChar == DecimalFormat.DecimalFormatPoint ? Resources.GIDS_decimalPoint : Resources.GIDS_comma;
+			strO = Record.SysSettings.DecimalChar == DecimalFormat.Decimal ? Resources.GIDS_decimalPoint : Resources.GIDS_comma;
 			AddSummaryRow(ws, r, c, heading, strO);
 			r++;
 			heading = Resources.GIDS_autoOffTime;
-			strO = Record.SysSettings.AutoOffTime != DosAutoOff_t.Never ? Resources.GIDS_enabled ?? "" : Resources.GIDS_disabled ?? "";
+			strO = Record.SysSettings.AutoOffTime != DosAutoOff_t.AUTO_OFF_NEVER ? Resources.GIDS_enabled ?? "" : Resources.GIDS_disabled ?? "";
 			AddSummaryRow(ws, r, c, heading, strO);
 			r++;
 			var unitRight = "dB";
@@ -244,7 +244,7 @@ namespace BrireTo.SDK.PrileNix
 			r++;
 			heading = Resources.GIDS_storeOnStop ?? "";
 			// Any value other than Enabled is reported as disabled.
-			strO = PropOnOff_t.Enabled != Record.SysSettings.AutoStoreEnable ? Resources.GIDS_disabled ?? "" : Resources.GIDS_enabled ?? "";
+			strO = PropOnOff_t.PROP_ON != Record.SysSettings.AutoStoreEnable ? Resources.GIDS_disabled ?? "" : Resources.GIDS_enabled ?? "";
 			AddSummaryRow(ws, r, c, heading, strO);
 			r++;
 			heading = Resources.GIDS_Backlight;

@@ -80,10 +80,10 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 // The label comes from the running band counter before it is incremented. The
                 // first octave column in a group therefore gets band index 0.
                 string thirdOctaveFreq = isFullBins
-                    ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OBA_BW_OCTAVE, numFullBins,
+                    ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, numFullBins,
                         suppressCClimbFrequencyPrefix: true)
                     : isThirdBins
-                        ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OBA_BW_THIRD_OCTAVE, numThirdBins,
+                        ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, numThirdBins,
                             suppressCClimbFrequencyPrefix: true)
                         : string.Empty;
 
@@ -150,12 +150,12 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
                 if (isFullBins)
                 {
-                    AddObaConditionalFormat(ObaBandwidth.OBA_BW_OCTAVE, data.Columns.Count, numFullBins);
+                    AddObaConditionalFormat(ObaBandwidth.FullOctave, data.Columns.Count, numFullBins);
                     ++numFullBins;
                 }
                 if (isThirdBins)
                 {
-                    AddObaConditionalFormat(ObaBandwidth.OBA_BW_THIRD_OCTAVE, data.Columns.Count, numThirdBins);
+                    AddObaConditionalFormat(ObaBandwidth.ThirdOctave, data.Columns.Count, numThirdBins);
                     ++numThirdBins;
                 }
 
@@ -194,15 +194,15 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     public override int BuildTimeHistoryDataRecord(DataRow row, TimeHistoryEntry_t entry)
     {
         string markerString;
-        if (entry.Flags.HasFlag(TimeHistoryFlags.MarkerStart))
+        if (entry.Flags.HasFlag(TimeHistoryFlags.START))
         {
             markerString = Resources.GIDS_START;
         }
-        else if (entry.Flags.HasFlag(TimeHistoryFlags.MarkerStop))
+        else if (entry.Flags.HasFlag(TimeHistoryFlags.STOP))
         {
             markerString = Resources.GIDS_stop1;
         }
-        else if (entry.Flags.HasFlag(TimeHistoryFlags.MarkerPause))
+        else if (entry.Flags.HasFlag(TimeHistoryFlags.PAUSED))
         {
             markerString = Resources.GIDS_pause;
         }
@@ -255,7 +255,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         // subtracting 1 turns it into a row index.
         col = BandColumn - 1;
 
-        markerString = entry.Flags.HasFlag(TimeHistoryFlags.BackErase) ? Resources.GIDS_backErase : string.Empty;
+        markerString = entry.Flags.HasFlag(TimeHistoryFlags.BACK_ERASE) ? Resources.GIDS_backErase : string.Empty;
         row[col++] = markerString;
 
         // The returned value is the count of columns through Band, not the number of values

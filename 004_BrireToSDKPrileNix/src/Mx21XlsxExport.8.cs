@@ -62,9 +62,9 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 styleIndex = 0;
                 var value = historyEntry.Flags switch
                 {
-                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.Started) => Resources.GIDS_START,
-                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.Stopped) => Resources.GIDS_stop1,
-                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.Paused) => Resources.GIDS_pause,
+                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.START) => Resources.GIDS_START,
+                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.STOP) => Resources.GIDS_stop1,
+                    _ when historyEntry.Flags.HasFlag(TimeHistoryFlags.PAUSED) => Resources.GIDS_pause,
                     _ => string.Empty
                 };
 

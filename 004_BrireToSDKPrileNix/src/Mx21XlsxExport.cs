@@ -211,7 +211,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     {
         try
         {
-            if (Record.ObaData.oba != null && Record.MeasSettings.OBAEnable != PropObaSetting_t.OCT_NONE)
+            if (Record.ObaData.oba != null && Record.MeasSettings.OBAEnable != PropObaSetting_t.PROP_OFF)
             {
                 // Configure the OBA Summary Spreadsheet
                 var ws = wb.Worksheets.Add(LimitWorksheetNameLength("OBA"));
@@ -223,8 +223,8 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 ws.SheetView.FreezeRows(3);
 
                 // Determine if full octave and/or third octave was collected
-                var ocbEnabled = PropObaSetting_t.OCT_1 == Record.MeasSettings.OBAEnable;
-                var tocbEnabled = PropObaSetting_t.OCT_3 == Record.MeasSettings.OBAEnable;
+                var ocbEnabled = PropObaSetting_t.PROP_11 == Record.MeasSettings.OBAEnable;
+                var tocbEnabled = PropObaSetting_t.PROP_13 == Record.MeasSettings.OBAEnable;
 
                 // Setup for writing
                 var r = 1;
@@ -246,10 +246,10 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                     {
                         AddSectionHeadingRow(ws, r, 1, Resources.GIDS_fullOctave);
                         r++;
-                        r = WriteObaSpectra(ws, ObaBandwidth.FULL_OCT, r, c);
+                        r = WriteObaSpectra(ws, ObaBandwidth.FullOctave, r, c);
                         r++;
                         r++;
-                        r = WriteObaUnderRangeSpectra(ws, ObaBandwidth.FULL_OCT, r, c);
+                        r = WriteObaUnderRangeSpectra(ws, ObaBandwidth.FullOctave, r, c);
                         r++;
                     }
 
@@ -257,10 +257,10 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                     {
                         AddSectionHeadingRow(ws, r, 1, Resources.GIDS_thirdOctave);
                         r++;
-                        r = WriteObaSpectra(ws, ObaBandwidth.THIRD_OCT, r, c);
+                        r = WriteObaSpectra(ws, ObaBandwidth.ThirdOctave, r, c);
                         r++;
                         r++;
-                        r = WriteObaUnderRangeSpectra(ws, ObaBandwidth.THIRD_OCT, r, c);
+                        r = WriteObaUnderRangeSpectra(ws, ObaBandwidth.ThirdOctave, r, c);
                         r++;
                     }
 
@@ -283,7 +283,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         var caption = Resources.GIDS_frequency + " (Hz)";
         dataTable.Columns.Add(caption, typeof(string));
 
-        var numBins = band == ObaBandwidth.FULL_OCT ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
+        var numBins = band == ObaBandwidth.FullOctave ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
         for (var i = 0; i < numBins; i++)
         {
             // get the frequency label according to the band width type: full or third
@@ -331,7 +331,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
         switch (band)
         {
-            case ObaBandwidth.FULL_OCT:
+            case ObaBandwidth.FullOctave:
                 descriptions.Add("1/1 " + eq);
                 descriptions.Add("1/1 " + mx);
                 descriptions.Add("1/1 " + mn);
@@ -341,7 +341,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 // bins; Skip/Take select one block.
                 takeSize = SpartanConstants.Num821OctaveBins; // the full octave values exist at the beginning up to the third bins
                 break;
-            case ObaBandwidth.THIRD_OCT:
+            case ObaBandwidth.ThirdOctave:
             default:
                 descriptions.Add("1/3 " + eq);
                 descriptions.Add("1/3 " + mx);
@@ -361,19 +361,19 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         // value leaves only the eq row, and the loop below then writes just one row.
         switch (Record.MeasSettings.OBATimeWeight)
         {
-            case DetectorSelect_t.FAST:
+            case DetectorSelect_t.DETECTOR_FAST:
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
                     .Select(v => v.fast.max.ToDecibels()).ToArray()); // 1=max
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
                     .Select(v => v.fast.min.ToDecibels()).ToArray()); // 2=min
                 break;
-            case DetectorSelect_t.IMPULSE:
+            case DetectorSelect_t.DETECTOR_IMPL:
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
                     .Select(v => v.impulse.max.ToDecibels()).ToArray()); // 1=max
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
                     .Select(v => v.impulse.min.ToDecibels()).ToArray()); // 2=min
                 break;
-            case DetectorSelect_t.SLOW:
+            case DetectorSelect_t.DETECTOR_SLOW:
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
                     .Select(v => v.slow.max.ToDecibels()).ToArray()); // 1=max
                 dataRows.Add(Record.ObaData.oba.Skip(begBin).Take(takeSize)
@@ -468,14 +468,14 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         // Either Full Octave Under Range Limit data or 1/3rd Octave OCtave Under Range Limit
         switch (band)
         {
-            case ObaBandwidth.FULL_OCT:
+            case ObaBandwidth.FullOctave:
                 numBins = LDConstants.FullOctaveBins;
                 // These arrays are the ones InitUnderRangeArrays filled, so it must run before
                 // this method.
                 dataRows.Add(ObaUnderRangeFullOctave);
                 dataRows.Add(NoiseFloorFullOctave);
                 break;
-            case ObaBandwidth.THIRD_OCT:
+            case ObaBandwidth.ThirdOctave:
             default:
                 numBins = LDConstants.ThirdOctaveBins;
                 dataRows.Add(ObaUnderRangeThirdOctave);

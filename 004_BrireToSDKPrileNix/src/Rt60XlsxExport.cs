@@ -295,7 +295,7 @@ namespace BrireTo.SDK.PrileNix
                 desc = Properties.Resources.GIDS_fullObaUnderRange;
                 AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
                 ++r;
-                WriteUnderRangeSpectra(ws, ObaBandwidth.OCTAVEBAND_FULL, ref r, ref c);
+                WriteUnderRangeSpectra(ws, ObaBandwidth.FullOctave, ref r, ref c);
                 ++r;
             }
 
@@ -306,7 +306,7 @@ namespace BrireTo.SDK.PrileNix
                 AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
                 ++r;
 
-                WriteUnderRangeSpectra(ws, ObaBandwidth.OCTAVEBAND_THIRDOCTAVE, ref r, ref c);
+                WriteUnderRangeSpectra(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
                 ++r;
             }
 
@@ -418,7 +418,7 @@ namespace BrireTo.SDK.PrileNix
             // An unavailable grade falls back to G_MODIFIED_1A for full octave or G_MODIFIED_1 for
             // third octave, so the required frequency range and counts always come from a defined
             // IsoGrades entry.
-            if (Rt60Bandwidth.FULL_OCTAVE == Record.Rt60Bandwidth)
+            if (Rt60Bandwidth.FullOctave == Record.Rt60Bandwidth)
             {
                 if (actualGrade >= Rt60MeasurementGrade.UNAVAILABLE)
                 {
@@ -563,14 +563,14 @@ namespace BrireTo.SDK.PrileNix
                 valLbl = Properties.Resources.GIDS_none;
                 switch (Record.ObaBandWidth)
                 {
-                    case ObaBandwidth.OCTAVEBAND_FULL:
+                    case ObaBandwidth.FullOctave:
                         valLbl = Properties.Resources.GIDS_fullOctave;
                         break;
 
-                    case ObaBandwidth.OCTAVEBAND_THIRDOCTAVE:
+                    case ObaBandwidth.ThirdOctave:
                         valLbl = Properties.Resources.GIDS_thirdOctave;
                         break;
-                    case ObaBandwidth.OCTAVEBAND_ALL:
+                    case ObaBandwidth.Both:
                         valLbl = Properties.Resources.GIDS_fullAndThirdOctave;
                         break;
                 }
@@ -726,30 +726,30 @@ namespace BrireTo.SDK.PrileNix
                 Rt60RecType wbFmt = (Rt60RecType)cf.Id;
                 switch (wbFmt)
                 {
-                    case Rt60RecType.Timpone20:
-                    case Rt60RecType.Timpone30:
+                    case Rt60RecType.BkT20:
+                    case Rt60RecType.BkT30:
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
                         }
                         break;
-                    case Rt60RecType.Percentage30:
-                    case Rt60RecType.DeclineTimpone20:
-                    case Rt60RecType.DeclineTimpone30:
-                    case Rt60RecType.Errors20:
-                    case Rt60RecType.Errors30:
-                    case Rt60RecType.Errors20Percentage:
-                    case Rt60RecType.Errors30Percentage:
-                    case Rt60RecType.DeclineLevelLoss:
+                    case Rt60RecType.SdT30:
+                    case Rt60RecType.BtT20:
+                    case Rt60RecType.CoT30:
+                    case Rt60RecType.CoT20:
+                    case Rt60RecType.CuT20:
+                    case Rt60RecType.SdT20:
+                    case Rt60RecType.CuT30:
+                    case Rt60RecType.BtT30:
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
                         }
                         break;
-                    case Rt60RecType.DeclinePosDuration:
-                    case Rt60RecType.TotalTimpone:
+                    case Rt60RecType.T30:
+                    case Rt60RecType.T20:
                         {
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
@@ -815,30 +815,30 @@ namespace BrireTo.SDK.PrileNix
                 Rt60RecType rt60 = (Rt60RecType)cf.Id;
                 switch (rt60)
                 {
-                    case Rt60RecType.Timpone20:
-                    case Rt60RecType.Timpone30:
+                    case Rt60RecType.BkT20:
+                    case Rt60RecType.BkT30:
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
                         }
                         break;
-                    case Rt60RecType.Percentage30:
-                    case Rt60RecType.DeclineTimpone20:
-                    case Rt60RecType.DeclineTimpone30:
-                    case Rt60RecType.Errors20:
-                    case Rt60RecType.Errors30:
-                    case Rt60RecType.Errors20Percentage:
-                    case Rt60RecType.Errors30Percentage:
-                    case Rt60RecType.DeclineLevelLoss:
+                    case Rt60RecType.SdT30:
+                    case Rt60RecType.BtT20:
+                    case Rt60RecType.CoT30:
+                    case Rt60RecType.CoT20:
+                    case Rt60RecType.CuT20:
+                    case Rt60RecType.SdT20:
+                    case Rt60RecType.CuT30:
+                    case Rt60RecType.BtT30:
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
                         }
                         break;
-                    case Rt60RecType.DeclinePosDuration:
-                    case Rt60RecType.TotalTimpone:
+                    case Rt60RecType.T30:
+                    case Rt60RecType.T20:
                         {
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                             range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
@@ -1020,35 +1020,35 @@ namespace BrireTo.SDK.PrileNix
                     fc = new LDConditionalFormat { Id= (int)recId, ColFirst= dt.Columns.Count, ColLast = dt.Columns.Count };
                     switch (recId)
                     {
-                        case Rt60RecType.TotalTimpone:
-                        case Rt60RecType.DeclinePosDuration:
+                        case Rt60RecType.T20:
+                        case Rt60RecType.T30:
                             fc.fmtId = FormatType.E_NUMERIC;
                             break;
-                        case Rt60RecType.DeclineLevelLoss:
-                        case Rt60RecType.DeclineTimpone20:
+                        case Rt60RecType.BtT30:
+                        case Rt60RecType.BtT20:
                             fc.ValOne = SlmConstants.BtLowLimit;
                             fc.fmtId = FormatType.E_ONEDECIMAL;
                             break;
-                        case Rt60RecType.Timpone20:
+                        case Rt60RecType.BkT20:
                             fc.ValOne = SlmConstants.T20BkLowLimitdB;
                             fc.fmtId = FormatType.E_TWODECIMALS;
                             break;
-                        case Rt60RecType.Timpone30:
+                        case Rt60RecType.BkT30:
                             fc.ValOne = SlmConstants.T30BkLowLimitdB;
                             fc.fmtId = FormatType.E_TWODECIMALS;
                             break;
-                        case Rt60RecType.Errors20:
-                        case Rt60RecType.DeclineTimpone30:
+                        case Rt60RecType.CoT20:
+                        case Rt60RecType.CoT30:
                             // For these columns ValOne is the yellow threshold and ValTwo is the
                             // red threshold; SetQualityFormat reads them in that order.
                             fc.ValOne = SlmConstants.Permil05; 
                             fc.ValTwo = SlmConstants.Permil10;
                             fc.fmtId = FormatType.E_ONEDECIMAL;
                             break;
-                        case Rt60RecType.Errors30:
-                        case Rt60RecType.Errors20Percentage:
-                        case Rt60RecType.Errors30Percentage:
-                        case Rt60RecType.Percentage30:
+                        case Rt60RecType.CuT20:
+                        case Rt60RecType.SdT20:
+                        case Rt60RecType.CuT30:
+                        case Rt60RecType.SdT30:
                             fc.ValOne = SlmConstants.Percent05 * 100f;
                             fc.ValTwo = SlmConstants.Percent10 * 100f;
                             fc.fmtId = FormatType.E_ONEDECIMAL;
@@ -1064,17 +1064,17 @@ namespace BrireTo.SDK.PrileNix
         //------------------------------------------------------------------
         public void BuildSummaryEnsembleDataRecords(DataTable dt, bool shouldMod = false)
         {
-            Frequency hzVal = Frequency.FREQ_1KHZ;
+            Frequency hzVal = Frequency.Freq_1000;
             // Band limits are shifted down by FREQ_1KHZ so they can be compared with hzVal, which
             // is built from a zero-based bin index; the same shift is used in every band loop in
             // this class.
-            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.FREQ_1KHZ);
-            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.FREQ_1KHZ);
+            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.Freq_1000);
+            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.Freq_1000);
 
             Rt60Bandwidth bw = Record.GetRT60Bandwidth();
             // Any bandwidth other than third or full octave gives arraySize 0, so no rows are
             // produced.
-            int arraySize = ((bw == Rt60Bandwidth.THIRD_OCTAVE) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FULL_OCTAVE) ? LDConstants.FullOctaveBins : 0));
+            int arraySize = ((bw == Rt60Bandwidth.ThirdOctave) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FullOctave) ? LDConstants.FullOctaveBins : 0));
             int startAt = 0;
             int incrBy = 0;
 
@@ -1122,12 +1122,12 @@ namespace BrireTo.SDK.PrileNix
         //------------------------------------------------------------------
         private void BuildRt60DetailDataRecords(DataTable dt)
         {
-            Frequency hzVal = Frequency.FREQ_1KHZ;
-            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.FREQ_1KHZ);
-            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.FREQ_1KHZ);
+            Frequency hzVal = Frequency.Freq_1000;
+            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.Freq_1000);
+            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.Freq_1000);
 
             Rt60Bandwidth bw = Record.GetRT60Bandwidth();
-            int arraySize = ((bw == Rt60Bandwidth.THIRD_OCTAVE) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FULL_OCTAVE) ? LDConstants.FullOctaveBins : 0));
+            int arraySize = ((bw == Rt60Bandwidth.ThirdOctave) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FullOctave) ? LDConstants.FullOctaveBins : 0));
 
             int startAt = (arraySize == LDConstants.FullOctaveBins) ? 1 : 0;
             int incrBy = (arraySize == LDConstants.FullOctaveBins) ? 3 : 1;
@@ -1231,8 +1231,8 @@ namespace BrireTo.SDK.PrileNix
                     // Replace values that can't be calculated
                     switch (recId)
                     {
-                        case Rt60RecType.TotalTimpone:
-                        case Rt60RecType.DeclinePosDuration:
+                        case Rt60RecType.T20:
+                        case Rt60RecType.T30:
                             // Duration columns configured in milliseconds are scaled here, before
                             // the invalid check, so the check compares the scaled value; for
                             // example 0.85 s becomes 850.
@@ -1248,15 +1248,15 @@ namespace BrireTo.SDK.PrileNix
                                 val = LDConstants.InvalidVal;
                             }
                             break;
-                        case Rt60RecType.DeclineLevelLoss:
-                        case Rt60RecType.DeclineTimpone20:
+                        case Rt60RecType.BtT30:
+                        case Rt60RecType.BtT20:
                             if (val < LDConstants.InvalidVal || val == 0)
                             {
                                 val = LDConstants.InvalidVal;
                             }
                             break;
-                        case Rt60RecType.Timpone20:
-                        case Rt60RecType.Timpone30:
+                        case Rt60RecType.BkT20:
+                        case Rt60RecType.BkT30:
                             // T20 and T30 keep a genuine zero; only values below InvalidVal are
                             // clamped, so every uncalculable value collapses to the one sentinel.
                             if (val < LDConstants.InvalidVal)
@@ -1264,8 +1264,8 @@ namespace BrireTo.SDK.PrileNix
                                 val = LDConstants.InvalidVal;
                             }
                             break;
-                        case Rt60RecType.Errors20:
-                        case Rt60RecType.DeclineTimpone30:
+                        case Rt60RecType.CoT20:
+                        case Rt60RecType.CoT30:
                             // Per-mil columns are scaled by 1000, so a ratio of 0.004 is written
                             // as 4.0 and compared against the Permil05 and Permil10 thresholds on
                             // the same scale.
@@ -1278,10 +1278,10 @@ namespace BrireTo.SDK.PrileNix
                                 val = LDConstants.InvalidVal;
                             }
                             break;
-                        case Rt60RecType.Errors30:
-                        case Rt60RecType.Errors20Percentage:
-                        case Rt60RecType.Errors30Percentage:
-                        case Rt60RecType.Percentage30:
+                        case Rt60RecType.CuT20:
+                        case Rt60RecType.SdT20:
+                        case Rt60RecType.CuT30:
+                        case Rt60RecType.SdT30:
                             // Percentage columns are scaled by 100, so 0.07 becomes 7.0; this
                             // matches BuildRt60DataTable, which multiplies Percent05 and Percent10
                             // by 100 for the thresholds.
@@ -1320,8 +1320,8 @@ namespace BrireTo.SDK.PrileNix
 
             switch (wbFmt)
             {
-                case Rt60RecType.Timpone20:
-                case Rt60RecType.Timpone30:
+                case Rt60RecType.BkT20:
+                case Rt60RecType.BkT30:
                     {
                         // For T20 and T30 the thresholds are compared as a lower bound. A value
                         // below ValOne fails, a value equal to it is marginal, and a value above
@@ -1331,16 +1331,16 @@ namespace BrireTo.SDK.PrileNix
                         range.AddConditionalFormat().WhenGreaterThan(lowLimit).Fill.SetBackgroundColor(bgColor_wbFmt3);
                     }
                     break;
-                case Rt60RecType.DeclineLevelLoss:
-                case Rt60RecType.DeclineTimpone20:
+                case Rt60RecType.BtT30:
+                case Rt60RecType.BtT20:
                     {
                         range.AddConditionalFormat().WhenLessThan(lowLimit).Fill.SetBackgroundColor(bgColor_wbFmt1);
                         range.AddConditionalFormat().WhenEquals(lowLimit).Fill.SetBackgroundColor(bgColor_wbFmt2);
                         range.AddConditionalFormat().WhenGreaterThan(lowLimit).Fill.SetBackgroundColor(bgColor_wbFmt3);
                     }
                     break;
-                case Rt60RecType.Errors20:
-                case Rt60RecType.DeclineTimpone30:
+                case Rt60RecType.CoT20:
+                case Rt60RecType.CoT30:
                     {
                         // The pass and marginal bands both start at 0, so any negative value falls
                         // outside 0 to ValTwo and is marked red.
@@ -1349,8 +1349,8 @@ namespace BrireTo.SDK.PrileNix
                         range.AddConditionalFormat().WhenBetween(lowFail, lowLimit).Fill.SetBackgroundColor(bgColor_wbFmt3);
                     }
                     break;
-                case Rt60RecType.Errors30:
-                case Rt60RecType.Errors30Percentage:
+                case Rt60RecType.CuT20:
+                case Rt60RecType.CuT30:
                     {
                         // This case swaps the colours, so the 0 to ValOne band is green and the
                         // wider -ValOne to ValTwo band is yellow. The narrower band is added
@@ -1363,8 +1363,8 @@ namespace BrireTo.SDK.PrileNix
                         range.AddConditionalFormat().WhenBetween(negLowLimit, highLimit).Fill.SetBackgroundColor(bgColor_wbFmt3);
                     }
                     break;
-                case Rt60RecType.Errors20Percentage:
-                case Rt60RecType.Percentage30:
+                case Rt60RecType.SdT20:
+                case Rt60RecType.SdT30:
                     {
                         range.AddConditionalFormat().WhenNotBetween(lowFail, highLimit).Fill.SetBackgroundColor(bgColor_wbFmt1);
                         range.AddConditionalFormat().WhenBetween(lowLimit, highLimit).Fill.SetBackgroundColor(bgColor_wbFmt2);
@@ -1412,13 +1412,13 @@ namespace BrireTo.SDK.PrileNix
 
         private void BuildRt60TimeSeriesDataTable(DataTable dt)
         {
-            Frequency hz_val = Frequency.FREQ_1KHZ;
-            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.FREQ_1KHZ);
-            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.FREQ_1KHZ);
+            Frequency hz_val = Frequency.Freq_1000;
+            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.Freq_1000);
+            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.Freq_1000);
             Rt60Bandwidth bw = Record.GetRT60Bandwidth();
             
             string colheading = string.Empty;
-            int arraySize = ((bw == Rt60Bandwidth.THIRD_OCTAVE) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FULL_OCTAVE) ? LDConstants.FullOctaveBins : 0));
+            int arraySize = ((bw == Rt60Bandwidth.ThirdOctave) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FullOctave) ? LDConstants.FullOctaveBins : 0));
             int startAt = (arraySize == LDConstants.FullOctaveBins) ? 1 : 0;
             int incrBy = (arraySize == LDConstants.FullOctaveBins) ? 3 : 1;
 
@@ -1442,11 +1442,11 @@ namespace BrireTo.SDK.PrileNix
             // Sample time is sample times samplePeriod, so row 0 is at time 0. With a period of
             // 0.01, sample 5 is at 0.05.
             float samplePeriod = Record.P1.Rx.T2.GetSamplePeriod(Record.Rt60SamplePeriod);
-            Frequency hz_val = Frequency.FREQ_1KHZ;
-            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.FREQ_1KHZ);
-            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.FREQ_1KHZ);
+            Frequency hz_val = Frequency.Freq_1000;
+            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.Freq_1000);
+            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.Freq_1000);
             Rt60Bandwidth bw = Record.GetRT60Bandwidth();
-            int arraySize = ((bw == Rt60Bandwidth.THIRD_OCTAVE) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FULL_OCTAVE) ? LDConstants.FullOctaveBins : 0));
+            int arraySize = ((bw == Rt60Bandwidth.ThirdOctave) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FullOctave) ? LDConstants.FullOctaveBins : 0));
             int startAt = (arraySize == LDConstants.FullOctaveBins) ? 1 : 0;
             int incrBy = (arraySize == LDConstants.FullOctaveBins) ? 3 : 1;
 
@@ -1476,12 +1476,12 @@ namespace BrireTo.SDK.PrileNix
         private void BuildRt60DetailTimeSeriesDataRecords(DataTable dt)
         {
             float samplePeriod = Record.P1.Rx.T2.GetSamplePeriod(Record.Rt60SamplePeriod);
-            Frequency hz_val = Frequency.FREQ_1KHZ;
-            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.FREQ_1KHZ);
-            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.FREQ_1KHZ);
+            Frequency hz_val = Frequency.Freq_1000;
+            Frequency lc = (Frequency)((int)Record.LoBand - (int)Frequency.Freq_1000);
+            Frequency hc = (Frequency)((int)Record.HiBand - (int)Frequency.Freq_1000);
 
             Rt60Bandwidth bw = Record.GetRT60Bandwidth();
-            int arraySize = ((bw == Rt60Bandwidth.THIRD_OCTAVE) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FULL_OCTAVE) ? LDConstants.FullOctaveBins : 0));
+            int arraySize = ((bw == Rt60Bandwidth.ThirdOctave) ? LDConstants.ThirdOctaveBins : ((bw == Rt60Bandwidth.FullOctave) ? LDConstants.FullOctaveBins : 0));
             int startAt = (arraySize == LDConstants.FullOctaveBins) ? 1 : 0;
             int incrBy = (arraySize == LDConstants.FullOctaveBins) ? 3 : 1;
 

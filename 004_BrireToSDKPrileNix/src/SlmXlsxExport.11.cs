@@ -343,7 +343,7 @@ namespace BrireTo.SDK.PrileNix
 				if (localized) LDCore.SetDefaultCulture(new CultureInfo(entryCultureInfo));
 			}
 		}
-		public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.THData)
+		public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory)
 		{
 			DataTable thTable = null;
 

@@ -407,7 +407,7 @@ namespace BrireTo.SDK.PrileNix
             name = name3 + " - " + name4;
             dt.Columns.Add(name, typeof(float));
 
-            if ((Record.PurOptions & 0x200u) > 0 && Record.WeatherOption > WeatherEnable.NoWeather)
+            if ((Record.PurOptions & 0x200u) > 0 && Record.WeatherOption > WeatherEnable.None)
             {
                 var colType = typeof(float);
                 var unit1 = Record.GetPreferredUnits(UnitType.WindSpeed);
@@ -430,15 +430,15 @@ namespace BrireTo.SDK.PrileNix
                 // unit1 is reused here for the direction unit text, replacing the wind speed unit.
                 switch (Record.WindDirection)
                 {
-                    case WindDirection.COMPASS:
+                    case WindDirection.Compass:
                         unit1 = $"({Resources.GIDS_compass})";
                         // Compass direction is text, so this column is typed as a string.
                         colType = typeof(string); //this is actually a string
                         break;
-                    case WindDirection.PERCENT:
+                    case WindDirection.Percent:
                         unit1 = $"(% {Resources.GIDS_percent})";
                         break;
-                    case WindDirection.VOLTAGE:
+                    case WindDirection.Volts:
                         unit1 = $"({Resources.GIDS_vVolts})";
                         break;
                     default:
@@ -464,7 +464,7 @@ namespace BrireTo.SDK.PrileNix
                 dt.Columns.Add(name, typeof(float));
                 name = Resources.GIDS_minHumidity + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
-                if (Record.WeatherOption == WeatherEnable.TempHumidityRainBarometer)
+                if (Record.WeatherOption == WeatherEnable.Vaisala)
                 {
                     unit1 = Record.GetPreferredUnits(UnitType.Pressure);
                     name = Resources.GIDS_barometerAvg + " (" + unit1 + ")";

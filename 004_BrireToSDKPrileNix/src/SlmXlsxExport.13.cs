@@ -212,7 +212,7 @@ namespace BrireTo.SDK.PrileNix
             // humidity are written for any enabled option; pressure, rain and hail are written
             // only for Metric.
             if ((Record.PurOptions & 512) > 0 &&
-                Record.WeatherOption > WeatherEnable.Off)
+                Record.WeatherOption > WeatherEnable.None)
             {
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedAvg);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
@@ -260,7 +260,7 @@ namespace BrireTo.SDK.PrileNix
                     dblString = dblAlt.ToString();
                 }
 
-                if (Record.WindDirection == WindDirection.Cardinal)
+                if (Record.WindDirection == WindDirection.Compass)
                 {
                     // Cardinal output is a string, so the invalid marker is rewritten in
                     // one-decimal form to match numeric columns.
@@ -426,7 +426,7 @@ namespace BrireTo.SDK.PrileNix
             // every third third-octave index, starting at 1, as the full octave bands.
             if ((Record.PurOptions & 262144) > 0
                 && (Record.PurOptions & 2) > 0 && Record.FullOctaveSpectra.bandWidth > 0
-                && Record.ObaWeightIndex == WeightingNdx.ZWeight)
+                && Record.ObaWeightIndex == WeightingNdx.Z)
             {
                 float[] fullOct = new float[FullOctaveBins];
                 dblAlt = 0;
@@ -465,7 +465,7 @@ namespace BrireTo.SDK.PrileNix
             // OneOverThird here selects the full octave (1/1) headings, and FullOctave selects the
             // third octave headings below. The same swapped values are passed to the label and
             // format calls, so keep them paired.
-            if ((ObaBandwidth.OneOverThird == band) || (ObaBandwidth.Both == band))
+            if ((ObaBandwidth.ThirdOctave == band) || (ObaBandwidth.Both == band))
             {
                 // see if there are any full octaves to output, only record needs to have purchased options
                 if ((Record.PurOptions & 2) > 0 && Record.FullOctaveSpectra.bandWidth > 0)
@@ -480,11 +480,11 @@ namespace BrireTo.SDK.PrileNix
                     {
                         for (int ndx = 0; ndx < FullOctaveBins; ndx++)
                         {
-                            frequency = GetObaFrequencyLabel(ObaBandwidth.OneOverThird, ndx);
+                            frequency = GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, ndx);
                             headColumn = frequency;
                             headColumn = string.Format("{0}{1}", rowHeading[spectra], frequency);
                             dt.Columns.Add(headColumn, typeof(float));
-                            AddObaConditionalFormat(ObaBandwidth.OneOverThird, dt.Columns.Count, ndx);
+                            AddObaConditionalFormat(ObaBandwidth.ThirdOctave, dt.Columns.Count, ndx);
                         }
                     }
                 }

@@ -204,16 +204,16 @@ namespace BrireTo.SDK.PrileNix
 				string suffix;
 				switch (Record.WindDirection)
 				{
-					case WindDirection.Headings:
+					case WindDirection.Compass:
 						// Headings are written as text, so both direction columns become string
 						// columns. Other units stay numeric.
 						t = typeof(string);
 						suffix = "";
 						break;
-					case WindDirection.Gradians:
+					case WindDirection.Percent:
 						suffix = " (%)";
 						break;
-					case WindDirection.Mils:
+					case WindDirection.Volts:
 						suffix = " (V)";
 						break;
 					default:
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.PrileNix
 				}
 				else
 				{
-					if (Record.WindDirection == WindDirection.Headings)
+					if (Record.WindDirection == WindDirection.Compass)
 					{
 						row[col++] = dir;
 					}
@@ -431,7 +431,7 @@ namespace BrireTo.SDK.PrileNix
 				}
 				else
 				{
-					if (Record.WindDirection == WindDirection.Headings)
+					if (Record.WindDirection == WindDirection.Compass)
 					{
 						row[col++] = dir;
 					}

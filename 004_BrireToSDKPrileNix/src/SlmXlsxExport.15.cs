@@ -28,54 +28,54 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.LAF:
-                case TriggerSource.LAI:
-                case TriggerSource.LAeq:
-                case TriggerSource.LApk:
-                case TriggerSource.LAS:
+                case TriggerSource.AFast:
+                case TriggerSource.AImpulse:
+                case TriggerSource.ALinear:
+                case TriggerSource.APeak:
+                case TriggerSource.ASlow:
                     // Weighting indexes 0, 1 and 2 stand for A, C and Z and are passed to
                     // MakeLWeightDetectorString.
                     weightingNdx = 0;
                     break;
-                case TriggerSource.LCF:
-                case TriggerSource.LCI:
-                case TriggerSource.LCeq:
-                case TriggerSource.LCpk:
-                case TriggerSource.LCS:
+                case TriggerSource.CFast:
+                case TriggerSource.CImpulse:
+                case TriggerSource.CLinear:
+                case TriggerSource.CPeak:
+                case TriggerSource.CSlow:
                     weightingNdx = 1;
                     break;
-                case TriggerSource.LZF:
-                case TriggerSource.LZI:
-                case TriggerSource.LZeq:
-                case TriggerSource.LZpk:
-                case TriggerSource.LZS:
+                case TriggerSource.ZFast:
+                case TriggerSource.ZImpulse:
+                case TriggerSource.ZLinear:
+                case TriggerSource.ZPeak:
+                case TriggerSource.ZSlow:
                     weightingNdx = 2;
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.FullSpectra4All:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaFullSpectrum4All:
                     detector = Resources.GIDS_FullSpectra;
                     detectorWeighting = Resources.GIDS_All;
                     break;
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.FullSpectra4Any:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaFullSpectrum4Any:
                     detector = Resources.GIDS_FullSpectra;
                     detectorWeighting = Resources.GIDS_Any;
                     break;
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.ThirdSpectra4All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum4All:
                     detector = Resources.GIDS_ThirdSpectra;
                     detectorWeighting = Resources.GIDS_All;
                     break;
-                case TriggerSource.ThirdSpectra1Any:
-                case TriggerSource.ThirdSpectra2Any:
-                case TriggerSource.ThirdSpectra3Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     detector = Resources.GIDS_ThirdSpectra;
                     detectorWeighting = Resources.GIDS_Any;
                     break;
@@ -88,52 +88,52 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.LAI:
-                case TriggerSource.LCI:
-                case TriggerSource.LZI:
+                case TriggerSource.AImpulse:
+                case TriggerSource.CImpulse:
+                case TriggerSource.ZImpulse:
                     // Detector index 0 is impulse, 1 fast and 2 slow; eq keeps -1 so no time
                     // constant is shown.
                     detectorNdx = 0;
                     break;
-                case TriggerSource.LAF:
-                case TriggerSource.LCF:
-                case TriggerSource.LZF:
+                case TriggerSource.AFast:
+                case TriggerSource.CFast:
+                case TriggerSource.ZFast:
                     detectorNdx = 1;
                     break;
-                case TriggerSource.LAS:
-                case TriggerSource.LCS:
-                case TriggerSource.LZS:
+                case TriggerSource.ASlow:
+                case TriggerSource.CSlow:
+                case TriggerSource.ZSlow:
                     detectorNdx = 2;
                     break;
-                case TriggerSource.LAeq:
-                case TriggerSource.LCeq:
-                case TriggerSource.LZeq:
+                case TriggerSource.ALinear:
+                case TriggerSource.CLinear:
+                case TriggerSource.ZLinear:
                     detectorNdx = -1;
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.ThirdSpectra1Any:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
                     // For spectra sources this field holds the spectrum number rather than a
                     // weighting.
                     weighting = "1";
                     break;
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.ThirdSpectra2Any:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
                     weighting = "2";
                     break;
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.ThirdSpectra3Any:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
                     weighting = "3";
                     break;
-                case TriggerSource.FullSpectra4All:
-                case TriggerSource.ThirdSpectra4All:
-                case TriggerSource.FullSpectra4Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaFullSpectrum4All:
+                case TriggerSource.ObaThirdSpectrum4All:
+                case TriggerSource.ObaFullSpectrum4Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     weighting = "4";
                     break;
                 default:
@@ -144,52 +144,52 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.SPL1:
+                case TriggerSource.Spl1:
                     name = "SPL 1";
                     break;
                 case TriggerSource.Peak1:
                     name = "Peak 1";
                     break;
-                case TriggerSource.LAeq:
-                case TriggerSource.LCeq:
-                case TriggerSource.LZeq:
+                case TriggerSource.ALinear:
+                case TriggerSource.CLinear:
+                case TriggerSource.ZLinear:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "eq");
                     break;
-                case TriggerSource.LApk:
-                case TriggerSource.LCpk:
-                case TriggerSource.LZpk:
+                case TriggerSource.APeak:
+                case TriggerSource.CPeak:
+                case TriggerSource.ZPeak:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "pk");
                     break;
-                case TriggerSource.LAF:
-                case TriggerSource.LCF:
-                case TriggerSource.LZF:
-                case TriggerSource.LAI:
-                case TriggerSource.LCI:
-                case TriggerSource.LZI:
-                case TriggerSource.LAS:
-                case TriggerSource.LCS:
-                case TriggerSource.LZS:
+                case TriggerSource.AFast:
+                case TriggerSource.CFast:
+                case TriggerSource.ZFast:
+                case TriggerSource.AImpulse:
+                case TriggerSource.CImpulse:
+                case TriggerSource.ZImpulse:
+                case TriggerSource.ASlow:
+                case TriggerSource.CSlow:
+                case TriggerSource.ZSlow:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "");
                     break;
                 case TriggerSource.RunningLeq:
                     name = Resources.GIDS_RunningLeq ?? "";
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.FullSpectra4All:
-                case TriggerSource.ThirdSpectra4All:
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.ThirdSpectra1Any:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.ThirdSpectra2Any:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.ThirdSpectra3Any:
-                case TriggerSource.FullSpectra4Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaFullSpectrum4All:
+                case TriggerSource.ObaThirdSpectrum4All:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
+                case TriggerSource.ObaFullSpectrum4Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     // Spectra labels read as kind, number and All or Any in brackets.
                     name = $"{detector} {weighting} ({detectorWeighting})";
                     break;
@@ -228,13 +228,13 @@ namespace BrireTo.SDK.PrileNix
                 // Add met
                 if ((Record?.Events?[0].ETHData?.EventTHRecordVersion > 1) &&
                     ((((ILDRecord)Record).PurOptions & 512u) > 0) &&
-                    ((int)Record.WeatherOption > (int)WeatherEnable.NotAvailable))
+                    ((int)Record.WeatherOption > (int)WeatherEnable.None))
                 {
                     System.Type metType = typeof(float);
                     string units1 = string.Empty;
                     switch (Record.WindDirection)
                     {
-                        case WindDirection.None:
+                        case WindDirection.Compass:
                             // With no direction scaling the direction is text, so the column holds
                             // strings.
                             metType = typeof(string);
@@ -290,7 +290,7 @@ namespace BrireTo.SDK.PrileNix
             row[col] = val;
             col++;
             if ((ethm?.EventTHRecordVersion > 1) && ((((ILDRecord)Record).PurOptions & 512u) > 0) &&
-                ((int)Record.WeatherOption > (int)WeatherEnable.NotAvailable))
+                ((int)Record.WeatherOption > (int)WeatherEnable.None))
             {
                 val = ValidateWeatherValue(ethm.ETHRecs[sample].wind.max_speed);
 
@@ -318,7 +318,7 @@ namespace BrireTo.SDK.PrileNix
                     // with one decimal, even if a direction was read.
                     row[col] = LDConstants.InvalidVal.ToString("F1");
                 }
-                else if (Record.WindDirection == WindDirection.None)
+                else if (Record.WindDirection == WindDirection.Compass)
                 {
                     row[col] = vDir;
                 }
@@ -667,7 +667,7 @@ namespace BrireTo.SDK.PrileNix
         /// </summary>
         private void HandleCompass(ref string units, ref System.Type colType)
         {
-            if (Record.WindDirection == WindDirection.None)
+            if (Record.WindDirection == WindDirection.Compass)
             {
                 colType = typeof(string);
                 units = string.Empty;

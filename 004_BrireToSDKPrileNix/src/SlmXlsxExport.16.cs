@@ -243,8 +243,8 @@ namespace BrireTo.SDK.PrileNix
                             (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.UT_Temp, Record.WeatherOption,
                                 thValToPut);
                     }
-                    else if (WeatherEnable.WeatherEnable_On == Record.WeatherOption ||
-                             WeatherEnable.WeatherEnable_Json == Record.WeatherOption)
+                    else if (WeatherEnable.WeatherInt == Record.WeatherOption ||
+                             WeatherEnable.Vaisala == Record.WeatherOption)
                     {
                         //correct the weather data
                         switch (vId)
@@ -293,37 +293,37 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THPL_Air_x_D_Max:
                                 // These fields only exist in JSON weather data; for other options
                                 // the item is skipped entirely, with no column or ovsCnt advance.
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoise, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THLD_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_DisplacementAltitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THVG_xD:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindSpeedAlt, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THND_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoiseAlt, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHNL_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_DisplacementAltitudeAlt, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THNL_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_Distance, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHD_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_Height, Record.WeatherOption, thValToPut);
                                 break;
@@ -336,7 +336,7 @@ namespace BrireTo.SDK.PrileNix
                     //if string repr. of wind dir requiested, then write the string not the computed value
                     if (THOptionId.id_TH_THxD_MaxDir == vId || THOptionId.id_TH_THAM_xD_Dir == vId)
                     {
-                        if (WindDirection.WIND_DIR_compass == Record.WindDirection)
+                        if (WindDirection.Compass == Record.WindDirection)
                         {
                             row[col] = strValToPut;
                         }

@@ -32,14 +32,14 @@ namespace BrireTo.SDK.PrileNix {
       int gustCount = 0;
       int x = fr;
       switch (exportType) {
-        case ExportTab.Lr:
+        case ExportTab.EventTimeHistory:
           stylesCol.Add(11);
           stylesCol.Add(10);
           stylesCol.Add(4);
           stylesCol.Add(0);
           break;
 
-        case ExportTab.Identifier:
+        case ExportTab.TimeHistory:
           stylesCol.Add(10);
           stylesCol.Add(11);
           stylesCol.Add(8);
@@ -67,11 +67,11 @@ namespace BrireTo.SDK.PrileNix {
           for (int i = 0; i < cols; i++) {
             attributes = new List<OpenXmlAttribute>();
             string val = string.Empty;
-            if (ExportTab.Identifier == exportType) {
+            if (ExportTab.TimeHistory == exportType) {
               // Gust and average wind direction columns are 1-based, and a value of 0 or less
               // turns them off. Their content comes from the prepared lists, not from the DataRow.
               if ((GustCol > 0 && (i + 1) == GustCol) || (AveWindDirCol > 0 && (i + 1) == AveWindDirCol)) {
-                if (Record.WindDirection != WindDirection.Unknown) {
+                if (Record.WindDirection != WindDirection.Compass) {
                   attributes.Add(new OpenXmlAttribute("t", null, "n"));
                 } else {
                   attributes.Add(new OpenXmlAttribute("t", null, "str"));

@@ -237,7 +237,7 @@ namespace BrireTo.SDK.PrileNix
             if ((Record.PurOptions & PurchaseOptionFlag.Weather) > 0)
             {
                 // Weather rows also need the weather option to be enabled, not just purchased.
-                if (Record.WeatherOption > WeatherEnable.Disabled)
+                if (Record.WeatherOption > WeatherEnable.None)
                 {
                     s = Resources.GIDS_weather;
                     AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);

@@ -324,9 +324,9 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// weighting text.
 		switch (Record.Detector)
 		{
-			case DetectorId.fast: value = Strings.Properties.Resources.GIDS_fast; break;
-			case DetectorId.impulse: value = Strings.Properties.Resources.GIDS_impulse; break;
-			case DetectorId.slow: value = Strings.Properties.Resources.GIDS_slow; break;
+			case DetectorId.Fast: value = Strings.Properties.Resources.GIDS_fast; break;
+			case DetectorId.Impulse: value = Strings.Properties.Resources.GIDS_impulse; break;
+			case DetectorId.Slow: value = Strings.Properties.Resources.GIDS_slow; break;
 		}
 
 		AddSummaryRow(ws, r, c, label, value);
@@ -366,11 +366,11 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			{
 				// The same CLOW range reads "high" on LDL7xx and "normal" on other meters, so the
 				// label depends on the meter type.
-				value = range == ObaRange.CLOW ? Strings.Properties.Resources.GIDS_high : Strings.Properties.Resources.GIDS_normal;
+				value = range == ObaRange.Low ? Strings.Properties.Resources.GIDS_high : Strings.Properties.Resources.GIDS_normal;
 			}
 			else
 			{
-				value = range == ObaRange.CLOW ? Strings.Properties.Resources.GIDS_normal : Strings.Properties.Resources.GIDS_low;
+				value = range == ObaRange.Low ? Strings.Properties.Resources.GIDS_normal : Strings.Properties.Resources.GIDS_low;
 			}
 			AddSummaryRow(ws, r, c, label, value);
 			r++;
@@ -378,9 +378,9 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			label = Strings.Properties.Resources.GIDS_obaBandwidth;
 			switch (Record.ObaBandWidth)
 			{
-				case ObaBandwidth.Full: value = Strings.Properties.Resources.GIDS_fullOctave; break;
-				case ObaBandwidth.Third: value = Strings.Properties.Resources.GIDS_thirdOctave; break;
-				case ObaBandwidth.FullAndThird: value = Strings.Properties.Resources.GIDS_fullAndThirdOctave; break;
+				case ObaBandwidth.FullOctave: value = Strings.Properties.Resources.GIDS_fullOctave; break;
+				case ObaBandwidth.ThirdOctave: value = Strings.Properties.Resources.GIDS_thirdOctave; break;
+				case ObaBandwidth.Both: value = Strings.Properties.Resources.GIDS_fullAndThirdOctave; break;
 				default: value = Strings.Properties.Resources.GIDS_none; break;
 			}
 

@@ -575,21 +575,21 @@ namespace BrireTo.SDK.PrileNix
         private static string FormatCalCheckState(uint flags)
         {
             CalCheckState state = (CalCheckState)flags;
-            if (state == CalCheckState.CK_STABLE)
+            if (state == CalCheckState.Complete)
             {
                 return Resources.GIDS_stable;
             }
 
             List<string> notes = new List<string>();
-            if ((state & CalCheckState.CK_UNSTABLE) != 0)
+            if ((state & CalCheckState.Unstable) != 0)
             {
                 notes.Add(Resources.GIDS_Unstable);
             }
-            if ((state & CalCheckState.CK_UNDER_RANGE) != 0)
+            if ((state & CalCheckState.UnderRange) != 0)
             {
                 notes.Add(CalCheckUnderRangeText);
             }
-            if ((state & CalCheckState.CK_OVERLOAD) != 0)
+            if ((state & CalCheckState.Overload) != 0)
             {
                 notes.Add(Resources.GIDS_overload);
             }

@@ -289,13 +289,13 @@ namespace BrireTo.SDK.PrileNix
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
                     // Full octave OBA table
-                    WriteSpectraToExcel(ws, ObaBandwidth.FULL_OCTAVE, ref r, ref c);
+                    WriteSpectraToExcel(ws, ObaBandwidth.FullOctave, ref r, ref c);
                     r++;
                     // For the full octave, Ln spectra are written only when the record's OBA
                     // bandwidth is exactly FULL_OCTAVE. The third-octave block also accepts BOTH.
-                    if (ObaBandwidth.FULL_OCTAVE == Record!.ObaBandWidth && Record!.IsSpectralLnAvailable())
+                    if (ObaBandwidth.FullOctave == Record!.ObaBandWidth && Record!.IsSpectralLnAvailable())
                     {
-                        WriteSlmObaSpectraLn(ws, ObaBandwidth.FULL_OCTAVE, ref r, ref c);
+                        WriteSlmObaSpectraLn(ws, ObaBandwidth.FullOctave, ref r, ref c);
                         r++;
                     }
                 }
@@ -305,15 +305,15 @@ namespace BrireTo.SDK.PrileNix
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
                     // 1/3 octave OBA table
-                    WriteSpectraToExcel(ws, ObaBandwidth.THIRD_OCTAVE, ref r, ref c);
+                    WriteSpectraToExcel(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
                     r++;
                     // Third-octave LN spectra too if available
-                    if (ObaBandwidth.THIRD_OCTAVE == Record!.ObaBandWidth ||
-                        ObaBandwidth.BOTH == Record!.ObaBandWidth)
+                    if (ObaBandwidth.ThirdOctave == Record!.ObaBandWidth ||
+                        ObaBandwidth.Both == Record!.ObaBandWidth)
                     {
                         if (Record!.IsSpectralLnAvailable())
                         {
-                            WriteSlmObaSpectraLn(ws, ObaBandwidth.THIRD_OCTAVE, ref r, ref c);
+                            WriteSlmObaSpectraLn(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
                             r++;
                         }
                     }
@@ -326,7 +326,7 @@ namespace BrireTo.SDK.PrileNix
                     heading = Resources.GIDS_fullObaRefSpectra;
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
-                    WriteReferenceSpectra(ws, ObaBandwidth.FULL_OCTAVE, ref r, ref c);
+                    WriteReferenceSpectra(ws, ObaBandwidth.FullOctave, ref r, ref c);
                     r++;
                 }
                 if (isThirdOctavePresent && Record!.ThirdOctaveReferenceSpectra1Name.Length > 0)
@@ -334,7 +334,7 @@ namespace BrireTo.SDK.PrileNix
                     heading = Resources.GIDS_thirdObaRefSpectra;
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
-                    WriteReferenceSpectra(ws, ObaBandwidth.THIRD_OCTAVE, ref r, ref c);
+                    WriteReferenceSpectra(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
                     r++;
                 }
                 r++;
@@ -343,7 +343,7 @@ namespace BrireTo.SDK.PrileNix
                     heading = Resources.GIDS_fullObaUnderRange;
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
-                    WriteUnderRangeSpectra(ws, ObaBandwidth.FULL_OCTAVE, ref r, ref c);
+                    WriteUnderRangeSpectra(ws, ObaBandwidth.FullOctave, ref r, ref c);
                     r++;
                 }
                 if (isThirdOctavePresent)
@@ -351,7 +351,7 @@ namespace BrireTo.SDK.PrileNix
                     heading = Resources.GIDS_thirdObaUnderRange;
                     AddSectionHeadingRow(ws, r, 1, heading, 1, false);
                     r++;
-                    WriteUnderRangeSpectra(ws, ObaBandwidth.THIRD_OCTAVE, ref r, ref c);
+                    WriteUnderRangeSpectra(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
                     r++;
                 }
                 ws.Columns().AdjustToContents();
@@ -368,7 +368,7 @@ namespace BrireTo.SDK.PrileNix
                 // Column 1 is the frequency label. Each bin's format is registered with the column
                 // count after adding, which is its 1-based sheet column when the table starts at
                 // column 1.
-                int numBins = ObaBandwidth.FULL_OCTAVE == band ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
+                int numBins = ObaBandwidth.FullOctave == band ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
                 for (int f = 0; f < numBins; f++)
                 {
                     hdr = SlmConstants.GetObaFrequencyLabel(band, f);
@@ -396,7 +396,7 @@ namespace BrireTo.SDK.PrileNix
 
             switch (band)
             {
-                case ObaBandwidth.FULL_OCTAVE:
+                case ObaBandwidth.FullOctave:
                     info = Record!.FullOctaveSpectra;
                     numBins = LDConstants.FullOctaveBins;
                     labels.Add(Resources.GIDS_overallFullSpectra);
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.PrileNix
                     offsetIfFull = 1;
                     offsetMultiple = 3;
                     break;
-                case ObaBandwidth.THIRD_OCTAVE:
+                case ObaBandwidth.ThirdOctave:
                 default:
                     info = Record!.ThirdOctaveSpectra;
                     numBins = LDConstants.ThirdOctaveBins;
@@ -444,7 +444,7 @@ namespace BrireTo.SDK.PrileNix
 
             // Combined level of the 20-200 Hz third octave bands
             int awCols = 0;
-            if (ObaBandwidth.THIRD_OCTAVE == band)
+            if (ObaBandwidth.ThirdOctave == band)
             {
                 dt.Rows.Add(dt.NewRow()); // Blank row
                 DataRow dr = dt.NewRow();

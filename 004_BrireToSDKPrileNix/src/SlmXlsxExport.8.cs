@@ -111,7 +111,7 @@ namespace BrireTo.SDK.PrileNix
             str = "Ln";
             table.Columns.Add(str, typeof(float));
             string[] frequencyLabels = Record.GetObaFrequencyLabels(intervals.NumOba,true);
-            ObaBandwidth bandwidth = (LDConstants.ThirdOctaveBins == intervals.NumOba ? ObaBandwidth.THIRD_OCTAVE : ObaBandwidth.FULL_OCTAVE);
+            ObaBandwidth bandwidth = (LDConstants.ThirdOctaveBins == intervals.NumOba ? ObaBandwidth.ThirdOctave : ObaBandwidth.FullOctave);
             for (int i = 0; i < frequencyLabels.Length; i++)
             {
                 str = frequencyLabels[i];

@@ -216,7 +216,7 @@ namespace BrireTo.SDK.PrileNix {
 			// Sound-record and duration columns are added for the 730 type or when event sound
 			// recording is on. This widens the header from 4 to 6 columns, and the notes column
 			// moves to match.
-			var includeSnd = Record.MeterType.Is730() || Record.MeasSettings.EventSoundRecEnable == PropOnOff_t.ON;
+			var includeSnd = Record.MeterType.Is730() || Record.MeasSettings.EventSoundRecEnable == PropOnOff_t.PROP_ON;
 			int lc = includeSnd ? 6 : 4;
 
 			ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FIVE_SIGNIFICANT_DIGITS)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
@@ -458,7 +458,7 @@ namespace BrireTo.SDK.PrileNix {
 			}
 		}
 		/// <inheritdoc/>
-		public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TIME_HISTORY) {
+		public override DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory) {
 			DataTable toDt = null;
 			IList<string[]> toData = new List<string[]>();
 
@@ -514,14 +514,14 @@ namespace BrireTo.SDK.PrileNix {
 					c = 2;
 					if (th.Flags.HasFlag(TimeHistoryFlags.START))
 						ws.Cell(r, 1).SetValue(Resources.GIDS_START).Style.Font.SetBold();
-					else if (th.Flags.HasFlag(TimeHistoryFlags.RUN_FINISHED)) {
+					else if (th.Flags.HasFlag(TimeHistoryFlags.STOP)) {
 						// A stop row closes any running non-motion gap, and its metric cells are
 						// left empty.
 						isOffPeriodStart = true;
 						ws.Cell(r, 1).SetValue(Resources.GIDS_stop1).Style.Font.SetBold();
 
 						CheckForMotion(ws, r, motionColumn, offPeriodThreshold, ref numOffPeriods, ref lastMotionRow);
-					} else if (th.Flags.HasFlag(TimeHistoryFlags.PAUSE))
+					} else if (th.Flags.HasFlag(TimeHistoryFlags.PAUSED))
 						ws.Cell(r, 1).SetValue(Resources.GIDS_pause).Style.Font.SetBold();
 
 					// second column - timestamp
@@ -540,7 +540,7 @@ namespace BrireTo.SDK.PrileNix {
 							}
 						}
 
-						if (th.Flags.HasFlag(TimeHistoryFlags.BUMPED)) {
+						if (th.Flags.HasFlag(TimeHistoryFlags.BUMP)) {
 							ws.Cell(r, bumpColumn).SetValue("✓");
 							if (SpartanG4Options.ExcludeBumpedData)   // gray out bumped data
 							{
@@ -548,7 +548,7 @@ namespace BrireTo.SDK.PrileNix {
 							}
 						}
 
-						if (th.Flags.HasFlag(TimeHistoryFlags.MTM)) {
+						if (th.Flags.HasFlag(TimeHistoryFlags.MOTION)) {
 							ws.Cell(r, motionColumn).SetValue("✓");
 							CheckForMotion(ws, r, motionColumn, offPeriodThreshold, ref numOffPeriods, ref lastMotionRow);
 						} else
@@ -1108,7 +1108,7 @@ namespace BrireTo.SDK.PrileNix {
 							value = string.Empty;
 
 							var dosemtr = Record.DoseCriteria[i];
-							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
+							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.Dose) {
 								// Criterion and shift times are in hours and are converted to
 								// seconds. For example, 8 h gives 28800 s.
 								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
@@ -1138,7 +1138,7 @@ namespace BrireTo.SDK.PrileNix {
 							value = string.Empty;
 
 							var dosemtr = Record.DoseCriteria[i];
-							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
+							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.Dose) {
 								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 								var nShiftTime = dosemtr.ShiftTime * LDConstants.SecondsPerHour;
 								_ = Record.Twa[i];
@@ -1167,7 +1167,7 @@ namespace BrireTo.SDK.PrileNix {
 						while (i < SpartanConstants.DoseChannels) {
 							value = string.Empty;
 							var dose = Record.DoseCriteria[i];
-							if (dose.Enabled && dose.Mode == DoseMode.DOSE) {
+							if (dose.Enabled && dose.Mode == DoseMode.Dose) {
 								var fLeq = Record.Twa[i].level.ToDecibels();
 
 								value = Record.FormatValue(fLeq, 1, 999);
@@ -1192,7 +1192,7 @@ namespace BrireTo.SDK.PrileNix {
 							value = string.Empty;
 
 							var dosemtr = Record.DoseCriteria[i];
-							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
+							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.Dose) {
 								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 								var fImTime = Record.Twa[i].time;
 								var n = Record.GetExchangeRateConstant(dosemtr.ExchangeRate);
@@ -1217,7 +1217,7 @@ namespace BrireTo.SDK.PrileNix {
 							value = string.Empty;
 
 							var dosemtr = Record.DoseCriteria[i];
-							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.DOSE) {
+							if (dosemtr.Enabled && dosemtr.Mode == DoseMode.Dose) {
 								var nCriterionTime = dosemtr.CriterionTime * LDConstants.SecondsPerHour;
 								var nShiftTime = dosemtr.ShiftTime * LDConstants.SecondsPerHour;
 								_ = Record.Twa[i];
@@ -1242,7 +1242,7 @@ namespace BrireTo.SDK.PrileNix {
 						hdrRow = hdrCol;
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
-							value = dose.Enabled && dose.Mode == DoseMode.DOSE ? $"{dose.CriterionLevel:F1}" : string.Empty;
+							value = dose.Enabled && dose.Mode == DoseMode.Dose ? $"{dose.CriterionLevel:F1}" : string.Empty;
 							ws.Cell(r, hdrRow).SetValue(value);
 
 							i++;
@@ -1257,7 +1257,7 @@ namespace BrireTo.SDK.PrileNix {
 						hdrRow = hdrCol;
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
-							var enabled = dose.Enabled && dose.Mode == DoseMode.DOSE;
+							var enabled = dose.Enabled && dose.Mode == DoseMode.Dose;
 
 							value = enabled && dose.ThresholdEnabled ? $"{dose.ThresholdLevel:F1}" :
 							enabled ? Resources.GIDS_off : string.Empty;
@@ -1278,7 +1278,7 @@ namespace BrireTo.SDK.PrileNix {
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
 
-							value = dose.Enabled && dose.Mode == DoseMode.DOSE ? $"{(int)dose.ExchangeRate:F1}" : string.Empty;
+							value = dose.Enabled && dose.Mode == DoseMode.Dose ? $"{(int)dose.ExchangeRate:F1}" : string.Empty;
 
 							ws.Cell(r, hdrRow).SetValue(value);
 
@@ -1908,7 +1908,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = Resources.GIDS_autoOffTime;
 				value = (string?)overall["OverallFile"]!["settings"]!["system"]!["AutoOffTime"]!;
-				value = value == DosAutoOff_t.OFF.ToString() ? Resources.GIDS_disabled ?? "" : Resources.GIDS_enabled ?? "";
+				value = value == DosAutoOff_t.AUTO_OFF_NEVER.ToString() ? Resources.GIDS_disabled ?? "" : Resources.GIDS_enabled ?? "";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
@@ -2536,16 +2536,16 @@ namespace BrireTo.SDK.PrileNix {
 		/// <returns></returns>
 		public virtual int BuildTimeHistoryDataRecord(DataRow row, TimeHistoryEntry_t entry) {
 			string? value;
-			var en = entry.Flags.HasFlag(TimeHistoryFlags.RUN_FINISHED) || entry.Flags.HasFlag(TimeHistoryFlags.PAUSE);
+			var en = entry.Flags.HasFlag(TimeHistoryFlags.STOP) || entry.Flags.HasFlag(TimeHistoryFlags.PAUSED);
 			int colNum;
 			switch (entry.Flags) {
 				case TimeHistoryFlags flags when flags.HasFlag(TimeHistoryFlags.START):
 					value = Resources.GIDS_START;
 					break;
-				case TimeHistoryFlags flags when flags.HasFlag(TimeHistoryFlags.RUN_FINISHED):
+				case TimeHistoryFlags flags when flags.HasFlag(TimeHistoryFlags.STOP):
 					value = Resources.GIDS_stop1;
 					break;
-				case TimeHistoryFlags flags when flags.HasFlag(TimeHistoryFlags.PAUSE):
+				case TimeHistoryFlags flags when flags.HasFlag(TimeHistoryFlags.PAUSED):
 					value = Resources.GIDS_pause;
 					break;
 				default: value = string.Empty;
@@ -2581,10 +2581,10 @@ namespace BrireTo.SDK.PrileNix {
 												entry.Flags.HasFlag(TimeHistoryFlags.OVERLOAD) ? "✓" : string.Empty;
 										break;
 									case MetricId.TMS_BUMP:
-										value = entry.Flags.HasFlag(TimeHistoryFlags.BUMPED) ? "✓" : string.Empty;
+										value = entry.Flags.HasFlag(TimeHistoryFlags.BUMP) ? "✓" : string.Empty;
 										break;
 									case MetricId.TMS_MOTION:
-										value = entry.Flags.HasFlag(TimeHistoryFlags.MTM) ? "✓" : string.Empty;
+										value = entry.Flags.HasFlag(TimeHistoryFlags.MOTION) ? "✓" : string.Empty;
 										break;
 									default:
 										value = entry.X21SpecialList[val.MetricListIndex];
@@ -2720,7 +2720,7 @@ namespace BrireTo.SDK.PrileNix {
 		/// later fills. Their names must match the ones it looks up: the plain name for one sheet,
 		/// and the name plus " 1", " 2", and so on for several.
 		/// </summary>
-		public virtual DataTable SetupTimeHistoryForSax(XLWorkbook wb, ExportTab tab = ExportTab.TIME_HISTORY) {
+		public virtual DataTable SetupTimeHistoryForSax(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory) {
 			DataTable toDt = null;
 			IList<string[]> toData = new List<string[]>();
 
@@ -2885,7 +2885,7 @@ namespace BrireTo.SDK.PrileNix {
 									// Determine row to insert sheet data...
 									// + 2 accounts for the header row and the 1-based row index in sheet
 									var fr = (2) + (i * SlmConstants.ChunkSize);
-									WriteRowsBySax(oxw, dt, fr, ExportTab.TIME_HISTORY);
+									WriteRowsBySax(oxw, dt, fr, ExportTab.TimeHistory);
 								}
 
 								oxw.WriteEndElement();

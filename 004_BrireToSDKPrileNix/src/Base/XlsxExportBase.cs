@@ -479,7 +479,7 @@ namespace BrireTo.SDK.PrileNix.Base
             return null;
         }
 
-        public virtual DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.ExportTabWorksheet)
+        public virtual DataTable CreateTimeHistorySheet(XLWorkbook wb, ExportTab tab = ExportTab.TimeHistory)
         {
             return null;
         }
