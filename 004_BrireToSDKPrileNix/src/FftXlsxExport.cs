@@ -316,7 +316,7 @@ namespace BrireTo.SDK.PrileNix
             var convAudio = (Record.SysProperties.XducerEnable.data > 0);
 
             //Set default styles
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             ws.Row(1).Style.Font.Bold = true;
             ws.Column(1).Style.Font.Bold = true;
@@ -456,7 +456,7 @@ namespace BrireTo.SDK.PrileNix
                     // trigger level is shown in decibels. units still holds the sensitivity string
                     // only when the transducer branch above set it.
                     num = convAudio ? ConvFunc(num) : SlmConvert.ToDecibels(num, true);
-                    numFormat = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+                    numFormat = LDCore.GetExcelFormatString(FormatType.F2, false);
                     AddSummaryRow(ws, ri++, ci, label, num, units, null, numFormat);
 
                     // Adding another gap
@@ -496,7 +496,7 @@ namespace BrireTo.SDK.PrileNix
 
                 label = ((Record.SysProperties.XducerEnable.data > 0) ? "RMS" : SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "eq"));
                 num = Record.Leq;
-                numFormat = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+                numFormat = LDCore.GetExcelFormatString(FormatType.F2, false);
                 AddSummaryRow(ws, ri, ci, label, num, oUnits, null, numFormat);
             }
             ri++;
@@ -545,7 +545,7 @@ namespace BrireTo.SDK.PrileNix
             label = Resources.GIDS_overloadDuration;
             num = Record.OverLoads.duration;
             units = "s";
-            numFormat = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+            numFormat = LDCore.GetExcelFormatString(FormatType.F2, false);
             AddSummaryRow(ws, ri++, ci, label, num, units, null, numFormat);
             ri++;
 
@@ -596,7 +596,7 @@ namespace BrireTo.SDK.PrileNix
             IXLWorksheet ws = wb.Worksheets.Add(sheetName);
 
             //Set default styles
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
             ws.Row(1).Style.Font.Bold = true;
             ws.Column(1).Style.Font.Bold = true;
@@ -762,7 +762,7 @@ namespace BrireTo.SDK.PrileNix
             row++;
 
             audibleStart = row;
-            string unit = horizontalUnits == "CPM" ? LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false) : LDCore.GetExcelFormatString(FormatType.EngineFourDec, false);
+            string unit = horizontalUnits == "CPM" ? LDCore.GetExcelFormatString(FormatType.F2, false) : LDCore.GetExcelFormatString(FormatType.F4, false);
             AddSummaryRow(ws, row++, 1, Resources.GIDS_fundamental, avgFreq, harmonics.fundamental, null, null, "", Single.PositiveInfinity, "");
             ws.Cell(row, 2).DataType = XLDataType.Number;
             ws.Cell(row, 2).Style.NumberFormat.Format = unit;
@@ -828,10 +828,10 @@ namespace BrireTo.SDK.PrileNix
             }
             //formats the magnitute in row audibleStart to the actual unit i.e. %
             ws.Range(row - 10, 3, row - 10, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-            ws.Range(row - 10, 2, row - 10, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineThreeDec, false);
+            ws.Range(row - 10, 2, row - 10, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3, false);
             //formats the magnitute in row subaudibleStart to the actual unit i.e. %
             ws.Range(row - 1, 3, row + 8, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-            ws.Range(row - 1, 2, row + 8, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineThreeDec, false);
+            ws.Range(row - 1, 2, row + 8, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3, false);
             ws.Range(startRow, 1, startRow, 1).Style.Fill.SetBackgroundColor(XLColor.FromArgb(200, 179, 255, 204));
             ws.Range(startRow, 1, startRow, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
 
@@ -844,7 +844,7 @@ namespace BrireTo.SDK.PrileNix
             // their size can vary widely.
             if (verticalUnits == "dB")
             {
-                ws.Range(startRow, 3, row, 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+                ws.Range(startRow, 3, row, 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
             }
             else
             {
@@ -880,7 +880,7 @@ namespace BrireTo.SDK.PrileNix
             IXLWorksheet ws = wb.Worksheets.Add(sheetName);
 
             //Set default styles
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
             ws.Style.Font.FontSize = 13.0f;
             ws.Row(1).Style.Font.Bold = true;
@@ -1010,7 +1010,7 @@ namespace BrireTo.SDK.PrileNix
             IXLWorksheet ws = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_fftTonality));
 
             //Set default styles
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 
             ws.Row(1).Style.Font.Bold = true;
@@ -1082,7 +1082,7 @@ namespace BrireTo.SDK.PrileNix
                 label = Resources.GIDS_regressionRange;
                 val = string.Format("±{0}", Record.GetFftRegressionRange());
                 units = "x Bcrit";
-                dFmt = LDCore.GetExcelFormatString(FormatType.EngineThreeDec, false);
+                dFmt = LDCore.GetExcelFormatString(FormatType.F3, false);
                 AddSummaryRow(ws, ri, ci, label, val, units, null, dFmt, "", "", "", "", "", "");
                 // Places the legend so that its eight lines end on the row just above the
                 // regression range row.
@@ -1366,8 +1366,8 @@ namespace BrireTo.SDK.PrileNix
             ws.Range(startSheetTableRow, CritCol + 2, lastSheetTableRow, CritCol + 2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             // BtoneCol and BeffCol are the 1-based columns recorded when the 1996-2 table was
             // built.
-            ws.Range(startSheetTableRow, BtoneCol, lastSheetTableRow, BtoneCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineThreeDec, false);
-            ws.Range(startSheetTableRow, BeffCol, lastSheetTableRow, BeffCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.EngineThreeDec, false);
+            ws.Range(startSheetTableRow, BtoneCol, lastSheetTableRow, BtoneCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3, false);
+            ws.Range(startSheetTableRow, BeffCol, lastSheetTableRow, BeffCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3, false);
 
             // Format Quality Indictors
             foreach (var curFormat in this.QiTimeFormat)
@@ -1441,7 +1441,7 @@ namespace BrireTo.SDK.PrileNix
             label = Resources.GIDS_fftResolution;
             num = Record.FftOverall.GetResolution();
             num = unitsViewed == "CPM" ? num * 60 : num;
-            fmt = unitsViewed == "CPM" ? LDCore.GetExcelFormatString(FormatType.EngineTwoDec, false) : LDCore.GetExcelFormatString(FormatType.EngineFourDec, false);
+            fmt = unitsViewed == "CPM" ? LDCore.GetExcelFormatString(FormatType.F2, false) : LDCore.GetExcelFormatString(FormatType.F4, false);
             AddSummaryRow(ws, r, c, label, num, unitsViewed, null, fmt);
             // Under 20065, a span that differs from the line count shades the span, lines and
             // resolution rows together, which is r - 2 through r.
@@ -2023,7 +2023,7 @@ namespace BrireTo.SDK.PrileNix
 
         private static string GetFormatBasedOnLeq(Func<float, float> ConvFunc)
         {
-            return LDCore.GetExcelFormatString(FormatType.Scientific, false);
+            return LDCore.GetExcelFormatString(FormatType.EXP, false);
         }
     }
 }

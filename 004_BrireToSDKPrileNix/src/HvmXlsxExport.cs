@@ -137,7 +137,7 @@ namespace BrireTo.SDK.PrileNix
         public override void CreateSummarySheet(XLWorkbook wb)
         {
             IXLWorksheet ws = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_summary));
-            ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.Short_Date, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.Date, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             ws.Column(1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Font.SetBold();
 
             int row = 1;
@@ -179,7 +179,7 @@ namespace BrireTo.SDK.PrileNix
             // the "invalid" label rather than the raw text.
             if (float.TryParse(Record.SerialNumber, out float f))
             {
-                numFormat = LDCore.GetExcelFormatString(FormatType.Integer, false);
+                numFormat = LDCore.GetExcelFormatString(FormatType.F0, false);
                 AddSummaryRow(ws, row, firstCol, col1, f, null, null, numFormat);
             }
             else
@@ -526,7 +526,7 @@ namespace BrireTo.SDK.PrileNix
                     ws.Range(startRow, 5, row - 1, 7).Style.Border.InsideBorderColor = XLColor.FromArgb(0x7FD0D7E5);
                     ws.Range(startRow, 5, row - 1, 7).Style.Border.OutsideBorder = XLBorderStyleValues.Hair;
                     ws.Range(startRow, 5, row - 1, 7).Style.Border.OutsideBorderColor = XLColor.FromArgb(0x7FD0D7E5);
-                    ws.Range(startRow, 4, row - 1, 7).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Float2, false);
+                    ws.Range(startRow, 4, row - 1, 7).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
                     ws.Columns().AdjustToContents();
                     ws.Range(startRow, 2, row - 1, 5).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
                 }
@@ -825,7 +825,7 @@ namespace BrireTo.SDK.PrileNix
                                         Resources.GIDS_points,
                                         float.PositiveInfinity,
                                         "");
-                    ws.Cell(row, 5).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.DoubleExp0, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+                    ws.Cell(row, 5).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.EXP, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                     ws.Range(startSummaryDataRow, 1, row, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
                     ws.Range(row, 2, row, 5).Style.NumberFormat.SetFormat("0");
                     ++row;

@@ -33,7 +33,7 @@ namespace BrireTo.SDK.PrileNix
 			IXLRange range = null;
 
 			// Configure the sheet settings
-			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.NONE);                    // By default, use the "no format" formatting (e.g., 1-9999 input, 1-9999 visible)
+			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.None);                    // By default, use the "no format" formatting (e.g., 1-9999 input, 1-9999 visible)
 			ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;  // By default, right align the cells (good for numerics)
 
 			ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;                  // Center the first column (recordNum)
@@ -150,7 +150,7 @@ namespace BrireTo.SDK.PrileNix
 					// Broadband values from -99 up to the column's under-range limit are shaded
 					// light gray.
 					ws.Range(row, col, rowLast, colLast).AddConditionalFormat().WhenBetween(-99, cf.ValOne).Fill.SetBackgroundColor(XLColor.LightGray);
-					if (FormatType.NONE != cf.fmtId)
+					if (FormatType.None != cf.fmtId)
 						ws.Range(row, col, rowLast, colLast).Style.NumberFormat.Format = LDCore.GetExcelFormatString(cf.fmtId);
 				}
 			}
@@ -250,22 +250,22 @@ namespace BrireTo.SDK.PrileNix
 			{
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "eq");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "E");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				name = SlmLegacy.MakeLWeightDetectorString(weight, 0, "eq");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				// Detectors run from 2 down to 0. The record builder must use the same order.
 				for (det = 2; det >= 0; det--)
 				{
 					name = SlmLegacy.MakeLWeightDetectorString(weight, det, "min");
 					dt.Columns.Add(name, typeof(float));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 					name = name + " " + Resources.GIDS_time;
 					dt.Columns.Add(name, typeof(DateTime));
@@ -273,7 +273,7 @@ namespace BrireTo.SDK.PrileNix
 
 					name = SlmLegacy.MakeLWeightDetectorString(weight, det, "max");
 					dt.Columns.Add(name, typeof(float));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 					name = name + " " + Resources.GIDS_time;
 					dt.Columns.Add(name, typeof(DateTime));
@@ -283,7 +283,7 @@ namespace BrireTo.SDK.PrileNix
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "pk (max)");
 				dt.Columns.Add(name, typeof(float));
 				// Unlike the other broadband columns, peak columns pass false to this call.
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false, FormatType.None);
 
 				name = name + " " + Resources.GIDS_time;
 				dt.Columns.Add(name, typeof(DateTime));
@@ -311,7 +311,7 @@ namespace BrireTo.SDK.PrileNix
 					// The type is IConvertible so that a cell can hold either a level or text such
 					// as "<20.0".
 					dt.Columns.Add(name, typeof(IConvertible));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 				}
 			}
 
@@ -504,7 +504,7 @@ namespace BrireTo.SDK.PrileNix
 						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
-						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.NONE);
+						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);
 					}
 				}
 			}
@@ -517,7 +517,7 @@ namespace BrireTo.SDK.PrileNix
 						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
-						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.NONE);
+						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);
 					}
 				}
 			}

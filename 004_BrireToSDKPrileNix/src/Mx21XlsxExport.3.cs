@@ -86,7 +86,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 					  .SetHorizontal(XLAlignmentHorizontalValues.Right);
 					foreach (var c in NoDecimalFormatColumn)
 					{
-						ws.Column(c).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.CURR_INT)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
+						ws.Column(c).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.F0)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Center);
 					}
 
 					// Our export speed is super slow unless we do the cell update in chunks of SlmConstants.ChunkSize as each chunk will have its
@@ -189,7 +189,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 					var d = ws.Range(rMin, cMin, rMax, cMin).AddConditionalFormat().WhenIsTrue(xformula);
 					d.Fill.SetBackgroundColor(XLColor.CarrotOrange);
 					d.Font.SetFontColor(XLColor.White);
-					d.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.CURR_INT);
+					d.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 				}
 
 				if (showOverloadColumn)
@@ -198,7 +198,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 					var d = ws.Range(rMin, cMin, rMax, cMin).AddConditionalFormat().WhenIsTrue(xformula);
 					d.Fill.SetBackgroundColor(XLColor.DarkRed);
 					d.Font.SetFontColor(XLColor.White);
-					d.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.CURR_INT);
+					d.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 				}
 
 				foreach (var c in BroadbandUnderRangeFormat)
@@ -270,7 +270,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 			// Create the new worksheet
 			var ws = wb.Worksheets.Add(LimitWorksheetNameLength("Room Acoustics"));
 			ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.CURR_INT);
+			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 			ws.Column(1).Style.NumberFormat.Format = "General";
 			ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 			ws.Column(1).Style.Font.Bold = true;
@@ -312,7 +312,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 				r++;
 				s = "SIL";
 				var ad = (int)Record.Rooms.Nc.Sil;
-				var fm = LDCore.GetExcelFormatString(FormatType.CURR_INT);
+				var fm = LDCore.GetExcelFormatString(FormatType.F0);
 				AddSummaryRow(ws, r, c, s, ad, fm: fm);
 				r++;
 				r++;
@@ -398,7 +398,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 		// Write the row data
 		r++;
 		var range = ws.Cell(r, c).InsertData(obaTable);
-		range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.CURR_INT);
+		range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 		// The returned row is the one after the last data row, so callers can continue writing
 		// below.
 		r = range.LastRow().RowNumber(); // index of last data row

@@ -467,7 +467,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             AddSummaryRow(ws, r, c, name, value, units, "s");
             r++;
             // Formatting runs to r, one row past the last exceedance row.
-            ws.Range(startingRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.eFormatTypeInteger, false);
+            ws.Range(startingRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
             ws.Range(startingRow, 2, r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
             ws.Range(startingRow, 4, r, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             // An extra row is added to leave a blank line after the section.

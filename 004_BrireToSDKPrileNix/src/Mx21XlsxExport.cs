@@ -155,7 +155,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     public override void CreateSummarySheet(XLWorkbook wb)
     {
         var ws = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_summary));
-        ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.LeqLmax)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+        ws.Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.dB)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
         ws.Column(1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Font.SetBold();
         ws.SheetView.FreezeRows(1);
 
@@ -216,7 +216,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 // Configure the OBA Summary Spreadsheet
                 var ws = wb.Worksheets.Add(LimitWorksheetNameLength("OBA"));
                 ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.LeqLmax);
+                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
                 ws.Column(1).Style.NumberFormat.Format = "General";
                 ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 ws.Column(1).Style.Font.Bold = true;
@@ -416,7 +416,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         var c2 = 0;
         // InsertData writes rows only, so the data lands directly under the header written above.
         var rg = ws.Cell(rb, c1).InsertData(dataTable);
-        rg.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.LeqLmax);
+        rg.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
 
         r1 = rg.LastRow().RowNumber();
         c2 = rg.LastColumn().ColumnNumber();
@@ -513,7 +513,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         var c2 = 0;
 
         var rg = ws.Cell(rb, c1).InsertData(dataTable);
-        rg.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.LeqLmax);
+        rg.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
         r1 = rg.LastRow().RowNumber();
         c2 = rg.LastColumn().ColumnNumber();
 

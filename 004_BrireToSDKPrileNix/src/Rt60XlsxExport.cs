@@ -349,7 +349,7 @@ namespace BrireTo.SDK.PrileNix
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_ensemble);
             ws.Cell(r, 2).SetValue(Record.GetRT60AverageCount());
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
             // Rt60Format is shared with the other sheets and is refilled by BuildRt60DataTable, so
             // it must be cleared before each table is built.
@@ -390,7 +390,7 @@ namespace BrireTo.SDK.PrileNix
 
             ws.Cell(++r, 1).SetValue($"   {Properties.Resources.GIDS_numOverloads}");
             ws.Cell(r, 2).SetValue(overloadCount);
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             ++r;
 
 
@@ -501,7 +501,7 @@ namespace BrireTo.SDK.PrileNix
             // col is already one past the last position, so the number-format range reaches one
             // column further than the data.
             gridLastCol = col; // that is already incremented
-            ws.Range(usingPositionsRow, reqCol, gridLastRow, gridLastCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Range(usingPositionsRow, reqCol, gridLastRow, gridLastCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             ++r;
 
             units = "s";
@@ -509,7 +509,7 @@ namespace BrireTo.SDK.PrileNix
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_numObaOverloads);
             ws.Cell(r, 2).SetValue(Record.OverLoads.OBAcount);
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             ++r;
 
             //------------------------------------------------------------------
@@ -525,7 +525,7 @@ namespace BrireTo.SDK.PrileNix
 
             units = "dB";
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_triggerLevel);
-            ws.Cell(r, 2).SetValue(Record.Rt60TriggerLevel).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+            ws.Cell(r, 2).SetValue(Record.Rt60TriggerLevel).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
             ws.Cell(r, 3).SetValue(units);
             ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
@@ -536,18 +536,18 @@ namespace BrireTo.SDK.PrileNix
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_samplePeriod);
             // The sample period string has any comma replaced by a point, and the cell is set to
             // Number, so the value stays numeric in locales that use a decimal comma.
-            ws.Cell(r, 2).SetValue(Record.GetRT60SamplePeriodAsString(false).Replace(",", ".")).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+            ws.Cell(r, 2).SetValue(Record.GetRT60SamplePeriodAsString(false).Replace(",", ".")).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
             ws.Cell(r, 2).DataType = XLDataType.Number;
             ws.Cell(r, 3).SetValue(units);
             ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_decayCount);
             ws.Cell(r, 2).SetValue(Record.GetRT60TotalCount());
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_decaysUsedInEnsemble);
             ws.Cell(r, 2).SetValue(Record.GetRT60AverageCount());
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             ++r;
 
             // See if OBA settings were used
@@ -589,7 +589,7 @@ namespace BrireTo.SDK.PrileNix
                 // zero.
                 int gainval = (Record.SlmGain == 0) ? 0 : 20;
                 ws.Cell(r, 2).SetValue(gainval);
-                ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+                ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
                 ws.Cell(r, 3).SetValue(units);
                 ws.Cell(r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -709,7 +709,7 @@ namespace BrireTo.SDK.PrileNix
             ws.Range(fr, 1, lr, 1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             // Columns 2 to 4 are given two decimals first; the per-type formats in the loop below
             // can then override them.
-            ws.Range(fr, 2, lr, 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+            ws.Range(fr, 2, lr, 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
 
             // The Rt60Format list contains the format type of each column.
             foreach (var cf in Rt60Format)
@@ -731,7 +731,7 @@ namespace BrireTo.SDK.PrileNix
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
                         }
                         break;
                     case Rt60RecType.SdT30:
@@ -745,14 +745,14 @@ namespace BrireTo.SDK.PrileNix
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
                         }
                         break;
                     case Rt60RecType.T30:
                     case Rt60RecType.T20:
                         {
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
                         }
                         break;
                 }
@@ -773,7 +773,7 @@ namespace BrireTo.SDK.PrileNix
 
             // The sheet-wide grey rule is added first, and it catches every value at or near the
             // InvalidVal sentinel. The 2e-05 margin absorbs float rounding.
-            ws.AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 2e-05f).Font.SetFontColor(XLColor.LightGray).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
+            ws.AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 2e-05f).Font.SetFontColor(XLColor.LightGray).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
 
             int r = 0;
             Rt60Format.Clear();
@@ -796,11 +796,11 @@ namespace BrireTo.SDK.PrileNix
             int fc = 2;
             int lr = range.LastRow().RowNumber();
             int lc = range.LastColumn().ColumnNumber();
-            ws.Range(fr, 1, lr, 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC); // Decay cont number
-            ws.Range(fr, 5, lr, 5).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC); // Position number
+            ws.Range(fr, 1, lr, 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0); // Decay cont number
+            ws.Range(fr, 5, lr, 5).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0); // Position number
             // These are fixed column positions that assume the column order from
             // BuildRt60DetailDataTable: 1 decay, 5 position, and 8 to 10 the first value columns.
-            ws.Range(fr, 8, lr, 10).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS); // Trigger, Start, Stop
+            ws.Range(fr, 8, lr, 10).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2); // Trigger, Start, Stop
 
 
             foreach (var cf in Rt60Format)
@@ -820,7 +820,7 @@ namespace BrireTo.SDK.PrileNix
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
                         }
                         break;
                     case Rt60RecType.SdT30:
@@ -834,20 +834,20 @@ namespace BrireTo.SDK.PrileNix
                         {
                             SetQualityFormat(ws, cf);
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
                         }
                         break;
                     case Rt60RecType.T30:
                     case Rt60RecType.T20:
                         {
                             range.Cells().Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+                            range.Cells().Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
                             // In the integer-formatted duration columns, cells holding the
                             // sentinel are also greyed directly and shown with one decimal, in
                             // addition to the sheet-wide rule.
                             foreach (var cell in range.CellsUsed(cell => cell.GetValue<float>() <= LDConstants.InvalidVal + 2e-05f))
-                                cell.Style.Font.SetFontColor(XLColor.DarkGray).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_ONEDECIMAL);
+                                cell.Style.Font.SetFontColor(XLColor.DarkGray).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
                         }
                         break;
                 }
@@ -858,13 +858,13 @@ namespace BrireTo.SDK.PrileNix
             range = ws.Range(fr, FreqCol, lr, FreqCol);
 
             ws.Column(1).Style.Font.Bold = true;
-            ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC); // Event Number
+            ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0); // Event Number
 
             ws.Column(2).Style.DateFormat.Format = this.PreferredDateFormat;
             ws.Column(3).Style.DateFormat.Format = this.PreferredTimeFormat;
 
             ws.Column(5).Style.Font.Bold = true;
-            ws.Column(5).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC); // position number
+            ws.Column(5).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0); // position number
             ws.Columns().AdjustToContents();
         }
 
@@ -876,8 +876,8 @@ namespace BrireTo.SDK.PrileNix
             string name = Properties.Resources.GIDS_ensembleRt60TimeSeries;
             IXLWorksheet ws = wb.Worksheets.Add(LimitWorksheetNameLength(name));
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
-            ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_THREEDECIMALS);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
+            ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3);
 
             ws.AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 2e-05f).Font.SetFontColor(XLColor.LightGray);
 
@@ -909,15 +909,15 @@ namespace BrireTo.SDK.PrileNix
             IXLWorksheet ws = wb.Worksheets.Add(LimitWorksheetNameLength(Properties.Resources.GIDS_rt60DetailTimeSeries));
 
             ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+            ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
 
             ws.Row(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center; // headings
             ws.Column(1).Style.Font.Bold = true;
             ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             ws.Column(2).Style.Font.Bold = true;
             ws.Column(2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-            ws.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
-            ws.Column(3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_THREEDECIMALS);
+            ws.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
+            ws.Column(3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F3);
 
             ws.AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 2e-05f).Font.SetFontColor(XLColor.LightGray);
 
@@ -1022,20 +1022,20 @@ namespace BrireTo.SDK.PrileNix
                     {
                         case Rt60RecType.T20:
                         case Rt60RecType.T30:
-                            fc.fmtId = FormatType.E_NUMERIC;
+                            fc.fmtId = FormatType.F0;
                             break;
                         case Rt60RecType.BtT30:
                         case Rt60RecType.BtT20:
                             fc.ValOne = SlmConstants.BtLowLimit;
-                            fc.fmtId = FormatType.E_ONEDECIMAL;
+                            fc.fmtId = FormatType.F1;
                             break;
                         case Rt60RecType.BkT20:
                             fc.ValOne = SlmConstants.T20BkLowLimitdB;
-                            fc.fmtId = FormatType.E_TWODECIMALS;
+                            fc.fmtId = FormatType.F2;
                             break;
                         case Rt60RecType.BkT30:
                             fc.ValOne = SlmConstants.T30BkLowLimitdB;
-                            fc.fmtId = FormatType.E_TWODECIMALS;
+                            fc.fmtId = FormatType.F2;
                             break;
                         case Rt60RecType.CoT20:
                         case Rt60RecType.CoT30:
@@ -1043,7 +1043,7 @@ namespace BrireTo.SDK.PrileNix
                             // red threshold; SetQualityFormat reads them in that order.
                             fc.ValOne = SlmConstants.Permil05; 
                             fc.ValTwo = SlmConstants.Permil10;
-                            fc.fmtId = FormatType.E_ONEDECIMAL;
+                            fc.fmtId = FormatType.F1;
                             break;
                         case Rt60RecType.CuT20:
                         case Rt60RecType.SdT20:
@@ -1051,7 +1051,7 @@ namespace BrireTo.SDK.PrileNix
                         case Rt60RecType.SdT30:
                             fc.ValOne = SlmConstants.Percent05 * 100f;
                             fc.ValTwo = SlmConstants.Percent10 * 100f;
-                            fc.fmtId = FormatType.E_ONEDECIMAL;
+                            fc.fmtId = FormatType.F1;
                             break;
                     }
                     Rt60Format.Add(fc);
@@ -1236,7 +1236,7 @@ namespace BrireTo.SDK.PrileNix
                             // Duration columns configured in milliseconds are scaled here, before
                             // the invalid check, so the check compares the scaled value; for
                             // example 0.85 s becomes 850.
-                            if (colInfo.fmtId == FormatType.E_MIL)
+                            if (colInfo.fmtId == FormatType.Fms)
                             {
                                 val *= 1000.0f;
                             }
@@ -1269,7 +1269,7 @@ namespace BrireTo.SDK.PrileNix
                             // Per-mil columns are scaled by 1000, so a ratio of 0.004 is written
                             // as 4.0 and compared against the Permil05 and Permil10 thresholds on
                             // the same scale.
-                            if (colInfo.fmtId == FormatType.E_MILC)
+                            if (colInfo.fmtId == FormatType.Permil)
                             {
                                 val *= 1000.0f;
                             }
@@ -1285,7 +1285,7 @@ namespace BrireTo.SDK.PrileNix
                             // Percentage columns are scaled by 100, so 0.07 becomes 7.0; this
                             // matches BuildRt60DataTable, which multiplies Percent05 and Percent10
                             // by 100 for the thresholds.
-                            if (colInfo.fmtId == FormatType.E_PERM)
+                            if (colInfo.fmtId == FormatType.Percent)
                             {
                                 val *= 100f;
                             }
@@ -1545,7 +1545,7 @@ namespace BrireTo.SDK.PrileNix
             {
                 var ws = wb.Worksheets.Add(LimitWorksheetNameLength("Room Acoustics"));
                 ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
                 // To remove  local formating of numbers
                 ws.Column(1).Style.NumberFormat.Format = "General";
                 ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -1608,7 +1608,7 @@ namespace BrireTo.SDK.PrileNix
 
                     s = "SIL";
                     fd = (int)Record.Rooms.Nc.Sil;
-                    fs = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+                    fs = LDCore.GetExcelFormatString(FormatType.F0);
                     AddSummaryRow(ws, r, c, s, fd, null, null, fs);
                     ++r;
 
@@ -1635,7 +1635,7 @@ namespace BrireTo.SDK.PrileNix
 
                     s = "LMF";
                     var ddd = (Record.Rooms.Rc.Lmf < LDConstants.InvalidVal) ? LDConstants.InvalidVal : Record.Rooms.Rc.Lmf;
-                    fs = LDCore.GetExcelFormatString(FormatType.E_TWODECIMALS);
+                    fs = LDCore.GetExcelFormatString(FormatType.F2);
                     AddSummaryRow(ws, r, c, s, ddd, null, null, fs);
                     ++r;
 
@@ -1678,7 +1678,7 @@ namespace BrireTo.SDK.PrileNix
             WeightingNdx wn = Record.ObaWeightIndex;
             // Legacy integration passes -1 as the detector index, which gives the label without a
             // detector.
-            int di = (Record.Integration == IntegrationMethod.LEGACY) ? -1 : (int)Record.DetectorIndex;
+            int di = (Record.Integration == IntegrationMethod.Linear) ? -1 : (int)Record.DetectorIndex;
 
             string label = SlmLegacy.MakeLWeightDetectorString((int)wn, di, "eq");
 
@@ -1710,7 +1710,7 @@ namespace BrireTo.SDK.PrileNix
 
             // -------------------------------------
             IXLRange range = ws.Cell(r + 1, c).InsertData(dt);
-            range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.E_NUMERIC);
+            range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
             // Returns the row after the single data row.
             r = range.LastRow().RowNumber();

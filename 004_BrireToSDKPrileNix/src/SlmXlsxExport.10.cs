@@ -39,7 +39,7 @@ namespace BrireTo.SDK.PrileNix
             IList<string[]> eventPreloadRows = new List<string[]>();
 
             eventWorksheet.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            eventWorksheet.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.DateTime);
+            eventWorksheet.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Date);
             if (_marineMammalsMethod == ProcessingType.Marine)
             {
                 if (Record.MarineMammalsSummary == null)
@@ -140,7 +140,7 @@ namespace BrireTo.SDK.PrileNix
                     .WhenIsTrue(formulaWhenIsTrue)
                     .Fill.SetBackgroundColor(XLColor.DarkRed)
                     .Font.SetFontColor(XLColor.White)
-                    .NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+                    .NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
             if (ObaOverloadColumn > 0)
             {
@@ -154,7 +154,7 @@ namespace BrireTo.SDK.PrileNix
                     .WhenIsTrue(formulaWhenIsTrue)
                     .Fill.SetBackgroundColor(XLColor.DarkRed)
                     .Font.SetFontColor(XLColor.White)
-                    .NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+                    .NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             }
 
             foreach (var cur in BroadbandUnderRangeFormat)
@@ -169,7 +169,7 @@ namespace BrireTo.SDK.PrileNix
                     .WhenBetween(-99, cur.ValOne).Fill.SetBackgroundColor(XLColor.LightGray);
                 // DateTime columns keep the sheet-wide date and time format instead of getting a
                 // numeric one.
-                if (FormatType.DateTime != cur.fmtId)
+                if (FormatType.Date != cur.fmtId)
                 {
                     eventWorksheet.Range(rowFirst, colFirst, rowLast, colLast).Style.NumberFormat.Format = LDCore.GetExcelFormatString(cur.fmtId);
                 }
@@ -197,12 +197,12 @@ namespace BrireTo.SDK.PrileNix
 
             foreach (var cur in TwoDecimalFormatColumn)
             {
-                eventWorksheet.Range(rowFirst, cur, rowLast, cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.FixedTwoDecimal);
+                eventWorksheet.Range(rowFirst, cur, rowLast, cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
             }
 
             foreach (var cur in FourDecimalFormatColumn)
             {
-                eventWorksheet.Range(rowFirst, cur, rowLast, cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.ExtendedFixedFourDecimal);
+                eventWorksheet.Range(rowFirst, cur, rowLast, cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F4);
             }
 
             foreach (var cur in DateTimeColumns)
@@ -212,7 +212,7 @@ namespace BrireTo.SDK.PrileNix
 
             foreach (var cur in NoDecimalFormatColumn)
             {
-                eventWorksheet.Column(cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+                eventWorksheet.Column(cur).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             }
 
             // Set number formats of certain columns - Repeated here due to the need to overwrite if an above format has selected the same columns
@@ -225,13 +225,13 @@ namespace BrireTo.SDK.PrileNix
 
             if (_eventTms)
             {
-                eventWorksheet.Column(++col).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+                eventWorksheet.Column(++col).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             }
             eventWorksheet.Column(++col).Style.DateFormat.Format = PreferredTimeFormatMs;
 
             // Format the headers
             eventWorksheet.Column(1).Style.Font.Bold = true;
-            eventWorksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+            eventWorksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             eventWorksheet.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             eventWorksheet.Column(OverloadColumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             eventWorksheet.Column(ObaOverloadColumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
@@ -323,10 +323,10 @@ namespace BrireTo.SDK.PrileNix
             // format marine mammal cells
             ws.Range(row - 7, _marineMammalColumn, row, _marineMammalColumn).Style.Font.Bold = true;
             ws.Range(row - 6, _marineMammalColumn, row, _marineMammalColumn + 4).Style.Font.SetFontColor(XLColor.DarkBlue);
-            ws.Range(row - 6, _marineMammalColumn + 4, row - 3, _marineMammalColumn + 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.ExtendedFixedFourDecimal);
+            ws.Range(row - 6, _marineMammalColumn + 4, row - 3, _marineMammalColumn + 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F4);
             ws.Range(row - 7, _marineMammalColumn + 1, row - 7, _marineMammalColumn + 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             ws.Range(row - 6, _marineMammalColumn + 1, row, _marineMammalColumn + 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            ws.Range(row - 1, _marineMammalColumn + 1, row - 1, _marineMammalColumn + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer);
+            ws.Range(row - 1, _marineMammalColumn + 1, row - 1, _marineMammalColumn + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             try
             {
                 if (Record.MarineMammalsSummary == null)

@@ -56,7 +56,7 @@ namespace BrireTo.SDK.PrileNix
 				data.Clear();
 				IXLWorksheet wsAL = wb.Worksheets.Add(LimitWorksheetNameLength(sheetName));
 				wsAL.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-				wsAL.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.General);
+				wsAL.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.None);
 				data.Add(evtTHTable.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToArray());
 				IXLRange insTHData = wsAL.Cell(1, 1).InsertData(data);
 
@@ -86,7 +86,7 @@ namespace BrireTo.SDK.PrileNix
 						.AddConditionalFormat().WhenBetween(-99, cf.ValOne)
 						.Fill.SetBackgroundColor(XLColor.LightGray);
 
-					if (cf.fmtId != FormatType.General)
+					if (cf.fmtId != FormatType.None)
 					{ wsAL.Range(rowStart, colStart, rowCnt, colCnt).Style.NumberFormat.Format = LDCore.GetExcelFormatString(cf.fmtId); }
 				}
 
@@ -419,7 +419,7 @@ namespace BrireTo.SDK.PrileNix
 					ws.Range(colStart, rowStart, rowCnt, colCnt)
 						.AddConditionalFormat().WhenBetween(-99, cf.ValOne)
 						.Fill.SetBackgroundColor(XLColor.LightGray);
-					if (cf.fmtId != FormatType.General)
+					if (cf.fmtId != FormatType.None)
 					{ ws.Range(colStart, rowStart, rowCnt, colCnt).Style.NumberFormat.Format = LDCore.GetExcelFormatString(cf.fmtId); }
 				}
 
@@ -454,7 +454,7 @@ namespace BrireTo.SDK.PrileNix
 				  .AddConditionalFormat().WhenIsTrue(formulaName)
 				  .Fill.SetBackgroundColor(XLColor.DarkRed)
 				  .Font.SetFontColor(XLColor.White)
-				  .NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FormatHtext));
+				  .NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.None));
 
 				if (ShowTimeHistoryObaOverloadColumn)
 				{
@@ -463,7 +463,7 @@ namespace BrireTo.SDK.PrileNix
 						.AddConditionalFormat().WhenIsTrue(formulaName)
 						.Fill.SetBackgroundColor(XLColor.DarkRed)
 						.Font.SetFontColor(XLColor.White)
-						.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.FormatHtext));
+						.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.None));
 				}
 
 				// Gust/Dir Column

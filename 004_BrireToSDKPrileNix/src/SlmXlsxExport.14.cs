@@ -50,7 +50,7 @@ namespace BrireTo.SDK.PrileNix
 			dt.Columns.Add(heading, typeof(TimeSpan));
 	
 			var rmsWgt = Record.RmsWeightIndex;
-			var detector = Record.Integration == IntegrationMethod.LEQT ? -1 : (int)Record.DetectorIndex;
+			var detector = Record.Integration == IntegrationMethod.Linear ? -1 : (int)Record.DetectorIndex;
 			var peakWgt = Record.PeakWeightIndex;
 
 			if (recVer < 4)

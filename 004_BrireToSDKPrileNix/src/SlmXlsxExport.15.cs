@@ -217,7 +217,7 @@ namespace BrireTo.SDK.PrileNix
                 // Add levels
                 int weightingNdx = (int)Record.RmsWeightIndex;
                 // Time averaged integration has no detector, signalled by -1.
-                int detectorIndex = (Record.Integration == IntegrationMethod.TimeAverage) ? -1 :
+                int detectorIndex = (Record.Integration == IntegrationMethod.Linear) ? -1 :
                     (int)Record.DetectorIndex;
 
                 name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorIndex, "eq");
@@ -416,7 +416,7 @@ namespace BrireTo.SDK.PrileNix
                 bool match = true;
                 switch (type)
                 {
-                    case THOptionType.ThttBroadband:
+                    case THOptionType.FullOctave:
                         colType = typeof(float);
                         for (int index2 = 0; index2 < LDConstants.FullOctaveBins; ++index2)
                         {
@@ -434,7 +434,7 @@ namespace BrireTo.SDK.PrileNix
                             nextNdx += 11;
                         }
                         break;
-                    case THOptionType.ThttOba:
+                    case THOptionType.ThirdOctave:
                         colType = typeof(float);
                         for (int index3 = 0; index3 < LDConstants.ThirdOctaveBins; ++index3)
                         {
@@ -468,19 +468,19 @@ namespace BrireTo.SDK.PrileNix
                         case THOptionId.THOP_SOUND_MET_DIREC_RAW_METRICS:
                             name1 = description + units;
                             break;
-                        case THOptionId.THOP_LN1:
-                        case THOptionId.THOP_LN2:
-                        case THOptionId.THOP_LN3:
-                        case THOptionId.THOP_LN4:
-                        case THOptionId.THOP_LN5:
-                        case THOptionId.THOP_LN6:
+                        case THOptionId.Ln1:
+                        case THOptionId.Ln2:
+                        case THOptionId.Ln3:
+                        case THOptionId.Ln4:
+                        case THOptionId.Ln5:
+                        case THOptionId.Ln6:
                             {
                                 // The Ln offset comes from the global option table at ndx, not
                                 // from sItem.id; for example THOP_LN3 gives off 2 and selects
                                 // Record.LnValues[2].
-                                int off = (int)TimeHistoryOptions.THOptions[ndx].id - (int)THOptionId.THOP_LN1;
+                                int off = (int)TimeHistoryOptions.THOptions[ndx].id - (int)THOptionId.Ln1;
                                 WeightingNdx weighting = Record.RmsWeightIndex;
-                                int detector = (Record.Integration == IntegrationMethod.TimeAverage) ? -1 : (int)Record.DetectorIndex;
+                                int detector = (Record.Integration == IntegrationMethod.Linear) ? -1 : (int)Record.DetectorIndex;
                                 var label = SlmLegacy.MakeLWeightDetectorString((int)weighting, detector, "");
                                 // The Ln percentage is appended with two decimals after the level
                                 // label.
@@ -494,74 +494,74 @@ namespace BrireTo.SDK.PrileNix
 
                     if (match == false)
                     {
-                        if (THOptionType.ThttMetCompass == sItem.type)
+                        if (THOptionType.Weather == sItem.type)
                         {
                             bool metOn = (WeatherEnable.Enabled1 == Record.WeatherOption);
                             switch (id)
                             {
-                                case THOptionId.THOP_SOUND_MET_SPEED_MAX:
+                                case THOptionId.AvgWindSpeed:
                                     description = Resources.GIDS_windSpeed;
                                     if (metOn)
                                     {
                                         units = " (" + Record.WindUnits + ")";
                                     }
                                     break;
-                                case THOptionId.THOP_SOUND_MET_DIREC:
+                                case THOptionId.AvgWindDir:
                                     // Records the zero based index the direction column is about
                                     // to take, read before the add.
                                     Record.WindDirectionColumn = result.Columns.Count;
                                     HandleCompass(ref units, ref colType);
                                     break;
-                                case THOptionId.THOP_SOUND_MET_GUST_SPEED:
+                                case THOptionId.GustSpeed:
                                     description = Resources.GIDS_gustSpeed;
                                     if (metOn)
                                     {
                                         units = " (" + Record.WindUnits + ")";
                                     }
                                     break;
-                                case THOptionId.THOP_SOUND_MET_GUST_DIREC:
+                                case THOptionId.GustDir:
                                     Record.GustDirectionColumn = result.Columns.Count;
                                     HandleCompass(ref units, ref colType);
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_AVE:
+                                case THOptionId.ADC1Avg:
                                     description = metOn ? $"{Resources.GIDS_avg} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_MAX:
+                                case THOptionId.ADC1Max:
                                     description = metOn ? $"{Resources.GIDS_max} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_MIN:
+                                case THOptionId.ADC1Min:
                                     description = metOn ? $"{Resources.GIDS_min} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_AVE:
+                                case THOptionId.ADC2Avg:
                                     // Without weather enabled, ADC2 channels fall back to humidity
                                     // labels, while ADC1 keeps its item label.
                                     description = metOn ? $"{Resources.GIDS_avg} {Record.ADC2Description}" : Resources.GIDS_avgHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_MAX:
+                                case THOptionId.ADC2Max:
                                     description = metOn ? $"{Resources.GIDS_max} {Record.ADC2Description}" : Resources.GIDS_maxHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_MIN:
+                                case THOptionId.ADC2Min:
                                     description = metOn ? $"{Resources.GIDS_min} {Record.ADC2Description}" : Resources.GIDS_minHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_AVE:
+                                case THOptionId.ADC3Avg:
                                     description = Resources.GIDS_pressureAvg ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_MAX:
+                                case THOptionId.ADC3Max:
                                     description = Resources.GIDS_pressureMax ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_MIN:
+                                case THOptionId.ADC3Min:
                                     description = Resources.GIDS_pressureMin ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_RAIN_ACC:
+                                case THOptionId.RainAccumulation:
                                     description = Resources.GIDS_rainAccumulation ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_HAIL_GLAC:
+                                case THOptionId.HailAccumulation:
                                     description = Resources.GIDS_hailAccumulation ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_RAIN_DUR:
+                                case THOptionId.RainDuration:
                                     description = Resources.GIDS_rainDuration ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_HAIL_DUR:
+                                case THOptionId.HailDuration:
                                     description = Resources.GIDS_hailDuration ?? "";
                                     break;
                                 default:
@@ -597,13 +597,13 @@ namespace BrireTo.SDK.PrileNix
                         }
                     } while (success == false);
 
-                    if (THOptionId.THOP_SOUND_MET_GUST_DIREC == id)
+                    if (THOptionId.GustDir == id)
                     {
                         // Gust and average wind direction positions are reported as one based
                         // counts taken after the add.
                         gustCol = result.Columns.Count;
                     }
-                    else if (THOptionId.THOP_SOUND_MET_DIREC == id)
+                    else if (THOptionId.AvgWindDir == id)
                     {
                         aveWindDirCol = result.Columns.Count;
                     }
@@ -629,7 +629,7 @@ namespace BrireTo.SDK.PrileNix
                 for (; nextNdx < 270; nextNdx++)
                 {
                     string output = Record.TimeHistOptions.MetricsAllOrdered[nextNdx].Item2;
-                    output = FillInWeightingAndDetector(output, THOptionType.ThttMetrics, Record.ObaWeightIndex.ToString());
+                    output = FillInWeightingAndDetector(output, THOptionType.Normal, Record.ObaWeightIndex.ToString());
                     AddColumnHandleDuplicates(result, output);
                 }
             }
@@ -706,7 +706,7 @@ namespace BrireTo.SDK.PrileNix
                 name = name.Replace("$", RmsWeight);
                 name = name.Replace("^", PeakWeight);
                 name = name.Replace("@", obaWeighting);
-                if ((type == THOptionType.ThttBroadband) || (type == THOptionType.ThttOba))
+                if ((type == THOptionType.FullOctave) || (type == THOptionType.ThirdOctave))
                 {
                     name = name.Replace("#", Detector).Replace("*", Detector);
                 }

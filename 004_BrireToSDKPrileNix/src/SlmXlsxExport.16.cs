@@ -172,7 +172,7 @@ namespace BrireTo.SDK.PrileNix
                     var vId = item.id;
                     switch (vType)
                     {
-                        case THOptionType.options_full_octave:
+                        case THOptionType.FullOctave:
                             for (var j = 0; j < (int)LDConstants.FullOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THFullOctaveOba[fullCnt, j];
@@ -182,7 +182,7 @@ namespace BrireTo.SDK.PrileNix
                             // Octave items write their whole band set and skip the scalar handling
                             // below, without touching ovsCnt.
                             continue;
-                        case THOptionType.options_third:
+                        case THOptionType.ThirdOctave:
                             for (var j = 0; j < (int)LDConstants.ThirdOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THThirdOctaveOba[thirdCntId0, j];
@@ -404,7 +404,7 @@ namespace BrireTo.SDK.PrileNix
             var mappingList = new List<THMapperObject>();
             var cnt = 0;
             var obaMetrics = TimeHistoryOptions.THOptions
-                .Where(s => s.type == THOptionType.options_full_octave || s.type == THOptionType.options_third)
+                .Where(s => s.type == THOptionType.FullOctave || s.type == THOptionType.ThirdOctave)
                 .Select(s => s.order).ToList();
             //Extract Overall metrics
             Record.TimeHistOptions.MetricsOrderMapping.RemoveAll(s => obaMetrics.Contains(s));
@@ -433,7 +433,7 @@ namespace BrireTo.SDK.PrileNix
         /// A-weighted thresholds use the record's current weighting index; C, Z and U use fixed
         /// indexes 0, 1 and 2.
         /// </summary>
-        private LDConditionalFormat AddTimeHistoryConditionalFormat(THOptionId id, int col, FormatType fmt = FormatType.fmt_none)
+        private LDConditionalFormat AddTimeHistoryConditionalFormat(THOptionId id, int col, FormatType fmt = FormatType.None)
         {
             var fi = new LDConditionalFormat { ColFirst = col, ColLast = col, fmtId = fmt };
             switch (id)

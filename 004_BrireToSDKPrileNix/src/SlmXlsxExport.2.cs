@@ -34,7 +34,7 @@ namespace BrireTo.SDK.PrileNix
             string s = string.Empty, sUnit = string.Empty, temp = string.Empty;
 
             var summaryWorksheet = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_summary));
-            summaryWorksheet.Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+            summaryWorksheet.Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             summaryWorksheet.Column(1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Font.SetBold();
             summaryWorksheet.Column(3).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             // The defined-name object built here is not attached to the workbook. The named range
@@ -122,7 +122,7 @@ namespace BrireTo.SDK.PrileNix
 
                 // One decimal is applied to the settings block as a whole. The unit column to its
                 // right is then left-aligned separately.
-                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Tenths)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F1)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 summaryWorksheet.Range(Sheet1Column2RowB, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 index++;
 
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetDose(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Thousandths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F3));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -151,7 +151,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetProjectedDose(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Thousandths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F3));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -162,7 +162,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.TWA[column];
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -172,7 +172,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetCritTwa(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -182,7 +182,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetLepd(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -199,11 +199,11 @@ namespace BrireTo.SDK.PrileNix
 
             // Column C gets three decimals for the heading row and the NumLns rows below it. Those
             // cells only hold the unit text, so the format does not change how they look.
-            summaryWorksheet.Range(index, 3, (index + SlmConstants.NumLns), 3).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+            summaryWorksheet.Range(index, 3, (index + SlmConstants.NumLns), 3).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
             int statCalibratedLWeightingIndex = (int)Record.RmsWeightIndex;
-            // Exponential integration has no detector index, so -1 is passed and the label carries
+            // Linear integration has no detector index, so -1 is passed and the label carries
             // no detector part.
-            var detIdx = Record.Integration == IntegrationMethod.Exponential ? -1 : (int)Record.DetectorIndex;
+            var detIdx = Record.Integration == IntegrationMethod.Linear ? -1 : (int)Record.DetectorIndex;
             // With the French NF30 mode active, the percentile labels use a fixed prefix instead
             // of the weighting and detector string.
             var detectorString = Record.IsFrenchNf30Active() ? "LNF" : MakeLWeightDetectorString(statCalibratedLWeightingIndex, detIdx);
@@ -319,7 +319,7 @@ namespace BrireTo.SDK.PrileNix
                         column++;
                         colStats++;
                     }
-                    summaryWorksheet.Range(index, 2, index, colStats).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Hundredths);
+                    summaryWorksheet.Range(index, 2, index, colStats).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F2);
                     summaryWorksheet.Range(index, 2, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 
                     // Temp and Humidity
@@ -464,7 +464,7 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
 
                         sUnit = "s";
                         temp = Resources.GIDS_rainDuration;
@@ -496,7 +496,7 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
 
                         // Duration is written in seconds without conversion.
                         sUnit = "s";

@@ -53,7 +53,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// A serial number that is not numeric leaves sn at 0, and 0 is what gets written, so the
 		// cell always holds a number.
 		float.TryParse(Record.SerialNumber, out float sn);
-		numberFormat = LDCore.GetExcelFormatString(FormatType.I);
+		numberFormat = LDCore.GetExcelFormatString(FormatType.F0);
 		AddSummaryRow(ws, r, c, label, sn, null, null, numberFormat);
 		r++;
 
@@ -249,7 +249,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 				// Count
 				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, LDConstants.InvalidVal);
-				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.D0);
+				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
 
@@ -295,7 +295,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				// values sit in column c + 2.
 				ws.Range(r - 3, c + 2, r - 2, c + 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.PA);
 				// The count row is the last one written, at r - 1.
-				ws.Range(r - 1, c + 1, r - 1, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.D0);
+				ws.Range(r - 1, c + 1, r - 1, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
 			}

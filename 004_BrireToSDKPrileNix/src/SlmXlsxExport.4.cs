@@ -40,7 +40,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
 
         // Instantaneous integration passes -1 as the detector index, so the label carries no
         // detector part. Other methods use the record's detector.
-        int detectorNdx = Record.Integration == IntegrationMethod.Ins ? -1 : (int)Record.DetectorIndex;
+        int detectorNdx = Record.Integration == IntegrationMethod.Linear ? -1 : (int)Record.DetectorIndex;
         s = SlmLegacy.MakeLWeightDetectorString(weightIndex, detectorNdx, "eq");
         ws.Cell(++r, 1).SetValue(s);
         CellSubscript(ws.Cell(r, 1), 2, 0, 9);
@@ -141,7 +141,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
         ws.Cell(r, 3).SetValue(valFloat);
         ws.Cell(r, 4).SetValue(valString);
         // Column 3 holds the levels in this block because column 2 holds the timestamps.
-        ws.Range(startRow, 3, r, 3).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.Spl3Dec, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+        ws.Range(startRow, 3, r, 3).Style.NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.F3, false)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
         ws.Range(startRow, 3, r, 3).AddConditionalFormat().WhenBetween(-99, BroadbandUnderRangeRms[weightIndex]).Fill.SetBackgroundColor(XLColor.LightGray);
 
         ws.Range(startRow, 4, r, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -241,7 +241,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
         ws.Cell(r, 3).SetValue(Record.Peak3Duration);
         ws.Cell(r, 4).SetValue(valString);
 
-        ws.Range(startRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer, false);
+        ws.Range(startRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
         ws.Range(startRow, 2, r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
         ws.Range(startRow, 4, r, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
@@ -427,7 +427,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
         ws.Cell(++r, 1).SetValue(Resources.GIDS_numOverloads);
         valFloat = (float)Record.OverLoads.count;
         ws.Cell(r, 2).SetValue(valFloat);
-        ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer, false);
+        ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 
         // A count above zero shows white on dark red, so any overload stands out. Zero stays
         // plain.
@@ -449,7 +449,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
             ws.Cell(++r, 1).SetValue(Resources.GIDS_numObaOverloads);
             valFloat = (float)Record.OverLoads.OBAcount;
             ws.Cell(r, 2).SetValue(valFloat);
-            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Integer, false);
+            ws.Cell(r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 
             ws.Cell(r, 2).AddConditionalFormat()
                 .WhenGreaterThan(0)

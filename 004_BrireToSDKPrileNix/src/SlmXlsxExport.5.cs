@@ -168,7 +168,7 @@ namespace BrireTo.SDK.PrileNix
             calOffset = 0;
             sTemp = string.Empty;
             sUnit = "dB";
-            excelFormat = LDCore.GetExcelFormatString(FormatType.calibrationOffset);
+            excelFormat = LDCore.GetExcelFormatString(FormatType.F2);
 
             if (calPre != null && calPre.CalibrationDate > 0 && calPost != null && calPost.CalibrationDate > 0)
             {
@@ -236,7 +236,7 @@ namespace BrireTo.SDK.PrileNix
             // The range starts at worksheet column 3 regardless of c. With c = 1, this covers the
             // dB, mV and spectral columns and leaves preamp and date out.
             ws.Range(r, 3, rangeCalHistoryList.LastRow().RowNumber(), rangeCalHistoryList.LastColumn().ColumnNumber()).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            ws.Range(r, 3, rangeCalHistoryList.LastRow().RowNumber(), rangeCalHistoryList.LastColumn().ColumnNumber()).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.calibrationOffset);
+            ws.Range(r, 3, rangeCalHistoryList.LastRow().RowNumber(), rangeCalHistoryList.LastColumn().ColumnNumber()).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2);
             // Returns the first free row below the table so the caller can continue from there.
             r = rangeCalHistoryList.LastRow().RowNumber() + 1; // reset row number past the last row of data            
 
@@ -444,7 +444,7 @@ namespace BrireTo.SDK.PrileNix
                 // With c = 1, the range starts at column 3, after preamp and date. It also covers
                 // the state text column, which is unaffected by the number format.
                 ws.Range(r, refColFirst, lastRow, lastCol).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                ws.Range(r, refColFirst, lastRow, lastCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dBFormat);
+                ws.Range(r, refColFirst, lastRow, lastCol).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
                 // Returns the first free row below the table. For a record that is not an
                 // SlmRecord, r is returned unchanged and nothing is written.
                 r = lastRow + 1; // reset row number past the last row of data

@@ -49,7 +49,7 @@ namespace BrireTo.SDK.PrileNix
 
                 label = Resources.GIDS_internalTemperature;
                 units = " " + Record!.GetPreferredUnits(UnitType.Temperature);
-                format = LDCore.GetExcelFormatString(FormatType.OneDecimal);
+                format = LDCore.GetExcelFormatString(FormatType.F1);
 
                 // Readings at or below 0, or at or above 500, are treated as absent and stay
                 // InvalidVal. The range check is done on the raw value, before any unit
@@ -75,7 +75,7 @@ namespace BrireTo.SDK.PrileNix
                 float voltNow = LDConstants.InvalidVal;
                 label = Resources.GIDS_EXTERNAL_VOLTAGE;
                 units = " V";
-                format = LDCore.GetExcelFormatString(FormatType.OneDecimal);
+                format = LDCore.GetExcelFormatString(FormatType.F1);
 
                 // Voltages use the same 0-500 window as temperature, but they are written
                 // unconverted with a fixed " V" suffix.
@@ -270,7 +270,7 @@ namespace BrireTo.SDK.PrileNix
                 ObaLnUnderRangeFormat.Clear();
                 IXLWorksheet ws = wb.Worksheets.Add(LimitWorksheetNameLength("OBA"));
                 ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.OneDecimal);
+                ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
 
                 ws.Column(1).Style.NumberFormat.Format = "General"; // Column A is frequency, etc.
                 ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
@@ -373,7 +373,7 @@ namespace BrireTo.SDK.PrileNix
                 {
                     hdr = SlmConstants.GetObaFrequencyLabel(band, f);
                     dt.Columns.Add(hdr, typeof(float));
-                    AddObaConditionalFormat(band, dt.Columns.Count, f, FormatType.OneDecimal);
+                    AddObaConditionalFormat(band, dt.Columns.Count, f, FormatType.F1);
                 }
             }
             return dt;
@@ -497,7 +497,7 @@ namespace BrireTo.SDK.PrileNix
             int dataCol = 0;
             // Insert data table
             IXLRange range = ws.Cell(dataStartRow, dataFirstCol).InsertData(dt);
-            range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.OneDecimal);
+            range.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
             dataRow = range.LastRow().RowNumber();
             dataCol = range.LastColumn().ColumnNumber();
 

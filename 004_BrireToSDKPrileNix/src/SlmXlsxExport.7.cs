@@ -138,7 +138,7 @@ namespace BrireTo.SDK.PrileNix {
       int rer = 0;
       var inserted = ws.Cell(csr, cc).InsertData(table);
       inserted.Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       res = inserted.LastRow().RowNumber();
       rer = inserted.LastColumn().ColumnNumber();
@@ -255,7 +255,7 @@ namespace BrireTo.SDK.PrileNix {
       int rer = 0;
       var inserted = ws.Cell(csr, cc).InsertData(table);
       inserted.Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       res = inserted.LastRow().RowNumber();
       rer = inserted.LastColumn().ColumnNumber();
@@ -356,7 +356,7 @@ namespace BrireTo.SDK.PrileNix {
       // keep the worksheet's default format.
       inserted.Column(cc).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
       inserted.Column(cc).Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatLEQTimepts, false
+          FormatType.dB, false
       );
       res = inserted.LastRow().RowNumber();
       rer = inserted.LastColumn().ColumnNumber();
@@ -430,7 +430,7 @@ namespace BrireTo.SDK.PrileNix {
       var inserted = ws.Cell(csr, cc).InsertData(table);
 
       inserted.Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       res = inserted.LastRow().RowNumber();
       rer = inserted.LastColumn().ColumnNumber();
@@ -451,15 +451,15 @@ namespace BrireTo.SDK.PrileNix {
       IList<string[]> headers = new List<string[]>();
       ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
       ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatLEQTimepts, false
+          FormatType.dB, false
       );
       ws.Row(1).Style.Font.Bold = true;
       ws.Row(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       ws.Column(1).Style.Font.Bold = true;
       ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
       ws.SheetView.FreezeRows(1);
@@ -490,18 +490,18 @@ namespace BrireTo.SDK.PrileNix {
       IList<string[]> headers = new List<string[]>();
       ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
       ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       ws.Row(1).Style.Font.Bold = true;
       ws.Row(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
       ws.Column(1).Style.Font.Bold = true;
       ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatLEQTimepts, false
+          FormatType.dB, false
       );
       ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
       ws.Column(2).Style.Font.Bold = true;
       ws.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(
-          FormatType.FormatSpectra, false
+          FormatType.dB, false
       );
       ws.SheetView.FreezeRows(1);
       headers.Add((from DataColumn x in table.Columns

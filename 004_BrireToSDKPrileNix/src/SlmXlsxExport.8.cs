@@ -118,7 +118,7 @@ namespace BrireTo.SDK.PrileNix
                 table.Columns.Add(str, typeof(float));
                 // Columns.Count is taken after the Add, so it is the 1-based Excel column of this
                 // band, which sits after the measurement and Ln columns.
-                AddObaConditionalFormat(bandwidth, table.Columns.Count,i, FormatType.Level);
+                AddObaConditionalFormat(bandwidth, table.Columns.Count,i, FormatType.dB);
 
             }
             for (int k = 0; k < Record.Intervals.Count; k++)
@@ -341,8 +341,8 @@ namespace BrireTo.SDK.PrileNix
                 worksheet.Row(1).Style.Font.Bold = true;
                 worksheet.Row(2).Style.Font.Bold = true;
                 worksheet.Column(1).Style.Font.Bold = true;
-                worksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Level);
-                worksheet.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Count);
+                worksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
+                worksheet.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
                 worksheet.Column(3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Percent);
 
                 var saveRelevantLnTable = Record.IsLnStatTableValid();
@@ -401,7 +401,7 @@ namespace BrireTo.SDK.PrileNix
                         }
                         else
                         {
-                            label = Record.GetLevelFromLnBin(i).ToString(LDCore.GetExcelFormatString(FormatType.Level));
+                            label = Record.GetLevelFromLnBin(i).ToString(LDCore.GetExcelFormatString(FormatType.dB));
                         }
                         tempCount = lnTable[i];
                         // samples is taken as given. If it is zero, the float division yields
@@ -437,8 +437,8 @@ namespace BrireTo.SDK.PrileNix
                 worksheet.Row(1).Style.Font.Bold = true;
                 worksheet.Row(2).Style.Font.Bold = true;
                 worksheet.Column(1).Style.Font.Bold = true;
-                worksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Level);
-                worksheet.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Count);
+                worksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB);
+                worksheet.Column(2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
                 worksheet.Column(3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Percent);
 
                 var saveRelevantLnTable = Record.IsLnTableValid();
@@ -489,7 +489,7 @@ namespace BrireTo.SDK.PrileNix
                         }
                         else
                         {
-                            label = Record.GetLevelFromLnBin(i).ToString(LDCore.GetExcelFormatString(FormatType.Level));
+                            label = Record.GetLevelFromLnBin(i).ToString(LDCore.GetExcelFormatString(FormatType.dB));
                         }
                         tempCount = lnTable[i];
                         // Same as the other sheet: a zero sample count gives a non-finite percent,

@@ -45,7 +45,7 @@ namespace BrireTo.SDK.PrileNix
 			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Db1, false);
 			ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 			ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-			ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+			ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 			ws.Column(1).Style.Font.Bold = true;
 			ws.SheetView.FreezeRows(1);
 
@@ -257,7 +257,7 @@ namespace BrireTo.SDK.PrileNix
 			// Conditionally color the overload columns.
 			cellRef = "=" + TaldeFen.GetColumnAlpha(OverloadColumn) + "2 > 0";
 			ws.Range(row, firstCol, lastRow, firstCol).AddConditionalFormat().WhenIsTrue(cellRef).Fill
-				.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+				.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 
 			// A value of zero or less means there is no spectrum overload column.
 			if (ObaOverloadColumn > 0)
@@ -265,12 +265,12 @@ namespace BrireTo.SDK.PrileNix
 				cellRef = "=" + TaldeFen.GetColumnAlpha(ObaOverloadColumn) + "2 > 0";
 				ws.Range(row, firstCol, lastRow, firstCol).AddConditionalFormat()
 					.WhenIsTrue(cellRef).Fill
-					.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+					.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 			}
 
 			foreach (int no0Dec in NoDecimalFormatColumn)
 			{
-				ws.RangeUsed().Column(no0Dec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+				ws.RangeUsed().Column(no0Dec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 			}
 
 			// These conditional formats should be applied in the last step because they need to over write any conditionals set for the column.
@@ -418,11 +418,11 @@ namespace BrireTo.SDK.PrileNix
 					{
 						// Whole columns are set here, including the heading row, which is set back
 						// to General afterwards.
-						ws.Column(no0Dec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+						ws.Column(no0Dec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 					}
 
 					ws.Column(1).Style.Font.Bold = true;
-					ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Int, false);
+					ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
 					ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 					ws.Column(2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 					ws.Column(3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;

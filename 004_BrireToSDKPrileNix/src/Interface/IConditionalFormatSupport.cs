@@ -35,14 +35,14 @@ namespace BrireTo.SDK.PrileNix.Interface
         /// </summary>
         Task InitUnderRangeArrays();
 
-        Task AddBroadbandConditionalFormat(int col, int ndx, FormatType fmt = FormatType.TwoDecimals);
+        Task AddBroadbandConditionalFormat(int col, int ndx, FormatType fmt = FormatType.F2);
         /// <summary>
         /// Overload taking isRms, which the other overload lacks; both default to two decimals.
         /// </summary>
-        Task AddBroadbandConditionalFormat(int col, int ndx, bool isRms, FormatType fmt = FormatType.TwoDecimals);
+        Task AddBroadbandConditionalFormat(int col, int ndx, bool isRms, FormatType fmt = FormatType.F2);
         /// <summary>
         /// Band selects the octave bandwidth the rule applies to.
         /// </summary>
-        Task AddObaConditionalFormat(ObaBandwidth band, int col, int ndx, FormatType fmt = FormatType.TwoDecimals);
+        Task AddObaConditionalFormat(ObaBandwidth band, int col, int ndx, FormatType fmt = FormatType.F2);
     }
 }
