@@ -1928,5 +1928,10 @@ namespace BrireTo.SDK.PrileNix
             }
             return temp;
         }
+
+        public override int GetHeaderColumnWidth()
+        {
+            return LDConstants.SpreadsheetDefaultLastColumn;
+        }
     }
 }

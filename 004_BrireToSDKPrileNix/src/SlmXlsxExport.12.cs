@@ -410,7 +410,7 @@ namespace BrireTo.SDK.PrileNix
             if ((Record.PurOptions & 0x200u) > 0 && Record.WeatherOption > WeatherEnable.None)
             {
                 var colType = typeof(float);
-                var unit1 = Record.GetPreferredUnits(UnitType.WindSpeed);
+                var unit1 = Record.GetPreferredUnits(UnitType.Wind);
                 name = Resources.GIDS_avgWindSpeed + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
 
@@ -448,7 +448,7 @@ namespace BrireTo.SDK.PrileNix
                 name = $"{Resources.GIDS_gustDir} {unit1}";
                 dt.Columns.Add(name, colType);
 
-                unit1 = Record.GetPreferredUnits(UnitType.Temperature);
+                unit1 = Record.GetPreferredUnits(UnitType.Temp);
                 name = Resources.GIDS_avgTemp + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
                 name = Resources.GIDS_maxTemp + " (" + unit1 + ")";
@@ -466,7 +466,7 @@ namespace BrireTo.SDK.PrileNix
                 dt.Columns.Add(name, typeof(float));
                 if (Record.WeatherOption == WeatherEnable.Vaisala)
                 {
-                    unit1 = Record.GetPreferredUnits(UnitType.Pressure);
+                    unit1 = Record.GetPreferredUnits(UnitType.Barometer);
                     name = Resources.GIDS_barometerAvg + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     name = Resources.GIDS_barometerHigh + " (" + unit1 + ")";
@@ -474,20 +474,20 @@ namespace BrireTo.SDK.PrileNix
                     name = Resources.GIDS_barometerLow + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
 
-                    unit1 = Record.GetPreferredUnits(UnitType.PrecipitationAccumulation);
+                    unit1 = Record.GetPreferredUnits(UnitType.RainAccum);
                     name = Resources.GIDS_rainAccumulation + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.PrecipitationRate);
+                    unit1 = Record.GetPreferredUnits(UnitType.RainMaxIntensity);
                     name = Resources.GIDS_rainMaxRate + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     // Rain and hail durations are always in seconds.
                     unit1 = "s";
                     name = Resources.GIDS_rainDuration + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.HailAccumulation);
+                    unit1 = Record.GetPreferredUnits(UnitType.HailAccum);
                     name = Resources.GIDS_hailAccumulation + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.HailRate);
+                    unit1 = Record.GetPreferredUnits(UnitType.HailMaxIntensity);
                     name = Resources.GIDS_hailMaxRate + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     unit1 = "s";

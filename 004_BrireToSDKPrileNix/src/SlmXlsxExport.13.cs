@@ -68,8 +68,8 @@ namespace BrireTo.SDK.PrileNix
                     dblString = (interval.Longitude.deg).ToString() + "°" + interval.Longitude.min.ToString("F3") + "'";
                     row[col++] = valid ? dblString : GIDS_invalidValue;
 
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.DistanceLarge, interval.Altitude);
-                    string units = Record.GetPreferredUnits(UnitType.DistanceLarge);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Altitude, interval.Altitude);
+                    string units = Record.GetPreferredUnits(UnitType.Altitude);
                     dblString = string.Format("{0:F1} {1}", dblAlt, units);
                     row[col++] = dblString;
                 }
@@ -217,7 +217,7 @@ namespace BrireTo.SDK.PrileNix
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedAvg);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
                 else
                 {
@@ -231,14 +231,14 @@ namespace BrireTo.SDK.PrileNix
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMax);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMin);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
 
                 row[col++] = dblAlt;
@@ -281,21 +281,21 @@ namespace BrireTo.SDK.PrileNix
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Avg);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Max);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Min);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
@@ -325,21 +325,21 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Avg);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Max);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Min);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
@@ -347,14 +347,14 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.RainTotal);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Rainfall, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainAccum, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.RainMaxRate);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainRate, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainMaxIntensity, dblAlt);
                     }
 
                     row[col++] = dblAlt;
@@ -363,14 +363,14 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.HailTotal);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailHit, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailAccum, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.HailMaxRate);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailRate, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailMaxIntensity, dblAlt);
                     }
 
                     row[col++] = dblAlt;

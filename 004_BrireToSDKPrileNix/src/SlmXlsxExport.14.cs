@@ -220,7 +220,7 @@ namespace BrireTo.SDK.PrileNix
 						suffix = " (°)";
 						break;
 				}
-				var u = " (" + Record.GetPreferredUnits(UnitType.WindSpeed) + ")";
+				var u = " (" + Record.GetPreferredUnits(UnitType.Wind) + ")";
 				heading = Resources.GIDS_windSpeed + " @ Lmax" + u;
 				dt.Columns.Add(heading, typeof(float));
 				heading = Resources.GIDS_windDir + " @ Lmax" + suffix;
@@ -390,7 +390,7 @@ namespace BrireTo.SDK.PrileNix
 				fSpl = ValidateWeatherValue(ei.LMaxWindSpeed);
 				if (fSpl > LDConstants.InvalidVal)
 				{
-					fSpl = Record.ConvertToPreferredUnits(UnitType.WindSpeed, fSpl);
+					fSpl = Record.ConvertToPreferredUnits(UnitType.Wind, fSpl);
 				}
 				else
 				{
@@ -420,7 +420,7 @@ namespace BrireTo.SDK.PrileNix
 				fSpl = wsValid ? ValidateWeatherValue(ei.MaxWindSpeed) : LDConstants.InvalidVal;
 				if (fSpl > LDConstants.InvalidVal)
 				{
-					fSpl = Record.ConvertToPreferredUnits(UnitType.WindSpeed, fSpl);
+					fSpl = Record.ConvertToPreferredUnits(UnitType.Wind, fSpl);
 				}
 				row[col++] = fSpl;
 				dir = string.Empty;

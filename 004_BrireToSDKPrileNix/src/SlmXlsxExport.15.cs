@@ -253,7 +253,7 @@ namespace BrireTo.SDK.PrileNix
 
                     string units = string.Empty;
                     string name1 = Resources.GIDS_gustSpeed;
-                    units = " (" + Record.GetPreferredUnits(UnitType.WindSpeed) + ")";
+                    units = " (" + Record.GetPreferredUnits(UnitType.Wind) + ")";
                     name = name1 + units;
                     result.Columns.Add(name, typeof(float));
                     name = Resources.GIDS_gustDir + units1;
@@ -298,7 +298,7 @@ namespace BrireTo.SDK.PrileNix
                 // failed.
                 if (val > LDConstants.InvalidVal)
                 {
-                    val = Record.ConvertToPreferredUnits(UnitType.WindSpeed, val);
+                    val = Record.ConvertToPreferredUnits(UnitType.Wind, val);
                 }
                 else
                 {

@@ -240,7 +240,7 @@ namespace BrireTo.SDK.PrileNix
                     else if (THOptionId.id_TH_THT_Air == vId || THOptionId.id_TH_THAM_Air == vId)
                     {
                         thValToPut =
-                            (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.UT_Temp, Record.WeatherOption,
+                            (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Temp, Record.WeatherOption,
                                 thValToPut);
                     }
                     else if (WeatherEnable.WeatherInt == Record.WeatherOption ||
@@ -266,7 +266,7 @@ namespace BrireTo.SDK.PrileNix
                                 if (valid && thValToPut > LDConstants.InvalidVal && thValToPut < LDConstants.MaxValidWindSpeed)
                                 {
                                     float thTempConvert = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                        UnitType.UT_WindSpeed, Record.WeatherOption, thValToPut);
+                                        UnitType.Wind, Record.WeatherOption, thValToPut);
                                     thValToPut = thValToPut > LDConstants.InvalidVal
                                         ? thTempConvert
                                         : LDConstants.InvalidVal;
@@ -280,13 +280,13 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THTM_xD:
                             case THOptionId.id_TH_THT_Air_x_D_Max:
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Temp, Record.WeatherOption, thValToPut);
+                                    UnitType.Temp, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THV_xD:
                             case THOptionId.id_TH_THVM_xD:
                             case THOptionId.id_TH_THD_Air_x_D_Max:
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Pressure, Record.WeatherOption, thValToPut);
+                                    UnitType.Barometer, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THPL_Air_x_D:
                             case THOptionId.id_TH_THPL_Air_x_D_Min:
@@ -300,12 +300,12 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THLD_Air_x_D_Max:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_DisplacementAltitude, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THVG_xD:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_WindSpeedAlt, Record.WeatherOption, thValToPut);
+                                    UnitType.Wind, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THND_Air_x_D_Max:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
@@ -315,7 +315,7 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THHNL_Air_x_D_Max:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_DisplacementAltitudeAlt, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THNL_Air_x_D_Max:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
@@ -325,7 +325,7 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THHD_Air_x_D_Max:
                                 if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Height, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                         }
                     }

@@ -242,7 +242,7 @@ namespace BrireTo.SDK.PrileNix
                     s = Resources.GIDS_weather;
                     AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
 
-                    sUnit = Record.GetPreferredUnits(UnitType.Speed);
+                    sUnit = Record.GetPreferredUnits(UnitType.Wind);
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_avgWindSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedAvg);
                     // Only the average wind speed decides whether the wind information is usable.
@@ -253,21 +253,21 @@ namespace BrireTo.SDK.PrileNix
                     // survives unchanged. A converted marker would no longer be at or below the
                     // grey-out threshold applied later.
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_gustSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMax);
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_minWindSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMin);
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -323,7 +323,7 @@ namespace BrireTo.SDK.PrileNix
                     summaryWorksheet.Range(index, 2, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 
                     // Temp and Humidity
-                    sUnit = Record.GetPreferredUnits(UnitType.Temperature);
+                    sUnit = Record.GetPreferredUnits(UnitType.Temp);
                     value = ValidateWeatherValue(Record.Weather.ADC1Avg);
                     // In English mode the fixed temperature label is used and the value is
                     // converted. In the other mode the channel's own description is used and the
@@ -333,7 +333,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_avgTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_avg}";
@@ -347,7 +347,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_maxTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_max}";
@@ -361,7 +361,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_minTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_min}";
@@ -446,20 +446,20 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.Rain);
+                        sUnit = Record.GetPreferredUnits(UnitType.RainAccum);
                         temp = Resources.GIDS_rainAccumulation;
                         value = ValidateWeatherValue(Record.Weather.RainTotal);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Rain, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.RainAccum, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.RainRate);
+                        sUnit = Record.GetPreferredUnits(UnitType.RainMaxIntensity);
                         temp = Resources.GIDS_rainMaxRate;
                         value = ValidateWeatherValue(Record.Weather.RainMaxRate);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.RainRate, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.RainMaxIntensity, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
@@ -475,11 +475,11 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.Hail);
+                        sUnit = Record.GetPreferredUnits(UnitType.HailAccum);
                         temp = Resources.GIDS_hailAccumulation;
                         value = ValidateWeatherValue(Record.Weather.HailTotal);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Hail, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.HailAccum, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
@@ -487,11 +487,11 @@ namespace BrireTo.SDK.PrileNix
                         // Records the hail max rate row so that the three-decimal format below
                         // covers only that row. The hail total above keeps the sheet default.
                         lastcolumn = index;
-                        sUnit = Record.GetPreferredUnits(UnitType.HailRate);
+                        sUnit = Record.GetPreferredUnits(UnitType.HailMaxIntensity);
                         temp = Resources.GIDS_hailMaxRate;
                         value = ValidateWeatherValue(Record.Weather.HailMaxRate);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.HailRate, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.HailMaxIntensity, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
@@ -541,7 +541,7 @@ namespace BrireTo.SDK.PrileNix
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 2).Style.NumberFormat.Format = "000000";
 
-                sUnit = Record.GetPreferredUnits(UnitType.Temperature);
+                sUnit = Record.GetPreferredUnits(UnitType.Temp);
                 temp = Resources.GIDS_temperatureMax;
                 summaryWorksheet.Cell(++index, 1).SetValue(temp);
                 value = Record.EnvPreampData.TempMax;
@@ -551,7 +551,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -561,7 +561,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -571,7 +571,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 

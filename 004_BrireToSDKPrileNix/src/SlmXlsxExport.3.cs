@@ -182,12 +182,12 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			label = Strings.Properties.Resources.GIDS_elevation;
 
 			value = gpsdata ?
-				$"{SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Meter, Record.WeatherOption, Record.GPSData.altitude):F1}" :
+				$"{SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Altitude, Record.WeatherOption, Record.GPSData.altitude):F1}" :
 				Strings.Properties.Resources.GIDS_gpsNotSynchronized;
 
 			// The units are left blank when there is no fix, so the "not synchronized" text is not
 			// followed by a unit.
-			units = gpsdata ? Record.GetPreferredUnits(UnitType.Meter) : "";
+			units = gpsdata ? Record.GetPreferredUnits(UnitType.Altitude) : "";
 
 			AddSummaryRow(ws, r, c, label, value, units);
 			r++;

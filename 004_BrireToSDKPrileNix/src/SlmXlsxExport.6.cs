@@ -48,7 +48,7 @@ namespace BrireTo.SDK.PrileNix
                 float tempNow = LDConstants.InvalidVal;
 
                 label = Resources.GIDS_internalTemperature;
-                units = " " + Record!.GetPreferredUnits(UnitType.Temperature);
+                units = " " + Record!.GetPreferredUnits(UnitType.Temp);
                 format = LDCore.GetExcelFormatString(FormatType.F1);
 
                 // Readings at or below 0, or at or above 500, are treated as absent and stay
@@ -56,15 +56,15 @@ namespace BrireTo.SDK.PrileNix
                 // conversion.
                 if (Record!.SystemMetrics.InternalTemp.min > 0 && Record!.SystemMetrics.InternalTemp.min < 500)
                 {
-                    tempMin = Record!.ConvertToPreferredUnits(UnitType.Temperature, Record!.SystemMetrics.InternalTemp.min);
+                    tempMin = Record!.ConvertToPreferredUnits(UnitType.Temp, Record!.SystemMetrics.InternalTemp.min);
                 }
                 if (Record!.SystemMetrics.InternalTemp.max > 0 && Record!.SystemMetrics.InternalTemp.max < 500)
                 {
-                    tempMax = Record!.ConvertToPreferredUnits(UnitType.Temperature, Record!.SystemMetrics.InternalTemp.max);
+                    tempMax = Record!.ConvertToPreferredUnits(UnitType.Temp, Record!.SystemMetrics.InternalTemp.max);
                 }
                 if (Record!.SystemMetrics.InternalTemp.current > 0 && Record!.SystemMetrics.InternalTemp.current < 500)
                 {
-                    tempNow = Record!.ConvertToPreferredUnits(UnitType.Temperature, Record!.SystemMetrics.InternalTemp.current);
+                    tempNow = Record!.ConvertToPreferredUnits(UnitType.Temp, Record!.SystemMetrics.InternalTemp.current);
                 }
                 AddSummaryRow(ws, r, 1, label, tempMin, tempMax, tempNow, format, units);
                 r++;
