@@ -53,7 +53,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// A serial number that is not numeric leaves sn at 0, and 0 is what gets written, so the
 		// cell always holds a number.
 		float.TryParse(Record.SerialNumber, out float sn);
-		numberFormat = LDCore.GetExcelFormatString(FormatType.I);
+		numberFormat = LDCore.GetExcelFormatString(FormatType.F0);
 		AddSummaryRow(ws, r, c, label, sn, null, null, numberFormat);
 		r++;
 
@@ -182,12 +182,12 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			label = Strings.Properties.Resources.GIDS_elevation;
 
 			value = gpsdata ?
-				$"{SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Meter, Record.WeatherOption, Record.GPSData.altitude):F1}" :
+				$"{SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Altitude, Record.WeatherOption, Record.GPSData.altitude):F1}" :
 				Strings.Properties.Resources.GIDS_gpsNotSynchronized;
 
 			// The units are left blank when there is no fix, so the "not synchronized" text is not
 			// followed by a unit.
-			units = gpsdata ? Record.GetPreferredUnits(UnitType.Meter) : "";
+			units = gpsdata ? Record.GetPreferredUnits(UnitType.Altitude) : "";
 
 			AddSummaryRow(ws, r, c, label, value, units);
 			r++;
@@ -249,7 +249,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 				// Count
 				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, LDConstants.InvalidVal);
-				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.D0);
+				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
 
@@ -295,7 +295,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				// values sit in column c + 2.
 				ws.Range(r - 3, c + 2, r - 2, c + 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.PA);
 				// The count row is the last one written, at r - 1.
-				ws.Range(r - 1, c + 1, r - 1, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.D0);
+				ws.Range(r - 1, c + 1, r - 1, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
 			}
@@ -324,9 +324,9 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// weighting text.
 		switch (Record.Detector)
 		{
-			case DetectorId.fast: value = Strings.Properties.Resources.GIDS_fast; break;
-			case DetectorId.impulse: value = Strings.Properties.Resources.GIDS_impulse; break;
-			case DetectorId.slow: value = Strings.Properties.Resources.GIDS_slow; break;
+			case DetectorId.Fast: value = Strings.Properties.Resources.GIDS_fast; break;
+			case DetectorId.Impulse: value = Strings.Properties.Resources.GIDS_impulse; break;
+			case DetectorId.Slow: value = Strings.Properties.Resources.GIDS_slow; break;
 		}
 
 		AddSummaryRow(ws, r, c, label, value);
@@ -366,11 +366,11 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			{
 				// The same CLOW range reads "high" on LDL7xx and "normal" on other meters, so the
 				// label depends on the meter type.
-				value = range == ObaRange.CLOW ? Strings.Properties.Resources.GIDS_high : Strings.Properties.Resources.GIDS_normal;
+				value = range == ObaRange.Low ? Strings.Properties.Resources.GIDS_high : Strings.Properties.Resources.GIDS_normal;
 			}
 			else
 			{
-				value = range == ObaRange.CLOW ? Strings.Properties.Resources.GIDS_normal : Strings.Properties.Resources.GIDS_low;
+				value = range == ObaRange.Low ? Strings.Properties.Resources.GIDS_normal : Strings.Properties.Resources.GIDS_low;
 			}
 			AddSummaryRow(ws, r, c, label, value);
 			r++;
@@ -378,9 +378,9 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			label = Strings.Properties.Resources.GIDS_obaBandwidth;
 			switch (Record.ObaBandWidth)
 			{
-				case ObaBandwidth.Full: value = Strings.Properties.Resources.GIDS_fullOctave; break;
-				case ObaBandwidth.Third: value = Strings.Properties.Resources.GIDS_thirdOctave; break;
-				case ObaBandwidth.FullAndThird: value = Strings.Properties.Resources.GIDS_fullAndThirdOctave; break;
+				case ObaBandwidth.FullOctave: value = Strings.Properties.Resources.GIDS_fullOctave; break;
+				case ObaBandwidth.ThirdOctave: value = Strings.Properties.Resources.GIDS_thirdOctave; break;
+				case ObaBandwidth.Both: value = Strings.Properties.Resources.GIDS_fullAndThirdOctave; break;
 				default: value = Strings.Properties.Resources.GIDS_none; break;
 			}
 
