@@ -172,7 +172,7 @@ namespace BrireTo.SDK.PrileNix
                     var vId = item.id;
                     switch (vType)
                     {
-                        case THOptionType.options_full_octave:
+                        case THOptionType.FullOctave:
                             for (var j = 0; j < (int)LDConstants.FullOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THFullOctaveOba[fullCnt, j];
@@ -182,7 +182,7 @@ namespace BrireTo.SDK.PrileNix
                             // Octave items write their whole band set and skip the scalar handling
                             // below, without touching ovsCnt.
                             continue;
-                        case THOptionType.options_third:
+                        case THOptionType.ThirdOctave:
                             for (var j = 0; j < (int)LDConstants.ThirdOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THThirdOctaveOba[thirdCntId0, j];
@@ -240,11 +240,11 @@ namespace BrireTo.SDK.PrileNix
                     else if (THOptionId.id_TH_THT_Air == vId || THOptionId.id_TH_THAM_Air == vId)
                     {
                         thValToPut =
-                            (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.UT_Temp, Record.WeatherOption,
+                            (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem, UnitType.Temp, Record.WeatherOption,
                                 thValToPut);
                     }
-                    else if (WeatherEnable.WeatherEnable_On == Record.WeatherOption ||
-                             WeatherEnable.WeatherEnable_Json == Record.WeatherOption)
+                    else if (WeatherEnable.WeatherInt == Record.WeatherOption ||
+                             WeatherEnable.Vaisala == Record.WeatherOption)
                     {
                         //correct the weather data
                         switch (vId)
@@ -266,7 +266,7 @@ namespace BrireTo.SDK.PrileNix
                                 if (valid && thValToPut > LDConstants.InvalidVal && thValToPut < LDConstants.MaxValidWindSpeed)
                                 {
                                     float thTempConvert = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                        UnitType.UT_WindSpeed, Record.WeatherOption, thValToPut);
+                                        UnitType.Wind, Record.WeatherOption, thValToPut);
                                     thValToPut = thValToPut > LDConstants.InvalidVal
                                         ? thTempConvert
                                         : LDConstants.InvalidVal;
@@ -280,52 +280,52 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THTM_xD:
                             case THOptionId.id_TH_THT_Air_x_D_Max:
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Temp, Record.WeatherOption, thValToPut);
+                                    UnitType.Temp, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THV_xD:
                             case THOptionId.id_TH_THVM_xD:
                             case THOptionId.id_TH_THD_Air_x_D_Max:
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Pressure, Record.WeatherOption, thValToPut);
+                                    UnitType.Barometer, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THPL_Air_x_D:
                             case THOptionId.id_TH_THPL_Air_x_D_Min:
                             case THOptionId.id_TH_THPL_Air_x_D_Max:
                                 // These fields only exist in JSON weather data; for other options
                                 // the item is skipped entirely, with no column or ovsCnt advance.
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoise, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THLD_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_DisplacementAltitude, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THVG_xD:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_WindSpeedAlt, Record.WeatherOption, thValToPut);
+                                    UnitType.Wind, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THND_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoiseAlt, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHNL_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_DisplacementAltitudeAlt, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THNL_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_Distance, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHD_Air_x_D_Max:
-                                if (WeatherEnable.WeatherEnable_Json != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
-                                    UnitType.UT_Height, Record.WeatherOption, thValToPut);
+                                    UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                         }
                     }
@@ -336,7 +336,7 @@ namespace BrireTo.SDK.PrileNix
                     //if string repr. of wind dir requiested, then write the string not the computed value
                     if (THOptionId.id_TH_THxD_MaxDir == vId || THOptionId.id_TH_THAM_xD_Dir == vId)
                     {
-                        if (WindDirection.WIND_DIR_compass == Record.WindDirection)
+                        if (WindDirection.Compass == Record.WindDirection)
                         {
                             row[col] = strValToPut;
                         }
@@ -404,7 +404,7 @@ namespace BrireTo.SDK.PrileNix
             var mappingList = new List<THMapperObject>();
             var cnt = 0;
             var obaMetrics = TimeHistoryOptions.THOptions
-                .Where(s => s.type == THOptionType.options_full_octave || s.type == THOptionType.options_third)
+                .Where(s => s.type == THOptionType.FullOctave || s.type == THOptionType.ThirdOctave)
                 .Select(s => s.order).ToList();
             //Extract Overall metrics
             Record.TimeHistOptions.MetricsOrderMapping.RemoveAll(s => obaMetrics.Contains(s));
@@ -433,7 +433,7 @@ namespace BrireTo.SDK.PrileNix
         /// A-weighted thresholds use the record's current weighting index; C, Z and U use fixed
         /// indexes 0, 1 and 2.
         /// </summary>
-        private LDConditionalFormat AddTimeHistoryConditionalFormat(THOptionId id, int col, FormatType fmt = FormatType.fmt_none)
+        private LDConditionalFormat AddTimeHistoryConditionalFormat(THOptionId id, int col, FormatType fmt = FormatType.None)
         {
             var fi = new LDConditionalFormat { ColFirst = col, ColLast = col, fmtId = fmt };
             switch (id)
