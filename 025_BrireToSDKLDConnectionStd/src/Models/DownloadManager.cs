@@ -4,9 +4,6 @@ using System.Net.Sockets;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Communications;
-using BrireTo.SDK.LorvaDex.Communications.PacketStructs;
-using BrireTo.SDK.LorvaDex.Models;
 using NeoSmart.AsyncLock;
 
 namespace BrireTo.SDK.LDConnectionStd.Models

@@ -1,9 +1,7 @@
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Errors;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Net;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Models;

@@ -7,7 +7,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 {
 	public class DbTools
 	{
-		LDCommonStd.Interface.ILDConnection _conn;
+		ILDConnection _conn;
 
 		public DbTools(ILDConnection connection)
 		{

@@ -2,7 +2,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.Converter;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.PersistanceKeys;
 using BrireTo.SDK.LorvaDex.PersistanceGroups;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Newtonsoft.Json;

@@ -1,9 +1,8 @@
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.BraviRa.Models;
-using BrireTo.SDK.BraviRa.Utilities;
+using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LDConnectionStd.Models;
 namespace BrireTo.SDK.BraviRa.Services;
 
-using BrireTo.SDK.BraviRa.Interface;
 
 /// <summary>
 /// Factory implementation for creating daemon connections with proper resource management.
