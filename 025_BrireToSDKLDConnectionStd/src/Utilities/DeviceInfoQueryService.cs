@@ -159,7 +159,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
         /// Same retry and timing scheme as GetMeterStatus; any type other than SYSTEM requests the
         /// measurement subset.
         /// </summary>
-        public async Task<JObject> GetProperties(string endpoint, bool secure = false, PropertyType type = PropertyType.SYSTEM, bool calcRoundTripTime = false)
+        public async Task<JObject> GetProperties(string endpoint, bool secure = false, PropertyType type = PropertyType.System, bool calcRoundTripTime = false)
         {
             JObject meterResponse = new JObject();
             bool success = false;
@@ -174,7 +174,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
                 try
                 {
-                    string response = await Client.GetStringAsync((secure ? "https" : "http") + "://" + endpoint + "/sdk?func=getproperties&subset=" + (type == PropertyType.SYSTEM ? "sys" : "meas"));
+                    string response = await Client.GetStringAsync((secure ? "https" : "http") + "://" + endpoint + "/sdk?func=getproperties&subset=" + (type == PropertyType.System ? "sys" : "meas"));
 
                     if (calcRoundTripTime)
                     {
