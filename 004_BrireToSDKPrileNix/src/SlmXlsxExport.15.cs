@@ -28,54 +28,54 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.LAF:
-                case TriggerSource.LAI:
-                case TriggerSource.LAeq:
-                case TriggerSource.LApk:
-                case TriggerSource.LAS:
+                case TriggerSource.AFast:
+                case TriggerSource.AImpulse:
+                case TriggerSource.ALinear:
+                case TriggerSource.APeak:
+                case TriggerSource.ASlow:
                     // Weighting indexes 0, 1 and 2 stand for A, C and Z and are passed to
                     // MakeLWeightDetectorString.
                     weightingNdx = 0;
                     break;
-                case TriggerSource.LCF:
-                case TriggerSource.LCI:
-                case TriggerSource.LCeq:
-                case TriggerSource.LCpk:
-                case TriggerSource.LCS:
+                case TriggerSource.CFast:
+                case TriggerSource.CImpulse:
+                case TriggerSource.CLinear:
+                case TriggerSource.CPeak:
+                case TriggerSource.CSlow:
                     weightingNdx = 1;
                     break;
-                case TriggerSource.LZF:
-                case TriggerSource.LZI:
-                case TriggerSource.LZeq:
-                case TriggerSource.LZpk:
-                case TriggerSource.LZS:
+                case TriggerSource.ZFast:
+                case TriggerSource.ZImpulse:
+                case TriggerSource.ZLinear:
+                case TriggerSource.ZPeak:
+                case TriggerSource.ZSlow:
                     weightingNdx = 2;
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.FullSpectra4All:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaFullSpectrum4All:
                     detector = Resources.GIDS_FullSpectra;
                     detectorWeighting = Resources.GIDS_All;
                     break;
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.FullSpectra4Any:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaFullSpectrum4Any:
                     detector = Resources.GIDS_FullSpectra;
                     detectorWeighting = Resources.GIDS_Any;
                     break;
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.ThirdSpectra4All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum4All:
                     detector = Resources.GIDS_ThirdSpectra;
                     detectorWeighting = Resources.GIDS_All;
                     break;
-                case TriggerSource.ThirdSpectra1Any:
-                case TriggerSource.ThirdSpectra2Any:
-                case TriggerSource.ThirdSpectra3Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     detector = Resources.GIDS_ThirdSpectra;
                     detectorWeighting = Resources.GIDS_Any;
                     break;
@@ -88,52 +88,52 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.LAI:
-                case TriggerSource.LCI:
-                case TriggerSource.LZI:
+                case TriggerSource.AImpulse:
+                case TriggerSource.CImpulse:
+                case TriggerSource.ZImpulse:
                     // Detector index 0 is impulse, 1 fast and 2 slow; eq keeps -1 so no time
                     // constant is shown.
                     detectorNdx = 0;
                     break;
-                case TriggerSource.LAF:
-                case TriggerSource.LCF:
-                case TriggerSource.LZF:
+                case TriggerSource.AFast:
+                case TriggerSource.CFast:
+                case TriggerSource.ZFast:
                     detectorNdx = 1;
                     break;
-                case TriggerSource.LAS:
-                case TriggerSource.LCS:
-                case TriggerSource.LZS:
+                case TriggerSource.ASlow:
+                case TriggerSource.CSlow:
+                case TriggerSource.ZSlow:
                     detectorNdx = 2;
                     break;
-                case TriggerSource.LAeq:
-                case TriggerSource.LCeq:
-                case TriggerSource.LZeq:
+                case TriggerSource.ALinear:
+                case TriggerSource.CLinear:
+                case TriggerSource.ZLinear:
                     detectorNdx = -1;
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.ThirdSpectra1Any:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
                     // For spectra sources this field holds the spectrum number rather than a
                     // weighting.
                     weighting = "1";
                     break;
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.ThirdSpectra2Any:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
                     weighting = "2";
                     break;
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.ThirdSpectra3Any:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
                     weighting = "3";
                     break;
-                case TriggerSource.FullSpectra4All:
-                case TriggerSource.ThirdSpectra4All:
-                case TriggerSource.FullSpectra4Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaFullSpectrum4All:
+                case TriggerSource.ObaThirdSpectrum4All:
+                case TriggerSource.ObaFullSpectrum4Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     weighting = "4";
                     break;
                 default:
@@ -144,52 +144,52 @@ namespace BrireTo.SDK.PrileNix
 
             switch (source)
             {
-                case TriggerSource.SPL1:
+                case TriggerSource.Spl1:
                     name = "SPL 1";
                     break;
                 case TriggerSource.Peak1:
                     name = "Peak 1";
                     break;
-                case TriggerSource.LAeq:
-                case TriggerSource.LCeq:
-                case TriggerSource.LZeq:
+                case TriggerSource.ALinear:
+                case TriggerSource.CLinear:
+                case TriggerSource.ZLinear:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "eq");
                     break;
-                case TriggerSource.LApk:
-                case TriggerSource.LCpk:
-                case TriggerSource.LZpk:
+                case TriggerSource.APeak:
+                case TriggerSource.CPeak:
+                case TriggerSource.ZPeak:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "pk");
                     break;
-                case TriggerSource.LAF:
-                case TriggerSource.LCF:
-                case TriggerSource.LZF:
-                case TriggerSource.LAI:
-                case TriggerSource.LCI:
-                case TriggerSource.LZI:
-                case TriggerSource.LAS:
-                case TriggerSource.LCS:
-                case TriggerSource.LZS:
+                case TriggerSource.AFast:
+                case TriggerSource.CFast:
+                case TriggerSource.ZFast:
+                case TriggerSource.AImpulse:
+                case TriggerSource.CImpulse:
+                case TriggerSource.ZImpulse:
+                case TriggerSource.ASlow:
+                case TriggerSource.CSlow:
+                case TriggerSource.ZSlow:
                     name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorNdx, "");
                     break;
                 case TriggerSource.RunningLeq:
                     name = Resources.GIDS_RunningLeq ?? "";
                     break;
-                case TriggerSource.FullSpectra1All:
-                case TriggerSource.ThirdSpectra1All:
-                case TriggerSource.FullSpectra2All:
-                case TriggerSource.ThirdSpectra2All:
-                case TriggerSource.FullSpectra3All:
-                case TriggerSource.ThirdSpectra3All:
-                case TriggerSource.FullSpectra4All:
-                case TriggerSource.ThirdSpectra4All:
-                case TriggerSource.FullSpectra1Any:
-                case TriggerSource.ThirdSpectra1Any:
-                case TriggerSource.FullSpectra2Any:
-                case TriggerSource.ThirdSpectra2Any:
-                case TriggerSource.FullSpectra3Any:
-                case TriggerSource.ThirdSpectra3Any:
-                case TriggerSource.FullSpectra4Any:
-                case TriggerSource.ThirdSpectra4Any:
+                case TriggerSource.ObaFullSpectrum1All:
+                case TriggerSource.ObaThirdSpectrum1All:
+                case TriggerSource.ObaFullSpectrum2All:
+                case TriggerSource.ObaThirdSpectrum2All:
+                case TriggerSource.ObaFullSpectrum3All:
+                case TriggerSource.ObaThirdSpectrum3All:
+                case TriggerSource.ObaFullSpectrum4All:
+                case TriggerSource.ObaThirdSpectrum4All:
+                case TriggerSource.ObaFullSpectrum1Any:
+                case TriggerSource.ObaThirdSpectrum1Any:
+                case TriggerSource.ObaFullSpectrum2Any:
+                case TriggerSource.ObaThirdSpectrum2Any:
+                case TriggerSource.ObaFullSpectrum3Any:
+                case TriggerSource.ObaThirdSpectrum3Any:
+                case TriggerSource.ObaFullSpectrum4Any:
+                case TriggerSource.ObaThirdSpectrum4Any:
                     // Spectra labels read as kind, number and All or Any in brackets.
                     name = $"{detector} {weighting} ({detectorWeighting})";
                     break;
@@ -217,7 +217,7 @@ namespace BrireTo.SDK.PrileNix
                 // Add levels
                 int weightingNdx = (int)Record.RmsWeightIndex;
                 // Time averaged integration has no detector, signalled by -1.
-                int detectorIndex = (Record.Integration == IntegrationMethod.TimeAverage) ? -1 :
+                int detectorIndex = (Record.Integration == IntegrationMethod.Linear) ? -1 :
                     (int)Record.DetectorIndex;
 
                 name = SlmLegacy.MakeLWeightDetectorString(weightingNdx, detectorIndex, "eq");
@@ -228,13 +228,13 @@ namespace BrireTo.SDK.PrileNix
                 // Add met
                 if ((Record?.Events?[0].ETHData?.EventTHRecordVersion > 1) &&
                     ((((ILDRecord)Record).PurOptions & 512u) > 0) &&
-                    ((int)Record.WeatherOption > (int)WeatherEnable.NotAvailable))
+                    ((int)Record.WeatherOption > (int)WeatherEnable.None))
                 {
                     System.Type metType = typeof(float);
                     string units1 = string.Empty;
                     switch (Record.WindDirection)
                     {
-                        case WindDirection.None:
+                        case WindDirection.Compass:
                             // With no direction scaling the direction is text, so the column holds
                             // strings.
                             metType = typeof(string);
@@ -253,7 +253,7 @@ namespace BrireTo.SDK.PrileNix
 
                     string units = string.Empty;
                     string name1 = Resources.GIDS_gustSpeed;
-                    units = " (" + Record.GetPreferredUnits(UnitType.WindSpeed) + ")";
+                    units = " (" + Record.GetPreferredUnits(UnitType.Wind) + ")";
                     name = name1 + units;
                     result.Columns.Add(name, typeof(float));
                     name = Resources.GIDS_gustDir + units1;
@@ -290,7 +290,7 @@ namespace BrireTo.SDK.PrileNix
             row[col] = val;
             col++;
             if ((ethm?.EventTHRecordVersion > 1) && ((((ILDRecord)Record).PurOptions & 512u) > 0) &&
-                ((int)Record.WeatherOption > (int)WeatherEnable.NotAvailable))
+                ((int)Record.WeatherOption > (int)WeatherEnable.None))
             {
                 val = ValidateWeatherValue(ethm.ETHRecs[sample].wind.max_speed);
 
@@ -298,7 +298,7 @@ namespace BrireTo.SDK.PrileNix
                 // failed.
                 if (val > LDConstants.InvalidVal)
                 {
-                    val = Record.ConvertToPreferredUnits(UnitType.WindSpeed, val);
+                    val = Record.ConvertToPreferredUnits(UnitType.Wind, val);
                 }
                 else
                 {
@@ -318,7 +318,7 @@ namespace BrireTo.SDK.PrileNix
                     // with one decimal, even if a direction was read.
                     row[col] = LDConstants.InvalidVal.ToString("F1");
                 }
-                else if (Record.WindDirection == WindDirection.None)
+                else if (Record.WindDirection == WindDirection.Compass)
                 {
                     row[col] = vDir;
                 }
@@ -416,7 +416,7 @@ namespace BrireTo.SDK.PrileNix
                 bool match = true;
                 switch (type)
                 {
-                    case THOptionType.ThttBroadband:
+                    case THOptionType.FullOctave:
                         colType = typeof(float);
                         for (int index2 = 0; index2 < LDConstants.FullOctaveBins; ++index2)
                         {
@@ -434,7 +434,7 @@ namespace BrireTo.SDK.PrileNix
                             nextNdx += 11;
                         }
                         break;
-                    case THOptionType.ThttOba:
+                    case THOptionType.ThirdOctave:
                         colType = typeof(float);
                         for (int index3 = 0; index3 < LDConstants.ThirdOctaveBins; ++index3)
                         {
@@ -468,19 +468,19 @@ namespace BrireTo.SDK.PrileNix
                         case THOptionId.THOP_SOUND_MET_DIREC_RAW_METRICS:
                             name1 = description + units;
                             break;
-                        case THOptionId.THOP_LN1:
-                        case THOptionId.THOP_LN2:
-                        case THOptionId.THOP_LN3:
-                        case THOptionId.THOP_LN4:
-                        case THOptionId.THOP_LN5:
-                        case THOptionId.THOP_LN6:
+                        case THOptionId.Ln1:
+                        case THOptionId.Ln2:
+                        case THOptionId.Ln3:
+                        case THOptionId.Ln4:
+                        case THOptionId.Ln5:
+                        case THOptionId.Ln6:
                             {
                                 // The Ln offset comes from the global option table at ndx, not
                                 // from sItem.id; for example THOP_LN3 gives off 2 and selects
                                 // Record.LnValues[2].
-                                int off = (int)TimeHistoryOptions.THOptions[ndx].id - (int)THOptionId.THOP_LN1;
+                                int off = (int)TimeHistoryOptions.THOptions[ndx].id - (int)THOptionId.Ln1;
                                 WeightingNdx weighting = Record.RmsWeightIndex;
-                                int detector = (Record.Integration == IntegrationMethod.TimeAverage) ? -1 : (int)Record.DetectorIndex;
+                                int detector = (Record.Integration == IntegrationMethod.Linear) ? -1 : (int)Record.DetectorIndex;
                                 var label = SlmLegacy.MakeLWeightDetectorString((int)weighting, detector, "");
                                 // The Ln percentage is appended with two decimals after the level
                                 // label.
@@ -494,74 +494,74 @@ namespace BrireTo.SDK.PrileNix
 
                     if (match == false)
                     {
-                        if (THOptionType.ThttMetCompass == sItem.type)
+                        if (THOptionType.Weather == sItem.type)
                         {
                             bool metOn = (WeatherEnable.Enabled1 == Record.WeatherOption);
                             switch (id)
                             {
-                                case THOptionId.THOP_SOUND_MET_SPEED_MAX:
+                                case THOptionId.AvgWindSpeed:
                                     description = Resources.GIDS_windSpeed;
                                     if (metOn)
                                     {
                                         units = " (" + Record.WindUnits + ")";
                                     }
                                     break;
-                                case THOptionId.THOP_SOUND_MET_DIREC:
+                                case THOptionId.AvgWindDir:
                                     // Records the zero based index the direction column is about
                                     // to take, read before the add.
                                     Record.WindDirectionColumn = result.Columns.Count;
                                     HandleCompass(ref units, ref colType);
                                     break;
-                                case THOptionId.THOP_SOUND_MET_GUST_SPEED:
+                                case THOptionId.GustSpeed:
                                     description = Resources.GIDS_gustSpeed;
                                     if (metOn)
                                     {
                                         units = " (" + Record.WindUnits + ")";
                                     }
                                     break;
-                                case THOptionId.THOP_SOUND_MET_GUST_DIREC:
+                                case THOptionId.GustDir:
                                     Record.GustDirectionColumn = result.Columns.Count;
                                     HandleCompass(ref units, ref colType);
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_AVE:
+                                case THOptionId.ADC1Avg:
                                     description = metOn ? $"{Resources.GIDS_avg} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_MAX:
+                                case THOptionId.ADC1Max:
                                     description = metOn ? $"{Resources.GIDS_max} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC1_MIN:
+                                case THOptionId.ADC1Min:
                                     description = metOn ? $"{Resources.GIDS_min} {Record.ADC1Description}" : description;
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_AVE:
+                                case THOptionId.ADC2Avg:
                                     // Without weather enabled, ADC2 channels fall back to humidity
                                     // labels, while ADC1 keeps its item label.
                                     description = metOn ? $"{Resources.GIDS_avg} {Record.ADC2Description}" : Resources.GIDS_avgHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_MAX:
+                                case THOptionId.ADC2Max:
                                     description = metOn ? $"{Resources.GIDS_max} {Record.ADC2Description}" : Resources.GIDS_maxHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_ADC2_MIN:
+                                case THOptionId.ADC2Min:
                                     description = metOn ? $"{Resources.GIDS_min} {Record.ADC2Description}" : Resources.GIDS_minHumidity ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_AVE:
+                                case THOptionId.ADC3Avg:
                                     description = Resources.GIDS_pressureAvg ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_MAX:
+                                case THOptionId.ADC3Max:
                                     description = Resources.GIDS_pressureMax ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_BARO_MIN:
+                                case THOptionId.ADC3Min:
                                     description = Resources.GIDS_pressureMin ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_RAIN_ACC:
+                                case THOptionId.RainAccumulation:
                                     description = Resources.GIDS_rainAccumulation ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_HAIL_GLAC:
+                                case THOptionId.HailAccumulation:
                                     description = Resources.GIDS_hailAccumulation ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_RAIN_DUR:
+                                case THOptionId.RainDuration:
                                     description = Resources.GIDS_rainDuration ?? "";
                                     break;
-                                case THOptionId.THOP_SOUND_MET_HAIL_DUR:
+                                case THOptionId.HailDuration:
                                     description = Resources.GIDS_hailDuration ?? "";
                                     break;
                                 default:
@@ -597,13 +597,13 @@ namespace BrireTo.SDK.PrileNix
                         }
                     } while (success == false);
 
-                    if (THOptionId.THOP_SOUND_MET_GUST_DIREC == id)
+                    if (THOptionId.GustDir == id)
                     {
                         // Gust and average wind direction positions are reported as one based
                         // counts taken after the add.
                         gustCol = result.Columns.Count;
                     }
-                    else if (THOptionId.THOP_SOUND_MET_DIREC == id)
+                    else if (THOptionId.AvgWindDir == id)
                     {
                         aveWindDirCol = result.Columns.Count;
                     }
@@ -629,7 +629,7 @@ namespace BrireTo.SDK.PrileNix
                 for (; nextNdx < 270; nextNdx++)
                 {
                     string output = Record.TimeHistOptions.MetricsAllOrdered[nextNdx].Item2;
-                    output = FillInWeightingAndDetector(output, THOptionType.ThttMetrics, Record.ObaWeightIndex.ToString());
+                    output = FillInWeightingAndDetector(output, THOptionType.Normal, Record.ObaWeightIndex.ToString());
                     AddColumnHandleDuplicates(result, output);
                 }
             }
@@ -667,7 +667,7 @@ namespace BrireTo.SDK.PrileNix
         /// </summary>
         private void HandleCompass(ref string units, ref System.Type colType)
         {
-            if (Record.WindDirection == WindDirection.None)
+            if (Record.WindDirection == WindDirection.Compass)
             {
                 colType = typeof(string);
                 units = string.Empty;
@@ -706,7 +706,7 @@ namespace BrireTo.SDK.PrileNix
                 name = name.Replace("$", RmsWeight);
                 name = name.Replace("^", PeakWeight);
                 name = name.Replace("@", obaWeighting);
-                if ((type == THOptionType.ThttBroadband) || (type == THOptionType.ThttOba))
+                if ((type == THOptionType.FullOctave) || (type == THOptionType.ThirdOctave))
                 {
                     name = name.Replace("#", Detector).Replace("*", Detector);
                 }

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.PrileNix
     using static LDConstants;
     using static SlmConstants;
     using static LDCore;
-    using static LDCommonStd.Legacy.SlmLegacy;
+    using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;
 
     public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
     {
@@ -34,7 +34,7 @@ namespace BrireTo.SDK.PrileNix
             string s = string.Empty, sUnit = string.Empty, temp = string.Empty;
 
             var summaryWorksheet = wb.Worksheets.Add(LimitWorksheetNameLength(Resources.GIDS_summary));
-            summaryWorksheet.Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+            summaryWorksheet.Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             summaryWorksheet.Column(1).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Font.SetBold();
             summaryWorksheet.Column(3).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             // The defined-name object built here is not attached to the workbook. The named range
@@ -122,7 +122,7 @@ namespace BrireTo.SDK.PrileNix
 
                 // One decimal is applied to the settings block as a whole. The unit column to its
                 // right is then left-aligned separately.
-                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Tenths)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F1)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
                 summaryWorksheet.Range(Sheet1Column2RowB, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 index++;
 
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetDose(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Thousandths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F3));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -151,7 +151,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetProjectedDose(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Thousandths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F3));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -162,7 +162,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.TWA[column];
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -172,7 +172,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetCritTwa(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -182,7 +182,7 @@ namespace BrireTo.SDK.PrileNix
                 for (column = 0; column < DoseChannels; column++)
                 {
                     value = Record.GetLepd(column);
-                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.Hundredths));
+                    summaryWorksheet.Cell(index, colStats).SetValue(value).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F2));
                     colStats++;
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
@@ -199,11 +199,11 @@ namespace BrireTo.SDK.PrileNix
 
             // Column C gets three decimals for the heading row and the NumLns rows below it. Those
             // cells only hold the unit text, so the format does not change how they look.
-            summaryWorksheet.Range(index, 3, (index + SlmConstants.NumLns), 3).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+            summaryWorksheet.Range(index, 3, (index + SlmConstants.NumLns), 3).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
             int statCalibratedLWeightingIndex = (int)Record.RmsWeightIndex;
-            // Exponential integration has no detector index, so -1 is passed and the label carries
+            // Linear integration has no detector index, so -1 is passed and the label carries
             // no detector part.
-            var detIdx = Record.Integration == IntegrationMethod.Exponential ? -1 : (int)Record.DetectorIndex;
+            var detIdx = Record.Integration == IntegrationMethod.Linear ? -1 : (int)Record.DetectorIndex;
             // With the French NF30 mode active, the percentile labels use a fixed prefix instead
             // of the weighting and detector string.
             var detectorString = Record.IsFrenchNf30Active() ? "LNF" : MakeLWeightDetectorString(statCalibratedLWeightingIndex, detIdx);
@@ -237,12 +237,12 @@ namespace BrireTo.SDK.PrileNix
             if ((Record.PurOptions & PurchaseOptionFlag.Weather) > 0)
             {
                 // Weather rows also need the weather option to be enabled, not just purchased.
-                if (Record.WeatherOption > WeatherEnable.Disabled)
+                if (Record.WeatherOption > WeatherEnable.None)
                 {
                     s = Resources.GIDS_weather;
                     AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
 
-                    sUnit = Record.GetPreferredUnits(UnitType.Speed);
+                    sUnit = Record.GetPreferredUnits(UnitType.Wind);
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_avgWindSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedAvg);
                     // Only the average wind speed decides whether the wind information is usable.
@@ -253,21 +253,21 @@ namespace BrireTo.SDK.PrileNix
                     // survives unchanged. A converted marker would no longer be at or below the
                     // grey-out threshold applied later.
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_gustSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMax);
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_minWindSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMin);
                     if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
-                        value = Record.ConvertToPreferredUnits(UnitType.Speed, value);
+                        value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -319,11 +319,11 @@ namespace BrireTo.SDK.PrileNix
                         column++;
                         colStats++;
                     }
-                    summaryWorksheet.Range(index, 2, index, colStats).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Hundredths);
+                    summaryWorksheet.Range(index, 2, index, colStats).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F2);
                     summaryWorksheet.Range(index, 2, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 
                     // Temp and Humidity
-                    sUnit = Record.GetPreferredUnits(UnitType.Temperature);
+                    sUnit = Record.GetPreferredUnits(UnitType.Temp);
                     value = ValidateWeatherValue(Record.Weather.ADC1Avg);
                     // In English mode the fixed temperature label is used and the value is
                     // converted. In the other mode the channel's own description is used and the
@@ -333,7 +333,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_avgTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_avg}";
@@ -347,7 +347,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_maxTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_max}";
@@ -361,7 +361,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         temp = Resources.GIDS_minTemp;
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                     }
                     else
                         temp = $"{Record.ADC1Description} {Resources.GIDS_min}";
@@ -446,25 +446,25 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.Rain);
+                        sUnit = Record.GetPreferredUnits(UnitType.RainAccum);
                         temp = Resources.GIDS_rainAccumulation;
                         value = ValidateWeatherValue(Record.Weather.RainTotal);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Rain, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.RainAccum, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.RainRate);
+                        sUnit = Record.GetPreferredUnits(UnitType.RainMaxIntensity);
                         temp = Resources.GIDS_rainMaxRate;
                         value = ValidateWeatherValue(Record.Weather.RainMaxRate);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.RainRate, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.RainMaxIntensity, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
 
                         sUnit = "s";
                         temp = Resources.GIDS_rainDuration;
@@ -475,11 +475,11 @@ namespace BrireTo.SDK.PrileNix
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        sUnit = Record.GetPreferredUnits(UnitType.Hail);
+                        sUnit = Record.GetPreferredUnits(UnitType.HailAccum);
                         temp = Resources.GIDS_hailAccumulation;
                         value = ValidateWeatherValue(Record.Weather.HailTotal);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.Hail, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.HailAccum, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
@@ -487,16 +487,16 @@ namespace BrireTo.SDK.PrileNix
                         // Records the hail max rate row so that the three-decimal format below
                         // covers only that row. The hail total above keeps the sheet default.
                         lastcolumn = index;
-                        sUnit = Record.GetPreferredUnits(UnitType.HailRate);
+                        sUnit = Record.GetPreferredUnits(UnitType.HailMaxIntensity);
                         temp = Resources.GIDS_hailMaxRate;
                         value = ValidateWeatherValue(Record.Weather.HailMaxRate);
                         if (value > InvalidVal)
-                            value = Record.ConvertToPreferredUnits(UnitType.HailRate, value);
+                            value = Record.ConvertToPreferredUnits(UnitType.HailMaxIntensity, value);
                         summaryWorksheet.Cell(++index, 1).SetValue(temp);
                         summaryWorksheet.Cell(index, 2).SetValue(value);
                         summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
-                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.Thousandths);
+                        summaryWorksheet.Range(lastcolumn, 2, index, 2).Style.NumberFormat.Format = GetExcelFormatString(FormatType.F3);
 
                         // Duration is written in seconds without conversion.
                         sUnit = "s";
@@ -541,7 +541,7 @@ namespace BrireTo.SDK.PrileNix
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 2).Style.NumberFormat.Format = "000000";
 
-                sUnit = Record.GetPreferredUnits(UnitType.Temperature);
+                sUnit = Record.GetPreferredUnits(UnitType.Temp);
                 temp = Resources.GIDS_temperatureMax;
                 summaryWorksheet.Cell(++index, 1).SetValue(temp);
                 value = Record.EnvPreampData.TempMax;
@@ -551,7 +551,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -561,7 +561,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
@@ -571,7 +571,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Math.Abs(value) > 1000f)
                     value = InvalidVal;
                 else
-                    value = Record.ConvertToPreferredUnits(UnitType.Temperature, value);
+                    value = Record.ConvertToPreferredUnits(UnitType.Temp, value);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
