@@ -556,10 +556,8 @@ namespace LDAudioStreaming
                 else bytesAvailable = (double)(m_raw.Available);
 
                 //Scale down considering our sample rate
-                double samples = (double)(bytesAvailable / m_waveFormat.BitsPerSample);
+                double samples = (double)(bytesAvailable / m_waveFormat.BlockAlign);
 
-                // Bytes are divided by bits per sample, not bytes, so the figure is scaled by that
-                // divisor.
                 return TimeSpan.FromSeconds(samples / (double)SampleRate);                    
             }
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace LDAudioStreaming
@@ -30,5 +31,46 @@ namespace LDAudioStreaming
         /// Count of bytes written but not yet read, across the queue and the partial block.
         /// </summary>
         public int Available { get { return m_available; } }
+
+        /// <summary>
+        /// Queues a copy of the first count bytes of data.
+        /// </summary>
+        public void Write(byte[] data, int count)
+        {
+            if (count <= 0)
+                return;
+            byte[] block = new byte[count];
+            Array.Copy(data, block, count);
+            m_data.Enqueue(block);
+            m_available += count;
+        }
+
+        /// <summary>
+        /// Reads up to count bytes in the order written, without waiting; returns how many were read.
+        /// </summary>
+        public int Read(byte[] buffer, int offset, int count)
+        {
+            int read = 0;
+            while (read < count)
+            {
+                if (m_partial == null)
+                {
+                    if (m_data.Count == 0)
+                        break;
+                    m_partial = m_data.Dequeue();
+                    m_posInPartial = 0;
+                }
+
+                int n = Math.Min(count - read, m_partial.Length - m_posInPartial);
+                Array.Copy(m_partial, m_posInPartial, buffer, offset + read, n);
+                m_posInPartial += n;
+                read += n;
+
+                if (m_posInPartial == m_partial.Length)
+                    m_partial = null;
+            }
+            m_available -= read;
+            return read;
+        }
     }
 }
