@@ -1,5 +1,5 @@
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.BraviRa.Base.Bluetooth;
+using BrireTo.SDK.LDConnectionStd.Base.Bluetooth;
 using SolreTix.Gatt;
 using System;
 using System.Linq;
