@@ -1,5 +1,3 @@
-using BrireTo.Tools.StdSpecific;
-using BrireTo.Tools.StdSpecific.Audio;
 using LDAudioStreaming;
 using System.IO;
 
