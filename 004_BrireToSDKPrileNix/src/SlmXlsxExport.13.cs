@@ -10,7 +10,6 @@ using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;
 using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using static BrireTo.SDK.MimeMex.Properties.Resources;
-using BrireTo.SDK.LorvaDex.Model;
 
 namespace BrireTo.SDK.PrileNix
 {
@@ -69,8 +68,8 @@ namespace BrireTo.SDK.PrileNix
                     dblString = (interval.Longitude.deg).ToString() + "°" + interval.Longitude.min.ToString("F3") + "'";
                     row[col++] = valid ? dblString : GIDS_invalidValue;
 
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.DistanceLarge, interval.Altitude);
-                    string units = Record.GetPreferredUnits(UnitType.DistanceLarge);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Altitude, interval.Altitude);
+                    string units = Record.GetPreferredUnits(UnitType.Altitude);
                     dblString = string.Format("{0:F1} {1}", dblAlt, units);
                     row[col++] = dblString;
                 }
@@ -213,12 +212,12 @@ namespace BrireTo.SDK.PrileNix
             // humidity are written for any enabled option; pressure, rain and hail are written
             // only for Metric.
             if ((Record.PurOptions & 512) > 0 &&
-                Record.WeatherOption > WeatherEnable.Off)
+                Record.WeatherOption > WeatherEnable.None)
             {
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedAvg);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
                 else
                 {
@@ -232,14 +231,14 @@ namespace BrireTo.SDK.PrileNix
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMax);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMin);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Speed, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
 
                 row[col++] = dblAlt;
@@ -261,7 +260,7 @@ namespace BrireTo.SDK.PrileNix
                     dblString = dblAlt.ToString();
                 }
 
-                if (Record.WindDirection == WindDirection.Cardinal)
+                if (Record.WindDirection == WindDirection.Compass)
                 {
                     // Cardinal output is a string, so the invalid marker is rewritten in
                     // one-decimal form to match numeric columns.
@@ -282,21 +281,21 @@ namespace BrireTo.SDK.PrileNix
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Avg);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Max);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Min);
                 if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
                 {
-                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temperature, dblAlt);
+                    dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
@@ -326,21 +325,21 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Avg);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Max);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Min);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Pressure, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Barometer, dblAlt);
                     }
 
                     row[col++] = dblAlt;
@@ -348,14 +347,14 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.RainTotal);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.Rainfall, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainAccum, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.RainMaxRate);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainRate, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.RainMaxIntensity, dblAlt);
                     }
 
                     row[col++] = dblAlt;
@@ -364,14 +363,14 @@ namespace BrireTo.SDK.PrileNix
                     dblAlt = ValidateWeatherValue(interval.Weather.HailTotal);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailHit, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailAccum, dblAlt);
                     }
 
                     row[col++] = dblAlt;
                     dblAlt = ValidateWeatherValue(interval.Weather.HailMaxRate);
                     if (dblAlt > InvalidVal)
                     {
-                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailRate, dblAlt);
+                        dblAlt = Record.ConvertToPreferredUnits(UnitType.HailMaxIntensity, dblAlt);
                     }
 
                     row[col++] = dblAlt;
@@ -427,7 +426,7 @@ namespace BrireTo.SDK.PrileNix
             // every third third-octave index, starting at 1, as the full octave bands.
             if ((Record.PurOptions & 262144) > 0
                 && (Record.PurOptions & 2) > 0 && Record.FullOctaveSpectra.bandWidth > 0
-                && Record.ObaWeightIndex == WeightingNdx.ZWeight)
+                && Record.ObaWeightIndex == WeightingNdx.Z)
             {
                 float[] fullOct = new float[FullOctaveBins];
                 dblAlt = 0;
@@ -466,7 +465,7 @@ namespace BrireTo.SDK.PrileNix
             // OneOverThird here selects the full octave (1/1) headings, and FullOctave selects the
             // third octave headings below. The same swapped values are passed to the label and
             // format calls, so keep them paired.
-            if ((ObaBandwidth.OneOverThird == band) || (ObaBandwidth.Both == band))
+            if ((ObaBandwidth.ThirdOctave == band) || (ObaBandwidth.Both == band))
             {
                 // see if there are any full octaves to output, only record needs to have purchased options
                 if ((Record.PurOptions & 2) > 0 && Record.FullOctaveSpectra.bandWidth > 0)
@@ -481,11 +480,11 @@ namespace BrireTo.SDK.PrileNix
                     {
                         for (int ndx = 0; ndx < FullOctaveBins; ndx++)
                         {
-                            frequency = GetObaFrequencyLabel(ObaBandwidth.OneOverThird, ndx);
+                            frequency = GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, ndx);
                             headColumn = frequency;
                             headColumn = string.Format("{0}{1}", rowHeading[spectra], frequency);
                             dt.Columns.Add(headColumn, typeof(float));
-                            AddObaConditionalFormat(ObaBandwidth.OneOverThird, dt.Columns.Count, ndx);
+                            AddObaConditionalFormat(ObaBandwidth.ThirdOctave, dt.Columns.Count, ndx);
                         }
                     }
                 }
