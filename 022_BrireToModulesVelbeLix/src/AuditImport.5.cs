@@ -5,8 +5,6 @@ using System.Data.OleDb;
 using Mehdime.Entity;
 using System.Runtime.Versioning;
 using BrireTo.Modules.VelbeLix.DataAccess;
-using BrireTo.Shared.DataAccess;
-using BrireTo.Shared.Tools;
 
 namespace BrireTo.Modules.VelbeLix
 {

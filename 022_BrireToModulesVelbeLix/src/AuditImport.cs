@@ -10,10 +10,7 @@ using System.Windows;
 using System.Linq;
 
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Data;
-using BrireTo.SDK.LorvaDex.Enums;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Models;
 using BrireTo.Modules.VelbeLix.DataAccess;
 
 using Mehdime.Entity;
