@@ -364,12 +364,12 @@ namespace BrireTo.SelmeVex.DrasaVex
 
         private void ApplyEditBands(IHvmRecord? rec)
         {
-            if (rec != null) { ApplyEditBands(DeviceType.HVM, rec.NumberOfTimeSlots, rec.MissingSummary); }
+            if (rec != null) { ApplyEditBands(DeviceType.Hvm, rec.NumberOfTimeSlots, rec.MissingSummary); }
         }
 
         private void ApplyEditBands(SlmRecord? rec)
         {
-            if (rec != null) { ApplyEditBands(DeviceType.SLM, rec.THMngr.NumTHRecords, false); }
+            if (rec != null) { ApplyEditBands(DeviceType.Slm, rec.THMngr.NumTHRecords, false); }
         }
 
         private void ApplyEditBands(SpartanRecord? rec)
@@ -470,7 +470,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 
                         // When the summary was missing for HVM data, it is rebuilt from the sheet
                         // first and copied into the record, before any rows are hidden or offset.
-                        if (missingSummary && devType == DeviceType.HVM)
+                        if (missingSummary && devType == DeviceType.Hvm)
                         {
                             RecalculateHvmSummary(summary);
                             HvmRec!.PopulateSummary(_summaryData!);
@@ -496,7 +496,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                                 // Offset rows are only rewritten for HVM data. The summary is
                                 // recalculated after each such row, so the cost grows with the
                                 // number of offset rows.
-                                if (_offsetOverlay[row] != 0 && devType == DeviceType.HVM)
+                                if (_offsetOverlay[row] != 0 && devType == DeviceType.Hvm)
                                 {
                                     UpdateHvmTimeHistoryRow(timeHist, row);
                                     RecalculateHvmSummary(summary);

@@ -99,9 +99,9 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                 int startLEQLoc = 4;
                 int offset = 2;
 
-                if (devType == DeviceType.SLM || DeviceType.Spartan == devType)
+                if (devType == DeviceType.Slm || DeviceType.Spartan == devType)
                 {
-                    if (devType == DeviceType.SLM)
+                    if (devType == DeviceType.Slm)
                     {
                         this.SlmRec.TimeHistOptions.BuildTHItemInfoList(this.SlmRec, true);
 
@@ -167,7 +167,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                     }
                 }
 
-                if (devType == DeviceType.SLM || DeviceType.Spartan == devType)
+                if (devType == DeviceType.Slm || DeviceType.Spartan == devType)
                 {
                     int overlayLength = this._offsetOverlay.Length;
                     // When an offset is removed, the overlay and the rows are updated with a zero
@@ -212,7 +212,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                     }
                 }
 
-                if (devType == DeviceType.SLM)
+                if (devType == DeviceType.Slm)
                 {
                     // Remove bands that have been restored / returned from recalculation step that follows
                     foreach (
@@ -287,7 +287,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
             int endRow,
             bool adjust,
             float adjustment,
-            DeviceType devType = DeviceType.HVM,
+            DeviceType devType = DeviceType.Hvm,
             bool exclude = false,
             bool remove = false)
     {

@@ -38,8 +38,8 @@ namespace BrireTo.SelmeVex.DrasaVex
         /// Applies or undoes an offset over a block of rows for one band. The flags select
         /// exclusion, removal or handling of the last band.
         /// </summary>
-        void AdjustSection(int bandId, int startRow, int endRow, bool adjust, float newOffset, float oldOffset, DeviceType devType = DeviceType.SLM, bool exclude = false, bool remove = false, bool lastBand = false);
-        IDataRange AdjustHvmSection(int bandId, int startRow, int endRow, bool adjust, float adjustment, DeviceType devType = DeviceType.SLM, bool exclude = false, bool remove = false);
+        void AdjustSection(int bandId, int startRow, int endRow, bool adjust, float newOffset, float oldOffset, DeviceType devType = DeviceType.Slm, bool exclude = false, bool remove = false, bool lastBand = false);
+        IDataRange AdjustHvmSection(int bandId, int startRow, int endRow, bool adjust, float adjustment, DeviceType devType = DeviceType.Slm, bool exclude = false, bool remove = false);
         void RemoveEditBandResultsSection();
         void ToggleHvmExcludeSection(int startInterval, int endInterval, bool exclude);
         

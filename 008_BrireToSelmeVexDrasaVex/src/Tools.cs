@@ -3,6 +3,7 @@ using BrireTo.SDK.MimeMex.Properties;
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
 using System.Globalization;
+using System.IO;
 
 namespace BrireTo.SelmeVex.DrasaVex
 {

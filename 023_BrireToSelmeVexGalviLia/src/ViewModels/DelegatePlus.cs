@@ -20,6 +20,6 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
     /// <param name="adjustment">the adjustment to be used in adjusting</param>
     /// <param name="devType">the mining selection (normally surface or underground)</param>
     public delegate IDataRange? ModifyAction(int bandId, int startRow, int endRow, bool adjust, float adjustment,
-        DeviceType devType = DeviceType.Standard, bool exclude = false, bool remove = false);
+        DeviceType devType = DeviceType.Hvm, bool exclude = false, bool remove = false);
 
 }

@@ -489,7 +489,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
                 else
                 {
                     //We want to return what the values will be so we can modify the exported data.
-                    using (IDataRange metricsToModify = r.Invoke(-1, bstart, bstop, true, (float)eb.StripLine.Offset, DeviceType.SE, false, false))
+                    using (IDataRange metricsToModify = r.Invoke(-1, bstart, bstop, true, (float)eb.StripLine.Offset, DeviceType.Hvm, false, false))
                     {
                         // ModifyRows receives page -1, the datalist range and the offset as a
                         // float. The returned range is disposed when the using block ends, so it
@@ -584,7 +584,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
                 else
                 {
                     //We want to return what the values will be so we can modify the exported data.
-                    using (IDataRange metricsToModify = r.Invoke(-1, start, stop, false, (float)eb.StripLine.Offset, DeviceType.SE, false, false))
+                    using (IDataRange metricsToModify = r.Invoke(-1, start, stop, false, (float)eb.StripLine.Offset, DeviceType.Hvm, false, false))
                     {
                         for (; start <= stop; start++)
                         {
@@ -789,28 +789,4 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             return ldStripline;
         }
     }
-
-    /// <summary>
-    /// Delegate for edit band changes.
-    /// All integers in database start at 1
-    /// </summary>
-    /// <param name="start">If add true change end is stop, else change end is -1 and stop is start</param>
-    /// <param name="end">If add, this value is good, false this value is -1.</param>
-    /// <param name="add">If true adding to current list else removing.</param>
-    public delegate void ExcludeAction(int start, int end, bool add);
-
-    /// <summary>
-    /// Callback for the excluded modification.
-    /// </summary>
-    /// <param name="pageIndex">Either 0 or 1 for either the flyer page or the main page being sent to view.</param>
-    /// <param name="startIndex">The Index in the current page to start at. This is 0 based indexing.</param>
-    /// <param name="endIndex">The End index in the current page to the last index in the range. This is 0 based indexing.</param>
-    /// <param name="add">Whether or not to add to the excldue list or remove.</param>
-    /// <param name="offset">The offset that was applied.</param>
-    /// <param name="deviceType">The device that this is.</param>
-    /// <param name="storePeak">Whether or not the data was collected with store peak on or off.</param>
-    /// <param name="average">Should this be spit back out as average.</param>
-    /// <returns></returns>
-    public delegate IDataRange ModifyAction(int pageIndex, int startIndex, int endIndex, bool add, float offset, 
-                                                DeviceType deviceType, bool storePeak, bool average);
 }

@@ -1,0 +1,1 @@
+namespace BrireTo.Modules.LDAudioPlayer { public class LDAudioPlayer {} }
