@@ -10,7 +10,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
-using static BrireTo.SDK.LorvaDex.Converters.SpartanConvert;
+using static BrireTo.SDK.LorvaDex.Core.SpartanConvert;
 using System.Collections.Immutable;
 
 

@@ -518,7 +518,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 			showDay = showDay && span.Days > 0;
 
 			// The plural form is used only for more than one day.
-			string daystr = span.Days > 1 ? LDStrings.Properties.Resources.GIDS_DAYS : LDStrings.Properties.Resources.GIDS_Day;
+			string daystr = span.Days > 1 ? Resources.GIDS_DAYS : Resources.GIDS_Day;
 
 			if (showMilli && showDay)
 			{

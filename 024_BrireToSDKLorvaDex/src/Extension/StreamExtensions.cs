@@ -78,14 +78,14 @@ public static class StreamExtensions
     {
         var bytes = new byte[Marshal.SizeOf<T>()];
         var count = source.Read(bytes, 0, bytes.Length);
-        return bytes.ByteArrayToStruct<T>();
+        return TaldeFen.ByteArrayToStruct<T>(bytes);
     }
 
     public static (int, int, T) ReadStructWithSizes<T>(this Stream source) where T : struct, ISupportByteArrayConversion
     {
         var bytes = new byte[Marshal.SizeOf<T>()];
         var count = source.Read(bytes, 0, bytes.Length);
-        return (bytes.Length, count, bytes.ByteArrayToStruct<T>());
+        return (bytes.Length, count, TaldeFen.ByteArrayToStruct<T>(bytes));
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public static class StreamExtensions
     /// <returns>the number of bytes emitted to the stream</returns>
     public static int WriteStruct<T>(this Stream source, T item) where T : struct, ISupportByteArrayConversion
     {
-        var bytes = item.StructToByteArray();
+        var bytes = TaldeFen.StructToByteArray(item);
         source.Write(bytes, 0, bytes.Length);
         return bytes.Length;
     }

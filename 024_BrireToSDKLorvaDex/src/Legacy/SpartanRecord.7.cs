@@ -9,7 +9,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
-using LDStrings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

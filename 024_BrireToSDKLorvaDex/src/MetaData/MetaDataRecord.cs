@@ -133,7 +133,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                         blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         if (blockInfo == null)
                         {
-                            tag = (int)BlockTag.EditBandInfo;
+                            tag = (int)BlockTag.EditBands;
                             blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         }
                         if (blockInfo == null)
@@ -164,7 +164,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                         blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         if (blockInfo == null)
                         {
-                            tag = (int)BlockTag.CommentInfo;
+                            tag = (int)BlockTag.Comments;
                             blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         }
                         if (blockInfo == null)
@@ -195,7 +195,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                         blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         if (blockInfo == null)
                         {
-                            tag = (int)BlockTag.Rt60DecayInfo;
+                            tag = (int)BlockTag.Rt60Decay;
                             blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         }
                         if (blockInfo == null)
@@ -226,7 +226,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                         blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         if (blockInfo == null)
                         {
-                            tag = (int)BlockTag.LegacyChartMeta;
+                            tag = (int)BlockTag.ChartInfo;
                             blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         }
                         if (blockInfo == null)
@@ -256,7 +256,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                         blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         if (blockInfo == null)
                         {
-                            tag = (int)BlockTag.SoundRecordInfo;
+                            tag = (int)BlockTag.SoundRecords;
                             blockInfo = ManifestBlock.BlockList.Where(x => (int)x.BlockTag == tag).FirstOrDefault();
                         }
                         if (blockInfo == null)
@@ -280,7 +280,7 @@ namespace BrireTo.SDK.LorvaDex.MetaData
                     }
                     //------------------------Save manifest----------------------------------
                     json = JsonConvert.SerializeObject(ManifestBlock);
-                    blockHeader.tag = (int)BlockTag.ManifestInfo;
+                    blockHeader.tag = (int)BlockTag.Manifest;
                     blockHeader.length = (uint)(json.Length + hdrSize);
                     blockHeader.records = 1;
                     // The end tag value in this_prev marks the manifest header as the final block
