@@ -58,7 +58,7 @@ namespace BrireTo.Modules.VelbeLix
                     Description = boothDescription,
                     TestDueDate = GetUnixTimestamp(),
                     CustomLevelLimits = null,
-                    RecordStatus = (int)RecordStatus.Clean,
+                    RecordStatus = (int)RecordStatus.Active,
                     CreatedOn = timestamp,
                     LastModified = timestamp
                 };
@@ -159,7 +159,7 @@ namespace BrireTo.Modules.VelbeLix
                     TransducerType = (int)tranType,
                     IsPreDefined = item.bIsPredefined,
                     Reference = TaldeFen.ToByteArray(item.Reference),
-                    RecordStatus = (int)RecordStatus.Clean,
+                    RecordStatus = (int)RecordStatus.Active,
                     CreatedOn = timestamp,
                     LastModified = timestamp
                 };
@@ -247,7 +247,7 @@ namespace BrireTo.Modules.VelbeLix
 
             Model model = AddModel(db, item.Model, EquipmentType.Vibrator);
 
-            int tranType = (int)TransducerType.BC;
+            int tranType = (int)TransducerType.Vibrator;
             // A blank serial maps to "Unknown", so every serial-less vibrator of one model shares
             // one record.
             string left = string.IsNullOrWhiteSpace(item.SerialNumber) ? "Unknown" : item.SerialNumber;
@@ -282,7 +282,7 @@ namespace BrireTo.Modules.VelbeLix
                     SerialRight = right,
                     TransducerType = tranType,
                     IsPreDefined = false,
-                    RecordStatus = (int)RecordStatus.Clean,
+                    RecordStatus = (int)RecordStatus.Active,
                     CreatedOn = timestamp,
                     LastModified = timestamp
                 };
@@ -328,7 +328,7 @@ namespace BrireTo.Modules.VelbeLix
 
             Model model = AddModel(db, item.Model, EquipmentType.Speaker);
 
-            int tranType = (int)TransducerType.FF;
+            int tranType = (int)TransducerType.Speaker;
             string left = string.IsNullOrWhiteSpace(item.SerialNumber) ? "Unknown-L" : item.SerialNumber + "-L";
             string right = string.IsNullOrWhiteSpace(item.SerialNumber) ? "Unknown-R" : item.SerialNumber + "-R";
 
@@ -363,7 +363,7 @@ namespace BrireTo.Modules.VelbeLix
                     SerialRight = right,
                     TransducerType = tranType,
                     IsPreDefined = false,
-                    RecordStatus = (int)RecordStatus.Clean,
+                    RecordStatus = (int)RecordStatus.Active,
                     CreatedOn = timestamp,
                     LastModified = timestamp
                 };
@@ -400,9 +400,10 @@ namespace BrireTo.Modules.VelbeLix
             TestSetupData setup;
 
             EquipmentUsedInTest eut = null;
-            ReceiverSet rs = null;
+            DataAccess.ReceiverSet rs = null;
 
             setup = data.Setup;
+            _transReceiverSetMap.Clear();
 
             long timestamp = GetUnixTimestamp();
 
@@ -421,7 +422,7 @@ namespace BrireTo.Modules.VelbeLix
                     {
                         TestResultId = tsr.Id,
                         EquipmentId = meter.Id,
-                        EquipmentType = (int)EquipmentType.Sonometer,
+                        EquipmentType = (int)EquipmentType.Meter,
                         EquipmentSubType = 0,
                         CreatedOn = timestamp,
                         LastModified = timestamp

@@ -92,7 +92,7 @@ namespace BrireTo.Modules.VelbeLix
                 // transducer and its legacy verdict is neither NotSelected nor Error. testIndex
                 // flattens [test type, transducer] row-major: with none = N, test type 2 and
                 // transducer 3 give 2 * N + 3.
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     // Without a mapping the record is still stored; only TransducerId and
@@ -127,7 +127,7 @@ namespace BrireTo.Modules.VelbeLix
                         // Any other legacy value clears the whole low byte with ~top (~0xFF). The
                         // flag is written even when item is null, so a failed or empty record
                         // still records its verdict.
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
                     }
                     if (idx < calData.DistortionR.Length)
                     {
@@ -153,7 +153,7 @@ namespace BrireTo.Modules.VelbeLix
                         // it occupies bits 8 to 15. Example: Pass shifted by 8 becomes Pass * 256,
                         // and an unknown value clears only bits 8 to 15 through ~(0xFF << 8),
                         // leaving the left-ear byte untouched.
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
                     }
                 }
             }
@@ -179,7 +179,7 @@ namespace BrireTo.Modules.VelbeLix
                     Harmonic4 = TaldeFen.ToByteArray(ConvertHarmonicDistortionToPercentage(item.FundamentalLevel, item.Harmonic4).Skip(2).ToArray()),
                     Harmonic5 = TaldeFen.ToByteArray(ConvertHarmonicDistortionToPercentage(item.FundamentalLevel, item.Harmonic5).Skip(2).ToArray()),
                     TotalHarmonicDistortion = TaldeFen.ToByteArray(item.THDpercent.Skip(2).ToArray()),
-                    IncidenceAngle = (int)LegacyIncidenceAngle.Normal,
+                    IncidenceAngle = (int)LegacyIncidenceAngle.Degrees0,
                 };
             }
             return ret;
@@ -241,7 +241,7 @@ namespace BrireTo.Modules.VelbeLix
             for (idx = 0; idx < (int)EquipmentUsedInTestOptions.Tag_Transducers.none; idx++)
             {
                 testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
@@ -266,7 +266,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.FrequencyResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
                     }
                     if (idx < calData.HLfreqR.Length)
                     {
@@ -288,7 +288,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.FrequencyResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
                     }
                 }
             }
@@ -296,9 +296,9 @@ namespace BrireTo.Modules.VelbeLix
             // Bone is handled outside the loop and marked Binaural, so its record comes from
             // HLfreqB instead of a per-ear array. If Bone's index is below none, the loop above
             // has already checked this pair as a per-ear transducer.
-            idx = (int)LegacyTransducerType.Bone;
+            idx = (int)LegacyTransducerType.Vibrator;
             testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-            if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+            if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
             {
                 bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
                 item = AddFrequencyResults(calData.HLfreqB);
@@ -325,7 +325,7 @@ namespace BrireTo.Modules.VelbeLix
                 // 16, so the flag occupies bits 16 to 23. transd is not reassigned before this
                 // block, so it still holds the value from the last transducer that passed the loop
                 // filter, or 0 if none did, and that is the slot written here.
-                testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested + sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested + sideTested) : testResults[testIdx, transd] & ~(top << sideTested + sideTested);
+                testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested + sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested + sideTested) : testResults[testIdx, transd] & ~(top << sideTested + sideTested);
             }
         }
 
@@ -374,7 +374,7 @@ namespace BrireTo.Modules.VelbeLix
             for (idx = 0; idx < (int)EquipmentUsedInTestOptions.Tag_Transducers.none; idx++)
             {
                 testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
@@ -399,7 +399,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.HearingLevelResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
                     }
                     if (idx < calData.HLfreqR.Length)
                     {
@@ -421,16 +421,16 @@ namespace BrireTo.Modules.VelbeLix
                             db.HearingLevelResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
                     }
                 }
             }
 
             // As in AddFrequencyResults, bone is imported once with Binaural side, and its flag
             // goes to bits 16 to 23 of the slot chosen by the leftover transd.
-            idx = (int)LegacyTransducerType.Bone;
+            idx = (int)LegacyTransducerType.Vibrator;
             testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-            if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+            if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
             {
                 bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
                 item = AddHearingLevelResults(calData, idx, TestSide.Binaural);
@@ -451,7 +451,7 @@ namespace BrireTo.Modules.VelbeLix
                     db.HearingLevelResults.Add(item);
                     SetTestSelected(transd, testIdx, ref testSelected);
                 }
-                testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested + sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested + sideTested) : testResults[testIdx, transd] & ~(top << sideTested + sideTested);
+                testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested + sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested + sideTested) : testResults[testIdx, transd] & ~(top << sideTested + sideTested);
             }
         }
 
@@ -518,7 +518,7 @@ namespace BrireTo.Modules.VelbeLix
             for (int idx = 0; idx < (int)EquipmentUsedInTestOptions.Tag_Transducers.none; idx++)
             {
                 testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
@@ -543,7 +543,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.LinearityResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
                     }
                     if (idx < calData.LinearityR.Length && 0.00f < calData.LinearityR[idx].Frequency)
                     {
@@ -565,7 +565,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.LinearityResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~(top << sideTested);
                     }
                 }
             }
@@ -592,7 +592,7 @@ namespace BrireTo.Modules.VelbeLix
                     dBMaxLevel = (int)values.MaxLevel,
                     dBStep = (int)values.dBstep,
                     TestType = (int)values.TestType,
-                    IncidenceAngle = (int)LegacyIncidenceAngle.Normal,
+                    IncidenceAngle = (int)LegacyIncidenceAngle.Degrees0,
                 };
             }
             return ret;
@@ -624,7 +624,7 @@ namespace BrireTo.Modules.VelbeLix
             for (int idx = 0; idx < (int)EquipmentUsedInTestOptions.Tag_Transducers.none; idx++)
             {
                 testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
@@ -648,7 +648,7 @@ namespace BrireTo.Modules.VelbeLix
                             db.PulseResults.Add(item);
                             SetTestSelected(transd, testIdx, ref testSelected);
                         }
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass : testResults[testIdx, transd] & ~top;
                     }
                 }
             }
@@ -672,7 +672,7 @@ namespace BrireTo.Modules.VelbeLix
                     SetNumber = item.SetNumber,
                     Flag0 = (int)item.Flag0,
                     Flag1 = (int)item.Flag1,
-                    IncidenceAngle = (int)LegacyIncidenceAngle.Normal,
+                    IncidenceAngle = (int)LegacyIncidenceAngle.Degrees0,
                 };
             }
             return ret;
@@ -714,7 +714,7 @@ namespace BrireTo.Modules.VelbeLix
             for (int idx = 0; idx < (int)EquipmentUsedInTestOptions.Tag_Transducers.none; idx++)
             {
                 testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
-                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResultsValue.NotSelected && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
+                if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
                 {
                     transd = _transTypeMap[idx];
                     bool hasTReceiverSetIdPair = _transReceiverSetMap.TryGetValue((LegacyTransducerType)idx, out var trIdPair);
@@ -741,7 +741,7 @@ namespace BrireTo.Modules.VelbeLix
                         // Cross-talk has no per-ear record, so one verdict is ORed into both the
                         // low byte and the byte shifted by 8. The fallback clears only the low
                         // byte with ~top, so a right-side bit set earlier stays in place.
-                        testResults[testIdx, transd] = (int)LegacyTestResultsValue.DidNotPass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResultsValue.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~top;
+                        testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | (int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested) : testResults[testIdx, transd] & ~top;
                     }
                 }
             }
@@ -758,7 +758,7 @@ namespace BrireTo.Modules.VelbeLix
                     Frequency = item.Frequency,
                     ToneOn = TaldeFen.ToByteArray(item.ToneOn),
                     ToneOff = TaldeFen.ToByteArray(item.ToneOff),
-                    IncidenceAngle = (int)LegacyIncidenceAngle.Normal,
+                    IncidenceAngle = (int)LegacyIncidenceAngle.Degrees0,
                 };
             }
             return ret;

@@ -25,7 +25,7 @@ namespace BrireTo.Modules.VelbeLix
 
             // The loop covers every legacy transducer before Text. The status bits are still
             // written even when no row is created because the data failed validation.
-            for (trans = 0; trans < (int)LegacyTransducerType.Text; ++trans)
+            for (trans = 0; trans < (int)LegacyTransducerType.Count; ++trans)
             {
                 // Freq Modulation Test References & Results
                 tResultNdx = tStd * LastLegacyTrans + trans;
@@ -173,7 +173,7 @@ namespace BrireTo.Modules.VelbeLix
             long ct = GetUnixTimestamp();
             int tResultNdx = 0;
 
-            for (trans = 0; trans < (int)LegacyTransducerType.Text; ++trans)
+            for (trans = 0; trans < (int)LegacyTransducerType.Count; ++trans)
             {
                 // Narrowband Level Test References & Results
                 tResultNdx = tStd * LastLegacyTrans + trans;
@@ -251,7 +251,7 @@ namespace BrireTo.Modules.VelbeLix
                 {
                     item.TestSuiteResult = tsr;
                     item.TestSuiteResultId = tsr.Id;
-                    item.TransducerType = (int)DataAccess.TransducerType.NA;
+                    item.TransducerType = (int)TransducerType.NA;
                     item.SideTested = (int)TestSide.Binaural;
                     item.CreatedOn = ct;
                     item.LastModified = ct;
@@ -337,7 +337,7 @@ namespace BrireTo.Modules.VelbeLix
             long ct = GetUnixTimestamp();
             int tResultNdx = 0;
 
-            for (trans = 0; trans < (int)LegacyTransducerType.Text; ++trans)
+            for (trans = 0; trans < (int)LegacyTransducerType.Count; ++trans)
             {
                 // Broadband Level Test References & Results
                 tResultNdx = tStd * LastLegacyTrans + trans;
@@ -456,7 +456,7 @@ namespace BrireTo.Modules.VelbeLix
             long ct = GetUnixTimestamp();
             int tResultNdx = 0;
 
-            for (trans = 0; trans < (int)LegacyTransducerType.Text; ++trans)
+            for (trans = 0; trans < (int)LegacyTransducerType.Count; ++trans)
             {
                 // Speech Level Test References & Results
                 tResultNdx = tStd * LastLegacyTrans + trans;
@@ -534,7 +534,7 @@ namespace BrireTo.Modules.VelbeLix
                 {
                     item.TestSuiteResult = tsr;
                     item.TestSuiteResultId = tsr.Id;
-                    item.TransducerType = (int)DataAccess.TransducerType.NA;
+                    item.TransducerType = (int)TransducerType.NA;
                     item.SideTested = (int)TestSide.Binaural;
                     item.CreatedOn = ct;
                     item.LastModified = ct;
@@ -576,8 +576,8 @@ namespace BrireTo.Modules.VelbeLix
                 {
                     if (0f == item.MeasuredSpl[i])
                     {
-                        item.MeasuredSpl[i] = LDConstants.InvalidVal;
-                        hearingLevel[i] = LDConstants.InvalidVal;
+                        item.MeasuredSpl[i] = SlmConstants.InvalidVal;
+                        hearingLevel[i] = SlmConstants.InvalidVal;
                     }
                 }
 

@@ -147,12 +147,12 @@ namespace BrireTo.Modules.VelbeLix
       }
 
       /// <summary>
-      /// Whole seconds since LDConstants.Epoch, truncated. A DateTime of unspecified kind is
+      /// Whole seconds since SlmConstants.Epoch, truncated. A DateTime of unspecified kind is
       /// treated as local time.
       /// </summary>
       private long GetUnixTimestamp(DateTime dt)
       {
-         return (dt.ToUniversalTime() - LDConstants.Epoch).Ticks / TimeSpan.TicksPerSecond;
+         return (dt.ToUniversalTime() - SlmConstants.Epoch).Ticks / TimeSpan.TicksPerSecond;
       }
 
       private string GetRandomSerialNumber()

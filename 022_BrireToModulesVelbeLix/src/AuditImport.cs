@@ -50,56 +50,56 @@ namespace BrireTo.Modules.VelbeLix
             // the whole slot is skipped.
             switch (recType)
             {
-              case (int)RecType.Calibrator:
+              case (int)LegacyEquipmentType.Calibrator:
                 var i = new CalibratorInfo();
                 bufSize = Marshal.SizeOf(i);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 i = TaldeFen.ByteArrayToStruct<CalibratorInfo>(result.Item2);
                 _calibrators.Add(i);
                 break;
-              case (int)RecType.Slm:
+              case (int)LegacyEquipmentType.Meter:
                 var slm = new SlmInfo();
                 bufSize = Marshal.SizeOf(slm);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 slm = TaldeFen.ByteArrayToStruct<SlmInfo>(result.Item2);
                 _meters.Add(slm);
                 break;
-              case (int)RecType.Earphone:
+              case (int)LegacyEquipmentType.Earphone:
                 var ei = new EarphoneInfo();
                 bufSize = Marshal.SizeOf(ei);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 ei = TaldeFen.ByteArrayToStruct<EarphoneInfo>(result.Item2);
                 _earphones.Add(ei);
                 break;
-              case (int)RecType.Microphone:
+              case (int)LegacyEquipmentType.Microphone:
                 var mic = new MicrophoneInfo();
                 bufSize = Marshal.SizeOf(mic);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 mic = TaldeFen.ByteArrayToStruct<MicrophoneInfo>(result.Item2);
                 _microphones.Add(mic);
                 break;
-              case (int)RecType.Audiometer:
+              case (int)LegacyEquipmentType.Audiometer:
                 var am = new AudiometerInfo();
                 bufSize = Marshal.SizeOf(am);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 am = TaldeFen.ByteArrayToStruct<AudiometerInfo>(result.Item2);
                 _audiometers.Add(am);
                 break;
-              case (int)RecType.Speaker:
+              case (int)LegacyEquipmentType.Speaker:
                 var spk = new SpeakerInfo();
                 bufSize = Marshal.SizeOf(spk);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 spk = TaldeFen.ByteArrayToStruct<SpeakerInfo>(result.Item2);
                 _speakers.Add(spk);
                 break;
-              case (int)RecType.Vibrator:
+              case (int)LegacyEquipmentType.Vibrator:
                 var vib = new VibratorInfo();
                 bufSize = Marshal.SizeOf(vib);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 vib = TaldeFen.ByteArrayToStruct<VibratorInfo>(result.Item2);
                 _vibrators.Add(vib);
                 break;
-              case (int)RecType.Mastoid:
+              case (int)LegacyEquipmentType.Mastoid:
                 var mast = new MastoidInfo();
                 bufSize = Marshal.SizeOf(mast);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
@@ -108,13 +108,13 @@ namespace BrireTo.Modules.VelbeLix
                 break;
               // Technician records hold a fixed 41-byte character field rather than a marshalled
               // struct.
-              case (int)RecType.Technician:
+              case (int)LegacyEquipmentType.Technician:
                 bufSize = 41;
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
                 var tech = TaldeFen.ByteArrayToString(result.Item2);
                 _technicians.Add(tech);
                 break;
-              case (int)RecType.Preamp:
+              case (int)LegacyEquipmentType.Preamp:
                 var preamp = new PreampInfo();
                 bufSize = Marshal.SizeOf(preamp);
                 result = await ReadInfoBufferAsync(ms, bufSize).ConfigureAwait(false);
@@ -255,8 +255,8 @@ namespace BrireTo.Modules.VelbeLix
 
             // testResults and testsSelected are passed by ref through every Add*Results step,
             // which fills them in. They are packed onto newRec only after the last step.
-            var testResults = ConvertLegacyTestResults(data.TestResults, (int)MeasurementType.COUNT, (int)StimulusAudLevel.COUNT);
-            var testsSelected = new int[(int)StimulusAudLevel.COUNT];
+            var testResults = ConvertLegacyTestResults(data.TestResults, (int)TestType.Count, (int)TransducerType.Count);
+            var testsSelected = new int[(int)TransducerType.Count];
 
             newRec = new TestSuiteResult
             {
@@ -274,7 +274,7 @@ namespace BrireTo.Modules.VelbeLix
               Humidity = (float)data.Setup.Environ.Humidity,
               Pressure = data.Setup.Environ.Pressure,
               Elevation = 0.0f,
-              Status = (int)RecordState.Inactive,
+              Status = (int)RecordStatus.InActive,
               TestComments = data.Notes.Comment,
               Flags = TaldeFen.ToByteArray(data.Notes.Flags),
               CreatedOn = ts,
@@ -299,7 +299,7 @@ namespace BrireTo.Modules.VelbeLix
             AddSpeechResults(db, newRec, data, ref testResults, ref testsSelected);
 
             // Update test suite result and save to database
-            newRec.TestResults = PrepareMultiDimArray(testResults, (int)MeasurementType.COUNT, (int)StimulusAudLevel.COUNT);
+            newRec.TestResults = PrepareMultiDimArray(testResults, (int)TestType.Count, (int)TransducerType.Count);
             newRec.TestsSelected = TaldeFen.ToByteArray(testsSelected);
 
             try
@@ -378,8 +378,8 @@ namespace BrireTo.Modules.VelbeLix
             var location = AddLocation(db, data.Setup.Customer, customer);
             var audiometer = AddAudiometer(db, data.Setup.Audiometer, location);
 
-            var testResults = ConvertLegacyTestResults(data.TestResults, (int)MeasurementType.COUNT, (int)StimulusAudLevel.COUNT);
-            var testsSelected = new int[(int)StimulusAudLevel.COUNT];
+            var testResults = ConvertLegacyTestResults(data.TestResults, (int)TestType.Count, (int)TransducerType.Count);
+            var testsSelected = new int[(int)TransducerType.Count];
 
             newRec = new TestSuiteResult
             {
@@ -397,7 +397,7 @@ namespace BrireTo.Modules.VelbeLix
               Humidity = (float)data.Setup.Environ.Humidity,
               Pressure = data.Setup.Environ.Pressure,
               Elevation = 0.0f,
-              Status = (int)RecordState.Inactive,
+              Status = (int)RecordStatus.InActive,
               TestComments = data.Notes.Comment,
               Flags = TaldeFen.ToByteArray(data.Notes.Flags),
               CreatedOn = ts,
@@ -420,7 +420,7 @@ namespace BrireTo.Modules.VelbeLix
             AddSpeechResults(db, newRec, data, ref testResults, ref testsSelected);
 
             // Update test suite result and save to database
-            newRec.TestResults = PrepareMultiDimArray(testResults, (int)MeasurementType.COUNT, (int)StimulusAudLevel.COUNT);
+            newRec.TestResults = PrepareMultiDimArray(testResults, (int)TestType.Count, (int)TransducerType.Count);
             newRec.TestsSelected = TaldeFen.ToByteArray(testsSelected);
 
             try
@@ -517,7 +517,7 @@ namespace BrireTo.Modules.VelbeLix
               FamilyId = booth.Id,
               LevelLimitType = (int)BoothLevelLimit.ANSI_S312_1989reaffirmed1989,
               FrequencyRange = (int)BoothLevelFrequencyRange.Range12_5HzTo8000Hz,
-              Status = (int)RecordState.Inactive,
+              Status = (int)RecordStatus.InActive,
               MeasuredThirdOctaveSPL = TaldeFen.ToByteArray(data.Measured3rdOctSpl),
               TestComments = string.Empty,
               CreatedOn = ts,
@@ -617,7 +617,7 @@ namespace BrireTo.Modules.VelbeLix
               FamilyId = booth.Id,
               LevelLimitType = (int)BoothLevelLimit.ANSI_S312_1989reaffirmed1989,
               FrequencyRange = (int)BoothLevelFrequencyRange.Range12_5HzTo8000Hz,
-              Status = (int)RecordState.Inactive,
+              Status = (int)RecordStatus.InActive,
               MeasuredThirdOctaveSPL = TaldeFen.ToByteArray(data.Measured3rdOctSpl),
               TestComments = string.Empty,
               CreatedOn = ts,
@@ -742,7 +742,7 @@ namespace BrireTo.Modules.VelbeLix
         {
           Id = GetNewId(KeyToken),
           Name = name.Trim(),
-          RecordStatus = (int)RecordState.Active,
+          RecordStatus = (int)RecordStatus.Active,
           CreatedOn = ts,
           LastModified = ts
         };
@@ -789,7 +789,7 @@ namespace BrireTo.Modules.VelbeLix
           ContactPhone = string.Empty,
           Customer = cust,
           CustomerId = cust.Id,
-          RecordStatus = (int)RecordState.Active,
+          RecordStatus = (int)RecordStatus.Active,
           CreatedOn = ts,
           LastModified = ts
         };

@@ -146,7 +146,10 @@ public enum TestStatus
     NotUsedYet = 0x00000002,
     Finalized = 0x00000004,
     Legacy = 0x00000008,
-    Started = 0x00000010
+    Started = 0x00000010,
+    NotTested = 0x00000020,
+    Normal = 0x00000040,
+    LimitsViolated = 0x00000080
 };
 
 public enum TestSuiteType
@@ -206,7 +209,8 @@ public enum TransducerType
     CircumAural,
     Vibrator,
     Speaker,
-    Count
+    Count,
+    NA
 };
 
 [StructLayout(LayoutKind.Sequential)]

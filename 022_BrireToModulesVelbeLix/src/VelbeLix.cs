@@ -289,6 +289,7 @@ namespace BrireTo.Modules.VelbeLix
     User  = 4,
     Removed = 5,
     Legacy = 8,
+    UnderBench = 16,
   }
 
   #endregion // ENUMS
