@@ -1,5 +1,5 @@
 using BrireTo.SDK.LorvaDex.Interface;
-using Strings;
+using SR = BrireTo.SDK.MimeMex.Properties.Resources;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 

@@ -1,4 +1,5 @@
 using System;
+using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

@@ -188,7 +188,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
     /// <summary>
     /// The tuple is filled as (UpperdB, LowerdB), so its "lower" element holds the upper limit.
     /// </summary>
-    public (float lower, float upper) GetRange()
+    public (float lowerGraph, float upperGraph) GetRange()
     {
         return (this.UpperdB, this.LowerdB);
     }

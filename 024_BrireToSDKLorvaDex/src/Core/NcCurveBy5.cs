@@ -1,4 +1,3 @@
-using BrireTo.SDK.MimeMex.Attributes;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 

@@ -1,3 +1,4 @@
+using LDStrings = BrireTo.SDK.MimeMex;
 namespace BrireTo.SDK.LorvaDex.Core
 {
     public class SecurityPermHelpers

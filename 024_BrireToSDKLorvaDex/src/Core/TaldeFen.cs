@@ -1,3 +1,4 @@
+using LDStrings = BrireTo.SDK.MimeMex;
 using System;
 using System.Collections.Generic;
 using System.Linq;

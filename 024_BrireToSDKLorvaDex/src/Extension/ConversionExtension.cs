@@ -7,6 +7,49 @@ using System.Collections.Generic;
 public static class ConversionExtension
 {
     /// <summary>
+    /// Converts input to TOut: to JArray, JObject or JToken by building JSON, from a JToken by
+    /// reading it as TOut, and between plain values through JSON. Returns false, with output left
+    /// at default, when the value cannot be converted.
+    /// </summary>
+    public static bool Convert<T1, TOut>(this T1 input, out TOut output)
+    {
+        output = default(TOut);
+        try
+        {
+            if (input is null)
+            {
+                return false;
+            }
+            if (input is TOut same && typeof(TOut) != typeof(object))
+            {
+                output = same;
+                return true;
+            }
+            if (typeof(TOut) == typeof(JArray))
+            {
+                return ConvertToJArray(input, ref output);
+            }
+            if (typeof(TOut) == typeof(JObject))
+            {
+                return ConvertToJObject(input, ref output);
+            }
+            var token = input as JToken ?? JToken.FromObject(input);
+            if (typeof(JToken).IsAssignableFrom(typeof(TOut)))
+            {
+                output = (TOut)(object)token;
+                return true;
+            }
+            output = token.ToObject<TOut>();
+            return true;
+        }
+        catch
+        {
+            output = default(TOut);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Builds a JArray and casts it to TOut through dynamic, so TOut must accept a JArray at run
     /// time. Always returns true. Unmatched input goes through ToString() and JArray.Parse, which
     /// throws if the text is not a JSON array.

@@ -26,6 +26,18 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         }
     }
 
+    public class DuplicateResolutionEventArgs : EventArgs
+    {
+        public int DuplicateID { get; set; }
+        public int OriginalID { get; set; }
+    }
+
+    public class BatchCollectionUpdateEventArgs<T> : EventArgs
+    {
+        public IList<T> Removed { get; set; }
+        public IList<T> Added { get; set; }
+    }
+
     public class AnnotationChangedEventArgs : EventArgs
     {
         public AnnotChange noteChange;

@@ -40,7 +40,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
         public static string Html(string fileName) => s_instance.Html(fileName);
 
-        public static string Data(string fileName) => s_instance.Data(fileName);
+        public static string Data(string fileName = "") => s_instance.Data(fileName);
 
         /// <summary>
         /// Path to saved meter configuration files.

@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// <param name="pc">We follow the documented JSON-RPC API response structure.</param>
         /// <param name="other">We follow the documented JSON-RPC API response structure.</param>
         /// <returns></returns>
-        Task<(int, int)> GetLastSyncTimes(IAudCalDatabaseComm pc, IAudCalDatabaseComm other);
+        Task<(int macPcTime, int otherTime)> GetLastSyncTimes(IAudCalDatabaseComm pc, IAudCalDatabaseComm other);
 
         /// <summary>
         /// Prunes the list of results to only ones that have 
@@ -80,7 +80,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// <returns>1st value gets searching per table, 2nd gets count of removed items
         /// The first value gets the sum of (searching per table, thinking of client and server separately).  The second gets the number that we actually removed
         ///</returns>
-        (int, int) RemoveDuplicates(JArray data1, JArray data2, string tableName);
+        (int left, int right) RemoveDuplicates(JArray data1, JArray data2, string tableName);
 
         /// <summary>
         /// Resolve possible duplicate items from both databases 
@@ -113,7 +113,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// <param name="toUpdate"></param>
         /// <param name="metrics"></param>
         /// <returns></returns>
-        Task<MethodResponse<(int, int)>> SendUpdatesInBulk(IAudCalDatabaseComm dest, string table, IEnumerable<JToken> toCopy, IEnumerable<JToken> toUpdate, AudCalSyncMetrics metrics = null);
+        Task<MethodResponse<(int copied, int updated)>> SendUpdatesInBulk(IAudCalDatabaseComm dest, string table, IEnumerable<JToken> toCopy, IEnumerable<JToken> toUpdate, AudCalSyncMetrics metrics = null);
 
         /// <summary>
         /// Updates all foreign keys belonging to remoteItem's replaced item with remoteItem.

@@ -187,7 +187,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         public bool IsMacOS() => OSHelpers.IsMacOS();
         public bool IsLinux() => OSHelpers.IsLinux();
         public bool IsWindows10OrGreater() => OSHelpers.IsWindows10OrGreater();
-        public (string platform, int major, int minor, int build) GetOSVersion() => OSHelpers.GetOSVersion();
+        public (string, int, int, int) GetOSVersion() => OSHelpers.GetOSVersion();
         
         public bool Is64BitOs => Environment.Is64BitOperatingSystem;
         

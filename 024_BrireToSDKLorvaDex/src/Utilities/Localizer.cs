@@ -1,3 +1,4 @@
+using LDStrings = BrireTo.SDK.MimeMex;
 using System.Text;
 using System.IO;
 using System.Collections.Generic;

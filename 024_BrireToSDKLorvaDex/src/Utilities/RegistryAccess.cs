@@ -6,7 +6,6 @@ using System.Security;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.ZennoFen;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using Microsoft.Win32;
@@ -63,7 +62,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                   {
 						// The value after "--registry" replaces the default base path; if the flag
 						// is the last argument, Skip(1) leaves nothing and the default is used.
-						var registryArg = LDEnvironment.CommandLineArgs
+						var registryArg = LDEnvironmentLegacy.CommandLineArgs
 							.SkipWhile(arg => arg != "--registry")
 							.Skip(1)
 							.FirstOrDefault();
@@ -502,6 +501,39 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 				catch { }
 			}
 			return valueNames;
+		}
+
+		public event EventHandler<OptionChangeType>? OptionsChanged;
+
+		public void DeleteSubkeyValue<K>(string subKey, K val) where K : Enum => DeleteSubkeyValue(subKey, val.ToString());
+		public void Set<K, T>(string subKey, K valName, T val) where K : Enum => Set(subKey, valName.ToString(), val);
+		public void Set<K, T>(K valName, T val) where K : Enum => Set(typeof(K).Name, valName, val);
+		public bool TryGet<K, T>(string subKey, K valName, out T result) where K : Enum => TryGet(subKey, valName.ToString(), out result);
+		public bool TryGet<K, T>(K valName, out T result) where K : Enum => TryGet(typeof(K).Name, valName, out result);
+		public T Get<K, T>(string subKey, K valName, T defVal) where K : Enum => Get(subKey, valName.ToString(), defVal);
+		public T Get<K, T>(K valName, T defVal) where K : Enum => Get(typeof(K).Name, valName, defVal);
+
+		/// <summary>
+		/// One object per sub-key under the base path, holding that key's values by name: the layout
+		/// the options file keeps.
+		/// </summary>
+		public Newtonsoft.Json.Linq.JObject ToJson()
+		{
+			var json = new Newtonsoft.Json.Linq.JObject();
+			foreach (var subKey in GetListOfKeys())
+			{
+				var values = new Newtonsoft.Json.Linq.JObject();
+				foreach (var valName in GetListOfValueNames(subKey))
+				{
+					var val = Registry.GetValue(this.KeyCurrPath + subKey, valName, null);
+					if (val != null)
+					{
+						values[valName] = Newtonsoft.Json.Linq.JToken.FromObject(val);
+					}
+				}
+				json[subKey] = values;
+			}
+			return json;
 		}
     } /* End RegistryAccess class */
 }

@@ -163,9 +163,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
             if (resultCode == LDError.Success)
             {
                 result.Data = entries;
-                // An empty table gives ACR_NODATA rather than ACR_OK, so callers can tell "no
+                // An empty table gives NoData rather than Success, so callers can tell "no
                 // rows" apart from rows read.
-                result.ErrorCode = entries.Count == 0 ? AudCalErrorCode.ACR_NODATA : AudCalErrorCode.ACR_OK;
+                result.ErrorCode = entries.Count == 0 ? AudCalErrorCode.NoData : AudCalErrorCode.Success;
             }
 
             return result;

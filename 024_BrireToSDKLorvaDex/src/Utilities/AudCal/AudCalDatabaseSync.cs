@@ -92,7 +92,7 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
     /// </summary>
     public async Task<MethodResponse<AudCalSyncMetrics>> Sync(IAudCalDatabaseComm pc, IAudCalDatabaseComm other)
     {
-        var result = new MethodResponse<AudCalSyncMetrics>(AudCalErrorCode.Success);
+        var result = new MethodResponse<AudCalSyncMetrics>(AudCalErrorCode.Success, string.Empty);
         try
         {
             var pcResults = await _audCalDatabaseIo.GetEntries(pc, "SchemaInfo");
