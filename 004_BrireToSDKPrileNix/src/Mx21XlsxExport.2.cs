@@ -33,7 +33,7 @@ namespace BrireTo.SDK.PrileNix
 			IXLRange range = null;
 
 			// Configure the sheet settings
-			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.NONE);                    // By default, use the "no format" formatting (e.g., 1-9999 input, 1-9999 visible)
+			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.None);                    // By default, use the "no format" formatting (e.g., 1-9999 input, 1-9999 visible)
 			ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;  // By default, right align the cells (good for numerics)
 
 			ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;                  // Center the first column (recordNum)
@@ -150,7 +150,7 @@ namespace BrireTo.SDK.PrileNix
 					// Broadband values from -99 up to the column's under-range limit are shaded
 					// light gray.
 					ws.Range(row, col, rowLast, colLast).AddConditionalFormat().WhenBetween(-99, cf.ValOne).Fill.SetBackgroundColor(XLColor.LightGray);
-					if (FormatType.NONE != cf.fmtId)
+					if (FormatType.None != cf.fmtId)
 						ws.Range(row, col, rowLast, colLast).Style.NumberFormat.Format = LDCore.GetExcelFormatString(cf.fmtId);
 				}
 			}
@@ -250,22 +250,22 @@ namespace BrireTo.SDK.PrileNix
 			{
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "eq");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "E");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				name = SlmLegacy.MakeLWeightDetectorString(weight, 0, "eq");
 				dt.Columns.Add(name, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 				// Detectors run from 2 down to 0. The record builder must use the same order.
 				for (det = 2; det >= 0; det--)
 				{
 					name = SlmLegacy.MakeLWeightDetectorString(weight, det, "min");
 					dt.Columns.Add(name, typeof(float));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 					name = name + " " + Resources.GIDS_time;
 					dt.Columns.Add(name, typeof(DateTime));
@@ -273,7 +273,7 @@ namespace BrireTo.SDK.PrileNix
 
 					name = SlmLegacy.MakeLWeightDetectorString(weight, det, "max");
 					dt.Columns.Add(name, typeof(float));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 
 					name = name + " " + Resources.GIDS_time;
 					dt.Columns.Add(name, typeof(DateTime));
@@ -283,7 +283,7 @@ namespace BrireTo.SDK.PrileNix
 				name = SlmLegacy.MakeLWeightDetectorString(weight, det, "pk (max)");
 				dt.Columns.Add(name, typeof(float));
 				// Unlike the other broadband columns, peak columns pass false to this call.
-				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false, FormatType.NONE);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false, FormatType.None);
 
 				name = name + " " + Resources.GIDS_time;
 				dt.Columns.Add(name, typeof(DateTime));
@@ -311,17 +311,17 @@ namespace BrireTo.SDK.PrileNix
 					// The type is IConvertible so that a cell can hold either a level or text such
 					// as "<20.0".
 					dt.Columns.Add(name, typeof(IConvertible));
-					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.NONE);
+					AddBroadbandConditionalFormat(dt.Columns.Count, weight, FormatType.None);
 				}
 			}
 
 			// 1/1 and 1/3 OBA
 			if (Record.IsMeasHistObaAvailable())
 			{
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.Octave : ObaBandwidth.ThirdOctave;
+				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
 				// Headings are taken from the first interval's spectra, so at least one interval
 				// must exist when OBA data is available.
-				SpectraInfo_t spectra = ObaBandwidth.Octave == band ? Record.Intervals[0].FullOctaveSpectra : Record.Intervals[0].ThirdOctaveSpectra;
+				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? Record.Intervals[0].FullOctaveSpectra : Record.Intervals[0].ThirdOctaveSpectra;
 				AddObaHeadings(dt, band, spectra);
 			}
 
@@ -450,9 +450,9 @@ namespace BrireTo.SDK.PrileNix
 			if (Record.IsMeasHistObaAvailable())
 			{
 				// Configure based on the band selected
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.Octave : ObaBandwidth.ThirdOctave;
-				SpectraInfo_t spectra = ObaBandwidth.Octave == band ? interval.FullOctaveSpectra : interval.ThirdOctaveSpectra;
-				int num = ObaBandwidth.Octave == band ? SpartanConstants.Num821OctaveBins : SpartanConstants.Num821ThirdBins;
+				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? interval.FullOctaveSpectra : interval.ThirdOctaveSpectra;
+				int num = ObaBandwidth.FullOctave == band ? SpartanConstants.Num821OctaveBins : SpartanConstants.Num821ThirdBins;
 
 				// Overall, max and min blocks follow the order of the eq, max and min headings
 				// built in AddObaHeadings.
@@ -485,7 +485,7 @@ namespace BrireTo.SDK.PrileNix
 			int weight = (int)Record.MeasSettings.OBAFreqWeight;
 			int det = (int)Record.MeasSettings.OBATimeWeight;
 			// {0} and {1} are placeholders that MakeLWeightDetectorString fills in.
-			string bandText = ObaBandwidth.Octave == band ? "1/1 L{0}{1}" : "1/3 L{0}{1}";
+			string bandText = ObaBandwidth.FullOctave == band ? "1/1 L{0}{1}" : "1/3 L{0}{1}";
 			string baseHeading, fullHeading;
 
 			string[] obaHeading = {
@@ -495,7 +495,7 @@ namespace BrireTo.SDK.PrileNix
 			};
 
 			// A spectrum with zero bandwidth produces no OBA headings.
-			if (ObaBandwidth.Octave == band && 0 < spectra.bandWidth)
+			if (ObaBandwidth.FullOctave == band && 0 < spectra.bandWidth)
 			{
 				for (int j = 0; j < obaHeading.Length; j++)
 				{
@@ -504,7 +504,7 @@ namespace BrireTo.SDK.PrileNix
 						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
-						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.NONE);
+						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);
 					}
 				}
 			}
@@ -517,7 +517,7 @@ namespace BrireTo.SDK.PrileNix
 						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
-						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.NONE);
+						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);
 					}
 				}
 			}

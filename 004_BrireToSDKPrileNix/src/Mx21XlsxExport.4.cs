@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Device.ConfigurationManagement;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -13,14 +12,8 @@ namespace BrireTo.SDK.PrileNix;
 /// <summary>
 /// Exports MX21 meter records to XLSX workbooks
 /// </summary>
-public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx21XlsxExport
+public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 {
-    private const string CalCheckMeasuredDbHeading = "Measured (dB)";
-    private const string CalCheckReferenceDbHeading = "Reference (dB)";
-    private const string CalCheckDifferenceHeading = "+/-";
-    private const string CalCheckStateHeading = "State";
-    private const string CalCheckUnderRangeText = "Under range";
-
     public override int AddOverallMeasurementSection(IXLWorksheet ws, int r, int c, string heading = "")
     {
         if (!string.IsNullOrEmpty(heading))
@@ -297,7 +290,7 @@ public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx2
 
         for (var bandIndex = 0; bandIndex < LDConstants.ThirdOctaveBins; bandIndex++)
         {
-            header[headerColumn++] = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OneThirdOctave, bandIndex);
+            header[headerColumn++] = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, bandIndex);
         }
         data.Add(header);
         return data;
@@ -314,7 +307,7 @@ public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx2
 
         for (var bandIndex = 0; bandIndex < LDConstants.ThirdOctaveBins; bandIndex++)
         {
-            table.Columns.Add(SlmConstants.GetObaFrequencyLabel(ObaBandwidth.OneThirdOctave, bandIndex), typeof(float));
+            table.Columns.Add(SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, bandIndex), typeof(float));
         }
         var rowIndex = 0;
         // Rows are capped at the snapshot count even if the data array is longer.
@@ -391,7 +384,7 @@ public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx2
         // An exact Stable value returns immediately. Otherwise the known flags are joined with ",
         // ". Flags with no known bits fall back to the stable text.
         var state = (CalCheckState) flags;
-        if (state == CalCheckState.Stable)
+        if (state == CalCheckState.Complete)
         {
             return Resources.GIDS_stable;
         }
@@ -474,7 +467,7 @@ public class Mx21XlsxExport(SpartanModel model) : SpartanXlsxExport(model), IMx2
             AddSummaryRow(ws, r, c, name, value, units, "s");
             r++;
             // Formatting runs to r, one row past the last exceedance row.
-            ws.Range(startingRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.eFormatTypeInteger, false);
+            ws.Range(startingRow, 2, r, 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
             ws.Range(startingRow, 2, r, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
             ws.Range(startingRow, 4, r, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             // An extra row is added to leave a blank line after the section.

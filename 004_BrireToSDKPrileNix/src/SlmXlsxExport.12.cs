@@ -16,12 +16,8 @@ using System.Linq;
 
 namespace BrireTo.SDK.PrileNix
 {
-    public class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
+    public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
     {
-        public IList<string> GustVals { get; set; }
-        public IList<string> AwdVals { get; set; }
-        public DateTime StartTime { get; set; }
-
         /// <summary>
         ///     Write Time History Data Using SAX method
         /// </summary>
@@ -411,10 +407,10 @@ namespace BrireTo.SDK.PrileNix
             name = name3 + " - " + name4;
             dt.Columns.Add(name, typeof(float));
 
-            if ((Record.PurOptions & 0x200u) > 0 && Record.WeatherOption > WeatherEnable.NoWeather)
+            if ((Record.PurOptions & 0x200u) > 0 && Record.WeatherOption > WeatherEnable.None)
             {
                 var colType = typeof(float);
-                var unit1 = Record.GetPreferredUnits(UnitType.WindSpeed);
+                var unit1 = Record.GetPreferredUnits(UnitType.Wind);
                 name = Resources.GIDS_avgWindSpeed + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
 
@@ -434,15 +430,15 @@ namespace BrireTo.SDK.PrileNix
                 // unit1 is reused here for the direction unit text, replacing the wind speed unit.
                 switch (Record.WindDirection)
                 {
-                    case WindDirection.COMPASS:
+                    case WindDirection.Compass:
                         unit1 = $"({Resources.GIDS_compass})";
                         // Compass direction is text, so this column is typed as a string.
                         colType = typeof(string); //this is actually a string
                         break;
-                    case WindDirection.PERCENT:
+                    case WindDirection.Percent:
                         unit1 = $"(% {Resources.GIDS_percent})";
                         break;
-                    case WindDirection.VOLTAGE:
+                    case WindDirection.Volts:
                         unit1 = $"({Resources.GIDS_vVolts})";
                         break;
                     default:
@@ -452,7 +448,7 @@ namespace BrireTo.SDK.PrileNix
                 name = $"{Resources.GIDS_gustDir} {unit1}";
                 dt.Columns.Add(name, colType);
 
-                unit1 = Record.GetPreferredUnits(UnitType.Temperature);
+                unit1 = Record.GetPreferredUnits(UnitType.Temp);
                 name = Resources.GIDS_avgTemp + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
                 name = Resources.GIDS_maxTemp + " (" + unit1 + ")";
@@ -468,9 +464,9 @@ namespace BrireTo.SDK.PrileNix
                 dt.Columns.Add(name, typeof(float));
                 name = Resources.GIDS_minHumidity + " (" + unit1 + ")";
                 dt.Columns.Add(name, typeof(float));
-                if (Record.WeatherOption == WeatherEnable.TempHumidityRainBarometer)
+                if (Record.WeatherOption == WeatherEnable.Vaisala)
                 {
-                    unit1 = Record.GetPreferredUnits(UnitType.Pressure);
+                    unit1 = Record.GetPreferredUnits(UnitType.Barometer);
                     name = Resources.GIDS_barometerAvg + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     name = Resources.GIDS_barometerHigh + " (" + unit1 + ")";
@@ -478,20 +474,20 @@ namespace BrireTo.SDK.PrileNix
                     name = Resources.GIDS_barometerLow + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
 
-                    unit1 = Record.GetPreferredUnits(UnitType.PrecipitationAccumulation);
+                    unit1 = Record.GetPreferredUnits(UnitType.RainAccum);
                     name = Resources.GIDS_rainAccumulation + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.PrecipitationRate);
+                    unit1 = Record.GetPreferredUnits(UnitType.RainMaxIntensity);
                     name = Resources.GIDS_rainMaxRate + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     // Rain and hail durations are always in seconds.
                     unit1 = "s";
                     name = Resources.GIDS_rainDuration + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.HailAccumulation);
+                    unit1 = Record.GetPreferredUnits(UnitType.HailAccum);
                     name = Resources.GIDS_hailAccumulation + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
-                    unit1 = Record.GetPreferredUnits(UnitType.HailRate);
+                    unit1 = Record.GetPreferredUnits(UnitType.HailMaxIntensity);
                     name = Resources.GIDS_hailMaxRate + " (" + unit1 + ")";
                     dt.Columns.Add(name, typeof(float));
                     unit1 = "s";
