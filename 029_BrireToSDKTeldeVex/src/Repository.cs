@@ -17,7 +17,7 @@ public class Repository<TEntity> : IRepository<TEntity>
     public Repository(string dbPath, ILogProvider? logProvider)
     {
         _dbPath = dbPath;
-        _log = logProvider?.GetLog();
+        _log = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Core.LogType.GeneralLog);
         // Callers must await Initialized before any other member; until then the connection field
         // is null.
         Initialized = Initialize();
@@ -29,7 +29,7 @@ public class Repository<TEntity> : IRepository<TEntity>
     /// </summary>
     public Repository(SQLiteAsyncConnection db, ILogProvider? logProvider)
     {
-        _log = logProvider?.GetLog();
+        _log = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Core.LogType.GeneralLog);
         _db = db;
     }
 
@@ -77,7 +77,7 @@ public class Repository<TEntity> : IRepository<TEntity>
         }
         catch (Exception ex)
         {
-            _log?.Error(ex, LogLevel.CommonError);
+            _log?.Error(ex, LogLevel.Error);
         }
 
         return await query.ToListAsync();

@@ -1,5 +1,5 @@
 using System;
-using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
 
 namespace BrireTo.SDK.LDConnectionStd.Interface
 {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDConnectionStd.Utilities;
-using LogType = BrireTo.SDK.LorvaDex.Utilities.LogType;
+using LogType = BrireTo.SDK.LorvaDex.Core.LogType;
 
 namespace BrireTo.SDK.LDConnectionStd.Interface
 {

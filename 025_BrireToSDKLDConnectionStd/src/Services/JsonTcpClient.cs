@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using Newtonsoft.Json;
