@@ -219,7 +219,7 @@ public sealed class JalbeLix : IDisposable
                     // bleDetector so shutdown still stops it.
                     shouldStopInChannels = true;
 
-                    if (BLETools.DetectBleDongle(BleStack.Both) != BleDetectionState.DongleFound)
+                    if (BLETools.DetectBleDongle(BleStack.Both) != BleDetectionState.Configured)
                     {
                         _initLog?.Write(LogLevel.Verbose, "No configured BLE dongles found");
                     }

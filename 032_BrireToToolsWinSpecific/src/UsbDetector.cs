@@ -486,13 +486,13 @@ namespace BrireTo.Tools.WinSpecific
         {
             var bleState = BLETools.DetectBleDongle(BleStack.Any);
             // The message is sent only on the transition into Configured. The flag resets only on
-            // NotLoaded, and other states leave it unchanged.
+            // Missing, and other states leave it unchanged.
             if (!_bleDongleFound && BleDetectionState.Configured == bleState)
             {
                 _bleDongleFound = true;
                 WeakReferenceMessenger.Default.Send(new MessagePayload("BleDongleDiscovered"));
             }
-            else if (_bleDongleFound && bleState == BleDetectionState.NotLoaded)
+            else if (_bleDongleFound && bleState == BleDetectionState.Missing)
             {
                 _bleDongleFound = false;
             }
