@@ -58,7 +58,7 @@ namespace BrireTo.SDK.LorvaDex.Core
                             // Every sample is sorted against the boundaries of its own calendar
                             // day, so day, evening and night start times are rebuilt for each
                             // sample.
-                            ha = LDConstants.Epoch.AddSeconds(rec.THMngr.THRecs[i].TimeStamp);
+                            ha = SlmConstants.Epoch.AddSeconds(rec.THMngr.THRecs[i].TimeStamp);
                             hd = new DateTime(ha.Year, ha.Month, ha.Day, 0, 0, 0);
                             dayBeg = hd.AddSeconds(rec.DayTime);
                             eveBeg = hd.AddSeconds(rec.EveningTime);

@@ -1,3 +1,4 @@
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using Newtonsoft.Json;

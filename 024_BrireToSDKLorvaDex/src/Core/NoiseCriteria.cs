@@ -34,8 +34,8 @@ public class NoiseCriteria
         NumNc = numNc;
         Freq = freq;
         Sil = sil;
-        string lt = (NumNc > LDConstants.MaxNc) ? " >" : (NumNc < LDConstants.MinNc) ? " <" : "-";
-        int value = (NumNc > LDConstants.MaxNc) ? LDConstants.MaxNc : (NumNc < LDConstants.MinNc) ? LDConstants.MinNc : numNc;
+        string lt = (NumNc > SlmConstants.MaxNc) ? " >" : (NumNc < SlmConstants.MinNc) ? " <" : "-";
+        int value = (NumNc > SlmConstants.MaxNc) ? SlmConstants.MaxNc : (NumNc < SlmConstants.MinNc) ? SlmConstants.MinNc : numNc;
         IsInValidRange = (NumNc == value);
         Display = $"NC{lt}{value}";
     }

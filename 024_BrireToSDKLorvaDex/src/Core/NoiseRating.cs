@@ -31,8 +31,8 @@ public class NoiseRating
     {
         NumNr = numNr;
         Freq = freq;
-        string lt = (NumNr > LDConstants.MaxNr) ? " >" : (NumNr < LDConstants.MinNr) ? " <" : "-";
-        int value = (NumNr > LDConstants.MaxNr) ? LDConstants.MaxNr : (NumNr < LDConstants.MinNr) ? LDConstants.MinNr : numNr;
+        string lt = (NumNr > SlmConstants.MaxNr) ? " >" : (NumNr < SlmConstants.MinNr) ? " <" : "-";
+        int value = (NumNr > SlmConstants.MaxNr) ? SlmConstants.MaxNr : (NumNr < SlmConstants.MinNr) ? SlmConstants.MinNr : numNr;
         IsInValidRange = (NumNr == value);
         Display = $"NR{lt}{value}";
     }

@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             RaOba = raOba.Select(v => (float)Math.Round(v)).ToArray();
 
             // logically if raoba is valid, then RC, NC and NR are valid!
-            IsObaValid = !RaOba.Any(x => x <= LDConstants.InvalidVal + 0.05f);
+            IsObaValid = !RaOba.Any(x => x <= SlmConstants.InvalidVal + 0.05f);
         }
 
         /// <summary>
@@ -51,10 +51,10 @@ namespace BrireTo.SDK.LorvaDex.Core
 
             do
             {
-                found = Math.Abs(LDConstants.RaObaFrequency[x] - freq) < LDConstants.FloatFudgeFactor;
+                found = Math.Abs(SlmConstants.RaObaFrequency[x] - freq) < SlmConstants.FloatFudgeFactor;
                 result = found ? x : result;
                 x++;
-            } while (x < LDConstants.RaObaFrequency.Length && !found);
+            } while (x < SlmConstants.RaObaFrequency.Length && !found);
 
             return result;
         }
@@ -64,39 +64,39 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// </summary>
         public float[] GetNcCurve(int ndx)
         {
-            if (ndx < 0 || ndx >= LDConstants.NcCurves.Length)
+            if (ndx < 0 || ndx >= SlmConstants.NcCurves.Length)
             {
                 return Array.Empty<float>();
             }
-            return LDConstants.NcCurves[ndx];
+            return SlmConstants.NcCurves[ndx];
         }
 
         public float[] GetNcCurveBy5(int ndx)
         {
-            if (ndx < 0 || ndx >= LDConstants.NcCurvesBy5.Length)
+            if (ndx < 0 || ndx >= SlmConstants.NcCurvesBy5.Length)
             {
                 return Array.Empty<float>();
             }
-            return LDConstants.NcCurvesBy5[ndx];
+            return SlmConstants.NcCurvesBy5[ndx];
         }
 
 
         public float[] GetRcCurve(int ndx)
         {
-            if (ndx < 0 || ndx >= LDConstants.RcCurves.Length)
+            if (ndx < 0 || ndx >= SlmConstants.RcCurves.Length)
             {
                 return Array.Empty<float>();
             }
-            return LDConstants.RcCurves[ndx];
+            return SlmConstants.RcCurves[ndx];
         }
 
         public float[] GetNrCurve(int ndx)
         {
-            if (ndx < 0 || ndx >= LDConstants.NrCurves.Length)
+            if (ndx < 0 || ndx >= SlmConstants.NrCurves.Length)
             {
                 return Array.Empty<float>();
             }
-            return LDConstants.NrCurves[ndx];
+            return SlmConstants.NrCurves[ndx];
         }
     }
 
@@ -126,8 +126,8 @@ namespace BrireTo.SDK.LorvaDex.Core
 
             // Out-of-range ratings are clamped for display and marked with ">" or "<". For
             // example, if the maximum were 50, a rating of 55 would show as "RC >50".
-            string ind = (NumRc > LDConstants.MaxRc) ? " >" : (NumRc < LDConstants.MinRc) ? " <" : "-";
-            numRc = (NumRc > LDConstants.MaxRc) ? LDConstants.MaxRc : (NumRc < LDConstants.MinRc) ? LDConstants.MinRc : NumRc;
+            string ind = (NumRc > SlmConstants.MaxRc) ? " >" : (NumRc < SlmConstants.MinRc) ? " <" : "-";
+            numRc = (NumRc > SlmConstants.MaxRc) ? SlmConstants.MaxRc : (NumRc < SlmConstants.MinRc) ? SlmConstants.MinRc : NumRc;
             // True only when no clamping happened, because numRc now holds the clamped value while
             // NumRc keeps the original.
             IsInValidRange = (NumRc == numRc);

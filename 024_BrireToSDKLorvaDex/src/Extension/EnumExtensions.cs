@@ -7,6 +7,7 @@ namespace BrireTo.SDK.LorvaDex.Extension;
 using Core;
 using static Legacy.MeterType;
 using Legacy;
+using Utilities;
 using Newtonsoft.Json.Linq;
 
 public static class EnumExtensions
@@ -136,15 +137,15 @@ public static class EnumExtensions
 
     public static bool IsAutoDownloadOn(this DownloadEvent trigger, IPersistenceManager options)
     {
-        // UseDefault defers to the stored "Options"/"AutoDownloadDefault" setting, with ManualOnly
+        // Default defers to the stored "Options"/"AutoDownloadDefault" setting, with ManualOnly
         // passed as the fallback value.
-        return DownloadEvent.Automatic == trigger || (DownloadEvent.UseDefault == trigger &&
-                         options.Get("Options", "AutoDownloadDefault", DownloadEvent.ManualOnly) == DownloadEvent.Automatic);
+        return DownloadEvent.OnConnect == trigger || (DownloadEvent.Default == trigger &&
+                         options.Get("Options", "AutoDownloadDefault", DownloadEvent.ManualOnly) == DownloadEvent.OnConnect);
     }
 
     public static bool IsAutoDownloadOn(this DownloadEvent trigger, DownloadEvent globalDefault)
     {
-        return DownloadEvent.Automatic == trigger || (DownloadEvent.UseDefault == trigger && globalDefault == DownloadEvent.Automatic);
+        return DownloadEvent.OnConnect == trigger || (DownloadEvent.Default == trigger && globalDefault == DownloadEvent.OnConnect);
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
         /// <summary>
         /// Builds the full path for a downloaded file under the program data folder, creating the
-        /// containing folder first. dateTime is seconds since LDConstants.Epoch; zero or negative
+        /// containing folder first. dateTime is seconds since SlmConstants.Epoch; zero or negative
         /// leaves out the date part.
         /// </summary>
         public static string GenerateDownloadFileName(string containingFolder, string model, string serialNum, string meterFileName, string extension, double dateTime = 0, int storage = 0)
@@ -49,7 +49,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             // "010000" in timeAdd, both relative to the epoch.
             if (dateTime > 0)
             { 
-                var time = LDConstants.Epoch.AddSeconds(dateTime);
+                var time = SlmConstants.Epoch.AddSeconds(dateTime);
                 preFileNameDateAdd = $"-{ time:yyyyMMdd HHmmss}";
                 timeAdd = $"{ time:HHmmss}";
             }

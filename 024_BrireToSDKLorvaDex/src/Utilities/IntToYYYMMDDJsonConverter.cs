@@ -5,7 +5,7 @@ using System;
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
     /// <summary>
-    /// Stores seconds since LDConstants.Epoch as a "yyyy-MM-dd" date. The time of day is lost when
+    /// Stores seconds since SlmConstants.Epoch as a "yyyy-MM-dd" date. The time of day is lost when
     /// written, so a read gives midnight of that day.
     /// </summary>
     public class IntToYYYMMDDJsonConverter : JsonConverter<uint>
@@ -16,7 +16,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             string str = reader.Value.ToString();
             if (DateTime.TryParse(str, out DateTime value))
             {
-                result = (uint)(value - LDConstants.Epoch).TotalSeconds;
+                result = (uint)(value - SlmConstants.Epoch).TotalSeconds;
             }
             else
             {
@@ -29,7 +29,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
         public override void WriteJson(JsonWriter writer, uint value, JsonSerializer serializer)
         {
-            var ts = LDConstants.Epoch.AddSeconds(value);
+            var ts = SlmConstants.Epoch.AddSeconds(value);
             writer.WriteValue(ts.ToString("yyyy-MM-dd"));
         }
     }

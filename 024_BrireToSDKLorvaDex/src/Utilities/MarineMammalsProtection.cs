@@ -2,13 +2,13 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.DalvaTor;
-using BrireTo.SDK.DalvaTor.ViewModels;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.MimeMex.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LDMessageBoxResult = BrireTo.SDK.DalvaTor.LDMessageBoxResult;
+using LDMessageBoxResult = BrireTo.SDK.LDDialogServiceStd.LDMessageBoxResult;
 
 namespace BrireTo.SDK.LorvaDex.Utilities;
 
@@ -85,14 +85,14 @@ public class MarineMammalsProtection
         {
             // A missing cache leaves the result null, so each option falls back to its built-in
             // default on the next line.
-            var triggerLevelResult = _cache?.Get<int>("Options", "MarineMammalsEventTriggerLevel", LDConstants.MarineMammalsEventTriggerLevel);
-            var eventTriggerLevel = triggerLevelResult.HasValue ? triggerLevelResult.Value : LDConstants.MarineMammalsEventTriggerLevel;
+            var triggerLevelResult = _cache?.Get<int>("Options", "MarineMammalsEventTriggerLevel", SlmConstants.MarineMammalsEventTriggerLevel);
+            var eventTriggerLevel = triggerLevelResult.HasValue ? triggerLevelResult.Value : SlmConstants.MarineMammalsEventTriggerLevel;
 
-            var prePeakTimeResult = _cache?.Get<int>("Options", "MarineMammalsPrePeakTime", LDConstants.MarineMammalsPrePeakTime);
-            var prePeakTime = prePeakTimeResult.HasValue ? prePeakTimeResult.Value : LDConstants.MarineMammalsPrePeakTime;
+            var prePeakTimeResult = _cache?.Get<int>("Options", "MarineMammalsPrePeakTime", SlmConstants.MarineMammalsPrePeakTime);
+            var prePeakTime = prePeakTimeResult.HasValue ? prePeakTimeResult.Value : SlmConstants.MarineMammalsPrePeakTime;
 
-            var postPeakTimeResult = _cache?.Get<int>("Options", "MarineMammalsPostPeakTime", LDConstants.MarineMammalsPostPeakTime);
-            var postPeakTime = postPeakTimeResult.HasValue ? postPeakTimeResult.Value : LDConstants.MarineMammalsPostPeakTime;
+            var postPeakTimeResult = _cache?.Get<int>("Options", "MarineMammalsPostPeakTime", SlmConstants.MarineMammalsPostPeakTime);
+            var postPeakTime = postPeakTimeResult.HasValue ? postPeakTimeResult.Value : SlmConstants.MarineMammalsPostPeakTime;
 
             var audioRecNum = 1;
 
@@ -130,7 +130,7 @@ public class MarineMammalsProtection
             _rawTriggerMinus40dB = Math.Sqrt(Math.Pow(10, (eventTriggerLevel - 40) / 10.0));
             // Integer division of FishSELThreshold by 10 drops any fraction before the power is
             // taken.
-            _rawFishSELThreshold = Math.Sqrt(Math.Pow(10, LDConstants.FishSELThreshold / 10));
+            _rawFishSELThreshold = Math.Sqrt(Math.Pow(10, SlmConstants.FishSELThreshold / 10));
 
             foreach (var audioRec in rec.SessionLog.AudioData)
             {
@@ -339,7 +339,7 @@ public class MarineMammalsProtection
         // We have found a MM event, so add it to the summary data and the results list
         rec.MarineMammalsSummary.MammalSelSummation += SlmConvert.ToLinearSquared((float)sel);
 
-        if (sel > LDConstants.FishSELThreshold)
+        if (sel > SlmConstants.FishSELThreshold)
         {
             rec.MarineMammalsSummary.FishSelSummation += SlmConvert.ToLinearSquared((float)sel);
         }

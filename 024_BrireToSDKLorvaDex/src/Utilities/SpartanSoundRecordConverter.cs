@@ -98,7 +98,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             {
                 if (entry.TypeId == SpartanSLogType.SoundRec)
                 {
-                    timeStampsList.Add(LDConstants.Epoch.AddSeconds((double)entry.Timestamp).ToString("HH.mm.ss"));
+                    timeStampsList.Add(SlmConstants.Epoch.AddSeconds((double)entry.Timestamp).ToString("HH.mm.ss"));
                 }
             }
 

@@ -1,5 +1,6 @@
 using System;
 using BrireTo.SDK.LorvaDex.Utilities;
+using LogType = BrireTo.SDK.LorvaDex.Core.LogType;
 
 namespace BrireTo.SDK.LDConnectionStd.Interface
 {

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Utilities;
+using LogType = BrireTo.SDK.LorvaDex.Core.LogType;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using Newtonsoft.Json;

@@ -31,7 +31,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
                 //only if certified sensitivity is within limits (> 1e-4 and < 99.99e3)
                 if (agencyApprovalInfo.CertifiedMicSensitivity > 1e-4f && agencyApprovalInfo.CertifiedMicSensitivity < 99.99e3)
                 {
-                    var tup = agencyApprovalInfo.CertifiedMicSensitivity.TwoColSensitivity(true, LDConstants.TwoDecimals, true);
+                    var tup = agencyApprovalInfo.CertifiedMicSensitivity.TwoColSensitivity(true, SlmConstants.TwoDecimals, true);
 
                     this.CertifiedSensitivity_dB = tup.dB;
                     this.CertifiedSensitivity_mV = tup.mV;
@@ -44,7 +44,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen
                 //actual sensitivity
                 if (agencyApprovalInfo.ActualMicSensitivity > 1e-4f && agencyApprovalInfo.ActualMicSensitivity < 99.99e3)
                 {
-                    var tup = agencyApprovalInfo.ActualMicSensitivity.TwoColSensitivity(true, LDConstants.TwoDecimals, true);
+                    var tup = agencyApprovalInfo.ActualMicSensitivity.TwoColSensitivity(true, SlmConstants.TwoDecimals, true);
 
                     this.ActualSensitivity_dB = tup.dB;
                     this.ActualSensitivity_mV = tup.mV;

@@ -115,15 +115,15 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
         public double PreCalTime {
             get {
                 var calDateTime = _preCal?.GetCalDateTime();
-                // Seconds since LDConstants.Epoch, or 0 when there is no calibration.
-                return calDateTime?.Subtract(LDConstants.Epoch).TotalSeconds ?? 0;
+                // Seconds since SlmConstants.Epoch, or 0 when there is no calibration.
+                return calDateTime?.Subtract(SlmConstants.Epoch).TotalSeconds ?? 0;
             }
         }
 
         public double PostCalTime {
             get {
                 var calDateTime = _postCal?.GetCalDateTime();
-                return calDateTime?.Subtract(LDConstants.Epoch).TotalSeconds ?? 0;
+                return calDateTime?.Subtract(SlmConstants.Epoch).TotalSeconds ?? 0;
             }
         }
 

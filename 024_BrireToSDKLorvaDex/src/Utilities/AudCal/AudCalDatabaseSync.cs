@@ -50,9 +50,9 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
         var result = new MethodResponse{
             ErrorCode = AudCalErrorCode.Error
         };
-        // Seconds since LDConstants.Epoch, truncated to int; the same value is written to both
+        // Seconds since SlmConstants.Epoch, truncated to int; the same value is written to both
         // sides so they agree on when the sync happened.
-        int timeStamp = (int)(_ldEnvironment.UtcNow - LDConstants.Epoch).TotalSeconds;
+        int timeStamp = (int)(_ldEnvironment.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
         var pcResults = await _audCalDatabaseIo.GetEntries(pc, "SyncHistory", $"ForeignId=\"{other.SerialNumber}\"");
         if (pcResults.ErrorCode == AudCalErrorCode.Success)
@@ -111,7 +111,7 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
                 else
                 {
                     var (pcLastSync, otherLastSync) = await _audCalDatabaseIo.GetLastSyncTimes(pc, other);
-                    int timeStamp = (int)(_ldEnvironment.UtcNow - LDConstants.Epoch).TotalSeconds;
+                    int timeStamp = (int)(_ldEnvironment.UtcNow - SlmConstants.Epoch).TotalSeconds;
                     // Skips the whole pass when both last-sync times are at or after the current
                     // second.
                     if ((pcLastSync < timeStamp) || (otherLastSync < timeStamp))
@@ -267,7 +267,7 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
                         }
                         // The time is read again after the transfer, so the stored sync time is
                         // not earlier than the last write of this pass.
-                        timeStamp = (int)(_ldEnvironment.UtcNow - LDConstants.Epoch).TotalSeconds;
+                        timeStamp = (int)(_ldEnvironment.UtcNow - SlmConstants.Epoch).TotalSeconds;
                         await _audCalDatabaseIo.UpdateSyncHistory(pc, other.SerialNumber, pcLastSync, timeStamp);
                         await _audCalDatabaseIo.UpdateSyncHistory(other, pc.SerialNumber, otherLastSync, timeStamp);
                     }
@@ -304,7 +304,7 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
 
             var query2 = new JObject();
             {
-                int epochTime = (int)((_ldEnvironment.UtcNow - LDConstants.Epoch) + TimeSpan.FromDays(interval)).TotalSeconds;
+                int epochTime = (int)((_ldEnvironment.UtcNow - SlmConstants.Epoch) + TimeSpan.FromDays(interval)).TotalSeconds;
                 
                 report.End = _ldEnvironment.Now.AddDays(interval);
                 query = new JObject(){
@@ -451,10 +451,10 @@ public class Audiometer(string model, string serialNumber, int calDueDate)
     public string SerialNumber { get; set; } = serialNumber;
 
     /// <summary>
-    /// calDueDate is seconds after LDConstants.Epoch; for example 86,400 gives the day after the
+    /// calDueDate is seconds after SlmConstants.Epoch; for example 86,400 gives the day after the
     /// epoch.
     /// </summary>
-    public DateTime CalDueDate { get; set; } = LDConstants.Epoch.AddSeconds(calDueDate);
+    public DateTime CalDueDate { get; set; } = SlmConstants.Epoch.AddSeconds(calDueDate);
 
     public static Audiometer FromJSON(JObject audJson, Dictionary<string, JObject> modelMap)
     {
