@@ -1,6 +1,5 @@
 using System;
-using BrireTo.SDK.LorvaDex.Utilities;
-using LogType = BrireTo.SDK.LorvaDex.Core.LogType;
+using BrireTo.SDK.LorvaDex.Core;
 
 namespace BrireTo.SDK.LDConnectionStd.Interface
 {
