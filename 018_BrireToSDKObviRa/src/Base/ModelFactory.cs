@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.DependencyInjection;
 
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 namespace BrireTo.SDK.ObviRa.Base
 {
 	/// <summary>

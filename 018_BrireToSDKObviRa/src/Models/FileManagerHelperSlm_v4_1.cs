@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using System.Linq.Expressions;
 using System.Timers;
 using System.Web;
-using LDCommonStd.Helpers;
-using LDCommonStd.Models;
 using System.IO.Compression;
 
 namespace BrireTo.SDK.ObviRa.Models

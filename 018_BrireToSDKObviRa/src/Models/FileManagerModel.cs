@@ -23,6 +23,7 @@ using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 
 
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 namespace BrireTo.SDK.ObviRa.Models
 {
     public class FileManagerModel

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Utils;
 using BrireTo.SDK.ObviRa.Interface;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;

@@ -5,7 +5,6 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.TeldeVex.Enums;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.TelvoTec.Utilities;
 using Newtonsoft.Json.Linq;
@@ -674,8 +673,8 @@ namespace BrireTo.SDK.ObviRa.Models
                             var offset = 0L;
                             dest.Seek(0, System.IO.SeekOrigin.End);
                             // Serial connections are skipped unless the model name contains "HVM".
-                            if ((Connection.ConnectionType != LDCommonStd.Legacy.ConnectionType.SerialAnalog) &&
-                                (Connection.ConnectionType != LDCommonStd.Legacy.ConnectionType.SerialDigital) || ModelName.Contains("HVM"))
+                            if ((Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.SerialAnalog) &&
+                                (Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.SerialDigital) || ModelName.Contains("HVM"))
                             {
                                 offset = dest.Position;
                                 if (offset < 0) offset = 0;

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using BrireTo.SDK.ObviRa.Base;
@@ -38,6 +39,13 @@ namespace BrireTo.SDK.ObviRa.Models
 
         public HvmMeterModelBase(ILDConnection conn)
             : base(conn)
+        {
+            _disposables = new CompositeDisposable();
+            _initialization = InitializeAsync();
+        }
+
+        public HvmMeterModelBase(ILDConnection conn, ILogProvider logProvider)
+            : base(conn, logProvider)
         {
             _disposables = new CompositeDisposable();
             _initialization = InitializeAsync();
@@ -214,15 +222,14 @@ namespace BrireTo.SDK.ObviRa.Models
         ///  Delete all files in the File System.
         /// </summary>
         /// <returns></returns>
-        public override async Task<JObject> DeleteAllFiles()
+        public override async Task<JsonResponse> DeleteAllFiles()
         {
             string cmdstring = string.Format("/sdk?func=sendcommand&id={0}", 262164);
-            // Unlike the other commands, no expected text is passed here, and a null response
-            // gives null.
+            // Unlike the other commands, no expected text is passed here.
             JsonResponse jResp = await SendCommandAsync(cmdstring);
 
 
-            return jResp?.Json;
+            return jResp;
 
         }
         #endregion

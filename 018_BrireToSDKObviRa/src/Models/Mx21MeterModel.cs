@@ -18,6 +18,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Text;
 
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 namespace BrireTo.SDK.ObviRa.Models;
 
 public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel

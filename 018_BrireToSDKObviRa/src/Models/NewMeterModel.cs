@@ -13,6 +13,7 @@ using BrireTo.SDK.ObviRa.Interface;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 namespace BrireTo.SDK.ObviRa.Models;
 
 public class NewMeterModel : MeterModelBase, INewMeterModel

@@ -3,7 +3,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.PubSubMsg;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
@@ -16,7 +15,6 @@ using ReactiveUI;
 using System.Diagnostics;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using static BrireTo.SDK.LorvaDex.Core.DialogResult;
 
 namespace BrireTo.SDK.ObviRa.Models
 {
@@ -152,9 +150,9 @@ namespace BrireTo.SDK.ObviRa.Models
 				bool basicConfigurationDone;
 				do
 				{
-					MeasPropsJson = (JObject)(await GetProperties(PropSetType.meas).ConfigureAwait(false))?["MeasProperties"] ?? new JObject();
+					MeasPropsJson = (JObject)(await GetProperties(PropSetType.Measurement).ConfigureAwait(false))?["MeasProperties"] ?? new JObject();
 					basicConfigurationDone = MeasPropsJson?.HasValues == true;
-					SystemPropsJson = (JObject)(await GetProperties(PropSetType.sys).ConfigureAwait(false))?["SysProperties"] ?? new JObject();
+					SystemPropsJson = (JObject)(await GetProperties(PropSetType.System).ConfigureAwait(false))?["SysProperties"] ?? new JObject();
 					basicConfigurationDone &= SystemPropsJson?.HasValues == true;
 				}
 				while (timeoutForSettingsKickout-- > 0 && !basicConfigurationDone);
@@ -172,7 +170,7 @@ namespace BrireTo.SDK.ObviRa.Models
 		{
 			JObject demongoed = new JObject();
 			string cmd = "/sdk?func=getproperties";
-			if (PropSetType.sys == propSet)
+			if (PropSetType.System == propSet)
 				cmd += "&subset=sys";
 
 			using (var response = await SendCommandAsync(cmd))

@@ -20,7 +20,6 @@ using BrireTo.SDK.ObviRa.Interface;
 using ReactiveUI;
 using BrireTo.SDK.MimeMex.Properties;
 using System.Xml.Serialization;
-using BrireTo.SDK.TeldeVex.Models;
 
 namespace BrireTo.SDK.ObviRa.Models
 {
@@ -204,7 +203,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 
 
-        protected override async Task<JsonResponse> SendSpartanCommand(string command, bool doPost = false)
+        public override async Task<JsonResponse> SendSpartanCommand(string command, bool doPost = false)
         {
             JsonResponse retVal;
             var request = $"/sdk?func=cmd&op=send";
@@ -272,7 +271,7 @@ namespace BrireTo.SDK.ObviRa.Models
             return retVal;
         }
 
-        protected override async Task<RawResponse> SendSpartanRawCommand(string command, bool doPost = false)
+        public override async Task<RawResponse> SendSpartanRawCommand(string command, bool doPost = false)
         {
             JsonResponse retVal;
             var request = $"/sdk?func=cmd&op=send";

@@ -18,7 +18,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Logging;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.ObviRa.Base;
@@ -1325,7 +1324,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			return new JObject { { "Result", "Success" } };
 		}
 
-		public override async Task<JObject> DeleteAllFiles()
+		public override async Task<JsonResponse> DeleteAllFiles()
 		{
 			bool success = true;
 			JObject json = null;
@@ -1356,7 +1355,7 @@ namespace BrireTo.SDK.ObviRa.Models
 				json = new JObject { { "Result", "Failed" } };
 			}
 
-			return json;
+			return new JsonResponse { Success = success, Json = json };
 		}
 
 		public Task<JObject> DumpLocalFile(string fileName)
@@ -1460,12 +1459,12 @@ namespace BrireTo.SDK.ObviRa.Models
 			}
 		}
 
-		protected virtual async Task<JsonResponse> SendSpartanCommand(string command, bool doPost = false)
+		public virtual async Task<JsonResponse> SendSpartanCommand(string command, bool doPost = false)
 		{
 			return await this.Connection.GetJsonAsync(command);
 		}
 
-		protected virtual async Task<RawResponse> SendSpartanRawCommand(string command, bool doPost = false)
+		public virtual async Task<RawResponse> SendSpartanRawCommand(string command, bool doPost = false)
 		{
 			return await this.Connection.GetRawAsync(command);
 		}
@@ -1546,7 +1545,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			}
 		}
 
-		private async Task<JObject> GetSettingsFromMeter()
+		public async Task<JObject> GetSettingsFromMeter()
 		{
 			JObject json = new JObject();
 			try

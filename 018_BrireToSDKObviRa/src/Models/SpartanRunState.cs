@@ -12,5 +12,13 @@ namespace BrireTo.SDK.ObviRa.Models
         StopLocked = 0x11,
         PauseLocked = 0x12,
         RunLocked = 0x13,
+        Reset = 0,
+        Calibrating = 4,
+        Powering_On = 5,
+        Initializing = 6,
+        Error = 7,
+        Store = 8,
+        Upgrading = 9,
+        LockedReset = Locked,
     }
 }

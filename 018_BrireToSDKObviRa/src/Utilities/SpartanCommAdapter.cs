@@ -10,9 +10,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.LorvaDex.Interface.Legacy;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.MVVM;
 using ReactiveUI;
 
 namespace BrireTo.SDK.ObviRa.Utilities;
