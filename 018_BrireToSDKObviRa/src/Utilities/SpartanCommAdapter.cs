@@ -190,7 +190,7 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
     /// Returns (false, default) when the send fails, the reply is not an object, it has no
     /// "Response" key, or conversion fails.
     /// </summary>
-    public async Task<(bool success, T value)> SendSpartanCommand<T>(string command, bool doPost = false)
+    public async Task<(bool, T)> SendSpartanCommand<T>(string command, bool doPost = false)
     {
         bool success = false;
         T value = default(T)!;
