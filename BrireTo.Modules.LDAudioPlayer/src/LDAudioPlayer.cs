@@ -1,1 +1,0 @@
-namespace BrireTo.Modules.LDAudioPlayer { public class LDAudioPlayer {} }
