@@ -55,6 +55,10 @@ namespace BrireTo.SDK.LorvaDex.Core
 		 * Propel616
 		 */
 		Pro616 = 10,
+		/// <summary>
+		/// No model index read from the advertisement.
+		/// </summary>
+		Unknown = 0xFF,
 	}
 
 	/**

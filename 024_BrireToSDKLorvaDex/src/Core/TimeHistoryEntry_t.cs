@@ -429,7 +429,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 				enabledFlags5_NoFlag |= TimeHistoryMetricFlags_NoFlag.Tms;
 			}
 
-			if (fileVersion >= SpartanFileBlockVersion.Version_4)
+			if (fileVersion >= SpartanFileBlockVersion.TimeHist4)
 			{
 				enabledFlags5_NoFlag |= TimeHistoryMetricFlags_NoFlag.PwrSrc
 				                        | TimeHistoryMetricFlags_NoFlag.Invalid;
@@ -437,7 +437,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 			// NOTE: Bump and Motion are not currently supported by the UI. If we ever want to
 			// start testing for those, then we will need to add support in the UI for them. 
-			if (fileVersion < SpartanFileBlockVersion.Version_3)
+			if (fileVersion < SpartanFileBlockVersion.TimeHist3)
 			{
 				enabledFlags5_NoFlag |= TimeHistoryMetricFlags_NoFlag.Bump | TimeHistoryMetricFlags_NoFlag.Motion;
 			}

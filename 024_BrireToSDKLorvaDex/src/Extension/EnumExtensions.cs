@@ -12,6 +12,12 @@ using Newtonsoft.Json.Linq;
 
 public static class EnumExtensions
 {
+    public static string GetFullModelString(this MeterType type) => TaldeFen.GetFullModelString(type);
+
+    public static string GetModelFromMeterType(this MeterType type) => TaldeFen.GetModelFromMeterType(type);
+
+    public static MeterType GetMeterTypeFromModel(this string model) => TaldeFen.GetMeterTypeFromModel(model);
+
     public static bool Is730(this MeterType type)
     {
         return M730IS == type || M730 == type || MWD730 == type;

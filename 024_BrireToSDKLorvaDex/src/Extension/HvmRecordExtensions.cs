@@ -264,7 +264,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
         public static float FromSpecifiedUnits(this float data, HvmUnits units, ReferenceLevel dbRef, IntMethod integration)
         {
             // The float is widened to double for the conversion, then narrowed back.
-            return (float)data.FromSpecifiedUnitsToMpS2(units, dbRef, integration);
+            return (float)((double)data).FromSpecifiedUnitsToMpS2(units, dbRef, integration);
         }
         /// <summary>
         /// Get the preferred units as a string, based on the selected measurement resolution plus any double integrations.

@@ -945,7 +945,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 // Only user and chart notes are written. Other annotation types in MeterNotesList,
                 // such as overload entries, are skipped. Keys use the "I" prefix.
-                if (annotation.type == AnnotationTypes.UserNote || annotation.type == AnnotationTypes.ChartNote)
+                if (annotation.type == AnnotationTypes.MeterNote || annotation.type == AnnotationTypes.ChartNote)
                 {
                     if (annotation.timeStamp >= startTime && annotation.timeStamp < endTime)
                     {

@@ -160,6 +160,7 @@ public enum ObaBandwidth {
     FullOctave,
     ThirdOctave,
     Both,
+    LogSpline,
 }
 
 public enum ObaRange {

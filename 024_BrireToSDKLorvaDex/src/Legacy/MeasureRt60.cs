@@ -27,6 +27,10 @@ public class MeasureRt60 : MeasureBase
     }
     public ushort Position { get; set; }
     public int SampleCount { get; set; }
+    /// <summary>
+    /// Position column names read from files older than sub-schema 2.
+    /// </summary>
+    public string[] PositionColumn { get; set; }
     public int MaxBins { get; private set; }
     public bool QualityIndicatorsSet { get; set; }
     public bool ByTimeAverageInitialized { get; set; }
@@ -270,8 +274,8 @@ public class MeasureRt60 : MeasureBase
             lmax = SlmConvert.ToDecibels(Sample.data[(int)Rt60RecType.Lmax].sample[i]);
             lbk = SlmConvert.ToDecibels(Sample.data[(int)Rt60RecType.Lbk].sample[i]);
 
-            Sample.data[(int)Rt60RecType.CoT20].sample[i] = (Rt60Method.ISO == method ? (lmax - lbk) : (leq - lbk));
-            Sample.data[(int)Rt60RecType.CoT30].sample[i] = (Rt60Method.ISO == method ? (lmax - lbk) : (leq - lbk));
+            Sample.data[(int)Rt60RecType.CoT20].sample[i] = (Rt60Method.Impulse == method ? (lmax - lbk) : (leq - lbk));
+            Sample.data[(int)Rt60RecType.CoT30].sample[i] = (Rt60Method.Impulse == method ? (lmax - lbk) : (leq - lbk));
         }
 
         QualityIndicatorsSet = true;
@@ -528,11 +532,11 @@ public class MeasureRt60 : MeasureBase
         ar.Read(out size);
         if (SubSchema < 2)
         {
-            Rt60.stAvg.positionColumn = new string[SlmConstants.MaxDecaysPerPosition];
+            PositionColumn = new string[SlmConstants.MaxDecaysPerPosition];
             for (int col = 0; col < SlmConstants.MaxDecaysPerPosition; col++)
             {
                 ar.Read(out tag);
-                Rt60.stAvg.positionColumn[col] = tag;
+                PositionColumn[col] = tag;
             }
         }
 

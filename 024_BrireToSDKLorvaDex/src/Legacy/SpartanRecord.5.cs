@@ -22,7 +22,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             settings["Language"] = $"{SysSettings.Language}";
             // Only the decimal point setting maps to the point text; any other value is shown as a
             // comma.
-            settings["DecimalChar"] = $"{(SysSettings.DecimalChar == DecimalChar.DecimalPoint ? Resources.GIDS_decimalPoint : Resources.GIDS_comma)}";
+            settings["DecimalChar"] = $"{(SysSettings.DecimalChar == DecimalFormat.Decimal ? Resources.GIDS_decimalPoint : Resources.GIDS_comma)}";
             settings["AutoOffTime"] = $"{SysSettings.AutoOffTime}";
             settings["CalLevel"] = $"{SysSettings.CalLevel:F2}";
 

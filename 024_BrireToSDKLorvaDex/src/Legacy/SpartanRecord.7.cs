@@ -467,7 +467,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
         // Only the one-minute period rounds to 60 seconds; every other period rounds to whole
         // seconds.
-        if (MeasSettings.TimeHistoryPeriod == (int)SpartanTimeHistoryInterval.TH_1Minute)
+        if (MeasSettings.TimeHistoryPeriod == (int)SpartanTimeHistoryPeriod.Period_1_MIN)
         {
             sampleInterval = 60;
         }

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using BrireTo.SDK.LorvaDex.Base;
@@ -26,7 +27,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 return jRecord;
             }
             var runtime = (double)ModOverallData.runtime;
-            if (this.MeterType.Is730() || Options.FirstOrDefault(0).HasFlag(SpartanOption.Dose))
+            if (this.MeterType.Is730() || Options.FirstOrDefault(0u).HasFlag(SpartanOption.Dose))
             {
                 if (AnyDoseEnabled)
                 {
@@ -607,6 +608,232 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public void AssignPropertiesFromStruct(SysSettingsSpartan_t sysSettings)
         {
             SysSettings = sysSettings;
+        }
+
+        public void AssignPropertiesFromStruct(MeasSettingsSpartan_t m)
+        {
+            MeasSettings = m;
+            FreqWeighting = (SpartanWeighting)m.FrequencyWeighting;
+            TimeWeighting = (DetectorSelect)m.TimeWeighting;
+            PeakWeighting = (SpartanWeighting)m.PeakWeighting;
+            DoseCriteria[0] = GetDoseCriteria(m.Dos1Enable, m.Dos1ConfigSelect, m.Dos1Mode, m.Dos1Title, m.Dos1FrequencyWeighting, m.Dos1TimeWeighting, m.Dos1PeakWeighting, m.Dos1ExchangeRate, m.Dos1ThresholdEnable, m.Dos1ThresholdLevel, m.Dos1CriterionLevel, m.Dos1CriterionTime, m.Dos1ShiftTime);
+            DoseCriteria[1] = GetDoseCriteria(m.Dos2Enable, m.Dos2ConfigSelect, m.Dos2Mode, m.Dos2Title, m.Dos2FrequencyWeighting, m.Dos2TimeWeighting, m.Dos2PeakWeighting, m.Dos2ExchangeRate, m.Dos2ThresholdEnable, m.Dos2ThresholdLevel, m.Dos2CriterionLevel, m.Dos2CriterionTime, m.Dos2ShiftTime);
+            DoseCriteria[2] = GetDoseCriteria(m.Dos3Enable, m.Dos3ConfigSelect, m.Dos3Mode, m.Dos3Title, m.Dos3FrequencyWeighting, m.Dos3TimeWeighting, m.Dos3PeakWeighting, m.Dos3ExchangeRate, m.Dos3ThresholdEnable, m.Dos3ThresholdLevel, m.Dos3CriterionLevel, m.Dos3CriterionTime, m.Dos3ShiftTime);
+            DoseCriteria[3] = GetDoseCriteria(m.Dos4Enable, m.Dos4ConfigSelect, m.Dos4Mode, m.Dos4Title, m.Dos4FrequencyWeighting, m.Dos4TimeWeighting, m.Dos4PeakWeighting, m.Dos4ExchangeRate, m.Dos4ThresholdEnable, m.Dos4ThresholdLevel, m.Dos4CriterionLevel, m.Dos4CriterionTime, m.Dos4ShiftTime);
+            AnyDoseEnabled = DoseCriteria.Any(d => d.Enabled);
+            AnyDoseModeDose = DoseCriteria.Any(d => d.Enabled && d.Mode == DoseMode.Dose);
+            AnyDoseModeIso = DoseCriteria.Any(d => d.Enabled && d.Mode == DoseMode.Iso);
+            DoseAlarm[0] = new AlarmConfig_t { Enabled = IsOn(m.Alarm1Enable), LEDIndicator = IsOn(m.Alarm1LEDIndicator), Source = (AlarmSource)m.Alarm1Source, ActionLevel = m.Alarm1ActionLevel, LimitLevel = m.Alarm1LimitLevel };
+            DoseAlarm[1] = new AlarmConfig_t { Enabled = IsOn(m.Alarm2Enable), LEDIndicator = IsOn(m.Alarm2LEDIndicator), Source = (AlarmSource)m.Alarm2Source, ActionLevel = m.Alarm2ActionLevel, LimitLevel = m.Alarm2_LimitLevel };
+            TimeHistoryEnabled = IsOn(m.TimeHistoryEnable);
+            TimeHistoryObaEnabled = IsOn(m.TimeHistOBAEnable);
+            TimeHistoryPeriod = m.TimeHistoryPeriod;
+            LegacyTimeHistoryFlags = m.TimeHistoryFlags;
+            TimeHistoryMinMax = (MinMax)m.TimeHistMinMax;
+            ObaEnabled = m.OBAEnable != PropObaSetting_t.PROP_OFF;
+            ObaFreqWeighting = (SpartanWeighting)m.OBAFreqWeight;
+            ObaTimeWeighting = (DetectorSelect)m.OBATimeWeight;
+            EventSoundEnabled = IsOn(m.EventSoundRecEnable);
+            SoundRecTriggerSource = m.SoundRecTrigSrc;
+            SoundRecTriggerLevel = m.SoundRecTrigLvl;
+            SoundRecMinInterval = m.SoundRecMinInterval;
+            SoundRecEventPeriod = m.SoundRecEventPeriod;
+            SoundRecPreEventPeriod = m.SoundRecPreEventPeriod;
+            SoundRecSampleRate = m.SoundRecSampleRate;
+            SoundRecFormat = m.SoundRecFormat;
+            SPL1 = m.SPL1;
+            SPL2 = m.SPL2;
+            Peak1 = m.Peak1;
+            Peak2 = m.Peak2;
+            Peak3 = m.Peak3;
+            AutoCalEnabled = IsOn(m.AutoCalEnable);
+            CalCheckEnabled = IsOn(m.CalCheckEnable);
+            CalCheckTime = m.CalCheckTime;
+            TimerMode = (TimerMode)m.TimerMode;
+            TimerStartDate = m.TimerStartDate;
+            TimerStopDate = m.TimerStopDate;
+            Timer1StartTime = m.Timer1StartTime;
+            Timer1StopTime = m.Timer1StopTime;
+            Timer2Enabled = IsOn(m.Timer2Enable);
+            Timer2StartTime = m.Timer2StartTime;
+            Timer2StopTime = m.Timer2StopTime;
+            Timer3Enabled = IsOn(m.Timer3Enable);
+            Timer3StartTime = m.Timer3StartTime;
+            Timer3StopTime = m.Timer3StopTime;
+            TimedStopDuration = m.TimedStopDuration;
+            DailyTimerMerged = IsOn(m.DailyTimerMerge);
+            ContinuousInterval = (ContinuousModeInterval)m.ContModeInterval;
+            IntervalTimeSynced = IsOn(m.IntervalTimeSync);
+            DayTime = m.DayTime;
+            EveningTime = m.EveningTime;
+            EveningPenalty = m.EveningPenalty;
+            NightTime = m.NightTime;
+            NightPenalty = m.NightPenalty;
+            LnEnabled = IsOn(m.LNEnable);
+            LnPercentiles = new[] { m.LNPerc1, m.LNPerc2, m.LNPerc3, m.LNPerc4, m.LNPerc5, m.LNPerc6 };
+            LnFreqWeighting = (SpartanWeighting)m.LNFrequencyWeighting;
+            LnTimeWeighting = (DetectorSelect)m.LNTimeWeighting;
+            MeasHistEnabled = IsOn(m.MeasHistEnable);
+            MeasHistInterval = (uint)m.MeasHistInterval;
+            GainEnabled = IsOn(m.GainEnable);
+            BackEraseEnabled = IsOn(m.BackEraseEnable);
+            Markers = new[] { m.Marker1, m.Marker2, m.Marker3, m.Marker4, m.Marker5, m.Marker6, m.Marker7, m.Marker8, m.Marker9, m.Marker10 };
+            Marker1 = m.Marker1;
+            Marker2 = m.Marker2;
+            Marker3 = m.Marker3;
+            Marker4 = m.Marker4;
+            Marker5 = m.Marker5;
+            Marker6 = m.Marker6;
+            Marker7 = m.Marker7;
+            Marker8 = m.Marker8;
+            Marker9 = m.Marker9;
+            Marker10 = m.Marker10;
+            TimeHistoryMetricFlags = m.TimeHistFlags1;
+            TimeHistoryMetricFlags_B2 = m.TimeHistFlags2;
+            TimeHistoryMetricFlags_B3 = m.TimeHistFlags3;
+            TimeHistoryMetricFlags_B4 = m.TimeHistFlags4;
+        }
+
+        private static JObject GetAgencyInfoAsJson(IAgencyApprovalInfo info) => JObject.FromObject(info);
+
+        private static bool IsOn(PropOnOff_t value) => value == PropOnOff_t.PROP_ON;
+
+        private static SpartanDoseCriteria_t GetDoseCriteria(PropOnOff_t enable, int config, DoseMode_t mode, string title,
+            FreqWeighting_t freq, DetectorSelect_t time, PeakWeighting_t peak, ExchangeRateId_t exchangeRate,
+            PropOnOff_t thresholdEnable, float thresholdLevel, float criterionLevel, int criterionTime, float shiftTime)
+        {
+            return new SpartanDoseCriteria_t
+            {
+                Enabled = IsOn(enable),
+                Config = (DoseConfig)config,
+                Mode = (DoseMode)mode,
+                Title = title,
+                FreqWeighting = (SpartanWeighting)freq,
+                TimeWeighting = (DetectorSelect)time,
+                PeakWeighting = (SpartanWeighting)peak,
+                ExchangeRate = (SpartanExchangeRate)exchangeRate,
+                ThresholdEnabled = IsOn(thresholdEnable),
+                ThresholdLevel = thresholdLevel,
+                CriterionLevel = criterionLevel,
+                CriterionTime = criterionTime,
+                ShiftTime = shiftTime
+            };
+        }
+
+        /// <summary>
+        /// Detector 0 is A-weighted, 1 C-weighted and 2 Z-weighted; levels are stored linear and
+        /// shown in dB.
+        /// </summary>
+        public void AssignPropertiesFromStruct(OverallDataSpartan_t overallData)
+        {
+            OverallData = overallData;
+            StartTimeSeconds = overallData.startTime;
+            RunTimeSeconds = overallData.overallCount;
+            OverloadCount = overallData.overloadCount;
+            OverloadDuration = overallData.overloadDuration;
+            MotionCount = overallData.overallMotionCount;
+            BumpCount = overallData.overallBumpCount;
+            if (overallData.twa != null)
+            {
+                Twa = overallData.twa;
+            }
+            var det = overallData.detectors;
+            if (det == null || det.Length < 3)
+            {
+                return;
+            }
+            LAeq = det[0].linear.level.ToDecibels();
+            LApk = det[0].peak.max.ToDecibels();
+            TApk = det[0].peak.tmax;
+            LAFmax = det[0].fast.max.ToDecibels();
+            LAIeq = det[0].impulse.level.ToDecibels();
+            LCeq = det[1].linear.level.ToDecibels();
+            LCpk = det[1].peak.max.ToDecibels();
+            TCpk = det[1].peak.tmax;
+            LZeq = det[2].linear.level.ToDecibels();
+            LZpk = det[2].peak.max.ToDecibels();
+            TZpk = det[2].peak.tmax;
+            LCminusA = LCeq - LAeq;
+            var weighting = (int)FreqWeighting;
+            Leq = det[weighting >= 0 && weighting < 3 ? weighting : 0].linear.level.ToDecibels();
+        }
+
+        /// <summary>
+        /// The nine full-octave bins fill the first entries of the 48-bin layout.
+        /// </summary>
+        public void AssignPropertiesFromStruct(ObaDataSpartan_t obaData)
+        {
+            var bins = new ObaData48Bins_t { oba = new DetectorTs_t[48] };
+            obaData.oba?.CopyTo(bins.oba, 0);
+            ObaData = bins;
+        }
+
+        /// <summary>
+        /// The file header's version is the version of the overall data that follows it.
+        /// </summary>
+        public void AssignPropertiesFromStruct(FileInfoHeaderSpartan_t fileHeader)
+        {
+            OverallDataVer = fileHeader.ver;
+        }
+
+        public void AssignPropertiesFromStruct(ObaData48Bins_t obaData)
+        {
+            ObaData = obaData;
+        }
+
+        public void AssignPropertiesFromStruct(ExcdDataSpartan_t excdData)
+        {
+            ExcdData = excdData;
+        }
+
+        public void AssignPropertiesFromStruct(LnDataSpartan_t lnData)
+        {
+            LnData = lnData;
+        }
+
+        public void AssignPropertiesFromStruct(DailyNoise_t dailyNoise)
+        {
+            DailyNoise = dailyNoise;
+        }
+
+        public void AssignPropertiesFromStruct(PTBInfo_t ptbInfo)
+        {
+            PTBInfo = ptbInfo;
+        }
+
+        public void AssignPropertiesFromStruct(LnStatConfig_t lnConfig)
+        {
+            LnStatConfig = new LnStatConfig(lnConfig);
+        }
+
+        public void AssignPropertiesFromStruct(CustomReportSettingsSpartan_t customReport)
+        {
+            CustomReportSettings = customReport;
+        }
+
+        public void AssignPropertiesFromStruct(RaObaResult_t raOba)
+        {
+            var rooms = Rooms ?? new RoomAcoustics();
+            rooms.RaOba = raOba.Oba;
+            Rooms = rooms;
+        }
+
+        public void AssignPropertiesFromStruct(RaNcResult_t raNc)
+        {
+            Rooms ??= new RoomAcoustics();
+            Rooms.Nc = new NoiseCriteria(raNc);
+        }
+
+        public void AssignPropertiesFromStruct(RaRcResult_t raRc)
+        {
+            Rooms ??= new RoomAcoustics();
+            Rooms.Rc = new RoomCriteria(raRc);
+        }
+
+        public void AssignPropertiesFromStruct(RaNrResult_t raNr)
+        {
+            Rooms ??= new RoomAcoustics();
+            Rooms.Nr = new NoiseRating(raNr);
         }
     }
 }

@@ -21,6 +21,15 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRecord, ILDRecordWithMetaRecord<SpartanMetaRecord>, ILDRecord
     {
         private bool _isDisposed;
+        /// <summary>
+        /// Setting-name-to-evaluator tables shared by all records; key 0 holds the X21 table.
+        /// </summary>
+        public static Dictionary<int, Dictionary<string, Func<ILDRecord, float>>> MetricLookup { get; } =
+            new()
+            {
+                [0] = new()
+            };
+
         public static IEnumerable<string> GetMetrics()
         {
             // Metric names come from the keys of the first lookup table only.
@@ -547,7 +556,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     return false;
                 }
 
-                return intervalRec.ObaData != null;
+                return intervalRec.ObaData.oba != null;
             }
             return false;
         }

@@ -1,3 +1,4 @@
+using BrireTo.SDK.LorvaDex.Extension;
 using System;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
