@@ -65,8 +65,8 @@ namespace BrireTo.SDK.LDConnectionStd.Base
             serialNumber = "",
             firmwareVersion = "",
             hldVersion = "",
-            host = LDConstants.IPv4Localhost,
-            port = LDConstants.DefaultNonSecurePort,
+            host = SlmConstants.IPv4Localhost,
+            port = SlmConstants.DefaultNonSecurePort,
             useSecure = false,
             useDefaultPort = true,
             isSslCapable = false,
@@ -173,7 +173,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
             // UseDefaultPort is judged against the default port of the scheme just chosen. For
             // example, a secure connection given DefaultNonSecurePort counts as a non-default
             // port.
-            this.UseDefaultPort = this.UseSecureComm ? (LDConstants.DefaultSecurePort == this.Port) : (LDConstants.DefaultNonSecurePort == this.Port);
+            this.UseDefaultPort = this.UseSecureComm ? (SlmConstants.DefaultSecurePort == this.Port) : (SlmConstants.DefaultNonSecurePort == this.Port);
             this.IsSslCapable = connParams.isSslCapable;
             this.IsSslRequired = connParams.isSslRequired;
             this.IsAuthRequired = connParams.isAuthRequired;
@@ -189,7 +189,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
             // When UseDefaultPort is set, the port is replaced with the default for IsSecure, not
             // for UseSecureComm. So useSecure with DefaultSecurePort but no SSL capability ends up
             // on DefaultNonSecurePort.
-            this.Port = UseDefaultPort ? (IsSecure ? LDConstants.DefaultSecurePort : LDConstants.DefaultNonSecurePort) : Port;
+            this.Port = UseDefaultPort ? (IsSecure ? SlmConstants.DefaultSecurePort : SlmConstants.DefaultNonSecurePort) : Port;
 
             switch (this.ConnectionType)
             {
@@ -740,7 +740,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
         {
             // The port is left out of the URL when it equals either default port, whatever the
             // protocol. For example, http on DefaultSecurePort gives no explicit port.
-            var portStr = (LDConstants.DefaultNonSecurePort == this.Port) || (LDConstants.DefaultSecurePort == this.Port) ? string.Empty : $":{Port}";
+            var portStr = (SlmConstants.DefaultNonSecurePort == this.Port) || (SlmConstants.DefaultSecurePort == this.Port) ? string.Empty : $":{Port}";
 
             BaseUrl = Protocol + "://" + Host + portStr;
             if (Client != null)

@@ -37,7 +37,7 @@ namespace BrireTo.SDK.LDConnectionStd.Models
       public override string ToString()
       {
          // The port is omitted when it equals DefaultNonSecurePort.
-         return Host + (Port != BrireTo.SDK.LorvaDex.Core.LDConstants.DefaultNonSecurePort ? $":{Port}" : "");
+         return Host + (Port != BrireTo.SDK.LorvaDex.Core.SlmConstants.DefaultNonSecurePort ? $":{Port}" : "");
       }
 
       public override int GetHashCode()

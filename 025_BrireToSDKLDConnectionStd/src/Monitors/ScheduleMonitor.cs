@@ -198,8 +198,8 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             DateTime targetMeterTime = (hasTimeZone ? DateTime.UtcNow : DateTime.Now) + tmzOffMeter + TimeSpan.FromMilliseconds(lagMs);
             _log.Write(LogLevel.Debug, () =>
                 $"PC Time: {DateTime.UtcNow}, Meter Time: {targetMeterTime}.");
-            // Milliseconds since LDConstants.Epoch, with the fraction truncated.
-            long milliEpoch = (long)((targetMeterTime - LDConstants.Epoch).TotalMilliseconds);
+            // Milliseconds since SlmConstants.Epoch, with the fraction truncated.
+            long milliEpoch = (long)((targetMeterTime - SlmConstants.Epoch).TotalMilliseconds);
             return milliEpoch;
         }
 

@@ -110,7 +110,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             // number of seconds since midnight + triggering time (in seconds)
             // Epoch time = System time in seconds - 01/01/1970
 
-            if (epochTime < (today.AddMinutes(this._triggerTimeTotalMinutes) - LDConstants.Epoch).TotalSeconds)
+            if (epochTime < (today.AddMinutes(this._triggerTimeTotalMinutes) - SlmConstants.Epoch).TotalSeconds)
             {
                 _needUserFieldChecked[e.Id] = e;
             }
@@ -256,7 +256,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             }
         }
 
-        private void FoundDevice(EndpointEntry endpoint, MeterType type, string serialNumber, JObject status, KnownMeterEntry unresolved, bool sslCapable = false, Security security = Security.None)
+        private void FoundDevice(EndpointEntry endpoint, MeterType type, string serialNumber, JObject status, KnownMeterEntry unresolved, bool sslCapable = false, Security security = Security.Off)
         {
             string logInfo;
             try
@@ -322,7 +322,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 // The connection is secure if the known entry or the global setting asks for it.
                 // It is also secure if the meter can use SSL and answered on the default secure
                 // port.
-                bool actualSecure = (match?.ActiveSecure ?? globalSecure) || (sslCapable && endpoint.Port == LDConstants.DefaultSecurePort);
+                bool actualSecure = (match?.ActiveSecure ?? globalSecure) || (sslCapable && endpoint.Port == SlmConstants.DefaultSecurePort);
                 ConnectionParams conParams = new ConnectionParams
                 {
                     connectionType = ConnectionType.TCP,
@@ -335,10 +335,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     port = endpoint.Port,
                     useSecure = actualSecure,
                     useDefaultPort = actualSecure ?
-                        LDConstants.DefaultSecurePort == endpoint.Port :
-                        LDConstants.DefaultNonSecurePort == endpoint.Port,
+                        SlmConstants.DefaultSecurePort == endpoint.Port :
+                        SlmConstants.DefaultNonSecurePort == endpoint.Port,
                     isSslCapable = sslCapable,
-                    isSslRequired = Security.None != security,
+                    isSslRequired = Security.Off != security,
                     isAuthRequired = Security.Authenticated == security || Security.TwoFactor == security,
                     id = id
                 };
@@ -639,7 +639,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
 
 
                         bool sslCapable = false;
-                        var security = Security.None;
+                        var security = Security.Off;
 
                         if (type == MeterType.Blastware)
                         {
@@ -661,11 +661,11 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         else
                         {
                             sslCapable = false;
-                            security = Security.None;
+                            security = Security.Off;
                         }
-                        var suppliedSecurePort = Security.None != security ?
-                            LDConstants.DefaultSecurePort :
-                            LDConstants.DefaultNonSecurePort;
+                        var suppliedSecurePort = Security.Off != security ?
+                            SlmConstants.DefaultSecurePort :
+                            SlmConstants.DefaultNonSecurePort;
                         // A fixed-site match at this host and port takes priority. The
                         // non-fixed-site path is tried only if no fixed entry claims the endpoint.
                         if (_deviceManager.ShouldReportFixedSite(endPoint.Host, endPoint.Port))

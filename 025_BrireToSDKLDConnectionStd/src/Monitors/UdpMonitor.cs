@@ -165,7 +165,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         }
 
         private void FoundDevice(string ipAddress, ushort port, MeterType type, string serialNumber, string version, 
-            bool sslCapable = false, Security security = Security.NoSecurityMode)
+            bool sslCapable = false, Security security = Security.Off)
         {
             // Serialises discovery, so that two replies from the same meter cannot both add it.
             lock (_mutex)
@@ -183,7 +183,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             // When secure comms are enabled in the options and the meter supports
                             // SSL, the secure port replaces the discovered one.
                             if (options.Get<bool>("Security", "UseSecureComm", false) && sslCapable)
-                                port = LDConstants.DefaultSecurePort;
+                                port = SlmConstants.DefaultSecurePort;
                             var connection = new Models.Connection(new ConnectionParams()
                             {
                                 connectionType = ConnectionType.UDP,
@@ -194,10 +194,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 hldVersion = String.Empty,
                                 host = ipAddress,
                                 port = port,
-                                useSecure = sslCapable && LDConstants.DefaultSecurePort == port,
+                                useSecure = sslCapable && SlmConstants.DefaultSecurePort == port,
                                 useDefaultPort = true, // indicates this in the discovered local LAN list not a custom host
                                 isSslCapable = sslCapable,
-                                isSslRequired = security != Security.NoSecurityMode,
+                                isSslRequired = security != Security.Off,
                                 isAuthRequired = Security.Http == security || Security.HttpsAndUserLogin == security,
                                 security = security,
                                 id = id
@@ -231,10 +231,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 ILDConnection connection = _foundDevices[id];
                                 connection.Port = port;
                                 connection.Host = ipAddress;
-                                connection.UseSecureComm = sslCapable && LDConstants.DefaultSecurePort == port;
+                                connection.UseSecureComm = sslCapable && SlmConstants.DefaultSecurePort == port;
                                 connection.UseDefaultPort = true; // indicates this in the discovered local LAN list not a custom host
                                 connection.IsSslCapable = sslCapable;
-                                connection.IsSslRequired = security != Security.NoSecurityMode;
+                                connection.IsSslRequired = security != Security.Off;
                                 connection.IsAuthRequired = Security.Http == security || Security.HttpsAndUserLogin == security;
                                 connection.Security = security;
                                 Console.WriteLine($"Detected {connection.ModelKey} at {connection.Host}:{connection.Port}");
@@ -647,7 +647,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     string key = string.Empty;
                     string version = string.Empty;
                     MeterType type = MeterType.NotAMeterType;
-                    Security security = Security.NoSecurityMode;
+                    Security security = Security.Off;
                     reported = true;
                     receiveData = receiveData.Trim();
                     // Reply lines are serial, host, model, security and firmware, in that order.
@@ -681,7 +681,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             type = MeterType.UnsupportedMeter;
                         // The TCP port follows the security the meter reports, not the saved
                         // options.
-                        ushort discoveredTcpPort = security == Security.NoSecurityMode ? LDConstants.DefaultNonSecurePort : LDConstants.DefaultSecurePort;
+                        ushort discoveredTcpPort = security == Security.Off ? SlmConstants.DefaultNonSecurePort : SlmConstants.DefaultSecurePort;
                         if (Is831cWithSecurityEnabled(type, security, sn, host))
                         {
                             reported = false;
@@ -752,7 +752,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         private bool Is831cWithSecurityEnabled(MeterType type, Security security, string serNum, string host)
         {
             // 831c with security enabled...escape!!! not supported
-            if (type == MeterType.LegacyMeter && _platformInfo.IsIosMobile() && security != Security.NoSecurityMode)
+            if (type == MeterType.LegacyMeter && _platformInfo.IsIosMobile() && security != Security.Off)
             {
                 LogFileStd.WriteLog(
                     () => $"Detected unsupported M831C with security enabled on iOS mobile. Security level: {security}",

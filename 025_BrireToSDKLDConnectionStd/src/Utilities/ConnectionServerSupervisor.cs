@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             // The port task is handed to the client unawaited, so this method returns before the
             // server is ready.
             var serverPortTask = processService.WaitUntilConnectionServerIsRunningAndReady();
-            var jsonTcpClient = new JsonTcpClient(LDConstants.IPv4Localhost, serverPortTask, false);
+            var jsonTcpClient = new JsonTcpClient(SlmConstants.IPv4Localhost, serverPortTask, false);
 
             //asumming implementation of _connectionService is ConnectionService then
             var connectionService = _connectionService as ConnectionService;

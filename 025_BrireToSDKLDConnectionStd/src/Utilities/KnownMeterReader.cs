@@ -188,12 +188,12 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
                             foreach (KnownMeterEntry item in items)
                             {
-                                // LastSeen is seconds since LDConstants.Epoch. The cutoff uses 30
+                                // LastSeen is seconds since SlmConstants.Epoch. The cutoff uses 30
                                 // days per month; for example, 6 months means entries not seen in
                                 // the last 180 days count as stale. A value of 0 or less turns
                                 // this check off.
                                 if (monthsToShow > 0 &&
-                                    LDConstants.Epoch.AddSeconds(item.LastSeen) < DateTime.Now - TimeSpan.FromDays(monthsToShow))
+                                    SlmConstants.Epoch.AddSeconds(item.LastSeen) < DateTime.Now - TimeSpan.FromDays(monthsToShow))
                                 {
                                     // A stale entry is removed only when the visibility options
                                     // allow it; otherwise it is kept, but it is skipped for id
@@ -385,12 +385,12 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
         public List<EndpointEntry> GetMonitoredEndpoints()
         {
             // The secure flag on an entry wins. When it is unset, the connection is secure if the
-            // security option is on or the port is LDConstants.DefaultSecurePort.
+            // security option is on or the port is SlmConstants.DefaultSecurePort.
             var useSecureReg = _persistenceManager?.Get<bool>("Security", "UseSecureComm", false) ?? false;
 
             return _items
                 .Where(i => !string.IsNullOrEmpty(i.ActiveHost) && !i.Hidden && (_excluded is null || !_excluded.Contains(i.Id)))
-                .Select(i => new EndpointEntry(i.ActiveHost, i.ActivePort, i.ActiveSecure ?? (useSecureReg || i.ActivePort == LDConstants.DefaultSecurePort)))
+                .Select(i => new EndpointEntry(i.ActiveHost, i.ActivePort, i.ActiveSecure ?? (useSecureReg || i.ActivePort == SlmConstants.DefaultSecurePort)))
                 .Distinct()
                 .ToList();
         }

@@ -182,7 +182,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 				string requestUri = "resources.zip";
 				// A daemon on localhost serves its resource zip through the SDK download endpoint.
 				// Remote meters serve "resources.zip" relative to the base address.
-				if (baseAddr.Contains(LDConstants.IPv4Localhost) || baseAddr.Contains(LDConstants.LocalhostName))
+				if (baseAddr.Contains(SlmConstants.IPv4Localhost) || baseAddr.Contains(SlmConstants.LocalhostName))
 				{
 					requestUri = "/v2/sdk?func=download&type=11&filename=resource.zip";
 				}

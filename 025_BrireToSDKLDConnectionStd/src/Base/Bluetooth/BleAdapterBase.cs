@@ -53,7 +53,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base.Bluetooth
         /// Holds the time of the last advertisment event that was processed.  Used to 
         /// Throttle the high volume of advertisment events
         /// </summary>
-        private DateTime _lastAdvertisment = LDConstants.Epoch;
+        private DateTime _lastAdvertisment = SlmConstants.Epoch;
 
         /// <summary>
         /// Used to write logs

@@ -28,7 +28,7 @@ namespace BrireTo.SDK.LDConnectionStd.Interface.Bluetooth
 		string Id { get; }
 		bool Connected { get; }
 		LDBleAdvData CurrentAdvertsingData { get; set; }
-		void Send(ReadOnlyMemory<byte> data);
+		Task Send(ReadOnlyMemory<byte> data);
 		void Disconnect();
 	}
 }
