@@ -4,11 +4,13 @@ using System.Collections.Generic;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Base;
+using BrireTo.SDK.LorvaDex.MetaData;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
     [Serializable]
-    public class SlmRecord : IArchive
+    public partial class SlmRecord : LDRecordBase<MetaDataRecord>, IArchive
     {
         private readonly float InvertSampleRate = 0.1f;
 
@@ -52,9 +54,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         private IList<EventTriggerConfig_t> _eventTriggers;
 
         // Version 33
-        private PTBInfo_t _ptbInfo;
 
-        public FftTonalityStandard FftTonality;
+        public FftTonalityStandard FftTonality { get; set; }
 
         public int MeasPropsVersion { get; set; }
         public int MeasPropsStructSize { get; set; }
@@ -69,21 +70,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public SystemSettings_t SysProperties { get { return _sysProps; } set { _sysProps = value; } }
         public SystemMetrics_t SystemMetrics { get { return _systemMetrics; } set { _systemMetrics = value; } }
 
-        public string DataFileName { get; set; }
-        public string Model { get; set; }
-        public string User { get; set; }
-        public int UserRow { get; set; }
-        public string Location { get; set; }
-        public int LocationRow { get; set; }
-        public string JobDescription { get; set; }
-        public int JobDescriptionRow { get; set; }
+        public override string User { get; set; }
+        public override string Location { get; set; }
+        public override string JobDescription { get; set; }
         public string Note { get; set; }
-        public int NoteRow { get; set; }
         public string LdbinFileName { get; set; }
         public string FirmwareRev { get; set; }
         public string SerialNumberStr { get; set; }
         public string OverallTitle { get; set; }
-        public string PreampName { get; set; }
         public string SetupName { get; set; }
         public string[] MarkerNames { get; set; }
 
@@ -95,8 +89,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public DetectorNdx DetectorIndex { get; set; }
 
         public WeightingNdx ObaWeightIndex { get; set; }
-        public uint PurOptions { get; set; }
-        public int SerialNumber { get; set; }
+        public int SerialNum { get; set; }
         public int CurDose { get; set; }
         public int NumberMeasurements { get; set; }
         public int CalibrationLevelTenthsDB { get; set; }
@@ -140,7 +133,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public float LTm5 { get; set; }
         public float LwIeq { get; set; }
         public float Lweq { get; set; }
-        public float NFOverload { get; set; }
         public float EveningPenalty { get; set; }
         public float NightPenalty { get; set; }
         public bool MeasSnapShotEnable { get; set; }
@@ -158,7 +150,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public uint ExcdTHPreCount { get; set; }
         public int ExcdTHSpectra { get; set; }
         public TimeHistoryPeriod ExcdTHPeriod { get; set; }
-        public PreampType NFPreampType { get; set; }
         public int NFWeighting { get; set; }
         public int MeasSpectralLn { get; set; }
         public int NumOBA { get; set; }
@@ -180,16 +171,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public IList<IntervalInfo> Intervals { get { return _intervals; } set { _intervals = value; } }
         public IList<EventInfo> Events { get { return _events; } set { _events = value; } }
         public IList<EventTriggerConfig_t> EventTriggers { get { return _eventTriggers; } set { _eventTriggers = value; } }
-        public PTBInfo_t PTBInfo { get { return _ptbInfo; } set { _ptbInfo = value; } }
         public DoseCriteria_t[] Dose { get { return _dose; } set { _dose = value; } }
         public float[] TWA { get; set; }
-        public float[] NFUnderRangeLimitsRms { get; set; }
-        public float[] NFUnderRangeLimitsPeak { get; set; }
-        public float[] NFUnderNoiseFloor { get; set; }
-        public float[] UnderRangeLimitsOctave { get; set; }
-        public float[] UnderRangeLimitsThirdOctave { get; set; }
-        public float[] NoiseFloorOctave { get; set; }
-        public float[] NoiseFloorThirdOctave { get; set; }
         public float[] FullOctaveReferenceSpectra1 { get; set; }
         public float[] FullOctaveReferenceSpectra2 { get; set; }
         public float[] FullOctaveReferenceSpectra3 { get; set; }
@@ -270,7 +253,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public FftToneSeekDelta ToneSeekDelta { get; set; }
         public FftRegressionRange RegressionRange { get; set; }
 
-        public MeterType MeterType { get; set; }
         public bool TimeHistoryTruncated { get; set; }
         public bool EventTimeHistoryTruncated { get; set; }
         public slm2 AnyData { get { return _anyData; } set { _anyData = value; } }
@@ -278,7 +260,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         internal readonly int MaxMicInfoIndex = 4;
 
         // Meta Data
-        public MetaData.MetaDataRecord MetaRec { get; set; }
 
 
         public SlmRecord()
@@ -606,7 +587,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             if (elapsedSeconds < 0)
                 elapsedSeconds += SlmConstants.SecondsPerDay;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0.0f)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0.0f)
             {
                 if (DailyNoise.T_Ldn_Day != 0.0f)
                 {
@@ -635,7 +616,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             float ldn = SlmConstants.InvalidVal;
             float ldnVsq = SlmConstants.InvalidVal;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0 && DailyNoise.T_Ldn_Day > 0.0f)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0 && DailyNoise.T_Ldn_Day > 0.0f)
             {
                 ldnVsq = DailyNoise.Ldn_Day * InvertSampleRate / DailyNoise.T_Ldn_Day;
                 ldn = SlmConvert.VsqTodB(ldnVsq);
@@ -649,7 +630,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             float ldn = SlmConstants.InvalidVal;
             float ldnVsq = SlmConstants.InvalidVal;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0 && DailyNoise.T_Ldn_Night > 0.0f)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0 && DailyNoise.T_Ldn_Night > 0.0f)
             {
                 ldnVsq = DailyNoise.Ldn_Night * InvertSampleRate / DailyNoise.T_Ldn_Night;
                 ldn = SlmConvert.VsqTodB(ldnVsq);
@@ -675,7 +656,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             nightSeconds = SlmConstants.SecondsPerDay - (int)(NightTime - DayTime);
             eveningSeconds = (int)(NightTime - EveningTime);
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0)
             {
                 if (nightSeconds < 0)
                     nightSeconds += SlmConstants.SecondsPerDay;
@@ -717,7 +698,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             float lden = SlmConstants.InvalidVal;
             float ldenVsq = SlmConstants.InvalidVal;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0 && DailyNoise.T_Lden_Day > 0)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0 && DailyNoise.T_Lden_Day > 0)
             {
                 ldenVsq = DailyNoise.Lden_Day * InvertSampleRate / DailyNoise.T_Lden_Day;
                 lden = SlmConvert.VsqTodB(ldenVsq);
@@ -731,7 +712,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             float lden = SlmConstants.InvalidVal;
             float ldenVsq = SlmConstants.InvalidVal;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0 && DailyNoise.T_Lden_Eve > 0)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0 && DailyNoise.T_Lden_Eve > 0)
             {
                 ldenVsq = DailyNoise.Lden_Eve * InvertSampleRate / DailyNoise.T_Lden_Eve;
                 lden = SlmConvert.VsqTodB(ldenVsq);
@@ -745,7 +726,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             float lden = SlmConstants.InvalidVal;
             float ldenVsq = SlmConstants.InvalidVal;
 
-            if ((PurOptions & (uint)SlmOptions.dBLden) > 0 && DailyNoise.T_Lden_Night > 0)
+            if ((PurOptions & (uint)PurchasedOption.Community) > 0 && DailyNoise.T_Lden_Night > 0)
             {
                 ldenVsq = DailyNoise.Lden_Night * InvertSampleRate / DailyNoise.T_Lden_Night;
                 lden = SlmConvert.VsqTodB(ldenVsq);
@@ -1240,13 +1221,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         case UnitType.RainAccum:
                             units = "in";
                             break;
-                        case UnitType.RainRate:
+                        case UnitType.RainMaxIntensity:
                             units = "in/hr";
                             break;
                         case UnitType.HailAccum:
                             units = "hits/in²";
                             break;
-                        case UnitType.HailRate:
+                        case UnitType.HailMaxIntensity:
                             units = "hits/in²h";
                             break;
                         case UnitType.Altitude:
@@ -1258,7 +1239,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                             break;
                     }
                     break;
-                case UnitConversion.Metric:
+                case UnitConversion.SI:
                     switch (type)
                     {
                         case UnitType.Wind:
@@ -1300,13 +1281,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         case UnitType.RainAccum:
                             units = "mm";
                             break;
-                        case UnitType.RainRate:
+                        case UnitType.RainMaxIntensity:
                             units = "mm/hr";
                             break;
                         case UnitType.HailAccum:
                             units = "hits/cm²";
                             break;
-                        case UnitType.HailRate:
+                        case UnitType.HailMaxIntensity:
                             units = "hits/cm²h";
                             break;
                         case UnitType.Altitude:
@@ -1398,7 +1379,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return labels;
         }
 
-        public string GetFullModelString()
+        public override string GetFullModelString()
         {
             return GetFullModelString(this.MeterType);
         }
@@ -1478,8 +1459,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             bool val = false;
 
-            val = ((((PurOptions & (uint)SlmOptions.OBAFullOctave) > 0) && (FullOctaveSpectra.bandWidth > 0)) ||
-                    (((PurOptions & (uint)SlmOptions.OBAThirdOctave) > 0) && (ThirdOctaveSpectra.bandWidth > 0)));
+            val = ((((PurOptions & (uint)PurchasedOption.FullOctave) > 0) && (FullOctaveSpectra.bandWidth > 0)) ||
+                    (((PurOptions & (uint)PurchasedOption.ThirdOctave) > 0) && (ThirdOctaveSpectra.bandWidth > 0)));
 
             return val;
         }
@@ -1574,7 +1555,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             bool activeFrNf30 = false;
 
-            if ((PurOptions & (uint)SlmOptions.NFrancaiseEn) > 0)
+            if ((PurOptions & (uint)PurchasedOption.NF30Stats) > 0)
             {
                 if (ObaBandWidth == ObaBandwidth.Both || ObaBandWidth == ObaBandwidth.ThirdOctave)
                 {
@@ -1646,7 +1627,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             bool avail = false;
 
-            if (FftTonality != FftTonalityStandard.NONE)
+            if (FftTonality != FftTonalityStandard.None)
             {
                 avail = true;
             }
@@ -1687,7 +1668,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
         }
 
-        public void GetPreCalData(out Calibration preCal)
+        public override Calibration GetPreCalData(bool skipSessionLog = false)
         {
             RunRecord recPre = null;
             string preampName;
@@ -1696,7 +1677,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             RunRecord rcd;
 
             //PreStartCal
-            for (iRec = 0; iRec < SessionLog.RunRecords.Count; iRec++)
+            for (iRec = 0; !skipSessionLog && iRec < SessionLog.RunRecords.Count; iRec++)
             {
                 rcd = SessionLog.RunRecords[iRec];
                 if ((ActionCause.ActionCalChange == rcd.Type) && (rcd.RecordDate < StartTime))
@@ -1718,7 +1699,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             preampName = string.IsNullOrEmpty(PreampName) ? SlmLegacy.GetPreampName(MeterType, NFPreampType) : PreampName;
             serialNumber = string.Format("{0:0000000}", SerialNumberStr);
 
-            preCal = new Calibration();
+            Calibration preCal = new Calibration();
 
             if (recPre != null)
             {
@@ -1738,7 +1719,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
                 for (int i = 0; i < SlmConstants.CalTypes && !foundPre; i++)
                 {
-                    if (CalData[i][0].preampType == (int)NFPreampType)
+                    if (CalData[i][0].preampType == NFPreampType)
                     {
                         foundPre = true;
 
@@ -1756,9 +1737,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     }
                 }
             }
+
+            return preCal;
         }
 
-        public void GetPostCalData(out Calibration postCal)
+        public Calibration GetPostCalData()
         {
             RunRecord recPost = null;
             string preampName;
@@ -1788,7 +1771,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             preampName = string.IsNullOrEmpty(PreampName) ? SlmLegacy.GetPreampName(MeterType, NFPreampType) : PreampName;
             serialNumber = string.Format("{0:0000000}", SerialNumberStr);
 
-            postCal = new Calibration();
+            Calibration postCal = new Calibration();
 
             if (recPost != null)
             {
@@ -1811,7 +1794,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
                 for (int i = 0; i < SlmConstants.CalTypes && !foundPost; i++)
                 {
-                    if (CalData[i][0].preampType == (int)NFPreampType)
+                    if (CalData[i][0].preampType == NFPreampType)
                     {
                         foundPost = true;
 
@@ -1841,9 +1824,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     }
                 }
             }
+
+            return postCal;
         }
 
-        public string GetMicrophoneInfo()
+        public override string GetMicrophoneInfo()
         {
             string microphoneInfo = string.Empty;
             int ndx = NFPreampType >= 0 && (int)NFPreampType <= MaxMicInfoIndex ? (int)NFPreampType : MaxMicInfoIndex;
@@ -1998,15 +1983,15 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             return method.ToString();
         }
-        public object GetRT60NoiseSourceAsString()
+        public string GetRT60NoiseSourceAsString()
         {
             return GetRT60NoiseSourceAsString(Rt60NoiseType);
         }
-        public object GetRT60NoiseSourceAsString(Rt60NoiseType source)
+        public string GetRT60NoiseSourceAsString(Rt60NoiseType source)
         {
             string ret = "External";
 
-            if (source != Rt60NoiseType.InternalNoise)
+            if (source != Rt60NoiseType.Off)
             {
                 ret = source.ToString();
             }
@@ -2033,7 +2018,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             Rt60ColInfo_t info = SlmConstants.GetRt60ColumnInfo(id);
             string columnName = info.str;
-            if ((id == Rt60RecType.BandFrequency) && (addUnits == false) && (addTn == true))
+            if ((id == Rt60RecType.Freq) && (addUnits == false) && (addTn == true))
             {
                 columnName = info.str.Substring(0, 4) + ".";
                 addUnits = true;
@@ -2158,7 +2143,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
 
             gradeId = Rt60MeasurementGrade.Precision12x3;
-            if (Rt60Method.RT60 == Rt60TriggerMethod)
+            if (Rt60Method.Interrupted == Rt60TriggerMethod)
             {
                 gradeId = Rt60MeasurementGrade.Survey;
             }
@@ -2177,7 +2162,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 }
                 else //3RD_OCTAVE == bandwidth
                 {
-                    if (Rt60Method.RT60 == Rt60TriggerMethod)
+                    if (Rt60Method.Interrupted == Rt60TriggerMethod)
                     {
                         settingId = Rt60GradeSetting.NotApplicable;
                         gradeId = Rt60MeasurementGrade.InvalBand;
@@ -2451,6 +2436,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             ar.Read(out str1);                                  //m_SerialNumberStr
             SerialNumberStr = string.Format("{0:0000000}", str1);
+            SerialNumber = SerialNumberStr;
 
             ar.Read(out str1);                                 //m_DataFileName
             DataFileName = str1;
@@ -2495,7 +2481,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             PurOptions = ulTemp;
 
             ar.Read(out nTemp);
-            SerialNumber = nTemp;
+            SerialNum = nTemp;
 
             ar.Read(out nTemp);
             CurDose = nTemp;

@@ -6,13 +6,13 @@ using System.Text;
 /// Maps time history flags to display text
 /// </summary>
 namespace BrireTo.SDK.LorvaDex.Legacy {
-    public static class TimeHistoryOptions {
+    public class TimeHistoryOptions {
         static readonly stTHOptionInfo_t[] _thOptions =
         new stTHOptionInfo_t[] {
             new stTHOptionInfo_t() {
                 id = THOptionId.Leq
                 , flag = THOptionFlag.One
-                , option = (uint)THOptionBitmask.Leq
+                , option = (uint)THOptions1.ID_TH_LEQ
                 , type = THOptionType.dB
                 , label = "L$*eq"
                 , length = 7
@@ -20,7 +20,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                 id = THOptionId.Lmax
                 , flag = THOptionFlag.One
-                , option = (uint)THOptionBitmask.Lmax
+                , option = (uint)THOptions1.ID_TH_LMAX
                 , type = THOptionType.dB
                 , label = "L$#max"
                 , length = 7
@@ -28,7 +28,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                 id = THOptionId.Lpeak
                 , flag = THOptionFlag.One
-                , option = (uint)THOptionBitmask.Lpeak
+                , option = (uint)THOptions1.ID_TH_LPEAK
                 , type = THOptionType.dB
                 , label = "L^peak"
                 , length = 7
@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Lmin
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.Lmin
+                 , option = (uint)THOptions1.ID_TH_LMIN
                  , type = THOptionType.dB
                  , label = "L$#min"
                  , length = 7
@@ -44,7 +44,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.SPL
+                 , option = (uint)THOptions1.ID_TH_SPL
                 , type = THOptionType.dB
                 , label = "L$#"
                 , length = 7
@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.CMinusA
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.CMinusA
+                 , option = (uint)THOptions2.ID_TH_CMINUSA
                  , type = THOptionType.dB
                  , label = "LC*eq-LA*eq"
                  , length = 12
@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.LeqA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.LeqA
+                 , option = (uint)THOptions1.ID_TH_ALEQ
                  , type = THOptionType.dB
                  , label = "LA*eq"
                  , length = 7
@@ -68,7 +68,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.PeakA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.PeakA
+                 , option = (uint)THOptions1.ID_TH_APEAK
                  , type = THOptionType.dB
                  , label = "LApeak"
                  , length = 7
@@ -76,7 +76,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLmaxA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.SlowLmaxA
+                 , option = (uint)THOptions1.ID_TH_ASLOWMAX
                  , type = THOptionType.dB
                  , label = "LASmax"
                  , length = 7
@@ -84,7 +84,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLmaxA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.FastLmaxA
+                 , option = (uint)THOptions1.ID_TH_AFASTMAX
                  , type = THOptionType.dB
                  , label = "LAFmax"
                  , length = 7
@@ -92,7 +92,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLmaxA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.ImpLmaxA
+                 , option = (uint)THOptions1.ID_TH_AIMPLMAX
                  , type = THOptionType.dB
                  , label = "LAImax"
                  , length = 7
@@ -100,7 +100,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLminA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.SlowLminA
+                 , option = (uint)THOptions1.ID_TH_ASLOWMIN
                  , type = THOptionType.dB
                  , label = "LASmin",
                  length = 7
@@ -108,7 +108,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLminA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.FastLminA
+                 , option = (uint)THOptions1.ID_TH_AFASTMIN
                  , type = THOptionType.dB
                  , label = "LAFmin"
                  , length = 7
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLminA
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.ImpLminA
+                 , option = (uint)THOptions1.ID_TH_AIMPLMIN
                  , type = THOptionType.dB
                  , label = "LAImin"
                  , length = 7
@@ -124,7 +124,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ASlowSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.ASlowSPL
+                 , option = (uint)THOptions1.ID_TH_ASLOWSPL
                  , type = THOptionType.dB
                  , label = "LAS"
                  , length = 4
@@ -132,7 +132,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.AFastSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.AFastSPL
+                 , option = (uint)THOptions1.ID_TH_AFASTSPL
                  , type = THOptionType.dB
                  , label = "LAF"
                  , length = 4
@@ -140,7 +140,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.AImplSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.AImplSPL
+                 , option = (uint)THOptions1.ID_TH_AIMPLSPL
                  , type = THOptionType.dB
                  , label = "LAI"
                  , length = 4
@@ -148,7 +148,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.LeqC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.LeqC
+                 , option = (uint)THOptions1.ID_TH_CLEQ
                  , type = THOptionType.dB
                  , label = "LC*eq"
                  , length = 7
@@ -156,7 +156,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.PeakC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.PeakC
+                 , option = (uint)THOptions1.ID_TH_CPEAK
                  , type = THOptionType.dB
                  , label = "LCpeak"
                  , length = 7
@@ -164,7 +164,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLmaxC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.SlowLmaxC
+                 , option = (uint)THOptions1.ID_TH_CSLOWMAX
                  , type = THOptionType.dB
                  , label = "LCSmax"
                  , length = 7
@@ -172,7 +172,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLmaxC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.FastLmaxC
+                 , option = (uint)THOptions1.ID_TH_CFASTMAX
                  , type = THOptionType.dB
                  , label = "LCFmax"
                  , length = 7
@@ -180,7 +180,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLmaxC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.ImpLmaxC
+                 , option = (uint)THOptions1.ID_TH_CIMPLMAX
                  , type = THOptionType.dB
                  , label = "LCImax"
                  , length = 7
@@ -188,7 +188,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLminC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.SlowLminC
+                 , option = (uint)THOptions1.ID_TH_CSLOWMIN
                  , type = THOptionType.dB
                  , label = "LCSmin"
                  , length = 7
@@ -196,7 +196,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLminC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.FastLminC
+                 , option = (uint)THOptions1.ID_TH_CFASTMIN
                  , type = THOptionType.dB
                  , label = "LCFmin"
                  , length = 7
@@ -204,7 +204,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLminC
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.ImpLminC
+                 , option = (uint)THOptions1.ID_TH_CIMPLMIN
                  , type = THOptionType.dB
                  , label = "LCImin"
                  , length = 7
@@ -212,7 +212,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.CSlowSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.CSlowSPL
+                 , option = (uint)THOptions1.ID_TH_CSLOWSPL
                  , type = THOptionType.dB
                  , label = "LCS"
                  , length = 4
@@ -220,7 +220,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.CFastSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.CFastSPL
+                 , option = (uint)THOptions1.ID_TH_CFASTSPL
                  , type = THOptionType.dB
                  , label = "LCF"
                  , length = 4
@@ -228,7 +228,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.CImplSPL
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.CImplSPL
+                 , option = (uint)THOptions1.ID_TH_CIMPLSPL
                  , type = THOptionType.dB
                  , label = "LCI"
                  , length = 4
@@ -236,7 +236,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.LeqZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.LeqZ
+                 , option = (uint)THOptions2.ID_TH_ZLEQ
                  , type = THOptionType.dB
                  , label = "LZ*eq"
                  , length = 7
@@ -244,7 +244,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.PeakZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.PeakZ
+                 , option = (uint)THOptions2.ID_TH_ZPEAK
                  , type = THOptionType.dB
                  , label = "LZpeak"
                  , length = 7
@@ -252,7 +252,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLmaxZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.SlowLmaxZ
+                 , option = (uint)THOptions2.ID_TH_ZSLOWMAX
                  , type = THOptionType.dB
                  , label = "LZSmax"
                  , length = 7
@@ -260,7 +260,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLmaxZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.FastLmaxZ
+                 , option = (uint)THOptions2.ID_TH_ZFASTMAX
                  , type = THOptionType.dB
                  , label = "LZFmax"
                  , length = 7
@@ -268,7 +268,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLmaxZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ImpLmaxZ
+                 , option = (uint)THOptions2.ID_TH_ZIMPLMAX
                  , type = THOptionType.dB
                  , label = "LZImax"
                  , length = 7
@@ -276,7 +276,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.SlowLminZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.SlowLminZ
+                 , option = (uint)THOptions2.ID_TH_ZSLOWMIN
                  , type = THOptionType.dB
                  , label = "LZSmin"
                  , length = 7
@@ -284,7 +284,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.FastLminZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.FastLminZ
+                 , option = (uint)THOptions2.ID_TH_ZFASTMIN
                  , type = THOptionType.dB
                  , label = "LZFmin"
                  , length = 7
@@ -292,7 +292,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ImpLminZ
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ImpLminZ
+                 , option = (uint)THOptions2.ID_TH_ZIMPLMIN
                  , type = THOptionType.dB
                  , label = "LZImin"
                  , length = 7
@@ -300,7 +300,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ZSlowSPL
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ZSlowSPL
+                 , option = (uint)THOptions2.ID_TH_ZSLOWSPL
                  , type = THOptionType.dB
                  , label = "LZS"
                  , length = 4
@@ -308,7 +308,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ZFastSPL
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ZFastSPL
+                 , option = (uint)THOptions2.ID_TH_ZFASTSPL
                  , type = THOptionType.dB
                  , label = "LZF"
                  , length = 4
@@ -316,7 +316,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ZImplSPL
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ZImplSPL
+                 , option = (uint)THOptions2.ID_TH_ZIMPLSPL
                  , type = THOptionType.dB
                  , label = "LZI"
                  , length = 4
@@ -324,7 +324,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ltm5
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.Ltm5
+                 , option = (uint)THOptions1.ID_TH_LTM5
                  , type = THOptionType.dB
                  , label = "LAFtm5"
                  , length = 7
@@ -332,7 +332,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.LTWA1
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.LTWA1
+                 , option = (uint)THOptions1.ID_TH_LTWA1
                  , type = THOptionType.dB
                  , label = "TWA1"
                  , length = 5
@@ -340,7 +340,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.LTWA2
                  , flag = THOptionFlag.One
-                 , option = (uint)THOptionBitmask.LTWA2
+                 , option = (uint)THOptions1.ID_TH_LTWA2
                  , type = THOptionType.dB
                  , label = "TWA2"
                  , length = 5
@@ -348,7 +348,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBALeq11
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Leq11
+                 , option = (uint)THOptions2.ID_TH_OBALEQ11
                  , type = THOptionType.FullOctave
                  , label = "1/1 L@*eq"
                  , length = 11
@@ -356,7 +356,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBAMax11
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Max11
+                 , option = (uint)THOptions2.ID_TH_OBAMAX11
                  , type = THOptionType.FullOctave
                  , label = "1/1 L@#max"
                  , length = 11
@@ -364,7 +364,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBAMin11
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Min11
+                 , option = (uint)THOptions2.ID_TH_OBAMIN11
                  , type = THOptionType.FullOctave
                  , label = "1/1 L@#min"
                  , length = 11
@@ -372,7 +372,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBALeq13
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Leq13
+                 , option = (uint)THOptions2.ID_TH_OBALEQ13
                  , type = THOptionType.ThirdOctave
                  , label = "1/3 L@*eq"
                  , length = 11
@@ -380,7 +380,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBAMax13
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Max13
+                 , option = (uint)THOptions2.ID_TH_OBAMAX13
                  , type = THOptionType.ThirdOctave
                  , label = "1/3 L@#max"
                  , length = 11
@@ -388,7 +388,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBAMin13
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Min13
+                 , option = (uint)THOptions2.ID_TH_OBAMIN13
                  , type = THOptionType.ThirdOctave
                  , label = "1/3 L@#min"
                  , length = 11
@@ -396,7 +396,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBASPL11
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Spl11
+                 , option = (uint)THOptions2.ID_TH_OBASPL11
                  , type = THOptionType.FullOctave
                  , label = "1/1 L@#"
                  , length = 8
@@ -404,7 +404,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.OBASPL13
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Spl13
+                 , option = (uint)THOptions2.ID_TH_OBASPL13
                  , type = THOptionType.ThirdOctave
                  , label = "1/3 L@#"
                  , length = 8
@@ -412,7 +412,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.AvgWindSpeed
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.AvgWindSpeed
+                 , option = (uint)THOptions2.ID_TH_WINDSPD
                  , type = THOptionType.Normal
                  , label = "Wind Spd."
                  , length = 10
@@ -420,7 +420,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.GustDir
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.GustDir
+                 , option = (uint)THOptions2.ID_TH_GUSTDIR
                  , type = THOptionType.Normal
                  , label = "Gust Dir."
                  , length = 10
@@ -428,7 +428,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.GustSpeed
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.GustSpeed
+                 , option = (uint)THOptions3.ID_TH_GUSTSPEED
                  , type = THOptionType.Normal
                  , label = "Gust Spd."
                  , length = 10
@@ -436,7 +436,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC1Avg
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ADC1Avg
+                 , option = (uint)THOptions2.ID_TH_ADC1AVG
                  , type = THOptionType.Normal
                  , label = "ADC1Avg"
                  , length = 10
@@ -444,7 +444,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC1Max
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC1Max
+                 , option = (uint)THOptions3.ID_TH_ADC1MAX
                  , type = THOptionType.Normal
                  , label = "ADC1Max"
                  , length = 10
@@ -452,7 +452,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC1Min
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC1Min
+                 , option = (uint)THOptions3.ID_TH_ADC1MIN
                  , type = THOptionType.Normal
                  , label = "ADC1Min"
                  , length = 10
@@ -460,7 +460,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC2Avg
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ADC2Avg
+                 , option = (uint)THOptions2.ID_TH_ADC2AVG
                  , type = THOptionType.Normal
                  , label = "ADC2Avg"
                  , length = 10
@@ -468,7 +468,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC2Max
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC2Max
+                 , option = (uint)THOptions3.ID_TH_ADC2MAX
                  , type = THOptionType.Normal
                  , label = "ADC2Max"
                  , length = 10
@@ -476,7 +476,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC2Min
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC2Min
+                 , option = (uint)THOptions3.ID_TH_ADC2MIN
                  , type = THOptionType.Normal
                  , label = "ADC2Min"
                  , length = 10
@@ -484,7 +484,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.PreampHumidity
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.PreampHumidity
+                 , option = (uint)THOptions2.ID_TH_2102HUMIDITY
                  , type = THOptionType.Normal
                  , label = "PreampHum"
                  , length = 11
@@ -492,7 +492,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.PreampTemperature
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.PreampTemperature
+                 , option = (uint)THOptions2.ID_TH_2102TEMPERATURE
                  , type = THOptionType.Normal
                  , label = "PreampTemp"
                  , length = 11
@@ -500,7 +500,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ExtPower
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.ExtPower
+                 , option = (uint)THOptions2.ID_TH_EXTPOWER
                  , type = THOptionType.Normal
                  , label = "Ext. Power"
                  , length = 11
@@ -508,7 +508,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Battery
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.Battery
+                 , option = (uint)THOptions2.ID_TH_BATTERY
                  , type = THOptionType.Normal
                  , label = "Battery"
                  , length = 11
@@ -516,7 +516,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.IntTemp
                  , flag = THOptionFlag.Two
-                 , option = (uint)THOptionBitmask.IntTemp
+                 , option = (uint)THOptions2.ID_TH_INTTEMP
                  , type = THOptionType.Normal
                  , label = "Int. Temp"
                  , length = 11
@@ -524,7 +524,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC3Avg
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC3Avg
+                 , option = (uint)THOptions3.ID_TH_ADC3AVG
                  , type = THOptionType.Normal
                  , label = "ADC3Avg"
                  , length = 11
@@ -532,7 +532,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC3Max
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC3Max
+                 , option = (uint)THOptions3.ID_TH_ADC3MAX
                  , type = THOptionType.Normal
                  , label = "ADC3Max"
                  , length = 11
@@ -540,7 +540,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.ADC3Min
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.ADC3Min
+                 , option = (uint)THOptions3.ID_TH_ADC3MIN
                  , type = THOptionType.Normal
                  , label = "ADC3Min"
                  , length = 11
@@ -548,23 +548,23 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.AvgWindDir
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.AvgWindDir
+                 , option = (uint)THOptions3.ID_TH_AVG_WIN_DIR
                  , type = THOptionType.Normal
                  , label = "Avg Wind Dir."
                  , length = 14
             },
             new stTHOptionInfo_t() {
-                 id = THOptionId.Weather5
+                 id = THOptionId.RainMaxIntensity
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Weather5
+                 , option = (uint)THOptions3.ID_TH_RAIN_MAX_INTENSITY
                  , type = THOptionType.Normal
                  , label = "Weather5"
                  , length = 11
             },
             new stTHOptionInfo_t() {
-                 id = THOptionId.Weather6
+                 id = THOptionId.HailMaxIntensity
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Weather6
+                 , option = (uint)THOptions3.ID_TH_HAIL_MAX_INTENSITY
                  , type = THOptionType.Normal
                  , label = "Weather6"
                  , length = 11
@@ -572,7 +572,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Dur_Frac
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Tms
+                 , option = (uint)THOptions3.ID_TH_DUR_FRAC
                  , type = THOptionType.Normal
                  , label = "Tms"
                  , length = 4
@@ -580,7 +580,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Wslowspl
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Wslowspl
+                 , option = (uint)THOptions3.ID_TH_WSLOWSPL
                  , type = THOptionType.dB
                  , label = "L$S"
                  , length = 4
@@ -588,7 +588,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Wfastspl
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Wfastspl
+                 , option = (uint)THOptions3.ID_TH_WFASTSPL
                  , type = THOptionType.dB
                  , label = "L$F"
                  , length = 4
@@ -596,7 +596,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Wimplspl
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Wimplspl
+                 , option = (uint)THOptions3.ID_TH_WIMPLSPL
                  , type = THOptionType.dB
                  , label = "L$I"
                  , length = 4
@@ -604,7 +604,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
            new stTHOptionInfo_t() {
                  id = THOptionId.Wimplminusleq
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Wimplminusleq
+                 , option = (uint)THOptions3.ID_TH_WIMPLMINUSLEQ
                  , type = THOptionType.dB
                  , label = "L$Ieq-L$eq"
                  , length = 11
@@ -612,7 +612,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln1
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln1
+                 , option = (uint)THOptions3.ID_TH_LN1
                  , type = THOptionType.Normal
                  , label = "Ln1"
                  , length = 4
@@ -620,7 +620,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln2
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln2
+                 , option = (uint)THOptions3.ID_TH_LN2
                  , type = THOptionType.Normal
                  , label = "Ln2"
                  , length = 4
@@ -628,7 +628,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln3
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln3
+                 , option = (uint)THOptions3.ID_TH_LN3
                  , type = THOptionType.Normal
                  , label = "Ln3"
                  , length = 4
@@ -636,7 +636,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln4
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln4
+                 , option = (uint)THOptions3.ID_TH_LN4
                  , type = THOptionType.Normal
                  , label = "Ln4"
                  , length = 4
@@ -644,7 +644,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln5
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln5
+                 , option = (uint)THOptions3.ID_TH_LN5
                  , type = THOptionType.Normal
                  , label = "Ln5"
                  , length = 4
@@ -652,7 +652,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.Ln6
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.Ln6
+                 , option = (uint)THOptions3.ID_TH_LN6
                  , type = THOptionType.Normal
                  , label = "Ln6"
                  , length = 4
@@ -660,7 +660,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             new stTHOptionInfo_t() {
                  id = THOptionId.RunningLeq
                  , flag = THOptionFlag.Three
-                 , option = (uint)THOptionBitmask.RunningLeq
+                 , option = (uint)THOptions3.ID_TH_RUNNING_LEQ
                  , type = THOptionType.dB
                  , label = "RunningLeq"
                  , length = 11
@@ -780,7 +780,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             int nTH = 0;
             int ndx = 0;
             ids.Clear();
-            nTH = rec.THMngr.NumTimeHistoryItems();
+            nTH = rec.THMngr.NumTimeHistoryItems;
             for (int i = 0; i < nTH; i++) {
                 ndx = GetSelectionIndex(rec, i + 1);
                 if (ndx >= 0) {
@@ -806,7 +806,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
         }
         public static IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool includeOba = true) {
             var ret = new List<stTHItemInfo_t>();
-            int N = rec.THMngr.NumTimeHistoryItems();
+            int N = rec.THMngr.NumTimeHistoryItems;
             for (int i = 0; i < N; i++) {
                 int ndx = GetSelectionIndex(rec, i + 1);
                 if (ndx < 0) {

@@ -461,7 +461,7 @@ public class MarineMammalsProtection
         ProcessingMethod = ProcessingType.NotEnabled;
         var cr = Environment.NewLine;
 
-        if (rec.Mode == RecordMode.SLM)
+        if (rec.Mode == InstrumentMode.Slm)
         {
             var enableMM = _cache?.Get<bool>("Options", "UnderwaterMammalProtection", false);
             if (enableMM == true)        // also implies that it's enabled
