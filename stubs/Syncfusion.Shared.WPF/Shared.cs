@@ -1,0 +1,89 @@
+// Stand-in for Syncfusion.Shared.WPF (not served by any registry here): plain WPF controls for the tile view
+// and the date-time box, carrying the properties and events the suite uses.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://schemas.syncfusion.com/wpf", "Syncfusion.Windows.Shared")]
+
+namespace Syncfusion.Windows.Shared
+{
+    public enum TileViewItemState { Normal, Maximized, Minimized, Hidden }
+    public enum MinimizedItemsOrientation { Left, Top, Right, Bottom }
+
+    public class TileViewCancelEventArgs : RoutedEventArgs
+    {
+        public TileViewCancelEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source) { }
+        public bool Cancel { get; set; }
+    }
+
+    public delegate void TileViewCancelEventHandler(object sender, TileViewCancelEventArgs args);
+
+    public class TileViewControl : ItemsControl
+    {
+        public static readonly DependencyProperty MinimizedItemsOrientationProperty = DependencyProperty.Register(nameof(MinimizedItemsOrientation),
+            typeof(MinimizedItemsOrientation), typeof(TileViewControl), new PropertyMetadata(MinimizedItemsOrientation.Right));
+
+        public MinimizedItemsOrientation MinimizedItemsOrientation
+        {
+            get => (MinimizedItemsOrientation)GetValue(MinimizedItemsOrientationProperty);
+            set => SetValue(MinimizedItemsOrientationProperty, value);
+        }
+
+        protected override DependencyObject GetContainerForItemOverride() => new TileViewItem();
+        protected override bool IsItemItsOwnContainerOverride(object item) => item is TileViewItem;
+    }
+
+    /// <summary>Raises StateChanging before a state change; a cancelled change keeps the old state.</summary>
+    public class TileViewItem : HeaderedContentControl
+    {
+        public static readonly DependencyProperty TileViewItemStateProperty = DependencyProperty.Register(nameof(TileViewItemState),
+            typeof(TileViewItemState), typeof(TileViewItem), new PropertyMetadata(TileViewItemState.Normal, null, CoerceState));
+
+        public static readonly RoutedEvent StateChangingEvent = EventManager.RegisterRoutedEvent(nameof(StateChanging), RoutingStrategy.Bubble,
+            typeof(TileViewCancelEventHandler), typeof(TileViewItem));
+
+        public TileViewItemState TileViewItemState
+        {
+            get => (TileViewItemState)GetValue(TileViewItemStateProperty);
+            set => SetValue(TileViewItemStateProperty, value);
+        }
+
+        public event TileViewCancelEventHandler StateChanging
+        {
+            add => AddHandler(StateChangingEvent, value);
+            remove => RemoveHandler(StateChangingEvent, value);
+        }
+
+        private static object CoerceState(DependencyObject d, object value)
+        {
+            var item = (TileViewItem)d;
+            if (Equals(value, item.TileViewItemState))
+                return value;
+            var args = new TileViewCancelEventArgs(StateChangingEvent, item);
+            item.RaiseEvent(args);
+            return args.Cancel ? item.TileViewItemState : value;
+        }
+    }
+
+    /// <summary>A text box holding a date and time, shown in the current culture.</summary>
+    public class DateTimeEdit : TextBox
+    {
+        public static readonly DependencyProperty DateTimeProperty = DependencyProperty.Register(nameof(DateTime), typeof(System.DateTime?),
+            typeof(DateTimeEdit), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((DateTimeEdit)d).Text = ((System.DateTime?)e.NewValue)?.ToString() ?? string.Empty));
+
+        public System.DateTime? DateTime
+        {
+            get => (System.DateTime?)GetValue(DateTimeProperty);
+            set => SetValue(DateTimeProperty, value);
+        }
+
+        protected override void OnTextChanged(TextChangedEventArgs e)
+        {
+            base.OnTextChanged(e);
+            if (System.DateTime.TryParse(Text, out var parsed) && parsed != DateTime)
+                DateTime = parsed;
+        }
+    }
+}
