@@ -24,15 +24,10 @@ using System.IO;
 using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Input;
-using Syncfusion.SfSkinManager;
 using System.Windows.Controls.Ribbon;
-using BrireTo.MelvaNia.Repositories;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
-using BrireTo.Tools.WinSpecific.Helpers.WindowsNotification;
 using Microsoft.Extensions.DependencyInjection;
-using Syncfusion.Windows.Controls.Gantt;
 using Syncfusion.Windows.Shared;
-using Syncfusion.Windows.Tools.Controls.DockingManagerBase;
 using MessageBox = System.Windows.MessageBox;
 using LDResources = BrireTo.SDK.MimeMex.Properties.Resources;
 

@@ -434,6 +434,7 @@ namespace CefSharp
         public static void LoadHtml(this IWebBrowser browser, string html, bool base64Encode = false) { }
         public static void ShowDevTools(this IBrowser browser) { }
         public static void ShowDevTools(this IWebBrowser browser) { }
+        public static void CloseDevTools(this IWebBrowser browser) { }
         public static Task<bool> PrintToPdfAsync(this IWebBrowser browser, string path, PdfPrintSettings settings = null) => Task.FromResult(false);
         public static void RegisterJsObject(this IWebBrowser browser, string name, object objectToBind, BindingOptions options = null)
             => browser.JavascriptObjectRepository?.Register(name, objectToBind, options);

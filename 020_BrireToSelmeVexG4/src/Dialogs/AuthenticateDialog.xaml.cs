@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using CefSharp;
-using BrireTo.SelmeVex.G4.ViewModel;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.MimeMex;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using BrireTo.SelmeVex.G4.Configuration;
 using BrireTo.SelmeVex.G4.Controls;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;

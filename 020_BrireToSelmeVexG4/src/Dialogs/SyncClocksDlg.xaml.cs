@@ -3,14 +3,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Threading.Tasks;
-using FileModelStd;
 using System.Runtime.Versioning;
 using Microsoft.Extensions.DependencyInjection;
-using BrireTo.SelmeVex.G4.ViewModels.FileMenu;
 
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using DialogServiceStd.Dialogs;
 using System.Windows.Controls.Primitives;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SelmeVex.G4.ViewModels;

@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.Callback;
 using CefSharp.Handler;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SDK.LDDialogServiceStd;

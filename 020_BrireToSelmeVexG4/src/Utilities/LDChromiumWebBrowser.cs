@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SelmeVex.G4.Events;
 using BrireTo.SelmeVex.G4.Interface;
 
 namespace BrireTo.SelmeVex.G4.Utilities

@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
-using BrireTo.SelmeVex.G4.Utilities.TargetDevForUpload;
 using BrireTo.SelmeVex.G4.Views;
 using BrireTo.SelmeVex.G4.Views.Dialogs;
 using BrireTo.Modules.LDAudioPlayer;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
-using BrireTo.SelmeVex.G4.Mvvm;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
@@ -24,9 +23,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.Models;
 using System.Windows;
-using BrireTo.SelmeVex.G4.Handler;
 using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SelmeVex.G4.ViewModels

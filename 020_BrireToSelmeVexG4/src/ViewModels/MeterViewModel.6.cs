@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows;
 using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.Messaging;
-using BrireTo.SDK.LorvaDex.Entry;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Core;

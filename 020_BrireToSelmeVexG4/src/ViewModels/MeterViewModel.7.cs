@@ -1,6 +1,5 @@
 using CefSharp;
 using CommunityToolkit.Mvvm.Messaging;
-using BrireTo.SelmeVex.G4.Collections;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
@@ -12,7 +11,6 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.Tools.WinSpecific.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDWinSpecific.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using NodaTime;
@@ -34,7 +32,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using BrireTo.SelmeVex.G4.Integrations;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

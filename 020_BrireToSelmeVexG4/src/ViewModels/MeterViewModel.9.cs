@@ -14,7 +14,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
-using BrireTo.SDK.ObviRa.M831C;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;

@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Messaging;
 
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.G4.Views.Styles;
-using BrireTo.SDK.LorvaDex.Models;
 using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SelmeVex.G4.Views

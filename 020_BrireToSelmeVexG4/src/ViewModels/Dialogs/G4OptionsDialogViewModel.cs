@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Humanizer;
-using BrireTo.DrasaVex;
 using BrireTo.SelmeVex.G4.Dialogs;
-using BrireTo.SelmeVex.G4.Interfaces;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;

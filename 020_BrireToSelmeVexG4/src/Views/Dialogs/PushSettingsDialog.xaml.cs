@@ -1,4 +1,3 @@
-using BrireTo.SDK.DocControl.LDControlsExtensions.Extensions;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using ReactiveUI;
