@@ -110,7 +110,7 @@ public partial class App : Application
 		}
 	}
 
-	public static SDK.LDCommonStd.Core.ColorTheme ThemeColor { get; set; }
+	public static SDK.LorvaDex.Core.ColorTheme ThemeColor { get; set; }
 	public static bool ResetSize { get; set; } = false;
 	public static string LastTcpColumnSort { get; set; }
 	public static string LastTcpColumnSortDir { get; set; }
@@ -147,7 +147,7 @@ public partial class App : Application
 	{
 		Services = PrepareIocMapping(container);
 
-		container.ConfigureServices(Services.BuiralmeNiaProvider());
+		container.ConfigureServices(Services.BuildServiceProvider());
 		var startProcess = container.GetService<IStartProcess>();
 		startProcess.ResolveHLDLocalePath();
 
@@ -1094,7 +1094,7 @@ public partial class App : Application
 		s_portProvider.ReturnPort(port);
 	}
 
-	public void SetColorTheme(SDK.LDCommonStd.Core.ColorTheme color)
+	public void SetColorTheme(SDK.LorvaDex.Core.ColorTheme color)
 	{
 		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.File);
 
@@ -1102,7 +1102,7 @@ public partial class App : Application
 		{
 			Current.Resources.MergedDictionaries.Clear();
 
-			var colorRes = (LoadComponent(new Uri(color == SDK.LDCommonStd.Core.ColorTheme.Dark ? "/Skins/Dark/DarkResources.xaml" : "/Skins/Light/LightResources.xaml",
+			var colorRes = (LoadComponent(new Uri(color == SDK.LorvaDex.Core.ColorTheme.Dark ? "/Skins/Dark/DarkResources.xaml" : "/Skins/Light/LightResources.xaml",
 				UriKind.Relative)) as ResourceDictionary)!;
 			Current.Resources.MergedDictionaries.Add(colorRes);
 

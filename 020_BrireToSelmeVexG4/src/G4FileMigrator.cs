@@ -9,11 +9,11 @@ using BrireTo.Tools.WinSpecific.Utilities;
 namespace BrireTo.SelmeVex.G4 {
     [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
     public class G4FileMigrator {
-        private SDK.LDCommonStd.Utilities.ILogFile _logFinalizeInstall;
+        private SDK.LorvaDex.Utilities.ILogFile _logFinalizeInstall;
         private readonly IPathProvider _pathProvider;
 
-        public G4FileMigrator(IPathProvider pathProvider, SDK.LDCommonStd.Utilities.ILogProvider logProvider) {
-            _logFinalizeInstall = logProvider.GetLog(SDK.LDCommonStd.Core.LogType.Migration);
+        public G4FileMigrator(IPathProvider pathProvider, SDK.LorvaDex.Utilities.ILogProvider logProvider) {
+            _logFinalizeInstall = logProvider.GetLog(SDK.LorvaDex.Core.LogType.Migration);
             _pathProvider = pathProvider;
         }
 
@@ -44,7 +44,7 @@ namespace BrireTo.SelmeVex.G4 {
             }
             catch (Exception ex) {
                 var stext = ex.ToFullExceptionString();
-                _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Warning,
+                _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Warning,
                     $"Failed to move FileIndex.lddb{Environment.NewLine}Exception: {stext}");
             }
 
@@ -96,7 +96,7 @@ namespace BrireTo.SelmeVex.G4 {
             if (stateNew == FolderExistanceState.Folder) {
                 // If old is a folder, create links between the two folders.
                 if (stateOld == FolderExistanceState.Folder) {
-                    _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Debug, () =>
+                    _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                         $"Creating bi-directional links between {oldPath} and {newPath}.");
                     // The link inside each folder takes that folder's own name, e.g. C:\A\Logs
                     // gets C:\A\Logs\Logs pointing at the new folder.
@@ -109,7 +109,7 @@ namespace BrireTo.SelmeVex.G4 {
                 // If old doesn't exist, link old to new.
                 }
                 else if (stateOld == FolderExistanceState.NotPresent) {
-                    _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Debug, () =>
+                    _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                         $"Creating link from {oldPath} to {newPath}.");
                     rtn = WinAPI.CreateSymbolicLink(oldPath, newPath, WinAPI.SymbolicLinkFlag.Directory);
                 //if old is a link, make sure it points to what we think, recursively calling if needed.
@@ -120,7 +120,7 @@ namespace BrireTo.SelmeVex.G4 {
                     // Path.Combine with one argument returns the string unchanged, so this is a
                     // plain, case-sensitive string comparison.
                     if (Path.Combine(linkDest) != Path.Combine(newPath)) {
-                        _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Debug, () =>
+                        _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                             oldPath + " is already a link, but to " + linkDest + ".");
                         // Recursion repeats the link handling with the resolved target as the old
                         // folder.
@@ -129,16 +129,16 @@ namespace BrireTo.SelmeVex.G4 {
                     else
                     {
                         // Already linked correctly; the result stays false.
-                        _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Debug, () =>
+                        _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                             oldPath + " is already a link to " + newPath + ".");
                     }
                 }
                 else {
-                    _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Debug, () =>
+                    _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                         oldPath + " is not in a usable state.");
                 }
             } else {
-                _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Error, () =>
+                _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Error, () =>
                     "New path \"" + newPath + "\" does not represent a folder.");
             }
             return rtn;
@@ -199,7 +199,7 @@ namespace BrireTo.SelmeVex.G4 {
                     }
                 } catch (Exception ex) {
                     var stext = ex.ToFullExceptionString();
-                    _logFinalizeInstall.Write(SDK.LDCommonStd.Core.LogLevel.Warning,
+                    _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Warning,
                         $"Failed to move/merge {oldPath} to {newPath}.:" +
                         $"{Environment.NewLine}Exception: {stext}");
                 }
