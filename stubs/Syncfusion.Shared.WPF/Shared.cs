@@ -1,10 +1,7 @@
-// Stand-in for Syncfusion.Shared.WPF (not served by any registry here): plain WPF controls for the tile view
-// and the date-time box, carrying the properties and events the suite uses.
+// Stand-in for Syncfusion.Shared.WPF (not served by any registry here): plain WPF tile view controls carrying
+// the properties and events the suite uses.
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-
-[assembly: XmlnsDefinition("http://schemas.syncfusion.com/wpf", "Syncfusion.Windows.Shared")]
 
 namespace Syncfusion.Windows.Shared
 {
@@ -63,27 +60,6 @@ namespace Syncfusion.Windows.Shared
             var args = new TileViewCancelEventArgs(StateChangingEvent, item);
             item.RaiseEvent(args);
             return args.Cancel ? item.TileViewItemState : value;
-        }
-    }
-
-    /// <summary>A text box holding a date and time, shown in the current culture.</summary>
-    public class DateTimeEdit : TextBox
-    {
-        public static readonly DependencyProperty DateTimeProperty = DependencyProperty.Register(nameof(DateTime), typeof(System.DateTime?),
-            typeof(DateTimeEdit), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                (d, e) => ((DateTimeEdit)d).Text = ((System.DateTime?)e.NewValue)?.ToString() ?? string.Empty));
-
-        public System.DateTime? DateTime
-        {
-            get => (System.DateTime?)GetValue(DateTimeProperty);
-            set => SetValue(DateTimeProperty, value);
-        }
-
-        protected override void OnTextChanged(TextChangedEventArgs e)
-        {
-            base.OnTextChanged(e);
-            if (System.DateTime.TryParse(Text, out var parsed) && parsed != DateTime)
-                DateTime = parsed;
         }
     }
 }
