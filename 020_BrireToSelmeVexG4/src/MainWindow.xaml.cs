@@ -128,6 +128,39 @@ namespace BrireTo.SelmeVex.G4
             _windowPlacementHelper = new WindowPlacementHelper( _logGeneral );
         }
 
+        /// <summary>
+        /// Called once by App.OnStartup before Show(): builds the window's view model, hooks the
+        /// meter collection and file-open events, fills the language menu and starts the status
+        /// polling thread. A command line with errors is
+        /// reported and the window closes.
+        /// </summary>
+        public void Initialize()
+        {
+            if( _initialized )
+                return;
+            _initialized = true;
+
+            MainWindowVM = new MainWindowViewModel( _cmdLine );
+            DataContext = MainWindowVM;
+            MainWindowVM.MeterCollection.CollectionChanged += MeterCollection_CollectionChanged;
+            MeterViewModel.TranslateAndLoadFile += TranslateAndLoadFileHandler;
+
+            SetupLanguageMenu();
+
+            // The timer only signals; the dedicated thread does one pass over the meters per tick.
+            s_statusWaitHandle = new AutoResetEvent( false );
+            s_statusTimer = new System.Timers.Timer( 1000 ) { AutoReset = true };
+            s_statusTimer.Elapsed += OnTimedEvent;
+            s_statusThread = new Thread( StatusUpdateLoop ) { IsBackground = true, Name = "G4 status" };
+            s_statusThread.Start();
+            s_statusTimer.Start();
+
+            if( _cmdLine?.CommandLineParamErrors == true )
+            {
+                ShowCommandLineParamsError();
+            }
+        }
+
         private void BoundMainWindowToScreen( object? sender, EventArgs? e )
         {
             try

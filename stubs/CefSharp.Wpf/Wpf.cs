@@ -20,6 +20,8 @@ namespace CefSharp.Wpf
             typeof(ChromiumWebBrowser), new PropertyMetadata(false, (d, e) => ((ChromiumWebBrowser)d).IsBrowserInitializedChanged?.Invoke(d, e)));
         public static readonly DependencyProperty IsLoadingProperty = DependencyProperty.Register(nameof(IsLoading), typeof(bool),
             typeof(ChromiumWebBrowser), new PropertyMetadata(false));
+        public static readonly DependencyProperty CleanupElementProperty = DependencyProperty.Register(nameof(CleanupElement), typeof(FrameworkElement),
+            typeof(ChromiumWebBrowser), new PropertyMetadata(null));
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(nameof(Title), typeof(string),
             typeof(ChromiumWebBrowser), new PropertyMetadata(null));
 
@@ -44,6 +46,20 @@ namespace CefSharp.Wpf
             get => (IWebBrowser)GetValue(WebBrowserProperty);
             set => SetValue(WebBrowserProperty, value);
         }
+
+        /// <summary>When this element unloads, the browser is disposed.</summary>
+        public FrameworkElement CleanupElement
+        {
+            get => (FrameworkElement)GetValue(CleanupElementProperty);
+            set
+            {
+                if (CleanupElement != null) CleanupElement.Unloaded -= OnCleanupElementUnloaded;
+                SetValue(CleanupElementProperty, value);
+                if (value != null) value.Unloaded += OnCleanupElementUnloaded;
+            }
+        }
+
+        private void OnCleanupElementUnloaded(object sender, RoutedEventArgs e) => Dispose();
 
         public bool IsBrowserInitialized => (bool)GetValue(IsBrowserInitializedProperty);
         public bool IsLoading => (bool)GetValue(IsLoadingProperty);
