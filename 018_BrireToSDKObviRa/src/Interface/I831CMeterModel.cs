@@ -181,7 +181,7 @@ namespace BrireTo.SDK.ObviRa.Interface
 		/// <summary>
 		/// Defaults to NO, so a call without arguments does not accept the calibration.
 		/// </summary>
-		Task<JObject?> AcceptCalibration(YesNo accept = YesNo.NO);
+		Task<JObject?> AcceptCalibration(YesNo accept = YesNo.No);
 		Task<JObject?> StartCalCheck();
 		Task<JObject?> GetLastCalibration();
 		Task<JObject?> UpdateCalHistory(bool getAll);

@@ -204,7 +204,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // Firmware 4.5.2R0 and later take the Format2 key code; anything older takes Format.
             var newFwCheck = FirmwareVersion.Compare("4.5.2R0");
             var code = (newFwCheck == VerCompare.Greater ||
-                         newFwCheck == VerCompare.Match) ?
+                         newFwCheck == VerCompare.Same) ?
                         $"{(int)LDKeyCodes.Format2}" : $"{(int)LDKeyCodes.Format}";
             var url = "/sdk?func=sendCommand&id=" + code;
             var ret = await SendCommandAsync(url, "Success");
@@ -252,7 +252,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 var exMsg = ex.ToFullExceptionString();
                 var msg = Environment.NewLine + "UpdateMeterAsync(): Upload cancelled by user." + Environment.NewLine + "Ex: " + exMsg;
                 ret.Success = false;
-                ret.Error = LDError.Cancelled;
+                ret.Error = LDError.IoErrorCancelByUser;
                 ret.ErrorMsg += msg;
                 CancelUpdate = true;
             }
@@ -673,8 +673,8 @@ namespace BrireTo.SDK.ObviRa.Models
                             var offset = 0L;
                             dest.Seek(0, System.IO.SeekOrigin.End);
                             // Serial connections are skipped unless the model name contains "HVM".
-                            if ((Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.SerialAnalog) &&
-                                (Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.SerialDigital) || ModelName.Contains("HVM"))
+                            if ((Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.Analog) &&
+                                (Connection.ConnectionType != BrireTo.SDK.LorvaDex.Legacy.ConnectionType.Serial) || ModelName.Contains("HVM"))
                             {
                                 offset = dest.Position;
                                 if (offset < 0) offset = 0;
@@ -716,7 +716,7 @@ namespace BrireTo.SDK.ObviRa.Models
                                     {
                                         // The error dialog is shown only for downloads the user
                                         // asked for. Background downloads only log the failure.
-                                        if (cause == DownloadCause.User)
+                                        if (cause == DownloadCause.Manual)
                                             MessageDialogViewModel.Show(Resources.GIDS_ERROR_ATTEMPTING_TO_DOWNLOAD, Resources.GIDS_ERROR_DOWNLOADING, LDDialogServiceStd.LDMessageBoxButton.OK, LDDialogServiceStd.LDMessageBoxImage.Warning);
 
                                         Console.WriteLine(filename + " Too many failures in download, aborting...");
@@ -746,7 +746,7 @@ namespace BrireTo.SDK.ObviRa.Models
             }
             catch (Exception ex)
             {
-                if (cause == DownloadCause.User)
+                if (cause == DownloadCause.Manual)
                     MessageDialogViewModel.Show(Resources.GIDS_ERROR_ATTEMPTING_TO_DOWNLOAD, Resources.GIDS_ERROR_DOWNLOADING, LDDialogServiceStd.LDMessageBoxButton.OK, LDDialogServiceStd.LDMessageBoxImage.Warning);
 
                 var exMsg = ex.ToFullExceptionString();

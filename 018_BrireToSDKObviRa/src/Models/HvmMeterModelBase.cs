@@ -86,7 +86,7 @@ namespace BrireTo.SDK.ObviRa.Models
         {
             // A non-positive interval makes TimeSpan-based Interval throw.
             var stop = Observable.Interval(TimeSpan.FromMilliseconds(interval), ThreadPoolScheduler.Instance)
-                .Select(x => Observable.FromAsync(async () => await RefreshStatus(StatusInfo.Panel)))
+                .Select(x => Observable.FromAsync(async () => await RefreshStatus(StatusInfo.DevicePanel)))
                 .Concat().Subscribe();
 
             token.Register(() =>

@@ -207,7 +207,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
                 bool deleted = false;
                 while ((retry--) > 0 && !deleted)
                 {
-                    var DelResults = await DeleteFile(file.name, "LD7");
+                    var DelResults = await DeleteFile(file.name, "LD7", 0);
                     if (DelResults["Result"].ToString() == "Success")
                     {
                         deleted = true;
@@ -237,7 +237,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
         }
         else if (esr >= 5.8f)
         {
-            health = BatteryHealth.Near;
+            health = BatteryHealth.Fair;
         }
         else if (esr > 0)
         {
@@ -257,7 +257,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
                 {
                     // The comm adapter is disposed and cleared here before the base class
                     // disposes.
-                    CommAdapter?.Dispose();
+                    (CommAdapter as BrireTo.SDK.LorvaDex.MVVM.ReactiveObservableBase)?.Dispose();
                     CommAdapter = null;
                     _disposables?.Dispose();
                     _disposables = null;

@@ -626,7 +626,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     {
                         msg += Resources.GIDS_MeterBusy;
                     }
-                    notifier.Failed(FileEventCause.SourceUnavailable, msg);
+                    notifier.Failed(FileEventCause.Precondition, msg);
                 }
                 result = new JObject() { ["Result"] = "Preconditions not met." };
             }
@@ -1281,7 +1281,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 }
             }
 
-            if (ConnectionType.ComPortMeter != Connection?.ConnectionType)
+            if (ConnectionType.Serial != Connection?.ConnectionType)
             {
                 await SetConnectionSecurity(security).ConfigureAwait(false);
             }
@@ -1314,7 +1314,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
         public override Task OnOptionFlagsChanged(uint flags)
         {
-            IsAgencySupportEnabled = (flags & (uint)OptionFlagBit.O12_AgencyConstraints) != 0;
+            IsAgencySupportEnabled = (flags & (uint)OptionFlag.Bit12) != 0;
             return Task.CompletedTask;
         }
 
@@ -1339,7 +1339,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // Determine if show the SessionController
             result.isApproved = IsAgencySupportEnabled &&
                                     result.approvedBy != AgencyType.None &&
-                                    AgencyType.None_xxx != result.approvedBy;
+                                    AgencyType.None != result.approvedBy;
 
             return Task.FromResult(result);
         }
@@ -1349,7 +1349,7 @@ namespace BrireTo.SDK.ObviRa.Models
         /// </summary>
         public async Task SetConnectionSecurity(Security security)
         {
-            if (ConnectionType.ComPortMeter != Connection?.ConnectionType)
+            if (ConnectionType.Serial != Connection?.ConnectionType)
             {
                 if (Connection?.Security != security)
                 {
@@ -1361,7 +1361,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     // SSL and secure communication is chosen.
                     var useHttps = (Security.None != security) || // depends on authentication
                                    (Connection.IsSslCapable && Connection.UseSecureComm); // depends on compliance and user pref
-                    if (ConnectionType.ComPortMeter != Connection?.ConnectionType)
+                    if (ConnectionType.Serial != Connection?.ConnectionType)
                     {
                         // Connection.Security was set to this value just above, so this comparison
                         // is false and Protocol is not changed here.
@@ -1399,7 +1399,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // JSON sent is malformed.
             sb.Remove(sb.Length - 1, 1);
             sb.Append("]}");
-            var url = $"/sdk?func=filecmd&cmd={(int)FileCommand.DeleteMultiple}";
+            var url = $"/sdk?func=filecmd&cmd={(int)FileOperationCommand.DeleteList}";
             var data = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             using var response = await Connection.GetJsonAsync(url, data).ConfigureAwait(false);
             if (response?.Success == true)
@@ -1426,7 +1426,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // Any storage value other than the USB drive is sent as SD.
             var fs = (int)FileStorageType.UsbDrive == storage ? storage : (int)FileStorageType.Sd;
 
-            var url = $"/sdk?func=filecmd&cmd={(int)FileCommand.Delete}&fn={filename}.{type}&fs={fs}";
+            var url = $"/sdk?func=filecmd&cmd={(int)FileOperationCommand.Delete}&fn={filename}.{type}&fs={fs}";
             var cmd = "Success";
 
             using var response = await SendCommandAsync(url, cmd).ConfigureAwait(false);
@@ -1441,7 +1441,7 @@ namespace BrireTo.SDK.ObviRa.Models
         public override bool ShouldShowInSetupManager()
         {
             var show = true;
-            if (Connection.IsAuthRequired && ConnectionType.ComPortMeter != Connection.ConnectionType)
+            if (Connection.IsAuthRequired && ConnectionType.Serial != Connection.ConnectionType)
             {
                 var info = Connection.LoginUserInfo;
                 if (info != null)

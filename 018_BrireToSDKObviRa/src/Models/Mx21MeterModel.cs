@@ -348,17 +348,17 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
 
         switch (runState)
         {
-            case RunState.eIdle:
+            case RunState.Idle:
                 MeterRunStateChange1 = RunState.eStoring;
                 MeterRunStateChange2 = RunState.eProcessing;
                 break;
             case RunState.eProcessing:
-                MeterRunStateChange1 = RunState.eIdle;
+                MeterRunStateChange1 = RunState.Idle;
                 MeterRunStateChange2 = RunState.eStoring;
                 break;
             case RunState.eArmedAuto:
             case RunState.eArmedManual:
-                MeterRunStateChange1 = RunState.eIdle;
+                MeterRunStateChange1 = RunState.Idle;
                 MeterRunStateChange2 = RunState.eInvalid;
                 // Armed states can only go back to Idle. The second option is marked invalid.
                 break;
@@ -372,7 +372,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
                 MeterRunStateChange2 = RunState.eNotStoring;
                 break;
             default:
-                MeterRunStateChange1 = RunState.eIdle;
+                MeterRunStateChange1 = RunState.Idle;
                 // In any other state, such as storing, the second option depends on auto-store:
                 // ArmedAuto when it is enabled, ArmedManual otherwise.
                 MeterRunStateChange2 = IsAutoStoreEnabled ? RunState.eArmedAuto : RunState.eArmedManual;
@@ -586,7 +586,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
 
     public override Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version, MeterType meterType, bool isEnabled)
     {
-        (bool, AgencyType) result = (false, AgencyType.AgencyApprovalNotSpecified);
+        (bool, AgencyType) result = (false, AgencyType.None);
 
         AgencyApproval approval = new AgencyApproval();
         // The meterType and isEnabled arguments passed in here do not change this lookup. The
@@ -594,7 +594,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
         result.Item2   = approval.GetAgency(version, meterType, true);
         // Approved only when a concrete agency is found. "Not specified" and "Unknown" both count
         // as not approved.
-        result.Item1   = !(AgencyType.AgencyApprovalNotSpecified == result.Item2 || AgencyType.Unknown == result.Item2);
+        result.Item1   = !(AgencyType.None == result.Item2 || AgencyType.Unknown == result.Item2);
 
         return Task.FromResult(result);
     }
@@ -630,7 +630,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
             {
                 if (disposing)
                 {
-                    CommAdapter?.Dispose();
+                    (CommAdapter as BrireTo.SDK.LorvaDex.MVVM.ReactiveObservableBase)?.Dispose();
                     CommAdapter = null;
                     _disposables?.Dispose();
                     _disposables = null;

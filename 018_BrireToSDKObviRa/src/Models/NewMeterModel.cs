@@ -83,7 +83,7 @@ public class NewMeterModel : MeterModelBase, INewMeterModel
             host = LDConstants.IPv4Localhost,
             port = (ushort)port,
             serialNumber = serialNumber,
-            connectionType = ConnectionType.Tcp,
+            connectionType = ConnectionType.TCPIP,
             timeOutMS = 120000
         };
         var conn = new Connection(connParams);

@@ -620,7 +620,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			if (fileObj != null)
 			{
 				// Internal storage maps to fs=1, and every other storage maps to fs=0.
-				int fileStore = storage == (int)PathType.INTERNAL ? 1 : 0;
+				int fileStore = storage == (int)PathType.Internal ? 1 : 0;
 				string cmd = $"/sdk?func=filecmd&fn={fileWithExt}&fs={fileStore}&cmd=3&index={(int)(fileObj["index"] ?? 0)}";
 				using (var response = await Connection.GetJsonAsync(cmd))
 				{
@@ -666,7 +666,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		private void ProvideDownloadErrorFeedback(DownloadCause cause, DownloadError error)
 		{
-			if (DownloadCause.UserInitiated == cause && error != DownloadError.None)
+			if (DownloadCause.Manual == cause && error != DownloadError.None)
 			{
 				string s = string.Empty;
 				switch (error)
@@ -845,7 +845,7 @@ namespace BrireTo.SDK.ObviRa.Models
 																	Thread.Sleep(200);
 																	if (tagTriesLeft++ > 300)
 																	{
-																		if (DownloadCause.UserInitiated == cause)
+																		if (DownloadCause.Manual == cause)
 																			MessageDialogViewModel.Show(
 																				Resources.GIDS_ERROR_DOWNLOAD_FAILED, Resources.GIDS_ERROR_DOWNLOADING,
 																				LDMessageBoxButton.OK, LDMessageBoxImage.Warning, DontShowList.None);
@@ -887,7 +887,7 @@ namespace BrireTo.SDK.ObviRa.Models
 																				downloadError = downloadStep;
 																				keepGoing = false;
 																				_logAutoDownload.Write(
-																					LogLevel.Warn,
+																					LogLevel.Warning,
 																					"Expected CRC tag not found in new block."
 																				);
 																			}
@@ -909,7 +909,7 @@ namespace BrireTo.SDK.ObviRa.Models
 																				downloadError = downloadStep;
 																				keepGoing = false;
 																				_logAutoDownload.Write(
-																					LogLevel.Warn,
+																					LogLevel.Warning,
 																					$"Bad CRC block length {dCommand}!"
 																				);
 																			}
@@ -972,7 +972,7 @@ namespace BrireTo.SDK.ObviRa.Models
 												else
 												{
 													_logAutoDownload.Write(
-														LogLevel.Warn,
+														LogLevel.Warning,
 														() => $"Failed to get data file stream {fileInfo["name"]} from {Connection.Id}"
 													);
 												}
@@ -980,14 +980,14 @@ namespace BrireTo.SDK.ObviRa.Models
 										}
 										catch (ObjectDisposedException odEx)
 										{
-											if (DownloadCause.UserInitiated == cause)
+											if (DownloadCause.Manual == cause)
 											{
 												MessageDialogViewModel.Show(
 													Resources.GIDS_ERROR_DOWNLOAD_INTERRUPTED,
 													Resources.GIDS_ERROR_DOWNLOADING, LDMessageBoxButton.OK,
 													LDMessageBoxImage.Warning, DontShowList.None);
 											}
-											_logAutoDownload.Write(LogLevel.Warn,
+											_logAutoDownload.Write(LogLevel.Warning,
 												() => $"Exception while downloading {fileInfo["name"]} from {Connection.Id}, aborting: {odEx.ToFullExceptionString(int.MaxValue)}"
 											);
 											// A disposed stream or destination ends the outer loop
@@ -997,7 +997,7 @@ namespace BrireTo.SDK.ObviRa.Models
 										catch (Exception ex)
 										{
 											ex.ToFullExceptionString(int.MaxValue);
-											_logAutoDownload.Write(LogLevel.Warn,
+											_logAutoDownload.Write(LogLevel.Warning,
 												() => $"Exception while downloading {fileInfo["name"]} from {Connection.Id}: {ex}"
 											);
 										}
@@ -1007,7 +1007,7 @@ namespace BrireTo.SDK.ObviRa.Models
 											ProvideDownloadErrorFeedback(cause, downloadError);
 											System.Console.WriteLine($"{filename} Too many failures in download, aborting...");
 											await FailedDownload(fileInfo);
-											(dest as NotifyingFileStream)?.Failed(FileEventCause.FileEventAborted, "");
+											(dest as NotifyingFileStream)?.Failed(FileEventCause.Canceled, "");
 											break;
 										}
 										// dest.Position includes the 20-byte header. A shortfall
@@ -1025,7 +1025,7 @@ namespace BrireTo.SDK.ObviRa.Models
 					}
 					catch (Exception ex)
 					{
-						if (DownloadCause.UserInitiated == cause)
+						if (DownloadCause.Manual == cause)
 						{
 							MessageDialogViewModel.Show(
 								Resources.GIDS_ERROR_ATTEMPTING_TO_DOWNLOAD,

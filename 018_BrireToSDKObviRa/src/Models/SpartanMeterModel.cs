@@ -368,7 +368,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // A failed disconnect still yields ResultCode 0, so callers cannot tell it apart from
             // success by that code.
             var respJObject = resp?.Success == true ?
-                resp.Json : new JObject { new JProperty("ResultCode", 0) };
+                (JObject)resp.Json : new JObject { new JProperty("ResultCode", 0) };
 
             return respJObject;
         }
@@ -473,7 +473,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 {
                     // The Response value is cast to a string before parsing. A successful reply
                     // with a non-string Response ends in the catch below.
-                    var respString = (string) retVal.Json.GetValue("Response");
+                    var respString = (string) retVal.Json["Response"];
                     parseNotesArray(notes, respString);
                 }
             }
@@ -650,7 +650,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 resp = await Connection.GetJsonAsync("/sdk?func=getproperties");
                 if (resp?.Success == true)
                 {
-                    jprop = resp.Json;
+                    jprop = resp.Json as JObject;
                     MeasPropsJson = (JObject) jprop["MeasProperties"];
                     SystemPropsJson = (JObject) jprop["SysProperties"];
                     success = true;

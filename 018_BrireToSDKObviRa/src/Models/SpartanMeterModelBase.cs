@@ -381,8 +381,7 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> RunAsync()
 		{
-			JsonResponse result = new JsonResponse();
-			result.FromRawResponse(await SendSpartanRawCommand("M1"));
+			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M1"));
 			return result;
 		}
 
@@ -390,8 +389,7 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> PauseAsync()
 		{
-			JsonResponse result = new JsonResponse();
-			result.FromRawResponse(await SendSpartanRawCommand("M3"));
+			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M3"));
 			return result;
 		}
 
@@ -399,8 +397,7 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> StopAsync()
 		{
-			JsonResponse result = new JsonResponse();
-			result.FromRawResponse(await SendSpartanRawCommand("M2"));
+			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M2"));
 			return result;
 		}
 
@@ -525,7 +522,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			}
 		}
 
-		protected abstract Task<byte[]> GetDataBlock(string filename, int offset, int blockSize);
+		protected virtual Task<byte[]> GetDataBlock(string filename, int offset, int blockSize) => CommAdapter.GetDataBlock(filename, offset, blockSize);
 
 		/// <summary>amount of bytes to get for a single pull.</summary>
 		/// <returns>amount of bytes</returns>
@@ -599,21 +596,21 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <returns>Runstate of the meter found from the flags</returns>
 		public override Task<RunState> GetMeterRunState(uint flags)
 		{
-			RunState ret = RunState.eStop;
+			RunState ret = RunState.Stopped;
 			switch ((SpartanRunState)flags)
 			{
 				case SpartanRunState.Pause:
 				case SpartanRunState.PauseLocked:
-					ret = RunState.ePause;
+					ret = RunState.Paused;
 					break;
 				case SpartanRunState.Run:
 				case SpartanRunState.RunLocked:
-					ret = RunState.eRun;
+					ret = RunState.Running;
 					break;
 				case SpartanRunState.Stop:
 				case SpartanRunState.StopLocked:
 				default:
-					ret = RunState.eStop;
+					ret = RunState.Stopped;
 					break;
 			}
 			return Task.FromResult(ret);
@@ -648,17 +645,17 @@ namespace BrireTo.SDK.ObviRa.Models
 			// the two states that can follow the current one.
 			switch (MeterRunState)
 			{
-				case RunState.eStop:
+				case RunState.Stopped:
 				case RunState.eRunStart:
 				case RunState.eRunStop:
 					if (option == 1) cmd += "1";
 					else cmd += "2";
 					break;
-				case RunState.eRun:
+				case RunState.Running:
 					if (option == 1) cmd += "2";
 					else cmd += "3";
 					break;
-				case RunState.ePause:
+				case RunState.Paused:
 					if (option == 1) cmd += "2";
 					else cmd += "1";
 					break;
@@ -681,7 +678,7 @@ namespace BrireTo.SDK.ObviRa.Models
 				// only be a duplicate within this same reply, and the later entry's index, time
 				// and size win.
 				FileListCache.Clear();
-				JObject ret = jsonResp.Json;
+				JObject ret = jsonResp.Json as JObject;
 
 				try
 				{
@@ -791,7 +788,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 			if (resp.Success)
 			{
-				json = resp.Json;
+				json = resp.Json as JObject;
 			}
 
 			return json;
@@ -988,7 +985,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 			if (resp.Success)
 			{
-				json = resp.Json;
+				json = resp.Json as JObject;
 				StatusJson = json;
 			}
 			else
@@ -1003,9 +1000,9 @@ namespace BrireTo.SDK.ObviRa.Models
 		{
 			JObject json = new JObject();
 			// The measurement is stopped before rebooting.
-			if (MeterRunState != RunState.eStop)
+			if (MeterRunState != RunState.Stopped)
 			{
-				await SetRunState(RunState.eStop);
+				await SetRunState(RunState.Stopped);
 			}
 			RawResponse resp = await SendSpartanRawCommand("M8*133");
 			if (resp?.Success == true)
@@ -1020,14 +1017,14 @@ namespace BrireTo.SDK.ObviRa.Models
 		{
 			JObject json = new JObject();
 			// The measurement is stopped before the reset.
-			if (MeterRunState != RunState.eStop)
+			if (MeterRunState != RunState.Stopped)
 			{
-				await SetRunState(RunState.eStop);
+				await SetRunState(RunState.Stopped);
 			}
 			JsonResponse resp = await SendSpartanCommand("S120=RESET");
 			if (resp.Success)
 			{
-				json = resp.Json;
+				json = resp.Json as JObject;
 			}
 
 			return json;
@@ -1169,7 +1166,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			{
 				string msg = e.ToFullExceptionString();
 				result.Success = false;
-				result.Error = LDError.JSON_RESPONSE_ERR;
+				result.Error = LDError.HttpLdInvalidJson;
 				result.ErrorMsg = msg;
 			}
 
@@ -1240,7 +1237,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		/// <summary>task that loops continuously to update meter props until flag updatingLiveData is flase</summary>
 		/// <returns>void</returns>
-		public Task<JObject> StartLiveDataUpdates()
+		public virtual Task<JObject> StartLiveDataUpdates()
 		{
 			JObject json = new JObject();
 			json.Add("Result", "Success");
@@ -1432,7 +1429,7 @@ namespace BrireTo.SDK.ObviRa.Models
 				else
 				{
 					result.Success = false;
-					result.Error = LDError.JSON_RESPONSE_ERR;
+					result.Error = LDError.HttpLdInvalidJson;
 					result.ErrorMsg = Resources.GIDS_UnableToEnterDFUFromBLE;
 				}
 			}
@@ -1440,7 +1437,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			{
 				string msg = Ex.ToFullExceptionString();
 				result.Success = false;
-				result.Error = LDError.JSON_RESPONSE_ERR;
+				result.Error = LDError.HttpLdInvalidJson;
 				result.ErrorMsg = msg;
 			}
 
@@ -1461,11 +1458,13 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		public virtual async Task<JsonResponse> SendSpartanCommand(string command, bool doPost = false)
 		{
+			if (CommAdapter != null) return await CommAdapter.SendSpartanCommand(command, doPost);
 			return await this.Connection.GetJsonAsync(command);
 		}
 
 		public virtual async Task<RawResponse> SendSpartanRawCommand(string command, bool doPost = false)
 		{
+			if (CommAdapter != null) return await CommAdapter.SendSpartanRawCommand(command, doPost);
 			return await this.Connection.GetRawAsync(command);
 		}
 
@@ -1564,7 +1563,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 					if (jsonResp?.Success == true)
 					{
-						json = jsonResp.Json;
+						json = jsonResp.Json as JObject;
 						success = true;
 					}
 					else
@@ -1649,24 +1648,24 @@ namespace BrireTo.SDK.ObviRa.Models
 			{
 				case SpartanRunState.Pause:
 				case SpartanRunState.PauseLocked:
-					MeterRunState = RunState.ePause;
+					MeterRunState = RunState.Paused;
 					// The two Change values are the states offered as next steps from the current
 					// state.
-					MeterRunStateChange1 = RunState.eRun;
-					MeterRunStateChange2 = RunState.eStop;
+					MeterRunStateChange1 = RunState.Running;
+					MeterRunStateChange2 = RunState.Stopped;
 					break;
 				case SpartanRunState.Run:
 				case SpartanRunState.RunLocked:
-					MeterRunState = RunState.eRun;
-					MeterRunStateChange1 = RunState.eStop;
-					MeterRunStateChange2 = RunState.ePause;
+					MeterRunState = RunState.Running;
+					MeterRunStateChange1 = RunState.Stopped;
+					MeterRunStateChange2 = RunState.Paused;
 					break;
 				case SpartanRunState.Stop:
 				case SpartanRunState.StopLocked:
 				default:
-					MeterRunState = RunState.eStop;
-					MeterRunStateChange1 = RunState.eRun;
-					MeterRunStateChange2 = RunState.eNone;
+					MeterRunState = RunState.Stopped;
+					MeterRunStateChange1 = RunState.Running;
+					MeterRunStateChange2 = RunState.None;
 					break;
 			}
 		}
@@ -1679,13 +1678,13 @@ namespace BrireTo.SDK.ObviRa.Models
 
 			switch (state)
 			{
-				case RunState.eStop:
+				case RunState.Stopped:
 					cmd = "M2";
 					break;
-				case RunState.eRun:
+				case RunState.Running:
 					cmd = "M1";
 					break;
-				case RunState.ePause:
+				case RunState.Paused:
 					cmd = "M3";
 					break;
 				default:
@@ -1701,13 +1700,13 @@ namespace BrireTo.SDK.ObviRa.Models
 			//  Send back updated state
 			switch (MeterRunState)
 			{
-				case RunState.eRun:
+				case RunState.Running:
 					ret = "Running";
 					break;
-				case RunState.ePause:
+				case RunState.Paused:
 					ret = "Paused";
 					break;
-				case RunState.eCalibrating:
+				case RunState.Calibrating:
 					ret = "Calibrating";
 					break;
 				default:
@@ -1722,7 +1721,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		public override async Task<JObject> ChangeMeterState(int option, RunState curState)
 		{
-			RunState makeThisState = RunState.eStop;
+			RunState makeThisState = RunState.Stopped;
 
 			//  record the current time so we don't overwrite this state with
 			//  the status message for 5 seconds
@@ -1732,19 +1731,19 @@ namespace BrireTo.SDK.ObviRa.Models
 			// and any other option pauses. All other cases end at eStop.
 			switch (curState)
 			{
-				case RunState.eStop:
+				case RunState.Stopped:
 				case RunState.eRunStart:
 				case RunState.eRunStop:
-				case RunState.ePause:
+				case RunState.Paused:
 					if (option == 1)
 					{
-						makeThisState = RunState.eRun;
+						makeThisState = RunState.Running;
 					}
 					break;
-				case RunState.eRun:
+				case RunState.Running:
 					if (option != 1)
 					{
-						makeThisState = RunState.ePause;
+						makeThisState = RunState.Paused;
 					}
 					break;
 
@@ -1768,33 +1767,33 @@ namespace BrireTo.SDK.ObviRa.Models
 					case "Stop Pending":
 						StatusJson["mode"] = 1;
 						StatusJson["runstate"] = 1;
-						MeterRunState = RunState.eStop;
-						MeterRunStateChange1 = RunState.eRun;
-						MeterRunStateChange2 = RunState.eNone;
+						MeterRunState = RunState.Stopped;
+						MeterRunStateChange1 = RunState.Running;
+						MeterRunStateChange2 = RunState.None;
 						break;
 					case "Run":
 					case "Run Pending":
 						StatusJson["mode"] = 3;
 						StatusJson["runstate"] = 3;
-						MeterRunState = RunState.eRun;
-						MeterRunStateChange1 = RunState.eStop;
-						MeterRunStateChange2 = RunState.ePause;
+						MeterRunState = RunState.Running;
+						MeterRunStateChange1 = RunState.Stopped;
+						MeterRunStateChange2 = RunState.Paused;
 						break;
 					case "Pause":
 					case "Pause Pending":
 						StatusJson["mode"] = 2;
 						StatusJson["runstate"] = 2;
-						MeterRunState = RunState.ePause;
-						MeterRunStateChange1 = RunState.eRun;
-						MeterRunStateChange2 = RunState.eStop;
+						MeterRunState = RunState.Paused;
+						MeterRunStateChange1 = RunState.Running;
+						MeterRunStateChange2 = RunState.Stopped;
 						break;
 					case "Calibrate":
 					case "Calibrate Pending":
 						StatusJson["mode"] = 1;
 						StatusJson["runstate"] = 1;
-						MeterRunState = RunState.eCalibrating;
-						MeterRunStateChange1 = RunState.eStop;
-						MeterRunStateChange2 = RunState.eNone;
+						MeterRunState = RunState.Calibrating;
+						MeterRunStateChange1 = RunState.Stopped;
+						MeterRunStateChange2 = RunState.None;
 						break;
 				}
 

@@ -331,7 +331,7 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
     /// </summary>
     public int GetDownloadBlockSize()
     {
-        var retval = ConnectionType.Ble == Model.Connection.ConnectionType ? 20 * 1024 : 150 * 1024;
+        var retval = ConnectionType.BLE == Model.Connection.ConnectionType ? 20 * 1024 : 150 * 1024;
         return retval;
     }
 
@@ -372,9 +372,9 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
                 //skip options that the meter does not support.
                 if (Model.IsSpartan
                     && ((kvpProp.Key.Contains("TAG_EVENT_SR_ENABLE")
-                            && (((IMeterModel)MyModel).OptionFlags & (uint)(MeterOptionFlag.SR)) == 0)
+                            && (((IMeterModel)MyModel).OptionFlags & (uint)(OptionsBank0Flags.SOUND_REC)) == 0)
                         || (kvpProp.Key.Contains("TAG_OBA_ENABLE")
-                            && (((IMeterModel)MyModel).OptionFlags & (uint)(MeterOptionFlag.OBA)) == 0)))
+                            && (((IMeterModel)MyModel).OptionFlags & (uint)(OptionsBank0Flags.OBA)) == 0)))
                 {
                     continue;
                 }
