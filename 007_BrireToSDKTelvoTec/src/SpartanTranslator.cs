@@ -458,10 +458,10 @@ namespace BrireTo.SDK.TelvoTec
 					// The manifest is accepted when its version is at least
 					// SpartanConstants.ManifestVersion. Failing that, it is accepted when it is
 					// exactly version 1. Any other version leaves headerGood false.
-					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.ManifestBlock, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterThanOrEquals);
+					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterThanOrEquals);
 					if (!headerBlockVerified)
 					{
-						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.ManifestBlock, 1, 1, VerCompare.Equals);
+						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, 1, VerCompare.Equals);
 						if (headerBlockVerified)
 						{
 							// A version 1 manifest has no measurement history entry, so its footer
@@ -485,7 +485,7 @@ namespace BrireTo.SDK.TelvoTec
 						var start = SpartanRecordParser.FileHeaderSize + SpartanRecordParser.BlockHeaderSize;
 						var computedManifestCrc = Crc.Crc16(0x0000, bytes, start, manifestDataSize);
 
-						var (footerVerified, failMessage) = parser.VerifyBlockFooter(record as ISpartanRecord, _fileManifest.blockFooter, BlockTagSpartan.ManifestBlock, computedManifestCrc);
+						var (footerVerified, failMessage) = parser.VerifyBlockFooter(record as ISpartanRecord, _fileManifest.blockFooter, BlockTagSpartan.Manifest, computedManifestCrc);
 
 						headerBlockVerified = footerVerified;
 						failMsg = failMessage;
@@ -634,7 +634,7 @@ namespace BrireTo.SDK.TelvoTec
 										}
 										recIndex = fileIndex;
 										var soundBlockHeader = fs.ReadStruct<BlockHeaderSpartan_t>();
-										var (soundBlockHeaderVerified, msg) = parser.VerifyBlockHeader(soundBlockHeader, rec, BlockTagSpartan.SnRec);
+										var (soundBlockHeaderVerified, msg) = parser.VerifyBlockHeader(soundBlockHeader, rec, BlockTagSpartan.SoundRecords);
 
 										manifestParseSucceeded = soundBlockHeaderVerified;
 										failMsg = msg;

@@ -271,7 +271,7 @@ namespace BrireTo.SDK.SyleTo
             var translator = _factory.GetSpartanTranslator();
 
             // overallOnly limits translation to the header block.
-            var block = overallOnly ? SpartanFileBlock.Header : SpartanFileBlock.All;
+            var block = overallOnly ? SpartanFileBlock.Overall : SpartanFileBlock.All;
             // The path provider may be null when the manager was built without one.
             var result = translator.TranslateFileComplete(fileName, _pathProvider, block, 0, 1);
 

@@ -12,7 +12,7 @@ using BrireTo.SDK.MimeMex.Properties;
 /// </summary>
 public class AgencyApprovalInfo : IAgencyApprovalInfo
 {
-	public const AgencySealFlags _ptbParseErrorMask = AgencySealFlags.InvalidParseError;
+	public const AgencySealFlags _ptbParseErrorMask = AgencySealFlags.ParseError;
 	public bool HasAgencyApprovalOption { get; set; }
 	public string SealValidString { get; set; }
 	public bool IsFirmwareApproved { get; set; }
@@ -72,7 +72,7 @@ public class AgencyApprovalInfo : IAgencyApprovalInfo
 				case AgencyType.None:
 					// An unlisted firmware breaks the seal even when the record's own flags were
 					// clear.
-					SealStateFlags |= AgencySealFlags.InvalidFirmware; // Add Error Mask!
+					SealStateFlags |= AgencySealFlags.Firmware; // Add Error Mask!
 					break;
 				default:
 					AgencyAcronym = @" - " + agency.ToString().ToUpper();
@@ -100,7 +100,7 @@ public class AgencyApprovalInfo : IAgencyApprovalInfo
 			// result.
 			if (_rec.ParseErrorOccurred && (_rec.ParseErrors & SealBreakingErrors()) != 0)
 			{
-				SealStateFlags |= AgencySealFlags.InvalidParseError;
+				SealStateFlags |= AgencySealFlags.ParseError;
 				SealValidString = Resources.GIDS_invalid;
 				InvalidParseError = _rec.ParseErrorOccurred;
 			}

@@ -14,14 +14,14 @@ public class MicRange
 	{
 		switch (micModel)
 		{
-			case MicModel.LnA12:
+			case MicModel.MIC_377A12:
 				return (LnA12UpperLimit, LnA12LowerLimit);
 			case MicModel.Unknown:
 				// An unknown microphone gets an unbounded range, so no level is treated as out of
 				// range.
 				return (Int32.MaxValue, Int32.MinValue);
-			case MicModel.LnUserCal:
-			case MicModel.Ln:
+			case MicModel.MIC_OTHER:
+			case MicModel.MIC_377B02:
 			default:
 				return (LnUpperLimit, LnLowerLimit);
 		}

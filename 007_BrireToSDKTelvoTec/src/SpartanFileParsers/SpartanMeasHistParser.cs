@@ -19,9 +19,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 	/// and <seealso cref="MeasHistSpartan_t.measObaData"/> structures.
 	/// </summary>
 	[FileSection(Section = BrireTo.SDK.LorvaDex.Core.SpartanFileBlock.MeasHist)]
-	[FileVersion(Version = SpartanFileBlockVersion.MeasHistBlockVersion2)]
-	[FileVersion(Version = SpartanFileBlockVersion.MeasHistBlockVersion3)]
-	[FileVersion(Version = SpartanFileBlockVersion.MeasHistBlockVersion4)]
+	[FileVersion(Version = SpartanFileBlockVersion.MeasHist2)]
+	[FileVersion(Version = SpartanFileBlockVersion.MeasHist3)]
+	[FileVersion(Version = SpartanFileBlockVersion.MeasHist4)]
 	public class SpartanMeasHistParser : SpartanRecordParser
 	{
 		/// <summary>
@@ -52,8 +52,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				var start = source.Position;
 				var addr = start + manifestEntry.length;
 
-				int startTag = GetBlockStartTag(BlockTagSpartan.MeasHist);
-				int endTag = GetBlockEndTag(BlockTagSpartan.MeasHist);
+				int startTag = GetBlockStartTag(BlockTagSpartan.MeasHistData);
+				int endTag = GetBlockEndTag(BlockTagSpartan.MeasHistData);
 
 				FileInfoHeaderSpartan_t header = (FileInfoHeaderSpartan_t)source.ReadStruct<FileInfoHeaderSpartan_t>();
 
@@ -89,7 +89,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					}
 					else
 					{
-						error |= ParseError.InvalidMeasHist;
+						error |= ParseError.MeasAnyData;
 					}
 					int readPingCount = 0;
 
@@ -103,14 +103,14 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 						(bool result, string issue) measHeaderVerification = VerifyBlockHeader(
 							record, blockHeader,
-							BlockTagSpartan.MeasHist, 1,
+							BlockTagSpartan.MeasHistData, 1,
 							SpartanConstants.MeasHistVersionV2, VerCompare.Less);
 
 						// A header that verifies but has a negative length stops all parsing.
 						// Without this, the inner loop bounds would run backwards.
 						if (measHeaderVerification.result && blockHeader.length < 0)
 						{
-							error |= ParseError.InvalidMeasHist;
+							error |= ParseError.MeasAnyData;
 							break;
 						}
 
@@ -135,25 +135,25 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								BlockTagSpartan blockTag = GetBlockTagFromStartTag(blockHeader.starttag);
 								switch (blockTag)
 								{
-									case BlockTagSpartan.MeasHistLn:
+									case BlockTagSpartan.Ln:
 										if (!ParseMeasHistLnData(source, record, measBytes, blockHeader))
 										{
-											error |= ParseError.InvalidMeasHistLnData;
+											error |= ParseError.MeasAnyData;
 											innerErrorCount++;
 										}
 										break;
-									case BlockTagSpartan.MeasHistOba:
+									case BlockTagSpartan.OBA:
 										if (!ParseMeasHistObaData(source, record, measBytes, blockHeader))
 										{
-											error |= ParseError.InvalidMeasHistObaData;
+											error |= ParseError.MeasAnyData;
 											innerErrorCount++;
 										}
 										break;
-									case BlockTagSpartan.MeasHistAny: // Only valid for V2 file formats. Nothing further than V2. The ping rate does not improve.
+									case BlockTagSpartan.MeasHistAnyData: // Only valid for V2 file formats. Nothing further than V2. The ping rate does not improve.
 										{
 											if (!ParseMeasHistAnyData(source, record, measBytes, blockHeader))
 											{
-												error |= ParseError.InvalidMeasHist;
+												error |= ParseError.MeasAnyData;
 												innerErrorCount++;
 											}
 										}
@@ -194,7 +194,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 							// A failed ping header reads no body, so the next pass reads a header
 							// from the following bytes.
 							record.Issues.Add(measHeaderVerification.issue);
-							error |= ParseError.InvalidMeasHist;
+							error |= ParseError.MeasAnyData;
 						}
 
 						// Starts a fresh record only when another ping is expected, so fields from
@@ -224,7 +224,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			(bool result, string issue) blockVerResult = VerifyBlockHeader(
 				rec, blockHeader,
-				BlockTagSpartan.MeasHistAny, 1,
+				BlockTagSpartan.MeasHistAnyData, 1,
 				SpartanConstants.MeasHistAnyVersion1, VerCompare.Less);
 
 			// Bounds the body by the buffer before reading, so an oversized length cannot overflow
@@ -253,7 +253,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				// Read next last block (footer) in this ...
 				source.Read(measBytes, 0, BlockFooterSize);
 				BlockFooterSpartan_t footer = measBytes.ByteArrayToStruct<BlockFooterSpartan_t>();
-				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.MeasHistAny, crc);
+				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.MeasHistAnyData, crc);
 
 				// A bad footer is recorded as an issue, but the data is still stored and the
 				// return value stays false.
@@ -281,7 +281,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{ 
 			(bool result, string issue) blockVerResult = VerifyBlockHeader(
 				rec, blockHeader,
-				BlockTagSpartan.MeasHistLn, 1,
+				BlockTagSpartan.Ln, 1,
 				SpartanConstants.MeasHistLnVersion1, VerCompare.Less);
 
 			if (blockVerResult.result && (blockHeader.length < 0 || blockHeader.length > measBytes.Length))
@@ -306,7 +306,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				// Read next last block (footer) in this ...
 				source.Read(measBytes, 0, BlockFooterSize);
 				BlockFooterSpartan_t footer = measBytes.ByteArrayToStruct<BlockFooterSpartan_t>();
-				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.MeasHistLn, crc);
+				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.Ln, crc);
 
 				if (!blockVerResult.result)
 				{
@@ -332,7 +332,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			(bool result, string issue) blockVerResult = VerifyBlockHeader(
 				rec, blockHeader,
-				BlockTagSpartan.MeasHistOba, 1,
+				BlockTagSpartan.OBA, 1,
 				SpartanConstants.MeasHistObaVersion1, VerCompare.Less);
 
 			if (blockVerResult.result && (blockHeader.length < 0 || blockHeader.length > measBytes.Length))
@@ -357,7 +357,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				// Read next last block (footer) in this ...
 				source.Read(measBytes, 0, BlockFooterSize);
 				BlockFooterSpartan_t footer = measBytes.ByteArrayToStruct<BlockFooterSpartan_t>();
-				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.MeasHistOba, crc);
+				blockVerResult = VerifyBlockFooter(rec, footer, BlockTagSpartan.OBA, crc);
 				
 				if (!blockVerResult.result)
 				{

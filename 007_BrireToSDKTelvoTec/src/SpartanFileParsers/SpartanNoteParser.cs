@@ -11,8 +11,8 @@ using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-    [FileVersion(Version = SpartanFileBlockVersion.Version01)]
-    [FileSection(Section = SpartanFileBlock.Notes)]
+    [FileVersion(Version = SpartanFileBlockVersion.Note1)]
+    [FileSection(Section = SpartanFileBlock.Note)]
     public class SpartanNoteParser : SpartanRecordParser
     {
         public SpartanNoteParser() { }
@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult psr = ParseResult.Success;
-            ParseError err = ParseError.NoError;
+            ParseError err = ParseError.None;
 
             // Nothing is read unless the record is a SpartanRecord and the manifest gives a
             // non-empty section, so a missing notes section returns Success with no notes.
@@ -40,7 +40,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     {
                         BlockHeaderSpartan_t noteHdr = source.ReadStruct<BlockHeaderSpartan_t>();
 
-                        var (bResult, bMessage) = VerifyBlockHeader(noteHdr, dataRec, BlockTagSpartan.Note);
+                        var (bResult, bMessage) = VerifyBlockHeader(noteHdr, dataRec, BlockTagSpartan.Notes);
                         if (bResult)
                         {
                             // A length past the end of the section would read into the next
@@ -49,7 +49,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             if (noteHdr.length < 0 || noteHdr.length > remaining)
                             {
                                 psr = ParseResult.ParseError;
-                                err |= ParseError.BlockHeaderMismatch;
+                                err |= ParseError.Note;
                                 break;
                             }
 
@@ -76,7 +76,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             else
                             {
                                 psr = ParseResult.ParseError;
-                                err |= ParseError.BlockHeaderMismatch;
+                                err |= ParseError.Note;
                             }
                         }
                         else
@@ -85,7 +85,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             // the header from the bytes right after it.
                             record.Issues.Add(bMessage);
                             psr = ParseResult.ParseError;
-                            err |= ParseError.BlockHeaderMismatch;
+                            err |= ParseError.Note;
                         }
 
                     }

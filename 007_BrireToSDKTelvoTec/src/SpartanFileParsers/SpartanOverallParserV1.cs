@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-    [FileVersion(Version = SpartanFileBlockVersion.Version1)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall1)]
     [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV1 : SpartanOverallParserBase
     {
@@ -64,7 +64,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     BlockHeaderSpartan_t blockHeader = TaldeFen.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes, 0);
                     switch (GetBlockTagFromStartTag(blockHeader.starttag))
                     {
-                        case BlockTagSpartan.SysSettings:
+                        case BlockTagSpartan.SystemSettings:
                         {
                             (int parseSuccesses, bool itemSuccess) settingsResult = ParseSysSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                             parseSuccesses = settingsResult.parseSuccesses;
@@ -72,7 +72,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             {
                                 // Flags accumulate with OR, so a failure in one block stays
                                 // recorded even if later blocks parse well.
-                                parseErrors |= ParseError.SysSettings;
+                                parseErrors |= ParseError.SystemSettings;
                             }
 
                             break;
@@ -89,23 +89,23 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             break;
                         }
                         
-                        case BlockTagSpartan.OverallData:
+                        case BlockTagSpartan.Overall:
                         {
                             (int parseSuccesses, bool itemSuccess) settingsResult = ParseOverallData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                             parseSuccesses = settingsResult.parseSuccesses;
                             if (!settingsResult.itemSuccess)
                             {
-                                parseErrors |= ParseError.OverallData;
+                                parseErrors |= ParseError.Overall;
                             }
                             break;
                         }
-                        case BlockTagSpartan.DetectorTs:
+                        case BlockTagSpartan.OBA:
                         {
                             (int parseSuccesses, bool itemSuccess) settingsResult = ParseOba(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                             parseSuccesses = settingsResult.parseSuccesses;
                             if (!settingsResult.itemSuccess)
                             {
-                                parseErrors |= ParseError.Oba;
+                                parseErrors |= ParseError.OBA;
                             }
                             break;
                         }
@@ -159,13 +159,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         {
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
-                BlockTagSpartan.SysSettings, (int)SpartanFileBlockVersion.Version1,
+                BlockTagSpartan.SystemSettings, (int)SpartanFileBlockVersion.Overall1,
                 SpartanConstants.SystemSettingsVersion2, VerCompare.IsEqual);
             // The block length must fit in the buffer before it is used as a read count. This
             // keeps the body and footer reads inside the buffer.
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
-                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.SysSettings}");
+                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.SystemSettings}");
             }
             if (blockHeaderVerify.success)
             {
@@ -181,7 +181,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 source.Read(overallBytes, 0, SpartanRecordParser.BlockFooterSize);
                 BlockFooterSpartan_t blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
                 (bool success, string error) blockFooterVerify = VerifyBlockFooter(dataRec, blockFooter,
-                    BlockTagSpartan.SysSettings, calcCrc);
+                    BlockTagSpartan.SystemSettings, calcCrc);
                 if (blockFooterVerify.success)
                 {
                     // The record takes the plain SysSettingsSpartan_t form, so the no-admin layout
@@ -214,7 +214,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         {
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
-                BlockTagSpartan.MeasSettings, (int)SpartanFileBlockVersion.Version1,
+                BlockTagSpartan.MeasSettings, (int)SpartanFileBlockVersion.Overall1,
                 SpartanConstants.MeasSettingsVersion1, VerCompare.IsEqual);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
@@ -269,11 +269,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         {
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
-                BlockTagSpartan.OverallData, (int)SpartanFileBlockVersion.Version1,
+                BlockTagSpartan.Overall, (int)SpartanFileBlockVersion.Overall1,
                 SpartanConstants.OverallDataVersionV1, VerCompare.IsEqual);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
-                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.OverallData}");
+                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.Overall}");
             }
             if (blockHeaderVerify.success)
             {
@@ -287,7 +287,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 source.Read(overallBytes, 0, SpartanRecordParser.BlockFooterSize);
                 BlockFooterSpartan_t blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
                 (bool success, string error) blockFooterVerify = VerifyBlockFooter(dataRec, blockFooter,
-                    BlockTagSpartan.OverallData, calcCrc);
+                    BlockTagSpartan.Overall, calcCrc);
                 if (blockFooterVerify.success)
                 {
                     dataRec.AssignPropertiesFromStruct((OverallDataSpartan_t)overall);
@@ -314,11 +314,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         {
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
-                BlockTagSpartan.DetectorTs, (int)SpartanFileBlockVersion.Version1,
+                BlockTagSpartan.OBA, (int)SpartanFileBlockVersion.Overall1,
                 SpartanConstants.ObaDataVersion1, VerCompare.IsEqual);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
-                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.DetectorTs}");
+                blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.OBA}");
             }
             if (blockHeaderVerify.success)
             {
@@ -334,7 +334,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 source.Read(overallBytes, 0, SpartanRecordParser.BlockFooterSize);
                 BlockFooterSpartan_t blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
                 (bool success, string error) blockFooterVerify = VerifyBlockFooter(dataRec, blockFooter,
-                    BlockTagSpartan.DetectorTs, calcCrc);
+                    BlockTagSpartan.OBA, calcCrc);
                 if (blockFooterVerify.success)
                 {
                     parseSuccesses++;

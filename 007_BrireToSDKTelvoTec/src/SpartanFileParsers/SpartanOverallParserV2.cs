@@ -11,8 +11,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     /// after a file header. Each block is accepted only when its start tag, end tag, expected
     /// version, nonzero length and CRC all match.
     /// </summary>
-    [FileVersion(Version = SpartanFileBlockVersion.VERSION_2)]
-    [FileSection(Section = SpartanFileBlock.OVERALL)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall2)]
+    [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV2 : SpartanOverallParserBase
     {
         /// <summary>
@@ -22,7 +22,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         public override (ParseResult ParseResult, ParseError ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult result = ParseResult.NoResult;
-            ParseError pError = ParseError.UNINITIALIZED;
+            ParseError pError = ParseError.None;
             int numValidBlocks = 0;
 
             SpartanRecord? sRecord = record as SpartanRecord;
@@ -49,9 +49,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 int offset = Marshal.SizeOf(overallData.fileHeader) + Marshal.SizeOf(overallData.deviceInfoHeader);
                 // Device info is expected at block version 1 even in this version 2 file, because
                 // each block carries its own version.
-                if ((overallData.deviceInfoHeader.starttag == (int)BlockTagSpartan.DEVICE_INFO_DATA) &&
-                    (overallData.deviceInfoFooter.endtag == (int)BlockEndTagSpartan.DEVICE_INFO_DATA) && 
-                    overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.deviceInfoHeader.starttag == GetBlockStartTag(BlockTagSpartan.DeviceInfo)) &&
+                    (overallData.deviceInfoFooter.endtag == GetBlockEndTag(BlockTagSpartan.DeviceInfo)) && 
+                    overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.deviceInfoHeader.length > 0)
                 {
                     // A CRC seed of 0 is used throughout, and the CRC length is the marshalled
@@ -69,16 +69,16 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         numValidBlocks += 1;
                     }
                     else
-                        pError |= ParseError.DEVICE_INFO_CRC;
+                        pError |= ParseError.DeviceInfo;
                 }
                 else
-                    pError |= ParseError.DEVICE_INFO_CRC;
+                    pError |= ParseError.DeviceInfo;
 
                 offset += Marshal.SizeOf(overallData.deviceInfo) + Marshal.SizeOf(overallData.deviceInfoFooter) + Marshal.SizeOf(overallData.systemSettingsHeader);
                 // System settings are the one block here expected at version 2.
-                if ((overallData.systemSettingsHeader.starttag == (int)BlockTagSpartan.SYSTEM_SETTINGS_DATA) && 
-                    (overallData.systemSettingsFooter.endtag == (int)BlockEndTagSpartan.SYSTEM_SETTINGS_DATA) && 
-                    overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.VERSION_2 &&
+                if ((overallData.systemSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.SystemSettings)) && 
+                    (overallData.systemSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.SystemSettings)) && 
+                    overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall2 &&
                     overallData.systemSettingsHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.systemSettings));
@@ -88,15 +88,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         numValidBlocks += 1;
                     }
                     else
-                        pError |= ParseError.SYSTEM_SETTINGS_CRC;
+                        pError |= ParseError.SystemSettings;
                 }
                 else
-                    pError |= ParseError.SYSTEM_SETTINGS_CRC;
+                    pError |= ParseError.SystemSettings;
 
                 offset += Marshal.SizeOf(overallData.systemSettings) + Marshal.SizeOf(overallData.systemSettingsFooter) + Marshal.SizeOf(overallData.measurementSettingsHeader);
-                if ((overallData.measurementSettingsHeader.starttag == (int)BlockTagSpartan.MEASUREMENT_SETTINGS_DATA) && 
-                    (overallData.measurementSettingsFooter.endtag == (int)BlockEndTagSpartan.MEASUREMENT_SETTINGS_DATA) && 
-                    overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.measurementSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.MeasSettings)) && 
+                    (overallData.measurementSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.MeasSettings)) && 
+                    overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.measurementSettingsHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.measurementSettings));
@@ -106,10 +106,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         numValidBlocks += 1;
                     }
                     else
-                        pError |= ParseError.MEASUREMENT_SETTINGS_CRC;
+                        pError |= ParseError.MeasSettings;
                 }
                 else
-                    pError |= ParseError.MEASUREMENT_SETTINGS_CRC;
+                    pError |= ParseError.MeasSettings;
 
                 // These adjustments run whether or not the measurement settings block passed, so
                 // they may act on settings left in the record from before. They must run before
@@ -121,9 +121,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 sRecord.AssignPropertiesFromStruct(sRecord.MeasSettings);
 
                 offset += Marshal.SizeOf(overallData.measurementSettings) + Marshal.SizeOf(overallData.measurementSettingsFooter) + Marshal.SizeOf(overallData.overallDataHeader);
-                if ((overallData.overallDataHeader.starttag == (int)BlockTagSpartan.OVERALL_DATA) && 
-                    (overallData.overallDataFooter.endtag == (int)BlockEndTagSpartan.OVERALL_DATA) && 
-                    overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.overallDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Overall)) && 
+                    (overallData.overallDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Overall)) && 
+                    overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.overallDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.overallData));
@@ -133,22 +133,22 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         numValidBlocks += 1;
                     }
                     else
-                        pError |= ParseError.OVERALL_DATA_CRC;
+                        pError |= ParseError.Overall;
                 }
                 else
-                    pError |= ParseError.OVERALL_DATA_CRC;
+                    pError |= ParseError.Overall;
 
                 offset += Marshal.SizeOf(overallData.overallData) + Marshal.SizeOf(overallData.overallDataFooter) + Marshal.SizeOf(overallData.obaDataHeader);
-                if ((overallData.obaDataHeader.starttag == (int)BlockTagSpartan.OBA_DATA) && 
-                    (overallData.obaDataFooter.endtag == (int)BlockEndTagSpartan.OBA_DATA) && 
-                    overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.obaDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.OBA)) && 
+                    (overallData.obaDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.OBA)) && 
+                    overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.obaDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.obaData));
                     // A bad OBA checksum is flagged, but the bands are still copied and the block
                     // is still counted as valid.
                     if (ccalc != overallData.obaDataFooter.crc)
-                        pError |= ParseError.OBA_DATA_CRC;
+                        pError |= ParseError.OBA;
                     ObaData48Bins_t obaData = new ObaData48Bins_t();
                     // The array holds NumObaAllBins entries, but only the first NumOba are copied.
                     // The rest keep their default values.
@@ -161,7 +161,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     numValidBlocks += 1;
                 }
                 else
-                    pError |= ParseError.OBA_DATA_CRC;
+                    pError |= ParseError.OBA;
 
                 // Five is the number of blocks checked above, so any single failure makes the
                 // result CriticalError.

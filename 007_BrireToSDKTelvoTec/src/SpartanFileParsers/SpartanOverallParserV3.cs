@@ -10,8 +10,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     /// Parses the version 3 overall section with the same block layout as version 2. Here error
     /// flags are set through SetParseErrors, and bAnalyzeData is reset after each block.
     /// </summary>
-    [FileVersion(Version = SpartanFileBlockVersion.VERSION_3)]
-    [FileSection(Section = SpartanFileBlock.OVERALL)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall3)]
+    [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV3 : SpartanOverallParserBase
     {
         /// <summary>
@@ -21,7 +21,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         public override (ParseResult ParseResult, ParseError ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult result = ParseResult.NoResult;
-            ParseError pError = ParseError.UNINITIALIZED;
+            ParseError pError = ParseError.None;
             int numValidBlocks = 0;
             // Set true only when a block fully validates, then passed to SetParseErrors and
             // cleared before the next block.
@@ -46,9 +46,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 // The offset starts at the device info payload. Each later step adds the previous
                 // payload, its footer and the next header.
                 int offset = Marshal.SizeOf(overallData.fileHeader) + Marshal.SizeOf(overallData.deviceInfoHeader);
-                if ((overallData.deviceInfoHeader.starttag == (int)BlockTagSpartan.DEVICE_INFO_DATA) &&
-                    (overallData.deviceInfoFooter.endtag == (int)BlockEndTagSpartan.DEVICE_INFO_DATA) && 
-                    overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.deviceInfoHeader.starttag == GetBlockStartTag(BlockTagSpartan.DeviceInfo)) &&
+                    (overallData.deviceInfoFooter.endtag == GetBlockEndTag(BlockTagSpartan.DeviceInfo)) && 
+                    overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.deviceInfoHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.deviceInfo));
@@ -67,13 +67,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 }
                 // Unlike version 2, which sets the flag in each failure branch, the flag here
                 // comes from SetParseErrors using bAnalyzeData.
-                pError = SetParseErrors(pError, ParseError.DEVICE_INFO_CRC, bAnalyzeData);
+                pError = SetParseErrors(pError, ParseError.DeviceInfo, bAnalyzeData);
                 bAnalyzeData = false;
 
                 offset += Marshal.SizeOf(overallData.deviceInfo) + Marshal.SizeOf(overallData.deviceInfoFooter) + Marshal.SizeOf(overallData.systemSettingsHeader);
-                if ((overallData.systemSettingsHeader.starttag == (int)BlockTagSpartan.SYSTEM_SETTINGS_DATA) && 
-                    (overallData.systemSettingsFooter.endtag == (int)BlockEndTagSpartan.SYSTEM_SETTINGS_DATA) && 
-                    overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.VERSION_2 &&
+                if ((overallData.systemSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.SystemSettings)) && 
+                    (overallData.systemSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.SystemSettings)) && 
+                    overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall2 &&
                     overallData.systemSettingsHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.systemSettings));
@@ -84,15 +84,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         bAnalyzeData = true;
                     }
                 }
-                pError = SetParseErrors(pError, ParseError.SYSTEM_SETTINGS_CRC, bAnalyzeData);
+                pError = SetParseErrors(pError, ParseError.SystemSettings, bAnalyzeData);
                 bAnalyzeData = false;
 
                 offset += Marshal.SizeOf(overallData.systemSettings) + Marshal.SizeOf(overallData.systemSettingsFooter) + Marshal.SizeOf(overallData.measurementSettingsHeader);
                 // In version 3, measurement settings are expected at block version 2, where
                 // version 2 of the file expects version 1.
-                if ((overallData.measurementSettingsHeader.starttag == (int)BlockTagSpartan.MEASUREMENT_SETTINGS_DATA) && 
-                    (overallData.measurementSettingsFooter.endtag == (int)BlockEndTagSpartan.MEASUREMENT_SETTINGS_DATA) && 
-                    overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.VERSION_2 &&
+                if ((overallData.measurementSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.MeasSettings)) && 
+                    (overallData.measurementSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.MeasSettings)) && 
+                    overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall2 &&
                     overallData.measurementSettingsHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.measurementSettings));
@@ -112,13 +112,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 // The error flag is set only after the adjustments and property copy, but
                 // bAnalyzeData still reflects the measurement settings block alone.
-                pError = SetParseErrors(pError, ParseError.MEASUREMENT_SETTINGS_CRC, bAnalyzeData);
+                pError = SetParseErrors(pError, ParseError.MeasSettings, bAnalyzeData);
                 bAnalyzeData = false;
 
                 offset += Marshal.SizeOf(overallData.measurementSettings) +  Marshal.SizeOf(overallData.measurementSettingsFooter) + Marshal.SizeOf(overallData.overallDataHeader);
-                if ((overallData.overallDataHeader.starttag == (int)BlockTagSpartan.OVERALL_DATA) && 
-                    (overallData.overallDataFooter.endtag == (int)BlockEndTagSpartan.OVERALL_DATA) && 
-                    overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.overallDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Overall)) && 
+                    (overallData.overallDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Overall)) && 
+                    overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.overallDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.overallData));
@@ -130,13 +130,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     }
                 }
 
-                pError = SetParseErrors(pError, ParseError.OVERALL_DATA_CRC, bAnalyzeData);
+                pError = SetParseErrors(pError, ParseError.Overall, bAnalyzeData);
                 bAnalyzeData = false;
 
                 offset += Marshal.SizeOf(overallData.overallData) + Marshal.SizeOf(overallData.overallDataFooter) + Marshal.SizeOf(overallData.obaDataHeader);
-                if ((overallData.obaDataHeader.starttag == (int)BlockTagSpartan.OBA_DATA) && 
-                    (overallData.obaDataFooter.endtag == (int)BlockEndTagSpartan.OBA_DATA) && 
-                    overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.VERSION_1 &&
+                if ((overallData.obaDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.OBA)) && 
+                    (overallData.obaDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.OBA)) && 
+                    overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.Overall1 &&
                     overallData.obaDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.obaData));
@@ -158,7 +158,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     sRecord.ObaData = obaData;
                 }
 
-                pError = SetParseErrors(pError, ParseError.OBA_DATA_CRC, bAnalyzeData);
+                pError = SetParseErrors(pError, ParseError.OBA, bAnalyzeData);
 
                 // Five is the number of blocks checked above, so any single failure makes the
                 // result CriticalError.

@@ -15,8 +15,8 @@ using BrireTo.SDK.LorvaDex.MetaData;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-    [FileVersion(Version = SpartanFileBlockVersion.v4)]
-    [FileSection(Section = SpartanFileBlock.BlockOverallFile)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall4)]
+    [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV4 : SpartanOverallParserBase
     {
         /// <summary>
@@ -28,7 +28,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord @record)
         {
             ParseResult result = ParseResult.NoResult;
-            ParseError parseError = ParseError.NoError;
+            ParseError parseError = ParseError.None;
             bool dataGood = false;
 
             if (record is SpartanRecord sr)
@@ -45,13 +45,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     // When the bounds are bad nothing can be read, so all seven sub-blocks are
                     // flagged bad before returning.
-                    parseError = SetParseErrors(parseError, ParseError.BadDeviceInfo, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadSystemSettings, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadMeasurementSettings, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadOverallData, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadObaData, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadPreCalData, false);
-                    parseError = SetParseErrors(parseError, ParseError.BadPostCalData, false);
+                    parseError = SetParseErrors(parseError, ParseError.DeviceInfo, false);
+                    parseError = SetParseErrors(parseError, ParseError.SystemSettings, false);
+                    parseError = SetParseErrors(parseError, ParseError.MeasSettings, false);
+                    parseError = SetParseErrors(parseError, ParseError.Overall, false);
+                    parseError = SetParseErrors(parseError, ParseError.OBA, false);
+                    parseError = SetParseErrors(parseError, ParseError.PreCal, false);
+                    parseError = SetParseErrors(parseError, ParseError.PostCal, false);
                     return (ParseResult.CriticalError, parseError);
                 }
 
@@ -76,7 +76,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 // has its own expected tag pair and version.
                 if ((overallData.deviceInfoHeader.starttag == 730000012) &&
                     (overallData.deviceInfoFooter.endtag == -729999988) &&
-                    (overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.v1) &&
+                    (overallData.deviceInfoHeader.ver == (int)SpartanFileBlockVersion.Overall1) &&
                     (overallData.deviceInfoHeader.length > 0) &&
                     (Crc.Crc16 (0, data, fileOffset, Marshal.SizeOf(overallData.deviceInfo)) == overallData.deviceInfoFooter.crc))
                 {
@@ -91,7 +91,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     dataGood = true;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadDeviceInfo, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.DeviceInfo, dataGood);
                 // dataGood is reset after each flag is set so one good sub-block cannot mark the
                 // next one good.
                 dataGood = false;
@@ -102,7 +102,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 if ((overallData.systemSettingsHeader.starttag == 730000001) &&
                     (overallData.systemSettingsFooter.endtag == -729999999) &&
-                    (overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.v2) &&
+                    (overallData.systemSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall2) &&
                     (overallData.systemSettingsHeader.length > 0) &&
                     (Crc.Crc16 (0, data, fileOffset, Marshal.SizeOf(overallData.systemSettings)) == overallData.systemSettingsFooter.crc ))
                 {
@@ -111,7 +111,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     dataGood = true;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadSystemSettings, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.SystemSettings, dataGood);
                 dataGood = false;
 
                 fileOffset += Marshal.SizeOf(overallData.systemSettings) +
@@ -120,7 +120,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 if ((overallData.measurementSettingsHeader.starttag == 730000002) &&
                     (overallData.measurementSettingsFooter.endtag == -729999998) &&
-                    (overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.v2) &&
+                    (overallData.measurementSettingsHeader.ver == (int)SpartanFileBlockVersion.Overall2) &&
                     (overallData.measurementSettingsHeader.length > 0) &&
                     (Crc.Crc16(0, data, fileOffset, Marshal.SizeOf(overallData.measurementSettings)) == overallData.measurementSettingsFooter.crc ))
                 {
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 // This needs to happen after MeasSettings are assigned, whether set above or in alteration methods.
                 sr.AssignPropertiesFromStruct(sr.MeasSettings);
 
-                parseError = SetParseErrors(parseError, ParseError.BadMeasurementSettings, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.MeasSettings, dataGood);
                 dataGood = false;
 
                 fileOffset += Marshal.SizeOf(overallData.measurementSettings) +
@@ -146,7 +146,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 if ((overallData.overallDataHeader.starttag == 730000004) &&
                     (overallData.overallDataFooter.endtag == -729999996) &&
-                    (overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.v1) &&
+                    (overallData.overallDataHeader.ver == (int)SpartanFileBlockVersion.Overall1) &&
                     (overallData.overallDataHeader.length > 0) &&
                     (Crc.Crc16(0, data, fileOffset, Marshal.SizeOf(overallData.overallData)) == overallData.overallDataFooter.crc ))
                 {
@@ -157,7 +157,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     dataGood = true;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadOverallData, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.Overall, dataGood);
                 dataGood = false;
 
                 fileOffset += Marshal.SizeOf(overallData.overallData) +
@@ -169,7 +169,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 // sub-block does not count as good.
                 if ((overallData.obaDataHeader.starttag == 730000006) &&
                     (overallData.obaDataFooter.endtag == -729999994) &&
-                    (overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.v1) &&
+                    (overallData.obaDataHeader.ver == (int)SpartanFileBlockVersion.Overall1) &&
                     (overallData.obaDataHeader.length > 0))
                 {
                     if (Crc.Crc16(0, data, fileOffset, Marshal.SizeOf(overallData.obaData)) == overallData.obaDataFooter.crc )
@@ -192,7 +192,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     sr.ObaData = oba48Data;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadObaData, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.OBA, dataGood);
                 dataGood = false;
 
                 fileOffset += Marshal.SizeOf(overallData.obaData) +
@@ -201,7 +201,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             
                 if ((overallData.preCalDataHeader.starttag == 730000013) &&
                     (overallData.preCalDataFooter.endtag == -729999987) &&
-                    (overallData.preCalDataHeader.ver == (int)SpartanFileBlockVersion.v1) &&
+                    (overallData.preCalDataHeader.ver == (int)SpartanFileBlockVersion.Overall1) &&
                     (overallData.preCalDataHeader.length > 0) &&
                     (Crc.Crc16(0, data, fileOffset, Marshal.SizeOf(overallData.preCalData)) == overallData.preCalDataFooter.crc) )
                 {
@@ -213,7 +213,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     dataGood = true;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadPreCalData, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.PreCal, dataGood);
                 dataGood = false;
 
                 fileOffset += Marshal.SizeOf(overallData.preCalData) +
@@ -222,7 +222,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 
                 if ((overallData.postCalDataHeader.starttag == 730000014) &&
                     (overallData.postCalDataFooter.endtag == -729999986) &&
-                    (overallData.postCalDataHeader.ver == (int)SpartanFileBlockVersion.v1) &&
+                    (overallData.postCalDataHeader.ver == (int)SpartanFileBlockVersion.Overall1) &&
                     (overallData.postCalDataHeader.length > 0) &&
                     (Crc.Crc16(0, data, fileOffset, Marshal.SizeOf(overallData.postCalData)) == overallData.postCalDataFooter.crc ))
                 {
@@ -240,7 +240,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     dataGood = true;
                 }
 
-                parseError = SetParseErrors(parseError, ParseError.BadPostCalData, dataGood);
+                parseError = SetParseErrors(parseError, ParseError.PostCal, dataGood);
 
                 // Six of seven lets exactly one sub-block fail, whichever one it is, and still
                 // return Success. The per-block flags in parseError show which one failed.

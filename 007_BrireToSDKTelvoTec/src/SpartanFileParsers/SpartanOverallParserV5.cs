@@ -9,8 +9,8 @@ using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers;
 
-[FileVersion(Version = SpartanFileBlockVersion.SpartanFileBlockVersion05)]
-[FileSection(Section = SpartanFileBlock.SpartanBlockOverall)]
+[FileVersion(Version = SpartanFileBlockVersion.Overall5)]
+[FileSection(Section = SpartanFileBlock.Overall)]
 public class SpartanOverallParserV5 : SpartanOverallParserBase
 {
     /// <summary>
@@ -117,7 +117,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
         ApplyCorrectOshaStandards(archive);
         archive.AssignPropertiesFromStruct(archive.MeasSettings);
 
-        lParseError = SetParseErrors(lParseError, ParseError.MeasurementSettings, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.MeasSettings, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.measurementSettings)
@@ -136,7 +136,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.OverallData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.Overall, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.overallData)
@@ -171,7 +171,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             archive.ObaData = oldObaData;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.ObaData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.OBA, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.obaData)
@@ -189,7 +189,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.ExcdData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.Excd, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.excdData)
@@ -214,7 +214,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.PreCalData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.PreCal, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.preCalData)
@@ -241,7 +241,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.PostCalData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.PostCal, lError);
 
         // Success needs the count to reach 8; any lower count is reported as a critical error,
         // while the per-section flags still show which parts passed.

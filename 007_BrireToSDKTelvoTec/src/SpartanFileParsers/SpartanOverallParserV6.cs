@@ -60,8 +60,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 int parseIndex = Marshal.SizeOf(overallDataFileSpartanV6.fileHeader) + Marshal.SizeOf(overallDataFileSpartanV6.deviceInfoHeader);
 
                 // Device Info...
-                if (overallDataFileSpartanV6.deviceInfoHeader.starttag == (int)BlockTagSpartan.DeviceInfo &&
-                    overallDataFileSpartanV6.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfoEnd &&
+                if (overallDataFileSpartanV6.deviceInfoHeader.starttag == GetBlockStartTag(BlockTagSpartan.DeviceInfo) &&
+                    overallDataFileSpartanV6.deviceInfoFooter.endtag == GetBlockEndTag(BlockTagSpartan.DeviceInfo) &&
                     overallDataFileSpartanV6.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                     overallDataFileSpartanV6.deviceInfoHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.deviceInfo)) == overallDataFileSpartanV6.deviceInfoFooter.crc)
@@ -89,8 +89,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.systemSettingsHeader);
 
                 // System Settings...
-                if (overallDataFileSpartanV6.systemSettingsHeader.starttag == (int)BlockTagSpartan.SystemSetting &&
-                    overallDataFileSpartanV6.systemSettingsFooter.endtag == (int)BlockTagSpartan.SystemSettingEnd &&
+                if (overallDataFileSpartanV6.systemSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.SystemSettings) &&
+                    overallDataFileSpartanV6.systemSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.SystemSettings) &&
                     overallDataFileSpartanV6.systemSettingsHeader.ver == SpartanConstants.SystemSettingsVersion3 &&
                     overallDataFileSpartanV6.systemSettingsHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.systemSettings)) == overallDataFileSpartanV6.systemSettingsFooter.crc)
@@ -100,7 +100,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     isBlockParsed = true;
                 }
 
-                parseErrors = SetParseErrors(parseErrors, ParseError.SysSettings, isBlockParsed);
+                parseErrors = SetParseErrors(parseErrors, ParseError.SystemSettings, isBlockParsed);
                 isBlockParsed = false;
 
                 // Keep track of the end of the file info as we go
@@ -109,8 +109,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.measurementSettingsHeader);
 
                 // Measurement Settings...
-                if (overallDataFileSpartanV6.measurementSettingsHeader.starttag == (int)BlockTagSpartan.MeasSetting &&
-                    overallDataFileSpartanV6.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasSettingEnd &&
+                if (overallDataFileSpartanV6.measurementSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.MeasSettings) &&
+                    overallDataFileSpartanV6.measurementSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.MeasSettings) &&
                     overallDataFileSpartanV6.measurementSettingsHeader.ver == 2 && // Starting in Version 2, Dos1Enable was broken out from the IgnoreMeasStatus *** REL 1.4.0
                     overallDataFileSpartanV6.measurementSettingsHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.measurementSettings)) == overallDataFileSpartanV6.measurementSettingsFooter.crc)
@@ -157,8 +157,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.overallDataHeader);
 
                 // Overall Data
-                if (overallDataFileSpartanV6.overallDataHeader.starttag == (int)BlockTagSpartan.OverallData &&
-                    overallDataFileSpartanV6.overallDataFooter.endtag == (int)BlockTagSpartan.OverallDataEnd &&
+                if (overallDataFileSpartanV6.overallDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Overall) &&
+                    overallDataFileSpartanV6.overallDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Overall) &&
                     overallDataFileSpartanV6.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                     overallDataFileSpartanV6.overallDataHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.overallData)) == overallDataFileSpartanV6.overallDataFooter.crc
@@ -181,8 +181,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.obaDataHeader);
 
                 // OBA Data
-                if (overallDataFileSpartanV6.obaDataHeader.starttag == (int)BlockTagSpartan.OBAData &&
-                    overallDataFileSpartanV6.obaDataFooter.endtag == (int)BlockTagSpartan.OBADataEnd &&
+                if (overallDataFileSpartanV6.obaDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.OBA) &&
+                    overallDataFileSpartanV6.obaDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.OBA) &&
                     overallDataFileSpartanV6.obaDataHeader.ver == 1 &&
                     overallDataFileSpartanV6.obaDataHeader.length > 0)
                 {
@@ -215,7 +215,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     spartanRecord.ObaData = taOba;
                 }
 
-                parseErrors = SetParseErrors(parseErrors, ParseError.OBAData, isBlockParsed);
+                parseErrors = SetParseErrors(parseErrors, ParseError.OBA, isBlockParsed);
                 isBlockParsed = false;
 
                 // Keep track of the end of the file info as we go
@@ -224,8 +224,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.excdDataHeader);
 
                 // EXCD Data
-                if (overallDataFileSpartanV6.excdDataHeader.starttag == (int)BlockTagSpartan.EXCDData &&
-                    overallDataFileSpartanV6.excdDataFooter.endtag == (int)BlockTagSpartan.EXCDDataEnd &&
+                if (overallDataFileSpartanV6.excdDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Excd) &&
+                    overallDataFileSpartanV6.excdDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Excd) &&
                     overallDataFileSpartanV6.excdDataHeader.ver == SpartanConstants.ExcdDataVersion &&
                     overallDataFileSpartanV6.excdDataHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.excdData)) == overallDataFileSpartanV6.excdDataFooter.crc)
@@ -237,7 +237,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     isBlockParsed = true;
                 }
 
-                parseErrors = SetParseErrors(parseErrors, ParseError.ExceedanceData, isBlockParsed);
+                parseErrors = SetParseErrors(parseErrors, ParseError.Excd, isBlockParsed);
                 isBlockParsed = false;
 
                 // Keep track of the end of the file info as we go
@@ -246,8 +246,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.preCalDataHeader);
 
                 // PreCal Data
-                if (overallDataFileSpartanV6.preCalDataHeader.starttag == (int)BlockTagSpartan.PreCalData &&
-                    overallDataFileSpartanV6.preCalDataFooter.endtag == (int)BlockTagSpartan.PreCalDataEnd &&
+                if (overallDataFileSpartanV6.preCalDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.PreCal) &&
+                    overallDataFileSpartanV6.preCalDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.PreCal) &&
                     overallDataFileSpartanV6.preCalDataHeader.ver == 1 &&
                     overallDataFileSpartanV6.preCalDataHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.preCalData)) == overallDataFileSpartanV6.preCalDataFooter.crc)
@@ -277,8 +277,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               Marshal.SizeOf(overallDataFileSpartanV6.postCalDataHeader);
 
                 // PostCal Data
-                if (overallDataFileSpartanV6.postCalDataHeader.starttag == (int)BlockTagSpartan.PostCalData &&
-                    overallDataFileSpartanV6.postCalDataFooter.endtag == (int)BlockTagSpartan.PostCalDataEnd &&
+                if (overallDataFileSpartanV6.postCalDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.PostCal) &&
+                    overallDataFileSpartanV6.postCalDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.PostCal) &&
                     overallDataFileSpartanV6.postCalDataHeader.ver == 1 &&
                     overallDataFileSpartanV6.postCalDataHeader.length > 0 &&
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.postCalData)) == overallDataFileSpartanV6.postCalDataFooter.crc)

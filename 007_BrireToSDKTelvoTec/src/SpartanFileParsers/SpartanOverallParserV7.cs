@@ -12,14 +12,14 @@ using static BrireTo.SDK.TelvoTec.Utilities.Crc;
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
 
-    [FileVersion(Version = SpartanFileBlockVersion.V7)]
-    [FileSection(Section = SpartanFileBlock.OverallSection)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall7)]
+    [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV7 : SpartanOverallParserBase
     {
         public override (ParseResult,ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult result = ParseResult.NoResult;
-            ParseError error = ParseError.NoError;
+            ParseError error = ParseError.None;
             bool success = false;
 
 #pragma warning disable CS0618 // Type or member is obsolete
@@ -62,8 +62,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 
                 // Is there a DeviceInfo record
                 if(
-                    data.deviceInfoHeader.starttag == (int)BlockTagSpartan.DeviceInfoTagStart &&
-                    data.deviceInfoFooter.endtag == (int)BlockTagSpartan.DeviceInfoTagEnd &&
+                    data.deviceInfoHeader.starttag == GetBlockStartTag(BlockTagSpartan.DeviceInfo) &&
+                    data.deviceInfoFooter.endtag == GetBlockEndTag(BlockTagSpartan.DeviceInfo) &&
                     data.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                     data.deviceInfoHeader.length > 0 &&
                     Crc16(0, blockBytes,offset, Marshal.SizeOf(data.deviceInfo)) == data.deviceInfoFooter.crc)
@@ -81,7 +81,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 }
                 // success is recorded for this block and then reset, so each block's missing-data
                 // flag depends only on its own checks.
-                error = SetParseErrors(error, ParseError.MissingDeviceInfo, success);
+                error = SetParseErrors(error, ParseError.DeviceInfo, success);
                 success = false;
                 // This advance happens even when the block above failed, because every block sits
                 // at a fixed position in the struct.
@@ -89,8 +89,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 // System Settings record
                 if (
-                    data.systemSettingsHeader.starttag == (int)BlockTagSpartan.SysSettingsTagStart &&
-                    data.systemSettingsFooter.endtag == (int)BlockTagSpartan.SysSettingsTagEnd &&
+                    data.systemSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.SystemSettings) &&
+                    data.systemSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.SystemSettings) &&
                     data.systemSettingsHeader.ver == SpartanConstants.SystemSettingsVersion3 &&
                     data.systemSettingsHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.systemSettings)) == data.systemSettingsFooter.crc)
@@ -100,14 +100,14 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     ++successCount;
                     success = true;
                 }
-                error = SetParseErrors(error, ParseError.MissingSystemSettings, success);
+                error = SetParseErrors(error, ParseError.SystemSettings, success);
                 success = false;
                 offset += Marshal.SizeOf(data.systemSettings) + Marshal.SizeOf(data.systemSettingsFooter) + Marshal.SizeOf(data.measurementSettingsHeader);
 
                 // Measurement settings
                 if (
-                    data.measurementSettingsHeader.starttag == (int)BlockTagSpartan.MeasSettingsTagStart &&
-                    data.measurementSettingsFooter.endtag == (int)BlockTagSpartan.MeasSettingsTagEnd &&
+                    data.measurementSettingsHeader.starttag == GetBlockStartTag(BlockTagSpartan.MeasSettings) &&
+                    data.measurementSettingsFooter.endtag == GetBlockEndTag(BlockTagSpartan.MeasSettings) &&
                     data.measurementSettingsHeader.ver == SpartanConstants.MeasSettingsVersion2 &&
                     data.measurementSettingsHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.measurementSettings)) == data.measurementSettingsFooter.crc)
@@ -132,15 +132,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 // record's properties reflect the corrected settings rather than the raw ones.
                 rec.AssignPropertiesFromStruct(rec.MeasSettings);   // must do this after fixing the standard
 
-                error = SetParseErrors(error, ParseError.MissingMeasurementSettings, success);
+                error = SetParseErrors(error, ParseError.MeasSettings, success);
                 success = false;
                 offset += Marshal.SizeOf(data.measurementSettings) + Marshal.SizeOf(data.measurementSettingsFooter) + Marshal.SizeOf(data.overallDataHeader);
 
 
                 // Overall Data
                 if (
-                    data.overallDataHeader.starttag == (int)BlockTagSpartan.OverallDataTagStart && 
-                    data.overallDataFooter.endtag == (int)BlockTagSpartan.OverallDataTagEnd && 
+                    data.overallDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Overall) && 
+                    data.overallDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Overall) && 
                     data.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                     data.overallDataHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.overallData)) == data.overallDataFooter.crc)
@@ -150,15 +150,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     ++successCount;
                     success = true;
                 }
-                error = SetParseErrors(error, ParseError.MissingOverallData, success);
+                error = SetParseErrors(error, ParseError.Overall, success);
                 success = false;
                 offset += Marshal.SizeOf(data.overallData) + Marshal.SizeOf(data.overallDataFooter) + Marshal.SizeOf(data.obaDataHeader);
 
 
                 // OBA Data
                 if (
-                    data.obaDataHeader.starttag == (int)BlockTagSpartan.ObaDataTagStart && 
-                    data.obaDataFooter.endtag == (int)BlockTagSpartan.ObaDataTagEnd && 
+                    data.obaDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.OBA) && 
+                    data.obaDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.OBA) && 
                     data.obaDataHeader.ver == 1 &&
                     data.obaDataHeader.length > 0)
                 {
@@ -184,15 +184,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     
                     rec.ObaData = tempOba;
                 }
-                error = SetParseErrors(error, ParseError.MissingObaData, success);
+                error = SetParseErrors(error, ParseError.OBA, success);
                 success = false;
                 offset += Marshal.SizeOf(data.obaData) + Marshal.SizeOf(data.obaDataFooter) + Marshal.SizeOf(data.excdDataHeader);
 
 
                 // EXCD Data
                 if (
-                    data.excdDataHeader.starttag == (int)BlockTagSpartan.ExcdDataTagStart &&
-                    data.excdDataFooter.endtag == (int)BlockTagSpartan.ExcdDataTagEnd && 
+                    data.excdDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.Excd) &&
+                    data.excdDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.Excd) && 
                     data.excdDataHeader.ver == SpartanConstants.ExcdDataVersion &&
                     data.excdDataHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.excdData)) == data.excdDataFooter.crc)
@@ -202,15 +202,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     ++successCount;
                     success = true;
                 }
-                error = SetParseErrors(error, ParseError.MissingExcdData, success);
+                error = SetParseErrors(error, ParseError.Excd, success);
                 success = false;
                 offset += Marshal.SizeOf(data.excdData) + Marshal.SizeOf(data.excdDataFooter) + Marshal.SizeOf(data.preCalDataHeader);
 
 
                 // Pre Cal
                 if (
-                    data.preCalDataHeader.starttag == (int)BlockTagSpartan.PrePostCalTagStart && 
-                    data.preCalDataFooter.endtag == (int)BlockTagSpartan.PrePostCalTagEnd && 
+                    data.preCalDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.PreCal) && 
+                    data.preCalDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.PreCal) && 
                     data.preCalDataHeader.ver == SpartanConstants.PrePostCalVersion &&
                     data.preCalDataHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.preCalData)) == data.preCalDataFooter.crc)
@@ -220,15 +220,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     ++successCount;
                     success = true;
                 }
-                error = SetParseErrors(error, ParseError.MissingPreCal, success);
+                error = SetParseErrors(error, ParseError.PreCal, success);
                 success = false;
                 offset += Marshal.SizeOf(data.preCalData) + Marshal.SizeOf(data.preCalDataFooter) + Marshal.SizeOf(data.postCalDataHeader);
 
 
                 // Post Cal
                 if (
-                    data.postCalDataHeader.starttag == (int)BlockTagSpartan.PrePostCalTagStart && 
-                    data.postCalDataFooter.endtag == (int)BlockTagSpartan.PrePostCalTagEnd && 
+                    data.postCalDataHeader.starttag == GetBlockStartTag(BlockTagSpartan.PostCal) && 
+                    data.postCalDataFooter.endtag == GetBlockEndTag(BlockTagSpartan.PostCal) && 
                     data.postCalDataHeader.ver == SpartanConstants.PrePostCalVersion &&
                     data.postCalDataHeader.length > 0 &&
                     Crc16(0, blockBytes, offset, Marshal.SizeOf(data.postCalData)) == data.postCalDataFooter.crc)
@@ -247,7 +247,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     ++successCount;
                     success=true;
                 }
-                error = SetParseErrors(error, ParseError.MissingPostCal, success);
+                error = SetParseErrors(error, ParseError.PostCal, success);
  
                 switch (successCount)
                 {

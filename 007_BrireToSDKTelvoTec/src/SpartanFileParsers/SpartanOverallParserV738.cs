@@ -20,8 +20,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 	/// payload and a footer, and the footer carries a CRC-16 of the payload. A block that fails its
 	/// header or footer check is logged in Issues and does not count as a success.
 	/// </summary>
-	[FileVersion(Version = SpartanFileBlockVersion.Spartan_FileV7)]
-	[FileSection(Section = SpartanFileBlock.OverallFile)]
+	[FileVersion(Version = SpartanFileBlockVersion.Overall738)]
+	[FileSection(Section = SpartanFileBlock.Overall)]
 	public class SpartanOverallParserV738 : SpartanOverallParserBase
 	{
 		/// <summary>
@@ -46,7 +46,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult parseResult = ParseResult.NoResult;
-			ParseError parseError = ParseError.NoError;
+			ParseError parseError = ParseError.None;
 
 			if (record is SpartanRecord dataRec)
 			{
@@ -99,116 +99,116 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 							// Each handler returns the updated success count and whether its block
 							// passed. A failing block sets only its own ParseError flag, and the
 							// loop goes on to the next block.
-							case BlockTagSpartan.DeviceInfoType:
+							case BlockTagSpartan.DeviceInfo:
 								(parseSuccesses, var parsePassed) = ParseDeviceInfo(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.DeviceInfoIssue;
+									parseError |= ParseError.DeviceInfo;
 								}
 								break;
-							case BlockTagSpartan.SysSettingsType:
+							case BlockTagSpartan.SystemSettings:
 								(parseSuccesses, parsePassed) = ParseSysSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.SysSetIssue;
+									parseError |= ParseError.SystemSettings;
 								}
 								break;
-							case BlockTagSpartan.MeasSettings2Type:
+							case BlockTagSpartan.MeasSettings:
 								(parseSuccesses, parsePassed) = ParseMeasSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.MeasSetIssue;
+									parseError |= ParseError.MeasSettings;
 								}
 								break;
-							case BlockTagSpartan.CustomReportSetting:
+							case BlockTagSpartan.CustomReportSettings:
 								(parseSuccesses, parsePassed) = ParseCustomReportSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
 									parseError |= ParseError.CustomReportSettings;
 								}
 								break;
-							case BlockTagSpartan.OverallDataType:
+							case BlockTagSpartan.Overall:
 								(parseSuccesses, parsePassed) = ParseOverallData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.OverallDataIssue;
+									parseError |= ParseError.Overall;
 								}
 								break;
-							case BlockTagSpartan.ObaDataV1Type:
+							case BlockTagSpartan.OBA:
 								(parseSuccesses, parsePassed) = ParseOba(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.ObaDataIssue;
+									parseError |= ParseError.OBA;
 								}
 								break;
-							case BlockTagSpartan.ExcdDataType:
+							case BlockTagSpartan.Excd:
 								(parseSuccesses, parsePassed) = ParseExcd(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.ExcdDataIssue;
+									parseError |= ParseError.Excd;
 								}
 								break;
-							case BlockTagSpartan.LnConfigType:
+							case BlockTagSpartan.LnConfig:
 								(parseSuccesses, parsePassed) = ParseLnConfigData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.LnConfigIssue;
+									parseError |= ParseError.LnConfig;
 								}
 								break;
-							case BlockTagSpartan.LnDataType:
+							case BlockTagSpartan.Ln:
 								(parseSuccesses, parsePassed) = ParseLnData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.LnDataIssue;
+									parseError |= ParseError.Ln;
 								}
 								break;
-							case BlockTagSpartan.DailyDataType:
+							case BlockTagSpartan.Daily:
 								(parseSuccesses, parsePassed) = ParseDaily(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.DailyNoiseDataIssue;
+									parseError |= ParseError.Daily;
 								}
 								break;
-							case BlockTagSpartan.ProfileDataType:
+							case BlockTagSpartan.ProfileData:
 								(parseSuccesses, parsePassed) = ParseProfile(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.ProfileDataIssue;
+									parseError |= ParseError.ProfileData;
 								}
 								break;
-							case BlockTagSpartan.PreCalType:
+							case BlockTagSpartan.PreCal:
 								(parseSuccesses, parsePassed) = ParsePreCal(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.PreCalIssue;
+									parseError |= ParseError.PreCal;
 								}
 								break;
-							case BlockTagSpartan.PostCalType:
+							case BlockTagSpartan.PostCal:
 								(parseSuccesses, parsePassed) = ParsePostCal(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.PostCalIssue;
+									parseError |= ParseError.PostCal;
 								}
 								break;
-							case BlockTagSpartan.RangeDataType:
+							case BlockTagSpartan.RangeData:
 								(parseSuccesses, parsePassed) = ParseRange(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.RangeDataIssue;
+									parseError |= ParseError.RangeData;
 								}
 								break;
-							case BlockTagSpartan.DeviceIdStringType:
+							case BlockTagSpartan.DeviceDesc:
 								(parseSuccesses, parsePassed) = ParseDeviceDesc(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.InfoStringIssue;
+									parseError |= ParseError.DeviceDesc;
 								}
 								break;
-							case BlockTagSpartan.AgencyApprovalInfoType:
+							case BlockTagSpartan.AgencyApproval:
 								(parseSuccesses, parsePassed) = ParseAgencyApproval(source, dataRec, overallBytes, parseSuccesses, blockHeader);
 								if (!parsePassed)
 								{
-									parseError |= ParseError.AgencyApprovalIssue;
+									parseError |= ParseError.AgencyApproval;
 								}
 								break;
 							// An unknown tag with a plausible length is skipped as payload plus
@@ -245,7 +245,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					// 3 gives CriticalError.
 					if (parseSuccesses >= ExpectedSuccesses)
 					{
-						parseResult = (parseError == ParseError.NoError) ? ParseResult.Success : ParseResult.SuccessWithError;
+						parseResult = (parseError == ParseError.None) ? ParseResult.Success : ParseResult.SuccessWithError;
 					}
 					else if (parseSuccesses > 3)
 					{
@@ -267,7 +267,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		private (int, bool) ParseDeviceDesc(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
 		{
 			var parsePassed = false;
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DeviceIdStringType, expectedLength: 0, minVersion: SpartanConstants.DeviceDescVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DeviceDesc, expectedLength: 0, minVersion: SpartanConstants.DeviceDescVersion);
 			if (testResult)
 			{
 				_ = source.Read(overallBytes, 0, blockHeader.length);
@@ -281,7 +281,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DeviceIdStringType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DeviceDesc, crc);
 
 				if (testResult)
 				{
@@ -315,7 +315,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.RangeDataType, 1, minVersion: SpartanConstants.RangeDataVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.RangeData, 1, minVersion: SpartanConstants.RangeDataVersion);
 			if (testResult)
 			{
 				var rangeData = new byte[blockHeader.length];
@@ -331,7 +331,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.RangeDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.RangeData, crc);
 
 				if (testResult)
 				{
@@ -472,7 +472,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PostCalType, 1, minVersion: SpartanConstants.PrePostCalVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PostCal, 1, minVersion: SpartanConstants.PrePostCalVersion);
 			if (testResult)
 			{
 				var postCal = new PrePostCalSpartan_v2_t();
@@ -484,7 +484,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				var crc = Crc.Crc16(0, overallBytes, 0, blockHeader.length);
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PostCalType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PostCal, crc);
 
 				if (testResult)
 				{
@@ -530,7 +530,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PreCalType, 1, minVersion: SpartanConstants.PrePostCalVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PreCal, 1, minVersion: SpartanConstants.PrePostCalVersion);
 			if (testResult)
 			{
 				var preCal = new PrePostCalSpartan_v2_t();
@@ -542,7 +542,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				var crc = Crc.Crc16(0, overallBytes, 0, blockHeader.length);
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PreCalType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PreCal, crc);
 
 				if (testResult)
 				{
@@ -576,7 +576,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ProfileDataType, 1, minVersion: SpartanConstants.ProfileDataVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ProfileData, 1, minVersion: SpartanConstants.ProfileDataVersion);
 			if (testResult)
 			{
 				var profData = new float[SpartanConstants.ProfileGraphPoints];
@@ -592,7 +592,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ProfileDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ProfileData, crc);
 
 				if (testResult)
 				{
@@ -627,7 +627,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DailyDataType, 1, minVersion: SpartanConstants.DailyDataVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Daily, 1, minVersion: SpartanConstants.DailyDataVersion);
 			if (testResult)
 			{
 				var daily = new DailyNoise_t();
@@ -643,7 +643,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DailyDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Daily, crc);
 
 				if (testResult)
 				{
@@ -673,7 +673,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.LnConfigType, 1, minVersion: SpartanConstants.LnConfigVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.LnConfig, 1, minVersion: SpartanConstants.LnConfigVersion);
 			if (testResult)
 			{
 				var isLnEnabled = new LnStatConfig_t();
@@ -685,7 +685,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.LnConfigType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.LnConfig, crc);
 
 				if (testResult)
 				{
@@ -715,7 +715,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.LnDataType, 1, minVersion: SpartanConstants.LnDataVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Ln, 1, minVersion: SpartanConstants.LnDataVersion);
 			if (testResult)
 			{
 				var ln = new LnDataSpartan_t();
@@ -727,7 +727,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.LnDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Ln, crc);
 
 				if (testResult)
 				{
@@ -757,7 +757,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ExcdDataType, 1, minVersion: SpartanConstants.ExcdDataVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Excd, 1, minVersion: SpartanConstants.ExcdDataVersion);
 			if (testResult)
 			{
 				var excd = new ExcdDataSpartan_t();
@@ -769,7 +769,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				var crc = Crc.Crc16(0, overallBytes, 0, blockHeader.length);
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ExcdDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Excd, crc);
 
 				if (testResult)
 				{
@@ -803,7 +803,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ObaDataV1Type, 1, minVersion: SpartanConstants.ObaDataVersion1);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.OBA, 1, minVersion: SpartanConstants.ObaDataVersion1);
 			if (testResult)
 			{
 				var oba = new ObaDataSpartan_t();
@@ -815,7 +815,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ObaDataV1Type, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.OBA, crc);
 
 				if (testResult)
 				{
@@ -853,7 +853,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.OverallDataType, 1, minVersion: SpartanConstants.OverallDataVersionV1);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Overall, 1, minVersion: SpartanConstants.OverallDataVersionV1);
 			if (testResult)
 			{
 				var ovd = new OverallDataSpartanv1_t();
@@ -865,7 +865,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.OverallDataType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Overall, crc);
 
 				if (testResult)
 				{
@@ -896,7 +896,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		private (int, bool) ParseCustomReportSettings(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
 		{
 			var parsePassed = false;
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.CustomReportSetting, 1, minVersion: SpartanConstants.CustomReportSettingsVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.CustomReportSettings, 1, minVersion: SpartanConstants.CustomReportSettingsVersion);
 			if (testResult)
 			{
 				var customReportSettings = new CustomReportSettingsSpartan_t();
@@ -907,7 +907,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				var crc = Crc.Crc16(0, overallBytes, 0, blockHeader.length);
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.CustomReportSetting, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.CustomReportSettings, crc);
 
 				if (testResult)
 				{
@@ -946,7 +946,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		private (int, bool) ParseMeasSettings(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
 		{
 			var parsePassed = false;
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.MeasSettings2Type, 1, minVersion: SpartanConstants.MeasSettingsVersion2);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.MeasSettings, 1, minVersion: SpartanConstants.MeasSettingsVersion2);
 			if (testResult)
 			{
 				var v2MeasSettings = new MeasSettingsSpartanV2_t();
@@ -960,7 +960,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.MeasSettings2Type, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.MeasSettings, crc);
 
 				if (testResult)
 				{
@@ -999,7 +999,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.SysSettingsType, 1, minVersion: SpartanConstants.SystemSettingsVersion3);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.SystemSettings, 1, minVersion: SpartanConstants.SystemSettingsVersion3);
 			if (testResult)
 			{
 				var sysSettings = new SysSettingsSpartanV3_t();
@@ -1011,7 +1011,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.SysSettingsType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.SystemSettings, crc);
 
 				if (testResult)
 				{
@@ -1045,7 +1045,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DeviceInfoType, 1, minVersion: SpartanConstants.DeviceInfoVersion1);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DeviceInfo, 1, minVersion: SpartanConstants.DeviceInfoVersion1);
 			if (testResult)
 			{
 				var deviceInfo = new DeviceInfoSpartan_t();
@@ -1059,7 +1059,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DeviceInfoType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DeviceInfo, crc);
 
 				if (testResult)
 				{
@@ -1112,7 +1112,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		{
 			var parsePassed = false;
 
-			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.AgencyApprovalInfoType, 1, minVersion: SpartanConstants.AgencyApprovalParserVersion);
+			(bool testResult, var testMessage) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.AgencyApproval, 1, minVersion: SpartanConstants.AgencyApprovalParserVersion);
 			if (testResult)
 			{
 				var approvalInfo = new PTBInfo_t();
@@ -1124,7 +1124,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 				_ = source.Read(overallBytes, 0, BlockFooterSize);
 				var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes);
-				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.AgencyApprovalInfoType, crc);
+				(testResult, testMessage) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.AgencyApproval, crc);
 
 				if (testResult)
 				{

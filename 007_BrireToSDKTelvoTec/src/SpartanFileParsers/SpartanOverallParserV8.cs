@@ -16,8 +16,8 @@ using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers;
 
-[FileVersion(Version = SpartanFileBlockVersion.Overall08)]
-[FileVersion(Version = SpartanFileBlockVersion.Overall09)]
+[FileVersion(Version = SpartanFileBlockVersion.Overall8)]
+[FileVersion(Version = SpartanFileBlockVersion.Overall9)]
 [FileVersion(Version = SpartanFileBlockVersion.Overall10)]
 [FileVersion(Version = SpartanFileBlockVersion.Overall11)]
 [FileVersion(Version = SpartanFileBlockVersion.Overall12)]
@@ -28,7 +28,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers;
 [FileVersion(Version = SpartanFileBlockVersion.Overall17)]
 [FileVersion(Version = SpartanFileBlockVersion.Overall18)]
 [FileVersion(Version = SpartanFileBlockVersion.Overall19)]
-[FileSection(Section = SpartanFileBlock.Root)]
+[FileSection(Section = SpartanFileBlock.Overall)]
 public class SpartanOverallParserV8 : SpartanOverallParserBase
 {
     OverallDataFileSpartan_t _overallFile;
@@ -41,10 +41,10 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
         _blockVersion = blockVersion;
         // Files below Overall08, and Overall738, use the older layouts. Several block parsers read
         // extra V1/V2/V3 structs into _overallV7 when this is set.
-        _is730DataFile = _blockVersion < SpartanFileBlockVersion.Overall08 || _blockVersion == SpartanFileBlockVersion.Overall738;
+        _is730DataFile = _blockVersion < SpartanFileBlockVersion.Overall8 || _blockVersion == SpartanFileBlockVersion.Overall738;
 
         ParseResult parseResult = ParseResult.NoResult;
-        ParseError parseError = ParseError.NoError;
+        ParseError parseError = ParseError.None;
         if (record is SpartanRecord dataRec && manifestEntry.length > 0)
         {
             source.Position = manifestEntry.startOffset;
@@ -89,129 +89,129 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
                         bool result12;
                         (parseSuccesses, result12) = ParseDeviceInfo(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result12)
-                            parseError |= ParseError.DeviceInfoError;
+                            parseError |= ParseError.DeviceInfo;
                         break;
-                    case BlockTagSpartan.SysSettings :
+                    case BlockTagSpartan.SystemSettings :
                         bool result1;
                         (parseSuccesses, result1) = ParseSysSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result1)
-                            parseError |= ParseError.SysSettingsError;
+                            parseError |= ParseError.SystemSettings;
                         break;
                     case BlockTagSpartan.MeasSettings :
                         bool result2;
                         (parseSuccesses, result2) = ParseMeasSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result2)
-                            parseError |= ParseError.MeasSettingsError;
+                            parseError |= ParseError.MeasSettings;
                         break;
                     case BlockTagSpartan.CustomReportSettings:
                         bool result26;
                         (parseSuccesses, result26) = ParseCustomReportSettings(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result26)
-                            parseError |= ParseError.CustomReportSettingsError;
+                            parseError |= ParseError.CustomReportSettings;
                         break;
-                    case BlockTagSpartan.OverallData :
+                    case BlockTagSpartan.Overall :
                         bool result3;
                         (parseSuccesses, result3) = ParseOverallData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result3)
-                            parseError |= ParseError.OverallDataError;
+                            parseError |= ParseError.Overall;
                         break;
-                    case BlockTagSpartan.ObaData48 :
+                    case BlockTagSpartan.OBA :
                         bool result4;
                         (parseSuccesses, result4) = ParseOba(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result4)
-                            parseError |= ParseError.ObaDataError;
+                            parseError |= ParseError.OBA;
                         break;
-                    case BlockTagSpartan.ExcdData :
+                    case BlockTagSpartan.Excd :
                         bool result13;
                         (parseSuccesses, result13) = ParseExcd(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result13)
-                            parseError |= ParseError.ExcdDataError;
+                            parseError |= ParseError.Excd;
                         break;
                     case BlockTagSpartan.LnConfig :
                         bool result25;
                         (parseSuccesses, result25) = ParseLnConfigData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result25)
-                            parseError |= ParseError.LnConfigDataError;
+                            parseError |= ParseError.LnConfig;
                         break;
-                    case BlockTagSpartan.LnData :
+                    case BlockTagSpartan.Ln :
                         bool result14;
                         (parseSuccesses, result14) = ParseLnData(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result14)
-                            parseError |= ParseError.LnDataError;
+                            parseError |= ParseError.Ln;
                         break;
-                    case BlockTagSpartan.DailyData :
+                    case BlockTagSpartan.Daily :
                         bool result15;
                         (parseSuccesses, result15) = ParseDaily(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result15)
-                            parseError |= ParseError.DailyDataError;
+                            parseError |= ParseError.Daily;
                         break;
-                    case BlockTagSpartan.PostCal :
+                    case BlockTagSpartan.ProfileData :
                         bool result16;
                         (parseSuccesses, result16) = ParseProfile(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result16)
-                            parseError |= ParseError.ProfileDataError;
+                            parseError |= ParseError.ProfileData;
                         break;
                     // PreCalData must be parsed before PostCalData for the post-cal deviation
                     // check to compare against real pre-cal sensitivity.
-                    case BlockTagSpartan.PreCalData :
+                    case BlockTagSpartan.PreCal :
                         bool result7;
                         (parseSuccesses, result7) = ParsePreCal(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result7)
-                            parseError |= ParseError.PreCalDataError;
+                            parseError |= ParseError.PreCal;
                         break;
-                    case BlockTagSpartan.PostCalData :
+                    case BlockTagSpartan.PostCal :
                         bool result8;
                         (parseSuccesses, result8) = ParsePostCal(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result8)
-                            parseError |= ParseError.PostCalDataError;
+                            parseError |= ParseError.PostCal;
                         break;
                     case BlockTagSpartan.CalCheckHistory :
                         bool result31;
                         (parseSuccesses, result31) = ParseCalCheckHistory(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result31)
-                            parseError |= ParseError.CalCheckHistoryError;
+                            parseError |= ParseError.CalCheckHistory;
                         break;
                     case BlockTagSpartan.RangeData :
                         bool result9;
                         (parseSuccesses, result9) = ParseRange(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result9)
-                            parseError |= ParseError.RangeDataError;
+                            parseError |= ParseError.RangeData;
                         break;
                     case BlockTagSpartan.DeviceDesc :
                         bool result18;
                         (parseSuccesses, result18) = ParseDeviceDesc(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result18)
-                            parseError |= ParseError.DeviceDescError;
+                            parseError |= ParseError.DeviceDesc;
                         break;
-                    case BlockTagSpartan.AgencyDisclaimer :
+                    case BlockTagSpartan.AgencyApproval :
                         bool result24;
                         (parseSuccesses, result24) = ParseAgencyApproval(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result24)
-                            parseError |= ParseError.AgencyDisclaimerError;
+                            parseError |= ParseError.AgencyApproval;
                         break;
                     case BlockTagSpartan.RoomsOba:
                         bool result27;
                         (parseSuccesses, result27) = ParseRoomsOba(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result27)
-                            parseError |= ParseError.RoomsObaError;
+                            parseError |= ParseError.RoomsOba;
                         break;
                     case BlockTagSpartan.RoomsNc:
                         bool result28;
                         (parseSuccesses, result28) = ParseRoomsNc(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result28)
-                            parseError |= ParseError.RoomsNcError;
+                            parseError |= ParseError.RoomsNc;
                         break;
                     case BlockTagSpartan.RoomsRc:
                         bool result29;
                         (parseSuccesses, result29) = ParseRoomsRc(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result29)
-                            parseError |= ParseError.RoomsRcError;
+                            parseError |= ParseError.RoomsRc;
                         break;
                     case BlockTagSpartan.RoomsNr:
                         bool result30;
                         (parseSuccesses, result30) = ParseRoomsNr(source, dataRec, overallBytes, parseSuccesses, blockHeader);
                         if (!result30)
-                            parseError |= ParseError.RoomsNrError;
+                            parseError |= ParseError.RoomsNr;
                         break;
                     default:
                         // Unknown tags with a plausible length are skipped whole, payload plus one
@@ -247,7 +247,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             // was raised. From 4 to 10 gives ParseError, and 3 or fewer gives CriticalError. For
             // example, 11 good blocks plus one bad CRC on RoomsNr gives PartialSuccess.
             if (parseSuccesses >= ExpectedSuccesses)
-                parseResult = parseError == ParseError.NoError ? ParseResult.FullSuccess : ParseResult.PartialSuccess;
+                parseResult = parseError == ParseError.None ? ParseResult.FullSuccess : ParseResult.PartialSuccess;
             else if (parseSuccesses > 3)
                 parseResult = ParseResult.ParseError;
             else
@@ -500,7 +500,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParsePostCal(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PostCalData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PostCal, 1, 1);
 
         if (success)
         {
@@ -513,7 +513,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PostCalData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PostCal, crc);
             if (success)
             {
                 // Post Cal deviation was incorrectly calculated for awhile as a remnant of CAvarage deviation
@@ -547,7 +547,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParsePreCal(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PreCalData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.PreCal, 1, 1);
 
         if (success)
         {
@@ -560,7 +560,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PreCalData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.PreCal, crc);
             if (success)
             {
                 dataRec.PreCal = overall;
@@ -634,7 +634,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseDaily(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.DailyData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Daily, 1, 1);
 
         if (success)
         {
@@ -647,7 +647,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.DailyData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Daily, crc);
             if (success)
             {
                 // Daily values reach the record only after a CRC match. The file struct keeps them
@@ -718,7 +718,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseLnData(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.LnData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Ln, 1, 1);
 
         if (success)
         {
@@ -731,7 +731,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.LnData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Ln, crc);
             if (success)
             {
                 dataRec.AssignPropertiesFromStruct(overall);
@@ -758,7 +758,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseExcd(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ExcdData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Excd, 1, 1);
 
         if (success)
         {
@@ -771,7 +771,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ExcdData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Excd, crc);
             if (success)
             {
                 dataRec.AssignPropertiesFromStruct(overall);
@@ -798,7 +798,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseOba(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.ObaData48, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.OBA, 1, 1);
 
         if (success)
         {
@@ -811,7 +811,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.ObaData48, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.OBA, crc);
             if (success)
             {
                 ++parseSuccesses;
@@ -839,7 +839,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseOverallData(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.OverallData, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.Overall, 1, 1);
 
         if (success)
         {
@@ -850,12 +850,12 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             // and converted to the current struct for the record.
             switch (_blockVersion)
             {
-                case  < SpartanFileBlockVersion.Overall08 or SpartanFileBlockVersion.Overall738 :
+                case  < SpartanFileBlockVersion.Overall8 or SpartanFileBlockVersion.Overall738 :
                     var overallv1 = TaldeFen.ByteArrayToStruct<OverallDataSpartanv1_t>(overallBytes, 0);
                     overall = overallv1;
                     _overallV7.overallData = overallv1;
                     break;
-                case  >= SpartanFileBlockVersion.Overall08 :
+                case  >= SpartanFileBlockVersion.Overall8 :
                     overall = TaldeFen.ByteArrayToStruct<OverallDataSpartan_t>(overallBytes, 0);
                     break;
             }
@@ -865,7 +865,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.OverallData, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.Overall, crc);
             // Overall levels are applied to the record before the footer result is checked, so
             // they are present even after a CRC failure.
             dataRec.AssignPropertiesFromStruct(overall);
@@ -905,12 +905,12 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             // current struct. Newer versions read it directly.
             switch (_blockVersion)
             {
-                case  < SpartanFileBlockVersion.Overall08 or SpartanFileBlockVersion.Overall738 :
+                case  < SpartanFileBlockVersion.Overall8 or SpartanFileBlockVersion.Overall738 :
                     var measoverallv1 = TaldeFen.ByteArrayToStruct<MeasSettingsSpartanV2_t>(overallBytes, 0);
                     overall = measoverallv1;
                     _overallV7.measurementSettings = measoverallv1;
                     break;
-                case  >= SpartanFileBlockVersion.Overall08 :
+                case  >= SpartanFileBlockVersion.Overall8 :
                     overall = TaldeFen.ByteArrayToStruct<MeasSettingsSpartan_t>(overallBytes, 0);
                     break;
             }
@@ -1005,7 +1005,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseSysSettings(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.SysSettings, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.SystemSettings, 1, 1);
 
         if (success)
         {
@@ -1025,7 +1025,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.SysSettings, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.SystemSettings, crc);
             if (success)
             {
                 dataRec.AssignPropertiesFromStruct(overall);
@@ -1117,7 +1117,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     private (int, bool) ParseAgencyApproval(Stream source, SpartanRecord dataRec, byte[] overallBytes, int parseSuccesses, BlockHeaderSpartan_t blockHeader)
     {
         bool parsed = false;
-        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.AgencyDisclaimer, 1, 1);
+        var (success, msg) = VerifyBlockHeader(dataRec, blockHeader, BlockTagSpartan.AgencyApproval, 1, 1);
 
         if (success)
         {
@@ -1130,7 +1130,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             source.Read(overallBytes, 0, BlockFooterSize);
             var blockFooter = TaldeFen.ByteArrayToStruct<BlockFooterSpartan_t>(overallBytes, 0);
 
-            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.AgencyDisclaimer, crc);
+            (success, msg) = VerifyBlockFooter(dataRec, blockFooter, BlockTagSpartan.AgencyApproval, crc);
             if (success)
             {
                 // Agency approval fields reach the record only after a CRC match. For Sound Expert

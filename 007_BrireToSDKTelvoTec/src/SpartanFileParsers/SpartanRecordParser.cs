@@ -190,26 +190,26 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// </summary>
         public BlockTagSpartan ManifestTagToBlockTag(SpartanFileBlock manifestTag)
         {
-            BlockTagSpartan blockTag = BlockTagSpartan.D_LOG_BEGIN;
+            BlockTagSpartan blockTag = BlockTagSpartan.DeviceInfo;
             switch (manifestTag)
             {
-                case SpartanFileBlock.BASIC_D_LOG:
-                    blockTag = BlockTagSpartan.D_LOG_BEGIN;
+                case SpartanFileBlock.Overall:
+                    blockTag = BlockTagSpartan.DeviceInfo;
                     break;
-                case SpartanFileBlock.SLOG:
-                    blockTag = BlockTagSpartan.SLOG_BEGIN;
+                case SpartanFileBlock.SessionLog:
+                    blockTag = BlockTagSpartan.SessionLog;
                     break;
-                case SpartanFileBlock.NOTE_FILE:
-                    blockTag = BlockTagSpartan.NOTE_BEGIN;
+                case SpartanFileBlock.Note:
+                    blockTag = BlockTagSpartan.Notes;
                     break;
-                case SpartanFileBlock.DIGESTED_D_LOG:
-                    blockTag = BlockTagSpartan.HIST_BEGIN;
+                case SpartanFileBlock.TimeHistory:
+                    blockTag = BlockTagSpartan.TimeHist;
                     break;
-                case SpartanFileBlock.SREC:
-                    blockTag = BlockTagSpartan.SREC_BEGIN;
+                case SpartanFileBlock.SoundRecords:
+                    blockTag = BlockTagSpartan.SoundRecords;
                     break;
-                case SpartanFileBlock.MeasurementRecord:
-                    blockTag = BlockTagSpartan.MEAS_REC_BEGIN;
+                case SpartanFileBlock.MeasHist:
+                    blockTag = BlockTagSpartan.MeasHistData;
                     break;
             }
             return blockTag;
@@ -224,22 +224,22 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             string blockName = string.Empty;
             switch (manifestTag)
             {
-                case SpartanFileBlock.BASIC_D_LOG:
+                case SpartanFileBlock.Overall:
                     blockName = "";
                     break;
-                case SpartanFileBlock.SLOG:
+                case SpartanFileBlock.SessionLog:
                     blockName = "SLOG";
                     break;
-                case SpartanFileBlock.NOTE_FILE:
+                case SpartanFileBlock.Note:
                     blockName = "NOTE";
                     break;
-                case SpartanFileBlock.DIGESTED_D_LOG:
+                case SpartanFileBlock.TimeHistory:
                     blockName = "TIMEHIST";
                     break;
-                case SpartanFileBlock.SREC:
+                case SpartanFileBlock.SoundRecords:
                     blockName = "SREC";
                     break;
-                case SpartanFileBlock.MeasurementRecord:
+                case SpartanFileBlock.MeasHist:
                     blockName = "Meas";
                     break;
             }
@@ -368,7 +368,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                 }
                                 // Handle the case where we parsed the overall data only, that is technically a partial parse. Let's call it a success,
                                 // but set the possible measurement flag.
-                                if (t.sectionAtt.Section == SpartanFileBlock.OverallData && (readResult == ParseResult.Success || readResult == ParseResult.ParseError))
+                                if (t.sectionAtt.Section == SpartanFileBlock.Overall && (readResult == ParseResult.Success || readResult == ParseResult.ParseError))
                                 {
                                     possibleMeasurementRecord = true;
                                 }
@@ -469,7 +469,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             }
                         }
                     }
-                    if (blockSelection.HasFlag(SpartanFileBlock.ALL_BLOCKS))
+                    if (blockSelection.HasFlag(SpartanFileBlock.All))
                     {
                         // Notes and markers are merged only for a full parse.
                         // ExtractNotesAndMarkers runs once per meta record, because it sets
@@ -503,7 +503,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // Make sure we're trying to read a section that is worth something.
                     if (manifestEntry.startOffset >= 0 && manifestEntry.startOffset < source.Length)
                     {
-                        SpartanFileBlockVersion ver = SpartanFileBlockVersion.NO_BLOCK;
+                        SpartanFileBlockVersion ver = SpartanFileBlockVersion.Unknown;
                         bool bHeader = false;
                         source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                         // A single buffer serves both header shapes. The block is identified
@@ -539,7 +539,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             }
                             if (null != parser)
                             {
-                                if (section.section.Section == SpartanFileBlock.OverallData) {
+                                if (section.section.Section == SpartanFileBlock.Overall) {
                                     rec.OverallDataVer = fileHeader.ver;
                                 }
                             (ParseResult readResult, ParseError parseError) = parser().Parse(source, ver, manifestEntry, rec);

@@ -16,8 +16,8 @@ using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-	[FileVersion(Version = SpartanFileBlockVersion.Version1)]
-	[FileSection(Section = SpartanFileBlock.SpartanSessionLog)]
+	[FileVersion(Version = SpartanFileBlockVersion.SessLog1)]
+	[FileSection(Section = SpartanFileBlock.SessionLog)]
 	public class SpartanSessionLogParser : SpartanRecordParser
 	{
 
@@ -26,15 +26,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.Success;
-			ParseError err = ParseError.Ok;
+			ParseError err = ParseError.None;
 
 			if (manifestEntry.length > 0)
 			{
 				source.Position = manifestEntry.startOffset;
 				long startPos = source.Position;
 
-				int startTag = GetBlockStartTag(BlockTagSpartan.SPARTAN_SESSION_LOG);
-				int endTag = GetBlockEndTag(BlockTagSpartan.SPARTAN_SESSION_LOG);
+				int startTag = GetBlockStartTag(BlockTagSpartan.SessionLog);
+				int endTag = GetBlockEndTag(BlockTagSpartan.SessionLog);
 
 				//verify header
 				FileInfoHeaderSpartan_t fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
@@ -45,7 +45,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					record.SessionLog = new List<SessionLogEntry_t>();
 
 					BlockHeaderSpartan_t blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SPARTAN_SESSION_LOG);
+					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SessionLog);
 					if (good)
 					{
 						byte[] blockBytes = new byte[manifestEntry.length - FileHeaderSize - BlockHeaderSize - BlockFooterSize];
@@ -70,14 +70,14 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					{
 						record.Issues.Add(message);
 						ok = ParseResult.ParseError;
-						err = ParseError.BadSessionLog;
+						err = ParseError.SessionLog;
 
                     }
 				}
 				else
 				{
 					ok = ParseResult.BadFileHeader;
-                    err = ParseError.BadSessionLog;
+                    err = ParseError.SessionLog;
 
                 }
 			}

@@ -15,8 +15,8 @@ using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-	[FileVersion(Version = SpartanFileBlockVersion.Version1)]
-	[FileSection(Section = SpartanFileBlock.SoundRecordBlock)]
+	[FileVersion(Version = SpartanFileBlockVersion.SRec1)]
+	[FileSection(Section = SpartanFileBlock.SoundRecords)]
 	public class SpartanSoundRecordParser : SpartanRecordParser
 	{
 		#region "ISpartanRecordParser interface implementation"
@@ -26,15 +26,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.NoResult;
-			ParseError err = ParseError.Ok;
+			ParseError err = ParseError.None;
 
 			if (manifestEntry.length > 0)
 			{
 				source.Position = manifestEntry.startOffset;
 				long startPos = source.Position;
 
-				int startTag = GetBlockStartTag(BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
-				int endTag = GetBlockEndTag(BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
+				int startTag = GetBlockStartTag(BlockTagSpartan.SoundRecords);
+				int endTag = GetBlockEndTag(BlockTagSpartan.SoundRecords);
 
 				FileInfoHeaderSpartan_t fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
 
@@ -69,7 +69,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					}
 
 					BlockHeaderSpartan_t blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
+					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SoundRecords);
 
 					if (good)
 					{
@@ -85,7 +85,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 						BlockFooterSpartan_t blockFooter = source.ReadStruct<BlockFooterSpartan_t>();
 
 						uint recCrc16 = (uint)blockFooter.crc;
-						(good, message) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER, recCrc16);
+						(good, message) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.SoundRecords, recCrc16);
 
 						if (good)
 						{
@@ -97,12 +97,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 						}
 						else
 						{
-							if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecordBlock, source, ref manifestEntry))
+							if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecords, source, ref manifestEntry))
 							{
 								source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 							}
 							ok = ParseResult.ParseError;
-							err = ParseError.BadSoundRecord;
+							err = ParseError.SoundRec;
 							record.Issues.Add(message);
 							record.SoundRecords.Add(null);
 						}
@@ -111,12 +111,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					{
 						record.Issues.Add(message);
 						record.SoundRecords.Add(null);
-						if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecordBlock, source, ref manifestEntry))
+						if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecords, source, ref manifestEntry))
 						{
 							source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 						}
 						ok = ParseResult.ParseError;
-						err = ParseError.BadSoundRecord;
+						err = ParseError.SoundRec;
                     }
 
 					fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();

@@ -12,14 +12,14 @@ using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-	[FileVersion(Version = SpartanFileBlockVersion.Version1)]
-	[FileSection(Section = SpartanFileBlock.TimehistBlock)]
+	[FileVersion(Version = SpartanFileBlockVersion.TimeHist1)]
+	[FileSection(Section = SpartanFileBlock.TimeHistory)]
 	public class SpartanTimeHistParserV1 : SpartanRecordParser
 	{
 		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.NoResult;
-			ParseError error = ParseError.Ok;
+			ParseError error = ParseError.None;
 			if (record is SpartanRecord spartanRecordX21 && manifestEntry.length > 0)
 			{
 
@@ -37,12 +37,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				}
 				else
 				{
-					(bool good, string message) = VerifyBlockHeader(blockHeader, spartanRecordX21, BlockTagSpartan.SPARTAN_TIME_HISTORY);
+					(bool good, string message) = VerifyBlockHeader(blockHeader, spartanRecordX21, BlockTagSpartan.TimeHist);
 					if (good)
 					{
 						//if we don't have a header, ...
 						continueParsing = true;
-						spartanRecordX21.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.SPARTAN_TIME_HISTORY.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
+						spartanRecordX21.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.TimeHist.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
 						source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 					}
 					else
@@ -66,7 +66,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					while (source.Position < startOffset + manifestEntry.length)
 					{
 						blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-						(bool good, string message) = VerifyBlockHeader(blockHeader, spartanRecordX21, BlockTagSpartan.SPARTAN_TIME_HISTORY);
+						(bool good, string message) = VerifyBlockHeader(blockHeader, spartanRecordX21, BlockTagSpartan.TimeHist);
 
 						if (good)
 						{
@@ -85,7 +85,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								if (spartanRecordX21.MetricMetaMapping == null)
 								{
 									var map = TimeHistoryEntry_t.MapMetricData(timeHistOverhead.metricEnabledFlags, TimeHistoryMetricFlags_B2.OFF,
-										TimeHistoryMetricFlags_B3.OFF, TimeHistoryMetricFlags_B4.OFF, false, SpartanFileBlockVersion.Version1);
+										TimeHistoryMetricFlags_B3.OFF, TimeHistoryMetricFlags_B4.OFF, false, SpartanFileBlockVersion.TimeHist1);
 									spartanRecordX21.MetricMetaMapping = map;
 									twaOn = map.FindIndex(m => m.Id == MetricId.TWAON);
 									twaOff = map.FindIndex(m => m.Id == MetricId.TWAOFF);
@@ -128,16 +128,16 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 							else
 							{
 								ok = ParseResult.ParseError;
-								spartanRecordX21.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.SPARTAN_TIME_HISTORY.GetLocalizedDisplayString()));
-								error = ParseError.BadTimeHist;
+								spartanRecordX21.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
+								error = ParseError.TimeHistory;
 							}
 						}
 						else
 						{
 							record.Issues.Add(message);
 							ok = ParseResult.ParseError;
-							error = ParseError.BadTimeHist;
-							if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimehistBlock, source, ref manifestEntry))
+							error = ParseError.TimeHistory;
+							if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory, source, ref manifestEntry))
 							{
 								source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 							}

@@ -13,8 +13,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     /// <summary>
     /// V2 time history parser.
     /// </summary>
-    [FileVersionAttribute(Version = SpartanFileBlockVersion.SpartanFileBlockVersionV2)]
-    [FileSectionAttribute(Section = SpartanFileBlock.TimeHistoryBlock)]
+    [FileVersionAttribute(Version = SpartanFileBlockVersion.TimeHist2)]
+    [FileSectionAttribute(Section = SpartanFileBlock.TimeHistory)]
     public class SpartanTimeHistParserV2 : SpartanRecordParser
     {
         public override (ParseResult result, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
@@ -43,11 +43,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     // A valid block header in place of the file header is still parsed, but the
                     // mismatch is logged as an issue.
-                    var (blockHeaderValid, result1) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHistoryBlock);
+                    var (blockHeaderValid, result1) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHist);
                     if (blockHeaderValid)
                     {
                         metaDataValid = true;
-                        sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
+                        sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.TimeHist.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
                         // Rewind so the loop below reads the first block header from the section
                         // start.
                         positionResetIndex = source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
@@ -71,7 +71,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     while (source.Position < positionBlock + manifestEntry.length)
                     {
                         blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                        var (blockHeaderValid1, result2) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHistoryBlock);
+                        var (blockHeaderValid1, result2) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHist);
                         if (blockHeaderValid1)
                         {
                             // Reject negative lengths and lengths past the end of the stream
@@ -81,8 +81,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             {
                                 sourceRecord.Issues.Add(result2);
                                 result = ParseResult.ParseError;
-                                parseError = ParseError.CrcError;
-                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString()));
+                                parseError = ParseError.TimeHistory;
+                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
                                 goto Next;
                             }
 
@@ -96,8 +96,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             {
                                 sourceRecord.Issues.Add(result2);
                                 result = ParseResult.ParseError;
-                                parseError = ParseError.CrcError;
-                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString()));
+                                parseError = ParseError.TimeHistory;
+                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
                                 goto Next;
                             }
 
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                                                                  0,
                                                                                  0,
                                                                                  false,
-                                                                                 SpartanFileBlockVersion.SpartanFileBlockVersionV2);
+                                                                                 SpartanFileBlockVersion.TimeHist2);
                                 sourceRecord.MetricMetaMapping = metricMapping;
                                 time2Index = metricMapping.FindIndex(m => m.Id == MetricId.Time2);
                                 time8Index = metricMapping.FindIndex(m => m.Id == MetricId.Time8);
@@ -183,11 +183,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         else
                         {
                             result = ParseResult.ParseError;
-                            parseError = ParseError.CrcError;
+                            parseError = ParseError.TimeHistory;
                             // On a bad header, PanicInTheParser may move manifestEntry to a
                             // recovery point and resume there. Otherwise parsing of this section
                             // ends.
-                            if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistoryBlock, source, ref manifestEntry))
+                            if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory, source, ref manifestEntry))
                             {
                                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                             }

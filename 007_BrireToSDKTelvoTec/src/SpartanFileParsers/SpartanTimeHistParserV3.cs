@@ -11,8 +11,8 @@ using MetaData = BrireTo.SDK.LorvaDex.MetaData;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-    [FileVersionAttribute(Version = SpartanFileBlockVersion.SpartanFileBlockVersionV3)]
-    [FileSectionAttribute(Section = SpartanFileBlock.TimeHistoryBlock)]
+    [FileVersionAttribute(Version = SpartanFileBlockVersion.TimeHist3)]
+    [FileSectionAttribute(Section = SpartanFileBlock.TimeHistory)]
     public class SpartanTimeHistParserV3 : SpartanRecordParser
     {
         public override (ParseResult result, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
@@ -36,11 +36,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     // A valid block header in place of the file header is accepted, but the
                     // mismatch is recorded as an issue.
-                    var (blockHeaderValid, headerErrorString) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHistoryBlock);
+                    var (blockHeaderValid, headerErrorString) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHist);
                     if (blockHeaderValid)
                     {
                         metaDataValid = true;
-                        sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
+                        sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_BAD_HEADER, BlockTagSpartan.TimeHist.GetLocalizedDisplayString() + " File Header", ((BlockTagSpartan)(blockHeader.starttag - 730000000)).GetLocalizedDisplayString() + " Block Header"));
                         // Rewind so the loop's first header read starts at the section start.
                         positionResetIndex = source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                     }
@@ -66,7 +66,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     while (source.Position < positionBlock + manifestEntry.length)
                     {
                         blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                        var (blockHeaderValid, result1) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHistoryBlock);
+                        var (blockHeaderValid, result1) = VerifyBlockHeader(blockHeader, sourceRecord, BlockTagSpartan.TimeHist);
                         if (blockHeaderValid)
                         {
                             // Negative lengths and lengths beyond the stream are rejected before
@@ -74,8 +74,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             if (blockHeader.length < 0 || blockHeader.length > source.Length - source.Position)
                             {
                                 result = ParseResult.ParseError;
-                                parseError = ParseError.CrcError;
-                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString()));
+                                parseError = ParseError.TimeHistory;
+                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
                                 goto SkipToNextBlock;
                             }
 
@@ -88,8 +88,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             if (Crc.Crc16(0, timeHistoryCrcBlock) != fileFooter.crc || blockHeader.starttag != 730000007 || fileFooter.endtag != -729999993)
                             {
                                 result = ParseResult.ParseError;
-                                parseError = ParseError.CrcError;
-                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHistoryBlock.GetLocalizedDisplayString()));
+                                parseError = ParseError.TimeHistory;
+                                sourceRecord.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
                                 goto SkipToNextBlock;
                             }
 
@@ -150,7 +150,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                                                                  0,
                                                                                  0,
                                                                                  timeHistoryOverhead.period < 0,
-                                                                                 SpartanFileBlockVersion.SpartanFileBlockVersionV3);
+                                                                                 SpartanFileBlockVersion.TimeHist3);
                                 sourceRecord.MetricMetaMapping = metricMapping;
                                 time2Index = metricMapping.FindIndex(m => m.Id == MetricId.Time2);
                                 time8Index = metricMapping.FindIndex(m => m.Id == MetricId.Time8);
@@ -214,10 +214,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         {
                             sourceRecord.Issues.Add(result1);
                             result = ParseResult.ParseError;
-                            parseError = ParseError.CrcError;
+                            parseError = ParseError.TimeHistory;
                             // PanicInTheParser may update manifestEntry so parsing resumes at a
                             // new start offset. If it cannot, the section is abandoned.
-                            if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistoryBlock, source, ref manifestEntry))
+                            if (PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory, source, ref manifestEntry))
                             {
                                 source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                             }

@@ -16,9 +16,9 @@ using Utilities;
 /// <summary>
 ///     Parses the Spartan time history section.
 /// </summary>
-[FileVersion(Version = SpartanFileBlockVersion.FileBlockVersion4)]
-[FileVersion(Version = SpartanFileBlockVersion.FileBlockVersion5)]
-[FileSection(Section = SpartanFileBlock.SpartanFileBlockTimeHistory)]
+[FileVersion(Version = SpartanFileBlockVersion.TimeHist4)]
+[FileVersion(Version = SpartanFileBlockVersion.TimeHist5)]
+[FileSection(Section = SpartanFileBlock.TimeHistory)]
 public class SpartanTimeHistParserV4 : SpartanRecordParser
 {
     /// <summary>
@@ -33,7 +33,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
         ISpartanRecord record)
     {
         var result = ParseResult.NoResult;
-        var error = ParseError.NoError;
+        var error = ParseError.None;
         EditBandInfo currentEditBand = null;
 
         // verify this section has data
@@ -42,8 +42,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
             // parse the file header
             source.Position = manifestEntry.startOffset;
             var startPosition = source.Position;
-            var expectedTag = (int)GetBlockStartTag(BlockTagSpartan.SpartanBlockTagTimeHist);
-            var endTag = (int)GetBlockEndTag(BlockTagSpartan.SpartanBlockTagTimeHist);
+            var expectedTag = (int)GetBlockStartTag(BlockTagSpartan.TimeHist);
+            var endTag = (int)GetBlockEndTag(BlockTagSpartan.TimeHist);
             var blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
             // The header is read twice from the same start: once as a block header and once as a
             // file header, so either layout can be checked.
@@ -58,13 +58,13 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
             if (false == hackForRanger1File)
             {
                 // verify this is the start tag for the file
-                var (success, msg) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SpartanBlockTagTimeHist);
+                var (success, msg) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.TimeHist);
                 // A valid block header here means the section has no file header, so an issue is
                 // logged but parsing still goes ahead.
                 if (success)
                 {
                     hackForRanger1File = true;
-                    var errmsg = string.Format(Resources.GIDS_ERROR_BAD_HEADER, $"{BlockTagSpartan.SpartanBlockTagTimeHist.GetLocalizedDisplayString(true)} File Header",
+                    var errmsg = string.Format(Resources.GIDS_ERROR_BAD_HEADER, $"{BlockTagSpartan.TimeHist.GetLocalizedDisplayString(true)} File Header",
                         $"{GetBlockTagFromStartTag(blockHeader.starttag).GetLocalizedDisplayString(true)} Block Header");
                     record.Issues.Add(errmsg);
 
@@ -96,7 +96,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                 while (source.Position < (startPosition + manifestEntry.length))
                 {
                     blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-                    var (success, msg) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SpartanBlockTagTimeHist);
+                    var (success, msg) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.TimeHist);
                     if (success)
                     {
                         var dataLen = blockHeader.length;
@@ -106,8 +106,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                         {
                             // block length runs past the end of the file
                             result = ParseResult.ParseError;
-                            error = ParseError.ReadError;
-                            record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.SpartanBlockTagTimeHist.GetLocalizedDisplayString(true)));
+                            error = ParseError.TimeHistory;
+                            record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString(true)));
                             break;
                         }
 
@@ -117,14 +117,14 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                         // after them so the stream stays aligned.
                         var crc = Crc.Crc16(0, data);
                         var blockFooter = source.ReadStruct<BlockFooterSpartan_t>();
-                        (success, msg) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.SpartanBlockTagTimeHist, crc);
+                        (success, msg) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.TimeHist, crc);
 
                         if (success)
                         {
                             var stream = new MemoryStream(data);
                             switch (blockVersion)
                             {
-                                case SpartanFileBlockVersion.FileBlockVersion4:
+                                case SpartanFileBlockVersion.TimeHist4:
                                     var overheadV4tmp = stream.ReadStruct<TimeHistoryBlockOverheadV4_t>();
                                     // Version 4 overhead is widened into the version 5 layout so
                                     // the code below handles one shape. The V4 period is used as
@@ -142,7 +142,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                         numRecords = overheadV4tmp.numRecords
                                     };
                                     break;
-                                case SpartanFileBlockVersion.FileBlockVersion5:
+                                case SpartanFileBlockVersion.TimeHist5:
                                     overhead = stream.ReadStruct<TimeHistoryBlockOverheadV5_t>();
                                         // the period may hold the bits of an integer value
                                         if (float.IsNaN(overhead.period) || 0 < overhead.period && overhead.period < 5e-40)
@@ -161,8 +161,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                     else if (overhead.period == 0)
                                     {
                                         result = ParseResult.ParseError;
-                                        error = ParseError.ReadError;
-                                        record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION + " 1", BlockTagSpartan.SpartanBlockTagTimeHist.GetLocalizedDisplayString(true)));
+                                        error = ParseError.TimeHistory;
+                                        record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION + " 1", BlockTagSpartan.TimeHist.GetLocalizedDisplayString(true)));
                                         overhead.period = 1;
                                     }
 
@@ -232,7 +232,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                 // takes whole seconds plus ms.
                                 var ms = (uint)(curTimeMs % LDConstants.MilliPerSecond);
 
-                                if (blockVersion == SpartanFileBlockVersion.FileBlockVersion4)
+                                if (blockVersion == SpartanFileBlockVersion.TimeHist4)
                                 {
                                     th = TimeHistoryEntry_t.Deserialize_v4<ushort>(
                                         (uint)(curTimeMs / LDConstants.MilliPerSecond), stream,
@@ -304,7 +304,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                         else
                         {
                             result = ParseResult.ParseError; // footer invalid
-                            error = ParseError.ReadError;
+                            error = ParseError.TimeHistory;
                             record.Issues.Add(msg);
                         }
                     }
@@ -312,11 +312,11 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                     {
                         record.Issues.Add(msg);
                         result = ParseResult.ParseError; // header invalid
-                        error = ParseError.ReadError;
+                        error = ParseError.TimeHistory;
 
                         // Recovery moves manifestEntry to a new start. If none is found, parsing
                         // of the section ends.
-                        if (false == PanicInTheParser((int)source.Position, SpartanFileBlock.SpartanFileBlockTimeHistory,
+                        if (false == PanicInTheParser((int)source.Position, SpartanFileBlock.TimeHistory,
                                 source, ref manifestEntry))
                         {
                             // couldn't find recovery section - return
@@ -348,7 +348,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
         int rs = 2;
 
         // stdTmsStampV4 is uint16; stdTmsStampV5 is uint32
-        int size = blockVersion == SpartanFileBlockVersion.FileBlockVersion4 ? 2 : 4;
+        int size = blockVersion == SpartanFileBlockVersion.TimeHist4 ? 2 : 4;
 
         // These are 32 bits with bit masks enumerated in TimeHistoryMetricFlags, each one requires uint16 in time history record
         try

@@ -646,17 +646,17 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         {
             ManifestBlockSpartan_t manifestBlock = new ManifestBlockSpartan_t();
 
-            FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.M730_MANIFEST,
+            FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.Manifest,
                                                                         SpartanConstants.ManifestVersion,
                                                                         SpartanConstants.ManifestString).ConfigureAwait(false);
             manifestBlock.manifestHeader = header;
 
-            BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.M730_MANIFEST,
+            BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.Manifest,
                                                                        SpartanConstants.ManifestVersion,
                                                                        Marshal.SizeOf<ManifestEntrySpartan_t>() * SpartanConstants.NumManifestEntries).ConfigureAwait(false);
             manifestBlock.blockHeader = blockHeader;
 
-            BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.M730_MANIFEST).ConfigureAwait(false);
+            BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.Manifest).ConfigureAwait(false);
             manifestBlock.blockFooter = footer;
 
             return manifestBlock;
@@ -730,48 +730,48 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 OverallDataFileSpartanV7_t overallFile = new OverallDataFileSpartanV7_t();
 
                 // The size field excludes the file header itself.
-                overallFile.fileHeader = await CreateFileInfoHeader(BlockTagSpartan.M730_ENV_OVERALLS, SpartanConstants.M730OverallFileVersion,
+                overallFile.fileHeader = await CreateFileInfoHeader(BlockTagSpartan.Overall, SpartanConstants.M730OverallFileVersion,
                     MergeRecord.DataFileName, Marshal.SizeOf<OverallDataFileSpartanV7_t>() - SpartanFileHeaderSize).ConfigureAwait(false);
 
-                overallFile.deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_DEVINFO,
+                overallFile.deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.DeviceInfo,
                     SpartanConstants.DeviceInfoVersion1, Marshal.SizeOf<DeviceInfoSpartanV1_t>()).ConfigureAwait(false);
 
-                overallFile.deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_DEVINFO, 0).ConfigureAwait(false);
+                overallFile.deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.DeviceInfo, 0).ConfigureAwait(false);
 
-                overallFile.systemSettingsHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_SYSTEM_SETTINGS,
+                overallFile.systemSettingsHeader = await CreateBlockHeader(BlockTagSpartan.SystemSettings,
                     SpartanConstants.SystemSettingsVersion3, Marshal.SizeOf<SysSettingsSpartanV3_t>()).ConfigureAwait(false);
 
-                overallFile.systemSettingsFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_SYSTEM_SETTINGS, 0).ConfigureAwait(false);
+                overallFile.systemSettingsFooter = await CreateBlockFooter(BlockTagSpartan.SystemSettings, 0).ConfigureAwait(false);
 
-                overallFile.measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_MEAS_SETTINGS,
+                overallFile.measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.MeasSettings,
                     SpartanConstants.MeasSettingsVersion2, Marshal.SizeOf<MeasSettingsSpartanV2_t>()).ConfigureAwait(false);
 
-                overallFile.measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_MEAS_SETTINGS, 0).ConfigureAwait(false);
+                overallFile.measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.MeasSettings, 0).ConfigureAwait(false);
 
-                overallFile.overallDataHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_OVERALLS,
+                overallFile.overallDataHeader = await CreateBlockHeader(BlockTagSpartan.Overall,
                     SpartanConstants.OverallDataVersionV1, Marshal.SizeOf<OverallDataSpartanv1_t>()).ConfigureAwait(false);
 
-                overallFile.overallDataFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_OVERALLS, 0).ConfigureAwait(false);
+                overallFile.overallDataFooter = await CreateBlockFooter(BlockTagSpartan.Overall, 0).ConfigureAwait(false);
 
-                overallFile.obaDataHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_OBA_DATA,
+                overallFile.obaDataHeader = await CreateBlockHeader(BlockTagSpartan.OBA,
                     SpartanConstants.ObaDataVersion1, Marshal.SizeOf<ObaDataSpartan_t>()).ConfigureAwait(false);
 
-                overallFile.obaDataFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_OBA_DATA, 0).ConfigureAwait(false);
+                overallFile.obaDataFooter = await CreateBlockFooter(BlockTagSpartan.OBA, 0).ConfigureAwait(false);
 
-                overallFile.excdDataHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_EXCD,
+                overallFile.excdDataHeader = await CreateBlockHeader(BlockTagSpartan.Excd,
                     SpartanConstants.ExcdDataVersion, Marshal.SizeOf<ExcdDataSpartan_t>()).ConfigureAwait(false);
 
-                overallFile.excdDataFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_EXCD, 0).ConfigureAwait(false);
+                overallFile.excdDataFooter = await CreateBlockFooter(BlockTagSpartan.Excd, 0).ConfigureAwait(false);
 
-                overallFile.preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_PRE_CAL,
+                overallFile.preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PreCal,
                     SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false);
 
-                overallFile.preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_PRE_CAL, 0).ConfigureAwait(false);
+                overallFile.preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PreCal, 0).ConfigureAwait(false);
 
-                overallFile.postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.M730_ENV_POST_CAL,
+                overallFile.postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PostCal,
                     SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false);
 
-                overallFile.postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.M730_ENV_POST_CAL, 0).ConfigureAwait(false);
+                overallFile.postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PostCal, 0).ConfigureAwait(false);
 
                 overallFile.deviceInfo = (DeviceInfoSpartanV1_t)MergeRecord.DeviceInfo!;
                 // Each footer CRC covers only its own block's serialized structure, so each is
@@ -824,11 +824,11 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             if (Translate1.FileManifest.sessionLogManifestEntry.length > 0 || Translate2.FileManifest.sessionLogManifestEntry.length > 0)
             {
                 // Use header & fill in sizes
-                FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.M730_SESSION_LOG,
+                FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.SessionLog,
                                                                         SpartanConstants.SLogVersion, "SLOG").ConfigureAwait(false);
-                BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.M730_SESSION_LOG,
+                BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.SessionLog,
                                                                            SpartanConstants.SLogVersion, 0).ConfigureAwait(false);
-                BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.M730_SESSION_LOG).ConfigureAwait(false);
+                BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.SessionLog).ConfigureAwait(false);
                 // The payload is the manifest length minus the file header, block header and
                 // footer. It is clamped at 0, so an entry no larger than those headers adds
                 // nothing.
@@ -905,15 +905,15 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             {
                 try
                 {
-                    FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.M730_NOTE,
+                    FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.Notes,
                                                                             SpartanConstants.NotesVersion, "NOTE");
                     await outStream.WriteAsync(header.StructToByteArray(0), 0, SpartanFileHeaderSize).ConfigureAwait(false);
 
                     foreach (var note in MergeRecord.Notes)
                     {
-                        BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.M730_NOTE,
+                        BlockHeaderSpartan_t blockHeader = await CreateBlockHeader(BlockTagSpartan.Notes,
                                                                                    SpartanConstants.NotesVersion).ConfigureAwait(false);
-                        BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.M730_NOTE).ConfigureAwait(false);
+                        BlockFooterSpartan_t footer = await CreateBlockFooter(BlockTagSpartan.Notes).ConfigureAwait(false);
 
                         // The block length is the UTF-8 byte count, not the character count. For
                         // example, "é" is 2 bytes.
@@ -991,7 +991,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 
         public virtual async Task WriteTimeHistoryFileHeaderBlock(FileStream outStream)
         {
-            FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.M730_TIME_HIST, SpartanConstants.THVersion, "TIMEHIST");
+            FileInfoHeaderSpartan_t header = await CreateFileInfoHeader(BlockTagSpartan.TimeHist, SpartanConstants.THVersion, "TIMEHIST");
 
             await outStream.WriteAsync(header.StructToByteArray(0), 0, SpartanFileHeaderSize).ConfigureAwait(false);
         }

@@ -72,8 +72,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 // Both files are fully translated. The translators stay in the Translate1 and
                 // Translate2 fields, because WriteMergedMeasHistRecords later reads their
                 // manifests.
-                var result1 = Translate1.TranslateFileComplete(in1, SpartanFileBlock.AllBlocks, 0, 1);
-                var result2 = Translate2.TranslateFileComplete(in2, SpartanFileBlock.AllBlocks, 0, 1);
+                var result1 = Translate1.TranslateFileComplete(in1, SpartanFileBlock.All, 0, 1);
+                var result2 = Translate2.TranslateFileComplete(in2, SpartanFileBlock.All, 0, 1);
 
                 // Check for certain values to insure the two files are not too different to merge.
                 ILDRecord ilRecord1 = result1.Item2.RecordList[0].Record;
@@ -443,41 +443,41 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             {
                 OverallDataFileSpartanMirror_t overallFile = new OverallDataFileSpartanMirror_t
                 {
-                    fileHeader = await CreateFileInfoHeader(BlockTagSpartan.OverallEventFile, SpartanConstants.Mx21OverallFileVersion, MergeRecord.DataFileName, 
+                    fileHeader = await CreateFileInfoHeader(BlockTagSpartan.Overall, SpartanConstants.Mx21OverallFileVersion, MergeRecord.DataFileName, 
                         Marshal.SizeOf<OverallDataFileSpartan_t>() - FileMergeBase.SpartanFileHeaderSize).ConfigureAwait(false),
-                    deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.DeviceInformation, 
+                    deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.DeviceInfo, 
                         SpartanConstants.DeviceInfoVersion, Marshal.SizeOf<DeviceInfoSpartan_t>()).ConfigureAwait(false),
-                    deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.DeviceInformation).ConfigureAwait(false),
+                    deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.DeviceInfo).ConfigureAwait(false),
                     systemSettingsHeader = await CreateBlockHeader(BlockTagSpartan.SystemSettings, 
                         SpartanConstants.SystemSettingsVersion, Marshal.SizeOf<SysSettingsSpartan_t>()).ConfigureAwait(false),
                     systemSettingsFooter = await CreateBlockFooter(BlockTagSpartan.SystemSettings).ConfigureAwait(false),
-                    measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.MeasurementSettings, 
+                    measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.MeasSettings, 
                         SpartanConstants.MeasSettingsVersion, Marshal.SizeOf<MeasSettingsSpartan_t>()).ConfigureAwait(false),
-                    measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.MeasurementSettings).ConfigureAwait(false),
-                    overallDataHeader = await CreateBlockHeader(BlockTagSpartan.OverallData, 
+                    measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.MeasSettings).ConfigureAwait(false),
+                    overallDataHeader = await CreateBlockHeader(BlockTagSpartan.Overall, 
                         SpartanConstants.OverallDataVersion, Marshal.SizeOf<OverallDataSpartan_t>()).ConfigureAwait(false),
-                    overallDataFooter = await CreateBlockFooter(BlockTagSpartan.OverallData).ConfigureAwait(false),
-                    obaDataHeader = await CreateBlockHeader(BlockTagSpartan.ObaData, 
+                    overallDataFooter = await CreateBlockFooter(BlockTagSpartan.Overall).ConfigureAwait(false),
+                    obaDataHeader = await CreateBlockHeader(BlockTagSpartan.OBA, 
                         SpartanConstants.ObaDataVersion, Marshal.SizeOf<ObaData48Bins_t>()).ConfigureAwait(false),
-                    obaDataFooter = await CreateBlockFooter(BlockTagSpartan.ObaData).ConfigureAwait(false),
-                    excdDataHeader = await CreateBlockHeader(BlockTagSpartan.ExcdData, 
+                    obaDataFooter = await CreateBlockFooter(BlockTagSpartan.OBA).ConfigureAwait(false),
+                    excdDataHeader = await CreateBlockHeader(BlockTagSpartan.Excd, 
                         SpartanConstants.ExcdDataVersion, Marshal.SizeOf<ExcdDataSpartan_t>()).ConfigureAwait(false),
-                    excdDataFooter = await CreateBlockFooter(BlockTagSpartan.ExcdData).ConfigureAwait(false),
-                    lnDataHeader = await CreateBlockHeader(BlockTagSpartan.LnData, 
+                    excdDataFooter = await CreateBlockFooter(BlockTagSpartan.Excd).ConfigureAwait(false),
+                    lnDataHeader = await CreateBlockHeader(BlockTagSpartan.Ln, 
                         SpartanConstants.LnDataVersion, Marshal.SizeOf<LnDataSpartan_t>()).ConfigureAwait(false),
-                    lnDataFooter = await CreateBlockFooter(BlockTagSpartan.LnData).ConfigureAwait(false),
-                    dailyDataHeader = await CreateBlockHeader(BlockTagSpartan.DailyNoise, 
+                    lnDataFooter = await CreateBlockFooter(BlockTagSpartan.Ln).ConfigureAwait(false),
+                    dailyDataHeader = await CreateBlockHeader(BlockTagSpartan.Daily, 
                         SpartanConstants.DailyDataVersion, Marshal.SizeOf<DailyNoise_t>()).ConfigureAwait(false),
-                    dailyDataFooter = await CreateBlockFooter(BlockTagSpartan.DailyNoise).ConfigureAwait(false),
+                    dailyDataFooter = await CreateBlockFooter(BlockTagSpartan.Daily).ConfigureAwait(false),
                     profileDataHeader = await CreateBlockHeader(BlockTagSpartan.ProfileData, 
                         SpartanConstants.ProfileDataVersion, MergeRecord.ProfileData.Length * sizeof(float)).ConfigureAwait(false),
                     profileDataFooter = await CreateBlockFooter(BlockTagSpartan.ProfileData).ConfigureAwait(false),
                     rangeDataHeader = await CreateBlockHeader(BlockTagSpartan.RangeData, 
                         SpartanConstants.RangeDataVersion, MergeRecord.RangeData.Length).ConfigureAwait(false),
                     rangeDataFooter = await CreateBlockFooter(BlockTagSpartan.RangeData).ConfigureAwait(false),
-                    preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PrecalSettings, 
+                    preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PreCal, 
                         SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
-                    preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PrecalSettings).ConfigureAwait(false),
+                    preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PreCal).ConfigureAwait(false),
                 };
 
                 // Fill in the device information and its checksum.
@@ -539,8 +539,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 
                 //
                 // Write the device description.
-                BlockHeaderSpartan_t deviceDescHeader = await CreateBlockHeader(BlockTagSpartan.DeviceDescription, SpartanConstants.DeviceDescVersion, 0).ConfigureAwait(false);
-                BlockFooterSpartan_t deviceDescFooter = await CreateBlockFooter(BlockTagSpartan.DeviceDescription).ConfigureAwait(false);
+                BlockHeaderSpartan_t deviceDescHeader = await CreateBlockHeader(BlockTagSpartan.DeviceDesc, SpartanConstants.DeviceDescVersion, 0).ConfigureAwait(false);
+                BlockFooterSpartan_t deviceDescFooter = await CreateBlockFooter(BlockTagSpartan.DeviceDesc).ConfigureAwait(false);
 
                 byte[] deviceDescDataDev = Encoding.UTF8.GetBytes(MergeRecord.DeviceDesc ?? string.Empty);
                 deviceDescHeader.length = deviceDescDataDev.Length;
@@ -563,8 +563,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 
                 //
                 // Write the post cal data block.
-                BlockHeaderSpartan_t postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PostCalSettings, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false);
-                BlockFooterSpartan_t postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PostCalSettings).ConfigureAwait(false);
+                BlockHeaderSpartan_t postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PostCal, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false);
+                BlockFooterSpartan_t postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PostCal).ConfigureAwait(false);
 
                 byte[] postCalReadBytes = TaldeFen.StructToByteArray(postCalDataHeader);
                 await outStream.WriteAsync(postCalReadBytes, 0, FileMergeBase.SpartanBlockHeaderSize).ConfigureAwait(false);
@@ -597,30 +597,30 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             {
                 OverallDataFileSpartan_t overallFile = new OverallDataFileSpartan_t
                 {
-                    fileHeader = await CreateFileInfoHeader(BlockTagSpartan.OverallEventFile, SpartanConstants.Mx21OverallFileVersion, MergeRecord.DataFileName, Marshal.SizeOf<OverallDataFileSpartan_t>() - FileMergeBase.SpartanFileHeaderSize).ConfigureAwait(false),
-                    deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.DeviceInformation, SpartanConstants.DeviceInfoVersion, Marshal.SizeOf<DeviceInfoSpartan_t>()).ConfigureAwait(false),
-                    deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.DeviceInformation).ConfigureAwait(false),
+                    fileHeader = await CreateFileInfoHeader(BlockTagSpartan.Overall, SpartanConstants.Mx21OverallFileVersion, MergeRecord.DataFileName, Marshal.SizeOf<OverallDataFileSpartan_t>() - FileMergeBase.SpartanFileHeaderSize).ConfigureAwait(false),
+                    deviceInfoHeader = await CreateBlockHeader(BlockTagSpartan.DeviceInfo, SpartanConstants.DeviceInfoVersion, Marshal.SizeOf<DeviceInfoSpartan_t>()).ConfigureAwait(false),
+                    deviceInfoFooter = await CreateBlockFooter(BlockTagSpartan.DeviceInfo).ConfigureAwait(false),
 
                     systemSettingsHeader = await CreateBlockHeader(BlockTagSpartan.SystemSettings, SpartanConstants.SystemSettingsVersion, Marshal.SizeOf<SysSettingsSpartan_t>()).ConfigureAwait(false),
                     systemSettingsFooter = await CreateBlockFooter(BlockTagSpartan.SystemSettings).ConfigureAwait(false),
 
-                    measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.MeasurementSettings, SpartanConstants.MeasSettingsVersion, Marshal.SizeOf<MeasSettingsSpartan_t>()).ConfigureAwait(false),
-                    measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.MeasurementSettings).ConfigureAwait(false),
+                    measurementSettingsHeader = await CreateBlockHeader(BlockTagSpartan.MeasSettings, SpartanConstants.MeasSettingsVersion, Marshal.SizeOf<MeasSettingsSpartan_t>()).ConfigureAwait(false),
+                    measurementSettingsFooter = await CreateBlockFooter(BlockTagSpartan.MeasSettings).ConfigureAwait(false),
 
-                    overallDataHeader = await CreateBlockHeader(BlockTagSpartan.OverallData, SpartanConstants.OverallDataVersion, Marshal.SizeOf<OverallDataSpartan_t>()).ConfigureAwait(false),
-                    overallDataFooter = await CreateBlockFooter(BlockTagSpartan.OverallData).ConfigureAwait(false),
+                    overallDataHeader = await CreateBlockHeader(BlockTagSpartan.Overall, SpartanConstants.OverallDataVersion, Marshal.SizeOf<OverallDataSpartan_t>()).ConfigureAwait(false),
+                    overallDataFooter = await CreateBlockFooter(BlockTagSpartan.Overall).ConfigureAwait(false),
 
-                    obaDataHeader = await CreateBlockHeader(BlockTagSpartan.ObaData, SpartanConstants.ObaDataVersion, Marshal.SizeOf<ObaData48Bins_t>()).ConfigureAwait(false),
-                    obaDataFooter = await CreateBlockFooter(BlockTagSpartan.ObaData).ConfigureAwait(false),
+                    obaDataHeader = await CreateBlockHeader(BlockTagSpartan.OBA, SpartanConstants.ObaDataVersion, Marshal.SizeOf<ObaData48Bins_t>()).ConfigureAwait(false),
+                    obaDataFooter = await CreateBlockFooter(BlockTagSpartan.OBA).ConfigureAwait(false),
 
-                    excdDataHeader = await CreateBlockHeader(BlockTagSpartan.ExcdData, SpartanConstants.ExcdDataVersion, Marshal.SizeOf<ExcdDataSpartan_t>()).ConfigureAwait(false),
-                    excdDataFooter = await CreateBlockFooter(BlockTagSpartan.ExcdData).ConfigureAwait(false),
+                    excdDataHeader = await CreateBlockHeader(BlockTagSpartan.Excd, SpartanConstants.ExcdDataVersion, Marshal.SizeOf<ExcdDataSpartan_t>()).ConfigureAwait(false),
+                    excdDataFooter = await CreateBlockFooter(BlockTagSpartan.Excd).ConfigureAwait(false),
 
-                    lnDataHeader = await CreateBlockHeader(BlockTagSpartan.LnData, SpartanConstants.LnDataVersion, Marshal.SizeOf<LnDataSpartan_t>()).ConfigureAwait(false),
-                    lnDataFooter = await CreateBlockFooter(BlockTagSpartan.LnData).ConfigureAwait(false),
+                    lnDataHeader = await CreateBlockHeader(BlockTagSpartan.Ln, SpartanConstants.LnDataVersion, Marshal.SizeOf<LnDataSpartan_t>()).ConfigureAwait(false),
+                    lnDataFooter = await CreateBlockFooter(BlockTagSpartan.Ln).ConfigureAwait(false),
 
-                    dailyDataHeader = await CreateBlockHeader(BlockTagSpartan.DailyNoise, SpartanConstants.DailyDataVersion, Marshal.SizeOf<DailyNoise_t>()).ConfigureAwait(false),
-                    dailyDataFooter = await CreateBlockFooter(BlockTagSpartan.DailyNoise).ConfigureAwait(false),
+                    dailyDataHeader = await CreateBlockHeader(BlockTagSpartan.Daily, SpartanConstants.DailyDataVersion, Marshal.SizeOf<DailyNoise_t>()).ConfigureAwait(false),
+                    dailyDataFooter = await CreateBlockFooter(BlockTagSpartan.Daily).ConfigureAwait(false),
 
                     profileDataHeader = await CreateBlockHeader(BlockTagSpartan.ProfileData, SpartanConstants.ProfileDataVersion, MergeRecord.ProfileData.Length * sizeof(float)).ConfigureAwait(false),
                     profileDataFooter = await CreateBlockFooter(BlockTagSpartan.ProfileData).ConfigureAwait(false),
@@ -628,14 +628,14 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     rangeDataHeader = await CreateBlockHeader(BlockTagSpartan.RangeData, SpartanConstants.RangeDataVersion, MergeRecord.RangeData.Length * sizeof(float)).ConfigureAwait(false),
                     rangeDataFooter = await CreateBlockFooter(BlockTagSpartan.RangeData).ConfigureAwait(false),
 
-                    preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PrecalSettings, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
-                    preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PrecalSettings).ConfigureAwait(false),
+                    preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PreCal, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
+                    preCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PreCal).ConfigureAwait(false),
 
-                    deviceDescHeader = await CreateBlockHeader(BlockTagSpartan.DeviceDescription, SpartanConstants.DeviceDescVersion, 0).ConfigureAwait(false),
-                    deviceDescFooter = await CreateBlockFooter(BlockTagSpartan.DeviceDescription).ConfigureAwait(false),
+                    deviceDescHeader = await CreateBlockHeader(BlockTagSpartan.DeviceDesc, SpartanConstants.DeviceDescVersion, 0).ConfigureAwait(false),
+                    deviceDescFooter = await CreateBlockFooter(BlockTagSpartan.DeviceDesc).ConfigureAwait(false),
 
-                    postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PostCalSettings, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
-                    postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PostCalSettings).ConfigureAwait(false),
+                    postCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PostCal, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
+                    postCalDataFooter = await CreateBlockFooter(BlockTagSpartan.PostCal).ConfigureAwait(false),
                 };
 
                 // Write the file info header
@@ -827,7 +827,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         public override async Task WriteTimeHistoryFileHeaderBlock(FileStream outStream)
         {
             // The name "TIMEHIST" is the name stored in this file info header.
-            FileInfoHeaderSpartan_t th_fInfo = await CreateFileInfoHeader(BlockTagSpartan.BG40_TimeHist, SpartanConstants.Mx21THVersion, "TIMEHIST");
+            FileInfoHeaderSpartan_t th_fInfo = await CreateFileInfoHeader(BlockTagSpartan.TimeHist, SpartanConstants.Mx21THVersion, "TIMEHIST");
 
             await outStream.WriteAsync(TaldeFen.StructToByteArray(th_fInfo), 0, FileMergeBase.SpartanFileHeaderSize).ConfigureAwait(false);
         }
@@ -845,7 +845,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 try
                 {
                     FileInfoHeaderSpartan_t measHistInfo =
-                        await CreateFileInfoHeader(BlockTagSpartan.BG40_MeasHist, 
+                        await CreateFileInfoHeader(BlockTagSpartan.MeasHistData, 
                             SpartanConstants.MeasHistVersion, "MEASHIST");
                     var measHistInfoBytes = TaldeFen.StructToByteArray(measHistInfo);
                     await outStream.WriteAsync(measHistInfoBytes, 0, FileMergeBase.SpartanFileHeaderSize).ConfigureAwait(false);
