@@ -19,7 +19,7 @@ namespace BrireTo.SDK.TelvoTec
     {
         public override Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge)
         {
-            var reply = new ServiceReply(ServiceResponse.Fail, "");
+            var reply = new ServiceReply(ServiceResponse.TranslationFail, "");
             IDataFileInfo dataFileInfo = null;
             var fileOk = true;
             var fileWriteSucceeded = false;
@@ -27,7 +27,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if (!File.Exists(fileName))
             {
-                reply.Response = ServiceResponse.FileNotFound;
+                reply.Response = ServiceResponse.BadFileName;
                 reply.Message = String.Format(
                     "Error: TranslateFile input file [{0}] does not exist", fileName);
                 fileOk = false;
@@ -254,7 +254,7 @@ namespace BrireTo.SDK.TelvoTec
                     // generation, not those of earlier records.
                     if (fileWriteSucceeded)
                     {
-                        reply.Response = ServiceResponse.TranslationSuccess;
+                        reply.Response = ServiceResponse.Success;
                         reply.Message = Resources.GIDS_TRANSLATION_SUCCESSFUL + ": [" + fileName + "].";
                         if (!string.IsNullOrEmpty(mergeResultMessage))
                         {

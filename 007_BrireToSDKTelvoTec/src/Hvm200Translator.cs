@@ -42,7 +42,7 @@ namespace BrireTo.SDK.TelvoTec
 
         override public Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge)
         {
-            ServiceReply lastReply = new ServiceReply(ServiceResponse.SERV_INTERNAL_ERROR);
+            ServiceReply lastReply = new ServiceReply(ServiceResponse.TranslationFail);
             IDataFileInfo fileInfo = null;
             bool validFile = true;
             bool atLeastOneRecordBuilt = false;
@@ -50,7 +50,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if (!File.Exists(fileName))
             {
-                lastReply.Response = ServiceResponse.SERV_INPUT_FILE_DNE;
+                lastReply.Response = ServiceResponse.BadFileName;
                 lastReply.Message = $"Error: TranslateFile input file [{fileName}] does not exist";
                 validFile = false;
             }
@@ -257,18 +257,18 @@ namespace BrireTo.SDK.TelvoTec
                     // section is kept rather than overwritten.
                     if (atLeastOneRecordBuilt)
                     {
-                        lastReply.Response = ServiceResponse.SERV_OK;
+                        lastReply.Response = ServiceResponse.Success;
                         lastReply.Message = $"Successfully translated file: [{fileName}].";
                     }
                     else if (String.Empty == lastReply.Message)
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"File contains invalid data.";
                     }
                 }
                 catch (OutOfMemoryException)
                 {
-                    lastReply.Response = ServiceResponse.SERV_OUT_OF_MEMORY;
+                    lastReply.Response = ServiceResponse.OutOfMemoryError;
                     lastReply.Message = $"An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
                 }
                 catch (Exception exception)
@@ -277,17 +277,17 @@ namespace BrireTo.SDK.TelvoTec
                     // This error is recognised only by its exact message text.
                     if (exception.Message == "Invalid file size (record length exceeds filesize)")
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_SIZE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"{exception.Message} - [{fileName}]";
                     }
                     else if (exception.Message.Contains("OutOfMemoryException"))
                     {
-                        lastReply.Response = ServiceResponse.SERV_OUT_OF_MEMORY;
+                        lastReply.Response = ServiceResponse.OutOfMemoryError;
                         lastReply.Message = $"An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
                     }
                     else
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"Failed to translate file [{fileName}]";
                     }
                 }
@@ -398,7 +398,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             bool validFile = true;
 
-            ServiceReply lastReply = new ServiceReply(ServiceResponse.SERV_INTERNAL_ERROR);
+            ServiceReply lastReply = new ServiceReply(ServiceResponse.TranslationFail);
             IDataRecordInfo rec = null;
             IDataFileInfo fileInfo = new DataFileInfo();
 
@@ -406,7 +406,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 if (!File.Exists(fileName))
                 {
-                    lastReply.Response = ServiceResponse.SERV_INPUT_FILE_DNE;
+                    lastReply.Response = ServiceResponse.BadFileName;
                     lastReply.Message = $"Error: TranslateFile input file [{fileName}] does not exist";
                 }
                 else
@@ -453,7 +453,7 @@ namespace BrireTo.SDK.TelvoTec
                     if (validFile)
                     {
                         fileInfo.RecordList.Add(rec);
-                        lastReply.Response = ServiceResponse.SERV_OK;
+                        lastReply.Response = ServiceResponse.Success;
                     }
                 }
             }
@@ -751,7 +751,7 @@ namespace BrireTo.SDK.TelvoTec
                             if (note.Contains("Measurement interrupted"))
                             {
                                 reply.Message = "Measurement interrupted";
-                                reply.Response = ServiceResponse.SERV_TRANSLATE_FAILED;
+                                reply.Response = ServiceResponse.TranslationFail;
                             }
 
                             if (overallNote)
@@ -972,7 +972,7 @@ namespace BrireTo.SDK.TelvoTec
                     if (reply.Message == string.Empty)
                     {
                         reply.Message = "No Summary data exists in the file";
-                        reply.Response = ServiceResponse.SERV_TRANSLATE_FAILED;
+                        reply.Response = ServiceResponse.TranslationFail;
                     }
                 }
             }

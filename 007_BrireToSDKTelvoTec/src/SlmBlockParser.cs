@@ -2754,27 +2754,27 @@ namespace BrireTo.SDK.TelvoTec
                             rec.MetaRec.EditBandBlock = FixKeysAndIDs (ebBlock, rec.MetaRec.ManifestBlock);
                             break;
                         }
-                    case BlockTag.Markers:
+                    case BlockTag.Comments:
                         {
                             rec.MetaRec.MarkersBlock = JsonConvert.DeserializeObject<CommentMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.Rt60DecayData:
+                    case BlockTag.Rt60Decay:
                         {
                             rec.MetaRec.Rt60DecayBlock = JsonConvert.DeserializeObject<Rt60DecayMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.ChartData:
+                    case BlockTag.ChartInfo:
                         {
                             rec.MetaRec.ChartBlock = JsonConvert.DeserializeObject<ChartMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.AudioInfo:
+                    case BlockTag.SoundRecords:
                         {
                             rec.MetaRec.SoundRecordBlock = JsonConvert.DeserializeObject<SoundRecordMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.EndFile:
+                    case BlockTag.Manifest:
                         {
                             fs.Position = fs.Length;
                             break;
@@ -2804,22 +2804,22 @@ namespace BrireTo.SDK.TelvoTec
                             rec.MetaRec.EditBandBlock = new EditBandMetaBlock();
                             break;
                         }
-                    case BlockTag.Markers:
+                    case BlockTag.Comments:
                         {
                             rec.MetaRec.MarkersBlock = new CommentMetaBlock();
                             break;
                         }
-                    case BlockTag.ChartData:
+                    case BlockTag.ChartInfo:
                         {
                             rec.MetaRec.ChartBlock = new ChartMetaBlock();
                             break;
                         }
-                    case BlockTag.AudioInfo:
+                    case BlockTag.SoundRecords:
                         {
                             rec.MetaRec.SoundRecordBlock = new SoundRecordMetaBlock();
                             break;
                         }
-                    case BlockTag.EndFile:
+                    case BlockTag.Manifest:
                         {
                             fs.Position = fs.Length;
                             break;

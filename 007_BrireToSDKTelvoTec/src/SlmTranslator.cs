@@ -102,7 +102,7 @@ namespace BrireTo.SDK.TelvoTec
             var dataInfo = new DataFileInfo();
             if (!File.Exists(fileName))
             {
-                retVal.Response = ServiceResponse.FilePathNotFound;
+                retVal.Response = ServiceResponse.BadFileName;
                 retVal.Message = "Error: Input file [" + fileName + "] does not exist";
                 return new Tuple<ServiceReply, IDataFileInfo>(retVal, dataInfo);
             }
@@ -171,11 +171,11 @@ namespace BrireTo.SDK.TelvoTec
                     switch (retVal.Response)
                     {
                         case ServiceResponse.Success:
-                        case ServiceResponse.TruncationWarning:
+                        case ServiceResponse.SuccessWithTruncation:
                         // Records with parse errors are still returned so partial data can be
                         // shown. Every record of a file gets the combined message so far added to
                         // its note.
-                        case ServiceResponse.ParseError:
+                        case ServiceResponse.SuccessWithParseError:
                             foreach (IDataRecordInfo recInfo in results.Item2.RecordList)
                             {
                                 recInfo.Record.FilePath = aFile;
@@ -189,11 +189,11 @@ namespace BrireTo.SDK.TelvoTec
                 }
 
                 // A split file is reported as SessionFile whatever the individual results were.
-                if (fileList.Count > 1) retVal.Response = ServiceResponse.SessionFile;
+                if (fileList.Count > 1) retVal.Response = ServiceResponse.MultiRecord;
             }
             else
             {
-                retVal.Response = !fileOpened ? ServiceResponse.UnableToOpenFile : ServiceResponse.BadDataFileHeader;
+                retVal.Response = !fileOpened ? ServiceResponse.FileOpenFail : ServiceResponse.BadFileFormat;
                 retVal.Message = !fileOpened ? "Error: Unable to open file: [" + fileName + "]. File may be in use by another process." : "Error: Bad file format: [" + fileName + "] is not a valid ldbin file.";
             }
             return new Tuple<ServiceReply, IDataFileInfo>(retVal, dataInfo);
@@ -343,20 +343,20 @@ namespace BrireTo.SDK.TelvoTec
                                 serviceReply.Message = string.Empty;
                                 if (fileTruncated)
                                 {
-                                    serviceReply.Response = ServiceResponse.TruncationWarning;
+                                    serviceReply.Response = ServiceResponse.SuccessWithTruncation;
                                     serviceReply.Message = $"Translate file: [{fileName}]: Success but file was truncated.{cr}{otherErrorLogs}";
                                 }
                                 break;
                             case ParseResult.ParseError:
-                                serviceReply.Response = ServiceResponse.ParseError;
+                                serviceReply.Response = ServiceResponse.SuccessWithParseError;
                                 serviceReply.Message = $"Translate file: [{fileName}]: Success with parse error(s).{cr}{otherErrorLogs}";
                                 break;
                             case ParseResult.CriticalError:
-                                serviceReply.Response = ServiceResponse.CriticalError;
+                                serviceReply.Response = ServiceResponse.TranslationCriticalFail;
                                 serviceReply.Message = $"Translate file: [{fileName}]: Fail - error(s) in critical section(s).{cr}{otherErrorLogs}";
                                 break;
                             case ParseResult.BadFileHeader:
-                                serviceReply.Response = ServiceResponse.BadDataFileHeader;
+                                serviceReply.Response = ServiceResponse.BadFileFormat;
                                 serviceReply.Message = $"Translate file: [{fileName}]: Fail - invalid data file header.{cr}{otherErrorLogs}";
                                 break;
                             default:
@@ -368,13 +368,13 @@ namespace BrireTo.SDK.TelvoTec
             catch (OutOfMemoryException memEx)
             {
                 string exMsg = memEx.ToFullExceptionString();
-                serviceReply.Response = ServiceResponse.OutOfMemory;
+                serviceReply.Response = ServiceResponse.OutOfMemoryError;
                 serviceReply.Message = "Translate file: [" + fileName + "]: OutOfMemoryException: " + exMsg;
             }
             catch (LDRecordSizeException sizeEx)
             {
                 string exMsg = sizeEx.ToFullExceptionString();
-                serviceReply.Response = ServiceResponse.BadDataFileHeader;
+                serviceReply.Response = ServiceResponse.BadFileFormat;
                 serviceReply.Message = $"Translate file: [{fileName}]: LDRecordSizeException: {exMsg}.";
             }
             catch (LDObsoleteFirmwareException fwEx)
@@ -386,7 +386,7 @@ namespace BrireTo.SDK.TelvoTec
             catch (Exception ex)
             {
                 string exMsg = ex.ToFullExceptionString();
-                serviceReply.Response = ServiceResponse.CriticalError;
+                serviceReply.Response = ServiceResponse.TranslationCriticalFail;
                 serviceReply.Message = $"Translate file: [{fileName}]: Exception:{cr}{exMsg}.";
             }
             finally
@@ -429,10 +429,10 @@ namespace BrireTo.SDK.TelvoTec
                             int curPos = BitConverter.ToInt32(b, 0);
                             foreach (MetaBlockInfo mbi in manifestBlock.BlockList)
                             {
-                                if ((int)BlockTag.GeneralMetaData == (int)mbi.BlockTag
-                                    || (int)BlockTag.Chart == (int)mbi.BlockTag
-                                    || (int)BlockTag.EditBand == (int)mbi.BlockTag
-                                    || (int)BlockTag.Comment == (int)mbi.BlockTag
+                                if ((int)BlockTag.GeneralInfo == (int)mbi.BlockTag
+                                    || (int)BlockTag.ChartInfo == (int)mbi.BlockTag
+                                    || (int)BlockTag.EditBands == (int)mbi.BlockTag
+                                    || (int)BlockTag.Comments == (int)mbi.BlockTag
                                     || (int)BlockTag.Rt60Decay == (int)mbi.BlockTag)
                                 {
                                     // Each listed block takes its data length plus one block
@@ -510,7 +510,7 @@ namespace BrireTo.SDK.TelvoTec
         /// </summary>
         private bool ValidateManifestHeader(FileStream fs, ref BlockHeader_t bh, int siz)
         {
-            bool retVal = ReadBlockHeader(fs, ref bh, siz, BlockTag.EndOfFile);
+            bool retVal = ReadBlockHeader(fs, ref bh, siz, BlockTag.Manifest);
             retVal = retVal ? 0x4D465354u == bh.this_prev : retVal;
             return retVal;
         }
@@ -730,7 +730,7 @@ namespace BrireTo.SDK.TelvoTec
                             {
                                 switch (blk.type)
                                 {
-                                    case BlockTag.SystemProperties:
+                                    case BlockTag.System:
                                         if (!GotSysProps)
                                         {
                                             _blockParser.ProcessBlockSystem(fs, rec, blk);
@@ -738,7 +738,7 @@ namespace BrireTo.SDK.TelvoTec
                                             _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         }
                                         break;
-                                    case BlockTag.UserProperties:
+                                    case BlockTag.Prefer:
                                         if (!GotUserProps)
                                         {
                                             _blockParser.ProcessBlockPreference(fs, rec, blk);
@@ -746,7 +746,7 @@ namespace BrireTo.SDK.TelvoTec
                                             _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         }
                                         break;
-                                    case BlockTag.MeasurementProperties:
+                                    case BlockTag.Settings:
                                         if (!GotMeasProps)
                                         {
                                             _blockParser.ProcessBlockControls(fs, rec, blk);
@@ -758,7 +758,7 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.ProcessBlockCal(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.OverallMeasurementResults:
+                                    case BlockTag.Overall:
                                         if (!GotOverallProps)
                                         {
                                             if ((InstrumentMode.overall_1second == rec.Mode) && (1 == rec.SysProperties.XducerEnable.data))
@@ -777,7 +777,7 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.ProcessBlockDose(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.LevelVsTime:
+                                    case BlockTag.LnTable:
                                         if (1 == blk.ver)
                                         {
                                             _blockParser.ProcessBlockLegacyLnTable(fs, rec, blk);
@@ -815,7 +815,7 @@ namespace BrireTo.SDK.TelvoTec
                                         audioBlk.audioRecord++;
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.Events:
+                                    case BlockTag.Excd:
                                         try
                                         {
                                             _blockParser.ProcessBlockEvents(fs, rec, blk);
@@ -828,7 +828,7 @@ namespace BrireTo.SDK.TelvoTec
                                         }
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.TimeHistory:
+                                    case BlockTag.TimeHist:
                                         try
                                         {
                                             // The bad flag is ORed across all time history blocks,
@@ -845,12 +845,12 @@ namespace BrireTo.SDK.TelvoTec
                                         }
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.Intervals:
-                                    case BlockTag.LxtSeMeasRecord:
+                                    case BlockTag.Interval:
+                                    case BlockTag.MHSimple:
                                         _blockParser.ProcessBlockIntervals(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.EventRecord:
+                                    case BlockTag.ExcdRecord:
                                         try
                                         {
                                             _blockParser.ProcessBlockEventRecord(fs, rec, blk);
@@ -863,7 +863,7 @@ namespace BrireTo.SDK.TelvoTec
                                         }
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.EventTimeHistory:
+                                    case BlockTag.ExcdTH:
                                         try
                                         {
                                             _blockParser.ProcessBlockEventTimeHistory(fs, rec, blk, deltaPos);
@@ -877,7 +877,7 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         deltaPos += blk.len;
                                         break;
-                                    case BlockTag.Overload:
+                                    case BlockTag.OverallOverload:
                                         _blockParser.ProcessBlockOverload(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
@@ -889,7 +889,7 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.ProcessBlockGPS(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.SpectralLevelVsTime:
+                                    case BlockTag.SpectralLn:
                                         if (1 == blk.ver)
                                         {
                                             _blockParser.ProcessBlockLegacySpectralLn(fs, rec, blk);
@@ -900,7 +900,7 @@ namespace BrireTo.SDK.TelvoTec
                                         }
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.NoiseFloor:
+                                    case BlockTag.NoiseFloors:
                                         _blockParser.ProcessBlockNoiseFloor(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
@@ -908,27 +908,27 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.ProcessBlockWeather(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.CalHistory:
+                                    case BlockTag.CalHist:
                                         _blockParser.ProcessBlockCalHistory(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.CalibrationCheck:
+                                    case BlockTag.CalCheck:
                                         _blockParser.ProcessBlockCalCheckHistory(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.PreampInfo:
+                                    case BlockTag.EnvPreampInfo:
                                         _blockParser.ProcessBlockEnvPreampInfo(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.PreampData:
+                                    case BlockTag.EnvPreampData:
                                         _blockParser.ProcessBlockEnvPreampData(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.RaRT2:
+                                    case BlockTag.RaT2:
                                         _blockParser.ProcessBlockRaT2(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.RaRt60Record:
+                                    case BlockTag.RaRT60Record:
                                         _blockParser.ProcessBlockRaRt60Record(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
@@ -940,11 +940,11 @@ namespace BrireTo.SDK.TelvoTec
                                         _blockParser.ProcessBlockFftOverallSpectraData(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.FftOverallTriggerBufferData:
+                                    case BlockTag.FftOverallTriggerData:
                                         _blockParser.ProcessBlockFftOverallTriggerData(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.FftMeasurementHistoryData:
+                                    case BlockTag.FftMHData:
                                         // A false return means more FFT measurement histories were
                                         // found than are kept. Those blocks are still listed in
                                         // the manifest, and a warning is added after the walk.
@@ -954,7 +954,7 @@ namespace BrireTo.SDK.TelvoTec
                                         }
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.SystemMetricsData:
+                                    case BlockTag.SystemMetrics:
                                         _blockParser.ProcessBlockSystemMetricsData(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
@@ -963,32 +963,32 @@ namespace BrireTo.SDK.TelvoTec
                                         GotEventTriggerProps = true;
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.PtbInfo:
+                                    case BlockTag.PTBInfo:
                                         _blockParser.ProcessBlockPTBInfo(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.LevelVsTimeConfig:
+                                    case BlockTag.LnConfig:
                                         _blockParser.ProcessBlockLnConfig(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.RoomsOBA:
+                                    case BlockTag.RoomsOba:
                                         _blockParser.ProcessBlockRoomsOba(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.RoomsNC:
+                                    case BlockTag.RoomsNc:
                                         _blockParser.ProcessBlockRoomsNc(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.RoomsRC:
+                                    case BlockTag.RoomsRc:
                                         _blockParser.ProcessBlockRoomsRc(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
-                                    case BlockTag.GeneralMetaData:
-                                    case BlockTag.EditBand:
-                                    case BlockTag.Chart:
-                                    case BlockTag.Comment:
+                                    case BlockTag.GeneralInfo:
+                                    case BlockTag.EditBands:
+                                    case BlockTag.ChartInfo:
+                                    case BlockTag.Comments:
                                     case BlockTag.Rt60Decay:
-                                    case BlockTag.SoundRecord:
+                                    case BlockTag.SoundRecords:
                                         _blockParser.ProcessMetaBlock(fs, rec, blk);
                                         _blockParser.AddManifestMetaBlock(fs, rec, blk);
                                         break;
@@ -1214,7 +1214,7 @@ namespace BrireTo.SDK.TelvoTec
             string tmpMsg = string.Empty;
             try
             {
-                if (BlockTag.Chart != prevHdr)
+                if (BlockTag.ChartInfo != prevHdr)
                 {
                     if (string.Empty == msg)
                     {
@@ -1384,31 +1384,31 @@ namespace BrireTo.SDK.TelvoTec
             bool rec_EventsTimeHist = rec_Events && rec.MeasProperties.ExceedanceTimeHistoryEnable.data > 0;
 
             // Generate the expected ordered BlockTag dictionary
-            dict.Add(BlockTag.SystemProperties, new Tuple<int, string>(idx++, "Summary"));
-            dict.Add(BlockTag.MeasurementProperties, new Tuple<int, string>(idx++, "Summary"));
-            dict.Add(BlockTag.UserProperties, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.System, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.Settings, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.Prefer, new Tuple<int, string>(idx++, "Summary"));
             dict.Add(BlockTag.Cal, new Tuple<int, string>(idx++, "Calibration"));
-            dict.Add(BlockTag.OverallMeasurementResults, new Tuple<int, string>(idx++, "Summary"));
-            dict.Add(BlockTag.Overload, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.Overall, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.OverallOverload, new Tuple<int, string>(idx++, "Summary"));
             dict.Add(BlockTag.GPS, new Tuple<int, string>(idx++, "GPS"));
-            dict.Add(BlockTag.NoiseFloor, new Tuple<int, string>(idx++, "Noise Floors"));
-            dict.Add(BlockTag.CalHistory, new Tuple<int, string>(idx++, "Calibration History"));
-            dict.Add(BlockTag.OverallStatistics, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.NoiseFloors, new Tuple<int, string>(idx++, "Noise Floors"));
+            dict.Add(BlockTag.CalHist, new Tuple<int, string>(idx++, "Calibration History"));
+            dict.Add(BlockTag.OverallProfile, new Tuple<int, string>(idx++, "Summary"));
             dict.Add(BlockTag.Dose, new Tuple<int, string>(idx++, "Dosimetry"));
             // Events are listed here and again under EventRecord, and both show the same "Events"
             // section name.
-            dict.Add(BlockTag.LevelVsTime, new Tuple<int, string>(idx++, "LN Table"));
+            dict.Add(BlockTag.LnTable, new Tuple<int, string>(idx++, "LN Table"));
             if (rec_Events)
             {
-                dict.Add(BlockTag.Events, new Tuple<int, string>(idx++, "Events"));
+                dict.Add(BlockTag.Excd, new Tuple<int, string>(idx++, "Events"));
             }
-            dict.Add(BlockTag.LevelStatistics, new Tuple<int, string>(idx++, "Summary"));
+            dict.Add(BlockTag.Current, new Tuple<int, string>(idx++, "Summary"));
             dict.Add(BlockTag.DailyNoise, new Tuple<int, string>(idx++, "Daily Noise"));
             dict.Add(BlockTag.Weather, new Tuple<int, string>(idx++, "Weather"));
-            dict.Add(BlockTag.CalibrationCheck, new Tuple<int, string>(idx++, "Calibration Check"));
-            dict.Add(BlockTag.PreampInfo, new Tuple<int, string>(idx++, "Preamplifier"));
-            dict.Add(BlockTag.PreampData, new Tuple<int, string>(idx++, "SummaryPreamplifier"));
-            dict.Add(BlockTag.SpectralLevelVsTime, new Tuple<int, string>(idx++, "Spectral LN"));
+            dict.Add(BlockTag.CalCheck, new Tuple<int, string>(idx++, "Calibration Check"));
+            dict.Add(BlockTag.EnvPreampInfo, new Tuple<int, string>(idx++, "Preamplifier"));
+            dict.Add(BlockTag.EnvPreampData, new Tuple<int, string>(idx++, "SummaryPreamplifier"));
+            dict.Add(BlockTag.SpectralLn, new Tuple<int, string>(idx++, "Spectral LN"));
             dict.Add(BlockTag.Session, new Tuple<int, string>(idx++, "Session Log"));
             if (0 < dfh.numvoice)
             {
@@ -1416,23 +1416,23 @@ namespace BrireTo.SDK.TelvoTec
             }
             if (rec_TimeHist)
             {
-                dict.Add(BlockTag.TimeHistory, new Tuple<int, string>(idx++, "Time History"));
+                dict.Add(BlockTag.TimeHist, new Tuple<int, string>(idx++, "Time History"));
             }
             if (rec_Events)
             {
-                dict.Add(BlockTag.EventRecord, new Tuple<int, string>(idx++, "Events"));
+                dict.Add(BlockTag.ExcdRecord, new Tuple<int, string>(idx++, "Events"));
             }
             if (rec_MeasHist)
             {
-                dict.Add(BlockTag.Intervals, new Tuple<int, string>(idx++, "Measurement History"));
+                dict.Add(BlockTag.Interval, new Tuple<int, string>(idx++, "Measurement History"));
                 if (rec.Model.ToLower().Contains("lxt"))
                 {
-                    dict.Add(BlockTag.LxtSeMeasRecord, new Tuple<int, string>(idx++, "Measurement History"));
+                    dict.Add(BlockTag.MHSimple, new Tuple<int, string>(idx++, "Measurement History"));
                 }
             }
             if (rec_EventsTimeHist)
             {
-                dict.Add(BlockTag.EventTimeHistory, new Tuple<int, string>(idx++, "Event Time History"));
+                dict.Add(BlockTag.ExcdTH, new Tuple<int, string>(idx++, "Event Time History"));
             }
             if (0 < dfh.numaudio)
             {
@@ -1441,17 +1441,17 @@ namespace BrireTo.SDK.TelvoTec
             if (InstrumentMode.overall_1second == rec.Mode)
             {
                 dict.Add(BlockTag.FftOverallSpectraData, new Tuple<int, string>(idx++, "FFT Overall Spectra"));
-                dict.Add(BlockTag.FftOverallTriggerBufferData, new Tuple<int, string>(idx++, "FFT Overall Trigger"));
-                dict.Add(BlockTag.FftMeasurementHistoryData, new Tuple<int, string>(idx++, "FFT Measurement History"));
+                dict.Add(BlockTag.FftOverallTriggerData, new Tuple<int, string>(idx++, "FFT Overall Trigger"));
+                dict.Add(BlockTag.FftMHData, new Tuple<int, string>(idx++, "FFT Measurement History"));
             }
-            dict.Add(BlockTag.GeneralMetaData, new Tuple<int, string>(idx++, "General Information"));
-            dict.Add(BlockTag.EditBand, new Tuple<int, string>(idx++, "Edit Bands"));
-            dict.Add(BlockTag.Comment, new Tuple<int, string>(idx++, "Comments"));
+            dict.Add(BlockTag.GeneralInfo, new Tuple<int, string>(idx++, "General Information"));
+            dict.Add(BlockTag.EditBands, new Tuple<int, string>(idx++, "Edit Bands"));
+            dict.Add(BlockTag.Comments, new Tuple<int, string>(idx++, "Comments"));
             dict.Add(BlockTag.Rt60Decay, new Tuple<int, string>(idx++, "Rt60Decay"));
-            dict.Add(BlockTag.Chart, new Tuple<int, string>(idx++, "Chart Information"));
+            dict.Add(BlockTag.ChartInfo, new Tuple<int, string>(idx++, "Chart Information"));
             // The last entry uses idx without incrementing, so its position equals dict.Count.
             // AnalyzeBlockHeaderFailure relies on this to detect the final block.
-            dict.Add(BlockTag.SoundRecord, new Tuple<int, string>(idx, "Sound Records"));
+            dict.Add(BlockTag.SoundRecords, new Tuple<int, string>(idx, "Sound Records"));
 
         }
 
@@ -1521,13 +1521,13 @@ namespace BrireTo.SDK.TelvoTec
                 case BlockTag.Audio:
                     retVal = BlockTag.Audio == tag || BlockTag.Voice == tag || (int)tag >= 10000;
                     break;
-                case BlockTag.EventTimeHistory:
-                    retVal = BlockTag.EventTimeHistory == tag || BlockTag.Audio == tag || BlockTag.Voice == tag;
+                case BlockTag.ExcdTH:
+                    retVal = BlockTag.ExcdTH == tag || BlockTag.Audio == tag || BlockTag.Voice == tag;
                     break;
                 // Passing EndOfFile as lastTag selects the manifest check. Here tag EndOfFile or
                 // 48 is accepted.
-                case BlockTag.EndOfFile: // Manifest Record
-                    retVal = BlockTag.EndOfFile == tag || 48 == (int)tag;
+                case BlockTag.Manifest: // Manifest Record
+                    retVal = BlockTag.Manifest == tag || 48 == (int)tag;
                     break;
                 default:
                     retVal = ((int)tag >= 0 && (int)tag < 54) ||
@@ -1548,7 +1548,7 @@ namespace BrireTo.SDK.TelvoTec
             int minLen = bhSize;
             var retVal = (int)bh.this_prev >= 0
                          && (int)bh.length >= minLen
-                         && (blkEnd >= minLen && (blkEnd <= fs.Length || BlockTag.TimeHistory == (BlockTag)bh.tag || BlockTag.Audio == (BlockTag)bh.tag));
+                         && (blkEnd >= minLen && (blkEnd <= fs.Length || BlockTag.TimeHist == (BlockTag)bh.tag || BlockTag.Audio == (BlockTag)bh.tag));
 
             return retVal;
         }

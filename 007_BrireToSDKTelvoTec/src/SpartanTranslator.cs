@@ -98,7 +98,7 @@ namespace BrireTo.SDK.TelvoTec
 		/// <returns></returns>
 		public Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, IPathProvider pathProvider, SpartanFileBlock blockSelect = SpartanFileBlock.All, int index = 0, int numRecords = 1)
 		{
-			var reply = new ServiceReply(ServiceResponse.Failed, string.Empty);
+			var reply = new ServiceReply(ServiceResponse.TranslationFail, string.Empty);
 			var info = new DataFileInfo();
 
 			var isDirectory = false;
@@ -118,7 +118,7 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			if (!File.Exists(fileName))
 			{
-				reply.Response = ServiceResponse.InputFileDoesNotExist;
+				reply.Response = ServiceResponse.BadFileName;
 				reply.Message = "Error: Input file [" + fileName + "] does not exist";
 				return new Tuple<ServiceReply, IDataFileInfo>(reply, info);
 			}
@@ -175,8 +175,7 @@ namespace BrireTo.SDK.TelvoTec
 					switch (tuple.Item1.Response)
 					{
 						case ServiceResponse.Success:
-						case ServiceResponse.UserCancel:
-						case ServiceResponse.ParseErrors:
+						case ServiceResponse.SuccessWithParseError:
 							{
 								foreach (var recInfo in tuple.Item2.RecordList)
 								{
@@ -237,11 +236,11 @@ namespace BrireTo.SDK.TelvoTec
 				}
 
 				if (fileNames.Count > 1)
-					reply.Response = ServiceResponse.PartialSuccess;
+					reply.Response = ServiceResponse.MultiRecord;
 			}
 			else
 			{
-				reply.Response = !fileOpenSucceeded ? ServiceResponse.IOError : ServiceResponse.BadHardwareHeader;
+				reply.Response = !fileOpenSucceeded ? ServiceResponse.FileOpenFail : ServiceResponse.BadFileFormat;
 				reply.Message = !fileOpenSucceeded ? "Error: Unable to open file: [" + fileName + "]. File may be in use by another process." : "Error: Bad file format: [" + fileName + "] is not a valid ldbin file.";
 			}
 
@@ -349,22 +348,22 @@ namespace BrireTo.SDK.TelvoTec
 
 							case ParseResult.ParseError:
 								{
-									oReply.Response = ServiceResponse.ParseErrors;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseErrors.GetLocalizedDisplayString()}";
+									oReply.Response = ServiceResponse.SuccessWithParseError;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.SuccessWithParseError.GetLocalizedDisplayString()}";
 									break;
 								}
 
 							case ParseResult.CriticalError:
 								{
-									oReply.Response = ServiceResponse.CriticalParseError;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+									oReply.Response = ServiceResponse.TranslationCriticalFail;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 									break;
 								}
 
 							default:
 								{
-									oReply.Response = ServiceResponse.InvalidFileHeader;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}: {parseResult}.";
+									oReply.Response = ServiceResponse.BadFileFormat;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {parseResult}.";
 									break;
 								}
 						}
@@ -372,8 +371,8 @@ namespace BrireTo.SDK.TelvoTec
 					else
 					{
 						parseResult = ParseResult.CriticalError;
-						oReply.Response = ServiceResponse.InvalidFileHeader;
-						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+						oReply.Response = ServiceResponse.BadFileFormat;
+						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 					}
 
 					fs.Close();
@@ -382,13 +381,13 @@ namespace BrireTo.SDK.TelvoTec
 			catch (OutOfMemoryException ex)
 			{
 				_ = ex.Message;
-				oReply.Response = ServiceResponse.InsufficientMemory;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InsufficientMemory.GetLocalizedDisplayString()}.";
+				oReply.Response = ServiceResponse.OutOfMemoryError;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.OutOfMemoryError.GetLocalizedDisplayString()}.";
 			}
 			catch (LDRecordSizeException ex)
 			{
-				oReply.Response = ServiceResponse.BadHardwareHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadHardwareHeader.GetLocalizedDisplayString()}: {ex.Message}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {ex.Message}.";
 			}
 			catch (LDObsoleteFirmwareException ex)
 			{
@@ -397,8 +396,8 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			catch (ParseException ex)
 			{
-				oReply.Response = ServiceResponse.ParseFailure;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseFailure.GetLocalizedDisplayString()}: {ex.Message}";
+				oReply.Response = ServiceResponse.TranslationFail;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationFail.GetLocalizedDisplayString()}: {ex.Message}";
 				oReply.Json = new JObject()
 				{
 					{"File",fileName },
@@ -408,8 +407,8 @@ namespace BrireTo.SDK.TelvoTec
 			catch (Exception ex)
 			{
 				var exceptionMessage = ex.Message;
-				oReply.Response = ServiceResponse.InvalidFileHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
 			}
 			finally
 			{
@@ -671,22 +670,22 @@ namespace BrireTo.SDK.TelvoTec
 
 							case ParseResult.ParseError:
 								{
-									oReply.Response = ServiceResponse.ParseErrors;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseErrors.GetLocalizedDisplayString()}";
+									oReply.Response = ServiceResponse.SuccessWithParseError;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.SuccessWithParseError.GetLocalizedDisplayString()}";
 									break;
 								}
 
 							case ParseResult.CriticalError:
 								{
-									oReply.Response = ServiceResponse.CriticalParseError;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+									oReply.Response = ServiceResponse.TranslationCriticalFail;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 									break;
 								}
 
 							default:
 								{
-									oReply.Response = ServiceResponse.InvalidFileHeader;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}: {parseResult}.";
+									oReply.Response = ServiceResponse.BadFileFormat;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {parseResult}.";
 									break;
 								}
 						}
@@ -694,8 +693,8 @@ namespace BrireTo.SDK.TelvoTec
 					else
 					{
 						parseResult = ParseResult.CriticalError;
-						oReply.Response = ServiceResponse.InvalidFileHeader;
-						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+						oReply.Response = ServiceResponse.BadFileFormat;
+						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 					}
 
 					fs.Close();
@@ -704,13 +703,13 @@ namespace BrireTo.SDK.TelvoTec
 			catch (OutOfMemoryException ex)
 			{
 				_ = ex.Message;
-				oReply.Response = ServiceResponse.InsufficientMemory;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InsufficientMemory.GetLocalizedDisplayString()}.";
+				oReply.Response = ServiceResponse.OutOfMemoryError;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.OutOfMemoryError.GetLocalizedDisplayString()}.";
 			}
 			catch (LDRecordSizeException ex)
 			{
-				oReply.Response = ServiceResponse.BadHardwareHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadHardwareHeader.GetLocalizedDisplayString()}: {ex.Message}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {ex.Message}.";
 			}
 			catch (LDObsoleteFirmwareException ex)
 			{
@@ -719,8 +718,8 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			catch (ParseException ex)
 			{
-				oReply.Response = ServiceResponse.ParseFailure;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseFailure.GetLocalizedDisplayString()}: {ex.Message}";
+				oReply.Response = ServiceResponse.TranslationFail;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationFail.GetLocalizedDisplayString()}: {ex.Message}";
 				oReply.Json = new JObject()
 				{
 					{"File",fileName },
@@ -730,8 +729,8 @@ namespace BrireTo.SDK.TelvoTec
 			catch (Exception ex)
 			{
 				var exceptionMessage = ex.Message;
-				oReply.Response = ServiceResponse.InvalidFileHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
 			}
 			finally
 			{

@@ -139,10 +139,10 @@ namespace BrireTo.SDK.SyleTo
             // still reach the caller; any other response returns an empty list.
             switch (reply.Response)
             {
-                case ServiceResponse.Unknown:
-                case ServiceResponse.OkDataTranslated:
-                case ServiceResponse.ErrorDataFileBad:
-                case ServiceResponse.ErrorAborted:
+                case ServiceResponse.Undefined:
+                case ServiceResponse.Success:
+                case ServiceResponse.SuccessWithParseError:
+                case ServiceResponse.SuccessWithTruncation:
                     foreach (var record in result.Item2.RecordList)
                     {
                         // Records that are not ISlmRecord are dropped from the result.
@@ -223,7 +223,7 @@ namespace BrireTo.SDK.SyleTo
 
                     // Legacy reads report Unknown, which the .ldbin path also accepts as a result
                     // to keep records from.
-                    results = new Tuple<ServiceReply, IList<ILDRecord>>(new ServiceReply { Response = ServiceResponse.Unknown }, records);
+                    results = new Tuple<ServiceReply, IList<ILDRecord>>(new ServiceReply { Response = ServiceResponse.Undefined }, records);
                 }
             }
 
