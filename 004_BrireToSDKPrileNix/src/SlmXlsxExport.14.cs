@@ -50,7 +50,7 @@ namespace BrireTo.SDK.PrileNix
 			dt.Columns.Add(heading, typeof(TimeSpan));
 	
 			var rmsWgt = Record.RmsWeightIndex;
-			var detector = Record.Integration == IntegrationMethod.LEQT ? -1 : (int)Record.DetectorIndex;
+			var detector = Record.Integration == IntegrationMethod.Linear ? -1 : (int)Record.DetectorIndex;
 			var peakWgt = Record.PeakWeightIndex;
 
 			if (recVer < 4)
@@ -204,23 +204,23 @@ namespace BrireTo.SDK.PrileNix
 				string suffix;
 				switch (Record.WindDirection)
 				{
-					case WindDirection.Headings:
+					case WindDirection.Compass:
 						// Headings are written as text, so both direction columns become string
 						// columns. Other units stay numeric.
 						t = typeof(string);
 						suffix = "";
 						break;
-					case WindDirection.Gradians:
+					case WindDirection.Percent:
 						suffix = " (%)";
 						break;
-					case WindDirection.Mils:
+					case WindDirection.Volts:
 						suffix = " (V)";
 						break;
 					default:
 						suffix = " (°)";
 						break;
 				}
-				var u = " (" + Record.GetPreferredUnits(UnitType.WindSpeed) + ")";
+				var u = " (" + Record.GetPreferredUnits(UnitType.Wind) + ")";
 				heading = Resources.GIDS_windSpeed + " @ Lmax" + u;
 				dt.Columns.Add(heading, typeof(float));
 				heading = Resources.GIDS_windDir + " @ Lmax" + suffix;
@@ -390,7 +390,7 @@ namespace BrireTo.SDK.PrileNix
 				fSpl = ValidateWeatherValue(ei.LMaxWindSpeed);
 				if (fSpl > LDConstants.InvalidVal)
 				{
-					fSpl = Record.ConvertToPreferredUnits(UnitType.WindSpeed, fSpl);
+					fSpl = Record.ConvertToPreferredUnits(UnitType.Wind, fSpl);
 				}
 				else
 				{
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.PrileNix
 				}
 				else
 				{
-					if (Record.WindDirection == WindDirection.Headings)
+					if (Record.WindDirection == WindDirection.Compass)
 					{
 						row[col++] = dir;
 					}
@@ -420,7 +420,7 @@ namespace BrireTo.SDK.PrileNix
 				fSpl = wsValid ? ValidateWeatherValue(ei.MaxWindSpeed) : LDConstants.InvalidVal;
 				if (fSpl > LDConstants.InvalidVal)
 				{
-					fSpl = Record.ConvertToPreferredUnits(UnitType.WindSpeed, fSpl);
+					fSpl = Record.ConvertToPreferredUnits(UnitType.Wind, fSpl);
 				}
 				row[col++] = fSpl;
 				dir = string.Empty;
@@ -431,7 +431,7 @@ namespace BrireTo.SDK.PrileNix
 				}
 				else
 				{
-					if (Record.WindDirection == WindDirection.Headings)
+					if (Record.WindDirection == WindDirection.Compass)
 					{
 						row[col++] = dir;
 					}

@@ -188,7 +188,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
     /// <summary>
     /// The tuple is filled as (UpperdB, LowerdB), so its "lower" element holds the upper limit.
     /// </summary>
-    public (float lower, float upper) GetRange()
+    public (float lowerGraph, float upperGraph) GetRange()
     {
         return (this.UpperdB, this.LowerdB);
     }
@@ -199,7 +199,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
     /// </summary>
     public string GetFormattedLevelWithinRange(float level)
     {
-        if ((Math.Abs(LDConstants.InvalidVal - level) < LDConstants.FloatFudgeFactor) || (level < LDConstants.InvalidVal) || !(level < this.LowerdB))
+        if ((Math.Abs(SlmConstants.InvalidVal - level) < SlmConstants.FloatFudgeFactor) || (level < SlmConstants.InvalidVal) || !(level < this.LowerdB))
         {
             if (level >= this.UpperdB)
                 return $">{this.UpperdB}";
@@ -211,7 +211,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
 
     public (float level, bool lower, bool upper) GetLevelWithinRange(float level)
     {
-        bool lower = ((Math.Abs(LDConstants.InvalidVal - level) < LDConstants.FloatFudgeFactor) || (level < LDConstants.InvalidVal) || !(level < this.LowerdB)) ? false : true;
+        bool lower = ((Math.Abs(SlmConstants.InvalidVal - level) < SlmConstants.FloatFudgeFactor) || (level < SlmConstants.InvalidVal) || !(level < this.LowerdB)) ? false : true;
         bool upper = (level >= this.UpperdB) ? true : false;
         // A level below range is replaced by LowerdB and one at or above range by UpperdB, with
         // flags saying which clamp applied.
