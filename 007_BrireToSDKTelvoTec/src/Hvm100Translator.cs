@@ -120,7 +120,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // Each slot holds 4 values, or 8 when peaks are stored, each of
                                 // BytesPerSample bytes. Only the slots for the capped run time are
                                 // read.
-                                var sampleArraySize = (hvmRecord.NumberOfTimeSlots * (hvmRecord.StorePeak == StorePeakEn.UseStorePeak ? 8 : 4) * BytesPerSample);
+                                var sampleArraySize = (hvmRecord.NumberOfTimeSlots * (hvmRecord.StorePeak == StorePeakEn.Peak ? 8 : 4) * BytesPerSample);
                                 var sampleArray = new byte[sampleArraySize];
                                 fs.Read(sampleArray, 0, sampleArraySize);
 
@@ -160,7 +160,7 @@ namespace BrireTo.SDK.TelvoTec
                                                 // Peaks are copied only when the destination group
                                                 // stores peaks. Otherwise the new sample keeps its
                                                 // default peak values.
-                                                if (dRec.StorePeak == StorePeakEn.UseStorePeak)
+                                                if (dRec.StorePeak == StorePeakEn.Peak)
                                                 {
                                                     timeStepRec.PeakX = hvmRecord.HVMSampleData[i].PeakX;
                                                     timeStepRec.PeakY = hvmRecord.HVMSampleData[i].PeakY;
@@ -176,7 +176,7 @@ namespace BrireTo.SDK.TelvoTec
                                             // time must be added only after this call.
                                             MergeOverallMetrics(hvmRecord, dRec);
                                             dRec.RunTimeSeconds += hvmRecord.RunTimeSeconds;
-                                            if (dRec.Mode == OperatingMode.HandArmHomeVibe)
+                                            if (dRec.Mode == OperatingMode.HandArm)
                                             {
                                                 dRec.WholeBodyA8 = GetA8ForWholeBody(dRec, dRec.RunTimeSeconds);
                                             }
@@ -389,9 +389,9 @@ namespace BrireTo.SDK.TelvoTec
                     hvmRecord.Sensitivity_X = (setup.sensitivityMantX / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpX);
                     hvmRecord.Sensitivity_Y = (setup.sensitivityMantY / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpY);
                     hvmRecord.Sensitivity_Z = (setup.sensitivityMantZ / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpZ);
-                    hvmRecord.Sensitivity_X = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_X, HvmUnits.Gs, ReferenceLevel.US, IntMethod.NoIntegration);
-                    hvmRecord.Sensitivity_Y = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Y, HvmUnits.Gs, ReferenceLevel.US, IntMethod.NoIntegration);
-                    hvmRecord.Sensitivity_Z = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Z, HvmUnits.Gs, ReferenceLevel.US, IntMethod.NoIntegration);
+                    hvmRecord.Sensitivity_X = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_X, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
+                    hvmRecord.Sensitivity_Y = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Y, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
+                    hvmRecord.Sensitivity_Z = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Z, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
                     hvmRecord.ExposureReference = (ExposureRef)setup.exposureReference;
                     processSuccess = true;
                 }
@@ -408,8 +408,8 @@ namespace BrireTo.SDK.TelvoTec
                 // One slot holds RMS and peak interleaved as X, Y, Z, Sum (16 bytes) when peaks
                 // are stored, or four RMS values (8 bytes) when they are not. The offsets 2, 6, 10
                 // and 14 below are the peak halves of each 4-byte pair.
-                var sampleIncrement = record.StorePeak == StorePeakEn.UseStorePeak ? 16 : 8;
-                var accelerationIncrement = record.StorePeak == StorePeakEn.UseStorePeak ? 4 : 2;
+                var sampleIncrement = record.StorePeak == StorePeakEn.Peak ? 16 : 8;
+                var accelerationIncrement = record.StorePeak == StorePeakEn.Peak ? 4 : 2;
                 // After the buffer has wrapped at least once, the oldest sample sits at
                 // TimeHistoryIndex, so reading starts there instead of at slot 0.
                 if (record.NumberOfWraps > 0)
@@ -429,7 +429,7 @@ namespace BrireTo.SDK.TelvoTec
                         timeStepRec.RmsY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + accelerationIncrement), record.Integration), record, timeStepRec.TimeStamp.Ticks);
                         timeStepRec.RmsZ = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (2 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
                         timeStepRec.RmsSum = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (3 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                        if (record.StorePeak == StorePeakEn.UseStorePeak)
+                        if (record.StorePeak == StorePeakEn.Peak)
                         {
                             timeStepRec.PeakX = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 2), record.Integration), record, timeStepRec.TimeStamp.Ticks);
                             timeStepRec.PeakY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 6), record.Integration), record, timeStepRec.TimeStamp.Ticks);
@@ -475,7 +475,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 // The summary index is taken modulo the slot capacity of the time-history area:
                 // 120 slots when peaks are stored, 240 when they are not.
-                rec.TimeHistoryIndex = ((int)summary.TimeHistoryIndex) % ((rec.StorePeak == StorePeakEn.UseStorePeak ? 120 : 240));
+                rec.TimeHistoryIndex = ((int)summary.TimeHistoryIndex) % ((rec.StorePeak == StorePeakEn.Peak ? 120 : 240));
                 rec.NumberOfWraps = (int)summary.NumberofWraps;
                 var dateInDec = GetDecFromHexByte(summary.Year);
                 var monthInDec = GetDecFromHexByte(summary.Month);
@@ -518,7 +518,7 @@ namespace BrireTo.SDK.TelvoTec
                 // ReadMaxLimitedTimeHistorySamplesFromFile set a capped value earlier, and this
                 // call replaces it with the uncapped summary value.
                 rec.RunTimeSeconds = hour * 3600 + min * 60 + sec;
-                if (rec.Mode == OperatingMode.HandArmHomeVibe)
+                if (rec.Mode == OperatingMode.HandArm)
                 {
                     GetCrestFactorForWholeBody(rec);
                     rec.WholeBodyA8 = GetA8ForWholeBody(rec, rec.RunTimeSeconds);
@@ -552,7 +552,7 @@ namespace BrireTo.SDK.TelvoTec
                 // The slot capacity times the averaging period in seconds caps the run time that
                 // the time history can cover. Example: 240 slots at 2 s gives 480 s, so a 600 s
                 // run is treated as 480 s.
-                var maxNumberOfSamples = hvmRecord.StorePeak == StorePeakEn.UseStorePeak ? 120 : 240;
+                var maxNumberOfSamples = hvmRecord.StorePeak == StorePeakEn.Peak ? 120 : 240;
                 //This is the maximum possible recordable amount of samples.
                 maxNumberOfSamples *= timeHistoryPeriod;
                 hvmRecord.RunTimeSeconds = measLength > maxNumberOfSamples ? maxNumberOfSamples : measLength;
@@ -628,20 +628,20 @@ namespace BrireTo.SDK.TelvoTec
             if (rec.SelectedUnits == HvmUnits.dB)
             {
                 //Convert to mpss, take Log ratio 
-                var ampDrms = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpX / 20.0));
-                var ampAeq = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqX / 20.0));
+                var ampDrms = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpX / 20.0));
+                var ampAeq = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqX / 20.0));
                 rec.OvCFmpX = (float)(20.0 * Math.Log10(ampDrms / ampAeq));
                 //Y
-                ampDrms = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpY / 20.0));
-                ampAeq = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqY / 20.0));
+                ampDrms = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpY / 20.0));
+                ampAeq = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqY / 20.0));
                 rec.OvCFmpY = (float)(20.0 * Math.Log10(ampDrms / ampAeq));
                 //Z
-                ampDrms = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpZ / 20.0));
-                ampAeq = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqZ / 20.0));
+                ampDrms = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpZ / 20.0));
+                ampAeq = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqZ / 20.0));
                 rec.OvCFmpZ = (float)(20.0 * Math.Log10(ampDrms / ampAeq));
                 //Sum
-                ampDrms = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpSum / 20.0));
-                ampAeq = (float)((rec.dBReference == ReferenceLevel.SI ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqSum / 20.0));
+                ampDrms = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAmpSum / 20.0));
+                ampAeq = (float)((rec.dBReference == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5) * Math.Pow(10.0, rec.OvAeqSum / 20.0));
                 rec.OvCFmpSum = (float)(20.0 * Math.Log10(ampDrms / ampAeq));
             }
             else
@@ -753,7 +753,7 @@ namespace BrireTo.SDK.TelvoTec
             destRec.AeqkZ = destRec.Sum_Z * destRec.OvAeqZ;
 
             // ****************  CrestFactor  **************
-            if (destRec.Mode == OperatingMode.HandArmHomeVibe)
+            if (destRec.Mode == OperatingMode.HandArm)
             {
                 GetCrestFactorForWholeBody(destRec);
             }
@@ -828,13 +828,13 @@ namespace BrireTo.SDK.TelvoTec
                 default:
                     expReference = 2.8;
                     break;
-                case ExposureRef.Way2_5:
+                case ExposureRef.R2_5:
                     expReference = 2.5;
                     break;
-                case ExposureRef.Way4:
+                case ExposureRef.R4_0:
                     expReference = 4.0;
                     break;
-                case ExposureRef.Way5:
+                case ExposureRef.R5_0:
                     expReference = 5.0;
                     break;
             }
@@ -843,7 +843,7 @@ namespace BrireTo.SDK.TelvoTec
 
         private float GetA8ExpTimeMax(float Aeq, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units)
         {
-            if (units != HvmUnits.MetersPerSecondSquared)
+            if (units != HvmUnits.M_PerSecSq)
             {
                 Aeq = (float)ConvertToMpss(Aeq, dbRef, units);
             }
@@ -855,7 +855,7 @@ namespace BrireTo.SDK.TelvoTec
 
         private float GetExposurePoints(float A8, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units)
         {
-            if (units != HvmUnits.MetersPerSecondSquared)
+            if (units != HvmUnits.M_PerSecSq)
             {
                 A8 = (float)ConvertToMpss(A8, dbRef, units);
             }
@@ -876,7 +876,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if (Aeq < 1.8420E+9)
             {
-                if (units != HvmUnits.MetersPerSecondSquared)
+                if (units != HvmUnits.M_PerSecSq)
                 {
                     //Aeq contains the value. Let's convert it to mpss.
                     Aeq = ConvertToMpss(Aeq, dbRef, units);
@@ -885,41 +885,41 @@ namespace BrireTo.SDK.TelvoTec
                 //Calculate A8
                 tmpA8val = Math.Sqrt(runTime / (hours * 3600f)) * Aeq;
                 //Adjust for integration - if non-integrated we are done
-                if (integration != IntMethod.NoIntegration)
+                if (integration != IntMethod.None)
                 {
                     // Integrated readings are scaled down by 10 or 100 depending on the
                     // integration method. For dB output, the default branch below reverses this
                     // scaling.
-                    tmpA8val /= ((integration == IntMethod.Integrated_3) ? 10d : 100d);
+                    tmpA8val /= ((integration == IntMethod.Single) ? 10d : 100d);
                 }
 
                 //It's not m/s2, we first need to convert to m/s2
                 switch (units)
                 {
-                    case HvmUnits.MetersPerSecondSquared:
+                    case HvmUnits.M_PerSecSq:
                         //Aeq8 is already in m/s2
                         break;
-                    case HvmUnits.Percentage:
+                    case HvmUnits.Cm_PerSecSq:
                         tmpA8val = (float)(tmpA8val * 100d);//since these were m/s2, and percentage is numerically 100x of g's
                         break;
-                    case HvmUnits.FeetPerSecondSquared:
+                    case HvmUnits.Ft_PerSecSq:
                         tmpA8val = (float)(tmpA8val * 3.28084d);//m/s2 to ft/s2
                         break;
-                    case HvmUnits.InchesPerSecondSquared:
+                    case HvmUnits.Inch_PerSecSq:
                         tmpA8val = (float)(tmpA8val * 39.3701d);//m/s2 to in/s2
                         break;
-                    case HvmUnits.Gs:
+                    case HvmUnits.g:
                         tmpA8val = (float)(tmpA8val / 9.80665d);//m/s2 to G's
                         break;
                     // dB output is 20·log10(value / refAmp). The reference is 1e-6 for SI and 1e-5
                     // otherwise. A non-positive value yields 20·log10(refAmp) instead of failing.
                     default:
                         //Reference level is SI, set reference to 1e-6, otherwise set it to 1e-5
-                        refAmp = dbRef == ReferenceLevel.SI ? 1E-6 : 1E-5;
+                        refAmp = dbRef == ReferenceLevel.R10e_6 ? 1E-6 : 1E-5;
                         //Adjust for integration of 1E-3(0.001) or 1E-6(0.000001) - if non-integrated we are done
-                        if (integration != IntMethod.NoIntegration)
+                        if (integration != IntMethod.None)
                         {
-                            tmpA8val /= ((integration == IntMethod.Integrated_3) ? 0.001d : 0.000001d);
+                            tmpA8val /= ((integration == IntMethod.Single) ? 0.001d : 0.000001d);
                         }
                         //Calculate dB
                         if (tmpA8val > 0.0)

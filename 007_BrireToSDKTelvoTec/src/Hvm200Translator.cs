@@ -498,16 +498,16 @@ namespace BrireTo.SDK.TelvoTec
                         tempInt = (int)measProps["TAG_AC_DC_OUTPUT_Z_42"];
                         rec.AcDcOut_Z = Enum.IsDefined(typeof(AcDcOut), tempInt) ? (AcDcOut)tempInt : 0;
 
-                        rec.AutoStoreData = AutoStoreMode.NoAutoStore; // Not listed in the MeasProperties block
+                        rec.AutoStoreData = AutoStoreMode.Off; // Not listed in the MeasProperties block
 
-                        rec.StorePeak = StorePeakEn.NoStorePeaks; // Not listed in the MeasProperties block
+                        rec.StorePeak = StorePeakEn.None; // Not listed in the MeasProperties block
 
                         tempInt = (int)measProps["TAG_DB_REFERENCE_51"];
                         rec.dBReference = Enum.IsDefined(typeof(ReferenceLevel), tempInt) ? (ReferenceLevel)tempInt : 0;
 
                         tempInt = (int)measProps["TAG_DETECTOR_RATE_21"];
                         rec.IntervalTime = Enum.IsDefined(typeof(IntervalTimeEnum), tempInt) ? (IntervalTimeEnum)tempInt : (IntervalTimeEnum)1;
-                        rec.IntervalTime = rec.IntervalTime == 0 ? IntervalTimeEnum.ONE_SEC : rec.IntervalTime; // Not sure why the hvmviewer translator looks for 0 and switches that to 1.  This copies the behavior from that translator though.
+                        rec.IntervalTime = rec.IntervalTime == 0 ? IntervalTimeEnum.A1Sec : rec.IntervalTime; // Not sure why the hvmviewer translator looks for 0 and switches that to 1.  This copies the behavior from that translator though.
 
                         tempInt = (int)measProps["TAG_INTEGRATION_32"];
                         rec.Integration = Enum.IsDefined(typeof(IntMethod), tempInt) ? (IntMethod)tempInt : 0;
@@ -576,7 +576,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         // In VDV mode on an HVM100 with RMS integration, the columns sit further
                         // apart and the offset column moves from 13 to 17.
-                        if (rec.Mode == OperatingMode.VDV && rec.DeviceType == HvmType.HVM100 && rec.Integration == IntMethod.RMS)
+                        if (rec.Mode == OperatingMode.VDV && rec.DeviceType == HvmType.HVM100 && rec.Integration == IntMethod.None)
                         {
                             rec.RmsXCol = 2;
                             rec.PkXCol = 3;
@@ -758,7 +758,7 @@ namespace BrireTo.SDK.TelvoTec
                             {
                                 // Each overall entry replaces the previous overall note, so only
                                 // the last one survives.
-                                rec.OverallNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.User);
+                                rec.OverallNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.MeterNote);
 
                                 rec.OverallNote.Append(note);
                             }
@@ -769,7 +769,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // starts a new annotation.
                                 if (null == meterNote || meterNote.timeStamp != dataTimeStamp)
                                 {
-                                    meterNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.User);
+                                    meterNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.MeterNote);
                                     rec.MeterNotesList.Add(meterNote);
                                 }
 
@@ -1147,7 +1147,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // 1 = 3 missing samples.
                                 int missingCount = (int)((nextTime - currentTime).TotalSeconds / ticks) - 1;
                                 string reason = string.Format("There is/are {0} missing sample(s) from {1} to {2}", missingCount, currentTime.ToString("yyyy-MMM-dd  HH:mm:ss"), nextTime.ToString("yyyy-MMM-dd  HH:mm:ss"));
-                                MeterAnnotation annotation = new MeterAnnotation(currentTime, AnnotationTypes.Internal);
+                                MeterAnnotation annotation = new MeterAnnotation(currentTime, AnnotationTypes.MissingData);
                                 annotation.Append(reason);
                                 rec.MeterNotesList.Add(annotation);
                             }
@@ -1160,7 +1160,7 @@ namespace BrireTo.SDK.TelvoTec
                         foundMissingData = true;
                         // Log duplicated data
                         string reason = string.Format("There appears to be duplicated samples");
-                        MeterAnnotation annotation = new MeterAnnotation(firstSampleTime, AnnotationTypes.Internal);
+                        MeterAnnotation annotation = new MeterAnnotation(firstSampleTime, AnnotationTypes.RepeatedData);
                         annotation.Append(reason);
                         rec.MeterNotesList.Add(annotation);
                     }

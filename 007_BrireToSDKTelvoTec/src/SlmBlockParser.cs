@@ -28,7 +28,7 @@ namespace BrireTo.SDK.TelvoTec
         public SlmBlockParser(bool limitFor32Bit, ILogProvider logProvider = null)
         {
             _limitFor32Bit = limitFor32Bit;
-            _log = logProvider?.GetLog(LogType.DEBUG);
+            _log = logProvider?.GetLog(LogType.FileProcessing);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace BrireTo.SDK.TelvoTec
 
             rec.Mode = (InstrumentMode) mc.InstrumentMode.data;
 
-            if ((int) rec.Mode >= 0 && (int) rec.Mode <= (int) InstrumentMode.FFT)
+            if ((int) rec.Mode >= 0 && (int) rec.Mode <= (int) InstrumentMode.Fft)
             {
                 rec.ExitTime = mc.ExitTime.data;
                 rec.LoBand = (Frequency) mc.LowestFrequency.data;
@@ -410,13 +410,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedWeightingDetector;
             switch (rec.FrequencyWeighting)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     selectedWeightingDetector = total.a;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     selectedWeightingDetector = total.c;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     selectedWeightingDetector = total.z;
                     break;
                 default:
@@ -427,13 +427,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedPeakWeightingDetector;
             switch (rec.PeakWeighting)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     selectedPeakWeightingDetector = total.a;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     selectedPeakWeightingDetector = total.c;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     selectedPeakWeightingDetector = total.z;
                     break;
                 default:
@@ -445,15 +445,15 @@ namespace BrireTo.SDK.TelvoTec
 
             switch (rec.Detector)
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     mainLevel = selectedWeightingDetector.impulse;
                     break;
 
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     mainLevel = selectedWeightingDetector.fast;
                     break;
 
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     mainLevel = selectedWeightingDetector.slow;
                     break;
 
@@ -525,17 +525,17 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector)
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         rec.LAeq = total.a.impulse.level.ToDecibels();
                         rec.LCeq = total.c.impulse.level.ToDecibels();
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         rec.LAeq = total.a.fast.level.ToDecibels();
                         rec.LCeq = total.c.fast.level.ToDecibels();
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         rec.LAeq = total.a.slow.level.ToDecibels();
                         rec.LCeq = total.c.slow.level.ToDecibels();
                         break;
@@ -595,13 +595,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedWeightingDetector;
             switch (rec.FrequencyWeighting)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     selectedWeightingDetector = total.a;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     selectedWeightingDetector = total.c;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     selectedWeightingDetector = total.z;
                     break;
                 default:
@@ -612,13 +612,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedPeakWeightingDetector;
             switch (rec.PeakWeighting)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     selectedPeakWeightingDetector = total.a;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     selectedPeakWeightingDetector = total.c;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     selectedPeakWeightingDetector = total.z;
                     break;
                 default:
@@ -630,15 +630,15 @@ namespace BrireTo.SDK.TelvoTec
 
             switch (rec.Detector)
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     mainLevel = selectedWeightingDetector.impulse;
                     break;
 
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     mainLevel = selectedWeightingDetector.fast;
                     break;
 
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     mainLevel = selectedWeightingDetector.slow;
                     break;
 
@@ -711,17 +711,17 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector)
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         rec.LAeq = unitsConversionFunc(total.a.impulse.level);
                         rec.LCeq = unitsConversionFunc(total.c.impulse.level);
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         rec.LAeq = unitsConversionFunc(total.a.fast.level);
                         rec.LCeq = unitsConversionFunc(total.c.fast.level);
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         rec.LAeq = unitsConversionFunc(total.a.slow.level);
                         rec.LCeq = unitsConversionFunc(total.c.slow.level);
                         break;
@@ -914,7 +914,7 @@ namespace BrireTo.SDK.TelvoTec
                 switch ((ActionCause)(l.flags&0xff))
                 {
                     // old calibration return value is scaled by 10
-                    case ActionCause.Calibration:
+                    case ActionCause.ActionCal:
                     {
                         if (bi.ver < 3)
                         {
@@ -925,7 +925,7 @@ namespace BrireTo.SDK.TelvoTec
                     }
 
                     // old calibration return value is scaled by 100
-                    case ActionCause.ExternalCalibration:
+                    case ActionCause.ActionCalChange:
                     {
                         if (bi.ver < 3)
                         {
@@ -986,7 +986,7 @@ namespace BrireTo.SDK.TelvoTec
                     NumBitsPerSample = 16,
                     NumSamples = bi.numRecords,
                     PreRecord = 0,
-                    Format = AudioFormat.WAV,
+                    Format = AudioFormat.Wave,
                     Type = AudioType.Voice
                 };
 
@@ -1021,7 +1021,7 @@ namespace BrireTo.SDK.TelvoTec
             var firstAudioRecord = abi.firstRec;
 
             BinaryReader reader = new BinaryReader(fs);
-            var sound = new SoundRecord { Format = AudioFormat.WAV };
+            var sound = new SoundRecord { Format = AudioFormat.Wave };
 
             // handle legacy .wav embedded inside .slm files
             // Slm consolidator removes the 4 byte prearm, numsamples, sessiontype, samplerate, gain :4 words
@@ -1037,47 +1037,47 @@ namespace BrireTo.SDK.TelvoTec
                 if (abi.firstRec)
                 {
                     abi.firstRec = false;
-                    abi.format = AudioFormat.OGG;
+                    abi.format = AudioFormat.Ogg;
                     abi.token = firstWord;
                 }
 
-                if (AudioFormat.OGG != abi.format && string.IsNullOrEmpty(abi.token))
+                if (AudioFormat.Ogg != abi.format && string.IsNullOrEmpty(abi.token))
                 {
-                    abi.format = AudioFormat.OGG;
+                    abi.format = AudioFormat.Ogg;
                     abi.token = firstWord;
                 }
 
-                if (AudioFormat.OGG != abi.format && firstWord != abi.token)
+                if (AudioFormat.Ogg != abi.format && firstWord != abi.token)
                 {
                     abi.valid = false;
                     return;
                 }
 
-                sound.Format = AudioFormat.OGG;
+                sound.Format = AudioFormat.Ogg;
 
                 fs.Position += bi.dataLen;
                 sound.DataStream = new SubStream(fs, streamPosition, bi.dataLen);
             }
             else
             {
-                sound.Format = AudioFormat.WAV;
+                sound.Format = AudioFormat.Wave;
 
                 if ("riff" == firstWord)
                 {
                     if (abi.firstRec)
                     {
                         abi.firstRec = false;
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = firstWord;
                     }
 
-                    if (AudioFormat.WAV != abi.format && string.IsNullOrEmpty(abi.token))
+                    if (AudioFormat.Wave != abi.format && string.IsNullOrEmpty(abi.token))
                     {
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = firstWord;
                     }
 
-                    if (AudioFormat.WAV != abi.format && firstWord != abi.token)
+                    if (AudioFormat.Wave != abi.format && firstWord != abi.token)
                     {
                         abi.valid = false;
                         return;
@@ -1104,11 +1104,11 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         // new audio data stream
                         abi.firstRec = false;
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = string.Empty;
                     }
 
-                    if (AudioFormat.WAV != abi.format && !string.IsNullOrEmpty(abi.token))
+                    if (AudioFormat.Wave != abi.format && !string.IsNullOrEmpty(abi.token))
                     {
                         abi.valid = false;
                         return;
@@ -1127,7 +1127,7 @@ namespace BrireTo.SDK.TelvoTec
                         if (firstAudioRecord)
                         {
                             abi.firstRec = true;
-                            abi.format = AudioFormat.UNSUPPORTED;
+                            abi.format = AudioFormat.Unknown;
                             abi.token = null;
                         }
                         abi.valid = false;
@@ -1311,8 +1311,7 @@ namespace BrireTo.SDK.TelvoTec
                             var metricsBase = TimeHistoryOptions.GetTHOptionType(rec.TimeHistOptions.MetricsArrayIndexes[j]);
                             switch (metricsBase)
                             {
-                                case THOptionType.Specm11Fl:
-                                case THOptionType.Ldn:
+                                case THOptionType.dB:
                                 {
                                     // OBA 1/1, Float
                                     if (j == 0)
@@ -1329,7 +1328,7 @@ namespace BrireTo.SDK.TelvoTec
                                     break;
                                 }
 
-                                case THOptionType.Specm11Obs:
+                                case THOptionType.FullOctave:
                                 {
                                     // OBA 1/1, Bin Sound Levels
                                     for (var k = 0; k < LDConstants.FullOctaveBins; k++)
@@ -1350,7 +1349,7 @@ namespace BrireTo.SDK.TelvoTec
                                     break;
                                 }
 
-                                case THOptionType.Specm31Obs:
+                                case THOptionType.ThirdOctave:
                                 {
                                     // OBA 1/3, Bin Sound Levels
                                     for (var k = 0; k < LDConstants.ThirdOctaveBins; k++)
@@ -1457,7 +1456,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
             {
-                if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+                if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
                     eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * LDConstants.FullOctaveBins);
@@ -1465,7 +1464,7 @@ namespace BrireTo.SDK.TelvoTec
             }
             if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
             {
-                if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+                if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
                     eventRecordAdditionalThirdOctaveSize = (sizeof(float) * 2 * LDConstants.ThirdOctaveBins);
@@ -1567,7 +1566,7 @@ namespace BrireTo.SDK.TelvoTec
 
                 if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
                 {
-                    if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+                    if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
                         eventInfo.FullOctaveLeq = new float[LDConstants.FullOctaveBins];
@@ -1592,7 +1591,7 @@ namespace BrireTo.SDK.TelvoTec
 
                 if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
                 {
-                    if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+                    if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
                         eventInfo.ThirdOctaveLeq = new float[LDConstants.ThirdOctaveBins];
@@ -1649,7 +1648,7 @@ namespace BrireTo.SDK.TelvoTec
                     var octaveFilterNdx = (int) rec.ObaBandWidth;
 
                     // if this is T2 data, calculate the state of these two variables with T2 data instead of ObaMngr/Settings/ExcdSpecTH
-                    if (InstrumentMode.RT == rec.Mode)
+                    if (InstrumentMode.RT60 == rec.Mode)
                     {
                         bandWidth = 1; // this isn't a real bandwidth just the state of ObaMngr/Settings/ExcdSpecTH
                         octaveFilterNdx = (int) rec.Rt60Bandwidth; // this is the real T2 Octave Filter Index
@@ -1663,7 +1662,7 @@ namespace BrireTo.SDK.TelvoTec
 
                     byte[] floatBytes = new byte[4];
 
-                    var iIsRT = rec.MeasProperties.InstrumentMode.data == (int) InstrumentMode.RT;
+                    var iIsRT = rec.MeasProperties.InstrumentMode.data == (int) InstrumentMode.RT60;
                     if (iIsRT && !ev.T2.ByTimeAverageInitialized)
                     {
                         // maths will explode without size data
@@ -1714,7 +1713,7 @@ namespace BrireTo.SDK.TelvoTec
                         var stSlopes = new DataLimitsEDT_t[LDConstants.ThirdOctaveBins];
                         var data = new Rt60Data_t[LDConstants.ThirdOctaveBins];
 
-                        var bw = rec.MeasProperties.RT60_Bandwidth.data == (int) Rt60Bandwidth.Thirds ? 1 : 3;
+                        var bw = rec.MeasProperties.RT60_Bandwidth.data == (int) Rt60Bandwidth.ThirdOctave ? 1 : 3;
                         var lftS = (rec.MeasProperties.LowestFrequency.data - 2)/bw;
                         var rtS = (rec.MeasProperties.HighestFrequency.data - 2)/bw;
 
@@ -1725,7 +1724,7 @@ namespace BrireTo.SDK.TelvoTec
                             if (stopPoint < ev.ETHData.NumSamples && limits.startPoint < ev.ETHData.NumSamples && stopPoint > 0 && limits.startPoint > 0)
                             {
                                 // schroeder reverse integration of the decay curve, done in dB
-                                if (rec.Rt60TriggerMethod == Rt60Method.FastSchroeder)
+                                if (rec.Rt60TriggerMethod == Rt60Method.Impulse)
                                 {
                                     var immediateResult = rt60.freq[band].sample[limits.stopPoint];
                                     for (var floatJ = stopPoint; floatJ >= 0; floatJ--)
@@ -2120,21 +2119,21 @@ namespace BrireTo.SDK.TelvoTec
 
             if (LDConstants.ThirdOctaveBins == (long) at2.com.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Thirds;
+                bandwidth = Rt60Bandwidth.ThirdOctave;
             }
             else if (LDConstants.FullOctaveBins == (long) at2.com.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Full;
+                bandwidth = Rt60Bandwidth.FullOctave;
             }
 
             rec.P1.Rx.T2.Bandwidth = (int) bandwidth;
             rec.P1.Rx.T2.SetMaxBins();
             rec.P1.Rx.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
             rec.P1.Rx.T2.Position = at2.T2.position;
-            rec.P1.Rx.T2.SubType = MeasureSubType.RT60_SAMPLE;
+            rec.P1.Rx.T2.SubType = MeasureSubType.Sample;
 
             var rt60 = rec.P1.Rx.T2.Rt60;
-            rt60.recType = MeasureSubType.RT60_SAMPLE;
+            rt60.recType = MeasureSubType.Sample;
             Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
             Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
             Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
@@ -2219,10 +2218,10 @@ namespace BrireTo.SDK.TelvoTec
                 eventInfo.T2.SetMaxBins();
                 eventInfo.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
                 eventInfo.T2.Position = at2.T2.position;
-                eventInfo.T2.SubType = MeasureSubType.RT_60;
+                eventInfo.T2.SubType = MeasureSubType.Average;
 
                 var rt60 = eventInfo.T2.Rt60;
-                rt60.recType = MeasureSubType.RT_60;
+                rt60.recType = MeasureSubType.Average;
                 Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
                 Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
                 Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
@@ -2278,11 +2277,11 @@ namespace BrireTo.SDK.TelvoTec
 
             if (LDConstants.ThirdOctaveBins == (long)bt.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Thirds;
+                bandwidth = Rt60Bandwidth.ThirdOctave;
             }
             else if (LDConstants.FullOctaveBins == (long)bt.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Full;
+                bandwidth = Rt60Bandwidth.FullOctave;
             }
 
             rec.P1.Rx.T2.Bandwidth = (int)bandwidth;
@@ -2322,7 +2321,7 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         int rt60Method = (int) rec.Rt60TriggerMethod;
                         var j = stopPoint;
-                        if (rt60Method == (int) Rt60Method.FastSchroeder)
+                        if (rt60Method == (int) Rt60Method.Impulse)
                         {
                             var immediateResult = rt60ByTime.freq[lftS].sample[stopPoint];
                             for (; j >= 0 && j <= stopPoint; j--)
@@ -2866,7 +2865,7 @@ namespace BrireTo.SDK.TelvoTec
             // Getting by model, because there's nothing in
             // the binary that distinguishes LxT from LxT2
             if (rec.Model == "LxT1" || rec.Model == "LxT2" || rec.Model == "LxT SE" ||
-                rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT) || rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT2))
+                rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT) || rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT))
             {
                 // LxT/LxT2 4.6.x and below.  The "LxT" types only had one mode for the fft accummulator
                 // so we need to fake it.
@@ -2963,13 +2962,13 @@ namespace BrireTo.SDK.TelvoTec
             var peakWeightId = rec.PeakWeighting;
             switch (peakWeightId)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     allData.a.peak = lev.MHpeak;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     allData.c.peak = lev.MHpeak;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     allData.z.peak = lev.MHpeak;
                     break;
                 default:
@@ -2981,17 +2980,17 @@ namespace BrireTo.SDK.TelvoTec
             var rmsWeightId = rec.FrequencyWeighting;
             switch (rmsWeightId)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     timeSeries = allData.a;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.a = timeSeries;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     timeSeries = allData.c;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.c = timeSeries;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     timeSeries = allData.z;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.z = timeSeries;
@@ -3006,7 +3005,7 @@ namespace BrireTo.SDK.TelvoTec
             detector = new Detector_t();
             levelt = new Level_t();
             // get fullOctave and third octave spectras
-            if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+            if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
                 for (var i = 0; i < LDConstants.FullOctaveBins; i++)
                 {
@@ -3017,7 +3016,7 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+            if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
                 for (var i = 0; i < LDConstants.ThirdOctaveBins; i++)
                 {
@@ -3037,7 +3036,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                     {                                                        // minimum levels are there but not meaningful in the impulse case
                         Dets.impulse.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.impulse.min = lev.MHslm.min;                    // minimum level
@@ -3045,7 +3044,7 @@ namespace BrireTo.SDK.TelvoTec
                         Dets.impulse.tmin = lev.MHslm.tmin;                    // minimum time
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                     {
                         Dets.fast.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.fast.min = lev.MHslm.min;                    // minimum level
@@ -3053,7 +3052,7 @@ namespace BrireTo.SDK.TelvoTec
                         Dets.fast.tmin = lev.MHslm.tmin;                    // minimum time
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                     {
                         Dets.slow.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.slow.min = lev.MHslm.min;                    // minimum level
@@ -3077,15 +3076,15 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         Dets.impulse = lev.MHslm;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         Dets.fast = lev.MHslm;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         Dets.slow = lev.MHslm;
                         break;
 
@@ -3104,19 +3103,19 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                     {                                                                                        // minimum levels are there but not meaningful in the impulse case
                         Det.impulse.max = lev.max;                                                        // maximum level in the measurement time
                         Det.impulse.min = lev.min;                                                        // minimum level
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                     {
                         Det.fast.max = lev.max;                                                        // maximum level in the measurement time
                         Det.fast.min = lev.min;                                                        // minimum level
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                     {
                         Det.slow.max = lev.max;                                                        // maximum level in the measurement time
                         Det.slow.min = lev.min;                                                        // minimum level
@@ -3135,15 +3134,15 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         Det.impulse = lev;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         Det.fast = lev;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         Det.slow = lev;
                         break;
 
@@ -3160,13 +3159,13 @@ namespace BrireTo.SDK.TelvoTec
             Level_t lev1;
             switch (detector) //now use the activeDetector for the slm data
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     lev1 = Det.impulse;
                     break;
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     lev1 = Det.fast;
                     break;
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     lev1 = Det.slow;
                     break;
                 default:

@@ -761,7 +761,7 @@ namespace BrireTo.SDK.TelvoTec
                                     case BlockTag.Overall:
                                         if (!GotOverallProps)
                                         {
-                                            if ((InstrumentMode.overall_1second == rec.Mode) && (1 == rec.SysProperties.XducerEnable.data))
+                                            if ((InstrumentMode.Fft == rec.Mode) && (1 == rec.SysProperties.XducerEnable.data))
                                             {
                                                 _blockParser.ProcessBlockOverallFFT(fs, rec, blk);
                                             }
@@ -1378,8 +1378,8 @@ namespace BrireTo.SDK.TelvoTec
             var usr = (PurchasedOption)(int)rec.UserProperties.OptionsMask.data;
             var idx = 1;
 
-            bool rec_MeasHist = pur.HasFlag(PurchasedOption.MeasurementHistories) && usr.HasFlag(PurchasedOption.MeasurementHistories) && rec.MeasProperties.MeasurementHistoryEnable.data > 0;
-            bool rec_TimeHist = (pur.HasFlag(PurchasedOption.MaxTimeHistory) || pur.HasFlag(PurchasedOption.TimeHistories)) && (usr.HasFlag(PurchasedOption.MaxTimeHistory) || usr.HasFlag(PurchasedOption.TimeHistories)) && rec.MeasProperties.TimeHistoryEnable.data > 0;
+            bool rec_MeasHist = pur.HasFlag(PurchasedOption.Intervals) && usr.HasFlag(PurchasedOption.Intervals) && rec.MeasProperties.MeasurementHistoryEnable.data > 0;
+            bool rec_TimeHist = (pur.HasFlag(PurchasedOption.HSLog) || pur.HasFlag(PurchasedOption.DataLogging)) && (usr.HasFlag(PurchasedOption.HSLog) || usr.HasFlag(PurchasedOption.DataLogging)) && rec.MeasProperties.TimeHistoryEnable.data > 0;
             bool rec_Events = pur.HasFlag(PurchasedOption.Events) && usr.HasFlag(PurchasedOption.Events) && rec.MeasProperties.ExceedanceHistoryEnable.data > 0;
             bool rec_EventsTimeHist = rec_Events && rec.MeasProperties.ExceedanceTimeHistoryEnable.data > 0;
 
@@ -1438,7 +1438,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 dict.Add(BlockTag.Audio, new Tuple<int, string>(idx++, "Sound Record"));
             }
-            if (InstrumentMode.overall_1second == rec.Mode)
+            if (InstrumentMode.Fft == rec.Mode)
             {
                 dict.Add(BlockTag.FftOverallSpectraData, new Tuple<int, string>(idx++, "FFT Overall Spectra"));
                 dict.Add(BlockTag.FftOverallTriggerData, new Tuple<int, string>(idx++, "FFT Overall Trigger"));
@@ -1657,25 +1657,25 @@ namespace BrireTo.SDK.TelvoTec
         }
         private MeterType GetMeterType(string val)
         {
-            var mtype = MeterType.UNKNOWN;
+            var mtype = MeterType.Unknown;
 
             // "831C" must be tested before "831", and "LxT se" before "LxT", because the shorter
             // prefixes also match the longer names.
             if (val.StartsWith("831C", StringComparison.OrdinalIgnoreCase))
             {
-                mtype = MeterType.lxt_se_piccolo;
+                mtype = MeterType.M831C;
             }
             else if (val.StartsWith("831", StringComparison.OrdinalIgnoreCase))
             {
-                mtype = MeterType.d831;
+                mtype = MeterType.M831;
             }
             else if (val.StartsWith("LxT se", StringComparison.OrdinalIgnoreCase))
             {
-                mtype = MeterType.lxt_se;
+                mtype = MeterType.LxTse;
             }
             else if (val.StartsWith("LxT", StringComparison.OrdinalIgnoreCase))
             {
-                mtype = MeterType.lxt;
+                mtype = MeterType.LxT;
             }
             return mtype;
         }

@@ -457,7 +457,7 @@ namespace BrireTo.SDK.TelvoTec
 					// The manifest is accepted when its version is at least
 					// SpartanConstants.ManifestVersion. Failing that, it is accepted when it is
 					// exactly version 1. Any other version leaves headerGood false.
-					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterThanOrEquals);
+					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterOrEqual);
 					if (!headerBlockVerified)
 					{
 						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, 1, VerCompare.Equals);

@@ -60,11 +60,11 @@ namespace BrireTo.SDK.SyleTo
             // Types with no case here leave the result null rather than failing.
             switch (type)
             {
-                case TranslateType.Slm:
+                case TranslateType.LDBin:
                     results = TranslateSlmBinaryData(fileName, propsOnly, overallOnly, getOptionsFromUser);
                     break;
 
-                case TranslateType.LegacySlm:
+                case TranslateType.Slmdl:
                     results = TranslateLegacySlmdl(fileName, propsOnly);
                     break;
 
@@ -91,11 +91,11 @@ namespace BrireTo.SDK.SyleTo
             // Hvm200 has no properties-only path, so it falls through and yields null.
             switch (type)
             {
-                case TranslateType.Slm:
+                case TranslateType.LDBin:
                     results = TranslateSlmBinaryData(fileName, true);
                     break;
 
-                case TranslateType.LegacySlm:
+                case TranslateType.Slmdl:
                     results = TranslateLegacySlmdl(fileName, true);
                     break;
 

@@ -144,12 +144,12 @@ namespace BrireTo.SDK.TelvoTec.Base
         public static ExportFileType GetExportFileType(string fileToTranslate) =>
             Path.GetExtension(fileToTranslate).ToLower() switch
             {
-                ".xlsx" => ExportFileType.Xlsx,
-                ".slmdl" => ExportFileType.Standard,
-                ".hvm2" => ExportFileType.HvmNeo,
-                ".hvm1" => ExportFileType.HvmGen1,
-                ".ld7" => ExportFileType.Spartan,
-                _ => ExportFileType.Raw
+                ".xlsx" => ExportFileType.xlsx,
+                ".slmdl" => ExportFileType.slmdl,
+                ".hvm2" => ExportFileType.hvm2,
+                ".hvm1" => ExportFileType.hvm1,
+                ".ld7" => ExportFileType.ld7,
+                _ => ExportFileType.ldbin
             };
 
         /// <summary>
@@ -160,13 +160,13 @@ namespace BrireTo.SDK.TelvoTec.Base
         public static TranslateType GetTranslateFileType(string fileToTranslate) =>
             Path.GetExtension(fileToTranslate).ToLower() switch
             {
-                ".slmdl" => TranslateType.SpontanBinary,
-                ".hvm2" => TranslateType.HvmNeoBinary,
-                ".hvm1" => TranslateType.HvmGen1Binary,
-                ".ld7" => TranslateType.SpartanBinary,
-                ".ldbin" => TranslateType.RangerBinary,
-                ".raw" => TranslateType.Legacy21,
-                _ => TranslateType.Unknown
+                ".slmdl" => TranslateType.Slmdl,
+                ".hvm2" => TranslateType.Hvm200,
+                ".hvm1" => TranslateType.Hvm100,
+                ".ld7" => TranslateType.Spartan,
+                ".ldbin" => TranslateType.LDBin,
+                ".raw" => TranslateType.HVM200Raw,
+                _ => TranslateType.Invalid
             };
     }
 }

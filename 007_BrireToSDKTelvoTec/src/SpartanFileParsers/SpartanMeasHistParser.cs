@@ -208,9 +208,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				}
 
 				// A wrong file tag outranks any data error.
-				result = header.tag != startTag ? ParseResult.InvalidData :
-					error != 0 ? ParseResult.InvalidDataSection :
-					ParseResult.ParsedData;
+				result = header.tag != startTag ? ParseResult.BadFileHeader :
+					error != 0 ? ParseResult.ParseError :
+					ParseResult.Success;
 			}
 
 			return (result, error);

@@ -24,12 +24,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 dataRec.Options.Add(0);
             }
 
-            if (dataRec.MeasSettings.OBAEnable != PropObaSetting_t.Disabled)
+            if (dataRec.MeasSettings.OBAEnable != PropObaSetting_t.PROP_OFF)
             {
                 dataRec.Options[0] |= (UInt32)SpartanInfo.OptionsMask.ObaEnabled;
             }
 
-            if (dataRec.MeasSettings.EventSoundRecEnable != PropOnOff_t.Off)
+            if (dataRec.MeasSettings.EventSoundRecEnable != PropOnOff_t.PROP_OFF)
             {
                 dataRec.Options[0] |= (UInt32)SpartanInfo.OptionsMask.EventSndRecEnabled;
             }
@@ -55,26 +55,26 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             // also fix bad exchange rates on the older firmware (from original Spartan Legacy)
 
             MeasSettingsSpartan_t meas = record.MeasSettings;
-            var smartTriState = TriState.Unknown;
+            var smartTriState = TriState.Maybe;
 
             // An exchange rate below OshaNiosh on any dosimeter marks the whole set as needing the
             // offset.
-            if (meas.Dos1ExchangeRate < ExchangeRateId_t.OshaNiosh ||
-                meas.Dos2ExchangeRate < ExchangeRateId_t.OshaNiosh ||
-                meas.Dos3ExchangeRate < ExchangeRateId_t.OshaNiosh ||
-                meas.Dos4ExchangeRate < ExchangeRateId_t.OshaNiosh)
+            if (meas.Dos1ExchangeRate < ExchangeRateId_t.dose_ex_rate_3dB ||
+                meas.Dos2ExchangeRate < ExchangeRateId_t.dose_ex_rate_3dB ||
+                meas.Dos3ExchangeRate < ExchangeRateId_t.dose_ex_rate_3dB ||
+                meas.Dos4ExchangeRate < ExchangeRateId_t.dose_ex_rate_3dB)
             {
                 // if any one is wrong, they are all wrong
-                smartTriState = TriState.False;
+                smartTriState = TriState.No;
             }
             else if (
-                meas.Dos1ExchangeRate > ExchangeRateId_t.OshaNiosh ||
-                    meas.Dos2ExchangeRate > ExchangeRateId_t.OshaNiosh ||
-                    meas.Dos3ExchangeRate > ExchangeRateId_t.OshaNiosh ||
-                    meas.Dos4ExchangeRate > ExchangeRateId_t.OshaNiosh)
+                meas.Dos1ExchangeRate > ExchangeRateId_t.dose_ex_rate_3dB ||
+                    meas.Dos2ExchangeRate > ExchangeRateId_t.dose_ex_rate_3dB ||
+                    meas.Dos3ExchangeRate > ExchangeRateId_t.dose_ex_rate_3dB ||
+                    meas.Dos4ExchangeRate > ExchangeRateId_t.dose_ex_rate_3dB)
             {
                 // if any one is right, don't touch it
-                smartTriState = TriState.True;
+                smartTriState = TriState.Yes;
             }
             else if (meas.Dos1ConfigSelect != 6 ||
                      meas.Dos2ConfigSelect != 6 ||
@@ -82,10 +82,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                      meas.Dos4ConfigSelect != 6)
             {
                 // if any one is user confg, don't touch it
-                smartTriState = TriState.True;
+                smartTriState = TriState.Yes;
             }
 
-            if (smartTriState == TriState.Unknown)
+            if (smartTriState == TriState.Maybe)
             {
                 // Check the meta record version
                 var meta = ((ILDRecordWithMetaRecord<SpartanMetaRecord>)record).MetaRec;
@@ -94,11 +94,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 if (meta.Version != "5.1.0")
                 {
                     // not the problem Spartan Legacy
-                    smartTriState = TriState.False;
+                    smartTriState = TriState.No;
                 }
                 else
                 {
-                    smartTriState = TriState.True;
+                    smartTriState = TriState.Yes;
 
                     // Check the date against known dates the problem Spartan Legacy ran
                     var dtMatch = Regex.Match(record.DataFileName, @"(\d\d)(\d\d)(\d\d)\d\d.LD7", RegexOptions.IgnoreCase);
@@ -111,13 +111,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         // leaves the rates as they are.
                         if (basedate.Year % 100 == year && basedate.Month == month && basedate.Day == day)
                         {
-                            smartTriState = TriState.Unknown;
+                            smartTriState = TriState.Maybe;
                         }
                     }
                 }
             }
 
-            if (smartTriState == TriState.False)
+            if (smartTriState == TriState.No)
             {
                 // The shift is applied once per call, so calling this twice on the same record
                 // adds 6.

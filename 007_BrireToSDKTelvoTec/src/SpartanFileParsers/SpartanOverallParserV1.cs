@@ -139,7 +139,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     // A success result is chosen only when no block raised an error flag;
                     // otherwise the result becomes a warning even though every block was counted.
-                    parseResult = (ParseResult)(parseErrors == ParseError.None ? ParseResult.FullSuccess : ParseResult.IssuesWarning);
+                    parseResult = (ParseResult)(parseErrors == ParseError.None ? ParseResult.Success : ParseResult.ParseError);
                 }
                 else if (parseSuccesses > 3)
                 {
@@ -160,7 +160,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
                 BlockTagSpartan.SystemSettings, (int)SpartanFileBlockVersion.Overall1,
-                SpartanConstants.SystemSettingsVersion2, VerCompare.IsEqual);
+                SpartanConstants.SystemSettingsVersion2, VerCompare.Equal);
             // The block length must fit in the buffer before it is used as a read count. This
             // keeps the body and footer reads inside the buffer.
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
@@ -215,7 +215,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
                 BlockTagSpartan.MeasSettings, (int)SpartanFileBlockVersion.Overall1,
-                SpartanConstants.MeasSettingsVersion1, VerCompare.IsEqual);
+                SpartanConstants.MeasSettingsVersion1, VerCompare.Equal);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
                 blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.MeasSettings}");
@@ -270,7 +270,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
                 BlockTagSpartan.Overall, (int)SpartanFileBlockVersion.Overall1,
-                SpartanConstants.OverallDataVersionV1, VerCompare.IsEqual);
+                SpartanConstants.OverallDataVersionV1, VerCompare.Equal);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
                 blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.Overall}");
@@ -315,7 +315,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             bool itemSuccess = false;
             (bool success, string error) blockHeaderVerify = VerifyBlockHeader(dataRec, blockHeader,
                 BlockTagSpartan.OBA, (int)SpartanFileBlockVersion.Overall1,
-                SpartanConstants.ObaDataVersion1, VerCompare.IsEqual);
+                SpartanConstants.ObaDataVersion1, VerCompare.Equal);
             if (blockHeaderVerify.success && !IsBlockLengthInRange(blockHeader, overallBytes))
             {
                 blockHeaderVerify = (false, $"Block length {blockHeader.length} is out of range for {BlockTagSpartan.OBA}");

@@ -116,7 +116,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     Crc.Crc16(0, blockBytes, parseIndex, Marshal.SizeOf(overallDataFileSpartanV6.measurementSettings)) == overallDataFileSpartanV6.measurementSettingsFooter.crc)
                 {
                     // The 230 FW 2.4.0.22 is a known Spartan clone that doesn't store Dos1EnableSetting correctly (assumes it is a M730)
-                    overallDataFileSpartanV6.measurementSettings.Dos1Enable = PropOnOff_t.On;
+                    overallDataFileSpartanV6.measurementSettings.Dos1Enable = PropOnOff_t.PROP_ON;
 
                     // Add and associate the mapping shell around the usage struct
                     spartanRecord.MeasSettings = overallDataFileSpartanV6.measurementSettings;

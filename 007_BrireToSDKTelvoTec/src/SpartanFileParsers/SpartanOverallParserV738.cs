@@ -245,7 +245,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					// 3 gives CriticalError.
 					if (parseSuccesses >= ExpectedSuccesses)
 					{
-						parseResult = (parseError == ParseError.None) ? ParseResult.Success : ParseResult.SuccessWithError;
+						parseResult = (parseError == ParseError.None) ? ParseResult.Success : ParseResult.ParseError;
 					}
 					else if (parseSuccesses > 3)
 					{

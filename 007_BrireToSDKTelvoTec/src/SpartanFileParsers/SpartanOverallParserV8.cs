@@ -247,7 +247,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             // was raised. From 4 to 10 gives ParseError, and 3 or fewer gives CriticalError. For
             // example, 11 good blocks plus one bad CRC on RoomsNr gives PartialSuccess.
             if (parseSuccesses >= ExpectedSuccesses)
-                parseResult = parseError == ParseError.None ? ParseResult.FullSuccess : ParseResult.PartialSuccess;
+                parseResult = parseError == ParseError.None ? ParseResult.Success : ParseResult.ParseError;
             else if (parseSuccesses > 3)
                 parseResult = ParseResult.ParseError;
             else

@@ -92,7 +92,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
         public virtual (bool success, string reason) VerifyBlockHeader(BlockHeaderSpartan_t header, ISpartanRecord rec, BlockTagSpartan tag)
         {
-            return VerifyBlockHeader(rec, header, tag, 1, 0, VerCompare.GREATER_THAN_EQUAL_TO);
+            return VerifyBlockHeader(rec, header, tag, 1, 0, VerCompare.GreaterOrEqual);
         }
 
         /// <summary>
@@ -100,15 +100,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// VerCompare value falls back to greater-than-or-equal. A reason is built only when rec is
         /// non-null, so a null rec still gets the success flag but an empty reason.
         /// </summary>
-        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int minLen = 1, int ver = 1, VerCompare compare = VerCompare.GREATER_THAN_EQUAL_TO)
+        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int minLen = 1, int ver = 1, VerCompare compare = VerCompare.GreaterOrEqual)
         {
             bool startTagGood = (header.starttag == GetBlockStartTag(tag));
             bool lenGood = (header.length >= minLen);
-            bool verGood = (compare == VerCompare.GREATER_THAN_EQUAL_TO ? header.ver >= ver :
-                            (compare == VerCompare.GREATER_THAN ? header.ver > ver :
-                             (compare == VerCompare.EQUAL_TO ? header.ver == ver :
-                              (compare == VerCompare.LESS_THAN_EQUAL ? header.ver <= ver :
-                               (compare == VerCompare.LESS_THAN ? header.ver < ver : (header.ver >= ver))))));
+            bool verGood = (compare == VerCompare.GreaterOrEqual ? header.ver >= ver :
+                            (compare == VerCompare.Greater ? header.ver > ver :
+                             (compare == VerCompare.Equal ? header.ver == ver :
+                              (compare == VerCompare.LessOrEqual ? header.ver <= ver :
+                               (compare == VerCompare.Less ? header.ver < ver : (header.ver >= ver))))));
             bool success = startTagGood && lenGood && verGood;
             string reason = string.Empty;
             if (!success && null != rec)

@@ -84,7 +84,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								//map the metric data. Only do this *once*
 								if (spartanRecordX21.MetricMetaMapping == null)
 								{
-									var map = TimeHistoryEntry_t.MapMetricData(timeHistOverhead.metricEnabledFlags, TimeHistoryMetricFlags_B2.OFF,
+									var map = TimeHistoryEntry_t.MapMetricData(timeHistOverhead.metricEnabledFlags, TimeHistoryMetricFlags_B2.None,
 										TimeHistoryMetricFlags_B3.OFF, TimeHistoryMetricFlags_B4.OFF, false, SpartanFileBlockVersion.TimeHist1);
 									spartanRecordX21.MetricMetaMapping = map;
 									twaOn = map.FindIndex(m => m.Id == MetricId.TWAON);

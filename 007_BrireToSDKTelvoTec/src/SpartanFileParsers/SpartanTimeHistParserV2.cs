@@ -214,20 +214,20 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             uint seconds = 1;
             switch ((DosTimeHistPeriod_t)periodEnum)
             {
-                case DosTimeHistPeriod_t.FiveSec:
+                case DosTimeHistPeriod_t.DTH_PERIOD_5S:
 
                     seconds = 5;
                     break;
-                case DosTimeHistPeriod_t.FifteenSec:
+                case DosTimeHistPeriod_t.DTH_PERIOD_15S:
                     seconds = 15;
                     break;
-                case DosTimeHistPeriod_t.ThirtySec:
+                case DosTimeHistPeriod_t.DTH_PERIOD_30S:
                     seconds = 30;
                     break;
-                case DosTimeHistPeriod_t.SixtySec:
+                case DosTimeHistPeriod_t.DTH_PERIOD_60S:
                     seconds = 60;
                     break;
-                case DosTimeHistPeriod_t.OneSec:
+                case DosTimeHistPeriod_t.DTH_PERIOD_1S:
                 default:
                     break;
             }

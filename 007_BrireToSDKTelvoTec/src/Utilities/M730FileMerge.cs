@@ -286,7 +286,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             // && binds tighter than ||. The settings match when both are off, or when the enable
             // state and OBA weighting are equal. The same pattern applies to the time history and
             // sound recording checks below.
-            bool result = meas1.OBAEnable == PropObaSetting_t.Off && meas2.OBAEnable == PropObaSetting_t.Off ||
+            bool result = meas1.OBAEnable == PropObaSetting_t.PROP_OFF && meas2.OBAEnable == PropObaSetting_t.PROP_OFF ||
                           (meas1.OBAEnable == meas2.OBAEnable) &&
                           (meas1.OBAFreqWeight == meas2.OBAFreqWeight);
             return result;
@@ -296,7 +296,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         {
             // With history on in both files, the flags and period must also be equal, because the
             // records are later concatenated as raw bytes.
-            bool result = meas1.TimeHistoryEnable == PropOnOff_t.Off && meas2.TimeHistoryEnable == PropOnOff_t.Off ||
+            bool result = meas1.TimeHistoryEnable == PropOnOff_t.PROP_OFF && meas2.TimeHistoryEnable == PropOnOff_t.PROP_OFF ||
                           (meas1.TimeHistoryEnable == meas2.TimeHistoryEnable) &&
                           (meas1.TimeHistoryFlags == meas2.TimeHistoryFlags) &&
                           (meas1.TimeHistoryPeriod == meas2.TimeHistoryPeriod);
@@ -316,7 +316,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         public virtual bool CheckSoundRecordingSettings(MeasSettingsSpartan_t meas1, MeasSettingsSpartan_t meas2)
         {
             // When event recording is on, every trigger and timing setting must be equal.
-            bool result = meas1.EventSoundRecEnable == PropOnOff_t.Off && meas2.EventSoundRecEnable == PropOnOff_t.Off ||
+            bool result = meas1.EventSoundRecEnable == PropOnOff_t.PROP_OFF && meas2.EventSoundRecEnable == PropOnOff_t.PROP_OFF ||
                           (meas1.EventSoundRecEnable == meas2.EventSoundRecEnable) &&
                           (meas1.SoundRecEventPeriod == meas2.SoundRecEventPeriod) &&
                           (meas1.SoundRecPreEventPeriod == meas2.SoundRecPreEventPeriod) &&

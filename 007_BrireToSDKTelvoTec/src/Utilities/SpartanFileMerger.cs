@@ -775,13 +775,13 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
 
             // Check octave band settings
-            if (file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable || (file1.MeasSettings.OBAEnable == PropOnOff_t.LD_ON && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
+            if (file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable || (file1.MeasSettings.OBAEnable == PropOnOff_t.PROP_ON && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
             {
                 retBool = false;
             }
 
             // Check time history settings
-            if (file1.MeasSettings.TimeHistoryEnable != file2.MeasSettings.TimeHistoryEnable || (file1.MeasSettings.TimeHistoryEnable == PropOnOff_t.LD_ON && (file1.MeasSettings.TimeHistoryFlags != file2.MeasSettings.TimeHistoryFlags || file1.MeasSettings.TimeHistoryPeriod != file2.MeasSettings.TimeHistoryPeriod)))
+            if (file1.MeasSettings.TimeHistoryEnable != file2.MeasSettings.TimeHistoryEnable || (file1.MeasSettings.TimeHistoryEnable == PropOnOff_t.PROP_ON && (file1.MeasSettings.TimeHistoryFlags != file2.MeasSettings.TimeHistoryFlags || file1.MeasSettings.TimeHistoryPeriod != file2.MeasSettings.TimeHistoryPeriod)))
             {
                 retBool = false;
             }
@@ -793,7 +793,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
 
             // Check sound recording settings
-            if (file1.MeasSettings.EventSoundRecEnable != file2.MeasSettings.EventSoundRecEnable || (file1.MeasSettings.EventSoundRecEnable == PropOnOff_t.LD_ON && (file1.MeasSettings.SoundRecEventPeriod != file2.MeasSettings.SoundRecEventPeriod || file1.MeasSettings.SoundRecPreEventPeriod != file2.MeasSettings.SoundRecPreEventPeriod || file1.MeasSettings.SoundRecMinInterval != file2.MeasSettings.SoundRecMinInterval || file1.MeasSettings.SoundRecTrigLvl != file2.MeasSettings.SoundRecTrigLvl || file1.MeasSettings.SoundRecTrigSrc != file2.MeasSettings.SoundRecTrigSrc)))
+            if (file1.MeasSettings.EventSoundRecEnable != file2.MeasSettings.EventSoundRecEnable || (file1.MeasSettings.EventSoundRecEnable == PropOnOff_t.PROP_ON && (file1.MeasSettings.SoundRecEventPeriod != file2.MeasSettings.SoundRecEventPeriod || file1.MeasSettings.SoundRecPreEventPeriod != file2.MeasSettings.SoundRecPreEventPeriod || file1.MeasSettings.SoundRecMinInterval != file2.MeasSettings.SoundRecMinInterval || file1.MeasSettings.SoundRecTrigLvl != file2.MeasSettings.SoundRecTrigLvl || file1.MeasSettings.SoundRecTrigSrc != file2.MeasSettings.SoundRecTrigSrc)))
             {
                 retBool = false;
             }
@@ -803,8 +803,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             {
                 var cfg1 = 0;
                 var cfg2 = 0;
-                ExchangeRateId_t rate1 = ExchangeRateId_t.LD_RATE_NONE;
-                ExchangeRateId_t rate2 = ExchangeRateId_t.LD_RATE_NONE;
+                ExchangeRateId_t rate1 = default(ExchangeRateId_t);
+                ExchangeRateId_t rate2 = default(ExchangeRateId_t);
                 float threshLvl1 = 0;
                 float threshLvl2 = 0;
                 float critLvl1 = 0;
