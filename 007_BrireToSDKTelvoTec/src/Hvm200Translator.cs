@@ -309,7 +309,7 @@ namespace BrireTo.SDK.TelvoTec
                 if (header != null)
                 {
                     // Extract Header values into the record
-                    rec.MeasStartTime = LDConstants.Epoch.AddSeconds((double)header["StartDateTime"]);
+                    rec.MeasStartTime = SlmConstants.Epoch.AddSeconds((double)header["StartDateTime"]);
                     rec.Model = (string)header["UnitName"];
                     rec.MeterType = TaldeFen.GetMeterTypeFromModel(rec.Model);
                     rec.FwVersion = (string)header["Version"];
@@ -536,7 +536,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         string[] delimiter = {"e", " "};
                         string[] calLevel = ((string)measProps["TAG_CAL_LEVEL_49"]).Split(delimiter, StringSplitOptions.None);
-                        rec.CalLevel = calLevel.Length > 1 ? Math.Pow(Convert.ToDouble(calLevel[0]), Convert.ToDouble(calLevel[1])) : LDConstants.InvalidVal;
+                        rec.CalLevel = calLevel.Length > 1 ? Math.Pow(Convert.ToDouble(calLevel[0]), Convert.ToDouble(calLevel[1])) : SlmConstants.InvalidVal;
 
                         rec.Sum_X = (float)measProps["TAG_SUM_FACTOR_KX_34"];
                         rec.Sum_Y = (float)measProps["TAG_SUM_FACTOR_KY_35"];
@@ -710,13 +710,13 @@ namespace BrireTo.SDK.TelvoTec
                     }
                     else
                     {
-                        output = float.TryParse(sensitivity, out float val) ? val : LDConstants.InvalidVal;
+                        output = float.TryParse(sensitivity, out float val) ? val : SlmConstants.InvalidVal;
                     }
                 }
             }
             catch (Exception)
             {
-                output = LDConstants.InvalidVal;
+                output = SlmConstants.InvalidVal;
             }
 
             return output;
@@ -743,7 +743,7 @@ namespace BrireTo.SDK.TelvoTec
                             bool overallNote = data.Key[0] == 'O';
 
                             long timeStamp = Convert.ToInt64(data.Key.Substring(1));
-                            DateTime dataTimeStamp = LDConstants.Epoch.AddSeconds(timeStamp);
+                            DateTime dataTimeStamp = SlmConstants.Epoch.AddSeconds(timeStamp);
                             string note = data.Value.ToString();
 
                             // An interrupted-measurement note sets a failed reply, but reading
@@ -1034,7 +1034,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             H2IntervalData sample = new H2IntervalData();
 
-            sample.TimeStamp = LDConstants.Epoch.AddSeconds(timeHistory[0]);
+            sample.TimeStamp = SlmConstants.Epoch.AddSeconds(timeHistory[0]);
             sample.RmsX = ((float)timeHistory[1]).FromMps2(rec);
             sample.RmsY = ((float)timeHistory[2]).FromMps2(rec);
             sample.RmsZ = ((float)timeHistory[3]).FromMps2(rec);

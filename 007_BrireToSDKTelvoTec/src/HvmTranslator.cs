@@ -17,7 +17,7 @@ using BrireTo.SDK.LorvaDex.Services;
 
 namespace BrireTo.SDK.TelvoTec
 {
-    public class HvmTranslator : TranslatorBase, ILDTranslator, IHvmTranslator
+    public abstract class HvmTranslator : TranslatorBase, ILDTranslator, IHvmTranslator
     {
         protected readonly int SetupSize = 56;
         protected readonly int RunTimeSize = sizeof(long);
@@ -32,6 +32,15 @@ namespace BrireTo.SDK.TelvoTec
         protected readonly int FileRegisterOffset = 2235;
         protected string MachineName = Environment.MachineName;
         protected DateTime prevRecEndTime = DateTime.MinValue;
+
+        public override Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName) => TranslateFileComplete(fileName, false);
+
+        public abstract Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge);
+
+        /// <summary>
+        /// A meter without a separate overall-only path translates the whole file.
+        /// </summary>
+        public virtual Tuple<ServiceReply, IDataFileInfo> TranslateOverallComplete(string fileName) => TranslateFileComplete(fileName);
 
         public override GeneralInfo ReadMetaData(ILDRecord record, string filename)
         {

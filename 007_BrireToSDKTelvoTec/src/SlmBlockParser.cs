@@ -118,7 +118,7 @@ namespace BrireTo.SDK.TelvoTec
             rec.UnitsSystem = (UnitConversion) pref.UnitsSystem.data;
             rec.RICorrection = (RandomCorrection) pref.RICorrection.data;
 
-            for (var i = 0; i < LDConstants.FullOctaveBins; i++)
+            for (var i = 0; i < SlmConstants.FullOctaveBins; i++)
             {
                 rec.FullOctaveReferenceSpectra1[i] = pref.FullOctaveReferenceSpectra1.data[i];
                 rec.FullOctaveReferenceSpectra2[i] = pref.FullOctaveReferenceSpectra2.data[i];
@@ -126,7 +126,7 @@ namespace BrireTo.SDK.TelvoTec
                 rec.FullOctaveReferenceSpectra4[i] = pref.FullOctaveReferenceSpectra4.data[i];
             }
 
-            for (var i = 0; i < LDConstants.ThirdOctaveBins; i++)
+            for (var i = 0; i < SlmConstants.ThirdOctaveBins; i++)
             {
                 rec.ThirdOctaveReferenceSpectra1[i] = pref.ThirdOctaveReferenceSpectra1.data[i];
                 rec.ThirdOctaveReferenceSpectra2[i] = pref.ThirdOctaveReferenceSpectra2.data[i];
@@ -470,7 +470,7 @@ namespace BrireTo.SDK.TelvoTec
                 const int step = 3;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.octave[resultsId];
                     var spectra = rec.FullOctaveSpectra;
@@ -488,7 +488,7 @@ namespace BrireTo.SDK.TelvoTec
                 const int step = 1;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.third[resultsId];
                     var spectra = rec.ThirdOctaveSpectra;
@@ -541,8 +541,8 @@ namespace BrireTo.SDK.TelvoTec
                         break;
 
                     default:
-                        rec.LAeq = LDConstants.InvalidVal;
-                        rec.LCeq = LDConstants.InvalidVal;
+                        rec.LAeq = SlmConstants.InvalidVal;
+                        rec.LCeq = SlmConstants.InvalidVal;
                         break;
                 }
             }
@@ -655,7 +655,7 @@ namespace BrireTo.SDK.TelvoTec
                 const int step = 3;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.octave[resultsId];
                     var spectra = rec.FullOctaveSpectra;
@@ -673,7 +673,7 @@ namespace BrireTo.SDK.TelvoTec
                 const int step = 1;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.third[resultsId];
                     var spectra = rec.ThirdOctaveSpectra;
@@ -727,8 +727,8 @@ namespace BrireTo.SDK.TelvoTec
                         break;
 
                     default:
-                        rec.LAeq = LDConstants.InvalidVal;
-                        rec.LCeq = LDConstants.InvalidVal;
+                        rec.LAeq = SlmConstants.InvalidVal;
+                        rec.LCeq = SlmConstants.InvalidVal;
                         break;
                 }
             }
@@ -1218,8 +1218,8 @@ namespace BrireTo.SDK.TelvoTec
 
             // calc total number of floats per time history record
             var numFloats = rec.THMngr.NumFloatVals
-                            + rec.THMngr.NumOba11Vals*LDConstants.FullOctaveBins
-                            + rec.THMngr.NumOba13Vals*LDConstants.ThirdOctaveBins;
+                            + rec.THMngr.NumOba11Vals*SlmConstants.FullOctaveBins
+                            + rec.THMngr.NumOba13Vals*SlmConstants.ThirdOctaveBins;
             if (numFloats > 0)
             {
                 // if the record count is at least 1, then use the stride
@@ -1245,7 +1245,7 @@ namespace BrireTo.SDK.TelvoTec
 
                 var limitRecordsInStride = Environment.Is64BitProcess || !_limitFor32Bit
                     ? recordsInStride
-                    : LDConstants.MaxExcelRows;
+                    : SlmConstants.MaxExcelRows;
                 var lastTimestamp = 0L;
 
                 rec.TimeHistOptions.MetricsOrderMapping.Clear();
@@ -1297,7 +1297,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         // the first value of each record is held in the time history structure itself,
                         // the remaining values follow it as floats
-                        float woulmbeValue = LDConstants.InvalidVal;
+                        float woulmbeValue = SlmConstants.InvalidVal;
                         byte[] floatBytes = new byte[4];
                         for (var j = 0; j < tcount; j++)
                         {
@@ -1331,7 +1331,7 @@ namespace BrireTo.SDK.TelvoTec
                                 case THOptionType.FullOctave:
                                 {
                                     // OBA 1/1, Bin Sound Levels
-                                    for (var k = 0; k < LDConstants.FullOctaveBins; k++)
+                                    for (var k = 0; k < SlmConstants.FullOctaveBins; k++)
                                     {
                                         if (j == 0 && k == 0)
                                         {
@@ -1352,7 +1352,7 @@ namespace BrireTo.SDK.TelvoTec
                                 case THOptionType.ThirdOctave:
                                 {
                                     // OBA 1/3, Bin Sound Levels
-                                    for (var k = 0; k < LDConstants.ThirdOctaveBins; k++)
+                                    for (var k = 0; k < SlmConstants.ThirdOctaveBins; k++)
                                     {
                                         if (j == 0 && k == 0)
                                         {
@@ -1385,31 +1385,31 @@ namespace BrireTo.SDK.TelvoTec
 
                                         if ((THOptionType.RT60Overall == metricsBase) && woulmbeValue <= -1e11f)
                                         {
-                                            woulmbeValue = LDConstants.InvalidVal;
+                                            woulmbeValue = SlmConstants.InvalidVal;
                                         }
                                     }
 
                                     if (float.IsNaN(woulmbeValue))
                                     {
                                         reason = !(THOptionType.RT60Overall == metricsBase) || reason;
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (-1.0e+12 == woulmbeValue || 2.0e+12 == woulmbeValue)
                                     {
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (woulmbeValue < -1.0e+12 || woulmbeValue > 2.0e+12)
                                     {
                                         reason = true;
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (THOptionType.RT60Overall == metricsBase && woulmbeValue <= -1.0e+11)
                                     {
                                         Console.WriteLine("");
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     currentRecord.THFloatVals[flCount++] = woulmbeValue;
@@ -1459,7 +1459,7 @@ namespace BrireTo.SDK.TelvoTec
                 if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
-                    eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * LDConstants.FullOctaveBins);
+                    eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * SlmConstants.FullOctaveBins);
                 }
             }
             if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
@@ -1467,7 +1467,7 @@ namespace BrireTo.SDK.TelvoTec
                 if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
-                    eventRecordAdditionalThirdOctaveSize = (sizeof(float) * 2 * LDConstants.ThirdOctaveBins);
+                    eventRecordAdditionalThirdOctaveSize = (sizeof(float) * 2 * SlmConstants.ThirdOctaveBins);
                 }
             }
 
@@ -1569,10 +1569,10 @@ namespace BrireTo.SDK.TelvoTec
                     if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
-                        eventInfo.FullOctaveLeq = new float[LDConstants.FullOctaveBins];
-                        eventInfo.FullOctaveLMax = new float[LDConstants.FullOctaveBins];
+                        eventInfo.FullOctaveLeq = new float[SlmConstants.FullOctaveBins];
+                        eventInfo.FullOctaveLMax = new float[SlmConstants.FullOctaveBins];
                         // read Leq[FullOctaveBins]
-                        for (var j = 0; j < LDConstants.FullOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.FullOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1580,7 +1580,7 @@ namespace BrireTo.SDK.TelvoTec
                         }
 
                         // read Lmax[FullOctaveBins]
-                        for (var j = 0; j < LDConstants.FullOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.FullOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1594,10 +1594,10 @@ namespace BrireTo.SDK.TelvoTec
                     if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
-                        eventInfo.ThirdOctaveLeq = new float[LDConstants.ThirdOctaveBins];
-                        eventInfo.ThirdOctaveLMax = new float[LDConstants.ThirdOctaveBins];
+                        eventInfo.ThirdOctaveLeq = new float[SlmConstants.ThirdOctaveBins];
+                        eventInfo.ThirdOctaveLMax = new float[SlmConstants.ThirdOctaveBins];
                         // read Leq[ThirdOctaveBins]
-                        for (var j = 0; j < LDConstants.ThirdOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.ThirdOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1605,7 +1605,7 @@ namespace BrireTo.SDK.TelvoTec
                         }
 
                         // read Lmax[ThirdOctaveBins]
-                        for (var j = 0; j < LDConstants.ThirdOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.ThirdOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1710,8 +1710,8 @@ namespace BrireTo.SDK.TelvoTec
                         var rt60Record = ev.T2.Rt60;
                         var rt60Calc = ev.T2.Rt60CalcLines;
 
-                        var stSlopes = new DataLimitsEDT_t[LDConstants.ThirdOctaveBins];
-                        var data = new Rt60Data_t[LDConstants.ThirdOctaveBins];
+                        var stSlopes = new DataLimitsEDT_t[SlmConstants.ThirdOctaveBins];
+                        var data = new Rt60Data_t[SlmConstants.ThirdOctaveBins];
 
                         var bw = rec.MeasProperties.RT60_Bandwidth.data == (int) Rt60Bandwidth.ThirdOctave ? 1 : 3;
                         var lftS = (rec.MeasProperties.LowestFrequency.data - 2)/bw;
@@ -2117,11 +2117,11 @@ namespace BrireTo.SDK.TelvoTec
             rec.P1.Rx.T2.Positions = at2.com.positions;
             Rt60Bandwidth bandwidth = 0;
 
-            if (LDConstants.ThirdOctaveBins == (long) at2.com.numFreqBands)
+            if (SlmConstants.ThirdOctaveBins == (long) at2.com.numFreqBands)
             {
                 bandwidth = Rt60Bandwidth.ThirdOctave;
             }
-            else if (LDConstants.FullOctaveBins == (long) at2.com.numFreqBands)
+            else if (SlmConstants.FullOctaveBins == (long) at2.com.numFreqBands)
             {
                 bandwidth = Rt60Bandwidth.FullOctave;
             }
@@ -2134,18 +2134,18 @@ namespace BrireTo.SDK.TelvoTec
 
             var rt60 = rec.P1.Rx.T2.Rt60;
             rt60.recType = MeasureSubType.Sample;
-            Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.EDT, rt60.stAvg.stSam.data[16].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.T20, rt60.stAvg.stSam.data[4].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.T30, rt60.stAvg.stSam.data[10].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[8].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[14].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.NL_T20, rt60.stAvg.stSam.data[7].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.NL_T30, rt60.stAvg.stSam.data[13].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.SD_T20, rt60.stAvg.stSam.data[9].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.SD_T30, rt60.stAvg.stSam.data[15].sample, LDConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.EDT, rt60.stAvg.stSam.data[16].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.T20, rt60.stAvg.stSam.data[4].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.T30, rt60.stAvg.stSam.data[10].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[8].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[14].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.NL_T20, rt60.stAvg.stSam.data[7].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.NL_T30, rt60.stAvg.stSam.data[13].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.SD_T20, rt60.stAvg.stSam.data[9].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.SD_T30, rt60.stAvg.stSam.data[15].sample, SlmConstants.ThirdOctaveBins);
 
             // copy member values
             Array.Copy(at2.decaysPerPosition, rt60.stAvg.decaysPerPosition, SlmConstants.MaxDecaysPerPosition);
@@ -2222,19 +2222,19 @@ namespace BrireTo.SDK.TelvoTec
 
                 var rt60 = eventInfo.T2.Rt60;
                 rt60.recType = MeasureSubType.Average;
-                Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.EDT, rt60.stSpl.stSam.data[16].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.T20, rt60.stSpl.stSam.data[4].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.T30, rt60.stSpl.stSam.data[10].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[8].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[14].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.NL_T20, rt60.stSpl.stSam.data[7].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.NL_T30, rt60.stSpl.stSam.data[13].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.SD_T20, rt60.stSpl.stSam.data[9].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.SD_T30, rt60.stSpl.stSam.data[15].sample, LDConstants.ThirdOctaveBins);
-                for (var j = 0; j < LDConstants.ThirdOctaveBins; ++j)
+                Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.EDT, rt60.stSpl.stSam.data[16].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.T20, rt60.stSpl.stSam.data[4].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.T30, rt60.stSpl.stSam.data[10].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[8].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[14].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.NL_T20, rt60.stSpl.stSam.data[7].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.NL_T30, rt60.stSpl.stSam.data[13].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.SD_T20, rt60.stSpl.stSam.data[9].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.SD_T30, rt60.stSpl.stSam.data[15].sample, SlmConstants.ThirdOctaveBins);
+                for (var j = 0; j < SlmConstants.ThirdOctaveBins; ++j)
                 {
                     rt60.stSpl.stLim[j].startPoint = at2.idxPts[j].startPoint;
                     rt60.stSpl.stLim[j].twentydBPoint = at2.idxPts[j].twentydBPoint;
@@ -2275,11 +2275,11 @@ namespace BrireTo.SDK.TelvoTec
 
             Rt60Bandwidth bandwidth = 0;
 
-            if (LDConstants.ThirdOctaveBins == (long)bt.numFreqBands)
+            if (SlmConstants.ThirdOctaveBins == (long)bt.numFreqBands)
             {
                 bandwidth = Rt60Bandwidth.ThirdOctave;
             }
-            else if (LDConstants.FullOctaveBins == (long)bt.numFreqBands)
+            else if (SlmConstants.FullOctaveBins == (long)bt.numFreqBands)
             {
                 bandwidth = Rt60Bandwidth.FullOctave;
             }
@@ -2295,7 +2295,7 @@ namespace BrireTo.SDK.TelvoTec
                 var tCalc = rec.P1.Rx.T2.Rt60CalcLines;
 
                 var maxBins = rec.P1.Rx.T2.MaxBins;
-                var stSlopes = new DataLimitsEDT_t[LDConstants.ThirdOctaveBins];
+                var stSlopes = new DataLimitsEDT_t[SlmConstants.ThirdOctaveBins];
                 var data = new Rt60Data_t[maxBins];
 
                 for (var lftS = 0; lftS < maxBins; lftS++)
@@ -2948,8 +2948,8 @@ namespace BrireTo.SDK.TelvoTec
             Detector_t detector;
             Level_t levelt;
 
-            allData.octave = allData.octave ?? new Detector_t[LDConstants.FullOctaveBins];
-            allData.third = allData.third ?? new Detector_t[LDConstants.ThirdOctaveBins];
+            allData.octave = allData.octave ?? new Detector_t[SlmConstants.FullOctaveBins];
+            allData.third = allData.third ?? new Detector_t[SlmConstants.ThirdOctaveBins];
 
             allData.flags = lev.flags;
             allData.runtime = lev.runtime;
@@ -3007,7 +3007,7 @@ namespace BrireTo.SDK.TelvoTec
             // get fullOctave and third octave spectras
             if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
-                for (var i = 0; i < LDConstants.FullOctaveBins; i++)
+                for (var i = 0; i < SlmConstants.FullOctaveBins; i++)
                 {
                     levelt = lev11[i];
                     detector = allData.octave[i];
@@ -3018,7 +3018,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
-                for (var i = 0; i < LDConstants.ThirdOctaveBins; i++)
+                for (var i = 0; i < SlmConstants.ThirdOctaveBins; i++)
                 {
                     levelt = lev13[i];
                     detector = allData.third[i];
@@ -3184,7 +3184,7 @@ namespace BrireTo.SDK.TelvoTec
             var num_ll = 0;
             if (spectra > 0 && bandwidth > 0)
             {
-                num_ll = bandwidth == 1 ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
+                num_ll = bandwidth == 1 ? SlmConstants.FullOctaveBins : SlmConstants.ThirdOctaveBins;
             }
             return num_ll;
         }

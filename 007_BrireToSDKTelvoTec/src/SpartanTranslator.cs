@@ -12,16 +12,13 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Services;
-using BrireTo.SDK.LDDialogServiceStd.DialogServices;
-using BrireTo.SDK.LDDialogServiceStd.Enums;
-using BrireTo.SDK.LDDialogServiceStd.Model;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ZennoFenStd;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 using BrireTo.SDK.TelvoTec.SpartanFileParsers;
 using BrireTo.SDK.TelvoTec.Utilities;
-using BrireTo.SDK.TelvoTec.XmlParsing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FileMode = System.IO.FileMode;
@@ -288,7 +285,7 @@ namespace BrireTo.SDK.TelvoTec
 							rec.FilePath = fileName;
 							var fileInfo = new FileInfo(fileName);
 							// ReSharper disable once PossibleInvalidOperationException
-							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - LDConstants.Epoch).TotalSeconds;
+							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - SlmConstants.Epoch).TotalSeconds;
 
 							(parseResult, parseErrors) = ParseRecord(fs, rec, blockSelect);
 
@@ -556,7 +553,7 @@ namespace BrireTo.SDK.TelvoTec
 							rec.FilePath = fileName;
 							var fileInfo = new FileInfo(fileName);
 							// ReSharper disable once PossibleInvalidOperationException
-							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - LDConstants.Epoch).TotalSeconds;
+							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - SlmConstants.Epoch).TotalSeconds;
 
 							ReadMetaData(rec, fileName, false);
 

@@ -1,7 +1,7 @@
 namespace BrireTo.SDK.TelvoTec.Base;
 
-using LDCommonStd.Core;
-using LDCommonStd.Interface;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
 using Interface;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;

@@ -105,7 +105,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     if (dtMatch.Success && int.TryParse(dtMatch.Groups[1].Value, out int year) &&
                         int.TryParse(dtMatch.Groups[2].Value, out int month) && int.TryParse(dtMatch.Groups[3].Value, out int day))
                     {
-                        var basedate = LDConstants.Epoch.AddSeconds(record.StartTimeSeconds);
+                        var basedate = SlmConstants.Epoch.AddSeconds(record.StartTimeSeconds);
                         // Only a two-digit year is compared, so the start time's year is taken
                         // modulo 100. The state goes back to Unknown on a match, and Unknown
                         // leaves the rates as they are.

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         
         private const int ExpectedSuccesses = 4;
         
-        public override (ParseResult parseResult, ParseError errors) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult parseResult = ParseResult.NoResult;
             ParseError parseErrors = ParseError.None;

@@ -19,7 +19,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// Returns NoResult with UNINITIALIZED when the record is not a SpartanRecord,
         /// CriticalError when any of the five blocks fails, and Success only when all five pass.
         /// </summary>
-        public override (ParseResult ParseResult, ParseError ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult result = ParseResult.NoResult;
             ParseError pError = ParseError.None;
@@ -62,7 +62,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         sRecord.DeviceInfo = overallData.deviceInfo;
                         // An empty model string falls back to the 730 model name, so the meter
                         // type can still be derived.
-                        sRecord.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? LDConstants.ModelName730: overallData.deviceInfo.Model;
+                        sRecord.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? SlmConstants.ModelName730: overallData.deviceInfo.Model;
                         sRecord.MeterType = TaldeFen.GetMeterTypeFromModel(sRecord.Model);
                         sRecord.SerialNumber = overallData.deviceInfo.SerialNumber;
                         sRecord.FwVersion    = overallData.deviceInfo.FWVersion;

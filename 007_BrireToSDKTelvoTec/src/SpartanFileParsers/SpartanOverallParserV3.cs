@@ -18,7 +18,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// The return rules match version 2: NoResult when the record is not a SpartanRecord,
         /// Success only when all five blocks validate, and CriticalError otherwise.
         /// </summary>
-        public override (ParseResult ParseResult, ParseError ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult result = ParseResult.NoResult;
             ParseError pError = ParseError.None;
@@ -57,7 +57,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         sRecord.DeviceInfo = overallData.deviceInfo;
                         // An empty model string falls back to the 730 model name, so the meter
                         // type can still be derived.
-                        sRecord.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? LDConstants.ModelName730 : overallData.deviceInfo.Model;
+                        sRecord.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? SlmConstants.ModelName730 : overallData.deviceInfo.Model;
                         sRecord.MeterType = TaldeFen.GetMeterTypeFromModel(sRecord.Model);
                         sRecord.SerialNumber = overallData.deviceInfo.SerialNumber;
                         sRecord.FwVersion = overallData.deviceInfo.FWVersion;

@@ -4,7 +4,6 @@ using System.IO;
 
 using BrireTo.SDK.TelvoTec.Utilities;
 
-using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Exceptions;
@@ -83,7 +82,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     sr.DeviceInfo = overallData.deviceInfo;
                     // An empty model string falls back to the 730 model name, so MeterType is
                     // always derived from a non-empty model.
-                    sr.Model = String.IsNullOrEmpty(overallData.deviceInfo.Model) ? LDConstants.ModelName730 : overallData.deviceInfo.Model;
+                    sr.Model = String.IsNullOrEmpty(overallData.deviceInfo.Model) ? SlmConstants.ModelName730 : overallData.deviceInfo.Model;
                     sr.MeterType = TaldeFen.GetMeterTypeFromModel(sr.Model);
                     sr.SerialNumber = overallData.deviceInfo.SerialNumber;
                     sr.FwVersion = overallData.deviceInfo.FWVersion;

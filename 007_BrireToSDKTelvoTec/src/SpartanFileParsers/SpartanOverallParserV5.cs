@@ -17,7 +17,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
     /// Checks each tagged section of the overall block in file order, copies those that pass into
     /// the record, and returns per-section error flags with the overall result.
     /// </summary>
-    public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+    public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
     {
         ParseResult lResult = ParseResult.NoResult;
         ParseError lParseError = 0;
@@ -61,7 +61,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             archive.DeviceInfo = overallData.deviceInfo;
             // An empty model string falls back to the 730 model name, so MeterType is always
             // derived from a non-empty model.
-            archive.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? LDConstants.ModelName730 : overallData.deviceInfo.Model;
+            archive.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? SlmConstants.ModelName730 : overallData.deviceInfo.Model;
             archive.MeterType = TaldeFen.GetMeterTypeFromModel(archive.Model);
             archive.SerialNumber = overallData.deviceInfo.SerialNumber;
             archive.FwVersion = overallData.deviceInfo.FWVersion;

@@ -14,7 +14,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     // Version 4 = 99801           7100731: LVL=4, FW=2.1.17.0
     // Version 5 = 99803           7100731: LVL=5, FW=2.3.0.16 (XLE), 2.3.0.19 (XLE)
     // Version 6 = 99803           7100731: LVL=6, FW=2.4.0.11 - 2.4.0.22 (custom - no OBA version), 2.5.0.52(M730, M730+)
-    [FileVersion(Version = (int)SpartanFileBlockVersion.Overall6)]
+    [FileVersion(Version = SpartanFileBlockVersion.Overall6)]
     [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV6 : SpartanOverallParserBase
     {
@@ -70,7 +70,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // device info block passes all its checks.
                     spartanRecord.DeviceInfo = overallDataFileSpartanV6.deviceInfo;
                     // An empty or null model string falls back to the M730 model name.
-                    spartanRecord.Model = string.IsNullOrEmpty(overallDataFileSpartanV6.deviceInfo.Model) ? LDConstants.ModelName730 : overallDataFileSpartanV6.deviceInfo.Model;
+                    spartanRecord.Model = string.IsNullOrEmpty(overallDataFileSpartanV6.deviceInfo.Model) ? SlmConstants.ModelName730 : overallDataFileSpartanV6.deviceInfo.Model;
                     spartanRecord.MeterType = TaldeFen.GetMeterTypeFromModel(spartanRecord.Model);
                     spartanRecord.SerialNumber = overallDataFileSpartanV6.deviceInfo.SerialNumber;
                     spartanRecord.FwVersion = overallDataFileSpartanV6.deviceInfo.FWVersion;

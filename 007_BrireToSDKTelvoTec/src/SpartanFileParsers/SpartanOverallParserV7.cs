@@ -72,7 +72,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     rec.DeviceInfo = data.deviceInfo;
                     // An empty model string falls back to the 730 model name, so MeterType is
                     // always derived from a non-empty model.
-                    rec.Model = string.IsNullOrEmpty(data.deviceInfo.Model) ? LDConstants.ModelName730 : data.deviceInfo.Model;
+                    rec.Model = string.IsNullOrEmpty(data.deviceInfo.Model) ? SlmConstants.ModelName730 : data.deviceInfo.Model;
                     rec.MeterType = rec.Model.GetMeterTypeFromModel();
                     rec.SerialNumber = data.deviceInfo.SerialNumber;
                     rec.FwVersion = data.deviceInfo.FWVersion;
@@ -236,7 +236,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // This is a version 2 Post Cal block
                     // If the PostDev does not match the calculated value, recalc the deviation
                     // from the post and pre sensitivity values.
-                    if(Math.Abs(data.postCalData.deviation - (data.postCalData.sensitivity - data.preCalData.sensitivity)) > LDConstants.FloatFudgeFactor)
+                    if(Math.Abs(data.postCalData.deviation - (data.postCalData.sensitivity - data.preCalData.sensitivity)) > SlmConstants.FloatFudgeFactor)
                     {
                         // Deviation is rebuilt as post sensitivity minus pre sensitivity, e.g.
                         // post 1.3 and pre 1.0 give 0.3. The pre value comes from the parsed

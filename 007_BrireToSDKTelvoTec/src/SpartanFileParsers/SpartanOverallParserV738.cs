@@ -8,8 +8,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ZennoFenStd;
-using BrireTo.SDK.ZennoFenStd.Enum;
-using BrireTo.SDK.ZennoFenStd.Util;
 using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
@@ -490,7 +488,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				{
 					// Before v7.3.8 there was the wrong formula being used for deviation.  We are seeing legacy files (M730's) that need corrections.
 					// Check for this condition and correct it if we need to
-					if (Math.Abs(postCal.deviation - (postCal.sensitivity - _overallFile.preCalData.sensitivity)) > LDConstants.FloatFudgeFactor)
+					if (Math.Abs(postCal.deviation - (postCal.sensitivity - _overallFile.preCalData.sensitivity)) > SlmConstants.FloatFudgeFactor)
 					{
 						// The deviation is recomputed as post minus pre sensitivity. For example,
 						// a post value of 50.20 and a pre value of 50.00 give 0.20. Values within

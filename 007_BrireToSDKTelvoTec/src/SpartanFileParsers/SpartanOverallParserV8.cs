@@ -8,8 +8,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Log;
-using BrireTo.SDK.LorvaDex.Strings;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ZennoFenStd;
 using BrireTo.SDK.TelvoTec.Utilities;
@@ -36,7 +34,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
     bool _is730DataFile;
     const int ExpectedSuccesses = 11;
     SpartanFileBlockVersion _blockVersion;
-    public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+    public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
     {
         _blockVersion = blockVersion;
         // Files below Overall08, and Overall738, use the older layouts. Several block parsers read
@@ -518,7 +516,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
             {
                 // Post Cal deviation was incorrectly calculated for awhile as a remnant of CAvarage deviation
                 var expected = overall.sensitivity - _overallFile.preCalData.sensitivity;
-                if (Math.Abs(overall.deviation - expected) > LDConstants.FloatFudgeFactor)
+                if (Math.Abs(overall.deviation - expected) > SlmConstants.FloatFudgeFactor)
                     overall.deviation = expected;
 
                 dataRec.PostCal = overall;

@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.SDK.LorvaDex.Constant;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -641,7 +639,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               string s in
                               noteItems.Where(
                                   s =>
-                                      !s.Contains(string.Format("] {0}", LDConstants.X21_MARKER_CHAR)) &&
+                                      !s.Contains(string.Format("] {0}", SlmConstants.X21_MARKER_CHAR)) &&
                                       !s.Equals(Resources.GIDS_COULD_NOT_PARSE)))
                 {
                     notes = notes.AppendMessage(s);
@@ -766,7 +764,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     splitMkr[0] = "";
                     splitMkr[1] = splitNote[0];
                 }
-                if (splitMkr[1].StartsWith(LDConstants.X21_MARKER_CHAR))
+                if (splitMkr[1].StartsWith(SlmConstants.X21_MARKER_CHAR))
                 {
                     // Notes could be supplied by user to look like markers, even though markers are in the marker section.
                     ulong marker = 0;

@@ -6,9 +6,6 @@ using System.IO;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V100;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V55;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.TelvoTec.Utilities;
@@ -23,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 		#region "ISpartanRecordParser interface implementation"
 
-		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.Success;
 			ParseError err = ParseError.None;

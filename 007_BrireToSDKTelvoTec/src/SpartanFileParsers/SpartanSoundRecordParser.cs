@@ -2,9 +2,6 @@ using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1.Legacy;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V100;
 using System;
 using System.IO;
 using System.Linq;
@@ -23,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		private readonly string[] _splitTokens = new[] { "SREC", "." };
 		private readonly Regex _srecNumPattern = new Regex(@"SREC(\d+)\D*", RegexOptions.Compiled);
 
-		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.NoResult;
 			ParseError err = ParseError.None;

@@ -16,7 +16,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 	[FileSection(Section = SpartanFileBlock.TimeHistory)]
 	public class SpartanTimeHistParserV1 : SpartanRecordParser
 	{
-		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.NoResult;
 			ParseError error = ParseError.None;

@@ -17,7 +17,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     [FileSectionAttribute(Section = SpartanFileBlock.TimeHistory)]
     public class SpartanTimeHistParserV2 : SpartanRecordParser
     {
-        public override (ParseResult result, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var sourceRecord = record as SpartanRecord;
             ParseResult result = ParseResult.NoResult;

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Base;
-using LDCommonStd.Core;
-using LDCommonStd.Extension;
-using LDCommonStd.Interface;
-using LDCommonStd.MetaData;
-using LDStrings.Properties;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.MetaData;
+using BrireTo.SDK.MimeMex.Properties;
 using Utilities;
     
    
@@ -217,10 +217,10 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                             // Absolute time in ms. For example, blockTimeStamp 100 with tmsOffset
                             // 250 gives 100250.
                             var curTimeMs =
-                                (long)overhead.blockTimeStamp * LDConstants.MilliPerSecond + overhead.tmsOffset;
+                                (long)overhead.blockTimeStamp * SlmConstants.MilliPerSecond + overhead.tmsOffset;
                             // For example, a period of 0.1 s gives 100 ms. Sub-ms periods truncate
                             // to 0, and the modulo below would then throw.
-                            var periodMs = (uint)(overhead.period * LDConstants.MilliPerSecond);
+                            var periodMs = (uint)(overhead.period * SlmConstants.MilliPerSecond);
 
                             // parse the entries
                             while ((stream.Position < stream.Length) &&
@@ -230,18 +230,18 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
 
                                 // The millisecond part is passed on its own because the entry
                                 // takes whole seconds plus ms.
-                                var ms = (uint)(curTimeMs % LDConstants.MilliPerSecond);
+                                var ms = (uint)(curTimeMs % SlmConstants.MilliPerSecond);
 
                                 if (blockVersion == SpartanFileBlockVersion.TimeHist4)
                                 {
                                     th = TimeHistoryEntry_t.Deserialize_v4<ushort>(
-                                        (uint)(curTimeMs / LDConstants.MilliPerSecond), stream,
+                                        (uint)(curTimeMs / SlmConstants.MilliPerSecond), stream,
                                         record.MetricMetaMapping, size, sub1, ms);
                                 }
                                 else
                                 {
                                     th = TimeHistoryEntry_t.Deserialize_v4<uint>(
-                                        (uint)(curTimeMs / LDConstants.MilliPerSecond), stream,
+                                        (uint)(curTimeMs / SlmConstants.MilliPerSecond), stream,
                                         record.MetricMetaMapping, size, sub1, ms);
                                 }
 

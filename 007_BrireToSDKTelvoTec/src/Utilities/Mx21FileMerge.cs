@@ -376,6 +376,16 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         }
 
         /// <summary>
+        /// Merge the daily noise data from both records.
+        /// </summary>
+        /// <returns>The daily noise data of the earlier record.</returns>
+        public Task<DailyNoise_t> MergeDailyNoiseData()
+        {
+            var ret = In1First ? InRecord1.DailyNoise : InRecord2.DailyNoise;
+            return Task.FromResult(ret);
+        }
+
+        /// <summary>
         /// Merge the Profile data from both records.
         /// </summary>
         /// <returns>The Profile data of the earlier record.</returns>
