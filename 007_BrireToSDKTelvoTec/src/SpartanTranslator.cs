@@ -457,7 +457,7 @@ namespace BrireTo.SDK.TelvoTec
 					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterOrEqual);
 					if (!headerBlockVerified)
 					{
-						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, 1, VerCompare.Equals);
+						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, 1, VerCompare.Equal);
 						if (headerBlockVerified)
 						{
 							// A version 1 manifest has no measurement history entry, so its footer

@@ -98,15 +98,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// VerCompare value falls back to greater-than-or-equal. A reason is built only when rec is
         /// non-null, so a null rec still gets the success flag but an empty reason.
         /// </summary>
-        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int minLen = 1, int ver = 1, VerCompare compare = VerCompare.GreaterOrEqual)
+        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int expectedLength = 1, int minVersion = 1, VerCompare compare = VerCompare.GreaterOrEqual)
         {
             bool startTagGood = (header.starttag == GetBlockStartTag(tag));
-            bool lenGood = (header.length >= minLen);
-            bool verGood = (compare == VerCompare.GreaterOrEqual ? header.ver >= ver :
-                            (compare == VerCompare.Greater ? header.ver > ver :
-                             (compare == VerCompare.Equal ? header.ver == ver :
-                              (compare == VerCompare.LessOrEqual ? header.ver <= ver :
-                               (compare == VerCompare.Less ? header.ver < ver : (header.ver >= ver))))));
+            bool lenGood = (header.length >= expectedLength);
+            bool verGood = (compare == VerCompare.GreaterOrEqual ? header.ver >= minVersion :
+                            (compare == VerCompare.Greater ? header.ver > minVersion :
+                             (compare == VerCompare.Equal ? header.ver == minVersion :
+                              (compare == VerCompare.LessOrEqual ? header.ver <= minVersion :
+                               (compare == VerCompare.Less ? header.ver < minVersion : (header.ver >= minVersion))))));
             bool success = startTagGood && lenGood && verGood;
             string reason = string.Empty;
             if (!success && null != rec)
@@ -121,7 +121,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 }
                 if (!verGood)
                 {
-                    reason = reason.AppendMessage(string.Format(Resources.GIDS_ERROR_BAD_VERSION, ver, header.ver));
+                    reason = reason.AppendMessage(string.Format(Resources.GIDS_ERROR_BAD_VERSION, minVersion, header.ver));
                 }
             }
             return (success, reason);

@@ -37,5 +37,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 			}
 			return crc;
 		}
+
+		public static ushort Crc16(ushort seed, byte[] data) => Crc16(seed, data, 0, data.Length);
 	}
 }
