@@ -389,9 +389,9 @@ namespace BrireTo.SDK.TelvoTec
                     hvmRecord.Sensitivity_X = (setup.sensitivityMantX / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpX);
                     hvmRecord.Sensitivity_Y = (setup.sensitivityMantY / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpY);
                     hvmRecord.Sensitivity_Z = (setup.sensitivityMantZ / 1000.0) * Math.Pow(10.0, (sbyte)setup.sensitivityExpZ);
-                    hvmRecord.Sensitivity_X = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_X, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
-                    hvmRecord.Sensitivity_Y = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Y, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
-                    hvmRecord.Sensitivity_Z = hvmRecord.FromSpecifiedUnitsToMpS2(hvmRecord.Sensitivity_Z, HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
+                    hvmRecord.Sensitivity_X = hvmRecord.Sensitivity_X.FromSpecifiedUnitsToMpS2(HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
+                    hvmRecord.Sensitivity_Y = hvmRecord.Sensitivity_Y.FromSpecifiedUnitsToMpS2(HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
+                    hvmRecord.Sensitivity_Z = hvmRecord.Sensitivity_Z.FromSpecifiedUnitsToMpS2(HvmUnits.g, ReferenceLevel.R10e_5, IntMethod.None);
                     hvmRecord.ExposureReference = (ExposureRef)setup.exposureReference;
                     processSuccess = true;
                 }
@@ -671,7 +671,7 @@ namespace BrireTo.SDK.TelvoTec
         /// <param name="srcAeq">current Aeq in [mpss]</param>
         /// <param name="destAeq">total Aeq in [mpss]</param>
         /// </summary>
-        private float CombineEq(int srcRunTime, int destRuntime, float srcAeq, float destAeq)
+        private float CombineEq(uint srcRunTime, uint destRuntime, float srcAeq, float destAeq)
         {
             double srcAeqSq = srcRunTime * srcAeq * srcAeq;
             double destAeqSq = destRuntime * destAeq * destAeq;

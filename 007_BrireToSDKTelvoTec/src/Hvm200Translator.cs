@@ -12,6 +12,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Core.Hvm;
 using BrireTo.SDK.LorvaDex.Extension;
 
 using BrireTo.SDK.TelvoTec.Base;

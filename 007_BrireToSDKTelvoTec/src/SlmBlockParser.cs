@@ -220,7 +220,7 @@ namespace BrireTo.SDK.TelvoTec
             rec.THMngr.THFlags2 = mc.TimeHistoryOptions2.data;
             rec.THMngr.THFlags3 = mc.TimeHistoryOptions3.data;
 
-            if ((rec.PurOptions&(uint) ModelOptions.L95) > 0 && mc.TimeHistoryEnable.data > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.DataLogging) > 0 && mc.TimeHistoryEnable.data > 0)
             {
                 rec.THMngr.SetNumVals();
             }
@@ -464,7 +464,7 @@ namespace BrireTo.SDK.TelvoTec
 
             // get octave and third octave spectra
 
-            if ((rec.PurOptions&(uint) ModelOptions.L90) > 0) // full octave support
+            if ((rec.PurOptions&(uint) PurchasedOption.FullOctave) > 0) // full octave support
             {
                 const int start = 1;
                 const int step = 3;
@@ -481,7 +481,7 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if ((rec.PurOptions&(uint) ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.ThirdOctave) > 0)
                 // third octave support
             {
                 const int start = 0;
@@ -649,7 +649,7 @@ namespace BrireTo.SDK.TelvoTec
 
             // get octave and third octave spectra
 
-            if ((rec.PurOptions&(uint) ModelOptions.L90) > 0) // full octave support
+            if ((rec.PurOptions&(uint) PurchasedOption.FullOctave) > 0) // full octave support
             {
                 const int start = 1;
                 const int step = 3;
@@ -666,7 +666,7 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if ((rec.PurOptions&(uint) ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.ThirdOctave) > 0)
                 // third octave support
             {
                 const int start = 0;
@@ -1454,7 +1454,7 @@ namespace BrireTo.SDK.TelvoTec
             var eventRecordAdditionalOctaveSize = 0;
             var eventRecordAdditionalThirdOctaveSize = 0;
 
-            if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.FullOctave) > 0)
             {
                 if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
@@ -1462,7 +1462,7 @@ namespace BrireTo.SDK.TelvoTec
                     eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * SlmConstants.FullOctaveBins);
                 }
             }
-            if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0)
             {
                 if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
@@ -1528,8 +1528,8 @@ namespace BrireTo.SDK.TelvoTec
                     eventInfo.EventRecordVersion = bi.ver;
                     if (bi.ver > 3)
                     {
-                        eventInfo.StartTimeMicro = eventRecord.timestamp_usec.ConvertMicroToMilliSeconds();
-                        eventInfo.MaxSPLTimeMicro = eventRecord.tmax_usec.ConvertMicroToMilliSeconds();
+                        eventInfo.StartTimeMicro = TaldeFen.ConvertMicroToMilliSeconds(eventRecord.timestamp_usec);
+                        eventInfo.MaxSPLTimeMicro = TaldeFen.ConvertMicroToMilliSeconds(eventRecord.tmax_usec);
 
                         eventInfo.EventTriggerInfo = eventRecord.trigger;
                         eventInfo.TriggerSource = eventRecord.trigger.source_id; // alias to eventRecord.trigger.source_id
@@ -1558,13 +1558,13 @@ namespace BrireTo.SDK.TelvoTec
                 }
                 catch (Exception e)
                 {
-                    _log?.Error(e, LogLevel.ERROR);
+                    _log?.Error(e, LogLevel.Error);
                 }
 
                 byte[] floatBytes = new byte[4];
                 float floatValue = 0;
 
-                if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
+                if ((rec.PurOptions & (uint)PurchasedOption.FullOctave) > 0)
                 {
                     if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
@@ -1589,7 +1589,7 @@ namespace BrireTo.SDK.TelvoTec
                     }
                 }
 
-                if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
+                if ((rec.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0)
                 {
                     if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {

@@ -671,7 +671,7 @@ namespace BrireTo.SDK.TelvoTec
                     rec.RunTime = dfh.runtime;
                     rec.DataFileName = dfh.longname;
                     rec.Model = dfh.model;
-                    rec.MeterType = rec.Model.GetMeterTypeFromModel();
+                    rec.MeterType = TaldeFen.GetMeterTypeFromModel(rec.Model);
                     rec.PurOptions = dfh.options;
 
                     // Only 831C records carry an event-trigger block. For the others the flag is

@@ -26,12 +26,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
             if (dataRec.MeasSettings.OBAEnable != PropObaSetting_t.PROP_OFF)
             {
-                dataRec.Options[0] |= (UInt32)SpartanInfo.OptionsMask.ObaEnabled;
+                dataRec.Options[0] |= (UInt32)SpartanOption.Oba;
             }
 
             if (dataRec.MeasSettings.EventSoundRecEnable != PropOnOff_t.PROP_OFF)
             {
-                dataRec.Options[0] |= (UInt32)SpartanInfo.OptionsMask.EventSndRecEnabled;
+                dataRec.Options[0] |= (UInt32)SpartanOption.Sound;
             }
         }
         

@@ -73,7 +73,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // An empty model string falls back to the 730 model name, so MeterType is
                     // always derived from a non-empty model.
                     rec.Model = string.IsNullOrEmpty(data.deviceInfo.Model) ? SlmConstants.ModelName730 : data.deviceInfo.Model;
-                    rec.MeterType = rec.Model.GetMeterTypeFromModel();
+                    rec.MeterType = TaldeFen.GetMeterTypeFromModel(rec.Model);
                     rec.SerialNumber = data.deviceInfo.SerialNumber;
                     rec.FwVersion = data.deviceInfo.FWVersion;
                     ++successCount;
@@ -115,7 +115,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // This is a version 2 Measurement Settings
                     // Version 2 has changed procedural relics from earlier versions. For simplicity,  switch  
                     // ver 2 settings to version 3 settings when they are parsed.
-                    data.measurementSettings.Dos1Enable = MeasurementSettingsSpartan.DosiProp.ON;
+                    data.measurementSettings.Dos1Enable = PropOnOff_t.PROP_ON;
 
                     rec.MeasSettings = data.measurementSettings;
                     CopyOptionsToMeasProps(rec);

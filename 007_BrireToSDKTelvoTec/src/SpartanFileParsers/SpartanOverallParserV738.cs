@@ -235,7 +235,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					{
 						// Only the first options bank is tested for the agency device-type flag.
 						// With no options recorded, the flag counts as absent.
-						var x21WithNfAndMask = record.Options.Count > 0 && ((SpartanOption)record.Options[0]).HasFlag(SpartanOption.DeviceTypeAgency);
+						var x21WithNfAndMask = record.Options.Count > 0 && ((SpartanOption)record.Options[0]).HasFlag(SpartanOption.Approval);
 						dataRec.AgencyInfo = new AgencyApprovalInfo(dataRec, x21WithNfAndMask);
 					}
 					// Result bands by verified blocks: 8 or more gives Success, or

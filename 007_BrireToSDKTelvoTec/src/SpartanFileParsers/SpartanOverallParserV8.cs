@@ -237,7 +237,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
                 // The first options bank decides the customer options flag. With no options read
                 // (device info missing or too short), it is false.
                 var customerOptions = record.Options.Count > 0 &&
-                                        ((SpartanOption)record.Options[0]).HasFlag(SpartanOption.CustomerOptions);
+                                        ((SpartanOption)record.Options[0]).HasFlag(SpartanOption.Approval);
                 dataRec.AgencyInfo = new AgencyApprovalInfo(dataRec, customerOptions);
             }
 
@@ -406,14 +406,14 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
                     index += 2;
                     var datatype = BitConverter.ToUInt16(rangeData, index);
                     index += 2;
-                    switch ((RangeTypes)datatype)
+                    switch ((SpartanRangeDataValueType)datatype)
                     {
-                        case RangeTypes.Overload :
+                        case SpartanRangeDataValueType.Overload :
                             // Overload is a single float.
                             dataRec.NFOverload = BitConverter.ToSingle(rangeData, index);
                             index += 4;
                             break;
-                        case RangeTypes.NoiseFloor :
+                        case SpartanRangeDataValueType.NoiseFloorDb :
                             // Noise floor is one float per weighting, NumWeightings floats in all.
                             dataRec.NFUnderNoiseFloor = new float[SpartanConstants.NumWeightings];
                             for (int i = 0; i < SpartanConstants.NumWeightings; ++i)
@@ -422,7 +422,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
                                 index += 4;
                             }
                             break;
-                        case RangeTypes.Range :
+                        case SpartanRangeDataValueType.BelowRangeLimitDb :
                             // Range holds all RMS limits first, then all peak limits, each
                             // NumWeightings floats long.
                             dataRec.NFUnderRangeLimitsRms = new float[SpartanConstants.NumWeightings];
@@ -439,7 +439,7 @@ public class SpartanOverallParserV8 : SpartanOverallParserBase
                                 index += 4;
                             }
                             break;
-                        case RangeTypes.Noise1_3Analysis :
+                        case SpartanRangeDataValueType.NoiseFloorDbUpperLowerOctave :
                             // Octave values come first, then third-octave values. Each stored
                             // value is the under-range limit. The noise floor is taken 6.94 dB
                             // below it, so a stored 30.00 gives a floor of 23.06 and a limit of

@@ -600,7 +600,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
         public virtual bool ValidateCrc(BlockFooterSpartan_t footer, IEnumerable<byte> body)
         {
-            return footer.crc == Crc.Crc16(0, body);
+            return footer.crc == Crc.Crc16(0, body.ToArray());
         }
 
         #endregion ISpartanRecordVersion

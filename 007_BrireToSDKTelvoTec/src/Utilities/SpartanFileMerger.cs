@@ -775,7 +775,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
 
             // Check octave band settings
-            if (file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable || (file1.MeasSettings.OBAEnable == PropOnOff_t.PROP_ON && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
+            if (file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable || (file1.MeasSettings.OBAEnable != PropObaSetting_t.PROP_OFF && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
             {
                 retBool = false;
             }
