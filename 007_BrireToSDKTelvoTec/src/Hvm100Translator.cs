@@ -845,7 +845,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             if (units != HvmUnits.M_PerSecSq)
             {
-                Aeq = (float)ConvertToMpss(Aeq, dbRef, units);
+                Aeq = Aeq.FromSpecifiedUnits(units, dbRef, IntMethod.None);
             }
             // The allowed exposure in hours is 8 times the square of the exposure reference over
             // Aeq, rounded to 3 decimals. Example: reference 2.5 and Aeq 5.0 give 8 * 0.25 = 2.000
@@ -857,7 +857,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             if (units != HvmUnits.M_PerSecSq)
             {
-                A8 = (float)ConvertToMpss(A8, dbRef, units);
+                A8 = A8.FromSpecifiedUnits(units, dbRef, IntMethod.None);
             }
             // Exposure points are 100 times the square of A(8) over the reference. Example: A(8) =
             // 2.5 against 2.5 gives 100 points.
@@ -879,7 +879,7 @@ namespace BrireTo.SDK.TelvoTec
                 if (units != HvmUnits.M_PerSecSq)
                 {
                     //Aeq contains the value. Let's convert it to mpss.
-                    Aeq = ConvertToMpss(Aeq, dbRef, units);
+                    Aeq = Aeq.FromSpecifiedUnits(units, dbRef, IntMethod.None);
                 }
 
                 //Calculate A8

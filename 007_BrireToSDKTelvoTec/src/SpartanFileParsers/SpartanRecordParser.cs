@@ -644,7 +644,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     notes = notes.AppendMessage(s);
                 }
-                rec.GenInfoNote = LDRecordBase<SpartanMetaRecord>.HandleLineFeeds(notes);
+                rec.GenInfoNote = SpartanRecord.HandleLineFeeds(notes);
 
                 // Marker creation from Notes only things with a timestamp.
                 if (rec.TimeHistory.Count > 0)
