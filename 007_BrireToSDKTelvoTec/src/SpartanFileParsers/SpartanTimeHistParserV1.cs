@@ -85,7 +85,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								if (spartanRecordX21.MetricMetaMapping == null)
 								{
 									var map = TimeHistoryEntry_t.MapMetricData(timeHistOverhead.metricEnabledFlags, TimeHistoryMetricFlags_B2.None,
-										TimeHistoryMetricFlags_B3.OFF, TimeHistoryMetricFlags_B4.OFF, false, SpartanFileBlockVersion.TimeHist1);
+										TimeHistoryMetricFlags_B3.None, TimeHistoryMetricFlags_B4.None, false, SpartanFileBlockVersion.TimeHist1);
 									spartanRecordX21.MetricMetaMapping = map;
 									twaOn = map.FindIndex(m => m.Id == MetricId.TWAON);
 									twaOff = map.FindIndex(m => m.Id == MetricId.TWAOFF);
