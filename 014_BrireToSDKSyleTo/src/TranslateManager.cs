@@ -194,7 +194,7 @@ namespace BrireTo.SDK.SyleTo
             // path reopens the file, so it must run after this block closes.
             using (var stream = new FileStream(fileName, FileMode.Open))
             {
-                var archive = new MfcArchive(stream, ArchiveOp.LoadArchive);
+                var archive = new MfcArchive(stream, ArchiveOp.Load);
 
                 int index1;
                 archive.Read(out index1);
