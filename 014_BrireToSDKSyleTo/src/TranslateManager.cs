@@ -60,11 +60,11 @@ namespace BrireTo.SDK.SyleTo
             // Types with no case here leave the result null rather than failing.
             switch (type)
             {
-                case TranslateType.Slm:
+                case TranslateType.LDBin:
                     results = TranslateSlmBinaryData(fileName, propsOnly, overallOnly, getOptionsFromUser);
                     break;
 
-                case TranslateType.LegacySlm:
+                case TranslateType.Slmdl:
                     results = TranslateLegacySlmdl(fileName, propsOnly);
                     break;
 
@@ -91,11 +91,11 @@ namespace BrireTo.SDK.SyleTo
             // Hvm200 has no properties-only path, so it falls through and yields null.
             switch (type)
             {
-                case TranslateType.Slm:
+                case TranslateType.LDBin:
                     results = TranslateSlmBinaryData(fileName, true);
                     break;
 
-                case TranslateType.LegacySlm:
+                case TranslateType.Slmdl:
                     results = TranslateLegacySlmdl(fileName, true);
                     break;
 
@@ -139,10 +139,10 @@ namespace BrireTo.SDK.SyleTo
             // still reach the caller; any other response returns an empty list.
             switch (reply.Response)
             {
-                case ServiceResponse.Unknown:
-                case ServiceResponse.OkDataTranslated:
-                case ServiceResponse.ErrorDataFileBad:
-                case ServiceResponse.ErrorAborted:
+                case ServiceResponse.Undefined:
+                case ServiceResponse.Success:
+                case ServiceResponse.SuccessWithParseError:
+                case ServiceResponse.SuccessWithTruncation:
                     foreach (var record in result.Item2.RecordList)
                     {
                         // Records that are not ISlmRecord are dropped from the result.
@@ -194,7 +194,7 @@ namespace BrireTo.SDK.SyleTo
             // path reopens the file, so it must run after this block closes.
             using (var stream = new FileStream(fileName, FileMode.Open))
             {
-                var archive = new MfcArchive(stream, ArchiveOp.LoadArchive);
+                var archive = new MfcArchive(stream, ArchiveOp.Load);
 
                 int index1;
                 archive.Read(out index1);
@@ -223,7 +223,7 @@ namespace BrireTo.SDK.SyleTo
 
                     // Legacy reads report Unknown, which the .ldbin path also accepts as a result
                     // to keep records from.
-                    results = new Tuple<ServiceReply, IList<ILDRecord>>(new ServiceReply { Response = ServiceResponse.Unknown }, records);
+                    results = new Tuple<ServiceReply, IList<ILDRecord>>(new ServiceReply { Response = ServiceResponse.Undefined }, records);
                 }
             }
 
@@ -271,7 +271,7 @@ namespace BrireTo.SDK.SyleTo
             var translator = _factory.GetSpartanTranslator();
 
             // overallOnly limits translation to the header block.
-            var block = overallOnly ? SpartanFileBlock.Header : SpartanFileBlock.All;
+            var block = overallOnly ? SpartanFileBlock.Overall : SpartanFileBlock.All;
             // The path provider may be null when the manager was built without one.
             var result = translator.TranslateFileComplete(fileName, _pathProvider, block, 0, 1);
 

@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.SDK.LorvaDex.Constant;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -92,7 +90,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
         public virtual (bool success, string reason) VerifyBlockHeader(BlockHeaderSpartan_t header, ISpartanRecord rec, BlockTagSpartan tag)
         {
-            return VerifyBlockHeader(rec, header, tag, 1, 0, VerCompare.GREATER_THAN_EQUAL_TO);
+            return VerifyBlockHeader(rec, header, tag, 1, 0, VerCompare.GreaterOrEqual);
         }
 
         /// <summary>
@@ -100,15 +98,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// VerCompare value falls back to greater-than-or-equal. A reason is built only when rec is
         /// non-null, so a null rec still gets the success flag but an empty reason.
         /// </summary>
-        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int minLen = 1, int ver = 1, VerCompare compare = VerCompare.GREATER_THAN_EQUAL_TO)
+        public virtual (bool success, string reason) VerifyBlockHeader(ISpartanRecord rec, BlockHeaderSpartan_t header, BlockTagSpartan tag, int expectedLength = 1, int minVersion = 1, VerCompare compare = VerCompare.GreaterOrEqual)
         {
             bool startTagGood = (header.starttag == GetBlockStartTag(tag));
-            bool lenGood = (header.length >= minLen);
-            bool verGood = (compare == VerCompare.GREATER_THAN_EQUAL_TO ? header.ver >= ver :
-                            (compare == VerCompare.GREATER_THAN ? header.ver > ver :
-                             (compare == VerCompare.EQUAL_TO ? header.ver == ver :
-                              (compare == VerCompare.LESS_THAN_EQUAL ? header.ver <= ver :
-                               (compare == VerCompare.LESS_THAN ? header.ver < ver : (header.ver >= ver))))));
+            bool lenGood = (header.length >= expectedLength);
+            bool verGood = (compare == VerCompare.GreaterOrEqual ? header.ver >= minVersion :
+                            (compare == VerCompare.Greater ? header.ver > minVersion :
+                             (compare == VerCompare.Equal ? header.ver == minVersion :
+                              (compare == VerCompare.LessOrEqual ? header.ver <= minVersion :
+                               (compare == VerCompare.Less ? header.ver < minVersion : (header.ver >= minVersion))))));
             bool success = startTagGood && lenGood && verGood;
             string reason = string.Empty;
             if (!success && null != rec)
@@ -123,7 +121,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 }
                 if (!verGood)
                 {
-                    reason = reason.AppendMessage(string.Format(Resources.GIDS_ERROR_BAD_VERSION, ver, header.ver));
+                    reason = reason.AppendMessage(string.Format(Resources.GIDS_ERROR_BAD_VERSION, minVersion, header.ver));
                 }
             }
             return (success, reason);
@@ -190,26 +188,26 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// </summary>
         public BlockTagSpartan ManifestTagToBlockTag(SpartanFileBlock manifestTag)
         {
-            BlockTagSpartan blockTag = BlockTagSpartan.D_LOG_BEGIN;
+            BlockTagSpartan blockTag = BlockTagSpartan.DeviceInfo;
             switch (manifestTag)
             {
-                case SpartanFileBlock.BASIC_D_LOG:
-                    blockTag = BlockTagSpartan.D_LOG_BEGIN;
+                case SpartanFileBlock.Overall:
+                    blockTag = BlockTagSpartan.DeviceInfo;
                     break;
-                case SpartanFileBlock.SLOG:
-                    blockTag = BlockTagSpartan.SLOG_BEGIN;
+                case SpartanFileBlock.SessionLog:
+                    blockTag = BlockTagSpartan.SessionLog;
                     break;
-                case SpartanFileBlock.NOTE_FILE:
-                    blockTag = BlockTagSpartan.NOTE_BEGIN;
+                case SpartanFileBlock.Note:
+                    blockTag = BlockTagSpartan.Notes;
                     break;
-                case SpartanFileBlock.DIGESTED_D_LOG:
-                    blockTag = BlockTagSpartan.HIST_BEGIN;
+                case SpartanFileBlock.TimeHistory:
+                    blockTag = BlockTagSpartan.TimeHist;
                     break;
-                case SpartanFileBlock.SREC:
-                    blockTag = BlockTagSpartan.SREC_BEGIN;
+                case SpartanFileBlock.SoundRecords:
+                    blockTag = BlockTagSpartan.SoundRecords;
                     break;
-                case SpartanFileBlock.MeasurementRecord:
-                    blockTag = BlockTagSpartan.MEAS_REC_BEGIN;
+                case SpartanFileBlock.MeasHist:
+                    blockTag = BlockTagSpartan.MeasHistData;
                     break;
             }
             return blockTag;
@@ -224,22 +222,22 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             string blockName = string.Empty;
             switch (manifestTag)
             {
-                case SpartanFileBlock.BASIC_D_LOG:
+                case SpartanFileBlock.Overall:
                     blockName = "";
                     break;
-                case SpartanFileBlock.SLOG:
+                case SpartanFileBlock.SessionLog:
                     blockName = "SLOG";
                     break;
-                case SpartanFileBlock.NOTE_FILE:
+                case SpartanFileBlock.Note:
                     blockName = "NOTE";
                     break;
-                case SpartanFileBlock.DIGESTED_D_LOG:
+                case SpartanFileBlock.TimeHistory:
                     blockName = "TIMEHIST";
                     break;
-                case SpartanFileBlock.SREC:
+                case SpartanFileBlock.SoundRecords:
                     blockName = "SREC";
                     break;
-                case SpartanFileBlock.MeasurementRecord:
+                case SpartanFileBlock.MeasHist:
                     blockName = "Meas";
                     break;
             }
@@ -368,7 +366,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                 }
                                 // Handle the case where we parsed the overall data only, that is technically a partial parse. Let's call it a success,
                                 // but set the possible measurement flag.
-                                if (t.sectionAtt.Section == SpartanFileBlock.OverallData && (readResult == ParseResult.Success || readResult == ParseResult.ParseError))
+                                if (t.sectionAtt.Section == SpartanFileBlock.Overall && (readResult == ParseResult.Success || readResult == ParseResult.ParseError))
                                 {
                                     possibleMeasurementRecord = true;
                                 }
@@ -469,7 +467,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             }
                         }
                     }
-                    if (blockSelection.HasFlag(SpartanFileBlock.ALL_BLOCKS))
+                    if (blockSelection.HasFlag(SpartanFileBlock.All))
                     {
                         // Notes and markers are merged only for a full parse.
                         // ExtractNotesAndMarkers runs once per meta record, because it sets
@@ -503,7 +501,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // Make sure we're trying to read a section that is worth something.
                     if (manifestEntry.startOffset >= 0 && manifestEntry.startOffset < source.Length)
                     {
-                        SpartanFileBlockVersion ver = SpartanFileBlockVersion.NO_BLOCK;
+                        SpartanFileBlockVersion ver = SpartanFileBlockVersion.Unknown;
                         bool bHeader = false;
                         source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
                         // A single buffer serves both header shapes. The block is identified
@@ -539,7 +537,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             }
                             if (null != parser)
                             {
-                                if (section.section.Section == SpartanFileBlock.OverallData) {
+                                if (section.section.Section == SpartanFileBlock.Overall) {
                                     rec.OverallDataVer = fileHeader.ver;
                                 }
                             (ParseResult readResult, ParseError parseError) = parser().Parse(source, ver, manifestEntry, rec);
@@ -602,7 +600,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
         public virtual bool ValidateCrc(BlockFooterSpartan_t footer, IEnumerable<byte> body)
         {
-            return footer.crc == Crc.Crc16(0, body);
+            return footer.crc == Crc.Crc16(0, body.ToArray());
         }
 
         #endregion ISpartanRecordVersion
@@ -641,12 +639,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                               string s in
                               noteItems.Where(
                                   s =>
-                                      !s.Contains(string.Format("] {0}", LDConstants.X21_MARKER_CHAR)) &&
+                                      !s.Contains(string.Format("] {0}", SlmConstants.X21_MARKER_CHAR)) &&
                                       !s.Equals(Resources.GIDS_COULD_NOT_PARSE)))
                 {
                     notes = notes.AppendMessage(s);
                 }
-                rec.GenInfoNote = LDRecordBase<SpartanMetaRecord>.HandleLineFeeds(notes);
+                rec.GenInfoNote = SpartanRecord.HandleLineFeeds(notes);
 
                 // Marker creation from Notes only things with a timestamp.
                 if (rec.TimeHistory.Count > 0)
@@ -766,7 +764,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     splitMkr[0] = "";
                     splitMkr[1] = splitNote[0];
                 }
-                if (splitMkr[1].StartsWith(LDConstants.X21_MARKER_CHAR))
+                if (splitMkr[1].StartsWith(SlmConstants.X21_MARKER_CHAR))
                 {
                     // Notes could be supplied by user to look like markers, even though markers are in the marker section.
                     ulong marker = 0;
