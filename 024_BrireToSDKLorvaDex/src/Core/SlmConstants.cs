@@ -4,7 +4,7 @@ using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 
-public static class SlmConstants
+public static partial class SlmConstants
 {
     /// <summary>
     /// Static field initializers run first, in declaration order, and this constructor runs after
@@ -815,19 +815,6 @@ public static class SlmConstants
     /// </summary>
     public const float FloatFudgeFactor = 0.001f;
 
-    /// <summary>
-    /// Centre frequencies of the ten room-acoustics octave bands (RaObaResult_t.Oba), in Hz.
-    /// </summary>
-    public static readonly float[] RaObaFrequency = { 16f, 31.5f, 63f, 125f, 250f, 500f, 1000f, 2000f, 4000f, 8000f };
-
-    /// <summary>
-    /// The NC, RC and NR curve level tables are not part of these sources; with empty tables the
-    /// curve lookups take their out-of-range path and return no curve.
-    /// </summary>
-    public static readonly float[][] NcCurves = Array.Empty<float[]>();
-    public static readonly float[][] NcCurvesBy5 = Array.Empty<float[]>();
-    public static readonly float[][] RcCurves = Array.Empty<float[]>();
-    public static readonly float[][] NrCurves = Array.Empty<float[]>();
     public const int LettersInAlphabet = 26;
     public const int CapitalLetterOffset = 'A';
     public const int BitsPerByte = 8;
