@@ -1,4 +1,9 @@
 using System.IO.Compression;
+using System.Reflection;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Xunit;
 
@@ -48,5 +53,152 @@ public class LorvaDexComputeTests
         Assert.False(File.Exists(Path.Combine(root, "evil.txt")));
         Assert.Empty(await ZipUtil.ExpandZipAsync(Path.Combine(root, "missing.zip"), outDir));
         Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void RoomAcousticsRoundsTheOctaveLevelsAndServesTheStandardCurves()
+    {
+        var ra = new RoomAcoustics(new float[] { 60.4f, 55, 50, 45, 40, 35, 30.6f, 25, 20, 15 });
+        Assert.True(ra.IsObaValid);
+        Assert.Equal(31f, ra.RaOba![6]);
+        Assert.Equal(6, ra.GetRaObaIndex(1000f));
+        Assert.Equal(-1, ra.GetRaObaIndex(1001f));
+        Assert.False(new RoomAcoustics(new float[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, SlmConstants.InvalidVal }).IsObaValid);
+
+        var nc40 = ra.GetNcCurve(TaldeFen.GetNcCurveIndex(40));
+        Assert.Equal(new float[] { 84, 74, 64, 56, 50, 44, 41, 39, 38, 37 }, nc40);
+        Assert.Equal(nc40, ra.GetNcCurveBy5(TaldeFen.GetNcCurveBy5Index(40)));
+        Assert.Equal(57.6f, ra.GetNcCurve(TaldeFen.GetNcCurveIndex(42))[3], 3);
+        Assert.Equal(new float[] { 70, 65, 60, 55, 50, 45, 40, 35, 30, 25 }, ra.GetRcCurve(TaldeFen.GetRcCurveIndex(40)));
+        Assert.Equal(new float[] { 72, 55, 44, 35, 29, 25, 22, 20, 18 }, ra.GetNrCurve(TaldeFen.GetNrCurveIndex(25))[1..]);
+        Assert.Empty(ra.GetNrCurve(TaldeFen.GetNrCurveIndex(80)));
+
+        var nc = new NoiseCriteria(new RaNcResult_t { NumNc = 75 });
+        Assert.Equal(("NC >70", false), (nc.Display, nc.IsInValidRange));
+        Assert.Equal("NR-30", new NoiseRating(new RaNrResult_t { NumNr = 30 }).Display);
+        var rc = new RoomCriteria(20, 0, 0, 0);
+        Assert.Equal(("RC <25", false), (rc.Display, rc.IsInValidRange));
+    }
+
+    [Fact]
+    public async Task OptionsPersistReloadAndSteerTheLogFiles()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"of{Guid.NewGuid():N}");
+        var file = Path.Combine(dir, "Options.json");
+        var env = new LdEnvironment(null, Array.Empty<string>());
+        using var opts = OptionsFileManager.GetInstance(new DataStore(file), env);
+        opts.Set("Logging", "LogLevel", LogLevel.Error);
+        opts.Set("Options/Sub", "Count", 3);
+        Assert.Equal(3, OptionsFileManager.GetInstance(new DataStore(file), env).Get("options/sub", "count", 0));
+
+        var paths = new PathProvider(dir, dir);
+        var log = new LogProvider(paths, opts).GetLog(LogType.GeneralLog);
+        log.Write(LogLevel.Critical, "kept line");
+        log.Write(LogLevel.Info, "filtered line");
+
+        var changes = new List<OptionChangeType>();
+        opts.OptionsChanged += (_, c) => changes.Add(c);
+        var json = opts.ToJson();
+        json["Options"]!["ConfigFolder"] = dir;
+        json["Logging"]!["LogLevel"] = (int)LogLevel.Off;
+        new DataStore(file).Write(json.ToString());
+        await opts.RefreshOptions();
+        log.Write(LogLevel.Critical, "after off");
+
+        Assert.Equal(OptionChangeType.ConfigFolder, Assert.Single(changes));
+        Assert.Equal(dir, opts.Get("Options", "ConfigFolder", ""));
+        var text = File.ReadAllText(Directory.GetFiles(paths.Logs(""), "GeneralLog_*.txt").Single());
+        Assert.Contains("kept line", text);
+        Assert.DoesNotContain("filtered line", text);
+        Assert.DoesNotContain("after off", text);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task LocalizerReplacesIdsTokensWithEnglishFallback()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"lc{Guid.NewGuid():N}");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "Strings_en-us.h"), "IDS_HELLO, \"Hello\"\nIDS_BYE, \"Bye\"\n");
+        File.WriteAllText(Path.Combine(dir, "Strings_es-mx.h"), "IDS_HELLO, \"Hola\"\n");
+        var stores = Directory.GetFiles(dir).Select(f => (IDataStore)new DataStore(f)).ToList();
+        var loc = new Localizer(LorvaDexFake<IDataStoreProvider>.Of((name, _) => name == "Locales" ? stores : null));
+        await loc.Initialized;
+
+        string Run(string lang) => Encoding.UTF8.GetString(loc.Localize("<b>IDS_HELLO IDS_BYE IDS_NONE</b>", lang).ToArray());
+        Assert.Equal("<b>Hola Bye </b>", Run("ES-MX"));
+        Assert.Equal("<b>Hello Bye </b>", Run("fr-fr"));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void ManualLookupResolvesIndexEntriesAgainstTheDocsFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"mm{Guid.NewGuid():N}");
+        var paths = new PathProvider(dir, dir);
+        var env = new LdEnvironment(null, Array.Empty<string>());
+        var opts = OptionsFileManager.GetInstance(new DataStore(Path.Combine(dir, "o.json")), env);
+        var provider = LorvaDexFake<IDataStoreProvider>.Of((name, a) => name switch
+        {
+            "GetPathProvider" => paths,
+            "CreateDataStore" => new DataStore((string)a![0]!),
+            _ => null,
+        });
+        var rooted = Path.Combine(dir, "abs.pdf");
+        new DataStore(paths.VersionedFileIndexPath()).Write(
+            "{\"Docs\":{\"G4\":{\"fn\":\"g4.pdf\"},\"I831C\":{\"fn\":" + Newtonsoft.Json.JsonConvert.ToString(rooted) + "}}}");
+        var manuals = new ManualManagement(provider, new LogProvider(paths, opts));
+
+        Assert.Equal(Path.Combine(paths.Docs(""), "g4.pdf"), manuals.GetManualFileName(ManualType.G4));
+        Assert.Equal(rooted, manuals.GetManualFileName(ManualType.I831C));
+        Assert.Equal("", manuals.GetManualFileName(ManualType.I831));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void SubStreamReadsOnlyItsWindow()
+    {
+        var src = new MemoryStream(Enumerable.Range(0, 100).Select(i => (byte)i).ToArray());
+        using var sub = new SubStream(src, 10, 200);
+        Assert.Equal(90, sub.Length);
+        Assert.Equal(10, src.Position);
+        var buf = new byte[8];
+        Assert.Equal(3, sub.Read(buf, 0, 3));
+        Assert.Equal(new byte[] { 10, 11, 12 }, buf[..3]);
+        sub.Seek(-2, SeekOrigin.End);
+        Assert.Equal(2, sub.Read(buf, 0, 8));
+        Assert.Equal(new byte[] { 98, 99 }, buf[..2]);
+    }
+
+    [Fact]
+    public void BatchCollectionReportsARangeAsOneBatchAndStaysQuietWhenSuspended()
+    {
+        var col = new BatchObservableCollection<int>();
+        var batches = new List<BatchCollectionUpdateEventArgs<int>>();
+        int changes = 0;
+        col.BatchCollectionChanged += (_, e) => batches.Add(e);
+        col.CollectionChanged += (_, _) => changes++;
+
+        col.AddRange(new[] { 1, 2, 3 });
+        col.Remove(2);
+        using (col.Suspend()) col.Add(9);
+
+        Assert.Equal(4, changes);
+        Assert.Equal(2, batches.Count);
+        Assert.Equal(new[] { 1, 2, 3 }, batches[0].Added);
+        Assert.Equal(new[] { 2 }, batches[1].Removed);
+        Assert.Equal(new[] { 1, 3, 9 }, col);
+    }
+}
+
+public class LorvaDexFake<T> : DispatchProxy where T : class
+{
+    private Func<string, object?[]?, object?> _impl = (_, _) => null;
+    protected override object? Invoke(MethodInfo? m, object?[]? a) => _impl(m!.Name, a);
+    public static T Of(Func<string, object?[]?, object?> impl)
+    {
+        var p = Create<T, LorvaDexFake<T>>();
+        ((LorvaDexFake<T>)(object)p)._impl = impl;
+        return p;
     }
 }

@@ -62,7 +62,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 			for (int i = 0; i < (int)NcCurveBy5.Count; i++)
 			{
-				NcCurve curve = (NcCurve)i;
+				NcCurveBy5 curve = (NcCurveBy5)i;
 				NcCurveBy5Index.Add(curve.GetDisplayString(), i);
 			}
 

@@ -46,7 +46,9 @@ namespace BrireTo.SDK.LorvaDex.Extension
             var attributes = value.GetType().GetMember(value.ToString());
             if (attributes.Any())
             {
-                var attribute = attributes.First().GetCustomAttribute<DisplayStringAttribute>();
+                // A member may carry several (e.g. DisplayString and DefaultValueString); the plain
+                // display string wins.
+                var attribute = attributes.First().GetCustomAttributes<DisplayStringAttribute>().OrderBy(a => a.Type != DisplayStringType.DisplayString).FirstOrDefault();
                 if (attribute != null)
                 {
                     result = attribute.Name;
