@@ -28,7 +28,7 @@ namespace BrireTo.SDK.TelvoTec
         public SlmBlockParser(bool limitFor32Bit, ILogProvider logProvider = null)
         {
             _limitFor32Bit = limitFor32Bit;
-            _log = logProvider?.GetLog(LogType.DEBUG);
+            _log = logProvider?.GetLog(LogType.FileProcessing);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace BrireTo.SDK.TelvoTec
             rec.UnitsSystem = (UnitConversion) pref.UnitsSystem.data;
             rec.RICorrection = (RandomCorrection) pref.RICorrection.data;
 
-            for (var i = 0; i < LDConstants.FullOctaveBins; i++)
+            for (var i = 0; i < SlmConstants.FullOctaveBins; i++)
             {
                 rec.FullOctaveReferenceSpectra1[i] = pref.FullOctaveReferenceSpectra1.data[i];
                 rec.FullOctaveReferenceSpectra2[i] = pref.FullOctaveReferenceSpectra2.data[i];
@@ -126,7 +126,7 @@ namespace BrireTo.SDK.TelvoTec
                 rec.FullOctaveReferenceSpectra4[i] = pref.FullOctaveReferenceSpectra4.data[i];
             }
 
-            for (var i = 0; i < LDConstants.ThirdOctaveBins; i++)
+            for (var i = 0; i < SlmConstants.ThirdOctaveBins; i++)
             {
                 rec.ThirdOctaveReferenceSpectra1[i] = pref.ThirdOctaveReferenceSpectra1.data[i];
                 rec.ThirdOctaveReferenceSpectra2[i] = pref.ThirdOctaveReferenceSpectra2.data[i];
@@ -220,7 +220,7 @@ namespace BrireTo.SDK.TelvoTec
             rec.THMngr.THFlags2 = mc.TimeHistoryOptions2.data;
             rec.THMngr.THFlags3 = mc.TimeHistoryOptions3.data;
 
-            if ((rec.PurOptions&(uint) ModelOptions.L95) > 0 && mc.TimeHistoryEnable.data > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.DataLogging) > 0 && mc.TimeHistoryEnable.data > 0)
             {
                 rec.THMngr.SetNumVals();
             }
@@ -300,7 +300,7 @@ namespace BrireTo.SDK.TelvoTec
 
             rec.Mode = (InstrumentMode) mc.InstrumentMode.data;
 
-            if ((int) rec.Mode >= 0 && (int) rec.Mode <= (int) InstrumentMode.FFT)
+            if ((int) rec.Mode >= 0 && (int) rec.Mode <= (int) InstrumentMode.Fft)
             {
                 rec.ExitTime = mc.ExitTime.data;
                 rec.LoBand = (Frequency) mc.LowestFrequency.data;
@@ -410,13 +410,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedWeightingDetector;
             switch (rec.FrequencyWeighting)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     selectedWeightingDetector = total.a;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     selectedWeightingDetector = total.c;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     selectedWeightingDetector = total.z;
                     break;
                 default:
@@ -427,13 +427,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedPeakWeightingDetector;
             switch (rec.PeakWeighting)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     selectedPeakWeightingDetector = total.a;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     selectedPeakWeightingDetector = total.c;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     selectedPeakWeightingDetector = total.z;
                     break;
                 default:
@@ -445,15 +445,15 @@ namespace BrireTo.SDK.TelvoTec
 
             switch (rec.Detector)
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     mainLevel = selectedWeightingDetector.impulse;
                     break;
 
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     mainLevel = selectedWeightingDetector.fast;
                     break;
 
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     mainLevel = selectedWeightingDetector.slow;
                     break;
 
@@ -464,13 +464,13 @@ namespace BrireTo.SDK.TelvoTec
 
             // get octave and third octave spectra
 
-            if ((rec.PurOptions&(uint) ModelOptions.L90) > 0) // full octave support
+            if ((rec.PurOptions&(uint) PurchasedOption.FullOctave) > 0) // full octave support
             {
                 const int start = 1;
                 const int step = 3;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.octave[resultsId];
                     var spectra = rec.FullOctaveSpectra;
@@ -481,14 +481,14 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if ((rec.PurOptions&(uint) ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.ThirdOctave) > 0)
                 // third octave support
             {
                 const int start = 0;
                 const int step = 1;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.third[resultsId];
                     var spectra = rec.ThirdOctaveSpectra;
@@ -525,24 +525,24 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector)
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         rec.LAeq = total.a.impulse.level.ToDecibels();
                         rec.LCeq = total.c.impulse.level.ToDecibels();
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         rec.LAeq = total.a.fast.level.ToDecibels();
                         rec.LCeq = total.c.fast.level.ToDecibels();
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         rec.LAeq = total.a.slow.level.ToDecibels();
                         rec.LCeq = total.c.slow.level.ToDecibels();
                         break;
 
                     default:
-                        rec.LAeq = LDConstants.InvalidVal;
-                        rec.LCeq = LDConstants.InvalidVal;
+                        rec.LAeq = SlmConstants.InvalidVal;
+                        rec.LCeq = SlmConstants.InvalidVal;
                         break;
                 }
             }
@@ -595,13 +595,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedWeightingDetector;
             switch (rec.FrequencyWeighting)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     selectedWeightingDetector = total.a;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     selectedWeightingDetector = total.c;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     selectedWeightingDetector = total.z;
                     break;
                 default:
@@ -612,13 +612,13 @@ namespace BrireTo.SDK.TelvoTec
             DetectorTs_t selectedPeakWeightingDetector;
             switch (rec.PeakWeighting)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     selectedPeakWeightingDetector = total.a;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     selectedPeakWeightingDetector = total.c;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     selectedPeakWeightingDetector = total.z;
                     break;
                 default:
@@ -630,15 +630,15 @@ namespace BrireTo.SDK.TelvoTec
 
             switch (rec.Detector)
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     mainLevel = selectedWeightingDetector.impulse;
                     break;
 
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     mainLevel = selectedWeightingDetector.fast;
                     break;
 
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     mainLevel = selectedWeightingDetector.slow;
                     break;
 
@@ -649,13 +649,13 @@ namespace BrireTo.SDK.TelvoTec
 
             // get octave and third octave spectra
 
-            if ((rec.PurOptions&(uint) ModelOptions.L90) > 0) // full octave support
+            if ((rec.PurOptions&(uint) PurchasedOption.FullOctave) > 0) // full octave support
             {
                 const int start = 1;
                 const int step = 3;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.octave[resultsId];
                     var spectra = rec.FullOctaveSpectra;
@@ -666,14 +666,14 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if ((rec.PurOptions&(uint) ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions&(uint) PurchasedOption.ThirdOctave) > 0)
                 // third octave support
             {
                 const int start = 0;
                 const int step = 1;
 
                 var resultsId = 0;
-                for (var i = start; i < LDConstants.ThirdOctaveBins; i += step)
+                for (var i = start; i < SlmConstants.ThirdOctaveBins; i += step)
                 {
                     var detector = total.third[resultsId];
                     var spectra = rec.ThirdOctaveSpectra;
@@ -711,24 +711,24 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector)
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         rec.LAeq = unitsConversionFunc(total.a.impulse.level);
                         rec.LCeq = unitsConversionFunc(total.c.impulse.level);
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         rec.LAeq = unitsConversionFunc(total.a.fast.level);
                         rec.LCeq = unitsConversionFunc(total.c.fast.level);
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         rec.LAeq = unitsConversionFunc(total.a.slow.level);
                         rec.LCeq = unitsConversionFunc(total.c.slow.level);
                         break;
 
                     default:
-                        rec.LAeq = LDConstants.InvalidVal;
-                        rec.LCeq = LDConstants.InvalidVal;
+                        rec.LAeq = SlmConstants.InvalidVal;
+                        rec.LCeq = SlmConstants.InvalidVal;
                         break;
                 }
             }
@@ -914,7 +914,7 @@ namespace BrireTo.SDK.TelvoTec
                 switch ((ActionCause)(l.flags&0xff))
                 {
                     // old calibration return value is scaled by 10
-                    case ActionCause.Calibration:
+                    case ActionCause.ActionCal:
                     {
                         if (bi.ver < 3)
                         {
@@ -925,7 +925,7 @@ namespace BrireTo.SDK.TelvoTec
                     }
 
                     // old calibration return value is scaled by 100
-                    case ActionCause.ExternalCalibration:
+                    case ActionCause.ActionCalChange:
                     {
                         if (bi.ver < 3)
                         {
@@ -986,7 +986,7 @@ namespace BrireTo.SDK.TelvoTec
                     NumBitsPerSample = 16,
                     NumSamples = bi.numRecords,
                     PreRecord = 0,
-                    Format = AudioFormat.WAV,
+                    Format = AudioFormat.Wave,
                     Type = AudioType.Voice
                 };
 
@@ -1021,7 +1021,7 @@ namespace BrireTo.SDK.TelvoTec
             var firstAudioRecord = abi.firstRec;
 
             BinaryReader reader = new BinaryReader(fs);
-            var sound = new SoundRecord { Format = AudioFormat.WAV };
+            var sound = new SoundRecord { Format = AudioFormat.Wave };
 
             // handle legacy .wav embedded inside .slm files
             // Slm consolidator removes the 4 byte prearm, numsamples, sessiontype, samplerate, gain :4 words
@@ -1037,47 +1037,47 @@ namespace BrireTo.SDK.TelvoTec
                 if (abi.firstRec)
                 {
                     abi.firstRec = false;
-                    abi.format = AudioFormat.OGG;
+                    abi.format = AudioFormat.Ogg;
                     abi.token = firstWord;
                 }
 
-                if (AudioFormat.OGG != abi.format && string.IsNullOrEmpty(abi.token))
+                if (AudioFormat.Ogg != abi.format && string.IsNullOrEmpty(abi.token))
                 {
-                    abi.format = AudioFormat.OGG;
+                    abi.format = AudioFormat.Ogg;
                     abi.token = firstWord;
                 }
 
-                if (AudioFormat.OGG != abi.format && firstWord != abi.token)
+                if (AudioFormat.Ogg != abi.format && firstWord != abi.token)
                 {
                     abi.valid = false;
                     return;
                 }
 
-                sound.Format = AudioFormat.OGG;
+                sound.Format = AudioFormat.Ogg;
 
                 fs.Position += bi.dataLen;
                 sound.DataStream = new SubStream(fs, streamPosition, bi.dataLen);
             }
             else
             {
-                sound.Format = AudioFormat.WAV;
+                sound.Format = AudioFormat.Wave;
 
                 if ("riff" == firstWord)
                 {
                     if (abi.firstRec)
                     {
                         abi.firstRec = false;
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = firstWord;
                     }
 
-                    if (AudioFormat.WAV != abi.format && string.IsNullOrEmpty(abi.token))
+                    if (AudioFormat.Wave != abi.format && string.IsNullOrEmpty(abi.token))
                     {
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = firstWord;
                     }
 
-                    if (AudioFormat.WAV != abi.format && firstWord != abi.token)
+                    if (AudioFormat.Wave != abi.format && firstWord != abi.token)
                     {
                         abi.valid = false;
                         return;
@@ -1104,11 +1104,11 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         // new audio data stream
                         abi.firstRec = false;
-                        abi.format = AudioFormat.WAV;
+                        abi.format = AudioFormat.Wave;
                         abi.token = string.Empty;
                     }
 
-                    if (AudioFormat.WAV != abi.format && !string.IsNullOrEmpty(abi.token))
+                    if (AudioFormat.Wave != abi.format && !string.IsNullOrEmpty(abi.token))
                     {
                         abi.valid = false;
                         return;
@@ -1127,7 +1127,7 @@ namespace BrireTo.SDK.TelvoTec
                         if (firstAudioRecord)
                         {
                             abi.firstRec = true;
-                            abi.format = AudioFormat.UNSUPPORTED;
+                            abi.format = AudioFormat.Unknown;
                             abi.token = null;
                         }
                         abi.valid = false;
@@ -1218,8 +1218,8 @@ namespace BrireTo.SDK.TelvoTec
 
             // calc total number of floats per time history record
             var numFloats = rec.THMngr.NumFloatVals
-                            + rec.THMngr.NumOba11Vals*LDConstants.FullOctaveBins
-                            + rec.THMngr.NumOba13Vals*LDConstants.ThirdOctaveBins;
+                            + rec.THMngr.NumOba11Vals*SlmConstants.FullOctaveBins
+                            + rec.THMngr.NumOba13Vals*SlmConstants.ThirdOctaveBins;
             if (numFloats > 0)
             {
                 // if the record count is at least 1, then use the stride
@@ -1245,7 +1245,7 @@ namespace BrireTo.SDK.TelvoTec
 
                 var limitRecordsInStride = Environment.Is64BitProcess || !_limitFor32Bit
                     ? recordsInStride
-                    : LDConstants.MaxExcelRows;
+                    : SlmConstants.MaxExcelRows;
                 var lastTimestamp = 0L;
 
                 rec.TimeHistOptions.MetricsOrderMapping.Clear();
@@ -1297,7 +1297,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         // the first value of each record is held in the time history structure itself,
                         // the remaining values follow it as floats
-                        float woulmbeValue = LDConstants.InvalidVal;
+                        float woulmbeValue = SlmConstants.InvalidVal;
                         byte[] floatBytes = new byte[4];
                         for (var j = 0; j < tcount; j++)
                         {
@@ -1311,8 +1311,7 @@ namespace BrireTo.SDK.TelvoTec
                             var metricsBase = TimeHistoryOptions.GetTHOptionType(rec.TimeHistOptions.MetricsArrayIndexes[j]);
                             switch (metricsBase)
                             {
-                                case THOptionType.Specm11Fl:
-                                case THOptionType.Ldn:
+                                case THOptionType.dB:
                                 {
                                     // OBA 1/1, Float
                                     if (j == 0)
@@ -1329,10 +1328,10 @@ namespace BrireTo.SDK.TelvoTec
                                     break;
                                 }
 
-                                case THOptionType.Specm11Obs:
+                                case THOptionType.FullOctave:
                                 {
                                     // OBA 1/1, Bin Sound Levels
-                                    for (var k = 0; k < LDConstants.FullOctaveBins; k++)
+                                    for (var k = 0; k < SlmConstants.FullOctaveBins; k++)
                                     {
                                         if (j == 0 && k == 0)
                                         {
@@ -1350,10 +1349,10 @@ namespace BrireTo.SDK.TelvoTec
                                     break;
                                 }
 
-                                case THOptionType.Specm31Obs:
+                                case THOptionType.ThirdOctave:
                                 {
                                     // OBA 1/3, Bin Sound Levels
-                                    for (var k = 0; k < LDConstants.ThirdOctaveBins; k++)
+                                    for (var k = 0; k < SlmConstants.ThirdOctaveBins; k++)
                                     {
                                         if (j == 0 && k == 0)
                                         {
@@ -1386,31 +1385,31 @@ namespace BrireTo.SDK.TelvoTec
 
                                         if ((THOptionType.RT60Overall == metricsBase) && woulmbeValue <= -1e11f)
                                         {
-                                            woulmbeValue = LDConstants.InvalidVal;
+                                            woulmbeValue = SlmConstants.InvalidVal;
                                         }
                                     }
 
                                     if (float.IsNaN(woulmbeValue))
                                     {
                                         reason = !(THOptionType.RT60Overall == metricsBase) || reason;
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (-1.0e+12 == woulmbeValue || 2.0e+12 == woulmbeValue)
                                     {
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (woulmbeValue < -1.0e+12 || woulmbeValue > 2.0e+12)
                                     {
                                         reason = true;
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     if (THOptionType.RT60Overall == metricsBase && woulmbeValue <= -1.0e+11)
                                     {
                                         Console.WriteLine("");
-                                        woulmbeValue = LDConstants.InvalidVal;
+                                        woulmbeValue = SlmConstants.InvalidVal;
                                     }
 
                                     currentRecord.THFloatVals[flCount++] = woulmbeValue;
@@ -1455,20 +1454,20 @@ namespace BrireTo.SDK.TelvoTec
             var eventRecordAdditionalOctaveSize = 0;
             var eventRecordAdditionalThirdOctaveSize = 0;
 
-            if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.FullOctave) > 0)
             {
-                if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+                if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
-                    eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * LDConstants.FullOctaveBins);
+                    eventRecordAdditionalOctaveSize = (sizeof(float) * 2 * SlmConstants.FullOctaveBins);
                 }
             }
-            if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0)
             {
-                if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+                if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                 {
                     // the eventRecordSize completely ignores these spectra
-                    eventRecordAdditionalThirdOctaveSize = (sizeof(float) * 2 * LDConstants.ThirdOctaveBins);
+                    eventRecordAdditionalThirdOctaveSize = (sizeof(float) * 2 * SlmConstants.ThirdOctaveBins);
                 }
             }
 
@@ -1529,8 +1528,8 @@ namespace BrireTo.SDK.TelvoTec
                     eventInfo.EventRecordVersion = bi.ver;
                     if (bi.ver > 3)
                     {
-                        eventInfo.StartTimeMicro = eventRecord.timestamp_usec.ConvertMicroToMilliSeconds();
-                        eventInfo.MaxSPLTimeMicro = eventRecord.tmax_usec.ConvertMicroToMilliSeconds();
+                        eventInfo.StartTimeMicro = TaldeFen.ConvertMicroToMilliSeconds(eventRecord.timestamp_usec);
+                        eventInfo.MaxSPLTimeMicro = TaldeFen.ConvertMicroToMilliSeconds(eventRecord.tmax_usec);
 
                         eventInfo.EventTriggerInfo = eventRecord.trigger;
                         eventInfo.TriggerSource = eventRecord.trigger.source_id; // alias to eventRecord.trigger.source_id
@@ -1559,21 +1558,21 @@ namespace BrireTo.SDK.TelvoTec
                 }
                 catch (Exception e)
                 {
-                    _log?.Error(e, LogLevel.ERROR);
+                    _log?.Error(e, LogLevel.Error);
                 }
 
                 byte[] floatBytes = new byte[4];
                 float floatValue = 0;
 
-                if ((rec.PurOptions & (uint)ModelOptions.L90) > 0)
+                if ((rec.PurOptions & (uint)PurchasedOption.FullOctave) > 0)
                 {
-                    if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+                    if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
-                        eventInfo.FullOctaveLeq = new float[LDConstants.FullOctaveBins];
-                        eventInfo.FullOctaveLMax = new float[LDConstants.FullOctaveBins];
+                        eventInfo.FullOctaveLeq = new float[SlmConstants.FullOctaveBins];
+                        eventInfo.FullOctaveLMax = new float[SlmConstants.FullOctaveBins];
                         // read Leq[FullOctaveBins]
-                        for (var j = 0; j < LDConstants.FullOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.FullOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1581,7 +1580,7 @@ namespace BrireTo.SDK.TelvoTec
                         }
 
                         // read Lmax[FullOctaveBins]
-                        for (var j = 0; j < LDConstants.FullOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.FullOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1590,15 +1589,15 @@ namespace BrireTo.SDK.TelvoTec
                     }
                 }
 
-                if ((rec.PurOptions & (uint)ModelOptions.ThirdOctave) > 0)
+                if ((rec.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0)
                 {
-                    if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+                    if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
                     {
                         // these are written directly after the normal record structure
-                        eventInfo.ThirdOctaveLeq = new float[LDConstants.ThirdOctaveBins];
-                        eventInfo.ThirdOctaveLMax = new float[LDConstants.ThirdOctaveBins];
+                        eventInfo.ThirdOctaveLeq = new float[SlmConstants.ThirdOctaveBins];
+                        eventInfo.ThirdOctaveLMax = new float[SlmConstants.ThirdOctaveBins];
                         // read Leq[ThirdOctaveBins]
-                        for (var j = 0; j < LDConstants.ThirdOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.ThirdOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1606,7 +1605,7 @@ namespace BrireTo.SDK.TelvoTec
                         }
 
                         // read Lmax[ThirdOctaveBins]
-                        for (var j = 0; j < LDConstants.ThirdOctaveBins; j++)
+                        for (var j = 0; j < SlmConstants.ThirdOctaveBins; j++)
                         {
                             fs.Read(floatBytes, 0, floatBytes.Length);
                             floatValue = BitConverter.ToSingle(floatBytes, 0);
@@ -1649,7 +1648,7 @@ namespace BrireTo.SDK.TelvoTec
                     var octaveFilterNdx = (int) rec.ObaBandWidth;
 
                     // if this is T2 data, calculate the state of these two variables with T2 data instead of ObaMngr/Settings/ExcdSpecTH
-                    if (InstrumentMode.RT == rec.Mode)
+                    if (InstrumentMode.RT60 == rec.Mode)
                     {
                         bandWidth = 1; // this isn't a real bandwidth just the state of ObaMngr/Settings/ExcdSpecTH
                         octaveFilterNdx = (int) rec.Rt60Bandwidth; // this is the real T2 Octave Filter Index
@@ -1663,7 +1662,7 @@ namespace BrireTo.SDK.TelvoTec
 
                     byte[] floatBytes = new byte[4];
 
-                    var iIsRT = rec.MeasProperties.InstrumentMode.data == (int) InstrumentMode.RT;
+                    var iIsRT = rec.MeasProperties.InstrumentMode.data == (int) InstrumentMode.RT60;
                     if (iIsRT && !ev.T2.ByTimeAverageInitialized)
                     {
                         // maths will explode without size data
@@ -1711,10 +1710,10 @@ namespace BrireTo.SDK.TelvoTec
                         var rt60Record = ev.T2.Rt60;
                         var rt60Calc = ev.T2.Rt60CalcLines;
 
-                        var stSlopes = new DataLimitsEDT_t[LDConstants.ThirdOctaveBins];
-                        var data = new Rt60Data_t[LDConstants.ThirdOctaveBins];
+                        var stSlopes = new DataLimitsEDT_t[SlmConstants.ThirdOctaveBins];
+                        var data = new Rt60Data_t[SlmConstants.ThirdOctaveBins];
 
-                        var bw = rec.MeasProperties.RT60_Bandwidth.data == (int) Rt60Bandwidth.Thirds ? 1 : 3;
+                        var bw = rec.MeasProperties.RT60_Bandwidth.data == (int) Rt60Bandwidth.ThirdOctave ? 1 : 3;
                         var lftS = (rec.MeasProperties.LowestFrequency.data - 2)/bw;
                         var rtS = (rec.MeasProperties.HighestFrequency.data - 2)/bw;
 
@@ -1725,7 +1724,7 @@ namespace BrireTo.SDK.TelvoTec
                             if (stopPoint < ev.ETHData.NumSamples && limits.startPoint < ev.ETHData.NumSamples && stopPoint > 0 && limits.startPoint > 0)
                             {
                                 // schroeder reverse integration of the decay curve, done in dB
-                                if (rec.Rt60TriggerMethod == Rt60Method.FastSchroeder)
+                                if (rec.Rt60TriggerMethod == Rt60Method.Impulse)
                                 {
                                     var immediateResult = rt60.freq[band].sample[limits.stopPoint];
                                     for (var floatJ = stopPoint; floatJ >= 0; floatJ--)
@@ -2118,35 +2117,35 @@ namespace BrireTo.SDK.TelvoTec
             rec.P1.Rx.T2.Positions = at2.com.positions;
             Rt60Bandwidth bandwidth = 0;
 
-            if (LDConstants.ThirdOctaveBins == (long) at2.com.numFreqBands)
+            if (SlmConstants.ThirdOctaveBins == (long) at2.com.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Thirds;
+                bandwidth = Rt60Bandwidth.ThirdOctave;
             }
-            else if (LDConstants.FullOctaveBins == (long) at2.com.numFreqBands)
+            else if (SlmConstants.FullOctaveBins == (long) at2.com.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Full;
+                bandwidth = Rt60Bandwidth.FullOctave;
             }
 
             rec.P1.Rx.T2.Bandwidth = (int) bandwidth;
             rec.P1.Rx.T2.SetMaxBins();
             rec.P1.Rx.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
             rec.P1.Rx.T2.Position = at2.T2.position;
-            rec.P1.Rx.T2.SubType = MeasureSubType.RT60_SAMPLE;
+            rec.P1.Rx.T2.SubType = MeasureSubType.Sample;
 
             var rt60 = rec.P1.Rx.T2.Rt60;
-            rt60.recType = MeasureSubType.RT60_SAMPLE;
-            Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.EDT, rt60.stAvg.stSam.data[16].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.T20, rt60.stAvg.stSam.data[4].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.T30, rt60.stAvg.stSam.data[10].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[8].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[14].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.NL_T20, rt60.stAvg.stSam.data[7].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.NL_T30, rt60.stAvg.stSam.data[13].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.SD_T20, rt60.stAvg.stSam.data[9].sample, LDConstants.ThirdOctaveBins);
-            Array.Copy(at2.T2.SD_T30, rt60.stAvg.stSam.data[15].sample, LDConstants.ThirdOctaveBins);
+            rt60.recType = MeasureSubType.Sample;
+            Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.EDT, rt60.stAvg.stSam.data[16].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.T20, rt60.stAvg.stSam.data[4].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.T30, rt60.stAvg.stSam.data[10].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[8].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.Cu, rt60.stAvg.stSam.data[14].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.NL_T20, rt60.stAvg.stSam.data[7].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.NL_T30, rt60.stAvg.stSam.data[13].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.SD_T20, rt60.stAvg.stSam.data[9].sample, SlmConstants.ThirdOctaveBins);
+            Array.Copy(at2.T2.SD_T30, rt60.stAvg.stSam.data[15].sample, SlmConstants.ThirdOctaveBins);
 
             // copy member values
             Array.Copy(at2.decaysPerPosition, rt60.stAvg.decaysPerPosition, SlmConstants.MaxDecaysPerPosition);
@@ -2219,23 +2218,23 @@ namespace BrireTo.SDK.TelvoTec
                 eventInfo.T2.SetMaxBins();
                 eventInfo.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
                 eventInfo.T2.Position = at2.T2.position;
-                eventInfo.T2.SubType = MeasureSubType.RT_60;
+                eventInfo.T2.SubType = MeasureSubType.Average;
 
                 var rt60 = eventInfo.T2.Rt60;
-                rt60.recType = MeasureSubType.RT_60;
-                Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.EDT, rt60.stSpl.stSam.data[16].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.T20, rt60.stSpl.stSam.data[4].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.T30, rt60.stSpl.stSam.data[10].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[8].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[14].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.NL_T20, rt60.stSpl.stSam.data[7].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.NL_T30, rt60.stSpl.stSam.data[13].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.SD_T20, rt60.stSpl.stSam.data[9].sample, LDConstants.ThirdOctaveBins);
-                Array.Copy(at2.T2.SD_T30, rt60.stSpl.stSam.data[15].sample, LDConstants.ThirdOctaveBins);
-                for (var j = 0; j < LDConstants.ThirdOctaveBins; ++j)
+                rt60.recType = MeasureSubType.Average;
+                Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.EDT, rt60.stSpl.stSam.data[16].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.T20, rt60.stSpl.stSam.data[4].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.T30, rt60.stSpl.stSam.data[10].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[8].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.Cu, rt60.stSpl.stSam.data[14].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.NL_T20, rt60.stSpl.stSam.data[7].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.NL_T30, rt60.stSpl.stSam.data[13].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.SD_T20, rt60.stSpl.stSam.data[9].sample, SlmConstants.ThirdOctaveBins);
+                Array.Copy(at2.T2.SD_T30, rt60.stSpl.stSam.data[15].sample, SlmConstants.ThirdOctaveBins);
+                for (var j = 0; j < SlmConstants.ThirdOctaveBins; ++j)
                 {
                     rt60.stSpl.stLim[j].startPoint = at2.idxPts[j].startPoint;
                     rt60.stSpl.stLim[j].twentydBPoint = at2.idxPts[j].twentydBPoint;
@@ -2276,13 +2275,13 @@ namespace BrireTo.SDK.TelvoTec
 
             Rt60Bandwidth bandwidth = 0;
 
-            if (LDConstants.ThirdOctaveBins == (long)bt.numFreqBands)
+            if (SlmConstants.ThirdOctaveBins == (long)bt.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Thirds;
+                bandwidth = Rt60Bandwidth.ThirdOctave;
             }
-            else if (LDConstants.FullOctaveBins == (long)bt.numFreqBands)
+            else if (SlmConstants.FullOctaveBins == (long)bt.numFreqBands)
             {
-                bandwidth = Rt60Bandwidth.Full;
+                bandwidth = Rt60Bandwidth.FullOctave;
             }
 
             rec.P1.Rx.T2.Bandwidth = (int)bandwidth;
@@ -2296,7 +2295,7 @@ namespace BrireTo.SDK.TelvoTec
                 var tCalc = rec.P1.Rx.T2.Rt60CalcLines;
 
                 var maxBins = rec.P1.Rx.T2.MaxBins;
-                var stSlopes = new DataLimitsEDT_t[LDConstants.ThirdOctaveBins];
+                var stSlopes = new DataLimitsEDT_t[SlmConstants.ThirdOctaveBins];
                 var data = new Rt60Data_t[maxBins];
 
                 for (var lftS = 0; lftS < maxBins; lftS++)
@@ -2322,7 +2321,7 @@ namespace BrireTo.SDK.TelvoTec
                     {
                         int rt60Method = (int) rec.Rt60TriggerMethod;
                         var j = stopPoint;
-                        if (rt60Method == (int) Rt60Method.FastSchroeder)
+                        if (rt60Method == (int) Rt60Method.Impulse)
                         {
                             var immediateResult = rt60ByTime.freq[lftS].sample[stopPoint];
                             for (; j >= 0 && j <= stopPoint; j--)
@@ -2754,27 +2753,27 @@ namespace BrireTo.SDK.TelvoTec
                             rec.MetaRec.EditBandBlock = FixKeysAndIDs (ebBlock, rec.MetaRec.ManifestBlock);
                             break;
                         }
-                    case BlockTag.Markers:
+                    case BlockTag.Comments:
                         {
                             rec.MetaRec.MarkersBlock = JsonConvert.DeserializeObject<CommentMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.Rt60DecayData:
+                    case BlockTag.Rt60Decay:
                         {
                             rec.MetaRec.Rt60DecayBlock = JsonConvert.DeserializeObject<Rt60DecayMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.ChartData:
+                    case BlockTag.ChartInfo:
                         {
                             rec.MetaRec.ChartBlock = JsonConvert.DeserializeObject<ChartMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.AudioInfo:
+                    case BlockTag.SoundRecords:
                         {
                             rec.MetaRec.SoundRecordBlock = JsonConvert.DeserializeObject<SoundRecordMetaBlock>(json);
                             break;
                         }
-                    case BlockTag.EndFile:
+                    case BlockTag.Manifest:
                         {
                             fs.Position = fs.Length;
                             break;
@@ -2804,22 +2803,22 @@ namespace BrireTo.SDK.TelvoTec
                             rec.MetaRec.EditBandBlock = new EditBandMetaBlock();
                             break;
                         }
-                    case BlockTag.Markers:
+                    case BlockTag.Comments:
                         {
                             rec.MetaRec.MarkersBlock = new CommentMetaBlock();
                             break;
                         }
-                    case BlockTag.ChartData:
+                    case BlockTag.ChartInfo:
                         {
                             rec.MetaRec.ChartBlock = new ChartMetaBlock();
                             break;
                         }
-                    case BlockTag.AudioInfo:
+                    case BlockTag.SoundRecords:
                         {
                             rec.MetaRec.SoundRecordBlock = new SoundRecordMetaBlock();
                             break;
                         }
-                    case BlockTag.EndFile:
+                    case BlockTag.Manifest:
                         {
                             fs.Position = fs.Length;
                             break;
@@ -2866,7 +2865,7 @@ namespace BrireTo.SDK.TelvoTec
             // Getting by model, because there's nothing in
             // the binary that distinguishes LxT from LxT2
             if (rec.Model == "LxT1" || rec.Model == "LxT2" || rec.Model == "LxT SE" ||
-                rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT) || rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT2))
+                rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT) || rec.Model == TaldeFen.GetModelFromMeterType(MeterType.LxT))
             {
                 // LxT/LxT2 4.6.x and below.  The "LxT" types only had one mode for the fft accummulator
                 // so we need to fake it.
@@ -2949,8 +2948,8 @@ namespace BrireTo.SDK.TelvoTec
             Detector_t detector;
             Level_t levelt;
 
-            allData.octave = allData.octave ?? new Detector_t[LDConstants.FullOctaveBins];
-            allData.third = allData.third ?? new Detector_t[LDConstants.ThirdOctaveBins];
+            allData.octave = allData.octave ?? new Detector_t[SlmConstants.FullOctaveBins];
+            allData.third = allData.third ?? new Detector_t[SlmConstants.ThirdOctaveBins];
 
             allData.flags = lev.flags;
             allData.runtime = lev.runtime;
@@ -2963,13 +2962,13 @@ namespace BrireTo.SDK.TelvoTec
             var peakWeightId = rec.PeakWeighting;
             switch (peakWeightId)
             {
-                case PeakWeightId.F_WGT_A:
+                case PeakWeightId.A:
                     allData.a.peak = lev.MHpeak;
                     break;
-                case PeakWeightId.F_WGT_C:
+                case PeakWeightId.C:
                     allData.c.peak = lev.MHpeak;
                     break;
-                case PeakWeightId.F_WGT_Z:
+                case PeakWeightId.Z:
                     allData.z.peak = lev.MHpeak;
                     break;
                 default:
@@ -2981,17 +2980,17 @@ namespace BrireTo.SDK.TelvoTec
             var rmsWeightId = rec.FrequencyWeighting;
             switch (rmsWeightId)
             {
-                case RmsWeightId.F_WGT_A:
+                case RmsWeightId.A:
                     timeSeries = allData.a;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.a = timeSeries;
                     break;
-                case RmsWeightId.F_WGT_C:
+                case RmsWeightId.C:
                     timeSeries = allData.c;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.c = timeSeries;
                     break;
-                case RmsWeightId.F_WGT_Z:
+                case RmsWeightId.Z:
                     timeSeries = allData.z;
                     ExtractDetectorTs(dataRec, lev, ref timeSeries);
                     allData.z = timeSeries;
@@ -3006,9 +3005,9 @@ namespace BrireTo.SDK.TelvoTec
             detector = new Detector_t();
             levelt = new Level_t();
             // get fullOctave and third octave spectras
-            if (rec.ObaBandWidth == ObaBandwidth.Full || rec.ObaBandWidth == ObaBandwidth.Both)
+            if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
-                for (var i = 0; i < LDConstants.FullOctaveBins; i++)
+                for (var i = 0; i < SlmConstants.FullOctaveBins; i++)
                 {
                     levelt = lev11[i];
                     detector = allData.octave[i];
@@ -3017,9 +3016,9 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
 
-            if (rec.ObaBandWidth == ObaBandwidth.Third || rec.ObaBandWidth == ObaBandwidth.Both)
+            if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
             {
-                for (var i = 0; i < LDConstants.ThirdOctaveBins; i++)
+                for (var i = 0; i < SlmConstants.ThirdOctaveBins; i++)
                 {
                     levelt = lev13[i];
                     detector = allData.third[i];
@@ -3037,7 +3036,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                     {                                                        // minimum levels are there but not meaningful in the impulse case
                         Dets.impulse.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.impulse.min = lev.MHslm.min;                    // minimum level
@@ -3045,7 +3044,7 @@ namespace BrireTo.SDK.TelvoTec
                         Dets.impulse.tmin = lev.MHslm.tmin;                    // minimum time
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                     {
                         Dets.fast.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.fast.min = lev.MHslm.min;                    // minimum level
@@ -3053,7 +3052,7 @@ namespace BrireTo.SDK.TelvoTec
                         Dets.fast.tmin = lev.MHslm.tmin;                    // minimum time
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                     {
                         Dets.slow.max = lev.MHslm.max;                    // maximum level in the measurement time
                         Dets.slow.min = lev.MHslm.min;                    // minimum level
@@ -3077,15 +3076,15 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         Dets.impulse = lev.MHslm;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         Dets.fast = lev.MHslm;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         Dets.slow = lev.MHslm;
                         break;
 
@@ -3104,19 +3103,19 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                     {                                                                                        // minimum levels are there but not meaningful in the impulse case
                         Det.impulse.max = lev.max;                                                        // maximum level in the measurement time
                         Det.impulse.min = lev.min;                                                        // minimum level
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                     {
                         Det.fast.max = lev.max;                                                        // maximum level in the measurement time
                         Det.fast.min = lev.min;                                                        // minimum level
                         break;
                     }
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                     {
                         Det.slow.max = lev.max;                                                        // maximum level in the measurement time
                         Det.slow.min = lev.min;                                                        // minimum level
@@ -3135,15 +3134,15 @@ namespace BrireTo.SDK.TelvoTec
             {
                 switch (rec.Detector) // now use the activeDetector for the slm data
                 {
-                    case DetectorId.RMS_DETECTOR_IMPULSE:
+                    case DetectorId.Impulse:
                         Det.impulse = lev;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_FAST:
+                    case DetectorId.Fast:
                         Det.fast = lev;
                         break;
 
-                    case DetectorId.RMS_DETECTOR_SLOW:
+                    case DetectorId.Slow:
                         Det.slow = lev;
                         break;
 
@@ -3160,13 +3159,13 @@ namespace BrireTo.SDK.TelvoTec
             Level_t lev1;
             switch (detector) //now use the activeDetector for the slm data
             {
-                case DetectorId.RMS_DETECTOR_IMPULSE:
+                case DetectorId.Impulse:
                     lev1 = Det.impulse;
                     break;
-                case DetectorId.RMS_DETECTOR_FAST:
+                case DetectorId.Fast:
                     lev1 = Det.fast;
                     break;
-                case DetectorId.RMS_DETECTOR_SLOW:
+                case DetectorId.Slow:
                     lev1 = Det.slow;
                     break;
                 default:
@@ -3185,7 +3184,7 @@ namespace BrireTo.SDK.TelvoTec
             var num_ll = 0;
             if (spectra > 0 && bandwidth > 0)
             {
-                num_ll = bandwidth == 1 ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
+                num_ll = bandwidth == 1 ? SlmConstants.FullOctaveBins : SlmConstants.ThirdOctaveBins;
             }
             return num_ll;
         }

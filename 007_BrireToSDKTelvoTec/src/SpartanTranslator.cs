@@ -12,16 +12,13 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Services;
-using BrireTo.SDK.LDDialogServiceStd.DialogServices;
-using BrireTo.SDK.LDDialogServiceStd.Enums;
-using BrireTo.SDK.LDDialogServiceStd.Model;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ZennoFenStd;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 using BrireTo.SDK.TelvoTec.SpartanFileParsers;
 using BrireTo.SDK.TelvoTec.Utilities;
-using BrireTo.SDK.TelvoTec.XmlParsing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FileMode = System.IO.FileMode;
@@ -98,7 +95,7 @@ namespace BrireTo.SDK.TelvoTec
 		/// <returns></returns>
 		public Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, IPathProvider pathProvider, SpartanFileBlock blockSelect = SpartanFileBlock.All, int index = 0, int numRecords = 1)
 		{
-			var reply = new ServiceReply(ServiceResponse.Failed, string.Empty);
+			var reply = new ServiceReply(ServiceResponse.TranslationFail, string.Empty);
 			var info = new DataFileInfo();
 
 			var isDirectory = false;
@@ -118,7 +115,7 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			if (!File.Exists(fileName))
 			{
-				reply.Response = ServiceResponse.InputFileDoesNotExist;
+				reply.Response = ServiceResponse.BadFileName;
 				reply.Message = "Error: Input file [" + fileName + "] does not exist";
 				return new Tuple<ServiceReply, IDataFileInfo>(reply, info);
 			}
@@ -175,8 +172,7 @@ namespace BrireTo.SDK.TelvoTec
 					switch (tuple.Item1.Response)
 					{
 						case ServiceResponse.Success:
-						case ServiceResponse.UserCancel:
-						case ServiceResponse.ParseErrors:
+						case ServiceResponse.SuccessWithParseError:
 							{
 								foreach (var recInfo in tuple.Item2.RecordList)
 								{
@@ -237,11 +233,11 @@ namespace BrireTo.SDK.TelvoTec
 				}
 
 				if (fileNames.Count > 1)
-					reply.Response = ServiceResponse.PartialSuccess;
+					reply.Response = ServiceResponse.MultiRecord;
 			}
 			else
 			{
-				reply.Response = !fileOpenSucceeded ? ServiceResponse.IOError : ServiceResponse.BadHardwareHeader;
+				reply.Response = !fileOpenSucceeded ? ServiceResponse.FileOpenFail : ServiceResponse.BadFileFormat;
 				reply.Message = !fileOpenSucceeded ? "Error: Unable to open file: [" + fileName + "]. File may be in use by another process." : "Error: Bad file format: [" + fileName + "] is not a valid ldbin file.";
 			}
 
@@ -289,7 +285,7 @@ namespace BrireTo.SDK.TelvoTec
 							rec.FilePath = fileName;
 							var fileInfo = new FileInfo(fileName);
 							// ReSharper disable once PossibleInvalidOperationException
-							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - LDConstants.Epoch).TotalSeconds;
+							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - SlmConstants.Epoch).TotalSeconds;
 
 							(parseResult, parseErrors) = ParseRecord(fs, rec, blockSelect);
 
@@ -349,22 +345,22 @@ namespace BrireTo.SDK.TelvoTec
 
 							case ParseResult.ParseError:
 								{
-									oReply.Response = ServiceResponse.ParseErrors;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseErrors.GetLocalizedDisplayString()}";
+									oReply.Response = ServiceResponse.SuccessWithParseError;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.SuccessWithParseError.GetLocalizedDisplayString()}";
 									break;
 								}
 
 							case ParseResult.CriticalError:
 								{
-									oReply.Response = ServiceResponse.CriticalParseError;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+									oReply.Response = ServiceResponse.TranslationCriticalFail;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 									break;
 								}
 
 							default:
 								{
-									oReply.Response = ServiceResponse.InvalidFileHeader;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}: {parseResult}.";
+									oReply.Response = ServiceResponse.BadFileFormat;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {parseResult}.";
 									break;
 								}
 						}
@@ -372,8 +368,8 @@ namespace BrireTo.SDK.TelvoTec
 					else
 					{
 						parseResult = ParseResult.CriticalError;
-						oReply.Response = ServiceResponse.InvalidFileHeader;
-						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+						oReply.Response = ServiceResponse.BadFileFormat;
+						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 					}
 
 					fs.Close();
@@ -382,13 +378,13 @@ namespace BrireTo.SDK.TelvoTec
 			catch (OutOfMemoryException ex)
 			{
 				_ = ex.Message;
-				oReply.Response = ServiceResponse.InsufficientMemory;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InsufficientMemory.GetLocalizedDisplayString()}.";
+				oReply.Response = ServiceResponse.OutOfMemoryError;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.OutOfMemoryError.GetLocalizedDisplayString()}.";
 			}
 			catch (LDRecordSizeException ex)
 			{
-				oReply.Response = ServiceResponse.BadHardwareHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadHardwareHeader.GetLocalizedDisplayString()}: {ex.Message}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {ex.Message}.";
 			}
 			catch (LDObsoleteFirmwareException ex)
 			{
@@ -397,8 +393,8 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			catch (ParseException ex)
 			{
-				oReply.Response = ServiceResponse.ParseFailure;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseFailure.GetLocalizedDisplayString()}: {ex.Message}";
+				oReply.Response = ServiceResponse.TranslationFail;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationFail.GetLocalizedDisplayString()}: {ex.Message}";
 				oReply.Json = new JObject()
 				{
 					{"File",fileName },
@@ -408,8 +404,8 @@ namespace BrireTo.SDK.TelvoTec
 			catch (Exception ex)
 			{
 				var exceptionMessage = ex.Message;
-				oReply.Response = ServiceResponse.InvalidFileHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
 			}
 			finally
 			{
@@ -458,10 +454,10 @@ namespace BrireTo.SDK.TelvoTec
 					// The manifest is accepted when its version is at least
 					// SpartanConstants.ManifestVersion. Failing that, it is accepted when it is
 					// exactly version 1. Any other version leaves headerGood false.
-					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.ManifestBlock, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterThanOrEquals);
+					var (headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, SpartanConstants.ManifestVersion, VerCompare.GreaterOrEqual);
 					if (!headerBlockVerified)
 					{
-						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.ManifestBlock, 1, 1, VerCompare.Equals);
+						(headerBlockVerified, failMsg) = parser.VerifyBlockHeader(record as ISpartanRecord, _fileManifest.blockHeader, BlockTagSpartan.Manifest, 1, 1, VerCompare.Equal);
 						if (headerBlockVerified)
 						{
 							// A version 1 manifest has no measurement history entry, so its footer
@@ -485,7 +481,7 @@ namespace BrireTo.SDK.TelvoTec
 						var start = SpartanRecordParser.FileHeaderSize + SpartanRecordParser.BlockHeaderSize;
 						var computedManifestCrc = Crc.Crc16(0x0000, bytes, start, manifestDataSize);
 
-						var (footerVerified, failMessage) = parser.VerifyBlockFooter(record as ISpartanRecord, _fileManifest.blockFooter, BlockTagSpartan.ManifestBlock, computedManifestCrc);
+						var (footerVerified, failMessage) = parser.VerifyBlockFooter(record as ISpartanRecord, _fileManifest.blockFooter, BlockTagSpartan.Manifest, computedManifestCrc);
 
 						headerBlockVerified = footerVerified;
 						failMsg = failMessage;
@@ -557,7 +553,7 @@ namespace BrireTo.SDK.TelvoTec
 							rec.FilePath = fileName;
 							var fileInfo = new FileInfo(fileName);
 							// ReSharper disable once PossibleInvalidOperationException
-							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - LDConstants.Epoch).TotalSeconds;
+							rec.LastModifiedTime = (long)(fileInfo.LastWriteTime - SlmConstants.Epoch).TotalSeconds;
 
 							ReadMetaData(rec, fileName, false);
 
@@ -634,7 +630,7 @@ namespace BrireTo.SDK.TelvoTec
 										}
 										recIndex = fileIndex;
 										var soundBlockHeader = fs.ReadStruct<BlockHeaderSpartan_t>();
-										var (soundBlockHeaderVerified, msg) = parser.VerifyBlockHeader(soundBlockHeader, rec, BlockTagSpartan.SnRec);
+										var (soundBlockHeaderVerified, msg) = parser.VerifyBlockHeader(soundBlockHeader, rec, BlockTagSpartan.SoundRecords);
 
 										manifestParseSucceeded = soundBlockHeaderVerified;
 										failMsg = msg;
@@ -671,22 +667,22 @@ namespace BrireTo.SDK.TelvoTec
 
 							case ParseResult.ParseError:
 								{
-									oReply.Response = ServiceResponse.ParseErrors;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseErrors.GetLocalizedDisplayString()}";
+									oReply.Response = ServiceResponse.SuccessWithParseError;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.SuccessWithParseError.GetLocalizedDisplayString()}";
 									break;
 								}
 
 							case ParseResult.CriticalError:
 								{
-									oReply.Response = ServiceResponse.CriticalParseError;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+									oReply.Response = ServiceResponse.TranslationCriticalFail;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 									break;
 								}
 
 							default:
 								{
-									oReply.Response = ServiceResponse.InvalidFileHeader;
-									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}: {parseResult}.";
+									oReply.Response = ServiceResponse.BadFileFormat;
+									oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {parseResult}.";
 									break;
 								}
 						}
@@ -694,8 +690,8 @@ namespace BrireTo.SDK.TelvoTec
 					else
 					{
 						parseResult = ParseResult.CriticalError;
-						oReply.Response = ServiceResponse.InvalidFileHeader;
-						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.CriticalParseError.GetLocalizedDisplayString()}.";
+						oReply.Response = ServiceResponse.BadFileFormat;
+						oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationCriticalFail.GetLocalizedDisplayString()}.";
 					}
 
 					fs.Close();
@@ -704,13 +700,13 @@ namespace BrireTo.SDK.TelvoTec
 			catch (OutOfMemoryException ex)
 			{
 				_ = ex.Message;
-				oReply.Response = ServiceResponse.InsufficientMemory;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InsufficientMemory.GetLocalizedDisplayString()}.";
+				oReply.Response = ServiceResponse.OutOfMemoryError;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.OutOfMemoryError.GetLocalizedDisplayString()}.";
 			}
 			catch (LDRecordSizeException ex)
 			{
-				oReply.Response = ServiceResponse.BadHardwareHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadHardwareHeader.GetLocalizedDisplayString()}: {ex.Message}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}: {ex.Message}.";
 			}
 			catch (LDObsoleteFirmwareException ex)
 			{
@@ -719,8 +715,8 @@ namespace BrireTo.SDK.TelvoTec
 			}
 			catch (ParseException ex)
 			{
-				oReply.Response = ServiceResponse.ParseFailure;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.ParseFailure.GetLocalizedDisplayString()}: {ex.Message}";
+				oReply.Response = ServiceResponse.TranslationFail;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.TranslationFail.GetLocalizedDisplayString()}: {ex.Message}";
 				oReply.Json = new JObject()
 				{
 					{"File",fileName },
@@ -730,8 +726,8 @@ namespace BrireTo.SDK.TelvoTec
 			catch (Exception ex)
 			{
 				var exceptionMessage = ex.Message;
-				oReply.Response = ServiceResponse.InvalidFileHeader;
-				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.InvalidFileHeader.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
+				oReply.Response = ServiceResponse.BadFileFormat;
+				oReply.Message = $"{Resources.GIDS_translateFile}: [{Path.GetFileName(fileName)}]: {ServiceResponse.BadFileFormat.GetLocalizedDisplayString()}.{Environment.NewLine}{Resources.GIDS_exceptionMessage}: {exceptionMessage}.";
 			}
 			finally
 			{

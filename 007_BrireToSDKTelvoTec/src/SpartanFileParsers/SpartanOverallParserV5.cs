@@ -9,15 +9,15 @@ using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers;
 
-[FileVersion(Version = SpartanFileBlockVersion.SpartanFileBlockVersion05)]
-[FileSection(Section = SpartanFileBlock.SpartanBlockOverall)]
+[FileVersion(Version = SpartanFileBlockVersion.Overall5)]
+[FileSection(Section = SpartanFileBlock.Overall)]
 public class SpartanOverallParserV5 : SpartanOverallParserBase
 {
     /// <summary>
     /// Checks each tagged section of the overall block in file order, copies those that pass into
     /// the record, and returns per-section error flags with the overall result.
     /// </summary>
-    public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+    public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
     {
         ParseResult lResult = ParseResult.NoResult;
         ParseError lParseError = 0;
@@ -61,7 +61,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             archive.DeviceInfo = overallData.deviceInfo;
             // An empty model string falls back to the 730 model name, so MeterType is always
             // derived from a non-empty model.
-            archive.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? LDConstants.ModelName730 : overallData.deviceInfo.Model;
+            archive.Model = string.IsNullOrEmpty(overallData.deviceInfo.Model) ? SlmConstants.ModelName730 : overallData.deviceInfo.Model;
             archive.MeterType = TaldeFen.GetMeterTypeFromModel(archive.Model);
             archive.SerialNumber = overallData.deviceInfo.SerialNumber;
             archive.FwVersion = overallData.deviceInfo.FWVersion;
@@ -117,7 +117,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
         ApplyCorrectOshaStandards(archive);
         archive.AssignPropertiesFromStruct(archive.MeasSettings);
 
-        lParseError = SetParseErrors(lParseError, ParseError.MeasurementSettings, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.MeasSettings, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.measurementSettings)
@@ -136,7 +136,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.OverallData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.Overall, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.overallData)
@@ -171,7 +171,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             archive.ObaData = oldObaData;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.ObaData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.OBA, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.obaData)
@@ -189,7 +189,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.ExcdData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.Excd, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.excdData)
@@ -214,7 +214,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.PreCalData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.PreCal, lError);
         lError = false;
 
         offset += Marshal.SizeOf(overallData.preCalData)
@@ -241,7 +241,7 @@ public class SpartanOverallParserV5 : SpartanOverallParserBase
             lError = true;
         }
 
-        lParseError = SetParseErrors(lParseError, ParseError.PostCalData, lError);
+        lParseError = SetParseErrors(lParseError, ParseError.PostCal, lError);
 
         // Success needs the count to reach 8; any lower count is reported as a critical error,
         // while the per-section flags still show which parts passed.

@@ -6,9 +6,6 @@ using System.IO;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V100;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V55;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.TelvoTec.Utilities;
@@ -16,25 +13,25 @@ using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-	[FileVersion(Version = SpartanFileBlockVersion.Version1)]
-	[FileSection(Section = SpartanFileBlock.SpartanSessionLog)]
+	[FileVersion(Version = SpartanFileBlockVersion.SessLog1)]
+	[FileSection(Section = SpartanFileBlock.SessionLog)]
 	public class SpartanSessionLogParser : SpartanRecordParser
 	{
 
 		#region "ISpartanRecordParser interface implementation"
 
-		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.Success;
-			ParseError err = ParseError.Ok;
+			ParseError err = ParseError.None;
 
 			if (manifestEntry.length > 0)
 			{
 				source.Position = manifestEntry.startOffset;
 				long startPos = source.Position;
 
-				int startTag = GetBlockStartTag(BlockTagSpartan.SPARTAN_SESSION_LOG);
-				int endTag = GetBlockEndTag(BlockTagSpartan.SPARTAN_SESSION_LOG);
+				int startTag = GetBlockStartTag(BlockTagSpartan.SessionLog);
+				int endTag = GetBlockEndTag(BlockTagSpartan.SessionLog);
 
 				//verify header
 				FileInfoHeaderSpartan_t fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
@@ -45,7 +42,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					record.SessionLog = new List<SessionLogEntry_t>();
 
 					BlockHeaderSpartan_t blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SPARTAN_SESSION_LOG);
+					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SessionLog);
 					if (good)
 					{
 						byte[] blockBytes = new byte[manifestEntry.length - FileHeaderSize - BlockHeaderSize - BlockFooterSize];
@@ -70,14 +67,14 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					{
 						record.Issues.Add(message);
 						ok = ParseResult.ParseError;
-						err = ParseError.BadSessionLog;
+						err = ParseError.SessionLog;
 
                     }
 				}
 				else
 				{
 					ok = ParseResult.BadFileHeader;
-                    err = ParseError.BadSessionLog;
+                    err = ParseError.SessionLog;
 
                 }
 			}

@@ -2,9 +2,6 @@ using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V1.Legacy;
-using BrireTo.SDK.TelvoTec.SpartanFileParsers.V100;
 using System;
 using System.IO;
 using System.Linq;
@@ -15,26 +12,26 @@ using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
-	[FileVersion(Version = SpartanFileBlockVersion.Version1)]
-	[FileSection(Section = SpartanFileBlock.SoundRecordBlock)]
+	[FileVersion(Version = SpartanFileBlockVersion.SRec1)]
+	[FileSection(Section = SpartanFileBlock.SoundRecords)]
 	public class SpartanSoundRecordParser : SpartanRecordParser
 	{
 		#region "ISpartanRecordParser interface implementation"
 		private readonly string[] _splitTokens = new[] { "SREC", "." };
 		private readonly Regex _srecNumPattern = new Regex(@"SREC(\d+)\D*", RegexOptions.Compiled);
 
-		public override (ParseResult ok, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult ok = ParseResult.NoResult;
-			ParseError err = ParseError.Ok;
+			ParseError err = ParseError.None;
 
 			if (manifestEntry.length > 0)
 			{
 				source.Position = manifestEntry.startOffset;
 				long startPos = source.Position;
 
-				int startTag = GetBlockStartTag(BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
-				int endTag = GetBlockEndTag(BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
+				int startTag = GetBlockStartTag(BlockTagSpartan.SoundRecords);
+				int endTag = GetBlockEndTag(BlockTagSpartan.SoundRecords);
 
 				FileInfoHeaderSpartan_t fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
 
@@ -69,7 +66,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					}
 
 					BlockHeaderSpartan_t blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
-					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER);
+					(bool good, string message) = VerifyBlockHeader(blockHeader, record, BlockTagSpartan.SoundRecords);
 
 					if (good)
 					{
@@ -85,7 +82,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 						BlockFooterSpartan_t blockFooter = source.ReadStruct<BlockFooterSpartan_t>();
 
 						uint recCrc16 = (uint)blockFooter.crc;
-						(good, message) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.SPARTAN_SOUND_RECORD_HEADER, recCrc16);
+						(good, message) = VerifyBlockFooter(record, blockFooter, BlockTagSpartan.SoundRecords, recCrc16);
 
 						if (good)
 						{
@@ -97,12 +94,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 						}
 						else
 						{
-							if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecordBlock, source, ref manifestEntry))
+							if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecords, source, ref manifestEntry))
 							{
 								source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 							}
 							ok = ParseResult.ParseError;
-							err = ParseError.BadSoundRecord;
+							err = ParseError.SoundRec;
 							record.Issues.Add(message);
 							record.SoundRecords.Add(null);
 						}
@@ -111,12 +108,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					{
 						record.Issues.Add(message);
 						record.SoundRecords.Add(null);
-						if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecordBlock, source, ref manifestEntry))
+						if (PanicInTheParser((int)source.Position, SpartanFileBlock.SoundRecords, source, ref manifestEntry))
 						{
 							source.Seek(manifestEntry.startOffset, SeekOrigin.Begin);
 						}
 						ok = ParseResult.ParseError;
-						err = ParseError.BadSoundRecord;
+						err = ParseError.SoundRec;
                     }
 
 					fileHeader = source.ReadStruct<FileInfoHeaderSpartan_t>();
