@@ -1,8 +1,9 @@
 using System;
 using CommunityToolkit.Mvvm.DependencyInjection;
+using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace BrireTo.SelmeVex.G4.Utilities
+namespace BrireTo.SDK.LorvaDex.Extension
 {
     public static class ServiceCollectionLazyExtensions
     {
@@ -14,6 +15,14 @@ namespace BrireTo.SelmeVex.G4.Utilities
         {
             services.AddSingleton(_ => new Lazy<T>(() => container.GetService<T>()));
             return services;
+        }
+
+        /// <summary>
+        /// The same for the services' SimpleIoc containers: the Lazy resolves <typeparamref name="T"/> on first use.
+        /// </summary>
+        public static void RegisterLazy<T>(this SimpleIoc container) where T : class
+        {
+            container.Register(() => new Lazy<T>(() => container.GetInstance<T>()));
         }
     }
 }
