@@ -12,6 +12,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Core.Hvm;
 using BrireTo.SDK.LorvaDex.Extension;
 
 using BrireTo.SDK.TelvoTec.Base;
@@ -42,7 +43,7 @@ namespace BrireTo.SDK.TelvoTec
 
         override public Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge)
         {
-            ServiceReply lastReply = new ServiceReply(ServiceResponse.SERV_INTERNAL_ERROR);
+            ServiceReply lastReply = new ServiceReply(ServiceResponse.TranslationFail);
             IDataFileInfo fileInfo = null;
             bool validFile = true;
             bool atLeastOneRecordBuilt = false;
@@ -50,7 +51,7 @@ namespace BrireTo.SDK.TelvoTec
 
             if (!File.Exists(fileName))
             {
-                lastReply.Response = ServiceResponse.SERV_INPUT_FILE_DNE;
+                lastReply.Response = ServiceResponse.BadFileName;
                 lastReply.Message = $"Error: TranslateFile input file [{fileName}] does not exist";
                 validFile = false;
             }
@@ -257,18 +258,18 @@ namespace BrireTo.SDK.TelvoTec
                     // section is kept rather than overwritten.
                     if (atLeastOneRecordBuilt)
                     {
-                        lastReply.Response = ServiceResponse.SERV_OK;
+                        lastReply.Response = ServiceResponse.Success;
                         lastReply.Message = $"Successfully translated file: [{fileName}].";
                     }
                     else if (String.Empty == lastReply.Message)
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"File contains invalid data.";
                     }
                 }
                 catch (OutOfMemoryException)
                 {
-                    lastReply.Response = ServiceResponse.SERV_OUT_OF_MEMORY;
+                    lastReply.Response = ServiceResponse.OutOfMemoryError;
                     lastReply.Message = $"An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
                 }
                 catch (Exception exception)
@@ -277,17 +278,17 @@ namespace BrireTo.SDK.TelvoTec
                     // This error is recognised only by its exact message text.
                     if (exception.Message == "Invalid file size (record length exceeds filesize)")
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_SIZE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"{exception.Message} - [{fileName}]";
                     }
                     else if (exception.Message.Contains("OutOfMemoryException"))
                     {
-                        lastReply.Response = ServiceResponse.SERV_OUT_OF_MEMORY;
+                        lastReply.Response = ServiceResponse.OutOfMemoryError;
                         lastReply.Message = $"An 'Out of Memory' error occurred during file translation. The file was not successfully translated.";
                     }
                     else
                     {
-                        lastReply.Response = ServiceResponse.SERV_HVM_FILE_INVALID;
+                        lastReply.Response = ServiceResponse.BadFileFormat;
                         lastReply.Message = $"Failed to translate file [{fileName}]";
                     }
                 }
@@ -309,7 +310,7 @@ namespace BrireTo.SDK.TelvoTec
                 if (header != null)
                 {
                     // Extract Header values into the record
-                    rec.MeasStartTime = LDConstants.Epoch.AddSeconds((double)header["StartDateTime"]);
+                    rec.MeasStartTime = SlmConstants.Epoch.AddSeconds((double)header["StartDateTime"]);
                     rec.Model = (string)header["UnitName"];
                     rec.MeterType = TaldeFen.GetMeterTypeFromModel(rec.Model);
                     rec.FwVersion = (string)header["Version"];
@@ -398,7 +399,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             bool validFile = true;
 
-            ServiceReply lastReply = new ServiceReply(ServiceResponse.SERV_INTERNAL_ERROR);
+            ServiceReply lastReply = new ServiceReply(ServiceResponse.TranslationFail);
             IDataRecordInfo rec = null;
             IDataFileInfo fileInfo = new DataFileInfo();
 
@@ -406,7 +407,7 @@ namespace BrireTo.SDK.TelvoTec
             {
                 if (!File.Exists(fileName))
                 {
-                    lastReply.Response = ServiceResponse.SERV_INPUT_FILE_DNE;
+                    lastReply.Response = ServiceResponse.BadFileName;
                     lastReply.Message = $"Error: TranslateFile input file [{fileName}] does not exist";
                 }
                 else
@@ -453,7 +454,7 @@ namespace BrireTo.SDK.TelvoTec
                     if (validFile)
                     {
                         fileInfo.RecordList.Add(rec);
-                        lastReply.Response = ServiceResponse.SERV_OK;
+                        lastReply.Response = ServiceResponse.Success;
                     }
                 }
             }
@@ -498,16 +499,16 @@ namespace BrireTo.SDK.TelvoTec
                         tempInt = (int)measProps["TAG_AC_DC_OUTPUT_Z_42"];
                         rec.AcDcOut_Z = Enum.IsDefined(typeof(AcDcOut), tempInt) ? (AcDcOut)tempInt : 0;
 
-                        rec.AutoStoreData = AutoStoreMode.NoAutoStore; // Not listed in the MeasProperties block
+                        rec.AutoStoreData = AutoStoreMode.Off; // Not listed in the MeasProperties block
 
-                        rec.StorePeak = StorePeakEn.NoStorePeaks; // Not listed in the MeasProperties block
+                        rec.StorePeak = StorePeakEn.None; // Not listed in the MeasProperties block
 
                         tempInt = (int)measProps["TAG_DB_REFERENCE_51"];
                         rec.dBReference = Enum.IsDefined(typeof(ReferenceLevel), tempInt) ? (ReferenceLevel)tempInt : 0;
 
                         tempInt = (int)measProps["TAG_DETECTOR_RATE_21"];
                         rec.IntervalTime = Enum.IsDefined(typeof(IntervalTimeEnum), tempInt) ? (IntervalTimeEnum)tempInt : (IntervalTimeEnum)1;
-                        rec.IntervalTime = rec.IntervalTime == 0 ? IntervalTimeEnum.ONE_SEC : rec.IntervalTime; // Not sure why the hvmviewer translator looks for 0 and switches that to 1.  This copies the behavior from that translator though.
+                        rec.IntervalTime = rec.IntervalTime == 0 ? IntervalTimeEnum.A1Sec : rec.IntervalTime; // Not sure why the hvmviewer translator looks for 0 and switches that to 1.  This copies the behavior from that translator though.
 
                         tempInt = (int)measProps["TAG_INTEGRATION_32"];
                         rec.Integration = Enum.IsDefined(typeof(IntMethod), tempInt) ? (IntMethod)tempInt : 0;
@@ -536,7 +537,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         string[] delimiter = {"e", " "};
                         string[] calLevel = ((string)measProps["TAG_CAL_LEVEL_49"]).Split(delimiter, StringSplitOptions.None);
-                        rec.CalLevel = calLevel.Length > 1 ? Math.Pow(Convert.ToDouble(calLevel[0]), Convert.ToDouble(calLevel[1])) : LDConstants.InvalidVal;
+                        rec.CalLevel = calLevel.Length > 1 ? Math.Pow(Convert.ToDouble(calLevel[0]), Convert.ToDouble(calLevel[1])) : SlmConstants.InvalidVal;
 
                         rec.Sum_X = (float)measProps["TAG_SUM_FACTOR_KX_34"];
                         rec.Sum_Y = (float)measProps["TAG_SUM_FACTOR_KY_35"];
@@ -576,7 +577,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         // In VDV mode on an HVM100 with RMS integration, the columns sit further
                         // apart and the offset column moves from 13 to 17.
-                        if (rec.Mode == OperatingMode.VDV && rec.DeviceType == HvmType.HVM100 && rec.Integration == IntMethod.RMS)
+                        if (rec.Mode == OperatingMode.VDV && rec.DeviceType == HvmType.HVM100 && rec.Integration == IntMethod.None)
                         {
                             rec.RmsXCol = 2;
                             rec.PkXCol = 3;
@@ -710,13 +711,13 @@ namespace BrireTo.SDK.TelvoTec
                     }
                     else
                     {
-                        output = float.TryParse(sensitivity, out float val) ? val : LDConstants.InvalidVal;
+                        output = float.TryParse(sensitivity, out float val) ? val : SlmConstants.InvalidVal;
                     }
                 }
             }
             catch (Exception)
             {
-                output = LDConstants.InvalidVal;
+                output = SlmConstants.InvalidVal;
             }
 
             return output;
@@ -743,7 +744,7 @@ namespace BrireTo.SDK.TelvoTec
                             bool overallNote = data.Key[0] == 'O';
 
                             long timeStamp = Convert.ToInt64(data.Key.Substring(1));
-                            DateTime dataTimeStamp = LDConstants.Epoch.AddSeconds(timeStamp);
+                            DateTime dataTimeStamp = SlmConstants.Epoch.AddSeconds(timeStamp);
                             string note = data.Value.ToString();
 
                             // An interrupted-measurement note sets a failed reply, but reading
@@ -751,14 +752,14 @@ namespace BrireTo.SDK.TelvoTec
                             if (note.Contains("Measurement interrupted"))
                             {
                                 reply.Message = "Measurement interrupted";
-                                reply.Response = ServiceResponse.SERV_TRANSLATE_FAILED;
+                                reply.Response = ServiceResponse.TranslationFail;
                             }
 
                             if (overallNote)
                             {
                                 // Each overall entry replaces the previous overall note, so only
                                 // the last one survives.
-                                rec.OverallNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.User);
+                                rec.OverallNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.MeterNote);
 
                                 rec.OverallNote.Append(note);
                             }
@@ -769,7 +770,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // starts a new annotation.
                                 if (null == meterNote || meterNote.timeStamp != dataTimeStamp)
                                 {
-                                    meterNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.User);
+                                    meterNote = new MeterAnnotation(dataTimeStamp, AnnotationTypes.MeterNote);
                                     rec.MeterNotesList.Add(meterNote);
                                 }
 
@@ -972,7 +973,7 @@ namespace BrireTo.SDK.TelvoTec
                     if (reply.Message == string.Empty)
                     {
                         reply.Message = "No Summary data exists in the file";
-                        reply.Response = ServiceResponse.SERV_TRANSLATE_FAILED;
+                        reply.Response = ServiceResponse.TranslationFail;
                     }
                 }
             }
@@ -1034,7 +1035,7 @@ namespace BrireTo.SDK.TelvoTec
         {
             H2IntervalData sample = new H2IntervalData();
 
-            sample.TimeStamp = LDConstants.Epoch.AddSeconds(timeHistory[0]);
+            sample.TimeStamp = SlmConstants.Epoch.AddSeconds(timeHistory[0]);
             sample.RmsX = ((float)timeHistory[1]).FromMps2(rec);
             sample.RmsY = ((float)timeHistory[2]).FromMps2(rec);
             sample.RmsZ = ((float)timeHistory[3]).FromMps2(rec);
@@ -1147,7 +1148,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // 1 = 3 missing samples.
                                 int missingCount = (int)((nextTime - currentTime).TotalSeconds / ticks) - 1;
                                 string reason = string.Format("There is/are {0} missing sample(s) from {1} to {2}", missingCount, currentTime.ToString("yyyy-MMM-dd  HH:mm:ss"), nextTime.ToString("yyyy-MMM-dd  HH:mm:ss"));
-                                MeterAnnotation annotation = new MeterAnnotation(currentTime, AnnotationTypes.Internal);
+                                MeterAnnotation annotation = new MeterAnnotation(currentTime, AnnotationTypes.MissingData);
                                 annotation.Append(reason);
                                 rec.MeterNotesList.Add(annotation);
                             }
@@ -1160,7 +1161,7 @@ namespace BrireTo.SDK.TelvoTec
                         foundMissingData = true;
                         // Log duplicated data
                         string reason = string.Format("There appears to be duplicated samples");
-                        MeterAnnotation annotation = new MeterAnnotation(firstSampleTime, AnnotationTypes.Internal);
+                        MeterAnnotation annotation = new MeterAnnotation(firstSampleTime, AnnotationTypes.RepeatedData);
                         annotation.Append(reason);
                         rec.MeterNotesList.Add(annotation);
                     }

@@ -20,7 +20,6 @@ using System.Windows.Threading;
 using CefSharp;
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Messaging;
-using G4Wpf.Skins_LD.Controls;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
@@ -43,7 +42,6 @@ using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Base;
-using BrireTo.SDK.ObviRa.MeterInformation;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.TeldeVex;
 using BrireTo.SDK.TeldeVex.Interface;
@@ -112,7 +110,7 @@ public partial class App : Application
 		}
 	}
 
-	public static SDK.LDCommonStd.Core.ColorTheme ThemeColor { get; set; }
+	public static SDK.LorvaDex.Core.ColorTheme ThemeColor { get; set; }
 	public static bool ResetSize { get; set; } = false;
 	public static string LastTcpColumnSort { get; set; }
 	public static string LastTcpColumnSortDir { get; set; }
@@ -149,7 +147,7 @@ public partial class App : Application
 	{
 		Services = PrepareIocMapping(container);
 
-		container.ConfigureServices(Services.BuiralmeNiaProvider());
+		container.ConfigureServices(Services.BuildServiceProvider());
 		var startProcess = container.GetService<IStartProcess>();
 		startProcess.ResolveHLDLocalePath();
 
@@ -1096,7 +1094,7 @@ public partial class App : Application
 		s_portProvider.ReturnPort(port);
 	}
 
-	public void SetColorTheme(SDK.LDCommonStd.Core.ColorTheme color)
+	public void SetColorTheme(SDK.LorvaDex.Core.ColorTheme color)
 	{
 		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.File);
 
@@ -1104,7 +1102,7 @@ public partial class App : Application
 		{
 			Current.Resources.MergedDictionaries.Clear();
 
-			var colorRes = (LoadComponent(new Uri(color == SDK.LDCommonStd.Core.ColorTheme.Dark ? "/Skins/Dark/DarkResources.xaml" : "/Skins/Light/LightResources.xaml",
+			var colorRes = (LoadComponent(new Uri(color == SDK.LorvaDex.Core.ColorTheme.Dark ? "/Skins/Dark/DarkResources.xaml" : "/Skins/Light/LightResources.xaml",
 				UriKind.Relative)) as ResourceDictionary)!;
 			Current.Resources.MergedDictionaries.Add(colorRes);
 
