@@ -96,6 +96,64 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return rec;
         }
 
+        /// <summary>
+        /// Text of an entry's action: the ActionCause name without its "Action" prefix
+        /// (ActionCalChange gives "CalChange"); an unknown code gives its number.
+        /// </summary>
+        public static string GetLogAction(ActionCause type)
+        {
+            var action = (ActionCause)((ushort)type & (ushort)ActionCause.ActionMask);
+            var name = Enum.IsDefined(typeof(ActionCause), action) ? action.ToString() : ((ushort)action).ToString();
+            return name.StartsWith("Action") ? name.Substring("Action".Length) : name;
+        }
+
+        /// <summary>
+        /// Text of an entry's cause, read according to its action: the marker's name for markers,
+        /// the sound-record and time-sync causes for audio and time changes, else the cause name
+        /// without its "Cause" prefix; no cause gives an empty string.
+        /// </summary>
+        public static string GetLogCause(ISlmRecord rec, RunRecord runRec)
+        {
+            var cause = (ushort)runRec.Cause & (ushort)ActionCause.CauseMask;
+            if (cause == 0)
+                return string.Empty;
+
+            string name;
+            switch ((ActionCause)((ushort)runRec.Type & (ushort)ActionCause.ActionMask))
+            {
+                case ActionCause.ActionMarker:
+                    var marker = (cause >> 8) - 1;
+                    return rec?.MarkerNames != null && marker >= 0 && marker < rec.MarkerNames.Length && !string.IsNullOrEmpty(rec.MarkerNames[marker])
+                        ? rec.MarkerNames[marker] : "Marker" + (marker + 1);
+                case ActionCause.ActionAudio:
+                case ActionCause.ActionVoice:
+                    name = cause == (ushort)ActionCause.CauseSREvent ? nameof(ActionCause.CauseSREvent)
+                        : cause == (ushort)ActionCause.CauseSRMeasurement ? nameof(ActionCause.CauseSRMeasurement)
+                        : cause == (ushort)ActionCause.CauseSRTimeHistory ? nameof(ActionCause.CauseSRTimeHistory)
+                        : ((ActionCause)cause).ToString();
+                    break;
+                case ActionCause.ActionTimeChange:
+                case ActionCause.ActionNtpSync:
+                case ActionCause.ActionGpsSync:
+                    name = cause == (ushort)ActionCause.CauseTimeSyncPositive ? nameof(ActionCause.CauseTimeSyncPositive)
+                        : cause == (ushort)ActionCause.CauseTimeSyncNegative ? nameof(ActionCause.CauseTimeSyncNegative)
+                        : ((ActionCause)cause).ToString();
+                    break;
+                default:
+                    name = Enum.IsDefined(typeof(ActionCause), (ActionCause)cause) ? ((ActionCause)cause).ToString() : cause.ToString();
+                    break;
+            }
+            return name.StartsWith("Cause") ? name.Substring("Cause".Length) : name;
+        }
+
+        /// <summary>
+        /// The entry's count, shown only for entries that carry a cause.
+        /// </summary>
+        public static string GetCauseCount(ISlmRecord rec, RunRecord runRec)
+        {
+            return ((ushort)runRec.Cause & (ushort)ActionCause.CauseMask) != 0 ? runRec.Count.ToString() : string.Empty;
+        }
+
         public void Serialize(IArchive ar)
         {
             if (ar is MfcArchive mfcAr)
