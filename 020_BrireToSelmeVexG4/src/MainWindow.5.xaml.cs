@@ -37,7 +37,6 @@ using System.Timers;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using MWLocal = BrireTo.SelmeVex.G4.Core.MessageWindow;
 using Strings = BrireTo.SDK.MimeMex.Properties.Resources;
 
 namespace BrireTo.SelmeVex.G4;

@@ -38,7 +38,7 @@ namespace BrireTo.SelmeVex.G4
     {
         public static MainWindow? StaticMainWindow { get; private set; } = null;
         public static bool MainWindowSizeChanged = false;
-        public static SlmStatusCollection? MasterStatusObjectList = null;
+        public static SlmStatusCollection? MasterStatusObjectList = new SlmStatusCollection();
         public static bool tabMoveSuspendUnload = false;
         private static readonly object s_thisLock = new object();
         private static int s_nextProcGearId = 0;

@@ -13,6 +13,7 @@ using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SDK.LDDialogServiceStd;
 
 namespace BrireTo.SelmeVex.G4.Utilities
 {
@@ -187,7 +188,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 					MsgBox.Show(Resources.GIDS_AudCalDBMismatchVersion, "",
 						System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None,
 						System.Windows.MessageBoxResult.None, System.Windows.WindowStyle.None,
-						MsgBox.DontShowList.ShowAlways);
+						DontShowList.ShowAlways);
 				});
 			}
 

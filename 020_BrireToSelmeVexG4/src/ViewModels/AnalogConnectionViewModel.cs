@@ -6,11 +6,12 @@ using System.Text.RegularExpressions;
 using BrireTo.SelmeVex.G4.Dialogs;
 using System.Collections.Generic;
 using BrireTo.SelmeVex.G4.Utilities;
-using GalaSoft.MvvmLight.CommandWpf;
+using GalaSoft.MvvmLight.Command;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LDDialogServiceStd;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -200,7 +201,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 MsgBox.Show(Lang.Get("GIDS_ERROR_NO_COMPORTS_OR_MODEMS"), "Not Found",
                     MessageBoxButton.OK,
                     MessageBoxImage.Asterisk, MessageBoxResult.None, WindowStyle.None,
-                    MsgBox.DontShowList.ShowAlways);
+                    DontShowList.ShowAlways);
             }
 
                     var lastModemPortObj = RegistryAccess.Instance.Get<string>("", "LastModemPort", "COM1");

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Security;
 using System.Text.RegularExpressions;
-using GalaSoft.MvvmLight.CommandWpf;
+using GalaSoft.MvvmLight.Command;
 using BrireTo.SelmeVex.G4.Dialogs;
 using System.Windows;
 using BrireTo.SelmeVex.G4.Utilities;

@@ -11,7 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using GalaSoft.MvvmLight.CommandWpf;
+using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using BrireTo.SelmeVex.G4.Core;
@@ -25,6 +25,7 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
+using BrireTo.SDK.LDDialogServiceStd;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -360,19 +361,19 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             case upgradeDirection.Upgrade:
                                 break;
                             case upgradeDirection.Downgrade:
-                                MsgBox.Show(string.Format(Resources.GIDS_downgradingFirmware, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                                MsgBox.Show(string.Format(Resources.GIDS_downgradingFirmware, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                                 break;
                             case upgradeDirection.SameVersion:
-                                MsgBox.Show(string.Format(Resources.GIDS_sameVersionFirmware, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                                MsgBox.Show(string.Format(Resources.GIDS_sameVersionFirmware, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                                 break;
                             case upgradeDirection.InvalidDowngrade:
-                                MsgBox.Show(string.Format(Resources.GIDS_invalidFirmwareDowngrade, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                                MsgBox.Show(string.Format(Resources.GIDS_invalidFirmwareDowngrade, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                                 // An invalid downgrade clears the file name, which disables the
                                 // upgrade command.
                                 FwFileName = string.Empty;
                                 return;
                             case upgradeDirection.UpgradeWithWarning:
-                                MsgBox.Show(string.Format(Resources.GIDS_theresNoGoingBack, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                                MsgBox.Show(string.Format(Resources.GIDS_theresNoGoingBack, ToFromVersions), Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                                 break;
                             default:
                                 break;
@@ -413,7 +414,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 if (await GetRunState() != StateButtons.Stop)
                 {
-                    proceed = MsgBox.Show(Resources.GIDS_stopStoreRebootYesNo, Resources.GIDS_WARNING, MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways) != MessageBoxResult.No;
+                    proceed = MsgBox.Show(Resources.GIDS_stopStoreRebootYesNo, Resources.GIDS_WARNING, MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways) != MessageBoxResult.No;
 
                     if (proceed)
                     {
@@ -496,7 +497,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         if (meterViewModel.IpAddress == "192.168.1.1")
                         {
                             inApMode = true;
-                            MsgBox.Show(Resources.GIDS_reconnectToAccessPoint, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                            MsgBox.Show(Resources.GIDS_reconnectToAccessPoint, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                         }
 
                         if (UploadHvm200File())
@@ -523,7 +524,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         {
                             UpgradeProgress = 0;
                             // Error out here...                           
-                            MsgBox.Show(Resources.GIDS_fileUploadFailed, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                            MsgBox.Show(Resources.GIDS_fileUploadFailed, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                         }
                     }
 
@@ -910,7 +911,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         UpgradeProgress = 0;
 
                         // Error out here...
-                        MsgBox.Show(Resources.GIDS_fileUploadFailed, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                        MsgBox.Show(Resources.GIDS_fileUploadFailed, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
                     }
                 }
             }
@@ -918,7 +919,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 ret = false;
                 // Error out here...
-                MsgBox.Show(Resources.GIDS_fileUploadFailedStart, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                MsgBox.Show(Resources.GIDS_fileUploadFailedStart, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
             }
 
             try
@@ -1884,7 +1885,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             if (!usePatch && !fullUpdateFile.Contains("Full"))
             {
                 MsgBox.Show(Resources.GIDS_fwFileFailedToUnzip, Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Asterisk,
-                    MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                    MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways);
             }
 
             return usePatch == false ? fullUpdateFile : patchUpdateFile;

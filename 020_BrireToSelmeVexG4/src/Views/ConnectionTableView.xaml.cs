@@ -18,6 +18,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SelmeVex.G4.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
 
 #endregion
 
@@ -385,7 +386,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     // including each time focus leaves a cell.
                     if (ret == false && MsgBox.Show(Lang.Get("GIDS_INVALID_IPADDRESS", item.IpAddress), SDK.LDStrings.Properties.Resources.GIDS_WARNING,
                         MessageBoxButton.YesNo, MessageBoxImage.Exclamation,
-                        MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways) == MessageBoxResult.Yes)
+                        MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways) == MessageBoxResult.Yes)
                     {
                         // user decided to use it anyway
                         ret = true;
