@@ -166,13 +166,13 @@ namespace BrireTo.SDK.LDConnectionStd.Models
       /// Every "M8" becomes "8", then every "M7" becomes "7". Example: (3, "1234", "AM8", 5000)
       /// gives "COM3;S1234MA8;5000".
       /// </summary>
-      public static string BuildConnectionString(ConnectionType ctype, string serial, string model, int timeOut)
+      public static string BuildConnectionString(ConnectionType ctype, string serial, string model, int timeOut = 300)
       {
          model = model.Replace("M8", "8").Replace("M7", "7");
 
          return $"{ctype.ToString()};S{serial}M{model};{timeOut}";
       }
-      public static string BuildConnectionString(int comPortNum, string serial, string model, int timeOut)
+      public static string BuildConnectionString(int comPortNum, string serial, string model, int timeOut = 300)
       {
          model = model.Replace("M8", "8").Replace("M7", "7");
 

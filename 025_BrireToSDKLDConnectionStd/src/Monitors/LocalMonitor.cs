@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             _daemonFactory = daemonFactory;
             // The constructor flag can only turn ShowHLD on. The persisted "Server"/"ShowHLD"
             // option can also turn it on.
-            _showHLD = showHLD || _options.Get("Server", "ShowHLD", defaultValue: false);
+            _showHLD = showHLD || _options.Get("Server", "ShowHLD", defVal: false);
             _detector = detector;
             if (_detector != null)
             {
@@ -118,7 +118,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         {
             var hldPath = _daemonFactory.StartProcess.ResolveHLDPath();
 
-            var proc = _daemonFactory.StartProcess.LaunchLDDaemon(hldPath, $"inbootmode {serialNumber} {(int)type}", doRedirect: false, showOutput: _showHLD, outfile: "bootModeTest");
+            var proc = _daemonFactory.StartProcess.LaunchLDDaemon(hldPath, $"inbootmode {serialNumber} {(int)type}", showWindow: _showHLD, logKey: "bootModeTest");
             proc.WaitForExit();
 
             bool bootMode = proc.ExitCode == 1;
@@ -248,7 +248,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
 
             var connectionParams = CreateConnectionParams(type, serialNumber, id, deviceType, authRequired);
 
-            string connStr = type.GetConnectionString();
+            string connStr = StringAttributeExtensions.GetConnectionString(type);
             string btleStr = string.Empty;
 
             // A positive COM port number takes priority. Otherwise the string is built from the
@@ -461,7 +461,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 {
                                     if (fail.Key is IDaemonConnection daemon)
                                     {
-                                        daemon.Kill();
+                                        daemon.Daemon?.Kill();
                                     }
                                 }
                             }

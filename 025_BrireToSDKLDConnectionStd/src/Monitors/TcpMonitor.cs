@@ -326,7 +326,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 ConnectionParams conParams = new ConnectionParams
                 {
                     connectionType = ConnectionType.TCP,
-                    deviceType = type.GetDeviceTypeFromMeterType(),
+                    deviceType = TaldeFen.GetDeviceTypeFromMeterType(type),
                     meterType = type,
                     serialNumber = serialNumber,
                     firmwareVersion = (string)status["Status"]["fw_ver"],

@@ -55,11 +55,11 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             _deviceManager.Unhidden += _deviceManager_Unhidden;
             _deviceManager.Forgotten += _deviceManager_Forgotten;
             _server = ConfigureClient();
-            _slmServerCompatibility = _options.Get<bool>("Options", "SLM Server Compatibility", defaultValue: false);
+            _slmServerCompatibility = _options.Get<bool>("Options", "SLM Server Compatibility", defVal: false);
             _networkInfo = networkInfo;
             _deviceQuery = deviceQuery;
             _platformInfo = platformInfo;
-            _scanPeriod = _options.Get<int>("Options", "ScanPeriod", defaultValue: 15);
+            _scanPeriod = _options.Get<int>("Options", "ScanPeriod", defVal: 15);
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             _broadcasts = SetupBroadcastAddresses();
             _running = false;
@@ -406,7 +406,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 }
                                 else
                                 {
-                                    JObject res = await _deviceQuery.GetMeterStatus(connection.Host, ignoreSslcertificateErrors: false);
+                                    JObject res = await _deviceQuery.GetMeterStatus(connection.Host);
                                     JObject status = (JObject)res?["Status"];
                                     // Counts as a response only if both the serial number and the
                                     // model match this connection. Another meter answering at the
@@ -467,7 +467,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             }
                             else
                             {
-                                JObject res = await _deviceQuery.GetMeterStatus(endpoint.Host, ignoreSslcertificateErrors: false);
+                                JObject res = await _deviceQuery.GetMeterStatus(endpoint.Host);
                                 _ = (JObject)res?["Status"];
                                 // Renews the pong time only for ids already tracked, so that the
                                 // removal check below does not drop a device that just answered.
@@ -716,7 +716,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 }
                                 else
                                 {
-                                    JObject res = await _deviceQuery.GetMeterStatus(addr, ignoreSslcertificateErrors: false);
+                                    JObject res = await _deviceQuery.GetMeterStatus(addr);
                                     JObject status = (JObject)res?["Status"];
                                     version = status?["fw_ver"]?.ToString();
                                 }

@@ -18,12 +18,12 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 		public Task<JsonResponse> UserDbQueryBulk(JObject body) => SendQuery("userdbquerybulk", body);
 		public Task<JsonResponse> AudCalDbQuery(JObject body) => SendQuery("dbquery", body);
 
-		public async Task<JsonResponse> SendQuery(string func, JObject body)
+		public async Task<JsonResponse> SendQuery(string cmd, JObject content)
 		{
 			// Relative path. GetJsonAsync on the connection supplies the host.
-			string path = "/sdk?func=" + func;
+			string path = "/sdk?func=" + cmd;
 			// The body is serialised compactly as UTF-8 and posted as the request payload.
-			var payload = System.Text.Encoding.UTF8.GetBytes(body.ToString(Newtonsoft.Json.Formatting.None));
+			var payload = System.Text.Encoding.UTF8.GetBytes(content.ToString(Newtonsoft.Json.Formatting.None));
 			return await _conn.GetJsonAsync(path, payload);
 		}
 	}

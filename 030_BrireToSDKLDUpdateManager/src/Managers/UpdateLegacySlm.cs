@@ -99,7 +99,7 @@ public class UpdateLegacySlm : UpdateManagerBase, IUpdateLegacySlm
         {
             case BrireTo.SDK.LorvaDex.Legacy.ConnectionType.USB:
                 {
-                    string cs = meter.MeterType.GetConnectionString();
+                    string cs = StringAttributeExtensions.GetConnectionString(meter.MeterType);
                     // Example: serial 1234 with type string X gives "USB;S1234MX;300".
                     connString = $"USB;S{meter.SerialNumber}M{cs};300";
                     break;

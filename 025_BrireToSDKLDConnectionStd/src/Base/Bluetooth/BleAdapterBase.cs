@@ -345,7 +345,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base.Bluetooth
             // supported type are required. Other advertisements are ignored.
             if (!string.IsNullOrWhiteSpace(advData.SerialNumber) && advData.GetMeterType().IsSupported())
             {
-                string meterKey = MeterKeyProvider.GetMeterKey(advData.GetMeterType().GetConnectionString(), advData.SerialNumber);
+                string meterKey = MeterKeyProvider.GetMeterKey(StringAttributeExtensions.GetConnectionString(advData.GetMeterType()), advData.SerialNumber);
                 if (_knownBleDevices.ContainsKey(meterKey))
                 {
                     // The event is raised before the stored data is replaced, so the node still
