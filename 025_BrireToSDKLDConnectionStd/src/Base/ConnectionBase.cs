@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
         {
             connectionType = ConnectionType.eUndefined,
             deviceType = DeviceType.eUndefined,
-            meterType = MeterType.eUndefined,
+            meterType = MeterType.Unknown,
             serialNumber = "",
             firmwareVersion = "",
             hldVersion = "",
@@ -254,7 +254,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
                     return this.DetermineNeededSanitization(y.Item1, y.Item2);
                 })
                 .ToProperty(this, x => x.Sanitization,
-                    JsonSanitization.eNone)
+                    JsonSanitization.None)
                 .DisposeWith(_disposables);
 
             _initialization = InitializeAsync();
@@ -423,7 +423,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
             else if( (!meterType.Is730()) &&
                      (!meterType.IsX21()))
             {
-                retVal = JsonSanitization.eNone;
+                retVal = JsonSanitization.None;
             }
 
             return retVal;

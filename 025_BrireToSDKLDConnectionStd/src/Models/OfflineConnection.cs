@@ -80,7 +80,7 @@ namespace BrireTo.SDK.LDConnectionStd.Models
 
       public override async Task<JsonResponse> ConnectAsync()
       {
-         StatusInfoFlag queryFlags = StatusInfoFlag.SIF_MINIMAL;
+         StatusInfoFlag queryFlags = StatusInfoFlag.LegacyMin;
 
          string query = $"/sdk?func=getStatusInfo&flags={queryFlags}";
 

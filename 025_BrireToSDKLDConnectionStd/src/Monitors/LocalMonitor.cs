@@ -38,7 +38,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         public event AsyncEventHandler<ConnectionEventArgs> DeviceLost;
         public ConnectionType ConnectionType => _detector.ConnectionType;
         #region IMonitor
-        public LogType Logging => LogType.All;
+        public LogType Logging => LogType.Monitors;
         #endregion IMonitor
 
         #region Public 

@@ -31,7 +31,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             KnownMeterManager devMan, ILogProvider logProvider,
             IDeviceInfoQueryService deviceInfoQueryService)
         {
-            _log = (_logProvider = logProvider).GetLog(LogType.System);
+            _log = (_logProvider = logProvider).GetLog(LogType.GeneralLog);
             (_options = (_deviceManager = devMan).PersistenceManager).OptionsChanged += _options_OptionsChanged;
             _deviceQuery = deviceInfoQueryService;
             _monitors = monitors;
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         $"Getting status and properties from {entry.DisplayName}.");
                     JObject? meterStatus = await _deviceQuery.GetMeterStatus(endpoint.ToString(), endpoint.Secure, true);
                     if (!((Indicator)((int?)meterStatus?["Status"]?["indicators"]).GetValueOrDefault())
-                        .HasFlag(Indicator.GPS_IS_SYNCHRONIZED | Indicator.NETWORK_TIME_IS_SYNCHRONIZED))
+                        .HasFlag(Indicator.GpsTimeSync | Indicator.NtpTimeSync))
                     {
                         JObject properties = await _deviceQuery.GetProperties(endpoint.ToString(), endpoint.Secure, PropertyType.System, true);
                         JObject meterTimeInfo = (JObject)properties["SysProperties"]!;

@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         public KnownMeterManager _deviceManager;
         private readonly object _mutex = new object();
         private readonly object _lock = new object();
-        public LogType Logging => LogType.Network;
+        public LogType Logging => LogType.Monitors;
         private readonly ILogProvider _logProvider;
         private readonly ILogFile _log;
         protected List<EndpointEntry> _monitoredEndPoints = new List<EndpointEntry>();
@@ -51,7 +51,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         public event EventHandler<ConnectionEventArgs> DeviceFound;
         public event AsyncEventHandler<ConnectionEventArgs>? DeviceLost;
 
-        public ConnectionType ConnectionType => ConnectionType.TCP;
+        public ConnectionType ConnectionType => ConnectionType.TCPIP;
 
         private int _triggerTimeTotalMinutes;
 
@@ -59,7 +59,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         {
             this._deviceManager = devMan;
             this._logProvider = logProvider;
-            this._log = _logProvider.GetLog(LogType.Network);
+            this._log = _logProvider.GetLog(LogType.Monitors);
             this._options = devMan.PersistenceManager;
             this._options.OptionsChanged += _options_OptionsChanged;
             this._deviceManager.Added += UpdateTcpListAndPing;
@@ -177,7 +177,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                                     // shows it one-based. Index 2 is logged as User
                                                     // String 3.
                                                     output = $"Changed User String {index + 1} from {current} to {entry.Nickname}";
-                                                    level = LogLevel.Verbose;
+                                                    level = LogLevel.DebugHigh;
                                                 }
                                                 else
                                                 {
@@ -301,7 +301,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     else
                     {
                         logInfo = $"Responding device has already been found {endpoint}.";
-                        LogFileStd.WriteLog(logInfo, this.Logging, LogLevel.Trace);
+                        LogFileStd.WriteLog(logInfo, this.Logging, LogLevel.DebugHigh);
                     }
                 }
             }
@@ -325,7 +325,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 bool actualSecure = (match?.ActiveSecure ?? globalSecure) || (sslCapable && endpoint.Port == SlmConstants.DefaultSecurePort);
                 ConnectionParams conParams = new ConnectionParams
                 {
-                    connectionType = ConnectionType.TCP,
+                    connectionType = ConnectionType.TCPIP,
                     deviceType = TaldeFen.GetDeviceTypeFromMeterType(type),
                     meterType = type,
                     serialNumber = serialNumber,
@@ -515,7 +515,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 {
                     string log;
                     log = $"The monitor is no longer scanning or has lost network access for endpoint: {endPoint}";
-                    LogFileStd.WriteLog(log, Logging, LogLevel.Trace);
+                    LogFileStd.WriteLog(log, Logging, LogLevel.DebugHigh);
                     // The first skipped endpoint ends the pass, because the condition applies to
                     // all endpoints alike.
                     break;
@@ -577,7 +577,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         else
                         {
                             var log = $"{endPoint} is marked as \"excluded\" or \"Don't ping\".";
-                            LogFileStd.WriteLog(log ?? "", Logging, LogLevel.Trace);
+                            LogFileStd.WriteLog(log ?? "", Logging, LogLevel.DebugHigh);
                             tcs.SetResult(false);
                         }
                     }
@@ -585,7 +585,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 else
                 {
                     string log = "The monitor is no longer running, all responses are being ignored";
-                    LogFileStd.WriteLog(log, Logging, LogLevel.Trace);
+                    LogFileStd.WriteLog(log, Logging, LogLevel.DebugHigh);
                     tcs.SetResult(false);
                 }
             }
@@ -635,7 +635,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         var fw = (string)status["fw_ver"] ?? (string)status["fwVer"] ?? (string)status["Firmware Revision"] ?? String.Empty;
                         var type = (!String.IsNullOrEmpty(model)) ? model.GetMeterTypeFromModel() :
                             (!String.IsNullOrEmpty(fullModel)) ? fullModel.GetMeterTypeFromFullModel() :
-                            MeterType.None;
+                            MeterType.Unknown;
 
 
                         bool sslCapable = false;
@@ -647,15 +647,15 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             // Security flags are only decoded for Blastware-type meters. Every
                             // other type is treated as non-SSL and unsecured.
                             var inds = (Indicator)(uint)status["indicators"]; //must be cast to uint before casting to Indicator
-                            if (inds.HasFlag(Indicator.SecureUnlocked)) //bit 29
+                            if (inds.HasFlag(Indicator.SslRequired)) //bit 29
                             { // The device (based on INT_IP2) is using secure communications
                                 security = Security.Secure;
                             }
-                            if (inds.HasFlag(Indicator.RequireAuth)) //bit 30
+                            if (inds.HasFlag(Indicator.AuthRequired)) //bit 30
                             { // The device (based on INT_IP2) is asking for authentication AND using secure comms
                                 // RequireAuth overrides SecureUnlocked. OtpVaultVerified then
                                 // chooses between Authenticated and TwoFactor.
-                                security = inds.HasFlag(Indicator.OtpVaultVerified) /*bit 31*/ ? Security.Authenticated : Security.TwoFactor;
+                                security = inds.HasFlag(Indicator.GuestNoPassword) /*bit 31*/ ? Security.Authenticated : Security.TwoFactor;
                             }
                         }
                         else
@@ -689,7 +689,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             else
                             {
                                 var log = $"{endPoint} is marked as excluded";
-                                LogFileStd.WriteLog(log, Logging, LogLevel.Trace);
+                                LogFileStd.WriteLog(log, Logging, LogLevel.DebugHigh);
                             }
 
                         }
@@ -705,7 +705,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     else
                     {
                         var log = response.ToString(Formatting.None);
-                        LogFileStd.WriteLog(log, Logging, LogLevel.Trace);
+                        LogFileStd.WriteLog(log, Logging, LogLevel.DebugHigh);
                     }
                 }
             }
@@ -755,7 +755,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     {
                         connection.CachedStatusJsonObject = response;
                     }
-                    LogFileStd.WriteLog($"Responding device has already been found {endPoint}.", Logging, LogLevel.Trace);
+                    LogFileStd.WriteLog($"Responding device has already been found {endPoint}.", Logging, LogLevel.DebugHigh);
                 }
 
                 // Each queued check runs at most once, because it is removed before the

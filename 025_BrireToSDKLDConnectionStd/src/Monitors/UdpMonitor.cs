@@ -355,12 +355,12 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     {
                         try
                         {
-                            LogFileStd.WriteLog(() => "Attempting to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog(() => "Attempting to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.LogFile);
                             _server?.Send(_udpPacket, _udpPacket.Length, endpoint);
                         }
                         catch (Exception ex)
                         {
-                            LogFileStd.WriteLog(() => "Failed to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog(() => "Failed to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.LogFile);
                         }
                     }
                 }
@@ -391,7 +391,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 if (_deviceFirmwareVersion.TryGetValue(id, out string fwVer) && fwVer.VersionGreaterOrEqualTo(4, 0, 5, 0))
                                 {
                                     IPEndPoint ep = new IPEndPoint(ipAdd, UDP_PORT);
-                                    LogFileStd.WriteLog(() => "Attempting to Ping: " + $"{id} at {connection.Host}:{connection.Port}", Logging, LogLevel.Debug, LogOutputType.File);
+                                    LogFileStd.WriteLog(() => "Attempting to Ping: " + $"{id} at {connection.Host}:{connection.Port}", Logging, LogLevel.Debug, LogOutputType.LogFile);
                                     // Uses a client of its own, so this reply is read here and
                                     // does not reach the shared listen loop.
                                     using (var server = ConfigureClient())
@@ -425,7 +425,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             }
                             catch (Exception ex)
                             {
-                                LogFileStd.WriteLog(() => "Failed to Ping: " + $"{id} at {connection.Host}:{connection.Port} Error: {ex.ToFullExceptionString(int.MaxValue)}", Logging, LogLevel.Debug, LogOutputType.File);
+                                LogFileStd.WriteLog(() => "Failed to Ping: " + $"{id} at {connection.Host}:{connection.Port} Error: {ex.ToFullExceptionString(int.MaxValue)}", Logging, LogLevel.Debug, LogOutputType.LogFile);
                                 if (removeIfNotResponding)
                                     RemoveDevice(id);
                             }
@@ -455,7 +455,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         try
                         {
                             IPEndPoint ep = new IPEndPoint(ipAdd, UDP_PORT);
-                            LogFileStd.WriteLog(() => "Attempting to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog(() => "Attempting to Ping: " + endpoint.ToString(), Logging, LogLevel.Debug, LogOutputType.LogFile);
                             // The firmware map is keyed with the TCP port set in
                             // ProcessPingReponse, so only an entry with the same host and port
                             // finds a version.
@@ -478,7 +478,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         }
                         catch (Exception ex)
                         {
-                            LogFileStd.WriteLog(() => "Failed to Ping: " + endpoint.ToString() + "\n" + ex.ToFullExceptionString(int.MaxValue), Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog(() => "Failed to Ping: " + endpoint.ToString() + "\n" + ex.ToFullExceptionString(int.MaxValue), Logging, LogLevel.Debug, LogOutputType.LogFile);
                             RemoveDevice(id);
                         }
                     }
@@ -525,16 +525,16 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 {
                     if (_foundDevices.TryGetValue(id, out ILDConnection connection))
                     {
-                        LogFileStd.WriteLog($"Pinging {id} at {connection.Host}:{connection.Port}...", Logging, LogLevel.Debug, LogOutputType.File);
+                        LogFileStd.WriteLog($"Pinging {id} at {connection.Host}:{connection.Port}...", Logging, LogLevel.Debug, LogOutputType.LogFile);
                         await PingEndpoint(id, new EndpointEntry(connection));
                     }
                     else
-                        LogFileStd.WriteLog($"{id} is marked as \"excluded\" or \"Don't ping\".", Logging, LogLevel.Debug, LogOutputType.File);
+                        LogFileStd.WriteLog($"{id} is marked as \"excluded\" or \"Don't ping\".", Logging, LogLevel.Debug, LogOutputType.LogFile);
                 }
                 catch (Exception ex)
                 {
                     string msg = ex.Message;
-                    LogFileStd.WriteLog($"Pinging {id} threw and exception {msg}.", Logging, LogLevel.Debug, LogOutputType.File);
+                    LogFileStd.WriteLog($"Pinging {id} threw and exception {msg}.", Logging, LogLevel.Debug, LogOutputType.LogFile);
                 }
             }
         }
@@ -598,12 +598,12 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         {
                             string msg = ex.Message;
                             LogFileStd.WriteLog($"Unhandled exception thrown during UDP Scan Loop {msg}.",
-                                Logging, LogLevel.Debug, LogOutputType.File);
+                                Logging, LogLevel.Debug, LogOutputType.LogFile);
                         }
                     }
                     else
                     {
-                        LogFileStd.WriteLog("Network is not available.", Logging, LogLevel.Debug, LogOutputType.File);
+                        LogFileStd.WriteLog("Network is not available.", Logging, LogLevel.Debug, LogOutputType.LogFile);
                     }
                     // Waits _scanPeriod seconds in 500 ms steps, e.g. 15 gives 30 steps, so a stop
                     // or restart is noticed within half a second.
@@ -667,7 +667,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             _deviceManager.AddDiscovered(type, sn);
                         if (!_deviceManager.ShouldReportNonFixedSite(type, sn))
                         {
-                            LogFileStd.WriteLog($"{key} is marked as \"Don't Ping\".", Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog($"{key} is marked as \"Don't Ping\".", Logging, LogLevel.Debug, LogOutputType.LogFile);
                             reported = false;
                         }
                     }
@@ -732,11 +732,11 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     }
                 }
                 else
-                    LogFileStd.WriteLog($"{clientEP.Address}:{clientEP.Port} is marked as 'Don't Ping'.", Logging, LogLevel.Debug, LogOutputType.File);
+                    LogFileStd.WriteLog($"{clientEP.Address}:{clientEP.Port} is marked as 'Don't Ping'.", Logging, LogLevel.Debug, LogOutputType.LogFile);
             }
             catch (Exception ex)
             {
-                LogFileStd.WriteLog($"Listing to {clientEP.Address}:{clientEP.Port} threw an exception {ex.Message}.", Logging, LogLevel.Debug, LogOutputType.File);
+                LogFileStd.WriteLog($"Listing to {clientEP.Address}:{clientEP.Port} threw an exception {ex.Message}.", Logging, LogLevel.Debug, LogOutputType.LogFile);
             }
             return reported;
         }
@@ -756,7 +756,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             {
                 LogFileStd.WriteLog(
                     () => $"Detected unsupported M831C with security enabled on iOS mobile. Security level: {security}",
-                    Logging, LogLevel.Debug, LogOutputType.File);
+                    Logging, LogLevel.Debug, LogOutputType.LogFile);
                 var unsupportedConnection = new Models.Connection(new ConnectionParams()
                 {
                     meterType = type,
@@ -788,7 +788,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         if (_running)
                             _ = ProcessPingReponse(clientRequestData, clientEP);
                         else
-                            LogFileStd.WriteLog("UDPMonitor is no longer running.", Logging, LogLevel.Debug, LogOutputType.File);
+                            LogFileStd.WriteLog("UDPMonitor is no longer running.", Logging, LogLevel.Debug, LogOutputType.LogFile);
                     }
                     else
                         await Task.Delay(1000);
@@ -837,7 +837,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             Dispose(true);
         }
 
-        public LogType Logging { get; } = LogType.UdpMonitorLogging;
+        public LogType Logging { get; } = LogType.Monitors;
         public ConnectionType ConnectionType { get; } = ConnectionType.UDP;
         #endregion
     }

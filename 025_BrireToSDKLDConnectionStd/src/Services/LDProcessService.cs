@@ -21,7 +21,7 @@ namespace BrireTo.SDK.LDConnectionStd.Services
 
 		public LDProcessService(ILogProvider logProvider)
 		{
-			_log = logProvider?.GetLog(LogType.ConnServInitLog);
+			_log = logProvider?.GetLog(LogType.Initialization);
 		}
 
 		/// <summary>Path of JalbeLix.exe, started when no server runs.</summary>

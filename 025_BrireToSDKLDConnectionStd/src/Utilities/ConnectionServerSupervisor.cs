@@ -30,7 +30,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
         {
             _connectionService = connectionService;
             _logProvider = logProvider;
-            _log = logProvider.GetLog(LogType.LOG_FILE);
+            _log = logProvider.GetLog(LogType.Initialization);
 
             // Subscribed for the lifetime of this object; there is no matching unsubscribe here.
             connectionService.Disconnected += ConnectionService_Disconnected;
@@ -38,7 +38,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
         public void StartUpConnectionServer(bool isRestart = false)
         {
-            _log.Write(LogLevel.Info, $"Init: Starting JalbeLix {LogType.LOG_FILE}", LogOutputType.FileAndDebugConsole);
+            _log.Write(LogLevel.Info, $"Init: Starting JalbeLix {LogType.Initialization}", LogOutputType.LogAndConsole);
 
             var processService = new LDProcessService(_logProvider);
 
@@ -54,7 +54,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             {
                 var fullException = ex.ToFullExceptionString(int.MaxValue);
 
-                _log.Write(LogLevel.Error, $"Exception: ({fullException})", LogOutputType.File);
+                _log.Write(LogLevel.Error, $"Exception: ({fullException})", LogOutputType.LogFile);
             }
 
             // The port task is handed to the client unawaited, so this method returns before the

@@ -18,7 +18,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
     public class DeviceInfoQueryService : IDeviceInfoQueryService
     {
         private HttpClient? _client = null;
-        private static LogType Logging { get; set; } = LogType.FILE_AND_CONSOLE;
+        private static LogType Logging { get; set; } = LogType.MeterConnectionsLog;
 
         /// <summary>
         /// Created on first use, not in the constructor, so the HTTP client factory is looked up

@@ -72,7 +72,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             _persistenceManager = persistenceManager;
             _dataStoreProvider = dataStoreProvider;
             _logProvider = logProvider;
-            _log = _logProvider.GetLog(LogType.KnownMeterListLog);
+            _log = _logProvider.GetLog(LogType.GeneralLog);
             _pathProvider = _dataStoreProvider.GetPathProvider();
 
             _persistenceManager.OptionsChanged += PersistenceManager_OptionsChanged;
@@ -120,7 +120,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
         {
             if (e.HasFlag(OptionChangeType.Config))
             {
-                _log.Write(LogLevel.DEBUG, "Config folder was changed, re-initializing known meter list.");
+                _log.Write(LogLevel.Debug, "Config folder was changed, re-initializing known meter list.");
                 // A new data source is subscribed, but the old one stays attached and is not
                 // disposed here.
                 ResolveDataSource();
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
         private Task DataStore_Changed(IDataStore dataStore)
         {
-            _log.Write(LogLevel.DEBUG, "knownmeterlist.json changed, refreshing known meter list.");
+            _log.Write(LogLevel.Debug, "knownmeterlist.json changed, refreshing known meter list.");
             InitializeItems();
             return Task.CompletedTask;
         }
@@ -232,7 +232,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                 catch (Exception ex)
                 {
                     var msg = $"Error creating json object from List: Exception: {ex.ToFullExceptionString()}";
-                    _log.Write(LogLevel.ERROR, msg);
+                    _log.Write(LogLevel.Error, msg);
                 }
             }
 
@@ -267,7 +267,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             catch (JsonReaderException ex)
             {
                 var msg = $"EXCEPTION: JsonReaderException: {ex.ToFullExceptionString()}";
-                _log.Write(LogLevel.ERROR, msg);
+                _log.Write(LogLevel.Error, msg);
 
                 // If we get here, all we can do is fix the JSON content
                 using (var recoveryFile = _dataStoreProvider.Misc(@$"knownmeterlist-{DateTime.Now:yy-MMM-dd-HH-mm-ss}.recovery"))
@@ -376,7 +376,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             catch (Exception ex)
             {
                 var msg = $"EXCEPTION: {ex.ToFullExceptionString()}";
-                _log.Write(LogLevel.ERROR, msg);
+                _log.Write(LogLevel.Error, msg);
             }
 
             return true;
@@ -465,7 +465,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             catch (Exception ex)
             {
                 var msg = $"EXCEPTION: {ex.ToFullExceptionString()}";
-                _log.Write(LogLevel.ERROR, msg);
+                _log.Write(LogLevel.Error, msg);
             }
 
             return ret;
