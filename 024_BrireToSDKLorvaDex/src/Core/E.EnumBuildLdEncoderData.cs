@@ -168,5 +168,29 @@ public enum LDError
     IoErrorLoggedIn = IoErrorUnknown + 58,
     IoErrorLoggedOut = IoErrorUnknown + 59,
     IoErrorInvalidSessionId = IoErrorUnknown + 60,
-    IoErrorConnectionBroken = IoErrorUnknown + 61
+    IoErrorConnectionBroken = IoErrorUnknown + 61,
+    /// <summary>
+    /// Firmware update failures, on in the -3xx update band.
+    /// </summary>
+    LDERROR_DEVICE_UPDATE_FAIL = -306,
+    TooManyRetries = -307,
+    TransferFailed = -308,
+    TransferReject = -309,
+    DefDriverFailure = -310,
+    InvalidFileFormat = -311,
+    /// <summary>
+    /// Failures found on this side of the connection, in a -4xx band of their own (positive 4xx
+    /// and device ResultCodes such as 210, 211, 402 and 409 are taken).
+    /// </summary>
+    General = -401,
+    ExceptionThrown = -402,
+    CommunicationsError = -403,
+    NetworkException = -404,
+    MeterJsonRequestFormatError = -405,
+    MeterCommandReplyTookTooLongError = -406,
+    /// <summary>
+    /// POSIX errno values (Linux numbering) for a refused or timed-out connection.
+    /// </summary>
+    ETIMEDOUT = 110,
+    ECONNREFUSED = 111
 }

@@ -212,7 +212,15 @@ public enum TranslateType
     Hvm200 = 3,
     Spartan = 4,
     HVM200Raw = 5,
-    Invalid = 6
+    Invalid = 6,
+    /// <summary>
+    /// Further data-file kinds the file index tells apart; Spartan (.ld7) stays the 7xx file.
+    /// </summary>
+    Spartan8xx = 7,
+    SpartanRaw7xx = 8,
+    SlmEncryptedBinary = 9,
+    SlmRawBinary = 10,
+    X2WaveBinary = 11
 }
 
 public enum TriState
@@ -255,6 +263,17 @@ public enum UpdateFileType
     Hvm100Firmware,
     IntEtFirmware,
     CalSirenFirmware,
+    /// <summary>
+    /// Update kinds without a per-model entry above: the 831C EarthTone file, a Spartan BLE
+    /// firmware or injection ROM, an X21 PSD file, an energy calibrator's firmware and the
+    /// history options of a legacy SLM.
+    /// </summary>
+    EarthTone,
+    BleFw,
+    InjectionROM,
+    ePsdFile,
+    EnergyCalibrator,
+    HistoryOptions,
     /// <summary>
     /// Count must stay last; it equals the number of entries before it.
     /// </summary>
@@ -313,7 +332,11 @@ public enum UpdateUploadType
     FwImages,
     FwDate,
     FwBle1,
-    FwBle2
+    FwBle2,
+    /// <summary>
+    /// Sent by name as the upload type: a file for the meter itself (an X21 PSD file).
+    /// </summary>
+    eSpartanMeter
 }
 
 public enum UpgradeType

@@ -16,5 +16,12 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// </summary>
         AllButInvalidTokens = (CheckChar | WhitespacePadding | DeletableTokens),
         All = (AllButInvalidTokens | InvalidTokens),
+        /// <summary>
+        /// Marks the sanitization chosen for newer firmware (730 from 1.11306, X21) and for a
+        /// command reply that failed to parse; bits of their own, which CleanRawDataViaRegex does
+        /// not act on.
+        /// </summary>
+        Firmware = 0x10,
+        Command = 0x20,
     }
 }

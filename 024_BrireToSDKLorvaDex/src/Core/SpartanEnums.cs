@@ -187,6 +187,29 @@ namespace BrireTo.SDK.LorvaDex.Core
 		WaitFileRecovery = 15,
 		Maintenance = 16,
 		RestorePrev = 17,
+		/// <summary>
+		/// States other meter families report (831C indicator bits, SLM/HVM status, X21 run
+		/// states, Spartan run/stop markers), after the Spartan states.
+		/// </summary>
+		Armed = 18,
+		Ending = 19,
+		NoData = 20,
+		NoBattery = 21,
+		NoAcPower = 22,
+		Zeroing = 23,
+		Downloading = 24,
+		Reviewing = 25,
+		Starting = 26,
+		Idle = 27,
+		eStoring = 28,
+		eProcessing = 29,
+		eArmedAuto = 30,
+		eArmedManual = 31,
+		eArmedPeak = 32,
+		eNotStoring = 33,
+		eInvalid = 34,
+		eRunStart = 35,
+		eRunStop = 36,
 	}
 
 	/**
@@ -287,6 +310,11 @@ namespace BrireTo.SDK.LorvaDex.Core
 		 * Agency Approval Settings
 		 */
 		AgencyApproval = 0x00000040,
+		/**
+		 * The blocks the record list of the 18B check reads: the overall data (settings, run time)
+		 * and the measurement history.
+		 */
+		RecordList18BData = Overall | MeasHist,
 	}
 
 	/**
@@ -712,6 +740,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		None = 0,
 		Measurement = 1,
 		System = 2,
+		test = 4,
 	}
 
 	/**
@@ -723,6 +752,23 @@ namespace BrireTo.SDK.LorvaDex.Core
 		SslRequired = 1,
 		OpenGuest = 2,
 		AuthRequired = 3,
+		/// <summary>
+		/// 831C management (LD) security, unrestricted and restricted.
+		/// </summary>
+		LdEnabled = 4,
+		LdEnabledRestricted = 5,
+		/// <summary>
+		/// Required authentication not yet verified by the one-time-password vault.
+		/// </summary>
+		TwoFactor = 6,
+		/// <summary>
+		/// Plain http with user login.
+		/// </summary>
+		Http = 7,
+		/// <summary>
+		/// Not yet known (a default connection parameter), as against Off.
+		/// </summary>
+		eUndefined = -1,
 	}
 
 	/**
@@ -853,6 +899,8 @@ namespace BrireTo.SDK.LorvaDex.Core
 		Conn = 3,
 		DevicePanel = 4,
 		All = 5,
+		Battery = 6,
+		Nmap = 7,
 	}
 
 	/**

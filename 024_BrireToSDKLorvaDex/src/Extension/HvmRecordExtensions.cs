@@ -254,6 +254,61 @@ namespace BrireTo.SDK.LorvaDex.Extension
             return result;
         }
         /// <summary>
+        /// Converts a value in m/s² into the given units, with the factors of GetHvmExpRefVal; the
+        /// reverse of FromSpecifiedUnitsToMpS2.
+        /// </summary>
+        public static double FromMps2(this double value, HvmUnits units, ReferenceLevel dbRef = ReferenceLevel.R10e_5, IntMethod integration = IntMethod.None)
+        {
+            double result = value;
+            switch (units)
+            {
+                case HvmUnits.Cm_PerSecSq:
+                    result *= 100.0;
+                    break;
+                case HvmUnits.Ft_PerSecSq:
+                    result *= 3.28084;
+                    break;
+                case HvmUnits.Inch_PerSecSq:
+                    result *= 39.3701;
+                    break;
+                case HvmUnits.g:
+                    result /= 9.80665;
+                    break;
+                case HvmUnits.Microns_PerSecSq:
+                    result /= 1e-6;
+                    break;
+                case HvmUnits.dB:
+                    double dbReference = dbRef == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5;
+                    if (integration != IntMethod.None)
+                    {
+                        result /= integration == IntMethod.Single ? 1e-3 : 1e-6;
+                    }
+                    double logResult = result > 0 ? Math.Log10(result) - Math.Log10(dbReference) : Math.Log10(dbReference);
+                    if (Math.Abs(logResult) < 2E-9)
+                    {
+                        logResult = 0.0;
+                    }
+                    result = logResult * 20;
+                    break;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// A value in m/s² in the record's selected units, dB reference and integration.
+        /// </summary>
+        public static double FromMps2(this double value, IHvmRecord rec) => value.FromMps2(rec.SelectedUnits, rec.dBReference, rec.Integration);
+
+        public static float FromMps2(this float value, IHvmRecord rec) => (float)((double)value).FromMps2(rec);
+
+        /// <summary>
+        /// A value in the record's selected units back in m/s².
+        /// </summary>
+        public static double ToMps2(this double value, IHvmRecord rec) => value.FromSpecifiedUnitsToMpS2(rec.SelectedUnits, rec.dBReference, rec.Integration);
+
+        public static float ToMps2(this float value, IHvmRecord rec) => (float)((double)value).ToMps2(rec);
+
+        /// <summary>
         /// Extension method to convert a float in specified units to the raw value used by the Recorder, in m/s^2
         /// </summary>
         /// <param name="data"></param>

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
+using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Newtonsoft.Json;
@@ -113,6 +114,26 @@ public static class StringExtensions
             isGreater = true;
 
         return isGreater;
+    }
+
+    /// <summary>
+    /// Compares two version strings part by part (major, minor, revision, build; a missing part is
+    /// 0), read as VersionGreaterOrEqualTo reads them: "4.5.2R0" is 4.5.2.0.
+    /// </summary>
+    public static VerCompare Compare(this string version, string other)
+    {
+        var v1 = version.SplitVersionString();
+        var v2 = other.SplitVersionString();
+        for (int i = 0; i < 4; i++)
+        {
+            uint a = i < v1.Length ? v1[i] : 0;
+            uint b = i < v2.Length ? v2[i] : 0;
+            if (a != b)
+            {
+                return a > b ? VerCompare.Greater : VerCompare.Less;
+            }
+        }
+        return VerCompare.Same;
     }
 
     public static string AppendTrailingSlash(this string path)

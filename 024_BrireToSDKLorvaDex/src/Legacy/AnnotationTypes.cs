@@ -8,6 +8,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 		MeterNote, 
 		ChartNote, 
 		MissingData, 
-		RepeatedData
+		RepeatedData,
+		/// <summary>
+		/// An overload marker, drawn as a red vertical line.
+		/// </summary>
+		Overload
 	}
 }

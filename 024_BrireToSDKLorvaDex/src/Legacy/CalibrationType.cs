@@ -7,6 +7,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 	{ 
 		Unknown, 
 		Normal, 
-		CalCheck
+		CalCheck,
+		/// <summary>
+		/// A calibration read from a Spartan meter's calibration history (scale from its Sens). One of
+		/// the device's calibration types (SlmConstants.CalTypes); GetCalOffset gives 0 for it.
+		/// </summary>
+		CAL_TYPE_ZSCALE2
 	}
 }

@@ -13,5 +13,24 @@ public enum ConnectionType
     Serial = 5,
     Analog = 6,
     BLE = 7,
-    DFU = 8
+    DFU = 8,
+    /// <summary>
+    /// The members below follow on from DFU; no value for them is stated elsewhere.
+    /// </summary>
+    Dirty = 9,
+    IntEt = 10,
+    USBMassStorage = 11,
+    WiFi = 12,
+    WiFiClassic = 13,
+    /// <summary>
+    /// UI and LD connections are the only ones that may use secure transport; LD always speaks
+    /// http.
+    /// </summary>
+    UI = 14,
+    LD = 15,
+    HttpProxy = 16,
+    /// <summary>
+    /// Not yet known (a default connection parameter), as against Offline.
+    /// </summary>
+    eUndefined = -1
 }

@@ -14,4 +14,8 @@ public enum DeviceType
     Spartan = Dosimeter,
     X21 = 3,
     Cal = 4,
+    /// <summary>
+    /// Not yet known (a default connection parameter).
+    /// </summary>
+    eUndefined = -1,
 }

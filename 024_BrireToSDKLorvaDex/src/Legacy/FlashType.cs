@@ -9,4 +9,8 @@ public enum FlashType
     SD2 = 17,
     MMC = 2,
     OPT = 3,
+    /// <summary>
+    /// External storage; next free value, none is stated elsewhere.
+    /// </summary>
+    External = 4,
 }

@@ -9,6 +9,11 @@ public enum InstrumentMode
     RT60 = Slm + 1,
     Fft = Slm + 2,
     AudCal = Slm + 3,
+    /// <summary>
+    /// Legacy file kinds named by their extension: Report ".r", Fast ".f" (Slm ".s").
+    /// </summary>
+    Report = Slm + 4,
+    Fast = Slm + 5,
     Hvm = 100,         // leave a gap for other future SlmStd types
     Dosi = 200,         // leave a gap for other future SlmStd types
     /// <summary>

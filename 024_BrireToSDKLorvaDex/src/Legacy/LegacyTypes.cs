@@ -333,6 +333,60 @@ public enum MeterType {
     /// </summary>
     Unknown = 0,
     DirectIo = -1,
+
+    /// <summary>
+    /// Models and families other parts name, numbered on from Pro616 (no value for them is stated
+    /// elsewhere).
+    /// </summary>
+    [MeterCategory(MeterCategory.C831)]
+    M831A = 18,
+    [MeterCategory(MeterCategory.C831)]
+    M831C_Legacy = 19,
+    [MeterCategory(MeterCategory.C730)]
+    M740 = 20,
+    [MeterCategory(MeterCategory.C730)]
+    M750 = 21,
+    SpartanTablet = 22,
+    Spartan_Observer = 23,
+    Spartan_ObserverLorex = 24,
+    Spartan_Observer_EV = 25,
+    SPECTRAN_V12 = 26,
+    [MeterCategory(MeterCategory.Calibrator)]
+    CalSiren = 27,
+    [MeterCategory(MeterCategory.Calibrator)]
+    CalSiren_Azalea = 28,
+    [MeterCategory(MeterCategory.Calibrator)]
+    CalSiren_V2 = 29,
+    SLM = 30,
+    UnsupportedMeter = 31,
+    LegacyMeter = 32,
+    Blastware = 33,
+    SENTRY = 34,
+    LDT10 = 35,
+    LDVerimetroN = 36,
+    Ethyl = 37,
+    X21plus = 38,
+    RGP = 39,
+    Phantom = 40,
+    Pro7 = 41,
+    LDAF1K = 42,
+    LDAF2K3 = 43,
+    LDTestManager = 44,
+    [MeterCategory(MeterCategory.Calibrator)]
+    Calibrator = 45,
+    EnergyCalibrator = 46,
+    ReferenceStandard = 47,
+    Dnp3Meter = 48,
+    S4Meter = 49,
+    S4SMeter = 50,
+    Spartan = 51,
+    SpartanT = 52,
+    RsNew = 53,
+    SpartanRms = 54,
+    RsNewMini = 55,
+    Cmt4ch = 56,
+    Cmt4chRms = 57,
+    Transducer = 58,
 }
 
 public enum MeterCategory {

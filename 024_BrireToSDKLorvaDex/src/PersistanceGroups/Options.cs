@@ -8,5 +8,8 @@ namespace BrireTo.SDK.LorvaDex.PersistanceGroups
         DevPurgeAge,
         OkToPurgeTcpEntries,
         OkToPurgeNicknamedEntries,
+        HistoryTimeoutMonths,
+        ShowHidden,
+        ShowNonFieldCommSites,
     }
 }

@@ -64,6 +64,12 @@ namespace BrireTo.SDK.LorvaDex.Services
         /// Appended after the failure codes, so it is a success outcome that is not next to the
         /// other success values.
         /// </summary>
-        SuccessNoFilesToDownload
+        SuccessNoFilesToDownload,
+
+        /// <summary>
+        /// A translation that ran to the end, whole or with a partial last record.
+        /// </summary>
+        Finished,
+        FinishedWithPartialRecord
     }
 }

@@ -1,0 +1,14 @@
+using BrireTo.SDK.LorvaDex.Interface;
+
+namespace BrireTo.SDK.LorvaDex.Core;
+
+public static class ByteArrayExtensions
+{
+    /// <summary>
+    /// The extension form of TaldeFen.ByteArrayToStruct: the struct held at offset in bytes.
+    /// </summary>
+    public static T ByteArrayToStruct<T>(this byte[] bytes, int offset = 0) where T : struct, ISupportByteArrayConversion
+    {
+        return TaldeFen.ByteArrayToStruct<T>(bytes, offset);
+    }
+}

@@ -1,0 +1,32 @@
+namespace BrireTo.SDK.LorvaDex.Core;
+
+public static partial class SlmConstants
+{
+    /// <summary>
+    /// This machine, by address and by name; a connection whose host names either is local.
+    /// </summary>
+    public const string IPv4Localhost = "127.0.0.1";
+    public const string LocalhostName = "localhost";
+
+    /// <summary>
+    /// Default ports of https and http; a connection on either leaves the port out of its URL.
+    /// </summary>
+    public const ushort DefaultSecurePort = 443;
+    public const ushort DefaultNonSecurePort = 80;
+
+    /// <summary>
+    /// Folders under the data folder that hold project and meter data.
+    /// </summary>
+    public const string ProjectsHeader = "Projects";
+    public const string MetersHeader = "Meters";
+
+    /// <summary>
+    /// The model key of a meter not yet identified, followed by its host.
+    /// </summary>
+    public const string NewMeterString = "New Meter";
+
+    /// <summary>
+    /// A negative time-history period is a sub-second one: -5 is 0.5 s.
+    /// </summary>
+    public const float SubSecondThFactor = 10f;
+}
