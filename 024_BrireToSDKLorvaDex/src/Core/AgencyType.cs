@@ -13,4 +13,11 @@ public enum AgencyType : byte
     Future5 = 5,
     Future6 = 6,
     Unknown = 7,
+    /// <summary>
+    /// Firmware-table results: an unlisted firmware (Nonbinding) and the standard a listed one is
+    /// approved to.
+    /// </summary>
+    Nonbinding = 8,
+    Ansi = 9,
+    Iec = 10,
 }

@@ -11,4 +11,12 @@ public static class ByteArrayExtensions
     {
         return TaldeFen.ByteArrayToStruct<T>(bytes, offset);
     }
+
+    /// <summary>
+    /// The extension form of TaldeFen.StructToByteArray: the bytes of obj.
+    /// </summary>
+    public static byte[] StructToByteArray<T>(this T obj, int offset = 0) where T : struct, ISupportByteArrayConversion
+    {
+        return TaldeFen.StructToByteArray(obj, offset);
+    }
 }

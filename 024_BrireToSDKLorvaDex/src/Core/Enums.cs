@@ -46,7 +46,12 @@ public enum TimeHistoryFlags : uint
     /// <summary>
     /// Top bit of the uint; a signed int cannot hold this value.
     /// </summary>
-    PRE_RUN = 2147483648
+    PRE_RUN = 2147483648,
+    /// <summary>
+    /// Version-1 time-history files mark a duplicate reading with 8, the bit PAUSED holds in later
+    /// versions (SpartanTimeHistParserV1).
+    /// </summary>
+    DUPLICATE = 8
 }
 
 /// <summary>

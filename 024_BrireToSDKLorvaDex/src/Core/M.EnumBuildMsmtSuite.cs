@@ -110,5 +110,6 @@ public enum MicModel
     [DisplayString("GIDS_Other", DisplayStringType.DisplayString)]
     MIC_OTHER,
     [DisplayString("377A12", DisplayStringType.DisplayString)]
-    MIC_377A12
+    MIC_377A12,
+    Unknown
 }

@@ -334,6 +334,15 @@ namespace BrireTo.SDK.LorvaDex.Core
     public static int MeasHistVersionV2 { get { return _measHistVersion2; } }
     public static int MeasHistAnyDataVersion { get { return _measHistAnyDataVersion; } }
     public static int MeasHistVersion { get { return _measHistVersion; } }
+    /// <summary>
+    /// First versions of the measurement-history sub-blocks and the sound-recording block
+    /// (SpartanFileBlockVersion.SRec1), and the pre/post-cal block version 2 (_prePostCalVersion).
+    /// </summary>
+    public const int MeasHistAnyVersion1 = 1;
+    public const int MeasHistLnVersion1 = 1;
+    public const int MeasHistObaVersion1 = 1;
+    public const int SoundRecordingVersionV1 = (int)SpartanFileBlockVersion.SRec1;
+    public const int PrePostCalVersion2 = 2;
     public static uint FirstMetricColumnOffset { get { return _firstMetricColumnOffset; } }
 
     public static int LnBinsPerdB { get { return _lnBinsPerdB; } }

@@ -387,6 +387,8 @@ public enum MeterType {
     Cmt4ch = 56,
     Cmt4chRms = 57,
     Transducer = 58,
+    LC_Ex = 59,
+    LD_823 = 60,
 }
 
 public enum MeterCategory {
@@ -466,6 +468,10 @@ public enum OperatingMode {
     Vibration = 0,
     HandArm = 1,
     WholeBody = 2,
+    /// <summary>
+    /// Vibration dose value mode; next value, stated nowhere.
+    /// </summary>
+    VDV = 3,
 }
 
 public enum ModemDialOut {

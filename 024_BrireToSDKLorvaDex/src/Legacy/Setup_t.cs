@@ -8,7 +8,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     /// no padding between them.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct Setup_t
+    public struct Setup_t : BrireTo.SDK.LorvaDex.Interface.ISupportByteArrayConversion
     {
         public byte startOfRecord;
         public byte mode;

@@ -9,7 +9,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     /// the fields in this order.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    public struct Summary_t
+    public struct Summary_t : BrireTo.SDK.LorvaDex.Interface.ISupportByteArrayConversion
     {
 	    /// <summary>
 	    /// The nu fields are private and unused, but each one still takes two bytes in the record.

@@ -56,6 +56,13 @@ namespace BrireTo.SDK.LorvaDex.Services
         /// <summary>
         /// Leaves Json null; ParseErrors is never set by any constructor.
         /// </summary>
+        public ServiceReply(ServiceResponse reason) :
+            this(reason, String.Empty, null)
+        {
+            // Nothing more to do
+        }
+
+
         public ServiceReply(ServiceResponse reason, string msg) :
             this(reason, msg, null)
         {

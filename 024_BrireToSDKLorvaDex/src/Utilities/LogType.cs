@@ -14,5 +14,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         Monitors  = 6,
         Ble = 7,
         ResourceLog = 8,
+        FileProcessing = 9,
     }
 }
