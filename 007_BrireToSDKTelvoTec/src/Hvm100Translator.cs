@@ -364,8 +364,8 @@ namespace BrireTo.SDK.TelvoTec
                     hvmRecord.Gain_Y = (AxisGain)setup.gainY;
                     hvmRecord.Gain_Z = (AxisGain)setup.gainZ;
                     // The stored duration is in seconds, built from the hour and minute fields.
-                    hvmRecord.Duration = setup.storeTimeHour * 3600;
-                    hvmRecord.Duration += setup.storeTimeMinute * 60;
+                    hvmRecord.Duration = (uint)(setup.storeTimeHour * 3600);
+                    hvmRecord.Duration += (uint)(setup.storeTimeMinute * 60);
                     hvmRecord.Accelerometer = (SensorType)setup.sensor;
                     hvmRecord.Integration = (IntMethod)setup.integration;
                     hvmRecord.SelectedUnits = (HvmUnits)setup.selectedUnits;
@@ -517,7 +517,7 @@ namespace BrireTo.SDK.TelvoTec
                 // The run time comes from the summary here.
                 // ReadMaxLimitedTimeHistorySamplesFromFile set a capped value earlier, and this
                 // call replaces it with the uncapped summary value.
-                rec.RunTimeSeconds = hour * 3600 + min * 60 + sec;
+                rec.RunTimeSeconds = (uint)(hour * 3600 + min * 60 + sec);
                 if (rec.Mode == OperatingMode.HandArm)
                 {
                     GetCrestFactorForWholeBody(rec);
@@ -555,8 +555,8 @@ namespace BrireTo.SDK.TelvoTec
                 var maxNumberOfSamples = hvmRecord.StorePeak == StorePeakEn.Peak ? 120 : 240;
                 //This is the maximum possible recordable amount of samples.
                 maxNumberOfSamples *= timeHistoryPeriod;
-                hvmRecord.RunTimeSeconds = measLength > maxNumberOfSamples ? maxNumberOfSamples : measLength;
-                numberOfSamples = hvmRecord.RunTimeSeconds;
+                hvmRecord.RunTimeSeconds = (uint)(measLength > maxNumberOfSamples ? maxNumberOfSamples : measLength);
+                numberOfSamples = (int)hvmRecord.RunTimeSeconds;
             }
 
             // The sample count is the capped run time divided by the averaging period, using
@@ -942,6 +942,15 @@ namespace BrireTo.SDK.TelvoTec
                 }
             }
             return (float)tmpA8val;
+        }
+
+        /// <summary>
+        /// Converts a level in m/s² to the record's selected units (dB reference and integration
+        /// included). The time stamp of the sample is not used by the conversion.
+        /// </summary>
+        private static float ConvertUnitsFromMps2(float value, HvmRecord rec, long ticks)
+        {
+            return value.FromMps2(rec);
         }
     }
 }

@@ -441,7 +441,7 @@ namespace BrireTo.SDK.TelvoTec
                     break;
             }
 
-            Level_t mainLevel;
+            LevelTs_t mainLevel;
 
             switch (rec.Detector)
             {
@@ -626,7 +626,7 @@ namespace BrireTo.SDK.TelvoTec
                     break;
             }
 
-            Level_t mainLevel;
+            LevelTs_t mainLevel;
 
             switch (rec.Detector)
             {
@@ -1759,6 +1759,130 @@ namespace BrireTo.SDK.TelvoTec
                         }
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Reads the interval records for Type = BLOCK_RECORD_INTERVAL (each record starts with the
+        /// full slm2 levels) and BLOCK_RECORD_MH_SIMPLE (SlmLevels_t, then the 1/1 and 1/3 octave
+        /// Level_t bands of the measured bandwidth, expanded into slm2 by ExpandSimple).
+        /// Adds one IntervalInfo per record to the current SLMRecord
+        /// </summary>
+        /// <param name="fs"></param>
+        /// <param name="dataRec"></param>
+        /// <param name="bi"></param>
+        public void ProcessBlockIntervals(Stream fs, SlmRecord dataRec, BlockInfo bi)
+        {
+            SlmRecord rec = dataRec;
+
+            if (bi.numRecords <= 0 || bi.dataLen < bi.numRecords)
+            {
+                if (bi.dataLen > 0)
+                {
+                    fs.Seek(bi.dataLen, SeekOrigin.Current);
+                }
+                return;
+            }
+
+            var recordSize = bi.dataLen / bi.numRecords;
+            var levelSize = Marshal.SizeOf(typeof(Level_t));
+            byte[] buf = new byte[recordSize];
+
+            for (var i = 0; i < bi.numRecords; i++)
+            {
+                fs.Read(buf, 0, recordSize);
+
+                slm2 total = new slm2();
+                if (bi.type == BlockTag.MHSimple)
+                {
+                    var levSize = Marshal.SizeOf(typeof(SlmLevels_t));
+                    if (recordSize < levSize)
+                    {
+                        continue;
+                    }
+                    var lev = TaldeFen.ByteArrayToStruct<SlmLevels_t>(buf);
+                    var offset = levSize;
+                    Level_t[] lev11 = new Level_t[SlmConstants.FullOctaveBins];
+                    Level_t[] lev13 = new Level_t[SlmConstants.ThirdOctaveBins];
+                    if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
+                    {
+                        for (var j = 0; j < lev11.Length && offset + levelSize <= recordSize; j++, offset += levelSize)
+                        {
+                            lev11[j] = TaldeFen.ByteArrayToStruct<Level_t>(buf, offset);
+                        }
+                    }
+                    if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
+                    {
+                        for (var j = 0; j < lev13.Length && offset + levelSize <= recordSize; j++, offset += levelSize)
+                        {
+                            lev13[j] = TaldeFen.ByteArrayToStruct<Level_t>(buf, offset);
+                        }
+                    }
+                    ExpandSimple(dataRec, ref total, lev, lev11, lev13);
+                }
+                else
+                {
+                    var totalSize = Marshal.SizeOf(total);
+                    var data = buf;
+                    if (recordSize < totalSize)
+                    {
+                        data = new byte[totalSize];
+                        Array.Copy(buf, data, recordSize);
+                    }
+                    total = TaldeFen.ByteArrayToStruct<slm2>(data);
+                }
+
+                rec.Intervals.Add(CreateInterval(rec, total));
+            }
+
+            if (bi.dataLen > recordSize * bi.numRecords)
+            {
+                fs.Seek(bi.dataLen - recordSize * bi.numRecords, SeekOrigin.Current);
+            }
+        }
+
+        /// <summary>
+        /// Reads the noise floors for Type = BLOCK_NOISE_FLOORS
+        /// Adds the results to the current SLMRecord
+        /// </summary>
+        /// <param name="fs"></param>
+        /// <param name="dataRec"></param>
+        /// <param name="bi"></param>
+        public unsafe void ProcessBlockNoiseFloor(Stream fs, SlmRecord dataRec, BlockInfo bi)
+        {
+            SlmRecord rec = dataRec;
+
+            Noisefloor_t nf = new Noisefloor_t();
+
+            var maxCount = Math.Min(Marshal.SizeOf(nf), bi.dataLen);
+            byte[] buf = new byte[Marshal.SizeOf(nf)];
+            fs.Read(buf, 0, maxCount);
+
+            if (bi.dataLen > maxCount)
+            {
+                fs.Seek(bi.dataLen - maxCount, SeekOrigin.Current);
+            }
+
+            nf = TaldeFen.ByteArrayToStruct<Noisefloor_t>(buf);
+
+            rec.NFPreampType = (PreampType)nf.PreampType;
+            rec.NFWeighting = nf.Weighting;
+            rec.NFOverload = nf.fOverload;
+            for (var i = 0; i < SlmConstants.NumWeights && i < 3; i++)
+            {
+                rec.NFUnderRangeLimitsRms[i] = nf.fUnderRangeLimitsRms[i];
+                rec.NFUnderRangeLimitsPeak[i] = nf.fUnderRangeLimitsPeak[i];
+                rec.NFUnderNoiseFloor[i] = nf.fUnderNoiseFloor[i];
+            }
+            for (var i = 0; i < SlmConstants.FullOctaveBins && i < 12; i++)
+            {
+                rec.UnderRangeLimitsOctave[i] = nf.fUnderRangeLimitsOctave[i];
+                rec.NoiseFloorOctave[i] = nf.fUnderNoiseFloorOctave[i];
+            }
+            for (var i = 0; i < SlmConstants.ThirdOctaveBins && i < 36; i++)
+            {
+                rec.UnderRangeLimitsThirdOctave[i] = nf.fUnderRangeLimitsThirdOctave[i];
+                rec.NoiseFloorThirdOctave[i] = nf.fUnderNoiseFloorThirdOctave[i];
             }
         }
 
@@ -3026,6 +3150,70 @@ namespace BrireTo.SDK.TelvoTec
                     allData.third[i] = detector;
                 }
             }
+        }
+
+        /// <summary>
+        /// One interval from its levels, read the way ProcessBlockOverall reads the overall levels.
+        /// </summary>
+        private IntervalInfo CreateInterval(SlmRecord rec, slm2 total)
+        {
+            var ii = new IntervalInfo();
+
+            DetectorTs_t weighted = rec.FrequencyWeighting == RmsWeightId.C ? total.c
+                : rec.FrequencyWeighting == RmsWeightId.Z ? total.z : total.a;
+            DetectorTs_t peakWeighted = rec.PeakWeighting == PeakWeightId.C ? total.c
+                : rec.PeakWeighting == PeakWeightId.Z ? total.z : total.a;
+            LevelTs_t mainLevel = rec.Detector == DetectorId.Impulse ? weighted.impulse
+                : rec.Detector == DetectorId.Slow ? weighted.slow : weighted.fast;
+
+            if (total.octave != null && (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both))
+            {
+                var spectra = ii.FullOctaveSpectra;
+                for (int i = 1, resultsId = 0; i < SlmConstants.ThirdOctaveBins && resultsId < total.octave.Length; i += 3, resultsId++)
+                {
+                    LoadSpectraData(ref spectra, rec.Detector, i, total.octave[resultsId], rec.Integration);
+                }
+                ii.FullOctaveSpectra = spectra;
+            }
+            if (total.third != null && (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both))
+            {
+                var spectra = ii.ThirdOctaveSpectra;
+                for (var i = 0; i < SlmConstants.ThirdOctaveBins && i < total.third.Length; i++)
+                {
+                    LoadSpectraData(ref spectra, rec.Detector, i, total.third[i], rec.Integration);
+                }
+                ii.ThirdOctaveSpectra = spectra;
+                ii.NumOba = SlmConstants.ThirdOctaveBins;
+            }
+
+            ii.StartTime = total.starttime;
+            ii.EndTime = total.endtime;
+            ii.RunTime = total.count / 10.0f;
+            ii.PauseTime = total.pausetime;
+            ii.Flags = total.flags;
+            ii.Leq = (rec.Integration == IntegrationMethod.Linear ? weighted.linear.level : mainLevel.level).ToDecibels();
+            ii.Min = mainLevel.min.ToDecibels();
+            ii.Max = mainLevel.max.ToDecibels();
+            ii.MaxTime = mainLevel.tmax;
+            ii.MinTime = mainLevel.tmin;
+            ii.Peak = peakWeighted.peak.max.ToDecibels();
+            ii.PeakMaxTime = peakWeighted.peak.tmax;
+            ii.SEA = peakWeighted.peak.level.ToDecibels();
+            ii.LAeq = (rec.Integration == IntegrationMethod.Linear ? total.a.linear.level
+                : rec.Detector == DetectorId.Impulse ? total.a.impulse.level
+                : rec.Detector == DetectorId.Slow ? total.a.slow.level : total.a.fast.level).ToDecibels();
+            ii.LCeq = (rec.Integration == IntegrationMethod.Linear ? total.c.linear.level
+                : rec.Detector == DetectorId.Impulse ? total.c.impulse.level
+                : rec.Detector == DetectorId.Slow ? total.c.slow.level : total.c.fast.level).ToDecibels();
+            ii.LwIeq = weighted.impulse.level.ToDecibels();
+            ii.Lweq = weighted.linear.level.ToDecibels();
+
+            ii.SEL = SlmConstants.InvalidVal;
+            if ((ii.Leq > SlmConstants.InvalidVal) && (ii.RunTime > 0F))
+            {
+                ii.SEL = ii.Leq + SlmConvert.ToDecibels(ii.RunTime, true);
+            }
+            return ii;
         }
 
         private void ExtractDetectorTs(SlmRecord dataRec, SlmLevels_t lev, ref DetectorTs_t Dets)
