@@ -18,31 +18,21 @@ using System.Windows.Input;
 using System.Xml.Linq;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
-using BrireTo.SelmeVex.G4.Calibrate;
 using BrireTo.SelmeVex.G4.Controls;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
-using BrireTo.SelmeVex.G4.Entities;
-using BrireTo.SelmeVex.G4.Extensions;
 using BrireTo.SelmeVex.G4.Helpers;
-using BrireTo.SelmeVex.G4.HelpViewer;
 using BrireTo.SelmeVex.G4.Interface;
-using BrireTo.SelmeVex.G4.Properties;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.GlobalHelpers;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Json;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LDConnectionStd;
-using BrireTo.SDK.LDConnectionStd.Helpers;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
-using BrireTo.SDK.ObviRa.Data;
 using BrireTo.SDK.ObviRa.Utilities;
-using BrireTo.SDK.DrasaVex.Win.Processor;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using Microsoft.Extensions.DependencyInjection;
@@ -136,6 +126,39 @@ namespace BrireTo.SelmeVex.G4
             _logCommandLine = _logProvider.GetLog( LogType.CommandLine );
 
             _windowPlacementHelper = new WindowPlacementHelper( _logGeneral );
+        }
+
+        /// <summary>
+        /// Called once by App.OnStartup before Show(): builds the window's view model, hooks the
+        /// meter collection and file-open events, fills the language menu and starts the status
+        /// polling thread. A command line with errors is
+        /// reported and the window closes.
+        /// </summary>
+        public void Initialize()
+        {
+            if( _initialized )
+                return;
+            _initialized = true;
+
+            MainWindowVM = new MainWindowViewModel( _cmdLine );
+            DataContext = MainWindowVM;
+            MainWindowVM.MeterCollection.CollectionChanged += MeterCollection_CollectionChanged;
+            MeterViewModel.TranslateAndLoadFile += TranslateAndLoadFileHandler;
+
+            SetupLanguageMenu();
+
+            // The timer only signals; the dedicated thread does one pass over the meters per tick.
+            s_statusWaitHandle = new AutoResetEvent( false );
+            s_statusTimer = new System.Timers.Timer( 1000 ) { AutoReset = true };
+            s_statusTimer.Elapsed += OnTimedEvent;
+            s_statusThread = new Thread( StatusUpdateLoop ) { IsBackground = true, Name = "G4 status" };
+            s_statusThread.Start();
+            s_statusTimer.Start();
+
+            if( _cmdLine?.CommandLineParamErrors == true )
+            {
+                ShowCommandLineParamsError();
+            }
         }
 
         private void BoundMainWindowToScreen( object? sender, EventArgs? e )
