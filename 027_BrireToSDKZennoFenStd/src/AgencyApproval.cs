@@ -46,11 +46,11 @@ public class AgencyApproval : IAgencyApproval
 			},
 			new()
 			{
-				Version = "1.000P00", MeterType = MeterType.LD_831A, Agency = AgencyType.Ansi,
+				Version = "1.000P00", MeterType = MeterType.M831A, Agency = AgencyType.Ansi,
 			},
 			new()
 			{
-				Version = "1.510P10", MeterType = MeterType.LD_831A, Agency = AgencyType.Ansi,
+				Version = "1.510P10", MeterType = MeterType.M831A, Agency = AgencyType.Ansi,
 			},
 			new()
 			{
@@ -58,11 +58,11 @@ public class AgencyApproval : IAgencyApproval
 			},
 			new()
 			{
-				Version = "1.000L00", MeterType = MeterType.LD_831A, Agency = AgencyType.Iec,
+				Version = "1.000L00", MeterType = MeterType.M831A, Agency = AgencyType.Iec,
 			},
 			new()
 			{
-				Version = "1.510P11", MeterType = MeterType.LD_831A, Agency = AgencyType.Iec,
+				Version = "1.510P11", MeterType = MeterType.M831A, Agency = AgencyType.Iec,
 			},
 			new()
 			{
