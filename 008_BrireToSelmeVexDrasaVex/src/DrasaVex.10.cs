@@ -1,6 +1,5 @@
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.EngineeringUnit;
 using BrireTo.SDK.LorvaDex.Legacy;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SpreadsheetGear;
@@ -14,8 +13,6 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Windows;
 using BrireTo.SDK.LorvaDex.MetaData;
-using ATCheckComp = BrireTo.SDK.LorvaDex.Legacy.SquareWave;
-using BeepCheckComp = BrireTo.SDK.LorvaDex.Legacy.SineWave1k;
 
 
 

@@ -4,11 +4,9 @@ using System.Runtime.Versioning;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Measurement;
 using BrireTo.SDK.LorvaDex.Utilities;
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
-using BrireTo.SDK.LDDialogService;
 
 namespace BrireTo.SelmeVex.DrasaVex;
 

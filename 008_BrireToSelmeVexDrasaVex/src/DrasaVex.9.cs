@@ -6,14 +6,10 @@ using System.Windows;
 
 using BrireTo.SDK.MimeMex.Properties;
 
-using BrireTo.SDK.GalviLiaControl.Legacy;
-using BrireTo.SDK.GalviLiaControl.Legacy.Enumerations;
 
 using CommunityToolkit.Mvvm.Collections;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using BrireTo.SDK.LDCommonFunctions.LDDialogService;
-using BrireTo.SDK.LDCommonFunctions.LDExportManager;
 
 using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -26,11 +22,8 @@ using Windows.UI.Popups;
 
 using SpreadsheetGear;
 using SpreadsheetGear.Charts;
-using SpreadsheetGear.Configuration;
-using SpreadsheetGear.Shapes.Automation;
 using SpreadsheetGear.Windows.Controls;
 
-using LDAudioPlayer;
 
 using static System.Net.Mime.MediaTypeNames;
 

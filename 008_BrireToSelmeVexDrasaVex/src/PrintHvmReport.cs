@@ -7,7 +7,6 @@ using System.Runtime.Versioning;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.SelmeVex.GalviLia.Views;
-using BrireTo.SelmeVex.LDExportManager;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;

@@ -33,7 +33,7 @@ namespace Syncfusion.UI.Xaml.Charts
         public object ActualMaximum { get; set; }
     }
 
-    public class ChartStripLine : DependencyObject
+    public class ChartStripLine : FrameworkElement
     {
         public double Start { get; set; }
         public double Width { get; set; }
@@ -93,7 +93,7 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public abstract class ChartSeriesBase : Control
     {
-        public object Label { get; set; }
+        public string Label { get; set; }
         public bool IsSeriesVisible { get; set; } = true;
         public IEnumerable ItemsSource { get; set; }
         public string XBindingPath { get; set; }

@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.Wrappers;
 using BrireTo.SDK.MimeMex.Properties;
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
@@ -113,7 +112,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Utilities
         /// cell is taken as an OLE Automation date. Any other type, or a value of zero, returns
         /// success false with both times zero.
         /// </summary>
-        public (bool success, uint unixTimestamp, ulong unixTimeStampMs) GetUnixTimestampFromDateTimeCell(IWorksheet worksheet, int rowNumber, bool tmsOption)
+        public (bool, uint, ulong) GetUnixTimestampFromDateTimeCell(IWorksheet worksheet, int rowNumber, bool tmsOption)
         {
             bool success = false;
             ulong milliseconds = 0;

@@ -7,7 +7,7 @@ using System.Windows;
 using Syncfusion.UI.Xaml.Charts;
 
 using BrireTo.SelmeVex.MelvaNia.ViewModels;
-using BrireTo.Tools.WinSpecific.Utilities;
+using BrireTo.SelmeVex.VelmeRa.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.MelvaNia.Behaviors
@@ -155,7 +155,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                         // Third-octave band index from frequency: 10*log10(f)+4. For example, f =
                         // 100 gives 20+4 = 24.
                         int freqIndex = (int)Math.Round(10 * Math.Log10(valY) + 4);
-                        if (viewModel.ObaTypeSelected == ObaType.full_oba)
+                        if (viewModel.ObaTypeSelected == ObaType.Full)
                         {
                             // For full-octave bands the third-octave index is mapped to a
                             // full-octave index. For example, 24 gives 0.3324*24+0.1576 ≈ 8.13,
@@ -165,7 +165,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                         freqIndex = freqIndex < 0 ? 0 : freqIndex;
                         // Caps the index at 12 for full octave and at 38 for third octave. This
                         // assumes those band arrays hold at least 13 and 39 entries.
-                        if (viewModel.ObaTypeSelected == ObaType.full_oba)
+                        if (viewModel.ObaTypeSelected == ObaType.Full)
                         {
                             freqIndex = freqIndex >= 12 ? 12 : freqIndex;
                         }
@@ -206,21 +206,21 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             // This is a cast with 'as'. If the item is not an H2IntervalData, 'data' is null and
             // the band access throws.
             H2IntervalData data = Data.H200Data[timeIndex] as H2IntervalData;
-            if (Data.ObaTypeSelected == ObaType.full_oba)
+            if (Data.ObaTypeSelected == ObaType.Full)
             {
                 switch (Data.SelectedAxis)
                 {
                     case LDAxis.X:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.FullOba[freqIndex].RmsX : data.FullOba[freqIndex].PeakX;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.FullOba[freqIndex].RmsX : data.FullOba[freqIndex].PeakX;
                         break;
                     case LDAxis.Y:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.FullOba[freqIndex].RmsY : data.FullOba[freqIndex].PeakY;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.FullOba[freqIndex].RmsY : data.FullOba[freqIndex].PeakY;
                         break;
                     case LDAxis.Z:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.FullOba[freqIndex].RmsZ : data.FullOba[freqIndex].PeakZ;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.FullOba[freqIndex].RmsZ : data.FullOba[freqIndex].PeakZ;
                         break;
-                    case LDAxis.S:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.FullOba[freqIndex].RmsSum : data.FullOba[freqIndex].PeakSum;
+                    case LDAxis.Sum:
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.FullOba[freqIndex].RmsSum : data.FullOba[freqIndex].PeakSum;
                         break;
                 }
             }
@@ -229,16 +229,16 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                 switch (Data.SelectedAxis)
                 {
                     case LDAxis.X:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.ThirdOba[freqIndex].RmsX : data.ThirdOba[freqIndex].PeakX;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.ThirdOba[freqIndex].RmsX : data.ThirdOba[freqIndex].PeakX;
                         break;
                     case LDAxis.Y:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.ThirdOba[freqIndex].RmsY : data.ThirdOba[freqIndex].PeakY;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.ThirdOba[freqIndex].RmsY : data.ThirdOba[freqIndex].PeakY;
                         break;
                     case LDAxis.Z:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.ThirdOba[freqIndex].RmsZ : data.ThirdOba[freqIndex].PeakZ;
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.ThirdOba[freqIndex].RmsZ : data.ThirdOba[freqIndex].PeakZ;
                         break;
-                    case LDAxis.S:
-                        Mag = Data.SeriesName == SeriesName.Rms ? data.ThirdOba[freqIndex].RmsSum : data.ThirdOba[freqIndex].PeakSum;
+                    case LDAxis.Sum:
+                        Mag = Data.SeriesName == SeriesName.RMS ? data.ThirdOba[freqIndex].RmsSum : data.ThirdOba[freqIndex].PeakSum;
                         break;
                 }
             }

@@ -29,7 +29,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
         public bool zoomInProgress = false;
 
         /// <summary>
-        /// This event is raised after a text note is added, with noteChange set to meterNoteChange.
+        /// This event is raised after a text note is added, with noteChange set to Added.
         /// </summary>
         public event AnnotationChangedEvent? updateNotes;
 
@@ -108,7 +108,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
         {
             AnnotationChangedEventArgs ev = new();
 
-            ev.noteChange = AnnotChange.meterNoteChange;
+            ev.noteChange = AnnotChange.Added;
             if (updateNotes != null)
             {
                 updateNotes(this, ev);

@@ -15,6 +15,8 @@ using BrireTo.Tools.WinSpecific.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SelmeVex.GalviLia.Utilities;
 using System.Threading;
+using static BrireTo.SelmeVex.GalviLia.Utilities.VisualTreeFindChild;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.GalviLia.Behaviors
 {

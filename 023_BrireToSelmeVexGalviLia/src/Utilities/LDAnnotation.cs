@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.Tools.WinSpecific.Utilities;
 using BrireTo.SelmeVex.GalviLia.Dialogs;
+using BrireTo.SelmeVex.VelmeRa.Dialogs;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Syncfusion.UI.Xaml.Charts;
@@ -46,7 +47,7 @@ public class LDAnnotation
                 if (noteWindow.ShowDialogSafe() == true)
                 {
                     noteText = noteWindow.NoteText;
-                    newNote = new MeterAnnotation(timeStamp, AnnotationTypes.Popup);
+                    newNote = new MeterAnnotation(timeStamp, AnnotationTypes.ChartNote);
                     newNote.Append(noteText);
                 }
             }
@@ -90,13 +91,13 @@ public class LDAnnotation
     }
     
     /// <summary>
-    /// Custom and Popup notes become pencil images, Overload notes become red vertical lines, and
+    /// Meter and chart notes become pencil images, Overload notes become red vertical lines, and
     /// other types add nothing.
     /// </summary>
     public static void InsertNoteIntoPlot(HvmRecord hvmRecord, SfChart chart, MeterAnnotation note)
     {
         var path = string.Empty;
-        if (note.type == AnnotationTypes.Custom || note.type == AnnotationTypes.Popup)
+        if (note.type == AnnotationTypes.MeterNote || note.type == AnnotationTypes.ChartNote)
         {
             var imgAnnotation = new ImageAnnotation();
             try

@@ -294,7 +294,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
                 this.plotAvailable.Add(true);
                 this.plotAvailable.Add(false);
                 // With store peak on, the odd positions become plottable as well.
-                if (record.StorePeak == StorePeakEn.STORE_PEAK_ON)
+                if (record.StorePeak == StorePeakEn.Peak)
                 {
                     this.plotAvailable[1] = true;
                     this.plotAvailable[3] = true;
@@ -330,9 +330,9 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
 
             LoadNavigatorPlot();
 
-            // The Y-axis cap applies only to LD_821 records with OverUnder above 0. Otherwise
+            // The Y-axis cap applies only to HVM100 records with OverUnder above 0. Otherwise
             // GraphMax stays null.
-            if (record.OverUnder > 0 && record.DeviceType == HvmType.LD_821)
+            if (record.OverUnder > 0 && record.DeviceType == HvmType.HVM100)
             {
                 this.GraphMax = record.OverloadThreshold;
             }
@@ -436,7 +436,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             FindStartAndEndIndexes(eb, datalist, 0, out bstart, out bstop);
             FindStartAndEndIndexes(eb, HvmRecord.HVMSampleData, 0, out start, out stop);
 
-            if (eb.BandType == EditBundType.Exclude)
+            if (eb.BandType == EditBandType.Exclusion)
             {
                 // The filtered list is rebuilt from scratch in datalist order rather than edited
                 // in place.
@@ -537,7 +537,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             FindStartAndEndIndexes(eb, datalist, 0, out start, out stop);
             FindStartAndEndIndexes(eb, this.HvmRecord.HVMSampleData, 0, out bstart, out bstop);
 
-            if (eb.BandType == EditBundType.Exclude)
+            if (eb.BandType == EditBandType.Exclusion)
             {
                 this.modifieddatalist.Clear();
 
