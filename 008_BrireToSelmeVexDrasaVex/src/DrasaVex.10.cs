@@ -1,3 +1,4 @@
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;

@@ -1,3 +1,4 @@
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;

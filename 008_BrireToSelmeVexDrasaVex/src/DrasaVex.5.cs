@@ -1,5 +1,6 @@
 #region Using Statements
 
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using System;
 using System.Collections.Generic;
 

@@ -227,45 +227,45 @@ public class PrintHvmReport
             if (hvmRecord.FullOba)
             {
                 InsertPlotSection("_X_RMS_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.X,
-                    SeriesName.RMS, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_X_Peak_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.X,
-                    SeriesName.Peak, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 scatterPlotStartRow++;
                 InsertPlotSection("_Y_RMS_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Y,
-                    SeriesName.RMS, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Y_Peak_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Y,
-                    SeriesName.Peak, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Z_RMS_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Z,
-                    SeriesName.RMS, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Z_Peak_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Z,
-                    SeriesName.Peak, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 scatterPlotStartRow++;
-                InsertPlotSection("_Sum_RMS_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.SUM,
-                    SeriesName.RMS, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
-                InsertPlotSection("_Sum_Peak_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.SUM,
-                    SeriesName.Peak, ObaType.FullOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                InsertPlotSection("_Sum_RMS_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Sum,
+                    SeriesName.RMS, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                InsertPlotSection("_Sum_Peak_11.bmp", wsReport, wsReport.WindowInfo, LDAxis.Sum,
+                    SeriesName.Peak, ObaType.Full, ref scatterPlotStartRow, ref plotsPerPageCnt);
             }
 
             if (hvmRecord.ThirdOba)
             {
                 InsertPlotSection("_X_RMS_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.X,
-                    SeriesName.RMS, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_X_Peak_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.X,
-                    SeriesName.Peak, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 scatterPlotStartRow++;
                 InsertPlotSection("_Y_RMS_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Y,
-                    SeriesName.RMS, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Y_Peak_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Y,
-                    SeriesName.Peak, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Z_RMS_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Z,
-                    SeriesName.RMS, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.RMS, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 InsertPlotSection("_Z_Peak_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Z,
-                    SeriesName.Peak, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                    SeriesName.Peak, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
                 scatterPlotStartRow++;
-                InsertPlotSection("_Sum_RMS_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.SUM,
-                    SeriesName.RMS, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
-                InsertPlotSection("_Sum_Peak_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.SUM,
-                    SeriesName.Peak, ObaType.ThirdOba, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                InsertPlotSection("_Sum_RMS_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Sum,
+                    SeriesName.RMS, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
+                InsertPlotSection("_Sum_Peak_13.bmp", wsReport, wsReport.WindowInfo, LDAxis.Sum,
+                    SeriesName.Peak, ObaType.Third, ref scatterPlotStartRow, ref plotsPerPageCnt);
             }
 
             IPageSetup pageSetup = wsReport.PageSetup;
@@ -687,7 +687,7 @@ public class PrintHvmReport
         // An interval with no bands returns the sentinel 1000 (min) or -1000 (max), which never
         // changes the running extremes.
         double iMag = 0.0, min = 1000.0, max = -1000.0;
-        if (obaType == ObaType.FullOba)
+        if (obaType == ObaType.Full)
         {
             for (int i = 0; i < timeSlotdata.FullOba.Count; i++)
             {
