@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.Tools.WinSpecific.Mvvm;
 using BrireTo.Tools.WinSpecific.Utilities;
 using Microsoft.WindowsAPICodePack.Dialogs;

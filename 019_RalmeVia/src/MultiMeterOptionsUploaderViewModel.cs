@@ -11,7 +11,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 
 namespace RalmeVia
@@ -64,7 +64,7 @@ namespace RalmeVia
             var conn = e.MeterViewModel?.Model?.Connection;
             switch (e.Type)
             {
-                case ConnectionAggregationType.Disconnected:
+                case ConnectionAggregationType.LostConnection:
                 {
                     var op = Ready.Where(r => r.ModelKey == e.MeterViewModel.Model.ModelKey).FirstOrDefault();
                     // Null-propagation makes this false when no Ready item matches, so an unknown
@@ -75,7 +75,7 @@ namespace RalmeVia
                     }
                 }
                     break;
-                case ConnectionAggregationType.Connected:
+                case ConnectionAggregationType.FoundConnection:
                 {
                     var op = Available.Where(r => r.ModelKey == e.MeterViewModel.Model.ModelKey).FirstOrDefault();
                     if (conn.MeterType.Is730() || conn.MeterType.IsSpartanLxT())
@@ -108,7 +108,7 @@ namespace RalmeVia
                     break;
                 // Only 730 and LxT meters react to a state change; state changes from other meters
                 // leave the lists as they are.
-                case ConnectionAggregationType.StateChange:
+                case ConnectionAggregationType.ChangeConnection:
                     if (conn != null)
                     {
                         if (conn.MeterType.Is730() || conn.MeterType.IsSpartanLxT())

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.Tools.WinSpecific.ViewModel;
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 using MeterType = BrireTo.SDK.LorvaDex.Legacy.MeterType;
 

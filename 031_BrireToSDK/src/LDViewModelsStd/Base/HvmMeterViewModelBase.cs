@@ -1,8 +1,6 @@
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.SDK.LorvaDex.Data;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.LorvaDex.Extension.DataTypeExtensions;
 using BrireTo.SDK.LorvaDex.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -12,9 +10,6 @@ using System.Reactive.Linq;
 using Humanizer;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LDStringsStd;
-using BrireTo.SDK.LDStringsStd.Files;
-using BrireTo.SDK.LDViewModelsStd.Core;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base;
 

@@ -9,26 +9,16 @@ using System.Reactive.Linq;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.Common.Helpers;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.LDViewModelsStd.Enums;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.Interface.Jobs;
-using BrireTo.SDK.LDViewModelsStd.ViewModels.Jobs;
-using BrireTo.SDK.LorvaDex.Common.GeneratedCommon;
 using static BrireTo.SDK.LorvaDex.Common.GeneratedCommon.MessageBoxResult;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
-using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs.DataRequest;
-using BrireTo.SDK.LDViewModelsStd.ViewModels.AccessRequest;
-using BrireTo.SDK.LDViewModelsStd.Results.Base;
-using BrireTo.SDK.LDViewModelsStd.Results;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using CommunityToolkit.Mvvm.Input;
-using BrireTo.SDK.LorvaDex.Common.Strings;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base;
 

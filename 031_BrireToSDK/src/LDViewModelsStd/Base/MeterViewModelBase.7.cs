@@ -14,11 +14,8 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
-using BrireTo.SDK.LDConnectionStd.Service;
-using BrireTo.SDK.LDDialogServiceStd.Enum;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.SyleTo;
-using BrireTo.SDK.LDViewModelsStd.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using NodaTime;
 using Newtonsoft.Json;
@@ -27,9 +24,7 @@ using ReactiveUI;
 using Splat;
 using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 using static BrireTo.SDK.LDViewModelsStd.Core.LDViewModelsConstants;
-using static BrireTo.SDK.LDViewModelsStd.Service.DialogService;
-using BrireTo.SDK.LDViewModelsStd.Core;
-using BrireTo.SDK.LDViewModelsStd.Service;
+using static BrireTo.SDK.LDDialogServiceStd.DialogService;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {

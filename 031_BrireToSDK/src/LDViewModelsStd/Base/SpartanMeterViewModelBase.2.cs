@@ -13,16 +13,8 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Base;
-using BrireTo.SDK.ObviRa.DataModels;
-using BrireTo.SDK.ObviRa.Device;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Meter;
-using BrireTo.SDK.ObviRa.Other;
-using BrireTo.SDK.ObviRa.Processor;
-using BrireTo.SDK.ObviRa.Spartan;
-using BrireTo.SDK.ObviRa.Utility;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.Utility;
 using Newtonsoft.Json.Linq;
 using Splat;
 

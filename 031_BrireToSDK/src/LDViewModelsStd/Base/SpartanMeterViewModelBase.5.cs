@@ -18,7 +18,6 @@ using NodaTime;
 using GalaSoft.MvvmLight.Messaging;
 
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Connection;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;

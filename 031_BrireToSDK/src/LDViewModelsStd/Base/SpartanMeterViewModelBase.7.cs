@@ -1,14 +1,8 @@
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Exceptions;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Messaging;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd;
-using BrireTo.SDK.LDConnectionStd.Interfaces;
-using BrireTo.SDK.LDDialogServiceStd.Interfaces;
-using BrireTo.SDK.ObviRa.Abstract;
-using BrireTo.SDK.ObviRa.Device;
-using BrireTo.SDK.ObviRa.Meter;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;

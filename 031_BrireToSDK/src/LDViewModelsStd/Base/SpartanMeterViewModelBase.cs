@@ -7,7 +7,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.TelvoTec;
-using BrireTo.SDK.LDViewModelsStd.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

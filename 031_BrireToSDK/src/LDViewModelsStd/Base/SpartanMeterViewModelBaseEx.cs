@@ -12,10 +12,8 @@ using Splat;
 using DynamicData;
 using DynamicData.Binding;
 
-using BrireTo.SDK.LorvaDex.Connection;
 using BrireTo.SDK.ObviRa;
 using BrireTo.SDK.ObviRa.Base;
-using BrireTo.SDK.ObviRa.Model;
 
 using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Core;
@@ -23,11 +21,8 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 
-using BrireTo.SDK.SyleTo.Language;
 
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.MeterManager;
-using BrireTo.SDK.LDViewModelsStd.Utility;
 
 using Regex = System.Text.RegularExpressions.Regex;
 using StringSplitOptions = System.StringSplitOptions;

@@ -3,7 +3,6 @@ using System.Reactive.Disposables;
 using ReactiveUI;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.LDViewModelsStd.DialogMessage;
 
 namespace BrireTo.SDK.LDViewModelsStd.Interface
 {

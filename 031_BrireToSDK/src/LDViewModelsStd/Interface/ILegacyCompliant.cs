@@ -3,8 +3,6 @@ using System;
 using Newtonsoft.Json.Linq;
 
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Compliance;
-using BrireTo.SDK.LDViewModelsStd.DialogMessage;
 
 namespace BrireTo.SDK.LDViewModelsStd.Interface
 {

@@ -42,7 +42,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     {
         if (collection.TryGetValue(id, out IFileManagerViewModel? manager))
         {
-            _logAutoDownload?.Write(LogLevel.Trace, () => $"Stopped monitoring {id} for autodownload.", LogOutputType.File);
+            _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Stopped monitoring {id} for autodownload.", LogOutputType.LogFile);
             collection.Remove(id);
             // Frees any slot this meter held and lets the next queued meter start.
             AdvanceDownloadingQueue(id, false);
@@ -53,7 +53,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                 _ = Task.Run(async () =>
                 {
 
-                    _logAutoDownload?.Write(LogLevel.Trace, () => $"Canceling downloads for {id}.");
+                    _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Canceling downloads for {id}.");
                     await manager.CancelDownloads();
                     manager.FileCountChanged -= FileManager_FileCountChanged;
                     manager.DownloadsComplete -= FileManager_DownloadsComplete;
@@ -64,7 +64,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         }
         else
         {
-            _logAutoDownload?.Write(LogLevel.Trace, () => $"{id} not found in collection.", LogOutputType.File);
+            _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"{id} not found in collection.", LogOutputType.LogFile);
         }
     }
 
@@ -80,9 +80,9 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                 Remove(collection, vmId);
             }
             _logAutoDownload?.Write(
-                LogLevel.Trace,
+                LogLevel.DebugHigh,
                 () => $"Started monitoring {viewModel.Id} for autodownload.",
-                LogOutputType.File);
+                LogOutputType.LogFile);
 
             viewModel.FileMgr.FileCountChanged += FileManager_FileCountChanged;
             viewModel.FileMgr.DownloadsComplete += FileManager_DownloadsComplete;
@@ -113,7 +113,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     }
     private void CheckDownloadQueue()
     {
-        _logAutoDownload?.Write(LogLevel.Trace, () => $"{_downloadsWaiting.Count} meters to be downloaded from.", LogOutputType.File);
+        _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"{_downloadsWaiting.Count} meters to be downloaded from.", LogOutputType.LogFile);
         lock (_downloadsInProgress)
         {
             var proceed = false;
@@ -129,19 +129,19 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                     var id = _downloadsWaiting.Dequeue();
                     if (_fileManagers.TryGetValue(id, out var manager))
                     {
-                        _logAutoDownload?.Write(LogLevel.Trace, () => $"Dequeued file manager for auto download {manager.Target.Id}");
+                        _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Dequeued file manager for auto download {manager.Target.Id}");
                         // Dequeued ids are not marked in progress here; DownloadAll takes the slot
                         // itself and requeues the meter if all slots are full.
                         _ = DownloadAll(id, manager).SafeFireAndForget();
                     }
                     else
                     {
-                        _logAutoDownload?.Write(LogLevel.Trace, () => $"Dequeued meter is no longer being monitored {id}");
+                        _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Dequeued meter is no longer being monitored {id}");
                     }
                 }
                 catch
                 {
-                    _logAutoDownload?.Write(LogLevel.Trace, () => $"Error while dequeuing next file manager for auto download");
+                    _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Error while dequeuing next file manager for auto download");
                 }
             }
             if (proceed)
@@ -269,7 +269,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                     else
                     {
                         _logAutoDownload.Write(
-                            LogLevel.Trace,
+                            LogLevel.DebugHigh,
                             () =>
                                 $"Enqueuing not downloading:\n\tInProgressCount: {_downloadsInProgress.Count}\n\tAlready In Progress {_downloadsInProgress.ContainsKey(id)}\n\tIs Connected: {meter?.Model?.Connection?.IsConnected ?? false}\n\tIs Tab Open: {meter?.IsActive ?? false}");
                         EnqueMeterForDownload(id);
@@ -286,7 +286,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                     else
                     {
                         _logAutoDownload.Write(
-                            LogLevel.Trace,
+                            LogLevel.DebugHigh,
                             () =>
                                 $"Not enqueuing file manager for {id}, \n\tInProgressCount: {_downloadsInProgress.Count}\n\tAlready In Progress {_downloadsInProgress.ContainsKey(id)}\n\tIs Connected: {meter?.Model?.Connection?.IsConnected ?? false}\n\tIs Tab Open: {meter?.IsActive ?? false}");
                     }
@@ -294,7 +294,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             }
             if (proceed)
             {
-                _logAutoDownload.Write(LogLevel.Trace, $"Download all files from {id}.");
+                _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all files from {id}.");
                 await Task.Run(async () =>
                    {
                        try
@@ -302,12 +302,12 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                            var proc = await ShouldDownloadAfterMeterSettles(id, fileManager);
                            if (proc && !_paused)
                            {
-                               _logAutoDownload.Write(LogLevel.Trace, $"Refreshing file list for {id}.");
+                               _logAutoDownload.Write(LogLevel.DebugHigh, $"Refreshing file list for {id}.");
                                await fileManager.Refresh();
-                               _logAutoDownload.Write(LogLevel.Trace, $"Done refreshing file list for {id} starting to download all files.");
+                               _logAutoDownload.Write(LogLevel.DebugHigh, $"Done refreshing file list for {id} starting to download all files.");
                                var allFiles = fileManager.FileListCache.Values.Where(f => f.onMeter == true).ToArray();
                                var toDownload = allFiles.Where(f => f.downloadPercent < 100 && f != fileManager.DownloadInProgress).ToArray();
-                               _logAutoDownload.Write(LogLevel.Trace, $"{toDownload.Length} files still to download from {id}");
+                               _logAutoDownload.Write(LogLevel.DebugHigh, $"{toDownload.Length} files still to download from {id}");
                                if (_paused == false)
                                {
                                    // Starts downloads from the end of the list, one
@@ -326,7 +326,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                        }
                                        else
                                        {
-                                           _logAutoDownload.Write(LogLevel.Trace, $"{id} is {(!meter.Model.Connection.IsConnected ? "no longer connected" : "now open")}.");
+                                           _logAutoDownload.Write(LogLevel.DebugHigh, $"{id} is {(!meter.Model.Connection.IsConnected ? "no longer connected" : "now open")}.");
                                            // Emptying the list makes the check below free this
                                            // meter's slot right away.
                                            toDownload = [];
@@ -340,7 +340,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                    {
                                        if (Options.Get<bool>("Options", "ShowAutoDelete", false) && allFiles.Length > 0)
                                        {
-                                           _logAutoDownload.Write(LogLevel.Trace, $"Deleting stale files from {id}.");
+                                           _logAutoDownload.Write(LogLevel.DebugHigh, $"Deleting stale files from {id}.");
                                            foreach (var file in allFiles)
                                            {
                                                // Only files already fully downloaded are candidates
@@ -373,7 +373,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                }
                                else
                                {
-                                   _logAutoDownload.Write(LogLevel.Trace, $"Download all canceled for {id} becaused autodownloading it paused.");
+                                   _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all canceled for {id} becaused autodownloading it paused.");
                                }
                            }
                        }
@@ -389,14 +389,14 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         }
         else
         {
-            _logAutoDownload.Write(LogLevel.Trace, $"Download all would trigger for {id} but autodownloading is paused.");
+            _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all would trigger for {id} but autodownloading is paused.");
         }
     }
 
     private async Task<bool> ShouldDownloadAfterMeterSettles(int id, IFileManagerViewModel fileManager)
     {
         var result = true;
-        _logAutoDownload.Write(LogLevel.Trace, $"Waiting for things to settle for {id}.");
+        _logAutoDownload.Write(LogLevel.DebugHigh, $"Waiting for things to settle for {id}.");
         // Waits until no start or stop has been recorded for this meter for 5 seconds. Example: a
         // change recorded 2 seconds ago gives a 3 second delay, and the loop rechecks in case a
         // newer change was recorded meanwhile.
@@ -408,7 +408,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             // manager is still registered for it.
             if (!_fileManagers.TryGetValue(id, out var oldFileManager) || fileManager != oldFileManager)
             {
-                _logAutoDownload.Write(LogLevel.Trace, $"The file manager is no longer available, aborting download from {id}.");
+                _logAutoDownload.Write(LogLevel.DebugHigh, $"The file manager is no longer available, aborting download from {id}.");
                 result = false;
                 AdvanceDownloadingQueue(id, oldFileManager != null);
             }
@@ -420,12 +420,12 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     {
         if (!_downloadsWaiting.Contains(id) && !_downloadsInProgress.ContainsKey(id))
         {
-            _logAutoDownload.Write(LogLevel.Trace, $"Enqueuing file manager for auto download {id}.");
+            _logAutoDownload.Write(LogLevel.DebugHigh, $"Enqueuing file manager for auto download {id}.");
             _downloadsWaiting.Enqueue(id);
         }
         else
         {
-            _logAutoDownload.Write(LogLevel.Trace, $"File manager already enqued or being proccessed for auto download {id}.");
+            _logAutoDownload.Write(LogLevel.DebugHigh, $"File manager already enqued or being proccessed for auto download {id}.");
         }
     }
 
@@ -435,7 +435,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     /// </summary>
     public void Pause()
     {
-        _logAutoDownload.Write(LogLevel.Trace, "Pausing autodownload.");
+        _logAutoDownload.Write(LogLevel.DebugHigh, "Pausing autodownload.");
         _paused = true;
         foreach (var fileManager in _fileManagers)
         {
@@ -454,7 +454,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     /// </summary>
     public void Resume()
     {
-        _logAutoDownload.Write(LogLevel.Trace, "Resuming autodownload.");
+        _logAutoDownload.Write(LogLevel.DebugHigh, "Resuming autodownload.");
         _paused = false;
         foreach (var fileManager in _fileManagers)
         {
@@ -463,7 +463,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             {
                 if (fileManager.Value.Target is IHasStatus hasStatus)
                 {
-                    _logAutoDownload.Write(LogLevel.Trace, "Resuming autodownload for " + fileManager.Value.Target.Nickname + ".");
+                    _logAutoDownload.Write(LogLevel.DebugHigh, "Resuming autodownload for " + fileManager.Value.Target.Nickname + ".");
                     hasStatus.RefreshStatus(StatusInfo.Default);
                     TryDownloadAll(fileManager.Value);
                 }

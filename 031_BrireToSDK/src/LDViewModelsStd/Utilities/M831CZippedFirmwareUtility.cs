@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.ObviRa.Core;
 
 namespace BrireTo.SDK.LDViewModelsStd.Utilities
 {

@@ -23,7 +23,6 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
-using BrireTo.SDK.LorvaDex.Extensions;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
@@ -33,9 +32,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Exceptions;
 
 using ReactiveUI;
-using BrireTo.MobileSDK.Extension;
-using BrireTo.SDK.LorvaDex.Helpers;
-using BrireTo.SDK.LorvaDex.Extensions.Expression;
 
 
 #nullable disable

@@ -15,8 +15,6 @@ using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.SyleTo;
 using Splat;
-using BrireTo.SDK.SyleTo.Helper;
-using LDConnectionStd.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Interface;
@@ -411,7 +409,7 @@ public partial class DevicePanelViewModel
             // A meter reconnecting right after being on a BLEDFU connection, while its tracked
             // update is in BLEDFU_FU with the same model key, is reported as DfuMode instead of a
             // plain connect.
-            if (ConnectionAggregationType.OnConnect == type && ConnectionType.BLEDFU == e.OldConnection?.ConnectionType &&
+            if (ConnectionAggregationType.FoundConnection == type && ConnectionType.BLEDFU == e.OldConnection?.ConnectionType &&
                 mvm?.Model?.ModelKey == updatingMeterVM?.Model?.ModelKey)
             {
                 type = ConnectionAggregationType.DfuMode;

@@ -18,7 +18,6 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa;
-using BrireTo.SDK.ObviRa.Definitions;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.ObviRa.Utilities;
 using BrireTo.SDK.MimeMex.Properties;

@@ -32,7 +32,6 @@ using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
 using BrireTo.SDK.LorvaDex.MetaData;
-using BrireTo.SDK.TelvoTec.CsvFile;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NeoSmart.AsyncLock;
@@ -860,7 +859,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             catch (System.Exception e)
             {
                 string exString = e.ToFullExceptionString();
-                _logAutoDownload.Write(LogLevel.Error, $"Error occured while refreshing file cache for {Target.Id}.\n{exString}", LogOutputType.File | LogOutputType.Console);
+                _logAutoDownload.Write(LogLevel.Error, $"Error occured while refreshing file cache for {Target.Id}.\n{exString}", LogOutputType.LogFile | LogOutputType.Console);
             }
         }
 
@@ -1664,7 +1663,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         FileListChangesTimer();
                     }
                     LastDownloadBlockTime = DateTime.Now;
-                    _logAutoDownload.Write(LogLevel.Trace, () => $"Wrote {e.Size} bytes ({node.downloadPercent}%) to {file.Name}.");
+                    _logAutoDownload.Write(LogLevel.DebugHigh, () => $"Wrote {e.Size} bytes ({node.downloadPercent}%) to {file.Name}.");
                 }
             }
         }

@@ -1,11 +1,7 @@
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Extensions;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LDConnectionStd.Commands;
-using BrireTo.SDK.ObviRa.Constants;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Base;
-using BrireTo.SDK.LDViewModelsStd.Constants;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json.Linq;

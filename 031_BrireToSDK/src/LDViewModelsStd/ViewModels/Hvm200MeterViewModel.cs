@@ -20,7 +20,6 @@ using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
-using BrireTo.SDK.LDViewModelsStd.Constants;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
@@ -285,7 +284,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
             // warning below and the result text after a successful firmware update.
             IsAccessPoint = Model?.Connection?.Host == "192.168.1.1";
             if (IsAccessPoint)
-                await ShowWarningMessageAsync(Resources.GIDS_WARNING, Resources.GIDS_reconnectToAccessPoint, LDMessageBoxButton.Ok)
+                await ShowWarningMessageAsync(Resources.GIDS_WARNING, Resources.GIDS_reconnectToAccessPoint, LDMessageBoxButton.OK)
                     .ConfigureAwait(false);
 
             UpdateType updtype = FileTypes.GetUpdateType(uft);
@@ -702,7 +701,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                     msg = Resources.GIDS_firmwareFailedToUpload;
                 MessageDialogViewModel.Show(msg,
                                             string.Format(Resources.GIDS_METER_FW_UPDATE_FAILED, HeaderText),
-                                            LDMessageBoxButton.Ok);
+                                            LDMessageBoxButton.OK);
                 ResultMessage = Resources.GIDS_firmwareFailedToUpload;
             } // response failed
         }

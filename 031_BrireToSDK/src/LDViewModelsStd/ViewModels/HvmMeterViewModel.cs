@@ -1,12 +1,9 @@
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Extensions;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.ObviRa.Constants;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
-using LDStrings;
 using Newtonsoft.Json.Linq;
 using NodaTime.Extensions;
 using ReactiveUI;

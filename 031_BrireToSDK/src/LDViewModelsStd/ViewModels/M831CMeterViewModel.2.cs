@@ -8,12 +8,9 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
-using BrireTo.SDK.LDDialogServiceStd.DialogService;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Logging;
-using BrireTo.SDK.ObviRa.Resources;
-using BrireTo.SDK.ObviRa.SqlTables;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
@@ -232,7 +229,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         if (false == setupsDir.Exists)
             setupsDir.Create();
         viewModel.InitialDirectory = setupsDir.FullName;
-        await Interaction.InvokeFile(viewModel);
+        await DialogService.InvokeFile(viewModel);
 
         if (viewModel.Result == true)
         {

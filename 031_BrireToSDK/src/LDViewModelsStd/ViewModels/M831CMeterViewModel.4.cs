@@ -12,7 +12,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Logging;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
@@ -20,8 +19,6 @@ using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.SyleTo;
-using BrireTo.SDK.TelvoTec.Services;
-using BrireTo.SDK.LDViewModelsStd.Data;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json;
@@ -150,7 +147,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 if (string.IsNullOrEmpty(archive.UpdateOrDfuFile))
                 {
                     await ShowWarningMessageAsync(LDStrings.Properties.Resources.GIDS_WARNING,
-                        LDStrings.Properties.Resources.GIDS_UnableToDetectValidFirmwareFile, LDMessageBoxButton.Ok).ConfigureAwait(false);
+                        LDStrings.Properties.Resources.GIDS_UnableToDetectValidFirmwareFile, LDMessageBoxButton.OK).ConfigureAwait(false);
                 }
 
                 // This method returns when the meter is back on line
@@ -224,7 +221,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await ShowWarningMessageAsync($"{LDStrings.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
                             LDStrings.Properties.Resources.GIDS_UnableToLoginForUpdate,
-                            LDMessageBoxButton.Ok).ConfigureAwait(false);
+                            LDMessageBoxButton.OK).ConfigureAwait(false);
                     }
 
                 }
@@ -232,7 +229,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 {
                     await ShowWarningMessageAsync($"{LDStrings.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
                         LDStrings.Properties.Resources.GIDS_UnableToConnectAfterReboot,
-                        LDMessageBoxButton.Ok).ConfigureAwait(false);
+                        LDMessageBoxButton.OK).ConfigureAwait(false);
 
                 }
 

@@ -9,10 +9,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ObviRa.Models;
-using BrireTo.SDK.ObviRa.Utility;
-using BrireTo.SDK.ObviRa.ViewModels;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.LDViewModelsStd.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json;
 

@@ -125,7 +125,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
          {
             await ShowWarningMessageAsync(Resources.GIDS_WARNING,
                                           Resources.GIDS_NewSecuritySettingsAppliedAfterReboot,
-                                          LDMessageBoxButton.Ok).ConfigureAwait(false);
+                                          LDMessageBoxButton.OK).ConfigureAwait(false);
             return;
          }
 
@@ -144,7 +144,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
          // transport to wait on; with no model or connection it falls back to the enum default,
          // which is not TCP.
          _rebootConnType = Model?.Connection?.ConnectionType ?? default;
-         Boolean isTCP = ConnectionType.TCP == _rebootConnType;
+         Boolean isTCP = ConnectionType.TCPIP == _rebootConnType;
          UpdateType updateKind = UpdateType.DspReboot;
 
          // The meter is taken offline before the update record is registered, so the container
@@ -173,7 +173,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
          {
             await ShowWarningMessageAsync(Resources.GIDS_WARNING,
                                           Resources.GIDS_UnableToReconnect,
-                                          LDMessageBoxButton.Ok).ConfigureAwait(false);
+                                          LDMessageBoxButton.OK).ConfigureAwait(false);
          }
       }
       catch (ArgumentNullException)

@@ -5,17 +5,13 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Structures;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.TelvoTec;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.NotificationManagement;
-using BrireTo.SDK.LDViewModelsStd.Services;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 

@@ -20,7 +20,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
-using BrireTo.SDK.LDDialogServiceStd.Core;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.MimeMex.Properties;

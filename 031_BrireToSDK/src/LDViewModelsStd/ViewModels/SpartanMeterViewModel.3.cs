@@ -8,14 +8,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
     using Humanizer;
     using BrireTo.SDK.LorvaDex.Interface;
     using BrireTo.SDK.LorvaDex.Utilities;
-    using BrireTo.SDK.LorvaDex.Common;
     using BrireTo.SDK.LDViewModelsStd.Base;
     using BrireTo.SDK.LDViewModelsStd.Interface;
-    using BrireTo.SDK.LDViewModelsStd.Common;
     using BrireTo.SDK.LDConnectionStd.Interface;
-    using BrireTo.SDK.LDConnectionStd.Connection;
-    using BrireTo.SDK.ObviRa.Meter;
-    using BrireTo.SDK.ObviRa.InstrumentFile;
 
     public partial class SpartanMeterViewModel : MeterViewModelBase, ISpartanMeterViewModel
     {

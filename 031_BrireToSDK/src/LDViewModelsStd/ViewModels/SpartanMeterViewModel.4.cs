@@ -1,10 +1,8 @@
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LDConnectionStd.Core;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
-using BrireTo.SDK.ObviRa.Enums;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.SyleTo.Interface;
 using BrireTo.SDK.LDViewModelsStd.Base;

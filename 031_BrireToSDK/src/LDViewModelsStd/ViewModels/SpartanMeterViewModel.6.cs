@@ -10,18 +10,11 @@ using NodaTime;
 
 using BrireTo.SDK.LDConnectionStd;
 using BrireTo.SDK.ObviRa;
-using BrireTo.SDK.LDRepositoriesStd;
-using BrireTo.SDK.LDDialogServiceStd.Intefaces;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.ObviRa.Fb;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.ObviRa.Factory;
-using BrireTo.SDK.LDConnectionStd.Core;
 using BrireTo.SDK.TelvoTec;
-using BrireTo.SDK.LDViewModelsStd.Managers;
-using BrireTo.SDK.LDViewModelsStd.ViewModelItems;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

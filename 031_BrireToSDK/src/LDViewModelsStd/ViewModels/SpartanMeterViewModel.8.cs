@@ -27,28 +27,15 @@ using Splat;
 using BrireTo.SDK.LorvaDex;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.LorvaDex.I18N;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LDConnectionStd.DialogDataProxy;
-using BrireTo.SDK.LDConnectionStd.Enum;
-using BrireTo.SDK.LDConnectionStd.Extension;
 using BrireTo.SDK.LDConnectionStd.Models;
-using BrireTo.SDK.LDConnectionStd.Support;
-using BrireTo.SDK.LorvaDex.Validation;
-using BrireTo.SDK.LorvaDex.Validation.String;
-using BrireTo.SDK.LorvaDex.Validation.Numeric;
-using BrireTo.SDK.LDDialogServiceStd.Enum;
-using BrireTo.SDK.LDDialogServiceStd.Service;
-using BrireTo.SDK.ObviRa.Compliance;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.TelvoTec;
 using BrireTo.SDK.LDViewModelsStd.Base;
-using BrireTo.SDK.LDViewModelsStd.DialogMessage;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
-using BrireTo.SDK.LDViewModelsStd.Observables;
 
 using BrireTo.SDK.MimeMex.Properties;
 

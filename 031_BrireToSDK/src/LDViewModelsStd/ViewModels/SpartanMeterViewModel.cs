@@ -8,22 +8,16 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
-using BrireTo.SDK.LorvaDex.Parse;
 using BrireTo.SDK.ObviRa;
-using BrireTo.SDK.ObviRa.Meter;
 using BrireTo.SDK.MimeMex;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
-using BrireTo.SDK.ObviRa.MeterConstants;
 using BrireTo.SDK.LDDialogServiceStd;
 using Newtonsoft.Json;
 using NodaTime;
-using BrireTo.SDK.LDConnectionStd.Enums;
-using BrireTo.SDK.LDConnectionStd.Service;
-using BrireTo.SDK.LDViewModelsStd.Service;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

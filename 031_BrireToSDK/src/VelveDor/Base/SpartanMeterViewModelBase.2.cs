@@ -3,36 +3,34 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.LorvaDex.Misc;
-using BrireTo.SDK.VelveDor.VMComponents;
 using ReactiveUI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace BrireTo.SDK.VelveDor.Base
+namespace BrireTo.SDK.LDViewModelsStd.Base
     {
 
     public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase,
-        BrireTo.SDK.VelveDor.Interface.ISpartanMeterViewModel,
-        BrireTo.SDK.VelveDor.Interface.IMeterViewModel,
-        BrireTo.SDK.VelveDor.Interface.ITabViewModel,
+        BrireTo.SDK.LDViewModelsStd.Interface.ISpartanMeterViewModel,
+        BrireTo.SDK.LDViewModelsStd.Interface.IMeterViewModel,
+        BrireTo.SDK.LDViewModelsStd.Interface.ITabViewModel,
         BrireTo.SDK.LorvaDex.Interface.IAsyncInitialization,
-        BrireTo.SDK.VelveDor.Interface.ITabInfoPanel,
-        BrireTo.SDK.VelveDor.Interface.IHasFiles,
+        BrireTo.SDK.LDViewModelsStd.Interface.ITabInfoPanel,
+        BrireTo.SDK.LDViewModelsStd.Interface.IHasFiles,
         BrireTo.SDK.LorvaDex.Interface.ILegacyCompliant,
         IDisposable,
-        BrireTo.SDK.VelveDor.Interface.ISupportMultiSelect,
-        BrireTo.SDK.VelveDor.Interface.ISupportBrowser,
-        BrireTo.SDK.VelveDor.Interface.IShowMessage,
+        BrireTo.SDK.LDViewModelsStd.Interface.ISupportMultiSelect,
+        BrireTo.SDK.LDViewModelsStd.Interface.ISupportBrowser,
+        BrireTo.SDK.LDViewModelsStd.Interface.IShowMessage,
         IActivatableViewModel,
-        BrireTo.SDK.VelveDor.Interface.IUseUpdateMeterDialog,
-        BrireTo.SDK.VelveDor.Interface.IUpdateProgress,
-        BrireTo.SDK.VelveDor.Interface.IVersionSupport,
-        BrireTo.SDK.VelveDor.Interface.ICommonMeterCommand,
+        BrireTo.SDK.LDViewModelsStd.Interface.IUseUpdateMeterDialog,
+        BrireTo.SDK.LDViewModelsStd.Interface.IUpdateProgress,
+        BrireTo.SDK.LDViewModelsStd.Interface.IVersionSupport,
+        BrireTo.SDK.LDViewModelsStd.Interface.ICommonMeterCommand,
         BrireTo.SDK.LorvaDex.Interface.IAgencySupport,
         BrireTo.SDK.LorvaDex.Interface.ISuspendable,
-        BrireTo.SDK.VelveDor.Interface.IKeyGenOptionUpdate,
-        BrireTo.SDK.VelveDor.Interface.IMultiSelectFirmwareUpdate
+        BrireTo.SDK.LDViewModelsStd.Interface.IKeyGenOptionUpdate,
+        BrireTo.SDK.LDViewModelsStd.Interface.IMultiSelectFirmwareUpdate
         {
         /// <summary>
         /// TAI min timestamp in OBA (2)

@@ -12,13 +12,13 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.ViewModels;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.SDK.LDDialogServiceStd;
-using BrireTo.SDK.VelveDor.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using System.Reactive.Threading.Tasks;
 
-namespace BrireTo.SDK.VelveDor.Base
+namespace BrireTo.SDK.LDViewModelsStd.Base
 {
     public abstract partial class SpartanMeterViewModelBase: MeterViewModelBase, ISpartanMeterViewModel
     {

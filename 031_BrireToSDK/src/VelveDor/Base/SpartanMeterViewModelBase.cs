@@ -12,28 +12,21 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.BraviRa.Commands;
-using BrireTo.SDK.BraviRa.Core;
-using BrireTo.SDK.DalvaTor.Interface;
 using BrireTo.SDK.ObviRa.Base;
-using BrireTo.SDK.ObviRa.Core;
-using BrireTo.SDK.ObviRa.Extension;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.ObviRa.Utilities;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.TelvoTec.Interface;
 using BrireTo.SDK.SyleTo.Interface;
-using BrireTo.SDK.VelveDor.Core;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.Models;
-using BrireTo.SDK.VelveDor.Utilities;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
 using AlertState = BrireTo.SDK.ObviRa.Base.AlertState;
 
-namespace BrireTo.SDK.VelveDor.Base
+namespace BrireTo.SDK.LDViewModelsStd.Base
 {
     public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
     {

@@ -1,7 +1,7 @@
 using System;
 using BrireTo.SDK.LorvaDex.Utilities;
 
-namespace BrireTo.SDK.VelveDor.Interface;
+namespace BrireTo.SDK.LDViewModelsStd.Interface;
 
 /// <summary>
 /// Names the meter view model whose availability changed and the connection aggregation type

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NodaTime.TimeZones;
 
-namespace BrireTo.SDK.VelveDor.Utilities;
+namespace BrireTo.SDK.LDViewModelsStd.Utilities;
 
 /// <summary>
 /// Converts between Windows and IANA zone IDs using the NodaTime TZDB source, returning null when

@@ -1,8 +1,8 @@
 using System;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 
-namespace BrireTo.SDK.VelveDor.Utilities;
+namespace BrireTo.SDK.LDViewModelsStd.Utilities;
 
 public class UpdateBarTimeoutObserver<T> : IObserver<T>
 {

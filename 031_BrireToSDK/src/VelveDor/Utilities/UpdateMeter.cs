@@ -3,10 +3,10 @@ using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 
-namespace BrireTo.SDK.VelveDor.Utilities;
+namespace BrireTo.SDK.LDViewModelsStd.Utilities;
 
 /// <summary>
 /// Snapshot of a meter being updated, taking model and connection details from its view model.

@@ -1,6 +1,6 @@
 using System;
 
-namespace BrireTo.SDK.VelveDor.Utilities;
+namespace BrireTo.SDK.LDViewModelsStd.Utilities;
 
 /// <summary>
 /// Links a type to the view model type given in the constructor.

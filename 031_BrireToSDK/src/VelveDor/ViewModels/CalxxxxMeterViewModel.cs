@@ -7,10 +7,10 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.VelveDor.Base;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.Utilities;
-using BrireTo.SDK.VelveDor.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using System;
@@ -23,7 +23,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace BrireTo.SDK.VelveDor.ViewModels {
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
   public class CalxxxxMeterViewModel : MeterViewModelBase, ICalxxxxMeterViewModel {
     private readonly Task _initialization;
     private bool _isDisposed;

@@ -10,13 +10,12 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Interface.Update;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.SyleTo;
-using BrireTo.SDK.VelveDor.Base;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 
-namespace BrireTo.SDK.VelveDor.ViewModels;
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
 public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewModel
 {

@@ -18,24 +18,16 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex;
-using BrireTo.SDK.VelveDor.Bases;
-using BrireTo.SDK.VelveDor.Constant;
-using BrireTo.SDK.VelveDor.Dummy;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.Messages;
-using BrireTo.SDK.VelveDor.Updates;
-using BrireTo.SDK.VelveDor.Utilities;
-using BrireTo.SDK.VelveDor.ViewModels.Dialogs;
-using BrireTo.SDK.VelveDor.ViewModels.Pages;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NodaTime;
 using ReactiveUI;
-using ReactiveUI.SourceGenerators;
-using Touch30DbcNet;
 using WeakReferenceMessenger = CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger;
 
-namespace BrireTo.SDK.VelveDor.ViewModels;
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
 public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewModel
 {

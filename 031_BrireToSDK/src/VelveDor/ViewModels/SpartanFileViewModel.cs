@@ -7,9 +7,9 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.VelveDor.Base;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.ViewModels.FileManagement;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Threading.Tasks;
@@ -18,7 +18,7 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using System.IO;
 
-namespace BrireTo.SDK.VelveDor.ViewModels
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
     public class SpartanFileViewModel : TabViewModelBase, IFileViewLayout, IFileViewModelBase, IDisposable
     {

@@ -1,13 +1,10 @@
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Extensions;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Models;
-using BrireTo.SDK.ObviRa.Factories;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.TelvoTec;
-using BrireTo.SDK.VelveDor.Base;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using System;
@@ -16,7 +13,7 @@ using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace BrireTo.SDK.VelveDor.ViewModels
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
     public partial class SpartanMeterViewModel : MeterViewModelBase, ISpartanMeterViewModel
     {

@@ -7,17 +7,12 @@ using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using BrireTo.SDK.ObviRa.Model.EFModels;
 using System.Threading.Tasks;
 using System.IO;
 using CommunityToolkit.Mvvm.Messaging;
-using BrireTo.SDK.ObviRa.Services.Database.EntityFramework;
-using BrireTo.SDK.LDDialogServiceStd.Message;
 using System.Reactive.Linq;
-using BrireTo.SDK.LDConnectionStd.Model;
 using System.Collections.Concurrent;
 using System.Threading.RateLimiting;
-using BrireTo.SDK.LorvaDex.SyleTo.Model;
 using NodaTime;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs

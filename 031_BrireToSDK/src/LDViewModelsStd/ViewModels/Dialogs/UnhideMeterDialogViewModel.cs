@@ -10,7 +10,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
-using BrireTo.SDK.ObviRa.Delegates;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json.Linq;

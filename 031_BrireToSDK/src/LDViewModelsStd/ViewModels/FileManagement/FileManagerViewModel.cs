@@ -1345,7 +1345,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         FileListChangesTimer();
                     }
                     LastDownloadBlockTime = DateTime.Now;
-                    LogFileStd.WriteLog(() => $"Wrote {e.Size} bytes ({fileNode.downloadPercent}%) to {file.Name}.", LogType.Critical, LogLevel.Verbose);
+                    LogFileStd.WriteLog(() => $"Wrote {e.Size} bytes ({fileNode.downloadPercent}%) to {file.Name}.", LogType.Critical, LogLevel.DebugHigh);
                 }
             }
         }

@@ -1,11 +1,9 @@
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.LorvaDex.MVVM.Controls;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd.Utilities;
-using BrireTo.SDK.ObviRa.DAO;
 using BrireTo.SDK.ObviRa.Utilities;
-using BrireTo.SDK.VelveDor.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 using System;
 using System.Reactive;
@@ -17,7 +15,7 @@ using System.Linq;
 using BrireTo.SDK.MimeMex.Properties;
 
 
-namespace BrireTo.SDK.VelveDor.ViewModels.Dialogs
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
 {
   public class UpdateLegacySlmDialogViewModel :
     ReactiveObservableBase, ICustomDialogViewModel
