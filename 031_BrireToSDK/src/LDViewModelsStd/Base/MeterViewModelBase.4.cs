@@ -23,7 +23,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 {
     public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewModel, IUseUpdateMeterDialog, IUpdateProgress, IVersionSupport, ICommonMeterCommand, IAgencySupport, IHasStatus
     {
-        public abstract Task SetTimeProperties(uint seconds, uint microseconds);
 		
 		#region Public Methods
 

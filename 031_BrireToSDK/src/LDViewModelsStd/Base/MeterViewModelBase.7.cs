@@ -35,52 +35,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
     public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewModel
     {
         /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        private ReactiveCommand<Unit, Unit> _updateFirmwareCommand;
-
-        private ReactiveCommand<Unit, Unit> _updateOptionsCommand;
-
-        private ReactiveCommand<Unit, Unit> _updateIntEtCommand;
-
-        private ReactiveCommand<Unit, Unit> _startStatusUpdateCommand;
-
-        private ReactiveCommand<Unit, Unit> _stopStatusUpdateCommand;
-        private ReactiveCommand<Unit, RawResponse> _startUnbundleUpdateCommand;
-
-        private ReactiveCommand<Unit, Unit> _stopUnbundleUpdateCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateFirmwareCommand => _updateFirmwareCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateOptionsCommand => _updateOptionsCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateIntEtCommand => _updateIntEtCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> StartStatusUpdateCommand => _startStatusUpdateCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        public ReactiveCommand<Unit, Unit> StopStatusUpdateCommand => _stopStatusUpdateCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, RawResponse> StartUnbundleUpdateCommand => _startUnbundleUpdateCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        public ReactiveCommand<Unit, Unit> StopUnbundleUpdateCommand => _stopUnbundleUpdateCommand;
-        /// <summary>
         /// Main constructor for derived class from the container view model
         /// for dependency injection.
         /// </summary>

@@ -158,9 +158,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         #endregion
 
         #region Properties
-        public string UpdateNotice { get; set; }
-        public IMeterModel Model { get; set; }
-        public string ClassAndKey { get; set; }
 
         /// <summary>
         /// A Task property that Callers can await before using the created instance of <see cref="MeterViewModelBase"/>.
