@@ -14,7 +14,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
     using System.Threading;
     using System.Threading.Tasks;
 
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel {
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel {
         #region Abstract Method Implementations
 
         /// <summary>

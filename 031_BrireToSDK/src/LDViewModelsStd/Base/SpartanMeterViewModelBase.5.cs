@@ -33,7 +33,7 @@ using BaseRes = BrireTo.SDK.MimeMex.Properties.Resources;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase
+    public abstract partial class SpartanMeterViewModelBase<T>
     {
         /// <summary>
         /// Runs one update of this meter from filePath. The update flags are cleared on every exit

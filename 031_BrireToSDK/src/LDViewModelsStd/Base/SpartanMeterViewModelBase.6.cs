@@ -23,7 +23,7 @@ using ReactiveUI;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel
     {
         /// <summary>
         /// The switch reads the UpdateStage property, not the stage argument, so it acts on

@@ -10,7 +10,7 @@ using Splat;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel
     {
         #region Binding Properties
         #region Dosimeter 2

@@ -41,7 +41,7 @@ using DateTimeKind = System.DateTimeKind;
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
     // ReSharper disable once InconsistentNaming
-    public abstract partial class SpartanMeterViewModelBase : ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : ISpartanMeterViewModel
     {
         #region Method
 

@@ -34,7 +34,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
     /// FactoryCreateAsync so that Initialization has completed before use.
     /// </summary>
     [LegacyCompliant("lwdo_831CMeter.js")]
-    public class M831CMeterViewModel :
+    public partial class M831CMeterViewModel :
         M831AMeterViewModel,
         I831CMeterViewModel
     {

@@ -364,13 +364,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             set => this.RaiseAndSetIfChanged(ref _infoTag4, value);
         }
 
-        public override string InfoBlock1 => _infoBlock1.Value;
+        public override string InfoBlock1 => _infoBlock1?.Value;
 
-        public override string InfoBlock2 => _infoBlock2.Value;
+        public override string InfoBlock2 => _infoBlock2?.Value;
 
-        public override string InfoBlock3 => _infoBlock3.Value;
+        public override string InfoBlock3 => _infoBlock3?.Value;
 
-        public override string InfoBlock4 => _infoBlock4.Value;
+        public override string InfoBlock4 => _infoBlock4?.Value;
 
         public string Block1String
         {

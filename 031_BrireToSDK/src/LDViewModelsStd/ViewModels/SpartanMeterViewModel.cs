@@ -41,38 +41,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		private int _alertState;
 		private int _dose1Weight;
 		private float _dose;
-		private float _projectedDose;
-		private float _leq;
-		private bool _bleAuthNeeded;
-		private bool _isUsbConnection;
-		private float _batteryPercent;
-		private int _overload;
-		private int _runMode;
-		private int _meterRunStateChange1;
-		private int _meterRunStateChange2;
-		private uint _optionFlags;
-		private float _dos1Dose, _dos1PDose, _dos1LAvg, _dos1Twa, _dos1PTwa, _dos1Lepd, _dos1PLepd;
-		private float _dos2Dose, _dos2PDose, _dos2LAvg, _dos2Twa, _dos2PTwa, _dos2Lepd, _dos2PLepd;
-		private float _dos3Dose, _dos3PDose, _dos3LAvg, _dos3Twa, _dos3PTwa, _dos3Lepd, _dos3PLepd;
-		private float _dos4Dose, _dos4PDose, _dos4LAvg, _dos4Twa, _dos4PTwa, _dos4Lepd, _dos4PLepd;
-		private float _batteryVoltage;
-		private float _battVolts;
-		private float _estRunTime;
-		private float _estMemRunTime;
-		private float _freeMem;
-		private float _totMem;
-		private float _calDelta;
-		private float _lAeq, _lCeq, _lCeq2, _lZeq, _lAS, _lCS, _lZS, _lAF, _lCF, _lZF, _lAI, _lCI, _lZI, _lAPeak, _lCPeak, _lZPeak;
-		private uint _meterTime;
-		private uint _startTime;
-		private uint _stopTime;
-		private uint _lastCalDate;
-		private float _motionPerc;
-		private float _lAeqOverall, _lCeqOverall, _lZeqOverall;
-		private float _lASMin, _lASMax;
-		private int _tASMin, _tAPeakMax;
-		private float _lCSMin, _lCSMax, _lCPeakMax, _lZSMin, _lZSMax, _lZPeakMax, _lAPeakMax;
-		private int _tCSMin, _tCSMax, _tCPeakMax, _tZSMin, _tZSMax, _tZPeakMax, _tASMax;
+		private float _lZSMin, _lZSMax, _lZPeakMax;
+		private int _tCPeakMax, _tZSMin, _tZSMax, _tZPeakMax;
 		private int _excdDurSpl1;
 		private int _excdCountSpl1;
 		private float _lAFMin, _lAFMax, _lAIMin, _lAIMax, _lCFMin, _lCFMax, _lCIMin, _lCIMax, _lZFMin, _lZFMax, _lZIMin, _lZIMax;
@@ -158,53 +128,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
 		}
 
-		#endregion
-
-		#region PublicProperty
-		public override string InfoTag1 { get; set; }
-		public override string InfoTag2	{ get; set; }
-		public override string InfoTag3	{ get; set; }
-		public override string InfoTag4	{ get; set; }
-
-		/// <summary>
-		/// The null check covers the constructor that never creates the helper.
-		/// </summary>
-		public override string InfoBlock1 => _infoBlock1?.Value;
-
-		public override string InfoBlock2 => _infoBlock2?.Value;
-
-		public override string InfoBlock3 => _infoBlock3?.Value;
-
-		public override string InfoBlock4 => _infoBlock4?.Value;
-
 		private string _infoPanelColor = "#75E591";
 
 		private string _block1String = string.Empty;
-		public string Block1String
-		{
-			get => _block1String;
-			set => this.RaiseAndSetIfChanged(ref _block1String, value);
-		}
 		private string _block2String = string.Empty;
-		public string Block2String
-		{
-			get => _block2String;
-			set => this.RaiseAndSetIfChanged(ref _block2String, value);
-		}
 
 		private string _block3String = string.Empty;
-		public string Block3String
-		{
-			get => _block3String;
-			set => this.RaiseAndSetIfChanged(ref _block3String, value);
-		}
 
 		private string _block4String = string.Empty;
-		public string Block4String
-		{
-			get => _block4String;
-			set => this.RaiseAndSetIfChanged(ref _block4String, value);
-		}
 
 
 		/// <summary>
@@ -212,11 +143,6 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		/// it to 1000.
 		/// </summary>
 		private int _infoPanelInterval = 1000;
-		public override int InfoPanelInterval
-		{
-			get => _infoPanelInterval;
-			set => this.RaiseAndSetIfChanged(ref _infoPanelInterval, value);
-		}
 		#endregion
 
 
@@ -288,26 +214,6 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		private ReactiveCommand<Unit, Unit> _updateDfuModeCommand;
 		private ReactiveCommand<Unit, Unit> _startPanelUpdateCommand;
 		private ReactiveCommand<Unit, Unit> _stopPanelUpdateCommand;
-
-		#endregion
-
-		public float Dose
-		{
-			get => _dose;
-			set => this.RaiseAndSetIfChanged(ref _dose, value);
-		}
-
-		public int MeterRunStateChange1
-		{
-			get => _meterRunStateChange1;
-			set => this.RaiseAndSetIfChanged(ref _meterRunStateChange1, value);
-		}
-
-		public int MeterRunStateChange2
-		{
-			get => _meterRunStateChange2;
-			set => this.RaiseAndSetIfChanged(ref _meterRunStateChange2, value);
-		}
 
 
 		#region Suspend

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 namespace BrireTo.SDK.LDViewModelsStd.Base
     {
 
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase,
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase,
         BrireTo.SDK.LDViewModelsStd.Interface.ISpartanMeterViewModel,
         BrireTo.SDK.LDViewModelsStd.Interface.IMeterViewModel,
         BrireTo.SDK.LDViewModelsStd.Interface.ITabViewModel,

@@ -20,7 +20,7 @@ using System.Reactive.Threading.Tasks;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase: MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T>: MeterViewModelBase, ISpartanMeterViewModel
     {
         #region Properties
 
@@ -61,7 +61,8 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         }
 
         /// <inheritdoc />
-        public ISpartanMeterModel MyModel => Model as ISpartanMeterModel;
+        public T MyModel => Model as T;
+        ISpartanMeterModel ISpartanMeterViewModel<ISpartanMeterModel>.MyModel => MyModel;
         public UpdateType LastUpdateType { get; set; }
         public bool IsDfuMode { get; set; } = false;
         public UpdateType UpdateType { get; set; }

@@ -28,7 +28,7 @@ using AlertState = BrireTo.SDK.ObviRa.Base.AlertState;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel
     {
         #region Private Variables
 
