@@ -25,7 +25,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         Options = options;
         _deviceSource = deviceSource;
         _environment = environment;
-        _logAutoDownload = logProvider?.GetLog(LogType.AutoDownload);
+        _logAutoDownload = logProvider?.GetLog(LogType.Autodownload);
     }
 
     public IPersistenceManager Options { get; }

@@ -305,7 +305,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         {
             _recycleBin = Ioc.Default.GetService<IRecycleBin>();
             _logGeneral = logProvider.GetLog(LogType.General);
-            _logAutoDownload = logProvider.GetLog(LogType.AutoDownload);
+            _logAutoDownload = logProvider.GetLog(LogType.Autodownload);
             _options = Ioc.Default.GetService<IPersistenceManager>();
             _options.OptionsChanged += _options_OptionsChanged;
             _provder = provider;
@@ -320,7 +320,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             switch (target)
             {
                 case ISlmMeterViewModel:
-                    _deviceType = DeviceType.SLM;
+                    _deviceType = DeviceType.Slm;
                     break;
                 case IHvm200MeterViewModel:
                     _deviceType = DeviceType.HVM200;

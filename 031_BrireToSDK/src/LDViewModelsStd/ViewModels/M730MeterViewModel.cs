@@ -571,8 +571,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // Offline, USB or BLE links are treated as still reconnecting after the
                     // reboot, so the meter is not queried yet.
                     var isPendingConnection = device is OfflineConnection
-                                              || device?.ConnectionType == ConnectionType.Usb
-                                              || device?.ConnectionType == ConnectionType.Ble;
+                                              || device?.ConnectionType == ConnectionType.USB
+                                              || device?.ConnectionType == ConnectionType.BLE;
 
                     switch (updated.UpdateStage)
                     {
@@ -789,7 +789,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 }
 
                 // A USB link always shows the USB icon, whatever the alert state.
-                if (Model?.Connection?.ConnectionType == ConnectionType.Usb)
+                if (Model?.Connection?.ConnectionType == ConnectionType.USB)
                     icon = ImageId.UsbMeterIcon;
 
                 if (!string.IsNullOrEmpty(color))

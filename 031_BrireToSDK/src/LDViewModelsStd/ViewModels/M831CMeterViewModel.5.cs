@@ -159,7 +159,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         // Unauthenticated users, and users whose info has no "Perm" entry, get permission value 0,
         // so they pass no permission check below.
         var permissions = (UserPermissions)(IsAuthenticated ? ((int?)UserInfo?["Perm"]).GetValueOrDefault() : 0);
-        var isUsb = ConnectionType.Usb == Model.Connection.ConnectionType;
+        var isUsb = ConnectionType.USB == Model.Connection.ConnectionType;
         var supportsAccounts = Model.FirmwareVersion.VersionGreaterOrEqualTo(4u, 1u, 0u, 0u);
         bool enabled;
 

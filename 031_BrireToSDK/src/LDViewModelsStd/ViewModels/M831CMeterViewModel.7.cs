@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             IsRebootComplete = false;
                             HasGoneOffline = false;
                             ResultMessage = Resources.GIDS_meterWillRebootShortly;
-                            UpdateStage = UpdateProgressStage.reboot;
+                            UpdateStage = UpdateProgressStage.Reboot;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                             // Gives the meter time to drop off before it is forced offline;
                             // cancelling the token throws here and lands in the catch.

@@ -540,7 +540,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         public override IObservable<Unit> OnFirmwareUpdate()
         {
             UpdateType = UpdateType.Firmware;
-            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.Usb && !MyModel.IsRecoveryImageSet)
+            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.USB && !MyModel.IsRecoveryImageSet)
             {
                 UpdateRequiresLogin = true;
                 WeakReferenceMessenger.Default.Send(new MessagePayload("LoginBeforeUpgrade", this));
@@ -560,7 +560,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         public override IObservable<Unit> OnOptionsUpdate()
         {
             UpdateType = UpdateType.Option;
-            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.Usb && !MyModel.IsRecoveryImageSet)
+            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.USB && !MyModel.IsRecoveryImageSet)
             {
                 UpdateRequiresLogin = true;
                 WeakReferenceMessenger.Default.Send(new MessagePayload("LoginBeforeUpgrade", this));
@@ -580,7 +580,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         public override IObservable<Unit> OnIntEtUpdate()
         {
             UpdateType = UpdateType.IntEt;
-            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.Usb && !MyModel.IsRecoveryImageSet)
+            if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.USB && !MyModel.IsRecoveryImageSet)
             {
                 UpdateRequiresLogin = true;
                 WeakReferenceMessenger.Default.Send(new MessagePayload("LoginBeforeUpgrade", this));
@@ -624,7 +624,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 CancelUpdate = true;
             });
             // Only non-TCP/IP links wait the extra 4000 ms before the update starts.
-            if (Model.Connection.ConnectionType != ConnectionType.Tcpip) { await Task.Delay(4000); }
+            if (Model.Connection.ConnectionType != ConnectionType.TCPIP) { await Task.Delay(4000); }
             // The token is read after the delay, so it comes from whatever TokenSource holds at
             // that moment.
             var cToken = TokenSource.Token;
@@ -666,7 +666,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public async Task WaitForSecurityDisconnect()
         {
-            while (!IsRebootComplete && _rebootConnType != ConnectionType.Tcpip)
+            while (!IsRebootComplete && _rebootConnType != ConnectionType.TCPIP)
             {
                 await Task.Delay(500).ConfigureAwait(false);
             }
@@ -707,7 +707,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #region Stop Panel Updates
                 switch (Model.Connection.ConnectionType)
                 {
-                    case ConnectionType.Tcpip:
+                    case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -715,7 +715,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         break;
                     case ConnectionType.Bluetooth:
                         break;
-                    case ConnectionType.Usb:
+                    case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -888,9 +888,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // never restarts panel polling here. Modem and all other links restart at once.
             switch (cConnType)
             {
-                case ConnectionType.Tcpip:
+                case ConnectionType.TCPIP:
                     await Task.Delay(5000);
-                    if (_rebootConnType == ConnectionType.Tcpip)
+                    if (_rebootConnType == ConnectionType.TCPIP)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
@@ -898,9 +898,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     break;
                 case ConnectionType.Bluetooth:
                     break;
-                case ConnectionType.Usb:
+                case ConnectionType.USB:
                     await Task.Delay(6000);
-                    if (_rebootConnType == ConnectionType.Usb)
+                    if (_rebootConnType == ConnectionType.USB)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
@@ -936,7 +936,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #region Stop Panel Updates
                 switch (Model.Connection.ConnectionType)
                 {
-                    case ConnectionType.Tcpip:
+                    case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -944,7 +944,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         break;
                     case ConnectionType.Bluetooth:
                         break;
-                    case ConnectionType.Usb:
+                    case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -1076,9 +1076,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             #region Start Panel Update
             switch (cConnType)
             {
-                case ConnectionType.Tcpip:
+                case ConnectionType.TCPIP:
                     await Task.Delay(5000);
-                    if (_rebootConnType == ConnectionType.Tcpip)
+                    if (_rebootConnType == ConnectionType.TCPIP)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
@@ -1086,9 +1086,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     break;
                 case ConnectionType.Bluetooth:
                     break;
-                case ConnectionType.Usb:
+                case ConnectionType.USB:
                     await Task.Delay(6000);
-                    if (_rebootConnType == ConnectionType.Usb)
+                    if (_rebootConnType == ConnectionType.USB)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
@@ -1120,7 +1120,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #region Stop Panel Updates
                 switch (Model.Connection.ConnectionType)
                 {
-                    case ConnectionType.Tcpip:
+                    case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -1128,7 +1128,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         break;
                     case ConnectionType.Bluetooth:
                         break;
-                    case ConnectionType.Usb:
+                    case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
                             await OnStopPanelUpdate().ConfigureAwait(false);
@@ -1231,9 +1231,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             #region Start Panel Update
             switch (cConnType)
             {
-                case ConnectionType.Tcpip:
+                case ConnectionType.TCPIP:
                     await Task.Delay(5000);
-                    if (_rebootConnType == ConnectionType.Tcpip)
+                    if (_rebootConnType == ConnectionType.TCPIP)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
@@ -1241,9 +1241,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     break;
                 case ConnectionType.Bluetooth:
                     break;
-                case ConnectionType.Usb:
+                case ConnectionType.USB:
                     await Task.Delay(6000);
-                    if (_rebootConnType == ConnectionType.Usb)
+                    if (_rebootConnType == ConnectionType.USB)
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }

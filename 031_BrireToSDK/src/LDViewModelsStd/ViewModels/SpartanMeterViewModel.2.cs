@@ -150,7 +150,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // this pipeline.
                 this.WhenAnyValue(x => x.MyModel.Connection)
                     .DistinctUntilChanged()
-                    .Select(y => ConnectionType.Usb == y.ConnectionType)
+                    .Select(y => ConnectionType.USB == y.ConnectionType)
                     .Do(z =>
                         {
                             IsUsbConnection = z;

@@ -215,10 +215,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Any state other than RUNNING or PAUSED shows as "Stop".
             switch (Model.MeterRunState)
             {
-                case RunState.RUNNING:
+                case RunState.Running:
                     runTimeState = "Run";
                     break;
-                case RunState.PAUSED:
+                case RunState.Paused:
                     runTimeState = "Pause";
                     break;
             }
@@ -652,22 +652,22 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // so pausing a stopped or paused meter is a no-op.
             switch (state)
             {
-                case RunState.RUNNING:
+                case RunState.Running:
                     if (state != currentState)
                     {
                         result.FromRawResponse(await Model.RunAsync());
                     }
 
                     break;
-                case RunState.STOPPED:
+                case RunState.Stopped:
                     if (state != currentState)
                     {
                         result.FromRawResponse(await Model.StopAsync());
                     }
 
                     break;
-                case RunState.PAUSED:
-                    if (currentState == RunState.RUNNING)
+                case RunState.Paused:
+                    if (currentState == RunState.Running)
                     {
                         result.FromRawResponse(await Model.PauseAsync());
                     }
@@ -801,7 +801,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // a file first.
                 if ((uft != UpdateFileType.FW_DustLX &&
                      uft != UpdateFileType.FW_HD_BULK_UPDATE &&
-                     uft != UpdateFileType.UNKNOWN) || !string.IsNullOrEmpty(filePath))
+                     uft != UpdateFileType.Unknown) || !string.IsNullOrEmpty(filePath))
                 {
                     UpdateProgressMessage = Resources.GIDS_M_WRITING_PACKETS;
                     UpdateMeter updated = MyModel.WriteToMeter2(filePath, new Progress<ProgressEventArgs>(OnUpdateProgress), uft);

@@ -292,7 +292,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
       try {
         // Wifi counts as offline here, the same as no connection or an offline connection.
         bool isOffline = connection is OfflineConnection || ConnectionType.None == connection?.ConnectionType ||
-                         ConnectionType.Wifi == connection?.ConnectionType;
+                         ConnectionType.WiFi == connection?.ConnectionType;
         switch (updated.UpdateStage) {
           case UpdateProgressStage.DeviceAcknowledged: {
             // After acknowledgement, losing the connection moves the update on to Online, which
@@ -364,7 +364,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
         int? nullable = (int?) UserInfo?["Perm"];
         int _ = nullable.GetValueOrDefault();
       }
-      bool isUsb = ConnectionType.Usb == Model.Connection.ConnectionType;
+      bool isUsb = ConnectionType.USB == Model.Connection.ConnectionType;
       bool flag;
       bool flag2 = await VersionGreaterOrEqualTo(Model.FirmwareVersion, "1.110").ConfigureAwait(false);
       MultiSelectEvent multiSelectEvent = eventType;
