@@ -12,15 +12,15 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.ViewModels;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.SDK.LDDialogServiceStd;
-using BrireTo.SDK.VelveDor.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using System.Reactive.Threading.Tasks;
 
-namespace BrireTo.SDK.VelveDor.Base
+namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase: MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T>: MeterViewModelBase, ISpartanMeterViewModel
     {
         #region Properties
 
@@ -61,7 +61,8 @@ namespace BrireTo.SDK.VelveDor.Base
         }
 
         /// <inheritdoc />
-        public ISpartanMeterModel MyModel => Model as ISpartanMeterModel;
+        public T MyModel => Model as T;
+        ISpartanMeterModel ISpartanMeterViewModel<ISpartanMeterModel>.MyModel => MyModel;
         public UpdateType LastUpdateType { get; set; }
         public bool IsDfuMode { get; set; } = false;
         public UpdateType UpdateType { get; set; }
