@@ -45,7 +45,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             if (ignoreEditBands)
             {
                 // Marks that the rows below were computed without excluding the edit-band intervals.
-                range[r, c, r, c + LDConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
+                range[r, c, r, c + SpartanConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
                     Color.FromArgb(255, 0xC4, 0x62, 0x00);   // dark amber
             }
             r++;
@@ -73,25 +73,25 @@ namespace BrireTo.SelmeVex.DrasaVex
             range[++r, c].Formula = headStr;
             d = rec.GetPaHrMagnitude((float)projectedDose, ref q, ref measUnits);
             range[r, c + 1].Formula = d.ToString();
-            range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format12, true);
+            range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.F3, true);
             range[r, c + 2].Formula = measUnits;
             // The 8 and 40 exposure rows appear only when the dose option bit is set in
             // PurOptions; the label suffix matches the argument given to GetSE.
-            if ((rec.PurOptions & (uint)PURCHASE_OPTIONS.OPT_DOSE) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.Dose) > 0)
             {
                 var hSt = headStr + "8";
                 range[++r, c].Formula = hSt;
                 projectedDose = rec.GetSE(8);
                 d = rec.GetPaHrMagnitude((float)projectedDose, ref q, ref measUnits);
                 range[r, c + 1].Formula = d.ToString();
-                range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format12, true);
+                range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.F3, true);
                 range[r, c + 2].Formula = measUnits;
                 hSt = headStr + "40";
                 range[++r, c].Formula = hSt;
                 projectedDose = rec.GetSE(40);
                 d = rec.GetPaHrMagnitude((float)projectedDose, ref q, ref measUnits);
                 range[r, c + 1].Formula = d.ToString();
-                range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format12, true);
+                range[r, c + 1].NumberFormat = LDCore.GetExcelFormatString(FormatType.F3, true);
                 range[r, c + 2].Formula = measUnits;
             }
             // measUnits was overwritten by GetPaHrMagnitude above, so it is reset to dB before the
@@ -154,13 +154,13 @@ namespace BrireTo.SelmeVex.DrasaVex
             range[r, c + 3].Formula = measUnits;
             // The level values sit in column c + 2 and the units in c + 3, one column further
             // right than the Leq rows, because these rows hold a timestamp in c + 1.
-            range[firstValheadStr, c + 2, r, c + 2].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format10, true);
+            range[firstValheadStr, c + 2, r, c + 2].NumberFormat = LDCore.GetExcelFormatString(FormatType.F1, true);
             range[firstValheadStr, c + 2, r, c + 2].HorizontalAlignment = HAlign.Right;
             range[firstValheadStr, c + 3, r, c + 3].HorizontalAlignment = HAlign.Left;
             measUnits = "dB";
 
             //=================================================   community noise   =============================
-            if ((rec.PurOptions & (uint)PURCHASE_OPTIONS.OPT_DAILY) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.Community) > 0)
             {
                 // The community-noise rows are written only when the daily option bit is set and
                 // the day value is valid. In either case one blank row follows.
@@ -299,7 +299,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             //=========================================
             r++;
             measUnits = "dB";
-            if ((rec.PurOptions & (uint)PURCHASE_OPTIONS.OPT_DOSE) > 0)
+            if ((rec.PurOptions & (uint)PurchasedOption.Dose) > 0)
             {
                 // The dose block is written only when at least one of the first two TWA values is
                 // valid.
@@ -315,7 +315,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     {
                         d = rec.GetDose(i);
                         range[r, col].Formula = d.ToString();
-                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format11, true);
+                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.F2, true);
                     }
                     range[r, col].Formula = measUnits;
                     firstValheadStr = r;
@@ -327,7 +327,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     {
                         d = rec.GetProjectedDose(i);
                         range[r, col].Formula = d.ToString();
-                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format11, true);
+                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.F2, true);
                     }
                     range[r, col].Formula = measUnits;
                     measUnits = "dB";
@@ -336,7 +336,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     {
                         d = rec.TWA[i];
                         range[r, col].Formula = d.ToString();
-                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format10, true);
+                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.F1, true);
                     }
                     range[r, col].Formula = measUnits;
                     range[++r, c].Formula = "TWA (t)";
@@ -344,7 +344,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     {
                         d = rec.GetCritTwa(i);
                         range[r, col].Formula = d.ToString();
-                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format10, true);
+                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.F1, true);
                     }
                     range[r, col].Formula = measUnits;
                     range[++r, c].Formula = "Lep (t)";
@@ -352,7 +352,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     {
                         d = rec.GetLepd(i);
                         range[r, col].Formula = d.ToString();
-                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.Format10, true);
+                        range[r, col].NumberFormat = LDCore.GetExcelFormatString(FormatType.F1, true);
                     }
                     range[r, col].Formula = measUnits;
                     // Values are right-aligned and the unit column is left-aligned across every

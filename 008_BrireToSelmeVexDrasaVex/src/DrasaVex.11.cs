@@ -117,15 +117,15 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                               $" ({count} {Resources.GIDS_samples}, " +
                               $"Period: {samplePeriodStr})";
                 r++;
-                AddSectionHeadingRow(ws, r, c, heading, LDConstants.SpreadsheetDefaultLastColumn - 1);
+                AddSectionHeadingRow(ws, r, c, heading, SpartanConstants.SpreadsheetDefaultLastColumn - 1);
                 if (ignoreEditBands)
                 {
-                    cells[r, c, r, c + LDConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
+                    cells[r, c, r, c + SpartanConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
                         Color.FromArgb(255, 196, 98, 0);  // orange for edits ignored
                 }
                 else
                 {
-                    cells[r, c, r, c + LDConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
+                    cells[r, c, r, c + SpartanConstants.SpreadsheetDefaultLastColumn - 1].Interior.Color =
                         Color.FromArgb(255, 102, 0, 0);  // dark reddish-brown
                 }
                 var startRow = r;
@@ -150,7 +150,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                     var detector = rec.Integration == IntegrationMethod.Linear
                                         ? -1
                                         : (int)rec.DetectorIndex;
-                    ws_string = SlmLegacy.MakeLWeightDetectorString((int)rmsWeight, detector);
+                    ws_string = SlmLegacy.MakeLWeightDetectorString((int)rmsWeight, detector, "");
 
                     // Set up the percentile Ln rows and data
                     for (int row = 0; row < SlmConstants.NumLns; row++)
@@ -446,7 +446,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
             {
                 LDWorkbookView.GetLock();
                 var ws = LDWorkbookView.ActiveWorkbook.ActiveWorksheet;
-                if ((SlmRec != null && SlmRec.Mode == InstrumentMode.NORMAL) || SpartanRec != null)
+                if ((SlmRec != null && SlmRec.Mode == InstrumentMode.Slm) || SpartanRec != null)
                 {
                     InsertCommentVisible = System.Windows.Visibility.Visible;
                     bool eligibleSheet = false;

@@ -1,6 +1,7 @@
 namespace BrireTo.SelmeVex.DrasaVex
 {
     using System;
+    using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
     using System.Collections.Generic;
     using System.Linq;
     using System.Resources;
@@ -131,7 +132,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                         }
                         else
                         {
-                            _log?.Write(LogLevel.Information, "Failed to extract Unix TimeStamp from Date/Time");
+                            _log?.Write(LogLevel.Info, "Failed to extract Unix TimeStamp from Date/Time");
                         }
                     }
                     catch (Exception ex)
@@ -186,11 +187,11 @@ namespace BrireTo.SelmeVex.DrasaVex
             MeterType? meterType = null;
             if (SlmRec != null)
             {
-                meterType = MeterType.eRecSLM;
+                meterType = MeterType.SLM;
             }
             else if (HvmRec != null)
             {
-                meterType = MeterType.eRecHVM;
+                meterType = MeterType.HVM200;
             }
             else if (SpartanRec != null)
             {
@@ -198,15 +199,15 @@ namespace BrireTo.SelmeVex.DrasaVex
                 // model string contains more than one of them.
                 if (SpartanRec.Model.Contains("821"))
                 {
-                    meterType = MeterType.eRecSpartanISO;
+                    meterType = MeterType.M821;
                 }
                 else if (SpartanRec.Model.Contains("721"))
                 {
-                    meterType = MeterType.eRecSpartanHVM721;
+                    meterType = MeterType.M721;
                 }
                 else if (SpartanRec.Model.Contains("730"))
                 {
-                    meterType = MeterType.eRecSpartanSLM;
+                    meterType = MeterType.M730;
                 }
             }
             else
@@ -581,7 +582,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 
                 // For levels at or above Level 3 the required band range is taken from the Level 1
                 // grade, using octave or third-octave limits to match the bandwidth.
-                if (Rt60Bandwidth.eRt60Octave_Band == slmRecord.Rt60Bandwidth)    // Octave
+                if (Rt60Bandwidth.FullOctave == slmRecord.Rt60Bandwidth)    // Octave
                 {
                     if (RT60GradeActual >= Rt60MeasurementGrade.eRT60Level3)
                     {
@@ -652,7 +653,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     // Events we do not wish to include in the average appear
                     // with an X in the right most cell.
                     int jqlNumRows = slmRecord.MeasProperties.HighestFrequency.data - slmRecord.MeasProperties.LowestFrequency.data;
-                    if (slmRecord.MeasProperties.RT60_Bandwidth.data == (int)Rt60Bandwidth.eRt60Octave_Band)
+                    if (slmRecord.MeasProperties.RT60_Bandwidth.data == (int)Rt60Bandwidth.FullOctave)
                     {
                         jqlNumRows /= 3;
                     }

@@ -107,9 +107,9 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                     // A missing metric maps to column 0, the first column. Flash and speaker
                     // columns are guarded by "> 0", but metricIdx is not, so without the protocol
                     // metric the overload test reads column 0 of every row.
-                    int metricIdx = (int)(record.MetricMetaMapping.Where(x => x.Id == MetricId.MetricSpkrProtocol).FirstOrDefault()?.Column ?? 0);
-                    int flashOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.MetricFlashOk).FirstOrDefault()?.Column ?? 0);
-                    int speakerOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.MetricSpeakerOk).FirstOrDefault()?.Column ?? 0);
+                    int metricIdx = (int)(record.MetricMetaMapping.Where(x => x.Id == MetricId.Overload).FirstOrDefault()?.Column ?? 0);
+                    int flashOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.Bump).FirstOrDefault()?.Column ?? 0);
+                    int speakerOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.Motion).FirstOrDefault()?.Column ?? 0);
 
                     #region Logic to check if motion was detected for X minutes of no-motion
                     for (int rowIDX = 1; rowIDX < numRows; rowIDX++)

@@ -41,7 +41,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 
                         if (SlmRec != null)
                         {
-                            if (SlmRec.Mode == InstrumentMode.Rt60
+                            if (SlmRec.Mode == InstrumentMode.RT60
                                 && SlmRec.MetaRec.Rt60DecayBlock.Decays.Count > 0)
                             {
                                 UpdateRt60EnsembleSection(SlmRec);
@@ -423,8 +423,8 @@ namespace BrireTo.SelmeVex.DrasaVex
 
                                     switch (kvp.Value.Action)
                                     {
-                                        case EditBandAction.Excluded:
-                                            // excludeOnly is true only for the last band in
+                                        case EditBandAction.Offset:
+                                            // lastBand is true only for the last band in
                                             // enumeration order. With three bands, count runs 0,
                                             // 1, 2, so only the call where count is 2 passes true.
                                             AdjustSection(kvp.Value.Id,
@@ -434,12 +434,12 @@ namespace BrireTo.SelmeVex.DrasaVex
                                                     kvp.Value.Offset,
                                                     kvp.Value.PrevOffset,
                                                     devtype,
-                                                 NoOffset: false,
-                                                 excludeOnly: count == (numeditBands-1));
+                                                 exclude: false,
+                                                 lastBand: count == (numeditBands-1));
                                             break;
-                                        case EditBandAction.DeFacto:
-                                            // DeFacto bands go through the same call as Excluded
-                                            // bands, except that NoOffset is true. Any other
+                                        case EditBandAction.Exclude:
+                                            // Exclude bands go through the same call as Offset
+                                            // bands, except that exclude is true. Any other
                                             // action leaves the band unapplied, but count still
                                             // advances.
                                             AdjustSection(kvp.Value.Id,
@@ -449,8 +449,8 @@ namespace BrireTo.SelmeVex.DrasaVex
                                                  kvp.Value.Offset,
                                                  kvp.Value.PrevOffset,
                                                  devtype,
-                                                 NoOffset: true,
-                                                 excludeOnly: count == (numeditBands-1));
+                                                 exclude: true,
+                                                 lastBand: count == (numeditBands-1));
                                             break;
                                     }
                                     count++;

@@ -103,7 +103,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                 {
                     if (devType == DeviceType.Slm)
                     {
-                        this.SlmRec.TimeHistOptions.BuildTHItemInfoList(this.SlmRec, true);
+                        TimeHistoryOptions.BuildTHItemInfoList(this.SlmRec, true);
 
                         // Calculate the number of names based on the THMngr values
                         names =
@@ -220,7 +220,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                             .ToList())
                     {
                         if (
-                            this.SlmRec.MetaRec.EditBandBlock.EditBands[id].Action == EditBandAction.Disable
+                            this.SlmRec.MetaRec.EditBandBlock.EditBands[id].Action == EditBandAction.Remove
                         )
                         {
                             this.SlmRec.MetaRec.EditBandBlock.EditBands.Remove(id);
@@ -235,7 +235,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                     // reports it to the user.
                     if (
                         this.SpartanRec.MetaRec.EditBandBlock.EditBands[bandId].Action
-                        == EditBandAction.Disable
+                        == EditBandAction.Remove
                     )
                     {
                         // The EditBand has to be moved or restored, so the editband ID changes when these band types are applied.
@@ -623,7 +623,8 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                 begin,
                 (beginTimeHist.Timestamp * 1000L) + (beginTimeHist.Tms ?? 0),
                 end,
-                (endTimeHist.Timestamp * 1000L) + (endTimeHist.Tms ?? 0));
+                (endTimeHist.Timestamp * 1000L) + (endTimeHist.Tms ?? 0),
+                0f);
 
             // If an id is already present, the band is silently skipped and the record is not
             // flagged as modified.
@@ -700,7 +701,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
             double sumPk;
             // In HVM_VC mode each axis is weighted by its Sum_X/Y/Z factor before the vector sum.
             // Both modes sum in m/s² and then convert back to the display unit.
-            if (OperatingMode.HVM_VC == this.HvmRec.Mode)
+            if (OperatingMode.WholeBody == this.HvmRec.Mode)
             {
                 sum =
                     (Math.Sqrt(

@@ -379,7 +379,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                  limitedPeakSum = _limiter(valueOffset + HvmRec.HVMSampleData[i].PeakSum);
 
           // extract HVM2 EU-specific info...
-          if (HvmRec.Model.Contains("HVM2") || HvmRec.DeviceType == HvmType.Hvm2Eh)
+          if (HvmRec.Model.Contains("HVM2") || HvmRec.DeviceType == HvmType.HVM200)
           {
             // VDV accumulates fourth powers; negative readings are clipped to zero first so they
             // add nothing.
@@ -489,7 +489,7 @@ namespace BrireTo.SelmeVex.DrasaVex
           case OperatingMode.HandArm:
             CalculateHandArmMetrics(expLimit, actLimit, seconds);
             break;
-          case OperatingMode.SeatedBackRest:
+          case OperatingMode.WholeBody:
             CalculateWholeBodyMetrics(xVDVSum: maxXVDVSum, yVDVSum: maxYVDVSum, zVDVSum: maxZVDVSum, 
               expLimit: expLimit, actLimit: actLimit, seconds: seconds);
             break;
@@ -627,8 +627,8 @@ namespace BrireTo.SelmeVex.DrasaVex
           LDWorkbookView.ActiveWorksheet = modifiedSummary;
         }
         var rowCount = SpartanRec.MeterType.Is730()  ? 
-          AddEditBandResultsSection730(modifiedSummary, SpartanRec) :
-          AddEditBandResultsSectionX21(modifiedSummary, SpartanRec);
+          AddEditBandResultsSection730(modifiedSummary, SpartanRec, 0) :
+          AddEditBandResultsSectionX21(modifiedSummary, SpartanRec, 0);
         // clean up remaining cells not taken up by data...
         modifiedSummary.Cells[0, 0, rowCount, SpartanConstants.SpreadsheetDefaultLastColumn].Columns.AutoFit();
         // Bolds and left-aligns the first column of the rows the section wrote.

@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 							// full time history.
 							ModifiedSlmRecord.MetaRec.EditBandBlock.EditBands.Clear();
 						}
-						IList<stTHItemInfo_t> thValueArray = SlmRec.TimeHistOptions.BuildTHItemInfoList(SlmRec, true, false);
+						IList<stTHItemInfo_t> thValueArray = TimeHistoryOptions.BuildTHItemInfoList(SlmRec, true);
 						int numThMetrics = SlmRec.THMngr.NumFloatVals;
 
 						//build metrics lists
@@ -69,7 +69,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 						try
 						{
 							// Get metrics
-							if (SlmRec!.MeterType == MeterType.LxT1 | SlmRec!.MeterType == MeterType.LxT2)
+							if (SlmRec!.MeterType == MeterType.LxT | SlmRec!.MeterType == MeterType.LxTse)
 							{
 								GetLxTMetrics(THMetricsList, out commNoiseLeqIndex);
 							}
@@ -112,7 +112,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 							ModifiedSlmRecord.DailyNoise = dailyValues;
 
 							// Get Mand Ms
-							if (SlmRec!.MeterType == MeterType.LxT1 | SlmRec!.MeterType == MeterType.LxT2)
+							if (SlmRec!.MeterType == MeterType.LxT | SlmRec!.MeterType == MeterType.LxTse)
 							{
 								GetLxTMandMs(THMetricsList);
 							}
@@ -127,9 +127,9 @@ namespace BrireTo.SelmeVex.DrasaVex
 							// is stored as InvalidVal, so the array always has two entries.
 							if ((SlmRec.PurOptions & 64u) > 0)
 							{
-								idx = FindMetricInList(THMetricsList, THOptionId.Dose1);
+								idx = FindMetricInList(THMetricsList, THOptionId.LTWA1);
 								float valDose1 = idx >= 0 ? (float)THMetricsList[idx].Value : LDConstants.InvalidVal;
-								idx = FindMetricInList(THMetricsList, THOptionId.Dose2);
+								idx = FindMetricInList(THMetricsList, THOptionId.LTWA2);
 								float valDose2 = idx >= 0 ? (float)THMetricsList[idx].Value : LDConstants.InvalidVal;
 
 								ModifiedSlmRecord.TWA = [valDose1, valDose2];
@@ -205,9 +205,9 @@ namespace BrireTo.SelmeVex.DrasaVex
 					switch (thItems[i].id)                                   // Process by metric (switch)
 					{
 						case THOptionId.Leq://Leq
-						case THOptionId.LAeq:
-						case THOptionId.LCeq:
-						case THOptionId.LZeq:
+						case THOptionId.LeqA:
+						case THOptionId.LeqC:
+						case THOptionId.LeqZ:
 							// Leq-type items accumulate energy: each level L adds 10^(L/10), and
 							// the finish step turns the mean back to dB. For example, 60 and 70 dB
 							// give 10*log10((1e6+1e7)/2) ≈ 67.4 dB, not the arithmetic 65.
@@ -223,15 +223,15 @@ namespace BrireTo.SelmeVex.DrasaVex
 							break;
 
 						case THOptionId.Lmax://category Max
-						case THOptionId.LAS_Max:
-						case THOptionId.LAF_Max:
-						case THOptionId.LAI_Max:
-						case THOptionId.LCS_Max:
-						case THOptionId.LCF_Max:
-						case THOptionId.LCI_Max:
-						case THOptionId.LZS_Max:
-						case THOptionId.LZF_Max:
-						case THOptionId.LZI_Max:
+						case THOptionId.SlowLmaxA:
+						case THOptionId.FastLmaxA:
+						case THOptionId.ImpLmaxA:
+						case THOptionId.SlowLmaxC:
+						case THOptionId.FastLmaxC:
+						case THOptionId.ImpLmaxC:
+						case THOptionId.SlowLmaxZ:
+						case THOptionId.FastLmaxZ:
+						case THOptionId.ImpLmaxZ:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double mx) =>
 							{
 								return curVal >= mx ? curVal : mx;
@@ -244,15 +244,15 @@ namespace BrireTo.SelmeVex.DrasaVex
 							break;
 
 						case THOptionId.Lmin:// category Min
-						case THOptionId.LAS_Min:
-						case THOptionId.LAF_Min:
-						case THOptionId.LAI_Min:
-						case THOptionId.LCS_Min:
-						case THOptionId.LCF_Min:
-						case THOptionId.LCI_Min:
-						case THOptionId.LZS_Min:
-						case THOptionId.LZF_Min:
-						case THOptionId.LZI_Min:
+						case THOptionId.SlowLminA:
+						case THOptionId.FastLminA:
+						case THOptionId.ImpLminA:
+						case THOptionId.SlowLminC:
+						case THOptionId.FastLminC:
+						case THOptionId.ImpLminC:
+						case THOptionId.SlowLminZ:
+						case THOptionId.FastLminZ:
+						case THOptionId.ImpLminZ:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double mn) =>
 							{
 								// An accumulator of exactly 0 is read as "no value yet", so the
@@ -270,9 +270,9 @@ namespace BrireTo.SelmeVex.DrasaVex
 							break;
 
 						case THOptionId.Lpeak:// category Peak
-						case THOptionId.LAeqpk:
-						case THOptionId.LCeqpk:
-						case THOptionId.LZeqpk:
+						case THOptionId.PeakA:
+						case THOptionId.PeakC:
+						case THOptionId.PeakZ:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double mx) =>
 							{
 								return curVal >= mx ? curVal : mx;
@@ -284,7 +284,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 							thMetricList.Add(THMetric);
 							break;
 
-						case THOptionId.Dose1:
+						case THOptionId.LTWA1:
 							// The divisor is the exchange rate divided by log10(2), so an increase
 							// of one exchange rate doubles the energy term. For example, 3 dB
 							// gives 10, 4 dB gives 13.288, 5 dB gives 16.61 and 6 dB gives 20. Any
@@ -309,7 +309,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 							thMetricList.Add(THMetric);
 							break;
 
-						case THOptionId.Dose2:
+						case THOptionId.LTWA2:
 							// This uses the same exchange-rate mapping as Dose1, applied to the
 							// second dose setup.
 							double exchVal2 = 0.0; //5 dB is 0;  15 is 1;  12 is 2; 10 is 3
@@ -343,10 +343,10 @@ namespace BrireTo.SelmeVex.DrasaVex
 							thMetricList.Add(THMetric);
 							break;
 
-						case THOptionId.LAS:
-						case THOptionId.LCS:
-						case THOptionId.LZS:
-						case THOptionId.SPLS:
+						case THOptionId.ASlowSPL:
+						case THOptionId.CSlowSPL:
+						case THOptionId.ZSlowSPL:
+						case THOptionId.Wslowspl:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double smd) =>
 							{
 								return smd + Math.Pow(10.0, curVal / 10.0);
@@ -358,10 +358,10 @@ namespace BrireTo.SelmeVex.DrasaVex
 							thMetricList.Add(THMetric);
 							break;
 
-						case THOptionId.LAF:
-						case THOptionId.LCF:
-						case THOptionId.LZF:
-						case THOptionId.SPLF:
+						case THOptionId.AFastSPL:
+						case THOptionId.CFastSPL:
+						case THOptionId.ZFastSPL:
+						case THOptionId.Wfastspl:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double smd) =>
 							{
 								return smd + Math.Pow(10.0, curVal / 10.0);
@@ -373,10 +373,10 @@ namespace BrireTo.SelmeVex.DrasaVex
 							thMetricList.Add(THMetric);
 							break;
 
-						case THOptionId.LAI:
-						case THOptionId.LCI:
-						case THOptionId.LZI:
-						case THOptionId.SPLI:
+						case THOptionId.AImplSPL:
+						case THOptionId.CImplSPL:
+						case THOptionId.ZImplSPL:
+						case THOptionId.Wimplspl:
 							THMetric = new TimeHistoryMetric(thItems[i].id, idx, (double curVal, double smd) =>
 							{
 								return smd + Math.Pow(10.0, curVal / 10.0);
@@ -407,7 +407,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 				// This is logged only and no metrics are built, so every later lookup finds
 				// nothing and the fields become InvalidVal.
 				string message = $"DrasaVex.cs: {DateTime.Now} -- The length of the array 'thItems' < numThMetrics, which should never happen!";
-				_logProvider?.GetLog(LogType.File).Write(LogLevel.Error, message);
+				_logProvider?.GetLog(LogType.FileProcessing).Write(LogLevel.Error, message);
 
 			}
 		}
@@ -431,9 +431,9 @@ namespace BrireTo.SelmeVex.DrasaVex
 			// Only the weighting prefix is matched, because the detector part of the tag varies.
 			switch (tag.Substring(0, 2))
 			{
-				case "LA": id = THOptionId.LAeq; break;
-				case "LC": id = THOptionId.LCeq; break;
-				case "LZ": id = THOptionId.LZeq; break;
+				case "LA": id = THOptionId.LeqA; break;
+				case "LC": id = THOptionId.LeqC; break;
+				case "LZ": id = THOptionId.LeqZ; break;
 				// For an unknown weighting, id stays 0 and the lookup below then searches for that
 				// id.
 				default:
@@ -451,9 +451,9 @@ namespace BrireTo.SelmeVex.DrasaVex
 			tag = Anal.SlmLegacy.MakeLWeightDetectorString(pkWichIdx, -99, "pk");
 			switch (tag)
 			{
-				case "LApk": id = THOptionId.LAeqpk; break;
-				case "LCpk": id = THOptionId.LCeqpk; break;
-				case "LZpk": id = THOptionId.LZeqpk; break;
+				case "LApk": id = THOptionId.PeakA; break;
+				case "LCpk": id = THOptionId.PeakC; break;
+				case "LZpk": id = THOptionId.PeakZ; break;
 				// For an unmatched tag, id keeps its earlier Leq value, so the peak lookup may
 				// return the Leq metric.
 				default:
@@ -471,20 +471,20 @@ namespace BrireTo.SelmeVex.DrasaVex
 			tag = Anal.SlmLegacy.MakeLWeightDetectorString(rmsWichIdx, wi, "max");
 			switch (tag)
 			{
-				case "LASmax": id = THOptionId.LAS_Max; break;
-				case "LAFmax": id = THOptionId.LAF_Max; break;
-				case "LAImax": id = THOptionId.LAI_Max; break;
-				case "LCSmax": id = THOptionId.LCS_Max; break;
-				case "LCFmax": id = THOptionId.LCF_Max; break;
-				case "LCImax": id = THOptionId.LCI_Max; break;
-				case "LZSmax": id = THOptionId.LZS_Max; break;
-				case "LZFmax": id = THOptionId.LZF_Max; break;
-				case "LZImax": id = THOptionId.LZI_Max; break;
+				case "LASmax": id = THOptionId.SlowLmaxA; break;
+				case "LAFmax": id = THOptionId.FastLmaxA; break;
+				case "LAImax": id = THOptionId.ImpLmaxA; break;
+				case "LCSmax": id = THOptionId.SlowLmaxC; break;
+				case "LCFmax": id = THOptionId.FastLmaxC; break;
+				case "LCImax": id = THOptionId.ImpLmaxC; break;
+				case "LZSmax": id = THOptionId.SlowLmaxZ; break;
+				case "LZFmax": id = THOptionId.FastLmaxZ; break;
+				case "LZImax": id = THOptionId.ImpLmaxZ; break;
 
 				// Tags without a detector letter map to the slow-weighted item.
-				case "LAmax": id = THOptionId.LAS_Max; break;
-				case "LCmax": id = THOptionId.LCS_Max; break;
-				case "LZmax": id = THOptionId.LZS_Max; break;
+				case "LAmax": id = THOptionId.SlowLmaxA; break;
+				case "LCmax": id = THOptionId.SlowLmaxC; break;
+				case "LZmax": id = THOptionId.SlowLmaxZ; break;
 				// For an unmatched tag, id keeps the peak id from the previous step.
 				default:
 					string errstr = string.Format("Lweq(max) value not found for {0}", tag);
@@ -498,20 +498,20 @@ namespace BrireTo.SelmeVex.DrasaVex
 			tag = Anal.SlmLegacy.MakeLWeightDetectorString(rmsWichIdx, wi, "min");
 			switch (tag)
 			{
-				case "LASmin": id = THOptionId.LAS_Min; break;
-				case "LAFmin": id = THOptionId.LAF_Min; break;
-				case "LAImin": id = THOptionId.LAI_Min; break;
-				case "LCSmin": id = THOptionId.LCS_Min; break;
-				case "LCFmin": id = THOptionId.LCF_Min; break;
-				case "LCImin": id = THOptionId.LCI_Min; break;
-				case "LZSmin": id = THOptionId.LZS_Min; break;
-				case "LZFmin": id = THOptionId.LZF_Min; break;
-				case "LZImin": id = THOptionId.LZI_Min; break;
+				case "LASmin": id = THOptionId.SlowLminA; break;
+				case "LAFmin": id = THOptionId.FastLminA; break;
+				case "LAImin": id = THOptionId.ImpLminA; break;
+				case "LCSmin": id = THOptionId.SlowLminC; break;
+				case "LCFmin": id = THOptionId.FastLminC; break;
+				case "LCImin": id = THOptionId.ImpLminC; break;
+				case "LZSmin": id = THOptionId.SlowLminZ; break;
+				case "LZFmin": id = THOptionId.FastLminZ; break;
+				case "LZImin": id = THOptionId.ImpLminZ; break;
 
 				// Tags without a detector letter map to the slow-weighted item, as with max.
-				case "LAmin": id = THOptionId.LAS_Min; break;
-				case "LCmin": id = THOptionId.LCS_Min; break;
-				case "LZmin": id = THOptionId.LZS_Min; break;
+				case "LAmin": id = THOptionId.SlowLminA; break;
+				case "LCmin": id = THOptionId.SlowLminC; break;
+				case "LZmin": id = THOptionId.SlowLminZ; break;
 				// For an unmatched tag, id keeps the max id from the previous step.
 				default:
 					string errstr = string.Format("Lweq(min) value not found for {0}", tag);

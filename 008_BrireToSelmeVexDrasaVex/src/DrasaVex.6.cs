@@ -22,13 +22,13 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
     /// </summary>
     private void Get831MandMs(List<TimeHistoryMetric> thMetricList)
     {
-        var mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeqC);
+        var mindex = FindMetricInList(thMetricList, THOptionId.LeqC);
         ModifiedSlmRecord.LCeq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
 
-        mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeqA);
+        mindex = FindMetricInList(thMetricList, THOptionId.LeqA);
         ModifiedSlmRecord.LAeq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
 
-        mindex = FindMetricInList(thMetricList, THOptionId.Cminusa);
+        mindex = FindMetricInList(thMetricList, THOptionId.CMinusA);
         // This is always the difference of the two levels set just above, so it must stay after
         // both of them. If either level is InvalidVal, the difference is built from that value
         // too.
@@ -40,78 +40,78 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.a.linear.level = ModifiedSlmRecord.LAeq;
         slm.c.linear.level = ModifiedSlmRecord.LCeq;
 
-        mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeqZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.LeqZ);
         slm.z.linear.level = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqSlowA);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLmaxA);
         slm.a.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         // A missing metric gives time 0. A found time passes through int before uint, so a time
         // beyond the int range does not survive the cast.
         slm.a.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqSlowC);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLmaxC);
         slm.c.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqSlowZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLmaxZ);
         slm.z.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqFastA);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLmaxA);
         slm.a.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqFastC);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLmaxC);
         slm.c.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqFastZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLmaxZ);
         slm.z.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqImpulseA);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLmaxA);
         slm.a.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqImpulseC);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLmaxC);
         slm.c.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeqImpulseZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLmaxZ);
         slm.z.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqSlowA);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLminA);
         slm.a.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqSlowC);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLminC);
         slm.c.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqSlowZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.SlowLminZ);
         slm.z.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqFastA);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLminA);
         slm.a.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqFastC);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLminC);
         slm.c.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqFastZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.FastLminZ);
         slm.z.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqImpulseA);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLminA);
         slm.a.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqImpulseC);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLminC);
         slm.c.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeqImpulseZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.ImpLminZ);
         slm.z.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeakA);
+        mindex = FindMetricInList(thMetricList, THOptionId.PeakA);
         slm.a.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.a.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeakC);
+        mindex = FindMetricInList(thMetricList, THOptionId.PeakC);
         slm.c.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.c.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
-        mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeakZ);
+        mindex = FindMetricInList(thMetricList, THOptionId.PeakZ);
         slm.z.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         slm.z.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
 
@@ -141,19 +141,19 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         // method.
         if (rmsweightindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Leq);
             ModifiedSlmRecord.LCeq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         }
 
         if (rmsweightindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Leq);
             ModifiedSlmRecord.LAeq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         }
 
         // Same rule as in Get831MandMs: the difference of the two level fields, taken after both
         // are set.
-        mindex = FindMetricInList(thMetricList, THOptionId.Cminusa);
+        mindex = FindMetricInList(thMetricList, THOptionId.CMinusA);
         ModifiedSlmRecord.CminusA = ModifiedSlmRecord.LCeq - ModifiedSlmRecord.LAeq;
         mindex = FindMetricInList(thMetricList, THOptionId.Wimplminusleq);
         ModifiedSlmRecord.Wimplminusleq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
@@ -167,7 +167,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         // 2.
         mindex = -1;
         if (rmsweightindex == 2)
-            mindex = FindMetricInList(thMetricList, THOptionId.SoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Leq);
         slm.z.linear.level = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
 
         // All three maxima are cleared first, so only the weighting and detector that match are
@@ -180,19 +180,19 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         // mapping is used for the minima below.
         if (rmsweightindex == 0 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.a.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 1 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.c.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 2 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.z.slow.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.slow.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -201,19 +201,19 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.z.fast.max = LDConstants.InvalidVal;
         if (rmsweightindex == 0 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.a.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 1 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.c.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 2 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.z.fast.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.fast.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -223,19 +223,19 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.z.impulse.max = LDConstants.InvalidVal;
         if (rmsweightindex == 0 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.a.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 1 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.c.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 2 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmax);
             slm.z.impulse.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.impulse.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -248,19 +248,19 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.z.slow.min = LDConstants.InvalidVal;
         if (rmsweightindex == 0 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.a.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 1 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.c.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
         else if (rmsweightindex == 2 && detectorindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.z.slow.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.slow.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -270,21 +270,21 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.z.fast.min = LDConstants.InvalidVal;
         if (rmsweightindex == 0 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.a.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (rmsweightindex == 1 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.c.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (rmsweightindex == 2 && detectorindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.z.fast.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.fast.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -294,21 +294,21 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         slm.z.impulse.min = LDConstants.InvalidVal;
         if (rmsweightindex == 0 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.a.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (rmsweightindex == 1 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.c.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (rmsweightindex == 2 && detectorindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MinSoundPresLeq);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lmin);
             slm.z.impulse.min = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.impulse.tmin = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
@@ -321,21 +321,21 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         // A peak weight index outside 0 to 2 leaves all three peak maxima InvalidVal.
         if (peakweightindex == 0)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeak);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lpeak);
             slm.a.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.a.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (peakweightindex == 1)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeak);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lpeak);
             slm.c.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.c.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }
 
         else if (peakweightindex == 2)
         {
-            mindex = FindMetricInList(thMetricList, THOptionId.MaxSoundPresLpeak);
+            mindex = FindMetricInList(thMetricList, THOptionId.Lpeak);
             slm.z.peak.max = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
             slm.z.peak.tmax = (uint)(mindex >= 0 ? (int)thMetricList[mindex].Time : 0);
         }

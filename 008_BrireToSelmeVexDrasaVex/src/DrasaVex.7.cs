@@ -60,9 +60,9 @@ namespace BrireTo.SelmeVex.DrasaVex
             string strL = string.Empty;
             // For Lxx integration the label is always built with the Slow detector. A plain LA, LC
             // or LZ label becomes "LA*eq" and so on.
-            if (rec.MeasProperties.IntegrationInput.data == (byte)SlmForm.Integration_Lxx)
+            if (rec.MeasProperties.IntegrationInput.data == (byte)IntegrationMethod.Exponential)
             {
-                strL = SlmLegacy.MakeLWeightDetectorString(weighting, (int)SlmDetectorType.Slow, "");
+                strL = SlmLegacy.MakeLWeightDetectorString(weighting, (int)DetectorId.Slow, "");
                 if (strL == "LA" || strL == "LC" || strL == "LZ")
                 {
                     strL = strL + "*eq";
@@ -114,7 +114,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             {
                 try
                 {
-                    if (rec.THMngr.THRecs[i].Action == (uint)EditBandAction.Keep)
+                    if (rec.THMngr.THRecs[i].Action == (uint)EditBandAction.Offset)
                     {
                         // When the sample is past the current band, move to the next band in start
                         // order. After the last band no more offsets apply. This only works
@@ -141,7 +141,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                             {
                                 // Samples inside a ReddenBand band are left out of every metric
                                 // and every Ln histogram, and they count as removed.
-                                if (segInfo.Value?.Action == EditBandAction.ReddenBand)
+                                if (segInfo.Value?.Action == EditBandAction.Exclude)
                                 {
                                     TotalCount--;
                                     nsamples--;
@@ -364,7 +364,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             AddSummaryRowData(summary, _summaryData.min, currentRow, false);
             currentRow += 1;
 
-            if (HvmRec.Mode == OperatingMode.EightHourDosimeter)
+            if (HvmRec.Mode == OperatingMode.HandArm)
             {
                 AddSummaryRowData(summary, _summaryData.a1, currentRow, !_isUnits_dB);
                 currentRow += 1;
@@ -386,7 +386,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                 currentRow += 1;
                 
             }
-            else if (HvmRec.Mode == OperatingMode.VibrationHomogenous)
+            else if (HvmRec.Mode == OperatingMode.WholeBody)
             {
                 AddSummaryRowData(summary, _summaryData.a8, currentRow, !_isUnits_dB);
                 currentRow += 1;
@@ -618,7 +618,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             // Dose Section
             r += 1;
             // The dose section is written only when the AnyDose option is present and enabled.
-            if (EnumExtensions.HasFlag(SpartanRec.Options[0], SpartanOption.AnyDose) && SpartanRec.AnyDoseEnabled)
+            if (EnumExtensions.HasFlag(SpartanRec.Options[0], SpartanOption.Dose) && SpartanRec.AnyDoseEnabled)
             {
                 InsertVirtualDosimeterSection(ws, rec, modifiedDataJson, ref r, c);
                 r += 1;

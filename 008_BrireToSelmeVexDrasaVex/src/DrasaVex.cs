@@ -264,14 +264,14 @@ namespace BrireTo.SelmeVex.DrasaVex
             _marineMammalsProtection = marineMammalsProtection;
             _logProvider = logProvider;
             _cache = cache;
-            _log = _logProvider?.GetLog(LogType.Spreadsheet);
+            _log = _logProvider?.GetLog(LogType.FileProcessing);
             NotesUtility = notesUtility as INotes<WorkbookView, IWorksheet>;
            SlmRec = slmRec;
             HvmRec = hvmRec;
             SpartanRec = spartanRec;
             // Only HVM records in the selected dB unit skip clipping at zero, because dB levels
             // can be negative. For every other case the limiter is ClipToZero.
-            _isUnits_dB = HvmRec?.SelectedUnits == HvmUnits.THIRD_Duration_dB;
+            _isUnits_dB = HvmRec?.SelectedUnits == HvmUnits.dB;
             _limiter = _isUnits_dB ? NonLimited : ClipToZero;
         }
 
@@ -298,7 +298,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     _pinMetrics = _cache.Get("Options", "PinMetrics", false);
                     _groupMetrics = _cache.Get<bool>("Options", "GroupMetrics", false);
 
-                    if (SlmRec.Mode == InstrumentMode.TimeHistory)
+                    if (SlmRec.Mode == InstrumentMode.Slm)
                     {
                         var wb = LDWorkbookView.ActiveWorkbook;
 
@@ -347,7 +347,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                     }
 
                     //only recalculate the summary when explicitly permitted in the environment settings
-                    if (LDEnvironmentLegacy.ShowRecalcSection && SlmRec.Mode == InstrumentMode.TimeHistory)
+                    if (LDEnvironmentLegacy.ShowRecalcSection && SlmRec.Mode == InstrumentMode.Slm)
                     {
                         try
                         {

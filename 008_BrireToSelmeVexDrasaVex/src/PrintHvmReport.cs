@@ -32,7 +32,7 @@ public class PrintHvmReport
     private static int summaryLastRow = 1;
     private static IWorksheet wsReport = null;
     private static int plotsPerPageCnt = 2;
-    private static DisplayScaleFactor dispaly_scaling_factor = DisplayScaleFactor.LowRes;
+    private static DisplayScaleFactor dispaly_scaling_factor = DisplayScaleFactor.SF100;
     private static double maxScale = 1000.0, minScale = 0.0;
     private static bool autoScale = true;
     private static bool scaleImageErrShown = false;
@@ -88,14 +88,14 @@ public class PrintHvmReport
             //Get scaling factor (zoom factor) for printing
             float dpiX = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).DpiX;
             float scalingFactor = getScalingFactor();
-            var dpiScaleFactor = DisplayScaleFactor.LowRes;
+            var dpiScaleFactor = DisplayScaleFactor.SF100;
             // A display counts as high resolution if either test passes: a ratio of at least 1.4
             // or at least 130 DPI. Medium needs 1.15 or 110 DPI. The tier later picks the page
             // zoom (72/77/83) and the colour-key width (1.75/2.00/2.35 columns).
             if (scalingFactor >= 1.4 || dpiX >= 130)
-                dpiScaleFactor = DisplayScaleFactor.HighRes;
+                dpiScaleFactor = DisplayScaleFactor.SF150;
             else if (scalingFactor >= 1.15 || dpiX >= 110)
-                dpiScaleFactor = DisplayScaleFactor.MediumRes;
+                dpiScaleFactor = DisplayScaleFactor.SF125;
             dispaly_scaling_factor = dpiScaleFactor;
 
 
@@ -272,9 +272,9 @@ public class PrintHvmReport
 
             pageSetup.CenterHeader = "&\"Arial Black\"&18HVM " + Resources.GIDS_summaryReport;
             pageSetup.Zoom = 83;
-            if (dispaly_scaling_factor == DisplayScaleFactor.HighRes)
+            if (dispaly_scaling_factor == DisplayScaleFactor.SF150)
                 pageSetup.Zoom = 72;
-            else if (dispaly_scaling_factor == DisplayScaleFactor.MediumRes)
+            else if (dispaly_scaling_factor == DisplayScaleFactor.SF125)
                 pageSetup.Zoom = 77;
 
             // The print area covers columns A to H down to the last row used by the plots.
@@ -413,9 +413,9 @@ public class PrintHvmReport
                 outputReport[rowCnt, 2].HorizontalAlignment = HAlign.Right;
                 float resizeFactor = 2.35f;
 
-                if (dispaly_scaling_factor == DisplayScaleFactor.HighRes)
+                if (dispaly_scaling_factor == DisplayScaleFactor.SF150)
                     resizeFactor = 1.75f;
-                else if (dispaly_scaling_factor == DisplayScaleFactor.MediumRes)
+                else if (dispaly_scaling_factor == DisplayScaleFactor.SF125)
                     resizeFactor = 2.00f;
 
                 InsertColorKey(reportWorksheet, windowInfo, 3, resizeFactor, rowCnt);
@@ -521,7 +521,7 @@ public class PrintHvmReport
 
     private static void HideColumnsNotIncluded(IWorkbook wb, List<bool> visibleList)
     {
-        if (hvmRecord.Model == TaldeFen.GetModelFromMeterType(MeterType.HVM200) && hvmRecord.Mode == OperatingMode.Isr3349)
+        if (hvmRecord.Model == TaldeFen.GetModelFromMeterType(MeterType.HVM200) && hvmRecord.Mode == OperatingMode.VDV)
         {
             // For this model and mode the visibility list gets a false entry inserted at 2, 5, 8
             // and 11. This keeps each flag aligned with its sheet column, since the list is

@@ -36,7 +36,7 @@ namespace SpreadsheetGear.Windows.Controls
 
         public IWorkbook ActiveWorkbook { get => _workbook; set => _workbook = value; }
         public IWorkbookSet ActiveWorkbookSet => _workbook?.WorkbookSet;
-        public IWorksheet ActiveWorksheet => _workbook?.ActiveWorksheet;
+        public IWorksheet ActiveWorksheet { get => _workbook?.ActiveWorksheet; set => value?.Select(); }
         public IRange RangeSelection => ((Worksheet)ActiveWorksheet)?.Selection ?? ActiveWorksheet?.Cells[0, 0];
         public IRange ActiveCell => RangeSelection?[0, 0];
 

@@ -123,6 +123,7 @@ namespace SpreadsheetGear
         IWorksheets Worksheets { get; }
         IWorksheet ActiveWorksheet { get; }
         ISheet ActiveSheet { get; }
+        IStyles Styles { get; }
         string Name { get; }
         string FullName { get; }
         bool IsModified { get; set; }
@@ -137,6 +138,61 @@ namespace SpreadsheetGear
         IWorksheet this[int index] { get; }
         IWorksheet this[string name] { get; }
         IWorksheet Add();
+        IWorksheet AddAfter(ISheet after);
+    }
+
+    public interface IStyle
+    {
+        string Name { get; }
+        IFont Font { get; }
+    }
+
+    public interface IStyles
+    {
+        IStyle this[string name] { get; }
+        IStyle Add(string name);
+    }
+
+    /// <summary>A named style: its font settings go to every range it is applied to, now and later.
+    /// With an owner range it is that range's own formatting.</summary>
+    internal sealed class NamedStyle : IStyle, IFont
+    {
+        private readonly IRange _owner;
+        private readonly List<IRange> _ranges = new List<IRange>();
+        private readonly List<Action<IFont>> _settings = new List<Action<IFont>>();
+        private bool _bold, _italic;
+        private double _size = 10;
+        private string _fontName = "Arial";
+        private Color _color = Colors.Black;
+
+        public NamedStyle(string name, IRange owner = null)
+        {
+            Name = name;
+            _owner = owner;
+        }
+
+        public string Name { get; }
+        public IFont Font => _owner?.Font ?? this;
+
+        internal void ApplyTo(IRange range)
+        {
+            _ranges.Add(range);
+            foreach (var set in _settings)
+                set(range.Font);
+        }
+
+        private void Set(Action<IFont> set)
+        {
+            _settings.Add(set);
+            foreach (var range in _ranges)
+                set(range.Font);
+        }
+
+        bool IFont.Bold { get => _bold; set { _bold = value; Set(f => f.Bold = value); } }
+        bool IFont.Italic { get => _italic; set { _italic = value; Set(f => f.Italic = value); } }
+        double IFont.Size { get => _size; set { _size = value; Set(f => f.Size = value); } }
+        string IFont.Name { get => _fontName; set { _fontName = value; Set(f => f.Name = value); } }
+        Color IFont.Color { get => _color; set { _color = value; Set(f => f.Color = value); } }
     }
 
     public interface ISheet
@@ -257,6 +313,8 @@ namespace SpreadsheetGear
         double ColumnWidth { get; set; }
         bool MergeCells { get; set; }
         PageBreak PageBreak { get; set; }
+        bool WrapText { get; set; }
+        IStyle Style { get; set; }
         void Merge();
         void Delete();
         void Insert();
@@ -307,8 +365,9 @@ namespace SpreadsheetGear
         }
     }
 
-    internal sealed class Workbook : IWorkbook, IWorksheets
+    internal sealed class Workbook : IWorkbook, IWorksheets, IStyles
     {
+        private readonly Dictionary<string, IStyle> _styles = new Dictionary<string, IStyle>();
         private readonly WorkbookSet _set;
         private readonly Dictionary<IXLWorksheet, Worksheet> _sheets = new Dictionary<IXLWorksheet, Worksheet>();
         private string _fullName;
@@ -325,6 +384,9 @@ namespace SpreadsheetGear
         public IWorksheets Worksheets => this;
         public IWorksheet ActiveWorksheet => Wrap(Xl.Worksheets.FirstOrDefault(w => w.TabActive) ?? Xl.Worksheets.First());
         public ISheet ActiveSheet => ActiveWorksheet;
+        public IStyles Styles => this;
+        IStyle IStyles.this[string name] => _styles.TryGetValue(name, out var style) ? style : null;
+        IStyle IStyles.Add(string name) => _styles[name] = new NamedStyle(name);
         public string Name => _fullName == null ? "Book1" : Path.GetFileName(_fullName);
         public string FullName => _fullName ?? Name;
         public bool IsModified { get; set; }
@@ -368,6 +430,12 @@ namespace SpreadsheetGear
                 n++;
             IsModified = true;
             return Wrap(Xl.AddWorksheet("Sheet" + n));
+        }
+        IWorksheet IWorksheets.AddAfter(ISheet after)
+        {
+            var sheet = (Worksheet)((IWorksheets)this).Add();
+            sheet.Xl.Position = after.Index + 2;
+            return sheet;
         }
         IEnumerator<IWorksheet> IEnumerable<IWorksheet>.GetEnumerator() => Xl.Worksheets.Select(w => (IWorksheet)Wrap(w)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable<IWorksheet>)this).GetEnumerator();

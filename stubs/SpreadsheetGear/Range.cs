@@ -38,7 +38,7 @@ namespace SpreadsheetGear
         private IXLCell FirstCell => _ws.Xl.Cell(FirstRow + 1, FirstColumn + 1);
         private IXLRange XlRange => _ws.Xl.Range(FirstRow + 1, FirstColumn + 1, LastRow + 1, LastColumn + 1);
 
-        private IXLStyle Style
+        private IXLStyle XlStyle
         {
             get
             {
@@ -129,15 +129,29 @@ namespace SpreadsheetGear
         public IRange Columns => new Range(_ws, FirstRow, FirstColumn, LastRow, LastColumn, Kind.Columns);
         public IRange EntireRow => new Range(_ws, FirstRow, 0, LastRow, SpreadsheetGear.Worksheet.MaxColumns - 1);
         public IRange EntireColumn => new Range(_ws, 0, FirstColumn, SpreadsheetGear.Worksheet.MaxRows - 1, LastColumn);
-        public IFont Font => new Font(() => FirstCell.Style.Font, () => Style.Font, Touch);
-        public IInterior Interior => new Interior(() => FirstCell.Style.Fill, () => Style.Fill, Touch);
-        public IBorders Borders => new Borders(() => FirstCell.Style.Border, () => Style.Border, Touch);
+        public IFont Font => new Font(() => FirstCell.Style.Font, () => XlStyle.Font, Touch);
+        public IInterior Interior => new Interior(() => FirstCell.Style.Fill, () => XlStyle.Fill, Touch);
+        public IBorders Borders => new Borders(() => FirstCell.Style.Border, () => XlStyle.Border, Touch);
         public IFormatConditions FormatConditions => new FormatConditions(XlRange, Touch);
 
         public string NumberFormat
         {
             get => FirstCell.Style.NumberFormat.Format;
-            set { Style.NumberFormat.Format = value; Touch(); }
+            set { XlStyle.NumberFormat.Format = value; Touch(); }
+        }
+
+        public bool WrapText
+        {
+            get => FirstCell.Style.Alignment.WrapText;
+            set { XlStyle.Alignment.WrapText = value; Touch(); }
+        }
+
+        /// <summary>Reading gives this range's own formatting; setting applies a named style's font now
+        /// and whenever that style changes later.</summary>
+        public IStyle Style
+        {
+            get => new NamedStyle(null, this);
+            set => (value as NamedStyle)?.ApplyTo(this);
         }
 
         public HAlign HorizontalAlignment
@@ -155,7 +169,7 @@ namespace SpreadsheetGear
             };
             set
             {
-                Style.Alignment.Horizontal = value switch
+                XlStyle.Alignment.Horizontal = value switch
                 {
                     HAlign.Left => XLAlignmentHorizontalValues.Left,
                     HAlign.Center => XLAlignmentHorizontalValues.Center,
@@ -182,7 +196,7 @@ namespace SpreadsheetGear
             };
             set
             {
-                Style.Alignment.Vertical = value switch
+                XlStyle.Alignment.Vertical = value switch
                 {
                     VAlign.Top => XLAlignmentVerticalValues.Top,
                     VAlign.Center => XLAlignmentVerticalValues.Center,

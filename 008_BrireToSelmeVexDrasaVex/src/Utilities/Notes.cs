@@ -31,7 +31,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Utilities
         public Notes(ILogProvider logProvider)
         {
             _logProvider = logProvider;
-            _log = logProvider?.GetLog(LogType.Notes);
+            _log = logProvider?.GetLog(LogType.GeneralLog);
         }
 
         ///https://stackoverflow.com/questions/181596/how-to-convert-a-column-number-e-g-127-into-an-excel-column-e-g-aa

@@ -2,6 +2,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
+using SR = BrireTo.SDK.MimeMex.Properties.Resources;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using SpreadsheetGear;
@@ -119,7 +120,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                 ILDRecordWithMetaRecord<IMetaDataRecord>? rec = GetILDRecord(_drasaVexVM);
                 if (rec is not null)
                 {
-                    if (workbookView.ActiveWorksheet.Name == Resources.GIDS_summary)
+                    if (workbookView.ActiveWorksheet.Name == SR.GIDS_summary)
                     {
                         // ActiveCell.Row is zero-based and the record rows are one-based, e.g.
                         // active row 4 matches a NoteRow of 5.
@@ -146,7 +147,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                         // row matches none of the tracked fields.
                         _drasaVexVM.IsModified = true;
                     }
-                    else if (workbookView.ActiveWorksheet.Name == Resources.GIDS_sessionLog)
+                    else if (workbookView.ActiveWorksheet.Name == SR.GIDS_sessionLog)
                     {
                         // A merged A1 is taken as a title row, so notes start one row lower. For
                         // example, startRow 2 and active row 5 give note key 3, and the key is
@@ -171,7 +172,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                         int activeColumn = workbookView.ActiveCell.Column;
                         // On other sheets, only columns whose row-0 header contains the markers
                         // text are sent on as comments, together with the cell's current text.
-                        if (cells[0, activeColumn].Text.Contains(Resources.GIDS_markers))
+                        if (cells[0, activeColumn].Text.Contains(SR.GIDS_markers))
                         {
                             _drasaVexVM.InsertCommentFromSpreadsheet(e.Entry, workbookView.ActiveCell.Text);
                         }
@@ -249,7 +250,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                             object? cValue = workbookView.ActiveWorksheet.Cells[workbookView.ActiveCell.Row, 0].Value;
                             if (cValue != null)
                                 startValue = cValue.ToString();
-                            bool isSummaryNote = workbookView.ActiveWorksheet.Name == Resources.GIDS_summary && startValue == Resources.GIDS_NOTE;
+                            bool isSummaryNote = workbookView.ActiveWorksheet.Name == SR.GIDS_summary && startValue == SR.GIDS_NOTE;
 
                             if (e.Key == Key.Delete)
                             {
@@ -261,11 +262,11 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                                     // sheets the view model records the selected cells, and the
                                     // clearing itself happens in Spreadsheet_KeyUp.
                                     e.Handled = true;
-                                    if (workbookView.ActiveWorksheet.Name == Resources.GIDS_summary ||
-                                        workbookView.ActiveWorksheet.Name == Resources.GIDS_measurementHistory ||
-                                        workbookView.ActiveWorksheet.Name == Resources.GIDS_eventHistory ||
-                                        workbookView.ActiveWorksheet.Name == Resources.GIDS_mm_eventHistory ||
-                                        workbookView.ActiveWorksheet.Name == Resources.GIDS_TIME_HISTORY)
+                                    if (workbookView.ActiveWorksheet.Name == SR.GIDS_summary ||
+                                        workbookView.ActiveWorksheet.Name == SR.GIDS_measurementHistory ||
+                                        workbookView.ActiveWorksheet.Name == SR.GIDS_eventHistory ||
+                                        workbookView.ActiveWorksheet.Name == SR.GIDS_mm_eventHistory ||
+                                        workbookView.ActiveWorksheet.Name == SR.GIDS_TIME_HISTORY)
                                     {
                                         _drasaVexVM.ListCellsToDelete(workbookView);
                                     }
@@ -357,7 +358,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                                 // column - 1 here and row + 1 for MarkerInfo.
                                 IRange cell = cells[cellToDelete.row, cellToDelete.column - 1];
                                 // It's possible that the system won't have a rec reference, especially in graphical reports
-                                if (workbookView.ActiveWorksheet.Name == Resources.GIDS_summary)
+                                if (workbookView.ActiveWorksheet.Name == SR.GIDS_summary)
                                 {
                                     // On the summary sheet only the cell value changes; no marker
                                     // or record is updated.
@@ -379,7 +380,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
                                         _drasaVexVM.InsertOrUpdateCommentInSpreadsheet(markerInfo, rec);
 
                                         // Tell LDGraph to clear out the comment text
-                                        if (workbookView.ActiveWorksheet.Name == Resources.GIDS_TIME_HISTORY)
+                                        if (workbookView.ActiveWorksheet.Name == SR.GIDS_TIME_HISTORY)
                                         {
                                             // Only time-history marker deletions are sent to the
                                             // graph.
