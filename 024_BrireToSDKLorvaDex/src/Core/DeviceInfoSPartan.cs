@@ -39,7 +39,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 
         public UInt32 SequenceId;
 
-        public static explicit operator DeviceInfoSpartan_t(DeviceInfoSpartanV1_t v)
+        public static implicit operator DeviceInfoSpartan_t(DeviceInfoSpartanV1_t v)
         {
             var a = (object)v;
             // The struct is boxed so reflection SetValue writes into the same copy; setting fields

@@ -123,7 +123,12 @@ public enum TimeHistoryMetricFlags : uint
     /// changing a member's bit means rechecking these masks.
     /// </summary>
     [IncludeInLinearGraph(false)] SupportedFields = 0b11111111_11111111_11011110_11111111,
-    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111
+    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111,
+    /// <summary>
+    /// The bits the time-history parsers clear from a record's metric flags (0x2100, as the
+    /// version 2 to 4 parsers state); entries are still read with the full set.
+    /// </summary>
+    [IncludeInLinearGraph(false)] B2_BACKOFF_SETTING = InternalTemperature | EstimatedTime
 }
 
 /// <summary>

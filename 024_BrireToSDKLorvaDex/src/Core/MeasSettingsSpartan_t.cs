@@ -412,14 +412,14 @@ public struct MeasSettingsSpartan_t : ISupportByteArrayConversion
     public PropOnOff_t BackEraseEnable;
 
     /// <summary>
-    /// Explicit cast from MeasSettingsSpartanV1_t to MeasSettingsSpartan_t.
+    /// Implicit conversion from MeasSettingsSpartanV1_t to MeasSettingsSpartan_t.
     /// </summary>
     /// <remarks>
     /// This provides a clean way to convert between the two versions of measurement settings.
     /// CriterionTime fields are converted from float in V1 to int.
     /// Note that OBATimeWeight is explicitly set from TimeWeighting to ensure OBA settings use the correct parameter in legacy systems.
     /// </remarks>
-    public static explicit operator MeasSettingsSpartan_t(MeasSettingsSpartanV1_t v)
+    public static implicit operator MeasSettingsSpartan_t(MeasSettingsSpartanV1_t v)
     {
         // Fields with no counterpart in the source version keep their default value: zero, the
         // zero-valued enum member, or null for strings.
@@ -479,14 +479,14 @@ public struct MeasSettingsSpartan_t : ISupportByteArrayConversion
     }
 
     /// <summary>
-    /// Explicit cast from MeasSettingsSpartanV2_t to MeasSettingsSpartan_t.
+    /// Implicit conversion from MeasSettingsSpartanV2_t to MeasSettingsSpartan_t.
     /// </summary>
     /// <remarks>
     /// This provides a clean way to convert between the two versions of measurement settings.
     /// Fields are copied by name; enum fields whose types differ are mapped by enum member name.
     /// Note that OBATimeWeight is explicitly set from TimeWeighting to ensure OBA settings use the correct parameter in legacy systems.
     /// </remarks>
-    public static explicit operator MeasSettingsSpartan_t(MeasSettingsSpartanV2_t v)
+    public static implicit operator MeasSettingsSpartan_t(MeasSettingsSpartanV2_t v)
     {
         MeasSettingsSpartan_t settings = default;
 

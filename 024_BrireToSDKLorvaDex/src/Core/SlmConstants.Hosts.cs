@@ -29,4 +29,10 @@ public static partial class SlmConstants
     /// A negative time-history period is a sub-second one: -5 is 0.5 s.
     /// </summary>
     public const float SubSecondThFactor = 10f;
+
+    /// <summary>
+    /// A note line "[stamp] ^text" is an X21 marker; the 730's notes get the "^" put in after the
+    /// stamp.
+    /// </summary>
+    public const string X21_MARKER_CHAR = "^";
 }

@@ -96,6 +96,19 @@ namespace BrireTo.SDK.LorvaDex.Core
             }
             return temp;
         }
+
+        /// <summary>
+        /// Widens to the 48-bin layout: the nine bands fill bins 0 to 8 and the rest stay default.
+        /// </summary>
+        public static implicit operator ObaData48Bins_t(ObaDataSpartan_t v)
+        {
+            var temp = new ObaData48Bins_t { oba = new DetectorTs_t[SpartanConstants.NumObaAllBins] };
+            if (v.oba != null)
+            {
+                Array.Copy(v.oba, temp.oba, Math.Min(v.oba.Length, temp.oba.Length));
+            }
+            return temp;
+        }
     }
 
     /// <summary>
@@ -128,7 +141,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// Copies every v1 field by name into a boxed copy; fields that exist only in this layout
         /// stay at their default of zero.
         /// </summary>
-        public static explicit operator OverallDataSpartan_t(OverallDataSpartanv1_t v)
+        public static implicit operator OverallDataSpartan_t(OverallDataSpartanv1_t v)
         {
             object orgObj, newObj;
             Type orgType, newType;
@@ -417,8 +430,8 @@ namespace BrireTo.SDK.LorvaDex.Core
         [JsonProperty("TAG_CAL_SERIAL")]
         public String CalibratorSerial;
 
-        // Explicit casting v3 -> v5
-        public static explicit operator SysSettingsSpartan_t(SysSettingsSpartanV3_t v)
+        // Casting v3 -> v5
+        public static implicit operator SysSettingsSpartan_t(SysSettingsSpartanV3_t v)
         {
             object orgObj, newObj;
             Type orgType, newType;
@@ -455,8 +468,8 @@ namespace BrireTo.SDK.LorvaDex.Core
             return (SysSettingsSpartan_t)newObj;
         }
 
-        // Explicit casting v4 -> v5
-        public static explicit operator SysSettingsSpartan_t(SysSettingsSpartanNoAdmin_t v)
+        // Casting v4 -> v5
+        public static implicit operator SysSettingsSpartan_t(SysSettingsSpartanNoAdmin_t v)
         {
             object orgObj, newObj;
             Type orgType, newType;

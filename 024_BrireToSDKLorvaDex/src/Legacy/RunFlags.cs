@@ -6,8 +6,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy;
 public enum RunFlags : uint
 {
 	/// <summary>
-	/// The low bits describe run state. The bits from 0x1000000 upward describe data state, and
-	/// 0x400 to 0x800000 are unused. Combine the bits with OR and test them with masks.
+	/// The low bits describe run state. The bits from 0x1000000 upward describe data state; the
+	/// 831C's own run bits follow from 0x400. Combine the bits with OR and test them with masks.
 	/// </summary>
 	None = 0x0u,
 	Running = 0x1u,
@@ -30,5 +30,14 @@ public enum RunFlags : uint
 	/// <summary>
 	/// DataValid is the top bit of the uint.
 	/// </summary>
-	DataValid = 0x80000000u
+	DataValid = 0x80000000u,
+	/// <summary>
+	/// Run-flag bits the 831C decodes (M831CMeterModel.GetMeterRunState); no file states their
+	/// values, so they take the next free bits from 0x400.
+	/// </summary>
+	RunArmed = 0x400u,
+	EndingDelay = 0x800u,
+	ChargerPresent = 0x1000u,
+	DataHasStoredEvents = 0x2000u,
+	DataResetOnPowerUp = 0x4000u
 }

@@ -97,7 +97,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         ThirdOctave,
         Weather,
         Normal,
-        LxT
+        LxT,
+        /// <summary>
+        /// An overall RT60 value: the parser reads -1e11 or lower as invalid and lets a NaN pass.
+        /// </summary>
+        RT60Overall
     };
 
     /// <summary>

@@ -7,6 +7,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// </summary>
         FoundConnection,
         LostConnection,
-        ChangeConnection
+        ChangeConnection,
+        /// <summary>
+        /// A meter back from a BLE DFU connection while its firmware update is being tracked.
+        /// </summary>
+        DfuMode
     }
 }
