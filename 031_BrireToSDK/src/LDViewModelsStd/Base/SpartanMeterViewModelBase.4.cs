@@ -1,22 +1,17 @@
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.SDK.LorvaDex.Common;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.LorvaDex.Serialization;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
-using BrireTo.SDK.LDDialogServiceStd.LDMessagebox;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Meters;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.Services;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -33,7 +28,7 @@ using System.Threading.Tasks;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel
     {
         #region Protected Methods
         /// <summary>

@@ -18,7 +18,6 @@ using NodaTime;
 using GalaSoft.MvvmLight.Messaging;
 
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Connection;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -34,7 +33,7 @@ using BaseRes = BrireTo.SDK.MimeMex.Properties.Resources;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase
+    public abstract partial class SpartanMeterViewModelBase<T>
     {
         /// <summary>
         /// Runs one update of this meter from filePath. The update flags are cleared on every exit
