@@ -20,4 +20,5 @@ public enum AgencyType : byte
     Nonbinding = 8,
     Ansi = 9,
     Iec = 10,
+    LDA = 11
 }

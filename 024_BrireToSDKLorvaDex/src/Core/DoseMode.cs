@@ -7,5 +7,6 @@ namespace BrireTo.SDK.LorvaDex.Core
     {
         Dose,
         [DisplayString(Name = "ISO")] Iso,
+        Leq
     }
 }

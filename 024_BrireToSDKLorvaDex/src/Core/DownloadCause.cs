@@ -8,5 +8,6 @@ namespace BrireTo.SDK.LorvaDex.Core
         Unknown = 0,
         Manual,
         Automatic,
+        CachedFileListDownload
     }
 }

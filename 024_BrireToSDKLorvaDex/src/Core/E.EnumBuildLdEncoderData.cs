@@ -188,6 +188,7 @@ public enum LDError
     NetworkException = -404,
     MeterJsonRequestFormatError = -405,
     MeterCommandReplyTookTooLongError = -406,
+    OperationTimedOut = -407,
     /// <summary>
     /// POSIX errno values (Linux numbering) for a refused or timed-out connection.
     /// </summary>

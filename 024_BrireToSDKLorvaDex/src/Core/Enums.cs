@@ -230,7 +230,8 @@ public enum TranslateType
     SpartanRaw7xx = 8,
     SlmEncryptedBinary = 9,
     SlmRawBinary = 10,
-    X2WaveBinary = 11
+    X2WaveBinary = 11,
+    CSV_MODELINFO = 12
 }
 
 public enum TriState
@@ -249,7 +250,14 @@ public enum UpdateDirection
     SameVersion,
     Upgrade,
     InvalidDowngrade,
-    UpgradeWithWarning
+    UpgradeWithWarning,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    Good,
+    Invalid,
+    None,
+    Rejected
 }
 
 public enum UpdateFileType
@@ -330,6 +338,12 @@ public enum UpdateType
     IntEt,
     RebootOnly,
     /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    IntOptions,
+    Fc,
+    CommunicationFirmware,
+    /// <summary>
     /// Count must stay last; it equals the number of real update types.
     /// </summary>
     Count
@@ -383,7 +397,11 @@ public enum VerCompare
     Greater,
     GreaterOrEqual,
     LessOrEqual,
-    Invalid
+    Invalid,
+    /// <summary>
+    /// Not comparable as versions (e.g. BLE switched off), as against Invalid input.
+    /// </summary>
+    Different
 }
 
 public enum VerbatimTransferFileType
@@ -402,7 +420,11 @@ public enum VerbatimTransferFileType
     EmailCertificate,
     SanitizedDatabase,
     ResourceFile,
-    CaBundle
+    CaBundle,
+    /// <summary>
+    /// The unsanitized database, as against SanitizedDatabase.
+    /// </summary>
+    RawDbFile
 }
 
 /// <summary>
@@ -412,7 +434,11 @@ public enum VisibleState : byte
 {
     Visible,
     Hidden,
-    Collapsed
+    Collapsed,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    ShowChecked
 }
 
 public enum YesNo

@@ -23,5 +23,9 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// </summary>
         Firmware = 0x10,
         Command = 0x20,
+        /// <summary>
+        /// A bit of its own; CleanRawDataViaRegex acts on none of these later bits.
+        /// </summary>
+        SqStringRegexOnly = 0x40
     }
 }

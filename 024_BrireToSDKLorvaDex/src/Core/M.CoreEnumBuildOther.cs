@@ -1,7 +1,8 @@
 
 namespace BrireTo.SDK.LorvaDex.Core;
 
-public enum MultiSelectEvent {None, AccountTransfer, NewUser, SettingsTransfer, FirmwareUpdate}
+public enum MultiSelectEvent {None, AccountTransfer, NewUser, SettingsTransfer, FirmwareUpdate,
+    DownloadFiles, Enable, EnterBootloaderMode, EnterDfu, IsAuthenticationOptional, IsAuthenticationRequired, IsOffline, ManageUsers}
 
 /// <summary>
 /// Each member's display string is the switch text matched on the command line; DefaultValueString

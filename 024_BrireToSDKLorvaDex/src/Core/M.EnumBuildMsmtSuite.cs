@@ -111,5 +111,11 @@ public enum MicModel
     MIC_OTHER,
     [DisplayString("377A12", DisplayStringType.DisplayString)]
     MIC_377A12,
-    Unknown
+    Unknown,
+    /// <summary>
+    /// X21 microphones; no file states their values.
+    /// </summary>
+    MX21_BSW3RV,
+    MX21_MMA22378,
+    Max
 }

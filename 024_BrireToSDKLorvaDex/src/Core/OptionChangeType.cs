@@ -17,5 +17,6 @@ public enum OptionChangeType
     DataFolder = 1 << 1,
     ConnServer = 1 << 2,
     AutomationServer = 1 << 3,
-    DumpFileSettings = 1 << 4
+    DumpFileSettings = 1 << 4,
+    ProjectMeter = 1 << 5
 }

@@ -901,6 +901,15 @@ namespace BrireTo.SDK.LorvaDex.Core
 		All = 5,
 		Battery = 6,
 		Nmap = 7,
+		/// <summary>
+		/// Members the meter view models use; no file states their values, so they follow on.
+		/// </summary>
+		Status = 8,
+		Clear = 9,
+		Reconnect = 10,
+		Stop = 11,
+		StatusFlagsChanged = 12,
+		UI = 13
 	}
 
 	/**
@@ -944,5 +953,10 @@ namespace BrireTo.SDK.LorvaDex.Core
 		Collection = 8,
 		Project = 9,
 		Help = 10,
+		/// <summary>
+		/// Tabs for a connection still being made to a new meter or project.
+		/// </summary>
+		NewMeterConnection = 11,
+		NewProjectConnection = 12
 	}
 }

@@ -32,5 +32,11 @@ public enum ConnectionType
     /// <summary>
     /// Not yet known (a default connection parameter), as against Offline.
     /// </summary>
-    eUndefined = -1
+    eUndefined = -1,
+    /// <summary>
+    /// Further links the meter view models name; no value stated, so they follow on.
+    /// </summary>
+    Both = 17,
+    Modem = 18,
+    Telnet = 19
 }

@@ -18,4 +18,8 @@ public enum DeviceType
     /// Not yet known (a default connection parameter).
     /// </summary>
     eUndefined = -1,
+    /// <summary>
+    /// A DFU target reached over telnet.
+    /// </summary>
+    Sunhunter = 5
 }

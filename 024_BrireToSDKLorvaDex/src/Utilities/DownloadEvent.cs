@@ -18,6 +18,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         [DisplayString("", Name = "On Store")]
         OnStore = 4,
         [DisplayString("", Name = "Both")]
-        OnConnectOrStore = 6//needs to be or on others - can't be sequential
+        OnConnectOrStore = 6, //needs to be or on others - can't be sequential
+        /// <summary>
+        /// Further triggers, each a bit of its own as the members above.
+        /// </summary>
+        OnMeterChange = 8,
+        MeterDetailsPageVisit = 16
     }
 }

@@ -11,7 +11,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
     /// Precondition is separate from Failure, so a check that failed before the operation is
     /// reported apart from an operation that failed.
     /// </summary>
-    public enum FileEventCause { Successful, Failure, Canceled, Precondition }
+    public enum FileEventCause { Successful, Failure, Canceled, Precondition, DownloadNotAllowed }
 
     public delegate void FileEventHandler(object sender, FileEventArgs e);
 }
