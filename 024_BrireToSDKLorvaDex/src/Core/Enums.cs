@@ -123,7 +123,12 @@ public enum TimeHistoryMetricFlags : uint
     /// changing a member's bit means rechecking these masks.
     /// </summary>
     [IncludeInLinearGraph(false)] SupportedFields = 0b11111111_11111111_11011110_11111111,
-    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111
+    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111,
+    /// <summary>
+    /// The bits the time-history parsers clear from a record's metric flags (0x2100, as the
+    /// version 2 to 4 parsers state); entries are still read with the full set.
+    /// </summary>
+    [IncludeInLinearGraph(false)] B2_BACKOFF_SETTING = InternalTemperature | EstimatedTime
 }
 
 /// <summary>
@@ -225,7 +230,8 @@ public enum TranslateType
     SpartanRaw7xx = 8,
     SlmEncryptedBinary = 9,
     SlmRawBinary = 10,
-    X2WaveBinary = 11
+    X2WaveBinary = 11,
+    CSV_MODELINFO = 12
 }
 
 public enum TriState
@@ -244,7 +250,14 @@ public enum UpdateDirection
     SameVersion,
     Upgrade,
     InvalidDowngrade,
-    UpgradeWithWarning
+    UpgradeWithWarning,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    Good,
+    Invalid,
+    None,
+    Rejected
 }
 
 public enum UpdateFileType
@@ -325,6 +338,12 @@ public enum UpdateType
     IntEt,
     RebootOnly,
     /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    IntOptions,
+    Fc,
+    CommunicationFirmware,
+    /// <summary>
     /// Count must stay last; it equals the number of real update types.
     /// </summary>
     Count
@@ -378,7 +397,11 @@ public enum VerCompare
     Greater,
     GreaterOrEqual,
     LessOrEqual,
-    Invalid
+    Invalid,
+    /// <summary>
+    /// Not comparable as versions (e.g. BLE switched off), as against Invalid input.
+    /// </summary>
+    Different
 }
 
 public enum VerbatimTransferFileType
@@ -397,7 +420,11 @@ public enum VerbatimTransferFileType
     EmailCertificate,
     SanitizedDatabase,
     ResourceFile,
-    CaBundle
+    CaBundle,
+    /// <summary>
+    /// The unsanitized database, as against SanitizedDatabase.
+    /// </summary>
+    RawDbFile
 }
 
 /// <summary>
@@ -407,7 +434,11 @@ public enum VisibleState : byte
 {
     Visible,
     Hidden,
-    Collapsed
+    Collapsed,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    ShowChecked
 }
 
 public enum YesNo
