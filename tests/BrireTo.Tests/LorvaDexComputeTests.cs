@@ -3,8 +3,10 @@ using System.Reflection;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrireTo.Tests;
@@ -188,6 +190,92 @@ public class LorvaDexComputeTests
         Assert.Equal(new[] { 1, 2, 3 }, batches[0].Added);
         Assert.Equal(new[] { 2 }, batches[1].Removed);
         Assert.Equal(new[] { 1, 3, 9 }, col);
+    }
+
+    [Fact]
+    public void Rt60SchroederCurveAndSlopesGiveT20T30AndEdtOfABuiltDecay()
+    {
+        var rec = new SlmRecord { Rt60SamplePeriod = Rt60SamplePeriod.P10ms };
+        // squared impulse response: 10 quiet samples, then a decay of 60 dB per 0.5 s (T = 0.5 s),
+        // integrated down to a noise floor of 2e-9 (-87 dB)
+        var energy = new float[200];
+        for (int i = 10; i < energy.Length; i++)
+            energy[i] = (float)Math.Pow(10, -12.0 * (i - 10) * 0.01);
+        var t2 = new MeasureRt60();
+        var edt = new DataLimitsEDT_t[SlmConstants.ThirdOctaveBins];
+        float[] curve = null!;
+
+        int stop = rec.ReverseIntegrationImpulse(ref t2, ref edt, ref curve, energy.Length, 10, energy[10], 3, 2e-9f, energy);
+
+        Assert.Equal(10 + 72, stop); // the last sample above -87 dB, 0.72 s after the peak
+        Assert.Equal(0f, curve[10], 3);
+        var lim = t2.Rt60.stSpl.stLim[3];
+        Assert.Equal((15, 31, 40, stop), (lim.startPoint, lim.twentydBPoint, lim.thirtydBPoint, lim.stopPoint));
+        Assert.Equal((10, 19), (edt[3].peak_point, edt[3].ten_db_point));
+        Assert.Equal(-1, rec.ReverseIntegrationImpulse(ref t2, ref edt, ref curve, energy.Length, 10, 1e-10f, 3, 2e-9f, energy));
+
+        var data = new Rt60Data_t();
+        var edtPoints = new DataLimitsEDT_t();
+        rec.rt60_calc_slopes(curve, lim, ref edtPoints, (int)Rt60Method.Impulse, ref data);
+        Assert.Equal(0.5f, data.decayTimeT20, 2);
+        Assert.Equal(0.5f, data.decayTimeT30, 2);
+        Assert.Equal(0.5f, data.decayTimeEdt, 2);
+        Assert.Equal(-120f, data.slopeT20, 0);
+        Assert.Equal(10, edtPoints.peak_point);
+
+        var qi = new RT60_QI_t();
+        rec.CalcQualityIndicators(curve, lim, data, ref qi);
+        Assert.InRange(qi.Cu, -0.02f, 0.02f);
+        Assert.InRange(qi.NL_T30, 0f, SlmConstants.Permil05Raw);
+        Assert.InRange(qi.SD_T30, 0f, SlmConstants.Percent05);
+
+        // a double-slope decay: 30 dB at T = 0.3 s, then T = 1.2 s: curvature over the 10 % limit
+        var bent = Enumerable.Range(0, 100).Select(i => i <= 15 ? -i * 2f : -30f - (i - 15) * 0.5f).ToArray();
+        var bentLim = new Rt60DataLimits_t { startPoint = 3, twentydBPoint = 28, thirtydBPoint = 48, stopPoint = 99 };
+        rec.rt60_calc_slopes(bent, bentLim, ref edtPoints, (int)Rt60Method.Interrupted, ref data);
+        rec.CalcQualityIndicators(bent, bentLim, data, ref qi);
+        Assert.True(qi.Cu > SlmConstants.Percent10);
+        Assert.True(qi.NL_T30 > SlmConstants.Permil10Raw);
+        // a range the decay does not span gives no result
+        rec.rt60_calc_slopes(bent, new Rt60DataLimits_t { startPoint = 50, twentydBPoint = 40 }, ref edtPoints, 0, ref data);
+        Assert.Equal(0f, data.decayTimeT20);
+    }
+
+    [Fact]
+    public void ExcludingADecayRecalculatesThePositionAveragesAndRecordsIt()
+    {
+        var rec = new SlmRecord();
+        rec.P1.Rx.T2.Bandwidth = (int)Rt60Bandwidth.FullOctave;
+        rec.P1.Rx.T2.Positions = 2;
+        float[] t20 = { 0.4f, 0.6f, 1.0f };
+        ushort[] pos = { 1, 1, 2 };
+        for (int i = 0; i < 3; i++)
+        {
+            var ev = new SDK.LorvaDex.Legacy.EventInfo { Id = i };
+            ev.T2.Position = pos[i];
+            ev.T2.IncludeInAvg = true;
+            ev.T2.Rt60.stSpl.stSam.data[(int)Rt60RecType.T20].sample[2] = t20[i];
+            rec.Events.Add(ev);
+        }
+
+        rec.Rt60CalcData(rec, -1);
+        Assert.Equal(2f / 3, rec.P1.Rx.Positions[0].Rt60.stAvg.stSam.data[(int)Rt60RecType.T20].sample[2], 4);
+        Assert.Equal(0.5f, rec.P1.Rx.Positions[1].GetData(Rt60RecType.T20, 2, Rt60Method.Impulse), 4);
+
+        var ev1 = rec.ExcludeIncludeDecay(JObject.Parse("{\"WhichDecay\": 1, \"Excluded\": true}"));
+
+        Assert.False(ev1.T2.IncludeInAvg);
+        Assert.Equal(0.4f, rec.P1.Rx.Positions[1].Rt60.stAvg.stSam.data[(int)Rt60RecType.T20].sample[2], 4);
+        Assert.Equal(0.7f, rec.P1.Rx.Positions[0].Rt60.stAvg.stSam.data[(int)Rt60RecType.T20].sample[2], 4);
+        Assert.Equal((1, 1), (rec.GetRT60DecaysPerPosition(0), rec.GetRT60DecaysPerPosition(1)));
+        Assert.True(Assert.Single(rec.MetaRec.Rt60DecayBlock.Decays).Excluded);
+        Assert.Null(rec.ExcludeIncludeDecay(JObject.Parse("{\"WhichDecay\": 9, \"Excluded\": true}")));
+
+        // the metadata read back with a file takes the decay back in
+        rec.MetaRec.Rt60DecayBlock.Decays[0].Excluded = false;
+        rec.UpdateDecaysWithMetaData();
+        Assert.True(ev1.T2.IncludeInAvg);
+        Assert.Equal(2, rec.GetRT60DecaysPerPosition(0));
     }
 }
 

@@ -15,10 +15,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
     public interface ISlmRecord : ILDRecordWithMetaRecord<MetaDataRecord>, ILDRecord
     {
         public SlmLnInfo_t LnInfo { get; set; }
-        /// <summary>
-        /// Nullable, so callers must handle a record that carries no value here.
-        /// </summary>
-        slm2? AnyData { get; set; }
+        slm2 AnyData { get; set; }
 
         public SpectraInfo_t ThirdOctaveSpectra { get; set; }
         public SpectraInfo_t FullOctaveSpectra { get; set; }

@@ -26,6 +26,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             get { return _l2; }
             set { _l2 = value; }
         }
+        /// <summary>
+        /// Averages recalculated from the decays left in: [0] all positions, [n] position n.
+        /// </summary>
+        public MeasureRt60[] Positions { get; set; }
         public RoomRx()
         {
             Name = "Rx";

@@ -10,7 +10,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     /// Members the SDK's callers (reports, exports, block parser, marine mammals) use on a legacy
     /// SLM record.
     /// </summary>
-    public partial class SlmRecord
+    public partial class SlmRecord : ISlmRecord
     {
         public MarineMammalsSummaryData MarineMammalsSummary { get; set; }
         public List<MarineMammalsData> MarineMammalsResults { get; set; }
