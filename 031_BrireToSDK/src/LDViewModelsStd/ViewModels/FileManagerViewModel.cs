@@ -32,7 +32,6 @@ using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
 using BrireTo.SDK.LorvaDex.MetaData;
-using BrireTo.SDK.TelvoTec.CsvFile;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NeoSmart.AsyncLock;
@@ -306,7 +305,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         {
             _recycleBin = Ioc.Default.GetService<IRecycleBin>();
             _logGeneral = logProvider.GetLog(LogType.General);
-            _logAutoDownload = logProvider.GetLog(LogType.AutoDownload);
+            _logAutoDownload = logProvider.GetLog(LogType.Autodownload);
             _options = Ioc.Default.GetService<IPersistenceManager>();
             _options.OptionsChanged += _options_OptionsChanged;
             _provder = provider;
@@ -321,7 +320,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             switch (target)
             {
                 case ISlmMeterViewModel:
-                    _deviceType = DeviceType.SLM;
+                    _deviceType = DeviceType.Slm;
                     break;
                 case IHvm200MeterViewModel:
                     _deviceType = DeviceType.HVM200;
@@ -860,7 +859,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             catch (System.Exception e)
             {
                 string exString = e.ToFullExceptionString();
-                _logAutoDownload.Write(LogLevel.Error, $"Error occured while refreshing file cache for {Target.Id}.\n{exString}", LogOutputType.File | LogOutputType.Console);
+                _logAutoDownload.Write(LogLevel.Error, $"Error occured while refreshing file cache for {Target.Id}.\n{exString}", LogOutputType.LogFile | LogOutputType.Console);
             }
         }
 
@@ -1664,7 +1663,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         FileListChangesTimer();
                     }
                     LastDownloadBlockTime = DateTime.Now;
-                    _logAutoDownload.Write(LogLevel.Trace, () => $"Wrote {e.Size} bytes ({node.downloadPercent}%) to {file.Name}.");
+                    _logAutoDownload.Write(LogLevel.DebugHigh, () => $"Wrote {e.Size} bytes ({node.downloadPercent}%) to {file.Name}.");
                 }
             }
         }
