@@ -9,10 +9,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ObviRa.Models;
-using BrireTo.SDK.ObviRa.Utility;
-using BrireTo.SDK.ObviRa.ViewModels;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.LDViewModelsStd.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json;
 
@@ -63,7 +60,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             IsRebootComplete = false;
                             HasGoneOffline = false;
                             ResultMessage = Resources.GIDS_meterWillRebootShortly;
-                            UpdateStage = UpdateProgressStage.reboot;
+                            UpdateStage = UpdateProgressStage.Reboot;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                             // Gives the meter time to drop off before it is forced offline;
                             // cancelling the token throws here and lands in the catch.
