@@ -87,8 +87,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 									var map = TimeHistoryEntry_t.MapMetricData(timeHistOverhead.metricEnabledFlags, TimeHistoryMetricFlags_B2.None,
 										TimeHistoryMetricFlags_B3.None, TimeHistoryMetricFlags_B4.None, false, SpartanFileBlockVersion.TimeHist1);
 									spartanRecordX21.MetricMetaMapping = map;
-									twaOn = map.FindIndex(m => m.Id == MetricId.TWAON);
-									twaOff = map.FindIndex(m => m.Id == MetricId.TWAOFF);
+									twaOn = map.FindIndex(m => m.Id == MetricId.TWA3);
+									twaOff = map.FindIndex(m => m.Id == MetricId.TWA5);
 								}
 
 								//clear the manual backoff bit.  It doesn't make sense

@@ -118,8 +118,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                                                                  false,
                                                                                  SpartanFileBlockVersion.TimeHist2);
                                 sourceRecord.MetricMetaMapping = metricMapping;
-                                time2Index = metricMapping.FindIndex(m => m.Id == MetricId.Time2);
-                                time8Index = metricMapping.FindIndex(m => m.Id == MetricId.Time8);
+                                time2Index = metricMapping.FindIndex(m => m.Id == MetricId.TWA3);
+                                time8Index = metricMapping.FindIndex(m => m.Id == MetricId.TWA5);
                             }
 
                             // Enter at the record-count check, so recCount is already 1 for the
@@ -153,7 +153,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                             // A run of consecutive BufferFill entries is kept as its first entry
                             // only. Any other entry ends the run.
-                            if (timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.BufferFill))
+                            if (timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.PAUSED))
                             {
                                 if (continuedTimeHistoryLastEntry == false)
                                 {

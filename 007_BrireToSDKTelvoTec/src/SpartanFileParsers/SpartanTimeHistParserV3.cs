@@ -114,13 +114,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             }
 
                             // A spectrum flag's single 2-byte slot is replaced by 2 bytes per bin.
-                            if (metricFlags.HasFlag(TimeHistoryMetricFlags._821OctaveSpectrumMetric))
+                            if (metricFlags.HasFlag(TimeHistoryMetricFlags.Oba11))
                             {
                                 timeHistOffset -= 2;
                                 timeHistOffset += 2 * SpartanConstants.Num821OctaveBins;
                             }
 
-                            if (metricFlags.HasFlag(TimeHistoryMetricFlags._821ThirdOctaveSpectrumMetric))
+                            if (metricFlags.HasFlag(TimeHistoryMetricFlags.Oba13))
                             {
                                 timeHistOffset -= 2;
                                 timeHistOffset += 2 * SpartanConstants.Num821ThirdBins;
@@ -152,8 +152,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                                                                  timeHistoryOverhead.period < 0,
                                                                                  SpartanFileBlockVersion.TimeHist3);
                                 sourceRecord.MetricMetaMapping = metricMapping;
-                                time2Index = metricMapping.FindIndex(m => m.Id == MetricId.Time2);
-                                time8Index = metricMapping.FindIndex(m => m.Id == MetricId.Time8);
+                                time2Index = metricMapping.FindIndex(m => m.Id == MetricId.TWA3);
+                                time8Index = metricMapping.FindIndex(m => m.Id == MetricId.TWA5);
                             }
 
                             uint recCount = 0;
@@ -183,7 +183,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                             // Consecutive BufferFill entries collapse to the first of the run. A
                             // normal entry resets the run.
-                            if (timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.BufferFill))
+                            if (timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.PAUSED))
                             {
                                 if (continuedTimeHistoryLastEntry == false)
                                 {

@@ -183,13 +183,13 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                 // counted in the record size.
                                 record.TimeHistoryMetricFlags = overhead.metricEnabledFlags & ~(TimeHistoryMetricFlags)0x2100;
                                 record.TimeHistoryMetricFlags_B2 = overhead.metricEnabledFlags2 &
-                                                                   (TimeHistoryMetricFlags_B2.HV_Ldn |
-                                                                    TimeHistoryMetricFlags_B2.HV_Vd |
-                                                                    TimeHistoryMetricFlags_B2.HV_Sd |
-                                                                    TimeHistoryMetricFlags_B2.HV_Sedmd |
-                                                                    TimeHistoryMetricFlags_B2.HV_MaxSedmd |
-                                                                    TimeHistoryMetricFlags_B2.HV_PercentOfDose |
-                                                                    TimeHistoryMetricFlags_B2.HV_PercentLimit);
+                                                                   (TimeHistoryMetricFlags_B2.LZSmin |
+                                                                    TimeHistoryMetricFlags_B2.LZSmax |
+                                                                    TimeHistoryMetricFlags_B2.LZFmin |
+                                                                    TimeHistoryMetricFlags_B2.LZFmax |
+                                                                    TimeHistoryMetricFlags_B2.LZImin |
+                                                                    TimeHistoryMetricFlags_B2.LZImax |
+                                                                    TimeHistoryMetricFlags_B2.ExternalVolts);
                                 record.TimeHistoryMetricFlags_B3 = overhead.metricEnabledFlags3 & TimeHistoryMetricFlags_B3.None;
                                 record.TimeHistoryMetricFlags_B4 = overhead.metricEnabledFlags4 & TimeHistoryMetricFlags_B4.None;
                             }
@@ -210,8 +210,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                     blockVersion);
                                 record.MetricMetaMapping = map;
                                 illuminatingBrightnessNMediumIndex =
-                                    map.FindIndex(m => m.Id == MetricId.IlluminatingBrightnessN);
-                                dippingBrightnessNMediumIndex = map.FindIndex(m => m.Id == MetricId.DippingBrightnessN);
+                                    map.FindIndex(m => m.Id == MetricId.TWA3);
+                                dippingBrightnessNMediumIndex = map.FindIndex(m => m.Id == MetricId.TWA5);
                             }
 
                             // Absolute time in ms. For example, blockTimeStamp 100 with tmsOffset
@@ -246,7 +246,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                 }
 
                                 // check for ann events
-                                if (th.Flags.HasFlag(TimeHistoryFlags.AnnEvent) && (null == currentEditBand))
+                                if (th.Flags.HasFlag(TimeHistoryFlags.BACK_ERASE) && (null == currentEditBand))
                                 {
                                     // start of new band
                                     currentEditBand = new EditBandInfo
@@ -260,7 +260,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                     };
                                     record.EditBandArray.Add(currentEditBand);
                                 }
-                                else if (!th.Flags.HasFlag(TimeHistoryFlags.AnnEvent) && (null != currentEditBand))
+                                else if (!th.Flags.HasFlag(TimeHistoryFlags.BACK_ERASE) && (null != currentEditBand))
                                 {
                                     // end of current band
                                     currentEditBand.End = record.TimeHistory.Count;
@@ -272,13 +272,13 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                     dippingBrightnessNMediumIndex);
 
                                 // calculate timestamp for next entry
-                                curTimeMs += th.Flags.HasFlag(TimeHistoryFlags.LogFrequency)
+                                curTimeMs += th.Flags.HasFlag(TimeHistoryFlags.PARTIAL)
                                     ? periodMs - (curTimeMs % periodMs)
                                     : periodMs;
 
                                 // Consecutive test records keep only the first. Any non-test entry
                                 // resets this.
-                                if (th.Flags.HasFlag(TimeHistoryFlags.TestRecord))
+                                if (th.Flags.HasFlag(TimeHistoryFlags.PAUSED))
                                 {
                                     // skip if this is a repeat of last test record
                                     if (false == isFirstInterval)
@@ -401,37 +401,37 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
         }
 
         // These flags hold a spectrum, so one 2-byte slot is swapped for one slot per band bin.
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_BatteryLifePercent))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.Oba11))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821OctaveBins;
         }
 
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_ThirdBatteryLifePercent))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.Oba13))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821ThirdBins;
         }
 
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_BatteryLifePercentSlow))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.ObaOctaveMin))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821OctaveBins;
         }
 
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_BatteryLifePercentImpulse))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.ObaOctaveMax))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821OctaveBins;
         }
 
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_ThirdBatteryLifePercentFast))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.ObaThirdMin))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821ThirdBins;
         }
 
-        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.HV_ThirdBatteryLifePercentSlow))
+        if (overhead.metricEnabledFlags.HasFlag(TimeHistoryMetricFlags.ObaThirdMax))
         {
             size -= rs;
             size += rs * SpartanConstants.Num821ThirdBins;
