@@ -3033,32 +3033,32 @@ namespace BrireTo.SDK.TelvoTec
             switch ((int)corrected)
             {
                 // Linear to U-Pa
-                case (int)XducerUnitsList.LINEAR:
-                    corrected = XducerUnitsList.UPA;
+                case (int)XducerUnitsList.Acceleration_g:
+                    corrected = XducerUnitsList.Acceleration_fts2;
                     break;
                 // Pa to Linear
-                case (int)XducerUnitsList.UPA:
-                    corrected = XducerUnitsList.dBLINEAR;
+                case (int)XducerUnitsList.Acceleration_fts2:
+                    corrected = XducerUnitsList.Acceleration_ins2;
                     break;
                 // P-Ref to U-Pascal-A
-                case (int)XducerUnitsList.dBLINEAR:
-                    corrected = XducerUnitsList.UPASCALA;
+                case (int)XducerUnitsList.Acceleration_ins2:
+                    corrected = XducerUnitsList.Acceleration_ms2;
                     break;
                 // Pascal-A to Pa-A
-                case (int)XducerUnitsList.UPASCALA:
-                    corrected = XducerUnitsList.dBPA;
+                case (int)XducerUnitsList.Acceleration_ms2:
+                    corrected = XducerUnitsList.Acceleration_cms2;
                     break;
                 // Pa-A to P-Ref-A
-                case (int)XducerUnitsList.dBPA:
-                    corrected = XducerUnitsList.dBPASCALA;
+                case (int)XducerUnitsList.Acceleration_cms2:
+                    corrected = XducerUnitsList.Acceleration_mms2;
                     break;
                 // Feet/Sec to Feet/Sec2
-                case (int)XducerUnitsList.FTPS:
-                    corrected = XducerUnitsList.FTPS2;
+                case (int)XducerUnitsList.Velocity_ft_s:
+                    corrected = XducerUnitsList.Velocity_in_s;
                     break;
                 // Meters/Sec to Un-Count
-                case (int)XducerUnitsList.MPS:
-                    corrected = XducerUnitsList.UNCOUNT;
+                case (int)XducerUnitsList.Velocity_m_s:
+                    corrected = XducerUnitsList.Velocity_cm_s;
                     break;
             }
 
