@@ -71,7 +71,7 @@ namespace BrireTo.SDK.ObviRa.Base
 		protected MeterModelBase(ILDConnection conn, ILogProvider logProvider)
 		{
 			_logProvider = logProvider;
-			_logGeneral = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Utilities.LogType.GeneralLog);
+			_logGeneral = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Core.LogType.GeneralLog);
 			Activator = new ViewModelActivator();
 			Connection = conn;
 			SavedConnection = conn;

@@ -60,7 +60,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
             if (logProvider != null)
             {
-                _log = logProvider.GetLog(LogType.FileActionLog);
+                _log = logProvider.GetLog(LogType.FileProcessing);
                 // Leaving logging in for this because it has been issue in the past
                 _generalLog = logProvider.GetLog(LogType.GeneralLog);
             }

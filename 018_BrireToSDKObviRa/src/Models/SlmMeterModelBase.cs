@@ -48,7 +48,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		protected SlmMeterModelBase(ILDConnection conn, ILogProvider logProvider) : base(conn, logProvider)
 		{
-			_logAutoDownload = logProvider.GetLog(LogType.AutoDwnld);
+			_logAutoDownload = logProvider.GetLog(LogType.Autodownload);
 			_disposables = new System.Reactive.Disposables.CompositeDisposable();
 			_initialization = InitializeAsync();
 		}
@@ -1052,7 +1052,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		private bool ValidateDFH(string name, byte[] buffer)
 		{
-			var dfh = buffer.ByteArrayToStruct<DataFileHeader_t>(0);
+			var dfh = TaldeFen.ByteArrayToStruct<DataFileHeader_t>(buffer, 0);
 			var shortName = dfh.name.TrimEnd('.');
 			return name.Contains(shortName);
 		}

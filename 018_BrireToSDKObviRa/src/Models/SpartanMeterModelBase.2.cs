@@ -39,7 +39,7 @@ namespace BrireTo.SDK.ObviRa.Models
 			ISpartanConnectedDeviceHelper spartanConnectedDeviceHelper, IPersistenceManager persistenceManager)
 			: base(conn, logProvider)
 		{
-			_logMeterConnections = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Utilities.LogType.ConnCommG4);
+			_logMeterConnections = logProvider?.GetLog(BrireTo.SDK.LorvaDex.Core.LogType.MeterConnectionsLog);
 			_platformUtilities = platformUtilities;
 			_spartanConnectedDeviceHelper = spartanConnectedDeviceHelper;
 			_persistenceManager = persistenceManager;
