@@ -1,0 +1,96 @@
+using System.IO.Compression;
+using System.Reflection;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.ObviRa.Utilities;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrireTo.Tests;
+
+public class ObviRaTests
+{
+    /// <summary>A meter connection that answers each GetJsonAsync query with the JSON the test gives.</summary>
+    public class FakeMeter : DispatchProxy
+    {
+        public Func<string, string?> Answer = _ => null;
+        public List<string> Queries = new();
+        public MeterType Type = MeterType.Unknown;
+
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            switch (m!.Name)
+            {
+                case "get_Initialization": case "WaitForInit": return Task.CompletedTask;
+                case "get_MeterType": return Type;
+                case "get_SerialNumber": return "0001";
+                case "GetJsonAsync":
+                    var q = (string)a![0]!;
+                    Queries.Add(q);
+                    var json = Answer(q);
+                    return Task.FromResult(json is null ? new JsonResponse { Success = false }
+                        : new JsonResponse { Success = true, Json = JToken.Parse(json) });
+            }
+            var t = m.ReturnType;
+            return t == typeof(Task) ? Task.CompletedTask : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null;
+        }
+
+        public static (ILDConnection conn, FakeMeter meter) Create(MeterType type, Func<string, string?> answer)
+        {
+            var conn = Create<ILDConnection, FakeMeter>();
+            var meter = (FakeMeter)(object)conn;
+            meter.Type = type;
+            meter.Answer = answer;
+            return (conn, meter);
+        }
+    }
+
+    [Fact]
+    public async Task CalSirenModelReadsItsStatusThroughTheConnectionAndChecksExpectedKeys()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.MCAL1250, q => q.Contains("getPageStatus")
+            ? """{"Serial":"CS123","FwVer":"2.01","Freq":1000,"Level":114,"Status":{"RSSI":-40.5}}"""
+            : """{"Other":1}""");
+        var model = new CalSirenMeterModel(conn, null!);
+        await model.Initialization;
+        Assert.Equal("0001", model.SerialNumber);
+
+        var res = await model.RefreshStatus("getPageStatus");
+        Assert.True(res.Success);
+        Assert.Equal("/sdk?func=getPageStatus", meter.Queries.Last());
+        Assert.Equal("CS123", model.SerialNumber);
+        Assert.Equal("2.01", model.FirmwareVersion);
+        Assert.Equal(1000, model.CurrentFreq);
+        Assert.Equal(114, model.CurrentLevel);
+        Assert.Equal(-40.5f, model.RSSI);
+
+        // An answer without the expected key is no success.
+        var missing = await model.SendCommandAsync("/sdk?func=x", "Success");
+        Assert.False(missing.Success);
+        Assert.Equal(LDError.HttpLdKeyNotFound, missing.Error);
+    }
+
+    [Fact]
+    public async Task M831CFirmwareUtilPicksPatchOrFullFromTheZipByVersion()
+    {
+        var dir = Directory.CreateTempSubdirectory("obvira").FullName;
+        var zip = Path.Combine(dir, "831C_4_6_2.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in new[] { ("831C_Full.bin", "F"), ("831C_Patch.bin", "P"), ("version.txt", "Update=4_6_2R0\nBase=4_6_1R0\n") })
+                using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
+        }
+        var util = new M831CFirmwareFileUtil();
+        var files = await util.ExtractFirmwareUpdateFiles(zip, Path.Combine(dir, "x"));
+        Assert.Equal(3, files.Count);
+
+        Assert.EndsWith("831C_Patch.bin", await util.GetUpdateFileAsync(files, "4.6.1R0")); // meter at the patch's base
+        Assert.EndsWith("831C_Patch.bin", await util.GetUpdateFileAsync(files, "4.6.2R0")); // meter at the patch version
+        Assert.EndsWith("831C_Full.bin", await util.GetUpdateFileAsync(files, "4.5.0R0"));  // older than the base
+        Assert.EndsWith("831C_Full.bin", await util.GetUpdateFileAsync(files, "4.7.0R0"));  // newer than the update
+        // A ready "full" file is used as it is, without unpacking.
+        Assert.Equal(new[] { "/a/831C_Full.bin" }, await util.ExtractFirmwareUpdateFiles("/a/831C_Full.bin", dir));
+    }
+}
