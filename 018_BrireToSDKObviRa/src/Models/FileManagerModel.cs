@@ -654,7 +654,7 @@ namespace BrireTo.SDK.ObviRa.Models
             {
                 switch (type)
                 {
-                    case TranslateType.Spartan7xx:
+                    case TranslateType.Spartan:
                     case TranslateType.Spartan8xx:
                     case TranslateType.SpartanRaw7xx:
                         {

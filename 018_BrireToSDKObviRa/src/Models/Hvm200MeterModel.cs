@@ -227,10 +227,10 @@ namespace BrireTo.SDK.ObviRa.Models
                 switch (uft)
                 {
 
-                    case UpdateFileType.FirmwareHVM:
+                    case UpdateFileType.Hvm200Firmware:
                         fileType = "fw";
                         break;
-                    case UpdateFileType.OperaHVM:
+                    case UpdateFileType.Hvm200Options:
                         fileType = "op";
                         break;
                 }

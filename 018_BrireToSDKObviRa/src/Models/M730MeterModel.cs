@@ -120,7 +120,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
             updater.UpdateProgress += OnUpdateProgress;
             switch (uft)
             {
-                case UpdateFileType.LD9: //DFU update
+                case UpdateFileType.M730Firmware: //DFU update
                     {
                         //Vast majority of the time, we are already in DFU mode - so we need to check first
                         bool alreadyDfuMode = skipEnterDfu;
@@ -157,7 +157,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
 
                     }
                     break;
-                case UpdateFileType.Op730: // Application update
+                case UpdateFileType.M730Options: // Application update
                     {
                         // The file is copied only when the drive reports success, and the target
                         // name includes the serial number, for example Spartan-12345.op730.
@@ -180,7 +180,7 @@ public class M730MeterModel : SpartanMeterModelBase, IM730MeterModel
             var eMessage = e.ToFullExceptionString();
             // Any exception keeps an existing response and appends the exception text to it, or
             // creates a general failure response if there is none.
-            Response ??= new JsonResponse() { Success = false, Error = LDError.GeneralException };
+            Response ??= new JsonResponse() { Success = false, Error = LDError.ExceptionThrown };
             Response.ErrorMsg = Response.ErrorMsg.AppendMessage($"Exception: {eMessage}");
         }
         finally

@@ -640,7 +640,7 @@ namespace BrireTo.SDK.ObviRa.Models
         /// <returns></returns>
         public override async Task<RunState> GetMeterRunState(uint flags)
         {
-            var runState = RunState.Unknown;
+            var runState = RunState.None;
             // While CoreState is anything other than PowerDown, the run state comes from the core
             // state and the flags are ignored. Only in PowerDown are the indicator bits decoded.
             if (CoreState.PowerDown != CoreState) // This only applies to an SLM
@@ -827,10 +827,10 @@ namespace BrireTo.SDK.ObviRa.Models
 
                 switch (uft)
                 {
-                    case UpdateFileType.Firmware:
+                    case UpdateFileType.M831CFirmware:
                         utype = "fw";
                         break;
-                    case UpdateFileType.Options:
+                    case UpdateFileType.M831COptions:
                         utype = "op";
                         break;
                     case UpdateFileType.EarthTone:
@@ -1264,14 +1264,14 @@ namespace BrireTo.SDK.ObviRa.Models
         public virtual async Task EvaluateIndicatorFlags(uint flags)
         {
             var indicators = (Indicator)flags;
-            var security = Security.None;
-            if (indicators.HasFlag(Indicator.SecuredHttpsEnabled))
+            var security = Security.Off;
+            if (indicators.HasFlag(Indicator.SslRequired))
             {
-                security = Security.Enabled;
+                security = Security.SslRequired;
             }
-            if (indicators.HasFlag(Indicator.ManagementEnabled))
+            if (indicators.HasFlag(Indicator.AuthRequired))
             {
-                if (indicators.HasFlag(Indicator.ManagementEnabledRestricted))
+                if (indicators.HasFlag(Indicator.GuestNoPassword))
                 {
                     security = Security.LdEnabledRestricted;
                 }
@@ -1286,7 +1286,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 await SetConnectionSecurity(security).ConfigureAwait(false);
             }
 
-            IsRecoveryImageSet = indicators.HasFlag(Indicator.RIIndicator);
+            IsRecoveryImageSet = indicators.HasFlag(Indicator.RecoveryImage);
             FileOpInProgress = indicators.HasFlag(Indicator.SdFileOpInProgress)
                               || indicators.HasFlag(Indicator.UsbFileOpInProgress);
         }
@@ -1359,7 +1359,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     Connection.Security = security;
                     // HTTPS is used once any security mode is set, or when the connection supports
                     // SSL and secure communication is chosen.
-                    var useHttps = (Security.None != security) || // depends on authentication
+                    var useHttps = (Security.Off != security) || // depends on authentication
                                    (Connection.IsSslCapable && Connection.UseSecureComm); // depends on compliance and user pref
                     if (ConnectionType.Serial != Connection?.ConnectionType)
                     {

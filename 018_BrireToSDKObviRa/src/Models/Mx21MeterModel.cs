@@ -231,7 +231,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
 
             switch (uft)
             {
-                case UpdateFileType.eUpgradeFile:
+                case UpdateFileType.Mx21Firmware:
                     // When skipEnterDfu is set, the caller guarantees the meter is already in DFU
                     // mode, so the flash goes ahead directly.
                     bool isInDfuMode = skipEnterDfu;
@@ -303,7 +303,7 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
             string msg = ex.ToFullExceptionString();
             // A partial result is kept if one exists, and the exception text is added to its
             // message.
-            result ??= new JsonResponse { Success = false, Error = LDError.ExceptionOccurred };
+            result ??= new JsonResponse { Success = false, Error = LDError.ExceptionThrown };
             result.ErrorMsg = result.ErrorMsg.AppendMessage($"Exception: {msg}");
         }
         finally

@@ -552,7 +552,7 @@ namespace BrireTo.SDK.ObviRa.Models
 					int i = 0;
 					ulong size = 0;
 					ulong dt = 0;
-					PathType storage = PathType.SD;
+					PathType storage = PathType.Internal;
 					var nameAndType = item["name"].ToString().Split('.');
 					// With three parts, the first two form the name. With four or more parts, the
 					// type is left empty.

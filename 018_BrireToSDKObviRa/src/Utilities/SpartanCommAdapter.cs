@@ -315,7 +315,7 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
             var nl = Environment.NewLine;
             var exMsg = ex.ToFullExceptionString();
             var errMsg = $"SendSpartanRawCommand(): Initial command: {command}{nl}Exception: {exMsg}";
-            result = result ?? new RawResponse { Success = false, Error = LDError.Failure_Misc };
+            result = result ?? new RawResponse { Success = false, Error = LDError.General };
             result.ErrorMsg = result.ErrorMsg.AppendMessage(errMsg);
         }
 
