@@ -26,6 +26,10 @@ public class ObviRaTests
                 case "get_Initialization": case "WaitForInit": return Task.CompletedTask;
                 case "get_MeterType": return Type;
                 case "get_SerialNumber": return "0001";
+                case "GetRawAsync":
+                    Queries.Add((string)a![0]!);
+                    var raw = Answer((string)a[0]!);
+                    return Task.FromResult(raw is null ? new RawResponse { Success = false } : new RawResponse(System.Text.Encoding.ASCII.GetBytes(raw)) { Success = true });
                 case "GetJsonAsync":
                     var q = (string)a![0]!;
                     Queries.Add(q);
@@ -92,5 +96,73 @@ public class ObviRaTests
         Assert.EndsWith("831C_Full.bin", await util.GetUpdateFileAsync(files, "4.7.0R0"));  // newer than the update
         // A ready "full" file is used as it is, without unpacking.
         Assert.Equal(new[] { "/a/831C_Full.bin" }, await util.ExtractFirmwareUpdateFiles("/a/831C_Full.bin", dir));
+    }
+
+    [Fact]
+    public async Task SpartanModelReadsAndWritesSettingsAndReadsCalibrationHistory()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.M730, q => q switch
+        {
+            "S1:111?!NVjb" => """{"TAG_DEVICE_NAME":"Plant A"}""",
+            "S1=Plant B" => "SUCCESS",
+            "S102=08:30:00" => "FAILED",
+            _ when q.Contains("message=R92,0:9") => """{"Response":"{\"Cal\":[{\"Level\":114.0}]}"}""",
+            _ => null,
+        });
+        var model = new M730MeterModel(conn, null!, null!, null!, null!);
+        await model.Initialization;
+        model.CommAdapter = new SpartanCommAdapter(model);
+
+        Assert.Equal("Plant A", (string?)(await model.GetSettingsFromMeter())["TAG_DEVICE_NAME"]);
+
+        var write = await model.SetSettingsToMeter(JObject.Parse("""{"System":{"TAG_DEVICE_NAME":"Plant B","TAG_TIMER1_START":"08:30"}}"""));
+        Assert.False((bool)write["Success"]!);                               // the timer write was refused
+        Assert.Equal("08:30:00", (string?)write["Problems"]!["TAG_TIMER1_START"]); // seconds added before sending
+        Assert.Null(write["Problems"]!["TAG_DEVICE_NAME"]);
+
+        // The Spartan command goes through the adapter; its string Response is parsed as JSON.
+        var cal = await model.GetCalibrationHistory(0, 9);
+        Assert.Equal(114.0, (double)cal["Cal"]![0]!["Level"]!);
+        Assert.Contains("/sdk?func=cmd&op=send&message=R92,0:9", meter.Queries);
+    }
+
+    [Fact]
+    public async Task SpartanCommAdapterReportsTheMetersResultCodeAsAFailure()
+    {
+        var (conn, _) = FakeMeter.Create(MeterType.M730, q => q.EndsWith("message=S121=0")
+            ? """{"ResultCode":-401,"Message":"locked","Response":"NO"}""" : """{"Response":"OK"}""");
+        var model = new CalSirenMeterModel(conn, null!);
+        await model.Initialization;
+        var adapter = new SpartanCommAdapter(model);
+
+        var refused = await adapter.SendSpartanRawCommand("S121=0");
+        Assert.False(refused!.Success);
+        Assert.Equal(LDError.General, refused.Error);
+        Assert.Contains("locked", refused.ErrorMsg);
+
+        var ok = await adapter.SendSpartanRawCommand("V");
+        Assert.True(ok!.Success);
+        Assert.Equal("OK", System.Text.Encoding.UTF8.GetString(ok.Data));
+        Assert.Equal(150 * 1024, adapter.GetDownloadBlockSize());
+    }
+
+    [Fact]
+    public async Task Hvm100ModelSendsItsCommandsAndDecodesTheRunFlags()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.HVM100, q => q.Contains("getproperties")
+            ? """{"SysProperties":{"a":1},"MeasProperties":{"b":2}}""" : """{"Success":true}""");
+        var model = new Hvm100MeterModel(conn);
+        await model.Initialization;
+        Assert.True(model.IsHvm100 && model.IsHvm);
+
+        Assert.True((await model.RunAsync()).Success);
+        Assert.Equal("/sdk?func=sendCommand&id=256", meter.Queries.Last());
+        await model.GetAllProperties();
+        Assert.Equal(2, (int)model.MeasPropsJson["b"]!);
+
+        Assert.Equal(RunState.Maintenance, await model.GetMeterRunState(0x1));   // firmware download first
+        Assert.Equal(RunState.Running, await model.GetMeterRunState(0x204));     // test complete over test on
+        Assert.Equal(RunState.Starting, await model.GetMeterRunState(0x200));
+        Assert.Equal(RunState.Idle, await model.GetMeterRunState(0));
     }
 }
