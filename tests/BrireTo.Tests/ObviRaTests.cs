@@ -3,6 +3,7 @@ using System.Reflection;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.ObviRa.Utilities;
 using Newtonsoft.Json.Linq;
@@ -12,12 +13,18 @@ namespace BrireTo.Tests;
 
 public class ObviRaTests
 {
+    static T Create<T, TProxy>() where TProxy : DispatchProxy => DispatchProxy.Create<T, TProxy>();
+
     /// <summary>A meter connection that answers each GetJsonAsync query with the JSON the test gives.</summary>
     public class FakeMeter : DispatchProxy
     {
         public Func<string, string?> Answer = _ => null;
         public List<string> Queries = new();
         public MeterType Type = MeterType.Unknown;
+        public ConnectionType ConnType = ConnectionType.TCPIP;
+        public string? Firmware, Hld;
+        public Func<string, HttpResponseMessage>? Http;
+        public List<byte[]?> Bodies = new();
 
         protected override object? Invoke(MethodInfo? m, object?[]? a)
         {
@@ -26,6 +33,11 @@ public class ObviRaTests
                 case "get_Initialization": case "WaitForInit": return Task.CompletedTask;
                 case "get_MeterType": return Type;
                 case "get_SerialNumber": return "0001";
+                case "get_ConnectionType": return ConnType;
+                case "get_FirmwareVersion": return Firmware;
+                case "get_HldVersion": return Hld;
+                case "get_IsConnected": return true;
+                case "get_Client": return new HttpClient(new Handler(Http!)) { BaseAddress = new Uri("http://meter/") };
                 case "GetRawAsync":
                     Queries.Add((string)a![0]!);
                     var raw = Answer((string)a[0]!);
@@ -33,12 +45,18 @@ public class ObviRaTests
                 case "GetJsonAsync":
                     var q = (string)a![0]!;
                     Queries.Add(q);
+                    Bodies.Add(a.Length > 1 ? (byte[]?)a[1] : null);
                     var json = Answer(q);
                     return Task.FromResult(json is null ? new JsonResponse { Success = false }
                         : new JsonResponse { Success = true, Json = JToken.Parse(json) });
             }
             var t = m.ReturnType;
             return t == typeof(Task) ? Task.CompletedTask : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null;
+        }
+
+        class Handler(Func<string, HttpResponseMessage> f) : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) => Task.FromResult(f(r.RequestUri!.PathAndQuery));
         }
 
         public static (ILDConnection conn, FakeMeter meter) Create(MeterType type, Func<string, string?> answer)
@@ -49,6 +67,24 @@ public class ObviRaTests
             meter.Answer = answer;
             return (conn, meter);
         }
+    }
+
+    /// <summary>A log provider whose logs write nothing.</summary>
+    public class NoLog : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name == "GetLog" ? Create<ILogFile, NoLog>() : null;
+    }
+
+    /// <summary>Plain bitwise CRC-32 (IEEE), to check what the models send.</summary>
+    static uint Crc32(IEnumerable<byte> data)
+    {
+        uint c = ~0u;
+        foreach (var b in data)
+        {
+            c ^= b;
+            for (int i = 0; i < 8; i++) c = (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320u : c >> 1;
+        }
+        return ~c;
     }
 
     [Fact]
@@ -164,5 +200,76 @@ public class ObviRaTests
         Assert.Equal(RunState.Running, await model.GetMeterRunState(0x204));     // test complete over test on
         Assert.Equal(RunState.Starting, await model.GetMeterRunState(0x200));
         Assert.Equal(RunState.Idle, await model.GetMeterRunState(0));
+    }
+
+    [Fact]
+    public async Task SlmModelReadsStatusAndPropertiesRunsAndDownloadsAFileBehindTheLdBinHeader()
+    {
+        var content = new DataFileHeader_t { length = 200, name = "831_Data.001", serialnum = "1234", title = "", model = "831A", version = "4.9", pad = "" }
+            .StructToByteArray().Concat(Enumerable.Range(0, 300).Select(i => (byte)i)).ToArray();
+        var (conn, meter) = FakeMeter.Create(MeterType.M831A, q => q switch
+        {
+            _ when q.Contains("getPageStatus") => """{"FileCount":1,"runflags":512}""",
+            _ when q.Contains("subset=sys") => """{"SysProperties":{"TAG_NAME":"x"}}""",
+            _ when q.Contains("getproperties") => """{"MeasProperties":{"TAG_WEIGHT":"A"}}""",
+            _ when q.Contains("queryfileliststatus") => """{"Result":"Success","Progress":{"ReturnValue":"2468"}}""",
+            _ when q.Contains("sindex=0") => $$"""{"DataFiles":[{"name":"831_Data.001.ldbin","size":{{content.Length}},"startTime":5,"location":2,"index":0}]}""",
+            _ when q.Contains("getDataFileList") => """{"DataFiles":[]}""",
+            _ => """{"Result":"Success","Success":true}""",
+        });
+        meter.ConnType = ConnectionType.WiFi;   // with HLD 4.8.1 or later the meter mixes CRCs into the stream
+        meter.Hld = "4.9.0";
+        // Tag, length, block, CRC-32 of the block.
+        var framed = new byte[] { 0xC3, 0xCB, 0xBD, 0xAB }.Concat(BitConverter.GetBytes(content.Length)).Concat(content)
+            .Concat(BitConverter.GetBytes(Crc32(content))).ToArray();
+        string? download = null;
+        meter.Http = q => { download = q; return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(framed) }; };
+        var model = new M831AMeterModel(conn, Create<ILogProvider, NoLog>());
+        await model.Initialization;
+
+        await model.RefreshStatus("getPageStatus");
+        Assert.Equal(RunState.Running, model.MeterRunState);                 // run flag bit 9
+        await model.GetAllProperties();
+        Assert.Equal("A", (string?)model.MeasPropsJson["TAG_WEIGHT"]);
+        Assert.Equal("x", (string?)model.SystemPropsJson["TAG_NAME"]);
+        Assert.True((await model.StopAsync()).Success);
+        Assert.Equal("/sdk?func=sendCommand&id=257", meter.Queries.Last());
+
+        model.IsFileListUpdateNeeded = true;
+        var list = await model.GetDataFileList();
+        Assert.Equal("831_Data.001.ldbin", (string?)Assert.Single(list)["name"]);
+        Assert.Contains("/sdk?func=startfilelistbuild&dpath=0", meter.Queries);
+
+        var path = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "831_Data.001.ldbin");
+        await model.StartFileDownload("831_Data.001", "ldbin", 2, new FileStream(path, FileMode.Create), DownloadCause.Automatic);
+        Assert.Contains("addCrc=1", download);
+        var bytes = File.ReadAllBytes(path);
+        Assert.Equal(new uint[] { 0x4C44, 0x42494E, 1, 1, (uint)content.Length },
+            Enumerable.Range(0, 5).Select(i => BitConverter.ToUInt32(bytes, i * 4)));
+        Assert.Equal(content, bytes.Skip(20));
+    }
+
+    [Fact]
+    public async Task Hvm200UploadsFirmwareInChunksWithARunningCrcAndResumesWhereTheMeterAsks()
+    {
+        var fw = Enumerable.Range(0, 25000).Select(i => (byte)(i * 7)).ToArray();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "hvm200.fw");
+        File.WriteAllBytes(file, fw);
+        bool rejected = false;
+        var (conn, meter) = FakeMeter.Create(MeterType.HVM200, q =>
+            q.Contains("seqnum=2") && !rejected && (rejected = true) ? """{"Success":false,"nextSeqNum":2,"crc":1}""" : """{"Success":true}""");
+        meter.Firmware = "1.8.2";
+        var model = new Hvm200MeterModel(conn, null!);
+        await model.Initialization;
+
+        var res = await model.UpdateMeterAsync(file, UpdateFileType.Hvm200Firmware, CancellationToken.None);
+        Assert.True(res.Success);
+        Assert.Equal("/sdk?func=startupload&totalsize=25000&type=fw&useCrc=true", meter.Queries[0]);
+        uint c1 = Crc32(fw.Take(20480)), c2 = Crc32(fw);
+        Assert.Equal(new[] {
+            $"/sdk?func=uploadchunk&seqnum=1&chunksize=20480&crc={c1}",
+            $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}",
+            $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}" }, meter.Queries.Skip(1));
+        Assert.Equal(fw.Skip(20480), meter.Bodies.Last());
     }
 }
