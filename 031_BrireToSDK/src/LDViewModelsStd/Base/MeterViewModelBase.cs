@@ -10,12 +10,8 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
-using BrireTo.SDK.LDDialogServiceStd.Utils;
-using BrireTo.SDK.ObviRa.Implementations.Device;
-using BrireTo.SDK.ObviRa.Models.Device;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
-using BrireTo.SDK.LDViewModelsStd.ViewModel;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using static BrireTo.SDK.MimeMex.Properties.Resources;
@@ -162,9 +158,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         #endregion
 
         #region Properties
-        public string UpdateNotice { get; set; }
-        public IMeterModel Model { get; set; }
-        public string ClassAndKey { get; set; }
 
         /// <summary>
         /// A Task property that Callers can await before using the created instance of <see cref="MeterViewModelBase"/>.

@@ -13,9 +13,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
-using BrireTo.SDK.LDDialogServiceStd.Enum;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
-using BrireTo.SDK.ObviRa.Extension;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
@@ -25,7 +23,7 @@ using ReactiveUI;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-    public abstract partial class SpartanMeterViewModelBase : MeterViewModelBase, ISpartanMeterViewModel
+    public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel
     {
         /// <summary>
         /// The switch reads the UpdateStage property, not the stage argument, so it acts on

@@ -21,18 +21,14 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
-using BrireTo.SDK.LDViewModelsStd.FileUtils;
 using BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.SDK.LDViewModelsStd.Protocol;
-using BrireTo.SDK.LDViewModelsStd.Specific;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.Input;
-using BrireTo.SDK.LorvaDex.Translator;
 using BrireTo.SDK.LDConnectionStd;
 using Splat;
 using System.Runtime.CompilerServices;
@@ -575,8 +571,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // Offline, USB or BLE links are treated as still reconnecting after the
                     // reboot, so the meter is not queried yet.
                     var isPendingConnection = device is OfflineConnection
-                                              || device?.ConnectionType == ConnectionType.Usb
-                                              || device?.ConnectionType == ConnectionType.Ble;
+                                              || device?.ConnectionType == ConnectionType.USB
+                                              || device?.ConnectionType == ConnectionType.BLE;
 
                     switch (updated.UpdateStage)
                     {
@@ -793,7 +789,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 }
 
                 // A USB link always shows the USB icon, whatever the alert state.
-                if (Model?.Connection?.ConnectionType == ConnectionType.Usb)
+                if (Model?.Connection?.ConnectionType == ConnectionType.USB)
                     icon = ImageId.UsbMeterIcon;
 
                 if (!string.IsNullOrEmpty(color))

@@ -7,10 +7,10 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.VelveDor.Base;
-using BrireTo.SDK.VelveDor.Interface;
-using BrireTo.SDK.VelveDor.Utilities;
-using BrireTo.SDK.VelveDor.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using System;
@@ -23,7 +23,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace BrireTo.SDK.VelveDor.ViewModels {
+namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
   public class CalxxxxMeterViewModel : MeterViewModelBase, ICalxxxxMeterViewModel {
     private readonly Task _initialization;
     private bool _isDisposed;
@@ -292,7 +292,7 @@ namespace BrireTo.SDK.VelveDor.ViewModels {
       try {
         // Wifi counts as offline here, the same as no connection or an offline connection.
         bool isOffline = connection is OfflineConnection || ConnectionType.None == connection?.ConnectionType ||
-                         ConnectionType.Wifi == connection?.ConnectionType;
+                         ConnectionType.WiFi == connection?.ConnectionType;
         switch (updated.UpdateStage) {
           case UpdateProgressStage.DeviceAcknowledged: {
             // After acknowledgement, losing the connection moves the update on to Online, which
@@ -364,7 +364,7 @@ namespace BrireTo.SDK.VelveDor.ViewModels {
         int? nullable = (int?) UserInfo?["Perm"];
         int _ = nullable.GetValueOrDefault();
       }
-      bool isUsb = ConnectionType.Usb == Model.Connection.ConnectionType;
+      bool isUsb = ConnectionType.USB == Model.Connection.ConnectionType;
       bool flag;
       bool flag2 = await VersionGreaterOrEqualTo(Model.FirmwareVersion, "1.110").ConfigureAwait(false);
       MultiSelectEvent multiSelectEvent = eventType;
