@@ -1,0 +1,275 @@
+using System.IO.Compression;
+using System.Reflection;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.ObviRa.Utilities;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrireTo.Tests;
+
+public class ObviRaTests
+{
+    static T Create<T, TProxy>() where TProxy : DispatchProxy => DispatchProxy.Create<T, TProxy>();
+
+    /// <summary>A meter connection that answers each GetJsonAsync query with the JSON the test gives.</summary>
+    public class FakeMeter : DispatchProxy
+    {
+        public Func<string, string?> Answer = _ => null;
+        public List<string> Queries = new();
+        public MeterType Type = MeterType.Unknown;
+        public ConnectionType ConnType = ConnectionType.TCPIP;
+        public string? Firmware, Hld;
+        public Func<string, HttpResponseMessage>? Http;
+        public List<byte[]?> Bodies = new();
+
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            switch (m!.Name)
+            {
+                case "get_Initialization": case "WaitForInit": return Task.CompletedTask;
+                case "get_MeterType": return Type;
+                case "get_SerialNumber": return "0001";
+                case "get_ConnectionType": return ConnType;
+                case "get_FirmwareVersion": return Firmware;
+                case "get_HldVersion": return Hld;
+                case "get_IsConnected": return true;
+                case "get_Client": return new HttpClient(new Handler(Http!)) { BaseAddress = new Uri("http://meter/") };
+                case "GetRawAsync":
+                    Queries.Add((string)a![0]!);
+                    var raw = Answer((string)a[0]!);
+                    return Task.FromResult(raw is null ? new RawResponse { Success = false } : new RawResponse(System.Text.Encoding.ASCII.GetBytes(raw)) { Success = true });
+                case "GetJsonAsync":
+                    var q = (string)a![0]!;
+                    Queries.Add(q);
+                    Bodies.Add(a.Length > 1 ? (byte[]?)a[1] : null);
+                    var json = Answer(q);
+                    return Task.FromResult(json is null ? new JsonResponse { Success = false }
+                        : new JsonResponse { Success = true, Json = JToken.Parse(json) });
+            }
+            var t = m.ReturnType;
+            return t == typeof(Task) ? Task.CompletedTask : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null;
+        }
+
+        class Handler(Func<string, HttpResponseMessage> f) : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) => Task.FromResult(f(r.RequestUri!.PathAndQuery));
+        }
+
+        public static (ILDConnection conn, FakeMeter meter) Create(MeterType type, Func<string, string?> answer)
+        {
+            var conn = Create<ILDConnection, FakeMeter>();
+            var meter = (FakeMeter)(object)conn;
+            meter.Type = type;
+            meter.Answer = answer;
+            return (conn, meter);
+        }
+    }
+
+    /// <summary>A log provider whose logs write nothing.</summary>
+    public class NoLog : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name == "GetLog" ? Create<ILogFile, NoLog>() : null;
+    }
+
+    /// <summary>Plain bitwise CRC-32 (IEEE), to check what the models send.</summary>
+    static uint Crc32(IEnumerable<byte> data)
+    {
+        uint c = ~0u;
+        foreach (var b in data)
+        {
+            c ^= b;
+            for (int i = 0; i < 8; i++) c = (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320u : c >> 1;
+        }
+        return ~c;
+    }
+
+    [Fact]
+    public async Task CalSirenModelReadsItsStatusThroughTheConnectionAndChecksExpectedKeys()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.MCAL1250, q => q.Contains("getPageStatus")
+            ? """{"Serial":"CS123","FwVer":"2.01","Freq":1000,"Level":114,"Status":{"RSSI":-40.5}}"""
+            : """{"Other":1}""");
+        var model = new CalSirenMeterModel(conn, null!);
+        await model.Initialization;
+        Assert.Equal("0001", model.SerialNumber);
+
+        var res = await model.RefreshStatus("getPageStatus");
+        Assert.True(res.Success);
+        Assert.Equal("/sdk?func=getPageStatus", meter.Queries.Last());
+        Assert.Equal("CS123", model.SerialNumber);
+        Assert.Equal("2.01", model.FirmwareVersion);
+        Assert.Equal(1000, model.CurrentFreq);
+        Assert.Equal(114, model.CurrentLevel);
+        Assert.Equal(-40.5f, model.RSSI);
+
+        // An answer without the expected key is no success.
+        var missing = await model.SendCommandAsync("/sdk?func=x", "Success");
+        Assert.False(missing.Success);
+        Assert.Equal(LDError.HttpLdKeyNotFound, missing.Error);
+    }
+
+    [Fact]
+    public async Task M831CFirmwareUtilPicksPatchOrFullFromTheZipByVersion()
+    {
+        var dir = Directory.CreateTempSubdirectory("obvira").FullName;
+        var zip = Path.Combine(dir, "831C_4_6_2.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in new[] { ("831C_Full.bin", "F"), ("831C_Patch.bin", "P"), ("version.txt", "Update=4_6_2R0\nBase=4_6_1R0\n") })
+                using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
+        }
+        var util = new M831CFirmwareFileUtil();
+        var files = await util.ExtractFirmwareUpdateFiles(zip, Path.Combine(dir, "x"));
+        Assert.Equal(3, files.Count);
+
+        Assert.EndsWith("831C_Patch.bin", await util.GetUpdateFileAsync(files, "4.6.1R0")); // meter at the patch's base
+        Assert.EndsWith("831C_Patch.bin", await util.GetUpdateFileAsync(files, "4.6.2R0")); // meter at the patch version
+        Assert.EndsWith("831C_Full.bin", await util.GetUpdateFileAsync(files, "4.5.0R0"));  // older than the base
+        Assert.EndsWith("831C_Full.bin", await util.GetUpdateFileAsync(files, "4.7.0R0"));  // newer than the update
+        // A ready "full" file is used as it is, without unpacking.
+        Assert.Equal(new[] { "/a/831C_Full.bin" }, await util.ExtractFirmwareUpdateFiles("/a/831C_Full.bin", dir));
+    }
+
+    [Fact]
+    public async Task SpartanModelReadsAndWritesSettingsAndReadsCalibrationHistory()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.M730, q => q switch
+        {
+            "S1:111?!NVjb" => """{"TAG_DEVICE_NAME":"Plant A"}""",
+            "S1=Plant B" => "SUCCESS",
+            "S102=08:30:00" => "FAILED",
+            _ when q.Contains("message=R92,0:9") => """{"Response":"{\"Cal\":[{\"Level\":114.0}]}"}""",
+            _ => null,
+        });
+        var model = new M730MeterModel(conn, null!, null!, null!, null!);
+        await model.Initialization;
+        model.CommAdapter = new SpartanCommAdapter(model);
+
+        Assert.Equal("Plant A", (string?)(await model.GetSettingsFromMeter())["TAG_DEVICE_NAME"]);
+
+        var write = await model.SetSettingsToMeter(JObject.Parse("""{"System":{"TAG_DEVICE_NAME":"Plant B","TAG_TIMER1_START":"08:30"}}"""));
+        Assert.False((bool)write["Success"]!);                               // the timer write was refused
+        Assert.Equal("08:30:00", (string?)write["Problems"]!["TAG_TIMER1_START"]); // seconds added before sending
+        Assert.Null(write["Problems"]!["TAG_DEVICE_NAME"]);
+
+        // The Spartan command goes through the adapter; its string Response is parsed as JSON.
+        var cal = await model.GetCalibrationHistory(0, 9);
+        Assert.Equal(114.0, (double)cal["Cal"]![0]!["Level"]!);
+        Assert.Contains("/sdk?func=cmd&op=send&message=R92,0:9", meter.Queries);
+    }
+
+    [Fact]
+    public async Task SpartanCommAdapterReportsTheMetersResultCodeAsAFailure()
+    {
+        var (conn, _) = FakeMeter.Create(MeterType.M730, q => q.EndsWith("message=S121=0")
+            ? """{"ResultCode":-401,"Message":"locked","Response":"NO"}""" : """{"Response":"OK"}""");
+        var model = new CalSirenMeterModel(conn, null!);
+        await model.Initialization;
+        var adapter = new SpartanCommAdapter(model);
+
+        var refused = await adapter.SendSpartanRawCommand("S121=0");
+        Assert.False(refused!.Success);
+        Assert.Equal(LDError.General, refused.Error);
+        Assert.Contains("locked", refused.ErrorMsg);
+
+        var ok = await adapter.SendSpartanRawCommand("V");
+        Assert.True(ok!.Success);
+        Assert.Equal("OK", System.Text.Encoding.UTF8.GetString(ok.Data));
+        Assert.Equal(150 * 1024, adapter.GetDownloadBlockSize());
+    }
+
+    [Fact]
+    public async Task Hvm100ModelSendsItsCommandsAndDecodesTheRunFlags()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.HVM100, q => q.Contains("getproperties")
+            ? """{"SysProperties":{"a":1},"MeasProperties":{"b":2}}""" : """{"Success":true}""");
+        var model = new Hvm100MeterModel(conn);
+        await model.Initialization;
+        Assert.True(model.IsHvm100 && model.IsHvm);
+
+        Assert.True((await model.RunAsync()).Success);
+        Assert.Equal("/sdk?func=sendCommand&id=256", meter.Queries.Last());
+        await model.GetAllProperties();
+        Assert.Equal(2, (int)model.MeasPropsJson["b"]!);
+
+        Assert.Equal(RunState.Maintenance, await model.GetMeterRunState(0x1));   // firmware download first
+        Assert.Equal(RunState.Running, await model.GetMeterRunState(0x204));     // test complete over test on
+        Assert.Equal(RunState.Starting, await model.GetMeterRunState(0x200));
+        Assert.Equal(RunState.Idle, await model.GetMeterRunState(0));
+    }
+
+    [Fact]
+    public async Task SlmModelReadsStatusAndPropertiesRunsAndDownloadsAFileBehindTheLdBinHeader()
+    {
+        var content = new DataFileHeader_t { length = 200, name = "831_Data.001", serialnum = "1234", title = "", model = "831A", version = "4.9", pad = "" }
+            .StructToByteArray().Concat(Enumerable.Range(0, 300).Select(i => (byte)i)).ToArray();
+        var (conn, meter) = FakeMeter.Create(MeterType.M831A, q => q switch
+        {
+            _ when q.Contains("getPageStatus") => """{"FileCount":1,"runflags":512}""",
+            _ when q.Contains("subset=sys") => """{"SysProperties":{"TAG_NAME":"x"}}""",
+            _ when q.Contains("getproperties") => """{"MeasProperties":{"TAG_WEIGHT":"A"}}""",
+            _ when q.Contains("queryfileliststatus") => """{"Result":"Success","Progress":{"ReturnValue":"2468"}}""",
+            _ when q.Contains("sindex=0") => $$"""{"DataFiles":[{"name":"831_Data.001.ldbin","size":{{content.Length}},"startTime":5,"location":2,"index":0}]}""",
+            _ when q.Contains("getDataFileList") => """{"DataFiles":[]}""",
+            _ => """{"Result":"Success","Success":true}""",
+        });
+        meter.ConnType = ConnectionType.WiFi;   // with HLD 4.8.1 or later the meter mixes CRCs into the stream
+        meter.Hld = "4.9.0";
+        // Tag, length, block, CRC-32 of the block.
+        var framed = new byte[] { 0xC3, 0xCB, 0xBD, 0xAB }.Concat(BitConverter.GetBytes(content.Length)).Concat(content)
+            .Concat(BitConverter.GetBytes(Crc32(content))).ToArray();
+        string? download = null;
+        meter.Http = q => { download = q; return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(framed) }; };
+        var model = new M831AMeterModel(conn, Create<ILogProvider, NoLog>());
+        await model.Initialization;
+
+        await model.RefreshStatus("getPageStatus");
+        Assert.Equal(RunState.Running, model.MeterRunState);                 // run flag bit 9
+        await model.GetAllProperties();
+        Assert.Equal("A", (string?)model.MeasPropsJson["TAG_WEIGHT"]);
+        Assert.Equal("x", (string?)model.SystemPropsJson["TAG_NAME"]);
+        Assert.True((await model.StopAsync()).Success);
+        Assert.Equal("/sdk?func=sendCommand&id=257", meter.Queries.Last());
+
+        model.IsFileListUpdateNeeded = true;
+        var list = await model.GetDataFileList();
+        Assert.Equal("831_Data.001.ldbin", (string?)Assert.Single(list)["name"]);
+        Assert.Contains("/sdk?func=startfilelistbuild&dpath=0", meter.Queries);
+
+        var path = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "831_Data.001.ldbin");
+        await model.StartFileDownload("831_Data.001", "ldbin", 2, new FileStream(path, FileMode.Create), DownloadCause.Automatic);
+        Assert.Contains("addCrc=1", download);
+        var bytes = File.ReadAllBytes(path);
+        Assert.Equal(new uint[] { 0x4C44, 0x42494E, 1, 1, (uint)content.Length },
+            Enumerable.Range(0, 5).Select(i => BitConverter.ToUInt32(bytes, i * 4)));
+        Assert.Equal(content, bytes.Skip(20));
+    }
+
+    [Fact]
+    public async Task Hvm200UploadsFirmwareInChunksWithARunningCrcAndResumesWhereTheMeterAsks()
+    {
+        var fw = Enumerable.Range(0, 25000).Select(i => (byte)(i * 7)).ToArray();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "hvm200.fw");
+        File.WriteAllBytes(file, fw);
+        bool rejected = false;
+        var (conn, meter) = FakeMeter.Create(MeterType.HVM200, q =>
+            q.Contains("seqnum=2") && !rejected && (rejected = true) ? """{"Success":false,"nextSeqNum":2,"crc":1}""" : """{"Success":true}""");
+        meter.Firmware = "1.8.2";
+        var model = new Hvm200MeterModel(conn, null!);
+        await model.Initialization;
+
+        var res = await model.UpdateMeterAsync(file, UpdateFileType.Hvm200Firmware, CancellationToken.None);
+        Assert.True(res.Success);
+        Assert.Equal("/sdk?func=startupload&totalsize=25000&type=fw&useCrc=true", meter.Queries[0]);
+        uint c1 = Crc32(fw.Take(20480)), c2 = Crc32(fw);
+        Assert.Equal(new[] {
+            $"/sdk?func=uploadchunk&seqnum=1&chunksize=20480&crc={c1}",
+            $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}",
+            $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}" }, meter.Queries.Skip(1));
+        Assert.Equal(fw.Skip(20480), meter.Bodies.Last());
+    }
+}
