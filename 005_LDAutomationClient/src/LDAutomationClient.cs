@@ -114,6 +114,11 @@ namespace LDAutomationClient
             // AutomationClient will treat all G4 notifications that are not
             // actual trigger as string messages encoded in json payload.
             WeakReferenceMessenger.Default.Register<MessagePayload>(this, ProcessMessage);
+
+            // The worker service (RalmeNia) that started this client: when it exits, so does the client.
+            _serviceProcess = Process.GetProcessesByName("RalmeNia").FirstOrDefault();
+            _serviceProcess?.EnableRaisingEvents = true;
+            _serviceProcess?.Exited += ServiceProcess_Exited;
         }
 
         private bool IsG4Running { get; set; }

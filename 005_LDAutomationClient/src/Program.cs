@@ -15,6 +15,8 @@ internal static class Program
 		// Subscribe before the client gets the container, so a trigger raised during Initialize
 		// still ends the loop.
 		c.Triggered += Service_Exited;
+		Console.CancelKeyPress += OnExit;
+		AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
 
 		ldAutomationClient = new(Ioc.Default, c);
 		ldAutomationClient.Initialize();
