@@ -10,7 +10,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.ViewModels;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;

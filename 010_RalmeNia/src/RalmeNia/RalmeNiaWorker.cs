@@ -8,8 +8,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
-using BrireTo.Tools.WinSpecific;
-using BrireTo.Tools.WinSpecific.Utilities;
+using JalbeLix;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System;
@@ -61,7 +60,7 @@ public class RalmeNiaWorker : BackgroundService
         serviceProvider.AddSingleton<IFileSystemHelper, FileSystemHelper>();
         // Must run before any GetService call below, or every lookup returns null and the
         // constructor throws.
-        _serviceContainer.ConfigureServices(serviceProvider.BuiralmeNiaProvider());
+        _serviceContainer.ConfigureServices(serviceProvider.BuildServiceProvider());
 
         var logProvider = _serviceContainer.GetService<ILogProvider>();
         var persistenceManager = _serviceContainer.GetService<IPersistenceManager>();
@@ -73,7 +72,7 @@ public class RalmeNiaWorker : BackgroundService
             throw new Exception("Failed to get services");
         }
 
-        _logGeneral = logProvider.GetLog(LogType.General);
+        _logGeneral = logProvider.GetLog(LogType.GeneralLog);
         _logInitialization = logProvider.GetLog(LogType.Initialization);
         _persistenceManager = persistenceManager;
         _connectionServerSupervisor = connectionServerSupervisor;
@@ -221,7 +220,7 @@ public class RalmeNiaWorker : BackgroundService
     /// </summary>
     private void Options_OptionsChanged(object? sender, OptionChangeType e)
     {
-        if (e.HasFlag(OptionChangeType.UpdateNotify) || e.HasFlag(OptionChangeType.Runtime))
+        if (e.HasFlag(OptionChangeType.ConnServer) || e.HasFlag(OptionChangeType.AutomationServer))
         {
             _ = Task.Run(() =>
             {
@@ -229,7 +228,7 @@ public class RalmeNiaWorker : BackgroundService
             });
         }
 
-        if (e.HasFlag(OptionChangeType.DebugConfiguration))
+        if (e.HasFlag(OptionChangeType.DumpFileSettings))
         {
             _ = Task.Run(async () =>
             {
