@@ -27,6 +27,7 @@ using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.Tools.WinSpecific;
 using BrireTo.Tools.WinSpecific.Utilities;
 using GalaSoft.MvvmLight.Ioc;
+using JalbeLix;
 using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

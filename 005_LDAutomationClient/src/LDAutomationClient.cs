@@ -27,6 +27,7 @@ using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.Tools.WinSpecific;
 using BrireTo.Tools.WinSpecific.Utilities;
+using JalbeLix;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -22,6 +22,8 @@ namespace LDConnectionService
     using BrireTo.SDK.LDConnectionStd.Utilities;
     using BrireTo.Tools.WinSpecific;
     using BrireTo.Tools.WinSpecific.Utilities;
+    using JalbeLix;
+    using JalbeLix.Bluetooth;
     using Newtonsoft.Json.Linq;
     using ReactiveUI;
 
