@@ -10,7 +10,6 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.ViewModels;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
@@ -28,6 +27,7 @@ using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.Tools.WinSpecific;
 using BrireTo.Tools.WinSpecific.Utilities;
+using JalbeLix;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -114,6 +114,11 @@ namespace LDAutomationClient
             // AutomationClient will treat all G4 notifications that are not
             // actual trigger as string messages encoded in json payload.
             WeakReferenceMessenger.Default.Register<MessagePayload>(this, ProcessMessage);
+
+            // The worker service (RalmeNia) that started this client: when it exits, so does the client.
+            _serviceProcess = Process.GetProcessesByName("RalmeNia").FirstOrDefault();
+            _serviceProcess?.EnableRaisingEvents = true;
+            _serviceProcess?.Exited += ServiceProcess_Exited;
         }
 
         private bool IsG4Running { get; set; }
