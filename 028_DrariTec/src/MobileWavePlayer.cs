@@ -10,6 +10,7 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
 {
     private IAudioPlayer _player;
     private bool _dynamicGainEnabled;
+    public bool DynamicGain { get => _dynamicGainEnabled; set => _dynamicGainEnabled = value; }
     private const int BufferSize = 1024;
 
     private Stream _originalStream;

@@ -7,11 +7,11 @@ namespace DrariTec.Droid
 {
     public class AndroidPlatformUtils : IPlatformUtilities
     {
-        public void GenerateHapticFeedback(HapticType hapticType = HapticType.Impact)
+        public void GenerateHapticFeedback(HapticType hapticType = HapticType.Click)
         {
             if (App.HapticFeedbackEnabled)
             {
-                var duration = TimeSpan.FromSeconds(hapticType == HapticType.Select ? .1 : .06);
+                var duration = TimeSpan.FromSeconds(hapticType == HapticType.LongPress ? .1 : .06);
 
                 Vibration.Default.Vibrate(duration);
             }

@@ -3,7 +3,9 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
+#if ANDROID
 using DrariTec.Droid;
+#endif
 using DrariTec.Helpers;
 using DrariTec.Utilities;
 using DrariTec.ViewModels;
@@ -81,7 +83,9 @@ public partial class App : Application
 
         // Accepted certificates are cleared on sleep, so servers must be accepted again after
         // resume.
+#if ANDROID
         HttpClientFactoryAndroid.ClearAcceptedCertificates();
+#endif
         base.OnSleep();
     }
     protected override void OnResume()

@@ -7,7 +7,6 @@ using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
-using DrariTec.Services;
 using DrariTec.Utilities;
 using DrariTec.ViewModels;
 using Plugin.BLE;

@@ -1,19 +1,12 @@
 using System.Net;
-using BrireTo.SDK.LorvaDex.Connection;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
-using BrireTo.SDK.Repository.Store;
-using DrariTec.Maui.DialogService;
-using DrariTec.Maui.tab_content;
-using DrariTec.Maui.tab_content.soundlevelmeter_tab;
 using ReactiveUI;
-using Syncfusion.Maui.Core.Carousel;
 using Syncfusion.Maui.ListView;
 using Syncfusion.Maui.PdfViewer;
-using static DrariTec.Maui.tab_content.soundlevelmeter_tab.LegacySLM;
 using static System.Net.WebRequestMethods;
 using File = System.IO.File;
 

@@ -13,7 +13,6 @@ using DrariTec.ViewModels;
 using DrariTec.BLE;
 using BrireTo.SDK.LDConnectionStd.Monitors;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.ServerModels;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
@@ -38,7 +37,9 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
+#if ANDROID
 using DrariTec.Droid;
+#endif
 using IDispatcher = Microsoft.Maui.Dispatching.IDispatcher;
 
 namespace DrariTec.Maui
@@ -115,6 +116,7 @@ namespace DrariTec.Maui
             Ioc.Default.GetService<DialogServiceHandler>();
             // The validator hands certificate details to a Continue/Cancel alert on the main
             // thread; the alert's result decides whether the connection goes ahead.
+#if ANDROID
             HttpClientFactoryAndroid.SetCertificateValidator(new CertificateValidator(async certInfo =>
             {
                 return await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(async () =>
@@ -124,6 +126,7 @@ namespace DrariTec.Maui
                         BrireTo.SDK.MimeMex.Properties.Resources.GIDS_CONTINUE, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_CANCEL);
                 });
             }));
+#endif
 
             var udpMonitor = Ioc.Default.GetService<UdpMonitor>();
             if (udpMonitor != null)
@@ -387,7 +390,9 @@ namespace DrariTec.Maui
                             // request, so an untrusted-certificate question can appear while the
                             // user is actively opening the meter; the finally block turns them off
                             // again even if the request throws or is cancelled.
+#if ANDROID
                             HttpClientFactoryAndroid.EnableUserPrompts(true);
+#endif
                             var cts = new CancellationTokenSource();
                             // The status request is cancelled after 10 seconds, so each retry pass
                             // of this loop can take up to that long before the 300 ms delay.
@@ -415,7 +420,9 @@ namespace DrariTec.Maui
                             }
                             finally
                             {
+#if ANDROID
                                 HttpClientFactoryAndroid.EnableUserPrompts(false);
+#endif
                             }
                         }
                         // Page selection goes by firmware and auth first, then by instrument mode;

@@ -1,7 +1,6 @@
-using DrariTec.Utilities.Dashboard;
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.CommonStd.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
+using HybridWebView = BrireTo.SelmeVex.HybridWebView.HybridWebView;
 using Microsoft.Maui.ApplicationModel;
 
 namespace DrariTec.Utilities

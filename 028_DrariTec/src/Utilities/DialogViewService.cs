@@ -6,7 +6,6 @@ using System;
 using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.Messaging;
-using DrariTec.Utilities.Dialogs;
 
 
 namespace DrariTec.Utilities

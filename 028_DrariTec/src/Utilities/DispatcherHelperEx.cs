@@ -1,6 +1,5 @@
 using BrireTo.SDK.LorvaDex.Utilities;
 using System;
-using BrireTo.CommonStd.Utilities;
 using Microsoft.Maui.ApplicationModel;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using Android.Views;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;

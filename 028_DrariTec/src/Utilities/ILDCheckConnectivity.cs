@@ -1,14 +1,6 @@
-using Android.Content;
-using Android.Net;
-using Android.OS;
-using Android.Provider;
-using Android.Util;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using Java.Lang;
-using Java.Util;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
-using NetApp = Android.App.Application;
 
 
 

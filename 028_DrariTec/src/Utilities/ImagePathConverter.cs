@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.ViewModels;
 using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace DrariTec.Utilities

@@ -5,7 +5,6 @@ using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using BrireTo.CommonStd.Utilities;
 
 
 

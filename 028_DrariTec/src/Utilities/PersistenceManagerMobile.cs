@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrireTo.SDK.LorvaDex.Interface;
 using Newtonsoft.Json.Linq;
-using static DrariTec.Utilities.IRuntimeParams;
 using Microsoft.Maui.Storage;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Utilities;
@@ -39,7 +38,7 @@ namespace DrariTec.Utilities
 
         public T Get<T>(string subKey, string keyName, T defVal)
         {
-            if (subKey == "Logging" && keyName == nameof(Prefs.LogLevel))
+            if (subKey == "Logging" && keyName == "LogLevel")
             {
                 // This is essentially a hack because we were only using it for Android...just to make this conform, and the mobile log
                 // is a place holder anyway....

@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDViewModelsStd;
 using System.Reactive.Subjects;
 using BrireTo.SDK.LDConnectionStd;
-using static BrireTo.SDK.LDViewModelsStd.Interface.IStartup;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.SDK.LorvaDex.Interface;
 using Microsoft.Maui.Controls;

@@ -3,7 +3,6 @@ using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.Interop;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;

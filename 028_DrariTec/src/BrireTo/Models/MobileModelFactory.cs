@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.ObviRa.Models;
-using BrireTo.SDK.TeldeVex.Utilities;
-using DrariTec.Helpers.MobileBluetooth;
 using DrariTec.Utilities;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.DependencyInjection;

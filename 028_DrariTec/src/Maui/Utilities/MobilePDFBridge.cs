@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Android.Content;
-using Android.Graphics.Pdf;
-using Android.OS;
-using Android.Print;
 using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
@@ -12,6 +8,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using BrireTo.SelmeVex.HybridWebView;
+using HybridWebView = BrireTo.SelmeVex.HybridWebView.HybridWebView;
 
 
 namespace DrariTec.Maui.Utilities

@@ -111,7 +111,7 @@ namespace DrariTec.Maui.Platforms.iOS
         /// <summary>
         /// Always returns true, so callers get no existence check from this class.
         /// </summary>
-        public override bool AssetFileExists(string assetPath)
+        public bool AssetFileExists(string assetPath)
         {
             return true;
         }

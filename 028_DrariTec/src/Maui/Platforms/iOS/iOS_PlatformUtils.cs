@@ -10,13 +10,13 @@ namespace DrariTec.Maui.Platforms.iOS
         /// Does nothing when haptics are disabled in the app; Press maps to LongPress and every
         /// other type to Click.
         /// </summary>
-        public void GenerateHapticFeedback(HapticType hapticType = HapticType.Default)
+        public void GenerateHapticFeedback(HapticType hapticType = HapticType.Click)
         {
             if (DrariTec.Maui.App.HapticFeedbackEnabled)
             {
                 try
                 {
-                    HapticFeedbackType feedbackType = (hapticType == HapticType.Press) ? HapticFeedbackType.LongPress : HapticFeedbackType.Click;
+                    HapticFeedbackType feedbackType = (hapticType == HapticType.LongPress) ? HapticFeedbackType.LongPress : HapticFeedbackType.Click;
                     // The task is not awaited, so exceptions thrown on the main thread never reach
                     // this catch block.
                     Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() => { HapticFeedback.Perform(feedbackType); });
