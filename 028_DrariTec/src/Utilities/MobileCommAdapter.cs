@@ -136,7 +136,7 @@ namespace DrariTec.Utilities
         /// Returns (false, default) when the call fails, the body is not a JObject, it has no
         /// "Response" key, or the conversion to T fails.
         /// </summary>
-        public async Task<(bool Success, T Result)> SendSpartanCommand<T>(string command, bool doPost = false)
+        public async Task<(bool, T)> SendSpartanCommand<T>(string command, bool doPost = false)
         {
             T result = default(T);
             bool success = false;

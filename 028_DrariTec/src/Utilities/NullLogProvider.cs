@@ -2,6 +2,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using System;
+using LogType = BrireTo.SDK.LorvaDex.Core.LogType;
 
 namespace DrariTec.Utilities
 {
@@ -14,17 +15,17 @@ namespace DrariTec.Utilities
             return _nullLogger;
         }
 
-        public void WriteLog(Func<string> entry, LogType type = LogType.Service, LogLevel logLevel = LogLevel.Info)
+        public void WriteLog(Func<string> entry, LogType type = LogType.GeneralLog, LogLevel logLevel = LogLevel.Info)
         {
             
         }
 
-        public void WriteLog(Func<string> entry, LogType type = LogType.Service, LogLevel logLevel = LogLevel.Info, LogOutputType writeOutput = LogOutputType.File)
+        public void WriteLog(Func<string> entry, LogType type = LogType.GeneralLog, LogLevel logLevel = LogLevel.Info, LogOutputType writeOutput = LogOutputType.LogFile)
         {
             
         }
 
-        public void Error(Exception ex, LogType logType = LogType.Service, LogLevel logLevel = LogLevel.Error)
+        public void Error(Exception ex, LogType logType = LogType.GeneralLog, LogLevel logLevel = LogLevel.Error)
         {
             
         }
@@ -46,12 +47,12 @@ namespace DrariTec.Utilities
                 
             }
 
-            public void Write(LogLevel level, Func<string> msg, LogOutputType writeOutput = LogOutputType.File)
+            public void Write(LogLevel level, Func<string> msg, LogOutputType writeOutput = LogOutputType.LogFile)
             {
                 
             }
 
-            public void Write(LogLevel level, string msg, LogOutputType writeOutput = LogOutputType.File)
+            public void Write(LogLevel level, string msg, LogOutputType writeOutput = LogOutputType.LogFile)
             {
                 
             }

@@ -5,5 +5,27 @@ namespace DrariTec.Utilities
     public class NullSpartanConnectedDeviceHelper
         : ISpartanConnectedDeviceHelper
     {
+        public void ExpectingDfuModeDevice(ILDConnection conn)
+        {
+        }
+
+        public void CancelExpectationOfDfuModeDevice()
+        {
+        }
+
+        public Task FoundDfuModeDevice()
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task<string> SearchForDfuMeter(TimeSpan duration)
+        {
+            return Task.FromResult<string>(null);
+        }
+
+        public string GetDriveLetterForDevice(string serialNumber, string deviceVendor)
+        {
+            return null;
+        }
     }
 }
