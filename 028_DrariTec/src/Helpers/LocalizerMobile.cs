@@ -26,7 +26,7 @@ namespace DrariTec.Helpers
         protected object _mutex = new();
 
         // display name and id/suffix
-        protected readonly Dictionary<string, (Dictionary<string, string>, string, DateTime, int)> _languageMap = new();
+        protected readonly Dictionary<string, (Dictionary<string, string> map, string fileName, DateTime modDate, int maxLength)> _languageMap = new();
 
         // task exposed through Initializing
         protected TaskCompletionSource _initTcs = new();
@@ -180,7 +180,7 @@ namespace DrariTec.Helpers
         /// <param name="docRoot">The root path of the unlocalized/source document</param>
         /// <param name="outputRoot">The root path of the localized/output document</param>
         /// <param name="devLanguage">The device language, English if none is given</param>
-        public void InitLocalizer(string docRoot, string outputRoot, string devLanguage)
+        public void InitLocalizer(string docRoot = null, string outputRoot = null, string devLanguage = null)
         {
             if (string.IsNullOrEmpty(docRoot))
             {

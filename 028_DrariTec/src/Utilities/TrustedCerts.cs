@@ -58,7 +58,7 @@ namespace DrariTec.Utilities
         public void SerializeItems()
         {
             var certstream = _dataSource.GetStream(FileMode.Create, FileAccess.ReadWrite);
-            CertList.BinarySerialize(certstream);
+            certstream.BinarySerialize(CertList);
         }
 
 
