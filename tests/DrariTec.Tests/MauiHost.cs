@@ -1,0 +1,84 @@
+using System.Reflection;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SelmeVex.HybridWebView;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using DrariTec.Utilities;
+using Microsoft.Maui;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Storage;
+
+namespace DrariTec.Tests;
+
+/// <summary>
+/// Does for the tests what a platform head does: a dispatcher that runs work at once, app folders
+/// under a temporary directory, and the app's services in Ioc.Default.
+/// </summary>
+static class MauiHost
+{
+    public static readonly string Root = Directory.CreateTempSubdirectory("DrariTec.Tests").FullName;
+
+    static MauiHost()
+    {
+        DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [new TempFileSystem()]);
+        Ioc.Default.ConfigureServices(new ServiceCollection()
+            .AddSingleton<IPersistenceManager, PersistenceManagerMobile>()
+            .BuildServiceProvider());
+    }
+
+    public static void Start() { }
+
+    class InlineDispatcherProvider : IDispatcherProvider
+    {
+        readonly IDispatcher _dispatcher = new InlineDispatcher();
+        public IDispatcher GetForCurrentThread() => _dispatcher;
+    }
+
+    class InlineDispatcher : IDispatcher
+    {
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action action) { action(); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action) { Task.Delay(delay).ContinueWith(_ => action()); return true; }
+        public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
+    }
+
+    class TempFileSystem : IFileSystem
+    {
+        public string CacheDirectory => Directory.CreateDirectory(Path.Combine(Root, "cache")).FullName;
+        public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
+        public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(filename));
+        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(filename));
+    }
+}
+
+/// <summary>A web view handler without a platform view that records the scripts it is asked to run.</summary>
+class ScriptRecorder : HybridWebViewHandler
+{
+    public readonly List<string> Scripts = [];
+
+    protected override object CreatePlatformView() => new object();
+
+    public override void Invoke(string command, object? args = null)
+    {
+        if (args is EvaluateJavaScriptAsyncRequest request)
+        {
+            lock (Scripts) Scripts.Add(request.Script);
+            request.TrySetResult(null);
+        }
+        else
+            base.Invoke(command, args);
+    }
+
+    public async Task<string> WaitFor(string start)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            lock (Scripts)
+                if (Scripts.FirstOrDefault(s => s.Contains(start)) is { } found)
+                    return found;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException(start + " among: " + string.Join(" | ", Scripts.Select(s => s.Length > 200 ? s[..200] : s)));
+    }
+}
