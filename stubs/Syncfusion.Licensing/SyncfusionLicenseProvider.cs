@@ -1,9 +1,9 @@
-// Stand-in for Syncfusion.Licensing, which no registry here serves: RegisterLicense checks nothing and unlocks nothing.
-namespace Syncfusion.Licensing;
-
-public static class SyncfusionLicenseProvider
+// Stand-in for Syncfusion.Licensing (not served by any registry here): registering a key checks nothing and
+// unlocks nothing.
+namespace Syncfusion.Licensing
 {
-    public static void RegisterLicense(string licenseKey)
+    public static class SyncfusionLicenseProvider
     {
+        public static void RegisterLicense(string licenseKey) { }
     }
 }
