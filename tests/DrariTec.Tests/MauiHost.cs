@@ -1,5 +1,6 @@
 using System.Reflection;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DrariTec.Utilities;
@@ -24,8 +25,12 @@ static class MauiHost
             .Invoke(null, [new TempFileSystem()]);
         Ioc.Default.ConfigureServices(new ServiceCollection()
             .AddSingleton<IPersistenceManager, PersistenceManagerMobile>()
+            .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(Root, "progdata"), Path.Combine(Root, "docs")))
             .BuildServiceProvider());
     }
+
+    /// <summary>The app package's files.</summary>
+    public static readonly string Package = Directory.CreateDirectory(Path.Combine(Root, "package")).FullName;
 
     public static void Start() { }
 
@@ -47,8 +52,8 @@ static class MauiHost
     {
         public string CacheDirectory => Directory.CreateDirectory(Path.Combine(Root, "cache")).FullName;
         public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
-        public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(filename));
-        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(filename));
+        public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(Package, filename)));
+        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(Package, filename)));
     }
 }
 

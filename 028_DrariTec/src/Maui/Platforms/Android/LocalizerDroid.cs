@@ -44,9 +44,9 @@ namespace DrariTec.Maui.Platforms.Android
                     var stream = await FileSystem.OpenAppPackageFileAsync(fileName);
                     ParseLocaleFile(stream, langMap);
 
-                    // maxLength is the length of the longest string. An empty table makes Max
+                    // maxLength is the length of the longest key, how far the writer looks past an "IDS_". An empty table makes Max
                     // throw, which is logged below, and the language is not added.
-                    var maxLength = langMap.Values.Max(str => str.Length);
+                    var maxLength = langMap.Keys.Max(str => str.Length);
                     _languageMap.Add(lang, (langMap, fileName, modDate, maxLength));
                 }
             }

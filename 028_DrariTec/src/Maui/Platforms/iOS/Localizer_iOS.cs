@@ -47,7 +47,7 @@ namespace DrariTec.Maui.Platforms.iOS
                     ParseLocaleFile(file, langMap);
                     // Max throws on an empty table, so a file with no entries lands in the catch
                     // block and is never added to the map.
-                    int longest = langMap.Values.Max(str => str.Length);
+                    int longest = langMap.Keys.Max(str => str.Length);
                     _languageMap.Add(lang, (langMap, fileName, modDate, longest));
                 }
             }
