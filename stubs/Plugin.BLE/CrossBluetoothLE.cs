@@ -43,6 +43,11 @@ namespace Plugin.BLE
             IsScanning = false;
             return Task.CompletedTask;
         }
+
+        public Task ConnectToDeviceAsync(IDevice device, CancellationToken cancellationToken = default)
+            => throw new DeviceConnectionException(device.Id, device.Name, "No Bluetooth adapter.");
+
+        public Task DisconnectDeviceAsync(IDevice device) => Task.CompletedTask;
     }
 }
 
@@ -53,6 +58,18 @@ namespace Plugin.BLE.Abstractions
     public enum ScanMode { Passive, LowPower, Balanced, LowLatency }
 
     public enum AdvertisementRecordType { Flags = 0x01, CompleteLocalName = 0x09, ManufacturerSpecificData = 0xFF }
+
+    public class DeviceConnectionException : Exception
+    {
+        public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
+        {
+            DeviceId = deviceId;
+            DeviceName = deviceName;
+        }
+
+        public Guid DeviceId { get; }
+        public string DeviceName { get; }
+    }
 
     public class AdvertisementRecord
     {
@@ -91,6 +108,24 @@ namespace Plugin.BLE.Abstractions.Contracts
         event EventHandler ScanTimeoutElapsed;
         Task StartScanningForDevicesAsync(Func<IDevice, bool>? deviceFilter = null, bool allowDuplicatesKey = false, CancellationToken cancellationToken = default);
         Task StopScanningForDevicesAsync();
+        Task ConnectToDeviceAsync(IDevice device, CancellationToken cancellationToken = default);
+        Task DisconnectDeviceAsync(IDevice device);
+    }
+
+    public interface IService
+    {
+        Guid Id { get; }
+        Task<ICharacteristic> GetCharacteristicAsync(Guid id);
+    }
+
+    public interface ICharacteristic
+    {
+        Guid Id { get; }
+        byte[] Value { get; }
+        event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
+        Task<int> WriteAsync(byte[] data, CancellationToken cancellationToken = default);
+        Task StartUpdatesAsync(CancellationToken cancellationToken = default);
+        Task StopUpdatesAsync(CancellationToken cancellationToken = default);
     }
 
     public interface IDevice
@@ -100,6 +135,7 @@ namespace Plugin.BLE.Abstractions.Contracts
         int Rssi { get; }
         DeviceState State { get; }
         IReadOnlyList<AdvertisementRecord> AdvertisementRecords { get; }
+        Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default);
     }
 }
 
@@ -122,5 +158,12 @@ namespace Plugin.BLE.Abstractions.EventArgs
     public class DeviceEventArgs : System.EventArgs
     {
         public IDevice? Device { get; set; }
+    }
+
+    public class CharacteristicUpdatedEventArgs : System.EventArgs
+    {
+        public CharacteristicUpdatedEventArgs(ICharacteristic characteristic) => Characteristic = characteristic;
+
+        public ICharacteristic Characteristic { get; }
     }
 }

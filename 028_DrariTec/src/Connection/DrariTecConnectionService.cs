@@ -83,7 +83,7 @@ namespace DrariTec.Connection
         public Task<int> AddToMonitoring(string host, ushort port = 80, bool? secure = false, int parentId = 0, bool fixedSite = false, string nickname = "")
         {
             int id = 0;
-            if (host != LDConstants.IPv4Localhost && host != LDConstants.LocalhostName) // don't add ourselves to the list
+            if (host != SlmConstants.IPv4Localhost && host != SlmConstants.LocalhostName) // don't add ourselves to the list
             {
                 id = _deviceManager.MonitorItem(host, port, secure, parentId, fixedSite, nickname);
             }
@@ -309,7 +309,7 @@ namespace DrariTec.Connection
             }
             catch (Exception ex)
             {
-                Ioc.Default.GetService<ILogProvider>().WriteLog(() => $"Exception occurred in  SetNickname() -- EX: {ex.Message}", LogType.FILE, LogLevel.DEBUG, LogOutputType.FILE);
+                Ioc.Default.GetService<ILogProvider>().WriteLog(() => $"Exception occurred in  SetNickname() -- EX: {ex.Message}", LogType.GeneralLog, LogLevel.Debug, LogOutputType.LogFile);
             }
         }
         /// <summary>
@@ -444,7 +444,7 @@ namespace DrariTec.Connection
                 else
                 {
                     LogFileStd.WriteLog("The monitor is no longer running, all responses are being ignored",
-                                           Logging, LogLevel.DEBUG, LogOutputType.FILE);
+                                           Logging, LogLevel.Debug, LogOutputType.LogFile);
                 }
             }
             catch (Exception)
