@@ -14,11 +14,8 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
-using BrireTo.SDK.LDConnectionStd.Service;
-using BrireTo.SDK.LDDialogServiceStd.Enum;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.SyleTo;
-using BrireTo.SDK.LDViewModelsStd.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using NodaTime;
 using Newtonsoft.Json;
@@ -27,9 +24,7 @@ using ReactiveUI;
 using Splat;
 using static BrireTo.SDK.LorvaDex.Core.LDConstants;
 using static BrireTo.SDK.LDViewModelsStd.Core.LDViewModelsConstants;
-using static BrireTo.SDK.LDViewModelsStd.Service.DialogService;
-using BrireTo.SDK.LDViewModelsStd.Core;
-using BrireTo.SDK.LDViewModelsStd.Service;
+using static BrireTo.SDK.LDDialogServiceStd.DialogService;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
@@ -39,52 +34,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
     /// </summary>
     public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewModel
     {
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        private ReactiveCommand<Unit, Unit> _updateFirmwareCommand;
-
-        private ReactiveCommand<Unit, Unit> _updateOptionsCommand;
-
-        private ReactiveCommand<Unit, Unit> _updateIntEtCommand;
-
-        private ReactiveCommand<Unit, Unit> _startStatusUpdateCommand;
-
-        private ReactiveCommand<Unit, Unit> _stopStatusUpdateCommand;
-        private ReactiveCommand<Unit, RawResponse> _startUnbundleUpdateCommand;
-
-        private ReactiveCommand<Unit, Unit> _stopUnbundleUpdateCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateFirmwareCommand => _updateFirmwareCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateOptionsCommand => _updateOptionsCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> UpdateIntEtCommand => _updateIntEtCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, Unit> StartStatusUpdateCommand => _startStatusUpdateCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        public ReactiveCommand<Unit, Unit> StopStatusUpdateCommand => _stopStatusUpdateCommand;
-
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-	public ReactiveCommand<Unit, RawResponse> StartUnbundleUpdateCommand => _startUnbundleUpdateCommand;
-        /// <summary>
-        /// Start/stop bound to button in the view
-        /// </summary>
-        public ReactiveCommand<Unit, Unit> StopUnbundleUpdateCommand => _stopUnbundleUpdateCommand;
         /// <summary>
         /// Main constructor for derived class from the container view model
         /// for dependency injection.

@@ -10,14 +10,10 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Humanizer;
-using BrireTo.SDK.LorvaDex.Constants;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.ObviRa.Constants;
-using BrireTo.SDK.ObviRa.DataTypes.Constants;
 using BrireTo.SDK.ObviRa.Models;
-using BrireTo.SDK.ObviRa.Models.Generated;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -154,7 +150,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // this pipeline.
                 this.WhenAnyValue(x => x.MyModel.Connection)
                     .DistinctUntilChanged()
-                    .Select(y => ConnectionType.Usb == y.ConnectionType)
+                    .Select(y => ConnectionType.USB == y.ConnectionType)
                     .Do(z =>
                         {
                             IsUsbConnection = z;
@@ -368,13 +364,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             set => this.RaiseAndSetIfChanged(ref _infoTag4, value);
         }
 
-        public override string InfoBlock1 => _infoBlock1.Value;
+        public override string InfoBlock1 => _infoBlock1?.Value;
 
-        public override string InfoBlock2 => _infoBlock2.Value;
+        public override string InfoBlock2 => _infoBlock2?.Value;
 
-        public override string InfoBlock3 => _infoBlock3.Value;
+        public override string InfoBlock3 => _infoBlock3?.Value;
 
-        public override string InfoBlock4 => _infoBlock4.Value;
+        public override string InfoBlock4 => _infoBlock4?.Value;
 
         public string Block1String
         {

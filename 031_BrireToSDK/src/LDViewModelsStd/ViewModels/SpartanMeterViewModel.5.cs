@@ -16,19 +16,13 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
-using BrireTo.SDK.LorvaDex.Helper;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.ObviRa.Helpers;
 using BrireTo.SDK.ObviRa.Interface;
-using BrireTo.SDK.ObviRa.Interface.Meters;
-using BrireTo.SDK.ObviRa.LxFiles;
-using BrireTo.SDK.ObviRa.Meters.Instruments;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Base;
-using BrireTo.SDK.LDViewModelsStd.Helper;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json.Linq;
@@ -221,10 +215,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Any state other than RUNNING or PAUSED shows as "Stop".
             switch (Model.MeterRunState)
             {
-                case RunState.RUNNING:
+                case RunState.Running:
                     runTimeState = "Run";
                     break;
-                case RunState.PAUSED:
+                case RunState.Paused:
                     runTimeState = "Pause";
                     break;
             }
@@ -658,22 +652,22 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // so pausing a stopped or paused meter is a no-op.
             switch (state)
             {
-                case RunState.RUNNING:
+                case RunState.Running:
                     if (state != currentState)
                     {
                         result.FromRawResponse(await Model.RunAsync());
                     }
 
                     break;
-                case RunState.STOPPED:
+                case RunState.Stopped:
                     if (state != currentState)
                     {
                         result.FromRawResponse(await Model.StopAsync());
                     }
 
                     break;
-                case RunState.PAUSED:
-                    if (currentState == RunState.RUNNING)
+                case RunState.Paused:
+                    if (currentState == RunState.Running)
                     {
                         result.FromRawResponse(await Model.PauseAsync());
                     }
@@ -807,7 +801,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // a file first.
                 if ((uft != UpdateFileType.FW_DustLX &&
                      uft != UpdateFileType.FW_HD_BULK_UPDATE &&
-                     uft != UpdateFileType.UNKNOWN) || !string.IsNullOrEmpty(filePath))
+                     uft != UpdateFileType.Unknown) || !string.IsNullOrEmpty(filePath))
                 {
                     UpdateProgressMessage = Resources.GIDS_M_WRITING_PACKETS;
                     UpdateMeter updated = MyModel.WriteToMeter2(filePath, new Progress<ProgressEventArgs>(OnUpdateProgress), uft);
