@@ -58,6 +58,15 @@ namespace BrireTo.SDK.LorvaDex.Core
         LetterS = 50,
         AuthReqd = 51,
         Warning = 52,
+        HelpInactive,
+        InformationActive,
+        UsbActive,
+        InfoRound,
+        InfoInfo,
+        Lock,
+        InfoPanel,
+        ProjectEdit,
+        ProjectEditXTall,
     }
 
    

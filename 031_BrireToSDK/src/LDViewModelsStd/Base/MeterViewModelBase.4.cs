@@ -607,12 +607,12 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     completedMessage = (Properties.Resources.GIDS_FinishingInstall ?? "");
                     break;
 
-                case UpdateProgressStage.UpdateComplete:
+                case UpdateProgressStage.Completed:
                     progressMessage = Properties.Resources.GIDS_updateComplete ?? "";
                     completedMessage = Properties.Resources.GIDS_updateComplete ?? "";
                     break;
 
-                case UpdateProgressStage.Uploading:
+                case UpdateProgressStage.Upload:
                 default:
                     progressMessage = $"{Properties.Resources.GIDS_UploadingFirmware} - {progress}%";
                     completedMessage = (Properties.Resources.GIDS_UploadComplete ?? "");

@@ -45,13 +45,13 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 case UpdateProgressStage.RefreshingStatusFlags:
                     if (isOffline)
                     {
-                        this.UpdateStage = UpdateProgressStage.WaitingForConnection;
+                        this.UpdateStage = UpdateProgressStage.AwaitingConnect;
                         updated.UpdateStage = UpdateStage;
                         this.HasGoneOffline = true;
                     }
                     break;
 
-                case UpdateProgressStage.WaitingForConnection:
+                case UpdateProgressStage.AwaitingConnect:
                     if (isOffline)
                     {
                         this.UpdateMessage = Resources.GIDS_waitingForConnection;

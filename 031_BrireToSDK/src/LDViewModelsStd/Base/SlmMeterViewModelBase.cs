@@ -652,7 +652,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     {
                         // Moving to HasDisconnected waits until the connection is actually
                         // offline. HasGoneOffline records that this run did drop the meter.
-                        case UpdateProgressStage.Starting:
+                        case UpdateProgressStage.Start:
                             if (isOffline)
                             {
                                 UpdateStage = UpdateProgressStage.HasDisconnected;
@@ -690,13 +690,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                                 }
 
                                 UpdateView = UpdateProgressView.ErrorView;
-                                UpdateStage = UpdateProgressStage.HasFinished;
+                                UpdateStage = UpdateProgressStage.Finished;
                                 updated.UpdateStage = UpdateStage;
                             }
 
                             break;
 
-                        case UpdateProgressStage.HasFinished:
+                        case UpdateProgressStage.Finished:
                             IsUpdatePanelVisible = false;
                             break;
 
@@ -834,7 +834,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                             // The stage is set before UpdateMeter is created so that its copy also
                             // starts at Starting. EvaluateUpdateSuccess then waits from there for
                             // the disconnect.
-                            UpdateStage = UpdateProgressStage.Starting;
+                            UpdateStage = UpdateProgressStage.Start;
                             var uu = FileTypes.GetUpdateType(uft);
                             // This is reset so that completion needs a disconnect from this run,
                             // not from an earlier one.
@@ -952,7 +952,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     if (um != null)
                     {
-                        UpdateStage = UpdateProgressStage.Starting;
+                        UpdateStage = UpdateProgressStage.Start;
                         var uu = FileTypes.GetUpdateType(uft);
                         HasGoneOffline = false;
                         var updated = await UpdateMeter.FactoryCreateAsync(this, uu).ConfigureAwait(false);
@@ -993,7 +993,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 LDStateFlags.IsAnyMeterUpgrading = false;
                 // The stage is marked finished and reported to the container here, even after an
                 // exception. The check of updating meters follows 500 ms later.
-                UpdateStage = UpdateProgressStage.HasFinished;
+                UpdateStage = UpdateProgressStage.Finished;
                 await (Container?.SetUpdateStage(this, UpdateStage)!);
 
                 await Task.Delay(500);

@@ -55,7 +55,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // The reboot is awaited before FinishingUp is set, so that stage is only reported once
             // the restart call has returned.
             await MyModel.RebootMeter("Restart for new options").ConfigureAwait(false);
-            UpdateStage = UpdateProgressStage.FinishingUp;
+            UpdateStage = UpdateProgressStage.Finishing;
             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
             return result;
         }

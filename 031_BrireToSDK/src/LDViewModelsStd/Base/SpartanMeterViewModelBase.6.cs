@@ -58,13 +58,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 case UpdateProgressStage.CanceledByChild:
                 // Terminal and unbundled stages stop the timeout, so no stall warning appears
                 // after the update has ended.
-                case UpdateProgressStage.Complete:
+                case UpdateProgressStage.Completed:
                 case UpdateProgressStage.Failed:
-                case UpdateProgressStage.Unbundled:
+                case UpdateProgressStage.UnbundleComplete:
                     ShowUnbundleProgress = false;
                     await StopUpdateTimeout();
                     break;
-                case UpdateProgressStage.Rebooting:
+                case UpdateProgressStage.Reboot:
                     ShowUnbundleProgress = false;
                     await StopUpdateTimeout();
                     // The rebooting stage gets its own timeout, which warns if the meter does not
@@ -122,13 +122,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 IsUpdatePanelVisible = true;
                 // UpdateKind and the UpgradingMeter stage are set before the progress handler is
                 // attached, so early progress events see the DFU context.
-                Container.UpdateKind = UpdateKind.DfuMode;
+                Container.UpdateKind = UpdateKind.Dfu;
                 UpdateStage = UpdateProgressStage.UpgradingMeter;
                 Model.UpdateProgress += OnUpdateProgress;
                 await UpdateDfuModeAsync(extracted.UpdateOrDfuFile, uft, token).ConfigureAwait(false);
                 // Rebooting is set only after UpdateDfuModeAsync returns without throwing; on an
                 // exception the stage stays UpgradingMeter.
-                UpdateStage = UpdateProgressStage.Rebooting;
+                UpdateStage = UpdateProgressStage.Reboot;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
             }
             catch (ArgumentNullException ex)

@@ -306,7 +306,7 @@ public class CalSirenMeterViewModel :
                     OldVersion = Model.FirmwareVersion,
                     NewVersion = FileNameVersion,
                     UpdateStage = UpdateStage,
-                    UpdateKind = UpdateKind.CalSiren
+                    UpdateKind = UpdateKind.Cal
                 };
                 await Container.AddUpdatingMeter(updated).ConfigureAwait(false);
 
@@ -519,10 +519,10 @@ public class CalSirenMeterViewModel :
                     case UpdateProgressStage.UpdateStart:
                         // Each stage advances one step per evaluation. The chained assignment
                         // keeps the UpdateMeter record and this view model on the same stage.
-                        updated.UpdateStage = UpdateStage = UpdateProgressStage.Uploading;
+                        updated.UpdateStage = UpdateStage = UpdateProgressStage.Upload;
                         break;
 
-                    case UpdateProgressStage.Uploading:
+                    case UpdateProgressStage.Upload:
                         await StopUpdateTimeout();
                         updated.UpdateStage = UpdateStage = UpdateProgressStage.UploadComplete;
                         HasGoneOffline = true;
@@ -543,7 +543,7 @@ public class CalSirenMeterViewModel :
                     // A failed upload moves straight to UpdateComplete. After a one-second delay
                     // the container is asked to re-check its updating meters.
                     case UpdateProgressStage.UploadFailed:
-                        updated.UpdateStage = UpdateStage = UpdateProgressStage.UpdateComplete;
+                        updated.UpdateStage = UpdateStage = UpdateProgressStage.Completed;
                         IsProgressIndeterminate = false;
                         IsProgressBarVisible = false;
 
@@ -601,11 +601,11 @@ public class CalSirenMeterViewModel :
                             Model.MeterRunFlags = 0;
 
                             // Let the meter container know the update is completed.
-                            updated.UpdateStage = UpdateStage = UpdateProgressStage.UpdateComplete;
+                            updated.UpdateStage = UpdateStage = UpdateProgressStage.Completed;
                         }
                         break;
 
-                    case UpdateProgressStage.UpdateComplete:
+                    case UpdateProgressStage.Completed:
                         // The update is complete, regardless of whether it succeeded.
                         result.Item2 = string.Empty;
                         IsUpdateInProgress = false;
@@ -661,7 +661,7 @@ public class CalSirenMeterViewModel :
                 if (resp?.Success ?? false)
                 {
                     // Tell the container we're in an update operation state.
-                    UpdateStage = UpdateProgressStage.Uploading;
+                    UpdateStage = UpdateProgressStage.Upload;
                     await Task.Delay(TimeSpan.FromMilliseconds(20), token).ConfigureAwait(false);
                     result = await MyModel.UpdateMeterAsync(extracted.UpdateOrDfuFile, uft, token).ConfigureAwait(false);
                 }
@@ -693,9 +693,9 @@ public class CalSirenMeterViewModel :
     protected override async Task OnUpdateBarChanged(int val)
     {
         // The Update Meter Progress has Started and is ongoing.
-        if (0 < val && val < 100 && UpdateStage < UpdateProgressStage.Uploading)
+        if (0 < val && val < 100 && UpdateStage < UpdateProgressStage.Upload)
         {
-            UpdateStage = UpdateProgressStage.Uploading;
+            UpdateStage = UpdateProgressStage.Upload;
 
             await Container.SetUpdateStage(this, UpdateStage);
             await StopUpdateTimeout();
@@ -743,7 +743,7 @@ public class CalSirenMeterViewModel :
                     .DebugSubscribe($"{nameof(OnUpdateStageChanged)}:{UpdateStage}", ShowDebug, ClassAndKey);
                 break;
 
-            case UpdateProgressStage.Uploading:
+            case UpdateProgressStage.Upload:
                 await StopUpdateTimeout();
                 UpdateMessage = Resources.GIDS_UploadingFirmware;
 
@@ -784,7 +784,7 @@ public class CalSirenMeterViewModel :
                     .DebugSubscribe($"{nameof(OnUpdateStageChanged)}:{UpdateStage}", ShowDebug, ClassAndKey);
                 break;
 
-            case UpdateProgressStage.UpdateComplete:
+            case UpdateProgressStage.Completed:
                 await StopUpdateTimeout();
 
                 await Task.Delay(TimeSpan.FromMilliseconds(100)).ConfigureAwait(false);
@@ -817,7 +817,7 @@ public class CalSirenMeterViewModel :
         switch (this.UpdateStage)
         {
             case UpdateProgressStage.UpdateStart:
-            case UpdateProgressStage.Uploading:
+            case UpdateProgressStage.Upload:
             case UpdateProgressStage.OnlineOffline:
             case UpdateProgressStage.Reconnecting:
                 int percent = e.Percent;

@@ -242,7 +242,7 @@ public partial class DevicePanelViewModel
         UpdateProgressStage? stage,
         UpdateProgressStage targetStage) =>
         stage.HasValue
-        && UpdateProgressStage.ErrorOnUpdate != stage
+        && UpdateProgressStage.Error != stage
         && stage >= targetStage;
 
     public async Task CheckUpdatingMeters(IMeterViewModel mvm)

@@ -73,7 +73,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
         Nickname = "";
         ContextViewModel = this;
         IsUpdateInProgress = false;
-        UpdateView = UpdateProgressView.DisplayNone;
+        UpdateView = UpdateProgressView.None;
         this.WhenActivated(async (CompositeDisposable d) => await OnActivated(d));
     }
 

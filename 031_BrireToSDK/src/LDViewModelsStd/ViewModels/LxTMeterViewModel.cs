@@ -55,7 +55,7 @@ public class LxTMeterViewModel : SlmMeterViewModelBase, ILxTMeterViewModel
 		ContextViewModel = this;
 
 		IsUpdateInProgress = false;
-		UpdateView = UpdateProgressView.UPDATING;
+		UpdateView = UpdateProgressView.Update;
 
 		// Commands are built on activation, not here, so UpdateFirmwareCommand and
 		// UpdateOptionsCommand are null until the view is first shown.

@@ -315,7 +315,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                     // An error stage is handed back to the container so it can finish the meter's
                     // entry.
-                    if (UpdateStage == UpdateProgressStage.UpdateError)
+                    if (UpdateStage == UpdateProgressStage.Error)
                         await Container!.CheckUpdatingMeters(this).ConfigureAwait(false);
                 }
             }
@@ -411,7 +411,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     IsUpdatePanelVisible = false;
                     LDStateFlags.IsAnyMeterUpgrading = false;
 
-                    if (UpdateStage == UpdateProgressStage.UpdateError)
+                    if (UpdateStage == UpdateProgressStage.Error)
                         await Container!.CheckUpdatingMeters(this).ConfigureAwait(false);
                 }
             }
@@ -460,7 +460,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             .Subscribe();
                 }
             }
-            else if (val >= 100 && UpdateStage <= UpdateProgressStage.WaitingForConnection)
+            else if (val >= 100 && UpdateStage <= UpdateProgressStage.AwaitingConnect)
             {
                 UpdateMessage = Resources.GIDS_waitingForConnection;
                 await Task.Delay(TimeSpan.FromSeconds(5));
@@ -505,8 +505,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     break;
                 // Error and waiting stages reuse the stage timeout but watch it with the
                 // bar-timeout observer.
-                case UpdateProgressStage.UpdateError:
-                case UpdateProgressStage.WaitingForConnection:
+                case UpdateProgressStage.Error:
+                case UpdateProgressStage.AwaitingConnect:
                     await StopUpdateTimeout();
                     await Task.Delay(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(false);
                     UpdateTimeoutSub!.Disposable = StartStageTimeout()
@@ -579,11 +579,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         case UpdateProgressStage.PostDfuStart:
                             if (isPendingConnection || HasGoneOffline)
                             {
-                                updated.UpdateStage = UpdateStage = UpdateProgressStage.WaitingForConnection;
+                                updated.UpdateStage = UpdateStage = UpdateProgressStage.AwaitingConnect;
                                 HasGoneOffline = true;
                             }
                             break;
-                        case UpdateProgressStage.UpdateError:
+                        case UpdateProgressStage.Error:
                             result.isValid = false;
                             result.resultMsg = Resources.GIDS_FirmwareUpdateFailedSimple;
                             updated.UpdateStage = UpdateStage = UpdateProgressStage.ReportResults;
@@ -592,7 +592,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
                             await Container!.CheckUpdatingMeters(this).ConfigureAwait(false);
                             break;
-                        case UpdateProgressStage.WaitingForConnection:
+                        case UpdateProgressStage.AwaitingConnect:
                             if (isPendingConnection)
                             {
                                 UpdateMessage = Resources.GIDS_waitingForConnection;
@@ -766,7 +766,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         protected override Task SetAlertStateColor()
         {
             string color = string.Empty;
-            ImageId icon = ImageId.Unknown;
+            ImageId icon = ImageId.None;
 
             try
             {
@@ -776,21 +776,21 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // the color empty, so nothing is changed on the UI.
                     case 2:
                         color = "RedColorBrush";
-                        icon = ImageId.Alert;
+                        icon = ImageId.Spartan_Red;
                         break;
                     case 1:
                         color = "YellowColorBrush";
-                        icon = ImageId.AlertBreadcrumb;
+                        icon = ImageId.Spartan_Yellow;
                         break;
                     case 0:
                         color = "StandardLightBlueBrush";
-                        icon = ImageId.MeterIcon;
+                        icon = ImageId.Spartan;
                         break;
                 }
 
                 // A USB link always shows the USB icon, whatever the alert state.
                 if (Model?.Connection?.ConnectionType == ConnectionType.USB)
-                    icon = ImageId.UsbMeterIcon;
+                    icon = ImageId.Spartan_Gray;
 
                 if (!string.IsNullOrEmpty(color))
                 {

@@ -276,7 +276,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
 
     public override Task SetUpdateAvailability()
     {
-        var isOtherTypes = UpdateKind.FW == InProgressUpdateKind || UpdateKind.OPTIONS == InProgressUpdateKind;
+        var isOtherTypes = UpdateKind.Firmware == InProgressUpdateKind || UpdateKind.Options == InProgressUpdateKind;
 
         // A firmware update may be offered while another meter updates, provided that update is
         // neither firmware nor options. Options and IntEt updates need no update running anywhere,
@@ -306,7 +306,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
             result = await MyModel.UpdateMeterAsync(fileName, uft, token, flags).ConfigureAwait(false);
             // The stage is set to Uploaded even on failure, so the failure branch moves on from
             // there.
-            UpdateStage = UpdateProgressStage.Uploaded;
+            UpdateStage = UpdateProgressStage.UploadComplete;
             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
             if (result?.Success == true)
             {
@@ -320,7 +320,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 // token throws here and returns a failed response from the catch.
                 await Task.Delay(10000, token).ConfigureAwait(false);
                 UpdateView = UpdateProgressView.SlimVert;
-                UpdateStage = UpdateProgressStage.Succeeded;
+                UpdateStage = UpdateProgressStage.Success;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                 ResultMessage = Resources.GIDS_upgradeSuccessful + Environment.NewLine + Environment.NewLine +
                                 Resources.GIDS_waitForIntEtToRestart;
@@ -335,7 +335,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
             {
                 // failed, clear progress
                 UpdateView = UpdateProgressView.SlimVert;
-                UpdateStage = UpdateProgressStage.Failure;
+                UpdateStage = UpdateProgressStage.Failed;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                 // This specific error code is shown as a user cancellation. Other failures leave
                 // ResultMessage unchanged.

@@ -65,10 +65,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                 bool isOffline = connection is OfflineConnection;
                 switch (updated.UpdateStage)
                 {
-                    case UpdateProgressStage.Init:
+                    case UpdateProgressStage.Initialization:
                         break;
 
-                    case UpdateProgressStage.Complete:
+                    case UpdateProgressStage.Completed:
                         IsUpdateInProgress = false;
                         IsUpdatePanelVisible = false;
                         LDStateFlags.IsAnyMeterUpgrading = false;
@@ -77,10 +77,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                         UpdateRequiresLogin = false;
                         break;
 
-                    case UpdateProgressStage.Updating:
+                    case UpdateProgressStage.Update:
                         if (isOffline)
                         {
-                            UpdateStage = UpdateProgressStage.Updating;
+                            UpdateStage = UpdateProgressStage.Update;
                             updated.UpdateStage = UpdateStage;
                             // Records that the meter went offline, so a later online report of the
                             // same stage can be read as the reconnect after reboot.
@@ -168,7 +168,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                         }
                         IsRebootComplete = true;
                         UpdateView = UpdateProgressView.Small;
-                        UpdateStage = UpdateProgressStage.Complete;
+                        UpdateStage = UpdateProgressStage.Completed;
                         updated.UpdateStage = UpdateStage;
                         break;
 
@@ -211,7 +211,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                 {
                     IsUpdateInProgress = true;
                     IsUpdatePanelVisible = true;
-                    UpdateStage = UpdateProgressStage.Init;
+                    UpdateStage = UpdateProgressStage.Initialization;
                     // The handler is subscribed before the meter can report progress and is
                     // removed in finally, so reports are not lost and the handler does not linger
                     // after this update.
@@ -235,7 +235,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                     // meter and fall through to cleanup.
                     if (updateType == UpdateType.Recovery)
                     {
-                        UpdateStage = UpdateProgressStage.Uploading;
+                        UpdateStage = UpdateProgressStage.Upload;
                         UpdateView = UpdateProgressView.Large;
                         UpdateProgressSpeed = 9d;
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
@@ -262,7 +262,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                 UpdateUserEmail = string.Empty;
                 UpdateUserPass = string.Empty;
                 UpdateRequiresLogin = false;
-                UpdateStage = UpdateProgressStage.Complete;
+                UpdateStage = UpdateProgressStage.Completed;
                 if (Container != null)
                 {
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);

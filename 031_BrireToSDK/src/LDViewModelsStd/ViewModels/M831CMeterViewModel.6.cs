@@ -83,7 +83,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     IsRebootComplete = false;
                     _updateMeter = await UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
                     _updateMeter.UpdateStage = UpdateStage;
-                    _updateMeter.UpdateKind = UpdateKind.LEGACY;
+                    _updateMeter.UpdateKind = UpdateKind.LegacySlm;
                     await Container.AddUpdatingMeter(_updateMeter).ConfigureAwait(false);
                     switch (uft)
                     {
@@ -100,7 +100,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         // Can be more aggressive accommodating delay time for newer models.
                                         int delaySecs = Model.FirmwareVersion.VersionGreaterOrEqualTo("4.5.0") ? 60 : 90;
                                         UpdateMessage = Resources.GIDS_waitingForReboot;
-                                        UpdateStage = UpdateProgressStage.RebootInProgress;   // Used to determine real quantity of update time residual.
+                                        UpdateStage = UpdateProgressStage.Reboot;   // Used to determine real quantity of update time residual.
                                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                                         // This is a fixed wait of 60 s for firmware 4.5.0 or later
                                         // and 90 s otherwise. Cancelling the token ends it by
@@ -173,7 +173,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 if (isSimpleUpdate)
                                 {
                                     UpdateView = UpdateProgressView.Progress;
-                                    UpdateStage = UpdateProgressStage.UploadInProgress;
+                                    UpdateStage = UpdateProgressStage.Upload;
                                     UpdateProgressSpeed = 0.8F;
                                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                                     // This calls the two-argument overload, not this method.
@@ -193,7 +193,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         // Options and bin files skip the reboot and login steps and go straight to
                         // upload.
                         case UpdateFileType.sd2:
-                            UpdateStage = UpdateProgressStage.UploadInProgress;
+                            UpdateStage = UpdateProgressStage.Upload;
                             UpdateView = UpdateProgressView.Progress;
                             UpdateProgressSpeed = 9;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
@@ -201,7 +201,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             break;
 
                         case UpdateFileType.bin:
-                            UpdateStage = UpdateProgressStage.UploadInProgress;
+                            UpdateStage = UpdateProgressStage.Upload;
                             UpdateView = UpdateProgressView.Progress;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                             await UpdateMeterIntEtAsync(filePath, token).ConfigureAwait(false);
@@ -223,10 +223,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // If the flow stopped short of UpdateComplete (for example after a failure, a
                 // cancellation or a missing upload), it waits up to 60 for the meter and then
                 // forces UpdateComplete so the container stops tracking it.
-                if (UpdateProgressStage.UpdateComplete != UpdateStage)
+                if (UpdateProgressStage.Completed != UpdateStage)
                 {
                     bool updateTimedOut = await ObserveRebootComplete(false, 60, token);
-                    UpdateStage = UpdateProgressStage.UpdateComplete;
+                    UpdateStage = UpdateProgressStage.Completed;
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                     await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
                 }

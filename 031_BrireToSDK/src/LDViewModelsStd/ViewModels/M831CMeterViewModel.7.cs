@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 await CleanupUnfinishedUpload("op", "abort").ConfigureAwait(false);
 
                 jsonResult = await MyModel.UpdateMeterAsync(fileName, updateType, token, noGps).ConfigureAwait(false);
-                UpdateStage = UpdateProgressStage.statusSent;
+                UpdateStage = UpdateProgressStage.StatusSent;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
 
                 if (jsonResult?.Success ?? false)
@@ -46,14 +46,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         {
                             await ((IMeterModel)MyModel).StartUpdateAsync("op").ConfigureAwait(false);
                         }
-                        UpdateView = UpdateProgressView.duplication;
-                        UpdateStage = UpdateProgressStage.mounting;
+                        UpdateView = UpdateProgressView.Duplication;
+                        UpdateStage = UpdateProgressStage.Mounting;
 
 
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                         await ShowUnbundlingMessagesAsync(updateType).ConfigureAwait(false);
-                        UpdateView = UpdateProgressView.operation;
-                        UpdateStage = UpdateProgressStage.duplicating;
+                        UpdateView = UpdateProgressView.Operation;
+                        UpdateStage = UpdateProgressStage.Duplicating;
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                         if (UpdateSucceeded)
                         {
@@ -78,8 +78,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             var _rebootComplete = await ObserveRebootComplete(_rebootConnType == ConnectionType.USB, 360, token);
                             if(_rebootComplete)
                             {
-                                UpdateView = UpdateProgressView.operation;
-                                UpdateStage = UpdateProgressStage.done;
+                                UpdateView = UpdateProgressView.Operation;
+                                UpdateStage = UpdateProgressStage.Done;
                                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                             }
                         }
@@ -88,14 +88,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // An earlier failure message is kept; the generic text is used only
                             // when nothing was set.
                             ResultMessage = string.IsNullOrEmpty(ResultMessage) ? Resources.GIDS_firmwareUpdateFailed : ResultMessage;
-                            UpdateStage = UpdateProgressStage.done;
+                            UpdateStage = UpdateProgressStage.Done;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                         }
                     }
                     else
                     {
-                        UpdateView = UpdateProgressView.operation;
-                        UpdateStage = UpdateProgressStage.done;
+                        UpdateView = UpdateProgressView.Operation;
+                        UpdateStage = UpdateProgressStage.Done;
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                         // A message already set by the cancel source is not overwritten.
                         if(string.IsNullOrEmpty(ResultMessage))
@@ -105,8 +105,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 }
                 else
                 {
-                    UpdateView = UpdateProgressView.operation;
-                    UpdateStage = UpdateProgressStage.done;
+                    UpdateView = UpdateProgressView.Operation;
+                    UpdateStage = UpdateProgressStage.Done;
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                     // This specific error code takes the same path as a user cancel, a cancel
                     // cleanup with a cancelled message, rather than the failed-upload abort.

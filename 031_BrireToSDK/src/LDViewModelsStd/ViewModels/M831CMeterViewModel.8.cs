@@ -90,8 +90,8 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
       // Progress state is set before the update runs, so the view shows Initializing while it
       // starts.
       IsUpdateInProgress = true;
-      UpdateStage = UpdateProgressStage.Initializing;
-      UpdateView = UpdateProgressView.Updating;
+      UpdateStage = UpdateProgressStage.Initialization;
+      UpdateView = UpdateProgressView.Update;
       switch (UpdateType)
       {
          case UpdateType.FirmwareOptions:
@@ -195,7 +195,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
          IsUpdatePanelVisible = false;
          // Regardless of the success or failure of the reboot, allow other meters to go through the same process.
          LDStateFlags.IsAnyMeterUpgrading = false;
-         UpdateView = UpdateProgressView.Finished;
+         UpdateView = UpdateProgressView.Complete;
          UpdateStage = UpdateProgressStage.Finishing;
          await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
       }

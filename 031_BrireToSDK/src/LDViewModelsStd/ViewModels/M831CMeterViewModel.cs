@@ -119,7 +119,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             InfoPanelInterval = 1000;
             ContextViewModel = this;
             IsUpdateInProgress = false;
-            UpdateView = UpdateProgressView.NotUsed;
+            UpdateView = UpdateProgressView.None;
             _ = UpdateNotice;
             // Prepends the reboot notice to the text the base class set. Running this again would
             // prepend it a second time.

@@ -601,7 +601,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateMeter updated = null;
                     IsUpdateInProgress = true;
                     IsUpdatePanelVisible = true;
-                    UpdateStage = UpdateProgressStage.Uploading;
+                    UpdateStage = UpdateProgressStage.Upload;
                     // The handler is always removed in the finally block, so progress events never
                     // reach this instance after the update ends.
                     Model.UpdateProgress += OnUpdateProgress;
@@ -884,9 +884,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         case UpdateProgressStage.ResetMeter:
                         case UpdateProgressStage.DownloadFwSelectToInstall:
-                        case UpdateProgressStage.Uploading:
-                        case UpdateProgressStage.Unbundling:
-                        case UpdateProgressStage.WaitingForRboot:
+                        case UpdateProgressStage.Upload:
+                        case UpdateProgressStage.Unbundle:
+                        case UpdateProgressStage.WaitingForReboot:
                             break;
 
                         case UpdateProgressStage.IdleLevelCalibration:
@@ -920,7 +920,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                             UpdateBar = 100;
                             UpdateMessage = Resources.GIDS_waitingForConnection;
-                            UpdateStage = UpdateProgressStage.WaitingForConnection;
+                            UpdateStage = UpdateProgressStage.AwaitingConnect;
                             updated.UpdateStage = UpdateStage;
                             IsProgressIndeterminate = false;
                             IsProgressBarVisible = false;
@@ -940,7 +940,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
                             break;
 
-                        case UpdateProgressStage.WaitingForConnection:
+                        case UpdateProgressStage.AwaitingConnect:
                             // While recovering after a meter restart, the recovery handler owns
                             // the reconnect and completion, so this branch does nothing.
                             if (_mx21RuntimeUpgradeRecoveryActive || CoordinatorOwnsMx21PostDfuStageProgress())
@@ -1100,11 +1100,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // Going offline during recovery moves the stage to waiting for connection only
                 // once, so the container is not told the same stage again.
-                if (UpdateProgressStage.WaitingForConnection != UpdateStage)
+                if (UpdateProgressStage.AwaitingConnect != UpdateStage)
                 {
                     ShowUnbundleProgress = false;
                     UpdateMessage = Resources.GIDS_waitingForConnection;
-                    UpdateStage = UpdateProgressStage.WaitingForConnection;
+                    UpdateStage = UpdateProgressStage.AwaitingConnect;
                     await Container.SetUpdateStage(this, UpdateStage);
                 }
 
@@ -1115,9 +1115,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // online means the install has finished.
             if (isMaintenanceRunState)
             {
-                if (UpdateProgressStage.WaitingForConnection == UpdateStage)
+                if (UpdateProgressStage.AwaitingConnect == UpdateStage)
                 {
-                    UpdateStage = UpdateProgressStage.Unbundling;
+                    UpdateStage = UpdateProgressStage.Unbundle;
                     await Container.SetUpdateStage(this, UpdateStage);
                 }
 
@@ -1150,7 +1150,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             IsProgressIndeterminate = true;
             ShowUnbundleProgress = true;
             UpdateProgressSpeed = 1;
-            UpdateStage = UpdateProgressStage.Unbundling;
+            UpdateStage = UpdateProgressStage.Unbundle;
             UpdateMessage = Resources.GIDS_InstallingFirmware;
 
             // The real target version is unknown during recovery, so the new version equals the
@@ -1908,7 +1908,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // A late unbundling report is ignored once the stage is past unbundling, so the stage
             // never moves backward.
             if (SpartanFirmwareUpgradeMilestone.PostDfuProcessing == progress.Milestone &&
-                UpdateProgressStage.Unbundling == progress.UiStage &&
+                UpdateProgressStage.Unbundle == progress.UiStage &&
                 IsPastUnbundleStart(UpdateStage))
             {
                 return;
@@ -2051,7 +2051,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return stage is
                 UpdateProgressStage.CalibratingNc or
                 UpdateProgressStage.CoolingAndAdjustingNc or
-                UpdateProgressStage.WaitingForConnection or
+                UpdateProgressStage.AwaitingConnect or
                 UpdateProgressStage.Completed;
         }
 
@@ -2067,10 +2067,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             if (CoordinatorOwnsMx21PostDfuStageProgress())
             {
                 var suppressStage = UpdateStage;
-                if (suppressStage == UpdateProgressStage.Unbundling ||
+                if (suppressStage == UpdateProgressStage.Unbundle ||
                     suppressStage == UpdateProgressStage.CalibratingNc ||
                     suppressStage == UpdateProgressStage.CoolingAndAdjustingNc ||
-                    suppressStage == UpdateProgressStage.WaitingForConnection ||
+                    suppressStage == UpdateProgressStage.AwaitingConnect ||
                     suppressStage == UpdateProgressStage.Completed)
                 {
                     return;
@@ -2079,9 +2079,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             // The first partial progress marks the upload start; after a 1.5-second pause, a fresh
             // bar timeout is armed.
-            if (0 < val && val < 100 && UpdateStage < UpdateProgressStage.Uploading)
+            if (0 < val && val < 100 && UpdateStage < UpdateProgressStage.Upload)
             {
-                UpdateStage = UpdateProgressStage.Uploading;
+                UpdateStage = UpdateProgressStage.Upload;
                 await Container.SetUpdateStage(this, UpdateStage);
                 await StopUpdateTimeout();
                 await Task.Delay(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(false);
@@ -2097,7 +2097,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }).Subscribe();
             }
             else if (100 <= val &&
-                     UpdateProgressStage.Uploading == UpdateStage)
+                     UpdateProgressStage.Upload == UpdateStage)
             {
                 await StopUpdateTimeout();
                 UpdateStage = UpdateProgressStage.IdleLevelCalibration;
@@ -2106,7 +2106,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             else if (UpdateProgressStage.IdleLevelCalibration == UpdateStage)
             {
                 await StopUpdateTimeout();
-                UpdateStage = UpdateProgressStage.Unbundling;
+                UpdateStage = UpdateProgressStage.Unbundle;
                 await Container.SetUpdateStage(this, UpdateStage);
                 await Task.Delay(TimeSpan.FromMilliseconds(1500)).ConfigureAwait(false);
 
@@ -2121,7 +2121,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }).Subscribe();
             }
             else if (100 <= val &&
-                     UpdateProgressStage.Unbundling == UpdateStage)
+                     UpdateProgressStage.Unbundle == UpdateStage)
             {
                 // Unbundling goes through NC calibration only when a BLE payload is included;
                 // otherwise it skips straight to cooling.
@@ -2142,11 +2142,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         {
             switch (UpdateStage)
             {
-                case UpdateProgressStage.Uploading:
+                case UpdateProgressStage.Upload:
                     ShowUnbundleProgress = false;
                     break;
 
-                case UpdateProgressStage.Unbundling:
+                case UpdateProgressStage.Unbundle:
                 case UpdateProgressStage.CalibratingNc:
                     ShowUnbundleProgress = true;
                     break;
@@ -2154,7 +2154,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 case UpdateProgressStage.DownloadFwSelectToInstall:
                 case UpdateProgressStage.IdleLevelCalibration:
                 case UpdateProgressStage.CoolingAndAdjustingNc:
-                case UpdateProgressStage.WaitingForRboot:
+                case UpdateProgressStage.WaitingForReboot:
                 case UpdateProgressStage.ReportingError:
                     ShowUnbundleProgress = false;
                     await StopUpdateTimeout();
@@ -2171,7 +2171,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         }).Subscribe();
                     break;
 
-                case UpdateProgressStage.WaitingForConnection:
+                case UpdateProgressStage.AwaitingConnect:
                     ShowUnbundleProgress = false;
                     await StopUpdateTimeout();
                     // During recovery, waiting for reconnection has no timeout, because the meter
@@ -2201,9 +2201,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         public override async Task ShowPostUploadProgress()
         {
-            if (UpdateProgressStage.Unbundling != UpdateStage)
+            if (UpdateProgressStage.Unbundle != UpdateStage)
             {
-                UpdateStage = UpdateProgressStage.Unbundling;
+                UpdateStage = UpdateProgressStage.Unbundle;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
             }
 

@@ -173,10 +173,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             {
                                 // The stage comparison makes this run once per update: after
                                 // UpdateStage is set to Complete, later values skip it.
-                                if (y > 0 && UpdateProgressStage.Complete > UpdateStage)
+                                if (y > 0 && UpdateProgressStage.Completed > UpdateStage)
                                 {
                                     _ = ShowDebug;
-                                    UpdateStage = UpdateProgressStage.Complete;
+                                    UpdateStage = UpdateProgressStage.Completed;
                                     await Container?.SetUpdateStage(this, UpdateStage);
                                     await Container?.ExcludeMeter(Id);
                                 }

@@ -365,7 +365,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         protected void SetAlertStateColor()
         {
             string colorResource = string.Empty;
-            var imageId = ImageId.NullMeter;
+            var imageId = ImageId.Spartan_Gray;
 
             try
             {
@@ -375,24 +375,24 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 {
                     case 2:
                         colorResource = "RedColorBrush";
-                        imageId = ImageId.RedMeter;
+                        imageId = ImageId.Spartan_Red;
                         break;
 
                     case 1:
                         colorResource = "YellowColorBrush";
-                        imageId = ImageId.YellowMeter;
+                        imageId = ImageId.Spartan_Yellow;
                         break;
 
                     case 0:
                         colorResource = "StandardLightBlueBrush";
-                        imageId = ImageId.GreenMeter;
+                        imageId = ImageId.Spartan;
                         break;
                 }
 
                 // With no connection type set, the icon is forced to the null meter even when the
                 // alert colour still applies.
                 if (Model.Connection.ConnectionType == ConnectionType.NOT_SET)
-                    imageId = ImageId.NullMeter;
+                    imageId = ImageId.Spartan_Gray;
 
                 if (!string.IsNullOrEmpty(colorResource))
                 {
@@ -694,7 +694,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // already upgrading, the method returns a completed no-op observable with that
             // progress state left in place.
             ResetProgress();
-            UpdateStage = UpdateProgressStage.FirmwareUpdateInProgress;
+            UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
             UpdateProgressMessage = $"{Resources.GIDS_updatingFirmware}...";
             UpdateProgressBar = 0;
@@ -739,7 +739,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             UpdateCts = new CancellationTokenSource();
             ResetProgress();
             IsUpdateInProgress = true;
-            UpdateStage = UpdateProgressStage.FirmwareUpdateInProgress;
+            UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
             UpdateProgressMessage = $"{Resources.GIDS_updatingOptions}...";
             UpdateProgressBar = 0;
@@ -760,7 +760,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             UpdateCts = new CancellationTokenSource();
             ResetProgress();
             IsUpdateInProgress = true;
-            UpdateStage = UpdateProgressStage.FirmwareUpdateInProgress;
+            UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
             UpdateProgressMessage = $"{Resources.GIDS_updatingFirmware}...";
             UpdateProgressBar = 0;
@@ -1130,7 +1130,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Other stages ignore the reports.
             switch (UpdateStage)
             {
-                case UpdateProgressStage.FirmwareUpdateInProgress:
+                case UpdateProgressStage.UpdatingFirmware:
                 case UpdateProgressStage.ReconnectMeter:
                 case UpdateProgressStage.PrepForReboot:
                     {

@@ -46,7 +46,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // The early exit bypasses the finally block below, so the update state and the
                 // global upgrading flag are reset here as well.
-                UpdateStage = UpdateProgressStage.Cancelled;
+                UpdateStage = UpdateProgressStage.Canceled;
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;

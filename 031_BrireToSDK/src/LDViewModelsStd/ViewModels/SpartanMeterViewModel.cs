@@ -128,6 +128,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
 		}
 
+		#endregion
+
+		#region PublicProperty
+
 		private string _infoPanelColor = "#75E591";
 
 		private string _block1String = string.Empty;
@@ -215,6 +219,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		private ReactiveCommand<Unit, Unit> _startPanelUpdateCommand;
 		private ReactiveCommand<Unit, Unit> _stopPanelUpdateCommand;
 
+		#endregion
 
 		#region Suspend
 

@@ -125,7 +125,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
       UpdateVm.LastUpdateType = UpdateType.Firmware;
       ResetProgress();
       IsUpdateInProgress = true;
-      UpdateStage = UpdateProgressStage.Started;
+      UpdateStage = UpdateProgressStage.Start;
       UpdateView = UpdateProgressView.Firmware;
       Observable.StartAsync<bool?>(async () =>
         await DialogService.InvokeCustom(UpdateVm).ConfigureAwait(false));
@@ -228,7 +228,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
           IsUpdateInProgress = true;
           IsUpdatePanelVisible = true;
           IsProgressIndeterminate = true;
-          UpdateStage = UpdateProgressStage.UpdateStarted;
+          UpdateStage = UpdateProgressStage.UpdateStart;
           // The handler is attached before the transfer begins so no progress event is missed. It
           // is detached again in finally.
           Model.UpdateProgress += new EventHandler<ProgressEventArgs>(OnUpdateProgress);

@@ -64,11 +64,11 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 if (!CancelUpdate)
                 {
                     UpdateView = UpdateProgressView.ProgressUpgrade;
-                    UpdateStage = UpdateProgressStage.Complete;
+                    UpdateStage = UpdateProgressStage.Completed;
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                     await ShowUnbundlingMessagesAsync(updateFileType).ConfigureAwait(false);
                     UpdateView = UpdateProgressView.ProgressNormal;
-                    UpdateStage = UpdateProgressStage.WaitForReboot;
+                    UpdateStage = UpdateProgressStage.WaitingForReboot;
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                     if (UpdateSucceeded)
                     {

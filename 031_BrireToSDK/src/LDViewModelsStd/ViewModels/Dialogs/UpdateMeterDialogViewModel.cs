@@ -677,7 +677,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
         private IObservable<Unit> OnCancelUpload()
         {
             CancelUploadCleanup();
-            if (UpdateProgressStage.Uploading == MeterVm.UpdateStage)
+            if (UpdateProgressStage.Upload == MeterVm.UpdateStage)
             {
                 if (_ctsUpload != null)
                 {
