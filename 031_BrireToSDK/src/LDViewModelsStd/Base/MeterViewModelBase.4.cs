@@ -31,18 +31,18 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // When no update is available, agency approval picks its own tooltip, separate from
             // the plain disabled one.
             FirmwareUpdateTooltip = FirmwareUpdateAvailable
-                ? Properties.Resources.GIDS_upgradeFirmwareTooltip
+                ? MimeMex.Properties.Resources.GIDS_upgradeFirmwareTooltip
                 : IsFirmwareAgencyApproved
-                    ? Properties.Resources.GIDS_FwUpdateNoAvailableOnAgencyApproved
-                    : Properties.Resources.GIDS_upgradeFirmwareDisabledTooltip;
+                    ? MimeMex.Properties.Resources.GIDS_FwUpdateNoAvailableOnAgencyApproved
+                    : MimeMex.Properties.Resources.GIDS_upgradeFirmwareDisabledTooltip;
             return Task.FromResult(FirmwareUpdateAvailable);
         }
 
         public virtual Task<bool> OptionsUpdateAvailableChanged()
         {
             OptionsUpdateTooltip = OptionsUpdateAvailable
-                ? Properties.Resources.GIDS_uploadOptionsTooltip
-                : Properties.Resources.GIDS_uploadOptionsDisabledTooltip;
+                ? MimeMex.Properties.Resources.GIDS_uploadOptionsTooltip
+                : MimeMex.Properties.Resources.GIDS_uploadOptionsDisabledTooltip;
             return Task.FromResult(OptionsUpdateAvailable);
         }
 
@@ -591,31 +591,31 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             {
                 case UpdateProgressStage.UpdatingFirmware:
                     progressMessage = (progress == 0)
-                        ? Properties.Resources.GIDS_WaitingForCompletion
-                        : $"{Properties.Resources.GIDS_InstallingFirmware} - {progress}%";
-                    completedMessage = (Properties.Resources.GIDS_FinishingInstall ?? "");
+                        ? MimeMex.Properties.Resources.GIDS_WaitingForCompletion
+                        : $"{MimeMex.Properties.Resources.GIDS_InstallingFirmware} - {progress}%";
+                    completedMessage = (MimeMex.Properties.Resources.GIDS_FinishingInstall ?? "");
                     break;
 
                 case UpdateProgressStage.UpdatingBle:
                     // With no valid BLE image in the extracted files, the BLE stage shows the
                     // finishing message whatever the percent.
                     progressMessage = !Extracted.BleValid
-                        ? (Properties.Resources.GIDS_FinishingInstall ?? "")
+                        ? (MimeMex.Properties.Resources.GIDS_FinishingInstall ?? "")
                         : (progress == 0)
-                            ? Properties.Resources.GIDS_WaitingForCompletion
-                            : $"{Properties.Resources.GIDS_UpdatingBLE} - {progress}%";
-                    completedMessage = (Properties.Resources.GIDS_FinishingInstall ?? "");
+                            ? MimeMex.Properties.Resources.GIDS_WaitingForCompletion
+                            : $"{MimeMex.Properties.Resources.GIDS_UpdatingBLE} - {progress}%";
+                    completedMessage = (MimeMex.Properties.Resources.GIDS_FinishingInstall ?? "");
                     break;
 
                 case UpdateProgressStage.Completed:
-                    progressMessage = Properties.Resources.GIDS_updateComplete ?? "";
-                    completedMessage = Properties.Resources.GIDS_updateComplete ?? "";
+                    progressMessage = MimeMex.Properties.Resources.GIDS_updateComplete ?? "";
+                    completedMessage = MimeMex.Properties.Resources.GIDS_updateComplete ?? "";
                     break;
 
                 case UpdateProgressStage.Upload:
                 default:
-                    progressMessage = $"{Properties.Resources.GIDS_UploadingFirmware} - {progress}%";
-                    completedMessage = (Properties.Resources.GIDS_UploadComplete ?? "");
+                    progressMessage = $"{MimeMex.Properties.Resources.GIDS_UploadingFirmware} - {progress}%";
+                    completedMessage = (MimeMex.Properties.Resources.GIDS_UploadComplete ?? "");
                     break;
             }
 
@@ -659,7 +659,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         {
             if (LDStateFlags.IsAnyMeterUpgrading)
             {
-                ShowWarningMessageAsync(Properties.Resources.GIDS_INFO, Properties.Resources.GIDS_onlyOneUpgrade, LDMessageBoxButton.OK);
+                ShowWarningMessageAsync(MimeMex.Properties.Resources.GIDS_INFO, MimeMex.Properties.Resources.GIDS_onlyOneUpgrade, LDMessageBoxButton.OK);
             }
             return LDStateFlags.IsAnyMeterUpgrading;
         }

@@ -19,6 +19,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
@@ -87,14 +88,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // authentication.
                     val = isOfflineOrAuthNotRequired || userPermLevel >= UserPermissions.FullAccess;
 
-                    MultiSelectWarningTooltip = LDStrings.Properties.Resources.GIDS_suppliedCredNotOnMeter;
+                    MultiSelectWarningTooltip = MimeMex.Properties.Resources.GIDS_suppliedCredNotOnMeter;
                     break;
                 case MultiSelectEvent.IsAuthenticationOptional:
                     // Any level above Forbidden is enough here. Offline or no-auth-required meters
                     // pass regardless.
                     val = isOfflineOrAuthNotRequired || userPermLevel > UserPermissions.Forbidden;
 
-                    MultiSelectWarningTooltip = LDStrings.Properties.Resources.GIDS_noSuppliedCredentials;
+                    MultiSelectWarningTooltip = MimeMex.Properties.Resources.GIDS_noSuppliedCredentials;
                     break;
                 // Offline, None and any unknown event never show the check. The warning then
                 // carries the credentials-not-on-meter tooltip.
@@ -103,7 +104,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 default:
                     val = false;
 
-                    MultiSelectWarningTooltip = LDStrings.Properties.Resources.GIDS_suppliedCredNotOnMeter;
+                    MultiSelectWarningTooltip = MimeMex.Properties.Resources.GIDS_suppliedCredNotOnMeter;
                     break;
             }
 
@@ -192,9 +193,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// These overloads delegate to the model, which must implement IAgencySupport. A model that
         /// does not implement it throws at the cast rather than returning null.
         /// </summary>
-        public virtual Task<(bool isAgencyApprovedFirmware, AgencyType firmwareAgency)> CheckAgencyApprovedFirmware(string version) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version)!;
-        public virtual Task<(bool isAgencyApprovedFirmware, AgencyType firmwareAgency)> CheckAgencyApprovedFirmware(string version, MeterType meterType) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version, meterType)!;
-        public virtual Task<(bool isAgencyApprovedFirmware, AgencyType firmwareAgency)> CheckAgencyApprovedFirmware(string version, MeterType meterType, bool isEnabled) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version, meterType, isEnabled)!;
+        public virtual Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version)!;
+        public virtual Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version, MeterType meterType) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version, meterType)!;
+        public virtual Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version, MeterType meterType, bool isEnabled) => ((IAgencySupport)Model)?.CheckAgencyApprovedFirmware(version, meterType, isEnabled)!;
 
         public void OnOptionUploadFinished(bool success) => OptionUploadFinished?.Invoke(this, success);
 

@@ -22,7 +22,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
-using static BrireTo.SDK.LorvaDex.Core.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using static BrireTo.SDK.LDViewModelsStd.Core.LDViewModelsConstants;
 using static BrireTo.SDK.LDDialogServiceStd.DialogService;
 

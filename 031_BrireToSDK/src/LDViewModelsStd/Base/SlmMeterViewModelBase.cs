@@ -29,6 +29,7 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
 using Humanizer;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {

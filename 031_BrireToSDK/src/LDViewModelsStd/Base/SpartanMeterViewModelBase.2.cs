@@ -17,6 +17,7 @@ using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json.Linq;
 using Splat;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {

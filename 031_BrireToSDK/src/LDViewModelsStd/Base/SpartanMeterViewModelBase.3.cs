@@ -118,7 +118,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
             return Task.FromResult(version);
         }
 
-        public override async Task<(int Major, int Minor, int Build, int DebugVersion)> ExtractFileVersion(string version) {
+        public override async Task<(int Major, int Minor, int Build, int Debug)> ExtractFileVersion(string version) {
             var major = 0;
             var minor = 0;
             var build = 0;
@@ -152,7 +152,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
             return (major, minor, build, debug);
         }
 
-        public override async Task<(string CurrentVersion, string FirmwareVersion, string MessageString)> GetFromToVersionString(string filePath, string firmwareVersion) {
+        public override async Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath, string firmwareVersion) {
             var result = (CurrentVersion: string.Empty, FirmwareVersion: string.Empty, MessageString: string.Empty);
             try {
                 if (string.IsNullOrEmpty(MyModel?.BleFwVersion))
@@ -206,7 +206,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
             return result;
         }
 
-        public override async Task<(UpdateDirection IsUp, string Message)> GetUpdateDirection(string toVersion, string fromVersion) {
+        public override async Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion, string fromVersion) {
             // Defaults to Up, so an exception part way through leaves an upgrade answer with an
             // empty message.
             var result = (IsUp: UpdateDirection.Up, Message: string.Empty);

@@ -109,7 +109,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         UpdateMeter updateMeter = await UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
 
                         updateMeter.UpdateStage = UpdateStage;
-                        updateMeter.UpdateKind = LDCommonStd.Legacy.UpdateKind.KindFirmware;
+                        updateMeter.UpdateKind = UpdateKind.Firmware;
 
                         // Only settings-and-firmware files run the install and reboot. Other types
                         // go straight to the completion message.
@@ -131,7 +131,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
 
                             // NOTE: does not seem to work without setting connection type to USB
-                            ((IMeterModel)MyModel).Connection.ConnectionType = LDCommonStd.Legacy.ConnectionType.USB;
+                            ((IMeterModel)MyModel).Connection.ConnectionType = ConnectionType.USB;
 
                             // Stage4 is reported before the reboot and Stage5 after it, so the
                             // container can tell a meter stuck in reboot from one that finished.

@@ -7,6 +7,7 @@ using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 using Splat;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {

@@ -51,7 +51,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				return context.ToResult(validation, null);
 			}
 
-			context.Report(SpartanFirmwareUpgradeMilestone.PreparePackage, UpdateProgressStage.TransferringDfuPackage, Properties.Resources.GIDS_CoordinatorPackageValidated);
+			context.Report(SpartanFirmwareUpgradeMilestone.PreparePackage, UpdateProgressStage.TransferringDfuPackage, MimeMex.Properties.Resources.GIDS_CoordinatorPackageValidated);
 
 			SpartanFirmwareUpgradeSnapshot snapshot;
 			try
@@ -70,7 +70,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				return context.ToResult(SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.PrepareMeter, ex.Message), null);
 			}
 
-			context.Report(SpartanFirmwareUpgradeMilestone.PrepareMeter, UpdateProgressStage.TransferringDfuPackage, Properties.Resources.GIDS_CoordinatorMeterSnapshotCaptured);
+			context.Report(SpartanFirmwareUpgradeMilestone.PrepareMeter, UpdateProgressStage.TransferringDfuPackage, MimeMex.Properties.Resources.GIDS_CoordinatorMeterSnapshotCaptured);
 			// Mass-storage copying runs before entering update mode and is skipped entirely when
 			// there are no side payloads.
 			if (request.SidePayloads.Any())
@@ -86,7 +86,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 					context,
 					SpartanFirmwareUpgradeMilestone.EnterDfu,
 					UpdateProgressStage.EnteringDfuMode,
-					Properties.Resources.GIDS_CoordinatorEnteringDfuMode,
+					MimeMex.Properties.Resources.GIDS_CoordinatorEnteringDfuMode,
 					ct => device.EnterDfuAsync(request, ct),
 					token)
 				.ConfigureAwait(false);
@@ -99,7 +99,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 					context,
 					SpartanFirmwareUpgradeMilestone.TransferDfu,
 					UpdateProgressStage.TransferringDfuPackage,
-					Properties.Resources.GIDS_CoordinatorTransferringDfuPackage,
+					MimeMex.Properties.Resources.GIDS_CoordinatorTransferringDfuPackage,
 					ct => device.TransferDfuAsync(request, ct),
 					token)
 				.ConfigureAwait(false);
@@ -123,7 +123,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 					context,
 					SpartanFirmwareUpgradeMilestone.PostDfuProcessing,
 					UpdateProgressStage.PostDfuProcessing,
-					Properties.Resources.GIDS_CoordinatorEstablishingCommunication,
+					MimeMex.Properties.Resources.GIDS_CoordinatorEstablishingCommunication,
 					ct => device.WaitForPostDfuProcessingAsync(request, context, ct),
 					token,
 					false).ConfigureAwait(false);
@@ -136,7 +136,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			{
 				// When no processing phase is expected the stage is still reported as finished at
 				// 100, keeping the progress sequence complete.
-				context.Report(SpartanFirmwareUpgradeMilestone.PostDfuProcessing, UpdateProgressStage.CommunicationEstablished, Properties.Resources.GIDS_CoordinatorPostDfuProcessingNotExpected, 100);
+				context.Report(SpartanFirmwareUpgradeMilestone.PostDfuProcessing, UpdateProgressStage.CommunicationEstablished, MimeMex.Properties.Resources.GIDS_CoordinatorPostDfuProcessingNotExpected, 100);
 			}
 
 			if (request.CompleteAfterPostDfuProcessing)
@@ -148,7 +148,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 					context,
 					SpartanFirmwareUpgradeMilestone.Reconnect,
 					UpdateProgressStage.MeterRestarted,
-					Properties.Resources.GIDS_CoordinatorWaitingForMeterReconnect,
+					MimeMex.Properties.Resources.GIDS_CoordinatorWaitingForMeterReconnect,
 					ct => device.WaitForReconnectAsync(request, ct),
 					token)
 				.ConfigureAwait(false);
@@ -162,10 +162,10 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			// a mismatch, not as an immediate failure.
 			if (finalVersion == null)
 			{
-				return context.ToResult(SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, Properties.Resources.GIDS_CoordinatorExpectedFirmwareVersionTimeout), snapshot);
+				return context.ToResult(SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, MimeMex.Properties.Resources.GIDS_CoordinatorExpectedFirmwareVersionTimeout), snapshot);
 			}
 
-			context.Report(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, UpdateProgressStage.FinalFirmwareVersionVerified, Properties.Resources.GIDS_CoordinatorFinalFirmwareVersionVerified, 100);
+			context.Report(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, UpdateProgressStage.FinalFirmwareVersionVerified, MimeMex.Properties.Resources.GIDS_CoordinatorFinalFirmwareVersionVerified, 100);
 			return context.ToResult(SpartanFirmwareUpgradeStepResult.Succeeded(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, "Upgrade completed."), snapshot, finalVersion);
 		}
 
@@ -207,20 +207,20 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			var attemptCount = Math.Max(1, _policy.MassStorageTransferAttempts);
 			// Starts as a generic failure so something meaningful is returned even if every
 			// attempt ends without setting a more specific one.
-			var lastFailure = SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, Properties.Resources.GIDS_CoordinatorMassStorageTransferFailed);
+			var lastFailure = SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, MimeMex.Properties.Resources.GIDS_CoordinatorMassStorageTransferFailed);
 
 			for (var attempt = 1; attempt <= attemptCount; attempt++)
 			{
 				if (attempt > 1)
 				{
-					context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(Properties.Resources.GIDS_CoordinatorRetryingMassStoragePayloadTransfer, attempt, attemptCount));
+					context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorRetryingMassStoragePayloadTransfer, attempt, attemptCount));
 				}
 
 				var entryResult = await RunStepAsync(
 						context,
 						SpartanFirmwareUpgradeMilestone.TransferSidePayloads,
 						UpdateProgressStage.PostDfuMassStorageTransfer,
-						attemptCount > 1 ? String.Format(Properties.Resources.GIDS_CoordinatorEnteringMassStorageModeAttempt, attempt, attemptCount) : Properties.Resources.GIDS_CoordinatorEnteringMassStorageMode,
+						attemptCount > 1 ? String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorEnteringMassStorageModeAttempt, attempt, attemptCount) : MimeMex.Properties.Resources.GIDS_CoordinatorEnteringMassStorageMode,
 						ct => device.EnterMassStorageAsync(request, ct),
 						token)
 					.ConfigureAwait(false);
@@ -233,7 +233,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 					await LeaveMassStorageAfterAttemptAsync(device, request, context, token).ConfigureAwait(false);
 					if (attempt < attemptCount)
 					{
-						context.AddWarning(lastFailure.MessageOrDefault(Properties.Resources.GIDS_CoordinatorMassStorageEntryFailedRetrying));
+						context.AddWarning(lastFailure.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorMassStorageEntryFailedRetrying));
 						// Recovery runs only between attempts, not after the last, so a final
 						// failure returns without an extra recovery delay.
 						await RecoverMassStorageBeforeRetryAsync(device, request, context, attempt + 1, attemptCount, token).ConfigureAwait(false);
@@ -247,7 +247,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				{
 					foreach (var payload in request.SidePayloads)
 					{
-						context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(Properties.Resources.GIDS_CoordinatorCopyingPayload, payload.Kind));
+						context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorCopyingPayload, payload.Kind));
 						SpartanFirmwareUpgradeStepResult copyResult;
 						try
 						{
@@ -268,14 +268,14 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 						// failures become warnings and copying continues.
 						if (copyResult.IsTerminalFailure || (!copyResult.Success && payload.Required))
 						{
-							var failureMessage = string.IsNullOrWhiteSpace(copyResult.Message) ? String.Format(Properties.Resources.GIDS_CoordinatorFailedToCopyRequiredPayload, payload.Kind) : copyResult.Message;
+							var failureMessage = string.IsNullOrWhiteSpace(copyResult.Message) ? String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorFailedToCopyRequiredPayload, payload.Kind) : copyResult.Message;
 							attemptFailure = SpartanFirmwareUpgradeStepResult.TerminalFailure(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, failureMessage);
 							break;
 						}
 
 						if (!copyResult.Success)
 						{
-							context.AddWarning(copyResult.MessageOrDefault(String.Format(Properties.Resources.GIDS_CoordinatorOptionalPayloadNotCopied, payload.Kind)));
+							context.AddWarning(copyResult.MessageOrDefault(String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorOptionalPayloadNotCopied, payload.Kind)));
 						}
 					}
 				}
@@ -289,8 +289,8 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 
 				if (attemptFailure == null)
 				{
-					context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, Properties.Resources.GIDS_CoordinatorSidePayloadTransferComplete, 100);
-					return SpartanFirmwareUpgradeStepResult.Succeeded(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, Properties.Resources.GIDS_CoordinatorSidePayloadsTransferred);
+					context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, MimeMex.Properties.Resources.GIDS_CoordinatorSidePayloadTransferComplete, 100);
+					return SpartanFirmwareUpgradeStepResult.Succeeded(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, MimeMex.Properties.Resources.GIDS_CoordinatorSidePayloadsTransferred);
 				}
 
 				// Only the latest attempt's failure is kept; earlier ones survive only as
@@ -298,7 +298,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				lastFailure = attemptFailure;
 				if (attempt < attemptCount)
 				{
-					context.AddWarning(lastFailure.MessageOrDefault(Properties.Resources.GIDS_CoordinatorMassStoragePayloadTransferFailedRetrying));
+					context.AddWarning(lastFailure.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorMassStoragePayloadTransferFailedRetrying));
 					await RecoverMassStorageBeforeRetryAsync(device, request, context, attempt + 1, attemptCount, token).ConfigureAwait(false);
 				}
 			}
@@ -308,7 +308,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 
 		private async Task RecoverMassStorageBeforeRetryAsync(ISpartanFirmwareUpgradeDevice device, SpartanFirmwareUpgradeRequest request, SpartanFirmwareUpgradeContext context, int nextAttempt, int attemptCount, CancellationToken token)
 		{
-			context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(Properties.Resources.GIDS_CoordinatorRecoveringMassStorageBeforeRetry, nextAttempt, attemptCount));
+			context.Report(SpartanFirmwareUpgradeMilestone.TransferSidePayloads, UpdateProgressStage.PostDfuMassStorageTransfer, String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorRecoveringMassStorageBeforeRetry, nextAttempt, attemptCount));
 			try
 			{
 				// Recovery failures and exceptions other than cancellation become warnings, so the
@@ -316,7 +316,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				var recovery = await device.RecoverAfterMassStorageFailureAsync(request, token).ConfigureAwait(false);
 				if (!recovery.Success)
 				{
-					context.AddWarning(recovery.MessageOrDefault(Properties.Resources.GIDS_CoordinatorMassStorageRetryRecoveryNotSuccessful));
+					context.AddWarning(recovery.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorMassStorageRetryRecoveryNotSuccessful));
 				}
 			}
 			catch (OperationCanceledException)
@@ -348,7 +348,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 				var leaveResult = await device.LeaveMassStorageAsync(request, token).ConfigureAwait(false);
 				if (!leaveResult.Success)
 				{
-					context.AddWarning(leaveResult.MessageOrDefault(Properties.Resources.GIDS_CoordinatorLeavingMassStorageNotSuccessful));
+					context.AddWarning(leaveResult.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorLeavingMassStorageNotSuccessful));
 				}
 			}
 			catch (OperationCanceledException)
@@ -386,16 +386,16 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			result = result.WithMilestone(milestone);
 			if (result.IsTerminalFailure)
 			{
-				context.Report(milestone, uiStage, result.MessageOrDefault(Properties.Resources.GIDS_CoordinatorStepFailed));
+				context.Report(milestone, uiStage, result.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorStepFailed));
 			}
 			else if (!result.Success)
 			{
-				context.AddWarning(result.MessageOrDefault(Properties.Resources.GIDS_CoordinatorStepReportedWarning));
-				context.Report(milestone, uiStage, result.MessageOrDefault(Properties.Resources.GIDS_CoordinatorStepWarning));
+				context.AddWarning(result.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorStepReportedWarning));
+				context.Report(milestone, uiStage, result.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorStepWarning));
 			}
 			else if (reportSuccessCompletion)
 			{
-				context.Report(milestone, uiStage, result.MessageOrDefault(Properties.Resources.GIDS_CoordinatorStepCompleted), 100);
+				context.Report(milestone, uiStage, result.MessageOrDefault(MimeMex.Properties.Resources.GIDS_CoordinatorStepCompleted), 100);
 			}
 
 			return result;
@@ -407,7 +407,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			// null, which the caller treats as a timeout failure.
 			for (var attempt = 1; attempt <= _policy.FinalVersionReadAttempts; attempt++)
 			{
-				context.Report(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, UpdateProgressStage.MeterRestarted, String.Format(Properties.Resources.GIDS_CoordinatorReadingFinalFirmwareVersionAttempt, attempt, _policy.FinalVersionReadAttempts));
+				context.Report(SpartanFirmwareUpgradeMilestone.VerifyFinalVersion, UpdateProgressStage.MeterRestarted, String.Format(MimeMex.Properties.Resources.GIDS_CoordinatorReadingFinalFirmwareVersionAttempt, attempt, _policy.FinalVersionReadAttempts));
 				SpartanFirmwareVersionReport report;
 				try
 				{

@@ -142,7 +142,7 @@ public interface IMeterViewModel : ITabViewModel, IActivatableViewModel, IUseUpd
     /// <summary>
     /// Returns whether the update took effect, with a message to show the user.
     /// </summary>
-    Task<(bool ret, string msg)> EvaluateUpdateSuccess(UpdateMeter updated);
+    Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated);
 
     Task OnShowUnbundleProgress();
 

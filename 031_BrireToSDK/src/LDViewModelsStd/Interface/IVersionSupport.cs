@@ -8,15 +8,15 @@ public interface IVersionSupport
     /// <summary>
     /// Splits a version into four parts; file and meter strings have their own parsers.
     /// </summary>
-    Task<(int major, int minor, int build, int debug)> ExtractFileVersion(string version);
-    Task<(int major, int minor, int build, int debug)> ExtractMeterVersion(string version);
-    Task<(string toVer, string currentVer, string meterFW)> GetFromToVersionString(string filePath);
-    Task<(string toVer, string currentVer, string meterFW)> GetFromToVersionString(string filePath, string baseVersion);
+    Task<(int Major, int Minor, int Build, int Debug)> ExtractFileVersion(string version);
+    Task<(int Major, int Minor, int Build, int Debug)> ExtractMeterVersion(string version);
+    Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath);
+    Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath, string baseVersion);
     /// <summary>
     /// Compares the target version with the present one, giving the way of the update and the
     /// accept type to use.
     /// </summary>
-    Task<(UpdateDirection direction, string acceptType)> GetUpdateDirection(string toVersion, string fromVersion);
+    Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion, string fromVersion);
     Task<VerCompare> VersionGreaterLessOrEqualTo
         (int newMajor, int newMinor, int newBuild, int newDebug,
             int baseMajor, int baseMinor, int baseBuild, int baseDebug);

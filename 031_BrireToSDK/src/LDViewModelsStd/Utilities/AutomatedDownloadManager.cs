@@ -6,6 +6,7 @@ using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using Newtonsoft.Json.Linq;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.Utilities;
 

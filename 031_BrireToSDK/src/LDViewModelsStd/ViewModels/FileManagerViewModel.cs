@@ -36,6 +36,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NeoSmart.AsyncLock;
 using ReactiveUI;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

@@ -412,7 +412,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     ///         the file could not be found.
     ///     </para>
     /// </summary>
-    /// <remarks><seealso cref="BrireTo.SDK.LDCommonStd.Utilities.GetPathProgData"></seealso></remarks>
+    /// <remarks><seealso cref="BrireTo.SDK.LorvaDex.Utilities.GetPathProgData462"></seealso></remarks>
     public override string GetLatestFirmwareUpdateFilePath()
     {
         return GetPathProgData.Firmware("*.fwhvm2");
@@ -465,7 +465,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     ///     <para>Build a string like: From version 8.6.0 to 8.6.0</para>
     /// </summary>
     /// <param name="filePath"></param>
-    public override async Task<(string fromMeterFirmware, string toFileFirmware, string fromToVersion)>
+    public override async Task<(string ToVersion, string FromVersion, string FullVersion)>
         GetFromToVersionString(string filePath, string firmwareVersion)
     {
         (string f, string t, string a) result = (string.Empty, string.Empty, string.Empty);
@@ -486,7 +486,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
         return result;
     }
 
-    public override async Task<(UpdateDirection direction, string message)> GetUpdateDirection(string toVersion,
+    public override async Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion,
                                                                                                 string fromVersion)
     {
         (UpdateDirection direction, string message) result = (direction: UpdateDirection.Same, message: string.Empty);
@@ -518,7 +518,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     ///     <para>Coming out of the firmware update, and evaluating the update success by checking for reboot, and upgrade.</para>
     /// </summary>
     /// <param name="updated"></param>
-    public override async Task<(bool result, string message)> EvaluateUpdateSuccess(UpdateMeter updated)
+    public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
     {
         var result = (isSuccess: true, message: string.Empty);
         {
@@ -558,7 +558,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                                 if (UpdateType.IntEt != updated.UpdateType)
                                 {
                                     result.message = $"Update for {Model.ModelName}: {Model.ModelKey} is complete.{cr}{cr}";
-                                    await Model.RefreshStatus(LDCommonStd.Core.StatusInfo.UpdateMeter)
+                                    await Model.RefreshStatus(StatusInfo.UpdateMeter)
                                                .ConfigureAwait(false);
 
                                     result.message = result.message.AppendMessage(await Model.CheckUpdateStatusFlagsAsync().ConfigureAwait(false));

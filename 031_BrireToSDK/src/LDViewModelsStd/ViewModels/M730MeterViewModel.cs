@@ -554,7 +554,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         /// <param name="updated"></param>
         /// <returns></returns>
-        public override async Task<(bool isSuccess, string message)> EvaluateUpdateSuccess(UpdateMeter updated)
+        public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
         {
             // The result defaults to valid with no message; only the error, firmware-check and
             // report stages change it.

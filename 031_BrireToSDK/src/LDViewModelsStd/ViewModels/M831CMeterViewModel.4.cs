@@ -24,6 +24,7 @@ using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
@@ -38,7 +39,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public async Task PerformManualUpdateAsync(string filePath, string uft, CancellationToken token)
         {
-            string cns = LDStrings.Properties.Resources.GIDS_CannotBeNullOrEmpty;
+            string cns = MimeMex.Properties.Resources.GIDS_CannotBeNullOrEmpty;
 
             // A missing file or container is rejected before the try block, so the flags are
             // cleared here because the finally block will not run for this path.
@@ -98,7 +99,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // seconds.
                             int c = Model.FirmwareVersion.VersionGreaterOrEqualTo("4.5.0") ? 60: 90;
 
-                            UpdateMessage = LDStrings.Properties.Resources.GIDS_waitingForReboot;
+                            UpdateMessage = MimeMex.Properties.Resources.GIDS_waitingForReboot;
                             UpdateStage = UpdateProgressStage.WaitingForReboot;
 
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
@@ -146,8 +147,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // path still reaches the upload.
                 if (string.IsNullOrEmpty(archive.UpdateOrDfuFile))
                 {
-                    await ShowWarningMessageAsync(LDStrings.Properties.Resources.GIDS_WARNING,
-                        LDStrings.Properties.Resources.GIDS_UnableToDetectValidFirmwareFile, LDMessageBoxButton.OK).ConfigureAwait(false);
+                    await ShowWarningMessageAsync(MimeMex.Properties.Resources.GIDS_WARNING,
+                        MimeMex.Properties.Resources.GIDS_UnableToDetectValidFirmwareFile, LDMessageBoxButton.OK).ConfigureAwait(false);
                 }
 
                 // This method returns when the meter is back on line
@@ -219,16 +220,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     else
                     {
-                        await ShowWarningMessageAsync($"{LDStrings.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
-                            LDStrings.Properties.Resources.GIDS_UnableToLoginForUpdate,
+                        await ShowWarningMessageAsync($"{MimeMex.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
+                            MimeMex.Properties.Resources.GIDS_UnableToLoginForUpdate,
                             LDMessageBoxButton.OK).ConfigureAwait(false);
                     }
 
                 }
                 else
                 {
-                    await ShowWarningMessageAsync($"{LDStrings.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
-                        LDStrings.Properties.Resources.GIDS_UnableToConnectAfterReboot,
+                    await ShowWarningMessageAsync($"{MimeMex.Properties.Resources.GIDS_WARNING} : {Model?.ModelKey}",
+                        MimeMex.Properties.Resources.GIDS_UnableToConnectAfterReboot,
                         LDMessageBoxButton.OK).ConfigureAwait(false);
 
                 }

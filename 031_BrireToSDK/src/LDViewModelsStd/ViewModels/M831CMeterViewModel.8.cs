@@ -14,6 +14,7 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 

@@ -26,6 +26,7 @@ using ReactiveUI;
 using System.Reactive.Threading.Tasks;
 using Humanizer;
 using BrireTo.SDK.MimeMex.Properties;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

@@ -1,3 +1,4 @@
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
     using System;
@@ -863,7 +864,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return GetUpdateFilePath(desktopPath, searchPattern);
         }
 
-        public override async Task<(bool result, string result2)> EvaluateUpdateSuccess(UpdateMeter updated)
+        public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
         {
             var result = true;
             var result2 = string.Empty;

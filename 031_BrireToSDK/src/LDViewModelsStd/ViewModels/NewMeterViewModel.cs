@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

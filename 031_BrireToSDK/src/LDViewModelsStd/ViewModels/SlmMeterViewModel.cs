@@ -28,6 +28,7 @@ using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using Newtonsoft.Json.Linq;
 using NodaTime;
 using ReactiveUI;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
@@ -536,7 +537,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     valid = await ValidateMeterRomCompatibilityAsync(filePath, uft);
                     if(!valid)
                     {
-                        var res = await ShowWarningMessageAsync(LDStrings.Properties.Resources.GIDS_INFO, LDStrings.Properties.Resources.GIDS_IncompatibleFirmwareFile, LDMessageBoxButton.OK);
+                        var res = await ShowWarningMessageAsync(MimeMex.Properties.Resources.GIDS_INFO, MimeMex.Properties.Resources.GIDS_IncompatibleFirmwareFile, LDMessageBoxButton.OK);
                     }
                     else
                     {
@@ -544,7 +545,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         valid = await ValidateVersionVersesFlashTypeAsync(filePath);
                         if(!valid)
                         {
-                            var res = await ShowWarningMessageAsync(LDStrings.Properties.Resources.GIDS_INFO, LDStrings.Properties.Resources.GIDS_InvlaidFirmwareForSD2Flash, LDMessageBoxButton.OK);
+                            var res = await ShowWarningMessageAsync(MimeMex.Properties.Resources.GIDS_INFO, MimeMex.Properties.Resources.GIDS_InvlaidFirmwareForSD2Flash, LDMessageBoxButton.OK);
                         }
                     }
                 }
@@ -563,14 +564,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         // With no container there is no one to confirm, so the update is
                         // abandoned.
-                        valid = Container?.ShowConfirmUpdateStopsMeter(LDStrings.Properties.Resources.GIDS_intEtUpdateYesNo) ?? false;
+                        valid = Container?.ShowConfirmUpdateStopsMeter(MimeMex.Properties.Resources.GIDS_intEtUpdateYesNo) ?? false;
                     }
                     else
                     {
                         // check current meter state and prompt before updating if run state is not set to store or stop
                         if(!CheckValidUpdateRunState())
                         {
-                            valid = Container?.ShowConfirmUpdateStopsMeter(LDStrings.Properties.Resources.GIDS_stopStoreRebootYesNo) ?? false;
+                            valid = Container?.ShowConfirmUpdateStopsMeter(MimeMex.Properties.Resources.GIDS_stopStoreRebootYesNo) ?? false;
                             if(valid)
                             {
                                 // Stop is sent only after the user agrees, because updating
@@ -587,7 +588,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     try
                     {
                         IUpdateManager updateManager = null;
-                        UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_waitingForReboot;
+                        UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_waitingForReboot;
                         UpdateProgressVisibility = false;
                         IsUpdateInProgress = true;
                         IsUpdatePanelVisible = true;
@@ -622,9 +623,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 await Task.Delay(3000);
                                 if(Model is IUseUpdateManager impl)
                                 {
-                                    UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_UpdateInProgress;
+                                    UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_UpdateInProgress;
                                     jr = await impl.UpdateMeterAsync(filePath, uft, updateManager).ConfigureAwait(false);
-                                    UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_waitingForConnection;
+                                    UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_waitingForConnection;
                                     if(!jr.Success)
                                     {
                                         var res = await ShowWarningMessageAsync(null, jr.ErrorMsg, LDMessageBoxButton.OK);
@@ -701,7 +702,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     try
                     {
                         IUpdateManager updateManager = null;
-                        UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_waitingForReboot;
+                        UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_waitingForReboot;
                         UpdateProgressVisibility = false;
                         IsUpdateInProgress = true;
                         IsUpdatePanelVisible = true;
@@ -727,9 +728,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 await Task.Delay(3000);
                                 if (Model is IUseUpdateManager impl)
                                 {
-                                    UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_UpdateInProgress;
+                                    UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_UpdateInProgress;
                                     jr = await impl.UpdateMeterAsync(filePath, uft, updateManager).ConfigureAwait(false);
-                                    UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_waitingForConnection;
+                                    UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_waitingForConnection;
                                 }
                             }
                             updateManager = null;
@@ -819,7 +820,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             if (isOfflineConn)
                             {
                                 // in offline mode
-                                UpdateProgressMessage = LDStrings.Properties.Resources.GIDS_waitingForConnection;
+                                UpdateProgressMessage = MimeMex.Properties.Resources.GIDS_waitingForConnection;
                             }
                             else if (HasGoneOffline)
                             {
@@ -831,7 +832,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                     await Model.RefreshStatus(StatusInfo.UI);
 
                                     var flags = await Model.CheckUpdateStatusFlagsAsync();
-                                    summary = string.Format(LDStrings.Properties.Resources.GIDS_UPDATE_COMPLETE, Model.ModelKey, flags);
+                                    summary = string.Format(MimeMex.Properties.Resources.GIDS_UPDATE_COMPLETE, Model.ModelKey, flags);
                                     uint mask = 0x3C000000;
                                     // After the summary has captured the update flags, the flag
                                     // bits in this mask are cleared on the meter.

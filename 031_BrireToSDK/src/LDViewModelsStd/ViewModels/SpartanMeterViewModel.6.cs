@@ -15,6 +15,7 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.TelvoTec;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

@@ -17,6 +17,7 @@ using ReactiveUI;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using System.IO;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {

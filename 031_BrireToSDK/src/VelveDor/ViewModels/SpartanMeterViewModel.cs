@@ -85,17 +85,17 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             switch (direction)
             {
                 case UpdateDirection.Downgrade:
-                    confirmText = string.Format(LDStrings.Properties.Resources.GIDS_selectedFirmwareOlderThanCurrent, versionText);
+                    confirmText = string.Format(MimeMex.Properties.Resources.GIDS_selectedFirmwareOlderThanCurrent, versionText);
                     break;
 
                 case UpdateDirection.Same:
-                    confirmText = string.Format(LDStrings.Properties.Resources.GIDS_selectedFirmwareSameAsCurrent, versionText);
+                    confirmText = string.Format(MimeMex.Properties.Resources.GIDS_selectedFirmwareSameAsCurrent, versionText);
                     break;
 
                 case UpdateDirection.Upgrade:
                 // Any unexpected direction is phrased as a plain upgrade prompt.
                 default:
-                    confirmText = string.Format(LDStrings.Properties.Resources.GIDS_reallyWantToUpgradeFirmware, versionText);
+                    confirmText = string.Format(MimeMex.Properties.Resources.GIDS_reallyWantToUpgradeFirmware, versionText);
                     break;
             }
 

@@ -30,6 +30,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
 using System.Runtime.InteropServices;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
 {
@@ -1178,7 +1179,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                             var messageViewModel = new MessageDialogViewModel()
                             {
                                 Button = LDMessageBoxButton.OK,
-                                Title = LDStrings.Properties.Resources.GIDS_DownloadFailed,
+                                Title = MimeMex.Properties.Resources.GIDS_DownloadFailed,
                                 Message = e.Message,
                                 DontShowType = DontShowList.Download,
 

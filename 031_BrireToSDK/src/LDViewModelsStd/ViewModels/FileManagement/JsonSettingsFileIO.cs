@@ -12,6 +12,7 @@ using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
 using Splat;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
 
