@@ -11,25 +11,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         M831C,
         Dfu,
         Cal,
-<<<<<<< HEAD
-        /// <summary>
-        /// Members the meter view models use; no file states their values, so they follow on.
-        /// </summary>
-        Bootloader,
-        Firmware,
-        IntEt,
-        Local,
-        Meter,
-        Mx21FirmwareMaintenanceMode,
-        Mx21FirmwareUpload,
-        Mx21HttpUpdate,
-        Options,
-        PreUpdateDownloadAndOrUpdate,
-        Rebooting,
-        ResumePreUpdateInstall,
-        TableValues,
-        Update
-=======
         Local,
         Firmware,
         Options,
@@ -44,6 +25,5 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         Bootloader,
         Update,
         Rebooting,
->>>>>>> viewmodels
     }
 }
