@@ -196,3 +196,10 @@ public interface IMeterViewModel : ITabViewModel, IActivatableViewModel, IUseUpd
 
     #endregion ProgressEvsAndHandlers
 }
+
+/// <summary>
+/// The view model of a newly added meter that is not online yet.
+/// </summary>
+public interface INewMeterViewModel : IMeterViewModel
+{
+}

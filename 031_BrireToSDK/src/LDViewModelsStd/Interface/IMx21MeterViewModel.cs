@@ -13,3 +13,10 @@ public interface IMx21MeterViewModel : ISpartanMeterViewModel<IMx21MeterModel>,
     /// </summary>
     bool IsFirmwareFlashMismatch { get;  }
 }
+
+/// <summary>
+/// The Spartan M730 meter view model, as the device panel and the factory see it.
+/// </summary>
+public interface IM730MeterViewModel : ISpartanMeterViewModel<IM730MeterModel>
+{
+}

@@ -456,8 +456,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                             break;
                         }
 
-                        if (resolution == FixedSiteConflictResolution.ReVisitBook ||
-                            resolution == FixedSiteConflictResolution.KeepSelection)
+                        if (resolution == FixedSiteConflictResolution.RemoveThis ||
+                            resolution == FixedSiteConflictResolution.RemoveOther)
                         {
                             Resolution = resolution;
                         }
