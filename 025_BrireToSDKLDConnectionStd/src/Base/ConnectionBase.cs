@@ -639,7 +639,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
                 retVal = new JsonResponse()
                 {
                     Success = false,
-                    Error = LDError.JsonParseException,
+                    Error = LDError.HttpLdInvalidJson,
                     ErrorMsg = $"Exception: {exStr}"
                 };
             }
@@ -682,7 +682,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
                 retVal = new JsonResponse()
                 {
                     Success = false,
-                    Error = LDError.JsonParseException,
+                    Error = LDError.HttpLdInvalidJson,
                     ErrorMsg = $"Exception: {exStr}"
                 };
             }
@@ -820,7 +820,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
         public void SetToSecure(string protocol)
         {
             UseSecureComm = true;
-            Security = Security.Secure;
+            Security = Security.SslRequired;
             Protocol = protocol;
             // Port 443 is fixed here regardless of UseDefaultPort. The BaseUrl is not rebuilt by
             // this method.

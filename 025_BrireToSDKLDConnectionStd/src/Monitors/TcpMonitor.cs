@@ -339,7 +339,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         SlmConstants.DefaultNonSecurePort == endpoint.Port,
                     isSslCapable = sslCapable,
                     isSslRequired = Security.Off != security,
-                    isAuthRequired = Security.Authenticated == security || Security.TwoFactor == security,
+                    isAuthRequired = Security.AuthRequired == security || Security.TwoFactor == security,
                     id = id
                 };
 
@@ -649,13 +649,13 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             var inds = (Indicator)(uint)status["indicators"]; //must be cast to uint before casting to Indicator
                             if (inds.HasFlag(Indicator.SslRequired)) //bit 29
                             { // The device (based on INT_IP2) is using secure communications
-                                security = Security.Secure;
+                                security = Security.SslRequired;
                             }
                             if (inds.HasFlag(Indicator.AuthRequired)) //bit 30
                             { // The device (based on INT_IP2) is asking for authentication AND using secure comms
                                 // RequireAuth overrides SecureUnlocked. OtpVaultVerified then
                                 // chooses between Authenticated and TwoFactor.
-                                security = inds.HasFlag(Indicator.GuestNoPassword) /*bit 31*/ ? Security.Authenticated : Security.TwoFactor;
+                                security = inds.HasFlag(Indicator.GuestNoPassword) /*bit 31*/ ? Security.AuthRequired : Security.TwoFactor;
                             }
                         }
                         else

@@ -198,7 +198,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 useDefaultPort = true, // indicates this in the discovered local LAN list not a custom host
                                 isSslCapable = sslCapable,
                                 isSslRequired = security != Security.Off,
-                                isAuthRequired = Security.Http == security || Security.HttpsAndUserLogin == security,
+                                isAuthRequired = Security.Http == security || Security.AuthRequired == security,
                                 security = security,
                                 id = id
                             });
@@ -235,7 +235,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 connection.UseDefaultPort = true; // indicates this in the discovered local LAN list not a custom host
                                 connection.IsSslCapable = sslCapable;
                                 connection.IsSslRequired = security != Security.Off;
-                                connection.IsAuthRequired = Security.Http == security || Security.HttpsAndUserLogin == security;
+                                connection.IsAuthRequired = Security.Http == security || Security.AuthRequired == security;
                                 connection.Security = security;
                                 Console.WriteLine($"Detected {connection.ModelKey} at {connection.Host}:{connection.Port}");
                                 DeviceFound?.Invoke(this, new ConnectionEventArgs(connection, ConnectionState.Found, ConnectionEvent.Generic));
@@ -646,7 +646,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     string model = string.Empty;
                     string key = string.Empty;
                     string version = string.Empty;
-                    MeterType type = MeterType.NotAMeterType;
+                    MeterType type = MeterType.Unknown;
                     Security security = Security.Off;
                     reported = true;
                     receiveData = receiveData.Trim();
@@ -663,7 +663,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         type = TaldeFen.GetMeterTypeFromModel(model);
                         key = MeterKeyProvider.GetMeterKey(type, sn);
                         // Track what we've disovered, but don't see, via TCP.
-                        if (type != MeterType.NotAMeterType)
+                        if (type != MeterType.Unknown)
                             _deviceManager.AddDiscovered(type, sn);
                         if (!_deviceManager.ShouldReportNonFixedSite(type, sn))
                         {
@@ -675,9 +675,9 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     {
                         if (discoverData.Length >= 4 && !string.IsNullOrEmpty(discoverData[3].ToString()))
                             security = (Security)Convert.ToUInt32(discoverData[3].ToString());
-                        if (type == MeterType.NotAMeterType)
+                        if (type == MeterType.Unknown)
                             type = await _deviceQuery.GetMeterType(addr, false);
-                        if (type == MeterType.NotAMeterType || (int)type == -1)
+                        if (type == MeterType.Unknown || (int)type == -1)
                             type = MeterType.UnsupportedMeter;
                         // The TCP port follows the security the meter reports, not the saved
                         // options.

@@ -118,7 +118,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
         private void PersistenceManager_OptionsChanged(object? sender, OptionChangeType e)
         {
-            if (e.HasFlag(OptionChangeType.Config))
+            if (e.HasFlag(OptionChangeType.ConfigFolder))
             {
                 _log.Write(LogLevel.Debug, "Config folder was changed, re-initializing known meter list.");
                 // A new data source is subscribed, but the old one stays attached and is not
@@ -182,9 +182,9 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                             var ids = new HashSet<int>();
                             var itemsToRemove = new List<KnownMeterEntry>();
 
-                            var monthsToShow = _persistenceManager.Get<int>(Options.HistoryTimeoutMonths);
-                            var showHidden = _persistenceManager.Get<bool>(Options.ShowHidden);
-                            var showNonFieldCommSites = _persistenceManager.Get<bool>(Options.ShowNonFieldCommSites);
+                            var monthsToShow = _persistenceManager.Get<Options, int>(Options.HistoryTimeoutMonths, default);
+                            var showHidden = _persistenceManager.Get<Options, bool>(Options.ShowHidden, default);
+                            var showNonFieldCommSites = _persistenceManager.Get<Options, bool>(Options.ShowNonFieldCommSites, default);
 
                             foreach (KnownMeterEntry item in items)
                             {
@@ -193,7 +193,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                                 // the last 180 days count as stale. A value of 0 or less turns
                                 // this check off.
                                 if (monthsToShow > 0 &&
-                                    SlmConstants.Epoch.AddSeconds(item.LastSeen) < DateTime.Now - TimeSpan.FromDays(monthsToShow))
+                                    SlmConstants.Epoch.AddSeconds(item.LastSeen) < DateTime.Now - TimeSpan.FromDays(monthsToShow * 30))
                                 {
                                     // A stale entry is removed only when the visibility options
                                     // allow it; otherwise it is kept, but it is skipped for id

@@ -136,7 +136,7 @@ public class UpdateCalibrator : UpdateManagerBase, IUpdateManager
         {
             string msg = ex.ToFullExceptionString();
             returnValue.Success = false;
-            returnValue.Error = LDError.GenericFail;
+            returnValue.Error = LDError.General;
             returnValue.ErrorMsg = $"Fail: {msg}";
         }
 

@@ -128,7 +128,7 @@ public class UpdateLegacySlm : UpdateManagerBase, IUpdateLegacySlm
             SlmUploadType type = uft switch
             {
                 UpdateFileType.EnergyCalibrator => SlmUploadType.IntEt,
-                UpdateFileType.Options or UpdateFileType.HistoryOptions => SlmUploadType.Options,
+                UpdateFileType.M831Options or UpdateFileType.LxTOptions or UpdateFileType.M831COptions or UpdateFileType.HistoryOptions => SlmUploadType.Options,
                 _ => SlmUploadType.Firmware,
             };
 
@@ -151,7 +151,7 @@ public class UpdateLegacySlm : UpdateManagerBase, IUpdateLegacySlm
                 returnValue.Success = false;
                 // -2 means the file is incompatible; any other negative code is treated as a
                 // connection failure, and zero or above means success.
-                returnValue.Error = (-2) == result ? LDError.InvalidFileFormat : LDError.CommFailure;
+                returnValue.Error = (-2) == result ? LDError.InvalidFileFormat : LDError.CommunicationsError;
                 returnValue.ErrorMsg = ((-2) == result) ? Resources.GIDS_IncompatibleFirmwareFile : Resources.GIDS_UNABLE_TO_CONNECT;
             }
         }
@@ -166,7 +166,7 @@ public class UpdateLegacySlm : UpdateManagerBase, IUpdateLegacySlm
         {
             string msg = ex.ToFullExceptionString();
             returnValue.Success = false;
-            returnValue.Error = LDError.GenericFail;
+            returnValue.Error = LDError.General;
             returnValue.ErrorMsg = $"Fail: {msg}";
         }
 

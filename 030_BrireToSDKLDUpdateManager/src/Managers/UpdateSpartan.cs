@@ -189,7 +189,7 @@ public class UpdateSpartan : UpdateManagerBase, IUpdateSpartan
         {
             string msg = ex.ToFullExceptionString();
             returnValue.Success = false;
-            returnValue.Error = LDError.GenericFail;
+            returnValue.Error = LDError.General;
             returnValue.ErrorMsg = $"Fail: {msg}";
         }
 
