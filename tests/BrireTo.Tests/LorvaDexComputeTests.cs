@@ -277,6 +277,30 @@ public class LorvaDexComputeTests
         Assert.True(ev1.T2.IncludeInAvg);
         Assert.Equal(2, rec.GetRT60DecaysPerPosition(0));
     }
+
+    [Fact]
+    public void TimeHistoryOptionsListTheRecordedMetricsInGroupedOrderAndArchiveRecordsGetAPath()
+    {
+        var rec = new SlmRecord();
+        rec.THMngr.THFlags1 = (uint)(THOptions1.ID_TH_LEQ | THOptions1.ID_TH_LMAX);
+        rec.THMngr.SetNumVals();
+
+        int lmax = TimeHistoryOptions.GetSelectionIndex(rec.THMngr, 2);
+        Assert.Equal(THOptionId.Lmax, TimeHistoryOptions.THOptions[lmax].id);
+        Assert.Equal(lmax, TimeHistoryOptions.GetOrder(lmax));
+        Assert.Equal(-1, TimeHistoryOptions.GetOrder(-1));
+        var items = rec.TimeHistOptions.BuildTHItemInfoList(rec, true, true);
+        Assert.Equal(new[] { THOptionId.Leq, THOptionId.Lmax }, items.Select(t => t.id));
+        Assert.Equal(new[] { 0, lmax }, items.Select(t => t.order));
+        Assert.Equal("L$#max", items[1].label);
+        Assert.Equal(THOptionId.Lmax, rec.TimeHistOptions.MetricsAllOrdered[lmax].Item1);
+
+        rec.XducerEnable = true;
+        Assert.Equal(1, rec.SysProperties.XducerEnable.data);
+        rec.DataFileName = @"C:\LD\Meas0003.slmdl";
+        rec.CreateFilePathForLegacyArchive(Path.Combine("data", "all.slm"));
+        Assert.Equal(Path.Combine("data", "Meas0003.slmdl"), rec.FilePath);
+    }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class

@@ -25,8 +25,34 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public int GustDirectionColumn { get; set; }
         public int WindDirectionColumn { get; set; }
 
-        public bool XducerEnable => SysProperties.XducerEnable.data != 0;
-        public int XducerUnits => SysProperties.XducerUnits.data;
+        public bool XducerEnable
+        {
+            get => _sysProps.XducerEnable.data != 0;
+            set => _sysProps.XducerEnable.data = value ? 1 : 0;
+        }
+        public int XducerUnits
+        {
+            get => _sysProps.XducerUnits.data;
+            set => _sysProps.XducerUnits.data = value;
+        }
+        public string XducerUnitsCustom { get; set; }
+        public float XducerSensitivity { get; set; }
+        public float VoltageCalibration { get; set; }
+        public float RangeCalibration { get; set; }
+        public float ObaLowRangeCalibration { get; set; }
+        public float GainCalibration { get; set; }
+        public int MeasAlertTriggerSource { get; set; }
+        public float MeasAlertTriggerLevel { get; set; }
+
+        /// <summary>
+        /// A record read from a legacy archive of several records lives beside the archive, under
+        /// the data file name it was stored with (the archive's own name when it has none).
+        /// </summary>
+        public void CreateFilePathForLegacyArchive(string archiveFileName)
+        {
+            string name = string.IsNullOrEmpty(DataFileName) ? System.IO.Path.GetFileName(archiveFileName) : System.IO.Path.GetFileName(DataFileName.Replace('\\', '/'));
+            FilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(archiveFileName) ?? string.Empty, name);
+        }
 
         public LnStatConfig LnStatConfig { get; set; }
         public LnStatTable_t LnStats { get; set; }

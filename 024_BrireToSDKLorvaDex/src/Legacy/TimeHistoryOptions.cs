@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Linq;
+using BrireTo.SDK.LorvaDex.Interface;
+using CommunityToolkit.Mvvm.DependencyInjection;
 
 /// <summary>
 /// Maps time history flags to display text
@@ -669,7 +672,43 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
         };
         public static stTHOptionInfo_t[] THOptions { get => _thOptions; }
 
+        /// <summary>
+        /// The table lists the metrics in their grouped order: a metric's order is its place in it.
+        /// </summary>
+        static TimeHistoryOptions() {
+            for (int i = 0; i < _thOptions.Length; i++) {
+                _thOptions[i].order = i;
+            }
+        }
+
+        private static IPersistenceManager _cache;
+        /// <summary>
+        /// The application's settings (the registered IPersistenceManager unless one is set).
+        /// </summary>
+        public static IPersistenceManager Cache {
+            get => _cache ?? Ioc.Default.GetService<IPersistenceManager>();
+            set => _cache = value;
+        }
+
+        /// <summary>
+        /// Per recorded metric (in record order): its THOptions index and its grouped order.
+        /// </summary>
+        public List<int> MetricsArrayIndexes { get; } = new List<int>();
+        public List<int> MetricsOrderMapping { get; } = new List<int>();
+        /// <summary>
+        /// Every metric in grouped order: (id, label).
+        /// </summary>
+        public List<Tuple<THOptionId, string>> MetricsAllOrdered { get; } = _thOptions.Select(o => Tuple.Create(o.id, o.label)).ToList();
+
+        public static int GetOrder(int ndx) {
+            return ndx >= 0 && ndx < THOptions.Length ? THOptions[ndx].order : -1;
+        }
+
         public static int GetSelectionIndex(SlmRecord rec, int item) {
+            return GetSelectionIndex(rec.THMngr, item);
+        }
+
+        public static int GetSelectionIndex(TimeHistoryManager thMngr, int item) {
             //
             /* Given a 1-based item number, get the index into THOptions */
             //
@@ -683,19 +722,19 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             for (int j = 0; j < num_rows && !done; j++) {
                 if (j < num_bits) {
                     flag = THOptionFlag.One;
-                    if (0 < (rec.THMngr.THFlags1 & mask)) {
+                    if (0 < (thMngr.THFlags1 & mask)) {
                         num_found++;
                     }
                 }
                 else if (j < (2 * num_bits)) {
                     flag = THOptionFlag.Two;
-                    if (0 < (rec.THMngr.THFlags2 & mask)) {
+                    if (0 < (thMngr.THFlags2 & mask)) {
                         num_found++;
                     }
                 }
                 else {
                     flag = THOptionFlag.Three;
-                    if (0 < (rec.THMngr.THFlags3 & mask)) {
+                    if (0 < (thMngr.THFlags3 & mask)) {
                         num_found++;
                     }
                 }
@@ -804,7 +843,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             }
             return ids.Count;
         }
-        public static IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool includeOba = true) {
+        /// <summary>
+        /// The recorded metrics; minimal leaves their labels as the table holds them (no weighting
+        /// or detector filled in).
+        /// </summary>
+        public IList<stTHItemInfo_t> BuildTHItemInfoList(SlmRecord rec, bool includeOba = true, bool minimal = false) {
             var ret = new List<stTHItemInfo_t>();
             int N = rec.THMngr.NumTimeHistoryItems;
             for (int i = 0; i < N; i++) {
@@ -820,7 +863,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
                         ndx = ndx,
                         id = THOptions[ndx].id,
                         type = type,
-                        label = GetTHOptionLabel(rec, ndx)
+                        unitType = THOptions[ndx].unitType,
+                        label = minimal ? THOptions[ndx].label : GetTHOptionLabel(rec, ndx),
+                        order = THOptions[ndx].order
                     };
                     ret.Add(item);
                 }
