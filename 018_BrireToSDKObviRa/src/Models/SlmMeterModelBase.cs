@@ -48,7 +48,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		protected SlmMeterModelBase(ILDConnection conn, ILogProvider logProvider) : base(conn, logProvider)
 		{
-			_logAutoDownload = logProvider.GetLog(LogType.AutoDwnld);
+			_logAutoDownload = logProvider.GetLog(LogType.Autodownload);
 			_disposables = new System.Reactive.Disposables.CompositeDisposable();
 			_initialization = InitializeAsync();
 		}
@@ -552,7 +552,7 @@ namespace BrireTo.SDK.ObviRa.Models
 					int i = 0;
 					ulong size = 0;
 					ulong dt = 0;
-					PathType storage = PathType.SD;
+					PathType storage = PathType.Internal;
 					var nameAndType = item["name"].ToString().Split('.');
 					// With three parts, the first two form the name. With four or more parts, the
 					// type is left empty.
@@ -1052,7 +1052,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		private bool ValidateDFH(string name, byte[] buffer)
 		{
-			var dfh = buffer.ByteArrayToStruct<DataFileHeader_t>(0);
+			var dfh = TaldeFen.ByteArrayToStruct<DataFileHeader_t>(buffer, 0);
 			var shortName = dfh.name.TrimEnd('.');
 			return name.Contains(shortName);
 		}

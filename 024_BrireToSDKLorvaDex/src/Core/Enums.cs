@@ -123,7 +123,12 @@ public enum TimeHistoryMetricFlags : uint
     /// changing a member's bit means rechecking these masks.
     /// </summary>
     [IncludeInLinearGraph(false)] SupportedFields = 0b11111111_11111111_11011110_11111111,
-    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111
+    [IncludeInLinearGraph(false)] UnitTestMetrics = 0b11111111_11110011_01011111_11111111,
+    /// <summary>
+    /// The bits the time-history parsers clear from a record's metric flags (0x2100, as the
+    /// version 2 to 4 parsers state); entries are still read with the full set.
+    /// </summary>
+    [IncludeInLinearGraph(false)] B2_BACKOFF_SETTING = InternalTemperature | EstimatedTime
 }
 
 /// <summary>
@@ -225,7 +230,8 @@ public enum TranslateType
     SpartanRaw7xx = 8,
     SlmEncryptedBinary = 9,
     SlmRawBinary = 10,
-    X2WaveBinary = 11
+    X2WaveBinary = 11,
+    CSV_MODELINFO = 12
 }
 
 public enum TriState
@@ -244,7 +250,14 @@ public enum UpdateDirection
     SameVersion,
     Upgrade,
     InvalidDowngrade,
-    UpgradeWithWarning
+    UpgradeWithWarning,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    Good,
+    Invalid,
+    None,
+    Rejected
 }
 
 public enum UpdateFileType
@@ -306,7 +319,111 @@ public enum UpdateProgressStage
     Reboot,
     Error,
     AwaitingConnect,
-    Completed
+    Completed,
+    TransferUpdate,
+    PostDfuStart,
+    WaitingMeterSend,
+    FirmwareOnly,
+    UpdateApplyStart,
+    BleDfuStarted,
+    BleDfuEnd,
+    ReportResults,
+    Idle,
+    UpdateStart,
+    UploadFailed,
+    OnlineOffline,
+    Reconnecting,
+    Start,
+    OfflineTimeout,
+    OnlineTimeout,
+    TimeoutReconnecting,
+    ReportingError,
+    ResetMeter,
+    DownloadFwSelectToInstall,
+    WaitingForReboot,
+    IdleLevelCalibration,
+    CalibratingNc,
+    CoolingAndAdjustingNc,
+    InitialRunState,
+    TransferringDfuPackage,
+    EnteringDfuMode,
+    PostDfuProcessing,
+    CommunicationEstablished,
+    MeterRestarted,
+    FinalFirmwareVersionVerified,
+    PostDfuMassStorageTransfer,
+    SwitchToDfu,
+    RestartRequired,
+    DeviceAcknowledged,
+    Online,
+    Offline,
+    OfflinePendingEvent,
+    Setup,
+    TurningMeterOn,
+    Done,
+    UpdateModule,
+    UpdatingFirmware,
+    UpdatingBle,
+    RefreshingStatusFlags,
+    PrepareToSend,
+    HasDisconnected,
+    Finished,
+    GettingCalHistory,
+    Finishing,
+    OperationFailed,
+    Stage1,
+    Stage4,
+    Stage5,
+    Stage9,
+    UpgradingMeter,
+    DownloadingApplication,
+    UploadingApplication,
+    Canceled,
+    CanceledByChild,
+    Failed,
+    DownloadComplete,
+    Present1,
+    Present2,
+    BLEDFU_FU,
+    WaitForComplete,
+    CheckingIsBeginning,
+    UpdatingFirmwareIsBeginning,
+    InstallationIsBeginning,
+    InstallationIsDone,
+    ResetIsDone,
+    ResetIsReconnecting,
+    RebootIsBeginning,
+    CompletingUnbundlingIsBeginning,
+    CompletingUnbundlingIsDone,
+    UploadFw,
+    UploadOp,
+    UploadInt,
+    Extracting,
+    Success,
+    Initialization,
+    Update,
+    HwBooting,
+    HwReboot,
+    StartingUpload,
+    FirmwareUpload,
+    MeterUpdateFailed,
+    StageNotStarted,
+    StatusSent,
+    Mounting,
+    Duplicating,
+    PauseForReconnect,
+    Store,
+    PrepForReboot,
+    ReconnectMeter,
+    GeneralFail,
+    IncorrectFirmware,
+    Dfu,
+    DeviceBootload,
+    WaitingForForwarderReboot,
+    WaitingForReconnect,
+    InstallInProgress9,
+    InstallInProgress10,
+    InstallInProgress14,
 }
 
 public enum UpdateProgressView
@@ -315,7 +432,31 @@ public enum UpdateProgressView
     Prepare,
     Update,
     Wait,
-    Complete
+    Complete,
+    Stages,
+    OptionsProgressView,
+    Progress,
+    Progress2,
+    Firmware,
+    ProgressUpgrade,
+    ProgressNormal,
+    StatusFlags,
+    Message,
+    ErrorView,
+    DisplayUpdateProgress,
+    DisplayUpdateResult,
+    DisplayUnbundling,
+    ProgressOnly,
+    SlimVert,
+    Small,
+    Large,
+    Upload,
+    Duplication,
+    Operation,
+    SimpleProgress,
+    SuccessButtons,
+    Modal,
+    BottomBar,
 }
 
 public enum UpdateType
@@ -324,6 +465,12 @@ public enum UpdateType
     Options,
     IntEt,
     RebootOnly,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    IntOptions,
+    Fc,
+    CommunicationFirmware,
     /// <summary>
     /// Count must stay last; it equals the number of real update types.
     /// </summary>
@@ -378,7 +525,11 @@ public enum VerCompare
     Greater,
     GreaterOrEqual,
     LessOrEqual,
-    Invalid
+    Invalid,
+    /// <summary>
+    /// Not comparable as versions (e.g. BLE switched off), as against Invalid input.
+    /// </summary>
+    Different
 }
 
 public enum VerbatimTransferFileType
@@ -397,7 +548,11 @@ public enum VerbatimTransferFileType
     EmailCertificate,
     SanitizedDatabase,
     ResourceFile,
-    CaBundle
+    CaBundle,
+    /// <summary>
+    /// The unsanitized database, as against SanitizedDatabase.
+    /// </summary>
+    RawDbFile
 }
 
 /// <summary>
@@ -407,7 +562,11 @@ public enum VisibleState : byte
 {
     Visible,
     Hidden,
-    Collapsed
+    Collapsed,
+    /// <summary>
+    /// Members the meter view models use; no file states their values, so they follow on.
+    /// </summary>
+    ShowChecked
 }
 
 public enum YesNo

@@ -26,6 +26,7 @@ using ReactiveUI;
 using System.Reactive.Threading.Tasks;
 using Humanizer;
 using BrireTo.SDK.MimeMex.Properties;
+using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
@@ -119,7 +120,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             InfoPanelInterval = 1000;
             ContextViewModel = this;
             IsUpdateInProgress = false;
-            UpdateView = UpdateProgressView.NotUsed;
+            UpdateView = UpdateProgressView.None;
             _ = UpdateNotice;
             // Prepends the reboot notice to the text the base class set. Running this again would
             // prepend it a second time.
