@@ -301,6 +301,25 @@ public class LorvaDexComputeTests
         rec.CreateFilePathForLegacyArchive(Path.Combine("data", "all.slm"));
         Assert.Equal(Path.Combine("data", "Meas0003.slmdl"), rec.FilePath);
     }
+
+    [Fact]
+    public void ReportDefinitionsFillTheirRowsFromARecord()
+    {
+        var rec = new SlmRecord { RmsWeightIndex = (WeightingNdx)0, DetectorIndex = (DetectorNdx)2 };
+        rec.LnValues[0] = 10f;
+        rec.OverLoads = new Overload_t { count = 3, OBAcount = 2 };
+
+        var stats = new SDK.LorvaDex.Core.ReportGen.StatisticsDefinition(rec);
+        Assert.Equal("LAS 10.0", stats.Labels[0]);
+        Assert.Equal(SlmConstants.InvalidVal, stats.Values[0], 2); // no Ln table in the record
+
+        var ovl = new SDK.LorvaDex.Core.ReportGen.OverloadsDefinition(rec);
+        Assert.Equal((3, 2), (ovl.Count, ovl.OBACount));
+        Assert.False(ovl.HasOBA);
+        rec.PurOptions = (uint)PurchasedOption.ThirdOctave;
+        rec.ThirdOctaveSpectra = new SpectraInfo_t { bandWidth = 1 };
+        Assert.True(ovl.HasOBA);
+    }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class

@@ -23,7 +23,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return bRetVal;
         }
 
-        public static string MakeLWeightDetectorString(int wgt, int det, string metric)
+        public static string MakeLWeightDetectorString(int wgt, int det, string metric = "")
         {
             string format = "L{0}{1}";
             return MakeLWeightDetectorString(wgt, det, metric, format);

@@ -11,7 +11,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         M831C,
         Dfu,
         Cal,
-<<<<<<< HEAD
         /// <summary>
         /// Members the meter view models use; no file states their values, so they follow on.
         /// </summary>
@@ -29,21 +28,5 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         ResumePreUpdateInstall,
         TableValues,
         Update
-=======
-        Local,
-        Firmware,
-        Options,
-        IntEt,
-        Mx21HttpUpdate,
-        Mx21FirmwareUpload,
-        Mx21FirmwareMaintenanceMode,
-        TableValues,
-        PreUpdateDownloadAndOrUpdate,
-        ResumePreUpdateInstall,
-        Meter,
-        Bootloader,
-        Update,
-        Rebooting,
->>>>>>> viewmodels
     }
 }

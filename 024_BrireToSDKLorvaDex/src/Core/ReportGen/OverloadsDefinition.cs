@@ -20,7 +20,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
         /// OBA counts apply only when a full or one-third octave option is enabled and that
         /// spectrum has a nonzero bandwidth.
         /// </summary>
-        public bool HasOBA { get => (this.model.PurOptions & PUR_OPT.OBA_FULL_OCTAVE) > 0 && this.model.FullOctaveSpectra.bandWidth > 0
-                                    || (this.model.PurOptions & PUR_OPT.OBA_ONE_THIRD) > 0 && this.model.ThirdOctaveSpectra.bandWidth > 0; }
+        public bool HasOBA { get => (this.model.PurOptions & (uint)PurchasedOption.FullOctave) > 0 && this.model.FullOctaveSpectra.bandWidth > 0
+                                    || (this.model.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0 && this.model.ThirdOctaveSpectra.bandWidth > 0; }
     }
 }

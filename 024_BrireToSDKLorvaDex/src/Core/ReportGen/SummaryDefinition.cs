@@ -16,10 +16,10 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
             _postCal = model.GetPostCalData();
             // A calibration of type NA counts as absent; the cal times then read 0 and the
             // deviation reads NaN.
-            if (_preCal.CalibrationType == Slm_Calibration_t.NA)
+            if (_preCal.CalibrationType == CalibrationType.Unknown)
                 _preCal = null;
 
-            if (_postCal.CalibrationType == Slm_Calibration_t.NA)
+            if (_postCal.CalibrationType == CalibrationType.Unknown)
                 _postCal = null;
         }
 
