@@ -27,6 +27,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         Rebooting,
         ResumePreUpdateInstall,
         TableValues,
-        Update
+        Update,
     }
 }
