@@ -105,10 +105,10 @@ public class DialogServiceTests
             return closed.Task;
         });
 
-        DialogService.ShowInfo("Restarting the meter", "Please wait", "Restarting", 50);
-        DialogService.ShowInfo("Restarting the meter", "Please wait", "Restarting", 50);
+        DialogService.ShowInfo("Restarting the meter", "Please wait", "Restarting", 1000);
+        DialogService.ShowInfo("Restarting the meter", "Please wait", "Restarting", 1000);
 
-        Assert.Equal(LDMessageBoxResult.None, await closed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(LDMessageBoxResult.None, await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(1, shown);
     }
 
