@@ -1,9 +1,19 @@
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LDConnectionStd.Models;
+using BrireTo.SDK.LDConnectionStd.Monitors;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -104,5 +114,196 @@ public class LDConnectionStdTests
         provider.ReturnPort(named);
         Assert.False(provider.IsPortAvailable(named));
         Assert.Equal((ushort)0, provider.GetNextAvailablePort(taken, taken));
+    }
+
+    /// <summary>Options, logs and the known meter list of one test, in a temp folder.</summary>
+    private sealed class Home : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), $"kml{Guid.NewGuid():N}");
+        public readonly PathProvider Paths;
+        public readonly OptionsFileManager Options;
+        public readonly LogProvider Logs;
+        public readonly DataStoreProvider Stores;
+
+        public Home()
+        {
+            Paths = new PathProvider(Dir, Dir);
+            Options = OptionsFileManager.GetInstance(new DataStore(Path.Combine(Dir, "Options.json")), new LdEnvironment(null, Array.Empty<string>()));
+            Logs = new LogProvider(Paths, Options);
+            Stores = new DataStoreProvider(Paths);
+        }
+
+        public KnownMeterManager Manager() => new(Options, Stores, Logs);
+        public string ListFile => Paths.Misc("knownmeterlist.json");
+        public void Dispose() => Directory.Delete(Dir, true);
+    }
+
+    [Fact]
+    public void KnownMeterListAddsResolvesAndPersists()
+    {
+        using var home = new Home();
+        int hostId, seenId;
+        using (var manager = home.Manager())
+        {
+            hostId = manager.MonitorItem("127.0.0.2", 8080, false);
+            Assert.Equal(hostId, manager.MonitorItem("127.0.0.2", 8080, false));
+            seenId = manager.AddDiscovered(MeterType.M831C, "10001");
+            Assert.Equal(seenId, manager.AddDiscovered(MeterType.M831C, "10001"));
+            Assert.Equal(hostId, manager.Resolve(hostId, MeterType.M831, "20002"));
+            manager.HideItem(seenId);
+            Assert.False(manager.ShouldReportNonFixedSite(MeterType.M831C, "10001"));
+        }
+
+        using (var reread = home.Manager())
+        {
+            Assert.Equal("20002", reread.GetNonFixedSite(MeterType.M831, "20002").SerialNumber);
+            Assert.Equal(hostId, reread.GetNonFixedSite(MeterType.M831, "20002").Id);
+            Assert.True(reread.GetEntry(seenId).Hidden);
+            Assert.Equal(new EndpointEntry("127.0.0.2", 8080, false), Assert.Single(reread.GetMonitoredEndpoints()));
+            reread.ForgetItem(hostId);
+        }
+        using (var reread = home.Manager())
+        {
+            Assert.Null(reread.GetEntry(hostId));
+        }
+    }
+
+    [Fact]
+    public void KnownMeterListRepairsACutOffFileAndDropsStaleEntries()
+    {
+        using var home = new Home();
+        home.Options.Set("Options", "HistoryTimeoutMonths", 1);
+        long Ago(int days) => (long)(DateTime.Now.AddDays(-days) - SlmConstants.Epoch).TotalSeconds;
+        Directory.CreateDirectory(Path.GetDirectoryName(home.ListFile)!);
+        // Cut off after the second entry; the 40-day-old one is past a month, the 10-day-old one is not.
+        File.WriteAllText(home.ListFile, $"[{{\"Id\":1,\"SerialNumber\":\"1\",\"LastSeen\":{Ago(40)}}},{{\"Id\":1,\"SerialNumber\":\"2\",\"LastSeen\":{Ago(10)}}},");
+
+        using (var manager = home.Manager())
+        {
+            Assert.True(manager.HadParseIssue);
+            var kept = Assert.Single(manager.GetEntries());
+            Assert.Equal("2", kept.SerialNumber);
+            manager.SerializeItems();
+        }
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(home.ListFile)!, "knownmeterlist-*.recovery"));
+        Assert.Single(Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(home.ListFile)));
+    }
+
+    private sealed class Loopback : INetworkStatusInfo
+    {
+        public bool IsNetworkAvailable => true;
+        public IEnumerable<IPAddress> AvailableBroadcastAddresses => [IPAddress.Loopback];
+    }
+
+    private static readonly object IocLock = new();
+
+    /// <summary>DeviceInfoQueryService takes its HTTP handler from Ioc.Default.</summary>
+    private static void UseIoc(IPersistenceManager options)
+    {
+        lock (IocLock)
+        {
+            try
+            {
+                Ioc.Default.ConfigureServices(new ServiceCollection()
+                    .AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(options))
+                    .AddSingleton<IPersistenceManager>(options)
+                    .BuildServiceProvider());
+            }
+            catch (InvalidOperationException)
+            {
+                // Already set up by an earlier test.
+            }
+        }
+    }
+
+    [Fact]
+    public async Task TcpMonitorFindsAndLosesAMeterOnLoopback()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        home.Options.Set("Options", "ScanPeriod", 1);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        // The fake meter answers the status request the way an 831C does.
+        var meter = new HttpListener();
+        meter.Prefixes.Add($"http://127.0.0.1:{port}/");
+        meter.Start();
+        _ = Task.Run(async () =>
+        {
+            while (meter.IsListening)
+            {
+                var ctx = await meter.GetContextAsync();
+                var body = System.Text.Encoding.UTF8.GetBytes(ctx.Request.Url!.Query.Contains("getpagestatus")
+                    ? "{\"ResultCode\":0,\"Status\":{\"sModel\":\"831C\",\"sSerialNumber\":\"10001\",\"fw_ver\":\"4.1.0\"}}"
+                    : "{\"ResultCode\":1}");
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+
+        using var manager = home.Manager();
+        var id = manager.MonitorItem("127.0.0.1", port, false);
+        using var monitor = new TcpMonitor(manager, home.Logs, new Loopback(), new DeviceInfoQueryService());
+        var found = new BlockingCollection<ConnectionEventArgs>();
+        var lost = new BlockingCollection<ConnectionEventArgs>();
+        monitor.DeviceFound += (_, e) => found.Add(e);
+        monitor.DeviceLost += (_, e) => { lost.Add(e); return Task.CompletedTask; };
+        await monitor.StartMonitoring();
+
+        var device = Wait(found).Connection;
+        Assert.Equal(("10001", MeterType.M831C, id), (device.SerialNumber, device.MeterType, device.Id));
+        Assert.Equal(MeterType.M831C, manager.GetEntry(id).Type);
+
+        meter.Stop();
+        Assert.Equal("10001", Wait(lost).Connection.SerialNumber);
+        await monitor.StopMonitoring();
+    }
+
+    [Fact]
+    public void SupervisorRestartsTheConnectionServerOnlyWhileAutoRestartIsOn()
+    {
+        using var home = new Home();
+        using var server = new JsonTcpServer(0);
+        var registered = new BlockingCollection<(int, ILDMessageChannel<JObject>)>();
+        server.NewConnection += (_, channel) => channel.Received += (_, m) =>
+        {
+            if (m["registerForExit"] != null) registered.Add(((int)m["registerForExit"]!, channel));
+        };
+        server.Start();
+
+        // Plays the running server's singleton pipe: "ping" is answered with the channel port.
+        using var stop = new CancellationTokenSource();
+        _ = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                using var pipe = new NamedPipeServerStream("JalbeLix_singleton", PipeDirection.InOut, 4);
+                await pipe.WaitForConnectionAsync(stop.Token);
+                var reader = new StreamReader(pipe);
+                if (await reader.ReadLineAsync() == "ping")
+                {
+                    var writer = new StreamWriter(pipe) { AutoFlush = true };
+                    await writer.WriteLineAsync(server.Port.ToString());
+                }
+            }
+        });
+
+        using var service = new ConnectionService(home.Logs);
+        var supervisor = new ConnectionServerSupervisor(service, home.Logs);
+        supervisor.StartUpConnectionServer();
+        var (pid, first) = Wait(registered);
+        Assert.Equal(Environment.ProcessId, pid);
+
+        first.Dispose();
+        var (_, second) = Wait(registered);
+        Assert.NotSame(first, second);
+
+        supervisor.ShouldAutoRestart = false;
+        second.Dispose();
+        Assert.False(registered.TryTake(out _, TimeSpan.FromSeconds(3)));
+        stop.Cancel();
     }
 }

@@ -62,8 +62,10 @@ namespace BrireTo.SDK.LDConnectionStd.Services
 				{
 					using var pipe = new NamedPipeClientStream(".", ConnectionServerName + "_singleton", PipeDirection.InOut);
 					await pipe.ConnectAsync(PipeConnectTimeoutMs);
-					using var writer = new StreamWriter(pipe) { AutoFlush = true };
+					// The writer is declared last so it is disposed first: disposing the reader closes
+					// the pipe, and a writer disposed after that throws on its final flush.
 					using var reader = new StreamReader(pipe);
+					using var writer = new StreamWriter(pipe) { AutoFlush = true };
 					await writer.WriteLineAsync("ping");
 					string reply = await reader.ReadLineAsync();
 					if (ushort.TryParse(reply, out ushort port) && port != 0)
