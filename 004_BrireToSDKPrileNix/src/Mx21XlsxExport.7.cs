@@ -264,7 +264,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     }
 
     private LDConditionalFormat? AddTimeHistoryConditionalFormat(MetricId id, int col,
-        FormatType fmt = FormatType.UnderRange)
+        FormatType fmt = FormatType.None/*TMPUR*/)
     {
         var format = new LDConditionalFormat
         {

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using static BrireTo.SDK.LorvaDex.Core.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.PrileNix
 {

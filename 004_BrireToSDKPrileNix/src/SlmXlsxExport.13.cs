@@ -6,7 +6,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.PrileNix.Base;
 using BrireTo.SDK.PrileNix.Interface;
 using BrireTo.SDK.MimeMex.Properties;
-using static BrireTo.SDK.LorvaDex.Core.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;
 using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using static BrireTo.SDK.MimeMex.Properties.Resources;

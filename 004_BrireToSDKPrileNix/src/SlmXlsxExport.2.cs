@@ -10,7 +10,6 @@ using BrireTo.SDK.MimeMex.Properties;
 
 namespace BrireTo.SDK.PrileNix
 {
-    using static LDConstants;
     using static SlmConstants;
     using static LDCore;
     using static BrireTo.SDK.LorvaDex.Legacy.SlmLegacy;

@@ -8,7 +8,7 @@ using BrireTo.SDK.MimeMex.Properties;
 using System;
 using System.Collections.Generic;
 using static BrireTo.SDK.LorvaDex.Core.LDCore;
-using static BrireTo.SDK.LorvaDex.Core.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SDK.PrileNix;
 

@@ -525,7 +525,7 @@ namespace BrireTo.SDK.PrileNix {
 						ws.Cell(r, 1).SetValue(Resources.GIDS_pause).Style.Font.SetBold();
 
 					// second column - timestamp
-					ws.Cell(r, c++).SetValue(th.Timestamp.GetFormattedDateTime());
+					ws.Cell(r, c++).SetValue(TaldeFen.GetFormattedDateTime(th.Timestamp));
 
 					if (!isOffPeriodStart) {
 						foreach (var metric in Record.MetricMetaMapping.OrderBy(m => m.Column)) {
@@ -689,17 +689,17 @@ namespace BrireTo.SDK.PrileNix {
 			try {
 				var add = "   ";
 				var key = Resources.GIDS_startTime;
-				var value = Record.RunTimeSeconds == 0 ? "---" : Record.StartTimeSeconds.GetFormattedDateTime();
+				var value = Record.RunTimeSeconds == 0 ? "---" : TaldeFen.GetFormattedDateTime(Record.StartTimeSeconds);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
 				key = Resources.GIDS_stopTime;
-				value = Record.RunTimeSeconds == 0 ? "---" : Record.OverallData.stopTime.GetFormattedDateTime();
+				value = Record.RunTimeSeconds == 0 ? "---" : TaldeFen.GetFormattedDateTime(Record.OverallData.stopTime);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
 				key = Resources.GIDS_runTime;
-				value = Record.RunTimeSeconds.GetFormattedDuration();
+				value = TaldeFen.GetFormattedDuration(Record.RunTimeSeconds);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
@@ -708,7 +708,7 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = add + Resources.GIDS_dateTime;
-				value = Record.PreCal.date <= 0 ? "---" : Record.PreCal.date.GetFormattedDateTime();
+				value = Record.PreCal.date <= 0 ? "---" : TaldeFen.GetFormattedDateTime(Record.PreCal.date);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
@@ -737,7 +737,7 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = add + Resources.GIDS_dateTime;
-				value = Record.PostCal.date <= 0 ? "---" : Record.PostCal.date.GetFormattedDateTime();
+				value = Record.PostCal.date <= 0 ? "---" : TaldeFen.GetFormattedDateTime(Record.PostCal.date);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
@@ -793,7 +793,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = "LApk max (dB)";
 				value = Record.FormatValue(Record.LApk, 1, 999);
-				valStr = Record.TApk.GetFormattedDateTime();
+				valStr = TaldeFen.GetFormattedDateTime(Record.TApk);
 				AddSummaryRow(ws, r, c, key, value, valStr, "", "", "", "", "", "", "", "");
 
 				// LApk subscript
@@ -841,7 +841,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = "LCpk max (dB)";
 				value = Record.FormatValue(Record.LCpk, 1, 999);
-				valStr = Record.TCpk.GetFormattedDateTime();
+				valStr = TaldeFen.GetFormattedDateTime(Record.TCpk);
 				AddSummaryRow(ws, r, c, key, value, valStr, "", "", "", "", "", "", "", "");
 
 				// LCpk subscript
@@ -887,7 +887,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = "LZpk max (dB)";
 				value = Record.FormatValue(Record.LZpk, 1, 999);
-				valStr = Record.TZpk.GetFormattedDateTime();
+				valStr = TaldeFen.GetFormattedDateTime(Record.TZpk);
 				AddSummaryRow(ws, r, c, key, value, valStr, "", "", "", "", "", "", "", "");
 				// LZpk subscript
 				CellSubscript(ws.Cell(r, c), 2, 2, 9);
@@ -917,7 +917,7 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = Resources.GIDS_overloadDuration + "";
-				value = Record.OverloadDuration.GetFormattedDuration() + "";
+				value = TaldeFen.GetFormattedDuration(Record.OverloadDuration) + "";
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 			}
@@ -937,11 +937,11 @@ namespace BrireTo.SDK.PrileNix {
 			var twf = (int)DetectorSelect.VSlow;
 			var leqHdr = SlmLegacy.MakeLWeightDetectorString(wgt, twf, "max") + " (dB)";
 			var value = Record.FormatValue(detector.slow.max.ToDecibels(), 1, 999);
-			var value1 = detector.slow.tmax.GetFormattedDateTime();
+			var value1 = TaldeFen.GetFormattedDateTime(detector.slow.tmax);
 			twf = (int)DetectorSelect.VFast;
 			var leqHdr1 = SlmLegacy.MakeLWeightDetectorString(wgt, twf, "max") + " (dB)";
 			var value21 = Record.FormatValue(detector.fast.max.ToDecibels(), 1, 999);
-			var value3 = detector.fast.tmax.GetFormattedDateTime();
+			var value3 = TaldeFen.GetFormattedDateTime(detector.fast.tmax);
 
 			return new(leqHdr, value, value1, leqHdr1, value21, value3);
 		}
@@ -1541,9 +1541,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.peak.tmax.GetFormattedDateTime();
-				colC = fA.peak.tmax.GetFormattedDateTime();
-				colZ = iA.peak.tmax.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.peak.tmax);
+				colC = TaldeFen.GetFormattedDateTime(fA.peak.tmax);
+				colZ = TaldeFen.GetFormattedDateTime(iA.peak.tmax);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1559,9 +1559,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.slow.tmin.GetFormattedDateTime();
-				colC = fA.slow.tmin.GetFormattedDateTime();
-				colZ = iA.slow.tmin.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.slow.tmin);
+				colC = TaldeFen.GetFormattedDateTime(fA.slow.tmin);
+				colZ = TaldeFen.GetFormattedDateTime(iA.slow.tmin);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1577,9 +1577,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.slow.tmax.GetFormattedDateTime();
-				colC = fA.slow.tmax.GetFormattedDateTime();
-				colZ = iA.slow.tmax.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.slow.tmax);
+				colC = TaldeFen.GetFormattedDateTime(fA.slow.tmax);
+				colZ = TaldeFen.GetFormattedDateTime(iA.slow.tmax);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1595,9 +1595,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.fast.tmin.GetFormattedDateTime();
-				colC = fA.fast.tmin.GetFormattedDateTime();
-				colZ = iA.fast.tmin.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.fast.tmin);
+				colC = TaldeFen.GetFormattedDateTime(fA.fast.tmin);
+				colZ = TaldeFen.GetFormattedDateTime(iA.fast.tmin);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1613,9 +1613,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.fast.tmax.GetFormattedDateTime();
-				colC = fA.fast.tmax.GetFormattedDateTime();
-				colZ = iA.fast.tmax.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.fast.tmax);
+				colC = TaldeFen.GetFormattedDateTime(fA.fast.tmax);
+				colZ = TaldeFen.GetFormattedDateTime(iA.fast.tmax);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1631,9 +1631,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.impulse.tmin.GetFormattedDateTime();
-				colC = fA.impulse.tmin.GetFormattedDateTime();
-				colZ = iA.impulse.tmin.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.impulse.tmin);
+				colC = TaldeFen.GetFormattedDateTime(fA.impulse.tmin);
+				colZ = TaldeFen.GetFormattedDateTime(iA.impulse.tmin);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 				r++;
 
@@ -1649,9 +1649,9 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = string.Empty;
-				colA = sA.impulse.tmax.GetFormattedDateTime();
-				colC = fA.impulse.tmax.GetFormattedDateTime();
-				colZ = iA.impulse.tmax.GetFormattedDateTime();
+				colA = TaldeFen.GetFormattedDateTime(sA.impulse.tmax);
+				colC = TaldeFen.GetFormattedDateTime(fA.impulse.tmax);
+				colZ = TaldeFen.GetFormattedDateTime(iA.impulse.tmax);
 				AddSummaryRow(ws, r, c, key, colA, colC, colZ, "", "", "", "", "", "", "");
 
 				// Align items
@@ -2285,7 +2285,7 @@ namespace BrireTo.SDK.PrileNix {
 
 				key = Resources.GIDS_timerStopDuration;
 				var tot = (uint)Record.TimedStopDuration;
-				value = tot.GetFormattedDuration();
+				value = TaldeFen.GetFormattedDuration(tot);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 			}
@@ -2305,22 +2305,22 @@ namespace BrireTo.SDK.PrileNix {
 				r++;
 
 				key = Resources.GIDS_timerStartDate;
-				value = Record.TimerStartDate.GetFormattedDate();
+				value = TaldeFen.GetFormattedDate(Record.TimerStartDate);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
 				key = Resources.GIDS_timerStopDate;
-				value = Record.TimerStopDate.GetFormattedDate();
+				value = TaldeFen.GetFormattedDate(Record.TimerStopDate);
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
 				key = string.Format(Resources.GIDS_timerXStartTime, "1");
-				value = ((uint)Record.Timer1StartTime).GetFormattedTime();
+				value = TaldeFen.GetFormattedTime(((uint)Record.Timer1StartTime));
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
 				key = string.Format(Resources.GIDS_timerXStopTime, "1");
-				value = ((uint)Record.Timer1StopTime).GetFormattedTime();
+				value = TaldeFen.GetFormattedTime(((uint)Record.Timer1StopTime));
 				AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 				r++;
 
@@ -2331,12 +2331,12 @@ namespace BrireTo.SDK.PrileNix {
 
 				if (Record.Timer2Enabled) {
 					key = string.Format(Resources.GIDS_timerXStartTime, "2");
-					value = ((uint)Record.Timer2StartTime).GetFormattedTime();
+					value = TaldeFen.GetFormattedTime(((uint)Record.Timer2StartTime));
 					AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 					r++;
 
 					key = string.Format(Resources.GIDS_timerXStopTime, "2");
-					value = ((uint)Record.Timer2StopTime).GetFormattedTime();
+					value = TaldeFen.GetFormattedTime(((uint)Record.Timer2StopTime));
 					AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 					r++;
 				}
@@ -2349,12 +2349,12 @@ namespace BrireTo.SDK.PrileNix {
 				// Timer 3 times are shown only when both timer 2 and timer 3 are enabled.
 				if (Record.Timer2Enabled && Record.Timer3Enabled) {
 					key = string.Format(Resources.GIDS_timerXStartTime, "3");
-					value = ((uint)Record.Timer3StartTime).GetFormattedTime();
+					value = TaldeFen.GetFormattedTime(((uint)Record.Timer3StartTime));
 					AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 					r++;
 
 					key = string.Format(Resources.GIDS_timerXStopTime, "3");
-					value = ((uint)Record.Timer3StopTime).GetFormattedTime();
+					value = TaldeFen.GetFormattedTime(((uint)Record.Timer3StopTime));
 					AddSummaryRow(ws, r, c, key, value, "", "", "", "", "", "", "", "", "");
 					r++;
 				}
@@ -2558,7 +2558,7 @@ namespace BrireTo.SDK.PrileNix {
 				// The timestamp is written only when the entry carries at least one metric or
 				// special value.
 				if (entry.X21MetricsList.Count + entry.X21SpecialList.Count > 0) {
-					row[colNum++] = ((uint)entry.Timestamp).GetFormattedDateTime();
+					row[colNum++] = TaldeFen.GetFormattedDateTime(((uint)entry.Timestamp));
 				}
 
 				if (!en) {
