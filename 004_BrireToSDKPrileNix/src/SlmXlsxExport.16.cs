@@ -37,8 +37,8 @@ namespace BrireTo.SDK.PrileNix
                 //less than 0.1 sec... i.e. 0 with some rounding to handle.
                 if (thRec.TimeStamp < 100)
                 {
-                    if (ActionCause.ActionErase == runRec.Type
-                        || ActionCause.ActionResetErase == runRec.Type)
+                    if (ActionCause.ActionBackErase == runRec.Type
+                        || ActionCause.ActionReset == runRec.Type)
                     {
                         // An erase or reset-erase logged at this point replaces the row time with
                         // the log entry's own date, and becomes the StartTime that later near-zero

@@ -262,11 +262,11 @@ namespace BrireTo.SDK.PrileNix
                     // For the Ln time mode and exceed-mark entries, the record number is shown
                     // 1-based. Other entries show the stored value unchanged. Voice clip and
                     // hardware connect entries have no record, so they show 0.
-                    if (ActionCause.voiceClip == sessionRecord.Type || ActionCause.HWMonConnect == sessionRecord.Type)
+                    if (ActionCause.ActionVoice == sessionRecord.Type || ActionCause.ActionPreampOn == sessionRecord.Type)
                     {
                         str = "0";
                     }
-                    else if (ActionCause.ExceedMarkTime == sessionRecord.Type)
+                    else if (ActionCause.ActionAudio == sessionRecord.Type)
                     {
                         str = "" + (sessionRecord.THRecord + 1);
                     }
@@ -284,7 +284,7 @@ namespace BrireTo.SDK.PrileNix
                     if (bSoundRecording)
                     {
                         // If this is an Exceed Mark link add it
-                        if (ActionCause.ExceedMarkTime == sessionRecord.Type)
+                        if (ActionCause.ActionAudio == sessionRecord.Type)
                         {
                             linkCell.Value = Resources.GIDS_SOUND_RECORD + " " + (sessionRecord.AudioDataIndex + 1).ToString();
                             linkCell.Style.Font.Underline = XLFontUnderlineValues.Single;
@@ -302,7 +302,7 @@ namespace BrireTo.SDK.PrileNix
                                 durCell.Style.DateFormat.Format = this.PreferredTimeFormatMs;
                             }
                         }
-                        else if (ActionCause.voiceClip == sessionRecord.Type)
+                        else if (ActionCause.ActionVoice == sessionRecord.Type)
                         {
                             linkCell.Value = Resources.GIDS_voiceRecord + " " + (sessionRecord.VoiceDataIndex+1).ToString();
                             linkCell.Style.Font.Underline = XLFontUnderlineValues.Single;
