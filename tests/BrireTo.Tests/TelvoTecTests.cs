@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TelvoTec;
+using BrireTo.SDK.TelvoTec.Utilities;
 using Xunit;
 
 namespace BrireTo.Tests;
@@ -53,5 +56,72 @@ public class TelvoTecTests
         Assert.Equal(2, read.NumberOfTimeSlots);
         Assert.Equal(0.75f, read.HVMSampleData[1].RmsX, 4);
         Assert.Equal(0.5f, read.OvAeqX, 4);
+    }
+
+    // A NOTE section as the meter writes it: file info header, then one block per note (header, text, footer with the CRC).
+    private static byte[] NoteSection(bool badCrc, params string[] notes)
+    {
+        var blocks = new List<byte>();
+        foreach (var note in notes)
+        {
+            var text = Encoding.UTF8.GetBytes(note);
+            blocks.AddRange(new BlockHeaderSpartan_t { starttag = 730000010, ver = 1, length = text.Length }.StructToByteArray());
+            blocks.AddRange(text);
+            var crc = Crc.Crc16(0, text) ^ (badCrc ? 1 : 0);
+            blocks.AddRange(new BlockFooterSpartan_t { crc = crc, endtag = -729999990 }.StructToByteArray());
+        }
+        var header = new FileInfoHeaderSpartan_t { name = "NOTE", tag = 730000010, ver = 1, size = blocks.Count };
+        return [.. header.StructToByteArray(), .. blocks];
+    }
+
+    private static (ServiceReply reply, SpartanRecord rec) TranslateNotes(bool badCrc)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var ld7 = Directory.CreateDirectory(Path.Combine(dir, "run.ld7")).FullName;
+        File.WriteAllBytes(Path.Combine(ld7, "NOTE"), NoteSection(badCrc, "first note", "second note"));
+        var file = Path.Combine(dir, "run.ld0");
+        Assert.True(SpartanDirectoryToFile.TranslateDirectory(ld7, file));
+
+        var (reply, info) = new SpartanTranslator().TranslateFileComplete(file);
+        return (reply, (SpartanRecord)Assert.Single(info.RecordList).Record);
+    }
+
+    [Fact]
+    public void SpartanFileRebuiltFromBlockFilesTranslatesIntoRecord()
+    {
+        var (reply, rec) = TranslateNotes(badCrc: false);
+
+        Assert.Equal(ServiceResponse.Success, reply.Response);
+        Assert.Equal(["first note", "second note"], rec.Notes);
+        Assert.Equal(SpartanConstants.ManifestString, rec.FileManifest.manifestHeader.name);
+    }
+
+    [Fact]
+    public void SpartanBlockWithBadCrcIsDroppedAndReportedAsParseError()
+    {
+        var (reply, rec) = TranslateNotes(badCrc: true);
+
+        Assert.Equal(ServiceResponse.SuccessWithParseError, reply.Response);
+        Assert.Equal(ParseError.Note, reply.ParseErrors);
+        Assert.Empty(rec.Notes);
+    }
+
+    private static SpartanRecord Run(uint start, uint stop, FreqWeighting_t weighting) => new()
+    {
+        OverallData = new OverallDataSpartan_t { startTime = start, stopTime = stop },
+        MeasSettings = new MeasSettingsSpartan_t { FrequencyWeighting = weighting },
+    };
+
+    [Fact]
+    public void MergeAcceptsSeparateRunsWithSameSettingsAndListsEveryMismatch()
+    {
+        var merge = new M730FileMerge();
+        Assert.Equal((true, ""), merge.VerifyMergeCompatibility(Run(100, 200, FreqWeighting_t.FREQWT_A), Run(300, 400, FreqWeighting_t.FREQWT_A)));
+
+        var (ok, why) = merge.VerifyMergeCompatibility(Run(100, 300, FreqWeighting_t.FREQWT_A), Run(200, 400, FreqWeighting_t.FREQWT_C));
+        Assert.False(ok);
+        Assert.Equal("File run times overlap." + Environment.NewLine + "Weight settings mismatch." + Environment.NewLine, why);
+
+        Assert.False(new Mx21FileMerge().VerifyMergeCompatibility(Run(100, 200, FreqWeighting_t.FREQWT_A), Run(300, 400, FreqWeighting_t.FREQWT_Z)).Item1);
     }
 }
