@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Utilities;
-using LogType = BrireTo.SDK.LorvaDex.Utilities.LogType;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
