@@ -34,6 +34,7 @@ public class TelvoTecTests
     [Fact]
     public void Hvm200FileWrittenByHvmRecordTranslatesBack()
     {
+        HvmRecord.AppVersion = "5.3.1"; // the writing app's version; older ones make the reader ask about unit fixes
         var start = SlmConstants.Epoch.AddSeconds(1_600_000_000);
         var written = new HvmRecord
         {
