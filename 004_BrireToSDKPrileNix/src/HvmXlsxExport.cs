@@ -340,7 +340,7 @@ namespace BrireTo.SDK.PrileNix
             col2 = Record.Integration.ToString();
             AddSummaryRow(ws, row, firstCol, col1, col2);
             ++row;
-            if (Record.SelectedUnits == HvmUnits.UNITS_dB_555)
+            if (Record.SelectedUnits == HvmUnits.dB)
             {
                 col1 = Resources.GIDS_dBReference;
                 col2 = Record.dBReference.ToString();
@@ -546,13 +546,13 @@ namespace BrireTo.SDK.PrileNix
             XLColor color;
             switch (status)
             {
-                case CalCheckResult.Pass:
+                case CalCheckResult.good:
                     color = XLColor.FromArgb(255, 152, 251, 152);
                     break;
-                case CalCheckResult.FailWeak:
+                case CalCheckResult.tooLow:
                     color = XLColor.FromArgb(255, 240, 128, 128);
                     break;
-                case CalCheckResult.FailStrong:
+                case CalCheckResult.tooHigh:
                     color = XLColor.FromArgb(255, 240, 128, 128);
                     break;
                 default:
@@ -673,7 +673,7 @@ namespace BrireTo.SDK.PrileNix
                 // In dB units, the crest factor is the peak minus RMS difference converted to
                 // linear. Example: a 20 dB difference gives 10. In linear units it is peak/RMS,
                 // and an RMS of zero gives Infinity or NaN.
-                if (Record.SelectedUnits == HvmUnits.UNITS_dB_555)
+                if (Record.SelectedUnits == HvmUnits.dB)
                 {
                     AddSummaryRow(ws, row, firstCol, col1, (Record.OvAmpX - Record.OvAeqX).ToLinear(),
                     (Record.OvAmpY - Record.OvAeqY).ToLinear(),
@@ -1910,10 +1910,10 @@ namespace BrireTo.SDK.PrileNix
             {
                 // Each exposure reference is shown as its fixed acceleration value; any other
                 // value shows the "invalid" label.
-                case ExposureRef.HAV:
+                case ExposureRef.R2_5:
                     temp = "2.5 m/s²";
                     break;
-                case ExposureRef.DEFAULT:
+                case ExposureRef.R2_8:
                     temp = "2.8 m/s²";
                     break;
                 case ExposureRef.R4_0:

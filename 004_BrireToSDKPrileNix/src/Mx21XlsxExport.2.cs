@@ -294,8 +294,8 @@ namespace BrireTo.SDK.PrileNix
 			if (Record.IsMeasHistLnAvailable())
 			{
 				weight = (int)Record.MeasSettings.LNFrequencyWeighting;
-				det = DetectorSelect_t.NoEquivalentOption == Record.MeasSettings.LNTimeWeighting ? -1 : (int)Record.MeasSettings.LNTimeWeighting;
-				string sdet = DetectorSelect_t.NoEquivalentOption == Record.MeasSettings.LNTimeWeighting ? "eq" : string.Empty;
+				det = DetectorSelect_t.DETECTOR_LINEAR == Record.MeasSettings.LNTimeWeighting ? -1 : (int)Record.MeasSettings.LNTimeWeighting;
+				string sdet = DetectorSelect_t.DETECTOR_LINEAR == Record.MeasSettings.LNTimeWeighting ? "eq" : string.Empty;
 				string weightDetStr = SlmLegacy.MakeLWeightDetectorString(weight, det, sdet);
 
 				// A heading is made only for percentiles that exist, up to NumLn.
@@ -318,7 +318,7 @@ namespace BrireTo.SDK.PrileNix
 			// 1/1 and 1/3 OBA
 			if (Record.IsMeasHistObaAvailable())
 			{
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+				ObaBandwidth band = PropObaSetting_t.PROP_11 == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
 				// Headings are taken from the first interval's spectra, so at least one interval
 				// must exist when OBA data is available.
 				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? Record.Intervals[0].FullOctaveSpectra : Record.Intervals[0].ThirdOctaveSpectra;
@@ -450,7 +450,7 @@ namespace BrireTo.SDK.PrileNix
 			if (Record.IsMeasHistObaAvailable())
 			{
 				// Configure based on the band selected
-				ObaBandwidth band = PropObaSetting_t.Octave == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+				ObaBandwidth band = PropObaSetting_t.PROP_11 == Record.MeasSettings.OBAEnable ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
 				SpectraInfo_t spectra = ObaBandwidth.FullOctave == band ? interval.FullOctaveSpectra : interval.ThirdOctaveSpectra;
 				int num = ObaBandwidth.FullOctave == band ? SpartanConstants.Num821OctaveBins : SpartanConstants.Num821ThirdBins;
 

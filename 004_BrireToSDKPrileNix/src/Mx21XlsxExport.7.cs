@@ -264,7 +264,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     }
 
     private LDConditionalFormat? AddTimeHistoryConditionalFormat(MetricId id, int col,
-        FormatType fmt = FormatType.None/*TMPUR*/)
+        FormatType fmt = FormatType.UnderRange)
     {
         var format = new LDConditionalFormat
         {

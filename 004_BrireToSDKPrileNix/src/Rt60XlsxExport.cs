@@ -290,7 +290,7 @@ namespace BrireTo.SDK.PrileNix
 
             // Measured OBA - underrange values
             c = 1;
-            if (((Record.PurOptions & (uint)OptionBitMasks.FULL_OBA_OPT) > 0) && Record.FullOctaveSpectra.bandWidth > 0)
+            if (((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0) && Record.FullOctaveSpectra.bandWidth > 0)
             {
                 desc = Properties.Resources.GIDS_fullObaUnderRange;
                 AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
@@ -300,7 +300,7 @@ namespace BrireTo.SDK.PrileNix
             }
 
             // Measured OBA - underrange values
-            if (((Record.PurOptions & (uint)OptionBitMasks.THIRD_OBA_OPT) > 0) && Record.ThirdOctaveSpectra.bandWidth > 0)
+            if (((Record.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0) && Record.ThirdOctaveSpectra.bandWidth > 0)
             {
                 desc = Properties.Resources.GIDS_thirdObaUnderRange;
                 AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
@@ -551,7 +551,7 @@ namespace BrireTo.SDK.PrileNix
             ++r;
 
             // See if OBA settings were used
-            if (((Record.PurOptions & (uint)OptionBitMasks.FULL_OBA_OPT) > 0) || ((Record.PurOptions & (uint)OptionBitMasks.THIRD_OBA_OPT) > 0))
+            if (((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0) || ((Record.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0))
             {
                 ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_obaRange);
                 // Only the full-octave range flag is checked, even when only third-octave analysis

@@ -50,8 +50,8 @@ namespace BrireTo.SDK.PrileNix
 				// Sheet names gain a 1-based suffix only when the data spans more than one sheet,
 				// and must match the names looked up when streaming.
 				var sheetName = numSheets > 1
-					? $"{LDStrings.Properties.Resources.GIDS_eventTimeHistory} {evtNum + 1}"
-					: LDStrings.Properties.Resources.GIDS_eventTimeHistory;
+					? $"{BrireTo.SDK.MimeMex.Properties.Resources.GIDS_eventTimeHistory} {evtNum + 1}"
+					: BrireTo.SDK.MimeMex.Properties.Resources.GIDS_eventTimeHistory;
 
 				data.Clear();
 				IXLWorksheet wsAL = wb.Worksheets.Add(LimitWorksheetNameLength(sheetName));
@@ -263,7 +263,7 @@ namespace BrireTo.SDK.PrileNix
 											// 0.1 s the first row reads -1.0.
 											if (evtSample == 0)
 											{
-												evtNumHdr = $"{LDStrings.Properties.Resources.GIDS_event} {x + 1}";
+												evtNumHdr = $"{BrireTo.SDK.MimeMex.Properties.Resources.GIDS_event} {x + 1}";
 												evtNumStr = $"{x + 1}";
 												time = 0;
 												time = time - ((float)evt.NumPreTrigTHSamples * samplePeriod);
@@ -381,8 +381,8 @@ namespace BrireTo.SDK.PrileNix
 				var num = total_th_records < recs_per_sheet ? total_th_records : recs_per_sheet;
 				total_th_records -= num;
 				var name = num_sheets > 1
-					? $"{LDStrings.Properties.Resources.GIDS_TIME_HISTORY} {section + 1}"
-					: LDStrings.Properties.Resources.GIDS_TIME_HISTORY;
+					? $"{BrireTo.SDK.MimeMex.Properties.Resources.GIDS_TIME_HISTORY} {section + 1}"
+					: BrireTo.SDK.MimeMex.Properties.Resources.GIDS_TIME_HISTORY;
 
 				data.Clear();
 				// Insert column header and data

@@ -496,7 +496,7 @@ namespace BrireTo.SDK.PrileNix
                     {
                         if (THOptionType.Weather == sItem.type)
                         {
-                            bool metOn = (WeatherEnable.Enabled1 == Record.WeatherOption);
+                            bool metOn = (WeatherEnable.WeatherInt == Record.WeatherOption);
                             switch (id)
                             {
                                 case THOptionId.AvgWindSpeed:

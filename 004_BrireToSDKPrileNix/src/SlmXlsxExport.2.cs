@@ -58,7 +58,7 @@ namespace BrireTo.SDK.PrileNix
             sUnit = "dB";
             // The dose settings and results are written only when the dose purchase option is
             // present. Each channel fills one column, starting at column B.
-            if ((Record.PurOptions & PurchaseOptionFlag.Doses) > 0)
+            if ((Record.PurOptions & (uint)PurchasedOption.Dose) > 0)
             {
                 s = Resources.GIDS_doseSettings;
 
@@ -233,7 +233,7 @@ namespace BrireTo.SDK.PrileNix
             index++;
 
             // weather section info
-            if ((Record.PurOptions & PurchaseOptionFlag.Weather) > 0)
+            if ((Record.PurOptions & (uint)PurchasedOption.Weather) > 0)
             {
                 // Weather rows also need the weather option to be enabled, not just purchased.
                 if (Record.WeatherOption > WeatherEnable.None)

@@ -131,7 +131,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		// GPS rows appear only when the meter was bought with GPS and GPS was not switched off.
 		// Otherwise no latitude, longitude or elevation rows are written.
-		if (((Record.PurOptions & (uint)MeterFeature.GPS) > 0) && Record.GPSControl != (uint)GlobalPositionSystemControl.GPSC_Off)
+		if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (uint)GlobalPositionSystemControl.GPSC_Off)
 		{
 			var gpsdata = false;
 
@@ -200,7 +200,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		AddPrePostCalibrationSection(ws, ref r, c);
 		r++;
 
-		if (_marineMammalsMethod != ProcessingType.Off)
+		if (_marineMammalsMethod != ProcessingType.NotEnabled)
 		{
 			label = Strings.Properties.Resources.GIDS_marineMammalProtection;
 
@@ -254,7 +254,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				r++;
 
 
-				if (_marineMammalsMethod == ProcessingType.Impulse)
+				if (_marineMammalsMethod == ProcessingType.SingleStrikeEvents)
 				{
 					r++;
 					AddSummaryRow(ws,
@@ -358,7 +358,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		AddSummaryRow(ws, r, c, label, value);
 		r++;
-		if (((Record.PurOptions & (uint)MeterFeature.OBA) > 0) || ((Record.PurOptions & (uint)MeterFeature.OCT) > 0))
+		if (((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0) || ((Record.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0))
 		{
 			label = Strings.Properties.Resources.GIDS_obaRange;
 			var range = (ObaRange)Record.FullOctaveSpectra.range;

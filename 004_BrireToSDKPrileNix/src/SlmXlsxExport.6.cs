@@ -280,8 +280,8 @@ namespace BrireTo.SDK.PrileNix
                 string heading = string.Empty;
                 // A spectrum is written only when the purchased option bit is set and its
                 // bandwidth is nonzero. Both conditions are needed.
-                bool isFullOctavePresent = ((Record!.PurOptions & (uint)PurOptions.PUR_OPTION_FULL_OCTAVE) > 0) && Record!.FullOctaveSpectra.bandWidth > 0;
-                bool isThirdOctavePresent = ((Record!.PurOptions & (uint)PurOptions.PUR_OPTION_THIRD_OCTAVE) > 0) && Record!.ThirdOctaveSpectra.bandWidth > 0;
+                bool isFullOctavePresent = ((Record!.PurOptions & (uint)PurchasedOption.FullOctave) > 0) && Record!.FullOctaveSpectra.bandWidth > 0;
+                bool isThirdOctavePresent = ((Record!.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0) && Record!.ThirdOctaveSpectra.bandWidth > 0;
 
                 if (isFullOctavePresent)
                 {

@@ -199,7 +199,7 @@ namespace BrireTo.SDK.PrileNix
             // The sound columns appear only when the option is both purchased and enabled by the
             // user mask, and there is audio data. Without them the notes column moves from 10 to
             // 8.
-            bool bSoundRecording = ((PurchasedOption)(Record.PurOptions & Record.UserProperties.OptionsMask.data)).HasFlag(PurchasedOption.audioClip) && Record.SessionLog.AudioData.Count > 0;
+            bool bSoundRecording = ((PurchasedOption)(Record.PurOptions & Record.UserProperties.OptionsMask.data)).HasFlag(PurchasedOption.Audio) && Record.SessionLog.AudioData.Count > 0;
             int col = 7;
             if (bSoundRecording)
             {

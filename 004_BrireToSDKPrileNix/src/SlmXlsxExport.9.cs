@@ -71,12 +71,12 @@ namespace BrireTo.SDK.PrileNix
 			int headingCount = 0;
 			int headingStride = 3;
 
-			if ((Record.PurOptions & PurOptionsMask.FullOct) > 0 && Record.FullOctaveSpectra.bandWidth > 0)
+			if ((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0 && Record.FullOctaveSpectra.bandWidth > 0)
 			{
 				headingCount += headingStride * LDConstants.FullOctaveBins;
 			}
 
-			if ((Record.PurOptions & PurOptionsMask.ThirdOct) > 0 && Record.ThirdOctaveSpectra.bandWidth > 0)
+			if ((Record.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0 && Record.ThirdOctaveSpectra.bandWidth > 0)
 			{
 				headingCount += headingStride * LDConstants.ThirdOctaveBins;
 			}
@@ -86,9 +86,9 @@ namespace BrireTo.SDK.PrileNix
 				AddObaHeadings(dt, headingStride, ObaBandwidth.Both);
 			}
 
-			if (((Record.PurOptions & PurOptionsMask.CorrectedDba) > 0) && ((Record.PurOptions & PurOptionsMask.FullOct) > 0) && Record.FullOctaveSpectra.bandWidth > 0)
+			if (((Record.PurOptions & (uint)PurchasedOption.QcTonality) > 0) && ((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0) && Record.FullOctaveSpectra.bandWidth > 0)
 			{
-				if (Record.ObaWeightIndex == WeightingNdx.eZCFullWt)
+				if (Record.ObaWeightIndex == WeightingNdx.Z)
 				{
 					dt.Columns.Add(Resources.GIDS_correctedDba, typeof(float));
 				}
@@ -278,7 +278,7 @@ namespace BrireTo.SDK.PrileNix
 			ws.RangeUsed().AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 0.00002).Font.SetFontColor(XLColor.LightGray);
 
 			// Formatting for date and time columns:  We now need to provide formatting for GPS or if GPS is not valid.
-			if (((Record.PurOptions & PurOptionsMask.Gps) > 0) && Record.GPSControl != GpsControlModes.eGPSDisabled)
+			if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != GpsControlModes.eGPSDisabled)
 			{
 				ws.Column(5).Style.DateFormat.Format = PreferredDateFormat;
 				ws.Column(6).Style.DateFormat.Format = PreferredTimeFormat;

@@ -186,12 +186,12 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
             // inserted. Every method other than None and Offline inserts the summary results only.
             switch (_marineMammalsMethod)
             {
-                case ProcessingType.None:
+                case ProcessingType.NotEnabled:
                     // With no marine-mammal processing, the shared cancel flag is reset so a later
                     // export does not start out cancelled.
                     MarineMammalsProtection.CancelProcessing = false;
                     break;
-                case ProcessingType.Offline:
+                case ProcessingType.ExtractEvents:
                     CreateMarineMammalEventHistory(wb);
                     InsertMarineMammalsIntoSummaryWorksheet(wb);
                     break;

@@ -378,7 +378,7 @@ namespace BrireTo.SDK.PrileNix {
 						CellSubscript(ws.Cell(r, c), 7, 2, 9);
 
 						r++;
-						var twf = (int)DetectorSelect.VSlow;
+						var twf = (int)DetectorSelect.Slow;
 						leqHdr = SlmLegacy.MakeLWeightDetectorString(wt, twf, "max");
 						colHdr = $"OBA {leqHdr} (dB)";
 						ws.Cell(r, c).SetValue(colHdr);
@@ -389,10 +389,10 @@ namespace BrireTo.SDK.PrileNix {
 							// twf is always VSlow here, so only the slow detector's max and min
 							// are read. The other cases are reached only if twf is changed.
 							switch (twf) {
-								case (int)DetectorSelect.VSlow:
+								case (int)DetectorSelect.Slow:
 									lvl = Record.ObaData.oba[j].slow;
 									break;
-								case (int)DetectorSelect.VFast:
+								case (int)DetectorSelect.Fast:
 									lvl = Record.ObaData.oba[j].fast;
 									break;
 								default:
@@ -420,10 +420,10 @@ namespace BrireTo.SDK.PrileNix {
 						dataCol = col;
 						while (j < SpartanConstants.NumOba) {
 							switch (twf) {
-								case (int)DetectorSelect.VSlow:
+								case (int)DetectorSelect.Slow:
 									lvl = Record.ObaData.oba[j].slow;
 									break;
-								case (int)DetectorSelect.VFast:
+								case (int)DetectorSelect.Fast:
 									lvl = Record.ObaData.oba[j].fast;
 									break;
 								default:
@@ -934,11 +934,11 @@ namespace BrireTo.SDK.PrileNix {
 		/// </summary>
 		private (string, string, string, string, string, string) GetLwSFMax(int wgt) {
 			var detector = Record.OverallData.detectors[wgt];
-			var twf = (int)DetectorSelect.VSlow;
+			var twf = (int)DetectorSelect.Slow;
 			var leqHdr = SlmLegacy.MakeLWeightDetectorString(wgt, twf, "max") + " (dB)";
 			var value = Record.FormatValue(detector.slow.max.ToDecibels(), 1, 999);
 			var value1 = TaldeFen.GetFormattedDateTime(detector.slow.tmax);
-			twf = (int)DetectorSelect.VFast;
+			twf = (int)DetectorSelect.Fast;
 			var leqHdr1 = SlmLegacy.MakeLWeightDetectorString(wgt, twf, "max") + " (dB)";
 			var value21 = Record.FormatValue(detector.fast.max.ToDecibels(), 1, 999);
 			var value3 = TaldeFen.GetFormattedDateTime(detector.fast.tmax);
@@ -1374,7 +1374,7 @@ namespace BrireTo.SDK.PrileNix {
 							var dose = Record.DoseCriteria[i];
 							// These rows are filled only for enabled channels in accumulated-level
 							// mode.
-							value = !dose.Enabled || (int)DoseMode.ACC_LEVEL != (int)dose.Mode ? string.Empty : Record.FormatValue(Record.LAeq, 1, 999);
+							value = !dose.Enabled || (int)DoseMode.Leq != (int)dose.Mode ? string.Empty : Record.FormatValue(Record.LAeq, 1, 999);
 
 							ws.Cell(r, hdrRow).SetValue(value);
 
@@ -1393,7 +1393,7 @@ namespace BrireTo.SDK.PrileNix {
 						hdrRow = hdrCol;
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
-							var valid = dose.Enabled && (int)DoseMode.ACC_LEVEL == (int)dose.Mode;
+							var valid = dose.Enabled && (int)DoseMode.Leq == (int)dose.Mode;
 							// The peak value follows the channel's peak weighting: A gives LApk, C
 							// gives LCpk, and anything else gives LZpk.
 							var val = valid ? dose.PeakWeighting == SpartanWeighting.A ? Record.LApk : SpartanWeighting.C == dose.PeakWeighting ? Record.LCpk : Record.LZpk : 0f;
@@ -1416,7 +1416,7 @@ namespace BrireTo.SDK.PrileNix {
 						hdrRow = hdrCol;
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
-							value = !dose.Enabled || (int)DoseMode.ACC_LEVEL != (int)dose.Mode ? string.Empty : Record.FormatValue(Record.LAFmax, 1, 999);
+							value = !dose.Enabled || (int)DoseMode.Leq != (int)dose.Mode ? string.Empty : Record.FormatValue(Record.LAFmax, 1, 999);
 
 							ws.Cell(r, hdrRow).SetValue(value);
 
@@ -1435,7 +1435,7 @@ namespace BrireTo.SDK.PrileNix {
 						hdrRow = hdrCol;
 						while (i < SpartanConstants.DoseChannels) {
 							var dose = Record.DoseCriteria[i];
-							value = !dose.Enabled || (int)DoseMode.ACC_LEVEL != (int)dose.Mode ? string.Empty : Record.FormatValue(dose.ThresholdLevel, 1, 999);
+							value = !dose.Enabled || (int)DoseMode.Leq != (int)dose.Mode ? string.Empty : Record.FormatValue(dose.ThresholdLevel, 1, 999);
 
 							ws.Cell(r, hdrRow).SetValue(value);
 
@@ -1854,8 +1854,8 @@ namespace BrireTo.SDK.PrileNix {
 				var wgt = Record.LnFreqWeighting;
 				// VLast stands for the equivalent-level detector, so no time weighting is passed
 				// and "eq" is used.
-				var timeWeight = Record.LnTimeWeighting != DetectorSelect.VLast ? (int)Record.LnTimeWeighting : -1;
-				var det = Record.LnTimeWeighting != DetectorSelect.VLast ? string.Empty : "eq";
+				var timeWeight = Record.LnTimeWeighting != DetectorSelect.Linear ? (int)Record.LnTimeWeighting : -1;
+				var det = Record.LnTimeWeighting != DetectorSelect.Linear ? string.Empty : "eq";
 				var leqHdr = SlmLegacy.
 					MakeLWeightDetectorString((int)wgt, timeWeight, det);
 
