@@ -216,18 +216,13 @@ public class LDConnectionStdTests
         }
     }
 
-    [Fact]
-    public async Task TcpMonitorFindsAndLosesAMeterOnLoopback()
+    /// <summary>An HTTP listener on a free loopback port playing a meter: each request's query gets the given answer.</summary>
+    private static (HttpListener, ushort) FakeMeter(Func<string, string> answer)
     {
-        using var home = new Home();
-        UseIoc(home.Options);
-        home.Options.Set("Options", "ScanPeriod", 1);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-
-        // The fake meter answers the status request the way an 831C does.
         var meter = new HttpListener();
         meter.Prefixes.Add($"http://127.0.0.1:{port}/");
         meter.Start();
@@ -236,13 +231,51 @@ public class LDConnectionStdTests
             while (meter.IsListening)
             {
                 var ctx = await meter.GetContextAsync();
-                var body = System.Text.Encoding.UTF8.GetBytes(ctx.Request.Url!.Query.Contains("getpagestatus")
-                    ? "{\"ResultCode\":0,\"Status\":{\"sModel\":\"831C\",\"sSerialNumber\":\"10001\",\"fw_ver\":\"4.1.0\"}}"
-                    : "{\"ResultCode\":1}");
-                await ctx.Response.OutputStream.WriteAsync(body);
+                await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(answer(ctx.Request.Url!.Query)));
                 ctx.Response.Close();
             }
         });
+        return (meter, port);
+    }
+
+    [Fact]
+    public async Task DeviceInfoQueriesAMeterOverHttp()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        var setTries = 0;
+        string? setQuery = null;
+        var (meter, port) = FakeMeter(query =>
+        {
+            if (query.Contains("tag=MODL")) return "no model here";
+            if (query.Contains("getpagestatus")) return "{\"ResultCode\":0,\"Status\":{\"model\":\"LxT\"}}";
+            if (query.Contains("getproperties")) return $"{{\"ResultCode\":0,\"query\":\"{query}\"}}";
+            setQuery = query;
+            return ++setTries == 1 ? "{\"ResultName\":\"Busy\"}" : "{\"ResultName\":\"Success\"}";
+        });
+        var endpoint = $"127.0.0.1:{port}";
+        var query = new DeviceInfoQueryService();
+
+        // The model tag does not parse, so the type comes from the status reply.
+        Assert.Equal(MeterType.LxT, await query.GetMeterType(endpoint));
+        Assert.Contains("subset=meas", (string)(await query.GetProperties(endpoint, false, PropertyType.Measurement, true))["query"]!);
+        Assert.True(query.RoundTripMilliseconds.ContainsKey(endpoint));
+        Assert.Equal("Success", (string)(await query.SetMeterTime(endpoint, false, 1234))["ResultName"]!);
+        Assert.Equal((2, true), (setTries, setQuery!.EndsWith("value=1,234000")));
+
+        meter.Stop();
+        Assert.Equal(MeterType.SENTRY, await query.GetMeterType(endpoint));
+    }
+
+    [Fact]
+    public async Task TcpMonitorFindsAndLosesAMeterOnLoopback()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        home.Options.Set("Options", "ScanPeriod", 1);
+        var (meter, port) = FakeMeter(query => query.Contains("getpagestatus")
+            ? "{\"ResultCode\":0,\"Status\":{\"sModel\":\"831C\",\"sSerialNumber\":\"10001\",\"fw_ver\":\"4.1.0\"}}"
+            : "{\"ResultCode\":1}");
 
         using var manager = home.Manager();
         var id = manager.MonitorItem("127.0.0.1", port, false);
