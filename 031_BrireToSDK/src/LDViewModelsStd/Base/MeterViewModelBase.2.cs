@@ -17,7 +17,6 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
-using static BrireTo.SDK.LDConnectionStd.Constants.HeaderKeys;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base;
 
@@ -38,8 +37,8 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
     private readonly TimeSpan LAST_DOWNLOADED_TIME_LIMIT = TimeSpan.FromSeconds(3);
     private int _statusInterval = 2000;
     private bool _isMultiSelectChecked= true;
-    private VisibleState _isMultiSelectCheckVisibility = VisibleState.Invisible;
-    private VisibleState _isMultiSelectWarningVisibility = VisibleState.Invisible;
+    private VisibleState _isMultiSelectCheckVisibility = VisibleState.Hidden;
+    private VisibleState _isMultiSelectWarningVisibility = VisibleState.Hidden;
     private string _multiSelectWarningTooltip = Resources.GIDS_suppliedCredNotOnMeter;
     private string _firmwareUpdateTooltip = string.Empty;
     private string _optionsUpdateTooltip = string.Empty;

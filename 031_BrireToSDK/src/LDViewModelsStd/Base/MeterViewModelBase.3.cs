@@ -13,7 +13,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using static BrireTo.SDK.LorvaDex.Common.GeneratedCommon.MessageBoxResult;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
 using System.Reactive;
 using System.Reactive.Disposables;

@@ -16,6 +16,7 @@ using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDConnectionStd.Models;
 using Newtonsoft.Json.Linq;
 using Properties = BrireTo.SDK.MimeMex.Properties;
 
@@ -456,14 +457,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         {
             VerCompare test = await VersionGreaterLessOrEqualTo(newMajor, newMinor, newBuild, newDebug, baseMajor, baseMinor, baseBuild, baseDebug);
 
-            return VerCompare.Greater == test || VerCompare.EqualTo == test;
+            return VerCompare.Greater == test || VerCompare.Same == test;
         }
 
         public virtual async Task<bool> VersionGreaterOrEqualTo(string newVersion, string baseVersion)
         {
             VerCompare test = await VersionGreaterLessOrEqualTo(newVersion, baseVersion);
 
-            return VerCompare.Greater == test || VerCompare.EqualTo == test;
+            return VerCompare.Greater == test || VerCompare.Same == test;
         }
 
         public virtual Task<VerCompare> VersionGreaterLessOrEqualTo(int newMajor, int newMinor, int newBuild, int newDebug, int baseMajor, int baseMinor, int baseBuild, int baseDebug)
@@ -507,7 +508,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// </summary>
         public virtual Task<VerCompare> VersionGreaterLessOrEqualTo(string[] v1, string[] v2)
         {
-            VerCompare result = VerCompare.Unknown;
+            VerCompare result = VerCompare.Invalid;
             bool resolved = false;
             try
             {
@@ -556,7 +557,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                 if (!resolved)
                 {
-                    result = VerCompare.EqualTo;
+                    result = VerCompare.Same;
                 }
             }
             catch (Exception ex)
@@ -727,6 +728,138 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 .TakeWhile(_ => 0 < UpdateBarTicker));
             return result;
         }
+
+        /// <summary>
+        /// Ends the running stage or bar timeout: both tickers drop to 0 and the timeout
+        /// subscription is replaced by an empty one, so no timeout fires against the next stage.
+        /// </summary>
+        public virtual Task StopUpdateTimeout()
+        {
+            StageTicker = 0;
+            UpdateBarTicker = 0;
+            if (UpdateTimeoutSub != null)
+            {
+                UpdateTimeoutSub.Disposable = Disposable.Empty;
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Moves the update to the error stage and tells the container, which then checks its
+        /// updating meters.
+        /// </summary>
+        protected virtual async Task MarkUpdateStageErrorAsync()
+        {
+            UpdateStage = UpdateProgressStage.Error;
+            if (Container != null)
+            {
+                await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Shows an update failure: the stage moves to Error, the message is shown in a dialog,
+        /// then the container checks its updating meters (as the Spartan override does).
+        /// </summary>
+        protected virtual async Task ShowUpdateError(string output)
+        {
+            UpdateMessage = Properties.Resources.GIDS_ERROR;
+            await MarkUpdateStageErrorAsync().ConfigureAwait(false);
+            if (Container == null)
+            {
+                return;
+            }
+            var messageDialog = new MessageDialogViewModel
+            {
+                Title = $"Error Updating Meter: {Model?.ModelKey}",
+                Message = output,
+                Button = LDMessageBoxButton.OK,
+                Image = LDMessageBoxImage.Error
+            };
+            await Container.ShowMessageDialog(messageDialog).ConfigureAwait(false);
+            await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
+        }
+
+        #region Meter Command Methods (ICommonMeterCommand)
+
+        /// <summary>
+        /// Runs one meter command and gives its JSON: the reply's object on success, an empty
+        /// object on failure, and Result/Message set when the command throws.
+        /// </summary>
+        protected static async Task<JObject> CommandToJObject(Func<Task<JsonResponse?>> command)
+        {
+            var result = new JObject();
+            try
+            {
+                using var response = await command().ConfigureAwait(false);
+                if (response?.Success == true && response.Json is JObject json)
+                {
+                    result = json;
+                }
+            }
+            catch (Exception ex)
+            {
+                result["Result"] = "Failed: Exception";
+                result["Message"] = ex.ToFullExceptionString() ?? "";
+            }
+            return result;
+        }
+
+        public virtual async Task<JsonResponse?> MeterRunCommand() => Model == null ? null : await Model.RunAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterRunAsync() => CommandToJObject(MeterRunCommand);
+        public JObject MeterRun() => MeterRunAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterPauseCommand() => Model == null ? null : await Model.PauseAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterPauseAsync() => CommandToJObject(MeterPauseCommand);
+        public JObject MeterPause() => MeterPauseAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterStopCommand() => Model == null ? null : await Model.StopAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterStopAsync() => CommandToJObject(MeterStopCommand);
+        public JObject MeterStop() => MeterStopAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterStoreCommand() => Model == null ? null : await Model.StoreAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterStoreAsync() => CommandToJObject(MeterStoreCommand);
+        public JObject MeterStore() => MeterStoreAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterStoreCommand(string fileName) => Model == null ? null : await Model.StoreAsync(fileName).ConfigureAwait(false);
+        public virtual Task<JObject> MeterStoreAsync(string fileName) => CommandToJObject(() => MeterStoreCommand(fileName));
+        public JObject MeterStore(string fileName) => MeterStoreAsync(fileName).GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterResetCommand() => Model == null ? null : await Model.ResetAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterResetAsync() => CommandToJObject(MeterResetCommand);
+        public JObject MeterReset() => MeterResetAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterRestoreCommand() => Model == null ? null : await Model.RestoreAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterRestoreAsync() => CommandToJObject(MeterRestoreCommand);
+        public JObject MeterRestore() => MeterRestoreAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterFormatCommand() => Model == null ? null : await Model.FormatAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterFormatAsync() => CommandToJObject(MeterFormatCommand);
+        public JObject MeterFormat() => MeterFormatAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterFormatRestoreCommand() => Model == null ? null : await Model.FormatRestoreAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterFormatRestoreAsync() => CommandToJObject(MeterFormatRestoreCommand);
+        public JObject MeterFormatRestore() => MeterFormatRestoreAsync().GetAwaiter().GetResult();
+
+        public virtual async Task<JsonResponse?> MeterRebootCommand() => Model == null ? null : await Model.RebootAsync().ConfigureAwait(false);
+        public virtual Task<JObject> MeterRebootAsync() => CommandToJObject(MeterRebootCommand);
+        public JObject MeterReboot() => MeterRebootAsync().GetAwaiter().GetResult();
+
+        /// <summary>
+        /// Derived meters judge their own updates. The base reports success with no message and
+        /// moves an update it tracks to Finished once the meter is back online.
+        /// </summary>
+        public virtual Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
+        {
+            if (updated?.UpdateViewModel == this && Model?.Connection is not OfflineConnection)
+            {
+                UpdateStage = UpdateProgressStage.Finished;
+                updated.UpdateStage = UpdateStage;
+            }
+            return Task.FromResult((true, string.Empty));
+        }
+
+        #endregion Meter Command Methods
 
         #endregion  // Public Members
     }

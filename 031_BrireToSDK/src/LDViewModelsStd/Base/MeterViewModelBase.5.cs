@@ -77,7 +77,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // Without authentication the level is Forbidden, so only the offline or
             // no-auth-required branch can pass. When authenticated, a missing "Perm" entry gives
             // null, and every comparison below is then false.
-            var userPermLevel = IsAuthenticated ? UserInfo!["Perm"]?.ToObject<UserPermissions>() : UserPermissions.Forbidden;
+            var userPermLevel = IsAuthenticated ? UserInfo!["Perm"]?.ToObject<UserPermissions>() : UserPermissions.None;
             var isOfflineOrAuthNotRequired = Model.Connection.ConnectionType == ConnectionType.Offline
                 || !IsAuthRequired;
 
@@ -86,14 +86,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 case MultiSelectEvent.IsAuthenticationRequired:
                     // Needs at least FullAccess unless the meter is offline or does not require
                     // authentication.
-                    val = isOfflineOrAuthNotRequired || userPermLevel >= UserPermissions.FullAccess;
+                    val = isOfflineOrAuthNotRequired || userPermLevel >= UserPermissions.Super;
 
                     MultiSelectWarningTooltip = MimeMex.Properties.Resources.GIDS_suppliedCredNotOnMeter;
                     break;
                 case MultiSelectEvent.IsAuthenticationOptional:
                     // Any level above Forbidden is enough here. Offline or no-auth-required meters
                     // pass regardless.
-                    val = isOfflineOrAuthNotRequired || userPermLevel > UserPermissions.Forbidden;
+                    val = isOfflineOrAuthNotRequired || userPermLevel > UserPermissions.None;
 
                     MultiSelectWarningTooltip = MimeMex.Properties.Resources.GIDS_noSuppliedCredentials;
                     break;
@@ -304,7 +304,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// </summary>
         private FileState GetFileState()
         {
-            var fileState = Model.HasFiles ? FileState.HasContent : FileState.Available;
+            var fileState = Model.HasFiles ? FileState.HasFiles : FileState.NoFiles;
 
             if (IsDownloading)
             {
@@ -312,11 +312,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             }
             else if (!IsOnline)
             {
-                fileState = FileState.Disconnected;
+                fileState = FileState.Offline;
             }
             else if (AutoDownload.IsAutoDownloadOn(Container!.AutoDownloadDefault))
             {
-                fileState = FileState.AutoDownload;
+                fileState = FileState.AutoDownloadEnabled;
             }
 
             return fileState;

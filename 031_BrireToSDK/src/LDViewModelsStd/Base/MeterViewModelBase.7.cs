@@ -23,7 +23,6 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
 using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
-using static BrireTo.SDK.LDViewModelsStd.Core.LDViewModelsConstants;
 using static BrireTo.SDK.LDDialogServiceStd.DialogService;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
@@ -430,7 +429,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // Approval is mapped onto the model: approved gives LDA, and anything else
                     // gives Open.
                     this.WhenAnyValue(x => x.Model.IsFirmwareAgencyApproved)
-                        .Subscribe(x => Model.SetFirmware = x ? AgencyType.LDA : AgencyType.Open)
+                        .Subscribe(x => Model.SetFirmware = x ? AgencyType.LDA : AgencyType.None)
                         .DisposeWith(d);
 
                     // Watch for the model being set to LDA then udpate vm

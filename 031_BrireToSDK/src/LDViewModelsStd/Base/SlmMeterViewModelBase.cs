@@ -675,9 +675,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                                 // If an Int Et update, then skip the refresh that was crashing
                                 // the User
-                                if (updated.UpdateType != UpdateType.IntEtFirmware)
+                                if (updated.UpdateType != UpdateType.IntEt)
                                 {
-                                    await Model.RefreshStatus(StatusInfo.Basic);
+                                    await Model.RefreshStatus(StatusInfo.LegacyMin);
 
                                     var options = await Model.CheckUpdateStatusFlagsAsync().ConfigureAwait(false);
                                     // The completion text is returned in the error element even
@@ -1109,7 +1109,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             if (Model is IMeterHasSD2Flash sd2Flash)
             {
                 var flashType = await sd2Flash.GetFlashTypeAsync();
-                if (FlashType.SD2Flash == flashType)
+                if (FlashType.SD2 == flashType)
                 {
                     try
                     {

@@ -156,7 +156,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
             var result = (CurrentVersion: string.Empty, FirmwareVersion: string.Empty, MessageString: string.Empty);
             try {
                 if (string.IsNullOrEmpty(MyModel?.BleFwVersion))
-                    await RefreshStatus(StatusInfo.Extended).ConfigureAwait(false);
+                    await RefreshStatus(StatusInfo.Full).ConfigureAwait(false);
 
                 var toVersionString = await ExtractVersionPartFromFilename(filePath).ConfigureAwait(false);
                 var separatorIndex = toVersionString.IndexOf('-');
@@ -209,10 +209,10 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
         public override async Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion, string fromVersion) {
             // Defaults to Up, so an exception part way through leaves an upgrade answer with an
             // empty message.
-            var result = (IsUp: UpdateDirection.Up, Message: string.Empty);
+            var result = (IsUp: UpdateDirection.Upgrade, Message: string.Empty);
             try {
                 if (string.IsNullOrEmpty(MyModel.BleFwVersion))
-                    await RefreshStatus(StatusInfo.Extended).ConfigureAwait(false);
+                    await RefreshStatus(StatusInfo.Full).ConfigureAwait(false);
 
                 var separatorIndex = toVersion.IndexOf('-');
                 var dfuToVersion = 0 <= separatorIndex ? toVersion.Substring(0, separatorIndex) : toVersion;
@@ -225,22 +225,22 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
                 var bleCompare = await VersionGreaterLessOrEqualTo(bleToVersion, bleFromVersion).ConfigureAwait(false);
                 // Same rule as in GetFromToVersionString: an older wireless target is replaced by
                 // the current one, so ble can never report a downgrade.
-                bleToVersion = VerCompare.VersionLessThan == bleCompare ? bleFromVersion : bleToVersion;
+                bleToVersion = VerCompare.Less == bleCompare ? bleFromVersion : bleToVersion;
                 var dfu = await VersionGreaterLessOrEqualTo(dfuToVersion, dfuFromVersion).ConfigureAwait(false);
-                var ble = IsBleDisabled && !Model.MeterType.Is730() ? VerCompare.VersionEqualTo : await VersionGreaterLessOrEqualTo(bleToVersion, bleFromVersion).ConfigureAwait(false);
+                var ble = IsBleDisabled && !Model.MeterType.Is730() ? VerCompare.Same : await VersionGreaterLessOrEqualTo(bleToVersion, bleFromVersion).ConfigureAwait(false);
                 // The firmware version decides the direction. The wireless version can only raise
                 // an equal result to Up.
-                result.IsUp = VerCompare.VersionGreaterThan == dfu ? UpdateDirection.Up
-                            : dfu == VerCompare.VersionLessThan ? UpdateDirection.Down : UpdateDirection.EqualTo;
-                if (UpdateDirection.EqualTo == result.IsUp && VerCompare.VersionGreaterThan == ble)
-                    result.IsUp = UpdateDirection.Up;
+                result.IsUp = VerCompare.Greater == dfu ? UpdateDirection.Upgrade
+                            : dfu == VerCompare.Less ? UpdateDirection.Downgrade : UpdateDirection.SameVersion;
+                if (UpdateDirection.SameVersion == result.IsUp && VerCompare.Greater == ble)
+                    result.IsUp = UpdateDirection.Upgrade;
 
                 var versionToShow = IsBleDisabled && !Model.MeterType.Is730() ? dfuToVersion : MungeDfuBleVersions(dfuToVersion, bleToVersion);
                 switch (result.IsUp) {
-                case UpdateDirection.Down:
+                case UpdateDirection.Downgrade:
                     result.Message = string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_selectedFirmwareOlderThanCurrent, versionToShow);
                     break;
-                case UpdateDirection.EqualTo:
+                case UpdateDirection.SameVersion:
                     result.Message = string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_selectedFirmwareSameAsCurrent, versionToShow);
                     break;
                 default:
@@ -348,7 +348,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
         protected virtual void SetDoseModeTags(int doseMode) {
             // An unknown mode is handled like PDose.
             switch ((DoseMode)doseMode) {
-            case DoseMode.PDose:
+            case DoseMode.Dose:
             default:
                 InfoTag3 = "TAG_DOSE1_PDOSE";
                 InfoTag4 = "TAG_DOSE1_DOSE";

@@ -50,7 +50,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
             // The connection type is reset before the reboot so the meter reconnects in its
             // default mode.
-            Model.Connection.ConnectionType = ConnectionType.Default;
+            Model.Connection.ConnectionType = ConnectionType.eUndefined;
             UpdateMessage = Resources.GIDS_waitingForConnection;
             // The reboot is awaited before FinishingUp is set, so that stage is only reported once
             // the restart call has returned.

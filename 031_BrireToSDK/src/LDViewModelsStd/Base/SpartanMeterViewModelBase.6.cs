@@ -181,12 +181,12 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 {
                     switch (forceBle)
                     {
-                        case ForceBleFwUpload.Zero:
+                        case ForceBleFwUpload.Default:
                             break;
-                        case ForceBleFwUpload.One:
+                        case ForceBleFwUpload.Always:
                             extracted.BleValid = !string.IsNullOrEmpty(bleFile);
                             break;
-                        case ForceBleFwUpload.Two:
+                        case ForceBleFwUpload.Never:
                             extracted.BleValid = false;
                             break;
                         default:

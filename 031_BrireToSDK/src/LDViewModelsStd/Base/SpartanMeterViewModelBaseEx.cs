@@ -208,7 +208,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 this.WhenAnyValue(
                     x => x.Model.Connection)
                     .DistinctUntilChanged()
-                    .Select(y => y?.ConnectionType == ConnectionType.EmbeddedBluetooth)
+                    .Select(y => y?.ConnectionType == ConnectionType.BLE)
                     .Subscribe(UpdatePanelForProximity)
                     .DisposeWith(d);
 

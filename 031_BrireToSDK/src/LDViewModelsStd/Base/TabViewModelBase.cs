@@ -49,7 +49,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
             Container = container;
             _logProvider = logProvider;
-            _log = _logProvider?.GetLog(LogType.Json);
+            _log = _logProvider?.GetLog(LogType.ConnServerComm);
 
             // The tooltip follows IsHeaderTextEditable, switching between the editable and
             // read-only header texts.
@@ -106,7 +106,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // AutoDownload changes, not when the container default changes.
             _autoDownloadHeader = this.WhenAnyValue(x => x.AutoDownload)
                 .Select(val =>
-                val.IsAutoDownloadOn(Container?.AutoDownloadDefault ?? DownloadEvent.off) ?
+                val.IsAutoDownloadOn(Container?.AutoDownloadDefault ?? DownloadEvent.ManualOnly) ?
                 BrireTo.SDK.MimeMex.Properties.Resources.GIDS_DisableAutoDownload :
                 BrireTo.SDK.MimeMex.Properties.Resources.GIDS_EnableAutoDownload
                 )
@@ -155,8 +155,8 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             IsUpdatePanelVisible = false;
             ContextPanelVisible = false;
             MultiSelectWarningIcon = ImageId.InfoRound;
-            MultiSelectCheckVisibility = VisibleState.Off;
-            MultiSelectWarningVisibility = VisibleState.Off;
+            MultiSelectCheckVisibility = VisibleState.Collapsed;
+            MultiSelectWarningVisibility = VisibleState.Collapsed;
             MultiSelectWarningTooltip = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_suppliedCredNotOnMeter;
             IsMultiSelectChecked = true;
 
@@ -546,7 +546,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         private readonly ObservableAsPropertyHelper<bool> _isMultiSelectCheckVisible;
         public virtual bool IsMultiSelectCheckVisible => _isMultiSelectCheckVisible.Value;
 
-        private VisibleState _isMultiSelectCheckVisibility = VisibleState.Off;
+        private VisibleState _isMultiSelectCheckVisibility = VisibleState.Collapsed;
         public virtual VisibleState MultiSelectCheckVisibility
         {
             get => _isMultiSelectCheckVisibility;
@@ -560,7 +560,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             set => this.RaiseAndSetIfChanged(ref _multiSelectWarningIcon, value);
         }
 
-        private VisibleState _isMultiSelectWarningVisibility = VisibleState.Off;
+        private VisibleState _isMultiSelectWarningVisibility = VisibleState.Collapsed;
         public virtual VisibleState MultiSelectWarningVisibility
         {
             get => _isMultiSelectWarningVisibility;
@@ -731,7 +731,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     }
                     catch (Exception ex)
                     {
-                        _log?.Error(ex, LogLevel.Information);
+                        _log?.Error(ex, LogLevel.Info);
                     }
                 }
                 else
@@ -742,7 +742,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             }
             catch (Exception ex)
             {
-                _log?.Error(ex, LogLevel.Information);
+                _log?.Error(ex, LogLevel.Info);
             }
             return retResult;
         }
@@ -920,12 +920,12 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             if (AutoDownload.IsAutoDownloadOn(Container.AutoDownloadDefault))
             {
                 // turn off
-                this.AutoDownload = DownloadEvent.off;
+                this.AutoDownload = DownloadEvent.ManualOnly;
             }
             else
             {
                 // turn on
-                this.AutoDownload = DownloadEvent.meterDetailsPageVisit;
+                this.AutoDownload = DownloadEvent.MeterDetailsPageVisit;
             }
         }
 

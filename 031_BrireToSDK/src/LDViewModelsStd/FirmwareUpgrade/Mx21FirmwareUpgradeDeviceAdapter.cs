@@ -54,7 +54,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
                 MeterKey = _model.ModelKey,
                 SerialNumber = _model.SerialNumber,
                 MeterType = _model.MeterType,
-                ConnectionType = _model.Connection?.ConnectionType ?? ConnectionType.Unknown,
+                ConnectionType = _model.Connection?.ConnectionType ?? ConnectionType.eUndefined,
                 FirmwareVersion = _model.FirmwareVersion,
                 BleFirmwareVersion = _model.BleFwVersion,
                 RunState = _model.MeterRunState,
@@ -867,7 +867,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
                 if (percent.HasValue && percent.Value != lastReportedPercent)
                 {
                     var stage = externalInstallCompleted && request.ExpectBlePostDfuProcessing ? UpdateProgressStage.InstallInProgress10 : UpdateProgressStage.InstallInProgress9;
-                    var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.Unknown;
+                    var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.eUndefined;
                     // During the BLE stage, a 0% reading over a non-BLE link is reported as a
                     // reboot or reconnect. It is also recorded as the last percent, so it is not
                     // reported again.
@@ -1023,8 +1023,8 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
             while (DateTime.Now - startTime < ReconnectTimeout)
             {
                 token.ThrowIfCancellationRequested();
-                var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.Unknown;
-                if (connectionType != ConnectionType.Unknown && connectionType != ConnectionType.Disconnected)
+                var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.eUndefined;
+                if (connectionType != ConnectionType.eUndefined && connectionType != ConnectionType.Offline)
                 {
                     try
                     {

@@ -57,7 +57,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
             MeterKey = _model.ModelKey,
             SerialNumber = _model.SerialNumber,
             MeterType = _model.MeterType,
-            ConnectionType = _model.Connection?.ConnectionType ?? ConnectionType.Unknown,
+            ConnectionType = _model.Connection?.ConnectionType ?? ConnectionType.eUndefined,
             FirmwareVersion = _model.FirmwareVersion,
             BleFirmwareVersion = _model.BleFwVersion,
             RunState = _model.MeterRunState,
@@ -765,7 +765,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
         return new JsonResponse
         {
             Success = false,
-            Error = LDError.TimeOut,
+            Error = LDError.OperationTimedOut,
             ErrorMsg = message
         };
     }
@@ -814,8 +814,8 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
         while (DateTime.Now - startTime < ReconnectTimeout)
         {
             token.ThrowIfCancellationRequested();
-            var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.Unknown;
-            if (connectionType != ConnectionType.Unknown && connectionType != ConnectionType.LostConnection)
+            var connectionType = _model.Connection?.ConnectionType ?? ConnectionType.eUndefined;
+            if (connectionType != ConnectionType.eUndefined && connectionType != ConnectionType.Offline)
             {
                 try
                 {

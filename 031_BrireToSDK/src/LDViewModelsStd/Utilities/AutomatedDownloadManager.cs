@@ -465,7 +465,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                 if (fileManager.Value.Target is IHasStatus hasStatus)
                 {
                     _logAutoDownload.Write(LogLevel.DebugHigh, "Resuming autodownload for " + fileManager.Value.Target.Nickname + ".");
-                    hasStatus.RefreshStatus(StatusInfo.Default);
+                    hasStatus.RefreshStatus(StatusInfo.Fast);
                     TryDownloadAll(fileManager.Value);
                 }
             }

@@ -470,7 +470,7 @@ public class CalSirenMeterViewModel :
 
     public override async Task<(UpdateDirection, string)> GetUpdateDirection(string toVersion, string fromVersion)
     {
-        (UpdateDirection, string) result = (UpdateDirection.Same, string.Empty);
+        (UpdateDirection, string) result = (UpdateDirection.SameVersion, string.Empty);
         var fromToVersionString = $"{string.Format(Resources.GIDS_fromVersionToVersion, fromVersion, toVersion)}";
         var newline = Environment.NewLine;
 
@@ -483,7 +483,7 @@ public class CalSirenMeterViewModel :
 
             case VerCompare.Equal:
                 // We issue a warning to them that they are updating with the same firmware and that is ok.
-                result.Item1 = UpdateDirection.Same;
+                result.Item1 = UpdateDirection.SameVersion;
                 result.Item2 = string.Format(Resources.GIDS_sameVersionFirmware, fromToVersionString);
                 break;
 
@@ -511,7 +511,7 @@ public class CalSirenMeterViewModel :
                 // connection type, or when there is no connection at all, since the comparisons
                 // are false when conn is null.
                 var isOffline = conn is OfflineConnection
-                    || conn?.ConnectionType == ConnectionType.None
+                    || conn?.ConnectionType == ConnectionType.Offline
                     || conn?.ConnectionType == ConnectionType.Offline;
 
                 switch (updated.UpdateStage)

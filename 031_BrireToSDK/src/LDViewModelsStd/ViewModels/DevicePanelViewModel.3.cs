@@ -401,7 +401,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               await mvm.Model.Connection.RefreshAllKeys();
                               // BleDfu connections are not marked connected. Every other type is
                               // marked connected once its keys are refreshed.
-                              if (mvm.Model.Connection.ConnectionType != ConnectionType.BleDfu)
+                              if (mvm.Model.Connection.ConnectionType != ConnectionType.DFU)
                               {
                                     mvm.Model.Connection.IsConnected = true;
                               }

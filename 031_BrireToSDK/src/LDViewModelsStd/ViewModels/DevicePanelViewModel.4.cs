@@ -22,7 +22,6 @@ using BrireTo.SDK.MimeMex.Properties;
 using static BrireTo.SDK.LorvaDex.Extension.EnumExtensions;
 using static BrireTo.SDK.LorvaDex.Extension.ExceptionExtensions;
 using static BrireTo.SDK.LDDialogServiceStd.DialogService;
-using static BrireTo.SDK.LorvaDex.Extension.JsonHelper;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
@@ -409,7 +408,7 @@ public partial class DevicePanelViewModel
             // A meter reconnecting right after being on a BLEDFU connection, while its tracked
             // update is in BLEDFU_FU with the same model key, is reported as DfuMode instead of a
             // plain connect.
-            if (ConnectionAggregationType.FoundConnection == type && ConnectionType.BLEDFU == e.OldConnection?.ConnectionType &&
+            if (ConnectionAggregationType.FoundConnection == type && ConnectionType.DFU == e.OldConnection?.ConnectionType &&
                 mvm?.Model?.ModelKey == updatingMeterVM?.Model?.ModelKey)
             {
                 type = ConnectionAggregationType.DfuMode;

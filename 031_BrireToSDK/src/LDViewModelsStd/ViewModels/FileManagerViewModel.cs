@@ -305,7 +305,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         public FileManagerViewModel(IDataStoreProvider provider, ILogProvider logProvider, IHasFiles target)
         {
             _recycleBin = Ioc.Default.GetService<IRecycleBin>();
-            _logGeneral = logProvider.GetLog(LogType.General);
+            _logGeneral = logProvider.GetLog(LogType.GeneralLog);
             _logAutoDownload = logProvider.GetLog(LogType.Autodownload);
             _options = Ioc.Default.GetService<IPersistenceManager>();
             _options.OptionsChanged += _options_OptionsChanged;
@@ -324,7 +324,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     _deviceType = DeviceType.Slm;
                     break;
                 case IHvm200MeterViewModel:
-                    _deviceType = DeviceType.HVM200;
+                    _deviceType = DeviceType.Hvm;
                     break;
                 case ISpartanMeterViewModel<ISpartanMeterModel> m:
                     if (m.Model.MeterType.Is730())
@@ -332,7 +332,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         var dirSpartanSetups = provider.GetPathToSetups("spartan");
                         _settingsFileInteraction =
                             new JsonSettingsFileIO(dirSpartanSetups, "Spartan Setup", "sps");
-                        _deviceType = DeviceType.M730;
+                        _deviceType = DeviceType.Spartan;
                     }
                     else if (m.Model.MeterType.IsX21())
                     {
@@ -343,7 +343,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     break;
                 case ICalSirenMeterViewModel:
-                    _deviceType = DeviceType.CALSIREN;
+                    _deviceType = DeviceType.Cal;
                     break;
                 default:
                     break;
@@ -610,7 +610,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                             {"Message", service.Message}
                                         };
                                     }
-                                    else if (service.Response == ServiceResponse.PartialSuccessful)
+                                    else if (service.Response == ServiceResponse.FinishedWithPartialRecord)
                                     {
                                         await DialogService.InvokeDialog<MessageDialogViewModel>(
                                             new MessageDialogViewModel()
@@ -1111,10 +1111,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// <returns>whether the command worked</returns>
         public async Task<JObject> Download(string token, bool extraDownloadOptions, bool addMeta = true)
         {
-            return await DownloadWithCause(token, extraDownloadOptions, addMeta, DownloadCause.User);
+            return await DownloadWithCause(token, extraDownloadOptions, addMeta, DownloadCause.Manual);
         }
         
-        public async Task<JObject> DownloadWithCause(string token, bool extraDownloadOptions, bool addMeta = true, DownloadCause cause = DownloadCause.User)
+        public async Task<JObject> DownloadWithCause(string token, bool extraDownloadOptions, bool addMeta = true, DownloadCause cause = DownloadCause.Manual)
         {
             _logAutoDownload.Write(LogLevel.Debug, "Wanting to download " + token + ".");
 
@@ -1671,7 +1671,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         private void _options_OptionsChanged(object sender, OptionChangeType e)
         {
-            if (e == OptionChangeType.Path)
+            if (e == OptionChangeType.DataFolder)
             {
                 ReadMeterDataPathOption();
             }

@@ -489,7 +489,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     public override async Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion,
                                                                                                 string fromVersion)
     {
-        (UpdateDirection direction, string message) result = (direction: UpdateDirection.Same, message: string.Empty);
+        (UpdateDirection direction, string message) result = (direction: UpdateDirection.SameVersion, message: string.Empty);
         string fromToVersionString = string.Format(Resources.GIDS_fromVersionToVersion, fromVersion, toVersion);
         string cr = Environment.NewLine;
         // The target version comes first. Less means the file is older than the meter, which is a
@@ -503,7 +503,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                                  Resources.GIDS_WARNING_DOWNGRADE_DOWNLOAD_FIRST;
                 break;
             case VerCompare.Equal:
-                result.direction = UpdateDirection.Same;
+                result.direction = UpdateDirection.SameVersion;
                 result.message = string.Format(Resources.GIDS_sameVersionFirmware, fromToVersionString);
 
                 break;
@@ -533,7 +533,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                     // A connection counts as offline if it is an OfflineConnection or its type is
                     // Invalid. SetToOffline switches to the first of these during the reboot.
                     bool conn_is_offline = conn is OfflineConnection ||
-                                           conn.ConnectionType == ConnectionType.Invalid;
+                                           conn.ConnectionType == ConnectionType.eUndefined;
                     //=================================== Begin Update View Section ===================================
                     switch (updated.UpdateStage)
                     {

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Reactive.Subjects;
 using DynamicData;
 
-using static BrireTo.SDK.LorvaDex.Utilities;
 
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Interface;

@@ -115,7 +115,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     this.WhenAnyValue(x => x.FileCountInd)
                         .Subscribe(ind =>
                         {
-                            if (IsActive || AutoDownload.IsAutoDownloadOn(Container?.AutoDownloadDefault ?? DownloadEvent.DownloadEventUnknown))
+                            if (IsActive || AutoDownload.IsAutoDownloadOn(Container?.AutoDownloadDefault ?? DownloadEvent.Default))
                                 FileMgr.TriggerAuto(true);
                         }).DisposeWith(d);
 
@@ -815,7 +815,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Permissions count only for an authenticated user; otherwise the mask is 0.
             var permissionMask = isAuthenticated ? (int?)UserInfo?["Perm"] ?? 0 : 0;
 
-            var isUsb = ConnectionType.UsbSerial == Model.Connection.ConnectionType;
+            var isUsb = ConnectionType.USB == Model.Connection.ConnectionType;
             var isDisableBleSupported = await VersionGreaterOrEqualTo(Model.FirmwareVersion, "1.110").ConfigureAwait(false);
 
             bool result;

@@ -110,7 +110,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
     public override async Task<(UpdateDirection, string)> GetUpdateDirection(string toVersion, string fromVersion)
 
     {
-        var result = (UpdateDirection.Equal, string.Empty);
+        var result = (UpdateDirection.SameVersion, string.Empty);
 
         var fromToVersionString = string.Format(Resources.GIDS_fromVersionToVersion, fromVersion, toVersion);
         const string thresholdVersion = "3.0.6.0"; // last version allowing a downgrade
@@ -131,7 +131,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
 
                 break;
             case VerCompare.Equal:
-                result.Item1 = UpdateDirection.Equal;
+                result.Item1 = UpdateDirection.SameVersion;
                 result.Item2 = string.Format(Resources.GIDS_sameVersionFirmware, fromToVersionString);
                 break;
             case VerCompare.Greater:
@@ -142,7 +142,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 firmCompare = await VersionGreaterLessOrEqualTo(fromVersion, thresholdVersion);
                 if (VerCompare.Greater == fileCompare && VerCompare.Greater != firmCompare)
                 {
-                    result.Item1 = UpdateDirection.VersionTooOld;
+                    result.Item1 = UpdateDirection.InvalidDowngrade;
                     result.Item2 = string.Format(Resources.GIDS_invalidFirmwareDowngrade, thresholdVersion);
                 }
 

@@ -73,7 +73,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 _rebootConnType = Model?.Connection?.ConnectionType ?? default;
 
                 // Only an LDP connection passes update focus to the reboot-complete wait.
-                bool hasUpdateFocus = (ConnectionType.LDP == _rebootConnType);
+                bool hasUpdateFocus = (ConnectionType.LD == _rebootConnType);
 
                 var updateType = FileTypes.GetUpdateType(uft);
 

@@ -174,7 +174,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
             case MultiSelectEvent.DownloadFiles:
                 // A USB connection skips the permission check, and Operator or higher is enough
                 // over other connections.
-                enabled = isUsb || permissions >= UserPermissions.Operator || !IsAuthRequired;
+                enabled = isUsb || permissions >= UserPermissions.User || !IsAuthRequired;
                 MultiSelectWarningTooltip = Resources.GIDS_suppliedCredNotOnMeter;
                 return enabled;
 
@@ -183,7 +183,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 MultiSelectWarningTooltip = supportsAccounts ? Resources.GIDS_suppliedCredNotOnMeter : Resources.GIDS_firmwareUpgradeReqToEnAcct;
                 return enabled;
 
-            case MultiSelectEvent.AddAdminUser:
+            case MultiSelectEvent.NewUser:
                 // A meter with no admin account also enables this, so the first admin can be
                 // added. The await only runs when the earlier checks fail, because ||
                 // short-circuits.

@@ -714,7 +714,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -897,7 +897,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);
@@ -943,7 +943,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -1085,7 +1085,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);
@@ -1127,7 +1127,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -1240,7 +1240,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);

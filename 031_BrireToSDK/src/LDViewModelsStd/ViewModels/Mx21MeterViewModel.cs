@@ -1386,11 +1386,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 result.Add(new JObject()
                 {
-                    { "model", MicModel.Generic.GetDisplayString(true) },
+                    { "model", MicModel.MIC_OTHER.GetDisplayString(true) },
                     { "sens", "-72.0" },
                     { "noise", "64.0" },
                     { "agency", false },
-                    { "micIndex", (int)MicModel.Generic }
+                    { "micIndex", (int)MicModel.MIC_OTHER }
                 });
             }
 
@@ -1620,19 +1620,19 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 {
                     result.Success = false;
                     result.ErrorMsg = result.ErrorMsg.AppendMessage(otherResult.ErrorMsg);
-                    _logProvider.GetLog(LogType.Log).Write(LogLevel.Error, otherResult.ErrorMsg);
+                    _logProvider.GetLog(LogType.GeneralLog).Write(LogLevel.Error, otherResult.ErrorMsg);
                 }
             }
 
             if (extractedFiles.BleValid)
             {
-                var jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.BleApplication,
+                var jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.FwBle1,
                     extractedFiles.PatchOrBleFile, cancellationToken).ConfigureAwait(false);
                 AppendError(jr);
                 // The second BLE file is sent only after the first upload succeeds.
                 if (jr.Success && !string.IsNullOrEmpty(extractedFiles.Bmd360BleFile))
                 {
-                    jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.Bmd360BleApplication,
+                    jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.FwBle2,
                         extractedFiles.Bmd360BleFile, cancellationToken).ConfigureAwait(false);
                     AppendError(jr);
                 }
@@ -1649,12 +1649,12 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
                 if (File.Exists(fwInstallFile))
                 {
-                    var jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.FirmwareInstallDate,
+                    var jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.FwDate,
                         fwInstallFile, cancellationToken).ConfigureAwait(false);
                     AppendError(jr);
                     if (jr.Success)
                     {
-                        jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.ExternalFlash,
+                        jr = await MyModel.UploadUpdateFileAsync(UpdateUploadType.FwImages,
                             extractedFiles.FactoryOrFlashFile, cancellationToken).ConfigureAwait(false);
                         AppendError(jr);
                     }

@@ -443,7 +443,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 UpdateStage = UpdateProgressStage.Initialization;
                 UpdateView = UpdateProgressView.SimpleProgress;
                 UpdateFilePath = GetLatestFirmwareUpdateFilePath();
-                UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Rom);
+                UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
                 UpdateFilePath = ChooseUpdateFile(uft, UpdateFilePath);
                 // The user cancelled or no file was found. This emits one Unit so subscribers
                 // still see the operation finish.
@@ -475,7 +475,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             UpdateView = UpdateProgressView.SimpleProgress;
             UpdateFilePath = GetLatestOptionsUpdateFilePath();
             IObservable<Unit> update;
-            UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.OpUp);
+            UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
             UpdateFilePath = ChooseUpdateFile(uft, UpdateFilePath);
             if (string.IsNullOrEmpty(UpdateFilePath))
             {
@@ -500,7 +500,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             UpdateStage = UpdateProgressStage.Initialization;
             UpdateView = UpdateProgressView.SimpleProgress;
             UpdateFilePath = GetLatestIntEtUpdateFilePath();
-            UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Intt);
+            UpdateFileType uft = FileTypes.GetFileType(Model.MeterType, UpdateType.IntEt);
             UpdateFilePath = ChooseUpdateFile(uft, UpdateFilePath);
             if (string.IsNullOrEmpty(UpdateFilePath))
             {

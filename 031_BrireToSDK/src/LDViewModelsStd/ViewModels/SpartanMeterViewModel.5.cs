@@ -392,7 +392,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 // With no connection type set, the icon is forced to the null meter even when the
                 // alert colour still applies.
-                if (Model.Connection.ConnectionType == ConnectionType.NOT_SET)
+                if (Model.Connection.ConnectionType == ConnectionType.eUndefined)
                     imageId = ImageId.Spartan_Gray;
 
                 if (!string.IsNullOrEmpty(colorResource))
@@ -719,7 +719,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateFilePath = GetLatestFirmwareUpdateFilePath();
                 }
 
-                var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Update);
+                var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
                 UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
 
@@ -779,7 +779,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 UpdateFilePath = GetLatestFirmwareUpdateFilePath();
             }
 
-            var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Update);
+            var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
             UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
 

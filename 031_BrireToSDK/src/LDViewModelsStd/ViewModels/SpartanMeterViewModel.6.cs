@@ -201,7 +201,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // A received lceq reading is what marks the view model as online. This
                             // happens only when a connection type is set. Nothing here sets
                             // IsOnline back to false.
-                            if (!IsOnline && Model.Connection.ConnectionType != ConnectionType.None)
+                            if (!IsOnline && Model.Connection.ConnectionType != ConnectionType.Offline)
                                 IsOnline = true;
                             break;
                         case "lzeq":

@@ -41,19 +41,9 @@ using BrireTo.SDK.MimeMex.Properties;
 
 
 
-using static BrireTo.SDK.LorvaDex.Utilities.StaticUtilities;
-using static BrireTo.SDK.LDConnectionStd.DialogDataProxy.ProxyConnectDialog;
-using static BrireTo.SDK.ObviRa.RegularExp.RegularExpUtilities;
-using static BrireTo.SDK.LorvaDex.Validation.String.StringValidation;
-using static BrireTo.SDK.LorvaDex.Core.DoseUtilities;
-using static BrireTo.SDK.LDConnectionStd.Names.LDPropNames;
-using static BrireTo.SDK.TelvoTec.LDTranslator;
-using static BrireTo.SDK.LDViewModelsStd.Utilities.IsEqualUtilities;
-using static BrireTo.SDK.LDViewModelsStd.Utilities.RunStateUtilities;
 using static System.Array;
 using static System.Console;
 using static System.Diagnostics.Debug;
-using static ReactiveUI.HandyReactiveSubscribers;
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
     public partial class SpartanMeterViewModel : MeterViewModelBase, ISpartanMeterViewModel
@@ -209,7 +199,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                                 // The connection type is set to unknown so the reboot is seen as a
                                 // disconnection rather than a fault.
-                                this.Model.Connection.ConnectionType = ConnectionType.UnKnown;
+                                this.Model.Connection.ConnectionType = ConnectionType.eUndefined;
                                 break;
                         }
 
@@ -284,7 +274,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // throws, and the catch below swallows it, so an empty string is returned.
                     var disconnected =
                         connection is OfflineConnection ||
-                        connection.ConnectionType == ConnectionType.UnKnown;
+                        connection.ConnectionType == ConnectionType.eUndefined;
 
                     if (this.ShowDebug)
                     {

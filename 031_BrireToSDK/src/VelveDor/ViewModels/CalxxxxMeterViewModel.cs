@@ -291,7 +291,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
         return result;
       try {
         // Wifi counts as offline here, the same as no connection or an offline connection.
-        bool isOffline = connection is OfflineConnection || ConnectionType.None == connection?.ConnectionType ||
+        bool isOffline = connection is OfflineConnection || ConnectionType.Offline == connection?.ConnectionType ||
                          ConnectionType.WiFi == connection?.ConnectionType;
         switch (updated.UpdateStage) {
           case UpdateProgressStage.DeviceAcknowledged: {

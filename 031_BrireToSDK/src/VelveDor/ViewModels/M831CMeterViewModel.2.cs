@@ -101,7 +101,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
 
                         // Waits with a limit of 360 for the meter to come back. The Ethernet flag
                         // depends on the connection type saved as _rebootConnType.
-                        if (await ObserveRebootComplete(ConnectionType.Ethernet == _rebootConnType, 360, token))
+                        if (await ObserveRebootComplete(ConnectionType.TCPIP == _rebootConnType, 360, token))
                         {
                             UpdateView = UpdateProgressView.ProgressNormal;
                             UpdateStage = UpdateProgressStage.Done;

@@ -73,11 +73,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             selectedFirmwareOlder = (1 == compareVersionsSemanticBle);
             UpdateDirection direction = (1 == compareVersionsSemanticDfu ? UpdateDirection.Upgrade
-                : (-1 == compareVersionsSemanticDfu ? UpdateDirection.Downgrade : UpdateDirection.Same));
+                : (-1 == compareVersionsSemanticDfu ? UpdateDirection.Downgrade : UpdateDirection.SameVersion));
 
             // A same-version result is still offered as an upgrade when the selected wireless
             // firmware is newer.
-            if (UpdateDirection.Same == direction && selectedFirmwareOlder)
+            if (UpdateDirection.SameVersion == direction && selectedFirmwareOlder)
                 direction = UpdateDirection.Upgrade;
 
             var confirmText = string.Empty;
@@ -88,7 +88,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     confirmText = string.Format(MimeMex.Properties.Resources.GIDS_selectedFirmwareOlderThanCurrent, versionText);
                     break;
 
-                case UpdateDirection.Same:
+                case UpdateDirection.SameVersion:
                     confirmText = string.Format(MimeMex.Properties.Resources.GIDS_selectedFirmwareSameAsCurrent, versionText);
                     break;
 

@@ -281,7 +281,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
             private set {
                 Messenger.Default.Send(new MessagePayload("Downloading", Target?.HeaderText));
                 this.RaiseAndSetIfChanged(ref _downloading, value, nameof(Downloading));
-                LogFileStd.WriteLog($"File Manager Downloading marked as {_downloading}", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"File Manager Downloading marked as {_downloading}", LogType.GeneralLog, LogLevel.Info);
             }
         }
 
@@ -318,18 +318,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 {
                     var settingsPath = provider.GetPathToSetups("spartan");
                     _settingsFileInteraction = new JsonSettingsFileIO(settingsPath, "Spartan Setup", "sps");
-                    _deviceType = DeviceType.Spartan730;
+                    _deviceType = DeviceType.Spartan;
                 }
                 else if (vm.Model.MeterType.IsSpartanLxT())
                 {
                     var settingsPath = provider.GetPathToSetups("X21");
                     _settingsFileInteraction = new JsonSettingsFileIO(settingsPath, "X21 Settings", "sls");
-                    _deviceType = DeviceType.SpartanX;
+                    _deviceType = DeviceType.X21;
                 }
             }
             else if(target is IHvm200MeterViewModel)
             {
-                _deviceType = DeviceType.HVM200;
+                _deviceType = DeviceType.Hvm;
             }
             else if(target is ISlmMeterViewModel)
             {
@@ -520,7 +520,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                                             {"Message", service.Message}
                                         };
                                     }
-                                    else if (service.Response == ServiceResponse.Partial)
+                                    else if (service.Response == ServiceResponse.FinishedWithPartialRecord)
                                     {
                                         await DialogService.InvokeDialog(new MessageDialogViewModel() { Message = service.Message }, null);
                                         Messenger.Default.Send(new MessagePayload("OpenDataFileSuccess", records));
@@ -617,7 +617,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
             // current FileList instead.
             if (Target != null && !Downloading && !FileOpInProgress)
             {
-                LogFileStd.WriteLog($"Good to refresh files from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"Good to refresh files from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                 // Concurrent callers share one TaskCompletionSource, so only one meter and disk
                 // enumeration runs and everyone waits on the same result.
                 lock (Target)
@@ -630,7 +630,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     else
                     {
                         tcs = null;
-                        LogFileStd.WriteLog($"Already have refresh from {Target.Id} in progress.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog($"Already have refresh from {Target.Id} in progress.", LogType.GeneralLog, LogLevel.Info);
                         tsk = _tcs.Task;
                     }
                 }
@@ -641,14 +641,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     Messenger.Default.Send(new MessagePayload("FileListRefresh", subDirName));
                     try
                     {
-                        LogFileStd.WriteLog($"Getting files from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog($"Getting files from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                         // The continuation runs whether or not the meter listing succeeded, so
                         // local files are still merged after a meter error.
                         _ = EnumerateMeterFiles(forceMeterRefresh).ContinueWith(async (meterTask) =>
                         {
                             try
                             {
-                                LogFileStd.WriteLog($"Got files from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                                LogFileStd.WriteLog($"Got files from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                                 try
                                 {
                                     await EnumerateLocalFiles();
@@ -686,21 +686,21 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
             {
                 // Target is read without a null check here, so a null Target throws in this
                 // branch.
-                LogFileStd.WriteLog($"Not going to refresh files from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"Not going to refresh files from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
             }
             return tsk;
         }
 
         private void RefreshFileList()
         {
-            LogFileStd.WriteLog($"Refreshing file cache for {Target.Id}.", LogType.Critical, LogLevel.Info);
+            LogFileStd.WriteLog($"Refreshing file cache for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
             try
             {
                 FileList = (_fileListCache.Count > 0) ? JArray.FromObject(_fileListCache.Values) : new JArray();
-                LogFileStd.WriteLog($"Refreshed file cache for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"Refreshed file cache for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
             } catch (Exception ex) {
                 Console.WriteLine(ex.ToFullExceptionString());
-                LogFileStd.WriteLog($"Error occured while refreshing file cache for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"Error occured while refreshing file cache for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
             }
         }
 
@@ -723,9 +723,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
 
                 if (target is IMeterViewModel vm)
                 {
-                    LogFileStd.WriteLog(() => $"Requesting file list from {Target.Id}. Old list length {_fileListCache.Count}", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog(() => $"Requesting file list from {Target.Id}. Old list length {_fileListCache.Count}", LogType.GeneralLog, LogLevel.Info);
                     var rawList = await target.GetDataFileList();
-                    LogFileStd.WriteLog(() => $"File list from {Target.Id} contains {rawList?.Count ?? 0} file entries.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog(() => $"File list from {Target.Id} contains {rawList?.Count ?? 0} file entries.", LogType.GeneralLog, LogLevel.Info);
                     // The cache is rebuilt from the meter list alone; local-only entries come back
                     // when EnumerateLocalFiles merges the index.
                     _fileListCache.Clear();
@@ -747,7 +747,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                                 node.token += "(Duplicate)";
                             }
                         }
-                        LogFileStd.WriteLog(() => $"After processing file list from {Target.Id}, file list cache now contains {_fileListCache.Count} files.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog(() => $"After processing file list from {Target.Id}, file list cache now contains {_fileListCache.Count} files.", LogType.GeneralLog, LogLevel.Info);
                     }
                 }
             }
@@ -759,7 +759,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
             {
                 if (MeterRoot != null)
                 {
-                    LogFileStd.WriteLog($"Enumerating local files for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Enumerating local files for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
 
                     var subDirName = MeterRoot.Name;
 
@@ -778,13 +778,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
 
                     string folder = (Target is CollectionTabViewModel collTVM && collTVM.Id != 0) ? MeterRoot.FullName : "";
 
-                    LogFileStd.WriteLog($"Updating file index for {Target.Id} in {MeterRoot.FullName}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Updating file index for {Target.Id} in {MeterRoot.FullName}.", LogType.GeneralLog, LogLevel.Info);
                     await _fileManagerModel.IndexDirectoryRecursively(MeterRoot.FullName);
-                    LogFileStd.WriteLog($"Finished file indexing for {Target.Id} in {MeterRoot.FullName}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Finished file indexing for {Target.Id} in {MeterRoot.FullName}.", LogType.GeneralLog, LogLevel.Info);
 
-                    LogFileStd.WriteLog($"Getting file list from index for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Getting file list from index for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                     var fileList = await _fileManagerModel.GetFileList(model, serial, "", folder);
-                    LogFileStd.WriteLog($"Got file list from index for {Target.Id} iterating over the list to merge with the meter's file list.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Got file list from index for {Target.Id} iterating over the list to merge with the meter's file list.", LogType.GeneralLog, LogLevel.Info);
                     // The index can hold several records for one token; only the most recently
                     // modified copy is kept for each token. For example, two copies with the same
                     // token reduce to the newer one.
@@ -825,14 +825,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                             _fileListCache.AddOrUpdate(token, newNode, (s, n) => newNode);
                         }
                     }
-                    LogFileStd.WriteLog(() => $"{_fileListCache.Count(f => f.Value.downloadPercent < 100)} of {_fileListCache.Count} files not fully downloaded.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog(() => $"{_fileListCache.Count(f => f.Value.downloadPercent < 100)} of {_fileListCache.Count} files not fully downloaded.", LogType.GeneralLog, LogLevel.Info);
                 }
                 else
                 {
-                    LogFileStd.WriteLog($"Meter root folder not set for {Target.Id}, can't enumerate local files.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Meter root folder not set for {Target.Id}, can't enumerate local files.", LogType.GeneralLog, LogLevel.Info);
                 }
             } catch (Exception ex) {
-                LogFileStd.WriteLog(ex.Message??"", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog(ex.Message??"", LogType.GeneralLog, LogLevel.Info);
             }
         }
 
@@ -927,7 +927,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
         }
 
         public async Task<JObject> DownloadWithCause(string token, bool extraDownloadOptions, bool addMeta = true, DownloadCause cause = DownloadCause.Automatic) {
-            LogFileStd.WriteLog("Wanting to download " + token + ".", LogType.Critical, LogLevel.Info);
+            LogFileStd.WriteLog("Wanting to download " + token + ".", LogType.GeneralLog, LogLevel.Info);
             JObject resultObj = null;
             try
             {
@@ -946,23 +946,23 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         // waiting.
                         lock (_downloadsToDo)
                         {
-                            LogFileStd.WriteLog("Downloading " + token + ".", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog("Downloading " + token + ".", LogType.GeneralLog, LogLevel.Info);
                             if (_downloadInProgress == null)
                             {
                                 doDownload = true;
                                 _downloadInProgress = fileNode;
-                                LogFileStd.WriteLog("Downloading " + token + " next.", LogType.Critical, LogLevel.Info);
+                                LogFileStd.WriteLog("Downloading " + token + " next.", LogType.GeneralLog, LogLevel.Info);
                             }
                             else
                             {
                                 if (!_downloadsToDo.Any(f => f.token == fileNode.token))
                                 {
-                                    LogFileStd.WriteLog("Enquing " + token + " for download.", LogType.Critical, LogLevel.Info);
+                                    LogFileStd.WriteLog("Enquing " + token + " for download.", LogType.GeneralLog, LogLevel.Info);
                                     _downloadsToDo.Enqueue(fileNode);
                                 }
                                 else
                                 {
-                                    LogFileStd.WriteLog(token + " already enqued for download.", LogType.Critical, LogLevel.Info);
+                                    LogFileStd.WriteLog(token + " already enqued for download.", LogType.GeneralLog, LogLevel.Info);
                                 }
 
                                 // A queued node is flagged as downloading right away so the UI
@@ -1012,11 +1012,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         FileListChanges.Add(JObject.FromObject(fileNode));
                         FileListChangesTimer();
                     } else {
-                        LogFileStd.WriteLog(token + " has already been downloaded.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog(token + " has already been downloaded.", LogType.GeneralLog, LogLevel.Info);
                         resultObj = new JObject() { { "Result", "Already Downloaded" } };
                     }
                 } else {
-                    LogFileStd.WriteLog(token + " isn't a file.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog(token + " isn't a file.", LogType.GeneralLog, LogLevel.Info);
                     resultObj = new JObject() { { "Result", "Token does not represent a file" } };
                 }
             } catch (Exception ex) {
@@ -1036,7 +1036,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 file.filename = CreateDownloadPath.GenerateDownloadFileName(((IHasFiles)vm).FolderPath, vm.Model.MeterType.ToString(), 
                     vm.Model.SerialNumber, file.name, Path.GetExtension(file.filename), file.startDate, file.storage);
                 string localFileName = Path.Combine(MeterRoot.FullName, file.filename);
-                LogFileStd.WriteLog("Downloading " + file.token + " to " + localFileName + ".", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog("Downloading " + file.token + " to " + localFileName + ".", LogType.GeneralLog, LogLevel.Info);
                 file.localFileName = localFileName;
 
                 // Spartan targets get their metadata written into the data file after download, in
@@ -1089,7 +1089,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 // file starts.
                 if (file.onMeter && file.size > size && !file.canceled)
                 {
-                    LogFileStd.WriteLog($"{file.size - size} bytes still to download for {file.token}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"{file.size - size} bytes still to download for {file.token}.", LogType.GeneralLog, LogLevel.Info);
                     // OpenOrCreate with ReadWrite sharing keeps an existing partial file; the
                     // write and close events drive progress and the queue.
                     var stream = new NotifyingFileStream(localFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite,
@@ -1107,11 +1107,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 }
                 else {
                     if (!file.onMeter) {
-                        LogFileStd.WriteLog($"{file.token} not on {Target.Id}.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog($"{file.token} not on {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                         resultObj = new JObject() { { "Result", "File not on meter" } };
                     } else {
                         file.downloaded = size;
-                        LogFileStd.WriteLog($"{file.token} already downloaded (size: {file.size}, downloaded: {size}.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog($"{file.token} already downloaded (size: {file.size}, downloaded: {size}.", LogType.GeneralLog, LogLevel.Info);
                         resultObj = new JObject() { { "Result", "File already downloaded" } };
                     }
                     file.downloading = false; // Downloading already done
@@ -1125,7 +1125,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                             _ = DoDownload(_downloadInProgress, cause);
                         }
                         else {
-                            LogFileStd.WriteLog($"Done downloading from {Target.Id}", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog($"Done downloading from {Target.Id}", LogType.GeneralLog, LogLevel.Info);
                             _downloadInProgress = null;
                             Downloading = false;
                         }
@@ -1138,7 +1138,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     FileListChangesTimer();
                 }
             } else {
-                LogFileStd.WriteLog($"Not connected to {Target.Id}", LogType.Critical, LogLevel.Info);
+                LogFileStd.WriteLog($"Not connected to {Target.Id}", LogType.GeneralLog, LogLevel.Info);
                 resultObj = new JObject() { { "Result", "Unable to download without a meter" } };
             }
 
@@ -1158,7 +1158,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 var file = _downloadInProgress;
 
                 try {
-                    LogFileStd.WriteLog($"{file.name} closed with a length of {file.downloaded}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"{file.name} closed with a length of {file.downloaded}.", LogType.GeneralLog, LogLevel.Info);
 
                     FileInfo fi;
                     fi = new FileInfo(file.localFileName)
@@ -1173,9 +1173,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
 
                     if (e.Failed)
                     {
-                        if (e.Cause == FileEventCause.BadState)
+                        if (e.Cause == FileEventCause.Precondition)
                         {
-                            LogFileStd.WriteLog("Downloading is not allowed at this time, try again later.", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog("Downloading is not allowed at this time, try again later.", LogType.GeneralLog, LogLevel.Info);
                             var messageViewModel = new MessageDialogViewModel()
                             {
                                 Button = LDMessageBoxButton.OK,
@@ -1199,7 +1199,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         file.Tries++;
                         if (file.Tries <= 3)
                         {
-                            LogFileStd.WriteLog($"Retrying to download {file.name} since it failed at {file.downloadPercent}%.", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog($"Retrying to download {file.name} since it failed at {file.downloadPercent}%.", LogType.GeneralLog, LogLevel.Info);
                             lock (_downloadsToDo)
                             {
                                 _downloadsToDo.Enqueue(file);
@@ -1208,7 +1208,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                             return;
                         }
 
-                        LogFileStd.WriteLog("Giving up trying to download " + file.name + ".", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog("Giving up trying to download " + file.name + ".", LogType.GeneralLog, LogLevel.Info);
                         return;
                     }
 
@@ -1219,7 +1219,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     ExportCsv = _options.Get($"Options", "ExportFilesToCsv", false);
                     ExportSoundRecords = _options.Get($"Options", "ExportSoundRecords", false);
 
-                    LogFileStd.WriteLog("Performing post download operations on " + file.name + ".", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog("Performing post download operations on " + file.name + ".", LogType.GeneralLog, LogLevel.Info);
                     if (win && file.downloadPercent >= 100)
                     {
                         if (Target is SpartanMeterViewModelBase)
@@ -1257,11 +1257,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     // download still lets the queue move on.
                     lock (_downloadsToDo)
                     {
-                        LogFileStd.WriteLog($"Got lock to be set for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                        LogFileStd.WriteLog($"Got lock to be set for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
 
                         if (_downloadsToDo.Count > 0)
                         {
-                            LogFileStd.WriteLog($"Proceeding to download next file (of {_downloadsToDo.Count}) for {Target.Id}.", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog($"Proceeding to download next file (of {_downloadsToDo.Count}) for {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                             _downloadInProgress = _downloadsToDo.Dequeue();
                             // _lastCause is reused because the close event does not carry the
                             // cause that started this chain of downloads.
@@ -1269,7 +1269,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         }
                         else
                         {
-                            LogFileStd.WriteLog($"No more files to download from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                            LogFileStd.WriteLog($"No more files to download from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                             _downloadInProgress = null;
                             DownloadsComplete?.Invoke(this, Target.Id);
                             Downloading = false;
@@ -1302,7 +1302,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     _fileListCache[file.token] = file;
                     RefreshFileList();
 
-                    LogFileStd.WriteLog($"Successfully finished closing {file.name} (from {Target.Id}.", LogType.Critical, LogLevel.Info);
+                    LogFileStd.WriteLog($"Successfully finished closing {file.name} (from {Target.Id}.", LogType.GeneralLog, LogLevel.Info);
                 }
             }
         }
@@ -1346,14 +1346,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                         FileListChangesTimer();
                     }
                     LastDownloadBlockTime = DateTime.Now;
-                    LogFileStd.WriteLog(() => $"Wrote {e.Size} bytes ({fileNode.downloadPercent}%) to {file.Name}.", LogType.Critical, LogLevel.DebugHigh);
+                    LogFileStd.WriteLog(() => $"Wrote {e.Size} bytes ({fileNode.downloadPercent}%) to {file.Name}.", LogType.GeneralLog, LogLevel.DebugHigh);
                 }
             }
         }
 
         private void _options_OptionsChanged(object sender, OptionChangeType e)
         {
-            if(e == OptionChangeType.MeterDataPath)
+            if(e == OptionChangeType.DataFolder)
             {
                 ReadMeterDataPathOption();
             }

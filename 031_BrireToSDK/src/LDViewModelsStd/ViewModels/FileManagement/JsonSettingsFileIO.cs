@@ -200,7 +200,7 @@ public class JsonSettingsFileIO : ISettingsFileIO
                 JObject measProps = setupJson?.Value<JObject>("MeasProps")!;
                 // Spartan devices also drop microphone, modem and alarm fields, and have their
                 // period times normalized.
-                if (deviceType == DeviceType.Type_Spartan)
+                if (deviceType == DeviceType.Spartan)
                 {
                     if (sysProps is not null)
                     {
