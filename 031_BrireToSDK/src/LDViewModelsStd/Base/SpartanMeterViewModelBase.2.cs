@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
+using ReactiveUI;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -843,9 +844,26 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             return MyModel?.GetCalibrationHistory(startRecord, endRecord);
         }
 
-        public virtual Task<JObject> AcceptCal()
+        public virtual Task<JObject> AcceptCal(YesNo accept = default)
         {
-            return MyModel?.AcceptCalibration();
+            return MyModel?.AcceptCalibration(accept);
+        }
+
+        public virtual Task<JObject> StartCalCheck()
+        {
+            return MyModel?.StartCalCheck();
+        }
+
+        public virtual Task BuzzHaptics(bool longPress)
+        {
+            return MyModel?.BuzzHaptics(longPress) ?? Task.CompletedTask;
+        }
+
+        private bool _formatCmdInProgress;
+        public bool FormatCmdInProgress
+        {
+            get => _formatCmdInProgress;
+            set => this.RaiseAndSetIfChanged(ref _formatCmdInProgress, value);
         }
 
         public virtual Task<JObject> UpdateCalHistory(bool getAll)

@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
-	public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel<T> where T : class, ISpartanMeterModel
+	public abstract partial class SpartanMeterViewModelBase<T> : MeterViewModelBase, ISpartanMeterViewModel where T : class, ISpartanMeterModel
 	{
 		protected async Task CreatePanelSub()
 		{

@@ -15,6 +15,8 @@ using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.SyleTo;
 using Splat;
+using ReactiveUI;
+using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Interface;
@@ -514,4 +516,298 @@ public partial class DevicePanelViewModel
 
         return result;
     }
+
+    #region Messages and confirmations
+
+    public Task<LDMessageBoxResult> ShowMessageDialog(MessageDialogViewModel mdvm)
+    {
+        return InvokeDialog(mdvm);
+    }
+
+    /// <summary>
+    /// An empty title is replaced by one chosen from the image, as the tab view models do.
+    /// </summary>
+    public Task<LDMessageBoxResult> ShowMessageAsync(string title, string message,
+        LDMessageBoxButton button = LDMessageBoxButton.OK, LDMessageBoxImage image = LDMessageBoxImage.Information)
+    {
+        if (string.IsNullOrEmpty(title))
+        {
+            title = image switch
+            {
+                LDMessageBoxImage.Error => "Error",
+                LDMessageBoxImage.Question => "Question",
+                LDMessageBoxImage.Warning => "Warning",
+                LDMessageBoxImage.Information => "Info",
+                _ => string.Empty
+            };
+        }
+        return ShowMessageDialog(new MessageDialogViewModel { Title = title, Message = message, Button = button, Image = image });
+    }
+
+    public Task<LDMessageBoxResult> ShowInfoMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Information);
+
+    public Task<LDMessageBoxResult> ShowWarningMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Warning);
+
+    public Task<LDMessageBoxResult> ShowErrorMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Error);
+
+    /// <summary>
+    /// The answer is read as the interaction's handler gives it; with no handler, or one that has
+    /// not answered when Subscribe returns, the answer is false (as UpdateMeterDialogViewModel
+    /// reads its own confirmation).
+    /// </summary>
+    private static bool AskInteraction(Interaction<string, bool> interaction, string msg)
+    {
+        var result = false;
+        try
+        {
+            interaction.Handle(msg).Subscribe(b => result = b);
+        }
+        catch (UnhandledInteractionException<string, bool> ex)
+        {
+            _ = ex.ToFullExceptionString();
+        }
+        return result;
+    }
+
+    public bool ShowConfirmUpdateDirection(string msg) => AskInteraction(ConfirmUpdateDirection, msg);
+
+    public bool ShowConfirmUpdateStopsMeter(string msg) => AskInteraction(ConfirmUpdateStopsMeter, msg);
+
+    public bool ShowConfirmAgencyUpdate(string msg) => AskInteraction(ConfirmAgencyUpdate, msg);
+
+    public bool ShowMessageNoResponse(string msg) => AskInteraction(DisplayMessageNoResponse, msg);
+
+    public async Task<bool> ShowConfirmUpdateDfuMeter(string msg)
+    {
+        try
+        {
+            return await ConfirmUpdateDfuMeter.Handle(msg);
+        }
+        catch (UnhandledInteractionException<string, bool> ex)
+        {
+            _ = ex.ToFullExceptionString();
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The shared open-file interaction answers when a view handles it; otherwise the dialog
+    /// service shows the picker and the same view model, holding the choice, is returned.
+    /// </summary>
+    public async Task<OpenFileDialogViewModel> ShowOpenFileDialog(OpenFileDialogViewModel ofvm)
+    {
+        try
+        {
+            return await SharedInteractions.ShowOpenFileDialog.Handle(ofvm);
+        }
+        catch (UnhandledInteractionException<OpenFileDialogViewModel, OpenFileDialogViewModel>)
+        {
+            await InvokeFile(ofvm).ConfigureAwait(false);
+            return ofvm;
+        }
+    }
+
+    /// <summary>
+    /// Deferred, so nothing is shown until the result is subscribed. The shared interaction shows
+    /// the error when a view handles it; otherwise an error box shows the exception text.
+    /// </summary>
+    public IObservable<Unit> ShowUnhandledException(Exception ex)
+    {
+        return Observable.Defer(() => SharedInteractions.UnhandledException.Handle(ex))
+            .Catch<Unit, UnhandledInteractionException<Exception, Unit>>(_ =>
+                Observable.FromAsync(() => ShowErrorMessageAsync(Resources.GIDS_ERROR, ex.ToFullExceptionString()))
+                    .Select(_ => Unit.Default));
+    }
+
+    #endregion Messages and confirmations
+
+    #region Meter list membership
+
+    /// <summary>
+    /// An excluded meter is left out of the monitored endpoints and the connection service stops
+    /// watching it; IncludeMeter undoes both.
+    /// </summary>
+    public async Task ExcludeMeter(int id)
+    {
+        DeviceSource?.Excluded?.Add(id);
+        await _connectionService.Exclude(id).ConfigureAwait(false);
+    }
+
+    public async Task ExcludeMeter(IEnumerable<int> ids)
+    {
+        var list = ids.ToList();
+        foreach (var id in list)
+        {
+            DeviceSource?.Excluded?.Add(id);
+        }
+        await _connectionService.Exclude(list).ConfigureAwait(false);
+    }
+
+    public async Task IncludeMeter(int id)
+    {
+        DeviceSource?.Excluded?.Remove(id);
+        await _connectionService.Include(id).ConfigureAwait(false);
+    }
+
+    public async Task IncludeMeters(IEnumerable<int> ids)
+    {
+        var list = ids.ToList();
+        foreach (var id in list)
+        {
+            DeviceSource?.Excluded?.Remove(id);
+        }
+        await _connectionService.Include(list).ConfigureAwait(false);
+    }
+
+    public Task QueryUdp() => _connectionService.QueryUdp();
+
+    /// <summary>
+    /// The collection that holds the meter in the panel tree: its parent, or the meters tab when
+    /// it has none.
+    /// </summary>
+    public CollectionTabViewModel GetMeterParent(IMeterViewModel mvm)
+    {
+        if (mvm == null)
+        {
+            return null;
+        }
+        return (mvm as ITabViewModel)?.Parent as CollectionTabViewModel ?? TabHeaderList[0];
+    }
+
+    /// <summary>
+    /// Null when no view model has that id.
+    /// </summary>
+    public CollectionTabViewModel GetMeterParent(int meterId)
+    {
+        return ViewModelDictionary.TryGetValue(meterId, out IMeterViewModel mvm) ? GetMeterParent(mvm) : null;
+    }
+
+    private void RemoveFromTabHeaderList(IMeterViewModel mvm)
+    {
+        if (mvm is ITabViewModel tab)
+        {
+            GetMeterParent(mvm)?.Items.Remove(tab);
+        }
+    }
+
+    /// <summary>
+    /// Index -1 (or any index past the end) appends; the change runs on the UI thread.
+    /// </summary>
+    private Task InsertIntoTabHeaderList(IMeterViewModel mvm, IList<ITabViewModel> items, int index = -1)
+    {
+        return _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            if (mvm is not ITabViewModel tab || items == null || items.Contains(tab))
+            {
+                return;
+            }
+            if (index < 0 || index >= items.Count)
+            {
+                items.Add(tab);
+            }
+            else
+            {
+                items.Insert(index, tab);
+            }
+        });
+    }
+
+    /// <summary>
+    /// A hidden meter stays known but leaves the panel and is no longer monitored.
+    /// </summary>
+    public void HideMeter(IMeterViewModel mvm)
+    {
+        if (mvm == null)
+        {
+            return;
+        }
+        var entry = DeviceSource.GetEntry(mvm.Id);
+        if (entry != null)
+        {
+            entry.Hidden = true;
+        }
+        _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(mvm));
+        _connectionService.Hide(mvm.Id).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// The meter shows again in the collection of its project (the meters tab for project 0).
+    /// </summary>
+    public async Task UnhideMeter(int id)
+    {
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            entry.Hidden = false;
+        }
+        await _connectionService.Unhide(id).ConfigureAwait(false);
+        if (ViewModelDictionary.TryGetValue(id, out IMeterViewModel mvm))
+        {
+            var items = GetMeterCollectionById(entry?.ProjectId ?? 0) ?? TabHeaderList[0].Items;
+            await InsertIntoTabHeaderList(mvm, items).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The meter leaves the panel, the view model list and the store, and the connection service
+    /// forgets it.
+    /// </summary>
+    public async Task ForgetMeter(int id)
+    {
+        if (ViewModelDictionary.TryRemove(id, out IMeterViewModel mvm))
+        {
+            await _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(mvm)).ConfigureAwait(false);
+        }
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            DeviceSource.Remove(entry);
+        }
+        await _connectionService.Forget(id).ConfigureAwait(false);
+    }
+
+    public void RenameDevice(int id, string newName)
+    {
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            entry.Nickname = newName;
+        }
+        _connectionService.SetNickname(id, newName).SafeFireAndForget();
+    }
+
+    public void UpdateTCPSettings(int id, string host, ushort port, bool? secure, bool fixedSite)
+    {
+        _connectionService.ChangeTcpSettings(id, host, port, secure, fixedSite).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// A null autoDelete keeps the entry's current delete-stale-files setting.
+    /// </summary>
+    public async Task SetAutoDownload(int id, DownloadEvent autoDownload, bool? autoDelete = default(bool?))
+    {
+        var entry = DeviceSource.GetEntry(id);
+        var delete = autoDelete ?? entry?.DeleteStaleFiles ?? false;
+        await _connectionService.SetAutoDownload(id, autoDownload, delete).ConfigureAwait(false);
+    }
+
+    public void ClearSelectedDevice()
+    {
+        SelectedDevice = null;
+    }
+
+    /// <summary>
+    /// The key is the model (or header text) followed by the serial number, as the meter keys of
+    /// the panel are built.
+    /// </summary>
+    public string CreateKey(string modelOrHdrTxt, string serNum = "")
+    {
+        return MeterKeyProvider.GetMeterKey(modelOrHdrTxt, serNum);
+    }
+
+    #endregion Meter list membership
 }
+

@@ -495,11 +495,28 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return response;
         }
 
-        public Task<JObject> AcceptCal()
+        public Task<JObject> AcceptCal(YesNo accept = default)
         {
-            Task<JObject> response = MyModel.AcceptCalibration();
+            Task<JObject> response = MyModel.AcceptCalibration(accept);
 
             return response;
+        }
+
+        public Task<JObject> StartCalCheck()
+        {
+            return MyModel.StartCalCheck();
+        }
+
+        public Task BuzzHaptics(bool longPress)
+        {
+            return MyModel.BuzzHaptics(longPress);
+        }
+
+        private bool _formatCmdInProgress;
+        public bool FormatCmdInProgress
+        {
+            get => _formatCmdInProgress;
+            set => this.RaiseAndSetIfChanged(ref _formatCmdInProgress, value);
         }
 
         public Task<JObject> GetLastCalibration()
