@@ -13,6 +13,7 @@ using BrireTo.SDK.LDConnectionStd.Base;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.MimeMex.Properties;
+using Resources = BrireTo.SDK.MimeMex.Properties.Resources;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

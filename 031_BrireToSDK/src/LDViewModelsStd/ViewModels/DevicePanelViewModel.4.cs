@@ -11,6 +11,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.SyleTo;
@@ -809,5 +810,85 @@ public partial class DevicePanelViewModel
     }
 
     #endregion Meter list membership
+
+    #region Updating meters
+
+    /// <summary>
+    /// The meter joins the list of meters being updated, which raises IsAnyMeterUpdateInProgress.
+    /// </summary>
+    public Task AddUpdatingMeter(UpdateMeter updateMeter)
+    {
+        if (updateMeter != null && !UpdatingMeters.Contains(updateMeter))
+        {
+            UpdatingMeters.Add(updateMeter);
+        }
+        IsAnyMeterUpdateInProgress = UpdatingMeters.Any();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Asks the main window to close the meter's tab; quietly closes it without asking the user.
+    /// </summary>
+    public void SendCloseMeterTab(IMeterViewModel mvm, bool quietly = false)
+    {
+        WeakReferenceMessenger.Default.Send(new MessagePayload(quietly ? Messages.CloseMeterTabQuietly : Messages.CloseMeterTab, mvm));
+    }
+
+    private static string GetMultiMeterFirmwareUpdateKey(IMeterViewModel mvm) => mvm?.Model?.ModelKey ?? string.Empty;
+
+    /// <summary>
+    /// True while a multi-meter firmware batch runs and this meter is part of it.
+    /// </summary>
+    public bool IsMultiMeterFirmwareUpdateActiveFor(IMeterViewModel mvm)
+    {
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            return _multiMeterFirmwareUpdateBatchActive
+                && _multiMeterFirmwareUpdateBatchResults.ContainsKey(GetMultiMeterFirmwareUpdateKey(mvm));
+        }
+    }
+
+    /// <summary>
+    /// A meter in a running batch reports its result in the batch summary, not in its own dialog.
+    /// </summary>
+    private bool ShouldSuppressMultiMeterFirmwareUpdateDialog(IMeterViewModel mvm) => IsMultiMeterFirmwareUpdateActiveFor(mvm);
+
+    /// <summary>
+    /// The first completed result of a meter is kept; later reports for it change nothing.
+    /// </summary>
+    private void RecordMultiMeterFirmwareUpdateResult(IMeterViewModel mvm, bool success, string message, UpdateMeter updated)
+    {
+        var key = GetMultiMeterFirmwareUpdateKey(mvm);
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            if (!_multiMeterFirmwareUpdateBatchResults.TryGetValue(key, out var result))
+            {
+                result = new MultiMeterFirmwareUpdateResult();
+                _multiMeterFirmwareUpdateBatchResults[key] = result;
+            }
+            if (result.Completed)
+            {
+                return;
+            }
+            result.Meter = mvm;
+            result.Completed = true;
+            result.Success = success;
+            result.Message = message ?? string.Empty;
+            result.ModelName = GetMultiMeterFirmwareUpdateModelName(mvm);
+            result.SerialNumber = mvm?.Model?.SerialNumber ?? updated?.SerialNumber ?? string.Empty;
+            result.FromVersion = FirstNonEmpty(result.FromVersion, updated?.OldVersion);
+            result.ToVersion = FirstNonEmpty(result.ToVersion, updated?.NewVersion);
+        }
+    }
+
+    private MultiMeterFirmwareUpdateResult GetMultiMeterFirmwareUpdateResult(IMeterViewModel mvm)
+    {
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            return _multiMeterFirmwareUpdateBatchResults.TryGetValue(GetMultiMeterFirmwareUpdateKey(mvm), out var result) ? result : null;
+        }
+    }
+
+    #endregion Updating meters
 }
 

@@ -11,6 +11,7 @@ using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.ObviRa.Interface;
+using IZippedFirmwareFile = BrireTo.SDK.LDViewModelsStd.Interface.IZippedFirmwareFile;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;

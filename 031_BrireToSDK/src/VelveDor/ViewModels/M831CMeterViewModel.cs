@@ -18,6 +18,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex;
+using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
