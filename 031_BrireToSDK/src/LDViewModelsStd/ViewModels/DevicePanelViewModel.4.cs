@@ -139,7 +139,7 @@ public partial class DevicePanelViewModel
 
             if (!IsAnyMeterUpdateInProgress)
             {
-                RestoreMultiSelectDefaults(MultiSelectEvent.Firmware);
+                RestoreMultiSelectDefaults(MultiSelectEvent.FirmwareUpdate);
                 UpdateKind = UpdateKind.None;
             }
         }
@@ -288,7 +288,7 @@ public partial class DevicePanelViewModel
                     IsAnyMeterUpdateInProgress = UpdatingMeters.Any();
                     if(!IsAnyMeterUpdateInProgress)
                     {
-                        RestoreMultiSelectDefaults(MultiSelectEvent.Firmware);
+                        RestoreMultiSelectDefaults(MultiSelectEvent.FirmwareUpdate);
                         UpdateKind = UpdateKind.None;
                     }
                     mvm.OnOptionUploadFinished(success);

@@ -1,6 +1,7 @@
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
@@ -17,7 +18,7 @@ using System.Threading.Tasks;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
-   public class Hvm100MeterViewModel : HvmMeterViewModel, IHvm100MeterViewModel
+   public class Hvm100MeterViewModel : HvmMeterViewModelBase, IHvm100MeterViewModel
    {
       #region --- public Member Variables ---
 
@@ -25,18 +26,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
       /// Creates the view model without a device container; the returned task completes only after
       /// initialization has finished.
       /// </summary>
-      public static Task<Hvm100MeterViewModel> FactoryCreateAsync(IMeterModel model)
+      public static Task<Hvm100MeterViewModel> FactoryCreateAsync(IMeterModel model, ICommonUtilities commonUtilities)
       {
-         return FactoryCreateAsync(model, null);
+         return FactoryCreateAsync(model, commonUtilities, null);
       }
 
       /// <summary>
       /// The constructor starts initialization, and this awaits it, so callers get an instance
       /// whose base setup and activation hook are in place.
       /// </summary>
-      public static Task<Hvm100MeterViewModel> FactoryCreateAsync(IMeterModel model, IDeviceContainer container)
+      public static Task<Hvm100MeterViewModel> FactoryCreateAsync(IMeterModel model, ICommonUtilities commonUtilities, IDevicePanelViewModel container)
       {
-         var myself = new Hvm100MeterViewModel(model, container);
+         var myself = new Hvm100MeterViewModel(model, commonUtilities, container);
          return myself.FactoryInitializeAsync();
       }
 
@@ -79,13 +80,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
       #region --- Construction ---
 
-      public Hvm100MeterViewModel(IMeterModel model)
-         : this(model, null)
+      public Hvm100MeterViewModel(IMeterModel model, ICommonUtilities commonUtilities)
+         : this(model, commonUtilities, null)
       {
       }
 
-      public Hvm100MeterViewModel(IMeterModel model, IDeviceContainer container)
-         : base(model, container)
+      public Hvm100MeterViewModel(IMeterModel model, ICommonUtilities commonUtilities, IDevicePanelViewModel container)
+         : base(model, commonUtilities, container)
       {
          _disposables = new CompositeDisposable();
 
@@ -161,9 +162,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
          return Task.CompletedTask;
       }
 
-      public override Task<string> EvaluateUpdateSuccess(UpdateMeter updated)
+      public override Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
       {
-         return Task.FromResult(string.Empty);
+         return Task.FromResult((true, string.Empty));
       }
       #endregion
 

@@ -560,7 +560,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public override IObservable<Unit> OnOptionsUpdate()
         {
-            UpdateType = UpdateType.Option;
+            UpdateType = UpdateType.Options;
             if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.USB && !MyModel.IsRecoveryImageSet)
             {
                 UpdateRequiresLogin = true;
@@ -634,7 +634,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 case UpdateType.Firmware:
                     await UpdateMeterAsync(UpdateFilePath, UpdateFileType.Firmware, cToken).ConfigureAwait(false);
                     break;
-                case UpdateType.Option:
+                case UpdateType.Options:
                     await KeyGenOptionUpdateAsync(UpdateFilePath, UpdateFileType.Options, cToken).ConfigureAwait(false);
                     break;
                 case UpdateType.IntEt:

@@ -67,7 +67,7 @@ public class ProjectTabViewModel : CollectionTabViewModel, IProjectViewModel
 
         Nickname = ""; // Indicate no Nickname
 
-        TabType = TabType.Projects;
+        TabType = TabType.Project;
 
         // Context menu item icon properties
         ContextMenuIcon = ImageId.ProjectEdit;

@@ -103,7 +103,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         {
                             um = new UpdateMeter(this, UpdateType.Firmware)
                             {
-                                OldVersion = MungeDfuBleVersions(Model.FirmwareVersion, MyModel.BleFWVersion),
+                                OldVersion = MungeDfuBleVersions(Model.FirmwareVersion, MyModel.BleFwVersion),
                                 NewVersion = MungeDfuBleVersions(newVersion, newFirmware),
                                 UpdateStage = UpdateStage
                             };

@@ -61,11 +61,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             // Load the wireless version once if the meter hasn't reported it, so the comparison
             // below has a value to use.
-            if (MyModel.BleFWVersion == null)
+            if (MyModel.BleFwVersion == null)
                 await MyModel.RefreshStatus(StatusInfo.Status);
 
             var compareVersionsSemanticDfu = MyModel.CompareVersions(dfuVersion, Model.FirmwareVersion);
-            var compareVersionsSemanticBle = MyModel.CompareVersions(bleVersion, MyModel.BleFWVersion);
+            var compareVersionsSemanticBle = MyModel.CompareVersions(bleVersion, MyModel.BleFwVersion);
             // When the main versions are equal, the wireless comparison decides the direction. For
             // example, main 1.2 vs 1.2 and wireless 2.1 vs 2.0 gives 1, an upgrade.
             if (0 == compareVersionsSemanticDfu)
