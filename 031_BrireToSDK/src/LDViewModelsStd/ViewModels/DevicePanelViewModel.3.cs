@@ -191,11 +191,6 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                   }
             }
 
-            /// <summary>
-            /// The Synchronized attribute locks only the synchronous part of this async method, up
-            /// to its first await, not the whole activation.
-            /// </summary>
-            [MethodImpl(MethodImplOptions.Synchronized)]
             private async Task ActivateMeter(ILDConnection conn, string nickname = null, ICollectionViewModel parent = null, int insertIndex = -1)
             {
                   try
@@ -478,7 +473,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             public void BackupTabHeaderList()
             {
-                  _ = _projectList.WriteAsJson(ProjectSource);
+                  _projectList.WriteAsJson(ProjectSource);
                   _connectionService?.SerializeKnownMeters();
             }
 

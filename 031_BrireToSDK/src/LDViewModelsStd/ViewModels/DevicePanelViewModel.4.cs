@@ -890,5 +890,141 @@ public partial class DevicePanelViewModel
     }
 
     #endregion Updating meters
+
+    #region Projects
+
+    /// <summary>
+    /// Keeps the saved entry in step with the project tab: its name, expansion and parent project.
+    /// </summary>
+    public void UpdateProjectEntry(ProjectTabViewModel project)
+    {
+        var entry = project == null ? null : GetProject(project.Id);
+        if (entry == null)
+        {
+            return;
+        }
+        entry.Name = project.HeaderText;
+        entry.IsExpanded = project.IsExpanded;
+        entry.ParentId = (project.Parent as ProjectTabViewModel)?.Id ?? 0;
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    public void RenameProject(ProjectTabViewModel project, string newName)
+    {
+        var entry = project == null ? null : GetProject(project.Id);
+        if (entry == null)
+        {
+            return;
+        }
+        entry.Name = newName;
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    /// <summary>
+    /// The project leaves the panel and the saved list; the meters it held go back to the meters
+    /// tab, so none is lost with it.
+    /// </summary>
+    public async Task RemoveProject(ProjectTabViewModel project)
+    {
+        if (project == null)
+        {
+            return;
+        }
+        var meters = project.Items.OfType<IMeterViewModel>().ToList();
+        foreach (var mvm in meters)
+        {
+            var entry = DeviceSource.GetEntry(mvm.Id);
+            if (entry != null)
+            {
+                entry.ProjectId = 0;
+            }
+            await _connectionService.MoveItem(mvm.Id, 0, -1).ConfigureAwait(false);
+        }
+        await _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            foreach (var mvm in meters)
+            {
+                project.Items.Remove((ITabViewModel)mvm);
+                ((ITabViewModel)mvm).Parent = TabHeaderList[0];
+                TabHeaderList[0].Items.Add((ITabViewModel)mvm);
+            }
+            (project.Parent as CollectionTabViewModel ?? TabHeaderList[1]).Items.Remove(project);
+        }).ConfigureAwait(false);
+        _projectList.RemoveAll(p => p.Id == project.Id);
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    #endregion Projects
+
+    #region Moving items
+
+    /// <summary>
+    /// Dropped on a collection, the meter goes to its end; dropped on a meter, it goes just before
+    /// that meter in the same collection. The known-meter list follows with the meter's project
+    /// (0 for the meters tab).
+    /// </summary>
+    public void MoveMeter(ITabViewModel sourceVm, ITabViewModel targetVm)
+    {
+        if (sourceVm is not IMeterViewModel mvm || targetVm == null || sourceVm == targetVm)
+        {
+            return;
+        }
+        var targetCollection = targetVm as CollectionTabViewModel ?? targetVm.Parent as CollectionTabViewModel ?? TabHeaderList[0];
+        var projectId = targetCollection is ProjectTabViewModel ? targetCollection.Id : 0;
+        var targetId = targetVm is IMeterViewModel ? targetVm.Id : -1;
+
+        GetMeterParent(mvm)?.Items.Remove(sourceVm);
+        var index = targetId >= 0 ? targetCollection.Items.IndexOf(targetVm) : -1;
+        if (index < 0)
+        {
+            targetCollection.Items.Add(sourceVm);
+        }
+        else
+        {
+            targetCollection.Items.Insert(index, sourceVm);
+        }
+        sourceVm.Parent = targetCollection;
+
+        var entry = DeviceSource.GetEntry(mvm.Id);
+        if (entry != null)
+        {
+            entry.ProjectId = projectId;
+        }
+        _connectionService.MoveItem(mvm.Id, projectId, targetId).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// With insideIfPossible and a project as target, the project becomes the target's last child;
+    /// otherwise it is placed just before the target in the target's collection. The saved
+    /// project list is rewritten in the new order.
+    /// </summary>
+    public void MoveProject(IProjectViewModel sourceVm, ITabViewModel targetVm, bool insideIfPossible)
+    {
+        if (sourceVm is not ProjectTabViewModel project || targetVm == null || sourceVm == targetVm)
+        {
+            return;
+        }
+        var inside = insideIfPossible && targetVm is ProjectTabViewModel;
+        var targetCollection = inside
+            ? (CollectionTabViewModel)targetVm
+            : targetVm.Parent as CollectionTabViewModel ?? TabHeaderList[1];
+
+        (project.Parent as CollectionTabViewModel ?? TabHeaderList[1]).Items.Remove(project);
+        var index = inside ? -1 : targetCollection.Items.IndexOf(targetVm);
+        if (index < 0)
+        {
+            targetCollection.Items.Add(project);
+        }
+        else
+        {
+            targetCollection.Items.Insert(index, project);
+        }
+        project.Parent = targetCollection;
+
+        UpdateProjectEntry(project);
+        UpdateProjectList(targetCollection);
+    }
+
+    #endregion Moving items
 }
 

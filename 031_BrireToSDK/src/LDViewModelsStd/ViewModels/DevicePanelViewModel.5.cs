@@ -113,7 +113,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             }
 
             // The saved list is rewritten on every call, even when no project moved.
-            _projectList.WriteAsJson(ProjectSource: ProjectSource);
+            _projectList.WriteAsJson(ProjectSource);
         }
 
         #region Dispose

@@ -308,7 +308,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// that collection tears down all of them together.
         /// </summary>
         protected SpartanMeterViewModelBase(IMeterModel model, ICommonUtilities commonUtilities,
-            IDeviceContainer container) : base(model, commonUtilities, container)
+            IDevicePanelViewModel container) : base(model, commonUtilities, container)
         {
             // Must exist before the try block, since every DisposeWith call inside depends on it.
             _disposables = new CompositeDisposable();
