@@ -50,11 +50,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               // show-all choice. Any other tab is only unhidden in the view.
                               if (vm == TabHeaderList[0])
                               {
-                                    _ = _options.Set("Options", "HideInactiveInMeters", rvalue: false);
+                                    _options.Set("Options", "HideInactiveInMeters", false);
                               }
                               else if (vm == TabHeaderList[1])
                               {
-                                    _ = _options.Set("Options", "HideInactiveInProjects", rvalue: false);
+                                    _options.Set("Options", "HideInactiveInProjects", false);
                               }
                               SetHideInactive(vm, false);
                         });

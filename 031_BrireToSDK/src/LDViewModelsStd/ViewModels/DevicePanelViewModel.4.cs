@@ -1026,5 +1026,24 @@ public partial class DevicePanelViewModel
     }
 
     #endregion Moving items
+
+    /// <summary>
+    /// Stores a collection's new order: the saved project list follows the project tabs, and each
+    /// meter is placed in the known-meter list just before the meter that now follows it.
+    /// </summary>
+    private async Task WriteSorting(CollectionTabViewModel vm)
+    {
+        if (vm == null)
+        {
+            return;
+        }
+        UpdateProjectList(vm);
+        var projectId = vm is ProjectTabViewModel ? vm.Id : 0;
+        var meters = vm.Items.OfType<IMeterViewModel>().ToList();
+        for (int i = meters.Count - 2; i >= 0; i--)
+        {
+            await _connectionService.MoveItem(meters[i].Id, projectId, meters[i + 1].Id).ConfigureAwait(false);
+        }
+    }
 }
 
