@@ -86,4 +86,20 @@ public class LorvaDexRecordsTests
         Assert.Equal(600u, rec.RunTimeSeconds);
         Assert.Equal(2u, rec.OverloadCount);
     }
+
+    [Fact]
+    public void BinarySerialize_persists_certificate_list_and_reads_it_back()
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+#pragma warning disable CS0612
+            Assert.True(File.Create(path).BinarySerialize(new List<byte[]> { new byte[] { 1, 2, 250 }, new byte[] { 7 } }));
+            var back = File.OpenRead(path).BinaryDeserialize<List<byte[]>>();
+#pragma warning restore CS0612
+            Assert.Equal(new[] { new byte[] { 1, 2, 250 }, new byte[] { 7 } }, back);
+        }
+        finally { File.Delete(path); }
+    }
 }
+

@@ -29,7 +29,7 @@ namespace BrireTo.SDK.ObviRa.Base
 		public async Task<IMeterModel?> GetMeterModelAsync(ILDConnection conn)
 		{
 			IMeterModel? model = null;
-			// Only the M730/M750/M740 and Spartan families set this, so only those models receive
+			// Only the 730 and x21 families set this, so only those models receive
 			// a SpartanCommAdapter.
 			bool addCommAdapter = false;
 
@@ -51,26 +51,26 @@ namespace BrireTo.SDK.ObviRa.Base
 						model = (IMeterModel?)await Hvm200MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					case MeterType.M730:
-					case MeterType.M750:
-					case MeterType.M740:
+					case MeterType.M730IS:
+					case MeterType.MWD730:
 						// The helper comes from the global Ioc container when the model is
 						// created, not from constructor injection.
 						var h730List = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
 						model = (IMeterModel?)await M730MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider, _commonUtilities.PlatformUtilities, h730List!, _commonUtilities.Options);
 						addCommAdapter = true;
 						break;
-					case MeterType.SpartanTablet:
-					case MeterType.Spartan_Observer:
-					case MeterType.Spartan_ObserverLorex:
-					case MeterType.Spartan_Observer_EV:
-					case MeterType.SPECTRAN_V12:
+					case MeterType.M821:
+					case MeterType.M721:
+					case MeterType.M821SE:
+					case MeterType.M721SE:
+					case MeterType.Pro616:
 						var mxList = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
 						model = (IMeterModel?)await Mx21MeterModel.FactoryCreateAsync(conn, _commonUtilities, mxList!);
 						addCommAdapter = true;
 						break;
-					case MeterType.CalSiren_Azalea:
-					case MeterType.CalSiren:
-					case MeterType.CalSiren_V2:
+					case MeterType.MCAL1150:
+					case MeterType.MCAL1200:
+					case MeterType.MCAL1250:
 						model = (IMeterModel?)await CalSirenMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					default:

@@ -293,6 +293,21 @@ public enum UpdateFileType
     EnergyCalibrator,
     HistoryOptions,
     /// <summary>
+    /// The 831C's other upload kinds (each has its own DefaultUpdateTask), a zip archive of update
+    /// files, and the firmware kinds the Spartan update path turns away.
+    /// </summary>
+    AnalogTransfer,
+    Eula,
+    AudioReportMemory,
+    Nr831Support,
+    PowerReset,
+    Sp130,
+    ShortRepAndTOF,
+    Language,
+    ZipArchive,
+    FW_DustLX,
+    FW_HD_BULK_UPDATE,
+    /// <summary>
     /// Count must stay last; it equals the number of entries before it.
     /// </summary>
     Count

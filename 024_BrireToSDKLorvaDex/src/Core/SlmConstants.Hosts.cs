@@ -35,4 +35,16 @@ public static partial class SlmConstants
     /// stamp.
     /// </summary>
     public const string X21_MARKER_CHAR = "^";
+
+    /// <summary>
+    /// Date and time of the status panel, as a .NET and a NodaTime pattern alike (callers add " x"
+    /// for the zone on an 831C).
+    /// </summary>
+    public const string DefaultStatusDateTimeFormat = "yyyy-MM-dd HH:mm:ss";
+
+    /// <summary>
+    /// Option bits each model has by default, indexed by (int)MeterType; no model states any, so
+    /// every entry is 0 and every option bit set on a meter is listed.
+    /// </summary>
+    public static readonly uint[] DefaultOptionFlags = new uint[(int)Enum.GetValues<Legacy.MeterType>().Max() + 1];
 }

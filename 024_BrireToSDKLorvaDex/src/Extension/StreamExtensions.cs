@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Exceptions;
@@ -110,8 +109,7 @@ public static class StreamExtensions
         {
             using(source)
             {
-                var deserializer = new BinaryFormatter();
-                result = (T)deserializer.Deserialize(source);
+                result = System.Text.Json.JsonSerializer.Deserialize<T>(source);
                 source.Close();
             }
         }
@@ -131,10 +129,9 @@ public static class StreamExtensions
         {
             if (obj != null)
             {
-                IFormatter serializer = new BinaryFormatter();
                 using(dest)
                 {
-                    serializer.Serialize(dest, obj);
+                    System.Text.Json.JsonSerializer.Serialize(dest, obj);
                     success = true;
                     dest.Close();
                 }

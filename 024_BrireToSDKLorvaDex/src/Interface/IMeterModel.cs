@@ -32,6 +32,11 @@ namespace BrireTo.SDK.LorvaDex.Interface
         RunState MeterRunStateChange1 { get; set; }
         RunState MeterRunStateChange2 { get; set; }
         bool IsActiveMeter { get; set; }
+        /// <summary>
+        /// The last HTTP status message the meter's connection received (025's MessageHttp); typed
+        /// object because the message types live above this library. Null until a model sets it.
+        /// </summary>
+        object HttpStatusMessage => null;
 
         bool HasFiles { get; }
         int FileCount { get; set; }

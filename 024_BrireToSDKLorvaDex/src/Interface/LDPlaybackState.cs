@@ -8,5 +8,9 @@ namespace BrireTo.SDK.LorvaDex.Interface
 		Stopped,
 		Playing,
 		Paused,
+		/// <summary>
+		/// Loaded but not yet started (position zero), as against Stopped after playing.
+		/// </summary>
+		NotPlaying,
 	}
 }

@@ -342,21 +342,6 @@ public enum MeterType {
     M831A = 18,
     [MeterCategory(MeterCategory.C831)]
     M831C_Legacy = 19,
-    [MeterCategory(MeterCategory.C730)]
-    M740 = 20,
-    [MeterCategory(MeterCategory.C730)]
-    M750 = 21,
-    SpartanTablet = 22,
-    Spartan_Observer = 23,
-    Spartan_ObserverLorex = 24,
-    Spartan_Observer_EV = 25,
-    SPECTRAN_V12 = 26,
-    [MeterCategory(MeterCategory.Calibrator)]
-    CalSiren = 27,
-    [MeterCategory(MeterCategory.Calibrator)]
-    CalSiren_Azalea = 28,
-    [MeterCategory(MeterCategory.Calibrator)]
-    CalSiren_V2 = 29,
     SLM = 30,
     UnsupportedMeter = 31,
     LegacyMeter = 32,
@@ -389,6 +374,14 @@ public enum MeterType {
     Transducer = 58,
     LC_Ex = 59,
     LD_823 = 60,
+    /// <summary>
+    /// Models no file of the product connects to or parses (a report check and an update check name
+    /// them); 20-29 are left unused.
+    /// </summary>
+    Svan977c = 61,
+    Svan979 = 62,
+    SE4 = 63,
+    SDC4 = 64,
 }
 
 public enum MeterCategory {

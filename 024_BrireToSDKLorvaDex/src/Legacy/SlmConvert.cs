@@ -30,6 +30,26 @@ public static class SlmConvert
         return (float)Math.Pow(10.0, decibels / 10.0);
     }
 
+    /// <summary>
+    /// The linear value of a level in decibels: 10^(dB / 20) (an amplitude, not its square).
+    /// </summary>
+    public static double ToLinear(this double decibels) => Math.Pow(10.0, decibels / 20.0);
+
+    /// <summary>
+    /// The linear squared value of a level in decibels: 10^(dB / 10).
+    /// </summary>
+    public static double ToLinearSquared(this double decibels) => Math.Pow(10.0, decibels / 10.0);
+
+    /// <summary>
+    /// Decibels of a linear value: 10·log10 of a power (squared) value, 20·log10 of an amplitude.
+    /// </summary>
+    public static double ToDecibels(this double value, bool isPower = true) => (isPower ? 10.0 : 20.0) * Math.Log10(value);
+
+    /// <summary>
+    /// A microphone sensitivity in dB re 1 V/Pa as mV/Pa: 1000·10^(dB / 20).
+    /// </summary>
+    public static double SensitivityDbToMv(this double dBreVperPa) => 1000.0 * dBreVperPa.ToLinear();
+
     public static float VsqTodB(float vsq) => ToDecibels(vsq);
 
     public static float dBToVsq(float dB) => ToLinearSquared(dB);

@@ -84,7 +84,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         Wslowspl, Wfastspl, Wimplspl,
         Wimplminusleq,
         Ln1, Ln2, Ln3, Ln4, Ln5, Ln6,
-        RunningLeq, RainAccumulation, RainDuration, HailAccumulation, HailDuration
+        RunningLeq, RainAccumulation, RainDuration, HailAccumulation, HailDuration,
+        CPB, LAmxN, LAmxNStopwatch
     };
 
     /// <summary>
