@@ -277,6 +277,49 @@ public class LorvaDexComputeTests
         Assert.True(ev1.T2.IncludeInAvg);
         Assert.Equal(2, rec.GetRT60DecaysPerPosition(0));
     }
+
+    [Fact]
+    public void TimeHistoryOptionsListTheRecordedMetricsInGroupedOrderAndArchiveRecordsGetAPath()
+    {
+        var rec = new SlmRecord();
+        rec.THMngr.THFlags1 = (uint)(THOptions1.ID_TH_LEQ | THOptions1.ID_TH_LMAX);
+        rec.THMngr.SetNumVals();
+
+        int lmax = TimeHistoryOptions.GetSelectionIndex(rec.THMngr, 2);
+        Assert.Equal(THOptionId.Lmax, TimeHistoryOptions.THOptions[lmax].id);
+        Assert.Equal(lmax, TimeHistoryOptions.GetOrder(lmax));
+        Assert.Equal(-1, TimeHistoryOptions.GetOrder(-1));
+        var items = rec.TimeHistOptions.BuildTHItemInfoList(rec, true, true);
+        Assert.Equal(new[] { THOptionId.Leq, THOptionId.Lmax }, items.Select(t => t.id));
+        Assert.Equal(new[] { 0, lmax }, items.Select(t => t.order));
+        Assert.Equal("L$#max", items[1].label);
+        Assert.Equal(THOptionId.Lmax, rec.TimeHistOptions.MetricsAllOrdered[lmax].Item1);
+
+        rec.XducerEnable = true;
+        Assert.Equal(1, rec.SysProperties.XducerEnable.data);
+        rec.DataFileName = @"C:\LD\Meas0003.slmdl";
+        rec.CreateFilePathForLegacyArchive(Path.Combine("data", "all.slm"));
+        Assert.Equal(Path.Combine("data", "Meas0003.slmdl"), rec.FilePath);
+    }
+
+    [Fact]
+    public void ReportDefinitionsFillTheirRowsFromARecord()
+    {
+        var rec = new SlmRecord { RmsWeightIndex = (WeightingNdx)0, DetectorIndex = (DetectorNdx)2 };
+        rec.LnValues[0] = 10f;
+        rec.OverLoads = new Overload_t { count = 3, OBAcount = 2 };
+
+        var stats = new SDK.LorvaDex.Core.ReportGen.StatisticsDefinition(rec);
+        Assert.Equal("LAS 10.0", stats.Labels[0]);
+        Assert.Equal(SlmConstants.InvalidVal, stats.Values[0], 2); // no Ln table in the record
+
+        var ovl = new SDK.LorvaDex.Core.ReportGen.OverloadsDefinition(rec);
+        Assert.Equal((3, 2), (ovl.Count, ovl.OBACount));
+        Assert.False(ovl.HasOBA);
+        rec.PurOptions = (uint)PurchasedOption.ThirdOctave;
+        rec.ThirdOctaveSpectra = new SpectraInfo_t { bandWidth = 1 };
+        Assert.True(ovl.HasOBA);
+    }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class

@@ -11,10 +11,13 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.SyleTo;
 using Splat;
+using ReactiveUI;
+using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Interface;
@@ -22,7 +25,6 @@ using BrireTo.SDK.MimeMex.Properties;
 using static BrireTo.SDK.LorvaDex.Extension.EnumExtensions;
 using static BrireTo.SDK.LorvaDex.Extension.ExceptionExtensions;
 using static BrireTo.SDK.LDDialogServiceStd.DialogService;
-using static BrireTo.SDK.LorvaDex.Extension.JsonHelper;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
@@ -137,7 +139,7 @@ public partial class DevicePanelViewModel
 
             if (!IsAnyMeterUpdateInProgress)
             {
-                RestoreMultiSelectDefaults(MultiSelectEvent.Firmware);
+                RestoreMultiSelectDefaults(MultiSelectEvent.FirmwareUpdate);
                 UpdateKind = UpdateKind.None;
             }
         }
@@ -286,7 +288,7 @@ public partial class DevicePanelViewModel
                     IsAnyMeterUpdateInProgress = UpdatingMeters.Any();
                     if(!IsAnyMeterUpdateInProgress)
                     {
-                        RestoreMultiSelectDefaults(MultiSelectEvent.Firmware);
+                        RestoreMultiSelectDefaults(MultiSelectEvent.FirmwareUpdate);
                         UpdateKind = UpdateKind.None;
                     }
                     mvm.OnOptionUploadFinished(success);
@@ -409,7 +411,7 @@ public partial class DevicePanelViewModel
             // A meter reconnecting right after being on a BLEDFU connection, while its tracked
             // update is in BLEDFU_FU with the same model key, is reported as DfuMode instead of a
             // plain connect.
-            if (ConnectionAggregationType.FoundConnection == type && ConnectionType.BLEDFU == e.OldConnection?.ConnectionType &&
+            if (ConnectionAggregationType.FoundConnection == type && ConnectionType.DFU == e.OldConnection?.ConnectionType &&
                 mvm?.Model?.ModelKey == updatingMeterVM?.Model?.ModelKey)
             {
                 type = ConnectionAggregationType.DfuMode;
@@ -515,4 +517,533 @@ public partial class DevicePanelViewModel
 
         return result;
     }
+
+    #region Messages and confirmations
+
+    public Task<LDMessageBoxResult> ShowMessageDialog(MessageDialogViewModel mdvm)
+    {
+        return InvokeDialog(mdvm);
+    }
+
+    /// <summary>
+    /// An empty title is replaced by one chosen from the image, as the tab view models do.
+    /// </summary>
+    public Task<LDMessageBoxResult> ShowMessageAsync(string title, string message,
+        LDMessageBoxButton button = LDMessageBoxButton.OK, LDMessageBoxImage image = LDMessageBoxImage.Information)
+    {
+        if (string.IsNullOrEmpty(title))
+        {
+            title = image switch
+            {
+                LDMessageBoxImage.Error => "Error",
+                LDMessageBoxImage.Question => "Question",
+                LDMessageBoxImage.Warning => "Warning",
+                LDMessageBoxImage.Information => "Info",
+                _ => string.Empty
+            };
+        }
+        return ShowMessageDialog(new MessageDialogViewModel { Title = title, Message = message, Button = button, Image = image });
+    }
+
+    public Task<LDMessageBoxResult> ShowInfoMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Information);
+
+    public Task<LDMessageBoxResult> ShowWarningMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Warning);
+
+    public Task<LDMessageBoxResult> ShowErrorMessageAsync(string title, string message, LDMessageBoxButton button = LDMessageBoxButton.OK)
+        => ShowMessageAsync(title, message, button, LDMessageBoxImage.Error);
+
+    /// <summary>
+    /// The answer is read as the interaction's handler gives it; with no handler, or one that has
+    /// not answered when Subscribe returns, the answer is false (as UpdateMeterDialogViewModel
+    /// reads its own confirmation).
+    /// </summary>
+    private static bool AskInteraction(Interaction<string, bool> interaction, string msg)
+    {
+        var result = false;
+        try
+        {
+            interaction.Handle(msg).Subscribe(b => result = b);
+        }
+        catch (UnhandledInteractionException<string, bool> ex)
+        {
+            _ = ex.ToFullExceptionString();
+        }
+        return result;
+    }
+
+    public bool ShowConfirmUpdateDirection(string msg) => AskInteraction(ConfirmUpdateDirection, msg);
+
+    public bool ShowConfirmUpdateStopsMeter(string msg) => AskInteraction(ConfirmUpdateStopsMeter, msg);
+
+    public bool ShowConfirmAgencyUpdate(string msg) => AskInteraction(ConfirmAgencyUpdate, msg);
+
+    public bool ShowMessageNoResponse(string msg) => AskInteraction(DisplayMessageNoResponse, msg);
+
+    public async Task<bool> ShowConfirmUpdateDfuMeter(string msg)
+    {
+        try
+        {
+            return await ConfirmUpdateDfuMeter.Handle(msg);
+        }
+        catch (UnhandledInteractionException<string, bool> ex)
+        {
+            _ = ex.ToFullExceptionString();
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The shared open-file interaction answers when a view handles it; otherwise the dialog
+    /// service shows the picker and the same view model, holding the choice, is returned.
+    /// </summary>
+    public async Task<OpenFileDialogViewModel> ShowOpenFileDialog(OpenFileDialogViewModel ofvm)
+    {
+        try
+        {
+            return await SharedInteractions.ShowOpenFileDialog.Handle(ofvm);
+        }
+        catch (UnhandledInteractionException<OpenFileDialogViewModel, OpenFileDialogViewModel>)
+        {
+            await InvokeFile(ofvm).ConfigureAwait(false);
+            return ofvm;
+        }
+    }
+
+    /// <summary>
+    /// Deferred, so nothing is shown until the result is subscribed. The shared interaction shows
+    /// the error when a view handles it; otherwise an error box shows the exception text.
+    /// </summary>
+    public IObservable<Unit> ShowUnhandledException(Exception ex)
+    {
+        return Observable.Defer(() => SharedInteractions.UnhandledException.Handle(ex))
+            .Catch<Unit, UnhandledInteractionException<Exception, Unit>>(_ =>
+                Observable.FromAsync(() => ShowErrorMessageAsync(Resources.GIDS_ERROR, ex.ToFullExceptionString()))
+                    .Select(_ => Unit.Default));
+    }
+
+    #endregion Messages and confirmations
+
+    #region Meter list membership
+
+    /// <summary>
+    /// An excluded meter is left out of the monitored endpoints and the connection service stops
+    /// watching it; IncludeMeter undoes both.
+    /// </summary>
+    public async Task ExcludeMeter(int id)
+    {
+        DeviceSource?.Excluded?.Add(id);
+        await _connectionService.Exclude(id).ConfigureAwait(false);
+    }
+
+    public async Task ExcludeMeter(IEnumerable<int> ids)
+    {
+        var list = ids.ToList();
+        foreach (var id in list)
+        {
+            DeviceSource?.Excluded?.Add(id);
+        }
+        await _connectionService.Exclude(list).ConfigureAwait(false);
+    }
+
+    public async Task IncludeMeter(int id)
+    {
+        DeviceSource?.Excluded?.Remove(id);
+        await _connectionService.Include(id).ConfigureAwait(false);
+    }
+
+    public async Task IncludeMeters(IEnumerable<int> ids)
+    {
+        var list = ids.ToList();
+        foreach (var id in list)
+        {
+            DeviceSource?.Excluded?.Remove(id);
+        }
+        await _connectionService.Include(list).ConfigureAwait(false);
+    }
+
+    public Task QueryUdp() => _connectionService.QueryUdp();
+
+    /// <summary>
+    /// The collection that holds the meter in the panel tree: its parent, or the meters tab when
+    /// it has none.
+    /// </summary>
+    public CollectionTabViewModel GetMeterParent(IMeterViewModel mvm)
+    {
+        if (mvm == null)
+        {
+            return null;
+        }
+        return (mvm as ITabViewModel)?.Parent as CollectionTabViewModel ?? TabHeaderList[0];
+    }
+
+    /// <summary>
+    /// Null when no view model has that id.
+    /// </summary>
+    public CollectionTabViewModel GetMeterParent(int meterId)
+    {
+        return ViewModelDictionary.TryGetValue(meterId, out IMeterViewModel mvm) ? GetMeterParent(mvm) : null;
+    }
+
+    private void RemoveFromTabHeaderList(IMeterViewModel mvm)
+    {
+        if (mvm is ITabViewModel tab)
+        {
+            GetMeterParent(mvm)?.Items.Remove(tab);
+        }
+    }
+
+    /// <summary>
+    /// Index -1 (or any index past the end) appends; the change runs on the UI thread.
+    /// </summary>
+    private Task InsertIntoTabHeaderList(IMeterViewModel mvm, IList<ITabViewModel> items, int index = -1)
+    {
+        return _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            if (mvm is not ITabViewModel tab || items == null || items.Contains(tab))
+            {
+                return;
+            }
+            if (index < 0 || index >= items.Count)
+            {
+                items.Add(tab);
+            }
+            else
+            {
+                items.Insert(index, tab);
+            }
+        });
+    }
+
+    /// <summary>
+    /// A hidden meter stays known but leaves the panel and is no longer monitored.
+    /// </summary>
+    public void HideMeter(IMeterViewModel mvm)
+    {
+        if (mvm == null)
+        {
+            return;
+        }
+        var entry = DeviceSource.GetEntry(mvm.Id);
+        if (entry != null)
+        {
+            entry.Hidden = true;
+        }
+        _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(mvm));
+        _connectionService.Hide(mvm.Id).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// The meter shows again in the collection of its project (the meters tab for project 0).
+    /// </summary>
+    public async Task UnhideMeter(int id)
+    {
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            entry.Hidden = false;
+        }
+        await _connectionService.Unhide(id).ConfigureAwait(false);
+        if (ViewModelDictionary.TryGetValue(id, out IMeterViewModel mvm))
+        {
+            var items = GetMeterCollectionById(entry?.ProjectId ?? 0) ?? TabHeaderList[0].Items;
+            await InsertIntoTabHeaderList(mvm, items).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The meter leaves the panel, the view model list and the store, and the connection service
+    /// forgets it.
+    /// </summary>
+    public async Task ForgetMeter(int id)
+    {
+        if (ViewModelDictionary.TryRemove(id, out IMeterViewModel mvm))
+        {
+            await _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(mvm)).ConfigureAwait(false);
+        }
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            DeviceSource.Remove(entry);
+        }
+        await _connectionService.Forget(id).ConfigureAwait(false);
+    }
+
+    public void RenameDevice(int id, string newName)
+    {
+        var entry = DeviceSource.GetEntry(id);
+        if (entry != null)
+        {
+            entry.Nickname = newName;
+        }
+        _connectionService.SetNickname(id, newName).SafeFireAndForget();
+    }
+
+    public void UpdateTCPSettings(int id, string host, ushort port, bool? secure, bool fixedSite)
+    {
+        _connectionService.ChangeTcpSettings(id, host, port, secure, fixedSite).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// A null autoDelete keeps the entry's current delete-stale-files setting.
+    /// </summary>
+    public async Task SetAutoDownload(int id, DownloadEvent autoDownload, bool? autoDelete = default(bool?))
+    {
+        var entry = DeviceSource.GetEntry(id);
+        var delete = autoDelete ?? entry?.DeleteStaleFiles ?? false;
+        await _connectionService.SetAutoDownload(id, autoDownload, delete).ConfigureAwait(false);
+    }
+
+    public void ClearSelectedDevice()
+    {
+        SelectedDevice = null;
+    }
+
+    /// <summary>
+    /// The key is the model (or header text) followed by the serial number, as the meter keys of
+    /// the panel are built.
+    /// </summary>
+    public string CreateKey(string modelOrHdrTxt, string serNum = "")
+    {
+        return MeterKeyProvider.GetMeterKey(modelOrHdrTxt, serNum);
+    }
+
+    #endregion Meter list membership
+
+    #region Updating meters
+
+    /// <summary>
+    /// The meter joins the list of meters being updated, which raises IsAnyMeterUpdateInProgress.
+    /// </summary>
+    public Task AddUpdatingMeter(UpdateMeter updateMeter)
+    {
+        if (updateMeter != null && !UpdatingMeters.Contains(updateMeter))
+        {
+            UpdatingMeters.Add(updateMeter);
+        }
+        IsAnyMeterUpdateInProgress = UpdatingMeters.Any();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Asks the main window to close the meter's tab; quietly closes it without asking the user.
+    /// </summary>
+    public void SendCloseMeterTab(IMeterViewModel mvm, bool quietly = false)
+    {
+        WeakReferenceMessenger.Default.Send(new MessagePayload(quietly ? Messages.CloseMeterTabQuietly : Messages.CloseMeterTab, mvm));
+    }
+
+    private static string GetMultiMeterFirmwareUpdateKey(IMeterViewModel mvm) => mvm?.Model?.ModelKey ?? string.Empty;
+
+    /// <summary>
+    /// True while a multi-meter firmware batch runs and this meter is part of it.
+    /// </summary>
+    public bool IsMultiMeterFirmwareUpdateActiveFor(IMeterViewModel mvm)
+    {
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            return _multiMeterFirmwareUpdateBatchActive
+                && _multiMeterFirmwareUpdateBatchResults.ContainsKey(GetMultiMeterFirmwareUpdateKey(mvm));
+        }
+    }
+
+    /// <summary>
+    /// A meter in a running batch reports its result in the batch summary, not in its own dialog.
+    /// </summary>
+    private bool ShouldSuppressMultiMeterFirmwareUpdateDialog(IMeterViewModel mvm) => IsMultiMeterFirmwareUpdateActiveFor(mvm);
+
+    /// <summary>
+    /// The first completed result of a meter is kept; later reports for it change nothing.
+    /// </summary>
+    private void RecordMultiMeterFirmwareUpdateResult(IMeterViewModel mvm, bool success, string message, UpdateMeter updated)
+    {
+        var key = GetMultiMeterFirmwareUpdateKey(mvm);
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            if (!_multiMeterFirmwareUpdateBatchResults.TryGetValue(key, out var result))
+            {
+                result = new MultiMeterFirmwareUpdateResult();
+                _multiMeterFirmwareUpdateBatchResults[key] = result;
+            }
+            if (result.Completed)
+            {
+                return;
+            }
+            result.Meter = mvm;
+            result.Completed = true;
+            result.Success = success;
+            result.Message = message ?? string.Empty;
+            result.ModelName = GetMultiMeterFirmwareUpdateModelName(mvm);
+            result.SerialNumber = mvm?.Model?.SerialNumber ?? updated?.SerialNumber ?? string.Empty;
+            result.FromVersion = FirstNonEmpty(result.FromVersion, updated?.OldVersion);
+            result.ToVersion = FirstNonEmpty(result.ToVersion, updated?.NewVersion);
+        }
+    }
+
+    private MultiMeterFirmwareUpdateResult GetMultiMeterFirmwareUpdateResult(IMeterViewModel mvm)
+    {
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            return _multiMeterFirmwareUpdateBatchResults.TryGetValue(GetMultiMeterFirmwareUpdateKey(mvm), out var result) ? result : null;
+        }
+    }
+
+    #endregion Updating meters
+
+    #region Projects
+
+    /// <summary>
+    /// Keeps the saved entry in step with the project tab: its name, expansion and parent project.
+    /// </summary>
+    public void UpdateProjectEntry(ProjectTabViewModel project)
+    {
+        var entry = project == null ? null : GetProject(project.Id);
+        if (entry == null)
+        {
+            return;
+        }
+        entry.Name = project.HeaderText;
+        entry.IsExpanded = project.IsExpanded;
+        entry.ParentId = (project.Parent as ProjectTabViewModel)?.Id ?? 0;
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    public void RenameProject(ProjectTabViewModel project, string newName)
+    {
+        var entry = project == null ? null : GetProject(project.Id);
+        if (entry == null)
+        {
+            return;
+        }
+        entry.Name = newName;
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    /// <summary>
+    /// The project leaves the panel and the saved list; the meters it held go back to the meters
+    /// tab, so none is lost with it.
+    /// </summary>
+    public async Task RemoveProject(ProjectTabViewModel project)
+    {
+        if (project == null)
+        {
+            return;
+        }
+        var meters = project.Items.OfType<IMeterViewModel>().ToList();
+        foreach (var mvm in meters)
+        {
+            var entry = DeviceSource.GetEntry(mvm.Id);
+            if (entry != null)
+            {
+                entry.ProjectId = 0;
+            }
+            await _connectionService.MoveItem(mvm.Id, 0, -1).ConfigureAwait(false);
+        }
+        await _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            foreach (var mvm in meters)
+            {
+                project.Items.Remove((ITabViewModel)mvm);
+                ((ITabViewModel)mvm).Parent = TabHeaderList[0];
+                TabHeaderList[0].Items.Add((ITabViewModel)mvm);
+            }
+            (project.Parent as CollectionTabViewModel ?? TabHeaderList[1]).Items.Remove(project);
+        }).ConfigureAwait(false);
+        _projectList.RemoveAll(p => p.Id == project.Id);
+        _projectList.WriteAsJson(ProjectSource);
+    }
+
+    #endregion Projects
+
+    #region Moving items
+
+    /// <summary>
+    /// Dropped on a collection, the meter goes to its end; dropped on a meter, it goes just before
+    /// that meter in the same collection. The known-meter list follows with the meter's project
+    /// (0 for the meters tab).
+    /// </summary>
+    public void MoveMeter(ITabViewModel sourceVm, ITabViewModel targetVm)
+    {
+        if (sourceVm is not IMeterViewModel mvm || targetVm == null || sourceVm == targetVm)
+        {
+            return;
+        }
+        var targetCollection = targetVm as CollectionTabViewModel ?? targetVm.Parent as CollectionTabViewModel ?? TabHeaderList[0];
+        var projectId = targetCollection is ProjectTabViewModel ? targetCollection.Id : 0;
+        var targetId = targetVm is IMeterViewModel ? targetVm.Id : -1;
+
+        GetMeterParent(mvm)?.Items.Remove(sourceVm);
+        var index = targetId >= 0 ? targetCollection.Items.IndexOf(targetVm) : -1;
+        if (index < 0)
+        {
+            targetCollection.Items.Add(sourceVm);
+        }
+        else
+        {
+            targetCollection.Items.Insert(index, sourceVm);
+        }
+        sourceVm.Parent = targetCollection;
+
+        var entry = DeviceSource.GetEntry(mvm.Id);
+        if (entry != null)
+        {
+            entry.ProjectId = projectId;
+        }
+        _connectionService.MoveItem(mvm.Id, projectId, targetId).SafeFireAndForget();
+    }
+
+    /// <summary>
+    /// With insideIfPossible and a project as target, the project becomes the target's last child;
+    /// otherwise it is placed just before the target in the target's collection. The saved
+    /// project list is rewritten in the new order.
+    /// </summary>
+    public void MoveProject(IProjectViewModel sourceVm, ITabViewModel targetVm, bool insideIfPossible)
+    {
+        if (sourceVm is not ProjectTabViewModel project || targetVm == null || sourceVm == targetVm)
+        {
+            return;
+        }
+        var inside = insideIfPossible && targetVm is ProjectTabViewModel;
+        var targetCollection = inside
+            ? (CollectionTabViewModel)targetVm
+            : targetVm.Parent as CollectionTabViewModel ?? TabHeaderList[1];
+
+        (project.Parent as CollectionTabViewModel ?? TabHeaderList[1]).Items.Remove(project);
+        var index = inside ? -1 : targetCollection.Items.IndexOf(targetVm);
+        if (index < 0)
+        {
+            targetCollection.Items.Add(project);
+        }
+        else
+        {
+            targetCollection.Items.Insert(index, project);
+        }
+        project.Parent = targetCollection;
+
+        UpdateProjectEntry(project);
+        UpdateProjectList(targetCollection);
+    }
+
+    #endregion Moving items
+
+    /// <summary>
+    /// Stores a collection's new order: the saved project list follows the project tabs, and each
+    /// meter is placed in the known-meter list just before the meter that now follows it.
+    /// </summary>
+    private async Task WriteSorting(CollectionTabViewModel vm)
+    {
+        if (vm == null)
+        {
+            return;
+        }
+        UpdateProjectList(vm);
+        var projectId = vm is ProjectTabViewModel ? vm.Id : 0;
+        var meters = vm.Items.OfType<IMeterViewModel>().ToList();
+        for (int i = meters.Count - 2; i >= 0; i--)
+        {
+            await _connectionService.MoveItem(meters[i].Id, projectId, meters[i + 1].Id).ConfigureAwait(false);
+        }
+    }
 }
+
