@@ -50,6 +50,10 @@ public static class SlmConvert
     /// </summary>
     public static double SensitivityDbToMv(this double dBreVperPa) => 1000.0 * dBreVperPa.ToLinear();
 
+    public static float ToLinear(this float decibels) => (float)((double)decibels).ToLinear();
+
+    public static float SensitivityDbToMv(this float dBreVperPa) => (float)((double)dBreVperPa).SensitivityDbToMv();
+
     public static float VsqTodB(float vsq) => ToDecibels(vsq);
 
     public static float dBToVsq(float dB) => ToLinearSquared(dB);
