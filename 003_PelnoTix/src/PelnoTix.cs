@@ -148,7 +148,7 @@ namespace PelnoTix
                     validFiles = translatorModel.TranslateFile(fileToTranslate, fileType, 
                                                         ref dataRecords, ref result, ref cancel, ref exportToXlsx, automergeHvm100);
                     if (dataRecords?.FirstOrDefault() == null)
-                        _logFileProcessing.Write(LogLevel.Trace, $"...TranslateFile finished: Valid = {validFiles}  Cancel = {result}"); 
+                        _logFileProcessing.Write(LogLevel.DebugHigh, $"...TranslateFile finished: Valid = {validFiles}  Cancel = {result}"); 
                     // Export goes ahead only when the translator reports valid files and leaves
                     // result false.
                     return validFiles && !result;
@@ -164,19 +164,19 @@ namespace PelnoTix
                 bool result = previous.Result;
                 if (previous.Result && (exportToXlsx || exportToJson || exportToCsv || exportSoundRecords))
                 {
-                    _logFileProcessing.Write(LogLevel.Trace, () => $"Exporting auxiliary files for {fileToTranslate}.");
+                    _logFileProcessing.Write(LogLevel.DebugHigh, () => $"Exporting auxiliary files for {fileToTranslate}.");
 
                     destinationPathAndFile = CreateExportFiles(fileToTranslate, exportToXlsx, exportToJson,
                         exportToCsv, exportSoundRecords, destinationPathAndFile, out xlsxFiles, dataRecords, translatorModel,
                         fileType, out result, multipleFolders: multipleFolders);
                 }
                 else
-                    _logFileProcessing.Write(LogLevel.Trace, () => $"No auxiliary files configured to be exported for {fileToTranslate}.");
+                    _logFileProcessing.Write(LogLevel.DebugHigh, () => $"No auxiliary files configured to be exported for {fileToTranslate}.");
 
                 return result;
             }).ContinueWith(previous =>
             {
-                _logFileProcessing.Write(LogLevel.Trace, "Finished processing file: " + fileToTranslate + Environment.NewLine);                        
+                _logFileProcessing.Write(LogLevel.DebugHigh, "Finished processing file: " + fileToTranslate + Environment.NewLine);                        
             });
             
 
@@ -292,7 +292,7 @@ namespace PelnoTix
 
             // Reflects only the spreadsheet step; JSON, CSV and audio outcomes never change it.
             resultMsg = result ? "Success" : "Failed";
-            _logFileProcessing.Write(LogLevel.Trace, $"...CreateTempXlsxFile finished: Result = {resultMsg}");
+            _logFileProcessing.Write(LogLevel.DebugHigh, $"...CreateTempXlsxFile finished: Result = {resultMsg}");
             return destinationPathAndFile;
         }
         
@@ -320,7 +320,7 @@ namespace PelnoTix
             // writes nothing but still uses its index.
             for (int recordCount = 0; recordCount < numOutFiles; recordCount++)
             {
-                _logFileProcessing.Write(LogLevel.Trace, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
+                _logFileProcessing.Write(LogLevel.DebugHigh, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
                 // Removes the separator at the end so the join below does not double it.
                 destPath = destPath.Trim('\\');
                 string outFileName = destPath + "\\" + destFile;
@@ -334,7 +334,7 @@ namespace PelnoTix
                 {
                     if (dataRecords[recordCount] != null)
                     {
-                        _logFileProcessing.Write(LogLevel.Trace, Environment.NewLine + "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outFileName);
+                        _logFileProcessing.Write(LogLevel.DebugHigh, Environment.NewLine + "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outFileName);
                         SerializeILDRecordToXml(outFileName, dataRecords[recordCount]);
                     }
                 }
@@ -364,7 +364,7 @@ namespace PelnoTix
                         // Convert JSON to XML
                         xmlOut = JsonConvert.DeserializeXmlNode(json).InnerXml;
                         sw.Write(xmlOut);
-                        _logFileProcessing.Write(LogLevel.Trace, "Finished writing " + fileName + " as an XML file");
+                        _logFileProcessing.Write(LogLevel.DebugHigh, "Finished writing " + fileName + " as an XML file");
                     }
                     else
                     {
@@ -447,7 +447,7 @@ namespace PelnoTix
             _logGeneral = logProvider.GetLog(LogType.GeneralTraceFile);
             _logFileProcessing = logProvider.GetLog(LogType.Process);
             
-            _logGeneral.Write(LogLevel.Trace, "Starting automation service.");
+            _logGeneral.Write(LogLevel.DebugHigh, "Starting automation service.");
 
             while (_options.Get("","Wait", false))
             {
@@ -463,7 +463,7 @@ namespace PelnoTix
             Task.Run(async () =>
             {
                 int checkPoint = 1;
-                ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.StartPending);
+                ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.START_PENDING);
                
                 try
                 {
@@ -477,11 +477,11 @@ namespace PelnoTix
                     // Handlers are attached before Initialize, so they are in place before the
                     // connection starts.
                     _connectionService.UpdateAutoDownloadState += _connectionService_UpdateAutoDownloadState;
-                    _connectionService.ExportRequsted += _connectionService_ExportRequsted;
+                    _connectionService.ExportRequested += _connectionService_ExportRequsted;
 
                     _options.Get("Server", "Port", 2501);
                     JsonTcpClient jsonTcpClient =
-                        new JsonTcpClient(LDConstants.IPv4Localhost, port, true, LogType.TcpJson);
+                        new JsonTcpClient(SlmConstants.IPv4Localhost, port, true, LogType.TcpJson);
                     _connectionService.Initialize(jsonTcpClient, processService);
                     
                     _devPanelViewModel = _container.GetInstance<DevicePanelViewModel>();
@@ -499,8 +499,8 @@ namespace PelnoTix
 
                     await _devPanelViewModel.Initialization;
                     _devPanelViewModel.Activator.Activate();                    
-                    ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.Running);
-                    _logGeneral.Write(LogLevel.Trace, "Finished starting automation service.");
+                    ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.RUNNING);
+                    _logGeneral.Write(LogLevel.DebugHigh, "Finished starting automation service.");
                 }
                 catch (Exception ex)
                 {
@@ -530,7 +530,7 @@ namespace PelnoTix
 
         private void _connectionService_UpdateAutoDownloadState(object sender, bool enableAutoDownload)
         {
-            _logGeneral.Write(LogLevel.Trace, "Updating AutoDownload state...");
+            _logGeneral.Write(LogLevel.DebugHigh, "Updating AutoDownload state...");
 
             // Disabling reverses the enabling order: downloads pause first, then the connection
             // service excludes meters.
@@ -548,7 +548,7 @@ namespace PelnoTix
             // Status updates are allowed only while auto-download is on.
             _devPanelViewModel.IsStatusUpdateAllowed = enableAutoDownload;
 
-            _logGeneral.Write(LogLevel.Trace, "Updated AutoDownload state.");
+            _logGeneral.Write(LogLevel.DebugHigh, "Updated AutoDownload state.");
         }
 
         private Task ShutdownService()
@@ -559,7 +559,7 @@ namespace PelnoTix
             {
                 try
                 {
-                    _logGeneral.Write(LogLevel.Trace, "Stopping automation service...");
+                    _logGeneral.Write(LogLevel.DebugHigh, "Stopping automation service...");
                     if (_connectionService != null)
                     {
                         _connectionService.Listening = false;
@@ -568,7 +568,7 @@ namespace PelnoTix
 
                     _devPanelViewModel?.Dispose();
 
-                    _logGeneral.Write(LogLevel.Trace, "Stopped automation service.");
+                    _logGeneral.Write(LogLevel.DebugHigh, "Stopped automation service.");
                 }
                 catch (Exception ex)
                 {

@@ -176,7 +176,7 @@ namespace LDAutomationClient
 
                     if (dataRecords?.FirstOrDefault() is null)
                     {
-                        _logFileProcessing.Write(LogLevel.Information, "...TranslateFile finished: Valid = " + validFiles.ToString() + "  Cancel = " + operationCanceled.ToString());
+                        _logFileProcessing.Write(LogLevel.Info, "...TranslateFile finished: Valid = " + validFiles.ToString() + "  Cancel = " + operationCanceled.ToString());
                     }
                     return (validFiles && !operationCanceled);
                 }
@@ -189,18 +189,18 @@ namespace LDAutomationClient
                 var operationCanceled = previous.Result;
                 if (previous.Result && (exportToXlsx || exportToJson || exportToCsv || exportSoundRecords))
                 {
-                    _logFileProcessing.Write(LogLevel.Information, () => $"Exporting auxiliary files for {fileToTranslate}.");
+                    _logFileProcessing.Write(LogLevel.Info, () => $"Exporting auxiliary files for {fileToTranslate}.");
                     destinationPathAndFile = CreateExportFiles(fileToTranslate, exportToXlsx, exportToJson, exportToCsv, exportSoundRecords, destinationPathAndFile, out xlsxFiles, dataRecords, translatorModel, exportFileType, out operationCanceled, multipleFolders);
                 }
                 else
                 {
-                    _logFileProcessing.Write(LogLevel.Information, () => $"No auxiliary files configured to be exported for {fileToTranslate}.");
+                    _logFileProcessing.Write(LogLevel.Info, () => $"No auxiliary files configured to be exported for {fileToTranslate}.");
                 }
 
                 return operationCanceled;
             }).ContinueWith(previous =>
             {
-                _logFileProcessing.Write(LogLevel.Information, "Finished processing file: " + fileToTranslate + Environment.NewLine);
+                _logFileProcessing.Write(LogLevel.Info, "Finished processing file: " + fileToTranslate + Environment.NewLine);
             });
         }
 
@@ -332,7 +332,7 @@ namespace LDAutomationClient
             }
 
             var resString = result ? "Success" : "Failed";
-            _logFileProcessing.Write(LogLevel.Information, "...CreateTempXlsxFile finished: Result = " + resString);
+            _logFileProcessing.Write(LogLevel.Info, "...CreateTempXlsxFile finished: Result = " + resString);
             return destinationPathAndFile;
         }
 
@@ -345,7 +345,7 @@ namespace LDAutomationClient
             // run1.json_02.
             for (int i = 0; i < c; i++)
             {
-                _logFileProcessing.Write(LogLevel.Information, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
+                _logFileProcessing.Write(LogLevel.Info, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
                 // Trims backslashes from both ends of destPath, so a UNC prefix such as \\server
                 // loses its leading slashes.
                 destPath = destPath.Trim('\\');
@@ -355,7 +355,7 @@ namespace LDAutomationClient
                     outFileName += "_" + i.ToString("D2");
                 if (i < dataRecords.Count && dataRecords[i] is not null)
                 {
-                    _logFileProcessing.Write(LogLevel.Information, Environment.NewLine + "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outFileName);
+                    _logFileProcessing.Write(LogLevel.Info, Environment.NewLine + "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outFileName);
                     SerializeILDRecordToXml(outFileName, dataRecords[i]);
                 }
             }
@@ -377,7 +377,7 @@ namespace LDAutomationClient
                         var xm = JsonConvert.DeserializeXmlNode(xd);
                         var xmString = xm.InnerXml;
                         swr.Write(xmString);
-                        _logFileProcessing.Write(LogLevel.Information, "Finished writing " + fileName + " as an XML file");
+                        _logFileProcessing.Write(LogLevel.Info, "Finished writing " + fileName + " as an XML file");
                     }
                     else
                     {
@@ -432,7 +432,7 @@ namespace LDAutomationClient
 
         private void UpdateAutoDownloadState(bool enableAutoDownload)
         {
-            _logGeneral.Write(LogLevel.Information, "Updating AutoDownload state...");
+            _logGeneral.Write(LogLevel.Info, "Updating AutoDownload state...");
 
             // The order is mirrored. When enabling, the connection service is included before the
             // download manager resumes. When disabling, downloads pause before the service
@@ -451,7 +451,7 @@ namespace LDAutomationClient
             // Status updates from the device panel are allowed only while auto-download is
             // enabled.
             _devPanelViewModel.IsStatusUpdateAllowed = enableAutoDownload;
-            _logGeneral.Write(LogLevel.Information, $"Updated AutoDownload state. Enabled: {enableAutoDownload}.", LogOutputType.File | LogOutputType.Console);
+            _logGeneral.Write(LogLevel.Info, $"Updated AutoDownload state. Enabled: {enableAutoDownload}.", LogOutputType.File | LogOutputType.Console);
         }
 
         /// <summary>
@@ -464,7 +464,7 @@ namespace LDAutomationClient
             var p = sender as Process;
             if (p != null)
             {
-                _logGeneral?.Write(LogLevel.Information, $"Service {p.Id} exited.", LogOutputType.File | LogOutputType.Console);
+                _logGeneral?.Write(LogLevel.Info, $"Service {p.Id} exited.", LogOutputType.File | LogOutputType.Console);
                 _exitTrigger.Trigger();
             }
         }
@@ -510,7 +510,7 @@ namespace LDAutomationClient
             _logGeneral = provider.GetLog(LogType.Automation);
             _logInitialization = provider.GetLog(LogType.Initialization);
             _logFileProcessing = provider.GetLog(LogType.FileProcessing);
-            _logInitialization.Write(LogLevel.Information, "Starting automation client.", LogOutputType.File | LogOutputType.Console);
+            _logInitialization.Write(LogLevel.Info, "Starting automation client.", LogOutputType.File | LogOutputType.Console);
             // Busy-waits, spinning the CPU and blocking the caller, for as long as the persisted
             // "Wait" option reads true. It is re-read on every pass, so clearing that option
             // releases startup.
@@ -528,7 +528,7 @@ namespace LDAutomationClient
                     _options.Get<int>("Server", "Port", 2501);
 
                     // Connect to the connection service as early as possible to get potentially connected meters asap
-                    var messageChannel = new JsonTcpClient(LDConstants.IPv4Localhost, connectionServerReady, true, LogType.Connection);
+                    var messageChannel = new JsonTcpClient(SlmConstants.IPv4Localhost, connectionServerReady, true, LogType.Connection);
                     // The event handlers are attached before the concrete service is initialized,
                     // so update-state or export events raised during Initialize are not missed.
                     _connectionService = _container.GetService<IConnectionServiceExt>();
@@ -561,7 +561,7 @@ namespace LDAutomationClient
                     _devPanelViewModel.LogFile = LogType.Automation;
                     await _devPanelViewModel.Initialization;
                     _devPanelViewModel.Activator.Activate();
-                    _logInitialization.Write(LogLevel.Information, "Finished starting automation service.", LogOutputType.File | LogOutputType.Console);
+                    _logInitialization.Write(LogLevel.Info, "Finished starting automation service.", LogOutputType.File | LogOutputType.Console);
                 }
                 catch (Exception ex)
                 {
@@ -576,7 +576,7 @@ namespace LDAutomationClient
 
         public void ShutdownClient()
         {
-            _logGeneral.Write(LogLevel.Information, "Stopping automation client...");
+            _logGeneral.Write(LogLevel.Info, "Stopping automation client...");
 
             if (_connectionService != null)
             {
@@ -587,7 +587,7 @@ namespace LDAutomationClient
             {
                 _devPanelViewModel.Dispose();
             }
-            _logGeneral.Write(LogLevel.Information, "Stopped automation client.");
+            _logGeneral.Write(LogLevel.Info, "Stopped automation client.");
         }
 
         /// <summary>
