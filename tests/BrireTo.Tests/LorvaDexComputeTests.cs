@@ -320,6 +320,67 @@ public class LorvaDexComputeTests
         rec.ThirdOctaveSpectra = new SpectraInfo_t { bandWidth = 1 };
         Assert.True(ovl.HasOBA);
     }
+
+    [Fact]
+    public void CommunityNoiseSumsDayEveningAndNightIntoLdnAndLden()
+    {
+        var rec = new SlmRecord { DayTime = 7 * 3600, EveningTime = 19 * 3600, NightTime = 22 * 3600, EveningPenalty = 5, NightPenalty = 10, SamplePeriod = TimeHistoryPeriod.P1s };
+        rec.PurOptions = (uint)PurchasedOption.Community;
+        long midnight = (long)(new DateTime(2024, 1, 1) - SlmConstants.Epoch).TotalSeconds;
+        foreach (var (hour, level) in new[] { (8, 60f), (9, 60f), (10, 60f), (20, 55f), (2, 50f), (23, 50f) })
+            rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = midnight + hour * 3600, THFloatVals = new[] { level } });
+
+        Assert.Equal(0, CommunityNoise.GetCommunityNoise(rec, 0).LdenDay); // no edit bands: nothing summed
+        var r = CommunityNoise.GetCommunityNoise(rec, 0, ignoreEditBands: true);
+        Assert.Equal((3.0, 1.0, 2.0), (r.T_LdenDay, r.T_LdenEve, r.T_LdenNight));
+        rec.DailyNoise = new DailyNoise_t { Lden_Day = (float)r.LdenDay, T_Lden_Day = (float)r.T_LdenDay, Lden_Eve = (float)r.LdenEve, T_Lden_Eve = (float)r.T_LdenEve,
+            Lden_Night = (float)r.LdenNight, T_Lden_Night = (float)r.T_LdenNight, Ldn_Day = (float)r.LdnDay, T_Ldn_Day = (float)r.T_LdnDay, Ldn_Night = (float)r.LdnNight, T_Ldn_Night = (float)r.T_LdnNight };
+
+        var def = new SDK.LorvaDex.Core.ReportGen.CommunityNoiseDefinition(rec);
+        Assert.Equal(new[] { 60.0, 55.0, 50.0 }, new[] { def.LDENDay, def.LDENEve, def.LDENNight }.Select(v => Math.Round(v, 2)));
+        Assert.Equal(60.0, def.LDEN, 2);      // evening +5 and night +10 bring every period to 60 dB
+        Assert.Equal(59.51, def.LDN, 2);      // 15 h at the day/evening mean, 9 h at 50 + 10 dB
+        rec.PurOptions = 0;
+        Assert.Equal(SlmConstants.InvalidVal, def.LDEN);
+    }
+
+    [Fact]
+    public void MarineMammalsFindsEachImpulseAboveTheTriggerWithItsSelPeakAndDuration()
+    {
+        var rec = new SlmRecord();
+        var sys = rec.SysProperties; sys.VoltageCalibration = 1e4f; rec.SysProperties = sys;
+        var meas = rec.MeasProperties; meas.SRRange.data = 1; rec.MeasProperties = meas;
+        var pcm = new short[3 * 8000];
+        for (int i = 0; i < 80; i++) { pcm[8000 + i] = 20000; pcm[16000 + i] = (short)(i % 2 == 0 ? -20000 : 20000); }
+        var bytes = pcm.SelectMany(BitConverter.GetBytes).ToArray();
+        rec.SessionLog.AudioData.Add(new SoundRecord { SampleRate = 8000, DataStream = new MemoryStream(bytes) });
+        var factory = LorvaDexFake<IAudioStreamFactory>.Of((_, a) =>
+        {
+            var src = (Stream)a![0]!;
+            return LorvaDexFake<IAudioStream>.Of((m, b) => m switch
+            {
+                "get_Length" => src.Length, "get_SampleSize" => 2,
+                "Read" => src.Read((byte[])b![0]!, (int)b[1]!, (int)b[2]!), _ => null,
+            });
+        });
+        var log = LorvaDexFake<ILogProvider>.Of((_, _) => LorvaDexFake<ILogFile>.Of((_, _) => null));
+
+        var mm = new MarineMammalsProtection(null, factory, log);
+        double amp = 20000 * mm.GetMeterAudioCalConstant(rec);
+        Assert.True(20 * Math.Log10(amp) > SlmConstants.MarineMammalsEventTriggerLevel);
+        mm.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents);
+
+        Assert.Equal(2, rec.MarineMammalsSummary.Count);
+        foreach (var e in rec.MarineMammalsResults)
+        {
+            Assert.Equal(20 * Math.Log10(amp), e.Peak, 3);
+            Assert.Equal(10 * Math.Log10(80 / 8000.0 * amp * amp), e.Sel, 3);
+            Assert.InRange(e.P90, 0.0085, 0.0095);                      // 5 %..95 % of the 10 ms burst's energy
+            Assert.Equal(e.Sel - 10 * Math.Log10(e.P90), e.Rms, 6);
+        }
+        Assert.Equal(new[] { 0.9, 1.9 }, rec.MarineMammalsResults.Select(e => Math.Round(e.StartTime, 3))); // 100 ms before each peak
+        Assert.Equal(0, rec.MarineMammalsSummary.FishSelSummation);     // below the 187 dB fish threshold
+    }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class

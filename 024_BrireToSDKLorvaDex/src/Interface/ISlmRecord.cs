@@ -55,6 +55,7 @@ namespace BrireTo.SDK.LorvaDex.Interface
         int GustDirectionColumn { get; set; }
         IList<IntervalInfo> Intervals { get; set; }
         IntegrationMethod Integration { get; set; }
+        IRoomAcoustics Rooms { get; set; }
         string[] MarkerNames { get; set; }
         SessionLog SessionLog { get; set; }
         int WindDirectionColumn { get; set; }

@@ -95,6 +95,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public int CalibrationLevelTenthsDB { get; set; }
         public TimeHistoryPeriod SamplePeriod { get; set; }
         public IntegrationMethod Integration { get; set; }
+        public IRoomAcoustics Rooms { get; set; }
         public ObaBandwidth ObaBandWidth { get; set; }
         public int ObaMaxSpectra { get; set; }
         public int Language { get; set; }

@@ -96,7 +96,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
 
                 // A detector is named in the peak label only when integration is linear with peak
                 // detector; -1 leaves it out.
-                int detectorNdx =  (this.model.Integration == Slm_Integration_t.LinearWithPeakDetector) ? (int)this.model.DetectorIndex : -1;                                          
+                int detectorNdx =  (this.model.Integration == IntegrationMethod.LinearWithPeakDetector) ? (int)this.model.DetectorIndex : -1;                                          
                 return SlmLegacy.MakeLWeightDetectorString((int)this.model.PeakWeightIndex, detectorNdx, "pk") + " > ";
             }
         }

@@ -26,7 +26,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
 
         public double LCeq { get { return model.LCeq; } }
 
-        public double LAIeq { get { return ToDecibels(model.AnyData.a.impulse.level); } }
+        public double LAIeq { get { return model.AnyData.a.impulse.level.ToDecibels(); } }
 
         public double LAE { get { return model.GetSEL(); } }
 
@@ -51,11 +51,11 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
         /// Levels are stored linear and converted to dB on read, while times are returned as
         /// stored.
         /// </summary>
-        public double LASmax { get { return ToDecibels (rms.max); } }
+        public double LASmax { get { return rms.max.ToDecibels(); } }
 
         public double LASmaxTime { get { return rms.tmax; } }
 
-        public double LASmin { get { return ToDecibels (rms.min); } }
+        public double LASmin { get { return rms.min.ToDecibels(); } }
 
         public double LASminTime { get { return rms.tmin; } }
         public string LeqLbl {
@@ -77,7 +77,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
         public string PeakLbl {
             get {
 
-                int detectorNdx = (this.model.Integration == Slm_Integration_t.LinearWithPeakDetector) ? (int)this.model.DetectorIndex : -1;
+                int detectorNdx = (this.model.Integration == IntegrationMethod.LinearWithPeakDetector) ? (int)this.model.DetectorIndex : -1;
                 return SlmLegacy.MakeLWeightDetectorString((int)this.model.PeakWeightIndex, detectorNdx);
             }
         }
@@ -86,7 +86,7 @@ namespace BrireTo.SDK.LorvaDex.Core.ReportGen {
         /// LAFTM5 shows only when the Takt metric is enabled and the value itself is valid.
         /// </summary>
         public bool ShowLAFTM5 { get => model.TaktMetricEnable > 0 && SlmLegacy.IsValid(model.LTm5); }
-        public bool HasDose { get => (model.PurOptions & PUR_OPT.DOSE) != 0; }
+        public bool HasDose { get => (model.PurOptions & (uint)PurchasedOption.Dose) != 0; }
 
         /// <summary>
         /// Picks the weighting series, then the slow, fast or impulse series within it. An unknown
