@@ -560,7 +560,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public override IObservable<Unit> OnOptionsUpdate()
         {
-            UpdateType = UpdateType.Option;
+            UpdateType = UpdateType.Options;
             if (IsAuthRequired && Model.Connection.ConnectionType != ConnectionType.USB && !MyModel.IsRecoveryImageSet)
             {
                 UpdateRequiresLogin = true;
@@ -634,7 +634,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 case UpdateType.Firmware:
                     await UpdateMeterAsync(UpdateFilePath, UpdateFileType.Firmware, cToken).ConfigureAwait(false);
                     break;
-                case UpdateType.Option:
+                case UpdateType.Options:
                     await KeyGenOptionUpdateAsync(UpdateFilePath, UpdateFileType.Options, cToken).ConfigureAwait(false);
                     break;
                 case UpdateType.IntEt:
@@ -714,7 +714,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -897,7 +897,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);
@@ -943,7 +943,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -1085,7 +1085,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);
@@ -1127,7 +1127,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await OnStopPanelUpdate().ConfigureAwait(false);
                         }
                         break;
-                    case ConnectionType.Bluetooth:
+                    case ConnectionType.BLE:
                         break;
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
@@ -1240,7 +1240,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                     await OnStartPanelUpdate().ConfigureAwait(false);
                     break;
-                case ConnectionType.Bluetooth:
+                case ConnectionType.BLE:
                     break;
                 case ConnectionType.USB:
                     await Task.Delay(6000);
