@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
@@ -319,6 +320,13 @@ public class LorvaDexComputeTests
         rec.PurOptions = (uint)PurchasedOption.ThirdOctave;
         rec.ThirdOctaveSpectra = new SpectraInfo_t { bandWidth = 1 };
         Assert.True(ovl.HasOBA);
+
+        var metrics = new SDK.LorvaDex.Core.ReportGen.MetricsDefinition(rec);
+        string linearPeak = metrics.PeakLbl;
+        rec.Integration = IntegrationMethod.LinearWithPeakDetector;
+        Assert.Equal((linearPeak + "S", "LAS"), (metrics.PeakLbl, metrics.SPLLbl)); // only this integration names the peak's detector
+        Assert.False(metrics.HasDose);
+        Assert.Equal(("-26.02 dB", "50.00 mV/Pa"), 50f.TwoColSensitivity(true, SlmConstants.TwoDecimals, true));
     }
 
     [Fact]
