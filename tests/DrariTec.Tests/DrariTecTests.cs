@@ -1,5 +1,6 @@
 using Xunit;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DrariTec.Maui.Platforms.Android;
@@ -67,5 +68,37 @@ public class DrariTecTests
 
         certs.ClearCerts();
         Assert.False(certs.IsInList([1, 2, 3]));
+    }
+
+    [Fact]
+    public void WavePlayerPlaysWavThroughCompression()
+    {
+        // 16-bit mono: soft samples (500) and loud ones (29000), past the first 1024-byte chunk
+        var path = Path.Combine(MauiHost.Root, "tone.wav");
+        var data = Enumerable.Range(0, 600).SelectMany(i => BitConverter.GetBytes((short)(i % 2 == 0 ? 500 : 29000))).ToArray();
+        using (var writer = new WaveWriter(1, 8000, 16, path))
+            writer.WriteData(data, 0, data.Length);
+        var wav = File.ReadAllBytes(path);
+
+        var source = new MemoryStream(wav);
+        var player = new MobileWavePlayer();
+        bool stopped = false;
+        player.PlaybackStopped += (_, _) => stopped = true;
+        player.Init(source, false);
+        player.Play();
+        Assert.True(stopped);
+        Assert.Equal(source.Length, source.Position);
+        Assert.Equal(LDPlaybackState.NotPlaying, player.PlaybackState);
+
+        var played = new MemoryStream();
+        new MobileWavePlayer.BufferedAudioStream(new MemoryStream(wav), 0.30f, 4.0f, 32.0f).CopyTo(played);
+        var output = played.ToArray();
+        Assert.Equal(wav.Length, output.Length);
+        Assert.Equal(wav[..44], output[..44]);
+        foreach (var at in new[] { 44, wav.Length - 4 })
+        {
+            Assert.Equal(16000, BitConverter.ToInt16(output, at));
+            Assert.InRange(BitConverter.ToInt16(output, at + 2), 10000, 11000);
+        }
     }
 }

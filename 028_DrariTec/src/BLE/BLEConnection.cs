@@ -31,6 +31,8 @@ public class BLEConnection : ConnectionBase
     private TaskCompletionSource<byte[]> _answer;
     private JObject _panelInfoJson;
     private bool _isOpen;
+    private MemoryStream _download;
+    private int _downloadSize;
 
     public BLEConnection(BLEAdvertisedDevice device, int id)
         : base(CreateParams(device, id))
@@ -150,6 +152,58 @@ public class BLEConnection : ConnectionBase
         }
     }
 
+    /// <summary>
+    /// True while a block asked for through GetStreamAsync is still arriving.
+    /// </summary>
+    public bool IsDownloadingBlock { get; private set; }
+
+    /// <summary>
+    /// Asks for a file block ("D5,name,offset,size"): the stream returned grows as the meter's bytes
+    /// arrive, until the block's size is in or CancelDownload is called; the link takes no other
+    /// query meanwhile. Null when the query cannot be sent.
+    /// </summary>
+    public override async Task<Stream> GetStreamAsync(string query, CancellationToken ct)
+    {
+        await _channel.WaitAsync(ct);
+        try
+        {
+            if (_transmit == null)
+                await Open(ct);
+            var stream = new MemoryStream();
+            lock (_received)
+            {
+                _received.Clear();
+                _answer = null;
+                _download = stream;
+                _downloadSize = int.TryParse(query.Split(',').Last(), out var size) ? size : 0;
+                IsDownloadingBlock = true;
+            }
+            await _transmit.WriteAsync(Encoding.ASCII.GetBytes(query + "\r"), ct);
+            return stream;
+        }
+        catch (Exception)
+        {
+            if (!EndDownload())
+                _channel.Release();
+            return null;
+        }
+    }
+
+    public void CancelDownload() => EndDownload();
+
+    private bool EndDownload()
+    {
+        lock (_received)
+        {
+            if (!IsDownloadingBlock)
+                return false;
+            _download = null;
+            IsDownloadingBlock = false;
+        }
+        _channel.Release();
+        return true;
+    }
+
     private async Task Open(CancellationToken ct)
     {
         if (_transmit != null)
@@ -168,6 +222,17 @@ public class BLEConnection : ConnectionBase
         var data = e.Characteristic.Value;
         lock (_received)
         {
+            if (_download != null)
+            {
+                _download.Write(data, 0, data.Length);
+                if (_download.Length >= _downloadSize)
+                {
+                    _download = null;
+                    IsDownloadingBlock = false;
+                    _channel.Release();
+                }
+                return;
+            }
             _received.AddRange(data);
             if (data.Contains((byte)10) || data.Contains((byte)3))
                 _answer?.TrySetResult(_received.ToArray());

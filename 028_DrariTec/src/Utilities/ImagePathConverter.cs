@@ -18,39 +18,39 @@ namespace DrariTec.Utilities
 		/// </summary>
 		Dictionary<ImageId, string> ImageMapping = new Dictionary<ImageId, string>()
 		{
-			{ImageId.BlankSpace, "space.png"},
-			{ImageId.StopRed, "stop_icon.png"},
+			{ImageId.None, "space.png"},
+			{ImageId.Stop, "stop_icon.png"},
 			{ImageId.Download, "download_icon.png"},
 			{ImageId.DataFiles, "data_files.png"},
 			{ImageId.NoDataFiles, "no_data_files.png"},
 			{ImageId.Pause, "pause_icon.png"},
-			{ImageId.Play, "run_icon.png"},
-			{ImageId.Serial, "stop_reset.png"},
-			{ImageId.USB, "conn_usb.png"},
-			{ImageId.ENET, "conn_ethernet.png"},
-			{ImageId.LAN, "icon_lan.png"},
-			{ImageId.HVM200, "icon_hvm.png"},
-			{ImageId.HVM200Disabled, "icon_hvm_gray.png" },
-			{ImageId.M730, "icon_dosi.png"},
-			{ImageId.M730Run, "icon_dosi_yellow.png"},
-			{ImageId.Fail, "icon_dosi_red.png" },
-			{ImageId.M730Disabled, "icon_dosi_gray.png" },
+			{ImageId.Run, "run_icon.png"},
+			{ImageId.Reset, "stop_reset.png"},
+			{ImageId.ConnUSB, "conn_usb.png"},
+			{ImageId.ConnEthernet, "conn_ethernet.png"},
+			{ImageId.ConnUDP, "icon_lan.png"},
+			{ImageId.HVM, "icon_hvm.png"},
+			{ImageId.HVM_Gray, "icon_hvm_gray.png" },
+			{ImageId.Spartan, "icon_dosi.png"},
+			{ImageId.Spartan_Yellow, "icon_dosi_yellow.png"},
+			{ImageId.Spartan_Red, "icon_dosi_red.png" },
+			{ImageId.Spartan_Gray, "icon_dosi_gray.png" },
 			{ImageId.M821, "icon821s.png" },
-			{ImageId.M821Disabled, "icon821_gray.png" },
-			{ImageId.CAL1100, "icon_Cal.png" },
-			{ImageId.CAL1100Disabled, "icon_Cal_Gray.png" },
+			{ImageId.M821_Gray, "icon821_gray.png" },
+			{ImageId.Cal, "icon_Cal.png" },
+			{ImageId.Cal_Gray, "icon_Cal_Gray.png" },
 			{ImageId.SLM, "icon_slm.png" },
-			{ImageId.SLMDisabled, "icon_slm_gray.png" },
+			{ImageId.SLM_Gray, "icon_slm_gray.png" },
 			{ImageId.About, "About.png" },
 			{ImageId.ShowMenu, "ShowMenu.png" },
 			{ImageId.ShowMenuTall, "ShowMenuTall.png" },
-			{ImageId.Add, "add_new.png" },
+			{ImageId.AddNew, "add_new.png" },
 			{ImageId.Bluetooth, "bluetooth.png"},
-			{ImageId.WiFi4, "wifi_No_Con.png"},
-			{ImageId.WiFi3, "wifi_icon0.png"},
-			{ImageId.WiFi2, "wifi_icon1.png"},
-			{ImageId.WiFi1, "wifi_icon2.png"},
-			{ImageId.WiFi0, "wifi_icon3.png"},
+			{ImageId.RSSINoCon, "wifi_No_Con.png"},
+			{ImageId.RSSI0, "wifi_icon0.png"},
+			{ImageId.RSSI1, "wifi_icon1.png"},
+			{ImageId.RSSI2, "wifi_icon2.png"},
+			{ImageId.RSSI3, "wifi_icon3.png"},
 			{ImageId.Batt0, "batt0.png"},
 			{ImageId.Batt1, "batt1.png"},
 			{ImageId.Batt2, "batt2.png"},
@@ -66,7 +66,7 @@ namespace DrariTec.Utilities
 			{ImageId.LetterF, "LetterF.png"},
 			{ImageId.LetterR, "LetterR.png"},
 			{ImageId.LetterS, "LetterS.png"},
-			{ImageId.Shield, "shield_icon.png"}
+			{ImageId.AuthReqd, "shield_icon.png"}
 		};
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
@@ -79,22 +79,22 @@ namespace DrariTec.Utilities
 				switch ((RunState)value)
 				{
 					case RunState.Starting:
-						result = ImageMapping[ImageId.Play];
+						result = ImageMapping[ImageId.Run];
 						break;
-					case RunState.Stopping:
+					case RunState.Ending:
 						result = ImageMapping[ImageId.Pause];
 						break;
 					case RunState.Running:
-						result = ImageMapping[ImageId.StopRed];
+						result = ImageMapping[ImageId.Stop];
 						break;
-					case RunState.NeedReset:
-						result = ImageMapping[ImageId.Serial];
+					case RunState.StopReset:
+						result = ImageMapping[ImageId.Reset];
 						break;
-					case RunState.RunDelayed:
+					case RunState.Waiting:
 						result = ImageMapping[ImageId.RunPending];
 						break;
 					default:
-						result = ImageMapping[ImageId.BlankSpace];
+						result = ImageMapping[ImageId.None];
 						break;
 				}
 			}
@@ -103,25 +103,25 @@ namespace DrariTec.Utilities
 				// Zero gives the blank space, and any other count, including a negative one, gives
 				// the download icon.
 				if ((int)value == 0)
-					result = ImageMapping[ImageId.BlankSpace];
+					result = ImageMapping[ImageId.None];
 				else
 					result = ImageMapping[ImageId.Download];
 			}
 			else if ((String)parameter == "RSSI")
 			{
-				// Higher readings are stronger, so WiFi0 is the strongest. Thresholds are
-				// exclusive: -77 exactly gives WiFi1, and -107 or below gives the no-connection
+				// Higher readings are stronger, so RSSI3 is the strongest. Thresholds are
+				// exclusive: -77 exactly gives RSSI2, and -107 or below gives the no-connection
 				// icon.
 				if ((float)value > -77.0)
-					result = ImageMapping[ImageId.WiFi0];
+					result = ImageMapping[ImageId.RSSI3];
 				else if ((float)value > -86.0)
-					result = ImageMapping[ImageId.WiFi1];
+					result = ImageMapping[ImageId.RSSI2];
 				else if ((float)value > -97.0)
-					result = ImageMapping[ImageId.WiFi2];
+					result = ImageMapping[ImageId.RSSI1];
 				else if ((float)value > -107.0)
-					result = ImageMapping[ImageId.WiFi3];
+					result = ImageMapping[ImageId.RSSI0];
 				else
-					result = ImageMapping[ImageId.WiFi4];
+					result = ImageMapping[ImageId.RSSINoCon];
 			}
 			else if ((String)parameter == "Bluetooth")
 			{
@@ -161,16 +161,16 @@ namespace DrariTec.Utilities
 					case "M730":
 					case "730":
 						// GEMINI
-						result = ImageMapping[ImageId.M730Disabled];
+						result = ImageMapping[ImageId.Spartan_Gray];
 						break;
 					case "821":
 					case "M821":
 						// SARGENT
-						result = ImageMapping[ImageId.M821Disabled];
+						result = ImageMapping[ImageId.M821_Gray];
 						break;
 					case "HVM200":
 						// SQ Scouts and BLA
-						result = ImageMapping[ImageId.HVM200Disabled];
+						result = ImageMapping[ImageId.HVM_Gray];
 						break;
 					case "CAL1150":
 					case "CAL1200":
@@ -178,11 +178,11 @@ namespace DrariTec.Utilities
 					case "CAL1250":
 #pragma warning restore CS0618 // Type or member is obsolete
 						// CAL and BTX's
-						result = ImageMapping[ImageId.CAL1100Disabled];
+						result = ImageMapping[ImageId.Cal_Gray];
 						break;
 					default:
 						// SLM
-						result = ImageMapping[ImageId.SLMDisabled];
+						result = ImageMapping[ImageId.SLM_Gray];
 						break;
 				}
 			}
@@ -194,25 +194,25 @@ namespace DrariTec.Utilities
 				{
 					case MeterType.M730:
 						// GEMINI
-						result = ImageMapping[ImageId.M730Disabled];
+						result = ImageMapping[ImageId.Spartan_Gray];
 						break;
 					case MeterType.M821:
 						// SARGENT
-						result = ImageMapping[ImageId.M821Disabled];
+						result = ImageMapping[ImageId.M821_Gray];
 						break;
 					case MeterType.HVM200:
 						// SQ Scouts and BLA
-						result = ImageMapping[ImageId.HVM200Disabled];
+						result = ImageMapping[ImageId.HVM_Gray];
 						break;
-					case MeterType.B12510400:
-					case MeterType.B12510450:
-					case MeterType.B12510470:
+					case MeterType.MCAL1150:
+					case MeterType.MCAL1200:
+					case MeterType.MCAL1250:
 						// CAL
-						result = ImageMapping[ImageId.CAL1100Disabled];
+						result = ImageMapping[ImageId.Cal_Gray];
 						break;
 					default:
 						// SLM
-						result = ImageMapping[ImageId.SLMDisabled];
+						result = ImageMapping[ImageId.SLM_Gray];
 						break;
 				}
 			}

@@ -96,7 +96,7 @@ namespace DrariTec.Utilities
             catch (Exception ex)
             {
                 var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.Error, LogLevel.Required, LogOutputType.File);
+                LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
             return Task.CompletedTask;
         }
@@ -281,7 +281,7 @@ namespace DrariTec.Utilities
             catch (Exception ex)
             {
                 var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.Error, LogLevel.Required, LogOutputType.File);
+                LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                 returnJson["Success"] = false;
                 returnJson["Problems"]["Exception"] = ex.Message;
             }
@@ -386,7 +386,7 @@ namespace DrariTec.Utilities
             catch (Exception ex)
             {
                 var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                LogFileStd.WriteLog("MobileCommAdapter.cs; GetSettingsFromMeter(); Msg = " + msg, LogType.Error, LogLevel.Required, LogOutputType.File);
+                LogFileStd.WriteLog("MobileCommAdapter.cs; GetSettingsFromMeter(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
             return settingsJson;
         }
@@ -416,7 +416,7 @@ namespace DrariTec.Utilities
                         catch(Exception ex)
                         {
                             var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                            LogFileStd.WriteLog("MobileCommAdapter.cs; GetAllProperties(); Msg = " + msg, LogType.Error, LogLevel.Required, LogOutputType.File);
+                            LogFileStd.WriteLog("MobileCommAdapter.cs; GetAllProperties(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                         }
                         if (translatedJson?[translatedCategory] != null)
                         {
@@ -433,7 +433,7 @@ namespace DrariTec.Utilities
                                 } catch (Exception ex)
                                 {
                                     var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                                    LogFileStd.WriteLog($"MobileCommAdapter.cs; GetAllProperties(); {Model.ClassAndKey}: GetAllProperties() foreach value Exception: ({msg})", LogType.Error, LogLevel.Required, LogOutputType.File);
+                                    LogFileStd.WriteLog($"MobileCommAdapter.cs; GetAllProperties(); {Model.ClassAndKey}: GetAllProperties() foreach value Exception: ({msg})", LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                                 }
                             }
                         }
@@ -450,7 +450,7 @@ namespace DrariTec.Utilities
             catch(Exception ex)
             {
                 var msg = ex.ToFullExceptionString((int)int.MaxValue);
-                LogFileStd.WriteLog("EXCEPTION: MobileCommAdapter.cs; GetAllProperties();  " + Model.ClassAndKey + ": Exc: " + msg, LogType.Error, LogLevel.Required, LogOutputType.File);
+                LogFileStd.WriteLog("EXCEPTION: MobileCommAdapter.cs; GetAllProperties();  " + Model.ClassAndKey + ": Exc: " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
         }
 
@@ -486,7 +486,7 @@ namespace DrariTec.Utilities
                 }
                 catch (Exception ex)
                 {
-                    LogFileStd.WriteLog("MobileCommAdapter.cs; GetNotes(); EXCEPTION: Msg = " + ex.Message, LogType.Error, LogLevel.Required, LogOutputType.File);
+                    LogFileStd.WriteLog("MobileCommAdapter.cs; GetNotes(); EXCEPTION: Msg = " + ex.Message, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                 }
             }
             return noteStr;

@@ -27,33 +27,33 @@ namespace BrireTo.Models
                 // Unlisted meter types fall to NewMeterModel rather than failing.
                 switch (conn.MeterType)
                 {
-                    case MeterType.Spartan6LxT:
+                    case MeterType.M831C:
                         meter = await M831CMeterModel.FactoryCreateAsync(conn, _utilities);
                         break;
-                    case MeterType.Solo831x:
+                    case MeterType.M831A:
                         meter = await M831AMeterModel.FactoryCreateAsync(conn, _utilities.LogProvider);
                         break;
                     case MeterType.LxT:
-                    case MeterType.Spartanx31x:
+                    case MeterType.M831:
                         meter = await LxTMeterModel.FactoryCreateAsync(conn, _utilities.LogProvider);
                         break;
-                    case MeterType.Pusat200:
+                    case MeterType.HVM200:
                         meter = await Hvm200MeterModel.FactoryCreateAsync(conn, _utilities.LogProvider);
                         break;
-                    case MeterType.Spartan300:
-                    case MeterType.Spartan750Plus:
-                    case MeterType.Spartan750:     //purposely falling through here
+                    case MeterType.M730:
+                    case MeterType.M730IS:
+                    case MeterType.MWD730:     //purposely falling through here
                         var sdh = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
                         // Resolved from the container at call time; if no helper is registered,
                         // sdh is null and is passed through as is.
                         meter = await M730MeterModel.FactoryCreateAsync(conn, _utilities.LogProvider, _utilities.PlatformUtilities, sdh, _utilities.Options);
                         addCommAdapter = true;
                         break;
-                    case MeterType.Spartan150:
-                    case MeterType.MX21_Series1:
-                    case MeterType.MX21_Series2:
-                    case MeterType.Spartan_X12x:
-                    case MeterType.Spartan_X22x:
+                    case MeterType.M821:
+                    case MeterType.M721:
+                    case MeterType.M821SE:
+                    case MeterType.M721SE:
+                    case MeterType.Pro616:
                         sdh = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
                         meter = await Mx21MeterModel.FactoryCreateAsync(conn, _utilities, sdh);
                         addCommAdapter = true;
@@ -67,7 +67,7 @@ namespace BrireTo.Models
                 // throws here and the catch returns null.
                 await meter.Initialization;
 
-                // Only the Spartan 300/750/750Plus and the Mx21 family get an adapter, and only
+                // Only the 730 family (730, 730IS, WD-730) and the x21 family get an adapter, and only
                 // after initialization has completed.
                 if (addCommAdapter)
                 {
