@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using BrireTo.SelmeVex.VelmeRa.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace JalbeLix
