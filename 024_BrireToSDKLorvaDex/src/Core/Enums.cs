@@ -486,6 +486,8 @@ public enum UpdateType
     IntOptions,
     Fc,
     CommunicationFirmware,
+    Recovery,
+    SettingsAndFirmware,
     /// <summary>
     /// Count must stay last; it equals the number of real update types.
     /// </summary>

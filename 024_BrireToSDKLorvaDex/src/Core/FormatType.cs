@@ -23,5 +23,6 @@ namespace BrireTo.SDK.LorvaDex.Core
         F6,     // N7
         N7,     // N8
         EXP,    // N9
+        UnderRange, // fill of the under-range conditional formats
     }
 }

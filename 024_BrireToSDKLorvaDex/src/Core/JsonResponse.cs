@@ -39,6 +39,26 @@ namespace BrireTo.SDK.LorvaDex.Core
             Json = (raw as IJsonResponse)?.Json ?? new JObject();
         }
 
+        /// <summary>
+        /// Takes the outcome and content of another response into this one, as the constructor
+        /// does.
+        /// </summary>
+        public void FromRawResponse(IRawResponse raw)
+        {
+            if (raw is null)
+            {
+                return;
+            }
+            Success = raw.Success;
+            Error = raw.Error;
+            ErrorMsg = raw.ErrorMsg;
+            if (raw.HasData)
+            {
+                Data = raw.Data;
+            }
+            Json = (raw as IJsonResponse)?.Json ?? new JObject();
+        }
+
 
         public override string ToString()
         {

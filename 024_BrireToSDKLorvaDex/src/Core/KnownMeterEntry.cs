@@ -42,6 +42,10 @@ namespace BrireTo.SDK.LorvaDex.Core
         public bool Hidden { get; set; }
         public long LastSeen { get; set; }
         public bool FixedSite { get; set; }
+        /// <summary>
+        /// Place of the meter in the device panel's order (lower first).
+        /// </summary>
+        public int SortPriority { get; set; }
         public DownloadEvent AutoDownload { get; set; }
         public bool DeleteStaleFiles { get; set; }
         [JsonIgnore]

@@ -346,7 +346,8 @@ public static partial class SlmConstants
         new Rt60ColInfo_t { id = Rt60RecType.CoT30, str = "NL", units = "‰", fmtId = FormatType.Permil },
         new Rt60ColInfo_t { id = Rt60RecType.CuT30, str = "Cu", units = "%", fmtId= FormatType.Percent },
         new Rt60ColInfo_t { id = Rt60RecType.SdT30, str = "Sd", units = "%", fmtId = FormatType.Percent },
-        new Rt60ColInfo_t { id = Rt60RecType.Edt, str = "EDT", units = "ms", fmtId = FormatType.Fms } ];
+        new Rt60ColInfo_t { id = Rt60RecType.Edt, str = "EDT", units = "ms", fmtId = FormatType.Fms },
+        new Rt60ColInfo_t { id = Rt60RecType.NONE, str = "", units = "", fmtId = FormatType.None } ];
     /// <summary>
     /// The trailing numbers give each entry's position in the summary. This layout is the T20 group
     /// followed by the T30 group and leaves out Edt.
@@ -804,6 +805,26 @@ public static partial class SlmConstants
     public const uint MilliPerSecond = 1000;
     public const uint MicroPerMilli = 1000;
     public static int MaxExcelRows => 1048570;
+    /// <summary>
+    /// Sheet splitting: rows per sheet are rounded down to whole steps of CappedLimit, and a sheet
+    /// holds at most ByteLimitPerSheet / (columns × EstimatedBytesPerCell) rows. The two byte
+    /// figures are an estimate of the memory a cell takes while the workbook is built.
+    /// </summary>
+    public const int CappedLimit = 100;
+    public const int EstimatedBytesPerCell = 100;
+    public const int ByteLimitPerSheet = 1_000_000_000;
+    /// <summary>
+    /// The spectrum-class bits of an RC classification (its low 16 bits).
+    /// </summary>
+    public const int ClassificationMask = 0xFFFF;
+    /// <summary>
+    /// The micropascal unit symbol.
+    /// </summary>
+    public const string MicroPa = "µPa";
+    /// <summary>
+    /// Wind speeds (m/s) at or above this are no reading.
+    /// </summary>
+    public const float MaxValidWindSpeed = 100f;
     /// <summary>
     /// The square of the 20 µPa reference pressure, in Pa², turning a linear mean square into
     /// sound exposure.

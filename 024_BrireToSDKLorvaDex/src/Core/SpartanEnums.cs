@@ -480,6 +480,10 @@ namespace BrireTo.SDK.LorvaDex.Core
 		[DisplayString("", DisplayStringType.DisplayString, Name = "Rooms Rc")] RoomsRc = 0x800000,
 		[DisplayString("", DisplayStringType.DisplayString, Name = "Rooms Nr")] RoomsNr = 0x1000000,
 		[DisplayString("", DisplayStringType.DisplayString, Name = "Cal Check History")] CalCheckHistory = 0x2000000,
+		/// <summary>
+		/// Data was deleted from the file and is left out.
+		/// </summary>
+		[DisplayString("", DisplayStringType.DisplayString, Name = "GIDS_dataOmitted")] deletedData = 0x4000000,
 	}
 
 	/// <summary>
@@ -957,6 +961,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// Tabs for a connection still being made to a new meter or project.
 		/// </summary>
 		NewMeterConnection = 11,
-		NewProjectConnection = 12
+		NewProjectConnection = 12,
+		SpartanFile = 13
 	}
 }

@@ -19,6 +19,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 		public Int32 bins;
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 36, ArraySubType = UnmanagedType.R4)]
 		public float[] spectralData;
+
+		/// <summary>
+		/// The sensitivity in dB re 1 V/Pa of this calibration: the scale is linear, 10^(-dB / 20).
+		/// </summary>
+		public float GetCalScale() => (float)(-20.0 * Math.Log10(calibrationScale));
 	}
 	#endregion CalData2_t
 }

@@ -14,6 +14,10 @@ public enum InstrumentMode
     /// </summary>
     Report = Slm + 4,
     Fast = Slm + 5,
+    /// <summary>
+    /// Ln time history: each record is an Ln record (next value in the block, stated nowhere).
+    /// </summary>
+    optLnTime = Slm + 6,
     Hvm = 100,         // leave a gap for other future SlmStd types
     Dosi = 200,         // leave a gap for other future SlmStd types
     /// <summary>

@@ -7,5 +7,9 @@ public enum IntMethod
     /// </summary>
     None,
     Single,
-    Double
+    Double,
+    /// <summary>
+    /// HVM200 combined metrics (RMS, peak and VDV together); next value, stated nowhere.
+    /// </summary>
+    Combined_Metrics
 }

@@ -190,6 +190,10 @@ public enum PreampType {
     Prm721,
     PrmTeds,
     Prm2105,
+    /// <summary>
+    /// The 831C's internal input; next value, stated nowhere.
+    /// </summary>
+    _831C_INTERNAL,
 
     /// <summary>
     /// Aliases for the first seven members: LxT1 equals PrmLxT1... no, LxT1 equals Prm831, because
@@ -382,6 +386,10 @@ public enum MeterType {
     Svan979 = 62,
     SE4 = 63,
     SDC4 = 64,
+    /// <summary>
+    /// A noise probe (its FFT range labels differ); next value, stated nowhere.
+    /// </summary>
+    noiseprobe = 65,
 }
 
 public enum MeterCategory {

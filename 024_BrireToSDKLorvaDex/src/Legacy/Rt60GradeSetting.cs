@@ -7,5 +7,9 @@ public enum Rt60GradeSetting
 {
 	Ok,
 	NotApplicable,
-	Conflict
+	Conflict,
+	/// <summary>
+	/// The grade holds for the centre octaves only (shown as the Survey grade).
+	/// </summary>
+	CENTER_OCTAVE
 }

@@ -23,5 +23,9 @@ public enum Rt60RecType
 	CuT30,
 	SdT30,
 	Edt,
-	Max
+	Max,
+	/// <summary>
+	/// No column (an unused slot of a column order).
+	/// </summary>
+	NONE
 }

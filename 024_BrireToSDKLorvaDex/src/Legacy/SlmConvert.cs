@@ -101,4 +101,44 @@ public static class SlmConvert
             _ => val,
         };
     }
+
+    /// <summary>
+    /// The weather option names the sensor the readings came from; both keep SI units, so the
+    /// conversion is the same for either.
+    /// </summary>
+    public static float ConvertToPreferredUnits(UnitConversion units, UnitType type, WeatherEnable weather, float val)
+        => ConvertToPreferredUnits(units, type, val);
+
+    /// <summary>
+    /// A wind direction kept in degrees clockwise from north, in the record's direction units:
+    /// Compass gives the degrees and the nearest of the 16 points in str, Degrees the degrees,
+    /// Percent the share of a full turn and Volts the vane output (0 to 5 V over a full turn).
+    /// str is the value as text. With checkInvalid a reading at or below InvalidVal gives
+    /// InvalidVal.
+    /// </summary>
+    public static float ConvertWindDirection(float degrees, WindDirection dir, ref string str, bool checkInvalid = true)
+    {
+        if (checkInvalid && degrees <= SlmConstants.InvalidVal)
+        {
+            str = SlmConstants.InvalidVal.ToString();
+            return SlmConstants.InvalidVal;
+        }
+        var value = dir switch
+        {
+            WindDirection.Percent => degrees / 360f * 100f,
+            WindDirection.Volts => degrees / 360f * 5f,
+            _ => degrees,
+        };
+        if (dir == WindDirection.Compass)
+        {
+            var points = SlmConstants.WindDirs.Length;
+            var ndx = (int)Math.Round(degrees / (360.0 / points)) % points;
+            str = SlmConstants.WindDirs[ndx < 0 ? ndx + points : ndx];
+        }
+        else
+        {
+            str = value.ToString("F1", CultureInfo.InvariantCulture);
+        }
+        return value;
+    }
 }

@@ -102,7 +102,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <summary>
         /// An overall RT60 value: the parser reads -1e11 or lower as invalid and lets a NaN pass.
         /// </summary>
-        RT60Overall
+        RT60Overall,
+        /// <summary>
+        /// A time-history item that only holds a column's place; its name keeps its markers.
+        /// </summary>
+        ThttPlaceholder
     };
 
     /// <summary>
@@ -260,7 +264,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         Altitude,
         dB,
         Volts,
-        Direction
+        Direction,
+        /// <summary>
+        /// Items only the Vaisala sensor reports; their units are stated nowhere, so they are
+        /// shown as the sensor gives them.
+        /// </summary>
+        UT_WindNoise,
+        UT_WindNoiseAlt,
+        UT_Distance
     };
 
     /// <summary>

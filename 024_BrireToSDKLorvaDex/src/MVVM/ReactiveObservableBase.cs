@@ -19,7 +19,7 @@ namespace BrireTo.SDK.LorvaDex.MVVM
     /// through a messenger.
     /// </summary>
     [DataContract]
-    public abstract class ReactiveObservableBase : ReactiveObject, IActivatableReactiveObject
+    public abstract class ReactiveObservableBase : ReactiveObject, IActivatableReactiveObject, IDisposable
     {
         [IgnoreDataMember]
         private IMessenger _messengerInstance;

@@ -22,7 +22,15 @@ public class MessagePayload
         MessageObj   = messageObj;
     }
 
+    public MessagePayload(string notification, object? messageObj, object? sender)
+    {
+        Notification = notification;
+        MessageObj   = messageObj;
+        Sender       = sender;
+    }
+
     public string Notification { get; }
+    public object? Sender { get; }
     public string? Message     { get; }
 
     public object? MessageObj { get; }
