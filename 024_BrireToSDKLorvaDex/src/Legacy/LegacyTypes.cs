@@ -390,6 +390,10 @@ public enum MeterType {
     /// A noise probe (its FFT range labels differ); next value, stated nowhere.
     /// </summary>
     noiseprobe = 65,
+    /// <summary>
+    /// A meter found by its BLE advertisement before its model is known; next value, stated nowhere.
+    /// </summary>
+    Bluetooth = 66,
 }
 
 public enum MeterCategory {
