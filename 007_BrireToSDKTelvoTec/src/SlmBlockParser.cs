@@ -2254,10 +2254,10 @@ namespace BrireTo.SDK.TelvoTec
             rec.P1.Rx.T2.SetMaxBins();
             rec.P1.Rx.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
             rec.P1.Rx.T2.Position = at2.T2.position;
-            rec.P1.Rx.T2.SubType = MeasureSubType.Sample;
+            rec.P1.Rx.T2.SubType = MeasureSubType.Average;
 
             var rt60 = rec.P1.Rx.T2.Rt60;
-            rt60.recType = MeasureSubType.Sample;
+            rt60.recType = MeasureSubType.Average;
             Array.Copy(at2.T2.Leq, rt60.stAvg.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
             Array.Copy(at2.T2.Lmax, rt60.stAvg.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
             Array.Copy(at2.T2.Lbk, rt60.stAvg.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
@@ -2342,10 +2342,10 @@ namespace BrireTo.SDK.TelvoTec
                 eventInfo.T2.SetMaxBins();
                 eventInfo.T2.IncludeInAvg = at2.T2.includedInAvg != 0;
                 eventInfo.T2.Position = at2.T2.position;
-                eventInfo.T2.SubType = MeasureSubType.Average;
+                eventInfo.T2.SubType = MeasureSubType.Sample;
 
                 var rt60 = eventInfo.T2.Rt60;
-                rt60.recType = MeasureSubType.Average;
+                rt60.recType = MeasureSubType.Sample;
                 Array.Copy(at2.T2.Leq, rt60.stSpl.stSam.data[1].sample, SlmConstants.ThirdOctaveBins);
                 Array.Copy(at2.T2.Lmax, rt60.stSpl.stSam.data[2].sample, SlmConstants.ThirdOctaveBins);
                 Array.Copy(at2.T2.Lbk, rt60.stSpl.stSam.data[3].sample, SlmConstants.ThirdOctaveBins);
