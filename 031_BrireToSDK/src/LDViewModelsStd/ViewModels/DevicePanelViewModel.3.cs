@@ -50,11 +50,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               // show-all choice. Any other tab is only unhidden in the view.
                               if (vm == TabHeaderList[0])
                               {
-                                    _ = _options.Set("Options", "HideInactiveInMeters", rvalue: false);
+                                    _options.Set("Options", "HideInactiveInMeters", false);
                               }
                               else if (vm == TabHeaderList[1])
                               {
-                                    _ = _options.Set("Options", "HideInactiveInProjects", rvalue: false);
+                                    _options.Set("Options", "HideInactiveInProjects", false);
                               }
                               SetHideInactive(vm, false);
                         });
@@ -191,11 +191,6 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                   }
             }
 
-            /// <summary>
-            /// The Synchronized attribute locks only the synchronous part of this async method, up
-            /// to its first await, not the whole activation.
-            /// </summary>
-            [MethodImpl(MethodImplOptions.Synchronized)]
             private async Task ActivateMeter(ILDConnection conn, string nickname = null, ICollectionViewModel parent = null, int insertIndex = -1)
             {
                   try
@@ -401,7 +396,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               await mvm.Model.Connection.RefreshAllKeys();
                               // BleDfu connections are not marked connected. Every other type is
                               // marked connected once its keys are refreshed.
-                              if (mvm.Model.Connection.ConnectionType != ConnectionType.BleDfu)
+                              if (mvm.Model.Connection.ConnectionType != ConnectionType.DFU)
                               {
                                     mvm.Model.Connection.IsConnected = true;
                               }
@@ -478,7 +473,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             public void BackupTabHeaderList()
             {
-                  _ = _projectList.WriteAsJson(ProjectSource);
+                  _projectList.WriteAsJson(ProjectSource);
                   _connectionService?.SerializeKnownMeters();
             }
 

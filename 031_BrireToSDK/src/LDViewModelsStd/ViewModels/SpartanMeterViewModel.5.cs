@@ -392,7 +392,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 // With no connection type set, the icon is forced to the null meter even when the
                 // alert colour still applies.
-                if (Model.Connection.ConnectionType == ConnectionType.NOT_SET)
+                if (Model.Connection.ConnectionType == ConnectionType.eUndefined)
                     imageId = ImageId.Spartan_Gray;
 
                 if (!string.IsNullOrEmpty(colorResource))
@@ -495,11 +495,28 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return response;
         }
 
-        public Task<JObject> AcceptCal()
+        public Task<JObject> AcceptCal(YesNo accept = default)
         {
-            Task<JObject> response = MyModel.AcceptCalibration();
+            Task<JObject> response = MyModel.AcceptCalibration(accept);
 
             return response;
+        }
+
+        public Task<JObject> StartCalCheck()
+        {
+            return MyModel.StartCalCheck();
+        }
+
+        public Task BuzzHaptics(bool longPress)
+        {
+            return MyModel.BuzzHaptics(longPress);
+        }
+
+        private bool _formatCmdInProgress;
+        public bool FormatCmdInProgress
+        {
+            get => _formatCmdInProgress;
+            set => this.RaiseAndSetIfChanged(ref _formatCmdInProgress, value);
         }
 
         public Task<JObject> GetLastCalibration()
@@ -719,7 +736,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateFilePath = GetLatestFirmwareUpdateFilePath();
                 }
 
-                var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Update);
+                var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
                 UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
 
@@ -779,7 +796,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 UpdateFilePath = GetLatestFirmwareUpdateFilePath();
             }
 
-            var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Update);
+            var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
             UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
 
