@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TelvoTec;
@@ -31,11 +33,12 @@ public class TelvoTecTests
         Assert.False(File.Exists(Path.Combine(dir, "clean2.hvm")));
     }
 
-    [Fact]
-    public void Hvm200FileWrittenByHvmRecordTranslatesBack()
+    private static readonly DateTime HvmStart = SlmConstants.Epoch.AddSeconds(1_600_000_000);
+
+    internal static string WriteHvm200()
     {
         HvmRecord.AppVersion = "5.3.1"; // the writing app's version; older ones make the reader ask about unit fixes
-        var start = SlmConstants.Epoch.AddSeconds(1_600_000_000);
+        var start = HvmStart;
         var written = new HvmRecord
         {
             DeviceType = HvmType.HVM200, Model = "HVM200", SerialNumber = "01234", FwVersion = "1.100",
@@ -48,8 +51,14 @@ public class TelvoTecTests
         };
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "run.hvm");
         using (var w = new StreamWriter(file)) written.SaveToStream(w);
+        return file;
+    }
 
-        var (reply, info) = new Hvm200Translator().TranslateFileComplete(file);
+    [Fact]
+    public void Hvm200FileWrittenByHvmRecordTranslatesBack()
+    {
+        var start = HvmStart;
+        var (reply, info) = new Hvm200Translator().TranslateFileComplete(WriteHvm200());
 
         Assert.Equal(ServiceResponse.Success, reply.Response);
         var read = Assert.IsType<HvmRecord>(Assert.Single(info.RecordList).Record);
@@ -75,15 +84,19 @@ public class TelvoTecTests
         return [.. header.StructToByteArray(), .. blocks];
     }
 
-    private static (ServiceReply reply, SpartanRecord rec) TranslateNotes(bool badCrc)
+    internal static string SpartanNotesFile(bool badCrc)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var ld7 = Directory.CreateDirectory(Path.Combine(dir, "run.ld7")).FullName;
         File.WriteAllBytes(Path.Combine(ld7, "NOTE"), NoteSection(badCrc, "first note", "second note"));
         var file = Path.Combine(dir, "run.ld0");
         Assert.True(SpartanDirectoryToFile.TranslateDirectory(ld7, file));
+        return file;
+    }
 
-        var (reply, info) = new SpartanTranslator().TranslateFileComplete(file);
+    private static (ServiceReply reply, SpartanRecord rec) TranslateNotes(bool badCrc)
+    {
+        var (reply, info) = new SpartanTranslator().TranslateFileComplete(SpartanNotesFile(badCrc));
         return (reply, (SpartanRecord)Assert.Single(info.RecordList).Record);
     }
 
@@ -124,5 +137,58 @@ public class TelvoTecTests
         Assert.Equal("File run times overlap." + Environment.NewLine + "Weight settings mismatch." + Environment.NewLine, why);
 
         Assert.False(new Mx21FileMerge().VerifyMergeCompatibility(Run(100, 200, FreqWeighting_t.FREQWT_A), Run(300, 400, FreqWeighting_t.FREQWT_Z)).Item1);
+    }
+
+    // An .ldbin file as the meter writes it: file header with one record length, then the record (its data file header and blocks).
+    private static byte[] Block<T>(BlockTag tag, T payload) where T : struct, ISupportByteArrayConversion
+    {
+        var data = payload.StructToByteArray();
+        var header = new BlockHeader_t { tag = (int)tag, ver = 1, records = 1, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + data.Length) };
+        return [.. header.StructToByteArray(), .. data];
+    }
+
+    internal static string WriteLdbin(params byte[][] blocks)
+    {
+        var dfh = new DataFileHeader_t { length = Marshal.SizeOf<DataFileHeader_t>(), ver = 1, serialnum = "0004321", model = "831", version = "2.4.1", began = 1_600_000_000 };
+        byte[] record = [.. dfh.StructToByteArray(), .. blocks.SelectMany(b => b)];
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "run.ldbin");
+        File.WriteAllBytes(file, [.. new[] { 19524, 4344142, 1, 1, record.Length }.SelectMany(BitConverter.GetBytes), .. record]);
+        return file;
+    }
+
+    internal static byte[][] SettingsBlocks() =>
+        [Block(BlockTag.System, new SystemSettings_t()), Block(BlockTag.Prefer, new UserPreferences_t()), Block(BlockTag.Settings, new MeasControls_t { RT60_Bandwidth = new set_Enum { data = (int)Rt60Bandwidth.ThirdOctave } })];
+
+    private static float[] Bands(float value) => Enumerable.Repeat(value, SlmConstants.ThirdOctaveBins).ToArray();
+
+    private static Rt60_SampleT2_t T2(float t20) => new()
+    {
+        includedInAvg = 1, Leq = Bands(1), Lmax = Bands(1), Lbk = Bands(1), EDT = Bands(0), T20 = Bands(t20), T30 = Bands(0),
+        Cu = Bands(0), NL_T20 = Bands(0), NL_T30 = Bands(0), SD_T20 = Bands(0), SD_T30 = Bands(0),
+    };
+
+    [Fact]
+    public void SlmBlockStreamTranslatesIntoSlmRecordWithRt60AverageAndDecay()
+    {
+        var average = new Rt60_AverageT2_t { com = new RA_Common_t { numFreqBands = (uint)SlmConstants.ThirdOctaveBins }, T2 = T2(0.8f), decaysPerPosition = new byte[100] };
+        var decay = new Rt60_SampleT2WithLimits_t { T2 = T2(1.25f), idxPts = new DataLimits_t[36] };
+        byte[] rt60Record = [.. new Exceedance_t().StructToByteArray(), .. decay.StructToByteArray()];
+        var header = new BlockHeader_t { tag = (int)BlockTag.RaRT60Record, ver = 1, records = 1, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + rt60Record.Length) };
+        var file = WriteLdbin([.. SettingsBlocks(), Block(BlockTag.RaT2, average), [.. header.StructToByteArray(), .. rt60Record]]);
+
+        var (reply, info) = new SlmTranslator().TranslateFileComplete(file);
+
+        Assert.Equal(ServiceResponse.Success, reply.Response);
+        var rec = Assert.IsType<SlmRecord>(Assert.Single(info.RecordList).Record);
+        Assert.Equal(("831", "0004321", 4321, "2.4.1"), (rec.Model, rec.SerialNumber, rec.SerialNum, rec.FwVersion));
+        Assert.Equal(0.8f, rec.P1.Rx.T2.GetData(Rt60RecType.T20, 0, Rt60Method.Interrupted));
+        Assert.Equal(1.25f, Assert.Single(rec.Events).T2.GetData(Rt60RecType.T20, 0, Rt60Method.Interrupted));
+
+        // The properties-only path stops once the settings blocks are read: no RT60 blocks reach the record.
+        (reply, info) = new SlmTranslator().TranslateFileExtractProperties(file);
+        Assert.Equal(ServiceResponse.Success, reply.Response);
+        rec = (SlmRecord)Assert.Single(info.RecordList).Record;
+        Assert.Equal((Rt60Bandwidth.ThirdOctave, 0), (rec.Rt60Bandwidth, rec.Events.Count));
+        Assert.Equal(SlmConstants.InvalidVal, rec.P1.Rx.T2.GetData(Rt60RecType.T20, 0, Rt60Method.Interrupted));
     }
 }
