@@ -1,4 +1,11 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
+using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LorvaDex.Legacy;
+using DrariTec.Connection;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
@@ -100,5 +107,66 @@ public class DrariTecTests
             Assert.Equal(16000, BitConverter.ToInt16(output, at));
             Assert.InRange(BitConverter.ToInt16(output, at + 2), 10000, 11000);
         }
+    }
+
+    [Fact]
+    public async Task LoopbackMetersJoinTheListAndAreRenamedHiddenAndForgotten()
+    {
+        // Two meters answering status over HTTP; the one on port 80 also answers the UDP discovery probe.
+        HttpListener Meter(ushort port, string serial)
+        {
+            var http = new HttpListener();
+            http.Prefixes.Add($"http://{MauiHost.MeterAddress}:{port}/");
+            http.Start();
+            var status = Encoding.UTF8.GetBytes($"{{\"ResultCode\":0,\"Status\":{{\"sModel\":\"831C\",\"sSerialNumber\":\"{serial}\",\"fw_ver\":\"4.1.0\"}}}}");
+            _ = Task.Run(async () =>
+            {
+                while (http.IsListening)
+                {
+                    var ctx = await http.GetContextAsync();
+                    await ctx.Response.OutputStream.WriteAsync(ctx.Request.Url!.Query.Contains("getpagestatus") ? status : "{\"ResultCode\":1}"u8.ToArray());
+                    ctx.Response.Close();
+                }
+            });
+            return http;
+        }
+        var listener = new TcpListener(MauiHost.MeterAddress, 0);
+        listener.Start();
+        var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var tcpMeter = Meter(port, "10001");
+        using var udpMeter = Meter(80, "20002");
+        using var udp = new UdpClient(new IPEndPoint(MauiHost.MeterAddress, 3890));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var probe = await udp.ReceiveAsync();
+                await udp.SendAsync("20002\nlab\n831C\n0\n4.1.0"u8.ToArray(), probe.RemoteEndPoint);
+            }
+        });
+
+        var service = (DrariTecConnectionService)Ioc.Default.GetRequiredService<IConnectionService>();
+        var meters = Ioc.Default.GetRequiredService<KnownMeterManager>();
+        var found = new BlockingCollection<ILDConnection>();
+        var lost = new BlockingCollection<ILDConnection>();
+        service.ConnectionChange += (_, e) => (e.NewConnection != null ? found : lost).Add(e.NewConnection ?? e.OldConnection);
+        service.Initialize();
+        ILDConnection Next(BlockingCollection<ILDConnection> items) => items.TryTake(out var c, TimeSpan.FromSeconds(15)) ? c : throw new TimeoutException();
+
+        Assert.Equal("20002", Next(found).SerialNumber);
+        Assert.Equal(0, await service.AddToMonitoring("127.0.0.1", port));
+        var id = await service.AddToMonitoring(MauiHost.MeterAddress.ToString(), port);
+        var tcp = Next(found);
+        Assert.Equal(("10001", MeterType.M831C, id), (tcp.SerialNumber, tcp.MeterType, tcp.Id));
+
+        await service.SetNickname(id, "Lab meter");
+        Assert.Equal("Lab meter", meters.GetEntry(id).Nickname);
+        await service.Hide(id);
+        Assert.True(meters.GetEntry(id).Hidden);
+        Assert.Equal("10001", Next(lost).SerialNumber);
+        await service.Forget(id);
+        Assert.Null(meters.GetEntry(id));
+        service.Pause = true;
     }
 }

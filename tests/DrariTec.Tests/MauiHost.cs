@@ -1,4 +1,12 @@
+using System.Net;
 using System.Reflection;
+using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LDConnectionStd.Monitors;
+using BrireTo.SDK.LDConnectionStd.Services;
+using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LorvaDex.Services;
+using DrariTec.BLE;
+using DrariTec.Connection;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
@@ -23,9 +31,22 @@ static class MauiHost
         DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
         typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new TempFileSystem()]);
+        // The platform head's services (a loopback network, no meter Wi-Fi) and the shared connection services.
         Ioc.Default.ConfigureServices(new ServiceCollection()
             .AddSingleton<IPersistenceManager, PersistenceManagerMobile>()
             .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(Root, "progdata"), Path.Combine(Root, "docs")))
+            .AddSingleton<IPlatformInfo, DrariTec.Maui.Services.PlatformInfo>()
+            .AddSingleton<IHttpClientFactory, HttpClientFactoryPC>()
+            .AddSingleton<INetworkStatusInfo, LoopbackNetwork>()
+            .AddSingleton<ILDCheckConnectivity, NoMeterWifi>()
+            .AddSingleton<MobileBLEMonitor>()
+            .AddSingleton<ILogProvider, NullLogProvider>()
+            .AddSingleton<IDataStoreProvider, DataStoreProvider>()
+            .AddSingleton<KnownMeterManager>()
+            .AddSingleton<IDeviceInfoQueryService, DeviceInfoQueryService>()
+            .AddSingleton<TcpMonitor, MobileTCPMonitor>()
+            .AddSingleton<UdpMonitor>()
+            .AddSingleton<IConnectionService, DrariTecConnectionService>()
             .BuildServiceProvider());
     }
 
@@ -33,6 +54,22 @@ static class MauiHost
     public static readonly string Package = Directory.CreateDirectory(Path.Combine(Root, "package")).FullName;
 
     public static void Start() { }
+
+    /// <summary>Meters answer on 127.0.0.2 (the app will not monitor 127.0.0.1 itself).</summary>
+    public static readonly IPAddress MeterAddress = IPAddress.Parse("127.0.0.2");
+
+    class LoopbackNetwork : INetworkStatusInfo
+    {
+        public bool IsNetworkAvailable => true;
+        public IEnumerable<IPAddress> AvailableBroadcastAddresses => [MeterAddress];
+    }
+
+    class NoMeterWifi : ILDCheckConnectivity
+    {
+        public bool CheckLDWifiSSID() => false;
+        public void OpenWirelessDataSettings() { }
+        public void OpenLocationSettings() { }
+    }
 
     class InlineDispatcherProvider : IDispatcherProvider
     {
