@@ -29,6 +29,7 @@ var services = new ServiceCollection()
     .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(root, "progdata"), Path.Combine(root, "docs")))
     .AddSingleton<ILDCheckConnectivity, NotOnMeterWifi>()
     .AddSingleton<ISendEmail, SendEmail>()
+    .AddSingleton<IHttpClientFactory, BrireTo.SDK.LorvaDex.Services.HttpClientFactoryPC>()
     .AddSingleton<IDispatcherHelper, DispatcherHelperEx>()
     .InitializeShared(Ioc.Default);
 Ioc.Default.ConfigureServices(services.BuildServiceProvider());
