@@ -389,6 +389,90 @@ public class LorvaDexComputeTests
         Assert.Equal(new[] { 0.9, 1.9 }, rec.MarineMammalsResults.Select(e => Math.Round(e.StartTime, 3))); // 100 ms before each peak
         Assert.Equal(0, rec.MarineMammalsSummary.FishSelSummation);     // below the 187 dB fish threshold
     }
+
+    [Fact]
+    public void DataStoreMoveOntoATakenNameUsesTheNextFreeOneAndFutureStampedFilesReadEmpty()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"ds{Guid.NewGuid():N}");
+        var a = new DataStore(Path.Combine(dir, "a.json"));
+        a.Write("A");
+        new DataStore(Path.Combine(dir, "b.json")).Write("B");
+
+        Assert.True(a.Move("b.json"));
+        Assert.Equal(Path.Combine(dir, "b.1.json"), a.FullPath);
+        Assert.Equal(("A", "B"), (a.Read(), File.ReadAllText(Path.Combine(dir, "b.json"))));
+        Assert.False(File.Exists(Path.Combine(dir, "a.json")));
+        a.Delete();
+        Assert.False(a.Exists());
+
+        var c = Path.Combine(dir, "c.json");
+        File.WriteAllText(c, "C");
+        File.SetLastWriteTime(c, DateTime.Now.AddDays(1));
+        Assert.Equal("", new DataStore(c).Read());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void PathProviderMakesTheMeterSettingsFolderAndPicksTheNewestFirmware()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"pp{Guid.NewGuid():N}");
+        var paths = new PathProvider(dir, dir);
+        Assert.Equal(Path.Combine(dir, "Settings", "HVM", "pref", "a.prf"), paths.LegacyPrefs("a.prf", MeterType.HVM200));
+        Assert.True(Directory.Exists(Path.Combine(dir, "Settings", "HVM", "pref")));
+
+        var fw = paths.Firmware();
+        File.WriteAllText(Path.Combine(fw, "new.bin"), "");
+        File.WriteAllText(Path.Combine(fw, "old.bin"), "");
+        File.SetLastWriteTime(Path.Combine(fw, "old.bin"), DateTime.Now.AddDays(-1));
+        Assert.Equal(Path.Combine(fw, "new.bin"), paths.Firmware("*.bin"));
+        Assert.Equal(fw, paths.Firmware("*.zip"));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void SoundRecordConverterWritesEachAudioBesideTheExportWithAHeaderForRawPcm()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), $"sr{Guid.NewGuid():N}");
+        var provider = LorvaDexFake<IDataStoreProvider>.Of((name, a) =>
+            name == "GetStream" ? new DataStore((string)a![0]!).GetStream((FileMode)a[1]!) : null);
+        var pcm = new byte[] { 1, 2, 3, 4, 5, 6 };
+        var recs = new[]
+        {
+            new SoundRecord { Id = 0, Format = AudioFormat.Wave, SampleRate = 8000, Channels = 1, NumBitsPerSample = 16, DataSize = 6, DataStream = new MemoryStream(pcm) { Position = 2 } },
+            new SoundRecord { Id = -1, Format = AudioFormat.Ogg, DataStream = new MemoryStream(new byte[] { 7, 8 }) },
+        };
+        var conv = new SoundRecordConverter(provider, Path.Combine(dir, "rec.json"), true, new[] { ("12.00.00", "005", 3) }, new[] { ("M1", 2) });
+
+        var json = JArray.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(recs, conv));
+
+        var wav = Path.Combine("rec_SR", "rec_005_12.00.00-3.wav");
+        var ogg = Path.Combine("rec_SR", "rec_M1_voice-2.ogg");
+        Assert.Equal(new[] { wav, ogg }, json.Select(j => (string)j["DataStream"]!));
+        var bytes = File.ReadAllBytes(Path.Combine(dir, wav));
+        Assert.Equal(("RIFF", 8000, 6), (Encoding.ASCII.GetString(bytes, 0, 4), BitConverter.ToInt32(bytes, 24), BitConverter.ToInt32(bytes, 40)));
+        Assert.Equal(pcm, bytes[44..]);
+        Assert.Equal(2, recs[0].DataStream.Position);
+        Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(Path.Combine(dir, ogg)));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TimeHistoryHelperFillsAPauseWithBlankHeatmapColumnsCappedByTheRecordLength()
+    {
+        var rec = new SpartanRecord { ThPeriod = 1f, TimeHistoryMetricFlags = TimeHistoryMetricFlags.Oba11 };
+        foreach (var (t, f) in new[] { (100u, (TimeHistoryFlags)0), (101u, TimeHistoryFlags.PAUSED), (104u, (TimeHistoryFlags)0) })
+            rec.TimeHistory.Add(new TimeHistoryEntry_t { Timestamp = t, Flags = f, Oba11 = Enumerable.Repeat((float)t, 12).ToArray() });
+        var chart = new LorvaDexChart();
+
+        new TimeHistoryHelper().PushSpartanTimeHistoryToHtml(rec, chart, true);
+
+        // a 3 s pause in 3 entries: filler points are capped at 1/8 of the entry count, so one
+        Assert.Equal("addTimes([100000.0,101000.0,104000.0])", chart.Scripts[0]);
+        var heat = JArray.Parse(chart.Scripts[1][8..^1]).Single();
+        Assert.Equal((3, 100.0, 104.0, "ID_TH_OBALEQ11"), ((int)heat["colCount"]!, (double)heat["min"]!, (double)heat["max"]!, (string)heat["key"]!));
+        var oba = JArray.Parse(chart.Scripts[2][7..^3]).Select(v => (float)v).ToArray();
+        Assert.Equal(new[] { 100f, -99f, 104f }, Enumerable.Range(0, 3).Select(c => oba[c * 12]));
+    }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class
@@ -401,4 +485,10 @@ public class LorvaDexFake<T> : DispatchProxy where T : class
         ((LorvaDexFake<T>)(object)p)._impl = impl;
         return p;
     }
+}
+
+public class LorvaDexChart() : SDK.LorvaDex.Base.ChartDataInteropBase(1000)
+{
+    public List<string> Scripts { get; } = new();
+    protected override void ExecuteScriptAsync(string script) => Scripts.Add(script);
 }
