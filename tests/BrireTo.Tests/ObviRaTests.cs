@@ -272,4 +272,18 @@ public class ObviRaTests
             $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}" }, meter.Queries.Skip(1));
         Assert.Equal(fw.Skip(20480), meter.Bodies.Last());
     }
+
+    [Fact]
+    public async Task Mx21ModelOffersTheRunStatesThatMayFollowTheCurrentOne()
+    {
+        var (conn, _) = FakeMeter.Create(MeterType.M821, _ => null);
+        var model = new Mx21MeterModel(conn, Create<ICommonUtilities, NoLog>(), null!);
+        await model.Initialization;
+
+        (RunState, RunState) Offer(RunState s) { model.OnMeterRunStateChange(s); return (model.MeterRunStateChange1, model.MeterRunStateChange2); }
+        Assert.Equal((RunState.eStoring, RunState.eProcessing), Offer(RunState.Idle));
+        Assert.Equal((RunState.Idle, RunState.eInvalid), Offer(RunState.eArmedManual));   // armed can only go back to idle
+        Assert.Equal((RunState.eStoring, RunState.eNotStoring), Offer(RunState.eArmedPeak));
+        Assert.Equal((RunState.Idle, RunState.eArmedManual), Offer(RunState.Running));     // auto-store off
+    }
 }
