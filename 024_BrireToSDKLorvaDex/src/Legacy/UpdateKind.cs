@@ -11,5 +11,39 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         M831C,
         Dfu,
         Cal,
+<<<<<<< HEAD
+        /// <summary>
+        /// Members the meter view models use; no file states their values, so they follow on.
+        /// </summary>
+        Bootloader,
+        Firmware,
+        IntEt,
+        Local,
+        Meter,
+        Mx21FirmwareMaintenanceMode,
+        Mx21FirmwareUpload,
+        Mx21HttpUpdate,
+        Options,
+        PreUpdateDownloadAndOrUpdate,
+        Rebooting,
+        ResumePreUpdateInstall,
+        TableValues,
+        Update
+=======
+        Local,
+        Firmware,
+        Options,
+        IntEt,
+        Mx21HttpUpdate,
+        Mx21FirmwareUpload,
+        Mx21FirmwareMaintenanceMode,
+        TableValues,
+        PreUpdateDownloadAndOrUpdate,
+        ResumePreUpdateInstall,
+        Meter,
+        Bootloader,
+        Update,
+        Rebooting,
+>>>>>>> viewmodels
     }
 }
