@@ -177,6 +177,10 @@ namespace BrireTo.SDK.ObviRa.Models
             return Task.FromResult(new JsonResponse());
         }
 
+        public override Task<JsonResponse> RestoreAsync() => Task.FromResult(new JsonResponse());
+
+        public override Task<JsonResponse> FormatAsync() => Task.FromResult(new JsonResponse());
+
         public override async Task<JsonResponse> StopAsync()
         {
             JsonResponse jsr = new JsonResponse();
