@@ -652,10 +652,10 @@ namespace BrireTo.SDK.ObviRa.Models
                 var armed = (flags & (uint)Indicator.RunArmed) == (uint)Indicator.RunArmed;
                 var ending = (flags & (uint)Indicator.EndingDelay) == (uint)Indicator.EndingDelay;
                 var running = (flags & (uint)Indicator.RunRunning) == (uint)Indicator.RunRunning;
-                var notOnBatt = (flags & ((uint)Indicator.ChargerPresent | (uint)Indicator.PowerOn)) != 0;
+                var notOnBatt = (flags & ((uint)Indicator.ExternalyPowered | (uint)Indicator.PowerOn)) != 0;
                 // hasAC needs the charger bit itself. The notOnBatt test is already true once that
                 // bit is set.
-                var hasAC = ((uint)Indicator.ChargerPresent & flags) == (uint)Indicator.ChargerPresent && notOnBatt;
+                var hasAC = ((uint)Indicator.ExternalyPowered & flags) == (uint)Indicator.ExternalyPowered && notOnBatt;
                 var stored = (((uint)Indicator.DataStored | (uint)Indicator.DataHasStoredEvents) & flags) != 0;
                 var noData = (((uint)Indicator.DataReset | (uint)Indicator.DataResetOnPowerUp) & flags) != 0;
 
