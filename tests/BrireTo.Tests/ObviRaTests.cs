@@ -5,6 +5,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.TeldeVex;
 using BrireTo.SDK.ObviRa.Utilities;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -285,5 +286,72 @@ public class ObviRaTests
         Assert.Equal((RunState.Idle, RunState.eInvalid), Offer(RunState.eArmedManual));   // armed can only go back to idle
         Assert.Equal((RunState.eStoring, RunState.eNotStoring), Offer(RunState.eArmedPeak));
         Assert.Equal((RunState.Idle, RunState.eArmedManual), Offer(RunState.Running));     // auto-store off
+    }
+
+    /// <summary>A stand-in for an interface: each call goes to F, unanswered calls give defaults.</summary>
+    public class Stub : DispatchProxy
+    {
+        public Func<MethodInfo, object?[]?, object?> F = (_, _) => null;
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            var t = m!.ReturnType;
+            return F(m, a) ?? (t == typeof(Task) ? Task.CompletedTask : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null);
+        }
+        public static T Of<T>(Func<MethodInfo, object?[]?, object?> f)
+        {
+            var p = Create<T, Stub>();
+            ((Stub)(object)p!).F = f;
+            return p;
+        }
+    }
+
+    [Fact]
+    public async Task FileManagerIndexesFilesIntoSqliteAndDeletesExpiredOnes()
+    {
+        var root = Directory.CreateTempSubdirectory("obvira").FullName;
+        var data = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
+        var old = Path.Combine(data, "831C-L1234-20200102-030405-0001-Leq.ldbin");
+        var fresh = Path.Combine(data, "831C-L1234-20240102-030405-0007-Leq.ldbin");
+        var other = Path.Combine(data, "730-L9876-20211009-113840-00007.raw");
+        File.WriteAllBytes(old, new byte[10]);
+        File.SetLastWriteTime(old, DateTime.Now.AddDays(-40));
+        File.WriteAllBytes(fresh, new byte[20]);
+        File.WriteAllBytes(other, new byte[30]);
+        var env = Stub.Of<ILdEnvironment>((_, _) => null);
+        var paths = Stub.Of<IPathProvider>((m, a) => m.Name switch
+        {
+            "get_LdEnvironment" => env,
+            "ProgDataMisc" => Path.Combine(root, "FileIndex.lddb"),
+            "Data" => Path.Combine(data, (string)a![0]!),
+            _ => null,
+        });
+        // Files last written more than 30 days ago are removed.
+        var options = Stub.Of<IPersistenceManager>((m, a) =>
+        {
+            if (m.Name != "TryGet" || (string)a![1]! != "LocalAutoDeleteAfterDays") return null;
+            a[2] = 30;
+            return true;
+        });
+        var fm = new FileManagerModel(new RepositoryProvider(null), paths, options);
+        await fm.Initialized;
+        for (int i = 0; i < 50 && File.Exists(old); i++) await Task.Delay(100);
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(fresh));
+
+        await fm.UpdateOrAddRecord(new FileInfo(fresh));
+        await fm.UpdateOrAddRecord(new FileInfo(other));
+        File.WriteAllBytes(fresh, new byte[25]);
+        await fm.UpdateOrAddRecord(new FileInfo(fresh));            // updates its row, adds none
+        var row = Assert.Single(await fm.GetFileList(model: "831C"));
+        Assert.Equal("L1234", (string?)row["SerialNumber"]);
+        Assert.Equal(25, (long)row["FileSize"]!);
+        Assert.Equal(2, (await fm.GetFileList()).Count);
+
+        var (model, serial, start) = fm.GetInfoFromFileName(Path.GetFileName(fresh));
+        Assert.Equal(("831C", "L1234"), (model, serial));
+        Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), SlmConstants.Epoch.AddSeconds(start));
+
+        await fm.RemoveFromDatabase(fresh);
+        Assert.Empty(await fm.GetFileList(model: "831C"));
     }
 }
