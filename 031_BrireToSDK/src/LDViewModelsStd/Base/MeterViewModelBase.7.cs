@@ -34,11 +34,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
     public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewModel
     {
         /// <summary>
-        /// Main constructor for derived class from the container view model
-        /// for dependency injection.
+        /// Wires the update and status pipelines on each activation; registered by InitializeAsync.
         /// </summary>
-        /// <param name="container"></param>
-        public MeterViewModelBase(IMeterContainerViewModel container) : base(container)
+        private void RegisterUpdatePipelines()
         {
             // Everything is built again on each activation. Subscriptions tied to d are disposed
             // on deactivation, so the commands and pipelines live only while the view is active.
@@ -100,7 +98,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     this.WhenAnyValue(x => x.IsOnline,
                                       x => x.IsActive,
                                       x => x.Model.IsBleConnection)
-                        .Select(AmI)
+                        .Select(InvokeSetupStatusInfoManager)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
@@ -124,13 +122,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                                                                     .RefCount();
 
                     CheckStatusUpdate
-                        .Subscribe(UpdateStatusUpdateState)
+                        .Subscribe(SetCanStartStatusUpdate)
                         .DisposeWith(d);
 
                     // Keeps the button state in line with whether polling is actually active, not
                     // with whether it was requested.
                     this.WhenAnyValue(x => x.IsStatusUpdateActive)
-                        .Subscribe(UpdateStatusUpdateButton);
+                        .Subscribe(SetCanStopStatusUpdate);
 
                     // A true transition starts polling.
                     this.WhenAnyObservable(x => x.CheckStatusUpdate)
@@ -164,7 +162,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                                                                         .Publish()
                                                                         .RefCount();
                     CheckUnbundleUpdate
-                        .Subscribe((Action<bool>)UpdateUnbundleUpdateState)
+                        .Subscribe(SetCanStartUnbundleUpdate)
                         .DisposeWith(d);
 
                     // Stop is allowed only while the start command is executing. This line must
@@ -201,7 +199,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // next.
                     this.WhenAnyValue(x => x.Model.StatusJson)
                         .Where(y => y != null)
-                        .Select(y => Protocol_UpdateFromStatus())
+                        .Select(ParseJsonAndCheckAuthLevel)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
@@ -210,7 +208,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // one at a time.
                     this.WhenAnyValue(x => x.Model.PanelInfoJson)
                         .Where(y => y != null)
-                        .Select(y => Protocol_UpdateFromPanelInfo())
+                        .Select(ParseJsonResetAuth)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
@@ -220,20 +218,20 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     this.WhenAnyValue(x => x.Model.Connection)
                         .Select(y => y is not OfflineConnection)
                         .Do(s => { })
-                        .Subscribe(HandleConnectionUpdated)
+                        .Subscribe(SetOnline)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.Model.SuspendStatus)
-                        .Select(x => IsFocused & x)
+                        .Select(x => IsSelected & x)
                         .Subscribe()
                         .DisposeWith(d);
 
                     // The download timestamp is turned into the displayed last-connection time.
                     // Concat keeps the results in the order the timestamps changed.
                     this.WhenAnyValue(x => x.LastDownloadTimeStamp)
-                        .Select(LastConnectionTimeReal)
+                        .Select(CheckDownloading)
                         .Concat()
-                        .Subscribe(SetLastConnectionTime)
+                        .Subscribe(SetDownloading)
                         .DisposeWith(d);
 
                     // The update commands have all been assigned above, so the fallback to false
@@ -253,8 +251,8 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // The progress event is only hooked up once something subscribes, and it is
                     // unhooked when that subscription is disposed.
                     _updateProgressObservable = Observable.FromEventPattern<ProgressEventArgs>(
-                        AddUpdateProgressHandler,
-                        RemoveUpdateProgressHandler);
+                        AttachToUpdateProgress,
+                        DetachFromUpdateProgress);
 
                     // After each change in firmware availability, the current can-update state is
                     // passed to the handler. ObserveOn moves the handler to the UI thread because
@@ -289,7 +287,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     this.WhenAnyValue(x => x.IntEtUpdateAvailable)
                         .Select(y => Observable.Return(y))
                         .ObserveOn(RxApp.MainThreadScheduler)
-                        .Subscribe(HandleIntEtUpdateAvailableChanged)
+                        .Subscribe(SetCanUpdateIntEt)
                         .DisposeWith(d);
 
                     this.WhenAnyObservable(x => x.CanUpdateIntEt)
@@ -304,7 +302,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         .Where(y => y > 0)
                         .Select(y => (int)TaldeFen.ConvertSecondsToMilliSeconds(y))
                         .Do((int s) => { })
-                        .Subscribe(SetStatusInterval)
+                        .Subscribe(SetInterval)
                         .DisposeWith(d);
 
                     #region Unbundle Progress
@@ -316,23 +314,23 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
 
                     this.WhenAnyValue(x => x.UnbundleProgressMessage)
-                        .Subscribe(SetUnbundleProgressMessage)
+                        .Subscribe(SetProgressMessage)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.UnbundleProgressBar)
-                        .Subscribe(SetUnbundleProgressBar)
+                        .Subscribe(SetProgressValue)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.UnbundleProgressSpeed)
-                        .Subscribe(SetUnbundleProgressSpeed)
+                        .Subscribe(SetProgressRate)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.UnbundleProgressVisibility)
-                        .Subscribe(SetUnbundleProgressVisibility)
+                        .Subscribe(SetProgressBarVisibility)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.ResultMessage)
-                        .Subscribe(SetResultMessageText)
+                        .Subscribe(SetUpdateProgressMessage)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.UpdateMessage)
@@ -354,7 +352,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     this.WhenAnyValue(x => x.UpdateBar)
                         .DistinctUntilChanged()
                         .Do(y => { })
-                        .Select(ShowUpdateBarToggle)
+                        .Select(InvokeOnUpdateBarChanged)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
@@ -380,13 +378,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     // Any signal from either group reruns the after-authentication refresh. Concat
                     // queues the refreshes so only one runs at a time.
                     Observable.Merge(firmwareObs, globalObs)
-                        .Select(_ => HandleAfterAuthentication())
+                        .Select(InvokeSetMultiSelectCheckVisibilityAsync)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.Model.Connection.LoginUserInfo)
-                        .Select(_ => LoginUserInfoChanged)
+                        .Select(SetUserInfo)
                         .Subscribe()
                         .DisposeWith(d);
 
@@ -396,7 +394,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                                                     .RefCount();
 
                     this.WhenAnyValue(x => x.AutoDownload, x => x.Container.AutoDownloadDefault)
-                        .Subscribe(HandleAutoDownloadChanged)
+                        .Subscribe(OnAutoDownloadChanged)
                         .DisposeWith(d);
 
                     // Buffer(2, 1) pairs each stage with the one before it. Stages A, B, C yield
@@ -406,7 +404,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         .DistinctUntilChanged()
                         .Buffer(2, 1)
                         .Do(b => { })
-                        .Select(HandleUpdateStageUpdate)
+                        .Select(OnUpdateStageChanged)
                         .Concat()
                         .Subscribe()
                         .DisposeWith(d);
@@ -421,7 +419,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     // Concat queues the MeterUpdate calls so they never run concurrently.
                     Observable.Merge(updateObservable)
-                                    .Select(_ => MeterUpdate(string.Empty))
+                                    .Select(_ => Observable.FromAsync(() => SetUpdateAvailability()))
                                     .Concat()
                                     .Subscribe()
                                     .DisposeWith(d);
@@ -443,15 +441,15 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.IsActive)
-                        .Subscribe(HandleActiveChanged)
+                        .Subscribe(UpdateIsConnected)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.Model.FileCount)
-                        .Subscribe(HandleFileCountChanged)
+                        .Subscribe(SetFileCount)
                         .DisposeWith(d);
 
                     this.WhenAnyValue(x => x.FileOpInProgress)
-                        .Subscribe(HandleFileOpInProgressChanged)
+                        .Subscribe(SetFilesFileOp)
                         .DisposeWith(d);
 
                     // These awaits run in order after all pipelines are wired. If an earlier step
@@ -473,8 +471,28 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             });
         }
 
+        private void HandleFirmwareUpdateAvailableChanged(bool _) => FirmwareUpdateAvailableChanged(_).Subscribe();
 
+        private void HandleOptionsUpdateAvailableChanged(bool _) => OptionsUpdateAvailableChanged(_).Subscribe();
 
+        /// <summary>
+        /// No update view selected means no update progress to show.
+        /// </summary>
+        private void HandleNoneUpdateView(bool isNone)
+        {
+            if (isNone)
+            {
+                SetUpdateProgressVisible(false);
+            }
+        }
 
+        /// <summary>
+        /// Writes the polling interval out to the cache, in the seconds it is read back in.
+        /// </summary>
+        private static class StatusIntervalSubject
+        {
+            public static IObservable<Unit> Write(MeterViewModelBase vm) => Observable.Start(() =>
+                vm._cache?.Set("Options", "StatusInterval", (int)TaldeFen.ConvertMilliToSeconds((uint)vm.StatusInterval)));
+        }
     }
 }

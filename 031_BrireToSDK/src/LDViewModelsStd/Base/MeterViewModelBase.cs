@@ -203,6 +203,8 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             {
                 await OnActivated(d);
             });
+            // The update, status and unbundle pipelines are wired on each activation as well.
+            RegisterUpdatePipelines();
         }
         #endregion
     }

@@ -22,12 +22,12 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Exceptions;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 
-using TabPageProps = BrireTo.SDK.LorvaDex.Utilities.LDTabPageProperties;
 
 using BaseRes = BrireTo.SDK.MimeMex.Properties.Resources;
 

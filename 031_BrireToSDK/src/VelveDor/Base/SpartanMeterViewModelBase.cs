@@ -24,7 +24,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
-using AlertState = BrireTo.SDK.ObviRa.Base.AlertState;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
@@ -411,9 +410,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             MeterRunStateChange1 = -1;
             MeterRunStateChange2 = -1;
 
-            // Activation handling is registered only after the defaults above are set, so
-            // OnActivated never sees the base values.
-            this.WhenActivated(async d => await OnActivated(d));
+            // The info panel pipelines are wired only after the defaults above are set, so
+            // they never see the base values.
+            await CreatePanelSub();
         }
 
         #endregion
