@@ -39,49 +39,49 @@ namespace BrireTo.SDK.LDViewModelsStd
             // added ones, falls back to NewMeterViewModel.
             switch (model.MeterType)
             {
-                case MeterType.LD831C:
+                case MeterType.M831C:
 
                     vm = await M831CMeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;
 
-                case MeterType.LD831A:
+                case MeterType.M831A:
 
                     vm = await M831AMeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;
 
-                case MeterType.M8310:
-                case MeterType.M8310Plus:
+                case MeterType.M831:
+                case MeterType.M831C_Legacy:
 
                     vm = await LxTMeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;
 
-                case MeterType.LD200:
+                case MeterType.HVM200:
 
                     vm = await Hvm200MeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;
 
                 case MeterType.M730:
-                case MeterType.M732:
-                case MeterType.M885:
+                case MeterType.M730IS:
+                case MeterType.MWD730:
 
                     // The "as" cast yields null if the model does not implement IM730MeterModel,
                     // so these types must be backed by that interface.
                     vm = await M730MeterViewModel.FactoryCreateAsync(model as IM730MeterModel, commonUtilities, container);
                     break;
 
-                case MeterType.M710:
+                case MeterType.M821:
                 case MeterType.M721:
-                case MeterType.M722:
-                case MeterType.M741:
-                case MeterType.M760:
+                case MeterType.M821SE:
+                case MeterType.M721SE:
+                case MeterType.Pro616:
 
                     // Same rule as above: these meter types must be backed by IMx21MeterModel.
                     vm = await Mx21MeterViewModel.FactoryCreateAsync(model as IMx21MeterModel, commonUtilities, container);
                     break;
 
-                case MeterType.LD27:
-                case MeterType.LD33:
-                case MeterType.LD33Plus:
+                case MeterType.MCAL1150:
+                case MeterType.MCAL1200:
+                case MeterType.MCAL1250:
 
                     vm = await CalSirenMeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;

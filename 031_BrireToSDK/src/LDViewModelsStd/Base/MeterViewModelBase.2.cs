@@ -94,7 +94,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
             // Authentication is required only when the meter is online, its connection asks for
             // auth, and the type is L200_ComProtect.
             _isAuthRequired = this.WhenAnyValue(x => x.IsOnline, x => x.Model.Connection.IsAuthRequired, x => x.Model.MeterType,
-                    (online, auth, type) => online && auth && MeterType.L200_ComProtect == type)
+                    (online, auth, type) => online && auth && MeterType.M831C == type)
                 .Do(_ => CheckShowInListOnline())
                 .ToProperty(this, vm => vm.IsAuthRequired, deferSubscription: true)
                 .DisposeWith(_disposables);
@@ -162,13 +162,13 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 .DisposeWith(_disposables);
             _showMeterMenu = this.WhenAnyValue(x => x.Model.MeterType)
                 .DistinctUntilChanged()
-                .Select(y => y != MeterType.Cal_55 && y != MeterType.Cal_Stick && y != MeterType.Cal_6807)
+                .Select(y => y != MeterType.MCAL1150 && y != MeterType.MCAL1200 && y != MeterType.MCAL1250)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .ToProperty(this, x => x.ShowMeterMenu, deferSubscription: true)
                 .DisposeWith(_disposables);
             _showCalibratorMenu = this.WhenAnyValue(x => x.Model.MeterType)
                 .DistinctUntilChanged()
-                .Select(y => y is MeterType.Cal_55 or MeterType.Cal_Stick or MeterType.Cal_6807)
+                .Select(y => y is MeterType.MCAL1150 or MeterType.MCAL1200 or MeterType.MCAL1250)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .ToProperty(this, x => x.ShowCalibratorMenu, deferSubscription: true)
                 .DisposeWith(_disposables);

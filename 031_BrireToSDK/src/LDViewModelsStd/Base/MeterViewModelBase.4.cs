@@ -642,11 +642,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         {
             switch (Model.MeterRunState)
             {
-                case RunState.Ready:
-                case RunState.InLog:
-                case RunState.Configured:
-                case RunState.Done:
-                case RunState.InTest:
+                case RunState.Stopped:
+                case RunState.StopStored:
+                case RunState.StopReset:
+                case RunState.RecordDone:
+                case RunState.Idle:
                     return true;
             }
             return false;

@@ -121,39 +121,39 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         {
             var leftId = left switch
             {
-                MeterType.LD_SoundPro or
-                MeterType.LD_SoundPro_DL => "lxt",
-                MeterType.LD_724 => "831",
-                MeterType.LD_HVM200 or
-                MeterType.LD_HVM100 => "hvm",
-                MeterType.LD_831C => "831c",
-                MeterType.LD_820 or
-                MeterType.LD_805 or
-                MeterType.LD_Blaze => "730",
-                MeterType.LD_LxT or
-                MeterType.LD_LxT_SE or
-                MeterType.LD_LxT_II or
-                MeterType.LD_SoloDRT or
-                MeterType.LD_MicroSoloDRT => "x21",
+                MeterType.LxT or
+                MeterType.LxTse => "lxt",
+                MeterType.M831 => "831",
+                MeterType.HVM200 or
+                MeterType.HVM100 => "hvm",
+                MeterType.M831C => "831c",
+                MeterType.M730 or
+                MeterType.M730IS or
+                MeterType.MWD730 => "730",
+                MeterType.M821 or
+                MeterType.M721 or
+                MeterType.M821SE or
+                MeterType.M721SE or
+                MeterType.Pro616 => "x21",
                 _ => "none"
             };
 
             var rightId = right switch
             {
-                MeterType.LD_SoundPro or
-                MeterType.LD_SoundPro_DL => "lxt",
-                MeterType.LD_724 => "831",
-                MeterType.LD_HVM200 or
-                MeterType.LD_HVM100 => "hvm",
-                MeterType.LD_831C => "831c",
-                MeterType.LD_820 or
-                MeterType.LD_805 or
-                MeterType.LD_Blaze => "730",
-                MeterType.LD_LxT or
-                MeterType.LD_LxT_SE or
-                MeterType.LD_LxT_II or
-                MeterType.LD_SoloDRT or
-                MeterType.LD_MicroSoloDRT => "x21",
+                MeterType.LxT or
+                MeterType.LxTse => "lxt",
+                MeterType.M831 => "831",
+                MeterType.HVM200 or
+                MeterType.HVM100 => "hvm",
+                MeterType.M831C => "831c",
+                MeterType.M730 or
+                MeterType.M730IS or
+                MeterType.MWD730 => "730",
+                MeterType.M821 or
+                MeterType.M721 or
+                MeterType.M821SE or
+                MeterType.M721SE or
+                MeterType.Pro616 => "x21",
                 _ => "none"
             };
 

@@ -511,7 +511,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // state not listed here sends nothing.
             switch (state)
             {
-                case RunState.Start:
+                case RunState.Running:
                     if (state != currentState)
                     {
                         result = await Model.RunAsync();
@@ -519,7 +519,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     break;
 
-                case RunState.Stop:
+                case RunState.Stopped:
                     if (state != currentState)
                     {
                         result = await Model.StopAsync();
@@ -527,7 +527,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     break;
 
-                case RunState.Pause:
+                case RunState.Paused:
                     if (state != currentState)
                     {
                         result = await Model.PauseAsync();
@@ -745,7 +745,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
             // Only IntEt and Firmware files are checked against the ROM header and the SD2 flash
             // rule. Option files and IntEtFirmware skip both checks.
-            if (uft == UpdateFileType.IntEt || uft == UpdateFileType.Firmware)
+            if (uft == UpdateFileType.LxTFirmware || uft == UpdateFileType.M831Firmware)
             {
                 result = await ValidateMeterRomCompatibilityAsync(filePath, uft);
                 if (!result)
@@ -796,7 +796,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         result = Container?.ShowConfirmUpdateStopsMeter(Resources.GIDS_stopStoreRebootYesNo) ?? false;
                         if (result)
                         {
-                            await SetRunState((int)RunState.Stop);
+                            await SetRunState((int)RunState.Stopped);
                         }
                     }
                 }
@@ -926,7 +926,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // Stop if not off/halted
             if (!CheckValidUpdateRunState())
             {
-                await SetRunState((int)RunState.Stop);
+                await SetRunState((int)RunState.Stopped);
             }
 
             try
@@ -1075,11 +1075,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         firstLineData = fcwData[1].Trim();
                         switch (uft)
                         {
-                            case UpdateFileType.Firmware:
+                            case UpdateFileType.M831Firmware:
                                 romType = "831";
                                 break;
 
-                            case UpdateFileType.IntEt:
+                            case UpdateFileType.LxTFirmware:
                                 romType = "lxt";
                                 break;
 

@@ -386,10 +386,10 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
         protected virtual string GetStateString() {
             var state = "Stop";
             switch (Model.MeterRunState) {
-            case RunState.Run:
+            case RunState.Running:
                 state = "Run";
                 break; // Run
-            case RunState.Pause:
+            case RunState.Paused:
                 state = "Pause";
                 break; // Pause
             }

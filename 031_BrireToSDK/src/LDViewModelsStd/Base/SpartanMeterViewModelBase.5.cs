@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // the stop request succeeds and its response text contains "Stop".
             if (!isRunStateValid)
             {
-                using (JsonResponse response = await SetRunStateAsync(RunState.Stop).ConfigureAwait(false))
+                using (JsonResponse response = await SetRunStateAsync(RunState.Stopped).ConfigureAwait(false))
                 {
                     if (((QueryResponse)response)?.Success == true) { isRunStateValid = response.ToString().Contains("Stop"); }
                 }

@@ -120,7 +120,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
                 "M11",
                 IsStoredForMassStorage,
                 "Meter data stored before Mass Storage.",
-                string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Saving),
+                string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.StopStored),
                 token,
                 skipIfAlreadyComplete: true).ConfigureAwait(false);
             if (storeResult.IsTerminalFailure)
@@ -133,9 +133,9 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
             return await RunMassStoragePreparationCommandAsync(
                 "reset",
                 "M10",
-                state => state == RunState.Configuring,
+                state => state == RunState.StopReset,
                 "Meter reset before Mass Storage.",
-                string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Configuring),
+                string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.StopReset),
                 token,
                 skipIfAlreadyComplete: true).ConfigureAwait(false);
         }
@@ -160,8 +160,8 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 
                 // A cast value of -1 is treated as not ready, along with StartingUp and
                 // WaitingForAttachFeet. Any other mapped state lets preparation begin.
-                if (state.HasValue && state.Value != RunState.StartingUp &&
-                    state.Value != RunState.WaitingForAttachFeet && (int)state.Value != -1)
+                if (state.HasValue && state.Value != RunState.Starting &&
+                    state.Value != RunState.Waiting && (int)state.Value != -1)
                 {
                     Log($"Meter ready for Mass Storage preparation: runState={state.Value}.");
                     return SpartanFirmwareUpgradeStepResult.Succeeded(
@@ -509,12 +509,12 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
         /// </summary>
         private static bool IsStoppedForMassStorage(RunState state)
         {
-            return state == RunState.Stopped || state == RunState.Configuring || state == RunState.Saving;
+            return state == RunState.Stopped || state == RunState.StopReset || state == RunState.StopStored;
         }
 
         private static bool IsStoredForMassStorage(RunState state)
         {
-            return state == RunState.Saving || state == RunState.Configuring;
+            return state == RunState.StopStored || state == RunState.StopReset;
         }
 
         private async Task<RunState> RefreshMassStoragePreparationRunStateAsync()
@@ -552,20 +552,20 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
             switch (state)
             {
                 case SpartanRunState.MeasureFreq:
-                    return RunState.Configuring;
+                    return RunState.StopReset;
                 case SpartanRunState.Configuring:
                     return RunState.Stopped;
                 case SpartanRunState.Saving:
-                    return RunState.ReadyToLink;
+                    return RunState.Idle;
                 case SpartanRunState.Stopping:
-                    return RunState.Stopping;
+                    return RunState.Ending;
                 case SpartanRunState.Sleep:
-                    return RunState.Sampling;
+                    return RunState.Sleeping;
                 case SpartanRunState.WaitingForAttachFeet:
                 case SpartanRunState.WaitingForPrimaryPort:
-                    return RunState.StartingUp;
+                    return RunState.Starting;
                 case SpartanRunState.Stopped:
-                    return RunState.Init;
+                    return RunState.Initializing;
                 case SpartanRunState.Halted:
                     return RunState.Stopped;
                 default:

@@ -94,7 +94,7 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 
 		public ConnectionType ConnectionType { get; init; }
 
-		public RunState RunState { get; init; } = RunState.NotAvailable;
+		public RunState RunState { get; init; } = RunState.None;
 
 		public bool IsSdCardValid { get; init; } = true;
 

@@ -112,7 +112,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
             command: "M2",
             isComplete: IsStoppedForMassStorage,
             successMessage: "Meter stopped before Mass Storage.",
-            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop),
+            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped),
             token: token,
             skipIfAlreadyComplete: true).ConfigureAwait(false);
         if (stopResult.IsTerminalFailure)
@@ -133,7 +133,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
             command: "M11",
             isComplete: IsStoredForMassStorage,
             successMessage: "Meter data stored before Mass Storage.",
-            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Store),
+            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.StopStored),
             token: token,
             skipIfAlreadyComplete: true).ConfigureAwait(false);
         if (storeResult.IsTerminalFailure)
@@ -144,9 +144,9 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
         return await RunMassStoragePreparationCommandAsync(
             commandName: "reset",
             command: "M10",
-            isComplete: state => state == RunState.Reset,
+            isComplete: state => state == RunState.StopReset,
             successMessage: "Meter reset before Mass Storage.",
-            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Reset),
+            failureMessage: string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.StopReset),
             token: token,
             skipIfAlreadyComplete: true).ConfigureAwait(false);
     }
@@ -172,7 +172,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
             if (state.HasValue &&
                 state.Value != RunState.Unknown &&
                 state.Value != RunState.Starting &&
-                state.Value != RunState.BadBattery)
+                state.Value != RunState.NoBattery)
             {
                 Log($"Meter ready for Mass Storage preparation: runState={state.Value}.");
                 return SpartanFirmwareUpgradeStepResult.Succeeded(
@@ -188,7 +188,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
         // state to Stop" message as a failed stop.
         return SpartanFirmwareUpgradeStepResult.TerminalFailure(
             SpartanFirmwareUpgradeMilestone.TransferSidePayloads,
-            string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop));
+            string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped));
     }
 
     private async Task<SpartanFirmwareUpgradeStepResult> RunMassStoragePreparationCommandAsync(
@@ -270,7 +270,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
                 var stopResult = await WaitForMassStoragePreparationStateAsync(
                     $"{commandName} stop prerequisite",
                     state => isComplete(state) || IsStoppedForMassStorage(state),
-                    string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop),
+                    string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped),
                     token).ConfigureAwait(false);
                 if (stopResult.IsTerminalFailure)
                 {
@@ -467,7 +467,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
 
         return SpartanFirmwareUpgradeStepResult.TerminalFailure(
             SpartanFirmwareUpgradeMilestone.TransferSidePayloads,
-            string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop));
+            string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped));
     }
 
     private async Task<SpartanFirmwareUpgradeStepResult> WaitForMassStoragePreparationStateAsync(
@@ -545,12 +545,12 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
     {
         // Store and Reset count as stopped, because each of them is only reached from a stopped
         // meter.
-        return state is RunState.Stop or RunState.Reset or RunState.Store;
+        return state is RunState.Stopped or RunState.StopReset or RunState.StopStored;
     }
 
     private static bool IsStoredForMassStorage(RunState state)
     {
-        return state is RunState.Store or RunState.Reset;
+        return state is RunState.StopStored or RunState.StopReset;
     }
 
     private async Task<RunState> RefreshMassStoragePreparationRunStateAsync()
@@ -579,16 +579,16 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
         state &= ~SpartanRunState.Reseting;
         return state switch
         {
-            SpartanRunState.Ready => RunState.Reset,
-            SpartanRunState.Active => RunState.Stop,
-            SpartanRunState.Armed => RunState.Full,
-            SpartanRunState.Running => RunState.Run,
-            SpartanRunState.Offload => RunState.Offload,
+            SpartanRunState.Ready => RunState.StopReset,
+            SpartanRunState.Active => RunState.Stopped,
+            SpartanRunState.Armed => RunState.Armed,
+            SpartanRunState.Running => RunState.Running,
+            SpartanRunState.Offload => RunState.Downloading,
             SpartanRunState.BadBattery
                 or SpartanRunState.Starting => RunState.Unknown,
-            SpartanRunState.Paused => RunState.Pause,
-            SpartanRunState.DormantStartup => RunState.Stop,
-            _ => RunState.Stop
+            SpartanRunState.Paused => RunState.Paused,
+            SpartanRunState.DormantStartup => RunState.Stopped,
+            _ => RunState.Stopped
         };
     }
 

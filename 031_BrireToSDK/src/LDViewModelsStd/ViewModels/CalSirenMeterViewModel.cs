@@ -280,7 +280,7 @@ public class CalSirenMeterViewModel :
             Model.UpdateProgress += OnUpdateProgress;
 
             // Do what might be needed if we're asked to verify an archive.
-            if (uft == UpdateFileType.Archive)
+            if (uft == UpdateFileType.ZipArchive)
             {
                 var extracted = await GetUpdateFileFromArchiveAsync(filePath).ConfigureAwait(false);
 

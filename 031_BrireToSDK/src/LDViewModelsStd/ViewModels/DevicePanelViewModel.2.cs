@@ -71,7 +71,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 	                    DfuMeterType = spartanVm switch
 	                    {
 	                        IM730MeterViewModel => MeterType.M730,
-	                        _ => MeterType.M830,
+	                        _ => MeterType.M821,
 	                    };
 	                }
 	                MultiSelectExtractedFiles = y;

@@ -145,7 +145,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 				var meterType = MultiSelectMeterType;
 				switch (meterType)
 				{
-					case MeterType.Sky:
+					case MeterType.Unknown:
 						Observable.Defer(() => list.ToObservable())
 							.Subscribe(x =>
 							{
@@ -160,14 +160,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 						break;
 
 					// These meter families are updated one after another, not in parallel.
-					case MeterType.Sterling:
-					case MeterType.SterlingPro:
-					case MeterType.Elster:
-					case MeterType.Corona:
-					case MeterType.CoronaIcx:
-					case MeterType.CoronaCXt:
-					case MeterType.Centurion:
-					case MeterType.Spire:
+					case MeterType.M730:
+					case MeterType.M730IS:
+					case MeterType.MWD730:
+					case MeterType.M821:
+					case MeterType.M721:
+					case MeterType.M821SE:
+					case MeterType.M721SE:
+					case MeterType.Pro616:
 						await ProcessSpartanMetersSequentially(list, extracted, uft).ConfigureAwait(false);
 						break;
 				}

@@ -240,13 +240,13 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
             {
                 // Stopping the meter counts only if the response succeeds and its text contains
                 // "Stop". Anything else shows an error and ends in the cancelled branch below.
-                using (JsonResponse stateResponse = await SetRunStateAsync(RunState.OutOfService).ConfigureAwait(false))
+                using (JsonResponse stateResponse = await SetRunStateAsync(RunState.Maintenance).ConfigureAwait(false))
                 {
                     if (((QueryResponse)stateResponse)?.Success ?? false)
                         proceed = stateResponse.ToString().Contains("Stop");
                     if (!proceed)
                     {
-                        string message = string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.OutOfService);
+                        string message = string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Maintenance);
                         await ShowUpdateError(message);
                     }
                 }
@@ -266,7 +266,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
         {
             IsUpdateInProgress = true;
             IsUpdatePanelVisible = true;
-            UpdateStage = uft == UpdateFileType.Firmware
+            UpdateStage = uft == UpdateFileType.Hvm200Firmware
                 ? UpdateProgressStage.UpdatingFirmwareIsBeginning
                 : UpdateProgressStage.InstallationIsBeginning;
             // Subscribe to meter update events
@@ -297,11 +297,11 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
 
             switch (uft)
             {
-                case UpdateFileType.Firmware:
+                case UpdateFileType.Hvm200Firmware:
                     UpdateProgressSpeed = 1.0;
                     await UpdateMeterFirmwareAsync(filePath, token).ConfigureAwait(false);
                     break;
-                case UpdateFileType.Options:
+                case UpdateFileType.Hvm200Options:
                     UpdateProgressSpeed = 9.0;
                     await UpdateMeterOptionsAsync(filePath, token).ConfigureAwait(false);
                     break;
@@ -624,7 +624,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     protected async Task<JsonResponse> UpdateMeterFirmwareAsync(string filePath, CancellationToken token)
     {
         var response = new JsonResponse();
-        const UpdateFileType uft = UpdateFileType.Firmware;
+        const UpdateFileType uft = UpdateFileType.Hvm200Firmware;
         try
         {
             response = await MyModel.UpdateMeterAsync(filePath, uft, token).ConfigureAwait(false);
@@ -722,7 +722,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     protected async Task<JsonResponse> UpdateMeterOptionsAsync(string fileName, CancellationToken token)
     {
         var response = new JsonResponse();
-        const UpdateFileType uft = UpdateFileType.Options;
+        const UpdateFileType uft = UpdateFileType.Hvm200Options;
         try
         {
             response = await MyModel.UpdateMeterAsync(fileName, uft, token).ConfigureAwait(false);
@@ -807,9 +807,9 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
         // as will the reboot, so proceed to start the meter afterwards.
         switch (Model.MeterRunState)
         {
-            case RunState.OutOfService:
-            case RunState.Absent:
-            case RunState.Restart:
+            case RunState.Maintenance:
+            case RunState.Error:
+            case RunState.Initializing:
                 break;
             default:
                 // (The StopAsync() process should verify that the Meter is in the proper/expected state and respond appropriately)

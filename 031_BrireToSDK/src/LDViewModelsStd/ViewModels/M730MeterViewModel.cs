@@ -198,7 +198,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             proceed = resp.ToString().Contains("Stop");
 
                         if (!proceed)
-                            await ShowUpdateError(string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop) ?? "");
+                            await ShowUpdateError(string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped) ?? "");
                     }
                 }
             }
@@ -213,7 +213,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                         switch (uft)
                         {
-                            case UpdateFileType.Firmware:
+                            case UpdateFileType.M730Firmware:
                                 // An archive with no DFU file throws here; the inner catch
                                 // swallows it and the finally still clears the flags.
                                 var extracted = await GetUpdateFileFromArchiveAsync(filePath).ConfigureAwait(false);
@@ -255,7 +255,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         await ShowUpdateError(resp.ErrorMsg);
                                 }
                                 break;
-                            case UpdateFileType.Options:
+                            case UpdateFileType.M730Options:
                                 LDStateFlags.IsAnyMeterUpgrading = true;
                                 IsUpdateInProgress = true;
                                 IsUpdatePanelVisible = true;
@@ -337,13 +337,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             var proceed = CheckValidUpdateRunState();
             if (!proceed)
             {
-                using (var resp = await SetRunStateAsync(RunState.Stop).ConfigureAwait(false))
+                using (var resp = await SetRunStateAsync(RunState.Stopped).ConfigureAwait(false))
                 {
                     if (resp?.Success ?? false)
                         proceed = resp.ToString().Contains("Stop");
 
                     if (!proceed)
-                        await ShowUpdateError(string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stop) ?? "");
+                        await ShowUpdateError(string.Format(Resources.GIDS_UnableToSetMeterStateTo, RunState.Stopped) ?? "");
                 }
             }
 
@@ -657,7 +657,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 // Run flags are cleared and the meter set to Stop before
                                 // reporting, so it is left stopped after the update.
                                 Model.MeterRunFlags = 0;
-                                await SetRunStateAsync(RunState.Stop); // set the state back to Stop
+                                await SetRunStateAsync(RunState.Stopped); // set the state back to Stop
                                 updated.UpdateStage = UpdateStage = UpdateProgressStage.ReportResults;
                             }
 
@@ -740,7 +740,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         {
             var result = false;
 
-            if (MeterType.LD_M730IS == updated.MeterType)
+            if (MeterType.M730IS == updated.MeterType)
             {
                 var oldDfu = UnMungeDfuBleVersions(updated.OldVersion).Token1;
                 var newDfu = UnMungeDfuBleVersions(updated.NewVersion).Token1;

@@ -296,7 +296,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
 
     protected async Task<JsonResponse> UpdateMeterIntEtAsync(string fileName, CancellationToken token)
     {
-        var uft = UpdateFileType.IntEtFile;
+        var uft = UpdateFileType.IntEtFirmware;
         var flags = 0;
 
         JsonResponse result;

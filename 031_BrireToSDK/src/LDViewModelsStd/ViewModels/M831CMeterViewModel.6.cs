@@ -87,7 +87,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     await Container.AddUpdatingMeter(_updateMeter).ConfigureAwait(false);
                     switch (uft)
                     {
-                        case UpdateFileType.lda:
+                        case UpdateFileType.M831CFirmware:
                             // The reboot is only requested while the stage is still
                             // StageNotStarted, so a stage already moved on skips it.
                             if (await CheckIfPreBootIsRequired().ConfigureAwait(false))
@@ -192,7 +192,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                         // Options and bin files skip the reboot and login steps and go straight to
                         // upload.
-                        case UpdateFileType.sd2:
+                        case UpdateFileType.M831COptions:
                             UpdateStage = UpdateProgressStage.Upload;
                             UpdateView = UpdateProgressView.Progress;
                             UpdateProgressSpeed = 9;
@@ -200,7 +200,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             await UpdateMeterOptionsAsync(filePath, token).ConfigureAwait(false);
                             break;
 
-                        case UpdateFileType.bin:
+                        case UpdateFileType.IntEtFirmware:
                             UpdateStage = UpdateProgressStage.Upload;
                             UpdateView = UpdateProgressView.Progress;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);

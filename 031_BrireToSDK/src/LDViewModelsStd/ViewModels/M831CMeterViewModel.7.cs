@@ -27,7 +27,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             JsonResponse jsonResult = null;
             try
             {
-                var updateType = UpdateFileType.Meter;
+                var updateType = UpdateFileType.M831CFirmware;
                 // AllFilesDownloaded maps to 1, otherwise 0; the 0 case is the only one that
                 // issues StartUpdateAsync after a successful upload.
                 var noGps = AllFilesDownloaded ? 1 : 0;

@@ -632,13 +632,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             switch (UpdateType)
             {
                 case UpdateType.Firmware:
-                    await UpdateMeterAsync(UpdateFilePath, UpdateFileType.Firmware, cToken).ConfigureAwait(false);
+                    await UpdateMeterAsync(UpdateFilePath, UpdateFileType.M831CFirmware, cToken).ConfigureAwait(false);
                     break;
                 case UpdateType.Options:
-                    await KeyGenOptionUpdateAsync(UpdateFilePath, UpdateFileType.Options, cToken).ConfigureAwait(false);
+                    await KeyGenOptionUpdateAsync(UpdateFilePath, UpdateFileType.M831COptions, cToken).ConfigureAwait(false);
                     break;
                 case UpdateType.IntEt:
-                    await UpdateMeterAsync(UpdateFilePath, UpdateFileType.Slm, cToken).ConfigureAwait(false);
+                    await UpdateMeterAsync(UpdateFilePath, UpdateFileType.IntEtFirmware, cToken).ConfigureAwait(false);
                     break;
                 default:
                     break;
@@ -732,7 +732,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #region Setup Update Tasks
                 // Any file type not listed here gives null, and the method returns early. For this
                 // method, Slm maps to GetUpdateSlm.
-                var updateTask = uft == UpdateFileType.Firmware ? DefaultUpdateTask.GetUpdateFirmware(Model, filePath) : uft == UpdateFileType.Options ? DefaultUpdateTask.GetUpdateOptions(Model, filePath) : uft == UpdateFileType.AnalogTransfer ? DefaultUpdateTask.GetUpdateAnalogTransfer(Model, filePath) : uft == UpdateFileType.Eula ? DefaultUpdateTask.GetUpdateEula(Model, filePath) : uft == UpdateFileType.AudioReportMemory ? DefaultUpdateTask.GetUpdateAudioReportMemory(Model, filePath) : uft == UpdateFileType.Nr831Support ? DefaultUpdateTask.GetUpdateNr831Support(Model, filePath) : uft == UpdateFileType.PowerReset ? DefaultUpdateTask.GetUpdatePowerReset(Model, filePath) : uft == UpdateFileType.Slm ? DefaultUpdateTask.GetUpdateSlm(Model, filePath) : uft == UpdateFileType.Sp130 ? DefaultUpdateTask.GetUpdateSp130(Model, filePath) : uft == UpdateFileType.ShortRepAndTOF ? DefaultUpdateTask.GetUpdateShortReportAndOutputFifoFiles(Model, filePath) : uft == UpdateFileType.Language ? DefaultUpdateTask.GetUpdateLanguage(Model, filePath) : null;
+                var updateTask = uft == UpdateFileType.M831CFirmware ? DefaultUpdateTask.GetUpdateFirmware(Model, filePath) : uft == UpdateFileType.M831COptions ? DefaultUpdateTask.GetUpdateOptions(Model, filePath) : uft == UpdateFileType.AnalogTransfer ? DefaultUpdateTask.GetUpdateAnalogTransfer(Model, filePath) : uft == UpdateFileType.Eula ? DefaultUpdateTask.GetUpdateEula(Model, filePath) : uft == UpdateFileType.AudioReportMemory ? DefaultUpdateTask.GetUpdateAudioReportMemory(Model, filePath) : uft == UpdateFileType.Nr831Support ? DefaultUpdateTask.GetUpdateNr831Support(Model, filePath) : uft == UpdateFileType.PowerReset ? DefaultUpdateTask.GetUpdatePowerReset(Model, filePath) : uft == UpdateFileType.IntEtFirmware ? DefaultUpdateTask.GetUpdateSlm(Model, filePath) : uft == UpdateFileType.Sp130 ? DefaultUpdateTask.GetUpdateSp130(Model, filePath) : uft == UpdateFileType.ShortRepAndTOF ? DefaultUpdateTask.GetUpdateShortReportAndOutputFifoFiles(Model, filePath) : uft == UpdateFileType.Language ? DefaultUpdateTask.GetUpdateLanguage(Model, filePath) : null;
                 // On a modem link, any file type is replaced by a firmware update through the SD
                 // card with the downloader on. The cast below relies on GetUpdateFirmwareViaSd
                 // returning a FirmwareSdUpdateTask.
@@ -961,7 +961,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #region Setup Update Tasks
                 // Same as UpdateMeterAsync, with two differences: Slm maps to GetUpdateIntEt, and
                 // the task is flagged IsMultiSelect.
-                var updateTask = uft == UpdateFileType.Firmware ? DefaultUpdateTask.GetUpdateFirmware(Model, filePath) : uft == UpdateFileType.Options ? DefaultUpdateTask.GetUpdateOptions(Model, filePath) : uft == UpdateFileType.AnalogTransfer ? DefaultUpdateTask.GetUpdateAnalogTransfer(Model, filePath) : uft == UpdateFileType.Eula ? DefaultUpdateTask.GetUpdateEula(Model, filePath) : uft == UpdateFileType.AudioReportMemory ? DefaultUpdateTask.GetUpdateAudioReportMemory(Model, filePath) : uft == UpdateFileType.Nr831Support ? DefaultUpdateTask.GetUpdateNr831Support(Model, filePath) : uft == UpdateFileType.PowerReset ? DefaultUpdateTask.GetUpdatePowerReset(Model, filePath) : uft == UpdateFileType.Slm ? DefaultUpdateTask.GetUpdateIntEt(Model, filePath) : uft == UpdateFileType.Sp130 ? DefaultUpdateTask.GetUpdateSp130(Model, filePath) : uft == UpdateFileType.ShortRepAndTOF ? DefaultUpdateTask.GetUpdateShortReportAndOutputFifoFiles(Model, filePath) : uft == UpdateFileType.Language ? DefaultUpdateTask.GetUpdateLanguage(Model, filePath) : null;
+                var updateTask = uft == UpdateFileType.M831CFirmware ? DefaultUpdateTask.GetUpdateFirmware(Model, filePath) : uft == UpdateFileType.M831COptions ? DefaultUpdateTask.GetUpdateOptions(Model, filePath) : uft == UpdateFileType.AnalogTransfer ? DefaultUpdateTask.GetUpdateAnalogTransfer(Model, filePath) : uft == UpdateFileType.Eula ? DefaultUpdateTask.GetUpdateEula(Model, filePath) : uft == UpdateFileType.AudioReportMemory ? DefaultUpdateTask.GetUpdateAudioReportMemory(Model, filePath) : uft == UpdateFileType.Nr831Support ? DefaultUpdateTask.GetUpdateNr831Support(Model, filePath) : uft == UpdateFileType.PowerReset ? DefaultUpdateTask.GetUpdatePowerReset(Model, filePath) : uft == UpdateFileType.IntEtFirmware ? DefaultUpdateTask.GetUpdateIntEt(Model, filePath) : uft == UpdateFileType.Sp130 ? DefaultUpdateTask.GetUpdateSp130(Model, filePath) : uft == UpdateFileType.ShortRepAndTOF ? DefaultUpdateTask.GetUpdateShortReportAndOutputFifoFiles(Model, filePath) : uft == UpdateFileType.Language ? DefaultUpdateTask.GetUpdateLanguage(Model, filePath) : null;
                 if (Model.Connection.ConnectionType == ConnectionType.Modem)
                 {
                     updateTask = DefaultUpdateTask.GetUpdateFirmwareViaSd(Model, filePath);
@@ -1143,7 +1143,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 #endregion Stop Panel Updates
 
                 #region Setup Update Tasks
-                var updateTask = uft == UpdateFileType.Options ? DefaultUpdateTask.GetSetKeyGen(Model, filePath) : null;
+                var updateTask = uft == UpdateFileType.M831COptions ? DefaultUpdateTask.GetSetKeyGen(Model, filePath) : null;
                 // Returning here skips the panel restart below.
                 if (updateTask == null)
                 {

@@ -518,11 +518,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             switch (state)
             {
-                case RunState.Reset:
+                case RunState.StopReset:
                     response = await Model.ResetAsync().ConfigureAwait(false);
                     break;
 
-                case RunState.Store:
+                case RunState.StopStored:
                     response = await Model.StoreAsync().ConfigureAwait(false);
                     break;
 
@@ -557,7 +557,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             proceed = CheckValidUpdateRunState();
             if (!proceed)
             {
-                var confirmMsg = RunState.Run == Model.MeterRunState
+                var confirmMsg = RunState.Running == Model.MeterRunState
                     ? Resources.GIDS_stopStoreRebootYesNo
                     : Resources.GIDS_StoreRebootYesNo;
                 proceed = Container?.ShowConfirmUpdateStopsMeter(confirmMsg) == true;
@@ -573,7 +573,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         if (!proceed)
                         {
                             var msg2 = string.Format(Resources.GIDS_UnableToSetMeterStateTo,
-                                RunState.Reset) ?? "";
+                                RunState.StopReset) ?? "";
                             await ShowUpdateError(msg2);
                         }
                     }
@@ -609,7 +609,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                     switch (uft)
                     {
-                        case UpdateFileType.PlainText:
+                        case UpdateFileType.Mx21Options:
                         {
                             IsProgressIndeterminate = true;
                             updated = new UpdateMeter(this, UpdateType.FlashStorageOptions)
@@ -736,7 +736,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // In the multi-select path the meter is reset without asking, since the user has
                 // already confirmed a batch update.
-                var response = await SetRunStateAsync(RunState.Reset).ConfigureAwait(false);
+                var response = await SetRunStateAsync(RunState.StopReset).ConfigureAwait(false);
                 try
                 {
                     if (response?.Success == true)
@@ -747,7 +747,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     if (!proceed)
                     {
                         var msg2 = string.Format(Resources.GIDS_UnableToSetMeterStateTo,
-                            RunState.Reset) ?? "";
+                            RunState.StopReset) ?? "";
                         await ShowUpdateError(msg2);
                     }
                 }
@@ -966,7 +966,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 // handler does not see a stale value of 9 after reconnection.
                                 Model.MeterRunFlags = 0;
 
-                                await SetRunStateAsync(RunState.Reset);
+                                await SetRunStateAsync(RunState.StopReset);
                                 if (UpdateProgressStage.Completed != updated.UpdateStage)
                                 {
                                     UpdateStage = UpdateProgressStage.Completed;
@@ -1067,7 +1067,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         public override bool CheckValidUpdateRunState()
         {
-            var result = RunState.Reset == Model.MeterRunState;
+            var result = RunState.StopReset == Model.MeterRunState;
             return result;
         }
 

@@ -164,21 +164,21 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             RunState requestedState             = state;
 
             switch(requestedState){
-                case RunState.Run:
+                case RunState.Running:
                     // Run and Halt are skipped when the meter is already in the requested state.
-                    if(RunState.Run != currentMeterState){
+                    if(RunState.Running != currentMeterState){
                         response = await Model.RunAsync();
                     }
                     break;
-                case RunState.Halt:
-                    if(RunState.Halt != currentMeterState){
+                case RunState.Stopped:
+                    if(RunState.Stopped != currentMeterState){
                         response = await Model.StopAsync();
                     }
                     break;
-                case RunState.Pause:
+                case RunState.Paused:
                     // Pause is sent only while the meter is running; from Halt or Pause the
                     // request is a no-op that still reports success.
-                    if(RunState.Run == currentMeterState){
+                    if(RunState.Running == currentMeterState){
                         response = await Model.PauseAsync();
                     }
                     break;

@@ -403,20 +403,20 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             var currentState = Model.MeterRunState;
             switch (state)
             {
-                case RunState.Run:
-                    if (RunState.Run != currentState)
+                case RunState.Running:
+                    if (RunState.Running != currentState)
                     {
                         ret = await Model.RunAsync();
                     }
                     break;
-                case RunState.Stop:
-                    if (RunState.Stop != currentState)
+                case RunState.Stopped:
+                    if (RunState.Stopped != currentState)
                     {
                         ret = await Model.StopAsync();
                     }
                     break;
-                case RunState.Pause:
-                    if (RunState.Run == currentState)
+                case RunState.Paused:
+                    if (RunState.Running == currentState)
                     {
                         ret = await Model.PauseAsync();
                     }
@@ -532,7 +532,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 bool valid = true;
                 // Only ROM and FC update files carry a header line that can be checked against the
                 // meter type and flash type.
-                if((UpdateFileType.Rom == uft) || (UpdateFileType.FCUpdate == uft))
+                if((UpdateFileType.M831Firmware == uft) || (UpdateFileType.LxTFirmware == uft))
                 {
                     valid = await ValidateMeterRomCompatibilityAsync(filePath, uft);
                     if(!valid)
@@ -551,7 +551,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 }
                 // HCF (integration) files skip the legacy update dialog and get their own
                 // stop-meter confirmation below.
-                if(valid && uft != UpdateFileType.Hcf)
+                if(valid && uft != UpdateFileType.IntEtFirmware)
                 {
                     bool? result = await DialogService.InvokeCustom(new UpdateLegacySlmDialogViewModel(this) { IsModal = true }, null);
                     // A closed dialog (null) counts as a refusal.
@@ -560,7 +560,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 if(valid)
                 {
-                    if(uft == UpdateFileType.Hcf)
+                    if(uft == UpdateFileType.IntEtFirmware)
                     {
                         // With no container there is no one to confirm, so the update is
                         // abandoned.
@@ -576,7 +576,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             {
                                 // Stop is sent only after the user agrees, because updating
                                 // reboots the meter.
-                                await SetRunState((int)RunState.Stop);
+                                await SetRunState((int)RunState.Stopped);
                             }
                         }
                     }
@@ -691,7 +691,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // check current meter state and update and store option file if not in store or stop run state
                 if (!CheckValidUpdateRunState())
                 {
-                    await SetRunState((int)RunState.Stop);
+                    await SetRunState((int)RunState.Stopped);
                 }
 
                 // doIt is always true here because the outer check already required it, so the
@@ -929,10 +929,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         line = tokens[1].Trim();
                         switch (uft)
                         {
-                            case UpdateFileType.Rom:
+                            case UpdateFileType.M831Firmware:
                                 meter = @"831";
                                 break;
-                            case UpdateFileType.FCUpdate:
+                            case UpdateFileType.LxTFirmware:
                                 meter = @"lxt";
                                 break;
                             default:

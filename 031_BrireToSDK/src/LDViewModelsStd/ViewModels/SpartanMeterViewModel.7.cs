@@ -41,7 +41,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 File.Exists(filePath) &&
                 (CheckValidUpdateRunState() ||
                  ((Container?.ShowConfirmUpdateStopsMeter(Resources.GIDS_stopStoreRebootYesNo) ?? false) &&
-                  (await SetRunStateAsync(RunState.Stop)).ToString().Contains("Stop")))
+                  (await SetRunStateAsync(RunState.Stopped)).ToString().Contains("Stop")))
             ))
             {
                 // The early exit bypasses the finally block below, so the update state and the
@@ -65,7 +65,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 switch (uft)
                 {
-                    case UpdateFileType.Options:
+                    case UpdateFileType.InjectionROM:
                         um = new UpdateMeter(this, UpdateType.Options)
                         {
                             OldVersion = OptionFlags.ToString(),
@@ -79,7 +79,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         UpdateProgressSpeed = 9;
                         await UpdateMeterOptionsAsync(filePath, token);
                         break;
-                    case UpdateFileType.Zip:
+                    case UpdateFileType.ZipArchive:
                         var targetDir = Path.GetTempPath();
                         var (newUpdateFilePath, headerFileName, newVersion, newFirmware) = ExpandZippedFile(filePath, targetDir);
 

@@ -69,7 +69,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public async Task StartUpdateSequence(
             String filePath,
-            UpdateFileType uft = UpdateFileType.Ble120_730)
+            UpdateFileType uft = UpdateFileType.BleFw)
         {
             var response = new JsonResponse();
 
@@ -91,7 +91,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             if (CheckValidUpdateRunState() == false)
             {
                 response = await SetRunStateAsync(
-                    RunState.Stop);
+                    RunState.Stopped);
                 if (response.ToString().Contains("Stop") == false)
                 {
                     this.IsUpdateInProgress = false;

@@ -222,7 +222,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
         IUpdateManager updateManager = null;
         // Only the MeterUpgradeableCage file type performs an update. Every other type goes
         // straight to the 100% bar, the 3 s delay and the cleanup.
-        if (UpdateFileType.MeterUpgradeableCage == uft) {
+        if (UpdateFileType.CalSirenFirmware == uft) {
           LDStateFlags.IsAnyMeterUpgrading = true;
           updateManager = null;
           IsUpdateInProgress = true;

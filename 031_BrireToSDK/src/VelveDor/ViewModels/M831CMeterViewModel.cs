@@ -57,10 +57,10 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         LogFileStd.WriteUpgradeLog("Unbundling messages...");
         switch (uft)
         {
-            case UpdateFileType.Firmware:
+            case UpdateFileType.M831CFirmware:
                 utype = "fw";
                 break;
-            case UpdateFileType.Options:
+            case UpdateFileType.M831COptions:
                 UnbundleProgressMessage = Resources.GIDS_decrypting;
                 utype = "op";
                 break;
@@ -194,7 +194,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                                         // An options bundle that reports "mismatch" gets a
                                         // serial-mismatch message in place of the generic failure
                                         // text.
-                                        if (UpdateFileType.Options == uft && statusMessage.Contains("mismatch", StringComparison.CurrentCultureIgnoreCase))
+                                        if (UpdateFileType.M831COptions == uft && statusMessage.Contains("mismatch", StringComparison.CurrentCultureIgnoreCase))
                                         {
                                             ResultMessage = Resources.GIDS_OptionsSerialMismatch;
                                         }

@@ -106,7 +106,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         protected async Task<JsonResponse> UpdateMeterFirmwareAsync(string dfuFile, string bleFile, bool updateBle, CancellationToken token)
         {
             var rval = new JsonResponse { Success = true };
-            UpdateFileType fileType = UpdateFileType.DFU;
+            UpdateFileType fileType = UpdateFileType.BleFw;
 
             IUpdateManager updater = null;
 
@@ -137,7 +137,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         protected async Task<JsonResponse> UpdateMeterOptionsAsync(string fileName, CancellationToken token)
         {
             var rval = new JsonResponse();
-            UpdateFileType fileType = UpdateFileType.Ldx;
+            UpdateFileType fileType = UpdateFileType.InjectionROM;
 
             IUpdateManager updater = null;
             if (DevPanelVM != null)
@@ -162,7 +162,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         protected async Task<JsonResponse> UpdateDfuModeAsync(string dfuFile, CancellationToken token)
         {
             var rval = new JsonResponse();
-            UpdateFileType fileType = UpdateFileType.DFU;
+            UpdateFileType fileType = UpdateFileType.BleFw;
 
             IUpdateManager updater = null;
 

@@ -96,7 +96,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 OkayCommand = ReactiveCommand.CreateFromObservable(OnOkay);
 
                 // If we are showing this dialog by its MeterType, then the radio will start initialized to that type.
-                if (this.SelectedDfuMeterType == MeterType.Type_Spartan_3_B)
+                if (this.SelectedDfuMeterType == MeterType.M821)
                 {
                     this.IsMx21Checked = true;
                     this.IsM730Checked = false;
@@ -111,11 +111,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 // the selection.
                 this.WhenAnyValue(x => x.IsM730Checked)
                     .Where(y => y == true)
-                    .Subscribe(y => this.SelectedDfuMeterType = MeterType.Type_Spartan_3_E)
+                    .Subscribe(y => this.SelectedDfuMeterType = MeterType.M730)
                     .DisposeWith(d);
                 this.WhenAnyValue(x => x.IsMx21Checked)
                     .Where(y => y == true)
-                    .Subscribe(y => this.SelectedDfuMeterType = MeterType.Type_Spartan_3_B)
+                    .Subscribe(y => this.SelectedDfuMeterType = MeterType.M821)
                     .DisposeWith(d);
 
                 Disposable

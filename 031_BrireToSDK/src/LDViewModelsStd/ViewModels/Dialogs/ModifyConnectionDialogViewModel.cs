@@ -393,7 +393,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
 
         private async Task<Unit> OnTestConnection()
         {
-            var meterType = MeterType.eUnknownMeter;
+            var meterType = MeterType.Unknown;
             // The endpoint is sent as "host:port" with no bracket handling, so an IPv6 host
             // produces an ambiguous string.
             var ep = $"{Host}:{Port}";
@@ -404,7 +404,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 .FirstAsync();
 
             // Any meter type other than unknown counts as a successful connection.
-            TestConnectionResult = meterType == MeterType.eUnknownMeter
+            TestConnectionResult = meterType == MeterType.Unknown
                 ? Resources.GIDS_UnableToConnect
                 : Resources.GIDS_ConnectionSucceeded;
 
