@@ -118,6 +118,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             }
         }
 
+        // Status keys, as IterateByKeyAsync matches them; no file names the clock key, so it is
+        // the name of the model property it fills.
+        private const string PHONE_DATE_TIME_ID = "datetime";
+        private const string RUN_TIME_ID = "runtime";
+        private const string DOSE1_MODE_ID = "dose1mode";
+        private const string ALERT_STATE_ID = "alertstate";
+        private const string DOSE1_WEIGHT_ID = "dose1weight";
+        private const string DOSE1_DOSE_ID = "dose";
+        private const string MEAS_LEQ_ID = "leq";
+
         /// <summary>
         /// Parse and extract a single Json Property
         /// </summary>
