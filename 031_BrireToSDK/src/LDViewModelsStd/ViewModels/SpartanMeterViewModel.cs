@@ -151,16 +151,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
 
 		#region public method
-		public static Task<SpartanMeterViewModel> FactoryCreateAsync(IMeterModel model) => FactoryCreateAsync(model, null);
+		public static Task<SpartanMeterViewModel> FactoryCreateAsync(IMeterModel model) => FactoryCreateAsync(model, null, null);
 
 		/// <summary>
 		/// The way to create one: callers get the view model only after base and local
 		/// initialization have both finished. A null container is passed on to the base constructor
 		/// as given.
 		/// </summary>
-		public static Task<SpartanMeterViewModel> FactoryCreateAsync(IMeterModel model, IDeviceContainer container)
+		public static Task<SpartanMeterViewModel> FactoryCreateAsync(IMeterModel model, ICommonUtilities commonUtilities, IDevicePanelViewModel container)
 		{
-			var spartanMeterVM = new SpartanMeterViewModel(model, container);
+			var spartanMeterVM = new SpartanMeterViewModel(model, commonUtilities, container);
 			return spartanMeterVM.FactoryInitializeAsync();
 		}
 
@@ -178,11 +178,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		/// null and the InfoBlock getters return null. FactoryCreateAsync does not use this
 		/// constructor.
 		/// </summary>
-		public SpartanMeterViewModel(IMeterModel model) : base(model)
+		public SpartanMeterViewModel(IMeterModel model) : base(model, null)
 		{
 		}
 
-		public SpartanMeterViewModel(IMeterModel model, IDeviceContainer container) : base(model, container)
+		public SpartanMeterViewModel(IMeterModel model, ICommonUtilities commonUtilities, IDevicePanelViewModel container) : base(model, commonUtilities, container)
 		{
 			// Created before the helpers because each one is added to it with DisposeWith.
 			_disposables = new CompositeDisposable();
@@ -207,6 +207,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		}
 
 		#endregion
+
+		/// <summary>
+		/// The meter tab's colour, from the "TabColorMeter" resource.
+		/// </summary>
+		public System.Drawing.Color TabColor { get; set; }
 
 		#region internal use properties
 
