@@ -11,6 +11,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDConnectionStd.Base;
 using BrireTo.SDK.LDConnectionStd.Interface;
+using static BrireTo.SDK.LDConnectionStd.Constants.HeaderKeys;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using Resources = BrireTo.SDK.MimeMex.Properties.Resources;

@@ -558,7 +558,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                                 if (UpdateType.IntEt != updated.UpdateType)
                                 {
                                     result.message = $"Update for {Model.ModelName}: {Model.ModelKey} is complete.{cr}{cr}";
-                                    await Model.RefreshStatus(StatusInfo.UpdateMeter)
+                                    await Model.RefreshStatus(StatusInfo.Full)
                                                .ConfigureAwait(false);
 
                                     result.message = result.message.AppendMessage(await Model.CheckUpdateStatusFlagsAsync().ConfigureAwait(false));

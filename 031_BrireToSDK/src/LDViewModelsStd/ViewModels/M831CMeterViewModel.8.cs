@@ -49,7 +49,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
 
       switch (UpdateType)
       {
-         case UpdateType.FirmwareOptions:
+         case UpdateType.Firmware:
             // Only the firmware path needs the full property set; options and integrated-data
             // updates skip fetching it.
             if (!(Model.SystemPropsJson?.HasValues ?? false))
@@ -64,11 +64,11 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
             // updated along with it.
             UpdateVm.IsUpdateAllChecked = true;
             break;
-         case UpdateType.OptionsOnly:
+         case UpdateType.Options:
             UpdateFilePath = UpdateVm.LastOptionsFilePath;
             UpdateVm.IsOptionsChecked = true;
             break;
-         case UpdateType.IntEtOnly:
+         case UpdateType.IntEt:
             UpdateFilePath = UpdateVm.LastIntEtFilePath;
             UpdateVm.IsIntEtChecked = true;
             break;
@@ -95,13 +95,13 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
       UpdateView = UpdateProgressView.Update;
       switch (UpdateType)
       {
-         case UpdateType.FirmwareOptions:
+         case UpdateType.Firmware:
             await Observable.StartAsync(adf);
             break;
-         case UpdateType.OptionsOnly:
+         case UpdateType.Options:
             await Observable.StartAsync(adg);
             break;
-         case UpdateType.IntEtOnly:
+         case UpdateType.IntEt:
             await Observable.StartAsync(adh);
             break;
          default:
@@ -146,7 +146,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
          // which is not TCP.
          _rebootConnType = Model?.Connection?.ConnectionType ?? default;
          Boolean isTCP = ConnectionType.TCPIP == _rebootConnType;
-         UpdateType updateKind = UpdateType.DspReboot;
+         UpdateType updateKind = UpdateType.RebootOnly;
 
          // The meter is taken offline before the update record is registered, so the container
          // lists it as updating only once its live connection is dropped.

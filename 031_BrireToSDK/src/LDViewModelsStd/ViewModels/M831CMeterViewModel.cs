@@ -610,7 +610,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Reacts to a CancelUpdateProcess message from any M831CMeterViewModel instance, not
             // only this one, and only when the content is true.
             _ = MessageBus.Current.Listen<MessagePayload>("CancelUpdateProcess")
-                .Where(x => x.Sender is M831CMeterViewModel && x.Content is bool i && i)
+                .Where(x => x.Sender is M831CMeterViewModel && x.MessageObj is bool i && i)
                 .InvokeCommand(this, x => x.CancelUpdateCommand);
             // Turns the first CancelUpdateTask message into a CancelUpdateProcess message with
             // content true. That message then reaches the listener above, so the listener must be

@@ -612,7 +612,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         case UpdateFileType.Mx21Options:
                         {
                             IsProgressIndeterminate = true;
-                            updated = new UpdateMeter(this, UpdateType.FlashStorageOptions)
+                            updated = new UpdateMeter(this, UpdateType.Options)
                             {
                                 OldVersion = $"{OptionFlags}",
                                 UpdateStage = UpdateStage,
@@ -661,7 +661,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                             // When BLE is enabled, old and new versions are combined with the BLE
                             // version, so the final version comparison covers both parts.
-                            updated = new UpdateMeter(this, UpdateType.Application)
+                            updated = new UpdateMeter(this, UpdateType.Firmware)
                             {
                                 OldVersion = IsBleDisabled
                                     ? Model.FirmwareVersion
@@ -790,7 +790,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateStage = UpdateProgressStage.ResetMeter;
                     Model.UpdateProgress += OnUpdateProgress;
 
-                    var updated = new UpdateMeter(this, UpdateType.Application)
+                    var updated = new UpdateMeter(this, UpdateType.Firmware)
                     {
                         OldVersion = IsBleDisabled
                             ? Model.FirmwareVersion
@@ -975,7 +975,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                     IsProgressBarVisible = false;
                                     switch (updated.UpdateType)
                                     {
-                                        case UpdateType.Application:
+                                        case UpdateType.Firmware:
                                         {
                                             var fwVer = Model.FirmwareVersion;
                                             var bleVer = IsBleDisabled
@@ -993,7 +993,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                             break;
                                         }
 
-                                        case UpdateType.FlashStorageOptions:
+                                        case UpdateType.Options:
                                         {
                                             // reset to default to clear defaults bit
                                             var defaultOptionMask = GetDefaultOptionMask();
@@ -1156,7 +1156,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             // The real target version is unknown during recovery, so the new version equals the
             // current one.
-            var recovered = new UpdateMeter(this, UpdateType.Application)
+            var recovered = new UpdateMeter(this, UpdateType.Firmware)
             {
                 OldVersion = IsBleDisabled
                     ? Model.FirmwareVersion
@@ -1302,13 +1302,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateCts = new CancellationTokenSource();
                     ResetProgress();
                     IsUpdateInProgress = true;
-                    UpdateType = UpdateType.FlashStorageOptions;
+                    UpdateType = UpdateType.Options;
                     UpdateStage = UpdateProgressStage.InitialRunState;
                     UpdateView = UpdateProgressView.OptionsProgressView;
                     UpdateMessage = $"{Resources.GIDS_updatingOptions}...";
                     UpdateBar = 0;
                     UpdateFilePath = GetLatestOptionsUpdateFilePath();
-                    var uft = FileTypes.GetFileType(Model.MeterType, UpdateType.FlashStorageOptions);
+                    var uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
                     // An empty chosen path means the user cancelled, and the update flags are
                     // cleared without uploading.
                     ChooseUpdateFile(uft, UpdateFilePath)
@@ -1978,7 +1978,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             SpartanFirmwareUpgradeResult result)
         {
             // A message is built only for a successful application update; otherwise it is empty.
-            if (result?.Success != true || updated.UpdateType != UpdateType.Application)
+            if (result?.Success != true || updated.UpdateType != UpdateType.Firmware)
             {
                 return string.Empty;
             }

@@ -398,7 +398,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // The info tag keys choose which readings feed the four info blocks. Block 1 shows run
             // time, block 2 the dose 1 configuration, block 3 the projected dose and block 4 the
             // dose.
-            TabType = TabType.DosePro;
+            TabType = TabType.Meter;
             InfoTag1 = "TAG_RUN_TIME";
             InfoTag2 = "TAG_DOS1_CONFIG";
             InfoTag3 = "TAG_DOSE1_PDOSE";
