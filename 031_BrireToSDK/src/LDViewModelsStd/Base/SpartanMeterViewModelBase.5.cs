@@ -22,12 +22,12 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Exceptions;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDDialogServiceStd;
 
-using TabPageProps = BrireTo.SDK.LorvaDex.Utilities.LDTabPageProperties;
 
 using BaseRes = BrireTo.SDK.MimeMex.Properties.Resources;
 
@@ -61,7 +61,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // the stop request succeeds and its response text contains "Stop".
             if (!isRunStateValid)
             {
-                using (JsonResponse response = await SetRunStateAsync(RunState.Stop).ConfigureAwait(false))
+                using (JsonResponse response = await SetRunStateAsync(RunState.Stopped).ConfigureAwait(false))
                 {
                     if (((QueryResponse)response)?.Success == true) { isRunStateValid = response.ToString().Contains("Stop"); }
                 }

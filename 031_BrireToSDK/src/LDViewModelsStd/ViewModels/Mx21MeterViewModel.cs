@@ -518,11 +518,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             switch (state)
             {
-                case RunState.Reset:
+                case RunState.StopReset:
                     response = await Model.ResetAsync().ConfigureAwait(false);
                     break;
 
-                case RunState.Store:
+                case RunState.StopStored:
                     response = await Model.StoreAsync().ConfigureAwait(false);
                     break;
 
@@ -557,7 +557,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             proceed = CheckValidUpdateRunState();
             if (!proceed)
             {
-                var confirmMsg = RunState.Run == Model.MeterRunState
+                var confirmMsg = RunState.Running == Model.MeterRunState
                     ? Resources.GIDS_stopStoreRebootYesNo
                     : Resources.GIDS_StoreRebootYesNo;
                 proceed = Container?.ShowConfirmUpdateStopsMeter(confirmMsg) == true;
@@ -573,7 +573,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         if (!proceed)
                         {
                             var msg2 = string.Format(Resources.GIDS_UnableToSetMeterStateTo,
-                                RunState.Reset) ?? "";
+                                RunState.StopReset) ?? "";
                             await ShowUpdateError(msg2);
                         }
                     }
@@ -609,10 +609,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                     switch (uft)
                     {
-                        case UpdateFileType.PlainText:
+                        case UpdateFileType.Mx21Options:
                         {
                             IsProgressIndeterminate = true;
-                            updated = new UpdateMeter(this, UpdateType.FlashStorageOptions)
+                            updated = new UpdateMeter(this, UpdateType.Options)
                             {
                                 OldVersion = $"{OptionFlags}",
                                 UpdateStage = UpdateStage,
@@ -661,7 +661,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                             // When BLE is enabled, old and new versions are combined with the BLE
                             // version, so the final version comparison covers both parts.
-                            updated = new UpdateMeter(this, UpdateType.Application)
+                            updated = new UpdateMeter(this, UpdateType.Firmware)
                             {
                                 OldVersion = IsBleDisabled
                                     ? Model.FirmwareVersion
@@ -736,7 +736,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // In the multi-select path the meter is reset without asking, since the user has
                 // already confirmed a batch update.
-                var response = await SetRunStateAsync(RunState.Reset).ConfigureAwait(false);
+                var response = await SetRunStateAsync(RunState.StopReset).ConfigureAwait(false);
                 try
                 {
                     if (response?.Success == true)
@@ -747,7 +747,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     if (!proceed)
                     {
                         var msg2 = string.Format(Resources.GIDS_UnableToSetMeterStateTo,
-                            RunState.Reset) ?? "";
+                            RunState.StopReset) ?? "";
                         await ShowUpdateError(msg2);
                     }
                 }
@@ -790,7 +790,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateStage = UpdateProgressStage.ResetMeter;
                     Model.UpdateProgress += OnUpdateProgress;
 
-                    var updated = new UpdateMeter(this, UpdateType.Application)
+                    var updated = new UpdateMeter(this, UpdateType.Firmware)
                     {
                         OldVersion = IsBleDisabled
                             ? Model.FirmwareVersion
@@ -966,7 +966,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 // handler does not see a stale value of 9 after reconnection.
                                 Model.MeterRunFlags = 0;
 
-                                await SetRunStateAsync(RunState.Reset);
+                                await SetRunStateAsync(RunState.StopReset);
                                 if (UpdateProgressStage.Completed != updated.UpdateStage)
                                 {
                                     UpdateStage = UpdateProgressStage.Completed;
@@ -975,7 +975,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                     IsProgressBarVisible = false;
                                     switch (updated.UpdateType)
                                     {
-                                        case UpdateType.Application:
+                                        case UpdateType.Firmware:
                                         {
                                             var fwVer = Model.FirmwareVersion;
                                             var bleVer = IsBleDisabled
@@ -993,7 +993,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                             break;
                                         }
 
-                                        case UpdateType.FlashStorageOptions:
+                                        case UpdateType.Options:
                                         {
                                             // reset to default to clear defaults bit
                                             var defaultOptionMask = GetDefaultOptionMask();
@@ -1067,7 +1067,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         public override bool CheckValidUpdateRunState()
         {
-            var result = RunState.Reset == Model.MeterRunState;
+            var result = RunState.StopReset == Model.MeterRunState;
             return result;
         }
 
@@ -1156,7 +1156,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             // The real target version is unknown during recovery, so the new version equals the
             // current one.
-            var recovered = new UpdateMeter(this, UpdateType.Application)
+            var recovered = new UpdateMeter(this, UpdateType.Firmware)
             {
                 OldVersion = IsBleDisabled
                     ? Model.FirmwareVersion
@@ -1302,13 +1302,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     UpdateCts = new CancellationTokenSource();
                     ResetProgress();
                     IsUpdateInProgress = true;
-                    UpdateType = UpdateType.FlashStorageOptions;
+                    UpdateType = UpdateType.Options;
                     UpdateStage = UpdateProgressStage.InitialRunState;
                     UpdateView = UpdateProgressView.OptionsProgressView;
                     UpdateMessage = $"{Resources.GIDS_updatingOptions}...";
                     UpdateBar = 0;
                     UpdateFilePath = GetLatestOptionsUpdateFilePath();
-                    var uft = FileTypes.GetFileType(Model.MeterType, UpdateType.FlashStorageOptions);
+                    var uft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
                     // An empty chosen path means the user cancelled, and the update flags are
                     // cleared without uploading.
                     ChooseUpdateFile(uft, UpdateFilePath)
@@ -1978,7 +1978,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             SpartanFirmwareUpgradeResult result)
         {
             // A message is built only for a successful application update; otherwise it is empty.
-            if (result?.Success != true || updated.UpdateType != UpdateType.Application)
+            if (result?.Success != true || updated.UpdateType != UpdateType.Firmware)
             {
                 return string.Empty;
             }

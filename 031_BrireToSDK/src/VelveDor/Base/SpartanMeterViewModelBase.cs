@@ -24,7 +24,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using Splat;
-using AlertState = BrireTo.SDK.ObviRa.Base.AlertState;
 
 namespace BrireTo.SDK.LDViewModelsStd.Base
 {
@@ -399,7 +398,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // The info tag keys choose which readings feed the four info blocks. Block 1 shows run
             // time, block 2 the dose 1 configuration, block 3 the projected dose and block 4 the
             // dose.
-            TabType = TabType.DosePro;
+            TabType = TabType.Meter;
             InfoTag1 = "TAG_RUN_TIME";
             InfoTag2 = "TAG_DOS1_CONFIG";
             InfoTag3 = "TAG_DOSE1_PDOSE";
@@ -411,9 +410,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             MeterRunStateChange1 = -1;
             MeterRunStateChange2 = -1;
 
-            // Activation handling is registered only after the defaults above are set, so
-            // OnActivated never sees the base values.
-            this.WhenActivated(async d => await OnActivated(d));
+            // The info panel pipelines are wired only after the defaults above are set, so
+            // they never see the base values.
+            await CreatePanelSub();
         }
 
         #endregion
