@@ -11,6 +11,7 @@ using DrariTec.Utilities;
 using BrireTo.SelmeVex.HybridWebView;
 using DrariTec.BLE;
 using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.ObviRa.Interface;
 
 namespace DrariTec.Views;
 
