@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
@@ -197,7 +198,7 @@ public class LDConnectionStdTests
 
     private static readonly object IocLock = new();
 
-    /// <summary>DeviceInfoQueryService takes its HTTP handler from Ioc.Default.</summary>
+    /// <summary>DeviceInfoQueryService takes its HTTP handler from Ioc.Default, LDEnvironmentLegacy its environment.</summary>
     private static void UseIoc(IPersistenceManager options)
     {
         lock (IocLock)
@@ -207,6 +208,7 @@ public class LDConnectionStdTests
                 Ioc.Default.ConfigureServices(new ServiceCollection()
                     .AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(options))
                     .AddSingleton<IPersistenceManager>(options)
+                    .AddSingleton<ILdEnvironment>(new LdEnvironment(null, Array.Empty<string>()))
                     .BuildServiceProvider());
             }
             catch (InvalidOperationException)
@@ -217,12 +219,15 @@ public class LDConnectionStdTests
     }
 
     /// <summary>An HTTP listener on a free loopback port playing a meter: each request's query gets the given answer.</summary>
-    private static (HttpListener, ushort) FakeMeter(Func<string, string> answer)
+    private static (HttpListener, ushort) FakeMeter(Func<string, string> answer, ushort port = 0)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         var meter = new HttpListener();
         meter.Prefixes.Add($"http://127.0.0.1:{port}/");
         meter.Start();
@@ -231,7 +236,7 @@ public class LDConnectionStdTests
             while (meter.IsListening)
             {
                 var ctx = await meter.GetContextAsync();
-                await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(answer(ctx.Request.Url!.Query)));
+                await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.Latin1.GetBytes(answer(ctx.Request.Url!.PathAndQuery)));
                 ctx.Response.Close();
             }
         });
@@ -338,5 +343,161 @@ public class LDConnectionStdTests
         second.Dispose();
         Assert.False(registered.TryTake(out _, TimeSpan.FromSeconds(3)));
         stop.Cancel();
+    }
+
+    /// <summary>Plays the HLD launcher: records each launch and starts a process that stays until killed.</summary>
+    private sealed class FakeHld : IStartProcess
+    {
+        public readonly BlockingCollection<string> Launches = new();
+        public Action<string>? OnLaunch;
+        public bool CanLaunchPoseidonViewer => false;
+        public string ResolveHLDPath() => "/bin/sleep";
+        public string ResolveHLDResourcePath() => "";
+        public string ResolveHLDLocalePath() => "";
+        public string GetLocalHLDVersion() => "4.91";
+        public Process LaunchLDDaemon(string daemonPath, string daemonArgs, bool isDebug = false, bool showWindow = false, string logKey = null)
+        {
+            OnLaunch?.Invoke(daemonArgs);
+            Launches.Add(daemonArgs);
+            return Process.Start("sleep", "60");
+        }
+        public Process LaunchPoseidonRemoteView(ushort port, long windowHandle, string title) => throw new NotSupportedException();
+        public string GetPoseidonRemoteViewVersion() => "";
+    }
+
+    private sealed class NoJobs : IJobManager
+    {
+        public bool AddProcess(IntPtr processHandle) => true;
+        public bool AddProcess(int processId) => true;
+        public void Dispose() { }
+    }
+
+    private sealed class FakeDetector : IDeviceDetector
+    {
+        public event EventHandler<DeviceDetectionEventArgs>? Attached;
+        public event EventHandler<DeviceDetectionEventArgs>? Detached;
+        public ConnectionType ConnectionType => ConnectionType.USB;
+        public bool Active { get; set; }
+        public void Initialize() { }
+        public Task<bool> Start() => Task.FromResult(Active = true);
+        public void Stop() => Active = false;
+        public void Refresh() { }
+        public void Dispose() { }
+        public void Attach(KnownMeterEntry entry) => Attached?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
+        public void Detach(KnownMeterEntry entry) => Detached?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
+    }
+
+    [Fact]
+    public async Task UdpMonitorRaisesDeviceFoundForAMeterAnsweringItsProbe()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        // The discovery port (3890) and the meter's HTTP port after discovery (80, security off) are constants
+        // with no setting; the broadcast addresses come from INetworkStatusInfo, here loopback only.
+        using var meterUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 3890));
+        var (meter, _) = FakeMeter(_ => "{\"ResultCode\":0,\"Status\":{}}", 80);
+        using var manager = home.Manager();
+        using var monitor = new UdpMonitor(manager, new Loopback(), new DeviceInfoQueryService(), new PlatformInfo());
+        var found = new BlockingCollection<ConnectionEventArgs>();
+        monitor.DeviceFound += (_, e) => found.Add(e);
+        await monitor.StartMonitoring();
+
+        var probe = await meterUdp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("LDHVM", System.Text.Encoding.ASCII.GetString(probe.Buffer));
+        var announcement = System.Text.Encoding.UTF8.GetBytes("10001\nmeter\n831C\n0\n4.1.0\n");
+        await meterUdp.SendAsync(announcement, announcement.Length, probe.RemoteEndPoint);
+
+        var device = Wait(found).Connection;
+        Assert.Equal(("10001", MeterType.M831C, "127.0.0.1", "4.1.0"), (device.SerialNumber, device.MeterType, device.Host, device.FirmwareVersion));
+        Assert.Equal(device.Id, manager.GetNonFixedSite(MeterType.M831C, "10001").Id);
+        await monitor.StopMonitoring();
+        meter.Stop();
+    }
+
+    [Fact]
+    public async Task LocalMonitorConnectsAnAttachedMeterThroughItsHelperAndLosesItOnDetach()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        var hld = new FakeHld();
+        HttpListener? meter = null;
+        // The helper serves the meter on the port the factory wrote into its arguments.
+        hld.OnLaunch = args => meter = FakeMeter(_ => "{\"ResultCode\":0,\"Status\":{\"fw_ver\":\"2.1.0 \"}}",
+            ushort.Parse(System.Text.RegularExpressions.Regex.Match(args, @"-p (\d+) -d").Groups[1].Value)).Item1;
+        var detector = new FakeDetector();
+        using var manager = home.Manager();
+        var entry = manager.GetEntry(manager.AddDiscovered(MeterType.Spartan, "77"));
+        using var monitor = new LocalMonitor(manager, detector, new BrireTo.SDK.BraviRa.Services.DaemonFactory(new PortProvider(), new NoJobs(), hld));
+        var found = new BlockingCollection<ConnectionEventArgs>();
+        var lost = new BlockingCollection<ConnectionEventArgs>();
+        monitor.DeviceFound += (_, e) => found.Add(e);
+        monitor.DeviceLost += (_, e) => { lost.Add(e); return Task.CompletedTask; };
+        Assert.True(await monitor.StartMonitoring());
+
+        detector.Attach(entry);
+        var device = Wait(found).Connection;
+        Assert.Contains("-c \"USB;S77M", Wait(hld.Launches));
+        Assert.Equal(("77", "2.1.0", "127.0.0.1"), (device.SerialNumber, device.FirmwareVersion, device.Host));
+
+        detector.Detach(entry);
+        Assert.Same(device, Wait(lost).Connection);
+        meter!.Stop();
+    }
+
+    [Fact]
+    public async Task DaemonConnectionRelaunchesItsHelperUntilTheLimitThenDiesCompletely()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        var hld = new FakeHld();
+        using var conn = await DaemonConnection.FactoryCreateAsync(hld, new ConnectionParams
+        {
+            connectionType = ConnectionType.USB, meterType = MeterType.Spartan, serialNumber = "77",
+            host = "127.0.0.1", port = 1, daemonPath = hld.ResolveHLDPath(), daemonArgs = "-p 1 -d 0",
+        });
+        var died = new ManualResetEventSlim();
+        conn.DiedCompletely += (_, _) => died.Set();
+        Assert.Equal("-p 1 -d 0", Wait(hld.Launches));
+
+        // Each unexpected exit relaunches the helper with the same arguments, five times over the connection's life.
+        for (int i = 0; i < 5; i++)
+        {
+            var killed = conn.Daemon;
+            conn.Kill();
+            Assert.Equal("-p 1 -d 0", Wait(hld.Launches));
+            // The relaunched helper is in place (and its exit watched) a moment after the launch.
+            Assert.True(SpinWait.SpinUntil(() => conn.Daemon != killed && conn.Daemon != null, 10000));
+            Thread.Sleep(100);
+        }
+        conn.Kill();
+        Assert.True(died.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Null(conn.Daemon);
+        Assert.Empty(hld.Launches);
+    }
+
+    [Fact]
+    public async Task RemoteResourceCacheDownloadsAResourcePackOnceAndServesItFromTheCache()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(archive.CreateEntry("strings.txt").Open()))
+            writer.Write("pack");
+        var downloads = new List<string>();
+        var (server, port) = FakeMeter(query => { downloads.Add(query); return System.Text.Encoding.Latin1.GetString(zip.ToArray()); });
+        var root = Path.Combine(home.Dir, "res");
+
+        // A Phantom older than the local helper (4.91) and past its legacy threshold takes the meter's pack.
+        string path = "";
+        for (int run = 0; run < 2; run++)
+        {
+            var cache = new RemoteResourceCache(new FakeHld()) { ResourceRoot = root };
+            path = await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{port}", MeterType.Phantom, "4.90");
+            Assert.Equal(path, await cache.PrepResourceCacheIfNeeded($"http://127.0.0.1:{port}", MeterType.Phantom, "4.90"));
+        }
+        Assert.Equal("/v2/sdk?func=download&type=11&filename=resource.zip", Assert.Single(downloads));
+        Assert.Equal("pack", File.ReadAllText(Path.Combine(path, "strings.txt")));
+        server.Stop();
     }
 }
