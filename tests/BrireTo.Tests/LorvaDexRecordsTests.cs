@@ -1,7 +1,13 @@
 using System.IO;
+using System.Text;
+using BrireTo.SDK.LorvaDex.MetaData;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using Xunit;
 
@@ -101,5 +107,166 @@ public class LorvaDexRecordsTests
         }
         finally { File.Delete(path); }
     }
-}
 
+    // MFC CStrings carry a one-byte length before ASCII text.
+    private static void WriteCString(Archive w, string s) { w.Write((byte)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
+
+    [Fact]
+    public void SlmRecord_ReadsALegacyArchiveThroughIArchive_AndComputesLdn()
+    {
+        var ms = new MemoryStream();
+        var w = new Archive(ms, ArchiveOp.Store);
+        w.Write(1); w.Write((int)InstrumentMode.Slm);
+        foreach (var s in new[] { "831", "Ann", "Site 4", "", "", "", "", "", "", "", "" }) WriteCString(w, s);
+        w.Write(0);                                                       // markers
+        w.Write((byte)RmsWeightId.A); w.Write((byte)0); w.Write((byte)0); w.Write((byte)0);
+        w.Write((uint)PurchasedOption.Community);
+        for (int i = 0; i < 13; i++) w.Write(i == 3 ? 1140 : 0);          // CalibrationLevelTenthsDB
+        w.Write(2.1f); w.Write(0);                                        // FW version, no Ln array
+        for (int i = 0; i < 10; i++) w.Write(0f);
+        for (int i = 0; i < 6; i++) w.Write(0);
+        for (int i = 0; i < 15; i++) w.Write(i == 0 ? 600f : i == 7 ? 72.5f : i == 14 ? 10f : 0f); // RunTime, LAeq, NightPenalty
+        w.Write(0); w.Write(0);                                           // two BOOLs
+        foreach (var u in new uint[] { 0, 0, 7 * 3600, 19 * 3600, 22 * 3600, 0, 0 }) w.Write(u);
+        for (int i = 0; i < 10; i++) w.Write(0);
+        foreach (var t in new[] { "1000", "1600", "", "", "" }) WriteCString(w, t);
+        w.Write(0);                                                       // no old cal history
+        var daily = TaldeFen.StructToByteArray(new DailyNoise_t
+        {
+            Ldn_Day = 1e7f * 54000, T_Ldn_Day = 54000,                    // 60 dB by day
+            Ldn_Night = 1e6f * 32400, T_Ldn_Night = 32400,                // 50 dB by night
+        });
+        w.Write(daily.Length); w.Write(daily);
+        w.Write(new byte[1024 - ms.Position]);                            // later blocks empty up to the room's RT60 record,
+        w.Write(4); w.Write(0);                                           // which holds at least its record type
+        w.Write(new byte[64 * 1024]);
+        ms.Position = 0;
+
+        var rec = new SlmRecord();
+        rec.Serialize((IArchive)new MfcArchive(ms, ArchiveOp.Load));
+        Assert.Equal(("831", "Ann", "Site 4"), (rec.Model, rec.User, rec.Location));
+        Assert.Equal(RmsWeightId.A, rec.FrequencyWeighting);
+        Assert.Equal((1140, 600f, 72.5f), (rec.CalibrationLevelTenthsDB, rec.RunTime, rec.LAeq));
+        Assert.Equal((1000u, 1600u), (rec.StartTime, rec.EndTime));
+        Assert.Equal(60f, rec.GetLdnDay(), 2);
+        Assert.Equal(50f, rec.GetLdnNight(), 2);
+        Assert.Equal(60f, rec.GetLdn(), 2);                               // night +10 dB penalty over 9 h
+    }
+
+    [Fact]
+    public async Task MetaDataRecord_AppendsBlocksAfterMeterData_AndSpartanMetaRecordRoundTrips()
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllBytes(path, new byte[] { 1, 2, 3, 4, 5 });
+            var meta = new MetaDataRecord { ManifestBlock = new ManifestMetaBlock { EndOfMeterDataPos = 5 } };
+            meta.MarkersBlock.Markers.Add(new MarkerInfo("wind gust", 3, 2, 1000, 1000000, "Overall"));
+            meta.EditBandBlock.EditBands.Add(1, new EditBandInfo(1, EditBandAction.Exclude, 10, 0, 20, 0, 0f));
+            Assert.True(await meta.AppendMetaBlocks(path));
+
+            var bytes = File.ReadAllBytes(path);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, bytes[..5]);
+            Assert.Equal(0x4D465354, BitConverter.ToInt32(bytes, bytes.Length - 8));
+            int manifestAt = bytes.Length + BitConverter.ToInt32(bytes, bytes.Length - 4);
+            var hdr = TaldeFen.ByteArrayToStruct<BlockHeader_t>(bytes, manifestAt);
+            Assert.Equal((int)BlockTag.Manifest, hdr.tag);
+            int hdrSize = Marshal.SizeOf<BlockHeader_t>();
+            var manifest = JsonConvert.DeserializeObject<ManifestMetaBlock>(Encoding.UTF8.GetString(bytes, manifestAt + hdrSize, (int)hdr.length - hdrSize));
+            string Block(BlockTag t) { var b = manifest.BlockList.Single(x => x.BlockTag == t); return Encoding.UTF8.GetString(bytes, (int)b.Offset, (int)b.Length); }
+            Assert.Equal("wind gust", JsonConvert.DeserializeObject<CommentMetaBlock>(Block(BlockTag.Comments)).Markers[0].Content);
+            Assert.Equal(20, JsonConvert.DeserializeObject<EditBandMetaBlock>(Block(BlockTag.EditBands)).EditBands[1].End);
+
+            var spartan = new SpartanMetaRecord();
+            spartan.Version = spartan.AppVersion;
+            spartan.MarkersBlock.SessionLogNotes[7] = "door open";
+            spartan.EditBandBlock.EditBands.Add(2, new EditBandInfo(2, EditBandAction.Exclude, 30, 0, 40, 0, 0f));
+            using var fs = new MemoryStream();
+            fs.Write(new byte[] { 9, 9, 9 });
+            Assert.True(spartan.WriteToStream(fs));
+            Assert.True(spartan.WriteToStream(fs));                       // a second save replaces the first
+            var back = new SpartanMetaRecord().ReadFromStream(fs);
+            Assert.Equal("door open", back.MarkersBlock.SessionLogNotes[7]);
+            Assert.Equal((30, 40), (back.EditBandBlock.EditBands[2].Begin, back.EditBandBlock.EditBands[2].End));
+            Assert.False(new SpartanMetaRecord().ClearFromFile(path));   // the manifest tail is not a META record
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void SpartanRecord_SummaryCalibrationAndTimeHistoryJson()
+    {
+        var rec = new SpartanRecord();
+        rec.AssignPropertiesFromStruct(MakeOverall());
+        rec.PreCal = new PrePostCalSpartan_v2_t { date = 100, cal_level = 114f, sensitivity = 50.123f };
+        var summary = rec.GetOverallSummaryAsJson(MakeOverall());
+        Assert.Equal("00:10:00", (string)summary["RunTime"]);
+        Assert.Equal(2, (int)summary["OverloadCount"]);
+        Assert.Equal("114.00", (string)summary["Pre-CalibrationLevel"]);
+        Assert.Equal("50.12", (string)summary["Pre-Sensitivity"]);
+        Assert.Equal("---", (string)summary["Post-CalibrationLevel"]);
+
+        rec.MetricMetaMapping = TimeHistoryEntry_t.MapMetricData(TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LCpk);
+        foreach (var (t, a, c) in new[] { (100u, 7345, 9012), (100u, 6000, 8000) })
+            rec.TimeHistory.Add(new TimeHistoryEntry_t(t, new byte[2].Concat(BitConverter.GetBytes((short)a)).Concat(BitConverter.GetBytes((short)c)).ToArray(),
+                rec.MetricMetaMapping, TimeHistoryFlags.NONE, false, 3));
+        var th = rec.GetTimeHistoryRecords();
+        Assert.Equal(new[] { "timestamp", "flags", "LAeq", "LCpk" }, th["Metrics"].Select(x => (string)x));
+        var rows = (JArray)th["Data"];
+        Assert.Equal(100001L, (long)rows[1][0]);                          // a repeated stamp moves on by 1 ms
+        Assert.Equal(73.45f, (float)rows[0][2], 3);
+        Assert.Equal(80f, (float)rows[1][3], 3);
+    }
+
+    [Fact]
+    public void HvmRecord_SummaryJsonCarriesThePopulatedLevels()
+    {
+        var sd = new SummaryData();
+        sd.rms[0] = 0.25; sd.peak[2] = 1.5;
+        var rec = new HvmRecord();
+        rec.PopulateSummary(sd);
+        var text = rec.GetSummary(null);
+        Assert.Contains("\"AeqX\":2.500000e-01", text);
+        Assert.Contains("\"AmpZ\":1.500000e+00", text);
+    }
+
+    private static void WriteMeasureHeader(Archive w, MeasureType type, string name)
+    {
+        w.Write(2); w.Write(1); w.Write((int)type); w.Write(0);           // schema, sub-schema, type, sub-type
+        WriteCString(w, name);
+        w.Write(4u); w.Write(3u); w.Write(1u); w.Write(0); w.Write(1);     // counts, positions, bandwidth, BOOL
+    }
+
+    [Fact]
+    public void MeasureFftAndRta_ReadTheirSampleStructsFromTheArchive()
+    {
+        var ms = new MemoryStream();
+        var w = new Archive(ms, ArchiveOp.Store);
+        WriteMeasureHeader(w, MeasureType.Fft, "FFT 1");
+        var info = TaldeFen.StructToByteArray(new FftInfo_t { arrSize = 3, leq = 1e6f, lpeak = 1e8f, count = 12 });
+        w.Write(info.Length); w.Write(info);
+        foreach (var v in new[] { 1f, 100f, 1e4f, 10f, 1000f, 1e5f }) w.Write(v);   // avg then max levels
+        WriteMeasureHeader(w, MeasureType.L1, "RTA 1");
+        var rta = new RtaRecord_t { level = new float[36] };
+        rta.level[17] = 65.5f;
+        var rtaBytes = TaldeFen.StructToByteArray(rta);
+        w.Write(rtaBytes.Length); w.Write(rtaBytes);
+        WriteMeasureHeader(w, MeasureType.L1, "short");
+        w.Write(4); w.Write(0);
+        ms.Position = 0;
+        var ar = new MfcArchive(ms, ArchiveOp.Load);
+
+        var fft = new MeasureFft();
+        fft.Serialize((IArchive)ar);
+        Assert.Equal(("FFT 1", 4u, true), (fft.Name, fft.TotalCount, fft.IncludeInAvg));
+        Assert.Equal(20f, fft.GetData(FftLevel.Avg, 1, VsqConvert.VsqAsdB), 3);
+        Assert.Equal(50f, fft.GetData(FftLevel.Max, 2, VsqConvert.VsqAsdB), 3);
+        Assert.Equal(SlmConstants.InvalidVal, fft.GetData(FftLevel.Avg, 3, VsqConvert.VsqAsdB));
+        Assert.Equal((60f, 80f), (fft.GetLeq(VsqConvert.VsqAsdB), fft.GetLpeak(VsqConvert.VsqAsdB)));
+
+        var measRta = new MeasureRta();
+        measRta.Serialize((IArchive)ar);
+        Assert.Equal((MeasureType.L1, 65.5f), (measRta.Type, measRta.RtaHeader.level[17]));
+        Assert.Throws<InvalidDataException>(() => new MeasureRta().Serialize((IArchive)ar));
+    }
+}

@@ -1,5 +1,3 @@
-using LD.Custom;
-
 namespace BrireTo.SelmeVex.VelmeRa.Utilities
 {
     /// <summary>

@@ -3050,7 +3050,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 calHistory2 = TaldeFen.ByteArrayToStruct<CalHistory2_t>(buf, 0);
             }
             CalHistory = calHistory2;
-            InitCalHistoryData();
+            if (nTemp > 0) // an archive without the block leaves the default (empty) history
+                InitCalHistoryData();
 
             CalCheckHistory_t calCheckHistory = default(CalCheckHistory_t);
 
