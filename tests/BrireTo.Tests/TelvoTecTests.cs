@@ -68,6 +68,26 @@ public class TelvoTecTests
         Assert.Equal(0.5f, read.OvAeqX, 4);
     }
 
+    // One 2560-byte HVM100 record as the meter dumps it: setup, log-coded samples (2^(v/512) m/s²), summary at 56 + 1920.
+    [Fact]
+    public void Hvm100RecordTranslatesSetupSamplesAndSummary()
+    {
+        var record = new byte[2560];
+        new Setup_t { startOfRecord = 52, averaging = (byte)IntervalTimeEnum.A1Sec, fileName = new byte[12] }.StructToByteArray().CopyTo(record, 0);
+        BitConverter.GetBytes((short)512).CopyTo(record, 56);       // slot 1, X: 2 m/s²
+        BitConverter.GetBytes((short)1024).CopyTo(record, 56 + 8);  // slot 2, X: 4 m/s²
+        new Summary_t { Year = 0x24, Month = 0x05, Day = 0x17, Hour = 0x12, AeqXaxis = 512, RunSeconds = 2 }.StructToByteArray().CopyTo(record, 56 + 1920);
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "run.hvm1");
+        File.WriteAllBytes(file, record);
+
+        var (reply, info) = new Hvm100Translator().TranslateFileComplete(file);
+
+        Assert.Equal(ServiceResponse.Success, reply.Response);
+        var rec = Assert.IsType<HvmRecord>(Assert.Single(info.RecordList).Record);
+        Assert.Equal((new DateTime(2024, 5, 17, 12, 0, 0), 2u, 2f), (rec.MeasStartTime, rec.RunTimeSeconds, rec.OvAeqX));
+        Assert.Equal([2f, 4f], rec.HVMSampleData.Select(d => d.RmsX));
+    }
+
     // A NOTE section as the meter writes it: file info header, then one block per note (header, text, footer with the CRC).
     private static byte[] NoteSection(bool badCrc, params string[] notes)
     {
@@ -92,6 +112,41 @@ public class TelvoTecTests
         var file = Path.Combine(dir, "run.ld0");
         Assert.True(SpartanDirectoryToFile.TranslateDirectory(ld7, file));
         return file;
+    }
+
+    // A meter folder with the overall section (settings, overall and OBA blocks, written by the merger's own
+    // overall writer) and one note, packed into one Spartan file with its manifest.
+    private static string SpartanRunFile(uint start, uint stop, string note)
+    {
+        var ld7 = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "run.ld7")).FullName;
+        var writer = new M730FileMerge
+        {
+            MergeRecord = new SpartanRecord
+            {
+                DataFileName = "run", DeviceInfo = new DeviceInfoSpartanV1_t { Model = "730", SerialNumber = "7300042" },
+                OverallData = new OverallDataSpartan_t { detectors = new DetectorTs_t[3], twa = new Twa_t[4], startTime = start, stopTime = stop },
+                ObaData = new ObaData48Bins_t { oba = new DetectorTs_t[SpartanConstants.NumObaAllBins] },
+            },
+        };
+        using (var overall = File.Create(Path.Combine(ld7, "OVERALL.BIN"))) writer.WriteMergedOverallData(overall).Wait();
+        File.WriteAllBytes(Path.Combine(ld7, "NOTE"), NoteSection(false, note));
+        var file = Path.Combine(Path.GetDirectoryName(ld7)!, "run.ld0");
+        Assert.True(SpartanDirectoryToFile.TranslateDirectory(ld7, file));
+        return file;
+    }
+
+    [Fact]
+    public void MergeOfTwoSeparateRunsWritesOneFileSpanningBoth()
+    {
+        var merged = Path.Combine(Directory.CreateTempSubdirectory().FullName, "merged.ld0");
+        var result = new M730FileMerge().MergeFiles(SpartanRunFile(300, 400, "later"), SpartanRunFile(100, 200, "earlier"), merged).Result;
+
+        Assert.Equal((true, "Files merged successfully"), ((bool)result["Result"]!, (string)result["Message"]!));
+        var (reply, info) = new SpartanTranslator().TranslateFileComplete(merged);
+        Assert.Equal(ServiceResponse.Success, reply.Response);
+        var rec = (SpartanRecord)Assert.Single(info.RecordList).Record;
+        Assert.Equal(["earlier", "later"], rec.Notes);
+        Assert.Equal((100u, 400u, "7300042"), (rec.OverallData.startTime, rec.OverallData.stopTime, rec.SerialNumber));
     }
 
     private static (ServiceReply reply, SpartanRecord rec) TranslateNotes(bool badCrc)

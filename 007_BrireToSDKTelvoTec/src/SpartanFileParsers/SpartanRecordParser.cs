@@ -184,15 +184,15 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         }
 
         /// <summary>
-        /// Unlisted sections fall back to D_LOG_BEGIN.
+        /// Unlisted sections fall back to the overall file tag (730000004), the tag the overall writers put in its file header.
         /// </summary>
         public BlockTagSpartan ManifestTagToBlockTag(SpartanFileBlock manifestTag)
         {
-            BlockTagSpartan blockTag = BlockTagSpartan.DeviceInfo;
+            BlockTagSpartan blockTag = BlockTagSpartan.Overall;
             switch (manifestTag)
             {
                 case SpartanFileBlock.Overall:
-                    blockTag = BlockTagSpartan.DeviceInfo;
+                    blockTag = BlockTagSpartan.Overall;
                     break;
                 case SpartanFileBlock.SessionLog:
                     blockTag = BlockTagSpartan.SessionLog;
