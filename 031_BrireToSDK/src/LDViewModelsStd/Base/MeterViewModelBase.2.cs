@@ -209,17 +209,17 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
         // update-message or connection/auth/config change, sending a serial request and a queue
         // check before watching for replies.
         _serialSub = Observable.StartAsync(CheckMeterOnQueue)
-            .Merge(this.WhenAnyValue(x => x.Model.Connection.ConnectionType, x => x.StatusJson.ConfigPresent))
+            .Merge(this.WhenAnyValue(x => x.Model.Connection.ConnectionType, x => x.ConfigPresent))
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Select(_ => this.WhenAnyValue(x => x.IsTabSelected)
-                .StartWith(IsTabSelected)
+            .Select(_ => this.WhenAnyValue(x => x.IsSelected)
+                .StartWith(IsSelected)
                 .Where(s=>s)
                 .Take(1))
             .Switch()
             .Select(_ =>
                 Observable.CombineLatest(UpdateMessageNow,
                     this.WhenAnyValue(x => x.Model.Connection.ConnectionType, x => x.Model.Connection.IsAuthRequired,
-                        x => x.StatusJson.ConfigPresent), (anyUpdate, connectionTypeChanged) => new { anyUpdate, connectionTypeChanged }))
+                        x => x.ConfigPresent), (anyUpdate, connectionTypeChanged) => new { anyUpdate, connectionTypeChanged }))
             .Switch()
             .Do(_ =>
             {
@@ -250,7 +250,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
             .Subscribe(s =>
             {
                 var (json, list) = s;
-                UpdateFromDeviceJson(json);
+                _ = ParseJson(json);
                 if (list.Count <= 0)
                 {
                     return;
@@ -261,7 +261,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 Task.Factory.StartNew(() =>
                 {
                     ((IObserver<IList<MessageHttp>>)SerialListRefresh).OnNext(list);
-                }, TaskScheduler.Default).ConfigureAwait(false);
+                }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default).ConfigureAwait(false);
             });
         _updateMonitor = _updateMonitor.DisposeWith(d);
         // Update monitor: runs once at start, then polls every _statusInterval (2000 ms by

@@ -1,0 +1,100 @@
+using System.Reactive.Subjects;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDConnectionStd.Base;
+using ReactiveUI;
+
+namespace BrireTo.SDK.LDViewModelsStd.Base;
+
+/// <summary>
+/// State behind the activation pipelines of OnActivated: the serial status cycle, the update and
+/// status monitors and the browser-open update lock.
+/// </summary>
+public abstract partial class MeterViewModelBase
+{
+    private IDisposable? _serialSub;
+    private IDisposable? _updateMonitor;
+    private IDisposable? _statusMonitor;
+    private IDisposable? _updateLockDuringBrowserOpen;
+    private bool _isTabConnectable;
+    private bool _isUpdateBlocked;
+    private bool _forceRefreshConfig;
+    private DateTime _lastStatusSentAt = DateTime.MinValue;
+
+    /// <summary>Set once the tab has been activated and may connect.</summary>
+    public bool IsTabConnectable
+    {
+        get => _isTabConnectable;
+        set => this.RaiseAndSetIfChanged(ref _isTabConnectable, value);
+    }
+
+    /// <summary>Blocks updates while a browser is open; lifted when no update is executing.</summary>
+    public bool IsUpdateBlocked
+    {
+        get => _isUpdateBlocked;
+        set => this.RaiseAndSetIfChanged(ref _isUpdateBlocked, value);
+    }
+
+    /// <summary>Set when the last status is too old, so the next status read asks for the full config.</summary>
+    public bool ForceRefreshConfig
+    {
+        get => _forceRefreshConfig;
+        set => this.RaiseAndSetIfChanged(ref _forceRefreshConfig, value);
+    }
+
+    /// <summary>True once the meter's status has been read and holds values.</summary>
+    public bool ConfigPresent => StatusJson?.HasValues == true;
+
+    /// <summary>Fires when the update message changes, so the status cycle re-runs.</summary>
+    public IObservable<string> UpdateMessageNow => this.WhenAnyValue(x => x.UpdateMessage);
+
+    /// <summary>Serial replies that allow the file list to be refreshed.</summary>
+    public ISubject<IList<MessageHttp>> SerialListRefresh { get; } = new Subject<IList<MessageHttp>>();
+
+    /// <summary>When the last status request was sent to the meter.</summary>
+    public DateTime LastStatusSentAt() => _lastStatusSentAt;
+
+    /// <summary>
+    /// Sends a status request when the meter is connected and answers the connection type and
+    /// whether the config is present, the values the status cycle watches.
+    /// </summary>
+    private async Task<(ConnectionType, bool)> CheckMeterOnQueue()
+    {
+        if (Model?.Connection?.IsConnected == true)
+        {
+            await SendStatusRequest(ForceRefreshConfig ? StatusInfo.Full : StatusInfo.Status).ConfigureAwait(false);
+        }
+
+        return (Model?.Connection?.ConnectionType ?? ConnectionType.Offline, ConfigPresent);
+    }
+
+    private async Task OnUpdateMonitor()
+    {
+        if (Model?.Connection?.IsConnected == true)
+        {
+            await SendStatusRequest(StatusInfo.Fast).ConfigureAwait(false);
+        }
+    }
+
+    private async Task SendStatusRequest(StatusInfo info)
+    {
+        _lastStatusSentAt = DateTime.Now;
+        using var response = await RefreshStatus(info).ConfigureAwait(false);
+        if (response?.Success == true && info == StatusInfo.Full)
+        {
+            ForceRefreshConfig = false;
+        }
+    }
+
+    /// <summary>Takes the online state from the model's connection.</summary>
+    private void OnStatusMonitor() => IsOnline = Model?.Connection?.IsConnected == true;
+
+    /// <summary>Has bindings read the file state again when the panel's update state changes.</summary>
+    private void CheckAllFilesState() => this.RaisePropertyChanged(nameof(MeterFileState));
+
+    /// <summary>Re-evaluates whether the meter is listed when what the list shows changes.</summary>
+    private void CheckShowInListOnline() => this.RaisePropertyChanged(nameof(ShowInList));
+
+    private JsonResponse? Connect(string? query) => Model?.Connection?.Connect(query);
+}
