@@ -33,7 +33,7 @@ namespace BrireTo.Tools.WinSpecific
         public MessageSink(IUsbDetector usbDetector, ILogProvider logProvider, int throttle = 1)
         {
             _logProvider = logProvider;
-            _log = _logProvider?.GetLog(LogType.MessageSink);
+            _log = _logProvider?.GetLog(LogType.Monitors);
             _usbDetector = usbDetector;
             // throttle is in whole seconds; with the default of 1, device enumeration starts about
             // one second after the last device-change notice.
@@ -70,13 +70,13 @@ namespace BrireTo.Tools.WinSpecific
                         // leave handled false.
                         case 0x0007: //DBT_DEVNODES_CHANGED:
                             handled = true;
-                            _log?.Write(LogLevel.HeavyDebug, $"Got WM_DEVICECHANGE message notifying UsbDetector...");
+                            _log?.Write(LogLevel.DebugHigh, $"Got WM_DEVICECHANGE message notifying UsbDetector...");
                             _deviceChangeDispatch.Trigger();
                             break;
                     }
                 }
                 else
-                    _log?.Write(LogLevel.HeavyDebug, s: () => $"Got windows message {msg}...");
+                    _log?.Write(LogLevel.DebugHigh, () => $"Got windows message {msg}...");
             }
             catch (Exception ex)
             {
@@ -89,7 +89,7 @@ namespace BrireTo.Tools.WinSpecific
 
         void HandleDeviceChange()
         {
-            _log?.Write(LogLevel.HeavyDebug, "Calling EnumerateCurrentDevices...");
+            _log?.Write(LogLevel.DebugHigh, "Calling EnumerateCurrentDevices...");
             _usbDetector?.EnumerateCurrentDevices(true);
         }
 

@@ -174,7 +174,7 @@ namespace BrireTo.Tools.WinSpecific
         /// </summary>
         public ConnectionType ConnectionType
         {
-            get { return ConnectionType.Usb; }
+            get { return ConnectionType.USB; }
         }
         /// <summary>
         /// Determines if the object is actively watching for connections.
@@ -193,7 +193,7 @@ namespace BrireTo.Tools.WinSpecific
             _meterMgr.Hidden += MeterMgr_Hidden;
             _meterMgr.Unhidden += MeterMgr_Unhidden;
             _meterMgr.Forgotten += MeterMgr_Forgotten;
-            _log = logProvider?.GetLog(LogType.Comm)!;
+            _log = logProvider?.GetLog(LogType.MeterConnectionsLog)!;
         }
 
         /// <summary>
@@ -286,20 +286,20 @@ namespace BrireTo.Tools.WinSpecific
         /// <param name="block">true blocks until the enumeration completes</param>
         public void EnumerateCurrentDevices(Boolean block = false)
         {
-            _log?.Write(LogLevel.Comms, "Starting EnumerateCurrentDevices...", LogOutputType.File);
+            _log?.Write(LogLevel.Debug, "Starting EnumerateCurrentDevices...", LogOutputType.LogFile);
             // An inactive detector never scans. Stop therefore silences the Attached and Detached
             // events without clearing state.
             if (!Active)
             {
-                _log?.Write(LogLevel.Comms, "UsbDetector is not active.", LogOutputType.File);
+                _log?.Write(LogLevel.Debug, "UsbDetector is not active.", LogOutputType.LogFile);
                 return;
             }
-            _log?.Write(LogLevel.Comms, "Attempting to enumerate USB devices, acquiring lock...", LogOutputType.File);
+            _log?.Write(LogLevel.Debug, "Attempting to enumerate USB devices, acquiring lock...", LogOutputType.LogFile);
             // When the flag is taken and block is false, the request is dropped rather than
             // queued.
             if (AcquireLockOrSkip(block))
             {
-                _log?.Write(LogLevel.Comms, "Lock acquired, enumerating USB devices.", LogOutputType.File);
+                _log?.Write(LogLevel.Debug, "Lock acquired, enumerating USB devices.", LogOutputType.LogFile);
                 try
                 {
                     var items = new List<DeviceEntry>();
@@ -334,9 +334,9 @@ namespace BrireTo.Tools.WinSpecific
                     // Stamped after ProcessLostDevices, so the next scan compares marks against
                     // this moment. For example, a meter last marked at 1000 ms is lost once a scan
                     // finishing at 1500 ms is followed by a scan that does not see it.
-                    _lastScanTime = (DateTime.Now - LDConstants.Epoch).TotalMilliseconds; 
+                    _lastScanTime = (DateTime.Now - SlmConstants.Epoch).TotalMilliseconds; 
                     
-                     _log?.Write(LogLevel.Comms, "Done enumerating USB devices.", LogOutputType.File);
+                     _log?.Write(LogLevel.Debug, "Done enumerating USB devices.", LogOutputType.LogFile);
                     return;
                 }
                 catch (Exception exc)
@@ -351,7 +351,7 @@ namespace BrireTo.Tools.WinSpecific
                     _mutexSemaphore = false;
                 }
             }
-            _log?.Write(LogLevel.Comms, "Failed to acquire lock.", LogOutputType.File);
+            _log?.Write(LogLevel.Debug, "Failed to acquire lock.", LogOutputType.LogFile);
         }
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace BrireTo.Tools.WinSpecific
                 if (item.SerialNumber.Length >= 4 && 
                     !_activeMeters.ContainsKey(item.Id))
                 {
-                    _log?.Write(LogLevel.Comms, () => $"Detected USB device {item.DeviceId} {item.SerialNumber}.", LogOutputType.File);
+                    _log?.Write(LogLevel.Debug, () => $"Detected USB device {item.DeviceId} {item.SerialNumber}.", LogOutputType.LogFile);
                     // The id came from AddDiscovered during this scan, so the entry is expected to
                     // exist.
                     var entry = _meterMgr.GetEntry(item.Id)!;
@@ -452,7 +452,7 @@ namespace BrireTo.Tools.WinSpecific
             foreach (var k in _activeMeters.Where(p => _lastActiveMarks[p.Value] < _lastScanTime).ToList())
             {
                 var entry = _meterMgr.GetEntry(k.Key)!;
-                _log?.Write(LogLevel.Comms, () => $"Detected USB device {entry.Type} {entry.SerialNumber}.", LogOutputType.File);
+                _log?.Write(LogLevel.Debug, () => $"Detected USB device {entry.Type} {entry.SerialNumber}.", LogOutputType.LogFile);
                 LostDevice(entry);
             }
         }
@@ -576,22 +576,22 @@ namespace BrireTo.Tools.WinSpecific
                                 var sn = deviceId.Substring(deviceId.LastIndexOf('\\') + 1);
 
                                 // unmarked 3 characters begin with letter for legacy site-specific devices
-                                if (type == MeterType.BareMetal)
+                                if (type == MeterType.M730)
                                 {
                                     if (sn.FirstOrDefault() == 'A')
                                     {
                                         if (sn.Length >= 7)
                                         {
-                                            type = MeterType.LegacySiteModel;
+                                            type = MeterType.M730IS;
                                         }
                                         else
                                         {
-                                            type = MeterType.FixedSiteModel;
+                                            type = MeterType.MWD730;
                                         }
                                     }
                                     else if (sn.Length >= 6)
                                     {
-                                        type = MeterType.LegacySiteModel;
+                                        type = MeterType.M730IS;
                                     }
                                 }
 
@@ -851,45 +851,45 @@ namespace BrireTo.Tools.WinSpecific
         }
 
         /// <summary>
-        /// The first matching PID wins. Anything unmatched, including 730, stays BareMetal so that
+        /// The first matching PID wins. Anything unmatched, including 730, stays M730 so that
         /// ProcessManagementObjects can classify it by serial shape.
         /// </summary>
         private MeterType GetTypeFromDeviceId(string deviceId)
         {
-            // default bare metal
-            var type = MeterType.BareMetal;
+            // default 730
+            var type = MeterType.M730;
 
             if (deviceId.Contains(PID_821SE_STR))
             {
-                type = MeterType.Sledge821se;
+                type = MeterType.M821SE;
             }
             else if (deviceId.Contains(PID_821_STR))
             {
-                type = MeterType.Sledge821;
+                type = MeterType.M821;
             }
             else if (deviceId.Contains(PID_721SE_STR))
             {
-                type = MeterType.Sledge721se;
+                type = MeterType.M721SE;
             }
             else if (deviceId.Contains(PID_721_STR))
             {
-                type = MeterType.Sledge721;
+                type = MeterType.M721;
             }
             else if (deviceId.Contains(PID_PRO_616_STR))
             {
-                type = MeterType.Bird616;
+                type = MeterType.Pro616;
             }
             else if (deviceId.Contains(PID_CAL1150_STR))
             {
-                type = MeterType.Cal1150;
+                type = MeterType.MCAL1150;
             }
             else if (deviceId.Contains(PID_CAL1200_STR))
             {
-                type = MeterType.Cal1200;
+                type = MeterType.MCAL1200;
             }
             else if (deviceId.Contains(PID_CAL1250_STR))
             {
-                type = MeterType.Cal1250;
+                type = MeterType.MCAL1250;
             }
 
             return type;
@@ -929,7 +929,7 @@ namespace BrireTo.Tools.WinSpecific
                                 var meterSerial = usbDevice.Info.SerialString.Trim().Replace("\0", "");
                                 var meterType = GetModelFromProductString(usbDevice.Info.ProductString).GetMeterTypeFromModel();
 
-                                if (meterType != MeterType.Invalid && meterType != MeterType.Unknown && !String.IsNullOrEmpty(meterSerial))
+                                if (meterType != MeterType.Unknown && meterType != MeterType.Unknown && !String.IsNullOrEmpty(meterSerial))
                                 {
                                     // assign an id to the meter
                                     var id = _meterMgr.AddDiscovered(meterType, meterSerial);
@@ -975,7 +975,7 @@ namespace BrireTo.Tools.WinSpecific
 
                 //this will close all the devices
                 //this might cause a problem
-                UsbDevice.Exit();
+                LibUsbDotNet.UsbDevice.Exit();
 
 
             }
@@ -988,16 +988,16 @@ namespace BrireTo.Tools.WinSpecific
         }
 
         /// <summary>
-        /// Inserts or overwrites the timestamp, in milliseconds since LDConstants.Epoch.
+        /// Inserts or overwrites the timestamp, in milliseconds since SlmConstants.Epoch.
         /// </summary>
         private void UpdateLastActive(string deviceId)
         {
             // remember the last time that the device was observed in USB; this is used to determine
             // what devices are no longer connected by the Enumerate routine
             if (!_lastActiveMarks.ContainsKey(deviceId))
-                _lastActiveMarks.Add(deviceId, (DateTime.Now - LDConstants.Epoch).TotalMilliseconds);
+                _lastActiveMarks.Add(deviceId, (DateTime.Now - SlmConstants.Epoch).TotalMilliseconds);
             else
-                _lastActiveMarks[deviceId] = (DateTime.Now - LDConstants.Epoch).TotalMilliseconds;
+                _lastActiveMarks[deviceId] = (DateTime.Now - SlmConstants.Epoch).TotalMilliseconds;
         }
 
         /// <summary>

@@ -240,7 +240,7 @@ namespace JalbeLix.Bluetooth
                 item.Value.Item1.Dispose();
             }
         }
-        public void Start()
+        public Task<bool> Start()
         {
             if (_bleAdapter != null)
             {
@@ -249,6 +249,7 @@ namespace JalbeLix.Bluetooth
                 Task.Run(TcpLoop);
                 Task.Run(TcpClientLoop);
             }
+            return Task.FromResult(Active);
         }
 
         public void Stop()

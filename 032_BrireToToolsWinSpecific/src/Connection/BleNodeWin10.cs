@@ -54,21 +54,21 @@ namespace BrireTo.Tools.WinSpecific.Connection
 				device = null;
 				service = null;
 
-				_log?.Write(LogLevel.Information, "Connecting to " + Id);
+				_log?.Write(LogLevel.Info, "Connecting to " + Id);
 				Console.WriteLine("Connecting to " + Id + "...");
 
 				// Pairing runs only while IsPaired is false; a successful connect sets it true, so
 				// later reconnects skip pairing.
 				if( !IsPaired )
 				{
-					_log?.Write(LogLevel.Information, "Pairing to " + Id);
+					_log?.Write(LogLevel.Info, "Pairing to " + Id);
 					Console.WriteLine("Pairing to " + Id + "...");
 					await PairWithDevice();
 				}
 
 				try
 				{
-					_log?.Write(LogLevel.Trace, "Getting actual address for " + Id);
+					_log?.Write(LogLevel.DebugHigh, "Getting actual address for " + Id);
 					// The address text is taken as hex once colons are removed, e.g.
 					// "AA:BB:CC:DD:EE:FF" becomes 0xAABBCCDDEEFF.
 					device = await BluetoothLEDevice.FromBluetoothAddressAsync(
@@ -76,7 +76,7 @@ namespace BrireTo.Tools.WinSpecific.Connection
 
 					if (device != null)
 					{
-						_log?.Write(LogLevel.Trace, "Got device for " + Id);
+						_log?.Write(LogLevel.DebugHigh, "Got device for " + Id);
 						GattDeviceServicesResult serviceResult =
 							await device.GetGattServicesForUuidAsync(ServiceUUID).AsTask();
 
@@ -87,7 +87,7 @@ namespace BrireTo.Tools.WinSpecific.Connection
 
 						if (service != null)
 						{
-							_log?.Write(LogLevel.Trace, "Got GATT service for " + Id);
+							_log?.Write(LogLevel.DebugHigh, "Got GATT service for " + Id);
 							GattCharacteristicsResult TxResult =
 								await service.GetCharacteristicsForUuidAsync(TransmitUUID).AsTask();
 
@@ -99,7 +99,7 @@ namespace BrireTo.Tools.WinSpecific.Connection
 
 							if (Rx != null)
 							{
-								_log?.Write(LogLevel.Trace, "Got GATT Rx characteristic for " + Id);
+								_log?.Write(LogLevel.DebugHigh, "Got GATT Rx characteristic for " + Id);
 								Rx.ValueChanged += RxChar_ValueChanged;
 								// Notifications must be enabled on Rx before RxChar_ValueChanged
 								// receives any data.
@@ -120,27 +120,27 @@ namespace BrireTo.Tools.WinSpecific.Connection
 							}
 							else
 							{
-								_log?.Write(LogLevel.Trace, "Failed to get GATT Rx characteristic for " + Id);
+								_log?.Write(LogLevel.DebugHigh, "Failed to get GATT Rx characteristic for " + Id);
 							}
 
 							if (Tx != null)
 							{
-								_log?.Write(LogLevel.Trace, "Got GATT Tx characteristic for " + Id);
+								_log?.Write(LogLevel.DebugHigh, "Got GATT Tx characteristic for " + Id);
 							}
 							else
 							{
-								_log?.Write(LogLevel.Trace, "Failed to get GATT Tx characteristic for " + Id);
+								_log?.Write(LogLevel.DebugHigh, "Failed to get GATT Tx characteristic for " + Id);
 							}
 
 						}
 						else
 						{
-							_log?.Write(LogLevel.Trace, "Failed to get GATT service for " + Id);
+							_log?.Write(LogLevel.DebugHigh, "Failed to get GATT service for " + Id);
 						}
 					}
 					else
 					{
-						_log?.Write(LogLevel.Trace, "Failed to get device for " + Id);
+						_log?.Write(LogLevel.DebugHigh, "Failed to get device for " + Id);
 					}
 				}
 				catch (Exception ex)
@@ -357,7 +357,7 @@ namespace BrireTo.Tools.WinSpecific.Connection
 
 				data.ReadBytes(receivedData);
 
-				_log?.Write(LogLevel.Information, () => "Received: " + System.Text.Encoding.ASCII.GetString(receivedData));
+				_log?.Write(LogLevel.Info, () => "Received: " + System.Text.Encoding.ASCII.GetString(receivedData));
 
 				RaiseReceive(receivedData);
 

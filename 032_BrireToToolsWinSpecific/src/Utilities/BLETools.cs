@@ -6,8 +6,9 @@ using System;
 using System.Diagnostics;
 using System.Management;
 using System.Threading;
+using BrireTo.SelmeVex.VelmeRa.Utilities;
 
-namespace BrireTo.SelmeVex.VelmeRa.Utilities
+namespace BrireTo.Tools.WinSpecific.Utilities
 {
    /// <summary>
    /// Helpers to install a driver for the dongle and detect it through WMI. On Windows 10 or later,
@@ -118,9 +119,10 @@ namespace BrireTo.SelmeVex.VelmeRa.Utilities
 
       /// <summary>
       /// Returns Missing both when no matching device exists and when another scan is already
-      /// running. Callers cannot tell these apart.
+      /// running. Callers cannot tell these apart. Every stack is found through the same dongle
+      /// query.
       /// </summary>
-      public static BleDetectionState DetectBleDongle()
+      public static BleDetectionState DetectBleDongle(BleStack stack = BleStack.Any)
       {
          BleDetectionState retVal = BleDetectionState.Missing;
          // Keep from re-entry
