@@ -10,7 +10,6 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Forms;
 
 using CommunityToolkit.Mvvm.DependencyInjection;
@@ -26,6 +25,9 @@ using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.Tools.WinSpecific;
 using BrireTo.Tools.WinSpecific.Utilities;
+using BrireTo.SDK.BraviRa.Services;
+using BrireTo.SDK.LorvaDex.Services;
+using JalbeLix.Bluetooth;
 
 using Microsoft.Extensions.DependencyInjection;
 
@@ -93,11 +95,11 @@ public sealed class JalbeLix : IDisposable
         _services.RegisterLazy<IJobManager>(_container);
         // Ioc.ConfigureServices throws if the container has already been configured, so only one
         // instance may be built per container.
-        _container.ConfigureServices(_services.BuiralmeNiaProvider());
+        _container.ConfigureServices(_services.BuildServiceProvider());
 
         // Old skool prep
         _logProvider = _container.GetService<ILogProvider>();
-        _initLog = _logProvider?.GetLog(LogType.Server);
+        _initLog = _logProvider?.GetLog(LogType.Initialization);
         _options = _container.GetService<IPersistenceManager>();
         _ldEnvironment = _container.GetService<ILdEnvironment>();
         Console.CancelKeyPress += Console_CancelKeyPress;
@@ -108,7 +110,7 @@ public sealed class JalbeLix : IDisposable
         try
         {
             Process currentProc = Process.GetCurrentProcess();
-            _initLog?.Write(LogLevel.Verbose, () => $"Starting server process: id: {currentProc.Id}");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Starting server process: id: {currentProc.Id}");
             bool shouldStart = true;
             string procName = "JalbeLix";
             // Must match the pipe name given to StartPipeLoop in StartServer, or the ping from a
@@ -138,11 +140,11 @@ public sealed class JalbeLix : IDisposable
                     if (response == "closing")
                     {
                         shouldStart = true;
-                        _initLog?.Write(LogLevel.Verbose, () => $"Taking over from other instance of {procName}.", LogOutputType.Console);
+                        _initLog?.Write(LogLevel.DebugHigh, () => $"Taking over from other instance of {procName}.", LogOutputType.Console);
                     }
                     else
                     {
-                        _initLog?.Write(LogLevel.Verbose, $"Deferring to other instance of {procName}.");
+                        _initLog?.Write(LogLevel.DebugHigh, $"Deferring to other instance of {procName}.");
                     }
                 }
                 catch (Exception ex)
@@ -154,7 +156,7 @@ public sealed class JalbeLix : IDisposable
 
             if (shouldStart)
             {
-                _initLog?.Write(LogLevel.Verbose, "Initializing for full operation...");
+                _initLog?.Write(LogLevel.DebugHigh, "Initializing for full operation...");
                 StartServer(showTALNOTIX, currentProc);
             }
         }
@@ -182,7 +184,7 @@ public sealed class JalbeLix : IDisposable
 
             using (manager)
             {
-                _initLog?.Write(LogLevel.Verbose, "Trying to bring everything up...");
+                _initLog?.Write(LogLevel.DebugHigh, "Trying to bring everything up...");
                 UsbDetector usbDetector = new(manager, _logProvider);
                 BleDetector? bleDetector = null;
                 IDaemonFactory daemonFactory = _container.GetService<IDaemonFactory>();
@@ -221,7 +223,7 @@ public sealed class JalbeLix : IDisposable
 
                     if (BLETools.DetectBleDongle(BleStack.Both) != BleDetectionState.Configured)
                     {
-                        _initLog?.Write(LogLevel.Verbose, "No configured BLE dongles found");
+                        _initLog?.Write(LogLevel.DebugHigh, "No configured BLE dongles found");
                     }
                     else
                     {
@@ -233,10 +235,10 @@ public sealed class JalbeLix : IDisposable
                     }
                 }
 
-                _initLog?.Write(LogLevel.Verbose, "About to bring up the TCP channel server");
+                _initLog?.Write(LogLevel.DebugHigh, "About to bring up the TCP channel server");
                 port = portProvider.GetNextAvailablePort();
                 _tcpServer = new JsonTcpServer(port);
-                _initLog?.Write(LogLevel.Verbose, () => $"Succeeded in bringing up the TCP channel server on port {port}");
+                _initLog?.Write(LogLevel.DebugHigh, () => $"Succeeded in bringing up the TCP channel server on port {port}");
                 dataService = _container.GetService<IDeviceInfoQueryService>();
                 scheduleMonitor = new ScheduleMonitor(monitors, manager, _logProvider, dataService);
                 JalbeLixControl control = _control = new JalbeLixControl(manager, monitors, _tcpServer, scheduleMonitor, _logProvider, daemonFactory, shouldStopInChannels);
@@ -252,7 +254,7 @@ public sealed class JalbeLix : IDisposable
                     // Without a named pid, the first positional argument is parsed, and "0" is the
                     // default. A 0 pid is ignored by RegisterForExit, and a non-numeric argument
                     // registers nothing.
-                    if (_ldEnvironment.GetNamedArgument(NamedCommandLineArg.DependentPid, out int pid) ||
+                    if (_ldEnvironment.GetNamedArgument(NamedCommandLineArg.ParentId, out int pid) ||
                         int.TryParse(_ldEnvironment.CommandLineArgs.Skip(1).FirstOrDefault()?.Trim() ?? "0", out pid))
                     {
                         RegisterForExit(pid);
@@ -280,7 +282,7 @@ public sealed class JalbeLix : IDisposable
                     bleDetector?.Stop();
                     LocalMonitor.ShuttingDown = true;
                     Console.WriteLine("Shutting down all HLDs...");
-                    _initLog?.Write(LogLevel.Urgent, "Shutting down all HLDs...");
+                    _initLog?.Write(LogLevel.Critical, "Shutting down all HLDs...");
                 }
                 finally
                 {
@@ -288,7 +290,7 @@ public sealed class JalbeLix : IDisposable
                     control.Dispose();
                 }
             }
-            _initLog?.Write(LogLevel.Verbose, "Shutting down server...");
+            _initLog?.Write(LogLevel.DebugHigh, "Shutting down server...");
         }
         catch (Exception ex)
         {
@@ -339,12 +341,12 @@ public sealed class JalbeLix : IDisposable
         // which work on the dictionary in several steps.
         lock (_dependentProcesses)
         {
-            _initLog?.Write(LogLevel.Verbose, () => $"Checking if should stop. {_dependentProcesses.Count} dependents remain.");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Checking if should stop. {_dependentProcesses.Count} dependents remain.");
 
             // Zero dependents ends the message loop in StartServer and the server shuts down.
             if (_dependentProcesses.Count == 0)
             {
-                _initLog?.Write(LogLevel.Verbose, "No more dependents. Queueing exit.");
+                _initLog?.Write(LogLevel.DebugHigh, "No more dependents. Queueing exit.");
                 _control.ShouldStop = true;
             }
         }
@@ -356,7 +358,7 @@ public sealed class JalbeLix : IDisposable
 
         if (pid != 0)
         {
-            _initLog?.Write(LogLevel.Verbose, () => $"Registering for event when process {pid} exits.");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Registering for event when process {pid} exits.");
             // GetProcessById throws ArgumentException when no process has this id.
             Process? proc = Process.GetProcessById(pid);
 
@@ -364,7 +366,7 @@ public sealed class JalbeLix : IDisposable
             {
                 lock (_dependentProcesses)
                 {
-                    _initLog?.Write(LogLevel.Verbose, () => $"Process {pid} found. Registering for exit event.");
+                    _initLog?.Write(LogLevel.DebugHigh, () => $"Process {pid} found. Registering for exit event.");
 
                     // TryAdd keeps a duplicate registration from attaching Exited twice. Exited
                     // only fires once EnableRaisingEvents is true.
@@ -382,11 +384,11 @@ public sealed class JalbeLix : IDisposable
     {
         if (pid != 0)
         {
-            _initLog?.Write(LogLevel.Verbose, () => $"Deregistering for event when process {pid} exits.");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Deregistering for event when process {pid} exits.");
 
             lock (_dependentProcesses)
             {
-                _initLog?.Write(LogLevel.Verbose, () => $"Removing process {pid} from dependent list.");
+                _initLog?.Write(LogLevel.DebugHigh, () => $"Removing process {pid} from dependent list.");
 
                 // Only a pid that was actually registered triggers the stop check, so removing the
                 // last dependent queues shutdown.
@@ -407,11 +409,11 @@ public sealed class JalbeLix : IDisposable
 
         if (sender is Process proc)
         {
-            _initLog?.Write(LogLevel.Verbose, () => $"Notified of process {proc.Id} exit.");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Notified of process {proc.Id} exit.");
 
             lock (_dependentProcesses)
             {
-                _initLog?.Write(LogLevel.Verbose, () => "Checking dependent processes for exited processes.");
+                _initLog?.Write(LogLevel.DebugHigh, () => "Checking dependent processes for exited processes.");
 
                 // Every entry is checked through HasExited instead of trusting the sender, and the
                 // snapshot lets entries be removed during the loop.
@@ -433,7 +435,7 @@ public sealed class JalbeLix : IDisposable
             // having to try and figure out which one it was.
             lock (_dependentProcesses)
             {
-                _initLog?.Write(LogLevel.Verbose, () => "Checking dependent processes for exited processes, this path is technically unreachable to is here for logical completeness.");
+                _initLog?.Write(LogLevel.DebugHigh, () => "Checking dependent processes for exited processes, this path is technically unreachable to is here for logical completeness.");
 
                 foreach ((int pid, Process? dependent) in from KeyValuePair<int, Process> kvp in _dependentProcesses
                                                           select (kvp.Key, Process.GetProcessById(kvp.Key)))
@@ -448,7 +450,7 @@ public sealed class JalbeLix : IDisposable
         }
         lock (_dependentProcesses)
         {
-            _initLog?.Write(LogLevel.Verbose, () => $"Remaining active for {_dependentProcesses.Count} processes.");
+            _initLog?.Write(LogLevel.DebugHigh, () => $"Remaining active for {_dependentProcesses.Count} processes.");
         }
         // Known meters are saved after each dependent exit, so the list survives if the server
         // stops next.

@@ -53,7 +53,7 @@ namespace JalbeLix
                     //update _clients
                     foreach (var client in _clients)
                     {
-                        client.Logging = value ? LogType.FILE : LogType.NONE;
+                        client.Logging = value ? LogType.ConnServerComm : LogType.None;
                     }
 
                     _logging = value;
@@ -86,11 +86,15 @@ namespace JalbeLix
             KnownMeterManager devMan,
             IEnumerable<IMonitor> monitors,
             IChannelServer<JObject> server,
+            ScheduleMonitor scheduleMonitor,
+            ILogProvider logProvider,
             IDaemonFactory daemonFactory = null,
-            bool showHld = false,
-            bool logging = false,
             bool allowBle = false)
         {
+            const bool showHld = false, logging = false;
+            _scheduleMonitor = scheduleMonitor;
+            _logProvider = logProvider;
+            _log = logProvider?.GetLog(LogType.ConnServerComm);
             _deviceManager = devMan;
             // Subscribes before any monitor is attached, so discovery events from the manager can
             // reach clients from the start.
@@ -171,10 +175,6 @@ namespace JalbeLix
 
         private void ProcessMonitor(bool logging, IMonitor monitor)
         {
-            if (logging)
-            {
-                monitor.Logging = LogType.ALL;
-            }
             monitor.DeviceFound += Monitor_DeviceFound;
             monitor.DeviceLost += Monitor_DeviceLost;
 
@@ -187,7 +187,7 @@ namespace JalbeLix
             {
                 _udpMonitor = um;
             }
-            if (monitor is LocalMonitor usbm && usbm.ConnectionType == ConnectionType.LDUSB)
+            if (monitor is LocalMonitor usbm && usbm.ConnectionType == ConnectionType.USB)
             {
                 _usbMonitor = usbm;
             }
@@ -222,7 +222,7 @@ namespace JalbeLix
                         if (!_monitors.Any(m => m.ConnectionType == ConnectionType.BLE))
                         {
                             //create ble monitor
-                            var dt = new BleDetector(_deviceManager, 2502);
+                            var dt = new BleDetector(_logProvider, _deviceManager, 2502);
                             var bleMonitor = new LocalMonitor(_deviceManager, dt, _daemonFactory, _showHLD);
                             _monitors.Add(bleMonitor);
                             BleDongleFound?.Invoke(this, dt);
@@ -237,15 +237,12 @@ namespace JalbeLix
             }
         }
 
-        public void StartAllMonitors()
+        public async Task StartAllMonitors()
         {
             _monitorStarted = true;
             // Iterates over a copy because MessageHandler can add a BLE monitor to the list at any
             // time.
-            foreach(var monitor in _monitors.ToList())
-            {
-                monitor.StartMonitoring();
-            }           
+            await Task.WhenAll(_monitors.ToList().Select(monitor => monitor.StartMonitoring()));
         }
 
         private async Task Monitor_DeviceLost(object sender, ConnectionEventArgs e)
@@ -331,7 +328,7 @@ namespace JalbeLix
 
             // Added to the list without taking the _clients lock that SendToClients uses.
             _clients.Add(e);
-            e.Logging = _logging ? LogType.FILE : LogType.NONE;
+            e.Logging = _logging ? LogType.ConnServerComm : LogType.None;
             // A new client immediately receives the full device list as a snapshot.
             SendAllItems(e);
         }

@@ -1,5 +1,6 @@
 using BrireTo.SelmeVex.VelmeRa.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
@@ -27,7 +28,7 @@ namespace JalbeLix.Bluetooth
 
         private IBleAdapter _bleAdapter;
         private KnownMeterManager _meterMgr;
-        public ConnectionType ConnectionType => ConnectionType.WIFI;
+        public ConnectionType ConnectionType => ConnectionType.WiFi;
         private Dictionary<string, (TcpClient tcpclient, List<byte> data)> _bleRoutes = new Dictionary<string, (TcpClient tcpclient, List<byte> data)>();
         private Dictionary<int, string> _activeMeters = new Dictionary<int, string>();
         private LogType Logging { get; set; }
@@ -44,7 +45,12 @@ namespace JalbeLix.Bluetooth
         #endregion
 
         #region method
-        public BleDetector(KnownMeterManager meterMgr, ushort port = 2502)
+        public BleDetector(ILogProvider logProvider, KnownMeterManager meterMgr, ushort port = 2502)
+            : this(logProvider, null, meterMgr, port)
+        {
+        }
+
+        public BleDetector(ILogProvider logProvider, IPersistenceManager options, KnownMeterManager meterMgr, ushort port = 2502)
         {
             _meterMgr = meterMgr;
             _meterMgr.Hidden += MeterMgr_Hidden;
@@ -85,7 +91,7 @@ namespace JalbeLix.Bluetooth
         {
                     Entry = entry,
                     Id = id,
-                    ConnectionType = ConnectionType.ToString(),
+                    ConnectionType = ConnectionType,
                     MeterType = entry.Type,
                     SerialNumber = entry.SerialNumber
                 });
@@ -94,10 +100,10 @@ namespace JalbeLix.Bluetooth
         public void Initialize()
         {
             //For debug
-            bool isEnableBleLog = LDEnvironment.CommandLineArgs.Any(a => a.ToLower() == "-logble");
+            bool isEnableBleLog = LDEnvironmentLegacy.CommandLineArgs.Any(a => a.ToLower() == "-logble");
             if (isEnableBleLog)
             {
-                Logging = LogType.FileLocationCue;
+                Logging = LogType.BleComm;
             }
 
             bool windows10 = ConsoleHelper.IsWindows10OrGreater();
@@ -210,7 +216,7 @@ namespace JalbeLix.Bluetooth
                                 datasend[length] = (byte)13;
 
                                 if (!Encoding.ASCII.GetString(datasend).Contains("AdvData")) //Disable AdvData log
-                                    LogFileStd.WriteLog("Send " + Encoding.ASCII.GetString(datasend), Logging, item.Key);
+                                    LogFileStd.WriteLog(item.Key + ": " + "Send " + Encoding.ASCII.GetString(datasend), Logging);
                                 _bleAdapter.Send(item.Key, datasend);
                             }
                         }
@@ -266,7 +272,7 @@ namespace JalbeLix.Bluetooth
 
         private void BleAdapter_DeviceLost(object sender, DeviceDetectionEventArgs e)
         {
-            LogFileStd.WriteLog("Lost", Logging, e.Id);
+            LogFileStd.WriteLog(e.Id + ": " + "Lost", Logging);
             var entry = _meterMgr.GetNonFixedSite(e.MeterType, e.SerialNumber);
             if (entry != null)
             {
@@ -299,7 +305,7 @@ namespace JalbeLix.Bluetooth
                     byte[] buffer = _bleRoutes[e.Id].data.Skip(skipped).ToArray();
                     if (!e.IsAdvertisingData)
                     {
-                        LogFileStd.WriteLog("Read " + Encoding.ASCII.GetString(buffer), Logging, e.Id);
+                        LogFileStd.WriteLog(e.Id + ": " + "Read " + Encoding.ASCII.GetString(buffer), Logging);
                     }
 
                     stream.Write(buffer, 0, leng);
@@ -325,7 +331,7 @@ namespace JalbeLix.Bluetooth
         private void BleAdapter_DeviceFound(object sender, BleAdvDataEventArgs e)
         {
             Console.WriteLine($"Found new BLE Device! {e.Id}, SN: {e.AdvData.SerialNumber} RSSI: {e.AdvData.Rssi}, RunTime: {e.AdvData.Runtime}, Leq: {e.AdvData.Leq} ");
-            LogFileStd.WriteLog("Found", Logging, e.Id);
+            LogFileStd.WriteLog(e.Id + ": " + "Found", Logging);
 
             int entryId = _meterMgr.AddDiscovered(MeterType.Bluetooth, e.AdvData.SerialNumber);
             if (_meterMgr.ShouldReportNonFixedSite(MeterType.Bluetooth, e.AdvData.SerialNumber))
@@ -339,7 +345,7 @@ namespace JalbeLix.Bluetooth
                 Attached?.Invoke(this, new DeviceDetectionEventArgs()
                 {
                     Entry = entry,
-                    ConnectionType = ConnectionType.ToString(),
+                    ConnectionType = ConnectionType,
                     Id = e.Id,
                     MeterType = MeterType.Bluetooth,
                     SerialNumber = e.AdvData.SerialNumber
