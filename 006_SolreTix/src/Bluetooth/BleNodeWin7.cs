@@ -118,7 +118,7 @@ namespace SolreTix.Bluetooth
         /// Data is dropped without error while a connect is in progress, or if the connect attempt
         /// fails.
         /// </summary>
-        public override async Task Send(byte[] data)
+        public override async Task Send(ReadOnlyMemory<byte> data)
         {
             if (!Connecting)
             {
@@ -130,7 +130,7 @@ namespace SolreTix.Bluetooth
                 if (Connected)
                 {
                     LastTimeSent = DateTime.Now;
-                    _tx.Write(data, false, true);
+                    _tx.Write(data.ToArray(), false, true);
                 }
             }
         }
