@@ -570,7 +570,7 @@ namespace BrireTo.SDK.ObviRa.Models
             var fileList = FileList;
             // While the SD card or USB drive reports a file operation, the cached FileList is
             // returned and the meter is not asked for a new list.
-            if (!IndicatorFlags.HasFlag(Indicator.SdFileOpInProgress) && !IndicatorFlags.HasFlag(Indicator.UsbFileOpInProgress))
+            if (!IndicatorFlags.HasFlag(Indicator.FileOpenIpcLocal) && !IndicatorFlags.HasFlag(Indicator.FileOpenUsbRemote))
             {
                 fileList = await base.GetDataFileList().ConfigureAwait(false);
             }
@@ -595,10 +595,10 @@ namespace BrireTo.SDK.ObviRa.Models
                 var ok = true;
                 if ((int)FileStorageType.UsbDrive == storage)
                 {
-                    ok = IndicatorFlags.HasFlag(Indicator.UsbDriveReady);
+                    ok = IndicatorFlags.HasFlag(Indicator.UsbPresent);
                     usbNotReady = !ok;
                 }
-                if (IndicatorFlags.HasFlag(Indicator.SdFileOpInProgress) || IndicatorFlags.HasFlag(Indicator.UsbFileOpInProgress))
+                if (IndicatorFlags.HasFlag(Indicator.FileOpenIpcLocal) || IndicatorFlags.HasFlag(Indicator.FileOpenUsbRemote))
                 {
                     ok = false;
                     meterBusy = true;
@@ -649,15 +649,15 @@ namespace BrireTo.SDK.ObviRa.Models
             }
             else
             {
-                var armed = (flags & (uint)Indicator.RunArmed) == (uint)Indicator.RunArmed;
-                var ending = (flags & (uint)Indicator.EndingDelay) == (uint)Indicator.EndingDelay;
-                var running = (flags & (uint)Indicator.RunRunning) == (uint)Indicator.RunRunning;
-                var notOnBatt = (flags & ((uint)Indicator.ExternalyPowered | (uint)Indicator.PowerOn)) != 0;
+                var armed = (flags & (uint)RunFlags.RunArmed) == (uint)RunFlags.RunArmed;
+                var ending = (flags & (uint)RunFlags.EndingDelay) == (uint)RunFlags.EndingDelay;
+                var running = (flags & (uint)RunFlags.Running) == (uint)RunFlags.Running;
+                var notOnBatt = (flags & ((uint)RunFlags.ChargerPresent | (uint)RunFlags.PoweringOn)) != 0;
                 // hasAC needs the charger bit itself. The notOnBatt test is already true once that
                 // bit is set.
-                var hasAC = ((uint)Indicator.ExternalyPowered & flags) == (uint)Indicator.ExternalyPowered && notOnBatt;
-                var stored = (((uint)Indicator.DataStored | (uint)Indicator.DataHasStoredEvents) & flags) != 0;
-                var noData = (((uint)Indicator.DataReset | (uint)Indicator.DataResetOnPowerUp) & flags) != 0;
+                var hasAC = ((uint)RunFlags.ChargerPresent & flags) == (uint)RunFlags.ChargerPresent && notOnBatt;
+                var stored = (((uint)RunFlags.DataStored | (uint)RunFlags.DataHasStoredEvents) & flags) != 0;
+                var noData = (((uint)RunFlags.DataReset | (uint)RunFlags.DataResetOnPowerUp) & flags) != 0;
 
                 // Order sets priority: armed, then running, ending, no data, on AC, not on
                 // battery. If none match, the previous MeterRunState is kept.
@@ -1287,8 +1287,8 @@ namespace BrireTo.SDK.ObviRa.Models
             }
 
             IsRecoveryImageSet = indicators.HasFlag(Indicator.RecoveryImage);
-            FileOpInProgress = indicators.HasFlag(Indicator.SdFileOpInProgress)
-                              || indicators.HasFlag(Indicator.UsbFileOpInProgress);
+            FileOpInProgress = indicators.HasFlag(Indicator.FileOpenIpcLocal)
+                              || indicators.HasFlag(Indicator.FileOpenUsbRemote);
         }
 
         public virtual Task EvaluateIndicator2Flags(uint flags)
