@@ -4,7 +4,10 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
+using CoreState = BrireTo.SDK.ObviRa.CoreState;
+using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.TeldeVex;
 using BrireTo.SDK.ObviRa.Utilities;
 using Newtonsoft.Json.Linq;
@@ -34,6 +37,7 @@ public class ObviRaTests
                 case "get_Initialization": case "WaitForInit": return Task.CompletedTask;
                 case "get_MeterType": return Type;
                 case "get_SerialNumber": return "0001";
+                case "get_Host": return "127.0.0.1";
                 case "get_ConnectionType": return ConnType;
                 case "get_FirmwareVersion": return Firmware;
                 case "get_HldVersion": return Hld;
@@ -353,5 +357,69 @@ public class ObviRaTests
 
         await fm.RemoveFromDatabase(fresh);
         Assert.Empty(await fm.GetFileList(model: "831C"));
+    }
+
+    static ICommonUtilities Utilities() => Stub.Of<ICommonUtilities>((m, _) => m.Name switch
+    {
+        "get_LogProvider" => Create<ILogProvider, NoLog>(),
+        "get_Environment" => Stub.Of<ILdEnvironment>((_, _) => null),
+        "get_AsyncConditional" => new AsyncConditional(),
+        _ => null,
+    });
+
+    [Fact]
+    public async Task ModelFactoryMakesTheModelOfEachMeterTypeOnceItIsInitialized()
+    {
+        var factory = new ModelFactory(Utilities());
+        foreach (var (type, model) in new[] { (MeterType.M831C, typeof(M831CMeterModel)), (MeterType.M831A, typeof(M831AMeterModel)),
+            (MeterType.M831, typeof(LxTMeterModel)), (MeterType.HVM200, typeof(Hvm200MeterModel)),
+            (MeterType.MCAL1250, typeof(CalSirenMeterModel)), (MeterType.Unknown, typeof(NewMeterModel)) })
+        {
+            var made = await factory.GetMeterModelAsync(FakeMeter.Create(type, _ => null).conn);
+            Assert.IsType(model, made);
+            Assert.True(((IAsyncInitialization)made!).Initialization.IsCompleted);
+        }
+    }
+
+    [Fact]
+    public async Task M831CReadsItsRunStateFromCoreStateOrRunFlagsAndHoldsTheFileListDuringAFileOperation()
+    {
+        var status = "";
+        var (conn, meter) = FakeMeter.Create(MeterType.M831C, q => q switch
+        {
+            _ when q.Contains("getPageStatus") => status,
+            _ when q.Contains("queryfileliststatus") => """{"Result":"Success","Progress":{"ReturnValue":"2468"}}""",
+            _ when q.Contains("sindex=0") => """{"DataFiles":[{"name":"831C_Data.001.ldbin","size":10,"startTime":5,"location":0,"index":0}]}""",
+            _ when q.Contains("getDataFileList") => """{"DataFiles":[]}""",
+            _ => """{"Result":"Success","Success":true}""",
+        });
+        var model = (M831CMeterModel)await M831CMeterModel.FactoryCreateAsync(conn, Utilities());
+
+        async Task<RunState> Status(CoreState core, RunFlags flags, Indicator indicators = 0)
+        {
+            status = $$"""{"meterstate":{{(int)core}},"indicators":{{(uint)indicators}},"runflags":{{(uint)flags}}}""";
+            await model.RefreshStatus("getPageStatus");
+            return model.MeterRunState;
+        }
+        // Only in power-down are the run-flag bits decoded; armed comes before running.
+        Assert.Equal(RunState.Running, await Status(CoreState.Running, RunFlags.RunArmed));
+        Assert.Equal(RunState.Armed, await Status(CoreState.PowerDown, RunFlags.RunArmed | RunFlags.Running));
+        Assert.Equal(RunState.NoBattery, await Status(CoreState.PowerDown, RunFlags.ChargerPresent | RunFlags.DataHasStoredEvents));
+        Assert.True(model.IsDataStored);
+        Assert.Equal(RunState.NoData, await Status(CoreState.PowerDown, RunFlags.DataResetOnPowerUp | RunFlags.PoweringOn));
+        Assert.Equal(RunState.NoAcPower, await Status(CoreState.PowerDown, RunFlags.None));
+
+        Assert.True((await model.PauseAsync()).Success);
+        Assert.Equal("/sdk?func=sendCommand&id=276", meter.Queries.Last());
+
+        model.IsFileListUpdateNeeded = true;
+        var list = await model.GetDataFileList();
+        Assert.Equal("831C_Data.001.ldbin", (string?)Assert.Single(list)["name"]);
+        // While the meter's storage has a file open, the cached list is returned and the meter is not asked.
+        await Status(CoreState.Active, RunFlags.None, Indicator.FileOpenIpcLocal);
+        model.IsFileListUpdateNeeded = true;
+        var asked = meter.Queries.Count;
+        Assert.Same(list, await model.GetDataFileList());
+        Assert.Equal(asked, meter.Queries.Count);
     }
 }
