@@ -339,6 +339,12 @@ namespace BrireTo.SDK.ObviRa.Base
 		public bool IsAgencySupportEnabled { get; set; }
 		public bool IsFirmwareAgencyApproved { get; set; }
 		public AgencyType Agency { get; set; }
+		/// <summary>The agency the view model found the firmware approved by.</summary>
+		public AgencyType SetFirmware { get; set; }
+		/// <summary>Whether the view model is online, so the model may connect.</summary>
+		public bool CanConnect { get; set; }
+		/// <summary>The meter's clock as the raw string its status carries.</summary>
+		string IMeterModel.DateTime { get; set; }
 
 		#endregion
 

@@ -125,6 +125,11 @@ namespace BrireTo.SDK.ObviRa.Interface
 	{
 		bool IsFirmwareFlashMismatch { get; }
 		bool FileSystemBusy { get; set; }
+		/// <summary>
+		/// The error-flag word under the Spartan property name "ErrorFlags"; the same value as
+		/// MeterErrorFlags.
+		/// </summary>
+		uint ErrorFlags { get; }
 	}
 	/// <summary>
 	/// Low-level command access with sync and async overloads of every signature, each optionally
@@ -247,6 +252,10 @@ namespace BrireTo.SDK.ObviRa.Interface
 		/// UploadUpdateFileAsync.
 		/// </summary>
 		Task<bool> IsHttpUploadAvailable();
+		Task<JObject> StopStatusUpdates();
+		Task<JObject> SetClock(int sinceEpoch);
+		Task<JObject> GetCalibrationHistory(int startRecord = -1, int endRecord = -1);
+		Task<JsonResponse> UpdateBleOrOptions(string fileName, bool options = false);
 	}
 
 	public interface ISupportInfoPanelUpdate

@@ -150,6 +150,8 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
         set => this.RaiseAndSetIfChanged(ref _isDisposed, value);
     }
 
+    public uint ErrorFlags => MeterErrorFlags;
+
     public bool IsFirmwareFlashMismatch
     {
         get => _isFirmwareFlashMismatch;

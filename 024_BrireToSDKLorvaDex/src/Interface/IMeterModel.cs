@@ -115,6 +115,10 @@ namespace BrireTo.SDK.LorvaDex.Interface
         IObservable<ConnectionChangedInfo> ConnectionChanged { get; }
 
         ICommAdapter CommAdapter { get; set; }
+        bool CanConnect { get; set; }
+        /// <summary>The meter's clock as the raw string its status carries.</summary>
+        string DateTime { get; set; }
+        AgencyType SetFirmware { get; set; }
         #endregion
 
         Task<string> FirmwareVersionTask { get; }
