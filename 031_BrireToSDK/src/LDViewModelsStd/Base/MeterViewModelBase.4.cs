@@ -165,6 +165,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Applies one live reading given as a key/value pair; the base hands it to ExtractJsonProperty.
+        /// </summary>
+        public virtual Task IterateByKeyAsync(KeyValuePair<string, JToken> pair)
+        {
+            return ExtractJsonProperty(pair);
+        }
+
         public virtual Task SetTimeProperties(uint seconds)
         {
             return SetTimeProperties(seconds, 0);

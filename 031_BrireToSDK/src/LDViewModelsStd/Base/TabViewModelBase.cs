@@ -57,11 +57,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     x => x.IsHeaderTextEditable,
                     y => y
                     ? BrireTo.SDK
-                    .LDStrings
+                    .MimeMex
                     .Properties
                     .Resources.GIDS_editableHeaderTextTooltip
                     : BrireTo.SDK
-                    .LDStrings
+                    .MimeMex
                     .Properties
                     .Resources.GIDS_headerTextTooltip)
                     .ToProperty(this, x => x.HeaderTextTooltip)
