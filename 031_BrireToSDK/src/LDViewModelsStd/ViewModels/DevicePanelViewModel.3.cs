@@ -380,7 +380,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                   // Shares _lock with SetToOffline, so one meter cannot be switched online and
                   // offline at the same time.
-                  using (await _lock.LockAsync(token: default))
+                  using (await _lock.LockAsync(default(CancellationToken)))
                   {
                         ILDConnection oldConn = mvm.Model.Connection;
                         // Swaps connections when the meter is offline or the connection object
@@ -416,7 +416,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             public async Task<IMeterViewModel> SetToOffline(IMeterViewModel mvm, bool force = false)
             {
                   IMeterViewModel result = mvm;
-                  using (await _lock.LockAsync(token: default))
+                  using (await _lock.LockAsync(default(CancellationToken)))
                   {
                         bool updating = mvm.IsUpdateInProgress;
                         // Unless forced, a meter with an update in progress keeps its live

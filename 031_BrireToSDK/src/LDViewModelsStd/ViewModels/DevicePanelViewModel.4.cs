@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -17,6 +18,7 @@ using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.SyleTo;
 using Splat;
 using ReactiveUI;
+using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
@@ -1045,5 +1047,93 @@ public partial class DevicePanelViewModel
             await _connectionService.MoveItem(meters[i].Id, projectId, meters[i + 1].Id).ConfigureAwait(false);
         }
     }
-}
 
+    /// <summary>
+    /// Empties the meters tab and the projects tab; on first use it creates them (meters first,
+    /// projects second).
+    /// </summary>
+    private async Task RemoveAllFromTabHeaderList()
+    {
+        if (TabHeaderList == null || TabHeaderList.Count < 2)
+        {
+            var meters = (CollectionTabViewModel)await CollectionTabViewModel.FactoryCreateAsync(this);
+            var projects = (CollectionTabViewModel)await CollectionTabViewModel.FactoryCreateAsync(this);
+            await _dispatcherHelper.CheckBeginInvokeOnUi(() => TabHeaderList = new ObservableCollection<CollectionTabViewModel> { meters, projects });
+            return;
+        }
+        await _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            foreach (var tab in TabHeaderList)
+            {
+                tab.Items.Clear();
+            }
+        });
+    }
+
+    /// <summary>
+    /// Rebuilds the project tabs from the saved project list, then moves each meter whose known
+    /// entry names a project from the meters tab into that project.
+    /// </summary>
+    private async Task RestoreProjects()
+    {
+        ProjectSource ??= _dataStoreProvider?.Misc("projectList.json");
+        _projectList = new List<ProjectEntry>();
+        try
+        {
+            string json = ProjectSource?.Read();
+            if (!string.IsNullOrWhiteSpace(json))
+            {
+                _projectList = JArray.Parse(json).ToObject<List<ProjectEntry>>() ?? _projectList;
+            }
+        }
+        catch (Exception ex)
+        {
+            ex.ToFullExceptionString();
+        }
+
+        var projects = TabHeaderList[1];
+        await _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+        {
+            // Parents come before their children in the saved order, so each ParentId is found.
+            foreach (var p in _projectList)
+            {
+                projects.InsertItem(CreateProject(p).Item2, int.MaxValue);
+            }
+            foreach (var mvm in ViewModelDictionary.Values)
+            {
+                int projectId = DeviceSource?.GetEntry(mvm.Id)?.ProjectId ?? 0;
+                if (projectId != 0 && mvm is ITabViewModel tab && projects.FindItem(projectId) is CollectionTabViewModel project && tab.Parent != project)
+                {
+                    RemoveFromTabHeaderList(mvm);
+                    tab.Parent = project;
+                    project.Items.Add(tab);
+                }
+            }
+        });
+    }
+
+    /// <summary>
+    /// Every meter view model follows the panel's status-update switch.
+    /// </summary>
+    private void SetDoStatusUpdates(bool doStatusUpdates)
+    {
+        foreach (var mvm in ViewModelDictionary.Values)
+        {
+            mvm.DoStatusUpdate = doStatusUpdates;
+        }
+    }
+
+    /// <summary>
+    /// A temporary meter view model (one made only for a recovery update) is deactivated and
+    /// disposed; it never entered the panel.
+    /// </summary>
+    private void CleanUpVmEntity(IMeterViewModel vm)
+    {
+        if (vm == null)
+        {
+            return;
+        }
+        vm.Activator?.Deactivate();
+        (vm as IDisposable)?.Dispose();
+    }
+}
