@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.Linq;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.Modules.VelbeLix
 {
