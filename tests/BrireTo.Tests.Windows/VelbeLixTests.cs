@@ -1,4 +1,7 @@
+using System.Runtime.InteropServices;
+using BrireTo.Modules.VelbeLix;
 using BrireTo.Modules.VelbeLix.DataAccess;
+using BrireTo.SDK.LorvaDex.Core;
 using Xunit;
 
 namespace BrireTo.Tests.Windows;
@@ -22,5 +25,30 @@ public class VelbeLixTests
             db.Locations.Add(new Location { Id = 9, Name = "Orphan", CustomerId = 99 });
             Assert.Throws<System.Data.Entity.Infrastructure.DbUpdateException>(() => db.SaveChanges());
         }
+    }
+
+    // The import reads each legacy blob (after its 20-byte header) into CalData by marshalling, a
+    // blob shorter than the record reading zero-filled. The import itself (Import/Extract*), and the
+    // date, FFT, SPL-to-HL and RETSPL conversions only it reaches, cannot run here: the method that
+    // asks "Continue Import" with a WPF MessageBox needs PresentationFramework to be compiled at all.
+    [Fact]
+    public void LegacyCalDataBlobIsReadByItsLayout()
+    {
+        var blob = new byte[Marshal.SizeOf<CalData>() - 100];
+        BitConverter.GetBytes(42).CopyTo(blob, 0);
+        BitConverter.GetBytes((int)LegacyTestResult.Fail).CopyTo(blob, 4);
+        var spl = (int)Marshal.OffsetOf<CalData>(nameof(CalData.HLfreqR)) + (int)Marshal.OffsetOf<HearingLevelData>(nameof(HearingLevelData.MeasuredSpl));
+        BitConverter.GetBytes(65.5f).CopyTo(blob, spl + 4);
+        var name = (int)Marshal.OffsetOf<CalData>(nameof(CalData.Setup)) + (int)Marshal.OffsetOf<TestSetupData>(nameof(TestSetupData.Customer));
+        "Acme Hearing"u8.CopyTo(blob.AsSpan(name));
+
+        var data = TaldeFen.ByteArrayToStruct<CalData>(blob);
+
+        Assert.Equal(42, data.TestID);
+        Assert.Equal(LegacyTestResult.Fail, (LegacyTestResult)data.TestResults[0]);
+        Assert.Equal(AuditConstants.NUMTRANSDUCERS, data.HLfreqR.Length);
+        Assert.Equal(65.5f, data.HLfreqR[0].MeasuredSpl[1]);
+        Assert.Equal(0f, data.HLfreq[0].MeasuredSpl[1]);
+        Assert.Equal("Acme Hearing", data.Setup.Customer.Name);
     }
 }
