@@ -199,7 +199,7 @@ public class LDConnectionStdTests
     private static readonly object IocLock = new();
 
     /// <summary>DeviceInfoQueryService takes its HTTP handler from Ioc.Default, LDEnvironmentLegacy its environment.</summary>
-    private static void UseIoc(IPersistenceManager options)
+    internal static void UseIoc(IPersistenceManager options)
     {
         lock (IocLock)
         {
@@ -219,7 +219,7 @@ public class LDConnectionStdTests
     }
 
     /// <summary>An HTTP listener on a free loopback port playing a meter: each request's query gets the given answer.</summary>
-    private static (HttpListener, ushort) FakeMeter(Func<string, string> answer, ushort port = 0)
+    internal static (HttpListener, ushort) FakeMeter(Func<string, string> answer, ushort port = 0)
     {
         if (port == 0)
         {

@@ -7,7 +7,10 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using CoreState = BrireTo.SDK.ObviRa.CoreState;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Services;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.ObviRa.Entities;
 using BrireTo.SDK.TeldeVex;
 using BrireTo.SDK.ObviRa.Utilities;
 using Newtonsoft.Json.Linq;
@@ -25,9 +28,7 @@ public class ObviRaTests
         public Func<string, string?> Answer = _ => null;
         public List<string> Queries = new();
         public MeterType Type = MeterType.Unknown;
-        public ConnectionType ConnType = ConnectionType.TCPIP;
-        public string? Firmware, Hld;
-        public Func<string, HttpResponseMessage>? Http;
+        public string? Firmware;
         public List<byte[]?> Bodies = new();
 
         protected override object? Invoke(MethodInfo? m, object?[]? a)
@@ -38,11 +39,9 @@ public class ObviRaTests
                 case "get_MeterType": return Type;
                 case "get_SerialNumber": return "0001";
                 case "get_Host": return "127.0.0.1";
-                case "get_ConnectionType": return ConnType;
+                case "get_ConnectionType": return ConnectionType.TCPIP;
                 case "get_FirmwareVersion": return Firmware;
-                case "get_HldVersion": return Hld;
                 case "get_IsConnected": return true;
-                case "get_Client": return new HttpClient(new Handler(Http!)) { BaseAddress = new Uri("http://meter/") };
                 case "GetRawAsync":
                     Queries.Add((string)a![0]!);
                     var raw = Answer((string)a[0]!);
@@ -57,11 +56,6 @@ public class ObviRaTests
             }
             var t = m.ReturnType;
             return t == typeof(Task) ? Task.CompletedTask : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null;
-        }
-
-        class Handler(Func<string, HttpResponseMessage> f) : HttpMessageHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) => Task.FromResult(f(r.RequestUri!.PathAndQuery));
         }
 
         public static (ILDConnection conn, FakeMeter meter) Create(MeterType type, Func<string, string?> answer)
@@ -208,27 +202,36 @@ public class ObviRaTests
     }
 
     [Fact]
-    public async Task SlmModelReadsStatusAndPropertiesRunsAndDownloadsAFileBehindTheLdBinHeader()
+    public async Task SlmModelOverARealConnectionReadsStatusAndPropertiesRunsAndDownloadsAFileBehindTheLdBinHeader()
     {
         var content = new DataFileHeader_t { length = 200, name = "831_Data.001", serialnum = "1234", title = "", model = "831A", version = "4.9", pad = "" }
             .StructToByteArray().Concat(Enumerable.Range(0, 300).Select(i => (byte)i)).ToArray();
-        var (conn, meter) = FakeMeter.Create(MeterType.M831A, q => q switch
-        {
-            _ when q.Contains("getPageStatus") => """{"FileCount":1,"runflags":512}""",
-            _ when q.Contains("subset=sys") => """{"SysProperties":{"TAG_NAME":"x"}}""",
-            _ when q.Contains("getproperties") => """{"MeasProperties":{"TAG_WEIGHT":"A"}}""",
-            _ when q.Contains("queryfileliststatus") => """{"Result":"Success","Progress":{"ReturnValue":"2468"}}""",
-            _ when q.Contains("sindex=0") => $$"""{"DataFiles":[{"name":"831_Data.001.ldbin","size":{{content.Length}},"startTime":5,"location":2,"index":0}]}""",
-            _ when q.Contains("getDataFileList") => """{"DataFiles":[]}""",
-            _ => """{"Result":"Success","Success":true}""",
-        });
-        meter.ConnType = ConnectionType.WiFi;   // with HLD 4.8.1 or later the meter mixes CRCs into the stream
-        meter.Hld = "4.9.0";
         // Tag, length, block, CRC-32 of the block.
         var framed = new byte[] { 0xC3, 0xCB, 0xBD, 0xAB }.Concat(BitConverter.GetBytes(content.Length)).Concat(content)
             .Concat(BitConverter.GetBytes(Crc32(content))).ToArray();
-        string? download = null;
-        meter.Http = q => { download = q; return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(framed) }; };
+        var queries = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        LDConnectionStdTests.UseIoc(OptionsFileManager.GetInstance(new DataStore(Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "o.json")),
+            new LdEnvironment(null, Array.Empty<string>())));
+        var (listener, port) = LDConnectionStdTests.FakeMeter(q =>
+        {
+            queries.Enqueue(q);
+            return q switch
+            {
+                _ when q.Contains("getPageStatus") => """{"FileCount":1,"runflags":512}""",
+                _ when q.Contains("subset=sys") => """{"SysProperties":{"TAG_NAME":"x"}}""",
+                _ when q.Contains("getproperties") => """{"MeasProperties":{"TAG_WEIGHT":"A"}}""",
+                _ when q.Contains("queryfileliststatus") => """{"Result":"Success","Progress":{"ReturnValue":"2468"}}""",
+                _ when q.Contains("sindex=0") => $$"""{"DataFiles":[{"name":"831_Data.001.ldbin","size":{{content.Length}},"startTime":5,"location":2,"index":0}]}""",
+                _ when q.Contains("getDataFileList") => """{"DataFiles":[]}""",
+                _ when q.Contains("addCrc=1") => System.Text.Encoding.Latin1.GetString(framed),
+                _ => """{"Result":"Success","Success":true}""",
+            };
+        });
+        using var _ = listener;
+        // With HLD 4.8.1 or later over WiFi the meter mixes CRCs into the download stream.
+        var conn = new Connection(new ConnectionParams { host = "127.0.0.1", port = port, serialNumber = "0001", connectionType = ConnectionType.WiFi,
+            meterType = MeterType.M831A, hldVersion = "4.9.0", timeOutMS = 10000 });
+        await conn.Initialization;
         var model = new M831AMeterModel(conn, Create<ILogProvider, NoLog>());
         await model.Initialization;
 
@@ -238,20 +241,38 @@ public class ObviRaTests
         Assert.Equal("A", (string?)model.MeasPropsJson["TAG_WEIGHT"]);
         Assert.Equal("x", (string?)model.SystemPropsJson["TAG_NAME"]);
         Assert.True((await model.StopAsync()).Success);
-        Assert.Equal("/sdk?func=sendCommand&id=257", meter.Queries.Last());
+        Assert.Equal("/sdk?func=sendCommand&id=257", queries.Last());
 
         model.IsFileListUpdateNeeded = true;
         var list = await model.GetDataFileList();
         Assert.Equal("831_Data.001.ldbin", (string?)Assert.Single(list)["name"]);
-        Assert.Contains("/sdk?func=startfilelistbuild&dpath=0", meter.Queries);
+        Assert.Contains("/sdk?func=startfilelistbuild&dpath=0", queries);
 
         var path = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "831_Data.001.ldbin");
         await model.StartFileDownload("831_Data.001", "ldbin", 2, new FileStream(path, FileMode.Create), DownloadCause.Automatic);
-        Assert.Contains("addCrc=1", download);
         var bytes = File.ReadAllBytes(path);
         Assert.Equal(new uint[] { 0x4C44, 0x42494E, 1, 1, (uint)content.Length },
             Enumerable.Range(0, 5).Select(i => BitConverter.ToUInt32(bytes, i * 4)));
         Assert.Equal(content, bytes.Skip(20));
+    }
+
+    [Fact]
+    public void FileReExportModelMarksItsFileDoneInTheMetaRecordSoItLeavesTheReExportList()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("obvira").FullName, "821-L1-20240102-030405-0001.ldbin");
+        File.WriteAllBytes(path, new byte[64]);
+        var record = new SpartanRecord();
+        record.MetaRec.FileName = path;
+        var file = new FileReExportModel(new FileSummary { FilePath = path }, record);
+        Assert.Equal(Path.GetFileName(path), file.FileName);
+        Assert.False(file.Done);
+
+        var changed = new List<string?>();
+        file.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        file.Done = true;
+        Assert.Equal(new[] { "Done" }, changed);
+        // The file manager leaves out of the re-export list files whose meta record carries the flag.
+        Assert.True(new BrireTo.SDK.LorvaDex.MetaData.SpartanMetaRecord().ReadFromFile(path)!.Issue20389);
     }
 
     [Fact]
