@@ -87,6 +87,24 @@ namespace JalbeLix
             SendToClients(new JObject { ["dependentProcessesChanged"] = true });
         }
 
+        /// <summary>
+        /// The service form (015) turns the automation client's auto-download off while any of its
+        /// dependent processes runs, through the same "autoDownload" message the clients handle.
+        /// </summary>
+        public void PauseAutoDownloadService(int dependents)
+        {
+            SendToClients(new JObject { ["autoDownload"] = false });
+        }
+
+        /// <summary>Turns auto-download back on once no dependent is left and no one excludes it.</summary>
+        public void ResumeAutoDownloadService(int dependents)
+        {
+            lock (_autoDownloadExcluded)
+            {
+                SendToClients(new JObject { ["autoDownload"] = dependents == 0 && _autoDownloadExcluded.Count == 0 });
+            }
+        }
+
         private async void MessageReceived(object sender, JObject json)
         {
             var channel = sender as ILDMessageChannel<JObject>;

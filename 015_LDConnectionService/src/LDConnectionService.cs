@@ -15,6 +15,8 @@ namespace LDConnectionService
     using BrireTo.SDK.LorvaDex.Extension;
     using BrireTo.SDK.LorvaDex.Interface;
     using BrireTo.SDK.LorvaDex.Utilities;
+    using BrireTo.SDK.LorvaDex.Services;
+    using BrireTo.SDK.BraviRa.Services;
     using BrireTo.SDK.LDConnectionStd.Interface;
     using BrireTo.SDK.LDConnectionStd.Models;
     using BrireTo.SDK.LDConnectionStd.Monitors;
@@ -111,10 +113,10 @@ namespace LDConnectionService
                                              _logProvider = _container.GetInstance<ILogProvider>();
 
                                              // Log all of the arguments
-                                             LogFileStd.WriteLog("Checking arguments...", LogType.FILE, LogLevel.DEBUG);
+                                             LogFileStd.WriteLog("Checking arguments...", LogType.GeneralLog, LogLevel.Debug);
                                              if (args != null)
                                                  foreach (var arg in args)
-                                                     LogFileStd.WriteLog(arg, LogType.FILE, LogLevel.DEBUG);
+                                                     LogFileStd.WriteLog(arg, LogType.GeneralLog, LogLevel.Debug);
 
                                              // Only the first process named JalbeLix is
                                              // killed. Without the flag, any running server must
@@ -122,16 +124,16 @@ namespace LDConnectionService
                                              if (args?.Contains("--killserver") == true)
                                              {
                                                  LogFileStd.WriteLog("Killing the server and supplanting it...",
-                                                                     LogType.FILE,
-                                                                     LogLevel.DEBUG);
+                                                                     LogType.GeneralLog,
+                                                                     LogLevel.Debug);
                                                  var oldServer =
                                                      Process.GetProcessesByName("JalbeLix").FirstOrDefault();
                                                  oldServer?.Kill();
                                              }
 
                                              LogFileStd.WriteLog("Waiting for the server to die...",
-                                                                 LogType.FILE,
-                                                                 LogLevel.DEBUG);
+                                                                 LogType.GeneralLog,
+                                                                 LogLevel.Debug);
                                              // This waits for every JalbeLix process to
                                              // be gone, polling every 250 ms, with no time limit.
                                              while (Process.GetProcessesByName("JalbeLix").Any())
@@ -140,8 +142,8 @@ namespace LDConnectionService
                                              }
 
                                              LogFileStd.WriteLog("Initialzing Connection Service",
-                                                                 LogType.FILE,
-                                                                 LogLevel.DEBUG);
+                                                                 LogType.GeneralLog,
+                                                                 LogLevel.Debug);
                                              
 
                                              // A service has no UI dispatcher, so ReactiveUI work
@@ -176,7 +178,7 @@ namespace LDConnectionService
                                                  // control can report one found later through
                                                  // BleDongleFound.
                                                  _allowBle = true;
-                                                 if (BLETools.DetectBleDongle() == BleDetectionState.Found)
+                                                 if (BLETools.DetectBleDongle() == BleDetectionState.Detected)
                                                  {
                                                      // The BLE detector takes the first free port from
                                                      // 2502 upward, one above the default channel port.
@@ -190,8 +192,8 @@ namespace LDConnectionService
                                                  else
                                                  {
                                                      LogFileStd.WriteLog("No configured BLE dongles found",
-                                                                         LogType.FILE,
-                                                                         LogLevel.DEBUG);
+                                                                         LogType.GeneralLog,
+                                                                         LogLevel.Debug);
                                                  }
                                              }
 
@@ -202,15 +204,15 @@ namespace LDConnectionService
                                                                  $@"About to bring up the TCP channel server listening on port {
                                                                          port1
                                                                      }",
-                                                                 LogType.FILE,
-                                                                 LogLevel.DEBUG);
+                                                                 LogType.GeneralLog,
+                                                                 LogLevel.Debug);
                                              _tcpServer = new JsonTcpServer(port1);
                                              LogFileStd.WriteLog(
                                                                  $@"Succeeded in bringing up the TCP channel server on port {
                                                                          port1
                                                                      }",
-                                                                 LogType.FILE,
-                                                                 LogLevel.DEBUG);
+                                                                 LogType.GeneralLog,
+                                                                 LogLevel.Debug);
                                              var queryService=_container.GetInstance<IDeviceInfoQueryService>();
                                              var scheduleMonitor = new ScheduleMonitor(monitors,
                                                                                        DeviceManager,
@@ -250,7 +252,7 @@ namespace LDConnectionService
                                              // Setting this sends OnStart down the stop path below
                                              // instead of starting the message thread.
                                              _serviceStopping = true;
-                                             LogFileStd.Error(e, LogType.EXCEPTION, LogLevel.CRITICAL);
+                                             LogFileStd.Error(e, LogType.GeneralLog, LogLevel.Critical);
                                              ServiceControlUtility.SetStatus(this.ServiceHandle,
                                                                              checkPoint++,
                                                                              ServiceState.STOP_PENDING);
@@ -341,7 +343,7 @@ namespace LDConnectionService
 
         private void RegisterForExit(int pid)
         {
-            LogFileStd.WriteLog($"RegisterForExit(): pid = {pid}.", LogType.FILE, LogLevel.DEBUG);
+            LogFileStd.WriteLog($"RegisterForExit(): pid = {pid}.", LogType.GeneralLog, LogLevel.Debug);
             // A pid of 0 is ignored. GetProcessById throws if no process has the given id.
             if (pid != 0)
             {
@@ -423,15 +425,15 @@ namespace LDConnectionService
                                                                  _bleDetector?.Stop();
                                                                  LocalMonitor.ShuttingDown = true;
                                                                  LogFileStd.WriteLog(@"Shutting down all HLDs...",
-                                                                                     LogType.FILE,
-                                                                                     LogLevel.DEBUG);
+                                                                                     LogType.GeneralLog,
+                                                                                     LogLevel.Debug);
                                                                  _control?.Dispose();
                                                                  DeviceManager?.Dispose();
                                                              }
                                                              catch (Exception e)
                                                              {
-                                                                 LogFileStd.Error(e, LogType.FILE,
-                                                                                  LogLevel.CRITICAL);
+                                                                 LogFileStd.Error(e, LogType.GeneralLog,
+                                                                                  LogLevel.Critical);
                                                              }
                                                          }));
         }
@@ -447,7 +449,7 @@ namespace LDConnectionService
             }
             catch (Exception e)
             {
-                LogFileStd.Error(e, LogType.FILE, LogLevel.CRITICAL);
+                LogFileStd.Error(e, LogType.GeneralLog, LogLevel.Critical);
             }
         }
 

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace BrireTo.SDK.LorvaDex.Core;
 
-public class BuildConstants
+public class BuildConstants : BrireTo.SDK.LorvaDex.Interface.IBuildConstants
 {
     static BuildConstants()
     {
