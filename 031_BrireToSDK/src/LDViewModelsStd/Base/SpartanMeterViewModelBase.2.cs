@@ -15,6 +15,7 @@ using BrireTo.SDK.LDConnectionStd;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using Newtonsoft.Json.Linq;
 using Splat;
@@ -756,7 +757,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             // status updates arriving during the sync do not start a second sync.
             if (!_sessionTimeSet)
             {
-                if (runState == SpartanRunState.RS_STOPPED ||
+                if (runState == SpartanRunState.Stop ||
                     runState == SpartanRunState.RS_UNKNOWN)
                 {
                     // A sync happens only when the meter clock differs from the PC clock by more

@@ -132,7 +132,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 .Select(y => BrireTo.SDK.MimeMex.Properties.Resources.GIDS_projects == y)
                 .DistinctUntilChanged()
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .ToProperty(this, x => x.ProjectsMenuItemVisibility, false)
+                .ToProperty(this, x => x.ProjectsMenuItemVisibility, initialValue: false)
                 .DisposeWith(_disposables);
 
             // InitializeAsync completes synchronously, so Initialization is already finished when

@@ -10,6 +10,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
 
@@ -541,21 +542,20 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 
         private static RunState SpartanRunStateToRunState(SpartanRunState state)
         {
-            // The IO-board bits are masked off first, so a raw state carrying them still lands on
+            // The Locked bit is masked off first, so a raw state carrying it still lands on
             // one of the named cases; any value not listed, including one that matches nothing
             // after masking, maps to Stopped.
-            state &= ~SpartanRunState.IOBoardMask;
-            // The mapping is not name-for-name: Spartan Configuring and Halted become Stopped,
-            // MeasureFreq becomes Configuring, Saving becomes ReadyToLink, Sleep becomes Sampling
-            // and Stopped becomes Init. The Mass Storage predicates test the mapped values, so
+            state &= ~SpartanRunState.Locked;
+            // The mapping is not name-for-name: Initializing and Error become Stopped,
+            // Calibrating becomes StopReset, Store becomes Idle and Stop becomes Initializing. The Mass Storage predicates test the mapped values, so
             // changing a case here changes what counts as stopped or stored.
             switch (state)
             {
-                case SpartanRunState.MeasureFreq:
+                case SpartanRunState.Calibrating:
                     return RunState.StopReset;
-                case SpartanRunState.Configuring:
+                case SpartanRunState.Initializing:
                     return RunState.Stopped;
-                case SpartanRunState.Saving:
+                case SpartanRunState.Store:
                     return RunState.Idle;
                 case SpartanRunState.Stopping:
                     return RunState.Ending;
@@ -564,9 +564,9 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
                 case SpartanRunState.WaitingForAttachFeet:
                 case SpartanRunState.WaitingForPrimaryPort:
                     return RunState.Starting;
-                case SpartanRunState.Stopped:
+                case SpartanRunState.Stop:
                     return RunState.Initializing;
-                case SpartanRunState.Halted:
+                case SpartanRunState.Error:
                     return RunState.Stopped;
                 default:
                     return RunState.Stopped;

@@ -9,6 +9,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
 
@@ -170,7 +171,7 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
             // Unknown covers both the Starting and BadBattery raw states after mapping, so the
             // meter counts as ready only once it reports a concrete run state.
             if (state.HasValue &&
-                state.Value != RunState.Unknown &&
+                state.Value != RunState.None &&
                 state.Value != RunState.Starting &&
                 state.Value != RunState.NoBattery)
             {
@@ -574,20 +575,20 @@ public sealed class SpartanMeterFirmwareUpgradeDeviceAdapter : ISpartanFirmwareU
 
     private static RunState SpartanRunStateToRunState(SpartanRunState state)
     {
-        // The Reseting flag is cleared first so a state that is also resetting maps by its base
+        // The Locked flag is cleared first so a locked state maps by its base
         // value; any value not listed falls through to Stop.
-        state &= ~SpartanRunState.Reseting;
+        state &= ~SpartanRunState.Locked;
         return state switch
         {
-            SpartanRunState.Ready => RunState.StopReset,
-            SpartanRunState.Active => RunState.Stopped,
+            SpartanRunState.Reset => RunState.StopReset,
+            SpartanRunState.Stop => RunState.Stopped,
             SpartanRunState.Armed => RunState.Armed,
-            SpartanRunState.Running => RunState.Running,
+            SpartanRunState.Run => RunState.Running,
             SpartanRunState.Offload => RunState.Downloading,
-            SpartanRunState.BadBattery
-                or SpartanRunState.Starting => RunState.Unknown,
-            SpartanRunState.Paused => RunState.Paused,
-            SpartanRunState.DormantStartup => RunState.Stopped,
+            SpartanRunState.Error
+                or SpartanRunState.Powering_On => RunState.None,
+            SpartanRunState.Pause => RunState.Paused,
+            SpartanRunState.Initializing => RunState.Stopped,
             _ => RunState.Stopped
         };
     }

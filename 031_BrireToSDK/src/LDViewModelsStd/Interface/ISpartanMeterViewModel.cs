@@ -2,6 +2,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;

@@ -2,6 +2,7 @@ using Humanizer;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
 using Newtonsoft.Json;
@@ -176,15 +177,15 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
                 // I have noticed if the meter is not reset that on occasion the settings that are being
                 // pushed are not are accepted by the device.
                 if (isX21 ?
-                    !(meter.RunMode == SpartanRunState.X21Stop || meter.RunMode == SpartanRunState.X21ResetPaused) :
-                    !(meter.RunMode == SpartanRunState.Stop || meter.RunMode == SpartanRunState.ResetPaused))
+                    !(meter.RunMode == SpartanRunState.Stop || meter.RunMode == SpartanRunState.Reset) :
+                    !(meter.RunMode == SpartanRunState.Stop || meter.RunMode == SpartanRunState.Reset))
                 {
                     settingsArgs.Message += $"{newLineStr}{newLineStr}{AppResources.GIDS_stoppingResettingMeter}";
                     SendMessage(this, settingsArgs);
                     // Any state other than stopped or reset-paused is sent a Reset before settings
                     // are written. The check reads RunMode once and does not confirm that the
                     // reset took effect.
-                    await meter.SetRunState(SpartanRunState.Reset);
+                    await meter.SetRunState((int)SpartanRunState.Reset);
                 }
 
                 // Don't attempt to transfer the sensitivity setting of measurement properties

@@ -711,7 +711,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -719,7 +719,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -895,7 +895,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -905,13 +905,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update
@@ -940,7 +940,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -948,7 +948,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -1083,7 +1083,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -1093,13 +1093,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update
@@ -1124,7 +1124,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -1132,7 +1132,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -1238,7 +1238,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -1248,13 +1248,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update

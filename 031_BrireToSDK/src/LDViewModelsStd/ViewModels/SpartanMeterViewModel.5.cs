@@ -724,8 +724,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             ResetProgress();
             UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
-            UpdateProgressMessage = $"{Resources.GIDS_updatingFirmware}...";
-            UpdateProgressBar = 0;
+            UpdateMessage = $"{Resources.GIDS_updatingFirmware}...";
+            UpdateBar = 0;
 
             if (!CheckIsAnyUpgradeInProgress())
             {
@@ -769,8 +769,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             IsUpdateInProgress = true;
             UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
-            UpdateProgressMessage = $"{Resources.GIDS_updatingOptions}...";
-            UpdateProgressBar = 0;
+            UpdateMessage = $"{Resources.GIDS_updatingOptions}...";
+            UpdateBar = 0;
 
             // The options file is searched for on the desktop rather than in the bundled firmware
             // folder.
@@ -790,8 +790,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             IsUpdateInProgress = true;
             UpdateStage = UpdateProgressStage.UpdatingFirmware;
             UpdateView = UpdateProgressView.Modal;
-            UpdateProgressMessage = $"{Resources.GIDS_updatingFirmware}...";
-            UpdateProgressBar = 0;
+            UpdateMessage = $"{Resources.GIDS_updatingFirmware}...";
+            UpdateBar = 0;
             // The path is cleared first so a file left over from an earlier update is not reused
             // unless the developer panel supplies it again.
             UpdateFilePath = string.Empty;
@@ -831,7 +831,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                      uft != UpdateFileType.FW_HD_BULK_UPDATE &&
                      uft != UpdateFileType.Unknown) || !string.IsNullOrEmpty(filePath))
                 {
-                    UpdateProgressMessage = Resources.GIDS_M_WRITING_PACKETS;
+                    UpdateMessage = Resources.GIDS_M_WRITING_PACKETS;
                     UpdateMeter updated = MyModel.WriteToMeter2(filePath, new Progress<ProgressEventArgs>(OnUpdateProgress), uft);
 
                     if (updated != null)
@@ -854,8 +854,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 else
                 {
                     // File wasn't chosen
-                    UpdateProgressMessage = Resources.GIDS_MustSelectFileBeforeUpdate;
-                    UpdateProgressBar = 0;
+                    UpdateMessage = Resources.GIDS_MustSelectFileBeforeUpdate;
+                    UpdateBar = 0;
                 }
             });
 
@@ -880,7 +880,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 if (forceToUsbDfuMode)
                 {
                     UpdateStage = UpdateProgressStage.PrepForReboot;
-                    UpdateProgressMessage = Resources.GIDS_M_PREP_FOR_REBOOT;
+                    UpdateMessage = Resources.GIDS_M_PREP_FOR_REBOOT;
                     UpdateView = UpdateProgressView.Modal;
                     MyModel.ForceDfuMethod = ForceDfuMode.Command2;
 
@@ -891,7 +891,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     await Task.Delay(2000);
 
                     UpdateStage = UpdateProgressStage.ReconnectMeter;
-                    UpdateProgressMessage = Resources.GIDS_M_RECONNECT_METER;
+                    UpdateMessage = Resources.GIDS_M_RECONNECT_METER;
                 }
 
                 bool dfuSuccess;
@@ -922,7 +922,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             await Task.Factory.StartNew(() =>
             {
                 IsUpdateInProgress = true;
-                UpdateProgressMessage = $"Reading {ConnectionSerialNumber} Data...";
+                UpdateMessage = $"Reading {ConnectionSerialNumber} Data...";
 
                 try
                 {
@@ -934,7 +934,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             uft);
                         if (updated != null)
                         {
-                            UpdateProgressBar = 100;
+                            UpdateBar = 100;
                         }
                         else
                         {
@@ -946,11 +946,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    UpdateProgressMessage = ex.Message;
+                    UpdateMessage = ex.Message;
                 }
 
                 IsUpdateInProgress = false;
-                UpdateProgressBar = 0;
+                UpdateBar = 0;
                 UpdateStage = UpdateProgressStage.Done;
             });
         }
@@ -1089,7 +1089,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 status = Resources.GIDS_UpdateSuccess;
                 updateResult = UpdateResult.Success;
-                UpdateProgressMessage = $@"{Resources.GIDS_UpdateSuccess}!";
+                UpdateMessage = $@"{Resources.GIDS_UpdateSuccess}!";
                 updateStage = UpdateProgressStage.Done;
             }
             else if (updated != null)
@@ -1130,7 +1130,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Every path ends here by clearing the global upgrade flag and the in-progress flag,
             // which lets a new update start.
             UpdateStage = updateStage;
-            UpdateProgressBar = 0;
+            UpdateBar = 0;
             LDStateFlags.IsAnyMeterUpgrading = false;
             IsUpdateInProgress = false;
 
@@ -1175,8 +1175,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         {
                             bool showLclMeterDebug = ShowDebug;
                             
-                            UpdateProgressMessage = msg;
-                            UpdateProgressBar = perc;
+                            UpdateMessage = msg;
+                            UpdateBar = perc;
                         });
 
                         bool showMeterDebug1 = ShowDebug;

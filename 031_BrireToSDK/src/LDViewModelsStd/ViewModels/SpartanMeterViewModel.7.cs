@@ -132,12 +132,12 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 // Also reached when the zip was rejected or the type is unrecognised, so
                 // "complete" does not by itself mean a new image was written.
-                UpdateProgressMessage = Resources.GIDS_updateComplete;
-                UpdateProgressBar = 100;
+                UpdateMessage = Resources.GIDS_updateComplete;
+                UpdateBar = 100;
 
                 // Keeps the completion message visible for three seconds before clearing it.
                 await Task.Delay(3000);
-                UpdateProgressMessage = string.Empty;
+                UpdateMessage = string.Empty;
             }
             catch (ArgumentNullException argException)
             {
@@ -171,8 +171,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 var json = new JsonResponse();
 
-                UpdateProgressMessage = Resources.GIDS_updatingFirmware + "...";
-                UpdateProgressBar = 0;
+                UpdateMessage = Resources.GIDS_updatingFirmware + "...";
+                UpdateBar = 0;
                 UpdateProgressSpeed = 2;
 
                 var targetDir = Path.GetTempPath();

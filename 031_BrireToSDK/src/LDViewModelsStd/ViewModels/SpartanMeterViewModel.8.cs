@@ -109,7 +109,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 try
                 {
-                    this.UpdateProgressMessage = Resources.GIDS_waitingForReboot;
+                    this.UpdateMessage = Resources.GIDS_waitingForReboot;
                     this.UpdateProgressVisibility = false;
                     this.IsUpdateInProgress = true;
                     this.IsUpdatePanelVisible = true;
@@ -203,12 +203,12 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 break;
                         }
 
-                        this.UpdateProgressMessage = Resources.GIDS_updateComplete;
-                        this.UpdateProgressBar = 100;
+                        this.UpdateMessage = Resources.GIDS_updateComplete;
+                        this.UpdateBar = 100;
                         // Leaves the completion message on screen for three seconds before it is
                         // cleared.
                         await Task.Delay(3000);
-                        this.UpdateProgressMessage = string.Empty;
+                        this.UpdateMessage = string.Empty;
                     }
 
                     iUm = null;
@@ -320,7 +320,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             }
                             if (disconnected)
                             {
-                                this.UpdateProgressMessage =
+                                this.UpdateMessage =
                                     Resources.GIDS_waitingForConnection;
                             }
                             else if (this.HasGoneOffline)

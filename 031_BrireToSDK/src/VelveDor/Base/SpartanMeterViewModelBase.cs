@@ -14,6 +14,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Base;
 using BrireTo.SDK.ObviRa.Interface;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.ObviRa.Utilities;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.TelvoTec.Interface;

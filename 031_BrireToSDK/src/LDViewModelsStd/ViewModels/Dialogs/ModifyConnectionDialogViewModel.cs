@@ -117,7 +117,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                     return ValidateHost(y);
                 })
                 .Do(y => { })
-                .ToProperty(this, x => x.IsHostValid, false);
+                .ToProperty(this, x => x.IsHostValid, initialValue: false);
 
             // Update the validity of the port value every time the port value changes.
             _isPortValid = this.WhenAnyValue(x => x.Port)
@@ -131,18 +131,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                     return ValidatePort(y);
                 })
                 .Do(y => { })
-                .ToProperty(this, x => x.IsPortValid, false);
+                .ToProperty(this, x => x.IsPortValid, initialValue: false);
 
             // Enable/disable port value entry every time the UseDefaultPort setting changes.
             _isPortEnabled = this.WhenAnyValue(x => x.UseDefaultPort)
                 .Select(y => !y)
-                .ToProperty(this, x => x.IsPortEnabled, false);
+                .ToProperty(this, x => x.IsPortEnabled, initialValue: false);
 
             // Enable the ok button only when both the host and port contain valid information.
             _isHostAndPortValid = this.WhenAnyValue(x => x.IsHostValid, x => x.IsPortValid)
                 .Select(y => IsHostValid && IsPortValid)
                 .Do(y => { })
-                .ToProperty(this, x => x.IsHostAndPortValid, true);
+                .ToProperty(this, x => x.IsHostAndPortValid, initialValue: true);
 
             _initialization = InitializeAsync();
         }
