@@ -34,4 +34,6 @@ public class MessagePayload
     public string? Message     { get; }
 
     public object? MessageObj { get; }
+
+    public string? Nickname { get; set; }
 }

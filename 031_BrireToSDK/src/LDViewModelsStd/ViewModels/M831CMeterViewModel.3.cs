@@ -227,7 +227,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                     // end this one early.
                     HasGoneOffline = false;
                     IsRebootComplete = false;
-                    _updateMeter = await UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
+                    _updateMeter = await Utilities.UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
                     _updateMeter.UpdateStage = UpdateStage;
                     _updateMeter.UpdateKind = UpdateKind.Firmware;
                     await Container.AddUpdatingMeter(_updateMeter).ConfigureAwait(false);

@@ -80,7 +80,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 HasGoneOffline = false;
                 IsRebootComplete = false;
 
-                _updateMeter = await UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
+                _updateMeter = await Utilities.UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
                 // The tracker is created from the current stage, which is StartingUpload at this
                 // point, before it is registered with the container.
                 _updateMeter.UpdateStage = UpdateStage;

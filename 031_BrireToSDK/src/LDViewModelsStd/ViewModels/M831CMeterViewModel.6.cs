@@ -81,7 +81,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     var updateType = FileTypes.GetUpdateType(uft);
                     HasGoneOffline = false;
                     IsRebootComplete = false;
-                    _updateMeter = await UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
+                    _updateMeter = await Utilities.UpdateMeter.FactoryCreateAsync(this, updateType).ConfigureAwait(false);
                     _updateMeter.UpdateStage = UpdateStage;
                     _updateMeter.UpdateKind = UpdateKind.LegacySlm;
                     await Container.AddUpdatingMeter(_updateMeter).ConfigureAwait(false);

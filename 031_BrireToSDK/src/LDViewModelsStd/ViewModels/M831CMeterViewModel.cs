@@ -318,6 +318,27 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             set => this.RaiseAndSetIfChanged(ref _isRebootComplete, value);
         }
 
+        private UpdateStatus _updateStatus;
+        public UpdateStatus UpdateStatus
+        {
+            get => _updateStatus;
+            set => this.RaiseAndSetIfChanged(ref _updateStatus, value);
+        }
+
+        private string _updateStatusText;
+        public string UpdateStatusText
+        {
+            get => _updateStatusText;
+            set => this.RaiseAndSetIfChanged(ref _updateStatusText, value);
+        }
+
+        private string _updateResultText;
+        public string UpdateResultText
+        {
+            get => _updateResultText;
+            set => this.RaiseAndSetIfChanged(ref _updateResultText, value);
+        }
+
         public bool IsAudCalMode
         {
             get => _isAudCalMode;

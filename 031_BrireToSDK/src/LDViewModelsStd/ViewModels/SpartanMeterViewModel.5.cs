@@ -1125,7 +1125,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             }
 
 
-            var s = updated.UpdateMeterType == 0 ? "FW" : "Option";
+            var s = updated.UpdateType == UpdateType.Firmware ? "FW" : "Option";
 
             // Every path ends here by clearing the global upgrade flag and the in-progress flag,
             // which lets a new update start.

@@ -1,8 +1,13 @@
+using System;
 using System.Reactive;
+using System.Threading;
 using System.Threading.Tasks;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MVVM;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
 
@@ -37,11 +42,12 @@ public class UpdateMeter : ReactiveObservableBase
 	/// </summary>
 	private Task InitializeAsync()
 	{
-		ModelKey = UpdateViewModel?.Model?.ModelKey;
-		MeterType = UpdateViewModel?.Model?.MeterType ?? default;
-		SerialNumber = UpdateViewModel?.Model?.SerialNumber;
-		Host = UpdateViewModel?.Model?.Connection?.Host;
-		Port = UpdateViewModel?.Model?.Connection?.Port ?? 0;
+		var model = UpdateViewModel?.Model ?? _model;
+		ModelKey = model?.ModelKey;
+		MeterType = model?.MeterType ?? default;
+		SerialNumber = model?.SerialNumber;
+		Host = model?.Connection?.Host;
+		Port = model?.Connection?.Port ?? 0;
 
 		return Task.CompletedTask;
 	}
@@ -51,6 +57,69 @@ public class UpdateMeter : ReactiveObservableBase
 		UpdateViewModel = mvm;
 		UpdateType = utype;
 		_initialization = InitializeAsync();
+	}
+
+	/// <summary>
+	/// A result-only snapshot (no meter behind it), e.g. for an update that returned nothing.
+	/// </summary>
+	public UpdateMeter()
+	{
+		_initialization = Task.CompletedTask;
+	}
+
+	/// <summary>
+	/// A meter about to run one update step; BackgroundUpdateAsync runs it.
+	/// </summary>
+	public UpdateMeter(IMeterModel model, DefaultUpdateTask task)
+	{
+		_model = model;
+		UpdateTask = task;
+		UpdateType = FileTypes.GetUpdateType(task.FileType);
+		_initialization = InitializeAsync();
+	}
+
+	private readonly IMeterModel? _model;
+	public DefaultUpdateTask? UpdateTask { get; }
+	public bool Success { get; set; }
+	public string? Message { get; set; }
+	public UpdateUiResult UpdateUiResult { get; set; }
+
+	public event EventHandler<UpdateProgressChangedEventArgs>? ProgressChanged;
+
+	private void Report(UpdateStatus status, string? result, UpdateResultType type = UpdateResultType.None)
+		=> ProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs(new UpdateProgress { UpdateStatus = status, UpdateResult = result, UpdateResultType = type }));
+
+	/// <summary>
+	/// Sends the task's file through the model's upload: reports Begin, each uploaded block as
+	/// SubTransferFile, then SubSuccessTransferFile and Success; a failed upload first reports its
+	/// error, and ends with Fail. Success, Message and UpdateUiResult hold the outcome.
+	/// </summary>
+	public async Task BackgroundUpdateAsync(CancellationToken token)
+	{
+		Report(UpdateStatus.Begin, SerialNumber);
+		if (_model is IUseUpdateMeter updater && UpdateTask != null)
+		{
+			EventHandler<ProgressEventArgs> onProgress = (s, e) => Report(UpdateStatus.SubTransferFile, e.Message);
+			updater.UpdateProgress += onProgress;
+			try
+			{
+				var result = await updater.UpdateMeterAsync(UpdateTask.FilePath, UpdateTask.FileType, token).ConfigureAwait(false);
+				Success = result?.Success ?? false;
+				Message = result?.ErrorMsg;
+			}
+			finally
+			{
+				updater.UpdateProgress -= onProgress;
+			}
+		}
+		UpdateUiResult = Success ? UpdateUiResult.Success : UpdateUiResult.Fail;
+		if (!Success)
+		{
+			Message ??= Resources.GIDS_firmwareUpdateFailed;
+			Report(UpdateStatus.SubTransferFile, Message, UpdateResultType.Error);
+		}
+		Report(UpdateStatus.SubSuccessTransferFile, Message);
+		Report(Success ? UpdateStatus.Success : UpdateStatus.Fail, Message, Success ? UpdateResultType.None : UpdateResultType.Error);
 	}
 
 	public IMeterViewModel? UpdateViewModel { get; set; }
