@@ -33,11 +33,11 @@ public enum UpdateStatus
     RecoveryConnectFail
 }
 
-public enum UpdateResultType { None, Info, Warning, Error }
+public enum UpdateResultType { None, Warning, Error }
 
 public enum UpdateResult { None, Success, Fail }
 
-public enum UpdateUiResult { None, Success, Fail, Cancelled }
+public enum UpdateUiResult { None, Success, Fail }
 
 public class UpdateProgress
 {
