@@ -280,6 +280,50 @@ namespace BrireTo.SDK.PrileNix
         }
 
         /// <summary>
+        /// Streams one history record as a row under the headings, in the column order of
+        /// BuildFftHistoryDataTable. With a transducer the levels go through convert; otherwise
+        /// they are the dB of the stored values.
+        /// </summary>
+        private void WriteFftRowViaSAX(OpenXmlWriter writer, MeasureFft fft, Func<float, float> convert, int recordNum, FftLevel level, bool convAudio)
+        {
+            int rowIndex = _fftHistorySaxBeginRow + recordNum;
+            int col = 1;
+            writer.WriteStartElement(new DocumentFormat.OpenXml.Spreadsheet.Row(), new List<OpenXmlAttribute> { new OpenXmlAttribute("r", null, rowIndex.ToString()) });
+
+            void WriteCell(object value)
+            {
+                bool isNumber = value is int || value is float;
+                var attrs = new List<OpenXmlAttribute>
+                {
+                    new OpenXmlAttribute("r", null, ColumnIndexToColumnLetter(col++) + rowIndex),
+                    new OpenXmlAttribute("t", null, isNumber ? "n" : "str")
+                };
+                writer.WriteStartElement(new DocumentFormat.OpenXml.Spreadsheet.Cell(), attrs);
+                writer.WriteElement(new DocumentFormat.OpenXml.Spreadsheet.CellValue(isNumber ? Convert.ToString(value, CultureInfo.InvariantCulture) : value.ToString()));
+                writer.WriteEndElement();
+            }
+
+            Func<float, float> levelOf = v => convAudio ? convert(v) : SlmConvert.ToDecibels(v, true);
+            DateTime date = LDConstants.Epoch.AddSeconds(fft.StartTimeSeconds);
+            WriteCell(recordNum + 1);
+            WriteCell(date.ToString("d"));
+            WriteCell(date.ToString("T"));
+            WriteCell(TimeSpan.FromSeconds(fft.Duration).ToString(@"hh\:mm\:ss"));
+            WriteCell(fft.OverloadCount);
+            WriteCell(TimeSpan.FromSeconds(fft.OverloadDuration).ToString(@"hh\:mm\:ss"));
+            WriteCell(fft.FftCount);
+            WriteCell(levelOf(FftLevel.Avg == level ? fft.GetLeq(VsqConvert.None) : fft.GetLpeak(VsqConvert.None)));
+            WriteCell(string.Empty); //space between statistics and spectrum
+
+            UInt32 freqBins = this.Record.GetFftArraySize();
+            for (int i = 0; i < freqBins; i++)
+            {
+                WriteCell(levelOf(fft.GetData(level, i, VsqConvert.None)));
+            }
+            writer.WriteEndElement();
+        }
+
+        /// <summary>
         /// Converts a 1-based column index to spreadsheet letters, for example 1 → A, 26 → Z, 27 →
         /// AA. Zero or a negative index returns an empty string.
         /// </summary>

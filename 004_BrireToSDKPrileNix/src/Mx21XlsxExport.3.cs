@@ -60,7 +60,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 				var cMin = 3;
 				var rMax = rowsForThisSheet + 1;
 				var cMax = dt.LastColumn().ColumnNumber();
-				MarkRowAsSectionHeader(ws, rMin: 1, rMax: 1, cMax: cMax);
+				MarkRowAsSectionHeader(ws, 1, 1, cMax);
 				ws.Row(1).Style.NumberFormat.Format = "General";
 				ws.Row(1).Style.Font.Bold = true;
 				ws.Row(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
@@ -313,7 +313,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 				s = "SIL";
 				var ad = (int)Record.Rooms.Nc.Sil;
 				var fm = LDCore.GetExcelFormatString(FormatType.F0);
-				AddSummaryRow(ws, r, c, s, ad, fm: fm);
+				AddSummaryRow(ws, r, c, s, ad, cellFormat: fm);
 				r++;
 				r++;
 			}
@@ -339,7 +339,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 				// method picks them up.
 				var asf = Record.Rooms.Rc.Lmf < LDConstants.InvalidVal ? LDConstants.InvalidVal : Record.Rooms.Rc.Lmf;
 				var fm = LDCore.GetExcelFormatString(FormatType.OPTIONAL_DECIMAL);
-				AddSummaryRow(ws, r, c, s, asf, fm: fm);
+				AddSummaryRow(ws, r, c, s, asf, cellFormat: fm);
 				r++;
 				r++;
 			}

@@ -39,7 +39,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             r++;
 
             name = Resources.GIDS_preCalibration;
-            AddSummaryRow(ws, r, c, name);
+            AddSummaryRow(ws, r, c, name, val: null);
             r++;
             name = indent + Resources.GIDS_dateTime;
             // A date of zero or less means no pre-calibration event, so "---" is shown.
@@ -56,7 +56,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             r++;
             name = indent + Resources.GIDS_meterSensitivity;
             rv = Record.PreCal.sensitivity;
-            float rv2 = PrimativeExtensions.SensitivityDbToMv(rv);
+            float rv2 = rv.SensitivityDbToMv();
             // Sensitivity values are blanked based on the calibration date, not on their own
             // value.
             value = Record.PreCal.date <= 0 ? "---" : Record.FormatValue(rv, LDConstants.TwoDecimals) ?? "";
@@ -69,7 +69,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             r++;
 
             name = Resources.GIDS_postCalibration;
-            AddSummaryRow(ws, r, c, name);
+            AddSummaryRow(ws, r, c, name, val: null);
             r++;
             name = indent + Resources.GIDS_dateTime;
             value = (Record.PostCal.date <= 0) ? "---" : TaldeFen.GetFormattedDateTime(this.Record.PostCal.date) ?? "";
@@ -84,7 +84,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             r++;
             name = indent + Resources.GIDS_meterSensitivity;
             rv = Record.PostCal.sensitivity;
-            float postRv2 = PrimativeExtensions.SensitivityDbToMv(rv);
+            float postRv2 = rv.SensitivityDbToMv();
             value = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(rv, LDConstants.TwoDecimals) ?? "";
             value2 = Record.PostCal.date <= 0 ? "---" : Record.FormatValue(postRv2, LDConstants.TwoDecimals) ?? "";
             units = "dB re 1V/Pa";

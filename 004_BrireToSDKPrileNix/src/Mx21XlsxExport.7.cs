@@ -71,20 +71,18 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             // Column values. BuildTimeHistoryDataRecord writes each value to row[m.Column].
             foreach (var m in metricMeta.OrderBy(m => m.Column))
             {
-                bool isFullBins = m.Id == MetricId.OctaveBins1 || m.Id == MetricId.OctaveBins2 ||
-                                  m.Id == MetricId.OctaveBins3;
-                bool isThirdBins = m.Id == MetricId.ThirdOctaveBins1 || m.Id == MetricId.ThirdOctaveBins2 ||
-                                   m.Id == MetricId.ThirdOctaveBins3;
+                bool isFullBins = m.Id == MetricId.FullOba || m.Id == MetricId.FullObaMin ||
+                                  m.Id == MetricId.FullObaMax;
+                bool isThirdBins = m.Id == MetricId.ThirdOba || m.Id == MetricId.ThirdObaMin ||
+                                   m.Id == MetricId.ThirdObaMax;
                 string metricName = m.Header;
 
                 // The label comes from the running band counter before it is incremented. The
                 // first octave column in a group therefore gets band index 0.
                 string thirdOctaveFreq = isFullBins
-                    ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, numFullBins,
-                        suppressCClimbFrequencyPrefix: true)
+                    ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, numFullBins)
                     : isThirdBins
-                        ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, numThirdBins,
-                            suppressCClimbFrequencyPrefix: true)
+                        ? SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, numThirdBins)
                         : string.Empty;
 
                 if (!string.IsNullOrEmpty(thirdOctaveFreq))
@@ -94,29 +92,29 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                     string fmt = "L{0}{1}";
                     switch (m.Id)
                     {
-                        case MetricId.OctaveBins3:
+                        case MetricId.FullObaMax:
                             var maxHold = SlmLegacy.MakeLWeightDetectorString(weighting, time, "max", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/1", maxHold, thirdOctaveFreq);
                             break;
-                        case MetricId.OctaveBins2:
+                        case MetricId.FullObaMin:
                             var minHold = SlmLegacy.MakeLWeightDetectorString(weighting, time, "min", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/1", minHold, thirdOctaveFreq);
                             break;
-                        case MetricId.OctaveBins1:
+                        case MetricId.FullOba:
                             // Passing -1 as the time weighting means the eq label carries no
                             // time-weighting part, unlike the max and min labels.
                             var eq = SlmLegacy.MakeLWeightDetectorString(weighting, -1, "eq", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/1", eq, thirdOctaveFreq);
                             break;
-                        case MetricId.ThirdOctaveBins3:
+                        case MetricId.ThirdObaMax:
                             var maxHoldThird = SlmLegacy.MakeLWeightDetectorString(weighting, time, "max", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/3", maxHoldThird, thirdOctaveFreq);
                             break;
-                        case MetricId.ThirdOctaveBins2:
+                        case MetricId.ThirdObaMin:
                             var minHoldThird = SlmLegacy.MakeLWeightDetectorString(weighting, time, "min", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/3", minHoldThird, thirdOctaveFreq);
                             break;
-                        case MetricId.ThirdOctaveBins1:
+                        case MetricId.ThirdOba:
                             var eqThird = SlmLegacy.MakeLWeightDetectorString(weighting, -1, "eq", fmt);
                             metricName = string.Format("{0} {1} {2}", "1/3", eqThird, thirdOctaveFreq);
                             break;
@@ -127,11 +125,11 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
                 switch (m.Id)
                 {
-                    case MetricId.TMSTest:
+                    case MetricId.Tms:
                         TmsColumn = data.Columns.Count;
                         NoDecimalFormatColumn.Add(TmsColumn);
                         break;
-                    case MetricId.OverloadMask:
+                    case MetricId.Overload:
                         OverloadColumn = data.Columns.Count;
                         NoDecimalFormatColumn.Add(OverloadColumn);
                         break;

@@ -40,7 +40,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         notesUtility, options, record)
     {
         _logProvider = logProvider;
-        _log = _logProvider?.GetLog(LogType.Export);
+        _log = _logProvider?.GetLog(LogType.FileProcessing);
     }
 
     #endregion

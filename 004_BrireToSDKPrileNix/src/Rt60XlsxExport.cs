@@ -949,7 +949,7 @@ namespace BrireTo.SDK.PrileNix
             DataTable memDataTable= new DataTable();
 
             // Add as many columns as desired
-            string value1 = SlmRecord.GetRT60ColumnName(Rt60RecType.NONE, true, false);
+            string value1 = ((SlmRecord)Record).GetRT60ColumnName(Rt60RecType.NONE, true, false);
             memDataTable.Columns.Add(value1, typeof(string));
 
             // FreqCol is the 1-based column of the band label, recorded while the table is built
@@ -990,7 +990,7 @@ namespace BrireTo.SDK.PrileNix
             // CreateDetailSheet bolds that column.
             ExcludeCol = memDataTable.Columns.Count;
 
-            value1 = SlmRecord.GetRT60ColumnName(Rt60RecType.NONE, true, false);
+            value1 = ((SlmRecord)Record).GetRT60ColumnName(Rt60RecType.NONE, true, false);
             memDataTable.Columns.Add(value1, typeof(string));
 
             FreqCol = memDataTable.Columns.Count;
@@ -1015,7 +1015,7 @@ namespace BrireTo.SDK.PrileNix
                 recId = Rt60SumColumns.colOrder[i].id;
                 if (Rt60RecType.NONE != recId)
                 {
-                    val = SlmRecord.GetRT60ColumnName(recId, true, true);
+                    val = ((SlmRecord)Record).GetRT60ColumnName(recId, true, true);
                     dt.Columns.Add(val, typeof(float));
                     fc = new LDConditionalFormat { Id= (int)recId, ColFirst= dt.Columns.Count, ColLast = dt.Columns.Count };
                     switch (recId)

@@ -40,7 +40,7 @@ namespace BrireTo.SDK.PrileNix
 
             eventWorksheet.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
             eventWorksheet.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Date);
-            if (_marineMammalsMethod == ProcessingType.Marine)
+            if (_marineMammalsMethod == ProcessingType.ExtractEvents)
             {
                 if (Record.MarineMammalsSummary == null)
                 {
@@ -102,7 +102,7 @@ namespace BrireTo.SDK.PrileNix
                     .Horizontal = XLAlignmentHorizontalValues.Center;
             }
 
-            if (_marineMammalsMethod == ProcessingType.Marine)
+            if (_marineMammalsMethod == ProcessingType.ExtractEvents)
             {
                 MarineMammalsEventWorksheetFormulas(eventWorksheet);
             }

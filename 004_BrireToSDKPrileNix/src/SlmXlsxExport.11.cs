@@ -357,12 +357,12 @@ namespace BrireTo.SDK.PrileNix
 			AwdVals.Clear();
 
 			IList<string[]> data = new List<string[]>();
-			IList<stTHItemInfo_t> thlist = Record.TimeHistOptions.BuildTHItemInfoList(Record);
+			IList<stTHItemInfo_t> thlist = Record.TimeHistOptions.BuildTHItemInfoList((SlmRecord)Record);
 
 			int gustCol = 0;
 			int awdCol = 0;
 
-			IEnumerable<stTHItemInfo_t> THIObaBands = thlist.Where(x => (int)x.id >= (int)KindsOfTimeHist.ObaOverallDb && (int)x.id <= (int)KindsOfTimeHist.Obat1000HzDb);
+			IEnumerable<stTHItemInfo_t> THIObaBands = thlist.Where(x => (int)x.id >= (int)THOptionId.OBALeq11 && (int)x.id <= (int)THOptionId.OBASPL13);
 			// The OBA overload column is shown only when at least one OBA band from overall
 			// through the 1000 Hz band is in the item list.
 			ShowTimeHistoryObaOverloadColumn = (THIObaBands != null) ? THIObaBands.Count() > 0 : false;

@@ -28,7 +28,7 @@ namespace BrireTo.SDK.PrileNix
 
             try
             {
-                var info = Record.TimeHistOptions.BuildTHItemInfoList(Record, true);
+                var info = Record.TimeHistOptions.BuildTHItemInfoList((SlmRecord)Record, true);
                 // Record text is built under the "en" culture while writing. The finally block
                 // puts back the culture captured here, even when an exception is thrown.
                 if (changeDefaultCulture)
@@ -228,7 +228,7 @@ namespace BrireTo.SDK.PrileNix
             // them the 1-based index of the column just added.
             NoDecimalFormatColumn.Add(dt.Columns.Count);
 
-            if ((Record.PurOptions & 0x800u) > 0 && Record.GPSControl != GPSControl.GPS_NoGPS)
+            if ((Record.PurOptions & 0x800u) > 0 && Record.GPSControl != (int)GpsMode.Off)
             {
                 name = Resources.GIDS_latitude;
                 dt.Columns.Add(name, typeof(string));

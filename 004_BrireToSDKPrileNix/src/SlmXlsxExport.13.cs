@@ -62,11 +62,11 @@ namespace BrireTo.SDK.PrileNix
                     // place of the formatted string.
                     bool valid = (interval.Latitude.deg <= 180) && (interval.Latitude.deg >= -90) &&
                                     (interval.Latitude.min >= 0) && interval.Latitude.min < 60;
-                    row[col++] = valid ? dblString : GIDS_invalidValue;
+                    row[col++] = valid ? dblString : Resources.GIDS_invalid;
                     valid = (interval.Longitude.deg <= 360) && (interval.Longitude.deg >= -180) &&
                                     (interval.Longitude.min >= 0) && interval.Longitude.min < 60;
                     dblString = (interval.Longitude.deg).ToString() + "°" + interval.Longitude.min.ToString("F3") + "'";
-                    row[col++] = valid ? dblString : GIDS_invalidValue;
+                    row[col++] = valid ? dblString : Resources.GIDS_invalid;
 
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Altitude, interval.Altitude);
                     string units = Record.GetPreferredUnits(UnitType.Altitude);

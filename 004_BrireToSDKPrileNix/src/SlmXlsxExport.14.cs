@@ -79,7 +79,7 @@ namespace BrireTo.SDK.PrileNix
 			else 
 			{
 				int weight;
-				weight = (int)FrequencyWeighting.Network0;
+				weight = (int)WeightingNdx.A;
 				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
 				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
@@ -92,7 +92,7 @@ namespace BrireTo.SDK.PrileNix
 				dt.Columns.Add(heading, typeof(float));
 				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight, false);
 
-				weight = (int)FrequencyWeighting.Network1;
+				weight = (int)WeightingNdx.C;
 				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
 				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
@@ -105,7 +105,7 @@ namespace BrireTo.SDK.PrileNix
 				dt.Columns.Add(heading, typeof(float));
 				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight, false);
 
-				weight = (int)FrequencyWeighting.Network2;
+				weight = (int)WeightingNdx.Z;
 				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
 				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
@@ -151,7 +151,7 @@ namespace BrireTo.SDK.PrileNix
 
 			if (Record.EnableExceedAudioSnapshot)
 			{
-				if (_marineMammalsMethod == ProcessingType.MarineMammals)
+				if (_marineMammalsMethod == ProcessingType.SingleStrikeEvents)
 				{
 					heading = "MM RMS";
 					dt.Columns.Add(heading, typeof(float));
@@ -342,7 +342,7 @@ namespace BrireTo.SDK.PrileNix
 			// headings.
 			if (Record?.EnableExceedAudioSnapshot ?? false)
 			{
-				if (_marineMammalsMethod == ProcessingType.MarineMammals)
+				if (_marineMammalsMethod == ProcessingType.SingleStrikeEvents)
 				{
 					// SRNumber indexes SessionLog.AudioData directly, so it must be a valid index
 					// there.

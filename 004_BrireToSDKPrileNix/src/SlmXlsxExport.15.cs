@@ -420,7 +420,7 @@ namespace BrireTo.SDK.PrileNix
                         colType = typeof(float);
                         for (int index2 = 0; index2 < LDConstants.FullOctaveBins; ++index2)
                         {
-                            name2 = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, index2, LabelFormat.LabelOriginal, true, "");
+                            name2 = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.FullOctave, index2, LabelFormat.NoHz, true, "");
                             name = $"{description} {name2}";
                             result.Columns.Add(name, colType);
                             AddObaConditionalFormat(ObaBandwidth.FullOctave,
@@ -438,7 +438,7 @@ namespace BrireTo.SDK.PrileNix
                         colType = typeof(float);
                         for (int index3 = 0; index3 < LDConstants.ThirdOctaveBins; ++index3)
                         {
-                            name2 = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, index3, LabelFormat.LabelOriginal, true, "");
+                            name2 = SlmConstants.GetObaFrequencyLabel(ObaBandwidth.ThirdOctave, index3, LabelFormat.NoHz, true, "");
                             name = $"{description} {name2}";
                             result.Columns.Add(name, colType);
                             AddObaConditionalFormat(ObaBandwidth.ThirdOctave,

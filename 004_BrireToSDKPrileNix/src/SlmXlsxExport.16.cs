@@ -205,7 +205,7 @@ namespace BrireTo.SDK.PrileNix
                         {
                             LogFileStd.WriteLog(
                                 $"BuildTimeHistoryDataRecord() Tried to access thRec.THFloatVals beyond valid range: {ovsCnt} of {maxMapIndex}",
-                                LogType.Error);
+                                LogType.GeneralLog);
                         }
                     }
                     else
@@ -214,7 +214,7 @@ namespace BrireTo.SDK.PrileNix
                     }
 
                     //add wind dirs into a list to put later on in a fixed column
-                    if (THOptionId.id_TH_THxD_MaxDir == vId)
+                    if (THOptionId.GustDir == vId)
                     {
                         thValToPut = SlmConvert.ConvertWindDirection(thValToPut, Record.WindDirection, ref strValToPut);
                         if (thValToPut <= LDConstants.InvalidVal)
@@ -224,7 +224,7 @@ namespace BrireTo.SDK.PrileNix
                         }
                         gustVals.Add(strValToPut);
                     }
-                    else if (THOptionId.id_TH_THAM_xD_Dir == vId)
+                    else if (THOptionId.AvgWindDir == vId)
                     {
                         if (valid)
                         {
@@ -249,17 +249,17 @@ namespace BrireTo.SDK.PrileNix
                         //correct the weather data
                         switch (vId)
                         {
-                            case THOptionId.id_TH_THxD_MaxDir:
+                            case THOptionId.GustDir:
                             case THOptionId.id_TH_THRH_Air:
                             case THOptionId.id_TH_THAM_Air:
                             case THOptionId.id_TH_THDP_Air:
                             case THOptionId.id_TH_THDNL_Air:
                             case THOptionId.id_TH_THT_Air:
-                            case THOptionId.id_TH_THAM_xD_Dir:
+                            case THOptionId.AvgWindDir:
                                 //nothing left to fixup
                                 break;
-                            case THOptionId.id_TH_THS_x_D:
-                            case THOptionId.id_TH_THA_x_D:
+                            case THOptionId.GustSpeed:
+                            case THOptionId.AvgWindSpeed:
                                 // Wind speed is only converted when it lies strictly between
                                 // InvalidVal and MaxValidWindSpeed; anything else is written as
                                 // InvalidVal.
@@ -334,7 +334,7 @@ namespace BrireTo.SDK.PrileNix
                     row[col] = thValToPut;
 
                     //if string repr. of wind dir requiested, then write the string not the computed value
-                    if (THOptionId.id_TH_THxD_MaxDir == vId || THOptionId.id_TH_THAM_xD_Dir == vId)
+                    if (THOptionId.GustDir == vId || THOptionId.AvgWindDir == vId)
                     {
                         if (WindDirection.Compass == Record.WindDirection)
                         {
@@ -438,49 +438,49 @@ namespace BrireTo.SDK.PrileNix
             var fi = new LDConditionalFormat { ColFirst = col, ColLast = col, fmtId = fmt };
             switch (id)
             {
-                case THOptionId.id_TH_THLXeq:
-                case THOptionId.id_TH_THLAeq:
-                case THOptionId.id_TH_THLXmax:
-                case THOptionId.id_TH_THLXmin:
-                case THOptionId.id_TH_THLASmax:
-                case THOptionId.id_TH_THLASmin:
-                case THOptionId.id_TH_THLAFmax:
-                case THOptionId.id_TH_THLAFmin:
-                case THOptionId.id_TH_THLALIeq:
-                case THOptionId.id_TH_THLALeq:
-                case THOptionId.id_TH_THLALmax:
-                case THOptionId.id_TH_THLALmin:
-                case THOptionId.id_TH_THLAIeq:
-                case THOptionId.id_TH_THLAPk:
+                case THOptionId.Leq:
+                case THOptionId.LeqA:
+                case THOptionId.Lmax:
+                case THOptionId.Lmin:
+                case THOptionId.SlowLmaxA:
+                case THOptionId.SlowLminA:
+                case THOptionId.FastLmaxA:
+                case THOptionId.FastLminA:
+                case THOptionId.ImpLmaxA:
+                case THOptionId.ImpLminA:
+                case THOptionId.ASlowSPL:
+                case THOptionId.AFastSPL:
+                case THOptionId.AImplSPL:
+                case THOptionId.PeakA:
                     // Peak metrics take their threshold from the peak table, all others from the
                     // RMS table.
-                    fi.ValOne = THOptionId.id_TH_THLAPk == id ? BroadbandUnderRangePeak[(int)Record.PeakWeightIndex] : BroadbandUnderRangeRms[(int)Record.RmsWeightIndex];
+                    fi.ValOne = THOptionId.PeakA == id ? BroadbandUnderRangePeak[(int)Record.PeakWeightIndex] : BroadbandUnderRangeRms[(int)Record.RmsWeightIndex];
                     break;
-                case THOptionId.id_TH_THLCeq:
-                case THOptionId.id_TH_THLCSmax:
-                case THOptionId.id_TH_THLCSmin:
-                case THOptionId.id_TH_THLCFmax:
-                case THOptionId.id_TH_THLCFmin:
-                case THOptionId.id_TH_THLCIeq:
-                case THOptionId.id_TH_THLCPk:
-                case THOptionId.id_TH_THLCLIeq:
-                case THOptionId.id_TH_THLCLeq:
-                case THOptionId.id_TH_THLCLmax:
-                case THOptionId.id_TH_THLCLmin:
-                    fi.ValOne = THOptionId.id_TH_THLCPk == id ? BroadbandUnderRangePeak[0] : BroadbandUnderRangeRms[0];
+                case THOptionId.LeqC:
+                case THOptionId.SlowLmaxC:
+                case THOptionId.SlowLminC:
+                case THOptionId.FastLmaxC:
+                case THOptionId.FastLminC:
+                case THOptionId.ImpLmaxC:
+                case THOptionId.ImpLminC:
+                case THOptionId.PeakC:
+                case THOptionId.CSlowSPL:
+                case THOptionId.CFastSPL:
+                case THOptionId.CImplSPL:
+                    fi.ValOne = THOptionId.PeakC == id ? BroadbandUnderRangePeak[0] : BroadbandUnderRangeRms[0];
                     break;
-                case THOptionId.id_TH_THLZeq:
-                case THOptionId.id_TH_THLZSmax:
-                case THOptionId.id_TH_THLZSmin:
-                case THOptionId.id_TH_THLZFmax:
-                case THOptionId.id_TH_THLZFmin:
-                case THOptionId.id_TH_THLZIeq:
-                case THOptionId.id_TH_THLZPk:
-                case THOptionId.id_TH_THLZLIeq:
-                case THOptionId.id_TH_THLZLeq:
-                case THOptionId.id_TH_THLZLmax:
-                case THOptionId.id_TH_THLZLmin:
-                    fi.ValOne = THOptionId.id_TH_THLZPk == id ? BroadbandUnderRangePeak[1] : BroadbandUnderRangeRms[1];
+                case THOptionId.LeqZ:
+                case THOptionId.SlowLmaxZ:
+                case THOptionId.SlowLminZ:
+                case THOptionId.FastLmaxZ:
+                case THOptionId.FastLminZ:
+                case THOptionId.ImpLmaxZ:
+                case THOptionId.ImpLminZ:
+                case THOptionId.PeakZ:
+                case THOptionId.ZSlowSPL:
+                case THOptionId.ZFastSPL:
+                case THOptionId.ZImplSPL:
+                    fi.ValOne = THOptionId.PeakZ == id ? BroadbandUnderRangePeak[1] : BroadbandUnderRangeRms[1];
                     break;
                 case THOptionId.id_TH_THLUSeq:
                 case THOptionId.id_TH_THLUSmax:

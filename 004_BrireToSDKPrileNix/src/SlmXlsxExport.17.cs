@@ -76,7 +76,7 @@ namespace BrireTo.SDK.PrileNix {
                 } else {
                   attributes.Add(new OpenXmlAttribute("t", null, "str"));
                 }
-                writer.WriteStartElement(element: new Cell(), attributes: attributes);
+                writer.WriteStartElement(new Cell(), attributes);
                 // gustCount follows the row index, so row k takes GustVals[k]. When the list is
                 // shorter, the cell is written with an empty value.
                 if ((i + 1) == GustCol && gustCount < GustVals.Count) {
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.PrileNix {
             else if (t == typeof(float) || t == typeof(decimal)) {
               attributes.Add(new OpenXmlAttribute("s", null, "0"));    //Default stype if not specified
             }
-            writer.WriteStartElement(element: new Cell(), attributes: attributes);
+            writer.WriteStartElement(new Cell(), attributes);
             writer.WriteElement(new CellValue(val));
             writer.WriteEndElement();
           }

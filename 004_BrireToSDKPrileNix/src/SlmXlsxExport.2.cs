@@ -216,7 +216,7 @@ namespace BrireTo.SDK.PrileNix
                 summaryWorksheet.Cell(++index, 1).SetValue(s);
                 // Older percentile tables, up to LegacyLnTableVersion, are read with the legacy
                 // flag set.
-                value = Record.GetLn(column, (Record.LnInfo.version <= LegacyLnTableVersion));
+                value = Record.GetLn(column, (Record.LnInfo.version <= LegacyLnTableVersion), false);
                 summaryWorksheet.Cell(index, 2).SetValue(value);
                 summaryWorksheet.Cell(index, 3).SetValue(sUnit);
                 if (column == 0)

@@ -131,7 +131,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		// GPS rows appear only when the meter was bought with GPS and GPS was not switched off.
 		// Otherwise no latitude, longitude or elevation rows are written.
-		if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (uint)GlobalPositionSystemControl.GPSC_Off)
+		if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (int)GpsMode.Off)
 		{
 			var gpsdata = false;
 
@@ -140,7 +140,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			{
 
 				//If flags >= 3, gpsdata = TRUE
-				gpsdata = Record.GPSData.flags >= (uint)GlobalPositionSystemFlags.GPSF_bits;
+				gpsdata = Record.GPSData.flags >= 3;
 			}
 			else
 			{
@@ -210,7 +210,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			if ((Record.MarineMammalsResults?.Count ?? 0) == 0)
 			{
 				// No events
-				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_noMarineMammalsEventsWereFound);
+				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_noMarineMammalsEventsWereFound, val: null);
 				// The no-events message takes five merged cells and is not bold, unlike a label.
 				ws.Range(r, c, r, c + 4).Merge().Style.Font.Bold = false;
 				r++;
@@ -248,7 +248,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				r++;
 
 				// Count
-				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, LDConstants.InvalidVal);
+				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, val: LDConstants.InvalidVal);
 				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;

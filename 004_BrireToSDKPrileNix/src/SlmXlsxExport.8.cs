@@ -314,7 +314,7 @@ namespace BrireTo.SDK.PrileNix
                     // includes the sound columns when present.
                     if ((null != Record.SessionLogNotes) && (Record.SessionLogNotes.TryGetValue((uint)row, out string noteData)))
                     {
-                        AddSummaryRow(worksheet, currRow, maxCol, noteData);
+                        AddSummaryRow(worksheet, currRow, maxCol, noteData, val: null);
                     }
                 }
             }

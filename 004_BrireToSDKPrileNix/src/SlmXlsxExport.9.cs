@@ -42,7 +42,7 @@ namespace BrireTo.SDK.PrileNix
 			IXLRange range = null;
 
 			// Initial formatting:
-			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Db1, false);
+			ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB, false);
 			ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
 			ws.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 			ws.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0, false);
@@ -188,7 +188,7 @@ namespace BrireTo.SDK.PrileNix
 
 					// Db1 is already the sheet-wide default, so only columns with another format
 					// need their own number format.
-					if (FormatType.Db1 != fmt.fmtId)
+					if (FormatType.dB != fmt.fmtId)
 					{
 						ws.Range(row, firstCol, lastRow, lastCol).Style.NumberFormat.Format
 							= LDCore.GetExcelFormatString(fmt.fmtId, false);
@@ -278,7 +278,7 @@ namespace BrireTo.SDK.PrileNix
 			ws.RangeUsed().AddConditionalFormat().WhenEqualOrLessThan(LDConstants.InvalidVal + 0.00002).Font.SetFontColor(XLColor.LightGray);
 
 			// Formatting for date and time columns:  We now need to provide formatting for GPS or if GPS is not valid.
-			if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != GpsControlModes.eGPSDisabled)
+			if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (int)GpsMode.Off)
 			{
 				ws.Column(5).Style.DateFormat.Format = PreferredDateFormat;
 				ws.Column(6).Style.DateFormat.Format = PreferredTimeFormat;
@@ -338,7 +338,7 @@ namespace BrireTo.SDK.PrileNix
 				{
 					// Set the alignment to Right.
 					ws.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-					ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.Db1, false);
+					ws.Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.dB, false);
 
 					// Initialize the counters.
 					Record.MarineMammalsSummary.MammalSelSummation = 0;
@@ -404,13 +404,13 @@ namespace BrireTo.SDK.PrileNix
 					// Marine Mammals 2 decimal place
 					foreach (int twoDec in TwoDecimalFormatColumn)  // F2
 					{
-						ws.Range(firstRow, twoDec, lastRow, twoDec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.SplCd, false);
+						ws.Range(firstRow, twoDec, lastRow, twoDec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F2, false);
 					}
 
 					// Marine Mammals 4 decimal place
 					foreach (int fourDec in FourDecimalFormatColumn)  // F4
 					{
-						ws.Range(firstRow, fourDec, lastRow, fourDec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.SplPa, false);
+						ws.Range(firstRow, fourDec, lastRow, fourDec).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F4, false);
 					}
 
 					// No fractional digits; i.e. Int rather than number format of # ##0.0

@@ -16,6 +16,7 @@ using Interface;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LorvaDex.Legacy;
 
 
 

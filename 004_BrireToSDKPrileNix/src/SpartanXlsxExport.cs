@@ -492,9 +492,9 @@ namespace BrireTo.SDK.PrileNix {
 
 				// Metric columns are stored 0-based, so 1 is added to get the sheet column. If a
 				// metric is not mapped, the result is 1, which is the record-type column.
-				var bumpColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.TMS_BUMP)?.Column ?? 0) + 1;
-				var motionColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.TMS_MOTION)?.Column ?? 0) + 1;
-				var bandColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.TMS_OVERLOADED)?.Column ?? 0) + 1;
+				var bumpColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.Bump)?.Column ?? 0) + 1;
+				var motionColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.Motion)?.Column ?? 0) + 1;
+				var bandColumn = (int)(Record.MetricMetaMapping.FirstOrDefault(x => x.Id == MetricId.Overload)?.Column ?? 0) + 1;
 				var r1 = r;
 
 				int numOffPeriods = 0;
@@ -2515,10 +2515,10 @@ namespace BrireTo.SDK.PrileNix {
 				switch (val.Id) {
 					// Column numbers are recorded after Add, so they are 1-based and match sheet
 					// column numbers.
-					case MetricId.TMS: TmsColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(TmsColumn); break;
-					case MetricId.TMS_OVERLOADED: OverloadColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(OverloadColumn); break;
-					case MetricId.TMS_BUMP: BumpColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(InvalidColumn); break;
-					case MetricId.TMS_MOTION: MotionColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(toDt.Columns.Count); break;
+					case MetricId.Tms: TmsColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(TmsColumn); break;
+					case MetricId.Overload: OverloadColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(OverloadColumn); break;
+					case MetricId.Bump: BumpColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(InvalidColumn); break;
+					case MetricId.Motion: MotionColumn = toDt.Columns.Count; NoDecimalFormatColumn.Add(toDt.Columns.Count); break;
 				}
 			}
 
@@ -2573,17 +2573,17 @@ namespace BrireTo.SDK.PrileNix {
 								row[(int)val.Column] = entry.X21MetricsList[val.MetricListIndex];
 							} else if (!val.DataType.IsNumericHash() && entry.X21SpecialList.Count > val.MetricListIndex) {
 								switch (val.Id) {
-									case MetricId.TMS_OVERLOADED:
+									case MetricId.Overload:
 										// The overload, bump and motion columns show a check mark
 										// taken from the entry flags, not the stored special
 										// value.
 										value =
 												entry.Flags.HasFlag(TimeHistoryFlags.OVERLOAD) ? "✓" : string.Empty;
 										break;
-									case MetricId.TMS_BUMP:
+									case MetricId.Bump:
 										value = entry.Flags.HasFlag(TimeHistoryFlags.BUMP) ? "✓" : string.Empty;
 										break;
-									case MetricId.TMS_MOTION:
+									case MetricId.Motion:
 										value = entry.Flags.HasFlag(TimeHistoryFlags.MOTION) ? "✓" : string.Empty;
 										break;
 									default:
@@ -2781,7 +2781,7 @@ namespace BrireTo.SDK.PrileNix {
 				if (numHistoryItems == 0 && Record.MetricMetaMapping.Count > 0)    // may be older record
 					numHistoryItems = Record.MetricMetaMapping.Count;
 
-				var motionCol = Record.MetricMetaMapping.FirstOrDefault(m => m.Id == MetricId.TMS_MOTION)?.Column;
+				var motionCol = Record.MetricMetaMapping.FirstOrDefault(m => m.Id == MetricId.Motion)?.Column;
 
 				// The streamed numbers and dates must not depend on the user's language, so the
 				// formatter runs in "en" here and the previous language is restored in the finally
