@@ -374,14 +374,14 @@ namespace BrireTo.SDK.PrileNix
             string units = string.Empty;
             float num = 0f;
 
-            AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
             label = Resources.GIDS_fileName;
             val = Record.DataFileName;
             // Merging the value cells across to the last column lets long file names show in full
             // without widening column B.
-            ws.Range(ri, ci + 1, ri, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(ri, ci + 1, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, ri, ci, label, val);
             ri++;
 
@@ -406,31 +406,31 @@ namespace BrireTo.SDK.PrileNix
             // cells can be found again after export.
             Record.UserRow = ri;
             val = Record.User;
-            ws.Range(ri, ci + 1, ri, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(ri, ci + 1, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, ri, ci, label, val);
             ri++;
 
             label = Resources.GIDS_LOCATION;
             Record.LocationRow = ri;
             val = Record.Location;
-            ws.Range(ri, ci + 1, ri, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(ri, ci + 1, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, ri, ci, label, val);
             ri++;
 
             label = Resources.GIDS_JOB_DESCRIPTION;
             Record.JobDescriptionRow = ri;
             val = Record.JobDescription;
-            ws.Range(ri, ci + 1, ri, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(ri, ci + 1, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, ri, ci, label, val);
             ri++;
 
             label = Resources.GIDS_NOTE;
             Record.NoteRow = ri;
             val = Record.GenInfoNote;
-            ws.Range(ri, ci, ri, LDConstants.SpreadsheetDefaultLastColumn).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Center).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(ri, ci, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Center).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             // The note is merged and wrapped because it can hold several lines. AdjustToContents
             // below would otherwise widen the column to the longest line.
-            ws.Range(ri, ci + 1, ri, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Alignment.WrapText = true;
+            ws.Range(ri, ci + 1, ri, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left).Alignment.WrapText = true;
             AddSummaryRow(ws, ri, ci, label, val);
             ri++;
             ri++;
@@ -463,7 +463,7 @@ namespace BrireTo.SDK.PrileNix
             #region Measurement Settings
 
             label = Resources.GIDS_fftSettings;
-            AddSectionHeadingRow(ws, ri++, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri++, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             label = Resources.GIDS_preamp;
             val = Record.PreampName;
@@ -482,7 +482,7 @@ namespace BrireTo.SDK.PrileNix
                 if (FftRunMode.FFT_RUNNING == Record.FftRunMode || FftRunMode.FFT_HISTORY == Record.FftRunMode)
                 {
                     label = Resources.GIDS_triggerSource;
-                    AddSectionHeadingRow(ws, ri++, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+                    AddSectionHeadingRow(ws, ri++, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
                     numFormat = LDCore.GetExcelFormatString(FormatType.String, false);
 
                     label = Resources.GIDS_triggerSource;
@@ -529,13 +529,13 @@ namespace BrireTo.SDK.PrileNix
             if (Record.MeasProperties.FftIntegration.data > 0)
             {
                 string readingString = Resources.GIDS_overallBroadbandData + " - " + Resources.GIDS_NotSupportedWithIntegration;
-                AddSectionHeadingRow(ws, ri, ci, readingString, LDConstants.SpreadsheetDefaultLastColumn,true);
+                AddSectionHeadingRow(ws, ri, ci, readingString, SpartanConstants.SpreadsheetDefaultLastColumn,true);
                 ri++;
             }
             else
             {
                 label = Resources.GIDS_overallBroadbandData;
-                AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
                 ri++;
 
                 label = ((Record.SysProperties.XducerEnable.data > 0) ? "RMS" : SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "eq"));
@@ -572,7 +572,7 @@ namespace BrireTo.SDK.PrileNix
             #region Overload data
 
             label = Resources.GIDS_overloadData;
-            AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
             label = Resources.GIDS_overload;
@@ -658,7 +658,7 @@ namespace BrireTo.SDK.PrileNix
             string fmt = string.Empty;
 
             string label = sheetName;
-            AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
             AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Other);
@@ -675,7 +675,7 @@ namespace BrireTo.SDK.PrileNix
 
             // dB for transducer data and A-weighted for microphone data. The same choice is made
             // in the spectra table builder, so both blocks report the same weighting.
-            var convUnits = (Record.XducerEnable) ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
+            var convUnits = (Record.XducerEnable) ? VsqConvert.VsqAsdB : VsqConvert.None;
 
             #region Overall results
 
@@ -719,7 +719,7 @@ namespace BrireTo.SDK.PrileNix
 
             // THD section writer
             string label1 = Resources.GIDS_harmonicDistortion;
-            AddSectionHeadingRow(ws, ri, 1, label1, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label1, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
             // CalculateAndInsertTHD returns the row after its last written row, so the spectra
             // heading follows directly.
@@ -727,7 +727,7 @@ namespace BrireTo.SDK.PrileNix
             ri++;
 
             label1 = Resources.GIDS_spectraData;
-            AddSectionHeadingRow(ws, ri, 1, label1, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label1, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             // Write table headings back to the sheet.
             IXLRange rng = ws.Cell(ri += 1, 1).InsertData(headingDGData);
@@ -942,7 +942,7 @@ namespace BrireTo.SDK.PrileNix
             string fmt = string.Empty;
 
             string label = origDescr;
-            AddSectionHeadingRow(ws, ri, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
             AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Other);
@@ -971,7 +971,7 @@ namespace BrireTo.SDK.PrileNix
                 label = Resources.GIDS_fftMaxSpectrum;
             }
 
-            AddSectionHeadingRow(ws, ri += 1, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri += 1, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             FftLowFreqFormat.Clear();
             DataTable dt = BuildFftHistoryDataTable(level, out var ovldCol, out var cntCol);
 
@@ -1084,7 +1084,7 @@ namespace BrireTo.SDK.PrileNix
             standard = (1 == reporttonality) ? "ISO 1996-2" : "ISO/PAS 20065";
             label = Resources.GIDS_fftTonality + "  –  " + standard;
 
-            AddSectionHeadingRow(ws, ri += 1, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ri += 1, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
             ri++;
 
             AddFftSumarySection(ws, ref ri, ci, FftExportSheet.Tonality);
@@ -1108,7 +1108,7 @@ namespace BrireTo.SDK.PrileNix
             int tonesColOffset = (1 == reporttonality) ? 0 : 4;
 
             label = $"{Resources.GIDS_toneData}";
-            AddSectionHeadingRow(ws, ri += 1, 1, label, LDConstants.SpreadsheetDefaultLastColumn + tonesColOffset);
+            AddSectionHeadingRow(ws, ri += 1, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn + tonesColOffset);
             ri++;
 
             int legendRow = ri;
@@ -1675,7 +1675,7 @@ namespace BrireTo.SDK.PrileNix
             }
 
             double resolution = Record.GetFftResolution();
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
+            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.None;
             int formatScalar = (Record.UserProperties.FftHorizontalUnits.data == 1) ? 60 : 1;
             // Starting at float.MinValue guarantees the first bin is taken. An empty spectrum
             // leaves both peaks at index 0 and frequency 0.
@@ -1837,7 +1837,7 @@ namespace BrireTo.SDK.PrileNix
             row[col++] = TimeSpan.FromSeconds(fft.OverloadDuration);
             row[col++] = fft.FftCount;
 
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.AWeighted;
+            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.None;
             float value = (FftLevel.Avg == level) ? fft.GetLeq(convert) : fft.GetLpeak(convert);
             value = Record.SysProperties.XducerEnable.data > 0 ? ConvFunc(value) : value;
             row[col++] = value;

@@ -165,7 +165,7 @@ namespace BrireTo.SDK.PrileNix
             string numFormat = string.Empty;
 
             col1 = "HVM " + Resources.GIDS_generalInformation;
-            AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + LDConstants.SpreadsheetDefaultLastColumn, false);
+            AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + SpartanConstants.SpreadsheetDefaultLastColumn, false);
             ++row;
             if (Record.DeviceType == HvmType.HVM100)
             {
@@ -288,7 +288,7 @@ namespace BrireTo.SDK.PrileNix
             string col4 = string.Empty;
             ++row;
             col1 = Resources.GIDS_setup;
-            AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + LDConstants.SpreadsheetDefaultLastColumn, false);
+            AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + SpartanConstants.SpreadsheetDefaultLastColumn, false);
             ++row;
             col1 = Resources.GIDS_operatingMode;
             col2 = Record.Mode.ToString();
@@ -300,7 +300,7 @@ namespace BrireTo.SDK.PrileNix
             ++row;
             if (Record.DeviceType == HvmType.HVM100)
             {
-                if ((Record.Mode == OperatingMode.Regular) || (Record.Mode == OperatingMode.OBA))
+                if ((Record.Mode == OperatingMode.Vibration) || (Record.Mode == OperatingMode.VDV))
                 {
                     col1 = Resources.GIDS_exposureReference;
                     col2 = GetHvmExpReferenceString(Record.ExposureReference);
@@ -314,7 +314,7 @@ namespace BrireTo.SDK.PrileNix
             }
             else if (Record.DeviceType == HvmType.HVM200)
             {
-                if ((Record.Mode == OperatingMode.Regular) || (Record.Mode == OperatingMode.OBA))
+                if ((Record.Mode == OperatingMode.Vibration) || (Record.Mode == OperatingMode.VDV))
                 {
                     col1 = Resources.GIDS_exposureLimit;
                     col2 = Record.ExposureLimit.FromMps2(Record).ToString("F2");
@@ -425,7 +425,7 @@ namespace BrireTo.SDK.PrileNix
             AddSummaryRow(ws, row, firstCol, col1, col2, col3, col4);
             ws.Range(row, 2, row, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             ++row;
-            if (Record.Mode == OperatingMode.OBA && Record.Integration == IntMethod.Combined_Metrics)
+            if (Record.Mode == OperatingMode.VDV && Record.Integration == IntMethod.Combined_Metrics)
             {
                 col1 = Resources.GIDS_kFactors;
                 col2 = Record.Sum_X.ToString("0.0000");
@@ -475,7 +475,7 @@ namespace BrireTo.SDK.PrileNix
                     ++row;
 
                     col1 = Resources.GIDS_calibrationCheckData;
-                    AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + LDConstants.SpreadsheetDefaultLastColumn, false);
+                    AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + SpartanConstants.SpreadsheetDefaultLastColumn, false);
                     ++row;
                     AddSummaryRow(ws, row, firstCol, "", Resources.GIDS_date, Resources.GIDS_time, Resources.GIDS_reference, "x RMS", "y RMS", "z RMS", Resources.GIDS_units);
                     AddSubSectionHeadingRow(ws, row, 2, Resources.GIDS_date, 8);
@@ -571,7 +571,7 @@ namespace BrireTo.SDK.PrileNix
             {
                 ++row;
                 col1 = Resources.GIDS_OVERALL_DATA;
-                AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + LDConstants.SpreadsheetDefaultLastColumn, false);
+                AddSectionHeadingRow(ws, row, firstCol, col1, firstCol + SpartanConstants.SpreadsheetDefaultLastColumn, false);
                 // OvFirstRow through OvLastRow bracket the overall-data block, for later lookups.
                 Record.OvFirstRow = row;
                 ++row;
@@ -734,7 +734,7 @@ namespace BrireTo.SDK.PrileNix
                 ++row;
                 startSummaryDataRow = row;
 
-                if (Record.Mode == OperatingMode.Regular)
+                if (Record.Mode == OperatingMode.Vibration)
                 {
                     col1 = "A(1)";
                     AddSummaryRow(ws, row, firstCol, col1,
@@ -830,7 +830,7 @@ namespace BrireTo.SDK.PrileNix
                     ws.Range(row, 2, row, 5).Style.NumberFormat.SetFormat("0");
                     ++row;
                 }
-                else if (Record.Mode == OperatingMode.OBA && Record.Integration == IntMethod.Combined_Metrics)
+                else if (Record.Mode == OperatingMode.VDV && Record.Integration == IntMethod.Combined_Metrics)
                 {
                     col1 = "A(8)";
                     AddSummaryRow(ws, row, firstCol, col1,
@@ -1041,7 +1041,7 @@ namespace BrireTo.SDK.PrileNix
                 {
                     // The header fill width follows the column count; OBA mode uses the wider
                     // layout with VDV columns.
-                    string fillRange = (Record.Mode == OperatingMode.OBA) ? "A1:R1" : "A1:N1";
+                    string fillRange = (Record.Mode == OperatingMode.VDV) ? "A1:R1" : "A1:N1";
                     ws.Range(fillRange).Style.Fill.SetBackgroundColor(XLColor.FromArgb(255, 41, 70, 127));
                     ws.Range(fillRange).Style.Font.FontColor = XLColor.GhostWhite;
                 }
@@ -1102,17 +1102,17 @@ namespace BrireTo.SDK.PrileNix
                 // mode.
                 string condFormat = "=ISNUMBER(SEARCH(\"{0}\",{1}))";
                 string cond2Pf = "=OR(ISNUMBER(SEARCH(\"X\",{0})),ISNUMBER(SEARCH(\"Y\",{0})),ISNUMBER(SEARCH(\"Z\",{0})))";
-                string underColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
-                string u2 = string.Format(cond2Pf, (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
-                string overColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? "P2" : "L2");
+                string underColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
+                string u2 = string.Format(cond2Pf, (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? "O2" : "K2");
+                string overColCond = string.Format(condFormat, "{0}", (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? "P2" : "L2");
                 string condition = string.Format(underColCond, "X");
-                string udr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
-                string udr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
-                string udr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
-                string udr_rms_sum = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"L{2}:L{current + 1}" : $"I{2}:I{current + 1}";
-                string otr_rms_x = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
-                string otr_rms_y = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
-                string otr_rms_z = (Record.Mode == OperatingMode.OBA && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
+                string udr_rms_x = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
+                string udr_rms_y = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
+                string udr_rms_z = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
+                string udr_rms_sum = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"L{2}:L{current + 1}" : $"I{2}:I{current + 1}";
+                string otr_rms_x = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"C{2}:C{current + 1}" : $"C{2}:C{current + 1}";
+                string otr_rms_y = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"F{2}:F{current + 1}" : $"E{2}:E{current + 1}";
+                string otr_rms_z = (Record.Mode == OperatingMode.VDV && Record.DeviceType == HvmType.HVM200) ? $"I{2}:I{current + 1}" : $"G{2}:G{current + 1}";
                 // Underrange shows the RMS cell dark red, and overload shows it light grey. The
                 // sum column is flagged on any underranged axis.
                 ws.Range(udr_rms_x).AddConditionalFormat().WhenIsTrue(condition).Fill.SetBackgroundColor(XLColor.DarkRed).Font.SetFontColor(XLColor.White).NumberFormat.SetFormat(LDCore.GetExcelFormatString(FormatType.Float0Percent, false));
@@ -1181,7 +1181,7 @@ namespace BrireTo.SDK.PrileNix
             str = "x " + Resources.GIDS_peak;
             AddColumn(dt, str, typeof(float));
 
-            bool HasVDV = (Record.Mode == OperatingMode.OBA) && (Record.DeviceType == HvmType.HVM200) && (Record.Integration == IntMethod.Combined_Metrics);
+            bool HasVDV = (Record.Mode == OperatingMode.VDV) && (Record.DeviceType == HvmType.HVM200) && (Record.Integration == IntMethod.Combined_Metrics);
             if (HasVDV)
             {
                 // vdv_x
@@ -1267,7 +1267,7 @@ namespace BrireTo.SDK.PrileNix
             // underrange flags.
             if (Record.DeviceType == HvmType.HVM200 || Record.Model.Contains("HVM2"))
             {
-                bool hasVDV = (Record.Mode == OperatingMode.OBA) && (Record.Integration == IntMethod.Combined_Metrics);
+                bool hasVDV = (Record.Mode == OperatingMode.VDV) && (Record.Integration == IntMethod.Combined_Metrics);
 
                 row[col++] = Record.HVMSampleData[index].RmsX;
                 row[col++] = Record.HVMSampleData[index].PeakX;
@@ -1931,7 +1931,7 @@ namespace BrireTo.SDK.PrileNix
 
         public override int GetHeaderColumnWidth()
         {
-            return LDConstants.SpreadsheetDefaultLastColumn;
+            return SpartanConstants.SpreadsheetDefaultLastColumn;
         }
     }
 }

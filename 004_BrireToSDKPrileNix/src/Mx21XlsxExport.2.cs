@@ -501,7 +501,7 @@ namespace BrireTo.SDK.PrileNix
 				{
 					for (int i = 0; i < LDConstants.FullOctaveBins; i++)
 					{
-						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
+						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.NoHz, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
 						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);
@@ -514,7 +514,7 @@ namespace BrireTo.SDK.PrileNix
 				{
 					for (int i = 0; i < LDConstants.ThirdOctaveBins; i++)
 					{
-						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.Excel, true, "");
+						baseHeading = SlmConstants.GetObaFrequencyLabel(band, i, LabelFormat.NoHz, true, "");
 						fullHeading = obaHeading[j] + " " + baseHeading;
 						dt.Columns.Add(fullHeading, typeof(float));
 						AddObaConditionalFormat(band, dt.Columns.Count, i, FormatType.None);

@@ -185,7 +185,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     public override int AddVirtualDosimetersSection(IXLWorksheet ws, int r, int c, string heading = "")
     {
         // An empty Options list skips the section. Only the first option's flags are checked.
-        if ( this.Record.Options.Count > 0 && ((SpartanOption) Record.Options[0]).HasFlag(SpartanOption.VirtualDosimeters))
+        if ( this.Record.Options.Count > 0 && ((SpartanOption) Record.Options[0]).HasFlag(SpartanOption.Dose))
         {
             r = base.AddVirtualDosimetersSection(ws, r, c, heading);
         }

@@ -475,7 +475,7 @@ public partial class Mx21XlsxExport:SpartanXlsxExport,IMx21XlsxExport
             r++;
                 
             // Gain is only listed for the Wav1 format.
-            if (Record.SoundRecFormat == SoundRecFormat.Wav1)
+            if (Record.SoundRecFormat == SoundRecFormat.Pcm16)
             {
                 sVal = Resources.GIDS_gain;
                 strFormattedValue = Record.MeasSettings.SoundRecGain.GetDisplayString(true) + " dB";

@@ -253,7 +253,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         }
 
 
-        if (timeHistoryMetricFlags.HasFlag(TimeHistoryMetricFlags.OaMetricFlags_Oct_20) == true)
+        if (timeHistoryMetricFlags.HasFlag(TimeHistoryMetricFlags.Oba11) == true)
         {
             for (var i = 0; i < SpartanConstants.Num821OctaveBins; i++)
             {
@@ -261,7 +261,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             }
         }
 
-        if (timeHistoryMetricFlags.HasFlag(TimeHistoryMetricFlags.OaMetricFlags_Oct_3) == true)
+        if (timeHistoryMetricFlags.HasFlag(TimeHistoryMetricFlags.Oba13) == true)
         {
             for (var i = 0; i < SpartanConstants.Num821ThirdBins; i++)
             {

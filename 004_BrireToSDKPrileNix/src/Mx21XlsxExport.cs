@@ -234,7 +234,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                 AddSheetHeaderRow(ws, r, c, sheetHeader, 12);
                 r++;
 
-                var parseErrorRow = InsertParseErrorRow(ws, ParseError.OBA_ERROR, r, "");
+                var parseErrorRow = InsertParseErrorRow(ws, ParseError.OBA, r, "");
                 // Data is written only when no parse-error row was inserted (the returned row
                 // equals r), unless the ShowOmittedData debugging option forces it.
                 if (parseErrorRow == r || _options.Get("Debugging", "ShowOmittedData", false))

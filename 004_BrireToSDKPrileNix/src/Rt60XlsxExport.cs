@@ -199,7 +199,7 @@ namespace BrireTo.SDK.PrileNix
 
             //------------------------------------------------------------------
             desc = Properties.Resources.GIDS_summary;
-            AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
             ++r;
 
             //------------------------------------------------------------------
@@ -210,7 +210,7 @@ namespace BrireTo.SDK.PrileNix
             stringval = Record.DataFileName;
 
             // Ensure that the filename has a very wide row to ensure that it is visible in the column without being truncated when there is a note.
-            ws.Range(r, c + 1, r, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(r, c + 1, r, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
 
             AddSummaryRow(ws, r, c, desc, stringval);
             ++r;
@@ -239,7 +239,7 @@ namespace BrireTo.SDK.PrileNix
             desc = Properties.Resources.GIDS_USER;
             Record.UserRow = r;
             stringval = Record.User;
-            ws.Range(r, c + 1, r, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(r, c + 1, r, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, r, c, desc, stringval);
             ++r;
 
@@ -247,7 +247,7 @@ namespace BrireTo.SDK.PrileNix
             desc = Properties.Resources.GIDS_LOCATION;
             Record.LocationRow = r;
             stringval = Record.Location;
-            ws.Range(r, c + 1, r, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(r, c + 1, r, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, r, c, desc, stringval);
             ++r;
 
@@ -255,7 +255,7 @@ namespace BrireTo.SDK.PrileNix
             desc = Properties.Resources.GIDS_JOB_DESCRIPTION;
             Record.JobDescriptionRow = r;
             stringval = Record.JobDescription;
-            ws.Range(r, c + 1, r, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(r, c + 1, r, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
             AddSummaryRow(ws, r, c, desc, stringval);
             ++r;
 
@@ -263,8 +263,8 @@ namespace BrireTo.SDK.PrileNix
             desc = Properties.Resources.GIDS_NOTE;
             Record.NoteRow = r;
             stringval = Record.GenInfoNote;
-            ws.Range(r, c, r, LDConstants.SpreadsheetDefaultLastColumn).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Center).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
-            ws.Range(r, c + 1, r, LDConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.WrapText = true;
+            ws.Range(r, c, r, SpartanConstants.SpreadsheetDefaultLastColumn).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Center).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Left);
+            ws.Range(r, c + 1, r, SpartanConstants.SpreadsheetDefaultLastColumn).Merge().Style.Alignment.WrapText = true;
             AddSummaryRow(ws, r, c, desc, stringval);
             ++r;
 
@@ -293,7 +293,7 @@ namespace BrireTo.SDK.PrileNix
             if (((Record.PurOptions & (uint)PurchasedOption.FullOctave) > 0) && Record.FullOctaveSpectra.bandWidth > 0)
             {
                 desc = Properties.Resources.GIDS_fullObaUnderRange;
-                AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
                 ++r;
                 WriteUnderRangeSpectra(ws, ObaBandwidth.FullOctave, ref r, ref c);
                 ++r;
@@ -303,7 +303,7 @@ namespace BrireTo.SDK.PrileNix
             if (((Record.PurOptions & (uint)PurchasedOption.ThirdOctave) > 0) && Record.ThirdOctaveSpectra.bandWidth > 0)
             {
                 desc = Properties.Resources.GIDS_thirdObaUnderRange;
-                AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
                 ++r;
 
                 WriteUnderRangeSpectra(ws, ObaBandwidth.ThirdOctave, ref r, ref c);
@@ -368,7 +368,7 @@ namespace BrireTo.SDK.PrileNix
 
             // Grad is determined based upon how the ensemble average was constructed.
             Rt60MeasurementGrade actualGrade = Record.GetRT60MeasurementGrade(ref numPositions, ref decaysPerPosition, ref rt60GradeSetting);
-            Rt60MeasurementGrade requestedGrade = Rt60MeasurementGrade.UNAVAILABLE;
+            Rt60MeasurementGrade requestedGrade = Rt60MeasurementGrade.Unqualified;
             
 
             int lk = Record.GetRT60GradeIndex(actualGrade);
@@ -376,11 +376,11 @@ namespace BrireTo.SDK.PrileNix
             // whatever the computed grade is.
             if (Rt60GradeSetting.CENTER_OCTAVE == rt60GradeSetting)
             {
-                lk = Record.GetRT60GradeIndex(Rt60MeasurementGrade.G_MODIFIED_4);
+                lk = Record.GetRT60GradeIndex(Rt60MeasurementGrade.Survey);
             }
 
             desc = Properties.Resources.GIDS_rt60MeasurementGrade;
-            AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_estimatedGrade);
             string valueStr = SlmConstants.IsoGrades[lk].str;
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.PrileNix
             string requString = string.Format("   {0}", Properties.Resources.GIDS_required);
 
             desc = Properties.Resources.GIDS_DetailsUsedToCalculateGrade;
-            AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             // Collect Rt60 Help cell row to be the row after the following.
             rowHelpText = r + 1;
@@ -420,9 +420,9 @@ namespace BrireTo.SDK.PrileNix
             // IsoGrades entry.
             if (Rt60Bandwidth.FullOctave == Record.Rt60Bandwidth)
             {
-                if (actualGrade >= Rt60MeasurementGrade.UNAVAILABLE)
+                if (actualGrade >= Rt60MeasurementGrade.Unqualified)
                 {
-                    requestedGrade = Rt60MeasurementGrade.G_MODIFIED_1A;
+                    requestedGrade = Rt60MeasurementGrade.Precision12x3;
                 }
 
                 lk = Record.GetRT60GradeIndex(requestedGrade);
@@ -431,9 +431,9 @@ namespace BrireTo.SDK.PrileNix
             }
             else
             {
-                if (actualGrade >= Rt60MeasurementGrade.UNAVAILABLE)
+                if (actualGrade >= Rt60MeasurementGrade.Unqualified)
                 {
-                    requestedGrade = Rt60MeasurementGrade.G_MODIFIED_1;
+                    requestedGrade = Rt60MeasurementGrade.Precision36x1;
                 }
 
                 lk = Record.GetRT60GradeIndex(requestedGrade);
@@ -515,7 +515,7 @@ namespace BrireTo.SDK.PrileNix
             //------------------------------------------------------------------
             // Add Overall settings used
             desc = Properties.Resources.GIDS_overallSettings;
-            AddSectionHeadingRow(ws, ++r, 1, desc, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, ++r, 1, desc, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             ws.Cell(++r, 1).SetValue(Properties.Resources.GIDS_triggerMethod);
             ws.Cell(r, 2).SetValue(Record.GetRT60TriggerMethodAsString());

@@ -216,7 +216,7 @@ namespace BrireTo.SDK.PrileNix
 
         public override int GetHeaderColumnWidth()
         {
-            return LDConstants.SpreadsheetDefaultLastColumn;
+            return SpartanConstants.SpreadsheetDefaultLastColumn;
         }
 
         public override DataTable BuildMeasurementHistoryDataTable()

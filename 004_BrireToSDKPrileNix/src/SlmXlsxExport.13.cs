@@ -40,7 +40,7 @@ namespace BrireTo.SDK.PrileNix
             if ((Record.PurOptions & 2048) > 0 && Record.GPSControl != 0)
             {
                 bool okAdd = false;
-                if (Record.MeterType == MeterType.LxTKit)
+                if (Record.MeterType == MeterType.LxT)
                 {
                     // The LxT kit needs a flag of at least 3. Other meters accept any non-zero
                     // flag.
@@ -215,7 +215,7 @@ namespace BrireTo.SDK.PrileNix
                 Record.WeatherOption > WeatherEnable.None)
             {
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedAvg);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
@@ -229,14 +229,14 @@ namespace BrireTo.SDK.PrileNix
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMax);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.WindSpeedMin);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Wind, dblAlt);
                 }
@@ -279,48 +279,48 @@ namespace BrireTo.SDK.PrileNix
                 gustDirCol = col;
 
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Avg);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Max);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC1Min);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Temp, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC2Avg);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Humidity, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC2Max);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Humidity, dblAlt);
                 }
 
                 row[col++] = dblAlt;
                 dblAlt = ValidateWeatherValue(interval.Weather.ADC2Min);
-                if (dblAlt > InvalidVal && Record.WeatherOption == WeatherEnable.Metric)
+                if (dblAlt > InvalidVal && Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = Record.ConvertToPreferredUnits(UnitType.Humidity, dblAlt);
                 }
 
                 row[col++] = dblAlt;
-                if (Record.WeatherOption == WeatherEnable.Metric)
+                if (Record.UnitsSystem == UnitConversion.SI)
                 {
                     dblAlt = ValidateWeatherValue(interval.Weather.ADC3Avg);
                     if (dblAlt > InvalidVal)

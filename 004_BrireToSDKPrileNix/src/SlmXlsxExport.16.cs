@@ -205,7 +205,7 @@ namespace BrireTo.SDK.PrileNix
                         {
                             LogFileStd.WriteLog(
                                 $"BuildTimeHistoryDataRecord() Tried to access thRec.THFloatVals beyond valid range: {ovsCnt} of {maxMapIndex}",
-                                LogType.GeneralLog);
+                                LogType.FileProcessing);
                         }
                     }
                     else
@@ -357,15 +357,15 @@ namespace BrireTo.SDK.PrileNix
                 }
 
                 //Valid Record Column
-                row[col++] = ((thRec.Flag & (uint)THFlag.THFlag_Invalid) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
+                row[col++] = ((thRec.Flag & (uint)TimeHistory.Overload) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
 
                 //if instrument supports 2211 then write obaOverload column
                 if (ShowTimeHistoryObaOverloadColumn)
                 {
-                    row[col++] = ((thRec.Flag & (uint)THFlag.THFlag_obaOverload) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
+                    row[col++] = ((thRec.Flag & (uint)TimeHistory.ObaOverload) > 0) ? Resources.GIDS_YES : Resources.GIDS_NO;
                 }
 
-                uint bitFlag = (uint)MarkerFlagFields.Marker1Flag;
+                uint bitFlag = (uint)TimeHistory.Marker1;
                 var sb = new StringBuilder();
                 // Marker flags occupy consecutive bits starting at Marker1Flag, one per marker
                 // name.
@@ -378,7 +378,7 @@ namespace BrireTo.SDK.PrileNix
                     bitFlag <<= 1;
                 }
 
-                bitFlag = (uint)THFlag.THFlag_Erase;
+                bitFlag = (uint)TimeHistory.BackErase;
                 if ((thRec.Flag & bitFlag) > 0)
                 {
                     sb.Append($"{Resources.GIDS_backErase};");

@@ -62,7 +62,7 @@ namespace BrireTo.SDK.PrileNix
             {
                 s = Resources.GIDS_doseSettings;
 
-                AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpartanConstants.SpreadsheetDefaultLastColumn);
 
                 summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_doseName);
                 colStats = 2; // column B
@@ -126,7 +126,7 @@ namespace BrireTo.SDK.PrileNix
                 index++;
 
                 s = Resources.GIDS_results;
-                AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpartanConstants.SpreadsheetDefaultLastColumn);
 
                 sUnit = "%";
 
@@ -194,7 +194,7 @@ namespace BrireTo.SDK.PrileNix
             // statistics section header
             sUnit = "dB";
             s = Resources.GIDS_LnPercentiles;
-            AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpartanConstants.SpreadsheetDefaultLastColumn);
 
             // Column C gets three decimals for the heading row and the NumLns rows below it. Those
             // cells only hold the unit text, so the format does not change how they look.
@@ -239,7 +239,7 @@ namespace BrireTo.SDK.PrileNix
                 if (Record.WeatherOption > WeatherEnable.None)
                 {
                     s = Resources.GIDS_weather;
-                    AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpreadsheetDefaultLastColumn);
+                    AddSectionHeadingRow(summaryWorksheet, ++index, 1, s, SpartanConstants.SpreadsheetDefaultLastColumn);
 
                     sUnit = Record.GetPreferredUnits(UnitType.Wind);
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_avgWindSpeed);
@@ -251,28 +251,29 @@ namespace BrireTo.SDK.PrileNix
                     // Conversion is skipped for invalid readings so that the invalid marker
                     // survives unchanged. A converted marker would no longer be at or below the
                     // grey-out threshold applied later.
-                    if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
+                    if (value > InvalidVal && Record.UnitsSystem == UnitConversion.English)
                         value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_gustSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMax);
-                    if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
+                    if (value > InvalidVal && Record.UnitsSystem == UnitConversion.English)
                         value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_minWindSpeed);
                     value = ValidateWeatherValue(Record.Weather.WindSpeedMin);
-                    if (value > InvalidVal && Record.WeatherOption == WeatherEnable.English)
+                    if (value > InvalidVal && Record.UnitsSystem == UnitConversion.English)
                         value = Record.ConvertToPreferredUnits(UnitType.Wind, value);
                     summaryWorksheet.Cell(index, 2).SetValue(value);
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     temp = $"{Resources.GIDS_gustDir} ({SlmConstants.WindDirUnits[(int)Record.WindDirection]})";
                     summaryWorksheet.Cell(++index, 1).SetValue(temp);
-                    value = SlmConvert.ConvertWindDirection(Record.Weather.WindDirMax, Record.WindDirection, ref temp, ref sUnit);
+                    value = SlmConvert.ConvertWindDirection(Record.Weather.WindDirMax, Record.WindDirection, ref temp);
+                    sUnit = SlmConstants.WindDirUnits[(int)Record.WindDirection];
                     // When the average wind speed was invalid, the direction is replaced by the
                     // invalid marker formatted to one decimal. The TryParse below then turns that
                     // marker into a number, so the grey-out rule can catch it.
@@ -328,7 +329,7 @@ namespace BrireTo.SDK.PrileNix
                     // converted. In the other mode the channel's own description is used and the
                     // value is shown as read, although the unit column still comes from the
                     // preferred temperature units.
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_avgTemp;
                         if (value > InvalidVal)
@@ -342,7 +343,7 @@ namespace BrireTo.SDK.PrileNix
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     value = ValidateWeatherValue(Record.Weather.ADC1Max);
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_maxTemp;
                         if (value > InvalidVal)
@@ -356,7 +357,7 @@ namespace BrireTo.SDK.PrileNix
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     value = ValidateWeatherValue(Record.Weather.ADC1Min);
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_minTemp;
                         if (value > InvalidVal)
@@ -371,7 +372,7 @@ namespace BrireTo.SDK.PrileNix
 
                     sUnit = Record.GetPreferredUnits(UnitType.Humidity);
                     value = ValidateWeatherValue(Record.Weather.ADC2Avg);
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_avgHumidity;
                         if (value > InvalidVal)
@@ -385,7 +386,7 @@ namespace BrireTo.SDK.PrileNix
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     value = ValidateWeatherValue(Record.Weather.ADC2Max);
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_maxHumidity;
                         if (value > InvalidVal)
@@ -399,7 +400,7 @@ namespace BrireTo.SDK.PrileNix
                     summaryWorksheet.Cell(index, 3).SetValue(sUnit);
 
                     value = ValidateWeatherValue(Record.Weather.ADC2Min);
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         temp = Resources.GIDS_minHumidity;
                         if (value > InvalidVal)
@@ -414,7 +415,7 @@ namespace BrireTo.SDK.PrileNix
 
                     // Barometer, rain and hail rows exist only in the English weather mode. In the
                     // other mode the ADC channels carry their own descriptions instead.
-                    if (Record.WeatherOption == WeatherEnable.English)
+                    if (Record.UnitsSystem == UnitConversion.English)
                     {
                         sUnit = Record.GetPreferredUnits(UnitType.Barometer);
                         temp = Resources.GIDS_barometerAvg;
@@ -516,7 +517,7 @@ namespace BrireTo.SDK.PrileNix
                 index++;
                 index++;
                 s = Resources.GIDS_environmentalPreamplifier;
-                AddSectionHeadingRow(summaryWorksheet, index, 1, s, SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(summaryWorksheet, index, 1, s, SpartanConstants.SpreadsheetDefaultLastColumn);
 
                 // Preamp model numbers are mapped to display names. Any other model leaves temp
                 // holding whatever text it last had.

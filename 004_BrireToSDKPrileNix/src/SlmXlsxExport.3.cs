@@ -30,7 +30,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// Add section header
 		label = Strings.Properties.Resources.GIDS_summary;
 
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 
 		// Add file info
@@ -115,7 +115,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		// Measurement
 		label = Strings.Properties.Resources.GIDS_measurement;
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 		#region Measurement
 		label = Strings.Properties.Resources.GIDS_description;
@@ -136,7 +136,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 			var gpsdata = false;
 
 			// If there are any flags set, data is there
-			if (Record.MeterType == MeterType.msrType_LDL7xx)
+			if (Record.MeterType == MeterType.M730)
 			{
 
 				//If flags >= 3, gpsdata = TRUE
@@ -204,7 +204,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		{
 			label = Strings.Properties.Resources.GIDS_marineMammalProtection;
 
-			AddSectionHeadingRow(ws, r, c, label, LDConstants.SpreadsheetDefaultLastColumn);
+			AddSectionHeadingRow(ws, r, c, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 			r++;
 
 			if ((Record.MarineMammalsResults?.Count ?? 0) == 0)
@@ -305,7 +305,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// Overall Settings
 		label = Strings.Properties.Resources.GIDS_overallSettings;
 
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 
 		#region Overall Settings
@@ -362,7 +362,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		{
 			label = Strings.Properties.Resources.GIDS_obaRange;
 			var range = (ObaRange)Record.FullOctaveSpectra.range;
-			if (Record.MeterType == MeterType.msrType_LDL7xx)
+			if (Record.MeterType == MeterType.M730)
 			{
 				// The same CLOW range reads "high" on LDL7xx and "normal" on other meters, so the
 				// label depends on the meter type.

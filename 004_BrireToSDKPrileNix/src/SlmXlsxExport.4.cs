@@ -32,7 +32,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
         int weightIndex;
 
         titleString = Resources.GIDS_results;
-        AddSectionHeadingRow(ws, r, 1, titleString, SpreadsheetDefaultLastColumn);
+        AddSectionHeadingRow(ws, r, 1, titleString, SpartanConstants.SpreadsheetDefaultLastColumn);
 
         // Lwpk
         valString = "dB";

@@ -217,7 +217,7 @@ namespace BrireTo.SDK.PrileNix
             DataTable tblCalHistoryList = BuildCalHistoryDataTable();
             String sKey = Resources.GIDS_calibrationHistory;
 
-            AddSectionHeadingRow(ws, r, 1, sKey, LDConstants.SpreadsheetDefaultLastColumn);
+            AddSectionHeadingRow(ws, r, 1, sKey, SpartanConstants.SpreadsheetDefaultLastColumn);
             r++;
             // The column names of the data table become the heading row, so the headings always
             // match the data columns.
@@ -411,7 +411,7 @@ namespace BrireTo.SDK.PrileNix
                 DataTable tblCalCheckHistoryList = BuildCalCheckHistoryDataTable();
                 String sKey = Resources.GIDS_calibrationCheckHistory;
 
-                AddSectionHeadingRow(ws, r, 1, sKey, LDConstants.SpreadsheetDefaultLastColumn);
+                AddSectionHeadingRow(ws, r, 1, sKey, SpartanConstants.SpreadsheetDefaultLastColumn);
                 r++;
                 // The column names of the data table become the heading row, so the headings
                 // always match the data columns.

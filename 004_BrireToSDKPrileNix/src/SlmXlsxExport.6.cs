@@ -26,7 +26,7 @@ namespace BrireTo.SDK.PrileNix
 
                 //Section heading
                 label = Resources.GIDS_systemMetrics;
-                AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn, false);
+                AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn, false);
                 r++;
 
                 // First-level headings

@@ -1199,14 +1199,14 @@ namespace BrireTo.SDK.PrileNix.Base
         /// <param name="ndx">Broadband index in arrays.  Weightings are 0, 1-14 in A, C, Z with both peak and RMS.</param>
         /// <param name="fmt"></param>
         /// <returns></returns>
-        public virtual Task AddBroadbandConditionalFormat(int col, int ndx, FormatType fmt = FormatType.Orange)
+        public virtual Task AddBroadbandConditionalFormat(int col, int ndx, FormatType fmt = FormatType.UnderRange)
         {
             // This overload always uses the RMS under-range threshold. Call the isRms overload
             // with false to get the peak threshold.
             return AddBroadbandConditionalFormat(col, ndx, true, fmt);
         }
 
-        public virtual Task AddBroadbandConditionalFormat(int col, int ndx, bool isRms, FormatType fmt = FormatType.Orange)
+        public virtual Task AddBroadbandConditionalFormat(int col, int ndx, bool isRms, FormatType fmt = FormatType.UnderRange)
         {
             LDConditionalFormat encoding = new LDConditionalFormat
             {
@@ -1227,7 +1227,7 @@ namespace BrireTo.SDK.PrileNix.Base
         /// <param name="ndx">Oba index in arrays.  For full octave, 0-7 for 16, 32, 125, 250, 500, 1000, 2000, 4000</param>
         /// <param name="fmt"></param>
         /// <returns></returns>
-        public virtual Task AddObaConditionalFormat(ObaBandwidth band, int col, int ndx, FormatType fmt = FormatType.Orange)
+        public virtual Task AddObaConditionalFormat(ObaBandwidth band, int col, int ndx, FormatType fmt = FormatType.UnderRange)
         {
             LDConditionalFormat encoding = new LDConditionalFormat
             {
