@@ -30,7 +30,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// Add section header
 		label = Strings.Properties.Resources.GIDS_summary;
 
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 
 		// Add file info
@@ -115,7 +115,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		// Measurement
 		label = Strings.Properties.Resources.GIDS_measurement;
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 		#region Measurement
 		label = Strings.Properties.Resources.GIDS_description;
@@ -131,16 +131,16 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 
 		// GPS rows appear only when the meter was bought with GPS and GPS was not switched off.
 		// Otherwise no latitude, longitude or elevation rows are written.
-		if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (uint)GlobalPositionSystemControl.GPSC_Off)
+		if (((Record.PurOptions & (uint)PurchasedOption.Gps) > 0) && Record.GPSControl != (int)GpsMode.Off)
 		{
 			var gpsdata = false;
 
 			// If there are any flags set, data is there
-			if (Record.MeterType == MeterType.msrType_LDL7xx)
+			if (Record.MeterType == MeterType.M730)
 			{
 
 				//If flags >= 3, gpsdata = TRUE
-				gpsdata = Record.GPSData.flags >= (uint)GlobalPositionSystemFlags.GPSF_bits;
+				gpsdata = Record.GPSData.flags >= 3;
 			}
 			else
 			{
@@ -204,13 +204,13 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		{
 			label = Strings.Properties.Resources.GIDS_marineMammalProtection;
 
-			AddSectionHeadingRow(ws, r, c, label, LDConstants.SpreadsheetDefaultLastColumn);
+			AddSectionHeadingRow(ws, r, c, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 			r++;
 
 			if ((Record.MarineMammalsResults?.Count ?? 0) == 0)
 			{
 				// No events
-				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_noMarineMammalsEventsWereFound);
+				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_noMarineMammalsEventsWereFound, val: null);
 				// The no-events message takes five merged cells and is not bold, unlike a label.
 				ws.Range(r, c, r, c + 4).Merge().Style.Font.Bold = false;
 				r++;
@@ -248,7 +248,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				r++;
 
 				// Count
-				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, LDConstants.InvalidVal);
+				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_count, val: LDConstants.InvalidVal);
 				ws.Cell(r, c + 1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
@@ -305,7 +305,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		// Overall Settings
 		label = Strings.Properties.Resources.GIDS_overallSettings;
 
-		AddSectionHeadingRow(ws, r, 1, label, LDConstants.SpreadsheetDefaultLastColumn);
+		AddSectionHeadingRow(ws, r, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
 		r++;
 
 		#region Overall Settings
@@ -362,7 +362,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 		{
 			label = Strings.Properties.Resources.GIDS_obaRange;
 			var range = (ObaRange)Record.FullOctaveSpectra.range;
-			if (Record.MeterType == MeterType.msrType_LDL7xx)
+			if (Record.MeterType == MeterType.M730)
 			{
 				// The same CLOW range reads "high" on LDL7xx and "normal" on other meters, so the
 				// label depends on the meter type.
