@@ -25,7 +25,7 @@ namespace BrireTo.SelmeVex.DrasaVex
     using BrireTo.SelmeVex.DrasaVex.ViewModels;
     using BrireTo.SelmeVex.DrasaVex.Views;
     using BrireTo.SDK.LorvaDex.Interface;
-    using BrireTo.SDK.PrileNix;
+   using BrireTo.SDK.PrileNix;
     using WindowsColor = System.Windows.Media.Color;
     using System.Data;
     using System.Windows.Controls;
@@ -512,22 +512,22 @@ namespace BrireTo.SelmeVex.DrasaVex
                     _cells1 = summarySheet.Cells[firstDataRow, firstcol, lastrow, lastcol];
                     switch ((Rt60RecType)rule.Id)
                     {
-                        case Rt60RecType.TitleStatus:    // 6
-                        case Rt60RecType.ColHeading3:    // 12
+                        case Rt60RecType.BkT20:    // 6
+                        case Rt60RecType.BkT30:    // 12
                             _cells1.Borders.Weight = BorderWeight.Thin;
                             break;
-                        case Rt60RecType.BandNumbers:   // 5
-                        case Rt60RecType.DataPositionNum: // 7
-                        case Rt60RecType.TriggerSource: // 8
-                        case Rt60RecType.AttemptNum:    // 9
-                        case Rt60RecType.DecayRejections:  // 11
-                        case Rt60RecType.JqlPerPosition:  // 13
-                        case Rt60RecType.AvgBandRt60Difs:  // 14
-                        case Rt60RecType.PairSnrBandDb:  // 15
+                        case Rt60RecType.BtT20:   // 5
+                        case Rt60RecType.CoT20: // 7
+                        case Rt60RecType.CuT20: // 8
+                        case Rt60RecType.SdT20:    // 9
+                        case Rt60RecType.BtT30:  // 11
+                        case Rt60RecType.CoT30:  // 13
+                        case Rt60RecType.CuT30:  // 14
+                        case Rt60RecType.SdT30:  // 15
                             _cells1.Borders.Weight = BorderWeight.Thin;
                             break;
-                        case Rt60RecType.FreqCenters22: // 4
-                        case Rt60RecType.FreqError:  // 10
+                        case Rt60RecType.T20: // 4
+                        case Rt60RecType.T30:  // 10
                             float FIVE_MINUS_S = -99.0f;    // It is a BIG dB number that gets rounded down but at the same time it is less likely to be a valid noise floor that we would want to fail
                             // Cells between -99 dB and the noise floor in dB get conditional
                             // formatting.
@@ -542,16 +542,16 @@ namespace BrireTo.SelmeVex.DrasaVex
                 row += table.Rows.Count;
                 var Rt60Grade = 0;
                 var Rt60GradeUsed = 0;
-                var Rt60RequestedGrade = Rt60GradeSetting.eRt60GradeClass2;
+                var Rt60RequestedGrade = Rt60GradeSetting.Ok;
                 var RT60GradeActual = slmRecord.GetRT60MeasurementGrade(ref Rt60Grade, ref Rt60GradeUsed, ref Rt60RequestedGrade);
-                var RT60GradeActualMax = Rt60MeasurementGrade.eRT60Level3;
+                var RT60GradeActualMax = Rt60MeasurementGrade.Unqualified;
                 int gradeIdx = slmRecord.GetRT60GradeIndex(RT60GradeActual);
 
-                // A Class 1 request overrides the grade row to show the Level 1 shared grade,
+                // A centre-octave grade setting overrides the grade row to show the Survey grade,
                 // whatever grade was achieved.
-                if (Rt60GradeSetting.eRt60GradeClass1 == Rt60RequestedGrade)
+                if (Rt60GradeSetting.CENTER_OCTAVE == Rt60RequestedGrade)
                 {
-                    gradeIdx = slmRecord.GetRT60GradeIndex(Rt60MeasurementGrade.eRT60Level1Sh);
+                    gradeIdx = slmRecord.GetRT60GradeIndex(Rt60MeasurementGrade.Survey);
                 }
 
                 // The row steps below follow a fixed layout of labels on the summary sheet;
@@ -580,13 +580,13 @@ namespace BrireTo.SelmeVex.DrasaVex
 
                 RT60GradeActualMax = RT60GradeActual; // bump
 
-                // For levels at or above Level 3 the required band range is taken from the Level 1
+                // For an unqualified grade the required band range is taken from the precision
                 // grade, using octave or third-octave limits to match the bandwidth.
                 if (Rt60Bandwidth.FullOctave == slmRecord.Rt60Bandwidth)    // Octave
                 {
-                    if (RT60GradeActual >= Rt60MeasurementGrade.eRT60Level3)
+                    if (RT60GradeActual >= Rt60MeasurementGrade.Unqualified)
                     {
-                        RT60GradeActualMax = Rt60MeasurementGrade.eRT60Level1Oc;
+                        RT60GradeActualMax = Rt60MeasurementGrade.Precision12x3;
                     }
 
                     gradeIdx = slmRecord.GetRT60GradeIndex(RT60GradeActualMax);
@@ -595,9 +595,9 @@ namespace BrireTo.SelmeVex.DrasaVex
                 }
                 else
                 {
-                    if (RT60GradeActual >= Rt60MeasurementGrade.eRT60Level3)
+                    if (RT60GradeActual >= Rt60MeasurementGrade.Unqualified)
                     {
-                        RT60GradeActualMax = Rt60MeasurementGrade.eRT60Level1;
+                        RT60GradeActualMax = Rt60MeasurementGrade.Precision36x1;
                     }
 
                     gradeIdx = slmRecord.GetRT60GradeIndex(RT60GradeActualMax);

@@ -103,7 +103,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
                 {
                     if (devType == DeviceType.Slm)
                     {
-                        TimeHistoryOptions.BuildTHItemInfoList(this.SlmRec, true);
+                        this.SlmRec.TimeHistOptions.BuildTHItemInfoList(this.SlmRec, true);
 
                         // Calculate the number of names based on the THMngr values
                         names =

@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.DrasaVex
 							// full time history.
 							ModifiedSlmRecord.MetaRec.EditBandBlock.EditBands.Clear();
 						}
-						IList<stTHItemInfo_t> thValueArray = TimeHistoryOptions.BuildTHItemInfoList(SlmRec, true);
+						IList<stTHItemInfo_t> thValueArray = SlmRec.TimeHistOptions.BuildTHItemInfoList(SlmRec, true);
 						int numThMetrics = SlmRec.THMngr.NumFloatVals;
 
 						//build metrics lists
