@@ -318,6 +318,27 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             set => this.RaiseAndSetIfChanged(ref _isRebootComplete, value);
         }
 
+        private UpdateStatus _updateStatus;
+        public UpdateStatus UpdateStatus
+        {
+            get => _updateStatus;
+            set => this.RaiseAndSetIfChanged(ref _updateStatus, value);
+        }
+
+        private string _updateStatusText;
+        public string UpdateStatusText
+        {
+            get => _updateStatusText;
+            set => this.RaiseAndSetIfChanged(ref _updateStatusText, value);
+        }
+
+        private string _updateResultText;
+        public string UpdateResultText
+        {
+            get => _updateResultText;
+            set => this.RaiseAndSetIfChanged(ref _updateResultText, value);
+        }
+
         public bool IsAudCalMode
         {
             get => _isAudCalMode;
@@ -711,7 +732,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -719,7 +740,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -895,7 +916,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -905,13 +926,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update
@@ -940,7 +961,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -948,7 +969,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -1083,7 +1104,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -1093,13 +1114,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update
@@ -1124,7 +1145,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.TCPIP:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.BLE:
@@ -1132,7 +1153,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     case ConnectionType.USB:
                         if (IsPanelUpdateActive)
                         {
-                            await OnStopPanelUpdate().ConfigureAwait(false);
+                            await OnStopPanelUpdate().ToTask().ConfigureAwait(false);
                         }
                         break;
                     case ConnectionType.Modem:
@@ -1238,7 +1259,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.BLE:
                     break;
@@ -1248,13 +1269,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         await WaitForSecurityDisconnect().ConfigureAwait(false);
                     }
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 case ConnectionType.Modem:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
                 default:
-                    await OnStartPanelUpdate().ConfigureAwait(false);
+                    await OnStartPanelUpdate().ToTask().ConfigureAwait(false);
                     break;
             }
             #endregion Start Panel Update
