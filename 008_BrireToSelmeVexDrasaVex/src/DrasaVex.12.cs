@@ -25,7 +25,7 @@ namespace BrireTo.SelmeVex.DrasaVex
     using BrireTo.SelmeVex.DrasaVex.ViewModels;
     using BrireTo.SelmeVex.DrasaVex.Views;
     using BrireTo.SDK.LorvaDex.Interface;
-   using BrireTo.SDK.PrileNix;
+    using BrireTo.SDK.PrileNix;
     using WindowsColor = System.Windows.Media.Color;
     using System.Data;
     using System.Windows.Controls;
