@@ -746,6 +746,23 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             return returnVal;
         }
 
+        public override async Task<JsonResponse> SetRunStateAsync(RunState state)
+        {
+            // Run, pause and stop go to the model; any other state sends nothing and returns a
+            // default response.
+            switch (state)
+            {
+                case RunState.Running:
+                    return await Model.RunAsync().ConfigureAwait(false);
+                case RunState.Paused:
+                    return await Model.PauseAsync().ConfigureAwait(false);
+                case RunState.Stopped:
+                    return await Model.StopAsync().ConfigureAwait(false);
+                default:
+                    return new JsonResponse();
+            }
+        }
+
         public override async Task SetTimeProperties(uint seconds, uint microseconds)
         {
             // The RS_FRESH flag is masked off, so a freshly stopped meter still compares equal to

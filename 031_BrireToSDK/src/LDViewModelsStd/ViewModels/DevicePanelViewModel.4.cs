@@ -27,6 +27,9 @@ using BrireTo.SDK.MimeMex.Properties;
 using static BrireTo.SDK.LorvaDex.Extension.EnumExtensions;
 using static BrireTo.SDK.LorvaDex.Extension.ExceptionExtensions;
 using static BrireTo.SDK.LDDialogServiceStd.DialogService;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
+using BrireTo.SDK.LDConnectionStd.Interface;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
@@ -811,6 +814,216 @@ public partial class DevicePanelViewModel
         return MeterKeyProvider.GetMeterKey(modelOrHdrTxt, serNum);
     }
 
+    /// <summary>
+    /// The connection service starts monitoring the endpoint in the given project; once the view
+    /// model is there it is placed at index (-1 appends).
+    /// </summary>
+    public async Task InsertNewMeter(string meterName, string host, ushort port, int project = 0, int index = -1)
+    {
+        int id = await _connectionService.AddToMonitoring(host, port, null, project, false, meterName ?? string.Empty).ConfigureAwait(false);
+        if (index >= 0 && ViewModelDictionary.TryGetValue(id, out IMeterViewModel mvm))
+        {
+            var items = GetMeterCollectionById(project) ?? TabHeaderList[0].Items;
+            await InsertIntoTabHeaderList(mvm, items, index).ConfigureAwait(false);
+        }
+    }
+
+    public async Task InsertNewMeter(AddModifyConnParams addParams, int parentId = 0)
+    {
+        await _connectionService.AddToMonitoring(addParams.newHost, addParams.newPort, addParams.useSecure, parentId,
+            addParams.fixedSite, addParams.nickName ?? string.Empty).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The connection dialog opens empty; an accepted endpoint is added to the given collection's
+    /// project (the meters tab for none).
+    /// </summary>
+    public async Task AddNewTcpMeter(CollectionTabViewModel parent = null)
+    {
+        var dlg = await ModifyConnectionDialogViewModel.FactoryCreateAsync(this, Locator.Current.GetService<IDeviceInfoQueryService>()).ConfigureAwait(false);
+        dlg.IsModifying = false;
+        dlg.UseDefaultPort = true;
+        if (await InvokeCustom(dlg).ConfigureAwait(false) == true)
+        {
+            await InsertNewMeter(new AddModifyConnParams
+            {
+                newHost = dlg.Host,
+                newPort = dlg.Port,
+                useSecure = dlg.UseSecure,
+                useDefaultPort = dlg.UseDefaultPort,
+                fixedSite = dlg.FixedSite,
+                nickName = dlg.MeterName
+            }, (parent as ProjectTabViewModel)?.Id ?? 0).ConfigureAwait(false);
+        }
+        dlg.Dispose();
+    }
+
+    /// <summary>
+    /// The connection dialog opens on the meter's endpoint; an accepted change goes to the
+    /// connection service, and a fixed-site conflict the user chose to settle removes that entry.
+    /// </summary>
+    public async Task ModifyConnection(MeterViewModelBase meter)
+    {
+        if (meter == null)
+        {
+            return;
+        }
+        var entry = DeviceSource.GetEntry(meter.Id);
+        var dlg = await ModifyConnectionDialogViewModel.FactoryCreateAsync(this, Locator.Current.GetService<IDeviceInfoQueryService>()).ConfigureAwait(false);
+        dlg.IsModifying = true;
+        dlg.Id = meter.Id;
+        dlg.Type = meter.Model?.MeterType ?? MeterType.Unknown;
+        dlg.SerialNumber = meter.Model?.SerialNumber;
+        dlg.MeterName = entry?.DisplayName ?? meter.HeaderText;
+        dlg.Host = entry?.ActiveHost;
+        dlg.Port = entry?.ActivePort ?? 0;
+        dlg.UseSecure = entry?.ActiveSecure ?? false;
+        dlg.FixedSite = entry?.FixedSite ?? false;
+        if (await InvokeCustom(dlg).ConfigureAwait(false) == true)
+        {
+            if (dlg.Resolution == FixedSiteConflictResolution.RemoveOther)
+            {
+                var other = DeviceSource.GetNonFixedSite(dlg.Type, dlg.SerialNumber);
+                if (other != null && other.Id != meter.Id)
+                {
+                    await ForgetMeter(other.Id).ConfigureAwait(false);
+                }
+            }
+            else if (dlg.Resolution == FixedSiteConflictResolution.RemoveThis)
+            {
+                await ForgetMeter(meter.Id).ConfigureAwait(false);
+                dlg.Dispose();
+                return;
+            }
+            UpdateTCPSettings(meter.Id, dlg.Host, dlg.Port, dlg.UseSecure, dlg.FixedSite);
+        }
+        dlg.Dispose();
+    }
+
+    /// <summary>
+    /// The hidden meters are listed; those picked are shown again, or forgotten when the dialog's
+    /// forget option is set.
+    /// </summary>
+    public async Task DoUnhideForget()
+    {
+        var hidden = DeviceSource.GetEntries().Where(e => e.Hidden).ToList();
+        var dlg = new UnhideMeterDialogViewModel(hidden);
+        if (await InvokeCustom(dlg).ConfigureAwait(false) == true)
+        {
+            foreach (var entry in dlg.SelectedItems.ToList())
+            {
+                if (dlg.ForgetMeter)
+                {
+                    await ForgetMeter(entry.Id).ConfigureAwait(false);
+                }
+                else
+                {
+                    await UnhideMeter(entry.Id).ConfigureAwait(false);
+                }
+            }
+        }
+        dlg.Dispose();
+    }
+
+    /// <summary>
+    /// Every meter of the type is sent the credentials; the result holds each meter's answer by id.
+    /// </summary>
+    public async Task<JObject> LoginAll(JObject cred, MeterType type)
+    {
+        var result = new JObject();
+        foreach (var mvm in ViewModelDictionary.Values.Where(m => m.Model?.MeterType == type).ToList())
+        {
+            using var resp = await mvm.Model.SendLoginCredentials(cred).ConfigureAwait(false);
+            result[mvm.Id.ToString()] = resp?.Success == true ? "Success" : "Failed";
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// The meter id is the first run of digits in the message; -1 when there is none.
+    /// </summary>
+    public int GetIdFromMsg(string msg)
+    {
+        var digits = new string((msg ?? string.Empty).SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
+        return int.TryParse(digits, out int id) ? id : -1;
+    }
+
+    /// <summary>
+    /// Meters ticked in the multi-select column.
+    /// </summary>
+    private List<IMeterViewModel> GetSelectedMeters() =>
+        ViewModelDictionary.Values.Where(m => m.IsMultiSelectChecked && m.IsMultiSelectCheckVisible).ToList();
+
+    public void GetListOfSelectedMeters(List<string> listOfMeters)
+    {
+        listOfMeters.AddRange(GetSelectedMeters().Select(m => m.HeaderText));
+    }
+
+    /// <summary>
+    /// Runs job on each selected 831C but the source in the background; sendKeyAndState gets the
+    /// meter's id as key, first with its start state, then with its result. The returned object
+    /// lists the meters started.
+    /// </summary>
+    private JObject RunOnSelectedMeters(Action<string, string, bool> sendKeyAndState, IMeterViewModel source,
+        Func<M831CMeterViewModel, Task<JObject>> job)
+    {
+        var meters = GetSelectedMeters().OfType<M831CMeterViewModel>().Where(m => !ReferenceEquals(m, source)).ToList();
+        foreach (var vm in meters)
+        {
+            var key = vm.Id.ToString();
+            sendKeyAndState?.Invoke(key, new JObject { ["Meter"] = vm.HeaderText }.ToString(Newtonsoft.Json.Formatting.None), false);
+            Task.Run(async () =>
+            {
+                JObject res;
+                try
+                {
+                    res = await job(vm).ConfigureAwait(false) ?? new JObject { ["Result"] = "Failed" };
+                }
+                catch (Exception ex)
+                {
+                    res = new JObject { ["Result"] = "Failed", ["Message"] = ex.Message };
+                }
+                sendKeyAndState?.Invoke(key, res.ToString(Newtonsoft.Json.Formatting.None), true);
+            }).SafeFireAndForget();
+        }
+        return new JObject
+        {
+            ["Result"] = meters.Count > 0 ? "Success" : "Failed",
+            ["Meters"] = new JArray(meters.Select(m => m.Id))
+        };
+    }
+
+    public JObject CrudUserToSelectedMeters(Action<string, string, bool> sendKeyAndState, JObject userInfo, string cmd) =>
+        RunOnSelectedMeters(sendKeyAndState, null, vm => vm.CrudUser(userInfo, cmd));
+
+    /// <summary>
+    /// schedEn is the source meter's scheduling-enable bits; no writer for that setting is held
+    /// here, so only the database goes across.
+    /// </summary>
+    public JObject CopyDatabaseToSelectedMeters(Action<string, string, bool> sendKeyAndState, string filePath, int schedEn,
+        IMeterViewModel source) =>
+        RunOnSelectedMeters(sendKeyAndState, source, vm => vm.CopyDatabaseToMeter(filePath));
+
+    public async Task<string> PickDatabaseFileToCopy()
+    {
+        var dlg = new OpenFileDialogViewModel
+        {
+            Filter = "Database (*.lddb)|*.lddb",
+            DefaultExt = ".lddb"
+        };
+        return await InvokeFile(dlg).ConfigureAwait(false) == true
+            ? dlg.FileName ?? dlg.FilePath ?? string.Empty
+            : string.Empty;
+    }
+
+    public async Task<JObject> UploadDatabaseWithFilePick(Action<string, string, bool> sendKeyAndState)
+    {
+        var filePath = await PickDatabaseFileToCopy().ConfigureAwait(false);
+        return string.IsNullOrEmpty(filePath)
+            ? new JObject { ["Result"] = "Canceled" }
+            : CopyDatabaseToSelectedMeters(sendKeyAndState, filePath, 0, null);
+    }
+
     #endregion Meter list membership
 
     #region Updating meters
@@ -954,6 +1167,21 @@ public partial class DevicePanelViewModel
         }).ConfigureAwait(false);
         _projectList.RemoveAll(p => p.Id == project.Id);
         _projectList.WriteAsJson(ProjectSource);
+    }
+
+    /// <summary>
+    /// A new project is named after the next free number and goes under parent when it is a
+    /// project, else at the top of the projects tab; it is saved straight away.
+    /// </summary>
+    public async Task AddNewProject(CollectionTabViewModel parent = null)
+    {
+        var parentProject = parent as ProjectTabViewModel;
+        int id = (_projectList.Count == 0 ? 0 : _projectList.Max(p => p.Id)) + 1;
+        var entry = new ProjectEntry { Id = id, ParentId = parentProject?.Id ?? 0, Name = $"Project {id}" };
+        _projectList.Add(entry);
+        _projectList.WriteAsJson(ProjectSource);
+        var target = (CollectionTabViewModel)parentProject ?? TabHeaderList[1];
+        await _dispatcherHelper.CheckBeginInvokeOnUi(() => target.InsertItem(CreateProject(entry).Item2, int.MaxValue)).ConfigureAwait(false);
     }
 
     #endregion Projects

@@ -6,6 +6,7 @@ using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.TelvoTec;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using System;
@@ -176,6 +177,38 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // update, this does not close the meter tab or set the in-progress flag.
             rval = await MyModel.UpdateMeterAsync(dfuFile, fileType, updater, true);
             return rval;
+        }
+
+        public bool IsSdCardInError => MyModel?.IsSdCardInError ?? false;
+        public bool IsSdCardPresent => MyModel?.IsSdCardPresent ?? false;
+
+        SpartanRunState ISpartanMeterViewModel<ISpartanMeterModel>.RunMode
+        {
+            get => (SpartanRunState)RunMode;
+            set => RunMode = (int)value;
+        }
+
+        public Task<JObject> GetPlotMinMaxYVals() => MyModel.GetPlotMinMaxYVals();
+
+        public Task SetPlotMinMaxYVals(JObject vals) => MyModel.SetPlotMinMaxYVals(vals);
+
+        public Task<JArray> GetUnderrangeValues() => MyModel?.GetUnderrangeValues();
+
+        public Task<JArray> GetNoiseFloorValues() => MyModel?.GetNoiseFloorValues();
+
+        public Task<JArray> GetPeakOverload() => MyModel?.GetPeakOverload();
+
+        public Task<JArray> GetNumTHRecs() => MyModel?.GetNumTHRecs();
+
+        /// <summary>
+        /// The clock is checked against the PC when the "time" status arrives, so there is
+        /// nothing more to set here.
+        /// </summary>
+        public override Task SetTimeProperties(uint seconds, uint microseconds) => Task.CompletedTask;
+
+        public Task MultiSelectUpdateMeterAsync(ExtractedFiles extracted, UpdateFileType uft, CancellationToken token)
+        {
+            return RunUpdateFileAsync(extracted.SelectedFilePath, uft, token);
         }
 
         protected override void Dispose(bool disposing)

@@ -727,8 +727,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 if (IsFirmwareChecked)
                 {
                     var fromTo = await MeterVm.GetFromToVersionString(filePath);
-                    var r = await MeterVm.GetUpdateDirection(fromTo.FileVersion, fromTo.MeterVersion);
-                    FromToVersionString = fromTo.Summary;
+                    var r = await MeterVm.GetUpdateDirection(fromTo.ToVersion, fromTo.FromVersion);
+                    FromToVersionString = fromTo.FullVersion;
                     result.Update = r.Direction;
                     if (UpdateDirection.None != r.Direction)
                     {
