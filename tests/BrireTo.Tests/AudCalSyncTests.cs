@@ -104,7 +104,8 @@ public class AudCalSyncTests
             // The product's Connection takes its HTTP handler from Ioc.Default (set up as LDConnectionStdTests does).
             var opts = OptionsFileManager.GetInstance(new DataStore(Path.Combine(Path.GetTempPath(), $"acs{Guid.NewGuid():N}", "o.json")), env);
             Ioc.Default.ConfigureServices(new ServiceCollection().AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(opts))
-                .AddSingleton<IPersistenceManager>(opts).AddSingleton<ILdEnvironment>(env).BuildServiceProvider());
+                .AddSingleton<IPersistenceManager>(opts).AddSingleton<ILdEnvironment>(env)
+                .AddSingleton<IDispatcherHelper>(new BrireTo.SDK.LDConnectionStd.Services.ServiceDispatcherHelper()).BuildServiceProvider());
         }
         catch (InvalidOperationException)
         {

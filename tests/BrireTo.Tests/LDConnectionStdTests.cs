@@ -209,6 +209,7 @@ public class LDConnectionStdTests
                     .AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(options))
                     .AddSingleton<IPersistenceManager>(options)
                     .AddSingleton<ILdEnvironment>(new LdEnvironment(null, Array.Empty<string>()))
+                    .AddSingleton<IDispatcherHelper>(new ServiceDispatcherHelper())
                     .BuildServiceProvider());
             }
             catch (InvalidOperationException)

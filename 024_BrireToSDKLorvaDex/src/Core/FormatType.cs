@@ -24,5 +24,20 @@ namespace BrireTo.SDK.LorvaDex.Core
         N7,     // N8
         EXP,    // N9
         UnderRange, // fill of the under-range conditional formats
+        Engine,
+        Current,
+        String,     // text
+        FIVE_DIGITS,
+        FIVE_SIGNIFICANT_DIGITS,
+        SIGNIFICANT_DIGITS_4,
+        OPTIONAL_DECIMAL,
+        Float0Percent,
+        Short_String6,
+        eFormatTypeFloat,
+        PA,
+        Psa,
+        M2,
+        SelText,
+        TimeHistory,
     }
 }

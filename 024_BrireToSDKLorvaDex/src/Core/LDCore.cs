@@ -147,6 +147,8 @@ namespace BrireTo.SDK.LorvaDex.Core
                 case FormatType.F6: formatStr = "0.000000"; break;
                 case FormatType.N7: formatStr = "0000000"; break;
                 case FormatType.EXP: formatStr = "0.0000e+00"; break;
+                case FormatType.FIVE_DIGITS: formatStr = "00000"; localize = false; break;
+                case FormatType.String: formatStr = "@"; localize = false; break;
             }
 
             formatStr = localize ? formatStr.Replace(".", localizedFormat.NumberDecimalSeparator) : formatStr;

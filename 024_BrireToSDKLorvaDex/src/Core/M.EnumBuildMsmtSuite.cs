@@ -82,9 +82,43 @@ public enum MetricId
     Motion,
     Overload,
     /// <summary>
-    /// Always one past the last real metric; use it as a count or as an out-of-range marker.
+    /// The "data invalid" column, one past Overload; the X21 time-history metrics below follow it.
     /// </summary>
-    Invalid = Overload + 1
+    Invalid = Overload + 1,
+    InvalidMask,
+    BatteryLife,
+    USBState,
+    PrimaryIndex,
+    AWeightingSEL,
+    CWeightingSEL,
+    ZWeightingSEL,
+    AWeightingPeak,
+    CWeightingPeak,
+    ZWeightingPeak,
+    ZWeightingLpk,
+    AWeightingLAeq,
+    ZWeightingLAeq,
+    RawPeakDb,
+    Score60LPeak,
+    Score60LEq,
+    Score62PeakDb,
+    OBA25Hz,
+    OBA31Hz,
+    OBA40Hz,
+    OBA50Hz,
+    OBA63Hz,
+    OBA125Hz,
+    OBA160Hz,
+    OBA200Hz,
+    OBA250Hz,
+    OBA315Hz,
+    OBA400Hz,
+    TwentyOctaveSpl,
+    ThirdOctaveSpl,
+    Spl_1_1Oct,
+    Spl_1_3Oct,
+    Spl_821c1,
+    Spl_821c3
 }
 
 public enum ModelIndex

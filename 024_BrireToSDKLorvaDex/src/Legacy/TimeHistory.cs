@@ -85,7 +85,15 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         Wimplminusleq,
         Ln1, Ln2, Ln3, Ln4, Ln5, Ln6,
         RunningLeq, RainAccumulation, RainDuration, HailAccumulation, HailDuration,
-        CPB, LAmxN, LAmxNStopwatch
+        CPB, LAmxN, LAmxNStopwatch,
+        id_TH_THLUSeq, id_TH_THLUSmax, id_TH_THLUSmin, id_TH_THLUFmax, id_TH_THLUFmin, id_TH_THLUIeq, id_TH_THLUPk, id_TH_THLUeq, id_TH_THLULeq, id_TH_THLULmax, id_TH_THLULmin,
+        id_TH_THT_Air, id_TH_THAM_Air, id_TH_THRH_Air, id_TH_THDP_Air, id_TH_THDNL_Air,
+        id_TH_THT_xD, id_TH_THTM_xD, id_TH_THT_Air_x_D_Max, id_TH_THV_xD, id_TH_THVM_xD, id_TH_THD_Air_x_D_Max,
+        id_TH_THPL_Air_x_D, id_TH_THPL_Air_x_D_Min, id_TH_THPL_Air_x_D_Max, id_TH_THLD_Air_x_D_Max, id_TH_THVG_xD, id_TH_THND_Air_x_D_Max,
+        id_TH_THHNL_Air_x_D_Max, id_TH_THHD_Air_x_D_Max, id_TH_THNL_Air_x_D_Max,
+        id_TH_THF_lp_stat_diff,
+        THOP_SOUND_MET_SPEED_MAX_METRICS, THOP_SOUND_MET_DIREC_MAX_METRICS, THOP_SOUND_MET_DIREC_RAW_METRICS,
+        THOP_METRICS_END_TAG
     };
 
     /// <summary>

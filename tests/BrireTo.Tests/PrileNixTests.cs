@@ -131,14 +131,8 @@ public class PrileNixTests
     [Fact]
     public async Task SaveXlsx_WritesAWorkbookOrACsvByName()
     {
-        try
-        {
-            Ioc.Default.ConfigureServices(new ServiceCollection().AddSingleton<IDispatcherHelper>(new ServiceDispatcherHelper()).BuildServiceProvider());
-        }
-        catch (InvalidOperationException)
-        {
-            // Already set up by an earlier test.
-        }
+        // Ioc.Default is set once per run; the shared setup registers the dispatcher helper too.
+        BrireTo.Tests.LDConnectionStdTests.UseIoc(OptionsFileManager.GetInstance(new DataStore(Path.Combine(Path.GetTempPath(), $"pn{Guid.NewGuid():N}", "o.json")), new LdEnvironment(null, Array.Empty<string>())));
         string[][] cells = [["Name", "Value"], ["LAeq", "55.1"], ["say \"hi\"", ""]];
         var dir = Path.Combine(Path.GetTempPath(), "prilenix-" + Guid.NewGuid().ToString("N"));
         var bridge = new XlsxBridge();
