@@ -15,29 +15,12 @@ public class PrileNixTests
     // ClosedXML 0.95 sizes columns with System.Drawing, which on Linux runs on libgdiplus only with this switch.
     static PrileNixTests() => AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 
-    /// <summary>The exporters read their cell styles from a resource the program embeds; here the test hands over a plain stylesheet.</summary>
-    private sealed class StylesDataStore : DataStoreProvider, IDataStoreProvider
-    {
-        public StylesDataStore() : base(new PathProvider(Path.GetTempPath(), Path.GetTempPath())) { }
-
-        public new Stream GetResourceStream(string name)
-        {
-            var xfs = string.Concat(Enumerable.Repeat("<xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\" xfId=\"0\"/>", 30));
-            var xml = "<fonts count=\"1\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
-                + "<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
-                + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
-                + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>"
-                + $"<cellXfs count=\"30\">{xfs}</cellXfs>";
-            return new MemoryStream(Encoding.UTF8.GetBytes(xml));
-        }
-    }
-
     private static ExportManager NewManager()
     {
         var dir = Path.Combine(Path.GetTempPath(), "prilenix-" + Guid.NewGuid().ToString("N"));
         var opts = OptionsFileManager.GetInstance(new DataStore(Path.Combine(dir, "Options.json")), new LdEnvironment(null, Array.Empty<string>()));
         var logs = new LogProvider(new PathProvider(dir, dir), opts);
-        return new ExportManager(new StylesDataStore(), new MarineMammalsProtection(opts, null, logs), null, logs, opts);
+        return new ExportManager(new DataStoreProvider(new PathProvider(dir, dir)), new MarineMammalsProtection(opts, null, logs), null, logs, opts);
     }
 
     [Fact]

@@ -56,12 +56,17 @@ namespace BrireTo.SDK.LDConnectionStd.Services
 
 		public bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
-		/// <summary>A resource embedded in the program's entry assembly, matched by the end of its name.</summary>
+		/// <summary>A resource embedded in the program's entry assembly, else in a library it has loaded (the
+		/// exporters' styles ship in theirs), matched by the end of its name.</summary>
 		public Stream GetResourceStream(string name)
 		{
-			var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-			var resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r.EndsWith(name));
-			return resource == null ? null : assembly.GetManifestResourceStream(resource);
+			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Prepend(Assembly.GetEntryAssembly()).Where(a => a != null && !a.IsDynamic))
+			{
+				var resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r.EndsWith(name));
+				if (resource != null)
+					return assembly.GetManifestResourceStream(resource);
+			}
+			return null;
 		}
 	}
 }
