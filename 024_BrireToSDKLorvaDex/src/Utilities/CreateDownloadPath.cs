@@ -94,7 +94,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// <param name="oldName">The old name of the project folder.</param>
         /// <param name="newName">The new name of the project folder.</param>
         /// <returns>Tuple item 1 is bool success, item 2 message, item 3 user friendly details.</returns>
-        public static Task<(bool,string, string)> RenameProjectFolder(string oldName, string newName)
+        public static Task<(bool,string, string)> RenameProjectFolder(this string oldName, string newName)
         {
             // Create results, assume failure
             var res = new ValueTuple<bool, string, string>(false, Resources.GIDS_FAILED_TO_RENAME_FOLDER, string.Empty);

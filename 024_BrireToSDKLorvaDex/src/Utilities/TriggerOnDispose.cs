@@ -38,7 +38,7 @@ public class TriggerOnDispose<T> : IDisposable
         }
     }
 
-    void IDisposable.Dispose()
+    public void Dispose()
     {
         Dispose(disposing: true);
         GC.SuppressFinalize(this);

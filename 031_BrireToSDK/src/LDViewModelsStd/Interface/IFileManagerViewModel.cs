@@ -45,7 +45,7 @@ public interface IFileManagerViewModel
         /// <summary>
         /// forceMeterRefresh asks the meter for its list again instead of using the cache.
         /// </summary>
-        Task<JArray> Refresh(bool forceMeterRefresh);
+        Task<JArray> Refresh(bool forceMeterRefresh = false);
         Task TriggerAuto(bool refreshList = false);
         Task UpdateOrAddRecord(ILDRecord record);
         Task MoveDirectory(string oldPath, string newPath);

@@ -133,7 +133,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                         _logAutoDownload?.Write(LogLevel.DebugHigh, () => $"Dequeued file manager for auto download {manager.Target.Id}");
                         // Dequeued ids are not marked in progress here; DownloadAll takes the slot
                         // itself and requeues the meter if all slots are full.
-                        _ = DownloadAll(id, manager).SafeFireAndForget();
+                        DownloadAll(id, manager).SafeFireAndForget();
                     }
                     else
                     {
@@ -185,7 +185,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             _lastChanged[autoDownloadId] = DateTime.Now;
 
             Console.WriteLine($"Start tracking files from {autoDownloadId}");
-            _ = DownloadAll(hasFiles.Id, hasFiles.FileMgr).SafeFireAndForget();
+            DownloadAll(hasFiles.Id, hasFiles.FileMgr).SafeFireAndForget();
         }
         else
         {
@@ -216,7 +216,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             {
                 _logAutoDownload?.Write(LogLevel.Debug, () => $"Triggering DownloadAll on {fmvm.Target.Id}.");
                 Console.WriteLine("Triggering DownloadAll");
-                _ = DownloadAll(fmvm.Target.Id, fmvm).SafeFireAndForget();
+                DownloadAll(fmvm.Target.Id, fmvm).SafeFireAndForget();
             }
             else
             {
@@ -323,7 +323,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                        // files.
                                        if (meter.Model.Connection.IsConnected && !meter.IsActive)
                                        {
-                                           _ = fileManager.DownloadWithCause(file.token, false, false, DownloadCause.CachedFileListDownload).SafeFireAndForget();
+                                           fileManager.DownloadWithCause(file.token, false, false, DownloadCause.CachedFileListDownload).SafeFireAndForget();
                                        }
                                        else
                                        {

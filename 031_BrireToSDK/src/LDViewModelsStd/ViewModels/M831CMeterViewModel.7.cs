@@ -22,7 +22,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// JsonResponse, so callers never see a throw, and a null result is possible only if the
         /// upload call itself returns null.
         /// </summary>
-        private async Task<JsonResponse> UpdateFirmwareAsync(string fileName, CancellationToken token)
+        private async Task<JsonResponse> UpdateMeterFirmwareAsync(string fileName, CancellationToken token)
         {
             JsonResponse jsonResult = null;
             try

@@ -116,7 +116,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
    }
 
    /// <inheritdoc cref="I831CMeterViewModel.DoStandardUpdateWithUI"/>
-   public override async Task DoStandardUpdateWithUI()
+   public async Task DoStandardUpdateWithUI()
    {
       try
       {

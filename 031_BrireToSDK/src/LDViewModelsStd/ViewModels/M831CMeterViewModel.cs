@@ -700,7 +700,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// Expects "User" and "Pass" keys, and a missing key gives null. A null info throws. The
         /// same JObject instance is stored on the connection.
         /// </summary>
-        public override Task<JObject> UpdateUserInfo(JObject info)
+        public Task<JObject> UpdateUserInfo(JObject info)
         {
             UserInfo = info;
             UpdateUserEmail = (string)UserInfo["User"];

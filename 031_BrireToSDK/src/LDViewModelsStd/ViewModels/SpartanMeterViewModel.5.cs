@@ -748,7 +748,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-                UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
+                UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
 
                 // The chosen file is stored back so the next update offers the same file.
                 if (DevPanelVM != null && UpdateFilePath != null)
@@ -778,7 +778,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
+            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
 
             return UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token).ToObservable();
         }
@@ -808,7 +808,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath);
+            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
 
             if (DevPanelVM != null)
             {
@@ -1077,7 +1077,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return GetUpdateFilePath(basedir, extension);
         }
 
-        public override async Task<string> EvaluateUpdateSuccess(UpdateMeter updated)
+        public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
         {
             var status = string.Empty;
             var updateResult = UpdateResult.None;
@@ -1134,7 +1134,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             LDStateFlags.IsAnyMeterUpgrading = false;
             IsUpdateInProgress = false;
 
-            return status;
+            return (updateResult == UpdateResult.Success, status);
         }
 
         public string MungeDfuBleVersions(string dfuVersion, string bleVersion)

@@ -248,9 +248,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // the current RunMode must be CAL_MODE and the new value must differ.
                             // A repeated CAL_MODE reading does not save again. This must run
                             // before RunMode is overwritten, or the old mode is lost and the
-                            // change can't be seen. autoSave is false for this save.
+                            // change can't be seen.
                             if (RunMode == (int)RunModes.CAL_MODE && RunMode != (int)pair.Value)
-                                await UpdateCalHistory(autoSave: false);
+                                await UpdateCalHistory(false);
 
                             RunMode = (int)pair.Value;
                             break;

@@ -154,7 +154,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         {
             UpdateType = UpdateType.Firmware;
             UpdateCts = new System.Threading.CancellationTokenSource();
-            UpdateVm = new UpdateMeterDialogViewModel(this)
+            UpdateVm = new UpdateMeterDialogViewModel(this, _cache)
             {
                 IsModal = false,
                 IsFirmwareChecked = true,
@@ -242,7 +242,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 {
                     await UpdateMeterAsync(UpdateFilePath, uft, UpdateCts.Token);
                 }
-            }, useTaskRun: false).ToObservable();
+            }).ToObservable();
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     await UpdateMeterInDfuModeAsync(UpdateFilePath, uft, UpdateCts.Token);
                 }
               
-            }, useTaskRun: false).ToObservable();
+            }).ToObservable();
         }
 
 

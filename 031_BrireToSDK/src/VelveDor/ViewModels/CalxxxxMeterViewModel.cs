@@ -105,7 +105,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
     public override IObservable<Unit> OnFirmwareUpdate() {
       UpdateType = UpdateType.Firmware;
       UpdateCts = new CancellationTokenSource();
-      UpdateVm = new UpdateMeterDialogViewModel(this) {
+      UpdateVm = new UpdateMeterDialogViewModel(this, _cache) {
         IsModal = false,
         IsFirmwareChecked = true,
         IsOptionsChecked = false,
