@@ -1,3 +1,5 @@
+// Stand-in for the USB DFU firmware upgrader (BrireTo.SelmeVex.DFUFwUpgrader), which is not in the tree and drives
+// a device: the DFU file check is real; a download finds no DFU device and reports the update as failed.
 using System;
 using System.IO;
 using System.Text;
