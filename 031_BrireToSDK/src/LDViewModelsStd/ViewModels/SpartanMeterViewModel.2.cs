@@ -139,7 +139,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     .DisposeWith(d);
 
                 // A DFU-mode request is blocked while one is already executing.
-                this.WhenAnyValue(x => x.UpdateDfuModeCommand.IsExecuting)
+                this.WhenAnyObservable(x => x.UpdateDfuModeCommand.IsExecuting)
                     .Select(y => !y)
                     .Do(z => CanUpdateDfuMode = Observable.Return(z))
                     .Subscribe()

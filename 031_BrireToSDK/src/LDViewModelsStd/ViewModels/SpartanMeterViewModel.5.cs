@@ -330,7 +330,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                        {
                            // Only JSON responses with a body update the panel info. Other response
                            // types, errors and completion leave it unchanged.
-                           Model.PanelInfoJson = jResp.Json;
+                           Model.PanelInfoJson = jResp.Json as JObject;
                        }
                    }
                },
@@ -748,15 +748,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-                UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-                // The chosen file is stored back so the next update offers the same file.
-                if (DevPanelVM != null && UpdateFilePath != null)
+                retVal = ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
                 {
-                    DevPanelVM.LastDfuFilePath = UpdateFilePath;
-                }
+                    UpdateFilePath = path;
 
-                retVal = UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token).ToObservable();
+                    // The chosen file is stored back so the next update offers the same file.
+                    if (DevPanelVM != null && UpdateFilePath != null)
+                    {
+                        DevPanelVM.LastDfuFilePath = UpdateFilePath;
+                    }
+
+                    await UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token);
+                }).ToObservable();
             }
 
             return retVal;
@@ -778,9 +781,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-            return UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token).ToObservable();
+            return ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
+            {
+                UpdateFilePath = path;
+                await UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token);
+            }).ToObservable();
         }
 
         public IObservable<Unit> OnDfuModeUpdate()
@@ -808,14 +813,17 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-            if (DevPanelVM != null)
+            return ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
             {
-                DevPanelVM.LastDfuFilePath = UpdateFilePath;
-            }
+                UpdateFilePath = path;
 
-            return UpdateMeterInDfuModeAsync(UpdateFilePath, UpdateCts.Token).ToObservable();
+                if (DevPanelVM != null)
+                {
+                    DevPanelVM.LastDfuFilePath = UpdateFilePath;
+                }
+
+                await UpdateMeterInDfuModeAsync(UpdateFilePath, UpdateCts.Token);
+            }).ToObservable();
         }
 
         public override async Task UpdateMeterAsync(string filePath, UpdateFileType uft, CancellationToken token)

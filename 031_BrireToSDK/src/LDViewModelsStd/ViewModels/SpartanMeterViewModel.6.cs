@@ -10,6 +10,7 @@ using NodaTime;
 
 using BrireTo.SDK.LDConnectionStd;
 using BrireTo.SDK.ObviRa;
+using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Base;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -249,7 +250,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // A repeated CAL_MODE reading does not save again. This must run
                             // before RunMode is overwritten, or the old mode is lost and the
                             // change can't be seen.
-                            if (RunMode == (int)RunModes.CAL_MODE && RunMode != (int)pair.Value)
+                            if (RunMode == (int)SpartanRunState.Calibrating && RunMode != (int)pair.Value)
                                 await UpdateCalHistory(false);
 
                             RunMode = (int)pair.Value;
@@ -264,7 +265,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             // The clock is checked only while the meter is stopped and only until
                             // a resync has been issued in this session. Once _sessionTimeSet is
                             // true, later drift is ignored.
-                            if (!_sessionTimeSet && RunMode == (int)RunModes.STOPPED_MODE)
+                            if (!_sessionTimeSet && RunMode == (int)SpartanRunState.Stop)
                             {
                                 ulong zero_time = MeterTime;
                                 // This is the host's local time, in whole seconds since

@@ -2,6 +2,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.ObviRa.Utilities;
 using BrireTo.SDK.MimeMex.Properties;

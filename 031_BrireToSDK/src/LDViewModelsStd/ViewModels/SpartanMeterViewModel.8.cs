@@ -110,7 +110,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 try
                 {
                     this.UpdateMessage = Resources.GIDS_waitingForReboot;
-                    this.UpdateProgressVisibility = false;
+                    this.IsProgressBarVisible = false;
                     this.IsUpdateInProgress = true;
                     this.IsUpdatePanelVisible = true;
                     // This handler is removed after the try block on every path that reaches it,

@@ -25,7 +25,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             switch (tag)
             {
-                case TAG_DOSE1_PDOSE:
+                case "TAG_DOSE1_PDOSE":
                     // Any nonzero dose mode shows the percentage dose. Mode zero falls back to the
                     // third info block's text.
                     rval = Dose1Mode != 0
@@ -33,14 +33,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             : _infoBlock3?.Value ?? "Was Null";
                     break;
 
-                case TAG_MEAS_LEQ:
+                case "TAG_MEAS_LEQ":
                     int dose1Weight = Dose1Weight;
                     int noDetector = -1;
 
                     // Only the Leq dose mode shows a weighted level. No detector is passed (-1),
                     // so the label carries weighting alone.
-                    rval = Dose1Mode == (int)(Dose1SettingsMode.Leq)
-                            ? string.Format("{0}: {1:0.0} dB", SlmLegacy.MakeLWeightDetectorString(dose1Weight, noDetector, DISPLAY_WEIGHTING_STRING_FOR_EQ), leq)
+                    rval = Dose1Mode == (int)(DoseMode.ISO)
+                            ? string.Format("{0}: {1:0.0} dB", SlmLegacy.MakeLWeightDetectorString(dose1Weight, noDetector, "eq"), leq)
                             : _infoBlock3?.Value ?? "Was Null";
                     break;
             }
