@@ -256,6 +256,18 @@ namespace BrireTo.SDK.ObviRa.Interface
 		Task<JObject> SetClock(int sinceEpoch);
 		Task<JObject> GetCalibrationHistory(int startRecord = -1, int endRecord = -1);
 		Task<JsonResponse> UpdateBleOrOptions(string fileName, bool options = false);
+		Models.ForceDfuMode ForceDfuMethod { get; set; }
+		/// <summary>Sends the meter into USB DFU mode the ForceDfuMethod way.</summary>
+		Task<JsonResponse> GotoDfuMode();
+		/// <summary>True once a device in DFU mode has been found (waits up to 30 s).</summary>
+		Task<bool> WaitForDfuDevice();
+		/// <summary>
+		/// Writes an update file through a Spartan DFU update manager, reporting its progress;
+		/// skipEnterDfu is for a meter already in DFU mode.
+		/// </summary>
+		Task<JsonResponse> WriteDfuFile(string fileName, UpdateFileType uft, IProgress<LorvaDex.Utilities.ProgressEventArgs> progress, bool skipEnterDfu = true);
+		/// <summary>True while the run flags carry the locked bit.</summary>
+		bool IsMeterLocked { get; }
 	}
 
 	public interface ISupportInfoPanelUpdate

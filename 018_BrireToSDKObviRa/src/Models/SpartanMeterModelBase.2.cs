@@ -11,6 +11,8 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
+using BrireTo.SDK.LDConnectionStd.Utilities;
+using Splat;
 
 namespace BrireTo.SDK.ObviRa.Models
 {
@@ -321,6 +323,31 @@ namespace BrireTo.SDK.ObviRa.Models
 				updater.UpdateProgress -= OnUpdateProgress;
 			}
 		}
+
+		public ForceDfuMode ForceDfuMethod { get; set; }
+
+		public Task<JsonResponse> GotoDfuMode() => EnterDfuMode();
+
+		public async Task<bool> WaitForDfuDevice() =>
+			!string.IsNullOrEmpty(await DfuSwitchboard.SearchForDfuMeter(TimeSpan.FromSeconds(30)).ConfigureAwait(false));
+
+		public async Task<JsonResponse> WriteDfuFile(string fileName, UpdateFileType uft, IProgress<ProgressEventArgs> progress, bool skipEnterDfu = true)
+		{
+			// The update manager comes from the factory the application registers, as the view models get theirs.
+			using var updater = await Locator.Current.GetService<IUpdateManagerFactory>().GetUpdateManagerAsync(MeterType).ConfigureAwait(false);
+			EventHandler<ProgressEventArgs> report = (_, e) => progress?.Report(e);
+			updater.UpdateProgress += report;
+			try
+			{
+				return await UpdateMeterAsync(fileName, uft, updater, skipEnterDfu).ConfigureAwait(false);
+			}
+			finally
+			{
+				updater.UpdateProgress -= report;
+			}
+		}
+
+		public bool IsMeterLocked => (MeterRunFlags & (uint)SpartanRunState.Locked) != 0;
 
 		/// <summary>Firmware at or above HttpUpdateUploadAvailableVersion takes update files over HTTP.</summary>
 		public Task<bool> IsHttpUploadAvailable()

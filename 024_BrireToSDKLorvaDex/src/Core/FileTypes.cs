@@ -7,6 +7,12 @@ namespace BrireTo.SDK.LorvaDex.Core
     public static class FileTypes
     {
         /// <summary>
+        /// The kind a Spartan DFU image written over USB is sent as: the Spartan models write
+        /// BleFw files through DFU mode.
+        /// </summary>
+        public const UpdateFileType UsbDfuFile2 = UpdateFileType.BleFw;
+
+        /// <summary>
         /// Several meter models share one update file type, so the mapping is many-to-one; a model
         /// with no entry for an update kind yields Unknown from GetFileType.
         /// </summary>

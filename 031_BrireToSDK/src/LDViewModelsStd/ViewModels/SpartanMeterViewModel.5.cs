@@ -930,7 +930,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             await Task.Factory.StartNew(() =>
             {
                 IsUpdateInProgress = true;
-                UpdateMessage = $"Reading {ConnectionSerialNumber} Data...";
+                UpdateMessage = $"Reading {Model.Connection?.SerialNumber} Data...";
 
                 try
                 {
@@ -1224,6 +1224,19 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     InfoTag4 = "TAG_DOSE1_DOSE";
                     break;
             }
+        }
+    }
+
+    public static class SpartanMeterModelExtensions
+    {
+        /// <summary>
+        /// Writes an update file to the meter, entering DFU mode first for firmware, and waits
+        /// for the end. Returns an UpdateMeter for the update kind on success, null on failure.
+        /// </summary>
+        public static UpdateMeter WriteToMeter2(this ISpartanMeterModel model, string fileName, IProgress<ProgressEventArgs> progress, UpdateFileType uft)
+        {
+            using var response = model.WriteDfuFile(fileName, uft, progress, false).GetAwaiter().GetResult();
+            return response?.Success == true ? new UpdateMeter { Success = true, UpdateType = FileTypes.GetUpdateType(uft) } : null;
         }
     }
 }
