@@ -268,6 +268,8 @@ namespace BrireTo.SDK.ObviRa.Interface
 		Task<JsonResponse> WriteDfuFile(string fileName, UpdateFileType uft, IProgress<LorvaDex.Utilities.ProgressEventArgs> progress, bool skipEnterDfu = true);
 		/// <summary>True while the run flags carry the locked bit.</summary>
 		bool IsMeterLocked { get; }
+		/// <summary>The meter's serial number, name and firmware version, read now.</summary>
+		Models.MeterInformation Instrument { get; }
 	}
 
 	public interface ISupportInfoPanelUpdate

@@ -349,6 +349,8 @@ namespace BrireTo.SDK.ObviRa.Models
 
 		public bool IsMeterLocked => (MeterRunFlags & (uint)SpartanRunState.Locked) != 0;
 
+		public MeterInformation Instrument => new MeterInformation { SerialNumber = SerialNumber, Name = ModelName, InfoPanelVersion = FirmwareVersion };
+
 		/// <summary>Firmware at or above HttpUpdateUploadAvailableVersion takes update files over HTTP.</summary>
 		public Task<bool> IsHttpUploadAvailable()
 		{

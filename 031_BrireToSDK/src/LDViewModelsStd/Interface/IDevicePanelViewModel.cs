@@ -126,6 +126,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Interface
 
         string LastDfuFilePath { get; set; }
 
+        /// <summary>What the panel shows about the meter last updated.</summary>
+        DevicePanelInformation Information { get; }
+
         ILdEnvironment LDEnvironment { get; }
 
         LogType LogFile { get; set; }
@@ -382,6 +385,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Interface
         Task<bool> ShowConfirmUpdateDfuMeter(string msg);
 
         bool ShowConfirmUpdateDirection(string msg);
+
+        /// <summary>Takes the information of a meter that was updated successfully.</summary>
+        void UpdateMeterInformation(MeterInformation meter);
 
         bool ShowConfirmUpdateStopsMeter(string msg);
 

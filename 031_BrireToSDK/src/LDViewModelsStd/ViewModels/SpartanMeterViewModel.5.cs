@@ -1085,6 +1085,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return GetUpdateFilePath(basedir, extension);
         }
 
+        /// <summary>The meter as the last update reported it.</summary>
+        public MeterInformation Instrument { get; set; }
+
         public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
         {
             var status = string.Empty;
@@ -1124,7 +1127,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             string mt = Instrument.Name;
             string upFile = UpdateFilePath;
             string meterVer = Instrument.InfoPanelVersion;
-            string prevVer = DevPanelVM?.Information.Meter.MeterVersion;
+            string prevVer = DevPanelVM?.Information.Meter.InfoPanelVersion;
 
             if (updateResult == UpdateResult.Success)
             {
