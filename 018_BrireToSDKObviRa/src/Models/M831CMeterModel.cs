@@ -833,7 +833,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     case UpdateFileType.M831COptions:
                         utype = "op";
                         break;
-                    case UpdateFileType.EarthTone:
+                    case UpdateFileType.IntEtFirmware:
                         utype = "et";
                         needCrc = true;
                         break;
@@ -1053,7 +1053,7 @@ namespace BrireTo.SDK.ObviRa.Models
                         result = new JsonResponse()
                         {
                             Success = false,
-                            Error = LDError.CommunicationsError,
+                            Error = LDError.IoErrorCancelByUser,
                             ErrorMsg = $"{nameof(UpdateMeterAsync)}(): {output}"
                         };
                         // Setting CancelUpdate after an endupload cancel stops any loop still
@@ -1097,7 +1097,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 { "flags", flags },
             };
 
-            // A CRC of zero is not sent. Only the EarthTone type computes one.
+            // A CRC of zero is not sent. Only the IntEt (EarthTone) firmware computes one.
             if (crc > 0)
             {
                 queryArgs.Add("crc", crc);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
@@ -443,5 +444,100 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         }
 
         return result;
+    }
+
+    private ReactiveCommand<MessagePayload, Unit> _cancelUpdateCommand;
+    private ReactiveCommand<MessagePayload, Unit> _attemptProcessReboot;
+    private bool _panelWasActive;
+    private bool _statusWasActive;
+
+    /// <summary>
+    /// Cancels the running update: sets CancelUpdate, which the upload and unbundling loops read,
+    /// and cancels UpdateCts, whose token the update methods were given.
+    /// </summary>
+    public ReactiveCommand<MessagePayload, Unit> CancelUpdateCommand => _cancelUpdateCommand ??= ReactiveCommand.Create<MessagePayload>(_ =>
+    {
+        CancelUpdate = true;
+        UpdateCts?.Cancel();
+    });
+
+    /// <summary>
+    /// Runs the reboot-only process (DoStandardUpdateWithUI): the meter is taken offline and
+    /// awaited while it cycles power.
+    /// </summary>
+    public ReactiveCommand<MessagePayload, Unit> AttemptProcessReboot => _attemptProcessReboot ??= ReactiveCommand.CreateFromTask<MessagePayload>(_ => DoStandardUpdateWithUI());
+
+    /// <summary>
+    /// Clears the cancel flag an earlier update left set, so it does not stop the next one. A
+    /// running update keeps its flag.
+    /// </summary>
+    private Task ResetDeviceViewModel()
+    {
+        if (!IsUpdateInProgress)
+        {
+            CancelUpdate = false;
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Stops the panel and status polling, remembering which of them ran, and waits settleMs so
+    /// requests already sent can finish before the update traffic starts.
+    /// </summary>
+    private async Task StopComms(int settleMs)
+    {
+        (_panelWasActive, _statusWasActive) = (IsPanelUpdateActive, IsStatusUpdateActive);
+        OnStopPanelUpdate();
+        OnStopStatusUpdate();
+        await Task.Delay(settleMs).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Restarts the polling StopComms stopped; what was not running stays off.
+    /// </summary>
+    private Task StartComms()
+    {
+        if (_panelWasActive)
+        {
+            OnStartPanelUpdate();
+        }
+        if (_statusWasActive)
+        {
+            OnStartStatusUpdate();
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Logs in with bundle["cred"] (User and Pass). On success the connection takes
+    /// bundle["UserInfo"] as the logged-in user, which UserInfo follows.
+    /// </summary>
+    private async Task<bool> TryLogin(JObject bundle)
+    {
+        using var response = await Model.SendLoginCredentials((JObject)bundle["cred"]).ConfigureAwait(false);
+        if (response?.Success != true)
+        {
+            return false;
+        }
+        Model.Connection.LoginUserInfo = (JObject)bundle["UserInfo"];
+        return true;
+    }
+
+    /// <summary>
+    /// Copies a file between the PC and the meter unchanged: upload sends localPath to the meter
+    /// as remoteName; otherwise the meter's remoteName of the given type is written to localPath.
+    /// </summary>
+    public async Task TransferFile(bool upload, VerbatimTransferFileType type, string remoteName, string localPath)
+    {
+        if (upload)
+        {
+            using var source = File.OpenRead(localPath);
+            await Model.Connection.Upload(type, remoteName, source).ConfigureAwait(false);
+            return;
+        }
+        var query = $"/v2/sdk?func=download&type={(int)type}&filename={Uri.EscapeDataString(remoteName)}";
+        using var stream = await Model.Connection.GetStreamAsync(query, CancellationToken.None).ConfigureAwait(false);
+        using var file = File.Create(localPath);
+        await stream.CopyToAsync(file).ConfigureAwait(false);
     }
 }

@@ -240,7 +240,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                         UpdateView = UpdateProgressView.Large;
                         UpdateProgressSpeed = 9d;
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
-                        await UpdateMeterOptionsAsync(filePath, token).ConfigureAwait(false);
+                        await KeyGenOptionUpdateAsync(filePath, UpdateFileType.M831COptions, token).ConfigureAwait(false);
                     }
                 }
                 catch (ArgumentNullException)

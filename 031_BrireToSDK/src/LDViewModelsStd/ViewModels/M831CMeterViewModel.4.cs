@@ -37,7 +37,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// optional login retry, then upload. Argument failures propagate; any other exception is
         /// swallowed, and the finally block always clears the progress flags and credentials.
         /// </summary>
-        public async Task PerformManualUpdateAsync(string filePath, string uft, CancellationToken token)
+        public async Task PerformManualUpdateAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
             string cns = MimeMex.Properties.Resources.GIDS_CannotBeNullOrEmpty;
 

@@ -23,7 +23,6 @@ using System.Reactive.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Cookie = System.Net.Cookie;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 {
@@ -142,7 +141,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 {
                                     isSimpleUpdate = false;
                                     // Check and/or store Login Cookie to optimize lda login only once.
-                                    Cookie loginCookie = Model.Connection.SessionCookie;
+                                    LDCookie loginCookie = Model.Connection.SessionCookie;
                                     JObject rdgCredentials = new JObject { { "User", UpdateUserEmail }, { "Pass", UpdateUserPass } };
                                     bool loginSuccess = false;
                                     // This allows at most 29 attempts (i = 1 to 29) with a 1 s
@@ -197,7 +196,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             UpdateView = UpdateProgressView.Progress;
                             UpdateProgressSpeed = 9;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
-                            await UpdateMeterOptionsAsync(filePath, token).ConfigureAwait(false);
+                            await KeyGenOptionUpdateAsync(filePath, UpdateFileType.M831COptions, token).ConfigureAwait(false);
                             break;
 
                         case UpdateFileType.IntEtFirmware:

@@ -96,13 +96,13 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
       switch (UpdateType)
       {
          case UpdateType.Firmware:
-            await Observable.StartAsync(adf);
+            await Observable.StartAsync(() => UpdateMeterFirmwareAsync(UpdateFilePath, UpdateFileType.M831CFirmware, UpdateCts.Token));
             break;
          case UpdateType.Options:
-            await Observable.StartAsync(adg);
+            await Observable.StartAsync(() => UpdateMeterFirmwareAsync(UpdateFilePath, UpdateFileType.M831COptions, UpdateCts.Token));
             break;
          case UpdateType.IntEt:
-            await Observable.StartAsync(adh);
+            await Observable.StartAsync(() => UpdateMeterFirmwareAsync(UpdateFilePath, UpdateFileType.IntEtFirmware, UpdateCts.Token));
             break;
          default:
             break;

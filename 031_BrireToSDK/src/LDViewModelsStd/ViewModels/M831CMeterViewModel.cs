@@ -380,8 +380,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// Sets IsPanelUpdateActive before subscribing, so the flag is true even when the model
         /// does not support ISupportInfoPanelUpdate and panel is null. Assigning to the
         /// SerialDisposable disposes the previous subscription, so a restart never leaves two polls
-        /// running. The method returns a sequence that completes with no value; all the work is
-        /// done before it returns.
+        /// running. All the work is done before it returns; the sequence gives one Unit, so callers
+        /// that await it through ToTask() go on.
         /// </summary>
         public virtual IObservable<Unit> OnStartPanelUpdate()
         {
@@ -405,7 +405,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 return;
             });
-            return Observable.Empty<Unit>(Unit.Default);
+            return Observable.Return(Unit.Default);
         }
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 PanelSub.Disposable = Disposable.Empty;
             }
-            return Observable.Empty<Unit>(Unit.Default);
+            return Observable.Return(Unit.Default);
         }
         #endregion Panel Update
         #endregion Commands
@@ -628,6 +628,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Only update comms will be allowed after this point
             await StopComms(4000).ConfigureAwait(false);
             IsUpdateInProgress = true;
+            // A fresh source for this update, so a cancel left over from an earlier one does not
+            // end it at once; the cancel listeners below cancel this source.
+            UpdateCts = new CancellationTokenSource();
             // Reacts to a CancelUpdateProcess message from any M831CMeterViewModel instance, not
             // only this one, and only when the content is true.
             _ = MessageBus.Current.Listen<MessagePayload>("CancelUpdateProcess")
@@ -647,9 +650,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             });
             // Only non-TCP/IP links wait the extra 4000 ms before the update starts.
             if (Model.Connection.ConnectionType != ConnectionType.TCPIP) { await Task.Delay(4000); }
-            // The token is read after the delay, so it comes from whatever TokenSource holds at
-            // that moment.
-            var cToken = TokenSource.Token;
+            // The token is read after the delay, so it comes from whatever UpdateCts holds at that
+            // moment.
+            var cToken = UpdateCts.Token;
             switch (UpdateType)
             {
                 case UpdateType.Firmware:

@@ -146,7 +146,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                 // A cancelled upload is cleaned up with "cancel", while any other failure is
                 // cleaned up with "abort" and always overwrites the message.
-                if (response?.Error == LDErrorCode.Cancelled)
+                if (response?.Error == LDError.IoErrorCancelByUser)
                 {
                     await CleanupUnfinishedUpload("fw", "cancel").ConfigureAwait(false);
                     if (string.IsNullOrEmpty(ResultMessage))

@@ -447,7 +447,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 {
                     // The session is logged out before the update resources and subscriptions are
                     // released.
-                    Logout();
+                    Model?.Logout();
                     UpdateCts?.Dispose();
                     UpdateVm?.Dispose();
                     UpdateVm = null;
