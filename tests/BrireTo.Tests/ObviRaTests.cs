@@ -443,4 +443,28 @@ public class ObviRaTests
         Assert.Same(list, await model.GetDataFileList());
         Assert.Equal(asked, meter.Queries.Count);
     }
+
+    [Fact]
+    public async Task M831CUploadOfIntEtFirmwareSendsItsCrcAndACancelEndsWithTheUserCancelCode()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.M831C, q => q.Contains("updatestatus")
+            ? """{"Result":"Success","Status":{}}""" : """{"Result":"Success","Success":true}""");
+        var env = new LdEnvironment(); // the product's defaults: 5 retries, 50 KiB blocks
+        var utilities = Stub.Of<ICommonUtilities>((m, _) => m.Name == "get_Environment" ? env : m.Name == "get_LogProvider" ? Create<ILogProvider, NoLog>() : null);
+        var model = (M831CMeterModel)await M831CMeterModel.FactoryCreateAsync(conn, utilities);
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, new byte[100]);
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+
+        // The view model reads this code as a user cancel (cleanup "cancel", "update cancelled").
+        var result = await model.UpdateMeterAsync(file, UpdateFileType.IntEtFirmware, cts.Token, 0);
+        Assert.False(result.Success);
+        Assert.Equal(LDError.IoErrorCancelByUser, result.Error);
+        var start = Assert.Single(meter.Queries, q => q.Contains("startupload"));
+        Assert.Contains("type=et", start);
+        Assert.Contains("crc=", start);
+        Assert.Contains(meter.Queries, q => q.Contains("endupload") && q.Contains("cancel"));
+        File.Delete(file);
+    }
 }
