@@ -20,4 +20,6 @@ public interface ICommonUtilities
     IPersistenceManager Options { get; }
 
     IPlatformUtilities PlatformUtilities { get; }
+
+    IDateTimeProvider DateTimeProvider { get; }
 }

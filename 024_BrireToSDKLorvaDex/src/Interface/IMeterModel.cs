@@ -37,6 +37,11 @@ namespace BrireTo.SDK.LorvaDex.Interface
         /// object because the message types live above this library. Null until a model sets it.
         /// </summary>
         object HttpStatusMessage => null;
+        /// <summary>
+        /// Asks the meter's serial link for a status exchange, stamped with the time of the request;
+        /// its reply arrives in HttpStatusMessage. Models without a serial link do nothing.
+        /// </summary>
+        void RequestSerialComms(DateTime requestedAt, object payload) { }
 
         bool HasFiles { get; }
         int FileCount { get; set; }

@@ -28,5 +28,6 @@ namespace BrireTo.SDK.LDConnectionStd.Services
         public IDispatcherHelper DispatcherHelper { get; }
         public IPersistenceManager Options { get; }
         public IPlatformUtilities PlatformUtilities { get; }
+        public IDateTimeProvider DateTimeProvider { get; } = new SystemDateTimeProvider();
     }
 }

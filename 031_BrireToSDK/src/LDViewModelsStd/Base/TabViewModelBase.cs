@@ -891,9 +891,9 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             };
             LDMessageBoxResult r = LDMessageBoxResult.None;
 
-            if (this.Container is IShowMessage imsg)
+            if (this.Container is IShowMessage)
             {
-                 r = await imsg.ShowMessageDialog(mdvm);
+                 r = await Container.ShowMessageDialog(mdvm);
             }
             else
             {

@@ -98,6 +98,9 @@ public interface IMeterViewModel : ITabViewModel, IActivatableViewModel, IUseUpd
 
     UpdateMeter UpdateMeter { get; set; }
 
+    /// <summary>Taken up by the running multi-select operation: checked in the shown column.</summary>
+    bool IsBusy => IsMultiSelectChecked && IsMultiSelectCheckVisible;
+
     #endregion Properties
 
     #region Events

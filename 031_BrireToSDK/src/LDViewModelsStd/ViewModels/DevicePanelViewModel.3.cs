@@ -218,6 +218,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               mvm.Nickname = nickname ?? mvm.Nickname;
                               mvm.Id = conn.Id;
 
+                              ViewModelDictionary[mvm.Id] = mvm;
                               CollectionTabViewModel baseTVM = GetMeterParent(mvm);
                               await InsertIntoTabHeaderList(mvm, baseTVM.Items, insertIndex);
                         }

@@ -34,7 +34,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 		/// Puts one meter into DFU mode through a localhost Telnet connection. Only one DFU run can
 		/// be active at a time, and a second request is dropped rather than queued.
 		/// </summary>
-		private async Task StartDfuModeAsync(bool promptForMeterType)
+		private async Task MeterInDfuModeUpdate(bool promptForMeterType)
 		{
 			// A quick check without the lock. The lock below settles any race between two callers.
 			if (DfuModeUpdateInProgress)

@@ -184,7 +184,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         var fileType = (UpdateFileType)((int?)updateJson["FileType"] ?? 0);
                         // The extracted file set comes from view-model state, not from this
                         // message; only path, version and file type are read here.
-                        await MultiSelectFirmwareUpdateAsync(MultiSelectExtractedFiles, fileType);
+                        await RunMultiSelectFirmwareUpdateStampedeTypeAsync(MultiSelectExtractedFiles, fileType);
                     }
                     break;
 
@@ -214,7 +214,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 // Retrieve all meters that are part of the same category as the meter
                 var smList = _connectionService.GetActiveConnections().Where(c => c.MeterType.IsInSameCategory(mt)).ToList()
-                    .Select(CreateSpartanMeterViewModel<T, M>).ToList();
+                    .Select(GetActiveDtoForBatch<T, M>).ToList();
 
                 foreach (var m in smList)
                 {

@@ -10,11 +10,15 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
+using System.Reactive.Linq;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
 
 namespace BrireTo.SDK.LDViewModelsStd.ViewModels;
 
 /// <summary>
-/// Offline known meters, panel icons, multi-select defaults and the Spartan update panel status.
+/// Offline known meters, panel icons, multi-select defaults and the Spartan update panel status;
+/// connection changes, the messenger hook, the multi-select firmware archive and the multi-meter
+/// firmware batch, and meters found in their boot loader.
 /// </summary>
 public partial class DevicePanelViewModel
 {
@@ -211,5 +215,190 @@ public partial class DevicePanelViewModel
             mvm.ResultMessage = message;
             mvm.IsUpdatePanelVisible = keepPanelVisible;
         });
+    }
+
+    private void ProcessMessage(object other, MessagePayload payload) => OnReceiveMessage(payload).SafeFireAndForget();
+
+    /// <summary>
+    /// A found or changed connection comes into the meter's view model (a new meter gets one); a
+    /// lost one takes the meter offline. Listeners then hear which meter changed and how.
+    /// </summary>
+    private async void _connectionService_ConnectionChange(object sender, ConnectionAggregationEventArgs e)
+    {
+        try
+        {
+            ViewModelDictionary.TryGetValue(e.Id, out IMeterViewModel mvm);
+            var type = await CheckForDfuMeter(e, mvm);
+            if (type == ConnectionAggregationType.LostConnection)
+            {
+                if (mvm != null)
+                {
+                    mvm = await SetToOffline(mvm);
+                }
+            }
+            else if (mvm == null)
+            {
+                await ActivateMeter(e.NewConnection);
+                ViewModelDictionary.TryGetValue(e.Id, out mvm);
+            }
+            else
+            {
+                await ActivateConnection(mvm, e.NewConnection);
+                await CheckUpdatingMeters(mvm);
+            }
+
+            if (mvm != null)
+            {
+                MeterAvailabilityChanged?.Invoke(this, new MeterAvailabilityChangedEventArgs(mvm, type));
+            }
+        }
+        catch (Exception ex)
+        {
+            _ = ex.ToFullExceptionString();
+        }
+    }
+
+    /// <summary>
+    /// The selected meter's own archive utility unzips the multi-select firmware file.
+    /// </summary>
+    private Task<ExtractedFiles> OnGetFilesFromZipArchive(string filePath) =>
+        MultiSelectSelectedMeterVm is IMultiSelectFirmwareUpdate firmVm
+            ? firmVm.ExtractFilesFromArchive(filePath)
+            : Task.FromResult(new ExtractedFiles { SelectedFilePath = filePath });
+
+    /// <summary>
+    /// The selected meter picks the full or patch image for its current version.
+    /// </summary>
+    private Task<ExtractedFiles> OnGetFullOrPatchUpdateFile(ExtractedFiles extracted, string version) =>
+        MultiSelectSelectedMeterVm is IMultiSelectFirmwareUpdate firmVm
+            ? firmVm.SelectCorrectUpdateFile(extracted, version)
+            : Task.FromResult(extracted);
+
+    /// <summary>
+    /// While a meter update already runs, it claims the DFU device, so no unexpected-device prompt.
+    /// </summary>
+    private bool ShouldSuppressUnexpectedDfuDeviceMessage() => DfuModeUpdateInProgress || IsAnyMeterUpdateInProgress;
+
+    private Task HideMultiSelectColumnForRunningOperationAsync() =>
+        _dispatcherHelper.CheckBeginInvokeOnUi(() => IsMultiSelectColumnVisible = false);
+
+    /// <summary>
+    /// Runs one meter's update from the extracted archive and waits until it finishes, fails or
+    /// times out. A failure to start is recorded as the meter's result.
+    /// </summary>
+    private async Task RunSingleMeterFirmwareUpdateFromMultiSelectAsync(IMultiSelectFirmwareUpdate meter, ExtractedFiles extracted, UpdateFileType uft)
+    {
+        var mvm = meter as IMeterViewModel;
+        using var cts = new CancellationTokenSource(MultiMeterFinalUpdateTaskTimeout);
+        try
+        {
+            await meter.MultiSelectUpdateMeterAsync(extracted, uft, cts.Token).ConfigureAwait(false);
+            await ObserveUpdateTransition(meter, UpdateProgressStage.Finished, (int)MultiMeterFinalUpdateTaskTimeout.TotalSeconds, cts.Token)
+                .DefaultIfEmpty(false);
+        }
+        catch (Exception ex)
+        {
+            if (mvm != null)
+            {
+                RecordMultiMeterFirmwareUpdateResult(mvm, false, ex.Message, null);
+                await ClearQueuedSpartanUpdateAsync(mvm).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Each selected Spartan meter is updated in turn; each meter reports into the batch instead of
+    /// its own dialog, and one summary of versions and results is shown at the end.
+    /// </summary>
+    private async Task ProcessSpartanMetersSequentially(IList<IMultiSelectFirmwareUpdate> list, ExtractedFiles extracted, UpdateFileType uft)
+    {
+        var toVersion = $"{extracted.UpdateOrDfuVersion?.Trim()}-{extracted.BaseOrBleVersion?.Trim()}".Trim('-');
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            _multiMeterFirmwareUpdateBatchResults.Clear();
+            foreach (var mvm in list.OfType<IMeterViewModel>())
+            {
+                _multiMeterFirmwareUpdateBatchResults[GetMultiMeterFirmwareUpdateKey(mvm)] = new MultiMeterFirmwareUpdateResult
+                {
+                    Meter = mvm,
+                    ModelName = GetMultiMeterFirmwareUpdateModelName(mvm),
+                    SerialNumber = mvm.Model?.SerialNumber ?? string.Empty,
+                    FromVersion = GetMultiMeterFirmwareUpdateActualVersion(mvm),
+                    ToVersion = toVersion,
+                };
+            }
+            _multiMeterFirmwareUpdateBatchActive = true;
+        }
+
+        List<MultiMeterFirmwareUpdateResult> results;
+        try
+        {
+            foreach (var meter in list)
+            {
+                await _spartanUpdateSemaphore.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    await RunSingleMeterFirmwareUpdateFromMultiSelectAsync(meter, extracted, uft).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _spartanUpdateSemaphore.Release();
+                }
+            }
+
+            // Meters still reconnecting get a short grace to report before the summary.
+            var graceEnd = DateTime.Now + MultiMeterFinalSummaryGraceTimeout;
+            while (DateTime.Now < graceEnd && GetBatchResults().Any(r => !r.Completed))
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            results = GetBatchResults();
+            lock (_multiMeterFirmwareUpdateBatchLock)
+            {
+                _multiMeterFirmwareUpdateBatchActive = false;
+                _multiMeterFirmwareUpdateBatchResults.Clear();
+            }
+        }
+
+        await ShowInfoMessageAsync(Resources.GIDS_INFO, BuildMultiMeterFirmwareUpdateVersionSummary(results)).ConfigureAwait(false);
+    }
+
+    private List<MultiMeterFirmwareUpdateResult> GetBatchResults()
+    {
+        lock (_multiMeterFirmwareUpdateBatchLock)
+        {
+            return _multiMeterFirmwareUpdateBatchResults.Values.ToList();
+        }
+    }
+
+    /// <summary>
+    /// The device service found the meter in its boot loader and left it out; once the user agrees,
+    /// the meter's view model flashes the firmware file it last used (or the last DFU file). The
+    /// meter is taken back in afterwards either way.
+    /// </summary>
+    private async Task UpdateMeterInBootLoader(int id, string sn, MeterType mt)
+    {
+        try
+        {
+            if (ViewModelDictionary.TryGetValue(id, out IMeterViewModel mvm) && mvm != null
+                && await ShowConfirmUpdateDfuMeter($"{MeterKeyProvider.GetMeterKey(mt, sn)}: {Resources.GIDS_foundDfuMeterFinishUpgrading}"))
+            {
+                UpdateKind = UpdateKind.Bootloader;
+                mvm.UpdateCts = new CancellationTokenSource();
+                await mvm.UpdateMeterAsync(FirstNonEmpty(mvm.UpdateFilePath, LastDfuFilePath),
+                    FileTypes.GetFileType(mt, UpdateType.Firmware), mvm.UpdateCts.Token);
+            }
+        }
+        catch (Exception ex)
+        {
+            _ = ex.ToFullExceptionString();
+        }
+        finally
+        {
+            await IncludeMeter(id);
+        }
     }
 }

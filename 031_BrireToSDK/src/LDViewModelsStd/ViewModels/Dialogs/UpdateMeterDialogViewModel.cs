@@ -738,7 +738,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                         var invalid = UpdateDirection.Rejected == r.Direction && MeterVm is not ISpartanMeterViewModel<ISpartanMeterModel>;
                         try
                         {
-                            string message = r.Message;
+                            string message = r.LogMessage;
                             // The interaction result is read through a captured tuple. Summary is
                             // overwritten only when the handler completes before Subscribe
                             // returns, and only with true. A "no", or an invalid direction, leaves
