@@ -123,7 +123,6 @@ namespace BrireTo.SDK.ObviRa.Interface
 	/// </summary>
 	public interface IMx21MeterModel : IM730MeterModel, IIndicatorFlagSupport 
 	{
-		bool IsFirmwareFlashMismatch { get; }
 		bool FileSystemBusy { get; set; }
 		/// <summary>
 		/// The error-flag word under the Spartan property name "ErrorFlags"; the same value as
@@ -240,6 +239,7 @@ namespace BrireTo.SDK.ObviRa.Interface
 		bool UpdatingLiveData { get; set; }
 		bool IsSdCardInError { get; }
 		bool IsSdCardPresent { get; }
+		bool IsFirmwareFlashMismatch { get; }
 		Task<JArray?> GetUnderrangeValues();
 		Task<JArray?> GetNoiseFloorValues();
 		Task<JArray?> GetPeakOverload();
@@ -256,6 +256,8 @@ namespace BrireTo.SDK.ObviRa.Interface
 		Task<JObject> SetClock(int sinceEpoch);
 		Task<JObject> GetCalibrationHistory(int startRecord = -1, int endRecord = -1);
 		Task<JsonResponse> UpdateBleOrOptions(string fileName, bool options = false);
+		bool AreFilesValid();
+		Task<JsonResponse> SetUpdateFlagAsync();
 	}
 
 	public interface ISupportInfoPanelUpdate

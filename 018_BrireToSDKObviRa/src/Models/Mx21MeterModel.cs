@@ -27,7 +27,6 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
 
     private Task? _initialization;
     private bool   _isDisposed;
-    private bool   _isFirmwareFlashMismatch;
     private uint   _indicatorFlags;
     private uint   _indicator2Flags;
     private bool   _fileSystemBusy;
@@ -151,12 +150,6 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
     }
 
     public uint ErrorFlags => MeterErrorFlags;
-
-    public bool IsFirmwareFlashMismatch
-    {
-        get => _isFirmwareFlashMismatch;
-        set => this.RaiseAndSetIfChanged(ref _isFirmwareFlashMismatch, value);
-    }
 
     public uint IndicatorFlags
     {

@@ -34,6 +34,8 @@ namespace BrireTo.SDK.ObviRa.Models
 		private BatteryHealth _batteryHealth;
 		private bool _isSdCardPresent;
 		private bool _isSdCardInError;
+		private bool _isFirmwareFlashMismatch;
+		private bool _uploadedFileValid;
 
 		public SpartanMeterModelBase(ILDConnection conn, ILogProvider logProvider, IPlatformUtilities platformUtilities,
 			ISpartanConnectedDeviceHelper spartanConnectedDeviceHelper, IPersistenceManager persistenceManager)
@@ -65,6 +67,12 @@ namespace BrireTo.SDK.ObviRa.Models
 		{
 			get => _isSdCardInError;
 			set => this.RaiseAndSetIfChanged(ref _isSdCardInError, value);
+		}
+
+		public bool IsFirmwareFlashMismatch
+		{
+			get => _isFirmwareFlashMismatch;
+			set => this.RaiseAndSetIfChanged(ref _isFirmwareFlashMismatch, value);
 		}
 
 		/// <summary>True when the system settings read from the meter have auto store switched on.</summary>
@@ -338,6 +346,7 @@ namespace BrireTo.SDK.ObviRa.Models
 		{
 			JsonResponse result = new JsonResponse();
 			string utype = uploadType.ToString();
+			_uploadedFileValid = false;
 			try
 			{
 				var fi = new FileInfo(fileName);
@@ -405,8 +414,15 @@ namespace BrireTo.SDK.ObviRa.Models
 				result.ErrorMsg = result.ErrorMsg.AppendMessage(e.ToFullExceptionString());
 			}
 
+			_uploadedFileValid = result.Success;
 			return result;
 		}
+
+		/// <summary>True when the last update file upload reached the meter whole and the meter accepted its end.</summary>
+		public bool AreFilesValid() => _uploadedFileValid;
+
+		/// <summary>Tells the meter to install the uploaded update files when it restarts; the meter answers 1 once the flag is set.</summary>
+		public virtual Task<JsonResponse> SetUpdateFlagAsync() => CallSdkAsync("setupdateflag");
 
 		/// <summary>
 		/// Puts the meter into mass storage mode and waits for its drive to be ready. Disposing the

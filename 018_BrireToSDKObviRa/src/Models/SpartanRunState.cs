@@ -20,5 +20,20 @@ namespace BrireTo.SDK.ObviRa.Models
         Store = 8,
         Upgrading = 9,
         LockedReset = Locked,
+        /// <summary>
+        /// Further run states the meter reports, below the Locked bit so masking it keeps them.
+        /// </summary>
+        Armed = 10,
+        Offload = 11,
+        Sleep = 12,
+        Stopping = 13,
+        WaitingForAttachFeet = 14,
+        WaitingForPrimaryPort = 15,
+        /// <summary>
+        /// RS_FRESH is a flag bit like Locked, set on a freshly stopped state; RS_UNKNOWN is a
+        /// state not yet known, outside the base states and both flag bits.
+        /// </summary>
+        RS_FRESH = 0x20,
+        RS_UNKNOWN = 0x40,
     }
 }

@@ -153,7 +153,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         }
 
         public async Task<(ExtractedFiles extracted, string fileNameVersion, (string fromString, string uf2Version, string toString))>
-            GetDfuExtractedFiles(ExtractedFiles extracted)
+            ValidateFromToVersionAsync(ExtractedFiles extracted)
         {
             try
             {

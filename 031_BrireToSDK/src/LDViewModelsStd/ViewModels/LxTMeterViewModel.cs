@@ -11,6 +11,7 @@ using DynamicData;
 
 
 using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.ObviRa.Interface;

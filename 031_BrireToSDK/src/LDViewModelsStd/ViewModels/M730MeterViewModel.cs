@@ -742,8 +742,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             if (MeterType.M730IS == updated.MeterType)
             {
-                var oldDfu = UnMungeDfuBleVersions(updated.OldVersion).Token1;
-                var newDfu = UnMungeDfuBleVersions(updated.NewVersion).Token1;
+                var oldDfu = UnMungeDfuBleVersions(updated.OldVersion).Dfu;
+                var newDfu = UnMungeDfuBleVersions(updated.NewVersion).Dfu;
                 // The note is shown only when the update crosses the threshold: old DFU version
                 // below it and new one at or above it.
                 var oldDfuValid = !await VersionGreaterOrEqualTo(oldDfu, SpartanConstants.M730ISImprovedBatteryVersion);

@@ -10,6 +10,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
@@ -288,7 +289,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                         DevPanelVM.LastDfuFilePath = UpdateFilePath;
                         DevPanelVM.DfuMeterType = Model.MeterType;
                     }
-                    await UpdateMeterInDfuModeAsync(UpdateFilePath, uft, UpdateCts.Token);
+                    await UpdateDfuModeAsync(UpdateFilePath, uft, UpdateCts.Token);
                 }
               
             }).ToObservable();
@@ -398,11 +399,25 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             {
                 // LxT meters use the "x21" defaults type, and every other meter type falls back to
                 // "730".
-                var model = Model.MeterType.IsSpartanLxT() ? "x21" : "730";
+                var model = Model.MeterType.IsX21() ? "x21" : "730";
                 _defaultSettings = await GetJson($"/sdk?func=downloaddefaults&type={model}");
             }
             return _defaultSettings;
         }
+
+        /// <summary>
+        /// Sends an SDK query to the meter and returns the reply when it is a JSON object, else null.
+        /// </summary>
+        public async Task<JObject> GetJson(string query)
+        {
+            using var resp = await Model.Connection.GetJsonAsync(query).ConfigureAwait(false);
+            return resp?.Json as JObject;
+        }
+
+        /// <summary>
+        /// Restarts the local helper connection, so it reconnects with the meter's factory password.
+        /// </summary>
+        private void ReloadLocal() => (Model.Connection as IDaemonConnection)?.Restart();
 
         #endregion Methods
     }
