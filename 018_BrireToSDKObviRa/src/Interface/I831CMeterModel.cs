@@ -123,7 +123,6 @@ namespace BrireTo.SDK.ObviRa.Interface
 	/// </summary>
 	public interface IMx21MeterModel : IM730MeterModel, IIndicatorFlagSupport 
 	{
-		bool IsFirmwareFlashMismatch { get; }
 		bool FileSystemBusy { get; set; }
 		/// <summary>
 		/// The error-flag word under the Spartan property name "ErrorFlags"; the same value as
@@ -240,6 +239,7 @@ namespace BrireTo.SDK.ObviRa.Interface
 		bool UpdatingLiveData { get; set; }
 		bool IsSdCardInError { get; }
 		bool IsSdCardPresent { get; }
+		bool IsFirmwareFlashMismatch { get; }
 		Task<JArray?> GetUnderrangeValues();
 		Task<JArray?> GetNoiseFloorValues();
 		Task<JArray?> GetPeakOverload();
@@ -270,6 +270,8 @@ namespace BrireTo.SDK.ObviRa.Interface
 		bool IsMeterLocked { get; }
 		/// <summary>The meter's serial number, name and firmware version, read now.</summary>
 		Models.MeterInformation Instrument { get; }
+		bool AreFilesValid();
+		Task<JsonResponse> SetUpdateFlagAsync();
 	}
 
 	public interface ISupportInfoPanelUpdate
