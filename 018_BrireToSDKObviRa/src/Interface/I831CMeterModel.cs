@@ -271,7 +271,6 @@ namespace BrireTo.SDK.ObviRa.Interface
 		/// <summary>The meter's serial number, name and firmware version, read now.</summary>
 		Models.MeterInformation Instrument { get; }
 		bool AreFilesValid();
-		Task<JsonResponse> SetUpdateFlagAsync();
 	}
 
 	public interface ISupportInfoPanelUpdate

@@ -450,9 +450,6 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <summary>True when the last update file upload reached the meter whole and the meter accepted its end.</summary>
 		public bool AreFilesValid() => _uploadedFileValid;
 
-		/// <summary>Tells the meter to install the uploaded update files when it restarts; the meter answers 1 once the flag is set.</summary>
-		public virtual Task<JsonResponse> SetUpdateFlagAsync() => CallSdkAsync("setupdateflag");
-
 		/// <summary>
 		/// Puts the meter into mass storage mode and waits for its drive to be ready. Disposing the
 		/// result takes the meter out of mass storage mode again.

@@ -375,7 +375,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 // and nothing is reloaded.
                 if (MyModel.AreFilesValid())
                 {
-                    var response = await MyModel.SetUpdateFlagAsync();
+                    var response = await MyModel.FinishUpdateAsync();
 
                     if (response.IsValid() && response.ResponseValue == "1")
                     {
