@@ -1,10 +1,146 @@
+using System.Collections.Concurrent;
+using System.Net;
+using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LDConnectionStd.Models;
+using BrireTo.SDK.LDConnectionStd.Services;
+using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.LDDialogServiceStd.Interface;
+using BrireTo.SDK.LDViewModelsStd;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.ObviRa.Base;
+using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.TeldeVex;
+using BrireTo.SDK.TeldeVex.Interface;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrireTo.Tests;
 
-public class LDViewModelsStdTests
+public class LDViewModelsStdTests : IDisposable
 {
+    /// <summary>
+    /// The services as the programs (005, 020) register them, in a temp folder; the connection server is a
+    /// JsonTcpServer on a free loopback port and the meter an HTTP listener on another.
+    /// </summary>
+    private readonly string _dir = Directory.CreateTempSubdirectory("ldvm").FullName;
+    private readonly IServiceProvider? _oldIoc;
+    private readonly ServiceProvider _services;
+    private readonly JsonTcpServer _server = new(0);
+    private readonly BlockingCollection<ILDMessageChannel<JObject>> _channels = new();
+    private readonly BlockingCollection<JObject> _atServer = new();
+    private readonly HttpListener _meter;
+    private readonly ushort _meterPort;
+    public readonly ConcurrentQueue<string> Queries = new();
+    public Func<string, string?> Answer = _ => null;
+
+    private static readonly System.Reflection.FieldInfo IocField = typeof(Ioc)
+        .GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Single(f => f.FieldType == typeof(IServiceProvider));
+
+    public LDViewModelsStdTests()
+    {
+        var env = new LdEnvironment(null, Array.Empty<string>());
+        var paths = new PathProvider(_dir, _dir);
+        var stores = new DataStoreProvider(paths);
+        var options = OptionsFileManager.GetInstance(new DataStore(Path.Combine(_dir, "Options.json")), env);
+        var logs = new LogProvider(paths, options);
+        var services = new ServiceCollection()
+            .AddSingleton<ILdEnvironment>(env).AddSingleton<IPathProvider>(paths).AddSingleton<IDataStoreProvider>(stores)
+            .AddSingleton<IPersistenceManager>(options).AddSingleton<ILogProvider>(logs)
+            .AddSingleton<IPlatformUtilities, NullPlatformUtilities>()
+            .AddSingleton<IDispatcherHelper, ServiceDispatcherHelper>()
+            .AddSingleton<IRecycleBin, RecycleBin>()
+            .AddSingleton<ISpartanConnectedDeviceHelper, SpartanConnectedDeviceHelper>()
+            .AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(options))
+            .AddSingleton<IAutomatedDownloadManager, AutomatedDownloadManager>()
+            .AddSingleton<IConnectionServiceExt, ConnectionService>().AddSingleton(c => (ConnectionService)c.GetRequiredService<IConnectionServiceExt>())
+            .AddSingleton<IConnectionService>(c => c.GetRequiredService<IConnectionServiceExt>())
+            .AddSingleton<KnownMeterReader>()
+            .AddSingleton<IModelFactory, ModelFactory>()
+            .AddSingleton<FileManagerModel>()
+            .AddSingleton<IRepositoryProvider, RepositoryProvider>()
+            .AddSingleton<IPortProvider, PortProvider>()
+            .AddSingleton<DevicePanelViewModel>()
+            .AddSingleton<IDependencyWrapper<IOwnMeterCollection>, DependencyWrapper<IOwnMeterCollection>>()
+            .AddSingleton<IStartProcess>(new StartProcess(new Lazy<IPersistenceManager>(options), new Lazy<IJobManager>(() => null!), env, paths))
+            .AddSingleton<IRemoteResourceCache, RemoteResourceCache>()
+            .AddSingleton<ICommonUtilities, CommonUtilities>()
+            .AddSingleton<IAsyncConditional, AsyncConditional>();
+        _services = services.BuildServiceProvider();
+        _oldIoc = (IServiceProvider?)IocField.GetValue(Ioc.Default);
+        IocField.SetValue(Ioc.Default, null);
+        Ioc.Default.ConfigureServices(_services);
+
+        (_meter, _meterPort) = LDConnectionStdTests.FakeMeter(q => { Queries.Enqueue(q); return Answer(q) ?? """{"Result":"Success","Success":true}"""; });
+        _server.NewConnection += (_, channel) => { channel.Received += (_, m) => _atServer.Add(m); _channels.Add(channel); };
+        _server.Start();
+        ConnService.Initialize(new JsonTcpClient("127.0.0.1", _server.Port), null!, registerForExit: false);
+    }
+
+    public void Dispose()
+    {
+        _meter.Stop();
+        _server.Dispose();
+        IocField.SetValue(Ioc.Default, _oldIoc);
+    }
+
+    public ConnectionService ConnService => _services.GetRequiredService<ConnectionService>();
+
+    /// <summary>A connection to the fake meter, as the connection service makes it from the server's "added" item.</summary>
+    public ConnectionParams Params(MeterType type, string serial, int id) => new()
+    {
+        host = "127.0.0.1", port = _meterPort, serialNumber = serial, connectionType = ConnectionType.TCPIP,
+        meterType = type, id = id, timeOutMS = 10000, hldVersion = "4.9.0",
+    };
+
+    private ILDMessageChannel<JObject> ServerSide() => _channels.TryTake(out var c, TimeSpan.FromSeconds(10)) ? c : throw new TimeoutException();
+
+    private JObject FromPanel(string key)
+    {
+        while (_atServer.TryTake(out var m, TimeSpan.FromSeconds(10)))
+            if (m[key] != null) return m;
+        throw new TimeoutException(key);
+    }
+
+    private static async Task Until(Func<bool> done, string what)
+    {
+        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+        Assert.True(done(), what);
+    }
+
+    [Fact]
+    public async Task ViewModelFactoryMakesTheViewModelOfEachMeterTypeAndTab()
+    {
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        var models = _services.GetRequiredService<IModelFactory>();
+        var utilities = _services.GetRequiredService<ICommonUtilities>();
+        foreach (var (type, vm) in new[] { (MeterType.M831C, typeof(M831CMeterViewModel)), (MeterType.M831A, typeof(M831AMeterViewModel)),
+            (MeterType.M831, typeof(LxTMeterViewModel)), (MeterType.HVM200, typeof(Hvm200MeterViewModel)),
+            (MeterType.M730, typeof(M730MeterViewModel)), (MeterType.M821, typeof(Mx21MeterViewModel)),
+            (MeterType.MCAL1250, typeof(CalSirenMeterViewModel)), (MeterType.Unknown, typeof(NewMeterViewModel)) })
+        {
+            var conn = new Connection(Params(type, "1000", 1));
+            await conn.Initialization;
+            var made = await ViewModelFactory.GetMeterViewModelAsync(await models.GetMeterModelAsync(conn), utilities, panel);
+            Assert.IsType(vm, made);
+            Assert.Same(panel, made.Container);
+        }
+        Assert.IsType<CollectionTabViewModel>(await ViewModelFactory.GetTabViewModelAsync(TabType.NewMeterConnection, panel));
+        Assert.IsType<ProjectTabViewModel>(await ViewModelFactory.GetTabViewModelAsync(TabType.NewProjectConnection, panel));
+        Assert.Null(await ViewModelFactory.GetTabViewModelAsync(TabType.Meter, panel));
+    }
+
     [Fact]
     public void TimeZoneUtilMapsWindowsIdsToIanaAndBack()
     {
