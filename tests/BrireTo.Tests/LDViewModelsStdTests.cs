@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Reactive.Linq;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Services;
@@ -101,6 +102,7 @@ public class LDViewModelsStdTests : IDisposable
     {
         host = "127.0.0.1", port = _meterPort, serialNumber = serial, connectionType = ConnectionType.TCPIP,
         meterType = type, id = id, timeOutMS = 10000, hldVersion = "4.9.0",
+        connectJsonObject = JObject.FromObject(new { ResultCode = 0, Status = new { sModel = type.ToString().TrimStart('M'), sSerialNumber = serial } }),
     };
 
     private ILDMessageChannel<JObject> ServerSide() => _channels.TryTake(out var c, TimeSpan.FromSeconds(10)) ? c : throw new TimeoutException();
@@ -139,6 +141,92 @@ public class LDViewModelsStdTests : IDisposable
         Assert.IsType<CollectionTabViewModel>(await ViewModelFactory.GetTabViewModelAsync(TabType.NewMeterConnection, panel));
         Assert.IsType<ProjectTabViewModel>(await ViewModelFactory.GetTabViewModelAsync(TabType.NewProjectConnection, panel));
         Assert.Null(await ViewModelFactory.GetTabViewModelAsync(TabType.Meter, panel));
+    }
+
+    [Fact]
+    public async Task DevicePanelShowsAFoundMeterTakesItOfflineHidesUnhidesResolvesADuplicateAndModifiesItsConnection()
+    {
+        Answer = q => q.Contains("getpagestatus", StringComparison.OrdinalIgnoreCase)
+            ? """{"ResultCode":0,"Status":{"sModel":"831C","sSerialNumber":"10001"}}""" : null;
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        panel.Activator.Activate();
+        var server = ServerSide();
+        var meters = panel.TabHeaderList[0].Items;
+        JObject Item(string key, int id, string serial) => new() { ["ConnKey"] = key, ["ConnParams"] = JObject.FromObject(Params(MeterType.M831C, serial, id)) };
+        JObject Entry(int id, string serial) => JObject.FromObject(new KnownMeterEntry { Id = id, Type = MeterType.M831C, SerialNumber = serial, ActiveHost = "127.0.0.1", ActivePort = _meterPort });
+
+        // The server reports a meter it knows and then finds it: the meter appears online under its id.
+        server.Send(new JObject { ["discovered"] = Entry(7, "10001") });
+        server.Send(new JObject { ["added"] = new JArray(Item("k7", 7, "10001")) });
+        await Until(() => panel.ViewModelDictionary.ContainsKey(7), "meter shown");
+        var meter = panel.ViewModelDictionary[7];
+        Assert.IsType<M831CMeterViewModel>(meter);
+        Assert.Contains(meter, meters);
+        await Until(() => meter.IsOnline, "meter online");
+
+        server.Send(new JObject { ["removed"] = new JArray(new JObject { ["ConnKey"] = "k7" }) });
+        await Until(() => !meter.IsOnline, "meter offline");
+        Assert.IsType<OfflineConnection>(meter.Model.Connection);
+        Assert.Contains(meter, meters);
+
+        // Hidden: off the panel, the server told; the unhide dialog brings it back.
+        panel.HideMeter(meter);
+        Assert.Equal(7, (int)FromPanel("hide")["hide"]!);
+        Assert.DoesNotContain(meter, meters);
+        Assert.True(panel.DeviceSource.GetEntry(7).Hidden);
+        DialogService.Register(typeof(UnhideMeterDialogViewModel), null, (vm, _, _) =>
+        {
+            var dlg = (UnhideMeterDialogViewModel)vm;
+            dlg.SelectedItems.Add(panel.DeviceSource.GetEntry(7));
+            dlg.Result = true;
+            return Task.CompletedTask;
+        });
+        await panel.DoUnhideForget();
+        Assert.Equal(7, (int)FromPanel("unhide")["unhide"]!);
+        Assert.Contains(meter, meters);
+        Assert.False(panel.DeviceSource.GetEntry(7).Hidden);
+
+        // The same meter found again under another entry: the server names it a duplicate of 7; the copy goes,
+        // the original takes its endpoint.
+        server.Send(new JObject { ["discovered"] = Entry(8, "10001") });
+        server.Send(new JObject { ["added"] = new JArray(Item("k8", 8, "10001")) });
+        await Until(() => panel.ViewModelDictionary.ContainsKey(8), "copy shown");
+        var copy = panel.ViewModelDictionary[8];
+        panel.DeviceSource.GetEntry(8).ActivePort = 4321;
+        string? told = null;
+        DialogService.Register(typeof(IMessageDialogViewModel), null, (vm, _, _) =>
+        {
+            var box = (IMessageDialogViewModel)vm;
+            told = box.Message;
+            box.Result = LDMessageBoxResult.OK;
+            return Task.CompletedTask;
+        });
+        server.Send(new JObject { ["duplicate_found"] = new JObject { ["DuplicateID"] = 8, ["OriginalID"] = 7 } });
+        await Until(() => !meters.Contains(copy), "copy removed");
+        Assert.False(panel.ViewModelDictionary.ContainsKey(8));
+        Assert.Null(panel.DeviceSource.GetEntry(8));
+        Assert.Equal(4321, panel.DeviceSource.GetEntry(7).ActivePort);
+        Assert.NotNull(told);
+
+        // Modify: the dialog tests the new endpoint against the meter and the change goes to the server.
+        string? tested = null;
+        DialogService.Register(typeof(ModifyConnectionDialogViewModel), null, async (vm, _, _) =>
+        {
+            var dlg = (ModifyConnectionDialogViewModel)vm;
+            dlg.Activator.Activate();
+            await Task.Delay(700);
+            dlg.Host = "localhost";
+            dlg.Port = _meterPort;
+            await Task.Delay(700);
+            await dlg.TestConnectionCommand.Execute();
+            tested = dlg.TestConnectionResult;
+            await dlg.OkayCommand.Execute();
+        });
+        await panel.ModifyConnection((BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)meter);
+        Assert.Equal(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_ConnectionSucceeded, tested);
+        var change = (JObject)FromPanel("changeTcpSettings")["changeTcpSettings"]!;
+        Assert.Equal((7, "localhost", (int)_meterPort), ((int)change["id"]!, (string?)change["host"], (int)change["port"]!));
     }
 
     [Fact]

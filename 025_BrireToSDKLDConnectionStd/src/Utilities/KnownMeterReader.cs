@@ -483,7 +483,8 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
         public virtual bool Remove(KnownMeterEntry entry)
         {
-            return _items.Remove(entry);
+            // By reference: a duplicate equals its original (same type and serial number).
+            return _items.RemoveAll(e => ReferenceEquals(e, entry)) > 0;
         }
     }
 }

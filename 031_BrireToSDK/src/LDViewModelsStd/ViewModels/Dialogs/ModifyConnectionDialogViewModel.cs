@@ -97,7 +97,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
         {
             IsModal = true;
             _devPanel = devPanel;
-            _deviceInfoQueryService = deviceInfoQueryService;
+            // No program registers the query service with the locator the panel asks.
+            _deviceInfoQueryService = deviceInfoQueryService ?? new DeviceInfoQueryService();
             _disposables = new CompositeDisposable();
 
             // Update the validity of the host value every time the host 
