@@ -230,6 +230,66 @@ public class LDViewModelsStdTests : IDisposable
     }
 
     [Fact]
+    public async Task MeterViewModelsParseTheMetersLiveStatusAndSetRunStateAndClock()
+    {
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        var models = _services.GetRequiredService<IModelFactory>();
+        var utilities = _services.GetRequiredService<ICommonUtilities>();
+        async Task<T> Meter<T>(MeterType type, Func<string, string?> answer) where T : class
+        {
+            Answer = answer;
+            var conn = new Connection(Params(type, "1000", 1));
+            await conn.Initialization;
+            var vm = await ViewModelFactory.GetMeterViewModelAsync(await models.GetMeterModelAsync(conn), utilities, panel);
+            vm.Activator.Activate();
+            await vm.RefreshStatus(StatusInfo.Full);
+            return Assert.IsAssignableFrom<T>(vm);
+        }
+        bool Asked(string q) => Queries.Any(x => x.Contains(q));
+
+        // SLM 831C: readings, the meter clock from tvSec, the run state from the core state; stopping sends its command.
+        var slm = await Meter<M831CMeterViewModel>(MeterType.M831C, q => q.Contains("getPageStatus")
+            ? $$"""{"meterstate":{{(int)RunState.Running}},"runflags":0,"fBatVolt":3.9,"fSpl":71.5,"tvSec":1700000000,"tvUsec":0}""" : null);
+        await Until(() => slm.MeterEpoch == 1700000000, "831C clock");
+        // The 831C shows its SPL as Leq, in decibels.
+        Assert.Equal((3.9f, SlmConvert.ToDecibels(71.5f, true), RunState.Running), (slm.BatteryVoltage, slm.Leq, slm.Model.MeterRunState));
+        Assert.StartsWith("2023-11-14", slm.FormattedMeterTime);
+        await slm.SetRunState((int)RunState.Stopped);
+        Assert.True(Asked("func=sendCommand&id=257"));
+
+        // Spartan 730 and 821: the status command's answer fills the dose readings; a stopped meter whose clock is
+        // ten minutes off is set to the PC's clock; run sends M1.
+        foreach (var type in new[] { MeterType.M730, MeterType.M821 })
+        {
+            var behind = (uint)(DateTime.Now - SlmConstants.Epoch).TotalSeconds - 600;
+            Queries.Clear();
+            dynamic spartan = await Meter<ISpartanMeterViewModel>(type, q => q.EndsWith("message=G")
+                ? JObject.FromObject(new { Response = $$"""{"dose":12.5,"leq":85.25,"runtime":60,"runstate":1,"time":{{behind}}}""" }).ToString() : null);
+            await Until(() => (uint)spartan.MeterTime == behind, $"{type} clock");
+            Assert.Equal((12.5f, 85.25f, 60), ((float)spartan.Dose, (float)spartan.Leq, (int)spartan.RunTime));
+            await Until(() => Asked("message=S13="), $"{type} clock set");
+            var set = Queries.First(q => q.Contains("message=S13="));
+            Assert.InRange(uint.Parse(set[(set.LastIndexOf('=') + 1)..]), behind + 595, behind + 605);
+            Queries.Clear();
+            await (Task<JObject>)spartan.SetRunState((int)RunState.Running);
+            Assert.True(Asked("message=M1"), $"{type} run");
+        }
+
+        // HVM200: the clock from tvSec; run sends its command.
+        Queries.Clear();
+        var hvm = await Meter<Hvm200MeterViewModel>(MeterType.HVM200, q => q.Contains("getPageStatus") ? """{"Status":{"tvSec":1700000100,"tvUsec":5}}""" : null);
+        await Until(() => hvm.MeterEpoch == 1700000100, "HVM200 clock");
+        await hvm.SetRunState((int)RunState.Running);
+        Assert.True(Asked("func=sendCommand&id=256"));
+
+        // CalSiren: frequency and level come into its model.
+        var cal = await Meter<CalSirenMeterViewModel>(MeterType.MCAL1250, q => q.Contains("getStatusInfo") || q.Contains("getPageStatus") ? """{"Freq":1000,"Level":114}""" : null);
+        await Until(() => cal.MyModel!.CurrentFreq == 1000, "CalSiren status");
+        Assert.Equal(114, cal.MyModel!.CurrentLevel);
+    }
+
+    [Fact]
     public void TimeZoneUtilMapsWindowsIdsToIanaAndBack()
     {
         // US zones come back under the meter's alternate names; others under the canonical TZDB id
