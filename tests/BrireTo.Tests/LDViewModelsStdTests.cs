@@ -120,6 +120,43 @@ public class LDViewModelsStdTests : IDisposable
         Assert.True(done(), what);
     }
 
+    /// <summary>The device panel as the program starts it, activated, and the connection server's side of its channel.</summary>
+    private async Task<(DevicePanelViewModel, ILDMessageChannel<JObject>)> Panel()
+    {
+        Answer = q => q.Contains("getpagestatus", StringComparison.OrdinalIgnoreCase)
+            ? """{"ResultCode":0,"Status":{"sModel":"831C","sSerialNumber":"10001"}}""" : null;
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        panel.Activator.Activate();
+        return (panel, ServerSide());
+    }
+
+    private JObject Entry(int id, string serial, string host = "127.0.0.1", ushort port = 0) =>
+        JObject.FromObject(new KnownMeterEntry { Id = id, Type = MeterType.M831C, SerialNumber = serial, ActiveHost = host, ActivePort = port == 0 ? _meterPort : port });
+
+    /// <summary>The server names a known meter and then reports its connection; the panel shows its view model.</summary>
+    private async Task<IMeterViewModel> Found(DevicePanelViewModel panel, ILDMessageChannel<JObject> server, int id, string serial)
+    {
+        server.Send(new JObject { ["discovered"] = Entry(id, serial) });
+        server.Send(new JObject { ["added"] = new JArray(new JObject { ["ConnKey"] = $"k{id}", ["ConnParams"] = JObject.FromObject(Params(MeterType.M831C, serial, id)) }) });
+        await Until(() => panel.ViewModelDictionary.ContainsKey(id), $"meter {id} shown");
+        return panel.ViewModelDictionary[id];
+    }
+
+    /// <summary>The Modify dialog as its window drives it: a new endpoint typed in, then OK.</summary>
+    private static void ModifyDialogEnters(string host, ushort port, Func<ModifyConnectionDialogViewModel, Task>? after = null) =>
+        DialogService.Register(typeof(ModifyConnectionDialogViewModel), null, async (vm, _, _) =>
+        {
+            var dlg = (ModifyConnectionDialogViewModel)vm;
+            dlg.Activator.Activate();
+            await Task.Delay(700);
+            dlg.Host = host;
+            dlg.Port = port;
+            await Task.Delay(700);
+            await dlg.OkayCommand.Execute();
+            if (after != null) await after(dlg);
+        });
+
     [Fact]
     public async Task ViewModelFactoryMakesTheViewModelOfEachMeterTypeAndTab()
     {
@@ -146,21 +183,11 @@ public class LDViewModelsStdTests : IDisposable
     [Fact]
     public async Task DevicePanelShowsAFoundMeterTakesItOfflineHidesUnhidesResolvesADuplicateAndModifiesItsConnection()
     {
-        Answer = q => q.Contains("getpagestatus", StringComparison.OrdinalIgnoreCase)
-            ? """{"ResultCode":0,"Status":{"sModel":"831C","sSerialNumber":"10001"}}""" : null;
-        var panel = _services.GetRequiredService<DevicePanelViewModel>();
-        await panel.Initialization;
-        panel.Activator.Activate();
-        var server = ServerSide();
+        var (panel, server) = await Panel();
         var meters = panel.TabHeaderList[0].Items;
-        JObject Item(string key, int id, string serial) => new() { ["ConnKey"] = key, ["ConnParams"] = JObject.FromObject(Params(MeterType.M831C, serial, id)) };
-        JObject Entry(int id, string serial) => JObject.FromObject(new KnownMeterEntry { Id = id, Type = MeterType.M831C, SerialNumber = serial, ActiveHost = "127.0.0.1", ActivePort = _meterPort });
 
         // The server reports a meter it knows and then finds it: the meter appears online under its id.
-        server.Send(new JObject { ["discovered"] = Entry(7, "10001") });
-        server.Send(new JObject { ["added"] = new JArray(Item("k7", 7, "10001")) });
-        await Until(() => panel.ViewModelDictionary.ContainsKey(7), "meter shown");
-        var meter = panel.ViewModelDictionary[7];
+        var meter = await Found(panel, server, 7, "10001");
         Assert.IsType<M831CMeterViewModel>(meter);
         Assert.Contains(meter, meters);
         await Until(() => meter.IsOnline, "meter online");
@@ -189,10 +216,7 @@ public class LDViewModelsStdTests : IDisposable
 
         // The same meter found again under another entry: the server names it a duplicate of 7; the copy goes,
         // the original takes its endpoint.
-        server.Send(new JObject { ["discovered"] = Entry(8, "10001") });
-        server.Send(new JObject { ["added"] = new JArray(Item("k8", 8, "10001")) });
-        await Until(() => panel.ViewModelDictionary.ContainsKey(8), "copy shown");
-        var copy = panel.ViewModelDictionary[8];
+        var copy = await Found(panel, server, 8, "10001");
         panel.DeviceSource.GetEntry(8).ActivePort = 4321;
         string? told = null;
         DialogService.Register(typeof(IMessageDialogViewModel), null, (vm, _, _) =>
@@ -209,24 +233,48 @@ public class LDViewModelsStdTests : IDisposable
         Assert.Equal(4321, panel.DeviceSource.GetEntry(7).ActivePort);
         Assert.NotNull(told);
 
-        // Modify: the dialog tests the new endpoint against the meter and the change goes to the server.
+        // Modify: the dialog tests the new endpoint against the meter (before: no query service, a throw) and the
+        // change goes to the server.
         string? tested = null;
-        DialogService.Register(typeof(ModifyConnectionDialogViewModel), null, async (vm, _, _) =>
-        {
-            var dlg = (ModifyConnectionDialogViewModel)vm;
-            dlg.Activator.Activate();
-            await Task.Delay(700);
-            dlg.Host = "localhost";
-            dlg.Port = _meterPort;
-            await Task.Delay(700);
-            await dlg.TestConnectionCommand.Execute();
-            tested = dlg.TestConnectionResult;
-            await dlg.OkayCommand.Execute();
-        });
+        ModifyDialogEnters("localhost", _meterPort, async dlg => { await dlg.TestConnectionCommand.Execute(); tested = dlg.TestConnectionResult; });
         await panel.ModifyConnection((BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)meter);
         Assert.Equal(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_ConnectionSucceeded, tested);
         var change = (JObject)FromPanel("changeTcpSettings")["changeTcpSettings"]!;
         Assert.Equal((7, "localhost", (int)_meterPort), ((int)change["id"]!, (string?)change["host"], (int)change["port"]!));
+    }
+
+    [Fact]
+    public async Task DuplicateOfAHiddenMeterBringsTheOriginalBackAndAModifyOntoAnEndpointInUseIsNotSaved()
+    {
+        var (panel, server) = await Panel();
+        var meters = panel.TabHeaderList[0].Items;
+        var original = await Found(panel, server, 7, "10001");
+        panel.HideMeter(original);
+        Assert.DoesNotContain(original, meters);
+        DialogService.Register(typeof(IMessageDialogViewModel), null, (vm, _, _) =>
+        {
+            ((IMessageDialogViewModel)vm).Result = LDMessageBoxResult.OK;
+            return Task.CompletedTask;
+        });
+        var copy = await Found(panel, server, 8, "10001");
+        server.Send(new JObject { ["duplicate_found"] = new JObject { ["DuplicateID"] = 8, ["OriginalID"] = 7 } });
+        await Until(() => meters.Contains(original) && !meters.Contains(copy), "original back in place of the copy");
+        Assert.False(panel.DeviceSource.GetEntry(7).Hidden);
+
+        // Another visible meter already answers at the endpoint typed in: the dialog stays open, nothing is sent.
+        // A hidden one there does not block the change.
+        server.Send(new JObject { ["discovered"] = Entry(9, "10009", "127.0.0.9", 8080) });
+        await Until(() => panel.DeviceSource.GetEntry(9) != null, "other meter known");
+        string? said = null;
+        ModifyDialogEnters("127.0.0.9", 8080, dlg => { said = dlg.TestConnectionResult; return Task.CompletedTask; });
+        await panel.ModifyConnection((BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)original);
+        Assert.StartsWith("Ep already in use", said);
+        await Task.Delay(300);
+        Assert.DoesNotContain(_atServer, m => m["changeTcpSettings"] != null);
+        panel.DeviceSource.GetEntry(9).Hidden = true;
+        await panel.ModifyConnection((BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)original);
+        var change = (JObject)FromPanel("changeTcpSettings")["changeTcpSettings"]!;
+        Assert.Equal((7, "127.0.0.9"), ((int)change["id"]!, (string?)change["host"]));
     }
 
     [Fact]
