@@ -338,6 +338,51 @@ public class LDViewModelsStdTests : IDisposable
     }
 
     [Fact]
+    public async Task SpartanClockIsSetOncePerSessionOnlyWhenStoppedAndOffAndAnSlmIsNotSentTheStateItIsIn()
+    {
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        var models = _services.GetRequiredService<IModelFactory>();
+        var utilities = _services.GetRequiredService<ICommonUtilities>();
+        string status = "";
+        Answer = q => q.EndsWith("message=G") ? JObject.FromObject(new { Response = status }).ToString() : q.Contains("getPageStatus") ? status : null;
+        async Task<dynamic> Meter(MeterType type)
+        {
+            var conn = new Connection(Params(type, "1000", 1));
+            await conn.Initialization;
+            var vm = await ViewModelFactory.GetMeterViewModelAsync(await models.GetMeterModelAsync(conn), utilities, panel);
+            vm.Activator.Activate();
+            return vm;
+        }
+        var spartan = await Meter(MeterType.M730);
+        uint now = (uint)(DateTime.Now - SlmConstants.Epoch).TotalSeconds;
+        async Task<bool> ClockSetAfter(int runState, uint time)
+        {
+            status = $$"""{"runstate":{{runState}},"time":{{time}}}""";
+            Queries.Clear();
+            await (Task<JsonResponse>)spartan.RefreshStatus(StatusInfo.Full);
+            await Until(() => (uint)spartan.MeterTime == time, "status parsed");
+            await Task.Delay(300);
+            return Queries.Any(q => q.Contains("message=S13="));
+        }
+        Assert.False(await ClockSetAfter(3, now - 600));  // running
+        Assert.False(await ClockSetAfter(1, now - 2));    // stopped, within 4 s
+        Assert.True(await ClockSetAfter(1, now - 601));   // stopped, 10 min off
+        Assert.False(await ClockSetAfter(1, now - 602));  // once per session
+
+        // An 831C already running is not sent run; it is sent stop.
+        status = $$"""{"meterstate":{{(int)RunState.Running}},"runflags":0}""";
+        var slm = await Meter(MeterType.M831C);
+        await (Task<JsonResponse>)slm.RefreshStatus(StatusInfo.Full);
+        Assert.Equal(RunState.Running, (RunState)slm.Model.MeterRunState);
+        Queries.Clear();
+        await (Task<JObject>)slm.SetRunState((int)RunState.Running);
+        Assert.DoesNotContain(Queries, q => q.Contains("sendCommand"));
+        await (Task<JObject>)slm.SetRunState((int)RunState.Stopped);
+        Assert.Contains(Queries, q => q.Contains("sendCommand&id=257"));
+    }
+
+    [Fact]
     public void TimeZoneUtilMapsWindowsIdsToIanaAndBack()
     {
         // US zones come back under the meter's alternate names; others under the canonical TZDB id
