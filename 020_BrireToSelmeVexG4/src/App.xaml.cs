@@ -250,10 +250,10 @@ public partial class App : Application
 		s_portProvider = s_container.GetService<IPortProvider>();
 		s_pathProvider = s_container.GetService<IPathProvider>();
 		_logProvider = s_container.GetService<ILogProvider>();
-		_generalLog = _logProvider?.GetLog(LogType.General);
+		_generalLog = _logProvider?.GetLog(LogType.GeneralLog);
 		_finalizeInstall = _logProvider?.GetLog(LogType.FinalizeInstall);
-		_commandLineLog = _logProvider?.GetLog(LogType.Commandline);
-		_generalLog?.Write(LogLevel.Trace, "App() - RegisterGlobalExceptionHandling", LogOutputType.File);
+		_commandLineLog = _logProvider?.GetLog(LogType.CommandLineLog);
+		_generalLog?.Write(LogLevel.Trace, "App() - RegisterGlobalExceptionHandling", LogOutputType.LogFile);
 		RegisterGlobalExceptionHandling();
 
 		//Check the options file to see if we need to select a render mode.
@@ -263,7 +263,7 @@ public partial class App : Application
 			RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 		}
 
-		_generalLog.Write(LogLevel.Trace, "App() - Register ViewModels for Views", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "App() - Register ViewModels for Views", LogOutputType.LogFile);
 		Locator.CurrentMutable.RegisterLazySingleton(() => new ManagerFactory(), typeof(IUpdateManagerFactory));
 		Locator.CurrentMutable.RegisterViewsForViewModels(Assembly.GetExecutingAssembly());
 
@@ -285,12 +285,12 @@ public partial class App : Application
 		WeakReferenceMessenger.Default.Register<MessagePayload>(this, HandleMessage);
 
 		// get the column sort from options.
-		_generalLog.Write(LogLevel.Trace, "App() - Getting LastTcpColumnSortDir", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
 		LastTcpColumnSort = Options.Get("LastTcpColSort", @"LastConnected");
 		var lastTcpConnArray = LastTcpColumnSort.Split(':');
 		LastTcpColumnSort = lastTcpConnArray.Length >= 1 ? lastTcpConnArray[0] : @"LastConnected";
 		LastTcpColumnSortDir = lastTcpConnArray.Length >= 2 ? lastTcpConnArray[1] : @"ASC";
-		_generalLog.Write(LogLevel.Trace, "App() - leaving ctor", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "App() - leaving ctor", LogOutputType.LogFile);
 
 		SyncfusionLicenseProvider.RegisterLicense(
 			"SYNCFUSION_LICENSE_KEY");
@@ -469,7 +469,7 @@ public partial class App : Application
 			catch (Exception ex)
 			{
 				ex.ToFullExceptionString(Int32.MaxValue, true);
-				_generalLog.Write(LogLevel.Trace, "No G4 was listening for -uri message", LogOutputType.File);
+				_generalLog.Write(LogLevel.Trace, "No G4 was listening for -uri message", LogOutputType.LogFile);
 			}
 
 			Shutdown();
@@ -478,8 +478,8 @@ public partial class App : Application
 
 		SplashScreen splashScreen = null;
 
-		_generalLog.Write(LogLevel.Trace, "OnStartup() - entering OnStartup", LogOutputType.File);
-		_generalLog.Write(LogLevel.Trace, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "OnStartup() - entering OnStartup", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.Trace, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.LogFile);
 
 		ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
@@ -517,7 +517,7 @@ public partial class App : Application
 				var unknownTagString = string.Join(", ", unknownTags);
 				if (!string.IsNullOrEmpty(unknownTagString))
 				{
-					_commandLineLog.Write(LogLevel.Warn, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.File);
+					_commandLineLog.Write(LogLevel.Warn, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.LogFile);
 				}
 			}
 
@@ -536,7 +536,7 @@ public partial class App : Application
 
 		if (e.Args.Contains("-dbconsole"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.LogFile);
 			try
 			{
 				ConsoleHelper.GetConsole();
@@ -550,7 +550,7 @@ public partial class App : Application
 
 		if (e.Args.Contains("-dbshowhld"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - setting ShowHLD to true.", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "App OnStartup - setting ShowHLD to true.", LogOutputType.LogFile);
 			ShowHLD = true;
 		}
 
@@ -626,7 +626,7 @@ public partial class App : Application
 			{
 				_commandLineLog.Write(LogLevel.Warn,
 					"Invalid command-line parameters were found: " + invalidArgs.TrimEnd(' ', ','),
-					LogOutputType.File);
+					LogOutputType.LogFile);
 			}
 		}
 
@@ -637,7 +637,7 @@ public partial class App : Application
 			? BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark
 			: BrireTo.SDK.LorvaDex.Core.ColorTheme.Light;
 
-		_generalLog.Write(LogLevel.Trace, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.LogFile);
 
 		if (themeName != BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark.ToString())
 		{
@@ -666,7 +666,7 @@ public partial class App : Application
                 }
             }
 
-            _generalLog.Write(LogLevel.Trace, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.File);
+            _generalLog.Write(LogLevel.Trace, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
 
 			settings.CefCommandLineArgs.Add("remote-allow-origins", "*");
 			settings.MultiThreadedMessageLoop = false;
@@ -708,13 +708,13 @@ public partial class App : Application
 			}
 
 			CookieJar.Initialize(Cef.GetGlobalCookieManager());
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - Finished OnStartup()", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "App OnStartup - Finished OnStartup()", LogOutputType.LogFile);
 		}
 		catch (Exception ex)
 		{
 			var message = ex.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App OnStartup - Exception initializing CefSharp.{Environment.NewLine} Message: {message}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 			Shutdown();
 		}
 
@@ -726,10 +726,10 @@ public partial class App : Application
 
 			ResourceMgr.Resources = Current.Resources;
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - calling  base.OnStartup", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "OnStartup() - calling  base.OnStartup", LogOutputType.LogFile);
 			base.OnStartup(e);
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - leaving OnStartup", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "OnStartup() - leaving OnStartup", LogOutputType.LogFile);
 
 			(MainWindow as MainWindow)?.Initialize();
 			MainWindow?.Show();
@@ -776,12 +776,12 @@ public partial class App : Application
 				if (!optionsVersion.VersionGreaterOrEqualTo("4.6.5"))
 				{
 					_finalizeInstall.Write(LogLevel.Trace, "Migrating options from pre-4.6.5 to current version",
-						LogOutputType.File);
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Migrating registry keys", LogOutputType.File);
+						LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.Trace, "App() - Migrating registry keys", LogOutputType.LogFile);
 					MigrateRegistryKeys();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Setting new folder names", LogOutputType.File);
+					_finalizeInstall.Write(LogLevel.Trace, "App() - Setting new folder names", LogOutputType.LogFile);
 					SetNewFolderNames();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Initializing folders", LogOutputType.File);
+					_finalizeInstall.Write(LogLevel.Trace, "App() - Initializing folders", LogOutputType.LogFile);
 					InitializeFolders();
 
 					// Setup options for the connection server.
@@ -850,11 +850,11 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.6.5 options", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.6.5 options", LogOutputType.LogFile);
 			}
 
 			EnsureProperPermissions();
@@ -865,7 +865,7 @@ public partial class App : Application
 				{
 					_finalizeInstall.Write(LogLevel.Trace,
 						"Migrating options from pre-4.7 to current",
-						LogOutputType.File);
+						LogOutputType.LogFile);
 					AutoDownloadServiceConfig.MigrateDefaults(Options);
 					// need to write a min version to release to help determine this invocation order
 					Options.Set((string)null, "Version", "4.7.0");
@@ -874,17 +874,17 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.7 options", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.7 options", LogOutputType.LogFile);
 			}
 
 			try
 			{
 				_finalizeInstall.Write(LogLevel.Trace,
-					"Making sure docs and firmware files are easily findable by users...", LogOutputType.File);
+					"Making sure docs and firmware files are easily findable by users...", LogOutputType.LogFile);
 				var fileMigrator = s_container.GetService<G4FileMigrator>();
 				var pathProvider = s_container.GetService<IPathProvider>();
 				fileMigrator?.CreateBiDirectionalLinksForFolders(pathProvider?.ProgramFiles("Firmware"),
@@ -896,18 +896,18 @@ public partial class App : Application
 			{
 				exception.ToFullExceptionString(Int32.MaxValue, true);
 				_finalizeInstall.Write(LogLevel.Trace,
-					() => $"Error occurred while creating symlinks between old and new locations.", LogOutputType.File);
+					() => $"Error occurred while creating symlinks between old and new locations.", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished creating symlnks between old and new locations.", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, "Finished creating symlnks between old and new locations.", LogOutputType.LogFile);
 			}
 
 			try
 			{
 				_finalizeInstall.Write(LogLevel.Trace,
 					"Migrating known meter list and its predecessors to the current version.",
-					LogOutputType.File);
+					LogOutputType.LogFile);
 				using (var converter = new SDK.LDConnectionStd.Utilities.KnownMeterManager(
 					        s_container.GetService<IPersistenceManager>(),
 					        s_container.GetService<IDataStoreProvider>(), s_container.GetService<ILogProvider>()))
@@ -918,18 +918,18 @@ public partial class App : Application
 			catch (Exception e)
 			{
 				var msg = e.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating known meters.", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating known meters.", LogOutputType.LogFile);
 			}
 
 			try
 			{
 				_finalizeInstall.Write(LogLevel.Trace,
 					"Generating property files.",
-					LogOutputType.File);
+					LogOutputType.LogFile);
 				var setupManager = MainWindowViewModel.SetupManager;
 				using (var client = new HttpClient())
 				{
@@ -959,18 +959,18 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while generating property files: {msg}", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished generating property files.", LogOutputType.File);
+				_finalizeInstall.Write(LogLevel.Trace, "Finished generating property files.", LogOutputType.LogFile);
 			}
 		}
 		catch (Exception e)
 		{
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			_finalizeInstall.Write(LogLevel.Trace, () => "Error during finalize install " + msg,
-				LogOutputType.File);
+				LogOutputType.LogFile);
 		}
 		finally
 		{
@@ -980,7 +980,7 @@ public partial class App : Application
 
 	private void EnsureProperPermissions()
 	{
-		_finalizeInstall.Write(LogLevel.Trace, "Ensuring proper permissions on files", LogOutputType.File);
+		_finalizeInstall.Write(LogLevel.Trace, "Ensuring proper permissions on files", LogOutputType.LogFile);
 		try
 		{
 			var pathProvider = s_container.GetService<IPathProvider>();
@@ -1006,11 +1006,11 @@ public partial class App : Application
 			var msg = x.ToFullExceptionString(Int32.MaxValue, true);
 			_finalizeInstall.Write(LogLevel.Trace,
 				() => $"Error occured while setting permissions on files {msg}",
-				LogOutputType.File);
+				LogOutputType.LogFile);
 		}
 		finally
 		{
-			_finalizeInstall.Write(LogLevel.Trace, "Finished ensuring proper permissions on files", LogOutputType.File);
+			_finalizeInstall.Write(LogLevel.Trace, "Finished ensuring proper permissions on files", LogOutputType.LogFile);
 		}
 	}
 
@@ -1096,7 +1096,7 @@ public partial class App : Application
 
 	public void SetColorTheme(SDK.LorvaDex.Core.ColorTheme color)
 	{
-		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.LogFile);
 
 		try
 		{
@@ -1150,7 +1150,7 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in MigrateRegistryKeys().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1192,7 +1192,7 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in SetNewFolderNames().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1215,7 +1215,7 @@ public partial class App : Application
 	{
 		try
 		{
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Defining Paths", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Defining Paths", LogOutputType.LogFile);
 
 			// Get DefFilesPath from the options, if it exists.  Otherwise, use default location.
 			DefFilesPath = Options.GetPath("Options", "DownloadFileSaveFolder", DefFilesPath).ToString();
@@ -1235,7 +1235,7 @@ public partial class App : Application
 				DefFilesPath,
 			};
 
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Creating Folders", LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Creating Folders", LogOutputType.LogFile);
 
 			foreach (var folder in folders)
 			{
@@ -1248,7 +1248,7 @@ public partial class App : Application
 					var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 					var exceptionMessage = $"App: Exception occurred in InitializeFolders() CreateDirectory.{Environment.NewLine}" +
 					                       $"Exception: {msg}";
-					_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+					_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 				}
 			}
 		}
@@ -1257,10 +1257,10 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in InitializeFolders().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 		}
 
-		_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Finished", LogOutputType.File);
+		_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Finished", LogOutputType.LogFile);
 	}
 
   	private void RegisterGlobalExceptionHandling()
@@ -1271,7 +1271,7 @@ public partial class App : Application
 			if (!EventLog.SourceExists("G4UnhandledException"))
 			{
 				var logMessage = @"Calling EventLog.CreateEventSource() to create the G4EventLog";
-				_generalLog.Write(LogLevel.Trace, logMessage, LogOutputType.File);
+				_generalLog.Write(LogLevel.Trace, logMessage, LogOutputType.LogFile);
 				//This calls is the one that will fail if it's not elevated or can't create the event log.
 
 				EventLog.CreateEventSource("G4UnhandledException", "G4EventLog");
@@ -1282,7 +1282,7 @@ public partial class App : Application
 			var msg = ex.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = @"Exception calling EventLog.CreateEventSource()" + Environment.NewLine +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
 		}
 
 		// handle WPF main thread dispatch exceptions
@@ -1331,7 +1331,7 @@ public partial class App : Application
 			sb.Append(ex.ToFullExceptionString(Int32.MaxValue, true));
 			var errorMessage = sb.ToString();
 
-			_generalLog.Write(LogLevel.Trace, errorMessage, LogOutputType.File);
+			_generalLog.Write(LogLevel.Trace, errorMessage, LogOutputType.LogFile);
 
 			if (EventLog.SourceExists("G4UnhandledException"))
 			{

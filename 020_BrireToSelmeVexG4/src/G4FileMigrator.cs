@@ -13,7 +13,7 @@ namespace BrireTo.SelmeVex.G4 {
         private readonly IPathProvider _pathProvider;
 
         public G4FileMigrator(IPathProvider pathProvider, SDK.LorvaDex.Utilities.ILogProvider logProvider) {
-            _logFinalizeInstall = logProvider.GetLog(SDK.LorvaDex.Core.LogType.Migration);
+            _logFinalizeInstall = logProvider.GetLog(SDK.LorvaDex.Core.LogType.FinalizeInstall);
             _pathProvider = pathProvider;
         }
 
@@ -56,13 +56,13 @@ namespace BrireTo.SelmeVex.G4 {
             MoveAndMergeDirectories(pathOld, pathNew, true);
 
             // Projects
-            pathOld = GetPathProgData462.Data(SDK.LDStrings.Properties.Resources.GIDS_projects);
-            pathNew = _pathProvider.Data(SDK.LDStrings.Properties.Resources.GIDS_projects);
+            pathOld = GetPathProgData462.Data(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_projects);
+            pathNew = _pathProvider.Data(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_projects);
             MoveAndMergeDirectories(pathOld, pathNew, true);
 
             // Meters
-            pathOld = GetPathProgData462.Data(SDK.LDStrings.Properties.Resources.GIDS_meters);
-            pathNew = _pathProvider.Data(SDK.LDStrings.Properties.Resources.GIDS_meters);
+            pathOld = GetPathProgData462.Data(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_meters);
+            pathNew = _pathProvider.Data(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_meters);
             MoveAndMergeDirectories(pathOld, pathNew, true);
 
             // Setup Disk

@@ -223,7 +223,7 @@ public partial class MainWindow : Window
 				}
 				catch (Exception ex)
 				{
-					_logGeneral.Write(LogLevel.Warning, $"Invalid file name found in command line parameters: {ex.Message}", LogOutputType.File);
+					_logGeneral.Write(LogLevel.Warning, $"Invalid file name found in command line parameters: {ex.Message}", LogOutputType.LogFile);
 				}
 			}
 
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 		{
 			if (cmdLineMode)
 			{
-				_logCommandLine.Write(LogLevel.Info, $"...Translating file: {fileToTranslate}{Environment.NewLine}", LogOutputType.File);
+				_logCommandLine.Write(LogLevel.Info, $"...Translating file: {fileToTranslate}{Environment.NewLine}", LogOutputType.LogFile);
 			}
 
 			var dataStoreProvider = Ioc.Default.GetService<IDataStoreProvider>();
@@ -494,9 +494,9 @@ public partial class MainWindow : Window
 							{
 								var mmdvm = new MarineMammalsDialogViewModel();
 								var _persistenceManager = Ioc.Default.GetService<IPersistenceManager>();
-								mmdvm.EventTriggerLevel = _persistenceManager.Get<int>("Options", "MarineMammalsEventTriggerLevel", LDConstants.MarineMammalsEventTriggerLevel);
-								mmdvm.PrePeakTime = _persistenceManager.Get<int>("Options", "MarineMammalsPrePeakTime", LDConstants.MarineMammalsPrePeakTime);
-								mmdvm.PostPeakTime = _persistenceManager.Get<int>("Options", "MarineMammalsPostPeakTime", LDConstants.MarineMammalsPostPeakTime);
+								mmdvm.EventTriggerLevel = _persistenceManager.Get<int>("Options", "MarineMammalsEventTriggerLevel", SlmConstants.MarineMammalsEventTriggerLevel);
+								mmdvm.PrePeakTime = _persistenceManager.Get<int>("Options", "MarineMammalsPrePeakTime", SlmConstants.MarineMammalsPrePeakTime);
+								mmdvm.PostPeakTime = _persistenceManager.Get<int>("Options", "MarineMammalsPostPeakTime", SlmConstants.MarineMammalsPostPeakTime);
 
 								// The marine mammals dialog must be shown on the UI thread. This
 								// method can run on a worker thread from TranslateAndExportFile.
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
 
 		string resultString = result ? "Success" : "Failed";
 
-		_logCommandLine.Write(LogLevel.Info, "...CreateTempXlsxFile finished: Result = " + resultString, LogOutputType.File);
+		_logCommandLine.Write(LogLevel.Info, "...CreateTempXlsxFile finished: Result = " + resultString, LogOutputType.LogFile);
 
 		// When Spartan audio is exported, the returned path is that _SR folder rather than the
 		// xlsx path.

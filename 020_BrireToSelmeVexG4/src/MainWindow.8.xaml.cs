@@ -94,9 +94,9 @@ namespace BrireTo.SelmeVex.G4
                         // Map the description records
                         foreach (RunRecord rr in slmRec.SessionLog.RunRecords)
                         {
-                            // RecordDate counts seconds from LDConstants.Epoch. Only the time of
+                            // RecordDate counts seconds from SlmConstants.Epoch. Only the time of
                             // day is kept, with dots as separators, e.g. "14.05.09".
-                            string xmlTime = LDConstants.Epoch.AddSeconds(rr.RecordDate).ToString("HH.mm.ss");
+                            string xmlTime = SlmConstants.Epoch.AddSeconds(rr.RecordDate).ToString("HH.mm.ss");
                             if (rr.Type == ActionCause.AudioRecord)
                             {
                                 if (rr.Cause == ActionCause.StartTimedEvent)

@@ -121,9 +121,9 @@ namespace BrireTo.SelmeVex.G4
             _mmProtection = Ioc.Default.GetService<MarineMammalsProtection>();
             _logProvider = Ioc.Default.GetService<ILogProvider>();
             _dispatcherHelper = Ioc.Default.GetService<IDispatcherHelper>();
-            _logGeneral = _logProvider.GetLog( LogType.General );
-            _logMeterConnections = _logProvider.GetLog( LogType.MeterConnections );
-            _logCommandLine = _logProvider.GetLog( LogType.CommandLine );
+            _logGeneral = _logProvider.GetLog( LogType.GeneralLog );
+            _logMeterConnections = _logProvider.GetLog( LogType.MeterConnectionsLog );
+            _logCommandLine = _logProvider.GetLog( LogType.CommandLineLog );
 
             _windowPlacementHelper = new WindowPlacementHelper( _logGeneral );
         }

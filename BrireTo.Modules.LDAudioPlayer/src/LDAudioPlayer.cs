@@ -92,7 +92,7 @@ namespace BrireTo.Modules.LDAudioPlayer
         /// Opens a record's bytes as a wave stream: a "RIFF" header is read by LDWaveStream, an "Ogg"
         /// one decoded by LDOggStream. Anything else gives null.
         /// </summary>
-        private static WaveStream OpenAudio(Stream data)
+        internal static WaveStream OpenAudio(Stream data)
         {
             var header = new byte[4];
             data.Seek(0, SeekOrigin.Begin);

@@ -53,6 +53,7 @@ namespace CefSharp
         ResourceType ResourceType { get; }
         TransitionType TransitionType { get; }
         NameValueCollection Headers { get; set; }
+        bool IsDisposed { get; }
     }
 
     public interface IResponse

@@ -8,7 +8,7 @@ using System;
 namespace BrireTo.SelmeVex.G4.Converters
 {
     /// <summary>
-    /// Maps a TabType to the brush used for its tab; anything that is not a TabType, and the Home
+    /// Maps a TabType to the brush used for its tab; anything that is not a TabType, and the Unknown
     /// tab, get a transparent brush.
     /// </summary>
     public class TabColorConverter : IValueConverter
@@ -21,11 +21,11 @@ namespace BrireTo.SelmeVex.G4.Converters
             {
                 switch (type)
                 {
-                    case TabType.Home:
+                    case TabType.Unknown:
                         break;
-                    case TabType.Config:
-                    case TabType.HB:
-                    case TabType.Wizard:
+                    case TabType.Setup:
+                    case TabType.NewMeterConnection:
+                    case TabType.NewProjectConnection:
                         // Resource lookups throw if the key is missing from the application
                         // resources, so each key used here must be defined there.
                         ret = ResourceToBrush(Application.Current.Resources["TabColorConfig"]);
@@ -33,15 +33,18 @@ namespace BrireTo.SelmeVex.G4.Converters
                     case TabType.Meter:
                         ret = ResourceToBrush(Application.Current.Resources["TabColorMeter"]);
                         break;
-                    case TabType.View:
-                    case TabType.Cal:
-                    case TabType.LogCenter:
+                    case TabType.Xlsx:
+                    case TabType.Fft:
+                    case TabType.CalHistory:
+                    case TabType.AudCal:
+                    case TabType.Import:
                         ret = ResourceToBrush(Application.Current.Resources["TabColorFile"]);
                         break;
-                    case TabType.Files:
-                    case TabType.LogFile:
+                    case TabType.SpartanFile:
+                    case TabType.Collection:
+                    case TabType.Project:
                         // This colour is built inline instead of read from resources, so theme
-                        // changes to resources do not reach Files and LogFile tabs.
+                        // changes to resources do not reach file, collection and project tabs.
                         ret = ResourceToBrush(global::System.Windows.Media.Color.FromArgb(255, 13, 115, 89));
                         break;
                     case TabType.Help:

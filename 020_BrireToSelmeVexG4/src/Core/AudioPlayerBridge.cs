@@ -43,7 +43,7 @@ public class AudioPlayerBridge : INotifyPropertyChanged {
 				if(_soundRecords[recordNumber] != null) {
 					_player.Load(_soundRecords[recordNumber]);
 				} else {
-					_player.Load(null);
+					_player.Load((System.IO.Stream)null);
 				}
 				this.RaisePropertyChanged(nameof(this.Length));
 				this.RaisePropertyChanged(nameof(this.Count));
@@ -57,7 +57,7 @@ public class AudioPlayerBridge : INotifyPropertyChanged {
 				_curRecord = recordNumber;
 				_player.Load(_soundRecords[recordNumber]);
 			} else if(_curRecord != recordNumber) {
-				_player.Load(null);
+				_player.Load((System.IO.Stream)null);
 			}
 			// Offset is in milliseconds; negative values seek to the start.
 			if(offset < 0) {

@@ -10,7 +10,6 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.Tools.WinSpecific.Utilities;
-using LDAudioPlayer;
 using LDAudioStreaming;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -78,7 +77,7 @@ public class AudioStreaming : IDisposable
         this._volume_dB = 0.5f;
         this._browser = browser;
         this._dispatcher = Dispatcher.CurrentDispatcher;
-        this._generalLog = logProvider.GetLog(LogType.General);
+        this._generalLog = logProvider.GetLog(LogType.GeneralLog);
     }
 
     public void InjectMeter(IMeterModel meter)
@@ -171,7 +170,7 @@ public class AudioStreaming : IDisposable
 
     private void _meter_AudioStreamEnded(object sender, AudioStreamKillCause e)
     {
-        _generalLog.Write(LogLevel.Info, $"AudioStreamEnded callback received - Cause: {e}", LogOutputType.File);
+        _generalLog.Write(LogLevel.Info, $"AudioStreamEnded callback received - Cause: {e}", LogOutputType.LogFile);
         
         if (this._playing)
         {
@@ -190,13 +189,13 @@ public class AudioStreaming : IDisposable
                 }
                 switch (e)
                 {
-                    case AudioStreamKillCause.SettingsChange:
-                        _generalLog.Write(LogLevel.Info, "Audio stream ended due to settings change", LogOutputType.File);
+                    case AudioStreamKillCause.SettingsChanged:
+                        _generalLog.Write(LogLevel.Info, "Audio stream ended due to settings change", LogOutputType.LogFile);
                         text = global::BrireTo.SDK.MimeMex.Properties.Resources.GIDS_AUDIO_STREAM_STOPPED_SETTINGS;
                         break;
-                    case AudioStreamKillCause.Normal:
+                    case AudioStreamKillCause.StreamEndedNicely:
                     case AudioStreamKillCause.Unknown:
-                        _generalLog.Write(LogLevel.Info, "Audio stream ended normally or due to unknown cause", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Info, "Audio stream ended normally or due to unknown cause", LogOutputType.LogFile);
                         this._meter.StreamingAudio = false;
                         text = global::BrireTo.SDK.MimeMex.Properties.Resources.GIDS_AUDIO_STREAM_STOPPED_USER;
                         break;
@@ -302,11 +301,11 @@ public class AudioStreaming : IDisposable
         //Legacy polling-based streaming method
         JObject jbool = null;
         int sampleRate = 8000;
-        _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: Starting legacy audio stream", LogOutputType.File);
+        _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: Starting legacy audio stream", LogOutputType.LogFile);
         
         if (this._meter == null)
         {
-            _generalLog.Write(LogLevel.Error, "StreamLegacyLoop: Meter is null", LogOutputType.File);
+            _generalLog.Write(LogLevel.Error, "StreamLegacyLoop: Meter is null", LogOutputType.LogFile);
             return;
         }
 
@@ -316,7 +315,7 @@ public class AudioStreaming : IDisposable
         if (!v)
         {
             string rn = (string)jbool?["ResultName"] ?? "Unknown";
-            _generalLog.Write(LogLevel.Warning, $"StreamLegacyLoop: Failed to start audio stream. ResultName: {rn}, Compressed: {this.Compressed}", LogOutputType.File);
+            _generalLog.Write(LogLevel.Warning, $"StreamLegacyLoop: Failed to start audio stream. ResultName: {rn}, Compressed: {this.Compressed}", LogOutputType.LogFile);
         }
         
         if (v && jbool != null)
@@ -326,7 +325,7 @@ public class AudioStreaming : IDisposable
                 // Missing fields fall back to 8000 Hz and stream ID 0.
                 sampleRate = (int)(jbool["SampleRate"] ?? 8000);
                 _streamID = (uint)(jbool["StreamID"] ?? 0);
-                _generalLog.Write(LogLevel.Info, $"StreamLegacyLoop: Audio stream initialized - StreamID: {_streamID}, SampleRate: {sampleRate}, Compressed: {this.Compressed}", LogOutputType.File);
+                _generalLog.Write(LogLevel.Info, $"StreamLegacyLoop: Audio stream initialized - StreamID: {_streamID}, SampleRate: {sampleRate}, Compressed: {this.Compressed}", LogOutputType.LogFile);
                 
                 // Polls as fast as each request returns; the loop ends when playback stops or the
                 // browser or meter goes away.
@@ -338,17 +337,17 @@ public class AudioStreaming : IDisposable
                         if (rr.Success && rr.Data.Length > 0)
                         {
                             this._meter.StreamingAudio = true;
-                            _generalLog.Write(LogLevel.Debug, $"StreamLegacyLoop: Received {rr.Data.Length} bytes", LogOutputType.File);
+                            _generalLog.Write(LogLevel.Debug, $"StreamLegacyLoop: Received {rr.Data.Length} bytes", LogOutputType.LogFile);
                             this.ProcessBytes(sampleRate, this.Compressed, rr.Data, rr.Data.Length);
                         }
                         else if (!rr.Success)
                         {
-                            _generalLog.Write(LogLevel.Warning, $"StreamLegacyLoop: GetRawAsync failed - Success: {rr.Success}", LogOutputType.File);
+                            _generalLog.Write(LogLevel.Warning, $"StreamLegacyLoop: GetRawAsync failed - Success: {rr.Success}", LogOutputType.LogFile);
                         }
                     }
                     catch (Exception ex)
                     {
-                        _generalLog.Write(LogLevel.Error, $"StreamLegacyLoop: Exception during stream read - {ex.Message}", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Error, $"StreamLegacyLoop: Exception during stream read - {ex.Message}", LogOutputType.LogFile);
                         ConsoleHelper.WriteLine(ex.Message);
                     }
                     this.AdjustPlaybackRate();
@@ -356,7 +355,7 @@ public class AudioStreaming : IDisposable
             }
             catch (Exception ex)
             {
-                _generalLog.Write(LogLevel.Error, $"StreamLegacyLoop: Exception in main loop - {ex.Message}", LogOutputType.File);
+                _generalLog.Write(LogLevel.Error, $"StreamLegacyLoop: Exception in main loop - {ex.Message}", LogOutputType.LogFile);
                 ConsoleHelper.WriteLine(ex.Message);
             }
             finally
@@ -367,7 +366,7 @@ public class AudioStreaming : IDisposable
                     // StreamingAudio is set on the first non-empty response.
                     if (this._meter != null && this._meter.StreamingAudio)
                     {
-                        _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: Ending audio stream", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: Ending audio stream", LogOutputType.LogFile);
                         this._meter.GetJSON("/sdk?func=endaudiostream&id=" + _streamID, "Success", out jbool);
                     }
                     this.FinishStopping();
@@ -384,7 +383,7 @@ public class AudioStreaming : IDisposable
             //was a device busy error?
             if ((string)jbool["ResultName"] == "Device Busy")
             {
-                _generalLog.Write(LogLevel.Warning, "StreamLegacyLoop: Device is busy, asking user to retry", LogOutputType.File);
+                _generalLog.Write(LogLevel.Warning, "StreamLegacyLoop: Device is busy, asking user to retry", LogOutputType.LogFile);
                 
                 MessageBoxResult result = MessageBoxResult.None;
 
@@ -397,7 +396,7 @@ public class AudioStreaming : IDisposable
                 // runs again on a new task.
                 if (MessageBoxResult.OK == result)
                 {
-                    _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: User chose to retry, ending current stream", LogOutputType.File);
+                    _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: User chose to retry, ending current stream", LogOutputType.LogFile);
                     
                     //try to kill the stream, and then retry the start
                     if (this._meter != null)
@@ -408,7 +407,7 @@ public class AudioStreaming : IDisposable
                 }
                 else if (this._browser != null && !this._browser.IsDisposed)
                 {
-                    _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: User cancelled", LogOutputType.File);
+                    _generalLog.Write(LogLevel.Debug, "StreamLegacyLoop: User cancelled", LogOutputType.LogFile);
                     this.Stop();
                 }
             }
@@ -417,7 +416,7 @@ public class AudioStreaming : IDisposable
 
     private async Task StreamChunkedLoop()
     {
-        _generalLog.Write(LogLevel.Debug, "StreamChunkedLoop: Starting chunked audio stream", LogOutputType.File);
+        _generalLog.Write(LogLevel.Debug, "StreamChunkedLoop: Starting chunked audio stream", LogOutputType.LogFile);
         
         // Create HTTP client explicitly when starting streaming
         MakeHttpClient();
@@ -425,17 +424,17 @@ public class AudioStreaming : IDisposable
         int sampleRate = 8000;
         try
         {
-            _generalLog.Write(LogLevel.Debug, "StreamChunkedLoop: Connecting to " + _meter.Connection.BaseUrl + "/audiostream", LogOutputType.File);
+            _generalLog.Write(LogLevel.Debug, "StreamChunkedLoop: Connecting to " + _meter.Connection.BaseUrl + "/audiostream", LogOutputType.LogFile);
             
             // The tick count in the query string keeps each request URL distinct; reading only
             // headers lets the body be consumed as a continuous stream.
             using (HttpResponseMessage response = await _client.GetAsync($"{_meter.Connection.BaseUrl}/audiostream?{DateTime.Now.Ticks}", HttpCompletionOption.ResponseHeadersRead))
             {
-                _generalLog.Write(LogLevel.Debug, $"StreamChunkedLoop: Response status code: {response.StatusCode}", LogOutputType.File);
+                _generalLog.Write(LogLevel.Debug, $"StreamChunkedLoop: Response status code: {response.StatusCode}", LogOutputType.LogFile);
                 
                 if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
-                    _generalLog.Write(LogLevel.Warning, "StreamChunkedLoop: Service unavailable (HTTP 503)", LogOutputType.File);
+                    _generalLog.Write(LogLevel.Warning, "StreamChunkedLoop: Service unavailable (HTTP 503)", LogOutputType.LogFile);
                     MsgBox.Show(global::BrireTo.SDK.MimeMex.Properties.Resources.GIDS_CANT_STREAM);
                     return;
                 }
@@ -451,11 +450,11 @@ public class AudioStreaming : IDisposable
                 }
                 catch
                 {
-                    _generalLog.Write(LogLevel.Warning, "StreamChunkedLoop: Failed to parse sample rate from headers, using default 8000", LogOutputType.File);
+                    _generalLog.Write(LogLevel.Warning, "StreamChunkedLoop: Failed to parse sample rate from headers, using default 8000", LogOutputType.LogFile);
                     sampleRate = 8000;
                 }
                 
-                _generalLog.Write(LogLevel.Info, $"StreamChunkedLoop: Audio stream initialized - ContentType: {contentType}, SampleRate: {sampleRate}", LogOutputType.File);
+                _generalLog.Write(LogLevel.Info, $"StreamChunkedLoop: Audio stream initialized - ContentType: {contentType}, SampleRate: {sampleRate}", LogOutputType.LogFile);
 
                 using (var audioStream = await response.Content.ReadAsStreamAsync())
                 {
@@ -471,7 +470,7 @@ public class AudioStreaming : IDisposable
                             
                             if (read > 0)
                             {
-                                _generalLog.Write(LogLevel.Debug, $"StreamChunkedLoop: Received {read} bytes", LogOutputType.File);
+                                _generalLog.Write(LogLevel.Debug, $"StreamChunkedLoop: Received {read} bytes", LogOutputType.LogFile);
                             }
                             
                             // ProcessBytes ignores zero-length reads, so a read of 0 only advances
@@ -481,13 +480,13 @@ public class AudioStreaming : IDisposable
                         }
                         catch (IOException ex)
                         {
-                            _generalLog.Write(LogLevel.Warning, $"StreamChunkedLoop: IOException during stream read - {ex.Message}", LogOutputType.File);
+                            _generalLog.Write(LogLevel.Warning, $"StreamChunkedLoop: IOException during stream read - {ex.Message}", LogOutputType.LogFile);
                             this._playing = false;
                             this._meter.StreamingAudio = false;
                         }
                         catch (Exception ex)
                         {
-                            _generalLog.Write(LogLevel.Error, $"StreamChunkedLoop: Exception during stream read - {ex.Message}", LogOutputType.File);
+                            _generalLog.Write(LogLevel.Error, $"StreamChunkedLoop: Exception during stream read - {ex.Message}", LogOutputType.LogFile);
                             ConsoleHelper.WriteLine(ex.Message);
                         }
                     }
@@ -498,7 +497,7 @@ public class AudioStreaming : IDisposable
         catch (Exception ex)
         {
             string exstr = ex.ToFullExceptionString();
-            _generalLog.Write(LogLevel.Error, $"StreamChunkedLoop: Exception - {exstr}", LogOutputType.File);
+            _generalLog.Write(LogLevel.Error, $"StreamChunkedLoop: Exception - {exstr}", LogOutputType.LogFile);
             return;
         }
         finally
@@ -562,7 +561,7 @@ public class AudioStreaming : IDisposable
                 {
                     if (compressed)
                     {
-                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDOggStream with {data.Length} bytes", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDOggStream with {data.Length} bytes", LogOutputType.LogFile);
                         // The first chunk creates the stream; later chunks are appended through
                         // PushBytes.
                         this._audioStream = new LDOggStream(data, data.Length);
@@ -570,7 +569,7 @@ public class AudioStreaming : IDisposable
                     }
                     else
                     {
-                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDWaveStream with {read} bytes, SampleRate: {sampleRate}", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDWaveStream with {read} bytes, SampleRate: {sampleRate}", LogOutputType.LogFile);
                         this._audioStream = new LDWaveStream(data, read, sampleRate, 1);
                         this._audioStream.DynamicGain = this._dynamicRange;
                         if (this._fs != null)
@@ -599,14 +598,14 @@ public class AudioStreaming : IDisposable
     {
         if (this._client == null)
         {
-            _generalLog.Write(LogLevel.Debug, "MakeHttpClient: Creating HttpClient", LogOutputType.File);
+            _generalLog.Write(LogLevel.Debug, "MakeHttpClient: Creating HttpClient", LogOutputType.LogFile);
             var httpClientFactory = Ioc.Default.GetService<IHttpClientFactory>();
             var httpHandler = httpClientFactory?.GetHttpClientHandler();
             
             // An infinite timeout is needed because the chunked response stays open for the whole
             // stream.
             this._client = new HttpClient(httpHandler) { Timeout = Timeout.InfiniteTimeSpan };
-            _generalLog.Write(LogLevel.Debug, "MakeHttpClient: HttpClient created successfully", LogOutputType.File);
+            _generalLog.Write(LogLevel.Debug, "MakeHttpClient: HttpClient created successfully", LogOutputType.LogFile);
         }
     }
 
@@ -684,7 +683,7 @@ public class AudioStreaming : IDisposable
         // Chunked streaming needs both the multi-client option and meter version 4.6.5 or later;
         // otherwise the polling method is used.
         var version = this._allowMultiClientStreaming && this._meter.HldVersion.VersionGreaterOrEqualTo("4.6.5") ? "Chunked" : "Legacy";
-        _generalLog.Write(LogLevel.Info, $"Starting audio stream - Mode: {version}, BufferSize: {bufferSize}, AllowMultiClient: {_allowMultiClientStreaming}, MeterVersion: {this._meter.HldVersion}", LogOutputType.File);
+        _generalLog.Write(LogLevel.Info, $"Starting audio stream - Mode: {version}, BufferSize: {bufferSize}, AllowMultiClient: {_allowMultiClientStreaming}, MeterVersion: {this._meter.HldVersion}", LogOutputType.LogFile);
         if (this._allowMultiClientStreaming && this._meter.HldVersion.VersionGreaterOrEqualTo("4.6.5"))
         {
             Task.Run(() => this.StreamChunkedLoop());
@@ -702,12 +701,12 @@ public class AudioStreaming : IDisposable
     {
         if (this._playing)
         {
-            _generalLog.Write(LogLevel.Info, $"Stopping audio stream - Force: {force}, MeterVersion: {this._meter?.HldVersion}", LogOutputType.File);
+            _generalLog.Write(LogLevel.Info, $"Stopping audio stream - Force: {force}, MeterVersion: {this._meter?.HldVersion}", LogOutputType.LogFile);
             // The explicit end command is only sent on a forced stop to meters older than 4.6.3;
             // newer meters are left to end the stream themselves.
             if(force && !this._meter.HldVersion.VersionGreaterOrEqualTo("4.6.3"))
             {
-                _generalLog.Write(LogLevel.Debug, "Sending force end audio stream command", LogOutputType.File);
+                _generalLog.Write(LogLevel.Debug, "Sending force end audio stream command", LogOutputType.LogFile);
                 JObject jbool = null;
                 this._meter?.GetJSON("/sdk?func=endaudiostream&id=" + _streamID, "Success", out jbool);
             }
@@ -722,7 +721,7 @@ public class AudioStreaming : IDisposable
     {
         try
         {
-            _generalLog.Write(LogLevel.Debug, "FinishStopping: Starting cleanup", LogOutputType.File);
+            _generalLog.Write(LogLevel.Debug, "FinishStopping: Starting cleanup", LogOutputType.LogFile);
             this.CloseFileIfNeeded();
             if (this.HasBrowser() && this._browser.CanExecuteJavascriptInMainFrame)
             {
@@ -730,12 +729,12 @@ public class AudioStreaming : IDisposable
                 {
                     if (this.HasVisibleBrowser())
                     {
-                        _generalLog.Write(LogLevel.Debug, "FinishStopping: Executing stopAudio() on visible browser", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Debug, "FinishStopping: Executing stopAudio() on visible browser", LogOutputType.LogFile);
                         this._browser.ExecuteScriptAsync("stopAudio();");
                     }
                     else if (this.HasBrowser())
                     {
-                        _generalLog.Write(LogLevel.Debug, "FinishStopping: Browser not visible, deferring stopAudio() call", LogOutputType.File);
+                        _generalLog.Write(LogLevel.Debug, "FinishStopping: Browser not visible, deferring stopAudio() call", LogOutputType.LogFile);
                         // If the page is hidden, stopAudio is deferred until it becomes visible
                         // again; the handler unsubscribes itself after one call.
                         this._browser.IsVisibleChanged += this._browser_IsVisibleChanged;
@@ -753,11 +752,11 @@ public class AudioStreaming : IDisposable
             }
             if (this._audioStream != null)
             {
-                _generalLog.Write(LogLevel.Debug, "FinishStopping: Disposing audio stream", LogOutputType.File);
+                _generalLog.Write(LogLevel.Debug, "FinishStopping: Disposing audio stream", LogOutputType.LogFile);
                 this._audioStream.Dispose();
                 this._audioStream = null;
             }
-            _generalLog.Write(LogLevel.Info, "FinishStopping: Audio stream cleanup completed", LogOutputType.File);
+            _generalLog.Write(LogLevel.Info, "FinishStopping: Audio stream cleanup completed", LogOutputType.LogFile);
         }
         catch (Exception ex)
         {
@@ -768,7 +767,7 @@ public class AudioStreaming : IDisposable
             stringBuilder.Append(ex.StackTrace);
 
             var str = stringBuilder.ToString();
-            _generalLog.Write(LogLevel.Error, $"{str}", LogOutputType.File);
+            _generalLog.Write(LogLevel.Error, $"{str}", LogOutputType.LogFile);
         }
     }
 

@@ -30,7 +30,7 @@ namespace BrireTo.SelmeVex.G4.Core
         {
             // Starts from the last IP port kept in the app options, falling back to the library's
             // default non-secure port when none is stored.
-            Port = App.Options.Get<ushort>("", "LastIpPort", LDConstants.DefaultNonSecurePort);
+            Port = App.Options.Get<ushort>("", "LastIpPort", SlmConstants.DefaultNonSecurePort);
         }
 
         public int CatalogID

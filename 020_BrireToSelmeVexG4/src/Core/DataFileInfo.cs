@@ -23,7 +23,7 @@ namespace BrireTo.SelmeVex.G4.Core
             }
             // USB stays null for files in other locations, so a view bound to it shows no USB
             // badge for them.
-            if (location == PathType.usb)
+            if (location == PathType.USB)
             {
                 this.USB = USBIcon;
             }
@@ -41,7 +41,7 @@ namespace BrireTo.SelmeVex.G4.Core
             Extension = ext;
             // OnUSB is worked out from the same location test as the USB icon, so the two always
             // agree.
-            OnUSB = PathType.usb == location;
+            OnUSB = PathType.USB == location;
         }
 
         public int Index { get; set; }

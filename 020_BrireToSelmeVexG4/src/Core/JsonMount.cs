@@ -22,7 +22,7 @@ namespace BrireTo.SelmeVex.G4.Core
 
         public JsonMount(ILogProvider logProvider)
         {
-            _generalLog = logProvider.GetLog(LogType.General);
+            _generalLog = logProvider.GetLog(LogType.GeneralLog);
             // The shared counter is not locked, so building mounts on several threads at once can
             // give duplicate ids.
             _id = ++_count;

@@ -2,6 +2,7 @@ using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.Tools.WinSpecific.Utilities;
 using Microsoft.Win32;
 using System;
@@ -82,7 +83,7 @@ namespace BrireTo.SelmeVex.G4.Core
             }
             catch (Exception ex)
             {
-                MsgBox.Show($"{SDK.LDStrings.Properties.Resources.GIDS_FAILED_TO_SAVE}:{ex.Message}", "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None);
+                MsgBox.Show($"{BrireTo.SDK.MimeMex.Properties.Resources.GIDS_FAILED_TO_SAVE}:{ex.Message}", "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None);
             }
 
             return fileName;
@@ -249,7 +250,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     }
                     catch (Exception ex)
                     {
-                        MsgBox.Show($"{SDK.LDStrings.Properties.Resources.GIDS_FAILED_TO_SAVE}:{ex.Message}", "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None);
+                        MsgBox.Show($"{BrireTo.SDK.MimeMex.Properties.Resources.GIDS_FAILED_TO_SAVE}:{ex.Message}", "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None);
                     }
                 });
             }
@@ -307,13 +308,13 @@ namespace BrireTo.SelmeVex.G4.Core
         {
             // Opens the file unless the preference is stored and set to Off; a missing preference
             // counts as on.
-            if (!_options.TryGet<AutoOpenFile>("Options", "OpenPdfPreference", out var openPreference) || openPreference != AutoOpenFile.Off)
+            if (!_options.TryGet<AutoOpenFile>("Options", "OpenPdfPreference", out var openPreference) || openPreference != AutoOpenFile.Never)
             {
-                if (openPreference == AutoOpenFile.Ask)
+                if (openPreference == AutoOpenFile.Prompt)
                 {
                     // The Yes/No answer is not checked, so the file is opened whichever button is
                     // pressed.
-                    SDK.LDDialogServiceStd.ViewModels.MessageDialogViewModel.Show(string.Format(SDK.LDStrings.Properties.Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)),
+                    SDK.LDDialogServiceStd.ViewModels.MessageDialogViewModel.Show(string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)),
                         button:SDK.LDDialogServiceStd.LDMessageBoxButton.YesNo);
                 }
 

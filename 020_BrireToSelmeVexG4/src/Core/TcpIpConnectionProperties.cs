@@ -29,7 +29,7 @@ namespace BrireTo.SelmeVex.G4.Core
         public TcpIpConnectionProperties()
         {
             // Starts from the last saved port, or the default non-secure port if none was saved.
-            Port = RegistryAccess.Instance.Get(string.Empty, @"LastIpPort", LDConstants.DefaultNonSecurePort);
+            Port = RegistryAccess.Instance.Get(string.Empty, @"LastIpPort", SlmConstants.DefaultNonSecurePort);
         }
 
         public string ConnectionString

@@ -1,5 +1,5 @@
 using System;
-using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 
 namespace BrireTo.SelmeVex.G4.Interface
 {

@@ -20,7 +20,7 @@ namespace BrireTo.SelmeVex.G4.Models
             {
                 // Title text for the report; the cutoff date is inserted into a localized format
                 // string in the current culture's short date form.
-                return String.Format(SDK.LDStrings.Properties.Resources.GIDS_AudCalDueReportTitle, End.ToShortDateString());
+                return String.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_AudCalDueReportTitle, End.ToShortDateString());
             }
         }
 
@@ -116,9 +116,9 @@ namespace BrireTo.SelmeVex.G4.Models
         public Audiometer( string model, string serialNumber, int calDueDate ) {
             Model = model;
             SerialNumber = serialNumber;
-            // The due date is that many seconds after LDConstants.Epoch, e.g. 86400 gives the day
+            // The due date is that many seconds after SlmConstants.Epoch, e.g. 86400 gives the day
             // after the epoch.
-            CalDueDate = LDConstants.Epoch.AddSeconds(calDueDate);
+            CalDueDate = SlmConstants.Epoch.AddSeconds(calDueDate);
         }
 
         public string Model { get; set; }

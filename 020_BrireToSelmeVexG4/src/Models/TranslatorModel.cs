@@ -63,7 +63,7 @@ public class TranslatorModel : BaseFileModel
 
         _logGeneral = _logProvider.GetLog(LogType.GeneralLog);
         _logCommandLine = _logProvider.GetLog(LogType.CommandLineLog);
-        _logFileProcessing = _logProvider.GetLog(LogType.FileProcessingLog);
+        _logFileProcessing = _logProvider.GetLog(LogType.FileProcessing);
     }
 
     /// <summary>
@@ -911,13 +911,13 @@ public class TranslatorModel : BaseFileModel
                         // In a 64-bit process there is no row limit. In a 32-bit process more
                         // time-history records than the Excel row limit trigger an information
                         // popup.
-                        int maxRows = Environment.Is64BitProcess ? totalSamples : LDConstants.MaxExcelRows;
+                        int maxRows = Environment.Is64BitProcess ? totalSamples : SlmConstants.MaxExcelRows;
                         if (totalSamples > maxRows)
                         {
                             _dispatcherHelper.CheckInvokeOnUi(() =>
                             {
                                 MessageDialogViewModel.Show(string.Format(Resources.GIDS_TH_RECS_EXCEEDED,
-                                        LDConstants.MaxExcelRows + 1), Resources.GIDS_WARNING,
+                                        SlmConstants.MaxExcelRows + 1), Resources.GIDS_WARNING,
                                                 LDMessageBoxButton.OK, LDMessageBoxImage.Information);
                             });
                         }
@@ -1141,12 +1141,12 @@ public class TranslatorModel : BaseFileModel
                                         // reported as information, not as a warning.
                                         if (slmRec.TimeHistoryTruncated)
                                         {
-                                            string msg = string.Format(Resources.GIDS_TH_RECS_EXCEEDED, LDConstants.MaxExcelRows + 1);
+                                            string msg = string.Format(Resources.GIDS_TH_RECS_EXCEEDED, SlmConstants.MaxExcelRows + 1);
                                             ShowWarningMessage(msg, cmdLineMode, false);
                                         }
                                         if (slmRec.EventTimeHistoryTruncated)
                                         {
-                                            string msg = string.Format(Resources.GIDS_ETH_RECS_EXCEEDED, LDConstants.MaxExcelRows + 1);
+                                            string msg = string.Format(Resources.GIDS_ETH_RECS_EXCEEDED, SlmConstants.MaxExcelRows + 1);
                                             ShowWarningMessage(msg, cmdLineMode, false);
                                         }
                                         if (display)

@@ -225,7 +225,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         public override bool IsDisposed
         {
             get { return _isDisposed; }
-            protected set { _isDisposed = value; }
+            set { _isDisposed = value; }
         }
 
         protected override void Dispose(bool disposing)

@@ -49,7 +49,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         public string CmdLineInputFolder { get; set; }
         public string CmdLineOutputFolder { get; set; }
 
-        private LogOutputType _logOutputType = LogOutputType.Files;
+        private LogOutputType _logOutputType = LogOutputType.LogFile;
 
         /// <summary>
         /// Each entry pairs a command-line tag with its value. The order is the tag first, then the
@@ -77,7 +77,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
             CommandLineMode = false;
             _logProvider = logProvider;
-            _log = _logProvider.GetLog(LogType.ImportExport);
+            _log = _logProvider.GetLog(LogType.CommandLineLog);
 
             _options = options;
             // The constructor decides CommandLineIsActive right away from the raw arguments.
@@ -151,7 +151,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                 if (hasVerboseArg)
                 {
                     ConsoleHelper.GetConsole();
-                    _logOutputType = LogOutputType.FilesAndConsole;
+                    _logOutputType = LogOutputType.LogAndConsole;
                 }
 
                 // A trailing backslash before a closing quote makes Windows treat the quote as

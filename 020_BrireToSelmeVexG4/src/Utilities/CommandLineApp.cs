@@ -37,7 +37,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
             _startProcess = startProcess;
             _jobManager = jobManager;
-            _log = logProvider?.GetLog(LogType.General); 
+            _log = logProvider?.GetLog(LogType.GeneralLog); 
         }
 
         public void LaunchHvmProgrammer(Action? callback)

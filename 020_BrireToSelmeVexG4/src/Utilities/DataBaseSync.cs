@@ -76,7 +76,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			// insert a new row rather than update one.
 			int localTableLastSync = (localEntries?.Count ?? 0) > 0 ? (int?)localEntries[0]["SyncTime"] ?? 0 : 0;
 			int foreignTableLastSync = (foreignEntries?.Count ?? 0) > 0 ? (int?)foreignEntries[0]["SyncTime"] ?? 0 : 0;
-			int syncTime = (int)(DateTime.UtcNow - LDConstants.Epoch).TotalSeconds;
+			int syncTime = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
 			UpdateSyncHistory(pc, other.SerialNumber, localTableLastSync, syncTime);
 
@@ -112,7 +112,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 				int localTableLastSync = (dest?.Count ?? 0) > 0 ? (int?)dest[0]["SyncTime"] ?? 0 : 0;
 				int foreignTableLastSync = (src?.Count ?? 0) > 0 ? (int?)src[0]["SyncTime"] ?? 0 : 0;
-				int syncTime = (int)(DateTime.UtcNow - LDConstants.Epoch).TotalSeconds;
+				int syncTime = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
 				// Each side's last sync time is read from the other side's perspective. With time
 				// 0, every row counts as new.
@@ -170,7 +170,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 					// The time is taken again after the transfer, so a row changed during the sync
 					// falls after the recorded SyncTime.
-					syncTime = (int)(DateTime.UtcNow - LDConstants.Epoch).TotalSeconds;
+					syncTime = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
 					UpdateSyncHistory(pc, other.SerialNumber, localTableLastSync, syncTime);
 					UpdateSyncHistory(other, pc.SerialNumber, foreignTableLastSync, syncTime);
@@ -212,7 +212,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 					// Despite the name, this is now plus the whole window. For example, a window
 					// of 30 days adds 2,592,000 seconds.
-					long oneDayFromNow = (long)(DateTime.UtcNow - LDConstants.Epoch).TotalSeconds;
+					long oneDayFromNow = (long)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
 					oneDayFromNow += notificationWindow * SECS_PER_DAY;
 

@@ -36,7 +36,7 @@ public class LocalResourceHandler : ResourceHandler
 		_resourceLog = true;
 		_localizer = localizer;
 		_logProvider = logProvider;
-		_log = _logProvider.GetLog(LogType.ProductSpecificLogType1);
+		_log = _logProvider.GetLog(LogType.ResourceFile);
 		_resourceRoot = resourcePath;
 	}
 
@@ -66,7 +66,7 @@ public class LocalResourceHandler : ResourceHandler
 						if (File.Exists(url))
 						{
 							_log.Write(LogLevel.Info, () => "About to open the resource file.",
-								LogOutputType.GUI);
+								LogOutputType.LogFile);
 
 							Stream = File.Open(url, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 							StatusCode = (int)System.Net.HttpStatusCode.OK;
@@ -74,7 +74,7 @@ public class LocalResourceHandler : ResourceHandler
 							StatusText = "OK"; //Note we have to specify a StatusText we can't just leave it blank.
 
 							_log.Write(LogLevel.Info, () => "Just open the resource file.",
-								LogOutputType.GUI);
+								LogOutputType.LogFile);
 
 							callback?.Continue();
 						}
@@ -82,7 +82,7 @@ public class LocalResourceHandler : ResourceHandler
 						{
 							if (_resourceLog)
 							{
-								_log.Write(LogLevel.Info, () => "Missing: " + url, LogOutputType.GUI);
+								_log.Write(LogLevel.Info, () => "Missing: " + url, LogOutputType.LogFile);
 							}
 
 							StatusCode = (int)System.Net.HttpStatusCode.NotFound;
@@ -131,7 +131,7 @@ public class LocalResourceHandler : ResourceHandler
 		string langCode = handlerHelper.GetLanguageCode(request);
 		string fileName = string.Empty;
 		if (shouldBeLocalized)
-			_log.Write(LogLevel.Debug, () => url + " should be loaded from a localized resource", LogOutputType.GUI);
+			_log.Write(LogLevel.Debug, () => url + " should be loaded from a localized resource", LogOutputType.LogFile);
 
 		// An address that already carries the language segment maps below it, e.g.
 		// "…/de/app/main.js" becomes "localized/de/app/main.js".
@@ -157,7 +157,7 @@ public class LocalResourceHandler : ResourceHandler
 
 		url = Path.GetFullPath(url);
 		FilePath = url;
-		_log.Write(LogLevel.Debug, () => "Resolved resource path to " + url, LogOutputType.GUI);
+		_log.Write(LogLevel.Debug, () => "Resolved resource path to " + url, LogOutputType.LogFile);
 
 		string rootDir = resourcesPath;
 		string nonLocalizedUrl = Path.Combine(resourcesPath, fileName);

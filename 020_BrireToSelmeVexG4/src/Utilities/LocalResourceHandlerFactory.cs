@@ -145,7 +145,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                             if (!string.IsNullOrEmpty(localResourceRoot)) isLocal = true;
 
                         }
-                        else if (folder.Contains(LDConstants.IPv4Localhost))
+                        else if (folder.Contains(SlmConstants.IPv4Localhost))
                         {
                             // Localhost resources are served from _resourceRoot.
                             isLocal = true;

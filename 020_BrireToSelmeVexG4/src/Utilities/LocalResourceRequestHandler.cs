@@ -33,10 +33,10 @@ namespace BrireTo.SelmeVex.G4.Utilities {
             _logProvider = logProvider;
             _ldEnvironment = ldEnvironment;
             _remoteResourceCache = resourceCache;
-            _log = _logProvider.GetLog(LogType.GraphCef);
+            _log = _logProvider.GetLog(LogType.ResourceFile);
             // Starts the cache pointed at the local console address, so local requests have a
             // resource path before any device is known.
-            _remoteResourceCache.SetRemoteVersion(LDConstants.IPv4Localhost); //Initialize to use console locally
+            _remoteResourceCache.SetRemoteVersion(SlmConstants.IPv4Localhost); //Initialize to use console locally
         }
 
         protected override ICookieAccessFilter GetCookieAccessFilter(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request) => base.GetCookieAccessFilter(chromiumWebBrowser, browser, frame, request);
@@ -64,7 +64,7 @@ namespace BrireTo.SelmeVex.G4.Utilities {
                     // keyword, when it targets localhost, or when the environment forces local
                     // loading.
                     isLocalResource = new string[] { frameUrl.ToLower(), requestString.ToLower() }
-                                      .Select(u => u.Contains("maximus") || u.Contains("helpmanager")).Any(v => v) || uri.Host == LDConstants.IPv4Localhost || _ldEnvironment.LoadLocal;
+                                      .Select(u => u.Contains("maximus") || u.Contains("helpmanager")).Any(v => v) || uri.Host == SlmConstants.IPv4Localhost || _ldEnvironment.LoadLocal;
                     var hasKnownDeviceVersion = _remoteResourceCache.TryGetRemoteVersion(pattern, out var meterType, out version);
                     var pathTask = Task.FromResult(_remoteResourceCache.ResourcePath);
                     // Only non-local requests from a known device version try the prepared cache;

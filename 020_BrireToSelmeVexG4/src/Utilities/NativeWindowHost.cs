@@ -36,7 +36,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         {
             _startProcess = startProcess;
             _jobManager = jobManager;
-            _log = logProvider.GetLog(LogType.File);
+            _log = logProvider.GetLog(LogType.GeneralLog);
         }
 
         /// <summary>

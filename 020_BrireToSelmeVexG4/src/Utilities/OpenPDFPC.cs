@@ -20,10 +20,10 @@ namespace BrireTo.SelmeVex.G4.Utilities
         public void OpenPDF(string filePath)
         {
             // Opens the file when no preference is saved or the preference is anything but No.
-            if (!_options.TryGet("Options", "OpenPdfPreference", out AutoOpenFile preference) || preference != AutoOpenFile.No)
+            if (!_options.TryGet("Options", "OpenPdfPreference", out AutoOpenFile preference) || preference != AutoOpenFile.Never)
             {
                 bool doit = true;
-                if (preference == AutoOpenFile.Yes)
+                if (preference == AutoOpenFile.Always)
                 {
                     // With Yes, a message naming the file is shown before it is opened.
                     MessageDialogViewModel.Show(string.Format(Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)));

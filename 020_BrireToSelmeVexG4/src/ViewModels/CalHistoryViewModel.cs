@@ -52,7 +52,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             public PreampType Preamp { get; set; }
 
-            private DateTime _calibrationDate = LDConstants.Epoch;
+            private DateTime _calibrationDate = SlmConstants.Epoch;
 
             public DateTime CalibrationDate
             {
@@ -643,12 +643,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
 
             int spectralIndex;
-            if (LDConstants.FullOctaveBins == calibration.Bins)
+            if (SlmConstants.FullOctaveBins == calibration.Bins)
             {
                 spectralIndex = (int)fullOctaveIndex;
             }
 
-            else if (LDConstants.ThirdOctaveBins == calibration.Bins)
+            else if (SlmConstants.ThirdOctaveBins == calibration.Bins)
             {
                 spectralIndex = (int)thirdOctaveIndex;
             }
@@ -764,8 +764,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     // Any bin count other than the full-octave count is treated as third octave.
-                    ObaBandwidth obaBandwidth = LDConstants.FullOctaveBins == SelectedHistory.Bins ? ObaBandwidth.Full : ObaBandwidth.Third;
-                    int bins = ObaBandwidth.Full == obaBandwidth ? LDConstants.FullOctaveBins : LDConstants.ThirdOctaveBins;
+                    ObaBandwidth obaBandwidth = SlmConstants.FullOctaveBins == SelectedHistory.Bins ? ObaBandwidth.Full : ObaBandwidth.Third;
+                    int bins = ObaBandwidth.Full == obaBandwidth ? SlmConstants.FullOctaveBins : SlmConstants.ThirdOctaveBins;
                     for (int idx = 0; idx < bins; ++idx)
                     {
                         SpectraData spectraData = new SpectraData();
@@ -830,9 +830,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     GraphData thisGraphData = new GraphData();
                     thisGraphData.Preamp = history.PreampType;
-                    // CalibrationDate is stored as seconds after LDConstants.Epoch, for example
+                    // CalibrationDate is stored as seconds after SlmConstants.Epoch, for example
                     // 86400 gives one day after the epoch.
-                    thisGraphData.CalibrationDate = LDConstants.Epoch.AddSeconds(history.CalibrationDate);
+                    thisGraphData.CalibrationDate = SlmConstants.Epoch.AddSeconds(history.CalibrationDate);
                     thisGraphData.CalibrationOffset = history.CalibrationOffset;
                     thisGraphData.StandardLevel = history.CalibrationLevel;
                     thisGraphData.MeasuredLevel = history.CalibrationScale;

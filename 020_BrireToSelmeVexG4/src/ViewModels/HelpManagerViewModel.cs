@@ -44,7 +44,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // The help page path carries the current UI language, so a language change only takes
             // effect for a view model built after it. For example, a language of "en" gives
             // "/en/Help/HelpManager.html".
-            DefaultHelpManagerUri = $"/{SDK.LDStrings.Lang.Language}/Help/HelpManager.html";
+            DefaultHelpManagerUri = $"/{BrireTo.SDK.MimeMex.Lang.Language}/Help/HelpManager.html";
             // The browser address is the base URL followed by the localized page path. Setting it
             // through the property raises change notification, so a browser already bound to it
             // navigates.

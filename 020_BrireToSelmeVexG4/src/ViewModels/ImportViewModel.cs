@@ -53,7 +53,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             // All conversion traffic goes to a local helper service, so the host is always the
             // IPv4 loopback address.
-            IpAddress = LDConstants.IPv4Localhost;
+            IpAddress = SlmConstants.IPv4Localhost;
             TabType = Core.TabType.Import;
             _logProvider = logProvider;
             _startProcess = startProcess;
@@ -128,7 +128,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             // Only the default secure port is addressed over https. Every other port uses plain
             // http.
-            var protocolType = SDK.LDCommonStd.Core.LDConstants.DefaultSecurePort == port ? "https" : "http";
+            var protocolType = SDK.LDCommonStd.Core.SlmConstants.DefaultSecurePort == port ? "https" : "http";
 
             ILDConnection connection = new SDK.LDConnectionStd.Models.Connection()
             {
@@ -296,7 +296,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // folder named by the nickname. With no nickname, the folder is named
                             // "model serial".
                             outputFilePath = CreateDownloadPath.GenerateDownloadFileName(
-                                  Path.Combine(LDConstants.MetersHeader, nickname ?? $"{model} {serial}"),
+                                  Path.Combine(SlmConstants.MetersHeader, nickname ?? $"{model} {serial}"),
                                   model,
                                   serial,
                                   fileName,

@@ -475,7 +475,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 if (fileObj is SpartanRecord spFile)
                                 {
                                     var audioPlayer = new WindowsAudioPlayer(_persistenceManager) {Volume = 1};
-                                    var embedURL = $"http://{LDConstants.IPv4Localhost}:{SetupManager.Port}";
+                                    var embedURL = $"http://{SlmConstants.IPv4Localhost}:{SetupManager.Port}";
                                     var pathProvider = Ioc.Default.GetService<IPathProvider>();
                                     var spartanFileVm = new SpartanFileViewModel(DevicePanelVM, spFile, pathProvider, audioPlayer, embedURL);
                                     // The embedded page URL ends with the current language code

@@ -102,7 +102,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public MeterViewModel(ILDConnection conn, ILogProvider logProvider, MeterViewModelBase mvm, bool loginFirst = false) : base(conn)
         {
             _logProvider = logProvider;
-            _logGeneral = _logProvider.GetLog(LogType.General);            
+            _logGeneral = _logProvider.GetLog(LogType.GeneralLog);            
             _dispatcherHelper = Ioc.Default.GetService<IDispatcherHelper>();
             Initialization = InitializeAsync(conn, mvm, loginFirst);
         }
@@ -524,7 +524,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 Port = conn.Port;
                 BaseUrl = conn.BaseUrl;
                 UpdateBrowserAddress(vmScreengrabberWebView);
-                var u = Regex.Replace(HtmlBrowserAddress, @"https?://[^/]+", $"{Protocol}://{IpAddress}{(Port != LDConstants.DefaultNonSecurePort ? ":" + Port : "")}");
+                var u = Regex.Replace(HtmlBrowserAddress, @"https?://[^/]+", $"{Protocol}://{IpAddress}{(Port != SlmConstants.DefaultNonSecurePort ? ":" + Port : "")}");
                 if (conn.ConnectionType == ConnectionType.Aerial)
                 {
                     // Aerial connections always use plain http. Note that this replaces every
@@ -598,7 +598,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             log.Debug("ConnectWebSocket(): Opening WebClient");
             // The websocket scheme is chosen from the port. Only the default secure port gives
             // "wss"; every other port gives "ws".
-            string url = $"{(LDConstants.DefaultSecurePort == Port ? "wss" : "ws")}://{IpAddress}:{Port}/websock";
+            string url = $"{(SlmConstants.DefaultSecurePort == Port ? "wss" : "ws")}://{IpAddress}:{Port}/websock";
 
 
             // If there is an existing connection close it down and unhook event handlers

@@ -638,11 +638,11 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             // LxT SE, LxT1 and LxT2 all show the shared LxT name in the tab header.
             if (Model.Contains("LxT SE"))
             {
-                Model = LDConstants.ModelNameLxT;
+                Model = SlmConstants.ModelNameLxT;
             }
             else if (Model.Contains("LxT1") || Model.Contains("LxT2"))
             {
-                Model = LDConstants.ModelNameLxT;
+                Model = SlmConstants.ModelNameLxT;
             }
 
             this.Header = Model + " " + SerialNumber;

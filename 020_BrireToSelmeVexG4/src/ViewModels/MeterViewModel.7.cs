@@ -175,9 +175,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (Model.Is831C)
                         HVM_DATE_FMT += " x";
 
-                    // The seconds must come after LDConstants.Y2K_SECS_SINCE_1970, so an unset or
+                    // The seconds must come after SlmConstants.Y2K_SECS_SINCE_1970, so an unset or
                     // reset RTC is not shown as a real date.
-                    if (flag && tvSecs > LDConstants.Y2K_SECS_SINCE_1970)
+                    if (flag && tvSecs > SlmConstants.Y2K_SECS_SINCE_1970)
                     {
                         // Clock values between these two bounds are treated as not set, and the
                         // whole time block is skipped. The time rows then keep their previous
@@ -200,7 +200,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 ? (int)(tvUSecs / 1000) + (int)sw.ElapsedMilliseconds + (int)(CommandAverage / 10000UL / 2)
                                 : 0;
 
-                            var meterTimeAtRecord = LDConstants.Epoch.AddSeconds(tvSecs);
+                            var meterTimeAtRecord = SlmConstants.Epoch.AddSeconds(tvSecs);
                             var meterTimeOffset = new TimeSpan(0, 0, 0, 0, compensate);
 
                             var mtVal = NodaTime.LocalDateTime.FromDateTime(meterTimeAtRecord + meterTimeOffset);
@@ -357,7 +357,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     break;
 
                                 case InstrumentMode.AudCal:
-                                    theItem.Value = LDConstants.AudCal;
+                                    theItem.Value = SlmConstants.AudCal;
                                     break;
 
                                 default:
@@ -728,9 +728,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         var modelName = jsStatus["sModel"].ToString();
 
                         if (modelName.Contains("LxT SE"))
-                            theItem.Value = LDConstants.ModelNameLxTse;
+                            theItem.Value = SlmConstants.ModelNameLxTse;
                         else if (modelName.Contains("LxT1") || modelName.Contains("LxT2"))
-                            theItem.Value = LDConstants.ModelNameLxT;
+                            theItem.Value = SlmConstants.ModelNameLxT;
                         else
                         {
                             theItem.Value = modelName;
@@ -1085,11 +1085,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 }
 
                                 theItem = statusComponent.Where(x => x.ItemID == SlmStatusItem.ID.PREAMP_TEMPERATURE).FirstOrDefault();
-                                meterfValue = LDConstants.InvalidVal;
+                                meterfValue = SlmConstants.InvalidVal;
                                 flag = float.TryParse(preampData["temp"].ToString(), out meterfValue);
-                                // Readings at or within 0.05 of LDConstants.InvalidVal are treated
+                                // Readings at or within 0.05 of SlmConstants.InvalidVal are treated
                                 // as no reading and shown as dashes.
-                                theItem.Value = flag && meterfValue > LDConstants.InvalidVal + 0.05 ? preampData["temp"] + _unitsStr : _tmpStr;
+                                theItem.Value = flag && meterfValue > SlmConstants.InvalidVal + 0.05 ? preampData["temp"] + _unitsStr : _tmpStr;
                                 theItem.ShowInMaxNormalView = true;
 
                                 // REL HUMIDITY
@@ -1097,16 +1097,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 // The percent sign is removed before parsing, but the original
                                 // text is what gets shown.
                                 var tmp4 = preampData["rh"].ToString().Replace("%", "").TrimEnd();
-                                meterfValue = LDConstants.InvalidVal;
+                                meterfValue = SlmConstants.InvalidVal;
                                 flag = float.TryParse(tmp4, out meterfValue);
-                                theItem.Value = flag && meterfValue > LDConstants.InvalidVal + 0.05 ? preampData["rh"].ToString() : _tmpStr;
+                                theItem.Value = flag && meterfValue > SlmConstants.InvalidVal + 0.05 ? preampData["rh"].ToString() : _tmpStr;
                                 theItem.ShowInMaxNormalView = true;
 
                                 // DEW POINT
                                 theItem = statusComponent.Where(x => x.ItemID == SlmStatusItem.ID.PREAMP_DEWPOINT).FirstOrDefault();
-                                meterfValue = LDConstants.InvalidVal;
+                                meterfValue = SlmConstants.InvalidVal;
                                 flag = float.TryParse(preampData["dewPoint"].ToString(), out meterfValue);
-                                theItem.Value = flag && meterfValue > LDConstants.InvalidVal + 0.05 ? preampData["dewPoint"] + _unitsStr : _tmpStr;
+                                theItem.Value = flag && meterfValue > SlmConstants.InvalidVal + 0.05 ? preampData["dewPoint"] + _unitsStr : _tmpStr;
                                 theItem.ShowInMaxNormalView = true;
                             }
                         }

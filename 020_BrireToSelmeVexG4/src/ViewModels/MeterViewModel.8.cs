@@ -118,7 +118,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (!response)
                     {
                         var errorMsg = "Error setting TimeZone on the meter.";
-                        _logGeneral.Write(LogLevel.Error, errorMsg, LogOutputType.File);
+                        _logGeneral.Write(LogLevel.Error, errorMsg, LogOutputType.LogFile);
                     }
                 }
             }
@@ -400,11 +400,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             string response = "";
             var logger = Ioc.Default.GetService<ILogProvider>();
             Connection ConnConfigure = new Connection();
-            ConnConfigure.Host = LDConstants.IPv4Localhost;
+            ConnConfigure.Host = SlmConstants.IPv4Localhost;
             ConnConfigure.Port = MainWindowViewModel.SetupManager.Port;
             ConnConfigure.BaseUrl = string.Format("{0}://{1}:{2}", 
-                MainWindowViewModel.SetupManager.Port == LDConstants.DefaultSecurePort ? "https" : "http", 
-                LDConstants.IPv4Localhost, 
+                MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http", 
+                SlmConstants.IPv4Localhost, 
                 MainWindowViewModel.SetupManager.Port);
             ConnConfigure.ConnectionType = ConnectionType.Http;
             NewMeterModel pcMeterModel = new NewMeterModel(ConnConfigure, logger);

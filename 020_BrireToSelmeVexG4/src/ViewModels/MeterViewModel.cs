@@ -454,7 +454,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 var newUrl = Regex.Replace(browser.Address,
                  "https?://[^/]+",
-                 $"{Protocol}://{IpAddress}{(Port != LDConstants.DefaultNonSecurePort ? $":{Port}" : "")}");
+                 $"{Protocol}://{IpAddress}{(Port != SlmConstants.DefaultNonSecurePort ? $":{Port}" : "")}");
 
                 // Reloads only when the address actually changed, so repeated calls do not restart
                 // a page that is already on the right host.
@@ -777,7 +777,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public MeterViewModel(ICommonUtilities commonUtilities)
         {
             _logProvider = commonUtilities.LogProvider;
-            _logGeneral = _logProvider.GetLog(LogType.General);
+            _logGeneral = _logProvider.GetLog(LogType.GeneralLog);
             #region Command Setup
 
             #endregion

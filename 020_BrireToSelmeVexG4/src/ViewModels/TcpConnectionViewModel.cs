@@ -51,7 +51,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// Kept as text so the bound field can hold any input; Validate decides if it is a usable
         /// number.
         /// </summary>
-        private string port = LDConstants.DefaultNonSecurePort.ToString();
+        private string port = SlmConstants.DefaultNonSecurePort.ToString();
         public string Port
         {
             set

@@ -691,9 +691,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                     var connection = new Connection
                     {
-                        Host = LDConstants.IPv4Localhost,
+                        Host = SlmConstants.IPv4Localhost,
                         Port = MainWindowViewModel.SetupManager.Port,
-                        BaseUrl = $@"{(MainWindowViewModel.SetupManager.Port == LDConstants.DefaultSecurePort ? "https" : "http")}://{LDConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}",
+                        BaseUrl = $@"{(MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}",
                         ConnectionType = ConnectionType.HLD
                     };
                     var model = new NewMeterModel(connection);

@@ -34,7 +34,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using static BrireTo.SDK.LorvaDex.Core.LDConstants;
+using static BrireTo.SDK.LorvaDex.Core.SlmConstants;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -1021,8 +1021,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             for (int es = 0; es < cnt; es++)
             {
-                long start = (long)slmRecord.Events[es].StartTime * (long)LDConstants.MilliPerSecond + slmRecord.Events[es].StartTimeMicro;
-                long stop = start + Convert.ToInt64(slmRecord.Events[es].Duration * (float)LDConstants.MilliPerSecond);
+                long start = (long)slmRecord.Events[es].StartTime * (long)SlmConstants.MilliPerSecond + slmRecord.Events[es].StartTimeMicro;
+                long stop = start + Convert.ToInt64(slmRecord.Events[es].Duration * (float)SlmConstants.MilliPerSecond);
                 uint record = slmRecord.Events[es].SRNumber;
                 var event_ = new EventPkt(new EventBand(start, stop, $"{(es + 1)}"), record);
                 var eventsToken = "addEvents(" + JsonConvert.SerializeObject(event_) +")";

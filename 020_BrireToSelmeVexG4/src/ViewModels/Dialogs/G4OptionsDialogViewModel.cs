@@ -760,7 +760,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             // UNKNOWN is excluded, so no logging option is offered for it.
             foreach (LogType type in Enum.GetValues(typeof(LogType)))
             {
-                if (type != LogType.UNKNOWN)
+                if (type != LogType.None)
                 {
                     LoggingOptions.Add(new LoggingOption(type));
                 }
