@@ -20,7 +20,6 @@ using BrireTo.SDK.SyleTo.Interface;
 using BrireTo.SDK.LDViewModelsStd;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
-using BrireTo.SDK.LDWebSockets.Models;
 using BrireTo.Tools.WinSpecific.Utilities;
 using System;
 using System.Collections.Generic;

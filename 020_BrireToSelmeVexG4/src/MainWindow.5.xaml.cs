@@ -5,7 +5,6 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Utilities;
-using BrireTo.SDK.LDAudioPlayer;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;

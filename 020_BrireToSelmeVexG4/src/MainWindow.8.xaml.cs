@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Views.Dialogs;
 using BrireTo.SDK.LorvaDex.Core;

@@ -23,6 +23,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _nickname = string.Empty;
         private bool _downloadingFile;
         private bool _cSharpVisible = true;
+        private double _htmlButtonsPanelHeight;
+        private bool _hvmGraphsVisible;
         private bool _isDisposed;
         private bool _baseDisposed;
 
@@ -58,6 +60,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public virtual string Nickname { get => _nickname; set => SetProperty(ref _nickname, value); }
         public virtual bool DownloadingFile { get => _downloadingFile; set => SetProperty(ref _downloadingFile, value); }
         public virtual bool CSharpVisible { get => _cSharpVisible; set => SetProperty(ref _cSharpVisible, value); }
+        /// <summary>Height of the web page's button strip above the tab's native view; the views set it per record.</summary>
+        public double HtmlButtonsPanelHeight { get => _htmlButtonsPanelHeight; set => SetProperty(ref _htmlButtonsPanelHeight, value); }
+        public bool HvmGraphsVisible { get => _hvmGraphsVisible; set => SetProperty(ref _hvmGraphsVisible, value); }
 
         /// <summary>The data file the tab shows, and its copy in the temporary folder.</summary>
         public string? FileName { get; set; }

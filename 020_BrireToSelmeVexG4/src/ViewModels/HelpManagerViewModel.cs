@@ -3,6 +3,7 @@ using CefSharp.Wpf;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.MimeMex;
+using Legacy = BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using System;

@@ -4,6 +4,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;

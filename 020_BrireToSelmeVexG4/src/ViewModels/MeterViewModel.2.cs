@@ -6,6 +6,7 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.LDWebSockets;
+using IWebSocketLogger = BrireTo.SelmeVex.LDWebSockets.IWebSocketLogger;
 using BrireTo.SelmeVex.LDWebSockets.Net;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;

@@ -27,7 +27,7 @@ using BrireTo.Tools;
 using BrireTo.Tools.WinSpecific.Utilities;
 using NodaTime;
 using System.Diagnostics;
-using G4.Dialogs;
+using BrireTo.SelmeVex.G4.Dialogs;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

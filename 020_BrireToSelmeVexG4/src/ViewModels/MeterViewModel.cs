@@ -23,6 +23,7 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Interface;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.LDWebSockets;
+using IWebSocketLogger = BrireTo.SelmeVex.LDWebSockets.IWebSocketLogger;
 using System.Windows.Threading;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SDK.LorvaDex.Core;
