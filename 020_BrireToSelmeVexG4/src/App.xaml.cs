@@ -60,6 +60,7 @@ using SQLitePCL;
 using Splat;
 using Syncfusion.Licensing;
 using Color = System.Drawing.Color;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4;
 

@@ -41,6 +41,7 @@ using Keyboard = System.Windows.Input.Keyboard;
 using KeyboardDevice = System.Windows.Input.KeyboardDevice;
 using LDResources = BrireTo.SDK.MimeMex.Properties.Resources;
 using Math = System.Math;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4;
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace BrireTo.SelmeVex.G4
 {
@@ -42,5 +43,46 @@ namespace BrireTo.SelmeVex.G4
             FileSystemInfo info = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
             return info.ResolveLinkTarget(true)?.FullName ?? path;
         }
+
+        [Flags]
+        public enum RedrawWindowFlags : uint
+        {
+            Invalidate = 0x1,
+            InternalPaint = 0x2,
+            Erase = 0x4,
+            Validate = 0x8,
+            NoInternalPaint = 0x10,
+            NoErase = 0x20,
+            NoChildren = 0x40,
+            AllChildren = 0x80,
+            UpdateNow = 0x100,
+            EraseNow = 0x200,
+            Frame = 0x400,
+            NoFrame = 0x800,
+        }
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, RedrawWindowFlags flags);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+
+        /// <summary>
+        /// The top-level window with exactly this title; a zero handle when there is none.
+        /// </summary>
+        public static IntPtr GetHandleWindowFromTitle(string title) => FindWindow(null, title);
+
+        /// <summary>
+        /// Bluetooth LE needs Windows 10 or later.
+        /// </summary>
+        public static bool SupportsBLE() => OperatingSystem.IsWindowsVersionAtLeast(10);
     }
 }

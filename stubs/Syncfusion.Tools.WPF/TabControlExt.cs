@@ -68,4 +68,7 @@ namespace Syncfusion.Windows.Tools.Controls
     }
 
     public class TabItemExt : TabItem { }
+
+    /// <summary>The panel of a TabControlExt's template that lays out the tab headers.</summary>
+    public class TabPanelAdv : Control { }
 }

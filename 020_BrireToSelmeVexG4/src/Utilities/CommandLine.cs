@@ -14,6 +14,7 @@ using System.Text;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using System.Windows;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4.Utilities
 {

@@ -149,9 +149,9 @@ namespace BrireTo.SelmeVex.G4.Utilities
 						// survives. It is sent to the other side and the older edit is dropped.
 						PruneChanges(localResults, foreignResults);
 
-						// Owl100 meters and HLD 4.6 or later accept batched requests. Older
+						// Direct I/O devices and HLD 4.6 or later accept batched requests. Older
 						// firmware gets one request per row.
-						if (other.MeterType == MeterType.Owl100 ||
+						if (other.MeterType == MeterType.DirectIo ||
 							other.HldVersion.VersionGreaterOrEqualTo("4.6"))
 						{
 							SendUpdatesInBulk(other, table, SeriesOfRows, localResults.Values, syncMetrics);

@@ -9,7 +9,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static BrireTo.SDK.LDConnectionStd.Utilities.RemoteResourceCache;
+using BrireTo.SDK.LorvaDex.Utilities;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using System.Threading.Tasks;
 
 namespace BrireTo.SelmeVex.G4.Utilities
 {
@@ -41,7 +43,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         /// </summary>
         public LocalResourceHandlerFactory()
         {
-            _remoteResourceCache = new RemoteResourceCache();
+            _remoteResourceCache = new RemoteResourceCache(Ioc.Default.GetService<IStartProcess>());
         }
 
         /// <summary>
@@ -49,22 +51,23 @@ namespace BrireTo.SelmeVex.G4.Utilities
         /// </summary>
         public LocalResourceHandlerFactory(IRemoteResourceCache resourceCache)
         {
-            _remoteResourceCache = resourceCache ?? new RemoteResourceCache();
+            _remoteResourceCache = resourceCache ?? new RemoteResourceCache(Ioc.Default.GetService<IStartProcess>());
         }
 
         /// <summary>
         /// Get the version of the Maximus software installed.
         /// </summary>
-        private static string GetLocalHLDVersion()
+        private string GetLocalHLDVersion()
         {
-            var hldPath = StartProcess.Instance.ResolveHLDPath();
+            var hldPath = Ioc.Default.GetService<IStartProcess>().ResolveHLDPath();
             string version = "";
             if (System.IO.File.Exists(hldPath))
             {
                 version = FileVersionInfo.GetVersionInfo(hldPath)?.FileVersion ?? "";
             }
-            // Also sets LocalVersion as a side effect.
-            LocalVersion = version;
+            // Also sets the cache's LocalVersion as a side effect.
+            if (_remoteResourceCache is RemoteResourceCache cache)
+                cache.LocalVersion = version;
             return version;
         }
 
@@ -136,7 +139,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
                         string localResourceRoot = _resourceRoot;
 
-                        if (!isLocal && TryGetRemoteVersion(folder, out MeterType meterType, out string version))
+                        if (!isLocal && _remoteResourceCache.TryGetRemoteVersion(folder, out MeterType meterType, out string version))
                         {
                             // looks like natively handled data request or remote resource asset request
                             localResourceRoot = _remoteResourceCache.PrepResourceCacheIfNeeded(folder, meterType, version).Result;
@@ -153,7 +156,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
                         if (isLocal)
                         {
-                            retVal = new LocalResourceHandler(url, langCode, localResourceRoot);
+                            // The handler reads the address and language from the request itself.
+                            retVal = new LocalResourceHandler(Ioc.Default.GetService<Localizer>(), Task.FromResult(localResourceRoot), Ioc.Default.GetService<ILogProvider>());
                         }
                     }
                 }

@@ -53,6 +53,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
         public TabType TabType { get; set; }
+        /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
+        public bool IsNewTab { get; set; }
 
         public string Header { get => _header; set => SetProperty(ref _header, value); }
         public string HeaderSuffix { get => _headerSuffix; set => SetProperty(ref _headerSuffix, value); }

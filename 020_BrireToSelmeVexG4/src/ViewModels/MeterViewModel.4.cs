@@ -28,6 +28,7 @@ using BrireTo.Tools.WinSpecific.Utilities;
 using NodaTime;
 using System.Diagnostics;
 using BrireTo.SelmeVex.G4.Dialogs;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

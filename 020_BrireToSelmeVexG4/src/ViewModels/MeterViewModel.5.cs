@@ -25,6 +25,7 @@ using System.Windows.Media.Imaging;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using System.Windows;
 using BrireTo.SDK.LorvaDex.Interface;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

@@ -26,6 +26,7 @@ using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LDDialogServiceStd;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
