@@ -1,14 +1,16 @@
 using System;
 using System.Runtime.InteropServices;
+using BrireTo.SDK.LDConnectionStd.Interface;
 
 namespace BrireTo.Tools.WinSpecific.Utilities
 {
 	/// <summary>
 	/// Reports a service's state to the service control manager (SetServiceStatus) for a service
 	/// that runs in its own process. A running service accepts stop and shutdown; a pending state
-	/// asks the manager to wait for the next checkpoint.
+	/// asks the manager to wait for the next checkpoint. An instance is the service control an
+	/// elevated G4 holds.
 	/// </summary>
-	public static class ServiceControlUtility
+	public class ServiceControlUtility : IServiceControlUtility
 	{
 		private const uint SERVICE_WIN32_OWN_PROCESS = 0x00000010;
 		private const uint SERVICE_ACCEPT_STOP = 0x00000001;
@@ -44,5 +46,12 @@ namespace BrireTo.Tools.WinSpecific.Utilities
 			};
 			return SetServiceStatus(serviceHandle, ref status);
 		}
+	}
+
+	/// <summary>
+	/// The service control a G4 without administrator rights holds: it may not change the service.
+	/// </summary>
+	public class NonElevatedServiceControlUtility : IServiceControlUtility
+	{
 	}
 }
