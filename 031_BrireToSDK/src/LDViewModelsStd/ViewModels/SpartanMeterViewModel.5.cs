@@ -330,7 +330,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                        {
                            // Only JSON responses with a body update the panel info. Other response
                            // types, errors and completion leave it unchanged.
-                           Model.PanelInfoJson = jResp.Json;
+                           Model.PanelInfoJson = jResp.Json as JObject;
                        }
                    }
                },
@@ -748,15 +748,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-                UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-                // The chosen file is stored back so the next update offers the same file.
-                if (DevPanelVM != null && UpdateFilePath != null)
+                retVal = ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
                 {
-                    DevPanelVM.LastDfuFilePath = UpdateFilePath;
-                }
+                    UpdateFilePath = path;
 
-                retVal = UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token).ToObservable();
+                    // The chosen file is stored back so the next update offers the same file.
+                    if (DevPanelVM != null && UpdateFilePath != null)
+                    {
+                        DevPanelVM.LastDfuFilePath = UpdateFilePath;
+                    }
+
+                    await UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token);
+                }).ToObservable();
             }
 
             return retVal;
@@ -778,9 +781,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Options);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-            return UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token).ToObservable();
+            return ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
+            {
+                UpdateFilePath = path;
+                await UpdateMeterAsync(UpdateFilePath, ft, UpdateCts.Token);
+            }).ToObservable();
         }
 
         public IObservable<Unit> OnDfuModeUpdate()
@@ -808,14 +813,17 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var ft = FileTypes.GetFileType(Model.MeterType, UpdateType.Firmware);
 
-            UpdateFilePath = ChooseUpdateFile(ft, UpdateFilePath).Result;
-
-            if (DevPanelVM != null)
+            return ChooseUpdateFile(ft, UpdateFilePath).ContinueWithAsync(async path =>
             {
-                DevPanelVM.LastDfuFilePath = UpdateFilePath;
-            }
+                UpdateFilePath = path;
 
-            return UpdateMeterInDfuModeAsync(UpdateFilePath, UpdateCts.Token).ToObservable();
+                if (DevPanelVM != null)
+                {
+                    DevPanelVM.LastDfuFilePath = UpdateFilePath;
+                }
+
+                await UpdateMeterInDfuModeAsync(UpdateFilePath, UpdateCts.Token);
+            }).ToObservable();
         }
 
         public override async Task UpdateMeterAsync(string filePath, UpdateFileType uft, CancellationToken token)
@@ -922,7 +930,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             await Task.Factory.StartNew(() =>
             {
                 IsUpdateInProgress = true;
-                UpdateMessage = $"Reading {ConnectionSerialNumber} Data...";
+                UpdateMessage = $"Reading {Model.Connection?.SerialNumber} Data...";
 
                 try
                 {
@@ -1077,6 +1085,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             return GetUpdateFilePath(basedir, extension);
         }
 
+        /// <summary>The meter as the last update reported it.</summary>
+        public MeterInformation Instrument { get; set; }
+
         public override async Task<(bool, string)> EvaluateUpdateSuccess(UpdateMeter updated)
         {
             var status = string.Empty;
@@ -1116,7 +1127,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             string mt = Instrument.Name;
             string upFile = UpdateFilePath;
             string meterVer = Instrument.InfoPanelVersion;
-            string prevVer = DevPanelVM?.Information.Meter.MeterVersion;
+            string prevVer = DevPanelVM?.Information.Meter.InfoPanelVersion;
 
             if (updateResult == UpdateResult.Success)
             {
@@ -1216,6 +1227,19 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     InfoTag4 = "TAG_DOSE1_DOSE";
                     break;
             }
+        }
+    }
+
+    public static class SpartanMeterModelExtensions
+    {
+        /// <summary>
+        /// Writes an update file to the meter, entering DFU mode first for firmware, and waits
+        /// for the end. Returns an UpdateMeter for the update kind on success, null on failure.
+        /// </summary>
+        public static UpdateMeter WriteToMeter2(this ISpartanMeterModel model, string fileName, IProgress<ProgressEventArgs> progress, UpdateFileType uft)
+        {
+            using var response = model.WriteDfuFile(fileName, uft, progress, false).GetAwaiter().GetResult();
+            return response?.Success == true ? new UpdateMeter { Success = true, UpdateType = FileTypes.GetUpdateType(uft) } : null;
         }
     }
 }
