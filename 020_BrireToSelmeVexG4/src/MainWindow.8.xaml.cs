@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Views.Dialogs;
 using BrireTo.SDK.LorvaDex.Core;
@@ -94,9 +95,9 @@ namespace BrireTo.SelmeVex.G4
                         // Map the description records
                         foreach (RunRecord rr in slmRec.SessionLog.RunRecords)
                         {
-                            // RecordDate counts seconds from LDConstants.Epoch. Only the time of
+                            // RecordDate counts seconds from SlmConstants.Epoch. Only the time of
                             // day is kept, with dots as separators, e.g. "14.05.09".
-                            string xmlTime = LDConstants.Epoch.AddSeconds(rr.RecordDate).ToString("HH.mm.ss");
+                            string xmlTime = SlmConstants.Epoch.AddSeconds(rr.RecordDate).ToString("HH.mm.ss");
                             if (rr.Type == ActionCause.AudioRecord)
                             {
                                 if (rr.Cause == ActionCause.StartTimedEvent)

@@ -23,6 +23,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _nickname = string.Empty;
         private bool _downloadingFile;
         private bool _cSharpVisible = true;
+        private double _htmlButtonsPanelHeight;
+        private bool _hvmGraphsVisible;
         private bool _isDisposed;
         private bool _baseDisposed;
 
@@ -51,6 +53,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
         public TabType TabType { get; set; }
+        /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
+        public bool IsNewTab { get; set; }
 
         public string Header { get => _header; set => SetProperty(ref _header, value); }
         public string HeaderSuffix { get => _headerSuffix; set => SetProperty(ref _headerSuffix, value); }
@@ -58,6 +62,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public virtual string Nickname { get => _nickname; set => SetProperty(ref _nickname, value); }
         public virtual bool DownloadingFile { get => _downloadingFile; set => SetProperty(ref _downloadingFile, value); }
         public virtual bool CSharpVisible { get => _cSharpVisible; set => SetProperty(ref _cSharpVisible, value); }
+        /// <summary>Height of the web page's button strip above the tab's native view; the views set it per record.</summary>
+        public double HtmlButtonsPanelHeight { get => _htmlButtonsPanelHeight; set => SetProperty(ref _htmlButtonsPanelHeight, value); }
+        public bool HvmGraphsVisible { get => _hvmGraphsVisible; set => SetProperty(ref _hvmGraphsVisible, value); }
 
         /// <summary>The data file the tab shows, and its copy in the temporary folder.</summary>
         public string? FileName { get; set; }
