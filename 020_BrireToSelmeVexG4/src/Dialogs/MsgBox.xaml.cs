@@ -255,7 +255,7 @@ public partial class MsgBox
                 {
                     // This follows the button click path: store the result, close, then give focus
                     // back to the owner.
-                    resultTrigger.Triggered += (messageBoxResult) => { dialog._result = messageBoxResult; dialog.Close(); dialog.Owner?.Activate(); };
+                    resultTrigger.Triggered += (messageBoxResult) => { dialog._result = (MessageBoxResult)messageBoxResult; dialog.Close(); dialog.Owner?.Activate(); };
                 }
 
                 // The dialog is awaited through its Closed event rather than the return of
@@ -474,7 +474,7 @@ public partial class MsgBox
         {
             foreach (var buttonDescription in buttons)
             {
-                this.AddButton(buttonDescription.Text, buttonDescription.Result, buttonDescription.IsDefault, buttonDescription.IsCancel, buttonDescription.ToolTip);
+                this.AddButton(buttonDescription.Text, (MessageBoxResult)buttonDescription.Result, buttonDescription.IsDefault, buttonDescription.IsCancel, buttonDescription.ToolTip);
             }
         }
         else

@@ -61,8 +61,8 @@ public partial class PickStartTime : Window
         double duration = GetDuration(NumOba, MaxMets, Period);
         StartTime = dataStart;
         EndTime = StartTime + duration;
-        DateTime tempStart = LDConstants.Epoch.AddMilliseconds(dataStart);
-        DateTime tempEnd = LDConstants.Epoch.AddMilliseconds(dataEnd);
+        DateTime tempStart = SlmConstants.Epoch.AddMilliseconds(dataStart);
+        DateTime tempEnd = SlmConstants.Epoch.AddMilliseconds(dataEnd);
         this.duration = TimeSpan.FromMilliseconds(duration);
         tbDateStart.Text = tempStart.ToString("yyyy/MM/dd HH:mm:ss.f");
         tbDateEnd.Text = tempEnd.ToString("yyyy/MM/dd HH:mm:ss.f");
@@ -78,7 +78,7 @@ public partial class PickStartTime : Window
     //*****************************************************
     private double GetDuration(int numOba, int maxMets, double period)
     {
-        // All times are milliseconds from LDConstants.Epoch, and period is in milliseconds per
+        // All times are milliseconds from SlmConstants.Epoch, and period is in milliseconds per
         // point.
         double duration = 0;
         double interval = DataEnd - DataStart;
@@ -146,8 +146,8 @@ public partial class PickStartTime : Window
         {
             return;
         }
-        DateTime tempStart = LDConstants.Epoch.AddMilliseconds(StartTime);
-        DateTime tempEnd = LDConstants.Epoch.AddMilliseconds(DataEnd);
+        DateTime tempStart = SlmConstants.Epoch.AddMilliseconds(StartTime);
+        DateTime tempEnd = SlmConstants.Epoch.AddMilliseconds(DataEnd);
         double duration = GetDuration(NumOba, MaxMets, Period);
         this.duration = TimeSpan.FromMilliseconds(duration);
         tbDuration.Text = this.duration.ToString(@"dd\.hh\:mm\:ss\.f");
@@ -161,7 +161,7 @@ public partial class PickStartTime : Window
             tempStart = tempStart + this.duration;
         }
         tbEndTime.Text = tempStart.ToString("yyyy/MM/dd HH:mm:ss.f");
-        EndTime = (tempStart - LDConstants.Epoch).TotalMilliseconds;
+        EndTime = (tempStart - SlmConstants.Epoch).TotalMilliseconds;
     } // eof UpdateEndTime
 
     //*****************************************************
@@ -187,12 +187,12 @@ public partial class PickStartTime : Window
         // the format matches.
         if (isInit && DateTime.TryParseExact(tbStartTime.Text, "yyyy/MM/dd HH:mm:ss.f", null, DateTimeStyles.AdjustToUniversal, out value))
         {
-            StartTime = (value - LDConstants.Epoch).TotalMilliseconds;
+            StartTime = (value - SlmConstants.Epoch).TotalMilliseconds;
             // Clamped to the data range; a start at or after the data end is moved back one period
             // so at least one point remains.
             StartTime = StartTime < DataStart ? DataStart : StartTime;
             StartTime = StartTime >= DataEnd ? DataEnd - Period : StartTime;
-            string v = (LDConstants.Epoch.AddMilliseconds(StartTime)).ToString("yyyy/MM/dd HH:mm:ss.f");
+            string v = (SlmConstants.Epoch.AddMilliseconds(StartTime)).ToString("yyyy/MM/dd HH:mm:ss.f");
             // Text is rewritten only when clamping changed it, so a valid entry is not reset while
             // typing.
             if (v != tbStartTime.Text)

@@ -63,7 +63,7 @@ public partial class FileReExportDialog : Window
             }
             Task.WhenAll(tasks).ContinueWithAsync(() =>
             {
-                MsgBox.Show(Resources.GIDS_DataExportComplete, "", MessageBoxButton.OK, MessageBoxImage.None);
+                MsgBox.Show(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_DataExportComplete, "", MessageBoxButton.OK, MessageBoxImage.None);
                 // Close has to run on the dialog's thread, so it is queued through the Dispatcher
                 // instead of being called from the continuation.
                 Dispatcher.BeginInvoke(Close);
