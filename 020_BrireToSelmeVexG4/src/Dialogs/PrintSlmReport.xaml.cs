@@ -47,7 +47,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
 			PrintSlmReportViewModel printVm = new PrintSlmReportViewModel(record, modifiedRecord)
 			{
-				BrowserAddress = $"http://{LDConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}/{Lang.Language}/reports/SlmReportTemplate.html",
+				BrowserAddress = $"http://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}/{Lang.Language}/reports/SlmReportTemplate.html",
 			};
 			DataContext = printVm;
 

@@ -101,12 +101,12 @@ namespace BrireTo.SelmeVex.G4.Views
             // The order of these six entries is relied on elsewhere: GetMeterTypeFromPCCombo,
             // SetupManagerSelectMeterToShow and the HVM checks on indexes 4 and 5 all address them
             // by position. A new model has to be added in the same place in every one of them.
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelName831C + ' ' + LDResources.GIDS_SettingsInPc);
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelName831 + ' ' + LDResources.GIDS_SettingsInPc);
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelNameLxT + ' ' + LDResources.GIDS_SettingsInPc);
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelNameLxTse + ' ' + LDResources.GIDS_SettingsInPc);
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelNameHVM200 + ' ' + LDResources.GIDS_SettingsInPc);
-            MeasFilesOnPcComboBox.Items.Add(LDConstants.ModelNameHVM100 + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelName831C + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelName831 + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelNameLxT + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelNameLxTse + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelNameHVM200 + ' ' + LDResources.GIDS_SettingsInPc);
+            MeasFilesOnPcComboBox.Items.Add(SlmConstants.ModelNameHVM100 + ' ' + LDResources.GIDS_SettingsInPc);
             _logProvider = Ioc.Default.GetService<ILogProvider>()!;
             SwitchToMeasBtn.IsEnabled = false;
             // With nothing stored, index 1 is used, which is the second entry added above.
@@ -242,7 +242,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 if (viewModel.ShowPushToSelected 
                     && mySlmMeasPropsWebView.Address.IndexOf("Blank") < 0)
                 {
-                    mySlmMeasPropsWebView.Address = $"http://{LDConstants.IPv4Localhost}:{Port}/BlankScreen.html";
+                    mySlmMeasPropsWebView.Address = $"http://{SlmConstants.IPv4Localhost}:{Port}/BlankScreen.html";
                 }
             }));
         }
@@ -571,7 +571,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     // Only measurement pushes ask for a name, limited to the meter's maximum
                     // length without extension. Cancelling skips the whole push.
-                    if (!NewNameDlg.ShowDialog(meterFileName ?? "MeasProp", System.Windows.Application.Current.MainWindow!, LDConstants.MaxSettingsNameLenOnMeterWithoutExtension, out meterFileName))
+                    if (!NewNameDlg.ShowDialog(meterFileName ?? "MeasProp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsNameLenOnMeterWithoutExtension, out meterFileName))
                     {
                         userCanceled = true;
                     }
@@ -1078,7 +1078,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     // is set, the user is not asked for a name again for every meter of a push.
                     if (string.IsNullOrEmpty(_enteredName))
                     {
-                        if (!NewNameDlg.ShowDialog(newName ?? sourceFileName ?? "SysProp.sp", System.Windows.Application.Current.MainWindow!, LDConstants.MaxSettingsNameLenOnMeterWithoutExtension, out newName))
+                        if (!NewNameDlg.ShowDialog(newName ?? sourceFileName ?? "SysProp.sp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsNameLenOnMeterWithoutExtension, out newName))
                         {
                             return false;
                         }
@@ -1418,7 +1418,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     else
                     {
                         viewModel.ShowPushToSelected = true;
-                        mySlmMeasPropsWebView.Address = "http://" + LDConstants.IPv4Localhost + ":" + Port + "/BlankScreen.html";
+                        mySlmMeasPropsWebView.Address = "http://" + SlmConstants.IPv4Localhost + ":" + Port + "/BlankScreen.html";
                         _selectedMeterVM = null;
                         ResetState(viewModel.PropertiesObjects[1]);
                         ResetState(viewModel.PropertiesObjects[3]);
@@ -1512,7 +1512,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
                 // https is chosen only when the meter uses the default secure port.
                 string getSecureSession = getSessionString(
-                    baseVM.Port == LDConstants.DefaultSecurePort ? "https" : "http",
+                    baseVM.Port == SlmConstants.DefaultSecurePort ? "https" : "http",
                     baseVM.IpAddress, baseVM.Port, baseVM.Password, newLoc); wb.ExecuteScriptAsync(getSecureSession);
             }
         }
@@ -1837,13 +1837,13 @@ namespace BrireTo.SelmeVex.G4.Views
 
                     if (myPcMeasPropsWebView != null && myPcMeasPropsWebView.IsBrowserInitialized)
                     {
-                        myPcMeasPropsWebView.Address = "http://" + LDConstants.IPv4Localhost + ":" + Port + "/" + Lang.Language + "/SlmSetupManager.html?tbName=SetupMgr&system&g4=true&" + viewModel.PcSelectedModel;
+                        myPcMeasPropsWebView.Address = "http://" + SlmConstants.IPv4Localhost + ":" + Port + "/" + Lang.Language + "/SlmSetupManager.html?tbName=SetupMgr&system&g4=true&" + viewModel.PcSelectedModel;
                     }
                     if (!viewModel.ShowPushToSelected && _selectedMeterVM != null)
                     {
                         if (mySlmMeasPropsWebView != null && mySlmMeasPropsWebView.IsBrowserInitialized)
                         {
-                            string address = $@"{(_selectedMeterVM.Port == LDConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}:{_selectedMeterVM.Port}/" + '/' + Lang.Language;
+                            string address = $@"{(_selectedMeterVM.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}:{_selectedMeterVM.Port}/" + '/' + Lang.Language;
                             if (_selectedMeterVM.IsHVM)
                             {
                                 address += "/HVM/StreamingData.html?tb=6&Settings&g4=true&" + viewModel.PcSelectedModel;
@@ -1899,7 +1899,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     // addressed.
                     if (viewModel.mHLDProcess == null)
                         viewModel.StartHLD();
-                    string address = $@"http://{LDConstants.IPv4Localhost}:{Port}";
+                    string address = $@"http://{SlmConstants.IPv4Localhost}:{Port}";
                     if (viewModel.PcSelectedModel == "HVM200" || viewModel.PcSelectedModel == "HVM100")
                     {
                         address += '/' + Lang.Language + "/HVM/StreamingData.html?tb=6&Settings&g4=true&" + viewModel.PcSelectedModel;
@@ -1918,11 +1918,11 @@ namespace BrireTo.SelmeVex.G4.Views
                         // Port 80 is left out of the URL; any other port is written explicitly.
                         if(_selectedMeterVM.Port != 80)
                         {
-                            address = $@"{(_selectedMeterVM.Port == LDConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}:{_selectedMeterVM.Port}" + '/' + Lang.Language;
+                            address = $@"{(_selectedMeterVM.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}:{_selectedMeterVM.Port}" + '/' + Lang.Language;
                         }
                         else
                         {
-                            address = $@"{(_selectedMeterVM.Port == LDConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}/" + Lang.Language;
+                            address = $@"{(_selectedMeterVM.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{_selectedMeterVM.IpAddress}/" + Lang.Language;
                         }
                         // The HLD version is checked first. A meter with HLD below "2.313"
                         // therefore gets index.html even when it is an HVM.

@@ -43,12 +43,12 @@ namespace BrireTo.SelmeVex.G4.Views
                 dlgBaudRate.Items.Add(modifiedBaudRate);
             }
             Connection conn = new Connection();
-            conn.Host = LDConstants.IPv4Localhost;
+            conn.Host = SlmConstants.IPv4Localhost;
             conn.Port = MainWindowViewModel.SetupManager.Port;
             // The scheme follows the port: https only when the configured port equals the default
             // secure port, http for every other port.
-            conn.BaseUrl = $"{(MainWindowViewModel.SetupManager.Port == LDConstants.DefaultSecurePort ? "https" : "http")}" +
-                $"://{LDConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}";
+            conn.BaseUrl = $"{(MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}" +
+                $"://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}";
             conn.ConnectionType = ConnectionType.Tcp;
             NewMeterModel newMeterModel = new NewMeterModel(conn);
 

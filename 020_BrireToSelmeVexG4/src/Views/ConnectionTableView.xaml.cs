@@ -189,7 +189,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 MeterName = SDK.LDStrings.Properties.Resources.GIDS_ENTER_NAME_FOR_METER,
                 SerialNumber = "",
                 IpAddress = "",
-                Port = LDConstants.DefaultNonSecurePort.ToString(),
+                Port = SlmConstants.DefaultNonSecurePort.ToString(),
                 Password = "",
                 MeterType = meterType.ToString(),
                 LastConnected = null

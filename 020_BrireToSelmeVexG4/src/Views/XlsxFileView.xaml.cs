@@ -258,7 +258,7 @@ public partial class XlsxFileView : UserControl
 												viewModel?.HvmRec is null &&
 												viewModel?.SpartanRec is null
                 ? 0
-                : LDConstants.BrowserButtonsHeight;
+                : SlmConstants.BrowserButtonsHeight;
 
             if (xlsxFileView is not null)
             {
@@ -290,9 +290,9 @@ public partial class XlsxFileView : UserControl
 					var audioPlayer = new WindowsAudioPlayer( persistenceManager) { Volume = 1 };
 					// The base URL points at the local server port from SetupManager, and
 					// LocalizedURL adds the UI language as a path segment.
-					var spartanFileViewModel = new SpartanFileViewModel( devicePanel, spartanRecord, path, audioPlayer, $"http://{LDConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}")
+					var spartanFileViewModel = new SpartanFileViewModel( devicePanel, spartanRecord, path, audioPlayer, $"http://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}")
 					{
-						LocalizedURL = $"http://{LDConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}/{Lang.Language}/",
+						LocalizedURL = $"http://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}/{Lang.Language}/",
 					};
 					_audioPlayerBridge!.SetSources(viewModel.SpartanRec.SoundRecords);
 
@@ -567,7 +567,7 @@ public partial class XlsxFileView : UserControl
 
                         // Indexing the first and last record is valid because this branch requires
                         // a non-empty THRecs.
-                        _pickStartTime = new PickStartTime(thRecords[0].TimeStamp * LDConstants.MilliPerSecond, thRecords[^1].TimeStamp  * LDConstants.MilliPerSecond, numberOfObaMetricGraphs, numberOfPracticalMetricGraphs, s_timehistoryPeriod[slmRecord.MeasProperties.TimeHistoryPeriod.data])
+                        _pickStartTime = new PickStartTime(thRecords[0].TimeStamp * SlmConstants.MilliPerSecond, thRecords[^1].TimeStamp  * SlmConstants.MilliPerSecond, numberOfObaMetricGraphs, numberOfPracticalMetricGraphs, s_timehistoryPeriod[slmRecord.MeasProperties.TimeHistoryPeriod.data])
                         {
                             Owner = Application.Current.MainWindow
                         };

@@ -174,7 +174,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
          ViewModel.SyncTimeHours = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes) / 60;
          ViewModel.UserField = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.NicknameUserField);
       });
-      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defaultValue: LDConstants.DefaultLocalhostBasePort).ToString();
+      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defaultValue: SlmConstants.DefaultLocalhostBasePort).ToString();
       tbFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.DownloadFolder, defaultValue: App.DefFilesPath).ToString();
       tbMiscFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.ConfigFolder, defaultValue: tbFileSaveLocation.Text).ToString();
 
@@ -589,7 +589,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
       tbAudioFileNameTemplate.Text = _cmdLine.DefCmdLineFileNamePattern;
    }
    private void btnRestoreCom_Click(object sender, RoutedEventArgs e) {
-      tbStartingPort.Text = LDConstants.DefaultLocalhostBasePort.ToString();
+      tbStartingPort.Text = SlmConstants.DefaultLocalhostBasePort.ToString();
    }
 
    private void tbLdbinFileName_PreviewTextInput(object sender, TextCompositionEventArgs e) {
