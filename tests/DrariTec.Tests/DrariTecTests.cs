@@ -14,6 +14,10 @@ using DrariTec.Maui.Platforms.Android;
 using DrariTec.Maui.Utilities;
 using DrariTec.Utilities;
 using Newtonsoft.Json.Linq;
+using BrireTo.Models;
+using BrireTo.SDK.LDConnectionStd.Models;
+using BrireTo.SDK.LDConnectionStd.Services;
+using BrireTo.SDK.ObviRa.Models;
 
 namespace DrariTec.Tests;
 
@@ -168,5 +172,21 @@ public class DrariTecTests
         await service.Forget(id);
         Assert.Null(meters.GetEntry(id));
         service.Pause = true;
+    }
+
+    [Fact]
+    public async Task ModelFactoryMakesTheMetersModel()
+    {
+        var utilities = new CommonUtilities(null, null, null, null, null, null, null);
+        var factory = new MobileModelFactory(utilities);
+        ILDConnection Meter(MeterType type) => new OfflineConnection(new ConnectionParams { meterType = type, serialNumber = "1234", host = "127.0.0.2" });
+
+        var m730 = await factory.GetMeterModelAsync(Meter(MeterType.M730));
+        Assert.IsType<M730MeterModel>(m730);
+        Assert.Same(m730, Assert.IsType<MobileCommAdapter>(m730.CommAdapter).Model);
+        var hvm = await factory.GetMeterModelAsync(Meter(MeterType.HVM200));
+        Assert.IsType<Hvm200MeterModel>(hvm);
+        Assert.Null(hvm.CommAdapter);
+        Assert.IsType<NewMeterModel>(await factory.GetMeterModelAsync(Meter(MeterType.MCAL1200)));
     }
 }
