@@ -87,7 +87,7 @@ namespace DrariTec.Maui
         private async void ShowDisabledBluetoothAlert()
         {
 
-            if (await DisplayAlert(Resources.GIDS_BluetoothDisabled, Resources.GIDS_BluetoothRequiredBLE, Resources.GIDS_settings, Resources.GIDS_CANCEL))
+            if (await DisplayAlert(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_BluetoothDisabled, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_BluetoothRequiredBLE, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_settings, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_CANCEL))
             {
                 Ioc.Default.GetService<ILDCheckConnectivity>().OpenWirelessDataSettings();
             }
@@ -100,7 +100,7 @@ namespace DrariTec.Maui
             if (!locationAlertActive)
             {
                 locationAlertActive = true;
-                if (await DisplayAlert(Resources.GIDS_LocationDisabled, Resources.GIDS_LocationRequiredBLE, Resources.GIDS_settings, Resources.GIDS_CANCEL))
+                if (await DisplayAlert(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_LocationDisabled, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_LocationRequiredBLE, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_settings, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_CANCEL))
                 {
                     Ioc.Default.GetService<ILDCheckConnectivity>().OpenLocationSettings();
                 }
@@ -124,7 +124,7 @@ namespace DrariTec.Maui
                 _vm.mobileConnService.Pause = false;
                 _vm.mobileConnService.RefreshConnections();
             }
-            MetersText.Text = Resources.GIDS_meters;
+            MetersText.Text = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_meters;
             // Not awaited, so OnAppearing finishes while the loop keeps running until
             // OnDisappearing clears PageActive.
             RescanLoop();

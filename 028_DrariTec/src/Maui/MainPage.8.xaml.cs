@@ -71,22 +71,22 @@ public class DeviceItemTemplateSelector : DataTemplateSelector
         {
             // Choosing a template activates every meter item, whatever its tab type.
             meterVM.Activator.Activate();
-            // Order matters: a connected Spartan model wins first, an M83XC comes next, and any
+            // Order matters: a connected Spartan model wins first, an 831C comes next, and any
             // other instrument gets the legacy SLM template. Meters on other tabs keep the
             // default.
-            if (meterVM.TabType == TabType.Instrument && meterVM.Model.Connection != null &&
+            if (meterVM.TabType == TabType.Meter && meterVM.Model.Connection != null &&
                 meterVM.Model is ISpartanMeterModel sm0)
             {
                 // The model must also implement IActivatableViewModel, or this cast throws.
                 template = BLEMeterItemTemplate;
                 ((IActivatableViewModel)sm0).Activator.Activate();
             }
-            else if (meterVM.TabType == TabType.Instrument && meterVM.Model.MeterType ==
-                     BrireTo.SDK.LorvaDex.Legacy.MeterType.M83XC)
+            else if (meterVM.TabType == TabType.Meter && meterVM.Model.MeterType ==
+                     BrireTo.SDK.LorvaDex.Legacy.MeterType.M831C)
             {
                 template = M831CMeterItemTemplate;
             }
-            else if (meterVM.TabType == TabType.Instrument)
+            else if (meterVM.TabType == TabType.Meter)
             {
                 template = SLMLegacyMeterItemTemplate;
             }

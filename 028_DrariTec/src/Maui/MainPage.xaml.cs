@@ -139,7 +139,7 @@ namespace DrariTec.Maui
         /// </summary>
         private async void UnsuportedDeviceDetected(object sender, ConnectionEventArgs e)
         {
-            if (e.Type == ConnectionEvent.Detected && !secureMeters.Contains(e.Connection.SerialNumber))
+            if (e.Type == ConnectionEvent.SecureMode && !secureMeters.Contains(e.Connection.SerialNumber))
             {
                 secureMeters.Add(e.Connection.SerialNumber);
                 await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(async () =>
@@ -152,7 +152,7 @@ namespace DrariTec.Maui
                         {
                             Title = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_info,
                             Message1 = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_can_not_connect1,
-                            Message2 = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_can_not_connect2 + e.Connection.DescShort +
+                            Message2 = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_can_not_connect2 + e.Connection.ModelKey +
                                 BrireTo.SDK.MimeMex.Properties.Resources.GIDS_can_not_connect3,
                             Button1Text = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_okay,
                             KeyModel = MetaMessageKey.Info
@@ -433,7 +433,7 @@ namespace DrariTec.Maui
                         {
                             slmC.Location = "SoundAdvisor/Maximus.html?meter&831C&atlas=true";
                         }
-                        else if (slmC.MeterMode == InstrumentMode.LZE)
+                        else if (slmC.MeterMode == InstrumentMode.AudCal)
                         {
                             slmC.Location = "AUDit/Cochlea.html?meter&831C";
                         }
@@ -492,10 +492,10 @@ namespace DrariTec.Maui
             {
                 if (tapps.Parameter is MeterViewModelBase vm)
                 {
-                    // The state menu stays closed while the run state is Unknown, which is also
+                    // The state menu stays closed while the run state is None, which is also
                     // the state set while a change is pending, so it cannot be opened twice for
                     // one request.
-                    if (vm.Model.MeterRunState != RunState.Unknown)
+                    if (vm.Model.MeterRunState != RunState.None)
                     {
                         // An offline meter can still have an open menu closed, but cannot have one
                         // opened.
@@ -509,7 +509,7 @@ namespace DrariTec.Maui
         }
 
         /// <summary>
-        /// The run state is set to Unknown before the request so the state-change control stays
+        /// The run state is set to None before the request so the state-change control stays
         /// hidden until the meter reports its new state; curState is passed on because the model no
         /// longer holds it.
         /// </summary>
@@ -517,7 +517,7 @@ namespace DrariTec.Maui
         {
             vm.MeterStateChangeVisible = false;
             var curState = vm.Model.MeterRunState;
-            vm.Model.MeterRunState = RunState.Unknown;  // waiting for state change
+            vm.Model.MeterRunState = RunState.None;  // waiting for state change
             Task.Run(async () =>
             {
                 await vm.Model.ChangeMeterState(option, curState);

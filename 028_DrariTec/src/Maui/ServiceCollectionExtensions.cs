@@ -7,6 +7,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Monitors;
 using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.TeldeVex;
 using BrireTo.SDK.TeldeVex.Interface;

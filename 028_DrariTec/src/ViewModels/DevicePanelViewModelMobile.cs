@@ -13,6 +13,8 @@ using ReactiveUI;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SDK.LorvaDex.Core;
 
 namespace DrariTec.ViewModels
 {
@@ -69,6 +71,7 @@ namespace DrariTec.ViewModels
             portProvider, meterCollection, remoteResourceCache, spartanConnectedDeviceHelper, commonUtilities)
         {
             _disposables = new CompositeDisposable();
+            _commonUtilities = commonUtilities;
             NavigationService = navigationService;
             _initialization = InitializeAsync();
         }
@@ -98,6 +101,25 @@ namespace DrariTec.ViewModels
                     }
                 }
             }
+        }
+
+        private readonly ICommonUtilities _commonUtilities;
+
+        /// <summary>
+        /// A meter the app cannot drive (an 831C in secure mode) joins the flat list once, as a
+        /// plain offline meter whose "unsupported" note can be shown.
+        /// </summary>
+        public async Task<int?> AddUnsupportedDevice(ILDConnection conn)
+        {
+            if (FlatTabHeaderList.OfType<IMeterViewModel>().Any(m => m.Model?.SerialNumber == conn.SerialNumber))
+                return null;
+            var model = await NewMeterModel.FactoryCreateAsync(conn, _commonUtilities?.LogProvider);
+            var mvm = (MeterViewModelBase)await NewMeterViewModel.FactoryCreateAsync(model, _commonUtilities, this);
+            mvm.TabType = TabType.Meter;
+            mvm.HeaderText = model.ModelKey;
+            mvm.EnableUnsupportedInfo = true;
+            FlatTabHeaderList.Add(mvm);
+            return mvm.Id;
         }
 
         public override CollectionTabViewModel GetMeterParent(IMeterViewModel mvm)

@@ -22,6 +22,10 @@ namespace DrariTec.ViewModels {
         /// </summary>
         void UpdateMetersLists(int startPosition, int endPosition);
         void HideMeter(int index);
+        /// <summary>
+        /// Lists a meter the app cannot drive; returns its id, or null when it is listed already.
+        /// </summary>
+        System.Threading.Tasks.Task<int?> AddUnsupportedDevice(ILDConnection conn);
 
 
     }

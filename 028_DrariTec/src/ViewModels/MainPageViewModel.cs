@@ -10,6 +10,8 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using DrariTec.Connection;
+using DrariTec.Maui.Utilities;
+using BrireTo.SDK.TelvoTec.Utilities;
 using DrariTec.Utilities;
 
 namespace DrariTec.ViewModels
@@ -20,6 +22,8 @@ namespace DrariTec.ViewModels
         public DrariTecConnectionService mobileConnService;
 
         public IDevicePanelViewModelMobile devicePanelViewModel { get; set; }
+
+        internal DialogServiceHandler DialogServiceHandler { get; set; }
 
         public void Initialize()
         {
@@ -39,6 +43,7 @@ namespace DrariTec.ViewModels
             {
                 _navigationService = container.GetService<INavigationService>();
                 devicePanelViewModel = container.GetService<IDevicePanelViewModelMobile>();
+                DialogServiceHandler = container.GetService<DialogServiceHandler>();
                 
                 // The device panel is registered under "DevPanelVM" so it can be looked up by that
                 // name elsewhere; an exception during setup leaves the view model without the

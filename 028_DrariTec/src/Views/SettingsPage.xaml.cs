@@ -127,7 +127,7 @@ public partial class SettingsPage : ContentPage
                 if (picker.SelectedIndex == 0)
                 {
                     _selectedLanguage = _localizer.GetDeviceLanguage();
-                    _selectedLanguage = _selectedLanguage.GetLocaleName();
+                    _selectedLanguage = TranslateExtension.GetLocaleName(_selectedLanguage);
                 }
                 
                 if (_localizer.GetCurrentLanguage() != _selectedLanguage)

@@ -23,6 +23,15 @@ namespace DrariTec.Maui.Utilities
             _dispatcherHelper = dispatcherHelper;
         }
      
+        /// <summary>
+        /// Shows an alert model on the first window's page: both message lines, one button.
+        /// </summary>
+        public Task ShowAlert(AlertModel alert)
+        {
+            var mainPage = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Page;
+            return mainPage?.DisplayAlert(alert.Title, alert.Message1 + Environment.NewLine + alert.Message2, alert.Button1Text) ?? Task.CompletedTask;
+        }
+
         private Task ShowMessageBox(IDialogViewModel viewModel, Type type, IDialogViewModel parent)
         {
             var taskCompletionSource = new TaskCompletionSource<bool>();
@@ -51,5 +60,22 @@ namespace DrariTec.Maui.Utilities
 
             return taskCompletionSource.Task;
         }
+    }
+
+    /// <summary>
+    /// What an alert shows: a title, two message lines, one button, and the kind of message.
+    /// </summary>
+    internal class AlertModel
+    {
+        public string Title { get; set; }
+        public string Message1 { get; set; }
+        public string Message2 { get; set; }
+        public string Button1Text { get; set; }
+        public MetaMessageKey KeyModel { get; set; }
+    }
+
+    internal enum MetaMessageKey
+    {
+        Info
     }
 }

@@ -674,7 +674,7 @@ public partial class DevicePanelViewModel
     /// The collection that holds the meter in the panel tree: its parent, or the meters tab when
     /// it has none.
     /// </summary>
-    public CollectionTabViewModel GetMeterParent(IMeterViewModel mvm)
+    public virtual CollectionTabViewModel GetMeterParent(IMeterViewModel mvm)
     {
         if (mvm == null)
         {
