@@ -15,9 +15,11 @@ using DrariTec.ViewModels;
 using DrariTec.Utilities;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
+using Microsoft.Maui.Controls.Internals;
 
 var root = Directory.CreateTempSubdirectory("DrariTec.Host").FullName;
 DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+DependencyService.Register<IFontNamedSizeService, FontNamedSizes>();
 typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
     .Invoke(null, [new HostFileSystem(root)]);
 
@@ -34,7 +36,7 @@ var services = new ServiceCollection()
     .InitializeShared(Ioc.Default);
 Ioc.Default.ConfigureServices(services.BuildServiceProvider());
 
-var mauiApp = MauiProgram.CreateMauiApp().Build();
+var mauiApp = DrariTec.Maui.MauiProgram.CreateMauiApp().Build();
 var app = (App)mauiApp.Services.GetRequiredService<IApplication>();
 var window = ((IApplication)app).CreateWindow(null!);
 var page = (MainPage)((NavigationPage)((Window)window).Page!).RootPage;
@@ -73,4 +75,15 @@ class NotOnMeterWifi : ILDCheckConnectivity
     public bool CheckLDWifiSSID() => false;
     public void OpenWirelessDataSettings() { }
     public void OpenLocationSettings() { }
+}
+
+/// <summary>The named font sizes a platform head supplies (Android's values).</summary>
+class FontNamedSizes : IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10, NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
+        NamedSize.Body => 16, NamedSize.Header => 96, NamedSize.Title => 24, NamedSize.Subtitle => 16,
+        NamedSize.Caption => 12, _ => 14,
+    };
 }

@@ -227,9 +227,15 @@ namespace BrireTo.SelmeVex.HybridWebView
 
         }
 
+        /// <summary>
+        /// A hidden web view showing the same page, which prints in this view's stead (the Sound
+        /// Advisor page sets it).
+        /// </summary>
+        public LdWebView PrintWebView { get; set; }
+
         Task ILDWebBrowser.PrintToPdfAsync(string savePath)
         {
-            return base.PrintToPdfAsync(savePath);
+            return PrintWebView != null ? PrintWebView.PrintToPdfAsync(savePath) : base.PrintToPdfAsync(savePath);
         }
 
         public void ReloadPage()
