@@ -15,6 +15,9 @@ using DrariTec.Maui.Utilities;
 using DrariTec.Utilities;
 using Newtonsoft.Json.Linq;
 using BrireTo.Models;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using DrariTec.ViewModels;
+using Microsoft.Maui.Controls;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.ObviRa.Models;
@@ -155,7 +158,15 @@ public class DrariTecTests
         var found = new BlockingCollection<ILDConnection>();
         var lost = new BlockingCollection<ILDConnection>();
         service.ConnectionChange += (_, e) => (e.NewConnection != null ? found : lost).Add(e.NewConnection ?? e.OldConnection);
-        service.Initialize();
+        // The app starts the connection service when its main page comes up.
+        var panel = ((MainPageViewModel)MauiHost.MainPage.BindingContext).devicePanelViewModel;
+        async Task<IMeterViewModel?> Listed(string serial, bool present = true)
+        {
+            for (int i = 0; i < 100; i++, await Task.Delay(100))
+                if (panel.FlatTabHeaderList.OfType<IMeterViewModel>().FirstOrDefault(m => m.Model.SerialNumber == serial) is var mvm && (mvm != null) == present)
+                    return mvm;
+            throw new TimeoutException(serial);
+        }
         ILDConnection Next(BlockingCollection<ILDConnection> items) => items.TryTake(out var c, TimeSpan.FromSeconds(15)) ? c : throw new TimeoutException();
 
         Assert.Equal("20002", Next(found).SerialNumber);
@@ -163,15 +174,27 @@ public class DrariTecTests
         var id = await service.AddToMonitoring(MauiHost.MeterAddress.ToString(), port);
         var tcp = Next(found);
         Assert.Equal(("10001", MeterType.M831C, id), (tcp.SerialNumber, tcp.MeterType, tcp.Id));
+        var listed = (await Listed("10001"))!;
+        Assert.Equal(id, listed.Id);
 
-        await service.SetNickname(id, "Lab meter");
+        // Renamed, hidden (it leaves the list and is no longer monitored) and forgotten through the page's panel.
+        panel.RenameDevice(id, "Lab meter");
         Assert.Equal("Lab meter", meters.GetEntry(id).Nickname);
-        await service.Hide(id);
+        panel.HideMeter(panel.FlatTabHeaderList.IndexOf(listed));
         Assert.True(meters.GetEntry(id).Hidden);
+        Assert.Null(await Listed("10001", present: false));
         Assert.Equal("10001", Next(lost).SerialNumber);
-        await service.Forget(id);
+        await panel.ForgetMeter(id);
         Assert.Null(meters.GetEntry(id));
         service.Pause = true;
+    }
+
+    [Fact]
+    public void AppStartsWithTheMeterListPage()
+    {
+        var vm = Assert.IsType<MainPageViewModel>(MauiHost.MainPage.BindingContext);
+        Assert.Same(Ioc.Default.GetRequiredService<IDevicePanelViewModelMobile>(), vm.devicePanelViewModel);
+        Assert.Same(Ioc.Default.GetRequiredService<IConnectionService>(), vm.mobileConnService);
     }
 
     [Fact]

@@ -15,6 +15,12 @@ using DrariTec.Utilities;
 using Microsoft.Maui;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
+using DrariTec.Droid;
+using DrariTec.Helpers;
+using DrariTec.Maui;
+using DrariTec.Maui.Platforms.Android;
 
 namespace DrariTec.Tests;
 
@@ -31,22 +37,19 @@ static class MauiHost
         DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
         typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new TempFileSystem()]);
-        // The platform head's services (a loopback network, no meter Wi-Fi) and the shared connection services.
+        DependencyService.Register<IFontNamedSizeService, FontNamedSizes>();
+        // The app's shared services, then the platform head's (a loopback network, no meter Wi-Fi).
         Ioc.Default.ConfigureServices(new ServiceCollection()
-            .AddSingleton<IPersistenceManager, PersistenceManagerMobile>()
+            .InitializeShared(Ioc.Default)
             .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(Root, "progdata"), Path.Combine(Root, "docs")))
             .AddSingleton<IPlatformInfo, DrariTec.Maui.Services.PlatformInfo>()
+            .AddSingleton<IPlatformUtilities, AndroidPlatformUtils>()
+            .AddSingleton<LocalizerMobile, LocalizerDroid>()
             .AddSingleton<IHttpClientFactory, HttpClientFactoryPC>()
             .AddSingleton<INetworkStatusInfo, LoopbackNetwork>()
             .AddSingleton<ILDCheckConnectivity, NoMeterWifi>()
             .AddSingleton<MobileBLEMonitor>()
-            .AddSingleton<ILogProvider, NullLogProvider>()
-            .AddSingleton<IDataStoreProvider, DataStoreProvider>()
-            .AddSingleton<KnownMeterManager>()
-            .AddSingleton<IDeviceInfoQueryService, DeviceInfoQueryService>()
-            .AddSingleton<TcpMonitor, MobileTCPMonitor>()
-            .AddSingleton<UdpMonitor>()
-            .AddSingleton<IConnectionService, DrariTecConnectionService>()
+            .AddSingleton<IDispatcherHelper, DispatcherHelperEx>()
             .BuildServiceProvider());
     }
 
@@ -54,6 +57,16 @@ static class MauiHost
     public static readonly string Package = Directory.CreateDirectory(Path.Combine(Root, "package")).FullName;
 
     public static void Start() { }
+
+    static readonly Lazy<MainPage> s_mainPage = new(() =>
+    {
+        var app = (App)DrariTec.Maui.MauiProgram.CreateMauiApp().Build().Services.GetRequiredService<IApplication>();
+        var window = (Window)((IApplication)app).CreateWindow(null!);
+        return (MainPage)((NavigationPage)window.Page!).RootPage;
+    });
+
+    /// <summary>The app as the platform head starts it: its window's main page (once).</summary>
+    public static MainPage MainPage => s_mainPage.Value;
 
     /// <summary>Meters answer on 127.0.0.2 (the app will not monitor 127.0.0.1 itself).</summary>
     public static readonly IPAddress MeterAddress = IPAddress.Parse("127.0.0.2");
@@ -92,6 +105,11 @@ static class MauiHost
         public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(Package, filename)));
         public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(Package, filename)));
     }
+}
+
+class FontNamedSizes : IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
 }
 
 /// <summary>A web view handler without a platform view that records the scripts it is asked to run.</summary>

@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -13,10 +14,10 @@ namespace BrireTo.SDK.LDViewModelsStd.Base;
 /// </summary>
 public abstract partial class MeterViewModelBase
 {
-    private IDisposable? _serialSub;
-    private IDisposable? _updateMonitor;
-    private IDisposable? _statusMonitor;
-    private IDisposable? _updateLockDuringBrowserOpen;
+    private IDisposable? _serialSub = Disposable.Empty;
+    private IDisposable? _updateMonitor = Disposable.Empty;
+    private IDisposable? _statusMonitor = Disposable.Empty;
+    private IDisposable? _updateLockDuringBrowserOpen = Disposable.Empty;
     private bool _isTabConnectable;
     private bool _isUpdateBlocked;
     private bool _forceRefreshConfig;
