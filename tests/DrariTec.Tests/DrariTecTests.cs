@@ -16,7 +16,9 @@ using DrariTec.Utilities;
 using Newtonsoft.Json.Linq;
 using BrireTo.Models;
 using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using DrariTec.ViewModels;
+using DrariTec.Views;
 using Microsoft.Maui.Controls;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Services;
@@ -176,6 +178,15 @@ public class DrariTecTests
         Assert.Equal(("10001", MeterType.M831C, id), (tcp.SerialNumber, tcp.MeterType, tcp.Id));
         var listed = (await Listed("10001"))!;
         Assert.Equal(id, listed.Id);
+
+        // Tapping the 831C opens its Sound Advisor page, whose web view loads the meter's own UI from the meter.
+        panel.SelectedDevice = listed;
+        var nav = MauiHost.MainPage.Navigation;
+        for (int i = 0; i < 50 && nav.NavigationStack.Count < 2; i++)
+            await Task.Delay(100);
+        var web = ((FlexLayout)Assert.IsType<SoundAdvisorPage>(nav.NavigationStack[^1]).Content).Children.OfType<LdWebView>().Last();
+        Assert.Equal((((M831CMeterViewModel)listed).Location, $"{MauiHost.MeterAddress}:{port}"), (web.MainFile, web.AppHostAddress));
+        await nav.PopAsync();
 
         // Renamed, hidden (it leaves the list and is no longer monitored) and forgotten through the page's panel.
         panel.RenameDevice(id, "Lab meter");
