@@ -19,6 +19,7 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using DrariTec.ViewModels;
 using DrariTec.Views;
+using DrariTec.Helpers;
 using Microsoft.Maui.Controls;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Services;
@@ -198,6 +199,33 @@ public class DrariTecTests
         await panel.ForgetMeter(id);
         Assert.Null(meters.GetEntry(id));
         service.Pause = true;
+    }
+
+    [Fact]
+    public async Task OnlyActiveModeForgetsInactiveMeters()
+    {
+        // Settings opens from the running app's main page.
+        var panel = ((MainPageViewModel)MauiHost.MainPage.BindingContext).devicePanelViewModel;
+        var meters = Ioc.Default.GetRequiredService<KnownMeterManager>();
+        var id = await Ioc.Default.GetRequiredService<IConnectionService>().AddToMonitoring("127.0.0.3", 9);
+        Assert.NotNull(meters.GetEntry(id));
+
+        var settings = new SettingsPage(panel, Ioc.Default.GetRequiredService<LocalizerMobile>());
+        var onlyActive = ((IVisualTreeElement)settings).GetVisualTreeDescendants().OfType<Switch>().Single();
+        onlyActive.IsToggled = true;
+        try
+        {
+            Assert.True(panel.OnlyActiveMode);
+            Assert.True(File.Exists(GetPathProgData.Misc("OnlyActiveMeters.txt")));
+            for (int i = 0; i < 50 && meters.GetEntry(id) != null; i++)
+                await Task.Delay(100);
+            Assert.Null(meters.GetEntry(id));
+        }
+        finally
+        {
+            onlyActive.IsToggled = false;
+        }
+        Assert.False(File.Exists(GetPathProgData.Misc("OnlyActiveMeters.txt")));
     }
 
     [Fact]
