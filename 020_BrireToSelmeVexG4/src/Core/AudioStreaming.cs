@@ -895,7 +895,8 @@ public class AudioStreaming : IDisposable
     private const int FFT_BIN_COUNT = 32;
     private LDChromiumWebBrowser _browser;
     private LDAudioStream _audioStream;
-    private IWavePlayer _player = new DirectSoundOut();
+    // NAudio 3 (the version served here) has no DirectSoundOut; its WaveOutEvent plays through the same Windows output.
+    private IWavePlayer _player = new WaveOutEvent();
     private Dispatcher _dispatcher;
     private float _volume_dB;
 	private bool _playing;

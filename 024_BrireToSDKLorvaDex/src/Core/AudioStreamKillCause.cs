@@ -9,6 +9,15 @@ namespace BrireTo.SDK.LorvaDex.Core
 			SettingsChanged,
 			StreamEndedNicely,
 			StreamEndedBadly,
-            ConnectionClosed
+            ConnectionClosed,
+			/// <summary>The meter was reset; older firmware is also sent the end command.</summary>
+			MeterReset,
+			UserInitiated,
+			/// <summary>The tab playing the stream was closed.</summary>
+			AudioPlayerClosing,
+			/// <summary>The meter's properties are being read again after its settings changed.</summary>
+			PropertiesRefresh,
+			/// <summary>The meter's status shows it stopped digital audio.</summary>
+			MeterUuiStatus
         }
     }
