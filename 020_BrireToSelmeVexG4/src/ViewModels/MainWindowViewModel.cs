@@ -358,9 +358,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             IPersistenceManager persistenceManager = App.Options;
             // Check for updates in background
-            CheckForDocs autoUpdateDocs = persistenceManager.Get("AutoUpdate", "DocUpdatePolicy",true) ? CheckForDocs.true_ : CheckForDocs.false_;
-            CheckForFw autoUpdateFw = persistenceManager.Get("AutoUpdate", "FwUpdatePolicy", true) ? CheckForFw.true_ : CheckForFw.false_;
-            CheckForApps autoUpdateApp = persistenceManager.Get("AutoUpdate", "AppUpdatePolicy", false) ? CheckForApps.true_ : CheckForApps.false_;
+            CheckForDocs autoUpdateDocs = persistenceManager.Get("AutoUpdate", "DocUpdatePolicy",true) ? CheckForDocs.Yes : CheckForDocs.No;
+            CheckForFw autoUpdateFw = persistenceManager.Get("AutoUpdate", "FwUpdatePolicy", true) ? CheckForFw.Yes : CheckForFw.No;
+            CheckForApps autoUpdateApp = persistenceManager.Get("AutoUpdate", "AppUpdatePolicy", false) ? CheckForApps.Yes : CheckForApps.No;
             await CheckForUpdates(persistenceManager, TypeOfCheck.AutoUpdate, autoUpdateDocs
                 , autoUpdateFw
                 , autoUpdateApp);
@@ -733,7 +733,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 AutoUpdateManager updateManager = Ioc.Default.GetService<AutoUpdateManager>();
                 AutoUpdateStage result = new AutoUpdateStage();
-                bool updateResult = await updateManager.DiffLocalAndRemote(CheckForDocs.true_, CheckForFw.false_, 
+                bool updateResult = await updateManager.DiffLocalAndRemote(CheckForDocs.Yes, CheckForFw.No, 
                 result);
                 // The retry loop polls about eleven times (retries counts from 10 down past 0) at
                 // 100 ms each, roughly 1.1 s in total, waiting for the document check to make the
@@ -759,7 +759,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     {
                         AutoUpdateManager updateManager = Ioc.Default.GetService<AutoUpdateManager>();
                         AutoUpdateStage result = new AutoUpdateStage();
-                        bool updateResult = await updateManager.DiffLocalAndRemote(CheckForDocs.true_, CheckForFw.false_, 
+                        bool updateResult = await updateManager.DiffLocalAndRemote(CheckForDocs.Yes, CheckForFw.No, 
                             result);
                     }
 
@@ -794,8 +794,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // success, so a failed download does not loop.
                 if (choice != MessageBoxResult.Cancel)
                 {
-                    if (await CheckForUpdates(App.Options, TypeOfCheck.OpenManual, CheckForDocs.true_, 
-                            choice == MessageBoxResult.Yes ? CheckForFw.true_ : CheckForFw.false_, CheckForApps.false_))
+                    if (await CheckForUpdates(App.Options, TypeOfCheck.OpenManual, CheckForDocs.Yes, 
+                            choice == MessageBoxResult.Yes ? CheckForFw.Yes : CheckForFw.No, CheckForApps.No))
                     {
                         await OpenManual(manualType);
                     }
