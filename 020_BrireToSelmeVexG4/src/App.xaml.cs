@@ -254,7 +254,7 @@ public partial class App : Application
 		_generalLog = _logProvider?.GetLog(LogType.GeneralLog);
 		_finalizeInstall = _logProvider?.GetLog(LogType.FinalizeInstall);
 		_commandLineLog = _logProvider?.GetLog(LogType.CommandLineLog);
-		_generalLog?.Write(LogLevel.Trace, "App() - RegisterGlobalExceptionHandling", LogOutputType.LogFile);
+		_generalLog?.Write(LogLevel.DebugHigh, "App() - RegisterGlobalExceptionHandling", LogOutputType.LogFile);
 		RegisterGlobalExceptionHandling();
 
 		//Check the options file to see if we need to select a render mode.
@@ -264,7 +264,7 @@ public partial class App : Application
 			RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 		}
 
-		_generalLog.Write(LogLevel.Trace, "App() - Register ViewModels for Views", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "App() - Register ViewModels for Views", LogOutputType.LogFile);
 		Locator.CurrentMutable.RegisterLazySingleton(() => new ManagerFactory(), typeof(IUpdateManagerFactory));
 		Locator.CurrentMutable.RegisterViewsForViewModels(Assembly.GetExecutingAssembly());
 
@@ -286,12 +286,12 @@ public partial class App : Application
 		WeakReferenceMessenger.Default.Register<MessagePayload>(this, HandleMessage);
 
 		// get the column sort from options.
-		_generalLog.Write(LogLevel.Trace, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
 		LastTcpColumnSort = Options.Get("LastTcpColSort", @"LastConnected");
 		var lastTcpConnArray = LastTcpColumnSort.Split(':');
 		LastTcpColumnSort = lastTcpConnArray.Length >= 1 ? lastTcpConnArray[0] : @"LastConnected";
 		LastTcpColumnSortDir = lastTcpConnArray.Length >= 2 ? lastTcpConnArray[1] : @"ASC";
-		_generalLog.Write(LogLevel.Trace, "App() - leaving ctor", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "App() - leaving ctor", LogOutputType.LogFile);
 
 		SyncfusionLicenseProvider.RegisterLicense(
 			"SYNCFUSION_LICENSE_KEY");
@@ -470,7 +470,7 @@ public partial class App : Application
 			catch (Exception ex)
 			{
 				ex.ToFullExceptionString(Int32.MaxValue, true);
-				_generalLog.Write(LogLevel.Trace, "No G4 was listening for -uri message", LogOutputType.LogFile);
+				_generalLog.Write(LogLevel.DebugHigh, "No G4 was listening for -uri message", LogOutputType.LogFile);
 			}
 
 			Shutdown();
@@ -479,8 +479,8 @@ public partial class App : Application
 
 		SplashScreen splashScreen = null;
 
-		_generalLog.Write(LogLevel.Trace, "OnStartup() - entering OnStartup", LogOutputType.LogFile);
-		_generalLog.Write(LogLevel.Trace, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - entering OnStartup", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.LogFile);
 
 		ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
@@ -518,7 +518,7 @@ public partial class App : Application
 				var unknownTagString = string.Join(", ", unknownTags);
 				if (!string.IsNullOrEmpty(unknownTagString))
 				{
-					_commandLineLog.Write(LogLevel.Warn, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.LogFile);
+					_commandLineLog.Write(LogLevel.Warning, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.LogFile);
 				}
 			}
 
@@ -537,7 +537,7 @@ public partial class App : Application
 
 		if (e.Args.Contains("-dbconsole"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.LogFile);
 			try
 			{
 				ConsoleHelper.GetConsole();
@@ -551,7 +551,7 @@ public partial class App : Application
 
 		if (e.Args.Contains("-dbshowhld"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - setting ShowHLD to true.", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - setting ShowHLD to true.", LogOutputType.LogFile);
 			ShowHLD = true;
 		}
 
@@ -625,7 +625,7 @@ public partial class App : Application
 
 			if (!string.IsNullOrEmpty(invalidArgs))
 			{
-				_commandLineLog.Write(LogLevel.Warn,
+				_commandLineLog.Write(LogLevel.Warning,
 					"Invalid command-line parameters were found: " + invalidArgs.TrimEnd(' ', ','),
 					LogOutputType.LogFile);
 			}
@@ -638,7 +638,7 @@ public partial class App : Application
 			? BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark
 			: BrireTo.SDK.LorvaDex.Core.ColorTheme.Light;
 
-		_generalLog.Write(LogLevel.Trace, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.LogFile);
 
 		if (themeName != BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark.ToString())
 		{
@@ -667,7 +667,7 @@ public partial class App : Application
                 }
             }
 
-            _generalLog.Write(LogLevel.Trace, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
+            _generalLog.Write(LogLevel.DebugHigh, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
 
 			settings.CefCommandLineArgs.Add("remote-allow-origins", "*");
 			settings.MultiThreadedMessageLoop = false;
@@ -709,13 +709,13 @@ public partial class App : Application
 			}
 
 			CookieJar.Initialize(Cef.GetGlobalCookieManager());
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - Finished OnStartup()", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - Finished OnStartup()", LogOutputType.LogFile);
 		}
 		catch (Exception ex)
 		{
 			var message = ex.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App OnStartup - Exception initializing CefSharp.{Environment.NewLine} Message: {message}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 			Shutdown();
 		}
 
@@ -727,10 +727,10 @@ public partial class App : Application
 
 			ResourceMgr.Resources = Current.Resources;
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - calling  base.OnStartup", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - calling  base.OnStartup", LogOutputType.LogFile);
 			base.OnStartup(e);
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - leaving OnStartup", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - leaving OnStartup", LogOutputType.LogFile);
 
 			(MainWindow as MainWindow)?.Initialize();
 			MainWindow?.Show();
@@ -776,13 +776,13 @@ public partial class App : Application
 			{
 				if (!optionsVersion.VersionGreaterOrEqualTo("4.6.5"))
 				{
-					_finalizeInstall.Write(LogLevel.Trace, "Migrating options from pre-4.6.5 to current version",
+					_finalizeInstall.Write(LogLevel.DebugHigh, "Migrating options from pre-4.6.5 to current version",
 						LogOutputType.LogFile);
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Migrating registry keys", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Migrating registry keys", LogOutputType.LogFile);
 					MigrateRegistryKeys();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Setting new folder names", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Setting new folder names", LogOutputType.LogFile);
 					SetNewFolderNames();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Initializing folders", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Initializing folders", LogOutputType.LogFile);
 					InitializeFolders();
 
 					// Setup options for the connection server.
@@ -851,11 +851,11 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.6.5 options", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating from pre-4.6.5 options", LogOutputType.LogFile);
 			}
 
 			EnsureProperPermissions();
@@ -864,7 +864,7 @@ public partial class App : Application
 			{
 				if (!optionsVersion.VersionGreaterOrEqualTo("4.7.0"))
 				{
-					_finalizeInstall.Write(LogLevel.Trace,
+					_finalizeInstall.Write(LogLevel.DebugHigh,
 						"Migrating options from pre-4.7 to current",
 						LogOutputType.LogFile);
 					AutoDownloadServiceConfig.MigrateDefaults(Options);
@@ -875,16 +875,16 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.7 options", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating from pre-4.7 options", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Making sure docs and firmware files are easily findable by users...", LogOutputType.LogFile);
 				var fileMigrator = s_container.GetService<G4FileMigrator>();
 				var pathProvider = s_container.GetService<IPathProvider>();
@@ -896,17 +896,17 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					() => $"Error occurred while creating symlinks between old and new locations.", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished creating symlnks between old and new locations.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished creating symlnks between old and new locations.", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Migrating known meter list and its predecessors to the current version.",
 					LogOutputType.LogFile);
 				using (var converter = new SDK.LDConnectionStd.Utilities.KnownMeterManager(
@@ -919,16 +919,16 @@ public partial class App : Application
 			catch (Exception e)
 			{
 				var msg = e.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating known meters.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating known meters.", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Generating property files.",
 					LogOutputType.LogFile);
 				var setupManager = MainWindowViewModel.SetupManager;
@@ -960,17 +960,17 @@ public partial class App : Application
 			catch (Exception exception)
 			{
 				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished generating property files.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished generating property files.", LogOutputType.LogFile);
 			}
 		}
 		catch (Exception e)
 		{
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
-			_finalizeInstall.Write(LogLevel.Trace, () => "Error during finalize install " + msg,
+			_finalizeInstall.Write(LogLevel.DebugHigh, () => "Error during finalize install " + msg,
 				LogOutputType.LogFile);
 		}
 		finally
@@ -981,7 +981,7 @@ public partial class App : Application
 
 	private void EnsureProperPermissions()
 	{
-		_finalizeInstall.Write(LogLevel.Trace, "Ensuring proper permissions on files", LogOutputType.LogFile);
+		_finalizeInstall.Write(LogLevel.DebugHigh, "Ensuring proper permissions on files", LogOutputType.LogFile);
 		try
 		{
 			var pathProvider = s_container.GetService<IPathProvider>();
@@ -1005,13 +1005,13 @@ public partial class App : Application
 		catch (Exception x)
 		{
 			var msg = x.ToFullExceptionString(Int32.MaxValue, true);
-			_finalizeInstall.Write(LogLevel.Trace,
+			_finalizeInstall.Write(LogLevel.DebugHigh,
 				() => $"Error occured while setting permissions on files {msg}",
 				LogOutputType.LogFile);
 		}
 		finally
 		{
-			_finalizeInstall.Write(LogLevel.Trace, "Finished ensuring proper permissions on files", LogOutputType.LogFile);
+			_finalizeInstall.Write(LogLevel.DebugHigh, "Finished ensuring proper permissions on files", LogOutputType.LogFile);
 		}
 	}
 
@@ -1097,7 +1097,7 @@ public partial class App : Application
 
 	public void SetColorTheme(SDK.LorvaDex.Core.ColorTheme color)
 	{
-		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "SetColorTheme() - entering SetColorTheme", LogOutputType.LogFile);
 
 		try
 		{
@@ -1151,7 +1151,7 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in MigrateRegistryKeys().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1193,7 +1193,7 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in SetNewFolderNames().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1216,7 +1216,7 @@ public partial class App : Application
 	{
 		try
 		{
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Defining Paths", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Defining Paths", LogOutputType.LogFile);
 
 			// Get DefFilesPath from the options, if it exists.  Otherwise, use default location.
 			DefFilesPath = Options.GetPath("Options", "DownloadFileSaveFolder", DefFilesPath).ToString();
@@ -1236,7 +1236,7 @@ public partial class App : Application
 				DefFilesPath,
 			};
 
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Creating Folders", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Creating Folders", LogOutputType.LogFile);
 
 			foreach (var folder in folders)
 			{
@@ -1249,7 +1249,7 @@ public partial class App : Application
 					var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 					var exceptionMessage = $"App: Exception occurred in InitializeFolders() CreateDirectory.{Environment.NewLine}" +
 					                       $"Exception: {msg}";
-					_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+					_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 				}
 			}
 		}
@@ -1258,10 +1258,10 @@ public partial class App : Application
 			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = $"App: Exception occurred in InitializeFolders().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 
-		_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Finished", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Finished", LogOutputType.LogFile);
 	}
 
   	private void RegisterGlobalExceptionHandling()
@@ -1272,7 +1272,7 @@ public partial class App : Application
 			if (!EventLog.SourceExists("G4UnhandledException"))
 			{
 				var logMessage = @"Calling EventLog.CreateEventSource() to create the G4EventLog";
-				_generalLog.Write(LogLevel.Trace, logMessage, LogOutputType.LogFile);
+				_generalLog.Write(LogLevel.DebugHigh, logMessage, LogOutputType.LogFile);
 				//This calls is the one that will fail if it's not elevated or can't create the event log.
 
 				EventLog.CreateEventSource("G4UnhandledException", "G4EventLog");
@@ -1283,7 +1283,7 @@ public partial class App : Application
 			var msg = ex.ToFullExceptionString(Int32.MaxValue, true);
 			var exceptionMessage = @"Exception calling EventLog.CreateEventSource()" + Environment.NewLine +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 
 		// handle WPF main thread dispatch exceptions
@@ -1332,7 +1332,7 @@ public partial class App : Application
 			sb.Append(ex.ToFullExceptionString(Int32.MaxValue, true));
 			var errorMessage = sb.ToString();
 
-			_generalLog.Write(LogLevel.Trace, errorMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, errorMessage, LogOutputType.LogFile);
 
 			if (EventLog.SourceExists("G4UnhandledException"))
 			{

@@ -216,14 +216,14 @@ public partial class MainWindow : Window
 						else
 						{
 							string msg = Lang.Get("GIDS_CLOSING_UNIDENTIFIED_TAB", headerStr);
-							_logGeneral.Write(LogLevel.ERROR, msg);
+							_logGeneral.Write(LogLevel.Error, msg);
 						}
 					}
 					catch (Exception ex)
 					{
 						string details = ex.ToFullExceptionString();
 						string value = "Exception in CloseTab(), MainWindow.xaml.cs (near line 15345). Exception: " + details;
-						_logGeneral.Write(LogLevel.ERROR, value);
+						_logGeneral.Write(LogLevel.Error, value);
 					}
 				}
 				else
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
 		{
 			string details2 = ex2.ToFullExceptionString();
 			string msg2 = "CloseTab() function exceptioned! Exception: " + details2;
-			_logGeneral.Write(LogLevel.ERROR, msg2);
+			_logGeneral.Write(LogLevel.Error, msg2);
 		}
 		// Sent after the try blocks, so the meter is highlighted only when CloseMeterTab returned
 		// without throwing.

@@ -395,7 +395,7 @@ public partial class MainWindow : Window
             MsgBox.Show(
                 StringResources.GIDS_propertiesNotExtracted,
                 StringResources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Information);
-            _logGeneral.Write(LogLevel.ERROR, string.Format(
+            _logGeneral.Write(LogLevel.Error, string.Format(
                                   "The properties could not be extracted from the file {0}\n\nException: {1}", filename,
                                   exception.Message));
         }

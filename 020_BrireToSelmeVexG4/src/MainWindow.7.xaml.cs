@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         var marineProt = Ioc.Default.GetService<MarineMammalsProtection>();
         var transModel = new TranslatorModel(MainWindowVM.MeterCollection, App.DefFilesPath, dsProvider, marineProt);
 
-        _logCommandLine.Write(LogLevel.NormInfo, "===== Beginning Audio Record Export =====");
+        _logCommandLine.Write(LogLevel.Info, "===== Beginning Audio Record Export =====");
 
         try
         {
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
                 if (File.Exists(inFilePath))
                 {
-                    _logCommandLine.Write(LogLevel.NormInfo, $"Exporting sound records from: {inFilePath}");
+                    _logCommandLine.Write(LogLevel.Info, $"Exporting sound records from: {inFilePath}");
                     string name = Path.GetFileName(inFilePath);
                     // Two-character prefix used when the underscore is at index 2. Example:
                     // "A1_rec.LD7" gives "A1"; any other name gives an empty id.
@@ -193,13 +193,13 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    _logCommandLine.Write(LogLevel.NormInfo, $"ExportAllSoundRecords() failed to export because input file was not found: {inFilePath}.");
+                    _logCommandLine.Write(LogLevel.Info, $"ExportAllSoundRecords() failed to export because input file was not found: {inFilePath}.");
                 }
             }
         }
         catch (Exception ex)
         {
-            _logCommandLine.Write(LogLevel.NormInfo, $"ExportAllSoundRecords() failed to export because an exception occurred: {ex.Message}.");
+            _logCommandLine.Write(LogLevel.Info, $"ExportAllSoundRecords() failed to export because an exception occurred: {ex.Message}.");
         }
     }
 
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ExportLdbinFile(IList<Tuple<string, string>> parms)
     {
-        _logCommandLine.Write(LogLevel.NormInfo, "===== Beginning XLSX Record Export =====" + Environment.NewLine);
+        _logCommandLine.Write(LogLevel.Info, "===== Beginning XLSX Record Export =====" + Environment.NewLine);
 
         string destPathAndFile = string.Empty;
         string fileName = string.Empty;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         PrepareForExport(parms, out destPathAndFile, out List<string> fileList, out var proceed);
 
         string inFilePath = fileList?.FirstOrDefault() ?? "none";
-        _logCommandLine.Write(LogLevel.NormInfo, $"ExportLdbinFile(): after PrepareForExport(): Input: {inFilePath}  Dest: {destPathAndFile}");
+        _logCommandLine.Write(LogLevel.Info, $"ExportLdbinFile(): after PrepareForExport(): Input: {inFilePath}  Dest: {destPathAndFile}");
 
 
         // The "proceed" flag from PrepareForExport decides whether anything is exported. An empty
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
                 }
                 catch (Exception ex)
                 {
-                    _logCommandLine.Error(ex, LogLevel.WrnError);
+                    _logCommandLine.Error(ex, LogLevel.Warning);
                 }
 
                 if (!string.IsNullOrEmpty(outName))
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
                     destPathAndFile = outpath + "\\" + outName;
                 }
 
-                _logCommandLine.Write(LogLevel.NormInfo, $"Exporting LDBIN file {fileList[idx]}");
+                _logCommandLine.Write(LogLevel.Info, $"Exporting LDBIN file {fileList[idx]}");
 
                 // Per-task copies. destPathAndFile and outName change on the next loop pass while
                 // this task may still be running.
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
                         // Exporting a file using TranslateAndExportFile()
                         if (OutFileType.eXlsx == outFileType)
                         {
-                            _logCommandLine.Write(LogLevel.NormInfo, $"ExportLdbinFile(): About to TranslateAndExportFile(): Input: {fileList[idx]}  Dest: {taskDestPathAndFile}");
+                            _logCommandLine.Write(LogLevel.Info, $"ExportLdbinFile(): About to TranslateAndExportFile(): Input: {fileList[idx]}  Dest: {taskDestPathAndFile}");
                             await TranslateAndExportFile(fileList[idx], exportToXlsx, exportToJson, exportToCsv, exportSoundRecords,
                                 false, false, false, true, taskDestPathAndFile, multipleFolders);
                         }
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
                         else
                         {
                             string destPath = Path.GetDirectoryName(taskDestPathAndFile);
-                            _logCommandLine.Write(LogLevel.NormInfo, $"ExportLdbinFile(): About to CreateXmlOrJsonFile(): Input: {fileList[idx]}  Dest: {destPath}");
+                            _logCommandLine.Write(LogLevel.Info, $"ExportLdbinFile(): About to CreateXmlOrJsonFile(): Input: {fileList[idx]}  Dest: {destPath}");
                             await CreateXmlOrJsonFile(destPath, taskOutName, outFileType, recordList);
                         }
                     }
@@ -388,14 +388,14 @@ public partial class MainWindow : Window
                 });
 
             }
-            _logCommandLine.Write(LogLevel.NormInfo, "=== Launched all exports, awaiting completion... ===" + Environment.NewLine);
+            _logCommandLine.Write(LogLevel.Info, "=== Launched all exports, awaiting completion... ===" + Environment.NewLine);
             // Waits for every launched export. An exception thrown inside a task comes out here.
             await Task.WhenAll(exportTasks);
-            _logCommandLine.Write(LogLevel.NormInfo, "=== All exports have completed ===");
+            _logCommandLine.Write(LogLevel.Info, "=== All exports have completed ===");
         }
         else
         {
-            _logCommandLine.Write(LogLevel.NormInfo, "Terminating export process");
+            _logCommandLine.Write(LogLevel.Info, "Terminating export process");
         }
 
     }
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
         int len = dataRecords.Count;
         for (int records = 0; records < len; records++)
         {
-            _logCommandLine.Write(LogLevel.NormInfo, "CreateXmlOrJsonFile(): Output file Name: " + destFile);
+            _logCommandLine.Write(LogLevel.Info, "CreateXmlOrJsonFile(): Output file Name: " + destFile);
             string outPathAndFile = Path.Combine(destPath, destFile);
             if (records > 0)
             {
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
 
             if (records < dataRecords.Count && dataRecords[records] != null)
             {
-                _logCommandLine.Write(LogLevel.NormInfo, "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outPathAndFile);
+                _logCommandLine.Write(LogLevel.Info, "CreateXmlOrJsonFile(): About to SerializeSlmRecordToXml(): OutFileName: " + outPathAndFile);
                 // Read for each record from the app options, so a change to ExportSoundRecords
                 // applies to the next record written.
                 bool exportSoundRecords = App.Options.Get<bool>("Options", "ExportSoundRecords", false);
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
         // The usbFile flag is true, so inputs are checked as folders, not files.
         PrepareForExport(parms, out destFolder, out var srcFileList, out var proceed, true);
         string status = $"ExportArchiveToXml ==>  Exporting Archive files to {outFileType}{b1}";
-        _logCommandLine.Write(LogLevel.NormInfo, status);
+        _logCommandLine.Write(LogLevel.Info, status);
 
         if (proceed)
         {
@@ -475,25 +475,25 @@ public partial class MainWindow : Window
                 //===============  Make LDBIN input files from Archive
                 foreach (string pathFile in srcFileList)
                 {
-                    _logCommandLine.Write(LogLevel.NormInfo, $"Creating LDBIN file from {pathFile}");
+                    _logCommandLine.Write(LogLevel.Info, $"Creating LDBIN file from {pathFile}");
                     // The list ends up holding only the output files of successful conversions. A
                     // failed archive is dropped and export goes on with the rest.
                     ldbinFileList.Add(pathFile);
                     var result = await viewModel.CreateLdbinFile(pathFile, port, destFolder);
                     if (result.processing)
                     {
-                        _logCommandLine.Write(LogLevel.NormInfo, $"   => Successfully converted Archive file {Path.GetFileName(pathFile)} to LDBin file");
+                        _logCommandLine.Write(LogLevel.Info, $"   => Successfully converted Archive file {Path.GetFileName(pathFile)} to LDBin file");
                         ldbinFileList.Remove(pathFile);
                         ldbinFileList.Add(result.destFile);
                     }
                     else
                     {
-                        _logCommandLine.Write(LogLevel.NormInfo, $"   => Failed to convert Archive file {Path.GetFileName(pathFile)} to LDBin file");
+                        _logCommandLine.Write(LogLevel.Info, $"   => Failed to convert Archive file {Path.GetFileName(pathFile)} to LDBin file");
                         ldbinFileList.Remove(pathFile);
                     }
                 }
 
-                _logCommandLine.Write(LogLevel.NormInfo, "=== All archive exports to LDBin files have completed ===");
+                _logCommandLine.Write(LogLevel.Info, "=== All archive exports to LDBin files have completed ===");
 
                 if (outFileType != "ldbin")
                 {
@@ -539,16 +539,16 @@ public partial class MainWindow : Window
         string endl = Environment.NewLine;
         bool isExportUsb = parms[0].Item1.ToLower().Contains("eu") || parms[0].Item1.ToLower().Contains("exportusb");
 
-        _logCommandLine.Write(LogLevel.NormInfo, $"===== Beginning processing of command-line parameters ====={Environment.NewLine}");
+        _logCommandLine.Write(LogLevel.Info, $"===== Beginning processing of command-line parameters ====={Environment.NewLine}");
 
         proceed = true;
 
-        _logCommandLine.Write(LogLevel.NormInfo, "Passed in Parms");
-        _logCommandLine.Write(LogLevel.NormInfo, "     Parms[0]: " + parms[0].Item1 + ", " + parms[0].Item2);
-        _logCommandLine.Write(LogLevel.NormInfo, "     Parms[1]: " + parms[1].Item1 + ", " + parms[1].Item2);
+        _logCommandLine.Write(LogLevel.Info, "Passed in Parms");
+        _logCommandLine.Write(LogLevel.Info, "     Parms[0]: " + parms[0].Item1 + ", " + parms[0].Item2);
+        _logCommandLine.Write(LogLevel.Info, "     Parms[1]: " + parms[1].Item1 + ", " + parms[1].Item2);
         if (parms.Count >= 3 && !string.IsNullOrEmpty(parms[2].Item2))
         {
-            _logCommandLine.Write(LogLevel.NormInfo, "     Parms[2]: " + parms[2].Item1 + ", " + parms[2].Item2);
+            _logCommandLine.Write(LogLevel.Info, "     Parms[2]: " + parms[2].Item1 + ", " + parms[2].Item2);
         }
 
         // Cross Platform Concerns: expects that '\' is employed as the path separator
@@ -587,7 +587,7 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        _logCommandLine.Write(LogLevel.NormInfo, $"### Specified Archive does not exist or incorrect input file was specified: {inFolder}.");
+                        _logCommandLine.Write(LogLevel.Info, $"### Specified Archive does not exist or incorrect input file was specified: {inFolder}.");
                     }
                 }
                 else
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        _logCommandLine.Write(LogLevel.NormInfo, $"### Specified file does not exist: {inFolder}.");
+                        _logCommandLine.Write(LogLevel.Info, $"### Specified file does not exist: {inFolder}.");
                         proceed = false;
                     }
                 }
@@ -639,7 +639,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             var mssg = ex.ToFullExceptionString();
-            _logCommandLine.Write(LogLevel.WrnError, $"Exception occurred during input file processing:{endl}{mssg}");
+            _logCommandLine.Write(LogLevel.Warning, $"Exception occurred during input file processing:{endl}{mssg}");
         }
 
         // check the fileList to ensure each file still exists
@@ -649,7 +649,7 @@ public partial class MainWindow : Window
             {
                 if (!Directory.Exists(fileList[i]))
                 {
-                    _logCommandLine.Write(LogLevel.NormInfo, "Invalid archive file was found in the input list: " + fileList[i]);
+                    _logCommandLine.Write(LogLevel.Info, "Invalid archive file was found in the input list: " + fileList[i]);
                     fileList.RemoveAt(i);
                 }
             }
@@ -657,7 +657,7 @@ public partial class MainWindow : Window
             {
                 if (!File.Exists(fileList[i]))
                 {
-                    _logCommandLine.Write(LogLevel.NormInfo, "Invalid file was found in the input list: " + fileList[i]);
+                    _logCommandLine.Write(LogLevel.Info, "Invalid file was found in the input list: " + fileList[i]);
                     fileList.RemoveAt(i);
                 }
             }
@@ -701,7 +701,7 @@ public partial class MainWindow : Window
             {
                 proceed = false;
                 string mssg = ex.ToFullExceptionString();
-                _logCommandLine.Write(LogLevel.WrnError, $"WARNING: Error occurred when setting up Output path: {userOutput}.{endl}Exception: {mssg}");
+                _logCommandLine.Write(LogLevel.Warning, $"WARNING: Error occurred when setting up Output path: {userOutput}.{endl}Exception: {mssg}");
             }
 
             // Check existence of destination folder
@@ -714,7 +714,7 @@ public partial class MainWindow : Window
                 // "C:\out\r.xlsx". "C:\out" gives "C:\out\" with an empty file name, so destPath
                 // is the folder alone.
                 destDir = (extensionProvided) ? Path.GetDirectoryName(destPath).Trim('\\') + "\\" : destPath.Trim('\\') + "\\";
-                _logCommandLine.Write(LogLevel.NormInfo, "About to Create Output Directory: " + destDir);
+                _logCommandLine.Write(LogLevel.Info, "About to Create Output Directory: " + destDir);
                 Directory.CreateDirectory(destDir);
 
                 destPath = Path.Combine(destDir, userFileName);
@@ -723,7 +723,7 @@ public partial class MainWindow : Window
             {
                 proceed = false;
                 string mssg = ex.ToFullExceptionString();
-                _logCommandLine.Write(LogLevel.WrnError, $"WARNING: Unable to create destination folder: {destDir}.{endl}Exception: {mssg}");
+                _logCommandLine.Write(LogLevel.Warning, $"WARNING: Unable to create destination folder: {destDir}.{endl}Exception: {mssg}");
             }
         }
     }
@@ -744,19 +744,19 @@ public partial class MainWindow : Window
             !elem.ToLower().EndsWith(".r") &&
             !elem.ToLower().EndsWith(".f"));
 
-            _logCommandLine.Write(LogLevel.NormInfo, $"Removed any folders from the input list that do not end in '.r', '.s', or '.f' and removed all files.");
+            _logCommandLine.Write(LogLevel.Info, $"Removed any folders from the input list that do not end in '.r', '.s', or '.f' and removed all files.");
         }
         else
         {
             outList = Directory.GetFiles(inFolder).ToList();
             outList.RemoveAll(elem => !elem.ToLower().EndsWith(".ldbin"));
 
-            _logCommandLine.Write(LogLevel.NormInfo, $"Removed all files from the input list that do not end in '.ldbin'.");
+            _logCommandLine.Write(LogLevel.Info, $"Removed all files from the input list that do not end in '.ldbin'.");
         }
 
         if (outList.Count == 0)
         {
-            _logCommandLine.Write(LogLevel.NormInfo, $"### No files with '.ldbin' or archive extensions could be found in path: {inFolder}.");
+            _logCommandLine.Write(LogLevel.Info, $"### No files with '.ldbin' or archive extensions could be found in path: {inFolder}.");
             proceed = false;
         }
 

@@ -1120,7 +1120,7 @@ public class TranslatorModel : BaseFileModel
                                     fileName.GrantAccessToFile();
                                     if (cmdLineMode)
                                     {
-                                        _logCommandLine.Write(LogLevel.Trace, string.Format("...Exported file written to {0}", fileName));
+                                        _logCommandLine.Write(LogLevel.DebugHigh, string.Format("...Exported file written to {0}", fileName));
                                     }
                                 }
                                 catch (Exception e)
@@ -1258,7 +1258,7 @@ public class TranslatorModel : BaseFileModel
         {
             string warnFlag = warning ? "!!!! " : "### ";
             msg = Environment.NewLine + warnFlag + msg + Environment.NewLine;
-            _logCommandLine.Write(LogLevel.Trace, msg);
+            _logCommandLine.Write(LogLevel.DebugHigh, msg);
         }
         else
         {

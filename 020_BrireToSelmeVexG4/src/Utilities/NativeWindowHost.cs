@@ -140,7 +140,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             }
             catch (Exception ex)
             {
-                _log.Error(ex, LogLevel.Trace);
+                _log.Error(ex, LogLevel.DebugHigh);
             }
         }
     }

@@ -348,7 +348,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             catch (Exception ex)
             {
                 MsgBox.Show("Error trying to get image from meter.");
-                _logGeneral.Error(ex, LogLevel.INFO);
+                _logGeneral.Error(ex, LogLevel.Info);
             }
         }
 
@@ -400,7 +400,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 catch (Exception ex)
                 {
                     MsgBox.Show("Failed to save screen to file.");
-                    _logGeneral.Error(ex, LogLevel.INFO);
+                    _logGeneral.Error(ex, LogLevel.Info);
                 }
             }
         }

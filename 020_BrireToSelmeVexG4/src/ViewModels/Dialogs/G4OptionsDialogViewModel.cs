@@ -730,7 +730,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             {
                 LogLevelItem = LogLevelSelections.Where(i => i.Value == savedLevelForDefault).FirstOrDefault()!;
             } else {
-                LogLevelItem = LogLevelSelections.Where(i => i.Value == LogLevel.Normal).FirstOrDefault()!;
+                LogLevelItem = LogLevelSelections.Where(i => i.Value == LogLevel.Info).FirstOrDefault()!;
             }
 
             DownloadEvent = Cache!.Get<DownloadEvent>("Options", "AutoDownloadDefault", DownloadEvent.Immediate);
@@ -1819,7 +1819,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             {
                 // A level of None is stored as an absent key rather than a value. On load, the
                 // TryGet for that log type then fails.
-                if (option.Level.Value == LogLevel.None)
+                if (option.Level.Value == LogLevel.Off)
                 {
                     Cache.DeleteSubkeyValue("Logging", option.Value.ToString());
                 }
