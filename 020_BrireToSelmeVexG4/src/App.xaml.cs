@@ -58,6 +58,7 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using SQLitePCL;
 using Splat;
+using LogLevel = BrireTo.SDK.LorvaDex.Core.LogLevel;
 using Syncfusion.Licensing;
 using Color = System.Drawing.Color;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
@@ -317,7 +318,7 @@ public partial class App : Application
 		}
 		catch (Exception exception)
 		{
-			exception.ToFullExceptionString(Int32.MaxValue, true);
+			exception.ToFullExceptionString(Int32.MaxValue);
 		}
 	}
 
@@ -420,7 +421,7 @@ public partial class App : Application
 				}
 				catch (Exception ex)
 				{
-					ex.ToFullExceptionString(Int32.MaxValue, true);
+					ex.ToFullExceptionString(Int32.MaxValue);
 				}
 			}
 		});
@@ -469,7 +470,7 @@ public partial class App : Application
 			}
 			catch (Exception ex)
 			{
-				ex.ToFullExceptionString(Int32.MaxValue, true);
+				ex.ToFullExceptionString(Int32.MaxValue);
 				_generalLog.Write(LogLevel.DebugHigh, "No G4 was listening for -uri message", LogOutputType.LogFile);
 			}
 
@@ -544,7 +545,7 @@ public partial class App : Application
 			}
 			catch (Exception ex)
 			{
-				ex.ToFullExceptionString(Int32.MaxValue, true);
+				ex.ToFullExceptionString(Int32.MaxValue);
 				_generalLog.Error(ex);
 			}
 		}
@@ -713,7 +714,7 @@ public partial class App : Application
 		}
 		catch (Exception ex)
 		{
-			var message = ex.ToFullExceptionString(Int32.MaxValue, true);
+			var message = ex.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App OnStartup - Exception initializing CefSharp.{Environment.NewLine} Message: {message}";
 			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 			Shutdown();
@@ -850,7 +851,7 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
 				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
@@ -874,7 +875,7 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
 				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
@@ -895,7 +896,7 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				exception.ToFullExceptionString(Int32.MaxValue, true);
+				exception.ToFullExceptionString(Int32.MaxValue);
 				_finalizeInstall.Write(LogLevel.DebugHigh,
 					() => $"Error occurred while creating symlinks between old and new locations.", LogOutputType.LogFile);
 			}
@@ -918,7 +919,7 @@ public partial class App : Application
 			}
 			catch (Exception e)
 			{
-				var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+				var msg = e.ToFullExceptionString(Int32.MaxValue);
 				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
 			}
 			finally
@@ -959,7 +960,7 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
 				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
 			}
 			finally
@@ -969,7 +970,7 @@ public partial class App : Application
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			_finalizeInstall.Write(LogLevel.DebugHigh, () => "Error during finalize install " + msg,
 				LogOutputType.LogFile);
 		}
@@ -1004,7 +1005,7 @@ public partial class App : Application
 		}
 		catch (Exception x)
 		{
-			var msg = x.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = x.ToFullExceptionString(Int32.MaxValue);
 			_finalizeInstall.Write(LogLevel.DebugHigh,
 				() => $"Error occured while setting permissions on files {msg}",
 				LogOutputType.LogFile);
@@ -1117,7 +1118,7 @@ public partial class App : Application
 		}
 		catch (Exception ex)
 		{
-			ex.ToFullExceptionString(Int32.MaxValue, true);
+			ex.ToFullExceptionString(Int32.MaxValue);
 			_generalLog.Error(ex);
 		}
 	}
@@ -1148,7 +1149,7 @@ public partial class App : Application
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in MigrateRegistryKeys().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
 			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
@@ -1190,7 +1191,7 @@ public partial class App : Application
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in SetNewFolderNames().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
 			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
@@ -1246,7 +1247,7 @@ public partial class App : Application
 				}
 				catch (Exception e)
 				{
-					var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+					var msg = e.ToFullExceptionString(Int32.MaxValue);
 					var exceptionMessage = $"App: Exception occurred in InitializeFolders() CreateDirectory.{Environment.NewLine}" +
 					                       $"Exception: {msg}";
 					_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
@@ -1255,7 +1256,7 @@ public partial class App : Application
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in InitializeFolders().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
 			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
@@ -1280,7 +1281,7 @@ public partial class App : Application
 		}
 		catch (Exception ex)
 		{
-			var msg = ex.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = ex.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = @"Exception calling EventLog.CreateEventSource()" + Environment.NewLine +
 			                       $"Exception: {msg}";
 			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
@@ -1329,7 +1330,7 @@ public partial class App : Application
 			var sb = new System.Text.StringBuilder();
 			sb.AppendLine($"An application error occurred. Please contact BrireTo with the following information: ");
 			sb.Append(@event);
-			sb.Append(ex.ToFullExceptionString(Int32.MaxValue, true));
+			sb.Append(ex.ToFullExceptionString(Int32.MaxValue));
 			var errorMessage = sb.ToString();
 
 			_generalLog.Write(LogLevel.DebugHigh, errorMessage, LogOutputType.LogFile);
@@ -1346,7 +1347,7 @@ public partial class App : Application
 		}
 		catch (Exception logException)
 		{
-			logException.ToFullExceptionString(Int32.MaxValue, true);
+			logException.ToFullExceptionString(Int32.MaxValue);
 		}
 	}
 
@@ -1377,7 +1378,7 @@ public partial class App : Application
 		}
 		catch (Exception exception)
 		{
-			exception.ToFullExceptionString(Int32.MaxValue, true);
+			exception.ToFullExceptionString(Int32.MaxValue);
 		}
 
 		base.OnExit(e);

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 				case InstrumentMode.REALTIME:
 					ext = ".r";
 					break;
-				case InstrumentMode.FFT:
+				case InstrumentMode.Fft:
 					ext = ".f";
 					break;
 				default:
@@ -414,10 +414,10 @@ public partial class MainWindow : Window
                         var ext = ".s";
                         switch (slmRecord.Mode)
                         {
-                            case InstrumentMode.SLM:
+                            case InstrumentMode.Slm:
                                 ext = ".s";
                                 break;
-                            case InstrumentMode.FFT:
+                            case InstrumentMode.Fft:
                                 ext = ".f";
                                 break;
                             case InstrumentMode.REALTIME:
@@ -446,13 +446,13 @@ public partial class MainWindow : Window
                             // marks the whole record as having errors.
                             response = SetupManager.SavePropertyFile(slmRecord, PropertyType.MEASUREMENT, url, setPath);
                             // Write the Event Trigger file if EventTriggers are present in record.
-                            if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0  && slmRecord.Mode == InstrumentMode.SLM)
+                            if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0  && slmRecord.Mode == InstrumentMode.Slm)
                             {
                                 ext = ".et_s";
                                 setPath = Path.Combine(directory, setName + ext);
                                 response &= SerializeEventTriggers(slmRecord.EventTriggers, setPath);
                             }
-                            else if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0 && slmRecord.Mode == InstrumentMode.FFT)
+                            else if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0 && slmRecord.Mode == InstrumentMode.Fft)
                             {
                                 ext = ".et_f";
                                 setPath = Path.Combine(directory, setName + ext);

@@ -19,6 +19,7 @@ using BrireTo.SDK.TelvoTec.Base;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -214,7 +215,7 @@ public class TranslatorModel : BaseFileModel
                         // is non-zero; a decode error is shown to the user but does not stop the
                         // translation.
                         if (rec is SlmRecord slmRec && slmRec.MeasProperties.Tonality_1996_2.data != 0 &&
-                                                        slmRec.Mode == InstrumentMode.SLM_FFT)
+                                                        slmRec.Mode == InstrumentMode.Fft)
                         {
                             var (error, outWaveForm) = tonalityUtility.GetTonalityData(slmRec);
                             if (error != null)  // "The Tonal Analysis Tone Data may be corrupted"
@@ -240,7 +241,7 @@ public class TranslatorModel : BaseFileModel
                     {
                         // Unlike the calibration-warning case, FFT records here are checked
                         // without looking at the tonality value.
-                        if (rec is SlmRecord slmRec && slmRec.Mode == InstrumentMode.SLM_FFT)
+                        if (rec is SlmRecord slmRec && slmRec.Mode == InstrumentMode.Fft)
                         {
                             var (error, outWaveForm) = tonalityUtility.GetTonalityData(slmRec);
                             if (error != null)  // "The Tonal Analysis Tone Data may be corrupted"
@@ -1099,7 +1100,7 @@ public class TranslatorModel : BaseFileModel
 
                                     // The source file is opened as a data store so it cannot be moved or copied,
                                     // so openandsaveas to move it according to the rules of ldsprdsheet library
-                                    if (slmRec.Mode == InstrumentMode.SLM_FFT)
+                                    if (slmRec.Mode == InstrumentMode.Fft)
                                     {
                                         // FFT workbooks are re-saved through the spreadsheet
                                         // library. A plain move is only the fallback when that
@@ -1132,7 +1133,7 @@ public class TranslatorModel : BaseFileModel
 
                             switch (slmRec.Mode)
                             {
-                                case InstrumentMode.SLM_SLM:
+                                case InstrumentMode.Slm:
                                 case InstrumentMode.SLM_SLOW:
                                 {
                                     try
@@ -1177,7 +1178,7 @@ public class TranslatorModel : BaseFileModel
                                     break;
                                 }
 
-                                case InstrumentMode.SLM_FFT:
+                                case InstrumentMode.Fft:
                                 {
                                     if (display)
                                     {

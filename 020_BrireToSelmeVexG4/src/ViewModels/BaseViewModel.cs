@@ -12,8 +12,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// connection kind, and the helper process a tab may have launched, which Dispose ends.
     /// </summary>
     /// <remarks>
-    /// The SLM record (<c>SlmRec</c>), the DrasaVex sheet (<c>DrasaVex</c>) and the audio export
-    /// helpers join this class once 024's SlmRecord and 008's DrasaVex are in the build.
+    /// The audio export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are still
+    /// to be written.
     /// </remarks>
     public class BaseViewModel : ObservableObject, IDisposable
     {
@@ -25,6 +25,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private bool _cSharpVisible = true;
         private double _htmlButtonsPanelHeight;
         private bool _hvmGraphsVisible;
+        private bool _activeTab;
         private bool _isDisposed;
         private bool _baseDisposed;
 
@@ -70,8 +71,26 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string? FileName { get; set; }
         public string? TmpFolderFileName { get; set; }
 
+        public SlmRecord? SlmRec { get; set; }
         public HvmRecord? HvmRec { get; set; }
         public SpartanRecord? SpartanRec { get; set; }
+
+        /// <summary>The sheet of the records the tab shows, made when the tab first shows them.</summary>
+        public DrasaVex.DrasaVex? DrasaVex { get; set; }
+
+        /// <summary>Whether this is the selected tab; becoming it calls ActiveTabChanged.</summary>
+        public bool ActiveTab
+        {
+            get => _activeTab;
+            set
+            {
+                if (SetProperty(ref _activeTab, value) && value)
+                    ActiveTabChanged();
+            }
+        }
+
+        /// <summary>While set, the status poll leaves this tab alone.</summary>
+        public bool SuspendStatus { get; set; }
 
         /// <summary>Called when the tab becomes the selected one.</summary>
         public virtual void ActiveTabChanged()

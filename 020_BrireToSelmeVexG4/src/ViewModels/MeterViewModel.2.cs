@@ -125,7 +125,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             _sessionCookieUpdatedDisposible = MeterTabVM.Model.Connection.CookieUpdated.Subscribe(SessionCookieUpdated);
             CalEvent += CalResponseReceived;
 
-            MeterInstrumentMode = InstrumentMode.Normal;
+            MeterInstrumentMode = InstrumentMode.Slm;
             SerialNumber = conn.SerialNumber;
             ModelNumber = TaldeFen.GetModelFromMeterType(conn.MeterType);
             DownloadCancelled = false;
@@ -294,7 +294,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         }
                         // A missing "nMode" value maps to mode 0.
                         MeterInstrumentMode = (InstrumentMode)(int)(status?["nMode"] ?? 0);
-                        IsAudCalMode = InstrumentMode.Cal == MeterInstrumentMode;
+                        IsAudCalMode = InstrumentMode.AudCal == MeterInstrumentMode;
 
                         ModelNumber = Model.ModelName;
                         Model.MeterType = TaldeFen.GetMeterTypeFromModel(Model.ModelName);
@@ -468,7 +468,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     Task.Run(() =>
                     {
-                        Log = new Logger(LogLevel.Trace);
+                        Log = new Logger(BrireTo.SelmeVex.LDWebSockets.LogLevel.Trace);
                         ConnectWebSocket(Log);
                     });
                 }
@@ -586,7 +586,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public void ConnectWebSocket()
         {
-            if (Log == null) { Log = new Logger(LogLevel.Trace); }
+            if (Log == null) { Log = new Logger(BrireTo.SelmeVex.LDWebSockets.LogLevel.Trace); }
             ConnectWebSocket(Log);
         }
         

@@ -160,19 +160,19 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     // name is sent bare.
                                     switch (file.Mode)
                                     {
-                                        case InstrumentMode.LDSLM:
+                                        case InstrumentMode.Slm:
                                             modeExt = ".s";
                                             break;
-                                        case InstrumentMode.LDFFT:
+                                        case InstrumentMode.Fft:
                                             modeExt = ".f";
                                             break;
-                                        case InstrumentMode.LDRT60:
+                                        case InstrumentMode.RT60:
                                             modeExt = ".r";
                                             break;
-                                        case InstrumentMode.LDAUD:
+                                        case InstrumentMode.AudCal:
                                             modeExt = ".a";
                                             break;
-                                        case InstrumentMode.LDHVM:
+                                        case InstrumentMode.Hvm:
                                             modeExt = "." + file.Extension;
                                             break;
                                     }
@@ -215,19 +215,19 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var modeExt = string.Empty;
             switch (file.Mode)
             {
-                case InstrumentMode.LDSLM:
+                case InstrumentMode.Slm:
                     modeExt = ".s";
                     break;
-                case InstrumentMode.LDFFT:
+                case InstrumentMode.Fft:
                     modeExt = ".f";
                     break;
-                case InstrumentMode.LDRT60:
+                case InstrumentMode.RT60:
                     modeExt = ".r";
                     break;
-                case InstrumentMode.LDAUD:
+                case InstrumentMode.AudCal:
                     modeExt = ".a";
                     break;
-                case InstrumentMode.LDHVM:
+                case InstrumentMode.Hvm:
                     modeExt = "." + file.Extension;
                     break;
                 case InstrumentMode.LDSPARTAN:
@@ -653,7 +653,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // extension switch below.
                 InstrumentMode mode = (Model as IMeter)!.MeterType == MeterType.MeterTypeSPARTAN
                 ? BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSPARTAN
-                : BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSLM;
+                : BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Slm;
                 string fileName = "";
                 string modeExt = "";
                 int fileIndex = 0;
@@ -700,33 +700,33 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     case "s":
                         fileImage = _sLMicon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSLM;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Slm;
                         break;
 
                     case "r":
                         fileImage = _rt60Icon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDRT60;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.RT60;
                         break;
 
                     case "f":
                         fileImage = _fftIcon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDFFT;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Fft;
                         break;
 
                     case "a":
                         fileImage = _audCalIcon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDAUD;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.AudCal;
                         break;
 
                     case "hvm2":
                     case "hvm1":
                         fileImage = _hvmIcon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDHVM;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Hvm;
                         break;
 
                     case "raw":
                         fileImage = _rawIcon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDHVM;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Hvm;
                         break;
 
                     case "ld7":
@@ -736,7 +736,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                     default:
                         fileImage = _errIcon;
-                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDERR;
+                        mode = BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Unknown;
                         break;
                 }
 
@@ -752,13 +752,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // && binds tighter than ||, so SLM, FFT and RT60 files are shown only when the
                 // meter is in the same mode. HVM and dosimeter files are always shown.
                 if (MainWindowViewModel.ShowFilesForAllModes ||
-                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSLM &&
-                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSLM ||
-                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDFFT &&
-                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDFFT ||
-                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDRT60 &&
-                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDRT60 ||
-                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDHVM ||
+                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Slm &&
+                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Slm ||
+                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Fft &&
+                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Fft ||
+                    MeterInstrumentMode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.RT60 &&
+                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.RT60 ||
+                    mode == BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Hvm ||
                     mode == DosimeterMode
                    )
                 {

@@ -353,7 +353,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     theItem.Value = "FFT";
                                     break;
 
-                                case InstrumentMode.RoomAcoustics:
+                                case InstrumentMode.RT60:
                                     theItem.Value = "RA";
                                     break;
 

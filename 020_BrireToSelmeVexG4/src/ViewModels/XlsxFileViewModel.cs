@@ -447,7 +447,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     }
                                 }
 
-                                if (slmRecord.Mode == InstrumentMode.Normal)
+                                if (slmRecord.Mode == InstrumentMode.Slm)
                                 {
                                     // _startTime is epoch time in msec
                                     DrasaVex.RecordNums.Clear();

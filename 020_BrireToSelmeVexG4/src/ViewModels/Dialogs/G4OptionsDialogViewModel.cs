@@ -642,9 +642,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
                     );
 
 
-            SlmMetrics = SlmRecord.GetMetrics(InstrumentMode.SLM);
-            FftMetrics = SlmRecord.GetMetrics(InstrumentMode.FFT);
-            RaMetrics = SlmRecord.GetMetrics(InstrumentMode.RA);
+            SlmMetrics = SlmRecord.GetMetrics(InstrumentMode.Slm);
+            FftMetrics = SlmRecord.GetMetrics(InstrumentMode.Fft);
+            RaMetrics = SlmRecord.GetMetrics(InstrumentMode.RT60);
             VibrationMetrics = HvmRecord.GetMetrics(OperatingMode.Vibration);
             HandArmMetrics = HvmRecord.GetMetrics(OperatingMode.HAV);
             WholeBodyMetrics = HvmRecord.GetMetrics(OperatingMode.WBV);
@@ -1905,9 +1905,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
         /// </summary>
         public void SetDisplayedMetricSettings()
         {
-            _cache.Set<string>("Options/Metrics", InstrumentMode.SLM.ToString(), SlmMetric);
-            _cache.Set<string>("Options/Metrics", InstrumentMode.FFT.ToString(), FftMetric);
-            _cache.Set<string>("Options/Metrics", InstrumentMode.RA.ToString(), RaMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.Slm.ToString(), SlmMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.Fft.ToString(), FftMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.RT60.ToString(), RaMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.Vibration.ToString(), VibrationMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.HAV.ToString(), HandArmMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.WBV.ToString(), WholeBodyMetric);
