@@ -61,6 +61,7 @@ using Splat;
 using LogLevel = BrireTo.SDK.LorvaDex.Core.LogLevel;
 using Syncfusion.Licensing;
 using Color = System.Drawing.Color;
+using JobManager = JalbeLix.JobManager;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4;
@@ -273,7 +274,7 @@ public partial class App : Application
 
 
 		DefAppPath = s_pathProvider.DefAppPath;
-		DefFilesPath = s_pathProvider.Data();
+		DefFilesPath = s_pathProvider.Data("");
 
 		DefAudCalFilePath = Path.Combine(DefFilesPath, "AudCal\\");
 		DefSpartanFilePath = Path.Combine(DefFilesPath, "Data\\Meters");
@@ -288,7 +289,7 @@ public partial class App : Application
 
 		// get the column sort from options.
 		_generalLog.Write(LogLevel.DebugHigh, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
-		LastTcpColumnSort = Options.Get("LastTcpColSort", @"LastConnected");
+		LastTcpColumnSort = Options.Get((string)null, "LastTcpColSort", @"LastConnected");
 		var lastTcpConnArray = LastTcpColumnSort.Split(':');
 		LastTcpColumnSort = lastTcpConnArray.Length >= 1 ? lastTcpConnArray[0] : @"LastConnected";
 		LastTcpColumnSortDir = lastTcpConnArray.Length >= 2 ? lastTcpConnArray[1] : @"ASC";
@@ -686,7 +687,6 @@ public partial class App : Application
 					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
 					break;
 				case InternetOpenType.Direct:
-				case InternetOpenType.Unknown:
 				default:
 					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
 					break;
@@ -806,7 +806,7 @@ public partial class App : Application
 
 					var usersFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ?? string.Empty;
 					var publicDocFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)) ?? string.Empty;
-					var legacyLocation = Options.GetPath("Options", "ConfigurationFolder");
+					var legacyLocation = Options.GetPath("Options", "ConfigurationFolder", string.Empty);
 					if (!string.IsNullOrEmpty(legacyLocation))
 					{
 						if (!legacyLocation.Contains(usersFolder) || legacyLocation.Contains(publicDocFolder))
@@ -818,7 +818,7 @@ public partial class App : Application
 							Options.Set("Options", "ConfigFolder", GetPathProgData.ConstDefFilesPath);
 						}
 					}
-					var legacyDownload = Options.GetPath("Options", "DownloadFileSaveFolder");
+					var legacyDownload = Options.GetPath("Options", "DownloadFileSaveFolder", string.Empty);
 					if (!string.IsNullOrEmpty(legacyDownload))
 					{
 						if (!legacyDownload.Contains(usersFolder) || legacyDownload.Contains(publicDocFolder))
@@ -949,7 +949,7 @@ public partial class App : Application
 						}
 					}
 
-					root = s_pathProvider.Setups();
+					root = s_pathProvider.Setups("");
 					await client.GetAsync(setupManager.BaseUrl +
 					                      $"/sdk?func=generatedefaults&dos=true&x21=true&root={HttpUtility.UrlEncode(root.Replace('\\', '/'))}");
 					var spartan = Path.Combine(root, "spartan", "Default.sps");
@@ -1127,7 +1127,7 @@ public partial class App : Application
 	{
 		try
 		{
-			if (Options.Get("RegKeysMigrated", false))
+			if (Options.Get((string)null, "RegKeysMigrated", false))
 			{
 				return;
 			}
@@ -1145,7 +1145,7 @@ public partial class App : Application
 
 			var legacyPath = registry.KeyBasePath.Replace(@"G4\", "");
 			registry.DeleteAllSubkeys("SlmUtility-G4", legacyPath);
-			registry.Set("RegKeysMigrated", true);
+			registry.Set((string)null, "RegKeysMigrated", true);
 		}
 		catch (Exception e)
 		{

@@ -184,21 +184,22 @@ namespace BrireTo.SelmeVex.G4.Utilities
                     LDMessageBoxResult msgBoxResult = LDMessageBoxResult.Normal;
                     if (msgViewModel.Buttons == null)
                     {
-                        msgBoxResult = MsgBox.Show(msgViewModel.Message, msgViewModel.Title ?? "", msgViewModel.Button,
-                            msgViewModel.Image, MessageBoxResult.None, WindowStyle.None, msgViewModel.DontShowType);
+                        // The LD message-box enums carry the WPF values, so they cast across.
+                        msgBoxResult = (LDMessageBoxResult)MsgBox.Show(msgViewModel.Message, msgViewModel.Title ?? "", (MessageBoxButton)msgViewModel.Button,
+                            (MessageBoxImage)msgViewModel.Image, MessageBoxResult.None, WindowStyle.None, msgViewModel.DontShowType);
                     }
                     else
                     {
                         if (msgViewModel.ResultTrigger != null)
                         {
                             var result = await MsgBox.ShowNoModalAsync(null!, msgViewModel.Message, msgViewModel.Title ?? "",
-                                msgViewModel.Buttons, msgViewModel.Image, WindowStyle.None, msgViewModel.ResultTrigger);
+                                msgViewModel.Buttons, (MessageBoxImage)msgViewModel.Image, WindowStyle.None, msgViewModel.ResultTrigger);
                             msgBoxResult = result;
                         }
                         else
                         {
-                            msgBoxResult = MsgBox.ShowCustom(msgViewModel.Message, msgViewModel.Title ?? "", msgViewModel.Buttons,
-                            msgViewModel.Image, WindowStyle.None, msgViewModel.DontShowType);
+                            msgBoxResult = (LDMessageBoxResult)MsgBox.ShowCustom(msgViewModel.Message, msgViewModel.Title ?? "", msgViewModel.Buttons,
+                            (MessageBoxImage)msgViewModel.Image, WindowStyle.None, msgViewModel.DontShowType);
                         }
                     }
                     msgViewModel.Result = msgBoxResult;
