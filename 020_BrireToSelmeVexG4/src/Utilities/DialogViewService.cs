@@ -194,7 +194,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                         {
                             var result = await MsgBox.ShowNoModalAsync(null!, msgViewModel.Message, msgViewModel.Title ?? "",
                                 msgViewModel.Buttons, (MessageBoxImage)msgViewModel.Image, WindowStyle.None, msgViewModel.ResultTrigger);
-                            msgBoxResult = result;
+                            msgBoxResult = (LDMessageBoxResult)result;
                         }
                         else
                         {
