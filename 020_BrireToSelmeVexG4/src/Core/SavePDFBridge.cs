@@ -1,4 +1,5 @@
 using BrireTo.SelmeVex.G4.Dialogs;
+using CefSharp;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;

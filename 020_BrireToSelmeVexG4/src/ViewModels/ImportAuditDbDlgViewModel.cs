@@ -169,7 +169,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 					// the dispatcher helper.
 					dispatcherHelper.CheckInvokeOnUi(() =>
 					{
-						_ = MsgBox.Show(msg, Properties.Resources.GIDS_INFO);
+						_ = MsgBox.Show(msg, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_INFO);
 					});
 				});
 			}
