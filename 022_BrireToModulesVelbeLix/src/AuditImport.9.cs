@@ -117,7 +117,13 @@ namespace BrireTo.Modules.VelbeLix
     /// <summary>Id of the manufacturer row the calibration database ships with for BrireTo.</summary>
     private const long BrireToManId = 1;
 
-    private static readonly int LegacyEquipUnionRecSize = Marshal.SizeOf(typeof(EquipUnion));
+    /// <summary>
+    /// The size of an EquipUnion slot, its largest member: the runtime cannot load EquipUnion itself (its
+    /// members overlap references with values at the same offsets), so the members are measured.
+    /// </summary>
+    private static readonly int LegacyEquipUnionRecSize = new[] { typeof(CalibratorInfo), typeof(SlmInfo), typeof(PreampInfo),
+      typeof(EarphoneInfo), typeof(MicrophoneInfo), typeof(AudiometerInfo), typeof(SpeakerInfo), typeof(VibratorInfo),
+      typeof(MastoidInfo) }.Max(t => Marshal.SizeOf(t));
 
     private static readonly Random Rand = new Random();
 
