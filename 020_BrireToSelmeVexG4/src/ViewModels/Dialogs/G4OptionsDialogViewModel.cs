@@ -9,11 +9,11 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
-using BrireTo.SDK.LDWebSockets.Utilities;
 using BrireTo.Tools.WinSpecific.Utilities;
 using ReactiveUI;
 using System;
@@ -760,7 +760,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             // UNKNOWN is excluded, so no logging option is offered for it.
             foreach (LogType type in Enum.GetValues(typeof(LogType)))
             {
-                if (type != LogType.UNKNOWN)
+                if (type != LogType.None)
                 {
                     LoggingOptions.Add(new LoggingOption(type));
                 }
