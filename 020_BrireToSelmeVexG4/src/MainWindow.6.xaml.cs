@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 				case InstrumentMode.REALTIME:
 					ext = ".r";
 					break;
-				case InstrumentMode.FFT:
+				case InstrumentMode.Fft:
 					ext = ".f";
 					break;
 				default:
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
             MsgBox.Show(
                 StringResources.GIDS_propertiesNotExtracted,
                 StringResources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Information);
-            _logGeneral.Write(LogLevel.ERROR, string.Format(
+            _logGeneral.Write(LogLevel.Error, string.Format(
                                   "The properties could not be extracted from the file {0}\n\nException: {1}", filename,
                                   exception.Message));
         }
@@ -414,10 +414,10 @@ public partial class MainWindow : Window
                         var ext = ".s";
                         switch (slmRecord.Mode)
                         {
-                            case InstrumentMode.SLM:
+                            case InstrumentMode.Slm:
                                 ext = ".s";
                                 break;
-                            case InstrumentMode.FFT:
+                            case InstrumentMode.Fft:
                                 ext = ".f";
                                 break;
                             case InstrumentMode.REALTIME:
@@ -446,13 +446,13 @@ public partial class MainWindow : Window
                             // marks the whole record as having errors.
                             response = SetupManager.SavePropertyFile(slmRecord, PropertyType.MEASUREMENT, url, setPath);
                             // Write the Event Trigger file if EventTriggers are present in record.
-                            if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0  && slmRecord.Mode == InstrumentMode.SLM)
+                            if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0  && slmRecord.Mode == InstrumentMode.Slm)
                             {
                                 ext = ".et_s";
                                 setPath = Path.Combine(directory, setName + ext);
                                 response &= SerializeEventTriggers(slmRecord.EventTriggers, setPath);
                             }
-                            else if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0 && slmRecord.Mode == InstrumentMode.FFT)
+                            else if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0 && slmRecord.Mode == InstrumentMode.Fft)
                             {
                                 ext = ".et_f";
                                 setPath = Path.Combine(directory, setName + ext);

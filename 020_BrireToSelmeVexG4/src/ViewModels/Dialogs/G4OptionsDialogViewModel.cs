@@ -642,9 +642,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
                     );
 
 
-            SlmMetrics = SlmRecord.GetMetrics(InstrumentMode.SLM);
-            FftMetrics = SlmRecord.GetMetrics(InstrumentMode.FFT);
-            RaMetrics = SlmRecord.GetMetrics(InstrumentMode.RA);
+            SlmMetrics = SlmRecord.GetMetrics(InstrumentMode.Slm);
+            FftMetrics = SlmRecord.GetMetrics(InstrumentMode.Fft);
+            RaMetrics = SlmRecord.GetMetrics(InstrumentMode.RT60);
             VibrationMetrics = HvmRecord.GetMetrics(OperatingMode.Vibration);
             HandArmMetrics = HvmRecord.GetMetrics(OperatingMode.HAV);
             WholeBodyMetrics = HvmRecord.GetMetrics(OperatingMode.WBV);
@@ -730,7 +730,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             {
                 LogLevelItem = LogLevelSelections.Where(i => i.Value == savedLevelForDefault).FirstOrDefault()!;
             } else {
-                LogLevelItem = LogLevelSelections.Where(i => i.Value == LogLevel.Normal).FirstOrDefault()!;
+                LogLevelItem = LogLevelSelections.Where(i => i.Value == LogLevel.Info).FirstOrDefault()!;
             }
 
             DownloadEvent = Cache!.Get<DownloadEvent>("Options", "AutoDownloadDefault", DownloadEvent.Immediate);
@@ -1819,7 +1819,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             {
                 // A level of None is stored as an absent key rather than a value. On load, the
                 // TryGet for that log type then fails.
-                if (option.Level.Value == LogLevel.None)
+                if (option.Level.Value == LogLevel.Off)
                 {
                     Cache.DeleteSubkeyValue("Logging", option.Value.ToString());
                 }
@@ -1905,9 +1905,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
         /// </summary>
         public void SetDisplayedMetricSettings()
         {
-            _cache.Set<string>("Options/Metrics", InstrumentMode.SLM.ToString(), SlmMetric);
-            _cache.Set<string>("Options/Metrics", InstrumentMode.FFT.ToString(), FftMetric);
-            _cache.Set<string>("Options/Metrics", InstrumentMode.RA.ToString(), RaMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.Slm.ToString(), SlmMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.Fft.ToString(), FftMetric);
+            _cache.Set<string>("Options/Metrics", InstrumentMode.RT60.ToString(), RaMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.Vibration.ToString(), VibrationMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.HAV.ToString(), HandArmMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.WBV.ToString(), WholeBodyMetric);
