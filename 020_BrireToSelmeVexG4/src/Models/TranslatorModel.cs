@@ -19,6 +19,7 @@ using BrireTo.SDK.TelvoTec.Base;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -63,7 +64,7 @@ public class TranslatorModel : BaseFileModel
 
         _logGeneral = _logProvider.GetLog(LogType.GeneralLog);
         _logCommandLine = _logProvider.GetLog(LogType.CommandLineLog);
-        _logFileProcessing = _logProvider.GetLog(LogType.FileProcessingLog);
+        _logFileProcessing = _logProvider.GetLog(LogType.FileProcessing);
     }
 
     /// <summary>
@@ -214,7 +215,7 @@ public class TranslatorModel : BaseFileModel
                         // is non-zero; a decode error is shown to the user but does not stop the
                         // translation.
                         if (rec is SlmRecord slmRec && slmRec.MeasProperties.Tonality_1996_2.data != 0 &&
-                                                        slmRec.Mode == InstrumentMode.SLM_FFT)
+                                                        slmRec.Mode == InstrumentMode.Fft)
                         {
                             var (error, outWaveForm) = tonalityUtility.GetTonalityData(slmRec);
                             if (error != null)  // "The Tonal Analysis Tone Data may be corrupted"
@@ -240,7 +241,7 @@ public class TranslatorModel : BaseFileModel
                     {
                         // Unlike the calibration-warning case, FFT records here are checked
                         // without looking at the tonality value.
-                        if (rec is SlmRecord slmRec && slmRec.Mode == InstrumentMode.SLM_FFT)
+                        if (rec is SlmRecord slmRec && slmRec.Mode == InstrumentMode.Fft)
                         {
                             var (error, outWaveForm) = tonalityUtility.GetTonalityData(slmRec);
                             if (error != null)  // "The Tonal Analysis Tone Data may be corrupted"
@@ -911,13 +912,13 @@ public class TranslatorModel : BaseFileModel
                         // In a 64-bit process there is no row limit. In a 32-bit process more
                         // time-history records than the Excel row limit trigger an information
                         // popup.
-                        int maxRows = Environment.Is64BitProcess ? totalSamples : LDConstants.MaxExcelRows;
+                        int maxRows = Environment.Is64BitProcess ? totalSamples : SlmConstants.MaxExcelRows;
                         if (totalSamples > maxRows)
                         {
                             _dispatcherHelper.CheckInvokeOnUi(() =>
                             {
                                 MessageDialogViewModel.Show(string.Format(Resources.GIDS_TH_RECS_EXCEEDED,
-                                        LDConstants.MaxExcelRows + 1), Resources.GIDS_WARNING,
+                                        SlmConstants.MaxExcelRows + 1), Resources.GIDS_WARNING,
                                                 LDMessageBoxButton.OK, LDMessageBoxImage.Information);
                             });
                         }
@@ -1099,7 +1100,7 @@ public class TranslatorModel : BaseFileModel
 
                                     // The source file is opened as a data store so it cannot be moved or copied,
                                     // so openandsaveas to move it according to the rules of ldsprdsheet library
-                                    if (slmRec.Mode == InstrumentMode.SLM_FFT)
+                                    if (slmRec.Mode == InstrumentMode.Fft)
                                     {
                                         // FFT workbooks are re-saved through the spreadsheet
                                         // library. A plain move is only the fallback when that
@@ -1120,7 +1121,7 @@ public class TranslatorModel : BaseFileModel
                                     fileName.GrantAccessToFile();
                                     if (cmdLineMode)
                                     {
-                                        _logCommandLine.Write(LogLevel.Trace, string.Format("...Exported file written to {0}", fileName));
+                                        _logCommandLine.Write(LogLevel.DebugHigh, string.Format("...Exported file written to {0}", fileName));
                                     }
                                 }
                                 catch (Exception e)
@@ -1132,7 +1133,7 @@ public class TranslatorModel : BaseFileModel
 
                             switch (slmRec.Mode)
                             {
-                                case InstrumentMode.SLM_SLM:
+                                case InstrumentMode.Slm:
                                 case InstrumentMode.SLM_SLOW:
                                 {
                                     try
@@ -1141,12 +1142,12 @@ public class TranslatorModel : BaseFileModel
                                         // reported as information, not as a warning.
                                         if (slmRec.TimeHistoryTruncated)
                                         {
-                                            string msg = string.Format(Resources.GIDS_TH_RECS_EXCEEDED, LDConstants.MaxExcelRows + 1);
+                                            string msg = string.Format(Resources.GIDS_TH_RECS_EXCEEDED, SlmConstants.MaxExcelRows + 1);
                                             ShowWarningMessage(msg, cmdLineMode, false);
                                         }
                                         if (slmRec.EventTimeHistoryTruncated)
                                         {
-                                            string msg = string.Format(Resources.GIDS_ETH_RECS_EXCEEDED, LDConstants.MaxExcelRows + 1);
+                                            string msg = string.Format(Resources.GIDS_ETH_RECS_EXCEEDED, SlmConstants.MaxExcelRows + 1);
                                             ShowWarningMessage(msg, cmdLineMode, false);
                                         }
                                         if (display)
@@ -1177,7 +1178,7 @@ public class TranslatorModel : BaseFileModel
                                     break;
                                 }
 
-                                case InstrumentMode.SLM_FFT:
+                                case InstrumentMode.Fft:
                                 {
                                     if (display)
                                     {
@@ -1258,7 +1259,7 @@ public class TranslatorModel : BaseFileModel
         {
             string warnFlag = warning ? "!!!! " : "### ";
             msg = Environment.NewLine + warnFlag + msg + Environment.NewLine;
-            _logCommandLine.Write(LogLevel.Trace, msg);
+            _logCommandLine.Write(LogLevel.DebugHigh, msg);
         }
         else
         {

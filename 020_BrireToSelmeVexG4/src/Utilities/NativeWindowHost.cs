@@ -36,7 +36,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         {
             _startProcess = startProcess;
             _jobManager = jobManager;
-            _log = logProvider.GetLog(LogType.File);
+            _log = logProvider.GetLog(LogType.GeneralLog);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             }
             catch (Exception ex)
             {
-                _log.Error(ex, LogLevel.Trace);
+                _log.Error(ex, LogLevel.DebugHigh);
             }
         }
     }

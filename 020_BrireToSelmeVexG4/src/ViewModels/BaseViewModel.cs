@@ -12,8 +12,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// connection kind, and the helper process a tab may have launched, which Dispose ends.
     /// </summary>
     /// <remarks>
-    /// The SLM record (<c>SlmRec</c>), the DrasaVex sheet (<c>DrasaVex</c>) and the audio export
-    /// helpers join this class once 024's SlmRecord and 008's DrasaVex are in the build.
+    /// The audio export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are still
+    /// to be written.
     /// </remarks>
     public class BaseViewModel : ObservableObject, IDisposable
     {
@@ -23,6 +23,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _nickname = string.Empty;
         private bool _downloadingFile;
         private bool _cSharpVisible = true;
+        private double _htmlButtonsPanelHeight;
+        private bool _hvmGraphsVisible;
+        private bool _activeTab;
         private bool _isDisposed;
         private bool _baseDisposed;
 
@@ -51,6 +54,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
         public TabType TabType { get; set; }
+        /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
+        public bool IsNewTab { get; set; }
 
         public string Header { get => _header; set => SetProperty(ref _header, value); }
         public string HeaderSuffix { get => _headerSuffix; set => SetProperty(ref _headerSuffix, value); }
@@ -58,13 +63,34 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public virtual string Nickname { get => _nickname; set => SetProperty(ref _nickname, value); }
         public virtual bool DownloadingFile { get => _downloadingFile; set => SetProperty(ref _downloadingFile, value); }
         public virtual bool CSharpVisible { get => _cSharpVisible; set => SetProperty(ref _cSharpVisible, value); }
+        /// <summary>Height of the web page's button strip above the tab's native view; the views set it per record.</summary>
+        public double HtmlButtonsPanelHeight { get => _htmlButtonsPanelHeight; set => SetProperty(ref _htmlButtonsPanelHeight, value); }
+        public bool HvmGraphsVisible { get => _hvmGraphsVisible; set => SetProperty(ref _hvmGraphsVisible, value); }
 
         /// <summary>The data file the tab shows, and its copy in the temporary folder.</summary>
         public string? FileName { get; set; }
         public string? TmpFolderFileName { get; set; }
 
+        public SlmRecord? SlmRec { get; set; }
         public HvmRecord? HvmRec { get; set; }
         public SpartanRecord? SpartanRec { get; set; }
+
+        /// <summary>The sheet of the records the tab shows, made when the tab first shows them.</summary>
+        public DrasaVex.DrasaVex? DrasaVex { get; set; }
+
+        /// <summary>Whether this is the selected tab; becoming it calls ActiveTabChanged.</summary>
+        public bool ActiveTab
+        {
+            get => _activeTab;
+            set
+            {
+                if (SetProperty(ref _activeTab, value) && value)
+                    ActiveTabChanged();
+            }
+        }
+
+        /// <summary>While set, the status poll leaves this tab alone.</summary>
+        public bool SuspendStatus { get; set; }
 
         /// <summary>Called when the tab becomes the selected one.</summary>
         public virtual void ActiveTabChanged()

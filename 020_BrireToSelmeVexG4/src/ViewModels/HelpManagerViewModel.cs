@@ -3,6 +3,7 @@ using CefSharp.Wpf;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.MimeMex;
+using Legacy = BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using System;
@@ -44,7 +45,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // The help page path carries the current UI language, so a language change only takes
             // effect for a view model built after it. For example, a language of "en" gives
             // "/en/Help/HelpManager.html".
-            DefaultHelpManagerUri = $"/{SDK.LDStrings.Lang.Language}/Help/HelpManager.html";
+            DefaultHelpManagerUri = $"/{BrireTo.SDK.MimeMex.Lang.Language}/Help/HelpManager.html";
             // The browser address is the base URL followed by the localized page path. Setting it
             // through the property raises change notification, so a browser already bound to it
             // navigates.

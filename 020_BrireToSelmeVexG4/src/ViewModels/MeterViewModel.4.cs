@@ -27,7 +27,8 @@ using BrireTo.Tools;
 using BrireTo.Tools.WinSpecific.Utilities;
 using NodaTime;
 using System.Diagnostics;
-using G4.Dialogs;
+using BrireTo.SelmeVex.G4.Dialogs;
+using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
