@@ -28,7 +28,7 @@ using Xunit;
 
 namespace BrireTo.Tests;
 
-public class LDViewModelsStdTests : IDisposable
+public partial class LDViewModelsStdTests : IDisposable
 {
     /// <summary>
     /// The services as the programs (005, 020) register them, in a temp folder; the connection server is a

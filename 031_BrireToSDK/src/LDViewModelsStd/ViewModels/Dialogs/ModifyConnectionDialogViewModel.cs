@@ -158,11 +158,12 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
             try
             {
                 // Testing shares the Okay gate, so a connection test needs a non-empty host and a
-                // non-zero port.
+                // non-zero port. The gate follows each observable OkayEnabled is given below.
+                var okayEnabled = this.WhenAnyValue(x => x.OkayEnabled).Where(o => o != null).Switch();
                 _testConnectionCommand =
-                    ReactiveCommand.CreateFromTask(async () => await OnTestConnection(), OkayEnabled);
+                    ReactiveCommand.CreateFromTask(async () => await OnTestConnection(), okayEnabled);
                 _cancelCommand = ReactiveCommand.Create(OnCancel);
-                _okayCommand = ReactiveCommand.CreateFromTask(OnOkay, OkayEnabled);
+                _okayCommand = ReactiveCommand.CreateFromTask(OnOkay, okayEnabled);
                 _resetCommand = ReactiveCommand.Create(OnReset);
 
                 // Set the CustomPortOverride from the port value from the device.
