@@ -8,12 +8,16 @@ using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Interface;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Res = BrireTo.SDK.MimeMex.Properties.Resources;
 
@@ -93,6 +97,80 @@ public partial class LDViewModelsStdTests
         // A request without its expected version stops before the meter is touched.
         result = await new SpartanFirmwareUpgradeCoordinator().RunAsync(new SpartanFirmwareUpgradeRequest { DfuFile = "x.dfu" }, adapter);
         Assert.Equal((SpartanFirmwareUpgradeMilestone.PreparePackage, (SpartanFirmwareUpgradeSnapshot?)null), (result.TerminalMilestone, result.Snapshot));
+    }
+
+    [Fact]
+    public async Task FileManagerListsDownloadsAndDeletesMeterFiles()
+    {
+        var (panel, server) = await Panel();
+        // A Spartan lists its files with D2, serves them with v2 download and deletes them with D8.
+        Answer = q => q.EndsWith("message=D2")
+            ? JObject.FromObject(new { Response = """{"DataFiles":[{"name":"A1.LD7","index":0,"size":10,"startTime":1700000000},{"name":"B2.LD7","index":1,"size":4,"startTime":1700000100}]}""" }).ToString()
+            : q.Contains("func=download") ? "0123456789"[..int.Parse(q[(q.LastIndexOf('=') + 1)..])] : null;
+        var vm = (IHasFiles)await Found(panel, server, 3, "1000", MeterType.M730);
+        var files = (FileManagerViewModel)vm.FileMgr;
+        var list = await files.Refresh(true);
+        const string a1 = "730-1000-A1-1700000000", b2 = "730-1000-B2-1700000100";
+        Assert.Equal(new[] { a1, b2 }, list!.Select(f => (string)f["token"]!).Order());
+
+        await files.Download(a1, false, true);
+        await Until(() => (files.FileList ?? new JArray()).Any(f => (string?)f["token"] == a1 && (long)f["downloaded"]! == 10), "A1 downloaded");
+        Assert.Contains(Queries, q => q.Contains("func=download&name=A1.LD7&offset=0"));
+
+        // Auto download: paused while the meter settles, nothing more is fetched; resumed, the rest comes down.
+        var manager = _services.GetRequiredService<IAutomatedDownloadManager>();
+        panel.DeviceSource.GetEntry(3).AutoDownload = DownloadEvent.OnConnect;
+        await manager.StartMonitoringFiles(vm);
+        manager.Pause();
+        await Task.Delay(6000);
+        Assert.DoesNotContain(Queries, q => q.Contains("name=B2.LD7"));
+        manager.Resume();
+        await Until(() => files.FileListCache[b2].downloaded == 4, "B2 downloaded after resume");
+
+        // Deleted from the meter, the downloaded copy stays listed as local only.
+        Assert.Equal("Success", (string?)(await files.DeleteMeterFile(b2))["Result"]);
+        Assert.Contains(Queries, q => q.EndsWith("message=D8,B2.LD7"));
+        Assert.False(files.FileListCache[b2].onMeter);
+    }
+
+    [Fact]
+    public async Task SpartanSettingsAreExportedImportedAndPushedToSeveralMeters()
+    {
+        var (panel, server) = await Panel();
+        Answer = q => q.StartsWith("/S") ? "SUCCESS" : null;
+        var meters = new[] { await Found(panel, server, 4, "2001", MeterType.M730), await Found(panel, server, 5, "2002", MeterType.M730) };
+        var files = (FileManagerViewModel)((IHasFiles)meters[0]).FileMgr;
+        var path = Path.Combine(_dir, "site.sps");
+        DialogService.Register(typeof(IFileDialogViewModel), null, (vm, _, _) =>
+        {
+            ((IFileDialogViewModel)vm).FilePath = path;
+            ((IFileDialogViewModel)vm).Result = true;
+            return Task.CompletedTask;
+        });
+        var setup = JObject.Parse("""
+            {"SysProps":{"TAG_SERIAL":"2001","TAG_MIC_MODEL":"377B02"},
+             "MeasProps":{"TAG_TIMED_STOP_DURATION":"01:30:00","TAG_DAY_TIME":"25200","TAG_EVENING_TIME":"68400","TAG_NIGHT_TIME":"79200","TAG_MODEM_ENABLE":"1"}}
+            """);
+        Assert.Equal("Success", (string?)(await files.ExportSpartanSetup(setup))!["Result"]);
+
+        // Imported for a Spartan: the meter's own fields go and the period times read HH:mm.
+        var imported = (JObject)(await files.ImportSpartanSetup("Import"))!["Settings"]!;
+        Assert.Equal((null, null, null, "07:00", "22:00"), ((string?)imported["SysProps"]!["TAG_SERIAL"], (string?)imported["SysProps"]!["TAG_MIC_MODEL"],
+            (string?)imported["MeasProps"]!["TAG_MODEM_ENABLE"], (string?)imported["MeasProps"]!["TAG_DAY_TIME"], (string?)imported["MeasProps"]!["TAG_NIGHT_TIME"]));
+
+        // Pushed to both meters: each is written tag by tag (the serial never), a leading zero of the stop duration
+        // becomes a space.
+        var push = new PushSpartanSettings();
+        var log = "";
+        push.SendMessage += (_, e) => log = e.Message;
+        push.SendProgress += (_, _) => { };
+        await push.PushSettings<ISpartanMeterViewModel<ISpartanMeterModel>, ISpartanMeterModel>(
+            meters.Cast<ISpartanMeterViewModel<ISpartanMeterModel>>().ToList(), new JsonSettingsFileIO(_dir, "Spartan Setup", "sps"), path, false);
+        Assert.Equal(2, log.Split(Res.GIDS_settingsSuccessfullyUpdated).Length - 1);
+        Assert.EndsWith(Res.GIDS_pushSettingsToAllComplete, log);
+        Assert.Equal(2, Queries.Count(q => q == "/S110=%201:30:00"));
+        Assert.Equal(2, Queries.Count(q => q == "/S197=377B02"));
+        Assert.DoesNotContain(Queries, q => q.StartsWith("/S") && q.EndsWith("=2001"));
     }
 
     [Fact]

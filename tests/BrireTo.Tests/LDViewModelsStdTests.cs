@@ -131,14 +131,14 @@ public partial class LDViewModelsStdTests : IDisposable
         return (panel, ServerSide());
     }
 
-    private JObject Entry(int id, string serial, string host = "127.0.0.1", ushort port = 0) =>
-        JObject.FromObject(new KnownMeterEntry { Id = id, Type = MeterType.M831C, SerialNumber = serial, ActiveHost = host, ActivePort = port == 0 ? _meterPort : port });
+    private JObject Entry(int id, string serial, string host = "127.0.0.1", ushort port = 0, MeterType type = MeterType.M831C) =>
+        JObject.FromObject(new KnownMeterEntry { Id = id, Type = type, SerialNumber = serial, ActiveHost = host, ActivePort = port == 0 ? _meterPort : port });
 
     /// <summary>The server names a known meter and then reports its connection; the panel shows its view model.</summary>
-    private async Task<IMeterViewModel> Found(DevicePanelViewModel panel, ILDMessageChannel<JObject> server, int id, string serial)
+    private async Task<IMeterViewModel> Found(DevicePanelViewModel panel, ILDMessageChannel<JObject> server, int id, string serial, MeterType type = MeterType.M831C)
     {
-        server.Send(new JObject { ["discovered"] = Entry(id, serial) });
-        server.Send(new JObject { ["added"] = new JArray(new JObject { ["ConnKey"] = $"k{id}", ["ConnParams"] = JObject.FromObject(Params(MeterType.M831C, serial, id)) }) });
+        server.Send(new JObject { ["discovered"] = Entry(id, serial, type: type) });
+        server.Send(new JObject { ["added"] = new JArray(new JObject { ["ConnKey"] = $"k{id}", ["ConnParams"] = JObject.FromObject(Params(type, serial, id)) }) });
         await Until(() => panel.ViewModelDictionary.ContainsKey(id), $"meter {id} shown");
         return panel.ViewModelDictionary[id];
     }

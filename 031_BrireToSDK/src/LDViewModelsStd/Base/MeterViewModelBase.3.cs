@@ -786,4 +786,10 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
     public virtual IObservable<Unit> OnIntEtUpdate() => Observable.Return(Unit.Default);
 
     #endregion
+
+    // The file manager reaches the meter's files through the model.
+    public override Task<JArray> GetDataFileList() => Model.GetDataFileList();
+    public override Task<JObject> StartFileDownload(string name, string type, int storage, System.IO.Stream stream, DownloadCause cause) => Model.StartFileDownload(name, type, storage, stream, cause);
+    public override Task<JObject> DeleteFile(string name, string type, int storage) => Model.DeleteFile(name, type, storage);
+    public override Task<JObject> DeleteFiles(System.Collections.Generic.List<FileNode> toDelete) => Model.DeleteFiles(toDelete);
 }

@@ -196,6 +196,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                   try
                   {
                         IMeterModel model = await _modelFactory.GetMeterModelAsync(conn);
+                        // Marked connected as ActivateConnection marks a known meter's new connection.
+                        if (conn.ConnectionType != ConnectionType.DFU) conn.IsConnected = true;
                         IMeterViewModel mvm = await CreateNewMeter(model);
                         mvm.DoStatusUpdate = _isStatusUpdateAllowed;
                         mvm.Model.StatusJson = conn.CachedStatusJsonObject;
