@@ -35,7 +35,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         private static async Task<LDError> ReadMeterCalibrations(IMeterModel meter)
         {
-            LDError error = LDError.NoError;
+            LDError error = LDError.Success;
             IList<Calibration> calibrations = new List<Calibration>();
             PreampType maxPreampType = PreampType.Unknown;
             var meterType = meter.MeterType;
@@ -47,7 +47,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 var (readError, calHistory) = await meter.ReadCalHistories();
                 error = readError;
-                if (error != LDError.NoError)
+                if (error != LDError.Success)
                 {
                     return error;
                 }
@@ -62,15 +62,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             {
                                 CalData2_t calData = calHistory.type[k].data[l];
                                 // A preamp type below zero or above the highest type this meter
-                                // model supports is replaced by None before the name lookup. On
+                                // model supports is replaced by Unknown before the name lookup. On
                                 // models other than L70E and L70M the upper bound is Unknown.
                                 if (calData.preampType < 0 || maxPreampType < calData.preampType)
                                 {
-                                    calData.preampType = PreampType.None;
+                                    calData.preampType = PreampType.Unknown;
                                 }
 
                                 string preampName = SlmLegacy.GetPreampName(meter.MeterType, calData.preampType, false);
-                                Calibration calibration = new Calibration(CalibrationType.Calibration, preampName,
+                                Calibration calibration = new Calibration(CalibrationType.Normal, preampName,
                                     meter.ModelName, meter.SerialNumber, calData, 0f, false);
                                 calibrations.Add(calibration);
                             }
@@ -85,7 +85,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     var (checkError, calCheckHistory) = await meter.ReadCalCheckHistories();
                     error = checkError;
-                    if (error == LDError.NoError && calCheckHistory.data != null)
+                    if (error == LDError.Success && calCheckHistory.data != null)
                     {
                         for (int j = 0; j < SlmConstants.CalHists; j++)
                         {
@@ -94,7 +94,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 CalData2_t checkData = calCheckHistory.data[j];
                                 if (checkData.preampType < 0 || maxPreampType < checkData.preampType)
                                 {
-                                    checkData.preampType = PreampType.None;
+                                    checkData.preampType = PreampType.Unknown;
                                 }
 
                                 string preampName = SlmLegacy.GetPreampName(meter.MeterType, checkData.preampType, false);

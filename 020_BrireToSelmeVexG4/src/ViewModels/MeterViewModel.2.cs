@@ -164,7 +164,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             _hvmIcon = new BitmapImage(new Uri("..\\Images\\HvmIcon.png", UriKind.RelativeOrAbsolute));
             _rawIcon = new BitmapImage(new Uri("..\\Images\\RawIcon.png", UriKind.RelativeOrAbsolute));
 
-            TabType = TabType.Meter;
+            TabType = Core.TabType.Meter;
 
             string htmlFilename = "/SoundAdvisor/Maximus.html?g4=true&" + "meter" + "&" + ModelNumber;
 

@@ -219,12 +219,12 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
     }
 
     /// <summary>
-    /// Returns LD_ERR_NONE with the default version when the meter replies with a nonzero code or a
+    /// Returns Success with the default version when the meter replies with a nonzero code or a
     /// zero length; only connect, send and read failures change the error.
     /// </summary>
     private LDError GetIntEtVersion(out string version)
     {
-        var error = LDError.LD_ERR_NONE;
+        var error = LDError.Success;
         var ip_v4 = new IPEndPoint(IPAddress.Parse(IpAddress), (int)Port);
         // hard coding this because getting the real version is a little more complicated
         version = "2.301";
@@ -237,17 +237,17 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             }
             catch
             {
-                error = LDError.LD_ERR_METER_CONNECT;
+                error = LDError.SBCTCPErrorStartingClientSocket;
             }
 
-            if(error == LDError.LD_ERR_NONE)
+            if(error == LDError.Success)
             {
                 // Four-byte request; the reply is read as a 32-bit status code, a 32-bit length,
                 // then that many bytes of text.
                 var versionQuery = new byte[4] { 19, 0, 0, 0 };
                 if (socket.Send(versionQuery, versionQuery.Length, SocketFlags.None) < versionQuery.Length)
                 {
-                    error = LDError.LD_ERR_METER_WRITE;
+                    error = LDError.IoErrorFailedWrite;
                 }
             }
 
@@ -262,7 +262,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                             try
                             {
                                 var errorCode = r.ReadInt32();
-                                if(errorCode == (uint)LDError.LD_ERR_NONE)
+                                if(errorCode == (uint)LDError.Success)
                                 {
                                     var length = r.ReadInt32();
                                     if (length > 0)
@@ -278,7 +278,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                             catch (Exception ex)
                             {
                                 _ = ex.Message;
-                                error = LDError.LD_ERR_METER_READ;
+                                error = LDError.IoErrorFailedRead;
                             }
                         }
                     }
@@ -286,7 +286,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                 catch(Exception ex)
                 {
                     _ = ex.Message;
-                    error = LDError.LD_ERR_METER_READ;
+                    error = LDError.IoErrorFailedRead;
                 }
             }
         }
@@ -654,7 +654,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
         bool resetMeter = true;
 
         // If the meter is running, you must stop it. You cannot reset a running meter
-        if (meterOperationState == StateButtons.Play || StateButtons.Pause == meterOperationState)
+        if (meterOperationState == StateButtons.Run || StateButtons.Pause == meterOperationState)
         {
             var result = MsgBox.Show(Resources.GIDS_MUST_STOP_BEFORE_RESET, Resources.GIDS_MUSTSTOP,
                 MessageBoxButton.OKCancel, MessageBoxImage.None);
@@ -699,7 +699,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
         JsonResponse jsonResponse = new JsonResponse{Success = true};
         
         // The meter or Graph must be stopped
-        if (meterOperationState == StateButtons.Play || meterOperationState == StateButtons.Pause)
+        if (meterOperationState == StateButtons.Run || meterOperationState == StateButtons.Pause)
         {
             string modelName = Model?.ModelName ?? string.Empty;
             // A leading "M" is removed from the model name before it appears in the message text.

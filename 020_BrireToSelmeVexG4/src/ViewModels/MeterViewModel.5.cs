@@ -230,7 +230,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 case InstrumentMode.Hvm:
                     modeExt = "." + file.Extension;
                     break;
-                case InstrumentMode.LDSPARTAN:
+                case InstrumentMode.Dosi:
                     modeExt = "." + file.Extension;
                     break;
             }
@@ -651,8 +651,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 BitmapImage fileImage = _sLMicon;
                 // This is the default mode when the extension is unknown. It is overwritten by the
                 // extension switch below.
-                InstrumentMode mode = (Model as IMeter)!.MeterType == MeterType.MeterTypeSPARTAN
-                ? BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.LDSPARTAN
+                InstrumentMode mode = (Model as IMeter)!.MeterType == MeterType.Spartan
+                ? BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Dosi
                 : BrireTo.SDK.LorvaDex.Legacy.InstrumentMode.Slm;
                 string fileName = "";
                 string modeExt = "";

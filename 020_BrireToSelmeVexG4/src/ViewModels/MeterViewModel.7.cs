@@ -110,7 +110,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     Model.KillAudioStream(AudioStreamKillCause.PropertiesRefresh);
 
                                     Model.flagRefreshSettings =
-                                          RefreshSettingsFlags.SystemSettings | RefreshSettingsFlags.ActiveSettings;
+                                          RefreshSettingsFlags.System | RefreshSettingsFlags.Measurement;
                                     Model.GetAllProperties();
                                 }
                                 #endregion
@@ -830,7 +830,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 case ConnectionType.UDP:
                                     mask_check = (uint)MeterStatusFlags.LockUI; break;
                                 case ConnectionType.USB: mask_check = (uint)MeterStatusFlags.LockConnect; break;
-                                case ConnectionType.RS232: mask_check = (uint)MeterStatusFlags.LockSerial; break;
+                                case ConnectionType.Serial: mask_check = (uint)MeterStatusFlags.LockSerial; break;
                                 case ConnectionType.AirLink: break;
                                 default: break;
                             }
@@ -982,17 +982,17 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                         case 1:
                                             theItem.Value = LDStrings.GIDS_LOCKED_MANUAL;
-                                            lockMode = LockMode.Manual;
+                                            lockMode = LockMode.LockedWManualStop;
                                             break;
 
                                         case 2:
                                             theItem.Value = LDStrings.GIDS_LOCKED_AUTO;
-                                            lockMode = LockMode.Auto;
+                                            lockMode = LockMode.LockedWAutoStore;
                                             break;
 
                                         case 3:
                                             theItem.Value = LDStrings.GIDS_LOCKED_FULLY;
-                                            lockMode = LockMode.LockOut;
+                                            lockMode = LockMode.FullyLocked;
                                             break;
 
                                         // Unknown lock values leave the row text and lockMode from

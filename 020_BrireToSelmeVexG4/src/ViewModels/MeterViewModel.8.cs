@@ -543,11 +543,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         json = RClone.ConfigureSFTP((string)args["host"], (string)args["user"], password, (string)args["port"] ?? "22");
                         break;
 
-                    case CloudStorage.DROPBOX:
+                    case CloudStorage.Dropbox:
                         json = await RClone.AuthorizeDropbox();
                         break;
 
-                    case CloudStorage.GDRIVE:
+                    case CloudStorage.GoogleDrive:
                         json = RClone.ConfigureGoogleDrive();
                         break;
                 }
@@ -603,7 +603,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
 
                     case ConnectionType.Wired:
-                    case ConnectionType.Wifi:
+                    case ConnectionType.WiFi:
                             if (Indicators == Indicator.NONE && Model.StatusJson != null)
                             {
                                 var status = (JObject)Model.StatusJson["Status"];
@@ -617,7 +617,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 }
                             }
                             break;
-                    case ConnectionType.Usb:
+                    case ConnectionType.USB:
                             if (allowUSB)
                             {
                                 canManage = true;

@@ -383,13 +383,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     running = (MeterTabVM.Model.MeterRunState == RunState.Waiting ||
                       MeterTabVM.Model.MeterRunState == RunState.Paused ||
-                      MeterTabVM.Model.MeterRunState == RunState.Active);
+                      MeterTabVM.Model.MeterRunState == RunState.Running);
                 }
                 else
                 {
                     running = (Model.MeterRunState == RunState.Waiting ||
                       Model.MeterRunState == RunState.Paused ||
-                       Model.MeterRunState == RunState.Active);
+                       Model.MeterRunState == RunState.Running);
                 }
 
                 return running;
@@ -427,6 +427,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public StatusType statusTileSize { get; set; }
 
         public MeterViewModelBase MeterTabVM { get; set; }
+
+        private string _protocol = "http";
+        /// <summary>Scheme of the meter's web pages, "http" or "https" once the session is secure.</summary>
+        public string Protocol { get => _protocol; set => SetProperty(ref _protocol, value); }
+
+        /// <summary>Host of the meter's connection, the base URL of its web pages and the password of its secure session.</summary>
+        public string IpAddress { get; set; }
+        public string BaseUrl { get; set; }
+        public string Password { get; set; }
 
         private bool _isClosing; 
         public bool IsClosing 
@@ -836,7 +845,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             _dosiIcon = new BitmapImage(new Uri(@"..\Images\SlmIcon.png", UriKind.RelativeOrAbsolute));
 
             _dispatcherHelper = Ioc.Default.GetService<IDispatcherHelper>();
-            TabType = TabType.MeterTab;
+            TabType = Core.TabType.Meter;
 
             // Starts on the authentication error page until a real address is set.
             var nonloginururl = "/AuthError.html";

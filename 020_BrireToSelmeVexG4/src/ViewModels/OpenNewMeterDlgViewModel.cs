@@ -30,8 +30,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         #region Constructors
         public OpenNewMeterDlgViewModel()
         {
-            last831ConnType = ConnectionType.Usb;
-            lastHvm200ConnType = ConnectionType.Usb;
+            last831ConnType = ConnectionType.USB;
+            lastHvm200ConnType = ConnectionType.USB;
             DeviceType = DeviceType.WandHand;
         }
 
