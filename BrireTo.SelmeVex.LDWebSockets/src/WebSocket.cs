@@ -75,6 +75,9 @@ public class WebSocket : IDisposable
 
     public bool IsAlive => _socket.IsAlive;
 
+    /// <summary>The connection is open (no ping, unlike IsAlive).</summary>
+    public bool IsConnected => _socket.ReadyState == Sharp.WebSocketState.Open;
+
     public void SetCookie(Net.Cookie cookie)
     {
         _socket.SetCookie(new Sharp.Net.Cookie(cookie.Name, cookie.Value)

@@ -118,13 +118,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 #region Audio Streaming
                                 // If the meter has stopped digital audio but the PC is still
                                 // streaming, the PC stream is stopped too.
-                                if (((int)Indicators & (int)Indicator.DigitalAudio) == 0)
+                                if (((int)Indicators & (int)Indicator.StreamingAudio) == 0)
                                 {
                                     if (Model.StreamingAudio)
                                         Model.KillAudioStream(AudioStreamKillCause.MeterUuiStatus);
                                 }
 
-                                if (((int)Indicators & (int)Indicator.DigitalAudio) == (int)Indicator.DigitalAudio)
+                                if (((int)Indicators & (int)Indicator.StreamingAudio) == (int)Indicator.StreamingAudio)
                                 {
                                     // Each property is written only when it changes, so no change
                                     // notification fires on every poll.
@@ -592,7 +592,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                     var notifFlags = (uint)jsStatus["notifFlags"];
 
-                                    if (notifID == NotificationID.FileOperation) // File Transfer Complete
+                                    if (notifID == NotificationID.FileOperationComplete) // File Transfer Complete
                                     {
                                         // Acknowledging a notice sends back the same id and the
                                         // meter's notifFlags as the code. For a completed file
@@ -600,7 +600,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         await Model.SendCommandAsync($"/sdk?func=acknotif&id={(uint)notifID}&code={notifFlags}", "Success");
                                         RefreshDataFileList();
                                     }
-                                    else if (notifID == NotificationID.FileOpFailed) // File Transfer failed for some reason
+                                    else if (notifID == NotificationID.FileOperationFailures) // File Transfer failed for some reason
                                     {
                                         MsgBox.Show(LDStrings.GIDS_FILE_OPERATION_ERROR);
                                         await Model.SendCommandAsync($"/sdk?func=acknotif&id={(uint)notifID}&code={notifFlags}", "Success");

@@ -604,7 +604,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                     case ConnectionType.Wired:
                     case ConnectionType.WiFi:
-                            if (Indicators == Indicator.NONE && Model.StatusJson != null)
+                            if (Indicators == Indicator.None && Model.StatusJson != null)
                             {
                                 var status = (JObject)Model.StatusJson["Status"];
                                 Indicators = (Indicator)((uint?)status["indicators"] ?? 0);

@@ -55,7 +55,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             {
                 // Any type other than "ssl" uploads as an SSH authorized-keys file. Whatever the
                 // type, the file is stored on the meter under the fixed name "localhost.pem".
-                await this.MeterTabVM!.UploadFileVerbatim(type == "ssl" ? VerbatimTransferFileType.SslCert : VerbatimTransferFileType.SshAuthorizedKeys,
+                await this.MeterTabVM!.UploadFileVerbatim(type == "ssl" ? VerbatimTransferFileType.SslCertificate : VerbatimTransferFileType.SshAuthorizedKeys,
                                                   certFilename, path);
             }
             catch (Exception ex)
@@ -108,7 +108,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     memStream.Position = 0; // Reset stream position
                     // The certificate goes up first, then the optional CA bundle, then the private
                     // key. Each entry is buffered in memory before upload.
-                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.CertForSignedSensor,
+                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.SslCertificate,
                                                         "certificate.crt", memStream);
                 }
 
@@ -120,7 +120,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     {
                         certStream.CopyTo(memStream);
                         memStream.Position = 0; // Reset stream position
-                        await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.CaBundleFile,
+                        await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.CaBundle,
                                                             "ca_bundle.crt", memStream);
                     }
                 }
@@ -131,7 +131,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     certStream.CopyTo(memStream);
                     memStream.Position = 0; // Reset stream position
 
-                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.MeterPrivateKey,
+                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.SslPrivateKey,
                                                         "private.key", memStream);
                 }
             }

@@ -437,6 +437,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string BaseUrl { get; set; }
         public string Password { get; set; }
 
+        /// <summary>The meter's indicator bits from its last status ("indicators").</summary>
+        public Indicator Indicators { get; set; }
+
         private bool _isClosing; 
         public bool IsClosing 
         {
