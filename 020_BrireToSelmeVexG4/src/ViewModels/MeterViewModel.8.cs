@@ -26,6 +26,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.Tools.WinSpecific.Utilities;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
@@ -128,7 +129,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// Same stop-before-change rule as SetMeterTime zone handling: the time is only sent once
         /// the meter is stopped, either already or after the user agrees to stop it.
         /// </summary>
-        public async Task SetMeterTime(DateTime? dateTime)
+        public async Task SetMeterTime(DateTime? dateTime = null)
         {
             bool cancelTime = false;
 
@@ -321,7 +322,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // and only its first TZDB id is compared. The result is null when no primary entry
                 // matches.
                 var mapZone = source.WindowsMapping.MapZones.FirstOrDefault(
-                    mapZone => mapZone.TerritoryId == "001" && possibleZones.Contains(mapZone.TzdbIds[0]));
+                    mapZone => mapZone.Territory == "001" && possibleZones.Contains(mapZone.TzdbIds[0]));
                 windowsZoneId = mapZone?.WindowsId;
             }
 

@@ -247,7 +247,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             {
                 using (Model?.SendCommandAsync("/sdk?func=closeDown&Speed=1", "Success"))
                 {
-                    App.MarkPortAsAvailable(Port);
+                    App.MarkPortAsAvailable((ushort)Port);
                 }
             }
 

@@ -422,6 +422,22 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public long DeltaCheckCount { get; set; }
 
+        /// <summary>Adds one PC-meter clock delta to the running average (in ticks).</summary>
+        private void UpdateDelta(TimeSpan delta)
+        {
+            DeltaSum += delta.Ticks;
+            DeltaCount++;
+            DeltaAverage = DeltaSum / DeltaCount;
+        }
+
+        /// <summary>Starts the running average of clock deltas afresh (the meter clock or zone changed).</summary>
+        private void ResetDelta()
+        {
+            DeltaSum = 0;
+            DeltaCount = 0;
+            DeltaAverage = 0;
+        }
+
         public StateButtons meterOperationState { get; set; }
 
         public StatusType statusTileSize { get; set; }
@@ -439,6 +455,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         /// <summary>The meter's indicator bits from its last status ("indicators").</summary>
         public Indicator Indicators { get; set; }
+
+        private string _uploadCertTip = Resources.GIDS_UPLOAD_CERT_TOOLTIP;
+        /// <summary>Tooltips of the certificate and admin-verification uploads; CanManageCertificates switches them to the allowed text.</summary>
+        public string UploadCertTip { get => _uploadCertTip; set => SetProperty(ref _uploadCertTip, value); }
+
+        private string _uploadAdminVerificationTip = Resources.GIDS_UPLOAD_CSR_TOOLTIP;
+        public string UploadAdminVerificationTip { get => _uploadAdminVerificationTip; set => SetProperty(ref _uploadAdminVerificationTip, value); }
 
         private bool _isClosing; 
         public bool IsClosing 
