@@ -55,8 +55,11 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             {
                 // Any type other than "ssl" uploads as an SSH authorized-keys file. Whatever the
                 // type, the file is stored on the meter under the fixed name "localhost.pem".
-                await this.MeterTabVM!.UploadFileVerbatim(type == "ssl" ? VerbatimTransferFileType.SslCertificate : VerbatimTransferFileType.SshAuthorizedKeys,
-                                                  certFilename, path);
+                using (var source = File.OpenRead(path))
+                {
+                    await this.MeterTabVM!.Model.Connection.Upload(type == "ssl" ? VerbatimTransferFileType.SslCertificate : VerbatimTransferFileType.SshAuthorizedKeys,
+                                                      certFilename, source);
+                }
             }
             catch (Exception ex)
             {
@@ -108,7 +111,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     memStream.Position = 0; // Reset stream position
                     // The certificate goes up first, then the optional CA bundle, then the private
                     // key. Each entry is buffered in memory before upload.
-                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.SslCertificate,
+                    await this.MeterTabVM!.Model.Connection.Upload(VerbatimTransferFileType.SslCertificate,
                                                         "certificate.crt", memStream);
                 }
 
@@ -120,7 +123,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     {
                         certStream.CopyTo(memStream);
                         memStream.Position = 0; // Reset stream position
-                        await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.CaBundle,
+                        await this.MeterTabVM!.Model.Connection.Upload(VerbatimTransferFileType.CaBundle,
                                                             "ca_bundle.crt", memStream);
                     }
                 }
@@ -131,7 +134,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
                     certStream.CopyTo(memStream);
                     memStream.Position = 0; // Reset stream position
 
-                    await this.MeterTabVM!.UploadStreamVerbatim(VerbatimTransferFileType.SslPrivateKey,
+                    await this.MeterTabVM!.Model.Connection.Upload(VerbatimTransferFileType.SslPrivateKey,
                                                         "private.key", memStream);
                 }
             }
