@@ -456,12 +456,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>The meter's indicator bits from its last status ("indicators").</summary>
         public Indicator Indicators { get; set; }
 
-        private string _uploadCertTip = Resources.GIDS_UPLOAD_CERT_TOOLTIP;
         /// <summary>Tooltips of the certificate and admin-verification uploads; CanManageCertificates switches them to the allowed text.</summary>
         public string UploadCertTip { get => _uploadCertTip; set => SetProperty(ref _uploadCertTip, value); }
-
-        private string _uploadAdminVerificationTip = Resources.GIDS_UPLOAD_CSR_TOOLTIP;
-        public string UploadAdminVerificationTip { get => _uploadAdminVerificationTip; set => SetProperty(ref _uploadAdminVerificationTip, value); }
+        public string UploadAdminVerificationTip { get => _uploadCAdminVerificationTip; set => SetProperty(ref _uploadCAdminVerificationTip, value); }
 
         private bool _isClosing; 
         public bool IsClosing 
@@ -541,6 +538,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public bool UpgradeRequired { get; set; }
 
         private CalSettingsModel _calSettings = new CalSettingsModel();
+        public CalSettingsModel CalSettings { get => _calSettings; set => SetProperty(ref _calSettings, value); }
         private bool _usingNtpGpsTimeSync;
         public bool UsingNtpGpsTimeSync
         {
