@@ -88,8 +88,8 @@ public abstract partial class MeterViewModelBase
         }
     }
 
-    /// <summary>Takes the online state from the model's connection.</summary>
-    private void OnStatusMonitor() => IsOnline = Model?.Connection?.IsConnected == true;
+    /// <summary>Takes the online state from the model's connection: any but an offline one, as SetOnline.</summary>
+    private void OnStatusMonitor() => IsOnline = Model?.Connection is { } c && c is not BrireTo.SDK.LDConnectionStd.Models.OfflineConnection;
 
     /// <summary>Has bindings read the file state again when the panel's update state changes.</summary>
     private void CheckAllFilesState() => this.RaisePropertyChanged(nameof(MeterFileState));
