@@ -22,6 +22,8 @@ namespace BrireTo.SelmeVex.G4.Core
         Meter,
         Import,
         Fft,
-        Xlsx
+        Xlsx,
+        /// <summary>The help tab; 024's TabType gives it 10.</summary>
+        Help = 10
     }
 }

@@ -125,7 +125,7 @@ public class AudCalViewModel : BaseViewModel
     /// Initializes a new instance of the <see cref="AudCalViewModel"/> class
     /// </summary>
     public AudCalViewModel() :
-        this(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_audCalDataViewer, ConnectionType.File, DefaultAudCalUri, 0)
+        this(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_audCalDataViewer, ConnectionType.Offline, DefaultAudCalUri, 0)
     {
     }
 
@@ -142,7 +142,7 @@ public class AudCalViewModel : BaseViewModel
     {
         // A null connString concatenates as empty, so the address is then just BaseUrl.
         this.BrowserAddress = BaseUrl + connString;
-        this.TabType = TabType.AudCal;
+        this.TabType = Core.TabType.AudCal;
 
         // The messenger keeps only a weak reference, so this registration alone does not keep the
         // view model alive.

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrireTo.SelmeVex.G4.Core;
+using VisibleState = BrireTo.SDK.LorvaDex.Core.VisibleState;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 
@@ -15,7 +16,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// The audio export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are still
     /// to be written.
     /// </remarks>
-    public class BaseViewModel : ObservableObject, IDisposable
+    public class BaseViewModel : ObservableObject, ILegacyCompliant
     {
         private string _header = string.Empty;
         private string _headerSuffix = string.Empty;
@@ -54,6 +55,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
         public TabType TabType { get; set; }
+        /// <summary>Host of the connection the tab talks to, and the address its pages are read from.</summary>
+        public string IpAddress { get; set; } = string.Empty;
+        public string BaseUrl { get; set; } = string.Empty;
+        public VisibleState TabVisibility { get; set; }
         /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
         public bool IsNewTab { get; set; }
 

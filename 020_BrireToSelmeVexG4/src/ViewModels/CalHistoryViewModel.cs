@@ -194,7 +194,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        public CalHistoryViewModel(CalHistoryModel model, IDispatcherHelper dispatcherHelper) : base(Resources.GIDS_CALIBRATION_HISTORIES, ConnectionType.FILE_INPUT, string.Empty, 0)
+        public CalHistoryViewModel(CalHistoryModel model, IDispatcherHelper dispatcherHelper) : base(Resources.GIDS_CALIBRATION_HISTORIES, ConnectionType.Offline, string.Empty, 0)
         {
             _model = model;
             _dispatcherHelper = dispatcherHelper;
@@ -244,7 +244,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // subscribed to messages.
             WeakReferenceMessenger.Default.Register<MessagePayload>(this, ProcessMessage);
 
-            TabType = TabType.Zero; //On Tabs
+            TabType = Core.TabType.Unknown; //On Tabs
 
             return;
         }

@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // through the property raises change notification, so a browser already bound to it
             // navigates.
             BrowserAddress = BaseUrl + DefaultHelpManagerUri;
-            Header = Properties.Resources.GIDS_helpPanel;
+            Header = SDK.MimeMex.Properties.Resources.GIDS_helpPanel;
             TabType = Core.TabType.Help;
         }
 
@@ -138,7 +138,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// </summary>
         private Legacy.MeterType IdentifyModelType(ITabViewModel meter)
         {
-            var meterType = Legacy.MeterType.Null;
+            var meterType = Legacy.MeterType.Unknown;
             ILegacyCompliant? legacy = _meterCollection?.FirstOrDefault(x => x.Header.Equals(meter.HeaderText));
             if (legacy == null)
             {

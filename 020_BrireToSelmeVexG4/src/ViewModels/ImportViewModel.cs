@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             IDevicePanelViewModel devicePanelViewModel,
             CommandLineApp commandLineApp,
             KnownMeterReader knownMeterReader)
-            : base(header, Legacy.ConnectionType.None, "", 0)
+            : base(header, MM.ConnectionType.Offline, "", 0)
         {
             // All conversion traffic goes to a local helper service, so the host is always the
             // IPv4 loopback address.
@@ -129,11 +129,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             // Only the default secure port is addressed over https. Every other port uses plain
             // http.
-            var protocolType = SDK.LDCommonStd.Core.SlmConstants.DefaultSecurePort == port ? "https" : "http";
+            var protocolType = SlmConstants.DefaultSecurePort == port ? "https" : "http";
 
             ILDConnection connection = new SDK.LDConnectionStd.Models.Connection()
             {
-                ConnectionType = Legacy.ConnectionType.Network,
+                ConnectionType = MM.ConnectionType.Network,
                 BaseUrl = $"{protocolType}://{IpAddress}:{port}",
                 Host = IpAddress,
                 Port = (ushort)port
@@ -344,8 +344,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 Value = (double)downloaded / (double)fileSize;
                                 // Returning false from the callback reports any error, and the
                                 // last value decides the overall result.
-                                result = error == LDError.None;
-                                if (error != LDError.None)
+                                result = error == LDError.Success;
+                                if (error != LDError.Success)
                                 {
                                     LogFileStd.WriteCommandLineLog($"   => File download error: {error}");
                                 }
@@ -415,7 +415,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         {
                             // The port is released even if the shutdown request fails, so a later
                             // helper launch can reuse it.
-                            App.MarkPortAsAvailable(Port);
+                            App.MarkPortAsAvailable((ushort)Port);
                         }
                     }
                     _isDisposed = true;

@@ -167,7 +167,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             // HVM200 and SoundPro never show the all-files-downloaded prompt, so the flag is set
             // for them.
-            if (meterViewModel.Model.MeterType == MeterType.HVM200 || meterViewModel.Model.MeterType == MeterType.SoundPro)
+            if (meterViewModel.Model.MeterType == MeterType.HVM200 || meterViewModel.Model.MeterType == MeterType.M831C)
             {
                 AllFilesDownloadedFlag = true;
                 ShowAllFilesDownloadedFlag = false;
@@ -176,7 +176,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
         public void ShowAllFilesDownloadedPrompt()
         {
-            if (meterViewModel.Model.MeterType != MeterType.HVM200 && meterViewModel.Model.MeterType != MeterType.SoundPro)
+            if (meterViewModel.Model.MeterType != MeterType.HVM200 && meterViewModel.Model.MeterType != MeterType.M831C)
             {
                 AllFilesDownloadedFlag = false;
                 ShowAllFilesDownloadedFlag = true;
@@ -210,13 +210,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         filter = "*.fwHvm2";
                         break;
                     case MeterType.LxT:
-                    case MeterType.LxTSeries:
+                    case MeterType.LxTse:
                         filter = "LxT*.rom";
                         break;
-                    case MeterType.FormerSeries:
+                    case MeterType.M831:
                         filter = "831*.rom";
                         break;
-                    case MeterType.SoundPro:
+                    case MeterType.M831C:
                         filter = "*.fw831C";
                         break;
                     // An unknown meter type leaves the filter empty.
@@ -250,13 +250,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         filter = "*.opHvm2";
                         break;
                     case MeterType.LxT:
-                    case MeterType.LxTSeries:
+                    case MeterType.LxTse:
                         filter = "LxT*.opt";
                        break;
-                    case MeterType.FormerSeries:
+                    case MeterType.M831:
                         filter = "831*.opt";
                         break;
-                    case MeterType.SoundPro:
+                    case MeterType.M831C:
                         filter = "*.op831c";
                         break;
                     default:
@@ -353,7 +353,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     // Version direction is only checked for SoundPro, 831 and HVM200 firmware
                     // files; LxT files are accepted without a check.
-                    if (meterViewModel.Model.MeterType == MeterType.SoundPro || meterViewModel.Model.MeterType == MeterType.FormerSeries || meterViewModel.Model.MeterType == MeterType.HVM200)
+                    if (meterViewModel.Model.MeterType == MeterType.M831C || meterViewModel.Model.MeterType == MeterType.M831 || meterViewModel.Model.MeterType == MeterType.HVM200)
                     {
                         upgradeDirection direction = FillInToFromVersions(FilePathName);
 
@@ -419,7 +419,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                     if (proceed)
                     {
-                        if (meterViewModel.Model.MeterType != MeterType.SoundPro)
+                        if (meterViewModel.Model.MeterType != MeterType.M831C)
                         {
                             await meterViewModel.MeterStopCommand();
                         }
@@ -454,10 +454,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 var addr = BitConverter.ToInt32(IPAddress.Parse(meterViewModel.IpAddress).GetAddressBytes().Reverse().ToArray(), 0);
                                 var connectionString = $"IPSBC;{addr};{meterViewModel.Port};{8000};{meterViewModel.Password}";
 
-                                ret = MeterViewModel.UploadNoWizard(SBCUploadType.IntEtFW, connectionString, FilePathName);
+                                ret = MeterViewModel.UploadNoWizard(SBCUploadType.IntEtFW, connectionString, FilePathName, false);
                             }
                         }
-                        else if (meterViewModel.Model.MeterType == MeterType.SoundPro)
+                        else if (meterViewModel.Model.MeterType == MeterType.M831C)
                         {
                             await UploadIntEtViaHLD(optionsUpdate, false);
                         }
@@ -483,8 +483,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 connectionString = $"USB;S{meterViewModel.SerialNumber.Replace("831 ", "")}M{meterViewModel.ModelNumber.Trim()};300";
                             }
 
-                            var sbcUploadType = optionsUpdate ? SBCUploadType.Opt : SBCUploadType.Firmware;
-                            ret = MeterViewModel.UploadNoWizard(sbcUploadType, connectionString, FilePathName);
+                            var sbcUploadType = optionsUpdate ? SBCUploadType.Options : SBCUploadType.Firmware;
+                            ret = MeterViewModel.UploadNoWizard(sbcUploadType, connectionString, FilePathName, false);
                         }
                     }
                     else
@@ -663,7 +663,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             LogFile.WriteUpgradeLog($"Uploading  File: {fileName}  Size: {fi.Length} bytes...", false, meterViewModel.SerialNumber);
 
-            LDCommon.Utilities.ConsoleHelper.WriteLine("Beginning firmware file upload...");
+            ConsoleHelper.WriteLine("Beginning firmware file upload...");
 
             // flags=1 tells the meter to apply the file automatically once upload ends; it follows
             // the all-files-downloaded confirmation.
@@ -695,9 +695,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         Host = SlmConstants.IPv4Localhost,
                         Port = MainWindowViewModel.SetupManager.Port,
                         BaseUrl = $@"{(MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}",
-                        ConnectionType = ConnectionType.HLD
+                        ConnectionType = ConnectionType.LD
                     };
-                    var model = new NewMeterModel(connection);
+                    var model = new NewMeterModel(connection, CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetService<ILogProvider>());
 
                     var jr = await model.SendCommandAsync($"sdk?func=crc32", "crc32", Encoding.UTF8.GetBytes(FilePathName));
 
@@ -858,7 +858,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             }
                             catch (Exception e)
                             {
-                                LDCommon.Utilities.ConsoleHelper.WriteLine("Upload Exception: " + e.Message);
+                                ConsoleHelper.WriteLine("Upload Exception: " + e.Message);
                             }
 
                             // Progress is bytes counted as sent over file length; after a rewind
@@ -867,8 +867,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             UpgradeProgress = (int)percentComplete;
                             uploadMsg = $"Bytes Sent: {totalBytesRead.ToString("#,###,###0.#")} of Total Bytes: {fi.Length.ToString("#,###,###0.#")}";
 
-                            LDCommon.Utilities.ConsoleHelper.Clear();
-                            LDCommon.Utilities.ConsoleHelper.WriteLine("Beginning firmware file upload...\n\n" + uploadMsg);
+                            ConsoleHelper.Clear();
+                            ConsoleHelper.WriteLine("Beginning firmware file upload...\n\n" + uploadMsg);
 
                             LogFile.WriteUpgradeLog($"\t{uploadMsg}", false, meterViewModel.SerialNumber);
 
@@ -900,12 +900,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             await EndUpload();
                         }
 
-                        LDCommon.Utilities.ConsoleHelper.WriteLine("Firmware upload successfully completed.");
+                        ConsoleHelper.WriteLine("Firmware upload successfully completed.");
                         LogFile.WriteUpgradeLog($"Firmware upload completed" + Environment.NewLine, false, meterViewModel.SerialNumber);
                     }
                     else
                     {
-                        LDCommon.Utilities.ConsoleHelper.WriteLine("Firmware upload failed");
+                        ConsoleHelper.WriteLine("Firmware upload failed");
                         LogFile.WriteUpgradeLog($"Firmware upload failed" + Environment.NewLine, false, meterViewModel.SerialNumber);
 
                         ret = false;
@@ -987,7 +987,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         {
                             var rootObject = jr.Json;
 
-                            LDCommon.Utilities.ConsoleHelper.Clear();
+                            ConsoleHelper.Clear();
 
                             // msgCnt counts the lines in the current status reply; "ready for
                             // reboot" is only accepted when there is more than one line.
@@ -1236,7 +1236,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             bool success = false;
             int retryCnt = 8;
 
-            LDCommon.Utilities.ConsoleHelper.WriteLine("Meter is processing upgrade file.");
+            ConsoleHelper.WriteLine("Meter is processing upgrade file.");
 
             var cmdMessage = string.Empty;
 
@@ -1272,7 +1272,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             if (success)
             {
-                LDCommon.Utilities.ConsoleHelper.WriteLine("Meter is upgrading, reboot pending...");
+                ConsoleHelper.WriteLine("Meter is upgrading, reboot pending...");
             }
             else
             {
@@ -1646,7 +1646,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 await Task.Delay(40 * 1000);
 
-                LDCommon.Utilities.ConsoleHelper.WriteLine("\nWaiting for Connection\n");
+                ConsoleHelper.WriteLine("\nWaiting for Connection\n");
                 LogFile.WriteUpgradeLog($"Waiting for Connection", false, meterViewModel.SerialNumber);
 
                 UnbundlingPrompt = Resources.GIDS_waitingForConnection;
