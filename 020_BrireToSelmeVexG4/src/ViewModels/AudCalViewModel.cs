@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Versioning;
+using CefSharp;
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

@@ -59,6 +59,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string IpAddress { get; set; } = string.Empty;
         public string BaseUrl { get; set; } = string.Empty;
         public VisibleState TabVisibility { get; set; }
+        /// <summary>Whether the tab strip shows the tab's close button.</summary>
+        public VisibleState CloseButtonVisibility { get; set; }
         /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
         public bool IsNewTab { get; set; }
 

@@ -280,7 +280,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // Picks the newest record of each type for the meter. A meter with no
                             // record of that type reports 0 for it.
                             var lastCalibration = CalHistoryModel.CalHistories
-                                .Where(h => h.ModelSerialKey == meterKey && h.CalibrationType == CalibrationType.Calibration)
+                                .Where(h => h.ModelSerialKey == meterKey && h.CalibrationType == CalibrationType.Normal)
                                 .OrderByDescending(h => h.CalibrationDate)
                                 .FirstOrDefault();
                             var lastCalCheck = CalHistoryModel.CalHistories
@@ -422,7 +422,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        private CalibrationType _selectedView = CalibrationType.Calibration;
+        private CalibrationType _selectedView = CalibrationType.Normal;
         public CalibrationType SelectedView
         {
             get => _selectedView;
@@ -443,10 +443,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public bool IsCalView
         {
-            get => CalibrationType.Calibration == SelectedView;
+            get => CalibrationType.Normal == SelectedView;
             // Setting this to false leaves SelectedView unchanged, so a bound radio button that is
             // being cleared cannot flip the view.
-            set => SelectedView = value ? CalibrationType.Calibration : SelectedView;
+            set => SelectedView = value ? CalibrationType.Normal : SelectedView;
         }
         public bool IsCalCheckView
         {
@@ -480,7 +480,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // Calibration, so the view is not left on a hidden panel.
                 if (Visibility.Hidden == _calCheckHistoryVisibility && CalibrationType.CalCheck == SelectedView)
                 {
-                    SelectedView = CalibrationType.Calibration;
+                    SelectedView = CalibrationType.Normal;
                 }
             }
         }
@@ -607,7 +607,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     CalHistoryModel.SaveLogFile();
                 },
-                configureAwait: false)
+                continueOnCapturedContext: false)
                 .SafeFireAndForget(false);
             }
         }
@@ -748,12 +748,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // index idx + 2 pairs with data index idx.
                 if (SpartanConstants.ObaBands == SelectedHistory.Bins)
                 {
-                    ObaBandwidth obaBandwidth = ObaBandwidth.Full;
+                    ObaBandwidth obaBandwidth = ObaBandwidth.FullOctave;
                     int bins = SelectedHistory.Bins;
                     for (int idx = 0; idx < bins; ++idx)
                     {
                         SpectraData spectraData = new SpectraData();
-                        spectraData.Frequency = SlmConstants.GetObaFrequencyLabel(obaBandwidth, idx + 2, LabelFormat.WithHzAndFormatted);
+                        spectraData.Frequency = SlmConstants.GetObaFrequencyLabel(obaBandwidth, idx + 2, LabelFormat.WithHz);
                         spectraData.Level = SelectedHistory.SpectralData[idx];
                         spectra.Add(spectraData);
                     }
@@ -764,12 +764,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     // Any bin count other than the full-octave count is treated as third octave.
-                    ObaBandwidth obaBandwidth = SlmConstants.FullOctaveBins == SelectedHistory.Bins ? ObaBandwidth.Full : ObaBandwidth.Third;
-                    int bins = ObaBandwidth.Full == obaBandwidth ? SlmConstants.FullOctaveBins : SlmConstants.ThirdOctaveBins;
+                    ObaBandwidth obaBandwidth = SlmConstants.FullOctaveBins == SelectedHistory.Bins ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+                    int bins = ObaBandwidth.FullOctave == obaBandwidth ? SlmConstants.FullOctaveBins : SlmConstants.ThirdOctaveBins;
                     for (int idx = 0; idx < bins; ++idx)
                     {
                         SpectraData spectraData = new SpectraData();
-                        spectraData.Frequency = SlmConstants.GetObaFrequencyLabel(obaBandwidth, idx, LabelFormat.WithHzAndFormatted);
+                        spectraData.Frequency = SlmConstants.GetObaFrequencyLabel(obaBandwidth, idx, LabelFormat.WithHz);
                         spectraData.Level = SelectedHistory.SpectralData[idx];
                         spectra.Add(spectraData);
                     }

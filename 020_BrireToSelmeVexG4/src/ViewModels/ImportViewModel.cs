@@ -133,7 +133,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             ILDConnection connection = new SDK.LDConnectionStd.Models.Connection()
             {
-                ConnectionType = MM.ConnectionType.Network,
+                ConnectionType = MM.ConnectionType.TCPIP,
                 BaseUrl = $"{protocolType}://{IpAddress}:{port}",
                 Host = IpAddress,
                 Port = (ushort)port
