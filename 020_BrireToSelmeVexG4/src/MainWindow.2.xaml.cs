@@ -415,7 +415,7 @@ public partial class MainWindow : Window
 			var dataStoreProvider = Ioc.Default.GetService<IDataStoreProvider>();
 			var mmProtection = Ioc.Default.GetService<MarineMammalsProtection>();
 			TranslatorModel translatorModel = new(MainWindowVM.MeterCollection, App.DefFilesPath, dataStoreProvider, mmProtection);
-			var fileType = ExportFileType.LDBIN;
+			var fileType = ExportFileType.ldbin;
 			fileType = TranslatorBase.GetExportFileType(fileToTranslate);
 
 			int id = 0;
@@ -562,7 +562,7 @@ public partial class MainWindow : Window
 
 				if (dataRecords != null)
 				{
-					CreateXmlOrJsonFile(fileDirP, fileNameP, OutFileType.JSON, dataRecords);
+					CreateXmlOrJsonFile(fileDirP, fileNameP, OutFileType.json, dataRecords);
 				}
 				else
 				{
@@ -570,7 +570,7 @@ public partial class MainWindow : Window
 					var translateType = TranslatorBase.GetTranslateFileType(fileToTranslate);
 					var translateResponse = translator.TranslateBinaryData(translateType, fileToTranslate, false);
 
-					CreateXmlOrJsonFile(fileDirP, fileNameP, OutFileType.JSON, translateResponse.Item2);
+					CreateXmlOrJsonFile(fileDirP, fileNameP, OutFileType.json, translateResponse.Item2);
 				}
 			}
 		}
@@ -645,7 +645,7 @@ public partial class MainWindow : Window
 
 	private void OpenXlsxFile_Click(object sender, RoutedEventArgs e)
 	{
-		OpenFile(lastFilesPath, $"XLSX {LDResources.GIDS_FILES} (*.xlsx)|*.xlsx|Spartan {LDResources.GIDS_FILES} (*.LD7)|*.LD7|LDbin {LDResources.GIDS_FILES} (*.ldbin)|*.ldbin|HVM200|*.hvm2|HVM100|*.hvm1|{LDResources.GIDS_allFiles} (*.ldbin, *.xlsx, *.hvm?, *.LD7)|*.ldbin;*.xlsx;*.hvm?;*.LD7", ExportFileType.XLSX);
+		OpenFile(lastFilesPath, $"XLSX {LDResources.GIDS_FILES} (*.xlsx)|*.xlsx|Spartan {LDResources.GIDS_FILES} (*.LD7)|*.LD7|LDbin {LDResources.GIDS_FILES} (*.ldbin)|*.ldbin|HVM200|*.hvm2|HVM100|*.hvm1|{LDResources.GIDS_allFiles} (*.ldbin, *.xlsx, *.hvm?, *.LD7)|*.ldbin;*.xlsx;*.hvm?;*.LD7", ExportFileType.xlsx);
 	}
 
 	/// <summary>
@@ -653,7 +653,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private void ImportSlmdl_Click(object sender, RoutedEventArgs e)
 	{
-		OpenFile(lastFilesPath, $"Legacy G3 {LDResources.GIDS_FILES} (*.slmdl)|*.slmdl|LDbin {LDResources.GIDS_FILES} (*.ldbin)|*.ldbin|Spartan {LDResources.GIDS_FILES} (*.LD7)|*.LD7|HVM200|*.hvm2|{LDResources.GIDS_allFiles} (*.ldbin, *.hvm2, *.LD7)|*.ldbin;*.hvm2;*.LD7", ExportFileType.SLMDL);
+		OpenFile(lastFilesPath, $"Legacy G3 {LDResources.GIDS_FILES} (*.slmdl)|*.slmdl|LDbin {LDResources.GIDS_FILES} (*.ldbin)|*.ldbin|Spartan {LDResources.GIDS_FILES} (*.LD7)|*.LD7|HVM200|*.hvm2|{LDResources.GIDS_allFiles} (*.ldbin, *.hvm2, *.LD7)|*.ldbin;*.hvm2;*.LD7", ExportFileType.slmdl);
 	}
 
 	/// <summary>
@@ -668,7 +668,7 @@ public partial class MainWindow : Window
 			{
 				Multiselect = true,
 				AddToRecent = true,
-				InitialDirectory = App.Options.GetPath("Options", "ImportArchiveDir")
+				InitialDirectory = App.Options.GetPath("Options", "ImportArchiveDir", null)
 			};
 
 			var answer = dialog.ShowDialogSafe();

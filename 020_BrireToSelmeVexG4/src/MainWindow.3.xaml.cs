@@ -176,7 +176,7 @@ namespace BrireTo.SelmeVex.G4
                     List<ButtonDescription> _buttons = [new ButtonDescription() { Text = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_OKAY, IsDefault = true, Result = LDMessageBoxResult.OK }, new ButtonDescription() { Text = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_OpenExportFolder, Result = LDMessageBoxResult.Yes }];
                     var dialogResults = MsgBox.ShowCustom(
                         $"{string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_SuccessExport, "xlsx")}\r\n{result.Filename}", string.Empty, _buttons);
-                    if (LDMessageBoxResult.Yes == dialogResults)
+                    if (LDMessageBoxResult.Yes == (LDMessageBoxResult)dialogResults)
                     {
                         // "/select," opens Explorer with the exported file highlighted. The quotes
                         // keep paths containing spaces intact.

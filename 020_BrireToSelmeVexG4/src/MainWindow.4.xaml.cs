@@ -8,6 +8,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.MimeMex;
 using BrireTo.SDK.LDViewModelsStd.Base;
@@ -65,7 +66,7 @@ public partial class MainWindow : Window
 			Title = StringResources.GIDS_SAVE_YOUR_DATA_FILE,
 			InitialDirectory = (string.IsNullOrEmpty(path) ? App.DefFilesPath : path)
 		};
-		if (type == SaveType.OriginalFormat)
+		if (type == SaveType.Save)
 		{
 			if (meterType == (MeterType)5)
 			{
@@ -160,9 +161,9 @@ public partial class MainWindow : Window
 							IPersistenceManager service4 = Ioc.Default.GetService<IPersistenceManager>();
 							baseViewModel.DrasaVex = new DrasaVex.DrasaVex(service, service2, service3, _logProvider, service4, baseViewModel.SlmRec, baseViewModel.HvmRec, baseViewModel.SpartanRec);
 						}
-						TabType tabType = baseViewModel.TabType;
+						Core.TabType tabType = baseViewModel.TabType;
 						// Tab types 6 and 7 close without the disconnect question.
-						if (tabType != (TabType)6 && tabType != (TabType)7)
+						if (tabType != (Core.TabType)6 && tabType != (Core.TabType)7)
 						{
 							// The answer is written inside the UI delegate; when this runs off the
 							// UI thread the invocation may return before the user answers, and
@@ -242,7 +243,7 @@ public partial class MainWindow : Window
 		// without throwing.
 		if (meterTabClosed)
 		{
-			WeakReferenceMessenger.Default.Send(new MessagePayload("HighlightMeterInDevicePanel", (headerStr, MeterVisibleState.Background)));
+			WeakReferenceMessenger.Default.Send(new MessagePayload("HighlightMeterInDevicePanel", (headerStr, MeterVisibleState.Connected)));
 		}
 		return result;
 	}
@@ -297,7 +298,7 @@ public partial class MainWindow : Window
 			{
 				Multiselect = true,
 				AddToRecent = true,
-				InitialDirectory = App.Options.GetPath("Options", "ImportArchiveDir")
+				InitialDirectory = App.Options.GetPath("Options", "ImportArchiveDir", null)
 			};
 			if (openFolderDialog.ShowDialogSafe(this).GetValueOrDefault())
 			{
@@ -382,10 +383,10 @@ public partial class MainWindow : Window
 						Mouse.OverrideCursor = Cursors.Wait;
 						MeterViewModel meterViewModel = new MeterViewModel(Ioc.Default.GetService<ICommonUtilities>());
 						IPersistenceManager service5 = Ioc.Default.GetService<IPersistenceManager>();
-						bool exportXlsx = service5.Get("Options", "ExportFilesToXlsx", defaultValue: false);
-						bool exportJson = service5.Get("Options", "ExportFilesToJson", defaultValue: false);
-						bool exportCsv = service5.Get("Options", "ExportFilesToCsv", defaultValue: false);
-						bool forceSoundFiles = service5.Get("Options", "ExportSoundRecords", defaultValue: false);
+						bool exportXlsx = service5.Get("Options", "ExportFilesToXlsx", defVal: false);
+						bool exportJson = service5.Get("Options", "ExportFilesToJson", defVal: false);
+						bool exportCsv = service5.Get("Options", "ExportFilesToCsv", defVal: false);
+						bool forceSoundFiles = service5.Get("Options", "ExportSoundRecords", defVal: false);
 						// The export choices are read at import time, so changes made in Options
 						// apply to the next import.
 						meterViewModel.OnTranslateAndProcessFile(fileName, exportXlsx, forceSoundFiles, overwrite: true, skipGps: false, exportJson, exportCsv);

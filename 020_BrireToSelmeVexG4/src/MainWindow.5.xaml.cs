@@ -49,9 +49,9 @@ public partial class MainWindow
         if (!_cmdLine.CommandLineMode)
             try
             {
-                // The default is a Closed state with an empty header. Nothing is sent to the
+                // The default is an Unconnected state with an empty header. Nothing is sent to the
                 // device panel unless one of the branches below fills in a header.
-                var closeSubtype = (string.Empty, MeterVisibleState.Closed);
+                var closeSubtype = (string.Empty, MeterVisibleState.Unconnected);
 
                 if (e.RemovedItems.Count > 0)
                 {
@@ -61,18 +61,18 @@ public partial class MainWindow
                         meterViewModel.SuspendStatus = true;
                         meterViewModel.ActiveTab = false;
                         if (meterViewModel.MeterTabVM != null) meterViewModel.MeterTabVM.IsSelected = false;
-                        closeSubtype = (meterViewModel.Header, MeterVisibleState.Minimized);
+                        closeSubtype = (meterViewModel.Header, MeterVisibleState.Connected);
                     }
                     else if (selection is M730MeterViewModel m730MeterViewModel)
                     {
                         m730MeterViewModel.StopLiveDataUpdates();
                         m730MeterViewModel.IsActive = false;
 
-                        // An M730 tab being deselected because it is closing reports Closed. Any
-                        // other M730 deselection reports Minimized.
+                        // An M730 tab being deselected because it is closing reports Unconnected. Any
+                        // other M730 deselection reports Connected.
                         closeSubtype = m730MeterViewModel.IsClosing
-                            ? (m730MeterViewModel.Header, MeterVisibleState.Closed)
-                            : (m730MeterViewModel.Header, MeterVisibleState.Minimized);
+                            ? (m730MeterViewModel.Header, MeterVisibleState.Unconnected)
+                            : (m730MeterViewModel.Header, MeterVisibleState.Connected);
                     }
                     else if (selection is ConfigManagerViewModel configVm)
                     {
@@ -120,7 +120,7 @@ public partial class MainWindow
                                 {
                                     // Tabs with an empty header are marked active but skip all
                                     // per-type handling, including the JSON export toggle.
-                                    baseVm.TabVisibility = VisibleState.Active;
+                                    baseVm.TabVisibility = VisibleState.Visible;
                                     MenuExportToJSON.IsEnabled = false;
 
                                     if (selection is MeterViewModel meterVm)
@@ -162,7 +162,7 @@ public partial class MainWindow
                                             ""));
                                         meterVm.IsClosing = false;
 
-                                        closeSubtype = (meterVm.Header, MeterVisibleState.Open);
+                                        closeSubtype = (meterVm.Header, MeterVisibleState.Selected);
 
                                         if (meterVm.ModelNumber != "HVM100")
                                             WeakReferenceMessenger.Default.Send(new MessagePayload(
@@ -215,8 +215,8 @@ public partial class MainWindow
                             {
                                 m730MeterVm.IsClosing = false;
                                 m730MeterVm.IsActive = true;
-                                m730MeterVm.TabVisibility = VisibleState.Active;
-                                closeSubtype = (m730MeterVm.Header, MeterVisibleState.Open);
+                                m730MeterVm.TabVisibility = VisibleState.Visible;
+                                closeSubtype = (m730MeterVm.Header, MeterVisibleState.Selected);
                                 WeakReferenceMessenger.Default.Send(new MessagePayload(
                                     "HighlightMeterInDevicePanel",
                                     closeSubtype));

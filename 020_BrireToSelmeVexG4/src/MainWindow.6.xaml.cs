@@ -16,6 +16,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.SyleTo;
@@ -386,7 +387,7 @@ public partial class MainWindow : Window
         {
             var type = TranslatorBase.GetTranslateFileType(filename);
             var respType = translateManager.ExtractProperties(type, filename);
-            translateFileHadIssues = respType.Item1.Response != ServiceResponse.OK &&
+            translateFileHadIssues = respType.Item1.Response != ServiceResponse.Success &&
                                      respType.Item1.Response != ServiceResponse.Canceled;
             ldRecords = respType.Item2;
         }

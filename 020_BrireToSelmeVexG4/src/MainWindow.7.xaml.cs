@@ -16,6 +16,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 
 using CommunityToolkit.Mvvm.DependencyInjection;
@@ -218,26 +219,26 @@ public partial class MainWindow : Window
         bool exportToCsv = false;
         bool multipleFolders = false;
 
-        OutFileType outFileType = OutFileType.eXlsx;
+        OutFileType outFileType = OutFileType.xlsx;
         switch (parms[0]?.Item2?.ToLower() ?? "xlsx")
         {
             case "xml":
-                outFileType = OutFileType.eXml;
+                outFileType = OutFileType.xml;
                 outFileExtension = ".xml";
                 break;
             case "json":
-                outFileType = OutFileType.eJson;
+                outFileType = OutFileType.json;
                 outFileExtension = ".json";
                 break;
             case "ldbin":
-                outFileType = OutFileType.eLdbin;
+                outFileType = OutFileType.ldbin;
                 outFileExtension = ".ldbin";
                 break;
             // CSV still goes through the xlsx path; exportToCsv is passed on to
             // TranslateAndExportFile. Only this format looks for a "folderType"="multiple"
             // parameter, anywhere after parms[0].
             case "csv":
-                outFileType = OutFileType.eXlsx;
+                outFileType = OutFileType.xlsx;
                 outFileExtension = ".xlsx";
                 exportToCsv = true;
 
@@ -251,7 +252,7 @@ public partial class MainWindow : Window
                 }
                 break;
             default:
-                outFileType = OutFileType.eXlsx;
+                outFileType = OutFileType.xlsx;
                 outFileExtension = ".xlsx";
                 break;
         }
@@ -367,7 +368,7 @@ public partial class MainWindow : Window
                     try
                     {
                         // Exporting a file using TranslateAndExportFile()
-                        if (OutFileType.eXlsx == outFileType)
+                        if (OutFileType.xlsx == outFileType)
                         {
                             _logCommandLine.Write(LogLevel.Info, $"ExportLdbinFile(): About to TranslateAndExportFile(): Input: {fileList[idx]}  Dest: {taskDestPathAndFile}");
                             await TranslateAndExportFile(fileList[idx], exportToXlsx, exportToJson, exportToCsv, exportSoundRecords,
@@ -480,11 +481,11 @@ public partial class MainWindow : Window
                     // failed archive is dropped and export goes on with the rest.
                     ldbinFileList.Add(pathFile);
                     var result = await viewModel.CreateLdbinFile(pathFile, port, destFolder);
-                    if (result.processing)
+                    if (result.Success)
                     {
                         _logCommandLine.Write(LogLevel.Info, $"   => Successfully converted Archive file {Path.GetFileName(pathFile)} to LDBin file");
                         ldbinFileList.Remove(pathFile);
-                        ldbinFileList.Add(result.destFile);
+                        ldbinFileList.Add(result.Message);
                     }
                     else
                     {

@@ -98,13 +98,13 @@ namespace BrireTo.SelmeVex.G4
                             // RecordDate counts seconds from SlmConstants.Epoch. Only the time of
                             // day is kept, with dots as separators, e.g. "14.05.09".
                             string xmlTime = SlmConstants.Epoch.AddSeconds(rr.RecordDate).ToString("HH.mm.ss");
-                            if (rr.Type == ActionCause.AudioRecord)
+                            if (rr.Type == ActionCause.ActionAudio)
                             {
-                                if (rr.Cause == ActionCause.StartTimedEvent)
+                                if (rr.Cause == ActionCause.CauseSRMeasurement)
                                 {
                                     AudioRecordDescriptionArray[rr.AudioDataIndex].AudioRecCause = "measurement";
                                 }
-                                else if (rr.Cause == ActionCause.StartEvent)
+                                else if (rr.Cause == ActionCause.CauseSREvent)
                                 {
                                     AudioRecordDescriptionArray[rr.AudioDataIndex].AudioRecCause = "event";
                                 }
@@ -119,7 +119,7 @@ namespace BrireTo.SelmeVex.G4
                                     AudioRecordDescriptionArray[rr.AudioDataIndex].Index = rr.AudioDataIndex + 1;
                                 }
                             }
-                            else if (rr.Type == ActionCause.VoiceRecord)
+                            else if (rr.Type == ActionCause.ActionVoice)
                             {
                                 if (VisualObsDescriptionArray.Count() > rr.VoiceDataIndex)
                                 {
@@ -289,7 +289,7 @@ namespace BrireTo.SelmeVex.G4
                             new ButtonDescription { Text = LDResources.GIDS_OpenExportFolder, Result = LDMessageBoxResult.Yes },
                         };
                         var ret = MsgBox.ShowCustom(strMessage, string.Empty, buttons);
-                        if (LDMessageBoxResult.Yes == ret)
+                        if (LDMessageBoxResult.Yes == (LDMessageBoxResult)ret)
                         {
                             // /select opens the folder with the exported file highlighted. The
                             // quotes keep a path with spaces as one argument.
@@ -351,7 +351,7 @@ namespace BrireTo.SelmeVex.G4
                     new ButtonDescription { Text = LDResources.GIDS_OpenExportFolder, Result = LDMessageBoxResult.Yes },
                 };
                 var result = MsgBox.ShowCustom(strMessage, string.Empty, buttons);
-                if (LDMessageBoxResult.Yes == result)
+                if (LDMessageBoxResult.Yes == (LDMessageBoxResult)result)
                 {
                     Process.Start(new ProcessStartInfo
                     {

@@ -301,14 +301,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             if (!(cmdLine.CommandLineMode))
             {
                 //Check for BLE Dongle
-                if (BLETools.DetectBleDongle() == BleDetectionState.Unknown)
+                if (BLETools.DetectBleDongle() == BleDetectionState.Detected)
                 {
                     if (MsgBox.Show(Resources.GIDS_CONFIG_BLE_BODY,
                             Resources.GIDS_CONFIG_BLE_TITLE, MessageBoxButton.YesNo, MessageBoxImage.None,
                             MessageBoxResult.None, WindowStyle.None, DontShowList.ConfigBle) == MessageBoxResult.Yes)
                     {
                         //turn on BLE service
-                        BLETools.EnableBLEOnWindows7(App.Options);
+                        BLETools.EnableBLEOnWindows7();
                         MsgBox.Show(Resources.GIDS_RESTART_REQUIRED_BODY, Resources.GIDS_RESTART_REQUIRED);
                     }
                 }
@@ -361,7 +361,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CheckForDocs autoUpdateDocs = persistenceManager.Get("AutoUpdate", "DocUpdatePolicy",true) ? CheckForDocs.Yes : CheckForDocs.No;
             CheckForFw autoUpdateFw = persistenceManager.Get("AutoUpdate", "FwUpdatePolicy", true) ? CheckForFw.Yes : CheckForFw.No;
             CheckForApps autoUpdateApp = persistenceManager.Get("AutoUpdate", "AppUpdatePolicy", false) ? CheckForApps.Yes : CheckForApps.No;
-            await CheckForUpdates(persistenceManager, TypeOfCheck.AutoUpdate, autoUpdateDocs
+            await CheckForUpdates(persistenceManager, TypeOfCheck.Automatic, autoUpdateDocs
                 , autoUpdateFw
                 , autoUpdateApp);
         }
@@ -794,7 +794,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // success, so a failed download does not loop.
                 if (choice != MessageBoxResult.Cancel)
                 {
-                    if (await CheckForUpdates(App.Options, TypeOfCheck.OpenManual, CheckForDocs.Yes, 
+                    if (await CheckForUpdates(App.Options, TypeOfCheck.Manual, CheckForDocs.Yes, 
                             choice == MessageBoxResult.Yes ? CheckForFw.Yes : CheckForFw.No, CheckForApps.No))
                     {
                         await OpenManual(manualType);
@@ -976,7 +976,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public async Task SyncWithBackup(string fileName)
         {
             // for rare users of this option, we want to just make sure the sync history is intact for the current DB.
-            if (!string.IsNullOrEmpty(fileName) && fileName.ToLower() != App.Options.GetPath("Options", "AudCalDataPath")?.ToLower())
+            if (!string.IsNullOrEmpty(fileName) && fileName.ToLower() != App.Options.GetPath("Options", "AudCalDataPath", null)?.ToLower())
             {
                 var query = "/sdk?func=closeDown&Speed=1";
 
@@ -989,8 +989,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         $"-p {databasePort} -c DIRECT;0;500 -db \"{fileName}\"");
                     // The file path's hash code is passed as the model's identifier, one per
                     // backup file within this process.
-                    await using var backupMeterModel = NewMeterModel.CreateLocalHostMeterModel(_logProvider, databasePort, fileName.GetHashCode().ToString()).Result;
-                    await using var pcMeterModel = NewMeterModel.CreateLocalHostMeterModel(_logProvider, (int)SetupManager.Port, null).Result;
+                    using var backupMeterModel = NewMeterModel.CreateLocalHostMeterModel(_logProvider, databasePort, fileName.GetHashCode().ToString()).Result;
+                    using var pcMeterModel = NewMeterModel.CreateLocalHostMeterModel(_logProvider, (int)SetupManager.Port, null).Result;
                     await SyncBetween(pcMeterModel, backupMeterModel, true);
 
                     // send the last command to close this database and zip it, we don't need it now. 
@@ -1002,7 +1002,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     // When we create a new db, we want to zip up the last database and create a backup... not started.
-                    File.Copy(App.Options.GetPath("Options", "AudCalDataPath"), fileName);
+                    File.Copy(App.Options.GetPath("Options", "AudCalDataPath", null), fileName);
                     var databasePort = App.GetNextAvailablePort();
                     using var backupProcess = Ioc.Default.GetService<CommandLineApp>().LaunchLDDaemon(
                         $"-p {databasePort} -c DIRECT;0;500 -db \"{fileName}\"");
@@ -1041,7 +1041,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 MethodResponse<AudCalSyncMetrics> result = await audCalSync.Sync(g4Comm, otherComm);
                 // A database version mismatch returns right away with its own message. The report
                 // and the generic error box are skipped.
-                if (result.ErrorCode == AudCalErrorCode.BadDatabaseVersion)
+                if (result.ErrorCode == AudCalErrorCode.VersionMismatch)
                 {
                     MsgBox.Show(Resources.GIDS_AudCalDBMismatchVersion);
                     return result;
@@ -1082,7 +1082,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 e.ToFullExceptionString();
                 // Exceptions become a LocalError response with null Data. Callers must check
                 // IsSuccess before reading Data.
-                return new MethodResponse<AudCalSyncMetrics>(AudCalErrorCode.LocalError, e.Message, null);
+                return new MethodResponse<AudCalSyncMetrics>(AudCalErrorCode.Error, e.Message, null);
             }
             finally
             {
@@ -1102,7 +1102,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                
                 AudCalDataBaseSync audCalSync = Ioc.Default.GetService<AudCalDataBaseSync>();
                 AudCalDatabaseComm pcAudCalDatabase = new AudCalDatabaseComm(pcMeterModel, App.Options);
-                var calDueReport = await audCalSync.GenerateCalDueReport(pcAudCalDatabase);
+                var calDueReport = await audCalSync.GenerateCalDueReport(pcAudCalDatabase, false);
                 // An empty customer list shows the "none due" message instead of the dialog.
                 if (calDueReport.Customers.Count > 0)
                 {

@@ -637,7 +637,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             // meters that are not listed in Meters are pruned on activation.
             AutoDownloadConfigs = new BatchObservableCollection<IndividualAutoDownloadCase>(
                     Source.GetEntries()
-                        .Where(e => e.AutoDownload != AutoDownload.Disabled)
+                        .Where(e => e.AutoDownload != DownloadEvent.ManualOnly)
                         .Select(e => new IndividualAutoDownloadCase(e))
                     );
 
@@ -646,8 +646,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             FftMetrics = SlmRecord.GetMetrics(InstrumentMode.Fft);
             RaMetrics = SlmRecord.GetMetrics(InstrumentMode.RT60);
             VibrationMetrics = HvmRecord.GetMetrics(OperatingMode.Vibration);
-            HandArmMetrics = HvmRecord.GetMetrics(OperatingMode.HAV);
-            WholeBodyMetrics = HvmRecord.GetMetrics(OperatingMode.WBV);
+            HandArmMetrics = HvmRecord.GetMetrics(OperatingMode.HandArm);
+            WholeBodyMetrics = HvmRecord.GetMetrics(OperatingMode.WholeBody);
             X21Metrics = SpartanRecord.GetMetrics();
 
             _disposables = [];
@@ -721,7 +721,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             } else {
                 LogRetentionItem = LogRetentionSelections.Where(
                     i => 
-                        i.Value == LogRetention.Last6Months).FirstOrDefault()!;
+                        i.Value == LogRetention.SixMonths).FirstOrDefault()!;
             }
 
 
@@ -747,7 +747,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             // Read as int and narrowed to ushort. 2501 is used when nothing is stored.
             ServerPort = (ushort)Cache!.Get<int>("Server", "Port", 2501);
 
-            ForceBleFwUpdate = Cache!.Get<ForceBleFwUpload>("Debugging", "ForceBleFwUpload", ForceBleFwUpload.None);
+            ForceBleFwUpdate = Cache!.Get<ForceBleFwUpload>("Debugging", "ForceBleFwUpload", ForceBleFwUpload.Default);
             EnableMultiMeterOptionUpload = Cache!.Get<bool>("Debugging", "EnableMultiMeterOptionUpload", false);
             ShowOmittedData = Cache!.Get<bool>("Debugging", "ShowOmittedData", false);
         }
@@ -768,9 +768,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
 
             foreach (LogRetention retentionPeriod in Enum.GetValues(typeof(LogRetention)))
             {
-                // Only KeepAlways gets an explicit localized display string; the other periods are
+                // Only Forever gets an explicit localized display string; the other periods are
                 // given null.
-                if (retentionPeriod == LogRetention.KeepAlways)
+                if (retentionPeriod == LogRetention.Forever)
                 {
                     LogRetentionSelections.Add(new LogRetentionSelection(retentionPeriod, retentionPeriod.GetLocalizedDisplayString(true)));
                 }
@@ -1909,8 +1909,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             _cache.Set<string>("Options/Metrics", InstrumentMode.Fft.ToString(), FftMetric);
             _cache.Set<string>("Options/Metrics", InstrumentMode.RT60.ToString(), RaMetric);
             _cache.Set<string>("Options/Metrics", OperatingMode.Vibration.ToString(), VibrationMetric);
-            _cache.Set<string>("Options/Metrics", OperatingMode.HAV.ToString(), HandArmMetric);
-            _cache.Set<string>("Options/Metrics", OperatingMode.WBV.ToString(), WholeBodyMetric);
+            _cache.Set<string>("Options/Metrics", OperatingMode.HandArm.ToString(), HandArmMetric);
+            _cache.Set<string>("Options/Metrics", OperatingMode.WholeBody.ToString(), WholeBodyMetric);
             _cache.Set<string>("Options/Metrics", "X21", X21Metric);
         }
 
@@ -1956,13 +1956,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
 
             switch (detection)
             {
-                case BleDetectionState.NotDetected:
+                case BleDetectionState.Missing:
                     message = Resources.GIDS_BLE_NOT_DETECTED;
                     break;
                 case BleDetectionState.Detected:
                     message = Resources.GIDS_BLE_DETECTED;
                     break;
-                case BleDetectionState.AlreadyConfigured:
+                case BleDetectionState.Configured:
                     message = Resources.GIDS_BLE_ALREADY_CONFIGURED;
                     break;
             }
@@ -1973,7 +1973,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             ConfirmEnableBle.Handle(message).Subscribe(b => enable = b).DisposeWith(_disposables);
 
             if(enable)
-                BLETools.EnableBLEOnWindows7(_cache);
+                BLETools.EnableBLEOnWindows7();
 
             return Observable.Return(Unit.Default);
         }
