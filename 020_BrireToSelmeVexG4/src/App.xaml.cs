@@ -100,6 +100,8 @@ public partial class App : Application
 	public static string DefConfPath { get; set; }
 	public static string DefAudCalFilePath { get; set; }
 	public static string DefSpartanFilePath { get; set; }
+	/// <summary>Folder of the export and upgrade log files LogFile writes.</summary>
+	public static string DefExportLogFilePath { get; set; }
 	public static bool ShowHLD { get; set; }
 	public static bool UseHLDUpgrade { get; set; }
 
@@ -278,6 +280,7 @@ public partial class App : Application
 
 		DefAudCalFilePath = Path.Combine(DefFilesPath, "AudCal\\");
 		DefSpartanFilePath = Path.Combine(DefFilesPath, "Data\\Meters");
+		DefExportLogFilePath = s_pathProvider.Logs("");
 
 		ShowHLD = false;
 		ResetSize = false;

@@ -327,7 +327,7 @@ public partial class MainWindow : Window
 		if (e.Key == Key.F9 && _ctrlKeyDown && _shiftKeyDown)
 		{
 			var mvm = MainWindowVM.MeterCollection[MainWindowVM.SelectedIndex] as MeterViewModel;
-			MainWindowVM.SyncDatabases(mvm).SafeFireAndForget();
+			MainWindowVM.SyncDatabases(mvm, false).SafeFireAndForget();
 		}
 
 		base.OnPreviewKeyDown(e);

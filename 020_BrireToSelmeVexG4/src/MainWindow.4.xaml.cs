@@ -31,6 +31,8 @@ using Window = System.Windows.Window;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
+using NewNameDlg = BrireTo.SelmeVex.VelmeRa.Dialogs.NewNameDlg;
+
 namespace BrireTo.SelmeVex.G4;
 public partial class MainWindow : Window
 {
