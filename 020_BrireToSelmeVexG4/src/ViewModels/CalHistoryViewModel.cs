@@ -854,8 +854,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (history.SpectralDataAvailable)
                     {
                         IsPrm2103 = true;
-                        thisGraphData.X1 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.TwoKiloCycles, ThirdOctaveSpectralIndex.TwoKiloCycles);
-                        thisGraphData.X2 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.EightKiloCycles, ThirdOctaveSpectralIndex.EightKiloCycles);
+                        thisGraphData.X1 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F2000, ThirdOctaveSpectralIndex.F2000);
+                        thisGraphData.X2 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F8000, ThirdOctaveSpectralIndex.F8000);
                         thisGraphData.X3 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.TwentyTwoKiloCycles, ThirdOctaveSpectralIndex.TwentyTwoKiloCycles);
                         thisGraphData.X4 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.FortyFourKiloCycles, ThirdOctaveSpectralIndex.FortyFourKiloCycles);
                         // The fifth series uses different bands: EightyEightKiloCycles for full
