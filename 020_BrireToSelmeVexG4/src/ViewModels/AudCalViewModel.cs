@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Versioning;
+using CefSharp;
 using CefSharp.Wpf;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -125,7 +126,7 @@ public class AudCalViewModel : BaseViewModel
     /// Initializes a new instance of the <see cref="AudCalViewModel"/> class
     /// </summary>
     public AudCalViewModel() :
-        this(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_audCalDataViewer, ConnectionType.File, DefaultAudCalUri, 0)
+        this(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_audCalDataViewer, ConnectionType.Offline, DefaultAudCalUri, 0)
     {
     }
 
@@ -142,7 +143,7 @@ public class AudCalViewModel : BaseViewModel
     {
         // A null connString concatenates as empty, so the address is then just BaseUrl.
         this.BrowserAddress = BaseUrl + connString;
-        this.TabType = TabType.AudCal;
+        this.TabType = Core.TabType.AudCal;
 
         // The messenger keeps only a weak reference, so this registration alone does not keep the
         // view model alive.
