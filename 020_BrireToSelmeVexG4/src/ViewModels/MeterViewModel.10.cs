@@ -39,8 +39,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             IList<Calibration> calibrations = new List<Calibration>();
             PreampType maxPreampType = PreampType.Unknown;
             var meterType = meter.MeterType;
-            maxPreampType = (meterType == MeterType.L70E || meterType == MeterType.L70M)
-                ? PreampType.L70E
+            maxPreampType = (meterType == MeterType.M831C || meterType == MeterType.M831)
+                ? PreampType._831C_INTERNAL
                 : PreampType.Unknown;
 
             try
@@ -81,7 +81,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // Only L70E and L70M meters are asked for calibration-check histories. A failed
                 // check read replaces the earlier success code, and that code is what this method
                 // returns.
-                if (meter.MeterType == MeterType.L70E || meter.MeterType == MeterType.L70M)
+                if (meter.MeterType == MeterType.M831C || meter.MeterType == MeterType.M831)
                 {
                     var (checkError, calCheckHistory) = await meter.ReadCalCheckHistories();
                     error = checkError;

@@ -117,7 +117,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             MeterTabVM.LoginFirst=loginFirst;
             // Login is never required over an Aerial connection, even if the meter asks for
             // authentication.
-            IsLoginReq = mvm.IsAuthRequired && mvm.Model.Connection.ConnectionType != ConnectionType.Aerial;
+            IsLoginReq = mvm.IsAuthRequired && mvm.Model.Connection.ConnectionType != ConnectionType.BLE;
             ShowDebug = mvm.ShowDebug;
             ClassAndKey = mvm.ClassAndKey;
 
@@ -279,7 +279,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         // If the meter's interface is open, the user chooses whether to go on.
                         // Answering No ends the connect. Answering Yes records InterfaceOpen on
                         // the model.
-                        if ((flc & (UInt32)SlmUiFlags.DirInt) > 0)
+                        if ((flc & (UInt32)StatusFlags.UiSettingSemaphore) > 0)
                         {
                             string msg = string.Format(Resources.GIDS_LXTUIOPEN, Model.ModelName);
                             MessageBoxResult result = MsgBox.Show(msg, Resources.GIDS_WARNING, MessageBoxButton.YesNo,
@@ -304,7 +304,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     }
                     CalSettings.EnableEditCalSettingsButton = true;
                     bool success = false;
-                    if (ConnectionType.NetworkHttps == Model.Connection.ConnectionType &&
+                    if (ConnectionType.UI == Model.Connection.ConnectionType &&
                         !string.IsNullOrWhiteSpace(Password))
                     {
                         JObject joSecure = null;
@@ -393,7 +393,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         GetSecureSession();
                     }
 
-                    else if (status != null && ConnectionType.NetworkHttps == Model.Connection.ConnectionType && string.IsNullOrWhiteSpace(Password))
+                    else if (status != null && ConnectionType.UI == Model.Connection.ConnectionType && string.IsNullOrWhiteSpace(Password))
                     {  
                         // A missing "passReq" value casts to null and counts as not required. Only
                         // an explicit true records the password-required text.
@@ -526,7 +526,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 BaseUrl = conn.BaseUrl;
                 UpdateBrowserAddress(vmScreengrabberWebView);
                 var u = Regex.Replace(HtmlBrowserAddress, @"https?://[^/]+", $"{Protocol}://{IpAddress}{(Port != SlmConstants.DefaultNonSecurePort ? ":" + Port : "")}");
-                if (conn.ConnectionType == ConnectionType.Aerial)
+                if (conn.ConnectionType == ConnectionType.BLE)
                 {
                     // Aerial connections always use plain http. Note that this replaces every
                     // occurrence of "https" in the address, not only the scheme.
@@ -667,7 +667,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (id != null)
                     {
                         SockId = id.Value;
-                        WebClient.Send($"{{\"command\": \"statuson\", \"rate\":{(ConnectionType == ConnectionType.NetworkHttps ? 2000 : 1000)}}}");
+                        WebClient.Send($"{{\"command\": \"statuson\", \"rate\":{(ConnectionType == ConnectionType.UI ? 2000 : 1000)}}}");
                     }
                     else if (ActiveTab && status != null)
                     {

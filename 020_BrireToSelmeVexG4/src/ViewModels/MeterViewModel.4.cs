@@ -38,181 +38,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     public partial class MeterViewModel : BaseViewModel,IAsyncInitialization, IHtmlViewLayout
     {
 
-        public async Task ClickedFormat(FormatRestoreSet formatRestoreSet)
-        {
-            string msg = string.Empty;
-            string nl = Environment.NewLine;
-            string model = Model.ModelName ?? string.Empty;
-
-            // A leading "M" is dropped from the model name before it is shown in messages, e.g.
-            // "M831C" is displayed as "831C".
-            if(model.StartsWith("M"))
-            {
-                model = model.Substring(1);
-            }
-
-            // Formatting is refused while a measurement is running or paused; the user must stop
-            // first.
-            if (meterOperationState == StateButtons.Run || StateButtons.Pause == meterOperationState)
-            {
-                msg = string.Format(Resources.GIDS_MUSTSTOPLXT,model,model);
-                MsgBox.Show(msg, Resources.GIDS_MUSTSTOP, MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-
-            // Only non-HVM200 meters doing a plain format skip the reboot, which decides both the
-            // reconnect notice and whether the tab is closed afterwards.
-            bool willReboot = true;
-            if (_isHVM200)
-            {
-                switch (formatRestoreSet)
-                {
-                    case FormatRestoreSet.FormatOnly:
-                        msg = string.Format(Resources.GIDS_FormatWARNING, model);
-                        break;
-                    case FormatRestoreSet.FormatAndRestore:
-                        msg = string.Format(Resources.GIDS_FORMAT_RESTORE_WITH_WIFI, model);
-                        break;
-                    case FormatRestoreSet.FormatExternal:
-                    default:
-                        msg = string.Format(Resources.GIDS_FORMAT_NOT_WIFI_WARN, model);
-                        break;
-                }
-
-            }
-            else if (formatRestoreSet == FormatRestoreSet.FormatAndRestore)
-            {
-                msg = string.Format(Resources.GIDS_FormatRestoreWARNING,model);
-            }
-            else
-            {
-                msg = string.Format(Resources.GIDS_FormatWARNING_Detailed, model);
-                willReboot = false;
-            }
-
-            msg = $"{msg}{nl}{nl}{Resources.GIDS_CONTINUE_Q}{nl}";
-
-            if (willReboot)
-            {
-                msg = msg + nl + Resources.GIDS_waitUntilMeterReconnected + nl;
-            }
-
-            // The default button is No, so pressing Enter by accident does not erase the meter.
-            MessageBoxResult res = MsgBox.Show(msg, "", MessageBoxButton.YesNo, MessageBoxImage.Question,MessageBoxResult.No);
-            if (MessageBoxResult.Yes == res)
-            {
-                BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult;
-                // call meter tab command here
-                if (MeterTabVM is SlmMeterViewModelBase mvmb && mvmb.Model.MeterType.IsFullSlm())
-                {
-                    cmdResult = await mvmb.MeterResetCommand();
-                    if (!(cmdResult?.Success == true))
-                    {
-                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
-                        return;
-                    }
-                    // The close flag is set only after the reset succeeds, so a failed reset
-                    // leaves the tab usable. It is set before the format or restore command
-                    // because the meter may reboot and drop the connection before that command
-                    // returns.
-                    if (willReboot) IsClosing = true;
-                    // Only FormatAndRestore and FormatOnly send a second command here; for other
-                    // choices cmdResult still holds the reset result, so the reset success is what
-                    // gets reported.
-                    switch (formatRestoreSet)
-                    {
-                        case FormatRestoreSet.FormatAndRestore:
-                            cmdResult = await mvmb.MeterRestoreCommand();
-                            break;
-                        case FormatRestoreSet.FormatOnly:
-                            cmdResult = await mvmb.MeterFormatCommand();
-                            break;
-                    }
-
-                }
-                else
-                {
-                    var cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_RESET}";
-                    // Unlike the full SLM path, cmdResult is dereferenced without a null check
-                    // here.
-                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
-                    if(!cmdResult.Success)
-                    {
-                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
-                        return;
-                    }
-
-                    // Same ordering as the full SLM path: the tab is only marked as closing once
-                    // the reset has been accepted and before the command that may reboot the
-                    // meter.
-                    if (willReboot) IsClosing = true;
-                    if (IsHVM200)
-                    {
-                        switch (formatRestoreSet)
-                        {
-                            case FormatRestoreSet.FormatAndRestore:
-                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT_RESTORE}";
-                                break;
-                            case FormatRestoreSet.FormatOnly:
-                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
-                                break;
-                            case FormatRestoreSet.FormatExternal:
-                                cmd = "/sdk?func=sendCommand&id=0x40021";
-                                break;
-                        }
-                    }
-                    else if (Is831C)
-                    {
-                        switch (formatRestoreSet)
-                        {
-                            case FormatRestoreSet.FormatAndRestore:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.FormatRestore}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                            case FormatRestoreSet.RestoreOnly:
-                                cmd = $"/sdk?func={(int)Messages.RESTORE_INTERNAL}&p1={(byte)RestoreInternalType.EXTERNAL}&p2={(byte)RestoreInternalOption.SAVE_CALIBRATION_VALUES}";
-                                break;
-                            case FormatRestoreSet.FormatOnly:
-                            // The default label shares this branch with FormatOnly, so any
-                            // unlisted choice, including RestoreOnly's neighbours, falls back to a
-                            // plain format.
-                            default:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                            case FormatRestoreSet.FormatExternal:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET_NOWIFI}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                        }
-                    }
-                    else
-                    {
-                        cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
-                    }
-
-                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
-                }
-
-                var result = cmdResult.Success;
-
-                // An IoError result is treated as the command having been sent, since the meter
-                // can drop the link while formatting; it is reported as information, not failure,
-                // and is checked before the plain success flag.
-                if((string)cmdResult.Json?[(object)"ResultName"] == "IoError")
-                {
-                    MsgBox.Show(formatRestoreSet == FormatRestoreSet.FormatAndRestore ? Resources.GIDS_FORMAT_RESTORE_SENT_TO_METER : Resources.GIDS_FORMAT_SENT_TO_METER, Resources.GIDS_SENT_COMMAND, MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-                else if (!result)
-                {
-                    MsgBox.Show(formatRestoreSet == FormatRestoreSet.FormatAndRestore ? Resources.GIDS_FORMAT_RESTORE_UNSUCCESSFUL : Resources.GIDS_FORMAT_UNSUCCESSFUL);
-                }
-
-                // Closing the tab depends only on willReboot, not on the command result, so the
-                // tab closes even after a reported failure.
-                if(willReboot)//close this tab
-                {
-                    WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Header));
-                }
-        }
-        }
 
         public async Task ClickedRestoreHVM100(string code, string serial, Action<bool> callback)
         {
@@ -324,107 +149,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return res.Success;
         }
 
-        public async Task MeterLeftButtonCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.LEFT}";
-            await Model.SendCommandAsync(cmd, "Success");
-            // Each key press waits cmdDelay after sending so consecutive presses reach the meter
-            // in order.
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterUpButtonCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.UP}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterRightButtonCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RIGHT}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterDownButtonCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.DOWN}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterEnterCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.ENTER}";
-            BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult =
-                await Model.SendCommandAsync(cmd, "Success");
-            var result = cmdResult.Success;
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterToolsCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.TOOLS}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterResetButtonCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RESETBUTTON}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterLeftSoftkeyCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYLEFT}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterMiddleSoftkeyCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYMIDDLE}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        public async Task MeterRightSoftkeyCommand()
-        {
-            string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYRIGHT}";
-            await Model.SendCommandAsync(cmd, "Success");
-            await Task.Delay(cmdDelay);
-        }
-
-        /// <summary>
-        /// NoEnter Command sends a right key press followed by an enter after 100 ms
-        /// </summary>
-        public async Task<bool> MeterNoEnterCommand()
-        {
-            //send right key then enter key
-            string cmd = $@"/sdk?func=sendKeyCommand&id={(int)KbCommands.RIGHT}";
-            BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult =
-                await Model.SendCommandAsync(cmd, "Success");
-            // Enter is sent only when the right key was accepted; the 100 ms gap lets the meter
-            // act on the first key.
-            if (cmdResult.Success)
-            {
-                await Task.Delay(100);
-                cmd = $@"/sdk?func=sendKeyCommand&id={(int)KbCommands.ENTER}";
-                cmdResult = await Model.SendCommandAsync(cmd, "Success");
-            }
-            // The error text comes from whichever command ran last, the right key or the enter
-            // key.
-            if (!cmdResult.Success)
-            {
-                sLastCommandError = cmdResult.ErrorMsg;
-            }
-
-            return cmdResult.Success;
-        }
-
         public InstrumentMode GetInstrumentMode()
         {
             return MeterInstrumentMode;
@@ -534,12 +258,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public Task<JObject> UpdateUserInfo(JObject info)
         {
             UpdateUserInfoHere(info);
-            return MeterTabVM?.UpdateUserInfo(info);
+            return (MeterTabVM as M831CMeterViewModel)?.UpdateUserInfo(info);
         }
 
-        public Task<JObject> GetJson(string value)
+        public async Task<JObject> GetJson(string value)
         {
-            return MeterTabVM?.GetJson(value);
+            using var resp = await MeterTabVM.Model.Connection.GetJsonAsync(value).ConfigureAwait(false);
+            return resp?.Json as JObject;
         }
 
 
@@ -579,7 +304,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public Task<JObject> LoginAll(JObject info)
         {
-            return MeterTabVM?.LoginAll(info);
+            return MeterTabVM?.Container?.LoginAll(info, MeterTabVM.Model.MeterType);
         }
 
         public Task<JObject> HideMulti()
@@ -606,7 +331,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public Task<JObject> CloseTabQuietlyIfAuthRequired()
         {
             UserInfo = null;
-            return MeterTabVM?.CloseTabQuietlyIfAuthRequired();
+            // Closing follows the tab's own closing message; a meter that needs no login keeps its tab.
+            if (MeterTabVM?.IsAuthRequired == true)
+            {
+                WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Header));
+            }
+            return Task.FromResult(new JObject());
         }
 
 
@@ -649,7 +379,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public Task<JObject> ShowHelpManager()
         {
-            return MeterTabVM?.ShowHelpManager();
+            WeakReferenceMessenger.Default.Send(new MessagePayload(Messages.ShowHelpManager));
+            return Task.FromResult(new JObject());
         }
         #endregion
 

@@ -274,7 +274,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         // connection is not LxCisco.
                         if (Model.Is831 || Model.IsLxT || Model.IsLxTse)
                         {
-                            if (ConnectionType != ConnectionType.LxCisco && item.ItemID == SlmStatusItem.ID.INT_ET_FW_VER)
+                            if (ConnectionType != ConnectionType.IntEt && item.ItemID == SlmStatusItem.ID.INT_ET_FW_VER)
                             {
                                 continue;
                             }
@@ -660,7 +660,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 uint fileSize = 0;
                 ulong fileTime = 0;
                 // Files are treated as local unless the entry carries a location field.
-                PathType location = PathType.PT_Data_Folder_Local; // Until server tells us other wise we will assume it is local.
+                PathType location = PathType.Internal; // Until server tells us other wise we will assume it is local.
 
                 // Only the last dot-separated part is treated as the extension when there are
                 // three parts. For example, "a.b.s" gives the name "a.b" and the mode "s". With

@@ -717,16 +717,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
 
         private RelayCommand<string>? _uploadCertifcateCommand;
-        public ICommand UploadCertificateCommand
-        {
-            get
-            {
-                // The command parameter is passed to UploadCertificate as a string.
-                _uploadCertifcateCommand ??= new RelayCommand<string>(this.UploadCertificate, CanManageCertificates);
-                return _uploadCertifcateCommand;
-            }
-        }
-
         public void ShowLoginOnly()
         {
             CSharpVisible = false;
@@ -816,7 +806,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             #endregion
 
-            MeterInstrumentMode = InstrumentMode.LoginOnly;
+            MeterInstrumentMode = InstrumentMode.Unknown;
             SerialNumber = string.Empty;
             ModelNumber = string.Empty;
             DownloadCancelled = false;

@@ -32,7 +32,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             last831ConnType = ConnectionType.USB;
             lastHvm200ConnType = ConnectionType.USB;
-            DeviceType = DeviceType.WandHand;
+            DeviceType = DeviceType.Hvm;
         }
 
         #endregion
@@ -40,24 +40,24 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         #region Internal Methods
         /// <summary>
         /// Only the device category is set from the model; newMeterDlg is not read. Every model
-        /// except HvmForNextGenHl and UVStick ends up as Destructive.
+        /// except the HVM200 and HVM100 ends up as an SLM.
         /// </summary>
         public void ConfigureConnByMeterType(OpenNewMeterDialog newMeterDlg, MeterType meterType)
         {
             switch (meterType)
             {
-                case MeterType.MG220:
-                case MeterType.ERU:
-                    DeviceType = DeviceType.Destructive;
+                case MeterType.LxT:
+                case MeterType.LxTse:
+                    DeviceType = DeviceType.Slm;
                     return;
 
-                case MeterType.HvmForNextGenHl:
-                case MeterType.UVStick:
-                    DeviceType = DeviceType.WandHand;
+                case MeterType.HVM200:
+                case MeterType.HVM100:
+                    DeviceType = DeviceType.Hvm;
                     return;
 
                 default:
-                    DeviceType = DeviceType.Destructive;
+                    DeviceType = DeviceType.Slm;
                     return;
             }
         }
