@@ -8,4 +8,6 @@ namespace BrireTo.SelmeVex.G4.Models;
 /// </summary>
 public class BaseFileModel : ObservableObject
 {
+    /// <summary>Set while the model is being shut down; a tab that finishes loading then closes itself.</summary>
+    public bool CloseDown { get; set; }
 }

@@ -155,7 +155,7 @@ public class TranslatorModel : BaseFileModel
                         // whatever was passed in.
                         if (buff[1] == 0x4C && buff[0] == 0x44)
                         {
-                            fileType = ExportFileType.BINARY_WITH_CAL_WARN_TYPE;
+                            fileType = ExportFileType.ldbin;
                         }
                     }
                 }
@@ -164,14 +164,14 @@ public class TranslatorModel : BaseFileModel
             // overrule legacyFilePrim with LD7
             if (string.Compare(Path.GetExtension(filename), ".LD7", true) == 0)
             {
-                fileType = ExportFileType.SPARTAN_CONCATENATED_FILE_TYPE;
+                fileType = ExportFileType.ld7;
             }
 
             switch (fileType)
             {
-                case ExportFileType.BINARY_WITH_CAL_WARN_TYPE:
+                case ExportFileType.ldbin:
                 {
-                    outTup = tm.TranslateBinaryData(TranslateType.Slm, filename, false, false, false, showSpreadsheet);
+                    outTup = tm.TranslateBinaryData(TranslateType.LDBin, filename, false, false, false, showSpreadsheet);
                     reply = outTup.Item1;
                     records = outTup.Item2;
 
@@ -187,18 +187,18 @@ public class TranslatorModel : BaseFileModel
                     {
                         switch (reply.Response)
                         {
-                            case ServiceResponse.SUCCESS:
+                            case ServiceResponse.Success:
                                 break;
 
-                            case ServiceResponse.SLM_TRUNCATED:
+                            case ServiceResponse.SuccessWithTruncation:
                                 MessageDialogViewModel.Show(Resources.GIDS_ldbinFileWasTruncated, Resources.GIDS_WARNING, LDMessageBoxButton.OK, LDMessageBoxImage.Warning);
                                 break;
 
-                            case ServiceResponse.SLM_LD812V11_PARSE_ERR:
+                            case ServiceResponse.SuccessWithParseError:
                                 MessageDialogViewModel.Show(Resources.GIDS_ldbinFileHadParseError, Resources.GIDS_WARNING, LDMessageBoxButton.OK, LDMessageBoxImage.Warning);
                                 break;
 
-                            case ServiceResponse.OTHER:
+                            case ServiceResponse.MultiRecord:
                                 MessageDialogViewModel.Show("This ldbin file contained multiple data records.\nEach data record has been extracted into a seperate file and translated.\nRefer to the messages below for the status of each data record.\n\n" +
                                     reply.Message, Resources.GIDS_INFO, LDMessageBoxButton.OK, LDMessageBoxImage.Information);
                                 break;
@@ -232,9 +232,9 @@ public class TranslatorModel : BaseFileModel
                 }
                 break;
 
-                case ExportFileType.BINARY_NO_WARN_TYPE:
+                case ExportFileType.slmdl:
                 {
-                    outTup = tm.TranslateBinaryData(TranslateType.Unit, filename);
+                    outTup = tm.TranslateBinaryData(TranslateType.Slmdl, filename);
                     reply = outTup.Item1;
                     records = outTup.Item2;
                     foreach (ILDRecord rec in records)
@@ -256,17 +256,17 @@ public class TranslatorModel : BaseFileModel
                 }
                 break;
 
-                case ExportFileType.HVM_FILE_TYPE:
+                case ExportFileType.hvm1:
                 {
-                    outTup = tm.TranslateBinaryData(TranslateType.HvmSingle, filename);
+                    outTup = tm.TranslateBinaryData(TranslateType.Hvm100, filename);
                     reply = outTup.Item1;
                     records = outTup.Item2;
                 }
                 break;
 
-                case ExportFileType.HVM_CONCATENATED_FILE_TYPE:
+                case ExportFileType.hvm2:
                 {
-                    outTup = tm.TranslateBinaryData(TranslateType.Hvm,
+                    outTup = tm.TranslateBinaryData(TranslateType.Hvm200,
                                     filename, false, automerge, false, false);
                     reply = outTup.Item1;
                     records = outTup.Item2;
@@ -278,7 +278,7 @@ public class TranslatorModel : BaseFileModel
                 }
                 break;
 
-                case ExportFileType.SPARTAN_CONCATENATED_FILE_TYPE:
+                case ExportFileType.ld7:
                 {
                     outTup = tm.TranslateBinaryData(TranslateType.Spartan, filename,
                                     false, false, false, false);
@@ -305,7 +305,7 @@ public class TranslatorModel : BaseFileModel
                         if (sRec is not null)
                         {
                             bool concatFile = sRec.Options.Count > 0 &&
-                                ((SpartanOption)sRec.Options[0]).HasFlag(SpartanOption.SEAL_MONITORING);
+                                ((SpartanOption)sRec.Options[0]).HasFlag(SpartanOption.Approval);
                             if (concatFile)
                             {
                                 PTBInfo_t ptbInfo = sRec.PTBInfo;
@@ -317,10 +317,10 @@ public class TranslatorModel : BaseFileModel
                                 if (ptbInfo.sealState.SealState != AgencySealState.Broken &&
                                     sRec.PTBInfo.sealStateFlags == AgencySealFlags.AGENCY_OFF)
                                 {
-                                    sRec.ParseErrors |= ParseError.SEAL_PARSE_MISSING;
-                                    if (reply.Response == ServiceResponse.SUCCESS)
+                                    sRec.ParseErrors |= ParseError.AgencyApproval;
+                                    if (reply.Response == ServiceResponse.Success)
                                     {
-                                        reply.Response = ServiceResponse.SPARTAN_LD823_PARSE_ERR;
+                                        reply.Response = ServiceResponse.SuccessWithParseError;
                                         // The message is only rewritten when the reply was
                                         // SUCCESS, so "Success" becomes "Success with Parse
                                         // Error(s)" followed by the flag names of all parse
@@ -335,11 +335,11 @@ public class TranslatorModel : BaseFileModel
                             string warnMsg = reply.Response.GetLocalizedDisplayString();
                             string issMsg = "";
 
-                            if (reply.Response == ServiceResponse.SUCCESS)
+                            if (reply.Response == ServiceResponse.Success)
                             {
                                 warnMsg = "";
                             }
-                            else if (reply.Response == ServiceResponse.FAIL_UNKNOWN)
+                            else if (reply.Response == ServiceResponse.TranslationFail)
                             {
                                 warnMsg = Resources.GIDS_failUnknownException;
                                 string msg = $"File processing error occurred in {filename}" + Environment.NewLine +
@@ -347,7 +347,7 @@ public class TranslatorModel : BaseFileModel
 
                                 _logGeneral.Write(LogLevel.Error, msg);
                             }
-                            else if (reply.Response == ServiceResponse.SPARTAN_LD823_PARSE_ERR)
+                            else if (reply.Response == ServiceResponse.SuccessWithParseError)
                             {
                                 if (concatFile)
                                 {
@@ -357,7 +357,7 @@ public class TranslatorModel : BaseFileModel
                                     // the loop, so "A, B, " becomes "A, B".
                                     foreach (ParseError parseErr in Enum.GetValues(typeof(ParseError)))
                                     {
-                                        if ((sRec.ParseErrors & parseErr) != ParseError.NO_ERROR)
+                                        if ((sRec.ParseErrors & parseErr) != ParseError.None)
                                         {
                                             // seal becomes true if any set parse error is also one
                                             // of the agency's seal-breaking errors; that adds the
@@ -374,7 +374,7 @@ public class TranslatorModel : BaseFileModel
                                         // repeated.
                                         if (!warnMsg.Contains(Resources.GIDS_agencyApproval))
                                         {
-                                            warnMsg += ParseError.SEAL_PARSE_MISSING.GetLocalizedDisplayString();
+                                            warnMsg += ParseError.AgencyApproval.GetLocalizedDisplayString();
                                         }
                                         warnMsg = warnMsg.TrimEnd(' ', ',');
                                         issMsg = warnMsg + Environment.NewLine + Resources.GIDS_parseErrorsBreakSeal;
@@ -390,7 +390,7 @@ public class TranslatorModel : BaseFileModel
                                 {
                                     foreach (ParseError parseErr in Enum.GetValues(typeof(ParseError)))
                                     {
-                                        if ((sRec.ParseErrors & parseErr) != ParseError.NO_ERROR)
+                                        if ((sRec.ParseErrors & parseErr) != ParseError.None)
                                         {
                                             warnMsg += LocalizeParseError(sRec.ParseErrors, parseErr);
                                         }
@@ -408,9 +408,9 @@ public class TranslatorModel : BaseFileModel
                             // Some PTB warnings are so severe, the tab color will be red indicating serious issues
                             if (sRec.HasSeriousIssues())
                             {
-                                if (reply.Response == ServiceResponse.SUCCESS ||
-                                    reply.Response == ServiceResponse.SPARTAN_LD823_PARSE_ERR ||
-                                    reply.Response == ServiceResponse.SLM_TRUNCATED)
+                                if (reply.Response == ServiceResponse.Success ||
+                                    reply.Response == ServiceResponse.SuccessWithParseError ||
+                                    reply.Response == ServiceResponse.SuccessWithTruncation)
                                 {
                                     // tell the user about the issues via popup
                                     MessageDialogViewModel.Show(Resources.GIDS_issuesInFile, Resources.GIDS_WARNING, LDMessageBoxButton.OK, LDMessageBoxImage.Warning);
@@ -491,8 +491,8 @@ public class TranslatorModel : BaseFileModel
                     }
                     msg += Environment.NewLine;
                 }
-                else if (ExportFileType.HVM_CONCATENATED_FILE_TYPE == fileType ||
-                    ExportFileType.HVM_FILE_TYPE == fileType)
+                else if (ExportFileType.hvm2 == fileType ||
+                    ExportFileType.hvm1 == fileType)
                 {
                     msg = Resources.GIDS_HVM_ERROR_TRANSLATING_FILE;
                     msg += Environment.NewLine + Environment.NewLine;
@@ -644,8 +644,8 @@ public class TranslatorModel : BaseFileModel
 
         switch (fileType)
         {
-            case ExportFileType.BINARY_WITH_CAL_WARN_TYPE:
-            case ExportFileType.BINARY_NO_WARN_TYPE:
+            case ExportFileType.ldbin:
+            case ExportFileType.slmdl:
             {
                 CreateTempXlsxFromSlmRecords(binaryFilename, exportManager, dataRecords,
                     ref xlsxFiles, display, export, destPathAndFile, cmdLineMode);
@@ -653,8 +653,8 @@ public class TranslatorModel : BaseFileModel
                 break;
             }
 
-            case ExportFileType.HVM_FILE_TYPE:
-            case ExportFileType.HVM_CONCATENATED_FILE_TYPE:
+            case ExportFileType.hvm1:
+            case ExportFileType.hvm2:
             {
                 try
                 {
@@ -669,7 +669,7 @@ public class TranslatorModel : BaseFileModel
                 break;
             }
 
-            case ExportFileType.SPARTAN_CONCATENATED_FILE_TYPE:
+            case ExportFileType.ld7:
             {
                 // Stays false when the Spartan file decoded no records.
                 success = false;    // until proven otherwise
@@ -750,7 +750,7 @@ public class TranslatorModel : BaseFileModel
                                     string dataFileName = hvmRec.FileName;
 
                                     _xlsxFileViewModel = new XlsxFileViewModel(dataFileName, hvmRec,
-                                        xlsxFile, Model: this);
+                                        xlsxFile, 0, this);
 
                                     _xlsxFileViewModel.ToolTipText = hvmRec.FilePath;
                                     AddToOpenItems(_xlsxFileViewModel);
@@ -927,7 +927,7 @@ public class TranslatorModel : BaseFileModel
                             string dataFileName = record.DataFileName;
 
                             _xlsxFileViewModel = new XlsxFileViewModel(dataFileName, record,
-                                aSpreadsheet, Model: this);
+                                aSpreadsheet, 0, this);
 
                             _xlsxFileViewModel.ToolTipText = _xlsxFileViewModel?.DrasaVex?.SpartanRec?.FilePath ?? "";
                             AddToOpenItems(_xlsxFileViewModel);
@@ -1105,7 +1105,7 @@ public class TranslatorModel : BaseFileModel
                                         // FFT workbooks are re-saved through the spreadsheet
                                         // library. A plain move is only the fallback when that
                                         // fails, and any leftover temporary file is removed.
-                                        if (!Tools.OpenAndSaveAs(spread, fileName))
+                                        if (!DrasaVex.Tools.OpenAndSaveAs(spread, fileName))
                                         {
                                             File.Move(spread, fileName);
                                         }
@@ -1134,7 +1134,6 @@ public class TranslatorModel : BaseFileModel
                             switch (slmRec.Mode)
                             {
                                 case InstrumentMode.Slm:
-                                case InstrumentMode.SLM_SLOW:
                                 {
                                     try
                                     {
@@ -1164,7 +1163,7 @@ public class TranslatorModel : BaseFileModel
                                         {
                                             // When the sheet is not displayed, the exported file
                                             // is opened once so its columns can be hidden.
-                                            Tools.OpenAndHideColumns(aSpreadsheet);
+                                            DrasaVex.Tools.OpenAndHideColumns(aSpreadsheet);
                                         }
                                     }
                                     catch (Exception e)

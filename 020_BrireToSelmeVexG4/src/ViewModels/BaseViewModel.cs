@@ -15,7 +15,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// The audio export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are still
     /// to be written.
     /// </remarks>
-    public class BaseViewModel : ObservableObject, IDisposable
+    public class BaseViewModel : ObservableObject, ILegacyCompliant
     {
         private string _header = string.Empty;
         private string _headerSuffix = string.Empty;
@@ -53,6 +53,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public ConnectionType ConnectionType { get; set; }
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
+        /// <summary>The address the tab's pages are loaded from (the meter's, or the local server's).</summary>
+        public string BaseUrl { get; set; } = string.Empty;
         public TabType TabType { get; set; }
         /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
         public bool IsNewTab { get; set; }

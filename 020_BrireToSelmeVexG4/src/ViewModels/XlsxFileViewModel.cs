@@ -8,6 +8,7 @@ using BrireTo.SelmeVex.G4.Interface;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.GalviLia;
+using BrireTo.SelmeVex.GalviLia.Models;
 using BrireTo.SelmeVex.DrasaVex;
 using BrireTo.SelmeVex.DrasaVex.Views;
 using BrireTo.Modules.LDAudioPlayer;
@@ -65,8 +66,22 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         };
         private INotes _notesUtility;
         private TimeHistoryHelper _thHelper;
+        private BaseFileModel _baseModel;
+        private bool _isLoadingSpreadsheet;
+        private bool _isSpreadsheetBuilding = true;
+        private string _spreadsheetLoadingDialogMessage = string.Empty;
+        private string _spreadsheetLoadingDialogSubMessage = string.Empty;
         public GalviLiaControl TimeHistoryChart { get; set; }
         public long FileSize { get; set; }
+        /// <summary>The record the tab shows (SLM, HVM or Spartan).</summary>
+        public ILDRecord? FileRecord => (ILDRecord?)SlmRec ?? (ILDRecord?)HvmRec ?? SpartanRec;
+        /// <summary>The file model the tab was opened with.</summary>
+        public BaseFileModel BaseModel => _baseModel;
+        /// <summary>While set, the view shows the loading spinner over the sheet.</summary>
+        public bool IsLoadingSpreadsheet { get => _isLoadingSpreadsheet; set => SetProperty(ref _isLoadingSpreadsheet, value); }
+        public bool IsSpreadsheetBuilding { get => _isSpreadsheetBuilding; set => SetProperty(ref _isSpreadsheetBuilding, value); }
+        public string SpreadsheetLoadingDialogMessage { get => _spreadsheetLoadingDialogMessage; set => SetProperty(ref _spreadsheetLoadingDialogMessage, value); }
+        public string SpreadsheetLoadingDialogSubMessage { get => _spreadsheetLoadingDialogSubMessage; set => SetProperty(ref _spreadsheetLoadingDialogSubMessage, value); }
         public IList<stTHItemInfo_t> TimeHistOptionArray { get; set; }
         public enum ReturnState
         {
@@ -149,12 +164,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
         #endregion
         public XlsxFileViewModel(string header, string filename, long filesize, BaseFileModel baseFileModel) 
-            : base(header, ConnectionType.LAN, $"-p {MainWindow.SetupManager.Port}")
+            : base(header, ConnectionType.TCPIP, $"-p {MainWindow.SetupManager.Port}")
         {
             Init(header, filename, filesize, baseFileModel);
         }
         public XlsxFileViewModel(string header, SlmRecord slmRec, string filename, long filesize, BaseFileModel baseFileModel) 
-            : base(header, ConnectionType.LAN, $"-p {MainWindow.SetupManager.Port}")
+            : base(header, ConnectionType.TCPIP, $"-p {MainWindow.SetupManager.Port}")
         {
             SlmRec = slmRec;
             Init(header, filename, filesize, baseFileModel);
@@ -169,14 +184,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             RefreshTabHeader();
         }
         public XlsxFileViewModel(string header, HvmRecord hvmRec, string filename, long filesize, BaseFileModel baseFileModel) 
-            : base(header, ConnectionType.LAN, $"-p {MainWindow.SetupManager.Port}")
+            : base(header, ConnectionType.TCPIP, $"-p {MainWindow.SetupManager.Port}")
         {
             HvmRec = hvmRec;
             Init(header, filename, filesize, baseFileModel);
             RefreshTabHeader();
         }
         public XlsxFileViewModel(string header, SpartanRecord spartanRec, string filename, long filesize, BaseFileModel baseFileModel) 
-            : base(header, ConnectionType.LAN, $"-p {MainWindow.SetupManager.Port}")
+            : base(header, ConnectionType.TCPIP, $"-p {MainWindow.SetupManager.Port}")
         {
             SpartanRec = spartanRec;
             Init(header, filename, filesize, baseFileModel);
@@ -199,7 +214,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 newHeaderSuffix = $"{newHeaderSuffix} [{Resources.GIDS_ReadOnly}]";
             }
-            var toolTipText = SlmRec?.MetaRec?.FilePath ?? HvmRec?.MetaRec?.FilePath ?? SpartanRec?.MetaRec?.FilePath;
+            var toolTipText = SlmRec?.MetaRec?.FileName ?? HvmRec?.MetaRec?.FileName ?? SpartanRec?.MetaRec?.FileName;
             ToolTipText = toolTipText;
             if (HvmRec != null) 
             {
@@ -226,7 +241,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
 
             IsLoadingSpreadsheet = true;
-            TabType = TabType.Spreadsheet;
+            TabType = Core.TabType.Xlsx;
 
             // While a file is being translated, the spinner stays open. Otherwise a file of 100000
             // bytes or less closes it straight away.
@@ -323,7 +338,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 // A missing standard level becomes 0.
                 var fStdLevel = spartanRec.CalCheckHistory.fStdLevel.Length > idx ? spartanRec.CalCheckHistory.fStdLevel[idx] : 0.0f;
-                history.Add(new Calibration(CalibrationType.Assess, preampName, spartanRec.Model, spartanRec.SerialNumber, calData, fStdLevel));
+                history.Add(new Calibration(CalibrationType.CalCheck, preampName, spartanRec.Model, spartanRec.SerialNumber, calData, fStdLevel));
             }
 
             if (history.Count > 0)
@@ -505,7 +520,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     if (x9 < 0)
                         x9 = 0;
-                    if (TimeHistOptionArray[x9].type == THOptionType.Oba)
+                    if (TimeHistOptionArray[x9].type == THOptionType.FullOctave)
                     {
                         charts.Add(new stTHItemInfo_t()
                         {
@@ -518,7 +533,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         octaveCnt++;
                         TimeHistOptionArray.RemoveAt(x9--);
                     }
-                    else if (TimeHistOptionArray[x9].type == THOptionType.Oba32)
+                    else if (TimeHistOptionArray[x9].type == THOptionType.ThirdOctave)
                     {
                         charts.Add(new stTHItemInfo_t()
                         {
@@ -531,9 +546,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         thirdOctaveCnt++;
                         TimeHistOptionArray.RemoveAt(x9--);
                     }
-                    else if (TimeHistOptionArray[x9].type != THOptionType.Real
+                    else if (TimeHistOptionArray[x9].type != THOptionType.Normal
                         && TimeHistOptionArray[x9].type != THOptionType.MaxVsMin
-                        && TimeHistOptionArray[x9].id != THOptionId.EqTm)
+                        && TimeHistOptionArray[x9].id != THOptionId.Dur_Frac)
                     {
                         otherCnt++;
                     }
@@ -548,7 +563,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 if (backWeighted >= tmsOptionCount)
                 { backWeighted = 0; }
 
-                var idxTms = TimeHistOptionArray.IndexOf(TimeHistOptionArray.FirstOrDefault(p => p.id == THOptionId.EqTm));
+                var idxTms = TimeHistOptionArray.IndexOf(TimeHistOptionArray.FirstOrDefault(p => p.id == THOptionId.Dur_Frac));
 
                 var sampleCount = octaveCnt + thirdOctaveCnt;
                 var nbrFullOctFreqs = _thHelper.FullFreqs.Length;
@@ -818,7 +833,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 {
                                     // MaxVsMin values are plotted raw, like Real. Every other type
                                     // is converted to the record's preferred units.
-                                    if ((TimeHistOptionArray[cx].type == THOptionType.MaxVsMin ? THOptionType.Real : TimeHistOptionArray[cx].type) == THOptionType.Real)
+                                    if ((TimeHistOptionArray[cx].type == THOptionType.MaxVsMin ? THOptionType.Normal : TimeHistOptionArray[cx].type) == THOptionType.Normal)
                                     {
                                         dataSeries[cx][cnt] = new double?[2]
                                         {
@@ -929,7 +944,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     for (int ix = 0; ix < editBandArray.Length; ix++)
                     {
                         var idx = editBandArray[ix].Id;
-                        slmRecord.MetaRec.EditBandBlock.EditBands[idx].PrevAction = EditBandAction.ACTION_HIDE;
+                        slmRecord.MetaRec.EditBandBlock.EditBands[idx].PrevAction = EditBandAction.Remove;
                         slmRecord.MetaRec.EditBandBlock.EditBands[idx].PrevBegin = -1;
                         slmRecord.MetaRec.EditBandBlock.EditBands[idx].PrevEnd = -1;
                         slmRecord.MetaRec.EditBandBlock.EditBands[idx].PrevOffset = 0;
@@ -979,28 +994,28 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var key = "";
             switch (id)
             {
-                case THOptionId.dBeqOctA:
+                case THOptionId.OBALeq11:
                     key = "ID_TH_OBALEQ11";
                     break;
-                case THOptionId.dBOctA:
+                case THOptionId.OBASPL11:
                     key = "ID_TH_OBASPL11";
                     break;
-                case THOptionId.dBmOctAMin:
+                case THOptionId.OBAMin11:
                     key = "ID_TH_OBAMIN11";
                     break;
-                case THOptionId.dBmOctAMax:
+                case THOptionId.OBAMax11:
                     key = "ID_TH_OBAMAX11";
                     break;
-                case THOptionId.dBeqOct3A:
+                case THOptionId.OBALeq13:
                     key = "ID_TH_OBALEQ13";
                     break;
-                case THOptionId.dBOct3A:
+                case THOptionId.OBASPL13:
                     key = "ID_TH_OBASPL13";
                     break;
-                case THOptionId.dBmOct3AMin:
+                case THOptionId.OBAMin13:
                     key = "ID_TH_OBAMIN13";
                     break;
-                case THOptionId.dBmOct3AMax:
+                case THOptionId.OBAMax13:
                     key = "ID_TH_OBAMAX13";
                     break;
             }
@@ -1094,7 +1109,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             for (var i = 0; i < runRecords.Count; i++)
             {
                 RunRecord run = runRecords[i];
-                if (run.Type == ActionCause.CeTmAudio)
+                if (run.Type == ActionCause.ActionAudio)
                 {
                     int id = run.AudioDataIndex;
                     // This is the default length in ms when the audio index is out of range or the
@@ -1165,7 +1180,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 if (clr != idxTms)
                 {
-                    var type = TimeHistOptionArray[clr].type == THOptionType.MaxVsMin ? THOptionType.Real : TimeHistOptionArray[clr].type;
+                    var type = TimeHistOptionArray[clr].type == THOptionType.MaxVsMin ? THOptionType.Normal : TimeHistOptionArray[clr].type;
                     var ser = new ChartSeries()
                     {
                         type = "line",
@@ -1231,7 +1246,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var ix = 0;
             try
             {
-                var idx = TimeHistOptionArray.IndexOf(TimeHistOptionArray.FirstOrDefault(p => p.id == THOptionId.EqTm));
+                var idx = TimeHistOptionArray.IndexOf(TimeHistOptionArray.FirstOrDefault(p => p.id == THOptionId.Dur_Frac));
                 foreach (KeyValuePair<int, EditBandInfo> value in SlmRecord.MetaRec.EditBandBlock.EditBands)
                 {
                     int id = value.Value.Id;
@@ -1323,6 +1338,34 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             Thread.Sleep(0);
 
             return result;
+        }
+        /// <summary>
+        /// Builds the HVM time-history chart into the view's container: one point per interval, its
+        /// eight values (RMS then peak, X, Y, Z, Sum) in the record's selected units.
+        /// </summary>
+        public void LoadHvmTimeHistoryChart(int numMetrics, System.Windows.Controls.Grid chartContainer)
+        {
+            if (HvmRec?.HVMSampleData == null)
+            {
+                return;
+            }
+            var chart = new GalviLiaControl(HvmRec)
+            {
+                SeriesNames = new List<string> { "RMS X", "RMS Y", "RMS Z", "RMS Sum", "Peak X", "Peak Y", "Peak Z", "Peak Sum" }.Take(numMetrics).ToList(),
+                TimeHistoryData = HvmRec.HVMSampleData.Select(s =>
+                {
+                    var values = new[] { s.RmsX, s.RmsY, s.RmsZ, s.RmsSum, s.PeakX, s.PeakY, s.PeakZ, s.PeakSum };
+                    var point = new TimeHistPointModel(numMetrics) { TimeStamp = s.TimeStamp };
+                    for (var i = 0; i < numMetrics && i < values.Length; i++)
+                    {
+                        point.Metrics[i] = values[i].FromSpecifiedUnits(HvmRec.SelectedUnits, HvmRec.dBReference, HvmRec.Integration);
+                    }
+                    return point;
+                }).ToList()
+            };
+            chart.BuigalviLia(chartContainer, FileName);
+            _galviLiaInstance = chart;
+            TimeHistoryChart = chart;
         }
         public void PrintHvmReport()
         {
@@ -1455,7 +1498,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 offset = metaRec.EditBandBlock.EditBands[bandId].Offset;
                 var action = metaRec.EditBandBlock.EditBands[bandId].Action;
-                var device = DeviceType.DATALOGGER;
+                var device = DeviceType.Slm;
                 if (record is SlmRecord)
                 {
                     SlmInitBeginEnd(drasaVexViewModel, bandId, metaRec, out begin, out end, out newBegin, out newEnd);
@@ -1473,26 +1516,26 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 if (newEnd != end || newBegin != begin || offset != prevOffset || action != prevAction)
                 {
-                    if (action == EditBandAction.ACTION_HIDE)
+                    if (action == EditBandAction.Remove)
                     {
-                        drasaVexViewModel.AdjustSection(bandId, begin, end, true, 0.0f, prevOffset, device, prevAction == EditBandAction.ACTION_COMPUTE, true, lastBand);
+                        drasaVexViewModel.AdjustSection(bandId, begin, end, true, 0.0f, prevOffset, device, prevAction == EditBandAction.Exclude, true, lastBand);
                     }
                     else if (0 >= begin && 0 >= end)
                     {
-                        drasaVexViewModel.AdjustSection(bandId, newBegin, newEnd, true, offset, 0.0f, device, action == EditBandAction.ACTION_COMPUTE, false, lastBand);
+                        drasaVexViewModel.AdjustSection(bandId, newBegin, newEnd, true, offset, 0.0f, device, action == EditBandAction.Exclude, false, lastBand);
                     }
                     //not overlapping
                     else if (newBegin > end || newEnd < begin)
                     {
-                        drasaVexViewModel.AdjustSection(bandId, begin, end, true, 0f, prevOffset, device, action == EditBandAction.ACTION_COMPUTE, true, lastBand);
-                        drasaVexViewModel.AdjustSection(bandId, newBegin, newEnd, true, offset, 0f, device, action == EditBandAction.ACTION_COMPUTE, false, lastBand);
+                        drasaVexViewModel.AdjustSection(bandId, begin, end, true, 0f, prevOffset, device, action == EditBandAction.Exclude, true, lastBand);
+                        drasaVexViewModel.AdjustSection(bandId, newBegin, newEnd, true, offset, 0f, device, action == EditBandAction.Exclude, false, lastBand);
                     }
                     else
                     {
                         //overlap before
                         if (newBegin < begin)
                         {
-                            drasaVexViewModel.AdjustSection(bandId, newBegin, begin - 1, true, offset, 0f, device, action == EditBandAction.ACTION_COMPUTE, false, lastBand);
+                            drasaVexViewModel.AdjustSection(bandId, newBegin, begin - 1, true, offset, 0f, device, action == EditBandAction.Exclude, false, lastBand);
                         }
                         else if (newBegin > begin)
                         {
@@ -1505,14 +1548,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         }
                         else if (newEnd > end)
                         {
-                            drasaVexViewModel.AdjustSection(bandId, end + 1, newEnd, true, offset, 0f, device, action == EditBandAction.ACTION_COMPUTE, false, lastBand);
+                            drasaVexViewModel.AdjustSection(bandId, end + 1, newEnd, true, offset, 0f, device, action == EditBandAction.Exclude, false, lastBand);
                         }
                         //definitely fully overlap
                         if (offset != prevOffset || action != prevAction)
                         {
                             int overlapBegin = Math.Max(newBegin, begin);
                             int overlapEnd = Math.Min(newEnd, end);
-                            drasaVexViewModel.AdjustSection(bandId, overlapBegin, overlapEnd, true, offset, prevOffset, device, action == EditBandAction.ACTION_COMPUTE, false, lastBand);
+                            drasaVexViewModel.AdjustSection(bandId, overlapBegin, overlapEnd, true, offset, prevOffset, device, action == EditBandAction.Exclude, false, lastBand);
                         }
                     }
                     // Changes made while loading from the file do not mark the record as modified.
@@ -1556,7 +1599,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
         private static void SpartanInitBeginEnd(int bandId, IMetaDataRecord metaRec, ISpartanRecord record, out int prevBegin, out int prevEnd, out int newBegin, out int newEnd, out DeviceType device) 
         {
-            device = DeviceType.SPARTAN;
+            device = DeviceType.Spartan;
             newBegin = record.FindIndexOfTimeHistEntry(metaRec.EditBandBlock.EditBands[bandId].BeginTime);
             newEnd = record.FindIndexOfTimeHistEntry(metaRec.EditBandBlock.EditBands[bandId].EndTime);
             var spartanCnt = record.TimeHistory.Count - 1;
@@ -1585,7 +1628,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
         private static void HvmInitBeginEnd(int bandId, IMetaDataRecord metaRec, out int prevBegin, out int prevEnd, ref int newBegin, ref int newEnd, out DeviceType device) 
         {
-            device = DeviceType.DEVSLM;
+            device = DeviceType.Slm;
             // HVM rows are offset by 2 in the spreadsheet. The Prev values are stored without this
             // offset, and the returned prevBegin and prevEnd are not shifted.
             newBegin += 2;

@@ -1,0 +1,154 @@
+using System.Runtime.Versioning;
+using System.Windows;
+using BrireTo.SelmeVex.DrasaVex.Views;
+using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.Windows;
+
+namespace BrireTo.SelmeVex.G4.ViewModels
+{
+    /// <summary>
+    /// Tab of an FFT-mode SLM data file: the spreadsheet the translator wrote, the record's FFT
+    /// spectra and, with tonality analysis on, the tones found in them (overall first, then one list
+    /// per FFT history entry).
+    /// </summary>
+    [SupportedOSPlatform("windows10.0.19041")]
+    public class FftFileViewModel : BaseViewModel
+    {
+        private readonly BaseFileModel _baseModel;
+        private IList<IList<ToneInfo>> _toneData;
+        private bool _showLogYAxis;
+        private Visibility _showTonalityVisibility = Visibility.Visible;
+        private bool _std1996RadioBtnSelected = true;
+        private bool _std20065RadioBtnSelected;
+        private bool _tonalityIsActive;
+        private string _tonalityStandardNotice = string.Empty;
+        private string _chartTonalityTitle = string.Empty;
+        private float _toneSeekDelta;
+        private int _regressionRange;
+        private string _frequencySpan = string.Empty;
+        private int _fftLines;
+        private string _fftWindow = string.Empty;
+        private string _frequencyWeighting = string.Empty;
+        private string _fftGraphXAxisLabel = string.Empty;
+
+        /// <summary>Raised when tonality analysis is switched on, so the view redraws the chart in tonality mode.</summary>
+        public event EventHandler<PlotTonalityGraphsEventArgs>? PlotTonalityGraphs;
+
+        public class PlotTonalityGraphsEventArgs : EventArgs
+        {
+            public PlotTonalityGraphsEventArgs(FftTonalityStandard standard) => Standard = standard;
+            public FftTonalityStandard Standard { get; }
+        }
+
+        public FftFileViewModel(string header, SlmRecord slmRec, string filename, IList<IList<ToneInfo>> waveForms, BaseFileModel Model)
+            : base(header, ConnectionType.Offline, string.Empty)
+        {
+            SlmRec = slmRec;
+            FileName = filename;
+            TmpFolderFileName = filename;
+            _toneData = waveForms ?? new List<IList<ToneInfo>>();
+            _baseModel = Model;
+            SelectedTonalityStandard = slmRec.FftTonality;
+            TabType = Core.TabType.Fft;
+        }
+
+        /// <summary>The file model the tab was opened with.</summary>
+        public BaseFileModel BaseModel => _baseModel;
+
+        /// <summary>The tones per spectrum (overall first), as the last analysis left them.</summary>
+        public IList<IList<ToneInfo>> ToneData => _toneData;
+
+        /// <summary>The FFT history entry the chart shows (0 = first history spectrum).</summary>
+        public int FftHistoryIndex { get; set; }
+        public float MinYValue { get; set; }
+        public float MaxYValue { get; set; }
+        /// <summary>Set while the chart is redrawn after a change of display units.</summary>
+        public bool ReprocessPlot { get; set; }
+        /// <summary>Converts a stored level to the display units the user picked.</summary>
+        public Func<float, float>? ConvertFunc { get; set; }
+        public string SelectedDisplayUnits { get; set; } = string.Empty;
+        public string FftXAxisUnits { get; set; } = "Hz";
+        public FftTonalityStandard SelectedTonalityStandard { get; set; }
+
+        public bool ShowLogYAxis { get => _showLogYAxis; set => SetProperty(ref _showLogYAxis, value); }
+        public Visibility ShowTonalityVisibility { get => _showTonalityVisibility; set => SetProperty(ref _showTonalityVisibility, value); }
+        public bool Std1996RadioBtnSelected { get => _std1996RadioBtnSelected; set => SetProperty(ref _std1996RadioBtnSelected, value); }
+        public bool Std20065RadioBtnSelected { get => _std20065RadioBtnSelected; set => SetProperty(ref _std20065RadioBtnSelected, value); }
+        public string TonalityStandardNotice { get => _tonalityStandardNotice; set => SetProperty(ref _tonalityStandardNotice, value); }
+        public string ChartTonalityTitle { get => _chartTonalityTitle; set => SetProperty(ref _chartTonalityTitle, value); }
+        public float ToneSeekDelta { get => _toneSeekDelta; set => SetProperty(ref _toneSeekDelta, value); }
+        public int RegressionRange { get => _regressionRange; set => SetProperty(ref _regressionRange, value); }
+        public string FrequencySpan { get => _frequencySpan; set => SetProperty(ref _frequencySpan, value); }
+        public int FftLines { get => _fftLines; set => SetProperty(ref _fftLines, value); }
+        public string FftWindow { get => _fftWindow; set => SetProperty(ref _fftWindow, value); }
+        public string FrequencyWeighting { get => _frequencyWeighting; set => SetProperty(ref _frequencyWeighting, value); }
+        public string FFtGraphXAxisLabel { get => _fftGraphXAxisLabel; set => SetProperty(ref _fftGraphXAxisLabel, value); }
+
+        /// <summary>Switching tonality on asks the view to redraw in tonality mode.</summary>
+        public bool TonalityIsActive
+        {
+            get => _tonalityIsActive;
+            set
+            {
+                if (SetProperty(ref _tonalityIsActive, value) && value)
+                {
+                    PlotTonalityGraphs?.Invoke(this, new PlotTonalityGraphsEventArgs(SelectedTonalityStandard));
+                }
+            }
+        }
+
+        public void SetSpreadsheetDataView(DrasaVexView drasaVexView)
+        {
+            if (DrasaVex != null)
+            {
+                DrasaVex.DrasaVexView = drasaVexView;
+            }
+        }
+
+        /// <summary>Loads the translated spreadsheet into the tab's sheet.</summary>
+        public bool LoadSpreadsheet()
+        {
+            try
+            {
+                return DrasaVex?.LoadSpreadsheet(FileName) ?? false;
+            }
+            catch (Exception ex)
+            {
+                LogFileStd.WriteLog("Error loading FFT spreadsheet.", ex.Message + "\n" + ex.StackTrace);
+                return false;
+            }
+        }
+
+        /// <summary>True when the record holds an FFT spectrum to chart (overall or history).</summary>
+        public bool LoadFftData() => SlmRec != null && (SlmRec.GetFftOverallCount() > 0 || SlmRec.GetFftHistCount() > 0);
+
+        /// <summary>
+        /// Runs the tonality analysis again with the given tone-seek delta and regression range.
+        /// With <paramref name="skipIfSameStandard"/>, the stored tones are kept when they were
+        /// found under the selected standard with the same settings. Returns true when tones are
+        /// available.
+        /// </summary>
+        public bool UpdateTonalityData(float toneSeekDelta, float regressionRange, bool skipIfSameStandard = false)
+        {
+            if (SlmRec == null)
+            {
+                return false;
+            }
+            var same = skipIfSameStandard && _toneData.Count > 0 && SlmRec.FftTonality == SelectedTonalityStandard
+                && toneSeekDelta == SlmRec.GetFftToneSeekDelta() && regressionRange == SlmRec.GetFftRegressionRange();
+            if (!same)
+            {
+                var (error, tones) = new TonalityUtility().GetTonalityData(SlmRec, toneSeekDelta, regressionRange, true);
+                if (error != null)
+                {
+                    LogFileStd.WriteLog("Tonality analysis failed.", error.Message);
+                    return false;
+                }
+                _toneData = tones;
+            }
+            return _toneData.Count > 0;
+        }
+    }
+}
