@@ -1,5 +1,9 @@
+using System.Collections.ObjectModel;
 using System.Runtime.Versioning;
 using System.Windows;
+using System.Windows.Controls;
+using BrireTo.SelmeVex.G4.Core;
+using Syncfusion.UI.Xaml.Charts;
 using BrireTo.SelmeVex.DrasaVex.Views;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SDK.LorvaDex.Legacy;
@@ -18,6 +22,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     {
         private readonly BaseFileModel _baseModel;
         private IList<IList<ToneInfo>> _toneData;
+        private IList<ToneInfo>? _chartedTones;
         private bool _showLogYAxis;
         private Visibility _showTonalityVisibility = Visibility.Visible;
         private bool _std1996RadioBtnSelected = true;
@@ -149,6 +154,145 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 _toneData = tones;
             }
             return _toneData.Count > 0;
+        }
+
+        /// <summary>The spectra the tab can chart: the overall spectrum, then the FFT history.</summary>
+        public ObservableCollection<Leaf> FftTree { get; } = new();
+
+        /// <summary>
+        /// Fills the tree: the overall spectrum (average and max) and each history entry (average and
+        /// max). In tonality mode only the spectra that have tones are listed. The overall average
+        /// starts checked.
+        /// </summary>
+        public void BuildTreeView(GraphTypes mode)
+        {
+            FftTree.Clear();
+            if (SlmRec == null)
+            {
+                return;
+            }
+            bool HasTones(int measIndex) => mode != GraphTypes.Tonality || (_toneData.Count > measIndex + 1 && _toneData[measIndex + 1]?.Count > 0);
+
+            if (SlmRec.GetFftOverallCount() > 0 && HasTones(-1))
+            {
+                var avg = new FftPlotModel("Average", LeafType.OverallAvg, -1) { IsChecked = true };
+                FftTree.Add(new Leaf(new Leaf[] { avg, new FftPlotModel("Max", LeafType.OverallMax, -1) }) { Caption = "Overall", IsExpanded = true });
+            }
+            var entries = new List<Leaf>();
+            for (var i = 0; i < SlmRec.FftHistory?.Count; i++)
+            {
+                if (HasTones(i))
+                {
+                    var caption = $"{i + 1}";
+                    entries.Add(new Leaf(new Leaf[] { new FftPlotModel("Average", LeafType.MeasAvg, i), new FftPlotModel("Max", LeafType.MeasMax, i) }) { Caption = caption });
+                }
+            }
+            if (entries.Count > 0)
+            {
+                FftTree.Add(new Leaf(entries) { Caption = "Measurements" });
+            }
+        }
+
+        /// <summary>Charts the checked spectra; returns their lowest and highest levels.</summary>
+        public float[] InsertFftDataIntoChart(SfChart chart, ref IList<ToneInfo>? toneInfo, GraphTypes graphType)
+            => UpdateChartFromTree(chart, ref toneInfo, graphType, null);
+
+        /// <summary>
+        /// Redraws the chart from the checked spectra of the tree (or, when <paramref name="branch"/>
+        /// is given, of the tree root it belongs to): one line per spectrum, level against frequency, in the display units of
+        /// <see cref="ConvertFunc"/>. In tonality mode <paramref name="toneInfo"/> gets the tones of
+        /// the first charted spectrum. Returns the lowest and highest level charted.
+        /// </summary>
+        public float[] UpdateChartFromTree(SfChart chart, ref IList<ToneInfo>? toneInfo, GraphTypes graphType, Leaf? branch)
+        {
+            var min = float.MaxValue;
+            var max = float.MinValue;
+            chart.Series.Clear();
+            var leaves = new List<FftPlotModel>();
+            void Collect(Leaf leaf)
+            {
+                if (leaf is FftPlotModel plot && leaf.IsChecked == true)
+                {
+                    leaves.Add(plot);
+                }
+                foreach (var child in leaf.Children)
+                {
+                    Collect(child);
+                }
+            }
+            var top = branch;
+            while (top?.Parent != null)
+            {
+                top = top.Parent;
+            }
+            foreach (var root in top != null ? new[] { top } : FftTree.ToArray())
+            {
+                Collect(root);
+            }
+            if (SlmRec == null || leaves.Count == 0)
+            {
+                return new[] { 0f, 0f };
+            }
+            foreach (var plot in leaves)
+            {
+                var spectrum = plot.SlmRecMeasIndex < 0 ? SlmRec.FftOverall : SlmRec.FftHistory[plot.SlmRecMeasIndex];
+                var level = (plot.Type & LeafType.Average) == LeafType.Average ? FftLevel.Avg : FftLevel.Max;
+                var resolution = spectrum.GetResolution();
+                var points = new List<ChartPoint>();
+                for (var ndx = 0; ndx < spectrum.ArraySize; ndx++)
+                {
+                    var value = spectrum.GetData(level, ndx, VsqConvert.VsqAsdB);
+                    value = ConvertFunc?.Invoke(value) ?? value;
+                    min = Math.Min(min, value);
+                    max = Math.Max(max, value);
+                    points.Add(new ChartPoint { x = ndx * resolution, y = value });
+                }
+                var caption = plot.SlmRecMeasIndex < 0 ? $"Overall {plot.Caption}" : $"{plot.SlmRecMeasIndex + 1} {plot.Caption}";
+                chart.Series.Add(new FastLineSeries { ItemsSource = points, XBindingPath = nameof(ChartPoint.x), YBindingPath = nameof(ChartPoint.y), Label = caption });
+                if (graphType == GraphTypes.Tonality && toneInfo == null && _toneData.Count > plot.SlmRecMeasIndex + 1)
+                {
+                    toneInfo = _toneData[plot.SlmRecMeasIndex + 1];
+                }
+            }
+            _chartedTones = toneInfo;
+            return new[] { min, max };
+        }
+
+        /// <summary>Lists the tones of the charted spectrum (frequency, level, audibility, adjustment) in the panel.</summary>
+        public void InitializeToneMetricsPanel(Panel panel)
+        {
+            panel.Children.Clear();
+            var tones = _chartedTones ?? _toneData.FirstOrDefault(t => t?.Count > 0);
+            if (!TonalityIsActive || tones == null)
+            {
+                return;
+            }
+            foreach (var tone in tones)
+            {
+                panel.Children.Add(new TextBlock { Text = $"{tone.ToneNum}: {tone.ToneFreq:0.#} Hz  {tone.ToneLevel:0.0} dB  ΔL {tone.Audibility:0.0} dB  K {tone.Adjustment:0.0} dB" });
+            }
+        }
+
+        /// <summary>
+        /// Follows the mouse over the tonality chart: the tone nearest the frequency under the
+        /// cursor is shown in bold in the tone metrics panel.
+        /// </summary>
+        public void MouseMoveUpdateCursors(SfChart chart, IList<ToneInfo>? tones, Panel panel, double x)
+        {
+            if (chart?.PrimaryAxis == null || tones == null || tones.Count == 0)
+            {
+                return;
+            }
+            var freq = chart.PointToValue(chart.PrimaryAxis, new Point(x, 0));
+            var nearest = tones.OrderBy(t => Math.Abs(t.ToneFreq - freq)).First();
+            var index = tones.IndexOf(nearest);
+            for (var i = 0; i < panel.Children.Count; i++)
+            {
+                if (panel.Children[i] is TextBlock line)
+                {
+                    line.FontWeight = i == index ? FontWeights.Bold : FontWeights.Normal;
+                }
+            }
         }
     }
 }

@@ -86,7 +86,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             XAxisMinTime = _hvmRec.HVMSampleData[0].TimeStamp;
             XAxisMaxTime = _hvmRec.HVMSampleData[_hvmRec.HVMSampleData.Count - 1].TimeStamp;
 
-            if (mapObaType == ObaType.FullOba)
+            if (mapObaType == ObaType.Full)
             {
                 ObaRmsHeatMap = heatMapName + axisString + "Rms_11.bmp";
                 ObaPeakHeatMap = heatMapName + axisString + "Peak_11.bmp";
@@ -96,10 +96,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // rounded value is what reaches the chart.
                 if (_autoScaleOption)
                 {
-                    ZAxisMaxValRms = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Rms, ObaType.FullOba).ToString(_formatCode);
-                    ZAxisMinValRms = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Rms, ObaType.FullOba).ToString(_formatCode);
-                    ZAxisMaxValPeak = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.FullOba).ToString(_formatCode);
-                    ZAxisMinValPeak = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.FullOba).ToString(_formatCode);
+                    ZAxisMaxValRms = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.RMS, ObaType.Full).ToString(_formatCode);
+                    ZAxisMinValRms = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.RMS, ObaType.Full).ToString(_formatCode);
+                    ZAxisMaxValPeak = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.Full).ToString(_formatCode);
+                    ZAxisMinValPeak = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.Full).ToString(_formatCode);
                 }
             }
             else
@@ -109,24 +109,24 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 if (_autoScaleOption)
                 {
-                    ZAxisMaxValRms = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Rms, ObaType.ThirdOba).ToString(_formatCode);
-                    ZAxisMinValRms = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Rms, ObaType.ThirdOba).ToString(_formatCode);
-                    ZAxisMaxValPeak = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.ThirdOba).ToString(_formatCode);
-                    ZAxisMinValPeak = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.ThirdOba).ToString(_formatCode);
+                    ZAxisMaxValRms = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.RMS, ObaType.Third).ToString(_formatCode);
+                    ZAxisMinValRms = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.RMS, ObaType.Third).ToString(_formatCode);
+                    ZAxisMaxValPeak = MaxMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.Third).ToString(_formatCode);
+                    ZAxisMinValPeak = MinMagnitude(_hvmRec.HVMSampleData, axis, SeriesName.Peak, ObaType.Third).ToString(_formatCode);
                 }
             }
 
             // Both limit strings must already be set before the controls are built, because
             // InsertMelvaNia parses them.
-            if (mapObaType == ObaType.FullOba)
+            if (mapObaType == ObaType.Full)
             {
-                InsertMelvaNia(ObaRmsHeatMap, _heatMapView.RmsHeatMapContainer, SeriesName.Rms, axis, ObaType.FullOba);
-                InsertMelvaNia(ObaPeakHeatMap, _heatMapView.PeakHeatMapContainer, SeriesName.Peak, axis, ObaType.FullOba);
+                InsertMelvaNia(ObaRmsHeatMap, _heatMapView.RmsHeatMapContainer, SeriesName.RMS, axis, ObaType.Full);
+                InsertMelvaNia(ObaPeakHeatMap, _heatMapView.PeakHeatMapContainer, SeriesName.Peak, axis, ObaType.Full);
             }
             else
             {
-                InsertMelvaNia(ObaRmsHeatMap, _heatMapView.RmsHeatMapContainer, SeriesName.Rms, axis, ObaType.ThirdOba);
-                InsertMelvaNia(ObaPeakHeatMap, _heatMapView.PeakHeatMapContainer, SeriesName.Peak, axis, ObaType.ThirdOba);
+                InsertMelvaNia(ObaRmsHeatMap, _heatMapView.RmsHeatMapContainer, SeriesName.RMS, axis, ObaType.Third);
+                InsertMelvaNia(ObaPeakHeatMap, _heatMapView.PeakHeatMapContainer, SeriesName.Peak, axis, ObaType.Third);
             }
 
             // The view is added to the chart grid each time this method runs.
@@ -178,24 +178,24 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             double tmpMinVal = 1000.00;
             double tmpMaxVal = -1000.00;
 
-            if (obaType == ObaType.FullOba)
+            if (obaType == ObaType.Full)
             {
                 for (int i = 0; i < timeSlotdata.FullOba.Count; i++)
                 {
                     switch (axis)
                     {
                         case LDAxis.X:
-                            result = series == SeriesName.Rms ? timeSlotdata.FullOba[i].RmsX : timeSlotdata.FullOba[i].PeakX;
+                            result = series == SeriesName.RMS ? timeSlotdata.FullOba[i].RmsX : timeSlotdata.FullOba[i].PeakX;
                             break;
                         case LDAxis.Y:
-                            result = series == SeriesName.Rms ? timeSlotdata.FullOba[i].RmsY : timeSlotdata.FullOba[i].PeakY;
+                            result = series == SeriesName.RMS ? timeSlotdata.FullOba[i].RmsY : timeSlotdata.FullOba[i].PeakY;
                             break;
                         case LDAxis.Z:
-                            result = series == SeriesName.Rms ? timeSlotdata.FullOba[i].RmsZ : timeSlotdata.FullOba[i].PeakZ;
+                            result = series == SeriesName.RMS ? timeSlotdata.FullOba[i].RmsZ : timeSlotdata.FullOba[i].PeakZ;
                             break;
                         // Any axis other than X, Y or Z reads the summed value.
                         default:
-                            result = series == SeriesName.Rms ? timeSlotdata.FullOba[i].RmsSum : timeSlotdata.FullOba[i].PeakSum;
+                            result = series == SeriesName.RMS ? timeSlotdata.FullOba[i].RmsSum : timeSlotdata.FullOba[i].PeakSum;
                             break;
                     }
 
@@ -210,16 +210,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     switch (axis)
                     {
                         case LDAxis.X:
-                            result = series == SeriesName.Rms ? timeSlotdata.ThirdOba[i].RmsX : timeSlotdata.ThirdOba[i].PeakX;
+                            result = series == SeriesName.RMS ? timeSlotdata.ThirdOba[i].RmsX : timeSlotdata.ThirdOba[i].PeakX;
                             break;
                         case LDAxis.Y:
-                            result = series == SeriesName.Rms ? timeSlotdata.ThirdOba[i].RmsY : timeSlotdata.ThirdOba[i].PeakY;
+                            result = series == SeriesName.RMS ? timeSlotdata.ThirdOba[i].RmsY : timeSlotdata.ThirdOba[i].PeakY;
                             break;
                         case LDAxis.Z:
-                            result = series == SeriesName.Rms ? timeSlotdata.ThirdOba[i].RmsZ : timeSlotdata.ThirdOba[i].PeakZ;
+                            result = series == SeriesName.RMS ? timeSlotdata.ThirdOba[i].RmsZ : timeSlotdata.ThirdOba[i].PeakZ;
                             break;
                         default:
-                            result = series == SeriesName.Rms ? timeSlotdata.ThirdOba[i].RmsSum : timeSlotdata.ThirdOba[i].PeakSum;
+                            result = series == SeriesName.RMS ? timeSlotdata.ThirdOba[i].RmsSum : timeSlotdata.ThirdOba[i].PeakSum;
                             break;
                     }
 
@@ -261,7 +261,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // constructor throw.
             imageBrush.ImageSource = new BitmapImage(new Uri(filename));
             heatVM.GalviLiaBackground = imageBrush;
-            if(seriesName == SeriesName.Rms)
+            if(seriesName == SeriesName.RMS)
             {
                 _rmsMelvaNia = new MelvaNiaControl(heatVM, _autoScaleOption, heatMapContainer, seriesName, axis, obaType, Convert.ToDouble(ZAxisMaxValRms), Convert.ToDouble(ZAxisMinValRms));
             }
@@ -275,7 +275,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             // Any series other than Rms redraws the peak map. Both controls exist only after
             // LoadObaHeatMaps has run.
-            if(series == SeriesName.Rms)
+            if(series == SeriesName.RMS)
             {
                 _rmsMelvaNia.RedrawHeatmapWithNewScale(_autoScaleOption, Convert.ToDouble(ZAxisMaxValRms), Convert.ToDouble(ZAxisMinValRms));
             }
