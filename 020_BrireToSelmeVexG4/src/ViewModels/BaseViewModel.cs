@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrireTo.SelmeVex.G4.Core;
+using VisibleState = BrireTo.SDK.LorvaDex.Core.VisibleState;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 
@@ -56,6 +57,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>The address the tab's pages are loaded from (the meter's, or the local server's).</summary>
         public string BaseUrl { get; set; } = string.Empty;
         public TabType TabType { get; set; }
+        /// <summary>Host of the connection the tab talks to, and the address its pages are read from.</summary>
+        public string IpAddress { get; set; } = string.Empty;
+        public string BaseUrl { get; set; } = string.Empty;
+        public VisibleState TabVisibility { get; set; }
+        /// <summary>Whether the tab strip shows the tab's close button.</summary>
+        public VisibleState CloseButtonVisibility { get; set; }
         /// <summary>A tab for a connection still being made; the tab strip hides its close button.</summary>
         public bool IsNewTab { get; set; }
 
