@@ -54,8 +54,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public ConnectionType ConnectionType { get; set; }
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
-        /// <summary>The address the tab's pages are loaded from (the meter's, or the local server's).</summary>
-        public string BaseUrl { get; set; } = string.Empty;
         public TabType TabType { get; set; }
         /// <summary>Host of the connection the tab talks to, and the address its pages are read from.</summary>
         public string IpAddress { get; set; } = string.Empty;
