@@ -312,7 +312,7 @@ public class TranslatorModel : BaseFileModel
 
                                 // With seal monitoring on, an unbroken seal whose flags read
                                 // AGENCY_OFF is treated as a missing seal record. It adds
-                                // SEAL_PARSE_MISSING and turns a SUCCESS reply into a parse-error
+                                // the AgencyApproval parse error and turns a Success reply into a parse-error
                                 // reply, so the parse-error branch below reports it.
                                 if (ptbInfo.sealState.SealState != AgencySealState.Broken &&
                                     sRec.PTBInfo.sealStateFlags == AgencySealFlags.AGENCY_OFF)
@@ -322,7 +322,7 @@ public class TranslatorModel : BaseFileModel
                                     {
                                         reply.Response = ServiceResponse.SuccessWithParseError;
                                         // The message is only rewritten when the reply was
-                                        // SUCCESS, so "Success" becomes "Success with Parse
+                                        // Success, so "Success" becomes "Success with Parse
                                         // Error(s)" followed by the flag names of all parse
                                         // errors.
                                         reply.Message = reply.Message.Replace("Success",

@@ -23,6 +23,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private readonly BaseFileModel _baseModel;
         private IList<IList<ToneInfo>> _toneData;
         private IList<ToneInfo>? _chartedTones;
+        // The standard and settings the tones in _toneData were found with.
+        private FftTonalityStandard _toneStandard;
+        private float _toneSeekDeltaUsed;
+        private float _regressionRangeUsed;
         private bool _showLogYAxis;
         private Visibility _showTonalityVisibility = Visibility.Visible;
         private bool _std1996RadioBtnSelected = true;
@@ -56,6 +60,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             _toneData = waveForms ?? new List<IList<ToneInfo>>();
             _baseModel = Model;
             SelectedTonalityStandard = slmRec.FftTonality;
+            _toneStandard = slmRec.FftTonality;
+            _toneSeekDeltaUsed = slmRec.GetFftToneSeekDelta();
+            _regressionRangeUsed = slmRec.GetFftRegressionRange();
             TabType = Core.TabType.Fft;
         }
 
@@ -132,7 +139,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>
         /// Runs the tonality analysis again with the given tone-seek delta and regression range.
         /// With <paramref name="skipIfSameStandard"/>, the stored tones are kept when they were
-        /// found under the selected standard with the same settings. Returns true when tones are
+        /// found under the record's current standard with the same settings. Returns true when tones are
         /// available.
         /// </summary>
         public bool UpdateTonalityData(float toneSeekDelta, float regressionRange, bool skipIfSameStandard = false)
@@ -141,8 +148,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 return false;
             }
-            var same = skipIfSameStandard && _toneData.Count > 0 && SlmRec.FftTonality == SelectedTonalityStandard
-                && toneSeekDelta == SlmRec.GetFftToneSeekDelta() && regressionRange == SlmRec.GetFftRegressionRange();
+            var same = skipIfSameStandard && _toneData.Count > 0 && _toneStandard == SlmRec.FftTonality
+                && toneSeekDelta == _toneSeekDeltaUsed && regressionRange == _regressionRangeUsed;
             if (!same)
             {
                 var (error, tones) = new TonalityUtility().GetTonalityData(SlmRec, toneSeekDelta, regressionRange, true);
@@ -152,6 +159,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     return false;
                 }
                 _toneData = tones;
+                _toneStandard = SlmRec.FftTonality;
+                _toneSeekDeltaUsed = toneSeekDelta;
+                _regressionRangeUsed = regressionRange;
             }
             return _toneData.Count > 0;
         }
