@@ -33,6 +33,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             WriteFailed
         }
 
+        /// <summary>
+        /// Reads the meter's calibration histories; ReadMeterCalibrations hands them to the
+        /// calibration history log ("Add Calibration").
+        /// </summary>
+        private void UpdateCalHistoryLog(IMeterModel meter) => _ = ReadMeterCalibrations(meter);
+
         private static async Task<LDError> ReadMeterCalibrations(IMeterModel meter)
         {
             LDError error = LDError.Success;

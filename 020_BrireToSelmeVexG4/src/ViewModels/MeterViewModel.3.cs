@@ -364,6 +364,12 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
         get => _isMaintenanceTabVisible;
         set => SetProperty(ref _isMaintenanceTabVisible, value);
     }
+
+    /// <summary>
+    /// The maintenance tab shows when the meter needs no login, or to a user above Perm 2 (the
+    /// level that also gets the C# view back after a cancelled login).
+    /// </summary>
+    private void SetMaintTabVisibility() => IsMaintenanceTabVisible = !IsLoginReq || (int)(UserInfo?["Perm"] ?? 0) > 2;
     public bool IsAudioStreamTabVisible
     {
         get => _isAudioStreamTabVisible;

@@ -281,7 +281,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var msg = new JObject()
             {
                 [nameof(MeterType)] = (int) MeterTabVM.Model.MeterType,
-                [nameof(EventType)] = eventType,
+                ["EventType"] = eventType,
             };
             WeakReferenceMessenger.Default.Send(new MessagePayload("ShowMultiSelectColumn", msg));
             return Task.FromResult(new JObject());
@@ -311,7 +311,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             var msg1 = new JObject()
             {
-                [nameof(EventType)] = (int) MulticolumnVisibilityType.TurnOffMultiselect
+                ["EventType"] = 2 // HIDE, the value TabViewModelBase.HideMulti sends
             };
             WeakReferenceMessenger.Default.Send(new MessagePayload("ResetMultiSelectColumn", msg1));
             return Task.FromResult(new JObject());
@@ -343,7 +343,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         #region dev panel access
         public async Task<JObject> GetJsonMeterProperties()
         {
-            return await MeterTabVM?.GetJsonMeterProperties();
+            await GetMeterProperties();
+            return new JObject { ["SysProperties"] = Model.SystemPropsJson, ["MeasProperties"] = Model.MeasPropsJson };
         }
         #endregion
 
@@ -352,7 +353,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public async Task<JObject> CancelLogin()
         {
-            var result = await MeterTabVM?.CancelLogin();
+            // The tab view models hold no login state of their own to cancel.
+            var result = new JObject();
             // Users with a Perm value above 2 get the C# view shown after a cancelled login; Perm
             // must be present and numeric or the cast throws.
             if (UserInfo is not null && (int)UserInfo["Perm"] > 2)
@@ -372,7 +374,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public Task<JObject> GoLogin()
         {
-            return MeterTabVM?.GoLogin();
+            ShowLoginOnly();
+            return Task.FromResult(new JObject());
         }
 
         
@@ -387,7 +390,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public async Task<JObject> LoginComplete(JObject loginCreds)
         {
-            var res = await MeterTabVM?.LoginComplete(loginCreds);
+            // The 831C tab keeps the signed-in user's credentials on its connection.
+            var res = await ((MeterTabVM as M831CMeterViewModel)?.UpdateUserInfo(loginCreds) ?? Task.FromResult(new JObject()));
 
             UpdateCalHistoryLog(Model);
 

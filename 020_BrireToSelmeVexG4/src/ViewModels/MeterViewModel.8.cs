@@ -8,6 +8,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
+using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
@@ -153,71 +154,61 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
+        /// <summary>
+        /// Sets the meter clock to the given wall-clock time, or to this computer's local time when
+        /// none is given; the meter counts local seconds since the epoch (as UpdateStatus reads
+        /// them). Only the Spartan models state a clock command (SetClockAsync); for the others no
+        /// file states one, so nothing is sent.
+        /// </summary>
+        private async Task SendDateTimeToMeter(DateTime? dateTime)
+        {
+            if (Model is not ISpartanMeterModel meter)
+                return;
+            var reply = dateTime is DateTime dt
+                ? await meter.SetClockAsync((int)Math.Round((dt - SlmConstants.Epoch).TotalSeconds))
+                : await meter.SyncClockAsync();
+            if (reply != null)
+                ResetDelta();
+        }
 
         /// <summary>
-        /// Sets the mode of the meter
+        /// The meter's wall-clock time from a page status (tv_sec, local seconds since the epoch);
+        /// null when the meter gives none or its clock is unset.
         /// </summary>
-        /// <param name="mode"></param>
-        /// <returns></returns>
-        public async Task<bool> SetMeterMode(InstrumentMode mode)
+        private async Task<DateTime?> ReadMeterClock()
         {
-            bool result = false;
-
-            // A mode change is refused while a run is pending. Otherwise ClickedReset must succeed
-            // before the mode property is written.
-            if (this.meterOperationState == StateButtons.RunPending)
-            {
-                MsgBox.Show(Resources.GIDS_CANT_CHANGE_MODE_WHILE_RUN_PENDING,
-                    Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            else if (await ClickedReset())
-            {
-                var cmd = $"/sdk?func=setProperty&tagid={(uint)SDK.LDCommonStd.Legacy.TagIds.TAG_MODE}&value={(int)mode}&type=int";
-
-                var response = await Model.SendCommandAsync(cmd, "Success");
-                if (response.Success)
-                {
-                    result = true;
-                    // Mode changes are latched with data=2, whereas the time zone and cloud
-                    // settings use data=1.
-                    cmd = "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true";
-
-                    response = await Model.SendCommandAsync(cmd, "Success");
-                    // If the latch fails after the mode was written, a reset is tried so the meter
-                    // is not left with a half-applied mode. The warning is only shown when that
-                    // reset also fails, and the method returns false either way.
-                    if (!response.Success)
-                    {
-                        result = false;
-
-                        if (!await MeterResetCommand())
-                        {
-                            MsgBox.Show(Resources.GIDS_MODE_CHANGE_NOT_FINALIZED,
-                                Resources.GIDS_MESSAGE,
-                                MessageBoxButton.OK,
-                                MessageBoxImage.Warning);
-                        }
-                    }
-                }
-                else
-                {
-                    MsgBox.Show(Resources.GIDS_MODE_CHANGE_CMD_FAILED,
-                        Resources.GIDS_MESSAGE,
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            }
-
-            // Only a fully latched mode change notifies config-manager listeners. The short delay
-            // gives those listeners time to react before the caller continues.
-            if (result)
-            {//Dirty trigger
-                WeakReferenceMessenger.Default.Send(new MessagePayload("UpdateConfigManagerFiles", this));
-
-                await Task.Delay(200);
-            }
-
-            return result;
+            var response = await Model.SendCommandAsync("/sdk?func=getPageStatus", "Success");
+            var status = (response.Json as JObject)?["Status"];
+            if (response.Success && uint.TryParse(status?["tv_sec"]?.ToString(), out var secs) && secs > SlmConstants.Y2K_SECS_SINCE_1970)
+                return DateTime.SpecifyKind(SlmConstants.Epoch.AddSeconds(secs), DateTimeKind.Unspecified);
+            return null;
         }
+
+        /// <summary>Reads the meter's clock and hands it to the callback (nothing when it cannot be read).</summary>
+        public async Task GetDateTimeFromMeter(Action<DateTime> callback)
+        {
+            if (await ReadMeterClock() is DateTime meterTime)
+                callback?.Invoke(meterTime);
+        }
+
+        /// <summary>
+        /// Adds the difference between this computer's clock and the meter's (both as UTC, the
+        /// meter's read in its own time zone) to the running average.
+        /// </summary>
+        private async Task GetPcAndMeterClockDelta()
+        {
+            PcTime = DateTime.Now;
+            if (await ReadMeterClock() is not DateTime meterTime)
+                return;
+            string zoneId = "";
+            int zoneHrs = 0, zoneMin = 0;
+            GetMeterZoneInfo(ref zoneId, ref zoneHrs, ref zoneMin);
+            var zone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(zoneId) ?? DateTimeZoneProviders.Tzdb.GetSystemDefault();
+            var meterUtc = LocalDateTime.FromDateTime(meterTime).InZoneLeniently(zone).ToDateTimeUtc();
+            LastDelta = PcTime.ToUniversalTime() - meterUtc;
+            UpdateDelta(LastDelta);
+        }
+
 
         private void ActivateCancelButton()
         {
@@ -258,6 +249,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CalibrateShowOkayButton = false;
             CalibrateShowCancelButton = false;
         }
+
+        /// <summary>The user has answered the calibration prompt (RaiseCalEvent), so its buttons are put away.</summary>
+        private void CalResponseReceived(object sender, CalArgs e) => HideCalButtons();
 
         public override void ActiveTabChanged()
         {

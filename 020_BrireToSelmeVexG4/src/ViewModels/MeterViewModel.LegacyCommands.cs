@@ -1951,5 +1951,71 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         return result;
     }
+
+        // moved from MeterViewModel.8.cs (TAG_MODE)
+        /// <summary>
+        /// Sets the mode of the meter
+        /// </summary>
+        /// <param name="mode"></param>
+        /// <returns></returns>
+        public async Task<bool> SetMeterMode(InstrumentMode mode)
+        {
+            bool result = false;
+
+            // A mode change is refused while a run is pending. Otherwise ClickedReset must succeed
+            // before the mode property is written.
+            if (this.meterOperationState == StateButtons.RunPending)
+            {
+                MsgBox.Show(Resources.GIDS_CANT_CHANGE_MODE_WHILE_RUN_PENDING,
+                    Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            else if (await ClickedReset())
+            {
+                var cmd = $"/sdk?func=setProperty&tagid={(uint)SDK.LDCommonStd.Legacy.TagIds.TAG_MODE}&value={(int)mode}&type=int";
+
+                var response = await Model.SendCommandAsync(cmd, "Success");
+                if (response.Success)
+                {
+                    result = true;
+                    // Mode changes are latched with data=2, whereas the time zone and cloud
+                    // settings use data=1.
+                    cmd = "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true";
+
+                    response = await Model.SendCommandAsync(cmd, "Success");
+                    // If the latch fails after the mode was written, a reset is tried so the meter
+                    // is not left with a half-applied mode. The warning is only shown when that
+                    // reset also fails, and the method returns false either way.
+                    if (!response.Success)
+                    {
+                        result = false;
+
+                        if (!await MeterResetCommand())
+                        {
+                            MsgBox.Show(Resources.GIDS_MODE_CHANGE_NOT_FINALIZED,
+                                Resources.GIDS_MESSAGE,
+                                MessageBoxButton.OK,
+                                MessageBoxImage.Warning);
+                        }
+                    }
+                }
+                else
+                {
+                    MsgBox.Show(Resources.GIDS_MODE_CHANGE_CMD_FAILED,
+                        Resources.GIDS_MESSAGE,
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
+
+            // Only a fully latched mode change notifies config-manager listeners. The short delay
+            // gives those listeners time to react before the caller continues.
+            if (result)
+            {//Dirty trigger
+                WeakReferenceMessenger.Default.Send(new MessagePayload("UpdateConfigManagerFiles", this));
+
+                await Task.Delay(200);
+            }
+
+            return result;
+        }
     }
 }
