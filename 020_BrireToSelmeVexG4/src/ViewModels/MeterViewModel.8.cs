@@ -250,6 +250,20 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CalibrateShowCancelButton = false;
         }
 
+        /// <summary>
+        /// The run buttons' state from the meter's run flags (uiRunFlags): paused, running, else
+        /// stopped.
+        /// </summary>
+        public StateButtons GetMeterState(uint runFlags)
+        {
+            var flags = (RunFlags)runFlags;
+            if (flags.HasFlag(RunFlags.Paused))
+                return StateButtons.Pause;
+            if (flags.HasFlag(RunFlags.Running))
+                return StateButtons.Run;
+            return StateButtons.Stop;
+        }
+
         /// <summary>The user has answered the calibration prompt (RaiseCalEvent), so its buttons are put away.</summary>
         private void CalResponseReceived(object sender, CalArgs e) => HideCalButtons();
 
