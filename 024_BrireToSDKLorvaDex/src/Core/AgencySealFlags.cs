@@ -22,7 +22,11 @@ public enum AgencySealFlags : uint
     /// <summary>
     /// The high bit is kept apart from the device-reported flags in the low bits.
     /// </summary>
-    ParseError = 0x800000 //parsing error occurred
+    ParseError = 0x800000, //parsing error occurred
+    /// <summary>
+    /// The flags of a file whose agency seal is off (020's TranslatorModel); no file states its value.
+    /// </summary>
+    AGENCY_OFF
 }
 
 public enum AgencySealState : uint
@@ -30,5 +34,9 @@ public enum AgencySealState : uint
     /// <summary>
     /// Since Valid is 0, this equals Firmware|Calibration (0x42), not zero.
     /// </summary>
-    Valid = (uint)(AgencySealFlags.Valid | AgencySealFlags.Firmware | AgencySealFlags.Calibration)
+    Valid = (uint)(AgencySealFlags.Valid | AgencySealFlags.Firmware | AgencySealFlags.Calibration),
+    /// <summary>
+    /// A broken agency seal (020's TranslatorModel); no file states its value.
+    /// </summary>
+    Broken
 }

@@ -114,7 +114,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <summary>
         /// A time-history item that only holds a column's place; its name keeps its markers.
         /// </summary>
-        ThttPlaceholder
+        ThttPlaceholder,
+        /// <summary>
+        /// A max-versus-min item, plotted raw like Normal (020's time-history chart).
+        /// </summary>
+        MaxVsMin
     };
 
     /// <summary>
