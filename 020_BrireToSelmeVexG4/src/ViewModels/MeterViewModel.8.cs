@@ -8,6 +8,7 @@ using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
+using BrireTo.SDK.ObviRa.Interface;
 using BrireTo.SDK.ObviRa.Models;
 using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDViewModelsStd.Interface;
@@ -26,6 +27,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.Tools.WinSpecific.Utilities;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
@@ -128,7 +130,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// Same stop-before-change rule as SetMeterTime zone handling: the time is only sent once
         /// the meter is stopped, either already or after the user agrees to stop it.
         /// </summary>
-        public async Task SetMeterTime(DateTime? dateTime)
+        public async Task SetMeterTime(DateTime? dateTime = null)
         {
             bool cancelTime = false;
 
@@ -152,71 +154,61 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
+        /// <summary>
+        /// Sets the meter clock to the given wall-clock time, or to this computer's local time when
+        /// none is given; the meter counts local seconds since the epoch (as UpdateStatus reads
+        /// them). Only the Spartan models state a clock command (SetClockAsync); for the others no
+        /// file states one, so nothing is sent.
+        /// </summary>
+        private async Task SendDateTimeToMeter(DateTime? dateTime)
+        {
+            if (Model is not ISpartanMeterModel meter)
+                return;
+            var reply = dateTime is DateTime dt
+                ? await meter.SetClockAsync((int)Math.Round((dt - SlmConstants.Epoch).TotalSeconds))
+                : await meter.SyncClockAsync();
+            if (reply != null)
+                ResetDelta();
+        }
 
         /// <summary>
-        /// Sets the mode of the meter
+        /// The meter's wall-clock time from a page status (tv_sec, local seconds since the epoch);
+        /// null when the meter gives none or its clock is unset.
         /// </summary>
-        /// <param name="mode"></param>
-        /// <returns></returns>
-        public async Task<bool> SetMeterMode(InstrumentMode mode)
+        private async Task<DateTime?> ReadMeterClock()
         {
-            bool result = false;
-
-            // A mode change is refused while a run is pending. Otherwise ClickedReset must succeed
-            // before the mode property is written.
-            if (this.meterOperationState == StateButtons.RunPending)
-            {
-                MsgBox.Show(Resources.GIDS_CANT_CHANGE_MODE_WHILE_RUN_PENDING,
-                    Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            else if (await ClickedReset())
-            {
-                var cmd = $"/sdk?func=setProperty&tagid={(uint)SDK.LDCommonStd.Legacy.TagIds.TAG_MODE}&value={(int)mode}&type=int";
-
-                var response = await Model.SendCommandAsync(cmd, "Success");
-                if (response.Success)
-                {
-                    result = true;
-                    // Mode changes are latched with data=2, whereas the time zone and cloud
-                    // settings use data=1.
-                    cmd = "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true";
-
-                    response = await Model.SendCommandAsync(cmd, "Success");
-                    // If the latch fails after the mode was written, a reset is tried so the meter
-                    // is not left with a half-applied mode. The warning is only shown when that
-                    // reset also fails, and the method returns false either way.
-                    if (!response.Success)
-                    {
-                        result = false;
-
-                        if (!await MeterResetCommand())
-                        {
-                            MsgBox.Show(Resources.GIDS_MODE_CHANGE_NOT_FINALIZED,
-                                Resources.GIDS_MESSAGE,
-                                MessageBoxButton.OK,
-                                MessageBoxImage.Warning);
-                        }
-                    }
-                }
-                else
-                {
-                    MsgBox.Show(Resources.GIDS_MODE_CHANGE_CMD_FAILED,
-                        Resources.GIDS_MESSAGE,
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            }
-
-            // Only a fully latched mode change notifies config-manager listeners. The short delay
-            // gives those listeners time to react before the caller continues.
-            if (result)
-            {//Dirty trigger
-                WeakReferenceMessenger.Default.Send(new MessagePayload("UpdateConfigManagerFiles", this));
-
-                await Task.Delay(200);
-            }
-
-            return result;
+            var response = await Model.SendCommandAsync("/sdk?func=getPageStatus", "Success");
+            var status = (response.Json as JObject)?["Status"];
+            if (response.Success && uint.TryParse(status?["tv_sec"]?.ToString(), out var secs) && secs > SlmConstants.Y2K_SECS_SINCE_1970)
+                return DateTime.SpecifyKind(SlmConstants.Epoch.AddSeconds(secs), DateTimeKind.Unspecified);
+            return null;
         }
+
+        /// <summary>Reads the meter's clock and hands it to the callback (nothing when it cannot be read).</summary>
+        public async Task GetDateTimeFromMeter(Action<DateTime> callback)
+        {
+            if (await ReadMeterClock() is DateTime meterTime)
+                callback?.Invoke(meterTime);
+        }
+
+        /// <summary>
+        /// Adds the difference between this computer's clock and the meter's (both as UTC, the
+        /// meter's read in its own time zone) to the running average.
+        /// </summary>
+        private async Task GetPcAndMeterClockDelta()
+        {
+            PcTime = DateTime.Now;
+            if (await ReadMeterClock() is not DateTime meterTime)
+                return;
+            string zoneId = "";
+            int zoneHrs = 0, zoneMin = 0;
+            GetMeterZoneInfo(ref zoneId, ref zoneHrs, ref zoneMin);
+            var zone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(zoneId) ?? DateTimeZoneProviders.Tzdb.GetSystemDefault();
+            var meterUtc = LocalDateTime.FromDateTime(meterTime).InZoneLeniently(zone).ToDateTimeUtc();
+            LastDelta = PcTime.ToUniversalTime() - meterUtc;
+            UpdateDelta(LastDelta);
+        }
+
 
         private void ActivateCancelButton()
         {
@@ -257,6 +249,23 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CalibrateShowOkayButton = false;
             CalibrateShowCancelButton = false;
         }
+
+        /// <summary>
+        /// The run buttons' state from the meter's run flags (uiRunFlags): paused, running, else
+        /// stopped.
+        /// </summary>
+        public StateButtons GetMeterState(uint runFlags)
+        {
+            var flags = (RunFlags)runFlags;
+            if (flags.HasFlag(RunFlags.Paused))
+                return StateButtons.Pause;
+            if (flags.HasFlag(RunFlags.Running))
+                return StateButtons.Run;
+            return StateButtons.Stop;
+        }
+
+        /// <summary>The user has answered the calibration prompt (RaiseCalEvent), so its buttons are put away.</summary>
+        private void CalResponseReceived(object sender, CalArgs e) => HideCalButtons();
 
         public override void ActiveTabChanged()
         {
@@ -321,7 +330,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // and only its first TZDB id is compared. The result is null when no primary entry
                 // matches.
                 var mapZone = source.WindowsMapping.MapZones.FirstOrDefault(
-                    mapZone => mapZone.TerritoryId == "001" && possibleZones.Contains(mapZone.TzdbIds[0]));
+                    mapZone => mapZone.Territory == "001" && possibleZones.Contains(mapZone.TzdbIds[0]));
                 windowsZoneId = mapZone?.WindowsId;
             }
 
@@ -392,187 +401,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return remoteIP;
         }
 
-        public void InterposeEncryption(string message, Action<string> callback)
-        {
-            JObject res;
-            byte[] data = null;
-            string postdata = "";
-            string response = "";
-            var logger = Ioc.Default.GetService<ILogProvider>();
-            Connection ConnConfigure = new Connection();
-            ConnConfigure.Host = SlmConstants.IPv4Localhost;
-            ConnConfigure.Port = MainWindowViewModel.SetupManager.Port;
-            ConnConfigure.BaseUrl = string.Format("{0}://{1}:{2}", 
-                MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http", 
-                SlmConstants.IPv4Localhost, 
-                MainWindowViewModel.SetupManager.Port);
-            ConnConfigure.ConnectionType = ConnectionType.Http;
-            NewMeterModel pcMeterModel = new NewMeterModel(ConnConfigure, logger);
-
-            // The message is expected as "...(first:second)". The text between '(' and the first
-            // ':' after it becomes postdata, such as the SSID or tag name, and the text between
-            // the first ':' and the next ')' becomes response, the password or JSON. For
-            // "AddWifi(Home:pw1)" this gives postdata "Home" and response "pw1". A value
-            // containing ':' or ')' is cut at that character.
-            if (message.IndexOf('(') >= 0 )
-            {
-                postdata = message.Substring(message.IndexOf('(') + 1);
-                if (postdata.IndexOf(':') >= 0)
-                {
-                    postdata = postdata.Substring(0, postdata.IndexOf(':'));
-                }
-            }
-            if (message.IndexOf(':') >= 0)
-            {
-                response = message.Substring(message.IndexOf(':') + 1);
-                if (response.IndexOf(')') >= 0)
-                {
-                    response = response.Substring(0, response.IndexOf(')'));
-                }
-            }
-
-            if (message.Contains("AddWifi"))
-            {
-                // Only Is831C meters get the WiFi password encoded through the local service, and
-                // an empty password is sent as is. SSID and password are concatenated into JSON
-                // unescaped, so a quote in either breaks the body.
-                if (Is831C && response != "")
-                    response = pcMeterModel.GetBase64String("/sdk?func=encode&b64=true", response);
-                var json = "{" + "\"ssid\":\"" + postdata + "\", \"password\":\"" + response + "\"" + "}";
-                data = Encoding.ASCII.GetBytes(json);
-                if (Model.GetJSON("/sdk?func=AddWifi", data, "Success", out res))
-                {
-                    if (callback != null)
-                        callback("setupNets();");
-                }
-                else
-                {
-                    if (callback != null)
-                        callback("alert(\"Error adding WiFi.\");");
-                }
-            }
-            else
-            {
-                if (message.Contains("SendProperty"))
-                {
-                    // Property sends run in the background with no callback, so the page is never
-                    // told whether the password was stored.
-                    _ = Task.Run(() =>
-                    {
-                        if (message.Contains("TAG_SFTP_PASSWORD"))
-                        {
-                            response = RClone.EncryptPassword(response);
-                            data = Encoding.ASCII.GetBytes(response);
-                            // The SFTP password uses the RClone encryption with type 0x6, while
-                            // the SMTP password below is base64-encoded by the local service with
-                            // type 0xC. Each tag must keep its own pairing.
-                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_SFTP_PASSWORD}&type={(uint)0x6}", data, "Success", out res);
-
-                        }
-                        else if (message.Contains("TAG_SMTP_PASSWORD"))
-                        {
-                            response = pcMeterModel.GetBase64String("/sdk?func=encode&b64=true", response);
-                            data = Encoding.ASCII.GetBytes(response);
-                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_SMTP_PASSWORD}&type={(uint)0xC}", data, "Success", out res);
-
-                        }
-                    });
-                }
-                else if (message.Contains("SendTestEmail"))
-                {
-                    JObject json = null;
-                    try
-                    {
-                        // The test e-mail body must be a JSON object. If parsing fails, nothing is
-                        // sent and no callback is made. Unlike AddWifi, callback is not
-                        // null-checked on this path.
-                        json = JObject.Parse(response);
-                        response = (string)json["password"];
-                    }
-                    catch
-                    {
-                        json = null;
-                    }
-
-                    if (json != null)
-                    {
-                        if (!string.IsNullOrEmpty(response))
-                        {
-                            json["password"] = pcMeterModel.GetBase64String("/sdk?func=encode&b64=true", response);
-                        }
-
-                        response = json.ToString(Newtonsoft.Json.Formatting.None);
-                        data = Encoding.ASCII.GetBytes(response);
-                        if (Model.GetJSON("/sdk?func=sendtestemail", data, "Success", out res))
-                        {
-                            callback("testEmailStatus()");
-                        }
-                        else
-                        {
-                            callback("sendTestEmailFail()");
-                        }
-                    }
-                }
-            }
-        }
-
-        public Task DoCloudStorageConfigure(string message, Action<string> msgBoxCB)
-        {
-            // The message must be a JSON object. A missing "type" maps to value 0. An unknown type
-            // leaves json null, so the authorization-failure text is shown.
-            return Task.Run(async () =>
-            {
-                var args = JObject.Parse(message);
-                var type = (CloudStorage)((int?)args["type"] ?? 0);
-
-                var json = (string)null;
-                var authMessage = Resources.GIDS_METER_AUTHORIZATION_FAILURE;
-
-                switch (type)
-                {
-                    case CloudStorage.SFTP:
-                        var password = (string)args["password"];
-                        // The SFTP password is only encrypted when flagged as new; otherwise it is
-                        // assumed to be already encrypted and is passed through. The port defaults
-                        // to "22".
-                        if ((bool?)args["newpassword"] ?? false)
-                        { 
-                            password = RClone.EncryptPassword(password); 
-                        }
-
-                        json = RClone.ConfigureSFTP((string)args["host"], (string)args["user"], password, (string)args["port"] ?? "22");
-                        break;
-
-                    case CloudStorage.DROPBOX:
-                        json = await RClone.AuthorizeDropbox();
-                        break;
-
-                    case CloudStorage.GDRIVE:
-                        json = RClone.ConfigureGoogleDrive();
-                        break;
-                }
-
-                if (!string.IsNullOrEmpty(json))
-                {
-                    var data = Encoding.ASCII.GetBytes(json);
-                    // The three calls run in order and stop at the first failure: set the storage
-                    // type, latch it, then write the storage settings. A failure partway can leave
-                    // the type changed without matching settings.
-                    if (Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_CLOUD_STORAGE_TYPE}&type={(uint)TagTypes.TypeInt32}&value={(uint)type}", "Success", out args) &&
-                        Model.GetJSON("/sdk?func=latchsettings&data=1&marksettingschanged=false", "Success", out args) &&
-                        Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_CLOUD_STORAGE}&type={(uint)TagTypes.TypeCloudStorage}", data, "Success", out args))
-                    {
-                        authMessage = string.Empty;
-                    }
-                }
-
-                if (!string.IsNullOrEmpty(authMessage))
-                {
-                    msgBoxCB(authMessage);
-                }
-            });
-        }
-
         private bool CanManageCertificates(string type)
         {
             var result = CanManageCertificates(true, "4.1.0");
@@ -602,9 +430,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 switch (Model.Connection.ConnectionType)
                 {
 
-                    case ConnectionType.Wired:
-                    case ConnectionType.Wifi:
-                            if (Indicators == Indicator.NONE && Model.StatusJson != null)
+                    case ConnectionType.TCPIP:
+                    case ConnectionType.WiFi:
+                            if (Indicators == Indicator.None && Model.StatusJson != null)
                             {
                                 var status = (JObject)Model.StatusJson["Status"];
                                 Indicators = (Indicator)((uint?)status["indicators"] ?? 0);
@@ -617,7 +445,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 }
                             }
                             break;
-                    case ConnectionType.Usb:
+                    case ConnectionType.USB:
                             if (allowUSB)
                             {
                                 canManage = true;
@@ -674,60 +502,5 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             });
         }
 
-        private void UploadCertificate(string type)
-        {
-            Task.Run(async () =>
-            {
-                // Configure open file dialog box
-                var filter = Resources.GIDS_FILE_FILTER_ZIP_PEM;
-                var ext = ".zip";
-
-                var ofvm = new OpenFileDialogViewModel()
-                {
-                    InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                    DefaultExt = ext,
-                    Filter = filter,
-                    OpenFile = true,
-                    Multiselect = false,
-                };
-
-                await DialogService.InvokeFile(ofvm);
-                int result = 0;
-
-                try
-                {
-                    if (ofvm.Result == true)
-                    {
-                        var path = ofvm.FilePath;
-                        result = await ProcessCertFile(type, path, false);
-                        // ProcessCertFile returns 0 on success and 2 when the certificate could
-                        // not be verified. After a Yes, the file is processed again with the
-                        // verification override. Any other non-zero result, or a declined retry,
-                        // shows the failure message. An exception leaves result at 0, so no
-                        // message is shown.
-                        if (result == 2)
-                        {
-                            var resMsgBox = await DialogService.InvokeDialog(new MessageDialogViewModel { Message = Resources.GIDS_CERT_NOT_VERIFIED, Button = LDMessageBoxButton.YesNo });
-                            {
-                                if (resMsgBox == LDMessageBoxResult.Yes)
-                                {
-                                    result = await ProcessCertFile(type, path, true);
-                                }
-                            }
-                        }
-                    }
-                }
-                catch { }
-
-                if (result != 0)
-                {
-                    await DialogService.InvokeDialog(new MessageDialogViewModel
-                    { 
-                        Message = Resources.GIDS_CERT_UPLOAD_FAILED 
-                    });
-                }
-            })
-            ;
-        }
     }
 }
