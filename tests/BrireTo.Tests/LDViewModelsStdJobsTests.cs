@@ -136,9 +136,8 @@ public partial class LDViewModelsStdTests
     [Fact]
     public async Task SpartanSettingsAreExportedImportedAndPushedToSeveralMeters()
     {
-        var (panel, server) = await Panel();
         Answer = q => q.StartsWith("/S") ? "SUCCESS" : null;
-        var meters = new[] { await Found(panel, server, 4, "2001", MeterType.M730), await Found(panel, server, 5, "2002", MeterType.M730) };
+        var meters = new[] { await MeterVm(MeterType.M730, "2001"), await MeterVm(MeterType.M730, "2002") };
         var files = (FileManagerViewModel)((IHasFiles)meters[0]).FileMgr;
         var path = Path.Combine(_dir, "site.sps");
         DialogService.Register(typeof(IFileDialogViewModel), null, (vm, _, _) =>
