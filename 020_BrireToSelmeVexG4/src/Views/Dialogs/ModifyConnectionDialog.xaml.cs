@@ -164,7 +164,7 @@ namespace BrireTo.SelmeVex.G4.Views.Dialogs
         /// </summary>
         private FixedSiteConflictResolution ResolveFixedSiteConflict(KnownMeterEntry other)
         {
-            FixedSiteConflictResolution retVal = FixedSiteConflictResolution.AddNew;
+            FixedSiteConflictResolution retVal = FixedSiteConflictResolution.None;
             
             var otherKey = "";
             
@@ -215,14 +215,15 @@ namespace BrireTo.SelmeVex.G4.Views.Dialogs
                     }
                 });
 
-            // A result that matches none of these cases keeps the AddNew default.
+            // The custom buttons come back as their LDMessageBoxResult values; a result that
+            // matches none of these cases keeps the None default.
             switch (result)
             {
-                case MessageBoxResult.Yes:
-                    retVal = FixedSiteConflictResolution.AddNew;
+                case (MessageBoxResult)LDMessageBoxResult.Custom:
+                    retVal = FixedSiteConflictResolution.RemoveOther;
                     break;
-                case MessageBoxResult.No:
-                    retVal = FixedSiteConflictResolution.UpdateOld;
+                case (MessageBoxResult)LDMessageBoxResult.Custom2:
+                    retVal = FixedSiteConflictResolution.RemoveThis;
                     break;
                 case MessageBoxResult.Cancel:
                     retVal = FixedSiteConflictResolution.Cancel;
