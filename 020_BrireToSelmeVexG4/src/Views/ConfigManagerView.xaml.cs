@@ -22,11 +22,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.VelmeRa.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.ViewModels.Dialogs;
 using BrireTo.SelmeVex.G4.Views;
-using BrireTo.SDK.LDAudioPlayer.Models;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -571,7 +571,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     // Only measurement pushes ask for a name, limited to the meter's maximum
                     // length without extension. Cancelling skips the whole push.
-                    if (!NewNameDlg.ShowDialog(meterFileName ?? "MeasProp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsNameLenOnMeterWithoutExtension, out meterFileName))
+                    if (!NewNameDlg.ShowDialog(meterFileName ?? "MeasProp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsFileLength, out meterFileName))
                     {
                         userCanceled = true;
                     }
@@ -1078,7 +1078,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     // is set, the user is not asked for a name again for every meter of a push.
                     if (string.IsNullOrEmpty(_enteredName))
                     {
-                        if (!NewNameDlg.ShowDialog(newName ?? sourceFileName ?? "SysProp.sp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsNameLenOnMeterWithoutExtension, out newName))
+                        if (!NewNameDlg.ShowDialog(newName ?? sourceFileName ?? "SysProp.sp", System.Windows.Application.Current.MainWindow!, SlmConstants.MaxSettingsFileLength, out newName))
                         {
                             return false;
                         }

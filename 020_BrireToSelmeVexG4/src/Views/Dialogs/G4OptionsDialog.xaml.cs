@@ -25,6 +25,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Controls.Primitives;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDDialogServiceStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd;
 using BrireTo.SDK.LDViewModelsStd.Interface;
@@ -174,7 +175,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
          ViewModel.SyncTimeHours = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes) / 60;
          ViewModel.UserField = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.NicknameUserField);
       });
-      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defaultValue: SlmConstants.DefaultLocalhostBasePort).ToString();
+      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defaultValue: PortProvider.DefaultBasePort).ToString();
       tbFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.DownloadFolder, defaultValue: App.DefFilesPath).ToString();
       tbMiscFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.ConfigFolder, defaultValue: tbFileSaveLocation.Text).ToString();
 
@@ -589,7 +590,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
       tbAudioFileNameTemplate.Text = _cmdLine.DefCmdLineFileNamePattern;
    }
    private void btnRestoreCom_Click(object sender, RoutedEventArgs e) {
-      tbStartingPort.Text = SlmConstants.DefaultLocalhostBasePort.ToString();
+      tbStartingPort.Text = PortProvider.DefaultBasePort.ToString();
    }
 
    private void tbLdbinFileName_PreviewTextInput(object sender, TextCompositionEventArgs e) {
