@@ -139,8 +139,9 @@ namespace BrireTo.SelmeVex.G4.Views.Dialogs
 							_lastDirection = direction;
 							string dir = (direction == ListSortDirection.Ascending ? "ASC" : "DEC");
 							App.LastTcpColumnSortDir = dir;
-							// Saved as column and direction, e.g. "Name:ASC".
-							App.Options.Set(SettingsPageNames.ImportDialog, "LastTcpColSort", $"{App.LastTcpColumnSort}:{dir}");
+							// Saved as column and direction, e.g. "Name:ASC", at the store's root, where App
+							// reads it at start.
+							App.Options.Set("", "LastTcpColSort", $"{App.LastTcpColumnSort}:{dir}");
 						}
 					}
 				}
