@@ -58,8 +58,10 @@ using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using SQLitePCL;
 using Splat;
+using LogLevel = BrireTo.SDK.LorvaDex.Core.LogLevel;
 using Syncfusion.Licensing;
 using Color = System.Drawing.Color;
+using JobManager = JalbeLix.JobManager;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 
 namespace BrireTo.SelmeVex.G4;
@@ -254,7 +256,7 @@ public partial class App : Application
 		_generalLog = _logProvider?.GetLog(LogType.GeneralLog);
 		_finalizeInstall = _logProvider?.GetLog(LogType.FinalizeInstall);
 		_commandLineLog = _logProvider?.GetLog(LogType.CommandLineLog);
-		_generalLog?.Write(LogLevel.Trace, "App() - RegisterGlobalExceptionHandling", LogOutputType.LogFile);
+		_generalLog?.Write(LogLevel.DebugHigh, "App() - RegisterGlobalExceptionHandling", LogOutputType.LogFile);
 		RegisterGlobalExceptionHandling();
 
 		//Check the options file to see if we need to select a render mode.
@@ -264,7 +266,7 @@ public partial class App : Application
 			RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 		}
 
-		_generalLog.Write(LogLevel.Trace, "App() - Register ViewModels for Views", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "App() - Register ViewModels for Views", LogOutputType.LogFile);
 		Locator.CurrentMutable.RegisterLazySingleton(() => new ManagerFactory(), typeof(IUpdateManagerFactory));
 		Locator.CurrentMutable.RegisterViewsForViewModels(Assembly.GetExecutingAssembly());
 
@@ -272,7 +274,7 @@ public partial class App : Application
 
 
 		DefAppPath = s_pathProvider.DefAppPath;
-		DefFilesPath = s_pathProvider.Data();
+		DefFilesPath = s_pathProvider.Data("");
 
 		DefAudCalFilePath = Path.Combine(DefFilesPath, "AudCal\\");
 		DefSpartanFilePath = Path.Combine(DefFilesPath, "Data\\Meters");
@@ -286,12 +288,12 @@ public partial class App : Application
 		WeakReferenceMessenger.Default.Register<MessagePayload>(this, HandleMessage);
 
 		// get the column sort from options.
-		_generalLog.Write(LogLevel.Trace, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
-		LastTcpColumnSort = Options.Get("LastTcpColSort", @"LastConnected");
+		_generalLog.Write(LogLevel.DebugHigh, "App() - Getting LastTcpColumnSortDir", LogOutputType.LogFile);
+		LastTcpColumnSort = Options.Get((string)null, "LastTcpColSort", @"LastConnected");
 		var lastTcpConnArray = LastTcpColumnSort.Split(':');
 		LastTcpColumnSort = lastTcpConnArray.Length >= 1 ? lastTcpConnArray[0] : @"LastConnected";
 		LastTcpColumnSortDir = lastTcpConnArray.Length >= 2 ? lastTcpConnArray[1] : @"ASC";
-		_generalLog.Write(LogLevel.Trace, "App() - leaving ctor", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "App() - leaving ctor", LogOutputType.LogFile);
 
 		SyncfusionLicenseProvider.RegisterLicense(
 			"SYNCFUSION_LICENSE_KEY");
@@ -317,7 +319,7 @@ public partial class App : Application
 		}
 		catch (Exception exception)
 		{
-			exception.ToFullExceptionString(Int32.MaxValue, true);
+			exception.ToFullExceptionString(Int32.MaxValue);
 		}
 	}
 
@@ -420,7 +422,7 @@ public partial class App : Application
 				}
 				catch (Exception ex)
 				{
-					ex.ToFullExceptionString(Int32.MaxValue, true);
+					ex.ToFullExceptionString(Int32.MaxValue);
 				}
 			}
 		});
@@ -469,8 +471,8 @@ public partial class App : Application
 			}
 			catch (Exception ex)
 			{
-				ex.ToFullExceptionString(Int32.MaxValue, true);
-				_generalLog.Write(LogLevel.Trace, "No G4 was listening for -uri message", LogOutputType.LogFile);
+				ex.ToFullExceptionString(Int32.MaxValue);
+				_generalLog.Write(LogLevel.DebugHigh, "No G4 was listening for -uri message", LogOutputType.LogFile);
 			}
 
 			Shutdown();
@@ -479,8 +481,8 @@ public partial class App : Application
 
 		SplashScreen splashScreen = null;
 
-		_generalLog.Write(LogLevel.Trace, "OnStartup() - entering OnStartup", LogOutputType.LogFile);
-		_generalLog.Write(LogLevel.Trace, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - entering OnStartup", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "Command-line Args: " + string.Join(", ", e.Args), LogOutputType.LogFile);
 
 		ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
@@ -518,7 +520,7 @@ public partial class App : Application
 				var unknownTagString = string.Join(", ", unknownTags);
 				if (!string.IsNullOrEmpty(unknownTagString))
 				{
-					_commandLineLog.Write(LogLevel.Warn, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.LogFile);
+					_commandLineLog.Write(LogLevel.Warning, "Invalid Command-line Tag(s):" + unknownTagString, LogOutputType.LogFile);
 				}
 			}
 
@@ -537,21 +539,21 @@ public partial class App : Application
 
 		if (e.Args.Contains("-dbconsole"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - calling ConsoleHelper.GetConsole().", LogOutputType.LogFile);
 			try
 			{
 				ConsoleHelper.GetConsole();
 			}
 			catch (Exception ex)
 			{
-				ex.ToFullExceptionString(Int32.MaxValue, true);
+				ex.ToFullExceptionString(Int32.MaxValue);
 				_generalLog.Error(ex);
 			}
 		}
 
 		if (e.Args.Contains("-dbshowhld"))
 		{
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - setting ShowHLD to true.", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - setting ShowHLD to true.", LogOutputType.LogFile);
 			ShowHLD = true;
 		}
 
@@ -625,7 +627,7 @@ public partial class App : Application
 
 			if (!string.IsNullOrEmpty(invalidArgs))
 			{
-				_commandLineLog.Write(LogLevel.Warn,
+				_commandLineLog.Write(LogLevel.Warning,
 					"Invalid command-line parameters were found: " + invalidArgs.TrimEnd(' ', ','),
 					LogOutputType.LogFile);
 			}
@@ -638,7 +640,7 @@ public partial class App : Application
 			? BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark
 			: BrireTo.SDK.LorvaDex.Core.ColorTheme.Light;
 
-		_generalLog.Write(LogLevel.Trace, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, $"OnStartup() - theme color = {ThemeColor}", LogOutputType.LogFile);
 
 		if (themeName != BrireTo.SDK.LorvaDex.Core.ColorTheme.Dark.ToString())
 		{
@@ -667,7 +669,7 @@ public partial class App : Application
                 }
             }
 
-            _generalLog.Write(LogLevel.Trace, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
+            _generalLog.Write(LogLevel.DebugHigh, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
 
 			settings.CefCommandLineArgs.Add("remote-allow-origins", "*");
 			settings.MultiThreadedMessageLoop = false;
@@ -685,7 +687,6 @@ public partial class App : Application
 					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
 					break;
 				case InternetOpenType.Direct:
-				case InternetOpenType.Unknown:
 				default:
 					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
 					break;
@@ -709,13 +710,13 @@ public partial class App : Application
 			}
 
 			CookieJar.Initialize(Cef.GetGlobalCookieManager());
-			_generalLog.Write(LogLevel.Trace, "App OnStartup - Finished OnStartup()", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "App OnStartup - Finished OnStartup()", LogOutputType.LogFile);
 		}
 		catch (Exception ex)
 		{
-			var message = ex.ToFullExceptionString(Int32.MaxValue, true);
+			var message = ex.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App OnStartup - Exception initializing CefSharp.{Environment.NewLine} Message: {message}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 			Shutdown();
 		}
 
@@ -727,10 +728,10 @@ public partial class App : Application
 
 			ResourceMgr.Resources = Current.Resources;
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - calling  base.OnStartup", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - calling  base.OnStartup", LogOutputType.LogFile);
 			base.OnStartup(e);
 
-			_generalLog.Write(LogLevel.Trace, "OnStartup() - leaving OnStartup", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "OnStartup() - leaving OnStartup", LogOutputType.LogFile);
 
 			(MainWindow as MainWindow)?.Initialize();
 			MainWindow?.Show();
@@ -776,13 +777,13 @@ public partial class App : Application
 			{
 				if (!optionsVersion.VersionGreaterOrEqualTo("4.6.5"))
 				{
-					_finalizeInstall.Write(LogLevel.Trace, "Migrating options from pre-4.6.5 to current version",
+					_finalizeInstall.Write(LogLevel.DebugHigh, "Migrating options from pre-4.6.5 to current version",
 						LogOutputType.LogFile);
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Migrating registry keys", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Migrating registry keys", LogOutputType.LogFile);
 					MigrateRegistryKeys();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Setting new folder names", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Setting new folder names", LogOutputType.LogFile);
 					SetNewFolderNames();
-					_finalizeInstall.Write(LogLevel.Trace, "App() - Initializing folders", LogOutputType.LogFile);
+					_finalizeInstall.Write(LogLevel.DebugHigh, "App() - Initializing folders", LogOutputType.LogFile);
 					InitializeFolders();
 
 					// Setup options for the connection server.
@@ -805,7 +806,7 @@ public partial class App : Application
 
 					var usersFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ?? string.Empty;
 					var publicDocFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)) ?? string.Empty;
-					var legacyLocation = Options.GetPath("Options", "ConfigurationFolder");
+					var legacyLocation = Options.GetPath("Options", "ConfigurationFolder", string.Empty);
 					if (!string.IsNullOrEmpty(legacyLocation))
 					{
 						if (!legacyLocation.Contains(usersFolder) || legacyLocation.Contains(publicDocFolder))
@@ -817,7 +818,7 @@ public partial class App : Application
 							Options.Set("Options", "ConfigFolder", GetPathProgData.ConstDefFilesPath);
 						}
 					}
-					var legacyDownload = Options.GetPath("Options", "DownloadFileSaveFolder");
+					var legacyDownload = Options.GetPath("Options", "DownloadFileSaveFolder", string.Empty);
 					if (!string.IsNullOrEmpty(legacyDownload))
 					{
 						if (!legacyDownload.Contains(usersFolder) || legacyDownload.Contains(publicDocFolder))
@@ -850,12 +851,12 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.6.5 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.6.5 options", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating from pre-4.6.5 options", LogOutputType.LogFile);
 			}
 
 			EnsureProperPermissions();
@@ -864,7 +865,7 @@ public partial class App : Application
 			{
 				if (!optionsVersion.VersionGreaterOrEqualTo("4.7.0"))
 				{
-					_finalizeInstall.Write(LogLevel.Trace,
+					_finalizeInstall.Write(LogLevel.DebugHigh,
 						"Migrating options from pre-4.7 to current",
 						LogOutputType.LogFile);
 					AutoDownloadServiceConfig.MigrateDefaults(Options);
@@ -874,17 +875,17 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating from pre-4.7 options: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating from pre-4.7 options", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating from pre-4.7 options", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Making sure docs and firmware files are easily findable by users...", LogOutputType.LogFile);
 				var fileMigrator = s_container.GetService<G4FileMigrator>();
 				var pathProvider = s_container.GetService<IPathProvider>();
@@ -895,18 +896,18 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace,
+				exception.ToFullExceptionString(Int32.MaxValue);
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					() => $"Error occurred while creating symlinks between old and new locations.", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished creating symlnks between old and new locations.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished creating symlnks between old and new locations.", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Migrating known meter list and its predecessors to the current version.",
 					LogOutputType.LogFile);
 				using (var converter = new SDK.LDConnectionStd.Utilities.KnownMeterManager(
@@ -918,17 +919,17 @@ public partial class App : Application
 			}
 			catch (Exception e)
 			{
-				var msg = e.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
+				var msg = e.ToFullExceptionString(Int32.MaxValue);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while migrating known meters: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished migrating known meters.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished migrating known meters.", LogOutputType.LogFile);
 			}
 
 			try
 			{
-				_finalizeInstall.Write(LogLevel.Trace,
+				_finalizeInstall.Write(LogLevel.DebugHigh,
 					"Generating property files.",
 					LogOutputType.LogFile);
 				var setupManager = MainWindowViewModel.SetupManager;
@@ -948,7 +949,7 @@ public partial class App : Application
 						}
 					}
 
-					root = s_pathProvider.Setups();
+					root = s_pathProvider.Setups("");
 					await client.GetAsync(setupManager.BaseUrl +
 					                      $"/sdk?func=generatedefaults&dos=true&x21=true&root={HttpUtility.UrlEncode(root.Replace('\\', '/'))}");
 					var spartan = Path.Combine(root, "spartan", "Default.sps");
@@ -959,18 +960,18 @@ public partial class App : Application
 			}
 			catch (Exception exception)
 			{
-				var msg = exception.ToFullExceptionString(Int32.MaxValue, true);
-				_finalizeInstall.Write(LogLevel.Trace, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
+				var msg = exception.ToFullExceptionString(Int32.MaxValue);
+				_finalizeInstall.Write(LogLevel.DebugHigh, () => $"Error occurred while generating property files: {msg}", LogOutputType.LogFile);
 			}
 			finally
 			{
-				_finalizeInstall.Write(LogLevel.Trace, "Finished generating property files.", LogOutputType.LogFile);
+				_finalizeInstall.Write(LogLevel.DebugHigh, "Finished generating property files.", LogOutputType.LogFile);
 			}
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
-			_finalizeInstall.Write(LogLevel.Trace, () => "Error during finalize install " + msg,
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
+			_finalizeInstall.Write(LogLevel.DebugHigh, () => "Error during finalize install " + msg,
 				LogOutputType.LogFile);
 		}
 		finally
@@ -981,7 +982,7 @@ public partial class App : Application
 
 	private void EnsureProperPermissions()
 	{
-		_finalizeInstall.Write(LogLevel.Trace, "Ensuring proper permissions on files", LogOutputType.LogFile);
+		_finalizeInstall.Write(LogLevel.DebugHigh, "Ensuring proper permissions on files", LogOutputType.LogFile);
 		try
 		{
 			var pathProvider = s_container.GetService<IPathProvider>();
@@ -1004,14 +1005,14 @@ public partial class App : Application
 		}
 		catch (Exception x)
 		{
-			var msg = x.ToFullExceptionString(Int32.MaxValue, true);
-			_finalizeInstall.Write(LogLevel.Trace,
+			var msg = x.ToFullExceptionString(Int32.MaxValue);
+			_finalizeInstall.Write(LogLevel.DebugHigh,
 				() => $"Error occured while setting permissions on files {msg}",
 				LogOutputType.LogFile);
 		}
 		finally
 		{
-			_finalizeInstall.Write(LogLevel.Trace, "Finished ensuring proper permissions on files", LogOutputType.LogFile);
+			_finalizeInstall.Write(LogLevel.DebugHigh, "Finished ensuring proper permissions on files", LogOutputType.LogFile);
 		}
 	}
 
@@ -1097,7 +1098,7 @@ public partial class App : Application
 
 	public void SetColorTheme(SDK.LorvaDex.Core.ColorTheme color)
 	{
-		_generalLog.Write(LogLevel.Trace, "SetColorTheme() - entering SetColorTheme", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "SetColorTheme() - entering SetColorTheme", LogOutputType.LogFile);
 
 		try
 		{
@@ -1117,7 +1118,7 @@ public partial class App : Application
 		}
 		catch (Exception ex)
 		{
-			ex.ToFullExceptionString(Int32.MaxValue, true);
+			ex.ToFullExceptionString(Int32.MaxValue);
 			_generalLog.Error(ex);
 		}
 	}
@@ -1126,7 +1127,7 @@ public partial class App : Application
 	{
 		try
 		{
-			if (Options.Get("RegKeysMigrated", false))
+			if (Options.Get((string)null, "RegKeysMigrated", false))
 			{
 				return;
 			}
@@ -1144,14 +1145,14 @@ public partial class App : Application
 
 			var legacyPath = registry.KeyBasePath.Replace(@"G4\", "");
 			registry.DeleteAllSubkeys("SlmUtility-G4", legacyPath);
-			registry.Set("RegKeysMigrated", true);
+			registry.Set((string)null, "RegKeysMigrated", true);
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in MigrateRegistryKeys().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1190,10 +1191,10 @@ public partial class App : Application
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in SetNewFolderNames().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 	}
 
@@ -1216,7 +1217,7 @@ public partial class App : Application
 	{
 		try
 		{
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Defining Paths", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Defining Paths", LogOutputType.LogFile);
 
 			// Get DefFilesPath from the options, if it exists.  Otherwise, use default location.
 			DefFilesPath = Options.GetPath("Options", "DownloadFileSaveFolder", DefFilesPath).ToString();
@@ -1236,7 +1237,7 @@ public partial class App : Application
 				DefFilesPath,
 			};
 
-			_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Creating Folders", LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Creating Folders", LogOutputType.LogFile);
 
 			foreach (var folder in folders)
 			{
@@ -1246,22 +1247,22 @@ public partial class App : Application
 				}
 				catch (Exception e)
 				{
-					var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+					var msg = e.ToFullExceptionString(Int32.MaxValue);
 					var exceptionMessage = $"App: Exception occurred in InitializeFolders() CreateDirectory.{Environment.NewLine}" +
 					                       $"Exception: {msg}";
-					_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+					_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 				}
 			}
 		}
 		catch (Exception e)
 		{
-			var msg = e.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = e.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = $"App: Exception occurred in InitializeFolders().{Environment.NewLine}" +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 
-		_generalLog.Write(LogLevel.Trace, "InitializeFolders() - Finished", LogOutputType.LogFile);
+		_generalLog.Write(LogLevel.DebugHigh, "InitializeFolders() - Finished", LogOutputType.LogFile);
 	}
 
   	private void RegisterGlobalExceptionHandling()
@@ -1272,7 +1273,7 @@ public partial class App : Application
 			if (!EventLog.SourceExists("G4UnhandledException"))
 			{
 				var logMessage = @"Calling EventLog.CreateEventSource() to create the G4EventLog";
-				_generalLog.Write(LogLevel.Trace, logMessage, LogOutputType.LogFile);
+				_generalLog.Write(LogLevel.DebugHigh, logMessage, LogOutputType.LogFile);
 				//This calls is the one that will fail if it's not elevated or can't create the event log.
 
 				EventLog.CreateEventSource("G4UnhandledException", "G4EventLog");
@@ -1280,10 +1281,10 @@ public partial class App : Application
 		}
 		catch (Exception ex)
 		{
-			var msg = ex.ToFullExceptionString(Int32.MaxValue, true);
+			var msg = ex.ToFullExceptionString(Int32.MaxValue);
 			var exceptionMessage = @"Exception calling EventLog.CreateEventSource()" + Environment.NewLine +
 			                       $"Exception: {msg}";
-			_generalLog.Write(LogLevel.Trace, exceptionMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, exceptionMessage, LogOutputType.LogFile);
 		}
 
 		// handle WPF main thread dispatch exceptions
@@ -1329,10 +1330,10 @@ public partial class App : Application
 			var sb = new System.Text.StringBuilder();
 			sb.AppendLine($"An application error occurred. Please contact BrireTo with the following information: ");
 			sb.Append(@event);
-			sb.Append(ex.ToFullExceptionString(Int32.MaxValue, true));
+			sb.Append(ex.ToFullExceptionString(Int32.MaxValue));
 			var errorMessage = sb.ToString();
 
-			_generalLog.Write(LogLevel.Trace, errorMessage, LogOutputType.LogFile);
+			_generalLog.Write(LogLevel.DebugHigh, errorMessage, LogOutputType.LogFile);
 
 			if (EventLog.SourceExists("G4UnhandledException"))
 			{
@@ -1346,7 +1347,7 @@ public partial class App : Application
 		}
 		catch (Exception logException)
 		{
-			logException.ToFullExceptionString(Int32.MaxValue, true);
+			logException.ToFullExceptionString(Int32.MaxValue);
 		}
 	}
 
@@ -1377,7 +1378,7 @@ public partial class App : Application
 		}
 		catch (Exception exception)
 		{
-			exception.ToFullExceptionString(Int32.MaxValue, true);
+			exception.ToFullExceptionString(Int32.MaxValue);
 		}
 
 		base.OnExit(e);
