@@ -19,6 +19,8 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public enum ToolTipLabelPlacement { Left, Right, Top, Bottom, OffsetWithPointer }
 
+    public enum ChartDock { Left, Top, Right, Bottom, Floating }
+
     public struct DoubleRange
     {
         public DoubleRange(double start, double end) { Start = start; End = end; }
@@ -50,6 +52,9 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public abstract class ChartAxis : Control
     {
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register(nameof(Header), typeof(object), typeof(ChartAxis));
+        public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
         public ChartStripLines StripLines { get; } = new ChartStripLines();
         public double ZoomPosition { get; set; }
         public double ZoomFactor { get; set; } = 1;
@@ -136,9 +141,16 @@ namespace Syncfusion.UI.Xaml.Charts
         protected internal virtual void OnKeyDown(KeyEventArgs e) { }
     }
 
+    public class PositionChangedEventArgs : EventArgs
+    {
+        public ObservableCollection<ChartPointInfo> CurrentPointInfos { get; set; } = new ObservableCollection<ChartPointInfo>();
+    }
+
     public class ChartTrackBallBehavior : ChartBehavior
     {
         public ObservableCollection<ChartPointInfo> PointInfos { get; } = new ObservableCollection<ChartPointInfo>();
+        /// <summary>The stand-in tracks no pointer, so this is never raised.</summary>
+        public event EventHandler<PositionChangedEventArgs> PositionChanged;
         protected virtual void OnPointerPositionChanged(Point point) { }
     }
 
@@ -187,13 +199,20 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public class AnnotationCollection : ObservableCollection<Annotation> { }
 
-    public class ChartLegend : ItemsControl { }
+    public class ChartLegend : ItemsControl
+    {
+        public ChartDock DockPosition { get; set; } = ChartDock.Top;
+    }
 
     public class ResizableScrollBar : Control { }
 
     public class SfChart : Control
     {
         public SfChart() => Behaviors = new ChartBehaviorsCollection(this);
+
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register(nameof(Header), typeof(object), typeof(SfChart));
+        public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
 
         public ChartSeriesCollection Series { get; } = new ChartSeriesCollection();
         public ChartBehaviorsCollection Behaviors { get; }
