@@ -50,11 +50,24 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public class ChartStripLines : ObservableCollection<ChartStripLine> { }
 
+    public class LabelStyle
+    {
+        public FontFamily FontFamily { get; set; }
+        public double FontSize { get; set; }
+    }
+
     public abstract class ChartAxis : Control
     {
         public static readonly DependencyProperty HeaderProperty =
             DependencyProperty.Register(nameof(Header), typeof(object), typeof(ChartAxis));
         public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
+        public LabelStyle LabelStyle { get; set; }
+        public string LabelFormat { get; set; }
+        public double TickLineSize { get; set; }
+        public bool ShowGridLines { get; set; } = true;
+        public Style MajorGridLineStyle { get; set; }
+        public Style MinorGridLineStyle { get; set; }
+        public bool EnableAutoIntervalOnZooming { get; set; }
         public ChartStripLines StripLines { get; } = new ChartStripLines();
         public double ZoomPosition { get; set; }
         public double ZoomFactor { get; set; } = 1;
@@ -131,6 +144,7 @@ namespace Syncfusion.UI.Xaml.Charts
         public ChartSeries Series { get; set; }
         public string ValueX { get; set; }
         public string ValueY { get; set; }
+        public System.Collections.Generic.List<object> SeriesValues { get; } = new System.Collections.Generic.List<object>();
     }
 
     public abstract class ChartBehavior : DependencyObject

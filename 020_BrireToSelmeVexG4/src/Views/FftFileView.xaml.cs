@@ -621,7 +621,7 @@ public partial class FftFileView
                 var hasLinesOrFreqSpanError = false;
                 // The check compares the enum values of lines and span. ISO 1996-2 only requires
                 // lines not to exceed span, while ISO/PAS 20065 requires them to be equal.
-                if (FftTonalityStandard.ISO1996_2 == viewModel.SelectedTonalityStandard)
+                if (FftTonalityStandard.Tone1996_2 == viewModel.SelectedTonalityStandard)
                 {
                     if ((int)viewModel.SlmRec.FftLines > (int)viewModel.SlmRec.FftFreqSpan)
                     {
@@ -732,12 +732,12 @@ public partial class FftFileView
     {
         if (viewModel.TonalityIsActive)
         {
-            viewModel.SelectedTonalityStandard = FftTonalityStandard.ISO1996_2;
+            viewModel.SelectedTonalityStandard = FftTonalityStandard.Tone1996_2;
             var toneSeekDelta = viewModel.ToneSeekDelta;
             // Converts the percentage back to the fraction the record uses.
             var regressionRange = viewModel.RegressionRange / 100f;
 
-            viewModel.SlmRec!.FftTonality = FftTonalityStandard.ISO1996_2;
+            viewModel.SlmRec!.FftTonality = FftTonalityStandard.Tone1996_2;
 
             if (viewModel.UpdateTonalityData(toneSeekDelta, regressionRange, skipIfSameStandard: true))
             {
@@ -757,8 +757,8 @@ public partial class FftFileView
     {
         if (viewModel.TonalityIsActive)
         {
-            viewModel.SelectedTonalityStandard = FftTonalityStandard.ISO20065;
-            viewModel.SlmRec!.FftTonality = FftTonalityStandard.ISO20065;
+            viewModel.SelectedTonalityStandard = FftTonalityStandard.Tone20065;
+            viewModel.SlmRec!.FftTonality = FftTonalityStandard.Tone20065;
 
             // Uses fixed arguments 5 and 50 and ignores the Tone Seek Delta and Regression Range
             // boxes.
