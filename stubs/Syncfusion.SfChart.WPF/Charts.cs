@@ -19,6 +19,8 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public enum ToolTipLabelPlacement { Left, Right, Top, Bottom, OffsetWithPointer }
 
+    public enum ChartDock { Left, Top, Right, Bottom, Floating }
+
     public struct DoubleRange
     {
         public DoubleRange(double start, double end) { Start = start; End = end; }
@@ -48,8 +50,24 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public class ChartStripLines : ObservableCollection<ChartStripLine> { }
 
+    public class LabelStyle
+    {
+        public FontFamily FontFamily { get; set; }
+        public double FontSize { get; set; }
+    }
+
     public abstract class ChartAxis : Control
     {
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register(nameof(Header), typeof(object), typeof(ChartAxis));
+        public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
+        public LabelStyle LabelStyle { get; set; }
+        public string LabelFormat { get; set; }
+        public double TickLineSize { get; set; }
+        public bool ShowGridLines { get; set; } = true;
+        public Style MajorGridLineStyle { get; set; }
+        public Style MinorGridLineStyle { get; set; }
+        public bool EnableAutoIntervalOnZooming { get; set; }
         public ChartStripLines StripLines { get; } = new ChartStripLines();
         public double ZoomPosition { get; set; }
         public double ZoomFactor { get; set; } = 1;
@@ -126,6 +144,7 @@ namespace Syncfusion.UI.Xaml.Charts
         public ChartSeries Series { get; set; }
         public string ValueX { get; set; }
         public string ValueY { get; set; }
+        public System.Collections.Generic.List<object> SeriesValues { get; } = new System.Collections.Generic.List<object>();
     }
 
     public abstract class ChartBehavior : DependencyObject
@@ -136,9 +155,16 @@ namespace Syncfusion.UI.Xaml.Charts
         protected internal virtual void OnKeyDown(KeyEventArgs e) { }
     }
 
+    public class PositionChangedEventArgs : EventArgs
+    {
+        public ObservableCollection<ChartPointInfo> CurrentPointInfos { get; set; } = new ObservableCollection<ChartPointInfo>();
+    }
+
     public class ChartTrackBallBehavior : ChartBehavior
     {
         public ObservableCollection<ChartPointInfo> PointInfos { get; } = new ObservableCollection<ChartPointInfo>();
+        /// <summary>The stand-in tracks no pointer, so this is never raised.</summary>
+        public event EventHandler<PositionChangedEventArgs> PositionChanged;
         protected virtual void OnPointerPositionChanged(Point point) { }
     }
 
@@ -187,13 +213,20 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public class AnnotationCollection : ObservableCollection<Annotation> { }
 
-    public class ChartLegend : ItemsControl { }
+    public class ChartLegend : ItemsControl
+    {
+        public ChartDock DockPosition { get; set; } = ChartDock.Top;
+    }
 
     public class ResizableScrollBar : Control { }
 
     public class SfChart : Control
     {
         public SfChart() => Behaviors = new ChartBehaviorsCollection(this);
+
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register(nameof(Header), typeof(object), typeof(SfChart));
+        public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
 
         public ChartSeriesCollection Series { get; } = new ChartSeriesCollection();
         public ChartBehaviorsCollection Behaviors { get; }
