@@ -101,7 +101,8 @@ namespace BrireTo.SelmeVex.G4.Core
     {
         Off,
         Copy,
-        Primary
+        Primary,
+        Multi // firmware with several USB storage drives; no file states its value
     }
 
 }

@@ -884,6 +884,7 @@ public static partial class SlmConstants
     public const string ModelName721 = "721";
     public const string ModelName721se = "721SE";
     public const string ModelNamePro616 = "Pro 616";
+    public const string AudCal = "AudCal"; // the AudCal instrument mode as the meter status panel names it
 
     #endregion
 }

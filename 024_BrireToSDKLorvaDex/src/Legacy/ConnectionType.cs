@@ -38,5 +38,6 @@ public enum ConnectionType
     /// </summary>
     Both = 17,
     Modem = 18,
-    Telnet = 19
+    Telnet = 19,
+    AirLink = 20 // a cellular-modem link the G4 status poll names; no file states its value
 }

@@ -33,5 +33,6 @@ public enum ErrorFlags : uint
     /// <summary>
     /// 0x1C000000 gives code 7, which equals the whole mask.
     /// </summary>
-    UpdateCode_Error = UpgradeStat1 +  UpgradeStat2 + UpgradeStat3 // Various major errors represented by the value 7
+    UpdateCode_Error = UpgradeStat1 +  UpgradeStat2 + UpgradeStat3, // Various major errors represented by the value 7
+    TOTAL_MEMORY_INTERNAL, // total memory is the internal memory; no file states this bit
 }

@@ -138,6 +138,7 @@ public enum OptionFlag : uint {
     Bit29   = 536870912u,
     Bit30   = 1073741824u,
     Bit31   = 2147483648u,
+    Audio, // the audio option bit; no file states its value
     BitAll  = 0xffffffff,
 }
 

@@ -19,5 +19,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         RS232SettingSemaphore = (1 << 5),
         EdgeSettingSemaphore = (1 << 6),
         UiDataExpOpen = (1 << 7),
+        SetupModeActive = (1 << 8), // no file states this bit; it follows the existing ones
     };
 }
