@@ -722,6 +722,18 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             TranslateAndLoadFile?.Invoke(this, e);
         }
+
+        /// <summary>
+        /// Has the main window translate the file, export it as asked and show it. The event
+        /// arguments carry no overwrite or GPS choice, so those two are not passed on.
+        /// </summary>
+        public void OnTranslateAndProcessFile(string fileName, bool exportXlsx, bool forceSoundFiles, bool overwrite,
+            bool skipGps = false, bool exportJson = false, bool exportCsv = false) =>
+            OnTranslateAndLoadFile(new DisplayFileEventArgs
+            {
+                FileToTranslate = fileName, ExportToXlsx = exportXlsx, ExportToJson = exportJson, ExportToCsv = exportCsv,
+                ExportSoundRecs = forceSoundFiles, DisplayXlsxFile = true
+            });
         
 
 

@@ -306,11 +306,15 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
         return false;
     }
 
-    public void CloseDownNicely()
+    /// <summary>
+    /// Closes the web socket and, when nicely, asks the meter to close its session; CloseDown(false)
+    /// follows a connection that did not go ahead, so the meter is not asked.
+    /// </summary>
+    public void CloseDown(bool nicely = true)
     {
         if (HasConnectedWebSocket)
         {
-            Log.Debug("CloseDownNicely(): Closing WebClient");
+            Log.Debug("CloseDown(): Closing WebClient");
             // Handlers are detached before Close so that closing does not fire Socket_OnClose or
             // Socket_OnError back into this view model.
             WebClient.OnClose -= Socket_OnClose;
@@ -318,11 +322,22 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             WebClient.OnError -= Socket_OnError;
             WebClient.OnMessage -= Socket_OnMessage;
             WebClient.Close();
-            Log.Debug("CloseDownNicely(): WebClient.Close() - Done");
+            Log.Debug("CloseDown(): WebClient.Close() - Done");
         }
+        if (!nicely) return;
         // The task is disposed without being awaited, so the closeDown request is sent and this
         // method returns without waiting for a reply.
         using (var response = Model.SendCommandAsync("/sdk?func=closeDown&Speed=1", "Success")) { }
+    }
+
+    /// <summary>
+    /// Called when a page reports the meter lost: when the web socket is down too, the tab is
+    /// closed with the lost-connection notice.
+    /// </summary>
+    public void CheckLostConnection()
+    {
+        if (lostConnectionCounter > 0 && !HasConnectedWebSocket)
+            WeakReferenceMessenger.Default.Send(new MessagePayload(Messages.CloseMeterTab, this));
     }
     
     #region *********************** Properties *********************** 

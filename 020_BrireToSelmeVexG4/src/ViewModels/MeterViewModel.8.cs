@@ -34,6 +34,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 {
     public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtmlViewLayout
     {
+        public Task SetMeterTimeZone() => SetMeterTimeZone(TimeZoneInfo.Local.Id); // the PC's time zone
+
         /// <summary>
         /// sets meter time zone, checking if meter is running and confirming user wants to stop.
         /// Sets MeterTimeZoneChanged property

@@ -2,6 +2,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Base;
 using ReactiveUI;
@@ -98,4 +99,22 @@ public abstract partial class MeterViewModelBase
     private void CheckShowInListOnline() => this.RaisePropertyChanged(nameof(ShowInList));
 
     private JsonResponse? Connect(string? query) => Model?.Connection?.Connect(query);
+
+    /// <summary>
+    /// Copies a file between the PC and the meter unchanged: upload sends localPath to the meter
+    /// as remoteName; otherwise the meter's remoteName of the given type is written to localPath.
+    /// </summary>
+    public async Task TransferFile(bool upload, VerbatimTransferFileType type, string remoteName, string localPath)
+    {
+        if (upload)
+        {
+            using var source = File.OpenRead(localPath);
+            await Model.Connection.Upload(type, remoteName, source).ConfigureAwait(false);
+            return;
+        }
+        var query = $"/v2/sdk?func=download&type={(int)type}&filename={Uri.EscapeDataString(remoteName)}";
+        using var stream = await Model.Connection.GetStreamAsync(query, CancellationToken.None).ConfigureAwait(false);
+        using var file = File.Create(localPath);
+        await stream.CopyToAsync(file).ConfigureAwait(false);
+    }
 }

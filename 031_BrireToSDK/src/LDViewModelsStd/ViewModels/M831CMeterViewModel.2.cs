@@ -522,22 +522,4 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         Model.Connection.LoginUserInfo = (JObject)bundle["UserInfo"];
         return true;
     }
-
-    /// <summary>
-    /// Copies a file between the PC and the meter unchanged: upload sends localPath to the meter
-    /// as remoteName; otherwise the meter's remoteName of the given type is written to localPath.
-    /// </summary>
-    public async Task TransferFile(bool upload, VerbatimTransferFileType type, string remoteName, string localPath)
-    {
-        if (upload)
-        {
-            using var source = File.OpenRead(localPath);
-            await Model.Connection.Upload(type, remoteName, source).ConfigureAwait(false);
-            return;
-        }
-        var query = $"/v2/sdk?func=download&type={(int)type}&filename={Uri.EscapeDataString(remoteName)}";
-        using var stream = await Model.Connection.GetStreamAsync(query, CancellationToken.None).ConfigureAwait(false);
-        using var file = File.Create(localPath);
-        await stream.CopyToAsync(file).ConfigureAwait(false);
-    }
 }
