@@ -1153,6 +1153,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// </summary>
         public Task GetCalSettingsFromMeter() => Task.CompletedTask;
 
+        /// <summary>
+        /// Takes the microphone picked in the edit-settings dialog as the selected one; -1 (no
+        /// selection) leaves it as it is.
+        /// </summary>
+        public void MicSelectionChanged(int index)
+        {
+            if (index >= 0 && index < CalSettings.MicrophonesList.Count)
+                CalSettings.SelectedMicName = CalSettings.MicrophonesList[index].Name;
+        }
+
         #endregion // LOCAL/PRIVATE METHODS
     }
 }
