@@ -352,7 +352,7 @@ namespace BrireTo.SelmeVex.G4
                             // so the user is asked for one before writing.
                             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(name))
                             {
-                                file = SelectExportFile(path, name, MainWindow.SaveType.Save, MeterType.HD_Calc_Module);
+                                file = SelectExportFile(path, name, MainWindow.SaveType.Save, MeterType.HVM200);
                             }
                             (spreadsheet as XlsxFileViewModel)?.SaveHvmFile(file);
                             spreadsheet.HvmRec.IsModified = false;

@@ -26,6 +26,7 @@ using BrireTo.Tools.WinSpecific.Utilities;
 using Microsoft.Win32;
 using Syncfusion.Windows.Tools.Controls;
 using StringResources = BrireTo.SDK.MimeMex.Properties.Resources;
+using FileBundler = BrireTo.SelmeVex.VelmeRa.Utilities.FileBundles;
 
 namespace BrireTo.SelmeVex.G4;
 
@@ -58,31 +59,31 @@ public partial class MainWindow : Window
 		// returns.
 		if (ext.Contains("ldsys"))
 		{
-			meterTypeList.Add(MeterType.LD_820_Spartan);
-			meterTypeList.Add(MeterType.LD_824_Spartan);
-			meterTypeList.Add(MeterType.LD_XL2);
-			meterTypeList.Add(MeterType.LD_824);
+			meterTypeList.Add(MeterType.M831C);
+			meterTypeList.Add(MeterType.M831);
+			meterTypeList.Add(MeterType.LxT);
+			meterTypeList.Add(MeterType.LxTse);
 			supported = true;
 			ext = ".sp";
 		}
 		else if (ext.Contains("ldhvm"))
 		{
-			meterTypeList.Add(MeterType.LD_831_RT);
+			meterTypeList.Add(MeterType.HVM200);
 			ext = ".hp";
 		}
 		else
 		{
-			meterTypeList.Add(MeterType.LD_820_Spartan);
-			meterTypeList.Add(MeterType.LD_824_Spartan);
-			meterTypeList.Add(MeterType.LD_XL2);
-			meterTypeList.Add(MeterType.LD_824);
+			meterTypeList.Add(MeterType.M831C);
+			meterTypeList.Add(MeterType.M831);
+			meterTypeList.Add(MeterType.LxT);
+			meterTypeList.Add(MeterType.LxTse);
 			using var stream = openFileDialog.OpenFile();
 			// For .ldset files the extension of the saved copy depends on the instrument mode byte
-			// stored at this fixed offset. Modes other than REALTIME and FFT are saved as ".s".
+			// stored at this fixed offset. Modes other than RT60 (RA, ".r") and FFT are saved as ".s".
 			stream.Seek(6508, SeekOrigin.Begin);
 			switch ((InstrumentMode)stream.ReadByte())
 			{
-				case InstrumentMode.REALTIME:
+				case InstrumentMode.RT60:
 					ext = ".r";
 					break;
 				case InstrumentMode.Fft:
@@ -234,7 +235,7 @@ public partial class MainWindow : Window
 			// Each bundled entry is written next to the target under the target's base name,
 			// keeping the entry's own extension. For example, target "X.s" and entry "a.et_s" give
 			// "X.et_s". If the file is not a bundle, it is copied unchanged.
-			if (FileBundler.UnbundleFileSet(stream, contents, fileNames))
+			if (FileBundler.UnBundleFileSet(stream, contents, fileNames))
 			{
 				for (int i = 0; i < contents.Count; i++)
 				{
@@ -257,7 +258,7 @@ public partial class MainWindow : Window
         // Index 2 holds the recently detected factory properties and index 0 the measurement
         // properties. Factory properties are exported when they are the active type or when no
         // measurement properties are open.
-        var detectedFactoryOrCurrentProperties = SetupManager.WhichPropertyType == PropertyType.MANUFACTURER || !SetupManager.IsMeasurementPropertiesOpen;
+        var detectedFactoryOrCurrentProperties = SetupManager.WhichPropertyType == PropertyType.System || !SetupManager.IsMeasurementPropertiesOpen;
         var propsInt = detectedFactoryOrCurrentProperties ? 2 : 0; // 2 = Recently Detected (Factory Properties), 0 = Measurement Properties
 
         var spFileName = SetupManager.PropertiesObjects[propsInt].FileName;
@@ -275,16 +276,16 @@ public partial class MainWindow : Window
         {
             // ".sp" files are exported as System.ldsys and read from the supported settings
             // folder.
-            case ".sp": // This only happens for 820/824/XL2
+            case ".sp": // System files of the SLM models
                 filter = "(System.ldsys) | *.ldsys";
                 fileExt = ".ldsys";
                 supported = true;
                 break;
-            // High-performance property files are always exported for the LD_831_RT, whatever
+            // High-performance property files are always exported for the HVM200 (the HVM settings folder), whatever
             // model is selected.
             case ".hp":
             case ".hpd":
-                meterType = MeterType.LD_831_RT;
+                meterType = MeterType.HVM200;
                 filter = "(Settings.ldhvm) | *.ldhvm";
                 fileExt = ".ldhvm";
                 break;
@@ -356,7 +357,7 @@ public partial class MainWindow : Window
             // settings and, when present, the ".et_s" event trigger file from the same folder.
             string settingsFileName = ext + ".s";
             string eventTriggerFileName = ext + ".et_s";
-            FileBundler.BundleFileSet(stream, folderName, [settingsFileName, eventTriggerFileName]);
+            FileBundler.BundleFileSet(folderName, stream, settingsFileName, eventTriggerFileName);
         }
     }
 
@@ -421,7 +422,7 @@ public partial class MainWindow : Window
                             case InstrumentMode.Fft:
                                 ext = ".f";
                                 break;
-                            case InstrumentMode.REALTIME:
+                            case InstrumentMode.RT60:
                                 ext = ".r";
                                 break;
                             default:
@@ -445,7 +446,7 @@ public partial class MainWindow : Window
                             // The measurement settings are saved first. The event trigger and
                             // manufacturer results are then combined into response, so one failure
                             // marks the whole record as having errors.
-                            response = SetupManager.SavePropertyFile(slmRecord, PropertyType.MEASUREMENT, url, setPath);
+                            response = SetupManager.SavePropertyFile(slmRecord, PropertyType.Measurement, url, setPath);
                             // Write the Event Trigger file if EventTriggers are present in record.
                             if (slmRecord.EventTriggers != null && slmRecord.EventTriggers.Count > 0  && slmRecord.Mode == InstrumentMode.Slm)
                             {
@@ -466,7 +467,7 @@ public partial class MainWindow : Window
                             ext = ".sp";
                             setPath = Path.Combine(directory, setName + ext);
                             response = SetupManager.SavePropertyFile(
-                                           slmRecord, PropertyType.MANUFACTURER, url, setPath) &
+                                           slmRecord, PropertyType.System, url, setPath) &
                                        response;
                         }
                         catch

@@ -164,7 +164,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
                 {
                     string nl = Environment.NewLine;
                     string msg = $"An issue was found with the command-line arguments.{nl}{nl}This is usually caused by including trailing back-slashes on the input and/or output file path.{nl}{nl}Please remove any back-slashes at the end of the paths.";
-                    new AutoCloseMessage("Error in Command-Line Arguments", msg, MessageType.Warning).ShowDialogSafe();
+                    // Closes itself after 10 seconds (the caller once passed a warning type no file declares).
+                    new AutoCloseMessage("Error in Command-Line Arguments", msg, 10).ShowDialogSafe();
                     _log.Write(LogLevel.Info, msg, _logOutputType);
 
                     // Returns an empty list and leaves CommandLineParamErrors unset, so callers

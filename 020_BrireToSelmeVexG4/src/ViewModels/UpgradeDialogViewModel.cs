@@ -27,6 +27,7 @@ using BrireTo.SDK.MimeMex.Properties;
 using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LDDialogServiceStd;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
+using FirmwareFileUtil = BrireTo.SDK.ObviRa.Utilities.M831CFirmwareFileUtil;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -1839,8 +1840,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 var pv = ptchVersion.Split('.');
                 var bv = baseVersion.Split('.');
 
-                var compBase = CompareVersions.Compare(cv, bv);
-                var compPatch = CompareVersions.Compare(cv, pv);
+                var fileUtil = new FirmwareFileUtil();
+                var compBase = fileUtil.CompareVersions(cv, bv);
+                var compPatch = fileUtil.CompareVersions(cv, pv);
 
                 // A differing fourth part means the current version and the patch differ in that
                 // segment, so the full image is used.
@@ -1851,25 +1853,25 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     // currVersion is < the patch file's base version
-                    if (compBase == CompareVersions.VerCompare.Less)
+                    if (compBase == FirmwareFileUtil.VerCompare.Less)
                     {
                         usePatch = false;
                     }
                     // currVersion is > than the patch file base version
-                    else if (compBase == CompareVersions.VerCompare.Greater)
+                    else if (compBase == FirmwareFileUtil.VerCompare.Greater)
                     {
                         usePatch = true;
                     }
                     // curr version == base version of patch file
-                    else if (compBase == CompareVersions.VerCompare.Equal && compPatch == CompareVersions.VerCompare.Less)
+                    else if (compBase == FirmwareFileUtil.VerCompare.Same && compPatch == FirmwareFileUtil.VerCompare.Less)
                     {
                         usePatch = true;
                     }
-                    else if (compPatch == CompareVersions.VerCompare.Greater)
+                    else if (compPatch == FirmwareFileUtil.VerCompare.Greater)
                     {
                         usePatch = true;
                     }
-                    else if (compPatch == CompareVersions.VerCompare.Equal)
+                    else if (compPatch == FirmwareFileUtil.VerCompare.Same)
                     {
                         usePatch = false;
                     }
