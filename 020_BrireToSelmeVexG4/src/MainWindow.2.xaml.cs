@@ -143,6 +143,12 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
+	/// Shows a dialog view model through the dialog service; on the UI thread its handler shows the
+	/// window modally, so the view model's Result is set when this returns.
+	/// </summary>
+	private void ShowDialog(BrireTo.SDK.LDDialogServiceStd.Interface.ICustomDialogViewModel viewModel) => _ = DialogService.InvokeCustom(viewModel);
+
+	/// <summary>
 	/// Makes sure the player dialog can't hide behind the main window.
 	/// </summary>
 	protected override void OnActivated(EventArgs e)

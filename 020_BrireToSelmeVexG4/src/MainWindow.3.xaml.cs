@@ -222,7 +222,7 @@ namespace BrireTo.SelmeVex.G4
             }
             else if (spreadsheet is FftFileViewModel fft)
             {
-                fft.DrasaVex?.EndEdit();
+                fft.DrasaVex?.EndEdit(true);
                 workbookModified = fft.DrasaVex?.IsModified ?? false;
             }
 
@@ -404,7 +404,7 @@ namespace BrireTo.SelmeVex.G4
                 }
                 else if (spreadsheet is FftFileViewModel fft)
                 {
-                    fft.DrasaVex.EndEdit();
+                    fft.DrasaVex.EndEdit(true);
                 }
 
 

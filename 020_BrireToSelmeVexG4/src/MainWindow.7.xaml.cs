@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         }
 
         //- Ensure this is run on the UI thread!
-        _ = Task.Run(() =>
+        Task.Run(() =>
         {
             // Inside Task.Run this check is normally false, so the close is posted to the UI
             // thread, because MeterCollection is bound to the tab control.

@@ -23,6 +23,8 @@ namespace Syncfusion.Windows.Tools.Controls
     public class TabControlExtDragEventArgs : RoutedEventArgs
     {
         public TabControlExtDragEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source) { }
+        /// <summary>Set by a handler to stop the drag.</summary>
+        public bool Cancel { get; set; }
     }
 
     public delegate void TabControlExtDragEventHandler(object sender, TabControlExtDragEventArgs e);

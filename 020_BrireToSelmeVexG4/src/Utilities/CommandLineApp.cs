@@ -40,7 +40,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             _log = logProvider?.GetLog(LogType.GeneralLog); 
         }
 
-        public void LaunchHvmProgrammer(Action? callback)
+        public static void LaunchHvmProgrammer(Action? callback = null)
         {
             try
             {

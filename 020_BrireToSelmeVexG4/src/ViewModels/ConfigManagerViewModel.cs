@@ -43,7 +43,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _selectedMeterHeader = string.Empty;
 
         public ConfigManagerViewModel(IConnectionService connectionService, ILogProvider logProvider, IStartProcess startProcess, CommandLineApp commandLineApp)
-            : base(Resources.GIDS_setup, ConnectionType.Offline, "", App.GetNextAvailablePort())
+            : base(Resources.GIDS_SETUP_MANAGER, ConnectionType.Offline, "", App.GetNextAvailablePort())
         {
             _connectionService = connectionService;
             _logProvider = logProvider;

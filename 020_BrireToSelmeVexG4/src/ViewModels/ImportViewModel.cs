@@ -383,6 +383,27 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
         #endregion Public Methods
 
+        /// <summary>
+        /// Asks the helper LDDaemon to close down while it still runs (waiting at most 5 seconds).
+        /// createBackup: no query form for it is stated, so the same closeDown request is sent.
+        /// </summary>
+        public void CloseDown(bool createBackup = true)
+        {
+            if (mHLDProcess == null || mHLDProcess.HasExited)
+                return;
+            try
+            {
+                var request = WebRequest.Create($"{BaseUrl}/sdk?func=closeDown");
+                request.Method = "GET";
+                request.Timeout = 5000;
+                using (request.GetResponse()) { }
+            }
+            catch (Exception ex)
+            {
+                _ = ex.ToFullExceptionString();
+            }
+        }
+
         #region BaseViewModel Overrides
 
         public override bool IsDisposed { get => _isDisposed; set => _isDisposed = value; }
