@@ -13,10 +13,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// connection kind, and the helper process a tab may have launched, which Dispose ends.
     /// </summary>
     /// <remarks>
-    /// The audio export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are still
-    /// to be written.
+    /// The export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are in
+    /// BaseViewModel.Export.cs, which waits on CommandLine.
     /// </remarks>
-    public class BaseViewModel : ObservableObject, ILegacyCompliant
+    public partial class BaseViewModel : ObservableObject, ILegacyCompliant
     {
         private string _header = string.Empty;
         private string _headerSuffix = string.Empty;
