@@ -45,4 +45,19 @@ public class G4Tests
         Assert.True(Directory.Exists(Path.Combine(newDir, "New", "Logs")));
         Directory.Delete(root, true);
     }
+
+    // Command-line and audio export names (-dfn): the tokens the options dialog lists are filled
+    // from the record and the input file; an unknown token and a trailing '$' stay as written.
+    [Fact]
+    public void TokenizedFileNameFillsTheListedTokens()
+    {
+        var rec = new BrireTo.SDK.LorvaDex.Legacy.SlmRecord
+        {
+            SerialNumber = "10123", Location = "Dock", LdbinFileName = "831C_10123.001.ldbin",
+            StartTimeSeconds = 1700000000u,
+        };
+        var name = BrireTo.SelmeVex.G4.ViewModels.BaseViewModel.ProcessTokenizedFileName(
+            "out", [rec], 0, Path.Combine("in", "run1.ldbin"), "$N_$F_$S_$L_$T_$Y$M$D-$h$m$s_$E_$Q$", "Sound Record 1");
+        Assert.Equal("run1_831C_10123.001_10123_Dock_Sound Record 1_20231114-221320_1700000000_$Q$", name);
+    }
 }

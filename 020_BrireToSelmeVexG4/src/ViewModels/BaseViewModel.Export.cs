@@ -1,65 +1,17 @@
 using System.IO;
 using BrireTo.Modules.LDAudioPlayer;
 using BrireTo.SelmeVex.G4.Utilities;
-using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
     /// <summary>
-    /// The export helpers the command line and the main window call: token file names and the
-    /// sound records of a record as WAV files.
+    /// The sound records of a record as WAV files under the command line's file name pattern
+    /// (apart from BaseViewModel.cs because it waits on CommandLine).
     /// </summary>
     public partial class BaseViewModel
     {
-        /// <summary>
-        /// Expands the file name tokens the options dialog lists: $N file name (fileName, else the
-        /// input file's), $F ldbin file name, $S serial number, $L meter location, $T sound record
-        /// type, $E epoch time of the start, $Y $M $D $h $m $s the start's date and time. Values come
-        /// from records[index]; without a record only $N and $F are filled. Characters a file name
-        /// cannot hold become '_'.
-        /// </summary>
-        public static string ProcessTokenizedFileName(string outpath, IList<ILDRecord>? records, int index, string inputFile,
-            string pattern, string soundRecordType = "", string location = "", string fileName = "")
-        {
-            var record = records != null && index >= 0 && index < records.Count ? records[index] : null;
-            var name = string.IsNullOrEmpty(fileName) ? Path.GetFileNameWithoutExtension(inputFile) : fileName;
-            var ldbinName = (record as SlmRecord)?.LdbinFileName;
-            var start = SlmConstants.Epoch.AddSeconds(record?.StartTimeSeconds ?? 0);
-            var tokens = new Dictionary<char, string>
-            {
-                ['N'] = name,
-                ['F'] = Path.GetFileNameWithoutExtension(string.IsNullOrEmpty(ldbinName) ? inputFile : ldbinName),
-                ['S'] = record?.SerialNumber ?? string.Empty,
-                ['L'] = string.IsNullOrEmpty(record?.Location) ? location : record.Location,
-                ['T'] = soundRecordType,
-                ['E'] = (record?.StartTimeSeconds ?? 0).ToString(),
-                ['Y'] = start.ToString("yyyy"),
-                ['M'] = start.ToString("MM"),
-                ['D'] = start.ToString("dd"),
-                ['h'] = start.ToString("HH"),
-                ['m'] = start.ToString("mm"),
-                ['s'] = start.ToString("ss"),
-            };
-            var result = new System.Text.StringBuilder();
-            for (int i = 0; i < pattern.Length; i++)
-            {
-                if (pattern[i] == '$' && i + 1 < pattern.Length && tokens.TryGetValue(pattern[i + 1], out var value))
-                {
-                    result.Append(value);
-                    i++;
-                }
-                else
-                {
-                    result.Append(pattern[i]);
-                }
-            }
-            foreach (var c in Path.GetInvalidFileNameChars())
-                result.Replace(c, '_');
-            return result.ToString();
-        }
-
         /// <summary>
         /// Writes the record's sound records (and voice notes) into outFilePath as WAV files named
         /// by the command line's file name pattern, $T giving "Sound Record n" / "Voice Record n".

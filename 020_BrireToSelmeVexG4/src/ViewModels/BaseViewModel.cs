@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BrireTo.SelmeVex.G4.Core;
 using VisibleState = BrireTo.SDK.LorvaDex.Core.VisibleState;
@@ -13,8 +14,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// connection kind, and the helper process a tab may have launched, which Dispose ends.
     /// </summary>
     /// <remarks>
-    /// The export helpers (<c>ExportAllAudio</c>, <c>ProcessTokenizedFileName</c>) are in
-    /// BaseViewModel.Export.cs, which waits on CommandLine.
+    /// The audio export (<c>ExportAllAudio</c>) is in BaseViewModel.Export.cs, which waits on
+    /// CommandLine.
     /// </remarks>
     public partial class BaseViewModel : ObservableObject, ILegacyCompliant
     {
@@ -102,6 +103,53 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>Called when the tab becomes the selected one.</summary>
         public virtual void ActiveTabChanged()
         {
+        }
+
+        /// <summary>
+        /// Expands the file name tokens the options dialog lists: $N file name (fileName, else the
+        /// input file's), $F ldbin file name, $S serial number, $L meter location, $T sound record
+        /// type, $E epoch time of the start, $Y $M $D $h $m $s the start's date and time. Values come
+        /// from records[index]; without a record only $N and $F are filled. Characters a file name
+        /// cannot hold become '_'.
+        /// </summary>
+        public static string ProcessTokenizedFileName(string outpath, IList<ILDRecord>? records, int index, string inputFile,
+            string pattern, string soundRecordType = "", string location = "", string fileName = "")
+        {
+            var record = records != null && index >= 0 && index < records.Count ? records[index] : null;
+            var name = string.IsNullOrEmpty(fileName) ? Path.GetFileNameWithoutExtension(inputFile) : fileName;
+            var ldbinName = (record as SlmRecord)?.LdbinFileName;
+            var start = BrireTo.SDK.LorvaDex.Core.SlmConstants.Epoch.AddSeconds(record?.StartTimeSeconds ?? 0);
+            var tokens = new Dictionary<char, string>
+            {
+                ['N'] = name,
+                ['F'] = Path.GetFileNameWithoutExtension(string.IsNullOrEmpty(ldbinName) ? inputFile : ldbinName),
+                ['S'] = record?.SerialNumber ?? string.Empty,
+                ['L'] = string.IsNullOrEmpty(record?.Location) ? location : record.Location,
+                ['T'] = soundRecordType,
+                ['E'] = (record?.StartTimeSeconds ?? 0).ToString(),
+                ['Y'] = start.ToString("yyyy"),
+                ['M'] = start.ToString("MM"),
+                ['D'] = start.ToString("dd"),
+                ['h'] = start.ToString("HH"),
+                ['m'] = start.ToString("mm"),
+                ['s'] = start.ToString("ss"),
+            };
+            var result = new System.Text.StringBuilder();
+            for (int i = 0; i < pattern.Length; i++)
+            {
+                if (pattern[i] == '$' && i + 1 < pattern.Length && tokens.TryGetValue(pattern[i + 1], out var value))
+                {
+                    result.Append(value);
+                    i++;
+                }
+                else
+                {
+                    result.Append(pattern[i]);
+                }
+            }
+            foreach (var c in Path.GetInvalidFileNameChars())
+                result.Replace(c, '_');
+            return result.ToString();
         }
 
         public virtual bool IsDisposed { get => _isDisposed; set => _isDisposed = value; }

@@ -733,7 +733,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
                 LogLevelItem = LogLevelSelections.Where(i => i.Value == LogLevel.Info).FirstOrDefault()!;
             }
 
-            DownloadEvent = Cache!.Get<DownloadEvent>("Options", "AutoDownloadDefault", DownloadEvent.Immediate);
+            DownloadEvent = Cache!.Get<DownloadEvent>("Options", "AutoDownloadDefault", DownloadEvent.OnConnect);
             DeleteStaleFiles = Cache!.Get<bool>("Options", "DeleteStaleFilesDefault", false);
             AutoDeleteAge = Cache.Get<int>("Options", "StaleFileAge", 30);
             HideKnownMetersOlderThan30Days  = Cache.Get<bool>("Options", "HideKnownMetersOlderThan30Days", false);
