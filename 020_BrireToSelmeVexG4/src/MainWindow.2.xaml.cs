@@ -493,7 +493,7 @@ public partial class MainWindow : Window
 						// test for and handle marine mammals proctocol
 						var marineMammalsResult = _mmProtection.GetMethod(sr);
 
-						if (marineMammalsResult == ProcessingType.MarineMammals)
+						if (marineMammalsResult != ProcessingType.NotEnabled)
 						{
 							var userCanceled = false;
 
