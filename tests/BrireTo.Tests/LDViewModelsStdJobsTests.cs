@@ -1,0 +1,216 @@
+using System.IO.Compression;
+using System.Reactive.Linq;
+using BrireTo.SDK.LDConnectionStd.Models;
+using BrireTo.SDK.LDViewModelsStd;
+using BrireTo.SDK.LDUpdateManager.Managers;
+using BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.Utilities;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs;
+using BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.LDDialogServiceStd.Interface;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.ObviRa.Interface;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Res = BrireTo.SDK.MimeMex.Properties.Resources;
+
+namespace BrireTo.Tests;
+
+/// <summary>Issue 11's jobs 4-6: firmware upgrade, file management and the dialog view models.</summary>
+public partial class LDViewModelsStdTests
+{
+    private async Task<IMeterViewModel> MeterVm(MeterType type, string serial = "1000")
+    {
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        var conn = new Connection(Params(type, serial, 1));
+        await conn.Initialization;
+        var model = await _services.GetRequiredService<IModelFactory>().GetMeterModelAsync(conn);
+        return await ViewModelFactory.GetMeterViewModelAsync(model, _services.GetRequiredService<ICommonUtilities>(), panel);
+    }
+
+    private string Zip(string name, params string[] entries)
+    {
+        var path = Path.Combine(_dir, name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        for (int i = 0; i < entries.Length; i += 2)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(entries[i]).Open());
+            w.Write(entries[i + 1]);
+        }
+        return path;
+    }
+
+    private sealed class Collect<T> : IProgress<T>
+    {
+        public readonly List<T> Items = new();
+        public void Report(T value) { lock (Items) Items.Add(value); }
+    }
+
+    [Fact]
+    public async Task FirmwareUpgradeRunsThroughItsMilestonesAndTheZipUtilitiesChooseTheImage()
+    {
+        // The Spartan archive: each role by its suffix, the versions after the tab of each line.
+        var spartan = new SpartanZippedFirmwareUtility(null!);
+        var files = await spartan.ExtractFirmwareUpdateFiles(Zip("sp.zip", "fw.dfu", "d", "app.fwble", "b", "bmd360.fwble", "c",
+            "flash.bin", "f", "versions.txt", "DFU\t1.2.3\nBLE\t4.5\n360"), Path.Combine(_dir, "sp"));
+        files = await spartan.GetUpdateFileAsync(files);
+        Assert.Null(files.ErrorMessage);
+        Assert.Equal(("fw.dfu", "app.fwble", "bmd360.fwble", "flash.bin"), (Path.GetFileName(files.UpdateOrDfuFile), Path.GetFileName(files.PatchOrBleFile),
+            Path.GetFileName(files.Bmd360BleFile), Path.GetFileName(files.FactoryOrFlashFile)));
+        Assert.Equal(("1.2.3", "4.5", "360"), (files.UpdateOrDfuVersion, files.BaseOrBleVersion, files.Bmd360BleVersion));
+
+        // The 831C archive: a meter at the patch's base version takes the patch, one below it the full image.
+        var slm = new M831CZippedFirmwareUtility(await MeterVm(MeterType.M831C));
+        var zip = Zip("831c.zip", "831C_full.ldf", "f", "831C_patch.ldf", "p", "ver.txt", "update=4_1_2\nbase=4_1_0");
+        async Task<string> Chosen(string current)
+        {
+            var x = await slm.ExtractFirmwareUpdateFiles(zip, Path.Combine(_dir, "c" + current));
+            x = await slm.GetUpdateFileAsync(x, current);
+            Assert.Null(x.ErrorMessage);
+            return Path.GetFileName(x.UpdateOrDfuFile);
+        }
+        Assert.Equal("831C_patch.ldf", await Chosen("4.1.0"));
+        Assert.Equal("831C_full.ldf", await Chosen("4.0.9"));
+
+        // The coordinator over an M730 on TCP: the package and snapshot pass, DFU entry is left to the transfer, and the
+        // model refuses DFU away from USB, so the run ends at TransferDfu with the meter's snapshot.
+        var m730 = (ISpartanMeterModel)(await MeterVm(MeterType.M730, "5678")).Model;
+        using var adapter = new SpartanMeterFirmwareUpgradeDeviceAdapter(m730, UpdateFileType.M730Firmware, await UpdateSpartan.FactoryCreateAsync(), "test");
+        var progress = new Collect<SpartanFirmwareUpgradeProgress>();
+        var request = new SpartanFirmwareUpgradeRequest { DfuFile = files.UpdateOrDfuFile!, ExpectedFirmwareVersion = "1.2.3", SerialNumber = "5678" };
+        var result = await new SpartanFirmwareUpgradeCoordinator().RunAsync(request, adapter, progress);
+        Assert.False(result.Success);
+        Assert.Equal(SpartanFirmwareUpgradeMilestone.TransferDfu, result.TerminalMilestone);
+        Assert.Contains(Res.GIDS_UnableToEnterDFUFromBLE, result.Message);
+        Assert.Equal(("5678", MeterType.M730, ConnectionType.TCPIP), (result.Snapshot.SerialNumber, result.Snapshot.MeterType, result.Snapshot.ConnectionType));
+        Assert.Equal(new[] { SpartanFirmwareUpgradeMilestone.PreparePackage, SpartanFirmwareUpgradeMilestone.PrepareMeter, SpartanFirmwareUpgradeMilestone.EnterDfu,
+            SpartanFirmwareUpgradeMilestone.TransferDfu }, progress.Items.Select(p => p.Milestone).Distinct());
+
+        // A request without its expected version stops before the meter is touched.
+        result = await new SpartanFirmwareUpgradeCoordinator().RunAsync(new SpartanFirmwareUpgradeRequest { DfuFile = "x.dfu" }, adapter);
+        Assert.Equal((SpartanFirmwareUpgradeMilestone.PreparePackage, (SpartanFirmwareUpgradeSnapshot?)null), (result.TerminalMilestone, result.Snapshot));
+    }
+
+    [Fact]
+    public async Task FileManagerListsDownloadsAndDeletesMeterFiles()
+    {
+        var (panel, server) = await Panel();
+        // A Spartan lists its files with D2, serves them with v2 download and deletes them with D8.
+        Answer = q => q.EndsWith("message=D2")
+            ? JObject.FromObject(new { Response = """{"DataFiles":[{"name":"A1.LD7","index":0,"size":10,"startTime":1700000000},{"name":"B2.LD7","index":1,"size":4,"startTime":1700000100}]}""" }).ToString()
+            : q.Contains("func=download") ? "0123456789"[..int.Parse(q[(q.LastIndexOf('=') + 1)..])] : null;
+        var vm = (IHasFiles)await Found(panel, server, 3, "1000", MeterType.M730);
+        var files = (FileManagerViewModel)vm.FileMgr;
+        var list = await files.Refresh(true);
+        const string a1 = "730-1000-A1-1700000000", b2 = "730-1000-B2-1700000100";
+        Assert.Equal(new[] { a1, b2 }, list!.Select(f => (string)f["token"]!).Order());
+
+        await files.Download(a1, false, true);
+        await Until(() => (files.FileList ?? new JArray()).Any(f => (string?)f["token"] == a1 && (long)f["downloaded"]! == 10), "A1 downloaded");
+        Assert.Contains(Queries, q => q.Contains("func=download&name=A1.LD7&offset=0"));
+
+        // Auto download: paused while the meter settles, nothing more is fetched; resumed, the rest comes down.
+        var manager = _services.GetRequiredService<IAutomatedDownloadManager>();
+        panel.DeviceSource.GetEntry(3).AutoDownload = DownloadEvent.OnConnect;
+        await manager.StartMonitoringFiles(vm);
+        manager.Pause();
+        await Task.Delay(6000);
+        Assert.DoesNotContain(Queries, q => q.Contains("name=B2.LD7"));
+        manager.Resume();
+        await Until(() => files.FileListCache[b2].downloaded == 4, "B2 downloaded after resume");
+
+        // Deleted from the meter, the downloaded copy stays listed as local only.
+        Assert.Equal("Success", (string?)(await files.DeleteMeterFile(b2))["Result"]);
+        Assert.Contains(Queries, q => q.EndsWith("message=D8,B2.LD7"));
+        Assert.False(files.FileListCache[b2].onMeter);
+    }
+
+    [Fact]
+    public async Task SpartanSettingsAreExportedImportedAndPushedToSeveralMeters()
+    {
+        Answer = q => q.StartsWith("/S") ? "SUCCESS" : null;
+        var meters = new[] { await MeterVm(MeterType.M730, "2001"), await MeterVm(MeterType.M730, "2002") };
+        var files = (FileManagerViewModel)((IHasFiles)meters[0]).FileMgr;
+        var path = Path.Combine(_dir, "site.sps");
+        DialogService.Register(typeof(IFileDialogViewModel), null, (vm, _, _) =>
+        {
+            ((IFileDialogViewModel)vm).FilePath = path;
+            ((IFileDialogViewModel)vm).Result = true;
+            return Task.CompletedTask;
+        });
+        var setup = JObject.Parse("""
+            {"SysProps":{"TAG_SERIAL":"2001","TAG_MIC_MODEL":"377B02"},
+             "MeasProps":{"TAG_TIMED_STOP_DURATION":"01:30:00","TAG_DAY_TIME":"25200","TAG_EVENING_TIME":"68400","TAG_NIGHT_TIME":"79200","TAG_MODEM_ENABLE":"1"}}
+            """);
+        Assert.Equal("Success", (string?)(await files.ExportSpartanSetup(setup))!["Result"]);
+
+        // Imported for a Spartan: the meter's own fields go and the period times read HH:mm.
+        var imported = (JObject)(await files.ImportSpartanSetup("Import"))!["Settings"]!;
+        Assert.Equal((null, null, null, "07:00", "22:00"), ((string?)imported["SysProps"]!["TAG_SERIAL"], (string?)imported["SysProps"]!["TAG_MIC_MODEL"],
+            (string?)imported["MeasProps"]!["TAG_MODEM_ENABLE"], (string?)imported["MeasProps"]!["TAG_DAY_TIME"], (string?)imported["MeasProps"]!["TAG_NIGHT_TIME"]));
+
+        // Pushed to both meters: each is written tag by tag (the serial never), a leading zero of the stop duration
+        // becomes a space.
+        var push = new PushSpartanSettings();
+        var log = "";
+        push.SendMessage += (_, e) => log = e.Message;
+        push.SendProgress += (_, _) => { };
+        await push.PushSettings<ISpartanMeterViewModel<ISpartanMeterModel>, ISpartanMeterModel>(
+            meters.Cast<ISpartanMeterViewModel<ISpartanMeterModel>>().ToList(), new JsonSettingsFileIO(_dir, "Spartan Setup", "sps"), path, false);
+        Assert.Equal(2, log.Split(Res.GIDS_settingsSuccessfullyUpdated).Length - 1);
+        Assert.EndsWith(Res.GIDS_pushSettingsToAllComplete, log);
+        Assert.Equal(2, Queries.Count(q => q == "/S110=%201:30:00"));
+        Assert.Equal(2, Queries.Count(q => q == "/S197=377B02"));
+        Assert.DoesNotContain(Queries, q => q.StartsWith("/S") && q.EndsWith("=2001"));
+    }
+
+    [Fact]
+    public async Task DialogViewModelsValidateTheEndpointEnableUpdatesByTheFileAndSetTheMammalsFlag()
+    {
+        // Modify connection: an empty host or port 0 is refused with its tip; OK needs both.
+        var panel = _services.GetRequiredService<DevicePanelViewModel>();
+        await panel.Initialization;
+        var modify = await ModifyConnectionDialogViewModel.FactoryCreateAsync(panel, null!);
+        modify.Activator.Activate();
+        async Task<bool> Enter(string host, ushort port)
+        {
+            (modify.Host, modify.Port) = (host, port);
+            await Task.Delay(800);
+            return await modify.OkayCommand.CanExecute.FirstAsync();
+        }
+        Assert.True(await Enter("127.0.0.1", 80));
+        Assert.False(await Enter("", 80));
+        Assert.Equal(Res.GIDS_MUST_ENTER_HOST, modify.OkToolTip);
+        Assert.False(await Enter("127.0.0.1", 0));
+        Assert.Equal(Res.GIDS_MUST_ENTER_VALID_PORT, modify.OkToolTip);
+
+        // Update meter: options chosen, a file that exists enables the update and one that does not disables it.
+        var update = await UpdateMeterDialogViewModel.FactoryCreateAsync(await MeterVm(MeterType.M831C), null!);
+        update.Activator.Activate();
+        await update.OptionsCheckedCommand.Execute();
+        Assert.Equal((UpdateType.Options, false), (update.LastUpdateType, update.UpdateEnabled));
+        var file = Path.Combine(_dir, "options.ldo");
+        File.WriteAllText(file, "o");
+        update.UpdateFilePath = file;
+        await Until(() => update.UpdateEnabled, "update enabled by an existing file");
+        update.UpdateFilePath = file + ".missing";
+        await Until(() => !update.UpdateEnabled, "update disabled by a missing file");
+
+        // Marine mammals: Cancel stops all processing, OK lets it run again.
+        var mammals = await MarineMammalsDialogViewModel.FactoryCreateAsync();
+        mammals.OkayEnabled = Observable.Return(true);
+        mammals.Activator.Activate();
+        await mammals.CancelCommand.Execute();
+        Assert.Equal((false, true), (mammals.Result, MarineMammalsProtection.CancelProcessing));
+        await mammals.OkayCommand.Execute();
+        Assert.Equal((true, false), (mammals.Result, MarineMammalsProtection.CancelProcessing));
+    }
+}
