@@ -222,7 +222,7 @@ namespace BrireTo.SelmeVex.G4
             }
             else if (spreadsheet is FftFileViewModel fft)
             {
-                fft.DrasaVex?.EndEdit();
+                fft.DrasaVex?.EndEdit(true);
                 workbookModified = fft.DrasaVex?.IsModified ?? false;
             }
 
@@ -352,7 +352,7 @@ namespace BrireTo.SelmeVex.G4
                             // so the user is asked for one before writing.
                             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(name))
                             {
-                                file = SelectExportFile(path, name, MainWindow.SaveType.Save, MeterType.HD_Calc_Module);
+                                file = SelectExportFile(path, name, MainWindow.SaveType.Save, MeterType.HVM200);
                             }
                             (spreadsheet as XlsxFileViewModel)?.SaveHvmFile(file);
                             spreadsheet.HvmRec.IsModified = false;
@@ -404,7 +404,7 @@ namespace BrireTo.SelmeVex.G4
                 }
                 else if (spreadsheet is FftFileViewModel fft)
                 {
-                    fft.DrasaVex.EndEdit();
+                    fft.DrasaVex.EndEdit(true);
                 }
 
 
