@@ -34,5 +34,5 @@ public enum ErrorFlags : uint
     /// 0x1C000000 gives code 7, which equals the whole mask.
     /// </summary>
     UpdateCode_Error = UpgradeStat1 +  UpgradeStat2 + UpgradeStat3, // Various major errors represented by the value 7
-    TOTAL_MEMORY_INTERNAL, // total memory is the internal memory; no file states this bit
+    TOTAL_MEMORY_INTERNAL = 0, // total memory is the internal memory; no file states this bit, so it matches none
 }

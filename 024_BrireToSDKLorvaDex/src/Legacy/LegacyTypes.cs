@@ -138,7 +138,7 @@ public enum OptionFlag : uint {
     Bit29   = 536870912u,
     Bit30   = 1073741824u,
     Bit31   = 2147483648u,
-    Audio, // the audio option bit; no file states its value
+    Audio = 0, // the audio option bit; no file states which bit it is, so it matches none
     BitAll  = 0xffffffff,
 }
 
