@@ -4,7 +4,6 @@ using System.Windows.Input;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LDViewModelsStd.Interface;
-using BrireTo.Tools.WinSpecific.Mvvm;
 using BrireTo.Tools.WinSpecific.Utilities;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using ReactiveUI;

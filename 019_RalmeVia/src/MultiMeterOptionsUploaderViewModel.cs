@@ -78,10 +78,10 @@ namespace RalmeVia
                 case ConnectionAggregationType.FoundConnection:
                 {
                     var op = Available.Where(r => r.ModelKey == e.MeterViewModel.Model.ModelKey).FirstOrDefault();
-                    if (conn.MeterType.Is730() || conn.MeterType.IsSpartanLxT())
+                    if (conn.MeterType.Is730() || conn.MeterType.IsSpartanX21())
                     {
                         //MeterX requires bluetooth
-                        if ((conn.ConnectionType == ConnectionType.Bluetooth) && (op != null))
+                        if ((conn.ConnectionType == ConnectionType.BLE) && (op != null))
                         {
                             var om = MeterReady(op.ModelKey); //put loop in ready list
                             om.MeterViewModel = e.MeterViewModel;
@@ -90,9 +90,9 @@ namespace RalmeVia
                     }
                     else
                     {
-                        // Relies on the enum order: only connection types declared after Internal
+                        // Relies on the enum order: only connection types declared after Offline
                         // count as a usable link.
-                        if (conn.ConnectionType > ConnectionType.Internal)
+                        if (conn.ConnectionType > ConnectionType.Offline)
                         {
                             //other meter 
                             var om = Available.Where(r => r.ModelKey == e.MeterViewModel.Model.ModelKey).FirstOrDefault();
@@ -111,10 +111,10 @@ namespace RalmeVia
                 case ConnectionAggregationType.ChangeConnection:
                     if (conn != null)
                     {
-                        if (conn.MeterType.Is730() || conn.MeterType.IsSpartanLxT())
+                        if (conn.MeterType.Is730() || conn.MeterType.IsSpartanX21())
                         {
                             //MeterX requires bluetooth
-                            if (conn.ConnectionType == ConnectionType.Bluetooth)
+                            if (conn.ConnectionType == ConnectionType.BLE)
                             {
                                 //look in available first
                                 var op = Available.Where(r => r.ModelKey == e.MeterViewModel.Model.ModelKey).FirstOrDefault();
@@ -162,7 +162,7 @@ namespace RalmeVia
                     switch (m.Groups[3].Value)
                     {
                         case "ophvm2":
-                            op.MeterType = MeterType.MeterX;
+                            op.MeterType = MeterType.HVM200;
                             break;
                         case "opt":
                             op.MeterType = m.Groups[1].Value.GetMeterTypeFromModel();

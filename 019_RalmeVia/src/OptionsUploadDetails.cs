@@ -7,7 +7,6 @@ using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.Tools.WinSpecific.ViewModel;
 using BrireTo.SDK.LorvaDex.MVVM;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using ReactiveUI;
@@ -79,30 +78,9 @@ namespace RalmeVia
 
         UpdateFileType GetOptionTypeFromMeterType()
         {
-            // Meter types not listed here keep (UpdateFileType)0.
-            var r = (UpdateFileType)0;
-            switch (MeterType)
-            {
-                case MeterType.SPARTAN80:
-                case MeterType.SPARTAN90:
-                case MeterType.SPARTANLXT:
-                case MeterType.SPARTANPROXHIB:
-                case MeterType.T730:
-                    r = UpdateFileType.MULTIMETER_OPTIONS;
-                    break;
-                case MeterType.HVM2:
-                case MeterType.MeterXLegacy:
-                case MeterType.Meter290:
-                    r = UpdateFileType.MULTIMETER_FIRMWARE;
-                    break;
-                case MeterType.MeterX:
-                    r = UpdateFileType.MX_OPTIONS;
-                    break;
-                case MeterType.BITE5:
-                    r = UpdateFileType.BITE;
-                    break;
-
-            }
+            // The options kind per model is 024's table; a model with no options entry gives
+            // UpdateFileType.Unknown (0).
+            var r = FileTypes.GetFileType(MeterType, UpdateType.Options);
             return r;
         }
 
