@@ -1,5 +1,6 @@
 using BrireTo.SelmeVex.DrasaVex.Utilities;
 using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.Modules.LDAudioPlayer;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -127,7 +128,7 @@ namespace PelnoTix
             bool exportToCsv, bool exportSoundRecords, bool fileWasDownloaded = false, bool automergeHvm100 = false, 
             string destinationPathAndFile = "", bool multipleFolders = false)
         {                    
-            var fileType = ExportFileType.Undefined;
+            var fileType = ExportFileType.Unknown;
             bool validFiles = false;
             // A new translator per file, shared by the translation and export steps of that file.
             var translatorModel = new TranslatorModel(new List<ILegacyCompliant>(), GetPathProgData.ConstDefFilesPath,
@@ -146,7 +147,7 @@ namespace PelnoTix
                 {
                     var cancel = false;                        
                     validFiles = translatorModel.TranslateFile(fileToTranslate, fileType, 
-                                                        ref dataRecords, ref result, ref cancel, ref exportToXlsx, automergeHvm100);
+                                                        out dataRecords, out result, ref cancel, ref exportToXlsx, automergeHvm100);
                     if (dataRecords?.FirstOrDefault() == null)
                         _logFileProcessing.Write(LogLevel.DebugHigh, $"...TranslateFile finished: Valid = {validFiles}  Cancel = {result}"); 
                     // Export goes ahead only when the translator reports valid files and leaves
@@ -210,7 +211,7 @@ namespace PelnoTix
                             // Penalties are applied to the records before the spreadsheet is
                             // written, so the export carries the processed values.
                             var processingType = _mmProtection.GetMethod(rec, true);
-                            if (processingType == ProcessingType.ApplyPenalty)
+                            if (processingType == ProcessingType.ExtractEvents)
                             {
                                 //File is SLM (not 831c) modified by MMP
                                 _mmProtection.ProcessMarineMammalsSoundRecords(rec, processingType);
@@ -219,7 +220,7 @@ namespace PelnoTix
                     }
                     // Runs when CSV alone is requested too, because the CSV export below works
                     // from the same destination path.
-                    result = translatorModel.CreateTempXlsxFile(fileToTranslate, fileType, dataRecords, ref xlsxFiles, false, (exportToXlsx || exportToCsv), destinationPathAndFile);
+                    result = translatorModel.CreateTempXlsxFile(fileToTranslate, fileType, dataRecords, out xlsxFiles, false, (exportToXlsx || exportToCsv), destinationPathAndFile);
                 }
                 catch (InsufficientMemoryException e)
                 {
@@ -244,14 +245,14 @@ namespace PelnoTix
 
                 if (dataRecords != null)
                 {
-                    CreateXmlOrJsonFile(path, fileName, OutFileType.Json, dataRecords);
+                    CreateXmlOrJsonFile(path, fileName, OutFileType.json, dataRecords);
                 }
                 else
                 {
                     var translateManager = new TranslateManager();
                     var type = TranslatorBase.GetTranslateFileType(fileToTranslate);
                     Tuple<ServiceReply, IList<ILDRecord>> dbData = translateManager.TranslateBinaryData(type, fileToTranslate);
-                    CreateXmlOrJsonFile(path, fileName, OutFileType.Json, dbData.Item2);
+                    CreateXmlOrJsonFile(path, fileName, OutFileType.json, dbData.Item2);
                 }
             }
             if (exportToCsv && dataRecords != null)
@@ -271,7 +272,7 @@ namespace PelnoTix
                 destDir = destDir.Replace(".xlsx", "_SR\\");
                 if (dataRecords[0] is SlmRecord slmRec)
                 {
-                    if (slmRec.Mode == InstrumentMode.Sound && slmRec.Model.Contains("831"))//831 include 831c logs
+                    if (slmRec.Mode == InstrumentMode.Slm && slmRec.Model.Contains("831"))//831 include 831c logs
                     {
                         saveSoundRecords = new LDAudioPlayer(slmRec);
                         msg = "Failed to save SLM audio files";
@@ -426,13 +427,13 @@ namespace PelnoTix
         /// <summary>
         /// Declines every yes/no confirmation of any input type.
         /// </summary>
-        private Task InteractionHandler<T1>(ReactiveUI.InteractionContext<T1, bool> input)
+        private Task InteractionHandler<T1>(ReactiveUI.IInteractionContext<T1, bool> input)
         {
             input.SetOutput(false);
             return Task.CompletedTask;
         }
 
-        private Task InteractionHandler(ReactiveUI.InteractionContext<OpenFileDialogViewModel, OpenFileDialogViewModel> input)
+        private Task InteractionHandler(ReactiveUI.IInteractionContext<OpenFileDialogViewModel, OpenFileDialogViewModel> input)
         {
             input.SetOutput(input.Input);
             return Task.CompletedTask;
@@ -444,8 +445,8 @@ namespace PelnoTix
             // OnStart having run.
             _mmProtection = _container.GetInstance<MarineMammalsProtection>();
             var logProvider = _container.GetInstance<ILogProvider>();
-            _logGeneral = logProvider.GetLog(LogType.GeneralTraceFile);
-            _logFileProcessing = logProvider.GetLog(LogType.Process);
+            _logGeneral = logProvider.GetLog(LogType.GeneralLog);
+            _logFileProcessing = logProvider.GetLog(LogType.FileProcessing);
             
             _logGeneral.Write(LogLevel.DebugHigh, "Starting automation service.");
 
@@ -467,7 +468,7 @@ namespace PelnoTix
                
                 try
                 {
-                    LDProcessServiceForServices processService = new LDProcessServiceForServices();
+                    var processService = new LDProcessService(logProvider);
                     // The port comes from the connection server once it is ready, and the TCP
                     // client below connects to it on localhost.
                     var port = processService.WaitUntilConnectionServerReady();
@@ -481,7 +482,7 @@ namespace PelnoTix
 
                     _options.Get("Server", "Port", 2501);
                     JsonTcpClient jsonTcpClient =
-                        new JsonTcpClient(SlmConstants.IPv4Localhost, port, true, LogType.TcpJson);
+                        new JsonTcpClient(SlmConstants.IPv4Localhost, port, true, LogType.ConnServerComm);
                     _connectionService.Initialize(jsonTcpClient, processService);
                     
                     _devPanelViewModel = _container.GetInstance<DevicePanelViewModel>();
@@ -495,7 +496,7 @@ namespace PelnoTix
                     _devPanelViewModel.ConfirmUpdateDfuMeter.RegisterHandler(InteractionHandler);
                     SharedInteractions.ShowOpenFileDialog.RegisterHandler(InteractionHandler);
                     //Do this after assigning handlers for all confirmations 
-                    _devPanelViewModel.LogFile = LogType.GeneralTraceFile;
+                    _devPanelViewModel.LogFile = LogType.GeneralLog;
 
                     await _devPanelViewModel.Initialization;
                     _devPanelViewModel.Activator.Activate();                    
@@ -505,7 +506,7 @@ namespace PelnoTix
                 catch (Exception ex)
                 {
                     _logGeneral.Error(ex, LogLevel.Error);
-                    ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.StartPendingError);
+                    ServiceControlUtility.SetStatus(ServiceHandle, checkPoint++, ServiceState.STOP_PENDING);
                 }
                 return;
             }).Wait();
@@ -528,8 +529,11 @@ namespace PelnoTix
             await TranslateAndExportFile(fileName, excelfile, jsonfile, csvfile, audiofiles);
         }
 
-        private void _connectionService_UpdateAutoDownloadState(object sender, bool enableAutoDownload)
+        private void _connectionService_UpdateAutoDownloadState(object sender, EventArgs e)
         {
+            // The server's notice carries no state: as in the automation client, auto-download is on
+            // exactly while no G4 process runs.
+            var enableAutoDownload = System.Diagnostics.Process.GetProcessesByName("G4").Length == 0;
             _logGeneral.Write(LogLevel.DebugHigh, "Updating AutoDownload state...");
 
             // Disabling reverses the enabling order: downloads pause first, then the connection

@@ -9,6 +9,7 @@ using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.MVVM;
+using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Services;
@@ -105,7 +106,7 @@ namespace LDAutomationClient
 
             // If the 'ServiceProvider' never gets instantiated,
             // re-run this code to debug and check if an exception is thrown in the 'Service' constructor.
-            _container.ConfigureServices(_services.BuiralmeNiaProvider());
+            _container.ConfigureServices(_services.BuildServiceProvider());
 
             // _options is read here, before Initialize, because the "Wait" and "Server" options
             // are read during startup.
@@ -150,7 +151,7 @@ namespace LDAutomationClient
         {
             // Get a TranslatorModel to start the translate/extract process
 
-            var exportFileType = ExportFileType.ExportNone;
+            var exportFileType = ExportFileType.Unknown;
             var validFiles = false;
             TranslatorModel translatorModel;
             IList<ILDRecord> dataRecords = null;
@@ -159,7 +160,7 @@ namespace LDAutomationClient
             var dbPath = _container.GetService<IDataStoreProvider>();
             var mmPro = _container.GetService<MarineMammalsProtection>();
             translatorModel = new TranslatorModel(new List<ILegacyCompliant>(), GetPathProgData.ConstDefFilesPath, dbPath, mmPro);
-            exportFileType = ExportFileType.ExportNone;
+            exportFileType = ExportFileType.Unknown;
             exportFileType = TranslatorBase.GetExportFileType(fileToTranslate);
             return Task<bool>.Factory.StartNew(() =>
             {
@@ -172,7 +173,8 @@ namespace LDAutomationClient
                 {
                     // if this is a multi-file with multiple meterId, this call will return with validFles = True, 
                     // but the files will be handed off to other threads to be translated. 
-                    validFiles = translatorModel.TranslateFile(fileToTranslate, exportFileType, out dataRecords, out operationCanceled, out bool dontShowCompletionDialogs, out exportToXlsx, automergeHvm100, false);
+                    var dontShowCompletionDialogs = false;
+                    validFiles = translatorModel.TranslateFile(fileToTranslate, exportFileType, out dataRecords, out operationCanceled, ref dontShowCompletionDialogs, ref exportToXlsx, automergeHvm100, false);
 
                     if (dataRecords?.FirstOrDefault() is null)
                     {
@@ -237,7 +239,7 @@ namespace LDAutomationClient
             {
                 try
                 {
-                    // Records whose marine-mammal method is Trim are processed in place before the
+                    // Records whose marine-mammal method is ExtractEvents are processed in place before the
                     // spreadsheet is built, so both the Xlsx and the CSV output see the trimmed
                     // data.
                     foreach (var record in dataRecords)
@@ -245,7 +247,7 @@ namespace LDAutomationClient
                         if (record is SlmRecord slm)
                         {
                             var processType = _mmProtection.GetMethod(slm);
-                            if (processType == ProcessingType.Trim)
+                            if (processType == ProcessingType.ExtractEvents)
                             {
                                 _mmProtection.ProcessMarineMammalsSoundRecords(slm, processType);
                             }
@@ -280,14 +282,14 @@ namespace LDAutomationClient
                 var destFile = Path.GetFileName(destinationPathAndFile).Replace(".xlsx", ".json");
                 if (dataRecords != null)
                 {
-                    CreateXmlOrJsonFile(destPath, destFile, OutFileType.NPW, dataRecords);
+                    CreateXmlOrJsonFile(destPath, destFile, OutFileType.json, dataRecords);
                 }
                 else
                 {
                     var translateManager = new TranslateManager();
                     var type = BrireTo.SDK.TelvoTec.Base.TranslatorBase.GetTranslateFileType(fileToTranslate);
                     var tup = translateManager.TranslateBinaryData(type, fileToTranslate, false, false, false, false);
-                    CreateXmlOrJsonFile(destPath, destFile, OutFileType.NPW, tup.Item2);
+                    CreateXmlOrJsonFile(destPath, destFile, OutFileType.json, tup.Item2);
                 }
             }
 
@@ -295,7 +297,7 @@ namespace LDAutomationClient
             if (exportToCsv && dataRecords is not null)
             {
                 // The persisted option overrides the multipleFolders argument for CSV export.
-                multipleFolders = _options.Get<bool>("Options", "CsvExportMultipleFolders");
+                multipleFolders = _options.Get<bool>("Options", "CsvExportMultipleFolders", false);
                 ExportToCSV(destinationPathAndFile, true, multipleFolders);
             }
             
@@ -311,9 +313,9 @@ namespace LDAutomationClient
                 if (dataRecords[0] is SlmRecord activeRecord)
                 {
                     // Only the first record is considered. For SLM records, audio is saved only in
-                    // Sound mode when the model string contains "831". Spartan records are always
+                    // Slm mode when the model string contains "831". Spartan records are always
                     // saved.
-                    if (activeRecord.Mode == InstrumentMode.Sound && activeRecord.Model.Contains("831"))
+                    if (activeRecord.Mode == InstrumentMode.Slm && activeRecord.Model.Contains("831"))
                     {
                         _audioPlayer = new LDAudioPlayer(activeRecord);
                         msg = "Failed to save SLM audio files";
@@ -451,7 +453,7 @@ namespace LDAutomationClient
             // Status updates from the device panel are allowed only while auto-download is
             // enabled.
             _devPanelViewModel.IsStatusUpdateAllowed = enableAutoDownload;
-            _logGeneral.Write(LogLevel.Info, $"Updated AutoDownload state. Enabled: {enableAutoDownload}.", LogOutputType.File | LogOutputType.Console);
+            _logGeneral.Write(LogLevel.Info, $"Updated AutoDownload state. Enabled: {enableAutoDownload}.", LogOutputType.LogFile | LogOutputType.Console);
         }
 
         /// <summary>
@@ -464,7 +466,7 @@ namespace LDAutomationClient
             var p = sender as Process;
             if (p != null)
             {
-                _logGeneral?.Write(LogLevel.Info, $"Service {p.Id} exited.", LogOutputType.File | LogOutputType.Console);
+                _logGeneral?.Write(LogLevel.Info, $"Service {p.Id} exited.", LogOutputType.LogFile | LogOutputType.Console);
                 _exitTrigger.Trigger();
             }
         }
@@ -507,14 +509,14 @@ namespace LDAutomationClient
         {
             var provider = _container.GetService<ILogProvider>();
             _mmProtection = _container.GetService<MarineMammalsProtection>();
-            _logGeneral = provider.GetLog(LogType.Automation);
+            _logGeneral = provider.GetLog(LogType.GeneralLog);
             _logInitialization = provider.GetLog(LogType.Initialization);
             _logFileProcessing = provider.GetLog(LogType.FileProcessing);
-            _logInitialization.Write(LogLevel.Info, "Starting automation client.", LogOutputType.File | LogOutputType.Console);
+            _logInitialization.Write(LogLevel.Info, "Starting automation client.", LogOutputType.LogFile | LogOutputType.Console);
             // Busy-waits, spinning the CPU and blocking the caller, for as long as the persisted
             // "Wait" option reads true. It is re-read on every pass, so clearing that option
             // releases startup.
-            do { } while (_options.Get<bool>("", "Wait"));
+            do { } while (_options.Get<bool>("", "Wait", false));
             // The whole connection setup runs on a pool thread, and Wait() blocks Initialize until
             // it finishes. Exceptions inside are logged, not rethrown, so Initialize returns even
             // when setup failed, and _connectionService or _devPanelViewModel may still be null.
@@ -528,7 +530,7 @@ namespace LDAutomationClient
                     _options.Get<int>("Server", "Port", 2501);
 
                     // Connect to the connection service as early as possible to get potentially connected meters asap
-                    var messageChannel = new JsonTcpClient(SlmConstants.IPv4Localhost, connectionServerReady, true, LogType.Connection);
+                    var messageChannel = new JsonTcpClient(SlmConstants.IPv4Localhost, connectionServerReady, true, LogType.ConnServerComm);
                     // The event handlers are attached before the concrete service is initialized,
                     // so update-state or export events raised during Initialize are not missed.
                     _connectionService = _container.GetService<IConnectionServiceExt>();
@@ -558,10 +560,10 @@ namespace LDAutomationClient
                     // The open-file dialog interaction returns its own input view model unchanged,
                     // so no dialog is shown.
                     SharedInteractions.ShowOpenFileDialog.RegisterHandler(InteractionHandler);
-                    _devPanelViewModel.LogFile = LogType.Automation;
+                    _devPanelViewModel.LogFile = LogType.GeneralLog;
                     await _devPanelViewModel.Initialization;
                     _devPanelViewModel.Activator.Activate();
-                    _logInitialization.Write(LogLevel.Info, "Finished starting automation service.", LogOutputType.File | LogOutputType.Console);
+                    _logInitialization.Write(LogLevel.Info, "Finished starting automation service.", LogOutputType.LogFile | LogOutputType.Console);
                 }
                 catch (Exception ex)
                 {
