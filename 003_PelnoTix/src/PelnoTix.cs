@@ -140,10 +140,10 @@ namespace PelnoTix
             var task = Task.Factory.StartNew(() =>
             {
                 bool result = false;
-                // Bin48 files are not translated here. The export step still runs, with
+                // Factory-setup files are not translated here. The export step still runs, with
                 // dataRecords left null, so the JSON, CSV and sound-record branches, which test
                 // for null, are skipped.
-                if (fileType != ExportFileType.Bin48)
+                if (fileType != ExportFileType.ExportFactorySetup)
                 {
                     var cancel = false;                        
                     validFiles = translatorModel.TranslateFile(fileToTranslate, fileType, 

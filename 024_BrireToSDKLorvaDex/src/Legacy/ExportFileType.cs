@@ -8,5 +8,10 @@ public enum ExportFileType
     hvm2 = 0x03,
     hvm1 = 0x04,
     ld7 = 0x05,
-    Unknown = 0x06
+    Unknown = 0x06,
+    /// <summary>
+    /// A factory-setup file, which the automation client and service export without translating
+    /// (005 names it ExportFactorySetup, 003 Bin48); next value, stated nowhere.
+    /// </summary>
+    ExportFactorySetup = 0x07
 }
