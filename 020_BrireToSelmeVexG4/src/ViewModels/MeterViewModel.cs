@@ -383,13 +383,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     running = (MeterTabVM.Model.MeterRunState == RunState.Waiting ||
                       MeterTabVM.Model.MeterRunState == RunState.Paused ||
-                      MeterTabVM.Model.MeterRunState == RunState.Active);
+                      MeterTabVM.Model.MeterRunState == RunState.Running);
                 }
                 else
                 {
                     running = (Model.MeterRunState == RunState.Waiting ||
                       Model.MeterRunState == RunState.Paused ||
-                       Model.MeterRunState == RunState.Active);
+                       Model.MeterRunState == RunState.Running);
                 }
 
                 return running;
@@ -422,11 +422,43 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public long DeltaCheckCount { get; set; }
 
+        /// <summary>Adds one PC-meter clock delta to the running average (in ticks).</summary>
+        private void UpdateDelta(TimeSpan delta)
+        {
+            DeltaSum += delta.Ticks;
+            DeltaCount++;
+            DeltaAverage = DeltaSum / DeltaCount;
+        }
+
+        /// <summary>Starts the running average of clock deltas afresh (the meter clock or zone changed).</summary>
+        private void ResetDelta()
+        {
+            DeltaSum = 0;
+            DeltaCount = 0;
+            DeltaAverage = 0;
+        }
+
         public StateButtons meterOperationState { get; set; }
 
         public StatusType statusTileSize { get; set; }
 
         public MeterViewModelBase MeterTabVM { get; set; }
+
+        private string _protocol = "http";
+        /// <summary>Scheme of the meter's web pages, "http" or "https" once the session is secure.</summary>
+        public string Protocol { get => _protocol; set => SetProperty(ref _protocol, value); }
+
+        /// <summary>Host of the meter's connection, the base URL of its web pages and the password of its secure session.</summary>
+        public string IpAddress { get; set; }
+        public string BaseUrl { get; set; }
+        public string Password { get; set; }
+
+        /// <summary>The meter's indicator bits from its last status ("indicators").</summary>
+        public Indicator Indicators { get; set; }
+
+        /// <summary>Tooltips of the certificate and admin-verification uploads; CanManageCertificates switches them to the allowed text.</summary>
+        public string UploadCertTip { get => _uploadCertTip; set => SetProperty(ref _uploadCertTip, value); }
+        public string UploadAdminVerificationTip { get => _uploadCAdminVerificationTip; set => SetProperty(ref _uploadCAdminVerificationTip, value); }
 
         private bool _isClosing; 
         public bool IsClosing 
@@ -506,6 +538,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public bool UpgradeRequired { get; set; }
 
         private CalSettingsModel _calSettings = new CalSettingsModel();
+        public CalSettingsModel CalSettings { get => _calSettings; set => SetProperty(ref _calSettings, value); }
         private bool _usingNtpGpsTimeSync;
         public bool UsingNtpGpsTimeSync
         {
@@ -684,16 +717,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
 
         private RelayCommand<string>? _uploadCertifcateCommand;
-        public ICommand UploadCertificateCommand
-        {
-            get
-            {
-                // The command parameter is passed to UploadCertificate as a string.
-                _uploadCertifcateCommand ??= new RelayCommand<string>(this.UploadCertificate, CanManageCertificates);
-                return _uploadCertifcateCommand;
-            }
-        }
-
         public void ShowLoginOnly()
         {
             CSharpVisible = false;
@@ -783,7 +806,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             #endregion
 
-            MeterInstrumentMode = InstrumentMode.LoginOnly;
+            MeterInstrumentMode = InstrumentMode.Unknown;
             SerialNumber = string.Empty;
             ModelNumber = string.Empty;
             DownloadCancelled = false;
@@ -836,7 +859,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             _dosiIcon = new BitmapImage(new Uri(@"..\Images\SlmIcon.png", UriKind.RelativeOrAbsolute));
 
             _dispatcherHelper = Ioc.Default.GetService<IDispatcherHelper>();
-            TabType = TabType.MeterTab;
+            TabType = Core.TabType.Meter;
 
             // Starts on the authentication error page until a real address is set.
             var nonloginururl = "/AuthError.html";
