@@ -2,7 +2,8 @@
 namespace BrireTo.SDK.LorvaDex.Core;
 
 public enum MultiSelectEvent {None, AccountTransfer, NewUser, SettingsTransfer, FirmwareUpdate,
-    DownloadFiles, Enable, EnterBootloaderMode, EnterDfu, IsAuthenticationOptional, IsAuthenticationRequired, IsOffline, ManageUsers}
+    DownloadFiles, Enable, EnterBootloaderMode, EnterDfu, IsAuthenticationOptional, IsAuthenticationRequired, IsOffline, ManageUsers,
+    AllMetersSelected}
 
 /// <summary>
 /// Each member's display string is the switch text matched on the command line; DefaultValueString
