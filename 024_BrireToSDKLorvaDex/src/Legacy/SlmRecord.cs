@@ -14,6 +14,20 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     {
         private readonly float InvertSampleRate = 0.1f;
 
+        /// <summary>
+        /// Setting-name-to-evaluator tables per instrument mode, shared by all records, as HvmRecord's
+        /// and SpartanRecord's; the options dialog lists their keys. They start empty.
+        /// </summary>
+        public static Dictionary<InstrumentMode, Dictionary<string, Func<ILDRecord, float>>> MetricLookup { get; } =
+            new()
+            {
+                [InstrumentMode.Slm] = new(),
+                [InstrumentMode.Fft] = new(),
+                [InstrumentMode.RT60] = new()
+            };
+
+        public static IEnumerable<string> GetMetrics(InstrumentMode code) => MetricLookup[code].Keys;
+
         private IList<IntervalInfo> _intervals;
         private IList<EventInfo> _events;
         private MeasControls_t _measProps;

@@ -232,6 +232,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         public static ServiceToggle EnableConnService => s_instance.EnableConnService;      
         public static ServiceToggle EnableAutomationService => s_instance.EnableAutomationService;
 
-        public static string? ConvertMappedDrivePaths(string path) => s_instance.ConvertMappedDrivePaths(path);
+        public static string? ConvertMappedDrivePaths(this string path) => s_instance.ConvertMappedDrivePaths(path);
     }
 }

@@ -882,7 +882,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
 
                 foreach (var meter in Source!.GetEntries()
                     .Where(
-                        e => !(e.Type == MeterType.Dosimetry && e.SerialNumber == "10123")) //DTS002055 - Do not show AirWatch transfer
+                        e => !(e.Type == MeterType.Spartan && e.SerialNumber == "10123")) //DTS002055 - Do not show AirWatch transfer
                     .Select(e => new MeterSelectionItem(e))
                     .OrderBy(m => m.Name))
                 {

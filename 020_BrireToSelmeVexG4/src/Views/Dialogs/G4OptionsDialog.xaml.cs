@@ -14,6 +14,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
+using Properties = BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SelmeVex.G4.Dialogs;
@@ -139,16 +140,16 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
             ex.ToFullExceptionString();
          }
 
-         ViewModel.GroupMetrics = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.GroupMetrics);
-         ViewModel.PinMetrics = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.PinMetrics);
+         ViewModel.GroupMetrics = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.GroupMetrics, false);
+         ViewModel.PinMetrics = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.PinMetrics, false);
          // The loaded service flags are kept alongside the editable copies in the view model.
-         ViewModel.OriginalConnServerAsService = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.ConnServerAsService, defaultValue: true);
+         ViewModel.OriginalConnServerAsService = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.ConnServerAsService, defVal: true);
          ViewModel.ConnServerAsService = ViewModel.OriginalConnServerAsService;
-         ViewModel.OriginalAutoDownloadAsService = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoDownloadAsService, defaultValue: true);
+         ViewModel.OriginalAutoDownloadAsService = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoDownloadAsService, defVal: true);
          ViewModel.AutoDownloadAsService = ViewModel.OriginalAutoDownloadAsService;
-         ViewModel.SlmMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.Sound.ToString(), "Leq");
-         ViewModel.FftMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.FFT.ToString(), "Leq");
-         ViewModel.RaMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.Aviation.ToString(), "Leq");
+         ViewModel.SlmMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.Slm.ToString(), "Leq");
+         ViewModel.FftMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.Fft.ToString(), "Leq");
+         ViewModel.RaMetric = _cache.Get<string>("Options/Metrics", InstrumentMode.RT60.ToString(), "Leq");
 
          ViewModel.VibrationMetric = _cache.Get<string>("Options/Metrics", OperatingMode.Vibration.ToString(), "AeqΣ");
          ViewModel.HandArmMetric = _cache.Get<string>("Options/Metrics", OperatingMode.HandArm.ToString(), "AeqΣ");
@@ -157,43 +158,43 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
 
          ViewModel.RenderOptions = _cache.Get<string>(null, "render-options", "");
 
-         ViewModel.AllowMultiClientStreaming = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AllowMultiClientStreaming);
+         ViewModel.AllowMultiClientStreaming = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AllowMultiClientStreaming, false);
 
-         ViewModel.UseCmdLineFileNames = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.UseCmdLineFileNames);
+         ViewModel.UseCmdLineFileNames = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.UseCmdLineFileNames, false);
 
-         ViewModel.AutoUpdateDocs = _cache.Get<bool>("AutoUpdate", "DocUpdatePolicy", defaultValue: true);
-         ViewModel.AutoUpdateFw = _cache.Get<bool>("AutoUpdate", "FwUpdatePolicy", defaultValue: true);
-         ViewModel.AutoUpdateApp = _cache.Get<bool>("AutoUpdate", "AppUpdatePolicy", defaultValue: false);
-         ViewModel.RetainOldFw = _cache.Get<bool>("AutoUpdate", "RetainOldFw", defaultValue: true);
+         ViewModel.AutoUpdateDocs = _cache.Get<bool>("AutoUpdate", "DocUpdatePolicy", defVal: true);
+         ViewModel.AutoUpdateFw = _cache.Get<bool>("AutoUpdate", "FwUpdatePolicy", defVal: true);
+         ViewModel.AutoUpdateApp = _cache.Get<bool>("AutoUpdate", "AppUpdatePolicy", defVal: false);
+         ViewModel.RetainOldFw = _cache.Get<bool>("AutoUpdate", "RetainOldFw", defVal: true);
 
-         ViewModel.SyncOnTimeOfDay = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.SyncOnTimeOfDay, defaultValue: false);
-         ViewModel.SyncMeterTime = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.SyncMeterTime, defaultValue: false);
-         ViewModel.PushNicknameToUserField = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.PushNicknameToUserField, defaultValue: false);
+         ViewModel.SyncOnTimeOfDay = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.SyncOnTimeOfDay, defVal: false);
+         ViewModel.SyncMeterTime = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.SyncMeterTime, defVal: false);
+         ViewModel.PushNicknameToUserField = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.PushNicknameToUserField, defVal: false);
          // The stored value is a total in minutes, split into hours and minutes. For example, 605
          // gives 10 hours and 5 minutes.
-         ViewModel.SyncTimeMinutes = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes) % 60;
-         ViewModel.SyncTimeHours = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes) / 60;
-         ViewModel.UserField = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.NicknameUserField);
+         ViewModel.SyncTimeMinutes = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes, 0) % 60;
+         ViewModel.SyncTimeHours = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.SyncTimeTotalMinutes, 0) / 60;
+         ViewModel.UserField = _cache.Get<int>(IniSectionKeys.Options, IniSectionKeys.NicknameUserField, 0);
       });
-      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defaultValue: PortProvider.DefaultBasePort).ToString();
-      tbFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.DownloadFolder, defaultValue: App.DefFilesPath).ToString();
-      tbMiscFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.ConfigFolder, defaultValue: tbFileSaveLocation.Text).ToString();
+      tbStartingPort.Text = _cache.Get<ushort>(IniSectionKeys.Options, IniSectionKeys.StartingPort, defVal: PortProvider.DefaultBasePort).ToString();
+      tbFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.DownloadFolder, defVal: App.DefFilesPath).ToString();
+      tbMiscFileSaveLocation.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.ConfigFolder, defVal: tbFileSaveLocation.Text).ToString();
 
-      bool bChecked = _cache.Get<bool>(IniSectionKeys.AudioPlayerDialog, IniSectionKeys.AmplifySoundRecord, defaultValue: true);
+      bool bChecked = _cache.Get<bool>(IniSectionKeys.AudioPlayerDialog, IniSectionKeys.AmplifySoundRecord, defVal: true);
       cbAmplifySoundRecord.IsChecked = bChecked;
 
-      bool bMarineMammalChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.UnderwaterMammalProtection);
+      bool bMarineMammalChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.UnderwaterMammalProtection, false);
       cbEnableMarineMammalProtection.IsChecked = bMarineMammalChecked;
 
-      string colorTheme = _cache.Get<string>(IniSectionKeys.Options, "ColorTheme", defaultValue: "Dark");
+      string colorTheme = _cache.Get<string>(IniSectionKeys.Options, "ColorTheme", defVal: "Dark");
 
       //Audit Settings
-      EnableAudCal.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.EnableAudCal, defaultValue: false);
-      AutoOpenAudCalTab.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoOpenAudCalTab, defaultValue: false);
-      AutoSyncAudCalData.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoSyncAudCalData, defaultValue: true);
-      TrimRecords.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.TrimMeterDB, defaultValue: false);
+      EnableAudCal.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.EnableAudCal, defVal: false);
+      AutoOpenAudCalTab.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoOpenAudCalTab, defVal: false);
+      AutoSyncAudCalData.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoSyncAudCalData, defVal: true);
+      TrimRecords.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.TrimMeterDB, defVal: false);
       TrimThreshold.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.TrimOlderThan, "");
-      NotifyAudCalDue.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, "NotifyOfCalDue", defaultValue: false);
+      NotifyAudCalDue.IsChecked = _cache.Get<bool>(IniSectionKeys.Options, "NotifyOfCalDue", defVal: false);
       NotifyWindow.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.NotificationWindow, "");
       // The default is whatever the box already holds from the XAML.
       AudCalDBPath.Text = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.AudCalDataPath, AudCalDBPath.Text);
@@ -213,7 +214,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
 
       // Despite the variable name, true here means automatic scaling. A missing key therefore
       // selects automatic scaling.
-      bool bscalemanual = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoSpectrogramScaling, defaultValue: true);
+      bool bscalemanual = _cache.Get<bool>(IniSectionKeys.Options, IniSectionKeys.AutoSpectrogramScaling, defVal: true);
 
       if(bscalemanual) {
          // Checking the other button of the group and then unchecking it leaves Automatic checked
@@ -225,8 +226,8 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
          tbOptionMinVal.IsEnabled = false;
       }
       else {
-         var maxvalue = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.SpectrogramMaxScale, defaultValue: "100");
-         var minvalue = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.SpectrogramMinScale, defaultValue: "0");
+         var maxvalue = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.SpectrogramMaxScale, defVal: "100");
+         var minvalue = _cache.Get<string>(IniSectionKeys.Options, IniSectionKeys.SpectrogramMinScale, defVal: "0");
 
          // Empty stored bounds fall back to 100 and 0.
          tbOptionMaxVal.Text = string.IsNullOrEmpty(maxvalue) ? "100" : maxvalue;
@@ -392,7 +393,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
             // currently download or delete stale files. Entries already off get no call.
             var toDisable = ViewModel.Source.GetEntries()
                .Except(toRestart.Select(p => p.entry))
-               .Where(entry => entry.AutoDownload != DownloadEvent.Off || entry.DeleteStaleFiles)
+               .Where(entry => entry.AutoDownload != DownloadEvent.ManualOnly || entry.DeleteStaleFiles)
                .ToList();
             
             foreach(var pair in toRestart) {
@@ -401,7 +402,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
                _devicePanelViewModel.SetAutoDownload(pair.entry.Id, pair.c.DownloadFileTrigger, pair.c.DeleteStaleFiles).SafeFireAndForget();
             }
             foreach(var entry in toDisable) {
-               _devicePanelViewModel.SetAutoDownload(entry.Id, DownloadEvent.Off, false).SafeFireAndForget();
+               _devicePanelViewModel.SetAutoDownload(entry.Id, DownloadEvent.ManualOnly, false).SafeFireAndForget();
             }
          }
          catch (Exception exception)
@@ -561,7 +562,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
       }
 
       if(!string.IsNullOrEmpty(path)) {
-         path = MappedDriveResolver.ResolveToUNC(path);
+         path = path.ConvertMappedDrivePaths();
          retVal = true;
       }
       return retVal;
@@ -649,7 +650,7 @@ public partial class G4OptionsDialog : IViewFor<G4OptionsDialogViewModel> {
    private void BrowseAudCalDBPath_Click(object sender, RoutedEventArgs e) {
       var location = AudCalDBPath.Text;
       // If the box does not hold a valid file path, the stored path is offered instead.
-      if (!location.ValidateAsPath(isFile: true, invalidCharsCheckOnly: true)) {
+      if (!location.ValidateAsPath(notify: false, blankIsAllowed: false)) {
          location = _cache.GetPath(IniSectionKeys.Options, IniSectionKeys.AudCalDataPath, "");
       }
       var cmnDlg = new SaveFileDialog {
