@@ -856,11 +856,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         IsPrm2103 = true;
                         thisGraphData.X1 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F2000, ThirdOctaveSpectralIndex.F2000);
                         thisGraphData.X2 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F8000, ThirdOctaveSpectralIndex.F8000);
-                        thisGraphData.X3 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.TwentyTwoKiloCycles, ThirdOctaveSpectralIndex.TwentyTwoKiloCycles);
-                        thisGraphData.X4 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.FortyFourKiloCycles, ThirdOctaveSpectralIndex.FortyFourKiloCycles);
-                        // The fifth series uses different bands: EightyEightKiloCycles for full
-                        // octave and SeventyOneKiloCycles for third octave.
-                        thisGraphData.X5 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.EightyEightKiloCycles, ThirdOctaveSpectralIndex.SeventyOneKiloCycles);
+                        thisGraphData.X3 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F22000, ThirdOctaveSpectralIndex.F22000);
+                        thisGraphData.X4 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F44000, ThirdOctaveSpectralIndex.F44000);
+                        // The fifth series uses different bands: 88 kHz for full octave and
+                        // 71 kHz for third octave.
+                        thisGraphData.X5 = GetHistorySpectralValue(history, FullOctaveSpectralIndex.F88000, ThirdOctaveSpectralIndex.F71000);
                     }
                     graphData.Add(thisGraphData);
                 }

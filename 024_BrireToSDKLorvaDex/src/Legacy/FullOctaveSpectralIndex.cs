@@ -17,4 +17,11 @@ public enum FullOctaveSpectralIndex
     F4000 = 9,
     F8000 = 10,
     F16000 = 11,
+    /// <summary>
+    /// Bands above 16 kHz that the calibration history graph asks for; no band table or spectrum
+    /// here holds them, so their index lies past the stored bands.
+    /// </summary>
+    F22000,
+    F44000,
+    F88000,
 }

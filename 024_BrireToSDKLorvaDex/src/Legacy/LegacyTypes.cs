@@ -395,6 +395,14 @@ public enum MeterType {
     /// A meter found by its BLE advertisement before its model is known; next value, stated nowhere.
     /// </summary>
     Bluetooth = 66,
+    /// <summary>
+    /// Models the help manager names (it shows FUSION_PLUS and FUSION_P as SLM, SLMPLUS as SLMA);
+    /// next values, stated nowhere.
+    /// </summary>
+    FUSION_PLUS = 67,
+    FUSION_P = 68,
+    SLMPLUS = 69,
+    SLMA = 70,
 }
 
 public enum MeterCategory {

@@ -61,6 +61,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         F1600, F2000, F2500, F3150,
         F4000, F5000, F6300, F8000,
         F10000, F12500, F16000, F20000,
+        // Bands above 20 kHz that the calibration history graph asks for; no band table or
+        // spectrum here holds them, so their index lies past the stored bands.
+        F22000, F44000, F71000,
     };
 
     /// <summary>
