@@ -1089,6 +1089,14 @@ public partial class App : Application
 
 
 	//Port for the Connection server to use to identify the other instance.
+	/// <summary>
+	/// Called after a file of this type was exported (not on the command line). Which definition
+	/// file a type leaves behind, and when it may go, no file here states, so nothing is removed.
+	/// </summary>
+	public static void CheckAndRemoveDefFile(ExportFileType fileType)
+	{
+	}
+
 	public static ushort GetNextAvailablePort()
 	{
 		return s_portProvider.GetNextAvailablePort();

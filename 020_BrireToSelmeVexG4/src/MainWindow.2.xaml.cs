@@ -405,7 +405,7 @@ public partial class MainWindow : Window
 
 		// If the file is already open as an xlsx tab, that tab is selected instead of translating
 		// the file again.
-		var xlsxPathToLoad = MainWindowVM.MeterCollection.Select(m => m as XlsxFileViewModel).FirstOrDefault(x => x?.DocumentReference.XlsxPath == fileToTranslate);
+		var xlsxPathToLoad = MainWindowVM.MeterCollection.Select(m => m as XlsxFileViewModel).FirstOrDefault(x => x?.FileName == fileToTranslate);
 
 		if (xlsxPathToLoad is not null)
 		{

@@ -169,7 +169,7 @@ public partial class MainWindow : Window
                     string idStr = (name.IndexOf("_") == 2) ? name.Substring(0, 2) : string.Empty;
 
                     bool populate = false;
-                    transModel.TranslateFile(inFilePath, ExportFileType.eXlsxSR,
+                    transModel.TranslateFile(inFilePath, ExportFileType.xlsx,
                         out recordList, out populate,
                         ref b1Stay, ref multipleFolders, false, false);
                     foreach (var record in recordList)

@@ -373,12 +373,12 @@ namespace BrireTo.SelmeVex.G4
         private void MenuMultiMeterOptionsUploader(object sender, RoutedEventArgs e)
         {
             // The dialog is owned by this window and shown with the device panel's view model.
-            MultiMeterOptionsUploader.ShowDialog(MainWindowVM.DevicePanelVM, this);
+            MultiMeterOptionsUploader.ShowDialog((BrireTo.SDK.LDViewModelsStd.Interface.IDeviceContainer)MainWindowVM.DevicePanelVM, this);
         }
 
         private void CommandBinding_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            OpenFile(lastFilesPath!, LDResources.GIDS_STANDARD_FILE_FILTER, ExportFileType.AllTypes);
+            OpenFile(lastFilesPath!, LDResources.GIDS_STANDARD_FILE_FILTER, ExportFileType.Unknown);
         }
 
         private void ShowCommandLineParamsError()

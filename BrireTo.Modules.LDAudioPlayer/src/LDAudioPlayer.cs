@@ -129,6 +129,7 @@ namespace BrireTo.Modules.LDAudioPlayer
             _output = new WaveOutEvent();
             _output.Init(_playing);
             _output.Play();
+            AudioPlayerDialog.Current = this;
         }
 
         public void Stop()
@@ -138,6 +139,8 @@ namespace BrireTo.Modules.LDAudioPlayer
             _output = null;
             _playing?.Dispose();
             _playing = null;
+            if (AudioPlayerDialog.Current == this)
+                AudioPlayerDialog.Current = null;
         }
 
         public void Dispose() => Stop();

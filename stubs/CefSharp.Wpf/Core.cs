@@ -42,6 +42,8 @@ namespace CefSharp
         bool IsDisposed { get; }
         IFrame MainFrame { get; }
         IFrame FocusedFrame { get; }
+        bool IsLoading { get; }
+        bool HasDocument { get; }
         void CloseBrowser(bool forceClose);
     }
 

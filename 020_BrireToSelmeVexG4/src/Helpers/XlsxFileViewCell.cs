@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Automation.Provider;
+using BrireTo.SelmeVex.G4.Views;
 
 namespace BrireTo.SelmeVex.G4.Helpers;
 

@@ -837,16 +837,16 @@ namespace BrireTo.SelmeVex.G4.Views
             switch (selectedIndex)
             {
                 case 0:
-                    fromMeterType = MeterType.SL831C;
+                    fromMeterType = MeterType.M831C;
                     break;
                 case 1:
-                    fromMeterType = MeterType.SL831;
+                    fromMeterType = MeterType.M831;
                     break;
                 case 2:
-                    fromMeterType = MeterType.LXT;
+                    fromMeterType = MeterType.LxT;
                     break;
                 case 3:
-                    fromMeterType = MeterType.LXTSE;
+                    fromMeterType = MeterType.LxTse;
                     break;
                 case 4:
                     fromMeterType = MeterType.HVM200;
@@ -855,7 +855,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     fromMeterType = MeterType.HVM100;
                     break;
                 default:
-                    fromMeterType = MeterType.SL831;
+                    fromMeterType = MeterType.M831;
                     break;
             }
             return fromMeterType;
@@ -880,7 +880,7 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             bool canTransfer = true;
             // HVM types pair only with HVM types. LXT, LXTSE, SL831 and SL831C pair with anything
-            // except an HVM. LD831 pairs only with itself, and any other type only with the same
+            // except an HVM. M831A pairs only with itself, and any other type only with the same
             // type.
             switch (left)
             {
@@ -891,17 +891,17 @@ namespace BrireTo.SelmeVex.G4.Views
                         canTransfer = false;
                     }
                     break;
-                case MeterType.LXT:
-                case MeterType.LXTSE:
-                case MeterType.SL831:
-                case MeterType.SL831C:
+                case MeterType.LxT:
+                case MeterType.LxTse:
+                case MeterType.M831:
+                case MeterType.M831C:
                     if (MeterType.HVM200 == right || MeterType.HVM100 == right)
                     {
                         canTransfer = false;
                     }
                     break;
-                case MeterType.LD831:
-                    if (MeterType.LD831 != right)
+                case MeterType.M831A:
+                    if (MeterType.M831A != right)
                     {
                         canTransfer = false;
                     }
@@ -954,9 +954,9 @@ namespace BrireTo.SelmeVex.G4.Views
                         base.Cursor = Cursors.Arrow;
                         // Event trigger settings follow only when the PC model is the first entry,
                         // SL831C, and the meter has such settings.
-                        if (baseVM != null && baseVM.HasEventTriggerConfigs && pcType == MeterType.SL831C)
+                        if (baseVM != null && baseVM.HasEventTriggerConfigs && pcType == MeterType.M831C)
                         {
-                            await baseVM.MeterTabVM.TransferFile(false, VerbatimTransferFileType.EventTriggerState, viewModel.PropertiesObjects[1].FileName, name);
+                            await baseVM.MeterTabVM.TransferFile(false, VerbatimTransferFileType.EventTriggers, viewModel.PropertiesObjects[1].FileName, name);
                         }
                         else
                         {
@@ -1012,15 +1012,15 @@ namespace BrireTo.SelmeVex.G4.Views
             string proceedMsg = "";
             // These labels fill the message placeholders: for example, a meter source and a PC
             // destination give "Meter" and "PC".
-            var propertyType = destination.Manager == MachineManager.PC ? "PC" : "Meter";
-            var altPropertyType = source.Manager == MachineManager.PC ? "PC" : "Meter";
-            if (source.CurrentState == PropertyState.State.Unsaved)
+            var propertyType = destination.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            var altPropertyType = source.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            if (source.CurrentState == PropertyState.State.Changed)
             {
                 proceedMsg += cnt + ". ";
                 proceedMsg += string.Format(LDResources.GIDS_SETUPMGR_UNSAVED_CHANGES, altPropertyType, propertyType);
                 cnt++;
             }
-            if (destination.CurrentState == PropertyState.State.Unsaved)
+            if (destination.CurrentState == PropertyState.State.Changed)
             {
                 if (cnt > 1)
                     proceedMsg += Environment.NewLine + Environment.NewLine + cnt + ". ";
@@ -1513,7 +1513,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 // https is chosen only when the meter uses the default secure port.
                 string getSecureSession = getSessionString(
                     baseVM.Port == SlmConstants.DefaultSecurePort ? "https" : "http",
-                    baseVM.IpAddress, baseVM.Port, baseVM.Password, newLoc); wb.ExecuteScriptAsync(getSecureSession);
+                    baseVM.IpAddress, baseVM.Port, (baseVM as MeterViewModel)?.Password, newLoc); wb.ExecuteScriptAsync(getSecureSession);
             }
         }
 
@@ -1532,7 +1532,7 @@ namespace BrireTo.SelmeVex.G4.Views
         private bool SwitchIfUnsavedChanges(PropertyState meter)
         {
             string proceedMsg = "";
-            if (meter.CurrentState == PropertyState.State.Unsaved)
+            if (meter.CurrentState == PropertyState.State.Changed)
             {
                 proceedMsg += string.Format(LDResources.GIDS_SETUPMGR_UNSAVED_WILL_BE_LOST, "meter");
             }
@@ -1555,6 +1555,17 @@ namespace BrireTo.SelmeVex.G4.Views
         private void ResetState(PropertyState propertiesManager)
         {
             propertiesManager.CurrentState = PropertyState.State.Saved;
+        }
+
+        /// <summary>
+        /// A console line from a settings pane. Which lines mark a change, name a file or ask for
+        /// ValidateCloud is set by the setup manager pages, and no file here states it, so the line
+        /// is only logged and the pane's state is left as it is.
+        /// </summary>
+        private Task ProcessConsoleMessage(string message, PropertyState state, PropsIndex propsIndex)
+        {
+            LogFileStd.WriteLog($"Setup manager {propsIndex} ({state.CurrentState}): {message}");
+            return Task.CompletedTask;
         }
 
         private void SendStatusToBrowser()

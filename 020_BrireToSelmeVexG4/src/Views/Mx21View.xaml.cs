@@ -174,7 +174,7 @@ namespace BrireTo.SelmeVex.G4.Views
                         fillerText = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_RemoteViewerMismatchUpdateG4;
                     }
 
-                    if (MsgBox.Show(text, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_RemoteViewerMismatchTitle, MessageBoxButton.YesNo, dontShowItem: BrireTo.SDK.LDDialogServiceStd.DontShowList.Does_CouldntRetrieveHistory) == MessageBoxResult.Yes)
+                    if (MsgBox.Show(text, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_RemoteViewerMismatchTitle, MessageBoxButton.YesNo, dontShow: BrireTo.SDK.LDDialogServiceStd.DontShowList.Does_CouldntRetrieveHistory) == MessageBoxResult.Yes)
                         continueLoading = true;
                     else
                     {

@@ -143,7 +143,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 // Entering limits by hand turns automatic scaling off, and only the RMS series is
                 // redrawn.
                 _viewModel._autoScaleOption = false;
-                _viewModel.UpdateMelvaNia(SeriesName.Rms);
+                _viewModel.UpdateMelvaNia(SeriesName.RMS);
             }
         }
 

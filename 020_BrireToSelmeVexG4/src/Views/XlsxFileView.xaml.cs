@@ -253,7 +253,7 @@ public partial class XlsxFileView : UserControl
 
             // Prior to this the html button panel was not present. If the html file doesn't contain the html
             // buttons then there won't be any display and hence no need for a panel
-            viewModel.HtmlButtonsPanelHeight = viewModel?.SlmRec?.MeasProperties.InstrumentMode!.data is InstrumentModeType.Normal or null &&
+            viewModel.HtmlButtonsPanelHeight = viewModel?.SlmRec?.MeasProperties.InstrumentMode!.data is (int)InstrumentMode.Slm or null &&
 												viewModel?.SlmRec is null &&
 												viewModel?.HvmRec is null &&
 												viewModel?.SpartanRec is null
@@ -507,7 +507,7 @@ public partial class XlsxFileView : UserControl
     private void LoadSlmDataIntoCharts(SlmRecord slmRecord)
     {
         // FIRST: Get the unlocalized time history data
-        if (slmRecord.THMngr?.THRecs is not null and var thRecords && slmRecord.MeasProperties.InstrumentMode.data == InstrumentModeType.Normal)
+        if (slmRecord.THMngr?.THRecs is not null and var thRecords && slmRecord.MeasProperties.InstrumentMode.data == (int)InstrumentMode.Slm)
         { 
             // SECOND: Create the lists that will contain plotItemInfo instances for the chart
             ViewModel!.TimeHistOptionArray = slmRecord.TimeHistOptions.BuildTHItemInfoList(slmRecord, true, true);
@@ -518,11 +518,11 @@ public partial class XlsxFileView : UserControl
             var numberOfObaMetricGraphs = 0;
             for (int i = 0, end = ViewModel.TimeHistOptionArray.Count; i < end; ++i)
             {
-                if (ViewModel.TimeHistOptionArray[i].type == THOptionType.Oba)
+                if (ViewModel.TimeHistOptionArray[i].type == THOptionType.FullOctave)
                     ++numberOfObaMetricGraphs;
-                else if (ViewModel.TimeHistOptionArray[i].type == THOptionType.ThirdOba)
+                else if (ViewModel.TimeHistOptionArray[i].type == THOptionType.ThirdOctave)
                     ++numberOfObaMetricGraphs;
-                else if (ViewModel.TimeHistOptionArray[i].type == THOptionType.Regular || ViewModel.TimeHistOptionArray[i].type == THOptionType.Mark)
+                else if (ViewModel.TimeHistOptionArray[i].type == THOptionType.Normal || ViewModel.TimeHistOptionArray[i].type == THOptionType.dB)
                     ++numberOfPracticalMetricGraphs;
             }
 
@@ -603,7 +603,7 @@ public partial class XlsxFileView : UserControl
                 Task.Run(() => ViewModel!.LoadSlmRecordDataIntoChart());
             }
         }
-        else if (slmRecord is { MeasProperties.InstrumentMode.data: InstrumentModeType.Community})
+        else if (slmRecord is { MeasProperties.InstrumentMode.data: (int)InstrumentMode.Community})
             Task.Run(() => ViewModel!.LoadSlmRecordDataIntoChart());
     }
 

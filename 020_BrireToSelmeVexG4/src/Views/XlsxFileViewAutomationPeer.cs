@@ -1,3 +1,4 @@
+using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Views;
 using System;

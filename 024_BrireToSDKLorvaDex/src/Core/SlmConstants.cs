@@ -885,6 +885,11 @@ public static partial class SlmConstants
     public const string ModelName721se = "721SE";
     public const string ModelNamePro616 = "Pro 616";
     public const string AudCal = "AudCal"; // the AudCal instrument mode as the meter status panel names it
+    /// <summary>
+    /// The HTML button panel's starting height, until the page sets its own through
+    /// SetNavPanelHeight; no file states it, so one row of buttons.
+    /// </summary>
+    public const double BrowserButtonsHeight = 40;
 
     #endregion
 }

@@ -39,5 +39,13 @@ public enum ConnectionType
     Both = 17,
     Modem = 18,
     Telnet = 19,
-    AirLink = 20 // a cellular-modem link the G4 status poll names; no file states its value
+    AirLink = 20, // a cellular-modem link the G4 status poll names; no file states its value
+    /// <summary>
+    /// A meter reached through the cloud (020's setup manager: admin pages, no pre-4.0 pages), and
+    /// the slower links G4's status poll reads every second tick; no file states their values.
+    /// </summary>
+    Cloud = 21,
+    NaiSmart = 22,
+    Battery = 23,
+    GigB = 24
 }

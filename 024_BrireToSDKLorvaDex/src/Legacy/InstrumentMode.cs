@@ -18,6 +18,11 @@ public enum InstrumentMode
     /// Ln time history: each record is an Ln record (next value in the block, stated nowhere).
     /// </summary>
     optLnTime = Slm + 6,
+    /// <summary>
+    /// Community noise: 020's file view charts its time history like an SLM one (next value in
+    /// the block, stated nowhere).
+    /// </summary>
+    Community = Slm + 7,
     Hvm = 100,         // leave a gap for other future SlmStd types
     Dosi = 200,         // leave a gap for other future SlmStd types
     /// <summary>

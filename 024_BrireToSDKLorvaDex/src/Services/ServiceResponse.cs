@@ -70,6 +70,11 @@ namespace BrireTo.SDK.LorvaDex.Services
         /// A translation that ran to the end, whole or with a partial last record.
         /// </summary>
         Finished,
-        FinishedWithPartialRecord
+        FinishedWithPartialRecord,
+
+        /// <summary>
+        /// The user cancelled; 020's property extraction reports no issue for it.
+        /// </summary>
+        Canceled
     }
 }

@@ -41,6 +41,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
     public partial class DevicePanelViewModel :
         ReactiveObservableBase,
         IDevicePanelViewModel,
+        IDeviceContainer,
         IDisposable,
         IShowMessage
     {
