@@ -43,13 +43,13 @@ public partial class LockMeterDlg: Window
         {
             switch (settings.LockingMode)
             {
-                case LockMode.auto:
+                case LockMode.LockedWAutoStore:
                     cBxLockMode.SelectedValue = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_LOCKED_AUTO;
                     break;
-                case LockMode.manual:
+                case LockMode.LockedWManualStop:
                     cBxLockMode.SelectedValue = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_LOCKED_MANUAL;
                     break;
-                case LockMode.fully:
+                case LockMode.FullyLocked:
                     cBxLockMode.SelectedValue = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_LOCKED_FULLY;
                     break;
                 default:
@@ -65,14 +65,14 @@ public partial class LockMeterDlg: Window
     {
         // Index 0 and -1 (no selection) both fall through to unlocked. Indexes 1 to 3 must follow
         // the order the items are added in the constructor.
-        LockMode mode = LockMode.unlocked;
+        LockMode mode = LockMode.Unlocked;
         // dropdown changed the order at some point. This code accomodates the original sent to the Meter. (auto/manual were swapped).
         if (cBxLockMode.SelectedIndex == 1)
-            mode = LockMode.auto;
+            mode = LockMode.LockedWAutoStore;
         else if (cBxLockMode.SelectedIndex == 2)
-            mode = LockMode.manual;
+            mode = LockMode.LockedWManualStop;
         else if (cBxLockMode.SelectedIndex == 3)
-            mode = LockMode.fully;
+            mode = LockMode.FullyLocked;
         // An empty code only shows a warning and leaves the dialog open.
         if (string.IsNullOrEmpty(tbUnlockCode.Text))
             MsgBox.Show(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_mustEnterUnlockCode, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);

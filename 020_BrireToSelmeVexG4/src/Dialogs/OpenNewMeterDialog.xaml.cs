@@ -1,4 +1,3 @@
-using GalaSoft.MvvmLight.Ioc;
 using System;
 using System.Windows;
 using BrireTo.SelmeVex.G4.ViewModels;
@@ -10,10 +9,16 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SDK.LorvaDex.Extension;
 using System.Windows.Input;
-using GalaSoft.MvvmLight.Messaging;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Messaging;
 using System.Text.RegularExpressions;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LDConnectionStd.Interface;
+using BrireTo.SDK.LDConnectionStd.Models;
+using BrireTo.SDK.LDViewModelsStd.Base;
+using BrireTo.SDK.LDViewModelsStd.Interface;
 
 namespace BrireTo.SelmeVex.G4.Dialogs
 {
@@ -28,30 +33,24 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         /// WM_DEVICECHANGE is declared here but no handler in this class reads it.
         /// </summary>
         private const int WM_DEVICECHANGE = 0x0219;
-        private readonly SimpleIoc _container;
         private ConnectionTableView CommonConnPanel;
         private ConnectViaSerialView SerialPanel;
         private OpenNewMeterDlgViewModel viewModel;
         private bool _upgradeMeter;
 
         public string serialConnectionString = "";
-        public ConnectionType connectionType = ConnectionType.USBLClass;
-        public ConnectionType lastConnectionType = ConnectionType.USBLClass;
+        public ConnectionType connectionType = ConnectionType.USB;
+        public ConnectionType lastConnectionType = ConnectionType.USB;
         ConnectionProperties ConnectionProps = new ConnectionProperties();
-        MeterType meterType = MeterType.HVM831C;
+        MeterType meterType = MeterType.M831C;
         
-        /// <summary>
-        /// This constructor is the only one that stores the IoC container; the other two leave
-        /// _container null, and it is later passed to MeterViewModel.
-        /// </summary>
-        public OpenNewMeterDialog(SimpleIoc container)
+        public OpenNewMeterDialog()
         {
             InitializeComponent();
             Owner = Application.Current.MainWindow;
             Init();
             // Init already copied _upgradeMeter, which is false here, so this line restates that.
             viewModel.UpgradeMeter = false;
-            _container = container;
         }
 
         public OpenNewMeterDialog(bool upgradeMeter)
@@ -84,7 +83,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             viewModel = new OpenNewMeterDlgViewModel();
 
             DataContext = viewModel;
-            connectionType = ConnectionType.RS232;
+            connectionType = ConnectionType.Serial;
             meterType = MeterType.HVM100;
             ConfigureConnectionDialog(meterType, connectionType);
             Title = Properties.Resources.GIDS_connectToHvm100;
@@ -172,7 +171,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             // null panel throws first.
             cancelDlg.meterInfoString.Content = $"{SerialPanel.dlgComPort.SelectedValue} : {SerialPanel.dlgBaudRate.SelectedValue} bps";
 
-            connectionType = ConnectionType.RS232;
+            connectionType = ConnectionType.Serial;
 
             var baudRate = Convert.ToInt32((string)SerialPanel.dlgBaudRate.SelectedValue);
             // Strips every non-digit from the port name, e.g. "COM12" becomes 12; a name with no
@@ -187,7 +186,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 serialConnectionString = $@"RS232;{com};{baudRate}";
                 // Example with device 3, port 5000 and COM4 at 9600: "-d 3 -p 5000 -r "<path>" -c
                 // RS232;4;9600 -ignorePassword".
-                var args = $@"-d {(int)viewModel.DeviceType} -p {port} -r ""{StartProcess.Instance.ResolveHLDResourcePath()}"" -c {serialConnectionString} -ignorePassword";
+                var args = $@"-d {(int)viewModel.DeviceType} -p {port} -r ""{Ioc.Default.GetService<IStartProcess>().ResolveHLDResourcePath()}"" -c {serialConnectionString} -ignorePassword";
                 ConnectMeter(cancelDlg, device, args, port, serNum, meterName, 0);
             }
 
@@ -204,7 +203,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         private void ShowSerial()
         {
             RemoveAllPanels();
-            SetLastConnectionType(meterType, ConnectionType.RS232);
+            SetLastConnectionType(meterType, ConnectionType.Serial);
             
             if (null == SerialPanel)
             {
@@ -228,7 +227,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             viewModel.ShowUpgradeIntEt = false;
 
             // Setting HVM831C
-            if (meter == MeterType.HVM831C)
+            if (meter == MeterType.M831C)
             {
                 viewModel.last831ConnType = connType;
 
@@ -290,7 +289,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             viewModel.ConfigureConnByMeterType(this, meter);
 
             ShowSerial();
-            lastConnectionType = ConnectionType.RS232;
+            lastConnectionType = ConnectionType.Serial;
 
             IfUpgradeDisableControls();
         }
@@ -305,9 +304,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         /// <summary>
         /// The dialog closes first so the meter view can take over; the cancel dialog stays open
-        /// until the meter callback or the programmer finishes.
+        /// until the meter tab is shown or the programmer finishes, and closes if no tab can be made.
         /// </summary>
-        private void ConnectMeter(ConnectCancelDlg cancelDlg, LDDeviceNode device, string connectionString, int connectionPort,
+        private async void ConnectMeter(ConnectCancelDlg cancelDlg, LDDeviceNode device, string connectionString, int connectionPort,
             string connectionSerNum, string connectionMeterName = "", int connectionUsbID = 0)
         {
             try
@@ -317,10 +316,6 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 // An empty argument string means no meter was found.
                 if (connectionString != string.Empty)
                 {
-                   var creationTimeFlags = CreationTimeFlags.None;
-                    if (viewModel.UpgradeMeter)
-                        creationTimeFlags = CreationTimeFlags.Upgrading;
-
                     if (MeterType.HVM100 == meterType && viewModel.UpgradeMeter)
                     {
                         // An HVM100 upgrade goes through the external programmer instead of a
@@ -331,20 +326,24 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                         });
                     }
                     else {
-                        newMeter = new MeterViewModel(_container, connectionMeterName,
-                        connectionType, connectionString, connectionUsbID, meterType.GetDisplayString(),
-                        proceed =>
+                        // The helper serves the meter on connectionPort of this machine; the tab is
+                        // opened the way the device panel opens one: connection, model, tab model.
+                        var hld = Ioc.Default.GetService<CommandLineApp>().LaunchLDDaemon(connectionString);
+                        var conn = await Connection.FactoryCreateAsync(new ConnectionParams { connectionType = connectionType, deviceType = viewModel.DeviceType,
+                            meterType = meterType, serialNumber = connectionSerNum, host = SlmConstants.IPv4Localhost, port = (ushort)connectionPort, id = connectionUsbID });
+                        var model = await Ioc.Default.GetService<IModelFactory>().GetMeterModelAsync(conn);
+                        if (model != null && await Ioc.Default.GetService<IDevicePanelViewModel>().CreateNewMeter(model, false, connectionMeterName) is MeterViewModelBase tabVm)
                         {
-                            if (proceed)
-                            {
-                                Messenger.Default.Send(new MessagePayload("ShowMeterInOrgG4", newMeter));
-                            }
-                            else
-                            {
-                                cancelDlg.Close();
-                                newMeter.CloseDown(false);
-                            }
-                        }, ConnectionProps.Password, 0, creationTimeFlags);
+                            newMeter = await MeterViewModel.FactoryCreateAsync(conn, tabVm);
+                            newMeter.mHLDProcess = hld;
+                            WeakReferenceMessenger.Default.Send(new MessagePayload("ShowMeterInOrgG4", newMeter));
+                        }
+                        else
+                        {
+                            cancelDlg.Close();
+                            conn.Dispose();
+                            hld?.Kill();
+                        }
                     }
                 }
                 else

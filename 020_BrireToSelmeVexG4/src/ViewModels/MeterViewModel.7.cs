@@ -1153,6 +1153,41 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// </summary>
         public Task GetCalSettingsFromMeter() => Task.CompletedTask;
 
+        /// <summary>Lock settings as the lock dialog shows them; null where the meter's value is unknown.</summary>
+        public record LockSettings(LockMode LockingMode, int? UnlockCode, bool? CalWhenLocked);
+
+        /// <summary>Certification reminder settings as the reminder dialog shows them.</summary>
+        public record CertSettings(int Interval, int Reminder, string LastCert, string NextCert);
+
+        /// <summary>
+        /// Only the lock mode is known (from the status poll): the request that reads the unlock code
+        /// and the cal-when-locked flag is stated in no file, so those stay unknown (null).
+        /// </summary>
+        public Task GetLockSettingsFromMeter(Action<LockSettings> callback)
+        {
+            callback(new LockSettings(lockMode, null, null));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The meter requests that send lock settings, read or send the certification reminder and
+        /// send the calibration settings are stated in no file: nothing is sent, and the failure is
+        /// logged as the other meter commands log theirs.
+        /// </summary>
+        public Task SendLockSettingsToMeter(LockMode mode, int unlockCode, bool calWhenLocked) => ReportRequestUnknown("lock settings");
+
+        public Task GetCertSettingsFromMeter(Action<CertSettings> callback) => ReportRequestUnknown("certification reminder settings");
+
+        public Task SendCalCertInfoToMeter(int interval, int reminder) => ReportRequestUnknown("certification reminder settings");
+
+        public Task SendCalSettingsToMeter() => ReportRequestUnknown("calibration settings");
+
+        private Task ReportRequestUnknown(string what)
+        {
+            _logGeneral?.Write(LogLevel.Error, $"Cannot exchange {what} with the meter: the request is unknown.", LogOutputType.LogFile);
+            return Task.CompletedTask;
+        }
+
         /// <summary>
         /// Takes the microphone picked in the edit-settings dialog as the selected one; -1 (no
         /// selection) leaves it as it is.

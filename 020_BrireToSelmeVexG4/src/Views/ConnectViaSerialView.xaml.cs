@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
@@ -14,6 +15,8 @@ using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LDConnectionStd.Interface;
+using CommunityToolkit.Mvvm.DependencyInjection;
 
 namespace BrireTo.SelmeVex.G4.Views
 {
@@ -49,8 +52,8 @@ namespace BrireTo.SelmeVex.G4.Views
             // secure port, http for every other port.
             conn.BaseUrl = $"{(MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}" +
                 $"://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}";
-            conn.ConnectionType = ConnectionType.Tcp;
-            NewMeterModel newMeterModel = new NewMeterModel(conn);
+            conn.ConnectionType = ConnectionType.TCPIP;
+            NewMeterModel newMeterModel = new NewMeterModel(conn, Ioc.Default.GetService<ILogProvider>());
 
             // The first query finds out whether a helper service is already answering on the
             // configured port; only when it is not is a temporary one launched.
@@ -60,12 +63,12 @@ namespace BrireTo.SelmeVex.G4.Views
                 var tempBaseVM = new BaseViewModel();
                 // Launches the helper on the same port the query used, so the retry goes to the
                 // process just started.
-                tempBaseVM.mHLDProcess = CommandLineApp.LaunchLDDaemon(
-                    $"-d 0 -p {MainWindowViewModel.SetupManager.Port} -r \"{StartProcess.Instance.ResolveHLDResourcePath()}\" -c DIRECT;0;800");
+                tempBaseVM.mHLDProcess = Ioc.Default.GetService<CommandLineApp>().LaunchLDDaemon(
+                    $"-d 0 -p {MainWindowViewModel.SetupManager.Port} -r \"{Ioc.Default.GetService<IStartProcess>().ResolveHLDResourcePath()}\" -c DIRECT;0;800");
                 status = newMeterModel.GetJSON("/sdk?func=getportlist", "Ports", out ret);
                 // Sends closeDown right after the retry and then disposes the view model, so the
                 // launched helper only lives long enough to list the ports.
-                TaskUtility.Catch(newMeterModel.CallSdk("closeDown", new LDArgs() { { "speed", 1 } }, true));
+                TaskUtility.Catch((Task)newMeterModel.CallSdkAsync("closeDown", new LDArgs() { { "speed", 1 } }));
                 tempBaseVM.Dispose();
             }
 

@@ -68,8 +68,8 @@ namespace BrireTo.SelmeVex.G4.Views
             AddMeterButton.IsEnabled = false;
             RemoveMeterButton.IsEnabled = false;
             newMeterDlg = _newMeterDlg;
-            // The search filter is offered only for EnetCommon connections.
-            if (newMeterDlg.connectionType == ConnectionType.EnetCommon )
+            // The search filter is offered only for TCPIP connections.
+            if (newMeterDlg.connectionType == ConnectionType.TCPIP )
             {
                 FilterPanel.Visibility = Visibility.Visible;
             }
@@ -186,7 +186,7 @@ namespace BrireTo.SelmeVex.G4.Views
             meterListModified = true;
             var newConnectionParam = new ConnectionParameters
             {
-                MeterName = SDK.LDStrings.Properties.Resources.GIDS_ENTER_NAME_FOR_METER,
+                MeterName = SDK.MimeMex.Properties.Resources.GIDS_ENTER_NAME_FOR_METER,
                 SerialNumber = "",
                 IpAddress = "",
                 Port = SlmConstants.DefaultNonSecurePort.ToString(),
@@ -306,12 +306,12 @@ namespace BrireTo.SelmeVex.G4.Views
         }
 
         /// <summary>
-        /// Connect is re-evaluated only for EnetCommon with a row selected; otherwise the button
+        /// Connect is re-evaluated only for TCPIP with a row selected; otherwise the button
         /// keeps its current state.
         /// </summary>
         public void EnConnectBtnIfSelRowValid()
         {
-            if (newMeterDlg.connectionType == ConnectionType.EnetCommon && dlgConnectionTable.SelectedItem as ConnectionParameters != null )
+            if (newMeterDlg.connectionType == ConnectionType.TCPIP && dlgConnectionTable.SelectedItem as ConnectionParameters != null )
             {
                 ConnectionParameters selectedConnectionParams = (ConnectionParameters)dlgConnectionTable.SelectedItem;
                 newMeterDlg.ConnectButton.IsEnabled = ValidateSelectedRow(selectedConnectionParams);
@@ -384,7 +384,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
                     // Because the dialog is set to always show, every failed check prompts again,
                     // including each time focus leaves a cell.
-                    if (ret == false && MsgBox.Show(Lang.Get("GIDS_INVALID_IPADDRESS", item.IpAddress), SDK.LDStrings.Properties.Resources.GIDS_WARNING,
+                    if (ret == false && MsgBox.Show(Lang.Get("GIDS_INVALID_IPADDRESS", item.IpAddress), SDK.MimeMex.Properties.Resources.GIDS_WARNING,
                         MessageBoxButton.YesNo, MessageBoxImage.Exclamation,
                         MessageBoxResult.None, WindowStyle.None, DontShowList.ShowAlways) == MessageBoxResult.Yes)
                     {
@@ -449,7 +449,7 @@ namespace BrireTo.SelmeVex.G4.Views
             ConnectionParameters selectedRow = (ConnectionParameters)dlgConnectionTable.SelectedItem;
             // The placeholder name from AddMeterButton_Click is cleared once the user leaves the
             // cell, so it is never kept as a real name.
-            if(selectedRow!=null && selectedRow.MeterName == SDK.LDStrings.Properties.Resources.GIDS_ENTER_NAME_FOR_METER)
+            if(selectedRow!=null && selectedRow.MeterName == SDK.MimeMex.Properties.Resources.GIDS_ENTER_NAME_FOR_METER)
             {
                 selectedRow.MeterName = string.Empty;
             }
