@@ -52,8 +52,8 @@ namespace BrireTo.SelmeVex.DrasaVex
         private int _numMeasurementMetricsRows;
         private Func<double, double> _limiter;
         private readonly bool _isUnits_dB;
-        private List<LnMetric> _lnMetricsList;
-        private List<int> _recordNums;
+        private List<LnMetric> _lnMetricsList = new List<LnMetric>();
+        private List<int> _recordNums = new List<int>();
         private LDAudioPlayer _ldAudioPlayer;
         private SlmRecord _slmRec;
         private IDataStoreProvider _dataStoreProvider;

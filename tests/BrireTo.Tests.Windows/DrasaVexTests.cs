@@ -1,3 +1,6 @@
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.MetaData;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -30,5 +33,35 @@ public class DrasaVexTests
         Assert.Equal("LAeq,71.5", lines[1]);
         Assert.True(File.Exists(Path.Combine(outDir, "run1_Time History.csv")));
         Directory.Delete(dir, true);
+    }
+
+    // The workbook jobs (load, edit bands, HVM/SLM/Spartan sheet recalculation, sections, sort) all go
+    // through the WorkbookView control, which cannot be made here (PresentationCore's module initializer
+    // loads DirectWriteForwarder). This is the view-free path G4's ObtainSummaryInfo takes: the SLM
+    // summary of a charted segment, with the record's edit bands applied.
+    [Fact]
+    public void SlmSegmentSummary_LeavesOutExcludeBandAndOffsetsOffsetBand()
+    {
+        var rec = new SlmRecord { Mode = InstrumentMode.Slm };
+        rec.THMngr.THFlags1 = (uint)(THOptions1.ID_TH_LEQ | THOptions1.ID_TH_LMAX);
+        rec.THMngr.SetNumVals();
+        long start = (long)(new DateTime(2024, 1, 1) - SlmConstants.Epoch).TotalSeconds;
+        for (int i = 0; i < 6; i++)
+            rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = start + i, RecordNum = i, THFloatVals = new[] { 60f, 70f } });
+        rec.MetaRec.EditBandBlock.EditBands[1] = new EditBandInfo { Id = 1, Action = EditBandAction.Exclude, Begin = 1, End = 2 };
+        rec.MetaRec.EditBandBlock.EditBands[2] = new EditBandInfo { Id = 2, Action = EditBandAction.Offset, Begin = 3, End = 3, Offset = -10f };
+        var dv = new BrireTo.SelmeVex.DrasaVex.DrasaVex(null, null, null, null, null, rec);
+        dv.RecordNums.Clear();
+        foreach (var th in rec.THMngr.THRecs) dv.RecordNums.Add(th.RecordNum);
+        var items = rec.TimeHistOptions.BuildTHItemInfoList(rec, true, false);
+        var metrics = new List<TimeHistoryMetric>();
+        dv.BuildUpMetricList(items, rec.THMngr.NumFloatVals, ref metrics);
+
+        float seconds = dv.CalculateMetrics(rec, metrics, true, start * 1000, (start + 5) * 1000);
+
+        // Samples 0..4: 1 and 2 excluded, 3 lowered by 10 dB: Leq of 60, 50, 60 dB; Lmax 70 dB.
+        Assert.Equal(3f * rec.GetTimeHistorySamplePeriod(), seconds);
+        Assert.Equal(10 * Math.Log10((2e6 + 1e5) / 3), metrics[0].Value, 3);
+        Assert.Equal(70, metrics[1].Value, 3);
     }
 }
