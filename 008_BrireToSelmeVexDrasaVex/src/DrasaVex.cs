@@ -42,10 +42,10 @@ namespace BrireTo.SelmeVex.DrasaVex
         private float[] _offsetOverlay;
         private int _includedIntervals;
         private int _editBandsApplied;
-        private readonly string _cr;
+        private readonly string _cr = Environment.NewLine;
         private int _modifiedResultsRow;
-        private SummaryData _summaryData;
-        private readonly List<Color> _weightShadings;
+        private SummaryData _summaryData = new SummaryData();
+        private readonly List<Color> _weightShadings = new List<Color> { Colors.FloralWhite, Colors.Azure, Colors.GhostWhite };
         private bool _pinMetrics;
         private bool _groupMetrics;
         private int _modifiedTHRecCount;

@@ -73,6 +73,8 @@ namespace SpreadsheetGear
         public static Color Gray => Color.FromArgb(128, 128, 128);
         public static Color LightGray => Color.FromArgb(211, 211, 211);
         public static Color GhostWhite => Color.FromArgb(248, 248, 255);
+        public static Color FloralWhite => Color.FromArgb(255, 250, 240);
+        public static Color Azure => Color.FromArgb(240, 255, 255);
         public static Color LemonChiffon => Color.FromArgb(255, 250, 205);
         public static Color LightSalmon => Color.FromArgb(255, 160, 122);
         public static Color Yellow => Color.FromArgb(255, 255, 0);
