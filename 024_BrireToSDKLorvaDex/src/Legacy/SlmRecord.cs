@@ -1394,6 +1394,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             return labels;
         }
 
+        /// <summary>
+        /// The base throws, so every record export and file summary of an SLM record failed; its
+        /// metric is the overall Leq, labelled as the meter view models label it.
+        /// </summary>
+        public override string GetMetricType() => "dB (Leq)";
+        public override float GetMetricValue() => Leq;
+
         public override string GetFullModelString()
         {
             return GetFullModelString(this.MeterType);
