@@ -1,11 +1,25 @@
 using System.Reflection;
+using BrireTo.SDK.LDConnectionStd.Services;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SelmeVex.G4;
+using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SelmeVex.G4.Utilities;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BrireTo.Tests.Windows;
 
+// Ioc.Default is process-wide (LDAutomationClientTests sets it too): these tests run alone, after the parallel ones.
+[CollectionDefinition("G4 Ioc", DisableParallelization = true)]
+public class G4IocCollection;
+
+[Collection("G4 Ioc")]
 public class G4Tests
 {
     private class Fake<T> : DispatchProxy where T : class
@@ -59,5 +73,68 @@ public class G4Tests
         var name = BrireTo.SelmeVex.G4.ViewModels.BaseViewModel.ProcessTokenizedFileName(
             "out", [rec], 0, Path.Combine("in", "run1.ldbin"), "$N_$F_$S_$L_$T_$Y$M$D-$h$m$s_$E_$Q$", "Sound Record 1");
         Assert.Equal("run1_831C_10123.001_10123_Dock_Sound Record 1_20231114-221320_1700000000_$Q$", name);
+    }
+
+    // Data-file views and the command-line export (as 005 and MainWindow call it): an HVM200 file the HvmRecord
+    // writer made translates into its record; a missing input file returns false with no records. What follows in
+    // MainWindow (CreateTempXlsxFile's XlsxFileViewModel tab, 008's Notes WorkbookView) needs WPF controls.
+    [Fact]
+    public void TranslatorModelTranslatesAMeterFileIntoRecords()
+    {
+        var field = typeof(Ioc).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Single(f => f.FieldType == typeof(IServiceProvider));
+        var saved = field.GetValue(Ioc.Default);
+        field.SetValue(Ioc.Default, null);
+        try
+        {
+            var services = new ServiceCollection();
+            services.AddSingleton<IFileSystemHelper, FileSystemHelper>();
+            services.AddSingleton<ILdEnvironment, LdEnvironment>();
+            services.AddSingleton<IPersistenceManager, OptionsFileManager>().RegisterLazy<IPersistenceManager>(Ioc.Default);
+            services.AddSingleton<ILogProvider, LogProvider>().RegisterLazy<ILogProvider>(Ioc.Default);
+            services.AddSingleton<IPathProvider, PathProvider>();
+            services.AddSingleton<IDataStoreProvider, DataStoreProvider>();
+            services.AddSingleton<IDispatcherHelper, ServiceDispatcherHelper>();
+            Ioc.Default.ConfigureServices(services.BuildServiceProvider());
+            var model = new TranslatorModel(new List<ILegacyCompliant>(), GetPathProgData.ConstDefFilesPath,
+                Ioc.Default.GetService<IDataStoreProvider>()!, null!); // MarineMammalsProtection needs an audio stream factory; translating does not read it
+
+            HvmRecord.AppVersion = "5.3.1";
+            var start = SlmConstants.Epoch.AddSeconds(1_600_000_000);
+            var file = Path.Combine(Directory.CreateTempSubdirectory("g4tr").FullName, "run.hvm2");
+            using (var w = new StreamWriter(file))
+                new HvmRecord
+                {
+                    DeviceType = HvmType.HVM200, Model = "HVM200", SerialNumber = "01234", FwVersion = "1.100", MeasStartTime = start,
+                    HVMSampleData = [new H2IntervalData { TimeStamp = start, RmsX = 0.25f }, new H2IntervalData { TimeStamp = start.AddSeconds(1), RmsX = 0.75f }],
+                }.SaveToStream(w);
+
+            bool show = false, xlsx = false;
+            Assert.True(model.TranslateFile(file, TranslatorBase.GetExportFileType(file), out var records, out var cancel, ref show, ref xlsx, false, true));
+            var rec = Assert.IsType<HvmRecord>(Assert.Single(records));
+            Assert.Equal(("01234", 2, file, false), (rec.SerialNumber, rec.NumberOfTimeSlots, rec.FilePath, cancel));
+
+            Assert.False(model.TranslateFile(file + ".gone", ExportFileType.hvm2, out records, out _, ref show, ref xlsx, false, true));
+            Assert.Null(records);
+        }
+        finally
+        {
+            field.SetValue(Ioc.Default, saved);
+        }
+    }
+
+    // Command line (App's CommandLine singleton over 024's LdEnvironment): an export switch turns command-line mode
+    // on (exact spellings only); named switches (-hld) and flags (--finalizeInstall) are read from the same arguments.
+    // ProcessArgs itself cannot run here: it names AutoCloseMessage/MsgBox, whose PresentationCore cannot load.
+    [Fact]
+    public void CommandLineReadsTheSwitches()
+    {
+        var paths = Fake<IPathProvider>.Of(n => n == "get_DefFilesPath" ? Path.GetTempPath() : null);
+        var logs = Fake<ILogProvider>.Of(_ => Fake<ILogFile>.Of());
+        var env = new LdEnvironment(null, ["G4.exe", "-hld", "/data/hld", "-ec", "multiple", "-if", "/in/run.ldbin", "--finalizeInstall"]);
+
+        Assert.True(new CommandLine(logs, Fake<IPersistenceManager>.Of(), env, paths).CommandLineIsActive);
+        Assert.True(env.FinalizeInstall);
+        Assert.Equal("/data/hld", env.GetNamedArgument(NamedCommandLineArg.HldPath));
+        Assert.False(new CommandLine(logs, Fake<IPersistenceManager>.Of(), new LdEnvironment(null, ["G4.exe", "-EC", "-if", "/in/run.ldbin"]), paths).CommandLineIsActive);
     }
 }
