@@ -15,6 +15,8 @@ using Client = LDAutomationClient.LDAutomationClient;
 
 namespace BrireTo.Tests.Windows;
 
+// Shares Ioc.Default with G4Tests, which swaps its provider: run apart from them.
+[Collection("G4 Ioc")]
 public class LDAutomationClientTests
 {
     // ClosedXML 0.95 sizes the sheets' columns through System.Drawing (libgdiplus here).
