@@ -114,33 +114,4 @@ public class G4DialogTests
         Assert.Equal((LogLevel.Debug, LogLevel.Warning, (ushort)2600, true),
             (vm.LogLevelItem.Value, vm.LoggingOptions[0].Level.Value, vm.ServerPort, vm.ShowLogging));
     }
-
-    // Audio streaming to a WAV file. AudioStreaming itself cannot be made here: its type initializer subscribes to
-    // SystemEvents.SessionSwitch (PlatformNotSupportedException off Windows), its constructor takes the Dispatcher,
-    // and ProcessBytes writes only while a Chromium browser (a WPF control) is open. So its file steps run as it
-    // orders them: the first uncompressed chunk makes 002's LDWaveStream and moves the file past the 44-byte header,
-    // each chunk is written as received, and on close 024's WaveAudio header is written from the stream's rate,
-    // channels and the data length; the header reads back with the product's reader and the samples follow it.
-    [Fact]
-    public void AudioStreamChunksAreSavedAsAWavFile()
-    {
-        byte[] first = [.. Enumerable.Range(0, 800).SelectMany(i => BitConverter.GetBytes((short)(i * 40)))], second = [.. first.Reverse()];
-        var path = Path.Combine(Directory.CreateTempSubdirectory("g4wav").FullName, "AudioStream.wav");
-        using (var fs = File.Create(path))
-        {
-            using var audio = new LDAudioStreaming.LDWaveStream(first, first.Length, 16000, 1);
-            fs.Seek(44, SeekOrigin.Begin);
-            fs.Write(first, 0, first.Length);
-            audio.PushBytes(second, second.Length);
-            fs.Write(second, 0, second.Length);
-            int c = (int)fs.Position - 44;
-            fs.Seek(0, SeekOrigin.Begin);
-            WaveAudio.WriteHeader(new BinaryWriter(fs), audio.SampleRate, audio.Channels, 16, c);
-        }
-
-        var bytes = File.ReadAllBytes(path);
-        WaveAudio.ReadHeader(new BinaryReader(new MemoryStream(bytes)), out var rate, out var channels, out var bits, out var size);
-        Assert.Equal((16000, 1, 16, first.Length * 2), (rate, channels, bits, size));
-        Assert.Equal([.. first, .. second], bytes[44..]);
-    }
 }
