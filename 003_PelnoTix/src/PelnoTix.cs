@@ -54,6 +54,7 @@ namespace PelnoTix
         private MarineMammalsProtection             _mmProtection;
         private ILogFile                            _logGeneral;
         private ILogFile                            _logFileProcessing;
+        private bool                                _autoDownloadEnabled = true;
         private readonly Dictionary<int, ILDConnection>        _connections = new Dictionary<int, ILDConnection>();
         private readonly Dictionary<int, IMeterViewModel>    _meters      = new Dictionary<int, IMeterViewModel>();
         private readonly SimpleIoc _container;
@@ -532,8 +533,14 @@ namespace PelnoTix
         private void _connectionService_UpdateAutoDownloadState(object sender, EventArgs e)
         {
             // The server's notice carries no state: as in the automation client, auto-download is on
-            // exactly while no G4 process runs.
+            // exactly while no G4 process runs, and the handler acts only when that changes (the server
+            // answers each request with another notice).
             var enableAutoDownload = System.Diagnostics.Process.GetProcessesByName("G4").Length == 0;
+            if (enableAutoDownload == _autoDownloadEnabled)
+            {
+                return;
+            }
+            _autoDownloadEnabled = enableAutoDownload;
             _logGeneral.Write(LogLevel.DebugHigh, "Updating AutoDownload state...");
 
             // Disabling reverses the enabling order: downloads pause first, then the connection

@@ -7,6 +7,7 @@ using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd.Monitors;
 using BrireTo.SDK.LDConnectionStd.Utilities;
 using JalbeLix.Bluetooth;
+using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -115,7 +116,7 @@ namespace JalbeLix
             _showHLD = showHld;
 
             //setup message listener
-            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<MessagePayload>(this, MessageHandler);
+            WeakReferenceMessenger.Default.Register<JalbeLixControl, MessagePayload>(this, (control, payload) => control.MessageHandler(payload));
             //Initialize server
             _server = server;
             _server.NewConnection += _server_NewConnection;

@@ -178,7 +178,7 @@ namespace LDConnectionService
                                                  // control can report one found later through
                                                  // BleDongleFound.
                                                  _allowBle = true;
-                                                 if (BLETools.DetectBleDongle() == BleDetectionState.Detected)
+                                                 if (BLETools.DetectBleDongle() == BleDetectionState.Configured)
                                                  {
                                                      // The BLE detector takes the first free port from
                                                      // 2502 upward, one above the default channel port.

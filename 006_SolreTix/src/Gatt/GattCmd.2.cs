@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using SolreTix.Bluetooth;
 
 namespace SolreTix.Gatt
 {
@@ -9,7 +10,7 @@ namespace SolreTix.Gatt
     /// ATT opcodes, ATT error codes and GATT attribute type UUIDs, plus a pending command that
     /// waits for its response.
     /// </summary>
-    public class GattCmd
+    public class GattCmd : ISendable
     {
         public const byte OP_ERROR = 0x01;
         public const byte OP_MTU_REQ = 0x02;
@@ -171,17 +172,31 @@ namespace SolreTix.Gatt
         #endregion
         public byte[] Buffer { get; private set; }
 
+        /// <summary>
+        /// The reply, once Response has given it.
+        /// </summary>
+        public Task<byte[]> Reply => _tcs.Task;
+
+        /// <summary>
+        /// The HCI ACL packet that carries the message: packet type 0x02, the connection handle with the first-packet
+        /// flag, the data length, then the L2CAP header (length, channel) and the message.
+        /// </summary>
+        public byte[] ToByteArray()
+        {
+            var ms = new MemoryStream();
+            AppendParameters(new BinaryWriter(ms), (byte)0x02, (UInt16)(_deviceHandle | (Commands.ACL_START_NO_FLUSH << 12)),
+                (UInt16)(Buffer.Length + 4), (UInt16)Buffer.Length, _cid, Buffer);
+            return ms.ToArray();
+        }
+
         public Action<byte[]> Callback { get; private set; }
         public Action WriteCallback { get; private set; }
 
         public bool NoResponse { get; set; } = false;
-        /// <summary>
-        /// The noReponse argument is not stored; NoResponse keeps its default of false unless set
-        /// afterwards.
-        /// </summary>
         public GattCmd(UInt16 deviceHandle, UInt16 cid, byte[] message, bool noReponse = false)
         {
             this.Buffer = message;
+            this.NoResponse = noReponse;
             this._tcs = new TaskCompletionSource<byte[]>();
             this._deviceHandle = deviceHandle;
             this._cid = cid;

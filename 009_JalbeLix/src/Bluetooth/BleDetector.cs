@@ -27,6 +27,8 @@ namespace JalbeLix.Bluetooth
         #region property
 
         private IBleAdapter _bleAdapter;
+        private readonly ILogProvider _logProvider;
+        private readonly IPersistenceManager _options;
         private KnownMeterManager _meterMgr;
         public ConnectionType ConnectionType => ConnectionType.WiFi;
         private Dictionary<string, (TcpClient tcpclient, List<byte> data)> _bleRoutes = new Dictionary<string, (TcpClient tcpclient, List<byte> data)>();
@@ -52,6 +54,8 @@ namespace JalbeLix.Bluetooth
 
         public BleDetector(ILogProvider logProvider, IPersistenceManager options, KnownMeterManager meterMgr, ushort port = 2502)
         {
+            _logProvider = logProvider;
+            _options = options;
             _meterMgr = meterMgr;
             _meterMgr.Hidden += MeterMgr_Hidden;
             _meterMgr.Unhidden += MeterMgr_Unhidden;
@@ -112,7 +116,7 @@ namespace JalbeLix.Bluetooth
                 try
                 {
                     Console.WriteLine("Attempting to get a ble adapter from LDWin10BLE.");
-                    _bleAdapter = DynamicLoader.Create<IBleAdapter>("LDWin10BLE");
+                    _bleAdapter = DynamicLoader.Create<IBleAdapter>("LDWin10BLE", _logProvider, _options);
                     Console.WriteLine("Succeeded in getting a ble adapter from LDWin10BLE.");
                 }
                 catch
@@ -125,7 +129,7 @@ namespace JalbeLix.Bluetooth
             if (!windows10)
             {
                 Console.WriteLine("Attempting to get a ble adapter from SolreTix.");
-                _bleAdapter = DynamicLoader.Create<IBleAdapter>("SolreTix");
+                _bleAdapter = DynamicLoader.Create<IBleAdapter>("SolreTix", _logProvider, _options);
                 Console.WriteLine("Succeeded in getting a ble adapter from SolreTix.");
             }
 

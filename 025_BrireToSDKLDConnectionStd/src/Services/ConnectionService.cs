@@ -184,6 +184,15 @@ namespace BrireTo.SDK.LDConnectionStd.Services
                 case "autoDownload":
                     UpdateAutoDownloadState?.Invoke(this, EventArgs.Empty);
                     break;
+                // The server's device notices go on to the program's listeners: a meter waiting for DFU mode is marked
+                // so (else the device panel hears of it), and a meter found in its boot loader goes to the device panel.
+                case "dfu":
+                    _ = DfuSwitchboard.FoundDfuModeDevice();
+                    break;
+                case "meterInBootLoader":
+                    CommunityToolkit.Mvvm.Messaging.IMessengerExtensions.Send(CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default,
+                        new MessagePayload(Messages.FoundMeterInBootLoader, (object)value));
+                    break;
             }
         }
 

@@ -1,7 +1,7 @@
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
-using GalaSoft.MvvmLight.Messaging;
+using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Linq;
 using System.Management;
@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                 // long.
                 await Task.Delay(5000);
 
-                Messenger.Default.Send<MessagePayload>(new MessagePayload("FoundDfuDevice"));
+                WeakReferenceMessenger.Default.Send(new MessagePayload("FoundDfuDevice"));
             } // if/else
         } // FoundDfuModeDevice()
 
