@@ -54,7 +54,7 @@ namespace PelnoTix
         private MarineMammalsProtection             _mmProtection;
         private ILogFile                            _logGeneral;
         private ILogFile                            _logFileProcessing;
-        private bool                                _autoDownloadEnabled = true;
+        private bool                                _isG4Running;
         private readonly Dictionary<int, ILDConnection>        _connections = new Dictionary<int, ILDConnection>();
         private readonly Dictionary<int, IMeterViewModel>    _meters      = new Dictionary<int, IMeterViewModel>();
         private readonly SimpleIoc _container;
@@ -536,11 +536,11 @@ namespace PelnoTix
             // exactly while no G4 process runs, and the handler acts only when that changes (the server
             // answers each request with another notice).
             var enableAutoDownload = System.Diagnostics.Process.GetProcessesByName("G4").Length == 0;
-            if (enableAutoDownload == _autoDownloadEnabled)
+            if (enableAutoDownload != _isG4Running)
             {
                 return;
             }
-            _autoDownloadEnabled = enableAutoDownload;
+            _isG4Running = !enableAutoDownload;
             _logGeneral.Write(LogLevel.DebugHigh, "Updating AutoDownload state...");
 
             // Disabling reverses the enabling order: downloads pause first, then the connection
