@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using GalaSoft.MvvmLight.Messaging;
+using CommunityToolkit.Mvvm.Messaging;
 using System.Management;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -920,7 +921,7 @@ namespace BrireTo.SDK.ObviRa.Models
 
 				if (calHistToToss.Count > 0)
 				{
-					Messenger.Default.Send(new MessagePayload("Add Calibration", calHistToToss));
+					WeakReferenceMessenger.Default.Send(new MessagePayload("Add Calibration", calHistToToss));
 				}
 				result["Result"] = "Success";
 			}

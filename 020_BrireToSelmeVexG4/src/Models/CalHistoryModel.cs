@@ -44,7 +44,7 @@ public class CalHistoryModel
             return;
         using var stream = File.OpenRead(_logFile);
         var saved = (CalibrationHistory)new XmlSerializer(typeof(CalibrationHistory)).Deserialize(stream);
-        foreach (var cal in saved?.Calibrations ?? new())
+        foreach (var cal in saved ?? new())
             CalHistoryAccessor.AddUniqueHistory(cal, false);
         CalHistoryAccessor.CalculateDeviations();
     }
@@ -54,7 +54,9 @@ public class CalHistoryModel
         if (string.IsNullOrEmpty(_logFile))
             return;
         Directory.CreateDirectory(Path.GetDirectoryName(_logFile)!);
-        var history = new CalibrationHistory(new(CalHistoryAccessor.CalHistory));
+        // XmlSerializer writes a collection's items, not its Calibrations property.
+        var history = new CalibrationHistory();
+        CalHistoryAccessor.CalHistory.ForEach(history.Add);
         using var stream = File.Create(_logFile);
         new XmlSerializer(typeof(CalibrationHistory)).Serialize(stream, history);
     }

@@ -30,6 +30,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private bool _activeTab;
         private bool _isDisposed;
         private bool _baseDisposed;
+        private string? _baseUrl;
 
         /// <summary>A helper process (LDDaemon) the tab launched; ended when the tab is disposed.</summary>
         public Process? mHLDProcess;
@@ -56,9 +57,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string HldArgs { get; } = string.Empty;
         public int Port { get; set; }
         public TabType TabType { get; set; }
-        /// <summary>Host of the connection the tab talks to, and the address its pages are read from.</summary>
+        /// <summary>Host of the connection the tab talks to.</summary>
         public string IpAddress { get; set; } = string.Empty;
-        public string BaseUrl { get; set; } = string.Empty;
+        /// <summary>Unless a tab sets its own, the local setup manager's address its local pages are read from.</summary>
+        public string BaseUrl
+        {
+            get => _baseUrl ??= $"http://{SDK.LorvaDex.Core.SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}";
+            set => _baseUrl = value;
+        }
         public VisibleState TabVisibility { get; set; }
         /// <summary>Whether the tab strip shows the tab's close button.</summary>
         public VisibleState CloseButtonVisibility { get; set; }

@@ -128,16 +128,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             mHLDProcess = _commandLineApp.LaunchLDDaemon(hldParams);
 
             // Only the default secure port is addressed over https. Every other port uses plain
-            // http.
-            var protocolType = SlmConstants.DefaultSecurePort == port ? "https" : "http";
-
-            ILDConnection connection = new SDK.LDConnectionStd.Models.Connection()
+            // http. The client is built from these parameters, so Initialization is awaited first.
+            ILDConnection connection = new SDK.LDConnectionStd.Models.Connection(new ConnectionParams
             {
-                ConnectionType = MM.ConnectionType.TCPIP,
-                BaseUrl = $"{protocolType}://{IpAddress}:{port}",
-                Host = IpAddress,
-                Port = (ushort)port
-            };
+                connectionType = MM.ConnectionType.TCPIP,
+                host = IpAddress,
+                port = (ushort)port,
+                isSslRequired = SlmConstants.DefaultSecurePort == port
+            });
+            await connection.Initialization;
             BaseUrl = connection.BaseUrl;
 
             NewMeterModel meter = new(connection, _logProvider);

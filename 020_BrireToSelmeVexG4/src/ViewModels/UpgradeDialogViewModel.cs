@@ -691,13 +691,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 if (intEt == true)
                 {
 
-                    var connection = new Connection
+                    var connection = new Connection(new ConnectionParams
                     {
-                        Host = SlmConstants.IPv4Localhost,
-                        Port = MainWindowViewModel.SetupManager.Port,
-                        BaseUrl = $@"{(MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http")}://{SlmConstants.IPv4Localhost}:{MainWindowViewModel.SetupManager.Port}",
-                        ConnectionType = ConnectionType.LD
-                    };
+                        host = SlmConstants.IPv4Localhost,
+                        port = MainWindowViewModel.SetupManager.Port,
+                        connectionType = ConnectionType.LD
+                    });
+                    await connection.Initialization;
                     var model = new NewMeterModel(connection, CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetService<ILogProvider>());
 
                     var jr = await model.SendCommandAsync($"sdk?func=crc32", "crc32", Encoding.UTF8.GetBytes(FilePathName));

@@ -264,9 +264,10 @@ public partial class XlsxFileView : UserControl
             {
                 _fileLayoutViewModel!.FileViewLayout = viewModel;
                 viewModel.CSharpVisible = true;
-                // The spreadsheet view is handed to the view model before LoadXlsxData, and the
-                // workbook is attached to it only after the charts are built.
+                // The spreadsheet view and the chart browser are handed to the view model before
+                // LoadXlsxData, and the workbook is attached to it only after the charts are built.
                 viewModel.SetSpreadsheetDataView(xlsxFileView.SpreadsheetView);
+                viewModel.HtmlChartsBrowser = HtmlChartsBrowser;
                 _bridge!.InjectObjectIntoJavascript("themeManager", new ThemeManager(App.Options));
 
                 // Handle the HTML data if necessary
