@@ -673,9 +673,9 @@ namespace BrireTo.SDK.PrileNix
 
             ri++;
 
-            // dB for transducer data and A-weighted for microphone data. The same choice is made
-            // in the spectra table builder, so both blocks report the same weighting.
-            var convUnits = (Record.XducerEnable) ? VsqConvert.VsqAsdB : VsqConvert.None;
+            // Levels are read in dB (a transducer's are then converted to its units). The spectra
+            // table builder reads them the same way, so both blocks agree.
+            var convUnits = VsqConvert.VsqAsdB;
 
             #region Overall results
 
@@ -1675,7 +1675,7 @@ namespace BrireTo.SDK.PrileNix
             }
 
             double resolution = Record.GetFftResolution();
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.None;
+            VsqConvert convert = VsqConvert.VsqAsdB;
             int formatScalar = (Record.UserProperties.FftHorizontalUnits.data == 1) ? 60 : 1;
             // Starting at float.MinValue guarantees the first bin is taken. An empty spectrum
             // leaves both peaks at index 0 and frequency 0.
@@ -1837,7 +1837,7 @@ namespace BrireTo.SDK.PrileNix
             row[col++] = TimeSpan.FromSeconds(fft.OverloadDuration);
             row[col++] = fft.FftCount;
 
-            VsqConvert convert = Record.XducerEnable ? VsqConvert.VsqAsdB : VsqConvert.None;
+            VsqConvert convert = VsqConvert.VsqAsdB;
             float value = (FftLevel.Avg == level) ? fft.GetLeq(convert) : fft.GetLpeak(convert);
             value = Record.SysProperties.XducerEnable.data > 0 ? ConvFunc(value) : value;
             row[col++] = value;

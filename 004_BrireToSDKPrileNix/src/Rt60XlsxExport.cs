@@ -845,8 +845,9 @@ namespace BrireTo.SDK.PrileNix
 
                             // In the integer-formatted duration columns, cells holding the
                             // sentinel are also greyed directly and shown with one decimal, in
-                            // addition to the sheet-wide rule.
-                            foreach (var cell in range.CellsUsed(cell => cell.GetValue<float>() <= LDConstants.InvalidVal + 2e-05f))
+                            // addition to the sheet-wide rule. A table with no band rows leaves
+                            // only a blank row here, which holds no value to grey.
+                            foreach (var cell in range.CellsUsed(cell => cell.TryGetValue(out float v) && v <= LDConstants.InvalidVal + 2e-05f))
                                 cell.Style.Font.SetFontColor(XLColor.DarkGray).NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F1);
                         }
                         break;

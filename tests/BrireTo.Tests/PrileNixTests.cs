@@ -58,7 +58,10 @@ public class PrileNixTests
         var rec = new SlmRecord { Mode = InstrumentMode.Fft, FftLines = FftLines.L400, FftFreqSpan = FftFrequencySpan.FS2000Hz };
         var fft = new MeasureFft();
         var data = fft.Fft;
-        data.stLevels.levelAvg = Enumerable.Repeat(40f.ToLinearSquared(), 401).ToArray();
+        data.stInfo.arrSize = 401;
+        data.stInfo.leq = 65f.ToLinearSquared();
+        data.stLevels.levelAvg = Enumerable.Repeat(30f.ToLinearSquared(), 401).ToArray();
+        data.stLevels.levelAvg[200] = 65f.ToLinearSquared();
         data.stLevels.levelMax = data.stLevels.levelAvg;
         fft.Fft = data;
         rec.FftOverall = fft;
@@ -67,14 +70,39 @@ public class PrileNixTests
         using var wb = new XLWorkbook(NewManager().ExportToXlsx(rec));
         Assert.Equal(["Summary", "Session log", "Fft overall"], wb.Worksheets.Select(w => w.Name));
         Assert.Equal(400, wb.Worksheet("Fft overall").Cell("B3").GetDouble()); // the record's lines
+        // Levels in dB: the broadband Leq, the tone's and the floor's spectra rows, the tone as THD's fundamental.
+        double At(string label) => wb.Worksheet("Fft overall").RowsUsed().First(r => r.Cell(1).GetString() == label).Cell(2).GetDouble();
+        Assert.Equal((65d, 65d, 30d), (At("Broadband"), At("625"), At("0")));
+        Assert.Equal(100 * Math.Sqrt(Math.Pow(10, -3.5)), At("THD"), 4); // the 30 dB 2nd harmonic under 65 dB
     }
 
     [Fact]
     public void ExportToXlsx_Rt60RecordGivesTheRoomAcousticsWorkbook()
     {
-        var rec = new SlmRecord { Mode = InstrumentMode.RT60 };
+        // Two full-octave decays of T20 0.61 and 0.83 s, their ensemble 0.72 s, every band selected.
+        var rec = new SlmRecord { Mode = InstrumentMode.RT60, Rt60Bandwidth = Rt60Bandwidth.FullOctave, LoBand = Frequency.Freq_1000, HiBand = Frequency.Freq_1000 + 35 };
+        MeasureRt60 Decay(MeasureRt60 t2, float t20)
+        {
+            t2.Bandwidth = (int)Rt60Bandwidth.FullOctave;
+            t2.SetMaxBins();
+            t2.Rt60.stSpl.stSam.data[(int)Rt60RecType.T20].sample = Enumerable.Repeat(t20, SlmConstants.ThirdOctaveBins).ToArray();
+            return t2;
+        }
+        Decay(rec.P1.Rx.T2, 0.72f);
+        foreach (var t20 in new[] { 0.61f, 0.83f })
+            rec.Events.Add(new EventInfo { T2 = Decay(new MeasureRt60 { Position = 1, IncludeInAvg = true }, t20) });
+
         using var wb = new XLWorkbook(NewManager().ExportToXlsx(rec));
-        Assert.Equal(["Summary", "Session log"], wb.Worksheets.Select(w => w.Name));
+        Assert.Equal(["Summary", "Session log", "Rt60 detail", "Rt60 detail time series"], wb.Worksheets.Select(w => w.Name));
+        // Each decay's 1 kHz band row, and the ensemble's 1 kHz row under the band-label column.
+        var detail = wb.Worksheet("Rt60 detail").RowsUsed().Where(r => r.Cell(7).GetString() == "1000.0").ToList();
+        Assert.Equal([610d, 830d], detail.Select(r => r.Cell(11).GetDouble()));
+        var summary = wb.Worksheet("Summary").RowsUsed().Single(r => r.Cell(1).GetString() == "1000 Hz");
+        Assert.Equal(720d, summary.Cell(5).GetDouble());
+
+        rec.HiBand = rec.LoBand - 1; // bands selecting nothing
+        using var none = new XLWorkbook(NewManager().ExportToXlsx(rec));
+        Assert.Equal(1, none.Worksheet("Rt60 detail").LastRowUsed().RowNumber()); // the heading only
     }
 
     [Fact]

@@ -346,8 +346,7 @@ public static partial class SlmConstants
         new Rt60ColInfo_t { id = Rt60RecType.CoT30, str = "NL", units = "‰", fmtId = FormatType.Permil },
         new Rt60ColInfo_t { id = Rt60RecType.CuT30, str = "Cu", units = "%", fmtId= FormatType.Percent },
         new Rt60ColInfo_t { id = Rt60RecType.SdT30, str = "Sd", units = "%", fmtId = FormatType.Percent },
-        new Rt60ColInfo_t { id = Rt60RecType.Edt, str = "EDT", units = "ms", fmtId = FormatType.Fms },
-        new Rt60ColInfo_t { id = Rt60RecType.NONE, str = "", units = "", fmtId = FormatType.None } ];
+        new Rt60ColInfo_t { id = Rt60RecType.Edt, str = "EDT", units = "ms", fmtId = FormatType.Fms } ];
     /// <summary>
     /// The trailing numbers give each entry's position in the summary. This layout is the T20 group
     /// followed by the T30 group and leaves out Edt.

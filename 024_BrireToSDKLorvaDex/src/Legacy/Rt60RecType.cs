@@ -25,7 +25,7 @@ public enum Rt60RecType
 	Edt,
 	Max,
 	/// <summary>
-	/// No column (an unused slot of a column order).
+	/// The band-label row (Freq): a column order's slot that the band label fills.
 	/// </summary>
-	NONE
+	NONE = Freq
 }
