@@ -224,10 +224,6 @@ public class MarineMammalsProtection
                             if (newPoint < _rawTriggerMinus40dB)
                             {
                                 peaked = true;
-
-                                // Wraps to the buffer end when the pre-peak window runs before
-                                // index 0.
-                                beginOfEventIndex = lastPushIndex - _prePeakSamples >= 0 ? lastPushIndex - _prePeakSamples : circBuffer.Length + (lastPushIndex - _prePeakSamples) - 1;
                             }
                         }
                         else if (peaked)
@@ -242,6 +238,9 @@ public class MarineMammalsProtection
                         // the same length.
                         if (posAfterPeak > _postPeakSamples)
                         {
+                            // The window starts pre-peak samples before the peak, whether or not the
+                            // level fell 40 dB; it wraps to the buffer end when that runs before index 0.
+                            beginOfEventIndex = lastPushIndex - _prePeakSamples >= 0 ? lastPushIndex - _prePeakSamples : circBuffer.Length + (lastPushIndex - _prePeakSamples) - 1;
                             var lengthOfEvent = _prePeakSamples + _postPeakSamples + 1;
 
                             ProcessTheEvent(rec, circBuffer, beginOfEventIndex, soundRec.SampleRate, peak, _rawFishSELThreshold, totalSamplesPushed, lengthOfEvent, audioRecNum);
@@ -280,6 +279,7 @@ public class MarineMammalsProtection
             try
             {
                 source = _factory.GetStream(soundRec.DataStream);
+                compressed = source.Compressed;
             }
             catch (Exception ex)
             {
