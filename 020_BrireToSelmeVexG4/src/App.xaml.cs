@@ -248,6 +248,8 @@ public partial class App : Application
 		s_container = container;
 		RegisterTypesWithIoc(s_container);
 		s_container.GetService<IDispatcherHelper>()?.Initialize();
+		// 031's view models (Spartan firmware-update progress) ask MvvmLight's SimpleIoc for it.
+		GalaSoft.MvvmLight.Ioc.SimpleIoc.Default.Register(() => s_container.GetService<IDispatcherHelper>());
 		var dataStoreProvider = s_container.GetService<IDataStoreProvider>();
 		var ldEnvironment = s_container.GetService<ILdEnvironment>();
 		SetupInternalSystemBehaviors(dataStoreProvider, ldEnvironment);

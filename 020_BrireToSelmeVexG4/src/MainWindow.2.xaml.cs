@@ -209,7 +209,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	/// <param name="sender"></param>
 	/// <param name="e"></param>
-	private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+	private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
 	{
 		//  when not exporting, open any files given on the command line and apply the selected language
 		if (!_cmdLine.ExportSoundRecords && !_cmdLine.ExportXlsxRecords && !_cmdLine.ExportXmlRecords && !_cmdLine.ExportUsbRecords && !_cmdLine.ExportCsvRecords)
@@ -239,9 +239,15 @@ public partial class MainWindow : Window
 			SetLanguageSelection(culture);
 		}
 
-		//  if we are exporting sound records then close silently
-		if (_cmdLine.ExportSoundRecords)
+		//  a command-line export runs the export its tag names (App.ExportFilesParms), then closes silently
+		if (_cmdLine.CommandLineMode)
 		{
+			if (_cmdLine.ExportSoundRecords)
+				ExportSoundRecords(App.ExportFilesParms);
+			else if (_cmdLine.ExportUsbRecords)
+				await ExportArchiveToXml(App.ExportFilesParms);
+			else if (_cmdLine.ExportXlsxRecords || _cmdLine.ExportXmlRecords || _cmdLine.ExportCsvRecords)
+				await ExportLdbinFile(App.ExportFilesParms);
 			_closeSilently = true;
 			this.Close();
 		}
@@ -430,8 +436,14 @@ public partial class MainWindow : Window
 			await Task.Run(async () =>
 			{
 				id = await ShowProcGears();
-				CreateExportFiles(fileToTranslate, exportToXlsx, exportToJson, exportToCsv, exportSoundRecords, displayFile, cmdLineMode,
-					destinationPathAndFile, out xlsxFiles, dataRecords, translatorModel, fileType, out bool result, multipleFolders);
+				// The translator's records are what the exports and the tab are built from (as 005 does).
+				validFiles = translatorModel.TranslateFile(fileToTranslate, fileType, out dataRecords, out bool canceled, ref displayFile, ref exportToXlsx, automergeHvm100, cmdLineMode) && !canceled;
+				bool result = false;
+				if (validFiles)
+					CreateExportFiles(fileToTranslate, exportToXlsx, exportToJson, exportToCsv, exportSoundRecords, displayFile, cmdLineMode,
+						destinationPathAndFile, out xlsxFiles, dataRecords, translatorModel, fileType, out result, multipleFolders);
+				if (validFiles && displayFile)
+					Dispatcher.Invoke(() => RecentFileList.InsertFile(fileToTranslate));
 				return result;
 			}).ContinueWithAsync(result =>
 			{
@@ -450,7 +462,7 @@ public partial class MainWindow : Window
 				return Task.CompletedTask;
 			});
 		}
-		// validFiles is never set to true in this method, so callers always receive false here.
+		// validFiles is true once the file translated and was not canceled.
 		return (validFiles, xlsxFiles, dataRecords);
 	}
 

@@ -109,6 +109,7 @@ namespace BrireTo.SelmeVex.G4
                             lastFilesPath = Path.GetDirectoryName(filename);
                             XlsxFileViewModel xlsxVM = CreateViewModel(filename);
                             MainWindowVM.MeterCollection.Add(xlsxVM);
+                            RecentFileList.InsertFile(filename);
                             HideProcGears(procID);
                         }
                         break;

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
@@ -374,6 +375,46 @@ namespace BrireTo.SelmeVex.G4
         {
             // The dialog is owned by this window and shown with the device panel's view model.
             MultiMeterOptionsUploader.ShowDialog((BrireTo.SDK.LDViewModelsStd.Interface.IDeviceContainer)MainWindowVM.DevicePanelVM, this);
+        }
+
+        /// <summary>
+        /// The Meter menu: opens the dialog its item's Tag names, the meter ones for the meter in the
+        /// selected tab (nothing opens while the selected tab is not a meter).
+        /// </summary>
+        private void MeterDialog_Click(object sender, RoutedEventArgs e)
+        {
+            var mvm = MainWindowTabs.SelectedItem as MeterViewModel;
+            Window? dlg = (e.OriginalSource as System.Windows.Controls.MenuItem)?.Tag switch
+            {
+                "OpenNewMeter" => new OpenNewMeterDialog(),
+                "Upgrade" when mvm != null => new UpgradeDialog(mvm),
+                "SyncClocks" when mvm != null => new SyncClocksDlg(mvm),
+                "LockMeter" when mvm != null => new LockMeterDlg(mvm),
+                "CalCertReminders" when mvm != null => new CalCertRemindersDlg(mvm),
+                "Hvm100Recovery" when mvm != null => new HVM100RecoveryDlg(mvm),
+                "DownloadInfo" => new DownloadInfoDialog(string.Empty),
+                "EditCombinedName" when mvm != null => new EditCombinedMeterName(mvm.ModelNumber, mvm.SerialNumber),
+                "AddNewProject" => new AddNewProjectDlg(),
+                "ImportHostNames" => new ImportHostNames(),
+                "ExplorerTree" => new ExplorerTreeDlg(),
+                _ => null
+            };
+            if (dlg != null)
+            {
+                dlg.Owner = this;
+                dlg.ShowDialogSafe();
+            }
+        }
+
+        /// <summary>
+        /// A project or meter picked in the device panel becomes its selected device; a meter is shown
+        /// in its tab.
+        /// </summary>
+        private void DevicePanel_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            MainWindowVM.DevicePanelVM.SelectedDevice = e.NewValue as BrireTo.SDK.LDViewModelsStd.Interface.ITabViewModel;
+            if (e.NewValue is BrireTo.SDK.LDViewModelsStd.Interface.IMeterViewModel)
+                WeakReferenceMessenger.Default.Send(new MessagePayload("ShowMeterInOrgG4", e.NewValue));
         }
 
         private void CommandBinding_Executed(object sender, ExecutedRoutedEventArgs e)

@@ -144,8 +144,13 @@ namespace BrireTo.SelmeVex.G4
             DataContext = MainWindowVM;
             MainWindowVM.MeterCollection.CollectionChanged += MeterCollection_CollectionChanged;
             MeterViewModel.TranslateAndLoadFile += TranslateAndLoadFileHandler;
+            // The tab, e-mail, HLD-failure, translate and folder messages of 020, 031, 025, 004 and 008,
+            // sent through either messenger.
+            WeakReferenceMessenger.Default.Register<MessagePayload>( this, ProcessMessage );
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<MessagePayload>( this, m => ProcessMessage( this, m ) );
 
             SetupLanguageMenu();
+            HiddenMeters.dlgConnectionTable.ItemsSource = MainWindowVM.DevicePanelVM?.CopyOfHiddenMeterList;
 
             // The timer only signals; the dedicated thread does one pass over the meters per tick.
             s_statusWaitHandle = new AutoResetEvent( false );
