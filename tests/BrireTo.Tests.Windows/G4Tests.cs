@@ -22,6 +22,8 @@ public class G4IocCollection;
 [Collection("G4 Ioc")]
 public class G4Tests
 {
+    static G4Tests() => AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true); // ClosedXML sizes columns through System.Drawing
+
     private class Fake<T> : DispatchProxy where T : class
     {
         private Func<string, object?>? _impl;
@@ -75,9 +77,9 @@ public class G4Tests
         Assert.Equal("run1_831C_10123.001_10123_Dock_Sound Record 1_20231114-221320_1700000000_$Q$", name);
     }
 
-    // Data-file views and the command-line export (as 005 and MainWindow call it): an HVM200 file the HvmRecord
-    // writer made translates into its record; a missing input file returns false with no records. What follows in
-    // MainWindow (CreateTempXlsxFile's XlsxFileViewModel tab, 008's Notes WorkbookView) needs WPF controls.
+    // The command-line export (-ex) as MainWindow.TranslateAndExportFile takes it: an HVM200 file the HvmRecord writer
+    // made translates into its record, whose records CreateTempXlsxFile writes to the -df workbook; a missing input
+    // file returns false with no records. Opening into a tab (an XlsxFileViewModel with 008's Notes WorkbookView) needs WPF.
     [Fact]
     public void TranslatorModelTranslatesAMeterFileIntoRecords()
     {
@@ -108,10 +110,15 @@ public class G4Tests
                     HVMSampleData = [new H2IntervalData { TimeStamp = start, RmsX = 0.25f }, new H2IntervalData { TimeStamp = start.AddSeconds(1), RmsX = 0.75f }],
                 }.SaveToStream(w);
 
-            bool show = false, xlsx = false;
-            Assert.True(model.TranslateFile(file, TranslatorBase.GetExportFileType(file), out var records, out var cancel, ref show, ref xlsx, false, true));
+            bool show = false, xlsx = true;
+            var fileType = TranslatorBase.GetExportFileType(file);
+            Assert.True(model.TranslateFile(file, fileType, out var records, out var cancel, ref show, ref xlsx, false, true));
             var rec = Assert.IsType<HvmRecord>(Assert.Single(records));
             Assert.Equal(("01234", 2, file, false), (rec.SerialNumber, rec.NumberOfTimeSlots, rec.FilePath, cancel));
+            var dest = Path.ChangeExtension(file, ".xlsx");
+            Assert.True(model.CreateTempXlsxFile(file, fileType, records, out _, show, xlsx, dest, true));
+            using (var wb = new ClosedXML.Excel.XLWorkbook(dest))
+                Assert.Equal(("HVM200", 3), (wb.Worksheet("Summary").Cell("B4").GetString(), wb.Worksheet("Time history").LastRowUsed().RowNumber()));
 
             Assert.False(model.TranslateFile(file + ".gone", ExportFileType.hvm2, out records, out _, ref show, ref xlsx, false, true));
             Assert.Null(records);
