@@ -242,7 +242,10 @@ public partial class MainWindow : Window
 		//  a command-line export runs the export its tag names (App.ExportFilesParms), then closes silently
 		if (_cmdLine.CommandLineMode)
 		{
-			if (_cmdLine.ExportSoundRecords)
+			// With parameter errors Initialize has reported them and is closing the window.
+			if (_cmdLine.CommandLineParamErrors)
+				_logCommandLine.Write(LogLevel.Info, "Command-line parameters had errors: nothing exported.");
+			else if (_cmdLine.ExportSoundRecords)
 				ExportSoundRecords(App.ExportFilesParms);
 			else if (_cmdLine.ExportUsbRecords)
 				await ExportArchiveToXml(App.ExportFilesParms);
