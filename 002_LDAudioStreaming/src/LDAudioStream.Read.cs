@@ -27,7 +27,8 @@ namespace LDAudioStreaming
 
         /// <summary>
         /// Reads buffered samples for playback without waiting: normalized ones when DynamicGain is on,
-        /// else the samples as pushed. The spectrum is computed over what is read, then the volume is
+        /// else the samples as pushed, then what FlushBytes moved to the ready buffer at the end of the
+        /// source. The spectrum is computed over what is read, then the volume is
         /// applied.
         /// </summary>
         public override unsafe int Read(byte[] buffer, int offset, int count)
@@ -40,6 +41,8 @@ namespace LDAudioStreaming
                 return 0;
 
             int read = pipe.Read(buffer, offset, count - (count % m_sizeOfSample));
+            if (!m_dynamicGain && m_ready != null)
+                read += m_ready.Read(buffer, offset + read, count - (count % m_sizeOfSample) - read);
             m_bytesRead += read;
 
             if (m_fftSize > 0)

@@ -30,7 +30,7 @@ public class LDAudioStreamingTests
     private static byte[] ReadAll(LDAudioStream s)
     {
         var all = new MemoryStream();
-        var buf = new byte[4096];
+        var buf = new byte[1000];  // small steps, so the tail FlushBytes moves is read too
         int n;
         while ((n = s.Read(buf, 0, buf.Length)) > 0) all.Write(buf, 0, n);
         return all.ToArray();
@@ -56,6 +56,16 @@ public class LDAudioStreamingTests
         var buf = new byte[4];
         Assert.Equal(4, s.Read(buf, 0, 4));
         Assert.Equal(pcm.Skip(1000).Take(4), buf);
+    }
+
+    [Theory]
+    [InlineData(1000)]
+    [InlineData(5000)]
+    public void WaveStream_ShortFiles_AreReadWhole(int fileBytes)
+    {
+        var pcm = Sine((fileBytes - 44) / 2, 10000);
+        using var s = new LDWaveStream(Riff(pcm, 8000, 1), false);
+        Assert.Equal(pcm, ReadAll(s));
     }
 
     [Fact]
