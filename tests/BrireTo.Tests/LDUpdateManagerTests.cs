@@ -64,7 +64,7 @@ public class LDUpdateManagerTests
     }
 
     [Fact]
-    public async Task CalibratorUpdateRelaysTheUpdatersProgress()
+    public async Task CalibratorUpdateRelaysTheUpdatersProgressAndReportsItsFailure()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         using var calibrator = (UpdateCalibrator)await UpdateCalibrator.FactoryCreateAsync();
@@ -73,7 +73,9 @@ public class LDUpdateManagerTests
 
         Assert.False((await calibrator.UpdateAsync(DfuFile(dir, false), UpdateFileType.CalSirenFirmware, "")).Success);
         Assert.Empty(progress);
-        await calibrator.UpdateAsync(DfuFile(dir, true), UpdateFileType.CalSirenFirmware, "");
+        // No calibrator is in DFU mode here: the updater reports the failure, and so does the update.
+        var run = await calibrator.UpdateAsync(DfuFile(dir, true), UpdateFileType.CalSirenFirmware, "");
+        Assert.Equal((false, LDError.DefDriverFailure, "No device in DFU mode was found"), (run.Success, run.Error, run.ErrorMsg));
         Assert.Equal(["Searching for a device in DFU mode", "No device in DFU mode was found"], progress);
         Directory.Delete(dir, true);
     }

@@ -1025,7 +1025,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 // flags must send endupload itself.
                 if ((result?.Success == true) && (flags == 0))
                 {
-                    await EndUploadAsync("complete").ConfigureAwait(false);
+                    result = await EndUploadAsync("complete").ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException oce)
@@ -1138,7 +1138,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 // The resend marker is appended as is, so it must be empty or begin with '&'.
                 var url = $"/sdk?func=uploadchunk&chunksize={length}&seqnum={sequence}{resend}";
                 url = Connection.AppendQuery(url);
-                using var content = new System.Net.Http.ByteArrayContent(data);
+                using var content = new System.Net.Http.ByteArrayContent(data, 0, length);
                 response.Success = true;
                 content.Headers.Add("Content-Type", "application/octet-stream");
                 var cookie = Connection.SessionCookie?.ToString();

@@ -3,6 +3,7 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.MimeMex.Properties;
 using BrireTo.SDK.LDUpdateManager.Base;
 using ReactiveUI;
 using System;
@@ -27,6 +28,8 @@ public class UpdateCalibrator : UpdateManagerBase, IUpdateManager
     private bool _isDisposed = false;
 
     private IFirmwareUpdate _firmwareUpdater;
+    private bool _firmwareUpdateFailed;
+    private string _firmwareUpdateFailureMessage = string.Empty;
     private CompositeDisposable _disposables;
 
     public static Task<IUpdateManager> FactoryCreateAsync()
@@ -115,14 +118,22 @@ public class UpdateCalibrator : UpdateManagerBase, IUpdateManager
 
         try
         {
+            _firmwareUpdateFailed = false;
+            _firmwareUpdateFailureMessage = string.Empty;
             (bool result, _, _, _) = await _firmwareUpdater!.ParseDFU_File(fileName, deviceVendor, productVendor, alternateSetting).ConfigureAwait(false);
             // If parsing fails, Success stays at its default and no error code or message is set.
             if (result)
             {
-                // Failures reported only through the progress event are not checked here, so
-                // Success is true whenever this call returns without throwing.
+                // Failures are reported through the progress event, which OnFirmwareUpdateProgress keeps.
                 await _firmwareUpdater.UpdateFirmware(fileName, false).ConfigureAwait(false);
-                returnValue.Success = true;
+                returnValue.Success = !_firmwareUpdateFailed;
+                if (_firmwareUpdateFailed)
+                {
+                    returnValue.Error = LDError.DefDriverFailure;
+                    returnValue.ErrorMsg = string.IsNullOrWhiteSpace(_firmwareUpdateFailureMessage)
+                        ? Resources.GIDS_DfuFirmwareUpdateFailed
+                        : _firmwareUpdateFailureMessage;
+                }
             }
         }
         catch (AccessViolationException ex)
@@ -154,6 +165,11 @@ public class UpdateCalibrator : UpdateManagerBase, IUpdateManager
     /// <param name="e">An object containing information about the firmware update progress, including the progress percentage and status message.</param>
     public void OnFirmwareUpdateProgress(object sender, FirmwareUpdateProgressEventArgs e)
     {
+        if (e.Failed)
+        {
+            _firmwareUpdateFailed = true;
+            _firmwareUpdateFailureMessage = e.Message;
+        }
         // Percentage is truncated toward zero by the int cast, so 99.9 is reported as 99.
         UpdateProgress?.Invoke(this, new ProgressEventArgs(e.Message, (int)e.Percentage));
     }
