@@ -1,5 +1,6 @@
 using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LDConnectionStd.Base;
@@ -46,8 +47,12 @@ public class BLEConnection : ConnectionBase
     {
         var connParams = DefaultParams;
         connParams.connectionType = ConnectionType.BLE;
-        connParams.meterType = MeterType.Bluetooth;
+        // The model comes from the advertisement; the status the model starts from names it and the
+        // serial, as the TCP monitor's cached status does.
+        connParams.meterType = device.AdvertiseInfo.GetMeterType();
+        connParams.deviceType = TaldeFen.GetDeviceTypeFromMeterType(connParams.meterType);
         connParams.serialNumber = device.AdvertiseInfo.SerialNumber;
+        connParams.connectJsonObject = new JObject { ["sModel"] = StringAttributeExtensions.GetConnectionString(connParams.meterType), ["sSerialNumber"] = connParams.serialNumber };
         connParams.host = device.Id.ToString();
         connParams.id = id;
         return connParams;

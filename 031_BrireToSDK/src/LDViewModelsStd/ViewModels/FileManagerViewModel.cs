@@ -588,7 +588,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 }
                                 else
                                 {
-                                    (var service, var records) = TranslateManager.TranslateBinaryData(TranslateType.CSV_MODELINFO,
+                                    (var service, var records) = TranslateManager.TranslateBinaryData(TranslatorBase.GetTranslateFileType(file.localFileName),
                                         file.localFileName, false, false, false, false);
 
                                     var record = records.FirstOrDefault();
