@@ -1,5 +1,5 @@
 // Stand-in for Plugin.BLE, which no registry here serves: there is no Bluetooth adapter here, so the state
-// stays Unavailable, scanning finds no device and nothing is ever advertised.
+// stays Unavailable, scanning finds no device, nothing is ever advertised and connecting opens nothing.
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
@@ -44,8 +44,8 @@ namespace Plugin.BLE
             return Task.CompletedTask;
         }
 
-        public Task ConnectToDeviceAsync(IDevice device, CancellationToken cancellationToken = default)
-            => throw new DeviceConnectionException(device.Id, device.Name, "No Bluetooth adapter.");
+        // No adapter opens a link: the device handed in is used as it is.
+        public Task ConnectToDeviceAsync(IDevice device, CancellationToken cancellationToken = default) => Task.CompletedTask;
 
         public Task DisconnectDeviceAsync(IDevice device) => Task.CompletedTask;
     }

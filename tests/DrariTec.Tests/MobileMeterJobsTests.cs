@@ -1,0 +1,134 @@
+using System.Reflection;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LDViewModelsStd.Interface;
+using BrireTo.SDK.LDViewModelsStd.ViewModels;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.TelvoTec.Utilities;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using DrariTec.BLE;
+using DrariTec.Connection;
+using DrariTec.ViewModels;
+using DrariTec.Views;
+using Newtonsoft.Json.Linq;
+using Plugin.BLE.Abstractions;
+using Plugin.BLE.Abstractions.Contracts;
+using Plugin.BLE.Abstractions.EventArgs;
+using Xunit;
+
+// The jobs here and in DrariTecTests drive the one running app (its meter list and navigation): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DrariTec.Tests;
+
+public class MobileMeterJobsTests
+{
+    public MobileMeterJobsTests() => MauiHost.Start();
+
+    /// <summary>A 730 on its Bluetooth link: a query written to the UART transmit characteristic is answered on the
+    /// receive one. D2 lists its one file; D5,name,offset,size sends that part of it; anything else gets an empty line.</summary>
+    class Played730(string serial, byte[] file) : IDevice, IService
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public string Name => "730";
+        public int Rssi => -50;
+        public DeviceState State => DeviceState.Connected;
+        readonly Uart _tx = new(BLEConnection.TransmitUUID), _rx = new(BLEConnection.ReceiveUUID);
+
+        // The meter's advertisement: company, serial, run time, dose, projected dose, battery, run state, status, model (730).
+        public IReadOnlyList<AdvertisementRecord> AdvertisementRecords =>
+            [new(AdvertisementRecordType.ManufacturerSpecificData, [0x5D, 0x0A, .. Encoding.ASCII.GetBytes(serial), 0, 0, 0, 0, 0, 0, 0, 0, 0, 80, 0, 0, 0])];
+
+        public Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default)
+        {
+            _tx.Written = query =>
+            {
+                var q = Encoding.ASCII.GetString(query).TrimEnd('\r');
+                var at = q.Split(',');
+                _rx.Send(q == "D2" ? Encoding.ASCII.GetBytes($$"""{"DataFiles":[{"name":"RUN1.LD7","index":0,"size":{{file.Length}},"startTime":1700000000}]}""" + "\n")
+                    : at[0] == "D5" ? file.AsSpan(int.Parse(at[2]), int.Parse(at[3])).ToArray() : "\n"u8.ToArray());
+            };
+            return Task.FromResult<IService>(this);
+        }
+
+        Guid IService.Id => BLEConnection.ServiceUUID;
+        public Task<ICharacteristic> GetCharacteristicAsync(Guid id) => Task.FromResult<ICharacteristic>(id == _tx.Id ? _tx : _rx);
+    }
+
+    class Uart(Guid id) : ICharacteristic
+    {
+        public Guid Id => id;
+        public byte[] Value { get; private set; } = [];
+        public Action<byte[]> Written = _ => { };
+        public event EventHandler<CharacteristicUpdatedEventArgs>? ValueUpdated;
+        public Task<int> WriteAsync(byte[] data, CancellationToken cancellationToken = default) { Written(data); return Task.FromResult(data.Length); }
+        public Task StartUpdatesAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task StopUpdatesAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public void Send(byte[] data) => Task.Run(() => { Value = data; ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this)); });
+    }
+
+    /// <summary>A 730 file as the meter packs it: its overall section (the merger's own writer) in the Spartan file layout.</summary>
+    static byte[] Spartan730File()
+    {
+        var ld7 = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "RUN1.ld7")).FullName;
+        var writer = new M730FileMerge
+        {
+            MergeRecord = new SpartanRecord
+            {
+                DataFileName = "RUN1", DeviceInfo = new DeviceInfoSpartanV1_t { Model = "730", SerialNumber = "0073001" },
+                OverallData = new OverallDataSpartan_t { detectors = new DetectorTs_t[3], twa = new Twa_t[4], startTime = 1700000000, stopTime = 1700003600 },
+                ObaData = new ObaData48Bins_t { oba = new DetectorTs_t[SpartanConstants.NumObaAllBins] },
+            },
+        };
+        using (var overall = File.Create(Path.Combine(ld7, "OVERALL.BIN"))) writer.WriteMergedOverallData(overall).Wait();
+        var file = ld7 + ".packed";
+        Assert.True(SpartanDirectoryToFile.TranslateDirectory(ld7, file));
+        return File.ReadAllBytes(file);
+    }
+
+    static async Task<T> Until<T>(Func<T?> get, string what)
+    {
+        for (int i = 0; i < 150; i++, await Task.Delay(100))
+            if (get() is { } found)
+                return found;
+        throw new TimeoutException(what);
+    }
+
+    [Fact]
+    public async Task A730AdvertisementIsListedItsPageOpensAndAFileDownloadsAndOpens()
+    {
+        var panel = ((MainPageViewModel)MauiHost.MainPage.BindingContext).devicePanelViewModel;
+        var file = Spartan730File();
+        var service = (DrariTecConnectionService)Ioc.Default.GetRequiredService<IConnectionService>();
+        var monitor = service.BleMonitor;
+        // The stand-in adapter raises no advertisement: it is handed to the monitor's handler.
+        typeof(MobileBLEMonitor).GetMethod("Adapter_DeviceAdvertised", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(monitor, [null, new DeviceEventArgs { Device = new Played730("0073001", file) }]);
+
+        var listed = await Until(() => panel.FlatTabHeaderList.OfType<M730MeterViewModel>().FirstOrDefault(m => m.Model.SerialNumber == "0073001"), "730 listed");
+        Assert.Equal(("730", MeterType.M730), (listed.Model.ModelName, listed.Model.MeterType));
+
+        panel.SelectedDevice = listed;
+        var nav = MauiHost.MainPage.Navigation;
+        await Until(() => nav.NavigationStack[^1] as DosimeterPage, "DosimeterPage");
+
+        var files = (FileManagerViewModel)((IHasFiles)listed).FileMgr;
+        const string token = "730-0073001-RUN1-1700000000";
+        Assert.Equal(token, (string?)Assert.Single((await files.Refresh(true))!)["token"]);
+        await files.Download(token, false, true);
+        await Until(() => files.FileListCache[token].downloaded == (ulong)file.Length ? "" : null, "RUN1 downloaded");
+
+        Assert.Equal("Success", (string?)(await files.OpenFile(token))!["Result"]);
+        await Until(() => nav.NavigationStack[^1] as DosimeterFilePage, "DosimeterFilePage");
+        await nav.PopAsync();
+        await nav.PopAsync();
+
+        // The meter goes silent and the monitor reports it lost, so the app holds no connection to it after this job.
+        var lost = new TaskCompletionSource();
+        service.ConnectionChange += (_, e) => { if (e.NewConnection == null && e.OldConnection?.SerialNumber == "0073001") lost.TrySetResult(); };
+        MobileBLEMonitor.LostTimeout = TimeSpan.Zero;
+        await lost.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        MobileBLEMonitor.LostTimeout = TimeSpan.FromSeconds(30);
+    }
+}
