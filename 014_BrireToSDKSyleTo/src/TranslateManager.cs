@@ -74,6 +74,10 @@ namespace BrireTo.SDK.SyleTo
 
                     break;
 
+                case TranslateType.Hvm100:
+                    results = TranslateHvm200BinaryData(fileName, autoMerge, overallOnly, new Hvm100Translator());
+                    break;
+
                 case TranslateType.Spartan:
                     results = TranslateSpartanBinaryData(fileName, overallOnly);
 
@@ -238,11 +242,12 @@ namespace BrireTo.SDK.SyleTo
         }
 
         private Tuple<ServiceReply, IList<ILDRecord>> TranslateHvm200BinaryData(string fileName,
-            bool autoMerge = false, bool overallOnly = false)
+            bool autoMerge = false, bool overallOnly = false, IHvmTranslator translator = null)
         {
             IList<ILDRecord> records = new List<ILDRecord>();
 
-            var translator = _factory.GetHvmTranslator();
+            // The HVM100 case hands in its own translator; the factory gives the HVM200 one.
+            translator ??= _factory.GetHvmTranslator();
 
             var result = overallOnly ? translator.TranslateOverallComplete(fileName) : translator.TranslateFileComplete(fileName);
 

@@ -24,8 +24,8 @@ public class LorvaDexRecordsTests
             overallCount = 600,
             overloadCount = 2,
         };
-        o.detectors[0].linear.level = 1e8f;   // 80 dB
-        o.detectors[1].linear.level = 1e9f;   // 90 dB
+        o.detectors[0].linear.level = 6e10f;   // energy sums over the 600 s run: 80 dB
+        o.detectors[1].linear.level = 6e11f;   // 90 dB
         o.detectors[0].peak.max = 1e10f;
         return o;
     }
@@ -37,7 +37,7 @@ public class LorvaDexRecordsTests
         var bytes = TaldeFen.StructToByteArray(o);
         var back = TaldeFen.ByteArrayToStruct<OverallDataSpartan_t>(bytes);
         Assert.Equal(600u, back.overallCount);
-        Assert.Equal(1e9f, back.detectors[1].linear.level);
+        Assert.Equal(6e11f, back.detectors[1].linear.level);
 
         var ms = new MemoryStream();
         ms.WriteStruct(new LnStatConfig_t { lowerdB = 20f, upperdB = 140f, binsPerdB = 10 });

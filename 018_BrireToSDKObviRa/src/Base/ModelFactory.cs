@@ -47,6 +47,9 @@ namespace BrireTo.SDK.ObviRa.Base
 					case MeterType.M831C_Legacy:
 						model = (IMeterModel?)await LxTMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
+					case MeterType.HVM100:
+						model = (IMeterModel?)await Hvm100MeterModel.FactoryCreateAsync(conn);
+						break;
 					case MeterType.HVM200:
 						model = (IMeterModel?)await Hvm200MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;

@@ -64,7 +64,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public override long GetTimeHistoryTimestamp(int entryNum) => THMngr.THRecs[entryNum].TimeStamp;
 
         /// <summary>
-        /// Index of the first time-history record at or after the time (ms); the count when none is.
+        /// Index of the first time-history record at or after the time (ms); the last record's when none is.
         /// </summary>
         public int FindIndexOfTimeHistEntry(long timeMS)
         {
@@ -78,7 +78,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 else
                     hi = mid;
             }
-            return lo;
+            return lo < recs.Count ? lo : recs.Count - 1;
         }
 
         public bool Is831C() => Model.StartsWith("831C", System.StringComparison.OrdinalIgnoreCase);

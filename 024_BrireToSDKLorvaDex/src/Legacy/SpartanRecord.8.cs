@@ -742,20 +742,22 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 return;
             }
-            LAeq = det[0].linear.level.ToDecibels();
+            // The linear levels are energy sums over the run; divided by the run count as GetModifiedDataJson does.
+            var runCount = (float)overallData.overallCount;
+            LAeq = (det[0].linear.level / runCount).ToDecibels();
             LApk = det[0].peak.max.ToDecibels();
             TApk = det[0].peak.tmax;
             LAFmax = det[0].fast.max.ToDecibels();
             LAIeq = det[0].impulse.level.ToDecibels();
-            LCeq = det[1].linear.level.ToDecibels();
+            LCeq = (det[1].linear.level / runCount).ToDecibels();
             LCpk = det[1].peak.max.ToDecibels();
             TCpk = det[1].peak.tmax;
-            LZeq = det[2].linear.level.ToDecibels();
+            LZeq = (det[2].linear.level / runCount).ToDecibels();
             LZpk = det[2].peak.max.ToDecibels();
             TZpk = det[2].peak.tmax;
             LCminusA = LCeq - LAeq;
             var weighting = (int)FreqWeighting;
-            Leq = det[weighting >= 0 && weighting < 3 ? weighting : 0].linear.level.ToDecibels();
+            Leq = (det[weighting >= 0 && weighting < 3 ? weighting : 0].linear.level / runCount).ToDecibels();
         }
 
         /// <summary>

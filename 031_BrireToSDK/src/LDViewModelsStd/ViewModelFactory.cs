@@ -55,6 +55,11 @@ namespace BrireTo.SDK.LDViewModelsStd
                     vm = await LxTMeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
                     break;
 
+                case MeterType.HVM100:
+
+                    vm = await Hvm100MeterViewModel.FactoryCreateAsync(model, commonUtilities, container);
+                    break;
+
                 case MeterType.HVM200:
 
                     vm = await Hvm200MeterViewModel.FactoryCreateAsync(model, commonUtilities, container);

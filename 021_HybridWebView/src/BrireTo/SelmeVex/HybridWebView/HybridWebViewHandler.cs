@@ -1,3 +1,5 @@
+// On net10.0 this handler stands where the platform's renderer would (Android's PdfExporterBridge, iOS's
+// PrintPageRenderer, out of the build: no mobile workload here). PrintToPdfAsync writes no file.
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Maui.Handlers;
