@@ -64,4 +64,26 @@ public class DrasaVexTests
         Assert.Equal(10 * Math.Log10((2e6 + 1e5) / 3), metrics[0].Value, 3);
         Assert.Equal(70, metrics[1].Value, 3);
     }
+
+    // A chart selection to the end of the record ([0, 8) s of 8 samples): the end maps to the last sample.
+    [Fact]
+    public void SlmSegmentSummary_ToTheEndGivesItsLeq()
+    {
+        var rec = new SlmRecord { Mode = InstrumentMode.Slm };
+        rec.THMngr.THFlags1 = (uint)THOptions1.ID_TH_LEQ;
+        rec.THMngr.SetNumVals();
+        long start = (long)(new DateTime(2024, 1, 1) - SlmConstants.Epoch).TotalSeconds;
+        for (int i = 0; i < 8; i++)
+            rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = start + i, RecordNum = i, THFloatVals = new[] { 60f + i } });
+        var dv = new BrireTo.SelmeVex.DrasaVex.DrasaVex(null, null, null, null, null, rec);
+        dv.RecordNums.Clear();
+        foreach (var th in rec.THMngr.THRecs) dv.RecordNums.Add(th.RecordNum);
+        var metrics = new List<TimeHistoryMetric>();
+        dv.BuildUpMetricList(rec.TimeHistOptions.BuildTHItemInfoList(rec, true, false), rec.THMngr.NumFloatVals, ref metrics);
+
+        dv.CalculateMetrics(rec, metrics, true, start * 1000, (start + 8) * 1000);
+
+        // Samples 0..6 (the end index is exclusive): Leq of 60..66 dB.
+        Assert.Equal(10 * Math.Log10(Enumerable.Range(0, 7).Average(i => Math.Pow(10, 6 + i / 10.0))), metrics[0].Value, 3);
+    }
 }
