@@ -170,8 +170,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public int NumOBA { get; set; }
         public int[,] SpectralLns { get; set; }
         public long StartTime { get; set; }
-        public override uint StartTimeSeconds => (uint)StartTime;
-        public override uint RunTimeSeconds => (uint)RunTime;
+        public override uint StartTimeSeconds { get => (uint)StartTime; set => StartTime = value; }
+        public override uint RunTimeSeconds { get => (uint)RunTime; set => RunTime = value; }
         public long EndTime { get; set; }
         public long PeakMaxTime { get; set; }
         public long MaxTime { get; set; }
