@@ -1,10 +1,6 @@
-// Members of MeterViewModel that send or decode meter protocol codes which no file in the tree states:
-// keypad ids (KbCommands), the format/reset command codes (Commands.CMD_RESET/CMD_FORMAT/CMD_FORMAT_RESTORE,
-// CommandCategory, FormatOneStopResetCommand, CmdKeys), Messages.RESTORE_INTERNAL with RestoreInternalType/
-// RestoreInternalOption, the Legacy tag ids TAG_SFTP_PASSWORD/TAG_SMTP_PASSWORD/TAG_CLOUD_STORAGE_TYPE/TAG_MODE
-// and TagTypes, RClone password obscuring, VerbatimTransferFileType.SshAuthorizedKeys
-// and the certificate install formats SecurityParameter.Certificate/Sensor. A wrong code sent to a real meter
-// could do harm, so none is invented (nor the 831C calibration-table record layout ReadTableCalHistory reads): this file stays out of the build until those values are known.
+// Members of MeterViewModel that send keypad, format / restore, password, cloud-storage, certificate and meter-mode
+// requests. Codes no file states are added as the project adds them (MeterViewModel.Codes.cs and 024's enums,
+// following on); the README lists them.
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDConnectionStd;
@@ -149,94 +145,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             MessageBoxResult res = MsgBox.Show(msg, "", MessageBoxButton.YesNo, MessageBoxImage.Question,MessageBoxResult.No);
             if (MessageBoxResult.Yes == res)
             {
-                BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult;
-                // call meter tab command here
-                if (MeterTabVM is SlmMeterViewModelBase mvmb && mvmb.Model.MeterType.IsFullSlm())
+                var cmdResult = await SendFormatRestore(formatRestoreSet, willReboot);
+                if (cmdResult == null)
                 {
-                    cmdResult = await mvmb.MeterResetCommand();
-                    if (!(cmdResult?.Success == true))
-                    {
-                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
-                        return;
-                    }
-                    // The close flag is set only after the reset succeeds, so a failed reset
-                    // leaves the tab usable. It is set before the format or restore command
-                    // because the meter may reboot and drop the connection before that command
-                    // returns.
-                    if (willReboot) IsClosing = true;
-                    // Only FormatAndRestore and FormatOnly send a second command here; for other
-                    // choices cmdResult still holds the reset result, so the reset success is what
-                    // gets reported.
-                    switch (formatRestoreSet)
-                    {
-                        case FormatRestoreSet.FormatAndRestore:
-                            cmdResult = await mvmb.MeterRestoreCommand();
-                            break;
-                        case FormatRestoreSet.FormatOnly:
-                            cmdResult = await mvmb.MeterFormatCommand();
-                            break;
-                    }
-
-                }
-                else
-                {
-                    var cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_RESET}";
-                    // Unlike the full SLM path, cmdResult is dereferenced without a null check
-                    // here.
-                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
-                    if(!cmdResult.Success)
-                    {
-                        MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
-                        return;
-                    }
-
-                    // Same ordering as the full SLM path: the tab is only marked as closing once
-                    // the reset has been accepted and before the command that may reboot the
-                    // meter.
-                    if (willReboot) IsClosing = true;
-                    if (IsHVM200)
-                    {
-                        switch (formatRestoreSet)
-                        {
-                            case FormatRestoreSet.FormatAndRestore:
-                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT_RESTORE}";
-                                break;
-                            case FormatRestoreSet.FormatOnly:
-                                cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
-                                break;
-                            case FormatRestoreSet.FormatExternal:
-                                cmd = "/sdk?func=sendCommand&id=0x40021";
-                                break;
-                        }
-                    }
-                    else if (Is831C)
-                    {
-                        switch (formatRestoreSet)
-                        {
-                            case FormatRestoreSet.FormatAndRestore:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.FormatRestore}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                            case FormatRestoreSet.RestoreOnly:
-                                cmd = $"/sdk?func={(int)Messages.RESTORE_INTERNAL}&p1={(byte)RestoreInternalType.EXTERNAL}&p2={(byte)RestoreInternalOption.SAVE_CALIBRATION_VALUES}";
-                                break;
-                            case FormatRestoreSet.FormatOnly:
-                            // The default label shares this branch with FormatOnly, so any
-                            // unlisted choice, including RestoreOnly's neighbours, falls back to a
-                            // plain format.
-                            default:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                            case FormatRestoreSet.FormatExternal:
-                                cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET_NOWIFI}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
-                                break;
-                        }
-                    }
-                    else
-                    {
-                        cmd = $"/sdk?func=sendCommand&id={(int)Commands.CMD_FORMAT}";
-                    }
-
-                    cmdResult = await Model.SendCommandAsync(cmd, "Success");
+                    MsgBox.Show(Resources.GIDS_FailedToResetMeterWhileFormatting);
+                    return;
                 }
 
                 var result = cmdResult.Success;
@@ -260,6 +173,98 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Header));
                 }
         }
+        }
+
+        /// <summary>
+        /// ClickedFormat's requests once the user has agreed: the reset, then the format or restore. Null when the
+        /// reset fails.
+        /// </summary>
+        public async Task<BrireTo.SDK.LorvaDex.Core.JsonResponse> SendFormatRestore(FormatRestoreSet formatRestoreSet, bool willReboot)
+        {
+            BrireTo.SDK.LorvaDex.Core.JsonResponse cmdResult;
+            // call meter tab command here
+            if (MeterTabVM is SlmMeterViewModelBase mvmb && mvmb.Model.MeterType.IsFullSlm())
+            {
+                cmdResult = await mvmb.MeterResetCommand();
+                if (!(cmdResult?.Success == true))
+                    return null;
+                // The close flag is set only after the reset succeeds, so a failed reset
+                // leaves the tab usable. It is set before the format or restore command
+                // because the meter may reboot and drop the connection before that command
+                // returns.
+                if (willReboot) IsClosing = true;
+                // Only FormatAndRestore and FormatOnly send a second command here; for other
+                // choices cmdResult still holds the reset result, so the reset success is what
+                // gets reported.
+                switch (formatRestoreSet)
+                {
+                    case FormatRestoreSet.FormatAndRestore:
+                        cmdResult = await mvmb.MeterRestoreCommand();
+                        break;
+                    case FormatRestoreSet.FormatOnly:
+                        cmdResult = await mvmb.MeterFormatCommand();
+                        break;
+                }
+
+            }
+            else
+            {
+                var cmd = $"/sdk?func=sendCommand&id={(int)ControlCode.CmdReset}";
+                // Unlike the full SLM path, cmdResult is dereferenced without a null check
+                // here.
+                cmdResult = await Model.SendCommandAsync(cmd, "Success");
+                if(!cmdResult.Success)
+                    return null;
+
+                // Same ordering as the full SLM path: the tab is only marked as closing once
+                // the reset has been accepted and before the command that may reboot the
+                // meter.
+                if (willReboot) IsClosing = true;
+                if (IsHVM200)
+                {
+                    switch (formatRestoreSet)
+                    {
+                        case FormatRestoreSet.FormatAndRestore:
+                            cmd = $"/sdk?func=sendCommand&id={(int)ControlCode.CmdFormatRestore}";
+                            break;
+                        case FormatRestoreSet.FormatOnly:
+                            cmd = $"/sdk?func=sendCommand&id={(int)ControlCode.CmdFormat}";
+                            break;
+                        case FormatRestoreSet.FormatExternal:
+                            cmd = "/sdk?func=sendCommand&id=0x40021";
+                            break;
+                    }
+                }
+                else if (Is831C)
+                {
+                    switch (formatRestoreSet)
+                    {
+                        case FormatRestoreSet.FormatAndRestore:
+                            cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.FormatRestore}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                            break;
+                        case FormatRestoreSet.RestoreOnly:
+                            cmd = $"/sdk?func={(int)CommandFunction.RestoreInternal}&p1={(byte)RestoreInternalType.EXTERNAL}&p2={(byte)RestoreInternalOption.SAVE_CALIBRATION_VALUES}";
+                            break;
+                        case FormatRestoreSet.FormatOnly:
+                        // The default label shares this branch with FormatOnly, so any
+                        // unlisted choice, including RestoreOnly's neighbours, falls back to a
+                        // plain format.
+                        default:
+                            cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                            break;
+                        case FormatRestoreSet.FormatExternal:
+                            cmd = $"/sdk?func=cmd&p1={(byte)CommandCategory.ONE_STOP_FORMAT_RESET_NOWIFI}&p2={(byte)FormatOneStopResetCommand.Format}&id={(int)CmdKeys.ONE_STOP_FORMAT_RESET}";
+                            break;
+                    }
+                }
+                else
+                {
+                    cmd = $"/sdk?func=sendCommand&id={(int)ControlCode.CmdFormat}";
+                }
+
+                cmdResult = await Model.SendCommandAsync(cmd, "Success");
+            }
+            return cmdResult;
         }
 
         // moved from MeterViewModel.4.cs
@@ -389,7 +394,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http", 
                 SlmConstants.IPv4Localhost, 
                 MainWindowViewModel.SetupManager.Port);
-            ConnConfigure.ConnectionType = ConnectionType.Http;
+            ConnConfigure.ConnectionType = ConnectionType.TCPIP;
             NewMeterModel pcMeterModel = new NewMeterModel(ConnConfigure, logger);
 
             // The message is expected as "...(first:second)". The text between '(' and the first
@@ -449,14 +454,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // The SFTP password uses the RClone encryption with type 0x6, while
                             // the SMTP password below is base64-encoded by the local service with
                             // type 0xC. Each tag must keep its own pairing.
-                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_SFTP_PASSWORD}&type={(uint)0x6}", data, "Success", out res);
+                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SftpPassword}&type={(uint)0x6}", data, "Success", out res);
 
                         }
                         else if (message.Contains("TAG_SMTP_PASSWORD"))
                         {
                             response = pcMeterModel.GetBase64String("/sdk?func=encode&b64=true", response);
                             data = Encoding.ASCII.GetBytes(response);
-                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_SMTP_PASSWORD}&type={(uint)0xC}", data, "Success", out res);
+                            Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SmtpPassword}&type={(uint)0xC}", data, "Success", out res);
 
                         }
                     });
@@ -542,9 +547,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     // The three calls run in order and stop at the first failure: set the storage
                     // type, latch it, then write the storage settings. A failure partway can leave
                     // the type changed without matching settings.
-                    if (Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_CLOUD_STORAGE_TYPE}&type={(uint)TagTypes.TypeInt32}&value={(uint)type}", "Success", out args) &&
+                    if (Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)PropertyTag.CloudStorageType}&type={(uint)DataType.Int}&value={(uint)type}", "Success", out args) &&
                         Model.GetJSON("/sdk?func=latchsettings&data=1&marksettingschanged=false", "Success", out args) &&
-                        Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)TagIds.TAG_CLOUD_STORAGE}&type={(uint)TagTypes.TypeCloudStorage}", data, "Success", out args))
+                        Model.GetJSON($"/sdk?func=setproperty&tagid={(uint)PropertyTag.CloudStorageConfig}&type={(uint)DataType.CloudStorage}", data, "Success", out args))
                     {
                         authMessage = string.Empty;
                     }
@@ -791,57 +796,30 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        // moved from MeterViewModel.9.cs (uncalled; reads the 831C calibration-table records: M831CModel /
-        // M831CModel_V5, Read831CCalHistory2 / Read831CCheckHistory and their record fields are stated nowhere)
+        // moved from MeterViewModel.9.cs (uncalled). The 831C's calibration and check tables are the records 024's
+        // CalHistory2_t / CalCheckHistory_t hold, read by IMeterModel.ReadCalHistories / ReadCalCheckHistories.
     async Task<LDError> ReadTableCalHistory(IMeterModel meter, IList<Calibration> calHistory, PreampType preampType)
     {
         var result = default(LDError);
-        if (meter is M831CModel meter831C)
+        if (meter.MeterType == MeterType.M831C)
         {
-            (result, var history) = await meter831C.Read831CCalHistory2(preampType);
+            (result, var history) = await meter.ReadCalHistories();
             // Records are added only when the read reports no error, and they are appended to
             // whatever the caller's list already holds.
-            if (result == default)
+            if (result == default && history.type != null)
             {
-                for (int i = 0; i < history.datRdgCnt; ++i)
-                {
-                    var cal = new Calibration
-                    {
-                        TimeEnd = history.achEndTim[i],
-                        ResultN = history.aiN2Ok[i],
-                        FailN = history.afN2Rms[i],
-                        Rdg1 = history.aiAvgN2[i],
-                        Rdg2 = history.aiRms[i],
-                        ChangeN = history.afChangeN2[i],
-                        TimeStart = history.aiEndTim[i], //Just here to report Humidty
-                    };
-                    calHistory.Add(cal);
-                }
-            }
-        }
-        else if (meter is M831CModel_V5 meter831C_V5)
-        {
-            (result, var history) = await meter831C_V5.Read831CCheckHistory(preampType);
-            if (result == default)
-            {
-                for (int i = 0; i < history.datRdgCnt; ++i)
+                foreach (var cal in history.type.SelectMany(t => t.data).Where(d => d.calibrationDate > 0 && d.preampType == preampType))
+                    calHistory.Add(new Calibration(CalibrationType.Normal, SlmLegacy.GetPreampName(meter.MeterType, preampType, false), meter.ModelName, meter.SerialNumber, cal, 0f));
+                (result, var checks) = await meter.ReadCalCheckHistories();
+                for (int i = 0; result == default && checks.data != null && i < checks.data.Length; ++i)
                 {
                     // 831C's that receive the RTC from the IOIF may have a pair of '1979-01-01 00:00' channel cal records
                     // at the start of the database (the year chosen relates to the GPS epoch rollover, see https://en.wikipedia.org/wiki/GPS_time#09-APR-2019).
                     // These records should be filtered out.
-                    if (history.achEndTim[i].StartsWith("1979-01-01 00:00"))
+                    if (checks.data[i].calibrationDate == 0 || SlmConstants.Epoch.AddSeconds(checks.data[i].calibrationDate).ToString("yyyy-MM-dd HH:mm").StartsWith("1979-01-01 00:00")
+                        || checks.data[i].preampType != preampType)
                         continue;
-
-                    var cal = new Calibration
-                    {
-                        TimeEnd = history.achEndTim[i],
-                        Rdg1 = history.aTimChkNom[i], // Nominal
-                        Rdg2 = history.aTimChkRdg[i], // Actual
-                        ChangeN = history.aSensChkVal[i],
-                        FailN = history.aSensChkLim[i],
-                        ResultN = (uint) history.aTimChkResult[i]
-                    };
-                    calHistory.Add(cal);
+                    calHistory.Add(new Calibration(CalibrationType.CalCheck, SlmLegacy.GetPreampName(meter.MeterType, preampType, false), meter.ModelName, meter.SerialNumber, checks.data[i], checks.standardLevel[i]));
                 }
             }
         }
@@ -870,7 +848,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
             else if (await ClickedReset())
             {
-                var cmd = $"/sdk?func=setProperty&tagid={(uint)SDK.LDCommonStd.Legacy.TagIds.TAG_MODE}&value={(int)mode}&type=int";
+                var cmd = $"/sdk?func=setProperty&tagid={(uint)PropertyTag.InstrumentMode}&value={(int)mode}&type=int";
 
                 var response = await Model.SendCommandAsync(cmd, "Success");
                 if (response.Success)

@@ -19,6 +19,8 @@ namespace BrireTo.SDK.LorvaDex.Core
         Enumeration,
         UIntWithFlags,
         AnyDataSeries,
-        B64String
+        B64String,
+        /// <summary>The cloud-storage settings G4 sends; no file states its value, so it follows on.</summary>
+        CloudStorage
     }
 }

@@ -193,5 +193,9 @@ public enum LDError
     /// POSIX errno values (Linux numbering) for a refused or timed-out connection.
     /// </summary>
     ETIMEDOUT = 110,
-    ECONNREFUSED = 111
+    ECONNREFUSED = 111,
+    /// <summary>
+    /// The 831C calibration-table read G4's meter tab reports for another meter (as this + 1); no file states its value.
+    /// </summary>
+    M831C_Model_Exp_Fail
 }

@@ -569,7 +569,11 @@ public enum VerbatimTransferFileType
     /// <summary>
     /// The unsanitized database, as against SanitizedDatabase.
     /// </summary>
-    RawDbFile
+    RawDbFile,
+    /// <summary>
+    /// An SSH authorized-keys file (G4's certificate upload); no file states its value, so it follows on.
+    /// </summary>
+    SshAuthorizedKeys
 }
 
 /// <summary>

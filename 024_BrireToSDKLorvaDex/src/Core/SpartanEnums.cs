@@ -782,6 +782,9 @@ namespace BrireTo.SDK.LorvaDex.Core
 	{
 		InstallCert = 0,
 		InstallPem = 1,
+		// the install formats G4's certificate upload sends (one file, a zip set); no file states their values
+		Certificate,
+		Sensor,
 	}
 
 	/**

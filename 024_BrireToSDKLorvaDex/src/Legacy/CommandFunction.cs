@@ -39,5 +39,9 @@ public enum CommandFunction : byte
     GetSystemId = 179,
     GetGroupChannelId = 189,
     GetControlTeds = 191,
-    EdgeModemDebug = 199
+    EdgeModemDebug = 199,
+    /// <summary>
+    /// The 831C restore from its internal copy G4's meter tab sends; no file states its value, so it follows on.
+    /// </summary>
+    RestoreInternal
 }

@@ -125,5 +125,9 @@ public enum ControlCode : ushort
     /// 255.
     /// </summary>
     CmdKey = 0xAA00,
-    CmdLastKey = 0xAAFF
+    CmdLastKey = 0xAAFF,
+    /// <summary>
+    /// The HVM200 format-and-restore G4's meter tab sends; no file states its value, so it follows on.
+    /// </summary>
+    CmdFormatRestore
 }
