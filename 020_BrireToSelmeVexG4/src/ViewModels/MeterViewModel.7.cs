@@ -1148,10 +1148,28 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CalSettings.EnableCalCheckButton = preamp is "PRM831" or "PRM2103" or "426A12";
 
         /// <summary>
-        /// Reads only what can be read: the meter request that returns its calibrators and
-        /// microphones is stated in no file, so CalSettings keeps what it holds.
+        /// Reads the calibrator slots (CalString1-4 as the name, CalLevel1-4 as the level) and the microphone
+        /// (MicInfo) into the lists the edit-settings dialog shows; the dialog has no field for CalFreq1-4.
         /// </summary>
-        public Task GetCalSettingsFromMeter() => Task.CompletedTask;
+        public async Task GetCalSettingsFromMeter()
+        {
+            var calibrators = new List<Models.CalibratorModel>();
+            for (int i = 0; i < 4; i++)
+                calibrators.Add(new Models.CalibratorModel { Name = (string)await GetMeterTag(PropertyTag.CalString1 + i, "string") ?? "",
+                    Level = (float?)await GetMeterTag(PropertyTag.CalLevel1 + i, "float") ?? 0f });
+            var mic = (string)await GetMeterTag(PropertyTag.MicInfo, "string");
+            await _dispatcherHelper.CheckBeginInvokeOnUi(() =>
+            {
+                CalSettings.CalibratorList.Clear();
+                calibrators.ForEach(CalSettings.CalibratorList.Add);
+                CalSettings.MicrophonesList.Clear();
+                if (mic != null)
+                {
+                    CalSettings.MicrophonesList.Add(new Models.MicrophoneModel { Name = mic });
+                    CalSettings.SelectedMicName = mic;
+                }
+            });
+        }
 
         /// <summary>Lock settings as the lock dialog shows them; null where the meter's value is unknown.</summary>
         public record LockSettings(LockMode LockingMode, int? UnlockCode, bool? CalWhenLocked);
@@ -1160,32 +1178,61 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public record CertSettings(int Interval, int Reminder, string LastCert, string NextCert);
 
         /// <summary>
-        /// Only the lock mode is known (from the status poll): the request that reads the unlock code
-        /// and the cal-when-locked flag is stated in no file, so those stay unknown (null).
+        /// Reads the lock mode, combination and cal-when-locked flag (LockMode, LockCom, LockCal); a value the
+        /// meter does not give stays as known (the mode from the status poll) or unknown (null).
         /// </summary>
-        public Task GetLockSettingsFromMeter(Action<LockSettings> callback)
+        public async Task GetLockSettingsFromMeter(Action<LockSettings> callback)
         {
-            callback(new LockSettings(lockMode, null, null));
-            return Task.CompletedTask;
+            var mode = await GetMeterTag(PropertyTag.LockMode, "int");
+            var code = await GetMeterTag(PropertyTag.LockCom, "int");
+            var cal = await GetMeterTag(PropertyTag.LockCal, "int");
+            callback(new LockSettings(mode == null ? lockMode : (LockMode)(int)mode, (int?)code, cal == null ? null : (int)cal != 0));
         }
 
+        public Task SendLockSettingsToMeter(LockMode mode, int unlockCode, bool calWhenLocked) =>
+            SetMeterTags((PropertyTag.LockMode, (int)mode), (PropertyTag.LockCom, unlockCode), (PropertyTag.LockCal, calWhenLocked ? 1 : 0));
+
         /// <summary>
-        /// The meter requests that send lock settings, read or send the certification reminder and
-        /// send the calibration settings are stated in no file: nothing is sent, and the failure is
-        /// logged as the other meter commands log theirs.
+        /// Reads the certification interval and reminder (CertInterval, CertReminder); the last-certification
+        /// time's type is stated nowhere, so the dates are not read.
         /// </summary>
-        public Task SendLockSettingsToMeter(LockMode mode, int unlockCode, bool calWhenLocked) => ReportRequestUnknown("lock settings");
+        public async Task GetCertSettingsFromMeter(Action<CertSettings> callback)
+        {
+            var interval = await GetMeterTag(PropertyTag.CertInterval, "int");
+            var reminder = await GetMeterTag(PropertyTag.CertReminder, "int");
+            if (interval != null && reminder != null)
+                callback(new CertSettings((int)interval, (int)reminder, null, null));
+        }
 
-        public Task GetCertSettingsFromMeter(Action<CertSettings> callback) => ReportRequestUnknown("certification reminder settings");
+        public Task SendCalCertInfoToMeter(int interval, int reminder) =>
+            SetMeterTags((PropertyTag.CertInterval, interval), (PropertyTag.CertReminder, reminder));
 
-        public Task SendCalCertInfoToMeter(int interval, int reminder) => ReportRequestUnknown("certification reminder settings");
-
+        /// <summary>
+        /// The meter request that sends the calibration settings is stated in no file: nothing is sent, and
+        /// the failure is logged as the other meter commands log theirs.
+        /// </summary>
         public Task SendCalSettingsToMeter() => ReportRequestUnknown("calibration settings");
 
         private Task ReportRequestUnknown(string what)
         {
             _logGeneral?.Write(LogLevel.Error, $"Cannot exchange {what} with the meter: the request is unknown.", LogOutputType.LogFile);
             return Task.CompletedTask;
+        }
+
+        /// <summary>A setting read by tag id (as 018's SlmMeterModelBase reads them); null when the meter gives none.</summary>
+        private async Task<JToken> GetMeterTag(PropertyTag tag, string type)
+        {
+            var response = await Model.SendCommandAsync($"/sdk?func=getproperty&tagid={(uint)tag}&type={type}", "Success");
+            return response?.Success == true ? response.Json?["value"] : null;
+        }
+
+        /// <summary>Sets the tags (type int) and latches them as changed settings; stops at the first refusal.</summary>
+        private async Task<bool> SetMeterTags(params (PropertyTag Tag, int Value)[] tags)
+        {
+            foreach (var (tag, value) in tags)
+                if ((await Model.SendCommandAsync($"/sdk?func=setproperty&tagid={(uint)tag}&value={value}&type=int", "Success"))?.Success != true)
+                    return false;
+            return (await Model.SendCommandAsync("/sdk?func=LATCHSETTINGS&data=1&marksettingschanged=true", "Success"))?.Success == true;
         }
 
         /// <summary>

@@ -159,18 +159,26 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>
         /// Sets the meter clock to the given wall-clock time, or to this computer's local time when
         /// none is given; the meter counts local seconds since the epoch (as UpdateStatus reads
-        /// them). Only the Spartan models state a clock command (SetClockAsync); for the others no
-        /// file states one, so nothing is sent.
+        /// them). Spartan models use their clock command (SetClockAsync); the full SLMs and the LxT
+        /// get DateTimeEx (type 8, "seconds,microseconds"), as 025's ScheduleMonitor sets them.
         /// </summary>
         private async Task SendDateTimeToMeter(DateTime? dateTime)
         {
-            if (Model is not ISpartanMeterModel meter)
-                return;
-            var reply = dateTime is DateTime dt
-                ? await meter.SetClockAsync((int)Math.Round((dt - SlmConstants.Epoch).TotalSeconds))
-                : await meter.SyncClockAsync();
-            if (reply != null)
-                ResetDelta();
+            if (Model is ISpartanMeterModel meter)
+            {
+                var reply = dateTime is DateTime dt
+                    ? await meter.SetClockAsync((int)Math.Round((dt - SlmConstants.Epoch).TotalSeconds))
+                    : await meter.SyncClockAsync();
+                if (reply != null)
+                    ResetDelta();
+            }
+            else if (Model.MeterType.IsFullSlm() || Model.MeterType.IsLegacyLxT())
+            {
+                var ms = (long)((dateTime ?? DateTime.Now) - SlmConstants.Epoch).TotalMilliseconds;
+                var response = await Model.SendCommandAsync($"/sdk?func=setproperty&tagid={(uint)PropertyTag.DateTimeEx}&type=8&index=0&value={ms / 1000},{ms % 1000 * 1000}", "Success");
+                if (response?.Success == true)
+                    ResetDelta();
+            }
         }
 
         /// <summary>
