@@ -163,7 +163,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             if (string.IsNullOrEmpty(remoteName))
                 return false;
             var destName = string.IsNullOrEmpty(newName) ? remoteName : newName;
-            if (!await CopyPropertyFile(source, destination, remoteName, destName))
+            if (!await CopyPropertyFile(source, destination, type, remoteName, destName,
+                    await sourceBrowser.GetSessionId(), await destinationBrowser.GetSessionId()))
                 return false;
             PropertiesObjects[(int)to].FileName = destName;
             return true;
@@ -179,7 +180,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             if (string.IsNullOrEmpty(pcName) || meterVM?.Model?.Connection == null)
                 return false;
             using var pcMeterModel = await NewMeterModel.CreateLocalHostMeterModel(_logProvider, Port, null);
-            if (!await CopyPropertyFile(pcMeterModel.Connection, meterVM.Model.Connection, pcName, string.IsNullOrEmpty(meterFileName) ? pcName : meterFileName))
+            if (!await CopyPropertyFile(pcMeterModel.Connection, meterVM.Model.Connection, PropertyType.Measurement, pcName,
+                    string.IsNullOrEmpty(meterFileName) ? pcName : meterFileName, pcsid, ssid))
                 return false;
             if (!setToActive)
                 return true;
@@ -187,22 +189,35 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return response?.Success ?? false;
         }
 
-        private async Task<bool> CopyPropertyFile(ILDConnection source, ILDConnection destination, string remoteName, string destName)
+        /// <summary>
+        /// Downloads the property file (measurement or system) from source and uploads it to destination, each
+        /// side's requests under the session id its page gave (when given).
+        /// </summary>
+        private async Task<bool> CopyPropertyFile(ILDConnection source, ILDConnection destination, PropertyType type, string remoteName, string destName,
+            string? sourceSid, string? destSid)
         {
+            var fileType = type == PropertyType.Measurement ? VerbatimTransferFileType.MeasurementProperties : VerbatimTransferFileType.SystemProperties;
+            var (oldSourceSid, oldDestSid) = (source.SessionId, destination.SessionId);
             try
             {
-                var query = $"/v2/sdk?func=download&type={(int)VerbatimTransferFileType.MeasurementProperties}&filename={Uri.EscapeDataString(remoteName)}";
+                source.SessionId = string.IsNullOrEmpty(sourceSid) ? oldSourceSid : sourceSid;
+                destination.SessionId = string.IsNullOrEmpty(destSid) ? oldDestSid : destSid;
+                var query = $"/v2/sdk?func=download&type={(int)fileType}&filename={Uri.EscapeDataString(remoteName)}";
                 using var stream = await source.GetStreamAsync(query, CancellationToken.None);
                 using var buffer = new MemoryStream();
                 await stream.CopyToAsync(buffer);
                 buffer.Position = 0;
-                var result = await destination.Upload(VerbatimTransferFileType.MeasurementProperties, destName, buffer);
+                var result = await destination.Upload(fileType, destName, buffer);
                 return (string?)result?["Result"] != "Failed";
             }
             catch (Exception ex)
             {
                 _logProvider?.GetLog(LogType.GeneralLog)?.Write(LogLevel.Error, $"Property file {remoteName} not transferred: {ex.Message}");
                 return false;
+            }
+            finally
+            {
+                (source.SessionId, destination.SessionId) = (oldSourceSid, oldDestSid);
             }
         }
 

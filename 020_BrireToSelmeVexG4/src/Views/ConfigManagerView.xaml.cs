@@ -1558,14 +1558,38 @@ namespace BrireTo.SelmeVex.G4.Views
         }
 
         /// <summary>
-        /// A console line from a settings pane. Which lines mark a change, name a file or ask for
-        /// ValidateCloud is set by the setup manager pages, and no file here states it, so the line
-        /// is only logged and the pane's state is left as it is.
+        /// A console line from a settings pane. "ValidateCloud:" lines go to the selected meter's cloud-storage
+        /// set-up, "AddWifi(", "SendProperty(" and "SendTestEmail(" lines to its password encryption (their
+        /// answers run in the pane that sent them); "FileName:", "FileList:", "Changed" and "Saved" set the pane's file
+        /// name, its file list and its state. The page's wording for the last four is stated nowhere (README).
         /// </summary>
-        private Task ProcessConsoleMessage(string message, PropertyState state, PropsIndex propsIndex)
+        private async Task ProcessConsoleMessage(string message, PropertyState state, PropsIndex propsIndex)
         {
-            LogFileStd.WriteLog($"Setup manager {propsIndex} ({state.CurrentState}): {message}");
-            return Task.CompletedTask;
+            if (message.StartsWith(VALIDATE_CLOUD))
+            {
+                if (_selectedMeterVM != null)
+                    await _selectedMeterVM.DoCloudStorageConfigure(message.Substring(VALIDATE_CLOUD.Length),
+                        text => Dispatcher.BeginInvoke(() => MsgBox.Show(text)));
+            }
+            else if (message.StartsWith("AddWifi(") || message.StartsWith("SendProperty(") || message.StartsWith("SendTestEmail("))
+            {
+                var (meter, page) = (_selectedMeterVM, propsIndex is PropsIndex.PcMeasProps or PropsIndex.PcSysProps ? myPcMeasPropsWebView : mySlmMeasPropsWebView);
+                if (meter != null)
+                    await Task.Run(() => meter.InterposeEncryption(message, script => Dispatcher.BeginInvoke(() => page.ExecuteScriptAsync(script))));
+            }
+            else if (message.StartsWith("FileName:"))
+            {
+                state.FileName = message.Substring("FileName:".Length);
+                ResetState(state);
+            }
+            else if (message.StartsWith("FileList:"))
+                state.FileList = message.Substring("FileList:".Length).Split(',', StringSplitOptions.RemoveEmptyEntries);
+            else if (message == "Changed")
+                state.CurrentState = PropertyState.State.Changed;
+            else if (message == "Saved")
+                ResetState(state);
+            else
+                LogFileStd.WriteLog($"Setup manager {propsIndex} ({state.CurrentState}): {message}");
         }
 
         private void SendStatusToBrowser()

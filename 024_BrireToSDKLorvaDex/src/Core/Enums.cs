@@ -573,7 +573,11 @@ public enum VerbatimTransferFileType
     /// <summary>
     /// An SSH authorized-keys file (G4's certificate upload); no file states its value, so it follows on.
     /// </summary>
-    SshAuthorizedKeys
+    SshAuthorizedKeys,
+    /// <summary>
+    /// A system property file (.sp, G4's setup manager); no file states its value, so it follows on.
+    /// </summary>
+    SystemProperties
 }
 
 /// <summary>
