@@ -387,14 +387,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             string postdata = "";
             string response = "";
             var logger = Ioc.Default.GetService<ILogProvider>();
-            Connection ConnConfigure = new Connection();
-            ConnConfigure.Host = SlmConstants.IPv4Localhost;
-            ConnConfigure.Port = MainWindowViewModel.SetupManager.Port;
-            ConnConfigure.BaseUrl = string.Format("{0}://{1}:{2}", 
-                MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort ? "https" : "http", 
-                SlmConstants.IPv4Localhost, 
-                MainWindowViewModel.SetupManager.Port);
-            ConnConfigure.ConnectionType = ConnectionType.TCPIP;
+            // The connection is built on its parameters (host, port, scheme): its client is made when it is built.
+            Connection ConnConfigure = new Connection(new ConnectionParams
+            {
+                host = SlmConstants.IPv4Localhost,
+                port = MainWindowViewModel.SetupManager.Port,
+                useSecure = MainWindowViewModel.SetupManager.Port == SlmConstants.DefaultSecurePort,
+                connectionType = ConnectionType.TCPIP,
+            });
+            AsyncHelper.RunSync(() => ConnConfigure.Initialization);
             NewMeterModel pcMeterModel = new NewMeterModel(ConnConfigure, logger);
 
             // The message is expected as "...(first:second)". The text between '(' and the first
@@ -829,6 +830,23 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return result;
     }
 
+        /// <summary>
+        /// SetMeterMode's requests: the mode property, then its latch. Null when the meter refuses the mode,
+        /// false when the latch fails.
+        /// </summary>
+        public async Task<bool?> WriteMeterMode(InstrumentMode mode)
+        {
+            var cmd = $"/sdk?func=setProperty&tagid={(uint)PropertyTag.InstrumentMode}&value={(int)mode}&type=int";
+            var response = await Model.SendCommandAsync(cmd, "Success");
+            if (!response.Success)
+                return null;
+            // Mode changes are latched with data=2, whereas the time zone and cloud
+            // settings use data=1.
+            cmd = "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true";
+            response = await Model.SendCommandAsync(cmd, "Success");
+            return response.Success;
+        }
+
         // moved from MeterViewModel.8.cs (TAG_MODE)
         /// <summary>
         /// Sets the mode of the meter
@@ -848,21 +866,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
             else if (await ClickedReset())
             {
-                var cmd = $"/sdk?func=setProperty&tagid={(uint)PropertyTag.InstrumentMode}&value={(int)mode}&type=int";
-
-                var response = await Model.SendCommandAsync(cmd, "Success");
-                if (response.Success)
+                var written = await WriteMeterMode(mode);
+                if (written != null)
                 {
                     result = true;
-                    // Mode changes are latched with data=2, whereas the time zone and cloud
-                    // settings use data=1.
-                    cmd = "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true";
-
-                    response = await Model.SendCommandAsync(cmd, "Success");
                     // If the latch fails after the mode was written, a reset is tried so the meter
                     // is not left with a half-applied mode. The warning is only shown when that
                     // reset also fails, and the method returns false either way.
-                    if (!response.Success)
+                    if (written == false)
                     {
                         result = false;
 
