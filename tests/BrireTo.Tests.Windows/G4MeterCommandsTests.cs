@@ -239,6 +239,8 @@ public class G4MeterCommandsTests : IDisposable
         var meter = await Meter(MeterType.M831C);
         answer = q =>
         {
+            if (!q.Contains("tagid="))
+                return Ok;
             var tag = (PropertyTag)uint.Parse(q.Split("tagid=")[1].Split('&')[0]);
             return tag == PropertyTag.MicInfo ? """{"Result":"Success","Success":true,"value":"377B02"}"""
                 : tag is >= PropertyTag.CalString1 and <= PropertyTag.CalString4 ? $$"""{"Result":"Success","Success":true,"value":"CAL{{tag - PropertyTag.CalString1 + 1}}"}"""
@@ -248,5 +250,10 @@ public class G4MeterCommandsTests : IDisposable
         Assert.Equal(new[] { "CAL1 114", "CAL2 113", "CAL3 112", "CAL4 111" }, meter.CalSettings.CalibratorList.Select(c => $"{c.Name} {c.Level}"));
         Assert.Equal("377B02", meter.CalSettings.MicrophonesList.Single().Name);
         Assert.Equal("377B02", meter.CalSettings.SelectedMicName);
+
+        // The dialog's Upload: the picked microphone goes back as MicInfo, then the settings are latched.
+        lock (queries) queries.Clear();
+        await meter.SendCalSettingsToMeter();
+        Assert.Equal(new[] { $"/sdk?func=setproperty&tagid={(uint)PropertyTag.MicInfo}&type=6 <- 377B02", "/sdk?func=LATCHSETTINGS&data=1&marksettingschanged=true" }, Sent());
     }
 }

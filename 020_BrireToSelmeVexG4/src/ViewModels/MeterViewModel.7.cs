@@ -1208,15 +1208,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             SetMeterTags((PropertyTag.CertInterval, interval), (PropertyTag.CertReminder, reminder));
 
         /// <summary>
-        /// The meter request that sends the calibration settings is stated in no file: nothing is sent, and
-        /// the failure is logged as the other meter commands log theirs.
+        /// Sends the microphone picked in the edit-settings dialog as MicInfo (a string, sent as the page's
+        /// passwords are) and latches it; the dialog changes nothing else.
         /// </summary>
-        public Task SendCalSettingsToMeter() => ReportRequestUnknown("calibration settings");
-
-        private Task ReportRequestUnknown(string what)
+        public async Task SendCalSettingsToMeter()
         {
-            _logGeneral?.Write(LogLevel.Error, $"Cannot exchange {what} with the meter: the request is unknown.", LogOutputType.LogFile);
-            return Task.CompletedTask;
+            var mic = System.Text.Encoding.ASCII.GetBytes(CalSettings.SelectedMicName ?? "");
+            if ((await Model.SendCommandAsync($"/sdk?func=setproperty&tagid={(uint)PropertyTag.MicInfo}&type={(uint)DataType.String}", "Success", mic))?.Success == true)
+                await Model.SendCommandAsync("/sdk?func=LATCHSETTINGS&data=1&marksettingschanged=true", "Success");
         }
 
         /// <summary>A setting read by tag id (as 018's SlmMeterModelBase reads them); null when the meter gives none.</summary>
