@@ -52,7 +52,7 @@ public class G4MeterCommandsTests : IDisposable
         iocField.SetValue(Ioc.Default, savedIoc);
     }
 
-    // A server on host answering each query (path and query; a POST's body after " <- ") with answer().
+    // A server on host answering each query (path and query; a session id in []; a POST's body after " <- ") with answer().
     ushort Play(string host, string who)
     {
         var probe = new TcpListener(IPAddress.Parse(host), 0);
@@ -69,6 +69,8 @@ public class G4MeterCommandsTests : IDisposable
             {
                 var ctx = await server.GetContextAsync();
                 var q = Uri.UnescapeDataString(ctx.Request.Url!.PathAndQuery);
+                if (!string.IsNullOrEmpty(ctx.Request.Headers["X-SessionId"]))
+                    q += $" [{ctx.Request.Headers["X-SessionId"]}]";
                 if (ctx.Request.HasEntityBody)
                     q += " <- " + await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
                 lock (queries) queries.Add(who + q);
@@ -255,5 +257,23 @@ public class G4MeterCommandsTests : IDisposable
         lock (queries) queries.Clear();
         await meter.SendCalSettingsToMeter();
         Assert.Equal(new[] { $"/sdk?func=setproperty&tagid={(uint)PropertyTag.MicInfo}&type=6 <- 377B02", "/sdk?func=LATCHSETTINGS&data=1&marksettingschanged=true" }, Sent());
+    }
+
+    // Setup manager, meter -> PC: TransferPropertyFile's copy with the session ids its pages give. A system file is
+    // downloaded from the meter and uploaded to the PC's daemon as the system type, each side under its page's session.
+    [Fact]
+    public async Task SetupManagerCopiesASystemFileFromTheMeterToThePc()
+    {
+        var meter = await Meter(MeterType.M831C);
+        using var pc = await NewMeterModel.CreateLocalHostMeterModel(Ioc.Default.GetRequiredService<ILogProvider>(), Play("127.0.0.1", "PC"));
+        answer = q => q.StartsWith("/v2/sdk?func=download") ? "SYSPROPS"
+            : q.Contains("stage=start") ? """{"Result":"Success","Success":true,"blockSize":4096,"key":7}""" : Ok;
+        var setupManager = (ConfigManagerViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ConfigManagerViewModel));
+        var copy = typeof(ConfigManagerViewModel).GetMethod("CopyPropertyFile", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        lock (queries) queries.Clear();
+        Assert.True(await (Task<bool>)copy.Invoke(setupManager, [meter.Model.Connection, pc.Connection, PropertyType.System, "Site.sp", "Site.sp", "meter-sid", "pc-sid"])!);
+        var type = (int)VerbatimTransferFileType.SystemProperties;
+        Assert.Contains($"/v2/sdk?func=download&type={type}&filename=Site.sp [meter-sid]", Sent());
+        Assert.Contains($"PC/v2/sdk?func=upload&stage=start&filename=Site.sp&type={type}&fileSize=8 [pc-sid]", Sent());
     }
 }
