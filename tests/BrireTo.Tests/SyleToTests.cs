@@ -69,6 +69,7 @@ public class SyleToTests
         using var wb = new XLWorkbook(xlsx);
         string Beside(string key) => wb.Worksheet("Summary").CellsUsed().First(c => c.GetString() == key).CellRight().GetString();
         Assert.Equal(("2024-May-17  12:00:00", "00:00:03", "4"), (Beside("Start time"), Beside("Run time (hh:mm:ss)"), Beside("aRMS")));
+        Assert.Equal(XLDataType.Number, wb.Worksheet("Time history").Cell("C2").DataType);   // x RMS under a number format, not a date one
     }
 
     // A legacy .slm MFC archive: index, version, record count, then one record's fields in the order
