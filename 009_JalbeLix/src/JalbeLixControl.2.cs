@@ -206,6 +206,16 @@ namespace JalbeLix
                 case "exportRequested":
                     SendToClients(new JObject { [name] = args });
                     break;
+                case "changeTcpSettings":
+                    _deviceManager.UpdateTcpItem((int)args["id"], (string)args["host"], (ushort)args["port"], (bool?)args["secure"], (bool?)args["fixedSite"] ?? false);
+                    break;
+                case "pause":
+                    if ((bool)args) await Task.WhenAll(_monitors.ToList().Select(m => m.StopMonitoring()));
+                    else await StartAllMonitors();
+                    break;
+                case "refreshFileList":
+                    // The server holds no file lists; as in 028's service there is nothing to refresh.
+                    break;
             }
             return null;
         }

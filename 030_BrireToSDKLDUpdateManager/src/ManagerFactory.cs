@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LDUpdateManager.Interface;
@@ -34,28 +35,17 @@ public class ManagerFactory : IUpdateManagerFactory
         // or the factory returns null for it.
         switch (meterType)
         {
-            case MeterType.Calibrator:
-            case MeterType.EnergyCalibrator:
-            case MeterType.ReferenceStandard:
+            case MeterType t when t.GetMeterCategory() == MeterCategory.Calibrator:
                 // Calibrator-family meters are updated through the DFU firmware updater.
                 returnValue = await UpdateCalibrator.FactoryCreateAsync();
                 break;
 
-            case MeterType.Dnp3Meter:
-            case MeterType.S4Meter:
-            case MeterType.S4SMeter:
+            case MeterType t when t.GetMeterCategory() is MeterCategory.C831 or MeterCategory.LegacyLxt:
                 // These meter types go through the native upload library over USB or network.
                 returnValue = await UpdateLegacySlm.FactoryCreateAsync();
                 break;
 
-            case MeterType.Spartan:
-            case MeterType.SpartanT:
-            case MeterType.RsNew:
-            case MeterType.SpartanRms:
-            case MeterType.RsNewMini:
-            case MeterType.Cmt4ch:
-            case MeterType.Cmt4chRms:
-            case MeterType.Transducer:
+            case MeterType t when t.Is730() || t.IsX21():
                 // Spartan-family meters also use the DFU updater, with retries on failure.
                 returnValue = await UpdateSpartan.FactoryCreateAsync();
                 break;

@@ -13,10 +13,10 @@ public class LDUpdateManagerTests
     public async Task ManagerFactoryPicksTheManagerOfEachMeterFamily()
     {
         var factory = new ManagerFactory();
-        Assert.IsType<UpdateCalibrator>(await factory.GetUpdateManagerAsync(MeterType.EnergyCalibrator));
-        Assert.IsType<UpdateLegacySlm>(await factory.GetUpdateManagerAsync(MeterType.S4Meter));
-        Assert.IsType<UpdateSpartan>(await factory.GetUpdateManagerAsync(MeterType.SpartanRms));
-        Assert.Null(await factory.GetUpdateManagerAsync(MeterType.M831C));
+        Assert.IsType<UpdateCalibrator>(await factory.GetUpdateManagerAsync(MeterType.MCAL1250));
+        Assert.IsType<UpdateLegacySlm>(await factory.GetUpdateManagerAsync(MeterType.M831C));
+        Assert.IsType<UpdateSpartan>(await factory.GetUpdateManagerAsync(MeterType.M730));
+        Assert.IsType<UpdateSpartan>(await factory.GetUpdateManagerAsync(MeterType.Pro616));
     }
 
     /// <summary>A firmware image with the DFU 1.1 suffix (vendor, product, "UFD", length 16, CRC).</summary>

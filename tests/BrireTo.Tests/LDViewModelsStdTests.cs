@@ -138,10 +138,13 @@ public partial class LDViewModelsStdTests : IDisposable
     private async Task<IMeterViewModel> Found(DevicePanelViewModel panel, ILDMessageChannel<JObject> server, int id, string serial, MeterType type = MeterType.M831C)
     {
         server.Send(new JObject { ["discovered"] = Entry(id, serial, type: type) });
-        server.Send(new JObject { ["added"] = new JArray(new JObject { ["ConnKey"] = $"k{id}", ["ConnParams"] = JObject.FromObject(Params(type, serial, id)) }) });
+        server.Send(new JObject { ["added"] = new JArray(Item(type, serial, id)) });
         await Until(() => panel.ViewModelDictionary.ContainsKey(id), $"meter {id} shown");
         return panel.ViewModelDictionary[id];
     }
+
+    /// <summary>A connection as 009's SendItem sends it: the connection object itself, serialized.</summary>
+    private JObject Item(MeterType type, string serial, int id) => JObject.FromObject(new Connection(Params(type, serial, id)));
 
     /// <summary>The Modify dialog as its window drives it: a new endpoint typed in, then OK.</summary>
     private static void ModifyDialogEnters(string host, ushort port, Func<ModifyConnectionDialogViewModel, Task>? after = null) =>
@@ -192,7 +195,7 @@ public partial class LDViewModelsStdTests : IDisposable
         Assert.Contains(meter, meters);
         await Until(() => meter.IsOnline, "meter online");
 
-        server.Send(new JObject { ["removed"] = new JArray(new JObject { ["ConnKey"] = "k7" }) });
+        server.Send(new JObject { ["removed"] = new JArray(Item(MeterType.M831C, "10001", 7)) });
         await Until(() => !meter.IsOnline, "meter offline");
         Assert.IsType<OfflineConnection>(meter.Model.Connection);
         Assert.Contains(meter, meters);

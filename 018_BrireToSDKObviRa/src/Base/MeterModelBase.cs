@@ -854,9 +854,46 @@ namespace BrireTo.SDK.ObviRa.Base
 
 		#region Downloads
 
-		public virtual Task EndDownload(int downloadSessionId) => Task.CompletedTask;
+		public virtual async Task EndDownload(int downloadSessionId)
+		{
+			using var response = await CallSdkAsync("enddownload", new LDArgs { { "downloadsessionid", downloadSessionId } }).ConfigureAwait(false);
+		}
 
+		/// <summary>No stream request is stated for this family; the SLM and HVM200 models override it.</summary>
 		public virtual Task StreamDownload(int fileIndex, uint fileSize, Stream outStream, DownloadStatusUpdate updateProgressBar) => Task.CompletedTask;
+
+		/// <summary>
+		/// The file goes into outStream whole: each pass opens the meter's stream at the bytes written so far and
+		/// progress follows every block. A pass that brings nothing reports the failure; a callback answering false stops.
+		/// </summary>
+		protected static async Task StreamDownload(Func<int, Task<System.Net.Http.HttpResponseMessage>> open, uint fileSize, Stream outStream, DownloadStatusUpdate progress)
+		{
+			var buffer = new byte[102400];
+			int done = 0, read;
+			while (done < fileSize)
+			{
+				int before = done;
+				using (var response = await open(done).ConfigureAwait(false))
+				{
+					if (response?.StatusCode == HttpStatusCode.OK)
+					{
+						using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+						while (done < fileSize && (read = await stream.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, fileSize - done)).ConfigureAwait(false)) > 0)
+						{
+							await outStream.WriteAsync(buffer, 0, read).ConfigureAwait(false);
+							done += read;
+							if (progress?.Invoke(DownloadState.Downloading, done, LDError.Success) == false) return;
+						}
+					}
+				}
+				if (done == before)
+				{
+					progress?.Invoke(DownloadState.Fail, done, LDError.CommunicationsError);
+					return;
+				}
+			}
+			progress?.Invoke(DownloadState.Done, done, LDError.Success);
+		}
 
 		#endregion
 
@@ -868,7 +905,13 @@ namespace BrireTo.SDK.ObviRa.Base
 
 		public virtual JsonResponse Logout() => CallSdk("logout");
 
-		public virtual Task<bool> MissingAdminAccount() => Task.FromResult(false);
+		/// <summary>True when the meter's user list (the ListUsers view) holds no one with the Admin permission.</summary>
+		public virtual async Task<bool> MissingAdminAccount()
+		{
+			using var response = await new BrireTo.SDK.LDConnectionStd.Utilities.UsersDbAccess(Connection).ListUsers().ConfigureAwait(false);
+			return response?.Success == true && !((response.Json?["Results"]?["ListUsers"] as JArray) ?? new JArray())
+				.Any(user => (((int?)user["Perm"] ?? 0) & (int)UserPermissions.Admin) != 0);
+		}
 
 		public virtual Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version) => CheckAgencyApprovedFirmware(version, MeterType);
 		public virtual Task<(bool, AgencyType)> CheckAgencyApprovedFirmware(string version, MeterType meterType) => CheckAgencyApprovedFirmware(version, meterType, IsAgencySupportEnabled);

@@ -620,6 +620,9 @@ namespace BrireTo.SDK.ObviRa.Models
             return Task.CompletedTask;
         }
 
+        public override Task StreamDownload(int fileIndex, uint fileSize, System.IO.Stream outStream, DownloadStatusUpdate updateProgressBar)
+            => StreamDownload(offset => GetDataStream(fileIndex, offset, fileSize), fileSize, outStream, updateProgressBar);
+
         private async Task<HttpResponseMessage?> GetDataStream(int index, int offset, uint fileSize)
         {
             HttpResponseMessage? returnMsg = null;

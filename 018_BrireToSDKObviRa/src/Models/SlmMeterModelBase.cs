@@ -1084,6 +1084,10 @@ namespace BrireTo.SDK.ObviRa.Models
 			return Task.CompletedTask;
 		}
 
+		/// <summary>The file at fileIndex by index alone (no name or storage: the import's set file path).</summary>
+		public override Task StreamDownload(int fileIndex, uint fileSize, Stream outStream, DownloadStatusUpdate updateProgressBar)
+			=> StreamDownload(offset => GetDataStream(string.Empty, 2, fileIndex, offset, fileSize), fileSize, outStream, updateProgressBar);
+
 		// Get data streams for 8.1 and Classic
 		private async Task<HttpResponseMessage> GetDataStream(string filename, int path, int index, int offset, uint fileSize, bool addCrc = false)
 		{

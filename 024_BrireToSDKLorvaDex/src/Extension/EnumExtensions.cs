@@ -145,13 +145,13 @@ public static class EnumExtensions
     {
         // Default defers to the stored "Options"/"AutoDownloadDefault" setting, with ManualOnly
         // passed as the fallback value.
-        return DownloadEvent.OnConnect == trigger || (DownloadEvent.Default == trigger &&
-                         options.Get("Options", "AutoDownloadDefault", DownloadEvent.ManualOnly) == DownloadEvent.OnConnect);
+        return trigger.HasFlag(DownloadEvent.OnConnect) || (DownloadEvent.Default == trigger &&
+                         options.Get("Options", "AutoDownloadDefault", DownloadEvent.ManualOnly).HasFlag(DownloadEvent.OnConnect));
     }
 
     public static bool IsAutoDownloadOn(this DownloadEvent trigger, DownloadEvent globalDefault)
     {
-        return DownloadEvent.OnConnect == trigger || (DownloadEvent.Default == trigger && globalDefault == DownloadEvent.OnConnect);
+        return trigger.HasFlag(DownloadEvent.OnConnect) || (DownloadEvent.Default == trigger && globalDefault.HasFlag(DownloadEvent.OnConnect));
     }
 
     /// <summary>

@@ -196,7 +196,10 @@ namespace BrireTo.SDK.LDConnectionStd.Services
             {
                 return;
             }
-            var connParams = item["ConnParams"]?.ToObject<ConnectionParams>() ?? default;
+            // The server sends the connection itself (JObject.FromObject): its fields sit at the top level.
+            var connParams = item.ToObject<ConnectionParams>();
+            connParams.useSecure = (bool?)item["UseSecureComm"] ?? false;
+            connParams.connectJsonObject = item["CachedStatusJsonObject"] as JObject;
             ILDConnection connection = new Connection(connParams);
             if (_connections.TryAdd(key, connection))
             {

@@ -77,6 +77,18 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
         }
 
         /// <summary>
+        /// An entry the list already holds is not added again: the device panel adds what Discovered and
+        /// Resolved report, and on mobile its list is this one.
+        /// </summary>
+        public override void Add(KnownMeterEntry entry)
+        {
+            lock (Items)
+            {
+                if (GetEntry(entry.Id) == null) base.Add(entry);
+            }
+        }
+
+        /// <summary>
         /// A meter is reported unless its entry (or the unresolved entry standing for it) is hidden or
         /// excluded; a meter with no entry yet is reported.
         /// </summary>

@@ -220,9 +220,23 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                               mvm.Nickname = nickname ?? mvm.Nickname;
                               mvm.Id = conn.Id;
 
-                              ViewModelDictionary[mvm.Id] = mvm;
-                              CollectionTabViewModel baseTVM = GetMeterParent(mvm);
-                              await InsertIntoTabHeaderList(mvm, baseTVM.Items, insertIndex);
+                              // The offline load may have listed the meter during the awaits above:
+                              // then that view model takes the connection.
+                              IMeterViewModel known;
+                              using (await _lock.LockAsync(default(CancellationToken)))
+                              {
+                                    if (!ViewModelDictionary.TryGetValue(mvm.Id, out known))
+                                    {
+                                          ViewModelDictionary[mvm.Id] = mvm;
+                                          CollectionTabViewModel baseTVM = GetMeterParent(mvm);
+                                          await InsertIntoTabHeaderList(mvm, baseTVM.Items, insertIndex);
+                                    }
+                              }
+                              if (known != null)
+                              {
+                                    mvm.Activator.Deactivate();
+                                    await ActivateConnection(known, conn);
+                              }
                         }
                   }
                   catch (Exception e)

@@ -758,8 +758,8 @@ public partial class DevicePanelViewModel
     }
 
     /// <summary>
-    /// The meter leaves the panel, the view model list and the store, and the connection service
-    /// forgets it.
+    /// The meter leaves the panel and the view model list; the connection service forgets it (on mobile
+    /// it removes the entry from this same store, saves and tells the monitors) before the store drops it.
     /// </summary>
     public async Task ForgetMeter(int id)
     {
@@ -767,12 +767,12 @@ public partial class DevicePanelViewModel
         {
             await _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(mvm)).ConfigureAwait(false);
         }
+        await _connectionService.Forget(id).ConfigureAwait(false);
         var entry = DeviceSource.GetEntry(id);
         if (entry != null)
         {
             DeviceSource.Remove(entry);
         }
-        await _connectionService.Forget(id).ConfigureAwait(false);
     }
 
     public void RenameDevice(int id, string newName)

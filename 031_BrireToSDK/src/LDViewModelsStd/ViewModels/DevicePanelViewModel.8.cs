@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -102,7 +103,12 @@ public partial class DevicePanelViewModel
                     mvm.Parent = TabHeaderList[0];
                 }
 
-                await InsertMeterIntoModelDictionaryAndViewCollection(mvm);
+                // A found meter may have been listed during the awaits above: it is listed once.
+                using (await _lock.LockAsync(default(CancellationToken)))
+                {
+                    if (ViewModelDictionary.ContainsKey(entry.Id)) continue;
+                    await InsertMeterIntoModelDictionaryAndViewCollection(mvm);
+                }
                 _ = await SetPanelIcons(mvm, isOffline: true);
             }
             catch (Exception e)
