@@ -33,7 +33,24 @@ namespace BrireTo.SDK.LDConnectionStd.Services
         private bool _registerForExit;
         private bool _disposed;
 
-        public event EventHandler<ConnectionAggregationEventArgs> ConnectionChange;
+        private EventHandler<ConnectionAggregationEventArgs> _connectionChange;
+
+        /// <summary>
+        /// A handler added while listening gets the meters known so far as found (as 028's service replays them): the
+        /// device panel subscribes on activation, after it switched listening on.
+        /// </summary>
+        public event EventHandler<ConnectionAggregationEventArgs> ConnectionChange
+        {
+            add
+            {
+                _connectionChange += value;
+                foreach (var connection in _listening ? _connections.Values : Enumerable.Empty<ILDConnection>())
+                {
+                    value?.Invoke(this, new ConnectionAggregationEventArgs { Id = connection.Id, NewConnection = connection });
+                }
+            }
+            remove => _connectionChange -= value;
+        }
         public event EventHandler<DuplicateResolutionEventArgs> DuplicateFound;
         public event EventHandler<KnownMeterEntry> Resolved;
         public event EventHandler<KnownMeterEntry> Discovered;
@@ -228,7 +245,7 @@ namespace BrireTo.SDK.LDConnectionStd.Services
         {
             if (_listening)
             {
-                ConnectionChange?.Invoke(this, new ConnectionAggregationEventArgs { Id = id, OldConnection = oldConnection, NewConnection = newConnection });
+                _connectionChange?.Invoke(this, new ConnectionAggregationEventArgs { Id = id, OldConnection = oldConnection, NewConnection = newConnection });
             }
         }
 
