@@ -103,6 +103,9 @@ public partial class LDViewModelsStdTests
     public async Task FileManagerListsDownloadsAndDeletesMeterFiles()
     {
         var (panel, server) = await Panel();
+        // Auto download is paused from the start, so no download the panel starts races the manual one.
+        var manager = _services.GetRequiredService<IAutomatedDownloadManager>();
+        manager.Pause();
         // A Spartan lists its files with D2, serves them with v2 download and deletes them with D8.
         Answer = q => q.EndsWith("message=D2")
             ? JObject.FromObject(new { Response = """{"DataFiles":[{"name":"A1.LD7","index":0,"size":10,"startTime":1700000000},{"name":"B2.LD7","index":1,"size":4,"startTime":1700000100}]}""" }).ToString()
@@ -118,10 +121,8 @@ public partial class LDViewModelsStdTests
         Assert.Contains(Queries, q => q.Contains("func=download&name=A1.LD7&offset=0"));
 
         // Auto download: paused while the meter settles, nothing more is fetched; resumed, the rest comes down.
-        var manager = _services.GetRequiredService<IAutomatedDownloadManager>();
         panel.DeviceSource.GetEntry(3).AutoDownload = DownloadEvent.OnConnect;
         await manager.StartMonitoringFiles(vm);
-        manager.Pause();
         await Task.Delay(6000);
         Assert.DoesNotContain(Queries, q => q.Contains("name=B2.LD7"));
         manager.Resume();
