@@ -38,6 +38,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 using IWebSocketLogger = BrireTo.SelmeVex.LDWebSockets.IWebSocketLogger;
 using Microsoft.Win32;
+using RCloneStandIn;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using NodaTime.TimeZones;

@@ -1,15 +1,16 @@
+// Stand-in for the rclone tool G4's cloud storage calls, which no registry here serves: rclone's password obscuring
+// and its SFTP remote configuration do the real work; the sign-in is plain (RCloneSignIn.cs).
 using System;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using RCloneSignInStandIn;
 
-namespace BrireTo.SelmeVex.G4.Utilities
+namespace RCloneStandIn
 {
     /// <summary>
     /// The rclone pieces the meter tab's cloud storage needs: rclone's password obscuring (AES-256-CTR with
     /// rclone's published fixed key and a random IV, base64url without padding of IV + cipher text) and its
-    /// remote configurations; the Dropbox / Google Drive sign-in is stubs/RClone.SignIn.
+    /// remote configurations; the Dropbox / Google Drive sign-in is RCloneSignIn, plain.
     /// </summary>
     public static class RClone
     {

@@ -3,7 +3,7 @@
 // no configuration (null), so G4 reports the authorization as failed.
 using System.Threading.Tasks;
 
-namespace RCloneSignInStandIn
+namespace RCloneStandIn
 {
     public static class RCloneSignIn
     {
