@@ -10,6 +10,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.ObviRa.Models;
+using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,7 +44,7 @@ public class G4MeterCommandsTests : IDisposable
             .AddSingleton<IPersistenceManager>(options).AddSingleton<ILogProvider>(new LogProvider(paths, options))
             .AddSingleton<IPlatformUtilities, NullPlatformUtilities>().AddSingleton<IDispatcherHelper, ServiceDispatcherHelper>()
             .AddSingleton<IHttpClientFactory>(new HttpClientFactoryPC(options)).AddSingleton<IAsyncConditional, AsyncConditional>()
-            .AddSingleton<ICommonUtilities, CommonUtilities>().BuildServiceProvider());
+            .AddSingleton<ICommonUtilities, CommonUtilities>().AddSingleton(new CommandLineApp(env, null!, null!, null)).BuildServiceProvider());
     }
 
     public void Dispose()
@@ -141,9 +142,10 @@ public class G4MeterCommandsTests : IDisposable
         Assert.Equal(new[] { $"/sdk?func=setProperty&tagid={(uint)PropertyTag.InstrumentMode}&value=1&type=int", "/sdk?func=LATCHSETTINGS&data=2&marksettingschanged=true" }, Sent());
     }
 
-    // Console lines of the setup manager's pages: the SFTP password is obscured (rclone) and set as a string; the
-    // SMTP password is encoded by the PC's daemon (setup manager port, 127.0.0.1) and set as base64; a cloud
-    // configuration sets the storage type, latches, then sets the configuration.
+    // Console lines of the setup manager's pages: the SFTP password is obscured by the rclone program (rclone reveal
+    // gives it back) and set as a string; the SMTP password is encoded by the PC's daemon (setup manager port,
+    // 127.0.0.1) and set as base64; a cloud configuration sets the storage type, latches, then sets the
+    // configuration, its SFTP password obscured when new and passed on as it is when already obscured.
     [Fact]
     public async Task PasswordsAndCloudStorageFromConsoleLines()
     {
@@ -161,20 +163,34 @@ public class G4MeterCommandsTests : IDisposable
         }
         finally { field.SetValue(null, null); }
         var sent = Sent();
-        Assert.Contains(sent, q => q.StartsWith($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SftpPassword}&type=6 <- ") && q.Length > 60);
+        var obscured = sent.Single(q => q.StartsWith($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SftpPassword}&type=6 <- ")).Split(" <- ")[1];
+        Assert.Equal("pw1", Reveal(obscured));
         Assert.Contains("PC/sdk?func=encode&b64=true <- pw2", sent);
         Assert.Contains($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SmtpPassword}&type=12 <- {Convert.ToBase64String("c2VjcmV0"u8.ToArray())}", sent);
 
         lock (queries) queries.Clear();
         var failure = "";
-        await meter.DoCloudStorageConfigure("""{"type":0,"host":"sftp.example","user":"u","password":"x","newpassword":false}""", m => failure = m);
+        await meter.DoCloudStorageConfigure("""{"type":0,"host":"sftp.example","user":"u","password":"x","newpassword":true}""", m => failure = m);
+        var config = JObject.Parse(Sent().Last().Split(" <- ")[1]);
+        Assert.Equal("x", Reveal((string)config["pass"]!));
+
+        lock (queries) queries.Clear();
+        await meter.DoCloudStorageConfigure($$"""{"type":0,"host":"sftp.example","user":"u","password":"{{obscured}}","newpassword":false}""", m => failure = m);
         Assert.Equal("", failure);
         Assert.Equal(new[]
         {
             $"/sdk?func=setproperty&tagid={(uint)PropertyTag.CloudStorageType}&type=1&value=0",
             "/sdk?func=latchsettings&data=1&marksettingschanged=false",
-            $"/sdk?func=setproperty&tagid={(uint)PropertyTag.CloudStorageConfig}&type=13 <- " + """{"type":"sftp","host":"sftp.example","user":"u","port":"22","pass":"x"}""",
+            $"/sdk?func=setproperty&tagid={(uint)PropertyTag.CloudStorageConfig}&type=13 <- " + $$"""{"type":"sftp","host":"sftp.example","user":"u","port":"22","pass":"{{obscured}}"}""",
         }, Sent());
+    }
+
+    static string Reveal(string obscured)
+    {
+        using var rclone = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rclone", ["reveal", obscured]) { RedirectStandardOutput = true })!;
+        var plain = rclone.StandardOutput.ReadToEnd().Trim();
+        rclone.WaitForExit();
+        return plain;
     }
 
     [Fact]

@@ -38,7 +38,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using ConsoleHelper = BrireTo.SelmeVex.VelmeRa.Utilities.ConsoleHelper;
 using IWebSocketLogger = BrireTo.SelmeVex.LDWebSockets.IWebSocketLogger;
 using Microsoft.Win32;
-using RCloneStandIn;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using NodaTime.TimeZones;
