@@ -115,6 +115,7 @@ namespace BrireTo.SelmeVex.G4
 
         public MainWindow( CommandLine? cmdLine )
         {
+            StaticMainWindow = this;
             InitializeComponent();
             _cmdLine = cmdLine;
 

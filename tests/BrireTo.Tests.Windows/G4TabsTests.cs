@@ -129,6 +129,27 @@ public class G4TabsTests : IDisposable
         Assert.Equal($"{host}/Help/HelpManager.html", new HelpManagerViewModel([], null!).BrowserAddress);
     }
 
+    // The setup manager, made as MainWindowViewModel makes it, starts its LDDaemon at once with -p App.SetupManagerPort, the
+    // port its view addresses the PC pages on. The daemon is played by a script in the -hld folder that notes its arguments.
+    [Fact]
+    public void SetupManagerStartsItsDaemonOnTheSetupManagerPort()
+    {
+        var c = Ioc.Default;
+        var env = new LdEnvironment(null, ["G4.exe", "-hld", _dir]);
+        var startProcess = new StartProcess(new(() => c.GetRequiredService<IPersistenceManager>()), new(() => c.GetRequiredService<IJobManager>()), env,
+            new PathProvider(new(() => c.GetRequiredService<ILogProvider>()), new(() => c.GetRequiredService<IPersistenceManager>()), env));
+        var (daemon, args) = (startProcess.ResolveHLDPath(), Path.Combine(_dir, "args.txt"));
+        File.WriteAllText(daemon, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{args}'\n");
+        File.SetUnixFileMode(daemon, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        using var setupManager = new ConfigManagerViewModel(c.GetRequiredService<IConnectionService>(), c.GetRequiredService<ILogProvider>(), startProcess,
+            new CommandLineApp(env, startProcess, c.GetRequiredService<IJobManager>(), c.GetRequiredService<ILogProvider>()));
+        var port = (ushort)App.GetProperty("SetupManagerPort")!.GetValue(null)!;
+        Assert.True(setupManager.mHLDProcess!.WaitForExit(5000));
+        Assert.Equal(["-p", $"{port}", "-r", startProcess.ResolveHLDResourcePath(), "-c", "DIRECT;0;800"], File.ReadAllLines(args));
+        Assert.Equal($"http://127.0.0.1:{port}", setupManager.BaseUrl);
+    }
+
     // Import SLMDL: the daemon launched on the given port gets the folder; its empty file list ends the import unsuccessfully.
     [Fact]
     public async Task SlmdlImportReachesTheDaemonOnItsPort()

@@ -43,7 +43,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _selectedMeterHeader = string.Empty;
 
         public ConfigManagerViewModel(IConnectionService connectionService, ILogProvider logProvider, IStartProcess startProcess, CommandLineApp commandLineApp)
-            : base(Resources.GIDS_SETUP_MANAGER, ConnectionType.Offline, "", App.GetNextAvailablePort())
+            : base(Resources.GIDS_SETUP_MANAGER, ConnectionType.Offline, "", App.SetupManagerPort)
         {
             _connectionService = connectionService;
             _logProvider = logProvider;
@@ -59,6 +59,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 new() { Manager = PropertyState.ManagerType.PC },
                 new() { Manager = PropertyState.ManagerType.SLM },
             };
+            StartHLD();
         }
 
         /// <summary>The meter selected in the main window, which the meter panes show.</summary>

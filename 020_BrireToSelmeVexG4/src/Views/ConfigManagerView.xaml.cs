@@ -234,7 +234,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 else
                 {
                     var propsIndex = viewModel.WhichPropertyType == PropertyType.Measurement ? PropsIndex.SlmMeasProps : PropsIndex.SlmSysProps;
-                    await ProcessConsoleMessage(e.Message, viewModel.PropertiesObjects[(int)PropsIndex.SlmMeasProps], propsIndex);
+                    await ProcessConsoleMessage(e.Message, viewModel.PropertiesObjects[(int)propsIndex], propsIndex);
                 }
 
                 // While pushing to selected meters, the meter pane shows the blank page. The
@@ -1930,8 +1930,8 @@ namespace BrireTo.SelmeVex.G4.Views
 
                 if (myPcMeasPropsWebView != null && myPcMeasPropsWebView.IsBrowserInitialized)
                 {
-                    // The local HLD process is started on first use, before the PC page is
-                    // addressed.
+                    // The local HLD process starts with the setup manager; one whose start failed is
+                    // started again here, before the PC page is addressed.
                     if (viewModel.mHLDProcess == null)
                         viewModel.StartHLD();
                     string address = $@"http://{SlmConstants.IPv4Localhost}:{Port}";
