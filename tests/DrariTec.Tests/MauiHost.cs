@@ -38,10 +38,14 @@ static class MauiHost
         typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new TempFileSystem()]);
         DependencyService.Register<IFontNamedSizeService, FontNamedSizes>();
-        // The app's shared services, then the platform head's (a loopback network, no meter Wi-Fi).
-        Ioc.Default.ConfigureServices(new ServiceCollection()
+        Ioc.Default.ConfigureServices(Services(Root).BuildServiceProvider());
+    }
+
+    /// <summary>The app's shared services, then the platform head's (a loopback network, no meter Wi-Fi), keeping its
+    /// files and lists under folder.</summary>
+    public static IServiceCollection Services(string folder) => new ServiceCollection()
             .InitializeShared(Ioc.Default)
-            .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(Root, "progdata"), Path.Combine(Root, "docs")))
+            .AddSingleton<IPathProvider>(new PathProvider(Path.Combine(folder, "progdata"), Path.Combine(folder, "docs")))
             .AddSingleton<IPlatformInfo, DrariTec.Maui.Services.PlatformInfo>()
             .AddSingleton<IPlatformUtilities, AndroidPlatformUtils>()
             .AddSingleton<LocalizerMobile, LocalizerDroid>()
@@ -49,9 +53,7 @@ static class MauiHost
             .AddSingleton<INetworkStatusInfo, LoopbackNetwork>()
             .AddSingleton<ILDCheckConnectivity, NoMeterWifi>()
             .AddSingleton<MobileBLEMonitor>()
-            .AddSingleton<IDispatcherHelper, DispatcherHelperEx>()
-            .BuildServiceProvider());
-    }
+            .AddSingleton<IDispatcherHelper, DispatcherHelperEx>();
 
     /// <summary>The app package's files.</summary>
     public static readonly string Package = Directory.CreateDirectory(Path.Combine(Root, "package")).FullName;

@@ -1,16 +1,22 @@
 using System.Reflection;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LDConnectionStd.Monitors;
+using BrireTo.SDK.LDConnectionStd.Utilities;
 using BrireTo.SDK.LDViewModelsStd.Interface;
 using BrireTo.SDK.LDViewModelsStd.ViewModels;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.TelvoTec.Utilities;
+using BrireTo.SelmeVex.HybridWebView;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using DrariTec.BLE;
 using DrariTec.Connection;
+using DrariTec.Utilities;
 using DrariTec.ViewModels;
 using DrariTec.Views;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
 using Newtonsoft.Json.Linq;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
@@ -26,9 +32,10 @@ public class MobileMeterJobsTests
 {
     public MobileMeterJobsTests() => MauiHost.Start();
 
-    /// <summary>A 730 on its Bluetooth link: a query written to the UART transmit characteristic is answered on the
-    /// receive one. D2 lists its one file; D5,name,offset,size sends that part of it; anything else gets an empty line.</summary>
-    class Played730(string serial, byte[] file) : IDevice, IService
+    /// <summary>A 730 (or the Spartan model given) on its Bluetooth link: a query written to the UART transmit characteristic
+    /// is answered on the receive one. D2 lists its one file; D5,name,offset,size sends that part of it; anything else gets
+    /// an empty line.</summary>
+    class Played730(string serial, byte[] file, SpartanMeterType model = SpartanMeterType.M730) : IDevice, IService
     {
         public Guid Id { get; } = Guid.NewGuid();
         public string Name => "730";
@@ -36,9 +43,9 @@ public class MobileMeterJobsTests
         public DeviceState State => DeviceState.Connected;
         readonly Uart _tx = new(BLEConnection.TransmitUUID), _rx = new(BLEConnection.ReceiveUUID);
 
-        // The meter's advertisement: company, serial, run time, dose, projected dose, battery, run state, status, model (730).
+        // The meter's advertisement: company, serial, run time, dose, projected dose, battery, run state, status, model.
         public IReadOnlyList<AdvertisementRecord> AdvertisementRecords =>
-            [new(AdvertisementRecordType.ManufacturerSpecificData, [0x5D, 0x0A, .. Encoding.ASCII.GetBytes(serial), 0, 0, 0, 0, 0, 0, 0, 0, 0, 80, 0, 0, 0])];
+            [new(AdvertisementRecordType.ManufacturerSpecificData, [0x5D, 0x0A, .. Encoding.ASCII.GetBytes(serial), 0, 0, 0, 0, 0, 0, 0, 0, 0, 80, 0, 0, (byte)model])];
 
         public Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default)
         {
@@ -93,6 +100,80 @@ public class MobileMeterJobsTests
             if (get() is { } found)
                 return found;
         throw new TimeoutException(what);
+    }
+
+    /// <summary>One start of the app on the given folder, as the platform head and main page make it: its services,
+    /// its navigation on the app's page, its connection service started and its meter panel active.</summary>
+    static async Task<(ServiceProvider, DevicePanelViewModelMobile)> StartApp(string folder)
+    {
+        var app = MauiHost.Services(folder).BuildServiceProvider();
+        ((NavigationService)app.GetRequiredService<INavigationService>()).Initialize((NavigationPage)MauiHost.MainPage.Parent);
+        var panel = (DevicePanelViewModelMobile)app.GetRequiredService<IDevicePanelViewModelMobile>();
+        await panel.Initialization;
+        ((DrariTecConnectionService)app.GetRequiredService<IConnectionService>()).Initialize();
+        panel.Activator.Activate();
+        return (app, panel);
+    }
+
+    /// <summary>The stand-in adapter raises no advertisement: each is handed to the monitor's handler.</summary>
+    static void Advertise(IServiceProvider app, params IDevice[] meters)
+    {
+        foreach (var meter in meters)
+            typeof(MobileBLEMonitor).GetMethod("Adapter_DeviceAdvertised", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(app.GetRequiredService<MobileBLEMonitor>(), [null, new DeviceEventArgs { Device = meter }]);
+    }
+
+    /// <summary>The app closing: its monitors, which start a second after its connection service, stop.</summary>
+    static async Task Close(IServiceProvider app)
+    {
+        await Task.Delay(1500);
+        app.GetRequiredService<MobileBLEMonitor>().Dispose();
+        app.GetRequiredService<TcpMonitor>().Dispose();
+        app.GetRequiredService<UdpMonitor>().Dispose();
+    }
+
+    [Fact]
+    public async Task A730AndAn821ListedOverBluetoothShowTheirModelsAndOpenTheirPagesAfterARestart()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        IDevice[] meters = [new Played730("0073101", []), new Played730("0821202", [], SpartanMeterType.M821)];
+        var (app, panel) = await StartApp(folder);
+        Advertise(app, meters);
+        await Until(() => panel.FlatTabHeaderList.Count == 2 ? "" : null, "730 and 821 listed");
+        await Close(app);
+
+        (app, panel) = await StartApp(folder);
+        Assert.Equal(["730 0073101", "821 0821202"], panel.FlatTabHeaderList.Select(row => row.HeaderText).Order());
+        Advertise(app, meters);
+        var nav = MauiHost.MainPage.Navigation;
+        foreach (var (text, html) in new[] { ("730 0073101", "dory_730.html?meter=730"), ("821 0821202", "dory_x21.html?meter=821") })
+        {
+            var row = (IMeterViewModel)panel.FlatTabHeaderList.Single(r => r.HeaderText == text);
+            await Until(() => row.IsOnline ? "" : null, text + " online");
+            panel.SelectedDevice = row;
+            var page = await Until(() => nav.NavigationStack[^1] as DosimeterPage, text + " page");
+            Assert.Equal("Spartan/" + html, page.FindByName<LdWebView>("hybridWebView").MainFile);
+            await nav.PopAsync();
+        }
+        await Close(app);
+    }
+
+    [Fact]
+    public async Task A730ListedAsBluetoothByAnEarlierVersionShowsItsModelOnceItAdvertises()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        // The list as an earlier version left it: the meter under the plain Bluetooth type.
+        using (var earlier = MauiHost.Services(folder).BuildServiceProvider())
+            earlier.GetRequiredService<KnownMeterManager>().AddDiscovered(MeterType.Bluetooth, "0073102");
+        var (app, panel) = await StartApp(folder);
+        Assert.Equal("Bluetooth 0073102", Assert.Single(panel.FlatTabHeaderList).HeaderText);
+
+        Advertise(app, new Played730("0073102", []));
+        var row = await Until(() => panel.FlatTabHeaderList.SingleOrDefault(r => r.HeaderText == "730 0073102" && ((IMeterViewModel)r).IsOnline), "730 online");
+        Assert.IsType<M730MeterViewModel>(row);
+        Assert.Single(panel.FlatTabHeaderList);
+        Assert.Equal(MeterType.M730, Assert.Single(app.GetRequiredService<KnownMeterManager>().GetEntries()).Type);
+        await Close(app);
     }
 
     [Fact]

@@ -15,9 +15,9 @@ namespace DrariTec.BLE;
 
 /// <summary>
 /// Finds meters that advertise over Bluetooth LE, as the desktop's BLE detector does: a meter's
-/// advertisement registers it in the known meter list (as a Bluetooth meter by serial number) and,
-/// unless hidden, reports a BLEConnection for it; later advertisements refresh its panel info. A
-/// meter not heard for LostTimeout, and not open, is reported lost.
+/// advertisement registers it in the known meter list (as the model it advertises, by serial
+/// number) and, unless hidden, reports a BLEConnection for it; later advertisements refresh its
+/// panel info. A meter not heard for LostTimeout, and not open, is reported lost.
 /// </summary>
 public class MobileBLEMonitor : IMonitor
 {
@@ -141,8 +141,11 @@ public class MobileBLEMonitor : IMonitor
         var serialNumber = device.AdvertiseInfo.SerialNumber;
         if (string.IsNullOrEmpty(serialNumber))
             return;
-        var id = _deviceManager.AddDiscovered(MeterType.Bluetooth, serialNumber);
-        if (!_deviceManager.ShouldReportNonFixedSite(MeterType.Bluetooth, serialNumber))
+        var type = device.AdvertiseInfo.GetMeterType();
+        // A meter an earlier version listed as a plain Bluetooth meter takes the model it advertises.
+        var listed = _deviceManager.GetNonFixedSite(MeterType.Bluetooth, serialNumber);
+        var id = listed != null ? _deviceManager.Resolve(listed.Id, type, serialNumber) : _deviceManager.AddDiscovered(type, serialNumber);
+        if (!_deviceManager.ShouldReportNonFixedSite(type, serialNumber))
             return;
         connection = new BLEConnection(device, id);
         lock (_found)

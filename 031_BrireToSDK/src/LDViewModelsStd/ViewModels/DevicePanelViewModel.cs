@@ -409,9 +409,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         }
         protected readonly IDispatcherHelper _dispatcherHelper;
         /// <summary>
-        /// Replaces any stored entry with the resolved one under the same Id, keeping the previous
-        /// view model in _oldVms for later reuse; TryAdd keeps the first old view model if one is
-        /// already stored for that Id.
+        /// Replaces any stored entry with the resolved one under the same Id, moving the previous
+        /// view model off the panel into _oldVms, so the meter's next connection builds one for its
+        /// resolved type; TryAdd keeps the first old view model if one is already stored for that Id.
         /// </summary>
         private void _connectionService_Resolved(object sender, KnownMeterEntry e)
         {
@@ -421,9 +421,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 if (null != source)
                     DeviceSource.Remove(source);
                 DeviceSource.Add(e);
-                if (ViewModelDictionary.TryGetValue(e.Id, out IMeterViewModel oldVm))
+                if (ViewModelDictionary.TryRemove(e.Id, out IMeterViewModel oldVm))
                 {
                     _oldVms.TryAdd(e.Id, oldVm);
+                    _dispatcherHelper.CheckBeginInvokeOnUi(() => RemoveFromTabHeaderList(oldVm));
                 }
 
                 // Check if an old unresolved site needs to be purged from the list.
