@@ -48,11 +48,11 @@ namespace BrireTo.SelmeVex.DrasaVex
             }
 
             // In short mode, startIndex and endIndex are positions in RecordNums, and this maps
-            // them to time-history record indices.
+            // them to time-history record indices; a position past the last row maps to the end.
             if (shortMod)
             {
-                startIndex = RecordNums[startIndex];
-                endIndex = RecordNums[endIndex];
+                startIndex = startIndex < RecordNums.Count ? RecordNums[startIndex] : TotalCount;
+                endIndex = endIndex < RecordNums.Count ? RecordNums[endIndex] : TotalCount;
             }
 
             var weighting = rec.MeasProperties.SlmFrequencyWeighting.data;

@@ -65,25 +65,27 @@ public class DrasaVexTests
         Assert.Equal(70, metrics[1].Value, 3);
     }
 
-    // A chart selection to the end of the record ([0, 8) s of 8 samples): the end maps to the last sample.
-    [Fact]
-    public void SlmSegmentSummary_ToTheEndGivesItsLeq()
+    // A chart selection of six 1 s samples of 50..75 dB, to the end of the record ([3, 6) s: the end is
+    // past the last sample) and inside it ([2, 5) s); the end is exclusive. Leqs worked by hand.
+    [Theory]
+    [InlineData(3, 6, 71.740)]
+    [InlineData(2, 5, 66.740)]
+    public void SlmSegmentSummary_ToTheEndAndInsideGiveTheirLeq(int from, int to, double leq)
     {
         var rec = new SlmRecord { Mode = InstrumentMode.Slm };
         rec.THMngr.THFlags1 = (uint)THOptions1.ID_TH_LEQ;
         rec.THMngr.SetNumVals();
         long start = (long)(new DateTime(2024, 1, 1) - SlmConstants.Epoch).TotalSeconds;
-        for (int i = 0; i < 8; i++)
-            rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = start + i, RecordNum = i, THFloatVals = new[] { 60f + i } });
+        for (int i = 0; i < 6; i++)
+            rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = start + i, RecordNum = i, THFloatVals = new[] { 50f + 5 * i } });
         var dv = new BrireTo.SelmeVex.DrasaVex.DrasaVex(null, null, null, null, null, rec);
         dv.RecordNums.Clear();
         foreach (var th in rec.THMngr.THRecs) dv.RecordNums.Add(th.RecordNum);
         var metrics = new List<TimeHistoryMetric>();
         dv.BuildUpMetricList(rec.TimeHistOptions.BuildTHItemInfoList(rec, true, false), rec.THMngr.NumFloatVals, ref metrics);
 
-        dv.CalculateMetrics(rec, metrics, true, start * 1000, (start + 8) * 1000);
+        dv.CalculateMetrics(rec, metrics, true, (start + from) * 1000, (start + to) * 1000);
 
-        // Samples 0..6 (the end index is exclusive): Leq of 60..66 dB.
-        Assert.Equal(10 * Math.Log10(Enumerable.Range(0, 7).Average(i => Math.Pow(10, 6 + i / 10.0))), metrics[0].Value, 3);
+        Assert.Equal(leq, metrics[0].Value, 3);
     }
 }

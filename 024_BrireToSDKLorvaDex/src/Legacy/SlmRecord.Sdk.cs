@@ -64,7 +64,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public override long GetTimeHistoryTimestamp(int entryNum) => THMngr.THRecs[entryNum].TimeStamp;
 
         /// <summary>
-        /// Index of the first time-history record at or after the time (ms); the last record's when none is.
+        /// Index of the first time-history record at or after the time (ms); the count when none is, as the Spartan lookup.
         /// </summary>
         public int FindIndexOfTimeHistEntry(long timeMS)
         {
@@ -78,7 +78,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 else
                     hi = mid;
             }
-            return lo < recs.Count ? lo : recs.Count - 1;
+            return lo;
         }
 
         public bool Is831C() => Model.StartsWith("831C", System.StringComparison.OrdinalIgnoreCase);
