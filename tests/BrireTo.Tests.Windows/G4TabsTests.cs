@@ -53,15 +53,15 @@ public class G4TabsTests : IDisposable
         protected override object? Invoke(MethodInfo? m, object?[]? a) => null;
     }
 
-    // An HTTP meter or daemon on 127.0.29.1 and a free port, answering each path and query with answer().
-    static (HttpListener, ushort, List<string>) Play(Func<string, string> answer)
+    // An HTTP meter or daemon on host and a free port, answering each path and query with answer().
+    static (HttpListener, ushort, List<string>) Play(Func<string, string> answer, string host = "127.0.29.1")
     {
-        var probe = new TcpListener(IPAddress.Parse("127.0.29.1"), 0);
+        var probe = new TcpListener(IPAddress.Parse(host), 0);
         probe.Start();
         var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         var (http, queries) = (new HttpListener(), new List<string>());
-        http.Prefixes.Add($"http://127.0.29.1:{port}/");
+        http.Prefixes.Add($"http://{host}:{port}/");
         http.Start();
         _ = Task.Run(async () =>
         {
@@ -127,6 +127,35 @@ public class G4TabsTests : IDisposable
         var host = $"http://127.0.0.1:{MainWindowViewModel.SetupManager.Port}/{Lang.Language}";
         Assert.Equal($"{host}/AUDit/Cochlea.html", new AudCalViewModel().BrowserAddress);
         Assert.Equal($"{host}/Help/HelpManager.html", new HelpManagerViewModel([], null!).BrowserAddress);
+    }
+
+    // Import SLMDL, past the file-list poll: MeterViewModel.CheckIfFileListReady holds WPF's MessageBox types (they cannot
+    // load here), so the import's next steps are taken as ImportViewModel takes them: the daemon lists run.042 (3,000 bytes),
+    // and the import's NewMeterModel streams it whole by its index; once nothing listens on the port, the download reports
+    // a failure, which makes the import's result false.
+    [Fact]
+    public async Task SlmdlImportDownloadsTheListedFileWholeAndFailsWithNothingListening()
+    {
+        var data = string.Concat(Enumerable.Range(0, 3000).Select(i => (char)('a' + i % 26)));
+        var (daemon, port, queries) = Play(q => q.StartsWith("/download?") ? data : q.Contains("getDataFileList")
+            ? """{"DataFiles":[{"name":"run.041","size":10,"index":41,"startTime":0},{"name":"run.042","size":3000,"index":42,"startTime":1700000000}]}"""
+            : """{"Success":true}""", "127.0.33.20");
+        var connection = new Connection(new ConnectionParams { connectionType = ConnectionType.TCPIP, host = "127.0.33.20", port = port });
+        await connection.Initialization;
+        var meter = new NewMeterModel(connection, Ioc.Default.GetService<ILogProvider>()!);
+        using var list = await meter.SendCommandAsync("/sdk?func=getDataFileList", "DataFiles");
+        var file = list.Json!["DataFiles"]!.Single(f => (string?)f["name"] == "run.042");
+        var errors = new List<LDError>();
+        DownloadStatusUpdate progress = (_, _, error) => { errors.Add(error); return error == LDError.Success; };
+
+        using var ldbin = new MemoryStream();
+        await meter.StreamDownload((short)file["index"]!, (uint)file["size"]!, ldbin, progress);
+        Assert.Equal(System.Text.Encoding.ASCII.GetBytes(data), ldbin.ToArray());
+        lock (queries) Assert.Contains("/download?name=&path=0&index=42&size=3000&offset=0", queries);
+
+        daemon.Stop();
+        await meter.StreamDownload(42, 3000, new MemoryStream(), progress);
+        Assert.Equal(LDError.CommunicationsError, errors[^1]);
     }
 
     // Import SLMDL: the daemon launched on the given port gets the folder; its empty file list ends the import unsuccessfully.

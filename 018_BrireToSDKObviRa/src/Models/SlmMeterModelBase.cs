@@ -1084,46 +1084,6 @@ namespace BrireTo.SDK.ObviRa.Models
 			return Task.CompletedTask;
 		}
 
-		/// <summary>The file at fileIndex by index alone (no name or storage: the import's set file path).</summary>
-		public override Task StreamDownload(int fileIndex, uint fileSize, Stream outStream, DownloadStatusUpdate updateProgressBar)
-			=> StreamDownload(offset => GetDataStream(string.Empty, 2, fileIndex, offset, fileSize), fileSize, outStream, updateProgressBar);
-
-		// Get data streams for 8.1 and Classic
-		private async Task<HttpResponseMessage> GetDataStream(string filename, int path, int index, int offset, uint fileSize, bool addCrc = false)
-		{
-			HttpResponseMessage dwnloadStream = null;
-			CancellationTokenSource timer = new CancellationTokenSource();
-			timer.CancelAfter(5000);
-
-
-			// Any open download session is ended first, with a 5 s timeout. The download request
-			// is sent only if that call succeeds, otherwise null is returned.
-			string cmd = "/sdk?func=enddownload&downloadsessionid=0";
-			using (var resp = await Connection.GetJsonAsync(cmd, null, timer.Token))
-				if (resp?.Success ?? false)
-				{
-					// The path sent to the device is shifted down by 2 from the storage value.
-					cmd = $"/download?name={filename}&path={path - 2}&index={index}&size={fileSize}&offset={offset}";
-					// state=1 is added only when resuming from a non-zero offset.
-					cmd += offset == 0 ? string.Empty : "&state=1";
-					cmd += addCrc ? "&addCrc=1" : string.Empty;
-
-					var cookie = Connection.SessionCookie?.ToString();
-					if (!string.IsNullOrEmpty(cookie))
-					{
-						// The session cookie is replaced, not appended, so repeated calls do not
-						// stack Cookie headers on the shared client.
-						Connection.Client.DefaultRequestHeaders.Remove("Cookie");
-						Connection.Client.DefaultRequestHeaders.Add("Cookie", cookie);
-					}
-
-					// ResponseHeadersRead returns as soon as the headers arrive, so the body can
-					// be streamed block by block instead of buffered whole.
-					dwnloadStream = await Connection.Client.GetAsync(cmd,
-						HttpCompletionOption.ResponseHeadersRead);
-				}
-			return dwnloadStream;
-		}
 		protected override bool IsFileListUpdateRequired()
 		{
 			return _fmHelper.IsFileListUpdateRequired;
