@@ -798,39 +798,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        // moved from MeterViewModel.9.cs (uncalled). The 831C's calibration and check tables are the records 024's
-        // CalHistory2_t / CalCheckHistory_t hold, read by IMeterModel.ReadCalHistories / ReadCalCheckHistories.
-    async Task<LDError> ReadTableCalHistory(IMeterModel meter, IList<Calibration> calHistory, PreampType preampType)
-    {
-        var result = default(LDError);
-        if (meter.MeterType == MeterType.M831C)
-        {
-            (result, var history) = await meter.ReadCalHistories();
-            // Records are added only when the read reports no error, and they are appended to
-            // whatever the caller's list already holds.
-            if (result == default && history.type != null)
-            {
-                foreach (var cal in history.type.SelectMany(t => t.data).Where(d => d.calibrationDate > 0 && d.preampType == preampType))
-                    calHistory.Add(new Calibration(CalibrationType.Normal, SlmLegacy.GetPreampName(meter.MeterType, preampType, false), meter.ModelName, meter.SerialNumber, cal, 0f));
-                (result, var checks) = await meter.ReadCalCheckHistories();
-                for (int i = 0; result == default && checks.data != null && i < checks.data.Length; ++i)
-                {
-                    // 831C's that receive the RTC from the IOIF may have a pair of '1979-01-01 00:00' channel cal records
-                    // at the start of the database (the year chosen relates to the GPS epoch rollover, see https://en.wikipedia.org/wiki/GPS_time#09-APR-2019).
-                    // These records should be filtered out.
-                    if (checks.data[i].calibrationDate == 0 || SlmConstants.Epoch.AddSeconds(checks.data[i].calibrationDate).ToString("yyyy-MM-dd HH:mm").StartsWith("1979-01-01 00:00")
-                        || checks.data[i].preampType != preampType)
-                        continue;
-                    calHistory.Add(new Calibration(CalibrationType.CalCheck, SlmLegacy.GetPreampName(meter.MeterType, preampType, false), meter.ModelName, meter.SerialNumber, checks.data[i], checks.standardLevel[i]));
-                }
-            }
-        }
-        else
-            result = LDError.M831C_Model_Exp_Fail + 1;
-
-        return result;
-    }
-
         /// <summary>
         /// SetMeterMode's requests: the mode property, then its latch. Null when the meter refuses the mode,
         /// false when the latch fails.
