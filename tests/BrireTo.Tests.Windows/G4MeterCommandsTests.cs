@@ -157,14 +157,14 @@ public class G4MeterCommandsTests : IDisposable
         answer = q => q.StartsWith("/sdk?func=encode") ? "c2VjcmV0" : Ok;
         try
         {
-            meter.InterposeEncryption("SendProperty(TAG_SFTP_PASSWORD:pw1)", null!);
+            meter.InterposeEncryption("SendProperty(TAG_SFTP_PASSWORD:-pw1)", null!);
             meter.InterposeEncryption("SendProperty(TAG_SMTP_PASSWORD:pw2)", null!);
             for (int i = 0; i < 100 && Sent().Count(q => q.Contains("setproperty")) < 2; i++) await Task.Delay(50);
         }
         finally { field.SetValue(null, null); }
         var sent = Sent();
         var obscured = sent.Single(q => q.StartsWith($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SftpPassword}&type=6 <- ")).Split(" <- ")[1];
-        Assert.Equal("pw1", Reveal(obscured));
+        Assert.Equal("-pw1", Reveal(obscured));
         Assert.Contains("PC/sdk?func=encode&b64=true <- pw2", sent);
         Assert.Contains($"/sdk?func=setproperty&tagid={(uint)PropertyTag.SmtpPassword}&type=12 <- {Convert.ToBase64String("c2VjcmV0"u8.ToArray())}", sent);
 
@@ -187,7 +187,7 @@ public class G4MeterCommandsTests : IDisposable
 
     static string Reveal(string obscured)
     {
-        using var rclone = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rclone", ["reveal", obscured]) { RedirectStandardOutput = true })!;
+        using var rclone = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rclone", ["reveal", "--", obscured]) { RedirectStandardOutput = true })!;
         var plain = rclone.StandardOutput.ReadToEnd().Trim();
         rclone.WaitForExit();
         return plain;

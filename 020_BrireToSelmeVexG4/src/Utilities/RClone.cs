@@ -37,7 +37,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             return Ioc.Default.GetService<CommandLineApp>().RunProcessAsync(startInfo);
         }
 
-        public static string EncryptPassword(string password) => Run("obscure", password).GetAwaiter().GetResult().Output?.Trim();
+        public static string EncryptPassword(string password) => Run("obscure", "--", password).GetAwaiter().GetResult().Output?.Trim();
 
         public static string ConfigureSFTP(string host, string user, string password, string port) =>
             JsonSerializer.Serialize(new { type = "sftp", host, user, port, pass = password });
