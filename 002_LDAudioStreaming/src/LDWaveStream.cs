@@ -111,8 +111,8 @@ namespace LDAudioStreaming
 
         public override long BufferedSamples
         {
-            // Shift by one divides bytes by two, the size of a 16-bit sample.
-            get { return (Length - Position) >> 1; }
+            // Divides bytes by the size of one sample.
+            get { return (Length - Position) / m_sizeOfSample; }
         }
 
         private int SizeOfEntireHeader = 44;
@@ -203,7 +203,7 @@ namespace LDAudioStreaming
                 m_sizeOfSample = sizeOfSample;
                 m_expectedLengthInBytes = expectedLength;
 
-                disposal = new WaveFormat(rateInSamples, channels);
+                disposal = new WaveFormat(rateInSamples, sizeOfSample * 8, channels);
             }
 
             return disposal;
@@ -211,14 +211,36 @@ namespace LDAudioStreaming
 
         protected override float getSample(byte[] data, int pos)
         {
-            // Samples are 16-bit little-endian, returned in the range -32768 to 32767.
-            return BitConverter.ToInt16(data, pos);
+            // Samples are little-endian, returned scaled to the range -32768 to 32767.
+            switch (m_sizeOfSample)
+            {
+                case 1:
+                    return (data[pos] - 128) * 256;
+                case 3:
+                    return (((sbyte)data[pos + 2] << 16) | (data[pos + 1] << 8) | data[pos]) / 256f;
+                default:
+                    return BitConverter.ToInt16(data, pos);
+            }
         }
 
         protected override void setSample(byte[] data, int pos, float value)
         {
             // The cast truncates; Normalize has already clamped to the short range.
-            BitConverter.GetBytes((short)value).CopyTo(data, pos);
+            switch (m_sizeOfSample)
+            {
+                case 1:
+                    data[pos] = (byte)((int)value / 256 + 128);
+                    break;
+                case 3:
+                    int v = (int)(value * 256);
+                    data[pos] = (byte)v;
+                    data[pos + 1] = (byte)(v >> 8);
+                    data[pos + 2] = (byte)(v >> 16);
+                    break;
+                default:
+                    BitConverter.GetBytes((short)value).CopyTo(data, pos);
+                    break;
+            }
         }
 
         [HandleProcessCorruptedStateExceptions]

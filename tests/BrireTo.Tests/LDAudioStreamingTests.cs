@@ -15,13 +15,13 @@ public class LDAudioStreamingTests
         return bytes;
     }
 
-    private static MemoryStream Riff(byte[] pcm, int rate, short channels)
+    private static MemoryStream Riff(byte[] pcm, int rate, short channels, short bits = 16)
     {
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
         w.Write("RIFF"u8.ToArray()); w.Write(36 + pcm.Length); w.Write("WAVE"u8.ToArray());
         w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write(channels);
-        w.Write(rate); w.Write(rate * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
+        w.Write(rate); w.Write(rate * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write(bits);
         w.Write("data"u8.ToArray()); w.Write(pcm.Length); w.Write(pcm);
         ms.Position = 0;
         return ms;
@@ -56,6 +56,12 @@ public class LDAudioStreamingTests
         var buf = new byte[4];
         Assert.Equal(4, s.Read(buf, 0, 4));
         Assert.Equal(pcm.Skip(1000).Take(4), buf);
+
+        // An 8-bit file is declared and counted as 8-bit.
+        var pcm8 = Enumerable.Range(0, 1000).Select(i => (byte)(128 + 100 * Math.Sin(2 * Math.PI * 440 * i / 8000))).ToArray();
+        using var s8 = new LDWaveStream(Riff(pcm8, 8000, 1, 8), false);
+        Assert.Equal((8, 1000L), (s8.WaveFormat.BitsPerSample, s8.BufferedSamples));
+        Assert.Equal(pcm8, ReadAll(s8));
     }
 
     [Theory]
