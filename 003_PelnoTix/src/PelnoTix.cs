@@ -204,7 +204,7 @@ namespace PelnoTix
             {
                 try
                 {                    
-                    foreach (var irec in dataRecords)
+                    foreach (var irec in dataRecords ?? Enumerable.Empty<ILDRecord>())
                     {
                         var rec = irec as SlmRecord;
                         if (rec != null)
@@ -324,7 +324,7 @@ namespace PelnoTix
             {
                 _logFileProcessing.Write(LogLevel.DebugHigh, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
                 // Removes the separator at the end so the join below does not double it.
-                destPath = destPath.Trim('\\');
+                destPath = destPath.TrimEnd('\\');
                 string outFileName = destPath + "\\" + destFile;
 
                 if (recordCount > 0)

@@ -167,8 +167,8 @@ namespace LDAutomationClient
                 var operationCanceled = false;
 
                 // Factory-setup files skip translation and report success. In that case
-                // dataRecords stays null, and CreateExportFiles iterates it if Xlsx or CSV export
-                // is requested.
+                // dataRecords stays null, and CreateExportFiles iterates no records if Xlsx or CSV
+                // export is requested.
                 if (exportFileType != ExportFileType.ExportFactorySetup)
                 {
                     // if this is a multi-file with multiple meterId, this call will return with validFles = True, 
@@ -242,7 +242,7 @@ namespace LDAutomationClient
                     // Records whose marine-mammal method is ExtractEvents are processed in place before the
                     // spreadsheet is built, so both the Xlsx and the CSV output see the trimmed
                     // data.
-                    foreach (var record in dataRecords)
+                    foreach (var record in dataRecords ?? Enumerable.Empty<ILDRecord>())
                     {
                         if (record is SlmRecord slm)
                         {

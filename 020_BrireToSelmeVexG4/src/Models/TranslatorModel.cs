@@ -633,7 +633,7 @@ public class TranslatorModel : BaseFileModel
         // Set the various required flags used in AddAllCachedOBAHeatMaps() and DrasaVex.ctor
         if (export)
         {
-            foreach (var record in dataRecords)
+            foreach (var record in dataRecords ?? Enumerable.Empty<ILDRecord>())
             {
                 if (record is ILDRecordWithMetaRecord<SpartanMetaRecord> spartan)
                 {
