@@ -129,7 +129,7 @@ namespace BrireTo.SDK.PrileNix
 
                     using (SpreadsheetDocument doc = SpreadsheetDocument.Open(WorkbookFileName, true))
                     {
-                        CreateFftHistorySAX(convMax, FftLevel.Avg, doc.WorkbookPart);
+                        CreateFftHistorySAX(convAvg, FftLevel.Avg, doc.WorkbookPart);
                         CreateFftHistorySAX(convMax, FftLevel.Max, doc.WorkbookPart);
                     }
 
@@ -523,6 +523,7 @@ namespace BrireTo.SDK.PrileNix
             int fi = (int)Record.ObaWeightIndex;
             int detectorOptionIndex = -1;
             string oVUnits = plotVUnits;
+            numFormat = LDCore.GetExcelFormatString(FormatType.F2, false);
 
             // Broadband Leq is withheld when FFT integration is on and replaced by a heading that
             // says it is not supported.
@@ -1115,7 +1116,7 @@ namespace BrireTo.SDK.PrileNix
             int notesRow = ri;
 
             // Display ToneSeek for 1996-2. If ISO 20065 this setting is ignored.
-            if (Record.MeasProperties.Tonality_1996_2.data == 1)
+            if (1 == reporttonality)
             {
                 label = Resources.GIDS_toneSeekDelta;
                 num = Record.GetFftToneSeekDelta();
@@ -1139,7 +1140,7 @@ namespace BrireTo.SDK.PrileNix
             //Table values
             DataTable dt;
             var tType1996 = true;
-            if (Record.MeasProperties.Tonality_1996_2.data == 1)
+            if (1 == reporttonality)
             {
                 dt = BuildFftTonalityDataTable(unitsViewed);
                 tType1996 = true;    

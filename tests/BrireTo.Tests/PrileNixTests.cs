@@ -74,6 +74,11 @@ public class PrileNixTests
         double At(string label) => wb.Worksheet("Fft overall").RowsUsed().First(r => r.Cell(1).GetString() == label).Cell(2).GetDouble();
         Assert.Equal((65d, 65d, 30d), (At("Broadband"), At("625"), At("0")));
         Assert.Equal(100 * Math.Sqrt(Math.Pow(10, -3.5)), At("THD"), 4); // the 30 dB 2nd harmonic under 65 dB
+
+        // With FFT integration on, the overload level still shows two decimals.
+        var meas = rec.MeasProperties; meas.FftIntegration.data = 1; rec.MeasProperties = meas;
+        using var integrated = new XLWorkbook(NewManager().ExportToXlsx(rec));
+        Assert.Equal("0.00", integrated.Worksheet("Summary").RowsUsed().First(r => r.Cell(1).GetString() == "Overload").Cell(2).Style.NumberFormat.Format);
     }
 
     [Fact]
