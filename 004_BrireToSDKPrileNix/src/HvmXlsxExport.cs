@@ -1583,6 +1583,10 @@ namespace BrireTo.SDK.PrileNix
                 }
                 // The previous culture is restored only on the normal path; if the write throws,
                 // the changed culture stays in effect.
+                if (IsLocalized)
+                {
+                    LDCore.SetDefaultCulture(new CultureInfo(origLang)); //return culture to localized settings
+                }
                 CultureInfo.CurrentCulture = prevCulture;
             }
             catch (Exception)
@@ -1779,12 +1783,6 @@ namespace BrireTo.SDK.PrileNix
                     DocumentFormat.OpenXml.Spreadsheet.Sheet theSheet = workbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().First(s => s.Id.Value.Equals(originalPartId));
                     theSheet.Id.Value = newWorksheetPartId;
                     workbookPart.DeletePart(wsp);
-                }
-                // This runs after every sheet, even when no culture was changed for the I/O; lang
-                // is only set when IsLocalized is true.
-                if (IsLocalized)
-                {
-                    LDCore.SetDefaultCulture(new CultureInfo(lang)); //return culture to localized settings
                 }
             }
 
