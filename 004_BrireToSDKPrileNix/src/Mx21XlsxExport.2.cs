@@ -425,7 +425,7 @@ namespace BrireTo.SDK.PrileNix
 					SpartanConstants.LnLowerdB,
 					SpartanConstants.LnUpperdB
 				);
-				for (i = 0; i < SpartanConstants.NumLn; i++)
+				for (i = 0; i < SpartanConstants.NumLn && i < Record.LnPercentiles.Length; i++)
 				{
 					float lnValue = interval.LnValues[i];
 					(float level, bool isUnder, bool isOver) = lnStatConfig.GetLevelWithinRange(lnValue);
