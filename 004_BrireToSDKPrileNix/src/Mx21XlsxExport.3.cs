@@ -116,11 +116,10 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 						cMin = 1;
 						// batch-insert the table
 						var ix = ws.Cell(rMin, cMin).InsertData(sqlTable);
-						// The bound is exclusive of the last inserted row, because InsertData
-						// places the DataTable's header row at rMin, so the chunk's data sits one
-						// row lower and the final data row of each chunk is scanned against the
-						// row below it.
-						for (var rr = rMin; rr < ix.LastRow().RowNumber(); rr++)
+						// The bound is inclusive of the last inserted row, because InsertData
+						// places the chunk's first data row at rMin, so every data row of the
+						// chunk is scanned.
+						for (var rr = rMin; rr <= ix.LastRow().RowNumber(); rr++)
 						{
 							var invalid = InvalidColumn > 0 && ws.Cell(rr, InvalidColumn).GetValue<string>() == "✓";
 							var overload = OverloadColumn > 0 && ws.Cell(rr, OverloadColumn).GetValue<string>() == "✓";
