@@ -490,6 +490,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         catch (Exception e)
         {
             e.ToFullExceptionString();
+            throw;
         }
         finally
         {

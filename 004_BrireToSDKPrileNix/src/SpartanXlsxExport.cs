@@ -2915,6 +2915,7 @@ namespace BrireTo.SDK.PrileNix {
 			}
 			catch (Exception ex) {
 				ex.ToFullExceptionString();
+				throw;
 			}
 			finally {
 				if (localized) {
