@@ -100,14 +100,14 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                     else if (dt_type == typeof(string))
                     {
                         // A string-typed timestamp column takes its text from the first special
-                        // value; this assumes X21SpecialList is not empty here.
-                        value = historyEntry.X21SpecialList[0].ToString(newCulture);
+                        // value; an empty X21SpecialList gives an empty cell.
+                        value = historyEntry.X21SpecialList.Count > 0 ? historyEntry.X21SpecialList[0].ToString(newCulture) : string.Empty;
                         type = "str";
                     }
                     else
                     {
-                        value = metrics[0].ToString(newCulture);
-                        type = "n";
+                        value = metrics.Count > 0 ? metrics[0].ToString(newCulture) : string.Empty;
+                        type = metrics.Count > 0 ? "n" : "str";
                     }
                     
                     styleIdx = $"{colStyleList[styleIndex]}";
@@ -129,8 +129,8 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                         var metricListIndex = meta.MetricListIndex;
                         if (styleIndex < dataCount)
                         {
-                            // If a metric index is past the end of its list, neither branch runs
-                            // and the cell reuses the previous value, type and style.
+                            // If a metric index is past the end of its list, the cell is written
+                            // empty, styled like an empty special value.
                             if (meta.DataType.IsNumericHash() && metricListIndex < metrics.Count)
                             {
                                 value = metrics[metricListIndex].ToString(newCulture);
@@ -145,6 +145,12 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
                                 // An empty special value gets style 12; a column beyond the style
                                 // list falls back to 26.
                                 styleIdx = isNull ? $"12" : styleIndex < colStyleList.Count ? $"{colStyleList[styleIndex]}" : "26";
+                            }
+                            else
+                            {
+                                value = string.Empty;
+                                type = "str";
+                                styleIdx = $"12";
                             }
                             attributesList2[0] = new OpenXmlAttribute { LocalName = "t", Value = $"{type}" };
                             attributesList2[1] = new OpenXmlAttribute { LocalName = "s", Value = $"{styleIdx}" };
