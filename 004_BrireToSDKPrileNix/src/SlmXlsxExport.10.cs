@@ -234,7 +234,10 @@ namespace BrireTo.SDK.PrileNix
             eventWorksheet.Column(1).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
             eventWorksheet.Column(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
             eventWorksheet.Column(OverloadColumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-            eventWorksheet.Column(ObaOverloadColumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+            if (ObaOverloadColumn > 0)
+            {
+                eventWorksheet.Column(ObaOverloadColumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+            }
             eventWorksheet.Row(1).Style.Font.Bold = true;
             eventWorksheet.Row(1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
@@ -284,14 +287,17 @@ namespace BrireTo.SDK.PrileNix
             ws.Cell(row, _marineMammalColumn).Value = "Median";
             // These are computed in code rather than by formula. For 5 results, mid is 2 and one
             // value is taken, giving the 3rd smallest. For 4 results, mid is 1 and two values are
-            // averaged, giving the 2nd and 3rd. Average throws on an empty sequence, so at least
-            // one result is needed.
+            // averaged, giving the 2nd and 3rd. Average throws on an empty sequence, so the
+            // medians are computed only when there is at least one result.
             int mid = (Record.MarineMammalsResults.Count - 1) / 2;
             int rem = Record.MarineMammalsResults.Count % 2 == 0 ? 2 : 1;
-            Record.MarineMammalsSummary.RmsMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Rms).Skip(mid).Take(rem).Select(r => r.Rms).Average(), 1);
-            Record.MarineMammalsSummary.SelMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Sel).Skip(mid).Take(rem).Select(r => r.Sel).Average(), 1);
-            Record.MarineMammalsSummary.PeakMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Peak).Skip(mid).Take(rem).Select(r => r.Peak).Average(), 1);
-            Record.MarineMammalsSummary.P90Med = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.P90).Skip(mid).Take(rem).Select(r => r.P90).Average(), 4);
+            if (Record.MarineMammalsResults.Count > 0)
+            {
+                Record.MarineMammalsSummary.RmsMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Rms).Skip(mid).Take(rem).Select(r => r.Rms).Average(), 1);
+                Record.MarineMammalsSummary.SelMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Sel).Skip(mid).Take(rem).Select(r => r.Sel).Average(), 1);
+                Record.MarineMammalsSummary.PeakMed = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.Peak).Skip(mid).Take(rem).Select(r => r.Peak).Average(), 1);
+                Record.MarineMammalsSummary.P90Med = Math.Round(Record.MarineMammalsResults.OrderBy(v => v.P90).Skip(mid).Take(rem).Select(r => r.P90).Average(), 4);
+            }
             ws.Cell(row, _marineMammalColumn + 1).Value = Record.MarineMammalsSummary.RmsMed;
             ws.Cell(row, _marineMammalColumn + 2).Value = Record.MarineMammalsSummary.SelMed;
             ws.Cell(row, _marineMammalColumn + 3).Value = Record.MarineMammalsSummary.PeakMed;
