@@ -1642,7 +1642,7 @@ namespace BrireTo.SDK.PrileNix
                     currTabName = tabName;
                 }
                 WorkbookPart workbookPart = ssd.WorkbookPart;
-                WorksheetPart wsp = GetWorksheetPart(workbookPart, currTabName);
+                WorksheetPart wsp = GetWorksheetPart(workbookPart, LimitWorksheetNameLength(currTabName));
 
                 // A sheet that can't be found is skipped without an error, and its data rows are
                 // never written.

@@ -365,6 +365,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
     {
         var savedLocale = string.Empty;
         bool isLocalized = IsLocalized;
+        var thName = Resources.GIDS_TIME_HISTORY ?? "";
 
         try
         {
@@ -394,7 +395,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
 
                     // The name must match the one built in SetupTimeHistoryForSax, since
                     // GetWorksheetPart looks the sheet up by this name.
-                    var sheetName = (numWs <= 1) ? Resources.GIDS_TIME_HISTORY ?? "" : $"{Resources.GIDS_TIME_HISTORY} {i + 1}";
+                    var sheetName = LimitWorksheetNameLength((numWs <= 1) ? thName : $"{thName} {i + 1}");
                     var wbPart = spreadSheet.WorkbookPart;
                     WorksheetPart worksheetPart = GetWorksheetPart(wbPart, sheetName); // get worksheet part
                     WorksheetPart newWorksheetPart = wbPart.AddNewPart<WorksheetPart>();

@@ -157,6 +157,7 @@ namespace BrireTo.SDK.PrileNix
 			// If localized
 			var entryCultureInfo = string.Empty;
 			var localized = IsLocalized;
+			var evtTHName = Resources.GIDS_eventTimeHistory;
 
 			try
 			{
@@ -197,9 +198,9 @@ namespace BrireTo.SDK.PrileNix
 						long chunks = rowCount / SlmConstants.ChunkSize;
 						if (rowCount % SlmConstants.ChunkSize > 0) { chunks++; };
 
-						var sheetName = numSheets <= 1
-							? Resources.GIDS_eventTimeHistory
-							: $"{Resources.GIDS_eventTimeHistory} {section + 1}";
+						var sheetName = LimitWorksheetNameLength(numSheets <= 1
+							? evtTHName
+							: $"{evtTHName} {section + 1}");
 
 						WorkbookPart workbookPart = dstDoc.WorkbookPart;
 						WorksheetPart originalWSP = GetWorksheetPart(workbookPart, sheetName);
@@ -239,7 +240,7 @@ namespace BrireTo.SDK.PrileNix
 								} while (!(reader.ElementType == typeof(Row) && reader.IsEndElement));
 								// Closes the header row element written by the copy loop above.
 								writer.WriteEndElement(); // End header "row" element
-								var currentRow = 0;
+								var currentRow = rowsPerTab;
 								string evtNumStr = string.Empty;
 
 								// Second pass: Append time history data to new Worksheet via SAX Parsing
@@ -291,7 +292,7 @@ namespace BrireTo.SDK.PrileNix
 											// A chunk filled partway through an event; remembering
 											// the sample lets the next chunk or sheet resume that
 											// event instead of restarting it.
-											if (x1 == SlmConstants.ChunkSize && startSample2 < evt.ETHData.NumSamples)
+											if ((x1 == SlmConstants.ChunkSize || currentRow >= (rowCount + rowsPerTab)) && startSample2 < evt.ETHData.NumSamples)
 											{
 												evtSample = startSample2;
 												break;

@@ -25,6 +25,7 @@ namespace BrireTo.SDK.PrileNix
         {
             var toggleLocaleLanguage = string.Empty;
             var changeDefaultCulture = IsLocalized;
+            var thName = Resources.GIDS_TIME_HISTORY;
 
             try
             {
@@ -73,9 +74,9 @@ namespace BrireTo.SDK.PrileNix
 
                     // The name must match a sheet already in the workbook, numbered from 1 when
                     // there are several.
-                    var sheetName = sheetCount > 1
-                        ? $"{Resources.GIDS_TIME_HISTORY} {i + 1}"
-                        : Resources.GIDS_TIME_HISTORY;
+                    var sheetName = LimitWorksheetNameLength(sheetCount > 1
+                        ? $"{thName} {i + 1}"
+                        : thName);
 
                     var workbookPart = doc.WorkbookPart;
                     var originalWorksheetPart = GetWorksheetPart(workbookPart!, sheetName);
