@@ -336,8 +336,8 @@ namespace BrireTo.SDK.PrileNix
 			}
 			catch (Exception exn)
 			{
-				// Errors are swallowed here; the file may be left with only some sheets streamed.
 				_ = exn.ToFullExceptionString();
+				throw;
 			}
 			finally
 			{

@@ -205,6 +205,7 @@ namespace BrireTo.SDK.PrileNix
             catch (Exception e)
             {
                 e.ToFullExceptionString();
+                throw;
             }
             finally
             {
