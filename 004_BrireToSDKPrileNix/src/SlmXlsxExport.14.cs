@@ -8,6 +8,7 @@ using BrireTo.SDK.PrileNix.Interface;
 using BrireTo.SDK.MimeMex.Properties;
 using System;
 using System.Data;
+using System.Linq;
 
 namespace BrireTo.SDK.PrileNix
 {
@@ -36,7 +37,7 @@ namespace BrireTo.SDK.PrileNix
 
 			// The record version comes from the first event only and selects the whole layout.
 			// With no event list it is 0, which gives the pre-version-4 layout.
-			var recVer = Record.Events?[0].EventRecordVersion ?? 0;
+			var recVer = Record.Events?.Any() == true ? Record.Events[0].EventRecordVersion : 0;
 			if (recVer > 3)
 			{
 				// Set as a side effect so later formatting knows the extra sub-second column is
