@@ -41,7 +41,7 @@ namespace BrireTo.SDK.PrileNix
             }
 
             // Find the last non-zero value in the range
-            for (int i = numBins - 1; i >= minNonZero; i--)
+            for (int i = Math.Min(numBins, hist.Length) - 1; i >= minNonZero; i--)
             {
                 if (hist[i] != 0)
                 {
