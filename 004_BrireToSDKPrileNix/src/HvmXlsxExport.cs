@@ -84,15 +84,11 @@ namespace BrireTo.SDK.PrileNix
                 // Frozen panes are fixed up on the saved file, before the SAX rewrite copies these
                 // sheet settings across.
                 SetPaneForSheetsWithFrozenRows(pathToWorkbook);
-                // With no lock object, the bulk data is never written, and the time-history sheets
-                // keep only their headers. The lock serialises the SAX pass, which changes the
-                // process culture.
-                if(saxLock != null)
+                // The lock serialises the SAX pass, which changes the process culture; with no lock
+                // object, a lock local to this call is used.
+                lock (saxLock ?? new object())
                 {
-                    lock (saxLock)
-                    {
-                        WriteTimeHistoryViaSax(pathToWorkbook);
-                    }
+                    WriteTimeHistoryViaSax(pathToWorkbook);
                 }
             }
             else

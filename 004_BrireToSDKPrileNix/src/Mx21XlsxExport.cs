@@ -106,17 +106,15 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             }
 
             SetPaneForSheetsWithFrozenRows(fullName);
-            // The SAX rewrite runs only after SaveAs and the pane fix have written the file, and
-            // only when a lock is supplied; a null lock leaves the time history as written by
-            // ClosedXML even above SaxThreshold.
+            // The SAX rewrite runs only after SaveAs and the pane fix have written the file; with
+            // no lock supplied it runs under a lock local to this call.
             if (timeHistoryDataTable != null &&
-                Record.TimeHistory.Count >= SpartanConstants.SaxThreshold &&
-                saxLock != null)
+                Record.TimeHistory.Count >= SpartanConstants.SaxThreshold)
             {
                 // The lock serialises SAX writes across callers sharing the same lock object; the
                 // file is reopened at the Open XML level while the ClosedXML workbook is still in
                 // scope.
-                lock (saxLock)
+                lock (saxLock ?? new object())
                 {
                     WriteTimeHistoryViaSax(timeHistoryDataTable, fullName);
                 }

@@ -224,13 +224,13 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
 
             SetPaneForSheetsWithFrozenRows(path);
 
-            // With no lock supplied, the time-history tables are built but never written into the
-            // file, so the workbook holds only what ClosedXML saved.
-            if ((createEventWav || createTimeHistoryWav) && saxLock != null)
+            // With no lock supplied, the time-history tables are still written into the file,
+            // under a lock local to this call.
+            if (createEventWav || createTimeHistoryWav)
             {
                 // The streaming writes to the workbook file run under the caller's lock, so
                 // callers that pass the same lock object never stream two workbooks at once.
-                lock (saxLock)
+                lock (saxLock ?? new object())
                 {
                     if (createEventWav)
                     {

@@ -108,12 +108,10 @@ namespace BrireTo.SDK.PrileNix {
 						// reopens it from disk.
 						wb.SaveAs(outFile);
 
-						// Streaming happens only when a lock object is supplied, and it is
-						// serialised across callers that share that object.
-						if (saxLock != null) {
-							lock (saxLock) {
-								WriteTimeHistoryViaSax(toDt, outFile);
-							}
+						// Streaming is serialised across callers that share the lock object; with
+						// no lock supplied it runs under a lock local to this call.
+						lock (saxLock ?? new object()) {
+							WriteTimeHistoryViaSax(toDt, outFile);
 						}
 					}
 				} else
