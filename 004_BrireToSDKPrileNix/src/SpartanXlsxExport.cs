@@ -2774,6 +2774,7 @@ namespace BrireTo.SDK.PrileNix {
 		public override void WriteTimeHistoryViaSax(System.Data.DataTable dt, string filename) {
 			var tempCulture = string.Empty;
 			var localized = IsLocalized;
+			var thName = Resources.GIDS_TIME_HISTORY;
 			try {
 				var numHistoryItems = Record.NumThItems;
 				if (numHistoryItems == 0 && Record.MetricMetaMapping.Count > 0)    // may be older record
@@ -2819,10 +2820,10 @@ namespace BrireTo.SDK.PrileNix {
 							iterations += 1;
 						}
 
-						var name = numSplitSheets > 1 ? Resources.GIDS_TIME_HISTORY + " " + (lv + 1) : Resources.GIDS_TIME_HISTORY;
+						var name = numSplitSheets > 1 ? thName + " " + (lv + 1) : thName;
 
 						var workbookPart = myWorkbook.WorkbookPart;
-						var sheetPart = GetWorksheetPart(workbookPart, name);
+						var sheetPart = GetWorksheetPart(workbookPart, LimitWorksheetNameLength(name));
 						// The rewritten sheet goes into a fresh part because a part cannot be read
 						// and overwritten at the same time. The sheet entry is then pointed at the
 						// new part and the old part is deleted.
