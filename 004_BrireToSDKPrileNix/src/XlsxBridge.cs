@@ -57,7 +57,7 @@ namespace BrireTo.SDK.PrileNix
                         {
                             // Every row is read to the width of the first row, so values beyond
                             // that width in longer rows are not written.
-                            for (int c = 0; c < cells[0].Length; c++)
+                            for (int c = 0; c < cells[0].Length && c < cells[r].Length; c++)
                             {
                                 // Worksheet rows and columns are 1-based, the array is 0-based.
                                 ws.Cell(r + 1, c + 1).Value = cells[r][c];

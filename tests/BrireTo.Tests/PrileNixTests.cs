@@ -149,15 +149,15 @@ public class PrileNixTests
     {
         // Ioc.Default is set once per run; the shared setup registers the dispatcher helper too.
         BrireTo.Tests.LDConnectionStdTests.UseIoc(OptionsFileManager.GetInstance(new DataStore(Path.Combine(Path.GetTempPath(), $"pn{Guid.NewGuid():N}", "o.json")), new LdEnvironment(null, Array.Empty<string>())));
-        string[][] cells = [["Name", "Value"], ["LAeq", "55.1"], ["say \"hi\"", ""]];
+        string[][] cells = [["Name", "Value"], ["LAeq", "55.1"], ["say \"hi\"", ""], ["LCpeak"]];
         var dir = Path.Combine(Path.GetTempPath(), "prilenix-" + Guid.NewGuid().ToString("N"));
         var bridge = new XlsxBridge();
 
         var xlsx = await bridge.SaveXlsx(cells, Path.Combine(dir, "t.xlsx"), true);
         using (var wb = new XLWorkbook(xlsx))
-            Assert.Equal("55.1", wb.Worksheet(1).Cell(2, 2).GetString());
+            Assert.Equal(("55.1", "LCpeak"), (wb.Worksheet(1).Cell(2, 2).GetString(), wb.Worksheet(1).Cell(4, 1).GetString()));
 
         var csv = await bridge.SaveXlsx(cells, Path.Combine(dir, "t.csv"), true);
-        Assert.Equal(["\"Name\",\"Value\"", "\"LAeq\",\"55.1\"", "\"say \"\"hi\"\"\""], File.ReadAllLines(csv));
+        Assert.Equal(["\"Name\",\"Value\"", "\"LAeq\",\"55.1\"", "\"say \"\"hi\"\"\"", "\"LCpeak\""], File.ReadAllLines(csv));
     }
 }
