@@ -348,9 +348,9 @@ namespace LDAutomationClient
             for (int i = 0; i < c; i++)
             {
                 _logFileProcessing.Write(LogLevel.Info, Environment.NewLine + "CreateXmlOrJsonFile(): Output file Name: " + destFile);
-                // Trims backslashes from both ends of destPath, so a UNC prefix such as \\server
-                // loses its leading slashes.
-                destPath = destPath.Trim('\\');
+                // Trims trailing backslashes from destPath, so a UNC prefix such as \\server
+                // keeps its leading slashes.
+                destPath = destPath.TrimEnd('\\');
 
                 string outFileName = destPath + "\\" + destFile;
                 if (i > 0)
@@ -573,7 +573,10 @@ namespace LDAutomationClient
             // Runs once after the blocking startup so the initial auto-download state matches
             // whether G4 is running now. Because IsG4Running starts false, this call acts only if
             // G4 is already running at startup.
-            ConnectionService_UpdateAutoDownloadState(this, EventArgs.Empty);
+            if (_connectionService is not null && _devPanelViewModel is not null)
+            {
+                ConnectionService_UpdateAutoDownloadState(this, EventArgs.Empty);
+            }
         }
 
         public void ShutdownClient()
