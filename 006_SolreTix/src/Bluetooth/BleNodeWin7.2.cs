@@ -65,6 +65,10 @@ namespace SolreTix.Bluetooth
                         }
 
                     }
+                    if (Connected == false && _device != null)
+                    {
+                        _device.Disconnect();
+                    }
                 }
 
                 // Connecting is cleared on every path, whether or not the connection succeeded.
