@@ -65,6 +65,10 @@ namespace SolreTix.Bluetooth
                             DisconnectTimer();
                         }
                     }
+                    if (!Connected)
+                    {
+                        _device?.Disconnect();
+                    }
                 }
                 Connecting = false;
             }
