@@ -132,7 +132,7 @@ namespace BrireTo.SDK.TelvoTec
                                 // MeasStartTime, TimeHistoryIndex and NumberOfWraps from it.
                                 fileOk = ProcessLastSection(fs, hvmRecord);
 
-                                fileWriteSucceeded = ProcessDataSection(fs, sampleArray, currentRecord);
+                                fileWriteSucceeded = ProcessDataSection(fs, sampleArray, currentRecord) && fileOk;
 
                                 if (fileWriteSucceeded)
                                 {
@@ -176,6 +176,7 @@ namespace BrireTo.SDK.TelvoTec
                                             // time must be added only after this call.
                                             MergeOverallMetrics(hvmRecord, dRec);
                                             dRec.RunTimeSeconds += hvmRecord.RunTimeSeconds;
+                                            GenerateHandArmA8Data(dRec);
                                             if (dRec.Mode == OperatingMode.HandArm)
                                             {
                                                 dRec.WholeBodyA8 = GetA8ForWholeBody(dRec, dRec.RunTimeSeconds);
@@ -449,10 +450,9 @@ namespace BrireTo.SDK.TelvoTec
                         record.HVMSampleData.Add(timeStepRec);
                         record.TimeStamp.Add(sampleTime);
                         startTime++;
-                        // The read index wraps to 0 once the next 16-byte slot would pass the end
-                        // of the data section, following the ring buffer layout. This uses 16 even
-                        // when peaks are not stored.
-                        startTime = startTime * 16 >= MaxDataSectionSize ? 0 : startTime;
+                        // The read index wraps to 0 once the next slot would pass the end
+                        // of the data section, following the ring buffer layout.
+                        startTime = startTime * sampleIncrement >= MaxDataSectionSize ? 0 : startTime;
                     }
                     processSuccess = true;
                 }
@@ -531,7 +531,8 @@ namespace BrireTo.SDK.TelvoTec
             catch (Exception e)
             {
                 var message = "Exception occurred during processing of final section of the Hvm data file. Exc: {0}";
-                string.Format(message, e.Message);
+                LogFileStd.WriteLog(string.Format(message, e.Message));
+                processSuccess = false;
             }
             return processSuccess;
         }
@@ -709,7 +710,7 @@ namespace BrireTo.SDK.TelvoTec
             // mPeak
             destRec.OvAmpX = destRec.OvAmpX < srcRec.OvAmpX ? srcRec.OvAmpX : destRec.OvAmpX;
             // Aeq
-            destRec.OvAeqX = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqX, destRec.OvAeqX);
+            destRec.OvAeqX = CombineEqForUnits(srcRec, destRec, srcRec.OvAeqX, destRec.OvAeqX);
 
             // ******************** Axis Y *****************
             // Min
@@ -719,7 +720,7 @@ namespace BrireTo.SDK.TelvoTec
             // mPeak
             destRec.OvAmpY = destRec.OvAmpY < srcRec.OvAmpY ? srcRec.OvAmpY : destRec.OvAmpY;
             // Aeq
-            destRec.OvAeqY = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqY, destRec.OvAeqY);
+            destRec.OvAeqY = CombineEqForUnits(srcRec, destRec, srcRec.OvAeqY, destRec.OvAeqY);
 
             // ******************** Axis Z *****************
             // Min
@@ -729,7 +730,7 @@ namespace BrireTo.SDK.TelvoTec
             // mPeak
             destRec.OvAmpZ = destRec.OvAmpZ < srcRec.OvAmpZ ? srcRec.OvAmpZ : destRec.OvAmpZ;
             // Aeq
-            destRec.OvAeqZ = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqZ, destRec.OvAeqZ);
+            destRec.OvAeqZ = CombineEqForUnits(srcRec, destRec, srcRec.OvAeqZ, destRec.OvAeqZ);
 
             // ******************** Sum Axes *****************
             // Min
@@ -739,13 +740,13 @@ namespace BrireTo.SDK.TelvoTec
             // mPeak
             destRec.OvAmpSum = destRec.OvAmpSum < srcRec.OvAmpSum ? srcRec.OvAmpSum : destRec.OvAmpSum;
             // Aeq
-            destRec.OvAeqSum = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqSum, destRec.OvAeqSum);
+            destRec.OvAeqSum = CombineEqForUnits(srcRec, destRec, srcRec.OvAeqSum, destRec.OvAeqSum);
 
             // ********************  VDV  *****************
-            destRec.OvVdvX = CombineVDV(srcRec.OvVdvX, destRec.OvVdvX);
-            destRec.OvVdvY = CombineVDV(srcRec.OvVdvY, destRec.OvVdvY);
-            destRec.OvVdvZ = CombineVDV(srcRec.OvVdvZ, destRec.OvVdvZ);
-            destRec.OvVdvSum = CombineVDV(srcRec.OvVdvSum, destRec.OvVdvSum);
+            destRec.OvVdvX = CombineVdvForUnits(destRec, srcRec.OvVdvX, destRec.OvVdvX);
+            destRec.OvVdvY = CombineVdvForUnits(destRec, srcRec.OvVdvY, destRec.OvVdvY);
+            destRec.OvVdvZ = CombineVdvForUnits(destRec, srcRec.OvVdvZ, destRec.OvVdvZ);
+            destRec.OvVdvSum = CombineVdvForUnits(destRec, srcRec.OvVdvSum, destRec.OvVdvSum);
 
             // ********************  AeqK  *****************
             destRec.AeqkX = destRec.Sum_X * destRec.OvAeqX;
@@ -765,6 +766,28 @@ namespace BrireTo.SDK.TelvoTec
                 destRec.RunInterrupted = true;
                 destRec.MissingSummary = true;
             }
+        }
+
+        private float CombineEqForUnits(HvmRecord srcRec, HvmRecord destRec, float srcAeq, float destAeq)
+        {
+            if (destRec.SelectedUnits != HvmUnits.dB)
+            {
+                return CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcAeq, destAeq);
+            }
+            // Levels in dB are combined through their energies, so the reference cancels.
+            double srcEnergy = srcRec.RunTimeSeconds * Math.Pow(10.0, srcAeq / 10.0);
+            double destEnergy = destRec.RunTimeSeconds * Math.Pow(10.0, destAeq / 10.0);
+            return (float)(10.0 * Math.Log10((srcEnergy + destEnergy) / (srcRec.RunTimeSeconds + destRec.RunTimeSeconds)));
+        }
+
+        private float CombineVdvForUnits(HvmRecord destRec, float srcVdv, float destVdv)
+        {
+            if (destRec.SelectedUnits != HvmUnits.dB)
+            {
+                return CombineVDV(srcVdv, destVdv);
+            }
+            // Levels in dB are combined through their fourth powers, so the reference cancels.
+            return (float)(5.0 * Math.Log10(Math.Pow(10.0, srcVdv / 5.0) + Math.Pow(10.0, destVdv / 5.0)));
         }
 
         private bool GenerateHandArmA8Data(HvmRecord record)

@@ -86,6 +86,16 @@ public class TelvoTecTests
         var rec = Assert.IsType<HvmRecord>(Assert.Single(info.RecordList).Record);
         Assert.Equal((new DateTime(2024, 5, 17, 12, 0, 0), 2u, 2f), (rec.MeasStartTime, rec.RunTimeSeconds, rec.OvAeqX));
         Assert.Equal([2f, 4f], rec.HVMSampleData.Select(d => d.RmsX));
+
+        // A wrapped 5-minute run without peaks fills all 240 slots of 8 bytes; the oldest sample is at slot 200, and
+        // slots 200-239 are read before slot 0.
+        BitConverter.GetBytes((short)1024).CopyTo(record, 56 + 200 * 8); // 4 m/s²
+        BitConverter.GetBytes((short)1536).CopyTo(record, 56 + 201 * 8); // 8 m/s²
+        new Summary_t { Year = 0x24, Month = 0x05, Day = 0x17, Hour = 0x12, AeqXaxis = 512, RunMinutes = 5, TimeHistoryIndex = 200, NumberofWraps = 1 }.StructToByteArray().CopyTo(record, 56 + 1920);
+        File.WriteAllBytes(file, record);
+        rec = (HvmRecord)Assert.Single(new Hvm100Translator().TranslateFileComplete(file).Item2.RecordList).Record;
+        Assert.Equal(240, rec.HVMSampleData.Count);
+        Assert.Equal([4f, 8f, 2f, 4f], new[] { 0, 1, 40, 41 }.Select(i => rec.HVMSampleData[i].RmsX));
     }
 
     // A NOTE section as the meter writes it: file info header, then one block per note (header, text, footer with the CRC).
