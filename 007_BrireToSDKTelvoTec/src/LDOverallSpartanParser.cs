@@ -607,6 +607,7 @@ namespace BrireTo.SDK.TelvoTec
 
             // increment for what we are about to read
             increment += Marshal.SizeOf(file.obaData) + Marshal.SizeOf(file.obaDataFooter) + Marshal.SizeOf(file.preCalDataHeader);
+            bool preCalValid = false;
 
             // The pre-cal block follows the band block and needs tags different from every earlier
             // block.
@@ -623,6 +624,7 @@ namespace BrireTo.SDK.TelvoTec
                 pre_cal.date = file.preCalData.date;
                 pre_cal.sensitivity = file.preCalData.sensitivity;
                 dataRec.PreCal = pre_cal;
+                preCalValid = true;
                 count += 1;
             }
 
@@ -645,10 +647,11 @@ namespace BrireTo.SDK.TelvoTec
                 post_cal.date = file.postCalData.date;
                 post_cal.sensitivity = file.postCalData.sensitivity;
 
-                // Deviation is post-cal sensitivity minus whatever PreCal holds at this point, so
-                // the pre-cal block must be handled first. With a pre value of 50.0 and a post
+                // Deviation is post-cal sensitivity minus the pre-cal sensitivity, and is only set
+                // when the pre-cal block in this section validated. With a pre value of 50.0 and a post
                 // value of 50.2, the deviation is 0.2.
-                post_cal.deviation = post_cal.sensitivity - dataRec.PreCal.sensitivity;
+                if (preCalValid)
+                    post_cal.deviation = post_cal.sensitivity - dataRec.PreCal.sensitivity;
                 dataRec.PostCal = post_cal;
 
                 count += 1;

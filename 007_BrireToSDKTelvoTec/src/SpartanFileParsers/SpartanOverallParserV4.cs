@@ -228,11 +228,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     BrireTo.SDK.LorvaDex.Core.PrePostCalSpartan_v2_t postCal = new BrireTo.SDK.LorvaDex.Core.PrePostCalSpartan_v2_t();
                     postCal.date = overallData.postCalData.date;
                     postCal.sensitivity = overallData.postCalData.sensitivity;
-                    // Deviation is post-cal sensitivity minus the PreCal sensitivity already on
-                    // the record. If the pre-cal sub-block failed, that PreCal value is whatever
-                    // the record held before this parse. For example, 10.2 post and 10.0 pre give
-                    // a deviation of 0.2.
-                    postCal.deviation = postCal.sensitivity - sr.PreCal.sensitivity;
+                    // Deviation is post-cal sensitivity minus the pre-cal sensitivity, and is only
+                    // set when the pre-cal sub-block of this section passed. For example, 10.2 post
+                    // and 10.0 pre give a deviation of 0.2.
+                    if (!parseError.HasFlag(ParseError.PreCal))
+                    {
+                        postCal.deviation = postCal.sensitivity - sr.PreCal.sensitivity;
+                    }
 
                     sr.PostCal = postCal;
                     goodBlocks++;
