@@ -695,7 +695,7 @@ namespace BrireTo.SDK.TelvoTec
             var level = rec.Integration == IntegrationMethod.Linear
                 ? selectedWeightingDetector.linear.level
                 : mainLevel.level;
-            rec.Leq = level.ToDecibels();
+            rec.Leq = unitsConversionFunc(level);
             rec.Min = unitsConversionFunc(mainLevel.min);
             rec.Max = unitsConversionFunc(mainLevel.max);
             rec.MaxTime = mainLevel.tmax;
@@ -1998,7 +1998,7 @@ namespace BrireTo.SDK.TelvoTec
                     ? SlmConstants.NumLnStatBins + 1
                     : SlmConstants.NumStatBins;
                 var maxCount = Math.Min(bins*4, stride);
-                var bytesRead = maxCount*rec.NumOBA;
+                var bytesRead = stride*rec.NumOBA;
                 byte[] buf = new byte[maxCount];
 
                 bins--;
@@ -2012,6 +2012,11 @@ namespace BrireTo.SDK.TelvoTec
                     lnt[j].lnTable = TaldeFen.ByteArrayToStruct<LnTable_t>(buf);
                     lnt[j].version = bi.ver;
                     lnt[j].numBins = bins;
+
+                    if (stride > maxCount)
+                    {
+                        fs.Seek(stride - maxCount, SeekOrigin.Current);
+                    }
                 }
 
                 rec.ObaSpectraLn = lnt;
@@ -2549,6 +2554,11 @@ namespace BrireTo.SDK.TelvoTec
             byte[] buf = new byte[maxCount];
             fs.Read(buf, 0, maxCount);
 
+            if (bi.dataLen > maxCount)
+            {
+                fs.Seek(bi.dataLen - maxCount, SeekOrigin.Current);
+            }
+
             r = TaldeFen.ByteArrayToStruct<FftTriggerInfo_t>(buf);
 
             rec.FftOverall.TriggerInfo = r;
@@ -2868,7 +2878,7 @@ namespace BrireTo.SDK.TelvoTec
                             rec.User = rec.MetaRec.GeneralBlock.GeneralInfo.User;
                             rec.Location = rec.MetaRec.GeneralBlock.GeneralInfo.Location;
                             rec.JobDescription = rec.MetaRec.GeneralBlock.GeneralInfo.JobDescription;
-                            rec.GenInfoNote = (rec.GenInfoNote ?? "").Trim();
+                            rec.GenInfoNote = (rec.MetaRec.GeneralBlock.GeneralInfo.Note + rec.GenInfoNote).Trim();
                             break;
                         }
                     case BlockTag.EditBands:
