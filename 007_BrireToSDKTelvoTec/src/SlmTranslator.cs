@@ -154,7 +154,12 @@ namespace BrireTo.SDK.TelvoTec
             }
             while (--retryCount >= 0);
 
-            if (fileOpened && fileValid)
+            if (fileOpened && fileValid && fileList.Count == 0)
+            {
+                retVal.Response = ServiceResponse.TranslationCriticalFail;
+                retVal.Message = "Error: Unable to extract the records of [" + fileName + "].";
+            }
+            else if (fileOpened && fileValid)
             {
                 foreach (string aFile in fileList)
                 {
@@ -271,6 +276,7 @@ namespace BrireTo.SDK.TelvoTec
             catch (Exception extractException)
             {
                 Debug.WriteLine(extractException.ToFullExceptionString());
+                throw;
             }
             return fileList;
         }
@@ -281,8 +287,8 @@ namespace BrireTo.SDK.TelvoTec
             var serviceReply = new ServiceReply();
             var parseResult = ParseResult.NoResult;
             bool fileTruncated = false;
-            // DataRecords is rebuilt for this file alone. The instance-level Got* flags, however,
-            // are not reset between records or files.
+            // DataRecords is rebuilt for this file alone. The instance-level Got* flags are reset
+            // for each record in ParseRecord.
             DataRecords = new DataFileInfo();
             try
             {
@@ -628,6 +634,7 @@ namespace BrireTo.SDK.TelvoTec
             bool badTimeHistory = false;
             var headerFailureLogMap = new Dictionary<BlockTag, Tuple<int, string>>();
             PropsOnly = propsOnly;
+            GotMeasProps = GotUserProps = GotSysProps = GotOverallProps = GotSessionLog = GotEventTriggerProps = false;
             fs.Position = dataRec.StartPos;
             if (!ReadDataFileHeader(fs, dataRec.StartPos, ref dfh))
             {
@@ -638,8 +645,7 @@ namespace BrireTo.SDK.TelvoTec
             if (rec != null)
             {
                 // The firmware version string is split on every non-digit. The first number is
-                // joined to the rest with a single dot, so "2.10.3" becomes 2.103 and the whole
-                // version compares as one float.
+                // joined to the rest with a single dot, so "2.10.3" becomes 2.103.
                 string[] version = Regex.Split(dfh.version, @"[^\d]");
                 var versionStr = new StringBuilder();
                 var init = true;
@@ -653,9 +659,11 @@ namespace BrireTo.SDK.TelvoTec
                     }
                 }
                 float.TryParse(versionStr.ToString(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out float verNum);
-                // Records without the 831C ID tag and with a parsed version between 0 and 2.2 are
-                // rejected. A version that fails to parse gives 0 and is not rejected.
-                if (dfh.IDtag != 0x38333143 && verNum > 0 && verNum < 2.2) // look for 831C's IDtag
+                int.TryParse(version.Length > 1 ? version[1] : string.Empty, out int minorNum);
+                // Records without the 831C ID tag and with a parsed version above 0 but below 2.2,
+                // comparing the minor number as a whole number, are rejected. A version that fails
+                // to parse gives 0 and is not rejected.
+                if (dfh.IDtag != 0x38333143 && verNum > 0 && (verNum < 2 || ((int)verNum == 2 && minorNum < 2))) // look for 831C's IDtag
                 {
                     throw new LDObsoleteFirmwareException("Firmware is obsolete. Unable to translate.");
                 }

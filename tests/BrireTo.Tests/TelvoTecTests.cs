@@ -255,5 +255,12 @@ public class TelvoTecTests
         rec = (SlmRecord)Assert.Single(info.RecordList).Record;
         Assert.Equal((Rt60Bandwidth.ThirdOctave, 0), (rec.Rt60Bandwidth, rec.Events.Count));
         Assert.Equal(SlmConstants.InvalidVal, rec.P1.Rx.T2.GetData(Rt60RecType.T20, 0, Rt60Method.Interrupted));
+
+        // Firmware 2.10.1 is newer than 2.2: the record is read, not refused as obsolete.
+        var bytes = File.ReadAllBytes(file);
+        "2.10.1"u8.ToArray().CopyTo(bytes, bytes.AsSpan().IndexOf("2.4.1"u8));
+        File.WriteAllBytes(file, bytes);
+        (reply, info) = new SlmTranslator().TranslateFileExtractProperties(file);
+        Assert.Equal((ServiceResponse.Success, "2.10.1"), (reply.Response, ((SlmRecord)Assert.Single(info.RecordList).Record).FwVersion));
     }
 }
