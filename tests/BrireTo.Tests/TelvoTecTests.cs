@@ -4,11 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TelvoTec;
+using BrireTo.SDK.TelvoTec.SpartanFileParsers;
 using BrireTo.SDK.TelvoTec.Utilities;
 using Xunit;
 
@@ -183,6 +185,14 @@ public class TelvoTecTests
         Assert.Equal(ServiceResponse.SuccessWithParseError, reply.Response);
         Assert.Equal(ParseError.Note, reply.ParseErrors);
         Assert.Empty(rec.Notes);
+
+        // A measurement history section cut short after 20 bytes of its first ping, while its manifest entry still
+        // counts three pings, ends as a parse error.
+        var tag = 730000000 + (int)BlockTagSpartan.MeasHistData;
+        byte[] head = [.. new FileInfoHeaderSpartan_t { name = "Meas", tag = tag, ver = 2 }.StructToByteArray(), .. new BlockHeaderSpartan_t { starttag = tag, ver = 1, length = 100 }.StructToByteArray()];
+        var parse = Task.Run(() => new SpartanMeasHistParser().Parse(new MemoryStream([.. head, .. new byte[20]]), SpartanFileBlockVersion.MeasHist2, new ManifestEntrySpartan_t { length = head.Length + 300 }, new SpartanRecord()));
+        Assert.True(parse.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal((ParseResult.ParseError, ParseError.MeasAnyData), parse.Result);
     }
 
     private static SpartanRecord Run(uint start, uint stop, FreqWeighting_t weighting) => new()

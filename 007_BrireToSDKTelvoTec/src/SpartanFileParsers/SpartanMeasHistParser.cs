@@ -98,7 +98,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 					while (source.Position + blockSize <= addr && readPingCount < pingCount)
 					{
-						source.Read(measBytes, 0, BlockHeaderSize);
+						if (source.Read(measBytes, 0, BlockHeaderSize) < BlockHeaderSize)
+						{
+							error |= ParseError.MeasAnyData;
+							break;
+						}
 						blockHeader = measBytes.ByteArrayToStruct<BlockHeaderSpartan_t>();
 
 						(bool result, string issue) measHeaderVerification = VerifyBlockHeader(
