@@ -141,7 +141,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // otherwise the result becomes a warning even though every block was counted.
                     parseResult = (ParseResult)(parseErrors == ParseError.None ? ParseResult.Success : ParseResult.ParseError);
                 }
-                else if (parseSuccesses > 3)
+                else if (parseSuccesses > 0)
                 {
                     parseResult = ParseResult.ParseError;
                 }
