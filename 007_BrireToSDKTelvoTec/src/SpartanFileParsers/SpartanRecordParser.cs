@@ -721,7 +721,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     if (indexTag == 0 && indexTagEnd > -1)
                     {
                         DateTime dStamp;
-                        if (DateTime.TryParse(item.Substring(1, indexTagEnd - 1), out dStamp))
+                        if (DateTime.TryParse(item.Substring(1, indexTagEnd - 1), out dStamp) && indexTagEnd + 2 <= item.Length)
                         {
                             newFormattedString = item.Insert(indexTagEnd + 2, "^");
                             retList.Add(newFormattedString.Trim());
@@ -762,7 +762,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 else
                 {
                     splitMkr[0] = "";
-                    splitMkr[1] = splitNote[0];
+                    splitMkr[1] = splitNote.Length > 0 ? splitNote[0] : "";
                 }
                 if (splitMkr[1].StartsWith(SlmConstants.X21_MARKER_CHAR))
                 {
@@ -803,12 +803,17 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     }
                 }
                 dateTimeStr = dateTimeStr.Trim();
-                retVal =
-                    (ulong)
-                    new DateTimeOffset(DateTime.ParseExact(dateTimeStr, dtMask,
-                                                           System.Globalization.CultureInfo.InvariantCulture)
-                        .ToLocalTime())
-                        .ToUnixTimeMilliseconds();
+                DateTime parsed;
+                if (DateTime.TryParseExact(dateTimeStr, dtMask,
+                                           System.Globalization.CultureInfo.InvariantCulture,
+                                           System.Globalization.DateTimeStyles.None, out parsed))
+                {
+                    retVal =
+                        (ulong)
+                        new DateTimeOffset(parsed
+                            .ToLocalTime())
+                            .ToUnixTimeMilliseconds();
+                }
             }
             return retVal;
         }
