@@ -70,6 +70,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
 						if (good)
 						{
+							if (blockHeader.length < 0 || blockHeader.length > source.Length - source.Position)
+							{
+								ok = ParseResult.ParseError;
+								spartanRecordX21.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION, BlockTagSpartan.TimeHist.GetLocalizedDisplayString()));
+								error = ParseError.TimeHistory;
+								break;
+							}
 							byte[] buffer = new byte[blockHeader.length];
 							source.Read(buffer, 0, blockHeader.length);
 							BlockFooterSpartan_t blockFooter = source.ReadStruct<BlockFooterSpartan_t>();
