@@ -139,7 +139,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                             // A zero period is treated as 1 so the modulo and multiply below stay
                             // valid.
-                            uint period2 = (uint)(timeHistoryOverhead.period == 0 ? 1 : timeHistoryOverhead.period); 
+                            uint period2 = (uint)(timeHistoryOverhead.period == 0 ? 1 : Math.Abs((int)timeHistoryOverhead.period)); 
                             sourceRecord.ThPeriod = period2;
 
                             IList<X21MetricMeta>? metricMapping;
