@@ -298,10 +298,11 @@ namespace BrireTo.SDK.TelvoTec
 							rec.AgencyInfo?.Validate();
 
 							// The .meta side file is removed only after a full-block parse that
-							// succeeded or had recoverable errors. Its contents are then written
-							// into the data file itself, but only when the stream is writable.
+							// succeeded or had recoverable errors, and only when the stream is
+							// writable. Its contents are then written into the data file itself.
 							var deleteMetaFile = blockSelect == SpartanFileBlock.All
-								&& (parseResult == ParseResult.Success || parseResult == ParseResult.ParseError);
+								&& (parseResult == ParseResult.Success || parseResult == ParseResult.ParseError)
+								&& fs.CanWrite;
 
 							if (deleteMetaFile)
 							{
