@@ -60,6 +60,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 throw new ArgumentException(msg, nameof(mergeFile));
             }
 
+            bool outputCreated = false;
+
             try
             {
                 // Try parsing input files
@@ -124,6 +126,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                         // check, so an existing file is never overwritten here.
                         using (var outStream = new FileStream(mergeFile, FileMode.CreateNew))
                         {
+                            outputCreated = true;
                             // Write manifest section
                             await WriteManifest(outStream, manifest).ConfigureAwait(false);
 
@@ -185,10 +188,23 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
             catch (Exception ex)
             {
-                // Exceptions end here without rethrowing. The returned object then holds only what
-                // was set before the failure, and it can be empty. An output file written partway
-                // may remain on disk.
+                // Exceptions end here without rethrowing. The returned object reports the failure,
+                // and an output file created by this call is removed.
                 ex.ToFullExceptionString();
+                returnResult["Result"] = false;
+                returnResult["Message"] = ex.Message;
+
+                if (outputCreated)
+                {
+                    try
+                    {
+                        File.Delete(mergeFile);
+                    }
+                    catch (Exception deleteEx)
+                    {
+                        deleteEx.ToFullExceptionString();
+                    }
+                }
             }
 
             return returnResult;
@@ -813,6 +829,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             catch (Exception ex)
             {
                 ex.ToFullExceptionString();
+                throw;
             }
         }
 
