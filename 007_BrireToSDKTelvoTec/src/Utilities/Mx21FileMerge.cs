@@ -593,6 +593,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             catch (Exception e)
             {
                 var exMsg = e.ToFullExceptionString();
+                throw;
             }
         }
 
@@ -635,7 +636,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     profileDataHeader = await CreateBlockHeader(BlockTagSpartan.ProfileData, SpartanConstants.ProfileDataVersion, MergeRecord.ProfileData.Length * sizeof(float)).ConfigureAwait(false),
                     profileDataFooter = await CreateBlockFooter(BlockTagSpartan.ProfileData).ConfigureAwait(false),
 
-                    rangeDataHeader = await CreateBlockHeader(BlockTagSpartan.RangeData, SpartanConstants.RangeDataVersion, MergeRecord.RangeData.Length * sizeof(float)).ConfigureAwait(false),
+                    rangeDataHeader = await CreateBlockHeader(BlockTagSpartan.RangeData, SpartanConstants.RangeDataVersion, MergeRecord.RangeData.Length).ConfigureAwait(false),
                     rangeDataFooter = await CreateBlockFooter(BlockTagSpartan.RangeData).ConfigureAwait(false),
 
                     preCalDataHeader = await CreateBlockHeader(BlockTagSpartan.PreCal, SpartanConstants.PrePostCalVersion, Marshal.SizeOf<PrePostCalSpartan_v2_t>()).ConfigureAwait(false),
@@ -769,11 +770,12 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 bytes = TaldeFen.StructToByteArray(overallFile.rangeDataHeader);
                 await outStream.WriteAsync(bytes, 0, FileMergeBase.SpartanBlockHeaderSize).ConfigureAwait(false);
 
-                // In this variant, the range data bytes are checksummed but never written between
-                // the header and the footer.
+                // The range data bytes are written between the header and the footer and
+                // checksummed.
                 data = MergeRecord.RangeData.ToArray();
                 overallFile.rangeData = new float[data.Length / sizeof(float)];
                 Buffer.BlockCopy(data, 0, overallFile.rangeData, 0, data.Length);
+                await outStream.WriteAsync(data, 0, data.Length).ConfigureAwait(false);
                 overallFile.rangeDataFooter.crc = Crc.Crc16(0, data, 0, data.Length);
 
                 bytes = TaldeFen.StructToByteArray(overallFile.rangeDataFooter);
@@ -875,6 +877,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (Exception e)
                 {
                     var exMsg = e.ToFullExceptionString();
+                    throw;
                 }
             }
         }
