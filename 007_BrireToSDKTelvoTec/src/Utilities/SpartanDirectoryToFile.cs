@@ -194,17 +194,17 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 				{
 					WriteManifest(outStream, manifest);
 					AppendFileData(outStream, Path.Combine(directoryPath, FILE_NAME_OVERALL_STORED));
-					// The post-cal block sits between OVERALL.BIN and SYSHLTH. All three are
-					// counted in the overall manifest entry.
-					AppendPostCal(outStream, postCal, postCalBlockHeader, postCalBlockFooter);
+					// The post-cal block sits between OVERALL.BIN and SYSHLTH, and is written only
+					// when OVERALL.BIN exists. All three are counted in the overall manifest entry.
+					if (File.Exists(Path.Combine(directoryPath, FILE_NAME_OVERALL_STORED)))
+						AppendPostCal(outStream, postCal, postCalBlockHeader, postCalBlockFooter);
 					AppendFileData(outStream, Path.Combine(directoryPath, FILE_NAME_SYSHEALTH));
 					AppendFileData(outStream, Path.Combine(directoryPath, FILE_NAME_SLOG));
 
 					AppendFileData(outStream, Path.Combine(directoryPath, FILE_NAME_NOTE));
 					AppendFileData(outStream, Path.Combine(directoryPath, FILE_NAME_TIME_HIST));
-					// The files are named SREC1.wav to SRECn.wav, where n is the count of file
-					// names containing "SREC". Other names, or gaps in the numbering, are looked
-					// up by index anyway.
+					// The files are named SREC1.wav to SRECn.wav, where n is the length of the
+					// unbroken run of such files counted by CreateManifest.
 					for (int i = 1; i <= manifest.soundRecordsManifestEntry.number; i++)
 					{
 						AppendSoundRecording(outStream, Path.Combine(directoryPath, FILE_NAME_SREC + $"{i}.wav"));
@@ -269,23 +269,25 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 						manifest.timeHistManifestEntry.tag = MANIFEST_TAG_TIME_HIST;
 						manifest.timeHistManifestEntry.length = (int)fileInfo.Length;
 					}
-					// Contains, not equality: every file name holding "SREC" counts as a
-					// recording, whatever its extension.
-					if (filename.Contains(FILE_NAME_SREC))
-					{
-						manifest.soundRecordsManifestEntry.length += (int)fileInfo.Length;
-						manifest.soundRecordsManifestEntry.length += Marshal.SizeOf(recordHeader) + Marshal.SizeOf(blockHeader);
-						manifest.soundRecordsManifestEntry.tag = MANIFEST_TAG_SOUND_RECORDS;
-						// The number field carries the recording count that TranslateDirectory
-						// loops over.
-						manifest.soundRecordsManifestEntry.number = ++soundFileCount;
-					}
 					if (filename == FILE_NAME_MEAS_HIST)
 					{
 						manifest.measHistManifestEntry.length = (int)fileInfo.Length;
 						manifest.measHistManifestEntry.tag = MANIFEST_TAG_MEAS_HIST;
 					}
 				}
+			}
+
+			// Only the unbroken run SREC1.wav, SREC2.wav, ... counts as recordings, the same
+			// files that TranslateDirectory writes.
+			for (int i = 1; File.Exists(Path.Combine(directoryPath, FILE_NAME_SREC + $"{i}.wav")); i++)
+			{
+				FileInfo soundInfo = new FileInfo(Path.Combine(directoryPath, FILE_NAME_SREC + $"{i}.wav"));
+				manifest.soundRecordsManifestEntry.length += (int)soundInfo.Length;
+				manifest.soundRecordsManifestEntry.length += Marshal.SizeOf(recordHeader) + Marshal.SizeOf(blockHeader);
+				manifest.soundRecordsManifestEntry.tag = MANIFEST_TAG_SOUND_RECORDS;
+				// The number field carries the recording count that TranslateDirectory
+				// loops over.
+				manifest.soundRecordsManifestEntry.number = ++soundFileCount;
 			}
 
 			// Sections run in order from just after the manifest. For example, with a 200-byte
