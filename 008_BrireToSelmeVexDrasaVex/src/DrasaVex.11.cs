@@ -58,16 +58,22 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                 {
                     const int beginSearchRow = 40;
                     beginRow = FindSortBeginRow(Resources.GIDS_spectraData, beginSearchRow, usedRange, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
                 else if (ws.Name == Resources.GIDS_fftMeasurementHistoryAvg)
                 {
                     const int beginSearchRow = 20;
                     beginRow = FindSortBeginRow(Resources.GIDS_fftAverageSpectrum, beginSearchRow, usedRange, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
                 else if (ws.Name == Resources.GIDS_fftMeasurementHistoryMax)
                 {
                     const int beginSearchRow = 20;
                     beginRow = FindSortBeginRow(Resources.GIDS_fftMaxSpectrum, beginSearchRow, usedRange, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
                 if (canSort)
                 {
@@ -251,8 +257,6 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                 break;
             }
         }
-        if (foundRow == -1)
-            SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
         canSort = foundRow >= 0;
         return foundRow + 2;
     }
@@ -329,6 +333,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
 
                 foreach (var markerInfo in markerInfoList)
                 {
+                    modifiedMetaRec = false;
                     var vtWsName =
                         NotesUtility.GetLocalizedWorksheetName(markerInfo.Worksheet);
                     var vtWs = LDWorkbookView.ActiveWorkbook.Worksheets[vtWsName];

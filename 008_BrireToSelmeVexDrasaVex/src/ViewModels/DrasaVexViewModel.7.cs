@@ -86,16 +86,22 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                     // window of up to 30 rows.
                     var canSearchRow = 40;
                     row = FindSortBeginRow(Resources.GIDS_spectraData, canSearchRow, cells, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
                 else if (worksheet.Name == Resources.GIDS_fftMeasurementHistoryAvg)
                 {
                     var canSearchRow = 20;
                     row = FindSortBeginRow(Resources.GIDS_fftAverageSpectrum, canSearchRow, cells, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
                 else if (worksheet.Name == Resources.GIDS_fftMeasurementHistoryMax)
                 {
                     var canSearchRow = 20;
                     row = FindSortBeginRow(Resources.GIDS_fftMaxSpectrum, canSearchRow, cells, out canSort);
+                    if (!canSort)
+                        SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
                 }
 
                 if (canSort)
@@ -166,13 +172,6 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                     canSortRow = r;
                     break;
                 }
-            }
-
-            // The message box is shown on every miss, which includes calls made only to test a
-            // click.
-            if (canSortRow == -1)
-            {
-                SortErrorMessageBox(Resources.GIDS_couldntFindSortHeaderRow);
             }
 
             if (canSortRow < 0)
