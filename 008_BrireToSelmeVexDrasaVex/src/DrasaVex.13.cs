@@ -104,9 +104,9 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                     ws.Cells[0, 0, 0, numCols].Interior.Color = Color.FromArgb(255, 41, 70, 127);
                     ws.Cells[0, 0, 0, numCols].Font.Color = Colors.GhostWhite;
 
-                    // A missing metric maps to column 0, the first column. Flash and speaker
-                    // columns are guarded by "> 0", but metricIdx is not, so without the protocol
-                    // metric the overload test reads column 0 of every row.
+                    // A missing metric maps to column 0, the first column. Flash, speaker and
+                    // metricIdx columns are guarded by "> 0", so without the protocol metric the
+                    // overload test is skipped.
                     int metricIdx = (int)(record.MetricMetaMapping.Where(x => x.Id == MetricId.Overload).FirstOrDefault()?.Column ?? 0);
                     int flashOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.Bump).FirstOrDefault()?.Column ?? 0);
                     int speakerOkIdx = (int)(record.MetricMetaMapping.Where(m => m.Id == MetricId.Motion).FirstOrDefault()?.Column ?? 0);
@@ -171,7 +171,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex
                         // Runs after the stop-row check and replaces column 0 with the overload
                         // label, so a row that is both stop and overload ends up marked as
                         // overload.
-                        if (!string.IsNullOrEmpty($"{ws.Cells[rowIDX, metricIdx].Value}"))
+                        if (metricIdx > 0 && !string.IsNullOrEmpty($"{ws.Cells[rowIDX, metricIdx].Value}"))
                         {
                             ws.Cells[rowIDX, 0].Interior.Color = Colors.DarkRed;
                             ws.Cells[rowIDX, 0].Value = Resources.GIDS_overload;
