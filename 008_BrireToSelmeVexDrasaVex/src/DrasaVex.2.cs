@@ -157,9 +157,9 @@ namespace BrireTo.SelmeVex.DrasaVex
                     // resave it. Mark it unmodified and copy the file, preserving any 
                     // existing notes.
                     IsModified = false;
-                    // When sourcePath equals destPath, this deletes the only copy and then skips
-                    // the copy step.
-                    if (File.Exists(destPath))
+                    // When sourcePath equals destPath, the file is left in place and the copy
+                    // step is skipped.
+                    if (sourcePath != destPath && File.Exists(destPath))
                     {
                         File.Delete(destPath);
                     }
