@@ -554,7 +554,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         // When there are enough earlier rows, the average is taken over the avgRows rows ending
         // one row before row - 1. Otherwise it uses rows after row + 3, so the bump itself stays
         // out of the baseline.
-        if (row >= avgRows + 1)
+        if (row >= avgRows + 2)
         {
             start = row - (avgRows + 1);
         }
@@ -570,7 +570,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
         else if (row - 1 >= rowCnt - row - 4)
         {
             avgRows = row - 1;
-            start = row - 1 - avgRows;
+            start = row - avgRows;
         }
         else
         {

@@ -88,4 +88,18 @@ public class DrasaVexTests
 
         Assert.Equal(leq, metrics[0].Value, 3);
     }
+
+    // A bump marker just past the averaging window of a short sheet: the baseline is the data rows
+    // above the marker, not the heading row.
+    [Fact]
+    public void BumpBaselineLeavesOutTheHeadingRow()
+    {
+        var ws = SpreadsheetGear.Factory.GetWorkbook().Worksheets[0];
+        ws.Cells[0, 0].Value = "LCpk";
+        int row = SpartanConstants.BumpCheckRowsToAverage + 1;
+        for (int r = 1; r < row + 5; r++)
+            ws.Cells[r, 0].Value = r < row ? 80.0 : 95.0;
+
+        Assert.Equal(80, BrireTo.SelmeVex.DrasaVex.DrasaVex.GetAverageLevel(row + 5, 0, ws, row), 3);
+    }
 }

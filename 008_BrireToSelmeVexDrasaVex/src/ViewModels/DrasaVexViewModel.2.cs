@@ -527,7 +527,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
 
             // With BumpCheckRowsToAverage 10 and row 15, start is 15 - 11 = 4. That averages rows
             // 4..13 and leaves row 14 out of the window.
-            if (row >= checkCnt+1)
+            if (row >= checkCnt+2)
             {
                 start = row - (checkCnt+1);
             }
@@ -547,7 +547,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                 if ((row - 1) >= (rowCnt - row - 4))
                 {
                     checkCnt = row - 1;
-                    start = row - 1 - checkCnt;
+                    start = row - checkCnt;
                 }
                 else
                 {
