@@ -525,10 +525,10 @@ namespace BrireTo.SelmeVex.DrasaVex
       _summaryData.a8[3] =  Math.Max(_summaryData.a8[0], Math.Max(_summaryData.a8[1], _summaryData.a8[2]));
 
       // now for the VDV stuff
-      _summaryData.vdv[0] = Math.Sqrt(xVDVSum);
-      // Square root of the fourth-power sum, not the fourth root.
-      _summaryData.vdv[1] = Math.Sqrt(yVDVSum);
-      _summaryData.vdv[2] = Math.Sqrt(zVDVSum);
+      _summaryData.vdv[0] = Math.Pow(xVDVSum, 0.25);
+      // Fourth root of the fourth-power sum.
+      _summaryData.vdv[1] = Math.Pow(yVDVSum, 0.25);
+      _summaryData.vdv[2] = Math.Pow(zVDVSum, 0.25);
       _summaryData.vdv[3] = Math.Max(_summaryData.vdv[0], Math.Max(_summaryData.vdv[1], _summaryData.vdv[2]));
 
 
