@@ -38,9 +38,9 @@ namespace BrireTo.SelmeVex.DrasaVex
             }
             
             int TotalCount = rec.THMngr.NumTHRecords;
-            // nsamples is taken before endIndex is clamped to TotalCount. It is then lowered once
+            // nsamples is taken with endIndex clamped to TotalCount. It is then lowered once
             // for each sample that gets skipped, and EndFunc uses it as the divisor.
-            int nsamples = endIndex - startIndex;
+            int nsamples = Math.Min(endIndex, TotalCount) - startIndex;
 
             if (endIndex > TotalCount)
             {
@@ -100,7 +100,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             // Otherwise segStart/segEnd cover the whole range and the offset is 0.
             bool offsetSegment = ignoreEditBands ? false : true;
             
-            if (rec.MetaRec.EditBandBlock.EditBands.Count > 0)
+            if (!ignoreEditBands && rec.MetaRec.EditBandBlock.EditBands.Count > 0)
             {
                 segInfo = validEditBands[currentEditBandIndex];
                 segStart = RecordNums[segInfo.Value.Begin];
@@ -206,6 +206,8 @@ namespace BrireTo.SelmeVex.DrasaVex
                 {
                     // Measurements with THMngr samples seems to be causing and exception.
                     // We'll swallow the exceptions for now since we remove these downstream.
+                    TotalCount--;
+                    nsamples--;
                 }
             }
 

@@ -63,6 +63,11 @@ public class DrasaVexTests
         Assert.Equal(3f * rec.GetTimeHistorySamplePeriod(), seconds);
         Assert.Equal(10 * Math.Log10((2e6 + 1e5) / 3), metrics[0].Value, 3);
         Assert.Equal(70, metrics[1].Value, 3);
+
+        // Asked to ignore the edit bands, all five samples count, unedited.
+        seconds = dv.CalculateMetrics(rec, metrics, true, start * 1000, (start + 5) * 1000, ignoreEditBands: true);
+        Assert.Equal(5f * rec.GetTimeHistorySamplePeriod(), seconds);
+        Assert.Equal(60, metrics[0].Value, 3);
     }
 
     // A chart selection of six 1 s samples of 50..75 dB, to the end of the record ([3, 6) s: the end is

@@ -402,7 +402,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                     }
                     catch (Exception)
                     {
-                        ;
+                        numRecs--;
                     }
                 }
 
