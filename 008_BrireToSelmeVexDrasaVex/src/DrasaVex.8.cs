@@ -348,9 +348,11 @@ namespace BrireTo.SelmeVex.DrasaVex
 
             name = "    " + Resources.GIDS_meterSensitivity;
             a = (string)json["OverallFile"]["overallData"]["Pre-Sensitivity"];
-            // The sensitivity in dB re 1 V/Pa is also shown in mV/Pa. The parse uses the current
-            // culture. A null or unparsable value shows "---" instead of throwing.
-            mv = double.TryParse(a, out double dsens)
+            // The sensitivity in dB re 1 V/Pa is also shown in mV/Pa. A comma decimal separator is
+            // turned into a dot before an invariant-culture parse. A null or unparsable value shows
+            // "---" instead of throwing.
+            mv = double.TryParse(a?.Replace(",", "."), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out double dsens)
                 ? dsens.SensitivityDbToMv().ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
                 : "---";
             alt = "dB re 1V/Pa";
@@ -377,7 +379,8 @@ namespace BrireTo.SelmeVex.DrasaVex
 
             name = "    " + Resources.GIDS_meterSensitivity;
             a = (string)json["OverallFile"]["overallData"]["Post-Sensitivity"];
-            mv = double.TryParse(a, out var dpost)
+            mv = double.TryParse(a?.Replace(",", "."), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var dpost)
                 ? dpost.SensitivityDbToMv().ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
                 : "---";
             alt = "dB re 1V/Pa";
@@ -387,9 +390,13 @@ namespace BrireTo.SelmeVex.DrasaVex
 
             name = "    " + Resources.GIDS_sensitivityDelta;
             a = (string)json["OverallFile"]["overallData"]["Post-CalibrationDelta"];
-            // The delta goes through the same dB to mV conversion as an absolute sensitivity.
-            mv = double.TryParse(a, out var ddelta)
-                ? ddelta.SensitivityDbToMv().ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
+            // The delta in mV/Pa is the post sensitivity in mV/Pa minus the sensitivity that lies
+            // the dB delta below it.
+            mv = double.TryParse(a?.Replace(",", "."), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var ddelta) &&
+                 double.TryParse(((string)json["OverallFile"]["overallData"]["Post-Sensitivity"])?.Replace(",", "."),
+                    System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dref)
+                ? (dref.SensitivityDbToMv() - (dref - ddelta).SensitivityDbToMv()).ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
                 : "---";
             alt = "dB re 1V/Pa";
             units = "mV/Pa";
