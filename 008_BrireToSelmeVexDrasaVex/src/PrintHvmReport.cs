@@ -313,8 +313,9 @@ public class PrintHvmReport
         //printing task
         catch (Exception err)
         {
-            // Any failure ends the report silently. The message is captured and not shown.
+            // Any failure ends the report and is passed on to the caller.
             var myerr = err.Message;
+            throw;
         }
         finally
         {
