@@ -107,4 +107,22 @@ public class DrasaVexTests
 
         Assert.Equal(80, BrireTo.SelmeVex.DrasaVex.DrasaVex.GetAverageLevel(row + 5, 0, ws, row), 3);
     }
+
+    // A note without a column on an SLM time history sheet goes into the Markers column, not into
+    // the Band column that follows it.
+    [Fact]
+    public void SlmNoteWithoutColumnGoesIntoTheMarkersColumn()
+    {
+        var ws = SpreadsheetGear.Factory.GetWorkbook().Worksheets[0];
+        string[] headings = { "Date/Time", "LAeq", BrireTo.SDK.MimeMex.Properties.Resources.GIDS_markers, "Band" };
+        for (int c = 0; c < headings.Length; c++)
+            ws.Cells[0, c].Value = headings[c];
+        ws.Cells[1, 1].Value = 60.0;
+        ws.Cells[1, 3].Value = "Band 1";
+        var marker = new MarkerInfo("note", 2, -1, 0, 0, "Time History");
+
+        new BrireTo.SelmeVex.DrasaVex.Utilities.Notes(null).FindRowAndColumn(new SlmRecord(), ws, marker);
+
+        Assert.Equal(3, marker.Column);
+    }
 }

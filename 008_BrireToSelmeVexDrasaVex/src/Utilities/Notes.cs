@@ -67,12 +67,12 @@ namespace BrireTo.SelmeVex.DrasaVex.Utilities
                 IWorksheet? worksheet = wbv.ActiveWorkbook.Worksheets[worksheetName];
                 if (worksheet != null)
                 {
-                    // A marker without a valid one-based position gets its timestamp read from the
+                    // A marker with a valid one-based position gets its timestamp read from the
                     // date/time column of the worksheet.
-                    if (marker.Row <= 0 || marker.Column <= 0)
+                    if (marker.Row > 0 && marker.Column > 0)
                     {
                         int dateTimeColumn = FindTimeStampColumn(worksheet);
-                        SetMarkerTimeStamp(worksheet, marker, dateTimeColumn);
+                        SetMarkerTimeStamp(worksheet, marker, dateTimeColumn, tmsEnabled);
                     }
 
                     if (metaData != null)
@@ -206,7 +206,7 @@ namespace BrireTo.SelmeVex.DrasaVex.Utilities
         {
             bool result = false;
             int row = marker.Row - 1;
-            if (dateTimeColumn > 0)
+            if (dateTimeColumn >= 0)
             {
                 DateTime dateTime;
                 string? cellValue = worksheet.Cells[row, dateTimeColumn].Value?.ToString();
@@ -329,9 +329,10 @@ namespace BrireTo.SelmeVex.DrasaVex.Utilities
 
             if (markerInfo.Column < 0)
             {
-                // The value counted here is the used column count, despite the variable name.
-                int numRows = ws.UsedRange.ColumnCount;
-                markerInfo.Column = numRows;
+                // The note goes into the Markers column, which on the time history sheet is
+                // followed by the Band column; without one, into the first free column.
+                int markersColumn = FindColumnWithHeading(ws, Resources.GIDS_markers);
+                markerInfo.Column = markersColumn >= 0 ? markersColumn + 1 : ws.UsedRange.ColumnCount + 1;
             }
         }
 
