@@ -758,14 +758,13 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                                     if ((_offsetOverlay != null) && (_offsetOverlay[i] != 0))
                                     {
                                         showRange.Interior.Color = Color.FromArgb(80, 107, 143, 212);
-                                        // Column M is the non-SAMV offset column. It is also
-                                        // written here in SAMV mode.
-                                        wrkTH.Cells["M" + (i + 2)].Value = _offsetOverlay[i];
+                                        // The offset column is M, or R in SAMV mode.
+                                        wrkTH.Cells[((HvmRecord.Mode == OperatingMode.SamvMode) ? "R" : "M") + (i + 2)].Value = _offsetOverlay[i];
                                     }
                                     else
                                     {
                                         showRange.Interior.Color = Colors.Transparent;
-                                        wrkTH.Cells["M" + (i + 2)].Value = "";
+                                        wrkTH.Cells[((HvmRecord.Mode == OperatingMode.SamvMode) ? "R" : "M") + (i + 2)].Value = "";
                                     }
                                 }
                             }
