@@ -228,11 +228,11 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
             _summaryData.a8[1] *= Math.Pow((double)_hvmRecord.Sum_Y, 2);
             _summaryData.a8[2] *= Math.Pow((double)_hvmRecord.Sum_Z, 2);
 
-            // The square root of the fourth-power sum as it stands; vdv[3] is the largest axis
+            // The fourth root of the fourth-power sum; vdv[3] is the largest axis
             // value.
-            _summaryData.vdv[0] = Math.Sqrt(xVDVSum);
-            _summaryData.vdv[1] = Math.Sqrt(yVDVSum);
-            _summaryData.vdv[2] = Math.Sqrt(zVDVSum);
+            _summaryData.vdv[0] = Math.Pow(xVDVSum, 0.25);
+            _summaryData.vdv[1] = Math.Pow(yVDVSum, 0.25);
+            _summaryData.vdv[2] = Math.Pow(zVDVSum, 0.25);
             _summaryData.vdv[3] = Math.Max(_summaryData.vdv[0], Math.Max(_summaryData.vdv[1], _summaryData.vdv[2]));
 
             _summaryData.a8[3] = Math.Max(_summaryData.a8[0], Math.Max(_summaryData.a8[1], _summaryData.a8[2]));
