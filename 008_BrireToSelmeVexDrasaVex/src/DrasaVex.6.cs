@@ -133,8 +133,7 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
 
         var mindex = 0;
 
-        // Both levels start invalid, and at most one is then filled from SoundPresLeq. So CminusA
-        // below can never combine two measured values here.
+        // Both levels start invalid, and at most one is then filled from SoundPresLeq.
         ModifiedSlmRecord.LCeq = LDConstants.InvalidVal;
         ModifiedSlmRecord.LAeq = LDConstants.InvalidVal;
         // RMS weight index 1 writes the C fields, 0 writes A, and 2 writes Z, throughout this
@@ -151,10 +150,9 @@ public partial class DrasaVex : ObservableObject, IDrasaVex, IDisposable
             ModifiedSlmRecord.LAeq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         }
 
-        // Same rule as in Get831MandMs: the difference of the two level fields, taken after both
-        // are set.
+        // With only one level set, CminusA is taken from its own metric.
         mindex = FindMetricInList(thMetricList, THOptionId.CMinusA);
-        ModifiedSlmRecord.CminusA = ModifiedSlmRecord.LCeq - ModifiedSlmRecord.LAeq;
+        ModifiedSlmRecord.CminusA = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
         mindex = FindMetricInList(thMetricList, THOptionId.Wimplminusleq);
         ModifiedSlmRecord.Wimplminusleq = mindex >= 0 ? (float)thMetricList[mindex].Value : LDConstants.InvalidVal;
 

@@ -109,7 +109,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
             }
 
             metricIdx = FindMetricInList(thMetricList, THOptionId.cminusa);
-            ModifiedSlmRecord.CminusA = ModifiedSlmRecord.LCeq - ModifiedSlmRecord.LAeq;
+            ModifiedSlmRecord.CminusA = (metricIdx >= 0) ? (float) thMetricList[metricIdx].Value : LDConstants.InvalidVal;
 
             metricIdx = FindMetricInList(thMetricList, THOptionId.wimpl_leq);
             ModifiedSlmRecord.Wimplminusleq = (metricIdx >= 0) ? (float) thMetricList[metricIdx].Value : LDConstants.InvalidVal;
@@ -311,7 +311,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
         private int CalculateMetrics(SlmRecord rec, List<TimeHistoryMetric> thMetricList)
         {
             // Create sorted edit bands
-            List<KeyValuePair<int, EditBandInfo>> sorted = rec.MetaRec.EditBandBlock.EditBands.OrderBy(kvp => kvp.Value.Begin).ToList();
+            List<KeyValuePair<int, EditBandInfo>> sorted = rec.MetaRec.EditBandBlock?.EditBands.OrderBy(kvp => kvp.Value.Begin).ToList();
 
             // Init the NumRecs
             int numRecs = rec.THMngr.NumTHRecords;
@@ -349,7 +349,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                                     // Get the next EB
                                     active = sorted[ebIndex];
                                     ebBegin = RecordNums[active.Value.Begin];
-                                    ebEnd = RecordNums[active.Value.End];
+                                    ebEnd = (active.Value.End > rec.THMngr.NumTHRecords - 1) ? rec.THMngr.NumTHRecords - 1 : RecordNums[active.Value.End];
                                 }
                                 else
                                 {
