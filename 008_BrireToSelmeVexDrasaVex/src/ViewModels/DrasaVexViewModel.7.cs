@@ -755,9 +755,8 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
 
                         for (int r = 1; r < rowCount; r++)
                         {
-                            // Value.ToString() throws on an empty cell, which the empty catch
-                            // swallows, ending the shading for all sheets.
-                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 2].Value.ToString()))
+                            // An empty cell has a null Value, which reads as an empty string here.
+                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 2].Value?.ToString()))
                             {
                                 worksheet.Cells[r, numItems + 2, r, numItems + 2].Interior.Color = Color.FromArgb(255, 255, 153, 0);
 
@@ -781,7 +780,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                                 lastMotionDetectedContinuousRow = 0;
                             }
 
-                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 3].Value.ToString()))
+                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 3].Value?.ToString()))
                             {
                                 currentMotionDetectedContinuousRow = r;
                                 lastMotionDetectedContinuousRow = 0;
@@ -792,7 +791,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                             }
 
                             // Erase stop time and measurement period in Pause Resume column
-                            if (!string.IsNullOrEmpty(worksheet.Cells[r, 0].Value.ToString()))
+                            if (!string.IsNullOrEmpty(worksheet.Cells[r, 0].Value?.ToString()))
                             {
                                 if ((string)worksheet.Cells[r, 0].Value == Resources.GIDS_stop1)
                                 {
@@ -802,7 +801,7 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
 
                             // A mark in the overload column replaces the column A label of that
                             // row with the overload text.
-                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 4].Value.ToString()))
+                            if (!string.IsNullOrEmpty(worksheet.Cells[r, numItems + 4].Value?.ToString()))
                             {
                                 worksheet.Cells[r, 0].Interior.Color = Colors.DarkRed;
                                 worksheet.Cells[r, 0].Value = Resources.GIDS_overload;
