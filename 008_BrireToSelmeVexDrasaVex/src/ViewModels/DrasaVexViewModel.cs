@@ -181,9 +181,11 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                     if (_pinMetrics)
                     {
                         // The lock has to cover all column hiding and the save, since both change
-                        // the workbook the view is showing. An exception inside the loop would
-                        // skip ReleaseLock, because no finally block follows.
+                        // the workbook the view is showing. The finally block releases it even
+                        // when the loop throws.
                         GetLock();
+                        try
+                        {
 
                         int recsToProcess;
                         int maxRows = LDConstants.MaxExcelRows;
@@ -237,7 +239,11 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                                 }
                             }
                         }
-                        ReleaseLock();
+                        }
+                        finally
+                        {
+                            ReleaseLock();
+                        }
                     }
                 }
                 else if (SpartanRecord != null)
@@ -437,10 +443,10 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                 else
                 {
                     // With no changes, the destination is replaced by a plain copy of the source
-                    // file. When both paths are the same, the file is deleted and not restored.
+                    // file. When both paths are the same, the file is left as it is.
                     IsModified = false;
 
-                    if (File.Exists(destPath))
+                    if (sourcePath != destPath && File.Exists(destPath))
                         File.Delete(destPath);
 
                     if (sourcePath != destPath)
