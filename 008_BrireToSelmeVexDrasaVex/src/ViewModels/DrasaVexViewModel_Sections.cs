@@ -340,8 +340,9 @@ public partial class DrasaVexViewModel : ObservableObject, IDrasaVex, IDisposabl
         r++;
         header = "SEL";
         g1Header = ( string )json[ "OverallFile" ][ "overallData" ][ "SEL" ];
-        // g2Header is not reset here, so the T-prefixed value from the LAFmax row is also written
-        // into the second column of the SEL row and of each E row below.
+        // g2Header is reset here, so the second column of the SEL row and of each E row below
+        // stays empty.
+        g2Header = string.Empty;
         AddSummaryRow( ws, r, c, header, g1Header, g2Header, string.Empty, string.Empty, string.Empty );
 
         r++;
