@@ -54,10 +54,10 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
       }
       //Set the global start and duration of the summary
       summary.Cells["B" + (HvmRecord.OvAeqRow + extraRows - 4)].Value = _summaryData.startTime.ToString("yyyy-MMM-dd  HH:mm:ss");
-      // Only the Hours component is written, so durations of a day or more lose the whole days,
-      // e.g. 1 day 2 h shows as 02:00:00.
+      // The total hours are written, so durations of a day or more keep the whole days,
+      // e.g. 1 day 2 h shows as 26:00:00.
       summary.Cells["B" + (HvmRecord.OvAeqRow + extraRows - 3)].Value = string.Format("{0:D2}:{1:D2}:{2:D2}",
-             _summaryData.duration.Hours, _summaryData.duration.Minutes, _summaryData.duration.Seconds);
+             (int)_summaryData.duration.TotalHours, _summaryData.duration.Minutes, _summaryData.duration.Seconds);
 
       //Set the actual difference field for the summary
       AddSummaryRowData(summary, _summaryData.rms, HvmRecord.OvAeqRow + extraRows);
