@@ -130,7 +130,7 @@ public sealed class JalbeLix : IDisposable
 
                 try
                 {
-                    pipeClient.Connect();
+                    pipeClient.Connect(5000);
                     StreamWriter writer = new(pipeClient);
                     StreamReader reader = new(pipeClient);
                     writer.WriteLine("ping");
@@ -360,7 +360,15 @@ public sealed class JalbeLix : IDisposable
         {
             _initLog?.Write(LogLevel.DebugHigh, () => $"Registering for event when process {pid} exits.");
             // GetProcessById throws ArgumentException when no process has this id.
-            Process? proc = Process.GetProcessById(pid);
+            Process? proc;
+            try
+            {
+                proc = Process.GetProcessById(pid);
+            }
+            catch (ArgumentException)
+            {
+                proc = null;
+            }
 
             if (proc != null)
             {
