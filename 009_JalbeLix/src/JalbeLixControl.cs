@@ -150,9 +150,14 @@ namespace JalbeLix
             if (key.Length > 2)
             {
                 //destroy any device connections whose key matches this
-                foreach(var kvp in _devices.Where(p=>p.Key.Contains(key)).ToList())
+                lock (_devices)
                 {
-                    _devices.Remove(kvp.Key);
+                    foreach(var kvp in _devices.Where(p=>p.Key.Contains(key)).ToList())
+                    {
+                        _devices.Remove(kvp.Key);
+                        SendItem("removed", kvp.Value);
+                        kvp.Value.Dispose();
+                    }
                 }
             }
         }
@@ -266,10 +271,13 @@ namespace JalbeLix
                 MeterKeyProvider.GetConnectionKey(conn.MeterType, conn.SerialNumber, conn.ConnectionType) :
                 $"{conn.ConnKey}";
 
-            if(_devices.ContainsKey(key))
+            lock (_devices)
             {
-                _devices.Remove(key);
-                SendItem("removed", conn);
+                if(_devices.ContainsKey(key))
+                {
+                    _devices.Remove(key);
+                    SendItem("removed", conn);
+                }
             }
 
         }
@@ -306,16 +314,19 @@ namespace JalbeLix
 
                 // Duplicate keys are ignored, so repeated found events for the same connection
                 // send "added" only once.
-                if (!_devices.ContainsKey(key))
+                lock (_devices)
                 {
-                    //for some reason, LocalDevices sometimes don't have IsConnected = true
-                    //if we got this event, it must be connected.
-                    //this isn't true for BLE.  the device constructor connects to the device.
-                    if (conn.ConnectionType != ConnectionType.BLE)
-                        conn.IsConnected = true;
+                    if (!_devices.ContainsKey(key))
+                    {
+                        //for some reason, LocalDevices sometimes don't have IsConnected = true
+                        //if we got this event, it must be connected.
+                        //this isn't true for BLE.  the device constructor connects to the device.
+                        if (conn.ConnectionType != ConnectionType.BLE)
+                            conn.IsConnected = true;
 
-                    _devices.Add(key, conn);
-                    SendItem("added", conn);
+                        _devices.Add(key, conn);
+                        SendItem("added", conn);
+                    }
                 }
             }
         }
@@ -327,8 +338,11 @@ namespace JalbeLix
             //Subscribe to Connection events
             e.Received += MessageReceived;
 
-            // Added to the list without taking the _clients lock that SendToClients uses.
-            _clients.Add(e);
+            // Added to the list under the _clients lock that SendToClients uses.
+            lock (_clients)
+            {
+                _clients.Add(e);
+            }
             e.Logging = _logging ? LogType.ConnServerComm : LogType.None;
             // A new client immediately receives the full device list as a snapshot.
             SendAllItems(e);
@@ -384,7 +398,10 @@ namespace JalbeLix
         {
             var json = new JObject();
 
-            json.Add("full", JArray.FromObject(_devices.Values));
+            lock (_devices)
+            {
+                json.Add("full", JArray.FromObject(_devices.Values));
+            }
             if (channel == null)
             {
                 SendToClients(json);
