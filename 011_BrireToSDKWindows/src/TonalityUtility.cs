@@ -211,7 +211,7 @@ public class TonalityUtility
             Audibility = tone.Audibility,
             Uncertainty = tone.Uncertainty,
             MaskingNoise = tone.MaskingNoise,
-            CriticalBw = tone.LevelCB * cpmMultiplier,
+            CriticalBw = (tone.CB.End - tone.CB.Start) * cpmMultiplier,
             CritBandStart = tone.CB.Start * cpmMultiplier,
             CritBandEnd = tone.CB.End * cpmMultiplier,
             RegLineStart = tone.CbNoise.Start,
