@@ -193,6 +193,10 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                     }
                 }
             }
+            else
+            {
+                keyDownEventInProgress = false;
+            }
         }
 
         /// <summary>
