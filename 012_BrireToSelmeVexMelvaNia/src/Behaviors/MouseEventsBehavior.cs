@@ -234,7 +234,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                 if (rightMouseDownPosX >= rect.Left && rightMouseDownPosX <= rect.Right && rightMouseDownPosY >= rect.Top && rightMouseDownPosY <= rect.Bottom)
                 {
                     // Stored as "x,y": the OADate time, then the frequency rounded to 5 decimals.
-                    heatMapView.viewModel.AnnotationLocation = $"{xVal},{yVal}";
+                    heatMapView.viewModel.AnnotationLocation = FormattableString.Invariant($"{xVal},{yVal}");
                 }
             }
         }

@@ -400,7 +400,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors
                 if (rightMouseDownPosX >= plotArea.Left && rightMouseDownPosX <= plotArea.Right &&
                     rightMouseDownPosY >= plotArea.Top && rightMouseDownPosY <= plotArea.Bottom)
                 {
-                    view.viewModel.AnnotationLocation = string.Format("{0},{1}", mouseXPos, mouseYPos);
+                    view.viewModel.AnnotationLocation = FormattableString.Invariant($"{mouseXPos},{mouseYPos}");
                 }
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -38,7 +39,7 @@ public class LDAnnotation
             // noon on that day.
             var fields = location.Split(',');
             double xVal;
-            if (double.TryParse(fields[0], out xVal))
+            if (double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out xVal))
             {
                 var timeStamp = DateTime.FromOADate(xVal);
                 var noteWindow = new PlotAnnotationDlg();
