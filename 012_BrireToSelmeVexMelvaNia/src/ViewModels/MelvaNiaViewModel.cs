@@ -12,7 +12,7 @@ namespace BrireTo.SelmeVex.MelvaNia.ViewModels
     /// replaces the view but passes this same instance, so the range, scale and background carry
     /// over.
     /// </summary>
-    public class MelvaNiaViewModel
+    public class MelvaNiaViewModel : INotifyPropertyChanged
     {
         private HvmRecord _hvmRecord;
         private SeriesName _seriesName;
