@@ -47,6 +47,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
         {
             InitializeComponent();
             
+            Interaction.GetBehaviors(this).Add(new MouseEventsBehavior());
             viewModel = _viewModel;
             DataContext = viewModel;
 
@@ -154,10 +155,13 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                     imageSource = imageSource.Substring(8);
                 }
 
-                // The base name is everything before the first underscore anywhere in the path,
-                // including folder names. For example, C:/x/a_1.png gives C:/x/a.
-                var index = imageSource.IndexOf('_');
-                imageSource = imageSource.Substring(0, index);
+                // The base name is everything before the first underscore in the file name; folder
+                // names are kept whole. For example, C:/x/a_1.png gives C:/x/a.
+                var index = imageSource.IndexOf('_', Math.Max(imageSource.LastIndexOf('/'), imageSource.LastIndexOf('\\')) + 1);
+                if (index >= 0)
+                {
+                    imageSource = imageSource.Substring(0, index);
+                }
 
 
                 var result = string.Empty;
@@ -199,6 +203,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                     viewModel.XAxisMaxValue = end;
 
                     MelvaNiaView heatMapView = new (viewModel);
+                    heatMapView.updateNotes += updateNotes;
                     viewModel.ChartContainer.Children.Add(heatMapView);
                 }
 
