@@ -65,9 +65,9 @@ namespace BrireTo.SelmeVex.VelmeRa.Archive
         /// <param name="n">The value to be stored</param>
         public virtual void Write(char ch)
         {
-            // A char is stored as a 16-bit signed value. Convert.ToInt16 throws OverflowException
-            // for chars above 0x7FFF.
-            Int16 n = Convert.ToInt16(ch);
+            // A char is stored as a 16-bit signed value. The bits are kept as they are, so chars
+            // above 0x7FFF are stored too.
+            Int16 n = unchecked((Int16)ch);
             Writer.Write(n);
         }
         public virtual void Write(byte n) { Writer.Write(n); }
