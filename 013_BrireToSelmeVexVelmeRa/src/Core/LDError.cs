@@ -100,7 +100,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Core
         SBCTCPErrorExpectingNullPointer = -248,
         SBCTCPErrorResponseTooSmall = -249,
         SBCTCPErrorFileNameTryExceeded = -250,
-        SBCTCPErrorBootModeFailure = 251,
+        SBCTCPErrorBootModeFailure = -251,
         SBCTCPErrorUnknownError = -252,
         SBCTCPErrorBadPassword = -253,
 

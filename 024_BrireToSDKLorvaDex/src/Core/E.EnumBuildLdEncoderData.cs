@@ -79,11 +79,7 @@ public enum LDError
     SBCTCPErrorExpectingNullPointer = -248,
     SBCTCPErrorResponseTooSmall = -249,
     SBCTCPErrorFileNameTryExceeded = -250,
-    /// <summary>
-    /// This value is positive, unlike every other value in its band, so a check for "negative means
-    /// failure" does not catch it.
-    /// </summary>
-    SBCTCPErrorBootModeFailure = 251,
+    SBCTCPErrorBootModeFailure = -251,
     SBCTCPErrorUnknownError = -252,
     SBCTCPErrorBadPassword = -253,
     DWNLDErrorDownloadPrepFailed = -254,
