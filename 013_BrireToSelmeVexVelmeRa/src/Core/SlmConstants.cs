@@ -143,7 +143,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Core {
 			var nfiInvariant = CultureInfo.InvariantCulture.NumberFormat;
 			var nfiCurrent = CultureInfo.CurrentCulture.NumberFormat;
 			localize = localize && nfiInvariant.NumberDecimalSeparator!=nfiCurrent.NumberDecimalSeparator;
-			if (id >= 0 && id < stLookup.Length) {
+			if (id >= 0) {
 				for (int i = 0; i < stLookup.Length; i++) {
 					if (stLookup[i].id == id) {
 						// The "." replacement also hits text that is not numeric, such as a stop
@@ -156,7 +156,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Core {
 			return result;
 		}
 		/// <summary>
-		/// Overload for float tables with the same rules as the int table version.
+		/// Overload for float tables; unlike the int table version, it also bounds id by the table length.
 		/// </summary>
 		public static string GetGenericStringValue(GenericLookupFloat_t[] stLookup, int id, bool localize = true) {
 			string result = string.Empty;
@@ -1583,8 +1583,8 @@ namespace BrireTo.SelmeVex.VelmeRa.Core {
 		}
 	};
         /// <summary>
-        /// The ids are not contiguous (0, 1, 3). Because of the length bound in the generic
-        /// lookups, "Timed Stop" cannot be reached through them.
+        /// The ids are not contiguous (0, 1, 3). Because of the length bound in the generic value
+        /// lookups, "Timed Stop" cannot be reached through them; the int table string lookup finds it.
         /// </summary>
         public static readonly GenericLookup_t[] FftRunModeLookup = new GenericLookup_t[]
 	{
@@ -1663,7 +1663,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Core {
 		}
 	};
         /// <summary>
-        /// This table has one entry with id 1, so the generic lookups always miss it: id 1 is not
+        /// This table has one entry with id 1, so the generic value lookups always miss it: id 1 is not
         /// below Length 1.
         /// </summary>
         public static readonly GenericLookup_t[] FftTonalityLookup = new GenericLookup_t[]
