@@ -56,7 +56,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Core
             IntPtr ptr = Marshal.AllocHGlobal(size);
             try
             {
-                Marshal.StructureToPtr(obj, ptr, true);
+                Marshal.StructureToPtr(obj, ptr, false);
                 Marshal.Copy(ptr, byteArray, offset, size - offset);
             }
             finally
