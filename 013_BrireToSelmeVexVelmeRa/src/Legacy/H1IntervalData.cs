@@ -1,6 +1,7 @@
 using BrireTo.SelmeVex.VelmeRa.Core;
 using BrireTo.SelmeVex.VelmeRa.Utilities;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -54,25 +55,25 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
             sb.EnsureCapacity(100);
 
             sb.Append("[");
-            sb.Append((TimeStamp - SlmConstants.Epoch).TotalSeconds);
+            sb.Append((TimeStamp - SlmConstants.Epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
             // Each value is converted to the requested units before it is written in six-digit
             // scientific form, for example 1.5 becomes "1.500000e+00".
-            sb.Append(RmsX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RmsY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RmsZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RmsSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(PeakX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(PeakY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(PeakZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(PeakSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(']');
         }
 

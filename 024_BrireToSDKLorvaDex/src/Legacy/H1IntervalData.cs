@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Core;
@@ -46,24 +47,23 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         {
             sb.EnsureCapacity(100);
             sb.Append("[");
-            // Uses the current culture, so a comma decimal separator would produce invalid JSON.
-            sb.Append((TimeStamp - SlmConstants.Epoch).TotalSeconds);
+            sb.Append((TimeStamp - SlmConstants.Epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(RmsX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(RmsY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(RmsZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(RmsSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RmsSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(PeakX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(PeakY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(PeakZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(PeakSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(PeakSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append("]");
         }
 
