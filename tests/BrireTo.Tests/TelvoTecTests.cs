@@ -44,7 +44,7 @@ public class TelvoTecTests
         var written = new HvmRecord
         {
             DeviceType = HvmType.HVM200, Model = "HVM200", SerialNumber = "01234", FwVersion = "1.100",
-            MeasStartTime = start, User = "tester", OvAeqX = 0.5f,
+            MeasStartTime = start, User = "tester", Location = "Hall \"B\" C:\\site", OvAeqX = 0.5f,
             HVMSampleData = new List<H1IntervalData>
             {
                 new H2IntervalData { TimeStamp = start, RmsX = 0.25f },
@@ -64,10 +64,15 @@ public class TelvoTecTests
 
         Assert.Equal(ServiceResponse.Success, reply.Response);
         var read = Assert.IsType<HvmRecord>(Assert.Single(info.RecordList).Record);
-        Assert.Equal(("HVM200", "01234", "tester", start), (read.Model, read.SerialNumber, read.User, read.MeasStartTime));
+        Assert.Equal(("HVM200", "01234", "tester", "Hall \"B\" C:\\site", start), (read.Model, read.SerialNumber, read.User, read.Location, read.MeasStartTime));
         Assert.Equal(2, read.NumberOfTimeSlots);
         Assert.Equal(0.75f, read.HVMSampleData[1].RmsX, 4);
         Assert.Equal(0.5f, read.OvAeqX, 4);
+
+        // A record with no samples yet exports too, and the file reads back.
+        var empty = Path.Combine(Directory.CreateTempSubdirectory().FullName, "empty.hvm");
+        using (var w = new StreamWriter(empty)) new HvmRecord { DeviceType = HvmType.HVM200, Model = "HVM200", MeasStartTime = start }.SaveToStream(w);
+        Assert.Equal(ServiceResponse.Success, new Hvm200Translator().TranslateFileComplete(empty).Item1.Response);
     }
 
     // One 2560-byte HVM100 record as the meter dumps it: setup, log-coded samples (2^(v/512) m/s²), summary at 56 + 1920.

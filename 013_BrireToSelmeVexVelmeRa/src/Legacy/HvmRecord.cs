@@ -934,22 +934,22 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                 (int)(DateTime.Now - SlmConstants.Epoch).TotalSeconds);
 
             // The optional text fields are written only when they are non-empty. Their text is
-            // inserted as-is between quotes.
+            // escaped and inserted between quotes.
             if (!string.IsNullOrEmpty(User))
             {
-                sb.Append(", \"User\":\"" + User + "\"");
+                sb.Append(", \"User\":\"" + EscapeJson(User) + "\"");
             }
             if (!string.IsNullOrEmpty(Location))
             {
-                sb.Append(", \"Location\":\"" + Location + "\"");
+                sb.Append(", \"Location\":\"" + EscapeJson(Location) + "\"");
             }
             if (!string.IsNullOrEmpty(JobDescription))
             {
-                sb.Append(", \"JobDescription\":\"" + JobDescription + "\"");
+                sb.Append(", \"JobDescription\":\"" + EscapeJson(JobDescription) + "\"");
             }
             if (!string.IsNullOrEmpty(Note))
             {
-                sb.Append(", \"GeneralNote\":\"" + Note + "\"");
+                sb.Append(", \"GeneralNote\":\"" + EscapeJson(Note) + "\"");
             }
             if (TedsData != null)
             {
@@ -1011,9 +1011,9 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
         public string GetEditBands(int start = 0, int end = Int32.MaxValue)
         {
             // The time window comes from the sample timestamps at start and end - 1, so both must
-            // be valid indices into HVMSampleData.
-            DateTime startTime = HVMSampleData[start].TimeStamp;
-            DateTime endTime = HVMSampleData[end - 1].TimeStamp;
+            // be valid indices into HVMSampleData when there are samples.
+            DateTime startTime = HVMSampleData.Count > 0 ? HVMSampleData[start].TimeStamp : DateTime.MaxValue;
+            DateTime endTime = HVMSampleData.Count > 0 ? HVMSampleData[end - 1].TimeStamp : DateTime.MinValue;
             StringBuilder sb = new StringBuilder();
             sb.Append("\"EditBands\": [\n");
             if (EditBands != null)
@@ -1065,8 +1065,8 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                 sb.Append("}");
                 first = false;
             }
-            DateTime startTime = HVMSampleData[start].TimeStamp;
-            DateTime endTime = HVMSampleData[end - 1].TimeStamp;
+            DateTime startTime = HVMSampleData.Count > 0 ? HVMSampleData[start].TimeStamp : DateTime.MaxValue;
+            DateTime endTime = HVMSampleData.Count > 0 ? HVMSampleData[end - 1].TimeStamp : DateTime.MinValue;
             foreach (MeterAnnotation note in MeterNotesList)
             {
                 // Only HVM and chart notes are exported. Other annotation types in the list are
@@ -1272,9 +1272,12 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                     OverUnderOccurancesY.ToString().PadLeft(10, ' '));
                 sb.AppendFormat("\"{0}\":{1},\n", "OverUnderOccurancesZ",
                     OverUnderOccurancesZ.ToString().PadLeft(10, ' '));
-                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvX", summary.vdv[0]);
-                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvY", summary.vdv[1]);
-                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvZ", summary.vdv[2]);
+                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvX",
+                    summary.vdv[0].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
+                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvY",
+                    summary.vdv[1].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
+                sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "VdvZ",
+                    summary.vdv[2].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "A1x",
                     summary.a1[0].FromSpecifiedUnitsToMpS2(SelectedUnits, dBReference, Integration));
                 sb.AppendFormat("\"{0}\":{1:0.000000e+00},\n", "A1y",
@@ -1371,7 +1374,9 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                     sb.Append("\n,");
                 }
                 // This puts ']' before the final comma, turning the trailing "\n," into "\n],".
-                // That closes the array and leaves the comma that separates it from "EditBands".
+                // That closes the array and leaves the comma that separates it from "EditBands";
+                // with no samples the comma is added here.
+                if (start >= end) sb.Append(',');
                 sb.Insert(sb.Length - 1, ']'); // Slip ],\n between extra comma
                 sb.Append('\n');
                 output.Write(sb.ToString());
@@ -1418,6 +1423,34 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                     break;
             }
             return result;
+        }
+
+        /// <summary>
+        /// Escapes text for use inside a JSON string literal.
+        /// </summary>
+        /// <param name="text">The text.</param>
+        /// <returns></returns>
+        private static string EscapeJson(string text)
+        {
+            StringBuilder sb = new StringBuilder(text.Length);
+            foreach (char c in text)
+            {
+                switch (c)
+                {
+                    case '"': sb.Append("\\\""); break;
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\t': sb.Append("\\t"); break;
+                    default:
+                        if (c < ' ')
+                            sb.Append("\\u" + ((int)c).ToString("x4", CultureInfo.InvariantCulture));
+                        else
+                            sb.Append(c);
+                        break;
+                }
+            }
+            return sb.ToString();
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ using System.IO;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
@@ -821,10 +822,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             // Optional text fields are written only when non-empty, so readers must treat them as
             // possibly absent.
-            if (!String.IsNullOrEmpty(User)) sb.Append($", \"User\":\"{User}\"");
-            if (!String.IsNullOrEmpty(Location)) sb.Append($", \"Location\":\"{Location}\"");
-            if (!String.IsNullOrEmpty(JobDescription)) sb.Append($", \"JobDescription\":\"{JobDescription}\"");
-            if (!String.IsNullOrEmpty(GenInfoNote)) sb.Append($", \"GeneralNote\":\"{GenInfoNote}\"");
+            if (!String.IsNullOrEmpty(User)) sb.Append($", \"User\":{JsonConvert.ToString(User)}");
+            if (!String.IsNullOrEmpty(Location)) sb.Append($", \"Location\":{JsonConvert.ToString(Location)}");
+            if (!String.IsNullOrEmpty(JobDescription)) sb.Append($", \"JobDescription\":{JsonConvert.ToString(JobDescription)}");
+            if (!String.IsNullOrEmpty(GenInfoNote)) sb.Append($", \"GeneralNote\":{JsonConvert.ToString(GenInfoNote)}");
             // TedsData writes its own members into the Header object after a separating comma.
             if (TedsData != null)
             {
@@ -879,13 +880,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public string GetEditBands(int start = 0, int end = int.MaxValue)
         {
-            // Only end is clamped, to the sample count. start must index an existing sample, and
-            // an empty HVMSampleData throws here.
+            // Only end is clamped, to the sample count. start must index an existing sample when
+            // there are samples; with none, no band is written.
             if (end < 0 || end > HVMSampleData.Count)
                 end = HVMSampleData.Count;
 
-            DateTime startTime = HVMSampleData[start].TimeStamp;
-            DateTime endTime = HVMSampleData[end - 1].TimeStamp;
+            DateTime startTime = HVMSampleData.Count > 0 ? HVMSampleData[start].TimeStamp : DateTime.MaxValue;
+            DateTime endTime = HVMSampleData.Count > 0 ? HVMSampleData[end - 1].TimeStamp : DateTime.MinValue;
 
             StringBuilder sb = new StringBuilder();
 
@@ -916,8 +917,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public string GetNotes(int start = 0, int end = int.MaxValue)
         {
-            // end is clamped as in GetEditBands; at least one sample must exist because endTime
-            // reads HVMSampleData[end - 1].
+            // end is clamped as in GetEditBands; with no samples, no measurement note is written.
             if (end < 0 || end > HVMSampleData.Count)
                 end = HVMSampleData.Count;
 
@@ -940,7 +940,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             // The note window starts at the measurement start, not at sample[start], and its end
             // is exclusive. A note stamped exactly at the last sample's time is left out.
             DateTime startTime = SlmConstants.Epoch.AddSeconds(StartTimeSeconds);
-            DateTime endTime = HVMSampleData[end - 1].TimeStamp;
+            DateTime endTime = HVMSampleData.Count > 0 ? HVMSampleData[end - 1].TimeStamp : DateTime.MinValue;
             foreach (MeterAnnotation annotation in MeterNotesList)
             {
                 // Only user and chart notes are written. Other annotation types in MeterNotesList,
@@ -1162,7 +1162,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 }
                 // Each row is followed by "\n,", so putting ']' just before the final comma turns
                 // the tail into "\n]," and closes the TimeHistory array. The comma then separates
-                // it from the EditBands member that comes next.
+                // it from the EditBands member that comes next; with no rows the comma is added here.
+                if (start >= end) sb.Append(',');
                 sb.Insert(sb.Length - 1, ']');
                 sb.Append('\n');
 
