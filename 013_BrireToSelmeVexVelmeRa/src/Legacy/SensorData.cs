@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Collections.Generic;
 using BrireTo.SelmeVex.VelmeRa.Utilities;
@@ -161,32 +162,32 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
 			sb.Append(',');
 			// The VDV values are written as they are, without FromSpecifiedUnits. The min, max and
 			// raw values that follow are converted to the display units.
-			sb.AppendFormat("{0:0.000000e+00},", vdvX);
-			sb.AppendFormat("{0:0.000000e+00},", vdvY);
-			sb.AppendFormat("{0:0.000000e+00},", vdvZ);
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(minX, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvX);
+			sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvY);
+			sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvZ);
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(minX, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(minY, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(minY, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(minZ, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(minZ, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(minSum, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(minSum, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxX, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxX, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxY, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxY, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxZ, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxZ, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxSum, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(maxSum, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawX, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawX, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawY, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawY, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawZ, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawZ, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(',');
-			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawSum, units, dbRef, integration).ToString("0.000000e+00"));
+			sb.Append(ExtensionMethods.FromSpecifiedUnits(RawSum, units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			// Each bin adds six values, in the order RMS X/Y/Z then peak X/Y/Z. All full-octave
 			// bins come first, then all third-octave bins, with no count written between them. A
 			// reader has to know both list lengths to split the array, and empty lists add
@@ -209,17 +210,17 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
 		private void AddOba(StringBuilder sb, H2ObaBin obaBin)
 		{
 			sb.Append(",");
-			sb.Append(obaBin.RmsX.ToString("0.000000e+00"));
+			sb.Append(obaBin.RmsX.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(",");
-			sb.Append(obaBin.RmsY.ToString("0.000000e+00"));
+			sb.Append(obaBin.RmsY.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(",");
-			sb.Append(obaBin.RmsZ.ToString("0.000000e+00"));
+			sb.Append(obaBin.RmsZ.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(",");
-			sb.Append(obaBin.PeakX.ToString("0.000000e+00"));
+			sb.Append(obaBin.PeakX.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(",");
-			sb.Append(obaBin.PeakY.ToString("0.000000e+00"));
+			sb.Append(obaBin.PeakY.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 			sb.Append(",");
-			sb.Append(obaBin.PeakZ.ToString("0.000000e+00"));
+			sb.Append(obaBin.PeakZ.ToString("0.000000e+00", CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>
