@@ -106,11 +106,13 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
             {
                 try
                 {
-                    // Reading straight into the backing buffer requires its capacity to cover
-                    // Position + numSamples * 2; the stream Length is not extended.
-                    byte[] b = ((MemoryStream)dest.BaseStream).GetBuffer();
-                    source.Read(b, (int)dest.BaseStream.Position, numSamples * 2);
-                    dest.BaseStream.Position = dest.BaseStream.Position + numSamples * 2;
+                    // Reading straight into the backing buffer, up to its end: the callers' streams
+                    // are fixed-size and cannot grow. The stream Length is not extended.
+                    MemoryStream ms = (MemoryStream)dest.BaseStream;
+                    byte[] b = ms.GetBuffer();
+                    int count = Math.Min(numSamples * 2, b.Length - (int)ms.Position), total = 0, n;
+                    while (total < count && (n = source.Read(b, (int)ms.Position + total, count - total)) > 0) total += n;
+                    dest.BaseStream.Position = dest.BaseStream.Position + total;
                 }
                 catch (Exception ex)
                 {

@@ -111,10 +111,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 try
                 {
                     // Yes, this is a hack but it will work for now
+                    // Only what fits in the fixed-size buffer is read, and the position moves on by
+                    // what was read.
                     MemoryStream ms = (MemoryStream)dest.BaseStream;
                     byte[] destbytes = ms.GetBuffer();
-                    source.Read(destbytes, (int)dest.BaseStream.Position, numSamples * 2);
-                    dest.BaseStream.Position += numSamples * 2;
+                    int count = Math.Min(numSamples * 2, destbytes.Length - (int)ms.Position), total = 0, n;
+                    while (total < count && (n = source.Read(destbytes, (int)ms.Position + total, count - total)) > 0) total += n;
+                    dest.BaseStream.Position += total;
                 }
                 catch (Exception e)
                 {
