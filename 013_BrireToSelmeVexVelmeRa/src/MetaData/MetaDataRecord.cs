@@ -215,7 +215,7 @@ namespace BrireTo.SelmeVex.VelmeRa.MetaData
 
                         json = JsonConvert.SerializeObject(SoundRecordBlock);
 
-                        blockHeader.tag = 44;
+                        blockHeader.tag = 45;
                         blockHeader.length = (uint)(json.Length + blockHeaderLength); //Current Length of this json block
                         blockHeader.records = 1; //Always set to 1
                         blockHeader.this_prev = 0; //Always set to 0
@@ -275,6 +275,7 @@ namespace BrireTo.SelmeVex.VelmeRa.MetaData
                     long numBytes = ManifestBlock.NextMetaBlockPos - (fs.Position + 8);
                     fs.Write(BitConverter.GetBytes(0x4D465354), 0, sizeof(int)); //Store manifest marker
                     fs.Write(BitConverter.GetBytes((int)numBytes), 0, sizeof(int)); //Store number of bytes to decrement to get to start of manifest
+                    fs.SetLength(fs.Position);
 
                     //Store file offset of the Manifest Section
                     ManifestBlock.NextMetaBlockPos = ManifestBlock.EndOfMeterDataPos;
