@@ -138,6 +138,8 @@ namespace BrireTo.Tools.WinSpecific.Utilities
          }
          if (doScan)
          {
+            try
+            {
             // For Windows 7 OS
             if (ConsoleHelper.IsWindows10OrGreater() == false)
             {
@@ -177,8 +179,11 @@ namespace BrireTo.Tools.WinSpecific.Utilities
             {
                retVal = BleDetectionState.Configured; // assume that the drivers have been installed properly by our OEM manufacturer.
             }
-
-            _scanning = false;
+            }
+            finally
+            {
+               _scanning = false;
+            }
          }
 
          return retVal;
