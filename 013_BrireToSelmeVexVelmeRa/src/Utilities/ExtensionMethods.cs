@@ -252,7 +252,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Utilities
                break;
             case HvmUnits.dB:
                // dB becomes 10^(dB/20 + log10(pRef)). With 1e-6 and no integration, 128.94 dB
-               // gives ≈ 2.8. Integration then multiplies by 1000 (Single) or 1,000,000 (any other
+               // gives ≈ 2.8. Integration then divides by 1000 (Single) or 1,000,000 (any other
                // method).
                retVal = data / 20;
                pRef = dbRef == ReferenceLevel.R10e_6 ? 0.000001 : 0.00001;
@@ -265,7 +265,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Utilities
                */
                retVal = Math.Pow(10.0, retVal + Math.Log10(pRef) + Math.Log10(Hz2kHz));
                if (integration != IntMethod.None)
-                  retVal /= (integration == IntMethod.Single ? 0.001 : 0.000001);
+                  retVal *= (integration == IntMethod.Single ? 0.001 : 0.000001);
                break;
             default:         //if units==MPS2 do nothing
                break;
