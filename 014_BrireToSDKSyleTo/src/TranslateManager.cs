@@ -196,7 +196,7 @@ namespace BrireTo.SDK.SyleTo
 
             // The stream stays open only while the header and legacy records are read; the .ldbin
             // path reopens the file, so it must run after this block closes.
-            using (var stream = new FileStream(fileName, FileMode.Open))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 var archive = new MfcArchive(stream, ArchiveOp.Load);
 
