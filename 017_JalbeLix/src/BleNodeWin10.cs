@@ -81,7 +81,12 @@ namespace JalbeLix
 								// the first values could be lost. Connected is set only when Rx
 								// was found, so a missing Tx still counts as connected and Send
 								// will then disconnect.
-								await Rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+								var notifyStatus = await Rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+								if (notifyStatus != GattCommunicationStatus.Success)
+								{
+									Rx.ValueChanged -= RxChar_ValueChanged;
+									throw new InvalidOperationException("Enabling notifications failed: " + notifyStatus);
+								}
 								Device = device;
 								GattService = gattService;
 								Console.WriteLine("Connected to " + Id);
@@ -212,11 +217,20 @@ namespace JalbeLix
 
 			// Only one node at a time runs a watcher callback. Starting at true, the first caller
 			// passes at once, and the Added handler calls Set when it finishes. If the watcher
-			// never reports the address, the event stays unset and later nodes block here.
+			// does not report the address in time, the wait below stops it and calls Set.
+			bool added = false;
+			bool timedOut = false;
 			s_resetEvent.WaitOne();
 			deviceWatcher.Added += async (watcher, deviceInfo) =>
 			{
 				bool isPairing = false;
+
+				lock (s_lockable)
+				{
+					if (timedOut)
+						return;
+					added = true;
+				}
 
 				if (deviceWatcher.Status == DeviceWatcherStatus.Started)
 				{
@@ -244,9 +258,8 @@ namespace JalbeLix
 					var results = await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly);
 
 					Console.WriteLine("Device pairing result: " + results.Status.ToString());
-					// Checks the status name as text, so any status whose name holds "Paired"
-					// counts as success.
-					if (results.Status.ToString().Contains("Paired"))
+					// Only a paired or already paired status counts as success.
+					if (results.Status == DevicePairingResultStatus.Paired || results.Status == DevicePairingResultStatus.AlreadyPaired)
 					{
 						IsPaired = true;
 					}
@@ -287,12 +300,25 @@ namespace JalbeLix
 			deviceWatcher.Start();
 
 			i = 15;
-			// Waits up to 15 seconds for the handler to clear the flag. After that Connect goes on
-			// even if pairing is still running.
-			while (s_isPairing && i-- > 0)
+			// Waits up to 15 seconds for the device to be reported and the handler to clear the
+			// flag. After that Connect goes on even if pairing is still running.
+			while ((s_isPairing || !added) && i-- > 0)
 			{
 				await Task.Delay(1000);
 				Console.WriteLine(string.Format("{0} is pairing please wait {1}", Id, i));
+			}
+
+			lock (s_lockable)
+			{
+				if (!added)
+				{
+					timedOut = true;
+					if (!canPair)
+						s_isPairing = false;
+					if (deviceWatcher.Status == DeviceWatcherStatus.Started || deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+						deviceWatcher.Stop();
+					s_resetEvent.Set();
+				}
 			}
 		}
 

@@ -104,6 +104,11 @@ namespace BrireTo.Tools.WinSpecific.Connection
 								// Notifications must be enabled on Rx before RxChar_ValueChanged
 								// receives any data.
 								var status = await Rx.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+								if (status != GattCommunicationStatus.Success)
+								{
+									Rx.ValueChanged -= RxChar_ValueChanged;
+									throw new InvalidOperationException("Enabling notifications failed: " + status);
+								}
 
 								// Device and service are stored only once Rx is set up, so
 								// Disconnect disposes only complete connections.
@@ -246,11 +251,19 @@ namespace BrireTo.Tools.WinSpecific.Connection
 				);
 
 			// Blocks the calling thread, not just the task, until the previous Added handler calls
-			// Set.
+			// Set, or the wait below does when the watcher does not report the address in time.
+			bool added = false, timedOut = false;
 			s_resetEvent.WaitOne();
 
 			deviceWatcher.Added += async (watcher, deviceInfo) =>
 			{
+				lock (s_lockable)
+				{
+					if (timedOut)
+						return;
+					added = true;
+				}
+
 				if (deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
 				{
 					deviceWatcher.Stop();
@@ -281,9 +294,8 @@ namespace BrireTo.Tools.WinSpecific.Connection
 					DevicePairingResult result = await custom.PairAsync(DevicePairingKinds.ConfirmOnly);
 
 					Console.WriteLine("Device pairing result: " + result.Status.ToString());
-					// Compares the status name as text, so any status whose name contains "Paired"
-					// counts as paired.
-					if (result.Status.ToString().Contains("Paired"))
+					// Only a paired or already paired status counts as paired.
+					if (result.Status == DevicePairingResultStatus.Paired || result.Status == DevicePairingResultStatus.AlreadyPaired)
 						IsPaired = true;
 
                     try
@@ -330,17 +342,30 @@ namespace BrireTo.Tools.WinSpecific.Connection
 
 			deviceWatcher.Start();
 
-			// Waits up to 15 seconds for the handler to clear the flag; the method returns after
-			// that whether or not pairing finished.
+			// Waits up to 15 seconds for the device to be reported and the handler to clear the
+			// flag; the method returns after that whether or not pairing finished.
 			timeout = 15;
 			while(timeout-- > 0)
 			{
-				if (s_isPairing)
+				if (s_isPairing || !added)
 				{
 					await Task.Delay(1000);
 					Console.WriteLine($"{Id} is pairing please wait {timeout}");
 				} else
 					break;
+			}
+
+			lock (s_lockable)
+			{
+				if (!added)
+				{
+					timedOut = true;
+					if (!checkIsPairing)
+						s_isPairing = false;
+					if (deviceWatcher.Status == DeviceWatcherStatus.Started || deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+						deviceWatcher.Stop();
+					s_resetEvent.Set();
+				}
 			}
         }
 
