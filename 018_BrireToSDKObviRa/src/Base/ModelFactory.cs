@@ -97,9 +97,9 @@ namespace BrireTo.SDK.ObviRa.Base
 			}
 			catch (Exception ex)
 			{
-				// Exceptions are not rethrown; whatever model was assigned before the failure is
-				// still returned.
+				// Exceptions are not rethrown; a failed creation returns no model.
 				ex.ToFullExceptionString();
+				model = null;
 			}
 
 			//reassign the original Host:Port to the model's Connection class

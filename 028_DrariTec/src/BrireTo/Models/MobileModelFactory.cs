@@ -80,9 +80,9 @@ namespace BrireTo.Models
             }
             catch
             {
+                meter = null;
             }
-            // Any exception is swallowed, so callers must treat a null or partly set up meter as
-            // failure.
+            // Any exception is swallowed; a failed creation returns no meter.
             return meter;
         }
     }
