@@ -297,6 +297,14 @@ public class ObviRaTests
             $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}",
             $"/sdk?func=uploadchunk&seqnum=2&chunksize=4520&crc={c2}" }, meter.Queries.Skip(1));
         Assert.Equal(fw.Skip(20480), meter.Bodies.Last());
+
+        // A failure answer that reports the chunk as received moves the running CRC past it.
+        fw = Enumerable.Range(0, 45000).Select(i => (byte)(i * 3)).ToArray();
+        File.WriteAllBytes(file, fw);
+        meter.Queries.Clear();
+        meter.Answer = q => q.Contains("seqnum=2") ? $$"""{"Success":false,"nextSeqNum":3,"crc":{{Crc32(fw.Take(40960))}}}""" : """{"Success":true}""";
+        Assert.True((await model.UpdateMeterAsync(file, UpdateFileType.Hvm200Firmware, CancellationToken.None)).Success);
+        Assert.Equal($"/sdk?func=uploadchunk&seqnum=3&chunksize=4040&crc={Crc32(fw)}", meter.Queries.Last());
     }
 
     [Fact]

@@ -348,6 +348,8 @@ namespace BrireTo.SDK.ObviRa.Models
                             if (((seqNum + 1) == (int)ret.Json["nextSeqNum"]!) &&
                                 (nextCrc == (uint)ret.Json["crc"]!))
                             {
+                                crc = nextCrc;
+                                failCount = 0;
                                 continue;
                             }
 
