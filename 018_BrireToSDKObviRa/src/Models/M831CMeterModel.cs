@@ -1142,10 +1142,11 @@ namespace BrireTo.SDK.ObviRa.Models
                 response.Success = true;
                 content.Headers.Add("Content-Type", "application/octet-stream");
                 var cookie = Connection.SessionCookie?.ToString();
-                if (!string.IsNullOrEmpty(cookie)) { content.Headers.Add("Cookie", cookie); }
+                using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url) { Content = content };
+                if (!string.IsNullOrEmpty(cookie)) { request.Headers.Add("Cookie", cookie); }
                 {
 
-                    var result = await Connection.Client.PostAsync(url, content, token);
+                    var result = await Connection.Client.SendAsync(request, token);
                     response.Data = await result.Content.ReadAsByteArrayAsync(token);
                 }
 
@@ -1156,6 +1157,7 @@ namespace BrireTo.SDK.ObviRa.Models
             catch (Exception ex)
             {
                 var foo = ex.ToFullExceptionString();
+                response.Success = false;
             }
             return response;
         }
@@ -1356,6 +1358,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     SuspendStatus = true;
                     await Task.Delay(2000);
 
+                    var previousSecurity = Connection.Security;
                     Connection.Security = security;
                     // HTTPS is used once any security mode is set, or when the connection supports
                     // SSL and secure communication is chosen.
@@ -1363,9 +1366,9 @@ namespace BrireTo.SDK.ObviRa.Models
                                    (Connection.IsSslCapable && Connection.UseSecureComm); // depends on compliance and user pref
                     if (ConnectionType.Serial != Connection?.ConnectionType)
                     {
-                        // Connection.Security was set to this value just above, so this comparison
-                        // is false and Protocol is not changed here.
-                        if (Connection?.Security != security)
+                        // The comparison uses the security value held before the assignment above,
+                        // so Protocol follows a change of security mode.
+                        if (previousSecurity != security)
                         {
                             Connection.Protocol = useHttps ? "https" : "http";
                         }
