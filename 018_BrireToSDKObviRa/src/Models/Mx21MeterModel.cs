@@ -584,9 +584,8 @@ public class Mx21MeterModel : SpartanMeterModelBase, IMx21MeterModel
         (bool, AgencyType) result = (false, AgencyType.None);
 
         AgencyApproval approval = new AgencyApproval();
-        // The meterType and isEnabled arguments passed in here do not change this lookup. The
-        // agency is always looked up with the value true.
-        result.Item2   = approval.GetAgency(version, meterType, true);
+        // The agency is looked up with the meterType and isEnabled arguments passed in here.
+        result.Item2   = approval.GetAgency(version, meterType, isEnabled);
         // Approved only when a concrete agency is found. "Not specified" and "Unknown" both count
         // as not approved.
         result.Item1   = !(AgencyType.None == result.Item2 || AgencyType.Unknown == result.Item2);
