@@ -502,10 +502,6 @@ namespace BrireTo.SDK.ObviRa.Models
                         Console.Write(ex.Message + ex.StackTrace);
                         success = false;
                     }
-                    finally
-                    {
-                        _inGettingListing = false;
-                    }
                 }
                 else
                 {

@@ -513,10 +513,6 @@ namespace BrireTo.SDK.ObviRa.Models
 							var s = ex.ToFullExceptionString(int.MaxValue);
 							moreFiles = false;
 						}
-						finally
-						{
-							_inGettingListing = false;
-						}
 					}
 					else if (_fmHelper is FileManagerHelperSlm_v4_1)
 					{
@@ -1010,9 +1006,9 @@ namespace BrireTo.SDK.ObviRa.Models
 											(dest as NotifyingFileStream)?.Failed(FileEventCause.Canceled, "");
 											break;
 										}
-										// dest.Position includes the 20-byte header. A shortfall
-										// measured this way counts as a failed pass.
-										if (dest.Position < fileSize)
+										// fileOffset counts file data only, without the 20-byte
+										// header. Any shortfall counts as a failed pass.
+										if (fileOffset < fileSize)
 										{
 											await Task.Delay(1000);
 											failCount++;
