@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using BrireTo.SDK.LorvaDex.Core;
@@ -188,10 +189,10 @@ namespace RalmeVia
                     // MeterViewModel stays null.
                     var meter = _deviceContainer.ViewModelDictionary.Where(pair => pair.Value.Model.Connection.ModelKey == op.ModelKey).FirstOrDefault();
                     op.MeterViewModel = meter.Value; //if there is one
-                    // WhenAnyValue also emits the current false on subscribe. That call finds
-                    // nothing because the item is not in Ready yet. Later, every drop of
+                    // WhenAnyValue also emits the current false on subscribe; that first value
+                    // is skipped. Later, every drop of
                     // InProgress to false moves the item from Ready to Completed.
-                    op.WhenAnyValue(d => d.InProgress).Subscribe(b =>
+                    op.WhenAnyValue(d => d.InProgress).Skip(1).Subscribe(b =>
                     {
                         if (b == false)
                         {

@@ -83,6 +83,13 @@ public class RalmeViaTests
         // The arrival of a meter with nothing Available and the loss of one not in Ready change nothing.
         fake.Handler!(container, new(m831c, ConnectionAggregationType.FoundConnection));
         Assert.Single(vm.Available);
+
+        // Scanning the folder again leaves an item in Ready there, with its file in place.
+        fake.Handler!(container, new(Meter(MeterType.M730, "777", ConnectionType.BLE), ConnectionAggregationType.FoundConnection));
+        var op730 = Assert.Single(vm.Ready);
+        vm.ProcessFolder(dir);
+        Assert.Same(op730, Assert.Single(vm.Ready));
+        Assert.Equal(Path.Combine(dir, "730-777 spare.op730"), op730.FilePath);
         vm.Dispose();
         Assert.Null(fake.Handler);
         Directory.Delete(dir, true);
