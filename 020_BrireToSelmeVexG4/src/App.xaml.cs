@@ -660,7 +660,9 @@ public partial class App : Application
 			var runTimeFolder = Environment.Is64BitProcess ? "win-x64" : "win-x86";
 			var settings = new CefSettings
 			{
+#if DEBUG
 				RemoteDebuggingPort = 8181,
+#endif
                 LogSeverity = LogSeverity.Disable,
 				CachePath = cachePath
 			};
@@ -676,20 +678,22 @@ public partial class App : Application
 
             _generalLog.Write(LogLevel.DebugHigh, $"from App: {nameof(OnStartup)}(): CachePath = [{settings.CachePath ?? string.Empty}], BrowserSubprocessPath = [{settings.BrowserSubprocessPath ?? string.Empty}]", LogOutputType.LogFile);
 
+#if DEBUG
 			settings.CefCommandLineArgs.Add("remote-allow-origins", "*");
+#endif
 			settings.MultiThreadedMessageLoop = false;
 
-			// Set the proxy to whatever the user's PC is set at.
+			// Set the proxy to whatever the user's PC is set at; meters on local, private and link-local addresses are reached directly.
 			var proxyInformation = ProxyConfig.GetProxyInformation();
 			switch (proxyInformation.AccessType)
 			{
 				case InternetOpenType.Proxy:
 					settings.CefCommandLineArgs.Add("proxy-server", proxyInformation.ProxyAddress);
-					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
+					settings.CefCommandLineArgs.Add("proxy-bypass-list", "<local>;10.0.0.0/8;172.16.0.0/12;192.168.0.0/16;169.254.0.0/16");
 					break;
 				case InternetOpenType.PreConfig:
 					settings.CefCommandLineArgs.Add("proxy-auto-detect", "1");
-					settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
+					settings.CefCommandLineArgs.Add("proxy-bypass-list", "<local>;10.0.0.0/8;172.16.0.0/12;192.168.0.0/16;169.254.0.0/16");
 					break;
 				case InternetOpenType.Direct:
 				default:
