@@ -29,11 +29,11 @@ namespace BrireTo.SelmeVex.G4.Controls
         private static readonly Regex s_decimalRegex = new Regex(@"^(-)?[0-9.]+$");
         public static readonly DependencyProperty MaxValueProperty =
             DependencyProperty.Register("MaxValue", typeof(double), typeof(NumericUpDown),
-            new PropertyMetadata(100.0));
+            new PropertyMetadata(100.0, LimitChangedHandler));
 
         public static readonly DependencyProperty MinValueProperty =
             DependencyProperty.Register("MinValue", typeof(double), typeof(NumericUpDown),
-            new PropertyMetadata(0.0));
+            new PropertyMetadata(0.0, LimitChangedHandler));
 
         public static readonly DependencyProperty StepProperty =
             DependencyProperty.Register("Step", typeof(double), typeof(NumericUpDown),
@@ -52,7 +52,8 @@ namespace BrireTo.SelmeVex.G4.Controls
             new PropertyMetadata(false));
         public static readonly DependencyProperty ValueProperty =
             DependencyProperty.Register("Value", typeof(double), typeof(NumericUpDown),
-            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                null, CoerceValueHandler));
 
         /// <summary>
         /// Changing Format rebuilds the text binding so the new string format takes effect.
@@ -131,6 +132,22 @@ namespace BrireTo.SelmeVex.G4.Controls
                 numUpDown.FormatChangedHandler(e.NewValue as string);
         }
 
+        private static void LimitChangedHandler(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            d.CoerceValue(ValueProperty);
+        }
+
+        private static object CoerceValueHandler(DependencyObject d, object baseValue)
+        {
+            var numUpDown = (NumericUpDown)d;
+            double value = (double)baseValue;
+            if (value > numUpDown.MaxValue)
+                return numUpDown.MaxValue;
+            if (value < numUpDown.MinValue)
+                return numUpDown.MinValue;
+            return baseValue;
+        }
+
         /// <summary>
         /// Does nothing before the template is applied; OnApplyTemplate builds the same binding
         /// then.
@@ -196,9 +213,10 @@ namespace BrireTo.SelmeVex.G4.Controls
         }
 
         /// <summary>
-        /// Text must match the whole or decimal pattern, and if it parses it must also lie within
-        /// MinValue to MaxValue. A lone minus sign fails the pattern, so typing a negative number
-        /// character by character is blocked.
+        /// Text must match the whole or decimal pattern, and if it parses a negative value must not
+        /// be below MinValue and any other value not above MaxValue, so a value under MinValue can
+        /// still be typed digit by digit. A lone minus sign fails the pattern, so typing a negative
+        /// number character by character is blocked.
         /// </summary>
         private bool IsTextAllowed(String text)
         {
@@ -206,7 +224,7 @@ namespace BrireTo.SelmeVex.G4.Controls
             // Text that matches the pattern but fails to parse is still allowed through.
             if (isAllowed && Double.TryParse(text, out double value))
             {
-                isAllowed = value >= MinValue && value <= MaxValue;
+                isAllowed = value < 0 ? value >= MinValue : value <= MaxValue;
             }
             return isAllowed;
         }
@@ -299,15 +317,6 @@ namespace BrireTo.SelmeVex.G4.Controls
                     _valueUp.Height = Height / 2;
                 if(_valueDown != null)
                     _valueDown.Height = Height / 2;
-            }
-            else if(e.Property == ValueProperty)
-            {
-                // Clamps any assigned Value into the limits. Setting Value here raises this
-                // handler again, which then finds it in range.
-                if (Value > MaxValue)
-                    Value = MaxValue;
-                else if (Value < MinValue)
-                    Value = MinValue;
             }
             base.OnPropertyChanged(e);
         }
