@@ -102,7 +102,10 @@ namespace BrireTo.SelmeVex.G4.Core
 
             TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
 
-            // With no owner window the callback never runs, so the returned task never completes.
+            // With no owner window nothing is shown and the task completes with "".
+            if (this._owner == null)
+                tcs.SetResult("");
+
             this._owner?.Dispatcher.InvokeAsync(() =>
             {
                 tcs.SetResult(SavePdfInternal(body, name, tcs));
