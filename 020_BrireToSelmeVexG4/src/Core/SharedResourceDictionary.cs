@@ -46,7 +46,7 @@ namespace BrireTo.SelmeVex.G4.Core
                 {
                     // Keeps a copy of the requested URI for the getter, since base.Source is set
                     // only on the first load.
-                    _sourceUri = new Uri(value.OriginalString);
+                    _sourceUri = new Uri(value.OriginalString, UriKind.RelativeOrAbsolute);
                     if (!_sharedDictionaries.ContainsKey(value))
                     {
                         base.Source = value;
