@@ -71,8 +71,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private void UploadButton_Click(object sender, RoutedEventArgs e)
         {
-            // This needs a selected item, because Name is read from it directly.
-            _vm.CalSettings.SelectedMicName = (this.cbMicSelect.SelectedItem as MicrophoneModel).Name;
+            // Name is read from the selected item when there is one.
+            if (this.cbMicSelect.SelectedItem is MicrophoneModel selectedMic)
+                _vm.CalSettings.SelectedMicName = selectedMic.Name;
             // The upload is not awaited. The dialog closes at once while the settings are still
             // being sent.
             _vm.SendCalSettingsToMeter().SafeFireAndForget();
