@@ -34,6 +34,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 if (b)
                 {
                     MsgBox.Show(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_RESTORE_SUCCESSFUL);
+                    this.DialogResult = true;
                     this.Close();
                 }
             });
@@ -49,7 +50,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         {
             // Closing without an explicit true result, such as through the title bar, cancels the
             // pending connection and closes its dialog.
-            if (!((this.DialogResult) ?? true))
+            if (!((this.DialogResult) ?? false))
             {
                 Messenger.Default.Send(new MessagePayload("CancelConnectionAttempt", ""));
                 Messenger.Default.Send(new MessagePayload("CloseCancelConnectionDlg", ""));
