@@ -33,8 +33,13 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         private void OkayButton_Click(object sender, RoutedEventArgs e)
         {
             // Conversion and the TryParse checks while typing both use the current culture.
-            MaxScaleValue = Convert.ToDouble(ScaleMaxValue.Text);
-            MinScaleValue = Convert.ToDouble(ScaleMinValue.Text);
+            if (!Double.TryParse(ScaleMaxValue.Text, out double maxVal) || !Double.TryParse(ScaleMinValue.Text, out double minVal))
+            {
+                MsgBox.Show(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_INVALID_NUMBER, BrireTo.SDK.MimeMex.Properties.Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            MaxScaleValue = maxVal;
+            MinScaleValue = minVal;
             // Callers should read the scale values only when DialogResult is true. Cancel leaves
             // them unchanged.
             this.DialogResult = true;
