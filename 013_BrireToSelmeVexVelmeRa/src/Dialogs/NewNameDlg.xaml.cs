@@ -47,6 +47,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Dialogs
             dlg.NewNameTextBox.MaxLength = maxLen;
             if (validator != null)
                 dlg._validator = validator;
+            dlg.OkBtn.IsEnabled = dlg._validator(dlg.NewNameTextBox.Text);
             var result = dlg.ShowDialog();
             if (result == true)
             {

@@ -45,6 +45,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 			dlg.NewNameTextBox.MaxLength = maxLen;
 
 			if(validator != null) dlg._validator = validator;
+			dlg.OkBtn.IsEnabled = dlg._validator(dlg.NewNameTextBox.Text);
 			bool? ret = dlg.ShowDialogSafe();
 			if(ret == true)
 			{
