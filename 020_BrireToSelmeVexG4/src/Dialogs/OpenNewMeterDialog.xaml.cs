@@ -112,6 +112,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         /// </summary>
         private void ConnectButtonHelper()
         {
+            if (null == CommonConnPanel && null == SerialPanel?.dlgComPort.SelectedValue)
+                return;
             Cursor = Cursors.Wait;
             ConnectCancelDlg cancelDlg = null;
 
