@@ -42,8 +42,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             Doze.Delay(100);
             this.Close();
 
-            // Unlike CloseDialog, this assumes Owner was set and throws if it is null.
-            Owner.Activate();
+            // As in CloseDialog, the owner is activated only when it exists.
+            Owner?.Activate();
         }
 
         public void CloseDialog()
