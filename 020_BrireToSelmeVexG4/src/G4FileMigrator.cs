@@ -117,9 +117,10 @@ namespace BrireTo.SelmeVex.G4 {
                     // The resolved target, not the old path, is compared with the new path.
                     var linkDest = WinAPI.GetFinalPathName(oldPath);
 
-                    // Path.Combine with one argument returns the string unchanged, so this is a
-                    // plain, case-sensitive string comparison.
-                    if (Path.Combine(linkDest) != Path.Combine(newPath)) {
+                    // Both paths are normalised (long-path prefix, trailing separator) and compared
+                    // without regard to case.
+                    if (!string.Equals(NormalizeForCompare(linkDest), NormalizeForCompare(newPath),
+                            StringComparison.OrdinalIgnoreCase)) {
                         _logFinalizeInstall.Write(SDK.LorvaDex.Core.LogLevel.Debug, () =>
                             oldPath + " is already a link, but to " + linkDest + ".");
                         // Recursion repeats the link handling with the resolved target as the old
@@ -160,6 +161,15 @@ namespace BrireTo.SelmeVex.G4 {
                 rtn = FolderExistanceState.NotPresent;
             }
             return rtn;
+        }
+
+        private static string NormalizeForCompare(string path) {
+            if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) {
+                path = @"\\" + path.Substring(8);
+            } else if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) {
+                path = path.Substring(4);
+            }
+            return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         private void MoveAndMergeDirectories(string oldPath, string newPath, bool leaveTrail) {
