@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Automation;
 using System.Windows.Automation.Provider;
 using BrireTo.SelmeVex.G4.Views;
 
@@ -29,7 +30,7 @@ public class XlsxFileViewCell : IValueProvider, IGridItemProvider, IRawElementPr
     public IRawElementProviderSimple ContainingGrid => _containingGrid;
     public bool IsReadOnly => false;
     public ProviderOptions ProviderOptions => default(ProviderOptions);
-    public IRawElementProviderSimple HostRawElementProvider => this;
+    public IRawElementProviderSimple HostRawElementProvider => null;
 
     int IGridItemProvider.Row => _row;
     int IGridItemProvider.Column => _column;
@@ -37,9 +38,12 @@ public class XlsxFileViewCell : IValueProvider, IGridItemProvider, IRawElementPr
 
     public object GetPatternProvider(int patternId)
     {
-        // This same object is returned for every pattern ID, so it answers both value and
-        // grid-item queries.
-        return this;
+        // This same object answers both value and grid-item queries; other patterns are not supported.
+        if (patternId == ValuePatternIdentifiers.Pattern.Id || patternId == GridItemPatternIdentifiers.Pattern.Id)
+        {
+            return this;
+        }
+        return null;
     }
 
     public object GetPropertyValue(int propertyId)
