@@ -450,15 +450,14 @@ namespace BrireTo.SelmeVex.G4
                         }
 
                         forceWrite = true;
-                        // With thread set, the write is posted to the UI dispatcher and not
-                        // awaited. Success is reported before the file exists, and an exception
-                        // thrown in the write is not caught here.
+                        // With thread set, the write runs on the UI dispatcher and is waited
+                        // for, so an exception thrown in the write is caught here.
                         if (thread)
-                            _dispatcherHelper.CheckBeginInvokeOnUi(new Action(() =>
+                            Dispatcher.Invoke(new Action(() =>
                             {
                                 spreadsheet.DrasaVex.SaveSpreadsheetToFile(spreadsheet.TmpFolderFileName, destFilename, forceWrite);
                                 this.Cursor = Cursors.Arrow;
-                            })).SafeFireAndForget();
+                            }));
                         else
                         {
                             spreadsheet.DrasaVex.SaveSpreadsheetToFile(spreadsheet.TmpFolderFileName, destFilename, forceWrite);
@@ -466,10 +465,11 @@ namespace BrireTo.SelmeVex.G4
                         }
                         failure = false;
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         // On failure the cursor is reset and the tuple still carries the chosen
                         // name, with Failure set to true.
+                        _logGeneral.Error(ex);
                         this.Cursor = Cursors.Arrow;
                     }
                 }
