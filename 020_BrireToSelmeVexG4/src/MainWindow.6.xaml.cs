@@ -349,7 +349,7 @@ public partial class MainWindow : Window
     /// <param name="outgoingFileName"></param>
     private void ExportLdSetBundle(string exportFilename, string outgoingFileName)
     {
-        using (var stream = File.OpenWrite(outgoingFileName))
+        using (var stream = File.Create(outgoingFileName))
         {
             var folderName = Path.GetDirectoryName(exportFilename);
             var ext = Path.GetFileNameWithoutExtension(exportFilename);
@@ -543,6 +543,12 @@ public partial class MainWindow : Window
             catch(Exception exception)
             {
                 exception.ToFullExceptionString();
+                MsgBox.Show(
+                    StringResources.GIDS_propertiesNotExtracted + Environment.NewLine + exception.Message,
+                    StringResources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Information);
+                _logGeneral.Write(LogLevel.Error, string.Format(
+                                      "The properties could not be extracted from the file {0}\n\nException: {1}", filename,
+                                      exception.Message));
             }
         }
     }
