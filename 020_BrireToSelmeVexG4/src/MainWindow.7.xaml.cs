@@ -180,10 +180,10 @@ public partial class MainWindow : Window
                         }
                         else if (record is SPANRecord4 spanRecord)
                         {
-                            // Only an upper-case ".LD7" is matched. Example: "C:\d\f.LD7" gives
+                            // ".LD7" is matched in any case. Example: "C:\d\f.LD7" gives
                             // the folder "C:\d\f_SR\". This also overwrites outFilePath for any
                             // later SLM records.
-                            outFilePath = inFilePath.Replace(".LD7", "_SR\\");
+                            outFilePath = inFilePath.Replace(".LD7", "_SR\\", StringComparison.OrdinalIgnoreCase);
                             var laudloud = new LDAudioPlayer(spanRecord);
                             if (!laudloud.SaveAllSoundRecords(outFilePath))
                             {
@@ -347,9 +347,9 @@ public partial class MainWindow : Window
                         outName += outFileExtension;
                     }
 
-                    // Trims a trailing or leading separator before joining. Example: "C:\out\"
+                    // Trims a trailing separator before joining. Example: "C:\out\"
                     // becomes "C:\out", so the result is "C:\out\report.json".
-                    outpath = outpath.Trim('\\'); // This is just in case the user already added the "\\"
+                    outpath = outpath.TrimEnd('\\'); // This is just in case the user already added the "\\"
                     destPathAndFile = outpath + "\\" + outName;
                 }
 
@@ -410,7 +410,7 @@ public partial class MainWindow : Window
     /// </summary>
     private Task CreateXmlOrJsonFile(string destPath, string destFile, OutFileType outFileType, IList<ILDRecord> dataRecords)
     {
-        int len = dataRecords.Count;
+        int len = dataRecords?.Count ?? 0;
         for (int records = 0; records < len; records++)
         {
             _logCommandLine.Write(LogLevel.Info, "CreateXmlOrJsonFile(): Output file Name: " + destFile);
@@ -680,9 +680,9 @@ public partial class MainWindow : Window
             userOutput = userOutput.TrimEnd('"');
             bool pathRequest = userOutput.Contains('\\');
             bool extensionRequested = !string.IsNullOrEmpty(Path.GetExtension(Path.GetFileName(userOutput)));
-            // Any '.' anywhere counts, including one in a folder name. Then the last segment is
+            // Only an extension on the last segment counts. Then the last segment is
             // taken as the file name.
-            bool extensionProvided = userOutput.Contains('.') ? true : false;
+            bool extensionProvided = extensionRequested;
 
             if(extensionProvided)
             {
@@ -714,7 +714,7 @@ public partial class MainWindow : Window
                 // Example: "C:\out\r.xlsx" gives the folder "C:\out\" and destPath
                 // "C:\out\r.xlsx". "C:\out" gives "C:\out\" with an empty file name, so destPath
                 // is the folder alone.
-                destDir = (extensionProvided) ? Path.GetDirectoryName(destPath).Trim('\\') + "\\" : destPath.Trim('\\') + "\\";
+                destDir = (extensionProvided) ? Path.GetDirectoryName(destPath).TrimEnd('\\') + "\\" : destPath.TrimEnd('\\') + "\\";
                 _logCommandLine.Write(LogLevel.Info, "About to Create Output Directory: " + destDir);
                 Directory.CreateDirectory(destDir);
 
