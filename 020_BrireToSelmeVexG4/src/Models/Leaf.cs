@@ -19,6 +19,7 @@ public class Leaf : Syncfusion.Windows.Shared.NotificationObject
 
     public List<Leaf> CheckedItems = new();
     internal List<Leaf> UnCheckedItems = new();
+    private readonly List<Leaf> subscribedChildren = new();
 
     public Leaf(IEnumerable<Leaf>? leaves = null)
     {
@@ -33,6 +34,8 @@ public class Leaf : Syncfusion.Windows.Shared.NotificationObject
             {
                 // Assigning Parent also removes the leaf from any other parent's Children.
                 leaf.Parent = this;
+                leaf.PropertyChanged += Model_PropertyChanged;
+                subscribedChildren.Add(leaf);
             }
         }
 
@@ -47,6 +50,7 @@ public class Leaf : Syncfusion.Windows.Shared.NotificationObject
             {
                 leaf.Parent = this;
                 leaf.PropertyChanged += Model_PropertyChanged;
+                subscribedChildren.Add(leaf);
             }
         }
 
@@ -55,6 +59,24 @@ public class Leaf : Syncfusion.Windows.Shared.NotificationObject
             foreach (Leaf leaf in e.OldItems)
             {
                 leaf.PropertyChanged -= Model_PropertyChanged;
+                CheckedItems.Remove(leaf);
+                UnCheckedItems.Remove(leaf);
+                subscribedChildren.Remove(leaf);
+            }
+        }
+
+        if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
+        {
+            foreach (Leaf leaf in subscribedChildren.Except(Children).ToList())
+            {
+                leaf.PropertyChanged -= Model_PropertyChanged;
+                CheckedItems.Remove(leaf);
+                UnCheckedItems.Remove(leaf);
+                subscribedChildren.Remove(leaf);
+                if (leaf._parent == this)
+                {
+                    leaf._parent = null;
+                }
             }
         }
     }
@@ -83,11 +105,11 @@ public class Leaf : Syncfusion.Windows.Shared.NotificationObject
                 // With three children, two checked and one unchecked, the parent becomes null.
                 // Checking the third brings CheckedItems to 3, equal to Children.Count, so the
                 // parent becomes true.
-                if (add.Count == Children.Count)
+                if (Children.All(c => c.IsChecked == isChecked))
                 {
                     IsChecked = isChecked;
                 }
-                else if (add.Count > 0 && remove.Count > 0)
+                else
                 {
                     IsChecked = null;
                 }
