@@ -1021,6 +1021,7 @@ public class TranslatorModel : BaseFileModel
             }
             _logFileProcessing.Error(ex);
             WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Resources.GIDS_BUILDING_SPREADSHEETS));
+            success = false;
         }
         if (xlsxFiles.Count == 0)
         {
