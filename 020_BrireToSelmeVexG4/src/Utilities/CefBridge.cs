@@ -184,7 +184,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         {
             try
             {
-                await _browser?.Dispatcher.InvokeAsync(async () =>
+                await (await _browser?.Dispatcher.InvokeAsync(async () =>
                 {
                     if (_browser?.IsDisposed == false && _browser?.IsBrowserInitialized == true && _browser?.CanExecuteJavascriptInMainFrame == true)
                     {
@@ -213,7 +213,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                             CleanUp();
                         }
                     }
-                });
+                }));
             }
             catch (Exception ex)
             {
