@@ -179,7 +179,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
         /// <summary>
         /// The task completes on Exited only after both output streams report end of stream. A null
-        /// line marks end of stream, and empty lines are also treated as the end.
+        /// line marks end of stream, and empty lines on standard error are also treated as the end.
         /// </summary>
         private Task<ProcessResult> RunProcessAsync(Process process)
         {
@@ -192,10 +192,9 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
             process.OutputDataReceived += (s, e) =>
             {
-                // An empty line from the child also completes the stream here. Output lines after
-                // a blank one are still added to the buffer, but may arrive after the result is
-                // built.
-                if (string.IsNullOrEmpty(e.Data))
+                // Only a null line completes the stream here. Empty lines from the child are kept
+                // in the buffer.
+                if (e.Data == null)
                 {
                     stdOutClose.TrySetResult(true);
                 }

@@ -332,7 +332,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 			{
 				// A null Data marks the end of that stream. Exited waits for both streams, so no
 				// trailing output is lost.
-				if (string.IsNullOrEmpty(e.Data))
+				if (e.Data == null)
 				{
 					outputCloseEvent.TrySetResult(true);
 					return;
