@@ -66,7 +66,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             var cookies = await _manager.VisitAllCookiesAsync();
             foreach (var cookie in cookies)
             {
-                dict.Add(cookie.Name, cookie.Value);
+                dict[cookie.Name] = cookie.Value;
             }
 
             return dict;
