@@ -88,7 +88,7 @@ public class AudCalSyncTests
         using var pcDb = new FakeDb("""
             {"SchemaInfo":[{"SchemaVersion":3}],
              "SyncHistory":[{"Id":1,"ForeignId":"G4DB","SyncTime":60,"CreatedOn":60,"LastModified":60}],
-             "Customers":[{"Id":1,"Name":"Acme","CreatedOn":100,"LastModified":100}],
+             "Customers":[{"Id":1,"Name":"Acme","City":"Zürich","CreatedOn":100,"LastModified":100}],
              "Meters":[{"Id":5,"SerialNumber":"new","CreatedOn":50,"LastModified":500}]}
             """);
         using var otherDb = new FakeDb("""
@@ -97,6 +97,7 @@ public class AudCalSyncTests
              "Locations":[{"Id":7,"Name":"Lab","CustomerId":1,"CreatedOn":200,"LastModified":200}],
              "Meters":[{"Id":5,"SerialNumber":"old","CreatedOn":50,"LastModified":50}]}
             """);
+        pcDb.Tables["Customers"][0]["Logo"] = new string('x', 600_000); // one row larger than a bulk request's 500 KB
         var log = LorvaDexFake<ILogProvider>.Of((_, _) => LorvaDexFake<ILogFile>.Of((_, _) => null));
         var env = new LdEnvironment(null, Array.Empty<string>());
         try
@@ -114,12 +115,12 @@ public class AudCalSyncTests
         var pc = new AudCalDatabaseComm(await NewMeterModel.CreateLocalHostMeterModel(log, pcDb.Port, "PC1"), null!);
         var other = new AudCalDatabaseComm(await NewMeterModel.CreateLocalHostMeterModel(log, otherDb.Port, "G4DB"), null!);
 
-        var result = await new AudCalDataBaseSync(new AudCalDatabaseIo(log, env), log, null!, env).Sync(pc, other);
+        var result = await new AudCalDataBaseSync(new AudCalDatabaseIo(log, env), log, null!, env).Sync(pc, other).WaitAsync(TimeSpan.FromMinutes(2));
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         var m = result.Data!;
         Assert.Equal((1, 1, 1, 0), (m.AddedOnOther, m.AddedOnPC, m.UpdatedOnOther, m.UpdatedOnPC));
-        Assert.Equal("Acme", (string)otherDb.Tables["Customers"].Single()["Name"]!);
+        Assert.Equal(("Acme", "Zürich", 600_000), ((string)otherDb.Tables["Customers"].Single()["Name"]!, (string)otherDb.Tables["Customers"].Single()["City"]!, ((string)otherDb.Tables["Customers"].Single()["Logo"]!).Length));
         Assert.Equal("Lab", (string)pcDb.Tables["Locations"].Single()["Name"]!);
         Assert.Equal("new", (string)otherDb.Tables["Meters"].Single()["SerialNumber"]!);
         int now = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;

@@ -159,8 +159,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
 						}
 						else
 						{
-							SendUpdates(other, $"c{table}", SeriesOfRows?["Results"]?[table], syncMetrics);
-							SendUpdates(pc, $"c{table}", foreignSeriesOfRows?["Results"]?[table], syncMetrics);
+							SendUpdates(other, $"c{table}", SeriesOfRows, syncMetrics);
+							SendUpdates(pc, $"c{table}", foreignSeriesOfRows, syncMetrics);
 
 							SendUpdates(other, $"u{table}", localResults.Values, table != "SyncHistory" ? syncMetrics : null);
 							SendUpdates(pc, $"u{table}", foreignResults.Values, table != "SyncHistory" ? syncMetrics : null);
@@ -360,7 +360,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 		/// <summary>
 		/// Packs items from an enumerator that is already positioned into one {"items":[...]} body.
-		/// A batch stays under 500 KB and holds at most 199 items. Returns true once the enumerator
+		/// A batch stays under 500 KB, unless its only item is larger, and holds at most 199 items. Returns true once the enumerator
 		/// is exhausted, and an empty body if nothing fitted.
 		/// </summary>
 		private static bool GenerateJson(string table, 
@@ -389,7 +389,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 				count++;
 				// The item that breaks the limit is not consumed. It stays as Current and starts
 				// the next batch.
-				if (sb.Length + newoBuf.Length + 1 < MAX_SIZE && count < 200)
+				if (itemNumber || (sb.Length + newoBuf.Length + 1 < MAX_SIZE && count < 200))
 				{
 					if (itemNumber)
 						itemNumber = false;
@@ -471,7 +471,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 				{
 					changeSet["args"] = change;
 
-					if (dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _) && metrics != null)
+					if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(changeSet.ToString()), "Success", out _) && metrics != null)
 					{
 						if (qid.StartsWith("c"))
 						{
@@ -582,14 +582,14 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			changeSet["where"] = $"Id={oldId}";
 			changeSet["args"] = args;
 
-			if (dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _))
+			if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(changeSet.ToString()), "Success", out _))
 			{
 				// add new copy
 				changeSet.Remove("where");
 				changeSet["qid"] = "c" + referencedTable;
 				changeSet["args"] = newItem;
 
-				if (dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _))
+				if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(changeSet.ToString()), "Success", out _))
 				{
 					// fix equipment references
 					changeSet["where"] = $"{name}={oldId}";
@@ -602,13 +602,13 @@ namespace BrireTo.SelmeVex.G4.Utilities
 						changeSet["qid"] = "u" + table;
 						dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _);
 					}
-				}
 
-				// remove old copy
-				changeSet.Remove("args");
-				changeSet["qid"] = "d" + referencedTable;
-				changeSet["where"] = $"Id={oldId}";
-				dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _);
+					// remove old copy
+					changeSet.Remove("args");
+					changeSet["qid"] = "d" + referencedTable;
+					changeSet["where"] = $"Id={oldId}";
+					dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _);
+				}
 			}
 		}
 

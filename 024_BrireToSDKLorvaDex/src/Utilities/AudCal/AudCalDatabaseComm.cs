@@ -74,9 +74,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
         public async Task<JObject> DbQuery(string query)
         {
             JObject? result = null;
-            // The query is sent as ASCII bytes, so characters outside ASCII do not reach the meter
+            // The query is sent as UTF-8 bytes, so characters outside ASCII reach the meter
             // unchanged.
-            using var resp = await Meter.Connection.GetJsonAsync("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query));
+            using var resp = await Meter.Connection.GetJsonAsync("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query));
             if (resp.Success)
             {
                 // A successful response whose JSON is not an object also yields null here.
@@ -97,7 +97,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
         {
             JObject? result = null;
             // Same handling as DbQuery; only the endpoint differs.
-            using var resp = await Meter.Connection.GetJsonAsync("/sdk?func=dbquerybulk", Encoding.ASCII.GetBytes(query));
+            using var resp = await Meter.Connection.GetJsonAsync("/sdk?func=dbquerybulk", Encoding.UTF8.GetBytes(query));
             if (resp.Success)
             {
                 result = resp.Json as JObject;

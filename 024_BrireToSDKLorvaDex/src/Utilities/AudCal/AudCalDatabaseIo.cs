@@ -203,8 +203,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
 
                 // A batch stays under 512,000 characters and holds at most 199 items, because
                 // counter is raised before the check. A single item too large for an empty batch
-                // is never sent, and the body comes back empty.
-                if (((result.Length + json.Length + 1) < 512_000) && (counter < 200))
+                // is sent alone.
+                if (first || (((result.Length + json.Length + 1) < 512_000) && (counter < 200)))
                 {
                     if (first)
                     {
@@ -542,7 +542,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
 
                 response = await dest.DbQuery(query.ToString(Newtonsoft.Json.Formatting.None));
 
-                if (response.ContainsKey("Success"))
+                if ((bool?)response?["Success"] == true)
                 {
                     query = new JObject
                     {
