@@ -135,9 +135,9 @@ public class LocalResourceHandler : ResourceHandler
 
 		// An address that already carries the language segment maps below it, e.g.
 		// "…/de/app/main.js" becomes "localized/de/app/main.js".
-		if (url.Contains(langCode + "/"))
+		if (url.Contains("/" + langCode + "/"))
 		{
-			int index = url.IndexOf(langCode) + langCode.Length + 1;
+			int index = url.IndexOf("/" + langCode + "/", StringComparison.Ordinal) + langCode.Length + 2;
 			fileName = url.Substring(index);
 
 			url = Path.Combine(resourcesPath, "localized", langCode, fileName);
