@@ -28,7 +28,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
         /// Resource types subject to downloading and localization.
         /// </summary>
         public static IList<ResourceType> LocalResourceType { get; set; }
-        private static Regex _urlLangCode = new Regex(@"/[a-z]{2}(-[A-Z]{2)}?/", RegexOptions.Compiled);
+        private static Regex _urlLangCode = new Regex(@"/([a-z]{2}(?:-[A-Z]{2})?)/", RegexOptions.Compiled);
         /// <summary>
         /// Group 0 is the whole /a/b/version/ segment, with a version of 5 or 6 digits and dots,
         /// for example /host/meter/1.2.3/.
