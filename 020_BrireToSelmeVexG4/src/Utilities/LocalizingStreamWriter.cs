@@ -52,6 +52,10 @@ namespace BrireTo.SelmeVex.G4.Utilities
             {
                 inspect += _longest;
                 if (inspect > value.Length) inspect = value.Length;
+                // A token that runs to the end of the text may continue in the next Write, so it
+                // is held whole.
+                var open = Regex.Match(value, @"\w+\z", RegexOptions.RightToLeft);
+                if (open.Success && open.Index < inspect) inspect = open.Index;
                 var inspectMe = value.Substring(0, inspect);
 
                 var matches = IDSUsage.Matches(inspectMe);
@@ -95,9 +99,12 @@ namespace BrireTo.SelmeVex.G4.Utilities
         /// <inheritdoc />
         public override void Flush()
         {
-            // Writes the held tail without translating it, so Flush must come after the last
+            // Translates and writes the held tail, so Flush must come after the last
             // Write.
-            base.Write(_sb.ToString());
+            var tail = _sb.ToString();
+            _sb.Clear();
+            base.Write(IDSUsage.Replace(tail, m => _lookup.ContainsKey(m.Value) ? _lookup[m.Value]
+                : _fallback.ContainsKey(m.Value) ? _fallback[m.Value] : string.Empty));
             base.Flush();
         }
     }

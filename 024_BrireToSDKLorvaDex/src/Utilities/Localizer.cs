@@ -190,6 +190,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 // This greatly improves performance / memory
                 if (issIndex > value.Length)
                     issIndex = value.Length;
+                // A token that runs to the end of the text may continue in the next Write, so it
+                // is held whole.
+                var open = Regex.Match(value, @"\w+\z", RegexOptions.RightToLeft);
+                if (open.Success && open.Index < issIndex) issIndex = open.Index;
 
                 string sub = value.Substring(0, issIndex);
 
@@ -250,7 +254,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
         public override void Flush()
         {
-            base.Write(_sb.ToString());
+            var tail = _sb.ToString();
+            _sb.Clear();
+            base.Write(s_idsUsage.Replace(tail, m => m.Value[0] == 'G' ? LDStrings.Properties.Resources.ResourceManager.GetString(m.Value)
+                : TryGetIdsString(_lookup, m.Value, out var ltext) ? ltext : TryGetIdsString(_fallback, m.Value, out var ftext) ? ftext : string.Empty));
             base.Flush();
         }
     }
