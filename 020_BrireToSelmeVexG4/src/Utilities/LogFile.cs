@@ -144,7 +144,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                                 i += 1;
                             }
                         }
-                        File.Delete(Path.Combine(_filePath, "UsbConnLogFile.txt"));
+                        File.Delete(from);
                     }
                     catch { }
                     try
