@@ -129,6 +129,18 @@ public class G4Tests
         }
     }
 
+    // E-mail with attachment (SendEmailPC): the message is saved as an .eml draft that starts with X-Unsent; a file
+    // with no From line to drop (MailMessage's internal writer is not found on this runtime) is saved without a throw.
+    [Fact]
+    public void EmailDraftIsSavedWithTheUnsentHeader()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("g4mail").FullName, "myMessage.eml");
+        using var mail = new System.Net.Mail.MailMessage(new System.Net.Mail.MailAddress("meter@example.com"), new System.Net.Mail.MailAddress("user@example.com"))
+            { Subject = "Report", Body = "Readings attached" };
+        mail.Save(file, true);
+        Assert.Equal("X-Unsent: 1", File.ReadLines(file).First());
+    }
+
     // Command line (App's CommandLine singleton over 024's LdEnvironment): an export switch turns command-line mode
     // on (exact spellings only); named switches (-hld) and flags (--finalizeInstall) are read from the same arguments.
     // ProcessArgs itself cannot run here: it names AutoCloseMessage/MsgBox, whose PresentationCore cannot load.

@@ -48,19 +48,25 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
                 closeMethod?.Invoke(mailWriter, BindingFlags.Instance | BindingFlags.NonPublic, null, Array.Empty<object>(), null);
             }
-            // Drops lines that begin with "From". The result array has one slot fewer than the
-            // file, so exactly one such line is expected.
+            // Drops header lines that begin with "From". The result array is trimmed to the
+            // lines actually kept.
             var lines = File.ReadAllLines(filename);
-            var newLines = new string[lines.Length - 1];
+            var newLines = new string[lines.Length];
             var index = 0;
+            var inHeaders = true;
             foreach (var line in lines)
             {
-                if (line.StartsWith("From"))
+                if (line.Length == 0)
+                {
+                    inHeaders = false;
+                }
+                if (inHeaders && line.StartsWith("From"))
                 {
                     continue;
                 }
                 newLines[index++] = line;
             }
+            Array.Resize(ref newLines, index);
             File.WriteAllLines(filename, newLines);
         }
     }
