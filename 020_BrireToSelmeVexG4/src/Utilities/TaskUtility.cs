@@ -369,7 +369,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
                     // action must return a task that is not null; a null here throws from the
                     // extension call.
-                    action(item)
+                    var itemTask = action(item);
+                    itemTask
                         .Then(() =>
                         {
                             successes.Add(item);
@@ -387,6 +388,15 @@ namespace BrireTo.SelmeVex.G4.Utilities
                             }
                         })
                         .Wait();
+
+                    if (itemTask.IsCanceled)
+                    {
+                        failures.Add(Failure<T>.Create(item, new TaskCanceledException(itemTask)));
+                        if (exitOn == ExitCriteria.FirstFail)
+                        {
+                            done = true;
+                        }
+                    }
 
                     if (done)
                     {
