@@ -258,11 +258,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         }
 
         /// <summary>
-        /// Format is "TYPE;portId;baud;password;phone" with TYPE TAPIEX or MODEM; selectedModemPort
-        /// is dereferenced, so a null port (no ports found) throws here.
+        /// Format is "TYPE;portId;baud;password;phone" with TYPE TAPIEX or MODEM; a null
+        /// selectedModemPort (no ports found) gives an empty string.
         /// </summary>
         private string BuildConnectionString()
         {
+            if (selectedModemPort == null)
+            {
+                return string.Empty;
+            }
             if (UseTAPI)
             {
                 return string.Format("TAPIEX;{0};{1};{2};{3}",
