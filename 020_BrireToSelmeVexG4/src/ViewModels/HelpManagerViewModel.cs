@@ -176,17 +176,18 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     {
                         if (_helpManagerBrowser != null)
                         {
-                            // CloseBrowser is queued on the browser's dispatcher, while Dispose
-                            // and clearing the field run straight away on the calling thread. The
-                            // queued work reads the field only when it runs.
-                            _ = (_helpManagerBrowser?.Dispatcher?.InvokeAsync(() =>
+                            // CloseBrowser and Dispose are queued on the browser's dispatcher,
+                            // while clearing the field runs straight away on the calling thread.
+                            // The queued work uses a local copy of the browser.
+                            var browser = _helpManagerBrowser;
+                            _ = (browser?.Dispatcher?.InvokeAsync(() =>
                             {
-                                if (_helpManagerBrowser.IsBrowserInitialized)
+                                if (browser.IsBrowserInitialized)
                                 {
-                                    _helpManagerBrowser.GetBrowser()?.CloseBrowser(true);
+                                    browser.GetBrowser()?.CloseBrowser(true);
                                 }
+                                browser.Dispose();
                             }));
-                            _helpManagerBrowser.Dispose();
                             _helpManagerBrowser = null;
                         }
                     }
