@@ -70,7 +70,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		public bool CanImport { get => _canImport; set => SetProperty(ref _canImport, value); }
+		public bool CanImport { get => _canImport; set { if (SetProperty(ref _canImport, value)) ImportCommand.NotifyCanExecuteChanged(); } }
 
 		public Action CloseAction { get; set; }
 
