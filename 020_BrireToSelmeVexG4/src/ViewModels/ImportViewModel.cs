@@ -280,7 +280,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 // offset. Slot n starts at offset + n × MaxStringSize, and the
                                 // default slot is 2.
                                 reader.BaseStream.Seek(offset + (field * SlmConstants.MaxStringSize), SeekOrigin.Begin);
-                                nickname = new string(reader.ReadChars(SlmConstants.MaxStringSize));
+                                nickname = new string(reader.ReadChars(SlmConstants.MaxStringSize)).Split((char)0x00)[0].Trim();
+                                if (string.IsNullOrEmpty(nickname))
+                                {
+                                    nickname = null;
+                                }
                             }
                             reader.Close();
                         }
@@ -311,7 +315,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                   meterTab.Model.MeterType.ToString(),
                                   meterTab.Model.SerialNumber,
                                   fileName,
-                                  Path.GetExtension(fileName),
+                                  ".ldbin",
                                   (double)fileStartTime,
                                   0);
                         }
@@ -374,6 +378,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    result = false;
+                    fileName = string.Empty;
                     LogFileStd.WriteCommandLineLog($"{ex.ToFullExceptionString()}");
                 }
             }
