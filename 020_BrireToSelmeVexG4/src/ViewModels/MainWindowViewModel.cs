@@ -958,9 +958,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     App.Options.Set("Options", "AutoSyncAudCalData", doSync);
                 }
-                // The stored value is always No whatever was answered. It only marks the meter as
-                // asked, so this session does not prompt again.
-                if (!_visitedMeters.ContainsKey(key)) _visitedMeters.Add(key, MessageBoxResult.No);
+                // The answer is stored, which marks the meter as asked, so this session does not
+                // prompt again.
+                if (!_visitedMeters.ContainsKey(key)) _visitedMeters.Add(key, result);
             }
 
             // A forced sync always wins, even over a No answer or a stored false.
@@ -1011,7 +1011,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     var pcMeterModel = NewMeterModel.CreateLocalHostMeterModel(_logProvider, (int)SetupManager.Port, null).Result;
                     // We want to reset syncMeta and syncHistory on the backupDB, we need to leave the pcDb very much alone and not affect it at all.
 
-                    _ = Task.Run(async () => {
+                    await Task.Run(async () => {
                         AudCalDataBaseSync audCalDataBaseSync = Ioc.Default.GetService<AudCalDataBaseSync>();
                         AudCalDatabaseComm pcAudCalDatabase = new AudCalDatabaseComm(pcMeterModel, App.Options);
                         AudCalDatabaseComm backupAudCalDatabase = new AudCalDatabaseComm(backupMeterModel, App.Options);
@@ -1096,7 +1096,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             // Invoke returns once the lambda reaches its first await. The report dialog therefore
             // appears after this method has already returned.
-            Dispatcher.CurrentDispatcher.Invoke(async () =>
+            Application.Current.Dispatcher.Invoke(async () =>
             {
                 IMeterModel pcMeterModel = await NewMeterModel.CreateLocalHostMeterModel(_logProvider, (int)SetupManager.Port, null);
                
