@@ -254,16 +254,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         {
                             // This applies only when no required-upgrade message was produced. An
                             // HVM100 at version 1.33 or lower gets a recommended-upgrade notice
-                            // instead. That notice still goes through the blocking path below and
-                            // ends the connect.
+                            // instead. That notice is shown and the connect continues.
                             if (IsHVM100 && ver <= 1.33f) // recommend firmare 1.34 for this bug fix
                             {
-                                upgradeTitle = Resources.GIDS_UPGRADE_RECOMM_TITLE;
-                                upgradeMessage = Resources.GIDS_UPGRADE_RECOMMENDED;
+                                MsgBox.Show(Resources.GIDS_UPGRADE_RECOMMENDED, Resources.GIDS_UPGRADE_RECOMM_TITLE, MessageBoxButton.OK, MessageBoxImage.Information);
                             }
                         }
 
-                        // Any message here, required or recommended, shows a warning and then ends
+                        // Any message here, a required upgrade, shows a warning and then ends
                         // the connect by setting IsClosing and clearing ContinueConnect.
                         if (string.IsNullOrEmpty(upgradeMessage) == false)  // No connection allowed, requred upgrade
                         {
