@@ -325,9 +325,13 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             Log.Debug("CloseDown(): WebClient.Close() - Done");
         }
         if (!nicely) return;
-        // The task is disposed without being awaited, so the closeDown request is sent and this
-        // method returns without waiting for a reply.
-        using (var response = Model.SendCommandAsync("/sdk?func=closeDown&Speed=1", "Success")) { }
+        // The task is not awaited, so the closeDown request is sent and this method returns
+        // without waiting for a reply; the response is disposed once it arrives.
+        _ = Model.SendCommandAsync("/sdk?func=closeDown&Speed=1", "Success").ContinueWith(t =>
+        {
+            if (t.Status == TaskStatus.RanToCompletion) t.Result?.Dispose();
+            else _ = t.Exception;
+        }, TaskScheduler.Default);
     }
 
     /// <summary>
