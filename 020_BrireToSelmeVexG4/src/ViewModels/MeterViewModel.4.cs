@@ -219,9 +219,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // e.g. window.CopyStatus.postResults(key(string), results(string))
             // if not results state should be stringified json
             string func = results ? "postResults" : "postStart";
-            // For a start message the literal string "state" is passed, not the state argument;
-            // for results the state text is inserted as is, so it must already be valid script.
-            string data = results ? state : "\"state\"";
+            // For a start message the state JSON is passed as is; for results the text is passed
+            // as a quoted JSON string.
+            string data = results ? Newtonsoft.Json.JsonConvert.SerializeObject(state) : state;
             string script = $"window.CopyStatus.{func}(\"{key}\",{data});";
             HtmlBrowser.ExecuteScriptAsync(script);
         }
