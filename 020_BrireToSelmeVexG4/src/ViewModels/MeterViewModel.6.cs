@@ -34,7 +34,15 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
         {
             // Sent before the reentrancy and suspend checks, so the keepalive goes out on every
             // slow poll even while another poll is running or status is suspended.
-            await Model.SendCommandAsync("/sdk?func=keepalive", "Success");            
+            try
+            {
+                await Model.SendCommandAsync("/sdk?func=keepalive", "Success");
+            }
+            catch (Exception e)
+            {
+                lostConnectionCounter++;
+                _logGeneral.Error(e, LogLevel.Warning);
+            }
         }
         if ((!IsClosing) && (!InPopulateStatus) && (!SuspendStatus))
         {
