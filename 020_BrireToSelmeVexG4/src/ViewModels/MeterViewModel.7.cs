@@ -204,9 +204,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             var meterTimeOffset = new TimeSpan(0, 0, 0, 0, compensate);
 
                             var mtVal = NodaTime.LocalDateTime.FromDateTime(meterTimeAtRecord + meterTimeOffset);
-                            // GetZoneOrNull returns null for an id that Tzdb does not know.
-                            // mtDate.Id below is read without a null check.
-                            var mtDate = DateTimeZoneProviders.Tzdb.GetZoneOrNull(zoneId);
+                            // GetZoneOrNull returns null for an id that Tzdb does not know, and
+                            // the PC zone is used in that case.
+                            var mtDate = DateTimeZoneProviders.Tzdb.GetZoneOrNull(zoneId) ?? DateTimeZoneProviders.Tzdb.GetSystemDefault();
 
                             // InZoneLeniently maps local times that are skipped or repeated at a
                             // DST change to a valid instant instead of throwing.
@@ -589,6 +589,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     // from this poll.
                                     Thread.Sleep(2000);
 
+                                    try
+                                    {
                                     var notifFlags = (uint)jsStatus["notifFlags"];
 
                                     if (notifID == NotificationID.FileOperationComplete) // File Transfer Complete
@@ -605,14 +607,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         await Model.SendCommandAsync($"/sdk?func=acknotif&id={(uint)notifID}&code={notifFlags}", "Success");
                                     }
 
-                                    // The flag is handed back only by the task that took it. An
-                                    // exception thrown before this point, for example from
-                                    // SendCommandAsync, would leave _handleNotif false and block
-                                    // every later notice.
+                                    }
+                                    finally
+                                    {
+                                    // The flag is handed back only by the task that took it, even
+                                    // when an exception was thrown above.
                                     lock (mutext)
                                     {
                                         // Return the lock when done
                                         _handleNotif = true;
+                                    }
                                     }
                                 }
                             }
@@ -1117,7 +1121,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         ++lostConnectionCounter;
                     }
 
-                    lostConnectionCounter = 0;
+                    if (jsStatus != null)
+                        lostConnectionCounter = 0;
                 }
             }
             catch (Exception er)
