@@ -434,6 +434,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private async Task<ReturnState> LoadDataIntoHtmlChart(SlmRecord slmRecord, double newStartTime, double newEndTime)
         {
             ReturnState state = ReturnState.UnSet;
+            _exitCnt = 0;
             do
             {
                 if (HtmlChartsBrowser.CanExecuteJavascriptInMainFrame)
@@ -679,8 +680,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     {
                         invalid = false;
                     }
-                    cnt++;
-                    startSeconds = curTime;
+                    if (!((thRec.Action > 0) && thRec.Flag == 2147483648u))
+                    {
+                        cnt++;
+                        startSeconds = curTime;
+                    }
                 }
                 if (cnt <= 0)
                 {
@@ -741,7 +745,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     // This is a resume after a stop or pause action. If the gap is longer than one
                     // period, a null point is written one period after the last good sample. That
                     // breaks the line, and the gap is recorded as a chart break.
-                    if (invalid == true)
+                    if (invalid == true && cnt > 0)
                     {
                         if (IsBreak(curTime, startSeconds, timeHistoryPeriod))
                         {
@@ -936,6 +940,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     var editBandArray = new EditBandInfo[editBandCount];
                     await CreateCopyEditBandArray(slmRecord, editBandCount, editBandArray);
+                    editBandArray = editBandArray.Where(b => b != null).ToArray();
                     var tokenEdit = "addEditBands(" + JsonConvert.SerializeObject(editBandArray) + ")";
                     HtmlChartsBrowser.ExecuteScriptAsync(tokenEdit);
                     // Clearing the Prev* values makes AdjustEditBandEdge treat every stored band
@@ -1586,10 +1591,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 newEnd = drasaVexViewModel.RecordNums[end];
                 var setOver = metaRec.EditBandBlock.EditBands[bandId].PrevBegin;
                 var setUnder = metaRec.EditBandBlock.EditBands[bandId].PrevEnd;
-                // A stored PrevBegin or PrevEnd of 0 is treated as unset and maps to 0, not to
-                // RecordNums[0].
-                prevBegin = setOver > 0 ? drasaVexViewModel.RecordNums[setOver] : 0;
-                prevEnd = setUnder > 0 ? drasaVexViewModel.RecordNums[setUnder] : 0;
+                // A stored PrevBegin or PrevEnd of 0 or less is treated as unset and maps to 0.
+                prevBegin = setOver > 0 ? setOver : 0;
+                prevEnd = setUnder > 0 ? setUnder : 0;
 
                 // The Prev values written back here are record numbers, not row indexes.
                 metaRec.EditBandBlock.EditBands[bandId].PrevBegin = newBegin;
