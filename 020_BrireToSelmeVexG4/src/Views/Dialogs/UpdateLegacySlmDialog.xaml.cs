@@ -46,14 +46,15 @@ public partial class UpdateLegacySlmDialog : Window, IViewFor<UpdateLegacySlmDia
             this.BindCommand(ViewModel, vm => vm.OkayCommand, v => v.okay)
                 .DisposeWith(d);
 
-            // The handler always sets Unit.Default as output, so an unhandled exception raised
-            // through this interaction is acknowledged and nothing is shown to the user.
+            // The handler shows the exception details to the user and then sets Unit.Default as
+            // output, so an unhandled exception raised through this interaction is acknowledged.
             SharedInteractions.UnhandledException.RegisterHandler(context =>
             {
                 var ex = context.Input as Exception;
                 if (ex is not null)
                 {
                     var title = "Unhandled exception: " + ex.Message + Environment.NewLine + ex.StackTrace;
+                    MessageBox.Show(this, title);
                 }
                 context.SetOutput(Unit.Default);
             }).DisposeWith(d);
