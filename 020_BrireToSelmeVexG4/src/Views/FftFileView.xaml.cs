@@ -583,17 +583,20 @@ public partial class FftFileView
             // Must be set before ApplyTonalityChange, because both Switch methods do nothing while
             // TonalityIsActive is false.
             viewModel.TonalityIsActive = Tonality.IsChecked.GetValueOrDefault();
-            ApplyTonalityChange();
             if (Tonality.IsChecked.GetValueOrDefault())
             {
-                TonalityDialog.DataContext = viewModel;
-                TonalityGridRow.Height = GridLength.Auto; //Don't delete else Rowdefinition height can't shrink
                 viewModel.ToneSeekDelta = viewModel.SlmRec.GetFftToneSeekDelta();
 
                 // The record holds a fraction and the box shows a percentage, so 0.25 is shown as
                 // 25. The int cast truncates, so 0.255 also shows as 25. SwitchToTonality_1996_2
                 // divides by 100 again.
                 viewModel.RegressionRange = (int)(viewModel.SlmRec.GetFftRegressionRange() * 100);
+            }
+            ApplyTonalityChange();
+            if (Tonality.IsChecked.GetValueOrDefault())
+            {
+                TonalityDialog.DataContext = viewModel;
+                TonalityGridRow.Height = GridLength.Auto; //Don't delete else Rowdefinition height can't shrink
                 viewModel.FrequencySpan = $"{SlmConstants.GetGenericIntValue(SlmConstants.FftFreqSpanLookup, (int)viewModel.SlmRec.FftFreqSpan)}";
                 // For example, a span value of 100 is shown as "6000 CPM".
                 var freqAdjustment = viewModel.FftXAxisUnits == "CPM" ? 60 : 1; //Values are stored in LYR, but displayed in CPM type units
