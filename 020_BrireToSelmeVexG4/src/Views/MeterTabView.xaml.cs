@@ -12,9 +12,11 @@ namespace BrireTo.SelmeVex.G4.Views
         public MeterTabView()
         {
             InitializeComponent();
-            this.DataContext = meterTabViewModel;
             if (meterTabViewModel != null)
+            {
+                this.DataContext = meterTabViewModel;
                 meterTabViewModel.TabVisibility = VisibleState.Visible;
+            }
         }
 
         private void MeterTabView_Loaded(object sender, RoutedEventArgs e)
