@@ -93,7 +93,8 @@ namespace BrireTo.SelmeVex.G4.Views
                 CreateNativeHost(isVisible);
             else
             {
-                _host?.Dispatcher.BeginInvoke((Action)(() => _host.Visibility = isVisible ? Visibility.Visible : Visibility.Hidden));
+                var host = _host;
+                host?.Dispatcher.BeginInvoke((Action)(() => host.Visibility = isVisible ? Visibility.Visible : Visibility.Hidden));
                 _host?.Show(isVisible);
             }
         }
