@@ -95,8 +95,10 @@ namespace BrireTo.SelmeVex.G4.Views
         /// <returns></returns>
         public override object GetPattern(PatternInterface patternInterface)
         {
-            // Every pattern request is answered with this peer, which implements IGridProvider.
-            return this;
+            // Grid pattern requests are answered with this peer, which implements IGridProvider.
+            if (patternInterface == PatternInterface.Grid)
+                return this;
+            return base.GetPattern(patternInterface);
         }
 
         /// <summary>
@@ -165,9 +167,9 @@ namespace BrireTo.SelmeVex.G4.Views
                 _viewModel.DrasaVex.GetLock();
 
                 // First we need to change the column number to an alphabetical value.
-                var cellName = MapColumnToColumnLetter(column) + row.ToString();
-                // The column is a zero-based index into A to Z, and the row is used as given.
-                // Column 2 and row 5 give C5.
+                var cellName = MapColumnToColumnLetter(column) + (row + 1).ToString();
+                // The column and the row are zero-based indexes.
+                // Column 2 and row 4 give C5.
                 var cellValue = _viewModel.DrasaVex.GetCellContents(cellName);
 
                 // Now get the cell value and set the name to the cell reference.
@@ -185,7 +187,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 }
 
                 // The cell is given this peer as its containing grid.
-                xlsxFileViewCell = new XlsxFileViewCell(row, column, cellContent, this as IRawElementProviderSimple);
+                xlsxFileViewCell = new XlsxFileViewCell(row, column, cellContent, ProviderFromPeer(this));
             }
             catch (Exception)
             {
@@ -211,9 +213,16 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             string[] chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ".Select(c => c.ToString()).ToArray(); ;
 
-            // Valid indexes are 0 to 25. Any other index throws, and GetItem catches that and
-            // returns null.
-            return chars[index];
+            // Valid indexes are 0 and above; index 26 gives AA. A negative index throws, and
+            // GetItem catches that and returns null.
+            string letters = "";
+            int i = index;
+            do
+            {
+                letters = chars[i % 26] + letters;
+                i = i / 26 - 1;
+            } while (i >= 0);
+            return letters;
         }
 
         /// <summary>
@@ -224,7 +233,7 @@ namespace BrireTo.SelmeVex.G4.Views
         /// <returns>The specified cell value.</returns>
         public object GetCell(int row, int column)
         {
-            return _viewModel.DrasaVex.GetCellContents(column.ToString() + row.ToString());
+            return _viewModel.DrasaVex.GetCellContents(MapColumnToColumnLetter(column) + (row + 1).ToString());
         }
         #endregion Automation Methods
 
