@@ -58,7 +58,7 @@ namespace BrireTo.SelmeVex.G4.VisualExtensions
     }
     protected override void OnRender( DrawingContext drawingContext )
     {
-      if( _display )
+      if( _display && _control != null )
       {
         string wm = GetWatermark( AdornedElement );
         if( _formattedText == null )
@@ -100,8 +100,8 @@ namespace BrireTo.SelmeVex.G4.VisualExtensions
       if( depObj is UIElement element )
       {
         AdornerLayer layer = AdornerLayer.GetAdornerLayer( element );
-        // Without an adorner layer, for example before the element is in a visual tree, nothing is
-        // shown.
+        // Without an adorner layer, for example before the element is in a visual tree, the
+        // watermark is added once the element has loaded.
         if( layer != null )
         {
           Adorner[] adorners = layer.GetAdorners( element );
@@ -118,7 +118,19 @@ namespace BrireTo.SelmeVex.G4.VisualExtensions
             layer.Add( new Watermark( element ) );
           }
         }
+        else if( element is FrameworkElement fe )
+        {
+          fe.Loaded -= Element_Loaded;
+          fe.Loaded += Element_Loaded;
+        }
       }
+    }
+
+    private static void Element_Loaded( object sender, RoutedEventArgs e )
+    {
+      FrameworkElement fe = ( FrameworkElement )sender;
+      fe.Loaded -= Element_Loaded;
+      WatermarkChanged( fe, new DependencyPropertyChangedEventArgs() );
     }
   }
 }
