@@ -89,7 +89,7 @@ namespace BrireTo.SelmeVex.HybridWebView
                         };
                     }
                     
-                    if (relativePath == "proxy")
+                    if (QueryStringHelper.RemovePossibleQueryString(relativePath) == "proxy")
                     {
                         var eventArgs = new HybridWebViewProxyEventArgs(url);
                         // Blocks the request thread until the proxy handler has finished its work.
