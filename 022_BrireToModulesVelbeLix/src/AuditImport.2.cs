@@ -440,9 +440,20 @@ public partial class AuditImport : IDisposable
 
 
             // The coupler's own manufacturer comes from mfgName, not from manId. For generic types
-            // this can be a different manufacturer from the one used in the lookup key.
+            // this can be a different manufacturer from the one used in the lookup key, so a
+            // coupler already stored under that manufacturer is looked up again here.
             var mfg = AddManufacturer(db, mfgName);
             var mdl = AddModel(db, modelName, EquipmentType.Coupler);
+
+            long mfgId = mfg.Id;
+            result = (db.Couplers.Local.FirstOrDefault(x => x.LegacyCouplerType == type
+                                                            && x.ManufacturerId == mfgId)
+                      ?? db.Couplers.FirstOrDefault(x => x.LegacyCouplerType == type
+                                                         && x.ManufacturerId == mfgId));
+            if (result != null)
+            {
+                return result;
+            }
 
             long unixTS = GetUnixTimestamp();
             result = new Coupler()
