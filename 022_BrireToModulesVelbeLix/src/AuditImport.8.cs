@@ -180,7 +180,7 @@ namespace BrireTo.Modules.VelbeLix
 
             // Unparsable parts become 0, and out-of-range parts fall back to 1970, January or the
             // 1st.
-            year = year >= 1970 && year <= DateTime.Now.Year ? year : 1970;
+            year = year >= 1970 ? year : 1970;
             month = month > 0 && month <= 12 ? month : 1;
             day = day > 0 && day < 32 ? day : 1;
 

@@ -133,7 +133,7 @@ public class VelbeLixTests
             cal.TestResults[(int)test * AuditConstants.NUMTRANSDUCERS] = (int)LegacyTestResult.Pass;
         cal.TestResults[(int)LegacyTestType.HearingLevel * AuditConstants.NUMTRANSDUCERS + (int)LegacyTransducerType.Speaker] = (int)LegacyTestResult.Pass;
         cal.Setup.Speaker[0] = cal.Setup.Speaker[0] with { Manufacturer = "LD", Model = "SP1", SerialNumber = "P1" };
-        cal.Setup.Mic[0] = cal.Setup.Mic[0] with { Manufacturer = "LD", Model = "377B02", SerialNumber = "M1" };
+        cal.Setup.Mic[0] = cal.Setup.Mic[0] with { Manufacturer = "LD", Model = "377B02", SerialNumber = "M1", CalDueDate = $"{DateTime.Now.Year + 1}-01-02" };
         cal.Setup.Mic[0].Response[12] = 1f;
         cal.HLfreq[0].MeasuredSpl[12] = 77.5f;
         cal.HLfreq[(int)LegacyTransducerType.Speaker].MeasuredSpl[12] = 50f;
@@ -145,6 +145,7 @@ public class VelbeLixTests
         using var db = Import(Audit(cal), Ambient());
 
         Assert.Equal((long)(new DateTime(2020, 5, 17).ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds, db.Audiometers.Single().CalDueDate);
+        Assert.Equal((long)(new DateTime(DateTime.Now.Year + 1, 1, 2).ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds, db.Microphones.Single().CalDueDate);
         float At(byte[] blob, int i) => MemoryMarshal.Cast<byte, float>(blob)[i];
         var hl = db.HearingLevelResults.ToList();
         // skipping the first 2 frequencies: 1000 Hz (index 12) is stored at 10
