@@ -185,8 +185,8 @@ namespace BrireTo.Modules.VelbeLix
     {
       var auditMeasurements = ds.Tables["AudTestMeasurements"].Rows;
       // Only the first row of this import is checked against existing data, so the duplicate
-      // prompt appears at most once per run. Declining it skips only that first row; the rows
-      // after it are still imported.
+      // prompt appears at most once per run. Declining it skips that row and all the rows after
+      // it.
       FirstImportRecord = true;
       foreach (DataRow row in auditMeasurements)
       {
@@ -238,6 +238,8 @@ namespace BrireTo.Modules.VelbeLix
             {
               var caption = "It appears that this AUDit database may have already been imported.\nProceed with import?";
               import = MessageBox.Show(caption, "Continue Import", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+              if (!import)
+                return;
             }
           }
 
@@ -365,6 +367,8 @@ namespace BrireTo.Modules.VelbeLix
             {
               var caption = "It appears that this AUDit database may have already been imported.\nProceed with import?";
               import = MessageBox.Show(caption, "Continue Import", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+              if (!import)
+                return;
             }
           }
 
@@ -491,6 +495,8 @@ namespace BrireTo.Modules.VelbeLix
             {
               var caption = "It appears that this AUDit database may have already been imported.\nProceed with import?";
               import = MessageBox.Show(caption, "Continue Import", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+              if (!import)
+                return;
             }
           }
 
@@ -591,6 +597,8 @@ namespace BrireTo.Modules.VelbeLix
             {
               var caption = "It appears that this AUDit database may have already been imported.\nProceed with import?";
               import = MessageBox.Show(caption, "Continue Import", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+              if (!import)
+                return;
             }
           }
 
