@@ -453,7 +453,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors
                                 view.viewModel.selectedStripline = i;
                                 MenuItem mi = new MenuItem();
                                 mi.Header = bandLabel;
-                                mi.Tag = i;
+                                mi.Tag = view.viewModel.EditBandsList[i];
                                 mi.Click += menuItem_Click;
                                 cm.Items.Add(mi);
                             }
@@ -552,8 +552,17 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors
 
         private void menuItem_Click(object sender, RoutedEventArgs e)
         {
+            if (EditBandInProgress)
+            {
+                return;
+            }
+            int index = AssociatedObject.viewModel.EditBandsList.IndexOf((sender as FrameworkElement).Tag as EditBand);
+            if (index < 0)
+            {
+                return;
+            }
             AssociatedObject.viewModel.editingExistingBand = true;
-            EditAnExistingBand(AssociatedObject, (int)((sender as FrameworkElement).Tag));
+            EditAnExistingBand(AssociatedObject, index);
         }
 
         private void Chart_MouseLeftButtonUp(object sender, MouseEventArgs e)
