@@ -184,7 +184,7 @@ public class LDAnnotation
     }
     private static void imgAnnotation_ToolTipOpening(object sender, ToolTipEventArgs e)
     {
-        MessageBox.Show("Tooltip Text");
+        System.Diagnostics.Debug.WriteLine("Tooltip Text");
     }
 
     #endregion
