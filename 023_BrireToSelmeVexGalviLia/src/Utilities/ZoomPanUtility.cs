@@ -43,9 +43,10 @@ public class ZoomPanUtility
                     minBoundary = DateTime.FromOADate(view.TrackBallBehavior.valX);
                 }
                 catch { }
-                // Each step scales the visible fraction by 0.8 or 1/0.8. For example, 1.0 becomes
+                // Each step scales the visible fraction by 0.8 or 1/0.8, up to at most 1.0. For example, 1.0 becomes
                 // 0.8 when zooming in.
                 var newZoomFactor = zoomPanDirection > 0 ? view.RangeNavigator.ZoomFactor * ZOOM_FACTOR : view.RangeNavigator.ZoomFactor/ZOOM_FACTOR;
+                newZoomFactor = Math.Min(1.0, newZoomFactor);
                 // Scales the anchor's share of the full range by the space left after zooming. For
                 // example, an anchor at 50% with factor 0.8 gives a position of 0.5 * 0.2 = 0.1.
                 var newZoomPosition = (minBoundary - fullRangeStartTime).TotalSeconds * (1.0 - newZoomFactor) / (fullRangeEndTime - fullRangeStartTime).TotalSeconds;
