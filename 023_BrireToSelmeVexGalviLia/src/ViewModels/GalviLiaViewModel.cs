@@ -17,7 +17,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
     /// ViewModel class for charts.
     /// </summary>
     [SupportedOSPlatform("windows10.0.19041")]
-    public class GalviLiaViewModel
+    public class GalviLiaViewModel : INotifyPropertyChanged
     {
         /// <summary>
         /// Method that is called to modify data, but not to include it in the current data view.
