@@ -143,7 +143,7 @@ namespace BrireTo.SelmeVex.GalviLia.Views
         }
 
         void DrawLimitLine() {
-            if (viewModel!.HvmRecord.DisplayLimitLine) {
+            if (viewModel!.HvmRecord.DisplayLimitLine && viewModel.HvmRecord.TimeStamp.Count > 0) {
                 HorizontalLineAnnotation horizontalLine = new HorizontalLineAnnotation();
                 horizontalLine.CoordinateUnit = CoordinateUnit.Axis;
                 horizontalLine.CanResize = false;
@@ -462,14 +462,20 @@ namespace BrireTo.SelmeVex.GalviLia.Views
                 NavigatorChart.Series[i].IsSeriesVisible = chart.Series[i].IsSeriesVisible;
                 // Keeps the visibility snapshot in step with the chart, so the next reload
                 // reapplies what the user set.
-                plotVisibility![i] = chart.Series[i].IsSeriesVisible;
+                if (i < plotVisibility.Count)
+                    plotVisibility![i] = chart.Series[i].IsSeriesVisible;
+                else
+                    plotVisibility.Add(chart.Series[i].IsSeriesVisible);
             }
         }
 
         private void CheckBox_Unchecked(object sender, RoutedEventArgs e) {
             for (int i = 0; i < chart.Series.Count; ++i) {
                 NavigatorChart.Series[i].IsSeriesVisible = chart.Series[i].IsSeriesVisible;
-                plotVisibility![i] = chart.Series[i].IsSeriesVisible;
+                if (i < plotVisibility.Count)
+                    plotVisibility![i] = chart.Series[i].IsSeriesVisible;
+                else
+                    plotVisibility.Add(chart.Series[i].IsSeriesVisible);
                 if (!this.chart.Series[i].IsSeriesVisible) {
                     // A hidden series keeps only the text before the first space in its label.
                     string[] tempStr = this.chart.Series[i].Label.Split(' ');
