@@ -85,9 +85,8 @@ public class Archive : IArchive, IDisposable
     /// <param name="ch"></param>
     public virtual void Write(char ch)
     {
-        // A char is stored as a 2-byte Int16, but Read(out char) uses BinaryReader.ReadChar, which
-        // decodes UTF-8. Chars outside ASCII therefore do not round-trip.
-        Writer.Write(Convert.ToInt16(ch));
+        // A char is stored as a 2-byte Int16, and Read(out char) reads it back as an Int16.
+        Writer.Write(unchecked((Int16)ch));
     }
 
     /// <summary>
@@ -177,8 +176,8 @@ public class Archive : IArchive, IDisposable
     /// <param name="d"></param>
     public virtual void Write(decimal d)
     {
-        // A decimal is stored as an 8-byte OLE currency with four decimal places, but the base
-        // Read uses ReadDecimal, which expects 16 bytes.
+        // A decimal is stored as an 8-byte OLE currency with four decimal places, and the base
+        // Read reads it back the same way.
         long l = decimal.ToOACurrency(d);
         this.Writer.Write(l);
     }
@@ -284,7 +283,7 @@ public class Archive : IArchive, IDisposable
 
     public virtual void Read(out char ch)
     {
-        ch = Reader.ReadChar();
+        ch = (char)Reader.ReadInt16();
     }
 
     public virtual void Read(out float d)
@@ -299,7 +298,7 @@ public class Archive : IArchive, IDisposable
 
     public virtual void Read(out decimal d)
     {
-        d = Reader.ReadDecimal();
+        d = decimal.FromOACurrency(Reader.ReadInt64());
     }
 
     public virtual void Read(out DateTime dt)
