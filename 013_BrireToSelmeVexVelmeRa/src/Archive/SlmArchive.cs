@@ -30,17 +30,17 @@ namespace BrireTo.SelmeVex.VelmeRa.Archive
         public static long MakeInt64(int l1, int l2) { return ((long)l1 << 32) | (uint)l2; }
         
         /// <summary>
-        /// Legacy currency layout is an Int32 status, then the low half, then the high half. All 12
+        /// Legacy currency layout is an Int32 status, then the high half, then the low half. All 12
         /// bytes are consumed even when the status is not Valid, so the stream stays aligned.
         /// </summary>
         public override void Read(out decimal d)
         {
             int status;
-            int leastSignificant;
-            uint mostSignificant;
+            int mostSignificant;
+            uint leastSignificant;
             base.Read(out status);  // 32 bit OLE update status
-            base.Read(out leastSignificant); // low half of the 64 bit CURRENCY value
             base.Read(out mostSignificant); // high half of the 64 bit CURRENCY value
+            base.Read(out leastSignificant); // low half of the 64 bit CURRENCY value
             d=0;
 
             if (status != (int)OleCurrencyStatus.Valid)
@@ -48,7 +48,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Archive
 
             // The uint cast on the low half stops sign extension. For example, MakeInt64(1, -1)
             // gives 0x1FFFFFFFF.
-            long cy = MakeInt64((int)mostSignificant, leastSignificant);
+            long cy = MakeInt64(mostSignificant, (int)leastSignificant);
             d = Decimal.FromOACurrency(cy);
         }
         /// <summary>

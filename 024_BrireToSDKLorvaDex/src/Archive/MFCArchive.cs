@@ -27,7 +27,7 @@ public class MfcArchive : Archive
     /// <param name="d"></param>
     public override void Read(out decimal d)
     {
-        // The layout is a status int followed by the currency's low and high halves. Any status
+        // The layout is a status int followed by the currency's high and low halves. Any status
         // other than Valid reads as 0.
         Read(out int n);
         Read(out int n2);
@@ -39,9 +39,9 @@ public class MfcArchive : Archive
             return;
         }
 
-        // m is the high 32 bits and n2 is the low 32 bits. For example, m=1 and n2=0 gives
+        // n2 is the high 32 bits and m is the low 32 bits. For example, n2=1 and m=0 gives
         // 4294967296, which is 429496.7296 as currency.
-        long l = MakeInt64((int)m, n2);
+        long l = MakeInt64(n2, (int)m);
         d = decimal.FromOACurrency(l);
     }
 
