@@ -115,7 +115,8 @@ namespace BrireTo.SDK.LorvaDex.Core
                 // check to make sure the filename contains the distance to the noise source, and if so, strip it off before displaying.
                 if (pathDetails.Length >= 3 && Regex.IsMatch(node.filename, distanceRegex, RegexOptions.IgnoreCase))
                 {
-                    string name = (pathDetails.Length == 3) ? pathDetails.Last() : pathDetails[2];  // Could be be "model-serial-project.ld7" (probably never happens)
+                    string projectPart = Path.GetFileNameWithoutExtension(node.filename).Substring(pathDetails[0].Length + pathDetails[1].Length + 2);
+                    string name = (pathDetails.Length == 3) ? pathDetails.Last() : Regex.Replace(projectPart, "\\-[0-9]+$", "");  // Could be be "model-serial-project.ld7" (probably never happens)
                     node.name = name;
                 }
                 else
