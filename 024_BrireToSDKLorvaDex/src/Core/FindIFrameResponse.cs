@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Dynamic;
 
 namespace BrireTo.SDK.LorvaDex.Core
@@ -14,14 +15,15 @@ namespace BrireTo.SDK.LorvaDex.Core
         public string baseUrl { get; set; }
 
         /// <summary>
-        /// Reads found, html and baseUrl by name from the script result; a missing member makes the
-        /// dynamic access throw. The script's "iframe-src" result carries src, not html or baseUrl.
+        /// Reads found, html and baseUrl by name from the script result; html and baseUrl are left
+        /// null when absent. The script's "iframe-src" result carries src, not html or baseUrl.
         /// </summary>
         public FindIFrameResponse(ExpandoObject expandoObject) : this()
         {
             found = ((dynamic)expandoObject).found;
-            html = ((dynamic)expandoObject).html;
-            baseUrl = ((dynamic)expandoObject).baseUrl;
+            var members = (IDictionary<string, object>)expandoObject;
+            html = members.ContainsKey("html") ? ((dynamic)expandoObject).html : null;
+            baseUrl = members.ContainsKey("baseUrl") ? ((dynamic)expandoObject).baseUrl : null;
         }
     }
 }
