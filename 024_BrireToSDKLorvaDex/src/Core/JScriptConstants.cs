@@ -40,7 +40,6 @@ namespace BrireTo.SDK.LorvaDex.Core
 				var printingContainer = d.getElementById(id);
 
 				if(d && printingContainer) {
-					printingContainer.remove();
 					// Read above for explanation
 					var htmlClone = d.documentElement.cloneNode(true);
 					htmlClone.getElementsByTagName(""body"")[0].innerHTML = printingContainer.outerHTML;
