@@ -182,7 +182,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
     public float CalculateUpperdB(int numBins, bool hasOverUnder = true)
     {
         // over/under bin counts in num bins so add count if it exists, but subtract resolution from max
-        return ((numBins - (hasOverUnder ? 2 : 0)) / (float)this.BinsPerdB) - this.LowerdB;
+        return ((numBins - (hasOverUnder ? 2 : 0)) / (float)this.BinsPerdB) + this.LowerdB;
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
             {
                 // LnTable_t is copied in, so the updated sample count is only seen through the
                 // returned tuple, while the shared table array is changed in place.
-                lnTable.samples++;
+                response.data.samples++;
                 lnTable.table[bin]++;
             }
         }
