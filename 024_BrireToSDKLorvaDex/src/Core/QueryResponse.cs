@@ -25,7 +25,7 @@ public class QueryResponse : IQueryResponse, IDisposable
     /// <summary>
     /// Matches "---", "nan" and "inf" or "-inf" tokens in a response body.
     /// </summary>
-    public static readonly Regex InvalidTokens = new Regex(@"(---)|(\b(nan)|(-?inf)\b)",
+    public static readonly Regex InvalidTokens = new Regex(@"(---)|(\b(nan)\b|(-?inf)\b)",
         RegexOptions.Compiled);
 
     private bool _isDisposed;
