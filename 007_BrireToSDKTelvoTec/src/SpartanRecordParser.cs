@@ -474,7 +474,7 @@ namespace BrireTo.SDK.TelvoTec
 
                                 // The body is taken to hold only whole entries back to back, so
                                 // each Deserialize call must use up exactly one entry.
-                                while (dataSource.Position < dataSource.Length)
+                                while (dataSource.Length - dataSource.Position >= SessionLogEntry_t.SESSION_LOG_ENTRY_SIZE)
                                     dataRec.SessionLog.Add(SessionLogEntry_t.Deserialize(dataSource));
                             }
                             else

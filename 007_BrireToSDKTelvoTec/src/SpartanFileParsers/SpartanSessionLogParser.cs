@@ -58,7 +58,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         }
 
 						MemoryStream ms = new(blockBytes);
-                        while (ms.Position < ms.Length)
+                        while (ms.Length - ms.Position >= SessionLogEntry_t.SESSION_LOG_ENTRY_SIZE)
 						{
 							record.SessionLog.Add(SessionLogEntry_t.Deserialize(ms));
 						}

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		/// Layout offsets into the 8-byte packet; both the UInt16 fields are read little-endian on
 		/// little-endian hosts through BitConverter.
 		/// </summary>
-		private const int SESSION_LOG_ENTRY_SIZE = 8;
+		public const int SESSION_LOG_ENTRY_SIZE = 8;
 		private const int TimeStampOffset = 0;
 		private const int TypeIdOffset = 4;
 		private const int CauseOrSRecNumOffset = 6;
@@ -226,9 +226,18 @@ namespace BrireTo.SDK.LorvaDex.Core
 		public static SessionLogEntry_t Deserialize(Stream source)
 		{
 			byte[] entry = new byte[SESSION_LOG_ENTRY_SIZE];
-			// A single Read may return fewer than 8 bytes; the remainder stays zero and is decoded
-			// anyway.
-			source.Read(entry, 0, entry.Length);
+			// A single Read may return fewer than 8 bytes, so reading continues until the packet is
+			// full; a stream that ends first throws.
+			int read = 0;
+			while (read < entry.Length)
+			{
+				int count = source.Read(entry, read, entry.Length - read);
+				if (count == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				read += count;
+			}
 
 			return new SessionLogEntry_t(entry);
 		}
