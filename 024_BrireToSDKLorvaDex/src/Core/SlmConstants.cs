@@ -483,8 +483,8 @@ public static partial class SlmConstants
         new GenericLookup_t { id = 6, str = "Settings conflict!\nCount must be a minimum of {0} for this Frequency Span.\nFix automatically?", val = 1 },
         new GenericLookup_t { id = 7, str = "Settings conflict!\nCount must be a minimum of {0} for this Frequency Span.\nFix automatically?", val = 1 } ];
     /// <summary>
-    /// The ids here start at 1, not 0. The generic getters accept an id only when it is below the
-    /// array length, which is 2.
+    /// The ids here start at 1, not 0. The generic getters accept any non-negative id and search
+    /// the entries for it.
     /// </summary>
     public static readonly GenericLookup_t[] FftTonalityLookup = [ new GenericLookup_t { id = 1, str = "ISO 1996-2", val = 0 },
         new GenericLookup_t { id = 2, str = "ISO/PAS 20065", val = 1 } ];
@@ -698,13 +698,13 @@ public static partial class SlmConstants
     }
 
     /// <summary>
-    /// The id must fall in [0, Length) before the search runs. The last entry with a matching id
+    /// The id must be non-negative before the search runs. The last entry with a matching id
     /// wins. If nothing matches, the result is 0.
     /// </summary>
     public static int GetGenericIntValue(GenericLookup_t[] stLookup, int id)
     {
         int val = 0;
-        if (id >= 0 && id < stLookup.Length)
+        if (id >= 0)
         {
             for (int ndx = 0; ndx < stLookup.Length; ++ndx)
             {
@@ -722,7 +722,7 @@ public static partial class SlmConstants
     public static float GetGenericFloatValue(GenericLookupFloat_t[] stLookup, int id)
     {
         float val = 0f;
-        if (id >= 0 && id < stLookup.Length)
+        if (id >= 0)
         {
             for (int ndx = 0; ndx < stLookup.Length; ++ndx)
             {
@@ -745,7 +745,7 @@ public static partial class SlmConstants
         var current = CultureInfo.CurrentCulture.NumberFormat;
         localize = localize && (dotSeparator.NumberDecimalSeparator != current.NumberDecimalSeparator);
 
-        if (id >= 0 && id < stLookup.Length)
+        if (id >= 0)
         {
             for (int ndx = 0; ndx < stLookup.Length; ++ndx)
             {
@@ -767,7 +767,7 @@ public static partial class SlmConstants
         var current = CultureInfo.CurrentCulture.NumberFormat;
         localize = localize && (dotSeparator.NumberDecimalSeparator != current.NumberDecimalSeparator);
 
-        if (id >= 0 && id < stLookup.Length)
+        if (id >= 0)
         {
             for (int ndx = 0; ndx < stLookup.Length; ++ndx)
             {
