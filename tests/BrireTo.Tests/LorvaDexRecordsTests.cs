@@ -207,13 +207,14 @@ public class LorvaDexRecordsTests
         Assert.Equal("---", (string)summary["Post-CalibrationLevel"]);
 
         rec.MetricMetaMapping = TimeHistoryEntry_t.MapMetricData(TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LCpk);
-        foreach (var (t, a, c) in new[] { (100u, 7345, 9012), (100u, 6000, 8000) })
+        foreach (var (t, a, c) in new[] { (100u, 7345, 9012), (100u, 6000, 8000), (1_700_000_000u, 6000, 8000) })
             rec.TimeHistory.Add(new TimeHistoryEntry_t(t, new byte[2].Concat(BitConverter.GetBytes((short)a)).Concat(BitConverter.GetBytes((short)c)).ToArray(),
                 rec.MetricMetaMapping, TimeHistoryFlags.NONE, false, 3));
         var th = rec.GetTimeHistoryRecords();
         Assert.Equal(new[] { "timestamp", "flags", "LAeq", "LCpk" }, th["Metrics"].Select(x => (string)x));
         var rows = (JArray)th["Data"];
         Assert.Equal(100001L, (long)rows[1][0]);                          // a repeated stamp moves on by 1 ms
+        Assert.Equal(1_700_000_000_000L, (long)rows[2][0]);               // an ordinary epoch stamp in ms
         Assert.Equal(73.45f, (float)rows[0][2], 3);
         Assert.Equal(80f, (float)rows[1][3], 3);
     }

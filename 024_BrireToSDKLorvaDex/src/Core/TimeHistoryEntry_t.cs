@@ -69,7 +69,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 			var index = 0;
 			Timestamp = recTimestamp;
 			// Seconds to milliseconds; this variant has no sub-second part.
-			TimestampMs = recTimestamp * 1000;
+			TimestampMs = (ulong)recTimestamp * 1000;
 			Flags = (TimeHistoryFlags)BitConverter.ToUInt16(data, index);
 
 			// The stop flag read here picks a stop record, which holds only a timestamp, over a
@@ -90,7 +90,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 		public TimeHistoryEntry_t(uint recTimestamp, byte[] data, bool isStop, IList<X21MetricMeta> metaList, int index = 0)
 		{
 			// Timestamp itself is set inside BuildVer3TimeHistory.
-			TimestampMs = recTimestamp * 1000;
+			TimestampMs = (ulong)recTimestamp * 1000;
 			BuildVer3TimeHistory(recTimestamp, data, metaList, isStop, index);
 		}
 
@@ -102,7 +102,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 			Timestamp = recTimestamp;
 			Tms = tmsVal;
 			// Example: timestamp 100 with tmsVal 250 gives 100250 ms.
-			TimestampMs = Timestamp * 1000 + tmsVal;
+			TimestampMs = (ulong)Timestamp * 1000 + tmsVal;
 
 			var date = SlmConstants.Epoch.AddSeconds(recTimestamp);
 			// The formatted date is always the first special column, so later special indexes
@@ -384,7 +384,7 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 				foreach (var elem in metaList)
 				{
-					if (elem.IsMetric && index < dataLength)
+					if (elem.IsMetric && index + 2 * sizeof(short) <= dataLength)
 					{
 						// The index advances before each read, so the first value comes from the
 						// two bytes after the flags.
