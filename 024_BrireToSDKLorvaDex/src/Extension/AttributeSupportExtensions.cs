@@ -234,7 +234,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
 
         /// <summary>
         /// A single marker is used whatever its FileVersion. With several, they are sorted by
-        /// FileVersion ascending. The first one after the lowest whose FileVersion is at or below
+        /// FileVersion ascending. The highest one after the lowest whose FileVersion is at or below
         /// fileVersion wins. When none of them qualifies, the lowest is kept. With no marker the
         /// order is 0.
         /// </summary>
@@ -258,7 +258,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
                         // version 3 marker. With fileVersion 0 they give the version 1 marker.
                         var orderedAtt = att.OrderBy(o => o.FileVersion);
                         var order = orderedAtt.FirstOrDefault();
-                        foreach (var o in orderedAtt.Skip(1))
+                        foreach (var o in orderedAtt.Skip(1).Reverse())
                         {
                             if (o.FileVersion <= fileVersion)
                             {
@@ -449,14 +449,14 @@ namespace BrireTo.SDK.LorvaDex.Extension
                         //Alternate enum attribute is versioned, get the attribute with the highest version 
                         //less than or equal to the provided version.
                         var orderedAtt = attributes.Where(a=>version.VersionGreaterOrEqualTo(a.Version)).OrderBy(a => a.Version);
-                        // With several markers and none at or below the version, exists is still
-                        // true. The value stays 0 and visible stays true.
+                        // With several markers and none at or below the version, exists stays
+                        // false. The value stays 0 and visible stays true.
                         if (orderedAtt != null && orderedAtt.Any())
                         {
                             altEnumValue = orderedAtt.LastOrDefault().Value;
                             visible = orderedAtt.LastOrDefault().Visible;
+                            exists = true;
                         }
-                        exists = true;
                     }
                 }
             }
