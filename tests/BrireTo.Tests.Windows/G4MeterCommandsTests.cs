@@ -291,5 +291,11 @@ public class G4MeterCommandsTests : IDisposable
         var type = (int)VerbatimTransferFileType.SystemProperties;
         Assert.Contains($"/v2/sdk?func=download&type={type}&filename=Site.sp [meter-sid]", Sent());
         Assert.Contains($"PC/v2/sdk?func=upload&stage=start&filename=Site.sp&type={type}&fileSize=8 [pc-sid]", Sent());
+
+        // In two blocks, the first refused by the PC: the copy ends and says it failed.
+        answer = q => q.StartsWith("/v2/sdk?func=download") ? "SYSPROPS"
+            : q.Contains("stage=start") ? """{"Result":"Success","Success":true,"blockSize":4,"key":7}"""
+            : q.Contains("blockNum=0") ? """{"Result":"Failed","Success":false}""" : Ok;
+        Assert.False(await ((Task<bool>)copy.Invoke(setupManager, [meter.Model.Connection, pc.Connection, PropertyType.System, "Site.sp", "Site.sp", "meter-sid", "pc-sid"])!).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

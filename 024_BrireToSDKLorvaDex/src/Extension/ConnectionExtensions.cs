@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -34,10 +35,10 @@ public static class ConnectionExtensions
         => Task.Run(async () =>
         {
             JObject result = new();
-            long length = source.Length;
+            long length = source.Length - source.Position;
             long startPos = source.Position;
 
-            var query = $"/v2/sdk?func=upload&stage=start&filename={remoteName}&type={(int)type}&fileSize={length}";
+            var query = $"/v2/sdk?func=upload&stage=start&filename={Uri.EscapeDataString(remoteName)}&type={(int)type}&fileSize={length}";
 
             using (var resp = await conn.GetJsonAsync(query))
             {
@@ -55,7 +56,7 @@ public static class ConnectionExtensions
                     if (length % blockSize != 0) blockCount++;
 
                     // The pool size caps concurrent sends at streamCount. A buffer returns to the
-                    // pool only after its block is acknowledged.
+                    // pool only after its block send completes.
                     ConcurrentQueue<byte[]> buffers = new();
                     for (int i = 0; i < streamCount; i++)
                     {
@@ -64,6 +65,8 @@ public static class ConnectionExtensions
 
                     var tcs = new TaskCompletionSource<bool>();
                     int blockIndex = 0;
+                    int doneCount = 0;
+                    bool failed = false;
 
                     while (blockIndex < blockCount)
                     {
@@ -80,14 +83,14 @@ public static class ConnectionExtensions
 
                         // Offsets are relative to the position at entry, so bytes before it are
                         // not uploaded.
-                        source.Seek(startPos + blockIndex * blockSize, SeekOrigin.Begin);
+                        source.Seek(startPos + (long)blockIndex * blockSize, SeekOrigin.Begin);
                         int read = source.Read(buffer, 0, buffer.Length);
                         
                         if (read > 0)
                         {
                             // A short last block is copied to an exact-length array. Full blocks
                             // send the pooled buffer itself, which is why it cannot be refilled
-                            // until acknowledged.
+                            // until its send completes.
                             var buffTemp = read < buffer.Length ? buffer.Take(read).ToArray() : buffer;
                             // Local copy so each send keeps its own block number while blockIndex
                             // keeps advancing.
@@ -95,23 +98,33 @@ public static class ConnectionExtensions
 
                             _ = Task.Run(async () =>
                             {
-                                var sendQuery = $"/v2/sdk?func=upload&stage=send&key={key}&blockNum={tempBlockIndex}&__length__={buffTemp.Length}";
-                                using (var resp = await conn.GetJsonAsync(sendQuery, buffTemp))
+                                try
                                 {
-                                    if (resp?.Success == true &&
-                                        resp.Json is JObject jRes &&
-                                        jRes.ContainsKey("blockNum"))
+                                    var sendQuery = $"/v2/sdk?func=upload&stage=send&key={key}&blockNum={tempBlockIndex}&__length__={buffTemp.Length}";
+                                    using (var resp = await conn.GetJsonAsync(sendQuery, buffTemp))
                                     {
-                                        // block (aka chunk) was sent successfully
-                                        // put buffer back in the queue
-                                        buffers.Enqueue(buffer);
+                                        // a failure response leaves the block (aka chunk) unsent
+                                        if (resp?.Success != true ||
+                                            (resp.Json is JObject jRes && (bool?)jRes["Success"] == false))
+                                        {
+                                            failed = true;
+                                        }
                                     }
                                 }
-
-                                // set completion
-                                if (tempBlockIndex + 1 >= blockCount)
+                                catch (Exception)
                                 {
-                                    tcs.SetResult(true);
+                                    failed = true;
+                                }
+                                finally
+                                {
+                                    // put buffer back in the queue
+                                    buffers.Enqueue(buffer);
+
+                                    // set completion once every block has finished
+                                    if (Interlocked.Increment(ref doneCount) >= blockCount)
+                                    {
+                                        tcs.TrySetResult(!failed);
+                                    }
                                 }
 
                             });
@@ -120,17 +133,18 @@ public static class ConnectionExtensions
                         }
                     }
 
-                    // wait for the last Task.Run to complete
-                    await tcs.Task;
+                    // wait for all block sends to complete
+                    bool allSent = await tcs.Task;
 
                     // close the session
                     query = $"/v2/sdk?func=upload&stage=close&key={key}";
                     // The close response is disposed unread.
                     using (await conn.GetJsonAsync(query)) { }
+                    if (!allSent) result["Result"] = "Failed";
                 }
                 else if (resp?.Success != true)
                 {
-                    // Only a failed start response sets "Failed". A successful start without
+                    // A failed start response or block send sets "Failed". A successful start without
                     // blockSize returns an empty object.
                     result["Result"] = "Failed";
                 }
