@@ -229,6 +229,8 @@ public class LorvaDexRecordsTests
         var text = rec.GetSummary(null);
         Assert.Contains("\"AeqX\":2.500000e-01", text);
         Assert.Contains("\"AmpZ\":1.500000e+00", text);
+        // a level in dB with single integration converts back to the m/s² it came from
+        Assert.Equal(0.25, 0.25.FromMps2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single).FromSpecifiedUnitsToMpS2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single), 6);
     }
 
     private static void WriteMeasureHeader(Archive w, MeasureType type, string name)

@@ -238,12 +238,11 @@ namespace BrireTo.SDK.LorvaDex.Extension
                     result = data / 20;
                     dbReference = dbRef == ReferenceLevel.R10e_6 ? 1e-6 : 1e-5;
                     result = Math.Pow(10, result + Math.Log10(dbReference) + Math.Log10(amplitude));
-                    // The integration scaling uses the same division as GetHvmExpRefVal rather
-                    // than reversing it.
+                    // The integration scaling reverses the division done in GetHvmExpRefVal.
                     if (integration != IntMethod.None)
                     {
                         // Accelerations are in mpss for VLF, it should be done in maybe instead of multiplying for integrated data instead
-                        result /= integration == IntMethod.Single ? 1e-3 : 1e-6;
+                        result *= integration == IntMethod.Single ? 1e-3 : 1e-6;
                     }
                     break;
                 case HvmUnits.Microns_PerSecSq:
