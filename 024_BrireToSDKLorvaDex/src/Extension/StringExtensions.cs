@@ -22,7 +22,7 @@ public static class StringExtensions
 
     public static bool IsPrintable(this char input)
     {
-        return char.IsLetterOrDigit(input) || char.IsSymbol(input) || char.IsWhiteSpace(input);
+        return char.IsLetterOrDigit(input) || char.IsPunctuation(input) || char.IsSymbol(input) || char.IsWhiteSpace(input);
     }
 
     /// <summary>
