@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
+using System.Globalization;
 using BrireTo.SDK.LorvaDex.Extension;
 
 #pragma warning disable 1591
@@ -68,36 +69,36 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             sb.Append(',');
             // VDV values are written as stored, without the unit conversion applied to min, max
             // and raw below.
-            sb.AppendFormat("{0:0.000000e+00},", vdvX);
-            sb.AppendFormat("{0:0.000000e+00},", vdvY);
-            sb.AppendFormat("{0:0.000000e+00},", vdvZ);
-            sb.Append(this.minX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvX);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvY);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0:0.000000e+00},", vdvZ);
+            sb.Append(this.minX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.minY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.minY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.minZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.minZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.minSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.minSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.maxX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.maxX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.maxY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.maxY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.maxZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.maxZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(this.maxSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(this.maxSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
 
             #region H2 + OBA Dao Strings
             // Field order here is the array layout readers depend on; adding, removing or
             // reordering values shifts every later position.
-            sb.Append(RawX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RawX.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RawY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RawY.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RawZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RawZ.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(RawSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00"));
+            sb.Append(RawSum.FromSpecifiedUnits(units, dbRef, integration).ToString("0.000000e+00", CultureInfo.InvariantCulture));
 
             // Bins carry no count or marker, so a reader must know how many full and third octave
             // bins there are; with empty lists the out-of-range field follows RawSum directly.
@@ -123,17 +124,17 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         void AddOba(StringBuilder sb, H2ObaBin obaBin)
         {
             sb.Append(",");
-            sb.Append(obaBin.RmsX.ToString("0.000000e+00"));
+            sb.Append(obaBin.RmsX.ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(obaBin.RmsY.ToString("0.000000e+00"));
+            sb.Append(obaBin.RmsY.ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(obaBin.RmsZ.ToString("0.000000e+00"));
+            sb.Append(obaBin.RmsZ.ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(obaBin.PeakX.ToString("0.000000e+00"));
+            sb.Append(obaBin.PeakX.ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(obaBin.PeakY.ToString("0.000000e+00"));
+            sb.Append(obaBin.PeakY.ToString("0.000000e+00", CultureInfo.InvariantCulture));
             sb.Append(",");
-            sb.Append(obaBin.PeakZ.ToString("0.000000e+00"));
+            sb.Append(obaBin.PeakZ.ToString("0.000000e+00", CultureInfo.InvariantCulture));
         }
 
         /// <summary>
