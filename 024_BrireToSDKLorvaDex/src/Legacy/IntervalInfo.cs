@@ -311,7 +311,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
             bool latOK = (this.Latitude.deg <= 180) && (this.Latitude.deg >= -90) && (this.Latitude.min >= 0F) && (this.Latitude.min < 60);
             bool lonOK = (this.Longitude.deg <= 360) && (this.Longitude.deg >= -180) && (this.Longitude.min >= 0F) && (this.Longitude.min < 60);
-            if (latOK && lonOK)
+            if ((tmpInt > 0) && latOK && lonOK)
             {
                 this.GpsFlags = 1;
             }
