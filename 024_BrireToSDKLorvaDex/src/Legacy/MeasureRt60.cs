@@ -433,7 +433,7 @@ public class MeasureRt60 : MeasureBase
         float retVal = SlmConstants.InvalidVal;
         if (ByTimeAverageInitialized && ndx >= 0 && ndx < SampleCount && bin >= 0 && bin < MaxBins)
         {
-            Rt60ByTime.freq[bin].sample[ndx] = retVal = SlmConvert.ToDecibels(Rt60ByTime.freq[bin].sample[ndx]);
+            retVal = SlmConvert.ToDecibels(Rt60ByTime.freq[bin].sample[ndx]);
         }
         return retVal;
     }
@@ -671,7 +671,7 @@ public class MeasureRt60 : MeasureBase
                     throw new System.IO.InvalidDataException("Invalid RT60 stop point.");
                 }
                 int j = k;
-                float sum = Rt60ByTime.freq[bin].sample[k];
+                float sum = 0f;
                while(j >= peak)
                 {
                     sum += Rt60ByTime.freq[bin].sample[j];
