@@ -81,28 +81,28 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 			{
 				for (var i = 0; i < sizeof(int) * 8; i++)
 				{
-					if (((int)MeasSettings.TimeHistFlags1 & (1 << i)) > 0)
+					if (((int)MeasSettings.TimeHistFlags1 & (1 << i)) != 0)
 					{
 						j++;
 					}
 				}
 				for (var i = 0; i < sizeof(int) * 8; i++)
 				{
-					if (((int)MeasSettings.TimeHistFlags2 & (1 << i)) > 0)
+					if (((int)MeasSettings.TimeHistFlags2 & (1 << i)) != 0)
 					{
 						j++;
 					}
 				}
 				for (var i = 0; i < sizeof(int) * 8; i++)
 				{
-					if (((int)MeasSettings.TimeHistFlags3 & (1 << i)) > 0)
+					if (((int)MeasSettings.TimeHistFlags3 & (1 << i)) != 0)
 					{
 						j++;
 					}
 				}
 				for (var i = 0; i < sizeof(int) * 8; i++)
 				{
-					if (((int)MeasSettings.TimeHistFlags4 & (1 << i)) > 0)
+					if (((int)MeasSettings.TimeHistFlags4 & (1 << i)) != 0)
 					{
 						j++;
 					}
@@ -312,8 +312,17 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 
 	public virtual string FormatValueLocalized(double value, CultureInfo culture, int precision = 1, int limit = 999)
 	{
-		var formatted = FormatValue(value, precision, limit);
-		return $"{formatted}".ToString(culture);
+		var previousCulture = CultureInfo.CurrentCulture;
+		try
+		{
+			CultureInfo.CurrentCulture = culture;
+			var formatted = FormatValue(value, precision, limit);
+			return formatted;
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = previousCulture;
+		}
 	}
 
 	#region LD ver2 newly ported and refactored algorithms
