@@ -368,6 +368,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 // handle posible <CR><LF>, passing "<CR><LF> to replace returns <CR>
                 // so 1 replace for <CR><LF> and one more for each <CR>
                 s = s.Replace("\r\n", "\n").Replace("\r", "\n");
+                outString = s;
 
                 // handle iOS double-byte encoded locals where "\n" is not converted to "\\n"
                 if (OperatingSystem.IsIOS())
