@@ -373,8 +373,8 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
                     if ((item.Flags & TimeHistoryFlags.OVERLOAD) != 0)
                     {
                         // Consecutive overloaded samples count as one overload event; newMotion is
-                        // never cleared by a non-overloaded sample, only by a skipped one, so
-                        // later separate overloads count only after such a skip.
+                        // cleared by a non-overloaded or skipped sample, so each later separate
+                        // overload counts as a new event.
                         if (!newMotion)
                         {
                             newMotion = true;
@@ -382,6 +382,10 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
                         }
 
                         overload += sampleSize;
+                    }
+                    else
+                    {
+                        newMotion = false;
                     }
 
                     overall.overallData.overallFlags |= (ushort)item.Flags;
