@@ -199,11 +199,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 var subrange = SessionLog.Skip(start).Take(nrec);
                 var sublist = subrange.ToList();
                 var jsublist = Newtonsoft.Json.Linq.JArray.FromObject(sublist);
-                uint ndx = 0;
+                uint ndx = (uint)start;
                 foreach (var entry in jsublist)
                 {
-                    // Note keys count from zero within the returned slice, not from the start of
-                    // the whole log.
+                    // Note keys count from the start of the whole log, not from zero within the
+                    // returned slice.
                     if (SessionLogNotes != null && SessionLogNotes.TryGetValue(ndx, out var note))
                     {
                         entry["Note"] = note;
@@ -384,7 +384,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 // raised to Q is added on top.
                 var twa = Math.Exp((Math.Log(pTwa.level) * Q)) * pTwa.time;
                 twa += Math.Exp(Q * Math.Log(level));
-                pTwa.level = (float)(twa / pTwa.time);
+                pTwa.level = (float)(twa / (pTwa.time + 1));
                 pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / (double)Q);
             }
             // Time always advances, so samples under the threshold still lengthen the averaging
