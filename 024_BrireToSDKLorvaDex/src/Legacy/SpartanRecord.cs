@@ -385,7 +385,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 if (stopRecord == -1)
                 {
-                    stopRecord = this.TimeHistory.Count - startRecord;
+                    stopRecord = this.TimeHistory.Count;
                 }
 
                 if (stopRecord > this.TimeHistory.Count)
@@ -454,7 +454,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         valueCount = 1;
                     }
 
-                    var metricMetaList = MetricMetaMapping.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList();
+                    var metricMetaList = MetricMetaMapping?.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList() ?? new List<X21MetricMeta>();
 
                     long lastTimeStampMs = 0;
 
