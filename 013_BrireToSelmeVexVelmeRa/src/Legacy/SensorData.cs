@@ -59,9 +59,8 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
 			sb.AppendFormat("\"VersionLetter\":{0},", (int)VersionLetter[0]);
 			sb.AppendFormat("\"VersionNumber\":{0},", VersionNumber);
 			sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber);
-			// Sensitivity is formatted with the current culture. A culture that uses a comma as
-			// the decimal separator would split this value.
-			sb.AppendFormat("\"Sensitivity\":{0}", this.Sensitivity);
+			// Sensitivity is formatted with the invariant culture, so a comma culture cannot split it.
+			sb.AppendFormat(CultureInfo.InvariantCulture, "\"Sensitivity\":{0}", this.Sensitivity);
 			sb.Append('}');
 		}
 	}

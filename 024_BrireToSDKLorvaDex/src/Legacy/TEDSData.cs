@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 #pragma warning disable 1591
@@ -57,8 +58,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             sb.AppendFormat("\"VersionLetter\":{0},", (int)VersionLetter[0]);
             sb.AppendFormat("\"VersionNumber\":{0},", VersionNumber);
             sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber);
-            // Sensitivity uses the current culture's default formatting.
-            sb.AppendFormat("\"Sensitivity\":{0}", Sensitivity);
+            // Sensitivity uses invariant-culture default formatting.
+            sb.AppendFormat(CultureInfo.InvariantCulture, "\"Sensitivity\":{0}", Sensitivity);
             sb.Append('}');
         }
     }
