@@ -97,8 +97,8 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
         }
 
         /// <summary>
-        /// Copies numSamples 16-bit samples, 2 bytes each; failures are swallowed, so a short
-        /// source yields fewer samples with no error.
+        /// Copies numSamples 16-bit samples, 2 bytes each; a short source yields fewer samples
+        /// with no error.
         /// </summary>
         public static void PipeData(BinaryReader source, BinaryWriter dest, int numSamples)
         {
@@ -117,6 +117,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
                 catch (Exception ex)
                 {
                     string s = ex.Message;
+                    throw;
                 }
 
             }

@@ -114,6 +114,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     // Only what fits in the fixed-size buffer is read, and the position moves on by
                     // what was read.
                     MemoryStream ms = (MemoryStream)dest.BaseStream;
+                    if (ms.Position + numSamples * 2 > ms.Length)
+                        ms.SetLength(Math.Min(ms.Position + numSamples * 2, ms.Capacity));
                     byte[] destbytes = ms.GetBuffer();
                     int count = Math.Min(numSamples * 2, destbytes.Length - (int)ms.Position), total = 0, n;
                     while (total < count && (n = source.Read(destbytes, (int)ms.Position + total, count - total)) > 0) total += n;
@@ -122,6 +124,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 catch (Exception e)
                 {
                     string s = e.Message;
+                    throw;
                 }
             }
             else
