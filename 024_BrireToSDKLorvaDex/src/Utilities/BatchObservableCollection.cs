@@ -69,7 +69,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         private List<T> _added = new List<T>();
         private List<T> _removed = new List<T>();
         private readonly System.Threading.Lock _syncLock = new System.Threading.Lock();
-        private bool _batch = true;
+        private bool _batch = false;
 
         private void NotifyBatchCollectionChanged()
         {
@@ -178,10 +178,32 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
         protected override void ClearItems()
         {
+            var cleared = new List<T>(this);
+            foreach (var item in cleared)
+            {
+                if (item is INotifyPropertyChanged npc)
+                {
+                    npc.PropertyChanged -= Npc_PropertyChanged;
+                }
+            }
+
             base.ClearItems();
             PropertyChanged?.Invoke(this, new(nameof(Count)));
             PropertyChanged?.Invoke(this, new("Item[]"));
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+
+            if (!Suspended)
+            {
+                using (_syncLock.EnterScope())
+                {
+                    _removed.AddRange(cleared);
+                }
+
+                if (!Batch)
+                {
+                    NotifyBatchCollectionChanged();
+                }
+            }
         }
 
         protected override void SetItem(int index, T item)
@@ -199,13 +221,15 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             base.SetItem(index, item);
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, old, index));
-            if (Batch)
+            using (_syncLock.EnterScope())
             {
-                using (_syncLock.EnterScope())
-                {
-                    _added.Add(item);
-                    _removed.Add(old);
-                }
+                _added.Add(item);
+                _removed.Add(old);
+            }
+
+            if (!Batch)
+            {
+                NotifyBatchCollectionChanged();
             }
         }
 
