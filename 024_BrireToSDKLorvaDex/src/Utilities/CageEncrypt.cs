@@ -18,7 +18,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             byte[] cageBytes = Embedded.CageBytes;
             byte[] encBytes = File.ReadAllBytes(updateOrDfuFile);
-            byte[] unencrypted = new byte[encBytes.Length];
+            byte[] unencrypted = new byte[Math.Max(encBytes.Length - 4, 0)];
             if ((encBytes[0] == 'C') && (encBytes[1] == 'A') &&
                  (encBytes[2] == 'G') && (encBytes[3] == 'E'))
             {
