@@ -40,9 +40,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             // if units requested and the member has display units, add a unit serializing converter
             if (_addUnits && member.GetCustomAttribute<DisplayUnitsAttribute>() != null)
             {
-                // The as-cast assumes the member is a field. A property marked with display units
-                // would give null here.
-                var member_field = (member as FieldInfo);
                 // The existing converter is passed on as the inner converter, so its value
                 // formatting still applies inside the units wrapper.
                 var converter = property.Converter; // save the found converter, if it exists
@@ -50,7 +47,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                                             converter, 
                                             () => member.GetLocalizedUnits(),
                                             typeof(UnitSerializingConverter<>),
-                                            [member_field.FieldType] );
+                                            [property.PropertyType] );
 
                 // Item1 reports whether the generic converter could be built. When it could not,
                 // the property keeps its original converter.
