@@ -185,16 +185,23 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             // The mutex stays held until the stream raises NotifyClose. A caller that never
             // disposes the stream blocks every other user of this file.
             _storeMutex.WaitOne();
-
-            // Make sure dir exists
-            if (!System.IO.Directory.Exists(_dir))
+            try
             {
-                System.IO.Directory.CreateDirectory(_dir);
-            }
+                // Make sure dir exists
+                if (!System.IO.Directory.Exists(_dir))
+                {
+                    System.IO.Directory.CreateDirectory(_dir);
+                }
 
-            var notifyStream = new NotifyingFileStream(_fullPath, mode, access);
-            notifyStream.NotifyClose += Res_NotifyClose;
-            return notifyStream;
+                var notifyStream = new NotifyingFileStream(_fullPath, mode, access);
+                notifyStream.NotifyClose += Res_NotifyClose;
+                return notifyStream;
+            }
+            catch
+            {
+                _storeMutex.ReleaseMutex();
+                throw;
+            }
         }
 
         private void Res_NotifyClose(object sender, FileEventArgs e)
