@@ -96,7 +96,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     meter = "831C";
                     break;
             }
-            path = Path.Combine(path, meter + "\\" + subFolder + "\\");
+            path = Path.Combine(path, meter, subFolder + Path.DirectorySeparatorChar);
             return path;
         }
 
