@@ -14,7 +14,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         {
 			int result = 0;
 			string str = reader.Value.ToString();
-			if (TimeSpan.TryParse(str, out TimeSpan value))
+			if (!int.TryParse(str, out result) && TimeSpan.TryParse(str, out TimeSpan value))
 			{ 
 				// Fractional seconds are truncated by the cast.
 				result = (int)value.TotalSeconds;
