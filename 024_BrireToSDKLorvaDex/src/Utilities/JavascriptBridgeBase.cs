@@ -519,7 +519,7 @@ public abstract class JavascriptBridgeBase : IDisposable
                 {
                     // Single quotes become backticks, so a quote inside the text cannot end the JS
                     // string literal.
-                    resultValue = $"'{v.Replace("'", "`")}'";
+                    resultValue = $"'{v.Replace("\\", "\\\\").Replace("'", "`")}'";
                     break;
                 }
 
