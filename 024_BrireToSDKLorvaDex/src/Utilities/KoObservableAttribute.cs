@@ -35,7 +35,7 @@ public class KoObservableWithUnitsAttribute : KoObservableAttribute
         // PositiveInfinity is the unset value, so greaterThan is emitted only when given.
         if (!Single.IsInfinity(greaterThan))
         {
-            returnValue += $", greaterThan: {greaterThan}";
+            returnValue += $", greaterThan: {greaterThan.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
         }
 
         if (!string.IsNullOrEmpty(units))
