@@ -102,7 +102,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         }
         /// <summary>
         /// A recognised name takes the next token as its value. A repeated name keeps its first
-        /// value and does not clear valueOnNext, so the token that follows it is not counted as an
+        /// value, and the token that follows it is still consumed rather than counted as an
         /// extra argument.
         /// </summary>
         private List<string> ParseNamedArguments()
@@ -120,8 +120,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             {
                 if (valueOnNext)
                 {
-                    if (this._namedArguments.TryAdd(currentNamedArg, arg))
-                        valueOnNext = false;
+                    this._namedArguments.TryAdd(currentNamedArg, arg);
+                    valueOnNext = false;
 
                 }
                 else if (namedArgLookup.TryGetValue(arg.ToLower(), out currentNamedArg))
