@@ -161,6 +161,8 @@ public class MarineMammalsProtection
         var posAfterPeak = 0;
 
         var source = GetSourceFromAudioFile(soundRec, ref compressed);
+        if (source is null)
+            return;
         double newPoint = 0;
 
         var bytesPerSample = source.SampleSize;
@@ -266,6 +268,7 @@ public class MarineMammalsProtection
             catch (Exception ex)
             {
                 _log.Error(ex, LogLevel.Error);
+                doneReading = true;
             }
         }
     }
@@ -367,6 +370,11 @@ public class MarineMammalsProtection
         {
             data = new byte[soundStreamSource.Length];
             soundStreamSource.Read(data, 0, (int)soundStreamSource.Length);
+        }
+        else
+        {
+            peak = 0;
+            return new double[1];
         }
 
         var newSamples = new double[data.Length / soundStreamSource.SampleSize];
