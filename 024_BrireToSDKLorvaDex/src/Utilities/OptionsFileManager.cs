@@ -50,6 +50,7 @@ public class OptionsFileManager : IPersistenceManager, IDisposable
         if (other is OptionsFileManager preview)
         {
             newOption._dataStore = dataStoreProvider.CreateDataStore(preview._dataStore.FullPath);
+            newOption._data = preview.ToJson();
         }
         else
         {
@@ -114,6 +115,10 @@ public class OptionsFileManager : IPersistenceManager, IDisposable
         }
         catch
         {
+            _data = new JObject
+            {
+                ["Version"] = BuildConstants.BuildVersion
+            };
         }
 
         SetupFileSystemWatcher();
@@ -188,7 +193,7 @@ public class OptionsFileManager : IPersistenceManager, IDisposable
 
                 // Up to 10 tries: a read or parse failure bumps count and loops again, with no
                 // delay between tries.
-                while (string.IsNullOrEmpty(jsonText) && count < 10)
+                while (count < 10)
                 {
                     try
                     {
