@@ -50,7 +50,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 string? num = null;
 
                 // Negative Ids are voice recordings and take the next voice entry. Once an array
-                // runs out, records are written with no output.
+                // runs out, records are written as null.
                 if (value.Id < 0 && _voiceRecsCnt < _voiceRecs?.Length)
                 {
                     prepend = "_voice-";
@@ -90,7 +90,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
                     Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 
-                    using Stream output = _dataStoreProvider.GetStream(fullPath, FileMode.OpenOrCreate);
+                    using Stream output = _dataStoreProvider.GetStream(fullPath, FileMode.Create);
                     var dataStream = value.DataStream;
                     var storedPos = dataStream.Position;
                     try
@@ -125,6 +125,14 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     }
                     finally { value.DataStream.Position = storedPos; }
                 }
+                else
+                {
+                    writer.WriteNull();
+                }
+            }
+            else
+            {
+                writer.WriteNull();
             }
         }
 

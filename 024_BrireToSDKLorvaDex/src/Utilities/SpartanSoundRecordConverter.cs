@@ -48,7 +48,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
                     value.DataStream.Position = 0;
-                    using (Stream output = _dataStoreProvider.GetStream(fullPath, FileMode.OpenOrCreate))
+                    using (Stream output = _dataStoreProvider.GetStream(fullPath, FileMode.Create))
                     {
                         value.DataStream.CopyTo(output);
                         output.Flush();
