@@ -56,16 +56,20 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 }
                 finally { value.DataStream.Position = storedPos; }
             }
+            else
+            {
+                writer.WriteNull();
+            }
         }
 
         public override SpartanSoundRecord ReadJson(JsonReader reader, Type objectType, SpartanSoundRecord existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             // Read the relative path to the audio contents file
             SpartanSoundRecord sound = null;
-            if (!hasExistingValue)
+            if (!hasExistingValue && reader.TokenType == JsonToken.String)
             {
                 // The path read from JSON is resolved against the export folder.
-                string attachmentFile = Path.Combine(_folderName, reader.ReadAsString());
+                string attachmentFile = Path.Combine(_folderName, (string)reader.Value);
                 // Files that resolve outside the folder are refused and give a null record, as
                 // does a missing file.
                 if (IsWithinFolder(_folderName, attachmentFile) && _dataStoreProvider.Exists(attachmentFile))
