@@ -27,7 +27,7 @@ public class TriggerOnDispose<T> : IDisposable
             if (disposing)
             {
                 // Run our action
-                _action?.Invoke();
+                _action?.Invoke()?.GetAwaiter().GetResult();
 
                 // If our data is disposable, Dispose() it along with us
                 if (Data is IDisposable disposable)
