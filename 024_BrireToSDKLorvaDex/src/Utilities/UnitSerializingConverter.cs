@@ -72,7 +72,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         {
             bool result = false;
             // if units is present, it is treated as an ignored element
-            if (reader.Value.ToString().ToLower() == "units" && reader.Read())
+            if (reader.Value?.ToString().ToLower() == "units" && reader.Read())
             {
                 result = true;
                 reader.Read(); // move to next token
