@@ -1757,6 +1757,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 using (ZipArchive data = ZipFile.OpenRead(fileName))
                 {
                     var extractRoot = Path.GetFullPath(extractPath);
+                    if (!Path.EndsInDirectorySeparator(extractRoot))
+                        extractRoot += Path.DirectorySeparatorChar;
 
                     foreach (var entry in data.Entries)
                     {

@@ -31,6 +31,8 @@ public static class ZipUtil
                 try
                 {
                     string rootPath = Path.GetFullPath(extractPath);
+                    if (!Path.EndsInDirectorySeparator(rootPath))
+                        rootPath += Path.DirectorySeparatorChar;
                     using ZipArchive archive = ZipFile.OpenRead(filePath);
                     foreach(ZipArchiveEntry entry in archive.Entries)
                     {
