@@ -170,7 +170,7 @@ namespace BrireTo.SDK.LDConnectionStd.Models
 
       public override JsonResponse Connect()
       {
-         return ConnectAsync().Result;
+         return AsyncHelper.RunSync<JsonResponse>(() => ConnectAsync());
       }
       public override JsonResponse Connect(string query)
       {
