@@ -77,9 +77,9 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         }
 
         /// <summary>
-        /// If there is no detector, this awaits a null task.
+        /// If there is no detector, this returns false.
         /// </summary>
-        public async Task<bool> StartMonitoring() => await _detector?.Start();
+        public async Task<bool> StartMonitoring() => _detector != null && await _detector.Start();
 
         public async Task StopMonitoring()
         {
@@ -106,7 +106,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         {
             // Marks the id as pending before FoundDevice runs. FoundDevice is not awaited, so a
             // detach that comes before the connection is made can cancel it through LostDevice.
-            _toProcess.Add(e.Entry.Id);
+            lock (_toProcess) _toProcess.Add(e.Entry.Id);
             FoundDevice(e.Entry, e.AuthRequired);
         }
 
@@ -194,9 +194,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                             {
                                 try
                                 {
-                                    if (_toProcess.Contains(id))
+                                    bool pending;
+                                    lock (_toProcess) pending = _toProcess.Remove(id);
+                                    if (pending)
                                     {
-                                        _toProcess.Remove(id);
 
                                         conn = await this.CreateConnection(entry, authRequired);
                                     }
@@ -283,6 +284,8 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
 
                     // A connection that is already stored for this id is disposed and replaced, so
                     // each id keeps at most one live connection.
+                    lock (_foundDevices)
+                    {
                     if (_foundDevices.ContainsKey(id))
                     {
                         _foundDevices[id].Dispose();
@@ -291,6 +294,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     else
                     {
                         _foundDevices.Add(id, conn);
+                    }
                     }
                 }
             }
@@ -337,14 +341,21 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                                 {
                                     string json = ex.ToFullExceptionString();
                                     Console.WriteLine($"LocalMonitor: AttemptConnection({conn?.ModelKey} on {conn?.BaseUrl}): Exception: {json}");
+                                    if (--triesLeft == 0)
+                                    {
+                                        connected = false;
+                                    }
+                                    else if (!LocalMonitor.ShuttingDown)
+                                    {
+                                        await Task.Delay(5000);
+                                    }
                                 }
                             }
                             else
                             {
                                 Console.WriteLine($"Failed in connecting to {conn?.ModelKey} on {conn?.BaseUrl}");
-                                // Only failed replies use up a try. An exception while reading the
-                                // status leaves connected null and triesLeft unchanged, so the
-                                // loop asks again at once.
+                                // A failed reply uses up a try, as does an exception while
+                                // reading the status.
                                 if (--triesLeft == 0)
                                 {
                                     connected = false;
@@ -369,7 +380,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     }
                 }
             }
-            // A null result, meaning shutdown, disposal or an exception, skips this step. Only an
+            // A null result, meaning shutdown or disposal, skips this step. Only an
             // explicit failure closes the connection and reports HldConnectionFailure.
             if (connected == false)
             {
@@ -400,9 +411,16 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         /// </summary>
         private void LostDevice(KnownMeterEntry entry)
         {
-            if (_foundDevices.TryGetValue(entry.Id, out var connection))
+            IDaemonConnection connection = null;
+            lock (_foundDevices)
             {
-                _foundDevices.Remove(entry.Id);
+                if (_foundDevices.TryGetValue(entry.Id, out connection))
+                {
+                    _foundDevices.Remove(entry.Id);
+                }
+            }
+            if (connection != null)
+            {
                 var port = connection.Port;
                 var shouldRet = connection.Daemon != null;
                 Console.WriteLine($"{ConnectionType} Lost {connection.ModelKey} at {connection.Host}:{connection.Port}");
@@ -415,7 +433,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             }
             else
             {
-                _toProcess.Remove(entry.Id);
+                lock (_toProcess) _toProcess.Remove(entry.Id);
             }
         }
 
