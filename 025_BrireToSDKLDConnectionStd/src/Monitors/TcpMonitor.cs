@@ -97,7 +97,14 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
 
         private async Task ScheduleHandler(ILDConnection connection, Func<ILDConnection, Task> handler)
         {
-            await VerifyUserField(connection.Id);
+            try
+            {
+                await VerifyUserField(connection.Id);
+            }
+            catch (Exception exc)
+            {
+                _log.Write(LogLevel.Error, "EXCEPTION in TCPMonitor.cs; ScheduleHandler();  Exc: " + exc.ToFullExceptionString());
+            }
             await handler(connection);
         }
 
@@ -216,10 +223,17 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         private void UpdateTcpList(object sender, KnownMeterEntry e)
         {
             UpdateTcpList();
-            // The found entry is dropped by id after the list refresh. This covers a hidden or
-            // forgotten meter whose endpoint is still in the monitored list, which LostDevice
-            // would not catch.
-            _foundDevices.Remove(e.Id);
+            // Any endpoint still mapped to the id is reported lost after the list refresh. This
+            // covers a hidden or forgotten meter whose endpoint is still in the monitored list,
+            // which the refresh would not catch.
+            lock (_deviceMap)
+            {
+                foreach (var ep in _deviceMap.Where(kv => kv.Value == e.Id).Select(kv => kv.Key).ToList())
+                {
+                    LostDevice(ep);
+                }
+                _foundDevices.Remove(e.Id);
+            }
         }
 
         protected virtual void UpdateTcpList()
@@ -362,9 +376,9 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 // Subscribers see the device before it is added to the maps. The Add below throws
                 // on a duplicate id or endpoint, and that exception is caught and logged here.
                 DeviceFound?.Invoke(this, new ConnectionEventArgs(device, ConnectionState.Found, ConnectionEvent.Generic));
-                _foundDevices.Add(id, device);
                 lock (_deviceMap)
                 {
+                    _foundDevices.Add(id, device);
                     _deviceMap.Add(endpoint, id);
                 }
             }
@@ -794,6 +808,15 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 {
                     // dispose managed state (managed objects).
                     _running = false;
+                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+                    _options.OptionsChanged -= _options_OptionsChanged;
+                    _deviceManager.Added -= UpdateTcpListAndPing;
+                    _deviceManager.Changed -= UpdateTcpListAndPing;
+                    _deviceManager.NicknameChanged -= _deviceManager_NicknameChanged;
+                    _deviceManager.NeedUserFieldChecked -= _deviceManager_FirstDetectionToday;
+                    _deviceManager.Hidden -= UpdateTcpList;
+                    _deviceManager.Unhidden -= UpdateTcpListAndPing;
+                    _deviceManager.Forgotten -= UpdateTcpList;
                     // After dispose the list is null. Later scans or pings that touch it would
                     // throw, and StartMonitoring rejects a disposed monitor.
                     _monitoredEndPoints?.Clear();
