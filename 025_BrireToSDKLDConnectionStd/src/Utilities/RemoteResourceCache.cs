@@ -235,7 +235,8 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 							{
 								_ = ex.ToFullExceptionString();
 								// On a failed download, callers fall back to the root. A partially
-								// extracted folder is not removed, so the next call will reuse it.
+								// extracted folder is removed, so the next call will retry.
+								RecursiveDelete(new DirectoryInfo(fullPath));
 								fullPath = ResourceRoot;
 							}
 						}
