@@ -107,6 +107,8 @@ namespace BrireTo.UnmanagedUtils
                     break;
             }
 
+            Marshal.FreeHGlobal((IntPtr)pFwVer);
+
             return type;
         }
 
@@ -117,7 +119,10 @@ namespace BrireTo.UnmanagedUtils
         {
             sbyte* pFwVer = (sbyte*)(void*)Marshal.StringToHGlobalAnsi((string)fwVersion);
 
-            return (ApprovalType_t)export_cpp.approval_type_get(pFwVer, (uint)fwVersion.Length);
+            ApprovalType_t type = (ApprovalType_t)export_cpp.approval_type_get(pFwVer, (uint)fwVersion.Length);
+            Marshal.FreeHGlobal((IntPtr)pFwVer);
+
+            return type;
         }
     }
 }
