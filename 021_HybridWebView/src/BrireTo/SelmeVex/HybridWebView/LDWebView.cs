@@ -148,7 +148,7 @@ namespace BrireTo.SelmeVex.HybridWebView
                 result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"]({s});";
                 if (result_string.Contains("SavePDF"))
                 {
-                    result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"](\"{s}\");";
+                    result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"]({JsonConvert.SerializeObject(s)});";
                 }
 
                 Dispatcher.Dispatch(async () => { await this.EvaluateJavaScriptAsync(result_string); });
