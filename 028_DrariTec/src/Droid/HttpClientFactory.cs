@@ -81,7 +81,7 @@ namespace DrariTec.Droid
 
         protected override IHostnameVerifier GetSSLHostnameVerifier(HttpsURLConnection connection)
         {
-            return new CustomHostnameVerifier();
+            return new CustomHostnameVerifier(_validator);
         }
     }
 
@@ -103,13 +103,13 @@ namespace DrariTec.Droid
 
         public void CheckServerTrusted(Java.Security.Cert.X509Certificate[] chain, string authType)
         {
-            if (_validator == null || chain == null || chain.Length == 0)
-                return;
+            if (chain == null || chain.Length == 0)
+                throw new Java.Security.Cert.CertificateException("Empty certificate chain");
 
             string certFingerprint = GetCertificateFingerprint(chain[0]);
 
             // If certificate is already accepted, allow it
-            if (_validator.IsCertificateAccepted(certFingerprint))
+            if (_validator != null && _validator.IsCertificateAccepted(certFingerprint))
                 return;
 
             // Try default validation first
@@ -134,7 +134,7 @@ namespace DrariTec.Droid
             catch (Java.Security.Cert.CertificateException)
             {
                 // Certificate failed default validation, prompt user if allowed
-                if (_shouldPromptUser?.Invoke() == true)
+                if (_validator != null && _shouldPromptUser?.Invoke() == true)
                 {
                     var certInfo = GetCertificateInfo(chain[0]);
                     if (!_validator.ValidateCertificate(certFingerprint, certInfo))
@@ -153,7 +153,7 @@ namespace DrariTec.Droid
             return new Java.Security.Cert.X509Certificate[0];
         }
 
-        private string GetCertificateFingerprint(Java.Security.Cert.X509Certificate cert)
+        internal static string GetCertificateFingerprint(Java.Security.Cert.X509Certificate cert)
         {
             if (cert == null)
                 return "unknown";
@@ -181,9 +181,21 @@ namespace DrariTec.Droid
 
     internal class CustomHostnameVerifier : Java.Lang.Object, Javax.Net.Ssl.IHostnameVerifier
     {
+        private readonly CertificateValidator _validator;
+
+        public CustomHostnameVerifier(CertificateValidator validator)
+        {
+            _validator = validator;
+        }
+
         public bool Verify(string hostname, ISSLSession session)
         {
-            return true;
+            if (HttpsURLConnection.DefaultHostnameVerifier.Verify(hostname, session))
+                return true;
+            // A meter's self-signed certificate names the meter, not its address: one the user accepted passes.
+            var certs = session?.GetPeerCertificates();
+            return _validator != null && certs?.Length > 0 && certs[0] is Java.Security.Cert.X509Certificate cert
+                && _validator.IsCertificateAccepted(CustomTrustManager.GetCertificateFingerprint(cert));
         }
     }
 }
