@@ -22,6 +22,7 @@ namespace DrariTec.Maui
         /// </summary>
         public override void OnBackPressed()
         {
+            Microsoft.Maui.Controls.Application.Current?.MainPage?.SendBackButtonPressed();
             // Mark this as handled since we've navigated back (or the the Pagestate overrides),
             // but don't let things proceed farther in the stack and close the app.
         }
