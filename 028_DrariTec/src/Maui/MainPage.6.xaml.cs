@@ -325,10 +325,9 @@ namespace DrariTec.Maui
             if (!IsPressingMeterRIFromMainPage)
             {
                 IsPressingMeterRIFromMainPage = true;
-                // BeginInvokeOnMainThread queues the work and returns at once, so the flag is
-                // cleared on the next line before the report or RiDoews work has run. The flag
-                // therefore only blocks a second tap raised inside this same synchronous call.
-                MainThread.BeginInvokeOnMainThread(async () =>
+                // The work is awaited on the main thread, so the flag stays set until the report
+                // or RiDoews work has finished.
+                await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     if (_DevPanelVM.MainPageBase.RecordsInterpreterVM.InterpreterState ==
                                        RecordsInterpreterEnums.InterpreterState.ReportsAvailable)
@@ -340,8 +339,8 @@ namespace DrariTec.Maui
                         await this.RiDoews();
                     }
                 });
-                // Runs before the queued lambda completes, so a fast second tap can start another
-                // DisplayReportFromMainPage or RiDoews while the first is still awaiting.
+                // Runs only after the awaited work completes, so a fast second tap cannot start
+                // another DisplayReportFromMainPage or RiDoews while the first is still running.
                 IsPressingMeterRIFromMainPage = false;
             }
         }
@@ -378,9 +377,9 @@ namespace DrariTec.Maui
             if (!IsPressingImportFromMainPage)
             {
                 IsPressingImportFromMainPage = true;
-                // Same pattern as the report button: Import is queued and the flag is cleared
-                // straight away, so overlapping imports are not prevented once the queue drains.
-                MainThread.BeginInvokeOnMainThread(async () =>
+                // Same pattern as the report button: Import is awaited and the flag is cleared
+                // only after it finishes, so overlapping imports are prevented.
+                await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     await this.Import();
                 });
