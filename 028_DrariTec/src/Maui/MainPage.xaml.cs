@@ -369,6 +369,7 @@ namespace DrariTec.Maui
             {
                 int timeout = 10;
                 bool openMeter = false;
+                bool pausedHere = false;
                 while (!openMeter && timeout-- > 0)
                 {
                     // A meter counts as openable only once its model reports a serial number; a
@@ -380,6 +381,7 @@ namespace DrariTec.Maui
                         // keeps the background refresh from running against the same meter during
                         // the status request.
                         _vm.mobileConnService.Pause = true;
+                        pausedHere = true;
                     }
 
                     if (tab is M831CMeterViewModel slmC)
@@ -457,6 +459,8 @@ namespace DrariTec.Maui
                 }
                 else
                 {
+                    if (pausedHere)
+                        _vm.mobileConnService.Pause = false;
                     var msg = BrireTo.SDK.MimeMex.Properties.Resources.GIDS_UNABLE_TO_CONNECT;
                     if (tab.Model.Connection.Protocol.Contains("https"))
                         msg += "\n" + BrireTo.SDK.MimeMex.Properties.Resources.GIDS_ENSURE_HTTPS_WITH_SELF_SIGNED_CERT_ALLOWED;
