@@ -20,9 +20,6 @@ namespace DrariTec.Maui.Platforms.Android {
                         (global::Android.Manifest.Permission.AccessFineLocation, true)
                     };
 
-                // This sits in the same set, so the status reads Granted only when storage is
-                // granted as well.
-                result.Add((global::Android.Manifest.Permission.WriteExternalStorage, true));
                 return result.ToArray();
             }
         }
