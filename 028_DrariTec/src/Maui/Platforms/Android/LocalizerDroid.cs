@@ -58,6 +58,9 @@ namespace DrariTec.Maui.Platforms.Android
 
         public override string Localize(string inputFile, string outputPath)
         {
+            // Nothing is written until both the app language and the fallback language are loaded.
+            if (!_languageMap.ContainsKey(_appLanguage) || !_languageMap.ContainsKey(_fallbackLang))
+                return null;
             // CreateDirectory also returns a directory that already exists, so existing folders
             // pass this check.
             if (Directory.CreateDirectory(Path.GetDirectoryName(outputPath)).Exists)
@@ -70,9 +73,8 @@ namespace DrariTec.Maui.Platforms.Android
                         Stream outFile = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.Read);
                         using (StreamReader r = new StreamReader(inputStream))
                         {
-                            // Both the app language and the fallback language must already be in
-                            // _languageMap. A missing one throws, the catch swallows it, and
-                            // outputPath is still returned.
+                            // Both the app language and the fallback language are already in
+                            // _languageMap, as checked at the start of this method.
                             using (LocalizingStreamWriter w = new LocalizingStreamWriter(outFile, _languageMap[_appLanguage].map, _languageMap[_fallbackLang].map, _languageMap[_fallbackLang].maxLength))
                             {
                                 w.Write(r.ReadToEnd());

@@ -71,6 +71,9 @@ namespace DrariTec.Maui.Platforms.iOS
 
         public override string Localize(string inputPathFile, string outputPathFile)
         {
+            // Nothing is written until both the app language and the fallback language are loaded.
+            if (!_languageMap.ContainsKey(_appLanguage) || !_languageMap.ContainsKey(_fallbackLang))
+                return null;
             try
             {
                 // fix for i875358
@@ -87,8 +90,8 @@ namespace DrariTec.Maui.Platforms.iOS
                 Stream fileStream = new FileStream(outputPathFile, FileMode.Create, FileAccess.Write, FileShare.Read);
                 using (StreamReader fileReader = new StreamReader(inputPathFile))
                 {
-                    // Requires both the app language and the fallback language to be parsed
-                    // already, otherwise the lookup throws and the error is only logged.
+                    // Both the app language and the fallback language are already parsed, as
+                    // checked at the start of this method.
                     using (StreamWriter fileWriter = new LocalizingStreamWriter(fileStream, _languageMap[_appLanguage].Item1, _languageMap[_fallbackLang].Item1, _languageMap[_fallbackLang].Item4))
                     {
                         fileWriter.Write(fileReader.ReadToEnd());
