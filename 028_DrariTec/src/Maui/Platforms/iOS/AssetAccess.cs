@@ -15,11 +15,11 @@ namespace DrariTec.Maui.Platforms.iOS
             try
             {
                 var bundle = NSBundle.MainBundle;
-                // The path is used as a search pattern over the top level of the bundle only; with
-                // no match it is treated as a single file.
-                string[] fileSystemEntries = Directory.GetFiles(bundle.BundlePath, path);
+                // The path is taken relative to the bundle; unless it names a folder it is treated
+                // as a single file.
+                string sourceDirName = Path.Combine(bundle.BundlePath, path);
 
-                if (fileSystemEntries.Length == 0)
+                if (!Directory.Exists(sourceDirName))
                 {
                     // copy file
                     CopyFile(path);
@@ -32,11 +32,12 @@ namespace DrariTec.Maui.Platforms.iOS
                     // have somewhere to land.
                     Directory.CreateDirectory(destDirName);
 
+                    string[] fileSystemEntries = Directory.GetFileSystemEntries(sourceDirName);
                     foreach (string fileSystemEntry in fileSystemEntries)
                     {
                         string fileName = Path.GetFileName(fileSystemEntry);
-                        // Each match is copied again under path plus its file name, and the
-                        // recursion ends once a name matches nothing.
+                        // Each entry is copied again under path plus its file name, and the
+                        // recursion ends once a name is not a folder.
                         CopyFileOrDir(Path.Combine(path, fileName));
                     }
                 }
