@@ -46,6 +46,7 @@ namespace DrariTec.Maui.Utilities
 
                     if (Current is null)
                     {
+                        taskCompletionSource.TrySetResult(true);
                         return;
                     }
 
@@ -53,9 +54,15 @@ namespace DrariTec.Maui.Utilities
                     // appears.
                     var mainPage = Current.Windows.FirstOrDefault()?.Page;
 
-                    // The title falls back to "Message" when it is null. The alert is not awaited.
-                    _ = mainPage?.DisplayAlert(messageDialog.Title ?? "Message", messageDialog.Message, messageDialog.Button.ToString());
+                    // The title falls back to "Message" when it is null. The returned task completes once the alert closes.
+                    var alertTask = mainPage?.DisplayAlert(messageDialog.Title ?? "Message", messageDialog.Message, messageDialog.Button.ToString());
+                    if (alertTask != null)
+                    {
+                        _ = alertTask.ContinueWith(_ => taskCompletionSource.TrySetResult(true));
+                        return;
+                    }
                 }
+                taskCompletionSource.TrySetResult(true);
             });
 
             return taskCompletionSource.Task;
