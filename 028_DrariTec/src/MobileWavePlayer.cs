@@ -103,12 +103,19 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
 
         try
         {
+            if (_player != null)
+            {
+                _player.PlaybackEnded -= _player_PlaybackEnded;
+                _player.Stop();
+                _player.Dispose();
+                _player = null;
+            }
             _originalStream = source; // Store the original stream
 
-            _bufferedStream = new BufferedAudioStream(_originalStream, _compressionThreshold, _compressionRatio, _maxGain);
-            _bufferedStream.Seek(0, SeekOrigin.Begin);
-            // The player reads from the compressing wrapper and not from the source stream.
-            _player = AudioManager.Current.CreatePlayer(_bufferedStream);
+            _bufferedStream = dynamicGain ? new BufferedAudioStream(_originalStream, _compressionThreshold, _compressionRatio, _maxGain) : null;
+            _bufferedStream?.Seek(0, SeekOrigin.Begin);
+            // The player reads from the compressing wrapper when dynamic gain is on, and from the source stream otherwise.
+            _player = AudioManager.Current.CreatePlayer(dynamicGain ? _bufferedStream : _originalStream);
 
 
             if (_player != null)
@@ -146,6 +153,7 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
 
                 _player.Volume = 1;
                 _player.Play();
+                _ = PlayTickLoop();
             }
         }
     }
@@ -177,16 +185,18 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
             if (disposing)
             {
 
-                // The PlaybackEnded handler is removed only while access is still on; after Stop
-                // or the end of playback it stays attached.
+                // Playback is stopped only while access is still on; the PlaybackEnded handler is
+                // removed and the player released in every case.
                 if (CanAccess)
                 {
                     _player?.Stop();
-                    if (_player != null)
-                    {
-                        _player.PlaybackEnded -= _player_PlaybackEnded;
-                    }
                 }
+                if (_player != null)
+                {
+                    _player.PlaybackEnded -= _player_PlaybackEnded;
+                    _player.Dispose();
+                }
+                _bufferedStream?.Dispose();
 
                 _player = null;
 
@@ -338,7 +348,7 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
                 // Default gain
                 float gain = 1.0f;
                 // Samples below the threshold are multiplied by _maxGain, so 1000 becomes 32000;
-                // past the short range the cast keeps no clamp.
+                // results past the short range are clamped.
                 if (normalizedSample < _compressionThreshold)
                 {
                     // Apply maximum gain for very soft parts
@@ -356,11 +366,11 @@ public class MobileWavePlayer : ILDWavePlayer, IDisposable
                 // Apply attack and release smoothing
                 float targetGain = gain < gainSmooth ? attack : release;
                 // The smoothed gain moves 1% toward a lower target and 10% toward a higher one,
-                // but the sample below is scaled by the raw gain.
+                // and the sample below is scaled by the smoothed gain.
                 gainSmooth += (gain - gainSmooth) * targetGain;
 
                 // Apply the gain to the sample
-                short newSample = (short)(sample * gain);
+                short newSample = (short)Math.Clamp(sample * gainSmooth, short.MinValue, short.MaxValue);
                 byte[] newSampleBytes = BitConverter.GetBytes(newSample);
                 buffer[i] = newSampleBytes[0];
                 buffer[i + 1] = newSampleBytes[1];
