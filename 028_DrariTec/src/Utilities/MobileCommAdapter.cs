@@ -256,10 +256,12 @@ namespace DrariTec.Utilities
                                 if (val != null)
                                 {
                                     // Times like "08:30" (5 chars) become "08:30:00".
-                                    // Formatting.None keeps JSON quotes, so a quoted string is 7
-                                    // chars and is left unchanged.
+                                    // Formatting.None keeps JSON quotes, so a quoted string is
+                                    // checked by its unquoted value and written back quoted.
                                     if (val.Length == 5)
                                         val += ":00";
+                                    else if (token.Value.Type == JTokenType.String && ((string)token.Value).Length == 5)
+                                        val = new JValue((string)token.Value + ":00").ToString(Newtonsoft.Json.Formatting.None);
                                 }
                             }
                         }
@@ -328,10 +330,11 @@ namespace DrariTec.Utilities
             while (timeout-- > 0 && success == false);
             try
             {
-                // The counter is reset because the version loop has used it up. Success is already
-                // true if the version read succeeded, so in that case the settings loop below runs
-                // only once.
+                // The counter is reset because the version loop has used it up. Success and the
+                // result are reset so the settings loop below retries independently of the version read.
                 timeout = TIMEOUT_FOR_SETTINGS_KICKOUT;
+                success = false;
+                settingsJson = new JObject();
                 string command = string.Empty;
                 if (Model.IsSpartanX21)
                 {
