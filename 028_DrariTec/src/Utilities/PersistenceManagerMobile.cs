@@ -28,7 +28,7 @@ namespace DrariTec.Utilities
 
         public bool Get(string subKey, string keyName, bool defVal)
         {
-            return false;
+            return defVal;
         }
 
         public double Get(string subKey, string keyName, double defVal)
