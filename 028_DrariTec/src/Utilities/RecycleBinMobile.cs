@@ -26,21 +26,21 @@ namespace DrariTec.Utilities
         public string DeleteFolder(string path, bool recycleBin)
         {
             DirectoryInfo info = new DirectoryInfo(path);
-            info.Delete();
+            info.Delete(true);
             return "";
         }
 
         public string DeleteFolderPermanently(string path)
         {
             DirectoryInfo info = new DirectoryInfo(path);
-            info.Delete();
+            info.Delete(true);
             return "";
         }
 
         public string DeleteFolderToRecycleBin(string path)
         {
             DirectoryInfo info = new DirectoryInfo(path);
-            info.Delete();
+            info.Delete(true);
             return "";
         }
     }
