@@ -51,7 +51,7 @@ namespace DrariTec.Droid
                         var position = await locator.GetPositionAsync(TimeSpan.FromSeconds(3), null, true);
                         // The same coordinates go into both the HTML body and the plain-text
                         // version. Only the plain-text version is attached to the intent.
-                        string mapLink = $"https://www.google.com/maps/place/{position.Latitude},{position.Longitude}";
+                        string mapLink = FormattableString.Invariant($"https://www.google.com/maps/place/{position.Latitude},{position.Longitude}");
                         body += $"<div>{Resources.GIDS_MobileDeviceGps}: <a href='{mapLink}'>{position.Latitude.ToString()}°, {position.Longitude.ToString()}°</a> </div>";
                         noHtml += $"\n\n{Resources.GIDS_MobileDeviceGps}: {position.Latitude.ToString()}°, {position.Longitude.ToString()}°";
                         noHtml += $"\n{mapLink}\n";

@@ -6,6 +6,7 @@ using Microsoft.Maui.Devices.Sensors;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 
@@ -28,7 +29,7 @@ namespace DrariTec.Utilities
                     {
                         var gpsPosition = await Geolocation.GetLocationAsync();
 
-                        var link = $"https://www.google.com/maps/place/{gpsPosition.Latitude},{gpsPosition.Longitude}";
+                        var link = $"https://www.google.com/maps/place/{gpsPosition.Latitude.ToString(CultureInfo.InvariantCulture)},{gpsPosition.Longitude.ToString(CultureInfo.InvariantCulture)}";
 
                         body += $"<div>{Resources.GIDS_MobileDeviceGps}: <a href='{link}'>{gpsPosition.Latitude.ToString()}°, {gpsPosition.Longitude.ToString()}°</a> </div>";
                     }
