@@ -79,9 +79,8 @@ namespace DrariTec.ViewModels
         public void UpdateMetersLists(int startPosition, int endPosition)
         {
             _connectionService.UpdateItemsList(startPosition, endPosition);            
-            // The on-screen list is moved 1.8 s after the connection list, on a thread-pool
-            // continuation, not on the UI thread.
-            Task.Delay(1800).ContinueWith(t => MoveItemInList(FlatTabHeaderList, startPosition, endPosition));
+            // The on-screen list is moved 1.8 s after the connection list, on the UI thread.
+            Task.Delay(1800).ContinueWith(t => _dispatcherHelper.CheckBeginInvokeOnUi(() => MoveItemInList(FlatTabHeaderList, startPosition, endPosition)));
         }
 
         private void MoveItemInList(BatchObservableCollection<ITabViewModel> list, int startPosition, int endPosition)
