@@ -78,7 +78,7 @@ namespace DrariTec.Views
                 {
                     // Only MainFile and StartPath are reset here; the host address set in the
                     // constructor stays as it was.
-                    if (notificationMessage.MessageObj is M831CMeterViewModel device)
+                    if (notificationMessage.MessageObj is M831CMeterViewModel device && device == _device)
                     {
                         var location = device.Location;
                         //Reinitialize Browser
