@@ -80,7 +80,20 @@ public class UpdateSpartan : UpdateManagerBase, IUpdateSpartan
     public IFirmwareUpdate FirmwareUpdater
     {
         get => _firmwareUpdater;
-        set => _firmwareUpdater = value;
+        set
+        {
+            if (_firmwareUpdater != null)
+            {
+                _firmwareUpdater.OnFirmwareUpdateProgress -= OnFirmwareUpdateProgress;
+            }
+
+            _firmwareUpdater = value;
+
+            if (_firmwareUpdater != null)
+            {
+                _firmwareUpdater.OnFirmwareUpdateProgress += OnFirmwareUpdateProgress;
+            }
+        }
     }
     /// <summary>
     /// Occurs when the progress of an update operation changes.
