@@ -306,13 +306,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             {
                 part = Path.GetFileNameWithoutExtension(filePath);
                 // Cuts the name after the first "-" when it comes before "_v", then after "_v".
-                // Example: "meter-fw_v1_2_3.bin" becomes "fw_v1_2_3" from the dash; idx_B was
-                // measured on the original name, and Substring(idx_B + 2) on this shorter string
-                // starts two characters past its "_v", giving "_2_3". Each cut is skipped when the
-                // marker is the last character.
+                // Example: "meter-fw_v1_2_3.bin" becomes "fw_v1_2_3" from the dash; idx_B is
+                // then measured again on this shorter string, giving "1_2_3". Each cut is skipped
+                // when the marker is the last character.
                 int idx_A = part.IndexOf("-", StringComparison.OrdinalIgnoreCase);
                 int idx_B = part.IndexOf("_v", StringComparison.OrdinalIgnoreCase);
                 part = (0 <= idx_A && (0 > idx_B || idx_A < idx_B) && (idx_A + 1) < part.Length) ? part.Substring(idx_A + 1) : part;
+                idx_B = part.IndexOf("_v", StringComparison.OrdinalIgnoreCase);
                 part = (0 <= idx_B && (idx_B + 2) < part.Length) ? part.Substring(idx_B + 2) : part;
             }
             catch (Exception ex)
