@@ -96,7 +96,8 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
         }
         catch (Exception ex)
         {
-            ex.ToFullExceptionString();
+            success = false;
+            message = message.AppendMessage(ex.ToFullExceptionString());
         }
 
         return (success, message);
