@@ -455,7 +455,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 if (secs < 1483203600u || secs > 1483228800u)
                 {
                     var meterLocal = LocalDateTime.FromDateTime(TaldeFen.GetUnixTimeAsDateTime(secs, usecs));
-                    var meterZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(tmz);
+                    var meterZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(tmz) ?? DateTimeZoneProviders.Tzdb.GetSystemDefault();
                     // The meter's seconds are read as wall-clock time in the meter's zone.
                     // NodaTime's lenient resolver moves a time that falls in a skipped hour
                     // forward and takes the earlier offset for an ambiguous one, so the call does
@@ -891,7 +891,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 {
                     // This runs even when no update was sent, which keeps every ExcludeMeter
                     // paired with an IncludeMeter.
-                    await (Container?.IncludeMeter(Id)!);
+                    if (Container != null) await Container.IncludeMeter(Id);
                     Model.UpdateProgress -= OnUpdateProgress;
                     IsUpdateInProgress = false;
                     IsUpdatePanelVisible = false;
@@ -906,7 +906,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;
-                Container.UpdateKind = UpdateKind.None;
+                if (Container != null) Container.UpdateKind = UpdateKind.None;
             }
 
             return;
@@ -988,7 +988,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             }
             finally
             {
-                await (Container?.IncludeMeter(Id)!);
+                if (Container != null) await Container.IncludeMeter(Id);
                 Model.UpdateProgress -= OnUpdateProgress;
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
@@ -996,11 +996,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 // The stage is marked finished and reported to the container here, even after an
                 // exception. The check of updating meters follows 500 ms later.
                 UpdateStage = UpdateProgressStage.Finished;
-                await (Container?.SetUpdateStage(this, UpdateStage)!);
+                if (Container != null) await Container.SetUpdateStage(this, UpdateStage);
 
                 await Task.Delay(500);
 
-                await (Container?.CheckUpdatingMeters(this)!);
+                if (Container != null) await Container.CheckUpdatingMeters(this);
             }
 
             return;
@@ -1132,10 +1132,10 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                                 float vers;
 
-                                // The leading digits are parsed with the current culture's
+                                // The leading digits are parsed with the invariant culture's
                                 // separators. For example, "2.404b rest" gives "2.404", which is
                                 // then compared with the minimum version.
-                                if (float.TryParse(n, out vers))
+                                if (float.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out vers))
                                 {
                                     result = vers >= SlmConstants.FlashSD2MinVersion;
                                 }
@@ -1293,7 +1293,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             finally
             {
                 // The meter is re-included and status resumed even if the format threw.
-                await Container?.IncludeMeter(Id);
+                if (Container != null) await Container.IncludeMeter(Id);
                 IsUpdateInProgress = false;
                 Model.SuspendStatus = false;
             }
