@@ -176,7 +176,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     if (Container != null)
                     {
                         await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
-                        await Task.Delay(500, token).ConfigureAwait(false);
+                        await Task.Delay(500).ConfigureAwait(false);
                         await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
                     }
                 }
