@@ -134,10 +134,12 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             catch (ArgumentNullException ex)
             {
                 ex.ToFullExceptionString();
+                throw;
             }
             catch (Exception ex)
             {
                 var msg = ex.ToFullExceptionString();
+                throw;
             }
             finally
             {
