@@ -185,11 +185,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 					.RefCount();
 
 				// Buffer(2) pairs consecutive distinct run modes, so ConfirmRunStateChange sees
-				// both the old and the new mode. The pairs do not overlap: modes 1 and 2 form one
-				// pair and modes 3 and 4 the next.
+				// both the old and the new mode. The pairs overlap: modes 1 and 2 form one
+				// pair and modes 2 and 3 the next.
 				Observable.Concat(this.WhenAnyValue(x => x.RunMode)
 							.DistinctUntilChanged()
-							.Buffer(2)
+							.Buffer(2, 1)
 							.Select(ConfirmRunStateChange))
 						.Subscribe()
 						.DisposeWith(_disposables);
