@@ -222,7 +222,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     .Select(y => y.Item3)
                     .Where(y => !y)
                     .ObserveOn(RxApp.MainThreadScheduler)
-                    .Select(y => y ? UpdateMeterIconFromAddDevice() : Observable.Return(Unit.Default))
+                    .Select(y => !y ? UpdateMeterIconFromAddDevice() : Observable.Return(Unit.Default))
                     .Concat()
                     .Subscribe()
                     .DisposeWith(d);
@@ -245,7 +245,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 this.WhenAnyValue(
                     x => x.RunMode)
                     .DistinctUntilChanged()
-                    .Buffer(2)
+                    .Buffer(2, 1)
                     .Select(RunModeProtocol)
                     .Concat()
                     .Subscribe()
