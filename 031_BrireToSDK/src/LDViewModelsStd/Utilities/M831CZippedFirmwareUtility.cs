@@ -136,6 +136,16 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
                         resultingFileName = string.Empty;
                     }
                 }
+                else
+                {
+                    // A full or patch file picked by itself (not unzipped) is used as it is.
+                    resultingFileName = extracted.SelectedFilePath == fullUpdateFile || extracted.SelectedFilePath == patchUpdateFile
+                        ? extracted.SelectedFilePath : string.Empty;
+                    if (string.IsNullOrEmpty(resultingFileName))
+                    {
+                        extracted.ErrorMessage = "Failed to select Full/Patch!";
+                    }
+                }
 
                 // UpdateOrDfuFile is overwritten with the chosen image, which may be the patch or
                 // factory file or empty.
