@@ -53,8 +53,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
             where T : ISpartanMeterViewModel<M>
             where M : class, ISpartanMeterModel
         {
-            // Collects the failure text for one meter; it is not cleared between meters, so a
-            // later meter's failure report also carries the text from earlier failures.
+            // Collects the failure text for one meter; it is cleared at the start of each meter.
             var msgString = string.Empty;
             var settingsArgs = new SettingsPushArgs();
             progArgs = new ProgressPushArgs();
@@ -63,42 +62,41 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
 
             // ReadSettingsFile parses the properties out of each file and puts them into one of the settings properties
             var settingsProps = settingsFileInteractions.ReadSettingsFile(filePathName);
-            // The casts and the Remove calls below assume all three sections exist; a missing
-            // MeasProps or SysProps throws here rather than reaching the null checks in the loop.
+            // A missing section is left null here and is reported by the null checks in the loop.
             var measProps = (JObject)settingsProps["MeasProps"];
             var sysProps = (JObject)settingsProps["SysProps"];
             var rptProps = (JObject)settingsProps["RptProps"];
 
             // These properties can't be pushed to the meter, so removing before push
-            sysProps.Remove("TAG_SERIAL");
+            sysProps?.Remove("TAG_SERIAL");
             // Removing a tag that is absent is a no-op, so the same list works for files that lack
             // some of these tags.
-            sysProps.Remove("TAG_TIME");
-            sysProps.Remove("TAG_NOISE_LEVEL");
-            sysProps.Remove("TAG_DEVICE_NAME");
-            sysProps.Remove("TAG_ADMIN_PASS");
-            sysProps.Remove("TAG_OPTIONS");
-            sysProps.Remove("TAG_SENSITIVITY");
-            sysProps.Remove("TAG_MODEL");
-            sysProps.Remove("TAG_MODEL_INDEX");
-            measProps.Remove("TAG_TIME_HIST_METRIC");
+            sysProps?.Remove("TAG_TIME");
+            sysProps?.Remove("TAG_NOISE_LEVEL");
+            sysProps?.Remove("TAG_DEVICE_NAME");
+            sysProps?.Remove("TAG_ADMIN_PASS");
+            sysProps?.Remove("TAG_OPTIONS");
+            sysProps?.Remove("TAG_SENSITIVITY");
+            sysProps?.Remove("TAG_MODEL");
+            sysProps?.Remove("TAG_MODEL_INDEX");
+            measProps?.Remove("TAG_TIME_HIST_METRIC");
 
-            if (isX21)  // X21 specific stuff
+            if (isX21 && measProps != null)  // X21 specific stuff
             {
                 // Remove properties from settings that can't be transferred directly to the device
-                sysProps.Remove("TAG_DEVICE_DESCRIPTION");
-                sysProps.Remove("TAG_MIC_SENSITIVITY_DB");
-                sysProps.Remove("TAG_CERT_SENSITIVITY_DB");
-                sysProps.Remove("TAG_MIC_SENSITIVITY_MV");
-                sysProps.Remove("TAG_CERT_SENSITIVITY_MV");
-                sysProps.Remove("TAG_MIC_SERIAL");
-                sysProps.Remove("TAG_MIC_MODEL");
-                sysProps.Remove("TAG_MIC_SELECT");
-                sysProps.Remove("TAG_PREAMP_SERIAL");
-                sysProps.Remove("TAG_CUSTOM_MIC_NAME");
-                sysProps.Remove("TAG_CUSTOM_MIC_SENS_DB");
-                sysProps.Remove("TAG_CUSTOM_MIC_SENS_MV");
-                sysProps.Remove("TAG_CUSTOM_MIC_NOISE");
+                sysProps?.Remove("TAG_DEVICE_DESCRIPTION");
+                sysProps?.Remove("TAG_MIC_SENSITIVITY_DB");
+                sysProps?.Remove("TAG_CERT_SENSITIVITY_DB");
+                sysProps?.Remove("TAG_MIC_SENSITIVITY_MV");
+                sysProps?.Remove("TAG_CERT_SENSITIVITY_MV");
+                sysProps?.Remove("TAG_MIC_SERIAL");
+                sysProps?.Remove("TAG_MIC_MODEL");
+                sysProps?.Remove("TAG_MIC_SELECT");
+                sysProps?.Remove("TAG_PREAMP_SERIAL");
+                sysProps?.Remove("TAG_CUSTOM_MIC_NAME");
+                sysProps?.Remove("TAG_CUSTOM_MIC_SENS_DB");
+                sysProps?.Remove("TAG_CUSTOM_MIC_SENS_MV");
+                sysProps?.Remove("TAG_CUSTOM_MIC_NOISE");
                 measProps.Remove("TAG_MODEM_ENABLE");
                 measProps.Remove("TAG_MODEM_PERIOD");
                 measProps.Remove("TAG_MODEM_HOST");
@@ -131,7 +129,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
                     ((JValue)measProps[ "TAG_NIGHT_TIME" ]).Value = nigTimeSpan.ToString(@"hh\:mm");
                 }
             }
-            else    // X2 specific code
+            else if (!isX21 && measProps != null)    // X2 specific code
             {
                 // Check for zero in front of seconds value for TAG_TIMED_STOP_DURATION.
                 // This will cause problem with X2 when doing a push from more recent version
@@ -152,6 +150,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
                 // Reset for each meter so one meter's failure does not mark the next one as
                 // failed.
                 var success = true;
+                msgString = string.Empty;
                 if (CancelPush)
                 {
                     settingsArgs.Message += $"{newLineStr}{newLineStr}{AppResources.GIDS_settingsPushWasCancelled}";
@@ -191,7 +190,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
                 // Don't attempt to transfer the sensitivity setting of measurement properties
                 // file. It is parsed from a part of the file name for each settings file.
                 // Will always be transferred from the system properties file.
-                if (sysProps.ContainsKey("TAG_SENSITIVITY"))
+                if (sysProps != null && sysProps.ContainsKey("TAG_SENSITIVITY"))
                     sysProps.Remove("TAG_SENSITIVITY");
 
                 // Set only when the measurement section is null, and it then skips the system and
