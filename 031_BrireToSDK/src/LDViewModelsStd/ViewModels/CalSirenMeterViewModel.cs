@@ -319,10 +319,19 @@ public class CalSirenMeterViewModel :
         catch (ArgumentNullException ane)
         {
             ane.ToFullExceptionString();
+            IsUpdateInProgress = false;
+            IsUpdatePanelVisible = false;
+            LDStateFlags.IsAnyMeterUpgrading = false;
+            await ShowUpdateError(ane.Message ?? "");
         }
         catch (Exception ex)
         {
             ex.ToFullExceptionString();
+            IsUpdateInProgress = false;
+            IsUpdatePanelVisible = false;
+            LDStateFlags.IsAnyMeterUpgrading = false;
+            if (ex is not OperationCanceledException)
+                await ShowUpdateError(ex.Message ?? "");
         }
         finally
         {
