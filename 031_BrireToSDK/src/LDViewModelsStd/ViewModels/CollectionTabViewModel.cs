@@ -320,10 +320,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         public virtual void RemoveItem(ITabViewModel item)
         {
-            // Unlike InsertItem, only direct children are searched for the parent, so an item
-            // under a deeper project is looked up only one level down.
-            ProjectTabViewModel parent = Items.Where(p => p.Id == item.ParentId).FirstOrDefault() as ProjectTabViewModel;
-            if (parent != null)
+            // As in InsertItem, the parent is searched for through nested projects, so an item
+            // under a deeper project is removed from the project that actually holds it.
+            ProjectTabViewModel parent = FindItem(item.ParentId) as ProjectTabViewModel;
+            if (parent != null && parent != this)
             {
                 parent.RemoveItem(item);
             }
