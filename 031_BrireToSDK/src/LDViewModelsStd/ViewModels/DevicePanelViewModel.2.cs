@@ -49,7 +49,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
 	            _connectionService.ConnectionChange += _connectionService_ConnectionChange;
 	            StatusInterval = Options.Get("Options", "StatusInterval", 2);
-	            TriggerDfuScanCommand = ReactiveCommand.CreateFromTask(OnTriggerDfuScan, CanTriggerDfuScan);
+	            TriggerDfuScanCommand = ReactiveCommand.CreateFromTask(OnTriggerDfuScan, this.WhenAnyValue(x => x.DfuModeUpdateInProgress).Select(y => !y).ObserveOn(RxApp.MainThreadScheduler));
 	            GetFilesFromZipArchiveCommand = ReactiveCommand.CreateFromTask<string, ExtractedFiles>(OnGetFilesFromZipArchive);
 	            // Only a result with a non-empty ExtractPath replaces ZipArchiveExtractedFiles. An
 	            // empty extraction leaves the previous result in place.
@@ -84,12 +84,12 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 	                .SelectMany(ShowUnhandledException).Subscribe().DisposeWith(d);
 	            // This is the first link in a chain. A firmware path that exists triggers
 	            // extraction. The extraction result plus a non-blank current version then trigger
-	            // selection of the full or patch update file. Unlike the pipelines above, these
-	            // InvokeCommand subscriptions are not added to d.
-	            this.WhenAnyValue(x => x.MultiSelectFirmwareFile).Where(zipArchive => !string.IsNullOrWhiteSpace(zipArchive) && System.IO.File.Exists(zipArchive)).Do(y => { }).InvokeCommand(GetFilesFromZipArchiveCommand);
+	            // selection of the full or patch update file. Like the pipelines above, these
+	            // InvokeCommand subscriptions are added to d.
+	            this.WhenAnyValue(x => x.MultiSelectFirmwareFile).Where(zipArchive => !string.IsNullOrWhiteSpace(zipArchive) && System.IO.File.Exists(zipArchive)).Do(y => { }).InvokeCommand(GetFilesFromZipArchiveCommand).DisposeWith(d);
 	            this.WhenAnyValue(x => x.ZipArchiveExtractedFiles, x => x.MultiSelectCurrentFirmwareVersion,
 	                (extracted, version) => (extracted, version)).Where(args => !string.IsNullOrWhiteSpace(args.extracted.UpdateOrDfuFile)
-	                    && !string.IsNullOrWhiteSpace(args.version)).Do(y => { }).InvokeCommand(GetUpdateFileCommand);
+	                    && !string.IsNullOrWhiteSpace(args.version)).Do(y => { }).InvokeCommand(GetUpdateFileCommand).DisposeWith(d);
 	            // The ready flag follows whether the last selected result names an update or DFU
 	            // file.
 	            this.WhenAnyValue(x => x.MultiSelectExtractedFiles).Select(y => !string.IsNullOrEmpty(y.UpdateOrDfuFile)).Do(y => { }).Subscribe(y => IsMultiSelectExtractedFilesReady = y);
