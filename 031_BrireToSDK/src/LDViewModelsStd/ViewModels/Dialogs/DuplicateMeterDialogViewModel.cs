@@ -212,6 +212,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 _cancelCommand = ReactiveCommand.CreateFromObservable(OnCancel).DisposeWith(d);
                 _keepMeter1Command = ReactiveCommand.CreateFromObservable(OnKeepMeter1).DisposeWith(d);
                 _keepMeter2Command = ReactiveCommand.CreateFromObservable(OnKeepMeter2).DisposeWith(d);
+                this.RaisePropertyChanged(nameof(CancelCommand));
+                this.RaisePropertyChanged(nameof(KeepMeter1Command));
+                this.RaisePropertyChanged(nameof(KeepMeter2Command));
 
                 // Only KeepMeter1Command routes its exceptions to the shared unhandled-exception
                 // interaction.

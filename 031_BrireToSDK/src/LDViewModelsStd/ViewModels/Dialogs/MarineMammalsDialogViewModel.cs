@@ -141,6 +141,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
             // If OkayEnabled is still null here, the null is handed to the command's canExecute
             // argument.
             _okayCommand = ReactiveCommand.Create(OnOkay, OkayEnabled!);
+            this.RaisePropertyChanged(nameof(CancelCommand));
+            this.RaisePropertyChanged(nameof(OkayCommand));
 
             return Task.CompletedTask;
         }

@@ -165,6 +165,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 _cancelCommand = ReactiveCommand.Create(OnCancel);
                 _okayCommand = ReactiveCommand.CreateFromTask(OnOkay, okayEnabled);
                 _resetCommand = ReactiveCommand.Create(OnReset);
+                this.RaisePropertyChanged(nameof(TestConnectionCommand));
+                this.RaisePropertyChanged(nameof(CancelCommand));
+                this.RaisePropertyChanged(nameof(OkayCommand));
+                this.RaisePropertyChanged(nameof(ResetCommand));
 
                 // Set the CustomPortOverride from the port value from the device.
                 CustomPortOverride = UseDefaultPort

@@ -215,6 +215,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 _validateAfterActivatedCommand = ReactiveCommand.CreateFromObservable(OnValidateAfterActivated).DisposeWith(d);
                 _cancelUploadCommand = ReactiveCommand.CreateFromObservable(OnCancelUpload).DisposeWith(d);
                 _closeCommand = ReactiveCommand.CreateFromObservable(OnClose).DisposeWith(d);
+                foreach (var name in new[] { nameof(FirmwareCheckedCommand), nameof(OptionsCheckedCommand), nameof(IntEtCheckedCommand),
+                    nameof(UpdateAllCheckedCommand), nameof(UpdateMeterCommand), nameof(ChooseUpdateFileCommand),
+                    nameof(ValidateAfterActivatedCommand), nameof(CancelUploadCommand), nameof(CloseCommand) })
+                    this.RaisePropertyChanged(name);
 
                 _confirmUpdateDirection = new Interaction<string, bool>();
                 _confirmUpdateStopsMeter = new Interaction<string, bool>();
