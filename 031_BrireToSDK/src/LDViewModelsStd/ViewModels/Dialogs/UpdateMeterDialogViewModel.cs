@@ -210,7 +210,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 _optionsCheckedCommand = ReactiveCommand.CreateFromObservable(OnOptionsChecked, MeterVm.CanUpdateOptions).DisposeWith(d);
                 _intEtCheckedCommand = ReactiveCommand.CreateFromObservable(OnIntEtChecked, MeterVm.CanUpdateIntEt).DisposeWith(d);
                 _updateAllCheckedCommand = ReactiveCommand.CreateFromObservable(OnUpdateAllChecked).DisposeWith(d);
-                _updateMeterCommand = ReactiveCommand.CreateFromObservable(OnMeterUpdate, CanUpdateMeter).DisposeWith(d);
+                _updateMeterCommand = ReactiveCommand.CreateFromObservable(OnMeterUpdate,
+                    this.WhenAnyValue(x => x.CanUpdateMeter).Select(o => o ?? Observable.Return(false)).Switch()).DisposeWith(d);
                 _chooseUpdateFileCommand = ReactiveCommand.CreateFromObservable(OnChooseUpdateFile).DisposeWith(d);
                 _validateAfterActivatedCommand = ReactiveCommand.CreateFromObservable(OnValidateAfterActivated).DisposeWith(d);
                 _cancelUploadCommand = ReactiveCommand.CreateFromObservable(OnCancelUpload).DisposeWith(d);
@@ -743,14 +744,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                         try
                         {
                             string message = r.LogMessage;
-                            // The interaction result is read through a captured tuple. Summary is
-                            // overwritten only when the handler completes before Subscribe
-                            // returns, and only with true. A "no", or an invalid direction, leaves
-                            // Summary at its earlier value (true, because the file exists).
-                            ConfirmUpdateDirection.Handle(message)
-                                .Where(r => r && !invalid)
-                                .Subscribe((b) => result.Summary = b)
-                                .DisposeWith(_disposables);
+                            // Summary takes the awaited answer. A "no", or an invalid direction,
+                            // clears it.
+                            result.Summary = await ConfirmUpdateDirection.Handle(message) && !invalid;
                         }
                         catch (UnhandledInteractionException<string, bool> ex)
                         {
@@ -814,7 +810,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 {
                     // The update-all choice is saved only when the update goes ahead. The dialog
                     // then closes after one second unless it has already been disposed.
-                    _persistenceManager.Set("Options", "UpdateAllSelected", IsUpdateAllChecked);
+                    _persistenceManager?.Set("Options", "UpdateAllSelected", IsUpdateAllChecked);
                     // standard close routine does necisary cleanup
                     Observable.Timer(TimeSpan.FromSeconds(1))
                         .Select(_ => IsDisposed)
