@@ -124,6 +124,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
                 // Created on every activation and owned by that activation's disposable, so
                 // CloseCommand is null until the view first activates.
                 _closeCommand = ReactiveCommand.CreateFromObservable(OnClose).DisposeWith(d);
+                this.RaisePropertyChanged(nameof(CloseCommand));
 
                 // Closes the dialog 3000 ms after the meter's progress first reaches or passes
                 // 100. Values below 100 are filtered out, and each later value of 100 or more
