@@ -1289,14 +1289,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     }
 
                     // The handler gets file.filename while localFileName still holds the full
-                    // path; right after this, localFileName is overwritten with the generated file
-                    // name.
+                    // path; right after this, localFileName is set again to the full path of the
+                    // generated file name.
                     FileFinishedDownload?.Invoke(this, file.filename);
                     // The final size comes from the close event, so a partial or failed transfer
                     // leaves downloadPercent below 100, and the next local enumeration treats it
                     // as not downloaded.
                     file.downloaded = (ulong)e.Size;
-                    file.localFileName = file.filename;
+                    file.localFileName = Path.Combine(MeterRoot.FullName, file.filename);
                     FileListChanges.Add(JObject.FromObject(file));
                     FileListChangesTimer();
                     _fileListCache[file.token] = file;
@@ -1487,7 +1487,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                 {
                     try
                     {
-                        File.Delete(fileToDelete);
+                        _recycleBin.DeleteFile(fileToDelete, sendToRecycleBin);
+                        var associatedMetaFile = Path.Combine(Path.GetDirectoryName(fileToDelete), Path.GetFileNameWithoutExtension(fileToDelete) + ".meta");
+                        _recycleBin.DeleteFile(associatedMetaFile, sendToRecycleBin);
                         if (deleteOtherFiles)
                         {
                             var associatedXlsxFile = Path.Combine(Path.GetDirectoryName(fileToDelete), Path.GetFileNameWithoutExtension(fileToDelete) + ".xlsx");
@@ -1810,9 +1812,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.FileManagement
                     {
                         // The stream is closed before the fields are cleared, so Stream_Closed may
                         // still read _downloadInProgress as this node.
+                        var canceledNode = _downloadInProgress;
                         _downloadFileStream.Close();
-                        _downloadInProgress = null;
-                        _downloadFileStream = null;
+                        if (_downloadInProgress == canceledNode)
+                        {
+                            _downloadInProgress = null;
+                            _downloadFileStream = null;
+                        }
                     }
                     // Downloading is only cleared when every remaining queued entry was canceled
                     // and nothing is in progress.
