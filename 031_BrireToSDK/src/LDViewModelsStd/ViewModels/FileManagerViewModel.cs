@@ -1604,9 +1604,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // The reported close size becomes the downloaded byte count, so
                     // downloadPercent reflects what actually reached disk even after a failure.
                     node.downloaded = (ulong)e.Size;
-                    // localFileName is reset to the relative filename here. Indexing and opening
-                    // that started above may already have read the full path captured earlier.
-                    node.localFileName = node.filename;
+                    // localFileName is set to the full path under the meter root, so later
+                    // existence checks and opens find the downloaded file.
+                    node.localFileName = Path.Combine(MeterRoot.FullName, node.filename);
                     FileListChanges.Add(JObject.FromObject(node));
                     FileListChangesTimer();
                     // Reinserted so the cache entry is the same object that was updated, even if a
@@ -1826,7 +1826,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     try
                     {
                         // Delete the file
-                        File.Delete(fileName);
+                        _recycleBin.DeleteFile(fileName, sendToRecycleBin);
+
+                        // Also, delete the meta file
+                        string metaFilePath =
+                            Path.Combine(Path.GetDirectoryName(fileName),
+                                Path.GetFileNameWithoutExtension(fileName) + ".meta");
+                        _recycleBin.DeleteFile(metaFilePath, sendToRecycleBin);
 
                         if (deleteOtherFiles)
                         {
@@ -2230,9 +2236,17 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                     if (_downloadInProgress?.token == token)
                     {
-                        _downloadFileStream.Close();
-                        _downloadInProgress = null;
-                        _downloadFileStream = null;
+                        var closingNode = _downloadInProgress;
+                        var closingStream = _downloadFileStream;
+                        closingStream.Close();
+                        if (_downloadInProgress == closingNode)
+                        {
+                            _downloadInProgress = null;
+                        }
+                        if (_downloadFileStream == closingStream)
+                        {
+                            _downloadFileStream = null;
+                        }
                     }
 
                     // Downloading turns off when no other queued files remain and nothing is
