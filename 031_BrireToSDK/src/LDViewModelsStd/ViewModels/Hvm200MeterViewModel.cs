@@ -398,7 +398,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
             if (Container != null)
             {
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
-                await Task.Delay(500, token).ConfigureAwait(false);
+                await Task.Delay(500).ConfigureAwait(false);
                 await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
             }
         }
