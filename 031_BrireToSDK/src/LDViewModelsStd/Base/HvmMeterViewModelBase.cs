@@ -91,10 +91,9 @@ public abstract class HvmMeterViewModelBase : MeterViewModelBase, IHvmMeterViewM
                     switch (pair.Key.ToLower())
                     {
                         // Keys are lower-cased, so "tvSec" lands here and is paired with "tvUsec".
-                        // If that field is missing, the uint cast throws and the outer catch stops
-                        // the remaining keys.
+                        // If that field is missing, the microseconds are taken as 0.
                         case "tvsec":
-                            await SetTimeProperties((uint)pair.Value, (uint)(jObject?["tvUsec"]));
+                            await SetTimeProperties((uint)pair.Value, (uint?)jObject?["tvUsec"] ?? 0);
                             break;
                         // Microsecond keys are consumed together with their seconds key, so they
                         // are skipped on their own.
@@ -102,7 +101,7 @@ public abstract class HvmMeterViewModelBase : MeterViewModelBase, IHvmMeterViewM
                         case "tv_usec":
                             break;
                         case "tv_sec":
-                            await SetTimeProperties((uint)pair.Value, (uint)(jObject?["tv_usec"]));
+                            await SetTimeProperties((uint)pair.Value, (uint?)jObject?["tv_usec"] ?? 0);
                             break;
                         default:
                             await ExtractJsonProperty(pair);

@@ -276,13 +276,12 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                                 case "tvsec":
                                     // The seconds key is matched in any case, but the microseconds
                                     // sibling is looked up by exact name. If that sibling is
-                                    // missing, the cast throws, the catch below ends the whole
-                                    // loop, and any keys after it are not applied.
-                                    await SetTimeProperties((uint)pair.Value!, (uint)status["tvUsec"]!);
+                                    // missing, the microseconds are taken as 0.
+                                    await SetTimeProperties((uint)pair.Value!, (uint?)status["tvUsec"] ?? 0);
                                     break;
 
                                 case "tv_sec":
-                                    await SetTimeProperties((uint)pair.Value!, (uint)status["tv_usec"]!);
+                                    await SetTimeProperties((uint)pair.Value!, (uint?)status["tv_usec"] ?? 0);
                                     break;
 
                                 // Microseconds are used together with their seconds key above, so

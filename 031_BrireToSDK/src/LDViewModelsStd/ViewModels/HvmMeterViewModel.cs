@@ -127,8 +127,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                      // I've made the decision to carry the two times around in this component
                      // since the status comes from the PC, but it has no idea when the response
                      // will reach the front end UI.
-                     var usecs = status["tvUsec"] ?? status["tv_usec"];
-                     await SetTimeProperties(seconds, unchecked((uint)usecs));
+                     var usecs = status.GetValue("tvUsec", StringComparison.OrdinalIgnoreCase) ?? status.GetValue("tv_usec", StringComparison.OrdinalIgnoreCase);
+                     await SetTimeProperties(seconds, usecs != null ? unchecked((uint)usecs) : 0u);
                   }
                   else if (key == "tvusec" ||
                            key == "tv_usec")
