@@ -66,6 +66,13 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     _stopUnbundleUpdateCommand = ReactiveCommand.CreateFromObservable(OnStopUnbundleUpdate, CanStopUnbundleUpdate)
                         .DisposeWith(d);
+                    this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
+                    this.RaisePropertyChanged(nameof(UpdateOptionsCommand));
+                    this.RaisePropertyChanged(nameof(UpdateIntEtCommand));
+                    this.RaisePropertyChanged(nameof(StartStatusUpdateCommand));
+                    this.RaisePropertyChanged(nameof(StopStatusUpdateCommand));
+                    this.RaisePropertyChanged(nameof(StartUnbundleUpdateCommand));
+                    this.RaisePropertyChanged(nameof(StopUnbundleUpdateCommand));
 
                     // Failures from all seven commands are routed into one dialog pipeline. A
                     // ReactiveCommand whose ThrownExceptions has no subscriber sends its error to

@@ -117,6 +117,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // The command is rebuilt on every activation and disposed with the activation scope,
             // so it is null before the first activation.
             this._updateFirmwareCommand = ReactiveCommand.CreateFromObservable(() => OnFirmwareUpdate(), canExecute: CanUpdateFirmware).DisposeWith(d);
+            this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
 
 
             // Return this to track actions that happen after deactivation.

@@ -79,6 +79,8 @@ public class LxTMeterViewModel : SlmMeterViewModelBase, ILxTMeterViewModel
 			// builds new ones.
 			_updateFirmwareCommand = ReactiveCommand.CreateFromObservable(() => OnFirmwareUpdate(), this.CanUpdateFirmware).DisposeWith(d);
 			_updateOptionsCommand = ReactiveCommand.CreateFromObservable(() => OnOptionsUpdate(), this.CanUpdateOptions).DisposeWith(d);
+			this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
+			this.RaisePropertyChanged(nameof(UpdateOptionsCommand));
 			Disposable.Create(() =>
 			{
 			}).DisposeWith(d);

@@ -147,6 +147,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         CanUpdateIntEt
                     )
                     .DisposeWith(d);
+                this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
+                this.RaisePropertyChanged(nameof(UpdateOptionsCommand));
+                this.RaisePropertyChanged(nameof(UpdateIntEtCommand));
 
                 Disposable
                     .Create(() =>

@@ -66,6 +66,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 _stopPanelUpdateCommand = ReactiveCommand
                                           .CreateFromObservable(OnStopPanelUpdate, CanStopPanelUpdate)
                                           .DisposeWith(d);
+                this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
+                this.RaisePropertyChanged(nameof(UpdateOptionsCommand));
+                this.RaisePropertyChanged(nameof(UpdateDfuModeCommand));
+                this.RaisePropertyChanged(nameof(StartPanelUpdateCommand));
+                this.RaisePropertyChanged(nameof(StopPanelUpdateCommand));
 
                 // All command and info-block exceptions go to a single handler. Without this
                 // subscription, ReactiveUI rethrows an unobserved ThrownExceptions error on the

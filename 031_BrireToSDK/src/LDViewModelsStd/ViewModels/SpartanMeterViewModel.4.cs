@@ -683,7 +683,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         /// <summary>
         /// The getter only returns the backing field and builds nothing, so this command is
-        /// whatever was assigned to _updateFirmwareCommand before the view binds.
+        /// whatever was last assigned to _updateFirmwareCommand; activation raises the change.
         /// </summary>
         public override ReactiveCommand<Unit, Unit> UpdateFirmwareCommand
         {
