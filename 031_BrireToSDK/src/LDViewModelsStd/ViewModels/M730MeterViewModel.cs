@@ -291,9 +291,15 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         _ = ex.ToFullExceptionString();
                     }
+                    catch (OperationCanceledException ex)
+                    {
+                        _ = ex.ToFullExceptionString();
+                    }
                     catch (Exception ex)
                     {
                         _ = ex.ToFullExceptionString();
+                        await ShowUpdateError(ex.Message ?? "");
+                        await MarkUpdateStageErrorAsync().ConfigureAwait(false);
                     }
                 }
                 finally
