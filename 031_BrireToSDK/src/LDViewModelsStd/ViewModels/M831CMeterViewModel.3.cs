@@ -267,9 +267,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                 if (Container != null)
                 {
                     await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
-                    // This uses the same token as the update, so a cancelled token throws here and
-                    // CheckUpdatingMeters is then skipped.
-                    await Task.Delay(500, token).ConfigureAwait(false);
+                    // This delay does not use the update's token, so a cancelled update still
+                    // reaches CheckUpdatingMeters.
+                    await Task.Delay(500).ConfigureAwait(false);
                     await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
                 }
             }
