@@ -146,7 +146,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         }
         catch (Exception ex)
         {
-            ex.ToFullExceptionString(int.MaxValue);
+            _logProvider?.GetLog(LogType.GeneralLog).Write(BrireTo.SDK.LorvaDex.Core.LogLevel.Error, ex.ToFullExceptionString(int.MaxValue));
         }
     }
 
