@@ -143,12 +143,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // method returns.
                 Extracted = archive;    // We may need this value for logging
 
-                // A missing firmware file only raises a warning; the flow continues and the empty
-                // path still reaches the upload.
+                // A missing firmware file raises a warning and ends the update; finally still
+                // runs cleanup.
                 if (string.IsNullOrEmpty(archive.UpdateOrDfuFile))
                 {
                     await ShowWarningMessageAsync(MimeMex.Properties.Resources.GIDS_WARNING,
                         MimeMex.Properties.Resources.GIDS_UnableToDetectValidFirmwareFile, LDMessageBoxButton.OK).ConfigureAwait(false);
+                    return;
                 }
 
                 // This method returns when the meter is back on line

@@ -128,7 +128,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             extracted.DisplayMessage = verString;
                             Extracted = extracted;
                             if (String.IsNullOrEmpty(extracted.UpdateOrDfuFile))
+                            {
                                 await ShowWarningMessageAsync(Resources.GIDS_WARNING, Resources.GIDS_UnableToDetectValidFirmwareFile).ConfigureAwait(false);
+                                break;
+                            }
                             // Waits up to 360 for the meter to come back, using USB handling when
                             // the captured connection was USB.
                             var rebootSuccess = await ObserveRebootComplete(usbRebootRequired, 360, token);
