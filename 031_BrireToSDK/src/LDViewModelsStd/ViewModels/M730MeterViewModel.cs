@@ -215,7 +215,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         {
                             case UpdateFileType.M730Firmware:
                                 // An archive with no DFU file throws here; the inner catch
-                                // swallows it and the finally still clears the flags.
+                                // reports it and the finally still clears the flags.
                                 var extracted = await GetUpdateFileFromArchiveAsync(filePath).ConfigureAwait(false);
                                 if (string.IsNullOrWhiteSpace(extracted.UpdateOrDfuFile))
                                 {
@@ -286,10 +286,6 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         // cancelling the token ends the pause early through the catch.
                         UpdateBar = 100;
                         await Task.Delay(3000, token).ConfigureAwait(false);
-                    }
-                    catch (ArgumentNullException ex)
-                    {
-                        _ = ex.ToFullExceptionString();
                     }
                     catch (OperationCanceledException ex)
                     {

@@ -697,10 +697,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 catch (ArgumentNullException ex)
                 {
                     ex.ToFullExceptionString();
+                    await ShowUpdateError(ex.Message);
+                    await MarkUpdateStageErrorAsync().ConfigureAwait(false);
+                    ResetActiveUpdateFlags();
                 }
                 catch (Exception ex)
                 {
                     ex.ToFullExceptionString();
+                    await ShowUpdateError(ex.Message);
+                    await MarkUpdateStageErrorAsync().ConfigureAwait(false);
+                    ResetActiveUpdateFlags();
                 }
                 finally
                 {
