@@ -96,7 +96,7 @@ public class CalSirenMeterViewModel :
             // The reason why we have a dispose is to protect against a failure to release resources.
             if (Model is IActivatableReactiveObject activatableModel)
             {
-                activatableModel.Activator.Activate();
+                activatableModel.Activator.Activate().DisposeWith(d);
             }
             Disposable.Create(() => { })
                 .DisposeWith(d);

@@ -111,7 +111,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // without activation.
             if (Model is Hvm100MeterModel meter)
             {
-               meter.Activator.Activate();
+               meter.Activator.Activate().DisposeWith(d);
             }
 
             // The command is rebuilt on every activation and disposed with the activation scope,

@@ -99,7 +99,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
             // never faults.
             if (Model is IActivatableReactiveObject activatable)
                 // Active the models for the Parameters
-                activatable.Activator.Activate();
+                activatable.Activator.Activate().DisposeWith(d);
             Disposable.Create(() => { }).DisposeWith(d);
         }
         catch (Exception ex)

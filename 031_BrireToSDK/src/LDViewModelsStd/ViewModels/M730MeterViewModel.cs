@@ -91,7 +91,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             try
                 {
                     if (Model is IActivatableReactiveObject activatable)
-                        activatable.Activator.Activate();
+                        activatable.Activator.Activate().DisposeWith(d);
 
                     // Suspended handler
                     this.WhenAnyValue(x => x.Suspended)

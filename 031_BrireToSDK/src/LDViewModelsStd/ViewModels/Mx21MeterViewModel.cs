@@ -134,7 +134,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 if (Model is IActivatableReactiveObject activatableModel)
                 {
-                    activatableModel.Activator.Activate();
+                    activatableModel.Activator.Activate().DisposeWith(d);
                 }
 
                 // The card counts as having enough free memory only when FreeMem reaches the

@@ -99,7 +99,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         private Task OnActivated(CompositeDisposable d){
             try {
                 if (Model is IActivatableReactiveObject a){
-                    a.Activator.Activate();
+                    a.Activator.Activate().DisposeWith(d);
                 }
                 Disposable.Create(() =>
                 { 

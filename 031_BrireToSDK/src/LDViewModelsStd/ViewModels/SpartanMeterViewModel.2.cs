@@ -42,7 +42,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // The model's own activator has to run before the WhenAnyValue chains below read
                 // MyModel properties.
-                if (Model is SpartanMeterModel smod) smod.Activator.Activate();
+                if (Model is SpartanMeterModel smod) smod.Activator.Activate().DisposeWith(d);
 
                 // you can create commands in the constructor, but you cannot guarantee the 
                 // View is available yet.  If you are NOT sure, DON'T DO IT.  I wish reactiveUI had a better warning
