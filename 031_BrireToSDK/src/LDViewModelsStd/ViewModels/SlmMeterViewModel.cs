@@ -354,7 +354,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // as a UTC instant. InZoneLeniently resolves skipped or repeated local times
                     // at DST changes without throwing.
                     var localTime = LocalDateTime.FromDateTime(TaldeFen.GetUnixTimeAsDateTime(secs, usecs));
-                    var meterTz = DateTimeZoneProviders.Tzdb.GetZoneOrNull(meterZone);
+                    var meterTz = DateTimeZoneProviders.Tzdb.GetZoneOrNull(meterZone) ?? DateTimeZoneProviders.Tzdb.GetSystemDefault();
                     var zonedMeterDateTime = localTime.InZoneLeniently(meterTz);
 
                     // The PC time is placed in the system default zone, so the two strings can
@@ -650,7 +650,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // Cleanup always runs: the meter is re-included, the progress handler
                     // unsubscribed and the flags cleared. Only then is a captured exception
                     // re-thrown, with its original stack.
-                    await (Container?.IncludeMeter(Id));
+                    await (Container?.IncludeMeter(Id) ?? Task.CompletedTask);
                     Model.UpdateProgress -= OnUpdateProgress;
                     IsUpdateInProgress = false;
                     IsUpdatePanelVisible = false;
@@ -741,16 +741,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         }
                         catch (Exception e)
                         {
-                            // Update failures other than ArgumentNullException are swallowed. The
-                            // stage is still marked Completed below.
-                            _ = e.ToFullExceptionString();
+                            // Update failures are kept and re-thrown after cleanup, and the
+                            // stage is then not marked Completed below.
+                            ex = e;
                         }
                     }
                     catch (Exception x)
                     {
                         ex = x;
                     }
-                    await (Container?.IncludeMeter(Id));
+                    await (Container?.IncludeMeter(Id) ?? Task.CompletedTask);
                     Model.UpdateProgress -= OnUpdateProgress;
                     IsUpdateInProgress = false;
                     IsUpdatePanelVisible = false;
@@ -759,10 +759,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // Unlike UpdateMeterAsync, this marks the update complete itself and asks the
                     // container to re-check its updating meters. The short delay lets the stage
                     // change reach the container first.
-                    UpdateStage = UpdateProgressStage.Completed;
-                    await (Container?.SetUpdateStage(this, UpdateStage));
+                    if (ex == null)
+                    {
+                        UpdateStage = UpdateProgressStage.Completed;
+                        await (Container?.SetUpdateStage(this, UpdateStage) ?? Task.CompletedTask);
+                    }
                     await Task.Delay(500);
-                    await (Container?.CheckUpdatingMeters(this));
+                    await (Container?.CheckUpdatingMeters(this) ?? Task.CompletedTask);
 
                     if (ex != null)
                     {
@@ -974,10 +977,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             {
                                 line = tokens[1].Trim();
                                 // The version is the text before the first letter or whitespace,
-                                // so "2.401 831" gives "2.401". It is parsed using the current
+                                // so "2.401 831" gives "2.401". It is parsed using the invariant
                                 // culture.
                                 var digits = new String(line.TakeWhile(c => !Char.IsLetter(c) && !Char.IsWhiteSpace(c)).ToArray());
-                                if (Single.TryParse(digits, out float fVer))
+                                if (Single.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out float fVer))
                                 {
                                     ret = (fVer >= SlmConstants.FlashSD2MinVersion);
                                 }
