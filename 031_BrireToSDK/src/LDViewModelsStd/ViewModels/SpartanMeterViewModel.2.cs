@@ -50,9 +50,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                          .CreateFromObservable(OnFirmwareUpdate, CanUpdateFirmware)
                                          .DisposeWith(d);
 
-                // Each command can execute only while its paired Can* observable is true. The
-                // observable is read when the command is created, so a Can* value set later does
-                // not reach a command that already exists.
+                // Each command can execute only while its paired Can* observable is true. For the
+                // firmware, options and DFU-mode commands the observable is read when the command
+                // is created, so a Can* value set later does not reach a command that already exists.
                 _updateOptionsCommand = ReactiveCommand
                                         .CreateFromObservable(OnOptionsUpdate, CanUpdateOptions).DisposeWith(d);
 
@@ -60,11 +60,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         .CreateFromObservable(OnDfuModeUpdate, CanUpdateDfuMode).DisposeWith(d);
 
                 _startPanelUpdateCommand = ReactiveCommand
-                                           .CreateFromObservable(OnStartPanelUpdate, CanStartPanelUpdate)
+                                           .CreateFromObservable(OnStartPanelUpdate, this.WhenAnyObservable(x => x.CanStartPanelUpdate))
                                            .DisposeWith(d);
 
                 _stopPanelUpdateCommand = ReactiveCommand
-                                          .CreateFromObservable(OnStopPanelUpdate, CanStopPanelUpdate)
+                                          .CreateFromObservable(OnStopPanelUpdate, this.WhenAnyObservable(x => x.CanStopPanelUpdate))
                                           .DisposeWith(d);
                 this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
                 this.RaisePropertyChanged(nameof(UpdateOptionsCommand));
@@ -77,6 +77,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 // main scheduler.
                 Observable.Merge( _updateFirmwareCommand.ThrownExceptions,
                                   _updateOptionsCommand.ThrownExceptions,
+                                  _updateDfuModeCommand.ThrownExceptions,
                                   _startPanelUpdateCommand.ThrownExceptions,
                                   _stopPanelUpdateCommand.ThrownExceptions,
                                   _infoBlock1.ThrownExceptions,
@@ -263,8 +264,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         .Publish()
                         .RefCount();
 
-                // CanStartPanelUpdate is replaced here, but StartPanelUpdateCommand has already
-                // captured the observable it had at creation.
+                // CanStartPanelUpdate is replaced here, and StartPanelUpdateCommand follows the
+                // current observable.
                 CheckPanelUpdate
                     .Subscribe(y =>
                                {
