@@ -480,7 +480,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// Unlike the other time fields, the format here is a quoted pattern written inline, not
         /// the name of a format key.
         /// </summary>
-        [KoObservableDateTime(format = "'HH:M:s'")]
+        [KoObservableDateTime(format = "'HH:mm:s'")]
         public int TimeNextEventTime
         {
             get { return _timeNextEventTime; }
