@@ -73,9 +73,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                             UpdateStage = UpdateStage
                         };
 
-                        // With a null Container this awaits a null task and throws
-                        // NullReferenceException, which the general catch absorbs.
-                        await Container?.AddUpdatingMeter(um);
+                        // With a null Container the meter is not registered with it and the
+                        // update proceeds.
+                        await (Container?.AddUpdatingMeter(um) ?? Task.CompletedTask);
                         // Options files use a higher progress speed (9) than firmware (1).
                         UpdateProgressSpeed = 9;
                         await UpdateMeterOptionsAsync(filePath, token);
@@ -109,7 +109,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 UpdateStage = UpdateStage
                             };
 
-                            await Container?.AddUpdatingMeter(um);
+                            await (Container?.AddUpdatingMeter(um) ?? Task.CompletedTask);
                             UpdateProgressSpeed = 1;
                             await UpdateMeterFirmwareAsync(newUpdateFilePath, headerFileName, warningOnly, token);
                         }
