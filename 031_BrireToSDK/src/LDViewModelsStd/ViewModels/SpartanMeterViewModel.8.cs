@@ -168,7 +168,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                                 // When Container is null this awaits a null Task and throws
                                 // NullReferenceException. That lands in the inner catch and is
-                                // swallowed.
+                                // rethrown after cleanup.
                                 await (this.Container?.AddUpdatingMeter(updated));
 
                                 this.UpdateProgressSpeed = 9d;
@@ -221,6 +221,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 catch (Exception e)
                 {
                     var ex = e.ToFullExceptionString();
+                    throw;
                 }
             }
             catch (Exception e)
@@ -237,12 +238,14 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             this.IsUpdatePanelVisible = false;
             LDStateFlags.IsAnyMeterUpgrading = false;
             this.UpdateStage = UpdateProgressStage.Done;
-            await (this.Container?.SetUpdateStage(
-                this, this.UpdateStage));
+            if (this.Container != null)
+                await this.Container.SetUpdateStage(
+                    this, this.UpdateStage);
             // The short pause lets the Done stage settle before the container checks the meters
             // that are still updating.
             await Task.Delay(500);
-            await (this.Container?.CheckUpdatingMeters(this));
+            if (this.Container != null)
+                await this.Container.CheckUpdatingMeters(this);
 
             if (dispatchable != null)
             {
