@@ -264,7 +264,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// Stored as an int and formatted by the literal pattern given in the attribute, not by a
         /// named format like the other timestamps.
         /// </summary>
-        [KoObservableDateTimeAttribute(format = "'HH:M:s'")]
+        [KoObservableDateTimeAttribute(format = "'HH:mm:ss'")]
         public int TimeNextEventTime { get { return _timeNextEventTime; } set { this.RaiseAndSetIfChanged(ref _timeNextEventTime, value); } }
         
         /// <summary>
