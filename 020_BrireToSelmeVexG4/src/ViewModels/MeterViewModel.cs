@@ -604,7 +604,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             { "America/Los_Angeles", "US/Pacific" },
             { "America/Tijuana", "US/Pacific" },
             { "America/Anchorage", "US/Alaska" },
-            { "Pacific/Apia", "US/Samoa" },
+            { "Pacific/Pago_Pago", "US/Samoa" },
             { "Pacific/Honolulu", "US/Hawaii" },
         };
 

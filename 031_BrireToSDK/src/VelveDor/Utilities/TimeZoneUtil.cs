@@ -32,7 +32,7 @@ public static class TimeZoneUtil
 			{ "America/Los_Angeles", "US/Pacific" },
 			{ "America/Tijuana", "US/Pacific" },
 			{ "America/Anchorage", "US/Alaska" },
-			{ "Pacific/Apia", "US/Samoa" },
+			{ "Pacific/Pago_Pago", "US/Samoa" },
 			{ "Pacific/Honolulu", "US/Hawaii" }
 		};
 
