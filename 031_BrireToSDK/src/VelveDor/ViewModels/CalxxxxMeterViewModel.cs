@@ -245,6 +245,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
           UpdateProgressSpeed = 9;
           ExtractedFiles extractedFiles = await GetUpdateFileFromArchiveAsync(filePath).ConfigureAwait(false);
           ExtractedFiles extractedFiles1 = extractedFiles;
+          if (!string.IsNullOrEmpty(extractedFiles1.ErrorMessage) || string.IsNullOrEmpty(extractedFiles1.UpdateOrDfuFile)) {
+            await ShowUpdateError(string.IsNullOrEmpty(extractedFiles1.ErrorMessage) ? resource : extractedFiles1.ErrorMessage);
+            return;
+          }
           (string OldVersion, string NewVersion, string displayString) tuple = await GetFromToVersionString(extractedFiles1.SelectedFilePath).ConfigureAwait(false);
           string displayString = tuple.displayString;
           extractedFiles1.DisplayMessage = displayString;
@@ -266,9 +270,10 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
         // The bar stays at 100 for 3 s before cleanup, unless the token cancels the wait sooner.
         await Task.Delay(3000, token).ConfigureAwait(false);
       } catch (ArgumentNullException ex1) {
-        ex1.ToFullExceptionString();
+        await ShowUpdateError(ex1.ToFullExceptionString());
+      } catch (OperationCanceledException) {
       } catch (Exception ex2) {
-        ex2.ToFullExceptionString();
+        await ShowUpdateError(ex2.ToFullExceptionString());
       } finally {
         await StopUpdateTimeout();
         Model.UpdateProgress -= new EventHandler<ProgressEventArgs>(OnUpdateProgress);
