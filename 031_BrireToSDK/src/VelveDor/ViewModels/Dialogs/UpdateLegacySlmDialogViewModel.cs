@@ -177,9 +177,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
           .DisposeWith(d);
         _closeCommand = ReactiveCommand.CreateFromObservable(OnClose)
           .DisposeWith(d);
-        // OkayEnabled is read once here as the can-execute source of the Okay command.
+        // The can-execute source of the Okay command follows IsWarningChecked.
         _okayCommand = ReactiveCommand.CreateFromObservable
-            (OnOkay, OkayEnabled)
+            (OnOkay, this.WhenAnyValue(x => x.IsWarningChecked))
           .DisposeWith(d);
 
         // \brief Setup exception watcher
