@@ -117,13 +117,18 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                             await Container.ExcludeMeter(id).ConfigureAwait(false);
 
-                            await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
-
-                            await Container.SetToOffline(this, true).ConfigureAwait(false);
+                            try
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
+                            }
+                            finally
+                            {
+                                await Container.SetToOffline(this, true).ConfigureAwait(false);
                             
-                            await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
+                                await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
 
-                            await Container.IncludeMeter(id).ConfigureAwait(false);
+                                await Container.IncludeMeter(id).ConfigureAwait(false);
+                            }
                         }
                     }
                 }

@@ -114,10 +114,16 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         // Use a temporary ID.
                                         int connId = Model.Connection.Id;
                                         await Container.ExcludeMeter(connId).ConfigureAwait(false);
-                                        await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
-                                        await Container.SetToOffline(this, true).ConfigureAwait(false);
-                                        await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
-                                        await Container.IncludeMeter(connId).ConfigureAwait(false);
+                                        try
+                                        {
+                                            await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
+                                        }
+                                        finally
+                                        {
+                                            await Container.SetToOffline(this, true).ConfigureAwait(false);
+                                            await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
+                                            await Container.IncludeMeter(connId).ConfigureAwait(false);
+                                        }
                                     }
                                 }
                             }

@@ -94,9 +94,15 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                             // it's back on when the Multi-select reboot is complete
                             await Container.SetToOffline(this, true).ConfigureAwait(false);
 
-                            await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
-                            await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
-                            await Container.IncludeMeter(connectionId).ConfigureAwait(false);
+                            try
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(10), token).ConfigureAwait(false);
+                            }
+                            finally
+                            {
+                                await Container.CheckUpdatingMeters(this).ConfigureAwait(false);
+                                await Container.IncludeMeter(connectionId).ConfigureAwait(false);
+                            }
                         }
 
                         // Waits with a limit of 360 for the meter to come back. The Ethernet flag
