@@ -386,9 +386,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         public JObject GetChartInfo()
         {
-            // When MetaRec or its chart list is null, the Count test is not true, so the method
-            // goes on to index Charts[0].
-            if (_file == null || _file.MetaRec?.ChartBlock?.Charts?.Count == 0)
+            // When MetaRec or its chart list is null, or the list is empty, the result is "Failed".
+            if (_file == null || (_file.MetaRec?.ChartBlock?.Charts?.Count ?? 0) == 0)
             {
                 return new JObject()
                 {
@@ -496,7 +495,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             if (editBand != null && editBand.HasValues)
             {
                 _file?.ModEditBandInRecord((int)editBand["start"], (int)editBand["stop"],
-                    (float)(uint)editBand["offset"], (bool)editBand["exclude"]);
+                    (float)editBand["offset"], (bool)editBand["exclude"]);
                 // The modified section is recalculated after every band change so modified data
                 // stays in step with the edit bands.
                 _file?.RecalculateModifiedSection(0, 0);
@@ -535,6 +534,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // the record count is checked again there before indexing.
             _ = Task.Run(() =>
             {
+              try
+              {
                 if (index < _file.SoundRecords.Count && index >= 0)
                 {
                     Player.Stop();
@@ -542,6 +543,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // thread; Stop above is called from the worker thread first.
                     Ioc.Default.GetService<IDispatcherHelper>().CheckBeginInvokeOnUi(() =>
                     {
+                      try
+                      {
                         if (_file.SoundRecords.Count > index)
                         {
                             if (_file.SoundRecords[index]?.DataStream != null)
@@ -570,6 +573,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 { "Message", "Missing or currupt sound record." },
                             });
                         }
+                      }
+                      catch (Exception ex)
+                      {
+                        tcs.TrySetResult(new JObject() { { "Result", "Failure" }, { "Message", ex.ToFullExceptionString() } });
+                      }
                     });
                 }
                 else
@@ -579,6 +587,11 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         { "Result", "Out of range" }
                     });
                 }
+              }
+              catch (Exception ex)
+              {
+                tcs.TrySetResult(new JObject() { { "Result", "Failure" }, { "Message", ex.ToFullExceptionString() } });
+              }
             });
             
             return tcs.Task;
