@@ -151,7 +151,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             rval = await MyModel.UpdateMeterAsync(fileName, fileType, updater).ConfigureAwait(false);
             // The update stage advances even when the options update reports failure.
             UpdateStage = UpdateProgressStage.UpdateModule;
-            await Container?.SetUpdateStage(this, UpdateStage);
+            if (Container != null) await Container.SetUpdateStage(this, UpdateStage);
 
             // New options take effect only after a restart, after which the connection type is
             // reset to Both.
