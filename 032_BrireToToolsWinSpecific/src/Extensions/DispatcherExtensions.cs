@@ -18,7 +18,7 @@ namespace BrireTo.Tools.WinSpecific.Extensions
         public static Task MagicalDelayToTheUi(this Dispatcher dispatcher, Func<Task> func, int delay = 100)
         {
             return Task.Run(() => Task.Delay(delay))
-                .ContinueWithAsync(async () => await dispatcher.BeginInvoke(func), false);
+                .ContinueWithAsync(async () => await await dispatcher.InvokeAsync(func), false);
         }
     }
 }
