@@ -177,8 +177,7 @@ namespace Syncfusion.Maui.PdfViewer
 
         /// <summary>
         /// Polls every millisecond until another caller finishes parsing this page, then renders
-        /// it; there is no timeout, so it relies on the parse finishing and adding the page to the
-        /// parsed list.
+        /// it; if that parse is cancelled, the page is parsed again here.
         /// </summary>
         private async void WaitForParsingPageAnnotations(PdfPageView page)
         {
@@ -189,6 +188,14 @@ namespace Syncfusion.Maui.PdfViewer
                 // throwing, though it then never ends.
                 if (parsedAnnotationPageNumbers != null)
                     parsed = parsedAnnotationPageNumbers.Contains(page.PageNumber);
+
+                // A parse cancelled meanwhile takes the page out of the parsing list without
+                // marking it parsed, so the page is parsed again and rendered.
+                if (!parsed && parsingAnnotationPageNumbers != null && !parsingAnnotationPageNumbers.Contains(page.PageNumber))
+                {
+                    RenderAnnotations(page);
+                    return;
+                }
 
                 await System.Threading.Tasks.Task.Delay(1);
             }
@@ -961,13 +968,17 @@ namespace Syncfusion.Maui.PdfViewer
                         if (loadedPage != null)
                         {
                             if (loadedPage.Annotations.Contains(annotationToRemove))
+                            {
+                                RemoveFromCopiedPage(pageIndex, loadedPage.Annotations.IndexOf(annotationToRemove));
                                 loadedPage?.Annotations?.Remove(annotationToRemove);
+                            }
                             else
                             {
                                 foreach (PdfLoadedAnnotation annotation in loadedPage.Annotations)
                                 {
                                     if (annotation.Dictionary == annotationToRemove.Dictionary)
                                     {
+                                        RemoveFromCopiedPage(pageIndex, loadedPage.Annotations.IndexOf(annotation));
                                         loadedPage.Annotations.Remove(annotation);
                                         break;
                                     }
@@ -981,6 +992,15 @@ namespace Syncfusion.Maui.PdfViewer
                 // attempted only on the next save after the deletion.
                 removedPdfAnnotations.Clear();
             }
+        }
+
+        /// <summary>
+        /// Removes the annotation at the same index from the copy written for flattening or printing.
+        /// </summary>
+        private void RemoveFromCopiedPage(int pageIndex, int index)
+        {
+            if ((isFlattenRequiredOnSave || isPrinting) && index >= 0 && pdfLoadedDocument?.Pages[pageIndex] is PdfLoadedPage copiedPage && index < copiedPage.Annotations.Count)
+                copiedPage.Annotations.RemoveAt(index);
         }
 
         /// <summary>
@@ -1385,11 +1405,19 @@ namespace Syncfusion.Maui.PdfViewer
                 PdfLoadedAnnotationCollection pdfLoadedAnnotations = page.Annotations;
                 foreach (PdfAnnotation pdfLoadedAnnotation in pdfLoadedAnnotations)
                 {
-                    // Returning here on cancellation leaves the page number in the parsing list
-                    // and never adds it to the parsed list, so a later
-                    // WaitForParsingPageAnnotations for this page keeps polling.
+                    // On cancellation the page number is taken out of the parsing list and the
+                    // partial results are dropped, so a later render parses the page again.
                     if (cancellationToken.IsCancellationRequested)
+                    {
+                        foreach (Annotation partialAnnotation in annotations)
+                        {
+                            annotationsList.Remove(partialAnnotation);
+                            PdfAnnotationMap?.Remove(partialAnnotation);
+                        }
+
+                        parsingAnnotationPageNumbers?.Remove(pageNumber);
                         return;
+                    }
                     if (!this.IsLinkAnnotation(pdfLoadedAnnotation))
                     {
                         Annotation annotation = this.CreateExistingAnnotation(pdfLoadedAnnotation, pageNumber);
