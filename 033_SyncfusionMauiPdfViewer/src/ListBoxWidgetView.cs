@@ -57,11 +57,13 @@ namespace Syncfusion.Maui.PdfViewer
         }
 
         /// <summary>
-        /// This runs on every size allocation, so each call adds another scroll view child and
-        /// attaches the handlers again.
+        /// This runs on every size allocation, but the scroll view, labels and handlers are set up
+        /// only on the first call.
         /// </summary>
         void Initialize()
         {
+            if (this.Children.Contains(scrollView))
+                return;
             scrollView.InputTransparent = true;
             float borderWidth = (float)(this.Widget.BorderWidth * AnnotationConstants.PageSizeMultiplier);
             this.Widget.PropertyChanged += Widget_PropertyChanged;
