@@ -78,9 +78,10 @@ namespace Syncfusion.Maui.PdfViewer
                 TextColor = MatchcaseLabelTextColor
             };
 
-            // Each size change shifts the viewer's match-case layout further left by the full
-            // width of label and checkbox with their margins. The shift accumulates, so repeated
-            // size changes keep moving it.
+            // The viewer's match-case layout is shifted left by the full width of label and
+            // checkbox with their margins. Only the change since the last applied shift is
+            // added, so repeated size changes do not accumulate.
+            double appliedWidth = 0;
             matchCaseLabel.SizeChanged += (sender, e) =>
             {
                 // Example: label 90 wide with margins 0 and 16, checkbox 40 wide with margins 8
@@ -92,11 +93,12 @@ namespace Syncfusion.Maui.PdfViewer
                 {
                     var margin = pdfviewer.MatchCaseToolbarLayoutMobile.Margin;
                     pdfviewer.MatchCaseToolbarLayoutMobile.Margin = new Thickness(
-                        margin.Left - labelWidth,
+                        margin.Left - (labelWidth - appliedWidth),
                         margin.Top,
                         margin.Right,
                         margin.Bottom
                     );
+                    appliedWidth = labelWidth;
                 }
             };
 
