@@ -31,9 +31,9 @@ namespace Syncfusion.Maui.PdfViewer
 
         private bool IsStreamClosed(Stream stream)
         {
-            // A disposed stream reports false for both, so either flag being false is treated as
-            // closed.
-            return !stream.CanRead || !stream.CanWrite;
+            // A disposed stream reports false for CanRead, and only reading is needed to copy it,
+            // so an unreadable stream is treated as closed.
+            return !stream.CanRead;
         }
 
         internal void DisposeSource()
