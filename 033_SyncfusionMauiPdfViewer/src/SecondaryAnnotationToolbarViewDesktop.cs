@@ -152,11 +152,12 @@ namespace Syncfusion.Maui.PdfViewer
         public PolygonSecondaryAnnotationToolbarViewDesktop(SfPdfViewer pdfviewer) : base(pdfviewer, "PolygonAnnotationEditToolbar")
         {
             // Hides the shape group button only when the shape, polygon and cloud buttons all
-            // exist. Unlike the other shape views, neither the polygon nor the cloud button is
-            // made visible here, so both keep whatever visibility the base constructor gave them.
+            // exist, and shows the polygon button in its place. The cloud button keeps whatever
+            // visibility the base constructor gave it.
             if (this.ShapeButton != null && this.PolygonButton != null && this.CloudButton != null)
             {
                 this.ShapeButton.IsVisible = false;
+                this.PolygonButton.IsVisible = true;
             }
 
             var seperator = this.ScrollableToolbar?.Items?.OfType<Toolbar.SfToolbarItem>()?.FirstOrDefault(i => i.Name == "ColorPickerSeparator")?.View;
