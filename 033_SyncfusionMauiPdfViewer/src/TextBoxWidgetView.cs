@@ -37,9 +37,12 @@ namespace Syncfusion.Maui.PdfViewer
             // The padding equals the scaled border width so the input does not cover the drawn
             // border.
             this.Padding = (float)(this.Widget.BorderWidth * AnnotationConstants.PageSizeMultiplier);
-            // This runs on every size allocation, so each call creates a new input and layout and
-            // adds them as children.
-            Initialize();
+            // The input and layout are created on the first size allocation; later allocations
+            // only update the input height.
+            if (this.layout == null)
+                Initialize();
+            else if (this.textInputView != null)
+                this.textInputView.HeightRequest = Height;
         }
 
         /// <summary>
