@@ -16,11 +16,11 @@ namespace Syncfusion.Maui.PdfViewer
 		internal static void PreserveQualityOnZoom(View view, double zoomFactor)
 		{
 			UIView? uiView = null;
-			// A zoom factor of exactly 1 leaves the scale unchanged; a native UIView is needed to
-			// raise the scale so zoomed content renders sharper.
-			if (zoomFactor != 1 && view.Handler != null && (uiView = view.Handler.PlatformView as UIView) != null)
+			// The scale follows the zoom factor, and a return to 1 restores the screen's own scale;
+			// a native UIView is needed to raise the scale so zoomed content renders sharper.
+			if (view.Handler != null && (uiView = view.Handler.PlatformView as UIView) != null)
 			{
-				uiView.ContentScaleFactor = (nfloat)zoomFactor;
+				uiView.ContentScaleFactor = zoomFactor != 1 ? (nfloat)zoomFactor : UIScreen.MainScreen.Scale;
 			}
 		}
 	}
