@@ -165,9 +165,9 @@ namespace Syncfusion.Maui.Toolbar
             float iconSize = 18;
             // This 16 and 18 must match the label's 16 left padding and font size of 18 in
             // InitializeIconView. Left to right, text starts at 16*2+18 = 50. Right to left, it
-            // starts at the width less 50 less the text width.
-            float x = (float)(isRTL ? (dirtyRect.Width - (padding * 2) - iconSize - textSize.Width) : (padding * 2) + iconSize);
-            drawableTextBounds = new RectF(x, 0, dirtyRect.Width - x, dirtyRect.Height);
+            // starts at the width less 50 less the text width, but not before 0, and ends 50 short of the row end.
+            float x = (float)(isRTL ? Math.Max(0, dirtyRect.Width - (padding * 2) - iconSize - textSize.Width) : (padding * 2) + iconSize);
+            drawableTextBounds = new RectF(x, 0, isRTL ? dirtyRect.Width - (padding * 2) - iconSize - x : dirtyRect.Width - x, dirtyRect.Height);
             string trimmedText = ToolbarViewHelper.TrimText(text, drawableTextBounds.Width, toolbarItem.TextStyle);
 
             if (toolbarItem.IsEnabled)
