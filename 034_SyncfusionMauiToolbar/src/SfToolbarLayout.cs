@@ -168,7 +168,6 @@ namespace Syncfusion.Maui.Toolbar
             }
             else if (this.hoverToolbarItem != null && selectedItem == null)
             {
-                this.hoverToolbarItem = selectedItem;
                 args = ToolbarItemPointerActions.Exited;
                 toolbar?.InvokeTouchEvent(this.hoverToolbarItem, args);
                 this.hoverToolbarItem = null;
