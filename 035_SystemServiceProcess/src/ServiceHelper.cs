@@ -40,7 +40,9 @@ namespace System.ServiceProcess
         private static void SetAutoStart(ServiceController svc, bool AutoStartOn)
         {
             // The raw handle is only valid while the controller's handle stays open.
-            IntPtr scHandle = svc.ServiceHandle.DangerousGetHandle();
+            using (SafeHandle handle = svc.ServiceHandle)
+            {
+            IntPtr scHandle = handle.DangerousGetHandle();
             SERVICE_DELAYED_AUTO_START_INFO Auto = new SERVICE_DELAYED_AUTO_START_INFO();
             Auto.fDelayedAutostart = AutoStartOn;
             // Delayed start only has an effect when the start mode is Automatic; this call changes
@@ -54,6 +56,7 @@ namespace System.ServiceProcess
                 Win32Exception ex = new Win32Exception(err);
                 throw new ExternalException("Could not change service delayed start settings: " + ex.Message);
             }
+            }
         }
 
         public static void DisableDelayedAutoStart(this ServiceController svc)
@@ -63,7 +66,9 @@ namespace System.ServiceProcess
 
         public static void ChangeStartMode(this ServiceController svc, ServiceStartMode mode)
         {
-            IntPtr scHandle = svc.ServiceHandle.DangerousGetHandle();
+            using (SafeHandle handle = svc.ServiceHandle)
+            {
+            IntPtr scHandle = handle.DangerousGetHandle();
             
             // The ServiceStartMode value is cast straight to the native start type, so only the
             // start mode changes.
@@ -84,6 +89,7 @@ namespace System.ServiceProcess
                 int err = Marshal.GetLastWin32Error();
                 Win32Exception ex = new Win32Exception(err);
                 throw new ExternalException("Could not change service start type: " + ex.Message);
+            }
             }
         }
 
