@@ -600,7 +600,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
 					foreach (var table in tables)
 					{
 						changeSet["qid"] = "u" + table;
-						dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _);
+						if (!dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(changeSet.ToString()), "Success", out _))
+							return;
 					}
 
 					// remove old copy

@@ -553,12 +553,16 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
                         }
                     };
 
-                    // Only the last table's response is kept. A failed reference update in an
-                    // earlier table does not stop the delete.
+                    // The first failed reference update stops the loop, and the delete is then
+                    // skipped.
                     foreach (var tableName in tables)
                     {
                         query["qid"] = "u" + tableName;
                         response = await dest.DbQuery(query.ToString(Newtonsoft.Json.Formatting.None));
+                        if ((bool?)response?["Success"] != true)
+                        {
+                            return false;
+                        }
                     }
 
                     query = new JObject
@@ -573,7 +577,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
 
             // Returns true when the last query sent succeeded. If the rename fails, this is the
             // rename's response.
-            return response.ContainsKey("Success");
+            return (bool?)response?["Success"] == true;
         }
 
         private static string ToSqlLiteral(string value)
