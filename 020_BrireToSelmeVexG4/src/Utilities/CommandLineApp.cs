@@ -179,7 +179,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
         /// <summary>
         /// The task completes on Exited only after both output streams report end of stream. A null
-        /// line marks end of stream, and empty lines on standard error are also treated as the end.
+        /// line marks end of stream.
         /// </summary>
         private Task<ProcessResult> RunProcessAsync(Process process)
         {
@@ -209,7 +209,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
             process.ErrorDataReceived += (s, e) =>
             {
-                if (string.IsNullOrEmpty(e.Data))
+                if (e.Data == null)
                 {
                     stdErrClose.TrySetResult(true);
                 }

@@ -344,7 +344,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 			var errorCloseEvent = new TaskCompletionSource<bool>();
 			process.ErrorDataReceived += (s, e) =>
 			{
-				if (string.IsNullOrEmpty(e.Data))
+				if (e.Data == null)
 				{
 					errorCloseEvent.TrySetResult(true);
 					return;
