@@ -155,5 +155,7 @@ public class G4Tests
         Assert.True(env.FinalizeInstall);
         Assert.Equal("/data/hld", env.GetNamedArgument(NamedCommandLineArg.HldPath));
         Assert.False(new CommandLine(logs, Fake<IPersistenceManager>.Of(), new LdEnvironment(null, ["G4.exe", "-EC", "-if", "/in/run.ldbin"]), paths).CommandLineIsActive);
+        var twice = new LdEnvironment(null, ["G4.exe", "-hld", "/a", "-hld", "/b", "--finalizeInstall"]); // a repeated switch keeps its first value
+        Assert.Equal(("/a", true), (twice.GetNamedArgument(NamedCommandLineArg.HldPath), twice.FinalizeInstall));
     }
 }

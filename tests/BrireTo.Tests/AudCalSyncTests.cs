@@ -126,5 +126,19 @@ public class AudCalSyncTests
         int now = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
         foreach (var db in new[] { pcDb, otherDb })
             Assert.InRange((int)db.Tables["SyncHistory"].Single()["SyncTime"]!, now - 60, now);
+
+        // Merging a duplicate model: a failed reference update keeps the old record, and no answer reports a failure.
+        var sent = new List<string>();
+        var refs = LorvaDexFake<IAudCalDatabaseComm>.Of((_, a) =>
+        {
+            var qid = (string)JObject.Parse((string)a![0]!)["qid"]!;
+            sent.Add(qid);
+            return Task.FromResult(qid == "uPreamps" ? new JObject { ["DBError"] = "locked" } : new JObject { ["Success"] = true });
+        });
+        var io = new AudCalDatabaseIo(log, env);
+        var keep = new JObject { ["Id"] = 9, ["Name"] = "377B02" };
+        Assert.False(await io.UpdateReferences(refs, new[] { "Meters", "Preamps", "Couplers" }, "Models", "ModelId", "3", keep));
+        Assert.Equal(new[] { "uModels", "cModels", "uMeters", "uPreamps" }, sent);
+        Assert.False(await io.UpdateReferences(LorvaDexFake<IAudCalDatabaseComm>.Of((_, _) => Task.FromResult<JObject>(null!)), new[] { "Meters" }, "Models", "ModelId", "3", keep));
     }
 }

@@ -273,6 +273,12 @@ public class LDConnectionStdTests
         Assert.Equal(MeterType.SENTRY, await query.GetMeterType(endpoint));
     }
 
+    /// <summary>The context of a UI thread that is blocked: work posted to it never runs.</summary>
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
     [Fact]
     public async Task TcpMonitorFindsAndLosesAMeterOnLoopback()
     {
@@ -296,9 +302,39 @@ public class LDConnectionStdTests
         Assert.Equal(("10001", MeterType.M831C, id), (device.SerialNumber, device.MeterType, device.Id));
         Assert.Equal(MeterType.M831C, manager.GetEntry(id).Type);
 
+        // Connect() from a UI-like thread, whose context runs nothing while the call blocks it, still returns.
+        var connected = new TaskCompletionSource<bool>();
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            connected.SetResult(device.Connect().Success);
+        }) { IsBackground = true }.Start();
+        Assert.True(await connected.Task.WaitAsync(TimeSpan.FromSeconds(20)));
+
         meter.Stop();
         Assert.Equal("10001", Wait(lost).Connection.SerialNumber);
+
+        // A found fixed-site meter that no longer answers the user-field read: the scheduled handler still runs for it.
+        home.Options.Set("Options", "PushNicknameToUserField", true);
+        var (site, sitePort) = FakeMeter(query => query.Contains("getpagestatus")
+            ? "{\"ResultCode\":0,\"Status\":{\"sModel\":\"831C\",\"sSerialNumber\":\"10002\",\"fw_ver\":\"4.1.0\"}}"
+            : "{\"ResultCode\":1}");
+        manager.MonitorItem("127.0.0.1", sitePort, false, fixedSite: true, nickname: "north gate");
+        var fixedDevice = Wait(found).Connection;
         await monitor.StopMonitoring();
+        site.Stop();
+        var handled = new ConcurrentBag<ILDConnection>();
+        await monitor.ScheduleTrigger(c => { handled.Add(c); return Task.CompletedTask; });
+        Assert.Contains(fixedDevice, handled);
+    }
+
+    [Fact]
+    public async Task StartProcessKeepsBlankLinesAndWhatFollowsThemOnBothStreams()
+    {
+        using var home = new Home();
+        var start = new StartProcess(new Lazy<IPersistenceManager>(home.Options), new Lazy<IJobManager>(() => null!), new LdEnvironment(null, Array.Empty<string>()), home.Paths);
+        var result = await start.RunProcessAsync("sh", "-c \"echo a; echo; echo b; echo c >&2; echo >&2; sleep 0.3; echo d >&2\"");
+        Assert.Equal((0, "a\n\nb\n", "c\n\nd\n"), (result.ExitCode, result.Output!.Replace("\r", ""), result.Error!.Replace("\r", "")));
     }
 
     [Fact]
@@ -431,7 +467,8 @@ public class LDConnectionStdTests
         using var monitor = new LocalMonitor(manager, detector, new BrireTo.SDK.BraviRa.Services.DaemonFactory(new PortProvider(), new NoJobs(), hld));
         var found = new BlockingCollection<ConnectionEventArgs>();
         var lost = new BlockingCollection<ConnectionEventArgs>();
-        monitor.DeviceFound += (_, e) => found.Add(e);
+        var throwOnFound = false;
+        monitor.DeviceFound += (_, e) => { found.Add(e); if (throwOnFound) throw new InvalidOperationException("listener"); };
         monitor.DeviceLost += (_, e) => { lost.Add(e); return Task.CompletedTask; };
         Assert.True(await monitor.StartMonitoring());
 
@@ -440,6 +477,17 @@ public class LDConnectionStdTests
         Assert.Contains("-c \"USB;S77M", Wait(hld.Launches));
         Assert.Equal(("77", "2.1.0", "127.0.0.1"), (device.SerialNumber, device.FirmwareVersion, device.Host));
 
+        detector.Detach(entry);
+        Assert.Same(device, Wait(lost).Connection);
+        meter!.Stop();
+
+        // A listener that throws uses up a try and waits before the next one: found is raised once, not over and over.
+        throwOnFound = true;
+        detector.Attach(entry);
+        device = Wait(found).Connection;
+        Wait(hld.Launches);
+        Thread.Sleep(2000);
+        Assert.Empty(found);
         detector.Detach(entry);
         Assert.Same(device, Wait(lost).Connection);
         meter!.Stop();
@@ -500,5 +548,18 @@ public class LDConnectionStdTests
         Assert.Equal("/v2/sdk?func=download&type=11&filename=resource.zip", Assert.Single(downloads));
         Assert.Equal("pack", File.ReadAllText(Path.Combine(path, "strings.txt")));
         server.Stop();
+
+        // A pack that fails to extract midway leaves no folder behind, so the next cache downloads it again.
+        var bad = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(bad, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var text in new[] { "half", "twice" })
+                using (var writer = new StreamWriter(archive.CreateEntry("strings.txt").Open()))
+                    writer.Write(text);
+        var packs = new Queue<MemoryStream>([bad, zip]);
+        var (retry, retryPort) = FakeMeter(_ => System.Text.Encoding.Latin1.GetString(packs.Dequeue().ToArray()));
+        Assert.Equal(root, await new RemoteResourceCache(new FakeHld()) { ResourceRoot = root }.PrepResourceCacheIfNeeded($"http://127.0.0.1:{retryPort}", MeterType.Phantom, "4.90.1"));
+        path = await new RemoteResourceCache(new FakeHld()) { ResourceRoot = root }.PrepResourceCacheIfNeeded($"http://127.0.0.1:{retryPort}", MeterType.Phantom, "4.90.1");
+        Assert.Equal("pack", File.ReadAllText(Path.Combine(path, "strings.txt")));
+        retry.Stop();
     }
 }

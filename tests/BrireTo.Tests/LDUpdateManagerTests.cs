@@ -60,6 +60,10 @@ public class LDUpdateManagerTests
         Assert.Equal("No device in DFU mode was found", run.ErrorMsg);
         Assert.Equal(4, progress.Count);
         Assert.Equal(run.ErrorMsg, progress[^1].Message);
+
+        // An updater assigned through the property reports its failure too.
+        spartan.FirmwareUpdater = new BrireTo.SelmeVex.DFUFwUpgrader.FirmwareUpdate();
+        Assert.False((await spartan.UpdateAsync(DfuFile(dir, true), UpdateFileType.Mx21Firmware, "")).Success);
         Directory.Delete(dir, true);
     }
 
@@ -77,6 +81,10 @@ public class LDUpdateManagerTests
         var run = await calibrator.UpdateAsync(DfuFile(dir, true), UpdateFileType.CalSirenFirmware, "");
         Assert.Equal((false, LDError.DefDriverFailure, "No device in DFU mode was found"), (run.Success, run.Error, run.ErrorMsg));
         Assert.Equal(["Searching for a device in DFU mode", "No device in DFU mode was found"], progress);
+
+        // An updater assigned through the property reports its failure too.
+        calibrator.FirmwareUpdater = new BrireTo.SelmeVex.DFUFwUpgrader.FirmwareUpdate();
+        Assert.False((await calibrator.UpdateAsync(DfuFile(dir, true), UpdateFileType.CalSirenFirmware, "")).Success);
         Directory.Delete(dir, true);
     }
 }

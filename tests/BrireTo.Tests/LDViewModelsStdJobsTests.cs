@@ -79,6 +79,15 @@ public partial class LDViewModelsStdTests
         }
         Assert.Equal("831C_patch.ldf", await Chosen("4.1.0"));
         Assert.Equal("831C_full.ldf", await Chosen("4.0.9"));
+        // A full image picked by itself (no archive, no versions file) is the image sent.
+        var single = Path.Combine(_dir, "831C_full.ldf");
+        File.WriteAllText(single, "f");
+        var picked = await slm.GetUpdateFileAsync(await slm.ExtractFirmwareUpdateFiles(single, Path.Combine(_dir, "cs")), "4.0.9");
+        Assert.Equal((null, single), (picked.ErrorMessage, picked.UpdateOrDfuFile));
+
+        // The version in an update file's name: after the dash, then after "_v".
+        var meter = (BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)await MeterVm(MeterType.Unknown);
+        Assert.Equal((1, 2, 3, 0), await meter.ExtractFileVersion("meter-fw_v1_2_3.bin"));
 
         // The coordinator over an M730 on TCP: the package and snapshot pass, DFU entry is left to the transfer, and the
         // model refuses DFU away from USB, so the run ends at TransferDfu with the meter's snapshot.
@@ -97,6 +106,43 @@ public partial class LDViewModelsStdTests
         // A request without its expected version stops before the meter is touched.
         result = await new SpartanFirmwareUpgradeCoordinator().RunAsync(new SpartanFirmwareUpgradeRequest { DfuFile = "x.dfu" }, adapter);
         Assert.Equal((SpartanFirmwareUpgradeMilestone.PreparePackage, (SpartanFirmwareUpgradeSnapshot?)null), (result.TerminalMilestone, result.Snapshot));
+
+        // A calibrator archive that is no zip ends the update as an error and leaves no update flag set.
+        var cal = await MeterVm(MeterType.MCAL1250, "4321");
+        var notZip = Path.Combine(_dir, "cal.zip");
+        File.WriteAllText(notZip, "not a zip");
+        await cal.UpdateMeterAsync(notZip, UpdateFileType.ZipArchive, CancellationToken.None);
+        Assert.Equal((false, false, false, UpdateProgressStage.Error),
+            (cal.IsUpdateInProgress, cal.IsUpdatePanelVisible, LDStateFlags.IsAnyMeterUpgrading, cal.UpdateStage));
+
+        // An HVM200 options upload the user cancels still finishes its clean-up without throwing.
+        var hvm = (Hvm200MeterViewModel)await MeterVm(MeterType.HVM200, "2222");
+        var options = Path.Combine(_dir, "hvm.opt");
+        File.WriteAllText(options, "o");
+        await hvm.KeyGenOptionUpdateAsync(options, UpdateFileType.Hvm200Options, new CancellationToken(true));
+        Assert.Equal((false, UpdateProgressStage.InstallationIsDone), (hvm.IsUpdateInProgress, hvm.UpdateStage));
+
+        // An 821 in reset with a good card, given an archive without a DFU image: the user is told, and the update
+        // panel and in-progress flag are cleared.
+        var mx21 = (Mx21MeterViewModel)await MeterVm(MeterType.M821, "8210");
+        mx21.Model.MeterRunState = RunState.StopReset;
+        mx21.IsSdCardValid = true;
+        string? told = null;
+        DialogService.Register(typeof(IMessageDialogViewModel), null, (vm, _, _) =>
+        {
+            told = ((IMessageDialogViewModel)vm).Message;
+            ((IMessageDialogViewModel)vm).Result = LDMessageBoxResult.OK;
+            return Task.CompletedTask;
+        });
+        await mx21.UpdateMeterAsync(Zip("nodfu.zip", "readme.txt", "r"), UpdateFileType.ZipArchive, CancellationToken.None);
+        Assert.Contains(Res.GIDS_FailedToExtract, told);
+        Assert.False(mx21.IsUpdateInProgress || mx21.IsUpdatePanelVisible);
+        // The same archive given to a stopped 730: the user is told too.
+        var m730vm = (M730MeterViewModel)await MeterVm(MeterType.M730, "7300");
+        m730vm.Model.MeterRunState = RunState.StopReset;
+        told = null;
+        await m730vm.UpdateMeterAsync(Zip("nodfu730.zip", "readme.txt", "r"), UpdateFileType.M730Firmware, CancellationToken.None);
+        Assert.Contains(Res.GIDS_FailedToExtract, told);
     }
 
     [Fact]
@@ -132,6 +178,13 @@ public partial class LDViewModelsStdTests
         Assert.Equal("Success", (string?)(await files.DeleteMeterFile(b2))["Result"]);
         Assert.Contains(Queries, q => q.EndsWith("message=D8,B2.LD7"));
         Assert.False(files.FileListCache[b2].onMeter);
+
+        // Deleted locally, the file goes together with its meta file.
+        var b2Path = files.FileListCache[b2].localFileName;
+        var b2Meta = Path.ChangeExtension(b2Path, ".meta");
+        File.WriteAllText(b2Meta, "meta");
+        Assert.Equal("Success", (string?)(await files.DeleteLocalFile(b2, false, false))["Result"]);
+        Assert.False(File.Exists(b2Path) || File.Exists(b2Meta));
     }
 
     [Fact]
@@ -171,6 +224,37 @@ public partial class LDViewModelsStdTests
         Assert.Equal(2, Queries.Count(q => q == "/S110=%201:30:00"));
         Assert.Equal(2, Queries.Count(q => q == "/S197=377B02"));
         Assert.DoesNotContain(Queries, q => q.StartsWith("/S") && q.EndsWith("=2001"));
+
+        // A file with no system section: its measurement settings still go to the meter.
+        var measOnly = Path.Combine(_dir, "meas.sps");
+        File.WriteAllText(measOnly, """{"MeasProps":{"TAG_TIMED_STOP_DURATION":"00:10:00"}}""");
+        Queries.Clear();
+        await push.PushSettings<ISpartanMeterViewModel<ISpartanMeterModel>, ISpartanMeterModel>(
+            meters.Take(1).Cast<ISpartanMeterViewModel<ISpartanMeterModel>>().ToList(), new JsonSettingsFileIO(_dir, "Spartan Setup", "sps"), measOnly, false);
+        Assert.EndsWith(Res.GIDS_pushSettingsToAllComplete, log);
+        Assert.Contains(Queries, q => q == "/S110=%200:10:00");
+    }
+
+    private sealed class SilentPlayer : AudioPlayer
+    {
+        protected override void Started() { }
+        protected override void Paused() { }
+        protected override void Stopped() { }
+    }
+
+    [Fact]
+    public async Task SpartanFileViewAnswersForARecordWithoutChartsAndAnUnreadableSoundRecord()
+    {
+        var record = new SpartanRecord();
+        record.MetaRec.ChartBlock = null!;
+        var gone = new MemoryStream(new byte[4]);
+        gone.Dispose();
+        record.SoundRecords.Add(new SpartanSoundRecord(gone));
+        var view = new SpartanFileViewModel(null!, record, _services.GetRequiredService<IPathProvider>(), new SilentPlayer(), "");
+        Assert.Equal("Failed", (string?)view.GetChartInfo()["Result"]);
+        var selected = view.SelectSoundRecord(0);
+        Assert.Same(selected, await Task.WhenAny(selected, Task.Delay(5000)));
+        Assert.Equal("Failure", (string?)(await selected)["Result"]);
     }
 
     [Fact]
@@ -202,8 +286,17 @@ public partial class LDViewModelsStdTests
         File.WriteAllText(file, "o");
         update.UpdateFilePath = file;
         await Until(() => update.UpdateEnabled, "update enabled by an existing file");
+        Assert.True(await update.UpdateMeterCommand.CanExecute.FirstAsync());
         update.UpdateFilePath = file + ".missing";
         await Until(() => !update.UpdateEnabled, "update disabled by a missing file");
+        Assert.False(await update.UpdateMeterCommand.CanExecute.FirstAsync());
+
+        // Legacy SLM warning: OK follows the check box.
+        var legacy = new UpdateLegacySlmDialogViewModel(await MeterVm(MeterType.M831C));
+        legacy.Activator.Activate();
+        Assert.False(await legacy.OkayCommand!.CanExecute.FirstAsync());
+        legacy.IsWarningChecked = true;
+        Assert.True(await legacy.OkayCommand.CanExecute.FirstAsync());
 
         // Marine mammals: Cancel stops all processing, OK lets it run again.
         var mammals = await MarineMammalsDialogViewModel.FactoryCreateAsync();

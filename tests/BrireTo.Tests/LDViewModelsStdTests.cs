@@ -189,6 +189,11 @@ public partial class LDViewModelsStdTests : IDisposable
         var (panel, server) = await Panel();
         var meters = panel.TabHeaderList[0].Items;
 
+        // While a recovery-mode update runs, no DFU scan can be started.
+        panel.DfuModeUpdateInProgress = true;
+        Assert.False(await panel.TriggerDfuScanCommand.CanExecute.FirstAsync());
+        panel.DfuModeUpdateInProgress = false;
+
         // The server reports a meter it knows and then finds it: the meter appears online under its id.
         var meter = await Found(panel, server, 7, "10001");
         Assert.IsType<M831CMeterViewModel>(meter);
@@ -306,6 +311,9 @@ public partial class LDViewModelsStdTests : IDisposable
         // The 831C shows its SPL as Leq, in decibels.
         Assert.Equal((3.9f, SlmConvert.ToDecibels(71.5f, true), RunState.Running), (slm.BatteryVoltage, slm.Leq, slm.Model.MeterRunState));
         Assert.StartsWith("2023-11-14", slm.FormattedMeterTime);
+        // A zone tag that is no IANA id (a Windows name) still gives the meter's time.
+        ((MeterModelBase)slm.Model).SystemPropsJson = new JObject { ["TAG_TIME_ZONE"] = "Eastern Standard Time" };
+        Assert.StartsWith("2023-11-14", (await slm.GetPcMeterStatusDateTime(1700000000, 0)).Item2);
         await slm.SetRunState((int)RunState.Stopped);
         Assert.True(Asked("func=sendCommand&id=257"));
 
@@ -327,10 +335,22 @@ public partial class LDViewModelsStdTests : IDisposable
             Assert.True(Asked("message=M1"), $"{type} run");
         }
 
+        // A Spartan leaving calibration reads its calibration history.
+        var m730 = await Meter<ISpartanMeterViewModel<BrireTo.SDK.ObviRa.Interface.ISpartanMeterModel>>(MeterType.M730, _ => null);
+        m730.RunMode = SpartanRunState.Calibrating;
+        Queries.Clear();
+        m730.RunMode = SpartanRunState.Stop;
+        await Until(() => Asked("message=R92"), "calibration history read");
+
         // HVM200: the clock from tvSec; run sends its command.
         Queries.Clear();
         var hvm = await Meter<Hvm200MeterViewModel>(MeterType.HVM200, q => q.Contains("getPageStatus") ? """{"Status":{"tvSec":1700000100,"tvUsec":5}}""" : null);
         await Until(() => hvm.MeterEpoch == 1700000100, "HVM200 clock");
+        // A status without the microseconds field still gives the clock (HVM200) and the fields after it (831C).
+        var hvmNoUsec = await Meter<Hvm200MeterViewModel>(MeterType.HVM200, q => q.Contains("getPageStatus") ? """{"Status":{"tvSec":1700000200}}""" : null);
+        await Until(() => hvmNoUsec.MeterEpoch == 1700000200, "HVM200 clock without tvUsec");
+        var slmNoUsec = await Meter<M831CMeterViewModel>(MeterType.M831C, q => q.Contains("getPageStatus") ? """{"tvSec":1700000300,"fBatVolt":3.7}""" : null);
+        await Until(() => slmNoUsec.MeterEpoch == 1700000300 && slmNoUsec.BatteryVoltage == 3.7f, "831C status without tvUsec");
         await hvm.SetRunState((int)RunState.Running);
         Assert.True(Asked("func=sendCommand&id=256"));
 
@@ -392,6 +412,8 @@ public partial class LDViewModelsStdTests : IDisposable
         Assert.Equal("US/Eastern", TimeZoneUtil.WindowsToIanaZoneId("Eastern Standard Time"));
         Assert.Equal("Europe/Berlin", TimeZoneUtil.WindowsToIanaZoneId("W. Europe Standard Time"));
         Assert.Equal("Etc/UTC", TimeZoneUtil.WindowsToIanaZoneId("UTC"));
+        // Samoa (Apia, UTC+13) keeps its own id; US/Samoa is Pago Pago, UTC-11
+        Assert.Equal("Pacific/Apia", TimeZoneUtil.WindowsToIanaZoneId("Samoa Standard Time"));
         Assert.Null(TimeZoneUtil.WindowsToIanaZoneId("No Such Zone"));
 
         Assert.Equal("Eastern Standard Time", TimeZoneUtil.IanaToWindowsZoneId("America/New_York"));

@@ -34,6 +34,15 @@ public class LorvaDexComputeTests
         Assert.Equal(4, BitConverter.ToInt16(bytes, 32));
         Assert.Equal(10, BitConverter.ToInt32(bytes, 40));
         Assert.Equal(new byte[] { 8, 9, 9 }, bytes[^3..]);
+
+        // WaveAudio pipes samples into a header stream, whose length takes them in, and into a
+        // fixed-size stream (as SoundRecord makes) only as many as fit, e.g. an 8-bit clip.
+        var header = WaveAudio.CreateHeader(8000, 1, 16, 4);
+        WaveAudio.PipeData(new BinaryReader(new MemoryStream(new byte[] { 1, 2, 3, 4 })), new BinaryWriter(header), 2);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, header.ToArray()[44..]);
+        var fixedSize = new MemoryStream(new byte[46], 0, 46, true, true) { Position = 44 };
+        WaveAudio.PipeData(new BinaryReader(new MemoryStream(new byte[] { 5, 6, 7, 8 })), new BinaryWriter(fixedSize), 2);
+        Assert.Equal((46L, 46L, (byte)6), (fixedSize.Length, fixedSize.Position, fixedSize.ToArray()[45]));
     }
 
     [Fact]
@@ -115,6 +124,11 @@ public class LorvaDexComputeTests
         Assert.DoesNotContain("filtered line", text);
         Assert.DoesNotContain("after off", text);
         Directory.Delete(dir, true);
+
+        // An options file that cannot be read at start still takes and returns settings.
+        var unread = OptionsFileManager.GetInstance(LorvaDexFake<IDataStore>.Of((m, _) => m == "Read" ? throw new IOException("locked") : m == "Write" ? true : null), env);
+        unread.Set("Options", "Count", 4);
+        Assert.Equal(4, unread.Get("Options", "Count", 0));
     }
 
     [Fact]
@@ -191,6 +205,15 @@ public class LorvaDexComputeTests
         Assert.Equal(new[] { 1, 2, 3 }, batches[0].Added);
         Assert.Equal(new[] { 2 }, batches[1].Removed);
         Assert.Equal(new[] { 1, 3, 9 }, col);
+
+        // Without any gate, a fresh collection reports each add, replacement and clear.
+        var plain = new BatchObservableCollection<int>();
+        batches.Clear();
+        plain.BatchCollectionChanged += (_, e) => batches.Add(e);
+        plain.Add(4);
+        plain[0] = 5;
+        plain.Clear();
+        Assert.Equal(new[] { "+4", "+5-4", "-5" }, batches.Select(b => string.Concat(b.Added.Select(i => $"+{i}")) + string.Concat(b.Removed.Select(i => $"-{i}"))));
     }
 
     [Fact]
@@ -388,6 +411,15 @@ public class LorvaDexComputeTests
         }
         Assert.Equal(new[] { 0.9, 1.9 }, rec.MarineMammalsResults.Select(e => Math.Round(e.StartTime, 3))); // 100 ms before each peak
         Assert.Equal(0, rec.MarineMammalsSummary.FishSelSummation);     // below the 187 dB fish threshold
+
+        // Without an audio reader nothing more is found and nothing breaks; a reader that fails ends its record.
+        var none = new MarineMammalsProtection(null, null, log);
+        none.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents);
+        Assert.Equal(2, rec.MarineMammalsSummary.Count);
+        MarineMammalsProtection.ProcessMarineMammalsSingleEventSoundRecords(none.LoadSingleEventSoundRecIntoArray(rec.SessionLog.AudioData[0], 1, out var quiet), 1 / 8000.0, quiet);
+        var failing = LorvaDexFake<IAudioStreamFactory>.Of((_, _) => LorvaDexFake<IAudioStream>.Of((m, _) =>
+            m switch { "get_Length" => 16L, "get_SampleSize" => 2, "Read" => throw new IOException("unreadable record"), _ => null }));
+        Assert.True(Task.Run(() => new MarineMammalsProtection(null, failing, log).ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents)).Wait(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
@@ -404,6 +436,8 @@ public class LorvaDexComputeTests
         Assert.False(File.Exists(Path.Combine(dir, "a.json")));
         a.Delete();
         Assert.False(a.Exists());
+        Assert.Throws<FileNotFoundException>(() => a.GetStream(FileMode.Open));
+        Assert.True(Task.Run(() => a.Write("again")).Wait(TimeSpan.FromSeconds(5))); // a failed open leaves the file free for others
 
         var c = Path.Combine(dir, "c.json");
         File.WriteAllText(c, "C");
@@ -419,6 +453,7 @@ public class LorvaDexComputeTests
         var paths = new PathProvider(dir, dir);
         Assert.Equal(Path.Combine(dir, "Settings", "HVM", "pref", "a.prf"), paths.LegacyPrefs("a.prf", MeterType.HVM200));
         Assert.True(Directory.Exists(Path.Combine(dir, "Settings", "HVM", "pref")));
+        Assert.Equal(Path.Combine(GetPathProgData462.ConstDefAppPath, "Settings", "HVM", "pref", "a.prf"), GetPathProgData462.LegacyPrefs("a.prf", MeterType.HVM200));
 
         var fw = paths.Firmware();
         File.WriteAllText(Path.Combine(fw, "new.bin"), "");
@@ -434,7 +469,7 @@ public class LorvaDexComputeTests
     {
         var dir = Path.Combine(Path.GetTempPath(), $"sr{Guid.NewGuid():N}");
         var provider = LorvaDexFake<IDataStoreProvider>.Of((name, a) =>
-            name == "GetStream" ? new DataStore((string)a![0]!).GetStream((FileMode)a[1]!) : null);
+            name == "GetStream" ? new DataStore((string)a![0]!).GetStream((FileMode)a[1]!) : name == "Exists" ? File.Exists((string)a![0]!) : null);
         var pcm = new byte[] { 1, 2, 3, 4, 5, 6 };
         var recs = new[]
         {
@@ -442,18 +477,46 @@ public class LorvaDexComputeTests
             new SoundRecord { Id = -1, Format = AudioFormat.Ogg, DataStream = new MemoryStream(new byte[] { 7, 8 }) },
         };
         var conv = new SoundRecordConverter(provider, Path.Combine(dir, "rec.json"), true, new[] { ("12.00.00", "005", 3) }, new[] { ("M1", 2) });
+        var wav = Path.Combine("rec_SR", "rec_005_12.00.00-3.wav");
+        var ogg = Path.Combine("rec_SR", "rec_M1_voice-2.ogg");
+        Directory.CreateDirectory(Path.Combine(dir, "rec_SR"));
+        File.WriteAllBytes(Path.Combine(dir, wav), new byte[100]); // an older, longer export of the same name
 
         var json = JArray.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(recs, conv));
 
-        var wav = Path.Combine("rec_SR", "rec_005_12.00.00-3.wav");
-        var ogg = Path.Combine("rec_SR", "rec_M1_voice-2.ogg");
         Assert.Equal(new[] { wav, ogg }, json.Select(j => (string)j["DataStream"]!));
         var bytes = File.ReadAllBytes(Path.Combine(dir, wav));
         Assert.Equal(("RIFF", 8000, 6), (Encoding.ASCII.GetString(bytes, 0, 4), BitConverter.ToInt32(bytes, 24), BitConverter.ToInt32(bytes, 40)));
         Assert.Equal(pcm, bytes[44..]);
         Assert.Equal(2, recs[0].DataStream.Position);
         Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(Path.Combine(dir, ogg)));
+        Assert.Equal("""{"S":null,"N":1}""", Newtonsoft.Json.JsonConvert.SerializeObject(new { S = recs[0], N = 1 }, new SoundRecordConverter(provider, Path.Combine(dir, "rec.json"), false, null!, null!)));
+
+        // A Spartan record is written as its relative path and read back from it; without audio it is null.
+        var spartan = new SpartanSoundRecordConverter(provider, Path.Combine(dir, "sp.json"), true, new[] { "12.00.00" });
+        var spJson = Newtonsoft.Json.JsonConvert.SerializeObject(new { S = new SpartanSoundRecord(new MemoryStream(new byte[] { 9 })), N = 1 }, spartan);
+        var back = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(spJson, new { S = (SpartanSoundRecord?)null, N = 0 }, new Newtonsoft.Json.JsonSerializerSettings { Converters = { spartan } })!;
+        using (back.S!.DataStream) Assert.Equal((9, -1, 1), (back.S.DataStream!.ReadByte(), back.S.DataStream.ReadByte(), back.N));
+        Assert.Equal("""{"S":null,"N":1}""", Newtonsoft.Json.JsonConvert.SerializeObject(new { back.S, N = 1 }, new SpartanSoundRecordConverter(provider, Path.Combine(dir, "sp.json"), false, null!)));
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void JsonConvertersWriteUnitsBesideTheValue()
+    {
+        var units = Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings
+        {
+            ContractResolver = new CustomContractResolver<SupportedAttribute, MeterType>(_ => true, true)
+        });
+
+        var written = JObject.FromObject(new LorvaDexUnits { Level = 2.5f }, units);
+
+        Assert.Equal((2.5f, "dB"), ((float)written["Level"]!["value"]!, (string)written["Level"]!["units"]!));
+        Assert.Equal(4f, JObject.Parse("""{"Level":{"value":4}}""").ToObject<LorvaDexUnits>(units)!.Level);
+
+        // Times of day stored as seconds read back as seconds, whether written as HH:MM:SS or as a plain count.
+        var times = JObject.Parse("""{"TAG_TIMED_STOP_DURATION":"01:30:00","TAG_TIMER1_START":3725}""").ToObject<MeasSettingsSpartan_t>();
+        Assert.Equal((5400, 3725), (times.TimedStopDuration, times.Timer1StartTime));
     }
 
     [Fact]
@@ -473,6 +536,11 @@ public class LorvaDexComputeTests
         var oba = JArray.Parse(chart.Scripts[2][7..^3]).Select(v => (float)v).ToArray();
         Assert.Equal(new[] { 100f, -99f, 104f }, Enumerable.Range(0, 3).Select(c => oba[c * 12]));
     }
+}
+
+public class LorvaDexUnits
+{
+    [DisplayUnits("dB")] public float Level { get; set; }
 }
 
 public class LorvaDexFake<T> : DispatchProxy where T : class

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text;
 using BrireTo.SDK.LorvaDex.MetaData;
@@ -91,6 +92,21 @@ public class LorvaDexRecordsTests
         Assert.Equal(100f, rec.LApk, 3);
         Assert.Equal(600u, rec.RunTimeSeconds);
         Assert.Equal(2u, rec.OverloadCount);
+        var settings = rec.MeasSettings;                                  // a flag word's top bit counts as a metric too
+        settings.TimeHistFlags1 = (TimeHistoryMetricFlags)0x80000001u;
+        rec.MeasSettings = settings;
+        Assert.Equal(2, rec.NumThItems);
+        Assert.Equal("72,50", rec.FormatValueLocalized(72.5, 2, 999, "de-DE"));
+        Assert.Equal("a\nb\nc", SpartanRecord.HandleLineFeeds("a\r\nb\rc"));
+
+        // two overload runs parted by an ordinary sample are two overload events
+        rec.OverallData = MakeOverall();
+        rec.Options = new List<uint> { 0 };
+        rec.DoseCriteria = new SpartanDoseCriteria_t[4];
+        foreach (var (t, f) in new[] { (1000u, TimeHistoryFlags.OVERLOAD), (1001u, TimeHistoryFlags.NONE), (1002u, TimeHistoryFlags.OVERLOAD) })
+            rec.TimeHistory.Add(new TimeHistoryEntry_t { Timestamp = t, Flags = f });
+        rec.RecalculateModifiedSection();
+        Assert.Equal(2u, rec.ModOverallData.overallData.overloadCount);
     }
 
     [Fact]
@@ -217,6 +233,21 @@ public class LorvaDexRecordsTests
         Assert.Equal(1_700_000_000_000L, (long)rows[2][0]);               // an ordinary epoch stamp in ms
         Assert.Equal(73.45f, (float)rows[0][2], 3);
         Assert.Equal(80f, (float)rows[1][3], 3);
+        Assert.Equal(2, ((JArray)rec.GetTimeHistoryRecords(1)["Data"]).Count);   // a later page runs to the end
+        rec.MetricMetaMapping = null;                                     // rows without a mapping keep stamp and flags
+        Assert.Equal(new JArray(1_700_000_000_000L, 0), ((JArray)rec.GetTimeHistoryRecords()["Data"])[2]);
+
+        // session-log notes are keyed by the entry's place in the whole log, also on a later page
+        for (int i = 0; i < 3; i++) rec.SessionLog.Add(new SessionLogEntry_t(BitConverter.GetBytes(10L * i)));
+        rec.SessionLogNotes[1] = "door open"; rec.SessionLogNotes[2] = "rain";
+        var page = (JArray)rec.GetSessionLogRecords(1)["SessionLog"];
+        Assert.Equal(new[] { "door open", "rain" }, page.Select(e => (string)e["Note"]));
+
+        // a running TWA of two 80 dB samples stays at 80 dB, starting from an empty accumulator
+        var twa = new Twa_t();
+        rec.addTwaSample(80f, ref twa, 0f, 3);
+        rec.addTwaSample(80f, ref twa, 0f, 3);
+        Assert.Equal((80f, 2f), (MathF.Round(twa.level.ToDecibels(), 3), twa.time));
     }
 
     [Fact]
@@ -229,6 +260,12 @@ public class LorvaDexRecordsTests
         var text = rec.GetSummary(null);
         Assert.Contains("\"AeqX\":2.500000e-01", text);
         Assert.Contains("\"AmpZ\":1.500000e+00", text);
+        var culture = CultureInfo.CurrentCulture;                         // TEDS JSON keeps a decimal point under a comma culture
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        var teds = new StringBuilder();
+        try { new TEDSAxisData { Manufacturer = "LD", ModelNumber = "356", VersionLetter = "A", SerialNumber = "7", Sensitivity = 10.5 }.ToJson(teds); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(10.5, (double)JObject.Parse(teds.ToString())["Sensitivity"]);
         // a level in dB with single integration converts back to the m/s² it came from
         Assert.Equal(0.25, 0.25.FromMps2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single).FromSpecifiedUnitsToMpS2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single), 6);
     }

@@ -69,6 +69,13 @@ public class DrariTecTests
             var output = localizer.Localize("page.html", Path.Combine(localizer.GetLocalizedFilePath(), "page.html"));
             Assert.Equal("de-DE", File.ReadAllText(localizer.AppLangFile));
             Assert.Equal("<h1>Messgeräte</h1><a>Back</a>", File.ReadAllText(output));
+
+            // A language whose table is empty never loads: no empty page is left as its localized copy.
+            File.WriteAllText(Path.Combine(MauiHost.Package, "locale", "Strings_fr-FR.h"), "");
+            localizer.SetCurrentLanguage("fr-FR");
+            var frPage = Path.Combine(localizer.GetLocalizedFilePath(), "page.html");
+            localizer.Localize("page.html", frPage);
+            Assert.False(File.Exists(frPage));
         }
         finally
         {
@@ -112,10 +119,12 @@ public class DrariTecTests
         var output = played.ToArray();
         Assert.Equal(wav.Length, output.Length);
         Assert.Equal(wav[..44], output[..44]);
+        // The smoothed gain is applied (not the raw 32 for soft and 0.36 for loud samples), and a
+        // product past the 16-bit range is clamped rather than wrapped.
         foreach (var at in new[] { 44, wav.Length - 4 })
         {
-            Assert.Equal(16000, BitConverter.ToInt16(output, at));
-            Assert.InRange(BitConverter.ToInt16(output, at + 2), 10000, 11000);
+            Assert.InRange(BitConverter.ToInt16(output, at), 12000, 15000);
+            Assert.Equal(short.MaxValue, BitConverter.ToInt16(output, at + 2));
         }
     }
 

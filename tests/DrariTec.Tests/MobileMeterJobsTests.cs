@@ -42,6 +42,9 @@ public class MobileMeterJobsTests
         public int Rssi => -50;
         public DeviceState State => DeviceState.Connected;
         readonly Uart _tx = new(BLEConnection.TransmitUUID), _rx = new(BLEConnection.ReceiveUUID);
+        /// <summary>The queries written to it, and its own answers to some (null: the usual one; empty: none).</summary>
+        public readonly List<string> Queries = [];
+        public Func<string, string?> Answer = _ => null;
 
         // The meter's advertisement: company, serial, run time, dose, projected dose, battery, run state, status, model.
         public IReadOnlyList<AdvertisementRecord> AdvertisementRecords =>
@@ -53,7 +56,10 @@ public class MobileMeterJobsTests
             {
                 var q = Encoding.ASCII.GetString(query).TrimEnd('\r');
                 var at = q.Split(',');
-                _rx.Send(q == "D2" ? Encoding.ASCII.GetBytes($$"""{"DataFiles":[{"name":"RUN1.LD7","index":0,"size":{{file.Length}},"startTime":1700000000}]}""" + "\n")
+                lock (Queries) Queries.Add(q);
+                var own = Answer(q);
+                if (own is not "")
+                    _rx.Send(own != null ? Encoding.ASCII.GetBytes(own) : q == "D2" ? Encoding.ASCII.GetBytes($$"""{"DataFiles":[{"name":"RUN1.LD7","index":0,"size":{{file.Length}},"startTime":1700000000}]}""" + "\n")
                     : at[0] == "D5" ? file.AsSpan(int.Parse(at[2]), int.Parse(at[3])).ToArray() : "\n"u8.ToArray());
             };
             return Task.FromResult<IService>(this);
@@ -183,9 +189,10 @@ public class MobileMeterJobsTests
         var file = Spartan730File();
         var service = (DrariTecConnectionService)Ioc.Default.GetRequiredService<IConnectionService>();
         var monitor = service.BleMonitor;
+        var meter = new Played730("0073001", file);
         // The stand-in adapter raises no advertisement: it is handed to the monitor's handler.
         typeof(MobileBLEMonitor).GetMethod("Adapter_DeviceAdvertised", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(monitor, [null, new DeviceEventArgs { Device = new Played730("0073001", file) }]);
+            .Invoke(monitor, [null, new DeviceEventArgs { Device = meter }]);
 
         var listed = await Until(() => panel.FlatTabHeaderList.OfType<M730MeterViewModel>().FirstOrDefault(m => m.Model.SerialNumber == "0073001"), "730 listed");
         Assert.Equal(("730", MeterType.M730), (listed.Model.ModelName, listed.Model.MeterType));
@@ -204,6 +211,24 @@ public class MobileMeterJobsTests
         await Until(() => nav.NavigationStack[^1] as DosimeterFilePage, "DosimeterFilePage");
         await nav.PopAsync();
         await nav.PopAsync();
+
+        // Its settings: the version is read, the first settings read goes unanswered and the second is taken; a timer
+        // start given as HH:mm is written with seconds.
+        var adapter = Assert.IsType<MobileCommAdapter>(listed.Model.CommAdapter);
+        var timeout = listed.Model.Connection.Timeout;
+        listed.Model.Connection.Timeout = TimeSpan.FromSeconds(1);
+        int settingsReads = 0;
+        meter.Answer = q => q switch
+        {
+            "R3!NVj" => "{\"Firmware Revision\":\"1.400R0\"}\n",
+            "S1:235?!NVjb" => ++settingsReads == 1 ? "" : "{\"settings\":{\"device\":{}}}\n",
+            _ => q.StartsWith("S102=") ? "SUCCESS\n" : null,
+        };
+        Assert.NotNull((await adapter.GetSettingsFromMeter())["settings"]);
+        listed.Model.Connection.Timeout = timeout;
+        Assert.True((bool)(await adapter.SetSettingsToMeter(new JObject { ["measure"] = new JObject { ["TAG_TIMER1_START"] = "08:30" } }))["Success"]!);
+        lock (meter.Queries)
+            Assert.Contains("S102=\"08:30:00\"", meter.Queries);
 
         // The meter goes silent and the monitor reports it lost, so the app holds no connection to it after this job.
         var lost = new TaskCompletionSource();
