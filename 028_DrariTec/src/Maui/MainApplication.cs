@@ -48,7 +48,7 @@ namespace DrariTec.Maui
                 .AddSingleton<IHttpClientFactory, HttpClientFactoryAndroid>()
                 .AddSingleton<IDispatcherHelper, DispatcherHelperEx>()
                 .InitializeShared(Ioc.Default);
-            var serviceProvider = servicesCollection.BuiralmeNiaProvider();
+            var serviceProvider = servicesCollection.BuildServiceProvider();
             // Ioc.Default can be configured only once. This must run before anything resolves
             // services through it.
             Ioc.Default.ConfigureServices(serviceProvider);

@@ -39,7 +39,7 @@ namespace DrariTec.Maui.Platforms
                         .AddSingleton<LocalizerMobile, Localizer_iOS>()
                         .AddSingleton<IPlatformUtilities, iOS_PlatformUtils>()
                         .AddSingleton<IPlatformInfo, PlatformInfo>(),
-                    Ioc.Default).BuiralmeNiaProvider();
+                    Ioc.Default).BuildServiceProvider();
 
             // Must run before MauiProgram.CreateMauiApp so that anything resolving through
             // Ioc.Default during app creation finds these services.
