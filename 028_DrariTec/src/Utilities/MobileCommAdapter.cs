@@ -95,7 +95,7 @@ namespace DrariTec.Utilities
 
             catch (Exception ex)
             {
-                var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                var msg = ex.ToFullExceptionString(int.MaxValue);
                 LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
             return Task.CompletedTask;
@@ -282,7 +282,7 @@ namespace DrariTec.Utilities
             }
             catch (Exception ex)
             {
-                var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                var msg = ex.ToFullExceptionString(int.MaxValue);
                 LogFileStd.WriteLog("MobileCommAdapter.cs; OnActivated(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                 returnJson["Success"] = false;
                 returnJson["Problems"]["Exception"] = ex.Message;
@@ -388,7 +388,7 @@ namespace DrariTec.Utilities
             }
             catch (Exception ex)
             {
-                var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                var msg = ex.ToFullExceptionString(int.MaxValue);
                 LogFileStd.WriteLog("MobileCommAdapter.cs; GetSettingsFromMeter(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
             return settingsJson;
@@ -418,7 +418,7 @@ namespace DrariTec.Utilities
                         }
                         catch(Exception ex)
                         {
-                            var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                            var msg = ex.ToFullExceptionString(int.MaxValue);
                             LogFileStd.WriteLog("MobileCommAdapter.cs; GetAllProperties(); Msg = " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                         }
                         if (translatedJson?[translatedCategory] != null)
@@ -435,7 +435,7 @@ namespace DrariTec.Utilities
                                     }
                                 } catch (Exception ex)
                                 {
-                                    var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                                    var msg = ex.ToFullExceptionString(int.MaxValue);
                                     LogFileStd.WriteLog($"MobileCommAdapter.cs; GetAllProperties(); {Model.ClassAndKey}: GetAllProperties() foreach value Exception: ({msg})", LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
                                 }
                             }
@@ -452,7 +452,7 @@ namespace DrariTec.Utilities
             }
             catch(Exception ex)
             {
-                var msg = ex.ToFullExceptionString((int)int.MaxValue);
+                var msg = ex.ToFullExceptionString(int.MaxValue);
                 LogFileStd.WriteLog("EXCEPTION: MobileCommAdapter.cs; GetAllProperties();  " + Model.ClassAndKey + ": Exc: " + msg, LogType.GeneralLog, LogLevel.Critical, LogOutputType.LogFile);
             }
         }
