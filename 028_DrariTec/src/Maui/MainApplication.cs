@@ -76,8 +76,7 @@ namespace DrariTec.Maui
 
             // Handlers and services must all be added before Build, because the built app cannot
             // take more.
-            var app =  builder.Build();
-            return app;
+            return builder.Build();
         }
     }
 

@@ -64,8 +64,7 @@ namespace DrariTec.Maui.Platforms
 
         public override bool FinishedLaunching(UIApplication application, NSDictionary launchOptions)
         {
-            var result = base.FinishedLaunching(application, launchOptions);
-            return result;
+            return base.FinishedLaunching(application, launchOptions);
         }
     }
 }    
