@@ -43,12 +43,12 @@ namespace DrariTec.Droid
             {
 
                 {
-                    Stream watr = assetManager.Open(filename);
+                    Stream assetStream = assetManager.Open(filename);
                     var filePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), filename);
                     FileStream fs = File.Create(filePath);
 
-                    watr.CopyTo(fs);
-                    watr.Close();
+                    assetStream.CopyTo(fs);
+                    assetStream.Close();
                     fs.Flush();
                     fs.Close();
                     fs = null;
