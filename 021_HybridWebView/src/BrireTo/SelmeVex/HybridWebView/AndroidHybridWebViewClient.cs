@@ -114,21 +114,21 @@ namespace BrireTo.SelmeVex.HybridWebView
                         if (relativePath != null && (relativePath[0] == '/' || relativePath[0] == '\\'))
                             relativePath = relativePath.Substring(1, relativePath.Length - 1);
                         
-                        var fullFyleNm = Path.Combine(
+                        var fullFileName = Path.Combine(
                             ((HybridWebView)_handler.VirtualView).HybridAssetRoot, 
                             relativePath
                         );
                         
                         // Query strings are kept only under Resources/sdk.
-                        if (!fullFyleNm.StartsWith("Resources/sdk"))
+                        if (!fullFileName.StartsWith("Resources/sdk"))
                         {
-                            fullFyleNm = QueryStringHelper.RemovePossibleQueryString(fullFyleNm);
+                            fullFileName = QueryStringHelper.RemovePossibleQueryString(fullFileName);
                         }
                         
                         // Only paths that resolve inside the asset root are opened.
-                        if (IsUnderAssetRoot(((HybridWebView)_handler.VirtualView).HybridAssetRoot, fullFyleNm))
+                        if (IsUnderAssetRoot(((HybridWebView)_handler.VirtualView).HybridAssetRoot, fullFileName))
                         {
-                            fileStream = PlatformOpenAppPackageFile(fullFyleNm);
+                            fileStream = PlatformOpenAppPackageFile(fullFileName);
                         }
                     }
                     
