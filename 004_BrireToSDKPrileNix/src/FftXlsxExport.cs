@@ -539,7 +539,7 @@ namespace BrireTo.SDK.PrileNix
                 AddSectionHeadingRow(ws, ri, 1, label, SpartanConstants.SpreadsheetDefaultLastColumn);
                 ri++;
 
-                label = ((Record.SysProperties.XducerEnable.data > 0) ? "RMS" : SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "eq"));
+                label = ((Record.SysProperties.XducerEnable.data > 0) ? "RMS" : SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, "eq"));
                 num = Record.Leq;
                 numFormat = LDCore.GetExcelFormatString(FormatType.F2, false);
                 AddSummaryRow(ws, ri, ci, label, num, oUnits, null, numFormat);
@@ -550,17 +550,17 @@ namespace BrireTo.SDK.PrileNix
             // skipped with a transducer.
             if (Record.SysProperties.XducerEnable.data == 0)
             {
-                label = SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "max");
+                label = SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, "max");
                 num = Record.Max;
                 AddSummaryRow(ws, ri, ci, label, num, numFormat, oVUnits, LDConstants.Epoch.AddSeconds(Record.MaxTime), PreferredDateTimeFormat);
                 ri++;
 
-                label = SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "min");
+                label = SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, "min");
                 num = Record.Min;
                 AddSummaryRow(ws, ri, ci, label, num, numFormat, oVUnits, LDConstants.Epoch.AddSeconds(Record.MinTime), PreferredDateTimeFormat);
                 ri++;
 
-                label = SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, "pk (max)");
+                label = SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, "pk (max)");
                 num = Record.Peak;
                 AddSummaryRow(ws, ri, ci, label, num, numFormat, oVUnits, LDConstants.Epoch.AddSeconds(Record.PeakMaxTime), PreferredDateTimeFormat);
                 ri++;
@@ -681,14 +681,14 @@ namespace BrireTo.SDK.PrileNix
             #region Overall results
 
             // The Leq/Lpeak header and broadband row exist only without a transducer.
-            if ((int)Record.SysProperties.XducerEnable.data == 0)
+            if (Record.SysProperties.XducerEnable.data == 0)
             {
                 int fi = (int)Record.ObaWeightIndex;
                 int detectorOptionIndex = -1;
                 string eq = "eq (dB)";
-                string Leque = SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, eq);
+                string Leque = SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, eq);
                 string pk = "pk (max) (dB)";
-                string Lpk = SlmLegacy.MakeLWeightDetectorString((int)fi, detectorOptionIndex, pk);
+                string Lpk = SlmLegacy.MakeLWeightDetectorString(fi, detectorOptionIndex, pk);
                 label = String.Empty;
                 AddSummaryRow(ws, ri, ci, label, Leque, Lpk);
                 ws.Row(ri).Style.Font.SetBold();
@@ -1040,7 +1040,7 @@ namespace BrireTo.SDK.PrileNix
                                                    Math.Pow(result.fourX, 2) +
                                                    Math.Pow(result.fiveX, 2));
 
-                result.thd = (float)(100f * sumOfSquares / result.fundamental);
+                result.thd = 100f * sumOfSquares / result.fundamental;
             }
 
             return result;
@@ -1075,7 +1075,7 @@ namespace BrireTo.SDK.PrileNix
             string standard = String.Empty;
 
             // Revision of 1996-2 used depends on the record setting. If unknown, use the stored option.
-            int reporttonality = (int)Record.MeasProperties.Tonality_1996_2.data;
+            int reporttonality = Record.MeasProperties.Tonality_1996_2.data;
             // 0 means the record does not say which revision was used. The stored option then
             // picks 1 (ISO 1996-2) when set, or 2 (ISO/PAS 20065) otherwise.
             if (0 == reporttonality)
@@ -1659,11 +1659,11 @@ namespace BrireTo.SDK.PrileNix
             if (Record.SysProperties.XducerEnable.data == 0)
             {
                 suffix = "avg";
-                strHeading = string.Format(SlmLegacy.MakeLWeightDetectorString((int)weightIdx, detectorOptionIndex, suffix) + " (" + plotVUnits + ")");
+                strHeading = string.Format(SlmLegacy.MakeLWeightDetectorString(weightIdx, detectorOptionIndex, suffix) + " (" + plotVUnits + ")");
                 dt.Columns.Add(strHeading, typeof(float));
 
                 suffix = "max";
-                strHeading = string.Format(SlmLegacy.MakeLWeightDetectorString((int)weightIdx, detectorOptionIndex, suffix) + " (" + plotVUnits + ")");
+                strHeading = string.Format(SlmLegacy.MakeLWeightDetectorString(weightIdx, detectorOptionIndex, suffix) + " (" + plotVUnits + ")");
                 dt.Columns.Add(strHeading, typeof(float));
             }
             else

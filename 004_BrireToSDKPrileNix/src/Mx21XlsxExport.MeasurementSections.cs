@@ -437,7 +437,7 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             var levelDetect = "";
             // Level rows use an empty detector suffix. Peak rows below pass "pk" and a time
             // weighting of -1.
-            var lString = SlmLegacy.MakeLWeightDetectorString((int)freqWeight, (int)timeWeight, levelDetect);
+            var lString = SlmLegacy.MakeLWeightDetectorString((int)freqWeight, timeWeight, levelDetect);
             name = $"{lString} > {Record.SPL1:F1} dB";
             // The excd entries are read in a fixed order: SPL1, SPL2, then Peak1 to Peak3.
             value = (Record.RunTimeSeconds == 0) ? "---" : $"{this.Record.ExcdData.excd[0].count}";

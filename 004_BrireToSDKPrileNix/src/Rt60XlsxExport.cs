@@ -1627,7 +1627,7 @@ namespace BrireTo.SDK.PrileNix
                     s = Properties.Resources.GIDS_result ?? ""; ;
                     // Only the bits under ClassificationMask pick the spectrum class. An undefined
                     // class adds no suffix.
-                    var rcClass = (RcSpectrumClass)(int)(Record.Rooms.Rc.Classification & LDConstants.ClassificationMask);
+                    var rcClass = (RcSpectrumClass)(Record.Rooms.Rc.Classification & LDConstants.ClassificationMask);
 
                     var qq = rcClass.IsDefined() ? $" ({rcClass.GetShortDisplayString()})" : string.Empty;
                     var ss = $"{Record.Rooms.Rc.Display}{qq}";

@@ -81,43 +81,43 @@ namespace BrireTo.SDK.PrileNix
 			{
 				int weight;
 				weight = (int)WeightingNdx.A;
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "max") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "max") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, -1, "pk (max)") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, -1, "pk (max)") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight, false);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false);
 
 				weight = (int)WeightingNdx.C;
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "max") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "max") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, -1, "pk (max)") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, -1, "pk (max)") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight, false);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false);
 
 				weight = (int)WeightingNdx.Z;
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "eq") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "eq") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, detector, "max") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, detector, "max") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight);
 
-				heading = SlmLegacy.MakeLWeightDetectorString((int)weight, -1, "pk (max)") ?? "";
+				heading = SlmLegacy.MakeLWeightDetectorString(weight, -1, "pk (max)") ?? "";
 				dt.Columns.Add(heading, typeof(float));
-				AddBroadbandConditionalFormat(dt.Columns.Count, (int)weight, false);
+				AddBroadbandConditionalFormat(dt.Columns.Count, weight, false);
 
 				// From version 4 on, the max time follows the three networks but is labelled with
 				// the RMS weighting, not one of the networks.

@@ -437,7 +437,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
             .Font.SetFontColor(XLColor.White);
 
         ws.Cell(++r, 1).SetValue(Resources.GIDS_overloadDuration);
-        valFloat = (float)Record.OverLoads.duration;
+        valFloat = Record.OverLoads.duration;
         ws.Cell(r, 2).SetValue(valFloat);
         ws.Cell(r, 3).SetValue(valString);
 
@@ -457,7 +457,7 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
                 .Font.SetFontColor(XLColor.White);
 
             ws.Cell(++r, 1).SetValue(Resources.GIDS_obaOverloadDuration);
-            valFloat = (float)Record.OverLoads.OBAduration;
+            valFloat = Record.OverLoads.OBAduration;
             ws.Cell(r, 2).SetValue(valFloat);
             ws.Cell(r, 3).SetValue(valString);
         }

@@ -616,7 +616,7 @@ namespace BrireTo.SDK.PrileNix {
             colName = Resources.GIDS_over;
             row[col++] = colName;
             // The last bin holds the over-range counts.
-            col = AddObaSpectraLns(row, col, (int)(totalBins - 1));
+            col = AddObaSpectraLns(row, col, totalBins - 1);
             returnValue.Rows.Add(row);
           }
         }

@@ -173,7 +173,7 @@ namespace BrireTo.SDK.PrileNix
                     switch (vType)
                     {
                         case THOptionType.FullOctave:
-                            for (var j = 0; j < (int)LDConstants.FullOctaveBins; j += 1)
+                            for (var j = 0; j < LDConstants.FullOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THFullOctaveOba[fullCnt, j];
                                 row[col++] = thValToPut;
@@ -183,7 +183,7 @@ namespace BrireTo.SDK.PrileNix
                             // below, without touching ovsCnt.
                             continue;
                         case THOptionType.ThirdOctave:
-                            for (var j = 0; j < (int)LDConstants.ThirdOctaveBins; j += 1)
+                            for (var j = 0; j < LDConstants.ThirdOctaveBins; j += 1)
                             {
                                 thValToPut = thRec.THThirdOctaveOba[thirdCntId0, j];
                                 row[col++] = thValToPut;
@@ -369,7 +369,7 @@ namespace BrireTo.SDK.PrileNix
                 var sb = new StringBuilder();
                 // Marker flags occupy consecutive bits starting at Marker1Flag, one per marker
                 // name.
-                for (var i = 0; i < (int)SlmConstants.NumMarkers; i += 1)
+                for (var i = 0; i < SlmConstants.NumMarkers; i += 1)
                 {
                     if ((thRec.Flag & bitFlag) > 0)
                     {

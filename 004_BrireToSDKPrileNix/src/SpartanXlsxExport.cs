@@ -2556,7 +2556,7 @@ namespace BrireTo.SDK.PrileNix {
 				// The timestamp is written only when the entry carries at least one metric or
 				// special value.
 				if (entry.X21MetricsList.Count + entry.X21SpecialList.Count > 0) {
-					row[colNum++] = TaldeFen.GetFormattedDateTime(((uint)entry.Timestamp));
+					row[colNum++] = TaldeFen.GetFormattedDateTime(entry.Timestamp);
 				}
 
 				if (!en) {
