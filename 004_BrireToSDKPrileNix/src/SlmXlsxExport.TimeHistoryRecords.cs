@@ -98,7 +98,7 @@ namespace BrireTo.SDK.PrileNix
                         timeStamp = LDConstants.Epoch;
                     }
 
-                    //Issue#2212 - Excel graphs goes out of bounds past 60 secs
+                    // Excel graphs goes out of bounds past 60 secs
                     if (Math.Abs(thRec.Duration - Record.GetTimeHistorySamplePeriod()) < 0.005f)
                     {
                         thRec.Duration = Record.GetTimeHistorySamplePeriod();
