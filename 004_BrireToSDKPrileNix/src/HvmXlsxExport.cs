@@ -932,8 +932,7 @@ namespace BrireTo.SDK.PrileNix
         private string GetSensitivityUnits()
         {
             // Charge accelerometers are reported in pC per m/s². All others are in mV per m/s².
-            string units = (Record.Accelerometer == SensorType.Charge) ? " pC/(m/s²)" : " mV/(m/s²)";
-            return units;
+            return (Record.Accelerometer == SensorType.Charge) ? " pC/(m/s²)" : " mV/(m/s²)";
         }
 
         private string GetGain(AxisGain gain)

@@ -25,10 +25,8 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
         float valFloat = 0.0F;
         string titleString;
         string valString;
-        _ = string.Empty;
         string weightString;
         string s;
-        _ = string.Empty;
         int weightIndex;
 
         titleString = Resources.GIDS_results;
