@@ -1629,8 +1629,8 @@ namespace BrireTo.SDK.PrileNix
                     // class adds no suffix.
                     var rcClass = (RcSpectrumClass)(Record.Rooms.Rc.Classification & LDConstants.ClassificationMask);
 
-                    var qq = rcClass.IsDefined() ? $" ({rcClass.GetShortDisplayString()})" : string.Empty;
-                    var ss = $"{Record.Rooms.Rc.Display}{qq}";
+                    var classSuffix = rcClass.IsDefined() ? $" ({rcClass.GetShortDisplayString()})" : string.Empty;
+                    var ss = $"{Record.Rooms.Rc.Display}{classSuffix}";
                     AddSummaryRow(ws, r, c, s, ss);
                     ++r;
 

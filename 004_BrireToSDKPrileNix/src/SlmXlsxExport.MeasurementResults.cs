@@ -254,8 +254,8 @@ public partial class SlmXlsxExport : XlsxExportBase<ISlmRecord>, ISlmXlsxExport
             ws.Cell(r, 2).InsertData(colHeadings).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
             ws.Row(r).Style.Font.Bold = true;
             ws.Range(r, 3, r, 8).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-            IList<float[]> buttPlug = BuildCommunityNoiseDataList();
-            ws.Cell(++r, 2).InsertData(buttPlug);
+            IList<float[]> communityNoiseData = BuildCommunityNoiseDataList();
+            ws.Cell(++r, 2).InsertData(communityNoiseData);
             ws.Cell(r, 9).SetValue("dB");
 
             ws.Range(r, 2, r, 7).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;

@@ -40,7 +40,7 @@ namespace BrireTo.SDK.PrileNix
             // actually used in the file comes from the AddToNamed call below.
             DefinedNames definedInfo = new DefinedNames(new DefinedName() { Name = "SummaryInfo", Text = "Sheet1!$B$1:$B$11", });
 
-            int Sheet1Column2RowB = index = 1;
+            int blockStartRow = index = 1;
             colStats = 1; // column A
             lastcolumn = 1;
             value = 0.0F;
@@ -90,7 +90,7 @@ namespace BrireTo.SDK.PrileNix
                 // Marks the first numeric settings row. The one-decimal format and the alignment
                 // below apply from this row to the criterion duration row. The dose name row above
                 // stays as text.
-                Sheet1Column2RowB = index;
+                blockStartRow = index;
 
                 summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_threshold);
                 colStats = 2; // column B
@@ -121,8 +121,8 @@ namespace BrireTo.SDK.PrileNix
 
                 // One decimal is applied to the settings block as a whole. The unit column to its
                 // right is then left-aligned separately.
-                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F1)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
-                summaryWorksheet.Range(Sheet1Column2RowB, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                summaryWorksheet.Range(blockStartRow, 2, index, lastcolumn).Style.NumberFormat.SetFormat(GetExcelFormatString(FormatType.F1)).Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+                summaryWorksheet.Range(blockStartRow, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 index++;
 
                 s = Resources.GIDS_results;
@@ -142,7 +142,7 @@ namespace BrireTo.SDK.PrileNix
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
                 // The results block starts here. It is reused below to right-align the values and
                 // left-align the unit column.
-                Sheet1Column2RowB = index;
+                blockStartRow = index;
                 lastcolumn = colStats - 1;
 
                 summaryWorksheet.Cell(++index, 1).SetValue(Resources.GIDS_projectedDose);
@@ -186,8 +186,8 @@ namespace BrireTo.SDK.PrileNix
                 }
                 summaryWorksheet.Cell(index, colStats).SetValue(sUnit);
 
-                summaryWorksheet.Range(Sheet1Column2RowB, 2, index, lastcolumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
-                summaryWorksheet.Range(Sheet1Column2RowB, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                summaryWorksheet.Range(blockStartRow, 2, index, lastcolumn).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
+                summaryWorksheet.Range(blockStartRow, colStats, index, colStats).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
                 index++;
             }
 
@@ -223,13 +223,13 @@ namespace BrireTo.SDK.PrileNix
                 {
                     // Remembers the first percentile value row. The under-range shading below
                     // starts here.
-                    Sheet1Column2RowB = index;
+                    blockStartRow = index;
                 }
             }
             // Percentile values between -99 and the broadband under-range limit for the current
             // weighting are shaded light grey. This marks them as below the meter's range, which
             // is separate from the invalid-value font greying applied later.
-            summaryWorksheet.Range(Sheet1Column2RowB, 2, index, 2).AddConditionalFormat().WhenBetween(-99, BroadbandUnderRangeRms[statCalibratedLWeightingIndex]).Fill.SetBackgroundColor(XLColor.LightGray);
+            summaryWorksheet.Range(blockStartRow, 2, index, 2).AddConditionalFormat().WhenBetween(-99, BroadbandUnderRangeRms[statCalibratedLWeightingIndex]).Fill.SetBackgroundColor(XLColor.LightGray);
             index++;
 
             // weather section info
