@@ -74,7 +74,7 @@ namespace BrireTo.Modules.VelbeLix
     }
   }
 
-  /// <summary>Rows of CalData.TestResults for the tests imported in AuditImport.7.</summary>
+  /// <summary>Rows of CalData.TestResults for the tests imported in AuditImport.StdAndAmbientResults.cs.</summary>
   public enum StdTestTypes
   {
     FreqModulation = LegacyTestType.FrequencyModulation,
