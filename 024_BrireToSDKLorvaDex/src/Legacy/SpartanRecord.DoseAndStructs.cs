@@ -488,8 +488,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             // Guards the division below; a record with no run time reports an Leq of 0.
             if (RunTimeSeconds == 0) return 0;
             var exposureLevel = (freqWeightedLevel / RunTimeSeconds).ToDecibels(true);
-            var leq = exposureLevel;
-            return leq;
+            return exposureLevel;
         }
 
         public string GetFormattedLepd(float spl, float runTime, float critTime, int precision = 1)

@@ -30,21 +30,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     // Each data row must add its cells in the same order as these headers.
                     if (_intervalHeaders == null)
                     {
-                        var resx = Resources.GIDS_recordNum;
-                        var resx1 = Resources.GIDS_date;
-                        var resx2 = Resources.GIDS_time;
-                        var resx3 = Resources.GIDS_runDuration;
-                        var resx4 = Resources.GIDS_runTime;
-                        var resx5 = Resources.GIDS_pause;
-
                         _intervalHeaders = new JArray
                         {
-                            resx,
-                            resx1,
-                            resx2,
-                            resx3,
-                            resx4,
-                            resx5
+                            Resources.GIDS_recordNum,
+                            Resources.GIDS_date,
+                            Resources.GIDS_time,
+                            Resources.GIDS_runDuration,
+                            Resources.GIDS_runTime,
+                            Resources.GIDS_pause
                         };
 
                         // CellFormat runs parallel to Headers. Every header added below is paired

@@ -316,8 +316,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 		try
 		{
 			CultureInfo.CurrentCulture = culture;
-			var formatted = FormatValue(value, precision, limit);
-			return formatted;
+			return FormatValue(value, precision, limit);
 		}
 		finally
 		{

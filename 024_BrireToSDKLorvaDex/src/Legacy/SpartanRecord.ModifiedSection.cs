@@ -456,8 +456,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
     public JArray GetEditBands()
     {
         FillEditBandsArray();
-        var comments = JArray.Parse(JsonConvert.SerializeObject(EditBandArray));
-        return comments;
+        return JArray.Parse(JsonConvert.SerializeObject(EditBandArray));
     }
 
     protected void FillCommentsArray()
@@ -493,8 +492,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
     public JArray GetComments()
     {
         FillCommentsArray();
-        var comments = JArray.Parse(JsonConvert.SerializeObject(_commentArray));
-        return comments;
+        return JArray.Parse(JsonConvert.SerializeObject(_commentArray));
     }
 
     private void InsertMin<T>(T flags, T flag, string metric, string time, ref LevelTs_t src, JObject dest)
