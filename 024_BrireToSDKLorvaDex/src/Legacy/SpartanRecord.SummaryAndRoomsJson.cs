@@ -133,22 +133,22 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
 		{
 			calData = new JObject();
 		}
-		string preTimeString = ((PreCal.date > 0) ? getDateTime(PreCal.date) : "---");
-		calData["TPre-Calibration"] = preTimeString;
+		string text = ((PreCal.date > 0) ? getDateTime(PreCal.date) : "---");
+		calData["TPre-Calibration"] = text;
 		// A level of zero or below, or NaN, shows as dashes. The level is gated on its own value,
 		// while sensitivity and deviation are gated on whether a calibration date exists.
-		preTimeString = ((!(PreCal.cal_level > 0f)) ? "---" : (FormatValue(PreCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
-		calData["Pre-CalibrationLevel"] = preTimeString;
-		preTimeString = ((PreCal.date <= 0) ? "---" : (FormatValue(PreCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
-		calData["Pre-Sensitivity"] = preTimeString;
-		preTimeString = ((PostCal.date > 0) ? getDateTime(PostCal.date) : "---");
-		calData["TPost-Calibration"] = preTimeString;
-		preTimeString = ((!(PostCal.cal_level > 0f)) ? "---" : (FormatValue(PostCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
-		calData["Post-CalibrationLevel"] = preTimeString;
-		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
-		calData["Post-Sensitivity"] = preTimeString;
-		preTimeString = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.deviation, SlmConstants.TwoDecimals, 999) ?? ""));
-		calData["Post-CalibrationDelta"] = preTimeString;
+		text = ((!(PreCal.cal_level > 0f)) ? "---" : (FormatValue(PreCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
+		calData["Pre-CalibrationLevel"] = text;
+		text = ((PreCal.date <= 0) ? "---" : (FormatValue(PreCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
+		calData["Pre-Sensitivity"] = text;
+		text = ((PostCal.date > 0) ? getDateTime(PostCal.date) : "---");
+		calData["TPost-Calibration"] = text;
+		text = ((!(PostCal.cal_level > 0f)) ? "---" : (FormatValue(PostCal.cal_level, SlmConstants.TwoDecimals, 999) ?? ""));
+		calData["Post-CalibrationLevel"] = text;
+		text = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.sensitivity, SlmConstants.TwoDecimals, 999) ?? ""));
+		calData["Post-Sensitivity"] = text;
+		text = ((PostCal.date <= 0) ? "---" : (FormatValue(PostCal.deviation, SlmConstants.TwoDecimals, 999) ?? ""));
+		calData["Post-CalibrationDelta"] = text;
 		return calData;
 	}
 
@@ -213,7 +213,7 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
         // The record counts as compliant only when both the octave band frequency weighting and
         // the time weighting match the rating standard settings.
         rooms["Compliant"] = SlmConstants.RaStandardsFreqWeighting == ObaFreqWeighting && SlmConstants.RaStandardsTimeWeighting == ObaTimeWeighting;
-        JObject json = new JObject();
+        JObject nc = new JObject();
         JObject rc = new JObject();
         JObject nr = new JObject();
         // Frequencies above 999.9 Hz are shown in kHz. For example, 2000 gives "2 kHz". F0 rounds
@@ -221,18 +221,18 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
         float roomFreqValue = ((Rooms.Nc.Freq > 999.9f) ? (Rooms.Nc.Freq / 1000f) : Rooms.Nc.Freq);
         string post = ((Rooms.Nc.Freq > 999.9f) ? "kHz" : "Hz");
         string ncDesc = $"{Rooms.Nc.Display} ({roomFreqValue:F0} {post})";
-        json["Desc"] = ncDesc;
-        json["NumNc"] = Rooms.Nc.NumNc;
-        json["Freq"] = Rooms.Nc.Freq;
-        json["SIL"] = (int)Rooms.Nc.Sil;
-        json["Method"] = Resources.GIDS_NcMethodTangency ?? "";
+        nc["Desc"] = ncDesc;
+        nc["NumNc"] = Rooms.Nc.NumNc;
+        nc["Freq"] = Rooms.Nc.Freq;
+        nc["SIL"] = (int)Rooms.Nc.Sil;
+        nc["Method"] = Resources.GIDS_NcMethodTangency ?? "";
         bool isInValidRange = Rooms.Nc.IsInValidRange;
         // A curve index of -1 together with an empty curve array marks a rating outside the valid
         // range. The index variable is reused for the RC and NR curves.
-        int numNcCurveIndex = (isInValidRange ? TaldeFen.GetNcCurveIndex(Rooms.Nc.NumNc) : (-1));
-        json["Valid"] = isInValidRange;
-        json["NcIndex"] = numNcCurveIndex;
-        json["NcCurve"] = (isInValidRange ? new JArray(Rooms.GetNcCurve(numNcCurveIndex)) : new JArray());
+        int curveIndex = (isInValidRange ? TaldeFen.GetNcCurveIndex(Rooms.Nc.NumNc) : (-1));
+        nc["Valid"] = isInValidRange;
+        nc["NcIndex"] = curveIndex;
+        nc["NcCurve"] = (isInValidRange ? new JArray(Rooms.GetNcCurve(curveIndex)) : new JArray());
         // Only the low 16 bits of the classification are read as the spectrum class. An undefined
         // class leaves both the suffix and the Class field empty.
         RcSpectrumClass rcClassValues = (RcSpectrumClass)((int)Rooms.Rc.Classification & 65535);
@@ -244,10 +244,10 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
         rc["QAI"] = Rooms.Rc.Qai;
         rc["Class"] = (rcClassValues.IsDefined() ? (rcClassValues.GetLocalizedDisplayString(true, DisplayStringType.DisplayString) ?? "") : string.Empty);
         isInValidRange = Rooms.Rc.IsInValidRange;
-        numNcCurveIndex = (isInValidRange ? TaldeFen.GetRcCurveIndex(Rooms.Rc.NumRc) : (-1));
+        curveIndex = (isInValidRange ? TaldeFen.GetRcCurveIndex(Rooms.Rc.NumRc) : (-1));
         rc["Valid"] = isInValidRange;
-        rc["RcIndex"] = numNcCurveIndex;
-        rc["RcCurve"] = (isInValidRange ? new JArray(Rooms.GetRcCurve(numNcCurveIndex)) : new JArray());
+        rc["RcIndex"] = curveIndex;
+        rc["RcCurve"] = (isInValidRange ? new JArray(Rooms.GetRcCurve(curveIndex)) : new JArray());
         roomFreqValue = ((Rooms.Nr.Freq > 999.9f) ? (Rooms.Nr.Freq / 1000f) : Rooms.Nr.Freq);
         post = ((Rooms.Nr.Freq > 999.9f) ? "kHz" : "Hz");
         string nrDesc = $"{Rooms.Nr.Display} ({roomFreqValue:F0} {post})";
@@ -255,11 +255,11 @@ public partial class SpartanRecord : LDRecordBase<SpartanMetaRecord>, ISpartanRe
         nr["NumNr"] = Rooms.Nr.NumNr;
         nr["Freq"] = Rooms.Nr.Freq;
         isInValidRange = Rooms.Nr.IsInValidRange;
-        numNcCurveIndex = (isInValidRange ? TaldeFen.GetNrCurveIndex(Rooms.Nr.NumNr) : (-1));
+        curveIndex = (isInValidRange ? TaldeFen.GetNrCurveIndex(Rooms.Nr.NumNr) : (-1));
         nr["Valid"] = isInValidRange;
-        nr["NrIndex"] = numNcCurveIndex;
-        nr["NrCurve"] = (isInValidRange ? new JArray(Rooms.GetNrCurve(numNcCurveIndex)) : new JArray());
-        rooms["NC"] = json;
+        nr["NrIndex"] = curveIndex;
+        nr["NrCurve"] = (isInValidRange ? new JArray(Rooms.GetNrCurve(curveIndex)) : new JArray());
+        rooms["NC"] = nc;
         rooms["RC"] = rc;
         rooms["NR"] = nr;
         return rooms;
