@@ -426,16 +426,16 @@ namespace BrireTo.SDK.TelvoTec
                         var currTimeOffset = record.IntervalTime.GetHvmAverageTime() * (i + 1);
                         var sampleTime = record.MeasStartTime.AddSeconds(currTimeOffset);
                         timeStepRec.TimeStamp = sampleTime;
-                        timeStepRec.RmsX = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                        timeStepRec.RmsY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + accelerationIncrement), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                        timeStepRec.RmsZ = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (2 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                        timeStepRec.RmsSum = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (3 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                        timeStepRec.RmsX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                        timeStepRec.RmsY = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + accelerationIncrement), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                        timeStepRec.RmsZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (2 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                        timeStepRec.RmsSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + (3 * accelerationIncrement)), record.Integration), record, timeStepRec.TimeStamp.Ticks);
                         if (record.StorePeak == StorePeakEn.Peak)
                         {
-                            timeStepRec.PeakX = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 2), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                            timeStepRec.PeakY = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 6), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                            timeStepRec.PeakZ = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 10), record.Integration), record, timeStepRec.TimeStamp.Ticks);
-                            timeStepRec.PeakSum = (float)ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 14), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                            timeStepRec.PeakX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 2), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                            timeStepRec.PeakY = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 6), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                            timeStepRec.PeakZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 10), record.Integration), record, timeStepRec.TimeStamp.Ticks);
+                            timeStepRec.PeakSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(BitConverter.ToInt16(data, (startTime * sampleIncrement) + 14), record.Integration), record, timeStepRec.TimeStamp.Ticks);
                         }
                         else
                         {

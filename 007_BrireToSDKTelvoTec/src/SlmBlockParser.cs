@@ -100,8 +100,8 @@ namespace BrireTo.SDK.TelvoTec
             // correct for xducerunits
             CorrectUserPreferencesForVersionNumber(dataRec, ref pref);
 
-            var majorSys = (int)rec.SysProperties.XducerUnits.data >> 16;
-            var majorPref = (int)pref.FftUserXducerUnits.data >> 16;
+            var majorSys = rec.SysProperties.XducerUnits.data >> 16;
+            var majorPref = pref.FftUserXducerUnits.data >> 16;
             if (majorSys != majorPref)
             {
                 pref.FftUserXducerUnits.data = rec.SysProperties.XducerUnits.data;
@@ -1267,7 +1267,7 @@ namespace BrireTo.SDK.TelvoTec
                     if (action > 0) // zero is a history record
                     {
                         currentRecord.Action = timeHistory.action;
-                        currentRecord.RecordNum = (int) timeHistory.record;
+                        currentRecord.RecordNum = timeHistory.record;
                         fs.Seek(lengthToRead, SeekOrigin.Current);
 
                         if ((int)(MeasureActionCause.Save&currentRecord.Action) > 0)

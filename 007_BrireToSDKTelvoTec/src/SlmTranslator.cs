@@ -1552,7 +1552,7 @@ namespace BrireTo.SDK.TelvoTec
             // blkEnd is the block's end position, since the stream is already past the header.
             // Time history and audio blocks may claim to end past the file, so truncated
             // recordings still parse.
-            var blkEnd = (Int64)(fs.Position + bh.length - bhSize);
+            var blkEnd = fs.Position + bh.length - bhSize;
             int minLen = bhSize;
             var retVal = (int)bh.this_prev >= 0
                          && (int)bh.length >= minLen

@@ -55,7 +55,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				int startTag = GetBlockStartTag(BlockTagSpartan.MeasHistData);
 				int endTag = GetBlockEndTag(BlockTagSpartan.MeasHistData);
 
-				FileInfoHeaderSpartan_t header = (FileInfoHeaderSpartan_t)source.ReadStruct<FileInfoHeaderSpartan_t>();
+				FileInfoHeaderSpartan_t header = source.ReadStruct<FileInfoHeaderSpartan_t>();
 
 				if (header.tag == startTag)
 				{

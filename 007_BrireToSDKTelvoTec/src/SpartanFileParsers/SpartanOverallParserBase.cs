@@ -88,7 +88,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             if (smartTriState == TriState.Maybe)
             {
                 // Check the meta record version
-                var meta = ((ILDRecordWithMetaRecord<SpartanMetaRecord>)record).MetaRec;
+                var meta = record.MetaRec;
                 // Only metadata version 5.1.0 can still be corrected, and any other version is
                 // shifted at once.
                 if (meta.Version != "5.1.0")

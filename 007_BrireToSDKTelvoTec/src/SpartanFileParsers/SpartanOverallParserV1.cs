@@ -139,7 +139,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 {
                     // A success result is chosen only when no block raised an error flag;
                     // otherwise the result becomes a warning even though every block was counted.
-                    parseResult = (ParseResult)(parseErrors == ParseError.None ? ParseResult.Success : ParseResult.ParseError);
+                    parseResult = parseErrors == ParseError.None ? ParseResult.Success : ParseResult.ParseError;
                 }
                 else if (parseSuccesses > 0)
                 {

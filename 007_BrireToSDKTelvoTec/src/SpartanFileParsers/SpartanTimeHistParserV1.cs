@@ -99,7 +99,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								}
 
 								//clear the manual backoff bit.  It doesn't make sense
-								spartanRecordX21.TimeHistoryMetricFlags = (TimeHistoryMetricFlags)timeHistOverhead.metricEnabledFlags & ~TimeHistoryMetricFlags.B2_BACKOFF_SETTING;
+								spartanRecordX21.TimeHistoryMetricFlags = timeHistOverhead.metricEnabledFlags & ~TimeHistoryMetricFlags.B2_BACKOFF_SETTING;
 
 								while (ms.Position < ms.Length && count++ < (long)timeHistOverhead.numRecords)
 								{

@@ -42,8 +42,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
             // parse the file header
             source.Position = manifestEntry.startOffset;
             var startPosition = source.Position;
-            var expectedTag = (int)GetBlockStartTag(BlockTagSpartan.TimeHist);
-            var endTag = (int)GetBlockEndTag(BlockTagSpartan.TimeHist);
+            var expectedTag = GetBlockStartTag(BlockTagSpartan.TimeHist);
+            var endTag = GetBlockEndTag(BlockTagSpartan.TimeHist);
             var blockHeader = source.ReadStruct<BlockHeaderSpartan_t>();
             // The header is read twice from the same start: once as a block header and once as a
             // file header, so either layout can be checked.

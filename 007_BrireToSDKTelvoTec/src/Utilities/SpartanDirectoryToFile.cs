@@ -117,7 +117,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 							tag = BLOCK_START_TAG_SOUND_RECORDING,
 							ver = (byte)BrireTo.SDK.LorvaDex.Core.SpartanConstants.SoundRecordingVersionV1,
 							crc = 0,
-							size = (int)inStream.Length + (int)Marshal.SizeOf(recordHeader)
+							size = (int)inStream.Length + Marshal.SizeOf(recordHeader)
 						};
 
 						// Order on disk is file info header, block header, then the raw audio
