@@ -66,7 +66,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         {
             // Runs the handler on every found connection at the same time and finishes when all of
             // them are done. The dictionary is read without _lock.
-            Task[] tasks = _foundDevices.Values.Select( connection => handler(connection as ILDConnection)).ToArray();
+            Task[] tasks = _foundDevices.Values.Select( connection => handler(connection)).ToArray();
 
             await Task.WhenAll(tasks);
         }
@@ -276,7 +276,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             if (conn != null)
             {
                 // Keys are refreshed before the connection is published in _foundDevices.
-                await (conn as ILDConnection).RefreshAllKeys();
+                await conn.RefreshAllKeys();
 
                 using (await _lock.LockAsync())
                 {
