@@ -199,8 +199,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             _log.Write(LogLevel.Debug, () =>
                 $"PC Time: {DateTime.UtcNow}, Meter Time: {targetMeterTime}.");
             // Milliseconds since SlmConstants.Epoch, with the fraction truncated.
-            long milliEpoch = (long)((targetMeterTime - SlmConstants.Epoch).TotalMilliseconds);
-            return milliEpoch;
+            return (long)((targetMeterTime - SlmConstants.Epoch).TotalMilliseconds);
         }
 
         protected virtual void Dispose(bool disposing)

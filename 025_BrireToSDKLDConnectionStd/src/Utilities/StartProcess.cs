@@ -44,8 +44,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 		public string ResolveHLDFolderPath()
 		{
 			// An empty file name yields the HLD folder itself.
-			var folderResult = _pathProvider.Hld("");
-			return folderResult;
+			return _pathProvider.Hld("");
 		}
 
 		/// <summary>
@@ -53,14 +52,12 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 		/// </summary>
 		public string ResolveHLDPath()
 		{
-			var fileResult = _pathProvider.Hld("HttpLD.exe");
-			return fileResult;
+			return _pathProvider.Hld("HttpLD.exe");
 		}
 
 		public string ResolveHLDResourcePath()
 		{
-			string resourcePath = _pathProvider.HldResource("");
-			return resourcePath;
+			return _pathProvider.HldResource("");
 		}
 
 		public string GetLocalHLDVersion() => GetLocalHLDVersion(ResolveHLDPath());
@@ -164,8 +161,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 		{
 			// Quotes are stripped from the title so that it cannot break out of the quoted
 			// argument.
-			Process p = System.Diagnostics.Process.Start(GetPoseidonViewerPath(), $"-port {port} -hwnd {windowHandle} -title \"{title?.Replace("\"", string.Empty)}\"");
-			return p;
+			return System.Diagnostics.Process.Start(GetPoseidonViewerPath(), $"-port {port} -hwnd {windowHandle} -title \"{title?.Replace("\"", string.Empty)}\"");
 		}
 
 		private string GetPoseidonViewerPath()
@@ -403,8 +399,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
 		public string ResolveHLDLocalePath()
 		{
-			string localePath = _pathProvider.ResolveHLDLocalePath();
-			return localePath;
+			return _pathProvider.ResolveHLDLocalePath();
 		}
 		#endregion
 	}
