@@ -365,8 +365,8 @@ namespace BrireTo.SDK.TelvoTec
                     hvmRecord.Gain_Y = (AxisGain)setup.gainY;
                     hvmRecord.Gain_Z = (AxisGain)setup.gainZ;
                     // The stored duration is in seconds, built from the hour and minute fields.
-                    hvmRecord.Duration = (uint)(setup.storeTimeHour * 3600);
-                    hvmRecord.Duration += (uint)(setup.storeTimeMinute * 60);
+                    hvmRecord.Duration = (uint)(setup.storeTimeHour * SlmConstants.SecondsPerHour);
+                    hvmRecord.Duration += (uint)(setup.storeTimeMinute * SlmConstants.SecondsPerMinute);
                     hvmRecord.Accelerometer = (SensorType)setup.sensor;
                     hvmRecord.Integration = (IntMethod)setup.integration;
                     hvmRecord.SelectedUnits = (HvmUnits)setup.selectedUnits;
@@ -517,7 +517,7 @@ namespace BrireTo.SDK.TelvoTec
                 // The run time comes from the summary here.
                 // ReadMaxLimitedTimeHistorySamplesFromFile set a capped value earlier, and this
                 // call replaces it with the uncapped summary value.
-                rec.RunTimeSeconds = (uint)(hour * 3600 + min * 60 + sec);
+                rec.RunTimeSeconds = (uint)(hour * SlmConstants.SecondsPerHour + min * SlmConstants.SecondsPerMinute + sec);
                 if (rec.Mode == OperatingMode.HandArm)
                 {
                     GetCrestFactorForWholeBody(rec);
@@ -547,7 +547,7 @@ namespace BrireTo.SDK.TelvoTec
             var sec = BitConverter.ToInt16(buffer, 0);
             var minute = BitConverter.ToInt16(buffer, 2);
             var hour = BitConverter.ToInt16(buffer, 4);
-            var measLength = (hour * 3600) + (minute * 60) + sec;
+            var measLength = (hour * SlmConstants.SecondsPerHour) + (minute * SlmConstants.SecondsPerMinute) + sec;
             if (dataRec.Record is HvmRecord hvmRecord)
             {
                 // The slot capacity times the averaging period in seconds caps the run time that
