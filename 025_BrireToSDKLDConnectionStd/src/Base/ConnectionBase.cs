@@ -824,7 +824,7 @@ namespace BrireTo.SDK.LDConnectionStd.Base
             Protocol = protocol;
             // Port 443 is fixed here regardless of UseDefaultPort. The BaseUrl is not rebuilt by
             // this method.
-            Port = 443;
+            Port = SlmConstants.DefaultSecurePort;
             this.RefreshHttpClient();
         }
 

@@ -1,3 +1,4 @@
+using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LDConnectionStd.Models
@@ -12,7 +13,7 @@ namespace BrireTo.SDK.LDConnectionStd.Models
       public ushort Port { get; set; }
       public bool Secure { get; set; }
 
-      public EndpointEntry(string host, ushort port = 80, bool secure = false)
+      public EndpointEntry(string host, ushort port = SlmConstants.DefaultNonSecurePort, bool secure = false)
       {
          Host = host;
          Port = port;

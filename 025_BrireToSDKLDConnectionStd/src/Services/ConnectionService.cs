@@ -282,7 +282,7 @@ namespace BrireTo.SDK.LDConnectionStd.Services
             return done == reply.Task ? reply.Task.Result : null;
         }
 
-        public async Task<int> AddToMonitoring(string host, ushort port = 80, bool? secure = null, int parentId = 0, bool fixedSite = false, string nickname = "")
+        public async Task<int> AddToMonitoring(string host, ushort port = SlmConstants.DefaultNonSecurePort, bool? secure = null, int parentId = 0, bool fixedSite = false, string nickname = "")
         {
             var reply = await Request("addToMonitoring", new JObject
             {
