@@ -1564,17 +1564,13 @@ namespace BrireTo.SDK.TelvoTec
         private bool ValidRecords(BlockHeader_t bh)
         {
             // Records must be at least 1 and smaller than the byte length.
-            var retVal = bh.records > 0 && bh.records < bh.length;
-
-            return retVal;
+            return bh.records > 0 && bh.records < bh.length;
         }
 
         private bool ValidVersion(uint ver)
         {
             // Versions must be at least 1 and below SlmConstants.MaxStructVersion.
-            var retVal = (0 < (int)ver && (int)ver < SlmConstants.MaxStructVersion);
-
-            return retVal;
+            return 0 < (int)ver && (int)ver < SlmConstants.MaxStructVersion;
         }
 
         /// <summary>

@@ -85,9 +85,7 @@ public class Repository<TEntity> : IRepository<TEntity>
 
     public async Task<TEntity?> Get(int id)
     {
-        var task = await _db!.FindAsync<TEntity>(id);
-
-        return task;
+        return await _db!.FindAsync<TEntity>(id);
     }
 
     public async Task<TEntity?> Get(Expression<Func<TEntity, bool>> predicate)
@@ -128,9 +126,7 @@ public class Repository<TEntity> : IRepository<TEntity>
             var typeName = entity.GetType().Name;
             var placeholders = string.Join(",", idList.Select(_ => "?"));
             var sql = $"DELETE FROM {typeName} WHERE Id in ({placeholders})";
-            var result = await _db!.ExecuteAsync(sql, idList.Cast<object>().ToArray());
-
-            return result;
+            return await _db!.ExecuteAsync(sql, idList.Cast<object>().ToArray());
         }
 
         // An empty sequence deletes nothing and returns 0.

@@ -443,9 +443,7 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
             // 0.
             int maxDistance = (ids.LastOrDefault()) + 2;
             var availableIds = Enumerable.Range(first, maxDistance).Except(ids);
-            var firstAvailableId = availableIds.FirstOrDefault();
-
-            return firstAvailableId;
+            return availableIds.FirstOrDefault();
         }
 
         public KnownMeterEntry GetFixedSite(string host, ushort port)
