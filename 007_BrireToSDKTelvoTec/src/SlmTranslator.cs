@@ -227,8 +227,8 @@ namespace BrireTo.SDK.TelvoTec
                     using (var bw = new BinaryWriter(saveInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read)))
                     {
                         // Write header information to file.
-                        bw.Write((Int32)19524); // tag
-                        bw.Write((Int32)4344142); // tag
+                        bw.Write((Int32)LDBinHeader.Ld); // tag
+                        bw.Write((Int32)LDBinHeader.Bin); // tag
                         bw.Write((Int32)1); // count
                         bw.Write((Int32)1); // version
                         bw.Write((Int32)dataRec.Length); // size
@@ -617,8 +617,8 @@ namespace BrireTo.SDK.TelvoTec
             var tag2 = BitConverter.ToInt32(bytes, byteCounter);
             byteCounter += IntSize;
             var version = BitConverter.ToInt32(bytes, byteCounter);
-            return (19524 == tag
-                    && 4344142 == tag2
+            return ((int)LDBinHeader.Ld == tag
+                    && (int)LDBinHeader.Bin == tag2
                     && 1 == version);
         }
 

@@ -210,7 +210,7 @@ namespace BrireTo.SDK.SyleTo
                 archive.Read(out numRecs);
 
                 // If a v1 or v2 is found, execute on file using .ldbin algorithms
-                if (19524 == index1 && 4344142 == version && 1 == numRecs)
+                if ((int)LDBinHeader.Ld == index1 && (int)LDBinHeader.Bin == version && 1 == numRecs)
                 {
                     ldbinFormat = true;
                 }
