@@ -107,18 +107,18 @@ public class AgencyApprovalInfo : IAgencyApprovalInfo
 
 			// Each bit here must match the AgencySealFlags layout; bit 1 is the flag set above for
 			// unlisted firmware.
-			InvalidOption = (SealStateFlags & (AgencySealFlags)(1 << 0)) != 0;
-			InvalidFirmware = (SealStateFlags & (AgencySealFlags)(1 << 1)) != 0;
-			InvalidMode = (SealStateFlags & (AgencySealFlags)(1 << 2)) != 0;
-			InvalidPreamp = (SealStateFlags & (AgencySealFlags)(1 << 3)) != 0;
-			InvalidMic = (SealStateFlags & (AgencySealFlags)(1 << 4)) != 0;
-			InvalidNF30 = (SealStateFlags & (AgencySealFlags)(1 << 5)) != 0;
-			InvalidCalibration = (SealStateFlags & (AgencySealFlags)(1 << 6)) != 0;
-			InvalidSensitivity = (SealStateFlags & (AgencySealFlags)(1 << 7)) != 0;
-			InvalidMicCorrection = (SealStateFlags & (AgencySealFlags)(1 << 8)) != 0;
-			InvalidMerged = (SealStateFlags & (AgencySealFlags)(1 << 9)) != 0;
-			InvalidHardware = (SealStateFlags & (AgencySealFlags)(1 << 10)) != 0;
-			TamperSigns = (SealStateFlags & (AgencySealFlags)(1 << 11)) != 0;
+			InvalidOption = (SealStateFlags & AgencySealFlags.Option) != 0;
+			InvalidFirmware = (SealStateFlags & AgencySealFlags.Firmware) != 0;
+			InvalidMode = (SealStateFlags & AgencySealFlags.Mode) != 0;
+			InvalidPreamp = (SealStateFlags & AgencySealFlags.Preamp) != 0;
+			InvalidMic = (SealStateFlags & AgencySealFlags.Mic) != 0;
+			InvalidNF30 = (SealStateFlags & AgencySealFlags.NF30) != 0;
+			InvalidCalibration = (SealStateFlags & AgencySealFlags.Calibration) != 0;
+			InvalidSensitivity = (SealStateFlags & AgencySealFlags.Sensitivity) != 0;
+			InvalidMicCorrection = (SealStateFlags & AgencySealFlags.MicCorrection) != 0;
+			InvalidMerged = (SealStateFlags & AgencySealFlags.Merged) != 0;
+			InvalidHardware = (SealStateFlags & AgencySealFlags.Hardware) != 0;
+			TamperSigns = (SealStateFlags & AgencySealFlags.Tampered) != 0;
 		}
 	}
 
