@@ -1035,46 +1035,46 @@ namespace BrireTo.SDK.TelvoTec
         {
             H2IntervalData sample = new H2IntervalData();
 
-            sample.TimeStamp = SlmConstants.Epoch.AddSeconds(timeHistory[0]);
-            sample.RmsX = ((float)timeHistory[1]).FromMps2(rec);
-            sample.RmsY = ((float)timeHistory[2]).FromMps2(rec);
-            sample.RmsZ = ((float)timeHistory[3]).FromMps2(rec);
-            sample.RmsSum = ((float)timeHistory[4]).FromMps2(rec);
+            sample.TimeStamp = SlmConstants.Epoch.AddSeconds(timeHistory[H2Index.timeStamp]);
+            sample.RmsX = ((float)timeHistory[H2Index.rmsX]).FromMps2(rec);
+            sample.RmsY = ((float)timeHistory[H2Index.rmsY]).FromMps2(rec);
+            sample.RmsZ = ((float)timeHistory[H2Index.rmsZ]).FromMps2(rec);
+            sample.RmsSum = ((float)timeHistory[H2Index.rmsSum]).FromMps2(rec);
 
-            sample.PeakX = ((float)timeHistory[5]).FromMps2(rec);
-            sample.PeakY = ((float)timeHistory[6]).FromMps2(rec);
-            sample.PeakZ = ((float)timeHistory[7]).FromMps2(rec);
-            sample.PeakSum = ((float)timeHistory[8]).FromMps2(rec);
+            sample.PeakX = ((float)timeHistory[H2Index.peakX]).FromMps2(rec);
+            sample.PeakY = ((float)timeHistory[H2Index.peakY]).FromMps2(rec);
+            sample.PeakZ = ((float)timeHistory[H2Index.peakZ]).FromMps2(rec);
+            sample.PeakSum = ((float)timeHistory[H2Index.peakSum]).FromMps2(rec);
 
             H2IntervalData extendedSampleObject = sample;
 
             // Might not be set if we are just doing a default translation.  This means we should save it no matter what
             if (timeHistory.Count() > 9)
             {
-                extendedSampleObject.vdvX = (float)timeHistory[9];
-                extendedSampleObject.vdvY = (float)timeHistory[10];
-                extendedSampleObject.vdvZ = (float)timeHistory[11];
+                extendedSampleObject.vdvX = (float)timeHistory[H2Index.vdvX];
+                extendedSampleObject.vdvY = (float)timeHistory[H2Index.vdvY];
+                extendedSampleObject.vdvZ = (float)timeHistory[H2Index.vdvZ];
 
-                extendedSampleObject.minX = ((float)timeHistory[12]).FromMps2(rec);
-                extendedSampleObject.minY = ((float)timeHistory[13]).FromMps2(rec);
-                extendedSampleObject.minZ = ((float)timeHistory[14]).FromMps2(rec);
-                extendedSampleObject.minSum = ((float)timeHistory[15]).FromMps2(rec);
+                extendedSampleObject.minX = ((float)timeHistory[H2Index.minX]).FromMps2(rec);
+                extendedSampleObject.minY = ((float)timeHistory[H2Index.minY]).FromMps2(rec);
+                extendedSampleObject.minZ = ((float)timeHistory[H2Index.minZ]).FromMps2(rec);
+                extendedSampleObject.minSum = ((float)timeHistory[H2Index.minSum]).FromMps2(rec);
 
-                extendedSampleObject.maxX = ((float)timeHistory[16]).FromMps2(rec);
-                extendedSampleObject.maxY = ((float)timeHistory[17]).FromMps2(rec);
-                extendedSampleObject.maxZ = ((float)timeHistory[18]).FromMps2(rec);
-                extendedSampleObject.maxSum = ((float)timeHistory[19]).FromMps2(rec);
+                extendedSampleObject.maxX = ((float)timeHistory[H2Index.maxX]).FromMps2(rec);
+                extendedSampleObject.maxY = ((float)timeHistory[H2Index.maxY]).FromMps2(rec);
+                extendedSampleObject.maxZ = ((float)timeHistory[H2Index.maxZ]).FromMps2(rec);
+                extendedSampleObject.maxSum = ((float)timeHistory[H2Index.maxSum]).FromMps2(rec);
 
-                extendedSampleObject.RawX = ((float)timeHistory[20]).FromMps2(rec);
-                extendedSampleObject.RawY = ((float)timeHistory[21]).FromMps2(rec);
-                extendedSampleObject.RawZ = ((float)timeHistory[22]).FromMps2(rec);
-                extendedSampleObject.RawSum = ((float)timeHistory[23]).FromMps2(rec);
+                extendedSampleObject.RawX = ((float)timeHistory[H2Index.rawX]).FromMps2(rec);
+                extendedSampleObject.RawY = ((float)timeHistory[H2Index.rawY]).FromMps2(rec);
+                extendedSampleObject.RawZ = ((float)timeHistory[H2Index.rawZ]).FromMps2(rec);
+                extendedSampleObject.RawSum = ((float)timeHistory[H2Index.rawSum]).FromMps2(rec);
             }
 
             if (rec.FullOba)
             {
-                int fullIndexStart = 24;
-                for (int i = 0; i < 13; i++)
+                int fullIndexStart = H2Index.firstOba;
+                for (int i = 0; i < HvmConstants.FullObaBinCount; i++)
                 {
                     extendedSampleObject.FullOba.Add(InsertDataIntoObaBin(timeHistory, fullIndexStart, i, rec));
                 }
@@ -1084,8 +1084,8 @@ namespace BrireTo.SDK.TelvoTec
                 // The third-octave block follows the full-octave block when both are stored. 13
                 // bins of 6 values each take 78 slots, so it starts at 24 + 78 = 102. Without
                 // full-octave data it starts at 24.
-                int thirdIndexStart = rec.FullOba ? 102 : 24;
-                for (int i = 0; i < 39; i++)
+                int thirdIndexStart = rec.FullOba ? H2Index.secondOba : H2Index.firstOba;
+                for (int i = 0; i < HvmConstants.ThirdObaBinCount; i++)
                 {
                     extendedSampleObject.ThirdOba.Add(InsertDataIntoObaBin(timeHistory, thirdIndexStart, i, rec));
                 }
