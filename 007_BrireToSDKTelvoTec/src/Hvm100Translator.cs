@@ -660,9 +660,8 @@ namespace BrireTo.SDK.TelvoTec
         /// </summary>
         private int GetDecFromHexByte(int value)
         {
-            var tmp = value;
-            var tmpHigh = tmp / 16;
-            return tmp - tmpHigh * 16 + tmpHigh * 10;
+            var tmpHigh = value / 16;
+            return value - tmpHigh * 16 + tmpHigh * 10;
         }
 
         /// <summary>
