@@ -660,8 +660,8 @@ namespace BrireTo.SDK.TelvoTec
         /// </summary>
         private int GetDecFromHexByte(int value)
         {
-            var tmpHigh = value / 16;
-            return value - tmpHigh * 16 + tmpHigh * 10;
+            var highNibble = value / 16;
+            return value - highNibble * 16 + highNibble * 10;
         }
 
         /// <summary>

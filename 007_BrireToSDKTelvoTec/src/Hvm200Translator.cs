@@ -1093,14 +1093,14 @@ namespace BrireTo.SDK.TelvoTec
 
             // Flag bits: 1, 2 and 4 are X/Y/Z overload, and 8, 16 and 32 are X/Y/Z underrange. For
             // example, 0x0B sets overload on X and Y and underrange on X.
-            int temp = (int)timeHistory[indexOfOverUnder];
+            int overUnderFlags = (int)timeHistory[indexOfOverUnder];
 
-            sample.OverloadX = (temp & 0x0001) != 0;
-            sample.OverloadY = (temp & 0x0002) != 0;
-            sample.OverloadZ = (temp & 0x0004) != 0;
-            extendedSampleObject.UnderrangeX = (temp & 0x0008) != 0;
-            extendedSampleObject.UnderrangeY = (temp & 0x0010) != 0;
-            extendedSampleObject.UnderrangeZ = (temp & 0x0020) != 0;
+            sample.OverloadX = (overUnderFlags & 0x0001) != 0;
+            sample.OverloadY = (overUnderFlags & 0x0002) != 0;
+            sample.OverloadZ = (overUnderFlags & 0x0004) != 0;
+            extendedSampleObject.UnderrangeX = (overUnderFlags & 0x0008) != 0;
+            extendedSampleObject.UnderrangeY = (overUnderFlags & 0x0010) != 0;
+            extendedSampleObject.UnderrangeZ = (overUnderFlags & 0x0020) != 0;
 
             return extendedSampleObject;
         }
