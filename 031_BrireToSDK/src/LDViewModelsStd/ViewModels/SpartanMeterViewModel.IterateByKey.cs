@@ -38,8 +38,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 {
                     // Lower-casing lets the meter send keys in any letter case. Every case label
                     // below must therefore be written in lower case, or it will never match.
-                    var SpartanValueKey = pair.Key.ToLower();
-                    switch (SpartanValueKey)
+                    switch (pair.Key.ToLower())
                     {
                         case "dose1config":
                             Dose1Config = (int)pair.Value;
