@@ -26,7 +26,7 @@ public partial class DevicePanelViewModel
     /// <summary>
     /// A known meter last seen longer ago than this counts as old.
     /// </summary>
-    private static readonly TimeSpan OldOfflineMeterAge = TimeSpan.FromDays(30);
+    private static readonly TimeSpan OldOfflineMeterAge = TimeSpan.FromDays(DefaultRecentOfflineMeterDays);
 
     /// <summary>
     /// Off unless the options say otherwise.
