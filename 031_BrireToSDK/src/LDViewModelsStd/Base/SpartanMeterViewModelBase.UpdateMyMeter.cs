@@ -42,7 +42,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// </summary>
         public async Task UpdateMyMeterAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
-            string ipe = BaseRes.GIDS_CannotBeNullOrEmpty;
+            string errorMsg = BaseRes.GIDS_CannotBeNullOrEmpty;
 
             // A missing file is reported with ArgumentNullException even when the path is
             // non-empty. The flags are reset first because the finally block below is not reached
@@ -52,7 +52,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;
-                throw new ArgumentNullException(nameof(filePath), ipe);
+                throw new ArgumentNullException(nameof(filePath), errorMsg);
             }
 
             bool isRunStateValid = CheckValidUpdateRunState();

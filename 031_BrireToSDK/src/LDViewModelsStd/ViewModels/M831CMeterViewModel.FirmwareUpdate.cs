@@ -37,7 +37,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public async Task UpdateMeterFirmwareAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
-            var resources = Resources.GIDS_CannotBeNullOrEmpty;
+            var errorMsg = Resources.GIDS_CannotBeNullOrEmpty;
             // The three flags are cleared before throwing so the panel and the global upgrading
             // flag are not left set by a rejected call.
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath) || null == Container)
@@ -45,7 +45,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;
-                throw new ArgumentNullException(nameof(filePath), resources);
+                throw new ArgumentNullException(nameof(filePath), errorMsg);
             }
             // If it needs confirming, and the user says no, then we are done.
             if (!CheckValidUpdateRunState())

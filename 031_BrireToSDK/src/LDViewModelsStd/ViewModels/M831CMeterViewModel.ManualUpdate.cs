@@ -39,7 +39,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
         /// </summary>
         public async Task PerformManualUpdateAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
-            string cns = MimeMex.Properties.Resources.GIDS_CannotBeNullOrEmpty;
+            string errorMsg = MimeMex.Properties.Resources.GIDS_CannotBeNullOrEmpty;
 
             // A missing file or container is rejected before the try block, so the flags are
             // cleared here because the finally block will not run for this path.
@@ -49,7 +49,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;
 
-                throw new ArgumentNullException(nameof(filePath), cns);
+                throw new ArgumentNullException(nameof(filePath), errorMsg);
             }
 
             try

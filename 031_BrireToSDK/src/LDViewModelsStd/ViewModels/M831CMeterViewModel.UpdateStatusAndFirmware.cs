@@ -197,13 +197,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
         /// </summary>
         private async Task UpdateFirmwareAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
-            string c = Resources.GIDS_CannotBeNullOrEmpty;
+            string errorMsg = Resources.GIDS_CannotBeNullOrEmpty;
             if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
             {
                 IsUpdateInProgress = false;
                 IsUpdatePanelVisible = false;
                 LDStateFlags.IsAnyMeterUpgrading = false;
-                throw new ArgumentNullException(nameof(filePath), c);
+                throw new ArgumentNullException(nameof(filePath), errorMsg);
             }
 
             try
