@@ -81,7 +81,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
     public partial class MeterViewModel
     {
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task ClickedFormat(FormatRestoreSet formatRestoreSet)
         {
             string msg = string.Empty;
@@ -267,7 +267,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return cmdResult;
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterLeftButtonCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.LEFT}";
@@ -277,7 +277,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterUpButtonCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.UP}";
@@ -285,7 +285,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterRightButtonCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RIGHT}";
@@ -293,7 +293,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterDownButtonCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.DOWN}";
@@ -301,7 +301,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterEnterCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.ENTER}";
@@ -311,7 +311,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterToolsCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.TOOLS}";
@@ -319,7 +319,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterResetButtonCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.RESETBUTTON}";
@@ -327,7 +327,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterLeftSoftkeyCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYLEFT}";
@@ -335,7 +335,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterMiddleSoftkeyCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYMIDDLE}";
@@ -343,7 +343,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         public async Task MeterRightSoftkeyCommand()
         {
             string cmd = $"/sdk?func=sendKeyCommand&id={(int)KbCommands.SOFTKEYRIGHT}";
@@ -351,7 +351,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             await Task.Delay(cmdDelay);
         }
 
-        // moved from MeterViewModel.4.cs
+        // moved from MeterViewModel.MeterCommandsAndLogin.cs
         /// <summary>
         /// NoEnter Command sends a right key press followed by an enter after 100 ms
         /// </summary>
@@ -379,7 +379,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return cmdResult.Success;
         }
 
-        // moved from MeterViewModel.8.cs
+        // moved from MeterViewModel.ClockAndCertificates.cs
         public void InterposeEncryption(string message, Action<string> callback)
         {
             JObject res;
@@ -505,7 +505,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        // moved from MeterViewModel.8.cs
+        // moved from MeterViewModel.ClockAndCertificates.cs
         public Task DoCloudStorageConfigure(string message, Action<string> msgBoxCB)
         {
             // The message must be a JSON object. A missing "type" maps to value 0. An unknown type
@@ -563,7 +563,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             });
         }
 
-        // moved from MeterViewModel.8.cs
+        // moved from MeterViewModel.ClockAndCertificates.cs
         private void UploadCertificate(string type)
         {
             Task.Run(async () =>
@@ -620,7 +620,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             ;
         }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     async Task<int> ProcessCertFile(string type, string path, bool approveUnvalidated = false)
     {
         int result = 0;
@@ -636,7 +636,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return result;
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     async Task<int> ProcessSslCertInPemFile(string type, string path, bool approveUnvalidated = false)
     {
         var result = -1;
@@ -664,7 +664,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return result;
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     /// <summary>
     ///     Process all of the files in the zip file as appropriate
     /// </summary>
@@ -738,7 +738,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return result;
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     async Task<int> InstallUploadedCert(string type, SecurityParameter certFormat, bool approve)
     {
         // The confirmation dialog appears only when the meter answers "Success". The verification
@@ -755,7 +755,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return (int) (response?["verificationResult"] ?? 0);
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     static bool IsCaBundle(ZipArchiveEntry entry)
     {
         // Check if the entry is a CA bundle based on common conventions
@@ -767,7 +767,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                name != "certificate.crt";
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     static bool IsCertFile(ZipArchiveEntry entry)
     {
         // Check if the entry is a certificate file based on common extensions and keywords
@@ -776,7 +776,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         return name.Contains(".crt") && name.Contains("cert") && !name.Contains("bundle");
     }
 
-        // moved from MeterViewModel.9.cs
+        // moved from MeterViewModel.DisposeAndDatabaseExport.cs
     static bool IsPrivateKeyEntry(ZipArchiveEntry entry)
     {
         // Check if the entry is a private key file based on common extensions
@@ -814,7 +814,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return response.Success;
         }
 
-        // moved from MeterViewModel.8.cs (TAG_MODE)
+        // moved from MeterViewModel.ClockAndCertificates.cs (TAG_MODE)
         /// <summary>
         /// Sets the mode of the meter
         /// </summary>
