@@ -747,8 +747,7 @@ namespace BrireTo.SDK.ObviRa.Models
                 { "type", 6 },
                 { "data", fName },
             };
-            var result = await CallSdkAsync(sendCommandUrl, queryArgs).ConfigureAwait(false);
-            return result;
+            return await CallSdkAsync(sendCommandUrl, queryArgs).ConfigureAwait(false);
         }
 
         public override async Task<JsonResponse> RestoreAsync()
@@ -1252,8 +1251,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // Local Function
             async Task<FlashType> ToSingleFlashTypeTask(AsyncSubject<FlashType> s)
             {
-                var r = await s;
-                return r;
+                return await s;
             }
         }
 

@@ -331,8 +331,7 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
     /// </summary>
     public int GetDownloadBlockSize()
     {
-        var retval = ConnectionType.BLE == Model.Connection.ConnectionType ? 20 * 1024 : 150 * 1024;
-        return retval;
+        return ConnectionType.BLE == Model.Connection.ConnectionType ? 20 * 1024 : 150 * 1024;
     }
 
     public async Task<byte[]> GetDataBlock(string filename, int offset, int blockSize)
