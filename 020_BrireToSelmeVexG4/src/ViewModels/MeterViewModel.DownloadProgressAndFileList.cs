@@ -331,7 +331,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             Graphics g = Graphics.FromImage(screen);
             // The 4-pixel offset skips the window border. The bitmap keeps its full regionSize, so
             // the copied area is shifted right rather than narrowed.
-            g.CopyFromScreen(sourceX + (int)4, sourceY, destX, destY, regionSize); // Skip the window border of about 4 pixels.
+            g.CopyFromScreen(sourceX + 4, sourceY, destX, destY, regionSize); // Skip the window border of about 4 pixels.
             return screen;
         }
 

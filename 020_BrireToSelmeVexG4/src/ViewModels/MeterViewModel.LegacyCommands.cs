@@ -157,7 +157,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // An IoError result is treated as the command having been sent, since the meter
                 // can drop the link while formatting; it is reported as information, not failure,
                 // and is checked before the plain success flag.
-                if((string)cmdResult.Json?[(object)"ResultName"] == "IoError")
+                if((string)cmdResult.Json?["ResultName"] == "IoError")
                 {
                     MsgBox.Show(formatRestoreSet == FormatRestoreSet.FormatAndRestore ? Resources.GIDS_FORMAT_RESTORE_SENT_TO_METER : Resources.GIDS_FORMAT_SENT_TO_METER, Resources.GIDS_SENT_COMMAND, MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -110,7 +110,7 @@ namespace BrireTo.SelmeVex.G4.Views
             _logProvider = Ioc.Default.GetService<ILogProvider>()!;
             SwitchToMeasBtn.IsEnabled = false;
             // With nothing stored, index 1 is used, which is the second entry added above.
-            MeasFilesOnPcComboBox.SelectedIndex = App.Options.Get<int>(string.Empty, (string) @"LastSelectedMeterType", (int) 1);
+            MeasFilesOnPcComboBox.SelectedIndex = App.Options.Get<int>(string.Empty, @"LastSelectedMeterType", 1);
 
             SetSelectedModel();
 
