@@ -136,12 +136,12 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
             results = await vm.CopyDatabaseFromMeter(localFile);
             // This cast throws if the property is missing or cannot convert to int. It runs before
             // the copy result is checked.
-            var SetyBits = (int) sysProps["TAG_SCHEDULING_ENABLE"]!;
+            var schedulingEnable = (int) sysProps["TAG_SCHEDULING_ENABLE"]!;
             if ((string?) results["Result"] == "Success")
             {
                 // When the copy succeeds, this replaces the results object with the one returned
                 // for the selected meters.
-                results = vm.DevPanelVM!.CopyDatabaseToSelectedMeters(SendKeyAndState, localFile, SetyBits, MeterTabVM!);  // copy for each selected meter tab
+                results = vm.DevPanelVM!.CopyDatabaseToSelectedMeters(SendKeyAndState, localFile, schedulingEnable, MeterTabVM!);  // copy for each selected meter tab
             }
             else
             {
