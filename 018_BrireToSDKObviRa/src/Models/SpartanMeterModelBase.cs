@@ -382,24 +382,21 @@ namespace BrireTo.SDK.ObviRa.Models
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> RunAsync()
 		{
-			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M1"));
-			return result;
+			return new JsonResponse(await SendSpartanRawCommand("M1"));
 		}
 
 		/// <summary>Pause measurement on the meter</summary>
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> PauseAsync()
 		{
-			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M3"));
-			return result;
+			return new JsonResponse(await SendSpartanRawCommand("M3"));
 		}
 
 		/// <summary>Stop measurement on the meter</summary>
 		/// <returns>Task representing the asynchronous processing; task result contains the command response</returns>
 		public override async Task<JsonResponse> StopAsync()
 		{
-			JsonResponse result = new JsonResponse(await SendSpartanRawCommand("M2"));
-			return result;
+			return new JsonResponse(await SendSpartanRawCommand("M2"));
 		}
 
 		/// <summary>Indicate start measurement on the meter</summary>

@@ -169,8 +169,7 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
             .Timer(period, period, scheduler)
             .Select(x =>
             {
-                var myObs1 = Observable.FromAsync(ct => RefreshStatus(Model.StatusUpdateFunc, StatusInfo.All, ct));
-                return myObs1;
+                return Observable.FromAsync(ct => RefreshStatus(Model.StatusUpdateFunc, StatusInfo.All, ct));
             })
             .Concat()
             .Do(x =>
