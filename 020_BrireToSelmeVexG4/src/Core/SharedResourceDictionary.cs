@@ -20,8 +20,7 @@ namespace BrireTo.SelmeVex.G4.Core
                 // Reads the default of the design-mode property, which is true when hosted in the
                 // designer.
                 DependencyPropertyDescriptor dpd = DependencyPropertyDescriptor.FromProperty(DesignerProperties.IsInDesignModeProperty, typeof(DependencyObject));
-                bool IsInDesignMode = (bool)dpd.Metadata.DefaultValue;
-                return IsInDesignMode;
+                return (bool)dpd.Metadata.DefaultValue;
             }
         }
 

@@ -270,8 +270,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public bool AutoDownload()
         {
-            bool res = MeterTabVM.AutoDownload.IsAutoDownloadOn(MeterTabVM.Container.AutoDownloadDefault);
-            return res;
+            return MeterTabVM.AutoDownload.IsAutoDownloadOn(MeterTabVM.Container.AutoDownloadDefault);
         }
 
         public Task<JObject> ShowMultiColumn(int eventType)
