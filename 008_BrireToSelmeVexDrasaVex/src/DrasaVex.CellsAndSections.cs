@@ -632,7 +632,7 @@ namespace BrireTo.SelmeVex.DrasaVex
                 // reported.
                 for (int idecay = 0; idecay < iStat && idecay < SlmConstants.MaxDecaysPerPosition; idecay++)
                 {
-                    summarySheet.Cells[row, col].Value = (int)(idecay + 1);
+                    summarySheet.Cells[row, col].Value = idecay + 1;
                     col++;
                 }
 

@@ -393,7 +393,7 @@ namespace BrireTo.SelmeVex.DrasaVex
             LDWorkbookView.GetLock();
             try
             {
-                IWorksheet ws = (IWorksheet)LDWorkbookView.ActiveWorkbook.Worksheets[Resources.GIDS_summary];
+                IWorksheet ws = LDWorkbookView.ActiveWorkbook.Worksheets[Resources.GIDS_summary];
                 IRange ws_used_range = ws.UsedRange;
                 int last_row = ws_used_range.RowCount;
                 // Rows from _modifiedResultsRow to the used-range row count are deleted. Nothing
