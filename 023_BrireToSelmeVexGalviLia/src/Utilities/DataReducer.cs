@@ -37,7 +37,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                 double area = 0;
                 nextA = a;
 
-                sampled.Add(new TimeHistDataPoint(data[a].TimeStamp.ToOADate(), Math.Max(0, (double)data[a].Metrics[m])));
+                sampled.Add(new TimeHistDataPoint(data[a].TimeStamp.ToOADate(), Math.Max(0, data[a].Metrics[m])));
 
                 for (int i = 0; i < (threshold - 2); i++)
                 {
@@ -88,7 +88,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                         if (area > maxArea)
                         {
                             maxArea = area;
-                            maxAreaPoint = new TimeHistDataPoint(data[rangeOffs].TimeStamp.ToOADate(), Math.Max(0, (double)data[rangeOffs].Metrics[m]));
+                            maxAreaPoint = new TimeHistDataPoint(data[rangeOffs].TimeStamp.ToOADate(), Math.Max(0, data[rangeOffs].Metrics[m]));
                             nextA = rangeOffs; // Next a is this point
                         }
                     }
@@ -100,7 +100,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                     a = nextA; // This a is the next a (chosen b)
                 }
 
-                sampled.Add(new TimeHistDataPoint((double)data[num + xBeg - 1].TimeStamp.ToOADate(), Math.Max(0, (double)data[num + xBeg - 1].Metrics[m]))); // Always add last
+                sampled.Add(new TimeHistDataPoint(data[num + xBeg - 1].TimeStamp.ToOADate(), Math.Max(0, data[num + xBeg - 1].Metrics[m]))); // Always add last
             }
             else
             {
@@ -108,7 +108,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
 
                 for (int i = xBeg; i < xEnd; i++)
                 {
-                    var tmp = new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, (double)data[i].Metrics[m]));
+                    var tmp = new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, data[i].Metrics[m]));
 
                     sampled.Add(tmp);
                 }

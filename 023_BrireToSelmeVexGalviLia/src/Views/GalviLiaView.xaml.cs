@@ -366,7 +366,7 @@ namespace BrireTo.SelmeVex.GalviLia.Views
         }
 
         private void ClearHorizontalBands() {
-            (chart.SecondaryAxis as RangeAxisBase).StripLines.Clear();
+            chart.SecondaryAxis.StripLines.Clear();
         }
 
         /// <summary>
