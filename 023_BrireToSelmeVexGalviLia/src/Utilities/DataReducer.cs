@@ -108,9 +108,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
 
                 for (int i = xBeg; i < xEnd; i++)
                 {
-                    var tmp = new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, data[i].Metrics[m]));
-
-                    sampled.Add(tmp);
+                    sampled.Add(new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, data[i].Metrics[m])));
                 }
             }
 
