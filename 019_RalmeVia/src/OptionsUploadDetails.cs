@@ -80,8 +80,7 @@ namespace RalmeVia
         {
             // The options kind per model is 024's table; a model with no options entry gives
             // UpdateFileType.Unknown (0).
-            var r = FileTypes.GetFileType(MeterType, UpdateType.Options);
-            return r;
+            return FileTypes.GetFileType(MeterType, UpdateType.Options);
         }
 
         private async Task Upload()
