@@ -1,2 +1,2 @@
-// Several jobs share process-wide state (DialogService handlers, Ioc.Default, Lang), so test classes run one at a time.
+// Several tests share process-wide state (DialogService handlers, Ioc.Default, Lang), so test classes run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]

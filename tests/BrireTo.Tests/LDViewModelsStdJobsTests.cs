@@ -23,7 +23,7 @@ using Res = BrireTo.SDK.MimeMex.Properties.Resources;
 
 namespace BrireTo.Tests;
 
-/// <summary>Issue 11's jobs 4-6: firmware upgrade, file management and the dialog view models.</summary>
+/// <summary>Firmware upgrade, file management and the dialog view models.</summary>
 public partial class LDViewModelsStdTests
 {
     private async Task<IMeterViewModel> MeterVm(MeterType type, string serial = "1000")

@@ -23,7 +23,7 @@ using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using Xunit;
 
-// The jobs here and in DrariTecTests drive the one running app (its meter list and navigation): one at a time.
+// The tests here and in DrariTecTests drive the one running app (its meter list and navigation): one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DrariTec.Tests;
@@ -230,7 +230,7 @@ public class MobileMeterJobsTests
         lock (meter.Queries)
             Assert.Contains("S102=\"08:30:00\"", meter.Queries);
 
-        // The meter goes silent and the monitor reports it lost, so the app holds no connection to it after this job.
+        // The meter goes silent and the monitor reports it lost, so the app holds no connection to it after this test.
         var lost = new TaskCompletionSource();
         service.ConnectionChange += (_, e) => { if (e.NewConnection == null && e.OldConnection?.SerialNumber == "0073001") lost.TrySetResult(); };
         MobileBLEMonitor.LostTimeout = TimeSpan.Zero;
