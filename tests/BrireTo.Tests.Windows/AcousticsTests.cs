@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrireTo.Tests.Windows;
 
-public class AcousticsJobsTests
+public class AcousticsTests
 {
     private static string Ogg([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "BrireTo.Tests", "Data", "sine440.ogg");
 

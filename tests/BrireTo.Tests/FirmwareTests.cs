@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BrireTo.Tests;
 
-public class FirmwareJobsTests
+public class FirmwareTests
 {
     static uint Crc32(ReadOnlySpan<byte> data)
     {

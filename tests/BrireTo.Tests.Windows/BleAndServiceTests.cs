@@ -31,7 +31,7 @@ using Xunit;
 namespace BrireTo.Tests.Windows;
 
 /// <summary>The connection server's BLE adapters, the Windows 7 GATT client, device notices to clients.</summary>
-public class BleAndServiceJobsTests
+public class BleAndServiceTests
 {
     internal static T Wait<T>(BlockingCollection<T> items) =>
         items.TryTake(out var item, TimeSpan.FromSeconds(10)) ? item : throw new TimeoutException();
@@ -205,7 +205,7 @@ public class BleMonitorAndAutoDownloadTests
             var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             AutomationClient();
-            var home = new BleAndServiceJobsTests.Home();
+            var home = new BleAndServiceTests.Home();
             var ble = detector(home.Manager, port);
             _ = new LocalMonitor(home.Manager, ble, null, false);
             return (IBleAdapter)typeof(BleDetector).GetField("_bleAdapter", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(ble)!;
@@ -230,7 +230,7 @@ public class BleMonitorAndAutoDownloadTests
     [Fact]
     public void ConnectionServiceBuildsItsBleMonitorWithTheWin7AdapterBeforeWindows10()
     {
-        var adapter = BuildBleMonitor("6.1.7601", (manager, port) => new BleDetector(new BleAndServiceJobsTests.Home().Logs, manager, port));
+        var adapter = BuildBleMonitor("6.1.7601", (manager, port) => new BleDetector(new BleAndServiceTests.Home().Logs, manager, port));
         Assert.IsType<BleAdapterWin7>(adapter);
     }
 
@@ -239,7 +239,7 @@ public class BleMonitorAndAutoDownloadTests
     [Fact]
     public void AutomationServiceSendsOneRequestPerChangeOfG4sState()
     {
-        var home = new BleAndServiceJobsTests.Home();
+        var home = new BleAndServiceTests.Home();
         using var server = new JsonTcpServer(0);
         using var control = new JalbeLixControl(home.Manager, [], server, null!, home.Logs);
         var channels = new BlockingCollection<ILDMessageChannel<JObject>>();
@@ -259,11 +259,11 @@ public class BleMonitorAndAutoDownloadTests
         Set("_logGeneral", home.Logs.GetLog(LogType.GeneralLog));
         client.UpdateAutoDownloadState += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), service, "_connectionService_UpdateAutoDownloadState");
         client.Initialize(new JsonTcpClient("127.0.0.1", server.Port), null!, false, false);
-        BleAndServiceJobsTests.Wait(channels).Received += (_, m) => requests.Enqueue(m.Properties().First().Name);
+        BleAndServiceTests.Wait(channels).Received += (_, m) => requests.Enqueue(m.Properties().First().Name);
 
         using var g4 = new ConnectionService(home.Logs);
         g4.Initialize(new JsonTcpClient("127.0.0.1", server.Port), null!, false, false);
-        BleAndServiceJobsTests.Wait(channels);
+        BleAndServiceTests.Wait(channels);
         var exe = Path.Combine(Directory.CreateTempSubdirectory().FullName, "G4");
         File.Copy("/bin/sleep", exe);
         var process = Process.Start(exe, "30");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrireTo.Tests;
 
-public class AcousticsJobsTests
+public class AcousticsTests
 {
     private static MarineMammalsProtection Mammals() => new(null, LorvaDexFake<IAudioStreamFactory>.Of((_, a) =>
     {

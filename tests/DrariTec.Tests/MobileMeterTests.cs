@@ -28,9 +28,9 @@ using Xunit;
 
 namespace DrariTec.Tests;
 
-public class MobileMeterJobsTests
+public class MobileMeterTests
 {
-    public MobileMeterJobsTests() => MauiHost.Start();
+    public MobileMeterTests() => MauiHost.Start();
 
     /// <summary>A 730 (or the Spartan model given) on its Bluetooth link: a query written to the UART transmit characteristic
     /// is answered on the receive one. D2 lists its one file; D5,name,offset,size sends that part of it; anything else gets

@@ -32,7 +32,7 @@ namespace BrireTo.Tests.Windows;
 /// over a JsonTcpClient, 031's device panel), in a temp folder; meters are HTTP listeners on 127.0.25.x.
 /// </summary>
 [Collection("G4 Ioc")]
-public class ConnectionJobsTests : IDisposable
+public class ConnectionTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("conn").FullName;
     private readonly IServiceProvider? _oldIoc;
@@ -53,7 +53,7 @@ public class ConnectionJobsTests : IDisposable
         public IEnumerable<IPAddress> AvailableBroadcastAddresses => [IPAddress.Loopback];
     }
 
-    public ConnectionJobsTests()
+    public ConnectionTests()
     {
         var env = new LdEnvironment(null, Array.Empty<string>());
         var paths = new PathProvider(_dir, _dir);
