@@ -709,7 +709,7 @@ namespace SpreadsheetGear
             _cell = cell;
             _start = start;
             _length = length;
-            Font = new Font(() => Part().FirstOrDefault() ?? (IXLFontBase)_cell.Style.Font, Part, touch);
+            Font = new Font(() => Part().FirstOrDefault() ?? _cell.Style.Font, Part, touch);
         }
         private IEnumerable<IXLFontBase> Part()
         {

@@ -192,7 +192,7 @@ public partial class LDViewModelsStdTests
     {
         Answer = q => q.StartsWith("/S") ? "SUCCESS" : null;
         var meters = new[] { await MeterVm(MeterType.M730, "2001"), await MeterVm(MeterType.M730, "2002") };
-        var files = (FileManagerViewModel)((IHasFiles)meters[0]).FileMgr;
+        var files = (FileManagerViewModel)meters[0].FileMgr;
         var path = Path.Combine(_dir, "site.sps");
         DialogService.Register(typeof(IFileDialogViewModel), null, (vm, _, _) =>
         {

@@ -406,7 +406,7 @@ public class ObviRaTests
         {
             var made = await factory.GetMeterModelAsync(FakeMeter.Create(type, _ => null).conn);
             Assert.IsType(model, made);
-            Assert.True(((IAsyncInitialization)made!).Initialization.IsCompleted);
+            Assert.True(made!.Initialization.IsCompleted);
         }
     }
 

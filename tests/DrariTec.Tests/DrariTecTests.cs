@@ -220,7 +220,7 @@ public class DrariTecTests
         Assert.NotNull(meters.GetEntry(id));
 
         var settings = new SettingsPage(panel, Ioc.Default.GetRequiredService<LocalizerMobile>());
-        var onlyActive = ((IVisualTreeElement)settings).GetVisualTreeDescendants().OfType<Switch>().Single();
+        var onlyActive = settings.GetVisualTreeDescendants().OfType<Switch>().Single();
         onlyActive.IsToggled = true;
         try
         {
