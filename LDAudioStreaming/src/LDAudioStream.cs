@@ -289,7 +289,7 @@ namespace LDAudioStreaming
 
                 m_windowLength = (int)(m_windowSize * sampleRate);
                 m_window = new float[m_windowLength];
-                m_samples = new short[(int)m_windowLength / 2]; //We are using samples
+                m_samples = new short[m_windowLength / 2]; //We are using samples
                 m_currentSample = 0;
             }
 
