@@ -86,7 +86,7 @@ namespace BrireTo.UnmanagedUtils
         {
             ApprovalType_t type;
 
-            sbyte* pFwVer = (sbyte*)(void*)Marshal.StringToHGlobalAnsi((string)fwVersion);
+            sbyte* pFwVer = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(fwVersion);
             // Any model not handled in the switch, including UNKNOWN, yields UNKNOWN rather than
             // NONE.
             type = ApprovalType_t.UNKNOWN;
@@ -117,7 +117,7 @@ namespace BrireTo.UnmanagedUtils
         /// </summary>
         public unsafe ApprovalType_t GetApprovalType(string fwVersion)
         {
-            sbyte* pFwVer = (sbyte*)(void*)Marshal.StringToHGlobalAnsi((string)fwVersion);
+            sbyte* pFwVer = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(fwVersion);
 
             ApprovalType_t type = (ApprovalType_t)export_cpp.approval_type_get(pFwVer, (uint)fwVersion.Length);
             Marshal.FreeHGlobal((IntPtr)pFwVer);
