@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Utilities
       [DllImport("kernel32.dll", ExactSpelling = true)]
       private static extern IntPtr GetConsoleWindow();
 
-      const int MF_BYCOMMAND = (int)0x00000000;
+      const int MF_BYCOMMAND = 0x00000000;
       public const int SC_CLOSE = 0xF060;
 
       [DllImport("kernel32.dll")]
