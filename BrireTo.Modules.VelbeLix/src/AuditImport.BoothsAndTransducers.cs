@@ -506,7 +506,7 @@ namespace BrireTo.Modules.VelbeLix
                             TestResultId = tsr.Id,
                             EquipmentId = micro.Id,
                             EquipmentType = (int)EquipmentType.Microphone,
-                            EquipmentSubType = (int)ii,
+                            EquipmentSubType = ii,
                             CreatedOn = timestamp,
                             LastModified = timestamp
                         };
