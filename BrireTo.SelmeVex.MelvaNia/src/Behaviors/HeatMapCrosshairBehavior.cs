@@ -53,7 +53,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             Point pt = new Point(0, 0);
             SfChart chart = e.Source as SfChart;
 
-            MelvaNiaViewModel viewModel = ((FrameworkElement)this.ChartArea).DataContext as MelvaNiaViewModel;
+            MelvaNiaViewModel viewModel = this.ChartArea.DataContext as MelvaNiaViewModel;
             Point pos = Mouse.GetPosition(chart);
             Rect seriesClipRect = chart.SeriesClipRect;
             if (pos.X > seriesClipRect.Left && pos.X < seriesClipRect.Right && pos.Y > seriesClipRect.Top && pos.Y < seriesClipRect.Bottom)
@@ -111,7 +111,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             double yVal;
             double yIndex;
             int index = 0;
-            ChartSeriesBase series = (ChartSeriesBase)this.ChartArea.Series[0];
+            ChartSeriesBase series = this.ChartArea.Series[0];
             series.FindNearestChartPoint(cursor, out xdVal, out yVal, out yIndex);
             return index;
         }
@@ -127,7 +127,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                 // Any mouse move resets the key-step index, so the next arrow key starts again
                 // from the cursor.
                 index = -1;
-                MelvaNiaViewModel viewModel = ((FrameworkElement)this.ChartArea).DataContext as MelvaNiaViewModel;
+                MelvaNiaViewModel viewModel = this.ChartArea.DataContext as MelvaNiaViewModel;
                 if (viewModel != null)
                 {
                     try
