@@ -38,20 +38,20 @@ namespace BrireTo.SDK.ObviRa.Base
 				switch (conn.MeterType)
 				{
 					case MeterType.M831C:
-						model = (IMeterModel?)await M831CMeterModel.FactoryCreateAsync(conn, _commonUtilities);
+						model = await M831CMeterModel.FactoryCreateAsync(conn, _commonUtilities);
 						break;
 					case MeterType.M831A:
-						model = (IMeterModel?)await M831AMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
+						model = await M831AMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					case MeterType.M831:
 					case MeterType.M831C_Legacy:
-						model = (IMeterModel?)await LxTMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
+						model = await LxTMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					case MeterType.HVM100:
-						model = (IMeterModel?)await Hvm100MeterModel.FactoryCreateAsync(conn);
+						model = await Hvm100MeterModel.FactoryCreateAsync(conn);
 						break;
 					case MeterType.HVM200:
-						model = (IMeterModel?)await Hvm200MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
+						model = await Hvm200MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					case MeterType.M730:
 					case MeterType.M730IS:
@@ -59,7 +59,7 @@ namespace BrireTo.SDK.ObviRa.Base
 						// The helper comes from the global Ioc container when the model is
 						// created, not from constructor injection.
 						var h730List = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
-						model = (IMeterModel?)await M730MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider, _commonUtilities.PlatformUtilities, h730List!, _commonUtilities.Options);
+						model = await M730MeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider, _commonUtilities.PlatformUtilities, h730List!, _commonUtilities.Options);
 						addCommAdapter = true;
 						break;
 					case MeterType.M821:
@@ -68,17 +68,17 @@ namespace BrireTo.SDK.ObviRa.Base
 					case MeterType.M721SE:
 					case MeterType.Pro616:
 						var mxList = Ioc.Default.GetService<ISpartanConnectedDeviceHelper>();
-						model = (IMeterModel?)await Mx21MeterModel.FactoryCreateAsync(conn, _commonUtilities, mxList!);
+						model = await Mx21MeterModel.FactoryCreateAsync(conn, _commonUtilities, mxList!);
 						addCommAdapter = true;
 						break;
 					case MeterType.MCAL1150:
 					case MeterType.MCAL1200:
 					case MeterType.MCAL1250:
-						model = (IMeterModel?)await CalSirenMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
+						model = await CalSirenMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 					default:
 						// Any MeterType not listed above falls through to NewMeterModel.
-						model = (IMeterModel?)await NewMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
+						model = await NewMeterModel.FactoryCreateAsync(conn, _commonUtilities.LogProvider);
 						break;
 				}
 

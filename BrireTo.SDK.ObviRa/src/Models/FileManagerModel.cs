@@ -670,7 +670,7 @@ namespace BrireTo.SDK.ObviRa.Models
                                 // response falls through to it.
                                 case ServiceResponse.FinishedWithPartialRecord:
                                     {
-                                        ILDRecord rec = records.FirstOrDefault() as ILDRecord;
+                                        ILDRecord rec = records.FirstOrDefault();
                                         if (rec != null)
                                         {
                                             await UpdateOrAddRecord(rec);

@@ -23,12 +23,12 @@ namespace BrireTo.SDK.ObviRa.Models
         {
             get
             {
-                return ((ILDRecordWithMetaRecord<SpartanMetaRecord>)Record).MetaRec.Issue20389;
+                return Record.MetaRec.Issue20389;
             }
             set
             {
-                ((ILDRecordWithMetaRecord<SpartanMetaRecord>)Record).MetaRec.Issue20389 = value;
-                ((ILDRecordWithMetaRecord<SpartanMetaRecord>)Record).MetaRec.WriteToFile();
+                Record.MetaRec.Issue20389 = value;
+                Record.MetaRec.WriteToFile();
                 OnPropertyChanged("Done");
             }
         }

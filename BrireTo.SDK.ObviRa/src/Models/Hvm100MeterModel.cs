@@ -39,7 +39,7 @@ namespace BrireTo.SDK.ObviRa.Models
             // Activation is hooked only after the base finishes initializing.
             await base.Initialization;
 
-            ((IActivatableViewModel)this).WhenActivated(async (CompositeDisposable d) =>
+            this.WhenActivated(async (CompositeDisposable d) =>
             {
                 await OnActivated(d);
             });

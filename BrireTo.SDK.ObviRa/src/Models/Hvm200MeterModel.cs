@@ -321,7 +321,7 @@ namespace BrireTo.SDK.ObviRa.Models
                     // The running crc moves forward only after the meter accepts a chunk, so a
                     // rejected chunk is recomputed from the last accepted value when it is sent
                     // again.
-                    var nextCrc = (uint)Crc.Crc32(crc, block.Take(readBytes));
+                    var nextCrc = Crc.Crc32(crc, block.Take(readBytes));
 
                     // The crc sent with each chunk is the running CRC-32 over every byte sent so
                     // far, not just this chunk, so the meter can check the whole prefix it holds.

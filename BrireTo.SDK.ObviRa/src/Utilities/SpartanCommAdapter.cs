@@ -552,9 +552,9 @@ public class SpartanCommAdapter : ReactiveObservableBase, IAsyncInitialization, 
             if (response?.Success == true)
             {
                 var jObject = (JObject)response.Json!;
-                ((IMeterProperties)Model!).MeasPropsJson = (JObject)jObject["MeasProperties"]!;
-                ((IMeterProperties)Model!).SystemPropsJson = (JObject)jObject["SysProperties"]!;
-                ((IMeterProperties)Model!).RptPropsJson = (JObject)jObject["RptProps"]!;
+                Model!.MeasPropsJson = (JObject)jObject["MeasProperties"]!;
+                Model!.SystemPropsJson = (JObject)jObject["SysProperties"]!;
+                Model!.RptPropsJson = (JObject)jObject["RptProps"]!;
                 success = true;
             }
             else
