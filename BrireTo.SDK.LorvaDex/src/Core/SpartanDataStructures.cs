@@ -149,7 +149,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             orgObj = v;
             // The target is boxed into an object so SetValue changes that boxed copy; setting
             // fields on the struct variable itself would write into a temporary and be lost.
-            newObj = (OverallDataSpartan_t)tmp;
+            newObj = tmp;
             orgType = typeof(OverallDataSpartanv1_t);
             newType = typeof(OverallDataSpartan_t);
 
@@ -191,7 +191,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             Type orgType, newType;
             OverallDataSpartanv1_t tmp = new OverallDataSpartanv1_t();
             orgObj = v;
-            newObj = (OverallDataSpartanv1_t)tmp;
+            newObj = tmp;
             orgType = typeof(OverallDataSpartanv1_t);
             newType = typeof(OverallDataSpartan_t);
 
@@ -241,7 +241,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     [Serializable]
     public struct SysSettingsSpartanV3_t : ISupportByteArrayConversion
     {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)16)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
         public String UserDefinedName;
         public DateFormatSpartan_t DateFormat;
         public float NoiseLevel;
@@ -266,7 +266,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             Type orgType, newType;
             SysSettingsSpartanV3_t tmp = new SysSettingsSpartanV3_t();
             orgObj = v;
-            newObj = (SysSettingsSpartanV3_t)tmp;
+            newObj = tmp;
             orgType = typeof(SysSettingsSpartanV3_t);
             newType = typeof(SysSettingsSpartan_t);
 
@@ -437,7 +437,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             Type orgType, newType;
             SysSettingsSpartan_t tmp = new SysSettingsSpartan_t();
             orgObj = v;
-            newObj = (SysSettingsSpartan_t)tmp;
+            newObj = tmp;
             orgType = typeof(SysSettingsSpartanV3_t);
             newType = typeof(SysSettingsSpartan_t);
 
@@ -475,7 +475,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             Type orgType, newType;
             SysSettingsSpartan_t tmp = new SysSettingsSpartan_t();
             orgObj = v;
-            newObj = (SysSettingsSpartan_t)tmp;
+            newObj = tmp;
             orgType = typeof(SysSettingsSpartanNoAdmin_t);
             newType = typeof(SysSettingsSpartan_t);
 

@@ -681,8 +681,8 @@ public class MeasureRt60 : MeasureBase
             }
         }
 
-        Rt60.stAvg.stHdr.totalCount = (uint)TotalCount;
-        Rt60.stAvg.stHdr.avgCount = (uint)AverageCount;
+        Rt60.stAvg.stHdr.totalCount = TotalCount;
+        Rt60.stAvg.stHdr.avgCount = AverageCount;
         Rt60.stAvg.stHdr.freqBands = (uint)MaxBins;
         Rt60.stAvg.stHdr.positions = Positions;
         QualityIndicatorsSet = false;

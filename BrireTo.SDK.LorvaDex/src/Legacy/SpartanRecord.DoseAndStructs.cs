@@ -26,7 +26,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 // no data to save
                 return jRecord;
             }
-            var runtime = (double)ModOverallData.runtime;
+            var runtime = ModOverallData.runtime;
             if (this.MeterType.Is730() || Options.FirstOrDefault(0u).HasFlag(SpartanOption.Dose))
             {
                 if (AnyDoseEnabled)
@@ -119,7 +119,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             InsertMin(TimeHistoryMetricFlags_B2, TimeHistoryMetricFlags_B2.LZImin, "LZImin", "TZImin", ref detectorOverallData.impulse, jOverallData);
             InsertMax(TimeHistoryMetricFlags_B2, TimeHistoryMetricFlags_B2.LZImax, "LZImax", "TZImax", ref detectorOverallData.impulse, jOverallData);
 
-            var overloadCount = (uint)ModOverallData.overallData.overloadCount;
+            var overloadCount = ModOverallData.overallData.overloadCount;
             jOverallData["OverloadCount"] = FormatValue(overloadCount, 1, 999) ?? "";
 
             jOverallFile["overallData"] = jOverallData;
@@ -128,7 +128,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 var jAnyData = GetAnyDataAsJson(jOverallData, true);
                 jOverallFile["AnyData"] = jAnyData;
             }
-            var jSummary = GetOverallSummaryAsJson(ModOverallData.overallData, (double)ModOverallData.runtime);
+            var jSummary = GetOverallSummaryAsJson(ModOverallData.overallData, ModOverallData.runtime);
             jOverallFile["summary"] = jSummary;
 
             // The selected frequency weighting's enum value doubles as the detector index.

@@ -282,8 +282,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                     break;
 
                 case TimerMode.Daily:
-                    settings["TimerStartDate"] = getDate((uint)TimerStartDate);
-                    settings["TimerStopDate"] = getDate((uint)TimerStopDate);
+                    settings["TimerStartDate"] = getDate(TimerStartDate);
+                    settings["TimerStopDate"] = getDate(TimerStopDate);
 
                     settings["Timer1StartTime"] = getHHMMSS((uint)Timer1StartTime);
                     settings["Timer1StopTime"] = getHHMMSS((uint)Timer1StopTime);

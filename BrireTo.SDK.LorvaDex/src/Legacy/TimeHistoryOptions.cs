@@ -740,7 +740,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
                 }
 
                 if (num_found == item) {
-                    ret = GetItemIndex(flag, (uint)mask);
+                    ret = GetItemIndex(flag, mask);
                     done = true;
                 }
                 else {

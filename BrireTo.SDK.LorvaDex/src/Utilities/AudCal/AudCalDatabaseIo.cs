@@ -412,7 +412,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities.AudCal
                     string key = GetKeyForTable(tableName, o);
                     // Add throws on a duplicate key, so each key from GetKeyForTable must be
                     // unique in the results.
-                    dict.Add(key, (JObject)o);
+                    dict.Add(key, o);
                 }
             }
 
