@@ -65,7 +65,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                         // error clearing but still move to the completed stage.
                         if (UpdateType.CommunicationFirmware != updated.UpdateType)
                         {
-                            message += $"Update for {Model.ModelName}: {((IMeter)Model).ModelKey} is complete.{newline}{newline}";
+                            message += $"Update for {Model.ModelName}: {Model.ModelKey} is complete.{newline}{newline}";
                             // Status is refreshed before the flags are checked so the report
                             // reflects the device after it restarted.
                             await Model.RefreshStatus(StatusInfo.StatusFlagsChanged);

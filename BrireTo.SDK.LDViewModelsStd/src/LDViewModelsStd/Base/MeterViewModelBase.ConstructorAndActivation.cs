@@ -260,7 +260,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 // the status subscription's scheduler.
                 Task.Factory.StartNew(() =>
                 {
-                    ((IObserver<IList<MessageHttp>>)SerialListRefresh).OnNext(list);
+                    SerialListRefresh.OnNext(list);
                 }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default).ConfigureAwait(false);
             });
         _updateMonitor = _updateMonitor.DisposeWith(d);

@@ -43,7 +43,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 DevPanelVM.SendCloseMeterTab(this, false);
                 updateManager = await DevPanelVM.UpdaterFactory.GetUpdateManagerAsync(Model.MeterType).ConfigureAwait(false);
             }
-            var result = await ((IUseUpdateManager)MyModel).UpdateMeterAsync(fileName, uft, updateManager).ConfigureAwait(false);
+            var result = await MyModel.UpdateMeterAsync(fileName, uft, updateManager).ConfigureAwait(false);
             IsProgressBarVisible = false;
             IsProgressIndeterminate = false;
             UpdateStage = UpdateProgressStage.GettingCalHistory;

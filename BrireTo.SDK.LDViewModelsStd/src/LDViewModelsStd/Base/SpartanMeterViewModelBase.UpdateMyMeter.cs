@@ -95,7 +95,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     if (Container != null)
                     {
                         iUpdateManager = await Container.UpdaterFactory
-                                                        .GetUpdateManagerAsync(((BrireTo.SDK.LorvaDex.Interface.IMeter)Model).MeterType)
+                                                        .GetUpdateManagerAsync(Model.MeterType)
                                                         .ConfigureAwait(false);
                     }
 
@@ -124,14 +124,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                             // The install runs on the model through IUseUpdateManager, using the
                             // manager that matches this meter's type.
-                            await ((BrireTo.SDK.LorvaDex.Interface.IUseUpdateManager)MyModel).UpdateMeterAsync(filePath, uft, iUpdateManager)
+                            await MyModel.UpdateMeterAsync(filePath, uft, iUpdateManager)
                                                          .ConfigureAwait(false);
 
                             UpdateStage = UpdateProgressStage.Stage4;
                             await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
 
                             // NOTE: does not seem to work without setting connection type to USB
-                            ((IMeterModel)MyModel).Connection.ConnectionType = ConnectionType.USB;
+                            MyModel.Connection.ConnectionType = ConnectionType.USB;
 
                             // Stage4 is reported before the reboot and Stage5 after it, so the
                             // container can tell a meter stuck in reboot from one that finished.

@@ -25,7 +25,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
         {
             _mvm = mvm;
             _name = name;
-            _current = ((IUpdateProgress)mvm).UpdateStage;
+            _current = mvm.UpdateStage;
             ShowDebug = mvm.ShowDebug;
             ClassAndKey = mvm.ClassAndKey;
             _mvm.TimeoutResult = string.Empty;
@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Utilities
         {
             // _current is never updated, so once the stage has advanced past its starting value,
             // every later tick counts as a change and keeps the ticker at 0.
-            var valueChanged = _current < ((IUpdateProgress)_mvm).UpdateStage;
+            var valueChanged = _current < _mvm.UpdateStage;
             _mvm.StageTicker = valueChanged ? 0 : --_mvm.StageTicker;
             // Keeps counting below zero, so TimeoutResult is written again on every tick that
             // follows.

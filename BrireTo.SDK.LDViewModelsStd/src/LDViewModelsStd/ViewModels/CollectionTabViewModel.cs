@@ -172,7 +172,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                 this.WhenAnyValue(x => x.IsMultiSelectChecked)
                     .Select(y => y)
-                    .Subscribe(y => Items.Select(item => ((ISupportMultiSelect)item).IsMultiSelectChecked = y).Count())
+                    .Subscribe(y => Items.Select(item => item.IsMultiSelectChecked = y).Count())
                     .DisposeWith(d);
 
                 this.WhenAnyValue(x => x.IsParentExpanded)

@@ -143,8 +143,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                   try
                   {
                         bool isInvalidName = TabHeaderList.Any(d => !string.IsNullOrEmpty(d.Nickname) && d.Nickname.Equals(newName, StringComparison.CurrentCultureIgnoreCase));
-                        isInvalidName |= TabHeaderList[0].Items.Any(d => !string.IsNullOrEmpty(((ILegacyCompliant)d).Nickname) && ((ILegacyCompliant)d).Nickname.Equals(newName, StringComparison.CurrentCultureIgnoreCase));
-                        isInvalidName |= TabHeaderList[1].Items.Any(d => !string.IsNullOrEmpty(((ILegacyCompliant)d).Nickname) && ((ILegacyCompliant)d).Nickname.Equals(newName, StringComparison.CurrentCultureIgnoreCase));
+                        isInvalidName |= TabHeaderList[0].Items.Any(d => !string.IsNullOrEmpty(d.Nickname) && d.Nickname.Equals(newName, StringComparison.CurrentCultureIgnoreCase));
+                        isInvalidName |= TabHeaderList[1].Items.Any(d => !string.IsNullOrEmpty(d.Nickname) && d.Nickname.Equals(newName, StringComparison.CurrentCultureIgnoreCase));
                         // If an exception occurs, result stays false, so any failure is treated as
                         // a name that is not unique.
                         result = !isInvalidName;

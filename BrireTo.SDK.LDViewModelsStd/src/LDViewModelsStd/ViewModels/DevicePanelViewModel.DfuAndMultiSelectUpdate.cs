@@ -131,7 +131,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 				return;
 			}
 
-			var list = ViewModelDictionary.Values.Where((IMeterViewModel x) => (x is IMultiSelectFirmwareUpdate && x.IsBusy)).Select((IMeterViewModel x) => x as IMultiSelectFirmwareUpdate).Select((IMultiSelectFirmwareUpdate x) => (x as IMultiSelectFirmwareUpdate)).ToList();
+			var list = ViewModelDictionary.Values.Where((IMeterViewModel x) => (x is IMultiSelectFirmwareUpdate && x.IsBusy)).Select((IMeterViewModel x) => x as IMultiSelectFirmwareUpdate).Select((IMultiSelectFirmwareUpdate x) => (x)).ToList();
 			if (list.Count == 1)
 			{
 				await RunSingleMeterFirmwareUpdateFromMultiSelectAsync(list[0], extracted, uft).ConfigureAwait(false);

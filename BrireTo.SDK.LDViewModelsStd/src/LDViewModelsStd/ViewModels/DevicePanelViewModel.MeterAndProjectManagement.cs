@@ -1159,9 +1159,9 @@ public partial class DevicePanelViewModel
         {
             foreach (var mvm in meters)
             {
-                project.Items.Remove((ITabViewModel)mvm);
-                ((ITabViewModel)mvm).Parent = TabHeaderList[0];
-                TabHeaderList[0].Items.Add((ITabViewModel)mvm);
+                project.Items.Remove(mvm);
+                mvm.Parent = TabHeaderList[0];
+                TabHeaderList[0].Items.Add(mvm);
             }
             (project.Parent as CollectionTabViewModel ?? TabHeaderList[1]).Items.Remove(project);
         }).ConfigureAwait(false);

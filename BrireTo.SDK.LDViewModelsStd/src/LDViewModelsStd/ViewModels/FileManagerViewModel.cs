@@ -887,7 +887,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     _logAutoDownload.Write(LogLevel.Debug, () => $"Requesting file list from {Target.Id}. Old list length {_fileListCache.Count}");
                     var filelist = await Target.GetDataFileList();
 
-                    JArray? rawList = filelist as JArray;
+                    JArray? rawList = filelist;
                     _logAutoDownload.Write(LogLevel.Debug, () => $"File list from {Target.Id} contains {rawList?.Count ?? 0} file entries.");
 
                     // The cache is rebuilt from the meter list alone. Local-only entries come back

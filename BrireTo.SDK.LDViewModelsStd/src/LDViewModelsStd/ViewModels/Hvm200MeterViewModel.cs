@@ -684,7 +684,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                 UpdateStage = UpdateProgressStage.InstallationIsDone;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                 // Cancelled update by agency, run state change, or error (aborted)
-                if ((response != null) && (-2147266535 == (int)((QueryResponse)response).Error))
+                if ((response != null) && (-2147266535 == (int)response.Error))
                 {
                     if (string.IsNullOrEmpty(ResultMessage))
                         ResultMessage = Resources.GIDS_updateCancelled;
@@ -770,7 +770,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
                 UpdateStage = UpdateProgressStage.InstallationIsDone;
                 await Container.SetUpdateStage(this, UpdateStage).ConfigureAwait(false);
                 // Cancelled update (aborted)
-                if ((response != null) && (-2147266535 == (int)((QueryResponse)response).Error))
+                if ((response != null) && (-2147266535 == (int)response.Error))
                 {
                     if (string.IsNullOrEmpty(ResultMessage))
                         ResultMessage = Resources.GIDS_updateCancelled;

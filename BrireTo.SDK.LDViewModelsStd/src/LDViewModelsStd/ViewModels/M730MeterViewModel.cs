@@ -70,7 +70,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // Context VM initialization
             ContextViewModel = this;
 
-            ((IActivatableViewModel)this).WhenActivated(
+            this.WhenActivated(
                 async (CompositeDisposable disposables) =>
                 {
                     await OnActivated(disposables);
@@ -238,7 +238,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                                 updated = new UpdateMeter(this, UpdateType.Firmware)
                                 {
-                                    OldVersion = IsBleDisabled ? Model.FirmwareVersion : MungeDfuBleVersions(Model.FirmwareVersion, ((IMeterModel)MyModel).BleFwVersion),
+                                    OldVersion = IsBleDisabled ? Model.FirmwareVersion : MungeDfuBleVersions(Model.FirmwareVersion, MyModel.BleFwVersion),
                                     NewVersion = IsBleDisabled ? extracted.UpdateOrDfuVersion : MungeDfuBleVersions(extracted.UpdateOrDfuVersion, newBleVersion),
                                     UpdateStage = UpdateStage,
                                     UpdateKind = UpdateKind.Local
@@ -373,7 +373,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                         var updated = new UpdateMeter(this, UpdateType.Firmware)
                         {
-                            OldVersion = IsBleDisabled ? Model.FirmwareVersion : MungeDfuBleVersions(Model.FirmwareVersion, ((IMeterModel)MyModel).BleFwVersion),
+                            OldVersion = IsBleDisabled ? Model.FirmwareVersion : MungeDfuBleVersions(Model.FirmwareVersion, MyModel.BleFwVersion),
                             NewVersion = IsBleDisabled ? extracted.UpdateOrDfuVersion : MungeDfuBleVersions(extracted.UpdateOrDfuVersion, newBleVersion),
                             UpdateStage = UpdateStage,
                             UpdateKind = UpdateKind.Local
@@ -624,7 +624,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                 {
                                     case UpdateType.Firmware:
                                         string oldVersion = Model.FirmwareVersion;
-                                        string realDfuBle = IsBleDisabled ? string.Empty : ((IMeterModel)MyModel).BleFwVersion;
+                                        string realDfuBle = IsBleDisabled ? string.Empty : MyModel.BleFwVersion;
                                         // The version the meter reports now is combined the same
                                         // way as the expected NewVersion, so both strings can be
                                         // compared as they stand.
@@ -634,7 +634,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         result.isValid = newVersion == mungedValue;
 
                                         result.resultMsg = newVersion == mungedValue ? $"{Resources.GIDS_firmwareUpdateSuccessful}{resultMsg}\t" +
-                                            $"{Resources.GIDS_MODEL}: {((IMeter)Model).MeterType.GetFullModelString()}{resultMsg}\t" +
+                                            $"{Resources.GIDS_MODEL}: {Model.MeterType.GetFullModelString()}{resultMsg}\t" +
                                             $"{Resources.GIDS_SERIAL_NUMBER}: {SerialNumber}{resultMsg}\t" +
                                             $"{Resources.GIDS_firmware}: {string.Format(Resources.GIDS_fromVersionToVersion, updated.OldVersion, mungedValue)}" :
                                             $"{Resources.GIDS_firmwareFailedToUpdate}{resultMsg}{resultMsg}\t" +
@@ -717,7 +717,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             {
                 // Only a successful response whose JSON is an object replaces the status JSON;
                 // anything else leaves the earlier status as it is.
-                using var resp = await ((ISpartanMeterModel)MyModel).SendSpartanCommand(command, false).ConfigureAwait(false);
+                using var resp = await MyModel.SendSpartanCommand(command, false).ConfigureAwait(false);
 
                 if (resp is { Success: true })
                 {
@@ -854,7 +854,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     // fetched; the finally clears DFU mode on every path.
                     DevPanelVM?.SendCloseMeterTab(this, true);
                     DevPanelVM!.DfuModeUpdateInProgress = true;
-                    updateManager = await DevPanelVM.UpdaterFactory.GetUpdateManagerAsync(((IMeter)Model).MeterType).ConfigureAwait(false);
+                    updateManager = await DevPanelVM.UpdaterFactory.GetUpdateManagerAsync(Model.MeterType).ConfigureAwait(false);
                 }
 
                 UpdateMessage = Resources.GIDS_PrepMeterForUpdate ?? "";
@@ -972,7 +972,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             // On a BLE downgrade the meter's current BLE version is expected to stay; otherwise
             // the legacy or BMD360 version from the archive is expected.
             var expectedBle = IsBleDowngrade
-                ? ((IMeterModel)MyModel).BleFwVersion
+                ? MyModel.BleFwVersion
                 : UseLegacyBle
                     ? extracted.BaseOrBleVersion
                     : extracted.Bmd360BleVersion;
@@ -1083,7 +1083,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             var actualFw = result.FinalVersions?.FirmwareVersion ?? Model.FirmwareVersion;
             var actualBleOrBmd = IsBleDisabled
                 ? string.Empty
-                : result.FinalVersions?.BleFirmwareVersion ?? ((IMeterModel)MyModel).BleFwVersion;
+                : result.FinalVersions?.BleFirmwareVersion ?? MyModel.BleFwVersion;
             var actualDfu = IsBleDisabled ? actualFw : MungeDfuBleVersions(actualFw, actualBleOrBmd);
             var expectedDfu = request?.ExpectedCombinedVersion ?? updated.NewVersion;
             // The combined versions are compared without regard to case, for example "1.2.3" and
@@ -1092,7 +1092,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
             var message = success
                 ? $"{Resources.GIDS_firmwareUpdateSuccessful}{resultMsg}\t" +
-                  $"{Resources.GIDS_MODEL}: {((IMeter)Model).MeterType.GetFullModelString()}{resultMsg}\t" +
+                  $"{Resources.GIDS_MODEL}: {Model.MeterType.GetFullModelString()}{resultMsg}\t" +
                   $"{Resources.GIDS_SERIAL_NUMBER}: {SerialNumber}{resultMsg}\t" +
                   $"{Resources.GIDS_firmware}: {string.Format(Resources.GIDS_fromVersionToVersion, updated.OldVersion, actualDfu)}"
                 : $"{Resources.GIDS_firmwareFailedToUpdate}{resultMsg}{resultMsg}\t" +

@@ -31,7 +31,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
             // subscribes to its properties.
             if (Model is IActivatableReactiveObject activatable)
             {
-                ((IActivatableViewModel)activatable).Activator.Activate();
+                activatable.Activator.Activate();
             }
 
             // The commands must exist before the merge below reads their ThrownExceptions.
@@ -187,7 +187,7 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 // A meter with no admin account also enables this, so the first admin can be
                 // added. The await only runs when the earlier checks fail, because ||
                 // short-circuits.
-                enabled = supportsAccounts && (isUsb || permissions >= UserPermissions.Admin || await ((IAuthentication)Model).MissingAdminAccount());
+                enabled = supportsAccounts && (isUsb || permissions >= UserPermissions.Admin || await Model.MissingAdminAccount());
                 MultiSelectWarningTooltip = supportsAccounts ? Resources.GIDS_suppliedCredNotOnMeter : Resources.GIDS_firmwareUpgradeReqToEnAcct;
                 return enabled;
 

@@ -159,7 +159,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                     for (int i = 1; i < 30; ++i)
                                     {
                                         JsonResponse? loginResponse = null;
-                                        using (loginResponse = await ((IAuthentication)Model).SendLoginCredentials(rdgCredentials).ConfigureAwait(false))
+                                        using (loginResponse = await Model.SendLoginCredentials(rdgCredentials).ConfigureAwait(false))
                                         {
                                             loginSuccess = null != loginResponse && loginResponse.Success;
                                             if (!loginSuccess)

@@ -44,7 +44,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     {
                         if (noGps == 0)
                         {
-                            await ((IMeterModel)MyModel).StartUpdateAsync("op").ConfigureAwait(false);
+                            await MyModel.StartUpdateAsync("op").ConfigureAwait(false);
                         }
                         UpdateView = UpdateProgressView.Duplication;
                         UpdateStage = UpdateProgressStage.Mounting;

@@ -184,7 +184,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
                         do
                         {
-                            using (var response = await ((IAuthentication)Model).SendLoginCredentials(input).ConfigureAwait(false))
+                            using (var response = await Model.SendLoginCredentials(input).ConfigureAwait(false))
                             {
                                 // A null response counts as a failed attempt.
                                 success = response?.Success ?? false;

@@ -137,7 +137,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels {
                         // flags here. Firmware updates skip straight to completion.
                         if (updated.UpdateType != UpdateType.Firmware)
                         {
-                            result.Item2 = $"Update for {Model.ModelName}: {((IMeter)Model).ModelKey} is complete.{e}{e}";
+                            result.Item2 = $"Update for {Model.ModelName}: {Model.ModelKey} is complete.{e}{e}";
                             result.Item2 = StringExtensions.AppendMessage(result.Item2, Extracted.DisplayMessage + e + e);
                             await Model.RefreshStatus(StatusInfo.Full).ConfigureAwait(false);
                             string flags = await Model.CheckUpdateStatusFlagsAsync().ConfigureAwait(false);

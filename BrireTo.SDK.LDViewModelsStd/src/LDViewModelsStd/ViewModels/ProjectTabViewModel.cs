@@ -295,7 +295,7 @@ public class ProjectTabViewModel : CollectionTabViewModel, IProjectViewModel
                 ptvm.RefreshLocalFileList();
 
             else
-                ((IHasFiles)ivm).FileMgr.Refresh(false);
+                ivm.FileMgr.Refresh(false);
         }
     }
 

@@ -178,7 +178,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                                         this.UpdateProgressSpeed).WriteLine();
                                 }
 
-                                await (((IUseUpdateManager)this.MyModel).UpdateMeterAsync(
+                                await (this.MyModel.UpdateMeterAsync(
                                     filePath,
                                     uft,
                                     iUm).ConfigureAwait(false));

@@ -138,7 +138,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
             // Casts Model to IMeter, so MeterVm must be non-null with an IMeter model once the
             // subscription starts.
             _updateHeader = this.WhenAnyValue(x => x.MeterVm)
-                .Select(y => Resources.GIDS_Upgrading + " " + ((IMeter)y.Model).ModelKey)
+                .Select(y => Resources.GIDS_Upgrading + " " + y.Model.ModelKey)
                 .ToProperty(this, x => x.UpdateHeader, Resources.GIDS_uploadFirmwareOptions, deferSubscription: true).DisposeWith(_disposables);
 
             _updateFileName = this.WhenAnyValue(x => x.ValidUpdateFile, x => x.UpdateFilePath, 
@@ -646,7 +646,7 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels.Dialogs
         {
             var obs_Unit = Observable.Empty<Unit>();
             var (defaultExtension, filter)
-                = FileTypes.GetFileFilter(FileTypes.GetFileType((MeterVm.Model as IMeter).MeterType, LastUpdateType));
+                = FileTypes.GetFileFilter(FileTypes.GetFileType(MeterVm.Model.MeterType, LastUpdateType));
             // Path.GetDirectoryName returns null for a file name with no folder part.
             string initalDirectory = Path.GetDirectoryName(UpdateFilePath);
             LastUpdateFilePath = UpdateFilePath;
