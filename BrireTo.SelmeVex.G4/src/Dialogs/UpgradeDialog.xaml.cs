@@ -87,7 +87,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             ToFromLabel.Visibility = Visibility.Visible;
 
             // The intrinsically safe option is disabled for the HVM200.
-            if (((IMeter)mvm.Model).MeterType == MeterType.HVM200)
+            if (mvm.Model.MeterType == MeterType.HVM200)
             {
                 IntEtCheckbox.IsEnabled = false;
             }

@@ -239,7 +239,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 }
                 finally
                 {
-                    App.MarkPortAsAvailable((ushort)Port);
+                    App.MarkPortAsAvailable(Port);
                 }
             }
             base.Dispose(disposing);

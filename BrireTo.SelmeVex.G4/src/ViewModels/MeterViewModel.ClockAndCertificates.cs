@@ -76,7 +76,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     var postData = $"{{ \"SysProperties\": {{ \"TAG_TIME_ZONE\":  \"{ianaZoneId}\"  }} }}";
                     long cmdStart = Stopwatch.GetTimestamp();
 
-                    var response = (bool)(await Model.SendCommandAsync(cmd, "Success", Encoding.UTF8.GetBytes(postData))).Success;
+                    var response = (await Model.SendCommandAsync(cmd, "Success", Encoding.UTF8.GetBytes(postData))).Success;
                     long cmdEnd = Stopwatch.GetTimestamp();
 
                     // Stopwatch.GetTimestamp is monotonic, so the difference is normally positive;
@@ -97,7 +97,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     cmd = "/sdk?func=LATCHSETTINGS&data=1&marksettingschanged=true";
 
                     cmdStart = Stopwatch.GetTimestamp();
-                    response = (bool)(await Model.SendCommandAsync(cmd, "Success")).Success;
+                    response = (await Model.SendCommandAsync(cmd, "Success")).Success;
                     cmdEnd = Stopwatch.GetTimestamp();
 
                     if (cmdEnd - cmdStart > 0)

@@ -225,7 +225,7 @@ public partial class MeterViewModel : BaseViewModel, IAsyncInitialization, IHtml
     private LDError GetIntEtVersion(out string version)
     {
         var error = LDError.Success;
-        var ip_v4 = new IPEndPoint(IPAddress.Parse(IpAddress), (int)Port);
+        var ip_v4 = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
         // hard coding this because getting the real version is a little more complicated
         version = "2.301";
         

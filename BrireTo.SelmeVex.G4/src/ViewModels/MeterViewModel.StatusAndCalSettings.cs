@@ -745,7 +745,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                         theItem = statusComponent.Where(x => x.ItemID == SlmStatusItem.ID.FW_VERSION)
                                                  .FirstOrDefault();
-                        var tmpStr = theItem.Value as string;
+                        var tmpStr = theItem.Value;
 
                         if (tmpStr is not null && tmpStr != MeterFirmwareVersion)
                         {
@@ -843,7 +843,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             if (uiStatus_flags != null && (uiStatus_flags & mask_check) == 0)
                             {
                                 JObject jsout = null;
-                                ((IMeter)Model).GetJSON("/sdk?func=lockui&lock=true", "Success", out jsout);
+                                Model.GetJSON("/sdk?func=lockui&lock=true", "Success", out jsout);
                             }
 
                         }
@@ -1061,7 +1061,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                 if (flag)
                                 {
-                                    var tmp3 = (uint)meteruValue;
+                                    var tmp3 = meteruValue;
                                     theItem = statusComponent.Where(x => x.ItemID == SlmStatusItem.ID.PREAMP_SERNUM).FirstOrDefault();
                                     theItem.Value = 0 < tmp3 ? $"{tmp3}" : _tmpStr;
                                     theItem.ShowInMaxNormalView = true;

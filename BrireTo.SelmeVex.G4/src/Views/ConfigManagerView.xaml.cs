@@ -140,12 +140,12 @@ namespace BrireTo.SelmeVex.G4.Views
             // WeakReferenceMessenger throws when the same recipient registers twice for one
             // message type. Registration is therefore paired with the Unloaded handler, since
             // Loaded can fire again when the control is reattached.
-            IMessengerExtensions.Register<MessagePayload>((IMessenger) WeakReferenceMessenger.Default, this, ProcessMessage);
+            IMessengerExtensions.Register<MessagePayload>(WeakReferenceMessenger.Default, this, ProcessMessage);
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            IMessengerExtensions.Unregister<MessagePayload>((IMessenger) WeakReferenceMessenger.Default, this);
+            IMessengerExtensions.Unregister<MessagePayload>(WeakReferenceMessenger.Default, this);
         }
 
         private void ProcessMessage(object other, MessagePayload notificationMessage)
@@ -165,7 +165,7 @@ namespace BrireTo.SelmeVex.G4.Views
                         var o = notificationMessage.Message;
                         if (o != null)
                         {
-                            DisableProps((string)o);
+                            DisableProps(o);
                         }
                     });
                     break;
@@ -285,7 +285,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 header = MeasConnectedMetersDropdown.SelectedValue.ToString()!;
             if (header != "")
             {
-                IMessengerExtensions.Send<MessagePayload>((IMessenger) WeakReferenceMessenger.Default, new MessagePayload("UpdateScreengrabber", header));
+                IMessengerExtensions.Send<MessagePayload>(WeakReferenceMessenger.Default, new MessagePayload("UpdateScreengrabber", header));
             }
         }
 
@@ -929,7 +929,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     if (baseVM != null)
                     {
                         var pcType = GetMeterTypeFromPCCombo();
-                        var meterType = ((IMeter)baseVM.Model).MeterType;
+                        var meterType = baseVM.Model.MeterType;
                         // A pair that CanTransfer rejects stops here, before any file is copied.
                         if (!CanTransfer(pcType, meterType))
                         {
@@ -981,7 +981,7 @@ namespace BrireTo.SelmeVex.G4.Views
             var meterName = MeasConnectedMetersDropdown.SelectedValue.ToString()!;
             var baseVM = (MeterViewModel)MainWindow.MainWindowVM.MeterCollection.Where(x => x.Nickname.Equals(meterName)).FirstOrDefault()!;
             var pcType = GetMeterTypeFromPCCombo();
-            var meterType = ((IMeter)baseVM.Model).MeterType;
+            var meterType = baseVM.Model.MeterType;
             if (!CanTransfer(pcType, meterType))
             {
                 MsgBox.Show(LDResources.GIDS_SettingsNotTransMeterTypes, LDResources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.None);
@@ -1293,7 +1293,7 @@ namespace BrireTo.SelmeVex.G4.Views
                         int i = 0;
                         foreach (string item in MeasConnectedMetersDropdown.Items)
                         {
-                            if ((string)item == _lastSelectedMeterName)
+                            if (item == _lastSelectedMeterName)
                             {
                                 isMetersSelectedIndex = true;
                                 break;
@@ -1721,7 +1721,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 { "MeterType", (int)type },
                 { "EventType", (int)MultiSelectEvent.AllMetersSelected },
             };
-            IMessengerExtensions.Send<MessagePayload>((IMessenger) WeakReferenceMessenger.Default, new MessagePayload("ShowMultiSelectColumn", payload));
+            IMessengerExtensions.Send<MessagePayload>(WeakReferenceMessenger.Default, new MessagePayload("ShowMultiSelectColumn", payload));
         }
 
         private void ResetMultiSelectColumn(MultiSelectEvent multiEvent = MultiSelectEvent.AllMetersSelected)
@@ -1730,7 +1730,7 @@ namespace BrireTo.SelmeVex.G4.Views
             {
                 { "EventType", (int)multiEvent },
             };
-            IMessengerExtensions.Send<MessagePayload>((IMessenger) WeakReferenceMessenger.Default, new MessagePayload("ResetMultiSelectColumn", payload));
+            IMessengerExtensions.Send<MessagePayload>(WeakReferenceMessenger.Default, new MessagePayload("ResetMultiSelectColumn", payload));
         }
 
         private async void SetMeterSideToInitialMsg()
@@ -1765,7 +1765,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     SwitchToMeasBtn.Visibility = Visibility.Visible;
 
                     // Stores the PC model index; the constructor reads it back.
-                    App.Options.Set<int>(string.Empty, (string)@"LastSelectedMeterType", MeasFilesOnPcComboBox.SelectedIndex);
+                    App.Options.Set<int>(string.Empty, @"LastSelectedMeterType", MeasFilesOnPcComboBox.SelectedIndex);
 
                     if (MeasFilesOnPcComboBox.SelectedIndex == 5 || MeasFilesOnPcComboBox.SelectedIndex == 4)
                     {

@@ -103,7 +103,7 @@ public partial class XlsxFileView : UserControl
 
         // ViewModel is still null here, because DataContextChanged was only just subscribed and
         // has not fired. The real layout is assigned in OnLoadedInternal through FileViewLayout.
-        _fileLayoutViewModel = new FileLayoutViewModel((IFileViewLayout)ViewModel!);
+        _fileLayoutViewModel = new FileLayoutViewModel(ViewModel!);
         // The names given to InjectObjectIntoJavascript are the identifiers the page scripts use,
         // so renaming one breaks the script side.
         _bridge.InjectObjectIntoJavascript("Bridge", _fileLayoutViewModel);

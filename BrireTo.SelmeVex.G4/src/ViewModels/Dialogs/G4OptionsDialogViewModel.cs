@@ -1840,7 +1840,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels.Dialogs
             _cache.Set<bool>("Options", "PinMetrics", PinMetrics);
             _cache.Set<DownloadEvent>("Options", "AutoDownloadDefault", DownloadEvent);
             _cache.Set<bool>("Options", "DeleteStaleFilesDefault", DeleteStaleFiles);
-            _cache.Set<int>("Options", "StaleFileAge", (int)AutoDeleteAge);
+            _cache.Set<int>("Options", "StaleFileAge", AutoDeleteAge);
             _cache.Set<bool>("Options", "UseCmdLineFileNames", UseCmdLineFileNames);
 
             this.SetDisplayedMetricSettings();

@@ -50,7 +50,7 @@ public partial class UpdateLegacySlmDialog : Window, IViewFor<UpdateLegacySlmDia
             // output, so an unhandled exception raised through this interaction is acknowledged.
             SharedInteractions.UnhandledException.RegisterHandler(context =>
             {
-                var ex = context.Input as Exception;
+                var ex = context.Input;
                 if (ex is not null)
                 {
                     var title = "Unhandled exception: " + ex.Message + Environment.NewLine + ex.StackTrace;
