@@ -13,8 +13,8 @@ namespace BrireTo.SelmeVex.DrasaVex.Views
         public CommentEntryView(string existingComment = "")
         {
             InitializeComponent();
-            DataContext = this;
             Comment = existingComment;
+            DataContext = this;
         }
 
         /// <summary>
