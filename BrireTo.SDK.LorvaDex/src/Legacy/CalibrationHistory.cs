@@ -4,11 +4,10 @@ using System.Xml.Serialization;
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
     /// <summary>
-    /// Entries live in the Calibrations property, not in the base collection, so the inherited Add
-    /// and indexer do not touch what is serialized.
+    /// Entries live in the Calibrations property, which is what is serialized.
     /// </summary>
     [XmlRoot("CalHistory")]
-    public class CalibrationHistory : ObservableCollection<Calibration>
+    public class CalibrationHistory
     {
         private ObservableCollection<Calibration> _calibrations;
 

@@ -44,7 +44,7 @@ public class CalHistoryModel
             return;
         using var stream = File.OpenRead(_logFile);
         var saved = (CalibrationHistory)new XmlSerializer(typeof(CalibrationHistory)).Deserialize(stream);
-        foreach (var cal in saved ?? new())
+        foreach (var cal in saved?.Calibrations ?? new())
             CalHistoryAccessor.AddUniqueHistory(cal, false);
         CalHistoryAccessor.CalculateDeviations();
     }
@@ -54,9 +54,7 @@ public class CalHistoryModel
         if (string.IsNullOrEmpty(_logFile))
             return;
         Directory.CreateDirectory(Path.GetDirectoryName(_logFile)!);
-        // XmlSerializer writes a collection's items, not its Calibrations property.
-        var history = new CalibrationHistory();
-        CalHistoryAccessor.CalHistory.ForEach(history.Add);
+        var history = new CalibrationHistory(new(CalHistoryAccessor.CalHistory));
         using var stream = File.Create(_logFile);
         new XmlSerializer(typeof(CalibrationHistory)).Serialize(stream, history);
     }
