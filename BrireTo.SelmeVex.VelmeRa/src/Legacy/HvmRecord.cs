@@ -1484,7 +1484,7 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
             if (sample.RmsZ > OverloadThreshold + 10.0)
             {
                 sample.OverloadZ = true;
-                OverUnder |= 3;
+                OverUnder |= 4;
                 Limited = true;
             }
             if (sample.RmsSum > OverloadThreshold + 10.0)
