@@ -5,11 +5,10 @@ using BrireTo.SelmeVex.VelmeRa.Mvvm;
 namespace BrireTo.SelmeVex.VelmeRa.Legacy
 {
     /// <summary>
-    /// Serialized under the CalHistory root. Records live in Calibrations, a collection apart from
-    /// the items this class inherits.
+    /// Serialized under the CalHistory root. Records live in Calibrations.
     /// </summary>
     [XmlRoot("CalHistory")]
-    public class CalibrationHistory : ObservableCollection<Calibration>
+    public class CalibrationHistory
     {
         ObservableCollection<Calibration> _calibrations;
 
