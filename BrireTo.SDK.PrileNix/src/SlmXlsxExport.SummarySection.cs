@@ -234,7 +234,7 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				r++;
 				// Cells start as InvalidVal and are filled in later, from the row saved in
 				// SummaryWorksheetRow. If rows are inserted or removed between the heading and the
-				// count row, the r - n offsets below and that later fill must both be updated.
+				// count row, the row offsets below and that later fill must both be updated.
 				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_maximum, LDConstants.InvalidVal, LDConstants.InvalidVal, LDConstants.InvalidVal, LDConstants.InvalidVal, "", float.PositiveInfinity);
 				r++;
 				AddSummaryRow(ws, r, c, Strings.Properties.Resources.GIDS_mean, LDConstants.InvalidVal, LDConstants.InvalidVal, LDConstants.InvalidVal, LDConstants.InvalidVal, "", float.PositiveInfinity);
@@ -284,18 +284,19 @@ public partial class SlmXlsxExport : Base.XlsxExportBase<ISlmRecord>, ISlmXlsxEx
 				}
 
 
-				// The nine rows above end at the count row, so r - 9 is the column-heading row.
-				// With the Impulse block this is shifted by three rows, so the ranges land on
-				// different rows there.
-				ws.Range(r - 9, c + 1, r - 1, c + 4).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
+				// The rows are counted from the column-heading row saved in SummaryWorksheetRow, as
+				// the Impulse block moves r three rows past the count row. Values from the heading
+				// down to the last row written, r - 1, are right-aligned.
+				var headingRow = Record.MarineMammalsSummary.SummaryWorksheetRow;
+				ws.Range(headingRow, c + 1, r - 1, c + 4).Style.Alignment.SetHorizontal(XLAlignmentHorizontalValues.Right);
 				// Only the heading and the maximum, mean and median rows get the M2 format in the
-				// "90% (s)" column, which stops four rows before r.
-				ws.Range(r - 9, c + 4, r - 4, c + 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.M2);
-				// The two rows starting at r - 3 are the mammal and fish cumulative rows, whose
-				// values sit in column c + 2.
-				ws.Range(r - 3, c + 2, r - 2, c + 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.PA);
-				// The count row is the last one written, at r - 1.
-				ws.Range(r - 1, c + 1, r - 1, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
+				// "90% (s)" column.
+				ws.Range(headingRow, c + 4, headingRow + 3, c + 4).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.M2);
+				// The next two rows are the mammal and fish cumulative rows, whose values sit in
+				// column c + 2.
+				ws.Range(headingRow + 4, c + 2, headingRow + 5, c + 2).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.PA);
+				// The count row follows them, six rows below the heading.
+				ws.Range(headingRow + 6, c + 1, headingRow + 6, c + 3).Style.NumberFormat.Format = LDCore.GetExcelFormatString(FormatType.F0);
 
 				r++;
 			}

@@ -9,18 +9,19 @@ using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using Res = BrireTo.SDK.MimeMex.Properties.Resources;
 
 public class PrileNixTests
 {
     // ClosedXML 0.95 sizes columns with System.Drawing, which on Linux runs on libgdiplus only with this switch.
     static PrileNixTests() => AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
 
-    private static ExportManager NewManager()
+    private static ExportManager NewManager(ProcessingType marineMammals = ProcessingType.NotEnabled)
     {
         var dir = Path.Combine(Path.GetTempPath(), "prilenix-" + Guid.NewGuid().ToString("N"));
         var opts = OptionsFileManager.GetInstance(new DataStore(Path.Combine(dir, "Options.json")), new LdEnvironment(null, Array.Empty<string>()));
         var logs = new LogProvider(new PathProvider(dir, dir), opts);
-        return new ExportManager(new DataStoreProvider(new PathProvider(dir, dir)), new MarineMammalsProtection(opts, null, logs), null, logs, opts);
+        return new ExportManager(new DataStoreProvider(new PathProvider(dir, dir)), new MarineMammalsProtection(opts, null, logs) { ProcessingMethod = marineMammals }, null, logs, opts);
     }
 
     [Fact]
@@ -50,6 +51,18 @@ public class PrileNixTests
         Assert.Contains(62d, values);
         // Levels under the A-weighted RMS range (30 dB) are greyed.
         Assert.Contains(wb.Worksheet("Time history").ConditionalFormats, f => f.Operator == XLCFOperator.Between && f.Values.Any(v => v.Value.Value.StartsWith("30")));
+    }
+
+    [Fact]
+    public void ExportToXlsx_ImpulseMarineMammalSummaryFormatsItsOwnRows()
+    {
+        var rec = new SlmRecord { Mode = InstrumentMode.Slm, MarineMammalsResults = [new MarineMammalsData(150, 160, 170, 0.5, 0, 1)] };
+        rec.MarineMammalsSummary = new MarineMammalsSummaryData { MammalsCumSEL = 183.456, FishCumSEL = 185.123, Count = 1, EventTriggerLevel = 120, PrePeakTime = 1, PostPeakTime = 2 };
+
+        using var wb = new XLWorkbook(NewManager(ProcessingType.SingleStrikeEvents).ExportToXlsx(rec));
+        string Format(string label) => wb.Worksheet("Summary").RowsUsed().Single(r => r.Cell(1).GetString() == label).Cell(3).Style.NumberFormat.Format;
+        // The cumulative SELs get two decimals, though the Impulse settings rows follow them.
+        Assert.Equal(("0.00", "0.00"), (Format(Res.GIDS_mammalsCumulative), Format(Res.GIDS_fishCumulative)));
     }
 
     [Fact]
