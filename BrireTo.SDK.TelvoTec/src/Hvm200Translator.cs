@@ -151,8 +151,8 @@ namespace BrireTo.SDK.TelvoTec
                                             ProcessTHColumnLayout(hvm.TimeHistoryColumns);
 
                                             // Process the rest of the sections
-                                            validFile = ProcessSetupSection(hvm.MeasurementProperties, rec200);
-                                            validFile = ProcessCalCheckSection(hvm.CalCheck, rec200);
+                                            validFile = ProcessSetupSection(hvm.MeasurementProperties, rec200) && validFile;
+                                            validFile = ProcessCalCheckSection(hvm.CalCheck, rec200) && validFile;
 
                                             rec200.HVMSampleData = new List<H1IntervalData>();
                                             foreach (double[] thArray in hvm.TimeHistory)

@@ -73,6 +73,13 @@ public class TelvoTecTests
         var empty = Path.Combine(Directory.CreateTempSubdirectory().FullName, "empty.hvm");
         using (var w = new StreamWriter(empty)) new HvmRecord { DeviceType = HvmType.HVM200, Model = "HVM200", MeasStartTime = start }.SaveToStream(w);
         Assert.Equal(ServiceResponse.Success, new Hvm200Translator().TranslateFileComplete(empty).Item1.Response);
+
+        // A file whose header has no start time is refused, though its setup and calibration sections read.
+        var noStart = WriteHvm200();
+        File.WriteAllText(noStart, File.ReadAllText(noStart).Replace("\"StartDateTime\"", "\"Started\""));
+        (reply, info) = new Hvm200Translator().TranslateFileComplete(noStart);
+        Assert.Equal(ServiceResponse.BadFileFormat, reply.Response);
+        Assert.Empty(info.RecordList);
     }
 
     // One 2560-byte HVM100 record as the meter dumps it: setup, log-coded samples (2^(v/512) m/s²), summary at 56 + 1920.
