@@ -205,6 +205,19 @@ public class TelvoTecTests
         var parse = Task.Run(() => new SpartanMeasHistParser().Parse(new MemoryStream([.. head, .. new byte[20]]), SpartanFileBlockVersion.MeasHist2, new ManifestEntrySpartan_t { length = head.Length + 300 }, new SpartanRecord()));
         Assert.True(parse.Wait(TimeSpan.FromSeconds(5)));
         Assert.Equal((ParseResult.ParseError, ParseError.MeasAnyData), parse.Result);
+
+        // A version 2 overall section of five empty blocks (the CRC of zero bytes is 0) whose OBA block fails its CRC
+        // is not a success.
+        static BlockHeaderSpartan_t Head(BlockTagSpartan t, int ver = 1) => new() { starttag = 730000000 + (int)t, ver = ver, length = 1 };
+        static BlockFooterSpartan_t Foot(BlockTagSpartan t, int crc = 0) => new() { crc = crc, endtag = (int)t - 730000000 };
+        var v2 = new byte[Marshal.SizeOf<OverallDataFileSpartanV2_t>()].ByteArrayToStruct<OverallDataFileSpartanV2_t>();
+        (v2.deviceInfoHeader, v2.deviceInfoFooter) = (Head(BlockTagSpartan.DeviceInfo), Foot(BlockTagSpartan.DeviceInfo));
+        (v2.systemSettingsHeader, v2.systemSettingsFooter) = (Head(BlockTagSpartan.SystemSettings, 2), Foot(BlockTagSpartan.SystemSettings));
+        (v2.measurementSettingsHeader, v2.measurementSettingsFooter) = (Head(BlockTagSpartan.MeasSettings), Foot(BlockTagSpartan.MeasSettings));
+        (v2.overallDataHeader, v2.overallDataFooter) = (Head(BlockTagSpartan.Overall), Foot(BlockTagSpartan.Overall));
+        (v2.obaDataHeader, v2.obaDataFooter) = (Head(BlockTagSpartan.OBA), Foot(BlockTagSpartan.OBA, crc: 1));
+        var overall = v2.StructToByteArray();
+        Assert.Equal((ParseResult.CriticalError, ParseError.OBA), new SpartanOverallParserV2().Parse(new MemoryStream(overall), SpartanFileBlockVersion.Overall2, new ManifestEntrySpartan_t { length = overall.Length }, new SpartanRecord()));
     }
 
     private static SpartanRecord Run(uint start, uint stop, FreqWeighting_t weighting) => new()

@@ -145,10 +145,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallData.obaDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.obaData));
-                    // A bad OBA checksum is flagged, but the bands are still copied and the block
-                    // is still counted as valid.
+                    // A bad OBA checksum is flagged and the block is not counted as valid, but the
+                    // bands are still copied.
                     if (ccalc != overallData.obaDataFooter.crc)
                         pError |= ParseError.OBA;
+                    else
+                        numValidBlocks += 1;
                     ObaData48Bins_t obaData = new ObaData48Bins_t();
                     // The array holds NumObaAllBins entries, but only the first NumOba are copied.
                     // The rest keep their default values.
@@ -158,7 +160,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         obaData.oba[i] = overallData.obaData.oba[i];
                     }
                     sRecord.ObaData = obaData;
-                    numValidBlocks += 1;
                 }
                 else
                     pError |= ParseError.OBA;

@@ -140,7 +140,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallData.obaDataHeader.length > 0)
                 {
                     ushort ccalc = Crc.Crc16(0, fileData, offset, Marshal.SizeOf(overallData.obaData));
-                    // Unlike version 2, an OBA block with a bad checksum is not counted as valid,
+                    // As in version 2, an OBA block with a bad checksum is not counted as valid,
                     // so the overall result becomes CriticalError.
                     if (ccalc == overallData.obaDataFooter.crc)
                     {
