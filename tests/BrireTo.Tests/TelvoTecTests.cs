@@ -220,6 +220,27 @@ public class TelvoTecTests
         Assert.Equal((ParseResult.CriticalError, ParseError.OBA), new SpartanOverallParserV2().Parse(new MemoryStream(overall), SpartanFileBlockVersion.Overall2, new ManifestEntrySpartan_t { length = overall.Length }, new SpartanRecord()));
     }
 
+    // A time history section as the meter writes it: file header, then one block (overhead with LAeq and LCeq on at
+    // 1 s, entries of 32-bit flags and two levels) and its footer. Back erase is on from the first entry to the third.
+    [Fact]
+    public void SpartanTimeHistoryErasedFromItsFirstEntryOpensEditBandThere()
+    {
+        var tag = 730000000 + (int)BlockTagSpartan.TimeHist;
+        var overhead = new TimeHistoryBlockOverheadV5_t { blockTimeStamp = 1000, period = 1, metricEnabledFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LCeq, numRecords = 3 };
+        byte[] data = [.. overhead.StructToByteArray(), .. new[] { TimeHistoryFlags.BACK_ERASE, TimeHistoryFlags.BACK_ERASE, TimeHistoryFlags.NONE }.SelectMany(f => BitConverter.GetBytes((uint)f).Concat(new byte[4]))];
+        byte[] section = [.. new FileInfoHeaderSpartan_t { name = "TIMEHIST", tag = tag, ver = 5 }.StructToByteArray(),
+            .. new BlockHeaderSpartan_t { starttag = tag, ver = 5, length = data.Length }.StructToByteArray(), .. data,
+            .. new BlockFooterSpartan_t { crc = Crc.Crc16(0, data), endtag = (int)BlockTagSpartan.TimeHist - 730000000 }.StructToByteArray()];
+        var rec = new SpartanRecord();
+
+        var result = new SpartanTimeHistParserV4().Parse(new MemoryStream(section), SpartanFileBlockVersion.TimeHist5, new ManifestEntrySpartan_t { length = section.Length }, rec);
+
+        Assert.Equal((ParseResult.Success, ParseError.None), result);
+        Assert.Equal(3, rec.TimeHistory.Count);
+        var band = Assert.Single(rec.EditBandArray);
+        Assert.Equal((0, 2, 1_000_000L, 1_001_000L), (band.Begin, band.End, band.BeginTime, band.EndTime));
+    }
+
     private static SpartanRecord Run(uint start, uint stop, FreqWeighting_t weighting) => new()
     {
         OverallData = new OverallDataSpartan_t { startTime = start, stopTime = stop },

@@ -253,8 +253,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                     {
                                         Begin = record.TimeHistory.Count,
                                         End = record.TimeHistory.Count,
-                                        BeginTime = (long)record.TimeHistory.Last().TimestampMs,
-                                        EndTime = (long)record.TimeHistory.Last().TimestampMs,
+                                        BeginTime = (long)(record.TimeHistory.LastOrDefault() ?? th).TimestampMs,
+                                        EndTime = (long)(record.TimeHistory.LastOrDefault() ?? th).TimestampMs,
                                         Action = (EditBandAction)3,
                                         Id = record.EditBandArray.Count
                                     };
