@@ -68,6 +68,14 @@ public class LorvaDexRecordsTests
     }
 
     [Fact]
+    public void Archive_HandedAnotherArchiveRefusesItInsteadOfCallingBackForever()
+    {
+        using var a = new Archive(new MemoryStream(), ArchiveOp.Store);
+        using var b = new Archive(new MemoryStream(), ArchiveOp.Store);
+        Assert.Throws<ArgumentException>(() => a.Serialize(b));
+    }
+
+    [Fact]
     public void SessionLog_SplitsActionAndCauseAndNumbersAudioClips()
     {
         var log = new SessionLog();

@@ -329,6 +329,9 @@ public class Archive : IArchive, IDisposable
 
     public virtual void Serialize(IArchive ar)
     {
+        // An archive would hand control straight back here, without end.
+        if (ar is Archive)
+            throw new ArgumentException("An archive cannot be serialized through another archive.", nameof(ar));
         ar.Serialize(this);
     }
 
