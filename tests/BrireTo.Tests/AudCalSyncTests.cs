@@ -23,6 +23,7 @@ public class AudCalSyncTests
         public readonly Dictionary<string, List<JObject>> Tables = new();
         private readonly HttpListener _listener = new();
         public readonly int Port;
+        public string? Broken;                                                 // a table whose reads fail
 
         public FakeDb(string tables)
         {
@@ -66,6 +67,8 @@ public class AudCalSyncTests
             var args = (JObject?)q["args"];
             switch (qid[0])
             {
+                case 'r' when qid[1..] == Broken:
+                    return new JObject { ["DBError"] = "locked" };
                 case 'r':
                     return new JObject { ["ResultCode"] = 0, ["Results"] = new JObject { [qid[1..]] = new JArray(rows.Where(x => Match(x, (string?)q["where"]))) } };
                 case 'c':
@@ -126,6 +129,14 @@ public class AudCalSyncTests
         int now = (int)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
         foreach (var db in new[] { pcDb, otherDb })
             Assert.InRange((int)db.Tables["SyncHistory"].Single()["SyncTime"]!, now - 60, now);
+
+        // A table that cannot be read fails the pass, and the sync times stay where they were, so its rows go next time.
+        foreach (var db in new[] { pcDb, otherDb })
+            db.Tables["SyncHistory"].Single()["SyncTime"] = 60;
+        otherDb.Broken = "Microphones";
+        result = await new AudCalDataBaseSync(new AudCalDatabaseIo(log, env), log, null!, env).Sync(pc, other).WaitAsync(TimeSpan.FromMinutes(2));
+        Assert.False(result.IsSuccess);
+        Assert.Equal(new[] { 60, 60 }, new[] { pcDb, otherDb }.Select(db => (int)db.Tables["SyncHistory"].Single()["SyncTime"]!));
 
         // Merging a duplicate model: a failed reference update keeps the old record, and no answer reports a failure.
         var sent = new List<string>();

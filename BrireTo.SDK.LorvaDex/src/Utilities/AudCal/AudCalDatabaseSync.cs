@@ -245,8 +245,8 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
                                 {
                                     result.AppendErrorMessage(pcResultsToUpdate.ErrorMessage);
                                 }
-                                // A failed update query ends the table loop, but the sync history
-                                // below is still written with the new time.
+                                // A failed update query ends the table loop, and the sync history
+                                // below then keeps its old time.
                                 if (!otherResultsToUpdate.IsSuccess || !pcResultsToUpdate.IsSuccess)
                                 {
                                     break;
@@ -266,10 +266,14 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
                             }
                         }
                         // The time is read again after the transfer, so the stored sync time is
-                        // not earlier than the last write of this pass.
+                        // not earlier than the last write of this pass. After any failure it is
+                        // not stored, so the rows not sent go with the next pass.
                         timeStamp = (int)(_ldEnvironment.UtcNow - SlmConstants.Epoch).TotalSeconds;
-                        await _audCalDatabaseIo.UpdateSyncHistory(pc, other.SerialNumber, pcLastSync, timeStamp);
-                        await _audCalDatabaseIo.UpdateSyncHistory(other, pc.SerialNumber, otherLastSync, timeStamp);
+                        if (result.IsSuccess)
+                        {
+                            await _audCalDatabaseIo.UpdateSyncHistory(pc, other.SerialNumber, pcLastSync, timeStamp);
+                            await _audCalDatabaseIo.UpdateSyncHistory(other, pc.SerialNumber, otherLastSync, timeStamp);
+                        }
                     }
                 }
             }
