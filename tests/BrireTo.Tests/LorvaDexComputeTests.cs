@@ -361,8 +361,8 @@ public class LorvaDexComputeTests
         foreach (var (hour, level) in new[] { (8, 60f), (9, 60f), (10, 60f), (20, 55f), (2, 50f), (23, 50f) })
             rec.THMngr.THRecs.Add(new TimeHistoryRecord { TimeStamp = midnight + hour * 3600, THFloatVals = new[] { level } });
 
-        Assert.Equal(0, CommunityNoise.GetCommunityNoise(rec, 0).LdenDay); // no edit bands: nothing summed
         var r = CommunityNoise.GetCommunityNoise(rec, 0, ignoreEditBands: true);
+        Assert.Equal(r.LdenDay, CommunityNoise.GetCommunityNoise(rec, 0).LdenDay); // no edit bands: every sample summed as when they are ignored
         Assert.Equal((3.0, 1.0, 2.0), (r.T_LdenDay, r.T_LdenEve, r.T_LdenNight));
         rec.DailyNoise = new DailyNoise_t { Lden_Day = (float)r.LdenDay, T_Lden_Day = (float)r.T_LdenDay, Lden_Eve = (float)r.LdenEve, T_Lden_Eve = (float)r.T_LdenEve,
             Lden_Night = (float)r.LdenNight, T_Lden_Night = (float)r.T_LdenNight, Ldn_Day = (float)r.LdnDay, T_Ldn_Day = (float)r.T_LdnDay, Ldn_Night = (float)r.LdnNight, T_Ldn_Night = (float)r.T_LdnNight };

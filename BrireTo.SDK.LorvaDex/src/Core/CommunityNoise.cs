@@ -14,8 +14,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     public static class CommunityNoise
     {
         /// <summary>
-        /// When ignoreEditBands is false and the record has no edit bands, nothing is summed and
-        /// every result is zero.
+        /// A record without edit bands is summed as when ignoreEditBands is true.
         /// </summary>
         public static CommNoiseResults GetCommunityNoise(SlmRecord rec, int metricIdx, bool ignoreEditBands = false)
         {
@@ -26,6 +25,8 @@ namespace BrireTo.SDK.LorvaDex.Core
             DateTime ha = DateTime.Now, hd = DateTime.Now;
             DateTime dayBeg = DateTime.Now, eveBeg = DateTime.Now, nightBeg = DateTime.Now;
             double timeDay = 0, timeEve = 0, timeNight = 0;
+            // With no edit bands there is nothing to skip or offset.
+            ignoreEditBands |= !(rec?.MetaRec?.EditBandBlock?.EditBands?.Count > 0);
             try
             {
                 // Non-short-circuit | so ignoreEditBands alone is enough to enter the loop even
