@@ -278,6 +278,15 @@ public class LorvaDexRecordsTests
         Assert.Equal(0.25, 0.25.FromMps2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single).FromSpecifiedUnitsToMpS2(HvmUnits.dB, ReferenceLevel.R10e_6, IntMethod.Single), 6);
     }
 
+    [Fact]
+    public void TEDSData_WithoutAReadSensorStillWritesJson()
+    {
+        var sb = new StringBuilder("{");
+        new TEDSData().ToJson(sb);
+        var teds = JObject.Parse(sb.Append('}').ToString())["TEDS"]!;
+        Assert.Equal((0, "false"), ((int)teds["Z"]!["VersionLetter"]!, (string)teds["Z"]!["Valid"]!));
+    }
+
     private static void WriteMeasureHeader(Archive w, MeasureType type, string name)
     {
         w.Write(2); w.Write(1); w.Write((int)type); w.Write(0);           // schema, sub-schema, type, sub-type

@@ -51,13 +51,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             sb.AppendFormat("\"Valid\":\"{0}\",", Valid.ToString().ToLower());
             sb.AppendFormat("\"Manufacturer\":\"{0}\",", Manufacturer);
             // ModelNumber and SerialNumber are written without quotes, so they form valid JSON
-            // only when they hold numeric text.
-            sb.AppendFormat("\"ModelNumber\":{0},", ModelNumber);
-            // The first character of VersionLetter is written as its character code, so the value
-            // must be non-null and non-empty or this throws. "A" gives 65.
-            sb.AppendFormat("\"VersionLetter\":{0},", (int)VersionLetter[0]);
+            // only when they hold numeric text; unset, they are written as null.
+            sb.AppendFormat("\"ModelNumber\":{0},", ModelNumber ?? "null");
+            // The first character of VersionLetter is written as its character code, "A" gives 65;
+            // unset or empty gives 0.
+            sb.AppendFormat("\"VersionLetter\":{0},", string.IsNullOrEmpty(VersionLetter) ? 0 : (int)VersionLetter[0]);
             sb.AppendFormat("\"VersionNumber\":{0},", VersionNumber);
-            sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber);
+            sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber ?? "null");
             // Sensitivity uses invariant-culture default formatting.
             sb.AppendFormat(CultureInfo.InvariantCulture, "\"Sensitivity\":{0}", Sensitivity);
             sb.Append('}');
