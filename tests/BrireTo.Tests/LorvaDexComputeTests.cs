@@ -536,6 +536,15 @@ public class LorvaDexComputeTests
         var oba = JArray.Parse(chart.Scripts[2][7..^3]).Select(v => (float)v).ToArray();
         Assert.Equal(new[] { 100f, -99f, 104f }, Enumerable.Range(0, 3).Select(c => oba[c * 12]));
     }
+
+    [Fact]
+    public void LDCookieKeepsASessionCookieThatNamesNoExpiry()
+    {
+        var c = LDCookie.Parse("sessionid=abc123; Path=/; HttpOnly");
+        Assert.NotNull(c);
+        Assert.Equal(("sessionid=abc123", false, true), (c!.ToString(), c.Expired, c.HttpOnly));
+        Assert.Null(LDCookie.Parse("sessionid=abc123; Max-Age=0"));
+    }
 }
 
 public class LorvaDexUnits

@@ -55,6 +55,11 @@ namespace BrireTo.SDK.LorvaDex.Core
                         // unreadable date.
                         Expires = DateTime.Parse(match3.Groups["expires"].Value);
                     }
+                    else
+                    {
+                        // Neither attribute: a session cookie, kept for the session.
+                        Expires = DateTime.MaxValue;
+                    }
                 }
                 if (_httpOnly.IsMatch(cookie))
                 {
