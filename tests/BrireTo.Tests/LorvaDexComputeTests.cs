@@ -311,6 +311,8 @@ public class LorvaDexComputeTests
 
         int lmax = TimeHistoryOptions.GetSelectionIndex(rec.THMngr, 2);
         Assert.Equal(THOptionId.Lmax, TimeHistoryOptions.THOptions[lmax].id);
+        Assert.Equal(-1, TimeHistoryOptions.GetSelectionIndex(rec.THMngr, 3));          // past the set flags: no option
+        Assert.Equal((1, -1), (TimeHistoryOptions.GetValueIndex(rec, THOptionId.Lmax), TimeHistoryOptions.GetValueIndex(rec, THOptionId.Lmin)));
         Assert.Equal(lmax, TimeHistoryOptions.GetOrder(lmax));
         Assert.Equal(-1, TimeHistoryOptions.GetOrder(-1));
         var items = rec.TimeHistOptions.BuildTHItemInfoList(rec, true, true);

@@ -712,7 +712,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
             //
             /* Given a 1-based item number, get the index into THOptions */
             //
-            int ret = 0;
+            int ret = -1;
             bool done = false;
             int num_bits = 8 * sizeof(uint);
             uint mask = 1;
@@ -812,7 +812,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy {
                     }                    
                 }
             }
-            return ret;
+            return done ? ret : -1;
         }
         
         public static int BuildTHSelectionList(SlmRecord rec, IList<THOptionId> ids, bool includeOba) {
