@@ -279,6 +279,15 @@ public class LorvaDexRecordsTests
     }
 
     [Fact]
+    public void HvmRecord_FlagsAZOverloadWithItsOwnBit()
+    {
+        var rec = new HvmRecord { DeviceType = HvmType.HVM100, Sensitivity_X = 10, Sensitivity_Y = 10, Sensitivity_Z = 10 };
+        var sample = new H1IntervalData { RmsZ = (float)rec.OverloadThreshold + 20 };
+        Assert.True(rec.LimitRmsAndPeak(sample));
+        Assert.Equal((false, false, true, 0x04), (sample.OverloadX, sample.OverloadY, sample.OverloadZ, rec.OverUnder)); // bits 1, 2, 4 as the HVM200 file has them
+    }
+
+    [Fact]
     public void TEDSData_WithoutAReadSensorStillWritesJson()
     {
         var sb = new StringBuilder("{");

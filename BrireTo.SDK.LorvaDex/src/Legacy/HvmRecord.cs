@@ -1231,7 +1231,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             if (sample.RmsZ > OverloadThreshold + 10)
             {
                 sample.OverloadZ = true;
-                OverUnder |= 0x03;
+                OverUnder |= 0x04;
                 result = true;
             }
             if (sample.RmsSum > OverloadThreshold + 10)
