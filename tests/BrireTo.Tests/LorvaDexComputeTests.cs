@@ -540,6 +540,16 @@ public class LorvaDexComputeTests
     }
 
     [Fact]
+    public void TimeHistoryHelperSendsEachOctaveSetWithItsOwnRowCount()
+    {
+        var chart = new LorvaDexChart();
+        // thinned above 10 values, so whole rows of a set's bands are taken: four 1/1 rows of 12, four 1/3 rows of 36
+        new TimeHistoryHelper().InsertObaData(chart, new SpartanRecord(10), new[] { "1/1", "1/3" }, new[] { "ID_TH_OBALEQ11", "ID_TH_OBALEQ13" },
+            1, 2, 0, 1, new[] { new float[12 * 4], new float[36 * 4] });
+        Assert.Equal(("setSkipCount(1);", 48), (chart.Scripts[1], JArray.Parse(chart.Scripts[2][7..^3]).Count));
+    }
+
+    [Fact]
     public void LDCookieKeepsASessionCookieThatNamesNoExpiry()
     {
         var c = LDCookie.Parse("sessionid=abc123; Path=/; HttpOnly");

@@ -270,8 +270,7 @@ public class TimeHistoryHelper
         HeatSeries[] heatMap = new HeatSeries[numObas];
         for (int oba = 0; oba < numObas; ++oba)
         {
-            // Sets from index oba11SetCount on are 1/3 octave and use the ThirdFreqs rows; the
-            // rows value then stays for the later AddOba calls.
+            // Sets from index oba11SetCount on are 1/3 octave and use the ThirdFreqs rows.
             bool change = oba >= oba11SetCount;
             if (change)
                 rows = ThirdFreqs.Length;
@@ -290,9 +289,8 @@ public class TimeHistoryHelper
         chartData?.AddHeatMap(heatMap);
 
         int skip = rec.SkipThreshold;
-        // Every set goes out with the last row count, so when 1/3 sets exist the 1/1 sets are also
-        // given the 1/3 count.
+        // Each set goes out with its own row count.
         for (int t = 0; t < numObas; ++t)
-            chartData?.AddOba(heatData[t], t, skip, rows);
+            chartData?.AddOba(heatData[t], t, skip, t >= oba11SetCount ? ThirdFreqs.Length : FullFreqs.Length);
     }
 }
