@@ -562,10 +562,10 @@ public class AudioStreaming : IDisposable
                 {
                     if (compressed)
                     {
-                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDOggStream with {data.Length} bytes", LogOutputType.LogFile);
+                        _generalLog.Write(LogLevel.Debug, $"ProcessBytes: Creating LDOggStream with {read} bytes", LogOutputType.LogFile);
                         // The first chunk creates the stream; later chunks are appended through
                         // PushBytes.
-                        this._audioStream = new LDOggStream(data, data.Length);
+                        this._audioStream = new LDOggStream(data, read);
                         this._audioStream.DynamicGain = this._dynamicRange;
                     }
                     else
