@@ -158,4 +158,12 @@ public class G4Tests
         var twice = new LdEnvironment(null, ["G4.exe", "-hld", "/a", "-hld", "/b", "--finalizeInstall"]); // a repeated switch keeps its first value
         Assert.Equal(("/a", true), (twice.GetNamedArgument(NamedCommandLineArg.HldPath), twice.FinalizeInstall));
     }
+
+    // FFT tab tree (LeafType): an average leaf does not test as a max leaf, and a max leaf does not test as an average.
+    [Fact]
+    public void FftAverageLeavesAreNotMaxLeaves()
+    {
+        Assert.All(new[] { LeafType.OverallAvg, LeafType.MeasAvg }, t => Assert.False(t.HasFlag(LeafType.Max)));
+        Assert.All(new[] { LeafType.OverallMax, LeafType.MeasMax }, t => Assert.False(t.HasFlag(LeafType.Average)));
+    }
 }

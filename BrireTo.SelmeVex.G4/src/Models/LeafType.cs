@@ -3,7 +3,7 @@ using System;
 namespace BrireTo.SelmeVex.G4.Models
 {
     /// <summary>
-    /// Average is 12, which sets the Max bit too, so testing for Max also matches Average values.
+    /// Average and Max are separate bits, so an average leaf never tests as a max leaf.
     /// </summary>
     [Flags]
     public enum LeafType
@@ -15,7 +15,7 @@ namespace BrireTo.SelmeVex.G4.Models
         Meas = 1,
         Root = 2,
         Max = 4,
-        Average = 12,
+        Average = 8,
 
         OverallRoot = Overall | Root,
         MeasRoot = Meas | Root,
