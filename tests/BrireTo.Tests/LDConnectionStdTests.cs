@@ -493,6 +493,43 @@ public class LDConnectionStdTests
         meter!.Stop();
     }
 
+    /// <summary>A monitor whose scheduled run holds its thread until the gate opens.</summary>
+    private sealed class GatedMonitor : IMonitor
+    {
+        public readonly BlockingCollection<int> Runs = new();
+        public readonly ManualResetEventSlim Gate = new();
+        public event EventHandler<ConnectionEventArgs>? DeviceFound;
+        public event BrireTo.SDK.LorvaDex.Utilities.AsyncEventHandler<ConnectionEventArgs>? DeviceLost;
+        public ConnectionType ConnectionType => ConnectionType.USB;
+        public BrireTo.SDK.LorvaDex.Core.LogType Logging => BrireTo.SDK.LorvaDex.Core.LogType.GeneralLog;
+        public Task<bool> StartMonitoring() => Task.FromResult(true);
+        public Task StopMonitoring() => Task.CompletedTask;
+        public Task ScheduleTrigger(Func<ILDConnection, Task> handler) { Runs.Add(1); Gate.Wait(); return Task.CompletedTask; }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task ScheduleMonitorWaitsForARunningSyncBeforeItReschedules()
+    {
+        using var home = new Home();
+        using var manager = home.Manager();
+        // Not in the last seconds of a minute, so the sync set for the next minute comes from the timer.
+        while (DateTime.Now.Second > 55) Thread.Sleep(1000);
+        home.Options.Set("Options", "SyncOnTimeOfDay", true);
+        home.Options.Set("Options", "SyncMeterTime", true);
+        home.Options.Set("Options", "SyncTimeTotalMinutes", (int)DateTime.Now.TimeOfDay.TotalMinutes + 1);
+        var monitor = new GatedMonitor();
+        using var schedule = new ScheduleMonitor([monitor], manager, home.Logs, new DeviceInfoQueryService());
+        Assert.True(monitor.Runs.TryTake(out _, TimeSpan.FromSeconds(70)));
+
+        // A time a minute ago reschedules and syncs at once, but only after the running sync is done.
+        home.Options.Set("Options", "SyncTimeTotalMinutes", (int)DateTime.Now.TimeOfDay.TotalMinutes - 1);
+        await home.Options.RefreshOptions();
+        Assert.False(monitor.Runs.TryTake(out _, TimeSpan.FromSeconds(2)));
+        monitor.Gate.Set();
+        Wait(monitor.Runs);
+    }
+
     [Fact]
     public async Task DaemonConnectionRelaunchesItsHelperUntilTheLimitThenDiesCompletely()
     {

@@ -102,9 +102,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         {
             if (_timer != null)
             {
-                System.Threading.Mutex mutex = new System.Threading.Mutex();
-                _timer.Dispose(mutex);
-                await Task.Run(() => mutex.WaitOne());
+                await _timer.DisposeAsync();
                 _timer = null;
             }
         }
