@@ -531,6 +531,39 @@ public class LDConnectionStdTests
     }
 
     [Fact]
+    public async Task ScheduleMonitorLeavesTheClockOfAMeterSyncedByNtp()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        home.Options.Set("Options", "ScanPeriod", 1);
+        var sets = new BlockingCollection<string>();
+        // The meter's clock is far off, but it reports NTP sync (0x4000) and not GPS sync.
+        var (meter, port) = FakeMeter(query =>
+        {
+            if (query.Contains("setproperty")) sets.Add(query);
+            return query.Contains("getpagestatus")
+                ? "{\"ResultCode\":0,\"Status\":{\"sModel\":\"831C\",\"sSerialNumber\":\"10001\",\"fw_ver\":\"4.1.0\",\"indicators\":16384}}"
+                : "{\"ResultCode\":0,\"SysProperties\":{}}";
+        });
+        using var manager = home.Manager();
+        manager.MonitorItem("127.0.0.1", port, false);
+        using var tcp = new TcpMonitor(manager, home.Logs, new Loopback(), new DeviceInfoQueryService());
+        var found = new BlockingCollection<ConnectionEventArgs>();
+        tcp.DeviceFound += (_, e) => found.Add(e);
+        await tcp.StartMonitoring();
+        Wait(found);
+
+        // A sync time a minute ago syncs at once.
+        home.Options.Set("Options", "SyncOnTimeOfDay", true);
+        home.Options.Set("Options", "SyncMeterTime", true);
+        home.Options.Set("Options", "SyncTimeTotalMinutes", (int)DateTime.Now.TimeOfDay.TotalMinutes - 1);
+        using var schedule = new ScheduleMonitor([tcp], manager, home.Logs, new DeviceInfoQueryService());
+        Assert.False(sets.TryTake(out _, TimeSpan.FromSeconds(5)));
+        await tcp.StopMonitoring();
+        meter.Stop();
+    }
+
+    [Fact]
     public async Task DaemonConnectionRelaunchesItsHelperUntilTheLimitThenDiesCompletely()
     {
         using var home = new Home();

@@ -134,8 +134,8 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                     _log.Write(LogLevel.Debug, () =>
                         $"Getting status and properties from {entry.DisplayName}.");
                     JObject? meterStatus = await _deviceQuery.GetMeterStatus(endpoint.ToString(), endpoint.Secure, true);
-                    if (!((Indicator)((int?)meterStatus?["Status"]?["indicators"]).GetValueOrDefault())
-                        .HasFlag(Indicator.GpsTimeSync | Indicator.NtpTimeSync))
+                    if ((((Indicator)((int?)meterStatus?["Status"]?["indicators"]).GetValueOrDefault())
+                        & (Indicator.GpsTimeSync | Indicator.NtpTimeSync)) == 0)
                     {
                         JObject properties = await _deviceQuery.GetProperties(endpoint.ToString(), endpoint.Secure, PropertyType.System, true);
                         JObject meterTimeInfo = (JObject)properties["SysProperties"]!;
