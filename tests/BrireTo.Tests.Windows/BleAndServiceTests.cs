@@ -234,6 +234,17 @@ public class BleMonitorAndAutoDownloadTests
         Assert.IsType<BleAdapterWin7>(adapter);
     }
 
+    // The BLE relay's port serves the HLDs the server starts on this machine: it listens on loopback, where they reach it.
+    [Fact]
+    public void BleRelayListensOnLoopbackOnly()
+    {
+        BleDetector? ble = null;
+        BuildBleMonitor("6.1.7601", (manager, port) => ble = new BleDetector(null, manager, port));
+        var relay = (IPEndPoint)((TcpListener)typeof(BleDetector).GetField("_tcpListener", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(ble)!).LocalEndpoint;
+        Assert.Equal(IPAddress.Loopback, relay.Address);
+        using var hld = new TcpClient("127.0.0.1", relay.Port);
+    }
+
     // G4 starting and ending each sends one request, and the server answers each request with an "autoDownload"
     // notice to every client: 003 asks once per change of G4's state, however many notices come.
     [Fact]

@@ -138,7 +138,8 @@ namespace JalbeLix.Bluetooth
             _bleAdapter.Receive += BleAdapter_Receive;
             _bleAdapter.DeviceLost += BleAdapter_DeviceLost;
 
-            _tcpListener = new TcpListener(IPAddress.Any, _port);
+            //Only the HLDs this server starts on this machine connect to the relay.
+            _tcpListener = new TcpListener(IPAddress.Loopback, _port);
             _tcpListener.Start();
         }
 
