@@ -255,18 +255,8 @@ namespace JalbeLix
         {
             // Connections that are not ILDConnection are ignored, as in DeviceFound.
             if (!(e.Connection is ILDConnection conn)) return;
-            //if local monitor, ping to see if device still responsive
-            //before we ultimately remove it
-            if (sender is LocalMonitor lmon)
-            {
-                var id = e.Connection.Id;
-                // The ping result is not checked. A responsive device is expected to produce a new
-                // DeviceFound, and the entry is removed below either way.
-                await PingDevice(id);
-            }
-
-            //if responsive, will get another event
-            //if not responsive device will be removed here
+            //removed here, before the ping below is awaited, so that a DeviceFound
+            //raised meanwhile (a responsive device) adds it again
             var key = string.IsNullOrEmpty(conn.ConnKey) ? 
                 MeterKeyProvider.GetConnectionKey(conn.MeterType, conn.SerialNumber, conn.ConnectionType) :
                 $"{conn.ConnKey}";
@@ -278,6 +268,15 @@ namespace JalbeLix
                     _devices.Remove(key);
                     SendItem("removed", conn);
                 }
+            }
+
+            //if local monitor, ping to see if device still responsive
+            if (sender is LocalMonitor lmon)
+            {
+                var id = e.Connection.Id;
+                // The ping result is not checked. A responsive device is expected to produce a new
+                // DeviceFound, which adds it again.
+                await PingDevice(id);
             }
 
         }

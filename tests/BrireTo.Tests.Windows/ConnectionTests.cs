@@ -118,7 +118,7 @@ public class ConnectionTests : IDisposable
     }
 
     /// <summary>An 831C on host:port; a download request gets the file's bytes from its offset, at most 150000 per request.</summary>
-    private ushort Meter(string host, string serial, byte[]? file = null, int delay = 0)
+    private ushort Meter(string host, string serial, byte[]? file = null, int delay = 0, string status = "getpagestatus")
     {
         var port = FreePort(host);
         var meter = new HttpListener();
@@ -132,7 +132,7 @@ public class ConnectionTests : IDisposable
                 var ctx = await meter.GetContextAsync();
                 await Task.Delay(delay);
                 var q = ctx.Request.Url!.PathAndQuery;
-                byte[] body = q.Contains("getpagestatus", StringComparison.OrdinalIgnoreCase)
+                byte[] body = q.Contains(status, StringComparison.OrdinalIgnoreCase)
                     ? System.Text.Encoding.UTF8.GetBytes($$$"""{"ResultCode":0,"Status":{"sModel":"831C","sSerialNumber":"{{{serial}}}","fw_ver":"4.1.0"}}""")
                     : q.StartsWith("/download?") && file != null
                         ? file.Skip(int.Parse(System.Web.HttpUtility.ParseQueryString(ctx.Request.Url.Query)["offset"]!)).Take(150000).ToArray()
@@ -226,5 +226,77 @@ public class ConnectionTests : IDisposable
         await panel.ForgetMeter(id);
         Assert.True(SpinWait.SpinUntil(() => _manager.GetEntry(id) == null, TimeSpan.FromSeconds(10)));
         Assert.True(Listed(false));
+    }
+
+    /// <summary>The USB detector: the test plugs and unplugs the meter.</summary>
+    private sealed class Usb : IDeviceDetector
+    {
+        public event EventHandler<DeviceDetectionEventArgs>? Attached, Detached;
+        public ConnectionType ConnectionType => ConnectionType.USB;
+        public bool Active { get; set; }
+        public void Initialize() { }
+        public Task<bool> Start() => Task.FromResult(Active = true);
+        public void Stop() => Active = false;
+        public void Refresh() { }
+        public void Dispose() { }
+        public void Plug(KnownMeterEntry entry, bool attached) => (attached ? Attached : Detached)?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
+    }
+
+    /// <summary>The USB meters' HLDs: each connection talks to the one helper served on port (no process is launched).</summary>
+    private sealed class Hlds(ushort port) : IDaemonFactory, IStartProcess
+    {
+        public IStartProcess StartProcess => this;
+        public IDaemonConnection? Create(ConnectionParams options, bool isDebug, bool showHLD) => throw new NotSupportedException();
+        public async Task<IDaemonConnection?> CreateAsync(ConnectionParams options, bool isDebug, bool showHLD)
+        {
+            options.port = port;
+            return await DaemonConnection.FactoryCreateAsync(this, options);
+        }
+        public void ReturnPort(ushort port) { }
+        public bool CanLaunchPoseidonViewer => false;
+        public string ResolveHLDPath() => "HttpLD.exe";
+        public string ResolveHLDResourcePath() => "";
+        public string ResolveHLDLocalePath() => "";
+        public string GetLocalHLDVersion() => "";
+        public System.Diagnostics.Process LaunchLDDaemon(string daemonPath, string daemonArgs, bool isDebug, bool showWindow, string logKey) => null!;
+        public System.Diagnostics.Process LaunchPoseidonRemoteView(ushort port, long windowHandle, string title) => throw new NotSupportedException();
+        public string GetPoseidonRemoteViewVersion() => "";
+    }
+
+    // The server as StartServer builds it with "-m=usb,tcp": a meter on USB (also known on TCP, where it answers slowly)
+    // is unplugged and plugged in again while the server pings it; its clients hear it go and come back, and keep it.
+    [Fact]
+    public async Task AUsbMeterPluggedInAgainWhileTheServerPingsItStaysListed()
+    {
+        var logs = _services.GetRequiredService<ILogProvider>();
+        var tcpPort = Meter("127.0.25.3", "20003", delay: 1500);
+        var usb = new Usb();
+        var tcp = new TcpMonitor(_manager, logs, new Loopback(), new DeviceInfoQueryService());
+        List<IMonitor> monitors = [tcp, new LocalMonitor(_manager, usb, new Hlds(Meter("127.0.0.1", "20003", status: "getStatusInfo")))];
+        var server = new JsonTcpServer(0);
+        using var control = new JalbeLixControl(_manager, monitors, server, null!, logs);
+        var onTcp = new TaskCompletionSource();
+        tcp.DeviceFound += (_, _) => onTcp.TrySetResult();
+        server.Start();
+        await control.StartAllMonitors();
+        var entry = _manager.GetEntry(_manager.AddDiscovered(MeterType.M831C, "20003"));
+        _manager.UpdateTcpItem(entry.Id, "127.0.25.3", tcpPort, false);
+        await onTcp.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        // What a client hears of the meter on USB (its helper on 127.0.0.1).
+        var heard = new BlockingCollection<string>();
+        using var client = new JsonTcpClient("127.0.0.1", server.Port);
+        client.Received += (_, m) =>
+        {
+            foreach (var p in m.Properties().Where(p => p.Name == "full" || p.Value.Any(i => (string?)i["Host"] == "127.0.0.1")))
+                heard.Add(p.Name);
+        };
+        Assert.Equal("full", BleAndServiceTests.Wait(heard));
+
+        usb.Plug(entry, true);
+        Assert.Equal("added", BleAndServiceTests.Wait(heard));
+        usb.Plug(entry, false);
+        usb.Plug(entry, true);
+        Assert.Equal(["removed", "added"], [BleAndServiceTests.Wait(heard), BleAndServiceTests.Wait(heard)]);
+        Assert.False(heard.TryTake(out _, TimeSpan.FromSeconds(5)));
     }
 }
