@@ -228,20 +228,6 @@ public class ConnectionTests : IDisposable
         Assert.True(Listed(false));
     }
 
-    /// <summary>The USB detector: the test plugs and unplugs the meter.</summary>
-    private sealed class Usb : IDeviceDetector
-    {
-        public event EventHandler<DeviceDetectionEventArgs>? Attached, Detached;
-        public ConnectionType ConnectionType => ConnectionType.USB;
-        public bool Active { get; set; }
-        public void Initialize() { }
-        public Task<bool> Start() => Task.FromResult(Active = true);
-        public void Stop() => Active = false;
-        public void Refresh() { }
-        public void Dispose() { }
-        public void Plug(KnownMeterEntry entry, bool attached) => (attached ? Attached : Detached)?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
-    }
-
     /// <summary>The USB meters' HLDs: each connection talks to the one helper served on port (no process is launched).</summary>
     private sealed class Hlds(ushort port) : IDaemonFactory, IStartProcess
     {
@@ -270,7 +256,7 @@ public class ConnectionTests : IDisposable
     {
         var logs = _services.GetRequiredService<ILogProvider>();
         var tcpPort = Meter("127.0.25.3", "20003", delay: 1500);
-        var usb = new Usb();
+        var usb = new FakeDetector();
         var tcp = new TcpMonitor(_manager, logs, new Loopback(), new DeviceInfoQueryService());
         List<IMonitor> monitors = [tcp, new LocalMonitor(_manager, usb, new Hlds(Meter("127.0.0.1", "20003", status: "getStatusInfo")))];
         var server = new JsonTcpServer(0);
@@ -292,10 +278,10 @@ public class ConnectionTests : IDisposable
         };
         Assert.Equal("full", BleAndServiceTests.Wait(heard));
 
-        usb.Plug(entry, true);
+        usb.Attach(entry);
         Assert.Equal("added", BleAndServiceTests.Wait(heard));
-        usb.Plug(entry, false);
-        usb.Plug(entry, true);
+        usb.Detach(entry);
+        usb.Attach(entry);
         Assert.Equal(["removed", "added"], [BleAndServiceTests.Wait(heard), BleAndServiceTests.Wait(heard)]);
         Assert.False(heard.TryTake(out _, TimeSpan.FromSeconds(5)));
     }

@@ -409,21 +409,6 @@ public class LDConnectionStdTests
         public void Dispose() { }
     }
 
-    private sealed class FakeDetector : IDeviceDetector
-    {
-        public event EventHandler<DeviceDetectionEventArgs>? Attached;
-        public event EventHandler<DeviceDetectionEventArgs>? Detached;
-        public ConnectionType ConnectionType => ConnectionType.USB;
-        public bool Active { get; set; }
-        public void Initialize() { }
-        public Task<bool> Start() => Task.FromResult(Active = true);
-        public void Stop() => Active = false;
-        public void Refresh() { }
-        public void Dispose() { }
-        public void Attach(KnownMeterEntry entry) => Attached?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
-        public void Detach(KnownMeterEntry entry) => Detached?.Invoke(this, new DeviceDetectionEventArgs { Entry = entry });
-    }
-
     [Fact]
     public async Task UdpMonitorRaisesDeviceFoundForAMeterAnsweringItsProbe()
     {
