@@ -40,12 +40,21 @@ public class LorvaDexRecordsTests
         Assert.Equal(600u, back.overallCount);
         Assert.Equal(6e11f, back.detectors[1].linear.level);
 
-        var ms = new MemoryStream();
+        // a stream that hands out a few bytes a read, as a network stream may
+        var ms = new FewBytesAtATime();
         ms.WriteStruct(new LnStatConfig_t { lowerdB = 20f, upperdB = 140f, binsPerdB = 10 });
         ms.Position = 0;
         var ln = ms.ReadStruct<LnStatConfig_t>();
         Assert.Equal(140f, ln.upperdB);
         Assert.Equal(10, ln.binsPerdB);
+        ms.Position = 0;
+        Assert.Equal(TaldeFen.StructToByteArray(ln), ms.ReadBytes(Marshal.SizeOf<LnStatConfig_t>()));
+    }
+
+    private sealed class FewBytesAtATime : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 3)]);
     }
 
     [Fact]

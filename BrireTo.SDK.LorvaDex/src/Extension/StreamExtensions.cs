@@ -63,7 +63,7 @@ public static class StreamExtensions
     public static byte[] ReadBytes(this Stream source, int length)
     {
         var bytes = new byte[length];
-        source.Read(bytes, 0, bytes.Length);
+        source.ReadAtLeast(bytes, bytes.Length, false);
         return bytes;
     }
 
@@ -76,14 +76,14 @@ public static class StreamExtensions
     public static T ReadStruct<T>(this Stream source) where T : struct, ISupportByteArrayConversion
     {
         var bytes = new byte[Marshal.SizeOf<T>()];
-        var count = source.Read(bytes, 0, bytes.Length);
+        var count = source.ReadAtLeast(bytes, bytes.Length, false);
         return TaldeFen.ByteArrayToStruct<T>(bytes);
     }
 
     public static (int, int, T) ReadStructWithSizes<T>(this Stream source) where T : struct, ISupportByteArrayConversion
     {
         var bytes = new byte[Marshal.SizeOf<T>()];
-        var count = source.Read(bytes, 0, bytes.Length);
+        var count = source.ReadAtLeast(bytes, bytes.Length, false);
         return (bytes.Length, count, TaldeFen.ByteArrayToStruct<T>(bytes));
     }
 
