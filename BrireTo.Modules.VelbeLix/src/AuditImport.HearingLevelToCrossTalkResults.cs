@@ -298,6 +298,7 @@ namespace BrireTo.Modules.VelbeLix
             // HLfreqB instead of a per-ear array. If Bone's index is below none, the loop above
             // has already checked this pair as a per-ear transducer.
             idx = (int)LegacyTransducerType.Vibrator;
+            transd = _transTypeMap[idx];
             testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
             if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
             {
@@ -318,14 +319,10 @@ namespace BrireTo.Modules.VelbeLix
                     }
 
                     db.FrequencyResults.Add(item);
-                    // transd here comes from the loop, while the record itself is stored with
-                    // TransducerType Bone.
                     SetTestSelected(transd, testIdx, ref testSelected);
                 }
-                // Bone results take the third byte: the shift is sideTested + sideTested, which is
-                // 16, so the flag occupies bits 16 to 23. transd is not reassigned before this
-                // block, so it still holds the value from the last transducer that passed the loop
-                // filter, or 0 if none did, and that is the slot written here.
+                // Bone results take the third byte of the bone conductor's slot: the shift is
+                // sideTested + sideTested, which is 16, so the flag occupies bits 16 to 23.
                 testResults[testIdx, transd] = (int)LegacyTestResult.Fail == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Did_Not_Pass << sideTested + sideTested) : (int)LegacyTestResult.Pass == calData.TestResults[testIndex] ? testResults[testIdx, transd] | ((int)EquipmentUsedInTestOptions.Tag_Test_Results.Pass << sideTested + sideTested) : testResults[testIdx, transd] & ~(top << sideTested + sideTested);
             }
         }
@@ -428,8 +425,9 @@ namespace BrireTo.Modules.VelbeLix
             }
 
             // As in AddFrequencyResults, bone is imported once with Binaural side, and its flag
-            // goes to bits 16 to 23 of the slot chosen by the leftover transd.
+            // goes to bits 16 to 23 of the bone conductor's slot.
             idx = (int)LegacyTransducerType.Vibrator;
+            transd = _transTypeMap[idx];
             testIndex = (x * (int)EquipmentUsedInTestOptions.Tag_Transducers.none) + idx;
             if (LegacyTestTransducerMatrix[x, idx] && calData.TestResults[testIndex] != (int)LegacyTestResult.NotTested && (int)EquipmentUsedInTestOptions.Tag_Test_Results.Error != calData.TestResults[testIndex])
             {

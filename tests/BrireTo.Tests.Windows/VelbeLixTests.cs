@@ -63,6 +63,9 @@ public class VelbeLixTests
         var cal = Setup();
         foreach (var test in new[] { LegacyTestType.HearingLevel, LegacyTestType.Frequency, LegacyTestType.Linearity, LegacyTestType.HarmonicDistortion, LegacyTestType.Pulse, LegacyTestType.CrossTalk })
             cal.TestResults[(int)test * AuditConstants.NUMTRANSDUCERS] = (int)LegacyTestResult.Pass;
+        // bone conduction and inserts, which come after it in the legacy order, were frequency-tested too
+        foreach (var trans in new[] { LegacyTransducerType.Vibrator, LegacyTransducerType.Insert })
+            cal.TestResults[(int)LegacyTestType.Frequency * AuditConstants.NUMTRANSDUCERS + (int)trans] = (int)LegacyTestResult.Pass;
         cal.HLfreq[0].MeasuredSpl[12] = 77.5f;
         cal.HLfreq[0].Frequency[12] = 1002f;
         cal.Linearity[0].Frequency = 1000f;
@@ -93,6 +96,8 @@ public class VelbeLixTests
         // [test, transducer] verdicts: Normal with Pass in the left and right bytes; pulse (no sides) left only
         var verdicts = MemoryMarshal.Cast<byte, int>(suites[1].TestResults).ToArray();
         Assert.Equal((0x646, 0x46), (verdicts[2 + (int)TestType.CrossTalk * 5], verdicts[2 + (int)TestType.Pulse * 5]));
+        // the bone (binaural) verdict goes to the third byte of the bone conductor's own slot
+        Assert.Equal((6, 0), (verdicts[2 + (int)TestType.Frequency * 5 + (int)TransducerType.Vibrator] >> 16, verdicts[2 + (int)TestType.Frequency * 5 + (int)TransducerType.Insert] >> 16));
     }
 
     [Fact]
