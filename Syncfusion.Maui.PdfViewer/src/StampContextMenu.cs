@@ -292,12 +292,11 @@ namespace Syncfusion.Maui.PdfViewer
                         this.pdfViewer.OnCustomStampModalViewAppearing(arg);
                         if (!this.pdfViewer.CustomStampViewDialog.IsAddedInView)
                         {
-                            // The dialog is marked as added even when cancelled. Later taps
-                            // therefore take the toggle branch, which adds it to the viewer only
-                            // there.
-                            this.pdfViewer.CustomStampViewDialog.IsAddedInView = true;
+                            // The dialog is marked as added only when it is added, so a tap
+                            // after a cancelled one adds it to the viewer.
                             if (!arg.Cancel)
                             {
+                                this.pdfViewer.CustomStampViewDialog.IsAddedInView = true;
                                 this.pdfViewer.Children.Add(this.pdfViewer.CustomStampViewDialog);
                                 this.pdfViewer.CustomStampViewDialog.IsVisible = true;
                             }
