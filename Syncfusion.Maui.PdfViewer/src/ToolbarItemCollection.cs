@@ -88,14 +88,12 @@ namespace Syncfusion.Maui.PdfViewer
         /// <param name="toolbarItem">The toolbar item to insert.</param>
         public void Insert(int index, ToolbarItem toolbarItem)
         {
-            // Count is raised before the range check, so an index past the end increments Count
-            // while the item is never stored.
-            Count++;
             toolbarItem.Index = index;
             // Inserting at exactly toolbarItems.Count is allowed and appends, matching
-            // List.Insert.
+            // List.Insert. An index past the end stores nothing and leaves Count as it is.
             if (toolbarItems.Count >= index)
             {
+                Count++;
                 toolbarItems.Insert(index, toolbarItem);
                 this.Toolbar?.AddItemInToolbar(toolbarItem, index);
             }
