@@ -177,9 +177,9 @@ namespace Syncfusion.Maui.Toolbar
         /// </summary>
         internal void UpdateTextAndIconPosition()
         {
-            // Only the Right and Auto text positions change measuring or drawing here; for the
-            // other positions the call does nothing.
-            if (toolbarItem.TextPosition != ToolbarItemTextPosition.Right && toolbarItem.TextPosition != ToolbarItemTextPosition.Auto)
+            // Text beside the icon (Right, Left or Auto) swaps sides with the flow direction, so
+            // it is measured and drawn again; text at the top or bottom keeps its layout.
+            if (toolbarItem.TextPosition != ToolbarItemTextPosition.Right && toolbarItem.TextPosition != ToolbarItemTextPosition.Auto && toolbarItem.TextPosition != ToolbarItemTextPosition.Left)
                 return;
             this.InvalidateMeasure();
             this.InvalidateDrawable();
