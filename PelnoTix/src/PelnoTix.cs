@@ -178,6 +178,10 @@ namespace PelnoTix
                 return result;
             }).ContinueWith(previous =>
             {
+                if (previous.IsFaulted)
+                {
+                    _logFileProcessing.Error(previous.Exception, LogLevel.Error);
+                }
                 _logFileProcessing.Write(LogLevel.DebugHigh, "Finished processing file: " + fileToTranslate + Environment.NewLine);                        
             });
             
