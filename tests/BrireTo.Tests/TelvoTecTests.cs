@@ -241,6 +241,25 @@ public class TelvoTecTests
         Assert.Equal((0, 2, 1_000_000L, 1_001_000L), (band.Begin, band.End, band.BeginTime, band.EndTime));
     }
 
+    // A version 4 block with a zero period and a partial first entry: the period falls back to 1 s, as on the version 5
+    // path, so the entries get distinct times instead of a divide by zero.
+    [Fact]
+    public void SpartanTimeHistoryV4ZeroPeriodFallsBackToOneSecond()
+    {
+        var tag = 730000000 + (int)BlockTagSpartan.TimeHist;
+        var overhead = new TimeHistoryBlockOverheadV4_t { blockTimeStamp = 1000, metricEnabledFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LCeq, numRecords = 2 };
+        byte[] data = [.. overhead.StructToByteArray(), .. new[] { TimeHistoryFlags.PARTIAL, TimeHistoryFlags.NONE }.SelectMany(f => BitConverter.GetBytes((ushort)f).Concat(new byte[4]))];
+        byte[] section = [.. new FileInfoHeaderSpartan_t { name = "TIMEHIST", tag = tag, ver = 4 }.StructToByteArray(),
+            .. new BlockHeaderSpartan_t { starttag = tag, ver = 4, length = data.Length }.StructToByteArray(), .. data,
+            .. new BlockFooterSpartan_t { crc = Crc.Crc16(0, data), endtag = (int)BlockTagSpartan.TimeHist - 730000000 }.StructToByteArray()];
+        var rec = new SpartanRecord();
+
+        new SpartanTimeHistParserV4().Parse(new MemoryStream(section), SpartanFileBlockVersion.TimeHist4, new ManifestEntrySpartan_t { length = section.Length }, rec);
+
+        Assert.Equal(1f, rec.ThPeriod);
+        Assert.Equal(new ulong[] { 1_000_000, 1_001_000 }, rec.TimeHistory.Select(t => t.TimestampMs));
+    }
+
     private static SpartanRecord Run(uint start, uint stop, FreqWeighting_t weighting) => new()
     {
         OverallData = new OverallDataSpartan_t { startTime = start, stopTime = stop },

@@ -127,8 +127,7 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                 case SpartanFileBlockVersion.TimeHist4:
                                     var overheadV4tmp = stream.ReadStruct<TimeHistoryBlockOverheadV4_t>();
                                     // Version 4 overhead is widened into the version 5 layout so
-                                    // the code below handles one shape. The V4 period is used as
-                                    // read.
+                                    // the code below handles one shape, period checks included.
                                     overhead = new TimeHistoryBlockOverheadV5_t
                                     {
                                         blockTimeStamp = overheadV4tmp.blockTimeStamp,
@@ -151,22 +150,22 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                                             overhead.period = intVal;
                                         }
 
-                                    // A negative period falls back to 0.1 s. A zero period is
-                                    // logged and set to 1 s so later division by periodMs cannot
-                                    // be by zero.
-                                    if (overhead.period < 0)
-                                    {
-                                        overhead.period = 0.1f;
-                                    }
-                                    else if (overhead.period == 0)
-                                    {
-                                        result = ParseResult.ParseError;
-                                        error = ParseError.TimeHistory;
-                                        record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION + " 1", BlockTagSpartan.TimeHist.GetLocalizedDisplayString(true)));
-                                        overhead.period = 1;
-                                    }
-
                                     break;
+                            }
+
+                            // A negative period falls back to 0.1 s. A zero or sub-millisecond
+                            // period is logged and set to 1 s so later division by periodMs cannot
+                            // be by zero.
+                            if (overhead.period < 0)
+                            {
+                                overhead.period = 0.1f;
+                            }
+                            else if (overhead.period * SlmConstants.MilliPerSecond < 1)
+                            {
+                                result = ParseResult.ParseError;
+                                error = ParseError.TimeHistory;
+                                record.Issues.Add(string.Format(Resources.GIDS_ERROR_IN_SECTION + " 1", BlockTagSpartan.TimeHist.GetLocalizedDisplayString(true)));
+                                overhead.period = 1;
                             }
 
                             // ThPeriod is overwritten by every block, so the last block's period
@@ -218,8 +217,8 @@ public class SpartanTimeHistParserV4 : SpartanRecordParser
                             // 250 gives 100250.
                             var curTimeMs =
                                 (long)overhead.blockTimeStamp * SlmConstants.MilliPerSecond + overhead.tmsOffset;
-                            // For example, a period of 0.1 s gives 100 ms. Sub-ms periods truncate
-                            // to 0, and the modulo below would then throw.
+                            // For example, a period of 0.1 s gives 100 ms; the checks above keep it
+                            // at 1 ms or more for the modulo below.
                             var periodMs = (uint)(overhead.period * SlmConstants.MilliPerSecond);
 
                             // parse the entries
