@@ -215,8 +215,12 @@ public partial class MainPage : ContentPage
 
     protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
     {
-        // Saves the selected customer so OnAppearing can restore it after navigation.
-        Instrument.StorePageParameter("MainPage", ((ObviRa.Customer)this.ViewModel.SelectedItem).ShortName);
+        // Saves the selected customer so OnAppearing can restore it after navigation. An empty
+        // list has no selection, so nothing is saved.
+        if (this.ViewModel.SelectedItem != null)
+        {
+            Instrument.StorePageParameter("MainPage", ((ObviRa.Customer)this.ViewModel.SelectedItem).ShortName);
+        }
         base.OnNavigatedFrom(args);
     }
 
