@@ -111,7 +111,7 @@ namespace DrariTec.Maui
                 }
                 catch (Exception exception)
                 {
-
+                    throw;
                 }
                 this.ForcedGcWatchDog();
 
@@ -142,7 +142,7 @@ namespace DrariTec.Maui
 
                 Debug.WriteLine($"RecordsInterpreter Policy TC7 all done tc7 policy complete 1 {_pgodLock}");
                 // Pops the modal pushed at the start. This runs even when ArchiveWork threw,
-                // because the exception is caught inside the try. If the push itself failed, there
+                // before the exception reaches the caller. If the push itself failed, there
                 // may be no modal to pop.
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
