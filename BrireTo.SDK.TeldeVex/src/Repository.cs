@@ -67,8 +67,8 @@ public class Repository<TEntity> : IRepository<TEntity>
     {
         var query = _db!.Table<TEntity>();
 
-        // An expression that cannot be translated is logged, and the query then runs with whatever
-        // filter or ordering was applied before the failure.
+        // An expression that cannot be translated is logged and the failure passed on to the caller,
+        // so the query never runs with only part of its filter or ordering.
         try
         {
             if (predicate != null) query = query.Where(predicate);
@@ -78,6 +78,7 @@ public class Repository<TEntity> : IRepository<TEntity>
         catch (Exception ex)
         {
             _log?.Error(ex, LogLevel.Error);
+            throw;
         }
 
         return await query.ToListAsync();

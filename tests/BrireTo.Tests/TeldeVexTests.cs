@@ -27,6 +27,8 @@ public class TeldeVexTests
             Assert.Equal("checked", (await again.Get(x => x.FilePath == "/b.ldbin"))!.Notes);
             Assert.Equal(3L << 31, (await again.Get(a.Id))!.FileSize);
             Assert.Equal(new[] { "LxT", "831C" }, (await again.Get(x => x.FileSize >= 0, x => x.NumEvents)).Select(f => f.Model).Reverse());
+            // An ordering SQLite cannot apply fails instead of returning the rows unordered.
+            await Assert.ThrowsAsync<NotSupportedException>(() => again.Get(x => x.FileSize >= 0, x => x.Model.Length));
 
             Assert.Equal(2, await again.Delete(new[] { a, b, a }));
             Assert.Empty(await again.Get());
