@@ -421,7 +421,10 @@ public class LDConnectionStdTests
         using var manager = home.Manager();
         using var monitor = new UdpMonitor(manager, new Loopback(), new DeviceInfoQueryService(), new PlatformInfo());
         var found = new BlockingCollection<ConnectionEventArgs>();
-        monitor.DeviceFound += (_, e) => found.Add(e);
+        var lost = new BlockingCollection<ConnectionEventArgs>();
+        // The user hides the meter while it is still being added: it is lost once the add is done.
+        monitor.DeviceFound += (_, e) => { found.Add(e); Task.Run(() => manager.HideItem(e.Connection.Id)).Wait(2000); };
+        monitor.DeviceLost += (_, e) => { lost.Add(e); return Task.CompletedTask; };
         await monitor.StartMonitoring();
 
         var probe = await meterUdp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
@@ -432,6 +435,7 @@ public class LDConnectionStdTests
         var device = Wait(found).Connection;
         Assert.Equal(("10001", MeterType.M831C, "127.0.0.1", "4.1.0"), (device.SerialNumber, device.MeterType, device.Host, device.FirmwareVersion));
         Assert.Equal(device.Id, manager.GetNonFixedSite(MeterType.M831C, "10001").Id);
+        Assert.Same(device, Wait(lost).Connection);
         await monitor.StopMonitoring();
         meter.Stop();
     }

@@ -73,7 +73,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         /// </summary>
         public async Task ScheduleTrigger(Func<ILDConnection, Task> handler)
         {
-            await Task.WhenAll(_foundDevices.Values.Select(connection => handler(connection)));
+            List<ILDConnection> connections;
+            lock (_mutex)
+                connections = _foundDevices.Values.ToList();
+            await Task.WhenAll(connections.Select(connection => handler(connection)));
         }
 
         private void _deviceManager_Forgotten(object? sender, KnownMeterEntry e)
@@ -569,13 +572,16 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         /// </summary>
         private void RemoveDevice(int id)
         {
-            if (_foundDevices.TryGetValue(id, out ILDConnection connection))
+            lock (_mutex)
             {
-                DeviceLost?.Invoke(this, new ConnectionEventArgs(connection, ConnectionState.Lost, ConnectionEvent.Generic));
-                Console.WriteLine($"{ConnectionType} Lost {connection.ModelKey} at {connection.Host}:{connection.Port}");
-                _foundDevices.Remove(id);
-                _devicesPonged.Remove(id);
-                connection.Dispose();
+                if (_foundDevices.TryGetValue(id, out ILDConnection connection))
+                {
+                    DeviceLost?.Invoke(this, new ConnectionEventArgs(connection, ConnectionState.Lost, ConnectionEvent.Generic));
+                    Console.WriteLine($"{ConnectionType} Lost {connection.ModelKey} at {connection.Host}:{connection.Port}");
+                    _foundDevices.Remove(id);
+                    _devicesPonged.Remove(id);
+                    connection.Dispose();
+                }
             }
         }
 
