@@ -65,8 +65,11 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
         public async Task ScheduleTrigger(Func<ILDConnection, Task> handler)
         {
             // Runs the handler on every found connection at the same time and finishes when all of
-            // them are done. The dictionary is read without _lock.
-            Task[] tasks = _foundDevices.Values.Select( connection => handler(connection)).ToArray();
+            // them are done. The dictionary is copied under its own lock, not _lock.
+            List<IDaemonConnection> connections;
+            lock (_foundDevices)
+                connections = _foundDevices.Values.ToList();
+            Task[] tasks = connections.Select( connection => handler(connection)).ToArray();
 
             await Task.WhenAll(tasks);
         }

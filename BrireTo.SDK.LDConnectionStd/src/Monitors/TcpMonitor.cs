@@ -90,7 +90,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             // Runs the handler for every connected meter at once. Each meter's user field is
             // verified before its own handler runs. When no devices are found, WhenAll completes
             // at once.
-            await Task.WhenAll(_foundDevices.Values
+            List<ILDConnection> connections;
+            lock (_deviceMap)
+                connections = _foundDevices.Values.ToList();
+            await Task.WhenAll(connections
                 .Select(connection => ScheduleHandler(connection, handler)));
         }
 
