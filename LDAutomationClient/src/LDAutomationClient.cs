@@ -143,9 +143,10 @@ namespace LDAutomationClient
 
         /// <summary>
         /// Translation runs on a task first, then export runs in a continuation, then a final log
-        /// line. The returned task completes after all three. Faults are not observed, because
-        /// previous.Result in the second continuation rethrows any exception as an
-        /// AggregateException, and the last continuation swallows it.
+        /// line. The returned task completes after all three. A fault of translation or export
+        /// reaches the last continuation (previous.Result in the second one rethrows it as an
+        /// AggregateException), which logs it; the returned task still completes, as its callers
+        /// are async void handlers.
         /// </summary>
         private Task TranslateAndExportFile(string fileToTranslate, bool exportToXlsx, bool exportToJson, bool exportToCsv, bool exportSoundRecords, bool fileWasDownloaded = false, bool automergeHvm100 = false, string destinationPathAndFile = "", bool multipleFolders = false)
         {
@@ -202,6 +203,10 @@ namespace LDAutomationClient
                 return operationCanceled;
             }).ContinueWith(previous =>
             {
+                if (previous.IsFaulted)
+                {
+                    _logFileProcessing.Error(previous.Exception);
+                }
                 _logFileProcessing.Write(LogLevel.Info, "Finished processing file: " + fileToTranslate + Environment.NewLine);
             });
         }

@@ -70,6 +70,35 @@ public class LDAutomationClientTests
         Assert.True(File.Exists(Path.Combine(dir, "run_CSV", "run_Session log.csv")));
     }
 
+    sealed class ErrorLog : ILogFile
+    {
+        public readonly List<Exception> Errors = [];
+        public void Write(LogLevel level, Func<string> msg, LogOutputType writeOutput = LogOutputType.LogFile) { }
+        public void Write(LogLevel level, string msg, LogOutputType writeOutput = LogOutputType.LogFile) { }
+        public void Error(Exception ex, LogLevel level = LogLevel.Error) => Errors.Add(ex);
+    }
+
+    // An export that fails (a folder holds the JSON file's name) is written to the file-processing log, not lost.
+    [Fact]
+    public async Task AFailedExportIsLogged()
+    {
+        var file = WriteLdbin();
+        Directory.CreateDirectory(Path.GetDirectoryName(file) + "\\run.json");
+        var field = typeof(Client).GetField("_logFileProcessing", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var log = field.GetValue(Shared.Value);
+        var errors = new ErrorLog();
+        field.SetValue(Shared.Value, errors);
+        try
+        {
+            await (Task)Call("ProcessExportReqest", new JObject { ["PathName"] = file, ["ExportJson"] = true })!;
+        }
+        finally
+        {
+            field.SetValue(Shared.Value, log);
+        }
+        Assert.IsType<UnauthorizedAccessException>(Assert.Single(errors.Errors).GetBaseException());
+    }
+
     // Auto-download is on exactly while no process named G4 runs. The device panel takes its download manager only on
     // Windows; the test hands it the container's, as its constructor does there.
     [Fact]
