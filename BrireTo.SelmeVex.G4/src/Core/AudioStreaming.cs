@@ -473,9 +473,14 @@ public class AudioStreaming : IDisposable
                             {
                                 _generalLog.Write(LogLevel.Debug, $"StreamChunkedLoop: Received {read} bytes", LogOutputType.LogFile);
                             }
+                            else
+                            {
+                                // A read of 0 means the meter closed the response: the loop ends
+                                // after this pass.
+                                this._playing = false;
+                            }
                             
-                            // ProcessBytes ignores zero-length reads, so a read of 0 only advances
-                            // the playback-rate check.
+                            // ProcessBytes ignores zero-length reads.
                             this.ProcessBytes(sampleRate, contentType == "audio/ogg", buffer, read);
                             this.AdjustPlaybackRate();
                         }
