@@ -2,6 +2,7 @@ using System;
 using System.Windows.Automation;
 using System.Windows.Automation.Provider;
 using BrireTo.SelmeVex.G4.Views;
+using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SelmeVex.G4.Helpers;
 
@@ -60,9 +61,9 @@ public class XlsxFileViewCell : IValueProvider, IGridItemProvider, IRawElementPr
             try
             {
                 xlsxAutomationPeerCasted.ViewModel.DrasaVex.GetLock();
-                // The address is the column number followed by the row text. For example, column 3
-                // and row 12 give "312".
-                xlsxAutomationPeerCasted.ViewModel.DrasaVex.SetCellValue(_column + _row.ToString(), value);
+                // The column and the row are zero-based indexes, as the grid's GetItem takes them.
+                // For example, column 2 and row 4 give "C5".
+                xlsxAutomationPeerCasted.ViewModel.DrasaVex.SetCellValue(SpreadsheetHelpers.ConvertColumnNumberToLetters(_column) + (_row + 1).ToString(), value);
             }
             catch (Exception)
             {
