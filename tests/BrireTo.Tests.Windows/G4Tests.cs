@@ -157,6 +157,13 @@ public class G4Tests
         Assert.False(new CommandLine(logs, Fake<IPersistenceManager>.Of(), new LdEnvironment(null, ["G4.exe", "-EC", "-if", "/in/run.ldbin"]), paths).CommandLineIsActive);
         var twice = new LdEnvironment(null, ["G4.exe", "-hld", "/a", "-hld", "/b", "--finalizeInstall"]); // a repeated switch keeps its first value
         Assert.Equal(("/a", true), (twice.GetNamedArgument(NamedCommandLineArg.HldPath), twice.FinalizeInstall));
+
+        // ProcessArgs first looks for a -v glued into the input or destination path: a "-v" inside a folder name is part
+        // of the path and turns no verbose mode on.
+        var video = new LdEnvironment(null, ["G4.exe", "-ec", "-if", @"C:\my-video\run.ldbin"]);
+        var verbose = typeof(CommandLine).GetMethod("CheckForVerboseArg", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Assert.False((bool)verbose.Invoke(new CommandLine(logs, Fake<IPersistenceManager>.Of(), video, paths), [video.CommandLineArgs, 2, -1])!);
+        Assert.Equal(@"C:\my-video\run.ldbin", video.CommandLineArgs[3]);
     }
 
     // FFT tab tree (LeafType): an average leaf does not test as a max leaf, and a max leaf does not test as an average.

@@ -397,32 +397,32 @@ namespace BrireTo.SelmeVex.G4.Utilities
                 if (inFileTag >= 0)
                 {
                     // "> 0" means the flag must come after at least one character of the path.
-                    // Replace removes every match, so a path that contains "-v" elsewhere, such as
-                    // "C:\my-video", is also changed.
-                    if(_args[inFileTag + 1].IndexOf("-verbose") > 0)
+                    // A glued flag was a separate argument, so a space comes before it; a path
+                    // such as "C:\my-video" is not changed.
+                    if(_args[inFileTag + 1].IndexOf(" -verbose") > 0)
                     {
-                        _args[inFileTag + 1] = _args[inFileTag + 1].Replace("-verbose", "").Trim();
+                        _args[inFileTag + 1] = _args[inFileTag + 1].Replace(" -verbose", "").Trim();
                         retVal = true;
                     }
 
-                    if (_args[inFileTag + 1].IndexOf("-v") > 0)
+                    if (_args[inFileTag + 1].IndexOf(" -v") > 0)
                     {
-                        _args[inFileTag + 1] = _args[inFileTag + 1].Replace("-v", "").Trim();
+                        _args[inFileTag + 1] = _args[inFileTag + 1].Replace(" -v", "").Trim();
                         retVal = true;
                     }
                 }
 
                 if (destFolderTag >= 0)
                 {
-                    if(_args[destFolderTag + 1].IndexOf("-verbose") > 0)
+                    if(_args[destFolderTag + 1].IndexOf(" -verbose") > 0)
                     {
-                        _args[destFolderTag + 1] = _args[destFolderTag + 1].Replace("-verbose", "").Trim();
+                        _args[destFolderTag + 1] = _args[destFolderTag + 1].Replace(" -verbose", "").Trim();
                         retVal = true;
                     }
 
-                    if(_args[destFolderTag + 1].IndexOf("-v") > 0)
+                    if(_args[destFolderTag + 1].IndexOf(" -v") > 0)
                     {
-                        _args[destFolderTag + 1] = _args[destFolderTag + 1].Replace("-v", "").Trim();
+                        _args[destFolderTag + 1] = _args[destFolderTag + 1].Replace(" -v", "").Trim();
                         retVal = true;
                     }
                 }
