@@ -405,8 +405,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Writes one file per non-null record. The first record uses destFile as given; later ones get
     /// a two-digit suffix after the full name. Example: "a.xml" gives "a.xml", "a.xml_01",
-    /// "a.xml_02". An empty record list writes nothing. The work is synchronous, and the returned
-    /// task is already complete.
+    /// "a.xml_02". Each file is written as XML or JSON as outFileType says. An empty record list
+    /// writes nothing. The work is synchronous, and the returned task is already complete.
     /// </summary>
     private Task CreateXmlOrJsonFile(string destPath, string destFile, OutFileType outFileType, IList<ILDRecord> dataRecords)
     {
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
                 // Read for each record from the app options, so a change to ExportSoundRecords
                 // applies to the next record written.
                 bool exportSoundRecords = App.Options.Get<bool>("Options", "ExportSoundRecords", false);
-                SerializeILDRecordToXml(outPathAndFile, dataRecords[records], exportSoundRecords);
+                SerializeILDRecordToXml(outPathAndFile, dataRecords[records], exportSoundRecords, outFileType == OutFileType.xml);
             }
         }
         return Task.CompletedTask;

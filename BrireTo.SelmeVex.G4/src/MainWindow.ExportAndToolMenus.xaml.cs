@@ -71,7 +71,7 @@ namespace BrireTo.SelmeVex.G4
         /// <summary>
         /// returns true if OK else false
         /// </summary>
-        private bool SerializeILDRecordToXml(string fileName, ILDRecord rec, bool exportAudio = true)
+        private bool SerializeILDRecordToXml(string fileName, ILDRecord rec, bool exportAudio = true, bool? asXml = null)
         {
             // Stays false unless serialization finishes, including when an exception is caught
             // below.
@@ -143,9 +143,10 @@ namespace BrireTo.SelmeVex.G4
                         converters.Add(new SpartanSoundRecordConverter(dp, fileName, exportAudio, timestampsXml));
                     }
 
-                    // The comparison is case-sensitive, so a name ending in ".XML" is written as
-                    // JSON. Every other extension, including ".json", also takes the JSON branch.
-                    if (Path.GetExtension(fileName) == ".xml")
+                    // A caller that names the format (asXml) decides it. Otherwise the comparison is
+                    // case-sensitive, so a name ending in ".XML" is written as JSON. Every other
+                    // extension, including ".json", also takes the JSON branch.
+                    if (asXml ?? Path.GetExtension(fileName) == ".xml")
                     {
                         // Newtonsoft maps a top-level "?xml" property to the XML declaration and
                         // "@" properties to attributes. The "root" wrapper gives the document its
