@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Reactive.Linq;
 using BrireTo.SDK.LDConnectionStd.Models;
 using BrireTo.SDK.LDViewModelsStd;
@@ -54,6 +55,18 @@ public partial class LDViewModelsStdTests
         public void Report(T value) { lock (Items) Items.Add(value); }
     }
 
+    /// <summary>A meter whose every upgrade step passes and which reads back the versions it is given.</summary>
+    public class ReadsBack : DispatchProxy
+    {
+        public SpartanFirmwareVersionReport Report = new();
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            nameof(ISpartanFirmwareUpgradeDevice.CaptureSnapshotAsync) => Task.FromResult(new SpartanFirmwareUpgradeSnapshot()),
+            nameof(ISpartanFirmwareUpgradeDevice.ReadVersionsAsync) => Task.FromResult(Report),
+            _ => Task.FromResult(SpartanFirmwareUpgradeStepResult.SuccessResult()),
+        };
+    }
+
     [Fact]
     public async Task FirmwareUpgradeRunsThroughItsMilestonesAndTheZipUtilitiesChooseTheImage()
     {
@@ -106,6 +119,17 @@ public partial class LDViewModelsStdTests
         // A request without its expected version stops before the meter is touched.
         result = await new SpartanFirmwareUpgradeCoordinator().RunAsync(new SpartanFirmwareUpgradeRequest { DfuFile = "x.dfu" }, adapter);
         Assert.Equal((SpartanFirmwareUpgradeMilestone.PreparePackage, (SpartanFirmwareUpgradeSnapshot?)null), (result.TerminalMilestone, result.Snapshot));
+
+        // A request giving only the combined version succeeds only when the meter reads that version back.
+        var combinedOnly = new SpartanFirmwareUpgradeRequest { DfuFile = "x.dfu", ExpectedCombinedVersion = "2.0-3.0" };
+        var oneRead = new SpartanFirmwareUpgradeCoordinator(new SpartanFirmwareUpgradeConfirmationPolicy { FinalVersionReadAttempts = 1 });
+        async Task<bool> Upgraded(string readBack)
+        {
+            var device = DispatchProxy.Create<ISpartanFirmwareUpgradeDevice, ReadsBack>();
+            ((ReadsBack)(object)device).Report = new SpartanFirmwareVersionReport { CombinedVersion = readBack };
+            return (await oneRead.RunAsync(combinedOnly, device)).Success;
+        }
+        Assert.Equal((true, false), (await Upgraded("2.0-3.0"), await Upgraded("1.0-3.0")));
 
         // A calibrator archive that is no zip ends the update as an error and leaves no update flag set.
         var cal = await MeterVm(MeterType.MCAL1250, "4321");

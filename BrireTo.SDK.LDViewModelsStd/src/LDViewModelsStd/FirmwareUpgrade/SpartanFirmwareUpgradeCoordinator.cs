@@ -448,8 +448,8 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 		private static bool MatchesExpectedVersion(SpartanFirmwareUpgradeRequest request, SpartanFirmwareVersionReport report)
 		{
 			// The serial number is checked only when the request gives one. The combined version
-			// is never compared here, so a request with only a combined version matches on serial
-			// and BLE alone.
+			// is compared only when the request gives no firmware version, so a request with only
+			// a combined version still has its version confirmed.
 			if (!String.IsNullOrWhiteSpace(request.SerialNumber) && !String.Equals(request.SerialNumber, report.SerialNumber, StringComparison.OrdinalIgnoreCase))
 			{
 				return false;
@@ -459,7 +459,8 @@ namespace BrireTo.SDK.LDViewModelsStd.FirmwareUpgrade
 			// The BLE version is ignored when BLE is disabled or no BLE version is expected. All
 			// comparisons ignore case.
 			var bleMatches = request.IsBleDisabled || String.IsNullOrWhiteSpace(request.ExpectedBleVersion) || String.Equals(request.ExpectedBleVersion, report.BleFirmwareVersion, StringComparison.OrdinalIgnoreCase);
-			return fwMatches && bleMatches;
+			var combinedMatches = !String.IsNullOrWhiteSpace(request.ExpectedFirmwareVersion) || String.IsNullOrWhiteSpace(request.ExpectedCombinedVersion) || String.Equals(request.ExpectedCombinedVersion, report.CombinedVersion, StringComparison.OrdinalIgnoreCase);
+			return fwMatches && bleMatches && combinedMatches;
 		}
 	}
 
