@@ -212,6 +212,23 @@ public partial class LDViewModelsStdTests
     }
 
     [Fact]
+    public async Task AutoDownloadTurnedOnAfterMonitoringBeganFetchesTheFilesOnTheNextCountChange()
+    {
+        var (panel, server) = await Panel();
+        Answer = q => q.EndsWith("message=D2")
+            ? JObject.FromObject(new { Response = """{"DataFiles":[{"name":"C3.LD7","index":0,"size":10,"startTime":1700000000}]}""" }).ToString()
+            : q.Contains("func=download") ? "0123456789"[..int.Parse(q[(q.LastIndexOf('=') + 1)..])] : null;
+        var vm = (IHasFiles)await Found(panel, server, 4, "2000", MeterType.M730);
+        // Monitoring begins while the meter's entry still has auto download off, then the entry turns it on.
+        await _services.GetRequiredService<IAutomatedDownloadManager>().StartMonitoringFiles(vm);
+        panel.DeviceSource.GetEntry(4).AutoDownload = DownloadEvent.OnConnect;
+        var files = (FileManagerViewModel)vm.FileMgr;
+        await files.TriggerAuto(true);
+        const string c3 = "730-2000-C3-1700000000";
+        await Until(() => files.FileListCache.ContainsKey(c3) && files.FileListCache[c3].downloaded == 10, "C3 downloaded");
+    }
+
+    [Fact]
     public async Task SpartanSettingsAreExportedImportedAndPushedToSeveralMeters()
     {
         Answer = q => q.StartsWith("/S") ? "SUCCESS" : null;

@@ -400,8 +400,8 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         _logAutoDownload.Write(LogLevel.DebugHigh, $"Waiting for things to settle for {id}.");
         // Waits until no start or stop has been recorded for this meter for 5 seconds. Example: a
         // change recorded 2 seconds ago gives a 3 second delay, and the loop rechecks in case a
-        // newer change was recorded meanwhile.
-        while ((DateTime.Now - _lastChanged[id] < _settlingTime) && result)
+        // newer change was recorded meanwhile. A meter with no change recorded has nothing to wait for.
+        while ((DateTime.Now - _lastChanged.GetValueOrDefault(id) < _settlingTime) && result)
         {
             await Task.Delay(_settlingTime - (DateTime.Now - _lastChanged[id]));
             // If the meter was removed or re-added with a different file manager while waiting,
