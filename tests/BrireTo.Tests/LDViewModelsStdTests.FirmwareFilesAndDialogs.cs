@@ -332,6 +332,22 @@ public partial class LDViewModelsStdTests
         await Until(() => !update.UpdateEnabled, "update disabled by a missing file");
         Assert.False(await update.UpdateMeterCommand.CanExecute.FirstAsync());
 
+        // Firmware on an 831C at 4.1.0: a newer file is confirmed without the downgrade warning, an older one with it.
+        var slm = await MeterVm(MeterType.M831C);
+        slm.Model.FirmwareVersion = "4.1.0";
+        var firmware = await UpdateMeterDialogViewModel.FactoryCreateAsync(slm, null!);
+        firmware.Activator.Activate();
+        var asked = new List<string>();
+        firmware.ConfirmUpdateDirection.RegisterHandler(x => { lock (asked) asked.Add(x.Input); x.SetOutput(true); });
+        foreach (var (version, count) in new[] { ("4_2_0", 1), ("4_0_0", 2) })
+        {
+            var path = Path.Combine(_dir, $"831C_v{version}.ldf");
+            File.WriteAllText(path, "f");
+            firmware.UpdateFilePath = path;
+            await Until(() => asked.Count == count, $"firmware file {version} confirmed");
+        }
+        Assert.Equal((false, true), (asked[0].Contains(Res.GIDS_WARNING_DOWNGRADE_DOWNLOAD_FIRST), asked[1].Contains(Res.GIDS_WARNING_DOWNGRADE_DOWNLOAD_FIRST)));
+
         // Legacy SLM warning: OK follows the check box.
         var legacy = new UpdateLegacySlmDialogViewModel(await MeterVm(MeterType.M831C));
         legacy.Activator.Activate();

@@ -446,14 +446,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
             return Task.FromResult(toDevice);
         }
 
-        public virtual Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath)
+        public virtual Task<(string FromVersion, string ToVersion, string FullVersion)> GetFromToVersionString(string filePath)
         {
             return GetFromToVersionString(filePath, Model.FirmwareVersion);
         }
 
-        public virtual Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath, string firmwareVersion)
+        public virtual Task<(string FromVersion, string ToVersion, string FullVersion)> GetFromToVersionString(string filePath, string firmwareVersion)
         {
-            return Task.FromResult((ToVersion: string.Empty, FromVersion: string.Empty, FullVersion: string.Empty));
+            return Task.FromResult((FromVersion: string.Empty, ToVersion: string.Empty, FullVersion: string.Empty));
         }
 
         public virtual Task<(UpdateDirection Direction, string LogMessage)> GetUpdateDirection(string toVersion, string fromVersion)

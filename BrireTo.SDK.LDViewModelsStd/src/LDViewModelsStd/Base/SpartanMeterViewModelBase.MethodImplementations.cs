@@ -152,7 +152,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base {
             return (major, minor, build, debug);
         }
 
-        public override async Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath, string firmwareVersion) {
+        public override async Task<(string FromVersion, string ToVersion, string FullVersion)> GetFromToVersionString(string filePath, string firmwareVersion) {
             var result = (CurrentVersion: string.Empty, FirmwareVersion: string.Empty, MessageString: string.Empty);
             try {
                 if (string.IsNullOrEmpty(MyModel?.BleFwVersion))

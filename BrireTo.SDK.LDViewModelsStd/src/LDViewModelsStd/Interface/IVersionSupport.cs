@@ -10,8 +10,8 @@ public interface IVersionSupport
     /// </summary>
     Task<(int Major, int Minor, int Build, int Debug)> ExtractFileVersion(string version);
     Task<(int Major, int Minor, int Build, int Debug)> ExtractMeterVersion(string version);
-    Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath);
-    Task<(string ToVersion, string FromVersion, string FullVersion)> GetFromToVersionString(string filePath, string baseVersion);
+    Task<(string FromVersion, string ToVersion, string FullVersion)> GetFromToVersionString(string filePath);
+    Task<(string FromVersion, string ToVersion, string FullVersion)> GetFromToVersionString(string filePath, string baseVersion);
     /// <summary>
     /// Compares the target version with the present one, giving the way of the update and the
     /// accept type to use.

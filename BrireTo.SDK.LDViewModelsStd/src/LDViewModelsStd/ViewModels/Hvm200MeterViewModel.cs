@@ -465,7 +465,7 @@ public class Hvm200MeterViewModel : HvmMeterViewModelBase, IHvm200MeterViewModel
     ///     <para>Build a string like: From version 8.6.0 to 8.6.0</para>
     /// </summary>
     /// <param name="filePath"></param>
-    public override async Task<(string ToVersion, string FromVersion, string FullVersion)>
+    public override async Task<(string FromVersion, string ToVersion, string FullVersion)>
         GetFromToVersionString(string filePath, string firmwareVersion)
     {
         (string f, string t, string a) result = (string.Empty, string.Empty, string.Empty);

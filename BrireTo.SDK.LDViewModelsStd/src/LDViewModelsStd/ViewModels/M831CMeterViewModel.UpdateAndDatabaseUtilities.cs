@@ -123,6 +123,8 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
         {
             case VerCompare.Less:
                 result.Item1 = UpdateDirection.Downgrade;
+                result.Item2 = string.Format(Resources.GIDS_downgradingFirmware, fromToVersionString) + cr + cr +
+                               Resources.GIDS_WARNING_DOWNGRADE_DOWNLOAD_FIRST;
                 var fileCompare = await VersionGreaterLessOrEqualTo(toVersion, thresholdVersion);
                 var firmCompare = await VersionGreaterLessOrEqualTo(fromVersion, thresholdVersion);
                 if (VerCompare.Greater != fileCompare && VerCompare.Greater == firmCompare)
@@ -138,8 +140,6 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                 break;
             case VerCompare.Greater:
                 result.Item1 = UpdateDirection.Good;
-                result.Item2 = string.Format(Resources.GIDS_downgradingFirmware, fromToVersionString) + cr + cr +
-                               Resources.GIDS_WARNING_DOWNGRADE_DOWNLOAD_FIRST;
                 fileCompare = await VersionGreaterLessOrEqualTo(toVersion, thresholdVersion);
                 firmCompare = await VersionGreaterLessOrEqualTo(fromVersion, thresholdVersion);
                 if (VerCompare.Greater == fileCompare && VerCompare.Greater != firmCompare)
