@@ -146,6 +146,15 @@ public partial class LDViewModelsStdTests
         await hvm.KeyGenOptionUpdateAsync(options, UpdateFileType.Hvm200Options, new CancellationToken(true));
         Assert.Equal((false, UpdateProgressStage.InstallationIsDone), (hvm.IsUpdateInProgress, hvm.UpdateStage));
 
+        // An 831C firmware update the user cancels, by either path, cleans up and ends in the cancellation.
+        var c831 = (M831CMeterViewModel)await MeterVm(MeterType.M831C, "8310");
+        (c831.Model.MeterRunState, c831.IsRebootComplete) = (RunState.Stopped, true);
+        var c831File = Path.Combine(_dir, "831C_v4_2_0.ldf");
+        File.WriteAllText(c831File, "f");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c831.UpdateMeterFirmwareAsync(c831File, UpdateFileType.M831CFirmware, new CancellationToken(true)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c831.PerformManualUpdateAsync(c831File, UpdateFileType.M831CFirmware, new CancellationToken(true)));
+        Assert.Equal((false, false), (c831.IsUpdateInProgress, LDStateFlags.IsAnyMeterUpgrading));
+
         // An 821 in reset with a good card, given an archive without a DFU image: the user is told, and the update
         // panel and in-progress flag are cleared.
         var mx21 = (Mx21MeterViewModel)await MeterVm(MeterType.M821, "8210");

@@ -32,8 +32,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         /// <summary>
         /// Runs one update of the given file type. Throws ArgumentNullException when the path is
-        /// empty, the file is missing or Container is null; every other failure is absorbed, and
-        /// the update state is reset on all paths.
+        /// empty, the file is missing or Container is null; every other failure reaches the caller
+        /// too, and the update state is reset on all paths.
         /// </summary>
         public async Task UpdateMeterFirmwareAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
@@ -56,8 +56,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     LDStateFlags.IsAnyMeterUpgrading = false;
                     return;
                 }
-            // Only ArgumentNullException leaves this block; any other exception, including
-            // cancellation of the token, ends in the inner catch and the finally still runs.
+            // Every exception, including cancellation of the token, leaves this block after the
+            // finally has run.
             try
             {
                 try
@@ -217,9 +217,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                     }
                 }
                 catch (ArgumentNullException) { throw; }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToFullExceptionString();
+                    throw;
                 }
             }
             finally

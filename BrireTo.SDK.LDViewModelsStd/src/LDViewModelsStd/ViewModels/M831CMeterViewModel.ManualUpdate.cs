@@ -34,8 +34,8 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
 
         /// <summary>
         /// Runs the manual firmware update: optional pre-reboot, wait for the meter to return,
-        /// optional login retry, then upload. Argument failures propagate; any other exception is
-        /// swallowed, and the finally block always clears the progress flags and credentials.
+        /// optional login retry, then upload. Every failure, cancellation included, reaches the
+        /// caller, and the finally block always clears the progress flags and credentials.
         /// </summary>
         public async Task PerformManualUpdateAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
@@ -243,15 +243,13 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
             } 
             catch (ArgumentNullException)
             {
-                // Rethrown so argument errors reach the caller, while all other exceptions are
-                // swallowed below.
+                // Rethrown so argument errors reach the caller, as all other exceptions do below.
                 throw;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // The exception is formatted and the result discarded, so the caller sees normal
-                // completion.
-                _ = e.ToFullExceptionString();
+                // Rethrown, so the caller sees the failure once the finally block has cleaned up.
+                throw;
             }
             finally
             {
