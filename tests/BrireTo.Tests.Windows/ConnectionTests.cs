@@ -96,8 +96,14 @@ public class ConnectionTests : IDisposable
         _control.StartAllMonitors().Wait();
     }
 
-    /// <summary>The program's connection service joins the server, as 005 and 020 start it.</summary>
-    private void Connect() => Client.Initialize(new JsonTcpClient("127.0.0.1", _server.Port), null!, registerForExit: false);
+    /// <summary>The program's connection service joins the server, as 005 and 020 start it, and the test goes on once the
+    /// channel is connected (it connects in the background, and a request sent before is not sent).</summary>
+    private void Connect()
+    {
+        var channel = new JsonTcpClient("127.0.0.1", _server.Port);
+        Client.Initialize(channel, null!, registerForExit: false);
+        Assert.True(SpinWait.SpinUntil(() => channel.IsConnected, TimeSpan.FromSeconds(10)));
+    }
 
     public void Dispose()
     {
