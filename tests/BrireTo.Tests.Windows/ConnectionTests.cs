@@ -187,8 +187,11 @@ public class ConnectionTests : IDisposable
         Assert.Equal((DownloadState.Done, file.Length), progress[^1]);
         Assert.Contains((DownloadState.Downloading, 150000), progress);
 
-        // Paused, the server does not see the meter go; resumed, it does.
+        // Paused, the server does not see the meter go; resumed, it does. The test goes on once the server has read the
+        // request and stopped its TCP monitor, and a scan begun before has had time to end.
         Client.Pause = true;
+        var running = typeof(TcpMonitor).GetField("_running", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.True(SpinWait.SpinUntil(() => !(bool)running.GetValue(_tcp)!, TimeSpan.FromSeconds(10)));
         await Task.Delay(1500);
         _meters[0].Close();
         Assert.False(_changes.TryTake(out _, TimeSpan.FromSeconds(3)));
