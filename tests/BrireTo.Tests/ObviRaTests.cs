@@ -162,6 +162,24 @@ public class ObviRaTests
     }
 
     [Fact]
+    public async Task SpartanLiveUpdatesStoppedAndStartedAgainAtOnceKeepPolling()
+    {
+        var (conn, meter) = FakeMeter.Create(MeterType.M730, q => q == "G9" ? "{\"Lp\":1}" : null);
+        var model = new M730MeterModel(conn, null!, null!, null!, null!);
+        await model.Initialization;
+        await model.StartLiveDataUpdates();
+        await Task.Delay(100);
+        await model.StopLiveDataUpdates();
+        await model.StartLiveDataUpdates();     // the panel reopens while the old loop waits for its next pass
+        await Task.Delay(500);
+        var polls = meter.Queries.Count;
+        await Task.Delay(750);
+        Assert.True(meter.Queries.Count > polls);
+        Assert.Equal(1, (int)model.StatusJson["Lp"]!);
+        await model.StopLiveDataUpdates();
+    }
+
+    [Fact]
     public async Task SpartanCommAdapterReportsTheMetersResultCodeAsAFailure()
     {
         var (conn, _) = FakeMeter.Create(MeterType.M730, q => q.EndsWith("message=S121=0")

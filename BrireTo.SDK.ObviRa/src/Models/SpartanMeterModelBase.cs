@@ -1538,6 +1538,9 @@ namespace BrireTo.SDK.ObviRa.Models
 			}
 			else
 			{
+				// A stop may have cleared the flag while the running loop waits for its next
+				// pass: setting it again keeps that loop polling.
+				UpdatingLiveData = true;
 				_resetEvent.Set();
 			}
 		}
