@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reactive.Concurrency;
 using System.Reflection;
 using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Monitors;
@@ -17,6 +18,7 @@ using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
+using ReactiveUI;
 using DrariTec.Droid;
 using DrariTec.Helpers;
 using DrariTec.Maui;
@@ -25,7 +27,7 @@ using DrariTec.Maui.Platforms.Android;
 namespace DrariTec.Tests;
 
 /// <summary>
-/// Does for the tests what a platform head does: a dispatcher that runs work at once, app folders
+/// Does for the tests what a platform head does: one main thread that takes the app's work in turn, app folders
 /// under a temporary directory, and the app's services in Ioc.Default.
 /// </summary>
 static class MauiHost
@@ -34,7 +36,9 @@ static class MauiHost
 
     static MauiHost()
     {
-        DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+        DispatcherProvider.SetCurrent(new MainThreadDispatcherProvider());
+        // Under a test runner ReactiveUI would run main-thread work at once on the calling thread.
+        RxApp.MainThreadScheduler = MainThreadDispatcher.Scheduler;
         typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new TempFileSystem()]);
         DependencyService.Register<IFontNamedSizeService, FontNamedSizes>();
@@ -86,17 +90,20 @@ static class MauiHost
         public void OpenLocationSettings() { }
     }
 
-    class InlineDispatcherProvider : IDispatcherProvider
+    class MainThreadDispatcherProvider : IDispatcherProvider
     {
-        readonly IDispatcher _dispatcher = new InlineDispatcher();
+        readonly IDispatcher _dispatcher = new MainThreadDispatcher();
         public IDispatcher GetForCurrentThread() => _dispatcher;
     }
 
-    class InlineDispatcher : IDispatcher
+    /// <summary>The app's main thread: work sent to it from another thread waits there for its turn.</summary>
+    class MainThreadDispatcher : IDispatcher
     {
-        public bool IsDispatchRequired => false;
-        public bool Dispatch(Action action) { action(); return true; }
-        public bool DispatchDelayed(TimeSpan delay, Action action) { Task.Delay(delay).ContinueWith(_ => action()); return true; }
+        public static Thread? Thread;
+        public static readonly EventLoopScheduler Scheduler = new(start => Thread = new Thread(start) { Name = "main", IsBackground = true });
+        public bool IsDispatchRequired => System.Threading.Thread.CurrentThread != Thread;
+        public bool Dispatch(Action action) { Scheduler.Schedule(action); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action) { Scheduler.Schedule(delay, action); return true; }
         public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
     }
 
