@@ -197,7 +197,7 @@ public partial class LDViewModelsStdTests : IDisposable
         // The server reports a meter it knows and then finds it: the meter appears online under its id.
         var meter = await Found(panel, server, 7, "10001");
         Assert.IsType<M831CMeterViewModel>(meter);
-        Assert.Contains(meter, meters);
+        await Until(() => meters.Contains(meter), "meter listed");     // listed after its id is taken
         await Until(() => meter.IsOnline, "meter online");
 
         server.Send(new JObject { ["removed"] = new JArray(Item(MeterType.M831C, "10001", 7)) });
