@@ -149,6 +149,7 @@ public class MobileMeterTests
         await Close(app);
 
         (app, panel) = await StartApp(folder);
+        await Until(() => panel.FlatTabHeaderList.Count == 2 ? "" : null, "730 and 821 listed again");
         Assert.Equal(["730 0073101", "821 0821202"], panel.FlatTabHeaderList.Select(row => row.HeaderText).Order());
         Advertise(app, meters);
         var nav = MauiHost.MainPage.Navigation;
@@ -172,6 +173,7 @@ public class MobileMeterTests
         using (var earlier = MauiHost.Services(folder).BuildServiceProvider())
             earlier.GetRequiredService<KnownMeterManager>().AddDiscovered(MeterType.Bluetooth, "0073102");
         var (app, panel) = await StartApp(folder);
+        await Until(() => panel.FlatTabHeaderList.Count > 0 ? "" : null, "Bluetooth meter listed");
         Assert.Equal("Bluetooth 0073102", Assert.Single(panel.FlatTabHeaderList).HeaderText);
 
         Advertise(app, new Played730("0073102", []));
