@@ -537,7 +537,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         string[] delimiter = {"e", " "};
                         string[] calLevel = ((string)measProps["TAG_CAL_LEVEL_49"]).Split(delimiter, StringSplitOptions.None);
-                        rec.CalLevel = calLevel.Length > 1 ? Math.Pow(Convert.ToDouble(calLevel[0]), Convert.ToDouble(calLevel[1])) : SlmConstants.InvalidVal;
+                        rec.CalLevel = calLevel.Length > 1 ? Convert.ToDouble(calLevel[0]) * Math.Pow(10, Convert.ToDouble(calLevel[1])) : SlmConstants.InvalidVal;
 
                         rec.Sum_X = (float)measProps["TAG_SUM_FACTOR_KX_34"];
                         rec.Sum_Y = (float)measProps["TAG_SUM_FACTOR_KY_35"];

@@ -138,6 +138,11 @@ public class AudCalSyncTests
         Assert.False(result.IsSuccess);
         Assert.Equal(new[] { 60, 60 }, new[] { pcDb, otherDb }.Select(db => (int)db.Tables["SyncHistory"].Single()["SyncTime"]!));
 
+        // A pass that throws, here on a schema row with no version, fails too.
+        pcDb.Tables["SchemaInfo"][0].Remove("SchemaVersion");
+        result = await new AudCalDataBaseSync(new AudCalDatabaseIo(log, env), log, null!, env).Sync(pc, other).WaitAsync(TimeSpan.FromMinutes(2));
+        Assert.False(result.IsSuccess);
+
         // Merging a duplicate model: a failed reference update keeps the old record, and no answer reports a failure.
         var sent = new List<string>();
         var refs = LorvaDexFake<IAudCalDatabaseComm>.Of((_, a) =>

@@ -537,6 +537,11 @@ public class LorvaDexComputeTests
         Assert.Equal((3, 100.0, 104.0, "ID_TH_OBALEQ11"), ((int)heat["colCount"]!, (double)heat["min"]!, (double)heat["max"]!, (string)heat["key"]!));
         var oba = JArray.Parse(chart.Scripts[2][7..^3]).Select(v => (float)v).ToArray();
         Assert.Equal(new[] { 100f, -99f, 104f }, Enumerable.Range(0, 3).Select(c => oba[c * 12]));
+
+        // entries with no millisecond part keep their whole-second times
+        foreach (var th in rec.TimeHistory) th.Tms = null;
+        new TimeHistoryHelper().PushSpartanTimeHistoryToHtml(rec, chart = new LorvaDexChart(), false);
+        Assert.Equal("addTimes([100000.0,101000.0,104000.0])", chart.Scripts[0]);
     }
 
     [Fact]

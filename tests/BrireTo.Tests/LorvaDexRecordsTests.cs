@@ -47,6 +47,7 @@ public class LorvaDexRecordsTests
         var ln = ms.ReadStruct<LnStatConfig_t>();
         Assert.Equal(140f, ln.upperdB);
         Assert.Equal(10, ln.binsPerdB);
+        Assert.Equal((20f, 140f), new LnStatConfig(ln).GetRange());
         ms.Position = 0;
         Assert.Equal(TaldeFen.StructToByteArray(ln), ms.ReadBytes(Marshal.SizeOf<LnStatConfig_t>()));
     }

@@ -12,6 +12,7 @@ using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TelvoTec;
 using BrireTo.SDK.TelvoTec.SpartanFileParsers;
 using BrireTo.SDK.TelvoTec.Utilities;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrireTo.Tests;
@@ -80,6 +81,16 @@ public class TelvoTecTests
         (reply, info) = new Hvm200Translator().TranslateFileComplete(noStart);
         Assert.Equal(ServiceResponse.BadFileFormat, reply.Response);
         Assert.Empty(info.RecordList);
+
+        // The setup block keeps the calibration level as mantissa and exponent: "1.5e2" is 150.
+        var setup = new JObject(("ACCELEROMETER_30 AC_DC_OUTPUT_X_40 AC_DC_OUTPUT_Y_41 AC_DC_OUTPUT_Z_42 BAUD_RATE_9 DB_REFERENCE_51 DETECTOR_RATE_21 " +
+            "DISPLAY_UNIT_31 FULL_OCTAVE_54 GAIN_X_22 GAIN_Y_23 GAIN_Z_24 HAND_ARM_EXPOSURE_RE_52 HISTORY_VALUE_44 INTEGRATION_32 OPERATING_MODE_20 " +
+            "PRINT_HISTORY_50 REPORT_HEADER_0_6 REPORT_HEADER_1_7 REPORT_HEADER_2_8 SENSITIVITY_X_46 SENSITIVITY_Y_47 SENSITIVITY_Z_48 STORE_RAW_53 " +
+            "SUM_FACTOR_KX_34 SUM_FACTOR_KY_35 SUM_FACTOR_KZ_36 THIRD_OCTAVE_55 WEIGHTING_X_37 WEIGHTING_Y_38 WEIGHTING_Z_39").Split(' ').Select(t => new JProperty("TAG_" + t, 0)))
+            { ["TAG_CAL_LEVEL_49"] = "1.5e2" };
+        var withSetup = WriteHvm200();
+        File.WriteAllText(withSetup, File.ReadAllText(withSetup).Replace("\"MeasurementProperties\": {}", "\"MeasurementProperties\":" + new JObject { ["MeasProperties"] = setup }));
+        Assert.Equal(150, ((HvmRecord)Assert.Single(new Hvm200Translator().TranslateFileComplete(withSetup).Item2.RecordList).Record).CalLevel, 6);
     }
 
     // One 2560-byte HVM100 record as the meter dumps it: setup, log-coded samples (2^(v/512) m/s²), summary at 56 + 1920.

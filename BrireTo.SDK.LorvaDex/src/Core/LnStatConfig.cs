@@ -185,12 +185,9 @@ public class LnStatConfig : ReactiveObject, ILnStatConfig
         return ((numBins - (hasOverUnder ? 2 : 0)) / (float)this.BinsPerdB) + this.LowerdB;
     }
 
-    /// <summary>
-    /// The tuple is filled as (UpperdB, LowerdB), so its "lower" element holds the upper limit.
-    /// </summary>
     public (float lowerGraph, float upperGraph) GetRange()
     {
-        return (this.UpperdB, this.LowerdB);
+        return (this.LowerdB, this.UpperdB);
     }
 
     /// <summary>

@@ -73,10 +73,10 @@ public class TimeHistoryHelper
                     if (timeHistory.Count > i + 1)
                     {
                         long tms = (long) (th.Timestamp * SlmConstants.MilliPerSecond +
-                                           th.Tms ?? 0);
+                                           (th.Tms ?? 0));
                         long tm1 = (long) (timeHistory[i + 1].Timestamp *
                                            SlmConstants.MilliPerSecond +
-                                           timeHistory[i + 1].Tms ?? 0);
+                                           (timeHistory[i + 1].Tms ?? 0));
                         // Number of filler points, one per period across the gap, at least 1; a
                         // 5000 ms gap at 1000 ms per point gives 5.
                         long num = Math.Max(1,
@@ -84,7 +84,7 @@ public class TimeHistoryHelper
                         for (int p = 0; p < num; p++)
                         {
                             times.Add((th.Timestamp + period * p) *
-                                      SlmConstants.MilliPerSecond + th.Tms ?? 0);
+                                      SlmConstants.MilliPerSecond + (th.Tms ?? 0));
                             sourceSwitch.Add(-1);
                         }
                     }
@@ -92,11 +92,11 @@ public class TimeHistoryHelper
                     {
                         // A stop or pause on the last entry adds one time but no sourceSwitch
                         // entry, so times can be one longer than the heatmap columns.
-                        double now = (th.Timestamp * SlmConstants.MilliPerSecond + th.Tms ?? 0);
+                        double now = (th.Timestamp * SlmConstants.MilliPerSecond + (th.Tms ?? 0));
                         if (i > 0)
                         {
                             double last = (timeHistory[i - 1].Timestamp *
-                                           SlmConstants.MilliPerSecond + timeHistory[i - 1].Tms ?? 0);
+                                           SlmConstants.MilliPerSecond + (timeHistory[i - 1].Tms ?? 0));
                             // Keeps times strictly increasing when the last entry's time does not
                             // move past the one before it.
                             if (now <= last)
@@ -109,7 +109,7 @@ public class TimeHistoryHelper
                 else
                 {
                     sourceSwitch.Add(i);
-                    times.Add((th.Timestamp * SlmConstants.MilliPerSecond + th.Tms ?? 0));
+                    times.Add((th.Timestamp * SlmConstants.MilliPerSecond + (th.Tms ?? 0)));
                 }
             }
 

@@ -52,13 +52,14 @@ namespace BrireTo.SelmeVex.VelmeRa.Legacy
 			sb.AppendFormat("\"Valid\":\"{0}\",", (Valid.ToString()).ToLower());
 			sb.AppendFormat("\"Manufacturer\":\"{0}\",", Manufacturer);
 			// ModelNumber and SerialNumber are inserted without quotes, so the text is valid JSON
-			// only when these strings hold numeric text. Manufacturer is quoted but not escaped.
-			sb.AppendFormat("\"ModelNumber\":{0},", ModelNumber);
+			// only when these strings hold numeric text; unset, they are written as null.
+			// Manufacturer is quoted but not escaped.
+			sb.AppendFormat("\"ModelNumber\":{0},", ModelNumber ?? "null");
 			// The first character of VersionLetter is written as its character code, so 'A'
-			// becomes 65. This throws when VersionLetter is empty or null.
-			sb.AppendFormat("\"VersionLetter\":{0},", (int)VersionLetter[0]);
+			// becomes 65; unset or empty gives 0.
+			sb.AppendFormat("\"VersionLetter\":{0},", string.IsNullOrEmpty(VersionLetter) ? 0 : (int)VersionLetter[0]);
 			sb.AppendFormat("\"VersionNumber\":{0},", VersionNumber);
-			sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber);
+			sb.AppendFormat("\"SerialNumber\":{0},", SerialNumber ?? "null");
 			// Sensitivity is formatted with the invariant culture, so a comma culture cannot split it.
 			sb.AppendFormat(CultureInfo.InvariantCulture, "\"Sensitivity\":{0}", this.Sensitivity);
 			sb.Append('}');

@@ -86,9 +86,8 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
     }
 
     /// <summary>
-    /// Runs a full two-way sync when both schema versions match. Table errors are appended to the
-    /// response rather than changing its ErrorCode, and an exception is only logged, so a Success
-    /// code alone does not mean every table was synced.
+    /// Runs a full two-way sync when both schema versions match. Table errors and an exception are
+    /// appended to the response, which then carries the Error code.
     /// </summary>
     public async Task<MethodResponse<AudCalSyncMetrics>> Sync(IAudCalDatabaseComm pc, IAudCalDatabaseComm other)
     {
@@ -289,6 +288,7 @@ public class AudCalDataBaseSync(IAudCalDatabaseIo audCalDatabaseIo, ILogProvider
         catch (Exception ex)
         {
             _log.Error(ex);
+            result.AppendErrorMessage(ex.Message);
         }
         return result;
     }
