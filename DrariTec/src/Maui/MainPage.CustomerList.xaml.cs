@@ -279,58 +279,66 @@ public partial class MainPage : ContentPage
 
     private async void P7430_ItemTapped(object sender, Syncfusion.Maui.ListView.ItemTappedEventArgs e)
     {
-        // IsWaiting blocks repeated taps while a device page is being prepared.
-        if (!this.ViewModel.IsWaiting)
+        try
         {
-            this.ViewModel.IsWaiting = true;
-            if (e != null && e.DataItem != null && e.DataItem is InstrumentViewModel)
+            // IsWaiting blocks repeated taps while a device page is being prepared.
+            if (!this.ViewModel.IsWaiting)
             {
-                var itemmodel = e.DataItem as InstrumentViewModel;
-                // The machine clock state is requested only when GetPorts returns true.
-                var isp4 = await ServerProxy.GetServerProxy(itemmodel.Info).GetPorts(itemmodel.Info);
-                if (isp4)
+                this.ViewModel.IsWaiting = true;
+                if (e != null && e.DataItem != null && e.DataItem is InstrumentViewModel)
                 {
-                    await ServerProxy.GetServerProxy(itemmodel.Info).GetMachineClockState(itemmodel.Info);
-                }
-                var s4databits = 0;
-                // A Databits value of 55 opens IOPage. Any other value, including one that does
-                // not parse, goes on to the device-type checks.
-                if (int.TryParse(itemmodel.Databits, out s4databits) && s4databits == 55)
-                {
-                    await App.Current.MainPage.Navigation.PushAsync(new IOPage(itemmodel));
-                }
-                else
-                {
-                    var sendingC800 = new List<InstSendConfig>();
-                    foreach (var s in itemmodel.Info.Sendings)
+                    var itemmodel = e.DataItem as InstrumentViewModel;
+                    // The machine clock state is requested only when GetPorts returns true.
+                    var isp4 = await ServerProxy.GetServerProxy(itemmodel.Info).GetPorts(itemmodel.Info);
+                    if (isp4)
                     {
-                        sendingC800.Add(s);
+                        await ServerProxy.GetServerProxy(itemmodel.Info).GetMachineClockState(itemmodel.Info);
                     }
-                    // Sendings are ordered by Seqno before the checks that follow.
-                    sendingC800 = sendingC800.OrderBy(x => x.Seqno).ToList();
-                    // Opens InstructionPage unless the device is a RevolutionPr while a revision
-                    // token exists, is one of the listed Cmx types, or has an "H" sending at tab 1
-                    // or 3 with the temperature code. In those cases it opens InstrumentPage.
-                    if ((itemmodel.Info.DeviceType != DeviceTypes.RevolutionPr || string.IsNullOrEmpty(Instrument.CurrentRevisionToken)) &&
-                        itemmodel.Info.DeviceType != DeviceTypes.Cmx108 && itemmodel.Info.DeviceType != DeviceTypes.Cmx776 && itemmodel.Info.DeviceType != DeviceTypes.Cmx840 && itemmodel.Info.DeviceType != DeviceTypes.Cmx800 && itemmodel.Info.DeviceType != DeviceTypes.Cmx820 &&
-                        (!sendingC800.Any(x => x.Tabtype == "H" && (x.Tabseq == 1 || x.Tabseq == 3) && x.Code == (int)SendCodes.Temperature)))
+                    var s4databits = 0;
+                    // A Databits value of 55 opens IOPage. Any other value, including one that does
+                    // not parse, goes on to the device-type checks.
+                    if (int.TryParse(itemmodel.Databits, out s4databits) && s4databits == 55)
                     {
-                        try
-                        {
-                            await App.Current.MainPage.Navigation.PushAsync(new InstructionPage(itemmodel, 2000000));
-                        }
-                        catch (Exception ex)
-                        {
-                            System.Diagnostics.Debug.WriteLine($"Err: {ex.Message}");
-                        }
+                        await App.Current.MainPage.Navigation.PushAsync(new IOPage(itemmodel));
                     }
                     else
                     {
-                        await App.Current.MainPage.Navigation.PushAsync(new InstrumentPage(itemmodel));
+                        var sendingC800 = new List<InstSendConfig>();
+                        foreach (var s in itemmodel.Info.Sendings)
+                        {
+                            sendingC800.Add(s);
+                        }
+                        // Sendings are ordered by Seqno before the checks that follow.
+                        sendingC800 = sendingC800.OrderBy(x => x.Seqno).ToList();
+                        // Opens InstructionPage unless the device is a RevolutionPr while a revision
+                        // token exists, is one of the listed Cmx types, or has an "H" sending at tab 1
+                        // or 3 with the temperature code. In those cases it opens InstrumentPage.
+                        if ((itemmodel.Info.DeviceType != DeviceTypes.RevolutionPr || string.IsNullOrEmpty(Instrument.CurrentRevisionToken)) &&
+                            itemmodel.Info.DeviceType != DeviceTypes.Cmx108 && itemmodel.Info.DeviceType != DeviceTypes.Cmx776 && itemmodel.Info.DeviceType != DeviceTypes.Cmx840 && itemmodel.Info.DeviceType != DeviceTypes.Cmx800 && itemmodel.Info.DeviceType != DeviceTypes.Cmx820 &&
+                            (!sendingC800.Any(x => x.Tabtype == "H" && (x.Tabseq == 1 || x.Tabseq == 3) && x.Code == (int)SendCodes.Temperature)))
+                        {
+                            try
+                            {
+                                await App.Current.MainPage.Navigation.PushAsync(new InstructionPage(itemmodel, 2000000));
+                            }
+                            catch (Exception ex)
+                            {
+                                System.Diagnostics.Debug.WriteLine($"Err: {ex.Message}");
+                            }
+                        }
+                        else
+                        {
+                            await App.Current.MainPage.Navigation.PushAsync(new InstrumentPage(itemmodel));
+                        }
                     }
                 }
+                this.ViewModel.IsWaiting = false;
             }
+        }
+        catch (Exception exception)
+        {
             this.ViewModel.IsWaiting = false;
+            Instrument.LogSendingAndLogging(exception);
         }
     }
 
@@ -468,7 +476,8 @@ public partial class MainPage : ContentPage
                 {
                     this.ViewModel.UserDialogs.ShowLoading(LanguageHelper.Translate(10114));
                     // This body runs on a worker task that is not awaited, so exceptions thrown
-                    // inside it do not reach the catch below.
+                    // inside it do not reach the catch below. The page is created and pushed on
+                    // the UI thread.
                     Task.Run(() =>
                     {
                         var loadingstatus = this.ViewModel.GetOneClickStatus(selectedItem, true);
@@ -478,16 +487,19 @@ public partial class MainPage : ContentPage
                             return;
                         }
 
-                        var hostingPage = new OneClickPage(viewModel, selectedItem);
-                        // The one-click status is read again when the page unloads, so the main
-                        // list reflects changes made there.
-                        hostingPage.Unloaded += (snd, args) =>
+                        Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
                         {
-                            this.ViewModel.GetOneClickStatus(selectedItem);
-                        };
-                        App.Current.MainPage.Navigation.PushAsync(hostingPage);
-                        this.ViewModel.UserDialogs.HideLoading();
-                        this.ViewModel.UpdateOneClickGoStatus();
+                            var hostingPage = new OneClickPage(viewModel, selectedItem);
+                            // The one-click status is read again when the page unloads, so the main
+                            // list reflects changes made there.
+                            hostingPage.Unloaded += (snd, args) =>
+                            {
+                                this.ViewModel.GetOneClickStatus(selectedItem);
+                            };
+                            App.Current.MainPage.Navigation.PushAsync(hostingPage);
+                            this.ViewModel.UserDialogs.HideLoading();
+                            this.ViewModel.UpdateOneClickGoStatus();
+                        });
                     });
                 }
             }
