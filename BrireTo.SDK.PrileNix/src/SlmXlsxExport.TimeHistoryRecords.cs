@@ -292,38 +292,38 @@ namespace BrireTo.SDK.PrileNix
                             case THOptionId.id_TH_THPL_Air_x_D_Min:
                             case THOptionId.id_TH_THPL_Air_x_D_Max:
                                 // These fields only exist in JSON weather data; for other options
-                                // the item is skipped entirely, with no column or ovsCnt advance.
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                // the item's cell is left empty, still advancing col and ovsCnt.
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoise, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THLD_Air_x_D_Max:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THVG_xD:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.Wind, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THND_Air_x_D_Max:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_WindNoiseAlt, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHNL_Air_x_D_Max:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THNL_Air_x_D_Max:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.UT_Distance, Record.WeatherOption, thValToPut);
                                 break;
                             case THOptionId.id_TH_THHD_Air_x_D_Max:
-                                if (WeatherEnable.Vaisala != Record.WeatherOption) { continue; };
+                                if (WeatherEnable.Vaisala != Record.WeatherOption) { col += 1; ovsCnt += 1; continue; };
                                 thValToPut = (float)SlmConvert.ConvertToPreferredUnits(Record.UnitsSystem,
                                     UnitType.Altitude, Record.WeatherOption, thValToPut);
                                 break;

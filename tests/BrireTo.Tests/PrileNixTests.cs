@@ -1,3 +1,4 @@
+using System.Data;
 using System.Text;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LorvaDex.Core;
@@ -51,6 +52,38 @@ public class PrileNixTests
         Assert.Contains(62d, values);
         // Levels under the A-weighted RMS range (30 dB) are greyed.
         Assert.Contains(wb.Worksheet("Time history").ConditionalFormats, f => f.Operator == XLCFOperator.Between && f.Values.Any(v => v.Value.Value.StartsWith("30")));
+    }
+
+    private sealed class TimeHistoryRows(SlmRecord rec) : SlmXlsxExport("", null, null, null, rec)
+    {
+        public DataRow Row(IList<stTHItemInfo_t> items, TimeHistoryRecord th)
+        {
+            int gust = 0, awd = 0, col = 1;
+            float dur = 0;
+            var row = BuildTimeHistoryDataTable(items, ref gust, ref awd).NewRow();
+            BuildTimeHistoryDataRecord(th, items, row, ref col, ref dur, new List<string>(), new List<string>());
+            return row;
+        }
+    }
+
+    [Fact]
+    public void TimeHistoryRow_JsonOnlyWeatherItemKeepsLaterMetricsUnderTheirHeadings()
+    {
+        // Internal weather: the barometric item that only JSON weather fills stays empty, the metric after it keeps its own value.
+        var rec = new SlmRecord { Mode = InstrumentMode.Slm, WeatherOption = WeatherEnable.WeatherInt };
+        rec.THMngr.THFlags1 = (uint)(THOptions1.ID_TH_LEQ | THOptions1.ID_TH_LPEAK | THOptions1.ID_TH_LMAX);
+        rec.THMngr.SetNumVals();
+        stTHItemInfo_t[] items =
+        [
+            new() { id = THOptionId.Leq, type = THOptionType.dB, label = "Leq" },
+            new() { id = THOptionId.id_TH_THPL_Air_x_D, type = THOptionType.Weather, unitType = UnitType.Barometer, label = "Pressure" },
+            new() { id = THOptionId.Lmax, type = THOptionType.dB, label = "Lmax" },
+        ];
+        long start = (long)(new DateTime(2024, 1, 1) - SlmConstants.Epoch).TotalSeconds;
+
+        var row = new TimeHistoryRows(rec).Row(items, new TimeHistoryRecord { TimeStamp = start, THFloatVals = [50f, 1013f, 60f] });
+
+        Assert.Equal<object>([50f, DBNull.Value, 60f, Res.GIDS_NO], [row["Leq"], row[5], row["Lmax"], row["OVLD"]]);
     }
 
     [Fact]
