@@ -263,9 +263,9 @@ namespace BrireTo.SelmeVex.G4.Utilities
                             // always at index 0.
                             string arDirorFile = ExportParameters[1].Item2;
 
-                            // A dot anywhere in the path makes it count as a file. A folder whose
-                            // name contains a dot is therefore checked as a file.
-                            if (arDirorFile.Contains("."))
+                            // An extension on the last name makes it count as a file. A folder whose
+                            // own name contains a dot is therefore checked as a file.
+                            if (Path.HasExtension(arDirorFile))
                             {
                                 string extension = Path.GetExtension(arDirorFile);
                                 // Path.GetExtension keeps the leading dot and is case-sensitive
