@@ -50,6 +50,14 @@ public class DrariTecTests
         var saved = Path.Combine(MauiHost.Root, "data", "report.pdf");
         Assert.Equal(pdf, File.ReadAllBytes(saved));
         Assert.Contains("report.pdf", resolve);
+
+        // A bridged method's text or true/false reaches its promise as a JSON literal.
+        web.InjectObjectIntoJavascript("themeManager", new ThemeManager(Ioc.Default.GetService<IPersistenceManager>()));
+        web.InjectObjectIntoJavascript("rooms", new RoomsFileData(null));
+        web.OnMessageReceived(new JObject { ["__key"] = "GetTheme", ["__target"] = "themeManager", ["__keyid"] = 8 }.ToString());
+        web.OnMessageReceived(new JObject { ["__key"] = "IsRoomsDataAvailable", ["__target"] = "rooms", ["__keyid"] = 9 }.ToString());
+        Assert.Contains("window.p_resolve[\"GetTheme8\"](\"Dark\");", await recorder.WaitFor("window.p_resolve[\"GetTheme8\"]"));
+        Assert.Contains("window.p_resolve[\"IsRoomsDataAvailable9\"](false);", await recorder.WaitFor("window.p_resolve[\"IsRoomsDataAvailable9\"]"));
     }
 
     [Fact]

@@ -120,6 +120,8 @@ namespace BrireTo.SelmeVex.HybridWebView
             //If it did work (i.e. no exceptions) you would then have to a JSON.parse or the reece-versa (depending on the meter model version and the platform)
             //Instead, we convert the response to a JSON string and then put double quotes around it (so it is treated as a string).
             //If none of these methods exists the ToString is ignored, and the base object's ToString method is called (which we would never want.)
+            //Text and true/false are written as JSON literals, so the page gets a string or a boolean.
+            bool asLiteral = res is string or bool;
             if (res is JArray)
             {
                 res = ((JArray)res).ToString(Newtonsoft.Json.Formatting.None);
@@ -145,7 +147,7 @@ namespace BrireTo.SelmeVex.HybridWebView
 
                 // Compose the script, then send off the result to the correct
                 // promise on the JavaScript side.
-                result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"]({s});";
+                result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"]({(asLiteral ? JsonConvert.SerializeObject(res) : s)});";
                 if (result_string.Contains("SavePDF"))
                 {
                     result_string = $"window.p_resolve[\"{request["__key"]?.ToString() + request["__keyid"]?.ToString()}\"]({JsonConvert.SerializeObject(s)});";
