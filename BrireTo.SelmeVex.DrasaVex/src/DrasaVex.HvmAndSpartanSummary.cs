@@ -2,9 +2,11 @@ using LDConstants = BrireTo.SDK.LorvaDex.Core.SlmConstants;
 using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.MimeMex.Properties;
 using SpreadsheetGear;
 
@@ -195,9 +197,9 @@ namespace BrireTo.SelmeVex.DrasaVex
       catch (Exception ex)
       {
         var msg = ex.Message;
-        // The message is built and then dropped, so failures are swallowed; the lock is still
-        // released in finally.
+        // The failure is shown to the user; the lock is still released in finally.
         msg = $"{this.GetType().Name}, line 882, Problem with Workbook.{_cr}{_cr}Message: {msg}";
+        WeakReferenceMessenger.Default.Send(new MessagePayload("ShowMsgBox", msg));
       }
       finally
       {

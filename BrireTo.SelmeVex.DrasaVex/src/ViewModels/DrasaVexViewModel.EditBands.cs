@@ -782,7 +782,8 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
                 }
                 catch (Exception e)
                 {
-                    var eMsg = e.Message;
+                    var eMsg = $"{this.GetType().Name}, Problem with Workbook.{CR}{CR}Message: {e.Message}";
+                    Messenger.Default.Send(new MessagePayload("ShowMsgBox", eMsg));
                 }
                 finally
                 {
