@@ -151,6 +151,9 @@ public class LDConnectionStdTests
             seenId = manager.AddDiscovered(MeterType.M831C, "10001");
             Assert.Equal(seenId, manager.AddDiscovered(MeterType.M831C, "10001"));
             Assert.Equal(hostId, manager.Resolve(hostId, MeterType.M831, "20002"));
+            // An id in use is replaced by a free one; a free id asked for is kept.
+            Assert.NotEqual(hostId, manager.CreateEntry(MeterType.M831, "30003", hostId).Id);
+            Assert.Equal(99, manager.CreateEntry(MeterType.M831, "30003", 99).Id);
             manager.HideItem(seenId);
             Assert.False(manager.ShouldReportNonFixedSite(MeterType.M831C, "10001"));
         }
@@ -425,6 +428,8 @@ public class LDConnectionStdTests
         // The user hides the meter while it is still being added: it is lost once the add is done.
         monitor.DeviceFound += (_, e) => { found.Add(e); Task.Run(() => manager.HideItem(e.Connection.Id)).Wait(2000); };
         monitor.DeviceLost += (_, e) => { lost.Add(e); return Task.CompletedTask; };
+        // Stopping a monitor that was never started returns at once.
+        await monitor.StopMonitoring().WaitAsync(TimeSpan.FromSeconds(10));
         await monitor.StartMonitoring();
 
         var probe = await meterUdp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
@@ -550,6 +555,20 @@ public class LDConnectionStdTests
         Assert.False(sets.TryTake(out _, TimeSpan.FromSeconds(5)));
         await tcp.StopMonitoring();
         meter.Stop();
+    }
+
+    [Fact]
+    public async Task SecureLdConnectionOnTheSecureDefaultPortKeepsThatPortInItsUrl()
+    {
+        using var home = new Home();
+        UseIoc(home.Options);
+        // An LD connection speaks http even when secure, so port 443 is not its protocol's default.
+        using var conn = await Connection.FactoryCreateAsync(new ConnectionParams
+        {
+            connectionType = ConnectionType.LD, meterType = MeterType.Spartan, serialNumber = "77",
+            host = "127.0.0.1", port = SlmConstants.DefaultSecurePort, useSecure = true, isSslCapable = true,
+        });
+        Assert.Equal(("http://127.0.0.1:443", 443), (conn.BaseUrl, conn.Client!.BaseAddress!.Port));
     }
 
     [Fact]

@@ -738,9 +738,9 @@ namespace BrireTo.SDK.LDConnectionStd.Base
 
         public Task RefreshBaseUrl()
         {
-            // The port is left out of the URL when it equals either default port, whatever the
-            // protocol. For example, http on DefaultSecurePort gives no explicit port.
-            var portStr = (SlmConstants.DefaultNonSecurePort == this.Port) || (SlmConstants.DefaultSecurePort == this.Port) ? string.Empty : $":{Port}";
+            // The port is left out of the URL only when it is the default port of the protocol.
+            // For example, http on DefaultSecurePort keeps the explicit port.
+            var portStr = ("https" == Protocol ? SlmConstants.DefaultSecurePort : SlmConstants.DefaultNonSecurePort) == this.Port ? string.Empty : $":{Port}";
 
             BaseUrl = Protocol + "://" + Host + portStr;
             if (Client != null)

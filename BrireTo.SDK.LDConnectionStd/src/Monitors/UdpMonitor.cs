@@ -63,8 +63,8 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             _broadcasts = SetupBroadcastAddresses();
             _running = false;
-            _pingStopped = _scanPeriod == 0;
-            _listenStopped = false;
+            _pingStopped = true;
+            _listenStopped = true;
         }
 
         /// <summary>

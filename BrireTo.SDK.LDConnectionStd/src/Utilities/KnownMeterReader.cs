@@ -420,9 +420,9 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
 
         public KnownMeterEntry CreateEntry(MeterType type, string serial, int id = -1)
         {
-            // A new id is chosen when the given id is negative or not in use by any entry; an id
-            // that is already taken is kept as is.
-            if (0 > id || GetEntry(id) == null)
+            // A new id is chosen when the given id is negative or already in use by an entry; a
+            // free id is kept as is.
+            if (0 > id || GetEntry(id) != null)
             {
                 id = GetNextAvailableId(first: 0);
             }
