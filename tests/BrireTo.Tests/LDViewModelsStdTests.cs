@@ -361,6 +361,27 @@ public partial class LDViewModelsStdTests : IDisposable
     }
 
     [Fact]
+    public async Task AMeterTabGuardsItsUnbundleStopAndSendsNoStatusRequestOnceDeactivated()
+    {
+        var vm = (BrireTo.SDK.LDViewModelsStd.Base.MeterViewModelBase)await MeterVm(MeterType.M831C);
+        ((Connection)vm.Model.Connection).IsConnected = true;
+        vm.DoStatusUpdate = false;    // the panel's own status polling is left off
+        // Each activation: stop is enabled only while that activation's start command runs.
+        for (int i = 0; i < 2; i++)
+        {
+            vm.Activator.Activate();
+            await Task.Delay(300);
+            Assert.False(await vm.StopUnbundleUpdateCommand.CanExecute.FirstAsync(), $"activation {i + 1}");
+            vm.Activator.Deactivate();
+        }
+        // Deactivated, the tab's status cycle and monitor are gone: selecting it or waiting asks the meter nothing.
+        Queries.Clear();
+        vm.IsSelected = true;
+        await Task.Delay(4500);
+        Assert.Empty(Queries);
+    }
+
+    [Fact]
     public async Task SpartanClockIsSetOncePerSessionOnlyWhenStoppedAndOffAndAnSlmIsNotSentTheStateItIsIn()
     {
         var panel = _services.GetRequiredService<DevicePanelViewModel>();

@@ -262,7 +262,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 {
                     SerialListRefresh.OnNext(list);
                 }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default).ConfigureAwait(false);
-            });
+            }).DisposeWith(d);
         _updateMonitor = _updateMonitor.DisposeWith(d);
         // Update monitor: runs once at start, then polls every _statusInterval (2000 ms by
         // default). After the first poll it runs again only when disconnected or when the last
@@ -275,9 +275,9 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                         () => !IsConnected || _commonUtilities.DateTimeProvider.LocalNow - LastStatusSentAt() > TimeSpan.FromMilliseconds(2000),
                         Observable.StartAsync(OnUpdateMonitor, RxApp.MainThreadScheduler), Observable.Empty<Unit>())
                 )
-            ).Subscribe();
+            ).Subscribe().DisposeWith(d);
         _statusMonitor = _statusMonitor.DisposeWith(d);
-        _statusMonitor = Observable.Start(OnStatusMonitor, RxApp.MainThreadScheduler).Subscribe();
+        _statusMonitor = Observable.Start(OnStatusMonitor, RxApp.MainThreadScheduler).Subscribe().DisposeWith(d);
         _updateLockDuringBrowserOpen = _updateLockDuringBrowserOpen.DisposeWith(d);
         // When no update is in progress the block is lifted at once; otherwise it is lifted each
         // time _anyUpdateExecuting reports false, including its current false value on subscribe.
@@ -293,7 +293,7 @@ public abstract partial class MeterViewModelBase : TabViewModelBase, IMeterViewM
                 : Observable.Return(Unit.Default))
             .Switch()
             .SubscribeOn(RxApp.MainThreadScheduler)
-            .Subscribe(s => IsUpdateBlocked = false);
+            .Subscribe(s => IsUpdateBlocked = false).DisposeWith(d);
         // A status older than 7 seconds when the tab activates forces a config refresh. This
         // compares against DateTime.Now, while the update monitor uses the injected
         // DateTimeProvider.

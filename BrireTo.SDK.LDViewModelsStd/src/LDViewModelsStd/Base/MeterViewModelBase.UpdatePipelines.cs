@@ -64,6 +64,11 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     _startUnbundleUpdateCommand = ReactiveCommand.CreateFromObservable(OnStartUnbundleUpdate, CanStartUnbundleUpdate)
                         .DisposeWith(d);
 
+                    // Stop is allowed only while the start command is executing. This line must
+                    // come after the start command is created, otherwise IsExecuting is read from
+                    // a null command, and before the stop command, which takes it as its guard.
+                    CanStopUnbundleUpdate = this.StartUnbundleUpdateCommand.IsExecuting;
+
                     _stopUnbundleUpdateCommand = ReactiveCommand.CreateFromObservable(OnStopUnbundleUpdate, CanStopUnbundleUpdate)
                         .DisposeWith(d);
                     this.RaisePropertyChanged(nameof(UpdateFirmwareCommand));
@@ -171,11 +176,6 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                     CheckUnbundleUpdate
                         .Subscribe(SetCanStartUnbundleUpdate)
                         .DisposeWith(d);
-
-                    // Stop is allowed only while the start command is executing. This line must
-                    // come after the start command is created, otherwise IsExecuting is read from
-                    // a null command.
-                    CanStopUnbundleUpdate = this.StartUnbundleUpdateCommand.IsExecuting;
 
                     // A true transition starts tracking and a false one stops it, the same as for
                     // status polling.
