@@ -221,6 +221,16 @@ public partial class LDViewModelsStdTests
     }
 
     [Fact]
+    public async Task AutoDownloadManagerWithoutALogPausesDeclinesAndResumes()
+    {
+        var manager = new AutomatedDownloadManager(_services.GetRequiredService<IPersistenceManager>(),
+            _services.GetRequiredService<BrireTo.SDK.LDConnectionStd.Utilities.KnownMeterReader>(), _services.GetRequiredService<ILdEnvironment>(), null);
+        manager.Pause();
+        await manager.DownloadAll(1, null!);
+        manager.Resume();
+    }
+
+    [Fact]
     public async Task AutoDownloadTurnedOnAfterMonitoringBeganFetchesTheFilesOnTheNextCountChange()
     {
         var (panel, server) = await Panel();

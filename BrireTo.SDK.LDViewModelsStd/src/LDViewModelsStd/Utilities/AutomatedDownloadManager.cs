@@ -269,7 +269,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                     }
                     else
                     {
-                        _logAutoDownload.Write(
+                        _logAutoDownload?.Write(
                             LogLevel.DebugHigh,
                             () =>
                                 $"Enqueuing not downloading:\n\tInProgressCount: {_downloadsInProgress.Count}\n\tAlready In Progress {_downloadsInProgress.ContainsKey(id)}\n\tIs Connected: {meter?.Model?.Connection?.IsConnected ?? false}\n\tIs Tab Open: {meter?.IsActive ?? false}");
@@ -286,7 +286,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                     }
                     else
                     {
-                        _logAutoDownload.Write(
+                        _logAutoDownload?.Write(
                             LogLevel.DebugHigh,
                             () =>
                                 $"Not enqueuing file manager for {id}, \n\tInProgressCount: {_downloadsInProgress.Count}\n\tAlready In Progress {_downloadsInProgress.ContainsKey(id)}\n\tIs Connected: {meter?.Model?.Connection?.IsConnected ?? false}\n\tIs Tab Open: {meter?.IsActive ?? false}");
@@ -295,7 +295,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             }
             if (proceed)
             {
-                _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all files from {id}.");
+                _logAutoDownload?.Write(LogLevel.DebugHigh, $"Download all files from {id}.");
                 await Task.Run(async () =>
                    {
                        try
@@ -303,12 +303,12 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                            var proc = await ShouldDownloadAfterMeterSettles(id, fileManager);
                            if (proc && !_paused)
                            {
-                               _logAutoDownload.Write(LogLevel.DebugHigh, $"Refreshing file list for {id}.");
+                               _logAutoDownload?.Write(LogLevel.DebugHigh, $"Refreshing file list for {id}.");
                                await fileManager.Refresh();
-                               _logAutoDownload.Write(LogLevel.DebugHigh, $"Done refreshing file list for {id} starting to download all files.");
+                               _logAutoDownload?.Write(LogLevel.DebugHigh, $"Done refreshing file list for {id} starting to download all files.");
                                var allFiles = fileManager.FileListCache.Values.Where(f => f.onMeter == true).ToArray();
                                var toDownload = allFiles.Where(f => f.downloadPercent < 100 && f != fileManager.DownloadInProgress).ToArray();
-                               _logAutoDownload.Write(LogLevel.DebugHigh, $"{toDownload.Length} files still to download from {id}");
+                               _logAutoDownload?.Write(LogLevel.DebugHigh, $"{toDownload.Length} files still to download from {id}");
                                if (_paused == false)
                                {
                                    // Starts downloads from the end of the list, one
@@ -327,7 +327,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                        }
                                        else
                                        {
-                                           _logAutoDownload.Write(LogLevel.DebugHigh, $"{id} is {(!meter.Model.Connection.IsConnected ? "no longer connected" : "now open")}.");
+                                           _logAutoDownload?.Write(LogLevel.DebugHigh, $"{id} is {(!meter.Model.Connection.IsConnected ? "no longer connected" : "now open")}.");
                                            // Emptying the list makes the check below free this
                                            // meter's slot right away.
                                            toDownload = [];
@@ -341,7 +341,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                    {
                                        if (Options.Get<bool>("Options", "ShowAutoDelete", false) && allFiles.Length > 0)
                                        {
-                                           _logAutoDownload.Write(LogLevel.DebugHigh, $"Deleting stale files from {id}.");
+                                           _logAutoDownload?.Write(LogLevel.DebugHigh, $"Deleting stale files from {id}.");
                                            foreach (var file in allFiles)
                                            {
                                                // Only files already fully downloaded are candidates
@@ -374,7 +374,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                                }
                                else
                                {
-                                   _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all canceled for {id} becaused autodownloading it paused.");
+                                   _logAutoDownload?.Write(LogLevel.DebugHigh, $"Download all canceled for {id} becaused autodownloading it paused.");
                                }
                            }
                        }
@@ -382,7 +382,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
                        {
                            // Any failure frees the slot so queued meters can move on; the meter
                            // itself is not requeued.
-                           _logAutoDownload.Error(ex, LogLevel.Error);
+                           _logAutoDownload?.Error(ex, LogLevel.Error);
                            AdvanceDownloadingQueue(id, false);
                        }
                    });
@@ -390,14 +390,14 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         }
         else
         {
-            _logAutoDownload.Write(LogLevel.DebugHigh, $"Download all would trigger for {id} but autodownloading is paused.");
+            _logAutoDownload?.Write(LogLevel.DebugHigh, $"Download all would trigger for {id} but autodownloading is paused.");
         }
     }
 
     private async Task<bool> ShouldDownloadAfterMeterSettles(int id, IFileManagerViewModel fileManager)
     {
         var result = true;
-        _logAutoDownload.Write(LogLevel.DebugHigh, $"Waiting for things to settle for {id}.");
+        _logAutoDownload?.Write(LogLevel.DebugHigh, $"Waiting for things to settle for {id}.");
         // Waits until no start or stop has been recorded for this meter for 5 seconds. Example: a
         // change recorded 2 seconds ago gives a 3 second delay, and the loop rechecks in case a
         // newer change was recorded meanwhile. A meter with no change recorded has nothing to wait for.
@@ -409,7 +409,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             // manager is still registered for it.
             if (!_fileManagers.TryGetValue(id, out var oldFileManager) || fileManager != oldFileManager)
             {
-                _logAutoDownload.Write(LogLevel.DebugHigh, $"The file manager is no longer available, aborting download from {id}.");
+                _logAutoDownload?.Write(LogLevel.DebugHigh, $"The file manager is no longer available, aborting download from {id}.");
                 result = false;
                 AdvanceDownloadingQueue(id, oldFileManager != null);
             }
@@ -421,12 +421,12 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     {
         if (!_downloadsWaiting.Contains(id) && !_downloadsInProgress.ContainsKey(id))
         {
-            _logAutoDownload.Write(LogLevel.DebugHigh, $"Enqueuing file manager for auto download {id}.");
+            _logAutoDownload?.Write(LogLevel.DebugHigh, $"Enqueuing file manager for auto download {id}.");
             _downloadsWaiting.Enqueue(id);
         }
         else
         {
-            _logAutoDownload.Write(LogLevel.DebugHigh, $"File manager already enqued or being proccessed for auto download {id}.");
+            _logAutoDownload?.Write(LogLevel.DebugHigh, $"File manager already enqued or being proccessed for auto download {id}.");
         }
     }
 
@@ -436,7 +436,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     /// </summary>
     public void Pause()
     {
-        _logAutoDownload.Write(LogLevel.DebugHigh, "Pausing autodownload.");
+        _logAutoDownload?.Write(LogLevel.DebugHigh, "Pausing autodownload.");
         _paused = true;
         foreach (var fileManager in _fileManagers)
         {
@@ -455,7 +455,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     /// </summary>
     public void Resume()
     {
-        _logAutoDownload.Write(LogLevel.DebugHigh, "Resuming autodownload.");
+        _logAutoDownload?.Write(LogLevel.DebugHigh, "Resuming autodownload.");
         _paused = false;
         foreach (var fileManager in _fileManagers)
         {
@@ -464,7 +464,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
             {
                 if (fileManager.Value.Target is IHasStatus hasStatus)
                 {
-                    _logAutoDownload.Write(LogLevel.DebugHigh, "Resuming autodownload for " + fileManager.Value.Target.Nickname + ".");
+                    _logAutoDownload?.Write(LogLevel.DebugHigh, "Resuming autodownload for " + fileManager.Value.Target.Nickname + ".");
                     hasStatus.RefreshStatus(StatusInfo.Fast);
                     TryDownloadAll(fileManager.Value);
                 }
