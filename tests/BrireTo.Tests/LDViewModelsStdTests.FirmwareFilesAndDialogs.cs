@@ -176,6 +176,11 @@ public partial class LDViewModelsStdTests
         told = null;
         await m730vm.UpdateMeterAsync(Zip("nodfu730.zip", "readme.txt", "r"), UpdateFileType.M730Firmware, CancellationToken.None);
         Assert.Contains(Res.GIDS_FailedToExtract, told);
+
+        // A meter whose USB serial shows the normal product id is sent into DFU mode before the DFU device is awaited.
+        var l6 = new SpartanMeterViewModel(new BrireTo.SDK.ObviRa.Models.SlmL6Model(new Connection(Params(MeterType.M730, "6000", 1))) { UsbDeviceSerial = @"USB\VID_24EB&PID_083A\6000" }, _services.GetRequiredService<ICommonUtilities>(), _services.GetRequiredService<DevicePanelViewModel>());
+        await Record.ExceptionAsync(() => l6.UpdateMeterInDfuModeAsync("x.dfu", CancellationToken.None));
+        Assert.Equal((UpdateProgressStage.ReconnectMeter, Res.GIDS_M_RECONNECT_METER), (l6.UpdateStage, l6.UpdateMessage));
     }
 
     [Fact]

@@ -881,8 +881,9 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                 var pidvid = (MyModel as SlmL6Model)?.UsbDeviceSerial.Split('\\');
 
                 // The meter is forced into DFU mode only when a serial is known and either the
-                // normal product ID or the vendor ID is missing from it.
-                var forceToUsbDfuMode = pidvid?.Any(x => x.Contains("PID_083A")) == false ||
+                // DFU product ID or the vendor ID is missing from it, the same test that makes the
+                // code below wait for the DFU device. A serial with the normal product ID is forced.
+                var forceToUsbDfuMode = pidvid?.Any(x => x.Contains("PID_0666")) == false ||
                                         pidvid?.Any(x => x.Contains("VID_24EB")) == false;
 
                 if (forceToUsbDfuMode)
