@@ -137,9 +137,10 @@ namespace LDAudioStreaming
             get { return m_dynamicGain; }
             set 
             {
-                // Restarting the sample counter makes the next Normalize call begin a fresh window
-                // fill before it emits output.
+                // Restarting the sample counter and the squared total makes the next Normalize call
+                // begin a fresh window fill before it emits output.
                 m_currentSample = 0;
+                m_squaredTotal = 0;
                 m_dynamicGain = value; 
             }
         }

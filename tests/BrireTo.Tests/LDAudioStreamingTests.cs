@@ -117,6 +117,19 @@ public class LDAudioStreamingTests
         Assert.True(output.Length > 16000);
         var steady = Enumerable.Range(4000, 4000).Select(i => Math.Abs((int)BitConverter.ToInt16(output, i * 2))).Max();
         Assert.InRange(steady, 6000, 7200);
+
+        // Turned on again after loud input, the gain follows the new input alone.
+        var loud = Sine(16000, 8000);
+        using var t = new LDWaveStream(loud, 2048, 8000, 1);
+        t.DynamicGain = true;
+        t.PushBytes(loud.Skip(2048).ToArray(), loud.Length - 2048);
+        var buf = new byte[8000];
+        t.Read(buf, 0, buf.Length);
+        t.DynamicGain = true;
+        t.PushBytes(pcm, pcm.Length);
+        output = ReadAll(t);
+        steady = Enumerable.Range(output.Length / 2 - 6000, 4000).Select(i => Math.Abs((int)BitConverter.ToInt16(output, i * 2))).Max();
+        Assert.InRange(steady, 6000, 7200);
     }
 
     [Fact]
