@@ -537,7 +537,7 @@ namespace BrireTo.SDK.TelvoTec
 
                         string[] delimiter = {"e", " "};
                         string[] calLevel = ((string)measProps["TAG_CAL_LEVEL_49"]).Split(delimiter, StringSplitOptions.None);
-                        rec.CalLevel = calLevel.Length > 1 ? Convert.ToDouble(calLevel[0]) * Math.Pow(10, Convert.ToDouble(calLevel[1])) : SlmConstants.InvalidVal;
+                        rec.CalLevel = calLevel.Length > 1 ? Convert.ToDouble(calLevel[0], CultureInfo.InvariantCulture) * Math.Pow(10, Convert.ToDouble(calLevel[1], CultureInfo.InvariantCulture)) : SlmConstants.InvalidVal;
 
                         rec.Sum_X = (float)measProps["TAG_SUM_FACTOR_KX_34"];
                         rec.Sum_Y = (float)measProps["TAG_SUM_FACTOR_KY_35"];
@@ -703,15 +703,15 @@ namespace BrireTo.SDK.TelvoTec
                     string[] splitStr = sensitivity.Split(delimiter, StringSplitOptions.None);
                     if (splitStr.Length > 1)
                     {
-                        // TryParse uses the current culture here.
-                        double.TryParse(splitStr[0], out double val);
-                        double.TryParse(splitStr[1], out double power);
+                        // The file writes dotted numbers, so they are read in the invariant culture.
+                        double.TryParse(splitStr[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double val);
+                        double.TryParse(splitStr[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double power);
 
                         output = (float)(val * Math.Pow(10, power));
                     }
                     else
                     {
-                        output = float.TryParse(sensitivity, out float val) ? val : SlmConstants.InvalidVal;
+                        output = float.TryParse(sensitivity, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float val) ? val : SlmConstants.InvalidVal;
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -87,10 +88,17 @@ public class TelvoTecTests
             "DISPLAY_UNIT_31 FULL_OCTAVE_54 GAIN_X_22 GAIN_Y_23 GAIN_Z_24 HAND_ARM_EXPOSURE_RE_52 HISTORY_VALUE_44 INTEGRATION_32 OPERATING_MODE_20 " +
             "PRINT_HISTORY_50 REPORT_HEADER_0_6 REPORT_HEADER_1_7 REPORT_HEADER_2_8 SENSITIVITY_X_46 SENSITIVITY_Y_47 SENSITIVITY_Z_48 STORE_RAW_53 " +
             "SUM_FACTOR_KX_34 SUM_FACTOR_KY_35 SUM_FACTOR_KZ_36 THIRD_OCTAVE_55 WEIGHTING_X_37 WEIGHTING_Y_38 WEIGHTING_Z_39").Split(' ').Select(t => new JProperty("TAG_" + t, 0)))
-            { ["TAG_CAL_LEVEL_49"] = "1.5e2" };
+            { ["TAG_CAL_LEVEL_49"] = "1.5e2", ["TAG_SENSITIVITY_X_46"] = "3.75e-2" };
         var withSetup = WriteHvm200();
         File.WriteAllText(withSetup, File.ReadAllText(withSetup).Replace("\"MeasurementProperties\": {}", "\"MeasurementProperties\":" + new JObject { ["MeasProperties"] = setup }));
-        Assert.Equal(150, ((HvmRecord)Assert.Single(new Hvm200Translator().TranslateFileComplete(withSetup).Item2.RecordList).Record).CalLevel, 6);
+        var culture = CultureInfo.CurrentCulture;                         // the file's dotted numbers read the same under a comma culture
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var withCal = (HvmRecord)Assert.Single(new Hvm200Translator().TranslateFileComplete(withSetup).Item2.RecordList).Record;
+            Assert.Equal((150, 0.0375f), (withCal.CalLevel, withCal.Sensitivity_X));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     // One 2560-byte HVM100 record as the meter dumps it: setup, log-coded samples (2^(v/512) m/s²), summary at 56 + 1920.
