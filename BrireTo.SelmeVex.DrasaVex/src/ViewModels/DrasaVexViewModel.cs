@@ -714,11 +714,14 @@ namespace BrireTo.SelmeVex.DrasaVex.ViewModels
         }
 
         /// <summary>
-        /// Unlike the other record types, this does not check which sheet is active and does not
-        /// normalize nulls. Text from whatever sheet is active is compared against the record.
+        /// As for SLM, the fields are read only while the summary sheet is the active tab. Unlike
+        /// the other record types, this does not normalize nulls.
         /// </summary>
         private void GetHvmGeneralInfo(HvmRecord hvmRec)
         {
+            if (LDWorkbookView.ActiveWorksheet.Name != "Summary" &&
+                LDWorkbookView.ActiveWorksheet.Name != Resources.GIDS_summary)
+                return;
             IRange cells = LDWorkbookView.ActiveWorksheet.Cells;
             if (hvmRec.User != cells["B" + hvmRec.UserRow].Text)
             {
