@@ -1891,7 +1891,7 @@ namespace BrireTo.SDK.PrileNix
             catch (Exception ex)
             {
                 string msg = ex.Message;
-
+                throw;
             }
         }
 

@@ -298,8 +298,8 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
         newCulture.NumberFormat.NumberDecimalSeparator = ".";
         CultureInfo.CurrentCulture = newCulture;
 
-        // Each data row is written inside its own try, so a failing row is logged and skipped
-        // while the row counter still advances, leaving a gap in the row numbers.
+        // A row that fails to write ends the export: the culture is put back and the error goes
+        // to the caller, since the row element left open would make the sheet unreadable.
         foreach (DataRow dataRowData in dt.Rows)
         {
             try
@@ -334,12 +334,14 @@ public partial class Mx21XlsxExport : SpartanXlsxExport, IMx21XlsxExport
             catch (Exception e)
             {
                 e.ToFullExceptionString();
+                CultureInfo.CurrentCulture = oldCulture;
+                throw;
             }
             dataRow++;
         }//end foreach
 
-        // The culture is restored only after the loop finishes normally; an exception thrown
-        // outside the per-row try leaves the dot-separator culture in place.
+        // After a normal loop the culture is restored here (a failing row restores it in its
+        // catch); an exception thrown outside the per-row try leaves the dot-separator culture.
         CultureInfo.CurrentCulture = oldCulture;
     }
 

@@ -123,9 +123,10 @@ namespace BrireTo.SDK.PrileNix {
           writer.WriteEndElement();
         }
         catch (Exception) {
+          Thread.CurrentThread.CurrentCulture = currentCulture;
+          throw;
         }
-        // This advances even when the row threw, so later rows still line up with their gust and
-        // wind direction entries and keep their row numbers.
+        // Advances once per row, so each row lines up with its gust and wind direction entries.
         gustCount++;
         x++;
       }

@@ -3011,6 +3011,8 @@ namespace BrireTo.SDK.PrileNix {
 				}
 				catch (Exception ex) {
 					ex.ToFullExceptionString();
+					System.Globalization.CultureInfo.CurrentCulture = prevCulture;
+					throw;
 				}
 
 				++startRow;

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Text;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LorvaDex.Core;
@@ -7,6 +8,7 @@ using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.PrileNix;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -64,6 +66,36 @@ public class PrileNixTests
             BuildTimeHistoryDataRecord(th, items, row, ref col, ref dur, new List<string>(), new List<string>());
             return row;
         }
+
+        public void Rows(OpenXmlWriter writer, DataTable dt) => WriteRowsBySAX(writer, dt, 2, ExportTab.EventTimeHistory);
+    }
+
+    private sealed class SpartanRows(SpartanRecord rec) : SpartanXlsxExport("", null, null, null, rec)
+    {
+        public void Rows(OpenXmlWriter writer, DataTable dt) => WriteRowsBySax(writer, dt, 2, ExportTab.TimeHistory);
+    }
+
+    private sealed class Mx21Rows(SpartanRecord rec) : Mx21XlsxExport("", null, null, null, rec, null)
+    {
+        public void Rows(OpenXmlWriter writer, DataTable dt) => WriteRowsBySax(writer, dt, 2, ExportTab.TimeHistory);
+    }
+
+    [Fact]
+    public void WriteRowsBySax_ACellThatCannotBeWrittenReachesTheCaller()
+    {
+        // A meter text still padded with the NULs of its fixed-size field, which XML cannot hold: each
+        // row writer fails the export instead of leaving the row open and returning as if written.
+        var dt = new DataTable();
+        dt.Columns.Add("Label", typeof(string));
+        dt.Rows.Add("Site A\0\0");
+        OpenXmlWriter Writer() => OpenXmlWriter.Create(new MemoryStream());
+        var culture = CultureInfo.CurrentCulture;
+
+        Assert.Throws<ArgumentException>(() => new Mx21Rows(new SpartanRecord { Model = "821" }).Rows(Writer(), dt));
+        Assert.Throws<ArgumentException>(() => new SpartanRows(new SpartanRecord { Model = "730" }).Rows(Writer(), dt));
+        Assert.Throws<ArgumentException>(() => new TimeHistoryRows(new SlmRecord()).Rows(Writer(), dt));
+        Assert.Throws<ArgumentException>(() => new HvmXlsxExport(null, null, new HvmRecord()).WriteRowsBySAX(Writer(), dt, 2));
+        Assert.Same(culture, CultureInfo.CurrentCulture);
     }
 
     [Fact]
