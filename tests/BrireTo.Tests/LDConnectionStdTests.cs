@@ -522,6 +522,12 @@ public class LDConnectionStdTests
         Assert.False(monitor.Runs.TryTake(out _, TimeSpan.FromSeconds(2)));
         monitor.Gate.Set();
         Wait(monitor.Runs);
+
+        // Once disposed, a changed time starts no clock and no sync.
+        schedule.Dispose();
+        home.Options.Set("Options", "SyncTimeTotalMinutes", (int)DateTime.Now.TimeOfDay.TotalMinutes - 2);
+        await home.Options.RefreshOptions();
+        Assert.False(monitor.Runs.TryTake(out _, TimeSpan.FromSeconds(2)));
     }
 
     [Fact]

@@ -206,6 +206,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             {
                 if (disposing)
                 {
+                    _options.OptionsChanged -= _options_OptionsChanged;
                     // Stopping is started but not awaited, so Dispose returns before the timer is
                     // fully torn down.
                     StopAlarmClock().SafeFireAndForget(false);
