@@ -441,7 +441,29 @@ public class LDConnectionStdTests
         Assert.Equal(("10001", MeterType.M831C, "127.0.0.1", "4.1.0"), (device.SerialNumber, device.MeterType, device.Host, device.FirmwareVersion));
         Assert.Equal(device.Id, manager.GetNonFixedSite(MeterType.M831C, "10001").Id);
         Assert.Same(device, Wait(lost).Connection);
-        await monitor.StopMonitoring();
+
+        // After the broadcast at 5 s (the next is at 30 s), unhiding the meter probes it at once.
+        await meterUdp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        manager.UnhideItem(device.Id);
+        probe = await meterUdp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("LDHVM", System.Text.Encoding.ASCII.GetString(probe.Buffer));
+
+        // Forgetting it probes it too, but it no longer listens: Windows reports that on the next receive, and
+        // IP_RECVERR has Linux do the same. Its announcement from another port is still read after that error.
+        var socket = ((UdpClient)typeof(UdpMonitor).GetField("_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(monitor)!).Client;
+        if (OperatingSystem.IsLinux()) socket.SetRawSocketOption(0, 11, BitConverter.GetBytes(1));
+        meterUdp.Dispose();
+        manager.ForgetItem(device.Id);
+        using var meterUdp2 = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await meterUdp2.SendAsync(announcement, announcement.Length, probe.RemoteEndPoint);
+        device = Wait(found).Connection;
+        Assert.Equal("10001", device.SerialNumber);
+        Assert.Same(device, Wait(lost).Connection);
+        await monitor.StopMonitoring().WaitAsync(TimeSpan.FromSeconds(10));
+
+        // A disposed monitor no longer reacts to the list: hiding the meter is not an error.
+        monitor.Dispose();
+        manager.HideItem(device.Id);
         meter.Stop();
     }
 

@@ -670,7 +670,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         key = MeterKeyProvider.GetMeterKey(type, sn);
                         // Track what we've disovered, but don't see, via TCP.
                         if (type != MeterType.Unknown)
-                            _deviceManager.AddDiscovered(type, sn);
+                            _discoveredHosts[_deviceManager.AddDiscovered(type, sn)] = addr;
                         if (!_deviceManager.ShouldReportNonFixedSite(type, sn))
                         {
                             LogFileStd.WriteLog($"{key} is marked as \"Don't Ping\".", Logging, LogLevel.Debug, LogOutputType.LogFile);
@@ -695,6 +695,7 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                         else
                         {
                             int id = _deviceManager.AddDiscovered(type, sn);
+                            _discoveredHosts[id] = addr;
                             if (_deviceManager.ShouldReportNonFixedSite(type, sn))
                             {
                                 // Only a fifth line carries firmware. Without it the version comes
@@ -782,26 +783,35 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
             var clientEP = new IPEndPoint(IPAddress.Any, 0);
             while (_running && _curLoopId == loopId)
             {
-                if (_networkInfo.IsNetworkAvailable)
+                // A socket error, or the client disposed by a stop between the checks, ends only
+                // this pass; the loop goes on while running and sets _listenStopped below.
+                try
                 {
-                    // Receive is called only when data is waiting, so the loop never blocks and
-                    // checks _running and the loop id at least once a second.
-                    if (_server?.Available > 0)
+                    if (_networkInfo.IsNetworkAvailable)
                     {
-                        var clientRequestData = _server?.Receive(ref clientEP);
-                        // Processing is not awaited, so a slow status query for one meter does not
-                        // hold up the next reply.
-                        if (_running)
-                            _ = ProcessPingReponse(clientRequestData, clientEP);
+                        // Receive is called only when data is waiting, so the loop never blocks
+                        // and checks _running and the loop id at least once a second.
+                        if (_server?.Available > 0)
+                        {
+                            var clientRequestData = _server?.Receive(ref clientEP);
+                            // Processing is not awaited, so a slow status query for one meter
+                            // does not hold up the next reply.
+                            if (_running)
+                                _ = ProcessPingReponse(clientRequestData, clientEP);
+                            else
+                                LogFileStd.WriteLog("UDPMonitor is no longer running.", Logging, LogLevel.Debug, LogOutputType.LogFile);
+                        }
                         else
-                            LogFileStd.WriteLog("UDPMonitor is no longer running.", Logging, LogLevel.Debug, LogOutputType.LogFile);
+                            await Task.Delay(1000);
                     }
                     else
+                    {
                         await Task.Delay(1000);
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    await Task.Delay(1000);
+                    Console.WriteLine("An error occurred: " + ex.Message);
                 }
             }
             // Set whatever the loop id, unlike _pingStopped.
@@ -822,6 +832,10 @@ namespace BrireTo.SDK.LDConnectionStd.Monitors
                 if (disposing)
                 {
                     _running = false;
+                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+                    _deviceManager.Hidden -= _deviceManager_Hidden;
+                    _deviceManager.Unhidden -= _deviceManager_Unhidden;
+                    _deviceManager.Forgotten -= _deviceManager_Forgotten;
                     _server?.Dispose();
                     _broadcasts.Clear();
                     foreach (var de in _foundDevices)
