@@ -154,6 +154,31 @@ public partial class LDViewModelsStdTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c831.UpdateMeterFirmwareAsync(c831File, UpdateFileType.M831CFirmware, new CancellationToken(true)));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => c831.PerformManualUpdateAsync(c831File, UpdateFileType.M831CFirmware, new CancellationToken(true)));
         Assert.Equal((false, false), (c831.IsUpdateInProgress, LDStateFlags.IsAnyMeterUpgrading));
+        // A 730 update cancelled while its tab closes reaches the caller too, its flags cleared.
+        var m730Update = (M730MeterViewModel)await MeterVm(MeterType.M730, "7301");
+        m730Update.Model.MeterRunState = RunState.Stopped;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => m730Update.UpdateMyMeterAsync(c831File, UpdateFileType.M730Firmware, new CancellationToken(true)));
+        Assert.Equal((false, false), (m730Update.IsUpdateInProgress, LDStateFlags.IsAnyMeterUpgrading));
+
+        // An 831C too busy unbundling to answer its status for the first 700 ms: polls go on 500 ms apart until it
+        // reports its reboot, and the update succeeds.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var busyPort = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var busyParams = Params(MeterType.M831C, "8311", 1);
+        busyParams.port = busyPort;
+        var busyConn = new Connection(busyParams);
+        await busyConn.Initialization;
+        var busy = (M831CMeterViewModel)await ViewModelFactory.GetMeterViewModelAsync(await _services.GetRequiredService<IModelFactory>().GetMeterModelAsync(busyConn),
+            _services.GetRequiredService<ICommonUtilities>(), _services.GetRequiredService<DevicePanelViewModel>());
+        var unbundling = (Task)typeof(M831CMeterViewModel).GetMethod("ShowUnbundlingMessagesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(busy, [UpdateFileType.M831CFirmware])!;
+        await Task.Delay(700);
+        var (answering, _) = LDConnectionStdTests.FakeMeter(_ => """{"Status":{"Flags":0,"Last":"upg:reboot","Lines":["upg:reboot"]}}""", busyPort);
+        await unbundling;
+        answering.Stop();
+        Assert.True(busy.UpdateSucceeded);
 
         // An 821 in reset with a good card, given an archive without a DFU image: the user is told, and the update
         // panel and in-progress flag are cleared.
@@ -181,6 +206,10 @@ public partial class LDViewModelsStdTests
         var l6 = new SpartanMeterViewModel(new BrireTo.SDK.ObviRa.Models.SlmL6Model(new Connection(Params(MeterType.M730, "6000", 1))) { UsbDeviceSerial = @"USB\VID_24EB&PID_083A\6000" }, _services.GetRequiredService<ICommonUtilities>(), _services.GetRequiredService<DevicePanelViewModel>());
         await Record.ExceptionAsync(() => l6.UpdateMeterInDfuModeAsync("x.dfu", CancellationToken.None));
         Assert.Equal((UpdateProgressStage.ReconnectMeter, Res.GIDS_M_RECONNECT_METER), (l6.UpdateStage, l6.UpdateMessage));
+        // Its archive expanded into a folder named without a trailing separator: the paths and versions are the extracted files'.
+        var l6Dir = Directory.CreateDirectory(Path.Combine(_dir, "l6")).FullName;
+        var l6Files = l6.ExpandZippedFile(Zip("l6.zip", "a.dfu", "d", "b.fwble", "b", "readme.txt", "DFU\t1.2\nBLE\t3.4"), l6Dir);
+        Assert.Equal((Path.Combine(l6Dir, "a.dfu"), Path.Combine(l6Dir, "b.fwble"), "1.2", "3.4"), l6Files);
     }
 
     [Fact]
@@ -230,6 +259,8 @@ public partial class LDViewModelsStdTests
     {
         var manager = new AutomatedDownloadManager(_services.GetRequiredService<IPersistenceManager>(),
             _services.GetRequiredService<BrireTo.SDK.LDConnectionStd.Utilities.KnownMeterReader>(), _services.GetRequiredService<ILdEnvironment>(), null);
+        // A monitored meter with no known entry is passed over when downloads resume.
+        await manager.StartMonitoringFiles((IHasFiles)await MeterVm(MeterType.M730, "2100"));
         manager.Pause();
         await manager.DownloadAll(1, null!);
         manager.Resume();

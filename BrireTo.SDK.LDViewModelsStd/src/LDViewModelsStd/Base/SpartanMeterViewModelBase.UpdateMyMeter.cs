@@ -38,7 +38,7 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
         /// <summary>
         /// Runs one update of this meter from filePath. The update flags are cleared on every exit
         /// path, so a failed or skipped update never leaves the panel shown or IsAnyMeterUpgrading
-        /// set.
+        /// set. A failure of the install or reboot, cancellation included, reaches the caller.
         /// </summary>
         public async Task UpdateMyMeterAsync(string filePath, UpdateFileType uft, CancellationToken token)
         {
@@ -88,8 +88,8 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
 
                     Messenger.Default.Send(new MessagePayload("CloseMeterTabQuietly", this));
 
-                    // Gives the tab close a second to take effect. A cancelled token throws here,
-                    // and the catch and finally blocks below handle it.
+                    // Gives the tab close a second to take effect. A cancelled token throws here;
+                    // the finally block below cleans up and the cancellation reaches the caller.
                     await Task.Delay(1000, token).ConfigureAwait(false);
 
                     if (Container != null)
@@ -156,11 +156,14 @@ namespace BrireTo.SDK.LDViewModelsStd.Base
                 {
                     string ess = aex.ToFullExceptionString();
                     Debug.WriteLine(" { " + ess + " } ");
+                    throw;
                 }
                 catch (Exception ex)
                 {
                     string ess = ex.ToFullExceptionString();
                     Debug.WriteLine(" { " + ess + " } ");
+                    // Rethrown, so the caller sees the failure once the finally block has cleaned up.
+                    throw;
                 }
                 finally
                 {

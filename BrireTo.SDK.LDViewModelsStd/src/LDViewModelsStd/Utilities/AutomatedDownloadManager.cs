@@ -450,8 +450,8 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
     }
 
     /// <summary>
-    /// Only meters with autodownload on and a status to refresh are restarted; the waiting queue is
-    /// not rebuilt.
+    /// Only meters with autodownload on and a status to refresh are restarted; a meter with no known
+    /// entry is skipped. The waiting queue is not rebuilt.
     /// </summary>
     public void Resume()
     {
@@ -460,7 +460,7 @@ public class AutomatedDownloadManager : IAutomatedDownloadManager
         foreach (var fileManager in _fileManagers)
         {
             var connection = _deviceSource.GetEntry(fileManager.Key);
-            if (connection.AutoDownload.IsAutoDownloadOn(Options))
+            if (connection?.AutoDownload.IsAutoDownloadOn(Options) ?? false)
             {
                 if (fileManager.Value.Target is IHasStatus hasStatus)
                 {

@@ -252,11 +252,11 @@ public partial class M831CMeterViewModel : M831AMeterViewModel, I831CMeterViewMo
                     // more attempt.
                     retryCnt--;
                 }
-
-                // Polls are spaced 500 ms apart, but only after a successful response; failed
-                // responses retry at once.
-                await Task.Delay(500);
             }
+
+            // Polls are spaced 500 ms apart, after a failed response as after a successful one, so
+            // a meter too busy to answer for a moment does not use up every attempt at once.
+            await Task.Delay(500);
         }
 
         // retryCnt reaches 0 only when the attempts run out. Finishing, cancelling or an unknown

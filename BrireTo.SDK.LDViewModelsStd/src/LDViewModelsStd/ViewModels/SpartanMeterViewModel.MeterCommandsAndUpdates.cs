@@ -991,15 +991,15 @@ namespace BrireTo.SDK.LDViewModelsStd.ViewModels
                         {
                             // The first three kinds of file are located by extension,
                             // case-insensitively. If several match, the last one wins.
-                            newFile = extractPath + entry.FullName;
+                            newFile = entryNameNew;
                         }
                         else if (entry.FullName.EndsWith(".fwble", StringComparison.OrdinalIgnoreCase))
                         {
-                            bleFile = extractPath + entry.FullName;
+                            bleFile = entryNameNew;
                         }
                         else if (entry.FullName.ToLower().EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
                         {
-                            readmeFile = extractPath + entry.FullName;
+                            readmeFile = entryNameNew;
                         }
 
                         // Any existing file is deleted first, so extraction replaces it.
