@@ -425,7 +425,7 @@ public class LorvaDexComputeTests
     }
 
     [Fact]
-    public void DataStoreMoveOntoATakenNameUsesTheNextFreeOneAndFutureStampedFilesReadEmpty()
+    public async Task DataStoreMoveOntoATakenNameUsesTheNextFreeOneAndFutureStampedFilesReadEmpty()
     {
         var dir = Path.Combine(Path.GetTempPath(), $"ds{Guid.NewGuid():N}");
         var a = new DataStore(Path.Combine(dir, "a.json"));
@@ -440,6 +440,14 @@ public class LorvaDexComputeTests
         Assert.False(a.Exists());
         Assert.Throws<FileNotFoundException>(() => a.GetStream(FileMode.Open));
         Assert.True(Task.Run(() => a.Write("again")).Wait(TimeSpan.FromSeconds(5))); // a failed open leaves the file free for others
+
+        var held = a.GetStream(FileMode.Open);
+        var reader = Task.Run(() => a.Read());                 // waits on the lock this thread holds
+        SpinWait.SpinUntil(() => reader.Status == TaskStatus.Running, 5000);
+        Thread.Sleep(300);
+        a.Move("d.json");
+        held.Dispose();
+        Assert.Equal("again", await reader.WaitAsync(TimeSpan.FromSeconds(5)));
 
         var c = Path.Combine(dir, "c.json");
         File.WriteAllText(c, "C");

@@ -100,9 +100,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             while (!success && tries > 0)
             {
+                // The mutex taken is the one released, even if Move swaps _storeMutex meanwhile.
+                Mutex mutex = _storeMutex;
                 try
                 {
-                    _storeMutex.WaitOne();
+                    mutex.WaitOne();
                     // A file stamped in the future is skipped and reads as empty.
                     if (File.Exists(_fullPath) && File.GetLastWriteTime(_fullPath) < DateTime.Now)
                     {
@@ -124,7 +126,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 }
                 finally
                 {
-                    _storeMutex.ReleaseMutex();
+                    mutex.ReleaseMutex();
                 }
             }
             return contents;
@@ -140,9 +142,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             while (!acquired && tries > 0)
             {
+                Mutex mutex = _storeMutex;
                 try
                 {
-                    _storeMutex.WaitOne();
+                    mutex.WaitOne();
                     File.WriteAllText(_fullPath, content);
                     success = true;
                     acquired = true;
@@ -161,7 +164,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                         // This runs in finally, so it also happens on a failed attempt.
                         _fullPath.GrantAccessToFile();
                     }
-                    _storeMutex.ReleaseMutex();
+                    mutex.ReleaseMutex();
                 }
             }
             return success;
@@ -184,7 +187,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             }
             // The mutex stays held until the stream raises NotifyClose. A caller that never
             // disposes the stream blocks every other user of this file.
-            _storeMutex.WaitOne();
+            Mutex mutex = _storeMutex;
+            mutex.WaitOne();
             try
             {
                 // Make sure dir exists
@@ -194,32 +198,35 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 }
 
                 var notifyStream = new NotifyingFileStream(_fullPath, mode, access);
-                notifyStream.NotifyClose += Res_NotifyClose;
+                FileEventHandler onClose = null;
+                onClose = (sender, e) => Res_NotifyClose(sender, onClose, mutex);
+                notifyStream.NotifyClose += onClose;
                 return notifyStream;
             }
             catch
             {
-                _storeMutex.ReleaseMutex();
+                mutex.ReleaseMutex();
                 throw;
             }
         }
 
-        private void Res_NotifyClose(object sender, FileEventArgs e)
+        private void Res_NotifyClose(object sender, FileEventHandler handler, Mutex mutex)
         {
             if (sender is INotifyingStream stream)
             {
-                stream.NotifyClose -= Res_NotifyClose;
+                stream.NotifyClose -= handler;
             }
             // The release must happen on the thread that called GetStream, because a Mutex is
-            // owned by a thread.
-            _storeMutex.ReleaseMutex();
+            // owned by a thread. It releases the mutex GetStream took, even after a Move.
+            mutex.ReleaseMutex();
         }
 
         public void Delete()
         {
+            Mutex mutex = _storeMutex;
             try
             {
-                _storeMutex.WaitOne();
+                mutex.WaitOne();
                 if (File.Exists(_fullPath))
                 {
                     File.Delete(_fullPath);
@@ -231,7 +238,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             }
             finally
             {
-                _storeMutex.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
         }
 
@@ -239,9 +246,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         {
             // Doesn't change any of the fields...just works with _fullPath
             bool exists = false;
+            Mutex mutex = _storeMutex;
             try
             {
-                 _storeMutex.WaitOne();
+                 mutex.WaitOne();
                 exists = File.Exists(_fullPath);
             }
             catch (Exception e)
@@ -250,7 +258,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             }
             finally
             {
-                _storeMutex.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
             return exists;
         }
@@ -259,8 +267,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         {
             // Protect the entire method...
             bool success = false;
-            // The old mutex is kept so it can be released and disposed after the path, and so the
-            // mutex name, changes.
+            // The old mutex is kept so it can be released after the path, and so the mutex name,
+            // changes. It is not disposed here: a thread waiting on it still takes and releases it.
             Mutex tmp = _storeMutex;
             try
             {
@@ -328,10 +336,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 _storeMutex = LDMutexFactory.GetMutex(false, _mutexName, out bool created);
                 
                 tmp.ReleaseMutex();
-
-                // we must dispose the mutex now as the mutex is useless to the underlying mtx object being destroyed
-                tmp.Dispose();
-                // done with disposal
             }
             return success;
         }
