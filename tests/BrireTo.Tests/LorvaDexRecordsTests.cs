@@ -138,6 +138,14 @@ public class LorvaDexRecordsTests
             var back = File.OpenRead(path).BinaryDeserialize<List<byte[]>>();
 #pragma warning restore CS0612
             Assert.Equal(new[] { new byte[] { 1, 2, 250 }, new byte[] { 7 } }, back);
+
+            // XML round trips reuse one serializer per type instead of building a new assembly each call
+            static int Serializers() => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic && a.GetTypes().Any(t => t.Name == "ListOfInt32Serializer"));
+            Assert.True(File.Create(path).XmlSerialize(new List<int> { 4, 5 }));
+            int built = Serializers();
+            Assert.True(File.Create(path).XmlSerialize(new List<int> { 4, 5 }));
+            Assert.Equal(new List<int> { 4, 5 }, File.OpenRead(path).XmlDeserialize<List<int>>());
+            Assert.Equal(built, Serializers());
         }
         finally { File.Delete(path); }
     }
@@ -251,6 +259,9 @@ public class LorvaDexRecordsTests
         Assert.Equal(1_700_000_000_000L, (long)rows[2][0]);               // an ordinary epoch stamp in ms
         Assert.Equal(73.45f, (float)rows[0][2], 3);
         Assert.Equal(80f, (float)rows[1][3], 3);
+        var sys = TimeHistoryEntry_t.MapMetricData(TimeHistoryMetricFlags.InternalTemperature | TimeHistoryMetricFlags.AverageCurrent);
+        var hot = new TimeHistoryEntry_t(100u, new byte[2].Concat(BitConverter.GetBytes((short)12345)).Concat(BitConverter.GetBytes((short)-150)).ToArray(), sys);
+        Assert.Equal((123.45f, -1.5f), (hot.IntTemp, hot.AvgCurrent));   // signed hundredths, above 100 as read
         Assert.Equal(2, ((JArray)rec.GetTimeHistoryRecords(1)["Data"]).Count);   // a later page runs to the end
         rec.MetricMetaMapping = null;                                     // rows without a mapping keep stamp and flags
         Assert.Equal(new JArray(1_700_000_000_000L, 0), ((JArray)rec.GetTimeHistoryRecords()["Data"])[2]);

@@ -392,11 +392,6 @@ namespace BrireTo.SDK.LorvaDex.Core
 
 						elem.MetricListIndex = X21MetricsList.Count;
 
-						// Readings above 100 are treated as wrapped negatives; example 654.35
-						// becomes -1.00.
-						if ((elem.Id == MetricId.IntTemp || elem.Id == MetricId.GaugeTemp || elem.Id == MetricId.AvgCurrent) &&
-							val > 100.0f) val -= 655.35f;
-
 						X21MetricsList.Add(val);
 						obaCount = SetThMetricValue(obaCount, elem, val);
 					}

@@ -153,7 +153,7 @@ public static class StreamExtensions
         TextReader reader = null;
         try
         {
-            var serializer = XmlSerializer.FromTypes(new[] { typeof(T) }).FirstOrDefault();
+            var serializer = new XmlSerializer(typeof(T));
             if (serializer != null) 
             {
                 var streamReader = new StreamReader(source);
@@ -181,7 +181,7 @@ public static class StreamExtensions
         TextWriter writer = null;
         try
         {
-            var serializer = XmlSerializer.FromTypes(new[] { typeof(T) }).FirstOrDefault();
+            var serializer = new XmlSerializer(typeof(T));
             if (serializer != null)
             {
                 var streamWriter = new StreamWriter(source);
