@@ -382,8 +382,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             }
                             // The two leading newlines set this text apart as its own paragraph
                             // when it is added to a longer message. A failed secure session does
-                            // not stop the connect here; it only records the text.
+                            // not stop the connect here; the text is shown and the connect goes on.
                             errorMsg = Environment.NewLine + Environment.NewLine + msg;
+                            MsgBox.Show(msg, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                         // This runs whether or not the session started. It copies the connection's
                         // current session cookie into the shared cookie jar for this base URL, so
@@ -394,10 +395,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     else if (status != null && ConnectionType.UI == Model.Connection.ConnectionType && string.IsNullOrWhiteSpace(Password))
                     {  
                         // A missing "passReq" value casts to null and counts as not required. Only
-                        // an explicit true records the password-required text.
+                        // an explicit true records and shows the password-required text.
                         if ((bool?)status["passReq"] == true)
                         {
                             errorMsg = Environment.NewLine + Environment.NewLine + Resources.GIDS_passwordRequired;
+                            MsgBox.Show(Resources.GIDS_passwordRequired, Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                     }
 
