@@ -163,8 +163,7 @@ public class AudioStreaming : IDisposable
         }
         else if (this._fs != null)
         {
-            this._fs.Close();
-            this._fs = null;
+            this.CloseFileIfNeeded();
             setSaveState(save);
         }
     }
@@ -412,6 +411,14 @@ public class AudioStreaming : IDisposable
                     this.Stop();
                 }
             }
+            else
+            {
+                this.Stop();
+            }
+        }
+        else
+        {
+            this.Stop();
         }
     }
 
@@ -621,15 +628,16 @@ public class AudioStreaming : IDisposable
         {
             // OGG output is written as received with no header rewrite; only WAV needs its size
             // fields patched on close.
-            if (!this.Compressed)
+            // With no audio stream no audio has arrived, so nothing was written and the empty
+            // file is closed without a header.
+            if (!this.Compressed && this._audioStream != null)
             {
                 // The PCM data length is the current position minus the 44-byte header, so 44 +
                 // 16000 written bytes gives c = 16000 for the header's data size.
                 int c = (int)this._fs.Position - 44;
                 this._fs.Seek(0, SeekOrigin.Begin);
-                // This header is written from the audio stream's sample rate and channel count, so
-                // _audioStream must still exist here; FinishStopping calls this before disposing
-                // the stream.
+                // This header is written from the audio stream's sample rate and channel count;
+                // FinishStopping calls this before disposing the stream.
                 WaveAudio.WriteHeader(new BinaryWriter(this._fs), this._audioStream.SampleRate, this._audioStream.Channels, 16, c);
             }
             this._save = false;
