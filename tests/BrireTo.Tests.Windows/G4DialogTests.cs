@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BrireTo.SDK.LDConnectionStd.Interface;
@@ -8,6 +9,9 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Utilities;
+using BrireTo.SDK.LDDialogServiceStd;
+using BrireTo.SDK.LDDialogServiceStd.Interface;
+using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.ViewModels.Dialogs;
@@ -23,9 +27,10 @@ public class G4DialogTests
 {
     private class Fake<T> : DispatchProxy where T : class
     {
-        private Func<string, object?>? _impl;
-        protected override object? Invoke(MethodInfo? m, object?[]? a) => _impl?.Invoke(m!.Name);
-        public static T Of(Func<string, object?>? impl = null)
+        private Func<string, object?[]?, object?>? _impl;
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => _impl?.Invoke(m!.Name, a);
+        public static T Of(Func<string, object?>? impl = null) => Of(impl == null ? null : (n, _) => impl(n));
+        public static T Of(Func<string, object?[]?, object?>? impl)
         {
             var p = Create<T, Fake<T>>();
             ((Fake<T>)(object)p)._impl = impl;
@@ -113,5 +118,38 @@ public class G4DialogTests
         vm = Open();
         Assert.Equal((LogLevel.Debug, LogLevel.Warning, (ushort)2600, true),
             (vm.LogLevelItem.Value, vm.LoggingOptions[0].Level.Value, vm.ServerPort, vm.ShowLogging));
+    }
+
+    // A saved PDF (SavePDFBridge after printing, and OpenPDFPC) with the open option set to Ask opens only on a Yes.
+    // No program to open files is on PATH here, so an attempt to open shows as Process.Start's Win32Exception.
+    [Fact]
+    public void SavedPdfWithTheAskOptionOpensOnlyOnYes()
+    {
+        var answer = LDMessageBoxResult.No;
+        DialogService.Register(typeof(IMessageDialogViewModel), null, (vm, _, _) =>
+        {
+            if (((IMessageDialogViewModel)vm).Message!.Contains("report.pdf")) ((IMessageDialogViewModel)vm).Result = answer;
+            return Task.CompletedTask;
+        });
+        var options = Fake<IPersistenceManager>.Of((n, a) => { a![2] = AutoOpenFile.Prompt; return true; });
+        var bridge = (SavePDFBridge)RuntimeHelpers.GetUninitializedObject(typeof(SavePDFBridge));
+        typeof(SavePDFBridge).GetField("_options", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(bridge, options);
+        var open = typeof(SavePDFBridge).GetMethod("OpenPdf", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("g4pdf").FullName, "report.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(pdf));
+        try
+        {
+            open.Invoke(bridge, [pdf]);
+            new OpenPDFPC(options).OpenPDF(pdf);
+            answer = LDMessageBoxResult.Yes;
+            Assert.IsType<Win32Exception>(Assert.Throws<TargetInvocationException>(() => open.Invoke(bridge, [pdf])).InnerException);
+            Assert.Throws<Win32Exception>(() => new OpenPDFPC(options).OpenPDF(pdf));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }

@@ -316,10 +316,12 @@ namespace BrireTo.SelmeVex.G4.Core
             {
                 if (openPreference == AutoOpenFile.Prompt)
                 {
-                    // The Yes/No answer is not checked, so the file is opened whichever button is
-                    // pressed.
-                    SDK.LDDialogServiceStd.ViewModels.MessageDialogViewModel.Show(string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)),
-                        button:SDK.LDDialogServiceStd.LDMessageBoxButton.YesNo);
+                    // Any answer but Yes leaves the file closed.
+                    if (SDK.LDDialogServiceStd.ViewModels.MessageDialogViewModel.Show(string.Format(BrireTo.SDK.MimeMex.Properties.Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)),
+                        button:SDK.LDDialogServiceStd.LDMessageBoxButton.YesNo) != SDK.LDDialogServiceStd.LDMessageBoxResult.Yes)
+                    {
+                        return;
+                    }
                 }
 
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true });

@@ -1,5 +1,6 @@
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LDDialogServiceStd;
 using BrireTo.SDK.LDDialogServiceStd.ViewModels;
 using BrireTo.SDK.MimeMex.Properties;
 using Microsoft.Win32;
@@ -23,10 +24,11 @@ namespace BrireTo.SelmeVex.G4.Utilities
             if (!_options.TryGet("Options", "OpenPdfPreference", out AutoOpenFile preference) || preference != AutoOpenFile.Never)
             {
                 bool doit = true;
-                if (preference == AutoOpenFile.Always)
+                if (preference == AutoOpenFile.Prompt)
                 {
-                    // With Yes, a message naming the file is shown before it is opened.
-                    MessageDialogViewModel.Show(string.Format(Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)));
+                    // With Ask, the file is opened only when the user answers Yes.
+                    doit = MessageDialogViewModel.Show(string.Format(Resources.GIDS_OpenFileNow, Path.GetFileName(filePath)),
+                        button: LDMessageBoxButton.YesNo) == LDMessageBoxResult.Yes;
                 }
 
                 if (doit)
