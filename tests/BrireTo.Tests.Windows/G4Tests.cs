@@ -119,6 +119,8 @@ public class G4Tests
             Assert.True(model.CreateTempXlsxFile(file, fileType, records, out _, show, xlsx, dest, true));
             using (var wb = new ClosedXML.Excel.XLWorkbook(dest))
                 Assert.Equal(("HVM200", 3), (wb.Worksheet("Summary").Cell("B4").GetString(), wb.Worksheet("Time history").LastRowUsed().RowNumber()));
+            // An SLM record whose spreadsheet cannot be built (nothing read into it) fails the export.
+            Assert.False(model.CreateTempXlsxFile(file, ExportFileType.ldbin, [new BrireTo.SDK.LorvaDex.Legacy.SlmRecord()], out _, show, xlsx, dest, true));
 
             Assert.False(model.TranslateFile(file + ".gone", ExportFileType.hvm2, out records, out _, ref show, ref xlsx, false, true));
             Assert.Null(records);

@@ -647,7 +647,7 @@ public class TranslatorModel : BaseFileModel
             case ExportFileType.ldbin:
             case ExportFileType.slmdl:
             {
-                CreateTempXlsxFromSlmRecords(binaryFilename, exportManager, dataRecords,
+                success = CreateTempXlsxFromSlmRecords(binaryFilename, exportManager, dataRecords,
                     ref xlsxFiles, display, export, destPathAndFile, cmdLineMode);
 
                 break;
@@ -1040,10 +1040,11 @@ public class TranslatorModel : BaseFileModel
     /// <param name="filename">ldbin file name</param>
     /// <param name="export">if false, pass back via xlsxFile, else no need</param>
     /// <param name="destPathAndFile">if export, destPath must be valid plus full filename.xlsx</param>
-    private IList<IList<ToneInfo>> CreateTempXlsxFromSlmRecords(string filename, ExportManager exportManager,
+    private bool CreateTempXlsxFromSlmRecords(string filename, ExportManager exportManager,
                                                 IList<ILDRecord> dataRecords, ref IList<string> xlsxFiles,
                                                 bool display, bool export, string destPathAndFile = "", bool cmdLineMode = false)
     {
+        bool success = true;
         IList<IList<ToneInfo>> waveForms = null!;
         var spreads = new List<string>();
 
@@ -1129,6 +1130,7 @@ public class TranslatorModel : BaseFileModel
                                 {
                                     string msg = $"{Resources.GIDS_FAILED_TO_EXPORT_SPREADSHEET}\n\nPath: {fileName}\n\nExc: {e.ToFullExceptionString()}\n\nLoc: 1003";
                                     ShowWarningMessage(msg, cmdLineMode);
+                                    success = false;
                                 }
                             }
 
@@ -1173,6 +1175,7 @@ public class TranslatorModel : BaseFileModel
                                                         Environment.NewLine + e.ToFullExceptionString();
                                         ShowWarningMessage(msg, cmdLineMode);
                                         WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Resources.GIDS_BUILDING_SPREADSHEETS));
+                                        success = false;
                                     }
 
                                     break;
@@ -1210,6 +1213,7 @@ public class TranslatorModel : BaseFileModel
                             string msg = Resources.GIDS_ERROR_WRITING_DATA_TO_VIEWER + " Exception: " + e.ToFullExceptionString();
                             ShowWarningMessage(msg, cmdLineMode);
                             WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Resources.GIDS_BUILDING_SPREADSHEETS));
+                            success = false;
                         }
                         xlsxFiles = spreads;
                     }
@@ -1221,13 +1225,14 @@ public class TranslatorModel : BaseFileModel
             string msg = "Exception occurred in TranslatorModel.cs, CreateTempXlsxFromSlmRecords(): " + e.ToFullExceptionString();
             ShowWarningMessage(msg, cmdLineMode);
             WeakReferenceMessenger.Default.Send(new MessagePayload("CloseActiveTabQuietly", Resources.GIDS_BUILDING_SPREADSHEETS));
+            success = false;
         }
         finally
         {
             WeakReferenceMessenger.Default.Send(new MessagePayload("SpreadsheetLoaded", Resources.GIDS_BUILDING_SPREADSHEETS));
         }
 
-        return waveForms!;
+        return success;
     }
 
     ////////////////////////////////////////////
